@@ -1,0 +1,7 @@
+namespace Cyverex.Graph.PowerShell.Expressions
+{
+    internal abstract class PsExpression
+    {
+        protected PsExpression() { }
+    }
+}

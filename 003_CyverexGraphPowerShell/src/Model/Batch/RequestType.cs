@@ -1,0 +1,14 @@
+namespace Cyverex.Graph.PowerShell.Model.Batch
+{
+	public enum RequestType
+	{
+		None,
+		Get,
+		New,
+		Set,
+		Call,
+		Delete,
+		Next,
+		Batch
+	}
+}

@@ -1,0 +1,12 @@
+namespace FontAwesome.Sharp
+{
+    /// <summary>
+    /// Normal leaves the icon unflipped.
+    /// </summary>
+    public enum FlipOrientation
+    {
+        Normal,
+        Horizontal,
+        Vertical
+    }
+}

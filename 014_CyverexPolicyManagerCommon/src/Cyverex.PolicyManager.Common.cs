@@ -1,0 +1,1124 @@
+namespace Cyverex.PolicyManager.Common {
+    using System;
+    using System.Collections.Generic;
+    
+    
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public interface IRulesManager {
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<PolicyRule> ListRules();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool AddRule(PolicyRule rule);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteRule(System.Guid ruleId);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        PolicyRule GetRule(System.Guid ruleId);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool UpdateRule(PolicyRule rule);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool RunRuleNow(System.Guid ruleId, RuleExecutionContext context);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        PreviewDataResults PreviewRuleNow(System.Guid ruleId, RuleExecutionContext context);
+        
+        /// <summary>
+        /// Rules are exported to a string. ImportRules takes XML text, and its confirm argument is
+        /// passed with the call.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        string ExportRules(string extName, System.Collections.Generic.List<System.Guid> rulesId);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        ExtReturnData ImportRules(string xmlData, bool confirm);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        PreviewDataResults PreviewQueryRule(System.Guid ruleId, System.Collections.Generic.List<ExtSetVal> parameters, RuleExecutionContext context);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        WebCommandResults RunReusableActionRule(System.Guid ruleId, System.Collections.Generic.List<ExtSetVal> parameters, RuleExecutionContext context);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        WebCommandResults RunReusableActionRuleSS(System.Collections.Generic.List<ExtSetVal> parameters, RuleExecutionContext context);
+        
+        /// <summary>
+        /// The IDs are passed as one string, not a list, so the caller and the service must agree
+        /// on how several IDs are joined.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<WebCommandResults> CheckAsyncOps(string asyncIds);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool IsSelfServiceEnable();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool IsSelfServiceUserEnrolled(string sourceUserDN);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<RuleRestrcitionsInfo> GetRulesRestrictions();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<string> GetPropertiesList(System.Guid ruleId, string strPickerConfig, string tag);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<RuleScopeValue> GetRulesScopes(System.Collections.Generic.List<System.Guid> rulesList);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<ExtSetVal> ListOptimizationModels();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool AddAdminUnit(AdminUnitWebQuery auWq);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool UpdateAdminUnit(AdminUnitWebQuery auWq);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteAdminUnit(System.Guid auId);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        AdminUnitWebQuery GetAdminUnit(System.Guid auId);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<AdminUnitWebQuery> GetAdminUnits();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<Cyverex.PolicyManager.Common.LicenseProfiles.LicenseProfileData> GetLicenseProfiles();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool UpdateLicenseProfile(Cyverex.PolicyManager.Common.LicenseProfiles.LicenseProfileData profileData);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteLicenseProfile(System.Guid profileId);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        Cyverex.PolicyManager.Common.LicenseProfiles.LicenseProfileData GetLicenseProfile(System.Guid profileId);
+        
+        /// <summary>
+        /// Each dictionary here is keyed by rule Guid and maps to a long count or value per rule.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<System.Guid, long> GetLastRuleUsagePeriodInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<System.Guid, long> GetTotalRunsInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<System.Guid, long> GetLastRuleErrorsPeriodInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<System.Guid, long> GetTotalErrorsInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        Cyverex.PolicyManager.Common.Migrate.MigratResults MigrateRules(Cyverex.PolicyManager.Common.Migrate.MigrateSettings settings);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool IsConfiguredDirectRoutingAssignmentRule();
+    }
+    
+    /// <summary>
+    /// Service contract for run history and change history records and reports.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public interface IRunHistoryManager {
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<TimeSavingRecord> GetTimeSaveRecordsRange(DashboardReportTypeEnum type, string tag);
+        
+        /// <summary>
+        /// limit caps the number of records returned.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<RunHistoryRecord> GetRecords(int limit);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<RunHistoryRecord> GetRecordsForRule(System.Guid ruleId);
+        
+        /// <summary>
+        /// Range query between from and to, capped at limit records.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<RunHistoryRecord> GetRecordsRange(System.DateTime from, System.DateTime to, int limit);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteRecord(long id);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteRecords(System.Collections.Generic.List<long> id);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteAll();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string GetReportXSLT();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string GetChangeHistoryXSLT();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<ChangesRecord> GetChangeHistoryRecords(int count);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<ChangesRecord> GetObjectHistory(string objectId, bool userActivity);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string GetObjectHistoryHTML(string objectId, bool userActivity);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        Cyverex.PolicyManager.Common.Misc.DownloadReportAnswer DownloadReport(Cyverex.PolicyManager.Common.Misc.DownloadReportQuery query);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        void AddWebLoginRecord();
+    }
+    
+    /// <summary>
+    /// Service contract for version, status, queue, schedule and key export/import.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public interface IServiceInfo {
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        ServiceVersionInfo GetVersion();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        ServiceInfo GetServiceInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        UserResourcesAccessList GetResourcesAccessList();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<PpObjVals> GetModulesInfo();
+        
+        /// <summary>
+        /// The key export and import both take a password, and the same password has to be supplied
+        /// on import.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        string ExportKey(string password);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool ImportKey(string key, string password);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string CheckWarrnings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<QueueInfo> GetQueue();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<ScheduledRulesInfo> GetScheduled();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        ServiceActionRequiredInfo GetServiceActionRequiredInfo(bool includeHeavy, string tag);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<InstallHistoryItem> GetInstallHistory();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        void TerminateSessionExecution(System.Guid sessionId);
+    }
+    
+    /// <summary>
+    /// Callback contract used during a session for notifications and cache exchange.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public interface ISessionCallbackControl {
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string Notify(System.Guid sessionId, SessionStatusNotificationEnum status, string tag);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>> GetAdCache();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        void UpdateAdCache(string dn, System.Collections.Generic.Dictionary<string, string> info);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<System.Guid, SelfServiceItemCache> GetSSCache();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        void UpdateSSCache(System.Collections.Generic.Dictionary<System.Guid, SelfServiceItemCache> info);
+        
+        /// <summary>
+        /// Returns the cache USN as a long, which the caller can compare with its own value to tell
+        /// whether the cache changed.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        long GetAdCacheUsn();
+        
+        /// <summary>
+        /// One-way, so the caller does not wait for the callback to be processed and sees no
+        /// exception that the handler raises.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true)]
+        void NextRuleRun(System.Guid sessionId, System.Guid ruleId, string ruleName);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<string, bool> ValidateRgMembership(System.Guid ruleId, System.Collections.Generic.List<string> membership);
+    }
+    
+    /// <summary>
+    /// ProtectionLevel.None asks WCF for no signing or encryption on the messages of this contract,
+    /// so any protection has to come from the binding or transport. Binding settings that demand a
+    /// higher level will not match this contract.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager", ProtectionLevel=System.Net.Security.ProtectionLevel.None)]
+    public interface ISessionControl {
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        SessionSimpleAnwser PrepareSession(InitSessionInfo initInfo);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        SessionAnwser DoAction(ActionCommandEnum action, PolicyTaskInfo actionInfo, System.Guid InstanceId);
+        
+        /// <summary>
+        /// One-way: the client gets no reply, no return value and no service fault, so it cannot
+        /// tell from this call whether the action ran or failed. The result can only be learned by
+        /// some other route.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true)]
+        void DoLongAction(ActionCommandEnum action, PolicyTaskInfo actionInfo);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        void ResetCache(ResetCacheEnum type);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool FreeSession();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool Exit();
+    }
+    
+    /// <summary>
+    /// Service contract for service, web, replication and API settings, plus extension settings.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public interface ISettingsManager {
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        PolicyManagerSettings GetSettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        TenantInfo GetTenantInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        PolicyWebUiSettings GetWebSettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        ReplicationSettings GetReplicationSettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        PublicApiSettings GetPublicApiSettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SaveSettings(PolicyManagerSettings settings);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SaveWebSettings(PolicyWebUiSettings settings);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SavePublicApiSettings(PublicApiSettings settings);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SaveReplicationSettings(ReplicationSettings settings);
+        
+        /// <summary>
+        /// Extension settings are keyed by extID and exchanged as a list of ExtSetVal.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<ExtSetVal> GetExtSetting(string extID);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SaveExtSetting(string extID, System.Collections.Generic.List<ExtSetVal> vals);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        ExtResult CheckSettings(string extID, string options);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string GetSmtpPSettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string GetSmtpASettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool GetExtStatus(string extID);
+        
+        /// <summary>
+        /// Returns one status per requested extID, keyed by that ID.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.Dictionary<string, bool> GetExtStatuses(System.Collections.Generic.List<string> extIDs);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SetExtStatus(string extID, bool enabled);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool IsFirstRun(FirstRunEnum mode);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        string GetParameterContent(string parameterName);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool Vacuum();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        long GetCurrentDbSize();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        AttributePolicyHolder GetAttributePolicyInfo(bool raw);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SaveAttributePolicyInfo(AttributePolicyHolder settings);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<Cyverex.PolicyManager.Common.AttrPolicyHelper.ScopeActionInfo> GetScopesLimitInfo();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<VirtualAttribute> GetVirtualAttributes();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool AddVirtualAttribute(VirtualAttribute va);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool UpdateVirtualAttribute(VirtualAttribute va);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool DeleteVirtualAttributes(System.Collections.Generic.List<System.Guid> objectIds);
+        
+        /// <summary>
+        /// flags is a bit set, so sources can be combined, as with AllDomains.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<EnumeratedADObject> BrowseADContainers(string searchPath, OUBroserModeEnum flags);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<DCGridRecord> GetDCsbyDomain(string domain, DcFlagsEnum flags);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool UpdateUserPreferences(WebUserPerference userPref);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        System.Collections.Generic.List<WebUserPerference> GetUserPreferences(string userId, string type);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        LicenseProfilesGeneralSettings GetLicenseProfilesGeneralSettings();
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        bool SaveLicenseProfilesGeneralSettings(LicenseProfilesGeneralSettings settings);
+    }
+    
+    /// <summary>
+    /// Service contract for storing and fetching web theme images by file name.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public interface IWebThemeManager {
+        
+        /// <summary>
+        /// The image content travels inline as a byte array inside the message, so large files are
+        /// limited by the binding's message size settings.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        bool AddImage(string fileName, byte[] content);
+        
+        [System.ServiceModel.OperationContractAttribute()]
+        byte[] GetImage(string fileName);
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum LicenseEnforcementQuotaModeEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReportAssigned = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReportAndEnforce = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReportOveruse = 2,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum M365ConfigureStep {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CheckAccountExists = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CreateAccount = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AddAccountToRoles = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CheckApplication = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CreateApplication = 4,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager", Name="MailSendResult")]
+    public enum MailSendResultEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Unknown = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Completed = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Failed = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotConfigured = 3,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum MembershipTypenum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        IncludeQuery = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExcludeQuery = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        IncludeObjects = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExcludeObjects = 3,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum NotificationAlertSettingsFlags {
+        
+        /// <summary>
+        /// Default, NotifyManager and UseList are separate bits and can be combined. NotSet (0)
+        /// means no option has been chosen.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotSet = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Default = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotifyManager = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UseList = 4,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum OUBroserModeEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 0,
+        
+        /// <summary>
+        /// AllDomains is the bitwise OR of LocalForestDomains (1) and TrsutedDomains (2), so 1 | 2
+        /// = 3. Testing for either member with HasFlag is true for AllDomains. ADLDS (4) is not
+        /// included, so a browse over every source is 3 | 4 = 7.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AllDomains = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LocalForestDomains = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        TrsutedDomains = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ADLDS = 4,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum OperationStatusEnum {
+        
+        /// <summary>
+        /// NotSet is 0 and the other members are single bits, so one status can carry several
+        /// outcomes at once, for example Success | Approval = 9. Compare with HasFlag or masks
+        /// rather than ==.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotSet = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Success = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Error = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SuccessAsync = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Approval = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PartialApproval = 16,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum OperationTypeEnum {
+        
+        /// <summary>
+        /// The values are powers of two as in a flags enum, but there is no Flags attribute. Update
+        /// is 0, so a combined value cannot carry Update as a separate bit: Update only means no
+        /// other bit is set.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Update = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Create = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Delete = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Suspend = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UndoSuspend = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PriorityBooking = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Move = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ScheduledOperation = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MailEnable = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ChangePassword = 256,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ResetPassword = 512,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UnlockAccount = 1024,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UpdateProfile = 2048,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SelfServiceEnrollment = 4096,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MailboxEnable = 8192,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Certify = 16384,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Undelete = 32768,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public enum PmMonthDayType {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Undefined = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Number = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WeekDay = 2,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    [System.FlagsAttribute()]
+    public enum PmMonthEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Undefined = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        January = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        February = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        March = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        April = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        May = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        June = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        July = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        August = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        September = 256,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        October = 512,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        November = 1024,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        December = 2048,
+        
+        /// <summary>
+        /// All is the twelve month bits combined: 2^12 - 1 = 4095 (1 + 2 + ... + 2048). If a month
+        /// bit is added or changed, All has to be kept equal to the OR of every month.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        All = 4095,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public enum PmMonthWeekNumberEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Undefined = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        First = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Second = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Third = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Fourth = 4,
+        
+        /// <summary>
+        /// Last is -1 rather than 5, so code that treats week numbers as a count from the start
+        /// must handle it on its own. A plain numeric comparison such as week &lt;= 4 also accepts
+        /// -1.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Last = -1,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    [System.FlagsAttribute()]
+    public enum PmWeekDayEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Undefined = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Monday = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Tuesday = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Wednesday = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Thursday = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Friday = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Saturday = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Sunday = 64,
+        
+        /// <summary>
+        /// All is the seven day bits combined: 2^7 - 1 = 127 (1 + 2 + ... + 64). It has to stay
+        /// equal to the OR of all the days.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        All = 127,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum PropChangeTypeEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Replace = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Add = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Remove = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Set = 8,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    public enum PsCommandTypeEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Unknown = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CmdLet = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CmdLetExt = 2,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum RecipientTypeEnum {
+        
+        /// <summary>
+        /// There is no member with value 0, so a default-initialized field holds a value that is
+        /// not named here. When a DataContract serializer writes an enum value by member name, it
+        /// cannot write an unnamed value.
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Initiator = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Approver = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Certifier = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Reviewer = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SecondLevelApprover = 16,
+    }
+
+    /// <summary>
+    /// This enum has no DataContract or EnumMember attributes, unlike the others here. When it is
+    /// exchanged as a value, the default enum serialization applies.
+    /// </summary>
+    public enum RemoteSessionSnifferSystems {
+        Unknown = 0,
+        ExchangeOnPrem = 1,
+        LyncOnPrem = 2,
+        ExchangeOnline = 3,
+        TeamsSkypeOnline = 4,
+    }
+
+    /// <summary>
+    /// These are string keys. Changing a value changes the key that is written and looked up, so
+    /// data stored under the old text no longer matches.
+    /// </summary>
+    public static class ReplicationName {
+        public const string WebBackground = "WebBackground";
+        public const string WebBackgroundImage = "WebBackgroundImage";
+        public const string Logo = "Logo";
+        public const string LogoImage = "LogoImage";
+        public const string AttrPolicyInfo = "AttrPolicyInfo";
+        public const string WebStoreJsonAudit = "WebStoreJsonAudit";
+        public const string WebCustomMessages = "WebCustomMessages";
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum ReplicationRoleEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Standalone = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Publisher = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Subscriber = 2,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum ReplicationTagEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Delete = 1,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum RequirementCategoryEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotSet = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Mandatory = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Conditional = 2,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum RequirementTypeEnum {
+        
+        /// <summary>
+        /// PoSh is 0 in a Flags enum, so HasFlag(PoSh) is true for every value. It can only be
+        /// detected by comparing for equality with 0, which also means "no other requirement bit
+        /// set".
+        /// </summary>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PoSh = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Msi = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Ps = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PoShPkg = 4,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum ResetCacheEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Rules = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Groups = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Licenses = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DebugLog = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        KeepAlive = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ValidateBrokenDC = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ClearGlobalParamsDC = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebQueryAdminUnits = 128,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum RoleTypeEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NoRoles = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GlobalAdmin = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Administrator = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PlatformAdministrator = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebAdministrator = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SelfService = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GlobalAdminInstall = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DGAdministrator = 64,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager", Name="RuleType")]
+    public enum RuleTypeEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SearchPolicy = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GroupPolicy = 1,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    public enum RuleTypeHandleEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        QueryTemplate = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        User = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PostProcessing = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebQueryTemplate = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebQueryCommand = 4,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager")]
+    [System.FlagsAttribute()]
+    public enum RulesFlagsEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Picker = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ManualEdited = 2,
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Namespace="http://Cyverex.PolicyManager", Name="RunHistoryResult")]
+    public enum RunHistoryResultEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Success = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Error = 1,
+    }
+
+    /// <summary>
+    /// Most values are shorter than the member names (MailboxUsage is "MbxUsg"). Match on the
+    /// value, not the member name, and keep existing values as they are so blobs written earlier
+    /// still resolve.
+    /// </summary>
+    public static class SaJsonBlobNames {
+        public const string DemoExclude = "DemoExclude";
+        public const string MailboxInfo = "MbxInfo";
+        public const string MailboxArchiveInfo = "MbxArchInfo";
+        public const string MailboxUsage = "MbxUsg";
+        public const string Model = "Model";
+        public const string OneDriveUsage = "OneDriveUsg";
+        public const string PhoneUsage = "PhoneUsg";
+        public const string ProPlus = "ProPlus";
+        public const string SkypeUsage = "SkypeUsg";
+        public const string ServiceUsage = "SvcUsg";
+        public const string UserInfo = "UserInfo";
+        public const string M365AppUsg = "AppUsg";
+        /// <summary>
+        /// The value abbreviates the member name differently from the others. The key is this
+        /// literal string.
+        /// </summary>
+        public const string OneDriveActivityUserUsg = "ODAUDUsg";
+    }
+    
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute()]
+    [System.FlagsAttribute()]
+    public enum ServiceActionRequiredEnum {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        EmailNotificationNotConfigured = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SslNotEnabled = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LicenseChangeDetection = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AdminConsentNotConfigured = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AuditNotEnabled = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LicenseChangeDetectionNotEnabled = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Ps51Required = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RunHistory4Gb = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LicenseProblem = 256,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LicenseIsGoingToExpire = 512,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ComponentsNotInstalled = 1024,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        IncorrectComponentsVersion = 2048,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AppPoolIsNotInIntegratedMode = 4096,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WinAuthEnabled = 8192,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PublisherChangeHistoryMigrateBanner = 16384,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LyncOnPremLicenseAbsentBanner = 32768,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MHDbNeedToArchiveBanner = 65536,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Reports4Gb = 131072,
+    }
+}

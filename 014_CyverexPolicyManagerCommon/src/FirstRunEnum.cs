@@ -1,0 +1,26 @@
+namespace Cyverex.PolicyManager.Common
+{
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// Values are bits that can be combined, except FirstInstall, which is zero.
+    /// </summary>
+    [DataContract, System.Serializable]
+    public enum FirstRunEnum
+    {
+        [EnumMember]
+        FirstInstall = 0,
+        [EnumMember]
+        SuggestExportKey = 1,
+        [EnumMember]
+        TimeSavingKey = 2,
+        [EnumMember]
+        TrialAccepted = 4,
+        [EnumMember]
+        FirstInstallSet = 8,
+        [EnumMember]
+        PublisherChangeHistMigrate = 0x10,
+        [EnumMember]
+        PublisherChangeHistMigrateClear = 0x20,
+    }
+}

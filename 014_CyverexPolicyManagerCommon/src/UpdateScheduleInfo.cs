@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Cyverex.PolicyManager.Common { 
+    [DataContract]
+    [Serializable]
+#if SERVER_ILREPACK
+    public
+#endif
+    class UpdateScheduleInfo {
+        public static class ProductIds {
+            public const string Administrator = DaltatorAdministratorProductPropertyIds.ProductId;
+        }
+
+        [DataMember]
+        public DateTime ScheduledDateTime { get; set; }
+
+        [DataMember]
+        public string ProductId { get; set; }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using AAWebUI.Models;
+using Cyverex.PolicyManager.Common;
+
+
+namespace AAWebUI.Controllers
+{
+    public static class UtilTexts
+    {
+        public static Dictionary<string, string> WebTexts = new Dictionary<string, string>();
+
+        //===============================================================
+        // Get localized text
+        //===============================================================
+        public static string GetText(string id, string defText)
+        {
+            // Every lookup first rebuilds the whole text table.
+            SetWebTexts();
+            if (WebTexts != null)
+                if (WebTexts.ContainsKey(id))
+                    return WebTexts[id];
+            return defText;
+        }
+
+        //===============================================================
+        // Set web texts
+        //===============================================================
+        static PolicyWebUiSettings _ws;
+        private static Dictionary<Guid, string> MapWebTextMap;
+        private static void SetWebTexts()
+        {
+            // The table is rebuilt on every GetText call; if anything below throws, the catch
+            // leaves it empty or partly filled and GetText returns defText.
+            WebTexts = new Dictionary<string, string>();
+            try
+            {
+                // Create new map, if not existing already
+                if (MapWebTextMap == null)
+                    MapWebTextMap = SharedWebStrings.GetDefaultWebStrings();
+
+                // Settings are fetched again on each rebuild, so a changed custom text shows up on
+                // the next lookup.
+                _ws = CommunicationMgr.GetCommunicationManager(true).GetWebSettings();
+
+                foreach (var Entry in MapWebTextMap)
+                {
+                    string tmp = Entry.Value;  // Default text
+                    if (_ws != null)
+                        if (_ws.WebStrings != null)
+                        {
+                            PolicyWebString s = _ws.WebStrings.Find(x => x.Id == Entry.Key);
+                            if (s != null)
+                                tmp = s.Custom;
+                        }
+
+
+                    // Keys are stored as the upper-cased Guid text, so callers of GetText must
+                    // pass ids in that form; a blank custom text falls back to the default.
+                    WebTexts.Add(Entry.Key.ToString().ToUpper(), string.IsNullOrWhiteSpace(tmp) ? Entry.Value : tmp);
+                }
+            }
+            catch { }
+        }
+
+    }
+}

@@ -1,0 +1,15 @@
+using Cyverex.ServiceManager.Common.Contracts.Exceptions;
+
+
+namespace Cyverex.ServiceManager.Storage.Contracts.Exceptions;
+
+public class ServerShutdownException : BadRequestException
+{
+    /// <summary>
+    /// Reuses the inner message and keeps the inner exception as the cause.
+    /// </summary>
+    public ServerShutdownException(Exception ex)
+        : base(ex.Message, ex)
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace Cyverex.ServiceManager.Storage.Contracts.Models;
+
+public delegate string ColumnClauseBuilder(string customAlias, string customSource);

@@ -1,0 +1,15 @@
+namespace Cyverex.ServiceManager.Storage.Contracts;
+
+public enum TableTemplate
+{
+    /// <summary>
+    /// Order matters if these values are stored as numbers.
+    /// </summary>
+    Raw,
+    Base,
+    PersistentEntity,
+    DirectoryObject,
+    PolyDirectoryObject,
+    TemplateDirectoryObject,
+    TemplatePolyDirectoryObject
+}

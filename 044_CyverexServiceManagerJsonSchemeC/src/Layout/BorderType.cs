@@ -1,0 +1,10 @@
+namespace Cyverex.ServiceManager.JsonScheme.Contracts.Layout;
+
+/// <summary>
+/// Frame style of a container.
+/// </summary>
+public enum BorderType
+{
+	Thin,
+	Shadow
+}

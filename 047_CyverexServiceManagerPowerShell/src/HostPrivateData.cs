@@ -1,0 +1,9 @@
+namespace Cyverex.ServiceManager.PowerShell;
+
+/// <summary>
+/// Carried as host private data so script-side code can reach the service container.
+/// </summary>
+public class HostPrivateData
+{
+    public IServiceProvider ServiceProvider { get; set; }
+}

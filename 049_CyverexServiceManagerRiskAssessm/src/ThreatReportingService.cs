@@ -1,0 +1,185 @@
+using System;
+using System.Threading.Tasks;
+using Cyverex.ServiceManager.Alerting.Contracts;
+using Cyverex.ServiceManager.Common.Contracts.Exceptions;
+using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Jobs.Contracts.Exceptions;
+using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Attributes;
+using Cyverex.ServiceManager.Resources;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Alerting;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
+using Cyverex.ServiceManager.Service.Contracts;
+using log4net;
+
+namespace Cyverex.ServiceManager.RiskAssessment
+{
+    public partial class ThreatReportingService : IThreatReportingService, IInitializationTask
+    {
+        /// <summary>
+        /// Fixed template id that ties the stored system job to this code; RunJobAsync finds the
+        /// job by it, so changing it orphans the existing job.
+        /// </summary>
+        private const string ThreatReportingTemplateId = "051FC02D-517C-409A-8C5B-CF623F370BE6";
+
+        private readonly ILog logger;
+        private readonly IRequestService requestService;
+        private readonly IJobServices jobsService;
+
+        public ThreatReportingService(IRequestService requestService, IJobServices jobsService, ILog log)
+        {
+            this.logger = log;
+            this.requestService = requestService;
+            this.jobsService = jobsService;
+        }
+
+        public async Task InitializeAsync()
+        {
+            try
+            {
+                // The template is rebuilt on every startup and handed to
+                // CreateOrUpdateSystemJobAsync, so edits to the template here replace the stored
+                // definition.
+                await this.jobsService.CreateOrUpdateSystemJobAsync(await this.AllocateJobTemplateAsync());
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and swallowed so a failed job setup does not abort
+                // initialization; RunJobAsync then throws NotFoundException until a later start
+                // succeeds.
+                this.logger.Error("Failed to create default stats job:", ex);
+            }
+        }
+
+        public async Task RunJobAsync(string initiatorId)
+        {
+            // Looked up by template id rather than job id, since the job id is assigned when the
+            // system job is created.
+            var job = await this.jobsService.GetJobByTemplateIdAsync<job>(ThreatReportingTemplateId);
+
+            if (job is null)
+            {
+                throw new NotFoundException();
+            }
+
+            // These parameters override only this run: they make the HTML export raise an alert
+            // and record who started it, leaving the stored job unchanged.
+            var ruleParameters = new ruleParameters();
+            ruleParameters.SetFullActionValue<htmlExportActionConfig>(a => a.createAlert, true);
+            ruleParameters.SetFullActionValue<htmlExportActionConfig>(a => a.initiatorId, initiatorId);
+
+            try
+            {
+                await this.jobsService.StartSystemJobAsync(job.id, parametersOverride: ruleParameters);
+            }
+            catch (JobAlreadyRunningException)
+            {
+                throw;
+            }  
+        }
+
+        private async Task<threatsReportingJob> AllocateJobTemplateAsync()
+        {
+            var htmlAction = this.AllocateHtmlAction();
+            var teamsAction = await this.AllocateTeamsActionConfigAsync();
+            var mailAction = await this.AllocateMailActionConfigAsync();
+
+            return new threatsReportingJob
+            {
+                name = Messages.RiskAssessment_ReportingJobName,
+                description = Messages.RiskAssessment_ReportingJobDescription,
+                templateId = ThreatReportingTemplateId,
+                builtIn = true,
+                version = 6,
+
+                actions = new actionConfig[] { htmlAction, teamsAction, mailAction },
+                schedule = null
+            };
+        }
+
+        private actionConfig AllocateHtmlAction()
+        {
+            var properties = new string[] { nameof(threatEntity.severity), nameof(threatEntity.targetObject), "targetObjectLocations", nameof(threatEntity.createdDateTime), nameof(threatEntity.status) };
+            var groupHeaderProps = new string[] { nameof(threatEntity.name), nameof(alertingRule.severity), nameof(alertingRule.threatDescription), nameof(alertingRule.remediation), nameof(alertingRule.exclusions), nameof(alertingRule.openAlertCount) };
+            var detailsProps = new string[] { nameof(threatEntity.evidence) };
+            // The report is sorted by rule severity (highest first), then rule name, then target
+            // name, keeping each rule's alerts together for grouping by originatingAlertingRule.
+            var orderProps = new string[] { "originatingAlertingRule/severity DESC", "originatingAlertingRule/name", "targetObjectName" };
+            var groupProp = nameof(threatEntity.originatingAlertingRule);
+            return new htmlExportActionConfig
+            {
+                name = Messages.Jobs_ExportHtmlActionName,
+                critical = true,
+                mandatory = true,
+                fileName = Messages.RiskAssessment_ReportingHtmlFileName,
+                reportName = Messages.RiskAssessment_SummaryReportName,
+                orderBy = orderProps,
+                orderDirection = orderByDirection.asc,
+                groupBy = groupProp,
+                groupHeaderProperties = groupHeaderProps,
+                detailsProperties = detailsProps,
+                properties = properties,
+                sourcePath = GraphPath.RiskAssessmentAlerts,
+                summaryEntries = new[]
+                {
+                    new htmlExportSummaryEntry
+                    {
+                        name = "Threats by severity",
+                        queryPath = GraphPath.RiskAssessmentRules,
+                        queryOptions = $"$apply=filter(openAlertCount gt 0)/groupby(({nameof(alertingRule.severity)}),aggregate($count as numberOfThreats))&$orderBy={nameof(alertingRule.severity)} DESC",
+                        properties = new [] { nameof(alertingRule.severity), "numberOfThreats" }
+                    },
+                    new htmlExportSummaryEntry
+                    {
+                        name = "Threats and alerts summary",
+                        queryPath = GraphPath.RiskAssessmentRules,
+                        queryOptions = $"$filter={nameof(alertingRule.openAlertCount)} gt 0&$orderBy={nameof(alertingRule.severity)} DESC",
+                        properties = new[] { nameof(alertingRule.name), nameof(alertingRule.openAlertCount) },
+                        generateLinks = true,
+                        showSeverityIcon = true
+                    }
+                },
+                filter = $"{nameof(threatEntity.status)} eq '{alertStatus.active}'"
+            };
+        }
+
+        private async Task<actionConfig> AllocateMailActionConfigAsync()
+        {
+            // Mail starts disabled and neither produces nor receives data, so it adds nothing to
+            // the run until a user enables it.
+            var actionConfig = new sendMailActionConfig
+            {
+                name = Messages.Jobs_MailNotificationActionName,
+                dataProducer = false,
+                dataReceiver = false,
+                disabled = true,
+                subject = Messages.Reporting_DefaultSubject,
+                body = Messages.Reporting_DefaultMailBody,
+                attachmentOption = attachmentMethod.attachmentAndLinks,
+                version = 0
+            };
+
+            // The connector lookup is best effort: on failure or a non-object result the action is
+            // kept without a connector rather than failing job creation.
+            try
+            {
+                if (await requestService.ExecuteActionAsync(GraphPath.Build(GraphPath.AlertConnectors, "cyverex.graph.getDefaultMailconnector")) is GraphObject connector)
+                {
+                    actionConfig.connector = connector.ToSoftLink();
+                }
+            }
+            catch (Exception e)
+            {
+                this.logger.Error("Failed to retrieve default mail connector", e);
+            }
+
+            return actionConfig;
+        }
+    }
+}

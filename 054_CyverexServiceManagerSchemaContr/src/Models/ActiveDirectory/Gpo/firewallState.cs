@@ -1,0 +1,12 @@
+namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+
+/// <summary>
+/// Default is NotConfigured (0).
+/// </summary>
+public enum firewallState
+{
+    NotConfigured,
+    Allow,
+    Block,
+    BlockAll
+}

@@ -1,0 +1,11 @@
+namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+
+/// <summary>
+/// Unknown is 2, the last value.
+/// </summary>
+public enum hashAlgorithm
+{
+    MD5,
+    SHA1,
+    Unknown
+}

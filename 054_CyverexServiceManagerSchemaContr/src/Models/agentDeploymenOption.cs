@@ -1,0 +1,9 @@
+namespace Cyverex.ServiceManager.Schema.Contracts.Models;
+
+public enum agentDeploymenOption
+{
+    noInstallation,
+    installation,
+    reinstallation,
+    @default
+}

@@ -1,0 +1,9 @@
+namespace Cyverex.ServiceManager.Schema.Contracts.Models
+{
+    /// <summary>
+    /// A file media object with no extra members.
+    /// </summary>
+    public class auxiliaryFileObject : fileMediaObject
+    {
+    }
+}

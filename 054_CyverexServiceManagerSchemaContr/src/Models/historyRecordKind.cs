@@ -1,0 +1,16 @@
+namespace Cyverex.ServiceManager.Schema.Contracts.Models;
+
+/// <summary>
+/// Because regular is 0, HasFlag(regular) is true for every value. Test for regular with equality.
+/// </summary>
+[Flags]
+public enum historyRecordKind
+{
+    regular = 0x0,
+    /// <summary>
+    /// Kinds combine, for example correlated | reconciliation is 5.
+    /// </summary>
+    correlated = 0x1,
+    generated = 0x2,
+    reconciliation = 0x4
+}

@@ -1,0 +1,15 @@
+namespace Cyverex.ServiceManager.Schema.Contracts.Models
+{
+    /// <summary>
+    /// contains info about a license file
+    /// </summary>
+    public class licenseFile : file
+    {
+        /// <summary>
+        /// constructor
+        /// </summary>
+        public licenseFile()
+        {
+        }
+    }
+}

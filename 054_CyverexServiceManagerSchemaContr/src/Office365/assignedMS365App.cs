@@ -1,0 +1,32 @@
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+
+namespace Cyverex.ServiceManager.Schema.Contracts.Office365;
+
+/// <summary>
+/// Information about a MS365 license assigned to a user
+/// </summary>
+public class assignedMS365App : GraphObject
+{
+	/// <summary>
+	/// planDisplayName
+	/// </summary>
+	public string planDisplayName { get => GetMember<string>(); set => SetMember(value); }
+
+
+	/// <summary>
+	/// planId
+	/// </summary>
+	public Guid planId { get => GetMember<Guid>(); set => SetMember(value); }
+
+
+	/// <summary>
+	/// skuDisplayName
+	/// </summary>
+	public string skuDisplayName { get => GetMember<string>(); set => SetMember(value); }
+
+
+	/// <summary>
+	/// skuId
+	/// </summary>
+	public string skuId { get => GetMember<string>(); set => SetMember(value); }
+}

@@ -1,0 +1,56 @@
+using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Buttons;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Composite;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Forms;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Graph.Buttons;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Graph.Tables;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Graph.Theming;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Input;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Input.Templates;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Navigation.Breadcrumbs;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Navigation.Search;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Page;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Tables;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Wizards;
+using Cyverex.ServiceManager.JsonScheme.Paths;
+using Cyverex.ServiceManager.JsonScheme.Themes;
+using Cyverex.ServiceManager.JsonScheme.UserControls;
+using Cyverex.ServiceManager.JsonScheme.UserControls.AppBar;
+using Cyverex.ServiceManager.JsonScheme.UserControls.SettingsBar;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Directory.Inventory;
+using Cyverex.ServiceManager.Service.Contracts.Hosting;
+
+namespace Cyverex.ServiceManager.JsonScheme.Schemes
+{
+    /// <summary>
+    /// Top-level folder names used as prefixes for client scheme paths.
+    /// </summary>
+    public sealed class ClientFolders
+    {
+        public const string Configuration = nameof(Configuration);
+    }
+
+    public sealed class ClientWizards
+    {
+        /// <summary>
+        /// Each wizard path is the folder plus the member name, e.g.
+        /// "Configuration/NewManagedTenantWizard". Renaming a member changes the path the client
+        /// requests.
+        /// </summary>
+        public static readonly string NewManagedTenantWizard = $"{ClientFolders.Configuration}/{nameof(NewManagedTenantWizard)}";
+        public static readonly string NewManagedDomainWizard = $"{ClientFolders.Configuration}/{nameof(NewManagedDomainWizard)}";
+        public static readonly string NewManagedPartitionWizard = $"{ClientFolders.Configuration}/{nameof(NewManagedPartitionWizard)}";
+    }
+
+    public sealed class CommonButtons
+    {
+        /// <summary>
+        /// Values are lower camel case and differ from the member names, so they are written out
+        /// rather than taken from nameof.
+        /// </summary>
+        public static readonly string Add = "add";
+        public static readonly string ViewAll = "viewAll";
+        public static readonly string Refresh = "refresh";
+    }
+}

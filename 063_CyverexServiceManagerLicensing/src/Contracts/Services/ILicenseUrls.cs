@@ -1,0 +1,11 @@
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+
+namespace Cyverex.ServiceManager.Licensing.Contracts.Services
+{
+    public interface ILicenseUrls
+    {
+        webLink SalesLink { get; }
+        webLink Activation { get; }
+        string ActivationForm { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cyverex.ServiceManager.Licensing.Models
+{
+    public enum LeadAction
+    {
+        Activate,
+        Update,
+        CheckEmail,
+    }
+}

@@ -1,0 +1,6 @@
+namespace Cyverex.RelayServer;
+
+public class Settings
+{
+    public string[] Keys { get; } = Array.Empty<string>();
+}

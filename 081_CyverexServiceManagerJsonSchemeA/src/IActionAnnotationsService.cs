@@ -1,0 +1,13 @@
+using Cyverex.ServiceManager.JsonScheme.Annotations.Actions;
+using System.Threading.Tasks;
+
+namespace Cyverex.ServiceManager.JsonScheme.Annotations
+{
+    public interface IActionAnnotationsService
+    {
+        /// <summary>
+        /// Never returns null by signature, unlike the content lookup.
+        /// </summary>
+        Task<ActionParametersInfo> GetAsync(string actionPath);
+    }
+}

@@ -1,0 +1,13 @@
+using Cyverex.ServiceManager.JsonScheme.Annotations.Content;
+using System.Threading.Tasks;
+
+namespace Cyverex.ServiceManager.JsonScheme.Annotations
+{
+    public interface IContentAnnotationsService
+    {
+        /// <summary>
+        /// Result is nullable, so callers must handle a path without content info.
+        /// </summary>
+        Task<ContentInfo?> GetAsync(string schemePath, bool isAdminUI);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Cyverex.ServiceManager.JsonScheme.Annotations
+{
+    public interface IFormAnnotationsFactory
+    {
+        /// <summary>
+        /// Admin and regular UIs each get their own form service.
+        /// </summary>
+        IFormAnnotationsService GetService(bool isAdminUI);
+    }
+}

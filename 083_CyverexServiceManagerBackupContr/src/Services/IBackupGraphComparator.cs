@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Backup.Contracts.Models;
+
+namespace Cyverex.ServiceManager.Backup.Contracts.Services
+{
+    /// <summary>
+    /// IgnoredSilent lets a filter drop a change without it being recorded as ignored.
+    /// </summary>
+    public enum ChangeFilterResult
+    {
+        Accepted, Ignored, IgnoredSilent
+    }
+
+    /// <summary>
+    /// Comparison entry point that takes no filter argument, unlike IGraphComparator.
+    /// </summary>
+    public interface IBackupGraphComparator
+    {
+        GraphCompareReport Compare(GraphObject left, GraphObject right, bool incremental, string objectType = null);
+
+        PresenceCheckResult CheckPresence(IEnumerable<GraphObject> collection, IEnumerable<GraphObject> addedValues, IEnumerable<GraphObject> removedValues, string objectType = null);
+
+        /// <summary>
+        /// treatDefaultsAsEmpty defaults to true, so a default value and an absent one are treated
+        /// alike unless the caller opts out.
+        /// </summary>
+        GraphObject FindFirstByValue(IEnumerable<GraphObject> collection, GraphObject lookupValue, string objectType = null, bool treatDefaultsAsEmpty = true);
+
+        IEnumerable<GraphObject> FindByKey(IEnumerable<GraphObject> collection, GraphObject lookupValue, string objectType = null);
+
+        bool HasKeys(string objectType);
+    }
+}

@@ -1,0 +1,12 @@
+namespace Cyverex.SuspendTool.Extension.Core
+{
+    /// <summary>
+    /// Outcome of one action on one object.
+    /// </summary>
+    public enum ActionResult
+    {
+        Success,
+        Failed,
+        Skiped,
+    }
+}

@@ -1,0 +1,103 @@
+namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
+
+using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+
+/// <summary>
+/// Nap enforcement settings converter.
+/// </summary>
+internal class NapEnforcementConverter : GpoSettingConverterBase
+{
+    /// <summary>
+    /// Order matters: an entry with no usable FriendlyName takes the name at its own position, so
+    /// index 0 is DHCP, 1 Remote access, and so on.
+    /// </summary>
+    private readonly string[] friendlyNames = new[]
+    {
+        "DHCP Quarantine Enforcement Client",
+        "Remote access enforcement client for Windows XP and Windows Vista",
+        "IPsec Relying Party",
+        "Wireless EAPOL enforcement client for Windows XP",
+        "RD Gateway Quarantine Enforcement Client",
+        "EAP Quarantine Enforcement Client"
+    };
+
+    /// <inheritdoc/>
+    public override gpoPolicySetting ConvertPolicySetting(
+        object input,
+        IGpoSettingContext context)
+    {
+        // Every client starts as Disabled, so a client absent from the input reports Disabled, not
+        // NotConfigured.
+        var result = new gpoNapEnforcementClientSettings()
+        {
+            name = "Enforcement Clients",
+            path = string.Join("/", context.Path, ResPath.NapClientPolicies),
+            DHCPQuarantineEnforcementClient = policyState.Disabled,
+            remoteAccessEnforcementClientVista = policyState.Disabled,
+            IPsecRelyingParty = policyState.Disabled,
+            wirelessEAPOLEnforcementClientWindowsXP = policyState.Disabled,
+            RDGatewayQuarantineEnforcementClient = policyState.Disabled,
+            EAPQuarantineEnforcementClient = policyState.Disabled
+        };
+        var i = 0;
+
+        foreach (var enforcementClient in
+            Get<IEnumerable<object>>(input, "EnforcementClient"))
+        {
+            var fname =
+                Get<string>(enforcementClient, "FriendlyName");
+
+            // An empty name or the generic "qagent.dll" name says nothing about which client it
+            // is, so the position decides instead; past the sixth entry the name becomes empty.
+            if (string.IsNullOrEmpty(fname) || fname == "qagent.dll")
+            {
+                fname = i < friendlyNames.Length ?
+                    friendlyNames[i] : "";
+            }
+
+            bool? enabled =
+                Get<bool?>(enforcementClient, "Enabled");
+
+            bool enabledSpecified =
+                Get<bool>(enforcementClient, "EnabledSpecified");
+
+            // Enabled only counts when EnabledSpecified is true; otherwise the state is
+            // NotConfigured even if Enabled holds a value.
+            var state = enabledSpecified && enabled.HasValue ?
+                (enabled == true ? policyState.Enabled :
+                policyState.Disabled) : policyState.NotConfigured;
+
+            // The index test makes position win over name in most cases: entry 0 always lands in
+            // DHCP, even if its name is "IPsec Relying Party". A name only decides when it matches
+            // a branch tested before the one its index selects.
+            if (fname.StartsWith("DHCP Quarantine") || i == 0)
+            {
+                result.DHCPQuarantineEnforcementClient = state;
+            }
+            else if (fname.StartsWith("Remote access") || i == 1)
+            {
+                result.remoteAccessEnforcementClientVista = state;
+            }
+            else if (fname.StartsWith("IPsec Relying") || i == 2)
+            {
+                result.IPsecRelyingParty = state;
+            }
+            else if (fname.StartsWith("Wireless EAPOL") || i == 3)
+            {
+                result.wirelessEAPOLEnforcementClientWindowsXP = state;
+            }
+            else if (fname.StartsWith("RD Gateway") || i == 4)
+            {
+                result.RDGatewayQuarantineEnforcementClient = state;
+            }
+            else if (fname.StartsWith("EAP Quarantine") || i == 5)
+            {
+                result.EAPQuarantineEnforcementClient = state;
+            }
+
+            i++;
+        }
+
+        return result;
+    }
+}

@@ -1,0 +1,15 @@
+namespace MsGpo.Reporting.Extensions.Registry;
+
+public sealed class RegistryConstants
+{
+    public static readonly byte[] REGFILE_SIGNATURE = {0x50, 0x52, 0x65, 0x67};
+
+    public static readonly byte[] REGISTRY_FILE_VERSION = {0x01, 0x00, 0x00, 0x00};
+
+    public const string REGCMD_DELVALUE = "**del.";
+    public const string REGCMD_DELALLVALUES = "**delvals.";
+
+    private RegistryConstants()
+    {
+    }
+}

@@ -1,0 +1,254 @@
+using static System.FormattableString;
+using System.Net;
+using JetBrains.Annotations;
+using Cyverex.ServiceManager.Common.Contracts;
+using Cyverex.ServiceManager.Common.Contracts.Extensions;
+using Cyverex.ServiceManager.Event.Schema.Contracts;
+using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Criterions;
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
+using Cyverex.ServiceManager.Resources;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Service.Contracts;
+using Cyverex.ServiceManager.Storage.Contracts;
+using Cyverex.ServiceManager.Storage.Contracts.Extensions;
+using Cyverex.ServiceManager.Storage.Contracts.Models;
+using Cyverex.ServiceManager.Backup.Cache;
+using Cyverex.ServiceManager.Backup.Contracts;
+using Cyverex.ServiceManager.Backup.Utils;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Cyverex.ServiceManager.Backup.Extensions;
+using Cyverex.ServiceManager.Backup.Models;
+
+namespace Cyverex.ServiceManager.Backup
+{
+    public partial class LinkBackupService : ILinkBackupService
+    {
+        /// <summary>
+        /// One linked item as found in the last state; LastStateId is null when no stored copy
+        /// exists yet.
+        /// </summary>
+        private sealed class LinkEntity
+        {
+            public string LastStateId { get; set; }
+
+            public string OriginalId { get; set; }
+
+            public bool Deleted { get; set; }
+
+            public IList<PropertyValue> Properties { get; } = new List<PropertyValue>();
+
+            public void SetProps(GraphObject obj)
+            {
+                foreach (var prop in obj.Properties)
+                {
+                    Properties.Add(prop);
+                }
+            }
+        }
+
+        private async Task SaveLinksAsync(
+            IJobActionContext context,
+            GraphObject[] batch,
+            EntitySetState setState,
+            string linkProperty,
+            IBackupCounters counters)
+        {
+            logger.Debug($"Batching {batch.Count()} {linkProperty} links");
+
+            var originalIds = batch.Select(
+                    item => item.GetOriginalId()
+                ).ToArray();
+
+            // Results are read by position, so index i of the reader matches batch[i]; the expand
+            // orders links by Name then LastStateId.
+            using var reader = readerFactory.CreateBatchReader(
+                originalIds,
+                expand:Invariant($"{linkProperty}($select=ID,Name,LastStateId,Deleted;$orderby=Name,LastStateId)"));
+
+            await reader.InitAsync();
+
+            for (var i = 0; i < batch.Length; i++)
+            {
+                context?.ThrowIfCancellationRequested();
+
+                IEnumerable<GraphObject> links = null;
+
+                try
+                {
+                    links = await reader.ReadAllAsync(i);
+
+                    // A null result from the reader is treated as no links, so the adapter always
+                    // receives a sequence.
+                    links ??= Enumerable.Empty<GraphObject>();
+                    links = entityAdapter.AdaptEntities(links);
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn($"Failed to retrieve '{linkProperty}' links. Object: {batch[i]}", ex);
+
+                    // Only NotFound errors are examined further; any other failure skips this
+                    // object's links without storing an empty set.
+                    if (ex.GetStatusCode() is not HttpStatusCode.NotFound)
+                    {
+                        continue;
+                    }
+
+                    var parentOriginalId = batch[i].GetOriginalId();
+                    // A NotFound whose message names the parent's original ID means the live
+                    // parent itself is gone, not just its links.
+                    var parentOriginalIdNotFound = !parentOriginalId.IsEmpty() && ex.Message?.Contains(parentOriginalId) is true;
+
+                    var parentOriginalPath = batch[i].GetOriginalPath();
+                    // The path is checked only when the message did not already identify the
+                    // parent, so at most one existence request is made per failed item.
+                    var parentOriginalPathMissing = !parentOriginalIdNotFound && !parentOriginalPath.IsEmpty() && !await requestService.ExistsAsync(parentOriginalPath);
+
+                    if (parentOriginalIdNotFound || parentOriginalPathMissing)
+                    {
+                        logger.Warn($"Skipping '{linkProperty}' links. Live parent is missing: {batch[i]}");
+                        continue;
+                    }
+
+                    // The parent still exists, so NotFound means it has no links of this kind and
+                    // an empty set is saved in their place.
+                    logger.Debug($"Links '{linkProperty}' not found. Object: {batch[i]}");
+                    links = Enumerable.Empty<GraphObject>();
+                }
+
+                await SaveLinksAsync(context, batch[i], setState, links, linkProperty, counters);
+            }
+
+            logger.Info($"Batched {batch.Count()} {linkProperty} links.");
+        }
+
+        /// <summary>
+        /// Stores new links for changed objects, saving linked objects that were never stored
+        /// first, and writes links in chunks of more than 5000 entries.
+        /// </summary>
+        private async Task SaveLinksAsync(
+            IJobActionContext context,
+            LinkPropInfo linkPropInfo,
+            EntitySetState setState,
+            IBackupCounters counters)
+        {
+            logger.Info($"Backing up delta links {linkPropInfo.Property} " +
+                $"Entity set items count: {setState.TotalCount}");
+
+            var linksList = new List<LinkIds>();
+
+            foreach (var hotState in setState.EntityStates)
+            {
+                var newLinks = hotState.GetNewLinks(linkPropInfo.Property);
+
+                if (newLinks is null)
+                {
+                    continue;
+                }
+
+                // Objects with no last state are skipped, since their links would have no stored
+                // parent to attach to.
+                var parentEntity = GetLazyLastState(setState, hotState);
+
+                if (parentEntity is null)
+                {
+                    continue;
+                }
+
+                foreach (var typeGroup in newLinks.GroupBy(item => item.ObjectType))
+                {
+                    var linkKind = await GetLinkedEntitySetAsync(setState, typeGroup.Key);
+                    var linkIds = typeGroup.Select(item => item.OriginalId).Distinct().ToArray();
+
+                    var lastStateItems = await ReadLastStateIdsAsync(
+                        linkKind, linkIds, typeGroup.Key);
+
+                    // Linked objects without a stored copy must be saved before links to them can
+                    // be allocated.
+                    var missingIds = lastStateItems
+                        .Where(a => a.LastStateId is null)
+                        .Select(a => a.OriginalId)
+                        .ToArray();
+
+                    if (missingIds.Any())
+                    {
+                        var missingObjects = await SaveMissingObjectsAsync(context,
+                            parentEntity, linkPropInfo, setState,
+                            typeGroup.Where(a => missingIds.Contains(a.OriginalId)),
+                            counters);
+
+                        foreach (var item in missingObjects)
+                        {
+                            var originalId = item.GetOriginalId();
+                            // Only an entry still lacking a LastStateId is filled, so a duplicate
+                            // original ID is filled once per saved object.
+                            var linkEntity = lastStateItems.FirstOrDefault(a => a.LastStateId is null && a.OriginalId.IsIdEqual(originalId));
+                            linkEntity?.SetProps(item);
+                        }
+                    }
+
+                    var lastStateIds = lastStateItems.Select(item => item.LastStateId).ToArray();
+                    // An empty group yields no IDs, so nothing is written for this type.
+                    if (!lastStateIds.Any())
+                    {
+                        logger.Info($"Missing linked entities. Entity: {hotState.OriginalId} Type: {typeGroup.Key}");
+                        continue;
+                    }
+
+                    // Deleted linked objects get no links; if every one is deleted the group is
+                    // skipped after logging.
+                    var nonDeletedLastStateIds = lastStateItems.Where(item => !item.Deleted)
+                        .Select(item => item.LastStateId).ToArray();
+
+                    if (nonDeletedLastStateIds.Count() != lastStateIds.Count())
+                    {
+                        logger.Info($"Skipping deleted linked entities. " +
+                            $"Entity: {hotState.OriginalId} Type: {typeGroup.Key} " +
+                            $"Total: {lastStateIds.Count()} NonDeleted: {nonDeletedLastStateIds.Count()}");
+                    }
+
+                    if (!nonDeletedLastStateIds.Any())
+                    {
+                        continue;
+                    }
+
+                    linksList.AddRange(AllocateLinkIds(
+                        hotState.LastStateId,
+                        nonDeletedLastStateIds,
+                        setState, linkKind,
+                        linkPropInfo.Property));
+
+                    // Back-links are written only for forward properties that have a reversed
+                    // property and list this linked type.
+                    if (!linkPropInfo.IsBackLink &&
+                        linkPropInfo.ReversedProperty is not null &&
+                        linkPropInfo.LinkedTypes.Any(item => item.IsEntityTypeNameEqual(typeGroup.Key)))
+                    {
+                        linksList.AddRange(AllocateBackLinkIds(
+                            nonDeletedLastStateIds,
+                            hotState.LastStateId,
+                            linkKind, setState,
+                            linkPropInfo.ReversedProperty));
+                    }
+
+                    var threshold = 5000;
+                    // The list is flushed once it passes the threshold, so memory stays bounded; a
+                    // single group can still push it well past 5000 before the check.
+                    if (linksList.Count > threshold)
+                    {
+                        await CreateLinksNoResultsAsync(linksList, partitionByType: true);
+                        linksList.Clear();
+                    }
+                }
+            }
+
+            // Whatever remains below the threshold after the last object is written here.
+            if (linksList.Any())
+            {
+                await CreateLinksNoResultsAsync(linksList, partitionByType: true);
+            }
+        }
+    }
+}

@@ -1,0 +1,28 @@
+namespace Cyverex.ServiceManager.Backup.Models;
+
+/// <summary>
+/// Manages undelete and recreate operations.
+/// </summary>
+[Flags]
+public enum LiveAccessFlags
+{
+    /// <summary>
+    /// There is an existing object to be on a live.
+    /// </summary>
+    ExistingObject = 0,
+
+    /// <summary>
+    /// Undelete is supported for the object. 
+    /// </summary>
+    UndeleteAllowed = 0b0001,
+
+    /// <summary>
+    /// Recreate is supported for the object. 
+    /// </summary>
+    RecreateAllowed = 0b0010,
+
+    /// <summary>
+    /// Undelete and recreate are supported. 
+    /// </summary>
+    Default = UndeleteAllowed | RecreateAllowed
+}

@@ -1,0 +1,83 @@
+using log4net;
+using Cyverex.ServiceManager.Backup.Models;
+using Cyverex.ServiceManager.Common.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Models;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using System.Threading.Tasks;
+
+namespace Cyverex.ServiceManager.Backup
+{
+    /// <summary>
+    /// Supplies passwords where a restore would otherwise leave an account enabled without a usable
+    /// one, and keeps pwdLastSet from being restored to a concrete value.
+    /// </summary>
+    public class PasswordHandler : IRestoreHandler
+    {
+        private readonly IPasswordGenerator generator;
+        private readonly ISchema schema;
+        private readonly ILog logger;
+
+        public PasswordHandler( IPasswordGenerator generator, ISchema schema, ILog logger )
+        {
+            this.generator = generator;
+            this.schema = schema;
+            this.logger = logger;
+        }
+
+        public Task OnPreUpdateAsync( UpdateTarget target, EntityUpdate entityUpdate, RestoreContext context )
+        {
+            if( target.LiveObject.IsDirectoryObject() )
+            {
+                // A password is generated only when the account is being enabled, the type has a
+                // password property, and the live pwdLastSet is exactly 0.
+                if( entityUpdate.ChangedProps.Get( Constants.AccountEnabled, false ) )
+                {
+                    if( target.ObjectType is not null &&
+                        schema.GetStructuredProperty( target.ObjectType, Constants.Password ) is not null )
+                    {
+                        var pwdLastSet = target.LiveObject.Get( Constants.PwdLastSet );
+                        // The pattern match also requires the stored value to be a long, so a
+                        // missing or differently typed pwdLastSet never triggers generation.
+                        if( pwdLastSet is long pwdLastSetLast &&
+                            pwdLastSetLast == 0 )
+                        {
+                            entityUpdate.PlatformPatch.Set( Constants.Password,
+                                                            generator.Generate(), false );
+                            logger.Info( $"Password generated for the entity {target.LiveObject} PwdLastSet: {pwdLastSet}" );
+                        }
+                    }
+                }
+                else if( entityUpdate.ChangedProps.IsValueSet( Constants.PwdLastSet ) &&
+                         entityUpdate.ChangedProps.Get<long>( Constants.PwdLastSet ) != 0 )
+                {
+                    // if user does not have to change password for next login, then set pwdLastSet = -1 will make user blocked
+                    // so it equates to the user having to change password on next login and makes them cannot login
+                    // this returns the pwdLastSet to its original value
+                    entityUpdate.ChangedProps.Set( Constants.PwdLastSet, -1L, false );
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public Task OnPreCreateAsync( CreationTarget target, EntityUpdate entityUpdate, RestoreContext context )
+        {
+            if( target.ObjectType == schema.GetEntityType( "microsoft.graph.user" ) )
+            {
+                // Any backed-up password profile is discarded; every user created by restore gets
+                // a freshly generated password instead.
+                entityUpdate.RemoveValue( "passwordProfile" );
+
+                var passwordProfile = new PasswordProfile
+                {
+                    password = generator.Generate()
+                };
+
+                entityUpdate.PlatformPatch.Set( "passwordProfile", passwordProfile, false );
+                logger.Info( "Password generated for the entity beaing created. Path: " + target.Path );
+            }
+            return Task.CompletedTask;
+        }
+    }
+}

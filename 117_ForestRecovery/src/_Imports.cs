@@ -1,0 +1,13 @@
+global using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
+global using Cyverex.ServiceManager.ForestRecovery.Models;
+global using Cyverex.ServiceManager.Jobs.Contracts;
+global using Cyverex.ServiceManager.Schema.Contracts.Models;
+global using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+global using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
+global using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
+global using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
+global using Cyverex.ServiceManager.Logging.Contracts;
+global using System;
+global using System.Collections.Generic;
+global using System.Threading;
+global using System.Threading.Tasks;

@@ -1,0 +1,4 @@
+namespace Cyverex.ServiceManager.UIScheme.Core.Containers;
+
+/// <inheritdoc />
+public class Section : UIContainer { }

@@ -1,0 +1,6 @@
+namespace Cyverex.ServiceManager.UIScheme.Core.Custom;
+
+/// <summary>
+/// Недельное расписание
+/// </summary>
+public class InplaceSchedule : UIComponent { }

@@ -1,0 +1,10 @@
+namespace Cyverex.ServiceManager.UIScheme.Core;
+
+/// <summary>
+/// Typed transformer that takes a component together with the whole scheme it belongs to.
+/// </summary>
+public interface IUIComponentTransformer<T> : IUIComponentTransformer
+    where T : UIComponent
+{
+    Task<T> Transform(T source, IUISchemeContext context, DynamicUIScheme scheme);
+}

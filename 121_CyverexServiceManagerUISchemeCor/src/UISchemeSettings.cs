@@ -1,0 +1,10 @@
+namespace Cyverex.ServiceManager.UIScheme.Core;
+
+public class UISchemeSettings
+{
+    public string RootEndpointName { get; set; }
+    /// <summary>
+    /// Defaults to 100 items when settings do not override it.
+    /// </summary>
+    public int PageSize { get; set; } = 100;
+}

@@ -1,0 +1,6 @@
+namespace Cyverex.ServiceManager.Common.Contracts.Dependency;
+
+public interface IScopedService<TInstance> : IDisposable
+{
+    TInstance Instance { get; }
+}

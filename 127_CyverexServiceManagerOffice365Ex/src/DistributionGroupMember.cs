@@ -1,0 +1,1 @@
+namespace Cyverex.ServiceManager.Office365.Exchange.Contracts;
