@@ -3,7 +3,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Logging;
 
 namespace Cyverex.ServiceManager.Logging.Extensions
 {
-	public static class LogLevelExtension
+	public static partial class LogLevelExtension
 	{
 		/// <summary>
 		/// Array position is the numeric logLevel value, so this order must follow the logLevel

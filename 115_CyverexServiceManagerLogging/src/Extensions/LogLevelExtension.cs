@@ -5,7 +5,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Logging;
 
 namespace Cyverex.ServiceManager.Logging.Extensions
 {
-    internal static class LogLevelExtension
+    static partial class LogLevelExtension
     {
         /// <summary>
         /// The order must match the logLevel enum values, because array positions are cast to and

@@ -1,0 +1,35 @@
+using System.Net;
+
+namespace Cyverex.ServiceManager.Common.Contracts.Exceptions;
+
+/// <summary>
+/// Always carries status 400.
+/// </summary>
+public class BadRequestException : StatusCodeException
+{
+    public BadRequestException() : base(HttpStatusCode.BadRequest)
+    {
+    }
+
+    public BadRequestException(string message) : base(HttpStatusCode.BadRequest, message)
+    {
+    }
+
+    public BadRequestException(string message, ExceptionSource source) : base(HttpStatusCode.BadRequest, message, source)
+    {
+    }
+
+    public BadRequestException(string message, Exception innerException) : base(HttpStatusCode.BadRequest,
+        message,
+        innerException)
+    {
+    }
+
+    public BadRequestException(string message, ExceptionSource source, Exception innerException) : base(
+        HttpStatusCode.BadRequest,
+        message,
+        source,
+        innerException)
+    {
+    }
+}
