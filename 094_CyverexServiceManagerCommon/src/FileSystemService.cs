@@ -26,7 +26,7 @@ namespace Cyverex.ServiceManager.Common
         public FileSystemService(ILog logger)
         {
             this.logger = logger;
-            this.installationRoot = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            this.installationRoot = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>

@@ -11,6 +11,8 @@ public enum SymbolTypes : byte
     Special = 1 << 2,
     Upper = 1 << 3,
     Lower = 1 << 4,
+    UpperCase = Upper,
+    LowerCase = Lower,
     /// <summary>
     /// All is the OR of every bit, value 31; extend it when adding a member.
     /// </summary>
