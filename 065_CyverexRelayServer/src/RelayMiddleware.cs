@@ -42,7 +42,7 @@ public class RelayMiddleware
             }
             catch (Exception e)
             {
-                _logger.LogError("Error processing request", e);
+                _logger.LogError(e, "Error processing request");
             }
             _pendingRequests.Remove(request.Id);
         }
@@ -90,7 +90,7 @@ public class RelayMiddleware
         }
         catch (Exception e)
         {
-            _logger.LogError("Error processing agent request", e);
+            _logger.LogError(e, "Error processing agent request");
         }
     }
 
