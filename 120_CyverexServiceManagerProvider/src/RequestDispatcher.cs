@@ -335,13 +335,13 @@ namespace Cyverex.ServiceManager.Provider
                 Task currentTask = null;
                 switch (nested.Type)
                 {
-                    case RequestType.Retrieve:
+                    case RequestType.Get:
                         currentTask = this.policyEngine.PreGetAsync(nested as GetObjectRequest);
                         break;
-                    case RequestType.Query:
+                    case RequestType.Search:
                         currentTask = this.policyEngine.PreSearchAsync(nested as SearchRequest);
                         break;
-                    case RequestType.Update:
+                    case RequestType.Modify:
                         currentTask = this.policyEngine.PreModifyAsync(nested as ModifyRequest);
                         break;
                     case RequestType.Create:
@@ -350,7 +350,7 @@ namespace Cyverex.ServiceManager.Provider
                     case RequestType.Delete:
                         currentTask = this.policyEngine.PreDeleteAsync(nested as DeleteRequest);
                         break;
-                    case RequestType.Execute:
+                    case RequestType.Action:
                         currentTask = this.policyEngine.PreExecuteAsync(nested as ActionRequest);
                         break;
                     case RequestType.Count:
@@ -393,13 +393,13 @@ namespace Cyverex.ServiceManager.Provider
                     Task currentTask = null;
                     switch (nested.Type)
                     {
-                        case RequestType.Retrieve:
+                        case RequestType.Get:
                             currentTask = this.policyEngine.PostGetAsync(nested as GetObjectRequest);
                             break;
-                        case RequestType.Query:
+                        case RequestType.Search:
                             currentTask = this.policyEngine.PostSearchAsync(nested as SearchRequest);
                             break;
-                        case RequestType.Update:
+                        case RequestType.Modify:
                             currentTask = this.policyEngine.PostModifyAsync(nested as ModifyRequest);
                             break;
                         case RequestType.Create:
@@ -408,7 +408,7 @@ namespace Cyverex.ServiceManager.Provider
                         case RequestType.Delete:
                             currentTask = this.policyEngine.PostDeleteAsync(nested as DeleteRequest);
                             break;
-                        case RequestType.Execute:
+                        case RequestType.Action:
                             currentTask = this.policyEngine.PostExecuteAsync(nested as ActionRequest);
                             break;
                         case RequestType.Count:

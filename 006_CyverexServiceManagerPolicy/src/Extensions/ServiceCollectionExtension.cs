@@ -1,4 +1,8 @@
 using Cyverex.ServiceManager.Policy.Anr;
+using Cyverex.ServiceManager.Policy.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Cyverex.ServiceManager.Policy.Extensions;
 
@@ -8,8 +12,10 @@ public static class ServiceCollectionExtension
     {
         // Each AddPolicy call registers a policy type. A second type argument also exposes the
         // policy as ISchemaCache, so its cache can be reset, for example through
-        // ReadOnlyPolicy.ResetAsync. PolicyEngine is registered last as a singleton.
+        // ReadOnlyPolicy.ResetAsync. PolicyEngine is registered last as a singleton; it skips the
+        // BuiltinPolicies that the PolicyOptions section disables.
         return services
+            .Configure<PolicyOptions>(configuration.GetSection(nameof(PolicyOptions)))
             .AddSingleton<IDataAnnotationsValidator, DataAnnotationsValidator>()
                 .AddPolicy<ObjectPropertiesValidationPolicy>()
                 .AddPolicy<AttributeSchemaValidationPolicy>()
