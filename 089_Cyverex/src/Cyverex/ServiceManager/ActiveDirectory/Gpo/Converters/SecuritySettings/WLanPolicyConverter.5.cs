@@ -11,10 +11,9 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 {
-    internal class WLanPolicyConverter : GpoSettingConverterBase
+    internal partial class WLanPolicyConverter : GpoSettingConverterBase
     {
 
-        internal ReflectionUtils utils { get; set; }
 
         /// <summary>
         /// Members are bound at runtime, so a profile without Connectivity.PhyType throws a binder

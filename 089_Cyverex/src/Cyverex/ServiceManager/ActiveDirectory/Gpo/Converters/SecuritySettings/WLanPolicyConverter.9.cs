@@ -8,13 +8,12 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 
-internal class WLanPolicyConverter : GpoSettingConverterBase
+internal partial class WLanPolicyConverter : GpoSettingConverterBase
 {
     private const int EapTypeTls = 13;
     private const int EapTypePeap = 25;
     private const int EapTypeMschapv2 = 26;
 
-    internal ReflectionUtils utils { get; set; }
 
     private ExpandoObject ConvertOneXEapInfo(XmlElement eapConfig)
     {
