@@ -5,7 +5,7 @@ namespace Cyverex.Graph.Client.OData.Schema
     /// <summary>
     /// Base class for OData type references.
     /// </summary>
-    public abstract class ODataTypeRef
+    public abstract class ODataTypeRefBase
     {
         /// <summary>
         /// Gets the flags indicating additional type attributes (nullability etc).
@@ -17,6 +17,11 @@ namespace Cyverex.Graph.Client.OData.Schema
         /// E.g ClrType vs. an EdmType.
         /// </summary>
         public abstract bool IsClrType { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether this type is an enumeration.
+        /// </summary>
+        public abstract bool IsEnum { get; }
 
         /// <summary>
         /// Gets a value indicating whether this type is a collection.
