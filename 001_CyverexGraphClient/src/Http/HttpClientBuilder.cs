@@ -1,4 +1,4 @@
-using Cyverex.Graph.Common.Http;
+
 using System;
 using System.Net;
 using System.Net.Http;

@@ -5,7 +5,7 @@ namespace Cyverex.Graph.Client.OData.Schema
     using Cyverex.Graph.Client.OData.Schema.Extensions;
     using Cyverex.Graph.Common;
     using Cyverex.Graph.Common.Diagnostics;
-    using Microsoft.OData.Client;
+
     using Microsoft.OData.Edm;
     using Microsoft.OData.Edm.Csdl;
     using Microsoft.OData.Edm.Validation;
