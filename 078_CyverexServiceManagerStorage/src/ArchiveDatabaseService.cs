@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Contracts;
-using Cyverex.ServiceManager.Common.Contracts.DependencyInjection;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
@@ -14,6 +13,7 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
@@ -292,7 +292,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         _logger.Info($"Default archive updated to {archive.id}");
     }
 
-    public async Task<(DataBaseSettings settings, bool newDatabaseCreated)> InitializeArchiveAsync(archiveDatabase archive, bool createMissingDatabase,
+    public async Task<(DataBaseSettings db, bool created)> InitializeArchiveAsync(archiveDatabase archive, bool createMissingDatabase,
         string databasePath)
     {
         _logger.Info($"Registering new archive database '{archive.id}'");

@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Common.Contracts.Constants;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;

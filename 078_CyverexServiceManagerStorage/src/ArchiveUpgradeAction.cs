@@ -1,10 +1,7 @@
 using Cyverex.ServiceManager.Common.Jobs;
 using Cyverex.ServiceManager.Jobs.Contracts;
-using Cyverex.ServiceManager.Middleware;
-using Cyverex.ServiceManager.Models.Jobs;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Resources;
-using Cyverex.ServiceManager.Schema.Common;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Service.Contracts;

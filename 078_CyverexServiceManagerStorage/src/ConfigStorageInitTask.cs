@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.AppServices.Contracts.Models.Entities.Storage;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;

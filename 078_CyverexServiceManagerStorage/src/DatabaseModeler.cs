@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Storage
 
         /***************************************************************************/
 
-        public ITableModeler AddTable(string name, TableTemplate template = TableTemplate.Standard, bool addIdIndex = true)
+        public ITableModeler AddTable(string name, TableTemplate template = TableTemplate.DirectoryObject, bool addIdIndex = true)
         {
             // The modeler is not kept here; TableModeler and the other modelers presumably
             // register themselves through AddElement, which is why the results of these

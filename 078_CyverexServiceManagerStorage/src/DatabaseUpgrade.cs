@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.Storage
         public ITableModeler GetTable(string tableName)
         {
             // An empty-template, non-creating table modeler used only to change an existing table.
-            return new TableModeler(databaseModeler, false, true, tableName, TableTemplate.Empty, logger, TargetVersion, null);
+            return new TableModeler(databaseModeler, false, true, tableName, TableTemplate.Raw, logger, TargetVersion, null);
         }
 
         /***************************************************************************/

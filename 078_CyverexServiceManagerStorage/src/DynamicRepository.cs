@@ -1,17 +1,11 @@
-using Cyverex.ServiceManager.AppServices.Contracts.Models.Entities;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
-using Cyverex.ServiceManager.Provider.Contracts.Service;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Cyverex.ServiceManager.Schema.Contracts.Models.CI;
-using Cyverex.ServiceManager.Schema.Contracts.Services.Entity.Query;
 using Cyverex.ServiceManager.Storage.Contracts;
-using Cyverex.ServiceManager.Storage.Contracts.Condition;
 using Cyverex.ServiceManager.Storage.Contracts.Exceptions;
 using Cyverex.ServiceManager.Storage.Contracts.Models;
-using Cyverex.ServiceManager.Storage.Contracts.Models.Entities;
 using Cyverex.ServiceManager.Storage.Contracts.Schema;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
 using Cyverex.ServiceManager.Storage.SQL;

@@ -234,27 +234,27 @@ public class TableModeler : ColumnCollection<ITableModeler>, ITableModeler {
 	private void InitTemplate(TableTemplate template) {
 		// Templates are ordered levels, so each higher template includes every column group of the
 		// lower ones.
-		if(template >= TableTemplate.TemplatePersistentId) {
+		if(template >= TableTemplate.Base) {
 			AddIdentity("persistentId");
 			AddGuid("id", false, "newsequentialid()");
 			}
-		if(template >= TableTemplate.TemplateBuiltin) {
+		if(template >= TableTemplate.PersistentEntity) {
 			AddBool("builtIn", false, null);
 			AddDate("createdDateTime", false, null);
 			AddDate("lastModifiedDateTime", false, null);
 			AddText("categories", int.MaxValue, true, null);
 			}
-		if(template >= TableTemplate.TemplateNameDescription) {
+		if(template >= TableTemplate.DirectoryObject) {
 			AddName();
 			AddText("description", int.MaxValue, true, null);
 			AddBool("disabled", false, false);
 			}
 		// Inheritance columns use equality tests, so only these two templates get them rather than
 		// every level above.
-		if(template == TableTemplate.TemplateInheritance || template == TableTemplate.TemplateInheritanceVersion) {
+		if(template == TableTemplate.PolyDirectoryObject || template == TableTemplate.TemplatePolyDirectoryObject) {
 			_ = AddInheritance();
 			}
-		if(template >= TableTemplate.TemplateVersion) {
+		if(template >= TableTemplate.TemplateDirectoryObject) {
 			AddVersioning();
 			AddText("originalTemplate", int.MaxValue, true, null);
 			}

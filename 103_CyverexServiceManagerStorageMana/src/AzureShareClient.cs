@@ -180,6 +180,24 @@ namespace Cyverex.ServiceManager.Storage.Management
             return result;
         }
 
+        /// <summary>
+        /// A share is written to, never read from as a copy source.
+        /// </summary>
+        public Task<Stream> OpenSourceStreamAsync(string account, string password, string location)
+        {
+            throw new NotSupportedException();
+        }
+
+        public async Task<long> GetFileSizeAsync(string account, string password, string location)
+        {
+            var resource = GetResourcePath(location);
+
+            var client = new ShareFileClient(CreateConnectionString(account, password), resource.ShareName, resource.RelativePath);
+            var props = await client.GetPropertiesAsync();
+
+            return props.Value.ContentLength;
+        }
+
         public async Task<bool> FileExistsAsync(string account, string password, string location)
         {
             var resource = GetResourcePath(location);
@@ -268,6 +286,19 @@ namespace Cyverex.ServiceManager.Storage.Management
             var client = new ShareFileClient(fileUri, new AzureSasCredential(accessKey));
 
             await ReadFileAsync(client, destinationStream);
+        }
+
+        public async Task DownloadFileAsync(string location, string account, string password, Stream destinationStream, CancellationToken cancellationToken)
+        {
+            var resource = GetResourcePath(location);
+
+            var client = new ShareFileClient(CreateConnectionString(account, password), resource.ShareName, resource.RelativePath);
+            var result = await client.DownloadAsync(cancellationToken: cancellationToken);
+
+            if (result?.Value?.Content is not null)
+            {
+                await result.Value.Content.CopyToAsync(destinationStream, cancellationToken);
+            }
         }
 
         /// <summary>

@@ -10,7 +10,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ForestRecovery;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Policy;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Management.Contracts;

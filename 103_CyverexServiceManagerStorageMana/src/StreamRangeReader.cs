@@ -146,7 +146,7 @@ namespace Cyverex.ServiceManager.Storage.Management
                 if (streamParts.Count >= streamRangePoolSize)
                 {
                     //drop the buffered part with the lowest offset
-                    var partsToRemove = streamParts.MinBy(p => p.Offset).ToArray();
+                    var partsToRemove = MoreLinq.Extensions.MinByExtension.MinBy(streamParts, p => p.Offset).ToArray();
 
                     foreach (var p in partsToRemove)
                     {

@@ -22,7 +22,7 @@ public sealed class StorageInitializer : IStorageInitializer
 
         // The table is declared in full on every start; the upgrades below only add columns to
         // tables created before those steps existed.
-        modeler.AddTable("RetentionRules", TableTemplate.Increment)
+        modeler.AddTable("RetentionRules", TableTemplate.TemplateDirectoryObject)
             .AddText("path") // The root entity collection to apply the filter on. I.E: /agents/*
             .AddText("filter") // The filter query to apply to the path
             .AddText("retentionPolicy") // The retention policy to use

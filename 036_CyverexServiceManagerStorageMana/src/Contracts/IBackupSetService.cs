@@ -39,6 +39,6 @@ namespace Cyverex.ServiceManager.Storage.Management.Contracts
 
         Task UnregisterBackupAsync(string backupId);
 
-        Task<IEnumerable<Schema.Contracts.Models.ForestRecovery.persistentDomainController>> GetBackupMetaAsync(string backupId);
+        Task<IEnumerable<Cyverex.ServiceManager.Schema.Contracts.Models.ForestRecovery.persistentDomainController>> GetBackupMetaAsync(string backupId);
     }
 }

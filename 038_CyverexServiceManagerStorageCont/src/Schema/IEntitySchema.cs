@@ -128,16 +128,16 @@ public interface IEntitySchema
     /// <param name="alias">A value indicating whether should use alias or not.</param>
     /// <param name="customSource">The source to use instead of the physical table.</param>
     /// <returns>The full column name.</returns>
-    string GetFullColumnName(string propName, bool alias, string customSource = null);
+    string GetFullColumnName(string propName, bool alias = false, string customSource = null);
     /// <summary>
     /// Same lookup as GetFullColumnName, but returns a SelectedColumn instead of text. customSource
     /// replaces the physical table as the column's qualifier.
     /// </summary>
-    SelectedColumn GetFullColumn(string propName, bool alias, string customSource = null);
+    SelectedColumn GetFullColumn(string propName, bool alias = false, string customSource = null);
     /// <summary>
     /// Column reference without any table or source qualifier.
     /// </summary>
-    SelectedColumn GetNoSourceColumn(string propName, bool alias);
+    SelectedColumn GetNoSourceColumn(string propName, bool alias = false);
     /// <summary>
     /// Default columns are what a query selects when it names none. Mandatory columns are those
     /// that must always be present in a selection.

@@ -43,7 +43,7 @@ public sealed class CommonStorageInitializer : IStorageInitializer, ITableSchema
 
         //External Links
         modeler.AddTable("ExternalLinks",
-                            TableTemplate.Association)
+                            TableTemplate.Base)
                             .AddText("originalObjectPath", int.MaxValue, true)
                             .AddCSText("originalId", 450)
                             .AddCSText("managedSystemId", 450)

@@ -44,7 +44,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
         }
 
         //Storage Jobs
-        modeler.AddTable("StorageJobs", TableTemplate.Identity).AddName(450)
+        modeler.AddTable("StorageJobs", TableTemplate.PersistentEntity).AddName(450)
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
                 .AddEnum("result", true, executionResult.Unknown)
@@ -54,7 +54,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
 
         // A command stores jobId, and the index on it supports finding every command of one job
         // through the commands link.
-        modeler.AddTable("StorageCommands", TableTemplate.Identity)
+        modeler.AddTable("StorageCommands", TableTemplate.PersistentEntity)
                 .AddText("targetName", 128, true)
                 .AddText("commandText", int.MaxValue, true)
                 .AddDate("startedDateTime")

@@ -8,7 +8,6 @@ using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Tasks;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Extensions;

@@ -151,13 +151,13 @@ public class ColumnSelector : IColumnSelector
         var columns = new HashSet<string>();
         foreach (var attr in attrs)
         {
-            var col = entitySchema.GetFullColumnName(attr, source: source);
+            var col = entitySchema.GetFullColumnName(attr, customSource: source);
             if (col != null)
                 columns.Add(col);
         }
 
         // Mandatory columns are always appended. The set keeps each name only once.
-        entitySchema.GetMandatoryColumns().ForEach(a => columns.Add(entitySchema.GetFullColumnName(a.Name, source: source)));
+        entitySchema.GetMandatoryColumns().ForEach(a => columns.Add(entitySchema.GetFullColumnName(a.Name, customSource: source)));
 
         return columns;
     }

@@ -1,11 +1,9 @@
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Jobs.Contracts;
-using Cyverex.ServiceManager.Logging.Contracts.Data;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
-using Cyverex.ServiceManager.Storage.SQL.Data;
 using Dapper;
 using log4net;
 using System;

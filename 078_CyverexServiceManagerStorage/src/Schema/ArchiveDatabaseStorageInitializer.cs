@@ -29,7 +29,7 @@ public sealed class ArchiveDatabaseStorageInitializer
 
         // Create non existing tables.
 
-        modeler.AddTable("ArchiveDatabases", TableTemplate.Configuration, true)
+        modeler.AddTable("ArchiveDatabases", TableTemplate.DirectoryObject, true)
             .AddInt("databaseType", false, 0)
             .AddBool("attached", false, false)
             .AddIndex("name")

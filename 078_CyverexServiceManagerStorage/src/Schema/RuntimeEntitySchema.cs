@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Storage.Schema
 {
@@ -67,6 +67,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
         public bool IsReadOnly => true;
         public bool IsClrType { get; private set; }
         public bool IsFileMedia => false;
+        public bool HasJsonBlob => false;
         public IEnumerable<IEdmEntityType> HandledTypes { get; private set; }
         public IEnumerable<ContainedProperty> ContainedProperties { get; private set; }
         public string EntityTypeName => MainEntityType.FullTypeName();
@@ -227,6 +228,23 @@ namespace Cyverex.ServiceManager.Storage.Schema
             }
             return null;
         }
+
+        public SelectedColumn GetNoSourceColumn(string propName, bool alias)
+        {
+            string column = GetNoSourceColumnName(propName, alias);
+            return column == null ? null : new SelectedColumn() { IsExpression = false, Name = propName, SelectClauseItem = column };
+        }
+
+        public IEnumerable<SelectedColumn> GetMandatoryColumns()
+        {
+            return entityProps.Where(item => item.Value.Type.HasFlag(PropertyType.PhysicalColumn) && item.Value.Type.HasFlag(PropertyType.Mandatory))
+                    .Select(item => new SelectedColumn() { Name = item.Value.Name, SelectClauseItem = item.Value.ColumnWithAlias }).ToHashSet();
+        }
+
+        /// <summary>
+        /// A runtime schema has no JSON blob, so no property is read from one.
+        /// </summary>
+        public bool CanBeJsonBased(string propName) => false;
 
         public IEnumerable<SelectedColumn> GetDefaultColumns()
         {

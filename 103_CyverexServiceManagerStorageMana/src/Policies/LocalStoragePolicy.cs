@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;

@@ -1,7 +1,6 @@
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Retention.Policies;
-using Cyverex.ServiceManager.Retention.Services;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.Schema;
