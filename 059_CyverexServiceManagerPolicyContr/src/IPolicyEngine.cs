@@ -5,7 +5,7 @@ namespace Cyverex.ServiceManager.Policy.Contracts
 {
     /// <summary>
     /// Runs the registered policies' hooks for each request kind. There is one Pre and one Post
-    /// method per RequestType other than None, mirroring the hooks on Policy.
+    /// method per RequestType other than Unknown, mirroring the hooks on Policy.
     /// </summary>
     public interface IPolicyEngine
     {

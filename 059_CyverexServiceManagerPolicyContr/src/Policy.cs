@@ -38,10 +38,10 @@ namespace Cyverex.ServiceManager.Policy.Contracts
             // its Name.
             this.Name = DisplayNameHelper.Beautify(GetType().Name);
 
-            // None has no hook, so it is skipped. The scan runs in the base constructor through
+            // Unknown has no hook, so it is skipped. The scan runs in the base constructor through
             // reflection, so it sees the final subclass's overrides before any subclass
             // constructor body runs.
-            foreach (var value in Enum.GetValues<RequestType>().Where(n => n != RequestType.None))
+            foreach (var value in Enum.GetValues<RequestType>().Where(n => n != RequestType.Unknown))
             {
                 if (this.IsImplemented(value, true))
                 {
@@ -134,16 +134,16 @@ namespace Cyverex.ServiceManager.Policy.Contracts
         {
             string methodName = type switch
             {
-                RequestType.None => null,
+                RequestType.Unknown => null,
                 RequestType.Get => preCall ? nameof(this.PreGetAsync) : nameof(this.PostGetAsync),
                 RequestType.Search => preCall ? nameof(this.PreSearchAsync) : nameof(this.PostSearchAsync),
                 RequestType.Create => preCall ? nameof(this.PreCreateAsync) : nameof(this.PostCreateAsync),
                 RequestType.Modify => preCall ? nameof(this.PreModifyAsync) : nameof(this.PostModifyAsync),
                 RequestType.Delete => preCall ? nameof(this.PreDeleteAsync) : nameof(this.PostDeleteAsync),
-                RequestType.Action => preCall ? nameof(this.PreExecuteAsync) : nameof(this.PostExecuteAsync),
+                RequestType.Execute => preCall ? nameof(this.PreExecuteAsync) : nameof(this.PostExecuteAsync),
                 RequestType.Batch => preCall ? nameof(this.PreBatchAsync) : nameof(this.PostBatchAsync),
                 RequestType.Count => preCall ? nameof(this.PreCountAsync) : nameof(this.PostCountAsync),
-                RequestType.GetStream => preCall ? nameof(this.PreGetStreamAsync) : nameof(this.PostGetStreamAsync),
+                RequestType.Stream => preCall ? nameof(this.PreGetStreamAsync) : nameof(this.PostGetStreamAsync),
                 _ => null,
             };
 

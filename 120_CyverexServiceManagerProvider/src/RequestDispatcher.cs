@@ -335,13 +335,13 @@ namespace Cyverex.ServiceManager.Provider
                 Task currentTask = null;
                 switch (nested.Type)
                 {
-                    case RequestType.Get:
+                    case RequestType.Retrieve:
                         currentTask = this.policyEngine.PreGetAsync(nested as GetObjectRequest);
                         break;
-                    case RequestType.Search:
+                    case RequestType.Query:
                         currentTask = this.policyEngine.PreSearchAsync(nested as SearchRequest);
                         break;
-                    case RequestType.Modify:
+                    case RequestType.Update:
                         currentTask = this.policyEngine.PreModifyAsync(nested as ModifyRequest);
                         break;
                     case RequestType.Create:
@@ -350,7 +350,7 @@ namespace Cyverex.ServiceManager.Provider
                     case RequestType.Delete:
                         currentTask = this.policyEngine.PreDeleteAsync(nested as DeleteRequest);
                         break;
-                    case RequestType.Action:
+                    case RequestType.Execute:
                         currentTask = this.policyEngine.PreExecuteAsync(nested as ActionRequest);
                         break;
                     case RequestType.Count:
@@ -393,13 +393,13 @@ namespace Cyverex.ServiceManager.Provider
                     Task currentTask = null;
                     switch (nested.Type)
                     {
-                        case RequestType.Get:
+                        case RequestType.Retrieve:
                             currentTask = this.policyEngine.PostGetAsync(nested as GetObjectRequest);
                             break;
-                        case RequestType.Search:
+                        case RequestType.Query:
                             currentTask = this.policyEngine.PostSearchAsync(nested as SearchRequest);
                             break;
-                        case RequestType.Modify:
+                        case RequestType.Update:
                             currentTask = this.policyEngine.PostModifyAsync(nested as ModifyRequest);
                             break;
                         case RequestType.Create:
@@ -408,7 +408,7 @@ namespace Cyverex.ServiceManager.Provider
                         case RequestType.Delete:
                             currentTask = this.policyEngine.PostDeleteAsync(nested as DeleteRequest);
                             break;
-                        case RequestType.Action:
+                        case RequestType.Execute:
                             currentTask = this.policyEngine.PostExecuteAsync(nested as ActionRequest);
                             break;
                         case RequestType.Count:

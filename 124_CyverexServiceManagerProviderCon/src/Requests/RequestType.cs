@@ -52,6 +52,25 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Requests
         /// <summary>
         /// Described a Get operation of stream data for a property (typically ryMedia).
         /// </summary>
-        GetStream
+        GetStream,
+
+        // The names some callers use for the operations above.
+        Unknown = None,
+        Read = Get,
+        Retrieve = Get,
+        Query = Search,
+        Update = Modify,
+        UpdateEntity = Modify,
+        Modified = Modify,
+        Execute = Action,
+        Deleted = Delete,
+        DeleteEntity = Delete,
+        Stream = GetStream,
+
+        // Request kinds that some policies check for.
+        Expand = 10,
+        PageRead,
+        InternalSearch,
+        UpdateStream
     }
 }
