@@ -77,6 +77,23 @@ public class Downloader : IDisposable, IDownloader
         return etag;
     }
 
+    /// <summary>
+    /// Downloads into a new temporary file and returns its path with the new ETag. An unchanged ETag
+    /// comes back as a 304 (NotModified) status error, and no file is left behind.
+    /// </summary>
+    public async Task<(string, string)> DownloadToTempFileAsync(string url, string notETagConstraint = null)
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        try
+        {
+            return (path, await DownloadFileAsync(url, path, notETagConstraint));
+        }
+        catch (EtagConstraintException e)
+        {
+            throw new HttpErrorStatusCodeException(HttpStatusCode.NotModified, e.Message);
+        }
+    }
+
     private static void EnsureSuccessResponse(HttpResponseMessage response)
     {
         if (!response.IsSuccessStatusCode)
@@ -255,6 +272,36 @@ public class FileSystem : IFileSystem
     public bool FileExists(string path)
     {
         return File.Exists(path);
+    }
+
+    public string Combine(string path1, string path2)
+    {
+        return Path.Combine(path1, path2);
+    }
+
+    public ZipArchive OpenZipAsArchive(string path, ZipArchiveMode mode, bool shareRead)
+    {
+        var stream = new FileStream(path, mode == ZipArchiveMode.Read ? FileMode.Open : FileMode.OpenOrCreate,
+            mode == ZipArchiveMode.Read ? FileAccess.Read : FileAccess.ReadWrite, shareRead ? FileShare.Read : FileShare.None);
+        return new ZipArchive(stream, mode, false);
+    }
+
+    /// <summary>
+    /// Opens the file for writing from its start. When the file is in use (a running plugin's dll),
+    /// it is first renamed to ".old-{name}-{random}", which the monitor cleans up on its next start.
+    /// </summary>
+    public Stream OpenWriteTry(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        try
+        {
+            return new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+        }
+        catch (IOException) when (File.Exists(path))
+        {
+            File.Move(path, Path.Combine(Path.GetDirectoryName(path), $".old-{Path.GetFileName(path)}-{Path.GetRandomFileName()}"));
+            return new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+        }
     }
 }
 
@@ -483,6 +530,7 @@ public interface IDownloader
     Task<string> LoadTextContentAsync(string url);
     Task<string> DownloadFileAsync(string url, string path, string notETagConstraint = null);
     Task<Stream> LoadContentAsStreamAsync(string url);
+    Task<(string, string)> DownloadToTempFileAsync(string url, string notETagConstraint = null);
 }
 
 public interface IFileSystem
@@ -495,6 +543,9 @@ public interface IFileSystem
     Stream OpenRead(string path);
     DateTime GetLastWriteTimeUtc(string path);
     bool FileExists(string path);
+    string Combine(string path1, string path2);
+    ZipArchive OpenZipAsArchive(string path, ZipArchiveMode mode, bool shareRead);
+    Stream OpenWriteTry(string path);
 }
 
 public interface IPlugin

@@ -7,7 +7,6 @@ using System.Management.Automation.Runspaces;
 using System.Net;
 using Cyverex.ServiceManager.PowerShell.Contracts;
 using Cyverex.ServiceManager.PowerShell.Contracts.Exceptions;
-using Cyverex.ServiceManager.PowerShell.Contracts.Extensions;
 using Cyverex.ServiceManager.PowerShell.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Statistics;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;

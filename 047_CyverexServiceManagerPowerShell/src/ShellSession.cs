@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.PowerShell.Contracts;
 using Cyverex.ServiceManager.PowerShell.Contracts.Exceptions;
 using Cyverex.ServiceManager.PowerShell.Contracts.Models;
-using Cyverex.ServiceManager.PowerShell.Extensions;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using log4net;
 using System;
@@ -68,6 +67,11 @@ namespace Cyverex.ServiceManager.PowerShell
 
         /// <inheritdoc/>
         public bool IsAvailable => this.runspace?.RunspaceAvailability == RunspaceAvailability.Available;
+
+        /// <inheritdoc/>
+        public bool IsValid => this.runspace != null
+            ? this.runspace.RunspaceStateInfo.State == RunspaceState.Opened
+            : this.runspacePool?.RunspacePoolStateInfo.State == RunspacePoolState.Opened;
 
         /// <inheritdoc/>
         public int Id => (int)this.runspace?.Id;

@@ -1,4 +1,5 @@
 using Microsoft.Win32.TaskScheduler;
+using Task = Microsoft.Win32.TaskScheduler.Task;
 using log4net;
 using System;
 using System.Linq;

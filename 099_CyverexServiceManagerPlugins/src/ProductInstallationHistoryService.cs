@@ -281,7 +281,7 @@ namespace Cyverex.ServiceManager.Plugins
 		/// <summary>
 		/// Gets archived log archive for upgrade from job
 		/// </summary>
-		public async Task<(string name, System.IO.Stream stream)> GetLogs(IRequestPath jobObjectPath)
+		public async Task<(string logsArchive, System.IO.Stream archiveStream)> GetLogs(IRequestPath jobObjectPath)
 		{
 			var job = await _requestService.GetAsync<productInstallationJob>(jobObjectPath.ToString(true),
 				new[] { ProductInstallationPropNames.LogsArchivePath, ProductInstallationPropNames.FromVersion, ProductInstallationPropNames.ToVersion,

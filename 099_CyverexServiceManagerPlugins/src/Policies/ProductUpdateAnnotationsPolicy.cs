@@ -22,7 +22,7 @@ using static Cyverex.ServiceManager.Plugins.ProductUpdateService;
 #nullable disable
 
 namespace Cyverex.ServiceManager.Plugins.Policies {
-    internal sealed class ProductUpdateAnnotationsPolicy : Policy {
+    internal sealed class ProductUpdateAnnotationsPolicy : Policy.Contracts.Policy {
         private readonly IEdmEntityType _productUpdateSettingsType;
         private readonly IEdmEntityType _productInstallationJobType;
         private readonly IRequestService _requestService;

@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.PowerShell;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
-using Cyverex.ServiceManager.Provider.Contracts.SearchResults.Reader;
 using Cyverex.ServiceManager.Scripting.Commands.Base;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 

@@ -7,10 +7,9 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.PowerShell;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
-using Cyverex.ServiceManager.Provider.Contracts.SearchResults.Reader;
 using Cyverex.ServiceManager.Scripting.Commands.Base;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Microsoft.AspNetCore.OData.Formatter.Serialization;
+using Microsoft.AspNet.OData.Formatter.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using MoreLinq;
 

@@ -18,7 +18,7 @@ using static Cyverex.ServiceManager.Common.Contracts.StringExtension;
 /// Writes each pipeline object to the log with a prefix and, with -Report, also reports it as a
 /// message on the current execution context.
 /// </summary>
-[Cmdlet(VerbsCommunications.Out, "Log")]
+[Cmdlet(VerbsData.Out, "Log")]
 public class OutLogCmdlet : PSCmdlet
 {
     private ILog _logger;

@@ -13,7 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 /// <summary>
 /// Reports one message with a severity, optionally against a target object.
 /// </summary>
-[Cmdlet(VerbsCommunications.Out, "Message")]
+[Cmdlet(VerbsData.Out, "Message")]
 public class OutMessageCmdlet : PSCmdlet
 {
     private ILog logger;

@@ -3,7 +3,7 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Scripting.Contracts;
 using Cyverex.ServiceManager.Scripting.Policies;
-using Cyverex.Schemas.Models.Scripting;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Scripting;
 using Cyverex.ServiceManager.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;

@@ -10,7 +10,6 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 
     using Cyverex.ServiceManager.Notifications.Contracts;
     using Cyverex.ServiceManager.Policy.Contracts;
-    using Cyverex.ServiceManager.Policy.Contracts.ActionGuards;
     using Cyverex.ServiceManager.Provider.Contracts.Requests;
     using Cyverex.ServiceManager.Schema.Contracts;
     using Cyverex.ServiceManager.Schema.Contracts.Extensions;
