@@ -1,6 +1,5 @@
 #nullable enable
 using Cyverex.ServiceManager.Common.Contracts;
-using Cyverex.ServiceManager.Common.Contracts.Application;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Jobs.Contracts;

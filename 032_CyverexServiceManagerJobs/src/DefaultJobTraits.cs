@@ -2,26 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Cyverex.ServiceManager.Common.Contracts.Configuration;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Common.Contracts.Validation;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
-using Cyverex.ServiceManager.Jobs.Contracts.GraphConstants;
 using Cyverex.ServiceManager.Jobs.Contracts.Models;
 using Cyverex.ServiceManager.Logging.Contracts;
-using Cyverex.ServiceManager.Logging.Contracts.Extensions;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
-using Cyverex.ServiceManager.Schema.Contracts.Expressions;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Statistics;
-using Cyverex.ServiceManager.Schema.Contracts.SQL;
-using Cyverex.ServiceManager.Service.Contracts.GraphConstants;
 using MoreLinq;
 
 namespace Cyverex.ServiceManager.Jobs

@@ -1,5 +1,4 @@
 using System.Data.Common;
-using Cyverex.ServiceManager.Common.Contracts.Configuration;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.Extensions;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;

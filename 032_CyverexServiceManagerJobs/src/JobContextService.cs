@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Models;
-using Cyverex.ServiceManager.Jobs.Contracts.Models.Events;
 using Cyverex.ServiceManager.Service.Contracts;
 using log4net;
 using System.Collections.Generic;

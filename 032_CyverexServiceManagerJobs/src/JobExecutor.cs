@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.Jobs
         private readonly IJobMonitoring jobMonitoring;
         private readonly IBackgroundJobs backgroundJobs;
         private readonly IHostApplicationLifetime applicationLifetime;
-        private readonly IExecutionContextService executionContextService;
+        private readonly Service.Contracts.IExecutionContextService executionContextService;
         private readonly IJobNotificationService notificationService;
         private readonly IRequestService requestService;
         private readonly IActionArguments actionArguments;
@@ -57,7 +57,7 @@ namespace Cyverex.ServiceManager.Jobs
             ILoggerContext loggerContext, 
             IFactory<IActionsWorkflow> workflowFactory, 
             IFactory<IVariables> variablesFactory, 
-            IExecutionContextService executionContextService,
+            Service.Contracts.IExecutionContextService executionContextService,
             IJobNotificationService notificationService,
             ILicenseCheck licenseCheck,
             IJobArguments jobArguments,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
-using Cyverex.ServiceManager.Jobs.Contracts.GraphConstants;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;

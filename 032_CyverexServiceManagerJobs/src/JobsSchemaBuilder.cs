@@ -61,5 +61,10 @@ namespace Cyverex.ServiceManager.Jobs
 
             #endregion
         }
+
+        /// <inheritdoc />
+        public void OnPostBuild(Microsoft.OData.Edm.EdmModel model, IAnnotationCollector annotationCollector)
+        {
+        }
     }
 }

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Common.Contracts.General;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Attributes;
-using Cyverex.ServiceManager.Schema.Contracts.Extensions.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using System;
 using System.ComponentModel.DataAnnotations;
