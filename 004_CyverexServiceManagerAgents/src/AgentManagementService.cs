@@ -1,4 +1,4 @@
-using System.ExceptionServices;
+using System.Runtime.ExceptionServices;
 using System.Reflection;
 using Cyverex.ServiceManager.Agents.Constants;
 using Cyverex.ServiceManager.Agents.Contracts;

@@ -2,7 +2,6 @@
 
 using Cyverex.ServiceManager.Agents.Constants;
 using Cyverex.ServiceManager.Agents.Contracts;
-using Cyverex.ServiceManager.Agents.Core;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.PowerShell.Contracts;

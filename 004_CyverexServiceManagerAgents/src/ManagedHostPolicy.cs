@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Agents.Constants;
 using Cyverex.ServiceManager.Agents.Contracts;
-using Cyverex.ServiceManager.Agents.Contracts.Exceptions;
 using Cyverex.ServiceManager.Agents.Extensions;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Logging.Contracts;

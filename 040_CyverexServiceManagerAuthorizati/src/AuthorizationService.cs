@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Authorization
         }
 
         /// <inheritdoc/>
-        public async Task<Identity> SigninPasswordAsync(IEnumerable<sourceAuthority> sources, string username, string password, bool interactive)
+        public async Task<Authentication.Contracts.Models.Identity> SigninPasswordAsync(IEnumerable<sourceAuthority> sources, string username, string password, bool interactive)
         {
             EnsureArg.IsNotNull(sources, nameof(sources));
 
@@ -98,7 +98,7 @@ namespace Cyverex.ServiceManager.Authorization
         }
 
         /// <inheritdoc/>
-        public async Task<Identity> SigninIdentityAsync(Identity identity, bool interactive)
+        public async Task<Authentication.Contracts.Models.Identity> SigninIdentityAsync(Authentication.Contracts.Models.Identity identity, bool interactive)
         {
             EnsureArg.IsNotNull(identity, nameof(identity));
 

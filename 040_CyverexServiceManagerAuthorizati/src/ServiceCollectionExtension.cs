@@ -5,9 +5,6 @@ namespace Cyverex.ServiceManager.Authorization
     using Cyverex.ServiceManager.Authorization.Contracts;
     using Cyverex.ServiceManager.Authorization.Contracts.Models;
     using Cyverex.ServiceManager.Authorization.Identity;
-    using Cyverex.ServiceManager.Authorization.Models.Maintenance;
-    using Cyverex.ServiceManager.Authorization.Models.Maintenance.Account;
-    using Cyverex.ServiceManager.Authorization.Models.Maintenance.Saml;
     using Cyverex.ServiceManager.Authorization.Policies;
     using Cyverex.ServiceManager.Cache.Contracts;
     using Cyverex.ServiceManager.Common.Contracts;
@@ -21,7 +18,6 @@ namespace Cyverex.ServiceManager.Authorization
     using Cyverex.ServiceManager.Service.Contracts;
     using Cyverex.ServiceManager.Statistics.Contracts;
     using Cyverex.ServiceManager.Storage.Contracts;
-    using Cyverex.ServiceManager.Storage.Contracts.Queries;
     using Cyverex.ServiceManager.Storage.Contracts.Schema;
     using log4net;
     using Microsoft.AspNetCore.Authentication;

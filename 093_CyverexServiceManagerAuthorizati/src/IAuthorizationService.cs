@@ -3,6 +3,8 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Authority;
 
 namespace Cyverex.ServiceManager.Authorization.Contracts;
 
+using Identity = Cyverex.ServiceManager.Authentication.Contracts.Models.Identity;
+
 public interface IAuthorizationService
 {
     /// <summary>

@@ -3,7 +3,7 @@ namespace Cyverex.ServiceManager.Agents.Contracts
     /// <summary>
     /// Bound from the "AgentSettings" configuration section.
     /// </summary>
-    public class AgentSettings
+    public partial class AgentSettings
     {
         /// <summary>
         /// Defaults to 60 when the section does not set it.

@@ -3,6 +3,8 @@ using Cyverex.ServiceManager.Authentication.Contracts.Models;
 
 namespace Cyverex.ServiceManager.Authorization.Contracts;
 
+using Identity = Cyverex.ServiceManager.Authentication.Contracts.Models.Identity;
+
 /// <summary>
 /// Provisions users from a sign-in identity and checks principal accounts.
 /// </summary>

@@ -6,27 +6,27 @@ namespace Cyverex.ServiceManager.Authorization.Extensions
     internal static class SourceTypeExtensions
     {
         /// <summary>
-        /// Unknown sources fall back to DomainUser, so an unrecognised sign-in source is treated as
+        /// Unknown sources fall back to windowsOrActiveDirectory, so an unrecognised sign-in source is treated as
         /// an on-premises directory account.
         /// </summary>
         internal static sourceAuthority ToSourceType(this IdentitySource identitySource) => identitySource switch
         {
-            IdentitySource.AzureActiveDirectory => sourceAuthority.TenantedUser,
-            IdentitySource.ActiveDirectory => sourceAuthority.DomainUser,
-            IdentitySource.Widows => sourceAuthority.System,
-            _ => sourceAuthority.DomainUser
+            IdentitySource.Azure => sourceAuthority.azureAD,
+            IdentitySource.Windows => sourceAuthority.windowsOrActiveDirectory,
+            IdentitySource.Agent => sourceAuthority.agent,
+            _ => sourceAuthority.windowsOrActiveDirectory
         };
 
         /// <summary>
-        /// The reverse mapping is not symmetric: unknown kinds map to None rather than to a
+        /// The reverse mapping is not symmetric: unknown kinds map to Unknown rather than to a
         /// directory source.
         /// </summary>
         internal static IdentitySource ToIdentitySource(this sourceAuthority sourceType) => sourceType switch
         {
-            sourceAuthority.DomainUser => IdentitySource.ActiveDirectory,
-            sourceAuthority.System => IdentitySource.Widows,
-            sourceAuthority.TenantedUser => IdentitySource.AzureActiveDirectory,
-            _ => IdentitySource.None
+            sourceAuthority.windowsOrActiveDirectory => IdentitySource.Windows,
+            sourceAuthority.agent => IdentitySource.Agent,
+            sourceAuthority.azureAD => IdentitySource.Azure,
+            _ => IdentitySource.Unknown
         };
 
         /// <summary>

@@ -128,11 +128,11 @@ namespace Cyverex.ServiceManager.Authorization.Identity
                     case "windows":
                         break;
                     case "ad":
-                        return new[] { sourceAuthority.AD };
+                        return new[] { sourceAuthority.windowsOrActiveDirectory };
                     case "office365":
-                        return new[] { sourceAuthority.O365 };
+                        return new[] { sourceAuthority.azureAD };
                     case "agent":
-                        return new[] { sourceAuthority.Agent };
+                        return new[] { sourceAuthority.agent };
                 }
             }
 
@@ -144,10 +144,10 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             var principal = await requestService.SearchFirstAsync(GraphPath.Principals, queryOption: queryOption);
             // A principal without a source value defaults to AD; only when no principal is found
             // is the result null.
-            var value = principal?.Get<sourceAuthority>("source", sourceAuthority.AD);
+            var value = principal?.Get<sourceAuthority>("source", sourceAuthority.windowsOrActiveDirectory);
 
             // Unknown users are tried against both AD and O365, in that order.
-            return value.HasValue ? new[] { value.Value } : new[] { sourceAuthority.AD, sourceAuthority.O365 };
+            return value.HasValue ? new[] { value.Value } : new[] { sourceAuthority.windowsOrActiveDirectory, sourceAuthority.azureAD };
         }
     }
 }

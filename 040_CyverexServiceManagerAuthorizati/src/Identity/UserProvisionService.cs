@@ -421,7 +421,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             var groups = new List<GraphObject>();
 
             //  Onprem LDAP groups with builtins do not have externalId to search by
-            if (sourceType == Schema.sourceAuthority.onPrem)
+            if (sourceType == Schema.sourceAuthority.windowsOrActiveDirectory)
             {
                 // Builtin SIDs are removed lazily, so the Skip/Take paging below counts only the
                 // remaining ids and a list of builtins alone produces no query.
@@ -503,7 +503,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
 
             // Synced on-prem roles apply only to ActiveDirectory identities carrying an
             // onPremisesSecurityIdentifier claim; otherwise the list stays empty.
-            if (identity.IdentitySource != IdentitySource.ActiveDirectory || identity.Claims == null)
+            if (identity.IdentitySource != IdentitySource.Windows || identity.Claims == null)
             {
                 return roles;
             }
@@ -522,7 +522,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             // from one survive a failure in the other.
             try
             {
-                const Schema.sourceAuthority sourceType = Schema.sourceAuthority.onPrem;                
+                const Schema.sourceAuthority sourceType = Schema.sourceAuthority.windowsOrActiveDirectory;                
                 var filter = $"{nameof(Schema.principal.source)} eq '{sourceType}' and {nameof(Schema.principal.type)} eq '{Schema.principalType.user}' and {nameof(Schema.principal.externalId)} eq '{onPremClaim.Value}'";
                 var options = new QueryOption[]
                 {
@@ -560,7 +560,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
 
                 if (sids != null && sids.Any())
                 {
-                    var groups = await GetGroupsAsync(sids, Schema.sourceAuthority.onPrem);
+                    var groups = await GetGroupsAsync(sids, Schema.sourceAuthority.windowsOrActiveDirectory);
                     var groupRoles = groups.SelectMany(item => GetPrincipalRoles(item));
 
                     roles.AddRange(groupRoles);

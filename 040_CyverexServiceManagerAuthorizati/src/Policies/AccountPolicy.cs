@@ -51,7 +51,7 @@ namespace Cyverex.ServiceManager.Authorization.Policies
                     {
                         // For cloud accounts sourceId names the tenant; when it is empty every
                         // tenant is tried in turn and the first photo found wins.
-                        if (sourceType == sourceAuthority.TenantedUser)
+                        if (sourceType == sourceAuthority.azureAD)
                         {
                             if (string.IsNullOrEmpty(systemId))
                             {
@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.Authorization.Policies
                                 photo = await TryGetAzurePhotoAsync(externalId, systemId);
                             }
                         }
-                        else if (sourceType == sourceAuthority.DomainUser)
+                        else if (sourceType == sourceAuthority.windowsOrActiveDirectory)
                         {
                             var domains = await requestService.SearchAllAsync(GraphPath.Domains, new string[] { "id", "domainSid" });
                             // For directory accounts sourceId is matched against domainSid; if

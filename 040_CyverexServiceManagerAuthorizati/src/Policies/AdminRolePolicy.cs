@@ -11,6 +11,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Microsoft.OData.Edm;
 using ILog = log4net.ILog;
+using Authority = Cyverex.ServiceManager.Schema.Contracts.Models.Authority;
 
 namespace Cyverex.ServiceManager.Authorization.Policies;
 
@@ -53,8 +54,8 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		}
 		GraphObject adminEntity = request.Item;
 		string adminName = adminEntity.Get<string>("name");
-		Authority.sourceAuthority adminSource = adminEntity.Get("source", Authority.sourceAuthority.Local);
-		Authority.principalType adminType = adminEntity.Get("type", Authority.principalType.User);
+		Authority.sourceAuthority adminSource = adminEntity.Get("source", Authority.sourceAuthority.windowsOrActiveDirectory);
+		Authority.principalType adminType = adminEntity.Get("type", Authority.principalType.user);
 		string adminId = adminEntity.Get<string>("externalId");
 		logger.Warn($"Admin role request. Name: {adminName} Type: {adminType} Source type: {adminSource} ExtId: {adminId}");
 		// A caller-supplied externalId skips the directory lookup, but the duplicate check below
@@ -120,8 +121,8 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 			}
 		}
 		string adminName = adminEntity.Get<string>("name");
-		Authority.sourceAuthority adminSource = adminEntity.Get("source", Authority.sourceAuthority.Local);
-		Authority.principalType adminType = adminEntity.Get("type", Authority.principalType.User);
+		Authority.sourceAuthority adminSource = adminEntity.Get("source", Authority.sourceAuthority.windowsOrActiveDirectory);
+		Authority.principalType adminType = adminEntity.Get("type", Authority.principalType.user);
 		PrincipalLookupResult lookupResult = await LookupPrincipalAsync(adminName, adminType, adminSource);
 		logger.Info($"Principal found. Id: {lookupResult.Id} Name: {lookupResult.Name} AltName: {lookupResult.AlternateName} System: {lookupResult.SystemId}");
 		adminEntity.Set("externalId", lookupResult.Id, force: false);
@@ -173,8 +174,8 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 	/// </summary>
 	private async Task ValidateAdminAsync(GraphObject principal, string id = null)
 	{
-		Authority.sourceAuthority source = principal.Get("source", Authority.sourceAuthority.Local);
-		Authority.principalType type = principal.Get("type", Authority.principalType.User);
+		Authority.sourceAuthority source = principal.Get("source", Authority.sourceAuthority.windowsOrActiveDirectory);
+		Authority.principalType type = principal.Get("type", Authority.principalType.user);
 		string extId = principal.Get<string>("externalId");
 		string externalSystemId = principal.Get<string>("externalSystemId");
 		// Values are quoted and single quotes doubled, so a name like O'Neil becomes 'O''Neil'.
@@ -241,9 +242,9 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 	{
 		switch (type)
 		{
-		case Authority.principalType.Group:
+		case Authority.principalType.group:
 		{
-			if (source == Authority.sourceAuthority.AzureAD)
+			if (source == Authority.sourceAuthority.azureAD)
 			{
 				return await lookupService.LookupAzureGroupAsync(name);
 			}
@@ -256,9 +257,9 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 			}
 			return result;
 		}
-		case Authority.principalType.User:
+		case Authority.principalType.user:
 		{
-			PrincipalLookupResult result2 = ((source != Authority.sourceAuthority.AzureAD) ? (await lookupService.LookupWindowsUserAsync(name)) : (await lookupService.LookupAzureUserAsync(name)));
+			PrincipalLookupResult result2 = ((source != Authority.sourceAuthority.azureAD) ? (await lookupService.LookupWindowsUserAsync(name)) : (await lookupService.LookupAzureUserAsync(name)));
 			return result2;
 		}
 		default:

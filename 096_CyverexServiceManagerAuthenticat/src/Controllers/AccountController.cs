@@ -108,7 +108,7 @@ public class AccountController : Controller
 
         // Tries the local authority and the aad authority. A null result means neither recognised
         // the credentials, which is reported differently from a denied or disabled account.
-        var result = await authorizationService.SigninPasswordAsync(new[] { sourceAuthority.local, sourceAuthority.aad }, model.Username, model.Password, true);
+        var result = await authorizationService.SigninPasswordAsync(new[] { sourceAuthority.windowsOrActiveDirectory, sourceAuthority.azureAD }, model.Username, model.Password, true);
 
         if (result is null)
         {
@@ -283,7 +283,7 @@ public class AccountController : Controller
 
         var context = await interactionService.GetAuthorizationContextAsync(model.ReturnUrl);
         // Unlike the form login, this endpoint tries only the local authority.
-        var result = await authorizationService.SigninPasswordAsync(new[] { sourceAuthority.local }, model.Username, model.Password, true);
+        var result = await authorizationService.SigninPasswordAsync(new[] { sourceAuthority.windowsOrActiveDirectory }, model.Username, model.Password, true);
         if (result?.IsAuthorized == true)
         {
             AuthenticationProperties props = null;

@@ -32,7 +32,7 @@ internal static class AuthenticateResultExtension
         {
             ExternalId = username2?.Value,
             Username = username?.Value,
-            IdentitySource = IdentitySource.Entra,
+            IdentitySource = IdentitySource.Azure,
         };
 
         identity.Claims.Add(new Claim("externalId", identity.ExternalId));

@@ -19,8 +19,8 @@ public static class ServiceCollectionExtension
         var loginProvidersServices = services
             .Configure<AuthenticationSettings>(authenticationSettings)
             .AddScoped<Contracts.ILoginProvider, WindowsLoginProvider>(IdentitySource.Windows.ToString())
-            .AddScoped<Contracts.ILoginProvider, AzureLoginProvider>(IdentitySource.Entra.ToString())
-            .AddScoped<Contracts.ILoginProvider, AgentLoginProvider>(IdentitySource.InternalIOA.ToString());
+            .AddScoped<Contracts.ILoginProvider, AzureLoginProvider>(IdentitySource.Azure.ToString())
+            .AddScoped<Contracts.ILoginProvider, AgentLoginProvider>(IdentitySource.Agent.ToString());
 
         // The service is a singleton while providers are scoped, so it cannot hold providers
         // directly and must resolve them within a scope.

@@ -3,7 +3,7 @@ namespace Cyverex.ServiceManager.Agents.Contracts
     /// <summary>
     /// Agent parameters.
     /// </summary>
-    public class AgentSettings
+    public partial class AgentSettings
     {
         /// <summary>
         /// Gets/Sets agent long polling timeout.
