@@ -5,7 +5,6 @@ using System.Collections.Immutable;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Actions;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Commands;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Views;
 using Cyverex.ServiceManager.JsonScheme.Paths;
 using Cyverex.ServiceManager.JsonScheme.Strings;
 using Cyverex.ServiceManager.JsonScheme.Transformers.Contracts;

@@ -21,4 +21,7 @@ public class UIGeneralUpgrader : IUserInterfaceUpgrader
         this.logger = logger;
         this.schema = schema;
     }
+
+    // No upgrade step is defined for the current UI version.
+    public Task UpgradeAsync(int currentVersion, int newVersion) => Task.CompletedTask;
 }

@@ -1,25 +1,9 @@
 using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Buttons;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Composite;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Forms;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Graph.Buttons;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Graph.Tables;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Graph.Theming;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Input;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Input.Templates;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Navigation.Breadcrumbs;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Navigation.Search;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Page;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Tables;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Wizards;
 using Cyverex.ServiceManager.JsonScheme.Paths;
 using Cyverex.ServiceManager.JsonScheme.Themes;
 using Cyverex.ServiceManager.JsonScheme.UserControls;
-using Cyverex.ServiceManager.JsonScheme.UserControls.AppBar;
-using Cyverex.ServiceManager.JsonScheme.UserControls.SettingsBar;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Directory.Inventory;
-using Cyverex.ServiceManager.Service.Contracts.Hosting;
 
 namespace Cyverex.ServiceManager.JsonScheme.Schemes
 {

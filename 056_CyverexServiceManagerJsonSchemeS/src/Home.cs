@@ -1,9 +1,7 @@
 using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
 using Cyverex.ServiceManager.JsonScheme.Contracts.BasicInput;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Navigation.Search;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Serialization;
 using Cyverex.ServiceManager.JsonScheme.Themes;
 using Cyverex.ServiceManager.JsonScheme.UserControls;
 using Cyverex.ServiceManager.JsonScheme.UserControls.Alerts;

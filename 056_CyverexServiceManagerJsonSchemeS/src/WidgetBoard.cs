@@ -1,9 +1,7 @@
 using System.Linq;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Layout;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Page;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Serialization;
 
 namespace Cyverex.ServiceManager.JsonScheme.Schemes;
 

@@ -1,7 +1,7 @@
 using Cyverex.ServiceManager.JsonScheme.Annotations.Actions;
 using System.Threading.Tasks;
 
-namespace Cyverex.ServiceManager.JsonScheme.Annotations
+namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
 {
     public interface IActionAnnotationsService
     {

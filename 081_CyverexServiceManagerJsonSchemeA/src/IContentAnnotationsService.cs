@@ -1,7 +1,7 @@
 using Cyverex.ServiceManager.JsonScheme.Annotations.Content;
 using System.Threading.Tasks;
 
-namespace Cyverex.ServiceManager.JsonScheme.Annotations
+namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
 {
     public interface IContentAnnotationsService
     {

@@ -1,4 +1,4 @@
-namespace Cyverex.ServiceManager.JsonScheme.Annotations
+namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
 {
     public interface IFormAnnotationsFactory
     {

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.JsonScheme.Annotations.Forms;
 
-namespace Cyverex.ServiceManager.JsonScheme.Annotations
+namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
 {
     public interface IFormAnnotationsService
     {

@@ -2,7 +2,7 @@ using Cyverex.ServiceManager.JsonScheme.Annotations.Navigation;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-namespace Cyverex.ServiceManager.JsonScheme.Annotations
+namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
 {
     public interface INavigationAnnotationsService
     {

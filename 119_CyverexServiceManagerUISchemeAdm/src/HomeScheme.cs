@@ -1,15 +1,9 @@
 using Cyverex.ServiceManager.UIScheme.Core;
-using Cyverex.ServiceManager.UIScheme.Core.Enums;
 using Cyverex.ServiceManager.UIScheme.Core.Navigation;
 using Cyverex.ServiceManager.UIScheme.Parts;
-using Cyverex.ServiceManager.UIScheme.Pocos.Enums;
 using Cyverex.ServiceManager.UIScheme.Schemes.Attributes;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Core.Forms;
-using Cyverex.ServiceManager.UIScheme.Core.Images;
-using Cyverex.ServiceManager.UIScheme.Core.Input;
-using Cyverex.ServiceManager.UIScheme.Core.Windows;
-using Cyverex.ServiceManager.UIScheme.Schemes.Medium.Pages.Index;
 
 namespace Cyverex.ServiceManager.UIScheme.AdminSchemes.Medium
 {

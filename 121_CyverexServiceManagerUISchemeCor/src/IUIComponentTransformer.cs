@@ -8,3 +8,10 @@ public interface IUIComponentTransformer<T> : IUIComponentTransformer
 {
     Task<T> Transform(T source, IUISchemeContext context, DynamicUIScheme scheme);
 }
+
+/// <summary>
+/// Untyped base of the component transformers, so that all of them register and inject as one list.
+/// </summary>
+public interface IUIComponentTransformer
+{
+}

@@ -28,7 +28,7 @@ namespace Cyverex.ServiceManager.UIScheme.Core
             return string.Join("-", matches);
         }
 
-        public static string GetId(string parentId, params object[] id)
+        public static string GetId(this string parentId, params object[] id)
         {
             // Null parts are skipped, but empty strings still add an underscore.
             var pathParts = id.Where(i => i != null);

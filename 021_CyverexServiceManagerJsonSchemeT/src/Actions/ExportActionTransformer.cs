@@ -5,7 +5,7 @@ using ActionContracts = Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.
 using ASCGraphics = Cyverex.ServiceManager.JsonScheme.Contracts.Graphics;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
 using Cyverex.ServiceManager.JsonScheme.Transformers.Extentions;
-using Schema = Cyverex.ServiceManager.Schema.Contracts.Models.Reporting;
+using ReportModels = Cyverex.ServiceManager.Schema.Contracts.Models.Reporting;
 using ASCHttpMethods = Cyverex.ServiceManager.JsonScheme.Contracts.Actions.HttpMethods;
 using Cyverex.ServiceManager.JsonScheme.Paths;
 using Cyverex.ServiceManager.JsonScheme.Strings;
@@ -18,9 +18,9 @@ internal class ExportActionTransformer : ActionTransformer
     /// <summary>
     /// Only formats listed here get a submenu entry; with only json, the split menu has one item.
     /// </summary>
-    private static readonly Schema.reportFileFormat[] SupportedFormats =
+    private static readonly ReportModels.reportFileFormat[] SupportedFormats =
     {
-        Schema.reportFileFormat.json
+        ReportModels.reportFileFormat.json
     };
 
     public ExportActionTransformer(ISchemeRequestContext context) : base(context)

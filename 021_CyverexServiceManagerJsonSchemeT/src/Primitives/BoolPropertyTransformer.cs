@@ -1,4 +1,5 @@
 using AutoMapper;
+using Cyverex.ServiceManager.JsonScheme.Annotations.Forms;
 using Cyverex.ServiceManager.JsonScheme.Contracts.BasicInput;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Forms;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
@@ -19,7 +20,7 @@ internal class BoolPropertyTransformer : PropertyTransformer
 
     protected override FormField Convert(PropertyDescriptions properyDescriptions)
     {
-        var (Name, label, readOnly, _, _, tooltip, _, _, _, _, _, _) = properyDescriptions.Properties;
+        var (Name, label, readOnly, _, _, tooltip, _, _, _, _, _, _) = properyDescriptions.CommonProperties;
 
         var checkBox = new Checkbox {
             Name = Name,

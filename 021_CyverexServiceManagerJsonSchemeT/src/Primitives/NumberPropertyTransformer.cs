@@ -1,4 +1,5 @@
 using AutoMapper;
+using Cyverex.ServiceManager.JsonScheme.Annotations.Forms;
 using Cyverex.ServiceManager.JsonScheme.Contracts.BasicInput;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Forms;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;

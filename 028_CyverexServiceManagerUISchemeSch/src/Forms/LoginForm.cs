@@ -4,7 +4,6 @@ using Cyverex.ServiceManager.UIScheme.Core.Actions.Conditions;
 using Cyverex.ServiceManager.UIScheme.Core.Actions.Handlers;
 using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
-using Cyverex.ServiceManager.UIScheme.Core.Extensions;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
 using Cyverex.ServiceManager.UIScheme.Core.Utilities;
 using Cyverex.ServiceManager.UIScheme.Schemes.Resources;

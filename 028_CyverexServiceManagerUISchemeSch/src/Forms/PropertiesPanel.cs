@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
 using Cyverex.ServiceManager.UIScheme.Core.Commands;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Core.Custom;
-using Cyverex.ServiceManager.UIScheme.Core.Extensions;
 using Cyverex.ServiceManager.UIScheme.Core.Navigation;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
 using Cyverex.ServiceManager.UIScheme.Schemes.Client;

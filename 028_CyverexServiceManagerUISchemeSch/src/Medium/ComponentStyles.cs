@@ -17,8 +17,8 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Medium
         {
             Background = "rgb(44, 53, 67)",             
             Height = "65px",
-            Display = Display.flex,
-            AlignItems = AlignItems.center, 
+            Display = Display.Flex,
+            AlignItems = AlignItems.Center, 
             Padding = "0px"
         };
         

@@ -3,14 +3,12 @@ using Cyverex.ServiceManager.UIScheme.Core.Actions;
 using Cyverex.ServiceManager.UIScheme.Core.Actions.Handlers;
 using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
-using Cyverex.ServiceManager.UIScheme.Core.CustomColumns;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;
 using Cyverex.ServiceManager.UIScheme.Core.Navigation;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
 using Cyverex.ServiceManager.UIScheme.Core.Surfaces;
 using Cyverex.ServiceManager.UIScheme.Core.Utilities;
 using Cyverex.ServiceManager.UIScheme.Schemes.Attributes;
-using Cyverex.ServiceManager.UIScheme.Schemes.Constants;
 using Cyverex.ServiceManager.UIScheme.Parts;
 using Cyverex.ServiceManager.UIScheme.Schemes.Resources;
 

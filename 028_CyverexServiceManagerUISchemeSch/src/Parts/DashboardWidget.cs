@@ -8,7 +8,6 @@ using Cyverex.ServiceManager.UIScheme.Core.Utilities;
 using Cyverex.ServiceManager.UIScheme.Schemes.Resources;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
-using Cyverex.ServiceManager.UIScheme.Core.Widgets;
 
 namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
 {

@@ -13,7 +13,6 @@ using Cyverex.ServiceManager.JsonScheme.Contracts.Forms;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Graphics;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Layout;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Lists;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Lists.Edit;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Pickers;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
 using Cyverex.ServiceManager.JsonScheme.Strings;

@@ -7,6 +7,7 @@ using Cyverex.ServiceManager.JsonScheme.Strings;
 using Cyverex.ServiceManager.Licensing.Contracts.Services;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
+using IJsonSerializer = Cyverex.ServiceManager.Provider.Contracts.Serialization.IJsonSerializer;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models.UI;
 using Microsoft.Extensions.Logging;

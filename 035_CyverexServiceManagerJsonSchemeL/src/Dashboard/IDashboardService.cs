@@ -1,7 +1,4 @@
 using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Buttons;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Content;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Elements;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Layout;
 using System.Threading.Tasks;
 

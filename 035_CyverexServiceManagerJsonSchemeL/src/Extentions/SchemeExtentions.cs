@@ -15,4 +15,24 @@ public static partial class SchemeExtentions
             FindItems(item, scheme, predicate);
         }
     }
+
+    /// <summary>
+    /// Passes the item to the callback when it is a T; a nested scheme's items are walked with that
+    /// scheme as their owner.
+    /// </summary>
+    private static void FindItems<T>(UIItem item, Scheme scheme, Action<T, Scheme> predicate) where T : UIItem
+    {
+        if (item is T found)
+        {
+            predicate(found, scheme);
+        }
+
+        if (item is Scheme nested && nested.Items is not null)
+        {
+            foreach (var child in nested.Items)
+            {
+                FindItems(child, nested, predicate);
+            }
+        }
+    }
 }

@@ -28,7 +28,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Contracts.Base;
 [KnownType(typeof(Callout))]
 [KnownType(typeof(Checkbox))]
 [KnownType(typeof(ContextPanel))]
-[KnownType(typeof(Counter))]
+[KnownType(typeof(Counters.Counter))]
 [KnownType(typeof(CounterSeries))]
 [KnownType(typeof(DateTimeBox))]
 [KnownType(typeof(DateTimeRange))]

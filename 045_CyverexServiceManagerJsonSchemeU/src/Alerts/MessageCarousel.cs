@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
-using Cyverex.ServiceManager.JsonScheme.Contracts.Carousel;
 using System.ComponentModel.DataAnnotations;
 
 namespace Cyverex.ServiceManager.JsonScheme.UserControls.Alerts;

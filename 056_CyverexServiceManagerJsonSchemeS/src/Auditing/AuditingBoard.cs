@@ -174,7 +174,7 @@ public class AuditingBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem()
 					{
 						Title = Strings.Strings.EmptyTenantsMessage,
-						AddButton = emptyTenantsAddButton.SetFontSize(FontSize.Medium).SetFontWeight(FontWeight.Semibold),
+						AddButton = emptyTenantsAddButton.SetFontSize(Contracts.Styles.FontSize.Medium).SetFontWeight(Contracts.Styles.FontWeight.Semibold),
 					},
 					MoreItemsText = Strings.Strings.More,
 					MoreAction = Actions.Redirect(GraphPath.Tenants),
@@ -189,11 +189,11 @@ public class AuditingBoard : WidgetBoard
 							{
 								Name = CommonButtons.ViewAll,
 								Text = Strings.Strings.ViewAll,
-								FontSize = FontSize.Small,
+								FontSize = Contracts.Styles.FontSize.Small,
 								Icon = new Icon
 								{
 									IconName = clientIcons.Forward,
-									FontSize = FontSize.Small
+									FontSize = Contracts.Styles.FontSize.Small
 								},
 								Action = Actions.Redirect(GraphPath.Tenants),
 							}
@@ -254,7 +254,7 @@ public class AuditingBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem
 					{
 						Title = Strings.Strings.EmptyDomainsTitle,
-						AddButton = addButtonEmpty.SetFontSize(FontSize.Medium).SetFontWeight(FontWeight.Semibold)
+						AddButton = addButtonEmpty.SetFontSize(Contracts.Styles.FontSize.Medium).SetFontWeight(Contracts.Styles.FontWeight.Semibold)
 					},
 					Footer = new Scheme
 					{
@@ -268,8 +268,8 @@ public class AuditingBoard : WidgetBoard
 										// wizards, one for a domain and one for a partition.
 										Name = CommonButtons.Add,
 										Text = Strings.Strings.Add,
-										FontSize = FontSize.Small,
-										Icon = new Icon { IconName = clientIcons.Add, FontSize = FontSize.Small },
+										FontSize = Contracts.Styles.FontSize.Small,
+										Icon = new Icon { IconName = clientIcons.Add, FontSize = Contracts.Styles.FontSize.Small },
 										Actions = new[] {
 											new ActionItem(Actions.ShowClientComponent(ClientWizards.NewManagedDomainWizard, true), Strings.Strings.AddDomain),
 											new ActionItem(Actions.ShowClientComponent(ClientWizards.NewManagedPartitionWizard, true), Strings.Strings.AddPartition)
@@ -280,11 +280,11 @@ public class AuditingBoard : WidgetBoard
 									{
 										Name = CommonButtons.ViewAll,
 										Text = Strings.Strings.ViewAll,
-										FontSize = FontSize.Small,
+										FontSize = Contracts.Styles.FontSize.Small,
 										Icon = new Icon
 										{
 											IconName = clientIcons.Forward,
-											FontSize = FontSize.Small
+											FontSize = Contracts.Styles.FontSize.Small
 										},
 										Action = Actions.Redirect(GraphPath.Domains),
 									}
@@ -343,11 +343,11 @@ public class AuditingBoard : WidgetBoard
 				{
 					Name = CommonButtons.ViewAll,
 					Text = Strings.Strings.ViewAll,
-					FontSize = FontSize.Small,
+					FontSize = Contracts.Styles.FontSize.Small,
 					Icon = new Icon
 					{
 						IconName = clientIcons.Forward,
-						FontSize = FontSize.Small
+						FontSize = Contracts.Styles.FontSize.Small
 					},
 					Action = Actions.Redirect(GraphPath.Jobs),
 				}
@@ -378,7 +378,7 @@ public class AuditingBoard : WidgetBoard
 	{
 		Name = CommonButtons.Add,
 		Text = Strings.Strings.Add,
-		FontSize = FontSize.Small,
+		FontSize = Contracts.Styles.FontSize.Small,
 		Icon = new Icon
 		{
 			IconName = clientIcons.Add
@@ -396,7 +396,7 @@ public class AuditingBoard : WidgetBoard
 	{
 		Name = CommonButtons.Add,
 		Text = Strings.Strings.Add,
-		FontSize = FontSize.Small,
+		FontSize = Contracts.Styles.FontSize.Small,
 		Icon = new Icon
 		{
 			IconName = clientIcons.Add

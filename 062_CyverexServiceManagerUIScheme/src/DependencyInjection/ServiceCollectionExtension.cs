@@ -1,27 +1,21 @@
 using System.Linq;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-using Cyverex.ServiceManager.UIScheme.Common.Context;
 using Cyverex.ServiceManager.UIScheme.Transformers;
 using Cyverex.ServiceManager.UIScheme.Transformers.FormControlTransformers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.Edm;
-using Cyverex.ServiceManager.UIScheme.Schemes.Commands;
 using Cyverex.ServiceManager.UIScheme.Core;
 using Cyverex.ServiceManager.UIScheme.Core.Themes;
-using Cyverex.ServiceManager.UIScheme.Transformers.CommandBarItemTransformers;
 using Cyverex.ServiceManager.Schema.Contracts;
 using System.Reflection;
 using MoreLinq.Extensions;
-using Cyverex.ServiceManager.UIScheme.Core.DataGridColumns;
 using Cyverex.ServiceManager.UIScheme.Core.Commands;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;
 using Cyverex.ServiceManager.UIScheme.Parts;
 using Cyverex.ServiceManager.UIScheme.Core.Forms;
-using IComplexPropertyTransformer = Cyverex.ServiceManager.UIScheme.Core.IComplexPropertyTransformer;
 using Cyverex.ServiceManager.UIScheme.Schemes.Parts;
 using Cyverex.ServiceManager.UIScheme.Schemes.Forms;
-using Cyverex.ServiceManager.UIScheme.Middlewares;
 using Cyverex.ServiceManager.Provider.Contracts;
 
 namespace Cyverex.ServiceManager.UIScheme.DependencyInjection

@@ -7,7 +7,6 @@ using Cyverex.ServiceManager.UIScheme.Core;
 using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
 using Cyverex.ServiceManager.UIScheme.Core.Forms;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;
-using Cyverex.ServiceManager.UIScheme.Schemes.Factories;
 using Cyverex.ServiceManager.UIScheme.Schemes.Resources;
 using Cyverex.ServiceManager.UIScheme.Transformers;
 using Microsoft.OData.Edm;

@@ -22,7 +22,6 @@ using Microsoft.OData.Edm;
 
 using MoreLinq;
 
-using OperationSpecifier = Cyverex.ServiceManager.UIScheme.Core.OperationSpecifier;
 
 namespace Cyverex.ServiceManager.UIScheme.Transformers;
 

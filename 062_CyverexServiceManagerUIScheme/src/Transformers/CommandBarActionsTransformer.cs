@@ -517,7 +517,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
             else
             {
                 // Hides the bar instead of removing it from the layout.
-                quickFilterBar.Style = new CssStyle { Display = Display.none };
+                quickFilterBar.Style = new CssStyle { Display = Display.None };
             }
         }
 

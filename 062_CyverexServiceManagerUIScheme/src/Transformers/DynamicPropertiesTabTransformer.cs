@@ -10,7 +10,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-using Cyverex.ServiceManager.Service.Contracts.Models.OData;
 using Cyverex.ServiceManager.UIScheme.Core;
 using Cyverex.ServiceManager.UIScheme.Core.Actions;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;

@@ -21,7 +21,6 @@ using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Core.Custom;
 using Cyverex.ServiceManager.UIScheme.Core.Exceptions;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;
-using Cyverex.ServiceManager.UIScheme.Core.Stores;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
 using Cyverex.ServiceManager.UIScheme.Core.Surfaces;
 using Cyverex.ServiceManager.UIScheme.Core.Utilities;

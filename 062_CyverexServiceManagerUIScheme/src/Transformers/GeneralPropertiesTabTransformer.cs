@@ -12,10 +12,8 @@ using Cyverex.ServiceManager.UIScheme.Core.Forms;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
 using Cyverex.ServiceManager.UIScheme.Extentions;
-using Cyverex.ServiceManager.UIScheme.Options;
 using Cyverex.ServiceManager.UIScheme.Schemes.Forms;
 using Cyverex.ServiceManager.UIScheme.Schemes.Parts;
-using Cyverex.ServiceManager.UIScheme.Schemes.Parts.Pickers;
 using Cyverex.ServiceManager.UIScheme.Schemes.Resources;
 using log4net;
 using Microsoft.OData.Edm;
@@ -25,7 +23,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Service.Contracts;
-using Cyverex.ServiceManager.UIScheme.Core.Items;
 using Cyverex.ServiceManager.UIScheme.Scheme;
 using EnsureThat;
 

@@ -1,17 +1,12 @@
 using Cyverex.ServiceManager.UIScheme.Core;
 using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
 using Cyverex.ServiceManager.UIScheme.Core.Lists;
-using Cyverex.ServiceManager.UIScheme.Core.LongRunningOperation;
-using Cyverex.ServiceManager.UIScheme.Essentials;
 using Cyverex.ServiceManager.UIScheme.Extentions;
-using Cyverex.ServiceManager.UIScheme.Options;
 using Cyverex.ServiceManager.UIScheme.Scheme;
-using Cyverex.ServiceManager.UIScheme.Schemes.Parts.Pickers;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Cyverex.ServiceManager.UIScheme.Core.LongRunningOperation.LongRunningOperationOutcome;
 
 namespace Cyverex.ServiceManager.UIScheme.Transformers
 {

@@ -1,11 +1,9 @@
 namespace Cyverex.ServiceManager.UIScheme.Transformers
 {
     using Cyverex.ServiceManager.Provider.Contracts;
-    using Cyverex.ServiceManager.Provider.Contracts.Annotations;
     using Cyverex.ServiceManager.Provider.Contracts.Exceptions;
     using Cyverex.ServiceManager.Provider.Contracts.Extensions;
     using Cyverex.ServiceManager.Provider.Contracts.Query;
-    using Cyverex.ServiceManager.Provider.Contracts.Responses;
     using Cyverex.ServiceManager.Schema.Contracts;
     using Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Schema.Contracts.Models;
@@ -17,7 +15,6 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
     using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
     using Cyverex.ServiceManager.UIScheme.Core.Commands;
     using Cyverex.ServiceManager.UIScheme.Core.Containers;
-    using Cyverex.ServiceManager.UIScheme.Core.DataModels.MenuModels;
     using Cyverex.ServiceManager.UIScheme.Core.Lists;
     using Cyverex.ServiceManager.UIScheme.Extentions;
     using Cyverex.ServiceManager.UIScheme.Schemes;

@@ -8,7 +8,6 @@ using Cyverex.ServiceManager.UIScheme.Core.BasicInputs;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Core.Exceptions;
 using Cyverex.ServiceManager.UIScheme.Core.Extentions;
-using Cyverex.ServiceManager.UIScheme.Core.Fields;
 using Cyverex.ServiceManager.UIScheme.Core.Forms;
 using Cyverex.ServiceManager.UIScheme.Core.Styles;
 using Cyverex.ServiceManager.UIScheme.Extentions;

@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.UIScheme.Core;
-using Cyverex.ServiceManager.UIScheme.Core.Cards;
 using Cyverex.ServiceManager.UIScheme.Core.Custom;
 using Cyverex.ServiceManager.UIScheme.Core.Navigation;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -31,7 +30,6 @@ using Cyverex.ServiceManager.UIScheme.Core.Navigation;
 using Cyverex.ServiceManager.UIScheme.Scheme;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.UIScheme.Schemes.Resources;
-using Cyverex.ServiceManager.UIScheme.Core.Cards;
 using Cyverex.ServiceManager.UIScheme.Schemes.Forms;
 
 namespace Cyverex.ServiceManager.UIScheme.Transformers;

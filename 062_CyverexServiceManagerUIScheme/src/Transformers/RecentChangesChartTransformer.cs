@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Queries.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;

@@ -10,7 +10,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-using Cyverex.ServiceManager.Schema.Contracts.Models.StructureUnits;
 using Microsoft.OData.Edm;
 using System;
 using System.Collections.Generic;

@@ -16,7 +16,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Strings;
 using Microsoft.OData.Edm;
 using Microsoft.Extensions.Primitives;
 
@@ -49,6 +48,17 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Forms
 		}
 
 		protected override IDictionary<string, StringValues> CustomQueryOptions => this.adminOptions;
+
+		/// <summary>
+		/// Resolves the type of the new object; its form takes no property sets from annotations.
+		/// </summary>
+		public override Task<FormInfo> GetNewObjectInfoAsync(string objectType)
+		{
+			var edmEntityType = this.GetEdmEntityType(objectType);
+			string typeName = edmEntityType.FullTypeName();
+			var objectTitle = GetObjectTitle(typeName, GetTypeProps(edmEntityType), Array.Empty<effectiveAnnotation>());
+			return Task.FromResult(new FormInfo(objectTitle, Array.Empty<PropertyView>(), null, typeName));
+		}
 
 		protected override async Task<FormInfo> GetExistingObjectInfoAsync(SchemePath path, effectiveAnnotation[] effectiveAnnotations)
 		{

@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-using Cyverex.ServiceManager.Schema.Contracts.Models.StructureUnits;
 using EnsureThat;
 using Microsoft.Extensions.Primitives;
 using Microsoft.OData.Edm;

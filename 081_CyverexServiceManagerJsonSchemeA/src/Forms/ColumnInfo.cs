@@ -1,4 +1,4 @@
-using Cyverex.ServiceManager.Schema.Contracts.Models.Form.Lists;
+using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Forms;
 using System.ComponentModel.DataAnnotations;
 
 namespace Cyverex.ServiceManager.JsonScheme.Annotations.Forms
@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Forms
       /// <summary>
       /// Icon Props
       /// </summary>
-      public Schema.Contracts.Models.Form.Commands.IconInfo Icon { get; set; }
+      public IconInfo Icon { get; set; }
 
 
       /// <summary>

@@ -1,5 +1,5 @@
 using Cyverex.ServiceManager.JsonScheme.Annotations.Forms;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Form.Lists;
+using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Forms;
 using System.Collections.Immutable;
 using System.Dynamic;
 

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Common.Assembly;
 using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts;
-using Cyverex.ServiceManager.JsonScheme.Contracts.UserControls;
 using Cyverex.ServiceManager.JsonScheme.Logic.License;
 using Cyverex.ServiceManager.JsonScheme.Schemes;
 using Cyverex.ServiceManager.JsonScheme.Themes;

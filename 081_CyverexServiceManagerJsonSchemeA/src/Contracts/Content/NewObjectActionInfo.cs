@@ -1,4 +1,4 @@
-namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Content
+namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions
 {
     /// <summary>
     /// Type and CustomView default to null, so callers may pass only the display name and icon.
