@@ -32,4 +32,8 @@ public class NotFoundException : StatusCodeException
         innerException)
     {
     }
+
+    public NotFoundException(string messageTemplate, params object[] args) : base(HttpStatusCode.NotFound, messageTemplate, args)
+    {
+    }
 }

@@ -32,4 +32,8 @@ public class UnavailableException : StatusCodeException
         innerException)
     {
     }
+
+    public UnavailableException(string messageTemplate, params object[] args) : base(HttpStatusCode.ServiceUnavailable, messageTemplate, args)
+    {
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using System.Xml.Schema;
-using MsGpo.Reporting.Base;
 
 namespace MsGpo.Reporting.Extensions.Auditing
 {

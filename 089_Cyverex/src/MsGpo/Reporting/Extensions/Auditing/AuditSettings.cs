@@ -3,8 +3,6 @@ using MsGpo.AuditPolicy.SnapIn;
 using MsGpo.Reporting.Extensions.Auditing;
 using MsGpo.Reporting.Security;
 using MsGpo.Reporting.Settings.Interfaces;
-using MsGpo.Reporting.Settings.Serialization;
-using MsGpo.Reporting.Settings.Serialization.Wmi;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using System.Collections;
 using System.DirectoryServices;
 using log4net;
-using MsGpo.Reporting.Base;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 
 namespace MsGpo.Reporting.Extensions.Dot3Svc

@@ -9,6 +9,11 @@ public sealed class RegistryConstants
     public const string REGCMD_DELVALUE = "**del.";
     public const string REGCMD_DELALLVALUES = "**delvals.";
 
+    // Record delimiters of a registry.pol file: [key;value;type;size;data]
+    public const char KEY_OPEN = '[';
+    public const char KEY_CLOSE = ']';
+    public const char SEMICOLON = ';';
+
     private RegistryConstants()
     {
     }

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
-using Microsoft.MsGpoReporting;
 
 namespace MsGpo.Reporting.Extensions.WindowsFirewall
 {

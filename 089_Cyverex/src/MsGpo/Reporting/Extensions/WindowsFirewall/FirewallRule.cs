@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using Microsoft.MsGpoReporting;
 
 namespace MsGpo.Reporting.Extensions.WindowsFirewall
 {

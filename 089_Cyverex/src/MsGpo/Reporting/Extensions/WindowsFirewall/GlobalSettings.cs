@@ -1,4 +1,3 @@
-using Microsoft.MsGpoReporting;
 
 namespace MsGpo.Reporting.Extensions.WindowsFirewall
 {

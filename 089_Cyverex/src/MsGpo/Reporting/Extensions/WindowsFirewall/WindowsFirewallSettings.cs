@@ -664,7 +664,7 @@ namespace MsGpo.Reporting.Extensions.WindowsFirewall
                     if (rule != null)
                     {
                         // InboundFirewallRules and OutboundFirewallRules returned from this method always contain at least 1 item
-                        if (rule.Dir == TrafficDirection.Inbound)
+                        if (rule.Dir == TrafficDirection.In)
                         {
                             inboundRulesCollection.Add(rule);
                         }

@@ -1,6 +1,7 @@
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
+using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 /// <summary>

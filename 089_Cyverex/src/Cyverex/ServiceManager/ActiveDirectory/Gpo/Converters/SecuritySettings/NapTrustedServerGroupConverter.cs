@@ -1,6 +1,7 @@
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
+using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 /// <summary>
