@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Common.Contracts.Utilities;
 using Ensure.That;
 
 namespace Cyverex.ServiceManager.ActiveDirectory

@@ -12,7 +12,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration.Options;
 using log4net;
 using Microsoft.Extensions.Options;
 using MoreLinq;

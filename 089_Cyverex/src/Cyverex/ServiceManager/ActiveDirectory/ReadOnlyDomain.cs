@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Utilities;
 
 namespace Cyverex.ServiceManager.ActiveDirectory
 {

@@ -11,7 +11,6 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Security;
 using Microsoft.OData.Edm;
 
 namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions

@@ -31,7 +31,6 @@ using MsGpo.Reporting.Extensions.Scripts;
 using MsGpo.Reporting.Extensions.WindowsFirewall;
 using MsGpo.Reporting.Extensions.WLanSvc;
 using File = System.IO.File;
-using AdDomain = Cyverex.ServiceManager.ActiveDirectory.Contracts.Domains.AdDomain;
 using ILookupService = Cyverex.ServiceManager.ActiveDirectory.Contracts.ILookupService;
 using IPartitionLookup = Cyverex.ServiceManager.ActiveDirectory.Contracts.IPartitionLookup;
 using IAdDomainManager = Cyverex.ServiceManager.ActiveDirectory.Contracts.IAdDomainManager;

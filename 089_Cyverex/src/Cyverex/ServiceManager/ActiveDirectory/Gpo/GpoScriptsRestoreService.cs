@@ -40,7 +40,7 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
         _runAsService = runAsService;
     }
 
-    public bool IsSupportedRestore(IEnumerable<Schema.Contracts.Models.GraphObject> gpoPolicySetting)
+    public bool IsSupportedRestore(IEnumerable<Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject> gpoPolicySetting)
     {
         // Object types are matched as "microsoft.ad." plus the class name, for example
         // "microsoft.ad.gpoScriptSetting".

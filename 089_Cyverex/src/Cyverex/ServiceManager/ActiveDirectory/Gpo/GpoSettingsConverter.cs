@@ -4,7 +4,6 @@ using Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Common;
 using System.Security.Principal;
 using System.Xml;
 using static Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils.ReflectionUtils;

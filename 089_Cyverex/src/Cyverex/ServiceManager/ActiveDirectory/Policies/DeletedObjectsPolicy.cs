@@ -29,12 +29,12 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
             if(request.EntityType == dirObjectType && request.IsAnnotationRequest() && request.Path.IsAdDeletedObjects())
             {
                 // Any other result shape is left as it is.
-                if (request.GetResponse().Result is not IEnumerable<Schema.Contracts.Models.Schema.effectiveAnnotation> annotations)
+                if (request.GetResponse().Result is not IEnumerable<Cyverex.ServiceManager.Schema.Contracts.Models.Schema.effectiveAnnotation> annotations)
                     return Task.CompletedTask;
 
                 // The quick-filter term is removed from each annotation, so deleted objects offer
                 // no quick filter.
-                annotations.ForEach(a => a.Remove(Schema.Contracts.Constants.ShortTerms.EnableQuickFilter));
+                annotations.ForEach(a => a.Remove(Cyverex.ServiceManager.Schema.Contracts.Constants.ShortTerms.EnableQuickFilter));
             }
             return Task.CompletedTask;
         }

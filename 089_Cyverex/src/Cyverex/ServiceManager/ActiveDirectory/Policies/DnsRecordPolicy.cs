@@ -69,7 +69,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                     // no longer have records show up as unset.
                     if (request.QueryOptions.IsDelta) //Unset attributes only on delta requests
                     {
-                        foreach (var recordType in Enum.GetNames<Schema.Contracts.Models.dnsRecordType>())
+                        foreach (var recordType in Enum.GetNames<Cyverex.ServiceManager.Schema.Contracts.Models.dnsRecordType>())
                         {
                             item.Set("va_dnsRecord" + recordType, null, true);
                         }

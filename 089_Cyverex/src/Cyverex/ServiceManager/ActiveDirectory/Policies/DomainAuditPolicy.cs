@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Extensions;
-using Cyverex.ServiceManager.Audit.Contracts.ActiveDirectory;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;

@@ -12,7 +12,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Schema.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Annotations;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;

@@ -19,7 +19,6 @@ using log4net;
 using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Configuration.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Graph;
 using Microsoft.Extensions.Primitives;
 using Cyverex.ServiceManager.Resources;
 

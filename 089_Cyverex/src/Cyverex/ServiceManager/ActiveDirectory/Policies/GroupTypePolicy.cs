@@ -42,10 +42,10 @@ internal sealed class GroupTypePolicy : Policy.Contracts.Policy
             {
                 // Only the sign bit carries the category, so the result is either 0 or
                 // int.MinValue; e.g. 0x80000002 gives int.MinValue here and 2 as the scope.
-                obj.Set("va_groupCategory", (Schema.Contracts.Models.ActiveDirectory.groupCategory)((int)groupType & int.MinValue), false);
+                obj.Set("va_groupCategory", (Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.groupCategory)((int)groupType & int.MinValue), false);
                 // The low byte holds the scope bits, so high flags such as the category bit never
                 // leak into the scope value.
-                obj.Set("va_groupScope", (Schema.Contracts.Models.ActiveDirectory.groupScope)((int)groupType & 0xFF), false);
+                obj.Set("va_groupScope", (Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.groupScope)((int)groupType & 0xFF), false);
             }
         }
         return Task.CompletedTask;

@@ -5,11 +5,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using System.Threading.Tasks;
     using Microsoft.OData.Edm;
     using Provider.Contracts.Requests;
-    using Schema.Contracts;
+    using Cyverex.ServiceManager.Schema.Contracts;
     using Cyverex.ServiceManager.Schema.Contracts.Models;
     using Cyverex.ServiceManager.ActiveDirectory.Contracts;
     using Cyverex.ServiceManager.ActiveDirectory.Extensions;
-    using static Schema.Contracts.Constants;
+    using static Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Provider.Contracts.Extensions;
     using MoreLinq.Extensions;
     using Cyverex.ServiceManager.Common.Contracts;

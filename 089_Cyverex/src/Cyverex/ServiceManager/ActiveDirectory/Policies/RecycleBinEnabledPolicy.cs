@@ -4,8 +4,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using System.Threading.Tasks;
     using Microsoft.OData.Edm;
     using Provider.Contracts.Requests;
-    using Schema.Contracts;
-    using static Schema.Contracts.Constants;
+    using Cyverex.ServiceManager.Schema.Contracts;
+    using static Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Provider.Contracts.Extensions;
     using Cyverex.ServiceManager.ActiveDirectory.Contracts;
     using Cyverex.ServiceManager.Policy.Contracts;

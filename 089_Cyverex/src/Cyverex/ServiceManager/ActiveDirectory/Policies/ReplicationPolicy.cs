@@ -9,7 +9,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using Cyverex.ServiceManager.Policy.Contracts;
     using Cyverex.ServiceManager.Provider.Contracts.Requests;
     using Cyverex.ServiceManager.Schema.Contracts;
-    using Schema.Contracts.Models.ActiveDirectory;
+    using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 
     /// <summary>
     /// Handles the replicate action itself and returns the per-target results.

@@ -8,17 +8,12 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Constants;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Entities;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Edm.Contracts;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Entities.LdapSecurityDescriptor;
-using Cyverex.ServiceManager.ActiveDirectory.Extensions.Securtity;
-using AccessControlEntry = Cyverex.ServiceManager.ActiveDirectory.Internal.AccessControl.AccessControlEntry;
 using Microsoft.Extensions.Primitives;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 

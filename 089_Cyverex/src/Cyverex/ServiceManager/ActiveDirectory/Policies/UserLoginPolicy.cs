@@ -8,14 +8,11 @@ using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Entities;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Edm.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Extensions.Securtity;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Policies
 {

@@ -12,7 +12,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Providers
     using Ldap;
     using Provider.Contracts.Query;
     using Provider.Contracts.SearchResults;
-    using Schema.Contracts.Models;
+    using Cyverex.ServiceManager.Schema.Contracts.Models;
 
     /// <summary>
     /// Lazily fetches one LDAP page at a time, or one DirSync batch for delta queries, and exposes

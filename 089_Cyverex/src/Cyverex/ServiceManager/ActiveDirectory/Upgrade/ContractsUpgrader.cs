@@ -8,11 +8,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Upgrade
     using Operations;
     using Provider.Contracts;
     using Provider.Contracts.Query;
-    using Schema.Contracts.Models;
+    using Cyverex.ServiceManager.Schema.Contracts.Models;
     using Service.Contracts;
     using Storage.Contracts;
     using Utils;
-    using static Schema.Contracts.Extensions.GraphExtension;
+    using static Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
 
     /// <summary>
     /// Brings stored domain records up to the current schema, both on version upgrade and after

@@ -1,8 +1,5 @@
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.Settings;
-using Cyverex.ServiceManager.ActiveDirectory.Gpo.Exceptions;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
-using Cyverex.ServiceManager.Schema.Contracts.Common;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 using Ensure.That;
 using MoreLinq;

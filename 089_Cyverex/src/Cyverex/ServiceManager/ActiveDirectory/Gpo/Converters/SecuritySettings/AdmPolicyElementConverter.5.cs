@@ -1,18 +1,13 @@
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Gpo.Models.GptTmpl;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
-using Cyverex.ServiceManager.Policy.Contracts.Enums;
-using Cyverex.ServiceManager.Policy.Contracts.Models.PolicyDefinition;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
-using Cyverex.ServiceManager.Schema.Contracts.Models.ADMX;
 using ensure = Ensure.That.Ensure;
 using StringBuilder = System.Text.StringBuilder;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Cyverex.ServiceManager.ActiveDirectory.Gpo.Models.AdmPolicyElementTree;
 using System.Linq;
 using System.Reflection;
 

@@ -31,7 +31,7 @@ internal class CertificateSettingsTrustedPublishersConverter : GpoSettingConvert
 
         gpoCertificateSettingsTrustedPublishers rst = new gpoCertificateSettingsTrustedPublishers()
         {
-            trustedPublishersManager = (Schema.Contracts.Models.ActiveDirectory.Gpo.trustedPublishersManager)trustedPublishersManager,
+            trustedPublishersManager = (Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.trustedPublishersManager)trustedPublishersManager,
             verifyCertNotRevoked = ConvertToPolicyState(verifyCertNotRevoked),
             verifyCertHasValidTimestamp = ConvertToPolicyState(verifyCertHasValidTimestamp),
             registrySettings = registrySettings.ToArray(),

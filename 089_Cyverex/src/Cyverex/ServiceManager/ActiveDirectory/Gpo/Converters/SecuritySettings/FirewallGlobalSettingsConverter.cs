@@ -5,7 +5,6 @@ using System.Linq;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 {
-	using Cyverex.ServiceManager.Common.Contracts.Constants;
 	using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 	/// <summary>

@@ -62,7 +62,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
             // becomes "any" further down.
             if (@do == null || !Enum.TryParse<firewallProfile>(@do.ToString(), out var rst))
             {
-                return Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.all;
+                return Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.all;
             }
 
             return rst;
@@ -86,7 +86,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
 
         if (firewallProfile == null || !firewallProfile.Any())
         {
-            firewallProfile = new firewallProfile[] { Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.any };
+            firewallProfile = new firewallProfile[] { Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.any };
         }
 
         var svcName = Get<string>(input, "Svc") ?? AllProgramAndServices;

@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
-using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.Preferences;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 {

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Exceptions;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Security;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 {

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.Preferences;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
