@@ -20,6 +20,8 @@ using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Threading.Tasks;
+using SearchRequest = System.DirectoryServices.Protocols.SearchRequest;
+using SearchResponse = System.DirectoryServices.Protocols.SearchResponse;
 using GraphExtension = Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
 using IdExtension = Cyverex.ServiceManager.Schema.Contracts.Extensions.IdExtension;
 

@@ -21,6 +21,8 @@ using JetBrains.Annotations;
 using log4net;
 
 using Microsoft.Extensions.Options;
+using SearchRequest = System.DirectoryServices.Protocols.SearchRequest;
+using SearchResponse = System.DirectoryServices.Protocols.SearchResponse;
 
 namespace Cyverex.ServiceManager.ActiveDirectory;
 

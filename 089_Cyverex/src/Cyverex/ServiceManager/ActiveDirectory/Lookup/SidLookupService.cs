@@ -15,6 +15,8 @@ using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Threading.Tasks;
+using SearchRequest = System.DirectoryServices.Protocols.SearchRequest;
+using SearchResponse = System.DirectoryServices.Protocols.SearchResponse;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Lookup
 {

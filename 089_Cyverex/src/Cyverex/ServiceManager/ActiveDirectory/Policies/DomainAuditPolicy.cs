@@ -18,6 +18,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using Microsoft.Extensions.Primitives;
 using Microsoft.OData.Edm;
+using ModifyRequest = Cyverex.ServiceManager.Provider.Contracts.Requests.ModifyRequest;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Policies;
 

@@ -15,6 +15,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using Microsoft.OData.Edm;
+using SearchRequest = System.DirectoryServices.Protocols.SearchRequest;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Policies
 {

@@ -20,6 +20,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using static Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Policy.Contracts;
+using RequestExtension = Cyverex.ServiceManager.ActiveDirectory.Extensions.RequestExtension;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Policies
 {

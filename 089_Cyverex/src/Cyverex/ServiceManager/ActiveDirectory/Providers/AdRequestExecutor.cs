@@ -17,6 +17,10 @@ using Cyverex.ServiceManager.ActiveDirectory.Ldap;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.ActiveDirectory.Utils;
+using SearchRequest = System.DirectoryServices.Protocols.SearchRequest;
+using SearchResponse = System.DirectoryServices.Protocols.SearchResponse;
+using ModifyRequest = System.DirectoryServices.Protocols.ModifyRequest;
+using DeleteRequest = System.DirectoryServices.Protocols.DeleteRequest;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Providers;
 

@@ -4,7 +4,7 @@ using System.Text;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
-using static Cyverex.ServiceManager.ActiveDirectory.Providers.Dns;
+using Cyverex.ServiceManager.ActiveDirectory.Providers.Dns;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Providers;
 
