@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                 name = attributes.name,
                 value = properties.path,
                 targetPath = properties.path,
-                attributes = this.ConvertPrefFileAttributes(properties),
+                attributes = ConvertPrefFileAttributes(properties),
             };
             return data;
         }

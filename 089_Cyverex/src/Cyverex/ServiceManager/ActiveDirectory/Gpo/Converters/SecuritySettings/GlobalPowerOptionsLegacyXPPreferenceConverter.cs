@@ -33,11 +33,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                              {
                                  name = attributes.name,
                                  promptPasswordWhenComputerResumes
-                                     = this.ConvertPrefSwitch(prefs, "promptPassword"),
-                                 hibernation = this.ConvertPrefSwitch(prefs, "enableHibernation"),
-                                 lidCloseAction = this.Get<preferencePowerAction>(prefs, "closeLid"),
-                                 powerButtonAction = this.Get<preferencePowerAction>(prefs, "pressPowerBtn"),
-                                 sleepButtonAction = this.Get<preferencePowerAction>(prefs, "pressSleepBtn")
+                                     = ConvertPrefSwitch(prefs, "promptPassword"),
+                                 hibernation = ConvertPrefSwitch(prefs, "enableHibernation"),
+                                 lidCloseAction = Get<preferencePowerAction>(prefs, "closeLid"),
+                                 powerButtonAction = Get<preferencePowerAction>(prefs, "pressPowerBtn"),
+                                 sleepButtonAction = Get<preferencePowerAction>(prefs, "pressSleepBtn")
                              };
 
             return result;

@@ -50,14 +50,14 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             // Share settings are read from the properties node's attributes, while the fallback
             // name comes from the item-level attributes passed separately.
             var properties = actualProperties.Attributes;
-            var path = this.Get<string>(properties, "path");
-            var policyName = this.Get<string>(properties, "name");
+            var path = Get<string>(properties, "path");
+            var policyName = Get<string>(properties, "name");
 
             // An empty share name falls back to the preference item's own name, so the model gets
             // a name whenever either source has one; if both are empty, the empty value is kept.
             if (string.IsNullOrEmpty(policyName))
             {
-                policyName = this.Get<string>(attributes, "name");
+                policyName = Get<string>(attributes, "name");
             }
 
             var preference = new gpoSharePreference
@@ -65,10 +65,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                 name = policyName,
                 targetPath = path,
                 comment = properties.comment,
-                userLimit = this.Get<string>(properties, "userLimit"),
-                allowNumberOfusers = this.Get<string>(properties, "limitUsers"),
-                accessBasedEnumeration = this.Get<preferenceState>(properties, "abe"),
-                actionModifiers = this.ConvertPrefNetShareFlags(properties)
+                userLimit = Get<string>(properties, "userLimit"),
+                allowNumberOfusers = Get<string>(properties, "limitUsers"),
+                accessBasedEnumeration = Get<preferenceState>(properties, "abe"),
+                actionModifiers = ConvertPrefNetShareFlags(properties)
             };
 
             return preference;

@@ -27,7 +27,7 @@ class PowerSchemeLegacyXPPreferenceConverter
         var result = new gpoPowerSchemeLegacyXP
         {
             name = (string)attributes.name,
-            @default = this.ConvertPrefYesNo(properties, "default"),
+            @default = ConvertPrefYesNo(properties, "default"),
             turnOffMonitorAC = Get<int?>(properties, "monitorAc"),
             turnOffMonitorDC = Get<int?>(properties, "monitorDc"),
             turnOffHardDisksAC = Get<int?>(properties, "hardDiskAc"),
