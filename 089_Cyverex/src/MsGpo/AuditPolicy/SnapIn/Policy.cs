@@ -93,6 +93,24 @@ namespace MsGpo.AuditPolicy.SnapIn
             }
         }
 
+        /// <summary>
+        /// The display name of the subcategory with the given GUID, or null when the model holds
+        /// no such subcategory.
+        /// </summary>
+        public string LookupCategoryDisplayName(Guid subcategoryGuid)
+        {
+            foreach (var category in systemPolicyNode)
+            {
+                var subcategory = category.SubCategories.Find(s => s.SubCategoryGuid == subcategoryGuid);
+                if (subcategory != null)
+                {
+                    return subcategory.DisplayName;
+                }
+            }
+
+            return null;
+        }
+
         private static List<string> SplitCsvLine(string line)
         {
             var columns = new List<string>();

@@ -25,7 +25,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Contracts
         /// <summary>
         /// Connects a domain with explicit credentials rather than stored ones.
         /// </summary>
-        Task<AdDomain> ConnectDomainAsync(string dnsName, string user, string password, string distinguishedName);
+        Task<AdDomain> ConnectDomainAsync(string dnsName, string user, string password, string distinguishedName = null);
 
         Task ResetConnectionAsync(string domainId);
 

@@ -73,7 +73,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
 
             // The hash set dedupes by KeyComparer, so two settings with the same key collapse into
             // one removal.
-            var result = removedSettings.ToHashSet(keyComparer);
+            var result = removedSettings.ToHashSet<gpoRegistrySetting>(keyComparer);
 
             // Entries present in the live domain copy but absent from the backup are removed as
             // well; an updated item with no live match adds nothing.
@@ -84,7 +84,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
                 {
                     var updated = item.Get(RegistrySettings, (gpoRegistrySetting[]?)null);
                     var canReverted = updatedDomainEntry.Get(RegistrySettings, (gpoRegistrySetting[]?)null)
-                        .Except(updated, keyComparer);
+                        .Except<gpoRegistrySetting>(updated, keyComparer);
 
                     foreach (var entry in canReverted)
                     {
@@ -132,7 +132,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
             // Updated and created settings are merged and deduped by key before wk turns them into
             // splattable hashtables.
             var toSet = added.Union(addedRegistrySettings).Union(addedCreatedSettings)
-                .ToHashSet(new KeyComparer()).Select(wk).ToArray();
+                .ToHashSet<gpoRegistrySetting>(new KeyComparer()).Select(wk).ToArray();
 
             if (toSet.Any())
             {

@@ -21,9 +21,9 @@ internal abstract class KeyValueSectionHandlerBase : ISectionHandler
         {
             switch (state)
             {
-                case policyState.enabled:
+                case policyState.Enabled:
                     return 1;
-                case policyState.disabled:
+                case policyState.Disabled:
                     return 0;
             }
         }

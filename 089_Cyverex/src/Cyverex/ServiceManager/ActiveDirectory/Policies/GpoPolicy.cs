@@ -14,7 +14,7 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
-using Cyverex.ServiceManager.Provider.Contracts.Filter;
+using static Cyverex.ServiceManager.Provider.Contracts.Filter;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;

@@ -55,7 +55,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                             var parentEntry = await lookupService.LookupDnAsync(parentPath, domain, new[] { "objectGuid" });
                             if (parentEntry != null)
                             {
-                                string guid = parentEntry.Attributes.GetGuidValue("objectGuid");
+                                var guid = parentEntry.Attributes.GetGuidValue("objectGuid");
                                 entity.Set("parentGUID", guid);
                             }
                             else

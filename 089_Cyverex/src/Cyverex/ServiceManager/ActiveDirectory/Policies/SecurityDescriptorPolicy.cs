@@ -132,10 +132,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
             // DACL | OWNER, and the server then writes just those two parts of the descriptor.
             SecurityDescriptorFlags sdFlags = 0;
 
-            if (dacl != null) sdFlags |= SecurityDescriptorFlags.DACL_SECURITY_INFORMATION;
-            if (sacl != null) sdFlags |= SecurityDescriptorFlags.SACL_SECURITY_INFORMATION;
-            if (owner != null) sdFlags |= SecurityDescriptorFlags.OWNER_SECURITY_INFORMATION;
-            if (group != null) sdFlags |= SecurityDescriptorFlags.GROUP_SECURITY_INFORMATION;
+            if (dacl != null) sdFlags |= SecurityDescriptorFlags.Dacl;
+            if (sacl != null) sdFlags |= SecurityDescriptorFlags.Sacl;
+            if (owner != null) sdFlags |= SecurityDescriptorFlags.Owner;
+            if (group != null) sdFlags |= SecurityDescriptorFlags.Group;
 
 
             var args = new Dictionary<string, StringValues>()

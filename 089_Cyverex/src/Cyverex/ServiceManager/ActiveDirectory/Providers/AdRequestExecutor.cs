@@ -48,8 +48,8 @@ internal sealed class AdRequestExecutor
         IPropertyConverter propertyConverter,
         ILookupService lookup,
         AdSchema adSchema,
-        bool showDeleted,
-        bool showRecycled)
+        bool showDeleted = false,
+        bool showRecycled = false)
     {
         this.logger = logger;
         this.propertyConverter = propertyConverter;

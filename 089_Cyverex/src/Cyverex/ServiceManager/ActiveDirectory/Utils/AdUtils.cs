@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Utils
         /// </summary>
         /// <param name="distinguishedName"></param>
         /// <returns></returns>
-        static internal string GetParentDN(string distinguishedName)
+        static internal string GetParentDN(this string distinguishedName)
         {
             if (string.IsNullOrEmpty(distinguishedName))
             {

@@ -242,8 +242,8 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
         return value is null
             ? null
             : value.Value
-                ? policyState.ENABLED
-                : policyState.DISABLED;
+                ? policyState.Enabled
+                : policyState.Disabled;
     }
 
     public static policyState? ConvertToSwitch(object value)
@@ -257,8 +257,8 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
         bool boolVal)
     {
         return boolVal
-            ? policyState.ENABLED
-            : policyState.DISABLED;
+            ? policyState.Enabled
+            : policyState.Disabled;
     }
 
     public long? GetRegUInt32Setting(

@@ -7,6 +7,8 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 
+using Policy = MsGpo.AuditPolicy.SnapIn.Policy;
+
 /// <summary>
 /// Converts an advanced audit subcategory setting. When its GUID can be resolved, the subcategory's
 /// display name is appended to the path.

@@ -78,8 +78,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
         /// </summary>
         protected override string GetXmlTag(object value) => value.GetType().Name switch
         {
-            nameof(ScheduledTasksGPOSetting) => "Task",
-            nameof(ImmediateTaskGPOSetting) => "ImmediateTask",
+            "ScheduledTasksGPOSetting" => "Task",
+            "ImmediateTaskGPOSetting" => "ImmediateTask",
             _ => value.GetType().Name,
         };
 

@@ -1,4 +1,6 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Dynamic;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
@@ -51,4 +53,14 @@ partial class WLanPolicyConverter
 
         return filterInfo;
     } // end ConvertFilterInfo;
+
+    /// <summary>
+    /// Lists the networks of an allow or deny list as "name  (Type: type)" entries, in the same
+    /// form as GetString.
+    /// </summary>
+    private static string ConvertNetworks(dynamic networks)
+    {
+        return string.Join("; ", ((IEnumerable)networks).OfType<dynamic>()
+            .Select(i => string.Format("{0}  (Type: {1})", i.NetworkName, i.NetworkType)));
+    } // end ConvertNetworks;
 } // end class

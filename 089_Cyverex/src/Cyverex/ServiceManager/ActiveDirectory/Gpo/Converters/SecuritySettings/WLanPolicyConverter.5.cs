@@ -42,7 +42,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             else
             {
                 // Any unrecognised text falls back to disabled rather than raising an error.
-                return policyState.disabled;
+                return policyState.Disabled;
             }
         }
 

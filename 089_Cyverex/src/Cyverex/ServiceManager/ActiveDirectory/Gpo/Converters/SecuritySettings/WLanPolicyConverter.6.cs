@@ -3,7 +3,6 @@ using System.Dynamic;
 using SimpleImpersonation;
 
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using static Cyverex.ServiceManager.ActiveDirectory.Gpo.Helpers.TranslationHelper;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 
