@@ -8,17 +8,12 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Constants;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Entities;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Edm.Contracts;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Entities.LdapSecurityDescriptor;
-using Cyverex.ServiceManager.ActiveDirectory.Extensions.Securtity;
-using AccessControlEntry = Cyverex.ServiceManager.ActiveDirectory.Internal.AccessControl.AccessControlEntry;
 using Microsoft.Extensions.Primitives;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 
@@ -137,10 +132,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
             // DACL | OWNER, and the server then writes just those two parts of the descriptor.
             SecurityDescriptorFlags sdFlags = 0;
 
-            if (dacl != null) sdFlags |= SecurityDescriptorFlags.DACL_SECURITY_INFORMATION;
-            if (sacl != null) sdFlags |= SecurityDescriptorFlags.SACL_SECURITY_INFORMATION;
-            if (owner != null) sdFlags |= SecurityDescriptorFlags.OWNER_SECURITY_INFORMATION;
-            if (group != null) sdFlags |= SecurityDescriptorFlags.GROUP_SECURITY_INFORMATION;
+            if (dacl != null) sdFlags |= SecurityDescriptorFlags.Dacl;
+            if (sacl != null) sdFlags |= SecurityDescriptorFlags.Sacl;
+            if (owner != null) sdFlags |= SecurityDescriptorFlags.Owner;
+            if (group != null) sdFlags |= SecurityDescriptorFlags.Group;
 
 
             var args = new Dictionary<string, StringValues>()
