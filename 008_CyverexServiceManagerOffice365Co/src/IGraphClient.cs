@@ -31,8 +31,7 @@ public interface IGraphClient
 		IEnumerable<QueryOption> options,
 		IDictionary<string, StringValues> headers = null,
 		CancellationToken token = default
-	)
-		where T : GraphObject;
+	);
 
 	/// <summary>
 	/// Relative-path read that returns a collection wrapped in a search response.
@@ -42,8 +41,7 @@ public interface IGraphClient
 		IEnumerable<QueryOption> options,
 		IDictionary<string, StringValues> headers = null,
 		CancellationToken token = default
-	)
-		where T : GraphObject;
+	);
 
 	/// <summary>
 	/// Takes a full URL instead of a relative path, so a URL already returned by the service can be
@@ -53,8 +51,7 @@ public interface IGraphClient
 		string absolutePath,
 		IDictionary<string, StringValues> headers = null,
 		CancellationToken token = default
-	)
-		where T : GraphObject;
+	);
 
 	Task PostAsync(
 		string path,
@@ -73,8 +70,7 @@ public interface IGraphClient
 		bool multiValuedTarget,
 		IDictionary<string, StringValues> headers = null,
 		CancellationToken token = default
-	)
-		where T : GraphObject;
+	);
 
 	/// <summary>
 	/// Untyped overload: the result is read by the given model type and then passed through
@@ -169,7 +165,7 @@ public interface IGraphClient
 	/// <summary>
 	/// Sends several requests in one batch call.
 	/// </summary>
-	Task<GraphBatchResponse> BatchRequestAsync(
+	Task<MsGraphBatchResponse> BatchRequestAsync(
 		MsGraphBatchRequest batchRequest,
 		IDictionary<string, StringValues> headers = null,
 		CancellationToken token = default

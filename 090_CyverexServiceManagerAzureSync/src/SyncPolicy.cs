@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.AzureSync;
 /// and job attributes after a get, and runs azureDeltaSync for domains, Connect servers and cloud
 /// sync configurations.
 /// </summary>
-internal sealed class SyncPolicy : Policy
+internal sealed class SyncPolicy : Policy.Contracts.Policy
 {
 	private readonly IAzureSyncRunner azureSyncRunner;
 	private readonly IAzureCloudSyncService cloudSyncService;

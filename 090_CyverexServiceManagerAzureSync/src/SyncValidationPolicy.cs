@@ -17,7 +17,7 @@ namespace Cyverex.ServiceManager.AzureSync;
 /// <summary>
 /// Checks that a Connect server's credentials reach its host before an update is stored.
 /// </summary>
-internal sealed class SyncValidationPolicy : Policy
+internal sealed class SyncValidationPolicy : Policy.Contracts.Policy
 {
 	private readonly IAzureConnectShell azureSync;
 	private readonly IEdmEntityType azureConnectSeverType;

@@ -120,7 +120,7 @@ namespace Cyverex.ServiceManager.Office365
             };
         }
 
-        private async Task<BatchResult> BuildResponseAsync(IGraphClient client, BatchRequest request, GraphBatchResponse nativeResponse, bool retry)
+        private async Task<BatchResult> BuildResponseAsync(IGraphClient client, BatchRequest request, MsGraphBatchResponse nativeResponse, bool retry)
         {
             BatchResult result = new()
             {

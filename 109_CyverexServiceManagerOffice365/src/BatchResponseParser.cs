@@ -24,7 +24,7 @@ namespace Cyverex.ServiceManager.Office365
             _logger = logger;
         }
 
-        public async Task<GraphBatchResponse> ParseAsync(HttpResponseMessage response)
+        public async Task<MsGraphBatchResponse> ParseAsync(HttpResponseMessage response)
         {
             // Graph may answer a batch either as JSON or as multipart/mixed, depending on the
             // endpoint.
@@ -41,17 +41,17 @@ namespace Cyverex.ServiceManager.Office365
             }
         }
 
-        public async Task<GraphBatchResponse> ParseJsonContentAsync(HttpContent responseContent)
+        public async Task<MsGraphBatchResponse> ParseJsonContentAsync(HttpContent responseContent)
         {
             var json = await responseContent.ReadAsStringAsync();
-            return JsonConvert.DeserializeObject<GraphBatchResponse>(json);
+            return JsonConvert.DeserializeObject<MsGraphBatchResponse>(json);
         }
 
         /// <summary>
         /// Each part holds an embedded HTTP response: a status line, headers up to a blank line,
         /// then the body.
         /// </summary>
-        public async Task<GraphBatchResponse> ParseMultipartContentAsync(HttpContent responseContent)
+        public async Task<MsGraphBatchResponse> ParseMultipartContentAsync(HttpContent responseContent)
         {
             var boundary = responseContent.Headers.ContentType.Parameters.FirstOrDefault(x => x.Name == "boundary");
             if (boundary == null)
@@ -109,7 +109,7 @@ namespace Cyverex.ServiceManager.Office365
                 responses.Add(response);
             }
 
-            return new GraphBatchResponse()
+            return new MsGraphBatchResponse()
             {
                 Responses = responses
             };

@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Office365
             }
         }
 
-        public async Task<GraphBatchResponse> BatchRequestAsync(MsGraphBatchRequest batchRequest,
+        public async Task<MsGraphBatchResponse> BatchRequestAsync(MsGraphBatchRequest batchRequest,
             IDictionary<string, StringValues>? headers = default, CancellationToken token = default)
         {
             // Batch requests go to the "$batch" segment under BaseUrl, and each sub-response

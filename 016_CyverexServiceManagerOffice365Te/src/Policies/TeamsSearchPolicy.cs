@@ -23,7 +23,7 @@ using Cyverex.ServiceManager.Office365.Contracts;
 
 namespace Cyverex.ServiceManager.Office365.Teams.Policies
 {
-    internal sealed class TeamsSearchPolicy : Policy
+    internal sealed class TeamsSearchPolicy : Policy.Contracts.Policy
     {
         private const int batchSize = 20;
 

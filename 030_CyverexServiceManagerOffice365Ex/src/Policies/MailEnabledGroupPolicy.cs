@@ -24,7 +24,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Policies
     /// Routes mail-enabled distribution group changes to the mail service, and patches mail
     /// addresses on unified groups once the directory has created them.
     /// </summary>
-    public sealed class MailEnabledGroupPolicy: Policy
+    public sealed class MailEnabledGroupPolicy: Policy.Contracts.Policy
     {
         #region Fields
 

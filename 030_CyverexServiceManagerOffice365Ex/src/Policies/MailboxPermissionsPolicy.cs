@@ -29,7 +29,7 @@ using Cyverex.ServiceManager.Resources;
 
 namespace Cyverex.ServiceManager.Office365.Exchange.Policies;
 
-public sealed class MailboxPermissionsPolicy : Policy
+public sealed class MailboxPermissionsPolicy : Policy.Contracts.Policy
 {
     private readonly IEdmEntityType mailboxType;
     private readonly IMailboxService mailboxService;

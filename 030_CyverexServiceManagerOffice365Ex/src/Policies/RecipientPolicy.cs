@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Policies
     /// Merges recipient properties into top-level mailbox reads and sends user-writable fields on
     /// mailbox updates to the user object.
     /// </summary>
-    public sealed class RecipientPolicy: Policy
+    public sealed class RecipientPolicy: Policy.Contracts.Policy
     {
         #region Fields
 

@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Office365.Policies;
 /// Post policy that adds readable SKU and service plan names to users and groups, and fills the
 /// derived license and app attributes.
 /// </summary>
-internal class OfficeLicenseSkuDisplayNamePolicy : Policy
+internal class OfficeLicenseSkuDisplayNamePolicy : Policy.Contracts.Policy
 {
     private readonly ILog _logger;
     private readonly IOfficeLicenseService _officeLicenseService;

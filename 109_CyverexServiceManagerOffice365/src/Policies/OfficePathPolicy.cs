@@ -16,7 +16,7 @@ using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Office365.Policies;
 
-internal sealed partial class OfficePathPolicy : Policy, ISchemaCache
+internal sealed partial class OfficePathPolicy : Policy.Contracts.Policy, ISchemaCache
 {
     private readonly IEdmEntityType tenantType;
     private readonly IEdmEntityType appRoleAssignmentType;

@@ -5,7 +5,7 @@ using Microsoft.OData.UriParser;
 
 namespace Cyverex.ServiceManager.Office365.Contracts.Extensions;
 
-public static class MsGraphPathExtension
+public static partial class MsGraphPathExtension
 {
     public static ODataPath GetNativeGraphPath(
         this IEnumerable<ODataPathSegment> segments)
