@@ -12,6 +12,9 @@ namespace Cyverex.Graph.Client.OData.Schema
         Nullable = 1,
         Collection = 2,
         Unicode = 4,
-        Flags = 8
+        Flags = 8,
+        Navigation = 16,
+        UnicodeString = Unicode,
+        EnumFlags = Flags
     }
 }
