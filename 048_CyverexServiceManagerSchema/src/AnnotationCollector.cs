@@ -15,7 +15,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
-using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants.Constants;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using log4net;
 using Ensure.That;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
@@ -58,7 +58,7 @@ public class AnnotationCollector : IAnnotationCollector
         this.fileSystemService = fileSystemService;
     }
 
-    public Schema.Contracts.CollectedAnnotation AddAnnotation(IEdmVocabularyAnnotation annotation, string source, int priority)
+    public Contracts.CollectedAnnotation AddAnnotation(IEdmVocabularyAnnotation annotation, string source, int priority)
     {
         var collected = CreateAnnotation(annotation, source, priority);
 

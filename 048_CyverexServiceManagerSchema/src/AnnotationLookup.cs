@@ -9,7 +9,7 @@ using Microsoft.OData.Edm;
 using SystemTask = System.Threading.Tasks.Task;
 
 namespace Cyverex.ServiceManager.Schema {
-    using static Constants;
+    using Contracts.Constants;
 
     /// <summary>
     /// Caches schema annotation lookups per object type and property, so each annotation is asked

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Schema
 {
@@ -112,6 +113,10 @@ namespace Cyverex.ServiceManager.Schema
         /// Lazy: nothing is processed until the result is enumerated, and each enumeration
         /// processes again.
         /// </summary>
+        public Task<GraphObject> ApplyAsync(GraphObject input) => Task.FromResult(Apply(input));
+
+        public Task<IEnumerable<GraphObject>> ApplyAsync(IEnumerable<GraphObject> input) => Task.FromResult(Apply(input));
+
         public IEnumerable<GraphObject> Apply(IEnumerable<GraphObject> input)
         {
             foreach (var i in input)

@@ -28,24 +28,24 @@ namespace Cyverex.ServiceManager.Schema
 			this.requestService = requestService;
 		}
 
-		public async Task<Schema.Contracts.Models.Schema.structuredType> GetTypeAsync(string fullName)
+		public async Task<Contracts.Models.Schema.structuredType> GetTypeAsync(string fullName)
 		{
 			// Single quotes are doubled to escape them inside the OData string literal, e.g.
 			// O'Neil becomes O''Neil.
-			return await requestService.SearchFirstAsync<Schema.Contracts.Models.Schema.structuredType>(GraphPath.Types,
+			return await requestService.SearchFirstAsync<Contracts.Models.Schema.structuredType>(GraphPath.Types,
 				queryOptions: new List<QueryOption> { new FilterOption($"fullName eq '{fullName?.Replace("'", "''")}'") },
 				flow: ExecutionFlow.RawDatabase);
 		}
 
-		public async Task<Schema.Contracts.Models.Schema.structuredType> CreateTypeAsync(
-			Schema.Contracts.Models.Schema.structuredType type)
+		public async Task<Contracts.Models.Schema.structuredType> CreateTypeAsync(
+			Contracts.Models.Schema.structuredType type)
 		{
 			var result = await requestService.CreateAsync(GraphPath.Types, type, flow: ExecutionFlow.RawDatabase);
 			logger.Info($"Created entity type {result.fullName}");
 			return result;
 		}
 
-		public async Task UpdateTypeAsync(Schema.Contracts.Models.Schema.structuredType type, string id)
+		public async Task UpdateTypeAsync(Contracts.Models.Schema.structuredType type, string id)
 		{
 			await requestService.UpdateAsync(GraphPath.Build(new[] { GraphPath.Types, id }), type, flow: ExecutionFlow.RawDatabase);
 			logger.Info($"Updated entity type {type.fullName}");

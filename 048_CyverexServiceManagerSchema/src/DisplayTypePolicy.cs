@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Schema
 	/// Post-processor that fills "displayType" and "nestedDisplayType" on created, read and updated
 	/// records from the display type lookup.
 	/// </summary>
-	internal sealed class DisplayTypePolicy : Policy
+	internal sealed class DisplayTypePolicy : Policy.Contracts.Policy
 	{
 		private readonly ISchema schema;
 		private readonly IDisplayTypes displayTypes;

@@ -23,7 +23,7 @@ namespace Cyverex.ServiceManager.Schema
 	/// Answers the annotation actions itself and adds effective annotations to reads of schema
 	/// types, properties, navigations and operations.
 	/// </summary>
-	internal sealed class EffectiveAnnotationsPolicy : Policy
+	internal sealed class EffectiveAnnotationsPolicy : Policy.Contracts.Policy
 	{
 		private readonly ISchema schema;
 		private readonly IEdmEntityType structuredTypeType;

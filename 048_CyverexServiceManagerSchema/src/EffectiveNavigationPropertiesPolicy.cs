@@ -15,7 +15,7 @@ namespace Cyverex.ServiceManager.Schema
 	/// Handles the "effectiveNavigationProperties" action and returns the navigation annotations
 	/// ordered by navigation order.
 	/// </summary>
-	internal sealed class EffectiveNavigationPropertiesPolicy : Policy
+	internal sealed class EffectiveNavigationPropertiesPolicy : Policy.Contracts.Policy
 	{
 		private readonly ISchema schema;
 		private readonly IEffectiveAnnotationService annotationService;

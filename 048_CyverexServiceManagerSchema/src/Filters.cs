@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Schema.Contracts;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Schema
 {
@@ -9,6 +10,8 @@ namespace Cyverex.ServiceManager.Schema
     /// </summary>
     public class NegativeBoolFilter : IGraphFilter
     {
+        public Task<bool> PredicateAsync(Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject input, object parameter) => Task.FromResult(Predicate(input, parameter, string.Empty));
+
         public bool Predicate(Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject input, object parameter, string key)
         {
             // Anything other than a key/value pair holding a bool, including null, leaves the
@@ -28,6 +31,8 @@ namespace Cyverex.ServiceManager.Schema
     /// </summary>
     public class HideWhenEmptyFilter : IGraphFilter
     {
+        public Task<bool> PredicateAsync(Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject input, object parameter) => Task.FromResult(Predicate(input, parameter, string.Empty));
+
         public bool Predicate(Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject input, object parameter, string key)
         {
             if (parameter is KeyValuePair<string, object> kvp && kvp.Value is bool value)

@@ -13,7 +13,7 @@ using MoreLinq;
 
 namespace Cyverex.ServiceManager.Schema
 {
-    using Schema = Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
+    using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 
     public partial class InMemorySchemaStorage : ISchemaStorage
     {
@@ -37,17 +37,17 @@ namespace Cyverex.ServiceManager.Schema
             this.queryFactory = queryFactory;
         }
 
-        public Task<Schema.structuredType?> GetTypeAsync(string fullName)
+        public Task<structuredType?> GetTypeAsync(string fullName)
         {
             // nameof(fullName) yields the property key "fullName". The scan is linear and, with
             // duplicate full names, returns whichever match enumerates first; no match gives null.
             GraphObject? result = structuredTypes.FirstOrDefault(a => a.Value.Get<string?>(nameof(fullName)) == fullName).Value;
             // Stored elements may be plain GraphObjects (for example added through AddAsync), so a
             // failed cast falls back to converting to the derived type.
-            return Task.FromResult(result as Schema.structuredType ?? result?.ToDerivedType<Schema.structuredType>());
+            return Task.FromResult(result as structuredType ?? result?.ToDerivedType<structuredType>());
         }
 
-        public Task<Schema.structuredType?> CreateTypeAsync(Schema.structuredType type)
+        public Task<structuredType?> CreateTypeAsync(structuredType type)
         {
             // The stored key comes from the id after UpdateEntity, which may have generated one; a
             // caller holding the original object sees no id unless it uses the returned value.
@@ -57,7 +57,7 @@ namespace Cyverex.ServiceManager.Schema
             return Task.FromResult(type);
         }
 
-        public Task UpdateTypeAsync(Schema.structuredType type, string id)
+        public Task UpdateTypeAsync(structuredType type, string id)
         {
             // The id is set on the caller's object before UpdateEntity, so the passed instance is
             // changed even when a clone is stored.

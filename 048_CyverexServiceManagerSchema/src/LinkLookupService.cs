@@ -9,7 +9,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using log4net;
 using Microsoft.OData.Edm;
 
-using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Schema
 {

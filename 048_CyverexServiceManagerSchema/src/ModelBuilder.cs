@@ -34,7 +34,7 @@ namespace Cyverex.ServiceManager.Schema
 
             this.AddEntity<directoryObject>();
 
-            this.AddComplexType<Schema.Contracts.Models.Schema.annotation>();
+            this.AddComplexType<Contracts.Models.Schema.annotation>();
 
             this.AddComplexType<softLink>();
             this.AddComplexType<objectCategory>();
@@ -44,7 +44,7 @@ namespace Cyverex.ServiceManager.Schema
             // entity set.
             this.AddSingleton<schemaRoot>("schema");
             this.AddComplexType<executionError>();
-            this.AddComplexType<Schema.Contracts.Models.Schema.effectiveAnnotation>();
+            this.AddComplexType<Contracts.Models.Schema.effectiveAnnotation>();
 
             this.AddEnumType<valuePresence>();
 

@@ -9,7 +9,6 @@ using log4net;
 using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Cyverex.ServiceManager.Policy.Contracts.Attributes;
 using Cyverex.ServiceManager.Schema.Extensions;
 using t = Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
@@ -21,9 +20,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 
 namespace Cyverex.ServiceManager.Schema
 {
-	[PolicyImplementation(BuiltinPolicyId.SchemaUpdate, PolicyTrigger.PreExecute, PolicyTrigger.PreCreate,
-		 PolicyTrigger.PreModify, PolicyTrigger.PreDelete)]
-	[PolicyBatchSupport(false)]
 	internal sealed class SchemaUpdatePolicy : global::Cyverex.ServiceManager.Policy.Contracts.Policy
 	{
 		private readonly ISchema schema;

@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Extensions
 			=> item.Set(PropName.ObjectType, type, false);
 
 		public static string? GetNestedType(this GraphObject item)
-			=> item.Get<string>(PropName.NestedType);
+			=> item.Get<string>(HistoryRecordProps.NestedType);
 
 		public static string? GetDisplayType(this GraphObject item)
 					=> item.Get<string>("displayType");
@@ -167,7 +167,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Extensions
 			=> item.Get<string>(PropName.LinkType);
 
 		public static string? GetLastStateId(this GraphObject item)
-			=> item.Get<string>(PropName.LastStateId);
+			=> item.Get<string>(HistoryRecordProps.LastStateId);
 
 		public static string? GetObjectPath(this GraphObject item)
 			=> item.Get<string>(PropName.ObjectPath);
@@ -255,7 +255,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Extensions
 		/// </summary>
 		public static string[] GetModifiedProps(this GraphObject record)
 		{
-			var value = record.Get(PropName.ModifiedProperties);
+			var value = record.Get(HistoryRecordProps.ModifiedProperties);
 			return (((value as string[])
 					?? (value as IEnumerable<string>)?.ToArray())
 						?? Array.Empty<string>()

@@ -22,8 +22,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Extensions
 
         public static IEnumerable<severity> GetMessageSeverities()
         {
-            // Depends on the enum order: every value at or below message is included.
-            return Enum.GetValues<severity>().Where(a => a <= severity.message).ToHashSet();
+            // Depends on the enum order: every value at or below error is included; the risk
+            // levels sit above it.
+            return Enum.GetValues<severity>().Where(a => a <= severity.error).ToHashSet();
         }
     }
 }

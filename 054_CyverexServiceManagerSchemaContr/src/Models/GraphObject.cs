@@ -280,17 +280,17 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
         /// The caller's member name becomes the property key, so renaming a property changes the
         /// key it reads and writes.
         /// </summary>
-        protected T GetMember<T>([CallerMemberName] string name = null)
+        protected T GetMember<T>([CallerMemberName] string memberNameOrIndex = null)
         {
-            return Get(name, default(T));
+            return Get(memberNameOrIndex, default(T));
         }
 
         /// <summary>
         /// Nulls are kept, so clearing a typed property leaves the key present with a null value.
         /// </summary>
-        protected void SetMember(object value, [CallerMemberName] string name = null)
+        protected void SetMember(object member, [CallerMemberName] string memberNameOrIndex = null)
         {
-            Set(name, value, true);
+            Set(memberNameOrIndex, member, true);
         }
 
         public override string ToString()

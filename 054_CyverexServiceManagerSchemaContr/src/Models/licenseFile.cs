@@ -3,7 +3,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
     /// <summary>
     /// contains info about a license file
     /// </summary>
-    public class licenseFile : file
+    public class licenseFile : fileMediaObject
     {
         /// <summary>
         /// constructor

@@ -55,6 +55,30 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Agents
     }
 
     /// <summary>
+    /// Names of the commands sent to the forest agent; the commands take the member name through
+    /// nameof.
+    /// </summary>
+    public enum forestAgentCommandName
+    {
+        GetLocalStorageInfo,
+        ResetKrbtgtPassword,
+        ResetTrustPassword,
+        RestartAD,
+        StagedReboot,
+        StartNTDS,
+        StartReplicationService,
+        UninstallDC,
+        UnjoinDomain,
+        UpdateAgentSettings,
+        UpdateDNSDelegation,
+        UpdateDNSForwarder,
+        UpdateFSMORoles,
+        ValidateRestore,
+        WaitNTDS,
+        WindowsUpdate
+    }
+
+    /// <summary>
     /// Numbering starts at 2. An unset field holds 0, which has no named member.
     /// </summary>
     public enum functionalLevel

@@ -79,6 +79,18 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
     }
 
     /// <ignore/>
+    public enum jobType
+    {
+        backup = 0,
+        backupActiveDirectory = 1,
+        backupOffice365 = 2,
+        restore = 3,
+        restoreActiveDirectory = 4,
+        restoreOffice365 = 5,
+        SaveAndLogOff = 6
+    }
+
+    /// <ignore/>
     public enum month
     {
         /// <summary>

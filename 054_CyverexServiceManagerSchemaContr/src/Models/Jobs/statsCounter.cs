@@ -7,7 +7,7 @@ using Microsoft.OData.Edm;
 /// Abstract base for named counters. Each subclass sets objectType in its constructor to pick the
 /// value type.
 /// </summary>
-public abstract class statsCounter: Cyverex.ServiceManager.Schema.Contracts.GraphObject
+public abstract class statsCounter: Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject
 {
 // Constructors
 /// <summary>

@@ -78,9 +78,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Schema
         /// </summary>
         public complexValue()
         {
-            // The type name is written straight into the bag with voidNull false, because
+            // The type name is written straight into the bag with preserveNulls, because
             // complexValue has no objectType property to assign.
-            Set("objectType", "cyverex.graph.complexValue", voidNull: false);
+            Set("objectType", "cyverex.graph.complexValue", preserveNulls: true);
         }
     }
 
@@ -151,7 +151,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Schema
         {
             // Every concrete annotation value passes its own type name here, so the type is fixed
             // when the object is constructed.
-            Set("objectType", type, voidNull: false);
+            Set("objectType", type, preserveNulls: true);
         }
 
         /// <summary>

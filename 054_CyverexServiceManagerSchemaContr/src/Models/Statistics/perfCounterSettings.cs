@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 
 namespace Cyverex.ServiceManager.Schema.Contracts.Models.Statistics

@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
 using System.Threading;
 using System.Threading.Tasks;

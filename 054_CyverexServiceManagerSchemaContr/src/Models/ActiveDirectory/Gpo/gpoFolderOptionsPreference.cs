@@ -1,4 +1,4 @@
-using Cyverex.ServiceManager.Resources.Messages;
+using static Cyverex.ServiceManager.Resources.Messages;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Newtonsoft.Json;
 
@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
         public string[] actions
         {
             get => this.GetMember<string[]>();
-            set => this.SetMember<string[]>(value);
+            set => this.SetMember(value);
         }
 
         public string attributes

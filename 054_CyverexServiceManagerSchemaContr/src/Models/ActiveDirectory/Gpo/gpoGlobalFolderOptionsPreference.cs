@@ -1,4 +1,4 @@
-using Cyverex.ServiceManager.Resources.Messages;
+using static Cyverex.ServiceManager.Resources.Messages;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Newtonsoft.Json;
 

@@ -91,7 +91,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
         public string[] collection
         {
             get => this.GetMember<string[]>();
-            set => this.SetMember<string[]>(value);
+            set => this.SetMember(value);
         }
 
         /// <summary>

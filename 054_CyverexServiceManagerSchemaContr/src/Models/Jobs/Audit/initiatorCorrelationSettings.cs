@@ -7,7 +7,7 @@ using Microsoft.OData.Edm;
 /// Named time-frame settings used for initiator correlation. None of the members is Required.
 /// </summary>
 [DisplayName("Initiator Correlation Settings")]
-public class initiatorCorrelationSettings: Cyverex.ServiceManager.Schema.Contracts.GraphObject
+public class initiatorCorrelationSettings: Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject
 {
 // Constructors
 /// <summary>
