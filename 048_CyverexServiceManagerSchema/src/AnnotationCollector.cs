@@ -232,11 +232,11 @@ public class AnnotationCollector : IAnnotationCollector
         }
         else if (annotation.Target is IEdmNavigationProperty)
         {
-            kind = AnnotationKind.Navigation;
+            kind = AnnotationKind.NavigationProperty;
         }
         else if (annotation.Target is IEdmComplexType || annotation.Target is IEdmEntityType)
         {
-            kind = AnnotationKind.Entity;
+            kind = AnnotationKind.Type;
         }
         else if (annotation.Target is IEdmOperation)
         {
@@ -373,12 +373,12 @@ public class AnnotationCollector : IAnnotationCollector
 
         if (objectType.Equals("cyverex.graph.navigationPropertyAnnotation", StringComparison.OrdinalIgnoreCase))
         {
-            return AnnotationKind.Navigation;
+            return AnnotationKind.NavigationProperty;
         }
 
         if (objectType.Equals("cyverex.graph.typeAnnotation", StringComparison.OrdinalIgnoreCase))
         {
-            return AnnotationKind.Entity;
+            return AnnotationKind.Type;
         }
 
         if (objectType.Equals("cyverex.graph.operationAnnotation", StringComparison.OrdinalIgnoreCase))

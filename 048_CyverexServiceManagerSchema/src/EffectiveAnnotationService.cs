@@ -44,8 +44,7 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
         // For a single-target abstract entity that is not addressed as a type, the annotations of
         // every derived type are merged. This is because the concrete type of the results is not
         // known in advance.
-        if (!path.IsMultiTarget && path.EntityType.IsAbstract &&
-            path.TargetType != Cyverex.ServiceManager.Provider.Contracts.Requests.TargetType.Type)
+        if (!path.IsMultiTarget && path.EntityType.IsAbstract && !path.IsCasted)
             result = FilterTerms(ReadHierarchyAnnotations(path.EntityType), terms);
         else
             result = GetFilteredType(path.EntityType, terms);
@@ -241,7 +240,7 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
 
     private IEnumerable<effectiveAnnotation> ReadOperationAnnotations(IEdmStructuredType entityType)
     {
-        var operations = schema.GetBoundOperations(entityType)
+        var operations = schema.GetBoundOperations(entityType, false)
             .Concat(schema.GetBoundOperations(entityType, true))
             .SelectMany(a => a);
 
@@ -410,7 +409,7 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
             {
                 // Navigation properties are looked up in the navigation cache, and all other
                 // properties in the property cache.
-                var collection = typeProperty.PropertyKind == EdmPropertyKind.Property ? propertyCache : navPropertyCache;
+                var collection = typeProperty.PropertyKind == EdmPropertyKind.Structural ? propertyCache : navPropertyCache;
                 var declaredType = typeProperty.DeclaringType.FullTypeName();
                 var propertyAnnotations = new effectiveAnnotation();
                 foreach (var targetHierarchyType in behaviorType.Item2.SkipWhile(a => !a.Equals(declaredType)))
@@ -418,7 +417,7 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
 
                 if (!propertyAnnotations.IsEmpty())
                 {
-                    if (typeProperty.PropertyKind == EdmPropertyKind.Property)
+                    if (typeProperty.PropertyKind == EdmPropertyKind.Structural)
                         propertyAnnotations.SetObjectType("cyverex.graph.propertyEffectiveAnnotation");
                     else
                         propertyAnnotations.SetObjectType("cyverex.graph.navigationPropertyEffectiveAnnotation");
@@ -434,7 +433,7 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
                 // so the shared cache stays untouched.
                 results.AddRange(openProperties.Select(x =>
                 {
-                    var propAnnotation = x.Clone();
+                    var propAnnotation = x.Clone<effectiveAnnotation>();
                     propAnnotation.SetObjectType("cyverex.graph.propertyEffectiveAnnotation");
                     return propAnnotation;
                 }));
@@ -449,13 +448,13 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
         var behaviorTypes = structuredType.GetBaseHierarchy().Select(a => a.FullTypeName());
         var declaredType = property.DeclaringType.FullTypeName();
         var propertyAnnotations = new effectiveAnnotation();
-        var collection = property.PropertyKind == EdmPropertyKind.Property ? propertyCache : navPropertyCache;
+        var collection = property.PropertyKind == EdmPropertyKind.Structural ? propertyCache : navPropertyCache;
         foreach (var behaviorType in behaviorTypes.SkipWhile(a => !a.Equals(declaredType)))
             MergeValues(collection, $"{behaviorType}/{property.Name}", propertyAnnotations);
 
         // Null is returned when no type in the chain holds stored values for the property.
         if (propertyAnnotations.IsEmpty()) return null;
-        if (property.PropertyKind == EdmPropertyKind.Property)
+        if (property.PropertyKind == EdmPropertyKind.Structural)
             propertyAnnotations.SetObjectType("cyverex.graph.propertyEffectiveAnnotation");
         else
             propertyAnnotations.SetObjectType("cyverex.graph.navigationPropertyEffectiveAnnotation");

@@ -18,7 +18,7 @@ public interface ISchemaStorage
     /// filter and orderProperty are passed on to the store query. T needs a parameterless
     /// constructor.
     /// </summary>
-    Task<List<T>> GetAllAsync<T>(string path, string filter, string orderProperty) where T : entity, new();
+    Task<List<T>> GetAllAsync<T>(string path, string filter = null, string orderProperty = null) where T : entity, new();
     Task AddAsync(IEnumerable<GraphObject> added, string path);
     Task RemoveAsync(IEnumerable<GraphObject> removed, string path);
     Task UpdateAsync(IEnumerable<GraphObject> updated, string path);

@@ -51,7 +51,7 @@ namespace Cyverex.ServiceManager.Schema
         {
             // The stored key comes from the id after UpdateEntity, which may have generated one; a
             // caller holding the original object sees no id unless it uses the returned value.
-            type = UpdateEntity(type);
+            type = (structuredType)UpdateEntity(type, typeof(structuredType));
             structuredTypes[type.id] = type;
 
             return Task.FromResult(type);
@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.Schema
             // The id is set on the caller's object before UpdateEntity, so the passed instance is
             // changed even when a clone is stored.
             type.id = id;
-            type = UpdateEntity(type);
+            type = (structuredType)UpdateEntity(type, typeof(structuredType));
             structuredTypes[id] = type;
 
             return Task.CompletedTask;

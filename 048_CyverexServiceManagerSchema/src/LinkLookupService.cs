@@ -90,7 +90,7 @@ namespace Cyverex.ServiceManager.Schema
             var linkInfo = GetLinkInfo(baseEntityType, linkProperty);
             if (linkInfo != null) { return linkInfo; }
 
-            var derivedEntityTypes = schema.GetTypeHierarchy(baseEntityType, descendents: true);
+            var derivedEntityTypes = schema.GetTypeHierarchy(baseEntityType, true);
             if (derivedEntityTypes == null || !derivedEntityTypes.Any()) { return null; }
 
             foreach (var derivedEntityType in derivedEntityTypes.OfType<IEdmEntityType>())
@@ -109,7 +109,7 @@ namespace Cyverex.ServiceManager.Schema
             var edmEntityType = schema.GetEntityType(objectType);
             if (edmEntityType == null) { return Array.Empty<LinkPropInfo>(); }
 
-            var derivedTypes = schema.GetTypeHierarchy(edmEntityType, descendents: true);
+            var derivedTypes = schema.GetTypeHierarchy(edmEntityType, true);
 
             var linkProperties = new List<LinkPropInfo>();
 
@@ -289,7 +289,7 @@ namespace Cyverex.ServiceManager.Schema
                 linkInfo.ElementType = elementType;
                 // True only if the element type has at least one descendant other than itself. A
                 // null hierarchy counts as false.
-                linkInfo.HasDerivedElementTypes = schema.GetTypeHierarchy(elementType, descendents: true)?.Where(a => a != elementType).Any() ?? false;
+                linkInfo.HasDerivedElementTypes = schema.GetTypeHierarchy(elementType, true)?.Where(a => a != elementType).Any() ?? false;
             }
 
             var linkAnnotations = annotationService.GetPropertyAnnotation(navProp, 

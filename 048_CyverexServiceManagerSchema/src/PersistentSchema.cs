@@ -370,7 +370,7 @@ namespace Cyverex.ServiceManager.Schema
                             continue;
                         }
                         case AnnotationKind.Property:
-                        case AnnotationKind.NavProperty:
+                        case AnnotationKind.NavigationProperty:
                         {
                             var targetSegs = annotation.target.SplitPropertyTarget();
                             foreach (var typeData in baseTypes)
@@ -456,7 +456,7 @@ namespace Cyverex.ServiceManager.Schema
                     return annotation.target;
                 }
                 case AnnotationKind.Property:
-                case AnnotationKind.NavProperty:
+                case AnnotationKind.NavigationProperty:
                 case AnnotationKind.EnumMember:
                 {
                     return annotation.target.SplitPropertyTarget().typeName;

@@ -195,7 +195,7 @@ public class SchemaComparer
     public ChangeFilterResult CheckChange(Microsoft.OData.Edm.IEdmStructuredType objectType, GraphChange change, String path, Boolean collectionItem)
     {
         // Always skip
-        return ChangeFilterResult.Skip;
+        return ChangeFilterResult.Ignored;
     }
 
     /// <summary>
@@ -215,7 +215,7 @@ public class SchemaComparer
 
         // Non-recursive, so nested objects are not descended into; this comparer is passed as the
         // filter for every change.
-        var changes = graphComparator.CompareObjects(left, right, recursive: false, objectType, filter: this);
+        var changes = graphComparator.CompareObjects(left, right, false, objectType, filter: this);
 
         // Elements are equal only when the comparator collects no changes at all.
         return !changes.CollectedChanges.Any();

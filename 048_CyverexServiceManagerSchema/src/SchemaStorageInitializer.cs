@@ -157,7 +157,7 @@ public sealed class SchemaStorageInitializer : IStorageInitializer
     private Task UpgradeAsync(IDatabaseModeler modeler)
     {
         // Registered under 206; the method name refers to the version being upgraded from.
-        _ = modeler.AddUpgrade(206, UpgradeVersion205);
+        modeler.AddUpgrade(206, UpgradeVersion205);
         return Task.CompletedTask;
     }
 

@@ -290,11 +290,11 @@ public class SchemaTemplateService : ISchemaTemplateService
 			var value = entity.Get(name);
 			if (value is JObject jObject)
 			{
-				entity.Set(name, jsonGraphConverter.ToGraphObject(jObject), false);
+				entity.Set(name, jsonGraphConverter.ToGraphObject(jObject, null), false);
 			}
 			else if (value is JArray jArray)
 			{
-				entity.Set(name, jArray.OfType<JObject>().Select(item => jsonGraphConverter.ToGraphObject(item)).ToArray(), false);
+				entity.Set(name, jArray.OfType<JObject>().Select(item => jsonGraphConverter.ToGraphObject(item, null)).ToArray(), false);
 			}
 			else if (value is GraphObject go)
 			{

@@ -9,8 +9,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts
         /// Target kinds used when extending annotation types for a term.
         /// </summary>
         Type,
-        StructuralProperty,
+        Property,
         NavigationProperty,
         Operation,
+        EnumMember,
     }
 }

@@ -7,3 +7,4 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Security { }
 namespace Cyverex.ServiceManager.Schema.Contracts.Services.Entity.Query { }
 namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.ProcessDefinitions { }
 namespace Cyverex.ServiceManager.Schema.Contracts.Models.Workflow { }
+namespace Cyverex.ServiceManager.Schema.Contracts.Models.Model.Constants { }

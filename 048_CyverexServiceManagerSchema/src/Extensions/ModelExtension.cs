@@ -14,7 +14,7 @@ public static class ModelExtension
         // Any CSDL write errors are ignored; the caller gets whatever XML was written.
         using (var xw = XmlWriter.Create(new StringWriter(s)))
         {
-            var res = model.TryWriteCsdl(xw, CsdlTarget.OData, out var errors);
+            var res = CsdlWriter.TryWriteCsdl(model, xw, CsdlTarget.OData, out var errors);
 
             return s.ToString();
         }

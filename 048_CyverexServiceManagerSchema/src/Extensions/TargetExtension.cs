@@ -32,7 +32,7 @@ internal static class TargetExtension
         }
         if (targetType == AnnotationKind.Property || targetType == AnnotationKind.NavigationProperty)
         {
-            return SplitTargetName(SplitPropertyTarget(target).StructuredName).Namespace;
+            return SplitTargetName(SplitPropertyTarget(target).typeName).Namespace;
         }
         if (targetType == AnnotationKind.Operation)
         {
@@ -44,10 +44,10 @@ internal static class TargetExtension
     }
 
     /// <summary>
-    /// Expects "Type/Property". With any other number of slashes, StructuredName is null and only
+    /// Expects "Type/Property". With any other number of slashes, typeName is null and only
     /// the last segment is returned. A null target returns (null, null).
     /// </summary>
-    internal static (string StructuredName, string PropertyName) SplitPropertyTarget(string target)
+    internal static (string typeName, string propertyName) SplitPropertyTarget(this string target)
     {
         var parts = target?.Split("/");
         if (parts?.Length == 2)
@@ -58,7 +58,7 @@ internal static class TargetExtension
         return (null, parts?.LastOrDefault());
     }
 
-    internal static string JoinPropertyTarget(string targetType, string name)
+    internal static string JoinPropertyTarget(this string targetType, string name)
     {
         return $"{targetType}/{name}";
     }
@@ -69,7 +69,7 @@ internal static class TargetExtension
     internal static string ReplacePropertyTarget(string targetType, string fullPropertyName)
     {
         var parts = SplitPropertyTarget(fullPropertyName);
-        return $"{targetType}/{parts.PropertyName}";
+        return $"{targetType}/{parts.propertyName}";
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ internal static class TargetExtension
         }
         if (targetType == AnnotationKind.Property || targetType == AnnotationKind.NavigationProperty)
         {
-            return SplitTargetName(SplitPropertyTarget(target).StructuredName);
+            return SplitTargetName(SplitPropertyTarget(target).typeName);
         }
         if (targetType == AnnotationKind.Operation)
         {

@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Constants
             }
         };
 
-        public static string Beautify(string value, bool partToUpperCase = false)
+        public static string Beautify(this string value, bool partToUpperCase = false)
         {
             // Null and empty input come back unchanged.
             if (string.IsNullOrEmpty(value))

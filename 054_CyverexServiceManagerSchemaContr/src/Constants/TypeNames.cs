@@ -1350,7 +1350,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Constants
         /// which gives the bare prefix "cyverex.graph.". An already qualified name gets the prefix
         /// added a second time.
         /// </summary>
-        public static string GetCyverexFullName(string shortName) => $"cyverex.graph.{shortName}";
+        public static string GetCyverexFullName(this string shortName) => $"cyverex.graph.{shortName}";
 
         /// <summary>
         /// Puts "microsoft.graph." in front of the short name. For example,
