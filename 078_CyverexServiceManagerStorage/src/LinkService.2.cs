@@ -37,7 +37,7 @@ public partial class LinkService : ILinkService, IStorageInitializer {
                         // Definitions flagged as external values with no right type are stored
                         // against "ExternalLinks". This must happen before the lookup and write so
                         // the stored row carries that type.
-                        if (item.Flags.HasFlag(LinkFlags.ExternalValue) && string.IsNullOrEmpty(item.RightType))
+                        if (item.Flags.HasFlag(LinkFlags.External) && string.IsNullOrEmpty(item.RightType))
                             item.RightType = "ExternalLinks";
 
                         // Definitions are matched by UniqueId, so a builder can change relation
@@ -222,7 +222,7 @@ public partial class LinkService : ILinkService, IStorageInitializer {
 
         // A single-value relation given two or more right ids is refused before any storage work
         // starts, so nothing is deleted or inserted. An empty list passes this check.
-        if (!linkDef.Flags.HasFlag(LinkFlags.MultiValue) && linkRequest.RightIds.Count() > 1) {
+        if (!linkDef.Flags.HasFlag(LinkFlags.Collection) && linkRequest.RightIds.Count() > 1) {
             logger.Error($"Several links for a single value property. {linkDef}");
             throw new NotSupportedException();
         }
@@ -246,7 +246,7 @@ public partial class LinkService : ILinkService, IStorageInitializer {
                 // are deleted first, in the same transaction, so the new value replaces the old
                 // one. Only the first right id is used here, since InsertLinksAsync rejects more
                 // than one.
-                if (!linkDef.Flags.HasFlag(LinkFlags.MultiValue) && rightIds.Any())
+                if (!linkDef.Flags.HasFlag(LinkFlags.Collection) && rightIds.Any())
                     await CleanSingleValueLinkAsync(leftId, Guid.Parse(rightIds.First()),
                             linkDef.LinkTable, linkDef.Id, scopeInstance)
                         .ConfigureAwait(false);

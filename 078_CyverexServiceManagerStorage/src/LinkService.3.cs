@@ -314,11 +314,8 @@ namespace Cyverex.ServiceManager.Storage
 
         private static bool IsLinkRecordDefinition(LinkDefinition linkDef)
         {
-            // A definition counts as a link record only when none of BlockRoot, NoRemoveCascade or
-            // NoAddCascade is set.
-            return !linkDef.Flags.HasFlag(LinkFlags.BlockRoot) &&
-                   !linkDef.Flags.HasFlag(LinkFlags.NoRemoveCascade) &&
-                   !linkDef.Flags.HasFlag(LinkFlags.NoAddCascade);
+            // A definition counts as a link record by the same rule as LinkExtension.IsRecordLink.
+            return linkDef.IsRecordLink();
         }
     }
 }

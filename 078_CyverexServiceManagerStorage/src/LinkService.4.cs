@@ -56,7 +56,7 @@ namespace Cyverex.ServiceManager.Storage
                 // without being inserted or logged.
                 if (LinkExtension.IsRecordLink(linkDef))
                 {
-                    if (!bulkLinkRequest.NoConsistencyCheck && !linkDef.Flags.HasFlag(LinkFlags.NoConsistencyCheck))
+                    if (!bulkLinkRequest.NoConsistencyCheck && !linkDef.Flags.HasFlag(LinkFlags.Collection))
                     {
                         // A record link holds a single value per left record, so two links in one
                         // type group with the same LeftId are rejected and nothing is inserted for

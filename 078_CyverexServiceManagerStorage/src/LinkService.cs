@@ -36,6 +36,8 @@ namespace Cyverex.ServiceManager.Storage
 
         private readonly object locker = new();
 
+        private HashSet<LinkDefinition> definitions;
+
         public LinkService(IDatabaseCommands commands,
             IKeyConverter keyConverter,
             IFactory<ILinkDefintionBuilder> linkDefBuiders,
@@ -104,7 +106,7 @@ namespace Cyverex.ServiceManager.Storage
                 var definition = GetDefinitionByType(item.Key);
                 if (definition.IsRecordLink())
                 {
-                    if (!bulkLinkRequest.NoConsistencyCheck && !definition.Flags.HasFlag(LinkFlags.DisableConsistencyCheck))
+                    if (!bulkLinkRequest.NoConsistencyCheck && !definition.Flags.HasFlag(LinkFlags.Collection))
                     {
                         // A single-value relation may hold only one link per left record, so two
                         // entries with the same LeftId in one type group fail the whole request

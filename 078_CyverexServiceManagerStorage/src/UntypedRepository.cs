@@ -598,7 +598,7 @@ namespace Cyverex.ServiceManager.Storage
             var idFilter = string.Join(", ", ids.Select(r => keyConverter.ToFilterValue(r)));
             var condition = new SimpleCommandCondition
             {
-                Expression = ConditionExpression.IN,
+                Expression = ConditionExpression.In,
                 Key = idCol,
                 KeyValue = "(" + idFilter + ")"
             };

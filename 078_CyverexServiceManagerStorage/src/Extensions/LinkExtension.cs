@@ -9,10 +9,10 @@ namespace Cyverex.ServiceManager.Storage.Extensions
         /// </summary>
         public static bool IsRecordLink(this LinkDefinition linkDef)
         {
-            return !linkDef.Flags.HasFlag(LinkFlags.KeyObject) 
-                && !linkDef.Flags.HasFlag(LinkFlags.BackReference)
-                && !linkDef.Flags.HasFlag(LinkFlags.PathLink)
-                && !linkDef.Flags.HasFlag(LinkFlags.DeepPathLink);
+            return !linkDef.Flags.HasFlag(LinkFlags.KeyLink) 
+                && !linkDef.Flags.HasFlag(LinkFlags.ParentPath)
+                && !linkDef.Flags.HasFlag(LinkFlags.Path)
+                && !linkDef.Flags.HasFlag(LinkFlags.DeepPath);
         }
 
         /// <summary>
@@ -20,25 +20,25 @@ namespace Cyverex.ServiceManager.Storage.Extensions
         /// </summary>
         public static bool IsRecordLink(this Reference linkDef)
         {
-            return !linkDef.Flags.HasFlag(LinkFlags.KeyObject)
-                && !linkDef.Flags.HasFlag(LinkFlags.BackReference)
-                && !linkDef.Flags.HasFlag(LinkFlags.PathLink)
-                && !linkDef.Flags.HasFlag(LinkFlags.DeepPathLink);
+            return !linkDef.Flags.HasFlag(LinkFlags.KeyLink)
+                && !linkDef.Flags.HasFlag(LinkFlags.ParentPath)
+                && !linkDef.Flags.HasFlag(LinkFlags.Path)
+                && !linkDef.Flags.HasFlag(LinkFlags.DeepPath);
         }
 
         public static bool IsKeyLink(this Reference linkDef)
         {
-            return linkDef.Flags.HasFlag(LinkFlags.KeyObject);
+            return linkDef.Flags.HasFlag(LinkFlags.KeyLink);
         }
 
         public static bool IsPathLink(this Reference linkDef)
         {
-            return linkDef.Flags.HasFlag(LinkFlags.PathLink);
+            return linkDef.Flags.HasFlag(LinkFlags.Path);
         }
 
         public static bool IsDeepPathLink(this Reference linkDef)
         {
-            return linkDef.Flags.HasFlag(LinkFlags.DeepPathLink);
+            return linkDef.Flags.HasFlag(LinkFlags.DeepPath);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Cyverex.ServiceManager.Storage.Extensions
         /// </summary>
         public static bool IsParentPathLink(this Reference linkDef)
         {
-            return linkDef.Flags.HasFlag(LinkFlags.BackReference);
+            return linkDef.Flags.HasFlag(LinkFlags.ParentPath);
         }
     }
 }

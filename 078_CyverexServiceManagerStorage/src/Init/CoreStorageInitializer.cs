@@ -82,7 +82,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
         new(){
                     // The job to commands link uses StorageCommands.jobId as its right key and
                     // exposes the reverse side as "job".
-                    Flags = LinkFlags.Internal | LinkFlags.External | LinkFlags.Common,
+                    Flags = LinkFlags.HasBacklink | LinkFlags.External | LinkFlags.KeyLink,
                     LeftType ="StorageJobs",
                     Relation = "commands",
                     RightType = "StorageCommands",
@@ -91,7 +91,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
                     BackLink = "job"
                     },
         new(){
-                    Flags = LinkFlags.External | LinkFlags.Common,
+                    Flags = LinkFlags.External | LinkFlags.KeyLink,
                     LeftType = "MaintenanceSettings",
                     Relation = "initJobs",
                     RightType = "StorageJobs",

@@ -5,6 +5,7 @@ using Microsoft.OData;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Storage.Contracts.Extensions;
 
 namespace Cyverex.ServiceManager.Storage.SQL

@@ -306,7 +306,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
                 throw new NoLinkDefinitionException(property, parentschema.TableName);
             }
 
-            if (linkDef.Flags.HasFlag(LinkFlags.Recursive))
+            if (linkDef.Flags.HasFlag(LinkFlags.Hierarchy))
             {
                 // Recursive links read from a common table expression that starts at the parent,
                 // and the filter below drops the parent row itself so only its descendants are

@@ -15,11 +15,11 @@ namespace Cyverex.ServiceManager.Storage.SQL
             {
                 switch (this.Expression)
                 {
-                    case ConditionExpression.EQUAL:
+                    case ConditionExpression.Equal:
                         return "=";
-                    case ConditionExpression.NOT_EQUAL:
+                    case ConditionExpression.NotEqual:
                         return "!=";
-                    case ConditionExpression.IN_RANGE:
+                    case ConditionExpression.In:
                         return " in ";
                 }
 
