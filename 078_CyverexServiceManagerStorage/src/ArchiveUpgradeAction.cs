@@ -41,7 +41,7 @@ public sealed class ArchiveUpgradeAction : JobActionBase<archiveUpgradeActionCon
         {
             id = context.ActionId,
             name = actionCfg.name,
-            executionResult = executionResult.completedSuccessful
+            executionResult = executionResult.success
         };
     }
 }

@@ -34,7 +34,7 @@ public class DatabaseMonitor(IDatabaseCommands commands, IDatabaseMetadata datab
         // can reach the SQL.
         await commands.CreateCommandRequest()
                       .ExecuteAsync($"EXEC('KILL {sessionId}')",
-                                    schema: "Sessions");
+                                    timeout: null, targetName: "Sessions");
     }
     public async Task CloseSleepingSessionsAsync()
     {

@@ -11,7 +11,7 @@ public static class Ext
     /// Yields definitions whose types match the given ones case-insensitively; a null argument
     /// matches any type.
     /// </summary>
-    public static IEnumerable<LinkDefinition> Filter(this IEnumerable<LinkDefinition> defs, string leftType, string rightType)
+    public static IEnumerable<LinkDefinition> Filter(this IEnumerable<LinkDefinition> defs, string leftType = null, string rightType = null)
     {
         foreach (var def in defs)
         {

@@ -53,7 +53,7 @@ namespace Cyverex.ServiceManager.Storage
             // The scope argument is not passed on, so this copy does not join the caller's
             // transaction.
             await _dataCopyService.CopyAsync(null, tableName, _archive.GetDatabaseTargetName(),
-                tableName, columns, conditions.AndJoin());
+                tableName, columns, conditions.AndJoin(), cleanup: false);
         }
 
         public async Task<IEnumerable<Guid>> GetTargetRecordIds(string tableName, IEnumerable<CommandCondition> conditions)
@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.Storage
             // AND; the query runs against the archive database.
             var commandText = $"SELECT id FROM [{tableName}] WHERE {conditions.AndJoin()}";
             var result = await _databaseCommands.CreateQueryRequest()
-               .QueryAsync<Guid>(new Query(commandText), database: _archive.GetDatabaseTargetName());
+               .QueryAsync<Guid>(new Query(commandText), storage: _archive.GetDatabaseTargetName());
             return result;
         }
     }

@@ -7,6 +7,7 @@ using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.Models;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
 using Cyverex.ServiceManager.Storage.Extensions;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Storage
 {

@@ -37,6 +37,7 @@ namespace Cyverex.ServiceManager.Storage
         private readonly SearchRequest request;
         private readonly int originalSkip;
         private int entityIndex = PageState.Idle;
+        private readonly List<PageHandler> handlers = new List<PageHandler>();
 
         internal SearchEnumerator(
             UntypedRepository repository,
@@ -149,7 +150,27 @@ namespace Cyverex.ServiceManager.Storage
             // A page shorter than the page size ends paging; a full last page reports more pages,
             // and the next read then returns empty.
             LastPage = pageSize > page.Count;
+
+            foreach (var handler in handlers)
+            {
+                await handler(page, this);
+            }
         }
+
+        /// <inheritdoc/>
+        public IEnumerable<PageHandler> PageHandlers => handlers;
+
+        /// <inheritdoc/>
+        public void SetPageReadHandler(PageHandler handler)
+        {
+            if (!handlers.Contains(handler))
+            {
+                handlers.Add(handler);
+            }
+        }
+
+        /// <inheritdoc/>
+        public void RemovePageReadHandler(PageHandler handler) => handlers.Remove(handler);
 
         /// <inheritdoc/>
         public IEnumerable<GraphObject> GetCurrentPage() => page;

@@ -40,6 +40,7 @@ using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Service.Contracts.Settings;
 
 using LinkRequest = Cyverex.ServiceManager.Storage.Contracts.Models.LinkRequest;
+using DeleteRequest = Cyverex.ServiceManager.Provider.Contracts.Requests.DeleteRequest;
 
 namespace Cyverex.ServiceManager.Storage
 {

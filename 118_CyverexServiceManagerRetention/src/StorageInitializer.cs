@@ -26,7 +26,7 @@ public sealed class StorageInitializer : IStorageInitializer
             .AddText("path") // The root entity collection to apply the filter on. I.E: /agents/*
             .AddText("filter") // The filter query to apply to the path
             .AddText("retentionPolicy") // The retention policy to use
-            .AddEnum("action", false, retentionAction.GenerateReport) // The action type of rule (generateReport/deleteItems/removeReferences)
+            .AddEnum<retentionAction>("action", false, retentionAction.GenerateReport) // The action type of rule (generateReport/deleteItems/removeReferences)
             .AddUniqueIndex("name"); // Allow only one rule per name
     }
 
@@ -51,7 +51,7 @@ public sealed class StorageInitializer : IStorageInitializer
     private void UpgradeVersion209(IDatabaseUpgrade upgrade)
     {
         upgrade.GetTable("RetentionRules")
-            .AddEnum("action", false, retentionAction.GenerateReport);
+            .AddEnum<retentionAction>("action", false, retentionAction.GenerateReport);
     }
 
     private void UpgradeVersion317(IDatabaseUpgrade upgrade)

@@ -11,7 +11,7 @@ public class SchemaNotFoundException : NotFoundException
     /// The request path is passed as the argument for the Storage_SchemaNotFound resource format.
     /// </summary>
     public SchemaNotFoundException(string requestPath)
-        : base(Errors.Storage_SchemaNotFound, requestPath)
+        : base(string.Format(Errors.Storage_SchemaNotFound, requestPath))
     {
     }
 
@@ -21,7 +21,7 @@ public class SchemaNotFoundException : NotFoundException
     /// shows an empty type name.
     /// </summary>
     public SchemaNotFoundException(IRequestPath path)
-        : base(Errors.Storage_SchemaNotFoundType, path.EntityType?.Name)
+        : base(string.Format(Errors.Storage_SchemaNotFoundType, path.EntityType?.Name))
     {
     }
 }

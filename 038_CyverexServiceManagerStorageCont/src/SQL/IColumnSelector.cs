@@ -34,7 +34,7 @@ public interface IColumnSelector
     /// <param name="linkRef">The link reference.</param>
     /// <param name="selectedColumns">The already selected columns.</param>
     /// <returns></returns>
-    ExpandedColumns GetExpansionColumns(IQueryAttributes attrs, Reference linkRef, IEnumerable<SelectedColumn> selectedColumns);
+    ExpandedColumns GetExpansionColumns(IQueryAttributes attrs, Reference linkRef, IEnumerable<SelectedColumn> selectedColumns = null);
 
     /// <summary>
     /// Gets the group match columns.

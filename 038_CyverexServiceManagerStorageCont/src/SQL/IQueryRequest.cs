@@ -48,7 +48,7 @@ public interface IQueryRequest
     /// <param name="storage">The storage to use.</param>
     /// <param name="timeout">The timeout to use.</param>
     /// <returns></returns>
-    Task<IEnumerable<T>> QueryAsync<T>(Query query, string storage, int? timeout = null);
+    Task<IEnumerable<T>> QueryAsync<T>(Query query, string storage = null, int? timeout = null);
 
     /// <summary>
     /// Queries a single object of type T.

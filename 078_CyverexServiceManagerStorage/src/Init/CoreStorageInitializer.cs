@@ -47,7 +47,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
         modeler.AddTable("StorageJobs", TableTemplate.PersistentEntity).AddName(450)
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
-                .AddEnum("result", true, executionResult.Unknown)
+                .AddEnum<executionResult>("result", true, executionResult.none)
                 .AddInt("databaseVersion")
                 .AddInt("commandCount")
                 .AddGuid("componentId", true);
@@ -60,7 +60,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
                 .AddText("module", 128, true)
-                .AddEnum("result", true, executionResult.Unknown)
+                .AddEnum<executionResult>("result", true, executionResult.none)
                 .AddInt("databaseVersion")
                 .AddInt("executionAttempts")
                 .AddInt("affectedRowCount")

@@ -103,11 +103,11 @@ namespace Cyverex.ServiceManager.Storage.Init
             // not failed, so three failed and one missing gives partial.
             if (results.All(a => a.ExecutionResult?.Failed ?? false))
             {
-                result = executionResult.failed;
+                result = executionResult.failure;
             }
             else if (results.Any(a => a.ExecutionResult?.Failed ?? false))
             {
-                result = executionResult.partial;
+                result = executionResult.warning;
             }
 
             // Only the summary fields are set; the update is assumed to leave the other columns of
@@ -161,7 +161,7 @@ namespace Cyverex.ServiceManager.Storage.Init
                 {
                     var execResult = result.ExecutionResult;
 
-                    var execResultStr = execResult.Failed ? executionResult.failed : executionResult.success;
+                    var execResultStr = execResult.Failed ? executionResult.failure : executionResult.success;
 
                     // Collapses a multi-line command onto one line: "CREATE TABLE x\r\n  (id
                     // int)\r\n" becomes "CREATE TABLE x (id int)". Only CRLF breaks are split.

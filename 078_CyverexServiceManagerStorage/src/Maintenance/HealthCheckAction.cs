@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
                 {
                     id = context.ActionId,
                     name = actionCfg.name,
-                    executionResult = thresholdExceeded ? executionResult.error : executionResult.success,
+                    executionResult = thresholdExceeded ? executionResult.failure : executionResult.success,
                     idleRun = false,
                     errors = null
                 };

@@ -68,7 +68,7 @@ public sealed class MaintenanceAction : IJobAction
       {
         id = context.ActionId,
         name = actionCfg.name,
-        executionResult = executionResult.Failed,
+        executionResult = executionResult.failure,
         idleRun = false,
         errors = e.ToExecutionErrors()
       };
@@ -92,7 +92,7 @@ public sealed class MaintenanceAction : IJobAction
     // Outside maintenance mode the action does nothing and reports success.
     if (!application.IsMaintenance)
     {
-      return context.AllocateResult<commonActionResult>(executionResult.Succeed);
+      return context.AllocateResult<commonActionResult>(executionResult.success);
     }
 
     
@@ -229,7 +229,7 @@ public sealed class MaintenanceAction : IJobAction
 
       // Reported errors downgrade the result to Completed rather than Failed, because the run
       // still finished.
-      result.executionResult = hasErrors ? executionResult.Completed : executionResult.Succeed;
+      result.executionResult = hasErrors ? executionResult.warning : executionResult.success;
       result.stats = counters.ToArray();
       // A run that rebuilt, reorganized and freed nothing counts as idle.
       result.idleRun = !counters.Any();

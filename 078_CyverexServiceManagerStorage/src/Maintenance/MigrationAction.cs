@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
         // A run that threw nothing can still be failed when any error-severity message was
         // reported along the way.
         var execResult = await context.Messages.HasSeverityAsync(severity.error)
-            ? executionResult.failed : executionResult.successful;
+            ? executionResult.failure : executionResult.success;
 
         return new commonActionResult
         {

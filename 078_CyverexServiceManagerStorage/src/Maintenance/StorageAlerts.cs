@@ -177,7 +177,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
 
                 // A skipped job raises the alert as well as a failed one. ToSeverity takes the
                 // severity from the result, so the two cases can show different severities.
-                if (job != null && (job.result == Schema.Contracts.Models.Jobs.executionResult.failed || job.result == Schema.Contracts.Models.Jobs.executionResult.skipped))
+                if (job != null && (job.result == Schema.Contracts.Models.Jobs.executionResult.failure || job.result == Schema.Contracts.Models.Jobs.executionResult.skipped))
                 {
                     var actions = this.alertActionsBuilder.BuildGraphReference(GraphPath.StorageSettings, "cyverex.graph.storageSettings", Messages.Storage_InitLog);
                     var severity = job.result.ToSeverity();

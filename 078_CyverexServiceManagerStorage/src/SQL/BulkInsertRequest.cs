@@ -33,7 +33,7 @@ namespace Cyverex.ServiceManager.Storage.SQL {
         /// Add a column as per its propery definition
         /// </summary>
         public void AddParameter(int rowIdex, PropDefinition propDef, object value) {
-            this.columns[propDef.Column ?? ""] = propDef.Name;
+            this.columns[propDef.ShortColumn ?? ""] = propDef.Name;
             Dictionary<string, object> rowValues;
             if (!this.rows.TryGetValue(rowIdex, out rowValues)) {
                 rowValues = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);

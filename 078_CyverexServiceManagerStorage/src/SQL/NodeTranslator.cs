@@ -502,7 +502,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             }
             else
             {
-                var nestedColumn = this.GetColumn(Schema.Contracts.Constants.PropName.MakeNested(source, propertyName));
+                var nestedColumn = this.GetColumn(Cyverex.ServiceManager.Schema.Contracts.Constants.PropName.MakeNested(source, propertyName));
                 if (nestedColumn != null)
                 {
                     result = nestedColumn?.SelectClauseItem;

@@ -1026,7 +1026,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
                 {
                     return null;
                 }
-                var typeHierarchy = this.odataSchema.GetTypeHierarchy(path.EntityType, inheritanceOnly: true);
+                var typeHierarchy = this.odataSchema.GetTypeHierarchy(path.EntityType, true);
                 // Each type name becomes an N'' literal, e.g. a cast to T with subtype U gives
                 // "col = N'T' or col = N'U'".
                 return string.Join(" or ", typeHierarchy.Select(t => column + " = N'" + t.FullTypeName() + "'"));
@@ -1203,7 +1203,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
 
                         if (propDef is not null)
                         {
-                            var col = SqlColumnHelper.BuildFullColumn(propDef, nav.ToJoinSource(), getName: null);
+                            var col = SqlColumnHelper.BuildFullColumn(propDef, nav.ToJoinSource(), alias: null);
 
                             orderDefs.Add(col + " " + order.Direction);
                             navRefs.TryAdd(nav.Id, nav);
