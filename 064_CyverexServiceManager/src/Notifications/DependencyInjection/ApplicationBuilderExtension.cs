@@ -18,13 +18,13 @@ namespace Cyverex.ServiceManager.Notifications.DependencyInjection
 
             // Registration runs here during pipeline setup, before requests are served, because
             // the source dictionary is not thread-safe.
-            notifications.Register(WellknownNotificationSources.NotificationsRepository.ToString(), null);
+            notifications.Register(WellknownNotificationSources.AppEvents.ToString(), null);
             // Expands into one source for each time-zone independent change-stats period.
             notifications.Register(WellknownNotificationSources.ChangeStats.ToString(), null);
-                        notifications.Register(WellknownNotificationSources.GraphJob.ToString(),"cyverex.graph.job");
+                        notifications.Register(WellknownNotificationSources.Jobs.ToString(),"cyverex.graph.job");
 
-            notifications.Register(WellknownNotificationSources.ActiveDirectoryRecoveryJob.ToString(), "cyverex.graph.activeDirectoryRecoveryJob");
-            notifications.Register(WellknownNotificationSources.DomainControllersBackupJob.ToString(), "cyverex.graph.domainControllersBackupJob");
+            notifications.Register(WellknownNotificationSources.RecoveryPlans.ToString(), "cyverex.graph.activeDirectoryRecoveryJob");
+            notifications.Register(WellknownNotificationSources.BackupPlans.ToString(), "cyverex.graph.domainControllersBackupJob");
             
             // Registered by name with a non-generic source, unlike the configuration records
             // below, which use generic sources.
