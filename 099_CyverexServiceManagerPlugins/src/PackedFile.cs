@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Plugins
         /// Retries every IOException forever at one-second intervals, so a file that stays locked
         /// or missing makes the load never complete; other exceptions pass straight through.
         /// </summary>
-        private static readonly AsyncRetryPolicy _retryPolicy = Policy.Handle<IOException>().WaitAndRetryForeverAsync(retryAttempt => TimeSpan.FromSeconds(1));
+        private static readonly AsyncRetryPolicy _retryPolicy = Polly.Policy.Handle<IOException>().WaitAndRetryForeverAsync(retryAttempt => TimeSpan.FromSeconds(1));
         private readonly ICacheService _cacheService;
         private readonly string _filePath;
         private readonly string _cacheKey;
