@@ -1,6 +1,7 @@
 // Stand-in for the PipeRpc library (not served here): calls a method by name on the object that the
 // PipeRpcServer at the other end of the pipe serves, and waits for its answer.
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -9,6 +10,9 @@ namespace PipeRpc
 {
     public class PipeRpcClient : IDisposable
     {
+        /// <summary>How long a call waits for the other side to connect to a pipe it has not joined yet.</summary>
+        private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(30);
+
         private readonly TwoWayPipe _pipe;
         private readonly object _lock = new object();
 
@@ -32,7 +36,18 @@ namespace PipeRpc
         {
             lock (_lock)
             {
-                var stream = _pipe.GetStreamAsync(CancellationToken.None).GetAwaiter().GetResult();
+                Stream stream;
+                using (var connect = new CancellationTokenSource(ConnectTimeout))
+                {
+                    try
+                    {
+                        stream = _pipe.GetStreamAsync(connect.Token).GetAwaiter().GetResult();
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw new PipeRpcException($"Nobody connected to pipe '{_pipe}' within {ConnectTimeout}");
+                    }
+                }
                 var request = new Request
                 {
                     Method = method,

@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
     /// Answers searches on an execution's failureMessages navigation by querying the Messages set
     /// directly instead of following the stored navigation.
     /// </summary>
-    internal sealed class FailureMessagesPolicy : Policy.Contracts.Policy
+    internal sealed class FailureMessagesPolicy : Policy
     {
         private readonly IEdmNavigationProperty failureMessagesProperty;
         private readonly IRequestService requestService;

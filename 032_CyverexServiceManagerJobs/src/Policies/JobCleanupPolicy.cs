@@ -13,7 +13,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
     /// <summary>
     /// Stops the running job or job instance before its entity is deleted.
     /// </summary>
-    internal sealed class JobCleanupPolicy : Policy.Contracts.Policy
+    internal sealed class JobCleanupPolicy : Policy
     {
         private readonly IJobManagerFactory jobManagerFactory;
 

@@ -14,7 +14,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
     /// Keeps running jobs in step with their stored definitions: validates schedules before an
     /// update and refreshes the job after create or update.
     /// </summary>
-    internal sealed class JobManagerPolicy : Policy.Contracts.Policy
+    internal sealed class JobManagerPolicy : Policy
     {
         private readonly IJobManagerFactory jobManagerFactory;
         private readonly IScheduleConverter scheduleConverter;

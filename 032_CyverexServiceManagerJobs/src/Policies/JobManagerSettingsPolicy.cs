@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
     /// Validates job manager settings before they are stored and applies the stored result to the
     /// running job manager afterwards.
     /// </summary>
-    public sealed class JobManagerSettingsPolicy : Policy.Contracts.Policy
+    public sealed class JobManagerSettingsPolicy : Policy
     {
         private readonly IEdmEntityType jobSettingType;
         private readonly IEdmEntityType componentSettingType;

@@ -14,7 +14,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
     /// Sends notifications for created, updated and deleted jobs and for created and updated job
     /// runs.
     /// </summary>
-    internal sealed class JobNotificationPolicy : Policy.Contracts.Policy
+    internal sealed class JobNotificationPolicy : Policy
     {
         private readonly IJobNotificationService notificationService;
         private readonly IEdmEntityType jobType;

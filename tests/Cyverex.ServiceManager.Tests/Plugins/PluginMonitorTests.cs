@@ -26,7 +26,7 @@ public class PluginMonitorTests
     }
 
     [Fact]
-    public async Task Plugin_from_manifest_starts_as_child_process_and_answers_over_the_pipe()
+    public async Task Plugins_from_manifest_start_as_child_processes_and_answer_over_the_pipe()
     {
         var root = Directory.CreateTempSubdirectory("plugins");
         try
@@ -38,7 +38,9 @@ public class PluginMonitorTests
                 Interval = 3600,
                 Plugins = new Dictionary<string, object>
                 {
-                    ["echo"] = new { Version = "1.0", TargetPath = "echo", Binary = EchoPluginBinary() }
+                    ["echo"] = new { Version = "1.0", TargetPath = "echo", Binary = EchoPluginBinary() },
+                    // a plug-in whose program is missing fails alone
+                    ["broken"] = new { Version = "1.0", TargetPath = "echo", Binary = "no-such-program" }
                 }
             }));
             Directory.CreateDirectory(Path.Combine(root.FullName, "echo"));

@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
     /// Post-execution policy that turns entity creates, updates and top-level deletes into
     /// notifications for the source registered for that entity type.
     /// </summary>
-    internal sealed class EntityNotificationPolicy : Cyverex.ServiceManager.Policy.Contracts.Policy
+    internal sealed class EntityNotificationPolicy : Policy
     {
         private readonly INotificationService notificationService;
         private readonly ISchema schema;
