@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.Jobs
         /// Builds a result stamped with this step's id and configured name; the abort and idle
         /// flags are only set when requested, and an empty error array is treated like null.
         /// </summary>
-        public T AllocateResult<T>(executionResult executionResult = executionResult.COMPLETED, bool idleRun = false, bool stopExecution = false, executionError[]? errors = null) where T : actionResult, new()
+        public T AllocateResult<T>(executionResult executionResult = executionResult.success, bool idleRun = false, bool stopExecution = false, executionError[]? errors = null) where T : actionResult, new()
         {
             var msg = new T
             {

@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.Jobs
         /// </summary>
         public Task<executionMessage?> ReportAsync(
             string message, 
-            severity severity = severity.INFO,
+            severity severity = severity.informational,
             objectCategory[]? categories = null,
             GraphObject? target = null) =>
             SaveMessageAsync(message, severity, target: target);

@@ -27,7 +27,7 @@ public class PropertyValidator : IPropertyValidator
         this.annotationHelper = annotationHelper;
     }
 
-    public Task<bool> CheckStringValueAsync(GraphObject target, string propName, IJobActionContext context, severity severity = severity.Critical)
+    public Task<bool> CheckStringValueAsync(GraphObject target, string propName, IJobActionContext context, severity severity = severity.critical)
     {
         var value = target.Get<string>(propName);
 
@@ -37,7 +37,7 @@ public class PropertyValidator : IPropertyValidator
     /// <summary>
     /// Null and empty both count as missing; whitespace-only text passes.
     /// </summary>
-    public async Task<bool> CheckStringValueAsync(GraphObject target, string propName, string value, IJobActionContext context, severity severity = severity.Critical)
+    public async Task<bool> CheckStringValueAsync(GraphObject target, string propName, string value, IJobActionContext context, severity severity = severity.critical)
     {
         if (!string.IsNullOrEmpty(value))
             return true;
@@ -54,7 +54,7 @@ public class PropertyValidator : IPropertyValidator
     /// Reports the problem first and then throws, so the message is recorded even though the
     /// caller's flow stops here.
     /// </summary>
-    public async Task CheckStringValueAndThrowAsync(GraphObject target, string propName, IJobActionContext context, severity severity = severity.Critical)
+    public async Task CheckStringValueAndThrowAsync(GraphObject target, string propName, IJobActionContext context, severity severity = severity.critical)
     {
         if (string.IsNullOrEmpty(target.Get<string>(propName)))
         {
@@ -71,7 +71,7 @@ public class PropertyValidator : IPropertyValidator
     /// In verification mode a missing value is only reported so that every problem gets collected;
     /// in a real run the first missing value stops the action.
     /// </summary>
-    public Task CheckStringValueModeAwareAsync(GraphObject target, string propName, IJobActionContext context, severity severity = severity.Critical)
+    public Task CheckStringValueModeAwareAsync(GraphObject target, string propName, IJobActionContext context, severity severity = severity.critical)
     {
         if (context.Verification)
             return CheckStringValueAsync(target, propName, context, severity: severity);

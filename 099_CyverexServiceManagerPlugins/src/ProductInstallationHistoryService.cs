@@ -341,7 +341,7 @@ namespace Cyverex.ServiceManager.Plugins
 		/// Messages are created under the job's own path and carry its id, so the job must already
 		/// exist.
 		/// </summary>
-		private async Task AddLogMessageAsync(productInstallationJob job, string message, severity severity = severity.information)
+		private async Task AddLogMessageAsync(productInstallationJob job, string message, severity severity = severity.informational)
 		{
 			var logLine = new productInstallationMessage {
 				id = Guid.NewGuid().ToString(),

@@ -297,7 +297,7 @@ public class ProductUpdateService : IProductUpdateService
         return false;
     }
 
-    public async Task SetCheckUpdateNotification(checkUpdateState state, string message, severity severity = severity.INFO)
+    public async Task SetCheckUpdateNotification(checkUpdateState state, string message, severity severity = severity.informational)
     {
         // A progress message only updates an alert that already exists. This stops a late progress
         // report from recreating an alert that was already dismissed.
