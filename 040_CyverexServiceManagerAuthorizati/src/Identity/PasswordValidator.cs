@@ -141,7 +141,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
                 new FilterOption($"name eq '{UriHelper.EscapeValue(context.UserName)}' or alternateName eq '{UriHelper.EscapeValue(context.UserName)}'"),
             };
 
-            var principal = await requestService.SearchFirstAsync(GraphPath.Principals, queryOption: queryOption);
+            var principal = await requestService.SearchFirstAsync(GraphPath.Principals, options: queryOption);
             // A principal without a source value defaults to AD; only when no principal is found
             // is the result null.
             var value = principal?.Get<sourceAuthority>("source", sourceAuthority.windowsOrActiveDirectory);

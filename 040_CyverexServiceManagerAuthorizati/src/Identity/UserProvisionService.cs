@@ -389,7 +389,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             var filter = $"{nameof(Schema.account.sourceType)} eq '{sourceType}' and {nameof(Schema.account.externalId)} eq '{identity.ExternalId}'";
 
             var account = await requestService.SearchFirstAsync(GraphPath.Accounts,
-                filters: new[] { new FilterOption(filter) }, 
+                options: new[] { new FilterOption(filter) }, 
                 flow: ExecutionFlow.ForceSource);
 
             return account;
@@ -449,7 +449,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
                 };
 
                 var items = await requestService.SearchAllAsync(GraphPath.Principals,
-                    filters: options, flow: ExecutionFlow.ForceSource,
+                    options: options, flow: ExecutionFlow.ForceSource,
                     selects: new[] { nameof(Schema.principal.id), nameof(Schema.principal.name), nameof(Schema.principal.roles) });
 
                 groups.AddRange(items);
@@ -476,7 +476,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             };
 
             var user = await requestService.SearchFirstAsync(GraphPath.Principals,
-                filters: options, flow: ExecutionFlow.ForceSource);
+                options: options, flow: ExecutionFlow.ForceSource);
 
             // The secondary login name is tried only when the first search found nothing.
             if (user == null && identity.AlternateName != null)
@@ -491,7 +491,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
                 };
 
                 user = await requestService.SearchFirstAsync(GraphPath.Principals,
-                    filters: optionsByAlternate);
+                    options: optionsByAlternate);
             }
 
             return user;
@@ -530,7 +530,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
                     new ExpandOption(nameof(Schema.account.roles))
                 };
 
-                onPremUser = await requestService.SearchFirstAsync(GraphPath.Principals, filters: options);
+                onPremUser = await requestService.SearchFirstAsync(GraphPath.Principals, options: options);
 
                 if (onPremUser == null)
                 {
