@@ -181,7 +181,7 @@ internal class LocalPoliciesSecurityOptionsConverter : GpoSettingConverterBase
                 // such as 0 or 2, shows as Disabled.
                 result.state = result.settingNumber switch
                 {
-                    null => policyState.NotDefined,
+                    null => policyState.NotConfigured,
                     1 => policyState.Enabled,
                     _ => policyState.Disabled,
                 };
