@@ -16,7 +16,6 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Common;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Service.Contracts;
 using log4net;
