@@ -145,8 +145,8 @@ namespace MsGpo.Reporting.Utilities
             if (fsFile.Read(bytes, 0, 4) != 4)
                 throw new ReportingDataException("Errors.Extensions.InvalidFileFormat", fsFile.Name, null, null);
 
-            // Little-endian, and written with nested shifts. Bytes 01 00 00 00 give 1.
-            return ((((((int)bytes[3]) << 8) + (int)bytes[2]) << 8) + (int)bytes[1] << 8) + (int)bytes[0];
+            // Little-endian, and written with nested shifts. Bytes 01 00 00 00 give 1, bytes 2C 01 00 00 give 300.
+            return (((((((int)bytes[3]) << 8) + (int)bytes[2]) << 8) + (int)bytes[1]) << 8) + (int)bytes[0];
         }
     }
 }
