@@ -491,14 +491,14 @@ internal sealed class AdDomainManager : IAdDomainManager, IManagementSystemCache
     {
         // Ordering by the disabled flag puts enabled partitions (false) first. FindForestAsync and
         // GetForestControllersAsync try partitions in this order.
-        var queries = new List<QueryOption>() { new OrderOption(nameof(domain.disabled)) };
+        var queries = new List<QueryOption>() { new OrderOption(nameof(managedPartition.disabled)) };
         if (!string.IsNullOrEmpty(forestName))
         {
             // Quotes are doubled here for the same reason as in TryGetByPropertyAsync.
             queries.Add(new FilterOption($"forestName eq '{forestName.Replace("'", "''")}'"));
         }
 
-        var props = new[] { nameof(domain.id), nameof(domain.name), nameof(managedPartition.distinguishedName), nameof(managedPartition.forestName), nameof(managedPartition.forestId), nameof(managedPartition.domainSid) };
+        var props = new[] { nameof(managedPartition.id), nameof(managedPartition.name), nameof(managedPartition.distinguishedName), nameof(managedPartition.forestName), nameof(managedPartition.forestId), nameof(managedPartition.domainSid) };
 
         return await requestService.SearchAllAsync<managedPartition>(GraphPath.Domains, props, queries, ExecutionFlow.RaiseException);
     }

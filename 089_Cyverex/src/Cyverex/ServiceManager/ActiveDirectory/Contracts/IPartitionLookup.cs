@@ -9,6 +9,6 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Contracts
     {
         void Reset();
 
-        Task<Partition> GetByObjectDnAsync(string dn, string forestName);
+        Task<Partition> GetByObjectDnAsync(string dn, string forestName = null);
     }
 }

@@ -255,9 +255,9 @@ internal class GpoRestoreService : IGpoRestoreService
         // name "MinimumPasswordLength" give "Computer/Security/MinimumPasswordLength". Union drops
         // duplicate pairs across the three lists.
         return 
-            removedItems.Select(ps => KeyValuePair.Create(ps.path + "/" + ps.name, supportedTypes.Contains(ps.GetType()) ? UpdateAction.DELETE : UpdateAction.UNSUPPORTED))
-            .Union(updatedItems.Select(ps => KeyValuePair.Create(ps.path + "/" + ps.name, supportedTypes.Contains(ps.GetType()) ? UpdateAction.PUT : UpdateAction.UNSUPPORTED)))
-            .Union(createdItems.Select(ps => KeyValuePair.Create(ps.path + "/" + ps.name, supportedTypes.Contains(ps.GetType()) ? UpdateAction.POST : UpdateAction.UNSUPPORTED)))
+            removedItems.Select(ps => KeyValuePair.Create(ps.path + "/" + ps.name, supportedTypes.Contains(ps.GetType()) ? UpdateAction.removed : UpdateAction.not_restored))
+            .Union(updatedItems.Select(ps => KeyValuePair.Create(ps.path + "/" + ps.name, supportedTypes.Contains(ps.GetType()) ? UpdateAction.updated : UpdateAction.not_restored)))
+            .Union(createdItems.Select(ps => KeyValuePair.Create(ps.path + "/" + ps.name, supportedTypes.Contains(ps.GetType()) ? UpdateAction.created : UpdateAction.not_restored)))
             .ToArray();
     }
 

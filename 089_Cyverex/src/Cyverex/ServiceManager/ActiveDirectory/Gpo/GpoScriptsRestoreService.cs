@@ -349,7 +349,7 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
             if (File.Exists(fileFullPath))
             {
                 IniParser iniParser = new(fileFullPath);
-                foreach (var section in iniParser.Sections.Values)
+                foreach (IniSection section in iniParser.Sections.Values)
                 {
                     // Section names are parsed case-insensitively as scriptType. Sections that are
                     // not script types, such as ScriptsConfig, are skipped here.

@@ -344,10 +344,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
         {
             // The extension name and object are copied onto the context so that settings converted
             // beneath this extension can read them.
-            var extensionName = input.Get<string>("Name");
+            var extensionName = Get<string>(input, "Name");
             var extensionContext = context.Clone();
             extensionContext.Name = extensionName;
-            extensionContext.GPOExtension = input.Get<object>("Extension");
+            extensionContext.GPOExtension = Get<object>(input, "Extension");
             return extensionContext;
         }
 
@@ -398,7 +398,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
             var ruleCollectionContext = context.Clone();
             // The collection's display name comes from an XML attribute named "name", and falls
             // back to "Collection" when it is absent.
-            var attr = (input.GetProp("Attributes", true) as XmlAttribute[])?.Where(a => a.Name == "name")?.
+            var attr = (GetProp(input, "Attributes", true) as XmlAttribute[])?.Where(a => a.Name == "name")?.
                                                                         Select(a => a.Value)?.
                                                                         FirstOrDefault() ?? "Collection";
 

@@ -453,12 +453,12 @@ internal sealed class GpoPolicy : Policy.Contracts.Policy
     {
         // Report restored items before checking unsupported ones. 
         // This ensures that in the case of policy removal, the removal operation will be reported before the warnings.
-        foreach (var item in items.Where(a => a.Value != UpdateAction.Ignored))
+        foreach (var item in items.Where(a => a.Value != UpdateAction.not_restored))
         {
             await request.ReportMessageAsync(true, string.Format(Messages.Restore_GpoSettingsInfo, item.Key, item.Value), severity.info);
         }
 
-        var notSupportedItems = items.Where(a => a.Value == UpdateAction.Ignored);
+        var notSupportedItems = items.Where(a => a.Value == UpdateAction.not_restored);
         if (notSupportedItems.Any())
         {
             await request.ReportMessageAsync(true, Messages.Restore_GpoSettingsUnsupportedWarn, severity.warning);

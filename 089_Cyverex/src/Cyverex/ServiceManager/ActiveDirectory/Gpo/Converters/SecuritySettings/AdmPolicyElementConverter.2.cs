@@ -25,8 +25,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                 registrySettings = MatchRegistrySettings(input, templateElement, context.GPOScope).ToArray(),
             };
 
-            var inputItems = (input.GetProp("Items") as IEnumerable)?.OfType<object>().ToArray();
-            var templateItems = (templateElement.GetProp("Items") as IEnumerable)?.OfType<object>().ToArray();
+            var inputItems = (ReflectionUtils.GetProp(input, "Items") as IEnumerable)?.OfType<object>().ToArray();
+            var templateItems = (ReflectionUtils.GetProp(templateElement, "Items") as IEnumerable)?.OfType<object>().ToArray();
 
             // Value names shared by more than one matched registry setting are compared
             // case-insensitively. Each such part later gets its key's last path segment as a

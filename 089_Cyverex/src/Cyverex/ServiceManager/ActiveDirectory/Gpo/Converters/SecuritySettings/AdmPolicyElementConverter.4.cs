@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                     ? templateActionDisabled
                     : null;
 
-            var templateRegSetting = policyState == "Enabled"
+            dynamic? templateRegSetting = policyState == "Enabled"
                 ? templateRegEnabled
                 : policyState == "Disabled"
                     ? templateRegDisabled

@@ -171,7 +171,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
     /// <param name="prop2">The second property name.</param>
     /// <param name="defaultValue">The default value to return if the concatenated array is empty.</param>
     /// <returns>The concatenated array of strings, or the default value if the array is empty.</returns>
-    public static string[] GetConcat(object input, string prop1, string prop2, string[] defaultValue)
+    public static string[] GetConcat(object input, string prop1, string prop2, string[] defaultValue = null)
     {
         // A property whose value is not a string sequence counts as empty instead of failing.
         var col1 = (Get<object>(input, prop1) as IEnumerable<string> ?? Array.Empty<string>());

@@ -15,7 +15,7 @@ internal class LocalPoliciesSecurityOptionsConverter : GpoSettingConverterBase
 
     public override gpoPolicySetting ConvertPolicySetting(object input, IGpoSettingContext context)
     {
-        var display = GetObject(input, "Display");
+        dynamic? display = GetObject(input, "Display");
         dynamic? units = display?.Units;
         object? data = Get<object>(input, "Data");
         // A "Strings" wrapper is unwrapped to its string array here so the later switch matches
