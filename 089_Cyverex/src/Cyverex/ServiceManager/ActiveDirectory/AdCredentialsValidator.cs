@@ -87,7 +87,7 @@ internal sealed class AdCredentialsValidator : IAdCredentialsValidator
         {
             // A null cookie starts the directory sync from the beginning, which checks that the
             // account may run incremental sync searches.
-            var syncCookie = new DirSyncExRequestControl(null, DirectorySynchronizationOptions.UseIncrementalValues);
+            var syncCookie = new DirSyncExRequestControl(null, DirectorySynchronizationOptions.IncrementalValues);
 
             var query = new SearchRequest(context.Partition.distinguishedName, "(objectClass=*)",
                 SearchScope.Subtree,

@@ -9,6 +9,7 @@ using log4net;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using System;
+using directoryObject = Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.directoryObject;
 
 namespace Cyverex.ServiceManager.ActiveDirectory
 {

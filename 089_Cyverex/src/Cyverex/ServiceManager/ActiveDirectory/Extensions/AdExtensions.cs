@@ -12,6 +12,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Microsoft.OData.Edm;
+using directoryObject = Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.directoryObject;
 
 namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
 {

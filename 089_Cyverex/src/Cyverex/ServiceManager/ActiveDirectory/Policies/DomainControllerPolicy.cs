@@ -435,7 +435,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 forestName = forestName,
                 domainName = partition?.DnsRoot ?? partition?.Name,
                 isDns = controller.IsDns,
-                fsmoRole = controller.FsmoRole
+                fsmoRole = (fsmoRole)controller.FsmoRole
             };
             // osVersion needs a partition and an extra query, so it is fetched only when
             // properties is null or names osVersion.

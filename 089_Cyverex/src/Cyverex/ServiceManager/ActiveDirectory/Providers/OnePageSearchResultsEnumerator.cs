@@ -203,6 +203,37 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Providers
             }
 
             this.currentIndex = -1;
+
+            // Page handlers see each page once it is read; a failing handler stops neither paging
+            // nor the other handlers.
+            foreach (var handler in this.handlers)
+            {
+                try
+                {
+                    await handler(this.currentPage, this);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        private readonly List<PageHandler> handlers = new List<PageHandler>();
+
+        public IEnumerable<PageHandler> PageHandlers => this.handlers;
+
+        public void SetPageReadHandler(PageHandler handler)
+        {
+            // A handler already registered is not added twice.
+            if (!this.handlers.Contains(handler))
+            {
+                this.handlers.Add(handler);
+            }
+        }
+
+        public void RemovePageReadHandler(PageHandler handler)
+        {
+            this.handlers.Remove(handler);
         }
 
         public IEnumerable<GraphObject> GetCurrentPage()

@@ -58,8 +58,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                     }
                     else
                     {
-                        string valueName = ReflectionUtils.GetField(typeof(ReflectionUtils), templateItem, "m_strValueName", isPublic: false) as string;
-                        string keyName = ReflectionUtils.GetField(typeof(ReflectionUtils), templateItem, "m_strKeyName", isPublic: false) as string;
+                        string valueName = ReflectionUtils.GetField(templateItem, "m_strValueName", isPublic: false) as string;
+                        string keyName = ReflectionUtils.GetField(templateItem, "m_strKeyName", isPublic: false) as string;
 
                         // try filename of registry key path for value name
                         if (string.IsNullOrEmpty(valueName) && !string.IsNullOrEmpty(keyName))

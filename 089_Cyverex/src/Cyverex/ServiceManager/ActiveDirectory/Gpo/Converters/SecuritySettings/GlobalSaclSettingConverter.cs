@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 
             // The SDDL is assigned after construction and dereferences sd, so a missing
             // "SecurityDescriptor" throws here.
-            setting.SDDL = sd.SDDL;
+            setting.SDDL = ((dynamic)sd).SDDL;
 
             return setting;
         }
