@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Common.Contracts.Entities.WorkItems;
 using Cyverex.ServiceManager.Office365.Contracts.Models;
 using Microsoft.Extensions.Primitives;
 using Microsoft.OData.Edm;

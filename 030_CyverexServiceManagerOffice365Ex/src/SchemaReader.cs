@@ -205,7 +205,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                         action.Name.Camelize(),
                         retType,
                         isBound: true,
-                        entitySetPath: action.EntitySetPath);
+                        entitySetPathExpression: action.EntitySetPath);
                 }
                 else if (src is IEdmFunction function)
                 {
@@ -214,7 +214,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                         function.Name.Camelize(),
                         retType,
                         isBound: true,
-                        entitySetPath: function.EntitySetPath,
+                        entitySetPathExpression: function.EntitySetPath,
                         isComposable: function.IsComposable);
                 }
                 else

@@ -9,7 +9,7 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
-using Cyverex.ServiceManager.Services.Exceptions;
+using Cyverex.ServiceManager.Provider.Contracts.Exceptions;
 using log4net;
 using Microsoft.Extensions.Primitives;
 using System;
@@ -187,7 +187,7 @@ namespace Cyverex.ServiceManager.AzureSync
                 var id = server.GetId();
                 return await GetConnectionParamsAsync(id);
             }
-            catch (GraphPathNotFoundException)
+            catch (ObjectNotFoundException)
             {
                 return null;
             }

@@ -9,6 +9,18 @@ namespace Cyverex.ServiceManager.Office365.Contracts.Extensions;
 public static partial class MsGraphPathExtension
 {
     /// <summary>
+    /// The tenant id is the key of the third segment, as in msGraph/tenants/{id}/...; null when the path is
+    /// shorter or that segment holds no key.
+    /// </summary>
+    public static string GetTenantId(this IRequestPath path)
+    {
+        if(path == null || path.SegmentCount <= 2)
+            return null;
+
+        return (path.GetSegment(2) as KeySegment)?.Keys.FirstOrDefault().Value?.ToString();
+    }
+
+    /// <summary>
     /// Returns null when there is no tenant id or it is not a GUID.
     /// </summary>
     public static Guid? GetTenantGuid(this IRequestPath path)

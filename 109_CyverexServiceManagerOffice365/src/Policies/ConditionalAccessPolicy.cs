@@ -23,7 +23,7 @@ using Microsoft.Extensions.Primitives;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
 
-internal sealed partial class ConditionalAccessPolicy : Policy.Contracts.Policy
+internal sealed partial class ConditionalAccessPolicy : Policy
 {
     private readonly IEdmEntityType policyType;
     private readonly ICacheService cacheService;

@@ -52,6 +52,24 @@ internal partial class DiffComparer<T> : IEqualityComparer<T>, IComparatorFilter
     return x.Get("id").Equals(y.Get("id"));
   }
 
+  /// <summary>
+  /// True only when the two objects share a key and differ in content, so Intersect with this
+  /// comparer yields the changed objects.
+  /// </summary>
+  public bool Equals(T? x, T? y)
+  {
+    if (!KeyEquals(x!, y!))
+    {
+      return false;
+    }
+
+    var diff = _graphComparator.CompareObjects(x, y, false,
+      objectType: x!.GetObjectType() ?? y!.GetObjectType(),
+      filter: this);
+
+    return diff.AnyChanges;
+  }
+
   public int GetHashCode([DisallowNull] T obj)
   {
     if (_keyNames != null)

@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using EnsureThat;
@@ -27,6 +28,23 @@ namespace Cyverex.ServiceManager.Office365.Providers
             // translated path.
             deletedSegments = this.queryFactory.CreatePath("directory/deletedItems", this.graphModel).GetSegments();
         }
+        /// <summary>
+        /// Drops the system's own prefix (msGraph/tenants/{id}); an item of the tenant's recycle bin is
+        /// addressed under directory/deletedItems/{type} instead. Keys lose their system id prefix first.
+        /// </summary>
+        public IRequestPath Translate(IRequestPath path)
+        {
+            EnsureArg.IsNotNull(path, nameof(path));
+
+            var segments = entityTranslator.ToNativePath(path.GetSegments());
+            if (path.IsOfficeRecycleBinPath())
+            {
+                return BuilDeletedPath(segments, path.GetOfficeBinEntitySetType());
+            }
+
+            return BuildCommonPath(segments);
+        }
+
         private IRequestPath BuildCommonPath(ODataPathSegment[] segments)
         {
             // Drops the first three segments and keeps the rest of the path unchanged.

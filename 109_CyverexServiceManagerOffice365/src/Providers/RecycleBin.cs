@@ -1,10 +1,12 @@
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Schema.Contracts.Office365;
 using EnsureThat;
 using log4net;
 using Microsoft.OData;
@@ -38,6 +40,26 @@ namespace Cyverex.ServiceManager.Office365.Providers
             this.queryFactory = queryFactory;
             this.requestService = requestService;
             this.binType = schema.GetEntityType("microsoft.graph.msGraphRecycleBin");
+        }
+
+        public bool IsRoot(IRequestPath path)
+        {
+            return path.EntityType == binType && path.IsOfficePath();
+        }
+
+        /// <summary>
+        /// The bin of a tenant is built, not read: its id joins the tenant id and the well-known recycle bin id.
+        /// </summary>
+        public GraphObject GetProps(IRequestPath path)
+        {
+            var tenantId = path.GetTenantId();
+            return new msGraphRecycleBin()
+            {
+                name = "Recycle Bin",
+                builtIn = true,
+                managedSystemId = tenantId,
+                id = Guid.Parse(tenantId).ToString("N") + WellKnownId.RecycleBin.ToString("N")
+            };
         }
 
         public async Task RunActionAsync(ActionRequest request)

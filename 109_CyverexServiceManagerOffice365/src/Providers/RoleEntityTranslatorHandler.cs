@@ -48,6 +48,11 @@ namespace Cyverex.ServiceManager.Office365.Providers
             return tenantId + "_" + this.GetOriginalRoleId(id);
         }
 
+        public string BuildRoleId(IRequestPath path, string id)
+        {
+            return this.BuildRoleId(path.GetTenantId(), id);
+        }
+
         /// <summary>
         /// Role entities are passed through unchanged in both directions; only paths and ids are
         /// translated.
