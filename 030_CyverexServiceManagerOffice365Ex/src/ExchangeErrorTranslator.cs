@@ -170,7 +170,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
 
             if (inner?.Message == null)
             {
-                return new ExchangeGraphException(serviceException);
+                return new ExchangeGraphException(serviceException.Error?.Message ?? serviceException.Message, serviceException);
             }
 
             return new ExchangeGraphException(inner.Message, serviceException);

@@ -68,7 +68,7 @@ internal sealed class PropertyResultGroup
     /// <summary>
     /// Records a failed test; the exception may be null.
     /// </summary>
-    public PropertyResult AddTestNotSuccess(string name, bool isNavigation, Exception? exception, GraphObject? graph)
+    public PropertyResult AddTestNotSuccess(string name, bool isNavigation, Exception? exception, GraphObject? graph = null)
     {
         PropertyResult result = new()
         {

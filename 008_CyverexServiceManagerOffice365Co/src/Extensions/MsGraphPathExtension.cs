@@ -44,7 +44,7 @@ public static partial class MsGraphPathExtension
         if(path.SegmentCount <= 2)
             return null;
 
-        return path.GetSubPath(3).ToString(absolute: true);
+        return path.GetSubPath(3).ToString(true);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Office365.Exchange.Contracts;
 using Cyverex.ServiceManager.Office365.Exchange.Contracts.Exceptions;
-using Cyverex.ServiceManager.Office365.Exchange.Contracts.Models;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;

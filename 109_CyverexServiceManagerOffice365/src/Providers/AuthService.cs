@@ -77,7 +77,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
             {
                 throw new InvalidOperationException(string.Format(
                     Messages.Creds_TokenCredIdentityIdFailed,
-                    token.GetName(),
+                    token.Name(),
                     account));
             }
 

@@ -43,11 +43,11 @@ internal sealed class AzureAuthChecker : IAzureAuthChecker
         // roles are built.
         this.roles = new()
         {
-            { "62e90394-69f5-4237-9190-012177145e10", AzureDirectoryRole.CompanyAdministrator },
-            { "f2ef992c-3afb-46b9-b7cf-a126ee74c451", AzureDirectoryRole.GlobalReader },
+            { "62e90394-69f5-4237-9190-012177145e10", AzureDirectoryRole.GlobaAdmin },
+            { "f2ef992c-3afb-46b9-b7cf-a126ee74c451", AzureDirectoryRole.GlobaReader },
             { "5d6b6bb7-de71-4623-b4af-96380a352509", AzureDirectoryRole.SecurityReader },
             { "88d8e3e3-8f55-4a1e-953a-9b9898b8876b", AzureDirectoryRole.DirectoryReader },
-            { "69091246-20e8-4a56-aa4d-066075b2a7a8", AzureDirectoryRole.TeamsCommunicationsAdministrator }
+            { "69091246-20e8-4a56-aa4d-066075b2a7a8", AzureDirectoryRole.TeamsAdmin }
         };
     }
 
