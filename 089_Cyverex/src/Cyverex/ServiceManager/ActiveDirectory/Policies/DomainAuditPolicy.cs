@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Extensions;
-using Cyverex.ServiceManager.Audit.Contracts.ActiveDirectory;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -19,6 +18,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using Microsoft.Extensions.Primitives;
 using Microsoft.OData.Edm;
+using ModifyRequest = Cyverex.ServiceManager.Provider.Contracts.Requests.ModifyRequest;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Policies;
 
