@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
             // Fallback to query.
             IGraphClient graphClient = graphClientFactory
-                .GetMsGraphClient(token, account, tenantName);
+                .GetMsGraphClient(token);
 
             // Only roleTemplateId is selected, since the match below reads no other property of
             // the returned roles.
