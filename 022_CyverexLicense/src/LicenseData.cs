@@ -33,7 +33,9 @@ namespace Cyverex.License {
         /// <summary>
         /// The time limited
         /// </summary>
-        TimeLimited
+        TimeLimited,
+
+        Free = Freeware
     }
 
     /// <summary>
