@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.Schema
 		{
 			var items = new List<IEdmVocabularyAnnotation>();
 
-			var graphAnnotationsPath = this.fileSystemService.GetFullPath("SchemaTemplates\\ODataAnnotations.xml");
+			var graphAnnotationsPath = this.fileSystemService.GetFullPath("SchemaTemplates/ODataAnnotations.xml");
 			// A missing file is not an error; the result is an empty list.
 			if (!System.IO.File.Exists(graphAnnotationsPath))
 			{

@@ -48,6 +48,10 @@ namespace Cyverex.ServiceManager.Schema
 
             this.AddEnumType<valuePresence>();
 
+            // dynamicEntity's jsonBlob would be a second dynamic property container beside the
+            // Properties bag every entity inherits, which the convention builder refuses.
+            this.Ignore<dynamicEntity>();
+
         }
 
         /// <summary>

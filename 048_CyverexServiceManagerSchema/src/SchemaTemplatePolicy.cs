@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Schema
                     var annotation = await requestService.TryGetAsync<schemaAnnotation>(singlePath.ToString(true), flow: ExecutionFlow.Immediate);
                     if (annotation == null) throw new NotFoundException();
 
-                    var filePath = fileSystemService.GetFullPath("SchemaTemplates\\" + fileName);
+                    var filePath = fileSystemService.GetFullPath("SchemaTemplates/" + fileName);
                     schemaTemplateService.SaveAnnotations(new[] { annotation }, filePath, true);
 
                     // Set handler as the last step.
@@ -72,7 +72,7 @@ namespace Cyverex.ServiceManager.Schema
                     var annotation = await requestService.TryGetAsync<schemaAnnotation>(request.Path.RemoveLastSegment().ToString(true), flow: ExecutionFlow.Immediate);
                     if (annotation == null) throw new NotFoundException();
 
-                    var filePath = fileSystemService.GetFullPath("SchemaTemplates\\Annotations.json");
+                    var filePath = fileSystemService.GetFullPath("SchemaTemplates/Annotations.json");
                     schemaTemplateService.SaveAnnotations(new[] { annotation }, filePath, false);
 
                     // Set handler as the last step.

@@ -70,7 +70,7 @@ public class SchemaTemplateService : ISchemaTemplateService
 	/// <returns>The structured types.</returns>
 	public structuredType[] LoadTypes()
 	{
-		var items = Load<structuredType[]>("SchemaTemplates\\Types.json");
+		var items = Load<structuredType[]>("SchemaTemplates/Types.json");
 		items.ForEach(a =>
 		{
 			// Types with no namespace fall back to cyverex.graph before the full name is computed.
@@ -87,7 +87,7 @@ public class SchemaTemplateService : ISchemaTemplateService
 	/// <returns>Schema terms.</returns>
 	public schemaTerm[] LoadTerms()
 	{
-		var terms = Load<schemaTerm[]>("SchemaTemplates\\Terms.json");
+		var terms = Load<schemaTerm[]>("SchemaTemplates/Terms.json");
 		// If the file is missing, Load returns null and ForEach is called on null.
 		terms.ForEach(a =>
 		{

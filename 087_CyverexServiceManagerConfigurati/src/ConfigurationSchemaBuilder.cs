@@ -19,6 +19,9 @@ namespace Cyverex.ServiceManager.Configuration
             auxiliaryFile.MediaType();
 
             modelBuilder.AddComplexType<serviceNamespace>();
+            // consent lists appPermission values; the derived details type has an id, which the
+            // convention builder would otherwise take for an entity key.
+            modelBuilder.AddComplexType<appPermissionDetails>();
 
             // Exposed at the fixed path "root"; renaming the singleton changes the URL that
             // clients call loadAnnotations on.
