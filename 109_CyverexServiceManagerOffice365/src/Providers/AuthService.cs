@@ -77,7 +77,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
             {
                 throw new InvalidOperationException(string.Format(
                     Messages.Creds_TokenCredIdentityIdFailed,
-                    token.GetName(),
+                    token.Name(),
                     account));
             }
 
@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
             // Fallback to query.
             IGraphClient graphClient = graphClientFactory
-                .GetMsGraphClient(token, account, tenantName);
+                .GetMsGraphClient(token);
 
             // Only roleTemplateId is selected, since the match below reads no other property of
             // the returned roles.
