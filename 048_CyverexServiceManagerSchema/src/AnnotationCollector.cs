@@ -15,7 +15,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
-using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants.Constants;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using log4net;
 using Ensure.That;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
@@ -58,7 +58,7 @@ public class AnnotationCollector : IAnnotationCollector
         this.fileSystemService = fileSystemService;
     }
 
-    public Schema.Contracts.CollectedAnnotation AddAnnotation(IEdmVocabularyAnnotation annotation, string source, int priority)
+    public Contracts.CollectedAnnotation AddAnnotation(IEdmVocabularyAnnotation annotation, string source, int priority)
     {
         var collected = CreateAnnotation(annotation, source, priority);
 
@@ -232,11 +232,11 @@ public class AnnotationCollector : IAnnotationCollector
         }
         else if (annotation.Target is IEdmNavigationProperty)
         {
-            kind = AnnotationKind.Navigation;
+            kind = AnnotationKind.NavigationProperty;
         }
         else if (annotation.Target is IEdmComplexType || annotation.Target is IEdmEntityType)
         {
-            kind = AnnotationKind.Entity;
+            kind = AnnotationKind.Type;
         }
         else if (annotation.Target is IEdmOperation)
         {
@@ -373,12 +373,12 @@ public class AnnotationCollector : IAnnotationCollector
 
         if (objectType.Equals("cyverex.graph.navigationPropertyAnnotation", StringComparison.OrdinalIgnoreCase))
         {
-            return AnnotationKind.Navigation;
+            return AnnotationKind.NavigationProperty;
         }
 
         if (objectType.Equals("cyverex.graph.typeAnnotation", StringComparison.OrdinalIgnoreCase))
         {
-            return AnnotationKind.Entity;
+            return AnnotationKind.Type;
         }
 
         if (objectType.Equals("cyverex.graph.operationAnnotation", StringComparison.OrdinalIgnoreCase))

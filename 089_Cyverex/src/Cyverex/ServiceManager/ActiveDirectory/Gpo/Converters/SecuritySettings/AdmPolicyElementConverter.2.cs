@@ -25,8 +25,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                 registrySettings = MatchRegistrySettings(input, templateElement, context.GPOScope).ToArray(),
             };
 
-            var inputItems = (input.GetProp("Items") as IEnumerable)?.OfType<object>().ToArray();
-            var templateItems = (templateElement.GetProp("Items") as IEnumerable)?.OfType<object>().ToArray();
+            var inputItems = (ReflectionUtils.GetProp(input, "Items") as IEnumerable)?.OfType<object>().ToArray();
+            var templateItems = (ReflectionUtils.GetProp(templateElement, "Items") as IEnumerable)?.OfType<object>().ToArray();
 
             // Value names shared by more than one matched registry setting are compared
             // case-insensitively. Each such part later gets its key's last path segment as a
@@ -58,8 +58,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                     }
                     else
                     {
-                        string valueName = ReflectionUtils.GetField(typeof(ReflectionUtils), templateItem, "m_strValueName", isPublic: false) as string;
-                        string keyName = ReflectionUtils.GetField(typeof(ReflectionUtils), templateItem, "m_strKeyName", isPublic: false) as string;
+                        string valueName = ReflectionUtils.GetField(templateItem, "m_strValueName", isPublic: false) as string;
+                        string keyName = ReflectionUtils.GetField(templateItem, "m_strKeyName", isPublic: false) as string;
 
                         // try filename of registry key path for value name
                         if (string.IsNullOrEmpty(valueName) && !string.IsNullOrEmpty(keyName))
