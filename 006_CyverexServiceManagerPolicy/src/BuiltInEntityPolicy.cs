@@ -15,7 +15,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using effectiveAnnotation = Cyverex.ServiceManager.Schema.Contracts.Models.Schema.effectiveAnnotation;
 
 namespace Cyverex.ServiceManager.Policy

@@ -1,4 +1,12 @@
 using System.Collections.Concurrent;
+using Cyverex.ServiceManager.Policy.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
+using log4net;
+using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Policy
 {

@@ -1,5 +1,11 @@
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Cyverex.ServiceManager.Policy.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using log4net;
+using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Policy;
 

@@ -1,5 +1,13 @@
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
+using System.Collections.Concurrent;
+using Cyverex.ServiceManager.Policy.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using log4net;
+using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Policy;
 

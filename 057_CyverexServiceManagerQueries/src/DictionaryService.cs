@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Utilities;
 
 namespace Cyverex.ServiceManager.Queries;
 

@@ -20,7 +20,7 @@ public interface ICredentialService
     /// </summary>
     /// <param name="id">The ID of the credential.</param>
     /// <returns>The credential.</returns>
-    Task<TenantCredentials> GetTenantCredentialAsync(string id, serviceType type = serviceType.Office365);
+    Task<TenantCredentials> GetTenantCredentialAsync(string id, serviceType type = serviceType.azureAD);
 
     /// <summary>
     /// Retrieves all credentials that have the same credential name as the given ID.

@@ -12,7 +12,6 @@ using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Models;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.ActiveDirectory.Contracts.Security;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts;

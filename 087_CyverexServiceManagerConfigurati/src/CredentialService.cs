@@ -54,7 +54,7 @@ internal sealed partial class CredentialService(ILog logger, ICredentialCache cr
 	}
 
 	public async Task<TenantCredentials> GetTenantCredentialAsync(string id
-		, serviceType type = serviceType.MicrosoftGraph)
+		, serviceType type = serviceType.azureAD)
 	{
 		var cacheKey = GetCacheKey(id);
 
@@ -79,10 +79,10 @@ internal sealed partial class CredentialService(ILog logger, ICredentialCache cr
 
 		// A service with no enabled credential of its own falls back to an enabled Microsoft Graph
 		// credential; if neither exists, adCred stays null.
-		if (adCred is null && type != serviceType.MicrosoftGraph)
+		if (adCred is null && type != serviceType.azureAD)
 		{
 			adCred = entry.credentials.FirstOrDefault(c => c.type ==
-				credentialType.MicrosoftGraph && !c.disabled);
+				credentialType.azureAD && !c.disabled);
 		}
 
 		// Get the actual AD credential.

@@ -14,7 +14,7 @@ namespace Cyverex.ServiceManager.Configuration
     /// <summary>
     /// This policy strips the value in protected settings when they are accessed externally
     /// </summary>
-    sealed class SettingsPolicy : Policy
+    sealed class SettingsPolicy : Policy.Contracts.Policy
     {
         private readonly IEdmEntityType settingType;
 

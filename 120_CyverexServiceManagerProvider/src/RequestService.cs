@@ -15,6 +15,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
+using IExecutionContextService = Cyverex.ServiceManager.Service.Contracts.IExecutionContextService;
 using EnsureThat;
 using log4net;
 using Microsoft.Extensions.Primitives;

@@ -1,5 +1,4 @@
 using System;
-using Cyverex.ServiceManager.Provider.Contracts.Filters;
 using log4net;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using log4net;
 using Microsoft.OData.Edm;
 using MoreLinq.Extensions;

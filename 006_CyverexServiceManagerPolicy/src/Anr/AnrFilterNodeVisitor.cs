@@ -6,6 +6,8 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using log4net;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using MoreLinq.Extensions;
 using System.Collections.Generic;
 using System.Linq;

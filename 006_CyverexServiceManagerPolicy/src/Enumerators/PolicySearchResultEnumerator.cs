@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-using Cyverex.ServiceManager.Schema.Contracts.OData;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;

@@ -22,7 +22,7 @@ namespace Cyverex.ServiceManager.Queries.Policies
     /// <summary>
     /// Policy that validates and executes saved qeuries
     /// </summary>
-    internal sealed class SavedQueryPolicy : Policy
+    internal sealed class SavedQueryPolicy : Policy.Contracts.Policy
     {
         /// <summary>
         /// Kept for target-type lookups; resolved once in the constructor with the saved query

@@ -16,7 +16,7 @@ namespace Cyverex.ServiceManager.Queries.Policies
     /// <summary>
     /// Policy that enables the quick filter on annotations of types with saved query pickers
     /// </summary>
-    internal sealed class ViewFilterPolicy : Policy
+    internal sealed class ViewFilterPolicy : Policy.Contracts.Policy
     {
         /// <summary>
         /// Cache keyed by type name; it is cleared after any saved query is created or modified.

@@ -129,7 +129,7 @@ namespace Cyverex.ServiceManager.Configuration.Routing.Extensions
         }
 
         public override void AppendDynamicProperties(
-            ODataResource resource,
+            ODataResourceBase resource,
             SelectExpandNode selectExpandNode,
             ResourceContext resourceContext)
         {

@@ -22,16 +22,14 @@ namespace Cyverex.ServiceManager.Configuration.Routing.Helpers
         private readonly string[] options;
         private readonly bool suffixRequired;
 
-        internal LongPathParser(string[] prefixes, string[] body, string[] suffixes, string[] options)
+        internal LongPathParser(string[] prefixes, string[] body, string[] suffixes = null, string[] numbers = null)
         {
             _ = EnsureArg.IsNotNull(prefixes, nameof(prefixes));
             _ = EnsureArg.IsNotNull(body, nameof(body));
-            _ = EnsureArg.IsNotNull(suffixes, nameof(suffixes));
-            _ = EnsureArg.IsNotNull(options, nameof(options));
             this.prefixes = prefixes;
             this.body = body;
-            this.suffixes = suffixes;
-            this.options = options;
+            this.suffixes = suffixes ?? Array.Empty<string>();
+            this.options = numbers ?? Array.Empty<string>();
             // A suffix is mandatory only when at least one is given and none is empty.
             this.suffixRequired = this.suffixes.Length != 0 && this.suffixes.All(c => c != string.Empty);
 
@@ -41,11 +39,6 @@ namespace Cyverex.ServiceManager.Configuration.Routing.Helpers
             Array.Sort(this.body, StringLengthComparer.InstanceDesc);
             Array.Sort(this.suffixes, StringLengthComparer.InstanceDesc);
             Array.Sort(this.options, StringLengthComparer.InstanceDesc);
-        }
-
-        internal LongPathParser(string[] prefixes, string[] suffixes, string[] options)
-            : this(prefixes, Body, suffixes, options)
-        {
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Builder;
 using Microsoft.AspNet.OData.Routing;
 using Microsoft.OData.UriParser;
+using ODataPath = Microsoft.AspNet.OData.Routing.ODataPath;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 

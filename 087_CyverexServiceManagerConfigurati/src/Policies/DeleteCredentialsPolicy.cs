@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Common.Contracts.Security;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Authorization.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
-using Cyverex.ServiceManager.Service.Contracts.Exceptions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using System.Security.Principal;

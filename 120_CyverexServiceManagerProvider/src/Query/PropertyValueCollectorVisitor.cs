@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -68,9 +69,9 @@ namespace Cyverex.ServiceManager.Provider.Query
 
                                 // A record already given an operator by a nested function call is
                                 // not overwritten.
-                                if ((col is not null) && (col.Operator == Contracts.Models.FilterOperator.None))
+                                if ((col is not null) && (col.Operator == Contracts.Models.FilterOperator.Undefined))
                                 {
-                                    col.Operator = Contracts.Models.FilterOperator.Equal;
+                                    col.Operator = Contracts.Models.FilterOperator.Equals;
                                     // Non-string constants (numbers, dates, null) give a null
                                     // Value while the operator is still Equal.
                                     col.Value = right.Value as string;
@@ -104,10 +105,10 @@ namespace Cyverex.ServiceManager.Provider.Query
 
         protected override string TranslateFunction(string functionName, IEnumerable<Microsoft.OData.UriParser.QueryNode> argumentNodes)
         {
-            Contracts.Models.FilterOperator op = Contracts.Models.FilterOperator.None;
+            Contracts.Models.FilterOperator op = Contracts.Models.FilterOperator.Undefined;
 
-            if (string.Compare(functionName, "startswith", true) == 0) op = Contracts.Models.FilterOperator.Start;
-            else if (string.Compare(functionName, "endswith", true) == 0) op = Contracts.Models.FilterOperator.End;
+            if (string.Compare(functionName, "startswith", true) == 0) op = Contracts.Models.FilterOperator.StartsWith;
+            else if (string.Compare(functionName, "endswith", true) == 0) op = Contracts.Models.FilterOperator.EndsWith;
             else if (string.Compare(functionName, "contains", true) == 0) op = Contracts.Models.FilterOperator.Contains;
 
             var collectedBefore = collected.Count;
@@ -115,7 +116,7 @@ namespace Cyverex.ServiceManager.Provider.Query
             // Only two-argument startswith, endswith and contains, compared without regard to
             // case, take the operator; other functions still record properties through the base
             // translation.
-            if ((op != Contracts.Models.FilterOperator.None) && (argumentNodes is not null) && (argumentNodes.Count() == 2))
+            if ((op != Contracts.Models.FilterOperator.Undefined) && (argumentNodes is not null) && (argumentNodes.Count() == 2))
             {
                 if (argumentNodes.Last().SkipConvertNodes() is Microsoft.OData.UriParser.ConstantNode val)
                 {
@@ -153,7 +154,7 @@ namespace Cyverex.ServiceManager.Provider.Query
         {
             collected.Add(new Contracts.Models.FilterPropValue()
             {
-                Operator = Contracts.Models.FilterOperator.None,
+                Operator = Contracts.Models.FilterOperator.Undefined,
                 PropertyName = propName,
                 DeclaringType = declaringType,
                 UnaryOperatorApplied = unaryOperatorInProgress

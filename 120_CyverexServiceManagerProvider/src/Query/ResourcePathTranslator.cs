@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Provider.Query
             TextNodeVisitor visitor = new(false);
             foreach (var item in segment.Parameters)
             {
-                string value = visitor.TranslateNode(item.Value);
+                string value = visitor.TranslateNode((QueryNode)item.Value);
                 parameterText += (string.IsNullOrEmpty(parameterText) ? null : ",") + item.Name + "=" + value;
             }
 
@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Provider.Query
             string? parameterText = null;
             foreach (var item in segment.Parameters)
             {
-                string value = visitor.TranslateNode(item.Value);
+                string value = visitor.TranslateNode((QueryNode)item.Value);
                 parameterText += (string.IsNullOrEmpty(parameterText) ? null : ",") + item.Name + "=" + value;
             }
 

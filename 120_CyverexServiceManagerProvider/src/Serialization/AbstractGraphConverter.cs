@@ -28,7 +28,7 @@ public class AbstractGraphConverter : JsonConverter
         return objectType.IsAbstract &&
             objectType.IsSubclassOf(typeof(GraphObject));
     }
-    public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+    public override object ReadJson(JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
     {
         // Only objects.
         if (reader.TokenType != JsonToken.StartObject)
@@ -70,7 +70,7 @@ public class AbstractGraphConverter : JsonConverter
     /// reached.
     /// </summary>
     public override bool CanWrite => false;
-    public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+    public override void WriteJson(JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
     {
         throw new NotSupportedException();
     }

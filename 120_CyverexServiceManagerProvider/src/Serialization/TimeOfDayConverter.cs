@@ -22,7 +22,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
             return (objectType == typeof(TimeOfDay)) || (objectType == typeof(TimeOfDay?));
         }
 
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
         {
             // Only string tokens are parsed; any other token, including JSON null, yields null.
             if (reader.Value is string s)
@@ -30,7 +30,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
             return null;
         }
 
-        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        public override void WriteJson(JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
         {
             string svalue;
             // Unboxes to TimeOfDay; a null value reaching this cast throws rather than writing

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Model;
 
 using Microsoft.OData;
 using Microsoft.OData.Edm;

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Provider.Contracts.Validation;
 
 using EnsureThat;
 

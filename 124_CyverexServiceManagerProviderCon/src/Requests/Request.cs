@@ -1,7 +1,7 @@
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Provider.Contracts.ResponseHandlers;
 using Cyverex.ServiceManager.Service.Contracts;
+using IActionMessages = Cyverex.ServiceManager.Service.Contracts.IActionMessages;
 using Microsoft.OData.Edm;
 using System;
 using System.Collections.Generic;

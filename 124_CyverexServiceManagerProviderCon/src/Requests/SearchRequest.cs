@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Provider.Contracts.ResponseHandlers;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using System;

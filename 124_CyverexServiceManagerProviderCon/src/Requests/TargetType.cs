@@ -28,6 +28,11 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Requests
         /// <summary>
         /// A (synthetic) navigator collection endpoint (../api/Tickets/xyz/$ref)
         /// </summary>
-        Link
+        Link,
+
+        // The names some callers use for the targets above.
+        Instance = Entity,
+        Navigation = Navigator,
+        Reference = Link
     }
 }

@@ -15,6 +15,10 @@ public class BadRequestException : StatusCodeException
     {
     }
 
+    public BadRequestException(string messageTemplate, params object[] args) : base(HttpStatusCode.BadRequest, messageTemplate, args)
+    {
+    }
+
     public BadRequestException(string message, ExceptionSource source) : base(HttpStatusCode.BadRequest, message, source)
     {
     }

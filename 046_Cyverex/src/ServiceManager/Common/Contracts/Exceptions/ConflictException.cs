@@ -15,6 +15,10 @@ public class ConflictException : StatusCodeException
     {
     }
 
+    public ConflictException(string messageTemplate, params object[] args) : base(HttpStatusCode.Conflict, messageTemplate, args)
+    {
+    }
+
     public ConflictException(string message, ExceptionSource source) : base(HttpStatusCode.Conflict, message, source)
     {
     }

@@ -15,6 +15,10 @@ public class ForbiddenException : StatusCodeException
     {
     }
 
+    public ForbiddenException(string messageTemplate, params object[] args) : base(HttpStatusCode.Forbidden, messageTemplate, args)
+    {
+    }
+
     public ForbiddenException(string message, ExceptionSource source) : base(HttpStatusCode.Forbidden, message, source)
     {
     }

@@ -15,6 +15,10 @@ public class NotFoundException : StatusCodeException
     {
     }
 
+    public NotFoundException(string messageTemplate, params object[] args) : base(HttpStatusCode.NotFound, messageTemplate, args)
+    {
+    }
+
     public NotFoundException(string message, ExceptionSource source) : base(HttpStatusCode.NotFound, message, source)
     {
     }

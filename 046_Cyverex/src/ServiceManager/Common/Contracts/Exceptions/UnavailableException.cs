@@ -15,6 +15,10 @@ public class UnavailableException : StatusCodeException
     {
     }
 
+    public UnavailableException(string messageTemplate, params object[] args) : base(HttpStatusCode.ServiceUnavailable, messageTemplate, args)
+    {
+    }
+
     public UnavailableException(string message, ExceptionSource source) : base(HttpStatusCode.ServiceUnavailable, message, source)
     {
     }
