@@ -15,10 +15,6 @@ public class NotFoundException : StatusCodeException
     {
     }
 
-    public NotFoundException(string messageTemplate, params object[] args) : base(HttpStatusCode.NotFound, messageTemplate, args)
-    {
-    }
-
     public NotFoundException(string message, ExceptionSource source) : base(HttpStatusCode.NotFound, message, source)
     {
     }
@@ -34,6 +30,10 @@ public class NotFoundException : StatusCodeException
         message,
         source,
         innerException)
+    {
+    }
+
+    public NotFoundException(string messageTemplate, params object[] args) : base(HttpStatusCode.NotFound, messageTemplate, args)
     {
     }
 }

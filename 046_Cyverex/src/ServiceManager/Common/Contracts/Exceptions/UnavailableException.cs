@@ -15,10 +15,6 @@ public class UnavailableException : StatusCodeException
     {
     }
 
-    public UnavailableException(string messageTemplate, params object[] args) : base(HttpStatusCode.ServiceUnavailable, messageTemplate, args)
-    {
-    }
-
     public UnavailableException(string message, ExceptionSource source) : base(HttpStatusCode.ServiceUnavailable, message, source)
     {
     }
@@ -34,6 +30,10 @@ public class UnavailableException : StatusCodeException
         message,
         source,
         innerException)
+    {
+    }
+
+    public UnavailableException(string messageTemplate, params object[] args) : base(HttpStatusCode.ServiceUnavailable, messageTemplate, args)
     {
     }
 }
