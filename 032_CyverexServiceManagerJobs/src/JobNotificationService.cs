@@ -58,7 +58,7 @@ namespace Cyverex.ServiceManager.Jobs
             var body = job?.RemoveNestedObjects();
             if (body != null)
             {
-                await SendAsync(NotificationAction.Create, body, jobType);
+                await SendAsync(NotificationAction.Add, body, jobType);
             }
         }
 
@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Jobs
             var body = new GraphObject();
             body.SetId(jobId);
             
-            await SendAsync(NotificationAction.Delete, body, jobType);
+            await SendAsync(NotificationAction.Remove, body, jobType);
         }
 
         public async Task OnJobInstanceCreateAsync(GraphObject jobInstance)

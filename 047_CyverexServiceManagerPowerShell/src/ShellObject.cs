@@ -138,7 +138,7 @@ namespace Cyverex.ServiceManager.PowerShell
                 value = ToGraphObjectCompatibleValue(value);
                 // Each property is converted first so only simple values, arrays or graph objects
                 // are stored.
-                graphObj.Set(propName, value, recursive: true);
+                graphObj.Set(propName, value);
             }
             return graphObj;
         }

@@ -29,4 +29,22 @@ public static class DateExtension
             dateTime = new DateTime(dateTime.Ticks, DateTimeKind.Utc);
         return includeMilliseconds ? dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff \"GMT\"zzz") : dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss \"GMT\"zzz");
     }
+
+    /// <summary>
+    /// Drops the fraction of a second, so 00:01:02.345 reads 00:01:02.
+    /// </summary>
+    public static TimeSpan TrimMilliseconds(this TimeSpan timeSpan)
+        => new TimeSpan(timeSpan.Ticks - timeSpan.Ticks % TimeSpan.TicksPerSecond);
+
+    /// <summary>
+    /// A local time of day as the time of day it is in UTC today.
+    /// </summary>
+    public static Microsoft.OData.Edm.TimeOfDay ToUtc(this Microsoft.OData.Edm.TimeOfDay timeOfDay)
+        => new Microsoft.OData.Edm.TimeOfDay(DateTime.SpecifyKind(DateTime.Today.AddTicks(timeOfDay.Ticks), DateTimeKind.Local).ToUniversalTime().TimeOfDay.Ticks);
+
+    /// <summary>
+    /// A UTC time of day as the local time of day it is today.
+    /// </summary>
+    public static Microsoft.OData.Edm.TimeOfDay ToLocal(this Microsoft.OData.Edm.TimeOfDay timeOfDay)
+        => new Microsoft.OData.Edm.TimeOfDay(DateTime.SpecifyKind(DateTime.UtcNow.Date.AddTicks(timeOfDay.Ticks), DateTimeKind.Utc).ToLocalTime().TimeOfDay.Ticks);
 }

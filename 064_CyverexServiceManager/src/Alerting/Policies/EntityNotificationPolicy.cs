@@ -73,7 +73,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                     return;
                 }
 
-                await notificationService.OnEventAsync(NotificationAction.Create, source, graph.Properties);
+                await notificationService.OnEventAsync(NotificationAction.Add, source, graph.Properties);
             }
         }
 
@@ -95,7 +95,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                     // The id is taken from the request path because the updated graph may not
                     // carry it.
                     graph.SetId(updateReq.Path.LastKey);
-                    await notificationService.OnEventAsync(NotificationAction.Update, source, graph.Properties);
+                    await notificationService.OnEventAsync(NotificationAction.Modify, source, graph.Properties);
                 }
             }
         }
@@ -115,7 +115,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                 // A delete carries only the id of the removed entity.
                 var graph = new Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject();
                 graph.SetId(request.Path.LastKey);
-                await notificationService.OnEventAsync(NotificationAction.Delete, source, graph.Properties);
+                await notificationService.OnEventAsync(NotificationAction.Remove, source, graph.Properties);
             }
         }
 

@@ -8,7 +8,7 @@ namespace Cyverex.ServiceManager.Jobs.Contracts.Extensions
 	public static class ExecutionResultExtension
 	{
 		/// <summary>
-		/// Precedence is failure, then warning. Cancelled or noExecution count only when every item
+		/// Precedence is failure, then warning. Cancelled or skipped count only when every item
 		/// has that value, and any other mix gives success. For example, {success, cancelled} gives
 		/// success, while {cancelled, cancelled} gives cancelled.
 		/// </summary>
@@ -40,9 +40,9 @@ namespace Cyverex.ServiceManager.Jobs.Contracts.Extensions
 			}
 
 			// No execution, no action because condition evaluated false
-			if (results.All(c => c == executionResult.noExecution))
+			if (results.All(c => c == executionResult.skipped))
 			{
-				return executionResult.noExecution;
+				return executionResult.skipped;
 			}
 
 			// Success
@@ -59,7 +59,7 @@ namespace Cyverex.ServiceManager.Jobs.Contracts.Extensions
 			switch (result)
 			{
 				case executionResult.success:
-					return severity.info;
+					return severity.informational;
 				case executionResult.warning:
 					return severity.warning;
 				case executionResult.failure:
@@ -67,8 +67,8 @@ namespace Cyverex.ServiceManager.Jobs.Contracts.Extensions
 				// Cancellation is reported at error severity, the same as a failure.
 				case executionResult.cancelled:
 					return severity.error;
-				case executionResult.noExecution:
-					return severity.info;
+				case executionResult.skipped:
+					return severity.informational;
 				default:
 					// Any value not listed here maps to the default severity.
 					return default(severity);
