@@ -112,7 +112,7 @@ public class AccountController : Controller
 
         if (result is null)
         {
-            ModelState.AddModelError("", Resources.Strings.UserOrPasswordIncorrect);
+            ModelState.AddModelError("", UIScheme.Schemes.Resources.Strings.UserOrPasswordIncorrect);
             var errorModel = await BuildLoginViewModelAsync(model);
             return View(errorModel);
         }
@@ -154,8 +154,8 @@ public class AccountController : Controller
         // Reached when a result exists but IsAuthorized is not true. A disabled account gets its
         // own message; every other case is reported as access denied.
         ModelState.AddModelError("", result?.Disabled == true
-            ? Resources.Strings.AccountDisabled
-            : Resources.Strings.AccessIsDenied);
+            ? UIScheme.Schemes.Resources.Strings.AccountDisabled
+            : UIScheme.Schemes.Resources.Strings.AccessIsDenied);
 
         var errorViewModel = await BuildLoginViewModelAsync(model);
         return View(errorViewModel);
@@ -361,8 +361,8 @@ public class AccountController : Controller
             {
                 var errorModel = new ErrorViewModel()
                 {
-                    Message = identity?.Disabled == true ? Resources.Strings.AccountDisabled : Resources.Strings.AccessIsDenied,
-                    Description = string.Format(Resources.Strings.AccessIsDeniedMessage, identity?.Username),
+                    Message = identity?.Disabled == true ? UIScheme.Schemes.Resources.Strings.AccountDisabled : UIScheme.Schemes.Resources.Strings.AccessIsDenied,
+                    Description = string.Format(UIScheme.Schemes.Resources.Strings.AccessIsDeniedMessage, identity?.Username),
                     ReturnUrl = returnUrl,
                 };
 
