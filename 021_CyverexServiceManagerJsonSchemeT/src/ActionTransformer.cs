@@ -30,7 +30,7 @@ internal class ActionTransformer : IActionTransformer
         // An ajax call with no response handling gets a refresh on 200 or 204, so the grid
         // reflects the action's effect.
         if (result?.AjaxAction is { Response: null or { Count: 0 } })
-            result.AjaxAction.AddResponseAction("200,204", Actions.Refresh());
+            result.AjaxAction.AddResponseAction("200,204", Paths.Actions.Refresh());
 
         return result;
     }
@@ -103,16 +103,16 @@ internal class ActionTransformer : IActionTransformer
         if (info.HasParameters.GetValueOrDefault() && !isBatch)
         {
             if (info.Multiselect.HasValue)
-                action = Actions.ShowAction($"{{objectPath}}/{info.FullName}");
+                action = Paths.Actions.ShowAction($"{{objectPath}}/{info.FullName}");
             else
-                action = Actions.ShowAction($"{context.Path}/{info.FullName}");
+                action = Paths.Actions.ShowAction($"{context.Path}/{info.FullName}");
 
             return;
         }
 
         if (!string.IsNullOrEmpty(info.CustomView))
         {
-            action = Actions.ShowClientComponent(info.CustomView);
+            action = Paths.Actions.ShowClientComponent(info.CustomView);
             return;
         }
 

@@ -33,7 +33,7 @@ internal class BuiltinActionTransformer : IBuiltinActionTransformer
     public IEnumerable<CommandBarItem> CreateLeadingCommands(string schemePath, NewObjectActionInfo[] actions)
     {
         yield return new CommandBarItem
-            { Key = "Refresh", Text = Strings.Strings.Refresh, Icon = new Icon { IconName = clientIcons.Refresh }, Action = Actions.Refresh(), Split = true };
+            { Key = "Refresh", Text = Strings.Strings.Refresh, Icon = new Icon { IconName = clientIcons.Refresh }, Action = Paths.Actions.Refresh(), Split = true };
 
         var actionsLength = actions?.Length ?? 0;
 
@@ -50,8 +50,8 @@ internal class BuiltinActionTransformer : IBuiltinActionTransformer
             {
                 var customView = actions[0].CustomView;
                 var action = string.IsNullOrWhiteSpace(customView)
-                    ? Actions.ShowNew(SchemeParts.GetNewFormPath(schemePath))
-                    : Actions.ShowClientComponent(customView);
+                    ? Paths.Actions.ShowNew(SchemeParts.GetNewFormPath(schemePath))
+                    : Paths.Actions.ShowClientComponent(customView);
                 addCommand.Action = action;
             }
             else
@@ -84,8 +84,8 @@ internal class BuiltinActionTransformer : IBuiltinActionTransformer
         {
             var view = a.CustomView;
             var action = string.IsNullOrWhiteSpace(view)
-                ? Actions.ShowNew(SchemeParts.GetNewFormPath(schemePath, a.Type))
-                : Actions.ShowClientComponent(view);
+                ? Paths.Actions.ShowNew(SchemeParts.GetNewFormPath(schemePath, a.Type))
+                : Paths.Actions.ShowClientComponent(view);
 
             return new CommandBarItem
             {

@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes
                               // Greeting text comes from the resource strings, so it can be
                               // localized. Only its colour and weight are set here.
                               Value = Strings.WelcomeToDaltator,
-                              Variant = TextVariants.xLarge,
+                              Variant = TextVariants.XLarge,
                               Style = new CssStyle()
                               {
                                 Color = "#5A5A5A",

@@ -29,8 +29,8 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Medium
         public CssStyle Content { get; } = new CssStyle()
         {
             Flex = "1",
-            OverflowX = Overflow.auto,
-            OverflowY = Overflow.hidden,
+            OverflowX = Overflow.Auto,
+            OverflowY = Overflow.Hidden,
             Background = "#F1F1F1",
         };
         

@@ -174,7 +174,7 @@ public class AuditingBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem()
 					{
 						Title = Strings.Strings.EmptyTenantsMessage,
-						AddButton = emptyTenantsAddButton.SetFontSize(Contracts.Styles.FontSize.Medium).SetFontWeight(Contracts.Styles.FontWeight.Semibold),
+						AddButton = emptyTenantsAddButton.SetFontSize(Contracts.Styles.FontSize.Medium).SetFontWeight(Contracts.Styles.FontWeight.SemiBold),
 					},
 					MoreItemsText = Strings.Strings.More,
 					MoreAction = Actions.Redirect(GraphPath.Tenants),
@@ -254,7 +254,7 @@ public class AuditingBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem
 					{
 						Title = Strings.Strings.EmptyDomainsTitle,
-						AddButton = addButtonEmpty.SetFontSize(Contracts.Styles.FontSize.Medium).SetFontWeight(Contracts.Styles.FontWeight.Semibold)
+						AddButton = addButtonEmpty.SetFontSize(Contracts.Styles.FontSize.Medium).SetFontWeight(Contracts.Styles.FontWeight.SemiBold)
 					},
 					Footer = new Scheme
 					{

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using EnsureThat;
 using Microsoft.Extensions.Logging;
-using Strings = Cyverex.ServiceManager.JsonScheme.Strings.Strings;
 
 namespace Cyverex.ServiceManager.JsonScheme.Api.Controllers;
 
@@ -60,7 +59,7 @@ public class ActionController : SchemeControllerBase
 		catch(Exception e)
 		{
 			// Any other failure returns 500 with the exception message as the body.
-			log.LogError(e, string.Format(Strings.Error_SchemeFailed, id));
+			log.LogError(e, string.Format(Strings.Strings.Error_SchemeFailed, id));
 			return StatusCode(500, e.Message);
 		}
 	}

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using EnsureThat;
 using Microsoft.Extensions.Logging;
-using Strings = Cyverex.ServiceManager.JsonScheme.Strings.Strings;
 
 namespace Cyverex.ServiceManager.JsonScheme.Api.Controllers;
 
@@ -56,14 +55,14 @@ public class ContentSchemeController : SchemeControllerBase
 				return Json(contentScheme);
 			}
 
-			var errorMessage = string.Format(Strings.Error_SchemeNotFound, id);
+			var errorMessage = string.Format(Strings.Strings.Error_SchemeNotFound, id);
 			log.LogDebug(errorMessage);
 			return NotFound(errorMessage);
 		}
 		catch(Exception e)
 		{
 			// Any failure returns 500 with the exception message as the body.
-			log.LogError(e, string.Format(Strings.Error_SchemeFailed, id));
+			log.LogError(e, string.Format(Strings.Strings.Error_SchemeFailed, id));
 			return StatusCode(500, e.Message);
 		}
 	}

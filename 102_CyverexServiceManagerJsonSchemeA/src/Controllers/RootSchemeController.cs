@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Mvc;
 using EnsureThat;
 using Microsoft.Extensions.Logging;
 using ISchemeRequestContext = Cyverex.ServiceManager.JsonScheme.Contracts.Schemes.ISchemeRequestContext;
-using Strings = Cyverex.ServiceManager.JsonScheme.Strings.Strings;
 
 namespace Cyverex.ServiceManager.JsonScheme.Api.Controllers;
 
@@ -76,7 +75,7 @@ public class RootSchemeController : SchemeControllerBase
 			var scheme = new LoginScheme(context)
 			{
 				Background = context.AppInfo.RootEndpoint + LogoPath,
-				Title = Strings.SignInWithYourAccount,
+				Title = Strings.Strings.SignInWithYourAccount,
 				CopyrightText = AssemblyExtentions.Copyright,
 			};
 

@@ -1,0 +1,35 @@
+using Cyverex.ServiceManager.JsonScheme.Themes;
+using Cyverex.ServiceManager.JsonScheme.Themes.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Cyverex.ServiceManager.Tests.UIScheme;
+
+public class ThemesTests
+{
+    private static IThemeService ThemeService()
+        => new ServiceCollection().AddLogging().AddThemes().BuildServiceProvider().GetRequiredService<IThemeService>();
+
+    [Fact]
+    public void Themes_ListsTheShippedThemeAndLoadsIt()
+    {
+        var themes = ThemeService();
+
+        Assert.Contains("default", themes.ThemeNames);
+
+        var theme = themes.GetTheme("default");
+        Assert.NotNull(theme);
+        Assert.Equal(new BrandColors().PrimaryHighlight, theme.BrandColors.PrimaryHighlight);
+        Assert.NotEmpty(theme.ColorMap);
+        Assert.NotEmpty(theme.IconMap);
+    }
+
+    [Fact]
+    public void Themes_RefusesANameThatIsNotAListedTheme()
+    {
+        var themes = ThemeService();
+
+        Assert.Null(themes.GetTheme("../default"));
+        Assert.Null(themes.GetTheme("missing"));
+    }
+}
