@@ -12,7 +12,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration.Options;
 using log4net;
 using Microsoft.Extensions.Options;
 using MoreLinq;
@@ -21,6 +20,8 @@ using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Threading.Tasks;
+using SearchRequest = System.DirectoryServices.Protocols.SearchRequest;
+using SearchResponse = System.DirectoryServices.Protocols.SearchResponse;
 using GraphExtension = Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
 using IdExtension = Cyverex.ServiceManager.Schema.Contracts.Extensions.IdExtension;
 
