@@ -2,6 +2,7 @@ using System.Linq;
 using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Actions;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Commands;
+using Cyverex.ServiceManager.JsonScheme.Contracts.Graphics;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Schemes;
 using Cyverex.ServiceManager.JsonScheme.Paths;
 using Cyverex.ServiceManager.JsonScheme.Strings;
@@ -62,7 +63,7 @@ internal class ActionTransformer : IActionTransformer
         // DependsOn names when the command is enabled; the binding targets Disabled, so the
         // expression is negated.
         if (!string.IsNullOrWhiteSpace(info.DependsOn))
-            result.AddBinding(nameof(DataGridCommandBarItem.Disabled), InverseExpression(info.DependsOn));
+            result.AddBinding(nameof(CommandBarItem.Disabled), InverseExpression(info.DependsOn));
 
         return result;
     }
@@ -134,12 +135,12 @@ internal class ActionTransformer : IActionTransformer
         if (string.IsNullOrEmpty(info?.ActionForm?.OkRedirectUrl))
         {
             ajaxAction.Url = objectPath;
-            ajaxAction.Method = info.IsFunction.GetValueOrDefault() ? HttpMethods.Get : HttpMethods.Post;
+            ajaxAction.Method = info.IsFunction.GetValueOrDefault() ? HttpMethods.GET : HttpMethods.POST;
         }
         else
         {
             ajaxAction.Url = info.ActionForm.OkRedirectUrl;
-            ajaxAction.Method = HttpMethods.Window;
+            ajaxAction.Method = HttpMethods.REDIRECT;
         }
 
         if (info.ShowResult == true)

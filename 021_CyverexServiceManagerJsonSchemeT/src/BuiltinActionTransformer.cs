@@ -113,7 +113,7 @@ internal class BuiltinActionTransformer : IBuiltinActionTransformer
                 Icon = new Icon { IconName = clientIcons.Delete },
                 AjaxAction = new AjaxAction
                 {
-                    Url = BindablePaths.ObjectPath, Method = HttpMethods.Delete,
+                    Url = BindablePaths.ObjectPath, Method = HttpMethods.DELETE,
                     Confirmation = new ConfirmationParameters
                     {
                         Description = string.Format(Strings.Strings.ConfirmationMessage,

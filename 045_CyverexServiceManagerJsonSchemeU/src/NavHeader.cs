@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Cyverex.ServiceManager.Authorization.Contracts;
 using Cyverex.ServiceManager.Common.Assembly;
 using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Base;
@@ -50,7 +51,7 @@ public class NavHeader : Scheme
     /// <summary>
     /// Relative URL for the signed-in user's photo, built once for all instances.
     /// </summary>
-    private static readonly string ImageUrl = $"{ApiVersion.v0}/{GraphPath.Accounts}/me/photo";
+    private static readonly string ImageUrl = $"{SchemeParts.ApiPrefix}/{GraphPath.Accounts}/me/photo";
 
     /// <summary>
     /// Margin used to bring the Buy button close to what lands in second row when space is constraint.
@@ -82,11 +83,11 @@ public class NavHeader : Scheme
 
         CompanyName = context.AppInfo.CompanyName;
         // A null user counts as not a global admin, so dismiss URLs stay null.
-        var isGlobalAdmin = base.Context.User?.IsInRole(Roles.GlobalAdmin) == true;
+        var isGlobalAdmin = base.Context.User?.IsInRole(KnownRole.GlobalAdmin) == true;
 
         // The doubled braces leave a literal {0} placeholder in the string, which is meant to be
         // filled in later with an alert id.
-        var dismissAllUrl = $"{ApiVersion.v0}/{GraphPath.Alerts}/{{0}}";
+        var dismissAllUrl = $"{SchemeParts.ApiPrefix}/{GraphPath.Alerts}/{{0}}";
 
         var items = new List<UIItem>();
         var layout = new List<string>();
@@ -112,17 +113,17 @@ public class NavHeader : Scheme
                 Name = RiskAssessmentId,
                 Title = Strings.Strings.RiskAssessment,
 
-                NewAlertsStatusUrl = $"{ApiVersion.v0}/" +
+                NewAlertsStatusUrl = $"{SchemeParts.ApiPrefix}/" +
                                      $"{GraphPath.RiskAssessmentAlerts}" +
-                                     $"?$filter={AlertProperties.status} eq '{AlertStatus.active}' " +
+                                     $"?$filter={AlertProperties.status} eq '{AlertStatus.@new}' " +
                                      $"and {AlertProperties.autoHide} ne false " +
                                      $"and {AlertProperties.categories}/any(i:i/name eq '{nameof(AlertType)}' and i/value eq '{nameof(AlertType.RiskAssessment)}')" +
                                      $"&$select={AlertProperties.status},severity" +
                                      $"&$orderby=severity desc",
 
-                NewAlertsUrl = $"{ApiVersion.v0}/" +
+                NewAlertsUrl = $"{SchemeParts.ApiPrefix}/" +
                                $"{GraphPath.RiskAssessmentAlerts}" +
-                               $"?$filter={AlertProperties.status} eq '{AlertStatus.active}' " +
+                               $"?$filter={AlertProperties.status} eq '{AlertStatus.@new}' " +
                                $"and {AlertProperties.autoHide} ne false " +
                                $"and {AlertProperties.categories}/any(i:i/name eq '{nameof(AlertType)}' and i/value eq '{nameof(AlertType.RiskAssessment)}')" +
                                $"&$orderby=severity desc",
@@ -148,17 +149,17 @@ public class NavHeader : Scheme
                 Name = ChangeAlertsId,
                 Title = Strings.Strings.ChangeAlerts,
 
-                NewAlertsStatusUrl = $"{ApiVersion.v0}/" +
+                NewAlertsStatusUrl = $"{SchemeParts.ApiPrefix}/" +
                                      $"{GraphPath.ChangeAlerts}" +
-                                     $"?$filter={AlertProperties.status} eq '{AlertStatus.active}' " +
+                                     $"?$filter={AlertProperties.status} eq '{AlertStatus.@new}' " +
                                      $"and {AlertProperties.autoHide} ne false " +
                                      $"and not {AlertProperties.categories}/any(i:i/name eq '{nameof(AlertType)}' and (i/value eq '{nameof(AlertType.System)}' or i/value eq '{nameof(AlertType.RiskAssessment)}'))" +
                                      $"&$select={AlertProperties.status},severity" +
                                      $"&$orderby={AlertProperties.lastModifiedDateTime} desc",
 
-                NewAlertsUrl = $"{ApiVersion.v0}/" +
+                NewAlertsUrl = $"{SchemeParts.ApiPrefix}/" +
                                $"{GraphPath.Alerts}" +
-                               $"?$filter={AlertProperties.status} eq '{AlertStatus.active}' " +
+                               $"?$filter={AlertProperties.status} eq '{AlertStatus.@new}' " +
                                $"and {AlertProperties.autoHide} ne false " +
                                $"and not {AlertProperties.categories}/any(i:i/name eq '{nameof(AlertType)}' and (i/value eq '{nameof(AlertType.System)}' or i/value eq '{nameof(AlertType.RiskAssessment)}'))" +
                                $"&$orderby={AlertProperties.lastModifiedDateTime} desc",
@@ -179,17 +180,17 @@ public class NavHeader : Scheme
             Name = SystemAlertsId,
             Title = Strings.Strings.SystemAlerts,
 
-            NewAlertsStatusUrl = $"{ApiVersion.v0}/" +
+            NewAlertsStatusUrl = $"{SchemeParts.ApiPrefix}/" +
                                  $"{GraphPath.SystemAlerts}" +
-                                 $"?$filter={AlertProperties.status} eq '{AlertStatus.active}' " +
+                                 $"?$filter={AlertProperties.status} eq '{AlertStatus.@new}' " +
                                  $"and {AlertProperties.autoHide} ne false " +
                                  $"and {AlertProperties.categories}/any(i:i/name eq '{nameof(AlertType)}' and i/value eq '{nameof(AlertType.System)}')" +
                                  $"&$select={AlertProperties.status},severity" +
                                  $"&$orderby={AlertProperties.lastModifiedDateTime} desc",
 
-            NewAlertsUrl = $"{ApiVersion.v0}/" +
+            NewAlertsUrl = $"{SchemeParts.ApiPrefix}/" +
                            $"{GraphPath.SystemAlerts}" +
-                           $"?$filter={AlertProperties.status} eq '{AlertStatus.active}' " +
+                           $"?$filter={AlertProperties.status} eq '{AlertStatus.@new}' " +
                            $"and {AlertProperties.autoHide} ne false " +
                            $"and {AlertProperties.categories}/any(i:i/name eq '{nameof(AlertType)}' and i/value eq '{nameof(AlertType.System)}')" +
                            $"&$orderby={AlertProperties.lastModifiedDateTime} desc",
@@ -228,7 +229,7 @@ public class NavHeader : Scheme
             new RowLayout
             {
                 Items = layout.ToArray(),
-                JustifyContent = Align.End,
+                JustifyContent = Align.FlexEnd,
                 Stretch = true,
                 Valign = true
             }
@@ -250,7 +251,7 @@ public class NavHeader : Scheme
             Items = new UIItem[]
             {
                 new Image { Url = Context.AppInfo.RootEndpoint + "themes/logos/guardian-logo.png", Name = GuardianLogoId},
-                new Text { Value = Context.AppInfo.AppName, FontSize = FontSize.xlarge, FontWeight = Contracts.Styles.FontWeight.bold, Name = AppNameId},
+                new Text { Value = Context.AppInfo.AppName, FontSize = Contracts.Styles.FontSize.XLarge, FontWeight = Contracts.Styles.FontWeight.Bold, Name = AppNameId},
                 new Link { Title = Strings.Strings.DocumentationAndSupport, Href = "https://support.example/hc/en-us/categories/360002911151" },
                 new ActionButton { Text = Strings.Strings.ProductUpdateSettings, Action = Paths.Actions.ShowProps("settings/serviceSettings/94879ed398d247698be21d24abf97179/cyverex.graph.productUpdateSettings"), Theme = "externalLink", IconAtRight = true, Icon = new Icon { IconName = clientIcons.ExternalLink } },
                 new Facts
@@ -264,8 +265,8 @@ public class NavHeader : Scheme
                         new Fact {Name = Strings.Strings.DatabaseSize, Value = HealthCheckVars.DatabaseSize},
                     }
                 },
-                new Text { FontSize = FontSize.small, Value = AssemblyExtentions.Copyright },
-                new Text { FontSize = FontSize.small, Value = Strings.Strings.CopyrightWarning },
+                new Text { FontSize = Contracts.Styles.FontSize.Small, Value = AssemblyExtentions.Copyright },
+                new Text { FontSize = Contracts.Styles.FontSize.Small, Value = Strings.Strings.CopyrightWarning },
                 new Link { Title = Strings.Strings.ThirdPartyNotices, Href = Context.AppInfo.RootEndpoint +  "ThirdPartyNotices.txt" }
             },
             Layout = new LayoutItem[] {
@@ -300,7 +301,7 @@ public class NavHeader : Scheme
                         {
                             Name = UserIconId,
                             Url = ImageUrl,
-                            FallbackIcon = new Icon { IconName = clientIcons.Contact, FontSize = FontSize.large},
+                            FallbackIcon = new Icon { IconName = clientIcons.Contact, FontSize = Contracts.Styles.FontSize.Large},
                             Width = 50,
                             Height = 50, 
                             RoundBorder = true,

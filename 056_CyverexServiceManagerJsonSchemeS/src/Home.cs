@@ -33,7 +33,7 @@ public class Home
             },
             new StaticAlerts
             {
-                AlertsUrl = $"v0/{GraphPath.Alerts}?$filter=status eq '{alertStatus.Active}' and autoHide eq false&$orderby=severity desc,lastModifiedDateTime desc&$top=100",
+                AlertsUrl = $"v0/{GraphPath.Alerts}?$filter=status eq '{alertStatus.@new}' and autoHide eq false&$orderby=severity desc,lastModifiedDateTime desc&$top=100",
                 DismissAlertsUrl = context.User?.IsInRole("GlobalAdmin") == true ? $"v0/{GraphPath.Alerts}/{{0}}" : null
             },
             new App(context) { Name = AppId }

@@ -128,7 +128,7 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
 
         var formOptions = context.UseFormAnnotations ? adminOptions : null;
 
-        var effectiveNavPropNamesObject = await requestService.ExecuteActionAsync(effectiveNavPropPaths, options: formOptions);
+        var effectiveNavPropNamesObject = await requestService.ExecuteActionAsync(effectiveNavPropPaths, customQueryOptions: formOptions);
         var effectiveNavPropNames = (effectiveNavPropNamesObject as IEnumerable<Cyverex.ServiceManager.Schema.Contracts.Models.navigationDescriptor>)?.ToArray() ?? Array.Empty<Cyverex.ServiceManager.Schema.Contracts.Models.navigationDescriptor>();
         // This runs before the hide-when-empty filter below. Any annotation removed there must
         // also be removed from uiEffectiveAnnot, or it stays in the result.

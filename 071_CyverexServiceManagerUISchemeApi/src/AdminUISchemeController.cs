@@ -67,9 +67,9 @@ namespace Cyverex.ServiceManager.UIScheme.Api
 				string.IsNullOrWhiteSpace(objectId),
 				0,
 				false,
-				isSourceCall: true,
-				requestNotificationIds: context.ReturnParameters,
-				isSwaggerCall: isSwagger);
+				useFormAnnotations: true,
+				returnParameters: context.ReturnParameters,
+				isWorkFlow: isSwagger);
 
 			// The header is compared as the exact string "true". Any other value, such as "True"
 			// or "1", leaves the flag unset.
@@ -101,7 +101,7 @@ namespace Cyverex.ServiceManager.UIScheme.Api
 			string objectId = id.GetObjectId();
 
 			return new JsonResult(
-				await this.schemaService.GetAction(new UISchemeContext(id, User, false, context.ParentContextId, context.ParentComponentId, context.ComplexComponentId, context.ComplexPropertyName, null, null, null, false, string.IsNullOrWhiteSpace(objectId), 0, false, isSourceCall: true)),
+				await this.schemaService.GetAction(new UISchemeContext(id, User, false, context.ParentContextId, context.ParentComponentId, context.ComplexComponentId, context.ComplexPropertyName, null, null, null, false, string.IsNullOrWhiteSpace(objectId), 0, false, useFormAnnotations: true)),
 				JsonSettings.UIScheme);
 		}
 

@@ -64,8 +64,8 @@ namespace Cyverex.ServiceManager.UIScheme.Api
 				string.IsNullOrWhiteSpace(objectId),
 				0,
 				false,
-				isSourceCall: isSchemaCall,
-				requestNotificationIds: context.ReturnParameters)
+				useFormAnnotations: isSchemaCall,
+				returnParameters: context.ReturnParameters)
 			{
 				IsHttp = Request?.Scheme == "http"
 			});
@@ -93,7 +93,7 @@ namespace Cyverex.ServiceManager.UIScheme.Api
 
 			// Action lookups here are never source calls, whatever the id looks like.
 			return new JsonResult(
-				await this.schemaService.GetAction(new UISchemeContext(id, User, true, context.ParentContextId, context.ParentComponentId, context.ComplexComponentId, context.ComplexPropertyName, null, null, null, false, string.IsNullOrWhiteSpace(objectId), 0, false, isSourceCall: false)),
+				await this.schemaService.GetAction(new UISchemeContext(id, User, true, context.ParentContextId, context.ParentComponentId, context.ComplexComponentId, context.ComplexPropertyName, null, null, null, false, string.IsNullOrWhiteSpace(objectId), 0, false, useFormAnnotations: false)),
 				JsonSettings.UIScheme);
 		}
 

@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.JsonScheme.Annotations.Content;
+using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
 using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
@@ -9,5 +10,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts
         /// Result is nullable, so callers must handle a path without content info.
         /// </summary>
         Task<ContentInfo?> GetAsync(string schemePath, bool isAdminUI);
+
+        Task<EntityActionsInfo> GetEntityActionsAsync(string schemePath, bool isAdminUI);
     }
 }

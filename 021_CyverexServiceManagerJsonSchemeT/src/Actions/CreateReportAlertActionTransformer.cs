@@ -42,7 +42,7 @@ internal class CreateReportAlertActionTransformer : ActionTransformer
         // Set before the ajax action is attached, so the command saves the query first.
         result.Action = Paths.Actions.SaveSQ;
 
-        result.AddAjaxAction(info, body, context, ASCHttpMethods.Post)
+        result.AddAjaxAction(info, body, context, ASCHttpMethods.POST)
             .AddResponseAction(200, BindableActions.ShowProps("objectPath"));
         return result;
     }

@@ -38,7 +38,7 @@ internal class EditReportAlertActionTransformer : ActionTransformer
         var body = new { query = BindablePaths.Bind(GridInfoPaths.SavedQueryId) };
         result.AddBinding(nameof(BasicInput.Button.Visible), Bindings.SavedQueryValue(info.DependsOnSQ));
 
-        result.AddAjaxAction(info, body, context, ASCHttpMethods.Post)
+        result.AddAjaxAction(info, body, context, ASCHttpMethods.POST)
             .AddResponseAction(200, BindableActions.ShowProps("objectPath"));
         return result;
     }    

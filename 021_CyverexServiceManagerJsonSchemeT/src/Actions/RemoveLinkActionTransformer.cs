@@ -24,7 +24,7 @@ internal class RemoveLinkActionTransformer : ActionTransformer
     protected override CommandBarItem Create(ActionContracts.ActionInfo info)
     {
         var result = ConvertToCommandBarItem(info, false);
-        result.AddAjaxAction(info, WellknownBodies.DeleteBody, context, ASCHttpMethods.Delete)
+        result.AddAjaxAction(info, WellknownBodies.DeleteBody, context, ASCHttpMethods.DELETE)
             .AddResponseAction("200,204", Paths.Actions.Refresh());
         // The confirmation is set after the ajax action exists, since it hangs off that action.
         result.AjaxAction!.Confirmation = new()

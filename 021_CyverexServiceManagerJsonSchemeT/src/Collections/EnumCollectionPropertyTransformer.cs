@@ -39,14 +39,14 @@ internal class EnumCollectionPropertyTransformer : PropertyTransformer
             var tooltip,
             var placeholder,
             var isDeprecated,
-            var selection,
             var possibleValues,
+            var defaultValue,
             var queryPickerAnnotation
             ) = properyDescriptions.CommonProperties;
         var formField = new MultiCheckbox
         {
             Name = name,
-            Label = StringUtils.MakeLabel(caption, name, _context.IsAdminUI),
+            Label = StringUtils.MakeLabel(caption, name, context.IsAdminUI),
             ReadOnly = readOnly,
             Tooltip = tooltip,
             PlaceHolder = placeholder,

@@ -47,7 +47,7 @@ internal class ComplexPropertyTransformer : PropertyTransformer
         var inplaceSchedule = new InplaceSchedule
         {
             Name = name,
-            Label = StringUtils.MakeLabel(caption, name, _context.IsAdminUI),
+            Label = StringUtils.MakeLabel(caption, name, context.IsAdminUI),
             ReadOnly = readOnly,
             Tooltip = tooltip
         };

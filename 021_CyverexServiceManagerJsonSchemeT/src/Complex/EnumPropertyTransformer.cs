@@ -40,8 +40,8 @@ internal class EnumPropertyTransformer : PropertyTransformer
             var tooltip,
             var placeholder,
             var isDeprecated,
-            var selection,
             var possibleValues,
+            var defaultValue,
             var queryPickerAnnotation
             ) = commonProperties;
 
@@ -68,13 +68,13 @@ internal class EnumPropertyTransformer : PropertyTransformer
         var dropdown = new DropDown()
         {
             Name = name,
-            Label = StringUtils.MakeLabel(caption, name, _context.IsAdminUI),
+            Label = StringUtils.MakeLabel(caption, name, context.IsAdminUI),
             ReadOnly = readOnly,
             Tooltip = tooltip,
             PlaceHolder = placeholder,
             Required = required,
             Options = di,
-            Formatter = _mapper.Map<Formatters?>(decoratorsInfo?.Formatter)
+            Formatter = mapper.Map<Formatters?>(decoratorsInfo?.Formatter)
         };
         return dropdown;
     }

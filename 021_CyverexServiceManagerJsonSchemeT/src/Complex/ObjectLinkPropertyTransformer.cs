@@ -43,11 +43,11 @@ internal class ObjectLinkPropertyTransformer : PropertyTransformer
         var objectLink = new ObjectLink()
         {
             Name = name,
-            Label = StringUtils.MakeLabel(showCaption, name, _context.IsAdminUI),
+            Label = StringUtils.MakeLabel(showCaption, name, context.IsAdminUI),
             ReadOnly = readOnly,
             Tooltip = tooltip,
             NullValueDecorator = decoratorsInfo?.NullValueDecorator,
-            Formatter = _mapper.Map<Formatters?>(decoratorsInfo?.Formatter)
+            Formatter = mapper.Map<Formatters?>(decoratorsInfo?.Formatter)
         };
 
         return objectLink;

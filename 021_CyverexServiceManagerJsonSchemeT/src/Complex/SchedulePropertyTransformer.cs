@@ -45,7 +45,7 @@ internal class SchedulePropertyTransformer : PropertyTransformer
         var schedule = new InplaceSchedule()
         {
             Name = name,
-            Label = StringUtils.MakeLabel(caption, name, _context.IsAdminUI),
+            Label = StringUtils.MakeLabel(caption, name, context.IsAdminUI),
             ReadOnly = readOnly,
             Required = required,
             Tooltip = tooltip,

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.JsonScheme.Annotations.Content;
 using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
 using Cyverex.ServiceManager.JsonScheme.Contracts.Actions;
 using Cyverex.ServiceManager.JsonScheme.Contracts.BasicInput;
@@ -22,7 +23,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Transformers.Extentions
             button.AjaxAction ??= new AjaxAction();
             // An explicit method wins; otherwise actions with parameters post and the rest use
             // GET.
-            button.AjaxAction.Method = method ?? (info.HasParameters == true ? HttpMethods.Post : HttpMethods.Get);
+            button.AjaxAction.Method = method ?? (info.HasParameters == true ? HttpMethods.POST : HttpMethods.GET);
             button.AjaxAction.Url = url;
             button.AjaxAction.Body = context.Serializer.Serialize(body);
             return button.AjaxAction;

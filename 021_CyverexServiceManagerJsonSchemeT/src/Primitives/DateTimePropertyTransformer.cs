@@ -18,14 +18,14 @@ internal class DateTimePropertyTransformer : PropertyTransformer
 
     protected override FormField Convert(PropertyDescriptions properyDescriptions)
     {
-        var (Name, label, disabled, required, _, tooltip, _, placeHolder, _, _, defaultValue, _) = properyDescriptions.Properties;
+        var (Name, label, disabled, required, _, tooltip, _, placeHolder, _, _, defaultValue, _) = properyDescriptions.CommonProperties;
 
         // A disabled date is shown as read-only text with the date-time formatter, replacing any
         // formatter from the decorators; only the null-value decorator is dropped.
         if (disabled is true)
         {
             FormattersInfo? readOnlyFormatter = FormattersInfo.DateTime;
-            return ToReadonly(properyDescriptions.Properties, new DecoratorsInfo(readOnlyFormatter, null));
+            return ToReadonly(properyDescriptions.CommonProperties, new DecoratorsInfo(readOnlyFormatter, null));
         }
 
         // Unlike the other transformers, the raw label is used here with no name fallback, so it

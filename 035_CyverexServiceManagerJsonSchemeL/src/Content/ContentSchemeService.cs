@@ -111,7 +111,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Logic.Content
                         // Refers to the Html item by name. The single centred, stretched row fills
                         // the page with the blank-view markup.
                         Items =  new string[]{ BlankViewId },
-                        JustifyContent = Align.CenterCenter,
+                        JustifyContent = Align.Center,
                         Stretch = true,
                         Valign = true
                     },
@@ -283,11 +283,11 @@ namespace Cyverex.ServiceManager.JsonScheme.Logic.Content
         {
             DetailsListInfo listInfo = contentInfo.DetailsListInfo;
 
-            // Parsing ignores case. An unknown or unparsable mode falls back to Empty rather than
+            // Parsing ignores case. An unknown or unparsable mode falls back to Off rather than
             // failing.
             if (!Enum.TryParse(listInfo.NotificationMode, true, out NotificationMode notificationMode))
             {
-                notificationMode = NotificationMode.Empty;
+                notificationMode = NotificationMode.Off;
             }
 
             var listSchema = new DetailsList()

@@ -57,7 +57,7 @@ public class DashboardService : IDashboardService
 		// Settings with more categories come first, then by order, so more specific entries
 		// precede general ones.
 		var widgets = settings
-			.Where(a => a.type == dashboardSettingsType.content && !String.IsNullOrEmpty(a.data))
+			.Where(a => a.type == dashboardSettingsType.widget && !String.IsNullOrEmpty(a.data))
 			.OrderByDescending(a => a.categories?.Length ?? 0)
 			.ThenBy(a => a.order)
 			.Select(a => jsonSerializer.Deserialize<ExpandoObject>(a.data))
@@ -118,7 +118,7 @@ public class DashboardService : IDashboardService
 			outLayout = savedLayout;
 
 		var widgets = settings
-			.Where(a => a.type == dashboardSettingsType.content && !String.IsNullOrEmpty(a.data))
+			.Where(a => a.type == dashboardSettingsType.widget && !String.IsNullOrEmpty(a.data))
 			.OrderByDescending(a => a.categories?.Length ?? 0)
 			.ThenBy(a => a.order)
 			.Select(a => jsonSerializer.Deserialize<ExpandoObject>(a.data))

@@ -31,8 +31,8 @@ namespace Cyverex.ServiceManager.JsonScheme.Logic.License
       Schema.Contracts.Models.Licensing.subscriptionType? licenseType = await licenseCheck.GetTypeAsync();
       // Renewal shows for free subscriptions and for licensed ones that have expired; the expiry
       // check only runs for licensed ones.
-      bool showRenewButton = licenseType == Schema.Contracts.Models.Licensing.subscriptionType.Free || licenseType == Schema.Contracts.Models.Licensing.subscriptionType.Licensed && await licenseCheck.IsExpiredAsync();
-      bool showStartTrial = licenseType == Schema.Contracts.Models.Licensing.subscriptionType.Trial;
+      bool showRenewButton = licenseType == Schema.Contracts.Models.Licensing.subscriptionType.free || licenseType == Schema.Contracts.Models.Licensing.subscriptionType.paid && await licenseCheck.IsExpiredAsync();
+      bool showStartTrial = licenseType == Schema.Contracts.Models.Licensing.subscriptionType.trial;
       // Any other subscription type, or none, gets no button.
       if (!showRenewButton && !showStartTrial) {
         return null;
@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Logic.License
 
       var ajaxAction = new AjaxAction
       {
-        Method = HttpMethods.Post,
+        Method = HttpMethods.POST,
       };
       // Both paths use the same action annotation for text, icon and confirmation, so the
       // annotation must carry form info.
@@ -48,7 +48,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Logic.License
       // A configured redirect URL takes priority and turns the action into a plain GET.
       if (!string.IsNullOrEmpty(annotation.FormInfo.OkRedirectUrl)) {
         ajaxAction.Url = annotation.FormInfo.OkRedirectUrl;
-        ajaxAction.Method = HttpMethods.Get;
+        ajaxAction.Method = HttpMethods.GET;
       }
       else if (showStartTrial) {
         ajaxAction.Url = SchemeParts.GetApiPath(PromoteTrialPath);

@@ -33,6 +33,10 @@ internal static class ComponentExtentions
 		FindComponents(components, predicate, foundComponents);
 		return foundComponents;
 	}
+	public static T FindComponent<T>(this IEnumerable<UIComponent> components, Func<T, bool> predicate)
+		where T : UIComponent => components.FindComponents(predicate).FirstOrDefault();
+	public static T FindFirstComponent<T>(this IEnumerable<UIComponent> components)
+		where T : UIComponent => components.FindComponents<T>().FirstOrDefault();
 	private static void FindComponents<T>(IEnumerable<UIComponent> components, Func<T, bool> predicate, List<T> foundComponents)
 		where T : UIComponent
 	{
@@ -42,7 +46,7 @@ internal static class ComponentExtentions
 		}
 
 		// This is an exact type match, so subclasses of T are not collected.
-		var curComponents = components.Where(t => t.GetType() == typeof(T));
+		var curComponents = components.Where(t => t.GetType() == typeof(T) && (predicate == null || predicate((T)t)));
 		if (curComponents.Any())
 		{
 			// Nested matches are gathered first and this level's matches are then put in front, so

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Cyverex.ServiceManager.Schema.Contracts;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;

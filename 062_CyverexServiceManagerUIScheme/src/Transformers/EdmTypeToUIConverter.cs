@@ -381,13 +381,13 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
         {
             Id = context.GetId(name),
             Label = displayName ?? StringUtils.ToDisplayName(name),
-            Placeholder = string.Format(Resources.Strings.DropDownPlaceholder, displayName ?? StringUtils.ToDisplayName(name)),
+            Placeholder = string.Format(Schemes.Resources.Strings.DropDownPlaceholder, displayName ?? StringUtils.ToDisplayName(name)),
             Options = options,
             Required = isRequired,
             FormatValue = formatter,
             ModelProperty = MakePath(context, StringUtils.ToCamelCase(name)),
             Tooltip = tooltip,
-            Errors = new ValidationErrors { Required = Resources.Strings.FieldRequired }
+            Errors = new ValidationErrors { Required = Schemes.Resources.Strings.FieldRequired }
         };
     }
     
@@ -648,7 +648,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
         {
             var nullDecorator = 
                 complexPropery.GetTermValue<string>(parentType, annotations, ShortTerms.NullValueDecorator) 
-                ?? Resources.Strings.NotSet;
+                ?? Schemes.Resources.Strings.NotSet;
             
             options.Add(new DropdownOption()
             {
@@ -695,9 +695,9 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
         {
             Id = specificTypeComponentId,
             Label = "",
-            Placeholder = Resources.Strings.SelectOption,
+            Placeholder = Schemes.Resources.Strings.SelectOption,
             Required = isRequired,
-            Errors = new ValidationErrors { Required = Resources.Strings.FieldRequired },
+            Errors = new ValidationErrors { Required = Schemes.Resources.Strings.FieldRequired },
             Action = new ClickAction()
             {
                 Handler = new UpdateModelFromSourceHandler
@@ -940,7 +940,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
 
             multi.Tooltip = tooltip;
             multi.Value = propertyValue;
-            multi.AddButtonTitle = Resources.Strings.AddValue;
+            multi.AddButtonTitle = Schemes.Resources.Strings.AddValue;
             
             component = multi;
         }
@@ -1106,7 +1106,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
                                 new RemoveLinkHandler()
                                 {
                                     SavePath = "v0/" + parentContext.SchemePath + "/" + navProperty.Name + "/$ref",
-                                    ConfirmMessage = Resources.Strings.RemoveLinkConfirmMessage,
+                                    ConfirmMessage = Schemes.Resources.Strings.RemoveLinkConfirmMessage,
                                     RemovingObjectId = graphObject?.Get<directoryObject>(navProperty.Name)?.objectPath
                                 }
                             }
@@ -1400,8 +1400,8 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
                         },
                         new Column
                         {
-                            Key = Resources.Strings.Values,
-                            DisplayName = Resources.Strings.Values,
+                            Key = Schemes.Resources.Strings.Values,
+                            DisplayName = Schemes.Resources.Strings.Values,
                             FieldName = StringUtils.ToCamelCase("NewValue"),
                             MinWidth = 100,
                             ColumnActionsMode = ColumnActionsMode.Disabled,

@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.UIScheme.Core;

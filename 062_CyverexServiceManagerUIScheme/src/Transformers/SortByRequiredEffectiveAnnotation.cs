@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Schema.Contracts;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.UIScheme.Extentions;
 using EnsureThat;

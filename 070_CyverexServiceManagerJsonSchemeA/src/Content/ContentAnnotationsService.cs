@@ -9,6 +9,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
   using Cyverex.ServiceManager.Common.Contracts;
   using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts;
   using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
+  using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Forms;
   using Cyverex.ServiceManager.JsonScheme.Annotations.Extentions;
   using Cyverex.ServiceManager.JsonScheme.Annotations.Forms;
   using Cyverex.ServiceManager.JsonScheme.Paths;
@@ -310,10 +311,10 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
 
       // Collection-bound operations are always included. Entity-bound ones are added only for
       // grids, not for a single entity page.
-      IEnumerable<Operation> operations = this.scheme.GetOperations(type, isEntity: false);
+      IEnumerable<Operation> operations = this.scheme.GetOperations(type, collection: true);
       if (!isEntity)
       {
-        operations = operations.Concat(this.scheme.GetOperations(type, isEntity: true));
+        operations = operations.Concat(this.scheme.GetOperations(type, collection: false));
       }
 
       // The admin UI shows only operations that have a toolbar position of 0 or more and are not
@@ -411,10 +412,10 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
       var mode = targetAnnotation?.Get<string>(ShortTerms.NotificationMode, null);
       var sourceName = this.GetNotificationSourceName(entityName);
 
-      // Background is the notification mode when the annotation is missing or blank.
+      // Websockets is the notification mode when the annotation is missing or blank.
       if (string.IsNullOrWhiteSpace(mode))
       {
-        mode = NotificationMode.Background.ToString();
+        mode = NotificationMode.Websockets.ToString();
       }
 
       var columnsAnnotations = GetColumnsAnnotation(edmEntityType, annotations, isAdminUI);
@@ -536,7 +537,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
     /// </summary>
     private async Task<NewObjectActionInfo[]> GetNewObjectActionsAsync(string schemePath, IEdmEntityType type)
     {
-      var derivedTypes = this.scheme.GetTypeHierarchy(type, includeSelf: false).Reverse();
+      var derivedTypes = this.scheme.GetTypeHierarchy(type, includeAbstracts: false).Reverse();
 
       var typeAnnotations = new List<effectiveAnnotation>();
       var actions = new List<NewObjectActionInfo>();

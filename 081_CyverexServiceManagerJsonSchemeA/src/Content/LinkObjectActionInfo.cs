@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
 
 namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
@@ -7,5 +8,5 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
     /// dependency fields stay null.
     /// </summary>
     public record LinkObjectActionInfo(string Name, string FullName, string DisplayName, string Icon, bool? Multiselect, string ConfirmationText, bool? hasParameters, QueryPickerAnnotation picker) 
-        : ActionInfo(Name, FullName, DisplayName, Icon, null, null, null, null, null, null, null, null, null, null, Multiselect, null, null, null);
+        : ActionInfo(Name, FullName, DisplayName, Icon, ConfirmationText, null, null, null, null, null, null, null, null, null, null, null, Multiselect, null, null, null);
 }

@@ -53,19 +53,19 @@ internal class ActionService : IActionService
             .Where(parameterAnnotation => parameterAnnotation.p.Name == parameterAnnotation.a.Name)
             .Select(parameterAnnotation => new
             {
-                parameterAnnotation.p.Operation,
-                parameterAnnotation.a.Annotation
+                Operation = parameterAnnotation.p,
+                Annotation = parameterAnnotation.a
             })
             .Select(p => this.propertyTransformerFactory.Create(p.Operation.Type).Transform(new PropertyDescriptions(
-                common: GetCommonProperties(p.Operation, p.Annotation),
-                info: new DecoratorsInfo(null, null),
-                data: null,
-                schemaType: p.Operation.Type)))
+                CommonProperties: GetCommonProperties(p.Operation, p.Annotation),
+                DecoratorsInfo: new DecoratorsInfo(null, null),
+                CollectionProperties: null,
+                Type: p.Operation.Type)))
             .ToArray();
 
         // Functions are read-only calls and are submitted with GET; actions are submitted with
         // POST.
-        var actionType = actionInfo.Operation.IsFunction ? HttpMethods.Get : HttpMethods.Post;
+        var actionType = actionInfo.Operation.IsFunction ? HttpMethods.GET : HttpMethods.POST;
         var path = actionInfo.Operation.Name;
 
         // For entity-bound operations the URL keeps an "{objectPath}" placeholder for the target
@@ -79,14 +79,14 @@ internal class ActionService : IActionService
         {
             TargetType = actionInfo.Operation.BindingElementType.FullTypeName(),
             Title = actionInfo.FormInfo.Title,
-            Description = actionInfo.FormInfo.Description
+            Description = actionInfo.FormInfo.Description,
+            Footer = new FormFooter
+            {
+                OkText = actionInfo.FormInfo.OkText,
+                CancelText = actionInfo.FormInfo.CancelText
+            }
         };
         ((Scheme)jsonForm).Items = items;
-        jsonForm.Footer = new FormFooter
-        {
-            OkText = actionInfo.FormInfo.OkText,
-            CancelText = actionInfo.FormInfo.CancelText
-        };
         jsonForm.Submit = new AjaxAction
         {
             Url = actionUrl,
@@ -103,17 +103,17 @@ internal class ActionService : IActionService
     private static CommonProperties GetCommonProperties(OperationParam operation, OperationParamAnnotation paramAnnotation)
     {
         return new CommonProperties(
-            label: operation.Name,
-            title: paramAnnotation.DisplayName,
-            disabled: paramAnnotation.ReadOnly,
-            required: !operation.IsOptional,
-            isConstant: null,
-            tooltip: paramAnnotation.Tooltip,
-            pattern: paramAnnotation.Pattern,
-            placeholder: paramAnnotation.Placeholder,
-            isConfidential: paramAnnotation.Confidential,
-            possibleValues: paramAnnotation.PossibleValues,
-            defaultValue: paramAnnotation.DefaultValue,
-            picker: paramAnnotation.Picker);
+            Name: operation.Name,
+            DisplayName: paramAnnotation.DisplayName,
+            Readonly: paramAnnotation.ReadOnly,
+            Required: !operation.IsOptional,
+            HideWhenEmpty: null,
+            Tooltip: paramAnnotation.Tooltip,
+            Pattern: paramAnnotation.Pattern,
+            PlaceHolder: paramAnnotation.Placeholder,
+            IsPassword: paramAnnotation.Confidential,
+            PossibleValues: paramAnnotation.PossibleValues,
+            DefaultValue: paramAnnotation.DefaultValue,
+            Picker: paramAnnotation.Picker);
     }
 }

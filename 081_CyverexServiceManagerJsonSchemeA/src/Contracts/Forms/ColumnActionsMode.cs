@@ -1,10 +1,12 @@
 namespace Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Forms;
 
 /// <summary>
-/// Column actions of an annotated collection column; mapped onto the client column's mode,
-/// where hide (no action) becomes Disabled.
+/// Column actions of an annotated column. Mapped onto the client column's mode by value: hide
+/// (no action) becomes Disabled, Trigger Clickable and ClickableWithDropdown HasDropdown.
 /// </summary>
 public enum ColumnActionsMode
 {
-    hide
+    hide = 0,
+    Trigger = 1,
+    ClickableWithDropdown = 2
 }
