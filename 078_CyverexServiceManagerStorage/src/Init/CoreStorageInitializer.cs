@@ -47,7 +47,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
         modeler.AddTable("StorageJobs", TableTemplate.PersistentEntity).AddName(450)
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
-                .AddEnum("result", true, executionResult.Unknown)
+                .AddEnum<executionResult>("result", true, executionResult.none)
                 .AddInt("databaseVersion")
                 .AddInt("commandCount")
                 .AddGuid("componentId", true);
@@ -60,7 +60,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
                 .AddText("module", 128, true)
-                .AddEnum("result", true, executionResult.Unknown)
+                .AddEnum<executionResult>("result", true, executionResult.none)
                 .AddInt("databaseVersion")
                 .AddInt("executionAttempts")
                 .AddInt("affectedRowCount")
@@ -82,7 +82,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
         new(){
                     // The job to commands link uses StorageCommands.jobId as its right key and
                     // exposes the reverse side as "job".
-                    Flags = LinkFlags.Internal | LinkFlags.External | LinkFlags.Common,
+                    Flags = LinkFlags.HasBacklink | LinkFlags.External | LinkFlags.KeyLink,
                     LeftType ="StorageJobs",
                     Relation = "commands",
                     RightType = "StorageCommands",
@@ -91,7 +91,7 @@ public sealed class CoreStorageInitializer : IStorageInitializer, ITableSchemaBu
                     BackLink = "job"
                     },
         new(){
-                    Flags = LinkFlags.External | LinkFlags.Common,
+                    Flags = LinkFlags.External | LinkFlags.KeyLink,
                     LeftType = "MaintenanceSettings",
                     Relation = "initJobs",
                     RightType = "StorageJobs",

@@ -5,6 +5,7 @@ using Microsoft.OData;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Storage.Contracts.Extensions;
 
 namespace Cyverex.ServiceManager.Storage.SQL
@@ -501,7 +502,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             }
             else
             {
-                var nestedColumn = this.GetColumn(Schema.Contracts.Constants.PropName.MakeNested(source, propertyName));
+                var nestedColumn = this.GetColumn(Cyverex.ServiceManager.Schema.Contracts.Constants.PropName.MakeNested(source, propertyName));
                 if (nestedColumn != null)
                 {
                     result = nestedColumn?.SelectClauseItem;
