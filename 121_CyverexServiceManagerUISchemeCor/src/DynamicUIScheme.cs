@@ -24,7 +24,7 @@ namespace Cyverex.ServiceManager.UIScheme.Core
                 SchemePath = Regex.Replace(parentContext.SchemePath, CutUrlPattern, string.Empty, RegexOptions.IgnoreCase);
                 var objectId = SchemePath.GetObjectId();
                 // A path with no object id yields a child context marked as new.
-                Context = parentContext.CreateChildContext(SchemePath, isNew: string.IsNullOrWhiteSpace(objectId));
+                Context = parentContext.CreateChildContext(SchemePath, isNewObject: string.IsNullOrWhiteSpace(objectId));
             }
             else
             {

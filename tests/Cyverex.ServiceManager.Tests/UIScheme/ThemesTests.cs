@@ -1,5 +1,7 @@
+using Cyverex.ServiceManager.JsonScheme.Api.Controllers;
 using Cyverex.ServiceManager.JsonScheme.Themes;
 using Cyverex.ServiceManager.JsonScheme.Themes.DependencyInjection;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -31,5 +33,18 @@ public class ThemesTests
 
         Assert.Null(themes.GetTheme("../default"));
         Assert.Null(themes.GetTheme("missing"));
+    }
+
+    [Fact]
+    public void ThemesRoute_ServesTheNamesAndFallsBackToTheDefaultColours()
+    {
+        var controller = new ThemeController(ThemeService());
+
+        var names = Assert.IsType<string[]>(Assert.IsType<JsonResult>(controller.GetThemes()).Value);
+        Assert.Equal(new[] { "default" }, names);
+
+        // An unknown name is not a 404: the route answers with the built-in colours and icons.
+        var fallback = Assert.IsType<Theme>(Assert.IsType<JsonResult>(controller.GetTheme("missing")).Value);
+        Assert.Equal(new ClientIcons().Refresh, fallback.ClientIcons.Refresh);
     }
 }
