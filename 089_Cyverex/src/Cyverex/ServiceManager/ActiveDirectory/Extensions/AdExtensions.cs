@@ -12,7 +12,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Microsoft.OData.Edm;
-using directoryObject = Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.directoryObject;
 
 namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
 {
@@ -51,7 +50,7 @@ namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
             extendedDN.ParseExtendedDN(out string dn, out string id, out _);
 
             var graph = new GraphObject();
-            graph.Set(nameof(directoryObject.distinguishedName), dn);
+            graph.Set("distinguishedName", dn);
 
             if (!string.IsNullOrEmpty(id))
                 graph.SetId(id);
@@ -83,7 +82,7 @@ namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
             extendedDN.ParseExtendedDN(out string dn, out string id, out _);
 
             compoundLink.@object = new softLink();
-            compoundLink.@object.Set(nameof(directoryObject.distinguishedName), dn);
+            compoundLink.@object.Set("distinguishedName", dn);
             compoundLink.@object.SetObjectName(AdUtils.GetNameFromDN(dn));
             compoundLink.@object.Set("linkType", "microsoft.ad.directoryObject");
             if (!string.IsNullOrEmpty(id))

@@ -18,7 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Policy.Contracts;
 using RequestExtension = Cyverex.ServiceManager.ActiveDirectory.Extensions.RequestExtension;
 

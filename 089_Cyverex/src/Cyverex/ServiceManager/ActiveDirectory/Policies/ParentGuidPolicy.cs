@@ -7,7 +7,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using Cyverex.ServiceManager.ActiveDirectory.Contracts;
     using Cyverex.ServiceManager.ActiveDirectory.Utils;
     using Cyverex.ServiceManager.ActiveDirectory.Extensions;
-    using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+    using Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
     using Cyverex.ServiceManager.Policy.Contracts;
 

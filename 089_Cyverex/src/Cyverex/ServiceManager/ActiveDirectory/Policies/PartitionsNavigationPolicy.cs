@@ -9,7 +9,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using Cyverex.ServiceManager.Schema.Contracts.Models;
     using Cyverex.ServiceManager.ActiveDirectory.Contracts;
     using Cyverex.ServiceManager.ActiveDirectory.Extensions;
-    using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+    using Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Provider.Contracts.Extensions;
     using MoreLinq.Extensions;
     using Cyverex.ServiceManager.Common.Contracts;

@@ -8,7 +8,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using Cyverex.ServiceManager.Schema.Contracts;
     using System.Linq;
     using System.Collections.Generic;
-    using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+    using Cyverex.ServiceManager.Schema.Contracts.Constants;
 
     /// <summary>
     /// Turns a plain password on user updates into the directory's encoded password field.

@@ -5,7 +5,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
     using Microsoft.OData.Edm;
     using Provider.Contracts.Requests;
     using Cyverex.ServiceManager.Schema.Contracts;
-    using static Cyverex.ServiceManager.Schema.Contracts.Constants;
+    using Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Provider.Contracts.Extensions;
     using Cyverex.ServiceManager.ActiveDirectory.Contracts;
     using Cyverex.ServiceManager.Policy.Contracts;

@@ -5,7 +5,6 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Upgrade
     using System.Threading.Tasks;
     using Contracts;
     using log4net;
-    using Operations;
     using Provider.Contracts;
     using Provider.Contracts.Query;
     using Cyverex.ServiceManager.Schema.Contracts.Models;
