@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Cyverex.ServiceManager.ActiveDirectory.Contracts.Constants;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 using static Cyverex.ServiceManager.ActiveDirectory.Contracts.Constants.AdAttributeNames;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
@@ -56,7 +57,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                     bool enabled = entity.Get<bool>("accountEnabled", false);
                     // This starts from the fetched or supplied value, so an explicit
                     // ACCOUNTDISABLE flag later in the same request overrides accountEnabled.
-                    newUac = UpdateFlag(uac, (int)accountControlFlag.ACCOUNTDISABLE, !enabled);
+                    newUac = UpdateFlag(uac, (int)AccountControlFlag.ADS_UF_ACCOUNTDISABLE, !enabled);
                     entity.Remove("accountEnabled");
                 }
 
@@ -106,7 +107,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 {
                     // accountEnabled is the inverse of ACCOUNTDISABLE. For example, uac 0x202
                     // gives accountEnabled false.
-                    entity.Set("accountEnabled", (int_uac & (int)accountControlFlag.ACCOUNTDISABLE) == 0, false);
+                    entity.Set("accountEnabled", (int_uac & (int)AccountControlFlag.ADS_UF_ACCOUNTDISABLE) == 0, false);
 
                     foreach (var uacFlag in Enum.GetValues<accountControlFlag>())
                     {
