@@ -45,9 +45,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 return Task.CompletedTask;
 
             // The raw descriptor is only added to an explicit selection; with no selection the
-            // default attribute set is left untouched. The group property is not in this list, so
-            // selecting it alone does not fetch the descriptor.
-            if (request.Attributes.IsAnySelected && request.Attributes.IsSelectedAnyOf(new[] { "securityDescriptorAccessPermissions", "securityDescriptorAuditEntries", "securityDescriptorOwner" }))
+            // default attribute set is left untouched.
+            if (request.Attributes.IsAnySelected && request.Attributes.IsSelectedAnyOf(new[] { "securityDescriptorAccessPermissions", "securityDescriptorAuditEntries", "securityDescriptorOwner", "securityDescriptorGroup" }))
             {
                 request.Attributes.AddSelected("nTSecurityDescriptor");
             }
