@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange {
             PSDataCollection<PSObject> psData = null;
             // Throttling, session and service failures are retried up to three more times with a
             // fixed five second wait; other exceptions propagate at once.
-            var retryPolicy = Policy
+            var retryPolicy = Polly.Policy
                 .Handle<Exceptions.ExchangeThrottlingException>()
                 .Or<Exceptions.ExchangeSessionException>()
                 .Or<Exceptions.ExchangeServiceException>()

@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
             // Only ExchangeObjectNotFoundException and ExchangeAccessDeniedException are retried.
             // There are 3 retries, with waits of 2^attempt seconds: 2 s, 4 s and 8 s, about 14 s
             // before the final failure.
-            _retryPolicy = Policy.Handle<StatusCodeException>(RetryPolicyHandler)
+            _retryPolicy = Polly.Policy.Handle<StatusCodeException>(RetryPolicyHandler)
                 .WaitAndRetryAsync(
                     retryCount: 3,
                     // Exponential backoff as (2,4,8) seconds

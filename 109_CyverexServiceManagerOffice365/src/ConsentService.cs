@@ -433,7 +433,7 @@ namespace Cyverex.ServiceManager.Office365
             // Used right after an interactive sign-in, where the management app's principal may
             // not be visible yet. Up to 10 retries are made on NotFoundException, waiting 500 ms
             // plus the attempt number (501 ms, 502 ms, ...), so the wait is about 5 s in all.
-            var fallbackPolicy = Policy.Handle<NotFoundException>()
+            var fallbackPolicy = Polly.Policy.Handle<NotFoundException>()
                                   .WaitAndRetryAsync(10, attempt =>
                                   {
                                       return TimeSpan.FromMilliseconds(500 + attempt);

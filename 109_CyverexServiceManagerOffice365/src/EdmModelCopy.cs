@@ -377,7 +377,7 @@ namespace Cyverex.ServiceManager.Office365
             {
                 case TypeKind.Primitive:
                     // Every copied reference is made nullable, whatever the source declares.
-                    tgtRef = new EdmPrimitiveTypeReference((IEdmPrimitiveType)type, nullable: true);
+                    tgtRef = new EdmPrimitiveTypeReference((IEdmPrimitiveType)type, isNullable: true);
                     break;
                 case TypeKind.Enum:
                     tgtRef = new EdmEnumTypeReference(enumTypes[type.FullTypeName()], nullable: true);

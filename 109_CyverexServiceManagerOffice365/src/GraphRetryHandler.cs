@@ -58,7 +58,7 @@ namespace Cyverex.ServiceManager.Office365
             }
             noRetryErrors = options?.NoRetryErrors ?? Array.Empty<ErrorRetryParameters>();
             var maxCount = 5 * retryErrors.Max(c => c.RetryCount);
-            retryPolicy = Policy.Handle<Exception>(IsRetriable)
+            retryPolicy = Polly.Policy.Handle<Exception>(IsRetriable)
                 .WaitAndRetryAsync(maxCount, PolicySleepProvider, PolicyRetryHandlerAsync);
         }
 

@@ -49,7 +49,7 @@ namespace Cyverex.ServiceManager.Office365
             // Consent errors are retried 5 times after the first call, with delays of 600, 700,
             // 800, 900 and 1000 ms (500 + attempt * 100, attempt starting at 1), so up to 6 token
             // calls in about 4 s. Any other exception goes straight to the caller.
-            loginRetryPolicy = Policy
+            loginRetryPolicy = Polly.Policy
                 .Handle<Contracts.Exceptions.ConsentNotGrantedException>()
                 .WaitAndRetryAsync(
                     5, attempt => TimeSpan.FromMilliseconds(500 + attempt * 100),

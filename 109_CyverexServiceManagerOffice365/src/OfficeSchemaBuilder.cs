@@ -681,7 +681,7 @@ namespace Cyverex.ServiceManager.Office365
                     syncStatusAttribute,
                     new EdmBooleanConstant(true));
 
-                annotationCollector.AddAnnotation(attributeAnnotation, "Core");
+                annotationCollector.AddAnnotation(attributeAnnotation, "Core", 4000);
             }
 
             // Add user.azureRoleAssignments navigation

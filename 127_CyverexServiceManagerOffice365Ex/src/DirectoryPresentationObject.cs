@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Schema.Contracts.Components;
 
 namespace Cyverex.ServiceManager.Office365.Exchange.Contracts;
 

@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Schema.Contracts.Components;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 
 using System.Text.Json.Serialization;

@@ -10,7 +10,7 @@ namespace Cyverex.ServiceManager.Office365.Contracts.Exceptions;
 /// </summary>
 public class MfaRequiredException : LogonFailedException
 {
-    public MfaRequiredException(string targetTenant, MsalError msalError, Exception inner)
+    public MfaRequiredException(string targetTenant, MsalError msalError, Exception inner = null)
         : base(Strings.Office_LogonFailed_Mfa, targetTenant, inner)
     {
         MsalError = msalError;

@@ -6,8 +6,8 @@ using entity = Cyverex.ServiceManager.Schema.Contracts.Models.entity;
 namespace Cyverex.ServiceManager.AzureSync.Extensions
 {
     /// <summary>
-    /// Extension methods that map sync discovery contracts onto the azureSync schema models, one
-    /// Convert overload per contract type.
+    /// Maps a sync discovery result onto the azureSync server model; its connectors, partitions and
+    /// scheduler go through AzureSyncGraphExtension.
     /// </summary>
     internal static class GraphExtension
     {
@@ -22,50 +22,6 @@ namespace Cyverex.ServiceManager.AzureSync.Extensions
             server.connectors = discoveryResult.Server.Connectors.Select(c => c.Convert()).ToArray();
 
             return server;
-        }
-
-        public static azureSyncConnector Convert(this SyncConnector connector)
-        {
-            return new azureSyncConnector()
-            {
-                id = connector.Id,
-                name = connector.Name,
-                type = connector.Type,
-                subtype = connector.Type,
-                partitions = connector?.Partitions
-                    ?.Select(p => p.Convert())?
-                    .ToArray()
-            };
-        }
-
-        public static azureSyncPartition Convert(this SyncPartition part)
-        {
-            return new azureSyncPartition()
-            {
-                name = part.Name,
-                distinguishedName = part.DN
-            };
-        }
-
-        /// <summary>
-        /// Copies each scheduler setting across unchanged, with no unit or time zone conversion.
-        /// </summary>
-        public static azureSyncScheduler Convert(this SyncScheduler scheduler)
-        {
-            return new azureSyncScheduler()
-            {
-                allowedSyncCycleInterval = scheduler.AllowedSyncCycleInterval,
-                currentlyEffectiveSyncCycleInterval = scheduler.CurrentlyEffectiveSyncCycleInterval,
-                customizedSyncCycleInterval = scheduler.CustomizedSyncCycleInterval,
-                nextSyncCyclePolicyType = scheduler.NextSyncCyclePolicyType,
-                nextSyncCycleStartTime = scheduler.NextSyncCycleStartTime,
-                purgeRunHistoryInterval = scheduler.PurgeRunHistoryInterval,
-                syncCycleEnabled = scheduler.SyncCycleEnabled,
-                maintenanceEnabled = scheduler.MaintenanceEnabled,
-                stagingModeEnabled = scheduler.StagingModeEnabled,
-                schedulerSuspended = scheduler.SchedulerSuspended,
-                syncCycleInProgress = scheduler.SyncCycleInProgress
-            };
         }
     }
 }

@@ -11,7 +11,6 @@ using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration.Azure;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Messages;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;
 using System.Threading.Tasks;

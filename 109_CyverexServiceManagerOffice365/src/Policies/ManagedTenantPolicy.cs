@@ -19,7 +19,6 @@ using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using System.Linq;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Configuration.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration.Extensions;
 using Microsoft.AspNetCore.WebUtilities;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Configuration.Contracts;
