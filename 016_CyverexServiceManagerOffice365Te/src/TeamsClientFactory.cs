@@ -42,7 +42,7 @@ namespace Cyverex.ServiceManager.Office365.Teams
 
         private async Task<string> GetTokenAsync(string tenantId)
         {
-            var token = await tokenService.GetTokenAsync(tenantId, teamsResource, mgmtAppId, serviceType.Exchange);
+            var token = await tokenService.GetTokenAsync(tenantId, teamsResource, mgmtAppId, serviceType.exchangeOnline);
             return token.AccessToken;
         }
 

@@ -38,7 +38,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
             }
 
             // The tenant ID is passed twice, as the tenant and as the final argument.
-            return this.commonFactory.GetClientAsync(tenantId, this.endpoint, serviceType.Exchange, tenantId);
+            return this.commonFactory.GetClientAsync(tenantId, this.endpoint, serviceType.exchangeOnline, tenantId);
         }
 
         public async Task<IGraphClient> GetClientAsync(IRequestPath path)

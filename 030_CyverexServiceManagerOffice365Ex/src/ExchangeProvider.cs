@@ -159,7 +159,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
 
             // A tenant without an Exchange credential is reported as not found. The credential
             // name is passed to the merged enumerator.
-            var tenantCredentials = await credentialService.GetTenantCredentialAsync(request.Path.GetTenantId(), serviceType.Exchange);
+            var tenantCredentials = await credentialService.GetTenantCredentialAsync(request.Path.GetTenantId(), serviceType.exchangeOnline);
             if (tenantCredentials == null)
             {
                 throw new NotFoundException();
@@ -647,7 +647,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
             // tenant has no Exchange credential, and in that case no anchor header is sent.
             async Task<string> FallbackAnchor()
             {
-                var credential = await credentialService.GetTenantCredentialAsync(tenantId, serviceType.Exchange);
+                var credential = await credentialService.GetTenantCredentialAsync(tenantId, serviceType.exchangeOnline);
                 if (credential != null)
                 {
                     return $"UPN:{credential.Credential?.name}";

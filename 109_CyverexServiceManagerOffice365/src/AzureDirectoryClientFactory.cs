@@ -37,6 +37,6 @@ namespace Cyverex.ServiceManager.Office365
         /// was issued for.
         /// </summary>
         public Task<IGraphClient> GetClientAsync(string tenantId)
-            => graphClientFactory.GetClientAsync(tenantId, endpoint, serviceType.AAD, "myorganization");
+            => graphClientFactory.GetClientAsync(tenantId, endpoint, serviceType.azureAD, "myorganization");
     }
 }

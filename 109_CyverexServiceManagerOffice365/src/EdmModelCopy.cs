@@ -380,7 +380,7 @@ namespace Cyverex.ServiceManager.Office365
                     tgtRef = new EdmPrimitiveTypeReference((IEdmPrimitiveType)type, isNullable: true);
                     break;
                 case TypeKind.Enum:
-                    tgtRef = new EdmEnumTypeReference(enumTypes[type.FullTypeName()], nullable: true);
+                    tgtRef = new EdmEnumTypeReference(enumTypes[type.FullTypeName()], isNullable: true);
                     break;
                 case TypeKind.Complex:
                     tgtRef = new EdmComplexTypeReference(structuredTypes[type.FullTypeName()] as IEdmComplexType, nullable: true);

@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.Office365
 
             // Uses the application endpoint with the Exchange service type; callers that need
             // another service type must call the overload.
-            return GetClientAsync(tenantId, endpoint, serviceType.Exchange);
+            return GetClientAsync(tenantId, endpoint, serviceType.exchangeOnline);
         }
 
         /// <summary>

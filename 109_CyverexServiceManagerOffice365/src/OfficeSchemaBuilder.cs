@@ -714,7 +714,7 @@ namespace Cyverex.ServiceManager.Office365
 
             // Add user.MS365AppAssignment (display license names)
             var userType = model.GetEntityType("microsoft.graph.user") as EdmEntityType;
-            var assignedMS365App = model.FindType($"cyverex.graph.{nameof(assignedMS365App)}") as IEdmComplexType;
+            var assignedMS365App = model.FindType("cyverex.graph.assignedMS365App") as IEdmComplexType;
             userType!.AddStructuralProperty("assignedMS365Apps",
                 new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(assignedMS365App, false))));
 

@@ -73,9 +73,9 @@ public sealed class ServiceEndpoints : IServiceEndpoints
     {
         GraphEndpoint? endpoint = credentialType switch
         {
-            credentialType.CredentialExchange => GetServiceEndpoint("EXO"),
-            credentialType.CredentialAzurerm => GetServiceEndpoint("AzureRM"),
-            credentialType.CredentialMsgraph => GetApplicationEndpoint(),
+            credentialType.exchangeOnline => GetServiceEndpoint("EXO"),
+            credentialType.azureResources => GetServiceEndpoint("AzureRM"),
+            credentialType.azureAD => GetApplicationEndpoint(),
             _ => GetApplicationEndpoint(),
         };
 
@@ -85,9 +85,9 @@ public sealed class ServiceEndpoints : IServiceEndpoints
     {
         GraphEndpoint? endpoint = serviceType switch
         {
-            serviceType.EXCHANGEONLINE => GetServiceEndpoint("EXO"),
-            serviceType.AZURE => GetServiceEndpoint("AzureRM"),
-            serviceType.MSGRAPH => GetApplicationEndpoint(),
+            serviceType.exchangeOnline => GetServiceEndpoint("EXO"),
+            serviceType.azureRM => GetServiceEndpoint("AzureRM"),
+            serviceType.azureAD => GetApplicationEndpoint(),
             _ => GetApplicationEndpoint(),
         };
 

@@ -59,7 +59,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Extensions
         /// <summary>
         /// Compares through the Is extension against the fixed self principal name.
         /// </summary>
-        internal static bool IsSelfIdentity(string identity)
+        internal static bool IsSelfIdentity(this string identity)
         {
             return identity.Is(SelfName);
         }

@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.Office365.Azure
 
         private Task<AuthToken> GetTokenAsync(string tenantId)
         {
-            return tokenService.GetTokenAsync(tenantId, azureResource, mgmtAppId, serviceType.Management);
+            return tokenService.GetTokenAsync(tenantId, azureResource, mgmtAppId, serviceType.azureRM);
         }
     }
 }

@@ -46,19 +46,19 @@ internal sealed class DeviceCodeService : IDeviceCodeService
     {
         this.logger.Info($"Polling deviceCode. Username: '{username}' Tenant: '{tenantName}' Client: '{clientId}' Scope: '{string.Join(' ', new[] { scope })}'");
 
-        // Starts as Unknown, so any failure not recognised below is reported as Unknown along with
+        // Starts as unknown, so any failure not recognised below is reported as unknown along with
         // its error text.
         var result = new deviceCodeResponse
         {
-            status = deviceCodeStatus.Unknown,
+            status = deviceCodeStatus.unknown,
         };
         try
         {
             // Throws until the user finishes signing in at the verification page; the caller keeps
-            // polling while the status is Waiting.
+            // polling while the status is pending.
             AuthToken token = await this.tokenProvider.DeviceCodeTokenAsync(username, deviceCode, tenantName, clientId, scope);
 
-            result.status = deviceCodeStatus.Completed;
+            result.status = deviceCodeStatus.success;
             result.accessToken = token.AccessToken;
             result.refreshToken = token.Refresh_token;
             result.idToken = token.IdToken;
@@ -70,23 +70,23 @@ internal sealed class DeviceCodeService : IDeviceCodeService
 
             if (ex.MsalError != null)
             {
-                // Error names are matched case-insensitively; any other error keeps the Unknown
+                // Error names are matched case-insensitively; any other error keeps the unknown
                 // status.
                 if (StringComparer.OrdinalIgnoreCase.Equals("authorization_pending", ex.MsalError.Error))
                 {
-                    result.status = deviceCodeStatus.Waiting;
+                    result.status = deviceCodeStatus.pending;
                 }
                 else if (StringComparer.OrdinalIgnoreCase.Equals("authorization_declined", ex.MsalError.Error))
                 {
-                    result.status = deviceCodeStatus.Declined;
+                    result.status = deviceCodeStatus.declined;
                 }
                 else if (StringComparer.OrdinalIgnoreCase.Equals("bad_verification_code", ex.MsalError.Error))
                 {
-                    result.status = deviceCodeStatus.Invalid;
+                    result.status = deviceCodeStatus.badCode;
                 }
                 else if (StringComparer.OrdinalIgnoreCase.Equals("expired_token", ex.MsalError.Error))
                 {
-                    result.status = deviceCodeStatus.Lapsed;
+                    result.status = deviceCodeStatus.expired;
                 }
 
                 // The description is kept for every token error, including the expected pending
