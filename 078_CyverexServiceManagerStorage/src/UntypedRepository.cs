@@ -40,6 +40,7 @@ using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Service.Contracts.Settings;
 
 using LinkRequest = Cyverex.ServiceManager.Storage.Contracts.Models.LinkRequest;
+using DeleteRequest = Cyverex.ServiceManager.Provider.Contracts.Requests.DeleteRequest;
 
 namespace Cyverex.ServiceManager.Storage
 {
@@ -598,7 +599,7 @@ namespace Cyverex.ServiceManager.Storage
             var idFilter = string.Join(", ", ids.Select(r => keyConverter.ToFilterValue(r)));
             var condition = new SimpleCommandCondition
             {
-                Expression = ConditionExpression.IN,
+                Expression = ConditionExpression.In,
                 Key = idCol,
                 KeyValue = "(" + idFilter + ")"
             };
