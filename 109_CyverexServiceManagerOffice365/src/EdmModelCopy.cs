@@ -383,10 +383,10 @@ namespace Cyverex.ServiceManager.Office365
                     tgtRef = new EdmEnumTypeReference(enumTypes[type.FullTypeName()], isNullable: true);
                     break;
                 case TypeKind.Complex:
-                    tgtRef = new EdmComplexTypeReference(structuredTypes[type.FullTypeName()] as IEdmComplexType, nullable: true);
+                    tgtRef = new EdmComplexTypeReference(structuredTypes[type.FullTypeName()] as IEdmComplexType, isNullable: true);
                     break;
                 case TypeKind.Entity:
-                    tgtRef = new EdmEntityTypeReference(structuredTypes[type.FullTypeName()] as IEdmEntityType, nullable: true);
+                    tgtRef = new EdmEntityTypeReference(structuredTypes[type.FullTypeName()] as IEdmEntityType, isNullable: true);
                     break;
             }
 

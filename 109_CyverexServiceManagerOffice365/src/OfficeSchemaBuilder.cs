@@ -718,7 +718,7 @@ namespace Cyverex.ServiceManager.Office365
             userType!.AddStructuralProperty("assignedMS365Apps",
                 new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(assignedMS365App, false))));
 
-            var assignedMS365License = model.FindType($"cyverex.graph.{nameof(assignedMS365License)}") as IEdmComplexType;
+            var assignedMS365License = model.FindType("cyverex.graph.assignedMS365License") as IEdmComplexType;
             userType.AddStructuralProperty("assignedMS365Licenses",
                 new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(assignedMS365License, false))));
 
