@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.Service
     /// The categories argument is not passed on; callers that supply categories get the same result
     /// as without them.
     /// </summary>
-    public Task<executionMessage> ReportAsync(string message, severity severity = severity.Information, objectCategory[] categories = null, GraphObject target = null)
+    public Task<executionMessage> ReportAsync(string message, severity severity = severity.informational, objectCategory[] categories = null, GraphObject target = null)
     {
       return this.SaveMessageAsync(message, severity, null, target, true);
     }

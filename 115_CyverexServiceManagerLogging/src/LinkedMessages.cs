@@ -74,7 +74,7 @@ namespace Cyverex.ServiceManager.Logging
             return await LinkAsync(message).ConfigureAwait(false);
         }
 
-        public async Task<executionMessage> ReportAsync(string message, severity severity = severity.information, objectCategory[]? categories = null, GraphObject? target = null)
+        public async Task<executionMessage> ReportAsync(string message, severity severity = severity.informational, objectCategory[]? categories = null, GraphObject? target = null)
         {
             var msg = await source.ReportAsync(message, severity, categories, target).ConfigureAwait(false);
 
