@@ -681,7 +681,7 @@ namespace Cyverex.ServiceManager.Office365
                     syncStatusAttribute,
                     new EdmBooleanConstant(true));
 
-                annotationCollector.AddAnnotation(attributeAnnotation, "Core");
+                annotationCollector.AddAnnotation(attributeAnnotation, "Core", 4000);
             }
 
             // Add user.azureRoleAssignments navigation
@@ -714,11 +714,11 @@ namespace Cyverex.ServiceManager.Office365
 
             // Add user.MS365AppAssignment (display license names)
             var userType = model.GetEntityType("microsoft.graph.user") as EdmEntityType;
-            var assignedMS365App = model.FindType($"cyverex.graph.{nameof(assignedMS365App)}") as IEdmComplexType;
+            var assignedMS365App = model.FindType("cyverex.graph.assignedMS365App") as IEdmComplexType;
             userType!.AddStructuralProperty("assignedMS365Apps",
                 new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(assignedMS365App, false))));
 
-            var assignedMS365License = model.FindType($"cyverex.graph.{nameof(assignedMS365License)}") as IEdmComplexType;
+            var assignedMS365License = model.FindType("cyverex.graph.assignedMS365License") as IEdmComplexType;
             userType.AddStructuralProperty("assignedMS365Licenses",
                 new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(assignedMS365License, false))));
 
