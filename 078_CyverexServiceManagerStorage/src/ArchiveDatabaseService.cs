@@ -53,7 +53,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         // creating the configuration entry.
         var databases = await _requestService.SearchAllAsync<archiveDatabase>(GraphPath.ArchiveDatabases, null, null, ExecutionFlow.Logic);
         var ssmBuilder = _connectionFactory.GetConnectionInfo().ConnectionBuilder;
-        var main = databases?.FirstOrDefault(x => x.databaseType == archiveDatabaseType.configurationDatabase);
+        var main = databases?.FirstOrDefault(x => x.databaseType == archiveDatabaseType.configuration);
 
         // When no configuration database entry exists, a single entry built from the server's own
         // connection is saved. It then becomes the only item processed by the loops below.
@@ -65,7 +65,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
                 new()
                 {
                     name = ssmBuilder.InitialCatalog, attached=false, builtIn = true,
-                        databaseType = archiveDatabaseType.configurationDatabase, server = ssmBuilder.DataSource
+                        databaseType = archiveDatabaseType.configuration, server = ssmBuilder.DataSource
                 }
             ];
 
@@ -85,7 +85,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         var failed = new List<archiveDatabase>();
         // The configuration database is skipped because it is reached through the server's own
         // connection and needs no separate storage.
-        foreach (var archive in databases.Where(x => x.databaseType != archiveDatabaseType.configurationDatabase))
+        foreach (var archive in databases.Where(x => x.databaseType != archiveDatabaseType.configuration))
         {
             try
             {
@@ -101,7 +101,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
 
         // Only the default storage database is upgraded here. Secondary storage databases are
         // registered but not upgraded.
-        foreach (var archive in databases.Where(x => x.databaseType == archiveDatabaseType.storageDatabase))
+        foreach (var archive in databases.Where(x => x.databaseType == archiveDatabaseType.archive))
         {
             try
             {
@@ -235,7 +235,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         // the current database, and no schema is given. Such objects are referenced unqualified.
         // With a schema this gives "[dbo].".
         var databaseName = database.name;
-        if (database.databaseType == archiveDatabaseType.configurationDatabase || string.Compare(databaseName, _databaseMetadata.DatabaseName, true) == 0)
+        if (database.databaseType == archiveDatabaseType.configuration || string.Compare(databaseName, _databaseMetadata.DatabaseName, true) == 0)
         {
             if (schema == null)
             {
@@ -270,11 +270,11 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         // doubled. Every other storage database found here is demoted after the new default is
         // promoted.
         var previousArchives = await _requestService.SearchAllAsync(GraphPath.ArchiveDatabases, ["id"], [
-                new FilterOption($"{nameof(archiveDatabase.databaseType)} eq '{archiveDatabaseType.storageDatabase}' and id ne '{archive.id?.Replace("'", "''")}'") ],
+                new FilterOption($"{nameof(archiveDatabase.databaseType)} eq '{archiveDatabaseType.archive}' and id ne '{archive.id?.Replace("'", "''")}'") ],
                 ExecutionFlow.Logic);
 
         var patch = new GraphObject();
-        patch.Set(nameof(archiveDatabase.databaseType), archiveDatabaseType.storageDatabase);
+        patch.Set(nameof(archiveDatabase.databaseType), archiveDatabaseType.archive);
 
         // The chosen archive is promoted before the others are demoted. If a demotion fails, more
         // than one archive can stay marked as storage.
@@ -283,7 +283,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         if (previousArchives.Any())
         {
             var patchClear = new GraphObject();
-            patchClear.Set(nameof(archiveDatabase.databaseType), archiveDatabaseType.secondaryStorageDatabase);
+            patchClear.Set(nameof(archiveDatabase.databaseType), archiveDatabaseType.readOnlyArchive);
 
             await Task.WhenAll(previousArchives.Select(x =>
                 _requestService.UpdateAsync(GraphPath.Build(GraphPath.ArchiveDatabases, x.GetId()), patchClear, true)));

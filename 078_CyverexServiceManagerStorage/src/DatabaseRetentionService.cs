@@ -120,7 +120,7 @@ namespace Cyverex.ServiceManager.Storage
 		{
 			var resultItems = new List<RetentionResultItem>();
 			var activeArchive = await requestService.SearchFirstAsync<archiveDatabase>(GraphPath.ArchiveDatabases,
-				new[] { "*" }, new[] { new FilterOption($"{nameof(archiveDatabase.databaseType)} eq '{archiveDatabaseType.retention}'") });
+				new[] { "*" }, new[] { new FilterOption($"{nameof(archiveDatabase.databaseType)} eq '{archiveDatabaseType.archive}'") });
 
 			// Groups are processed in reverse of PrepareQueryAsync order, so contained child types
 			// are deleted before the main type, which PrepareQueryAsync always places first.
@@ -163,12 +163,12 @@ namespace Cyverex.ServiceManager.Storage
 		}
 
 		/// <summary>
-		/// ArchiveAndDelete without an active retention archive only deletes.
-		/// DeleteFromActiveArchive without one throws. Any other action deletes without copying.
+		/// moveToArchiveWhenAvailable without an active retention archive only deletes.
+		/// alwaysMoveToArchive without one throws. Any other action deletes without copying.
 		/// </summary>
 		private IArchiveStrategy CreateArchiveStrategy(RetentionQuery query, archiveDatabase archive)
 		{
-			if (query.Action == retentionAction.ArchiveAndDelete)
+			if (query.Action == retentionAction.moveToArchiveWhenAvailable)
 			{
 				if (archive == null)
 				{
@@ -177,7 +177,7 @@ namespace Cyverex.ServiceManager.Storage
 				
 				return CreateCopyArchiveStrategy(archive);
 			}
-			if (query.Action == retentionAction.DeleteFromActiveArchive)
+			if (query.Action == retentionAction.alwaysMoveToArchive)
 			{
 				if (archive == null)
 				{

@@ -103,7 +103,7 @@ public class DatabaseService : IDatabaseService
                         var statement2 =
                             "SELECT PHYSICAL_NAME FROM SYS.MASTER_FILES WHERE DATABASE_ID = '{0}' AND TYPE = 0";
                         return (await masterConnection
-                            .QueryAsync<string>(string.Format(statement2, id.First().DATABASE_ID)).ConfigureAwait(false))
+                            .QueryAsync<string>(string.Format(statement2, (object)id.First().DATABASE_ID)).ConfigureAwait(false))
                             .FirstOrDefault();
                     }
                     catch (Exception sysEx) // Fall back to direct connection (traditional approach)

@@ -111,7 +111,7 @@ public class StorageErrorTranslator : IStorageErrorTranslator
                 {
                     // Position is 1-based. For the text "7, abc", a column at position 2 maps to
                     // 'abc'.
-                    dupValues = string.Join(" ", indeInxColumns.Select(c => $"{c.Name.Beautify(pascalCase: false)}: '{dupValuesSplitted.ElementAt(c.Position - 1)}'"));
+                    dupValues = string.Join(" ", indeInxColumns.Select(c => $"{c.Name.Beautify(partToUpperCase: false)}: '{dupValuesSplitted.ElementAt(c.Position - 1)}'"));
                     return new DuplicateKeyException(entityType, dupValues, null);
                 }
             }

@@ -68,7 +68,7 @@ public interface IDatabaseCommands
     /// <param name="storage">The storage to use.</param>
     /// <param name="timeout">The timeout to use.</param>
     /// <returns></returns>
-    Task<IEnumerable<T>> QueryAsync<T>(Query command, string storage, int? timeout = null);
+    Task<IEnumerable<T>> QueryAsync<T>(Query command, string storage = null, int? timeout = null);
 
     /// <summary>
     /// Try executes a list of commands after locking target table.

@@ -58,5 +58,5 @@ public interface IQueryRequest
     /// <param name="storage">The storage to use.</param>
     /// <param name="timeout">The timeout to use.</param>
     /// <returns>The query result.</returns>
-    Task<T> QuerySingleAsync<T>(Query query, string storage, int? timeout = null);
+    Task<T> QuerySingleAsync<T>(Query query, string storage = null, int? timeout = null);
 }

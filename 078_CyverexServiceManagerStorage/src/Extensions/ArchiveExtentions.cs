@@ -12,9 +12,9 @@ namespace Cyverex.ServiceManager.Storage.Extensions
         /// </summary>
         public static string GetDatabaseTargetName(this GraphObject archive)
         {
-            var databaseType = archive.Get<archiveDatabaseType>(nameof(archiveDatabase.databaseType), archiveDatabaseType.none);
+            var databaseType = archive.Get<archiveDatabaseType>(nameof(archiveDatabase.databaseType), archiveDatabaseType.configuration);
 
-            if(databaseType == archiveDatabaseType.none)
+            if(databaseType == archiveDatabaseType.configuration)
             {
                 return null;
             }
@@ -24,7 +24,7 @@ namespace Cyverex.ServiceManager.Storage.Extensions
 
         public static string GetDatabaseTargetName(this archiveDatabase archive)
         {
-            if (archive.databaseType == archiveDatabaseType.none)
+            if (archive.databaseType == archiveDatabaseType.configuration)
             {
                 return null;
             }

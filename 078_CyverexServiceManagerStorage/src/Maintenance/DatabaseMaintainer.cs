@@ -60,8 +60,8 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
                 // allows.
                 await this.commands.CreateCommandRequest().ExecuteAsync(
                     "DBCC SHRINKDATABASE(0)",
-                    timeoutSeconds: timeoutSeconds.GetValueOrDefault(),
-                    resource: "Database size");
+                    timeout: timeoutSeconds.GetValueOrDefault(),
+                    targetName: "Database size");
 
                 size = await this.metadata.GetDatabaseSizeAsync();
                 this.logger.Warn("Database shrinked. Size: " + SizeExtension.FormatSize(size.RowsAllocated));
@@ -102,8 +102,8 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
             {
                 await request.ExecuteAsync(
                     rebuildCommand + " WITH (ONLINE = ON)",
-                    timeoutSeconds: this.GetCommandTimeout(timeoutSeconds),
-                    resource: index.Name);
+                    timeout: this.GetCommandTimeout(timeoutSeconds),
+                    targetName: index.Name);
             }
             catch (Exception e)
             {
@@ -120,8 +120,8 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
                 // leaves the method unlogged here.
                 await request.ExecuteAsync(
                     rebuildCommand,
-                    timeoutSeconds: this.GetCommandTimeout(timeoutSeconds),
-                    resource: index.Name);
+                    timeout: this.GetCommandTimeout(timeoutSeconds),
+                    targetName: index.Name);
             }
 
             // The index is read again by object and index id so the log can show fragmentation
@@ -140,8 +140,8 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
 
             await request.ExecuteAsync(
                 $"ALTER INDEX {index.Name} ON {index.TableName} REORGANIZE",
-                timeoutSeconds: this.GetCommandTimeout(timeoutSeconds),
-                resource: index.Name);
+                timeout: this.GetCommandTimeout(timeoutSeconds),
+                targetName: index.Name);
 
             IndexInfo refreshed = await this.schema.GetIndexByIdAsync(index.ObjectId, index.IndexId);
             this.logger.Warn($"Index {index.Name} reorganized Frg: {index.Fragmentation}% > "

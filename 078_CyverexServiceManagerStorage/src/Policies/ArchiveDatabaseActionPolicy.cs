@@ -84,7 +84,7 @@ public sealed class ArchiveDatabaseActionPolicy(ILog logger, ISchema schema, IRe
         var archive = await _requestService.GetAsync<archiveDatabase>(archivePath, ["*"]);
         // Configuration archives are rejected before the version check, so they fail even when
         // already current.
-        if (archive.databaseType == archiveDatabaseType.Configuration)
+        if (archive.databaseType == archiveDatabaseType.configuration)
         {
             throw new BadRequestException(Errors.Archive_ConfigurationUpgradeNotSupported);
         }
@@ -111,7 +111,7 @@ public sealed class ArchiveDatabaseActionPolicy(ILog logger, ISchema schema, IRe
         // Only id, type and version are read, since those are all the checks below and the service
         // call need.
         var archive = await _requestService.GetAsync<archiveDatabase>(GraphPath.Build([GraphPath.ArchiveDatabases, request.Path.LastKey]), [nameof(archiveDatabase.id), nameof(archiveDatabase.databaseType), nameof(archiveDatabase.databaseVersion)]);
-        if (archive.databaseType == archiveDatabaseType.Configuration)
+        if (archive.databaseType == archiveDatabaseType.configuration)
         {
             throw new BadRequestException(Errors.Archive_CannotSetAsDefaultArchive);
         }
@@ -173,10 +173,10 @@ public sealed class ArchiveDatabaseActionPolicy(ILog logger, ISchema schema, IRe
         if (created)
         {
             if (!(await _requestService.SearchAllAsync(GraphPath.ArchiveDatabases, [nameof(archiveDatabase.id)],
-                [new FilterOption($"{nameof(archiveDatabase.databaseType)} eq '{archiveDatabaseType.Builtin}'")]))
+                [new FilterOption($"{nameof(archiveDatabase.databaseType)} eq '{archiveDatabaseType.configuration}'")]))
                 .Any())
             {
-                ad.databaseType = archiveDatabaseType.Builtin;
+                ad.databaseType = archiveDatabaseType.configuration;
             }
         }
 
@@ -194,7 +194,7 @@ public sealed class ArchiveDatabaseActionPolicy(ILog logger, ISchema schema, IRe
         if (!force)
         {
             var existing = (await _requestService.GetAsync<archiveDatabase>(GraphPath.Build([GraphPath.ArchiveDatabases, request.Path.LastKey])));
-            if (existing.databaseType == archiveDatabaseType.Builtin)
+            if (existing.databaseType == archiveDatabaseType.configuration)
             {
                 throw new BadRequestException(Errors.Archive_ActiveArchiveCannotBeDeleted);
             }

@@ -96,7 +96,7 @@ public sealed class ArchiveDatabasePolicy(ILog logger, ISchema schema, IArchiveD
         if (go is not null)
         {
             // Only removing a Builtin or attached archive changes the active set.
-            if (go.databaseType == archiveDatabaseType.Builtin || go.attached)
+            if (go.databaseType == archiveDatabaseType.configuration || go.attached)
             {
                 await _archiveDatabaseService.RefreshArchiveDatabasesAsync();
             }

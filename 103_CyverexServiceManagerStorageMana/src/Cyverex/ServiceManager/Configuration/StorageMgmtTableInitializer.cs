@@ -57,18 +57,18 @@ namespace Cyverex.ServiceManager.Configuration
 
             // Storage names must be unique. The temporary column is non-null with a default of
             // false, so existing rows read as not temporary.
-            modeler.AddTable("Storages", TableTemplate.Versioned)
+            modeler.AddTable("Storages", TableTemplate.PolyDirectoryObject)
                 .AddText(nameof(managedStorage.purpose), int.MaxValue)
                 .AddInt(nameof(managedStorage.type))
                 .AddText(nameof(managedStorage.location), int.MaxValue)
                 .AddInt(nameof(managedStorage.state))
                 .AddText(nameof(managedStorage.errors), int.MaxValue)
-                .AddBool(nameof(managedStorage.temporary), false, false)
+                .AddBool(nameof(fileStorage.temporary), false, false)
                 .AddUniqueIndex(nameof(managedStorage.name));
 
             // Each column added by an upgrade step below must also appear here, so that fresh
             // installs and upgraded databases end up with the same schema.
-            modeler.AddTable("BackupSets", TableTemplate.Versioned)
+            modeler.AddTable("BackupSets", TableTemplate.DirectoryObject)
                 .AddDate(nameof(backupSet.backupDateTime))
                 .AddDate(nameof(backupSet.completionDateTime))
                 .AddInt64(nameof(backupSet.size))
@@ -100,7 +100,7 @@ namespace Cyverex.ServiceManager.Configuration
 
             // The unique index on nestedType and originalId allows only one deleted entry per
             // original object of each nested type.
-            modeler.AddTable("RecycleBin", TableTemplate.Temporal)
+            modeler.AddTable("RecycleBin", TableTemplate.Base)
                 .AddJson()
                 .AddBool(nameof(deletedEntity.builtIn))
                 .AddDate(nameof(deletedEntity.deletedDateTime), false)
@@ -143,7 +143,7 @@ namespace Cyverex.ServiceManager.Configuration
         {
             // The whole table is dropped, so backup-set rows from databases older than this
             // version are not kept; the table is then created again from the current definition.
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .Drop();
         }
 
@@ -155,7 +155,7 @@ namespace Cyverex.ServiceManager.Configuration
         {
             // Text columns added here take no default, so rows that already exist are left with no
             // value in them.
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .AddText(nameof(backupSet.domainName), int.MaxValue)
                 .AddText(nameof(backupSet.forestName), int.MaxValue)
                 .AddText(nameof(backupSet.osVersion), 64);
@@ -167,14 +167,14 @@ namespace Cyverex.ServiceManager.Configuration
         /// <param name="upgrade">The upgrade<see cref="IDatabaseUpgrade"/>.</param>
         private void UpgradeVersion163(IDatabaseUpgrade upgrade)
         {
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .AddText(nameof(backupSet.partitions), int.MaxValue)
                 .AddBool(nameof(backupSet.isDNS), false, false);
         }
 
         private void UpgradeVersion166(IDatabaseUpgrade upgrade)
         {
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .AddBool(nameof(backupSet.isCloudBackup), false, false)
                 .AddBool(nameof(backupSet.isTemporary), false, false);
         }
@@ -185,19 +185,19 @@ namespace Cyverex.ServiceManager.Configuration
         private void UpgradeVersion167(IDatabaseUpgrade upgrade)
         {
             _ = upgrade.GetTable("Storages")
-                .AddBool(nameof(managedStorage.temporary), false, false);
+                .AddBool(nameof(fileStorage.temporary), false, false);
         }
 
         private void UpgradeVersion172(IDatabaseUpgrade upgrade)
         {
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .AddText(nameof(backupSet.agentVersion), 64);
         }
 
         private void UpgradeVersion269(IDatabaseUpgrade upgrade)
         {
             // Existing backup sets get isEncrypted set to false and no passphrase.
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .AddBool(nameof(backupSet.isEncrypted), false, false)
                 .AddText(nameof(backupSet.passphrase), int.MaxValue);
         }
@@ -206,7 +206,7 @@ namespace Cyverex.ServiceManager.Configuration
         {
             // Rows written before this step have no compressedMetadata value, so code that reads
             // them must fall back to the metadata text column.
-            _ = upgrade.GetTable("BackupSets")
+            upgrade.GetTable("BackupSets")
                 .AddBinary(nameof(backupSet.compressedMetadata), int.MaxValue);
         }
     }
