@@ -15,6 +15,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.ForestRecovery;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
+using IExecutionContextService = Cyverex.ServiceManager.Service.Contracts.IExecutionContextService;
 using Cyverex.ServiceManager.Storage.Management.Contracts;
 using Cyverex.ServiceManager.Storage.Management.Models;
 using log4net;
