@@ -97,7 +97,7 @@ namespace Cyverex.ServiceManager.Service
                 ServerVersion = application.Version.ToString(),
             };
 
-            if (state.State == ApplicationState.Initializing)
+            if (state.State == ApplicationState.Starting)
             {
                 state.Message = AddStateMessage(Resources.Errors.Service_Initializing);
                 state.Description = Resources.Errors.Service_InitializingDescription;

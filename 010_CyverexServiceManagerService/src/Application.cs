@@ -41,7 +41,7 @@ namespace Cyverex.ServiceManager.Service
         /// <summary>
         /// Gets the current state of the application (e.g., Initializing, Started, Stopping).
         /// </summary>
-        public ApplicationState State { get; private set; } = ApplicationState.Initializing;
+        public ApplicationState State { get; private set; } = ApplicationState.Starting;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="Application"/> class.

@@ -35,7 +35,7 @@ namespace Cyverex.ServiceManager.Health
             {
                 // While the application is still loading the database is not queried and the check
                 // reports Healthy with the empty placeholders.
-                if (application.State != ApplicationState.Loading)
+                if (application.State != ApplicationState.Starting)
                 {
 
                     data["version"] = databaseMetadata.GetDatabaseVersion();

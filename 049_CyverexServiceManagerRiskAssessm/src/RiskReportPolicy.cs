@@ -14,7 +14,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
     /// Pre-execute policy that takes over the "generateThreatsReport" action on risk assessment
     /// alert rules and starts the threat report job.
     /// </summary>
-    internal sealed class RiskReportPolicy : Policy
+    internal sealed class RiskReportPolicy : Policy.Contracts.Policy
     {
         private readonly IEdmEntityType riskRuleType;
         private readonly IThreatReportingService threatReporting;

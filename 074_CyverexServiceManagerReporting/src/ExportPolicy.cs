@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Reporting
     /// Global policy that raises download alerts for reports and takes over the export and quick
     /// export actions.
     /// </summary>
-    internal sealed class ExportPolicy : Policy
+    internal sealed class ExportPolicy : Policy.Contracts.Policy
     {
         private readonly IExportService exportService;
         private readonly IRequestService requestService;

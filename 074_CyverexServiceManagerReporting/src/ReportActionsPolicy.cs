@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.Reporting
     /// Entity policy that handles download and send for the report type and every type derived from
     /// it.
     /// </summary>
-    internal sealed class ReportActionsPolicy : Policy
+    internal sealed class ReportActionsPolicy : Policy.Contracts.Policy
     {
         private readonly IMailClient mailClient;
         private readonly HashSet<IEdmEntityType> reportTypes;

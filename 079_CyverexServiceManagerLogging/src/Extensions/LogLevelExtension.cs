@@ -21,7 +21,7 @@ namespace Cyverex.ServiceManager.Logging.Extensions
 			if (i != -1)
 				return (logLevel)i;
 			else
-				return logLevel.Off;
+				return logLevel.none;
 		}
 
 		public static string ToLog4NetLevel(this logLevel level)

@@ -14,7 +14,7 @@ public static class LoggerExtension
 	/// Logs the current call stack with a message, at the given level or at Error when that level
 	/// is off.
 	/// </summary>
-	public static void LogStack(this ILog logger, string message, int skipFrames, bool excludeExternalModules, logLevel logLevel = logLevel.Error)
+	public static void LogStack(this ILog logger, string message, int skipFrames, bool excludeExternalModules, logLevel logLevel = logLevel.error)
 	{
 		Action<string> loggerAction = logger.GetLoggerAction(logLevel);
 
@@ -33,13 +33,13 @@ public static class LoggerExtension
 	/// </summary>
 	public static bool IsEnabled(this ILog logger, logLevel logLevel)
 	{
-		if (logLevel is logLevel.Trace or logLevel.Debug)
+		if (logLevel is logLevel.all or logLevel.debug)
 			return logger.IsDebugEnabled;
 
-		if (logLevel == logLevel.Info)
+		if (logLevel == logLevel.information)
 			return logger.IsInfoEnabled;
 
-		if (logLevel == logLevel.Warn)
+		if (logLevel == logLevel.warning)
 			return logger.IsWarnEnabled;
 
 		return true;
@@ -53,13 +53,13 @@ public static class LoggerExtension
 	{
 		// && binds tighter than or, so this reads as Trace, or Debug with debug enabled; Trace is
 		// therefore always returned at Debug.
-		if (logLevel is logLevel.Trace or logLevel.Debug && logger.IsDebugEnabled)
+		if (logLevel is logLevel.all or logLevel.debug && logger.IsDebugEnabled)
 			return logger.Debug;
 
-		if (logLevel == logLevel.Info && logger.IsInfoEnabled)
+		if (logLevel == logLevel.information && logger.IsInfoEnabled)
 			return logger.Info;
 
-		if (logLevel == logLevel.Warn && logger.IsWarnEnabled)
+		if (logLevel == logLevel.warning && logger.IsWarnEnabled)
 			return logger.Warn;
 
 		return logger.Error;

@@ -16,7 +16,7 @@ using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Backup.Policies;
 
-internal sealed class BackupActionsValidationPolicy : Policy
+internal sealed class BackupActionsValidationPolicy : Policy.Contracts.Policy
 {
     private readonly IEdmEntityType jobEntityType;
 

@@ -17,7 +17,7 @@ using Microsoft.OData.Edm;
 namespace Cyverex.ServiceManager.Backup.Policies
 {
     [Obsolete]
-    sealed class BackupCleanupPolicy : Policy
+    sealed class BackupCleanupPolicy : Policy.Contracts.Policy
     {
         public BackupCleanupPolicy(ILog logger, IRequestService requestService, ISchema schema) : base(logger, PolicyType.System, BuiltinPolicyId.BackupCleanup)
         {

@@ -16,7 +16,7 @@ namespace Cyverex.ServiceManager.Backup.Policies;
 /// <summary>
 ///     Policy to handle 'checkpoints' entity CRUD operations.
 /// </summary>
-internal sealed class CheckpointPolicy : Policy
+internal sealed class CheckpointPolicy : Policy.Contracts.Policy
 {
     private readonly IEdmEntityType pointType;
     private readonly ICheckpointService checkpointService;

@@ -21,7 +21,7 @@ using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Alerting.NotificationRules
 {
-    internal sealed class JobNotificationRulePolicy : Policy
+    internal sealed class JobNotificationRulePolicy : Policy.Contracts.Policy
     {
         private readonly IEdmEntityType jobType;
         private readonly IEdmEntityType jobNotificationRuleType;

@@ -31,7 +31,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies;
 [SuppressMessage("Minor Code Smell", "S4487:Unread \"private\" fields should be removed", Justification = "WIP")]
 [SuppressMessage("Usage", "CA1816:Dispose methods should call SuppressFinalize", Justification = "Reviewed.")]
 [SuppressMessage("CodeQuality", "IDE0079:Remove unnecessary suppression", Justification = "Reviewed.")]
-internal sealed class AlertingPolicy : Policy
+internal sealed class AlertingPolicy : Policy.Contracts.Policy
 {
     private readonly IAlertingService alertingService;
     private readonly HashSet<IEdmEntityType> alertTypes = new();

@@ -22,7 +22,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
     /// <summary>
     /// Policy for validating alert rule entity types
     /// </summary>
-    internal sealed class RuleValidationPolicy : Policy
+    internal sealed class RuleValidationPolicy : Policy.Contracts.Policy
     {
         private readonly IEdmEntityType ruleType;
         private readonly IConnectorService connectorService;
