@@ -12,6 +12,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using Microsoft.OData.Edm;
 using MoreLinq;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Policy
 {
@@ -229,9 +230,9 @@ namespace Cyverex.ServiceManager.Policy
             if (path.Count() == 1)
             {
                 var value = entity.Get(current);
-                // Null when the property was empty, Clear when it held something; example: path
-                // [a, b] on {a:{b:5}} gives {a:{"b@confidential": Clear}}.
-                entity.Set(current + "@confidential", value == null ? valuePresence.Null : valuePresence.Clear, false);
+                // absent when the property was empty, present when it held something; example: path
+                // [a, b] on {a:{b:5}} gives {a:{"b@confidential": present}}.
+                entity.Set(current + "@confidential", value == null ? valuePresence.absent : valuePresence.present, false);
                 // Removal follows the marker so the value itself never leaves in the response.
                 entity.Remove(current);
                 return;

@@ -116,7 +116,7 @@ namespace Cyverex.ServiceManager.Policy
 			string objectPath;
 
 			// append object type and objectId to the uri
-			if (requestPath.TargetType == TargetType.RequestSingle)
+			if (requestPath.TargetType == TargetType.Entity)
 			{
 				objectPath = requestPath.ToString(true);
 			}

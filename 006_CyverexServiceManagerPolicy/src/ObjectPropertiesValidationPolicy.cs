@@ -48,7 +48,7 @@ namespace Cyverex.ServiceManager.Policy
             if (!this.ValidateObject(request.EntityType, request.Item, out var validationResults)
                         && validationResults.Any())
             {
-                throw new BadRequestException(validationResults);
+                throw new BadRequestException(string.Join(Environment.NewLine, validationResults.Select(n => n.ErrorMessage)));
             }
 
             return base.PreCreateAsync(request);
@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.Policy
 
                 if (modifiedPropValires.Any())
                 {
-                    throw new BadRequestException(modifiedPropValires);
+                    throw new BadRequestException(string.Join(Environment.NewLine, modifiedPropValires.Select(n => n.ErrorMessage)));
                 }
             }
 

@@ -7,6 +7,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using log4net;
 using Microsoft.OData.Edm;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Policy
 {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using EnsureThat;
@@ -434,14 +435,14 @@ namespace Cyverex.ServiceManager.Provider.Contracts
             // (n)" forms, so the search is narrowed to them. The template is escaped before it
             // goes inside the quoted literal.
             var filter = new FilterOption(
-                $"startswith({GraphObjectProperty.NAME}, '{UriHelper.EscapeValue(nameTemplate)}')");
+                $"startswith({PropName.Name}, '{UriHelper.EscapeValue(nameTemplate)}')");
 
             // Runs under the system policy flow and fetches only the name, since only names are
             // compared.
             var items = await SearchAllAsync(
                 requestService,
                 path,
-                new[] { GraphObjectProperty.NAME },
+                new[] { PropName.Name },
                 new[] { filter },
                 ExecutionFlow.SystemPolicies);
 

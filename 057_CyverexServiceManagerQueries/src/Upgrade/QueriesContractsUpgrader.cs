@@ -275,7 +275,7 @@ namespace Cyverex.ServiceManager.Queries.Upgrade
                         // stored.
                         if (!query.IsValueSet("orderDirection"))
                         {
-                            q.Set("orderDirection", orderByDirection.Ascending);
+                            q.Set("orderDirection", orderByDirection.ascending);
                         }
                         
                         // Sends only the changed fields as a partial update, keeping the rest of

@@ -13,6 +13,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using Microsoft.AspNetCore.Http;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Configuration.Policies;
 

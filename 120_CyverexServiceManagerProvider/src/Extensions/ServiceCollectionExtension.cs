@@ -35,7 +35,7 @@ public static class ServiceCollectionExtension
             .AddSingleton<IExternalRequestService, ExternalRequestService>()
             .AddSingleton<IApiEntityConverter, EntityConverter>()
             .AddSingleton<IChunkReader, ChunkReader>()
-            .AddSingleton<IJsonSerializer, JsonSerializer>()
+            .AddSingleton<IJsonSerializer, Serialization.JsonSerializer>()
             .AddSingleton<IJsonGraphConverter, JsonGraphConverter>()
             .AddSingleton<IGraphSerializer, GraphSerializer>()
             .AddSingleton<IReaderFactory, ReaderFactory>()

@@ -281,7 +281,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
                         Exception = exception,
                         Message = exception.Message,
                         Property = failedProp,
-                        Severity = Schema.Contracts.severity.ERROR
+                        Severity = Schema.Contracts.severity.error
                     });
                 }
             }

@@ -57,9 +57,9 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Query
                 orderByDirection direction;
                 var operatorTok = expressionTokens.LastOrDefault();
                 if (operatorTok.Is("DESC"))
-                    direction = orderByDirection.Desc;
+                    direction = orderByDirection.descending;
                 else if (operatorTok.Is("ASC"))
-                    direction = orderByDirection.Asc;
+                    direction = orderByDirection.ascending;
                 else
                     return null;
 
@@ -115,7 +115,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Query
         /// <param name="property">The property.</param>
         /// <param name="direction">The direction.</param>
         public OrderOption(string property, orderByDirection direction) :
-            this(property, direction == orderByDirection.Asc)
+            this(property, direction == orderByDirection.ascending)
         {
         }
 

@@ -1,7 +1,6 @@
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Service.Contracts;
-using IActionMessages = Cyverex.ServiceManager.Service.Contracts.IActionMessages;
 using Microsoft.OData.Edm;
 using System;
 using System.Collections.Generic;
@@ -186,7 +185,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Requests
         /// <summary>
         /// Is the external request
         /// </summary>
-        public bool IsExternal => Flow == ExecutionFlow.External || (Context?.Source?.HasFlag(RequestSource.External) == true);
+        public bool IsExternal => Flow == ExecutionFlow.External || (Context?.Source.HasFlag(RequestSource.External) == true);
 
         /// <summary>
         /// Gets the response.

@@ -70,8 +70,15 @@ namespace Cyverex.ServiceManager.Provider.Query.Binder
             // A sequence maps to a collection of its element's EDM type.
             var element = type != typeof(string) ? type.GetInterfaces().Append(type)
                 .FirstOrDefault(n => n.IsGenericType && n.GetGenericTypeDefinition() == typeof(IEnumerable<>))?.GetGenericArguments()[0] : null;
-            var elementType = element != null ? GetEdmType(model, element) : null;
-            return elementType != null ? new EdmCollectionType(elementType.ToEdmTypeReference(true)) : null;
+            IEdmTypeReference elementType = (element != null ? GetEdmType(model, element) : null) switch
+            {
+                IEdmPrimitiveType n => EdmCoreModel.Instance.GetPrimitive(n.PrimitiveKind, true),
+                IEdmEntityType n => new EdmEntityTypeReference(n, true),
+                IEdmComplexType n => new EdmComplexTypeReference(n, true),
+                IEdmEnumType n => new EdmEnumTypeReference(n, true),
+                _ => null,
+            };
+            return elementType != null ? EdmCoreModel.GetCollection(elementType).Definition : null;
         }
 
         public static Type GetClrType(IEdmModel model, IEdmType type)
