@@ -70,7 +70,7 @@ public class SchemaTemplateService : ISchemaTemplateService
 	/// <returns>The structured types.</returns>
 	public structuredType[] LoadTypes()
 	{
-		var items = Load<structuredType[]>("SchemaTemplates\\Types.json");
+		var items = Load<structuredType[]>("SchemaTemplates/Types.json");
 		items.ForEach(a =>
 		{
 			// Types with no namespace fall back to cyverex.graph before the full name is computed.
@@ -87,7 +87,7 @@ public class SchemaTemplateService : ISchemaTemplateService
 	/// <returns>Schema terms.</returns>
 	public schemaTerm[] LoadTerms()
 	{
-		var terms = Load<schemaTerm[]>("SchemaTemplates\\Terms.json");
+		var terms = Load<schemaTerm[]>("SchemaTemplates/Terms.json");
 		// If the file is missing, Load returns null and ForEach is called on null.
 		terms.ForEach(a =>
 		{
@@ -290,11 +290,11 @@ public class SchemaTemplateService : ISchemaTemplateService
 			var value = entity.Get(name);
 			if (value is JObject jObject)
 			{
-				entity.Set(name, jsonGraphConverter.ToGraphObject(jObject), false);
+				entity.Set(name, jsonGraphConverter.ToGraphObject(jObject, null), false);
 			}
 			else if (value is JArray jArray)
 			{
-				entity.Set(name, jArray.OfType<JObject>().Select(item => jsonGraphConverter.ToGraphObject(item)).ToArray(), false);
+				entity.Set(name, jArray.OfType<JObject>().Select(item => jsonGraphConverter.ToGraphObject(item, null)).ToArray(), false);
 			}
 			else if (value is GraphObject go)
 			{

@@ -377,16 +377,16 @@ namespace Cyverex.ServiceManager.Office365
             {
                 case TypeKind.Primitive:
                     // Every copied reference is made nullable, whatever the source declares.
-                    tgtRef = new EdmPrimitiveTypeReference((IEdmPrimitiveType)type, nullable: true);
+                    tgtRef = new EdmPrimitiveTypeReference((IEdmPrimitiveType)type, isNullable: true);
                     break;
                 case TypeKind.Enum:
-                    tgtRef = new EdmEnumTypeReference(enumTypes[type.FullTypeName()], nullable: true);
+                    tgtRef = new EdmEnumTypeReference(enumTypes[type.FullTypeName()], isNullable: true);
                     break;
                 case TypeKind.Complex:
-                    tgtRef = new EdmComplexTypeReference(structuredTypes[type.FullTypeName()] as IEdmComplexType, nullable: true);
+                    tgtRef = new EdmComplexTypeReference(structuredTypes[type.FullTypeName()] as IEdmComplexType, isNullable: true);
                     break;
                 case TypeKind.Entity:
-                    tgtRef = new EdmEntityTypeReference(structuredTypes[type.FullTypeName()] as IEdmEntityType, nullable: true);
+                    tgtRef = new EdmEntityTypeReference(structuredTypes[type.FullTypeName()] as IEdmEntityType, isNullable: true);
                     break;
             }
 

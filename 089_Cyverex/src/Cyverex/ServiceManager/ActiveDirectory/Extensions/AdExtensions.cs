@@ -50,7 +50,7 @@ namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
             extendedDN.ParseExtendedDN(out string dn, out string id, out _);
 
             var graph = new GraphObject();
-            graph.Set(nameof(directoryObject.distinguishedName), dn);
+            graph.Set("distinguishedName", dn);
 
             if (!string.IsNullOrEmpty(id))
                 graph.SetId(id);
@@ -82,7 +82,7 @@ namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
             extendedDN.ParseExtendedDN(out string dn, out string id, out _);
 
             compoundLink.@object = new softLink();
-            compoundLink.@object.Set(nameof(directoryObject.distinguishedName), dn);
+            compoundLink.@object.Set("distinguishedName", dn);
             compoundLink.@object.SetObjectName(AdUtils.GetNameFromDN(dn));
             compoundLink.@object.Set("linkType", "microsoft.ad.directoryObject");
             if (!string.IsNullOrEmpty(id))
