@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Service.Contracts
 {
-	using Exceptions;
 	using Microsoft.AspNetCore.Http;
 
 	public interface IErrorHandler

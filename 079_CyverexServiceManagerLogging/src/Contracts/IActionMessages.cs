@@ -30,7 +30,7 @@ public interface IActionMessages
 	/// <summary>
 	/// Reports a plain message, Info by default, with optional categories and target object.
 	/// </summary>
-	Task<executionMessage> ReportAsync(string message, severity severity = severity.Info, objectCategory[] categories = default, GraphObject target = null);
+	Task<executionMessage> ReportAsync(string message, severity severity = severity.informational, objectCategory[] categories = default, GraphObject target = null);
 
 	/// <summary>
 	/// Template overloads take format arguments; the Error and Warning variants fix the severity.
