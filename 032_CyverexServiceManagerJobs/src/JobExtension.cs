@@ -65,10 +65,10 @@ namespace Cyverex.ServiceManager.Jobs
 
             if (ended == null)
             {
-                var state = jobInstance.Get("executionState", executionState.unknown);
-                var result = jobInstance.Get("executionResult", executionResult.unknown);
+                var state = jobInstance.Get("executionState", executionState.none);
+                var result = jobInstance.Get("executionResult", executionResult.none);
 
-                if (state == executionState.started && result == executionResult.unknown)
+                if (state == executionState.running && result == executionResult.none)
                     end = DateTime.UtcNow;
                 else
                 {

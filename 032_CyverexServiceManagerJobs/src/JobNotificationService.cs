@@ -106,9 +106,9 @@ namespace Cyverex.ServiceManager.Jobs
 
                     body.Set("objectType", jobInstance.Get("sourceRuleObjectType"));
                     body.Set("currentActionMessage", m.message);
-                    // A running job is reporting progress, so its state is sent as enabled
+                    // A running job is reporting progress, so its state is sent as running
                     // together with the message.
-                    body.Set("executionState", executionState.enabled);
+                    body.Set("executionState", executionState.running);
 
                     await SendAsync(NotificationAction.Modify, body, null);
                 }

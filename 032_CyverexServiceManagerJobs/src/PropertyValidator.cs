@@ -43,8 +43,8 @@ public class PropertyValidator : IPropertyValidator
             return true;
         else
         {
-            // With Ignore severity the check still fails, but no message is reported.
-            if (severity != severity.Ignore)
+            // With severity none the check still fails, but no message is reported.
+            if (severity != severity.none)
                 await context.ReportModeMessageAsync(severity, target, Errors.Job_Property_EmptyValue, GetPropertyName(target, propName));
             return false;
         }
@@ -60,7 +60,7 @@ public class PropertyValidator : IPropertyValidator
         {
             var errMsg = Errors.Job_Property_EmptyValue.SafeFormat(GetPropertyName(target, propName));
             
-            if (severity != severity.Ignore)
+            if (severity != severity.none)
                 await context.ReportModeMessageAsync(severity, target: target, message: errMsg);
 
             throw new BadRequestException(errMsg);

@@ -51,7 +51,7 @@ public abstract class JobActionBase<TConfig> : IJobActionImpl, IJobAction where 
 		{
 			// Unlike execution, the message here is formatted up front and reported as a severe
 			// verification message.
-			await context.Messages.ReportVerificationtAsync(string.Format(Errors.GenericErrorMessage, ex.Message), severity.severe);
+			await context.Messages.ReportVerificationtAsync(string.Format(Errors.GenericErrorMessage, ex.Message), severity.error);
 			logger.Error("Failed to perform action verification.", ex);
 			throw;
 		}
@@ -93,7 +93,7 @@ public abstract class JobActionBase<TConfig> : IJobActionImpl, IJobAction where 
 		var result = executionResult.succeeded;
 		if (actionContext.VerificationMessages.Any())
 		{
-			if (actionContext.VerificationMessages.Any((executionMessage c) => c.severity == severity.severe))
+			if (actionContext.VerificationMessages.Any((executionMessage c) => c.severity == severity.error))
 			{
 				result = executionResult.failed;
 			}
