@@ -106,11 +106,11 @@ namespace Cyverex.ServiceManager.Jobs
                 var last = stats.Last();
                 // The element is a shared instance from the cached list, so incrementing it
                 // updates the cache directly; result values not listed here are ignored.
-                if (result == executionResult.succeed)
+                if (result == executionResult.success)
                     last.successCount++;
                 else if (result == executionResult.warning)
                     last.warningCount++;
-                else if (result == executionResult.cancellation)
+                else if (result == executionResult.cancelled)
                     last.cancellationCount++;
                 else if (result == executionResult.failure)
                     last.failureCount++;

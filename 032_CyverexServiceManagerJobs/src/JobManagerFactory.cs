@@ -45,7 +45,7 @@ namespace Cyverex.ServiceManager.Jobs
                     {
                         // Every type in the hierarchy maps to the same traits; with TryAdd, the
                         // first traits to claim a type keeps it when hierarchies overlap.
-                        schema.GetTypeHierarchy(entityType, derivedFirst: true)
+                        schema.GetTypeHierarchy(entityType, true)
                               .OfType<IEdmEntityType>()
                               .ForEach(type => types.TryAdd(type, traits.Name));
                     }

@@ -136,11 +136,11 @@ public class OutLogCmdlet : PSCmdlet
         // them.
         var messageSeverity = Level switch
         {
-            LogLevel.Debug => severity.Debug,
-            LogLevel.Info => severity.Information,
-            LogLevel.Warning => severity.Warning,
-            LogLevel.Error => severity.Error,
-            _ => severity.Debug,
+            LogLevel.Debug => severity.debug,
+            LogLevel.Info => severity.informational,
+            LogLevel.Warning => severity.warning,
+            LogLevel.Error => severity.error,
+            _ => severity.debug,
         };
 
         // A failed report is logged as a warning and does not stop the pipeline.

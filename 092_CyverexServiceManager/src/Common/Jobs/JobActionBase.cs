@@ -59,7 +59,7 @@ public abstract class JobActionBase<TConfig> : IJobActionImpl, IJobAction where 
 
 	protected virtual Task<actionResult> SafeVerifyAsync(TConfig config, IJobActionContext context)
 	{
-		return Task.FromResult<actionResult>(context.AllocateResult<commonActionResult>(executionResult.succeeded, true, false, null));
+		return Task.FromResult<actionResult>(context.AllocateResult<commonActionResult>(executionResult.success, true, false, null));
 	}
 
 	public async Task<bool> CheckExecuteConditionsAsync(IJobActionContext context)
@@ -90,12 +90,12 @@ public abstract class JobActionBase<TConfig> : IJobActionImpl, IJobAction where 
 	/// </summary>
 	protected executionResult GetVerifyExecutionResult(IJobActionContext actionContext)
 	{
-		var result = executionResult.succeeded;
+		var result = executionResult.success;
 		if (actionContext.VerificationMessages.Any())
 		{
 			if (actionContext.VerificationMessages.Any((executionMessage c) => c.severity == severity.error))
 			{
-				result = executionResult.failed;
+				result = executionResult.failure;
 			}
 			else if (actionContext.VerificationMessages.Any((executionMessage c) => c.severity == severity.warning))
 			{
@@ -107,7 +107,7 @@ public abstract class JobActionBase<TConfig> : IJobActionImpl, IJobAction where 
 
 	protected actionResult UpdateVerifyExecutionResult(IJobActionContext actionContext, actionResult actionResult)
 	{
-		if (actionResult.executionResult == Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.executionResult.failed || actionResult.executionResult == Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.executionResult.canceled)
+		if (actionResult.executionResult == Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.executionResult.failure || actionResult.executionResult == Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.executionResult.cancelled)
 		{
 			return actionResult;
 		}
