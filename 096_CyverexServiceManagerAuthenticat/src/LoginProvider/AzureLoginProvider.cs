@@ -37,7 +37,7 @@ internal sealed partial class AzureLoginProvider : BaseLoginProvider
     {
         try
         {
-            var client = clientFactory.GetMsGraphClient(username, password);
+            var client = clientFactory.GetMsGraphClient(username, password, null);
             var user = await GetUserAsync(client, username);
 
             if (user == null)
