@@ -95,7 +95,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 return;
 
             var denyAces = cannotChangeAces
-                .Where(a => a.aceQualifier == aceQualifier.Deny);
+                .Where(a => a.aceQualifier == aceQualifier.AccessDenied);
 
             // True needs deny entries for both self and everyone. A deny for self alone sets
             // nothing, and an allow for everyone with no self deny sets false; any other mix
@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                     return;
                 }
             }
-            else if (cannotChangeAces.Any(a => a.aceQualifier == aceQualifier.Allow && a.principal.sid == worldSid))
+            else if (cannotChangeAces.Any(a => a.aceQualifier == aceQualifier.AccessAllowed && a.principal.sid == worldSid))
             {
                 //exempt
                 entity.Set("va_userCannotChangePassword", false, false);

@@ -233,7 +233,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
 
                         // copy values to new object
 
-                        aceQualifier = objectAce.AceQualifier,
+                        aceQualifier = (aceQualifier)objectAce.AceQualifier,
                         accessMask = (accessMask)objectAce.AccessMask,
                         principal = principal,
                         opaque = objectAce.GetOpaque(),
@@ -251,7 +251,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
 
                     return new commonAccessControlEntry
                     {
-                        aceQualifier = (ace as CommonAce)!.AceQualifier,
+                        aceQualifier = (aceQualifier)(ace as CommonAce)!.AceQualifier,
                         opaque = (ace as CommonAce)!.GetOpaque(),
                         accessMask = (accessMask)(ace as KnownAce)!.AccessMask,
                         principal = principal,
@@ -267,7 +267,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                 () => {
                     return new compoundAccessControlEntry
                     {
-                        compoundAceType = (ace as CompoundAce)!.CompoundAceType,
+                        compoundAceType = (compoundAceType)(ace as CompoundAce)!.CompoundAceType,
                         accessMask = (accessMask)(ace as KnownAce)!.AccessMask,
                         principal = principal,
                     };
@@ -282,7 +282,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                     return new customAccessControlEntry
                     {
                         opaque = (ace as CustomAce)!.GetOpaque(),
-                        aceType = ace.AceType
+                        aceType = (aceType)ace.AceType
                     };
                 }
             }
@@ -303,22 +303,22 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
         // Flags are copied only when non-zero, so zero flags stay at the model's default.
         if ((byte)ace.AceFlags != 0)
         {
-            result.aceFlags = ace.AceFlags;
+            result.aceFlags = (aceFlags)ace.AceFlags;
         }
 
         if (ace.AuditFlags != 0)
         {
-            result.auditFlags = ace.AuditFlags;
+            result.auditFlags = (auditFlags)ace.AuditFlags;
         }
 
         if (ace.InheritanceFlags != 0)
         {
-            result.inheritanceFlags = ace.InheritanceFlags;
+            result.inheritanceFlags = (inheritanceFlags)ace.InheritanceFlags;
         }
 
         if (ace.PropagationFlags != 0)
         {
-            result.propagationFlags = ace.PropagationFlags;
+            result.propagationFlags = (propagationFlags)ace.PropagationFlags;
         }
 
         return result;
@@ -495,7 +495,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
 
         IEnumerable<GenericAce> graphAcl = srcAcl
             .Where(a => a.Get("isInherited", false) == false)
-            .OrderBy(a => a.Get("aceQualifier", aceQualifier.accessAllowedAce) == aceQualifier.accessDeniedAce
+            .OrderBy(a => a.Get("aceQualifier", aceQualifier.AccessAllowed) == aceQualifier.AccessDenied
                 ? a.Get("index", 0) - srcAcl.Length
                 : a.Get("index", 0))
             .Select(ConvertToTargetAce)
@@ -529,11 +529,11 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                 // Object ACE
 
                 new ObjectAce(
-                    baseace.ToDerivedType<objectAccessControlEntry>().aceFlags,
-                    baseace.ToDerivedType<objectAccessControlEntry>().aceQualifier,
+                    (AceFlags)baseace.ToDerivedType<objectAccessControlEntry>().aceFlags,
+                    (AceQualifier)baseace.ToDerivedType<objectAccessControlEntry>().aceQualifier,
                     (int)baseace.ToDerivedType<objectAccessControlEntry>().accessMask,
                     new SecurityIdentifier(baseace.ToDerivedType<objectAccessControlEntry>().principal.sid),
-                    baseace.ToDerivedType<objectAccessControlEntry>().objectAceFlags,
+                    (ObjectAceFlags)baseace.ToDerivedType<objectAccessControlEntry>().objectAceFlags,
                     Guid.TryParse(baseace.ToDerivedType<objectAccessControlEntry>().objectAceType, out Guid objectAceGuid) ? objectAceGuid : Guid.Empty,
                     Guid.TryParse(baseace.ToDerivedType<objectAccessControlEntry>().inheritedObjectAceType, out Guid inheritedObjectAceGuid) ? inheritedObjectAceGuid : Guid.Empty,
                     false,
@@ -542,8 +542,8 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                 // Common ACE
 
                 new CommonAce(
-                    baseace.ToDerivedType<commonAccessControlEntry>().aceFlags,
-                    baseace.ToDerivedType<commonAccessControlEntry>().aceQualifier,
+                    (AceFlags)baseace.ToDerivedType<commonAccessControlEntry>().aceFlags,
+                    (AceQualifier)baseace.ToDerivedType<commonAccessControlEntry>().aceQualifier,
                     (int)baseace.ToDerivedType<commonAccessControlEntry>().accessMask,
                     new SecurityIdentifier(baseace.ToDerivedType<commonAccessControlEntry>().principal.sid),
                     false,
@@ -552,16 +552,16 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                 // Compund ACE
 
                 new CompoundAce(
-                    baseace.ToDerivedType<compoundAccessControlEntry>().aceFlags,
+                    (AceFlags)baseace.ToDerivedType<compoundAccessControlEntry>().aceFlags,
                     (int)baseace.ToDerivedType<compoundAccessControlEntry>().accessMask,
-                    baseace.ToDerivedType<compoundAccessControlEntry>().compoundAceType,
+                    (CompoundAceType)baseace.ToDerivedType<compoundAccessControlEntry>().compoundAceType,
                     new SecurityIdentifier(baseace.ToDerivedType<compoundAccessControlEntry>().principal.sid)),
             "microsoft.ad.customAccessControlEntry" =>
                 // Custom
 
                 new CustomAce(
-                    baseace.ToDerivedType<customAccessControlEntry>().aceType,
-                    baseace.ToDerivedType<customAccessControlEntry>().aceFlags,
+                    (AceType)baseace.ToDerivedType<customAccessControlEntry>().aceType,
+                    (AceFlags)baseace.ToDerivedType<customAccessControlEntry>().aceFlags,
                     baseace.ToDerivedType<customAccessControlEntry>().opaque),
             _ => null,
         };
