@@ -10,6 +10,7 @@ using System.Xml;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 using Cyverex.ServiceManager.Common.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
 namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters;
