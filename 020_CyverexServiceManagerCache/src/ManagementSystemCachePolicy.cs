@@ -23,7 +23,7 @@ namespace Cyverex.ServiceManager.Cache
     /// <summary>
     /// Defines the <see cref="ManagementSystemCachePolicy" />.
     /// </summary>
-    internal sealed class ManagementSystemCachePolicy : Policy.Contracts.Policy
+    internal sealed class ManagementSystemCachePolicy : Policy
     {
         /// <summary>
         /// Defines the managementSystems.

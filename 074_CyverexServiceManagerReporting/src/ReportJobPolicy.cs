@@ -29,7 +29,7 @@ namespace Cyverex.ServiceManager.Reporting
     using PolicyType = Cyverex.ServiceManager.Policy.Contracts.PolicyType;
     using BuiltinPolicyId = Cyverex.ServiceManager.Policy.Contracts.BuiltinPolicyId;
 
-    internal sealed class ReportJobPolicy : Policy.Contracts.Policy
+    internal sealed class ReportJobPolicy : Policy
     {
         private readonly ISchema schema;
         private readonly IEdmEntityType reportingJobType;

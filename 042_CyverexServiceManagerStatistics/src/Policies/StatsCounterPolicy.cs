@@ -13,7 +13,7 @@ namespace Cyverex.ServiceManager.Statistics.Policies {
     /// Keeps statistics current by rebuilding or resetting counters after systems, counter
     /// definitions or aggregation rules change.
     /// </summary>
-    internal sealed class StatsCounterPolicy : Policy.Contracts.Policy {
+    internal sealed class StatsCounterPolicy : Policy {
         readonly HashSet<IEdmEntityType> counterTypes;
         readonly IEdmEntityType systemType;
         readonly IEdmEntityType dataAggregationRuleType;

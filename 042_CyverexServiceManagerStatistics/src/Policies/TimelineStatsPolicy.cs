@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Statistics.Policies {
     /// Answers change, threat and per-system object statistics actions, and refreshes threat
     /// statistics whenever alerts change.
     /// </summary>
-    internal sealed class TimelineStatsPolicy : Policy.Contracts.Policy {
+    internal sealed class TimelineStatsPolicy : Policy {
         readonly IEdmEntityType alertType;
         readonly IEdmEntityType riskAlertType;
         readonly IChangeStatsService changeStatsService;

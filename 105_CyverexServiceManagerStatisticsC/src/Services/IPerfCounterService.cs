@@ -14,12 +14,12 @@ namespace Cyverex.ServiceManager.Statistics.Contracts.Services
         /// </summary>
         IPerfCounter Create(performanceCounterClassification counterType,
             counterTargetSystemType targetType, string counterName, string path, requestType operationType,
-            severity severity = severity.Information, int processedItems = 0);
+            severity severity = severity.informational, int processedItems = 0);
 
         IPerfCounter CreatePolicyCounter(string policyName, string path, requestType operationType);
 
         IPerfCounter CreateRequestProcessingCounter(string componentName, string path, requestType operationType,
-            int processedItems = 0, severity severity = severity.Debug);
+            int processedItems = 0, severity severity = severity.debug);
 
         IPerfCounter CreateClientCounter(string address, string path, requestType operationType);
 

@@ -20,7 +20,7 @@ using Microsoft.Extensions.Primitives;
 /// </summary>
 [PolicyExport]
 #pragma warning disable CA1506
-public sealed class EventLogSettingsPolicy : Policy.Contracts.Policy
+public sealed class EventLogSettingsPolicy : Policy
 #pragma warning restore CA1506
 {
   #region Fields

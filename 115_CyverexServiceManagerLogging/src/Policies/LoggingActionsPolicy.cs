@@ -15,7 +15,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 /// The policy that handles the logging actions.
 /// </summary>
 [PolicyExport]
-public sealed class LoggingActionsPolicy : Policy.Contracts.Policy
+public sealed class LoggingActionsPolicy : Policy
 {
   #region Fields
 

@@ -26,7 +26,7 @@ using System.IO;
 /// The policy that governs access to logging policies.
 /// </summary>
 [PolicyExport]
-public sealed class LoggingPolicy : Policy.Contracts.Policy
+public sealed class LoggingPolicy : Policy
 {
   #region Fields
 
