@@ -102,7 +102,7 @@ namespace Cyverex.Agent.ForestRecovery
                 services.AddSingleton<IWorkflow, Workflow>();
                 services.AddTransient<IInitializationTask, Services.WatchDogInitTask>();
                 services.AddTransient<IInitializationTask, Services.AgentDetailsInitTask>();
-                services.AddAgentActions(hostContext.Configuration);
+                services.AddAgentActions();
                 services.AddSingleton<WorkerEngine>();
                 services.AddSingleton<ManagementWorker>();
                 services.AddSingleton<InitializationWorker>();

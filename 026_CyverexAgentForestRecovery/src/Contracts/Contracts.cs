@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 namespace Cyverex.Agent.ForestRecovery.Contracts
 {
     using ForestRecovery.Common.Contracts;
@@ -85,7 +84,92 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         UpdateAgentSettings = 68,
         CheckADHealth = 69,
         ValidateNtdsDit = 70,
-        EnsureBitLocker = 71
+        EnsureBitLocker = 71,
+
+        // the names the actions and the command converter use for the operations above
+        AccessStorage = ConnectStorage,
+        AccessSourceStorage = AcessBackupStorages,
+        AccessBackupStorage = AcessBackupStorages,
+        AgentInstallForestAction = InstallForest,
+        AgentLockConfigAction = PostBackup,
+        AgentOpenBackupAction = OpenBackup,
+        AgentPreserveDitFilesAction = PreserveDitFiles,
+        AgentRaiseRidPoolOp = RaiseRidPool,
+        AuthoritativeSysVol = AuthoritativeSysvol,
+        BackupInfo = GetBackupInfo,
+        BackupInfoIFM = GetBackupInfoIFM,
+        CheckAdReplica = CheckADHealth,
+        CleanupAndUpdateDNS = CleanupUpdateDNS,
+        ConfigureDC = ConfigureNetBIOS,
+        DC_Install = InstallDC,
+        DcServiceReplicationFirewallDisable = DisableReplication,
+        DcServiceReplicationFirewallEnable = EnableReplication,
+        DownloadBackup = CopyBackup,
+        DsrmDisable = DisableDsrm,
+        DsrmEnable = EnableDsrm,
+        GlobalCatalogEnable = EnableGC,
+        HostInfo = GetHostInfo,
+        LocalStorageCheck = GetLocalStorageInfo,
+        Reboot = RebootAction,
+        RemoveBackup = DeleteBackups,
+        RemoveDnsDelegation = UpdateDNSDelegation,
+        ResetDomainController = ResetDCPassword,
+        ResetTrustAccountPassword = ResetTrustPassword,
+        WindowsFeatureBitLockerEnsure = EnsureBitLocker,
+        WUCheck = CheckWindowsUpdates,
+
+        // the steps of Workflow's operation lists
+        adctsecretreset = 100,
+        adfailuresyncfix = 101,
+        adpoolpasswordreset = 102,
+        adreboot = 103,
+        adrestorebuild = 104,
+        adrestorecheck = 105,
+        adstartautostart = 106,
+        authoritativerestore = 107,
+        backup = 108,
+        cleardsrmboot = 109,
+        computeraccountreset = 110,
+        createrecoverydatamarker = 111,
+        delegatedrecoverystart = 112,
+        delegatedrecoverywait = 113,
+        dnscleanup = 114,
+        dnsrootfix = 115,
+        dsrestoreprepare = 116,
+        firertlbackup = 117,
+        firertlconsistencychk = 118,
+        firertlprepare = 119,
+        firertlrestore = 120,
+        fsmoseize = 121,
+        gcrebuild = 122,
+        hostslocalupdate = 123,
+        identityget = 124,
+        krbtgtreset = 125,
+        mampoolpasswordreset = 126,
+        mampoolpasswordupdate = 127,
+        mamstartautostart = 128,
+        metadatacleanup = 129,
+        prepareoperation = 130,
+        reboot = 131,
+        recovershutdownmamservice = 132,
+        recoverstopagent = 133,
+        recoveryclearrecordcounts = 134,
+        recoveryemergencypoolrecoveryadmin = 135,
+        recoverymampoolpasswordupdate = 136,
+        recoverysetfullaccessacl = 137,
+        registersshpublickey = 138,
+        restore = 139,
+        restoreactivedirectory = 140,
+        restoresystemstate = 141,
+        setdsrmboot = 142,
+        sshserviceconfigure = 143,
+        sysvolauthoritative = 144,
+        trustpasswordreset = 145,
+        waitdcdbstateok = 146,
+        waitdcdbstatestart = 147,
+        waitdclocater = 148,
+        waitdsrmboot = 149,
+        waitreplication = 150
     }
 
     /// <summary>
@@ -176,7 +260,12 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         low = 6000,
         medium = 7000,
         high = 8000,
-        critical = 9000
+        critical = 9000,
+
+        // the names the agent's messages use
+        Unknown = none,
+        Info = informational,
+        Alert = critical
     }
 
     /// <summary>
@@ -197,7 +286,27 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         ValidateRestore = 10,
         RestartAD = 11,
         PostRestore = 12,
-        CleanupAndUpdateDNS = 13
+        CleanupAndUpdateDNS = 13,
+
+        // the names the result and command converters use for the sets above
+        GetBackupInfo = GetBackupMetadata,
+        CleanupDnsAfterRestore = CleanupAndUpdateDNS,
+
+        // the sets of Workflow's operation lists
+        activedir = 100,
+        delegatedrecovery = 101,
+        dsrestore = 102,
+        dsrestorephase1 = 103,
+        dsrestorephase2 = 104,
+        firertlbackup = 105,
+        firertlrestore = 106,
+        fulldsrestore = 107,
+        fulldsrestorephase1 = 108,
+        hosts = 109,
+        identity = 110,
+        registersshpublickey = 111,
+        restoredc = 112,
+        stopagent = 113
     }
 
     /// <summary>
@@ -209,6 +318,12 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         Ready = 1,
         Running = 2,
         Done = 3,
-        Error = 4
+        Error = 4,
+
+        // the names the worker uses
+        Idle = None,
+        Initializing = Ready,
+        Complete = Done,
+        Faulted = Error
     }
 }

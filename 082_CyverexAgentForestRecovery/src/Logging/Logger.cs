@@ -1,5 +1,6 @@
 using System;
 using log4net.Core;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using Microsoft.Extensions.Logging;
 using Cyverex.Agent.ForestRecovery.Common.Contracts.Models.Logging;
 using log4net;

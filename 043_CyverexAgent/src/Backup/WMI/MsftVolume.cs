@@ -1,5 +1,6 @@
 using System.Management;
 using Cyverex.Agent.Backup.WMIEnum;
+using DriveType = Cyverex.Agent.Backup.WMIEnum.DriveType;
 using static Cyverex.Agent.Backup.WMIError.WmiError;
 
 namespace Cyverex.Agent.Backup.WMI;

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Management.Infrastructure;
 using Cyverex.Agent.Backup.WMIEnum;
+using DriveType = Cyverex.Agent.Backup.WMIEnum.DriveType;
 using Cyverex.Agent.Backup.WMIError;
 
 namespace Cyverex.Agent.Backup.WMI2

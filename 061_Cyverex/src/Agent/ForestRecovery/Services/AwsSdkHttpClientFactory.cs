@@ -1,5 +1,6 @@
 using Amazon.Runtime;
 using Cyverex.Agent.ForestRecovery.Client;
+using HttpClientFactory = Amazon.Runtime.HttpClientFactory;
 
 namespace Cyverex.Agent.ForestRecovery.Services
 {

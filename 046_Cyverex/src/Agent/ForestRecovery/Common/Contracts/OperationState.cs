@@ -34,5 +34,15 @@ public enum OperationState
     /// <summary>
     /// Workflow was cancelled by the host.
     /// </summary>
-    Cancelled
+    Cancelled,
+
+    /// <summary>
+    /// Operation has run to its end.
+    /// </summary>
+    Finished,
+
+    // the names the command channels use
+    Unknown = None,
+    Executing = Started,
+    Stopped = Cancelled
 }

@@ -33,5 +33,26 @@ public enum Severity
     /// <summary>
     /// Success.
     /// </summary>
-    Success
+    Success,
+
+    /// <summary>
+    /// Progress of a step.
+    /// </summary>
+    Progress,
+
+    /// <summary>
+    /// A message the user should note.
+    /// </summary>
+    Important,
+
+    /// <summary>
+    /// Critical.
+    /// </summary>
+    Critical,
+
+    // the names the actions use
+    Info = Informational,
+    Information = Informational,
+    Warn = Warning,
+    Verbose = Debug
 }
