@@ -117,6 +117,9 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         ResetTrustAccountPassword = ResetTrustPassword,
         WindowsFeatureBitLockerEnsure = EnsureBitLocker,
         WUCheck = CheckWindowsUpdates,
+        // Workflow's "activedir" step; Workflow parses a command as AgentOp before WorkflowSet, so the
+        // service's "Backup" command runs this backup action
+        backup = BackupFull,
 
         // the steps of Workflow's operation lists
         adctsecretreset = 100,
@@ -127,7 +130,6 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         adrestorecheck = 105,
         adstartautostart = 106,
         authoritativerestore = 107,
-        backup = 108,
         cleardsrmboot = 109,
         computeraccountreset = 110,
         createrecoverydatamarker = 111,
