@@ -50,7 +50,7 @@ namespace Cyverex.ServiceManager.Logging
                 await systemAlertsService.CreateAsync(
                     Messages.Logging_EnabledAlert,
                     actions,
-                    severity.information,
+                    severity.informational,
                     true,
                     loggingTag,
                     Messages.Logging_AlertDescription,

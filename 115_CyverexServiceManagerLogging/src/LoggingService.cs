@@ -84,14 +84,14 @@ namespace Cyverex.ServiceManager.Logging
             if ((await GetSettingAsync()).disabled != settings.disabled)
             {
                 // When enabling or disabling, update level and core components to log.
-                logLevel level = settings.disabled ? logLevel.ERROR : settings.level;
+                logLevel level = settings.disabled ? logLevel.error : settings.level;
                 settings.level = level;
                 settings.componentLogging = UpdateCoreComponents(settings.componentLogging, level);
             }
             else
             {
                 // Update disabled flag from level.
-                settings.disabled = settings.level >= logLevel.ERROR;
+                settings.disabled = settings.level >= logLevel.error;
             }
 
             // The logger and config file are reconfigured before the settings are stored, so a
@@ -154,8 +154,8 @@ namespace Cyverex.ServiceManager.Logging
             // Level NONE is stored while core components drop to ERROR, so the framework logs
             // still carry errors after diagnostic logging is turned off.
             current.disabled = true;
-            current.level = logLevel.NONE;
-            current.componentLogging = UpdateCoreComponents(current.componentLogging, logLevel.ERROR);
+            current.level = logLevel.none;
+            current.componentLogging = UpdateCoreComponents(current.componentLogging, logLevel.error);
 
             await ConfigureAsync(current);
             await UpdateStoredSettingAsync(current);
@@ -449,7 +449,7 @@ namespace Cyverex.ServiceManager.Logging
                 })];
 
             // Get default level from core settings.
-            logLevel level = coreLogging?.FirstOrDefault(c => c.name == "Default")?.level ?? logLevel.INFO;
+            logLevel level = coreLogging?.FirstOrDefault(c => c.name == "Default")?.level ?? logLevel.information;
 
             // Get default logger settings from Core.
             LoggerSettings settings = configSettings;
@@ -462,7 +462,7 @@ namespace Cyverex.ServiceManager.Logging
                 GraphPath.ServiceSettings,
                 new loggingSettings
                 {
-                    disabled = level >= logLevel.ERROR,
+                    disabled = level >= logLevel.error,
                     level = level,
                     computerName = Environment.MachineName,
                     componentLogging = UpdateCoreComponents(coreLogging?.ToArray(), level),
@@ -502,7 +502,7 @@ namespace Cyverex.ServiceManager.Logging
 
             // Levels more verbose than WARN raise the logging alert; WARN and quieter levels
             // suppress it.
-            if (settings.level < logLevel.WARN)
+            if (settings.level < logLevel.warning)
             {
                 await loggingAlerts.CreateAsync().ConfigureAwait(false);
             }

@@ -23,7 +23,7 @@ namespace Cyverex.ServiceManager.Logging.Extensions
         };
 
         /// <summary>
-        /// Unknown or null names map to logLevel.Off.
+        /// Unknown or null names map to logLevel.none.
         /// </summary>
         internal static logLevel FromCoreLevel(this string level)
         {
@@ -31,7 +31,7 @@ namespace Cyverex.ServiceManager.Logging.Extensions
                 item => item.Equals(level, StringComparison.OrdinalIgnoreCase));
             if (index != -1)
                 return (logLevel)index;            
-            return logLevel.Off;
+            return logLevel.none;
         }
 
         internal static string ToCoreLevel(this logLevel level)
