@@ -583,7 +583,7 @@ namespace Cyverex.ServiceManager.Cloud
             this.logger.Info($"Deploying site {siteName}");
 
             // built_in is false, so the executor job is not created as a built-in job.
-            var job = await this._forestJobsTemplates.CreateDeployToCloudExecutorJobAsync(built_in: false);
+            var job = await this._forestJobsTemplates.CreateDeployToCloudExecutorJobAsync(update: false);
             var result = await this._jobServices.StartSystemJobAsync(job.id!, 
                 string.Format(Messages.AzureSite_DeployJobInstanceName, siteName), 
                 false, 

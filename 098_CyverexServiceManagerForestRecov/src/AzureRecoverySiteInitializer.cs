@@ -36,7 +36,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
         private async Task ListenRelays()
         {
-            var sites = await _requestService.SearchAllAsync<Schema.Contracts.Models.Configuration.azureRecoverySite>(GraphPath.RecoverySites);
+            var sites = await _requestService.SearchAllAsync<ServiceManager.Schema.Contracts.Models.Configuration.azureRecoverySite>(GraphPath.RecoverySites);
 
             _logger.Info($"Starting {sites.Count} relay listeners");
 

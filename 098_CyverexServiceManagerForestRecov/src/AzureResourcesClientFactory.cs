@@ -49,7 +49,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             return Task.FromResult(Create(tokenProvider));
         }
 
-        public Task<IAuthenticated> CreateClientAsync(Schema.Contracts.Models.Configuration.connectionCredential credential)
+        public Task<IAuthenticated> CreateClientAsync(ServiceManager.Schema.Contracts.Models.Configuration.connectionCredential credential)
         {
             EnsureArg.IsNotNull(credential);
             // Only token credentials are handled; any other credential type throws

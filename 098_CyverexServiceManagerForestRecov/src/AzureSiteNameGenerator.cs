@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             return this.GenerateSiteNameAsync(targetName, false);
         }
 
-        public async Task<Schema.Contracts.Models.Configuration.azureRecoverySite> CreateUniqueSiteAsync(Schema.Contracts.Models.Configuration.azureRecoverySite site, string targetName)
+        public async Task<ServiceManager.Schema.Contracts.Models.Configuration.azureRecoverySite> CreateUniqueSiteAsync(ServiceManager.Schema.Contracts.Models.Configuration.azureRecoverySite site, string targetName)
         {
             if (string.IsNullOrEmpty(site.name))
             {
@@ -55,7 +55,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             {
                 try
                 {
-                    var result = await this.requestService.CreateAsync<Schema.Contracts.Models.Configuration.azureRecoverySite>(GraphPath.RecoverySites, site, ExecutionFlow.PreferQueue);
+                    var result = await this.requestService.CreateAsync<ServiceManager.Schema.Contracts.Models.Configuration.azureRecoverySite>(GraphPath.RecoverySites, site, ExecutionFlow.PreferQueue);
                     return result;
                 }
                 catch (ConflictException)

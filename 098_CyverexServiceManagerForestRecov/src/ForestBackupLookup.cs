@@ -8,7 +8,7 @@ using log4net;
 using Contracts;
 using Provider.Contracts;
 using Resources;
-using Schema.Contracts.Models.StorageManagement;
+using ServiceManager.Schema.Contracts.Models.StorageManagement;
 
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;

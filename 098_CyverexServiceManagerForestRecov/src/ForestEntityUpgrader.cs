@@ -13,10 +13,10 @@ using Provider.Contracts;
 using Provider.Contracts.Query;
 using Provider.Contracts.Requests;
 
-using Schema.Contracts;
-using Schema.Contracts.Models;
-using Schema.Contracts.Models.Jobs;
-using Schema.Contracts.Extensions;
+using ServiceManager.Schema.Contracts;
+using ServiceManager.Schema.Contracts.Models;
+using ServiceManager.Schema.Contracts.Models.Jobs;
+using ServiceManager.Schema.Contracts.Extensions;
 
 using Storage.Contracts;
 

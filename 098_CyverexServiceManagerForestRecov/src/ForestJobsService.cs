@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Cloud;
-using Cyverex.ServiceManager.Cloud.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
 using Cyverex.ServiceManager.ForestRecovery.Models;

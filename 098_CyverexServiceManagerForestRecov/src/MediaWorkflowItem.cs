@@ -95,7 +95,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Existing site storage is reused. If there is none, it is created through the site's
             // createSiteStorage action, named after the forest, or after the plan's own name when
             // the forest name is null.
-            var storage = site.storage ?? await requestService.ExecuteActionAsync(GraphPath.Build(site.objectPath, "cyverex.graph.createSiteStorage"), new Dictionary<string, object> { { "name", (object)(workflow.Plan.forestName ?? ((Schema.Contracts.Models.directoryObject)workflow.Plan).name) } }) as fileStorage;
+            var storage = site.storage ?? await requestService.ExecuteActionAsync(GraphPath.Build(site.objectPath, "cyverex.graph.createSiteStorage"), new Dictionary<string, object> { { "name", (object)(workflow.Plan.forestName ?? ((ServiceManager.Schema.Contracts.Models.directoryObject)workflow.Plan).name) } }) as fileStorage;
             // When creation fails or returns something other than fileStorage, the step logs the
             // error and carries on without replication instead of throwing.
             if (storage == null)
@@ -116,9 +116,9 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Storage is expanded because GetStorageToReplicateAsync reads backup.storage to check
             // its type and region.
             var options = new[] { new ExpandOption("storage") };
-            var backup = await requestService.TryGetAsync<backupSet>(GraphPath.Build(((Schema.Contracts.Models.entity)dcSettings)?.objectPath, "backup"), expandOptions: options);
+            var backup = await requestService.TryGetAsync<backupSet>(GraphPath.Build(((ServiceManager.Schema.Contracts.Models.entity)dcSettings)?.objectPath, "backup"), expandOptions: options);
             if (backup == null)
-                throw new Common.Contracts.Exceptions.NotFoundException(Resources.Errors.Forest_BackupIsNotConfigured, ((Schema.Contracts.Models.directoryObject)dcSettings).name);
+                throw new Common.Contracts.Exceptions.NotFoundException(Resources.Errors.Forest_BackupIsNotConfigured, ((ServiceManager.Schema.Contracts.Models.directoryObject)dcSettings).name);
 
             return backup;
         }

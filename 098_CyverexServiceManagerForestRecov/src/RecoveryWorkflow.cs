@@ -149,7 +149,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     {
                         logger.Warn($"Failed to create FR item: {dc}", ex);
 
-                        await context.ReportVerificationtAsync(ex.Message, Schema.Contracts.severity.Failed, dc);
+                        await context.ReportVerificationtAsync(ex.Message, ServiceManager.Schema.Contracts.severity.Failed, dc);
                     }
                 }
 
@@ -189,7 +189,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             {
                 logger.Warn("Failed to verify FR plan", ex);
 
-                await context.ReportVerificationtAsync(ex.Message, Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(ex.Message, ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
 
                 // An unexpected failure still produces a result. The plan verification is forced
                 // to failed, and the per-item states gathered so far are kept.
@@ -736,14 +736,14 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             if (Items.Where(a => a.Settings?.forestName != null).Select(a => a.Settings?.forestName).Distinct().ToArray().Count() > 1)
             {
-                await context.ReportVerificationtAsync(Errors.Forest_PlanHasSeveralForests, Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(Errors.Forest_PlanHasSeveralForests, ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
 
                 return;
             }
 
             if (Items.All(a => a.Method == controllerRecoveryMethod.remove))
             {
-                await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoBackupRecovery, Plan?.name), Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoBackupRecovery, Plan?.name), ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
 
                 return;
             }
@@ -761,13 +761,13 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
                 if (!d.Any(t => t.Settings.recoveryMethod == controllerRecoveryMethod.alternate))
                 {
-                    await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoCleanOS, domain.Name), Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                    await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoCleanOS, domain.Name), ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
                 }
             }
 
             if (missingDomains.Any())
             {
-                var severity = missingDomains.Count() == Forest.Domains.Count() ? Schema.Contracts.severity.Failed : Schema.Contracts.severity.Warning;
+                var severity = missingDomains.Count() == Forest.Domains.Count() ? ServiceManager.Schema.Contracts.severity.Failed : ServiceManager.Schema.Contracts.severity.Warning;
 
                 await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoDomains, string.Join(" ", missingDomains)), severity, context.JobContext.Rule);
             }
@@ -789,7 +789,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 {
                     logger.Warn($"Item {item.Settings.name} processing failed", e);
 
-                    await context.ReportVerificationtAsync(e.Message, Schema.Contracts.severity.Failed, item.Settings);
+                    await context.ReportVerificationtAsync(e.Message, ServiceManager.Schema.Contracts.severity.Failed, item.Settings);
                 }
             }
         }
@@ -822,7 +822,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 // only for real runs to avoid a duplicate.
                 if (!context.JobContext.Verification)
                 {
-                    await context.ReportModeMessageAsync(Schema.Contracts.severity.Failed, context.JobContext.Rule, error);
+                    await context.ReportModeMessageAsync(ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule, error);
                 }
 
                 throw new BadRequestException(error);

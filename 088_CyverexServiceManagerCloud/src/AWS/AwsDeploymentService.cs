@@ -3,8 +3,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Cyverex.ServiceManager.Agents.Contracts.Services;
-using Cyverex.ServiceManager.Cloud.Contracts.Services;
-using Cyverex.ServiceManager.Cloud.Contracts.Settings;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;

@@ -299,6 +299,46 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             };
         }
 
+        /// <summary>
+        /// An AWS site's resource group is its CloudFormation stack, so the groups are the stacks of every enabled
+        /// region, named as GetResourceGroupAsync names them.
+        /// </summary>
+        public async Task<azureResourceGroup[]> ListResourceGroupsAsync(string subscriptionId)
+        {
+            var connection = await this.awsClientFactory.CreateSubscriptionClientAsync(subscriptionId);
+            var groups = new List<azureResourceGroup>();
+            foreach (var location in await this.ListLocationsAsync(subscriptionId))
+            {
+                var stacks = await new AwsRegionalConnection(connection, location.name).CreateCloudFormationClient().Paginators
+                    .DescribeStacks(new DescribeStacksRequest())
+                    .Stacks
+                    .ToListAsync();
+                groups.AddRange(stacks.Select(x => new azureResourceGroup
+                {
+                    id = x.StackName,
+                    name = x.StackName,
+                    location = location.name,
+                    objectName = x.StackName
+                }));
+            }
+            return groups.ToArray();
+        }
+
+        /// <summary>
+        /// The stack that holds an AWS site's resources is created by the site deployment from its template, so the
+        /// group is only named here.
+        /// </summary>
+        public Task<azureResourceGroup> CreateResourceGroupAsync(string subscriptionId, string name, cloudLocation location)
+        {
+            return Task.FromResult(new azureResourceGroup
+            {
+                id = name,
+                name = name,
+                location = location.name,
+                objectName = name
+            });
+        }
+
         public async Task<azureResourceGroup> GetResourceGroupAsync(string subscriptionId, string region, string name)
         {
             var connection = await this.awsClientFactory.CreateSubscriptionClientAsync(subscriptionId);

@@ -146,7 +146,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
                 ObjectAttributes = new List<ObjectAttributes> { new ObjectAttributes("ObjectSize") }
             });
 
-            return result.ObjectSize;
+            return result.ObjectSize.GetValueOrDefault();
         }
 
         public async Task DownloadFileAsync(string path, Stream destinationStream, CancellationToken token = default)

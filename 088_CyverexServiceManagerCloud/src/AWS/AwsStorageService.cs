@@ -13,7 +13,6 @@ using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Logging.Contracts;
-using Cyverex.ServiceManager.Cloud.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using System.ComponentModel.DataAnnotations;

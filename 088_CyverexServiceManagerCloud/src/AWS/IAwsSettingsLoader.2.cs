@@ -5,7 +5,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
     /// <summary>
     /// Интерфейс для получения настроек в AWS
     /// </summary>
-    internal interface IAwsSettingsLoader : ICloudSettingsLoader
+    internal partial interface IAwsSettingsLoader : ICloudSettingsLoader
     {
         /// <summary>
         /// Получить настройки VM для AWS

@@ -5,7 +5,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
     /// <summary>
     /// Supplies the image-selection settings used by AwsVMImageMapper.
     /// </summary>
-    internal interface IAwsSettingsLoader
+    internal partial interface IAwsSettingsLoader
     {
         Task<VMSettings> LoadVMSettingsAsync();
     }

@@ -4,7 +4,6 @@ using Cyverex.ServiceManager.Agents.Contracts;
 using Cyverex.ServiceManager.Agents.Contracts.Models;
 using Cyverex.ServiceManager.Agents.Contracts.Providers.Complex;
 using Cyverex.ServiceManager.Cloud.Azure.Models;
-using Cyverex.ServiceManager.Cloud.Contracts.Models.Azure;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;

@@ -30,7 +30,7 @@ public sealed class DnsForwardersAction : AgentAction
         this.recoveryWorkflowFactory = recoveryWorkflowFactory;
     }
 
-    public override async Task<Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
+    public override async Task<ServiceManager.Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
     {
         var actionConfig = context.GetConfig<dnsForwardersActionConfig>();
         EnsureArg.IsNotNull(actionConfig);
@@ -131,7 +131,7 @@ public sealed class DnsForwardersAction : AgentAction
         return item.IsDnsServer;
     }
 
-    public override async Task<Schema.Contracts.Models.Jobs.actionResult> VerifyAsync(IJobActionContext context)
+    public override async Task<ServiceManager.Schema.Contracts.Models.Jobs.actionResult> VerifyAsync(IJobActionContext context)
     {
         try
         {

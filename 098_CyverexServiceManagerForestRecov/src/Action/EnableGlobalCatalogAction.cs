@@ -18,7 +18,7 @@ public sealed class EnableGlobalCatalogAction : AgentAction
     {
     }
 
-    public override async Task<Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
+    public override async Task<ServiceManager.Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
     {
         Logger.Info(
             $"Starting the enable GC action. Job: {context.JobContext.JobInstanceId} Action: {context.ActionId}");

@@ -22,7 +22,7 @@ public sealed class EnsureBitLockerAction : AgentAction
     {
     }
 
-    public override async Task<Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
+    public override async Task<ServiceManager.Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
     {
         Logger.Info(
             $"Starting Ensure BitLocker action. Job: {context.JobContext.JobInstanceId} Action: {context.ActionId}");
@@ -68,7 +68,7 @@ public sealed class EnsureBitLockerAction : AgentAction
         return result;
     }
 
-    public override Task<Schema.Contracts.Models.Jobs.actionResult> VerifyAsync(IJobActionContext context)
+    public override Task<ServiceManager.Schema.Contracts.Models.Jobs.actionResult> VerifyAsync(IJobActionContext context)
     {
         // Just run normally, it does not have to do anything special.
         return ExecuteAsync(context);

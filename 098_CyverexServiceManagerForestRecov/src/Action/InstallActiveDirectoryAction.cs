@@ -127,7 +127,7 @@ public sealed class InstallActiveDirectoryAction : DCPromoBaseAction
             {
                 var backupId = accessBackup.backup.id;
 
-                var backupSet = await RequestService.TryGetAsync<Schema.Contracts.Models.StorageManagement.backupSet>(GraphPath.Build(GraphPath.BackupSets, backupId));
+                var backupSet = await RequestService.TryGetAsync<ServiceManager.Schema.Contracts.Models.StorageManagement.backupSet>(GraphPath.Build(GraphPath.BackupSets, backupId));
 
                 // Finds the target among the controllers in the backup by a case-insensitive name
                 // match, and the result is used without a null check when building the DSA name.

@@ -19,7 +19,7 @@ public sealed class StopControllerIsolationAction : AgentAction
     {
     }
 
-    public override async Task<Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
+    public override async Task<ServiceManager.Schema.Contracts.Models.Jobs.actionResult> ExecuteAsync(IJobActionContext context)
     {
         Logger.Info(
             $"Starting the enable replication action. Job: {context.JobContext.JobInstanceId} Action: {context.ActionId}");

@@ -132,7 +132,7 @@ public sealed class AgentClientPolicy : Policy.Contracts.Policy
         {
             var id = GetRequiredParameter<string>(request, "id");
             var message = GetRequiredParameter<string>(request, "message");
-            var severity = request.GetParameter("severity", Schema.Contracts.severity.INFO);
+            var severity = request.GetParameter("severity", ServiceManager.Schema.Contracts.severity.INFO);
 
             // The two required strings are already non-empty here, so this branch cannot be
             // reached.

@@ -22,7 +22,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using log4net;
-using Microsoft.AspNetCore.OData.Deltas;
+using Microsoft.AspNet.OData;
 using Microsoft.OData.Edm;
 using Microsoft.Extensions.Primitives;
 using MoreLinq;
