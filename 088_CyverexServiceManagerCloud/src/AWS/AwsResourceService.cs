@@ -2,6 +2,7 @@ using Amazon;
 using Amazon.CloudFormation.Model;
 using Amazon.EC2;
 using Amazon.EC2.Model;
+using Filter = Amazon.EC2.Model.Filter;
 using static Amazon.RegionEndpoint;
 using Amazon.Runtime;
 using Amazon.S3.Model;
