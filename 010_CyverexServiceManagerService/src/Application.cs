@@ -195,7 +195,7 @@ namespace Cyverex.ServiceManager.Service
         public async Task OnStartedAsync()
         {
             await messageLogger.LogMessageAsync(null, null, null, null,
-                EventLogId.Application_Started, MessageParams.Build(
+                EventLogId.ServiceStarted, MessageParams.Build(
                     "Instance ID", databaseMetadata.GetInstallationId(),
                     "Host name", DnsHelper.GetLocalName(),
                     "Operating mode", OperatingMode

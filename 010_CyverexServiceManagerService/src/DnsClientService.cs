@@ -55,17 +55,17 @@ public class DnsClientService : IDnsClientService
 
     private static IEnumerable<string> TransformToString(IPAddress ip, ipAddressType type)
     {            
-        if (ip.AddressFamily == AddressFamily.InterNetwork && (type & ipAddressType.ipv4) != 0)
+        if (ip.AddressFamily == AddressFamily.InterNetwork && (type & ipAddressType.V4) != 0)
         {
             yield return ip.ToString();
         }
         if (ip.AddressFamily == AddressFamily.InterNetworkV6)
         {
-            if ((type & ipAddressType.ipv6) != 0)
+            if ((type & ipAddressType.V6) != 0)
             {
                 yield return ip.ToString();
             }
-            if ((type & ipAddressType.ipv6Encoded) != 0)
+            if ((type & ipAddressType.V6Literal) != 0)
             {
                 // Builds the UNC-safe IPv6 form, e.g. "fe80::1%4" becomes
                 // "fe80--1s4.ipv6-literal.net", since colons are not valid in UNC host names.

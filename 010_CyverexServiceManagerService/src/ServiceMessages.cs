@@ -30,32 +30,32 @@ namespace Cyverex.ServiceManager.Service
 
     public Task<executionMessage> ReportAsync(string messageTemplate, params object[] args)
     {
-      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.Information, null, null);
+      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.informational, null, null);
     }
 
     public Task<executionMessage> ReportAsync(GraphObject target, string messageTemplate, params object[] args)
     {
-      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.Information, null, target);
+      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.informational, null, target);
     }
 
     public Task<executionMessage> ReportErrorAsync(string messageTemplate, params object[] args)
     {
-      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.Error, null, null);
+      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.error, null, null);
     }
 
     public Task<executionMessage> ReportErrorAsync(GraphObject target, string messageTemplate, params object[] args)
     {
-      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.Error, null, target);
+      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.error, null, target);
     }
 
     public Task<executionMessage> ReportWarningAsync(string messageTemplate, params object[] args)
     {
-      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.Warning, null, null);
+      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.warning, null, null);
     }
 
     public Task<executionMessage> ReportWarningAsync(GraphObject target, string messageTemplate, params object[] args)
     {
-      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.Warning, null, target);
+      return this.ReportAsync(messageTemplate.SafeFormat(args), severity.warning, null, target);
     }
 
     /// <summary>
