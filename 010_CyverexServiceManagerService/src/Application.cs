@@ -199,21 +199,21 @@ namespace Cyverex.ServiceManager.Service
                     "Instance ID", databaseMetadata.GetInstallationId(),
                     "Host name", DnsHelper.GetLocalName(),
                     "Operating mode", OperatingMode
-                ));
+                ), null);
 
             await messageLogger.LogMessageAsync(null, null, null, null,
-                EventLogId.Application_Instance, MessageParams.Build(
+                EventLogId.ServiceVersionInfo, MessageParams.Build(
                     "Server version", Version,
                     "Database Version", databaseMetadata.GetDatabaseVersion()
-                ));
+                ), null);
 
             await messageLogger.LogMessageAsync(null, null, null, null,
-                EventLogId.Application_Metrics, MessageParams.Build(
+                EventLogId.ServiceConfigInfo, MessageParams.Build(
                     "Server instance", databaseMetadata.ServerInstance,
                     "Server version", databaseMetadata.ServerInfo?.FullVersionText,
                     "Database size", (await databaseMetadata.GetDatabaseSizeAsync()).RowsUsed.FormatSize(),
                     "Database Version", databaseMetadata.GetDatabaseVersion()
-                ));
+                ), null);
 
             // Started is set only after all startup messages are logged; until then the access
             // check reports Initializing.
@@ -246,10 +246,10 @@ namespace Cyverex.ServiceManager.Service
             await Task.Delay(stoppingDelay);
 
             await messageLogger.LogMessageAsync(null, null, null, null,
-                EventLogId.Application_Stopped, MessageParams.Build(
+                EventLogId.ServiceStopped, MessageParams.Build(
                     "Server instance", databaseMetadata.GetInstallationId(),
                     "Host name", DnsHelper.GetLocalName()
-                ));
+                ), null);
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace Cyverex.ServiceManager.Service
                 logger.Error("Failed to start", error);
 
                 await messageLogger.LogMessageAsync(null, null, null, null,
-                    EventLogId.Application_Failed, null, error.ToExecutionErrors());
+                    EventLogId.ServiceStartFailed, null, error.ToExecutionErrors());
 
                 if (stop)
                 {
@@ -294,8 +294,8 @@ namespace Cyverex.ServiceManager.Service
         {
             logger.Info($"Sending app events: State {State}, OperatingMode {OperatingMode}");
 
-            var src = new NotificationSource(WellknownNotificationSources.Service.ToString());
-            return notificationService.OnEventAsync(NotificationAction.MessageSent, src,
+            var src = new NotificationSource(WellknownNotificationSources.AppEvents.ToString());
+            return notificationService.OnEventAsync(NotificationAction.Notify, src,
                 new AppEvents()
                 {
                     State = State,

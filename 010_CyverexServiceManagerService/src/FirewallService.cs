@@ -11,6 +11,9 @@ namespace Cyverex.ServiceManager.Service
 {
     public partial class FirewallService : IFirewallService, IInitializationTask
     {
+        private readonly ILog _logger;
+        private readonly IShellSessionFactory _sessionFactory;
+
         public FirewallService(ILog logger, IShellSessionFactory sessionFactory)
         {
             _logger = logger;

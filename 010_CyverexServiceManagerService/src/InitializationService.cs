@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
-using Cyverex.ServiceManager.Common.Contracts.Dependency.Utils;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Logging.Contracts;
@@ -118,7 +117,7 @@ namespace Cyverex.ServiceManager.Service
         // binding.
         this.ConfigureCertificate();
         this.consoleLog.Info("Initializing storage");
-        var requestedMode = this.commandLine.IsSpecified("--Maintenance") ? ApplicationOperatingMode.StorageMaintenance : ApplicationOperatingMode.Normal;
+        var requestedMode = this.commandLine.IsSpecified("--Maintenance") ? ApplicationOperatingMode.Maintenance : ApplicationOperatingMode.Normal;
         await this.applicationStateControl.SetStateMessageAsync(Messages.Service_InitStorage);
         await this.storageInitService.OnStartAsync(cancellationToken);
         var initTasks = this.initializationTasks.GetInstances().ToArray();
@@ -128,13 +127,13 @@ namespace Cyverex.ServiceManager.Service
         {
           this.consoleLog.Info($"Storage upgraded. Startup version: {this.databaseMetadata.StartupSchemaVersion} Current version: {this.databaseMetadata.SchemaVersion}");
           // Maintenance mode is dropped after an upgrade and the service starts in normal mode.
-          if (requestedMode == ApplicationOperatingMode.StorageMaintenance)
+          if (requestedMode == ApplicationOperatingMode.Maintenance)
           {
             this.consoleLog.Error("Ignoring Maintenance mode due to storage upgrade.");
             requestedMode = ApplicationOperatingMode.Normal;
           }
         }
-        else if (requestedMode == ApplicationOperatingMode.StorageMaintenance)
+        else if (requestedMode == ApplicationOperatingMode.Maintenance)
         {
           this.consoleLog.Warn("Starting in maintenance mode");
           await this.applicationStateControl.SetModeAsync(requestedMode);
@@ -171,7 +170,7 @@ namespace Cyverex.ServiceManager.Service
         await this.applicationStateControl.SetStateMessageAsync(Messages.Service_InitJobs);
         await this.jobInitService.OnStartAsync(cancellationToken);
         // Plugins are not started in maintenance mode.
-        if (requestedMode != ApplicationOperatingMode.StorageMaintenance)
+        if (requestedMode != ApplicationOperatingMode.Maintenance)
         {
           this.consoleLog.Info("Initializing plugins");
           await this.applicationStateControl.SetStateMessageAsync(Messages.Service_InitJobs);
@@ -179,13 +178,9 @@ namespace Cyverex.ServiceManager.Service
         }
         await this.applicationStateControl.OnStartedAsync();
         // Maintenance work begins only after the application reports itself started.
-        if (requestedMode == ApplicationOperatingMode.StorageMaintenance)
-          await this.maintenanceService.StartMaintenanceAsync();
-        this.consoleLog.Info("Initialization counters:\r\n" + this.perfCounterService.DumpContextCounters(new performanceCounterType[2]
-        {
-          performanceCounterType.Universal,
-          performanceCounterType.CpuLoad
-        }));
+        if (requestedMode == ApplicationOperatingMode.Maintenance)
+          await this.maintenanceService.StartMaintenanceAsync(null);
+        this.consoleLog.Info("Initialization counters:\r\n" + this.perfCounterService.DumpContextCounters());
         this.consoleLog.Info("Initialization completed");
         // Clearing the state message marks that no start-up step is in progress; the catch block
         // clears it too.

@@ -5,6 +5,7 @@ using Cyverex.ServiceManager.Service.Contracts;
 using Microsoft.Azure.Relay.AspNetCore;
 using Microsoft.Extensions.Options;
 using System.Net;
+using System.Net.Http;
 
 namespace Cyverex.ServiceManager.Service;
 
@@ -17,6 +18,13 @@ public partial class NetworkSettingsService : INetworkSettingsService, IHttpClie
 
     private static readonly string settingPath = GraphPath.Build(
         GraphPath.ServiceSettings, NetworkSettingsId);
+
+    private readonly log4net.ILog log;
+    private readonly IRequestService requestService;
+    private readonly ISystemEnvironment systemEnvironment;
+    private readonly IOptions<CloudRelayOptions> relayOptions;
+    private readonly HttpProxy proxy;
+    private networkSettings? settings;
 
     public NetworkSettingsService(
         ISystemEnvironment systemEnvironment,

@@ -5,6 +5,7 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Service.Contracts;
 using Flurl;
+using Microsoft.OData.Edm;
 using System.Text.RegularExpressions;
 
 public class PortalUriFormatter : IPortalUriFormatter
@@ -27,6 +28,19 @@ public class PortalUriFormatter : IPortalUriFormatter
         this.queryFactory = queryFactory;
         this.portalSettings = portalSettings;
     }
+    /// <summary>
+    /// Portal link that opens the object's properties, e.g. "https://host/portal?props=path&amp;type=t";
+    /// without a given type the type of the path's entity is used, when the path resolves.
+    /// </summary>
+    public string FormatUrl(string objectPath, string objectType = null, RequestContext requestContext = null)
+    {
+        objectType ??= this.queryFactory.TryCreatePath(objectPath)?.EntityType?.FullTypeName();
+
+        var url = Url.Combine(this.GetBasePortalUri(requestContext), $"?{Props}={objectPath}");
+
+        return string.IsNullOrEmpty(objectType) ? url : $"{url}&{TypeAction}={objectType}";
+    }
+
     public string FormatWizardActionUrl(string action)
     {
         return Url.Combine(this.GetBasePortalUri(), $"?{Action}={action}");

@@ -16,13 +16,13 @@ public sealed class SchemaBuilder : ISchemaBuilder
     {
 #if !NET461
         var componentSettingsType = modelBuilder.AddEntity<componentSettings>().Collection
-            .Action(nameof(componentSettings.restartService));
+            .Action("restartService");
         componentSettingsType.Parameter<int>("delay").Optional();
         componentSettingsType.Parameter<bool>("maintenance").Optional();
         componentSettingsType.Parameter<int>("maxMaintenanceDuration").Optional();
 #endif
         var networkSettingsType = modelBuilder.AddEntity<networkSettings>()
-            .Action(nameof(networkSettings.generateCertificate));
+            .Action("generateCertificate");
         networkSettingsType.Parameter<string>("friendlyName").Required();
         networkSettingsType.Parameter<string>("subject").Required();
         networkSettingsType.Parameter<bool>("bind").Optional();

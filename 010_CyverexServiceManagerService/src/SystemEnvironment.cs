@@ -27,5 +27,22 @@ namespace Cyverex.ServiceManager.Service
       // GetSystemId receives the logger so it can report problems while building the identifier.
       this.SystemId = GetSystemId(logger);
     }
+
+    /// <summary>
+    /// The machine name and the MAC addresses of the wired adapters, hashed into one id that stays the
+    /// same from start to start; the plain machine name when they cannot be read.
+    /// </summary>
+    private static string GetSystemId(ILog logger)
+    {
+      try
+      {
+        return new DeviceIdBuilder().AddMachineName().AddMacAddress(excludeWireless: true).ToString();
+      }
+      catch (Exception ex)
+      {
+        logger.Warn("Unable to build the system id, the machine name is used instead", ex);
+        return Environment.MachineName;
+      }
+    }
   }
 }

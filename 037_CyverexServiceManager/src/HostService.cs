@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.ServiceProcess;
 using log4net;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.WindowsServices;
 using Microsoft.Extensions.DependencyInjection;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Logging;

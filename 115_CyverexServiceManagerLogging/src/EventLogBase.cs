@@ -53,7 +53,7 @@ namespace Cyverex.ServiceManager.Logging
         }
 
         /// <summary>
-        /// Any overflow action not matched below reads as asNeeded.
+        /// Any overflow action not matched below reads as overwriteAsNeeded.
         /// </summary>
         public eventLogRetention Retention
         {
@@ -62,10 +62,10 @@ namespace Cyverex.ServiceManager.Logging
                 using System.Diagnostics.EventLog eventLog = this.Open();
                 switch (eventLog.OverflowAction)
                 {
-                    case OverflowAction.DoNotOverwrite: return eventLogRetention.manual;
-                    case OverflowAction.OverwriteOlder: return eventLogRetention.byDays;
+                    case OverflowAction.DoNotOverwrite: return eventLogRetention.doNotOverwrite;
+                    case OverflowAction.OverwriteOlder: return eventLogRetention.overwriteOlder;
                     case OverflowAction.OverwriteAsNeeded:
-                    default: return eventLogRetention.asNeeded;
+                    default: return eventLogRetention.overwriteAsNeeded;
                 }
             }
             set
@@ -73,17 +73,17 @@ namespace Cyverex.ServiceManager.Logging
                 using System.Diagnostics.EventLog eventLog = this.Open();
                 switch (value)
                 {
-                    case eventLogRetention.asNeeded:
+                    case eventLogRetention.overwriteAsNeeded:
                         // -1 is passed for retention days because this action does not use it.
                         eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, -1);
                         break;
 
-                    case eventLogRetention.byDays:
+                    case eventLogRetention.overwriteOlder:
                         // Only entries older than 365 days are overwritten.
                         eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteOlder, 365);
                         break;
 
-                    case eventLogRetention.manual:
+                    case eventLogRetention.doNotOverwrite:
                         eventLog.ModifyOverflowPolicy(OverflowAction.DoNotOverwrite, -1);
                         break;
                 }
@@ -144,20 +144,21 @@ namespace Cyverex.ServiceManager.Logging
         }
 
         /// <summary>
-        /// Alert is written as Warning because the entry types have no alert level, and any
+        /// The alert levels (low, medium, high) are written as Warning because the entry types have no alert level, and any
         /// unlisted severity becomes Information.
         /// </summary>
         private System.Diagnostics.EventLogEntryType ConvertSeverity(severity severity)
         {
             switch (severity)
             {
-                case severity.warn:
-                case severity.alert:
+                case severity.warning:
+                case severity.low:
+                case severity.medium:
+                case severity.high:
                     return EventLogEntryType.Warning;
 
                 case severity.error:
                 case severity.critical:
-                case severity.fatal:
                     return EventLogEntryType.Error;
 
                 default:

@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.Logging
 
 			// Only the flag is sent. The returned record replaces the cached settings.
 			var update = new eventLogSettings { disabled = false };
-			settings = await requestService.UpdateAsync(settingPath, update, true);
+			settings = await requestService.UpdateAsync<eventLogSettings>(settingPath, update, true);
 		}
 
 		public async Task EnableServiceLogAsync()
@@ -131,7 +131,7 @@ namespace Cyverex.ServiceManager.Logging
 			}
 
 			var update = new eventLogSettings { serviceSettings = new serviceEventLogSettings { disabled = false } };
-			settings = await requestService.UpdateAsync(settingPath, update, true);
+			settings = await requestService.UpdateAsync<eventLogSettings>(settingPath, update, true);
 		}
 
 		public async Task EnableChangeLogAsync()
@@ -147,7 +147,7 @@ namespace Cyverex.ServiceManager.Logging
 			}
 
 			var update = new eventLogSettings { changeSettings = new changeEventLogSettings { disabled = false } };
-			settings = await requestService.UpdateAsync(settingPath, update, true);
+			settings = await requestService.UpdateAsync<eventLogSettings>(settingPath, update, true);
 		}
 
 		public async Task DisableAsync()
@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.Logging
 			}
 
 			var update = new eventLogSettings { disabled = true };
-			settings = await requestService.UpdateAsync(settingPath, update, true);
+			settings = await requestService.UpdateAsync<eventLogSettings>(settingPath, update, true);
 		}
 
 		public async Task DisableServiceLogAsync()
@@ -174,7 +174,7 @@ namespace Cyverex.ServiceManager.Logging
 			}
 
 			var update = new eventLogSettings { serviceSettings = new serviceEventLogSettings { disabled = true } };
-			settings = await requestService.UpdateAsync(settingPath, update, true);
+			settings = await requestService.UpdateAsync<eventLogSettings>(settingPath, update, true);
 		}
 
 		public async Task DisableChangeLogAsync()
@@ -190,7 +190,7 @@ namespace Cyverex.ServiceManager.Logging
 			}
 
 			var update = new eventLogSettings { changeSettings = new changeEventLogSettings { disabled = true } };
-			settings = await requestService.UpdateAsync(settingPath, update, true);
+			settings = await requestService.UpdateAsync<eventLogSettings>(settingPath, update, true);
 		}
 
 		/// <summary>
@@ -216,7 +216,7 @@ namespace Cyverex.ServiceManager.Logging
 		{
 			// NoCache so the stored value is read, not a cached copy. An absent record yields
 			// null.
-			var result = await requestService.TryGetAsync(settingPath, flags: ExecutionFlow.NoCache);
+			var result = await requestService.TryGetAsync(settingPath, flow: ExecutionFlow.NoCache);
 			return result?.ToDerivedType<eventLogSettings>();
 		}
 
@@ -238,9 +238,9 @@ namespace Cyverex.ServiceManager.Logging
 					disabled = true,
 					name = Messages.Config_ServiceEventLoggingName,
 					location = "Application and Service Logs",
-					level = severity.Informational,
+					level = severity.informational,
 					size = 20,
-					retention = eventLogRetention.OverwriteAsNeeded
+					retention = eventLogRetention.overwriteAsNeeded
 				},
 				agentSettings = new serviceEventLogSettings()
 				{
@@ -248,25 +248,25 @@ namespace Cyverex.ServiceManager.Logging
 					name = Messages.Config_AgentEventLoggingName,
 					location = "Application and Service Logs",
 					size = 1,
-					retention = eventLogRetention.OverwriteAsNeeded
+					retention = eventLogRetention.overwriteAsNeeded
 				},
 				changeSettings = new changeEventLogSettings()
 				{
 					disabled = true,
 					name = Messages.Config_ChangeAuditEventLoggingName,
 					location = "Application and Service Logs",
-					level = severity.Informational,
+					level = severity.informational,
 					size = 300,
-					retention = eventLogRetention.OverwriteAsNeeded
+					retention = eventLogRetention.overwriteAsNeeded
 				},
 				alertSettings = new alertEventLogSettings()
 				{
 					disabled = true,
 					name = Messages.Config_AlertEventLoggingName,
 					location = "Application and Service Logs",
-					level = severity.Informational,
+					level = severity.informational,
 					size = 300,
-					retention = eventLogRetention.OverwriteAsNeeded
+					retention = eventLogRetention.overwriteAsNeeded
 				}
 			};
 		}

@@ -17,94 +17,76 @@ namespace Cyverex.ServiceManager.Logging
         private static readonly Dictionary<EventLogId, EventDescriptor> events = new Dictionary<EventLogId, EventDescriptor>();
 
         /// <summary>
-        /// Each call pairs an event id with a severity and category. An id with no message in the
-        /// Events resource table is not registered, so Get returns null for it.
+        /// Each call pairs an event id of EventLogId with a severity and category. An id with no
+        /// message in the Events resource table is not registered, so Get returns null for it.
         /// </summary>
         static Events()
         {
             Declare(EventLogId.ServiceStarted,severity: severity.warning, category: Resources.EventCategories.ServiceCore);
-            Declare(EventLogId.ServiceCustomEvent, severity: severity.warning, category: Resources.EventCategories.ServiceCore);
+            Declare(EventLogId.ServiceStopped, severity: severity.informational, category: Resources.EventCategories.ServiceCore);
+            Declare(EventLogId.ServiceVersionInfo, severity: severity.informational, category: Resources.EventCategories.ServiceCore);
+            Declare(EventLogId.ServiceConfigInfo, severity: severity.informational, category: Resources.EventCategories.ServiceCore);
+            Declare(EventLogId.ServiceStartFailed, severity: severity.critical, category: Resources.EventCategories.ServiceCore);
+            Declare(EventLogId.ServiceCrash, severity: severity.error, category: Resources.EventCategories.ServiceCore);
 
-            Declare(EventLogId.ServiceStopped, severity: severity.information, category: Resources.EventCategories.ServiceCore);
-            Declare(EventLogId.ServiceShuttingDown, severity: severity.information, category: Resources.EventCategories.ServiceCore);
+            // jobs
+            Declare(EventLogId.JobStarted, severity: severity.debug, category: Resources.EventCategories.JobManager);
+            Declare(EventLogId.JobCompletedSuccessfully, severity: severity.debug, category: Resources.EventCategories.JobManager);
+            Declare(EventLogId.JobCompletedWithErrors, severity: severity.error, category: Resources.EventCategories.JobManager);
+            Declare(EventLogId.JobCompletedWithWarnings, severity: severity.warning, category: Resources.EventCategories.JobManager);
+            Declare(EventLogId.JobContiniousCycleStarted, severity: severity.debug, category: Resources.EventCategories.JobManager);
+            Declare(EventLogId.JobContiniousCycleCompleted, severity: severity.debug, category: Resources.EventCategories.JobManager);
 
-            Declare(EventLogId.ServiceUnhandledException, severity: severity.error, category: Resources.EventCategories.ServiceCore);
-            Declare(EventLogId.ServiceFailed, severity: severity.critical, category: Resources.EventCategories.ServiceCore);
-
-            // job manager
-            Declare(EventLogId.JobManagerStarted, severity: severity.information, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobManagerShuttingDown, severity: severity.warning, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobManagerStopped, severity: severity.error, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobManagerUnhandledException, severity: severity.failure, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobManagerJobStarted, severity: severity.verbose, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobManagerJobCompleted, severity: severity.verbose, category: Resources.EventCategories.JobManager);
-
-            // alert rule manager
-            Declare(EventLogId.AlertingRuleManagerStarted, severity: severity.information, category: Resources.EventCategories.AlertingRules);
-            Declare(EventLogId.AlertingRuleManagerShuttingDown, severity: severity.warning, category: Resources.EventCategories.AlertingRules);
-            Declare(EventLogId.AlertingRuleManagerStopped, severity: severity.error, category: Resources.EventCategories.AlertingRules);
-            Declare(EventLogId.AlertingRuleManagerUnhandledException, severity: severity.failure, category: Resources.EventCategories.AlertingRules);
-
-            // job scheduler
-            Declare(EventLogId.JobSchedulerStarted, severity: severity.information, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobSchedulerShuttingDown, severity: severity.warning, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobSchedulerStopped, severity: severity.error, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobSchedulerUnhandledException, severity: severity.failure, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.JobSchedulerFailed, severity: severity.error, category: Resources.EventCategories.JobManager);
-
-
-            // alert rule scheduler
-            Declare(EventLogId.AlertRuleSchedulerStarting, severity: severity.information, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.AlertRuleSchedulerStarted, severity: severity.information, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.AlertRuleSchedulerShuttingDown, severity: severity.warning, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.AlertRuleSchedulerStopped, severity: severity.error, category: Resources.EventCategories.JobManager);
-            Declare(EventLogId.AlertRuleSchedulerUnhandledException, severity: severity.failure, category: Resources.EventCategories.JobManager);
-
-            // action manager
-            Declare(EventLogId.ActionManagerStarted, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.ActionSchedulerStarted, severity: severity.information, category: Resources.EventCategories.Action);
-
-            //action pool
-            Declare(EventLogId.ActionPoolAttached, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.ActionPoolAttaching, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.ActionPoolDetached, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.ActionPoolDetaching, severity: severity.information, category: Resources.EventCategories.Action);
-
-            // action instance
-            Declare(EventLogId.ActionInstanceResolutionFailed, severity: severity.warning, category: Resources.EventCategories.Action);
-            Declare(EventLogId.ActionInstanceIgnored, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.ActionInstanceAborted, severity: severity.information, category: Resources.EventCategories.Action);
-
-
-            // repository service
-            Declare(EventLogId.RepositoryServiceIsStarting, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.RepositoryServiceHasStarted, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.RepositoryServiceIsShuttingDown, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.RepositoryServiceHasStopped, severity: severity.information, category: Resources.EventCategories.Action);
-            // Declaring the same id again is harmless because Declare assigns through the indexer;
-            // the later entry replaces the earlier one instead of throwing.
-            Declare(EventLogId.RepositoryServiceHasStopped, severity: severity.information, category: Resources.EventCategories.Action);
-
-            // storage service
-            Declare(EventLogId.StorageServiceHasStarted, severity: severity.warning, category: Resources.EventCategories.Action);
-            Declare(EventLogId.StorageServiceHasFailed, severity: severity.information, category: Resources.EventCategories.Action);
-
-            // ssl management service
-            Declare(EventLogId.SslManagementServiceIsStarting, severity: severity.information, category: Resources.EventCategories.Action);
-
-            Declare(EventLogId.PolicyServiceIsStarting, severity: severity.information, category: Resources.EventCategories.Action);
-
-            Declare(EventLogId.LogsSent, severity: severity.information, category: Resources.EventCategories.Action);
-            Declare(EventLogId.LogsCollectionFailed, severity: severity.error, category: Resources.EventCategories.Action);
-            Declare(EventLogId.LogsSendingFailed, severity: severity.failure, category: Resources.EventCategories.Action);
-
-            // change audit service
-            Declare(EventLogId.ChangeAuditObjectUpdated, severity: severity.information, category: Resources.EventCategories.ChangeAudit);
+            // actions
+            Declare(EventLogId.ActionStarted, severity: severity.debug, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ActionCompletedSuccessfully, severity: severity.debug, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ActionCompletedWithErrors, severity: severity.error, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ActionCompletedWithWarnings, severity: severity.warning, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ActionCancelled, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ActionSkipped, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.AgentActionStarted, severity: severity.debug, category: Resources.EventCategories.Action);
+            Declare(EventLogId.AgentActionCompletedSuccessfully, severity: severity.debug, category: Resources.EventCategories.Action);
+            Declare(EventLogId.AgentActionCompletedWithErrors, severity: severity.error, category: Resources.EventCategories.Action);
+            Declare(EventLogId.AgentActionCompletedWithWarnings, severity: severity.warning, category: Resources.EventCategories.Action);
 
             // alerting rules
-            Declare(EventLogId.AlertingRuleFailed, severity: severity.information, category: Resources.EventCategories.AlertingRules);
-            Declare(EventLogId.AlertingMonitorFailed, severity: severity.information, category: Resources.EventCategories.AlertingRules);
-            Declare(EventLogId.AlertingCollectorFailed, severity: severity.verbose, category: Resources.EventCategories.AlertingRules);
+            Declare(EventLogId.AlertingRuleStarted, severity: severity.debug, category: Resources.EventCategories.AlertingRules);
+            Declare(EventLogId.AlertingRuleCompletedSuccessfully, severity: severity.debug, category: Resources.EventCategories.AlertingRules);
+            Declare(EventLogId.AlertingRuleCompletedWithErrors, severity: severity.error, category: Resources.EventCategories.AlertingRules);
+            Declare(EventLogId.AlertingRuleCompletedWithWarnings, severity: severity.warning, category: Resources.EventCategories.AlertingRules);
+
+            // audit collection, backup, storage maintenance, retention
+            Declare(EventLogId.CollectingAuditLogs, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ProcessingAuditLogs, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.BackingUp, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.BackupReconciliation, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.BackingUpDelta, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.DetectDeletions, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.CollectingControllerLogs, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.CollectedController, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.BackupInitialCollection, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.RunningStorageMaintenance, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.StorageIdxRebuild, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.StorageIdxReorganize, severity: severity.informational, category: Resources.EventCategories.Action);
+            // StorageIdxReorganizeCompleted has the same value, so this one entry stands for both.
+            Declare(EventLogId.StorageIdxRebuildCompleted, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.BackupCompletedFile, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.CopyBackupFile, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.AgentAlreadyInstalled, severity: severity.informational, category: Resources.EventCategories.Action);
+            Declare(EventLogId.ProcessingRetentionRule, severity: severity.informational, category: Resources.EventCategories.Action);
+
+            // health check
+            Declare(EventLogId.HealthCheckBpaRuleError, severity: severity.error, category: Resources.EventCategories.Action);
+            Declare(EventLogId.HealthCheckBpaRuleWarn, severity: severity.warning, category: Resources.EventCategories.Action);
+            Declare(EventLogId.HealthCheckBpaRuleInfo, severity: severity.informational, category: Resources.EventCategories.Action);
+
+            // change audit service
+            Declare(EventLogId.ChangeRecordAudit, severity: severity.informational, category: Resources.EventCategories.ChangeAudit);
+
+            // alerts
+            Declare(EventLogId.NewChangeAlert, severity: severity.warning, category: Resources.EventCategories.AlertingRules);
+            Declare(EventLogId.NewSystemAlert, severity: severity.warning, category: Resources.EventCategories.AlertingRules);
+            Declare(EventLogId.NewRiskAlert, severity: severity.warning, category: Resources.EventCategories.AlertingRules);
         }
 
 

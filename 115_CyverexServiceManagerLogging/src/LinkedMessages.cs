@@ -140,7 +140,7 @@ namespace Cyverex.ServiceManager.Logging
 
             // Prefers the path the entity reports; otherwise builds one under the Messages root
             // from the entity id.
-            var msgPath = message.entity.objectPath ?? GraphPath.Build(GraphPath.Messages, message.entity.id);
+            var msgPath = message.objectPath ?? GraphPath.Build(GraphPath.Messages, message.id);
 
         
             foreach (var obj in linkedObjects!)

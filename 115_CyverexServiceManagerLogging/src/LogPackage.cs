@@ -12,6 +12,7 @@ using Polly;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Statistics;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using System.IO.Compression;
 using Cyverex.ServiceManager.Storage.Contracts;
 
@@ -24,7 +25,7 @@ namespace Cyverex.ServiceManager.Logging
         private readonly IDatabaseMetadata databaseMetadata;
         private readonly IDatabaseSchema databaseSchema;
         private readonly IGraphSerializer jsonSerializer;
-        private static Policy retryZipPolicy = Policy
+        private static Polly.Policy retryZipPolicy = Polly.Policy
             .Handle<IOException>()
             .WaitAndRetry([TimeSpan.FromSeconds(1)]);
 
@@ -241,7 +242,7 @@ namespace Cyverex.ServiceManager.Logging
                         {
                             // The password is removed before the account is added to the snapshot,
                             // so it is never written to systems.json.
-                            account.Remove(nameof(SystemAccount.password));
+                            account.Remove(nameof(passwordCredential.password));
                             metaItem.Set("Account", account);
                         }
                     }
@@ -253,8 +254,8 @@ namespace Cyverex.ServiceManager.Logging
                         {
                             // Both the password and the refresh token are removed from every
                             // credential before serialization.
-                            account.Remove(nameof(SystemAccount.password));
-                            account.Remove(nameof(HypervAccount.refreshToken));
+                            account.Remove(nameof(passwordCredential.password));
+                            account.Remove(nameof(tokenCredential.refreshToken));
                         }
 
                         metaItem.Set("Accounts", accounts);
@@ -278,7 +279,7 @@ namespace Cyverex.ServiceManager.Logging
                             {
                                 // Each counter becomes a property named by its name, so a
                                 // duplicate name keeps whichever count is set last.
-                                counterValues.Set(value.Get<string>(nameof(ObjectCounter.name), null), value.Get(nameof(ObjectCounter.count)));
+                                counterValues.Set(value.Get<string>(nameof(longCounterValue.name), null), value.Get(nameof(longCounterValue.count)));
                             }
                         }
                     }
@@ -330,7 +331,7 @@ namespace Cyverex.ServiceManager.Logging
                 var queryOption = new FilterOption("objectType eq 'cyverex.graph.protectedItemsCounter'");
 
                 var counters = await requestService.SearchFirstAsync(GraphPath.Counters, null, [queryOption]);
-                var systemObjects = counters?.GetAsGraphCollection(nameof(managedEnvironmentObjects.objectsPerSystem));
+                var systemObjects = counters?.GetAsGraphCollection(nameof(protectedItemsCounter.objectsPerSystem));
 
                 if (systemObjects is not null && systemObjects.Any())
                 {

@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Logging
             var loggingEnableLogging = logging.Action("enableLogging");
             // OData default values are stored as strings, so the enum and bool defaults are
             // converted with ToString.
-            loggingEnableLogging.Parameter<logLevel>("level").Optional().HasDefaultValue(logLevel.normal.ToString());
+            loggingEnableLogging.Parameter<logLevel>("level").Optional().HasDefaultValue(logLevel.information.ToString());
             loggingEnableLogging.Parameter<bool>("clearPreviousLogs").Optional().HasDefaultValue(true.ToString());
 
             var loggingDisableLogging = logging.Action("disableLogging");

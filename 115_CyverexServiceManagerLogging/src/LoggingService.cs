@@ -373,7 +373,7 @@ namespace Cyverex.ServiceManager.Logging
                 {
                     new attachment
                     {
-                        method = attachmentMethod.byValue,
+                        method = attachmentMethod.attachCopy,
                         name = Path.GetFileName(zipFile),
                         contentLocation = zipFile
                     }
@@ -458,20 +458,17 @@ namespace Cyverex.ServiceManager.Logging
             string logPath = settings?.Path;
 
             // Create new logging settings from the values from core config.
-            return (loggingSettings)await requestService.CreateAsync(
+            return await requestService.CreateAsync<loggingSettings>(
                 GraphPath.ServiceSettings,
                 new loggingSettings
                 {
                     disabled = level >= logLevel.error,
                     level = level,
-                    computerName = Environment.MachineName,
                     componentLogging = UpdateCoreComponents(coreLogging?.ToArray(), level),
                     folderPath = logPath,
                     maxFileCount = settings?.MaxFileCount ?? 0,
-                    maxFileSize = settings?.FileSize,
-                    persist = configuration.GetValue("Logging:UsePersistentLogging", false)
-                },
-                true).ConfigureAwait(false);
+                    maxFileSize = settings?.MaxFileSize
+                }).ConfigureAwait(false);
         }
 
         /// <summary>

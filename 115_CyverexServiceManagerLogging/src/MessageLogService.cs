@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.Logging
         {
             // Auto is reported both when no settings are loaded and when logging is disabled.
             if (settings == null || settings.disabled)
-                return Task.FromResult(severity.Auto);
+                return Task.FromResult(severity.none);
 
             return Task.FromResult(settings.level);
         }
@@ -141,7 +141,7 @@ namespace Cyverex.ServiceManager.Logging
                     }
                 },
                 id = "DB3BDEEE-6D67-4BBC-84A5-F74C6135C410",
-                level = severity.Info,
+                level = severity.informational,
                 disabled = false
             };
 

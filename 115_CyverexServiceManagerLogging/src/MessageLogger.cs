@@ -275,5 +275,25 @@ namespace Cyverex.ServiceManager.Logging
             // The severity picks which log method mirrors the message text.
             GetLogAction(message.severity)(message.message);
         }
+
+        /// <summary>
+        /// Debug goes to Debug, informational and success to Info, warning to Warn, error and the
+        /// alert levels above it to Error.
+        /// </summary>
+        private Action<string> GetLogAction(severity severity)
+        {
+            switch (severity)
+            {
+                case severity.debug:
+                    return log.Debug;
+                case severity.informational:
+                case severity.success:
+                    return log.Info;
+                case severity.warning:
+                    return log.Warn;
+                default:
+                    return log.Error;
+            }
+        }
     }
 }

@@ -38,7 +38,7 @@ namespace Cyverex.ServiceManager.Logging
             {
                 foreach (var linkedObject in linkedObjects)
                 {
-                    await requestService.UnlinkAsync(linkedObject);
+                    await requestService.UnlinkAsync(linkedObject, null);
                 }
             }
         }
@@ -89,11 +89,11 @@ namespace Cyverex.ServiceManager.Logging
 
                 // Auto is returned when nothing matches, when the field is absent and, through the
                 // catch below, when the search throws.
-                return result?.Get(nameof(severity), severity.Auto) ?? severity.Auto;
+                return result?.Get(nameof(severity), severity.none) ?? severity.none;
             }
             catch
             {
-                return severity.Auto;
+                return severity.none;
             }
         }
     }

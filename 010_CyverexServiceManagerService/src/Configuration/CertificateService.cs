@@ -5,7 +5,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Service.Configuration.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
 using log4net;
-using MoreLinq.Extensions;
+using static MoreLinq.Extensions.ForEachExtension;
 using SslCertBinding.Net;
 using System.Net;
 using System.Security.AccessControl;

@@ -44,7 +44,7 @@ internal sealed class ApplicationPolicy : Cyverex.ServiceManager.Policy.Contract
             }
             else
             {
-                await applicationService.RestartAsync(ApplicationOperatingMode.RunningMode, delay, Array.Empty<keyValuePair>());
+                await applicationService.RestartAsync(ApplicationOperatingMode.Normal, delay, Array.Empty<keyValuePair>());
             }
 
             // Set only after the restart call returns, so a failed restart throws before this

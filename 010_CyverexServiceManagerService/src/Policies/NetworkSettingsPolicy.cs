@@ -2,7 +2,6 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.PolicyProviders;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -189,7 +188,7 @@ public sealed class NetworkSettingsPolicy : Cyverex.ServiceManager.Policy.Contra
                 throw new BadRequestException(Errors.Network_CertificateSubjectInvalid);
             }
 
-            var created = certificateService.GenerateCertificate(subject, friendlyName);
+            var created = certificateService.GenerateCertificate(subject, friendlyName, System.Security.Cryptography.X509Certificates.StoreName.My.ToString());
 
             if (bind)
             {
@@ -224,7 +223,7 @@ public sealed class NetworkSettingsPolicy : Cyverex.ServiceManager.Policy.Contra
             var generateCertAnn = annotations.GetOperationAnnotation("cyverex.graph.generateCertificate");
 
             var parameters = generateCertAnn?
-                .Get<IEnumerable<GraphObject>>(Constants.ShortTerms.ActionParameters, null);
+                .Get<IEnumerable<GraphObject>>(Schema.Contracts.Constants.ShortTerms.ActionParameters, null);
 
             if (parameters != null && parameters.Any())
             {
@@ -327,7 +326,7 @@ public sealed class NetworkSettingsPolicy : Cyverex.ServiceManager.Policy.Contra
     {
         // Falls back to a generated label when the schema has no display name, so error messages
         // always name a field.
-        return (annotationHelper.GetDisplayName(type, propName) ?? Constants.DisplayNameHelper.Beautify(propName, false))!;
+        return (annotationHelper.GetDisplayName(type, propName) ?? Schema.Contracts.Constants.DisplayNameHelper.Beautify(propName, false))!;
     }
 
 

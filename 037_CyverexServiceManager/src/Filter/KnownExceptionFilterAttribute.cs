@@ -1,5 +1,5 @@
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Reporting.Reports.Html;
+using Cyverex.ServiceManager.Reporting.Html;
 
 using log4net;
 

@@ -126,6 +126,24 @@ namespace Cyverex.ServiceManager.Logging.Extensions
         }
 
         /// <summary>
+        /// Stored logging settings in log4net form; a value the record leaves empty keeps the
+        /// LoggerSettings default.
+        /// </summary>
+        public static LoggerSettings ConvertSettings(this loggingSettings settings)
+        {
+            var result = new LoggerSettings();
+            result.Path = settings.folderPath ?? result.Path;
+            result.Pattern = settings.logPattern ?? result.Pattern;
+            result.Level = settings.level.ToLog4NetLevel();
+            result.MaxFileSize = settings.maxFileSize ?? result.MaxFileSize;
+            result.MaxFileCount = settings.maxFileCount > 0 ? settings.maxFileCount : result.MaxFileCount;
+            result.ErrorsMaxFileSize = settings.errorsLogMaxFileSize ?? result.ErrorsMaxFileSize;
+            result.ErrorsMaxFileCount = settings.errorsLogsMaxFileCount > 0 ? settings.errorsLogsMaxFileCount : result.ErrorsMaxFileCount;
+            result.ErrorsEnabled = settings.errorsLogsEnabled;
+            return result;
+        }
+
+        /// <summary>
         /// Returns null for null input. Relative paths resolve against the assembly folder, not the
         /// working directory.
         /// </summary>

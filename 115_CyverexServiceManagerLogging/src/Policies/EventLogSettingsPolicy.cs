@@ -78,8 +78,8 @@ public sealed class EventLogSettingsPolicy : Policy
               case severity.critical:
               case severity.error:
               case severity.warning:
-              case severity.information:
-              case severity.verbose:
+              case severity.informational:
+              case severity.debug:
                 break;
               default:
                 throw new BadRequestException(Errors.Logging_InvalidLoggingLevel);
@@ -211,7 +211,7 @@ public sealed class EventLogSettingsPolicy : Policy
     var id = (settings?.Get<bool>(nameof(loggingSettings.disabled)) ?? false) ? "cyverex.graph.disableLogging" : "cyverex.graph.enableLogging";
     var enableAnnotation = annotations.GetOperationAnnotation(id);
 
-    enableAnnotation?.Remove(Constants.ShortTerms.ActionToolbarPosition);
+    enableAnnotation?.Remove(Schema.Contracts.Constants.ShortTerms.ActionToolbarPosition);
   }
 
   #endregion

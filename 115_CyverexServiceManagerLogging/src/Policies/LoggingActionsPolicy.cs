@@ -138,7 +138,7 @@ public sealed class LoggingActionsPolicy : Policy
     var id = (settings?.Get<bool>(nameof(loggingSettings.disabled)) ?? false) ? "cyverex.graph.disableLogging" : "cyverex.graph.enableLogging";
     var enableAnnotation = annotations.GetOperationAnnotation(id);
 
-    enableAnnotation?.Remove(Constants.ShortTerms.ActionToolbarPosition);
+    enableAnnotation?.Remove(Schema.Contracts.Constants.ShortTerms.ActionToolbarPosition);
   }
 
   #endregion

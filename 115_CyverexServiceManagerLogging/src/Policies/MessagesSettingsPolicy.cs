@@ -29,7 +29,7 @@ namespace Cyverex.ServiceManager.Logging.Policies
 
         public MessagesSettingsPolicy(ILog logger, ISchema schema, IMessageLogService settingsService,
             IRequestService requestService) : base(logger, type: PolicyType.Entity,
-            id: Policy.Contracts.BuiltinPolicyId.MessageSettings)
+            policyId: Policy.Contracts.BuiltinPolicyId.MessageSettings)
         {
             this.requestService = requestService;
             this.settingsService = settingsService;
@@ -38,7 +38,7 @@ namespace Cyverex.ServiceManager.Logging.Policies
         }
 
         /// <summary>
-        /// Rejects an update whose "level" property is not a severity from Trace to Error, so other
+        /// Rejects an update whose "level" property is not a severity from debug to error, so other
         /// values never reach the settings.
         /// </summary>
         public override Task PreModifyAsync(ModifyRequest request)
@@ -60,8 +60,8 @@ namespace Cyverex.ServiceManager.Logging.Policies
 
                             // Any other severity value, even a defined one, is rejected with the
                             // same error as a wrong type.
-                            if (severity is severity.Trace or severity.Debug or severity.Information
-                                or severity.Warning or severity.Error)
+                            if (severity is severity.debug or severity.informational
+                                or severity.warning or severity.error)
                                 continue;
 
                             throw new BadRequestException(Resources.Errors.Logging_InvalidLoggingLevel);
