@@ -82,13 +82,13 @@ public class HostService : WebHostService
     {
         logger.Info($"Executing {nameof(OnStopping)}.");
 
-        // Blocks the stop callback until the terminate-pending mode and shutdown message are
+        // Blocks the stop callback until the shutdown mode and shutdown message are
         // stored, so they are set before the base class stops the host.
         AsyncHelper
             .Run(async () =>
             {
                 await applicationStateControl
-                    .SetModeAsync(ApplicationOperatingMode.TerminatePending);
+                    .SetModeAsync(ApplicationOperatingMode.Shutdown);
                 await applicationStateControl
                     .SetStateMessageAsync(Messages.Service_Shutdown);
             });

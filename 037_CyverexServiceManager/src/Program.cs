@@ -69,7 +69,7 @@ public class Program
 
             if (ex is not null)
             {
-                LogError(EventLogId.UnhandledException, ex);
+                LogError(EventLogId.ServiceCrash, ex);
             }
 
             // Cancellations are logged but do not trigger a dump.
@@ -85,7 +85,7 @@ public class Program
             }
             catch (Exception dumpException)
             {
-                LogError(EventLogId.UnhandledException, dumpException);
+                LogError(EventLogId.ServiceCrash, dumpException);
             }
         };
 
@@ -110,7 +110,7 @@ public class Program
                 null,
                 null,
                 null,
-                EventLogId.ApplicationHalted,
+                EventLogId.ServiceStartFailed,
                 null,
                 ex.ToExecutionErrors()
             ));

@@ -259,7 +259,7 @@ namespace Cyverex.ServiceManager
                 try
                 {
                     AsyncHelper.Run(() =>
-                    this.messageLogger.GetInstance().LogMessageAsync(initExceptionMessage: ex.ToExecutionErrors()));
+                    this.messageLogger.GetInstance().LogMessageAsync(null, null, null, null, EventLogId.ServiceStartFailed, null, ex.ToExecutionErrors()));
                 }
                 catch // Cannot log
                 {

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using System.Net;
 
 namespace Cyverex.ServiceManager.Common.Contracts.Exceptions;
@@ -28,6 +29,20 @@ public class BadRequestException : StatusCodeException
         innerException)
     {
     }
+
+    /// <summary>
+    /// One error per invalid member; the message joins their texts.
+    /// </summary>
+    public BadRequestException(IEnumerable<ValidationResult> validationResults) : base(HttpStatusCode.BadRequest,
+        string.Join(" ", validationResults?.Select(r => r.ErrorMessage) ?? Array.Empty<string>()))
+    {
+        ValidationResults = validationResults?.ToArray() ?? Array.Empty<ValidationResult>();
+    }
+
+    /// <summary>
+    /// The per-member errors, empty unless the exception was built from them.
+    /// </summary>
+    public IEnumerable<ValidationResult> ValidationResults { get; } = Array.Empty<ValidationResult>();
 
     public BadRequestException(string message, ExceptionSource source, Exception innerException) : base(
         HttpStatusCode.BadRequest,
