@@ -32,22 +32,27 @@ namespace Cyverex.ServiceManager.Logging.Extensions
             if (!Directory.Exists(realPath))
             {
                 Directory.CreateDirectory(realPath!);
-                FileSystemAccessRule writeAccess = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
-                    FileSystemRights.FullControl,
-                    InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
-                    PropagationFlags.None, AccessControlType.Allow);
+                // The access rules are Windows ACLs; elsewhere the new folder keeps the default
+                // permissions.
+                if (OperatingSystem.IsWindows())
+                {
+                    FileSystemAccessRule writeAccess = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
+                        FileSystemRights.FullControl,
+                        InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                        PropagationFlags.None, AccessControlType.Allow);
 
-                FileSystemAccessRule readAccess = new FileSystemAccessRule(
-                    new SecurityIdentifier(WellKnownSidType.WorldSid, null), /*Ids sid world*/
-                    FileSystemRights.Read,
-                    InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
-                    PropagationFlags.None, AccessControlType.Allow);
+                    FileSystemAccessRule readAccess = new FileSystemAccessRule(
+                        new SecurityIdentifier(WellKnownSidType.WorldSid, null), /*Ids sid world*/
+                        FileSystemRights.Read,
+                        InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                        PropagationFlags.None, AccessControlType.Allow);
 
-                DirectoryInfo dInfo = new DirectoryInfo(realPath);
-                DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                dSecurity.AddAccessRule(writeAccess);
-                dSecurity.AddAccessRule(readAccess);
-                dInfo.SetAccessControl(dSecurity);
+                    DirectoryInfo dInfo = new DirectoryInfo(realPath);
+                    DirectorySecurity dSecurity = dInfo.GetAccessControl();
+                    dSecurity.AddAccessRule(writeAccess);
+                    dSecurity.AddAccessRule(readAccess);
+                    dInfo.SetAccessControl(dSecurity);
+                }
             }
 
             // Unknown level names give All, so everything is logged.

@@ -9,9 +9,9 @@ namespace Cyverex.ServiceManager.Tests.Logging;
 public class FileLoggingTests
 {
     [Fact]
-    public void AddLog4Net_WritesMessagesFromTheLevelUpAndErrorsAlsoToTheErrorFile()
+    public void AddLog4Net_CreatesTheFolder_WritesMessagesFromTheLevelUpAndErrorsAlsoToTheErrorFile()
     {
-        var folder = Directory.CreateTempSubdirectory("sm-logs").FullName;
+        var folder = Path.Combine(Directory.CreateTempSubdirectory("sm-logs").FullName, "logs");
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["LoggerSettings:Path"] = folder,
