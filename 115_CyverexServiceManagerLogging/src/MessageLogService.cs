@@ -64,7 +64,7 @@ namespace Cyverex.ServiceManager.Logging
 
         public Task<severity> GetLevelAsync()
         {
-            // Auto is reported both when no settings are loaded and when logging is disabled.
+            // none is reported both when no settings are loaded and when logging is disabled.
             if (settings == null || settings.disabled)
                 return Task.FromResult(severity.none);
 

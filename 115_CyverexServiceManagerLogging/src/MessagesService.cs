@@ -87,7 +87,7 @@ namespace Cyverex.ServiceManager.Logging
                     new[] { nameof(severity), nameof(executionMessage.message) },
                     options);
 
-                // Auto is returned when nothing matches, when the field is absent and, through the
+                // none is returned when nothing matches, when the field is absent and, through the
                 // catch below, when the search throws.
                 return result?.Get(nameof(severity), severity.none) ?? severity.none;
             }
