@@ -50,7 +50,7 @@ namespace Cyverex.ServiceManager.Policy
         {
             // Reads only the builtIn attribute and limits execution to pre-processing flows; a
             // missing object or absent value yields false.
-            var client = await _requestService.TryGetAsync<GraphObject>(path.ToString(true), new string[] { "builtIn" }, executionFlow: ExecutionFlow.PreProcessingOnly, includeExecutionFlows: true);
+            var client = await _requestService.TryGetAsync<GraphObject>(path.ToString(true), new string[] { "builtIn" }, flow: ExecutionFlow.PreProcessingOnly);
             return client.Get<bool>("builtIn", false);
         }
 
@@ -152,7 +152,7 @@ namespace Cyverex.ServiceManager.Policy
 
                 // Actions without an ActionType default to Standard, so only actions explicitly
                 // typed as Delete are picked out.
-                var deleteAnnotations = annotations.Where(x => x.Get(ShortTerms.ActionType, Schema.Contracts.Models.Schema.actionType.Standard) == Schema.Contracts.Models.Schema.actionType.Delete).ToList();
+                var deleteAnnotations = annotations.Where(x => x.Get(ShortTerms.ActionType, Schema.Contracts.Models.Schema.actionType.custom) == Schema.Contracts.Models.Schema.actionType.delete).ToList();
                 if (deleteAnnotations.Count > 0)
                 {
                     var path = request.Path.RemoveLastSegment();

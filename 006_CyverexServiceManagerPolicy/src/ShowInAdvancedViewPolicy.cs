@@ -51,6 +51,16 @@ internal sealed class ShowInAdvancedViewPolicy : Contracts.Policy
         AddFilter(request, "showInAdvancedViewOnly ne true");
     }
 
+    private void AddFilter(Provider.Contracts.Requests.ReadRequest request, string filter)
+    {
+        // The request's own filter is kept and joined with "and"; the text is parsed against the
+        // request path so the new filter is bound to the same type.
+        var current = request.QueryOptions.Filter?.Value;
+        var combined = current == null ? filter : $"({current}) and ({filter})";
+        request.QueryOptions.Filter = _queryFactory.CreateOptions(request.Path.ToString(),
+            new QueryOption[] { new FilterOption(combined) }).Filter;
+    }
+
     private bool IsSupported(IEdmEntityType type)
     {
         return _handledTypes.Contains(type);

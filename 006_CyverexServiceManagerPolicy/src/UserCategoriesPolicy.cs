@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using System.Collections.Concurrent;
@@ -120,7 +121,7 @@ internal sealed class UserCategoriesPolicy : Contracts.Policy
                     if (value is GraphObject obj)
                         SetUserCategories(obj, expandedType);
                     else if (value is IEnumerable<GraphObject> lst)
-                        lst.ForEach(single =>
+                        lst.ToList().ForEach(single =>
                         {
                             SetUserCategories(single, expandedType);
 
@@ -176,7 +177,7 @@ internal sealed class UserCategoriesPolicy : Contracts.Policy
         // categories are not lost.
         if (existing is null && path is not null)
         {
-            var objectResponse = await _requestService.GetAsync(path.ToString(true), select: new[]
+            var objectResponse = await _requestService.GetAsync(path.ToString(true), attributes: new[]
             {
                 "categories"
             });

@@ -417,7 +417,7 @@ public class AnnotationCollector : IAnnotationCollector
                  .Where(a => termStore.IsTermName(a.Name)).OrderBy(a => a.Name).ToArray())
             {
                 var term = termStore.FindTerm(prop.Name);
-                var displayName = term?.PersistentTerm?.displayName ?? prop.Name.GetDisplayName();
+                var displayName = term?.PersistentTerm?.displayName ?? prop.Name.Beautify();
                 // Properties with a persistent term take 10000 plus the term number; the others
                 // get 10100, 10200 and so on in name order. Both counters start at 10000, so a
                 // term numbered 100 lands on the same position as the first unnumbered property.
@@ -564,7 +564,7 @@ public class AnnotationCollector : IAnnotationCollector
             new FilterOption($"custom eq true")
         };
         var annotations = await requestService.SearchAllAsync<schemaAnnotation>(GraphPath.Annotations,
-            queryOptions: queryOptions, executionFlow: ExecutionFlow.Admin);
+            options: queryOptions, flow: ExecutionFlow.Admin);
 
         var terms = GetCollectedTerms();
 

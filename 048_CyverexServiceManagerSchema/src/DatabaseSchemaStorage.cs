@@ -33,14 +33,14 @@ namespace Cyverex.ServiceManager.Schema
 			// Single quotes are doubled to escape them inside the OData string literal, e.g.
 			// O'Neil becomes O''Neil.
 			return await requestService.SearchFirstAsync<Contracts.Models.Schema.structuredType>(GraphPath.Types,
-				queryOptions: new List<QueryOption> { new FilterOption($"fullName eq '{fullName?.Replace("'", "''")}'") },
+				options: new List<QueryOption> { new FilterOption($"fullName eq '{fullName?.Replace("'", "''")}'") },
 				flow: ExecutionFlow.RawDatabase);
 		}
 
 		public async Task<Contracts.Models.Schema.structuredType> CreateTypeAsync(
 			Contracts.Models.Schema.structuredType type)
 		{
-			var result = await requestService.CreateAsync(GraphPath.Types, type, flow: ExecutionFlow.RawDatabase);
+			var result = await requestService.CreateAsync<Contracts.Models.Schema.structuredType>(GraphPath.Types, type, flow: ExecutionFlow.RawDatabase);
 			logger.Info($"Created entity type {result.fullName}");
 			return result;
 		}
@@ -71,7 +71,7 @@ namespace Cyverex.ServiceManager.Schema
 				options.Add(new OrderOption(orderProperty, ascending: true));
 			}
 
-			return requestService.SearchAllAsync<T>(path, queryOptions: options, flow: ExecutionFlow.RawDatabase);
+			return requestService.SearchAllAsync<T>(path, options: options, flow: ExecutionFlow.RawDatabase);
 		}
 
 		public async Task AddAsync(IEnumerable<GraphObject> added, string path)

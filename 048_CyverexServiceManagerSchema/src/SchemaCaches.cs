@@ -14,7 +14,7 @@ namespace Cyverex.ServiceManager.Schema
     /// <summary>
     /// Caches type display names per full type name and stamps them on entities.
     /// </summary>
-    internal class DisplayNameAnnotationsCache(IAnnotationHelper annotationHelper) : IDisplayNameAnnotationsCache
+    internal class DisplayNameAnnotationsCache(IAnnotationHelper annotationHelper) : IDisplayNameAnnotationsCache, ISchemaCache
     {
         private readonly IAnnotationHelper annotationHelper = annotationHelper;
         private readonly ConcurrentDictionary<string, string> displayNameAnnotations = new();
@@ -47,7 +47,7 @@ namespace Cyverex.ServiceManager.Schema
     /// Caches friendly names for types and properties; unknown types fall back to a beautified last
     /// name segment.
     /// </summary>
-    internal sealed class DisplayTypes : IDisplayTypes
+    internal sealed class DisplayTypes : IDisplayTypes, ISchemaCache
     {
         private readonly ISchema schema;
         private readonly IAnnotationHelper annotationHelper;

@@ -51,7 +51,7 @@ public sealed class SchemaLinkDefintionBuilder : ILinkDefintionBuilder
                 // The left type's key is matched against the right table's RightKey column; here a
                 // type's id is matched to baseTypeId on other SchemaTypes rows, so derivedTypes
                 // lists direct subtypes and baseType walks back up.
-                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.LeftKeyLink,
+                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.KeyLink,
                 LeftType = "SchemaTypes",
                 Relation = "derivedTypes",
                 RightType = "SchemaTypes",
@@ -61,7 +61,7 @@ public sealed class SchemaLinkDefintionBuilder : ILinkDefintionBuilder
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.Supplementary | LinkFlags.LeftKeyLink,
+                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.Supplementary | LinkFlags.KeyLink,
                 LeftType = "SchemaTypes",
                 Relation = "transitiveDerivedTypes",
                 RightType = "SchemaTypes",
@@ -71,7 +71,7 @@ public sealed class SchemaLinkDefintionBuilder : ILinkDefintionBuilder
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.LeftKeyLink,
+                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.KeyLink,
                 LeftType = "SchemaTypes",
                 Relation = "declaredStructuralProperties",
                 RightType = "SchemaProperties",
@@ -81,7 +81,7 @@ public sealed class SchemaLinkDefintionBuilder : ILinkDefintionBuilder
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.LeftKeyLink,
+                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.KeyLink,
                 LeftType = "SchemaTypes",
                 Relation = "declaredNavigationProperties",
                 RightType = "SchemaNavProperties",
@@ -127,7 +127,7 @@ public sealed class SchemaLinkDefintionBuilder : ILinkDefintionBuilder
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.Supplementary | LinkFlags.LeftKeyLink,
+                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.Supplementary | LinkFlags.KeyLink,
                 LeftType = "SchemaTypes",
                 Relation = string.Empty,
                 RightType = "SchemaProperties",
@@ -137,7 +137,7 @@ public sealed class SchemaLinkDefintionBuilder : ILinkDefintionBuilder
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.Supplementary | LinkFlags.LeftKeyLink,
+                Flags = LinkFlags.Navigation | LinkFlags.Inline | LinkFlags.Supplementary | LinkFlags.KeyLink,
                 LeftType = "SchemaTypes",
                 Relation = string.Empty,
                 RightType = "SchemaNavProperties",

@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.Schema
                         queryOptions.Add(new FilterOption(typeIdFilter));
 
                         string entitySet = structural ? GraphPath.StructuralProperties : GraphPath.NavigationProperties;
-                        var response = await requestService.SearchAsync(entitySet, queryOptions: queryOptions, flow: ExecutionFlow.Immediate);
+                        var response = await requestService.SearchAsync(entitySet, options: queryOptions, flow: ExecutionFlow.Immediate);
                         request.SetResult(response.Items);
                         request.SetHandlerId(Id);
                     }
@@ -115,7 +115,7 @@ namespace Cyverex.ServiceManager.Schema
                         var queryOptions = request.QueryOptions.Build().Where(a => a is not FilterOption).ToList();
                         queryOptions.Add(new FilterOption(typeFilter));
 
-                        var response = await requestService.SearchAsync(GraphPath.Operations, queryOptions: queryOptions, flow: ExecutionFlow.Immediate);
+                        var response = await requestService.SearchAsync(GraphPath.Operations, options: queryOptions, flow: ExecutionFlow.Immediate);
                         request.SetResult(response.Items);
                         request.SetHandlerId(Id);
                     }

@@ -242,7 +242,7 @@ public class DictionaryService : IDictionaryService
             var basePath = GraphPath.Build("history", "microsoft.ad.directoryObject");
 
             var result = await requestService.SearchAllAsync(basePath,
-                new[] { nameof(GraphObject.originalId), nameof(GraphObject.objectLocations), nameof(GraphObject.name), nameof(GraphObject.objectType), nameof(GraphObject.distinguishedName) },
+                new[] { "originalId", "objectLocations", "name", "objectType", "distinguishedName" },
                 new[] { new FilterOption(filter) }, ExecutionFlow.All, null);
 
             logger.Info($"Collected {result.Count}  AD locations");
@@ -253,10 +253,10 @@ public class DictionaryService : IDictionaryService
                 {
                     // Prefers the first object location name and falls back to parsing the
                     // distinguished name. Objects with neither are skipped.
-                    var objectLocation = item.GetAsGraphCollection(nameof(GraphObject.objectLocations))?.FirstOrDefault()?.GetObjectName();
+                    var objectLocation = item.GetAsGraphCollection("objectLocations")?.FirstOrDefault()?.GetObjectName();
                     if (string.IsNullOrEmpty(objectLocation))
                     {
-                        var distinguishedName = item.Get<string>(nameof(GraphObject.distinguishedName), null);
+                        var distinguishedName = item.Get<string>("distinguishedName", null);
                         if (string.IsNullOrEmpty(distinguishedName)) continue;
                         objectLocation = distinguishedNameParser.GetObjectLocation(distinguishedName);
                     }

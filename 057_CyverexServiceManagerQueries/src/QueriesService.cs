@@ -295,7 +295,7 @@ public class QueriesService : IQueriesService
             values = value.ToString().Split(";");
         }
 
-        return ProcessPropExpression(annotation.Name, annotation.TargetType, annotation.CompareOperator ?? comparisonOperator.@eq,
+        return ProcessPropExpression(annotation.Name, annotation.TargetType, annotation.CompareOperator ?? comparisonOperator.equals,
             annotation.LogicalOperator ?? logicalOperator.and, values);
     }
 
@@ -338,7 +338,7 @@ public class QueriesService : IQueriesService
                 if (value != null)
                 {
                     var values = value?.Split(";");
-                    filters.Add(ProcessPropExpression(propertyName, annotation.TargetType, annotation.CompareOperator ?? comparisonOperator.@eq,
+                    filters.Add(ProcessPropExpression(propertyName, annotation.TargetType, annotation.CompareOperator ?? comparisonOperator.equals,
                         annotation.LogicalOperator ?? logicalOperator.and, values));
                 }
             }
@@ -618,7 +618,7 @@ public class QueriesService : IQueriesService
         propertyExpression expression)
     {
         var values = expression.Get<string>("value")?.Split(";");
-        var op = expression.Get("operator", comparisonOperator.eq);
+        var op = expression.Get("operator", comparisonOperator.equals);
 
         return ProcessPropExpression(expression.property, targetType, op, logicalOperator.and, values);
     }
@@ -678,8 +678,8 @@ public class QueriesService : IQueriesService
         var result = BuildPropExpression(descriptors, null, 'z', values, op, mergOp);
         // Because && binds tighter than ||, notContains always gets the prefix even when the
         // result is null, producing "not ". eq_Null on a collection becomes "not x/any()".
-        if ((result != null) && (op == comparisonOperator.eq_Null) && descriptors.Last().IsCollection ||
-            (op == comparisonOperator.notContains))
+        if ((result != null) && (op == comparisonOperator.notPresent) && descriptors.Last().IsCollection ||
+            (op == comparisonOperator.noContains))
         {
             result = "not " + result;
         }
@@ -705,8 +705,8 @@ public class QueriesService : IQueriesService
 
                 // Null checks on a collection become an any() test with no predicate. With no
                 // values, a collection comparison yields null.
-                if ((op == comparisonOperator.ne_Null) ||
-                    (op == comparisonOperator.eq_Null))
+                if ((op == comparisonOperator.present) ||
+                    (op == comparisonOperator.notPresent))
                 {
                     result = propPath + "/any()";
                 }
@@ -757,36 +757,36 @@ public class QueriesService : IQueriesService
 
         switch (compareOp)
         {
-            case comparisonOperator.eq:
+            case comparisonOperator.equals:
                 return string.Join(op, values.Select(item => name + " eq " + BuildOperandValue(propType, item)));
 
-            case comparisonOperator.ne:
+            case comparisonOperator.notEquals:
                 return string.Join(op, values.Select(item => name + " ne " + BuildOperandValue(propType, item)));
 
             case comparisonOperator.contains:
             // notContains builds the same contains test, and the negation is added by the caller.
-            case comparisonOperator.notContains:
+            case comparisonOperator.noContains:
                 return string.Join(op, values.Select(item => $"contains({name}, {BuildOperandValue(propType, item)})"));
 
-            case comparisonOperator.startswith:
+            case comparisonOperator.startsWith:
                 return string.Join(op, values.Select(item => $"startsWith({name}, {BuildOperandValue(propType, item)})"));
 
-            case comparisonOperator.ne_Null:
+            case comparisonOperator.present:
                 return name + " ne null";
 
-            case comparisonOperator.eq_Null:
+            case comparisonOperator.notPresent:
                 return name + " eq null";
 
-            case comparisonOperator.gt:
+            case comparisonOperator.greaterThan:
                 return string.Join(op, values.Select(item => name + " gt " + BuildOperandValue(propType, item)));
 
-            case comparisonOperator.ge:
+            case comparisonOperator.greaterThanOrEqual:
                 return string.Join(op, values.Select(item => name + " ge " + BuildOperandValue(propType, item)));
 
-            case comparisonOperator.lt:
+            case comparisonOperator.lessThan:
                 return string.Join(op, values.Select(item => name + " lt " + BuildOperandValue(propType, item)));
 
-            case comparisonOperator.le:
+            case comparisonOperator.lessThanOrEqual:
                 return string.Join(op, values.Select(item => name + " le " + BuildOperandValue(propType, item)));
 
             default:

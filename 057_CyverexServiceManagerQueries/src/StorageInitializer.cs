@@ -36,7 +36,7 @@ namespace Cyverex.ServiceManager.Queries
             }
 
             // Queries
-            modeler.AddTable("Queries", TableTemplate.Versioning, true)
+            modeler.AddTable("Queries", TableTemplate.DirectoryObject, true)
                 .AddVersioning()
                 .AddJson()
                 .AddText("targetType", 450)
@@ -54,7 +54,7 @@ namespace Cyverex.ServiceManager.Queries
                 .AddIndex("IX_Queries_name_type", true, "name", "targetType");
 
             // Initiators
-            modeler.AddTable("Initiators", TableTemplate.Cached, false)
+            modeler.AddTable("Initiators", TableTemplate.Base, false)
                 .AddName();
             // Lookup tables use unique name indexes that ignore duplicates, so inserting a value
             // that already exists is skipped rather than failing.
@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.Queries
                 .IgnoreDuplicates();
 
             // ModifiedProperties
-            modeler.AddTable("ModifiedProperties", TableTemplate.Cached, false)
+            modeler.AddTable("ModifiedProperties", TableTemplate.Base, false)
                 .AddText("name", 450, false)
                 .AddText("displayName", 450, false)
                 .AddText("declaringType", 450, false);
@@ -72,20 +72,20 @@ namespace Cyverex.ServiceManager.Queries
                 .IgnoreDuplicates();
 
             // ObjectTypes
-            modeler.AddTable("ObjectTypes", TableTemplate.Cached, false)
+            modeler.AddTable("ObjectTypes", TableTemplate.Base, false)
                 .AddName()
                 .AddText("displayName", 450, false);
             modeler.AddIndex("ObjectTypes", true, "name")
                 .IgnoreDuplicates();
 
             // TargetObjects
-            modeler.AddTable("TargetObjects", TableTemplate.Cached, false)
+            modeler.AddTable("TargetObjects", TableTemplate.Base, false)
                 .AddName();
             modeler.AddIndex("TargetObjects", true, "name")
                 .IgnoreDuplicates();
 
             // Locations
-            modeler.AddTable("Locations", TableTemplate.Cached, false)
+            modeler.AddTable("Locations", TableTemplate.Base, false)
                 .AddName()
                 .AddInt("displayOrder", false, 1)
                 .AddText("locationType", 450, false);

@@ -14,6 +14,8 @@ namespace Cyverex.ServiceManager.Service.Contracts
 		None = 0,
 		External = 1,
 		Internal = 2,
-		Admin = 4
+		Admin = 4,
+		// A request of the synchronisation's resync probe; the request factory runs it in the resync probe flow.
+		SyncResync = 8
 	}
 }

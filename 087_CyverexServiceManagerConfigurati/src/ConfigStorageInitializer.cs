@@ -23,13 +23,13 @@ namespace Cyverex.ServiceManager.Configuration
             if (modeler.IsUpgradeInProgress)
                 await UpgradeAsync(modeler);
 
-            modeler.AddTable("Credentials", TableTemplate.EntityRoot)
+            modeler.AddTable("Credentials", TableTemplate.DirectoryObject)
                 .AddInt("type")
                 .AddText("password", int.MaxValue)
                 .AddText("refreshToken", int.MaxValue)
                 .AddDate("lastAcquiredDateTime");
 
-            modeler.AddTable("Domains", TableTemplate.OwnedObject)
+            modeler.AddTable("Domains", TableTemplate.DirectoryObject)
                 .AddInt("state")
                 .AddText("preferredDC", int.MaxValue)
                 .AddText("preferredGC", int.MaxValue)
@@ -41,22 +41,22 @@ namespace Cyverex.ServiceManager.Configuration
                 .AddText("domainSid", 100)
                 .AddUniqueIndex("name");
 
-            modeler.AddTable("Tenants", TableTemplate.OwnedObject)
+            modeler.AddTable("Tenants", TableTemplate.DirectoryObject)
                 .AddInt("azureCloud")
                 .AddInt("state")
                 .AddUniqueIndex("name");
 
-            modeler.AddTable("Settings", TableTemplate.OwnedObject)
+            modeler.AddTable("Settings", TableTemplate.DirectoryObject)
                 .AddText("value", int.MaxValue)
                 .AddUniqueIndex("name");
 
-            modeler.AddTable("MaintenanceSettings", TableTemplate.OwnedObject)
+            modeler.AddTable("MaintenanceSettings", TableTemplate.DirectoryObject)
                 .AddJson()
                 .AddUniqueIndex("name");
 
             // contentType is non-nullable and defaults to an empty string so existing rows get a
             // value.
-            modeler.AddTable("AuxiliaryFiles", TableTemplate.OwnedObject)
+            modeler.AddTable("AuxiliaryFiles", TableTemplate.DirectoryObject)
                 .AddText("contentType", 450, false, string.Empty)
                 .AddText("path", int.MaxValue)
                 .AddInt64("size");

@@ -7,6 +7,7 @@ using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
@@ -142,7 +143,14 @@ internal sealed partial class CredentialService(ILog logger, ICredentialCache cr
 	{
 		// Get complete tenant since the credential is an expanded property here.
 		return await requestService
-			.SendAsFoundationAsync<managedTenant>($"/tenantmanagement/credentials(tenantID='{id}')");
+			.GetAsync<managedTenant>(GraphPath.Build(GraphPath.Tenants, id), options: new[] { new ExpandOption("credentials") });
+	}
+
+	private async Task<managedPartition> LoadPartitionConnectionInfoAsync(string id)
+	{
+		// Get the managed partition with its AD connection credential expanded.
+		return await requestService
+			.GetAsync<managedPartition>(GraphPath.Build(GraphPath.Domains, id), options: new[] { new ExpandOption("credential") });
 	}
 
 	/// <summary>

@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Provider
             // the dispatcher.
             await CheckAccessAsync(HttpMethods.Post, path, context);
 
-            CreateRequest request = this.requestFactory.CreateCreationRequest(GraphPath.Build(path), values, context: context);
+            CreateRequest request = this.requestFactory.CreateCreationRequest(GraphPath.Build(path), values, requestContext: context);
             await GetDispatcher().CreateAsync(request);
             // Returns null when the dispatcher leaves no CreateResponse on the request.
             return request.GetResponse<CreateResponse>()?.Item;
@@ -82,11 +82,11 @@ namespace Cyverex.ServiceManager.Provider
 
             await CheckAccessAsync(HttpMethods.Post, path, context);
 
-            var batchRequest = this.requestFactory.CreateBatchRequest();
+            var batchRequest = this.requestFactory.CreateBatchRequest(new List<Request>(), false, requestContext: context);
 
             foreach (GraphObject value in values)
             {
-                var request = this.requestFactory.CreateCreationRequest(path, value, context: context);
+                var request = this.requestFactory.CreateCreationRequest(path, value, requestContext: context);
                 batchRequest.AddNestedRequest(request);
             }
 
@@ -114,7 +114,7 @@ namespace Cyverex.ServiceManager.Provider
             EnsureArg.IsNotNull(path);
             RequestContext context = GetContext();
             await CheckAccessAsync(HttpMethods.Delete, path, context);
-            DeleteRequest request = this.requestFactory.CreateDeletionRequest(GraphPath.Build(path), context: context);
+            DeleteRequest request = this.requestFactory.CreateDeletionRequest(GraphPath.Build(path), requestContext: context);
             await GetDispatcher().DeleteAsync(request);
         }
 
@@ -130,7 +130,7 @@ namespace Cyverex.ServiceManager.Provider
             await CheckAccessAsync(HttpMethods.Post, path, context);
             // A null parameter set becomes an empty dictionary, so the action request always
             // carries a dictionary.
-            ActionRequest request = this.requestFactory.CreateActionRequest(GraphPath.Build(path), parameters ?? new Dictionary<string, object>(), context: context);
+            ActionRequest request = this.requestFactory.CreateActionRequest(GraphPath.Build(path), parameters ?? new Dictionary<string, object>(), requestContext: context);
             await GetDispatcher().ExecuteAsync(request);
             return request.GetResponse()?.Result;
         }
@@ -145,7 +145,7 @@ namespace Cyverex.ServiceManager.Provider
 
             await CheckAccessAsync(HttpMethods.Get, path, context);
 
-            GetObjectRequest request = this.requestFactory.CreateGetObjectRequest(GraphPath.Build(path), attributes, options, context: context);
+            GetObjectRequest request = this.requestFactory.CreateGetObjectRequest(GraphPath.Build(path), attributes, options, requestContext: context);
             await GetDispatcher().GetAsync(request);
             EntityRequestResponse response = request.GetResponse();
             return response.Item;
@@ -190,7 +190,7 @@ namespace Cyverex.ServiceManager.Provider
             
             await CheckAccessAsync(HttpMethods.Get, path, context);
 
-            SearchRequest request = this.requestFactory.CreateSearchRequest(GraphPath.Build(path), attributes, options, context: context);
+            SearchRequest request = this.requestFactory.CreateSearchRequest(GraphPath.Build(path), attributes, options, requestContext: context);
             await GetDispatcher().SearchAsync(request);
             SearchResponse response = request.GetResponse();
             return response;
@@ -248,7 +248,7 @@ namespace Cyverex.ServiceManager.Provider
             RequestContext context = GetContext();
             await CheckAccessAsync(HttpMethods.Get, path, context);
 
-            CountRequest request = this.requestFactory.CreateCountRequest(GraphPath.Build(path), options, context: context);
+            CountRequest request = this.requestFactory.CreateCountRequest(GraphPath.Build(path), options, requestContext: context);
             await GetDispatcher().CountAsync(request);
             // A missing CountResponse or count is reported as 0.
             return request.GetResponse<CountResponse>()?.Count ?? 0L;
@@ -265,7 +265,7 @@ namespace Cyverex.ServiceManager.Provider
             // replacement.
             UpdateEntityRequest request = this.requestFactory.CreateModifyRequest(GraphPath.Build(path),
                 values,
-                patch, context: context);
+                patch, requestContext: context);
             await GetDispatcher().ModifyAsync(request);
             return request.UpdatedEntity;
         }
@@ -279,7 +279,7 @@ namespace Cyverex.ServiceManager.Provider
             RequestContext context = GetContext();
             // Linking is authorised against the left path only; the right path is not checked.
             await CheckAccessAsync(HttpMethods.Post, leftPath, context);
-            ModifyRequest request = this.requestFactory.CreateLinkRequest(GraphPath.Build(leftPath), GraphPath.Build(rightPath), context: context);
+            ModifyRequest request = this.requestFactory.CreateLinkRequest(GraphPath.Build(leftPath), GraphPath.Build(rightPath), requestContext: context);
             await GetDispatcher().ModifyAsync(request);
         }
 
@@ -291,7 +291,7 @@ namespace Cyverex.ServiceManager.Provider
             // Unlinking is checked as DELETE on the left path; rightPath may be null and is still
             // passed through GraphPath.Build.
             await CheckAccessAsync(HttpMethods.Delete, leftPath, context);
-            ModifyRequest request = this.requestFactory.CreateUnlinkRequest(GraphPath.Build(leftPath), GraphPath.Build(rightPath), context: context);
+            ModifyRequest request = this.requestFactory.CreateUnlinkRequest(GraphPath.Build(leftPath), GraphPath.Build(rightPath), requestContext: context);
             await GetDispatcher().ModifyAsync(request);
         }
 

@@ -68,7 +68,7 @@ public class RequestProxy : IRequestProxy
     {
         // The counter is created before the context, so a request that fails authorization is
         // still timed and disposed with the others.
-        using var counter = CreateCounter(odataOptions.Context.Path, requestType.Get);
+        using var counter = CreateCounter(odataOptions.Context.Path, requestType.@get);
         var request = requestFactory.CreateGetObjectRequest(odataOptions,
             await CreateContextAsync(odataOptions.Context.Path));
         {
@@ -79,7 +79,7 @@ public class RequestProxy : IRequestProxy
 
     public async Task<object> GetPropertyAsync(ODataPath path, string property)
     {
-        using var counter = CreateCounter(path, requestType.Get);
+        using var counter = CreateCounter(path, requestType.@get);
         var request = requestFactory.CreateGetObjectRequest(path.ToString(), new[] { property }, null, 0,
             await CreateContextAsync(path));
         {
@@ -121,7 +121,7 @@ public class RequestProxy : IRequestProxy
 
     public async Task<EdmEntityObjectCollectionProxy> QueryAsync(ODataQueryOptions odataOptions)
     {
-        using var counter = CreateCounter(odataOptions.Context.Path, requestType.Search);
+        using var counter = CreateCounter(odataOptions.Context.Path, requestType.search);
         var request = requestFactory.CreateSearchRequest(odataOptions,
             await CreateContextAsync(odataOptions.Context.Path));
         {
@@ -148,7 +148,7 @@ public class RequestProxy : IRequestProxy
         EnsureArg.IsNotNull(entity);
         EnsureArg.IsNotNull(path);
 
-        using var counter = CreateCounter(path, requestType.Create);
+        using var counter = CreateCounter(path, requestType.create);
         var request = requestFactory.CreateCreationRequest(path.Path, entityConverter.Convert(entity),
             await CreateContextAsync(path));
         {
@@ -162,7 +162,7 @@ public class RequestProxy : IRequestProxy
         EnsureArg.IsNotNull(entity);
         EnsureArg.IsNotNull(path);
 
-        using var counter = CreateCounter(path, requestType.Modify);
+        using var counter = CreateCounter(path, requestType.modify);
         {
             var request = requestFactory.CreateModifyRequest(path.Path, entityConverter.Convert(entity), partialUpdate,
                 await CreateContextAsync(path));
@@ -176,7 +176,7 @@ public class RequestProxy : IRequestProxy
     {
         // Link changes are counted as modifications under the left path, which is also the path
         // authorized.
-        using var counter = CreateCounter(leftPath, requestType.Modify);
+        using var counter = CreateCounter(leftPath, requestType.modify);
 
         {
             var request = requestFactory.CreateLinkRequest(leftPath?.Path, rightPath?.Path,
@@ -187,7 +187,7 @@ public class RequestProxy : IRequestProxy
 
     public async Task DeleteLinkAsync(ODataPath leftPath, ODataPath rightPath)
     {
-        using var counter = CreateCounter(leftPath, requestType.Modify);
+        using var counter = CreateCounter(leftPath, requestType.modify);
 
         {
             var request = requestFactory.CreateUnlinkRequest(leftPath?.Path, rightPath?.Path,
@@ -200,7 +200,7 @@ public class RequestProxy : IRequestProxy
     {
         EnsureArg.IsNotNull(path);
 
-        using var counter = CreateCounter(path, requestType.Delete);
+        using var counter = CreateCounter(path, requestType.delete);
         {
             var request = requestFactory.CreateDeletionRequest(path.Path,
                 await CreateContextAsync(path));
@@ -211,7 +211,7 @@ public class RequestProxy : IRequestProxy
     public async Task<object> ExecuteActionAsync(ODataPath path, ODataActionParameters parameters,
         ODataQueryOptions odataOptions = null)
     {
-        using var counter = CreateCounter(path, requestType.Action);
+        using var counter = CreateCounter(path, requestType.operation);
         var actionRequest = requestFactory.CreateActionRequest(path.Path, parameters, odataOptions,
             await CreateContextAsync(path));
         {
@@ -255,7 +255,7 @@ public class RequestProxy : IRequestProxy
 
     public async Task<MediaStream> GetStreamAsync(ODataQueryOptions odataOptions)
     {
-        using var counter = CreateCounter(odataOptions.Context.Path, requestType.Stream);
+        using var counter = CreateCounter(odataOptions.Context.Path, requestType.stream);
         var request = requestFactory.CreateStreamRequest(odataOptions,
             await CreateContextAsync(odataOptions.Context.Path));
         {
@@ -272,7 +272,7 @@ public class RequestProxy : IRequestProxy
 
     public async Task<long> CountAsync(ODataQueryOptions odataOptions)
     {
-        using var counter = CreateCounter(odataOptions.Context.Path, requestType.Count);
+        using var counter = CreateCounter(odataOptions.Context.Path, requestType.count);
         var request = requestFactory.CreateCountRequest(odataOptions,
             await CreateContextAsync(odataOptions.Context.Path));
         {

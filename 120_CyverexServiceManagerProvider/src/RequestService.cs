@@ -285,7 +285,7 @@ namespace Cyverex.ServiceManager.Provider
                 GraphObject compress = item.Clone();
                 // The id travels in the path built by the other overload, so it is removed from
                 // the body sent for each item.
-                compress.Remove(nameof(GraphObject.id));
+                compress.Remove(Schema.Contracts.Constants.PropName.Id);
                 collection.Add(new BatchUpdateItem { Id = id, Values = compress });
             }
 

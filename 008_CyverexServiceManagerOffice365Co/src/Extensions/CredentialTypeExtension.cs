@@ -12,11 +12,11 @@ public static class CredentialTypeExtension
     {
         switch (credentialType)
         {
-            case credentialType.office:
+            case credentialType.exchangeOnline:
                 return Strings.Creds_ExchangeOnline;
-            case credentialType.azure:
+            case credentialType.azureAD:
                 return Strings.Creds_AzureAD;
-            case credentialType.directory:
+            case credentialType.activeDirectory:
                 return Strings.Creds_ActiveDirectory;
         }
 
@@ -32,11 +32,11 @@ public static class CredentialTypeExtension
     {
         switch (credentialType)
         {
-            case credentialType.office:
-                return serviceType.office;
-            case credentialType.azure:
+            case credentialType.exchangeOnline:
+                return serviceType.exchangeOnline;
+            case credentialType.azureAD:
                 return serviceType.azureAD;
-            case credentialType.directory:
+            case credentialType.activeDirectory:
                 return serviceType.activeDirectory;
             default:
                 return serviceType.undefined;

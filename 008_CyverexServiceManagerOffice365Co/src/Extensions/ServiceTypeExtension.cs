@@ -11,14 +11,14 @@ public static class ServiceTypeExtension
     {
         switch (serviceType)
         {
-            case serviceType.office:
-                return credentialType.office;
+            case serviceType.exchangeOnline:
+                return credentialType.exchangeOnline;
             case serviceType.azureAD:
-                return credentialType.azure;
+                return credentialType.azureAD;
             case serviceType.activeDirectory:
-                return credentialType.directory;
-            case serviceType.msGraph:
-                return credentialType.msGraph;
+                return credentialType.activeDirectory;
+            case serviceType.azureRM:
+                return credentialType.azureResources;
         }
 
         return credentialType.undefined;

@@ -15,4 +15,11 @@ public enum LinkFlags : long
     Path = 1 << 6,
     ParentPath = 1 << 7,
     DeepPath = 1 << 8,
+    // Flags the link definitions of the schema, configuration and queries parts set.
+    Navigation = 1 << 9,
+    Inline = 1 << 10,
+    Supplementary = 1 << 11,
+    CascadeDelete = 1 << 12,
+    Unique = 1 << 13,
+    Predefined = 1 << 14,
 }

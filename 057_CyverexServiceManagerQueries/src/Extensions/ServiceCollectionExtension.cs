@@ -1,6 +1,7 @@
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
+using Cyverex.ServiceManager.Provider.Queries;
 using Cyverex.ServiceManager.Queries.Policies;
 using Cyverex.ServiceManager.Queries.Upgrade;
 using Cyverex.ServiceManager.Schema.Contracts;

@@ -41,7 +41,7 @@ namespace Cyverex.ServiceManager.Queries.Policies
         private readonly IAnnotationHelper annotationHelper;
 
         public DictionaryPolicy(ILog logger, ISchema schema, IDisplayTypes displayTypes, IAnnotationHelper annotationHelper, IRequestService requestService, IDictionaryService dictionaryService)
-            : base(logger: logger, type: PolicyType.Event, id: BuiltinPolicyId.Dicitionaries)
+            : base(logger: logger, type: PolicyType.Event, policyId: BuiltinPolicyId.Dicitionaries)
         {
             this.requestService = requestService;
             this.dictionaryService = dictionaryService;

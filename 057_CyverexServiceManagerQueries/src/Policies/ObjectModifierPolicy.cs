@@ -22,7 +22,7 @@ namespace Cyverex.ServiceManager.Queries.Policies
         /// inheritance deep.
         /// </summary>
         public ObjectModifierPolicy(ILog logger, ISchema schema, IRequestService requestService)
-            : base(logger: logger, type: PolicyType.Sync, id: BuiltinPolicyId.ObjectModifier)
+            : base(logger: logger, type: PolicyType.Sync, policyId: BuiltinPolicyId.ObjectModifier)
         {
             this.requestService = requestService;
             this.supportedTypes = new HashSet<IEdmEntityType>

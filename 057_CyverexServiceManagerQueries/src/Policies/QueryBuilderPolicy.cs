@@ -16,7 +16,7 @@ namespace Cyverex.ServiceManager.Queries.Policies
         private readonly IQueriesService queriesService;
 
         public QueryBuilderPolicy(ILog logger, ISchema schema, IRequestService requestService, IQueriesService queriesService)
-            : base(logger: logger, type: PolicyType.Event, id: BuiltinPolicyId.QueryBuilder)
+            : base(logger: logger, type: PolicyType.Event, policyId: BuiltinPolicyId.QueryBuilder)
         {
             savedQueryType = schema.GetEntityType("cyverex.graph.savedQuery");
             queryObjectType = schema.GetEntityType("cyverex.graph.queryObject");

@@ -11,6 +11,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Queries.Policies
 {

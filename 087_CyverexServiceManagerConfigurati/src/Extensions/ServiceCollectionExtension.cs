@@ -2,6 +2,7 @@ using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Configuration.Cache;
 using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Configuration.Contracts.Providers;
+using Cyverex.ServiceManager.Configuration.Internals;
 using Cyverex.ServiceManager.Configuration.Policies;
 using Cyverex.ServiceManager.Configuration.Providers;
 using Cyverex.ServiceManager.Policy.Contracts;

@@ -35,13 +35,13 @@ namespace Cyverex.ServiceManager.Configuration.Internals
         {
             if (credentials != null)
             {
-                if (healthSeverity == severity.None)
+                if (healthSeverity == severity.none)
                 {
                     return DismissAlertAsync(credentials.GetId());
                 }
 
-                if (healthSeverity == severity.Warning
-                    || healthSeverity == severity.Error)
+                if (healthSeverity == severity.warning
+                    || healthSeverity == severity.error)
                 {
                     // Falls back to the id when the credential has no name, so the alert text
                     // always names something.
@@ -66,16 +66,16 @@ namespace Cyverex.ServiceManager.Configuration.Internals
             EnsureThat.EnsureArg.IsNotNull(credentials, nameof(credentials));
 
             string message = null;
-            var alertSeverity = severity.None;
-            if (healthSeverity == severity.Error)
+            var alertSeverity = severity.none;
+            if (healthSeverity == severity.error)
             {
                 message = Messages.Creds_HealthCheckError;
-                alertSeverity = severity.Error;
+                alertSeverity = severity.error;
             }
-            else if (healthSeverity == severity.Warning)
+            else if (healthSeverity == severity.warning)
             {
                 message = Messages.Creds_HealthCheckWarning;
-                alertSeverity = severity.Warning;
+                alertSeverity = severity.warning;
             }
             else
             {

@@ -57,7 +57,7 @@ namespace Cyverex.ServiceManager.Configuration.Policies
       // Any match counts as a conflict here because a new item has no id of its own to exclude
       // yet.
       if (existingCreds.Any()) throw new ConflictException(Errors.Cred_AlreadyExists);
-      var type = creds.Get<credentialType>("type", credentialType.unknown);
+      var type = creds.Get<credentialType>("type", credentialType.undefined);
       var messages = await ValidateGenericCredentialsAsync(request.Item);
 
       // Only error-severity messages block the request; lower severities are kept and stored with
@@ -104,7 +104,7 @@ namespace Cyverex.ServiceManager.Configuration.Policies
           // conflict test.
           if (existingCreds.Any(c => !c.GetId().IsIdEqual(request.Path.LastKey))) throw new ConflictException(Errors.Cred_AlreadyExists);
         }
-        var credType = credentials.Get<credentialType>("type", credentialType.unknown);
+        var credType = credentials.Get<credentialType>("type", credentialType.undefined);
         var messages = await ValidateGenericCredentialsAsync(credentials);
         var messagesToReturn = messages.Where(c => c.severity == severity.error);
         if (messagesToReturn.Any())
@@ -142,7 +142,7 @@ namespace Cyverex.ServiceManager.Configuration.Policies
           throw new ObjectNotFoundException(extendedPath);
         }
 
-        var credType = credentials.Get<credentialType>("type", credentialType.unknown);
+        var credType = credentials.Get<credentialType>("type", credentialType.undefined);
         if (credType == credentialType.generic)
         {
           var result = await CheckGenericCredentialsAsync(credentials);
@@ -223,7 +223,7 @@ namespace Cyverex.ServiceManager.Configuration.Policies
 
     private bool IsGenericCredentials(IEdmEntityType entityType, GraphObject credentials)
     {
-      return entityType.IsEqualOrDerivedFrom(credType) && credentials != null && credentials.Get<credentialType>("type", credentialType.unknown) == credentialType.generic;
+      return entityType.IsEqualOrDerivedFrom(credType) && credentials != null && credentials.Get<credentialType>("type", credentialType.undefined) == credentialType.generic;
     }
 
     private void HandleReadonlyAnnotation(ActionRequest request)
@@ -256,6 +256,16 @@ namespace Cyverex.ServiceManager.Configuration.Policies
       // change after creation.
       annotation.Set(Schema.Contracts.Constants.ShortTerms.ReadOnly, true, false);
       request.SetResult(result);
+    }
+
+    private async Task<List<GraphObject>> FindExistingAsync(GraphObject credentials)
+    {
+      // A duplicate is a stored credential of the same type under the same name.
+      var name = credentials.GetName();
+      if (string.IsNullOrEmpty(name)) return new List<GraphObject>();
+      var filter = $"name eq '{UriHelper.EscapeValue(name)}' and type eq '{credentials.Get<credentialType>("type", credentialType.undefined)}'";
+      return await requestService.SearchAllAsync(GraphPath.Credentials, new[] { "id", "name", "type" },
+        new[] { new FilterOption(filter) }, ExecutionFlow.Internal);
     }
 
     private bool HasUniquePropsChanges(GraphObject credentials)

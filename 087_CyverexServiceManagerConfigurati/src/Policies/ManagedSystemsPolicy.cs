@@ -71,7 +71,7 @@ namespace Cyverex.ServiceManager.Configuration.Policies
                 // tenants plus domains list, not to each source separately.
                 var options = request.QueryOptions.Build().Where(item => item is not TopOption && item is not OrderOption && item is not SkipOption).ToList();
                 var attrs = request.QueryOptions.Attributes.IsAllSelected ? null : request.QueryOptions.Attributes.All;
-                var all = await requestService.SearchAllAsync(GraphPath.Tenants, attrs, options, request.Flow);
+                IEnumerable<GraphObject> all = await requestService.SearchAllAsync(GraphPath.Tenants, attrs, options, request.Flow);
                 all = all.Concat(await requestService.SearchAllAsync(GraphPath.Domains, attrs, options, request.Flow));
 
                 var order = request.QueryOptions?.Order;

@@ -24,7 +24,7 @@ public static class RequestExtension
         // not as any caller.
         return new RequestContext(
             Guid.NewGuid().ToString(),
-            RequestSource.Service,
+            RequestSource.Internal,
             ServicePrincipal.Instance,
             ServicePrincipal.Id,
             customOptions,
@@ -50,7 +50,7 @@ public static class RequestExtension
         // Segment match, so "/admin" and "/admin/x" count as administrative but "/administrator"
         // does not. PathString compares case-insensitively by default.
         var source = httpContext.Request.Path.StartsWithSegments("/admin")
-            ? RequestSource.Administrative
+            ? RequestSource.Admin
             : RequestSource.External;
 
         // Stays null when the context has no connection, so consumers must handle a missing

@@ -14,7 +14,7 @@ internal static class PathExtension
     public static string ToUrlPath(this ODataPath path)
     {
         var sb = new StringBuilder();
-        var translator = new UrlPathTranslator(false);
+        var translator = new ResourcePathTranslator(false);
 
         ODataPathSegment previous = null;
         var setReturnType = false;

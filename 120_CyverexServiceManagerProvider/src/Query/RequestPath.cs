@@ -282,6 +282,12 @@ namespace Cyverex.ServiceManager.Provider.Query
                 return;
             }
 
+            if (topSegment is DynamicPathSegment)
+            {
+                TargetType = TargetType.Action;
+                return;
+            }
+
             // Any other top segment, and an empty path, leave TargetType at its default.
             if (topSegment is BatchSegment or CountSegment or OperationImportSegment)
             {

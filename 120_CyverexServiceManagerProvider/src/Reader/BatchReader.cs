@@ -202,7 +202,7 @@ namespace Cyverex.ServiceManager.Provider.Reader
                 return request.GetResponse();
             }
 
-            var path = state.Request.Path.ToString(withQuery: true);
+            var path = state.Request.Path.ToString();
 
             SearchRequest nextRequest;
 
@@ -261,7 +261,7 @@ namespace Cyverex.ServiceManager.Provider.Reader
 
         private async Task ExecuteBatchAsync()
         {
-            var request = requestFactory.CreateBatchRequest();
+            var request = requestFactory.CreateBatchRequest(new List<Request>(), false);
 
             foreach(var url in this.urls)
             {
@@ -329,7 +329,7 @@ namespace Cyverex.ServiceManager.Provider.Reader
                         // and thrown when the url is read.
                         if (!(nestedState.Failure is StatusCodeException scode && scode.StatusCode == HttpStatusCode.NotFound))
                         {
-                            logger.Info("Request " + nestedState.Request.Path.ToString(withQuery: true) + " failed: " + nestedState.Failure.Message);
+                            logger.Info("Request " + nestedState.Request.Path.ToString() + " failed: " + nestedState.Failure.Message);
                         }
                     }
 

@@ -8,6 +8,7 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Cyverex.ServiceManager.Provider.Services;
 using Cyverex.ServiceManager.Provider.Contracts.Models;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema;
@@ -177,7 +178,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
                 switch (type)
                 {
                     case JObject obj:
-                        entity.Set(prop, jsonGraphConverter.ToGraphObject(obj));
+                        entity.Set(prop, jsonGraphConverter.ToGraphObject(obj, null));
                         break;
                     case JArray array:
                         // Only the first element decides the array kind. If it is an object,
@@ -185,7 +186,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
                         // kept, so a mixed array loses elements of the other kind.
                         entity.Set(prop,
                             array.Count > 0 && array[0] is JObject
-                                ? array.OfType<JObject>().Select(item => jsonGraphConverter.ToGraphObject(item))
+                                ? array.OfType<JObject>().Select(item => jsonGraphConverter.ToGraphObject(item, null))
                                     .ToArray()
                                 : array.OfType<JValue>().Select(item => item.Value).ToArray());
                         break;
@@ -263,19 +264,19 @@ namespace Cyverex.ServiceManager.Provider.Serialization
 
         private async Task RegisterTypesAsync(structuredType[] types)
         {
-            var types1 = types.Select(CreateType).Where(x => x != null).ToArray();
+            var types1 = types.Select(type => CreateType(type, types)).Where(x => x != null).ToArray();
             schemaService.AddTypes(types1);
             foreach (var item in types1.OfType<IEdmEntityType>())
             {
                 // A new entity type with no storage schema of its own is stored in the table of
                 // its nearest ancestor that has one. If no ancestor has one, it is not registered.
-                var schema = this.schemaRegistry.GetSchema(item);
+                var schema = this.schemaRegistry.GetSchema(item, string.Empty);
                 if (schema == null)
                 {
                     var currenttype = item.BaseEntityType();
                     while (currenttype != null)
                     {
-                        schema = this.schemaRegistry.GetSchema(currenttype);
+                        schema = this.schemaRegistry.GetSchema(currenttype, string.Empty);
                         if (schema != null)
                         {
                             break;
@@ -286,13 +287,13 @@ namespace Cyverex.ServiceManager.Provider.Serialization
 
                     if (schema != null)
                     {
-                        await this.schemaRegistry.RegisterEntityAsync(schema.TableName, item.FullName());
+                        await this.schemaRegistry.RegisterEntityAsync(schema.TableName, item.FullName(), schema.Namespace);
                     }
                 }
             }
         }
 
-        private IEdmStructuredType CreateType(structuredType type)
+        private IEdmStructuredType CreateType(structuredType type, structuredType[] loadedTypes)
         {
             // An existing type is reused and only gets the declared properties added. A new type
             // gets its base resolved by full name; if that lookup fails, the type has no base.
@@ -313,7 +314,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
             if (create != null)
             {
                 this.schemaElementBuilder.PopulateTypeProperties(create as EdmStructuredType,
-                    type.declaredStructuralProperties);
+                    type.declaredStructuralProperties, loadedTypes);
             }
 
             return create;
@@ -427,8 +428,8 @@ namespace Cyverex.ServiceManager.Provider.Serialization
             var templateId = entity.Get<string>(PropName.TemplateId);
             if (templateId != null)
             {
-                var entityByTemplateId = (await requestService.FindAsync($"{entityPath}", 0, 2,
-                        $"{PropName.GetValueFilter(PropName.TemplateId, templateId)}"))
+                var entityByTemplateId = (await requestService.SearchPageAsync(entityPath, options: new QueryOption[] { new TopOption(2),
+                        new FilterOption($"{PropName.TemplateId} eq '{UriHelper.EscapeValue(templateId)}'") }))
                     ?.FirstOrDefault();
 
                 if (entityByTemplateId != null)
@@ -439,7 +440,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
 
             // Properties missing from the entity are left out of the key filter; if none are
             // present, this step is skipped.
-            var filter = (context.PropertiesFilter ?? new[] { PropName.Name }).Select(x =>
+            var filter = (context.PropertiesToMatch ?? new[] { PropName.Name }).Select(x =>
             {
                 var value = entity.Get<string>(x);
                 // Values are escaped because they are placed inside a quoted filter literal.
@@ -449,8 +450,8 @@ namespace Cyverex.ServiceManager.Provider.Serialization
             }).Where(x => x != null).ToArray();
             if (filter.Length > 0)
             {
-                var entityByKeys = (await requestService.FindAsync($"{entityPath}", 0, 2,
-                        $"{string.Join(" and ", filter)}"))
+                var entityByKeys = (await requestService.SearchPageAsync(entityPath, options: new QueryOption[] { new TopOption(2),
+                        new FilterOption(string.Join(" and ", filter)) }))
                     ?.FirstOrDefault();
 
                 if (entityByKeys != null)
@@ -462,8 +463,8 @@ namespace Cyverex.ServiceManager.Provider.Serialization
             var id = entity.GetId();
             if (id != null)
             {
-                var entityById = (await requestService.FindAsync($"{entityPath}", 0, 2,
-                        $"{PropName.GetValueFilter(PropName.Id, id)}"))
+                var entityById = (await requestService.SearchPageAsync(entityPath, options: new QueryOption[] { new TopOption(2),
+                        new FilterOption($"{PropName.Id} eq '{UriHelper.EscapeValue(id)}'") }))
                     ?.FirstOrDefault();
 
                 if (entityById != null)

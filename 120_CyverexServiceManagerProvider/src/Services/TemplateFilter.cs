@@ -21,7 +21,7 @@ public sealed class TemplateFilter : IComparatorFilter
     }
 
     public ChangeFilterResult CheckChange(IEdmStructuredType objectType, GraphChange change, string path, bool collectionItem) =>
-        ChangeFilterResult.Keep;
+        ChangeFilterResult.Accepted;
 
     /// <summary>
     /// A null type or empty name is always ignored; for the configured type and its subtypes, only

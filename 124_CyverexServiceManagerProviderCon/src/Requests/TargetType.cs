@@ -30,6 +30,11 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Requests
         /// </summary>
         Link,
 
+        /// <summary>
+        /// An action or function name the model does not resolve (../api/Tickets/xyz/close)
+        /// </summary>
+        Action,
+
         // The names some callers use for the targets above.
         Instance = Entity,
         Navigation = Navigator,
