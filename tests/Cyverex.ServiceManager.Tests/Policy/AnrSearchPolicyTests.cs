@@ -1,0 +1,65 @@
+using System.Reflection;
+using Cyverex.ServiceManager.Policy.Extensions;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
+using Cyverex.ServiceManager.Tests.Provider;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.OData.Edm;
+using Microsoft.OData.UriParser;
+using Xunit;
+
+namespace Cyverex.ServiceManager.Tests.Policy;
+
+public class AnrSearchPolicyTests
+{
+    // Test stand-in of the annotation service: marks the listed properties for ANR, answers
+    // nothing else.
+    public class AnrAnnotations : DispatchProxy
+    {
+        public string[] AnrProperties = Array.Empty<string>();
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            if (targetMethod.Name == nameof(IAnnotationService.GetPropertyAnnotation) && args[0] is IEdmProperty property &&
+                AnrProperties.Contains(property.Name))
+            {
+                var annotation = new effectiveAnnotation();
+                annotation.Set(ShortTerms.ANRSet, true);
+                return annotation;
+            }
+
+            return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void) ? Activator.CreateInstance(targetMethod.ReturnType) : null;
+        }
+    }
+
+    private static async Task<IQueryFilter> SearchAsync(string filter, params string[] anrProperties)
+    {
+        var annotations = DispatchProxy.Create<IAnnotationService, AnrAnnotations>();
+        ((AnrAnnotations)(object)annotations).AnrProperties = anrProperties;
+        var services = new ServiceCollection().AddSingleton(annotations).AddPolicyServices(new ConfigurationBuilder().Build());
+        using var provider = QueryPipelineTests.BuildServices(services);
+        var registered = services.Single(d => d.ServiceType == typeof(ServiceManager.Policy.Contracts.Policy) &&
+            d.ImplementationType?.Name == "AnrSearchPolicy");
+        var policy = (ServiceManager.Policy.Contracts.Policy)ActivatorUtilities.CreateInstance(provider, registered.ImplementationType!);
+
+        var request = new SearchRequest(provider.GetRequiredService<IQueryFactory>()
+            .CreateOptions("savedQueries", new QueryOption[] { new FilterOption(filter) }));
+        await policy.PreSearchAsync(request);
+        return request.QueryOptions.Filter;
+    }
+
+    [Fact]
+    public async Task AnrTerm_BecomesAnOrOverTheAnrProperties_OrTheNameWithoutAny()
+    {
+        var filter = await SearchAsync("anr eq 'sales'", "name", "description");
+        Assert.Equal(BinaryOperatorKind.Or, Assert.IsType<BinaryOperatorNode>(filter.Expression).OperatorKind);
+        Assert.Equal(new[] { "name", "description" }, filter.AffectedProps.OrderByDescending(n => n));
+
+        filter = await SearchAsync("anr eq 'sa' and shared eq true");
+        Assert.Equal(new[] { "name", "shared" }, filter.AffectedProps);
+    }
+}
