@@ -16,35 +16,50 @@ namespace Cyverex.ServiceManager.Tests.Policy;
 
 public class AnrSearchPolicyTests
 {
-    // Test stand-in of the annotation service: marks the listed properties for ANR, answers
-    // nothing else.
+    // Test stand-in of the annotation service: marks the listed properties for ANR and the
+    // confidential ones as confidential, answers nothing else.
     public class AnrAnnotations : DispatchProxy
     {
         public string[] AnrProperties = Array.Empty<string>();
+        public string[] ConfidentialProperties = Array.Empty<string>();
 
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
-            if (targetMethod.Name == nameof(IAnnotationService.GetPropertyAnnotation) && args[0] is IEdmProperty property &&
-                AnrProperties.Contains(property.Name))
+            if (targetMethod.Name == nameof(IAnnotationService.GetPropertyAnnotation))
             {
-                var annotation = new effectiveAnnotation();
-                annotation.Set(ShortTerms.ANRSet, true);
-                return annotation;
+                var (name, term, marked) = args[0] is IEdmProperty property
+                    ? (property.Name, ShortTerms.ANRSet, AnrProperties)
+                    : ((string)args[1], ShortTerms.Confidential, ConfidentialProperties);
+                if (marked.Contains(name))
+                {
+                    var annotation = new effectiveAnnotation();
+                    annotation.Set(term, true);
+                    return annotation;
+                }
             }
 
             return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void) ? Activator.CreateInstance(targetMethod.ReturnType) : null;
         }
     }
 
-    private static async Task<IQueryFilter> SearchAsync(string filter, params string[] anrProperties)
+    // A policy as AddPolicyServices registers it, over the provider's registration.
+    internal static (ServiceManager.Policy.Contracts.Policy, ServiceProvider) CreatePolicy(string name, string[] anrProperties, string[] confidentialProperties)
     {
         var annotations = DispatchProxy.Create<IAnnotationService, AnrAnnotations>();
         ((AnrAnnotations)(object)annotations).AnrProperties = anrProperties;
+        ((AnrAnnotations)(object)annotations).ConfidentialProperties = confidentialProperties;
         var services = new ServiceCollection().AddSingleton(annotations).AddPolicyServices(new ConfigurationBuilder().Build());
-        using var provider = QueryPipelineTests.BuildServices(services);
-        var registered = services.Single(d => d.ServiceType == typeof(ServiceManager.Policy.Contracts.Policy) &&
-            d.ImplementationType?.Name == "AnrSearchPolicy");
-        var policy = (ServiceManager.Policy.Contracts.Policy)ActivatorUtilities.CreateInstance(provider, registered.ImplementationType!);
+        var provider = QueryPipelineTests.BuildServices(services);
+        // registered under Policy, or as itself when it also serves another interface
+        var registered = services.Single(d => (d.ServiceType == typeof(ServiceManager.Policy.Contracts.Policy) &&
+            d.ImplementationType?.Name == name) || d.ServiceType.Name == name);
+        return ((ServiceManager.Policy.Contracts.Policy)ActivatorUtilities.CreateInstance(provider, registered.ImplementationType!), provider);
+    }
+
+    private static async Task<IQueryFilter> SearchAsync(string filter, params string[] anrProperties)
+    {
+        var (policy, provider) = CreatePolicy("AnrSearchPolicy", anrProperties, Array.Empty<string>());
+        using var _ = provider;
 
         var request = new SearchRequest(provider.GetRequiredService<IQueryFactory>()
             .CreateOptions("savedQueries", new QueryOption[] { new FilterOption(filter) }));
