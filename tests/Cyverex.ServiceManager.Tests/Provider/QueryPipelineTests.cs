@@ -18,7 +18,7 @@ public class QueryPipelineTests
 {
     // The provider's registration over the schema the configuration and queries modules build,
     // the steps SchemaLoader.Load takes.
-    internal static ServiceProvider BuildServices(IServiceCollection services = null)
+    internal static ServiceProvider BuildServices(IServiceCollection services = null, Action<IServiceCollection> replace = null)
     {
         var logger = LogManager.GetLogger(typeof(QueryPipelineTests));
         var modelBuilder = new ModelBuilder(logger);
@@ -29,12 +29,13 @@ public class QueryPipelineTests
         foreach (var module in modules)
             module.OnPostBuild(model, null);
 
-        var provider = (services ?? new ServiceCollection())
+        services = (services ?? new ServiceCollection())
             .AddSingleton(logger)
             .AddSingleton(new ODataQuerySettings())
             .AddProviderServices()
-            .AddSingleton<ISchema, Cyverex.ServiceManager.Schema.Schema>()
-            .BuildServiceProvider();
+            .AddSingleton<ISchema, Cyverex.ServiceManager.Schema.Schema>();
+        replace?.Invoke(services);
+        var provider = services.BuildServiceProvider();
         ((Cyverex.ServiceManager.Schema.Schema)provider.GetRequiredService<ISchema>()).Initialize(model);
         return provider;
     }
