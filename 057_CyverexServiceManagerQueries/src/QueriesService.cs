@@ -676,8 +676,8 @@ public class QueriesService : IQueriesService
         // Lambda variables start at 'z' and step backwards per nested collection ('z', 'y', ...),
         // so nested any() scopes never share a name.
         var result = BuildPropExpression(descriptors, null, 'z', values, op, mergOp);
-        // Because && binds tighter than ||, notContains always gets the prefix even when the
-        // result is null, producing "not ". eq_Null on a collection becomes "not x/any()".
+        // Because && binds tighter than ||, noContains always gets the prefix even when the
+        // result is null, producing "not ". notPresent on a collection becomes "not x/any()".
         if ((result != null) && (op == comparisonOperator.notPresent) && descriptors.Last().IsCollection ||
             (op == comparisonOperator.noContains))
         {
@@ -764,7 +764,7 @@ public class QueriesService : IQueriesService
                 return string.Join(op, values.Select(item => name + " ne " + BuildOperandValue(propType, item)));
 
             case comparisonOperator.contains:
-            // notContains builds the same contains test, and the negation is added by the caller.
+            // noContains builds the same contains test, and the negation is added by the caller.
             case comparisonOperator.noContains:
                 return string.Join(op, values.Select(item => $"contains({name}, {BuildOperandValue(propType, item)})"));
 
