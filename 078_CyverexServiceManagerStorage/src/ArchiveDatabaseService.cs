@@ -345,7 +345,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
 
         // This runs for new databases and for existing ones owned by this server, bringing the
         // schema to the current version.
-        await _migrationService.InitStorageAsync(settings);
+        await _migrationService.InitStorageAsync(settings, true);
 
         _logger.Info($"Archive database '{archive.id}' successfully initialized");
 
@@ -361,7 +361,7 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
 
         var settings = stats.Settings;
 
-        await _migrationService.InitStorageAsync(settings);
+        await _migrationService.InitStorageAsync(settings, true);
 
         _logger.Info($"Upgraded archive database '{archive.id}'. Version {archive.databaseVersion}");
     }
@@ -374,22 +374,19 @@ public class ArchiveDatabaseService(IDatabaseConnectionService connectionFactory
         {
             templateId = "326f8c4a-deb2-4096-ab51-cec2a8a39ff0",
             name = Messages.Archive_UpgradeJobName,
-            rule =
+            actions = new archiveUpgradeActionConfig[]
             {
-                actions = new archiveUpgradeActionConfig[]
+                new()
                 {
-                    new()
-                    {
-                        name = Messages.Archive_UpgradeActionName,
-                        critical = true,
-                        mandatory = true,
-                        version = 0
-                    }
+                    name = Messages.Archive_UpgradeActionName,
+                    critical = true,
+                    mandatory = true,
+                    version = 0
                 }
             }
         };
 
-        return _jobServices.CreateOrUpdateSystemJobAsync(job);
+        return _jobServices.CreateOrUpdateSystemJobAsync(job, UpdateBehaviour.VersionCheck, false, false);
     }
 
     public async Task<jobRecord> RunUpgradeArchiveJobAsync(archiveDatabase archive)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -165,7 +166,7 @@ public class ArchiveProvider : IGraphProvider, IArchiveProvider
         {
             string decoded = queryOptions.SkipToken.DecodeSkipToken();
 
-            queryOptions = _queryFactory.CreateOptions(request.Path.ToString(true) + '?' + decoded);
+            queryOptions = _queryFactory.CreateOptions(request.Path.ToString(true) + '?' + decoded, options: (IEnumerable<QueryOption>)null);
 
             // The token list has the form "id:offset,id:offset,". The match includes the colon so
             // that one id that is a prefix of another does not match it.

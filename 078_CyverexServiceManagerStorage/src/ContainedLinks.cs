@@ -299,9 +299,9 @@ public class ContainedLinks : IContainedLinks
         // and a search is tried instead.
         try
         {
-            var containedReq = this.requestFactory.CreateGetItemsRequest(path, containedProp.Name, ExecutionFlow.Free);
-            var containedHandle = await repository.GetAsync(containedReq);
-            var results         = await containedHandle.GetCachedItemsAsync(true);
+            var containedReq = this.requestFactory.CreateSearchRequest($"{path}/{containedProp.Name}", flow: ExecutionFlow.Free);
+            await repository.SearchAsync(containedReq);
+            var results         = await ReadAllAsync(containedReq);
 
             return results;
         }
@@ -312,9 +312,9 @@ public class ContainedLinks : IContainedLinks
 
         try
         {
-            var containedSearchReq = this.requestFactory.CreateSearchRequest(path, containedProp.ParentType, null, 0, 0, false, null, null, ExecutionFlow.Free);
-            var containedHandle = await repository.GetAsync(containedSearchReq);
-            var results         = await containedHandle.GetCachedItemsAsync(false);
+            var containedSearchReq = this.requestFactory.CreateSearchRequest(path, flow: ExecutionFlow.Free);
+            await repository.SearchAsync(containedSearchReq);
+            var results         = await ReadAllAsync(containedSearchReq);
 
             return results;
         }
@@ -324,6 +324,18 @@ public class ContainedLinks : IContainedLinks
             // keeps the items collected so far.
             throw new ServiceManagerQueryException($"Failed to search contained items for '{path}'.", e);
         }
+    }
+
+    private static async Task<IEnumerable<GraphObject>> ReadAllAsync(SearchRequest request)
+    {
+        var results = new List<GraphObject>();
+        var items = request.GetResponse()?.Items;
+        while (items != null && await items.MoveNextAsync())
+        {
+            results.Add(items.Current);
+        }
+
+        return results;
     }
 
     /// <summary>

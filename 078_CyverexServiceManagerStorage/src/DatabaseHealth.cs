@@ -51,7 +51,7 @@ public class DatabaseHealth : IDatabaseHealth
         {
             throw databaseInitializer.StartupFailure;
         }
-        await databaseService.CheckConnectionAsync(timeoutSec: FastQueriesTimeout);
+        await databaseService.CheckConnectionAsync(timeout: FastQueriesTimeout);
         await databaseMetadata.CheckOwnerAsync();
     }
 

@@ -209,7 +209,7 @@ namespace Cyverex.ServiceManager.Storage
 						using (var timeWatcher = TimeWatcher.Create().Start())
 						{
 							var ids = string.Join(", ", chunk.Select(r => keyConverter.ToFilterValue(r)));
-							var retentionIdCondition = new SimpleCommandCondition() { Expression = ConditionExpression.Equal, Key = nameof(DbEntry.id), KeyValue = $"({ids})" };
+							var retentionIdCondition = new SimpleCommandCondition() { Expression = ConditionExpression.Equal, Key = CommonProps.id, KeyValue = $"({ids})" };
 
 							// The storage access for the table is taken before the transaction
 							// opens and is released after it ends.
@@ -301,7 +301,7 @@ namespace Cyverex.ServiceManager.Storage
 			if (unprocessed.Any())
 			{
 				var escapedIds = string.Join(", ", unprocessed.Select(r => keyConverter.ToFilterValue(r)));
-				var idCondition = new SimpleCommandCondition() { Expression = ConditionExpression.Equal, Key = nameof(DbEntry.id), KeyValue = $"({escapedIds})" };
+				var idCondition = new SimpleCommandCondition() { Expression = ConditionExpression.Equal, Key = CommonProps.id, KeyValue = $"({escapedIds})" };
 				await archive.CopyAsync(table, new[] { idCondition }, scope);
 			}
 		}
@@ -311,7 +311,7 @@ namespace Cyverex.ServiceManager.Storage
 		{
 			//skip items that already moved
 			var escapedIds = string.Join(", ", entries.Select(r => this.keyConverter.ToFilterValue(r)));
-			var idCondition = new SimpleCommandCondition() { Expression = ConditionExpression.Equal, Key = nameof(DbEntry.id), KeyValue = $"({escapedIds})" };
+			var idCondition = new SimpleCommandCondition() { Expression = ConditionExpression.Equal, Key = CommonProps.id, KeyValue = $"({escapedIds})" };
 			var existingTargetIds = new HashSet<Guid>(await archiveStrategy.GetTargetRecordIds(tableName, new[] { idCondition }));
 			if (existingTargetIds.Any())
 			{

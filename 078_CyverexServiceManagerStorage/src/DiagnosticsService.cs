@@ -118,7 +118,7 @@ namespace Cyverex.ServiceManager.Storage
                     name = Path.GetFileNameWithoutExtension (fileName),
                     path = fileName,
                     exported = true,
-                    format = reportFileFormat.Csv
+                    format = reportFileFormat.csv
                 };
 
                 outputFile = await this.requestService.CreateAsync<report> (GraphPath.Reports, outputFile);
@@ -238,7 +238,7 @@ namespace Cyverex.ServiceManager.Storage
             var excluded = new HashSet<string> { "nTSecurityDescriptor" };
 
             var stringItems = es.GetProps ()
-                .Where (item => (item.Value.Type & PropertyType.ColumnString) != 0 &&
+                .Where (item => (item.Value.Type & PropertyType.Column) != 0 && item.Value.IsTextColumn &&
                     (item.Value.Type & PropertyType.Encrypted) == 0);
             var items = stringItems
                 .Where (item => !excluded.Contains (item.Value.Name));

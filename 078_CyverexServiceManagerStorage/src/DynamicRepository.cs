@@ -222,14 +222,14 @@ namespace Cyverex.ServiceManager.Storage
 			// Keys, the blob column and complex or enum properties are never written as plain
 			// columns; the polymorph type column is written only for polymorphic schemas.
 			PropertyType excluded =
-				  PropertyType.IsKey
-				| PropertyType.BlobProperty
-				| PropertyType.ComplexProperty
-				| PropertyType.EnumProperty;
+				  PropertyType.Key
+				| PropertyType.JsonBlob
+				| PropertyType.Complex
+				| PropertyType.Enum;
 
 			if (!schema.IsPolymorph)
 			{
-				excluded |= PropertyType.PolymorphType;
+				excluded |= PropertyType.Type;
 			}
 
 			var blobProps = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
@@ -261,7 +261,7 @@ namespace Cyverex.ServiceManager.Storage
 				}
 				else
 				{
-					if (flags.HasFlag(PropertyType.OnCreateGenerated))
+					if (flags.HasFlag(PropertyType.GeneratedAdd))
 					{
 						value = prop.Value.Generator!.GetValue();
 					}
@@ -301,19 +301,19 @@ namespace Cyverex.ServiceManager.Storage
 			PropDefinition keyProperty = schema.GetEntityKeyProperty();
 			// Unlike inserts, a schema without a blob column gives null here, and ProcessBlob then
 			// skips blob handling.
-			PropDefinition blobDef = entityProps.Values.FirstOrDefault(item => (item.Type.HasFlag(PropertyType.BlobProperty)));
+			PropDefinition blobDef = entityProps.Values.FirstOrDefault(item => (item.Type.HasFlag(PropertyType.JsonBlob)));
 
 			using (var scope = await requestFactory.CreateTransactionScopeAsync())
 			{
 				PropertyType excluded =
-					  PropertyType.IsKey
-					| PropertyType.BlobProperty
-					| PropertyType.ComplexProperty
-					| PropertyType.EnumProperty;
+					  PropertyType.Key
+					| PropertyType.JsonBlob
+					| PropertyType.Complex
+					| PropertyType.Enum;
 
 				if (!schema.IsPolymorph)
 				{
-					excluded |= PropertyType.PolymorphType;
+					excluded |= PropertyType.Type;
 				}
 
 				foreach (var graphItem in entities)
@@ -347,7 +347,7 @@ namespace Cyverex.ServiceManager.Storage
 							}
 							else
 							{
-								if (flags.HasFlag(PropertyType.OnUpdateGenerated))
+								if (flags.HasFlag(PropertyType.GeneratedUpdate))
 								{
 									value = prop.Value.Generator!.GetValue();
 								}

@@ -18,6 +18,7 @@ using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Microsoft.Extensions.Primitives;
 using StringComparison = System.StringComparison;
 using Cyverex.ServiceManager.Storage.Contracts.Schema;
+using Cyverex.ServiceManager.Storage.Contracts.Models;
 
 public class ExternalLinkService : IExternalLinkService
 {

@@ -307,7 +307,7 @@ public class MigrationService : IMigrationService, IContractUpgrader
         bool reportServiceState = false)
     {
         // Create the initializer
-        var localServices = new ServiceCollection();
+        IServiceCollection localServices = new ServiceCollection();
 
         foreach (var service in this.services)
         {
@@ -513,10 +513,10 @@ public class MigrationService : IMigrationService, IContractUpgrader
         };
 
         // Use update if job exists in case restart failed.
-        var job = await this.jobsServices.CreateOrUpdateSystemJobAsync(rule, UpdateBehaviour.OverrideActions);
+        var job = await this.jobsServices.CreateOrUpdateSystemJobAsync(rule, UpdateBehaviour.Always, false, false);
         // The job is started right away by its id. The migration itself runs in the job, not in
         // this call.
-        await this.jobsServices.StartSystemJobAsync(job.id, null, false);
+        await this.jobsServices.StartSystemJobAsync(job.id, null, false, null);
     }
 
     /// <summary>
@@ -705,7 +705,7 @@ public class MigrationService : IMigrationService, IContractUpgrader
             new MigrationItem("Domains"),
             new MigrationItem("SyncServers"),
             new MigrationItem("Credentials"),
-            new MigrationItem("Jobs", JobFilter),
+            new MigrationItem("Jobs", JobFilter, false),
             new MigrationItem("Principals"),
             new MigrationItem("Accounts"),
             new MigrationItem("Roles"),

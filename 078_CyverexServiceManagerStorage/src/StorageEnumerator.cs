@@ -46,7 +46,7 @@ namespace Cyverex.ServiceManager.Storage
                 // A skip token holds the complete encoded query string, so the options are rebuilt
                 // from it; a non-zero Top from the request overrides the Top in the token.
                 var value = request.QueryOptions.SkipToken.DecodeSkipToken();
-                queryOptions = queryFactory.CreateOptions(request.Path.ToString(true) + "?" + value);
+                queryOptions = queryFactory.CreateOptions(request.Path.ToString(true) + "?" + value, options: (IEnumerable<QueryOption>)null);
                 if (request.QueryOptions.Top != 0)
                     queryOptions.Top = request.QueryOptions.Top;
             }

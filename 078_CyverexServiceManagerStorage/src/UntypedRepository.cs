@@ -160,11 +160,11 @@ namespace Cyverex.ServiceManager.Storage
         internal async Task<List<GraphObject>> DirectSearchAsync(SearchRequest request, IQueryOptions queryOptions = null)
         {
             Query query = null;
-            if (request.TargetType == TargetType.Entities)
+            if (request.TargetType == TargetType.Entity)
             {
                 query = await queryBuilder.BuildSearchQueryAsync(queryOptions ?? request.QueryOptions);
             }
-            else if (request.TargetType == TargetType.BoundNavigation)
+            else if (request.TargetType == TargetType.Navigator)
             {
                 var g = request as SearchNavigationRequest;
                 query = await queryBuilder.BuildNavigationQueryAsync(
@@ -295,11 +295,11 @@ namespace Cyverex.ServiceManager.Storage
         public async Task CountAsync(CountRequest request)
         {
             Query query = null;
-            if (request.TargetType == TargetType.Entities)
+            if (request.TargetType == TargetType.Entity)
             {
                 query = await queryBuilder.BuildCountQueryAsync(request.QueryOptions);
             }
-            else if (request.TargetType == TargetType.BoundNavigation && request is CountNavigationRequest navRequest)
+            else if (request.TargetType == TargetType.Navigator && request is CountNavigationRequest navRequest)
             {
                 query = await queryBuilder.BuildNavigationCountQueryAsync(
                     request.QueryOptions, 
@@ -622,7 +622,7 @@ namespace Cyverex.ServiceManager.Storage
         {
             try
             {
-                if (request.TargetType == TargetType.Entities && request is UpdateEntityRequest req)
+                if (request.TargetType == TargetType.Entity && request is UpdateEntityRequest req)
                 {
                     await UpdateAsync(req, scope); return;
                 }
@@ -705,7 +705,7 @@ namespace Cyverex.ServiceManager.Storage
                 Key = idCol,
                 KeyValue = keyConverter.ToFilterValue(request.EntityId)
             };
-            await databaseCommands.CreateDeleteRequest().ExecuteAsync(condition, table: schema.TableName, scope);
+            await databaseCommands.CreateDeleteRequest().ExecuteAsync(condition, tableName: schema.TableName, scope);
 
             //NOTE: Since RO, links are effectively persistent but we don't have ON CASCADE for DELETE feature so links must be deleted manually
             //If should not be the case since Conceptually serviceManager is responsible for the links.
@@ -888,11 +888,11 @@ namespace Cyverex.ServiceManager.Storage
                 var queryOptions = queryFactory.CreateOptions(requestPath.ToString(true), new[] { new FilterOption(preConditionFilter) });
 
                 SelectQuery searchQuery = null;
-                if (requestPath.TargetType == TargetType.Entities)
+                if (requestPath.TargetType == TargetType.Entity)
                 {
                     searchQuery = await queryBuilder.BuildSearchQueryAsync(queryOptions);
                 }
-                else if (requestPath.TargetType == TargetType.BoundNavigation)
+                else if (requestPath.TargetType == TargetType.Navigator)
                 {
                     var searchNav = new SearchNavigationRequest(queryOptions);
                     searchQuery = await queryBuilder.BuildNavigationQueryAsync(queryOptions, searchNav.ParentId, searchNav.PropertyName);
@@ -1126,7 +1126,7 @@ namespace Cyverex.ServiceManager.Storage
                     }
 
                     var val = element.Value;
-                    if (property.Type.HasFlag(PropertyType.NonConvertable) && property.Converter is not null)
+                    if (property.Type.HasFlag(PropertyType.Convertible) && property.Converter is not null)
                     {
                         var value = property.Converter.FromColumnValue(val, property);
 
@@ -1141,7 +1141,7 @@ namespace Cyverex.ServiceManager.Storage
                     }
                     else
                     {
-                        if (property.Type.HasFlag(PropertyType.Enumeration))
+                        if (property.Type.HasFlag(PropertyType.Enum))
                         {
                             //Some drivers return values as integer for enumeration, some return a string
                             //The the enumerations are manipulated not only during write operations but also in reading
@@ -1296,14 +1296,14 @@ namespace Cyverex.ServiceManager.Storage
                         addValueAction(prop, locVal);
                     }
                 }
-                else if (prop.Type.HasFlag(PropertyType.Computable) || prop.Type.HasFlag(PropertyType.Ignored) || prop.Type.HasFlag(PropertyType.Virtual))
+                else if (prop.Type.HasFlag(PropertyType.Computed) || prop.Type.HasFlag(PropertyType.Ignored) || prop.Type.HasFlag(PropertyType.Virtual))
                 {
                     continue;
                 }
                 else
                 {
                     object v = null;
-                    if (prop.Type.HasFlag(PropertyType.Generator) && prop.Generator is not null)
+                    if (prop.Type.HasFlag(PropertyType.AutoGenerated) && prop.Generator is not null)
                     {
                         // A Generator property keeps a caller-supplied value and generates one
                         // only when the value is missing.
@@ -1339,7 +1339,7 @@ namespace Cyverex.ServiceManager.Storage
                         }
                         else
                         {
-                            if (prop.Type.HasFlag(PropertyType.NonConvertable) && prop.Converter is not null)
+                            if (prop.Type.HasFlag(PropertyType.Convertible) && prop.Converter is not null)
                             {
                                 v = prop.Converter.ToColumnValue(v);
                             }
@@ -1525,7 +1525,7 @@ namespace Cyverex.ServiceManager.Storage
                 }
 
                 // LocalColumn properties are excluded from updates even though inserts write them.
-                if (type.HasFlag(PropertyType.LocalColumn) || type.HasFlag(PropertyType.Computable) || type.HasFlag(PropertyType.Ignored) || type.HasFlag(PropertyType.Virtual))
+                if (type.HasFlag(PropertyType.LocalColumn) || type.HasFlag(PropertyType.Computed) || type.HasFlag(PropertyType.Ignored) || type.HasFlag(PropertyType.Virtual))
                 {
                     continue;
                 }
@@ -1540,7 +1540,7 @@ namespace Cyverex.ServiceManager.Storage
                 {
                     // A Generator column keeps its stored value unless the caller sends a non-null
                     // one.
-                    if (type.HasFlag(PropertyType.Generator) && !entity.IsNotNullValue(prop.Name))
+                    if (type.HasFlag(PropertyType.AutoGenerated) && !entity.IsNotNullValue(prop.Name))
                     {
                         continue;
                     }
@@ -1558,7 +1558,7 @@ namespace Cyverex.ServiceManager.Storage
                         val = prop.DefaultValue;
                     }
 
-                    if (val is not null && prop.Type.HasFlag(PropertyType.NonConvertable) && prop.Converter is not null)
+                    if (val is not null && prop.Type.HasFlag(PropertyType.Convertible) && prop.Converter is not null)
                     {
                         val = prop.Converter.ToColumnValue(val);
                     }
@@ -1654,13 +1654,13 @@ namespace Cyverex.ServiceManager.Storage
         private void UpdateBlobType(GraphObject graphItem, Dictionary<string, object> blob, IEntitySchema schema)
         {
             //Any blob which is not empty should have nestedType to ensure data unambiguity.
-            if (blob.Any() && !blob.ContainsKey(nameof(graphItem.nestedType)))
+            if (blob.Any() && !blob.ContainsKey(CommonProps.nestedType))
             {
-                var nestedType = graphItem.Get<string>(nameof(graphItem.nestedType));
+                var nestedType = graphItem.Get<string>(CommonProps.nestedType);
 
                 if (!string.IsNullOrEmpty(nestedType))
                 {
-                    blob.Add(nameof(graphItem.nestedType), nestedType);
+                    blob.Add(CommonProps.nestedType, nestedType);
                 }
             }
 
@@ -1924,20 +1924,20 @@ namespace Cyverex.ServiceManager.Storage
         private IEnumerable<KeyValuePair<string, object>> GetNestedProps(GraphObject entity, IEntitySchema schema)
         {
             // Yields only properties that belong in the JSON blob: unknown names
-            // (PropertyType.None), Virtual ones and NestedObject ones; Computable properties are
+            // (PropertyType.Unknown), Virtual ones and NestedObject ones; Computable properties are
             // always skipped.
             foreach (var pair in entity.Properties)
             {
                 var prop = schema.GetProperty(pair.Key);
-                var type = prop?.Type ?? PropertyType.None;
+                var type = prop?.Type ?? PropertyType.Unknown;
 
                 //These properties cannot be serialized normally
-                if (type.HasFlag(PropertyType.Computable))
+                if (type.HasFlag(PropertyType.Computed))
                 {
                     continue;
                 }
 
-                if (type != PropertyType.None && !type.HasFlag(PropertyType.Virtual) && !type.HasFlag(PropertyType.NestedObject))
+                if (type != PropertyType.Unknown && !type.HasFlag(PropertyType.Virtual) && !type.HasFlag(PropertyType.NestedObject))
                 {
                     continue;
                 }

@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.Retention
                     // below and reported as a rule failure, and the loop goes on to the next rule.
                     context.CancellationToken.ThrowIfCancellationRequested();
 
-                    await context.Messages.LogEventAsync(null, null, EventLogId.RetentionActionExecutingRuleInfo, null, null, rule.name);
+                    await context.Messages.LogEventAsync(null, null, EventLogId.ProcessingRetentionRule, null, null, rule.name);
 
                     var result1 = await retentionService.PerformRetentionAsync(rule, context.CancellationToken);
 
@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Retention
             // Failures are reported and logged but never propagate to the caller.
             try
             {
-                await context.Messages.ReportAsync(Messages.Job_RetentionCompactStorage, severity.information);
+                await context.Messages.ReportAsync(Messages.Job_RetentionCompactStorage, severity.informational);
 
                 await retentionService.CompactStorageAsync();
             }
@@ -173,7 +173,7 @@ namespace Cyverex.ServiceManager.Retention
         {
             try
             {
-                await context.Messages.ReportAsync(Messages.Jobs_RetentionDictionaryUpdate, severity.information);
+                await context.Messages.ReportAsync(Messages.Jobs_RetentionDictionaryUpdate, severity.informational);
 
                 // The dictionary refresh is issued after deletions so lookups drop removed values.
                 await requestService.ExecuteActionAsync(GraphPath.Build("dictionary", "cyverex.graph.update"));

@@ -67,7 +67,7 @@ namespace Cyverex.ServiceManager.Retention
             {
                 // Runs in its own try block so the job is still created or updated when the rule
                 // templates fail to load.
-                await jobsService.CreateOrUpdateSystemJobAsync(AllocateJobTemplate(), UpdateBehaviour.update, false, false, true);
+                await jobsService.CreateOrUpdateSystemJobAsync(AllocateJobTemplate(), UpdateBehaviour.Always, false, false, true);
             }
             catch (Exception e)
             {

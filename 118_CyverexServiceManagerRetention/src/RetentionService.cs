@@ -228,9 +228,9 @@ namespace Cyverex.ServiceManager.Retention
                 throw new BadRequestException(string.Format(Errors.Retention_InvalidPropertyValue, GetPropertyName("path")));
             }
 
-            // Retention needs a collection target. A function, a path with no target, or a
-            // single-entity path is rejected.
-            if (path == null || path.TargetType == TargetType.Function || path.TargetType == TargetType.None || !path.IsMultiTarget)
+            // Retention needs a collection target. A path with no target, or a single-entity path is
+            // rejected.
+            if (path == null || path.TargetType == TargetType.None || !path.IsMultiTarget)
             {
                 throw new BadRequestException(string.Format(Errors.Retention_InvalidPropertyValue, GetPropertyName("path")));
             }
@@ -325,7 +325,7 @@ namespace Cyverex.ServiceManager.Retention
 
         public Task CompactStorageAsync()
         {
-            return requestService.ExecuteActionAsync("root", "cyverex.graph.compactStorage");
+            return requestService.ExecuteActionAsync("root/cyverex.graph.compactStorage");
         }
 
         private async Task<int> DeleteItemsAsync(string path, IEnumerable<string> ids, CancellationToken cancellationToken)
@@ -374,13 +374,13 @@ namespace Cyverex.ServiceManager.Retention
                 // Filters longer than 10240 characters are rejected before parsing.
                 if (filter.Length > maxFilterLength)
                 {
-                    throw new BadRequestException(string.Format(Errors.Retention_MaxFilterLengthExceeded, filter.Length, maxFilterLength));
+                    throw new BadRequestException(string.Format(Errors.Retention_FilterTooLong, maxFilterLength));
                 }
 
-                IODataFilter result;
+                IQueryFilter result;
                 try
                 {
-                    result = queryFactory.CreateFilter(filter);
+                    result = queryFactory.CreateOptions(path, options: new QueryOption[] { new FilterOption(filter) }).Filter;
                 }
                 catch (Exception ex)
                 {
@@ -388,9 +388,8 @@ namespace Cyverex.ServiceManager.Retention
                     throw new BadRequestException(string.Format(Errors.Retention_InvalidPropertyValue, GetPropertyName("filter")));
                 }
 
-                // Property names in the filter are checked against the target entity type. An
-                // empty parse tree is skipped.
-                result.Child?.Validate(queryFactory.CreatePath(path).EntityType, schema);
+                // Property names in the filter are checked against the target entity type while
+                // the filter is parsed for the path.
             }
         }
 

@@ -26,7 +26,7 @@ public sealed class StorageInitializer : IStorageInitializer
             .AddText("path") // The root entity collection to apply the filter on. I.E: /agents/*
             .AddText("filter") // The filter query to apply to the path
             .AddText("retentionPolicy") // The retention policy to use
-            .AddEnum<retentionAction>("action", false, retentionAction.GenerateReport) // The action type of rule (generateReport/deleteItems/removeReferences)
+            .AddEnum<retentionAction>("action", false, retentionAction.remove) // The action type of rule (remove/moveToArchiveWhenAvailable/alwaysMoveToArchive)
             .AddUniqueIndex("name"); // Allow only one rule per name
     }
 
@@ -45,13 +45,12 @@ public sealed class StorageInitializer : IStorageInitializer
     }
 
     /// <summary>
-    /// New column defaults to GenerateReport, so rules that existed before this step keep only
-    /// producing reports.
+    /// New column defaults to remove, the action of an unset rule.
     /// </summary>
     private void UpgradeVersion209(IDatabaseUpgrade upgrade)
     {
         upgrade.GetTable("RetentionRules")
-            .AddEnum<retentionAction>("action", false, retentionAction.GenerateReport);
+            .AddEnum<retentionAction>("action", false, retentionAction.remove);
     }
 
     private void UpgradeVersion317(IDatabaseUpgrade upgrade)

@@ -22,4 +22,9 @@ public enum GeneratedOption
     /// Indicates that a property should be initialized only when updated.
     /// </summary>
     Update = 4,
+
+    /// <summary>
+    /// Indicates that the property value is generated encrypted.
+    /// </summary>
+    Encrypted = 8,
 }

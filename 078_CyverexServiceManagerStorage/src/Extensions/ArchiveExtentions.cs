@@ -35,7 +35,7 @@ namespace Cyverex.ServiceManager.Storage.Extensions
         /// <summary>
         /// Example: id "42" gives "archive_42".
         /// </summary>
-        public static string GetDatabaseTargetName(string id)
+        public static string GetDatabaseTargetName(this string id)
         {
             return $"archive_{id}";
         }
@@ -44,7 +44,7 @@ namespace Cyverex.ServiceManager.Storage.Extensions
         /// The owner is a machine name; the comparison ignores case, and a null owner is never
         /// ours.
         /// </summary>
-        public static bool IsMyDatabase(string owner)
+        public static bool IsMyDatabase(this string owner)
         {
             return owner != null && owner.Equals(Environment.MachineName, StringComparison.InvariantCultureIgnoreCase);
         }

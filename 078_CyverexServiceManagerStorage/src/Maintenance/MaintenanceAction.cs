@@ -80,7 +80,7 @@ public sealed class MaintenanceAction : IJobAction
     // an error.
     if (actionCfg.restartServiceOnCompletion)
     {
-      await applicationService.RestartAsync();
+      await applicationService.RestartAsync(ApplicationOperatingMode.Normal);
     }
 
     return result;
@@ -105,7 +105,7 @@ public sealed class MaintenanceAction : IJobAction
       var initialSize = await databaseMetadata.GetDatabaseSizeAsync(null);
 
       // Log an event started.
-      await context.Messages.LogEventAsync(null, settings, EventLogId.StorageMaintenanceStarted,null, null,
+      await context.Messages.LogEventAsync(null, settings, EventLogId.RunningStorageMaintenance,null, null,
         new object[]
         {
           databaseMetadata.ServerInstance, databaseMetadata.DatabaseName, initialSize.RowsUsed.FormatSize()
@@ -273,7 +273,7 @@ public sealed class MaintenanceAction : IJobAction
   {
     try
     {
-      await context.Messages.ReportAsync(Messages.Storage_CompactStorage, severity.information);
+      await context.Messages.ReportAsync(Messages.Storage_CompactStorage, severity.informational);
       
       await applicationStateControl.SetStateMessageAsync(Messages.Storage_CompactStorage);
 
@@ -295,14 +295,14 @@ public sealed class MaintenanceAction : IJobAction
       // loop's own check is what stops the run.
       context.ThrowIfCancellationRequested();
 
-      await context.Messages.LogEventAsync(null, null, EventLogId.IndexRebuildStarted, null,
+      await context.Messages.LogEventAsync(null, null, EventLogId.StorageIdxRebuild, null,
         null, new object[] {index.Name, index.Fragmentation});
 
       await maintainer.RebuildIndexAsync(index, closeSessions, timeout);
 
       var newIdx = await databaseschema.GetIndexByIdAsync(index.ObjectId, index.IndexId);
       
-      await context.Messages.LogEventAsync(null, null, EventLogId.IndexRebuildCompleted, null,
+      await context.Messages.LogEventAsync(null, null, EventLogId.StorageIdxRebuildCompleted, null,
         null, new object[] { newIdx.Name, newIdx.Fragmentation });
       
       return true;
@@ -323,7 +323,7 @@ public sealed class MaintenanceAction : IJobAction
     {
       context.ThrowIfCancellationRequested();
 
-      await context.Messages.LogEventAsync(null, null, EventLogId.IndexReorganizeStarted, null,
+      await context.Messages.LogEventAsync(null, null, EventLogId.StorageIdxReorganize, null,
         null, new object[]{index.Name, index.Fragmentation});
 
       await maintainer.ReorganizeIndexAsync(index, timeout);
@@ -332,7 +332,7 @@ public sealed class MaintenanceAction : IJobAction
       
       
       // The reorganize completion is logged under the rebuild-completed event id.
-      await context.Messages.LogEventAsync(null, null, EventLogId.IndexRebuildCompleted, null,
+      await context.Messages.LogEventAsync(null, null, EventLogId.StorageIdxRebuildCompleted, null,
         null, new object[] { newIdx.Name, newIdx.Fragmentation });
 
       return true;

@@ -90,7 +90,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
 
         var checkResult = await migrationService.CheckAsync(migrationConfig.serverName, migrationConfig.databaseName,
             migrationConfig.databasePath, migrationConfig.userName, migrationConfig.password,
-            migrationConfig.additionalParameters);
+            migrationConfig.additionalParameters, false);
 
         logger.Info($"Target connection string: {checkResult.Settings?.ConnectionString.GetMaskedString()} " +
             $"DB exists: {checkResult.DatabaseExists} Version: {checkResult.Version} Owner: {checkResult.Owner}");

@@ -77,7 +77,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
             return this.systemAlertsService.CreateOrUpdateAsync(
                 Messages.Storage_MaintenanceRunningAlert,
                 this.alertActionsBuilder.BuildGraphReference(GraphPath.Build(GraphPath.ExecutionHistory, jobInstanceId), "cyverex.graph.jobRecord", Messages.Storage_MaintenanceJob),
-                Schema.Contracts.severity.informational,
+                ServiceManager.Schema.Contracts.severity.informational,
                 true,
                 maintenanceTag,
                 Messages.Storage_MaintenanceRunningAlertDescription);
@@ -97,7 +97,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
             return this.systemAlertsService.CreateOrUpdateAsync(
                 Messages.Storage_MigrationCompletedAlert,
                 this.alertActionsBuilder.BuildActionReference(restartUrl, Messages.Storage_AlertRestartServiceLabel),
-                Schema.Contracts.severity.informational,
+                ServiceManager.Schema.Contracts.severity.informational,
                 true,
                 migrationTag);
         }
@@ -133,7 +133,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
             
             // This passes the same trailing arguments (null, false, true) as the init failure and
             // version alerts, and unlike the maintenance and migration alerts.
-            await this.systemAlertsService.CreateOrUpdateAsync(message, actions, Schema.Contracts.severity.informational, true, sizeThresholdTag, null, false, true);
+            await this.systemAlertsService.CreateOrUpdateAsync(message, actions, ServiceManager.Schema.Contracts.severity.informational, true, sizeThresholdTag, null, false, true);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
 
                 // A skipped job raises the alert as well as a failed one. ToSeverity takes the
                 // severity from the result, so the two cases can show different severities.
-                if (job != null && (job.result == Schema.Contracts.Models.Jobs.executionResult.failure || job.result == Schema.Contracts.Models.Jobs.executionResult.skipped))
+                if (job != null && (job.result == ServiceManager.Schema.Contracts.Models.Jobs.executionResult.failure || job.result == ServiceManager.Schema.Contracts.Models.Jobs.executionResult.skipped))
                 {
                     var actions = this.alertActionsBuilder.BuildGraphReference(GraphPath.StorageSettings, "cyverex.graph.storageSettings", Messages.Storage_InitLog);
                     var severity = job.result.ToSeverity();
@@ -213,13 +213,13 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
                 {
                     var actions = this.alertActionsBuilder.BuildGraphReference(GraphPath.StorageSettings, "cyverex.graph.storageSettings", Messages.Storage_SettingsShortName);
 
-                    await this.systemAlertsService.CreateOrUpdateAsync(Errors.Storage_StartupVersionCheckFailed.SafeFormat(serverInfo.ShortVersionText), actions, Schema.Contracts.severity.warning, true, versionCheckTag, null, false, true);
+                    await this.systemAlertsService.CreateOrUpdateAsync(Errors.Storage_StartupVersionCheckFailed.SafeFormat(serverInfo.ShortVersionText), actions, ServiceManager.Schema.Contracts.severity.warning, true, versionCheckTag, null, false, true);
                 }
                 else if (tier != null && !tier.isSupported)
                 {
                     var actions = this.alertActionsBuilder.BuildGraphReference(GraphPath.StorageSettings, "cyverex.graph.storageSettings", Messages.Storage_SettingsShortName);
 
-                    await this.systemAlertsService.CreateOrUpdateAsync(Errors.Storage_StartupAzureVersionCheckFailed, actions, Schema.Contracts.severity.warning, true, versionCheckTag, null, false, true);
+                    await this.systemAlertsService.CreateOrUpdateAsync(Errors.Storage_StartupAzureVersionCheckFailed, actions, ServiceManager.Schema.Contracts.severity.warning, true, versionCheckTag, null, false, true);
                 }
                 else
                 {

@@ -152,7 +152,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
             {
                 // IncrementVersion makes the template bump the stored job's version. Failures are
                 // only logged, so a missing job does not stop startup.
-                await this.jobServices.CreateOrUpdateSystemJobAsync(this.AllocateJobTemplate(), UpdateBehaviour.IncrementVersion, false, false, true);
+                await this.jobServices.CreateOrUpdateSystemJobAsync(this.AllocateJobTemplate(), UpdateBehaviour.VersionCheck, false, false, true);
             }
             catch (Exception ex)
             {
@@ -190,7 +190,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
         {
             var schedule = new weeklySchedule
             {
-                days = new[] { dayOfWeek.Sunday },
+                days = new[] { dayOfWeek.sunday },
                 startTime = new Microsoft.OData.Edm.TimeOfDay(2, 0, 0, 0).ToUtc()
             };
 
@@ -231,7 +231,7 @@ namespace Cyverex.ServiceManager.Storage.Maintenance
         {
            try
            {
-                await this.jobServices.CreateOrUpdateSystemJobAsync(this.AllocateJobTemplate(), UpdateBehaviour.IncrementVersion, false, false, true);
+                await this.jobServices.CreateOrUpdateSystemJobAsync(this.AllocateJobTemplate(), UpdateBehaviour.VersionCheck, false, false, true);
             }
            catch (Exception ex)
            {

@@ -152,13 +152,13 @@ public sealed class ArchiveDatabaseActionPolicy(ILog logger, ISchema schema, IRe
             throw new BadRequestException(Errors.Storage_DatabaseInUse);
         }
 
-        // New archives start as Custom with a fresh 32-character hex id ("n" format leaves out the
+        // New archives start as archive with a fresh 32-character hex id ("n" format leaves out the
         // dashes).
         var ad = new archiveDatabase
         {
             id = Guid.NewGuid().ToString("n"),
             name = databaseName,
-            databaseType = archiveDatabaseType.Custom,
+            databaseType = archiveDatabaseType.archive,
             builtIn = false,
             server = server,
             user = user,

@@ -129,7 +129,7 @@ namespace Cyverex.ServiceManager.Storage.Policies
                 return Task.CompletedTask;
             }
 
-            if (request.GetResponse().Result is not System.Collections.Generic.IEnumerable<Schema.Contracts.Models.Schema.effectiveAnnotation> annotations)
+            if (request.GetResponse().Result is not System.Collections.Generic.IEnumerable<ServiceManager.Schema.Contracts.Models.Schema.effectiveAnnotation> annotations)
             {
                 return Task.CompletedTask;
             }
@@ -161,7 +161,7 @@ namespace Cyverex.ServiceManager.Storage.Policies
                     pwdAction?.Set(ShortTerms.ConfirmationText, Messages.Storage_ChangePasswordConfirmation.SafeFormat(builder.UserID));
                 }
 
-                var parameters = credAction?.Get(ShortTerms.ActionParameters, (System.Collections.Generic.IEnumerable<Schema.Contracts.Models.GraphObject>)null);
+                var parameters = credAction?.Get(ShortTerms.ActionParameters, (System.Collections.Generic.IEnumerable<ServiceManager.Schema.Contracts.Models.GraphObject>)null);
 
                 if (parameters != null && parameters.Any())
                 {

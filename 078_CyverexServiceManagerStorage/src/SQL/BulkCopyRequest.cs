@@ -68,7 +68,7 @@ public class BulkCopyRequest : IBulkCopyRequest
                 }
             }
 
-            using IPerfCounter counter = perfCounterService.CreateStorageCounter(tableName, requestType.Insert);
+            using IPerfCounter counter = perfCounterService.CreateStorageCounter(tableName, requestType.create);
             // CheckConstraints makes the server validate table constraints during the bulk insert.
             SqlBulkCopyOptions Options = SqlBulkCopyOptions.CheckConstraints;
             using (SqlBulkCopy bulkCopy = new SqlBulkCopy(scope.Transaction.Connection, Options, scope.Transaction))

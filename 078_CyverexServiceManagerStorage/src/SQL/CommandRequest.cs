@@ -46,7 +46,7 @@ public class CommandRequest : ICommandRequest
     {
         try
         {
-            using var counter = perfCounterService.CreateStorageCounter(targetName, requestType.Execution);
+            using var counter = perfCounterService.CreateStorageCounter(targetName, requestType.operation);
             // A null timeout falls back to the configured command timeout, so an explicit value
             // always takes precedence.
             var realTimeout = timeout ?? connectionFactory.GetSettings().CommandTimeout;

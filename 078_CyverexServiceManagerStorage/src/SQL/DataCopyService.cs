@@ -113,7 +113,7 @@ public class DataCopyService : IDataCopyService
                 query += $" WHERE {filter}";
             }
 
-            using IPerfCounter counter = perfCounterService.CreateStorageCounter(targetTable, requestType.Insert);
+            using IPerfCounter counter = perfCounterService.CreateStorageCounter(targetTable, requestType.create);
             using SqlCommand srcCommand = new SqlCommand(query, scrConnection, source.Instance.Transaction);
             // Zero means no timeout, so large tables are not cut off mid-read.
             srcCommand.CommandTimeout = 0;
@@ -215,7 +215,7 @@ public class DataCopyService : IDataCopyService
         await storageRetry.ExecuteAsync(async () =>
         {
             using SqlConnection target = await connectionService.OpenAsync(targetStorage);
-            using IPerfCounter counter = perfCounterService.CreateStorageCounter(targetTable, requestType.Remove);
+            using IPerfCounter counter = perfCounterService.CreateStorageCounter(targetTable, requestType.delete);
             // Uses DELETE rather than TRUNCATE, so every row is logged and the affected count can
             // feed the counter.
             string exp = "DELETE FROM [" + targetTable?.Replace("]", "]]") + "] ";

@@ -98,7 +98,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
                 // the column list.
                 var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => $"@{item} "));
                 var command = $"INSERT INTO {tableName} ({string.Join(", ", columns)}) VALUES ({string.Join(",", new[] { sqlParameters })})";
-                using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.upsert);
+                using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.create);
                 var result = await connection.ExecuteAsync(command, parameters,
                              transaction, connectionFactory.GetSettings().CommandTimeout);
                 // Counts the affected rows reported by the database rather than a fixed one.
@@ -140,7 +140,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
                     }
                 }
                 var command = $"{outputPrefix}INSERT INTO {tableName} ({string.Join(", ", columns)}){outputProps} VALUES ({string.Join(",", new[] { sqlParameters })}){outputSuffix}";
-                using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.upsert);
+                using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.create);
                 var result = await connection.QueryFirstOrDefaultAsync<object>(command, parameters,
                              transaction, connectionFactory.GetSettings().CommandTimeout);
                 // Counted as one item even when no row is returned.

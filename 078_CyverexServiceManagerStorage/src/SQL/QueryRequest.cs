@@ -29,7 +29,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
         {
             using (var connection = this.connectionFactory.Open())
             {
-                using (var counter = this.perfCounterService.CreateStorageCounter(query.TargetName ?? "Other", requestType.READ))
+                using (var counter = this.perfCounterService.CreateStorageCounter(query.TargetName ?? "Other", requestType.search))
                 {
                     var items = connection.Query<T>(new CommandDefinition(query.CommandText, null, null, this.GetTimeout(timeout), null, CommandFlags.Buffered, this.GetToken()))?.ToArray() ?? Array.Empty<T>();
                     counter.AddProcessedItems(items.Length);
@@ -42,7 +42,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
         {
             using (var connection = await this.connectionFactory.OpenAsync(storage))
             {
-                using (var counter = this.perfCounterService.CreateStorageCounter(query.TargetName ?? "Other", requestType.READ))
+                using (var counter = this.perfCounterService.CreateStorageCounter(query.TargetName ?? "Other", requestType.search))
                 {
                     var items = (await connection.QueryAsync<T>(new CommandDefinition(query.CommandText, null, null, this.GetTimeout(timeout), null, CommandFlags.Buffered, this.GetToken()))).ToArray();
                     counter.AddProcessedItems(items.Length);
@@ -55,7 +55,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
         {
             using (var connection = await connectionFactory.OpenAsync(storage))
             {
-                using (var counter = this.perfCounterService.CreateStorageCounter(query.TargetName ?? "Other", requestType.READ))
+                using (var counter = this.perfCounterService.CreateStorageCounter(query.TargetName ?? "Other", requestType.search))
                 {
                     var items = await connection.QueryAsync<T>(new CommandDefinition(query.CommandText, null, null, this.GetTimeout(timeout), null, CommandFlags.Buffered, this.GetToken()));
                     counter.AddProcessedItems(1);
@@ -66,14 +66,14 @@ namespace Cyverex.ServiceManager.Storage.SQL
 
         public async Task<IDictionary<string, object>> QuerySingleRowAsync(Cyverex.ServiceManager.Storage.Contracts.SQL.Query query, ITransactionScope scope)
         {
-            return (await ExecuteAsync(query, scope.Connection, scope.Transaction, requestType.ACTION))?.FirstOrDefault();
+            return (await ExecuteAsync(query, scope.Connection, scope.Transaction, requestType.operation))?.FirstOrDefault();
         }
 
         public async Task<IEnumerable<IDictionary<string, object>>> QueryAsync(Cyverex.ServiceManager.Storage.Contracts.SQL.Query query)
         {
             using (var connection = await this.connectionFactory.OpenAsync())
             {
-                return await this.ExecuteAsync(query, connection, null, requestType.READ);
+                return await this.ExecuteAsync(query, connection, null, requestType.search);
             }
         }
 
@@ -81,7 +81,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
         {
             using (var connection = await this.connectionFactory.OpenAsync())
             {
-                return (await ExecuteAsync(query, connection, null, requestType.ACTION))?.FirstOrDefault();
+                return (await ExecuteAsync(query, connection, null, requestType.operation))?.FirstOrDefault();
             }
         }
 

@@ -7,7 +7,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
 {
     static class SqlColumnHelper
     {
-        internal static string BuildWithAlias(string column, string alias)
+        internal static string BuildWithAlias(this string column, string alias)
         {
             return column + " AS '" + alias + "'";
         }

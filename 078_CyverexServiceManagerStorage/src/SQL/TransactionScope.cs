@@ -73,9 +73,9 @@ public class TransactionScope : ITransactionScope
 
             if (transaction == null) return;
 
-            using var counter = perfCounterService.CreateStorageCounter("Transaction commit", requestType.Transaction);
+            using var counter = perfCounterService.CreateStorageCounter("Transaction commit", requestType.batch);
             transaction?.Commit();
-            counter.AddProcessedItems();
+            counter.AddProcessedItems(1);
         }
         catch (Exception e)
         {

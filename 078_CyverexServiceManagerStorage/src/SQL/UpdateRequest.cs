@@ -88,7 +88,7 @@ public class UpdateRequest : IUpdateRequest
 
         try
         {
-            using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.Update);
+            using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.modify);
             var count = await connection.ExecuteAsync(GetCommand(conditions, tableName, transaction, source));
             counter.AddProcessedItems(count);
         }

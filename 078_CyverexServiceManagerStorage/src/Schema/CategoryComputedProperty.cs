@@ -87,7 +87,7 @@ public class CategoryComputedProperty : IComputedProperty, IValueConverter
         {
             result.EdmType = (EdmCoreModel.Instance.GetString(true));
             result.TypeKind = (EdmTypeKind.Primitive);
-            result.Type = (PropertyType.Category);
+            result.Type = (PropertyType.Computed);
 
             if (server2017OrHigher)
                 result.Expression = $"SELECT STRING_AGG({valueColumn}, ', ') WITHIN GROUP(ORDER BY {valueColumn} asc) {jsonOpenStatement}";
@@ -98,7 +98,7 @@ public class CategoryComputedProperty : IComputedProperty, IValueConverter
         {
             result.EdmType = (EdmCoreModel.GetCollection(EdmCoreModel.Instance.GetString(true)));
             result.TypeKind = (EdmTypeKind.Collection);
-            result.Type = (PropertyType.Categories);
+            result.Type = (PropertyType.Computed);
             // Set only for the collection form, so the JSON text read back is turned into a string
             // array.
             result.Converter = (this);

@@ -174,7 +174,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
         /// </summary>
         public PropDefinition GetEntityKeyProperty()
         {
-            return entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.EntityKey));
+            return entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.Key));
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
         /// </summary>
         public PropDefinition GetBlobProperty()
         {
-            return entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.Blob));
+            return entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.JsonBlob));
         }
 
 
@@ -201,7 +201,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
         /// </summary>
         public string GetEntityKeyColumnAlias(string customPrefix)
         {
-            var keyProp = entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.EntityKey));
+            var keyProp = entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.Key));
             if (keyProp == null)
             {
                 return null;
@@ -212,7 +212,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
 
         public PropDefinition GetTypeProperty()
         {
-            return entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.TypeProperty));
+            return entityProps.Values.FirstOrDefault(item => item.Type.HasFlag(PropertyType.Type));
         }
 
         public PropDefinition GetNestedTypeProperty()
@@ -516,7 +516,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
         {
             // A trailing modified postfix is removed and dots become slashes, so "address.city" is
             // looked up as the path "address/city".
-            IEdmProperty edmProperty = schema.FindProperty(propName.RemoveModifiedPostfix().Replace(".", "/"));
+            IEdmProperty edmProperty = schema.FindProperty(HistoryRecordProps.RemoveModifiedPostfix(propName).Replace(".", "/"));
 
             return edmProperty != null && (edmProperty.Type.IsCollection() || edmProperty.Type.IsStructured());
         }
@@ -609,7 +609,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
 
                     if (prop.PropertyKind == EdmPropertyKind.Navigation)
                     {
-                        definition.Type |= PropertyType.EntityNavigation;
+                        definition.Type |= PropertyType.Navigation;
 
                         // treat as normal column if table has a column for it (hard mapped)
                         if (column == null)
@@ -623,7 +623,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                     // building the type column should not depend on having a column for it
                     if (IsPolymorph && definition.Name.Is("objectType"))
                     {
-                        definition.Type |= PropertyType.TypeProperty;
+                        definition.Type |= PropertyType.Type;
                     }
 
                     ProcessPropertyAttributes(definition, prop, column);
@@ -651,7 +651,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                         definition.IsTextColumn = column.IsText;
                         definition.FullColumn = (string)$"[{TableName}].[{column.Name}]";
                         definition.ColumnWithAlias = definition.FullColumn.BuildWithAlias(definition.DefaultAlias);
-                        definition.Type |= PropertyType.Constant;
+                        definition.Type |= PropertyType.Column;
 
                         if (column.PrimaryKey)
                         {
@@ -662,17 +662,17 @@ namespace Cyverex.ServiceManager.Storage.Schema
                         // converter and the Guid flag.
                         if (keysNames.Any(item => string.Compare(item, prop.Name, true) == 0))
                         {
-                            definition.Type |= PropertyType.EntityKey | PropertyType.Guid;
+                            definition.Type |= PropertyType.Key | PropertyType.Convertible;
                             definition.Converter = keyConverter;
                         }
 
                         if (definition.TypeKind == EdmTypeKind.Enum)
                         {
-                            definition.Type |= PropertyType.EntityReference | PropertyType.Simple;
+                            definition.Type |= PropertyType.Enum | PropertyType.Scalar;
                         }
                         else if (definition.TypeKind == EdmTypeKind.Primitive)
                         {
-                            definition.Type |= PropertyType.Simple;
+                            definition.Type |= PropertyType.Scalar;
 
                             // String properties backed by a uniqueidentifier column also use the
                             // key converter, unless a converter was already set, e.g. by
@@ -681,13 +681,13 @@ namespace Cyverex.ServiceManager.Storage.Schema
                                 prop.Type.PrimitiveKind() == EdmPrimitiveTypeKind.String &&
                                 column.DataType == "uniqueidentifier")
                             {
-                                definition.Type |= PropertyType.Guid;
+                                definition.Type |= PropertyType.Convertible;
                                 definition.Converter = keyConverter;
                             }
                         }
                         else
                         {
-                            definition.Type |= PropertyType.Complex | PropertyType.Guid;
+                            definition.Type |= PropertyType.Complex | PropertyType.Convertible;
 
                             // check if there is a custom converter
                             if (customConverters.HasNamedService(prop.Type.FullName()))
@@ -712,7 +712,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
             }
 
             // load physical columns which are the columns that has either a column (constant) or is a simple type, not json based
-            physColumnProps = entityProps.Values.Where(item => item.Type.HasFlag(PropertyType.Constant) && !item.Type.HasFlag(PropertyType.Dynamic)).ToList();
+            physColumnProps = entityProps.Values.Where(item => item.Type.HasFlag(PropertyType.Column) && !item.Type.HasFlag(PropertyType.Dynamic)).ToList();
 
             defaultColumns = physColumnProps.Select(a => new SelectedColumn
             {
@@ -752,7 +752,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
         private void SetDefaultValue(PropDefinition propDef, TableColumn column)
         {
             // read column default value if it is not a computed one
-            if (propDef.ClrInfo != null && !propDef.Type.HasFlag(PropertyType.EntityKey) && propDef.Generator == null && !column.Nullable)
+            if (propDef.ClrInfo != null && !propDef.Type.HasFlag(PropertyType.Key) && propDef.Generator == null && !column.Nullable)
             {
                 if (column.DefaultValue is not null)
                 {
@@ -840,7 +840,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                 // complex columns will not enter here since only scalars are stored in blob column as scalars
                 definition.FullColumn = SqlColumnHelper.BuildJsonScalarName(TableName, definition.Name);
                 definition.ColumnWithAlias = definition.FullColumn.BuildWithAlias(definition.DefaultAlias);
-                definition.Type |= PropertyType.Constant | PropertyType.Simple | PropertyType.Dynamic | PropertyType.Guid;
+                definition.Type |= PropertyType.Column | PropertyType.Scalar | PropertyType.Dynamic | PropertyType.Convertible;
 
                 if (definition.Converter == null)
                 {
@@ -859,7 +859,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
             {
                 definition.FullColumn = SqlColumnHelper.BuildJsonComplexName(TableName, definition.Name);
                 definition.ColumnWithAlias = definition.FullColumn.BuildWithAlias(definition.DefaultAlias);
-                definition.Type |= PropertyType.Constant | PropertyType.Complex | PropertyType.Dynamic | PropertyType.Guid;
+                definition.Type |= PropertyType.Column | PropertyType.Complex | PropertyType.Dynamic | PropertyType.Convertible;
                 definition.Converter = jsonColumnConverter;
                 definition.ClauseBuilder = (a, s) => ColumnClause.ComplexJsonBuilder(definition, a, s);
             }
@@ -893,35 +893,35 @@ namespace Cyverex.ServiceManager.Storage.Schema
                 // different faces can be chosen for a value, not all at the same time
                 if (generatedAttribute.Option.HasFlag(GeneratedOption.Encrypted))
                 {
-                    definition.Type |= PropertyType.EncryptedReal;
+                    definition.Type |= PropertyType.Encrypted;
                 }
                 else if (edmProperty != null)
                 {
                     definition.Generator = generators.GetInstance(edmProperty.Type.PrimitiveKind().ToString());
                 }
 
-                if (generatedAttribute.Option.HasFlag(GeneratedOption.Create))
+                if (generatedAttribute.Option.HasFlag(GeneratedOption.Insert))
                 {
-                    definition.Type |= PropertyType.GenerateOnCreate;
+                    definition.Type |= PropertyType.GeneratedAdd;
                 }
 
                 if (generatedAttribute.Option.HasFlag(GeneratedOption.Update))
                 {
-                    definition.Type |= PropertyType.GenerateOnUpdate;
+                    definition.Type |= PropertyType.GeneratedUpdate;
                 }
             }
 
             // Encryption attribute
             if (definition.ClrInfo.IsDefined(typeof(EncryptedAttribute), true))
             {
-                definition.Type |= PropertyType.EncryptedVirtual | PropertyType.Guid;
+                definition.Type |= PropertyType.Encrypted | PropertyType.Convertible;
                 definition.Converter = encryptionConverter;
             }
 
             // Confidential attribute
             if (definition.ClrInfo.IsDefined(typeof(ConfidentialAttribute), true))
             {
-                definition.Type |= PropertyType.Confidential;
+                definition.Type |= PropertyType.Protected;
             }
 
             // Computed attribute, this handles computed derived classes
@@ -969,7 +969,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                     FullColumn = (string)$"[{TableName}].[{jsonBlobColumn.Name}]",
                     DefaultAlias = TableName + "." + jsonBlobColumn.Name,
                     ColumnWithAlias = $"[{TableName}].[{jsonBlobColumn.Name}]".BuildWithAlias(TableName + "." + jsonBlobColumn.Name),
-                    Type = PropertyType.Constant | PropertyType.Blob
+                    Type = PropertyType.Column | PropertyType.JsonBlob
                 };
                 AddProperty(propDef);
             }
@@ -1040,7 +1040,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                             FullColumn = (string)$"[{TableName}].[{column.Name}]",
                             DefaultAlias = TableName + "." + column.Name,
                             ColumnWithAlias = $"[{TableName}].[{column.Name}]".BuildWithAlias(TableName + "." + column.Name),
-                            Type = PropertyType.Constant
+                            Type = PropertyType.Column
                         };
 
                         // A null EDM property means annotation-based compression is looked up with
@@ -1049,7 +1049,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
 
                         if (clrProp.PropertyType == typeof(string) && column.DataType == "uniqueidentifier")
                         {
-                            definition.Type |= PropertyType.Guid;
+                            definition.Type |= PropertyType.Convertible;
                             definition.Converter = keyConverter;
                         }
 

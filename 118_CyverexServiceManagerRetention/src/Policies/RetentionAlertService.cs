@@ -30,7 +30,7 @@ public sealed class RetentionAlertService : IRetentionAlertService
     }
     
     /// <summary>
-    /// Raises at most one alert, for the first rule that deletes items or removes references, and
+    /// Raises at most one alert, for the first rule that moves items to an archive, and
     /// only while no attached archive database exists. It never dismisses; that happens only
     /// through OnChangeArchiveDatabaseAsync. An empty sequence leaves any existing alert as it is.
     /// </summary>
@@ -38,7 +38,7 @@ public sealed class RetentionAlertService : IRetentionAlertService
     {
         if(!await IsConfiguredArchiveDatabases())
         {
-            var firstPathAlertRule = rules.FirstOrDefault(r => r.action == retentionAction.DeleteItems || r.action == retentionAction.RemoveReferences);
+            var firstPathAlertRule = rules.FirstOrDefault(r => r.action == retentionAction.moveToArchiveWhenAvailable || r.action == retentionAction.alwaysMoveToArchive);
 
             if (firstPathAlertRule != null)
             {
@@ -74,7 +74,7 @@ public sealed class RetentionAlertService : IRetentionAlertService
             var actions = alertActionsBuilder.BuildGraphReference(GraphPath.ArchiveDatabases, Messages.Retention_AlertButtonConfigureArchiveDatabase, false);
 
             await systemAlertsService.CreateOrUpdateAsync(Messages.Retention_AlertAdjustArchiveDatabaseSubject, actions,
-                severity.MajorError, true, AlertMeta, Messages.Retention_AlertAdjustArchiveDatabaseDescription);
+                severity.high, true, AlertMeta, Messages.Retention_AlertAdjustArchiveDatabaseDescription);
         }
     }
 
@@ -89,7 +89,7 @@ public sealed class RetentionAlertService : IRetentionAlertService
     /// </summary>
     private async Task<bool> IsConfiguredArchiveDatabases()
     {
-        var option = new QueryOption[] { new FilterOption($"DatabaseType eq '{archiveDatabaseType.Attached}' and attached eq true") };
+        var option = new QueryOption[] { new FilterOption($"DatabaseType eq '{archiveDatabaseType.archive}' and attached eq true") };
 
         var count = await requestService.CountAsync(GraphPath.ArchiveDatabases, option);
 

@@ -21,4 +21,20 @@ public static class SizeExtension
 
         return value.ToString(unit == 0 ? "0" : "0.##", CultureInfo.InvariantCulture) + " " + Units[unit];
     }
+
+    /// <summary>
+    /// Reads back a size written by FormatSize, for example "1.5 KB" gives 1536; text that is no
+    /// size gives 0.
+    /// </summary>
+    public static long ParseSize(this string text)
+    {
+        var parts = (text ?? string.Empty).Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+        {
+            return 0;
+        }
+
+        int unit = parts.Length > 1 ? Array.FindIndex(Units, u => string.Equals(u, parts[1], StringComparison.OrdinalIgnoreCase)) : 0;
+        return (long)(value * Math.Pow(1024, Math.Max(unit, 0)));
+    }
 }

@@ -119,6 +119,23 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
         }
 
         /// <summary>
+        /// Marks a job the service itself defines and keeps.
+        /// </summary>
+        [System()]
+        public bool systemEntity
+        {
+            get
+            {
+                return this.GetMember<bool>();
+            }
+
+            set
+            {
+                this.SetMember(value);
+            }
+        }
+
+        /// <summary>
         /// System properties are set by the service rather than by callers.
         /// </summary>
         [System()]
