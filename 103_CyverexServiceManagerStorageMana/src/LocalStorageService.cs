@@ -132,7 +132,7 @@ namespace Cyverex.ServiceManager.Storage.Management
             }
 
             var targetHost = await requestService
-                .TryGetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), executionFlow: ExecutionFlow.LocalOnly);
+                .TryGetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), flow: ExecutionFlow.LocalOnly);
 
             if (targetHost is null)
             {
@@ -148,7 +148,7 @@ namespace Cyverex.ServiceManager.Storage.Management
             // Location always mirrors the path, and the type is forced to local file whatever the
             // caller sent.
             storage.Set(nameof(managedStorage.location), path);
-            storage.Set(nameof(managedStorage.type), storageType.LocalFile);
+            storage.Set(nameof(managedStorage.type), storageType.local);
         }
 
         /// <inheritdoc/>
@@ -222,14 +222,14 @@ namespace Cyverex.ServiceManager.Storage.Management
             await requestService.UpdateAsync(
                 GraphPath.Build(GraphPath.Storages, storageId, "cyverex.graph.localFileStorage"),
                 updateStorage,
-                executionFlow: ExecutionFlow.LocalOnly);
+                flow: ExecutionFlow.LocalOnly);
         }
 
         /// <inheritdoc/>
         public async Task DeleteAsync(string storageId, bool removeRefs, bool deleteBackups)
         {
             var localStorage = await requestService.GetAsync<localFileStorage>(GraphPath.Build(GraphPath.Storages, storageId),
-                executionFlow: ExecutionFlow.LocalOnly);
+                flow: ExecutionFlow.LocalOnly);
 
             logger.Info($"Deleting local storage {localStorage}");
 
@@ -242,8 +242,8 @@ namespace Cyverex.ServiceManager.Storage.Management
             // Every backup job is loaded with its storages expanded, so a reference to this
             // storage can be found in any of them.
             var policies = await this.requestService.SearchAllAsync<domainControllersBackupJob>(GraphPath.Build(GraphPath.Jobs, "cyverex.graph.domainControllersBackupJob"),
-                    expandOptions: query,
-                    executionFlow: ExecutionFlow.LocalOnly);
+                    options: query,
+                    flow: ExecutionFlow.LocalOnly);
 
             foreach (var policy in policies)
             {
@@ -275,12 +275,12 @@ namespace Cyverex.ServiceManager.Storage.Management
             // track register/unregister calls
 
             var localStorage = await requestService.GetAsync<localFileStorage>(GraphPath.Build(GraphPath.Storages, storageId),
-                executionFlow: ExecutionFlow.LocalOnly);
+                flow: ExecutionFlow.LocalOnly);
 
             var hostId = localStorage.Get<string>(nameof(localFileStorage.hostId));
 
             var host = await requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId),
-                executionFlow: ExecutionFlow.LocalOnly);
+                flow: ExecutionFlow.LocalOnly);
 
             // discover backups from the metadata
             var registrationResult = await this.RegisterBackupsAsync(localStorage, host, storageInfo);
@@ -295,7 +295,7 @@ namespace Cyverex.ServiceManager.Storage.Management
 
             // discover registered, but not found backups using the provided metadata
             var existing = await requestService.SearchAllAsync<backupSet>(GraphPath.Build(GraphPath.Storages, storageId, "backupSets"),
-                executionFlow: ExecutionFlow.LocalOnly);
+                flow: ExecutionFlow.LocalOnly);
 
             // A catalogued backup counts as missing when its id is absent from the registration
             // results. With 5 catalogued and 3 reported, the other 2 are removed.
@@ -323,7 +323,7 @@ namespace Cyverex.ServiceManager.Storage.Management
         public async Task<storageLocation> AcquireAsync(string storageId, string inititatorId, string inititatorType, bool readOnly)
         {
             // LocalWithRefresh is used here, unlike the LocalOnly reads elsewhere in this class.
-            var localStorage = await requestService.TryGetAsync<localFileStorage>(GraphPath.Build(GraphPath.Storages, storageId), executionFlow: ExecutionFlow.LocalWithRefresh);
+            var localStorage = await requestService.TryGetAsync<localFileStorage>(GraphPath.Build(GraphPath.Storages, storageId), flow: ExecutionFlow.LocalWithRefresh);
             var storagePath = localStorage?.Get<string>(nameof(localFileStorage.path), null);
 
             // A missing storage and one with no path both give NotFound.
@@ -373,11 +373,11 @@ namespace Cyverex.ServiceManager.Storage.Management
         {
             // Only local file backups are recorded as soft deleted; other storage types are
             // ignored.
-            if (backup.storageType == storageType.LocalFile)
+            if (backup.storageType == storageType.local)
             {
                 var storage = await this.requestService.TryGetAsync<fileStorage>(
                     GraphPath.Build(GraphPath.Storages, backup.storageId),
-                    executionFlow: ExecutionFlow.LocalOnly);
+                    flow: ExecutionFlow.LocalOnly);
 
                 // The event is only reported when the storage still exists and a message channel
                 // is present in the context. The soft delete record is written either way.
@@ -404,7 +404,7 @@ namespace Cyverex.ServiceManager.Storage.Management
             // An explicit storage type is kept; the local file type is only a default.
             if (!backup.IsValueSet(nameof(backupSet.storageType)))
             {
-                backup.Set(nameof(backupSet.storageType), storageType.LocalFile);
+                backup.Set(nameof(backupSet.storageType), storageType.local);
             }
 
             return Task.CompletedTask;
@@ -473,7 +473,7 @@ namespace Cyverex.ServiceManager.Storage.Management
                 foreach (var item in storageInfo.backupSets)
                 {
                     // Registration runs one backup at a time, in list order.
-                    result.Add(await this.backupSetService.RegisterAsync(item, host, storage));
+                    result.Add(await this.backupSetService.RegisterAsync(item, host, storage, null));
                 }
             }
 
@@ -500,6 +500,15 @@ namespace Cyverex.ServiceManager.Storage.Management
             }
 
             return Guid.NewGuid().ToString();
+        }
+
+        private async Task<long> GetUsedSizeAsync(string storageId)
+        {
+            var backups = await requestService.SearchAllAsync<backupSet>(
+                GraphPath.Build(GraphPath.Storages, storageId, "backupSets"));
+
+            // Backups without a size count as 0.
+            return backups.Sum(b => b.size == null ? 0 : (long)b.size);
         }
     }
 }

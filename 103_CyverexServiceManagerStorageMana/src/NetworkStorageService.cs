@@ -83,7 +83,7 @@ public class NetworkStorageService : INetworkStorageService
         {
             name = account,
             password = password,
-            type = credentialType.storage
+            type = credentialType.networkStorage
         };
 
         var isAzure = IsAzureLocation(location);
@@ -169,7 +169,7 @@ public class NetworkStorageService : INetworkStorageService
             return _cloudDeploymentService.GetStorageClientAsync(storage, credentials);
         }
 
-        return Task.FromResult(_shareClientFactory.CreateInstance(storageClientType.SMB.ToString(), credentials?.name, credentials?.password));
+        return Task.FromResult(_shareClientFactory.CreateInstance(storageClientType.Smb.ToString(), credentials?.name, credentials?.password));
     }
     
     public async Task<IStorageClient> GetStorageClientAsync(string storageId, passwordCredential credentials)
@@ -221,7 +221,7 @@ public class NetworkStorageService : INetworkStorageService
         {
             // The validated credential may be a different, already persisted object, so it
             // replaces the one on the request.
-            storage.Set(nameof(networkStorage.credential), await ValidateCredentialAsync(credential), clone: false);
+            storage.Set(nameof(networkStorage.credential), await ValidateCredentialAsync(credential));
         }
 
         var client = await GetStorageClientAsync(storage.ToDerivedType<networkStorage>());
@@ -236,16 +236,16 @@ public class NetworkStorageService : INetworkStorageService
         // fallback and is null for URI locations.
         if (string.IsNullOrEmpty(storage.Get<string>(nameof(networkStorage.serverName))))
         {
-            storage.Set(nameof(networkStorage.serverName), locationHost, clone: false);
+            storage.Set(nameof(networkStorage.serverName), locationHost);
         }
 
-        storage.Set(nameof(networkStorage.location), locationPath, clone: false);
-        storage.Set(nameof(networkStorage.type), storageType.network, clone: false);
+        storage.Set(nameof(networkStorage.location), locationPath);
+        storage.Set(nameof(networkStorage.type), storageType.network);
 
         if (size != null)
         {
-            storage.Set(nameof(networkStorage.capacity), size.Capacity, clone: false);
-            storage.Set(nameof(networkStorage.freeSpace), size.FreeSpace, clone: false);
+            storage.Set(nameof(networkStorage.capacity), size.Capacity);
+            storage.Set(nameof(networkStorage.freeSpace), size.FreeSpace);
         }
     }
 
@@ -284,7 +284,7 @@ public class NetworkStorageService : INetworkStorageService
             // persisted is read silently and may be null, in which case this line throws.
             var client = await GetStorageClientAsync(persisted.Storage, credential);
             await ValidateMediaStorageAsync(client, location, false);
-            storage.Set(nameof(networkStorage.location), location, clone: false);
+            storage.Set(nameof(networkStorage.location), location);
         }
     }
 
@@ -318,7 +318,7 @@ public class NetworkStorageService : INetworkStorageService
             try
             {
                 var usedSize = await GetUsedSizeAsync(request.Path.LastKey);
-                entity.Set(nameof(storage.usedSpace), usedSize, clone: false);
+                entity.Set(nameof(storage.usedSpace), usedSize);
             }
             catch (Exception e)
             {
@@ -452,7 +452,7 @@ public class NetworkStorageService : INetworkStorageService
     {
         if (!backup.IsValueSet(nameof(backup.storageType)))
         {
-            backup.Set(nameof(backup.storageType), storageType.network, clone: false);
+            backup.Set(nameof(backup.storageType), storageType.network);
         }
 
         await UpdateStoredSizeAsync(backup?.storageId);
@@ -539,7 +539,7 @@ public class NetworkStorageService : INetworkStorageService
 
         if (credential.Get<credentialType>(nameof(passwordCredential.type)) == default(credentialType))
         {
-            credential.Set(nameof(passwordCredential.type), credentialType.storage, clone: false);
+            credential.Set(nameof(passwordCredential.type), credentialType.networkStorage);
         }
         
         if (credential.GetObjectType() == null)
@@ -551,11 +551,11 @@ public class NetworkStorageService : INetworkStorageService
         // storage, undefined or activeDirectory with the same password match, and storage-type
         // ones are preferred.
         var searchFilter = $"{nameof(credential.name)} eq '{UriHelper.EscapeValue(credential.name)}'";
-        searchFilter += $" and ({nameof(credential.type)} eq '{credentialType.storage}' or {nameof(credential.type)} eq 'undefined' or {nameof(credential.type)} eq 'activeDirectory')";
+        searchFilter += $" and ({nameof(credential.type)} eq '{credentialType.networkStorage}' or {nameof(credential.type)} eq 'undefined' or {nameof(credential.type)} eq 'activeDirectory')";
         var persisted = (await requestService.SearchAllAsync<passwordCredential>(
             GraphPath.Credentials, options: new[] { 
                 new FilterOption(searchFilter) })).Where(b => b.password == credential.password)
-            .OrderByDescending(b => b.type == credentialType.storage)
+            .OrderByDescending(b => b.type == credentialType.networkStorage)
             .FirstOrDefault();
 
         return persisted ?? credential;
@@ -767,7 +767,7 @@ public class NetworkStorageService : INetworkStorageService
     {
         return requestService.TryGetAsync<passwordCredential>(GraphPath.Build(
             GraphPath.Storages, storageId, "cyverex.graph.networkStorage",
-            nameof(networkStorage.credential)), flow: ExecutionFlow.ReadThroughCache, silent: true);
+            nameof(networkStorage.credential)), flow: ExecutionFlow.ReadThroughCache, suppressAnyError: true);
     }
 
     private async Task<PerisistedStorage> GetStorageAsync(string storageId, bool silent,
@@ -780,7 +780,7 @@ public class NetworkStorageService : INetworkStorageService
         {
             storage = await requestService.TryGetAsync<networkStorage>(
                 GraphPath.Build(GraphPath.Storages, storageId, "cyverex.graph.networkStorage"),
-                options: new[] {versionOption}, flow: flow, silent: true);
+                options: new[] {versionOption}, flow: flow, suppressAnyError: true);
         }
         else
         {

@@ -6,6 +6,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Storage;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
+using Cyverex.ServiceManager.Storage.Extensions;
 using log4net;
 using System;
 using System.Linq;
@@ -59,7 +60,7 @@ public partial class StorageMgmtInitTask : IInitializationTask
             {
                 var value = new databaseStorage
                 {
-                    name = Resources.Storage_DefaultStorageName,
+                    name = Resources.Messages.Storage_DefaultStorageName,
                     commandTimeout = dbsettings.CommandTimeout,
                     maintenanceLockTimeout = dbsettings.MaintenanceLockTimeout,
                     maintenanceCommandTimeout = dbsettings.MaintenanceCommandTimeout,
@@ -69,7 +70,7 @@ public partial class StorageMgmtInitTask : IInitializationTask
 
                 // LocalDB servers get the local storage type; every other server gets the SQL
                 // Server type.
-                if (connectionInfo.Server.IsLocalDB)
+                if (connectionInfo.ConnectionBuilder.IsLocalDb())
                 {
                     value.SetObjectType("cyverex.graph.localDatabaseStorage");
                 }
@@ -94,7 +95,7 @@ public partial class StorageMgmtInitTask : IInitializationTask
         {
             GraphPath.ServiceSettings,
             "094781F7-355B-4B95-8452-716CB95380B0"
-        }, executionFlow: ExecutionFlow.System);
+        }, flow: ExecutionFlow.System);
 
         // Stays null when the settings item does not exist.
         var settings = item?.ToDerivedType<storageSettings>();

@@ -58,7 +58,7 @@ public sealed class BackupReplicationAction : JobActionBase<backupReplicationAct
 
         // A null storage or any type other than filesystem ends the step with an error result
         // before anything is copied.
-        if (destinationStorages is not { type: storageType.filesystem })
+        if (destinationStorages is not { type: storageType.local })
            return CreateResult(context, null, new executionResult
            {
                message = "Destination storage was not found or has unsupported type",

@@ -45,7 +45,7 @@ public sealed class BackupSetManagementPolicy : Policy.Contracts.Policy
 		if (IsBackupRequest(request))
 		{
 			var backup = await requestService.TryGetAsync<backupSet>(request.Path.ToString(true),
-				fieldList: null, options: null, executionFlow: ExecutionFlow.InternalOnly);
+				attributes: null, options: null, flow: ExecutionFlow.InternalOnly);
 			request.SetPolicyData(Id, backup);
 		}
 	}
@@ -91,8 +91,8 @@ public sealed class BackupSetManagementPolicy : Policy.Contracts.Policy
 			// Silent lookup returns null for an unknown host, which is reported as a bad request
 			// rather than not found.
 			var host = await this.requestService.TryGetAsync<managedHost>(
-				GraphPath.Build(GraphPath.ManagedHosts, hostId), fieldList: null, options: null,
-				executionFlow: ExecutionFlow.Silent);
+				GraphPath.Build(GraphPath.ManagedHosts, hostId), attributes: null, options: null,
+				flow: ExecutionFlow.Silent);
 
 			if (host == null)
 				throw new BadRequestException();
@@ -102,8 +102,8 @@ public sealed class BackupSetManagementPolicy : Policy.Contracts.Policy
 			// GetAsync, unlike the host lookup, is not the Try variant, so a missing storage
 			// surfaces from the request service itself.
 			var storage = await this.requestService.GetAsync<fileStorage>(
-				GraphPath.Build(GraphPath.Storages, storageId), fieldList: null, options: null,
-				executionFlow: ExecutionFlow.Silent);
+				GraphPath.Build(GraphPath.Storages, storageId), attributes: null, options: null,
+				flow: ExecutionFlow.Silent);
 
 			var result = await this.backupSetService.RegisterAsync(metadata, host, storage, passphrase);
 
@@ -162,7 +162,7 @@ public sealed class BackupSetManagementPolicy : Policy.Contracts.Policy
 				version = 1
 			};
 
-			return await this.jobServices.CreateOrUpdateSystemJobAsync(job);
+			return await this.jobServices.CreateOrUpdateSystemJobAsync(job, UpdateBehaviour.VersionCheck, false, false);
 		}
 		catch (Exception ex)
 		{

@@ -55,6 +55,6 @@ internal sealed class LocalStoragePolicy : Policy.Contracts.Policy
 		// The host itself is read with Silent flow and the non-Try getter, so a dangling hostId
 		// fails in the request service.
 		return await this.requestService.GetAsync(GraphPath.Build(GraphPath.ManagedHosts, storage?.hostId),
-			fieldList: null, options: null, executionFlow: ExecutionFlow.Silent);
+			attributes: null, options: null, flow: ExecutionFlow.Silent);
 	}
 }
