@@ -159,30 +159,27 @@ namespace Cyverex.ServiceManager.Jobs
             EventLogId eventId;
             switch (execution)
             {
-                case executionResult.IDLE:
-                    eventId = EventLogId.ActionIdle;
+                case executionResult.skipped:
+                    eventId = EventLogId.ActionSkipped;
                     break;
-                case executionResult.COMPLETED:
-                    eventId = EventLogId.ActionCompleted;
+                case executionResult.success:
+                    eventId = EventLogId.ActionCompletedSuccessfully;
                     break;
-                case executionResult.WARNING:
-                    eventId = EventLogId.ActionWarning;
+                case executionResult.warning:
+                    eventId = EventLogId.ActionCompletedWithWarnings;
                     break;
-                case executionResult.CANCEL:
-                    eventId = EventLogId.ActionCancel;
+                case executionResult.cancelled:
+                    eventId = EventLogId.ActionCancelled;
                     break;
-                case executionResult.FAILURE:
-                    eventId = EventLogId.ActionFailure;
-                    break;
-                case executionResult.CONCURRENCY_CONFLICT:
-                    eventId = EventLogId.ActionDBConflict;
+                case executionResult.failure:
+                    eventId = EventLogId.ActionCompletedWithErrors;
                     break;
                 default:
                     return;
             }
             // Idle outcomes carry no duration; a step that never recorded a start time logs a null
             // duration instead of failing.
-            if (execution != executionResult.IDLE)
+            if (execution != executionResult.skipped)
                 messageParams.AddRange(MessageParams.Build(
                     "Duration", this.ActionRecord.startedDateTime != null 
                         ? (TimeSpan?)(DateTime.UtcNow - this.ActionRecord.startedDateTime.Value)
@@ -274,10 +271,10 @@ namespace Cyverex.ServiceManager.Jobs
         {
             try
             {
-                if (await actionMessages.IsLevelEnabledAsync(severity.DEBUG))
+                if (await actionMessages.IsLevelEnabledAsync(severity.debug))
                 {
                     var msg = Resources.Messages.Job_RetryingRequest.SafeFormat(attempt, delay, ex.Message);
-                    await actionMessages.ReportAsync(msg, severity.DEBUG);
+                    await actionMessages.ReportAsync(msg, severity.debug);
                 }
             }
             catch { }

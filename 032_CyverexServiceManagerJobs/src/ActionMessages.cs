@@ -50,19 +50,19 @@ namespace Cyverex.ServiceManager.Jobs
             this.verifyCategories = new[] { new objectCategory { name = "Verification", value = "true" } };
         }
         public Task<executionMessage?> ReportAsync(string messageTemplate, params object[] args) =>
-            ReportAsync(messageTemplate.SafeFormat(args), severity.INFO);
+            ReportAsync(messageTemplate.SafeFormat(args), severity.informational);
         public Task<executionMessage?> ReportAsync(GraphObject? target, string messageTemplate, params object[] args) =>
             ReportAsync(messageTemplate.SafeFormat(args), target: target);
 
         public Task<executionMessage?> ReportErrorAsync(string messageTemplate, params object[] args) =>
-            ReportAsync(messageTemplate.SafeFormat(args), severity.ERROR);
+            ReportAsync(messageTemplate.SafeFormat(args), severity.error);
         public Task<executionMessage?> ReportErrorAsync(GraphObject? target, string messageTemplate, params object[] args) =>
-            ReportAsync(messageTemplate.SafeFormat(args), severity.ERROR, target: target);
+            ReportAsync(messageTemplate.SafeFormat(args), severity.error, target: target);
 
         public Task<executionMessage?> ReportWarningAsync(string messageTemplate, params object[] args) =>
-            ReportAsync(messageTemplate.SafeFormat(args), severity.WARNING);
+            ReportAsync(messageTemplate.SafeFormat(args), severity.warning);
         public Task<executionMessage?> ReportWarningAsync(GraphObject? target, string messageTemplate, params object[] args) =>
-            ReportAsync(messageTemplate.SafeFormat(args), severity.WARNING, target: target);
+            ReportAsync(messageTemplate.SafeFormat(args), severity.warning, target: target);
 
         /// <summary>
         /// The categories argument is not passed on, and this path forces saving, so repeated text

@@ -48,12 +48,12 @@ namespace Cyverex.ServiceManager.Jobs
             catch (Exception e)
             {
                 var report = context.ExecutionReport;
-                if (report.ExecutionResult == executionResult.unknown)
+                if (report.ExecutionResult == executionResult.none)
                 {
                     // ExecuteAsync catches its own exceptions, so this branch handles failures
                     // raised elsewhere in RunAsync. It only fills in a result when none has been
                     // set yet.
-                    report.ExecutionResult = context.IsCancellationRequested ? executionResult.aborted : executionResult.failure;
+                    report.ExecutionResult = context.IsCancellationRequested ? executionResult.cancelled : executionResult.failure;
                 }
 
                 // An action result that already exists is kept, so the earlier errors are not
@@ -262,14 +262,14 @@ namespace Cyverex.ServiceManager.Jobs
                 if (report.ActionResult != null)
                 {
                     // A cancellation request overrides whatever result the action reported.
-                    report.ExecutionResult = context.IsCancellationRequested ? executionResult.aborted : report.ActionResult.executionResult;
-                    if (report.ExecutionResult == executionResult.unknown)
+                    report.ExecutionResult = context.IsCancellationRequested ? executionResult.cancelled : report.ActionResult.executionResult;
+                    if (report.ExecutionResult == executionResult.none)
                     {
                         // An unknown result is resolved from the errors: any error gives a
                         // warning, none gives success.
                         report.ExecutionResult = report.ActionResult.errors != null && report.ActionResult.errors.Any() ? executionResult.warning : executionResult.success;
                     }
-                    else if (report.ExecutionResult == executionResult.aborted && report.ActionResult.errors?.Any() == false)
+                    else if (report.ExecutionResult == executionResult.cancelled && report.ActionResult.errors?.Any() == false)
                     {
                         // An aborted result with an empty (not null) error list gets a
                         // cancellation error, so the report shows why it stopped.
@@ -294,7 +294,7 @@ namespace Cyverex.ServiceManager.Jobs
             catch (Exception e)
             {
                 executionResult result = context.IsCancellationRequested
-                    ? executionResult.aborted
+                    ? executionResult.cancelled
                     : executionResult.failure;
 
                 report.ExecutionResult = result;
@@ -419,7 +419,7 @@ namespace Cyverex.ServiceManager.Jobs
 
         private void CollectPerfCounters(ActionContext context)
         {
-            performanceCounterType[] types = new[] {performanceCounterType.actionCompletionRate, performanceCounterType.resourceProcessingRate};
+            performanceCounterType[] types = new[] {performanceCounterType.databaseRequestsByJob, performanceCounterType.remoteRequestsByJob};
             var counters = perfCounterService.GetContextCounters(types);
 
             // New counters are merged into the existing ones, so figures from earlier retries and
@@ -468,7 +468,7 @@ namespace Cyverex.ServiceManager.Jobs
                 DateTime actionStartedDateTime = await jobTraits.SetActionRunningAsync(context.JobContext.JobInstanceId, context.ActionId);
                 context.ActionRecord.startedDateTime = actionStartedDateTime;
                 context.ActionRecord.executionState = executionState.running;
-                await context.ReportExecutionAsync(executionResult.unknown);
+                await context.ReportExecutionAsync(executionResult.none);
                 context.ExecutionReport.Stage = ActionStage.Inited;
             }
 

@@ -120,14 +120,14 @@ namespace Cyverex.ServiceManager.Jobs
             if (lastExecutionReport != null)
             {
                 // Instantly stop the workflow if job has been cancelled
-                if (lastExecutionReport.ExecutionResult == executionResult.Cancelled)
+                if (lastExecutionReport.ExecutionResult == executionResult.cancelled)
                 {
                     this.logger.Error("Job has been cancelled. " + this.jobContext.JobInstanceId);
                     return null;
                 }
 
                 // Skip next actions if current action failed and it was a critical action
-                if (lastExecutionReport.ExecutionResult == executionResult.Error && lastExecutionReport.Critical && !this.jobContext.Verification)
+                if (lastExecutionReport.ExecutionResult == executionResult.failure && lastExecutionReport.Critical && !this.jobContext.Verification)
                 {
                     this.logger.Error("Critical action has failed. " + lastExecutionReport.ActionId + ".");
 
@@ -153,7 +153,7 @@ namespace Cyverex.ServiceManager.Jobs
 
 
             // Skip current action if previous critical actions failed
-            if (this.actionContexts.TakeWhile(a => a != action).Any(a => a.ExecutionReport.ExecutionResult == executionResult.Error && a.ActionConfig.critical)
+            if (this.actionContexts.TakeWhile(a => a != action).Any(a => a.ExecutionReport.ExecutionResult == executionResult.failure && a.ActionConfig.critical)
                 && !action.ActionConfig.continueOnError)
             {
                 await actionRunner.SkipActionAsync(action);

@@ -58,7 +58,7 @@ namespace Cyverex.ServiceManager.Jobs
                     jobContext.JobInstance,
                     null,
                     jobContext.TargetObject,
-                    EventLogId.JobReexecutionStarted,
+                    EventLogId.JobContiniousCycleStarted,
                     MessageParams.Build(
                         "Job", jobContext.Name,
                         "Job ID", jobContext.JobId,
@@ -78,16 +78,16 @@ namespace Cyverex.ServiceManager.Jobs
 
             // For a continuous job, the re-execution-finished event is written unless the result
             // is Error. Its duration is the instance's stored duration.
-            if (jobContext.IsContinuous && jobResult.ExecutionResult != Schema.Contracts.Models.Jobs.executionResult.Error)
+            if (jobContext.IsContinuous && jobResult.ExecutionResult != Schema.Contracts.Models.Jobs.executionResult.failure)
             {
                 // Statistics may be missing here, so a null stats text is passed through.
-                var stats = jobContext.JobInstance.GetJobInstanceStats(verbose: false)?.ToText();
+                var stats = jobContext.JobInstance.GetJobInstanceStats(numbersOnly: true)?.ToText();
                 await messageLogger.LogMessageAsync(
                     executionPath.Path,
                     jobContext.JobInstance,
                     null,
                     jobContext.TargetObject,
-                    EventLogId.JobReexecutionFinished,
+                    EventLogId.JobContiniousCycleCompleted,
                     MessageParams.Build(
                         "Job", jobContext.Name,
                         "Job ID", jobContext.JobId,
@@ -106,9 +106,9 @@ namespace Cyverex.ServiceManager.Jobs
                 // Duration is measured from instance creation, so it includes every re-execution.
                 // For example, created at 10:00 and stopped at 10:05 gives 5 minutes.
                 var duration = DateTime.UtcNow - jobContext.JobInstance.createdDateTime;
-                var stats = jobContext.JobInstance.GetJobInstanceStats(verbose: false).ToText();
+                var stats = jobContext.JobInstance.GetJobInstanceStats(numbersOnly: true).ToText();
                 // A fatal exception counts as a failure whatever the reported result was.
-                if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.Error
+                if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.failure
                     || fatalError != null)
                 {
                     await messageLogger.LogMessageAsync(
@@ -116,7 +116,7 @@ namespace Cyverex.ServiceManager.Jobs
                         jobContext.JobInstance,
                         null,
                         jobContext.TargetObject,
-                        EventLogId.JobFinishedWithFailure,
+                        EventLogId.JobCompletedWithErrors,
                         MessageParams.Build(
                             "Job", jobContext.Name,
                             "Job ID", jobContext.JobId,
@@ -126,14 +126,14 @@ namespace Cyverex.ServiceManager.Jobs
                         fatalError?.ToExecutionErrors() ?? jobContext.JobInstance?.GetJobInstanceErrors(),
                         jobContext.Name);
                 }
-                else if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.Warning)
+                else if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.warning)
                 {
                     await messageLogger.LogMessageAsync(
                         executionPath.Path,
                         jobContext.JobInstance,
                         null,
                         jobContext.TargetObject,
-                        EventLogId.JobFinishedCancelled,
+                        EventLogId.JobCompletedWithWarnings,
                         MessageParams.Build(
                             "Job", jobContext.Name,
                             "Job ID", jobContext.JobId,
@@ -150,7 +150,7 @@ namespace Cyverex.ServiceManager.Jobs
                         jobContext.JobInstance,
                         null,
                         jobContext.TargetObject,
-                        EventLogId.JobFinishedSuccessfully,
+                        EventLogId.JobCompletedSuccessfully,
                         MessageParams.Build(
                             "Job", jobContext.Name,
                             "Job ID", jobContext.JobId,

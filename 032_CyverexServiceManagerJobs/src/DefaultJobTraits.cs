@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.Jobs
         {
             // Only these four properties are loaded from the rule. The name, description and
             // object type are copied onto the new record, and the id becomes its source rule id.
-            var job = await traitsImpl.GetRuleAsync(jobId, "id", "description", "name", "objectType");
+            var job = await traitsImpl.GetRuleAsync(jobId, new[] { "id", "description", "name", "objectType" });
             // A null run params gives a null path, and the new record keeps whatever path and
             // depth ExecutionPath derives from it.
             var path = new ExecutionPath(runParams?.ExecutionPath);
@@ -137,8 +137,8 @@ namespace Cyverex.ServiceManager.Jobs
                 name = runParams?.InstanceName ?? job.GetName(),
                 description = job.Get<string>("description"),
                 sourceRuleObjectType = job.GetObjectType(),
-                executionState = executionState.started,
-                executionResult = executionResult.unknown,
+                executionState = executionState.running,
+                executionResult = executionResult.none,
                 executionPath = path.Path,
                 executionDepth = path.Depth,
                 startedDateTime = DateTime.UtcNow,
@@ -151,7 +151,7 @@ namespace Cyverex.ServiceManager.Jobs
 
             // In verify mode the name is wrapped in the Job_Verify format string, so that format
             // needs a {0} placeholder.
-            if (mode == ruleRunMode.verify)
+            if (mode == ruleRunMode.verification)
                 jobInstance.name = string.Format(Resources.Messages.Job_Verify, jobInstance.name);
 
             // The returned record is the one that gets logged and returned, because the store may

@@ -53,7 +53,7 @@ namespace Cyverex.ServiceManager.Jobs
             // The workflow receives this context while the constructor is still running. Fields
             // assigned after this line are not yet set if the factory reads them.
             this.Workflow = workflowFactory.CreateInstance(this, records);
-            this.IsContinuous = JobInstance.runMode == ruleRunMode.Continuous;
+            this.IsContinuous = JobInstance.runMode == ruleRunMode.continuous;
             this.Verification = jobRunParams?.Verification ?? false;
             // The last dot-separated segment of the job type, pascalized, becomes the public
             // variable name for the rule. If JobType is null, the key passed to Set is null.
@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.Jobs
         /// A collection of completed actions <see cref="IActionDescriptor"/>
         /// </summary>
         public IEnumerable<IJobActionContext> CompletedActions => this.Actions
-            .Where(a => a.ExecutionResult != executionResult.Pending).ToArray();
+            .Where(a => a.ExecutionResult != executionResult.none).ToArray();
 
         /// <summary>
         /// A collection of the workflow's action contexts
@@ -199,21 +199,21 @@ namespace Cyverex.ServiceManager.Jobs
             {
                 // Precedence is Aborted, then Failed, then Warning, then Success. With no reports
                 // and no cancellation, the result is Success.
-                var result = executionResult.Success;
+                var result = executionResult.success;
                 // A cancellation request makes the job Aborted even if no action reported an
                 // abort.
-                if (this.executionReports.Any(item => item.ExecutionResult == executionResult.Aborted)
+                if (this.executionReports.Any(item => item.ExecutionResult == executionResult.cancelled)
                     || cancellationToken.IsCancellationRequested())
                 {
-                    result = executionResult.Aborted;
+                    result = executionResult.cancelled;
                 }
-                else if (this.executionReports.Any(item => item.ExecutionResult == executionResult.Failed))
+                else if (this.executionReports.Any(item => item.ExecutionResult == executionResult.failure))
                 {
-                    result = executionResult.Failed;
+                    result = executionResult.failure;
                 }
-                else if (this.executionReports.Any(item => item.ExecutionResult == executionResult.Warning))
+                else if (this.executionReports.Any(item => item.ExecutionResult == executionResult.warning))
                 {
-                    result = executionResult.Warning;
+                    result = executionResult.warning;
                 }
                 return result;
             }
@@ -224,7 +224,7 @@ namespace Cyverex.ServiceManager.Jobs
         /// flag.
         /// </summary>
         public bool IsAnyCriticalFailed => this.executionReports
-            .Any(item => item.ExecutionResult == executionResult.Failed && item.Critical);
+            .Any(item => item.ExecutionResult == executionResult.failure && item.Critical);
 
         /// <summary>
         /// Action results that are produced by the execution
@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Jobs
         /// or Warning. An aborted or failed run is never reused.
         /// </summary>
         public bool IsReusable => this.IsContinuous && this.IdleRun && 
-            (this.ExecutionResult == executionResult.Success || this.ExecutionResult == executionResult.Warning);
+            (this.ExecutionResult == executionResult.success || this.ExecutionResult == executionResult.warning);
 
         internal void ReportActionResult(ExecutionReport actionResult)
         {

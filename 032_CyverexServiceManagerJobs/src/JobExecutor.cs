@@ -297,7 +297,7 @@ namespace Cyverex.ServiceManager.Jobs
                 {
                     runMode = ruleRunMode.verification;
                 }
-                else if (runMode == ruleRunMode.schedule && !isRestart)
+                else if (runMode == ruleRunMode.scheduled && !isRestart)
                 {
                     runMode = ruleRunMode.manual;
                 }
@@ -324,7 +324,7 @@ namespace Cyverex.ServiceManager.Jobs
             var masterRuleId = jobItem.Get<string>("masterJobId");
             // try to reuse previous instance data or create a new one
             if (runMode == ruleRunMode.continuous
-                || runMode == ruleRunMode.schedule 
+                || runMode == ruleRunMode.scheduled 
                 || !masterRuleId.IsEmpty())
             {
                 // don't create an idle run history record
@@ -454,7 +454,7 @@ namespace Cyverex.ServiceManager.Jobs
             ruleRunMode runMode)
         {
             // require schedule extension for scheduled runs
-            if (runMode == ruleRunMode.schedule)
+            if (runMode == ruleRunMode.scheduled)
             {
                 var jobType = jobItem?.GetObjectType();
 
@@ -589,7 +589,7 @@ namespace Cyverex.ServiceManager.Jobs
             // stored result alone.
             if(result == null && executionCount == 0)
             {
-                result = executionResult.undefined;
+                result = executionResult.none;
             }
 
             await jobManager.Traits.UpdateJobAsync(
@@ -597,7 +597,7 @@ namespace Cyverex.ServiceManager.Jobs
                 jobContext.JobInstanceId,
                 startedTime,
                 stoppedTime,
-                executionState.executing,
+                executionState.running,
                 result);
         }
 
@@ -614,7 +614,7 @@ namespace Cyverex.ServiceManager.Jobs
                     null,
                     null,
                     lastCompletionTime ?? DateTime.UtcNow,
-                    executionState.completed,
+                    executionState.idle,
                     result);
             }
             catch (Exception ex)
@@ -647,7 +647,7 @@ namespace Cyverex.ServiceManager.Jobs
                     var instanceRec = await jobManager.Traits.GetLastRunAsync(jobId, false);
 
                     if (instanceRec != null
-                        && instanceRec.executionState == executionState.executing
+                        && instanceRec.executionState == executionState.running
                         && context.JobInstanceId.IsIdEqual(instanceRec.id))
                     {
                         // Disabled jobs cancel without an error attached and end with the canceled
@@ -670,8 +670,8 @@ namespace Cyverex.ServiceManager.Jobs
                     null,
                     null,
                     DateTime.UtcNow, 
-                    executionState.completed,
-                    disabled ? executionResult.canceled: executionResult.failure);
+                    executionState.idle,
+                    disabled ? executionResult.cancelled: executionResult.failure);
             }
             catch (Exception ex)
             {
@@ -730,7 +730,7 @@ namespace Cyverex.ServiceManager.Jobs
             rule currentRule)
         {
             // Cancelled runs, a missing rule, non-continuous or disabled rules never retry.
-            if ((jobContext.ExecutionResult == executionResult.canceled) || (currentRule == null))
+            if ((jobContext.ExecutionResult == executionResult.cancelled) || (currentRule == null))
             {
                 return RetryReason.None;
             }
@@ -867,10 +867,10 @@ namespace Cyverex.ServiceManager.Jobs
             {
                 // A schedule entry in this native job's run history means the scheduler started
                 // it.
-                bool skippingExecution = runHistory.Any(a => a.RunMode == ruleRunMode.schedule);
+                bool skippingExecution = runHistory.Any(a => a.RunMode == ruleRunMode.scheduled);
                 if (skippingExecution)
                 {
-                    return ruleRunMode.schedule;
+                    return ruleRunMode.scheduled;
                 }
             }
 
@@ -894,7 +894,7 @@ namespace Cyverex.ServiceManager.Jobs
             actionResult[] results = jobContext.ActionResults;
 
             // fix execution result if requeued by timeout
-            if(actualResult == executionResult.canceled)
+            if(actualResult == executionResult.cancelled)
             {
                 // A cancel caused by host shutdown is stored as success, so the interrupted run is
                 // not reported as a failure.

@@ -110,7 +110,7 @@ namespace Cyverex.ServiceManager.Jobs
                         // reset to idle with a cancelled result.
                         if (!this.jobMonitoring.IsRecurringJobRunning(job.id))
                         {
-                            await jm.Traits.UpdateJobAsync(job.id, executionResult: executionResult.cancelled, executionState: executionState.idle);
+                            await jm.Traits.UpdateJobAsync(job.id, null, null, null, executionState.idle, executionResult.cancelled);
                         }
                     }
                     catch (Exception ex)
@@ -124,12 +124,12 @@ namespace Cyverex.ServiceManager.Jobs
                 {
                     try
                     {
-                        // Only instances whose native job is gone are cancelled; force is used
-                        // because no running native job remains to acknowledge a normal
+                        // Only instances whose native job is gone are cancelled; the job is updated too
+                        // because no running native job remains to update it after a normal
                         // cancellation.
                         if (!this.jobMonitoring.IsNativeJobRunning(instance.NativeId))
                         {
-                            await jm.Traits.CancelInstanceAsync(instance.InstanceId, force: true);
+                            await jm.Traits.CancelInstanceAsync(instance.InstanceId, updateJob: true);
                         }
                     }
                     catch (Exception ex)

@@ -1,6 +1,7 @@
 namespace Cyverex.ServiceManager.Jobs
 {
     using System.Linq.Expressions;
+    using Cyverex.ServiceManager.Common.Contracts;
     using Cyverex.ServiceManager.Common.Contracts.Exceptions;
     using Cyverex.ServiceManager.Jobs.Contracts;
     using Cyverex.ServiceManager.Jobs.Contracts.Exceptions;
@@ -77,13 +78,13 @@ namespace Cyverex.ServiceManager.Jobs
             // be relied on here.
             var jobItem = await this.Traits.GetRuleAsync(
                 jobId,
-                fields: new[]
+                props: new[]
                 {
-                    nameof(rule.disabled).ToCamelCase(),
-                    nameof(rule.name).ToCamelCase(),
-                    nameof(rule.concurrentRunsAllowed).ToCamelCase(),
-                    nameof(rule.priority).ToCamelCase(),
-                    nameof(rule.schedule).ToCamelCase()
+                    nameof(rule.disabled).Camelize(),
+                    nameof(rule.name).Camelize(),
+                    nameof(rule.concurrentRunsAllowed).Camelize(),
+                    nameof(rule.priority).Camelize(),
+                    nameof(scheduledRule.schedule).Camelize()
                 });
 
             if (jobItem.disabled)
@@ -106,7 +107,7 @@ namespace Cyverex.ServiceManager.Jobs
                 // Set runMode if it's not defined and used restart args
                 if (jobRunParams.RunMode is null && restart is not null)
                 {
-                    jobRunParams.RunMode = ruleRunMode.Restart;
+                    jobRunParams.RunMode = ruleRunMode.manual;
                 }
 
                 // The run parameters are stored separately and only their key is passed to the
@@ -148,7 +149,7 @@ namespace Cyverex.ServiceManager.Jobs
             this.CheckOperatingMode();
 
             // Update native job
-            var jobItem = await this.Traits.GetRuleAsync(jobId, new[] { nameof(rule.schedule).ToCamelCase(), nameof(rule.disabled).ToCamelCase() });
+            var jobItem = await this.Traits.GetRuleAsync(jobId, new[] { nameof(scheduledRule.schedule).Camelize(), nameof(rule.disabled).Camelize() });
 
             // A null schedule is passed for disabled jobs, so the recurring job is not scheduled
             // before it is removed below.
@@ -217,7 +218,7 @@ namespace Cyverex.ServiceManager.Jobs
             {
                 // The last run is fetched before native jobs are stopped, so its state reflects
                 // the moment before cancellation.
-                var instance = await this.Traits.GetLastRunAsync(jobId, active: false);
+                var instance = await this.Traits.GetLastRunAsync(jobId, includeActions: false);
 
                 // Always cancel the job as the last job instance may not yet be marked as terminating.
                 var nativeJobIds = this.GetNativeJobIds(jobId);
@@ -237,7 +238,7 @@ namespace Cyverex.ServiceManager.Jobs
                     this.logger.Warn($"Forcing job instance cancellation update: {instance}");
                     await this.Traits.CancelInstanceAsync(
                         instance.GetId(),
-                        force: true);
+                        updateJob: true);
                 }
             }
             catch (Exception ex)

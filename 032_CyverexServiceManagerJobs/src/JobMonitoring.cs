@@ -319,7 +319,7 @@ namespace Cyverex.ServiceManager.Jobs
 
                 if (dto.Reason.Is("Triggered using recurring job manager"))
                 {
-                    return ruleRunMode.workflow;
+                    return ruleRunMode.manual;
                 }
                 else if (dto.Reason.Is("Triggered by recurring job scheduler"))
                 {

@@ -281,9 +281,9 @@ namespace Cyverex.ServiceManager.Jobs
         {
             if (job.IsValueSet("executionState"))
             {
-                var state = job.Get("executionState", executionState.enabled);
+                var state = job.Get("executionState", executionState.idle);
 
-                if (state != executionState.enabled)
+                if (state != executionState.idle)
                 {
                     job.SetCategory(new objectCategory { name = "Stop", value = "Disabled" });
                 }

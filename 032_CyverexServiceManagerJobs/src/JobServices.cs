@@ -82,7 +82,7 @@ public class JobServices : IJobServices
             // on every call (Always). In any other case, including Never, the stored instance is
             // returned untouched.
             if (instance != null &&
-                (update == UpdateBehaviour.Version && instance.version < template.version ||
+                (update == UpdateBehaviour.VersionCheck && instance.version < template.version ||
                  update == UpdateBehaviour.Always))
             {
                 _logger.Info("Updating job: " + template.GetName());
@@ -115,7 +115,7 @@ public class JobServices : IJobServices
         // Single quotes are doubled so the template id stays inside the quoted filter literal. A
         // null id yields an empty literal.
         var queryOption = $"templateId eq '{templateId?.Replace("'", "''")}'";
-        return _requestService.SearchFirstAsync<T>(GraphPath.Jobs, filter: new[] {new FilterOption(queryOption)});
+        return _requestService.SearchFirstAsync<T>(GraphPath.Jobs, options: new[] {new FilterOption(queryOption)});
     }
 
     public async Task<jobRecord> StartSystemJobAsync(string jobId, string taskName, bool forceSystemMode,
@@ -192,7 +192,7 @@ public class JobServices : IJobServices
                     return result;
                 }
 
-                if (record?.executionState == executionState.Completed)
+                if (record?.executionState == executionState.idle)
                 {
                     result.executionResult = record.executionResult;
                     result.errors = record.errors;
@@ -206,13 +206,13 @@ public class JobServices : IJobServices
         catch (OperationCanceledException e)
         {
             _logger.Error($"Job {record} is cancelled", e);
-            result.executionResult = executionResult.Cancelled;
+            result.executionResult = executionResult.cancelled;
             result.errors = e.ToExecutionErrors();
         }
         catch (Exception e)
         {
             _logger.Error($"Job {record} execution failed.", e);
-            result.executionResult = executionResult.Failed;
+            result.executionResult = executionResult.failure;
             result.errors = e.ToExecutionErrors();
         }
 
@@ -300,7 +300,7 @@ public class JobServices : IJobServices
         if (token.IsCancellationRequested)
         {
             await CancelJobAsync(record);
-            result.executionResult = executionResult.Cancelled;
+            result.executionResult = executionResult.cancelled;
             return true;
         }
 
@@ -327,7 +327,7 @@ public class JobServices : IJobServices
                 await Task.Delay(jobPingDelay);
                 var result = await _requestService.TryGetAsync<jobRecord>(jobRecord.GetObjectPath());
 
-                if (result is not {executionState: executionState.Running})
+                if (result is not {executionState: executionState.running})
                 {
                     return;
                 }

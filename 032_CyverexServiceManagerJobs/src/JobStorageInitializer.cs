@@ -2,10 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;
 using log4net;
+using ActionHistory = Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.actionRecord;
+using EntityRecord = Cyverex.ServiceManager.Schema.Contracts.Models.entity;
+using Job = Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.job;
+using JobHistory = Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.jobRecord;
+using JobRecord = Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.jobRecord;
+using Message = Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.executionMessage;
+using Settings = Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.jobSettings;
 
 namespace Cyverex.ServiceManager.Jobs
 {
@@ -28,7 +36,7 @@ namespace Cyverex.ServiceManager.Jobs
             // an upgrade is running. A fresh install therefore gets only the tables below.
             if (modeler.IsUpgradeInProgress) await UpgradeAsync(modeler);
 
-            modeler.AddTable("Jobs", TableTemplate.StateEntity)
+            modeler.AddTable("Jobs", TableTemplate.DirectoryObject)
                 .AddText("schedule", int.MaxValue)
                 .AddText("actions", int.MaxValue)
                 .AddBool("configured", false, true)
@@ -43,9 +51,9 @@ namespace Cyverex.ServiceManager.Jobs
                 .AddGuid("lastInstanceId", true, null)
                 .AddBinary("executionStats", int.MaxValue)
                 .AddGuid("masterJobId", true, null)
-                .AddUniqueIndex(nameof(JobRecord.name).ToCamelCase());
+                .AddUniqueIndex(nameof(JobRecord.name).Camelize());
 
-            modeler.AddTable("JobHistory", TableTemplate.Entity)
+            modeler.AddTable("JobHistory", TableTemplate.DirectoryObject)
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
                 .AddInt("executionState", false, 0)
@@ -58,19 +66,19 @@ namespace Cyverex.ServiceManager.Jobs
                 .AddText("sourceRuleObjectType", 450)
                 .AddText("executionPath", 450)
                 .AddInt("executionDepth", false, 0)
-                .AddGuid(nameof(JobRecord.sourceRuleId).ToCamelCase(), false, null)
+                .AddGuid(nameof(JobRecord.sourceRuleId).Camelize(), false, null)
                 .AddText("parameters", int.MaxValue)
-                .AddComputed(nameof(JobRecord.parentId).ToCamelCase(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).ToCamelCase()}])>(0) then substring([{nameof(JobRecord.executionPath).ToCamelCase()}],(len([{nameof(JobRecord.executionPath).ToCamelCase()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).ToCamelCase()}])))+(2),len([{nameof(JobRecord.executionPath).ToCamelCase()}])) else [{nameof(JobRecord.executionPath).ToCamelCase()}] end as UNIQUEIDENTIFIER)")
-                .AddComputed(nameof(JobRecord.fullExecutionPath).ToCamelCase(), @$"(CONVERT([nvarchar](450),case when [{nameof(JobRecord.executionPath).ToCamelCase()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) else ([{nameof(JobRecord.executionPath).ToCamelCase()}]+'/')+CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) end))")
-                .AddIndex(nameof(JobRecord.executionPath).ToCamelCase())
-                .AddIndex(nameof(JobRecord.executionDepth).ToCamelCase())
-                .AddIndex(nameof(JobRecord.parentId).ToCamelCase())
-                .AddIndex(nameof(JobRecord.fullExecutionPath).ToCamelCase());
+                .AddComputed(nameof(JobRecord.parentId).Camelize(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).Camelize()}])>(0) then substring([{nameof(JobRecord.executionPath).Camelize()}],(len([{nameof(JobRecord.executionPath).Camelize()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).Camelize()}])))+(2),len([{nameof(JobRecord.executionPath).Camelize()}])) else [{nameof(JobRecord.executionPath).Camelize()}] end as UNIQUEIDENTIFIER)")
+                .AddComputed(nameof(JobRecord.fullExecutionPath).Camelize(), @$"(CONVERT([nvarchar](450),case when [{nameof(JobRecord.executionPath).Camelize()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) else ([{nameof(JobRecord.executionPath).Camelize()}]+'/')+CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) end))")
+                .AddIndex(nameof(JobRecord.executionPath).Camelize())
+                .AddIndex(nameof(JobRecord.executionDepth).Camelize())
+                .AddIndex(nameof(JobRecord.parentId).Camelize())
+                .AddIndex(nameof(JobRecord.fullExecutionPath).Camelize());
 
-            modeler.AddIndex("JobHistory", $"IX_{nameof(JobHistory)}_ruleId", false, nameof(JobRecord.sourceRuleId).ToCamelCase())
-                .Include(nameof(JobRecord.categories).ToCamelCase(), nameof(JobRecord.createdDateTime).ToCamelCase(), nameof(JobRecord.description).ToCamelCase(), nameof(JobRecord.disabled).ToCamelCase(), nameof(JobRecord.executionCount).ToCamelCase(), nameof(JobRecord.executionResult).ToCamelCase(), nameof(JobRecord.executionState).ToCamelCase(), nameof(JobRecord.id).ToCamelCase(), nameof(JobRecord.idleRun).ToCamelCase(), nameof(JobRecord.lastModifiedDateTime).ToCamelCase(), nameof(JobRecord.name).ToCamelCase(), nameof(JobRecord.originalId).ToCamelCase(), nameof(JobRecord.runMode).ToCamelCase(), nameof(JobRecord.startedDateTime).ToCamelCase(), nameof(JobRecord.stoppedDateTime).ToCamelCase(), nameof(EntityRecord.builtIn).ToCamelCase(), nameof(JobRecord.executionPath).ToCamelCase(), nameof(JobRecord.executionDepth).ToCamelCase());
+            modeler.AddIndex("JobHistory", $"IX_{nameof(JobHistory)}_ruleId", false, nameof(JobRecord.sourceRuleId).Camelize())
+                .Include(nameof(JobRecord.categories).Camelize(), nameof(JobRecord.createdDateTime).Camelize(), nameof(JobRecord.description).Camelize(), nameof(JobRecord.disabled).Camelize(), nameof(JobRecord.executionCount).Camelize(), nameof(JobRecord.executionResult).Camelize(), nameof(JobRecord.executionState).Camelize(), nameof(JobRecord.id).Camelize(), nameof(JobRecord.idleRun).Camelize(), nameof(JobRecord.lastModifiedDateTime).Camelize(), nameof(JobRecord.name).Camelize(), nameof(JobRecord.originalId).Camelize(), nameof(JobRecord.runMode).Camelize(), nameof(JobRecord.startedDateTime).Camelize(), nameof(JobRecord.stoppedDateTime).Camelize(), nameof(EntityRecord.builtIn).Camelize(), nameof(JobRecord.executionPath).Camelize(), nameof(JobRecord.executionDepth).Camelize());
 
-            modeler.AddTable("ActionHistory", TableTemplate.Entity)
+            modeler.AddTable("ActionHistory", TableTemplate.DirectoryObject)
                 .AddDate("startedDateTime")
                 .AddDate("stoppedDateTime")
                 .AddInt("executionState", false, 0)
@@ -79,22 +87,22 @@ namespace Cyverex.ServiceManager.Jobs
                 .AddText("executionPath", 450)
                 .AddInt("executionDepth", false, 0)
                 .AddInt("executionCount")
-                .AddComputed(nameof(JobRecord.parentId).ToCamelCase(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).ToCamelCase()}])>(0) then substring([{nameof(JobRecord.executionPath).ToCamelCase()}],(len([{nameof(JobRecord.executionPath).ToCamelCase()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).ToCamelCase()}])))+(2),len([{nameof(JobRecord.executionPath).ToCamelCase()}])) else [{nameof(JobRecord.executionPath).ToCamelCase()}] end as UNIQUEIDENTIFIER)")
-                .AddComputed(nameof(JobRecord.fullExecutionPath).ToCamelCase(), @$"(CONVERT([nvarchar](450),case when [{nameof(JobRecord.executionPath).ToCamelCase()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) else ([{nameof(JobRecord.executionPath).ToCamelCase()}]+'/')+CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) end))")
+                .AddComputed(nameof(JobRecord.parentId).Camelize(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).Camelize()}])>(0) then substring([{nameof(JobRecord.executionPath).Camelize()}],(len([{nameof(JobRecord.executionPath).Camelize()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).Camelize()}])))+(2),len([{nameof(JobRecord.executionPath).Camelize()}])) else [{nameof(JobRecord.executionPath).Camelize()}] end as UNIQUEIDENTIFIER)")
+                .AddComputed(nameof(JobRecord.fullExecutionPath).Camelize(), @$"(CONVERT([nvarchar](450),case when [{nameof(JobRecord.executionPath).Camelize()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) else ([{nameof(JobRecord.executionPath).Camelize()}]+'/')+CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) end))")
                 .AddBool("idleRun", true, null)
                 .AddInt("runMode", false, 0)
-                .AddGuid(nameof(JobRecord.sourceRuleId).ToCamelCase())
+                .AddGuid(nameof(JobRecord.sourceRuleId).Camelize())
                 .AddBinary("preservedPerformanceCounters", int.MaxValue)
-                .AddIndex(nameof(JobRecord.executionPath).ToCamelCase())
-                .AddIndex(nameof(JobRecord.executionDepth).ToCamelCase())
-                .AddIndex(nameof(JobRecord.parentId).ToCamelCase())
-                .AddIndex(nameof(JobRecord.fullExecutionPath).ToCamelCase())
+                .AddIndex(nameof(JobRecord.executionPath).Camelize())
+                .AddIndex(nameof(JobRecord.executionDepth).Camelize())
+                .AddIndex(nameof(JobRecord.parentId).Camelize())
+                .AddIndex(nameof(JobRecord.fullExecutionPath).Camelize())
                 .AddInt("executionOrder", false, 0);
 
-            modeler.AddIndex("ActionHistory", false, nameof(JobRecord.sourceRuleId).ToCamelCase())
-                .Include(nameof(JobRecord.id).ToCamelCase());
+            modeler.AddIndex("ActionHistory", false, nameof(JobRecord.sourceRuleId).Camelize())
+                .Include(nameof(JobRecord.id).Camelize());
 
-            modeler.AddTable("Messages", TableTemplate.Journal)
+            modeler.AddTable("Messages", TableTemplate.Base)
                 .AddDate("createdDateTime", false)
                 .AddDate("lastModifiedDateTime")
                 .AddText("categories", int.MaxValue)
@@ -108,18 +116,18 @@ namespace Cyverex.ServiceManager.Jobs
                 .AddInt("executionDepth")
                 .AddText("parameters", int.MaxValue)
                 .AddText("resourceId", 450)
-                .AddGuid(nameof(Message.targetId).ToCamelCase())
-                .AddGuid(nameof(Message.parentId).ToCamelCase())
+                .AddGuid(nameof(Message.targetId).Camelize())
+                .AddGuid(nameof(Message.parentId).Camelize())
                 .AddColumnStore()
-                .AddIndex(nameof(Message.executionPath).ToCamelCase())
-                .AddIndex(nameof(Message.executionDepth).ToCamelCase())
-                .AddIndex(nameof(Message.severity).ToCamelCase())
-                .AddIndex(nameof(Message.targetId).ToCamelCase())
-                .AddIndex(nameof(Message.parentId).ToCamelCase());
+                .AddIndex(nameof(Message.executionPath).Camelize())
+                .AddIndex(nameof(Message.executionDepth).Camelize())
+                .AddIndex(nameof(Message.severity).Camelize())
+                .AddIndex(nameof(Message.targetId).Camelize())
+                .AddIndex(nameof(Message.parentId).Camelize());
 
-            modeler.AddTable("JobSettings", TableTemplate.NamedTenantInstanceEntity)
-                .AddGuid(nameof(Job.jobId).ToCamelCase())
-                .AddUniqueIndex(nameof(Settings.name).ToCamelCase(), nameof(Job.jobId).ToCamelCase());
+            modeler.AddTable("JobSettings", TableTemplate.DirectoryObject)
+                .AddGuid(nameof(Settings.jobId).Camelize())
+                .AddUniqueIndex(nameof(Settings.name).Camelize(), nameof(Settings.jobId).Camelize());
         }
 
         #endregion
@@ -215,7 +223,7 @@ namespace Cyverex.ServiceManager.Jobs
             if (upgrade.Conditions.CanQueryColumn("JobHistory", "parentId"))
             {
                 upgrade.AddIndex("JobHistory", false, "parentId")
-                    .Include(nameof(JobRecord.actionResults).ToCamelCase(), nameof(JobRecord.categories).ToCamelCase(), nameof(JobRecord.createdDateTime).ToCamelCase(), nameof(JobRecord.description).ToCamelCase(), nameof(JobRecord.disabled).ToCamelCase(), nameof(JobRecord.executionCount).ToCamelCase(), nameof(JobRecord.executionResult).ToCamelCase(), nameof(JobRecord.executionState).ToCamelCase(), nameof(JobRecord.id).ToCamelCase(), nameof(JobRecord.idleRun).ToCamelCase(), nameof(JobRecord.lastModifiedDateTime).ToCamelCase(), nameof(JobRecord.name).ToCamelCase(), nameof(JobRecord.originalId).ToCamelCase(), nameof(JobRecord.runMode).ToCamelCase(), nameof(JobRecord.startedDateTime).ToCamelCase(), nameof(JobRecord.stoppedDateTime).ToCamelCase(), nameof(EntityRecord.builtIn).ToCamelCase());
+                    .Include(nameof(JobRecord.actionResults).Camelize(), nameof(JobRecord.categories).Camelize(), nameof(JobRecord.createdDateTime).Camelize(), nameof(JobRecord.description).Camelize(), nameof(JobRecord.disabled).Camelize(), nameof(JobRecord.executionCount).Camelize(), nameof(JobRecord.executionResult).Camelize(), nameof(JobRecord.executionState).Camelize(), nameof(JobRecord.id).Camelize(), nameof(JobRecord.idleRun).Camelize(), nameof(JobRecord.lastModifiedDateTime).Camelize(), nameof(JobRecord.name).Camelize(), nameof(JobRecord.originalId).Camelize(), nameof(JobRecord.runMode).Camelize(), nameof(JobRecord.startedDateTime).Camelize(), nameof(JobRecord.stoppedDateTime).Camelize(), nameof(EntityRecord.builtIn).Camelize());
             }
 
             var typeMap2 = new Dictionary<int, string>()
@@ -275,7 +283,7 @@ namespace Cyverex.ServiceManager.Jobs
                 .AddText("categories", int.MaxValue)
                 .AddBool("idleRun", true, null)
                 .AddInt("runMode", false, 0)
-                .AddGuid(nameof(JobRecord.sourceRuleId).ToCamelCase())
+                .AddGuid(nameof(JobRecord.sourceRuleId).Camelize())
                 .AddText("executionPath", 450)
                 .AddInt("executionDepth", false, 0)
                 .RawUpdateCommand($"[executionPath] = convert(nvarchar(450), parentId)",
@@ -286,8 +294,8 @@ namespace Cyverex.ServiceManager.Jobs
                 .RemoveColumn("masterId")
                 .RemoveColumn("executorId")
                 .RemoveColumn("parentId")
-                .AddIndex(nameof(JobRecord.executionPath).ToCamelCase())
-                .AddIndex(nameof(JobRecord.executionDepth).ToCamelCase());
+                .AddIndex(nameof(JobRecord.executionPath).Camelize())
+                .AddIndex(nameof(JobRecord.executionDepth).Camelize());
 
             upgrade.GetIndexByColumns("JobHistory", "jobId").Drop();
             upgrade.GetIndexByColumns("JobHistory", "parentId").Drop();
@@ -302,12 +310,12 @@ namespace Cyverex.ServiceManager.Jobs
                 .RemoveColumn("severity")
                 .AddText("executionPath", 450)
                 .AddInt("executionDepth", false, 0)
-                .RenameColumn("parentId", nameof(JobRecord.sourceRuleId).ToCamelCase())
-                .AddIndex(nameof(JobRecord.executionPath).ToCamelCase())
-                .AddIndex(nameof(JobRecord.executionDepth).ToCamelCase());
+                .RenameColumn("parentId", nameof(JobRecord.sourceRuleId).Camelize())
+                .AddIndex(nameof(JobRecord.executionPath).Camelize())
+                .AddIndex(nameof(JobRecord.executionDepth).Camelize());
 
-            upgrade.AddIndex("JobHistory", $"IX_{nameof(JobHistory)}_ruleId", false, nameof(JobRecord.sourceRuleId).ToCamelCase())
-                .Include(nameof(JobRecord.actionResults).ToCamelCase(), nameof(JobRecord.categories).ToCamelCase(), nameof(JobRecord.createdDateTime).ToCamelCase(), nameof(JobRecord.description).ToCamelCase(), nameof(JobRecord.disabled).ToCamelCase(), nameof(JobRecord.executionCount).ToCamelCase(), nameof(JobRecord.executionResult).ToCamelCase(), nameof(JobRecord.executionState).ToCamelCase(), nameof(JobRecord.id).ToCamelCase(), nameof(JobRecord.idleRun).ToCamelCase(), nameof(JobRecord.lastModifiedDateTime).ToCamelCase(), nameof(JobRecord.name).ToCamelCase(), nameof(JobRecord.originalId).ToCamelCase(), nameof(JobRecord.runMode).ToCamelCase(), nameof(JobRecord.startedDateTime).ToCamelCase(), nameof(JobRecord.stoppedDateTime).ToCamelCase(), nameof(EntityRecord.builtIn).ToCamelCase(), nameof(JobRecord.executionPath).ToCamelCase(), nameof(JobRecord.executionDepth).ToCamelCase());
+            upgrade.AddIndex("JobHistory", $"IX_{nameof(JobHistory)}_ruleId", false, nameof(JobRecord.sourceRuleId).Camelize())
+                .Include(nameof(JobRecord.actionResults).Camelize(), nameof(JobRecord.categories).Camelize(), nameof(JobRecord.createdDateTime).Camelize(), nameof(JobRecord.description).Camelize(), nameof(JobRecord.disabled).Camelize(), nameof(JobRecord.executionCount).Camelize(), nameof(JobRecord.executionResult).Camelize(), nameof(JobRecord.executionState).Camelize(), nameof(JobRecord.id).Camelize(), nameof(JobRecord.idleRun).Camelize(), nameof(JobRecord.lastModifiedDateTime).Camelize(), nameof(JobRecord.name).Camelize(), nameof(JobRecord.originalId).Camelize(), nameof(JobRecord.runMode).Camelize(), nameof(JobRecord.startedDateTime).Camelize(), nameof(JobRecord.stoppedDateTime).Camelize(), nameof(EntityRecord.builtIn).Camelize(), nameof(JobRecord.executionPath).Camelize(), nameof(JobRecord.executionDepth).Camelize());
         }
 
         private void UpgradeVersion154(IDatabaseUpgrade upgrade)
@@ -342,15 +350,15 @@ namespace Cyverex.ServiceManager.Jobs
 
         private void UpgradeVersion172(IDatabaseUpgrade upgrade)
         {
-            upgrade.AddIndex("ActionHistory", false, nameof(JobRecord.sourceRuleId).ToCamelCase()).Include(nameof(JobRecord.id).ToCamelCase());
+            upgrade.AddIndex("ActionHistory", false, nameof(JobRecord.sourceRuleId).Camelize()).Include(nameof(JobRecord.id).Camelize());
         }
 
         private void UpgradeVersion173(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Messages")
-                .AddGuid(nameof(Message.targetId).ToCamelCase())
-                .AddIndex(nameof(Message.severity).ToCamelCase())
-                .AddIndex(nameof(Message.targetId).ToCamelCase());
+                .AddGuid(nameof(Message.targetId).Camelize())
+                .AddIndex(nameof(Message.severity).Camelize())
+                .AddIndex(nameof(Message.targetId).Camelize());
         }
 
         private void UpgradeVersion200(IDatabaseUpgrade upgrade)
@@ -372,22 +380,22 @@ namespace Cyverex.ServiceManager.Jobs
         {
             // Uses the same last-segment expression as InitAsync. Messages later replaces this
             // column with a stored one (see UpgradeVersion356).
-            upgrade.GetTable("Messages").AddComputed(nameof(JobRecord.parentId).ToCamelCase(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).ToCamelCase()}])>(0) then substring([{nameof(JobRecord.executionPath).ToCamelCase()}],(len([{nameof(JobRecord.executionPath).ToCamelCase()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).ToCamelCase()}])))+(2),len([{nameof(JobRecord.executionPath).ToCamelCase()}])) else [{nameof(JobRecord.executionPath).ToCamelCase()}] end as UNIQUEIDENTIFIER)")
-                .AddIndex(nameof(JobRecord.parentId).ToCamelCase());
-            upgrade.GetTable("JobHistory").AddComputed(nameof(JobRecord.parentId).ToCamelCase(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).ToCamelCase()}])>(0) then substring([{nameof(JobRecord.executionPath).ToCamelCase()}],(len([{nameof(JobRecord.executionPath).ToCamelCase()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).ToCamelCase()}])))+(2),len([{nameof(JobRecord.executionPath).ToCamelCase()}])) else [{nameof(JobRecord.executionPath).ToCamelCase()}] end as UNIQUEIDENTIFIER)")
-                .AddIndex(nameof(JobRecord.parentId).ToCamelCase()).AddComputed(nameof(JobRecord.fullExecutionPath).ToCamelCase(), @$"CONVERT([nvarchar](450),case when[{nameof(JobRecord.executionPath).ToCamelCase()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) else ([{nameof(JobRecord.executionPath).ToCamelCase()}] + '/') + CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) end)")
-                .AddIndex(nameof(JobRecord.fullExecutionPath).ToCamelCase());
+            upgrade.GetTable("Messages").AddComputed(nameof(JobRecord.parentId).Camelize(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).Camelize()}])>(0) then substring([{nameof(JobRecord.executionPath).Camelize()}],(len([{nameof(JobRecord.executionPath).Camelize()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).Camelize()}])))+(2),len([{nameof(JobRecord.executionPath).Camelize()}])) else [{nameof(JobRecord.executionPath).Camelize()}] end as UNIQUEIDENTIFIER)")
+                .AddIndex(nameof(JobRecord.parentId).Camelize());
+            upgrade.GetTable("JobHistory").AddComputed(nameof(JobRecord.parentId).Camelize(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).Camelize()}])>(0) then substring([{nameof(JobRecord.executionPath).Camelize()}],(len([{nameof(JobRecord.executionPath).Camelize()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).Camelize()}])))+(2),len([{nameof(JobRecord.executionPath).Camelize()}])) else [{nameof(JobRecord.executionPath).Camelize()}] end as UNIQUEIDENTIFIER)")
+                .AddIndex(nameof(JobRecord.parentId).Camelize()).AddComputed(nameof(JobRecord.fullExecutionPath).Camelize(), @$"CONVERT([nvarchar](450),case when[{nameof(JobRecord.executionPath).Camelize()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) else ([{nameof(JobRecord.executionPath).Camelize()}] + '/') + CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) end)")
+                .AddIndex(nameof(JobRecord.fullExecutionPath).Camelize());
             upgrade.GetTable("ActionHistory")
-                .AddComputed(nameof(JobRecord.parentId).ToCamelCase(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).ToCamelCase()}])>(0) then substring([{nameof(JobRecord.executionPath).ToCamelCase()}],(len([{nameof(JobRecord.executionPath).ToCamelCase()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).ToCamelCase()}])))+(2),len([{nameof(JobRecord.executionPath).ToCamelCase()}])) else [{nameof(JobRecord.executionPath).ToCamelCase()}] end as UNIQUEIDENTIFIER)")
-                .AddIndex(nameof(JobRecord.parentId).ToCamelCase())
-                .AddComputed(nameof(JobRecord.fullExecutionPath).ToCamelCase(), @$"(CONVERT([nvarchar](450),case when [{nameof(JobRecord.executionPath).ToCamelCase()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) else ([{nameof(JobRecord.executionPath).ToCamelCase()}] + '/') + CONVERT([nvarchar](max),[{nameof(JobRecord.id).ToCamelCase()}]) end))")
-                .AddIndex(nameof(JobRecord.fullExecutionPath).ToCamelCase());
+                .AddComputed(nameof(JobRecord.parentId).Camelize(), @$"cast(case when charindex('/',[{nameof(JobRecord.executionPath).Camelize()}])>(0) then substring([{nameof(JobRecord.executionPath).Camelize()}],(len([{nameof(JobRecord.executionPath).Camelize()}])-charindex('/',reverse([{nameof(JobRecord.executionPath).Camelize()}])))+(2),len([{nameof(JobRecord.executionPath).Camelize()}])) else [{nameof(JobRecord.executionPath).Camelize()}] end as UNIQUEIDENTIFIER)")
+                .AddIndex(nameof(JobRecord.parentId).Camelize())
+                .AddComputed(nameof(JobRecord.fullExecutionPath).Camelize(), @$"(CONVERT([nvarchar](450),case when [{nameof(JobRecord.executionPath).Camelize()}] IS NULL then CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) else ([{nameof(JobRecord.executionPath).Camelize()}] + '/') + CONVERT([nvarchar](max),[{nameof(JobRecord.id).Camelize()}]) end))")
+                .AddIndex(nameof(JobRecord.fullExecutionPath).Camelize());
         }
 
         private void UpgradeVersion329(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Jobs")
-                .AddBinary(nameof(JobRecord.executionStats).ToCamelCase(), int.MaxValue);
+                .AddBinary(nameof(Job.executionStats).Camelize(), int.MaxValue);
         }
 
         private void UpgradeVersion351(IDatabaseUpgrade upgrade)
@@ -411,10 +419,10 @@ namespace Cyverex.ServiceManager.Jobs
             // with the same last-segment expression, so later rows must set it themselves. The
             // column store is added after the backfill.
             upgrade.GetTable("Messages")
-                .RemoveColumn(nameof(Message.parentId).ToCamelCase())
-                .AddGuid(nameof(Message.parentId).ToCamelCase())
-                .AddIndex(nameof(Message.parentId).ToCamelCase())     
-                .RawUpdateCommand(@$"{nameof(Message.parentId).ToCamelCase()} = cast(case when charindex('/',[{nameof(Message.executionPath).ToCamelCase()}])>(0) then substring([{nameof(Message.executionPath).ToCamelCase()}],(len([{nameof(Message.executionPath).ToCamelCase()}])-charindex('/',reverse([{nameof(Message.executionPath).ToCamelCase()}])))+(2),len([{nameof(Message.executionPath).ToCamelCase()}])) else [{nameof(Message.executionPath).ToCamelCase()}] end as UNIQUEIDENTIFIER)")
+                .RemoveColumn(nameof(Message.parentId).Camelize())
+                .AddGuid(nameof(Message.parentId).Camelize())
+                .AddIndex(nameof(Message.parentId).Camelize())     
+                .RawUpdateCommand(@$"{nameof(Message.parentId).Camelize()} = cast(case when charindex('/',[{nameof(Message.executionPath).Camelize()}])>(0) then substring([{nameof(Message.executionPath).Camelize()}],(len([{nameof(Message.executionPath).Camelize()}])-charindex('/',reverse([{nameof(Message.executionPath).Camelize()}])))+(2),len([{nameof(Message.executionPath).Camelize()}])) else [{nameof(Message.executionPath).Camelize()}] end as UNIQUEIDENTIFIER)")
                 .AddColumnStore();
         }
         private void UpgradeVersion358(IDatabaseUpgrade upgrade)
@@ -422,15 +430,15 @@ namespace Cyverex.ServiceManager.Jobs
             // The index is dropped and rebuilt under the same name, because an existing index
             // cannot be re-declared with new options in place.
             upgrade.GetIndex("JobHistory", $"IX_{nameof(JobHistory)}_ruleId").Drop();
-            upgrade.GetTable("JobHistory").AddIndexWithOptions($"IX_{nameof(JobHistory)}_ruleId", false, nameof(JobRecord.sourceRuleId).ToCamelCase())
-                .Include(nameof(JobRecord.categories).ToCamelCase(), nameof(JobRecord.createdDateTime).ToCamelCase(), nameof(JobRecord.description).ToCamelCase(), nameof(JobRecord.disabled).ToCamelCase(), nameof(JobRecord.executionCount).ToCamelCase(), nameof(JobRecord.executionResult).ToCamelCase(), nameof(JobRecord.executionState).ToCamelCase(), nameof(JobRecord.id).ToCamelCase(), nameof(JobRecord.idleRun).ToCamelCase(), nameof(JobRecord.lastModifiedDateTime).ToCamelCase(), nameof(JobRecord.name).ToCamelCase(), nameof(JobRecord.originalId).ToCamelCase(), nameof(JobRecord.runMode).ToCamelCase(), nameof(JobRecord.startedDateTime).ToCamelCase(), nameof(JobRecord.stoppedDateTime).ToCamelCase(), nameof(EntityRecord.builtIn).ToCamelCase(), nameof(JobRecord.executionPath).ToCamelCase(), nameof(JobRecord.executionDepth).ToCamelCase());
+            upgrade.GetTable("JobHistory").AddIndexWithOptions($"IX_{nameof(JobHistory)}_ruleId", false, nameof(JobRecord.sourceRuleId).Camelize())
+                .Include(nameof(JobRecord.categories).Camelize(), nameof(JobRecord.createdDateTime).Camelize(), nameof(JobRecord.description).Camelize(), nameof(JobRecord.disabled).Camelize(), nameof(JobRecord.executionCount).Camelize(), nameof(JobRecord.executionResult).Camelize(), nameof(JobRecord.executionState).Camelize(), nameof(JobRecord.id).Camelize(), nameof(JobRecord.idleRun).Camelize(), nameof(JobRecord.lastModifiedDateTime).Camelize(), nameof(JobRecord.name).Camelize(), nameof(JobRecord.originalId).Camelize(), nameof(JobRecord.runMode).Camelize(), nameof(JobRecord.startedDateTime).Camelize(), nameof(JobRecord.stoppedDateTime).Camelize(), nameof(EntityRecord.builtIn).Camelize(), nameof(JobRecord.executionPath).Camelize(), nameof(JobRecord.executionDepth).Camelize());
         }
 
         private void UpgradeVersion361(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("ActionHistory")
-                .RemoveColumn(nameof(ActionHistory.actionParameters).ToCamelCase())
-                .AddInt(nameof(ActionHistory.executionOrder).ToCamelCase(), false, 0);
+                .RemoveColumn("actionParameters")
+                .AddInt(nameof(ActionHistory.executionOrder).Camelize(), false, 0);
         }
 
         private void UpgradeVersion363(IDatabaseUpgrade upgrade)
@@ -443,7 +451,7 @@ namespace Cyverex.ServiceManager.Jobs
         private void UpgradeVersion370(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Jobs")
-                .AddGuid(nameof(Job.masterJobId).ToCamelCase());
+                .AddGuid(nameof(Job.masterJobId).Camelize());
         }
 
         private void UpgradeVersion386(IDatabaseUpgrade upgrade)

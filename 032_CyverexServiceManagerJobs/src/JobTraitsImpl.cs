@@ -132,7 +132,7 @@ namespace Cyverex.ServiceManager.Jobs
                 null,
                 new[]
                 {
-                    new FilterOption($"{nameof(rule.masterJobId)} eq '{id.Replace("'", "''")}' and {nameof(rule.disabled)} eq false"),
+                    new FilterOption($"{nameof(job.masterJobId)} eq '{id.Replace("'", "''")}' and {nameof(rule.disabled)} eq false"),
                 });
 
 
@@ -201,11 +201,11 @@ namespace Cyverex.ServiceManager.Jobs
                 {
 
                     var stats = await jobExecStatsService.GetStatsAsync(id, ruleType.FullTypeName());
-                    jobPatch.Set("executionStats", stats, expand: true);
+                    jobPatch.Set("executionStats", stats);
                 }
             }
 
-            await requestService.UpdateNoResponseAsync(GraphPath.Build(jobPath, id), jobPatch, expand: true);
+            await requestService.UpdateNoResponseAsync(GraphPath.Build(jobPath, id), jobPatch, patch: true);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace Cyverex.ServiceManager.Jobs
         public async Task<IEnumerable<string>> GetScheduledAsync()
         {
             // Only enabled rules with a schedule are returned, and only their ids are loaded.
-            string filter = $"{nameof(rule.disabled)} eq false and {nameof(rule.schedule)} ne null";
+            string filter = $"{nameof(rule.disabled)} eq false and {nameof(scheduledRule.schedule)} ne null";
 
             var jobs = await requestService.SearchAllAsync(
                 jobPath,
@@ -311,7 +311,7 @@ namespace Cyverex.ServiceManager.Jobs
         public async Task<executionRecord> CreateInstanceAsync(string jobId, I jobInstance)
         {
             // POST /jobs/{id}/executionHistory
-            var path = GraphPath.Build(jobPath, jobId, nameof(rule.executionHistory));
+            var path = GraphPath.Build(jobPath, jobId, nameof(job.executionHistory));
 
             return (executionRecord) await requestService.CreateAsync<I>(path, jobInstance);
         }
@@ -463,7 +463,7 @@ namespace Cyverex.ServiceManager.Jobs
                 await requestService.UpdateNoResponseAsync(
                     lastAction.objectPath,
                     newExecCount,
-                    expand: true,
+                    patch: true,
                     flow: ExecutionFlow.BypassFirewall);
             }
 
@@ -560,7 +560,7 @@ namespace Cyverex.ServiceManager.Jobs
             A update = new A()
             {
                 executionResult = result,
-                executionState = executionState.completed,
+                executionState = executionState.idle,
                 stoppedDateTime = DateTime.UtcNow,
                 actionResult = actionResult,
                 preservedPerformanceCounters = performanceCounters,
@@ -578,12 +578,12 @@ namespace Cyverex.ServiceManager.Jobs
             // the action's id.
             A update = new A
             {
-                executionResult = executionResult.skip,
-                executionState  = executionState.completed,
+                executionResult = executionResult.skipped,
+                executionState  = executionState.idle,
                 actionResult = actionResult ?? new commonActionResult
                 {
                     id              = actionId,
-                    executionResult = executionResult.skip,
+                    executionResult = executionResult.skipped,
                     idleRun         = true,
                 },
             };
@@ -600,8 +600,8 @@ namespace Cyverex.ServiceManager.Jobs
             // kept.
             A update = new A()
             {
-                executionResult = executionResult.canceled,
-                executionState = executionState.completed,
+                executionResult = executionResult.cancelled,
+                executionState = executionState.idle,
             };
 
             if (actionResult != null)
@@ -635,7 +635,7 @@ namespace Cyverex.ServiceManager.Jobs
                 update.Merge(jobInstance, false);
             }
 
-            update.executionState      = executionState.completed;
+            update.executionState      = executionState.idle;
             update.stoppedDateTime     = DateTime.UtcNow;
             update.executionResult     = executionResult;
             update.actionResults       = actionResults;
@@ -674,7 +674,7 @@ namespace Cyverex.ServiceManager.Jobs
                 // OperationCanceledException also counts as canceled, and any other error as
                 // failed.
                 var cancellationErrors  = error == null ? JobExtension.CreateCancellationError() : error.ToExecutionErrors();
-                var result              = error == null || error is OperationCanceledException ? executionResult.canceled : executionResult.failed;
+                var result              = error == null || error is OperationCanceledException ? executionResult.cancelled : executionResult.failure;
 
                 var actions = await GetActionsAsync(instanceId);
                 var actionResults = new List<actionResult>();
@@ -724,7 +724,7 @@ namespace Cyverex.ServiceManager.Jobs
 
                 var update = new I()
                 {
-                    executionState      = executionState.completed,
+                    executionState      = executionState.idle,
                     executionResult     = result,
                     actionResults       = actionResults.ToArray(),
                     stoppedDateTime     = DateTime.UtcNow,
@@ -738,7 +738,7 @@ namespace Cyverex.ServiceManager.Jobs
                     await jobExecStatsService.ReportExecutionResultAsync(
                         instance.sourceRuleId,
                         instance.sourceRuleObjectType ?? ruleType.FullTypeName(),
-                        executionResult.canceled);
+                        executionResult.cancelled);
 
                     if (updateJob)
                     {
@@ -793,7 +793,7 @@ namespace Cyverex.ServiceManager.Jobs
 
             // The update returns no body, so the record is read back afterwards; the result is
             // null if it can't be read.
-            await requestService.UpdateNoResponseAsync(path, patch, expand: true, flow: flow);
+            await requestService.UpdateNoResponseAsync(path, patch, patch: true, flow: flow);
 
             var instance = await requestService.TryGetAsync<I>(path, GetInstanceAttrs());
 
@@ -807,7 +807,7 @@ namespace Cyverex.ServiceManager.Jobs
         {
             var actionObjectPath = GraphPath.Build(instancePath, instanceId, nameof(ruleExecutionRecord.actions), actionId);
             
-            return requestService.UpdateNoResponseAsync(actionObjectPath, patch, expand: true, flow: flow);
+            return requestService.UpdateNoResponseAsync(actionObjectPath, patch, patch: true, flow: flow);
         }
 
 
@@ -850,7 +850,7 @@ namespace Cyverex.ServiceManager.Jobs
                 ));
             }
 
-            var path = GraphPath.Build(jobPath, id, nameof(rule.executionHistory));
+            var path = GraphPath.Build(jobPath, id, nameof(job.executionHistory));
 
             // SearchPageAsync fetches a single page, so the number of records returned can be
             // smaller than the count asked for.

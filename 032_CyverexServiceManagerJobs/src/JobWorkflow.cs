@@ -150,7 +150,7 @@ namespace Cyverex.ServiceManager.Jobs
             foreach (var action in this.actionContexts)
             {
                 var stage = action.ExecutionReport.Stage;
-                if (stage != ActionStage.Completed && stage != ActionStage.NotStarted)
+                if (stage != ActionStage.Completed && stage != ActionStage.None)
                 {
                     await this.actionRunner.CompleteAsync(action);
                 }

@@ -30,7 +30,7 @@ public class RecurringJobs : IRecurringJobs
         var cron = scheduleConverter.ToLocalCronExpression(jobSchedule);
         // Continuous schedules with instant priority are sent to "queue4"; every other case uses
         // the queue mapped from the priority.
-        var queue = priority == rulePriority.InstantExecution && jobSchedule.IsContinuous() ? "queue4" : JobExtension.GetQueue(priority);
+        var queue = priority == rulePriority.high && jobSchedule.IsContinuous() ? "queue4" : JobExtension.GetQueue(priority);
 
         logger.Info($"Updating a job. Id: {jobId} Priority: {priority} Schedule: {cron}");
 

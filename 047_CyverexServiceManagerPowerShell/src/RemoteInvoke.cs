@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.PowerShell
 
                 // The open session's InstanceId is matched against each WS-Man shell's ShellId.
                 // Both are parsed as GUIDs so formatting differences do not prevent a match.
-                string? instanceId = remoteSession!.BaseObject.InstanceId?.ToString() as string;
+                string? instanceId = (remoteSession!.BaseObject as PSSession)?.InstanceId.ToString();
 
                 if (!string.IsNullOrEmpty(instanceId) && Guid.TryParse(instanceId, out Guid parsedShellId))
                 {
@@ -234,7 +234,7 @@ namespace Cyverex.ServiceManager.PowerShell
         {
             // The counter records one PowerShell command against "<host>/WinRM". Disposing it at
             // the end of the method closes the measurement.
-            using var perf = perfCounterService.Create(Schema.Contracts.Models.Statistics.performanceCounterClassification.discovery, counterTargetSystemType.PSSessionManager, $"{Host}/WinRM", string.Empty, requestType.PowerShellCoreCommand, Schema.Contracts.severity.informational);
+            using var perf = perfCounterService.Create(Schema.Contracts.Models.Statistics.performanceCounterClassification.outbound, counterTargetSystemType.winRM, $"{Host}/WinRM", string.Empty, requestType.operation, Schema.Contracts.severity.informational);
 
             Dictionary<string, object> parameters = new Dictionary<string, object>();
 

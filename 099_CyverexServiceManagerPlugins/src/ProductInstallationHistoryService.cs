@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Plugins
 			// An initial install has no previous version, so it is recorded as already stopped
 			// with success and never matches the running-record search.
 			var jobRecord = await CreateInstallationHistoryRecord(Res.Messages.ProductUpdate_InitialInstall_JobName, fromVersion: null,
-				settings.currentVersion, executionState.stopped, executionResult.success);
+				settings.currentVersion, executionState.idle, executionResult.success);
 			await AddLogMessageAsync(jobRecord, Res.Messages.ProductInstallMsg_InitialInstall);
 		}
 
@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.Plugins
 			var jobRecord = await FindCurrentlyRunningUpdateRecord(settings);
 			if (jobRecord == null) {
 				jobRecord = await CreateInstallationHistoryRecord(Res.Messages.ProductUpdate_JobName, fromVersion: settings.currentVersion,
-					settings.availableVersion, executionState.queued, executionResult.none);
+					settings.availableVersion, executionState.none, executionResult.none);
 			}
 
 			// Removes results and work folder left by an earlier attempt on the reused record
@@ -82,9 +82,9 @@ namespace Cyverex.ServiceManager.Plugins
 			// starting state set here is what the running-record search later matches.
 			patch.Set(ProductInstallationPropNames.StoppedDateTime, null);
 			patch.Set(ProductInstallationPropNames.Result, executionResult.none);
-			patch.Set(ProductInstallationPropNames.ExecutionState, executionState.starting);
+			patch.Set(ProductInstallationPropNames.ExecutionState, executionState.running);
 
-			await _requestService.UpdateNoResponseAsync(jobRecord.objectPath, patch, autoMerge: true);
+			await _requestService.UpdateNoResponseAsync(jobRecord.objectPath, patch, patch: true);
 
 			// DateTime.MinValue means run now; any other value is shown as a scheduled local time.
 			await AddLogMessageAsync(jobRecord, scheduledAt == DateTime.MinValue? Res.Messages.ProductInstallMsg_RunNow : Res.Messages.ProductInstallMsg_Scheduled
@@ -131,9 +131,9 @@ namespace Cyverex.ServiceManager.Plugins
 
 				var patch = new GraphObject();
 				patch.Set(ProductInstallationPropNames.StoppedDateTime, DateTime.UtcNow);
-				patch.Set(ProductInstallationPropNames.Result, executionResult.canceled);
-				patch.Set(ProductInstallationPropNames.ExecutionState, executionState.stopped);
-				await _requestService.UpdateNoResponseAsync(job.objectPath, patch, autoMerge: true);
+				patch.Set(ProductInstallationPropNames.Result, executionResult.cancelled);
+				patch.Set(ProductInstallationPropNames.ExecutionState, executionState.idle);
+				await _requestService.UpdateNoResponseAsync(job.objectPath, patch, patch: true);
 
 				// Temp files go only after the record is stopped, so a failed update call leaves
 				// them in place.
@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Plugins
 				// No running record means the product changed outside a tracked upgrade, so a
 				// record is created and marked as a manual update.
 				jobRecord = await CreateInstallationHistoryRecord(Res.Messages.ProductUpdate_JobName, fromVersion: settings.currentVersion,
-					settings.availableVersion, executionState.queued, executionResult.none);
+					settings.availableVersion, executionState.none, executionResult.none);
 				await AddLogMessageAsync(jobRecord, Res.Messages.ProductUpdated_Manually);
 			}
 			else {
@@ -163,9 +163,9 @@ namespace Cyverex.ServiceManager.Plugins
 
 			var patch = new GraphObject();
 			patch.Set(ProductInstallationPropNames.Result, jobResult);
-			patch.Set(ProductInstallationPropNames.ExecutionState, executionState.stopped);
+			patch.Set(ProductInstallationPropNames.ExecutionState, executionState.idle);
 			patch.Set(ProductInstallationPropNames.StoppedDateTime, DateTime.UtcNow);
-			await _requestService.UpdateNoResponseAsync(jobRecord.objectPath, patch, autoMerge: true);
+			await _requestService.UpdateNoResponseAsync(jobRecord.objectPath, patch, patch: true);
 
 			DeleteTempFiles(jobRecord);
 		}
@@ -180,18 +180,18 @@ namespace Cyverex.ServiceManager.Plugins
 				// A record without a results path never reached the stage that writes results, so
 				// only its temp files are removed.
 				if (!String.IsNullOrEmpty(job.resultsPath)) {
-					executionResult jobResult = executionResult.error;
+					executionResult jobResult = executionResult.failure;
 
 					// A still running task is left alone, including its temp files.
-					if (taskResult.State == TaskExecutionState.Running) {
+					if (taskResult.State == TaskExecutionState.running) {
 						return;
 					}
-					else if (taskResult.State == TaskExecutionState.Stopped) {
+					else if (taskResult.State == TaskExecutionState.finished) {
 						// A task that stopped while the record still says starting is treated as
 						// failed, with the task's last result in the message.
 						await AddLogMessageAsync(job, Res.Messages.ProductUpdated_TaskCompletedWithError
 							.SafeFormat(taskResult.LastTaskResult), severity.error);
-						jobResult = executionResult.error;
+						jobResult = executionResult.failure;
 					}
 					else if (_fsService.IsFileExists(job.resultsPath)) {
 						jobResult = await WriteLogMessagesAsync(job);
@@ -200,9 +200,9 @@ namespace Cyverex.ServiceManager.Plugins
 
 					var patch = new GraphObject();
 					patch.Set(ProductInstallationPropNames.Result, jobResult);
-					patch.Set(ProductInstallationPropNames.ExecutionState, executionState.stopped);
+					patch.Set(ProductInstallationPropNames.ExecutionState, executionState.idle);
 					patch.Set(ProductInstallationPropNames.StoppedDateTime, DateTime.UtcNow);
-					await _requestService.UpdateNoResponseAsync(job.objectPath, patch, autoMerge: true);
+					await _requestService.UpdateNoResponseAsync(job.objectPath, patch, patch: true);
 				}
 
 				DeleteTempFiles(job);
@@ -235,9 +235,9 @@ namespace Cyverex.ServiceManager.Plugins
 				foreach(var message in productUpdateResults) {
 					await AddLogMessageAsync(job, message.text, message.severity);
 					if (message.severity == severity.error) {
-						jobResult = executionResult.error;
+						jobResult = executionResult.failure;
 					}
-					else if (message.severity == severity.warning && jobResult != executionResult.error) {
+					else if (message.severity == severity.warning && jobResult != executionResult.failure) {
 						jobResult = executionResult.warning;
 					}
 				}
@@ -308,8 +308,8 @@ namespace Cyverex.ServiceManager.Plugins
 			QueryOption[] queryOptions = {
 				new FilterOption(
 					$"{ProductInstallationPropNames.FromVersion} eq '{settings.currentVersion}' and " +
-					$"{ProductInstallationPropNames.ExecutionState} eq '{executionState.starting}'"),
-				new OrderOption(ProductInstallationPropNames.CreatedDateTime, desc: false)
+					$"{ProductInstallationPropNames.ExecutionState} eq '{executionState.running}'"),
+				new OrderOption(ProductInstallationPropNames.CreatedDateTime, ascending: true)
 			};
 
 			return await _requestService.SearchFirstAsync<productInstallationJob>(GraphPath.Build(GraphPath.ProductUpdateSettings,
@@ -317,7 +317,7 @@ namespace Cyverex.ServiceManager.Plugins
 		}
 
 		private async Task<productInstallationJob> CreateInstallationHistoryRecord(string name,
-			string fromVersion, string toVersion, executionState state = executionState.queued, executionResult result = executionResult.none)
+			string fromVersion, string toVersion, executionState state = executionState.none, executionResult result = executionResult.none)
 		{
 			var patch = new productInstallationJob {
 				id = Guid.NewGuid().ToString(),
@@ -333,7 +333,7 @@ namespace Cyverex.ServiceManager.Plugins
 				componentId = "94879ed3-98d2-4769-8be2-1d24abf97179"
 			};
 
-			return await _requestService.CreateAsync(GraphPath.Build(GraphPath.ProductUpdateSettings,
+			return await _requestService.CreateAsync<productInstallationJob>(GraphPath.Build(GraphPath.ProductUpdateSettings,
 				"cyverex.graph.productUpdateSettings", "installationHistory"), patch);
 		}
 

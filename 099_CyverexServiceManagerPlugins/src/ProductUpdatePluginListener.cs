@@ -1,4 +1,4 @@
-using System.Threading.Tasks;
+﻿using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
@@ -58,23 +58,23 @@ namespace Cyverex.ServiceManager.Plugins
                 return;
             }
 
-            if (kind == updateOperationKind.OperationStarted) {
+            if (kind == updateOperationKind.Started) {
                 var patch = new GraphObject();
                 // Marks when the latest update check began.
                 patch.Set("lastCheckUpdateTime", System.DateTime.UtcNow);
 
-                await _requestService.UpdateNoResponseAsync(GraphPath.ProductUpdateSettings, patch, autoMerge: true);
+                await _requestService.UpdateNoResponseAsync(GraphPath.ProductUpdateSettings, patch, patch: true);
             }
             else if (kind == updateOperationKind.DownloadStarted) {
                 await _updateService.SetCheckUpdateNotification(
                     checkUpdateState.progress, Res.Messages.ProductUpdate_CheckForUpdatesDownloadStartAlert);
             }
-            else if (kind == updateOperationKind.DownloadFailed) {
+            else if (kind == updateOperationKind.DownloadError) {
                 await _updateService.SetCheckUpdateNotification(
                     checkUpdateState.progress,
                     Res.Messages.ProductUpdate_CheckForUpdatesDownloadFailedAlert.SafeFormat(details), severity.error);
             }
-            else if (kind == updateOperationKind.OperationFinished) {
+            else if (kind == updateOperationKind.Finished) {
                 await _updateService.SetCheckUpdateNotification(
                     checkUpdateState.finish, Res.Messages.ProductUpdate_CheckForUpdatesCompletedAlert, severity.success);
             }
@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.Plugins
         /// </summary>
         public override async Task OnPluginUpdatedAsync(string name, PluginUpdateKind kind, PluginDescription descr)
         {
-            if (kind == PluginUpdateKind.WasUninstalled || !name.Equals("product", System.StringComparison.InvariantCultureIgnoreCase)) {
+            if (kind == PluginUpdateKind.Removed || !name.Equals("product", System.StringComparison.InvariantCultureIgnoreCase)) {
                 return;
             }
 
@@ -97,7 +97,7 @@ namespace Cyverex.ServiceManager.Plugins
             var currentVersion = new System.Version(settings.currentVersion);
             // An installed package older than the running version is raised to the current version
             // so it is not treated as newer and does not overwrite files.
-            if (kind == PluginUpdateKind.Installed && descr.Version < currentVersion) {
+            if (kind == PluginUpdateKind.Added && descr.Version < currentVersion) {
                 descr.Version = currentVersion; // This prevent overwriting files if the same version is installed
             }
 
@@ -114,21 +114,20 @@ namespace Cyverex.ServiceManager.Plugins
                     patch.Set("whatsNewLink", whatsNewLink);
                 }
 
-                // && binds tighter than ||: status becomes available when it was none, or when it
-                // had failed and this version differs from the one that failed.
-                if (settings.updateStatus == productUpdateStatus.none || settings.updateStatus == productUpdateStatus.failed && newVersion != settings.availableVersion) {
-                    patch.Set("updateStatus", productUpdateStatus.available);
+                // Status becomes available when it was up to date.
+                if (settings.updateStatus == productUpdateStatus.upToDate) {
+                    patch.Set("updateStatus", productUpdateStatus.newVersionAvailable);
                 }
 
-                await _requestService.UpdateNoResponseAsync(GraphPath.ProductUpdateSettings, patch, autoMerge: true);
+                await _requestService.UpdateNoResponseAsync(GraphPath.ProductUpdateSettings, patch, patch: true);
 
                 // An already scheduled update keeps its time but is rescheduled so it installs
                 // this newer package.
-                if (settings.updateStatus == productUpdateStatus.scheduled && settings.scheduledAt != null) {
+                if (settings.updateStatus == productUpdateStatus.productUpdateScheduled && settings.scheduledAt != null) {
                     _logger.Info($"Rescheduling update to a newer version {newVersion} at {settings.scheduledAt}");
                     await _updateService.ScheduleUpdate(settings.scheduledAt.Value);
                 }
-                else if (settings.newVersionAction == productUpdateNewVersionAction.installAutomatically || await ShouldForceUpdateAsync()) {
+                else if (settings.newVersionAction == productUpdateNewVersionAction.schedule || await ShouldForceUpdateAsync()) {
                     var installTime = _updateService.AllocateUpdateTime(settings);
                     // MinValue from AllocateUpdateTime means no availability slot is configured.
                     if (installTime != System.DateTime.MinValue) {
@@ -153,7 +152,7 @@ namespace Cyverex.ServiceManager.Plugins
         private async Task<bool> ShouldForceUpdateAsync()
         {
             var type = await _licenseCheck.GetTypeAsync();
-            if (type == subscriptionType.Trial)
+            if (type == subscriptionType.trial)
                 return true;
             else
                 return false;

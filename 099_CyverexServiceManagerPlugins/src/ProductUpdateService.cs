@@ -125,8 +125,8 @@ public class ProductUpdateService : IProductUpdateService
                 name = Messages.ProductUpdate_SettingName,
                 description = Messages.ProductUpdate_SettingDescription,
                 currentVersion = thisProductVersion,
-                updateStatus = productUpdateStatus.UpToDate,
-                newVersionAction = productUpdateNewVersionAction.None,
+                updateStatus = productUpdateStatus.upToDate,
+                newVersionAction = productUpdateNewVersionAction.inform,
                 categories = new[] { new objectCategory { name = "ServiceSettingType", value = "System" } },
                 downloadFolder = @"%ProgramData%\Cyverex Software\Guardian\updates",
                 installationLogsFolder = @"%ProgramData%\Cyverex Software\Guardian\Installation Logs",
@@ -166,7 +166,7 @@ public class ProductUpdateService : IProductUpdateService
             var patch = new GraphObject();
             patch.Set("currentVersion", thisProductVersion);
             patch.Set("availableVersion", null, true);
-            patch.Set("updateStatus", productUpdateStatus.UpToDate);
+            patch.Set("updateStatus", productUpdateStatus.upToDate);
             await _requestService.UpdateNoResponseAsync(GraphPath.ProductUpdateSettings, patch).ConfigureAwait(false);
             // Keeps the returned object equal to what was just written.
             settings.Merge(patch);
@@ -222,7 +222,7 @@ public class ProductUpdateService : IProductUpdateService
 
         switch (settings.updateStatus)
         {
-            case productUpdateStatus.UpToDate:
+            case productUpdateStatus.upToDate:
                 var whatsNew = string.IsNullOrEmpty(settings.whatsNew)
                     ? null
                     : _alertActionsBuilder.BuildExternalLink(settings.whatsNew, Messages.ProductUpdate_WhatsNew);
@@ -230,12 +230,12 @@ public class ProductUpdateService : IProductUpdateService
                 await this.RaiseAlertAsync(
                     Messages.ProductUpdate_ProductUpdated,
                     whatsNew,
-                    severity.INFO,
+                    severity.informational,
                     true)
                     .ConfigureAwait(false);
 
                 return true;
-            case productUpdateStatus.NewVersionAvailable:
+            case productUpdateStatus.newVersionAvailable:
                 var title = string.Format(Messages.ProductUpdate_NewVersion, settings.currentVersion, settings.availableVersion);
                 var checkUpdatePath = GraphPath.Build(
                     GraphPath.ProductUpdateSettings,
@@ -251,30 +251,30 @@ public class ProductUpdateService : IProductUpdateService
                 {
                     new alertAction
                     {
-                        type = alertActionType.ExternalLink,
+                        type = alertActionType.externalLink,
                         path = settings.whatsNew,
                         text = Messages.ProductUpdate_WhatsNew,
                         primary = true,
                     },
                     new alertAction
                     {
-                        type = alertActionType.GraphReference,
+                        type = alertActionType.action,
                         path = checkUpdatePath,
                         text = Messages.ProductUpdate_UpdateNow,
                         primary = true,
                     },
                     new alertAction
                     {
-                        type = alertActionType.GraphReference,
+                        type = alertActionType.action,
                         path = scheduleUpdatePath,
                         text = Messages.ProductUpdate_ScheduleUpdate,
                     },
                 };
 
-                await this.RaiseAlertAsync(title, newVersionActions, severity.IMPORTANT, false).ConfigureAwait(false);
+                await this.RaiseAlertAsync(title, newVersionActions, severity.high, false).ConfigureAwait(false);
 
                 return true;
-            case productUpdateStatus.UpdateScheduled:
+            case productUpdateStatus.productUpdateScheduled:
                 // Throws if the status is UpdateScheduled but scheduledAt is null.
                 var scheduledTitle = string.Format(Messages.ProductUpdate_UpdateScheduled, this.GetUpdateTime(settings.scheduledAt.Value));
                 await this.RaiseAlertAsync(
@@ -282,14 +282,14 @@ public class ProductUpdateService : IProductUpdateService
                         _alertActionsBuilder.BuildExternalLink(settings.whatsNew, Messages.ProductUpdate_WhatsNew)
                             .Concat(_alertActionsBuilder.BuildGraphReference(GraphPath.ProductUpdateSettings, Messages.ProductUpdate_ConfigureUpgrade))
                             .ToArray(),
-                        severity.INFO,
+                        severity.informational,
                         true)
                     .ConfigureAwait(false);
 
                 return true;
             // A cancel removes the new-version alert and returns false, so callers do not treat it
             // as an alert having been raised.
-            case productUpdateStatus.UpToDateCancelSynced:
+            case productUpdateStatus.upToDateCancelSynced:
                 await _alertService.DismissByMetaAsync(NewProductVersionAlertTag).ConfigureAwait(false);
                 break;
         }
@@ -313,7 +313,7 @@ public class ProductUpdateService : IProductUpdateService
                 .GetAsync<productUpdateSettings>(GraphPath.ProductUpdateSettings)
                 .ConfigureAwait(false);
 
-            if (settings.updateStatus != productUpdateStatus.UpToDate)
+            if (settings.updateStatus != productUpdateStatus.upToDate)
             {
                 newVersionAlertRaised = await this.UpdateNotifications(settings).ConfigureAwait(false);
             }
@@ -323,7 +323,7 @@ public class ProductUpdateService : IProductUpdateService
             // already at PROGRESS severity are left as they are.
             if (!newVersionAlertRaised && alert != null)
             {
-                if (alert.severity != severity.PROGRESS)
+                if (alert.severity != severity.informational)
                 {
                     await this.SetCheckUpdateAlert(message, severity).ConfigureAwait(false);
                 }
@@ -411,11 +411,11 @@ public class ProductUpdateService : IProductUpdateService
                 time)
             .ConfigureAwait(false);
 
-        // DateTime.MinValue means "run immediately". The service is put into Suspended mode with a
+        // DateTime.MinValue means "run immediately". The service is put into Upgrade mode with a
         // message before the upgrade starts.
         if (time == DateTime.MinValue)
         {
-            await _applicationStateControl.SetModeAsync(ApplicationOperatingMode.Suspended).ConfigureAwait(false);
+            await _applicationStateControl.SetModeAsync(ApplicationOperatingMode.Upgrade).ConfigureAwait(false);
             await _applicationStateControl.SetStateMessageAsync(Messages.Service_ProductUpgrade).ConfigureAwait(false);
 
             _productUpdater.Start(taskParams);
@@ -428,7 +428,7 @@ public class ProductUpdateService : IProductUpdateService
                 taskParams);
 
             var patch = new GraphObject();
-            patch.Set("updateStatus", productUpdateStatus.UpdateScheduled);
+            patch.Set("updateStatus", productUpdateStatus.productUpdateScheduled);
             // scheduledAt is stored as received. UpdateNotifications reads it with .Value, so
             // UpdateScheduled must never be stored without it.
             patch.Set("scheduledAt", time);
@@ -446,7 +446,7 @@ public class ProductUpdateService : IProductUpdateService
 
         var patch = new GraphObject();
         // UpToDateCancelSynced makes the next UpdateNotifications call dismiss the version alert.
-        patch.Set("updateStatus", productUpdateStatus.UpToDateCancelSynced);
+        patch.Set("updateStatus", productUpdateStatus.upToDateCancelSynced);
         var settings = await _requestService.UpdateAsync<productUpdateSettings>(GraphPath.ProductUpdateSettings, patch)
             .ConfigureAwait(false);
 
@@ -572,7 +572,7 @@ public class ProductUpdateService : IProductUpdateService
                 severity,
                 true,
                 CheckingProductUpdatesAlertTag,
-                obsolete: true)
+                autoHide: true)
             .ConfigureAwait(false);
     }
 

@@ -78,16 +78,16 @@ namespace Cyverex.ServiceManager.Plugins
                 return;
             }
 
-            if (kind == updateOperationKind.Start)
+            if (kind == updateOperationKind.Started)
             {
                 GraphObject delta = new GraphObject();
                 delta.Set(ProductUpdateSettingsPropNames.LastCheckUpdateTime, DateTime.UtcNow);
                 await _requestService.UpdateNoResponseAsync(GraphPath.RiskSettings, delta, true);
             }
-            else if (kind == updateOperationKind.Complete)
+            else if (kind == updateOperationKind.Finished)
             {
                 GraphObject delta = new GraphObject();
-                delta.Set(nameof(riskAssessmentSettings.updateState), executionState.Idle);
+                delta.Set(nameof(riskAssessmentSettings.updateState), executionState.idle);
                 await _requestService.UpdateNoResponseAsync(GraphPath.RiskSettings, delta, true);
             }
         }
@@ -116,7 +116,7 @@ namespace Cyverex.ServiceManager.Plugins
                 componentUpdated = await CheckConfigUpdateConditionsAsync(current);
             }
 
-            if ((kind == PluginUpdateKind.Installed) || componentUpdated)
+            if ((kind == PluginUpdateKind.Added) || componentUpdated)
             {
                 await UploadConfigurationAsync();
             }
@@ -153,7 +153,7 @@ namespace Cyverex.ServiceManager.Plugins
 
                     // The fixed tag lets repeated updates update the same alert rather than create
                     // a new one.
-                    await _alertService.CreateOrUpdateAsync(Cyverex.ServiceManager.Resources.Messages.ThreatDetection_NewVersion, alertActions.ToArray(), severity.Low, true, NewThreatsVersionAlertTag);
+                    await _alertService.CreateOrUpdateAsync(Cyverex.ServiceManager.Resources.Messages.ThreatDetection_NewVersion, alertActions.ToArray(), severity.low, true, NewThreatsVersionAlertTag);
                 }
             }
         }
@@ -183,7 +183,7 @@ namespace Cyverex.ServiceManager.Plugins
                 return UpdateType.Start;
             }
 
-            if (raSettings.updateState == executionState.UpdatePending)
+            if (raSettings.updateState == executionState.running)
             {
                 return UpdateType.Manual;
             }
@@ -205,7 +205,7 @@ namespace Cyverex.ServiceManager.Plugins
                 _logger.Info("Updating RiskAssessment entities.");
 
                 string basePath = "plugins/riskAssessment";
-                await _templateLoader.LoadAllAsync(Path.Combine(basePath, "configuration"));
+                await _templateLoader.LoadAllAsync(Path.Combine(basePath, "configuration"), "*.json");
 
                 // Packed files are enumerated only in this folder; the root is handled separately
                 // below.
@@ -214,7 +214,7 @@ namespace Cyverex.ServiceManager.Plugins
                     await LoadFromPackedFile(packedFile);
                 }
 
-                await _templateLoader.LoadAllAsync(basePath);
+                await _templateLoader.LoadAllAsync(basePath, "*.json");
 
                 foreach (string packedFile in _fileSystemService.EnumFiles(basePath, "*.expkg"))
                 {
@@ -245,7 +245,7 @@ namespace Cyverex.ServiceManager.Plugins
             {
                 Directory.CreateDirectory(tempFolderPath);
                 _packedFileFactory.CreateInstance(file).Extract(tempFolderPath);
-                await _templateLoader.LoadAllAsync(tempFolderPath);
+                await _templateLoader.LoadAllAsync(tempFolderPath, "*.json");
             }
             finally
             {

@@ -54,14 +54,14 @@ namespace Cyverex.ServiceManager.Plugins {
                 .AddText(nameof(productInstallationJob.resultsPath), 512)
                 .AddText(nameof(productInstallationJob.logsArchivePath), 512)
                 .AddText(nameof(productInstallationJob.workFolder), 512)
-                .AddEnum<executionResult>(nameof(productInstallationJob.result), true, executionResult.executionResult_undefined)
-                .AddEnum<executionState>(nameof(productInstallationJob.executionState), true, executionState.executionState_undefined)
+                .AddEnum<executionResult>(nameof(productInstallationJob.result), true, executionResult.none)
+                .AddEnum<executionState>(nameof(productInstallationJob.executionState), true, executionState.none)
                 .AddGuid(nameof(productInstallationJob.componentId)); // settings component Id
             // Message text is unbounded and severity defaults to error when not set; jobId ties
             // each message to its job through the messages link.
             modeler.AddTable("ProductInstallationMessages")
                 .AddText(nameof(productInstallationMessage.message), int.MaxValue)
-                .AddEnum<severity>(nameof(productInstallationMessage.severity), true, severity.severity_error)
+                .AddEnum<severity>(nameof(productInstallationMessage.severity), true, severity.error)
                 .AddGuid(nameof(productInstallationMessage.jobId)); // job Id
         }
 
@@ -91,7 +91,7 @@ namespace Cyverex.ServiceManager.Plugins {
         /// </summary>
         public IEnumerable<LinkDefinition> GetDefinitions() {
             yield return new LinkDefinition() {
-                Flags = Storage.Contracts.Models.LinkFlags.OneToMany | Storage.Contracts.Models.LinkFlags.NavigationTarget,
+                Flags = Storage.Contracts.Models.LinkFlags.Collection | Storage.Contracts.Models.LinkFlags.NavigationTarget,
                 LeftType = "MaintenanceSettings",
                 Relation = "installationHistory",
                 RightType = "ProductInstallationJobs",
@@ -100,7 +100,7 @@ namespace Cyverex.ServiceManager.Plugins {
             };
 
             yield return new LinkDefinition() {
-                Flags = Storage.Contracts.Models.LinkFlags.OneToMany | Storage.Contracts.Models.LinkFlags.NavigationTarget,
+                Flags = Storage.Contracts.Models.LinkFlags.Collection | Storage.Contracts.Models.LinkFlags.NavigationTarget,
                 LeftType = "ProductInstallationJobs",
                 Relation = "messages",
                 RightType = "ProductInstallationMessages",

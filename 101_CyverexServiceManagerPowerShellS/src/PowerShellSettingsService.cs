@@ -80,7 +80,7 @@ public class PowerShellSettingsService : IPowerShellSettingsService, IInitializa
     public async Task<powerShellSettings?> ResetSettingsAsync()
     {
         // Deleting first makes CreateSettingsAsync find nothing and write the built-in defaults.
-        _ = await _requestService.DeleteAsync([GraphPath.ServiceSettings, SettingsId]);
+        await _requestService.DeleteAsync([GraphPath.ServiceSettings, SettingsId]);
 
         _ = await CreateSettingsAsync();
         await ReloadAsync();

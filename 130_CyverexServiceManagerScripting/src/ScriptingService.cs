@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using System.Linq;
 using System;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
@@ -50,10 +51,7 @@ namespace Cyverex.ServiceManager.Scripting
         /// </summary>
         public async Task<script> LoadScriptWithDependenciesAsync(string path)
         {
-            return await _requestService.GetSingleByAsync<script>(path, null, e =>
-            {
-                e.Expand(x => x.dependsOn);
-            });
+            return await _requestService.GetAsync<script>(path, null, new[] { new ExpandOption(nameof(script.dependsOn)) });
         }
 
         /// <summary>

@@ -30,14 +30,14 @@ namespace Cyverex.ServiceManager.Scripting
 
             // Script names are unique through the index on name, so a second script with the same
             // name is rejected by storage.
-            modeler.AddTable("Scripts", TableTemplate.TypeVersion)
+            modeler.AddTable("Scripts", TableTemplate.Base)
                 .AddBool("builtIn")
                 .AddDate("createdDateTime")
                 .AddDate("lastModifiedDateTime")
                 .AddName()
                 .AddVersioning()
                 .AddText(nameof(script.body))
-                .AddUniqueIndex(nameof(IName.name));
+                .AddUniqueIndex(nameof(script.name));
         }
         
         private Task UpgradeAsync(IDatabaseModeler modeler)

@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
             // combined filter; keeping it would add a second filter.
             var query = request.QueryOptions.Build().Where(a => a is not FilterOption).ToList();
             query.Add(new FilterOption(filter));
-            var result = await this.requestService.SearchAsync(GraphPath.Messages, query: query);
+            var result = await this.requestService.SearchAsync(GraphPath.Messages, options: query);
 
             return result.Items;
         }

@@ -50,7 +50,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
                     // The stored settings are loaded from storage only, and the incoming fields
                     // are applied on top, so the cross-field check below sees the values that will
                     // result.
-                    var setting = await this.requestService.TryGetAsync<jobManagerSettings>(GraphPath.Build(GraphPath.ServiceSettings, "F6C272E4-75A2-40DB-A083-EF1A845FAD29"), exeFlags: ExecutionFlow.ForceStorageOnly);
+                    var setting = await this.requestService.TryGetAsync<jobManagerSettings>(GraphPath.Build(GraphPath.ServiceSettings, "F6C272E4-75A2-40DB-A083-EF1A845FAD29"), flow: ExecutionFlow.ForceStorageOnly);
 
                     foreach (var settingField in updated.Item.Properties)
                     {
@@ -95,7 +95,7 @@ namespace Cyverex.ServiceManager.Jobs.Policies
             {
                 // Reconfiguration uses the settings as read back from storage after the update,
                 // not the request fields.
-                var setting = await this.requestService.TryGetAsync<jobManagerSettings>(GraphPath.Build(GraphPath.ServiceSettings, "F6C272E4-75A2-40DB-A083-EF1A845FAD29"), exeFlags: ExecutionFlow.ForceStorageOnly);
+                var setting = await this.requestService.TryGetAsync<jobManagerSettings>(GraphPath.Build(GraphPath.ServiceSettings, "F6C272E4-75A2-40DB-A083-EF1A845FAD29"), flow: ExecutionFlow.ForceStorageOnly);
 
                 await this.settingsService.ReconfigureAsync(setting);
             }

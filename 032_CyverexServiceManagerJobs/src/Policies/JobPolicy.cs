@@ -141,7 +141,7 @@ internal sealed class JobPolicy : Cyverex.ServiceManager.Policy.Contracts.Policy
             if (state != executionState.running)
             {
                 if (attrs.IsSelectedOrDefault("statsText"))
-                    jobInstance.Set("statsText", jobInstance.GetJobInstanceStats().ToText());
+                    jobInstance.Set("statsText", jobInstance.GetJobInstanceStats(false).ToText());
 
                 if (attrs.IsSelectedOrDefault("errors"))
                     jobInstance.Set("errors", jobInstance.GetJobInstanceErrors());
@@ -261,8 +261,8 @@ internal sealed class JobPolicy : Cyverex.ServiceManager.Policy.Contracts.Policy
             if (request.GetParameter<bool>("systemMode") == true
                 || (!request.IsExternal && request.Context?.ExecutionContext.IsExternal != true))
             {
-                logger.Info($"Custom job run. Id: {request.Path.LastKey} with {ruleRunMode.JoinData} mode");
-                jobRunParams.RunMode = ruleRunMode.JoinData;
+                logger.Info($"Custom job run. Id: {request.Path.LastKey} with {ruleRunMode.system} mode");
+                jobRunParams.RunMode = ruleRunMode.system;
             }
             else
             {
@@ -452,7 +452,7 @@ internal sealed class JobPolicy : Cyverex.ServiceManager.Policy.Contracts.Policy
         // Only the two most recent completed runs are examined, and those with no start time or a
         // zero executionResult are skipped; if both are, NotFoundException is thrown even if older
         // qualifying runs exist.
-        var instances = await jobManager.Traits.GetLastRunsAsync(jobId, 2, executionState.completed);
+        var instances = await jobManager.Traits.GetLastRunsAsync(jobId, 2, executionState.idle);
 
         var instance = instances.Where(r => r.startedDateTime.HasValue && r.executionResult != 0)
             .OrderByDescending(r => r.startedDateTime)

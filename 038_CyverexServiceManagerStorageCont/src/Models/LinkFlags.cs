@@ -15,4 +15,11 @@ public enum LinkFlags : long
     Path = 1 << 6,
     ParentPath = 1 << 7,
     DeepPath = 1 << 8,
+    InCanBeEmpty = 1 << 9,
+    OutCanBeEmpty = 1 << 10,
+    PatchDisabled = 1 << 11,
+    ManyToMany = 1 << 12,
+    NotPersisted = 1 << 13,
+    CreateUniqueIndexes = 1 << 14,
+    NavigationTarget = 1 << 15,
 }

@@ -49,11 +49,11 @@ namespace Cyverex.ServiceManager.Plugins.Policies {
                     var scheduleUpdate = effectiveAnnotations.GetOperationAnnotation("cyverex.graph.scheduleUpdate");
                     // Only updateStatus and availability are loaded, so AllocateUpdateTime sees
                     // just those fields.
-                    var settings = await _requestService.GetAsync<productUpdateSettings>(GraphPath.ProductUpdateSettings, select: new string[] { "updateStatus", "availability" });
+                    var settings = await _requestService.GetAsync<productUpdateSettings>(GraphPath.ProductUpdateSettings, attributes: new string[] { "updateStatus", "availability" });
 
                     // When an update is available, the schedule, skip and update-now actions are
                     // taken off the toolbar while staying callable.
-                    if (settings.updateStatus == productUpdateStatus.available) {
+                    if (settings.updateStatus == productUpdateStatus.newVersionAvailable) {
                         // Hide if there are available updates
                         scheduleUpdate?.Remove(ShortTerms.ActionToolbarPosition);
                         effectiveAnnotations.GetOperationAnnotation("cyverex.graph.skipUpdate")?.Remove(ShortTerms.ActionToolbarPosition);
@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.Plugins.Policies {
 
                     // scheduleUpdate may be null here; Get is called on it without a null check,
                     // unlike the removals above.
-                    var parameters = scheduleUpdate.Get<IEnumerable<GraphObject>>(Constants.ShortTerms.ActionParameters);
+                    var parameters = scheduleUpdate.Get<IEnumerable<GraphObject>>(ShortTerms.ActionParameters);
 
                     if (parameters != null && parameters.Any()) {
                         // Modify update time
@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Plugins.Policies {
 
                     // Modify availability of 'downloadLogs' there are no archive with logs
                     var job = await _requestService.GetAsync<productInstallationJob>(request.Path.RemoveLastSegment().ToString(true),
-                        select: new string[] { nameof(productInstallationJob.logsArchivePath) });
+                        attributes: new string[] { nameof(productInstallationJob.logsArchivePath) });
 
                     // The download action leaves the toolbar when no archive path is stored or the
                     // file is missing on disk.

@@ -91,7 +91,7 @@ internal sealed class ProductUpdatePolicy : Policy.Contracts.Policy
 
             // Any known status other than available clears scheduledAt, so a schedule cannot
             // outlive the update it was made for. A missing status leaves it as is.
-            if (oldStatus.HasValue && oldStatus != Schema.Contracts.Models.Configuration.productUpdateStatus.available)
+            if (oldStatus.HasValue && oldStatus != Schema.Contracts.Models.Configuration.productUpdateStatus.newVersionAvailable)
             {
                 update.Item.Set("scheduledAt", null, true);
             }

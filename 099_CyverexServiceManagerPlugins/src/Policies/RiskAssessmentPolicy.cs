@@ -72,7 +72,7 @@ internal sealed class RiskAssessmentPolicy : Policy.Contracts.Policy
                 if (DateTime.UtcNow.Subtract(lastModifiedDateTime) > _threshold)
                 {
                     this.logger.Warn($"Timeout reached trying to update threat detection rules. Check network connectivity.");
-                    await _riskAssessmentSettings.UpdateStateAsync(executionState.failed);
+                    await _riskAssessmentSettings.UpdateStateAsync(executionState.idle);
                 }
             }
         }        

@@ -42,7 +42,7 @@ public class AddEntityLinkCmdlet : AsyncCmdlet
     {
         // Logged before filtering, so the log shows Links as passed in, nulls and duplicates
         // included.
-        logger.Info($"PS: Add-EntityLink: {Path} : {Constants.PropName.JoinValues(Links)}");
+        logger.Info($"PS: Add-EntityLink: {Path} : {Schema.Contracts.Constants.PropName.JoinValues(Links)}");
         // Null entries and exact duplicates are dropped. If nothing remains, the call fails with
         // PSArgumentException.
         Links = Links.Where(x=> x != null).Distinct().ToArray();

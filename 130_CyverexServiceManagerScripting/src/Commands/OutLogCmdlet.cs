@@ -10,6 +10,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Service.Contracts;
 using log4net;
 using Microsoft.Extensions.DependencyInjection;
 using static Cyverex.ServiceManager.Common.Contracts.StringExtension;

@@ -24,7 +24,7 @@ public class OutMessageCmdlet : PSCmdlet
     public string Message { get; set; }
 
     [Parameter(Mandatory = false)]
-    public Schema.Contracts.severity Severity { get; set; } = Schema.Contracts.severity.Information;
+    public Schema.Contracts.severity Severity { get; set; } = Schema.Contracts.severity.informational;
 
     [Parameter(Mandatory = false)]
     public object Target { get; set; }
@@ -65,7 +65,7 @@ public class OutMessageCmdlet : PSCmdlet
             }
         }
 
-        task ??= () => this.messageLogger.LogMessageAsync(null, null, null, target: target, severity: Severity, message: Message);
+        task ??= () => this.messageLogger.LogMessageAsync(null, null, null, target: target, severity: Severity, parameters: null, errors: null, message: Message);
 
         // Failures are logged as warnings and not rethrown, so the script continues.
         try

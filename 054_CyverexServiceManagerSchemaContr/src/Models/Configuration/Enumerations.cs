@@ -114,12 +114,13 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Configuration
     public enum productUpdateStatus
     {
         /// <summary>
-        /// Despite the hex form, the values run 0 to 3 and are not flags.
+        /// Despite the hex form, the values run 0 to 4 and are not flags.
         /// </summary>
         upToDate = 0x00,
         newVersionAvailable = 0x01,
         productUpdateScheduled = 0x02,
-        disabled = 0x03
+        disabled = 0x03,
+        upToDateCancelSynced = 0x04
     }
 
     /// <ignore/>

@@ -12,7 +12,7 @@ namespace Cyverex.ServiceManager.Jobs.Contracts
         /// </summary>
         bool HasSeverity(severity severity);
 
-        Task ReportAsync(string message, severity severity = severity.message);
+        Task ReportAsync(string message, severity severity = severity.informational);
         /// <summary>
         /// Overload resolution picks this only when template arguments follow; a lone string with
         /// no severity binds to the first overload.

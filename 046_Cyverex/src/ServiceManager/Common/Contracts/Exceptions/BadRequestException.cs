@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using System.Net;
 
 namespace Cyverex.ServiceManager.Common.Contracts.Exceptions;
@@ -16,6 +17,14 @@ public class BadRequestException : StatusCodeException
     }
 
     public BadRequestException(string messageTemplate, params object[] args) : base(HttpStatusCode.BadRequest, messageTemplate, args)
+    {
+    }
+
+    /// <summary>
+    /// The failed validations' messages, one a line.
+    /// </summary>
+    public BadRequestException(IEnumerable<ValidationResult> results) : base(HttpStatusCode.BadRequest,
+        string.Join(Environment.NewLine, results.Select(result => result.ErrorMessage)))
     {
     }
 
