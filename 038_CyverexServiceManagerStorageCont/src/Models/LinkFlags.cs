@@ -22,4 +22,11 @@ public enum LinkFlags : long
     CascadeDelete = 1 << 12,
     Unique = 1 << 13,
     Predefined = 1 << 14,
+    InCanBeEmpty = 1 << 15,
+    OutCanBeEmpty = 1 << 16,
+    PatchDisabled = 1 << 17,
+    ManyToMany = 1 << 18,
+    NotPersisted = 1 << 19,
+    CreateUniqueIndexes = 1 << 20,
+    NavigationTarget = 1 << 21,
 }
