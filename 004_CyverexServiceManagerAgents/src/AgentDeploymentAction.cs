@@ -99,7 +99,7 @@ namespace Cyverex.ServiceManager.Agents
             {
                 _logger.Error("Failed to access/update agent remotely.", ex);
                 // We might continue with compatible preinstalled agent not found
-                if (agent == null || actionCfg.forceInstallation || agent.compoundStatus != agentCompoundStatus.healthy || !IsAgentCompatible(installerVersion, new Version(agent.version)))
+                if (agent == null || actionCfg.forceInstallation || agent.compoundStatus != agentCompoundStatus.online || !IsAgentCompatible(installerVersion, new Version(agent.version)))
                 {
                     throw;
                 }
@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.Agents
             // 2.1 over current 2.0 installs, but 2.0 over 2.0 on a registered agent does not.
             if (currentVersion == null ||
                 actionCfg.forceInstallation ||
-                agent?.registrationStatus != agentRegistrationStatus.registered ||
+                agent?.registrationStatus != agentRegistrationStatus.approved ||
                 installerVersion != null && installerVersion > currentVersion)
             {
                 context.ThrowIfCancellationRequested();

@@ -159,7 +159,7 @@ internal sealed class AgentManagementService : IAgentManagementService
                     {
                         id = hostInfo?.SystemId,
                         name = string.Format(AgentName, hostInfo?.Name),
-                        registrationStatus = agentRegistrationStatus.deploying,
+                        registrationStatus = agentRegistrationStatus.deploymentInProgress,
                         managedSystemId = hostInfo?.SystemId
                     };
                     existingAgent = await _requestService.CreateAsync<agent>(GraphPath.Agents, newAgent);
@@ -169,7 +169,7 @@ internal sealed class AgentManagementService : IAgentManagementService
                 else if (existingAgent.registrationStatus != agentRegistrationStatus.approved)
                 {
                     _logger.Info($"Previous deployment not completed successfully for some reason. Trying redeploy {existingAgent.id}");
-                    await UpdateAgentStatusAsync(existingAgent.objectPath, agentRegistrationStatus.deploying);
+                    await UpdateAgentStatusAsync(existingAgent.objectPath, agentRegistrationStatus.deploymentInProgress);
                 }
                 else
                 {
@@ -203,7 +203,7 @@ internal sealed class AgentManagementService : IAgentManagementService
                 catch (Exception ex)
                 {
                     _logger.Error($"Failed deploying agent {existingAgent.id}", ex);
-                    await UpdateAgentStatusAsync(existingAgent.objectPath, agentRegistrationStatus.deployError);
+                    await UpdateAgentStatusAsync(existingAgent.objectPath, agentRegistrationStatus.error);
 
                     // Rethrows with the original stack trace after the status update, instead of
                     // starting a new trace here.
@@ -432,7 +432,7 @@ internal sealed class AgentManagementService : IAgentManagementService
             32);
 
         var agent = new GraphObject();
-        agent.Set("registrationStatus", agentRegistrationStatus.deploying, false);
+        agent.Set("registrationStatus", agentRegistrationStatus.deploymentInProgress, false);
         agent.Set("secrets", CreateAgentSecrets(initialPassword), false);
 
         await _requestService.UpdateAsync(
@@ -631,7 +631,7 @@ internal sealed class AgentManagementService : IAgentManagementService
                 return;
             }
 
-            if (existingAgent.registrationStatus == agentRegistrationStatus.deploying)
+            if (existingAgent.registrationStatus == agentRegistrationStatus.deploymentInProgress)
             {
                 agentEntity.registrationStatus = agentRegistrationStatus.approved;
             }
@@ -716,7 +716,7 @@ internal sealed class AgentManagementService : IAgentManagementService
     {
         id = agentInfo.Id ?? Guid.NewGuid().ToString(),
         name = agentInfo.Name,
-        registrationStatus = agentRegistrationStatus.registering,
+        registrationStatus = agentRegistrationStatus.waitingApproval,
         version = agentInfo.Version,
         managedSystemId = agentInfo?.HostInfo?.SystemId ?? agentInfo.Id,
         secrets = agentInfo.Password is not null ? CreateAgentSecrets(agentInfo.Password) : null,

@@ -106,7 +106,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
 
             var agentData = host.Get(nameof(managedHost.agent)) as GraphObject;
             // A host with no agent counts as unregistered.
-            var agentStatus2 = agentData != null ? agentData.GetAgentCompoundStatus() : agentCompoundStatus.unregistered;
+            var agentStatus2 = agentData != null ? agentData.GetAgentCompoundStatus() : agentCompoundStatus.none;
             if (agentStatus != agentStatus2)
             {
                 try

@@ -247,7 +247,7 @@ namespace Cyverex.ServiceManager.Agents
                 // Ordering by the boolean puts false before true, so a host whose agent status is
                 // not NotAgent wins over one that is. The order among hosts with the same status
                 // is whatever the search returned.
-                return resultHosts.OrderBy(h => h.agentStatus == agentCompoundStatus.NotAgent).FirstOrDefault();
+                return resultHosts.OrderBy(h => h.agentStatus == agentCompoundStatus.none).FirstOrDefault();
             }
 
             return resultHosts.FirstOrDefault();

@@ -59,7 +59,7 @@ namespace Cyverex.ServiceManager.Authorization
             var context = httpContextAccessor.HttpContext;
             var hostIp = context?.Connection?.RemoteIpAddress?.ToString() ?? context?.Connection?.Id ?? "Unknown";
 
-            var counter = perfCounterService.CreateClientCounter(hostIp, username, requestType.InternalServerError);
+            var counter = perfCounterService.CreateClientCounter(hostIp, username, requestType.authentication);
             try
             {
                 var identitySources = sources.ToIdentitySource();
@@ -105,7 +105,7 @@ namespace Cyverex.ServiceManager.Authorization
             var context = httpContextAccessor.HttpContext;
             var hostIp = context?.Connection?.RemoteIpAddress?.ToString() ?? context?.Connection?.Id ?? "Unknown";
 
-            var counter = perfCounterService.CreateClientCounter(hostIp, identity?.Username, requestType.InternalServerError);
+            var counter = perfCounterService.CreateClientCounter(hostIp, identity?.Username, requestType.authentication);
             try
             {
                 await authenticationService.BuildAdditionalClaims(identity);

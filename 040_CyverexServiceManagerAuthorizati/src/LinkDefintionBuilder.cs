@@ -25,7 +25,7 @@ namespace Cyverex.ServiceManager.Authorization
             {
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.DeleteOnLeftdelete | LinkFlags.BackLinkIndex,
+                    Flags = LinkFlags.DeleteOnLeftdelete | LinkFlags.HasBacklink,
                     LeftType = "Principals",
                     Relation = "roles",
                     RightType = "Roles",
@@ -34,7 +34,7 @@ namespace Cyverex.ServiceManager.Authorization
                 },
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.DeleteOnLeftdelete | LinkFlags.BackLinkIndex | LinkFlags.RightKeyIndex,
+                    Flags = LinkFlags.DeleteOnLeftdelete | LinkFlags.HasBacklink | LinkFlags.RightKeyIndex,
                     LeftType = "Accounts",
                     Relation = "profileElements",
                     RightType = "ProfileElements",

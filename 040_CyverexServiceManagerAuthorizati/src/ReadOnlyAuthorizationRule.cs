@@ -150,7 +150,7 @@ public class ReadOnlyAuthorizationRule : IAuthorizationRule
 
                 // The read-only annotation overrides the default, which is true for functions and
                 // false for actions.
-                return annotation.Get(Constants.ShortTerms.ReadOnlyOperation, o.IsFunction);
+                return annotation.Get(Schema.Contracts.Constants.ShortTerms.ReadOnlyOperation, o.IsFunction);
             }
             else
             {

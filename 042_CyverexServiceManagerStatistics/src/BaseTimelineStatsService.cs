@@ -273,7 +273,7 @@ public abstract class BaseTimelineStatsService<T> : ITimelineStatsService<T>, II
 
     protected abstract Task<IEnumerable<T>> ReadDaiyRecordsAsync( DateTime fromTime, DateTime toTime, timeZoneInfo zoneInfo, TimeSpan zoneOffset );
 
-    private void UpdateLastDayStats( IEnumerable<LastDayItem<T>> records )
+    protected void UpdateLastDayStats( IEnumerable<LastDayItem<T>> records )
     {
         foreach( var record in records )
         {

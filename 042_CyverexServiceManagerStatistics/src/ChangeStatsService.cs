@@ -33,6 +33,26 @@ public sealed class ChangeStatsService : BaseTimelineStatsService<changeTimeLine
         : base(requestService, zones, log)
         => this.log = log;
 
+    /// <summary>
+    /// Adds newly created change records to the last-day statistics, counted as
+    /// ReadLastDayStatsAsync counts them.
+    /// </summary>
+    public Task UpdateAsync(IEnumerable<GraphObject> items)
+    {
+        UpdateLastDayStats(items.Select(c =>
+        {
+            var item = new changeTimeLineItem { periodTime = c.GetCreationDateTime() };
+            var changeType = c.GetChangeType();
+            if (changeType != default)
+            {
+                item.Set(changeType.ToString(), 1);
+            }
+
+            return new LastDayItem<changeTimeLineItem>(c.GetId(), item);
+        }));
+        return Task.CompletedTask;
+    }
+
     protected override changeTimeLineItem Agggregate(
         IEnumerable<changeTimeLineItem> items)
         => items.AgggregateStats();

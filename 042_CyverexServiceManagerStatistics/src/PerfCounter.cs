@@ -4,6 +4,7 @@ using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Cyverex.ServiceManager.Statistics.Models;
 using log4net;
+using ITimer = Cyverex.ServiceManager.Common.Contracts.ITimer;
 
 namespace Cyverex.ServiceManager.Statistics
 {

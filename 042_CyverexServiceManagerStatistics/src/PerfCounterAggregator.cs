@@ -1,5 +1,5 @@
 using Cyverex.ServiceManager.Schema.Contracts.Models.Statistics;
-using Cyverex.ServiceManager.Statistics.Contracts.Extensions;
+using Cyverex.ServiceManager.Statistics.Contracts;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Cyverex.ServiceManager.Statistics.Extensions;
 using Cyverex.ServiceManager.Statistics.Models;

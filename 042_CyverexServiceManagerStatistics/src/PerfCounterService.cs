@@ -46,7 +46,7 @@ public class PerfCounterService : IPerfCounterService
     /// <param name="operationType">The operation type of the counter - a <see cref="requestType"/> value.</param>
     /// <returns>A <see cref="IPerfCounter"/>instance.</returns>
     public IPerfCounter Create(performanceCounterClassification counterType, counterTargetSystemType targetType, string counterName, string path,
-        requestType operationType, severity severity = severity.Info, int processedItems = 0)
+        requestType operationType, severity severity = severity.informational, int processedItems = 0)
     {
         // Case-sensitive substring match, where a hit on either the name or the path counts. Only
         // called with a non-empty filter.
@@ -91,7 +91,7 @@ public class PerfCounterService : IPerfCounterService
     {
         // Policy counters are created at Debug severity, so they are collected only while that
         // level is enabled.
-        return Create(performanceCounterClassification.Request, counterTargetSystemType.Managed, policyName, path, operationType, severity.Debug);
+        return Create(performanceCounterClassification.Request, counterTargetSystemType.Managed, policyName, path, operationType, severity.debug);
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public class PerfCounterService : IPerfCounterService
     /// <param name="operationType">Request type</param>
     /// <param name="processedItems">Processed items.</param>
     /// <param name="severity">Counter severity</param>
-    public IPerfCounter CreateRequestProcessingCounter(string componentName, string path, requestType operationType, int processedItems = 0, severity severity = severity.Debug)
+    public IPerfCounter CreateRequestProcessingCounter(string componentName, string path, requestType operationType, int processedItems = 0, severity severity = severity.debug)
     {
         return Create(performanceCounterClassification.Request, counterTargetSystemType.Managed, componentName, path, operationType, severity, processedItems);
     }

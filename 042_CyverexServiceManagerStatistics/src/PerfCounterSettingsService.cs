@@ -139,7 +139,7 @@ namespace Cyverex.ServiceManager.Statistics
                 },
                 id = "DF5FF469-AA36-4AE4-B2C2-82051AD62CE2",
                 disabled = false,
-                severity = severity.Info,
+                severity = severity.informational,
                 version = 2
             };
 

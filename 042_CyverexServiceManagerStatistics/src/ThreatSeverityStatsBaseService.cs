@@ -14,6 +14,7 @@ using Cyverex.ServiceManager.Statistics.Extensions;
 using Cyverex.ServiceManager.Statistics.Models;
 using log4net;
 using System.Collections.Concurrent;
+using Timer = System.Threading.Timer;
 
 namespace Cyverex.ServiceManager.Statistics;
 

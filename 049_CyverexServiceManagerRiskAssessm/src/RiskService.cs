@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Configuration.Contracts.Providers;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Expand;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;

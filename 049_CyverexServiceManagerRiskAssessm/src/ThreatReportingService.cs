@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Attributes;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;

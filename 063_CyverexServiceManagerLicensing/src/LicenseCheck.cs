@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.Licensing
         {
             Constants.ShortTerms.LicensingTiers,
             Constants.ShortTerms.LicensingBehaviour,
-            Constants.ShortTerms.ReadOnlyOperation,
+            Schema.Contracts.Constants.ShortTerms.ReadOnlyOperation,
             Constants.ShortTerms.LicensingPromotionText
         };
 
@@ -563,7 +563,7 @@ namespace Cyverex.ServiceManager.Licensing
                     // An operation marked as a read-only operation skips the license check, unless
                     // behaviour already decided it. This does not change Valid.
                     result.NoLicenseCheck = operationAnnotation?.Get(
-                        Constants.ShortTerms.ReadOnlyOperation,
+                        Schema.Contracts.Constants.ShortTerms.ReadOnlyOperation,
                         false) ?? false;
                 }
                 return result;

@@ -71,17 +71,17 @@ namespace Cyverex.ServiceManager.Statistics.Contracts
         }
 
         /// <summary>
-        /// Service types without a mapping here become Other.
+        /// Service types without a mapping here become undefined.
         /// </summary>
         public static counterTargetSystemType ToPerfCounterType(this serviceType serviceType)
         {
             return serviceType switch
             {
-                serviceType.AWS => counterTargetSystemType.AWSService,
-                serviceType.FileSystem => counterTargetSystemType.FileSystemService,
-                serviceType.WindowsAD => counterTargetSystemType.WindowsADService,
-                serviceType.SQLServer => counterTargetSystemType.SQLServer,
-                _ => counterTargetSystemType.Other
+                serviceType.azureAD => counterTargetSystemType.azureAD,
+                serviceType.activeDirectory => counterTargetSystemType.activeDirectory,
+                serviceType.exchangeOnline => counterTargetSystemType.exo,
+                serviceType.azureRM => counterTargetSystemType.azureRM,
+                _ => counterTargetSystemType.undefined
             };
         }
 
@@ -105,8 +105,8 @@ namespace Cyverex.ServiceManager.Statistics.Contracts
             if (!string.IsNullOrEmpty(parentPath))
                 path = GraphPath.Build(parentPath, counterId);
 
-            // Zero per-operation counts become null. Rates are per second from milliseconds: 50
-            // requests in 2000 ms give 25. Rates stay null when processing time is zero, which
+            // Zero per-operation counts stay at the default. Rates are per second from milliseconds: 50
+            // requests in 2000 ms give 25. Rates stay at the default when processing time is zero, which
             // avoids division by zero.
             return new performanceCounter()
             {
@@ -125,18 +125,18 @@ namespace Cyverex.ServiceManager.Statistics.Contracts
                 totalProcessingTime = counterData.totalProcessingTime,
                 totalRequestCount = counterData.totalRequestCount,
 
-                createRequestCount = counterData.createRequestCount > 0 ? counterData.createRequestCount : null,
-                deleteRequestCount = counterData.deleteRequestCount > 0 ? counterData.deleteRequestCount : null,
-                otherRequestCount = counterData.otherRequestCount > 0 ? counterData.otherRequestCount : null,
-                readRequestCount = counterData.readRequestCount > 0 ? counterData.readRequestCount : null,
-                updateRequestCount = counterData.updateRequestCount > 0 ? counterData.updateRequestCount : null,
+                createRequestCount = counterData.createRequestCount > 0 ? counterData.createRequestCount : default,
+                deleteRequestCount = counterData.deleteRequestCount > 0 ? counterData.deleteRequestCount : default,
+                otherRequestCount = counterData.otherRequestCount > 0 ? counterData.otherRequestCount : default,
+                readRequestCount = counterData.readRequestCount > 0 ? counterData.readRequestCount : default,
+                updateRequestCount = counterData.updateRequestCount > 0 ? counterData.updateRequestCount : default,
 
                 requestsPerSecond = counterData.totalProcessingTime.TotalMilliseconds == 0
-                    ? null
+                    ? default
                     : counterData.totalRequestCount * 1000 / counterData.totalProcessingTime.TotalMilliseconds,
 
                 itemsPerSecond = counterData.totalProcessingTime.TotalMilliseconds == 0
-                    ? null
+                    ? default
                     : counterData.totalItemsProcessed * 1000 / counterData.totalProcessingTime.TotalMilliseconds,
 
                 aggregationLevel = counterData.aggregationLevel,

@@ -94,7 +94,7 @@ public class AgentHealthPolicy : Policy.Contracts.Policy
             var maxHeartbeat = System.DateTime.UtcNow - System.TimeSpan.FromMinutes(timeout);
             // Only registered, enabled agents count. The cutoff is written in round-trip "O"
             // format so the filter compares full UTC precision.
-            var filter = $"{agent.registrationStatusProperty} eq '{agentRegistrationStatus.registered}' and {agent.disabledProperty} eq false and {agent.heartBeatDateTimeProperty} lt {maxHeartbeat:O}";
+            var filter = $"{agent.registrationStatusProperty} eq '{agentRegistrationStatus.approved}' and {agent.disabledProperty} eq false and {agent.heartBeatDateTimeProperty} lt {maxHeartbeat:O}";
 
 
             logger.Debug($"Getting unrepsonsive agents by filter: {filter}");

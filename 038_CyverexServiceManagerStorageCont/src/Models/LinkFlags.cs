@@ -15,4 +15,12 @@ public enum LinkFlags : long
     Path = 1 << 6,
     ParentPath = 1 << 7,
     DeepPath = 1 << 8,
+    /// <summary>
+    /// Named by the authority and agent link definitions (040, 004); the link service reads none of them yet.
+    /// </summary>
+    DeleteOnLeftdelete = 1 << 9,
+    RightKeyIndex = 1 << 10,
+    RequireEquals = 1 << 11,
+    ReplaceForward = 1 << 12,
+    AllowSelfLink = 1 << 13,
 }

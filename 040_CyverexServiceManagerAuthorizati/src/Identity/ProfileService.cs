@@ -134,7 +134,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             {
                 // The subject is normalized through Guid.ToString, so both braced and hyphenated
                 // forms reach the same path.
-                principal = await requestService.TryGetAsync(new[] { GraphPath.Accounts, guid.ToString() }, scrubOutput: true);
+                principal = await requestService.TryGetAsync(new[] { GraphPath.Accounts, guid.ToString() });
             }
 
             if (principal is null)

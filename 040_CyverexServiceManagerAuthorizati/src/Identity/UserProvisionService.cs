@@ -169,8 +169,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             await cacheService.GetOrAddSlideAsync(key, async () =>
             {
                 var account = await requestService.TryGetAsync(GraphPath.Build(GraphPath.Accounts, accountId),
-                    flow: ExecutionFlow.ForceProxy,
-                    expand: true);
+                    flow: ExecutionFlow.ForceProxy);
 
                 if (account == null)
                 {
@@ -440,17 +439,17 @@ namespace Cyverex.ServiceManager.Authorization.Identity
                 if (!chunk.Any()) break;
 
                 var filterAny = string.Join(" or ", chunk.Select(item => $"externalId eq '{item}'"));
-                var filter = $"{nameof(Schema.principal.source)} eq '{sourceType}' and {nameof(Schema.principal.type)} eq '{Schema.principalType.group}' and ({filterAny}) and {nameof(Schema.principal.disabled)} eq false";
+                var filter = $"{nameof(Schema.authorityPrincipal.source)} eq '{sourceType}' and {nameof(Schema.authorityPrincipal.type)} eq '{Schema.principalType.group}' and ({filterAny}) and {nameof(Schema.authorityPrincipal.disabled)} eq false";
 
                 var options = new QueryOption[]
                 {
                     new FilterOption(filter),
-                    new ExpandOption(nameof(Schema.account.roles))
+                    new ExpandOption(nameof(Schema.authorityPrincipal.roles))
                 };
 
                 var items = await requestService.SearchAllAsync(GraphPath.Principals,
                     options: options, flow: ExecutionFlow.ForceSource,
-                    selects: new[] { nameof(Schema.principal.id), nameof(Schema.principal.name), nameof(Schema.principal.roles) });
+                    attributes: new[] { nameof(Schema.authorityPrincipal.id), nameof(Schema.authorityPrincipal.name), nameof(Schema.authorityPrincipal.roles) });
 
                 groups.AddRange(items);
 
@@ -463,16 +462,16 @@ namespace Cyverex.ServiceManager.Authorization.Identity
         private async Task<GraphObject> FindUserPrincipalAsync(Identity identity)
         {
             var sourceType = identity.IdentitySource.ToSourceType();
-            var baseFilter = $"{nameof(Schema.principal.source)} eq '{sourceType}' and {nameof(Schema.principal.type)} eq '{Schema.principalType.user}'";
+            var baseFilter = $"{nameof(Schema.authorityPrincipal.source)} eq '{sourceType}' and {nameof(Schema.authorityPrincipal.type)} eq '{Schema.principalType.user}'";
             // The first search accepts the login name as either name or alternate name, or a
             // matching external id.
-            var filter = $"{baseFilter} and ({nameof(Schema.principal.name)} eq '{identity.Username.EscapeValue()}'"
-                + $" or {nameof(Schema.principal.externalId)} eq '{identity.ExternalId}'"
-                + $" or {nameof(Schema.principal.alternateName)} eq '{identity.Username.EscapeValue()}')";
+            var filter = $"{baseFilter} and ({nameof(Schema.authorityPrincipal.name)} eq '{identity.Username.EscapeValue()}'"
+                + $" or {nameof(Schema.authorityPrincipal.externalId)} eq '{identity.ExternalId}'"
+                + $" or {nameof(Schema.authorityPrincipal.alternateName)} eq '{identity.Username.EscapeValue()}')";
             var options = new QueryOption[]
             {
                 new FilterOption(filter),
-                new ExpandOption(nameof(Schema.account.roles))
+                new ExpandOption(nameof(Schema.authorityPrincipal.roles))
             };
 
             var user = await requestService.SearchFirstAsync(GraphPath.Principals,
@@ -482,12 +481,12 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             if (user == null && identity.AlternateName != null)
             {
                 //  Search by the secondary login name
-                var filterByAlternate = $"{baseFilter} and ({nameof(Schema.principal.alternateName)} eq '{identity.AlternateName.EscapeValue()}'"
-                    + $" or {nameof(Schema.principal.name)} eq '{identity.AlternateName.EscapeValue()}')";
+                var filterByAlternate = $"{baseFilter} and ({nameof(Schema.authorityPrincipal.alternateName)} eq '{identity.AlternateName.EscapeValue()}'"
+                    + $" or {nameof(Schema.authorityPrincipal.name)} eq '{identity.AlternateName.EscapeValue()}')";
                 var optionsByAlternate = new QueryOption[]
                 {
                     new FilterOption(filterByAlternate),
-                    new ExpandOption(nameof(Schema.account.roles))
+                    new ExpandOption(nameof(Schema.authorityPrincipal.roles))
                 };
 
                 user = await requestService.SearchFirstAsync(GraphPath.Principals,
@@ -523,11 +522,11 @@ namespace Cyverex.ServiceManager.Authorization.Identity
             try
             {
                 const Schema.sourceAuthority sourceType = Schema.sourceAuthority.windowsOrActiveDirectory;                
-                var filter = $"{nameof(Schema.principal.source)} eq '{sourceType}' and {nameof(Schema.principal.type)} eq '{Schema.principalType.user}' and {nameof(Schema.principal.externalId)} eq '{onPremClaim.Value}'";
+                var filter = $"{nameof(Schema.authorityPrincipal.source)} eq '{sourceType}' and {nameof(Schema.authorityPrincipal.type)} eq '{Schema.principalType.user}' and {nameof(Schema.authorityPrincipal.externalId)} eq '{onPremClaim.Value}'";
                 var options = new QueryOption[]
                 {
                     new FilterOption(filter),
-                    new ExpandOption(nameof(Schema.account.roles))
+                    new ExpandOption(nameof(Schema.authorityPrincipal.roles))
                 };
 
                 onPremUser = await requestService.SearchFirstAsync(GraphPath.Principals, options: options);

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 using Cyverex.ServiceManager.Authorization.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -158,7 +159,7 @@ namespace Cyverex.ServiceManager.Authorization.Policies
         {
             try
             {
-                var photo = await requestService.GetStreamAsync(GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "users", userId, "photo"), deep: true);
+                var photo = await requestService.GetStreamAsync(GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "users", userId, "photo"), readOnly: true);
                 if (photo?.Content != null)
                 {
                     // The content type is always reported as image/jpeg; the size falls back to

@@ -64,10 +64,10 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		{
 			PrincipalLookupResult principalLookup = await LookupPrincipalAsync(adminName, adminType, adminSource);
 			logger.Warn($"Principal found. Type: {adminType} Id: {principalLookup.Id} Name: {principalLookup.Name} AltName: {principalLookup.AlternateName} System: {principalLookup.SystemId}");
-			// force: false keeps any values the caller already set.
-			adminEntity.Set("externalId", principalLookup.Id, force: false);
-			adminEntity.Set("alternateName", principalLookup.AlternateName, force: false);
-			adminEntity.Set("externalSystemId", principalLookup.SystemId, force: false);
+			// Values the caller already set are kept.
+			adminEntity.Set("externalId", adminEntity.Get<string>("externalId") ?? principalLookup.Id);
+			adminEntity.Set("alternateName", adminEntity.Get<string>("alternateName") ?? principalLookup.AlternateName);
+			adminEntity.Set("externalSystemId", adminEntity.Get<string>("externalSystemId") ?? principalLookup.SystemId);
 		}
 		// The requested role is stashed as policy data because PostCreateAsync reads it back from
 		// the request.
@@ -104,7 +104,7 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		{
 			GraphObject originalEntity = await requestService.TryGetAsync(new string[1]
 			{
-				request.Path.ToString(forceRelative: true)
+				request.Path.ToString(true)
 			}, criticalAttrs);
 			// If the stored entity is missing, unset attributes fall back to the Local and User
 			// defaults below.
@@ -125,9 +125,9 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		Authority.principalType adminType = adminEntity.Get("type", Authority.principalType.user);
 		PrincipalLookupResult lookupResult = await LookupPrincipalAsync(adminName, adminType, adminSource);
 		logger.Info($"Principal found. Id: {lookupResult.Id} Name: {lookupResult.Name} AltName: {lookupResult.AlternateName} System: {lookupResult.SystemId}");
-		adminEntity.Set("externalId", lookupResult.Id, force: false);
-		adminEntity.Set("alternateName", lookupResult.AlternateName, force: false);
-		adminEntity.Set("externalSystemId", lookupResult.SystemId, force: false);
+		adminEntity.Set("externalId", adminEntity.Get<string>("externalId") ?? lookupResult.Id);
+		adminEntity.Set("alternateName", adminEntity.Get<string>("alternateName") ?? lookupResult.AlternateName);
+		adminEntity.Set("externalSystemId", adminEntity.Get<string>("externalSystemId") ?? lookupResult.SystemId);
 		// Passing the entity's own key excludes it from the duplicate search.
 		await ValidateAdminAsync(adminEntity, request.Path.LastKey);
 	}
@@ -212,7 +212,7 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		string roleName = null;
 		// Anything created under the Admins path always becomes GlobalAdmin, whatever assignedRole
 		// says.
-		if (request.Path.ToString(forceRelative: true).StartsWith(GraphPath.Admins, StringComparison.OrdinalIgnoreCase))
+		if (request.Path.ToString(true).StartsWith(GraphPath.Admins, StringComparison.OrdinalIgnoreCase))
 		{
 			roleName = "GlobalAdmin";
 		}

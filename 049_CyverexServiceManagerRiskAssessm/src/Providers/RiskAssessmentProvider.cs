@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Attributes;
 using Cyverex.ServiceManager.Schema.Contracts.Models.RiskAssessment;
 
 namespace Cyverex.ServiceManager.RiskAssessment.Providers

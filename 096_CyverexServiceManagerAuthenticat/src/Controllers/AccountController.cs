@@ -154,7 +154,7 @@ public class AccountController : Controller
         // Reached when a result exists but IsAuthorized is not true. A disabled account gets its
         // own message; every other case is reported as access denied.
         ModelState.AddModelError("", result?.Disabled == true
-            ? UIScheme.Schemes.Resources.Strings.AccountDisabled
+            ? Resources.Errors.Authority_AccountDisabled
             : UIScheme.Schemes.Resources.Strings.AccessIsDenied);
 
         var errorViewModel = await BuildLoginViewModelAsync(model);
@@ -361,7 +361,7 @@ public class AccountController : Controller
             {
                 var errorModel = new ErrorViewModel()
                 {
-                    Message = identity?.Disabled == true ? UIScheme.Schemes.Resources.Strings.AccountDisabled : UIScheme.Schemes.Resources.Strings.AccessIsDenied,
+                    Message = identity?.Disabled == true ? Resources.Errors.Authority_AccountDisabled : UIScheme.Schemes.Resources.Strings.AccessIsDenied,
                     Description = string.Format(UIScheme.Schemes.Resources.Strings.AccessIsDeniedMessage, identity?.Username),
                     ReturnUrl = returnUrl,
                 };

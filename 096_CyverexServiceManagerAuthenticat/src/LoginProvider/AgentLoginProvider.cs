@@ -55,8 +55,8 @@ internal sealed class AgentLoginProvider : BaseLoginProvider
 
                 result.Claims.Add(new Claim("externalId", username));
                 result.Claims.Add(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role",
-                    agent.registrationStatus == agentRegistrationStatus.Completed ||
-                    agent.registrationStatus == agentRegistrationStatus.Rebootstrapping
+                    agent.registrationStatus == agentRegistrationStatus.approved ||
+                    agent.registrationStatus == agentRegistrationStatus.deploymentInProgress
                         ? "Agent"
                         : "AgentRegistration"));
             }

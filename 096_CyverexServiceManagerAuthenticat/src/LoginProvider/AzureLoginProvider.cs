@@ -161,4 +161,23 @@ internal sealed partial class AzureLoginProvider : BaseLoginProvider
 
         return null;
     }
+
+    /// <summary>
+    /// Ids of the groups the signed-in user belongs to, directly or through nested groups,
+    /// read page by page from the me/transitiveMemberOf collection.
+    /// </summary>
+    private async Task<string[]> GetTransitiveMembershipAsync(IGraphClient client)
+    {
+        var result = new List<string>();
+        var page = await client.GetEntitiesAsync<GraphObject>("/me/transitiveMemberOf", new[] { new SelectOption("id") });
+        while (page != null)
+        {
+            result.AddRange(page.Values?.Select(g => g.Get<string>("id")) ?? Enumerable.Empty<string>());
+            page = string.IsNullOrEmpty(page.ODataNextLink)
+                ? null
+                : await client.GetEntitiesAbsoluteAsync<GraphObject>(page.ODataNextLink);
+        }
+
+        return result.ToArray();
+    }
 }

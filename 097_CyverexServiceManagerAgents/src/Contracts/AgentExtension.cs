@@ -86,31 +86,31 @@ namespace Cyverex.ServiceManager.Agents.Contracts
         public static agentCompoundStatus GetAgentCompoundStatus(this GraphObject agent)
         {
             if (agent == null)
-                return agentCompoundStatus.None;
+                return agentCompoundStatus.none;
 
             // Reads the registration status under the same key as AgentProps.RegistrationStatus.
             agentRegistrationStatus registrationStatus = agent.Get<agentRegistrationStatus>("registrationStatus");
 
             // Only a registered agent can be Active or Unresponding; other statuses map straight
             // across.
-            if (registrationStatus == agentRegistrationStatus.Registered) // Registered
+            if (registrationStatus == agentRegistrationStatus.approved) // Registered
             {
                 // A registered agent with no heartbeat yet is reported as Unresponding, not
                 // Pending.
                 if (!agent.IsValueSet("heartBeatDateTime") || !agent.IsAgentOnline())
-                    return agentCompoundStatus.Unresponding;
+                    return agentCompoundStatus.offline;
 
-                return agentCompoundStatus.Active;
+                return agentCompoundStatus.online;
             }
 
-            // Unknown and any status not listed here map to None.
+            // Any status not listed here maps to none.
             return registrationStatus switch
             {
-                agentRegistrationStatus.Unknown => agentCompoundStatus.None,
-                agentRegistrationStatus.Pending => agentCompoundStatus.Pending,
-                agentRegistrationStatus.Revoked => agentCompoundStatus.Revoked,
-                agentRegistrationStatus.Expired => agentCompoundStatus.Expired,
-                _ => agentCompoundStatus.None,
+                agentRegistrationStatus.none => agentCompoundStatus.none,
+                agentRegistrationStatus.waitingApproval => agentCompoundStatus.waitingApproval,
+                agentRegistrationStatus.deploymentInProgress => agentCompoundStatus.deploymentInProgress,
+                agentRegistrationStatus.error => agentCompoundStatus.error,
+                _ => agentCompoundStatus.none,
             }; ;
         }
     }

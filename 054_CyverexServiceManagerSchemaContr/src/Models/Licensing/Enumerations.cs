@@ -10,7 +10,15 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Licensing
         overused,
         deactivated,
         error,
-        attentionNeeded
+        attentionNeeded,
+        /// <summary>
+        /// The statuses the licensing service (063) also reads from a subscription.
+        /// </summary>
+        limitation,
+        warning,
+        archived,
+        subscribing,
+        inactive
     }
 
     public enum subscriptionType
