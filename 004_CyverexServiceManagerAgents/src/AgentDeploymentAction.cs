@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Agents
             IJobActionContext context,
             agentDeploymentActionConfig actionCfg)
         {
-            var agent = await _requestService.TryGetAsync<agent>(GraphPath.Build(actionCfg.managedHost.objectPath, nameof(agent)));
+            var agent = await _requestService.TryGetAsync<agent>(GraphPath.Build(actionCfg.managedHost.objectPath, nameof(managedHost.agent)));
             var installerVersion = await _agentService.GetAgentInstallerVersionAsync();
             try
             {
@@ -147,7 +147,7 @@ namespace Cyverex.ServiceManager.Agents
             }
             else
             {
-                await context.Messages.LogEventAsync(actionCfg.managedHost, eventLogId: EventLogEvents.AgentIsAlreadyUpdated, args: actionCfg.managedHost.objectName);
+                await context.Messages.LogEventAsync(actionCfg.managedHost, actionCfg.managedHost, Logging.Contracts.EventLogId.AgentAlreadyInstalled, null, null, actionCfg.managedHost.objectName);
             }
 
             // Runs whether or not an install happened, so a current but stopped agent is still

@@ -276,8 +276,7 @@ internal sealed class AgentManagementService : IAgentManagementService
             GraphPath.Build(GraphPath.ManagedHosts, hostId),
             new[] { nameof(managedHost.agentVersion), nameof(managedHost.agent) },
             null,
-            ExecutionFlow.Internal,
-            deep: true);
+            ExecutionFlow.Internal);
 
         if (string.IsNullOrEmpty(agentStatus?.agentVersion) || agentStatus?.agent is null || !agentStatus.agent.IsAgentOnline())
         {
@@ -403,7 +402,7 @@ internal sealed class AgentManagementService : IAgentManagementService
         await _requestService.UpdateAsync(
             objectPath,
             agent,
-            ignoreNullValues: true);
+            patch: true);
     }
 
     private async Task UpdateAgentVersionAsync(IRemoteInvoke remoteInvoke, string objectPath)
@@ -419,16 +418,16 @@ internal sealed class AgentManagementService : IAgentManagementService
             await _requestService.UpdateAsync(
                 objectPath,
                 agent,
-                ignoreNullValues: true);
+                patch: true);
         }
     }
 
     private async Task<string> UpdateAgentWithNewPasswordAsync(string id)
     {
-        // 32 characters drawn from letters, digits, minus and underscore, none of which needs
-        // quoting inside the JSON literal passed to the shell.
+        // 32 characters drawn from letters and digits, none of which needs quoting inside the
+        // JSON literal passed to the shell.
         var initialPassword = _passwordGenerator.Generate(
-            SymbolTypes.UppercaseLetters | SymbolTypes.LowercaseLetters | SymbolTypes.Digits | SymbolTypes.Minus | SymbolTypes.Underscore,
+            SymbolTypes.Latin | SymbolTypes.UpperCase | SymbolTypes.LowerCase | SymbolTypes.Numbers,
             32);
 
         var agent = new GraphObject();
@@ -438,7 +437,7 @@ internal sealed class AgentManagementService : IAgentManagementService
         await _requestService.UpdateAsync(
             GraphPath.Build(GraphPath.Agents, id),
             agent,
-            ignoreNullValues: true);
+            patch: true);
 
         return initialPassword;
     }
@@ -636,12 +635,12 @@ internal sealed class AgentManagementService : IAgentManagementService
                 agentEntity.registrationStatus = agentRegistrationStatus.approved;
             }
 
-            // ignoreNullValues false writes the whole entity, so null fields such as a missing
+            // patch false writes the whole entity, so null fields such as a missing
             // secret overwrite the stored values.
             await _requestService.UpdateAsync(
                 GraphPath.Build(GraphPath.Agents, agentEntity.id),
                 agentEntity,
-                ignoreNullValues: false);
+                patch: false);
 
             return;
         }
@@ -670,8 +669,7 @@ internal sealed class AgentManagementService : IAgentManagementService
             GraphPath.Build(GraphPath.Agents, agentInfo.Id),
             new[] { "id", "registrationStatus" },
             new[] { new ExpandOption(new[] { "host" }) },
-            ExecutionFlow.Internal,
-            deep: true);
+            ExecutionFlow.Internal);
 
         if (existingAgent is not null)
         {
@@ -691,7 +689,7 @@ internal sealed class AgentManagementService : IAgentManagementService
             await _requestService.UpdateAsync(
                 GraphPath.Build(GraphPath.Agents, agentInfo.Id),
                 agent,
-                ignoreNullValues: true,
+                patch: true,
                 ExecutionFlow.Internal);
 
             if (existingAgent.host != null && agentInfo.HostInfo != null)
@@ -759,8 +757,7 @@ internal sealed class AgentManagementService : IAgentManagementService
     {
         return _requestService.TryGetAsync<agent>(
             GraphPath.Build(GraphPath.Agents, agentId),
-            null,
-            deep: true);
+            null);
     }
 
     /// <summary>
@@ -769,7 +766,7 @@ internal sealed class AgentManagementService : IAgentManagementService
     /// </summary>
     private async Task<agent?> FindAgentAsync(managedHost managedHost)
     {
-        var agent = await _requestService.TryGetAsync<agent>(GraphPath.Build(managedHost.objectPath, nameof(managedHost.agent)), deep: true);
+        var agent = await _requestService.TryGetAsync<agent>(GraphPath.Build(managedHost.objectPath, nameof(managedHost.agent)));
         if (agent != null) return agent;
 
         var hostId = managedHost.id?.Replace("'", "''");
@@ -806,7 +803,7 @@ internal sealed class AgentManagementService : IAgentManagementService
             await _requestService.UpdateAsync(
                 managedHost.objectPath,
                 new managedHost() { loggingSettings = logginSettings },
-                ignoreNullValues: true,
+                patch: true,
                 ExecutionFlow.Internal);
         }
         catch(Exception ex) 

@@ -69,7 +69,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
 
             var agent = await _requestService.TryGetAsync<managedHost>(GraphPath.Build(request.Path.ToString(true), "host"),
                     attributes: null,
-                    qOptions: null,
+                    options: null,
                     flow: ExecutionFlow.Authorized);
 
             policyData.Set("host", agent);
@@ -206,7 +206,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
             var host = await _requestService.TryGetAsync<agent>(GraphPath.Build(GraphPath.Agents, agentId, "host"),
 
                 attributes: new[] { nameof(entity.id) },
-                qOptions: null,
+                options: null,
                 flow: ExecutionFlow.DataSourceOnly);
 
             if (host != null)

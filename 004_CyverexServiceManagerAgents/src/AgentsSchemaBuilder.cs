@@ -31,21 +31,21 @@ public sealed class AgentsSchemaBuilder : ISchemaBuilder
         // Bound to the agents collection, so registration runs before the caller has an agent
         // entity to address. Required parameters must be present in the call; optional ones may be
         // left out.
-        var registerAgent = agents.Collection.Action(nameof(agent.registerAgent));
+        var registerAgent = agents.Collection.Action("registerAgent");
         registerAgent.Parameter<string>("id").Required();
-        registerAgent.Parameter<string>(nameof(agent.password)).Required();
-        registerAgent.Parameter<string>(nameof(agent.hostName)).Required();
-        registerAgent.Parameter<string>(nameof(agent.agentName)).Required();
-        registerAgent.Parameter<string>(nameof(agent.domain)).Optional();
-        registerAgent.Parameter<string>(nameof(agent.forest)).Optional();
+        registerAgent.Parameter<string>("password").Required();
+        registerAgent.Parameter<string>("hostName").Required();
+        registerAgent.Parameter<string>("agentName").Required();
+        registerAgent.Parameter<string>("domain").Optional();
+        registerAgent.Parameter<string>("forest").Optional();
         registerAgent.Parameter<string>(nameof(agent.version)).Optional();
-        registerAgent.CollectionParameter<string>(nameof(agent.ipAddresses)).Optional();
+        registerAgent.CollectionParameter<string>("ipAddresses").Optional();
         registerAgent.Parameter<cloudVirtualMachine>("vmInfo").Optional();
         registerAgent.Parameter<string>("osVersion").Optional();
 
         managedHost.Action("approveAgent");
         // A function rather than an action, so it is read-only and returns a single agent.
-        agents.Collection.Function(nameof(agent.getMyAgent)).Returns<agent>();
+        agents.Collection.Function("getMyAgent").Returns<agent>();
         managedHost.Action("deployAgent");
         managedHost.Action("uninstallAgent");
 
@@ -82,7 +82,7 @@ public sealed class AgentsSchemaBuilder : ISchemaBuilder
         setAgentInfo.Parameter<agentInfo>("info").Required();
         setAgentInfo.Returns<agentSettings>();
 
-        var resolveDns = agents.Action(nameof(agent.resolveDns));
+        var resolveDns = agents.Action("resolveDns");
         resolveDns.CollectionParameter<string>("names").Required();
         resolveDns.Parameter<ipAddressType>("addressType").Optional();
         resolveDns.ReturnsCollection<keyValuePair>();

@@ -32,32 +32,32 @@ public sealed class AgentsStorageInitializer : IStorageInitializer
         // The column lists here must match the sum of the upgrade steps below. A column added in
         // one place but not the other leaves fresh installs and upgraded databases with different
         // schemas.
-        modeler.AddTable("ManagedHosts", TableTemplate.Entity)
+        modeler.AddTable("ManagedHosts", TableTemplate.DirectoryObject)
             .AddInt("state")
-            .AddText("domain", columnLength: int.MaxValue)
-            .AddText("loggingSettings", columnLength: int.MaxValue)
-            .AddText("ipAddresses", columnLength: int.MaxValue)
-            .AddText("forest", columnLength: int.MaxValue)
+            .AddText("domain", length: int.MaxValue)
+            .AddText("loggingSettings", length: int.MaxValue)
+            .AddText("ipAddresses", length: int.MaxValue)
+            .AddText("forest", length: int.MaxValue)
             .AddText("agentVersion", 15)
             .AddInt("registrationStatus")
             .AddDate("heartBeatDateTime")
             .AddInt("agentStatus")
             .AddText("osVersion", 256)
-            .AddText("vmInfo", columnLength: int.MaxValue)
+            .AddText("vmInfo", length: int.MaxValue)
             .AddGuid("recoverySiteId")
             .AddIndex("name");
 
-        modeler.AddTable("Agents", TableTemplate.Entity)
+        modeler.AddTable("Agents", TableTemplate.DirectoryObject)
             .AddGuid("managedSystemId", false)
             .AddText("version", 15)
-            .AddText("installationPath", columnLength: int.MaxValue)
+            .AddText("installationPath", length: int.MaxValue)
             .AddInt("status")
             .AddInt("registrationStatus")
-            .AddText("secrets", columnLength: int.MaxValue)
+            .AddText("secrets", length: int.MaxValue)
             .AddDate("heartBeatDateTime")
             .AddJson();
 
-        modeler.AddTable("AgentTasks", TableTemplate.Simple)
+        modeler.AddTable("AgentTasks", TableTemplate.Base)
            .AddBool("builtIn")
            .AddDate("createdDateTime", false)
            .AddDate("lastModifiedDateTime", false)
@@ -66,11 +66,11 @@ public sealed class AgentsStorageInitializer : IStorageInitializer
            .AddDate("heartBeatDateTime")
            .AddGuid("agentId", false)
            .AddGuid("actionId")
-           .AddText("command", columnLength: int.MaxValue)
-           .AddText("commandResult", columnLength: int.MaxValue)
+           .AddText("command", length: int.MaxValue)
+           .AddText("commandResult", length: int.MaxValue)
            .AddInt("executionState")
            .AddInt("executionResult")
-           .AddText("errors", columnLength: int.MaxValue)
+           .AddText("errors", length: int.MaxValue)
             .AddIndex("actionId");
         // Covers lookups by agent and execution state; the included columns let those reads skip
         // the base table. UpgradeVersion172 creates the same index for existing databases.
@@ -133,7 +133,7 @@ public sealed class AgentsStorageInitializer : IStorageInitializer
     private void UpgradeVersion148(IDatabaseUpgrade upgrade)
     {
         upgrade.GetTable("ManagedHosts")
-            .AddText("loggingSettings", columnLength: int.MaxValue);
+            .AddText("loggingSettings", length: int.MaxValue);
     }
 
     private void UpgradeVersion149(IDatabaseUpgrade upgrade)
@@ -142,8 +142,8 @@ public sealed class AgentsStorageInitializer : IStorageInitializer
         // copied over.
         upgrade.GetTable("ManagedHosts")
             .RemoveColumn("ipAddress")
-            .AddText("ipAddresses", columnLength: int.MaxValue)
-            .AddText("forest", columnLength: int.MaxValue);
+            .AddText("ipAddresses", length: int.MaxValue)
+            .AddText("forest", length: int.MaxValue);
     }
 
     private void UpgradeVersion158(IDatabaseUpgrade upgrade)
@@ -176,7 +176,7 @@ public sealed class AgentsStorageInitializer : IStorageInitializer
     private void UpgradeVersion171(IDatabaseUpgrade upgrade)
     {
         upgrade.GetTable("ManagedHosts")
-            .AddText("vmInfo", columnLength: int.MaxValue);
+            .AddText("vmInfo", length: int.MaxValue);
     }
 
     private void UpgradeVersion172(IDatabaseUpgrade upgrade)
@@ -192,9 +192,9 @@ public sealed class AgentsStorageInitializer : IStorageInitializer
     private void UpgradeVersion351(IDatabaseUpgrade upgrade)
     {
         upgrade.GetTable("Agents")
-            .AddText("categories", columnLength: int.MaxValue);
+            .AddText("categories", length: int.MaxValue);
 
         upgrade.GetTable("ManagedHosts")
-            .AddText("categories", columnLength: int.MaxValue);
+            .AddText("categories", length: int.MaxValue);
     }
 }

@@ -55,7 +55,7 @@ namespace Cyverex.ServiceManager.Agents
                     // The name is escaped because it is placed inside a quoted filter literal, so
                     // a quote in the name cannot end the string early.
                     string nameFilter = $"name eq '{UriHelper.EscapeValue(credential.name)}'";
-                    nameFilter += $" and ({"type"} eq '{credentialType.password}' or {"type"} eq 'activeDirectory')";
+                    nameFilter += $" and ({"type"} eq '{credentialType.managedHost}' or {"type"} eq 'activeDirectory')";
                     // A stored credential is reused only when name, type and password all match;
                     // the password comparison runs in memory because it is not part of the
                     // server-side filter, and several name matches may be fetched.
@@ -181,9 +181,9 @@ namespace Cyverex.ServiceManager.Agents
             {
                 throw new BadRequestException(Errors.ManagedHost_CredsInvalid);
             }
-            if(credentials.Get<credentialType>("type") == credentialType.unknown)
+            if(credentials.Get<credentialType>("type") == credentialType.undefined)
             {
-                credentials.Set("type", credentialType.password);
+                credentials.Set("type", credentialType.managedHost);
             }
             if (credentials.GetObjectType() == null)
             {

@@ -130,7 +130,7 @@ internal sealed class RegisterAgentPolicy : Cyverex.ServiceManager.Policy.Contra
             }
 
             // Secrets are stripped before the record is returned to the agent.
-            newAgent.Remove(Schema.Contracts.Constants.Agent.SecretsProperty);
+            newAgent.Remove(nameof(agent.secrets));
             request.SetResult(newAgent);
             request.SetHandlerId(Id);
         }
@@ -174,7 +174,7 @@ internal sealed class RegisterAgentPolicy : Cyverex.ServiceManager.Policy.Contra
 
             var response = new agentSettings();
             // Strict flow: the settings come from the record as stored after the update above.
-            var existingAgent = await _requestService.TryGetAsync<agent>(GraphPath.Build([GraphPath.Agents, agentInfo.Id]), executionFlow: ExecutionFlow.Strict);
+            var existingAgent = await _requestService.TryGetAsync<agent>(GraphPath.Build([GraphPath.Agents, agentInfo.Id]), flow: ExecutionFlow.Strict);
             // If the agent record is missing, an empty settings object is returned rather than an
             // error.
             if (existingAgent is not null)
@@ -196,7 +196,7 @@ internal sealed class RegisterAgentPolicy : Cyverex.ServiceManager.Policy.Contra
             // The request path ends in the action segment; removing it yields the host entity
             // path.
             var hostEntity = request.Path.RemoveLastSegment().ToString(true);
-            var agentEntity = await _requestService.TryGetAsync(GraphPath.Build([hostEntity, Schema.Contracts.Constants.ManagedHost.AgentLink]), executionFlow: ExecutionFlow.Strict);
+            var agentEntity = await _requestService.TryGetAsync(GraphPath.Build([hostEntity, nameof(managedHost.agent)]), flow: ExecutionFlow.Strict);
 
             if (agentEntity is null)
             {
@@ -355,7 +355,7 @@ internal sealed class RegisterAgentPolicy : Cyverex.ServiceManager.Policy.Contra
     {
         // With no names given, the result is an empty list; the address type defaults to IPv4.
         var names = request.GetParameter<IEnumerable<string>>(Parameter.Names, Array.Empty<string>());
-        var addressType = request.GetParameter(Parameter.AddressType, ipAddressType.IPv4);
+        var addressType = request.GetParameter(Parameter.AddressType, ipAddressType.V4);
         var addresses = new List<keyValuePair>();
         foreach (var name in names!)
         {

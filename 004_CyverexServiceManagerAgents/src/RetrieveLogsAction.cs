@@ -71,7 +71,7 @@ public sealed class RetrieveLogsAction : IJobAction
             managedHost? host = await _requestService.TryGetAsync<managedHost>(
                 actionCfg.managedHost!.objectPath!,
                 attributes: null,
-                qOptions: new[] { new ExpandOption("credentials", "agent", "recoverySite") },
+                options: new[] { new ExpandOption("credentials", "agent", "recoverySite") },
                 flow: ExecutionFlow.Authorized);
             if (host is null)
             {
@@ -84,7 +84,7 @@ public sealed class RetrieveLogsAction : IJobAction
             await OnStartingAsync(host, context.JobContext.JobInstanceId, actionCfg.initiatorId);
 
             var logger = await _loggingService.GetSettingAsync();            
-            var folder = Path.Combine(logger.folderPath.ExpandPath(), Path.Combine(Settings.LoggerSettings.CollectedAgentLogDirectory));
+            var folder = Path.Combine(logger.folderPath.ExpandPath(), Path.Combine(Logging.Contracts.Settings.LoggerSettings.CollectedAgentLogDirectory));
             // Creates the folder when it does not exist and does nothing when it already does.
             Directory.CreateDirectory(folder);
 
@@ -94,7 +94,7 @@ public sealed class RetrieveLogsAction : IJobAction
             // The downloadLogs action is expected to return the archive path as a string; any
             // other result gives a null path.
             string filePath = (path as string)!;
-            var fileObj = await _requestService.CreateAsync(GraphPath.AuxiliaryFiles, new auxiliaryFileObject()
+            var fileObj = await _requestService.CreateAsync<auxiliaryFileObject>(GraphPath.AuxiliaryFiles, new auxiliaryFileObject()
             {
                 path = filePath,
                 name = Path.GetFileName(filePath),
@@ -140,7 +140,7 @@ public sealed class RetrieveLogsAction : IJobAction
         await _systemAlertsService.CreateAsync(
                     string.Format(Messages.Action_RetrieveLogsStartedAlert, host.name),
                     ta,
-                    severity.INFORMATIONAL,
+                    severity.informational,
                     true,
                     host.id,
                     ownerId: ownerId);
@@ -164,7 +164,7 @@ public sealed class RetrieveLogsAction : IJobAction
         await _systemAlertsService.CreateAsync(
             string.Format(Messages.Action_RetrieveLogsCompletedAlert, host.name, fileObj.name),
             ta,
-            severity.INFORMATIONAL, true,
+            severity.informational, true,
             host.id,
             ownerId: ownerId);
     }

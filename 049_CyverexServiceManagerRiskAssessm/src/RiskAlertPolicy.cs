@@ -153,11 +153,11 @@ namespace Cyverex.ServiceManager.RiskAssessment
 
                 switch (operation)
                 {
-                    case threatResolveOperation.resolve:
+                    case threatResolveOperation.thisAlert:
                         await riskService.ResolveAlertAsync(id, checkResult);
                         break;
 
-                    case threatResolveOperation.resolveAll:
+                    case threatResolveOperation.allAlerts:
                         // resolveAll acts on every alert of the alert's rule, found by the RuleId
                         // from the state check, not only on the addressed alert.
                         await riskService.ResolveAlertsAsync(checkResult.RuleId);

@@ -167,7 +167,7 @@ public class RiskService : IRiskService
 
         // Only script actions flagged for remediation can be run by name.
         var remediations = checkResult.RiskRule.scriptActions
-            ?.Where(a => a.purpose.HasFlag(scriptActionPurpose.Remediation));
+            ?.Where(a => a.purpose.HasFlag(scriptActionPurpose.remediation));
 
         if (!(remediations?.Any() ?? false))
             return;
@@ -278,7 +278,7 @@ public class RiskService : IRiskService
 
         // Only active alerts of the rule are changed, so alerts already resolved or dismissed keep
         // their status.
-        var preCondition = $"{nameof(alert.status)} eq '{alertStatus.active}' and {nameof(alert.ruleId)} eq '{ruleId?.Replace("'", "''")}'";
+        var preCondition = $"{nameof(alert.status)} eq '{alertStatus.@new}' and {nameof(alert.ruleId)} eq '{ruleId?.Replace("'", "''")}'";
 
         return UpdateAlertsAsync(preCondition, status);
     }

@@ -36,9 +36,9 @@ namespace Cyverex.ServiceManager.RiskAssessment
       /// <summary>
       /// Each status check is false when no alert exists, so all three can be false at once.
       /// </summary>
-      public bool Resolved => Alert is riskAlert { status: alertStatus.Resolved };
-      public bool Dismissed => Alert is riskAlert { status: alertStatus.Dismissed };
-      public bool Open => Alert is riskAlert { status: alertStatus.Open };
+      public bool Resolved => Alert is riskAlert { status: alertStatus.resolved };
+      public bool Dismissed => Alert is riskAlert { status: alertStatus.dismissed };
+      public bool Open => Alert is riskAlert { status: alertStatus.@new };
       public IEnumerable<riskExclusionItem> ExcludedItems { get; set; }
     }
 }

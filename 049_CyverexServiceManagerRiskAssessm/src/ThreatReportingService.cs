@@ -119,7 +119,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
                 fileName = Messages.RiskAssessment_ReportingHtmlFileName,
                 reportName = Messages.RiskAssessment_SummaryReportName,
                 orderBy = orderProps,
-                orderDirection = orderByDirection.asc,
+                orderDirection = orderByDirection.ascending,
                 groupBy = groupProp,
                 groupHeaderProperties = groupHeaderProps,
                 detailsProperties = detailsProps,
@@ -144,7 +144,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
                         showSeverityIcon = true
                     }
                 },
-                filter = $"{nameof(threatEntity.status)} eq '{alertStatus.active}'"
+                filter = $"{nameof(threatEntity.status)} eq '{alertStatus.@new}'"
             };
         }
 

@@ -75,18 +75,18 @@ public class AgentHealthPolicy : Policy.Contracts.Policy
     public static void ExtendWithComputedProperties(GraphObject agentEntity, IQueryAttributes requestedAttributes = null)
     {
         if (requestedAttributes == null || requestedAttributes.IsSelectedOrDefault("lastRespondPeriod"))
-            agentEntity.Set("lastRespondPeriod", agentEntity.GetAgentRespondPeriod(), isVirtual: false);
+            agentEntity.Set("lastRespondPeriod", agentEntity.GetAgentRespondPeriod());
 
         if (requestedAttributes == null || requestedAttributes.IsSelectedOrDefault("unrespondingTimeout"))
-            agentEntity.Set("unrespondingTimeout", agentEntity.GetAgentUnrespondingTimeout(), isVirtual: false);
+            agentEntity.Set("unrespondingTimeout", agentEntity.GetAgentUnrespondingTimeout());
 
         if (requestedAttributes == null || requestedAttributes.IsSelectedOrDefault("compoundStatus"))
-            agentEntity.Set("compoundStatus", agentEntity.GetAgentCompoundStatus(), isVirtual: false);
+            agentEntity.Set("compoundStatus", agentEntity.GetAgentCompoundStatus());
     }
 
     public override async Task PreExecuteAsync(ActionRequest request)
     {
-        if (IsAgentRequest(request) && request.Action == nameof(agent.getUnresponsiveAgents))
+        if (IsAgentRequest(request) && request.Action == "getUnresponsiveAgents")
         {
             // Timeout is in minutes and defaults to 3 when not given. With 10, an agent whose last
             // heartbeat is more than 10 minutes old counts.
@@ -94,15 +94,15 @@ public class AgentHealthPolicy : Policy.Contracts.Policy
             var maxHeartbeat = System.DateTime.UtcNow - System.TimeSpan.FromMinutes(timeout);
             // Only registered, enabled agents count. The cutoff is written in round-trip "O"
             // format so the filter compares full UTC precision.
-            var filter = $"{agent.registrationStatusProperty} eq '{agentRegistrationStatus.approved}' and {agent.disabledProperty} eq false and {agent.heartBeatDateTimeProperty} lt {maxHeartbeat:O}";
+            var filter = $"{nameof(agent.registrationStatus)} eq '{agentRegistrationStatus.approved}' and {nameof(agent.disabled)} eq false and {nameof(agent.heartBeatDateTime)} lt {maxHeartbeat:O}";
 
 
             logger.Debug($"Getting unrepsonsive agents by filter: {filter}");
             QueryOption[] queryOptions = new[] { new FilterOption(filter) };
             var propNames = new[]
             {
-                agent.idProperty, agent.nameProperty, agent.hostProperty,
-                agent.heartBeatDateTimeProperty, agent.statusProperty, agent.registrationStatusProperty
+                nameof(agent.id), nameof(agent.name), nameof(agent.host),
+                nameof(agent.heartBeatDateTime), nameof(agent.status), nameof(agent.registrationStatus)
             };
 
             // The search runs under the system execution flow and fetches every page, not just

@@ -55,8 +55,8 @@ namespace Cyverex.ServiceManager.Agents.Policies
         public AgentLoggingSettingsPolicy(ILog logger, ISchema schema, IRequestService requestService)
             : base(logger, PolicyType.Builtin, BuiltinPolicyId.AgentLogging)
         {
-            this.agentType = schema.GetEntityType($"{Namespaces.Agents}.{nameof(agent)}");
-            this.managedHostType = schema.GetEntityType($"{Namespaces.Agents}.{nameof(managedHost)}");
+            this.agentType = schema.GetEntityType($"{Schema.Contracts.Constants.GraphNames.DefaultNamespace}.{nameof(agent)}");
+            this.managedHostType = schema.GetEntityType($"{Schema.Contracts.Constants.GraphNames.DefaultNamespace}.{nameof(managedHost)}");
             this.requestService = requestService;
         }
 
@@ -410,7 +410,7 @@ namespace Cyverex.ServiceManager.Agents.Policies
                 maxFileSize = "50MB",
                 maxFileCount = 5,
                 logPattern = "%date{yyyy-MM-dd HH:mm:ss.fff},%level,%property{ctxname},%thread: %message%newline",
-                level = logLevel.INFO,
+                level = logLevel.information,
                 errorsLogMaxFileSize = "10MB",
                 errorsLogsMaxFileCount = 2
             };

@@ -3,6 +3,7 @@ using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.RiskAssessment.Providers;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Service.Contracts;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Cyverex.ServiceManager.RiskAssessment.Extensions

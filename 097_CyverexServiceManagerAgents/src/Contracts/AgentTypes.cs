@@ -8,6 +8,11 @@ namespace Cyverex.ServiceManager.Agents.Contracts
         /// <summary>
         /// Specifies that agent sets up DC-DR environment. 
         /// </summary>
-        DcDr
+        DcDr,
+
+        /// <summary>
+        /// Specifies a regular agent on a managed host.
+        /// </summary>
+        Regular
     }
 }

@@ -33,7 +33,7 @@ namespace Cyverex.ServiceManager.Authorization
 
         public AgentAuthorizationRule(ISchema schema, IQueryFactory queryFactory)
         {
-            this._agentType = schema.GetEntityType($"{Namespaces.Agents}.{nameof(Schema.Contracts.Models.Agents.agent)}");
+            this._agentType = schema.GetEntityType($"{Schema.Contracts.Constants.GraphNames.DefaultNamespace}.{nameof(Schema.Contracts.Models.Agents.agent)}");
             this._queryFactory = queryFactory;
         }
 
@@ -90,7 +90,7 @@ namespace Cyverex.ServiceManager.Authorization
             if (segments.Last() is OperationSegment operation)
             {
                 // Both the short and namespace-qualified operation names are accepted.
-                if (operation.Identifier == "registerAgent" || operation.Identifier == $"{Namespaces.Agents}.registerAgent")
+                if (operation.Identifier == "registerAgent" || operation.Identifier == $"{Schema.Contracts.Constants.GraphNames.DefaultNamespace}.registerAgent")
                 {
                     // The operation must be bound to the agents collection or an agent.
                     if (segments[segments.Length - 2].EdmType.AsElementType() == this._agentType)
@@ -110,7 +110,7 @@ namespace Cyverex.ServiceManager.Authorization
             {
                 if (segments.Last() is OperationSegment operation)
                 {
-                    if (operation.Identifier == "getMyAgent" || operation.Identifier == $"{Namespaces.Agents}.getMyAgent")
+                    if (operation.Identifier == "getMyAgent" || operation.Identifier == $"{Schema.Contracts.Constants.GraphNames.DefaultNamespace}.getMyAgent")
                     {
                         return segments[segments.Length - 2].EdmType.AsElementType() == this._agentType;
                     }
