@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Agents
             IJobActionContext context,
             agentDeploymentActionConfig actionCfg)
         {
-            var agent = await _requestService.TryGetAsync<agent>(GraphPath.Build(actionCfg.managedHost.objectPath, nameof(agent)));
+            var agent = await _requestService.TryGetAsync<agent>(GraphPath.Build(actionCfg.managedHost.objectPath, nameof(managedHost.agent)));
             var installerVersion = await _agentService.GetAgentInstallerVersionAsync();
             try
             {
@@ -99,7 +99,7 @@ namespace Cyverex.ServiceManager.Agents
             {
                 _logger.Error("Failed to access/update agent remotely.", ex);
                 // We might continue with compatible preinstalled agent not found
-                if (agent == null || actionCfg.forceInstallation || agent.compoundStatus != agentCompoundStatus.healthy || !IsAgentCompatible(installerVersion, new Version(agent.version)))
+                if (agent == null || actionCfg.forceInstallation || agent.compoundStatus != agentCompoundStatus.online || !IsAgentCompatible(installerVersion, new Version(agent.version)))
                 {
                     throw;
                 }
@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.Agents
             // 2.1 over current 2.0 installs, but 2.0 over 2.0 on a registered agent does not.
             if (currentVersion == null ||
                 actionCfg.forceInstallation ||
-                agent?.registrationStatus != agentRegistrationStatus.registered ||
+                agent?.registrationStatus != agentRegistrationStatus.approved ||
                 installerVersion != null && installerVersion > currentVersion)
             {
                 context.ThrowIfCancellationRequested();
@@ -147,7 +147,7 @@ namespace Cyverex.ServiceManager.Agents
             }
             else
             {
-                await context.Messages.LogEventAsync(actionCfg.managedHost, eventLogId: EventLogEvents.AgentIsAlreadyUpdated, args: actionCfg.managedHost.objectName);
+                await context.Messages.LogEventAsync(actionCfg.managedHost, actionCfg.managedHost, Logging.Contracts.EventLogId.AgentAlreadyInstalled, null, null, actionCfg.managedHost.objectName);
             }
 
             // Runs whether or not an install happened, so a current but stopped agent is still

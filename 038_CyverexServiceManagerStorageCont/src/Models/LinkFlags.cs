@@ -29,4 +29,10 @@ public enum LinkFlags : long
     NotPersisted = 1 << 19,
     CreateUniqueIndexes = 1 << 20,
     NavigationTarget = 1 << 21,
+    // Named by the authority and agent link definitions (040, 004); the link service reads none of them yet.
+    DeleteOnLeftdelete = 1 << 22,
+    RightKeyIndex = 1 << 23,
+    RequireEquals = 1 << 24,
+    ReplaceForward = 1 << 25,
+    AllowSelfLink = 1 << 26,
 }
