@@ -17,7 +17,7 @@ public sealed class UIStorageInitializer : IStorageInitializer {
     /// </summary>
     public Task InitAsync(IDatabaseModeler modeler) {
         modeler
-            .AddTable("UISettings", TableTemplate.UserData)
+            .AddTable("UISettings", TableTemplate.DirectoryObject)
             .AddText("data")
             .AddVersioning()
             .AddUniqueIndex("name");

@@ -23,13 +23,13 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes
             var editFormContextId = parentContext.GetContextId("ctx_edit-form");
             // Merges into the parent context, so the edit form shares the parent's model under the
             // "ctx_edit-form" context id.
-            this.Context = parentContext.CreateChildContext(SchemePath, contextId: editFormContextId, componentId: editFormLayoutId, merge: true);
+            this.Context = parentContext.CreateChildContext(SchemePath, parentContextId: editFormContextId, parentComponentId: editFormLayoutId);
 
             // Parent context must be a grid 
             var contextId = parentContext.ParentContextId == null ? "ctx_grid" : parentContext.ParentContextId;
             // This local shadows this.Context. The ids below come from the grid-level child, not
             // from the edit-form context.
-            var Context = parentContext.CreateChildContext(merge: false, contextId: contextId);
+            var Context = parentContext.CreateChildContext(parentContextId: contextId);
             // On dismiss, the first handler closes the "props" panel. The second sets the holder's
             // Parameters to null, so the next open starts with an empty form.
             var action = new ClickAction()

@@ -45,7 +45,7 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
         {
             var complexProperty = complexPath.Last().Item2;
             var path = string.Join('.', complexPath.Select(c => c.Item1));
-            context = context.CreateChildContext(rootSchemePath, useFormAnnotations: false, complexPath: path, schemePath: complexProperty, hasComplexLinks: false);
+            context = context.CreateChildContext(rootSchemePath, useFormAnnotations: false, complexModelPath: path, odatatype: complexProperty);
         }
 
         GraphObject graphObject = null;
@@ -109,10 +109,9 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
             // The child context takes the id of the linked entity and its full type name. Form
             // annotations are turned off for this nested scheme.
             context = context.CreateChildContext(
-                id: context.GetId(singleNavigationPropertyPath),
-                schemePath: edmEntityType.FullName(),
-                useFormAnnotations: false,
-                hasComplexLinks: false);
+                parentComponentId: context.GetId(singleNavigationPropertyPath),
+                odatatype: edmEntityType.FullName(),
+                useFormAnnotations: false);
         }
 
         var instanceAnnotateArgs = new Dictionary<string, object>()
@@ -162,7 +161,7 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
                 // becomes null and the next segment throws.
                 if (complexType.IsAbstract || !complexType.FullTypeName().Equals(complexPathItem.Item2, StringComparison.OrdinalIgnoreCase))
                 {
-                    complexType = edmScheme.GetTypeHierarchy(complexType).FirstOrDefault(t => t.FullTypeName().Equals(complexPathItem.Item2, StringComparison.OrdinalIgnoreCase));
+                    complexType = edmScheme.GetTypeHierarchy(complexType, true).FirstOrDefault(t => t.FullTypeName().Equals(complexPathItem.Item2, StringComparison.OrdinalIgnoreCase));
                 }
             }
 
@@ -179,7 +178,7 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
         {
             // Navigation properties are kept only when the effective navigation action lists them
             // by name. All other property kinds always pass through.
-            props = edmScheme.GetInstanceProperties(graphObject, entityType: edmEntityType)
+            props = edmScheme.GetInstanceProperties(graphObject, null, edmEntityType)
                             .Where(p => p.PropertyKind != EdmPropertyKind.Navigation || (p.PropertyKind == EdmPropertyKind.Navigation && effectiveNavPropNames.Any(item => item.name == p.Name)))
                             .ToArray();
 
@@ -283,7 +282,7 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
         // Annotations that are not on the form are kept only when they derive from a form
         // annotation. They are appended after the form annotations, so the form order is
         // preserved.
-        var derived = useFromAnnotations ? annotations.Except(formsAnnotations).Where(a => formsAnnotations.Any(fa => EffectiveAnnotationExtentions.IsDerivedAnnotation(edmScheme, a, fa))) : Enumerable.Empty<effectiveAnnotation>();
+        var derived = useFromAnnotations ? annotations.Except(formsAnnotations).Where(a => formsAnnotations.Any(fa => Extentions.EffectiveAnnotationExtentions.IsDerivedAnnotation(edmScheme, a, fa))) : Enumerable.Empty<effectiveAnnotation>();
 
         return primary.Concat(derived).ToArray();
     }

@@ -56,7 +56,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                             {
                                 new Text
                                 {
-                                    Variant = TextVariants.Semilarge,
+                                    Variant = TextVariants.MediumPlus,
                                     Value = Strings.ConfirmDeleteSubtitleTitle,
                                 },
                             },
@@ -92,7 +92,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                            {
                                     SourceContextId = context.ParentContextId,
                                     SourceComponentId = context.GetId("grid"),
-                                    SourceArrayProperty = StringUtils.ToCamelCase(nameof(CollectionEditor.SelectedIds)),
+                                    SourceArrayProperty = StringUtils.ToCamelCase(nameof(Core.Lists.DetailsList.SelectedIds)),
                                     SourceKeyProperty = "id",
                                     TemplateAction = new AjaxAction
                                     {
@@ -114,7 +114,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                                                             // the response's "message" is shown as an error.
                                                             ContextId = context.ParentContextId,
                                                             ComponentId = context.GetId("grid"),
-                                                            Property = StringUtils.ToCamelCase(nameof(GridComponent.LastUpdated)),
+                                                            Property = StringUtils.ToCamelCase(nameof(Core.Lists.DetailsList.LastUpdated)),
                                                             Value = "new Date()",
                                                         },
                                                         closeAction.Handler,

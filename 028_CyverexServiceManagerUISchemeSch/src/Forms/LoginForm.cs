@@ -81,7 +81,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                                 // The label has a white background and relative position so it
                                 // sits over the parent's silver bottom border, which reads as the
                                 // word "or" breaking the line.
-                                Variant = TextVariants.Label,
+                                Variant = TextVariants.Small,
                                 Value = "or",
                                 Style = new CssStyle
                                 {
@@ -168,7 +168,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                                 {
                                     Id = UsernameId,
                                     Type = "text",
-                                    LabelHtml = Strings.UsernameLabel,
+                                    Label = Strings.UsernameLabel,
                                     Required = true,
                                     PlaceHolder = Strings.UsernamePlaceholder,
                                     Errors = new ValidationErrors()
@@ -305,7 +305,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                 new Text
                 {
                     Value = string.Format(Strings.Copyright, DateTime.Now.Year),
-                    Variant = TextVariants.Caption,
+                    Variant = TextVariants.XSmall,
                     Style = new CssStyle() { Padding = "4px 8px" }
                 }
             };

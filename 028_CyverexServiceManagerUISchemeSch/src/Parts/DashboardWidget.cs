@@ -64,7 +64,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                                     actionHandler = new UpdateModelHandler
                                     {
                                         ComponentId = widgetItem.Id,
-                                        Property = StringUtils.ToCamelCase(nameof(DashboardWidget.UpdateTime)),
+                                        Property = StringUtils.ToCamelCase(nameof(Core.Dashboard.ManagedItemWidget.UpdateTime)),
                                         Value = "new Date()"
                                     };
                                     break;
@@ -112,11 +112,11 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                                 ? new Badge
                                 {
                                     Text = Strings.Preview,
-                                    Type = BadgeType.Success,
+                                    Type = BadgeType.Ok,
                                     FontSize = "10px"
                                 }
                                 : null,
-                            Variant = TextVariants.Strong,
+                            Variant = TextVariants.MediumPlus,
                             Style = new CssStyle
                             {
                                 BorderBottom = "1px solid #D9D9D9",
@@ -148,7 +148,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                 Width = $"{width}px",
                 Display = Display.Flex,
                 FlexFlow = "column",
-                AlignItems = AlignItems.Flex_Start,
+                AlignItems = AlignItems.FlexStart,
                 Border = "1px solid #D9D9D9",
                 Margin = "10px",
                 Padding = "6px",

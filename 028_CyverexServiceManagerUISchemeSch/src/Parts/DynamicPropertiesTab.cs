@@ -29,7 +29,7 @@ public class DynamicPropertiesTab : UIPart
 			{
 				// The absolute full-size box scrolls vertically only; horizontal overflow is
 				// clipped.
-				Style = (IStyle)new CssStyle
+				Style = (CssStyle)new CssStyle
 				{
 					Position = Position.Absolute,
 					Height = "100%",
@@ -41,7 +41,7 @@ public class DynamicPropertiesTab : UIPart
 				{
 					(UIComponent)new ScrollablePane
 					{
-						ScrollbarVisibility = ScrollbarVisibility.AsNeeded,
+						ScrollbarVisibility = ScrollbarVisibility.Auto,
 						Components = (IEnumerable<UIComponent>)new UIComponent[2]
 						{
 							(UIComponent)new DetailsList

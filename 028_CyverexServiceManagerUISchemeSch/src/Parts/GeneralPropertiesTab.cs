@@ -7,6 +7,8 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts;
 
 public class GeneralPropertiesTab : UIPart
 {
+	public string TitleProperty { get; set; }
+
 	/// <summary>
 	/// A loadable tab that shows a single properties form for the given context, laid out as an
 	/// absolutely positioned column at full width.

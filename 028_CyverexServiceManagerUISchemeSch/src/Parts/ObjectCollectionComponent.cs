@@ -88,8 +88,8 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                                         {
                                             ContextId = context.ParentContextId,
                                             ComponentId = context.GetId(context.ComplexPropertyName, "new-modal-holder"),
-                                            Property = StringUtils.ToCamelCase(nameof(UIPage.Parameters)),
-                                            Value = $"{context.SchemePath}/new?{StringUtils.ToCamelCase(nameof(UIPage.ReturnParameters))}={{0}}",
+                                            Property = StringUtils.ToCamelCase(nameof(PageContent.Parameters)),
+                                            Value = $"{context.SchemePath}/new?{StringUtils.ToCamelCase(nameof(IUISchemeContext.ReturnParameters))}={{0}}",
                                             BindToClickedItem = true,
                                         },
                                     },
@@ -105,7 +105,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                                         {
                                             ContextId = context.ParentContextId,
                                             ComponentId = context.GetId(context.ComplexPropertyName, "new-modal-holder"),
-                                            Property = StringUtils.ToCamelCase(nameof(UIPage.Parameters)),
+                                            Property = StringUtils.ToCamelCase(nameof(PageContent.Parameters)),
                                             Value = $"{context.SchemePath}/new",
                                         },
                                     },
@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                 new PageContent
                 {
                     Id = context.GetId(context.ComplexPropertyName, "new-modal-holder"),
-                    SchemePathRegex = $"{context.SchemePath}/new($|\\?{StringUtils.ToCamelCase(nameof(UIPage.ReturnParameters))}=\\d$)",
+                    SchemePathRegex = $"{context.SchemePath}/new($|\\?{StringUtils.ToCamelCase(nameof(IUISchemeContext.ReturnParameters))}=\\d$)",
                     ParentComponentId = context.ParentComponentId,
                     ParentContextId = context.ParentContextId,
                     ComplexPropertyName = nameof(ObjectListEditor.Items).ToCamelCase(),

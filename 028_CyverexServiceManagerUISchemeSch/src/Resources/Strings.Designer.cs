@@ -618,6 +618,33 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Sign in with Microsoft.
+        /// </summary>
+        public static string SignInOffice365 {
+            get {
+                return ResourceManager.GetString("SignInOffice365", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sign in.
+        /// </summary>
+        public static string Login {
+            get {
+                return ResourceManager.GetString("Login", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Copyright © {0}.
+        /// </summary>
+        public static string Copyright {
+            get {
+                return ResourceManager.GetString("Copyright", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Sign out.
         /// </summary>
         public static string Logout {

@@ -184,7 +184,7 @@ public class DashboardService : IDashboardService
 	private async Task<List<dashboardSettings>> GetDashboardSettings(bool skipNotLicensed=false)
 	{
 		const string settingsEntitySetName = "dashboardSettings";
-		List<dashboardSettings> settingsItems = await requestService.GetEntitiesAsync<dashboardSettings>(new JObject{ {EntitySetPath, settingsEntitySetName}, { SchemeProp, schema.Name },{ TargetTypeProp, schema.Entities.GetObjectInfo("dashboardSettings")?.Id }});
+		List<dashboardSettings> settingsItems = await requestService.SearchAllAsync<dashboardSettings>(settingsEntitySetName);
 
 		if(skipNotLicensed)
 		{

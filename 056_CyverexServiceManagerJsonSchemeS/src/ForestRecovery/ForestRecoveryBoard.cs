@@ -34,7 +34,7 @@ public class ForestRecoveryBoard : WidgetBoard
 		{
 			Name = CommonButtons.Add,
 			Text = Strings.Add,
-			FontSize = FontSize.M,
+			FontSize = Contracts.Styles.FontSize.Medium,
 			Icon = new Icon
 			{
 				IconName = clientIcons.Add
@@ -59,7 +59,7 @@ public class ForestRecoveryBoard : WidgetBoard
 		{
 			Name = CommonButtons.Add,
 			Text = Strings.Add,
-			FontSize = FontSize.M,
+			FontSize = Contracts.Styles.FontSize.Medium,
 			Icon = new Icon
 			{
 				IconName = clientIcons.Add
@@ -102,7 +102,7 @@ public class ForestRecoveryBoard : WidgetBoard
 					Sizes =
 					new()
 					{
-						[ScreenWidth.Large] =
+						[ScreenWidth.Lg] =
 						[
 							new()
 							{
@@ -140,7 +140,7 @@ public class ForestRecoveryBoard : WidgetBoard
 								MaxW = 12
 							}
 						],
-						[ScreenWidth.Medium] =
+						[ScreenWidth.Md] =
 						[
 							new()
 							{
@@ -179,7 +179,7 @@ public class ForestRecoveryBoard : WidgetBoard
 								MaxW = 12
 							}
 						],
-						[ScreenWidth.Small] =
+						[ScreenWidth.Sm] =
 						[
 							new()
 							{
@@ -218,7 +218,7 @@ public class ForestRecoveryBoard : WidgetBoard
 								MaxW = 12
 							},
 						],
-						[ScreenWidth.ExtraSmall] =
+						[ScreenWidth.Xs] =
 						[
 							new()
 							{
@@ -310,11 +310,11 @@ public class ForestRecoveryBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem
 					{
 						Title = Strings.NoBackupPlansConfigured,
-						AddButton = listAddBtn.SetFontSize(FontSize.S).SetFontWeight(FontWeight.Normal)
+						AddButton = listAddBtn.SetFontSize(Contracts.Styles.FontSize.Small).SetFontWeight(Contracts.Styles.FontWeight.Normal)
 					},
 					MoreItemsText = Strings.More,
 					MoreAction = Actions.Redirect(Provider.Contracts.GraphPath.BackupPlans),
-					NotificationSource = WellknownNotificationSources.backupJob.ToString(),
+					NotificationSource = WellknownNotificationSources.BackupPlans.ToString(),
 					Footer = new()
 					{
 						UserRole = context.User.Claims.FirstOrDefault(c =>
@@ -326,11 +326,11 @@ public class ForestRecoveryBoard : WidgetBoard
 							{
 								Name = CommonButtons.ViewAll,
 								Text = Strings.ViewAll,
-								FontSize = FontSize.M,
+								FontSize = Contracts.Styles.FontSize.Medium,
 								Icon = new Icon()
 								{
 									IconName = clientIcons.Forward,
-									FontSize = FontSize.M
+									FontSize = Contracts.Styles.FontSize.Medium
 								},
 								Action = Actions.Redirect(Provider.Contracts.GraphPath.BackupPlans)
 							},
@@ -398,11 +398,11 @@ public class ForestRecoveryBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem
 					{
 						Title = Strings.NoRecoveryPlansConfigured,
-						AddButton = listAddBtn.SetFontSize(FontSize.S).SetFontWeight(FontWeight.Normal)
+						AddButton = listAddBtn.SetFontSize(Contracts.Styles.FontSize.Small).SetFontWeight(Contracts.Styles.FontWeight.Normal)
 					},
 					MoreItemsText = Strings.More,
 					MoreAction = Actions.Redirect(Provider.Contracts.GraphPath.RecoveryPlans),
-					NotificationSource = WellknownNotificationSources.aadJob.ToString(),
+					NotificationSource = WellknownNotificationSources.RecoveryPlans.ToString(),
 					NoItemsMessage = Strings.NoJobs,
 					Footer = new()
 					{
@@ -415,11 +415,11 @@ public class ForestRecoveryBoard : WidgetBoard
 							{
 								Name = CommonButtons.ViewAll,
 								Text = Strings.ViewAll,
-								FontSize = FontSize.M,
+								FontSize = Contracts.Styles.FontSize.Medium,
 								Icon = new Icon()
 								{
 									IconName = clientIcons.Forward,
-									FontSize = FontSize.M
+									FontSize = Contracts.Styles.FontSize.Medium
 								},
 								Action = Actions.Redirect(Provider.Contracts.GraphPath.RecoveryPlans)
 							}
@@ -479,7 +479,7 @@ public class ForestRecoveryBoard : WidgetBoard
 					NoItemsTemplate = new EmptyItem
 					{
 						Title = Strings.NoStoragesMessage,
-						AddButton = listAddBtn.SetFontSize(FontSize.S).SetFontWeight(FontWeight.Normal)
+						AddButton = listAddBtn.SetFontSize(Contracts.Styles.FontSize.Small).SetFontWeight(Contracts.Styles.FontWeight.Normal)
 					},
 					MoreItemsText = Strings.More,
 					MoreAction = Actions.Redirect($"{Provider.Contracts.GraphPath.Storages}"),
@@ -495,11 +495,11 @@ public class ForestRecoveryBoard : WidgetBoard
 							{
 								Name = CommonButtons.ViewAll,
 								Text = Strings.ViewAll,
-								FontSize = FontSize.M,
+								FontSize = Contracts.Styles.FontSize.Medium,
 								Icon = new Icon()
 								{
 									IconName = clientIcons.Forward,
-									FontSize = FontSize.M
+									FontSize = Contracts.Styles.FontSize.Medium
 								},
 								Action = Actions.Redirect(Provider.Contracts.GraphPath.Storages)
 							},
@@ -530,7 +530,7 @@ public class ForestRecoveryBoard : WidgetBoard
 		{
 			Name = CommonButtons.Add,
 			Text = Strings.Add,
-			FontSize = FontSize.M,
+			FontSize = Contracts.Styles.FontSize.Medium,
 			Icon = new Icon
 			{
 				IconName = clientIcons.Add

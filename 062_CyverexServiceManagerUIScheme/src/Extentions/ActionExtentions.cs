@@ -101,7 +101,7 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
                         {
                             FieldName = c.Name,
                             isResizable = false,
-                            ColumnActionsMode = c.SupportsSorting == false ? ColumnActionsMode.disableDrop : ColumnActionsMode.enabled,
+                            ColumnActionsMode = c.SupportsSorting == false ? ColumnActionsMode.Disabled : ColumnActionsMode.Clickable,
                             Name = c.DisplayName,
                             RenderOptions = string.IsNullOrEmpty(c.FormatValue) ? null : new ColumnRenderOptions
                             {
@@ -141,7 +141,7 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
                             {
                                 Key = pv.Value?.ToString() ?? pv.Name,
                                 Text = pv.Name ?? pv.Value?.ToString(),
-                                Value = (pv.Value?.ToString() ?? pv.Name).ToObj()
+                                Value = (pv.Value?.ToString() ?? pv.Name)
                             })
                             .ToArray();
                         // Same first-option rule as for enums; options[0] throws when every
@@ -271,7 +271,7 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
                             Key = m.Name,
                             Text = pvss?.FirstOrDefault(pp => pp.GetLongValue() == m.Value.Value)?.Name ??
                                    m.Name.ToDisplayName(),
-                            Value = m.Name.ToObj()
+                            Value = m.Name
                         })
                         .ToArray();
                     // An empty or whitespace default preselects the first option; options2[0]

@@ -111,7 +111,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                 // type no button is produced.
                 if (isGrantAccess)
                 {
-                    if (type != credentialType.user.ToString() && type != credentialType.device.ToString())
+                    if (type != "user" && type != "device")
                     {
                         return null;
                     }
@@ -334,7 +334,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                                 new UpdateModelHandler
                                 {
                                     ComponentId = parentGridId,
-                                    Property = nameof(QuickFilterModel.GroupBy).ToCamelCase(),
+                                    Property = nameof(DetailsList.GroupBy).ToCamelCase(),
                                     Value = v.Key
                                 },
                                 new SaveSettingsHandler
@@ -342,7 +342,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                                     SourceComponentId = parentGridId,
                                     SourceProperties = new[]
                                     {
-                                        nameof(QuickFilterModel.GroupBy).ToCamelCase()
+                                        nameof(DetailsList.GroupBy).ToCamelCase()
                                     },
                                     Key = "view"
                                 }
@@ -372,7 +372,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                                     new UpdateModelHandler
                                     {
                                         ComponentId = parentGridId,
-                                        Property = nameof(QuickFilterModel.GroupBy).ToCamelCase(),
+                                        Property = nameof(DetailsList.GroupBy).ToCamelCase(),
                                         Value = string.Empty
                                     },
                                     new SaveSettingsHandler
@@ -380,7 +380,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                                         SourceComponentId = parentGridId,
                                         SourceProperties = new[]
                                         {
-                                            nameof(QuickFilterModel.GroupBy).ToCamelCase()
+                                            nameof(DetailsList.GroupBy).ToCamelCase()
                                         },
                                         Key = "view"
                                     }
@@ -425,7 +425,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                             {
                                 FieldName = c.Name,
                                 isResizable = false,
-                                ColumnActionsMode = ColumnActionsMode.Hidden,
+                                ColumnActionsMode = ColumnActionsMode.Disabled,
                                 Name = c.DisplayName
                             }).ToArray(),
                             Name = a.Name,

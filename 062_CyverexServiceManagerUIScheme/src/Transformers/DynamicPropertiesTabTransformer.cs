@@ -49,7 +49,7 @@ internal class DynamicPropertiesTabTransformer : IUIComponentTransformer<Dynamic
         EnsureThat.EnsureArg.IsNotNull(source);
         var childContext = parentContext.CreateChildContext(null, parentContext.ParentContextId, 
             parentContext.ParentComponentId);
-        var objectSchema = await objectSchemaFactory.Create(childContext);
+        var objectSchema = await objectSchemaFactory.Create(childContext, childContext.IsNewObject);
         var detailsList = source.Components.FindFirstComponent<DetailsList>();
         // Column clicks do nothing in this view.
         detailsList.ColumnClickAction = null!;

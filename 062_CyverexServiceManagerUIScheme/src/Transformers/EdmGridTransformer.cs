@@ -68,7 +68,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                     (handlers[204] as BatchHandler).Handlers = (handlers[204] as BatchHandler).Handlers.Skip(1);
                 }
 
-                source.RefreshMode = RefreshMode.Notifications;
+                source.RefreshMode = RefreshMode.Websockets;
             }
 
             var effectiveAnnotationsPath = context.SchemePath.GetEffectiveAnnotationsPath();
@@ -108,8 +108,8 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
             // notification mode set above.
             if (context.IsWorkflow)
             {
-                source.SelectionMode = SelectionMode.Disabled;
-                source.RefreshMode = RefreshMode.None;
+                source.SelectionMode = SelectionMode.None;
+                source.RefreshMode = RefreshMode.Off;
             }
 
             source.LoadAction = CustomizeLoadAction(source.LoadAction, context.SchemePath, edmEntityType, annotations, source.Columns);
@@ -161,7 +161,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                     DisplayName = displayName ?? StringUtils.ToDisplayName(targetPropName),
                     FieldName = targetPropName,
                     SortingFieldName = sortField ?? targetPropName,
-                    ColumnActionsMode = sortable && !isWorkflow ? ColumnActionsMode.SortMenu : ColumnActionsMode.DisplayValue,
+                    ColumnActionsMode = sortable && !isWorkflow ? ColumnActionsMode.HasDropdown : ColumnActionsMode.Disabled,
                     MinWidth = 80
                 };
                 // Only the first sortable column whose name contains "datetime" becomes the
@@ -202,7 +202,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
             // When the type declares contains-search support, Like is used instead of Contains.
             if (edmEntityType.GetPrimitiveTermValue<bool>(annotations, ShortTerms.SearchContainsSupported) == true)
             {
-                conditionOperator = ConditionOperator.Like;
+                conditionOperator = ConditionOperator.Contains;
             }
 
             // Every annotation flagged for the search set adds one OR branch, so a row matches if
@@ -223,7 +223,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                 });
             }
 
-            return new SearchCondition(expressions, ConditionType.Or);
+            return new SearchCondition(expressions, ConditionType.OR);
         }
 
         private AjaxAction CustomizeLoadAction(AjaxAction source, string path, IEdmEntityType edmEntityType, IEnumerable<effectiveAnnotation> annotations, IEnumerable<Column> columns)

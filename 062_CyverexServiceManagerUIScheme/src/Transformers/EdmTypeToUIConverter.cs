@@ -169,7 +169,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
                     {
                         valueOrDefault = graphObject != null &&
                                          graphObject.Get<valuePresence>($"{property.Name}@confidential",
-                                             valuePresence.Present) == valuePresence.Redact
+                                             valuePresence.absent) == valuePresence.present
                             ? ""
                             : null;
                     }
@@ -407,7 +407,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
     {
         // Read-only enums are shown through the string transformer, using the enum transformer as
         // the custom converter and the display text as the value.
-        propertyValue = this.enumTypeConverter.GetDisplayValue(type, propertyValue, possibleValues, stringify:true);
+        propertyValue = this.enumTypeConverter.GetDisplayValue(type, propertyValue, possibleValues, joinValues: true);
 
         return
             FromPrimitiveProperty(
@@ -461,18 +461,12 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
             
             var complexContext = context.CreateChildContext(
                 $"{context.SchemePath}/{complexProperty.Name}",
-                childSchemaId: null,
                 parentComponentId: null,
                 parentContextId: null,
-                name: complexProperty.Name,
-                odataType: null,
+                complexPropertyName: complexProperty.Name,
+                odatatype: null,
                 returnParameters: null,
-                fullType: null,
-                isNestedComplex: false,
-                isSchemeComplex: false,
-                readOnlyState: true,
-                isPrivileged: false,
-                levelCorrection: null);
+                isNestedComplex: false);
 
             var complexPropertyElementTypeAnnotations = propertyAnnotations;
             if (complexProperty.PropertyKind == EdmPropertyKind.Navigation)
@@ -663,7 +657,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
             structuredTypes.Select(s => new DropdownOption()
             {
                Key = context.SchemePath + "::" + s.FullTypeName() + "/part",
-               Text = GetEnumDisplayName(s),
+               Text = StringUtils.ToDisplayName((s as IEdmSchemaType)?.Name),
                Selected = s.FullTypeName() == propertyValue?.Get("objectType") as string,
                Value = context.SchemePath + "::" + s.FullTypeName() + "/part"
             }));
@@ -764,8 +758,8 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
         var primitiveCollectionProps = collectionProps.Where(p =>
             p.Type.TypeKind() == EdmTypeKind.Collection && p.Type.AsCollection().ElementType().IsPrimitive());
         
-        var cContext = context.CreateChildContext(null, null, collapsibleSection.Id, name: null, odataType: null,
-            returnParameters: null, fullType: null, isNestedComplex: false, isSchemeComplex: false);
+        var cContext = context.CreateChildContext(null, null, collapsibleSection.Id, complexPropertyName: null, odatatype: null,
+            returnParameters: null, isNestedComplex: false);
         var simpleProps = this.FromGeneralProperties(cContext, structuredType, primitiveProps, annotations, graphObject, isReadonly);
 
         collapsibleSection.Title = title;
@@ -802,18 +796,12 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
         {
             var complexContext = context.CreateChildContext(
                 $"{context.SchemePath}/{complexProperty.Name}",
-                childSchemaId: null,
                 parentComponentId: null,
                 parentContextId: null,
-                name: complexProperty.Name,
-                odataType: null,
+                complexPropertyName: complexProperty.Name,
+                odatatype: null,
                 returnParameters: null,
-                fullType: null,
-                isNestedComplex: false,
-                isSchemeComplex: false,
-                readOnlyState: null,
-                isPrivileged: false,
-                levelCorrection: null);
+                isNestedComplex: false);
 
             if (complexProperty.Type?.Definition?.AsElementType()?.IsOrInheritsFrom(softLinkType) == true)
             {
@@ -1204,18 +1192,12 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
 
             var collectionContext = context.CreateChildContext(
                     null,
-                    childSchemaId: null,
                     parentComponentId: null,
                     parentContextId: null,
-                    name: property.Name,
-                    odataType: null,
+                    complexPropertyName: property.Name,
                     returnParameters: null,
-                    fullType: propertyElementType.FullTypeName(),
-                    isNestedComplex: false,
-                    isSchemeComplex: false,
-                    readOnlyState: null,
-                    isPrivileged: false,
-                    levelCorrection: null);
+                    odatatype: propertyElementType.FullTypeName(),
+                    isNestedComplex: false);
 
             // The collection component is built before its table is filled; the toolbar it creates
             // decides the selection mode: no buttons means no selection, one means single, more
@@ -1485,7 +1467,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
                 Name = column.name,
                 DisplayName = column.displayName,
                 FieldName = column.name,
-                ColumnActionsMode = ColumnActionsMode.Enabled,
+                ColumnActionsMode = ColumnActionsMode.Clickable,
                 IconOnly = isSwitch,
                 RenderOptions = column.renderOptions
             });
@@ -1527,7 +1509,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
             var name = type!.GetEnumName(value);
 
             PropertyInfo p =
-                typeof(Resources.Strings).GetProperty(prefix+"_"+name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
+                typeof(Schemes.Resources.Strings).GetProperty(prefix+"_"+name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
             return p?.GetValue(null) ?? name;
         }
         else

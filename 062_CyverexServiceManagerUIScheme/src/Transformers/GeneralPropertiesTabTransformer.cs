@@ -59,9 +59,9 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
         {
             // An empty or missing TitleProperty falls back to the default title property, so the
             // title is always excluded from the generated items.
-            var titleProperty = string.IsNullOrEmpty(source.TitleProperty) ? DefaultProperty.Title : source.TitleProperty;
+            var titleProperty = string.IsNullOrEmpty(source.TitleProperty) ? "name" : source.TitleProperty;
 
-            var objectSchema = await objectSchemaFactory.Create(context);
+            var objectSchema = await objectSchemaFactory.Create(context, context.IsNewObject);
 
             var properties = objectSchema.EdmEntityType.DeclaredProperties;
 
@@ -85,15 +85,10 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                 // gives "users/42/manager".
                 var context1 = context.CreateChildContext(context.SchemePath + "/" + navigationProperty.Name);
 
-                var converted = await edmTypeToUIConverter.Convert(navigationProperty, context1, objectSchema);
+                var converted = await edmTypeToUIConverter.FromSingleValueNavigationProperties(source, context1, objectSchema.EdmEntityType,
+                    new[] { navigationProperty }, objectSchema.NavigationPropertyDescriptors, objectSchema.Annotations, objectSchema.GraphObject);
 
-                // The converter can return a hidden placeholder, which must not reach the tab.
-                if (converted is DefaultHiddenComponent)
-                {
-                    continue;
-                }
-
-                components.Add(converted);
+                components.AddRange(converted);
             }
 
             // Collections whose element type is structured become embedded lists; collections of
@@ -104,16 +99,17 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
             {
                 var context2 = context.CreateChildContext(context.SchemePath + "/" + embededProperty.Name);
 
-                var converted = await edmTypeToUIConverter.Convert(embededProperty, context2, objectSchema);
+                var converted = edmTypeToUIConverter.FromComplexCollection(context2, objectSchema.EdmEntityType,
+                    new[] { embededProperty }, objectSchema.Annotations, objectSchema.GraphObject);
 
-                components.Add(converted);
+                components.AddRange(converted);
             }
 
             // Orders components by FormOrder ascending regardless of whether they came from
             // pickers or embedded collections; List.Sort is unstable, so equal orders may swap.
             components.Sort((a, b) => (int)a.FormOrder - (int)b.FormOrder);
 
-            source.Items = components.ToArray();
+            source.Components = components.ToArray();
 
             return source;
         }

@@ -28,7 +28,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                 var id = gpoItem.Id;
                 var context = parentContext.CreateChildContext($"{parentContext.SchemePath}/{id}", null, null, null, id, null, null, null, false, false, null, false, null);
 
-                var clonedDetailsList = detailsList.Clone<DetailsList>(false);
+                var clonedDetailsList = ObjectCloner.Clone<DetailsList>(detailsList, false);
 
                 clonedDetailsList.Label = gpoItem.PropertyName;
                 clonedDetailsList.Columns = detailsList.Columns;

@@ -103,7 +103,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                 // An operation counts as parameterized only when its signature has parameters and
                 // it also has parameter annotations, a title or a description. Parameters alone
                 // still lead to the parameterless path.
-                var isParameterized = (o.Operation.Signature!.Parameters?.Any() == true) && (actionParams != null && actionParams.Any() || !string.IsNullOrEmpty(o.Title) || !string.IsNullOrEmpty(o.Description));
+                var isParameterized = (o.Operation.Parameters?.Any() == true) && (actionParams != null && actionParams.Any() || !string.IsNullOrEmpty(o.Title) || !string.IsNullOrEmpty(o.Description));
 
                 var actionUrl = $"/v0/{context.SchemePath}/{o.Operation.Name}";
 
@@ -171,8 +171,8 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                     // components refreshed. The same handler serves both 200 and 204.
                     var actionhandler = ((actionsProps.Action as AjaxAction)!.ResponseHandlers[200] as ShowControlHandler)!;
                     (actionsProps.Action as AjaxAction)!.ResponseHandlers[200] = (actionsProps.Action as AjaxAction)!.ResponseHandlers[204] =
-                        new BatchHandler(actionhandler, new UpdateModelHandler() { ComponentId = parentGridId, Property = StringUtils.ToCamelCase("LastUpdated"), Value = "new Date()" },
-                        new RefreshComponentHandler() { ComponentIds = ["staticAlerts", "changeAlerts", "systemAlerts", "popupAlerts"] });
+                        new BatchHandler(new Handler[] { actionhandler, new UpdateModelHandler() { ComponentId = parentGridId, Property = StringUtils.ToCamelCase("LastUpdated"), Value = "new Date()" },
+                        new RefreshComponentHandler() { ComponentIds = ["staticAlerts", "changeAlerts", "systemAlerts", "popupAlerts"] } });
                 }
 
                 var reslut = new List<CommandBarItemProps>
@@ -552,7 +552,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                     parentid = $"{{bind:viewSettings.{parentGridId}.filter.filter}}",
                     columns = $"{{bind:viewSettings.{parentGridId}.columns[fieldName]}}",  
                     sortfield = $"{{bind:viewSettings.{parentGridId}.columns[isSorted=true].fieldName}}",
-                    sortdirection = $"{{bind:viewSettings.{parentGridId}.columns[isSorted=true].isSortedDescending ? {orderByDirection.desc} : {orderByDirection.asc}}}",
+                    sortdirection = $"{{bind:viewSettings.{parentGridId}.columns[isSorted=true].isSortedDescending ? {orderByDirection.descending} : {orderByDirection.ascending}}}",
                 }
                 ;
 

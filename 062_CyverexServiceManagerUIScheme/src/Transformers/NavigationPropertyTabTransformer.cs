@@ -82,16 +82,9 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
             // this navigation property. It reuses the existing context instead of opening a new
             // one.
             var context = parentContext.CreateChildContext(
-                    label: null,
                     parentContextId: parentContext.ParentContextId,
-                    contextId: argIndex,
-                    actionName: null,
-                    actionValue: null,
-                    navigationPath: null,
-                    schemePath: navPropertyName,
-                    propertyPath: null,
-                    createNewContext: false,
-                    isRedirect: false);
+                    parentComponentId: argIndex,
+                    schemePath: navPropertyName);
 
             var grid = new EdmGridScheme(context, dynamicUIScheme.GlobalStyles, new UISchemeSettings());
 
@@ -115,7 +108,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
 
             string[] effectiveAnnotationUrl = context.SchemePath.GetEffectiveAnnotationsPath();
             var effectiveAnnotation = await this.RequestService.ExecuteActionAsync(effectiveAnnotationUrl, null, null)
-                                          as IEnumerable<EffectiveAnnotation>;
+                                          as IEnumerable<effectiveAnnotation>;
 
             GraphObject picker = null;
             // The path is built from the parent context's scheme path, not the child's, so that

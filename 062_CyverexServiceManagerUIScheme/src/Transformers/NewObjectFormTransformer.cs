@@ -44,7 +44,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
       {
          EnsureArg.IsNotNull(source, nameof(source));
 
-         var objectSchema = await objectSchemaFactory.Create(context, useFormAnnotations: true);
+         var objectSchema = await objectSchemaFactory.Create(context.CreateChildContext(useFormAnnotations: true), isNewObject: true);
 
          return await CreateNewObjectComponents(source, objectSchema);
       }
@@ -112,14 +112,15 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
               objectSchema.Context,
               objectSchema.EdmEntityType,
               objectSchema.GeneralProperties,
-              objectSchema.EditableAnnotations);
+              objectSchema.EditableAnnotations,
+              null);
 
          //Adding hidden object type field
          if (!string.IsNullOrWhiteSpace(source.ODataType))
          {
             var objectTypeField = edmTypeToUIConverter.FromPrimitiveProperty(
                  objectSchema.Context, "objectType", "", EdmPrimitiveTypeKind.String, false, true, true, false,
-                 defaultValue: source.ODataType);
+                 null, null, null, source.ODataType);
 
             objectTypeField.ModelProperty = "objectType";
             objectTypeField.Style = new CssStyle()
@@ -167,13 +168,14 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                    objectSchema.Context,
                    objectSchema.EdmEntityType,
                    simpleComplexProperties,
-                   objectSchema.Annotations));
+                   objectSchema.Annotations, null));
 
          var complexCollection = edmTypeToUIConverter.FromComplexCollection(
               objectSchema.Context,
               objectSchema.EdmEntityType,
               complexStructuredCollection,
-              objectSchema.Annotations);
+              objectSchema.Annotations,
+              null);
 
          formDiv.Components = formDiv.Components.Concat(complexCollection);
 
@@ -192,7 +194,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                          childContext,
                          objectSchema.EdmEntityType,
                          InlineProperties,
-                         objectSchema.Annotations));
+                         objectSchema.Annotations, null));
             }
          }
 

@@ -67,7 +67,7 @@ internal class PropertiesPanelTransformer : TransformerBase, IUIComponentTransfo
 
         EnsureArg.IsNotNull(context, nameof(context));
 
-        var objectSchema = await this.objectSchemaFactory.Create(context);
+        var objectSchema = await this.objectSchemaFactory.Create(context, context.IsNewObject);
 
         // Entity types whose full name starts with "microsoft." in any letter case are flagged
         // here; the flag is not read later in this method.

@@ -9,6 +9,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using Cyverex.ServiceManager.UIScheme.Core;
 using Cyverex.ServiceManager.UIScheme.Core.Charts;
 using Cyverex.ServiceManager.UIScheme.Core.Filtering;

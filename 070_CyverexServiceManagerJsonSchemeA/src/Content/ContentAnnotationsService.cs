@@ -292,7 +292,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
       // Saved queries are offered only for collection or property targets. The path also needs at
       // most one key segment and no type cast, unless its first segment is "msAd", which lifts
       // both limits. Even then, a true HideSavedQueries annotation on the path turns them off.
-      var savedQueriesSupported = (requestPath.TargetType == TargetType.Collection || requestPath.TargetType == TargetType.Property) && ((pathSegments.Count(s => s is KeySegment) > 1 || pathSegments.Any(s => s is TypeSegment)) == false || pathSegments[0].Identifier == "msAd");
+      var savedQueriesSupported = (requestPath.TargetType == TargetType.Entity || requestPath.TargetType == TargetType.Navigator) && ((pathSegments.Count(s => s is KeySegment) > 1 || pathSegments.Any(s => s is TypeSegment)) == false || pathSegments[0].Identifier == "msAd");
 
       if (savedQueriesSupported && requestPath.GetBoolAnnotationValue(annotations, ShortTerms.HideSavedQueries) == true)
       {

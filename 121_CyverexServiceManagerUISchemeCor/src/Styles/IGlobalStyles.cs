@@ -6,4 +6,8 @@ namespace Cyverex.ServiceManager.UIScheme.Core.Styles;
 public interface IGlobalStyles
 {
     CssStyle SearchBox { get; }
+    CssStyle Header { get; }
+    CssStyle Logo { get; }
+    CssStyle Nav { get; }
+    CssStyle Content { get; }
 }

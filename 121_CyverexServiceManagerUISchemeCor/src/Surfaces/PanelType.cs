@@ -13,5 +13,7 @@ public enum PanelType
     LargeFixed,
     ExtraLarge,
     Custom,
-    CustomNear
+    CustomNear,
+    MediumFixedFar,
+    CloseOnly
 }

@@ -10,6 +10,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Reporting
         csv = 1,
         json = 2,
         html = 3,
-        pdf = 4
+        pdf = 4,
+        xlsx = 5
     }
 }

@@ -7,4 +7,5 @@ public enum SaveLocations
 {
     LocalStorage,
     SessionStorage,
+    Memory,
 }

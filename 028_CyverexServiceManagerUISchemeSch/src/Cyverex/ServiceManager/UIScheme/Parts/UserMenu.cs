@@ -103,12 +103,12 @@ public class UserMenu: UIPart
                                                     new ClearStorageHandler()
                                                     {
                                                         Path = "token",
-                                                        Target = SaveLocations.memory
+                                                        Target = SaveLocations.Memory
                                                     },
                                                     new ClearStorageHandler()
                                                     {
                                                         Path = "*",
-                                                        Target = SaveLocations.local
+                                                        Target = SaveLocations.LocalStorage
                                                     },
                                                     new RedirectHandler()
                                                     {
@@ -121,8 +121,8 @@ public class UserMenu: UIPart
                                 },
                                 Style = new CssStyle()
                                 {
-                                    Display = StyleNames.Flex,
-                                    JustifyContent = StyleNames.Center
+                                    Display = Display.Flex,
+                                    JustifyContent = JustifyContent.Center
                                 }
                             },
                             new Div()
@@ -142,14 +142,14 @@ public class UserMenu: UIPart
                                         },
                                         Style = new CssStyle()
                                         {
-                                            Display = StyleNames.Flex,
+                                            Display = Display.Flex,
                                             FlexFlow = "column",
-                                            AlignItems = StyleNames.Center,
+                                            AlignItems = AlignItems.Center,
                                             Border = "1px solid grey",
                                             BorderRadius = "50%",
                                             Width = "50px",
                                             Height = "50px",
-                                            JustifyContent = StyleNames.Center
+                                            JustifyContent = JustifyContent.Center
                                         }
                                     },
                                     new Div()
@@ -169,26 +169,26 @@ public class UserMenu: UIPart
                                             },
                                             new Text()
                                             {
-                                                Variant = TextVariants.xSmall,
+                                                Variant = TextVariants.XSmall,
                                                 Value = "role",
                                                 Style = new CssStyle()
                                                 {
-                                                    Color = StyleNames.Grey
+                                                    Color = "grey"
                                                 }
                                             }
                                         },
                                         Style = new CssStyle()
                                         {
-                                            Display = StyleNames.Flex,
+                                            Display = Display.Flex,
                                             FlexFlow = "column",
-                                            JustifyContent = StyleNames.NoJustification,
+                                            JustifyContent = null,
                                             Padding = "0 8px"
                                         }
                                     }
                                 },
                                 Style = new CssStyle()
                                 {
-                                    Display = StyleNames.Flex,
+                                    Display = Display.Flex,
                                     FlexFlow = "row",
                                     Padding = "20px"
                                 }
@@ -196,8 +196,8 @@ public class UserMenu: UIPart
                         },
                         Style = new CssStyle()
                         {
-                            Display = StyleNames.Flex,
-                            AlignItems = StyleNames.Start,
+                            Display = Display.Flex,
+                            AlignItems = AlignItems.FlexStart,
                             FlexFlow = "Column"
                         }
                     }
@@ -207,8 +207,8 @@ public class UserMenu: UIPart
         // This is the part's own root style. It centers the button vertically within the top bar.
         this.Style = new CssStyle()
         {
-            Display = StyleNames.Flex,
-            AlignItems = StyleNames.Center,
+            Display = Display.Flex,
+            AlignItems = AlignItems.Center,
             Padding = "0 6px"
         };
     }
