@@ -7,7 +7,6 @@ using System.Management.Automation.Runspaces;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Office365.Exchange.Contracts;
 using Cyverex.ServiceManager.PowerShell.Contracts;
-using Cyverex.ServiceManager.PowerShell.Contracts.Extensions;
 using log4net;
 using Polly;
 

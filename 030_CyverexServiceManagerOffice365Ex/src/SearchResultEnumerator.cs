@@ -69,7 +69,26 @@ namespace Cyverex.ServiceManager.Office365.Exchange
         public async Task NextPageAsync()
         {
             currentPage = await ReadNextPageAsync();
+            // Page handlers see each page before its items are enumerated.
+            foreach (var handler in pageHandlers.ToArray())
+            {
+                await handler(currentPage ?? Array.Empty<GraphObject>(), this);
+            }
         }
+
+        private readonly List<PageHandler> pageHandlers = new();
+
+        public IEnumerable<PageHandler> PageHandlers => pageHandlers;
+
+        public void SetPageReadHandler(PageHandler handler)
+        {
+            if (!pageHandlers.Contains(handler))
+            {
+                pageHandlers.Add(handler);
+            }
+        }
+
+        public void RemovePageReadHandler(PageHandler handler) => pageHandlers.Remove(handler);
 
         public IEnumerable<GraphObject> GetCurrentPage() => currentPage;
         public string? GetNextLink()

@@ -39,10 +39,10 @@ internal class UIThemeService : IUIThemeService
     {
         // Only names found by the folder scan are accepted, so a name like "backgrounds" or
         // "logos" is rejected before any path is built.
-        if (ThemesInfo.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) is null)
+        if (ThemesInfo.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) is not ThemeInfo theme)
             return null;
 
-        var themeDirectory = Path.Combine(ThemesPath, name);
+        var themeDirectory = Path.Combine(ThemesPath, theme.Name);
         if (!Directory.Exists(themeDirectory))
         {
             log.LogTrace($"Unable to load theme, path '{themeDirectory}' not found");

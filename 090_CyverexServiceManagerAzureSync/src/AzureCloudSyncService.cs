@@ -7,17 +7,14 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Configuration.Contracts.Providers;
 using Cyverex.ServiceManager.Logging.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Models.Identity;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
-using Cyverex.ServiceManager.Provider.Contracts.Utilities;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.AzureSync;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Identity;
 using log4net;
 using Microsoft.OData.Edm;
 

@@ -12,11 +12,11 @@ public static class CredentialTypeExtension
     {
         switch (credentialType)
         {
-            case credentialType.office:
+            case credentialType.exchangeOnline:
                 return Strings.Creds_ExchangeOnline;
-            case credentialType.azure:
+            case credentialType.azureAD:
                 return Strings.Creds_AzureAD;
-            case credentialType.directory:
+            case credentialType.activeDirectory:
                 return Strings.Creds_ActiveDirectory;
         }
 
@@ -25,18 +25,18 @@ public static class CredentialTypeExtension
     }
 
     /// <summary>
-    /// msGraph and any other unmapped kind become undefined, so this is not the exact inverse of
+    /// Any other unmapped kind becomes undefined, so this is not the exact inverse of
     /// ToCredentialType.
     /// </summary>
     public static serviceType ToServiceType(this credentialType credentialType)
     {
         switch (credentialType)
         {
-            case credentialType.office:
-                return serviceType.office;
-            case credentialType.azure:
+            case credentialType.exchangeOnline:
+                return serviceType.exchangeOnline;
+            case credentialType.azureAD:
                 return serviceType.azureAD;
-            case credentialType.directory:
+            case credentialType.activeDirectory:
                 return serviceType.activeDirectory;
             default:
                 return serviceType.undefined;

@@ -11,14 +11,12 @@ public static class ServiceTypeExtension
     {
         switch (serviceType)
         {
-            case serviceType.office:
-                return credentialType.office;
+            case serviceType.exchangeOnline:
+                return credentialType.exchangeOnline;
             case serviceType.azureAD:
-                return credentialType.azure;
+                return credentialType.azureAD;
             case serviceType.activeDirectory:
-                return credentialType.directory;
-            case serviceType.msGraph:
-                return credentialType.msGraph;
+                return credentialType.activeDirectory;
         }
 
         return credentialType.undefined;

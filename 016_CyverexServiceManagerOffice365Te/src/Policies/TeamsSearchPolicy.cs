@@ -174,7 +174,7 @@ namespace Cyverex.ServiceManager.Office365.Teams.Policies
                 // replaces the incoming options entirely, including the team filter that was added
                 // back then.
                 var decodedNextLink = DecodeSkipToken(request.QueryOptions?.SkipToken);
-                options = queryFactory.CreateOptions(request.Path.ToString(true) + "?" + decodedNextLink).Build().ToList<QueryOption>();
+                options = queryFactory.CreateOptions(request.Path.ToString(true) + "?" + decodedNextLink, (IEnumerable<QueryOption>)null).Build().ToList<QueryOption>();
             }
             else
             {
@@ -249,7 +249,7 @@ namespace Cyverex.ServiceManager.Office365.Teams.Policies
                 }
 
                 var groupPaths = batch.Select((item) => GraphPath.Build(groupsPath, item.GetId(), "team")).ToArray();
-                var batchReader = readerFactory.CreateBatchReader(groupPaths, flow: ExecutionFlow.Parallel);
+                var batchReader = readerFactory.CreateBatchReader(groupPaths, null, flow: ExecutionFlow.Parallel);
 
                 await batchReader.InitAsync();
 

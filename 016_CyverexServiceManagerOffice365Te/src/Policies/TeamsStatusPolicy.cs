@@ -166,8 +166,8 @@ namespace Cyverex.ServiceManager.Office365.Teams.Policies
                 // A group is active only when its options contain exactly "Team" (case-sensitive);
                 // a null or empty list yields inactive.
                 var status = entity.Get<IEnumerable<string>>("resourceProvisioningOptions", null) is IEnumerable<string> options && options.Any(item => item.Equals("Team"))
-                    ? teamsStatus.ACTIVE
-                    : teamsStatus.INACTIVE;
+                    ? teamsStatus.connected
+                    : teamsStatus.notConnected;
 
                 entity.Set("teamsStatus", status, false);
             }

@@ -84,7 +84,7 @@ namespace Cyverex.ServiceManager.Office365.Teams.Policies
 
                 // The archive action runs before the group update; if it throws, neither the group
                 // update nor the property removal happens.
-                _ = await requestService.ExecuteActionAsync(new[] { request.Path.ToString(true), archiveAction });
+                _ = await requestService.ExecuteActionAsync(GraphPath.Build(request.Path.ToString(true), archiveAction));
 
                 // Removed so the property is not also sent with the team update itself.
                 request.Item.Remove("isArchived");

@@ -1,7 +1,6 @@
 using log4net;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Office365.Contracts;
-using Cyverex.ServiceManager.Logging.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;

@@ -1,7 +1,6 @@
 using Cyverex.ServiceManager.Backup.Contracts.Models;
 using Cyverex.ServiceManager.Backup.Contracts.Services;
 using Cyverex.ServiceManager.Common.Contracts;
-using Cyverex.ServiceManager.Common.Contracts.Consts;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;
@@ -29,7 +28,6 @@ using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Microsoft.Extensions.Primitives;
 using Cyverex.ServiceManager.Office365.Contracts.Models;
-using Cyverex.ServiceManager.Common.Contracts.Enumeration;
 
 namespace Cyverex.ServiceManager.Office365.Policies
 {

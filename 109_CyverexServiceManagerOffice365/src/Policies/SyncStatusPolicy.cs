@@ -1,7 +1,6 @@
 using log4net;
 using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;

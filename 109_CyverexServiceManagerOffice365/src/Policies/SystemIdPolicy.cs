@@ -1,6 +1,5 @@
 using log4net;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;

@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Common.Contracts.Collections;
 using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Configuration.Contracts.Extensions;
 using Cyverex.ServiceManager.Configuration.Contracts.Providers;

@@ -8,10 +8,10 @@ using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Provider.Contracts.QueryOption;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Schema.Contracts;
@@ -59,6 +59,21 @@ namespace Cyverex.ServiceManager.Office365.Providers
             this.tenantService = tenantService;
             this.rootType = schema.GetEntityType("microsoft.graph.msGraphRoot");
             this.tenantType = schema.GetEntityType("microsoft.graph.msGraphTenant");
+        }
+
+        /// <summary>
+        /// msGraph paths, except those whose entity set lies in "microsoft.exo", which the
+        /// Exchange provider serves.
+        /// </summary>
+        public bool IsResponsible(Request request)
+        {
+            if (!request.Path.IsOfficePath())
+            {
+                return false;
+            }
+
+            var type = request.Path.IsOfficeRecycleBinPath() ? request.Path.GetOfficeBinEntitySetType() : request.Path.GetOfficeEntitySetType();
+            return type == null || type.Namespace != "microsoft.exo";
         }
 
         public async Task CreateAsync(CreateRequest request)
