@@ -25,7 +25,7 @@ public static class CredentialTypeExtension
     }
 
     /// <summary>
-    /// msGraph and any other unmapped kind become undefined, so this is not the exact inverse of
+    /// Any other unmapped kind becomes undefined, so this is not the exact inverse of
     /// ToCredentialType.
     /// </summary>
     public static serviceType ToServiceType(this credentialType credentialType)
