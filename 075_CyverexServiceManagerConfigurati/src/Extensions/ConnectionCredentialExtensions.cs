@@ -78,6 +78,6 @@ public static class ConnectionCredentialExtensions
         // Credentials with no type property count as tenant credentials.
         EnsureArg.IsNotNull(credential, (string)null);
 
-        return credential.Get<credentialType>("type", credentialType.Tenant);
+        return credential.Get<credentialType>("type", credentialType.azureAD);
     }
 }

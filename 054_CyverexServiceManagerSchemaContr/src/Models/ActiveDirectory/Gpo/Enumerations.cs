@@ -185,6 +185,8 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
         MultiString = 7,
         LongNumber = 11,
         Unknown = 37,
+        // A registry.pol "**del." entry: the value is deleted rather than set.
+        Delete = 38,
     }
 
     /// <ignore/>

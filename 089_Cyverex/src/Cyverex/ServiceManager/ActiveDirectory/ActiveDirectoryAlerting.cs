@@ -83,7 +83,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory
                 ? this.alertActionsBuilder.BuildGraphReference(
                     GraphPath.Domains,
                     actionText,
-                    openInModal: false)
+                    false)
                 : this.alertActionsBuilder.BuildGraphReference(
                     GraphPath.Build(GraphPath.Domains, partition.Id),
                     "cyverex.graph.managedPartition",
@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory
             var actions = this.alertActionsBuilder.BuildGraphReference(
                 GraphPath.Domains,
                 Messages.Alerting_ClickForDetails,
-                openInModal: false);
+                false);
 
             return this.CreateAlertAsync(uiText, actions, tag);
         }
@@ -151,8 +151,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory
             return this.systemAlertsService.CreateOrUpdateAsync(
                 title,
                 actions,
-                severity.AlertError,
-                isTemporary: true,
+                severity.error,
+                true,
                 metadata);
         }
     }

@@ -197,9 +197,9 @@ internal class AdConnection : IConnection
                 log.Debug($"LDAP: {requestInfo.ClrTypeName} Host: {targetName} {requestInfo.Description}");
             }
 
-            using var op = perfCounterService.Create(performanceCounterClassification.Ldap,
-                counterTargetSystemType.Ldap, targetName, requestInfo?.Path, requestInfo?.Type ?? requestType.Parse, 
-                severity.Warning);
+            using var op = perfCounterService.Create(performanceCounterClassification.outbound,
+                counterTargetSystemType.activeDirectory, targetName, requestInfo?.Path, requestInfo?.Type ?? requestType.other, 
+                severity.warning);
 
             var result = ldapConnection.SendRequest(request);
 

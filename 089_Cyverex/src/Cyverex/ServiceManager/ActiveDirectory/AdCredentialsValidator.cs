@@ -49,7 +49,7 @@ internal sealed class AdCredentialsValidator : IAdCredentialsValidator
         if (context.Partition?.disabled ?? false)
         {
             logger.Info($"Skipping credential check for disabled partition {context.Partition}");
-            context.AddItem(severity.Warning, Messages.Creds_ManagedsystemDisabled, context.Partition.name);
+            context.AddItem(severity.warning, Messages.Creds_ManagedsystemDisabled, context.Partition.name);
             return;
         }
 
@@ -57,7 +57,7 @@ internal sealed class AdCredentialsValidator : IAdCredentialsValidator
         // password still goes on to connect.
         if (passwordCredential.password == null)
         {
-            context.AddItem(severity.Error, Messages.Creds_AdCredentialPasswordMissing);
+            context.AddItem(severity.error, Messages.Creds_AdCredentialPasswordMissing);
             return;
         }
 
@@ -74,12 +74,12 @@ internal sealed class AdCredentialsValidator : IAdCredentialsValidator
             session = await connectionService.ConnectAsync(server, passwordCredential.name,
                 passwordCredential.password);
 
-            context.AddItem(severity.Information, Messages.Creds_AdConnectionSuccess, context.Partition.name);
+            context.AddItem(severity.informational, Messages.Creds_AdConnectionSuccess, context.Partition.name);
         }
         catch (Exception ex)
         {
             logger.WarnFormat("AD connection failed: {0}", ex);
-            context.AddItem(severity.Error, Messages.Creds_AdConnectionFailed, context.Partition.name, ex.Message);
+            context.AddItem(severity.error, Messages.Creds_AdConnectionFailed, context.Partition.name, ex.Message);
             return;
         }
 
@@ -101,21 +101,21 @@ internal sealed class AdCredentialsValidator : IAdCredentialsValidator
 
             if (result != null)
             {
-                context.AddItem(severity.Error, Messages.Creds_AdSyncSearchError, result.Message);
+                context.AddItem(severity.error, Messages.Creds_AdSyncSearchError, result.Message);
                 return;
             }
 
-            context.AddItem(severity.Information, Messages.Creds_AdSyncSearchSuccess);
+            context.AddItem(severity.informational, Messages.Creds_AdSyncSearchSuccess);
         }
         catch (Exception ex)
         {
             logger.WarnFormat("Sync search failed: {0}", ex);
-            context.AddItem(severity.Error, Messages.Creds_AdSyncSearchError, ex.Message);
+            context.AddItem(severity.error, Messages.Creds_AdSyncSearchError, ex.Message);
             return;
         }
 
         // Reached only when both the connection and the sync search succeeded.
-        context.AddItem(severity.Information, Messages.Creds_PwdCredValidationSuccess);
+        context.AddItem(severity.informational, Messages.Creds_PwdCredValidationSuccess);
     }
 
     private class ValidationContext

@@ -35,7 +35,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory
             this.partitionLookup = partitionLookup;
 
             // Determine which types to invalidate the cache
-            this.managedPartitionTypes = schema.GetTypeHierarchy(schema.GetEntityType("cyverex.graph.managedPartition"), includeSelf: true).OfType<IEdmEntityType>().ToHashSet();
+            this.managedPartitionTypes = schema.GetTypeHierarchy(schema.GetEntityType("cyverex.graph.managedPartition"), true).OfType<IEdmEntityType>().ToHashSet();
 
             // Resolve AD partition type.
             this.adPartitionType = schema.GetEntityType("microsoft.ad.msAdPartition");
@@ -126,7 +126,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory
                 // If not already set.
                 && !entity.IsValueSet("objectPath")
                 // and is not a multi-target path, e.g. 'attribute/microsoft.ad.msAdEntity'
-                && path.TargetType != TargetType.Property;
+                && path.TargetType != TargetType.None;
         }
 
         private Task SetPathAsync(GraphObject entity, IRequestPath path)

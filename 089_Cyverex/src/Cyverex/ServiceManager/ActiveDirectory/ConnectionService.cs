@@ -172,8 +172,7 @@ internal sealed class ConnectionService : IConnectionService
         var graph = GraphPath.Build(GraphPath.Domains, domainId);
         var properties = new[] { "preferredDC", "preferredGC" };
         var partitionInfo =
-            await requestService.TryGetAsync(graph, properties, flow: ExecutionFlow.ModernPolicyOnly,
-                includeRelationships: true);
+            await requestService.TryGetAsync(graph, properties, flow: ExecutionFlow.ModernPolicyOnly);
 
         var connectParams = new AdConnectParams();
         // The per-domain preferred DC overrides the global setting; the preferred GC has no global

@@ -62,14 +62,14 @@ namespace Cyverex.ServiceManager.ActiveDirectory
                 // A result that is not a sequence of graph objects becomes null through the "as"
                 // cast, and the alert update is then skipped.
                 var result = await requestService.ExecuteActionAsync(
-                    new[] { GraphPath.Credentials, id, "cyverex.graph.check" }).ConfigureAwait(false) as System.Collections.Generic.IEnumerable<GraphObject>;
+                    GraphPath.Build(GraphPath.Credentials, id, "cyverex.graph.check")).ConfigureAwait(false) as System.Collections.Generic.IEnumerable<GraphObject>;
                 await AnalyzeCheckResultAsync(result, credential).ConfigureAwait(false);
             }
         }
 
         private Task<System.Collections.Generic.List<GraphObject>> GetCredentialsAsync()
         {
-            var filterOption = new FilterOption($"type eq '{credentialType.domainUser}'");
+            var filterOption = new FilterOption($"type eq '{credentialType.activeDirectory}'");
             return requestService.SearchAllAsync(
                 GraphPath.Credentials, null, new QueryOption[] { filterOption }, ExecutionFlow.Reader);
         }
@@ -86,7 +86,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory
             }
 
             // An item without a "severity" value counts as info.
-            var severity = messageItems.Select(a => a.Get("severity", severity.info)).ConsolidateSeverity();
+            var severity = messageItems.Select(a => a.Get("severity", Cyverex.ServiceManager.Schema.Contracts.severity.informational)).ConsolidateSeverity();
             logger.InfoFormat("Consolidated severity: {0}", severity);
             return credentialsAlerts.UpdateAlertAsync(credentials, severity);
         }

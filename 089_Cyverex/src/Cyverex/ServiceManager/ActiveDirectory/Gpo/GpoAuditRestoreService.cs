@@ -207,7 +207,7 @@ internal class GpoAuditRestoreService : IGpoAuditRestoreService, IGpoSupportedTy
         auditSettingValue.NoAuditing => "No Auditing",
         auditSettingValue.Success => "Success",
         auditSettingValue.Failure => "Failure",
-        auditSettingValue.SuccessAndFailure => "Success and Failure",
+        auditSettingValue.Success | auditSettingValue.Failure => "Success and Failure",
         _ => null,
     };
 

@@ -312,7 +312,7 @@ internal class GpoRestoreService : IGpoRestoreService
         
         var patchObject = new GraphObject();
         // fromServer false marks the value as a local change, so the update sends it.
-        patchObject.Set("versionNumber", versionNumber, fromServer: false);
+        patchObject.Set("versionNumber", versionNumber);
 
         _logger.Debug($"GP Container {gpcDn} increment versionNumber: {versionNumber}");
 

@@ -100,11 +100,11 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
         var prefix = isPowerShell ? "ps" : "";
         switch (scriptType)
         {
-            case scriptType.startup:
-            case scriptType.shutdown:
+            case scriptType.Startup:
+            case scriptType.Shutdown:
                 return $@"Machine\Scripts\{prefix}scripts.ini";
-            case scriptType.logoff:
-            case scriptType.logon:
+            case scriptType.Logoff:
+            case scriptType.Logon:
                 return $@"User\Scripts\{prefix}scripts.ini";
             default:
                 // Types outside the four handled ones map to an empty name.
@@ -169,11 +169,11 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
             {
                 if (psFirstStartValue.Equals("true", StringComparison.OrdinalIgnoreCase))
                 {
-                    updateStart.Invoke(psRunOrder.beforeScripts);
+                    updateStart.Invoke(psRunOrder.RunPSFirst);
                 }
                 else if (psFirstStartValue.Equals("false", StringComparison.OrdinalIgnoreCase))
                 {
-                    updateStart.Invoke(psRunOrder.afterScripts);
+                    updateStart.Invoke(psRunOrder.RunPSSecond);
                 }
             }
 
@@ -181,11 +181,11 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
             {
                 if (psFirstEndValue.Equals("true", StringComparison.OrdinalIgnoreCase))
                 {
-                    updateEnd.Invoke(psRunOrder.beforeScripts);
+                    updateEnd.Invoke(psRunOrder.RunPSFirst);
                 }
                 else if (psFirstEndValue.Equals("false", StringComparison.OrdinalIgnoreCase))
                 {
-                    updateEnd.Invoke(psRunOrder.afterScripts);
+                    updateEnd.Invoke(psRunOrder.RunPSSecond);
                 }
             }
         }
@@ -213,7 +213,7 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
 
         // The shutdown/PowerShell pair resolves to Machine\Scripts\psscripts.ini. The dictionary
         // is still empty here, so the lookup only serves to declare the variable.
-        var machineScriptsGpoIniFileName = GetIniFileName(scriptType.shutdown, true);
+        var machineScriptsGpoIniFileName = GetIniFileName(scriptType.Shutdown, true);
         if (!iniFilesConfig.TryGetValue(machineScriptsGpoIniFileName, out var machineScriptsConfig)
             && File.Exists(Path.Combine(targetSysVolPath, machineScriptsGpoIniFileName)))
         {
@@ -223,7 +223,7 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
                 endValue => machineScriptsConfig.shutdownPSRunOrder = endValue);
         }
 
-        var userScriptsGpoIniFileName = GetIniFileName(scriptType.logon, true);
+        var userScriptsGpoIniFileName = GetIniFileName(scriptType.Logon, true);
         if (!iniFilesConfig.TryGetValue(userScriptsGpoIniFileName, out var userScriptsConfig)
             && File.Exists(Path.Combine(targetSysVolPath, userScriptsGpoIniFileName)))
         {
@@ -258,11 +258,11 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
             // an item carrying both pairs affects only the machine file.
             if (removedItem.startupPSRunOrder.HasValue || removedItem.shutdownPSRunOrder.HasValue)
             {
-                iniFilesConfig.Remove(GetIniFileName(scriptType.shutdown, true));
+                iniFilesConfig.Remove(GetIniFileName(scriptType.Shutdown, true));
             }
             else if(removedItem.logonPSRunOrder.HasValue || removedItem.logoffPSRunOrder.HasValue)
             {
-                iniFilesConfig.Remove(GetIniFileName(scriptType.logon, true));
+                iniFilesConfig.Remove(GetIniFileName(scriptType.Logon, true));
             }
         }
 
@@ -274,11 +274,11 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
             // A later item for the same file replaces an earlier one, so the last one wins.
             if (item.startupPSRunOrder.HasValue || item.shutdownPSRunOrder.HasValue)
             {
-                iniFilesConfig[GetIniFileName(scriptType.shutdown, true)] = item;
+                iniFilesConfig[GetIniFileName(scriptType.Shutdown, true)] = item;
             }
             else if (item.logonPSRunOrder.HasValue || item.logoffPSRunOrder.HasValue)
             {
-                iniFilesConfig[GetIniFileName(scriptType.logon, true)] = item;
+                iniFilesConfig[GetIniFileName(scriptType.Logon, true)] = item;
             }
         }
 
@@ -493,13 +493,13 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
         {
             // beforeScripts maps to "true" and any other value maps to "false". noPreference and
             // null never reach here because ConvertValue filters them out.
-            return (a == psRunOrder.beforeScripts).ToString().ToLower();
+            return (a == psRunOrder.RunPSFirst).ToString().ToLower();
         }
 
         List<string> result = new List<string>();
         void ConvertValue(psRunOrder? a, string name)
         {
-            if (a != null && a != psRunOrder.noPreference)
+            if (a != null && a != psRunOrder.PSNotConfigured)
             {
                 result.Add(name + "=" + ToBoolStr(a));
             }
@@ -581,7 +581,7 @@ internal class GpoScriptsRestoreService : IGpoScriptsRestoreService, IGpoSupport
         List<string> result = new();
         foreach (var item in items)
         {
-            var computerFolder = (item.scriptType == scriptType.shutdown || item.scriptType == scriptType.startup)
+            var computerFolder = (item.scriptType == scriptType.Shutdown || item.scriptType == scriptType.Startup)
                 ? "Machine"
                 : "User";
             // This path is relative and uses the same Machine/User split as GetIniFileName.

@@ -45,8 +45,7 @@ internal class DiffComparer : IEqualityComparer<gpoPolicySetting>, IComparatorFi
             // The object type falls back to the second setting's type when the first has none.
             var diff = _graphComparator.CompareObjects(x, y, false,
                 objectType: x.GetObjectType() ?? y.GetObjectType(),
-                filter: this,
-                returnChanges: true);
+                filter: this);
 
             return diff.AnyChanges;
         }
@@ -63,7 +62,7 @@ internal class DiffComparer : IEqualityComparer<gpoPolicySetting>, IComparatorFi
 
     public ChangeFilterResult CheckChange(IEdmStructuredType objectType, GraphChange change, string path, bool collectionItem)
     {
-        return ChangeFilterResult.IGNORE_NONE;
+        return ChangeFilterResult.Accepted;
     }
 
     public bool IsIgnoredProperty(IEdmStructuredType objectType, string propertyName)

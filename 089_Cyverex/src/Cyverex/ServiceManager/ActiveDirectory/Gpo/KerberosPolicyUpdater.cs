@@ -19,11 +19,11 @@ internal class KerberosPolicyUpdater : KeyValueSectionHandlerBase
     {
         // Only ticket-type account policies belong to this section; the other account policies are
         // left to other handlers.
-        _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.ticket)
+        _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.Kerberos)
             .ToDictionary(a => a.accountPolicyName, a => a);
-        _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.ticket)
+        _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.Kerberos)
             .ToDictionary(a => a.accountPolicyName, a => a);
-        _created = createItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.ticket)
+        _created = createItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.Kerberos)
             .ToDictionary(a => a.accountPolicyName,
                 a => a);
     }

@@ -61,7 +61,7 @@ internal class SystemLogUpdater : LogUpdaterBase
 {
     public override void SetPolicySettings(IEnumerable<gpoPolicySetting> removeItems, IEnumerable<gpoPolicySetting> updateItems, IEnumerable<gpoPolicySetting> createItems)
     {
-        SetPolicySettingsByCategory(eventLogCategory.system, removeItems, updateItems, createItems);
+        SetPolicySettingsByCategory(eventLogCategory.System, removeItems, updateItems, createItems);
     }
 }
 
@@ -69,7 +69,7 @@ internal class SecurityLogUpdater : LogUpdaterBase
 {
     public override void SetPolicySettings(IEnumerable<gpoPolicySetting> removeItems, IEnumerable<gpoPolicySetting> updateItems, IEnumerable<gpoPolicySetting> createItems)
     {
-        SetPolicySettingsByCategory(eventLogCategory.security, removeItems, updateItems, createItems);
+        SetPolicySettingsByCategory(eventLogCategory.Security, removeItems, updateItems, createItems);
     }
 }
 
@@ -77,6 +77,6 @@ internal class ApplicationLogUpdater : LogUpdaterBase
 {
     public override void SetPolicySettings(IEnumerable<gpoPolicySetting> removeItems, IEnumerable<gpoPolicySetting> updateItems, IEnumerable<gpoPolicySetting> createItems)
     {
-        SetPolicySettingsByCategory(eventLogCategory.application, removeItems, updateItems, createItems);
+        SetPolicySettingsByCategory(eventLogCategory.Application, removeItems, updateItems, createItems);
     }
 }

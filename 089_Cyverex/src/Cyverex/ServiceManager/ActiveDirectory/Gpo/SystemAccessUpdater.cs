@@ -22,9 +22,9 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
         {
             // Group policy typed account policies are skipped here. ToDictionary throws on two
             // items with the same policy name.
-            _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.GroupPolicy).ToDictionary(a => a.accountPolicyName, a => a);
-            _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.GroupPolicy).ToDictionary(a => a.accountPolicyName, a => a);
-            _created = createItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.GroupPolicy).ToDictionary(a => a.accountPolicyName, a => a);
+            _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
+            _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
+            _created = createItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
 
             // The filter parses case-sensitively but the key parses case-insensitively, so a key
             // matching only by case is dropped rather than stored.

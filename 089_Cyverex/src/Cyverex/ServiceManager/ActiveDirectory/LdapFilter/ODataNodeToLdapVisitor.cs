@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cyverex.ServiceManager.ActiveDirectory.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using log4net;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;

@@ -165,8 +165,8 @@ internal sealed class DirectoryLookupService : IDirectoryLookupService
         if (!linkInfo.MultiValued)
         {
             var outGoing = await this.requestService.TryGetAsync(GraphPath.Build(objectPath, linkProperty),
-                properties: properties,
-                flowOptions: ExecutionFlow.IgnoreExternalCancellation,
+                attributes: properties,
+                flow: ExecutionFlow.IgnoreExternalCancellation,
                 customOptions: customOpts);
 
             return outGoing is not null
@@ -175,8 +175,8 @@ internal sealed class DirectoryLookupService : IDirectoryLookupService
         }
 
         var result = await this.requestService.SearchAllAsync(GraphPath.Build(objectPath, linkProperty),
-            properties: properties,
-            flowOptions: ExecutionFlow.IgnoreExternalCancellation,
+            attributes: properties,
+            flow: ExecutionFlow.IgnoreExternalCancellation,
             customOptions: customOpts);
 
         // Links whose back-reference is held by objects in other partitions are not returned by
@@ -217,8 +217,8 @@ internal sealed class DirectoryLookupService : IDirectoryLookupService
                 try
                 {
                     var crossPartResult = await this.requestService.SearchAllAsync(GraphPath.BuildAdEntity(context.ForestName, context.ContextId, "directoryObjects"),
-                            properties: properties,
-                            filter: new[]
+                            attributes: properties,
+                            options: new[]
                             {
                                 new FilterOption($"microsoft.ad.linkContains(property={linkInfo.ReversedProperty}, value='{path.GetDirectoryObjectId()}')")
                             });
@@ -314,7 +314,7 @@ internal sealed class DirectoryLookupService : IDirectoryLookupService
 
                       return await this.requestService.SearchAllAsync(path,
                           properties,
-                          filter: new[] { new FilterOption(filter) },
+                          options: new[] { new FilterOption(filter) },
                           customOptions: customOpts);
                   });
 

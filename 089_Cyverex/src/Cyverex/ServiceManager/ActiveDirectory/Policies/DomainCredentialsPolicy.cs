@@ -187,11 +187,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 }
 
                 // A missing "type" reads as the enum default, which is only treated as a password
-                // credential if that default is credentialType.password.
+                // credential if that default is credentialType.activeDirectory.
                 var type = credentials.Get(
                     "type", default(credentialType));
 
-                if (type == credentialType.password)
+                if (type == credentialType.activeDirectory)
                 {
                     // A null partition list makes the check cover every linked partition, and true
                     // refreshes the system cache for each one.
@@ -424,7 +424,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
             var model = new GraphObject();
             // Once a domain has no credential its state is unknown rather than the last check
             // result.
-            model.Set("state", severity.unknown);
+            model.Set("state", severity.none);
             
             await _requestService.UpdateAsync(
                 new[] { GraphPath.Domains, request.LeftId },
@@ -443,7 +443,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 var type = credentials?.Get<credentialType>(
                     "type");
 
-                return type == credentialType.password;
+                return type == credentialType.activeDirectory;
             }
 
             return false;
@@ -464,7 +464,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                 var type = credentials?.Get<credentialType>(
                     "type");
 
-                return type == credentialType.password;
+                return type == credentialType.activeDirectory;
             }
             catch (Exception ex)
             {

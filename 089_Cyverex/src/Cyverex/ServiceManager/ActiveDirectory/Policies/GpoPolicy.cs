@@ -117,7 +117,7 @@ internal sealed class GpoPolicy : Policy.Contracts.Policy
                 var changeType = graphObj.Get("changeType", default(objectChangeType));
                 // Deleting a GPO with settings is marked non-restorable when the restore service
                 // cannot restore all of them.
-                if (changeType == objectChangeType.Delete && gpoChanges.Any())
+                if (changeType == objectChangeType.deleted && gpoChanges.Any())
                 {
                     // check for unsupported restore capabilities
                     if (!_restoreService.IsSupportedRestore(gpoChanges))
@@ -126,12 +126,12 @@ internal sealed class GpoPolicy : Policy.Contracts.Policy
                         graphObj.SetCategory(disabledRestoreCategory);
                     }
                 }
-                else if (changeType == objectChangeType.Add)
+                else if (changeType == objectChangeType.created)
                 {
                     // is provider only gpo?
                     graphObj.SetCategory(disabledRestoreCategory);
                 }
-                else if (changeType == objectChangeType.Modify)
+                else if (changeType == objectChangeType.modified)
                 {
                     var managedSystemId = graphObj.GetManagedSystemId();
                     var name = graphObj.Properties.TryGetValue("name_removed", out var oldValue) ? $"{oldValue}" : "";
@@ -455,7 +455,7 @@ internal sealed class GpoPolicy : Policy.Contracts.Policy
         // This ensures that in the case of policy removal, the removal operation will be reported before the warnings.
         foreach (var item in items.Where(a => a.Value != UpdateAction.not_restored))
         {
-            await request.ReportMessageAsync(true, string.Format(Messages.Restore_GpoSettingsInfo, item.Key, item.Value), severity.info);
+            await request.ReportMessageAsync(true, string.Format(Messages.Restore_GpoSettingsInfo, item.Key, item.Value), severity.informational);
         }
 
         var notSupportedItems = items.Where(a => a.Value == UpdateAction.not_restored);

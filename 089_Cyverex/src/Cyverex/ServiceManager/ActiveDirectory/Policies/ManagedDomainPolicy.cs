@@ -232,9 +232,9 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
                 policyData.Set(
                     nameof(managedPartition.credential),
                     await requestService.TryGetAsync(
-                        paths: new[] { GraphPath.Domains, request.EntityId, nameof(managedPartition.credential) },
-                        properties: new[] { nameof(passwordCredential.id) },
-                        skipCustomPolicies: true));
+                        path: new[] { GraphPath.Domains, request.EntityId, nameof(managedPartition.credential) },
+                        attributes: new[] { nameof(passwordCredential.id) },
+                        flow: ExecutionFlow.SystemPolicies));
 
                 request.SetPolicyData(Id, policyData);
             }
@@ -272,8 +272,8 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
                     if (HasSensitiveCredentialsChanges(newCredential))
                     {
                         GraphObject credential = await requestService.TryGetAsync(
-                                                        paths: new[] { updateEntityRequest.Path.ToString(ignoreState: true), nameof(managedPartition.credential) },
-                                                        skipCustomPolicies: true);
+                                                        path: new[] { updateEntityRequest.Path.ToString(), nameof(managedPartition.credential) },
+                                                        flow: ExecutionFlow.SystemPolicies);
                         if (newCredential != null && credential != null)
                         {
                             await ValidateCredentialsAsync(newCredential, credential.GetId());
@@ -285,8 +285,8 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
                 else
                 {
                     GraphObject credential = await requestService.TryGetAsync(
-                        paths: new[] { updateEntityRequest.Path.ToString(ignoreState: true), nameof(managedPartition.credential) },
-                        skipCustomPolicies: true);
+                        path: new[] { updateEntityRequest.Path.ToString(), nameof(managedPartition.credential) },
+                        flow: ExecutionFlow.SystemPolicies);
 
                     if (credential != null)
                     {
@@ -347,7 +347,7 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
     /// <returns>A <see cref="Task" /> representing the asynchronous operation.</returns>
     public override async Task PostGetAsync(GetObjectRequest request)
     {
-        if (request.EntityType.IsEqualOrDerivedFrom(systemType) && request.Attributes.IsAllOrSelectedAnyOf(nameof(directoryObject.errors)))
+        if (request.EntityType.IsEqualOrDerivedFrom(systemType) && request.Attributes.IsAllOrSelectedAnyOf(nameof(connectedSystem.errors)))
         {
             GraphObject? partitionOrDomain = ((EntityRequestResponse)request.GetResponse()).Item;
             GraphObject? credential = null;
@@ -365,8 +365,8 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
                         GraphPath.Build(
                             partitionOrDomain.GetObjectPath(),
                             nameof(managedPartition.credential)),
-                        new[] { nameof(directoryObject.messages) },
-                        skipCustomPolicies: true);
+                        new[] { nameof(connectionCredential.messages) },
+                        flow: ExecutionFlow.SystemPolicies);
                 }
             }
             else if (request.EntityType.IsEqualOrDerivedFrom(partitionType))
@@ -383,7 +383,7 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
             // An entry without a severity counts as informational, so only entries explicitly
             // marked as errors are turned into errors.
             messages = credential
-                .GetAsGraphCollection(nameof(directoryObject.messages))?
+                .GetAsGraphCollection(nameof(connectionCredential.messages))?
                 .Where(a => a != null && a.Get(nameof(messageItem.severity), severity.informational) == severity.error);
 
             if (messages != null && messages.Any())
@@ -403,7 +403,7 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
 
                 // errors is set only when at least one error message exists. Otherwise the value
                 // read from the store stays as it is.
-                partitionOrDomain.Set(nameof(directoryObject.errors), errors);
+                partitionOrDomain.Set(nameof(connectedSystem.errors), errors);
             }
         }
     }
@@ -434,8 +434,8 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
             if (accountName == null || password == null)
             {
                 GraphObject storedCred = await requestService.GetAsync(
-                    paths: new[] { GraphPath.Credentials, credentialId },
-                    properties: new[] { nameof(passwordCredential.password), nameof(passwordCredential.name) });
+                    path: new[] { GraphPath.Credentials, credentialId },
+                    attributes: new[] { nameof(passwordCredential.password), nameof(passwordCredential.name) });
 
                 accountName ??= storedCred.GetName();
                 password ??= storedCred.Get<string>(nameof(passwordCredential.password), null);
@@ -500,14 +500,14 @@ internal sealed class ManagedDomainPolicy : Policy.Contracts.Policy
     {
         if (request.EntityType.IsEqualOrDerivedFrom(partitionType))
         {
-            if (request.Attributes.IsAllOrSelectedAnyOf(nameof(directoryObject.errors)))
+            if (request.Attributes.IsAllOrSelectedAnyOf(nameof(connectedSystem.errors)))
             {
                 request.Attributes.AddExpanded(nameof(managedPartition.credential));
             }
         }
         else if (request.EntityType == systemType)
         {
-            if (request.Attributes.IsAllOrSelectedAnyOf(nameof(directoryObject.errors)) && request.Attributes.IsAnySelected)
+            if (request.Attributes.IsAllOrSelectedAnyOf(nameof(connectedSystem.errors)) && request.Attributes.IsAnySelected)
             {
                 request.Attributes.AddSelected(nameof(directoryObject.objectType));
             }

@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                     // WithinForest is always written, true or false, so callers can rely on it;
                     // every other flag property is only written when its bit is set and is absent
                     // otherwise.
-                    entity.Set(trustAttributes.WithinForest.ToString(), (ta1 & (int)trustAttributes.WithinForest) != 0, false);
+                    entity.Set(trustAttributes.va_withinForest.ToString(), (ta1 & (int)trustAttributes.va_withinForest) != 0, false);
 
                     // Each enum member is tested as a bit mask, so a combined value such as 0x8 |
                     // 0x20 yields two true properties.

@@ -232,7 +232,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Providers
                 var target = Guid.Parse(modifyLink.RightId).ToBindPath();
                 // Single-valued link properties replace the current value, and multi-valued ones
                 // add to it.
-                await executor.ModifyLinkAsync(dn, domain, modifyLink.PropertyName, target, isSingle: !modifyLink.IsMultiTarget);
+                await executor.ModifyLinkAsync(dn, domain, modifyLink.PropertyName, target, replace: !modifyLink.IsMultiTarget);
                 return;
             }
             else if (request is DeleteLinkRequest deleteLink)

@@ -53,7 +53,7 @@ public class DnsRecordConverter : IDnsRecordConverter
         dnsRecordType t = (dnsRecordType)dns_r.Type;
         switch (t)
         {
-            case dnsRecordType.EMPTY:
+            case dnsRecordType.None:
                 dnsRecord = new dnsRecordEMPTY();
                 break;
             case dnsRecordType.A:
@@ -164,58 +164,58 @@ public class DnsRecordConverter : IDnsRecordConverter
             var p_id = (dsPropertyId)dns_p.Id;
             switch (p_id)
             {
-                case dsPropertyId.DSPROPERTY_ZONE_TYPE:
+                case dsPropertyId.ZoneType:
                     // Only the first byte of the zone type value is used.
                     propsObject.zoneType = (dnsZoneType)dns_p.Data[0];
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_ALLOW_UPDATE:
+                case dsPropertyId.AllowUpdate:
                     propsObject.allowUpdate = (dnsZoneUpdate)ToUInt(dns_p.Data);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_SECURE_TIME:
+                case dsPropertyId.SecureTime:
                     var uTime = ToUlong(dns_p.Data);
                     if (uTime != 0)
                         propsObject.secureTime = new DateTime(1601, 1, 1).AddSeconds(uTime);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_NOREFRESH_INTERVAL:
+                case dsPropertyId.NorefreshInterval:
                     propsObject.norefreshInterval = (int)ToUInt(dns_p.Data);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_REFRESH_INTERVAL:
+                case dsPropertyId.RefreshInterval:
                     propsObject.refreshInterval = (int)ToUInt(dns_p.Data);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_AGING_STATE:
+                case dsPropertyId.AgingState:
                     propsObject.agingState = (dnsZoneAging)ToUInt(dns_p.Data);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_AGING_ENABLED_TIME:
+                case dsPropertyId.AgingEnabledTime:
                     var aTime = ToUInt(dns_p.Data);
                     if (aTime != 0)
                         propsObject.agingEnabledTime = new DateTime(1601, 1, 1).AddHours(aTime);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_SCAVENGING_SERVERS_DA:
+                case dsPropertyId.ScavengingServersDa:
                     propsObject.scavengingServersDa = ConvertToStrings(ConvertToStruct<DNS_ADDR_ARRAY>(dns_p.Data));
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_MASTER_SERVERS_DA:
+                case dsPropertyId.MasterServersDa:
                     propsObject.masterServersDa = ConvertToStrings(ConvertToStruct<DNS_ADDR_ARRAY>(dns_p.Data));
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_AUTO_NS_SERVERS_DA:
+                case dsPropertyId.AutoNsServersDa:
                     propsObject.autoNsServersDa = ConvertToStrings(ConvertToStruct<DNS_ADDR_ARRAY>(dns_p.Data));
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_DELETED_FROM_HOSTNAME:
+                case dsPropertyId.DeletedFromHostname:
                     // The host name is stored as UTF-16LE text.
                     propsObject.deletedFromHostname = Encoding.Unicode.GetString(dns_p.Data);
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_SCAVENGING_SERVERS:
+                case dsPropertyId.ScavengingServers:
                     propsObject.scavengingServers = ConvertToStrings(ConvertToStruct<IP4_ARRAY>(dns_p.Data));
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_MASTER_SERVERS:
+                case dsPropertyId.MasterServers:
                     propsObject.masterServers = ConvertToStrings(ConvertToStruct<IP4_ARRAY>(dns_p.Data));
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_AUTO_NS_SERVERS:
+                case dsPropertyId.AutoNsServers:
                     propsObject.autoNsServers = ConvertToStrings(ConvertToStruct<IP4_ARRAY>(dns_p.Data));
                     break;
-                case dsPropertyId.DSPROPERTY_ZONE_DCPROMO_CONVERT:
+                case dsPropertyId.DcpromoConvert:
                     propsObject.dcPromoConvert = (dcPromoConvertFlag)ToUInt(dns_p.Data);
                     break;
-                case dsPropertyId.DSPROPERTY_NODE_DBFLAGS:
+                case dsPropertyId.NodeDbflags:
                     propsObject.nodeDbflags = (nodeDbflags)ToUInt(dns_p.Data);
                     break;
             }

@@ -774,24 +774,24 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Schema
 
         private void AddDsnRecordAttributes(EdmEntityType entityType)
         {
-            this.AddCustomCollectionProperty<dnsRecordEMPTY>(entityType, $"va_dnsRecord{dnsRecordType.Empty}");
+            this.AddCustomCollectionProperty<dnsRecordEMPTY>(entityType, $"va_dnsRecord{dnsRecordType.None}");
             this.AddCustomCollectionProperty<dnsRecordA>(entityType, $"va_dnsRecord{dnsRecordType.A}");
-            this.AddCustomCollectionProperty<dnsRecordA>(entityType, $"va_dnsRecord{dnsRecordType.Aaaa}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Ns}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Md}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Mf}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Cname}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Mb}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Mg}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Mr}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Ptr}");
-            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.Dname}");
-            this.AddCustomCollectionProperty<dnsRecordSoa>(entityType, $"va_dnsRecord{dnsRecordType.Soa}");
-            this.AddCustomCollectionProperty<dnsRecordSrv>(entityType, $"va_dnsRecord{dnsRecordType.Srv}");
-            this.AddCustomCollectionProperty<dnsRecordMx>(entityType, $"va_dnsRecord{dnsRecordType.Mx}");
-            this.AddCustomCollectionProperty<dnsRecordTxt>(entityType, $"va_dnsRecord{dnsRecordType.Txt}");
-            this.AddCustomCollectionProperty<dnsRecordTxt>(entityType, $"va_dnsRecord{dnsRecordType.Hinfo}");
-            this.AddCustomCollectionProperty<dnsRecordWks>(entityType, $"va_dnsRecord{dnsRecordType.Wks}");
+            this.AddCustomCollectionProperty<dnsRecordA>(entityType, $"va_dnsRecord{dnsRecordType.AAAA}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.NS}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.MD}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.MF}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.CNAME}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.MB}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.MG}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.MR}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.PTR}");
+            this.AddCustomCollectionProperty<dnsRecordPtr>(entityType, $"va_dnsRecord{dnsRecordType.DNAME}");
+            this.AddCustomCollectionProperty<dnsRecordSoa>(entityType, $"va_dnsRecord{dnsRecordType.SOA}");
+            this.AddCustomCollectionProperty<dnsRecordSrv>(entityType, $"va_dnsRecord{dnsRecordType.SRV}");
+            this.AddCustomCollectionProperty<dnsRecordMx>(entityType, $"va_dnsRecord{dnsRecordType.MX}");
+            this.AddCustomCollectionProperty<dnsRecordTxt>(entityType, $"va_dnsRecord{dnsRecordType.TEXT}");
+            this.AddCustomCollectionProperty<dnsRecordTxt>(entityType, $"va_dnsRecord{dnsRecordType.HINFO}");
+            this.AddCustomCollectionProperty<dnsRecordWks>(entityType, $"va_dnsRecord{dnsRecordType.WKS}");
             this.AddCustomCollectionProperty<dnsRecordDefault>(entityType, "va_dnsRecord");
         }
 

@@ -29,14 +29,14 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Utils
 
             RequestInfo info = new RequestInfo
             {
-                Type = requestType.UNKNOWN,
+                Type = requestType.none,
                 ClrTypeName = request.GetType().Name,
             };
 
             if (request is SearchRequest searchRequest)
             {
                 // A base-scope search reads a single object; any wider scope counts as a list.
-                info.Type = searchRequest.Scope == System.DirectoryServices.Protocols.SearchScope.Base ? requestType.READ : requestType.LIST;
+                info.Type = searchRequest.Scope == System.DirectoryServices.Protocols.SearchScope.Base ? requestType.@get : requestType.search;
                 info.Path = searchRequest.DistinguishedName;
 
                 if (buildDescription)
@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Utils
             }
             else if (request is AddRequest addRequest)
             {
-                info.Type = requestType.CREATE;
+                info.Type = requestType.create;
                 info.Path = addRequest.DistinguishedName;
                 if (buildDescription)
                 {
@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Utils
             }
             else if (request is DeleteRequest delRequest)
             {
-                info.Type = requestType.DELETE;
+                info.Type = requestType.delete;
                 info.Path = delRequest.DistinguishedName;
                 if (buildDescription)
                 {
@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Utils
             }
             else if (request is ModifyRequest modRequest)
             {
-                info.Type = requestType.MODIFY;
+                info.Type = requestType.modify;
                 info.Path = modRequest.DistinguishedName;
 
                 if (buildDescription)
@@ -91,7 +91,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Utils
             else if (request is ModifyDNRequest modDnRequest)
             {
                 // We do not have a clear method of type for this yet.
-                info.Type = requestType.MODIFY;
+                info.Type = requestType.modify;
                 info.Path = modDnRequest.DistinguishedName;
                 if (buildDescription)
                 {

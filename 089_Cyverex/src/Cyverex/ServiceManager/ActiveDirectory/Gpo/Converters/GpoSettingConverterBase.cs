@@ -81,7 +81,7 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
             return value.Equals("1")
                 ? preferenceContext.User
                 : value.Equals("0")
-                    ? preferenceContext.Computer
+                    ? preferenceContext.System
                     : null;
         }
         return null;
@@ -90,9 +90,9 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
     public static preferenceFileAttribute? ConvertPrefFileAttributes(
         dynamic? props)
     {
-        // The flags are built by OR-ing each named attribute onto None, so the result is never
+        // The flags are built by OR-ing each named attribute onto the empty set, so the result is never
         // null, even when no attribute is set.
-        var result = preferenceFileAttribute.None;
+        var result = default(preferenceFileAttribute);
         result = TryGetAndAssign(
             props,
             "readOnly",
@@ -116,7 +116,7 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
 
     public static preferenceShareFlags? ConvertPrefNetShareFlags(dynamic? props)
     {
-        var result = preferenceShareFlags.None;
+        var result = default(preferenceShareFlags);
         result = TryGetAndAssign(
             props,
             "allRegular",
@@ -165,7 +165,7 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
         dynamic filters)
     {
         //* Bypass Error
-        var result = preferenceOption.None;
+        var result = default(preferenceOption);
         result = TryGetAndAssign(
             props,
             "bypassErrors",
@@ -181,7 +181,7 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
         result = TryGetAndAssign(
             props,
             "removePolicy",
-            preferenceOption.RemovePolicy,
+            preferenceOption.RemoveWhenNoLongerApplied,
             result);
 
         // Any filter whose TypeName equals "FilterRunOnce" adds ReapplyOnce, independent of the
@@ -195,11 +195,11 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
                         "FilterRunOnce".Equals(name);
                 }))
         {
-            result |= preferenceOption.ReapplyOnce;
+            result |= preferenceOption.ApplyOnce;
         }
 
-        // Null is returned when no option applies, so None never reaches the output.
-        return result != preferenceOption.None
+        // Null is returned when no option applies, so an empty option set never reaches the output.
+        return result != default(preferenceOption)
             ? result
             : null;
     }
@@ -212,8 +212,8 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
     private static preferenceSwitchValue? ConvertPrefSwitch(
         string value) => value switch
         {
-            "1" => preferenceSwitchValue.ON,
-            "0" => preferenceSwitchValue.OFF,
+            "1" => preferenceSwitchValue.Enabled,
+            "0" => preferenceSwitchValue.Disabled,
             _ => null,
         };
 
@@ -229,8 +229,8 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
     public static preferenceSwitchYesNo? ConvertPrefYesNo(
         string value) => value?.ToLower() switch
         {
-            "1" or "true" => preferenceSwitchYesNo.YES,
-            "0" or "false" => preferenceSwitchYesNo.NO,
+            "1" or "true" => preferenceSwitchYesNo.Yes,
+            "0" or "false" => preferenceSwitchYesNo.No,
             _ => null,
         };
 
@@ -445,21 +445,21 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
             name = FormatName(path, valueName),
             keyPath = path,
             valueName = valueName,
-            number = regType == regType.REG_DWORD
+            number = regType == regType.Number
                 ? value is uint val
                     ? (int)val
                     : value is int val2
                         ? val2
                         : null
                 : null,
-            longNumber = regType == regType.REG_QWORD
+            longNumber = regType == regType.LongNumber
                 ? value is ulong val3 ? (long)val3 : null
                 : null,
-            stringValue = regType == regType.REG_SZ || regType == regType.REG_EXPAND_SZ
+            stringValue = regType == regType.String || regType == regType.ExpString
                 ? value as string : null,
-            multiString = regType == regType.REG_MULTI_SZ
+            multiString = regType == regType.MultiString
                 ? value as string[] : null,
-            binary = regType == regType.REG_BINARY || value is byte[]
+            binary = regType == regType.Binary || value is byte[]
                 ? value as byte[] : null,
             regType = command?.StartsWith("**del") == true
                 ? regType.Delete : regType,

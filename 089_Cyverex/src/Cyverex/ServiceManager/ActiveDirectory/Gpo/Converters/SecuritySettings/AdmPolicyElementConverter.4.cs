@@ -103,9 +103,9 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                         keyPath: keyName,
                         valueName: valueName,
                         value: value,
-                        regType: regType.REG_DWORD,
+                        regType: regType.Number,
                         scope: scope,
-                        policyHint: policyState == "Disabled"
+                        command: policyState == "Disabled"
                             ? "**del." + valueName
                             : null);
                 }
@@ -119,8 +119,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             if (enabledItems != null && enabledItems.Any())
             {
                 foreach (var setting in GetEnabledRegistrySettings(
-                    enabledItems: enabledItems,
-                    disabledItems: disabledItems,
+                    items: enabledItems,
+                    templateItems: disabledItems,
                     scope: scope))
                 {
                     yield return setting;
@@ -129,7 +129,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             else if (policyState == "Disabled")
             {
                 foreach (var setting in GetDisabledRegistrySettings(
-                    disabledItems: disabledItems,
+                    templateItems: disabledItems,
                     scope: scope))
                 {
                     yield return setting;

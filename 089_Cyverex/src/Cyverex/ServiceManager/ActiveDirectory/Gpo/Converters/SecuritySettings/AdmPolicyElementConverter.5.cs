@@ -40,7 +40,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
                                                      ADMElement.GetUidFromValue(
                                                          a
                                                      )
-                                                 ), regType.REG_DWORD, scope
+                                                 ), regType.Number, scope
                         )
                 )
                 .Where(a => a != null);
@@ -64,7 +64,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
             var r = MakeRegistrySetting(
                 new DisabledSetting(),
                 b,
-                regType.REG_DWORD,
+                regType.Number,
                 scope,
                 "disable"
             );
@@ -123,7 +123,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
 
     internal static string[] xd(dynamic list)
     {
-        var e = xc(list);
+        dynamic[] e = xc(list);
         if (e == null)
         {
             return null;

@@ -35,17 +35,17 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                 switch (item.GetType().Name as string)
                 {
                     case "PartNumeric":
-                        yield return MakeRegistrySetting(item, templateItem, regType.REG_DWORD, scope);
+                        yield return MakeRegistrySetting(item, templateItem, regType.Number, scope);
                         break;
                     case "PartLongNumeric":
-                        yield return MakeRegistrySetting(item, templateItem, regType.REG_QWORD, scope);
+                        yield return MakeRegistrySetting(item, templateItem, regType.LongNumber, scope);
                         break;
                     case "PartComboBox":
                     case "PartEditText":
-                        yield return MakeRegistrySetting(item, templateItem, regType.REG_SZ, scope);
+                        yield return MakeRegistrySetting(item, templateItem, regType.String, scope);
                         break;
                     case "PartMultiText":
-                        yield return MakeRegistrySetting(item, templateItem, regType.REG_MULTI_SZ, scope);
+                        yield return MakeRegistrySetting(item, templateItem, regType.MultiString, scope);
                         break;
                     case "PartCheckBox":
                         {
@@ -65,7 +65,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                             if (reflectionRs != null)
                                 yield return MakeRegistrySetting(keyPath: reflectionRs.KeyPath, valueName: reflectionRs.Item.Name, value: reflectionRs.Item.Item, regType: (regType)(int)reflectionRs.Item.Type, scope: scope);
                             else if (keyName != null && valueName != null)
-                                yield return MakeRegistrySetting(keyName, valueName, item.State?.ToString() == "Enabled" ? (object)1u : null, regType.REG_DWORD, scope, item.State?.ToString() == "Disabled" ? "**del." + valueName : null);
+                                yield return MakeRegistrySetting(keyName, valueName, item.State?.ToString() == "Enabled" ? (object)1u : null, regType.Number, scope, item.State?.ToString() == "Disabled" ? "**del." + valueName : null);
 
                             // Linked actions follow the same state choice as the value above, so
                             // any other state emits no actions.
@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                                 // data when there is no prefix, otherwise the prefix plus a
                                 // 1-based counter; prefix "Item" gives "Item1", "Item2" and so on.
                                 string vl = element.Item as string ?? (valuePrefix == null ? element.Data as string : $"{valuePrefix}{iteration++}");
-                                yield return MakeRegistrySetting(keyPath, vl, element.Data as string, regType.REG_SZ, scope, null);
+                                yield return MakeRegistrySetting(keyPath, vl, element.Data as string, regType.String, scope, null);
                             }
                         }
                         break;

@@ -52,7 +52,7 @@ internal class AutoEnrollmentSettingsConverter : GpoSettingConverterBase
                 MakeRegistrySetting(AutoEnrollmentKeyPath,
                 AEPolicyValueName,
                 aePolicy,
-                regType.REG_DWORD,
+                regType.Number,
                 context.GPOScope));
         }
 
@@ -64,7 +64,7 @@ internal class AutoEnrollmentSettingsConverter : GpoSettingConverterBase
                 MakeRegistrySetting(AutoEnrollmentKeyPath,
                 OfflineExpirationPercentValueName,
                 (uint)notifyPercent.Value,
-                regType.REG_DWORD,
+                regType.Number,
                 context.GPOScope));
         }
 
@@ -74,7 +74,7 @@ internal class AutoEnrollmentSettingsConverter : GpoSettingConverterBase
                 MakeRegistrySetting(AutoEnrollmentKeyPath,
                 OfflineExpirationStoreNames,
                 notifyStoreNames,
-                regType.REG_SZ,
+                regType.String,
                 context.GPOScope));
         }
 

@@ -23,7 +23,7 @@ internal class AutomaticCertificateConverter : CertificateConverterBase
             path = string.Join("/", context.Path, ResPath.AutomaticCertificate),
             keyPath = FormatKeyPath(context.GPOScope, KeyPath, cert?.Thumbprint),
             valueName = ValueName,
-            regType = regType.REG_BINARY
+            regType = regType.Binary
         };
 
         return policy;

@@ -15,7 +15,7 @@ internal class CertificateRuleConverter : GpoSettingConverterBase
             subjectName = Get<string?>(input, "SubjectName", null),
             description = Get<string?>(input, "Description", null),
             certificate = Get<byte[]?>(input, "Certificate", null),
-            securityLevel = Get(input, "SecurityLevel", securityLevel.SECURITY_LEVEL_DISALLOWED),
+            securityLevel = Get(input, "SecurityLevel", securityLevel.Disallowed),
             modificationTime = Get<DateTime>(input, "ModificationTime", default),
             path = string.Join("/", context.Path, ResPath.SoftwareRestrictionPoliciesAdditionalRules)
         };

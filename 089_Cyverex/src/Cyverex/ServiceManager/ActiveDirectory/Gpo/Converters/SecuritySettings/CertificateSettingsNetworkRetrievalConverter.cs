@@ -32,7 +32,7 @@ internal class CertificateSettingsNetworkRetrievalConverter : GpoSettingConverte
             MakeRegistrySetting(KeyPath,
                 Options,
                 allowUserCertRetrieval ? 0u : 2u,
-                regType.REG_DWORD,
+                regType.Number,
                 context.GPOScope)
         };
 
@@ -43,7 +43,7 @@ internal class CertificateSettingsNetworkRetrievalConverter : GpoSettingConverte
                 MakeRegistrySetting(KeyPath,
                 ChainUrlRetrievalTimeoutMilliseconds,
                 (uint)defaultURLRetrievalTime.Value,
-                regType.REG_DWORD,
+                regType.Number,
                 context.GPOScope));
         }
 
@@ -53,7 +53,7 @@ internal class CertificateSettingsNetworkRetrievalConverter : GpoSettingConverte
                 MakeRegistrySetting(KeyPath,
                 ChainRevAccumulativeUrlRetrievalTimeoutMilliseconds,
                 (uint)defaultPathValidationRetrievalTime.Value,
-                regType.REG_DWORD,
+                regType.Number,
                 context.GPOScope));
         }
 
@@ -63,7 +63,7 @@ internal class CertificateSettingsNetworkRetrievalConverter : GpoSettingConverte
                 MakeRegistrySetting(KeyPath,
                 CrossCertDownloadIntervalHours,
                 (uint)crossCertDownloadTime.Value,
-                regType.REG_DWORD,
+                regType.Number,
                 context.GPOScope));
         }
 

@@ -29,12 +29,12 @@ internal class CertificateSettingsRevocationConverter : GpoSettingConverterBase
             MakeRegistrySetting(KeyPath,
             CryptnetCachedOcspSwitchToCrlCount,
             preferCRLsOverOCSP ? 0u : 1u,
-            regType.REG_DWORD,
+            regType.Number,
             context.GPOScope),
             MakeRegistrySetting(KeyPath,
             CRLValidityExtensionPeriod,
             (uint)validityPeriodExtension!.Value,
-            regType.REG_DWORD,
+            regType.Number,
             context.GPOScope)
         };
 

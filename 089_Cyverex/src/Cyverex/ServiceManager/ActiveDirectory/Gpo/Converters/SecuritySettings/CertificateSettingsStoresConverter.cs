@@ -34,12 +34,12 @@ internal class CertificateSettingsStoresConverter : GpoSettingConverterBase
         // multi-string.
         if(peerUsages != null && peerUsages.Any())
         {
-            registrySettings.Add(MakeRegistrySetting(KeyPath, PeerUsages, peerUsages, regType.REG_MULTI_SZ, context.GPOScope));
+            registrySettings.Add(MakeRegistrySetting(KeyPath, PeerUsages, peerUsages, regType.MultiString, context.GPOScope));
         }
 
         if (flags.HasValue)
         {
-            registrySettings.Add(MakeRegistrySetting(KeyPath, Flags, (uint)flags.Value, regType.REG_DWORD, context.GPOScope));
+            registrySettings.Add(MakeRegistrySetting(KeyPath, Flags, (uint)flags.Value, regType.Number, context.GPOScope));
         }
 
         // Both options are stored as "disallow" bits, so a cleared bit maps to the allow state:

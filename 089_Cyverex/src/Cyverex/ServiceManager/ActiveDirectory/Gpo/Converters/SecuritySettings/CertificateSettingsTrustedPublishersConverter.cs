@@ -26,7 +26,7 @@ internal class CertificateSettingsTrustedPublishersConverter : GpoSettingConvert
 
         var registrySettings = new[]
         {
-           MakeRegistrySetting(KeyPath, AuthenticodeFlags, authenticodeFlags, regType.REG_DWORD, context.GPOScope)
+           MakeRegistrySetting(KeyPath, AuthenticodeFlags, authenticodeFlags, regType.Number, context.GPOScope)
         };
 
         gpoCertificateSettingsTrustedPublishers rst = new gpoCertificateSettingsTrustedPublishers()

@@ -27,7 +27,7 @@ internal class CertificateTrustListConverter : CertificateConverterBase
         // null.
         rst.keyPath = FormatKeyPath(context.GPOScope, new[] { KeyPath, cert?.Thumbprint });
         rst.valueName = ValueName;
-        rst.regType = regType.REG_BINARY;
+        rst.regType = regType.Binary;
 
         return rst;
     }

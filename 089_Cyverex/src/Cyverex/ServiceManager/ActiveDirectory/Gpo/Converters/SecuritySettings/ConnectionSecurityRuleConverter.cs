@@ -20,7 +20,7 @@ internal class ConnectionSecurityRuleConverter : GpoSettingConverterBase
         // the whole rule.
         interfaceType ToIFType(object item) => Enum.TryParse($"{item}", out interfaceType result)
             ? result
-            : interfaceType.Any;
+            : interfaceType.All;
 
         var resourceUtils = new ReflectionUtils(context.ResourseAssembly);
         var actionType = Get<object>(input, "Action");
@@ -34,7 +34,7 @@ internal class ConnectionSecurityRuleConverter : GpoSettingConverterBase
         // empty.
         if (interfaceTypes == null || interfaceTypes.Length == 0)
         {
-            interfaceTypes = new[] { interfaceType.Any };
+            interfaceTypes = new[] { interfaceType.All };
         }
 
         var profiles =
@@ -55,7 +55,7 @@ internal class ConnectionSecurityRuleConverter : GpoSettingConverterBase
 
         // Authentication and data protection sets are only read for actions other than
         // AllowBypass; for AllowBypass all three stay null.
-        if (action != connectionSecurityRuleAction.AllowBypass)
+        if (action != connectionSecurityRuleAction.DoNotSecure)
         {
             firstAuthentication = Get<string>(input, "Auth1Set", null);
             secondAuthentication = Get<string>(input, "Auth2Set", null);
@@ -88,7 +88,7 @@ internal class ConnectionSecurityRuleConverter : GpoSettingConverterBase
         var rawRuleText = Get<string>(input, "RawRuleText", null);
         var registrySettings = new[]
         {
-            MakeRegistrySetting(ConSecKeyPath, id, rawRuleText, regType.REG_SZ, context.GPOScope)
+            MakeRegistrySetting(ConSecKeyPath, id, rawRuleText, regType.String, context.GPOScope)
         };
 
         var res = new gpoConnectionSecurityRule

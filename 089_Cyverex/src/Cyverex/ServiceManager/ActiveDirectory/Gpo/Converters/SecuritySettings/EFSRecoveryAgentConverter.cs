@@ -21,7 +21,7 @@ internal class EFSRecoveryAgentConverter : CertificateConverterBase
             path = string.Join(Format.SlashDelimiter, context.Path, ResPath.EncryptingFileSystem),
             keyPath = FormatKeyPath(context.GPOScope, new[] { KeyPath, cert?.Thumbprint }),
             valueName = ValueName,
-            regType = regType.REG_BINARY
+            regType = regType.Binary
         };
 
         return rst;

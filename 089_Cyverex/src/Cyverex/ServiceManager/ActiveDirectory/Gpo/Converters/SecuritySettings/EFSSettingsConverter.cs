@@ -35,35 +35,35 @@ internal class EFSSettingsConverter : GpoSettingConverterBase
         // or key length unused in the model.
         List<gpoRegistrySetting> registrySettings = new List<gpoRegistrySetting>
         {
-            MakeRegistrySetting(EFSKeyPath, AllowEFSValueName, (int)allowEFS, regType.REG_DWORD, context.GPOScope),
-            MakeRegistrySetting(EFSKeyPath, OptionsValueName, (int)options, regType.REG_DWORD, context.GPOScope),
-            MakeRegistrySetting(EFSKeyPath, CacheTimeoutValueName, cacheTimeout, regType.REG_DWORD, context.GPOScope),
-            MakeRegistrySetting(EFSKeyPath, KeyLenValueName, keyLen, regType.REG_DWORD, context.GPOScope)
+            MakeRegistrySetting(EFSKeyPath, AllowEFSValueName, (int)allowEFS, regType.Number, context.GPOScope),
+            MakeRegistrySetting(EFSKeyPath, OptionsValueName, (int)options, regType.Number, context.GPOScope),
+            MakeRegistrySetting(EFSKeyPath, CacheTimeoutValueName, cacheTimeout, regType.Number, context.GPOScope),
+            MakeRegistrySetting(EFSKeyPath, KeyLenValueName, keyLen, regType.Number, context.GPOScope)
         };
 
         // A null template name writes no TemplateName value, while an empty string is still
         // written.
         if(templateName != null)
         {
-            registrySettings.Add(MakeRegistrySetting(EFSKeyPath, TemplateNameValueName, templateName, regType.REG_SZ, context.GPOScope));
+            registrySettings.Add(MakeRegistrySetting(EFSKeyPath, TemplateNameValueName, templateName, regType.String, context.GPOScope));
         }
 
         gpoEFSSettings rst = new gpoEFSSettings
         {             
             allowEFS = allowEFS,
-            cacheTimeout = ((options & efsOptions.CacheTimeoutEnabled) == 0) ? (long?)null : cacheTimeout,
-            keyLen =((options & efsOptions.ForceKeyStrength) == 0) ? (long?)null : keyLen,
+            cacheTimeout = ((options & efsOptions.CacheTimeoutOccurs) == 0) ? (long?)null : cacheTimeout,
+            keyLen = keyLen == 0 ? (long?)null : keyLen,
             templateName = (string.IsNullOrWhiteSpace(templateName)) ? null : templateName,
-            encryptMyDocs = GetOptionState(efsOptions.EncryptMyDocuments),
-            symmetricKey = GetOptionState(efsOptions.UseSymmetricKey),
-            allowSelfSigned = GetOptionState(efsOptions.AllowSelfSignedCertificates),
-            cacheTimeoutOccurs = GetOptionState(efsOptions.CacheTimeoutEnabled),
+            encryptMyDocs = GetOptionState(efsOptions.EncryptMyDocs),
+            symmetricKey = GetOptionState(efsOptions.SymmetricKey),
+            allowSelfSigned = GetOptionState(efsOptions.AllowSelfSigned),
+            cacheTimeoutOccurs = GetOptionState(efsOptions.CacheTimeoutOccurs),
             cacheFlushOnWorkstationLock = GetOptionState(efsOptions.CacheFlushOnWorkstationLock),
-            requireSmartCard = GetOptionState(efsOptions.MandatoryUseSmartCard),
-            pageFileEncryption = GetOptionState(efsOptions.EncryptPageFile),
-            enableKeyBackup = GetOptionState(efsOptions.PromptKeyBackup),
-            noEllipticCurveCryptography = GetOptionState(efsOptions.DisableECCRecoveryAgent),
-            requireEllipticCurveCryptography = GetOptionState(efsOptions.RequireECCRecoveryAgents),
+            requireSmartCard = GetOptionState(efsOptions.RequireSmartCard),
+            pageFileEncryption = GetOptionState(efsOptions.PageFileEncryption),
+            enableKeyBackup = GetOptionState(efsOptions.EnableKeyBackup),
+            noEllipticCurveCryptography = GetOptionState(efsOptions.NoEllipticCurveCryptography),
+            requireEllipticCurveCryptography = GetOptionState(efsOptions.RequireEllipticCurveCryptography),
             name = ResPath.Properties,
             path = string.Join(Format.SlashDelimiter, context.Path, ResPath.EncryptingFileSystem),
             registrySettings = registrySettings.ToArray(),

@@ -23,13 +23,13 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
         // back to the default action only when exceptions are not forbidden.
         if (allowExceptions.HasValue && allowExceptions == true)
         {
-            inboundConnection = firewallState.BlockAllConnections;
+            inboundConnection = firewallState.BlockAll;
         }
         else if (isDefaultInboudActionEnabled != null)
         {
-            // true maps to BlockAll and false to BlockAllExcluded; an absent value leaves
+            // true (block) maps to Block and false to Allow; an absent value leaves
             // NotConfigured.
-            inboundConnection = isDefaultInboudActionEnabled == true ? firewallState.BlockAll : firewallState.BlockAllExcluded;
+            inboundConnection = isDefaultInboudActionEnabled == true ? firewallState.Block : firewallState.Allow;
         }
 
         var outboundConnection = firewallState.NotConfigured;
@@ -37,7 +37,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
 
         if (isDefaultOutboundActionEnabled != null)
         {
-            outboundConnection = isDefaultOutboundActionEnabled == true ? firewallState.BlockAll : firewallState.BlockAllExcluded;
+            outboundConnection = isDefaultOutboundActionEnabled == true ? firewallState.Block : firewallState.Allow;
         }
 
         var firewallStatus = ConvertBooleanToOnOff(input, "EnableFirewall");
@@ -73,7 +73,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
                     keyPath,
                     valueName,
                     (int)value.Value,
-                    regType.REG_DWORD, context.GPOScope));
+                    regType.Number, context.GPOScope));
             }
         }
 
@@ -87,7 +87,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
                     keyPath,
                     valueName,
                     value.Value ? 1 : 0,
-                    regType.REG_DWORD, context.GPOScope));
+                    regType.Number, context.GPOScope));
             }
         }
 
@@ -99,7 +99,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
                 profileKeyPath,
                 "EnableFirewall",
                 (int)firewallStatus,
-                regType.REG_DWORD, context.GPOScope));
+                regType.Number, context.GPOScope));
         }
 
         // The uint is cast to int? for the DWORD; values above int.MaxValue turn negative in that
@@ -110,7 +110,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
                 logKeyPath,
                 "LogFileSize",
                 (int?)logFileSize,
-                regType.REG_DWORD, context.GPOScope));
+                regType.Number, context.GPOScope));
         }
 
         if (logFilePath != null)
@@ -119,7 +119,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
                 logKeyPath,
                 "LogFilePath",
                 logFilePath,
-                regType.REG_SZ, context.GPOScope));
+                regType.String, context.GPOScope));
         }
 
         AddNumberRegistrySetting(profileKeyPath, "AllowLocalPolicyMerge", applyLocalFirewallRules);
@@ -133,7 +133,7 @@ internal class FirewallProfileSettingsConverter : GpoSettingConverterBase
                 profileKeyPath,
                 "DisabledInterfaces",
                 disabledInterfaces,
-                regType.REG_SZ, context.GPOScope));
+                regType.String, context.GPOScope));
         }
 
         AddBoolAsNumberRegistrySetting(profileKeyPath, "DefaultInboundAction", isDefaultInboudActionEnabled);

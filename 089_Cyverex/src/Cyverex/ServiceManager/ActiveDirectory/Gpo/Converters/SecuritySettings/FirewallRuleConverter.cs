@@ -45,7 +45,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
             // Any value that does not parse as an interface type becomes wireless.
             if (!Enum.TryParse<interfaceType>($"{item}", out var rst))
             {
-                return interfaceType.wireless;
+                return interfaceType.Wireless;
             }
 
             return rst;
@@ -62,7 +62,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
             // becomes "any" further down.
             if (@do == null || !Enum.TryParse<firewallProfile>(@do.ToString(), out var rst))
             {
-                return Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.all;
+                return Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.All;
             }
 
             return rst;
@@ -76,7 +76,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
         // An absent or empty interface type list means the rule covers all interface types.
         if (interfaceTypes == null || interfaceTypes.Length == 0)
         {
-            interfaceTypes = new[] { interfaceType.all };
+            interfaceTypes = new[] { interfaceType.All };
         }
 
         firewallProfile[]? firewallProfile = (Get<object>(input, "Profile") as IEnumerable)
@@ -86,7 +86,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
 
         if (firewallProfile == null || !firewallProfile.Any())
         {
-            firewallProfile = new firewallProfile[] { Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.any };
+            firewallProfile = new firewallProfile[] { Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.firewallProfile.Any };
         }
 
         var svcName = Get<string>(input, "Svc") ?? AllProgramAndServices;
@@ -126,7 +126,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
         // Each rule is one REG_SZ value named by the rule id, holding the raw rule text.
         var registrySettings = new[]
         {
-           MakeRegistrySetting(FirewallKeyPath, id!, rmt!, regType.REG_SZ, context.GPOScope)
+           MakeRegistrySetting(FirewallKeyPath, id!, rmt!, regType.String, context.GPOScope)
         };
 
         gpoFirewallRule rst = new gpoFirewallRule()
@@ -157,7 +157,7 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
             security = (fwSecurityLevel?)Get<int?>(input, "Security"),
             id = id,
             registrySettings = registrySettings,
-            path = string.Join(Format.SlashDelimiter, context.Path, (dir == trafficDirection.inbound) ? ResPath.FirewallPoliciesIn : ResPath.FirewallPoliciesOut)
+            path = string.Join(Format.SlashDelimiter, context.Path, (dir == trafficDirection.In) ? ResPath.FirewallPoliciesIn : ResPath.FirewallPoliciesOut)
         };
 
         return rst;

@@ -31,24 +31,24 @@ internal class KeyRoamingSettingsConverter : GpoSettingConverterBase
         // days, token count, token size.
         var registrySettings = new List<gpoRegistrySetting>
         {
-            MakeRegistrySetting(KeyPath, DIMSRoaming, dimsRoaming, regType.REG_DWORD, context.GPOScope)
+            MakeRegistrySetting(KeyPath, DIMSRoaming, dimsRoaming, regType.Number, context.GPOScope)
         };
 
         // A limit that was not configured comes back as null and produces no registry value; the
         // same null is kept in the model property.
         if (tombstoneDays != null)
         {
-            registrySettings.Add(MakeRegistrySetting(KeyPath, DIMSRoamingTombstoneDays, (uint)tombstoneDays, regType.REG_DWORD, context.GPOScope));
+            registrySettings.Add(MakeRegistrySetting(KeyPath, DIMSRoamingTombstoneDays, (uint)tombstoneDays, regType.Number, context.GPOScope));
         }
 
         if (maxNumTokens != null)
         {
-            registrySettings.Add(MakeRegistrySetting(KeyPath, DIMSRoamingMaxNumTokens, (uint)maxNumTokens, regType.REG_DWORD, context.GPOScope));
+            registrySettings.Add(MakeRegistrySetting(KeyPath, DIMSRoamingMaxNumTokens, (uint)maxNumTokens, regType.Number, context.GPOScope));
         }
 
         if (maxTokenSize != null)
         {
-            registrySettings.Add(MakeRegistrySetting(KeyPath, DIMSRoamingMaxTokenSize, (uint)maxTokenSize, regType.REG_DWORD, context.GPOScope));
+            registrySettings.Add(MakeRegistrySetting(KeyPath, DIMSRoamingMaxTokenSize, (uint)maxTokenSize, regType.Number, context.GPOScope));
         }
 
         return new gpoKeyRoamingSettings

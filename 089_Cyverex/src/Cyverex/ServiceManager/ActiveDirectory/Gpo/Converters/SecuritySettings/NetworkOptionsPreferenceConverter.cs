@@ -69,13 +69,13 @@ internal class NetworkOptionsPreferenceConverter : PreferenceCommonConverterBase
         switch (value)
         {
             case "ET_None":
-                return preferenceEncryptionType.ET_None;
+                return preferenceEncryptionType.None;
             case "ET_Optional":
-                return preferenceEncryptionType.ET_Optional;
+                return preferenceEncryptionType.Optional;
             case "ET_Require":
-                return preferenceEncryptionType.ET_Require;
+                return preferenceEncryptionType.Required;
             case "ET_RequireMax":
-                return preferenceEncryptionType.ET_RequireMax;
+                return preferenceEncryptionType.RequiredMax;
             default:
                 return null;
         }
@@ -91,11 +91,11 @@ internal class NetworkOptionsPreferenceConverter : PreferenceCommonConverterBase
         switch (value)
         {
             case "VS_Default":
-                return preferenceVPNType.VS_Default;
+                return preferenceVPNType.Automatic;
             case "VS_PptpOnly":
-                return preferenceVPNType.VS_PptpOnly;
+                return preferenceVPNType.PPTP;
             case "VS_L2tpOnly":
-                return preferenceVPNType.VS_L2tpOnly;
+                return preferenceVPNType.L2TPIPSec;
             default:
                 return null;
         }

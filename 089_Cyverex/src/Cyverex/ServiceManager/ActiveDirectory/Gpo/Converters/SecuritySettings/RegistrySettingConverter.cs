@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 				}
 				else if (item.Type == "Unknown" && val.TypeName == "UnknownType" && val.Type == 3)
 				{
-					x.regType = regType.REG_BINARY;
+					x.regType = regType.Binary;
 					var bytes = val.Data as byte[];
 					x.binary = bytes;
 					// Parsing is the certificate test: if the bytes do not load, the exception is
@@ -86,7 +86,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
 							issuedTo = simpleName,
 							issuedBy = simpleNameIssuer,
 							expirationDate = expiration,
-							regType = regType.REG_BINARY,
+							regType = regType.Binary,
 							certificatePurpose = certificatePurpose,
 							binary = bytes,
 							thumbprint = c.Thumbprint,

@@ -21,7 +21,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             path = string.Join(@"/", context.Path, ResPath.TrustedRoot),
             keyPath = FormatKeyPath(context.GPOScope, KeyPath, cert?.Thumbprint),
             valueName = ValueName,
-            regType = regType.REG_BINARY
+            regType = regType.Binary
          };
       }
    }

@@ -26,7 +26,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             allowNewCAs = ConvertToPolicyState(allowNewCAs),
             trustThirdPartyCAs = ConvertToPolicyState(thirdPartyCAs),
             requireUPNNamingConstraints = ConvertToPolicyState(enforceUPN),
-            registrySettings = new[] { MakeRegistrySetting(KeyPath, ValueName, flags, regType.REG_DWORD, context.GPOScope) },
+            registrySettings = new[] { MakeRegistrySetting(KeyPath, ValueName, flags, regType.Number, context.GPOScope) },
             name = ResPath.Properties,
             path = string.Join(@"/", context.Path, ResPath.CertificatePathValidationSettingsStores)
          };

@@ -14,7 +14,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
          var eventLogSetting = ReflectionUtils.Invoke(GetUserRightsPolicyRenderer(input), "GetCellItem", input, 0u);
          var evItemName = Get(input, "Name", default(eventLogName));
          var evItem = Get<object>(input, "Item");
-         if (evItemName == eventLogName.Security)
+         if (evItemName == eventLogName.AuditLogRetentionPeriod)
          {
             // Only the Security log's item is parsed as a retention method; the item is assumed
             // non-null here, and text that does not parse is kept unchanged.

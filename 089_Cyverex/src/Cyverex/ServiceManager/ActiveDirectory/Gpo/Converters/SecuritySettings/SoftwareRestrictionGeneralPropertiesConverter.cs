@@ -21,10 +21,10 @@ internal class SoftwareRestrictionGeneralPropertiesConverter : GpoSettingConvert
             // both false, the result is the zero value rather than null.
             revokeCheck =
                 (Get<bool>(revokeCheckUI, "Publisher")
-                    ? Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.revokeCheck.Publisher
+                    ? Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.revokeCheck.PublisherOnly
                     : default)
                 | (Get<bool>(revokeCheckUI, "Timestamp")
-                    ? Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.revokeCheck.Timestamp
+                    ? Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo.revokeCheck.TimestampOnly
                     : default);
         }
 

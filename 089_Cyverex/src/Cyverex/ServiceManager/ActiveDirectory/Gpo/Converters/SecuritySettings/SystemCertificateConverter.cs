@@ -25,7 +25,7 @@ internal class SystemCertificateConverter : CertificateConverterBase
                 KeyPathMap[context.PropertyName],
                 cert?.Thumbprint),
             valueName = ValueName,
-            regType = regType.REG_BINARY
+            regType = regType.Binary
         };
     }
 
