@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
 
         public override void SetPolicySettings(IEnumerable<gpoPolicySetting> removeItems, IEnumerable<gpoPolicySetting> updateItems, IEnumerable<gpoPolicySetting> createItems)
         {
-            // Group policy typed account policies are skipped here. ToDictionary throws on two
+            // Kerberos account policies are skipped here (they belong to [Kerberos Policy]). ToDictionary throws on two
             // items with the same policy name.
             _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
             _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);

@@ -2,6 +2,7 @@ using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+using Microsoft.GroupPolicy.Reporting;
 using ensure = Ensure.That.Ensure;
 using StringBuilder = System.Text.StringBuilder;
 using System;

@@ -32,7 +32,7 @@ internal class EFSSettingsConverter : GpoSettingConverterBase
         string? templateName = Get<string>(input, TemplateNameValueName);
 
         // These four values are always written, even when the option bit makes the cache timeout
-        // or key length unused in the model.
+        // unused in the model or the key length is zero.
         List<gpoRegistrySetting> registrySettings = new List<gpoRegistrySetting>
         {
             MakeRegistrySetting(EFSKeyPath, AllowEFSValueName, (int)allowEFS, regType.Number, context.GPOScope),
