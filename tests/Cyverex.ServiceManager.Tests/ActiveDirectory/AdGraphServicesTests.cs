@@ -52,6 +52,18 @@ public class AdGraphServicesTests : IDisposable
         Assert.Equal("127.0.0.1", provider.GetRequiredService<IOptions<ADSettings>>().Value.PreferredDC);
     }
 
+    [Fact]
+    public void DistinguishedNames_MoveUnderANewParentKeepingEscapedCommas()
+    {
+        using var provider = Services();
+        var parser = provider.GetRequiredService<IDistinguishedNameParser>();
+        const string dn = @"CN=Smith\, Ann,OU=Sales,DC=corp,DC=com";
+
+        Assert.Equal((@"CN=Smith\, Ann", "OU=Sales,DC=corp,DC=com", "corp.com/Sales"),
+            (parser.GetRDN(dn), parser.GetParent(dn), parser.GetObjectLocation(dn)));
+        Assert.Equal(@"CN=Smith\, Ann,OU=HR,DC=corp,DC=com", parser.ChangeParent(dn, "OU=HR,DC=corp,DC=com"));
+    }
+
     private static byte[] Utf16(string text) => Encoding.Unicode.GetBytes(text + "\0");
 
     // One registry.pol record: [key;value;type;size;data]
