@@ -12,6 +12,8 @@ using log4net;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Microsoft.OData.Edm;
+using Microsoft.OData.UriParser;
 using MsGpo.Reporting.Extensions.Registry;
 using Xunit;
 
@@ -62,6 +64,58 @@ public class AdGraphServicesTests : IDisposable
         Assert.Equal((@"CN=Smith\, Ann", "OU=Sales,DC=corp,DC=com", "corp.com/Sales"),
             (parser.GetRDN(dn), parser.GetParent(dn), parser.GetObjectLocation(dn)));
         Assert.Equal(@"CN=Smith\, Ann,OU=HR,DC=corp,DC=com", parser.ChangeParent(dn, "OU=HR,DC=corp,DC=com"));
+    }
+
+    // The parsed options of a read of msAd/users('u1') (the provider module's QueryOptions waits on issue 5).
+    private sealed class UserRead : Cyverex.ServiceManager.Provider.Contracts.Query.IQueryOptions
+    {
+        public UserRead()
+        {
+            var model = new EdmModel();
+            var user = new EdmEntityType("microsoft.ad", "user");
+            user.AddKeys(user.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
+            user.AddStructuralProperty("userAccountControl", EdmPrimitiveTypeKind.Int32);
+            var root = new EdmEntityType("microsoft.ad", "msAdRoot");
+            root.AddKeys(root.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
+            root.AddUnidirectionalNavigation(new EdmNavigationPropertyInfo { Name = "users", Target = user, TargetMultiplicity = EdmMultiplicity.Many, ContainsTarget = true });
+            model.AddElements(new IEdmSchemaElement[] { user, root });
+            var container = new EdmEntityContainer("microsoft.ad", "container");
+            container.AddSingleton("msAd", root);
+            model.AddElement(container);
+            var uri = new ODataUriParser(model, new Uri("msAd/users('u1')", UriKind.Relative)).ParseUri();
+            Path = new Cyverex.ServiceManager.Provider.Query.RequestPath(uri.Path);
+            Attributes = new Cyverex.ServiceManager.Provider.Query.QueryAttributes(uri.SelectAndExpand, user);
+        }
+
+        public IEdmEntityType EntityType => Path.EntityType as IEdmEntityType;
+        public int Skip { get; set; }
+        public int Top { get; set; }
+        public Cyverex.ServiceManager.Provider.Contracts.Query.IQueryOrder Order { get; set; } = null!;
+        public Cyverex.ServiceManager.Provider.Contracts.Query.IQueryApply Apply { get; set; } = null!;
+        public Cyverex.ServiceManager.Provider.Contracts.Query.IQueryFilter Filter { get; set; } = null!;
+        public Cyverex.ServiceManager.Provider.Contracts.Query.IQueryAttributes Attributes { get; set; }
+        public Cyverex.ServiceManager.Provider.Contracts.Query.IRequestPath Path { get; set; }
+        public string SkipToken { get; set; } = null!;
+        public string DeltaToken { get; set; } = null!;
+        public bool IsDelta => false;
+        public IEnumerable<Cyverex.ServiceManager.Provider.Contracts.Query.QueryOption> Build() => throw new NotSupportedException();
+        public IEnumerable<GraphObject> ApplyToGraph(IEnumerable<GraphObject> entities) => throw new NotSupportedException();
+        public IEnumerable<T> ApplyTo<T>(IEnumerable<T> entities) where T : class => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task AccountControl_FlagsAreReadFromUserAccountControl()
+    {
+        var policy = new Cyverex.ServiceManager.ActiveDirectory.Policies.AccountControlPolicy(LogManager.GetLogger(typeof(AdGraphServicesTests)), null!, null!);
+        var request = new Cyverex.ServiceManager.Provider.Contracts.Requests.GetEntityRequest(new UserRead());
+        var user = new GraphObject();
+        user.Set("userAccountControl", 0x10202); // disabled, normal account, password never expires
+        request.SetResult(user);
+
+        await policy.PostGetAsync(request);
+
+        Assert.Equal((false, true, true, false), (user.Get<bool>("accountEnabled", true), user.Get<bool>("va_normalAccount", false),
+            user.Get<bool>("va_passwordNeverExpires", false), user.Get<bool>("va_smartcardRequired", true)));
     }
 
     private static byte[] Utf16(string text) => Encoding.Unicode.GetBytes(text + "\0");
