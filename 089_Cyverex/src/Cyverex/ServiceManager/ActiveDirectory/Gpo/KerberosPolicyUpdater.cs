@@ -17,7 +17,7 @@ internal class KerberosPolicyUpdater : KeyValueSectionHandlerBase
     public override void SetPolicySettings(IEnumerable<gpoPolicySetting> removeItems,
         IEnumerable<gpoPolicySetting> updateItems, IEnumerable<gpoPolicySetting> createItems)
     {
-        // Only ticket-type account policies belong to this section; the other account policies are
+        // Only Kerberos-type account policies belong to this section; the other account policies are
         // left to other handlers.
         _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type == accountPolicyType.Kerberos)
             .ToDictionary(a => a.accountPolicyName, a => a);

@@ -184,7 +184,7 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
             preferenceOption.RemoveWhenNoLongerApplied,
             result);
 
-        // Any filter whose TypeName equals "FilterRunOnce" adds ReapplyOnce, independent of the
+        // Any filter whose TypeName equals "FilterRunOnce" adds ApplyOnce, independent of the
         // property flags above.
         if (filters is IEnumerable enumerable &&
             enumerable

@@ -54,7 +54,7 @@ internal class ConnectionSecurityRuleConverter : GpoSettingConverterBase
         var action = (connectionSecurityRuleAction?)actionType;
 
         // Authentication and data protection sets are only read for actions other than
-        // AllowBypass; for AllowBypass all three stay null.
+        // DoNotSecure (the bypass rule); for DoNotSecure all three stay null.
         if (action != connectionSecurityRuleAction.DoNotSecure)
         {
             firstAuthentication = Get<string>(input, "Auth1Set", null);

@@ -61,7 +61,7 @@ internal class NetworkOptionsPreferenceConverter : PreferenceCommonConverterBase
     /// <summary>
     /// Matches the attribute text exactly and case-sensitively; a missing, empty or unrecognised
     /// value yields null rather than a default level, so the record can tell "not set" apart from
-    /// ET_None.
+    /// None.
     /// </summary>
     private static preferenceEncryptionType? ConvertToEncryptionType(dynamic props, string name)
     {
