@@ -16,7 +16,7 @@ public interface IDefaultBackupJobs
     /// <summary>
     /// When no service type is given, only jobs for the main service type are looked up.
     /// </summary>
-    Task<IEnumerable<job>> FindExistingJobsAsync(GraphObject system, serviceType serviceType = serviceType.main);
+    Task<IEnumerable<job>> FindExistingJobsAsync(GraphObject system, serviceType serviceType = serviceType.undefined);
 
     Task CreateSystemJobsAsync(GraphObject system);
 

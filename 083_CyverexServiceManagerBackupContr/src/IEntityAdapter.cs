@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Microsoft.OData.Edm;
 
-using Cyverex.ServiceManager.Provider.Contracts.Providers;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 
 namespace Cyverex.ServiceManager.Backup.Contracts;

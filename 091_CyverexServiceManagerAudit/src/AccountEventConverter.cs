@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Audit.Converters.WindowsEventLog;
 using Cyverex.ServiceManager.Audit.Extensions;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Audit;
-using Cyverex.ServiceManager.Schema.Contracts.Exchange.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;

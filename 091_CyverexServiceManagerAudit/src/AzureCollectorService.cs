@@ -52,7 +52,7 @@ public class AzureCollectorService : IAzureCollectorService
 
     #region Properties
 
-    public auditLogType Type => auditLogType.Azure;
+    public auditLogType Type => auditLogType.azure;
 
     #endregion
 

@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Contracts.Unified;
 using Cyverex.ServiceManager.Audit.Converters.WindowsEventLog;
 using Cyverex.ServiceManager.Audit.Extensions;
-using Cyverex.ServiceManager.Audit.Helpers;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts.Audit;
 using Cyverex.ServiceManager.Schema.Contracts.Models;

@@ -1,6 +1,5 @@
 using log4net;
 using Cyverex.ServiceManager.Audit.Contracts;
-using Cyverex.ServiceManager.Audit.Contracts.Collectors;
 using Cyverex.ServiceManager.Provider.Contracts;
 
 namespace Cyverex.ServiceManager.Audit

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Contracts.Exceptions;
-using Cyverex.ServiceManager.Audit.Contracts.Requests;
 using Cyverex.ServiceManager.Audit.Contracts.Services;
 using Cyverex.ServiceManager.Audit.Contracts.Unified;
 using Cyverex.ServiceManager.Audit.Extensions;
@@ -8,7 +7,6 @@ using Cyverex.ServiceManager.Audit.Models;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
-using Cyverex.ServiceManager.Common.Contracts.Models.Requests;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;

@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Contracts.Exceptions;
-using Cyverex.ServiceManager.Audit.Contracts.Requests;
 using Cyverex.ServiceManager.Audit.Contracts.Services;
 using Cyverex.ServiceManager.Audit.Extensions;
 using Cyverex.ServiceManager.Audit.Models;
@@ -58,7 +57,7 @@ namespace Cyverex.ServiceManager.Audit
             this.databaseHealth = databaseHealth;
         }
 
-        public auditLogType Type => auditLogType.exchangeLogs;
+        public auditLogType Type => auditLogType.exchange;
 
         public async Task<IEnumerable<CollectionResult>> CollectAsync(GraphObject system, IJobActionContext context, IAuditCounters counters)
         {

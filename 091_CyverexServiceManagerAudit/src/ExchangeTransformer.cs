@@ -208,7 +208,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
                 // added separately afterwards, because LookupMembersAsync consumes the copy.
                 var memberStub = logEvent.Clone<auditLogEvent>();
                 memberStub.modifiedProperties = new[] { "members" };
-                memberStub.changeType = objectChangeType.Change;
+                memberStub.changeType = objectChangeType.modified;
                 var memberLogs = await LookupMembersAsync(memberStub, nativeEvent, members, new[] { "memberOf" });
                 logEvents.AddRange(memberLogs);
             }
@@ -339,7 +339,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
     /// ObjectId. The id is kept from the generic event when the target is null.
     /// </summary>
     private void UpdateLogEvent(auditLogEvent logEvent, ExchangeAdminEvent nativeEvent, GraphObject target,
-        string targetType = "microsoft.exo.mailbox", objectChangeType changeType = objectChangeType.Change)
+        string targetType = "microsoft.exo.mailbox", objectChangeType changeType = objectChangeType.modified)
     {
         TraceTarget(nativeEvent, target);
         logEvent.changeType = changeType;

@@ -81,15 +81,15 @@ public sealed class LogCollectionAction : IJobAction
             IEventCollectorService collectorService = null;
             if (config is azureAuditLogCollectionAction)
             {
-                collectorService = _collectorFactory.GetCollector(auditLogType.AzureAuditLogs);
+                collectorService = _collectorFactory.GetCollector(auditLogType.azure);
             }
             else if (config is office365UnifiedLogCollectionAction)
             {
-                collectorService = _collectorFactory.GetCollector(auditLogType.Office365UnifiedAuditLogs);
+                collectorService = _collectorFactory.GetCollector(auditLogType.unified);
             }
             else if (config is activeDirectoryLogCollectionAction)
             {
-                collectorService = _collectorFactory.GetCollector(auditLogType.ActiveDirectoryLogs);
+                collectorService = _collectorFactory.GetCollector(auditLogType.windows);
             }
 
             // The status starts as success and is only ever lowered by the checks below.

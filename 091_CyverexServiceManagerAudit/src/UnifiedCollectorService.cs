@@ -56,7 +56,7 @@ namespace Cyverex.ServiceManager.Audit
             this.databaseHealth = databaseHealth;
         }
 
-        public auditLogType Type => auditLogType.unifiedLog;
+        public auditLogType Type => auditLogType.unified;
 
         /// <summary>
         /// Reads unified audit events for one tenant and returns one result; on a shell failure it

@@ -18,7 +18,6 @@ using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Audit;
-using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using Cyverex.ServiceManager.Storage.Contracts;
 using log4net;
 using Microsoft.Extensions.Options;
@@ -57,7 +56,7 @@ namespace Cyverex.ServiceManager.Audit
             matcherSettings = auditSettings.GetMatcherSettings("AD");
         }
 
-        public auditLogType Type => auditLogType.activeDirectory;
+        public auditLogType Type => auditLogType.windows;
 
         public async Task<IEnumerable<CollectionResult>> CollectAsync(GraphObject system, IJobActionContext context, IAuditCounters counters)
         {

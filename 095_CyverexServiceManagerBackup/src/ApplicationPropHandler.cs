@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Backup.Models;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;

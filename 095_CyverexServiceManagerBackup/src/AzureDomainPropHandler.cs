@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Backup.Models;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;

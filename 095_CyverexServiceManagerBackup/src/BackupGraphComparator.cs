@@ -54,6 +54,9 @@ namespace Cyverex.ServiceManager.Backup
         /// Reports whether the written state differs from the previous one and stores the
         /// comparison report on the write result.
         /// </summary>
+        public bool CheckChanges(LastStateWriteResult stateWriteResult, bool incremental, bool useUndeleteAnnotations = false) =>
+            CheckChanges(stateWriteResult, null, incremental, useUndeleteAnnotations);
+
         public bool CheckChanges(LastStateWriteResult stateWriteResult, IEnumerable<string> propertySelection,
             bool incremental, bool useUndeleteAnnotations = false)
         {

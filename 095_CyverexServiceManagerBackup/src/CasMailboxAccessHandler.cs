@@ -10,7 +10,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Microsoft.Extensions.Options;
 using log4net;
 
-using static Cyverex.ServiceManager.Backup.Contracts.GraphOptionsExtension;
 using static Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
 
 namespace Cyverex.ServiceManager.Backup;

@@ -145,7 +145,7 @@ public class DefaultAccessHandler : IAccessHandler
                 }
                 // The parent may be undeleted or recreated only when the options allow restoring
                 // linked objects; otherwise it must already be alive.
-                var parentAccessFlags = restoreCtx.Options.undeleteLinkedObjects ? LiveAccessFlags.RecreateAllowed | LiveAccessFlags.UndeleteAllowed : LiveAccessFlags.None;
+                var parentAccessFlags = restoreCtx.Options.undeleteLinkedObjects ? LiveAccessFlags.RecreateAllowed | LiveAccessFlags.UndeleteAllowed : LiveAccessFlags.ExistingObject;
                 var accessedParent = await objectAccessor.AccessByOriginalPathAsync(ci.ParentPath, restoreCtx, parentAccessFlags);
                 return await containedRestorer.CreateAsync(storedObject.GetOriginalPath(), accessedParent.Live, restoreCtx);
             }

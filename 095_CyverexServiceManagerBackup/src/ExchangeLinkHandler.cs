@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Reader;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
-using Cyverex.ServiceManager.Provider.Contracts.Requests.Mixins;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;

@@ -26,7 +26,7 @@ namespace Cyverex.ServiceManager.Backup
         /// <param name="system">The system.</param>
         /// <param name="serviceType">Enabled.</param>
         /// <returns>IEnumerable{GraphObject}.</returns>
-        Task<IEnumerable<GraphObject>> FindExistingJobsAsync(GraphObject system, serviceType serviceType = serviceType.Enabled);
+        Task<IEnumerable<GraphObject>> FindExistingJobsAsync(GraphObject system, serviceType serviceType = serviceType.undefined);
 
         /// <summary>
         /// Returns the default backup action configuration that applies to the given object type on

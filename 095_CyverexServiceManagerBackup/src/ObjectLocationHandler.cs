@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Backup.Contracts.Models;
 using Cyverex.ServiceManager.Backup.Extensions;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
-using Cyverex.ServiceManager.Common.Contracts.Managers;
 using Cyverex.ServiceManager.Office365.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;

@@ -11,7 +11,6 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.History;
 using Cyverex.ServiceManager.Storage.Contracts;
-using Cyverex.ServiceManager.Storage.Contracts.Notifications;
 
 using log4net;
 

@@ -179,7 +179,7 @@ public class RecordsCollector : IRecordsCollector
     /// modifications, so callers pass it explicitly only for link changes.
     /// </summary>
     private async Task AddHistoryRecordAsync(IBackupCounters backupCounters, IEnumerable<GraphChange> changes, GraphObject entity, objectChangeType changeType, 
-        EntitySetState setState, string lastStateId = null, string correlationId = null, string origintatingsystemId = null, DateTime? auditTime = null, historyRecordKind kind = historyRecordKind.Creation)
+        EntitySetState setState, string lastStateId = null, string correlationId = null, string origintatingsystemId = null, DateTime? auditTime = null, historyRecordKind kind = historyRecordKind.regular)
     {
         if (changes == null || !changes.Any()) return;
         // setState is dereferenced here before the null-conditional below, so a null set state

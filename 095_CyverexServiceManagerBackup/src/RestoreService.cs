@@ -183,19 +183,19 @@ namespace Cyverex.ServiceManager.Backup
                 var actionResult = rc;
 
                 // The outcome is success only when every item succeeded, failure only when every
-                // item already existed, and a warning for any other mix. With no items at all the
+                // item failed, and a warning for any other mix. With no items at all the
                 // first test passes on an empty set and the result is success.
                 var restoredStatuses = restoreContexts.Select(item => item.Status).Distinct();
 
-                if (restoredStatuses.All(item => item == restoreStatus.success))
+                if (restoredStatuses.All(item => item == restoreStatus.restored))
                 {
                     actionResult.executionResult = executionResult.success;
                 }
-                else if (restoredStatuses.All(item => item == restoreStatus.failureAlreadyExists))
+                else if (restoredStatuses.All(item => item == restoreStatus.failed))
                 {
                     actionResult.executionResult = executionResult.failure;
                 }
-                else if (restoredStatuses.All(item => item == restoreStatus.notModifiedOrDeleted))
+                else if (restoredStatuses.All(item => item == restoreStatus.nothingRestored))
                 {
                     await actionContext.Messages.ReportAsync(Messages.Job_RestoreNoChanges, severity.notice);
 

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Filter;
+using static Cyverex.ServiceManager.Provider.Contracts.Filter;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;

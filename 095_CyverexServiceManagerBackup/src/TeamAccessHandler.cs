@@ -63,7 +63,7 @@ public class TeamAccessHandler : IAccessHandler
             logger.Info($"Accessing team group: {storedObject}");
             // The group may be undeleted here but never created, so the create flag is cleared
             // before delegating.
-            accessFlags &= ~LiveAccessFlags.Create;
+            accessFlags &= ~LiveAccessFlags.RecreateAllowed;
             group = await objectAccessor.AccessByOriginalIdAsync(
                 "microsoft.graph.group",
                 teamPath.LastKey,

@@ -8,7 +8,6 @@ using Cyverex.ServiceManager.Backup.Extensions;
 using Cyverex.ServiceManager.Backup.Models;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Logging.Contracts;
-using Cyverex.ServiceManager.Logging.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Resources;

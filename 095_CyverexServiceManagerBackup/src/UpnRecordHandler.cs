@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Backup.Cache;
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Backup.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
@@ -6,7 +7,7 @@ using log4net;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Cyverex.ServiceManager.Schema.Contracts.Models.History;
+using Cyverex.ServiceManager.Schema.Contracts.Models.History;
 
 namespace Cyverex.ServiceManager.Backup
 {
@@ -22,7 +23,7 @@ namespace Cyverex.ServiceManager.Backup
             this.logger = logger;
         }
 
-        public Task<historyRecord> PreCheckAsync(checkpoint checkPoint,
+        public Task<historyRecord> PreCreateAsync(EntitySetState setState,
                                                  historyRecord record,
                                                  IEnumerable<GraphChange> changes,
                                                  GraphObject entity)

@@ -26,6 +26,20 @@ namespace Cyverex.ServiceManager.Alerting
             return BuildGraphReference(path, null, text, primary);
         }
 
+        public alertAction[] BuildGraphReference(string path, string type, string text, bool primary = false)
+        {
+            return new[]
+            {
+                new alertAction
+                {
+                    type = alertActionType.graphObject,
+                    path = path,
+                    text = text,
+                    primary = primary
+                }
+            };
+        }
+
         public alertAction[] BuildActionReference(string path, string text, bool primary = false)
         {
             return new[]

@@ -153,5 +153,9 @@ namespace Cyverex.ServiceManager.Alerting
             // A notification rule contains its channels, matching the owned channels link.
             notificationRuleType.ContainsMany(r => r.channels);
         }
+
+        public void OnPostBuild(Microsoft.OData.Edm.EdmModel model, IAnnotationCollector annotationCollector)
+        {
+        }
     }
 }

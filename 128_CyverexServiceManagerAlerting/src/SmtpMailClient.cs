@@ -9,7 +9,6 @@ using Cyverex.ServiceManager.Alerting.Contracts;
 using Cyverex.ServiceManager.Alerting.Contracts.Extensions;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Graph;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;

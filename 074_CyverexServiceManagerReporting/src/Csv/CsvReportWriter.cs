@@ -10,7 +10,6 @@ using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Property;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;

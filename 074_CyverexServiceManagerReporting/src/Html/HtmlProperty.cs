@@ -2,7 +2,6 @@ namespace Cyverex.ServiceManager.Reporting.Html
 {
 	using Cyverex.ServiceManager.Common.Contracts;
 	using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
-	using Cyverex.ServiceManager.Schema.Contracts.Semantics;
 
 	using Microsoft.OData.Edm;
 

@@ -16,12 +16,8 @@ namespace Cyverex.ServiceManager.Backup.Contracts.Services
     /// <summary>
     /// Comparison entry point that takes no filter argument, unlike IGraphComparator.
     /// </summary>
-    public interface IBackupGraphComparator
+    public partial interface IBackupGraphComparator
     {
-        GraphCompareReport Compare(GraphObject left, GraphObject right, bool incremental, string objectType = null);
-
-        PresenceCheckResult CheckPresence(IEnumerable<GraphObject> collection, IEnumerable<GraphObject> addedValues, IEnumerable<GraphObject> removedValues, string objectType = null);
-
         /// <summary>
         /// treatDefaultsAsEmpty defaults to true, so a default value and an absent one are treated
         /// alike unless the caller opts out.

@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Contracts.Services;
 using Cyverex.ServiceManager.Audit.Models;
 using Cyverex.ServiceManager.Audit.Policies;
-using Cyverex.ServiceManager.Audit.Providers;
 using Cyverex.ServiceManager.Audit.Schema;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Jobs.Contracts;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Cyverex.ServiceManager.Audit.Contracts.Policies;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -71,7 +70,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
         /// A null sequence is treated as no actions. Action types not listed below pass without any
         /// checks.
         /// </summary>
-        private async Task ValidateActionsAsync(IEnumerable<Schema.Contracts.Models.GraphObject> actions)
+        private async Task ValidateActionsAsync(IEnumerable<Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject> actions)
         {
             if (actions == null)
             {

@@ -4,7 +4,6 @@ using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Cyverex.ServiceManager.Service.Contracts.Configuration;
 using log4net;
 
 namespace Cyverex.ServiceManager.Audit.Policies

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Office365.Contracts;
-using Cyverex.ServiceManager.Office365.Exchange.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;

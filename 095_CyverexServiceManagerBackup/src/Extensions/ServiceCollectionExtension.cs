@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.Backup.Contracts.Services;
 using Cyverex.ServiceManager.Backup.Contracts.Settings;
 using Cyverex.ServiceManager.Backup.Policies;
 using Cyverex.ServiceManager.Backup.Restore;
-using Cyverex.ServiceManager.Backup.Restore.Actions;
 using Cyverex.ServiceManager.Common;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;

@@ -22,6 +22,11 @@ public enum LiveAccessFlags
     RecreateAllowed = 0b0010,
 
     /// <summary>
+    /// Objects the accessed object depends on are accessed too.
+    /// </summary>
+    Recursively = 0b0100,
+
+    /// <summary>
     /// Undelete and recreate are supported. 
     /// </summary>
     Default = UndeleteAllowed | RecreateAllowed

@@ -22,7 +22,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Policy;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Microsoft.OData.Edm;
@@ -118,7 +117,7 @@ internal sealed class DefaultJobs : IDefaultBackupJobs, IContractUpgrader
     }
 
     /// <inheritdoc />
-    public async Task<IEnumerable<job>> FindExistingJobsAsync(GraphObject system, serviceType serviceType = serviceType.None)
+    public async Task<IEnumerable<job>> FindExistingJobsAsync(GraphObject system, serviceType serviceType = serviceType.undefined)
     {
         var jobs = new List<job>();
         // An unlisted service type gives an empty id list, so nothing is found.
@@ -391,9 +390,9 @@ internal sealed class DefaultJobs : IDefaultBackupJobs, IContractUpgrader
     {
         return serviceType switch
         {
-            serviceType.None => GetAllTemplateIds(),
-            serviceType.Ad => GetADTemplateIds(),
-            serviceType.Azure => GetOfficeTemplateIds(),
+            serviceType.undefined => GetAllTemplateIds(),
+            serviceType.activeDirectory => GetADTemplateIds(),
+            serviceType.azureAD => GetOfficeTemplateIds(),
             _ => Enumerable.Empty<string>(),
         };
     }

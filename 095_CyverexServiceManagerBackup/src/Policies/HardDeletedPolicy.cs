@@ -3,12 +3,12 @@ using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Extensions.ModelExtension;
+using static Cyverex.ServiceManager.Schema.Contracts.Extensions.ModelExtension;
 using Microsoft.OData.Edm;
 using log4net;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
+using static Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
 
 namespace Cyverex.ServiceManager.Backup.Policies
 {

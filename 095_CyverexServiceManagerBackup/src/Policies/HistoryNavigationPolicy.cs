@@ -8,8 +8,8 @@ using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using System.Collections.Generic;
 using System.Linq;
-using Cyverex.ServiceManager.Provider.Contracts.Extensions.RequestExtension;
-using Cyverex.ServiceManager.Schema.Contracts.Extensions.EffectiveAnnotationExtentions;
+using static Cyverex.ServiceManager.Provider.Contracts.Extensions.RequestExtension;
+using static Cyverex.ServiceManager.Schema.Contracts.Extensions.EffectiveAnnotationExtentions;
 using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Backup.Policies

@@ -9,7 +9,7 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
-using Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
+using static Cyverex.ServiceManager.Schema.Contracts.Extensions.GraphExtension;
 using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Backup.Policies

@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Backup.Models;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
-using Cyverex.ServiceManager.Common.Contracts.Extensions.Constants;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;

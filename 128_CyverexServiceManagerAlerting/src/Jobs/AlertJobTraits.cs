@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Alerting.Contracts.Trigger;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Jobs.Contracts.Models;

@@ -8,7 +8,6 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -19,7 +18,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
 using Cyverex.ServiceManager.Service.Contracts;
-using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using Cyverex.ServiceManager.Storage.Contracts;
 
 using log4net;

@@ -4,18 +4,14 @@ using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions.PolicyDefinition;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Authorization;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using log4net;
 using Microsoft.OData.Edm;
-using Cyverex.ServiceManager.Provider.Contracts.Requests.Extensions;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions;
 
 namespace Cyverex.ServiceManager.Alerting.Policies
 {

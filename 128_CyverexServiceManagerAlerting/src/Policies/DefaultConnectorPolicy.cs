@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Alerting.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions.PolicyDefinition;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;

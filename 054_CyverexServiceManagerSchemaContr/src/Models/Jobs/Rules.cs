@@ -155,6 +155,22 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
         }
 
         /// <summary>
+        /// Id of the master job this job serves; empty for a job that runs on its own
+        /// </summary>
+        public string masterJobId
+        {
+            get
+            {
+                return this.GetMember<string>();
+            }
+
+            set
+            {
+                SetMember(value);
+            }
+        }
+
+        /// <summary>
         /// Job execution state
         /// </summary>
         [DefaultSet]

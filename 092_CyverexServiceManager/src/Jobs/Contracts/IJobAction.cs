@@ -27,7 +27,7 @@ public interface IJobAction
 		return Task.FromResult<actionResult>(new commonActionResult
 		{
 			id = context.ActionId,
-			executionResult = executionResult.succeeded,
+			executionResult = executionResult.success,
 			idleRun = true,
 			name = context.Name
 		});

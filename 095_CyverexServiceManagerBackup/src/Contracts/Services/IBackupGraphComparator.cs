@@ -9,7 +9,7 @@ namespace Cyverex.ServiceManager.Backup.Contracts.Services
 	/// <summary>
 	/// Compares backup graph objects and collections.
 	/// </summary>
-	public interface IBackupGraphComparator
+	public partial interface IBackupGraphComparator
     {
 		/// <summary>
 		/// Reports the differences between two object states, in incremental mode or in full.

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Backup.Contracts.Models;
-using Cyverex.ServiceManager.Backup.LexicalAnalysis.Nodes;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 
 namespace Cyverex.ServiceManager.Backup.Contracts.Services;

@@ -16,10 +16,10 @@ namespace Cyverex.ServiceManager.Alerting.Contracts.Extensions
         {
             return severity switch
             {
-                SeverityKind.Unknown or SeverityKind.Informational or SeverityKind.Notice or SeverityKind.Audit => ImportanceKind.Normal,
-                SeverityKind.Warning or SeverityKind.Error or SeverityKind.Critical or SeverityKind.Emergency => ImportanceKind.High,
-                SeverityKind.Monitor or SeverityKind.Resolved => ImportanceKind.Low,
-                _ => ImportanceKind.Normal,
+                SeverityKind.none or SeverityKind.informational or SeverityKind.success => ImportanceKind.normal,
+                SeverityKind.warning or SeverityKind.error or SeverityKind.high or SeverityKind.critical => ImportanceKind.high,
+                SeverityKind.low => ImportanceKind.low,
+                _ => ImportanceKind.normal,
             };
         }
 
@@ -27,9 +27,9 @@ namespace Cyverex.ServiceManager.Alerting.Contracts.Extensions
         {
             return severity switch
             {
-                SeverityKind.Unknown or SeverityKind.Informational or SeverityKind.Notice or SeverityKind.Audit => MailPriority.Normal,
-                SeverityKind.Warning or SeverityKind.Error or SeverityKind.Critical or SeverityKind.Emergency => MailPriority.High,
-                SeverityKind.Monitor or SeverityKind.Resolved => MailPriority.Low,
+                SeverityKind.none or SeverityKind.informational or SeverityKind.success => MailPriority.Normal,
+                SeverityKind.warning or SeverityKind.error or SeverityKind.high or SeverityKind.critical => MailPriority.High,
+                SeverityKind.low => MailPriority.Low,
                 _ => MailPriority.Normal,
             };
         }

@@ -2,7 +2,6 @@ using System.Net.Http;
 
 using Microsoft.OData.Edm;
 
-using Cyverex.ServiceManager.Provider.Contracts.Providers;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 

@@ -1,0 +1,9 @@
+namespace Cyverex.ServiceManager.Audit.Contracts
+{
+    /// <summary>
+    /// The collector of the Azure audit logs; the collector factory hands it out by its log type.
+    /// </summary>
+    public interface IAzureCollectorService : IEventCollectorService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cyverex.ServiceManager.Alerting.Contracts
+{
+    /// <summary>
+    /// Connector that sends its messages through Exchange Online.
+    /// </summary>
+    public interface IExchangeOnlineConnector : IAlertingConnector
+    {
+    }
+}
