@@ -24,7 +24,7 @@ namespace Cyverex.ServiceManager.Service.Contracts
 		/// <summary>
 		/// Replaces variable references in the text, limited by the format options.
 		/// </summary>
-		Task<string> ExpandAsync(string value, VariableFormatOptions options, IVariableFormatter customFormatter = null);
+		Task<string> ExpandAsync(string value, VariableFormatOptions options = null, IVariableFormatter customFormatter = null);
 		/// <summary>
 		/// Like ExpandAsync but also returns the raw value, truncation flag and item count.
 		/// </summary>

@@ -90,11 +90,11 @@ namespace Cyverex.ServiceManager.Reporting
                 if (report == null)
                 {
                     result.idleRun = true;
-                    result.executionResult = executionResult.skip;
+                    result.executionResult = executionResult.skipped;
                 }
                 else if (report.CreationFailure != null)
                 {
-                    result.executionResult = executionResult.error;
+                    result.executionResult = executionResult.failure;
                     result.errors = report.CreationFailure.ToExecutionErrors();
                 }
                 else
@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.Reporting
                 {
                     if (report?.LimitReached ?? false)
                     {
-                        result.executionResult = executionResult.skip;
+                        result.executionResult = executionResult.skipped;
                     }
                 }
 

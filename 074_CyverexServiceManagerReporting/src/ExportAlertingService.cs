@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.Reporting
                 var alertResponse = await this.systemAlertsService.CreateAsync(
                     subject,
                     actions,
-                    severity.Information,
+                    severity.informational,
                     true,
                     reportId,
                     null,
@@ -207,7 +207,7 @@ namespace Cyverex.ServiceManager.Reporting
                         // Only the status is set, so the update changes nothing else on the alert.
                         var updated = new alert
                         {
-                            status = alertStatus.Dismissed
+                            status = alertStatus.dismissed
                         };
 
                         await this.requestService.UpdateAsync(

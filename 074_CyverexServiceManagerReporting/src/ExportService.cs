@@ -99,13 +99,13 @@ namespace Cyverex.ServiceManager.Reporting
             exportActionConfig action = null;
             switch (format)
             {
-                case reportFileFormat.CSV:
+                case reportFileFormat.csv:
                     action = CreateCsvAction(targetEntityName, props);
                     break;
-                case reportFileFormat.HTML:
+                case reportFileFormat.html:
                     action = CreateHtmlAction(targetEntityName, props);
                     break;
-                case reportFileFormat.JSON:
+                case reportFileFormat.json:
                 // Any format other than CSV or HTML produces a JSON export.
                 default:
                     action = CreateJsonAction(targetEntityName, props);

@@ -50,7 +50,7 @@ namespace Cyverex.ServiceManager.Reporting
                 // Download answers with the report's stream read from its own path.
                 if (request.Action == "download")
                 {
-                    var result = await this.requestService.GetStreamAsync(reportPath.ToString(true));
+                    var result = await this.requestService.GetStreamAsync(reportPath.ToString(true), readOnly: true);
 
                     request.SetResult(result);
 

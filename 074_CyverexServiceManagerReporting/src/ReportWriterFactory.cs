@@ -28,7 +28,7 @@ internal sealed class ReportWriterFactory : IReportWriterFactory
     {
         // Unlike the HTML and JSON methods, CSV asks for a new instance rather than GetInstance;
         // the writers are keyed by the format's enum name.
-        var writer = this.writers.CreateInstance(reportFileFormat.Csv.ToString());
+        var writer = this.writers.CreateInstance(reportFileFormat.csv.ToString());
         await writer.InitializeAsync(stream, config);
         return writer;
     }
@@ -38,7 +38,7 @@ internal sealed class ReportWriterFactory : IReportWriterFactory
     {
         // Each writer is returned already initialized on the given stream; the caller owns it and
         // must complete or dispose it.
-        var writer = this.writers.GetInstance(reportFileFormat.Html.ToString());
+        var writer = this.writers.GetInstance(reportFileFormat.html.ToString());
         await writer.InitializeAsync(stream, config);
         return writer;
     }
@@ -46,7 +46,7 @@ internal sealed class ReportWriterFactory : IReportWriterFactory
     /// <inheritdoc />
     public async Task<IReportWriter> CreateJsonAsync(Stream stream, ReportConfig config)
     {
-        var writer = this.writers.GetInstance(reportFileFormat.Json.ToString());
+        var writer = this.writers.GetInstance(reportFileFormat.json.ToString());
         await writer.InitializeAsync(stream, config);
         return writer;
     }

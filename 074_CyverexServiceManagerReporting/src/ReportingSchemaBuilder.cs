@@ -46,7 +46,7 @@ public sealed class ReportingSchemaBuilder : ISchemaBuilder
         var exportAction = entity.Collection.Action("export");
         // With no format given, an export is written as CSV.
         exportAction.Parameter<reportFileFormat>("format").Optional()
-            .HasDefaultValue(reportFileFormat.Csv.ToString());
+            .HasDefaultValue(reportFileFormat.csv.ToString());
         exportAction.Parameter<string>("filter").Optional();
         exportAction.CollectionParameter<string>("properties").Optional();
         exportAction.Parameter<string>("orderBy").Optional();

@@ -156,7 +156,7 @@ namespace Cyverex.ServiceManager.Reporting
                 {
                     id = context.ActionId,
                     name = queryActionConfig.name,
-                    executionResult = executionResult.successful,
+                    executionResult = executionResult.success,
                     errors = null
                 };
             }

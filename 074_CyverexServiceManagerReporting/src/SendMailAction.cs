@@ -100,7 +100,7 @@ namespace Cyverex.ServiceManager.Reporting
             return new commonActionResult
             {
                 id = context.ActionId,
-                executionResult = executionResult.successful,
+                executionResult = executionResult.success,
                 name = sendConfig.name
             };
         }

@@ -111,7 +111,7 @@ namespace Cyverex.ServiceManager.Audit
                         targetId = target?.GetId(),
                         targetName = FirstNonEmpty(new[] { target?.GetName() , nativeEvent.TargetName }),
                         targetType = target?.GetObjectType() ?? "microsoft.ad.user",
-                        changeType = objectChangeType.update,
+                        changeType = objectChangeType.modified,
                         modifiedProperties = GetModifiedProperties(nativeEvent),
                         activityDisplayName = GetActivityByEventId(((EventOperation)nativeEvent.EventId)),
                         additionalDetails = nativeEvent.Properties.ToArray()
@@ -144,19 +144,20 @@ namespace Cyverex.ServiceManager.Audit
             {
                 case EventOperation.Unlock:
                 case EventOperation.LogonFailed:
-                case EventOperation.AccountLockedOut:
+                case EventOperation.Lock:
                     return LockoutTime;
 
-                case EventOperation.PasswordChanged:
+                case EventOperation.PasswordChange:
                 case EventOperation.PasswordReset:
                     return PwdLastSet;
 
                 case EventOperation.AdministrativeGroupChanged:
                     return SDProps;
 
-                case EventOperation.AccountChanged:
+                case EventOperation.UserAccountChanged:
                 case EventOperation.GroupDeleted:
-                case EventOperation.GroupChanged:
+                case EventOperation.SecurityLocalGroupChanged:
+                case EventOperation.SecurityGlobalGroupChanged:
                     // Event property names are translated to directory attribute names; names
                     // missing from propMap are dropped. Several source names map to
                     // userAccountControl, so it can appear more than once.

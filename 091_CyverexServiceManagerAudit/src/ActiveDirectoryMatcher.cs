@@ -169,9 +169,9 @@ public class ActiveDirectoryMatcher : DefaultLogMatcher
             // search if an added log exists instead of the modified one
             selected = await this.MatchByAdLogsAsync(
                 record,
-                changeType: objectChangeType.added,
+                changeType: objectChangeType.created,
                 discoveryResult,
-                eventFilter: this.BuildWindowsLogsFilter(record, objectChangeType.added, frame));
+                eventFilter: this.BuildWindowsLogsFilter(record, objectChangeType.created, frame));
 
             if (selected.Matched)
             {
@@ -408,7 +408,7 @@ public class ActiveDirectoryMatcher : DefaultLogMatcher
             case objectChangeType.deleted:
                 filter += $" and {DeletedFilter}";
                 break;
-            case objectChangeType.added:
+            case objectChangeType.created:
                 filter += $" and {CreatedFilter}";
                 break;
         }

@@ -208,15 +208,15 @@ public class AdminEventConverter : IWindowsLogConverter
 		switch (@event.OperationType)
 		{
 			case "Create":
-				return objectChangeType.create;
+				return objectChangeType.created;
 			case "Undelete":
-				return objectChangeType.restore;
+				return objectChangeType.undeleted;
 			case "Delete":
-				return objectChangeType.delete;
+				return objectChangeType.deleted;
 			default:
 				// Any operation other than Create, Undelete or Delete, including null, counts as
 				// an update.
-				return objectChangeType.update;
+				return objectChangeType.modified;
 		}
 	}
 

@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Audit
 
             // Only modifications with at least one modified property qualify. A match is on either
             // objectLocations or administrativeUnits.
-            if (changeType != objectChangeType.Modified || (modProps != null && modProps.Count() == 0))
+            if (changeType != objectChangeType.modified || (modProps != null && modProps.Count() == 0))
                 return false;
 
             return modProps.Any(a => PropName.IsNameEqual(a, "objectLocations")
@@ -169,7 +169,7 @@ namespace Cyverex.ServiceManager.Audit
             var changeType = record.GetChangeType();
             var modProps = record.GetModifiedProps();
 
-            if (changeType != objectChangeType.Modified || (modProps != null && modProps.Count() == 0))
+            if (changeType != objectChangeType.modified || (modProps != null && modProps.Count() == 0))
                 return EventSearchResult.Empty;
 
             // Each modified mailbox property is translated into directory user properties and
@@ -209,7 +209,7 @@ namespace Cyverex.ServiceManager.Audit
 
                 var changeType = record.GetChangeType();
 
-                if (changeType == objectChangeType.Deleted)
+                if (changeType == objectChangeType.deleted)
                 {
                     var opDeleteOperator = "operation eq 'Delete'";
 
@@ -218,7 +218,7 @@ namespace Cyverex.ServiceManager.Audit
                     result = await MatchUserAzureLogsAsync(record, record.GetModifiedProps(),
                         discoveryResult, assignedAndDelete, frame.WithMaxExternalLow());
                 }
-                else if (changeType == objectChangeType.Added || changeType == objectChangeType.Restored)
+                else if (changeType == objectChangeType.created || changeType == objectChangeType.undeleted)
                 {
                     var opAddOperator = "operation eq 'Add'";
                     var opRestoreOperator = "operation eq 'Restore'";
@@ -247,7 +247,7 @@ namespace Cyverex.ServiceManager.Audit
             List<string> events = new List<string>();
 
             //if both before and after modified, do not discount before
-            if (record.GetChangeType() == objectChangeType.Modified && record.HasAnyModified("members"))
+            if (record.GetChangeType() == objectChangeType.modified && record.HasAnyModified("members"))
             {
                 var links = RecordHelper.GetEntityLinks(record, "members");
 
@@ -289,9 +289,9 @@ namespace Cyverex.ServiceManager.Audit
             // event. An unknown change type gives no changeType clause at all.
             return record.GetChangeType() switch
             {
-                objectChangeType.Added or objectChangeType.Restored => [objectChangeType.Added, objectChangeType.Restored],
-                objectChangeType.Deleted => [objectChangeType.Deleted],
-                objectChangeType.Modified => [objectChangeType.Modified],
+                objectChangeType.created or objectChangeType.undeleted => [objectChangeType.created, objectChangeType.undeleted],
+                objectChangeType.deleted => [objectChangeType.deleted],
+                objectChangeType.modified => [objectChangeType.modified],
                 _ => []
             };
         }
@@ -350,7 +350,7 @@ namespace Cyverex.ServiceManager.Audit
             // Exclusion checks run only for modifications, or when no change types are given. Add,
             // restore and delete events for an object are not skipped because an earlier record
             // already claimed them.
-            var validateExclusion = changeTypes?.Any() != true || changeTypes.All(a => a == objectChangeType.Modified);
+            var validateExclusion = changeTypes?.Any() != true || changeTypes.All(a => a == objectChangeType.modified);
 
             var matchLogResult = await MatchLogsAsync(record, record.GetModifiedProps(), exoFilter, discoveryResult
                 , propMatchRequired, validateExclusion);
@@ -403,7 +403,7 @@ namespace Cyverex.ServiceManager.Audit
 
             // For modifications, only the events that share the most modified properties are kept.
             // With propMatchRequired, zero shared properties means no match at all.
-            if (record.GetChangeType() == objectChangeType.Modified)
+            if (record.GetChangeType() == objectChangeType.modified)
             {
                 var (propMatches, propMatchedEvents) = EventHelper.SelectMaxPropMatches(events, modifiedProps, false);
                 if (propMatchRequired && propMatches == 0)

@@ -264,7 +264,7 @@ namespace Cyverex.ServiceManager.Audit
                 {
                     changeTypeFilter = GetChangeTypeFilter(
                         record,
-                        objectChangeType.added);
+                        objectChangeType.created);
 
                     // The null link filter is applied both outside and inside the built filter;
                     // the retry also skips exclusion checks.
@@ -299,9 +299,9 @@ namespace Cyverex.ServiceManager.Audit
         {
             switch (changeType)
             {
-                case objectChangeType.added:
+                case objectChangeType.created:
                     return this.CreatedFilter;
-                case objectChangeType.removed:
+                case objectChangeType.deleted:
                     return this.DeletedFilter;
                 case objectChangeType.modified:
                     return this.ModifiedFilter;
@@ -719,14 +719,14 @@ namespace Cyverex.ServiceManager.Audit
             // types leave both lists empty and add no clauses.
             switch (record.GetChangeType())
             {
-                case objectChangeType.added:
+                case objectChangeType.created:
                 case objectChangeType.undeleted:
                     operations.Add("Assign");
                     ids = await GetTargetIdsAsync(
                         record.GetNestedType(),
                         record.GetOriginalId());
                     break;
-                case objectChangeType.removed:
+                case objectChangeType.deleted:
                     operations.Add("Unassign");
                     ids = await GetTargetIdsAsync(
                         record.GetNestedType(),

@@ -63,7 +63,7 @@ namespace Cyverex.ServiceManager.Audit
             // Unknown or unsupported operation types map to NotSet, and those entries are dropped
             // here before any target lookups run.
             mainEvent.changeType = DetecteChangeType(nativeEvent);
-            if (mainEvent.changeType == objectChangeType.NotSet)
+            if (mainEvent.changeType == objectChangeType.none)
             {
                 // Skip un-supported event
                 return Enumerable.Empty<auditLogEvent>();
@@ -823,34 +823,34 @@ namespace Cyverex.ServiceManager.Audit
 
             if (string.IsNullOrEmpty(log))
             {
-                return objectChangeType.NotSet;
+                return objectChangeType.none;
             }
 
             // Role assignment, removal and request operations count as modifications of the role
             // or member.
             if (log == "Update" || log == "Assign" || log == "Unassign")
             {
-                return objectChangeType.Modified;
+                return objectChangeType.modified;
             }
 
             if (log == "Add")
             {
-                return objectChangeType.Added;
+                return objectChangeType.created;
             }
 
             if (log == "Restore")
             {
-                return objectChangeType.Restored;
+                return objectChangeType.undeleted;
             }
 
             if (log == "Delete")
             {
-                return objectChangeType.Deleted;
+                return objectChangeType.deleted;
             }
 
             if (log == "ActivateAlert" || log == "ResolveAlert" || log == "CreateRoleRemovalRequest")
             {
-                return objectChangeType.NotSet;
+                return objectChangeType.none;
             }
 
             if (log == "CreateRoleUpdateRequest"
@@ -878,21 +878,21 @@ namespace Cyverex.ServiceManager.Audit
                 || log == "AdminRemoveEligibleRole"
                 || log == "RemovePermanentEligibleRole")
             {
-                return objectChangeType.Modified;
+                return objectChangeType.modified;
             }
 
             if (log == "ServiceApi")
             {
                 // ex.: CloudLicenseService
-                return objectChangeType.Modified;
+                return objectChangeType.modified;
             }
 
             if (log == "OffboardResource" || log == "OffboardTenant")
             {
-                return objectChangeType.NotSet;
+                return objectChangeType.none;
             }
 
-            return objectChangeType.NotSet;
+            return objectChangeType.none;
         }
 
         private string GetTargetTypeFromOperation(GraphObject nativeEvent)

@@ -31,8 +31,8 @@ namespace Cyverex.ServiceManager.Audit
         {
             var recordType = record.GetNestedType();
             var changeType = record.GetChangeType();
-            if (changeType == Schema.Contracts.Models.objectChangeType.Created ||
-                changeType == Schema.Contracts.Models.objectChangeType.Updated)
+            if (changeType == Schema.Contracts.Models.objectChangeType.created ||
+                changeType == Schema.Contracts.Models.objectChangeType.modified)
             {
                 //Special consideration for Azure resources
                 if (recordType.Equals("cyverex.azureRM.azureRoleAssignment"))
@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.Audit
 
             // This is a separate check rather than an else branch, yet an Updated role-assignment
             // record still never matches it, because it needs the tenant type.
-            if (changeType == Schema.Contracts.Models.objectChangeType.Updated)
+            if (changeType == Schema.Contracts.Models.objectChangeType.modified)
             {
                 //Special consideration for Admin Role Assignment
                 if (recordType.Equals("microsoft.graph.msGraphTenant") &&

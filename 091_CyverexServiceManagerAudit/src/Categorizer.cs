@@ -247,8 +247,8 @@ internal sealed class Categorizer: ICategorizer
         IEnumerable<string> modifiedProps)
     {
         // A notSpecified change type on the definition matches every change type of the record.
-        if (definition.ChangeType != objectChangeType.notSpecified &&
-            changeRecord.Get("changeType", objectChangeType.notSpecified) != definition.ChangeType)
+        if (definition.ChangeType != objectChangeType.none &&
+            changeRecord.Get("changeType", objectChangeType.none) != definition.ChangeType)
         {
             return false;
         }

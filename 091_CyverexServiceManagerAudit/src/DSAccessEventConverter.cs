@@ -206,9 +206,9 @@ namespace Cyverex.ServiceManager.Audit {
         /// Create takes precedence over delete, and anything else counts as an update.
         /// </summary>
         private static objectChangeType GetChangeType(AdsRights accessMask) {
-            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_CREATE_CHILD)) return objectChangeType.create;
-            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DELETE) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_CHILD) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_TREE)) return objectChangeType.delete;
-            return objectChangeType.update;
+            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_CREATE_CHILD)) return objectChangeType.created;
+            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DELETE) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_CHILD) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_TREE)) return objectChangeType.deleted;
+            return objectChangeType.modified;
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ public sealed class ExchangeLogCollectionAction : IJobAction
 
             // The run starts as success. It can only be lowered to warning by the availability
             // check, or to warning or failure by the collection results.
-            var execResult = executionResult.execSuccess;
+            var execResult = executionResult.success;
 
             // we need to check if the system if available
             try
@@ -91,8 +91,8 @@ public sealed class ExchangeLogCollectionAction : IJobAction
             }
             catch (Exception ex)
             {
-                await context.Messages.ReportAsync(ex.Message, severity.SeverityError);
-                execResult = executionResult.execWarning;
+                await context.Messages.ReportAsync(ex.Message, severity.error);
+                execResult = executionResult.warning;
             }
 
             // The counters are created only after the system, threshold and availability checks.
@@ -105,13 +105,13 @@ public sealed class ExchangeLogCollectionAction : IJobAction
                 // set leaves the earlier status unchanged.
                 if (result.All(r => r.IsFailed))
                 {
-                    execResult = executionResult.execFailure;
+                    execResult = executionResult.failure;
                 }
                 else if (result.Any(r => r.IsFailed) || result.Any(r => r.HasWarnings))
                 {
                     // A mix of failed and successful results, or any warning, lowers the result to
                     // warning.
-                    execResult = executionResult.execWarning;
+                    execResult = executionResult.warning;
                 }
             }
 
@@ -119,7 +119,7 @@ public sealed class ExchangeLogCollectionAction : IJobAction
             jobResult.stats = counters.GetStats();
             // The 'or' belongs to the pattern, so this reads as IsIdleRun && (execResult is
             // success or warning). A failed run is never marked idle.
-            jobResult.idleRun = counters.IsIdleRun && execResult is executionResult.execSuccess or executionResult.execWarning;
+            jobResult.idleRun = counters.IsIdleRun && execResult is executionResult.success or executionResult.warning;
 
             // done
             return jobResult;
@@ -131,15 +131,15 @@ public sealed class ExchangeLogCollectionAction : IJobAction
             _logger.Error("Failed to perform log collection action.", ex);
 
             // create the result object
-            var execution = executionResult.execWarning;
+            var execution = executionResult.warning;
 
             // check if we should mark it as critical
             if (config.critical)
             {
                 // if the system is disabled or if the database has reached its threshold, we need to set a different status to the system
                 execution = ex is SystemDisabledException or SystemNotFoundException or DataCollectionSpaceThresholdException
-                                ? executionResult.execError
-                                : executionResult.execFailure;
+                                ? executionResult.failure
+                                : executionResult.failure;
             }
 
             // A non-critical action always reports warning here. A critical action reports

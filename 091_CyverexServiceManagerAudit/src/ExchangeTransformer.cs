@@ -153,7 +153,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
         else if (IsAnyCmdlet(nativeEvent, "Remove-MailUser"))
         {
             var targetObject = await LookupUserTargetAsync(nativeEvent, true);
-            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.graph.user", objectChangeType.Delete);
+            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.graph.user", objectChangeType.deleted);
         }
         else if (IsAnyCmdlet(nativeEvent, "New-MailUser"))
         {
@@ -169,7 +169,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
                 targetObject = await exoIdentityLookup.LookupMailboxAsync(nativeEvent.OrganizationId, false,
                     GetCmdParam(nativeEvent, "Identity"));
 
-            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.graph.user", objectChangeType.Insert);
+            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.graph.user", objectChangeType.created);
         }
         else if (IsAnyCmdlet(nativeEvent, "Set-UnifiedGroup", "Set-DistributionGroup", "Set-Group",
                      "Set-DynamicDistributionGroup"))
@@ -193,7 +193,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
             TraceTarget(nativeEvent, targetObject);
             // The target is set inline rather than through UpdateLogEvent because the name
             // fallback here prefers the cmdlet's DisplayName, address and Alias over ObjectId.
-            logEvent.changeType = objectChangeType.Insert;
+            logEvent.changeType = objectChangeType.created;
             logEvent.targetName = targetObject?.GetObjectName() ?? GetCmdParam(nativeEvent, "DisplayName") ??
                 memberParam ?? GetCmdParam(nativeEvent, "Alias");
             logEvent.targetType = "microsoft.graph.group";
@@ -220,7 +220,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
                 nativeEvent.OrganizationName, nativeEvent.ObjectId, GetCmdParam(nativeEvent, "Identity"));
 
             TraceTarget(nativeEvent, targetObject);
-            logEvent.changeType = objectChangeType.Delete;
+            logEvent.changeType = objectChangeType.deleted;
             // For deletions ObjectId is tried before DisplayName, because a deleted group may no
             // longer resolve.
             logEvent.targetName = targetObject?.GetObjectName() ?? nativeEvent.ObjectId ??
@@ -266,7 +266,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
                     nativeEvent.OrganizationName, keys);
 
             TraceTarget(nativeEvent, targetObject);
-            logEvent.changeType = objectChangeType.Insert;
+            logEvent.changeType = objectChangeType.created;
             // A UPN given on the cmdlet takes precedence over the looked-up name for the new
             // mailbox.
             logEvent.targetName = GetCmdParam(nativeEvent, "UserPrincipalName") ?? targetObject?.GetObjectName() ??
@@ -285,12 +285,12 @@ public class ExchangeTransformer : UnifiedLogTransformer
                     nativeEvent.OrganizationName,
                     GetCmdParam(nativeEvent, "WindowsLiveID"), GetCmdParam(nativeEvent, "Name"));
 
-            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.exo.mailbox", objectChangeType.Restore);
+            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.exo.mailbox", objectChangeType.undeleted);
         }
         else if (IsAnyCmdlet(nativeEvent, "Remove-Mailbox"))
         {
             var targetObject = await LookupMailboxTargetAsync(nativeEvent);
-            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.exo.mailbox", objectChangeType.Delete);
+            UpdateLogEvent(logEvent, nativeEvent, targetObject, "microsoft.exo.mailbox", objectChangeType.deleted);
         }
         else if (IsAnyCmdlet(nativeEvent, "Set-AdminAuditLogConfig"))
         {

@@ -99,7 +99,7 @@ public sealed class InitiatorDiscoveryAction : IJobAction
             {
                 id = context.ActionId,
                 name = auditConfig.name,
-                executionResult = executionResult.execSuccess,
+                executionResult = executionResult.success,
                 errors = null,
                 stats = counters.GetStats(),
                 idleRun = counters.IsIdleRun
@@ -120,7 +120,7 @@ public sealed class InitiatorDiscoveryAction : IJobAction
                 {
                     id = context.ActionId,
                     name = auditConfig.name,
-                    executionResult = executionResult.execError,
+                    executionResult = executionResult.failure,
                     errors = ex.ToExecutionErrors(),
                 };
 

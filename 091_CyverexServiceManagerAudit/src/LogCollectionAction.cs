@@ -93,7 +93,7 @@ public sealed class LogCollectionAction : IJobAction
             }
 
             // The status starts as success and is only ever lowered by the checks below.
-            var execResult = executionResult.execSuccess;
+            var execResult = executionResult.success;
 
             // we need to check if the system if available
             try
@@ -104,8 +104,8 @@ public sealed class LogCollectionAction : IJobAction
             }
             catch (Exception ex)
             {
-                await context.Messages.ReportAsync(ex.Message, severity.SeverityError);
-                execResult = executionResult.execWarning;
+                await context.Messages.ReportAsync(ex.Message, severity.error);
+                execResult = executionResult.warning;
             }
 
             // The counters are created after all precondition checks, so an earlier exception
@@ -118,12 +118,12 @@ public sealed class LogCollectionAction : IJobAction
                 // current status.
                 if (result.All(r => r.IsFailed))
                 {
-                    execResult = executionResult.execFailure;
+                    execResult = executionResult.failure;
                 }
                 else if (result.Any(r => r.IsFailed) || result.Any(r => r.HasWarnings))
                 {
                     // Partial failure or any warning lowers the status to warning.
-                    execResult = executionResult.execWarning;
+                    execResult = executionResult.warning;
                 }
             }
 
@@ -131,7 +131,7 @@ public sealed class LogCollectionAction : IJobAction
             jobResult.stats = counters.GetStats();
             // Because 'or' is part of the pattern, this means IsIdleRun && (execResult is success
             // or warning). Failed runs are never idle.
-            jobResult.idleRun = counters.IsIdleRun && execResult is executionResult.execSuccess or executionResult.execWarning;
+            jobResult.idleRun = counters.IsIdleRun && execResult is executionResult.success or executionResult.warning;
 
             // done
             return jobResult;
@@ -142,15 +142,15 @@ public sealed class LogCollectionAction : IJobAction
             _logger.Error("Failed to perform log collection action.", ex);
 
             // create the result object
-            var execution = executionResult.execWarning;
+            var execution = executionResult.warning;
 
             // check if we should mark it as critical
             if (config.critical)
             {
                 // if the system is disabled or if the database has reached its threshold, we need to set a different status to the system
                 execution = ex is SystemDisabledException or SystemNotFoundException or DataCollectionSpaceThresholdException
-                                ? executionResult.execError
-                                : executionResult.execFailure;
+                                ? executionResult.failure
+                                : executionResult.failure;
             }
 
             // A non-critical action is only a warning. A critical action reports execError for

@@ -126,17 +126,17 @@ namespace Cyverex.ServiceManager.Audit
             }
 
             var changeType = record.GetChangeType();
-            if (changeType == objectChangeType.Undeleted)
+            if (changeType == objectChangeType.undeleted)
             {
                 return await MatchTeamUndeletionAsync(record, ids, discoveryResult, frame, true);
             }
 
-            if (changeType == objectChangeType.Added)
+            if (changeType == objectChangeType.created)
             {
                 return await MatchTeamCreationAsync(record, ids, discoveryResult, frame, true);
             }
 
-            if (changeType == objectChangeType.Deleted)
+            if (changeType == objectChangeType.deleted)
             {
                 return await MatchLogsAsync(
                     record,
@@ -144,7 +144,7 @@ namespace Cyverex.ServiceManager.Audit
                     teamGroupTypes,
                     ids,
                     [],
-                    [objectChangeType.Deleted],
+                    [objectChangeType.deleted],
                     azureTeamsExoRecordTypes,
                     frame,
                     true);
@@ -182,7 +182,7 @@ namespace Cyverex.ServiceManager.Audit
                     groupType,
                     [record.GetOriginalId()],
                     null,
-                    [objectChangeType.Updated],
+                    [objectChangeType.modified],
                     azureRecordTypes,
                     frame.WithMaxExternalLow(),
                     false,
@@ -209,7 +209,7 @@ namespace Cyverex.ServiceManager.Audit
                 suppObjectTypes,
                 ids,
                 suppOperations,
-                [objectChangeType.Updated],
+                [objectChangeType.modified],
                 suppRecordTypes,
                 frame,
                 true,
@@ -227,17 +227,17 @@ namespace Cyverex.ServiceManager.Audit
 
             var recorChangeType = record.GetChangeType();
 
-            if (recorChangeType == objectChangeType.Undeleted)
+            if (recorChangeType == objectChangeType.undeleted)
             {
                 return await MatchTeamUndeletionAsync(record, ids, discoveryResult, frame, true);
             }
 
-            if (recorChangeType == objectChangeType.Added)
+            if (recorChangeType == objectChangeType.created)
             {
                 return await MatchTeamCreationAsync(record, ids, discoveryResult, frame, true);
             }
 
-            if (recorChangeType == objectChangeType.Deleted)
+            if (recorChangeType == objectChangeType.deleted)
             {
                 return await MatchLogsAsync(
                     record,
@@ -245,7 +245,7 @@ namespace Cyverex.ServiceManager.Audit
                     teamGroupTypes,
                     ids,
                     [],
-                    [objectChangeType.Deleted],
+                    [objectChangeType.deleted],
                     azureTeamsExoRecordTypes,
                     frame,
                     true);
@@ -254,7 +254,7 @@ namespace Cyverex.ServiceManager.Audit
             var suppObjectTypes = teamType;
             var suppRecordTypes = defaultRecordType;
             var suppOperations = new List<string>();
-            var suppChangeTypes = new[] { objectChangeType.Updated };
+            var suppChangeTypes = new[] { objectChangeType.modified };
             IEnumerable<string> suppFilters = Enumerable.Empty<string>();
 
             // A change to provisioning options or teams status shows a group turning into a team,
@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Audit
             if (record.HasAnyModified(["resourceProvisioningOptions", "teamsStatus"]))
             {
                 suppOperations.Add("TeamCreated");
-                suppChangeTypes = new[] { objectChangeType.Added, objectChangeType.Undeleted };
+                suppChangeTypes = new[] { objectChangeType.created, objectChangeType.undeleted };
             }
             else if (record.HasAnyModified(["members", "owners"]))
             {
@@ -313,7 +313,7 @@ namespace Cyverex.ServiceManager.Audit
                 teamGroupTypes,
                 ids,
                 [],
-                new[] { objectChangeType.Added, objectChangeType.Undeleted },
+                new[] { objectChangeType.created, objectChangeType.undeleted },
                 azureAndTeamsRecordTypes,
                 frame,
                 checkExcluded);
@@ -332,7 +332,7 @@ namespace Cyverex.ServiceManager.Audit
                 teamGroupTypes,
                 ids,
                 [],
-                new[] { objectChangeType.Added, objectChangeType.Undeleted },
+                new[] { objectChangeType.created, objectChangeType.undeleted },
                 azureAndTeamsRecordTypes,
                 frame,
                 checkExcluded);
@@ -397,15 +397,15 @@ namespace Cyverex.ServiceManager.Audit
 
             switch (recordChangeType)
             {
-                case objectChangeType.Added:
-                case objectChangeType.Undeleted:
+                case objectChangeType.created:
+                case objectChangeType.undeleted:
                     var result = await MatchLogsAsync(
                         record,
                         discoveryResult,
                         channelType,
                         [channelId],
                         ["ChannelAdded"],
-                        new[] { objectChangeType.Added, objectChangeType.Undeleted },
+                        new[] { objectChangeType.created, objectChangeType.undeleted },
                         defaultRecordType,
                         frame,
                         false);
@@ -415,14 +415,14 @@ namespace Cyverex.ServiceManager.Audit
                         return result;
                     }
 
-                    if (recordChangeType == objectChangeType.Added)
+                    if (recordChangeType == objectChangeType.created)
                     {
                         // A channel added without its own log entry is tried as the general
                         // channel that comes with team creation. The channel id is looked up as a
                         // team internal id.
                         result = await MatchGeneralChannelCreationAsync(record, channelId, discoveryResult, frame);
                     }
-                    else if (recordChangeType == objectChangeType.Undeleted)
+                    else if (recordChangeType == objectChangeType.undeleted)
                     {
                         string path = record.GetOriginalPath();
 
@@ -435,26 +435,26 @@ namespace Cyverex.ServiceManager.Audit
 
                     return result;
 
-                case objectChangeType.Deleted:
+                case objectChangeType.deleted:
                     return await MatchLogsAsync(
                         record,
                         discoveryResult,
                         channelType,
                         [channelId],
                         ["ChannelDeleted"],
-                        [objectChangeType.Deleted],
+                        [objectChangeType.deleted],
                         defaultRecordType,
                         frame,
                         true);
 
-                case objectChangeType.Updated:
+                case objectChangeType.modified:
                     result = await MatchLogsAsync(
                         record,
                         discoveryResult,
                         channelType,
                         [channelId],
                         ["ChannelSettingChanged"],
-                        [objectChangeType.Updated],
+                        [objectChangeType.modified],
                         defaultRecordType,
                         frame,
                         true);
@@ -473,7 +473,7 @@ namespace Cyverex.ServiceManager.Audit
                                 teamGroupTypes,
                                 [team.GetOriginalId()],
                                 [],
-                                [objectChangeType.Updated],
+                                [objectChangeType.modified],
                                 azureAndTeamsRecordTypes,
                                 frame,
                                 true,
@@ -618,7 +618,7 @@ namespace Cyverex.ServiceManager.Audit
             // Only updates are narrowed by property overlap. If no event shares a modified
             // property, the selection returned by the helper is still used, and only a debug line
             // is written.
-            if (record.GetChangeType() == objectChangeType.Updated)
+            if (record.GetChangeType() == objectChangeType.modified)
             {
                 var selection = EventHelper.SelectMaxPropMatches(events, modifiedProps, false);
                 if (selection.MatchCount == 0)

@@ -62,12 +62,12 @@ public class TeamsTransformer : UnifiedLogTransformer
     {
         if (nativeEvent.ChannelGuid != null)
         {
-            return await CreateChannelEventAsync(nativeEvent, objectChangeType.Update);
+            return await CreateChannelEventAsync(nativeEvent, objectChangeType.modified);
         }
 
         if (nativeEvent.TeamGuid != null)
         {
-            return await CreateTeamEventAsync(nativeEvent, objectChangeType.Update);
+            return await CreateTeamEventAsync(nativeEvent, objectChangeType.modified);
         }
 
         return await CreateGenericEventAsync(nativeEvent);
@@ -85,14 +85,14 @@ public class TeamsTransformer : UnifiedLogTransformer
         var result = new List<auditLogEvent>();
         if (nativeEvent.Operation == "ChannelAdded")
         {
-            var changeType = objectChangeType.Create;
+            var changeType = objectChangeType.created;
             if (nativeEvent.ExtraProperties != null && nativeEvent.ExtraProperties.Any())
             {
                 // A channel add whose extra properties carry the "Channel Restore" value is
                 // recorded as a restore, not a create.
                 if (nativeEvent.ExtraProperties.Any(a=>a.Value == "Channel Restore"))
                 {
-                    changeType = objectChangeType.Restore;
+                    changeType = objectChangeType.undeleted;
                 }
             }
 
@@ -100,23 +100,23 @@ public class TeamsTransformer : UnifiedLogTransformer
         }
         else if (nativeEvent.Operation == "ChannelDeleted")
         {
-            result.Add(await CreateChannelEventAsync(nativeEvent, objectChangeType.Delete));
+            result.Add(await CreateChannelEventAsync(nativeEvent, objectChangeType.deleted));
         }
         else if (nativeEvent.Operation == "ChannelSettingChanged")
         {
-            result.Add(await CreateChannelEventAsync(nativeEvent, objectChangeType.Update));
+            result.Add(await CreateChannelEventAsync(nativeEvent, objectChangeType.modified));
         }
         else if (nativeEvent.Operation == "TeamCreated")
         {
-            result.Add(await CreateTeamEventAsync(nativeEvent, objectChangeType.Create));
+            result.Add(await CreateTeamEventAsync(nativeEvent, objectChangeType.created));
         }
         else if (nativeEvent.Operation == "TeamDeleted")
         {
-            result.Add(await CreateTeamEventAsync(nativeEvent, objectChangeType.Delete));
+            result.Add(await CreateTeamEventAsync(nativeEvent, objectChangeType.deleted));
         }
         else if (nativeEvent.Operation == "TeamSettingChanged")
         {
-            result.Add(await CreateTeamEventAsync(nativeEvent, objectChangeType.Update));
+            result.Add(await CreateTeamEventAsync(nativeEvent, objectChangeType.modified));
         }
         else if (nativeEvent.Members != null && nativeEvent.Members.Any())
         {

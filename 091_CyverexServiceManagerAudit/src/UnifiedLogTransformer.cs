@@ -135,7 +135,7 @@ public class UnifiedLogTransformer : IDefaultUnifiedTransformer, IUnifiedLogTran
         result.targetId = nativeEvent.ObjectId;
         result.sourceName = nativeEvent.Workload;
         result.originalId = nativeEvent.Id;
-        result.changeType = objectChangeType.Unknown;
+        result.changeType = objectChangeType.none;
         return result;
     }
 }

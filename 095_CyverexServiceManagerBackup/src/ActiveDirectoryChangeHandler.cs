@@ -48,7 +48,7 @@ namespace Cyverex.ServiceManager.Backup
 
         public override async Task<IEnumerable<RecordPropChange>> ProcessModificationAsync(IEnumerable<GraphChange> changes, GraphObject entity, EntitySetState setState, string correlationId)
         {
-            objectChangeType changeType = GetObjectChangeType(changes, objectChangeType.Update);
+            objectChangeType changeType = GetObjectChangeType(changes, objectChangeType.modified);
             return await ProcessAdChangesAsync(changeType, changes, entity, setState, correlationId);
         }
 
@@ -59,7 +59,7 @@ namespace Cyverex.ServiceManager.Backup
             if (!changes.Any())
                 return Enumerable.Empty<RecordPropChange>();
 
-            objectChangeType changeType = GetObjectChangeType(changes, objectChangeType.Add);
+            objectChangeType changeType = GetObjectChangeType(changes, objectChangeType.created);
             return await ProcessAdChangesAsync(changeType, changes, entity, setState, correlationId);
         }
 
@@ -284,14 +284,14 @@ namespace Cyverex.ServiceManager.Backup
 
             // Deletes and restores are timed by the isDeleted or isRecycled metadata, and
             // creations by whenCreated or objectClass; other kinds fall back to the newest update.
-            if (changeType == objectChangeType.Delete
-                || changeType == objectChangeType.Restore)
+            if (changeType == objectChangeType.deleted
+                || changeType == objectChangeType.undeleted)
             {
                 defaultMeta = MatchAttrMetadata(attrLookup, "isDeleted", objectType)
                     ?? MatchAttrMetadata(attrLookup, "isRecycled", objectType);
             }
 
-            else if (changeType == objectChangeType.Add)
+            else if (changeType == objectChangeType.created)
             {
                 defaultMeta = MatchAttrMetadata(attrLookup, "whenCreated", objectType)
                     ?? MatchAttrMetadata(attrLookup, "objectClass", objectType);
@@ -348,7 +348,7 @@ namespace Cyverex.ServiceManager.Backup
             }
             var changes1 = new List<RecordPropChange>();
 
-            if (changeType == objectChangeType.Add)
+            if (changeType == objectChangeType.created)
             {
                 // Attributes written by the same source as the creation marker form the creation
                 // record under the caller's correlation id; attributes from other sources become
@@ -363,7 +363,7 @@ namespace Cyverex.ServiceManager.Backup
                     foreach (var items in rest)
                     {
                         changes1.Add(AllocateADChange(
-                            objectChangeType.Update, /* update details for creation */
+                            objectChangeType.modified, /* update details for creation */
                             changes, 
                             entity, 
                             setState, 
@@ -377,7 +377,7 @@ namespace Cyverex.ServiceManager.Backup
                     changes1.Add(AllocateADChange(changeType, changes, entity, setState, matched.Values, false, correlationId));
                 }
             }
-            else if (changeType == objectChangeType.Update)
+            else if (changeType == objectChangeType.modified)
             {
                 var first = correlationId;
                 // In an update, only the first source group keeps the caller's correlation id;
@@ -389,8 +389,8 @@ namespace Cyverex.ServiceManager.Backup
                     first = null;
                 }
             }
-            else if (changeType == objectChangeType.Delete
-                    || changeType == objectChangeType.Restore)
+            else if (changeType == objectChangeType.deleted
+                    || changeType == objectChangeType.undeleted)
             {
                 // Deletes and restores split the same way as creation: the source that set the
                 // deletion marker owns the primary record, and the other sources' attributes
@@ -404,7 +404,7 @@ namespace Cyverex.ServiceManager.Backup
                     foreach (var items in rest)
                     {
                         changes1.Add(AllocateADChange(
-                            objectChangeType.Update,
+                            objectChangeType.modified,
                             changes, 
                             entity, 
                             setState, 

@@ -35,7 +35,7 @@ namespace Cyverex.ServiceManager.Backup
       }
 
       // Copied counts as creation, so both follow the create-history annotation.
-      if (record.changeType == objectChangeType.copied || record.changeType == objectChangeType.added)
+      if (record.changeType == objectChangeType.copied || record.changeType == objectChangeType.created)
       {
         if (annotationLookup.IsCreateHistoryDisabled(entityType))
         {

@@ -33,7 +33,7 @@ namespace Cyverex.ServiceManager.Backup
 
             // A deletedDateTime change turns the type into Delete or Undelete; otherwise the
             // record is a PropChange.
-            var changeType = GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.PropChange);
+            var changeType = GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.modified);
 
             return System.Threading.Tasks.Task.FromResult(ProcessRoleChanges(changeType, changes, entity, setState, correlationId));
         }
@@ -47,7 +47,7 @@ namespace Cyverex.ServiceManager.Backup
 
             // The default here is Create, but a deletedDateTime change can still turn this into
             // Delete or Undelete.
-            var changeType = GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.Create);
+            var changeType = GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.created);
 
             return System.Threading.Tasks.Task.FromResult(ProcessRoleChanges(changeType, changes, entity, setState, correlationId));
         }
@@ -137,7 +137,7 @@ namespace Cyverex.ServiceManager.Backup
                 // Each split assignment is always recorded as a PropChange, with no correlation id
                 // or source id, whatever the overall change type is.
                 SplitAssignments(change)
-                      .ForEach(a => result.Add(AllocateDefaultChange(Schema.Contracts.Models.objectChangeType.PropChange, new[] { a }, entity, setState, default, default, default)));
+                      .ForEach(a => result.Add(AllocateDefaultChange(Schema.Contracts.Models.objectChangeType.modified, new[] { a }, entity, setState, default, default, default)));
             }
 
             EnqueueRoleAssignmentsChange(eligibleChange);
@@ -148,7 +148,7 @@ namespace Cyverex.ServiceManager.Backup
                 var defaultChange = AllocateDefaultChange(changeType, otherChanges, entity, setState, default, default, correlationId);
                 // On Create or Undelete the object record must come before its assignment records,
                 // so it is put first; otherwise it goes last.
-                if (changeType == Schema.Contracts.Models.objectChangeType.Create || changeType == Schema.Contracts.Models.objectChangeType.Undelete)
+                if (changeType == Schema.Contracts.Models.objectChangeType.created || changeType == Schema.Contracts.Models.objectChangeType.undeleted)
                 {
                     result.Insert(0, defaultChange);
                 }

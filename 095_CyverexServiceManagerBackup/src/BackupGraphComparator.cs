@@ -38,7 +38,7 @@ namespace Cyverex.ServiceManager.Backup
             // filter the comparison.
             var filter = new BackupChangeFilter(this.logger, this.annotationLookup, this.schema, objectType, null, null, useUndeleteAnnotations);
 
-            return this.commonComparator.CompareObjects(stored, incoming, incremental, objectType, filter, outputValueChanges: true);
+            return this.commonComparator.CompareObjects(stored, incoming, incremental, objectType, filter);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.Backup
                     stateWriteResult.Changes?.Select(a => a.Property), propertySelection, useUndeleteAnnotations);
 
             var report = commonComparator.CompareObjects(stateWriteResult.Previous, stateWriteResult.Entity, incremental,
-                                stateWriteResult.ObjectType, filter, outputValueChanges: true);
+                                stateWriteResult.ObjectType, filter);
 
             // Explicit changes count even when the comparison finds none; a null change list
             // counts as none.
@@ -120,7 +120,7 @@ namespace Cyverex.ServiceManager.Backup
         {
             var filter = new BackupChangeFilter(this.logger, this.annotationLookup, this.schema, objectType, null, null, false);
 
-            return this.commonComparator.CheckPresence(collection, addedValues, removedValues, objectType, filter, outputValueChanges: true);
+            return this.commonComparator.CheckPresence(collection, addedValues, removedValues, objectType, filter);
         }
 
         public GraphObject FindFirstByValue(IEnumerable<GraphObject> collection, GraphObject lookupValue, string objectType = null,

@@ -181,7 +181,7 @@ public class BackupService : IBackupService
             // the job can go on. Other errors are reported, unless cancelled, and rethrown.
             if (ex is SystemNotFoundException or SystemDisabledException or DataCollectionSpaceThresholdException)
             {
-                actionResult.executionResult = executionResult.completedWithError;
+                actionResult.executionResult = executionResult.failure;
                 actionResult.errors = ex.ToExecutionErrors();
 
                 return actionResult;
@@ -560,7 +560,7 @@ public class BackupService : IBackupService
 
         if (deletedPath != null)
         {
-            await context.Messages.ReportAsync(Messages.Backup_CollectingDeletedItems.SafeFormat(request.TypeDisplayName), kind: severity.info);
+            await context.Messages.ReportAsync(Messages.Backup_CollectingDeletedItems.SafeFormat(request.TypeDisplayName), kind: severity.informational);
             await this.ReadEntitySetAsync(context, deletedPath.ToString(true), request.Filter, selected, request.Config.parallelismDegree, options, progress, entitySetState, counters, null);
         }
 

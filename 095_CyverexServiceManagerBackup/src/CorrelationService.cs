@@ -276,12 +276,12 @@ public class CorrelationService : ICorrelationService
         RecordCorrelation? deletedEntity = null;
         RecordCorrelation? childEntity = null;
 
-        if (left.ChangeType == objectChangeType.deleted && right.ChangeType == objectChangeType.unchanged && right.Links.Any())
+        if (left.ChangeType == objectChangeType.deleted && right.ChangeType == objectChangeType.none && right.Links.Any())
         {
             deletedEntity = left;
             childEntity = right;
         }
-        else if (right.ChangeType == objectChangeType.deleted && left.ChangeType == objectChangeType.unchanged && left.Links.Any())
+        else if (right.ChangeType == objectChangeType.deleted && left.ChangeType == objectChangeType.none && left.Links.Any())
         {
             deletedEntity = right;
             childEntity = left;
@@ -320,12 +320,12 @@ public class CorrelationService : ICorrelationService
         RecordCorrelation? undeletedEntity = null;
         RecordCorrelation? childEntity = null;
 
-        if (left.ChangeType == objectChangeType.undeleted && right.ChangeType == objectChangeType.unchanged && right.Links.Any())
+        if (left.ChangeType == objectChangeType.undeleted && right.ChangeType == objectChangeType.none && right.Links.Any())
         {
             undeletedEntity = left;
             childEntity = right;
         }
-        else if (right.ChangeType == objectChangeType.undeleted && left.ChangeType == objectChangeType.unchanged && left.Links.Any())
+        else if (right.ChangeType == objectChangeType.undeleted && left.ChangeType == objectChangeType.none && left.Links.Any())
         {
             undeletedEntity = right;
             childEntity = left;
@@ -377,7 +377,7 @@ public class CorrelationService : ICorrelationService
         // candidates. Quotes in the original ID are doubled for the filter literal.
         var filter = $"{nameof(CorrelatedCheckpoint.checkPointId)} eq '{checkPoint.prevSnapshotId}'"
                             + $" and {nameof(CorrelatedCheckpoint.originalId)} eq '{entity.GetOriginalId()?.Replace("'", "''")}'"
-                            + $" and {nameof(CorrelatedCheckpoint.changeType)} eq '{objectChangeType.unchanged}'";
+                            + $" and {nameof(CorrelatedCheckpoint.changeType)} eq '{objectChangeType.none}'";
         var records = requestService.SearchAllAsync(
             GraphPath.ChangeRecords,
             filter: new FilterOption[]

@@ -27,7 +27,7 @@ namespace Cyverex.ServiceManager.Backup
 
         public virtual System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Models.RecordPropChange>> ProcessModificationAsync(System.Collections.Generic.IEnumerable<Contracts.Models.GraphChange> changes, Schema.Contracts.Models.GraphObject entity, Cache.EntitySetState setState, string correlationId)
         {
-            return System.Threading.Tasks.Task.FromResult(AllocateDefaultChanges(GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.PropChange), changes, entity, setState, default, default, correlationId));
+            return System.Threading.Tasks.Task.FromResult(AllocateDefaultChanges(GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.modified), changes, entity, setState, default, default, correlationId));
         }
 
         public virtual System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Models.RecordPropChange>> ProcessCreationAsync(System.Collections.Generic.IEnumerable<Contracts.Models.GraphChange> changes, Schema.Contracts.Models.GraphObject entity, Cache.EntitySetState setState, string correlationId)
@@ -37,7 +37,7 @@ namespace Cyverex.ServiceManager.Backup
                 return System.Threading.Tasks.Task.FromResult(System.Linq.Enumerable.Empty<Models.RecordPropChange>());
             }
 
-            return System.Threading.Tasks.Task.FromResult(AllocateDefaultChanges(GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.Create), changes, entity, setState, default, default, correlationId));
+            return System.Threading.Tasks.Task.FromResult(AllocateDefaultChanges(GetObjectChangeType(changes, Schema.Contracts.Models.objectChangeType.created), changes, entity, setState, default, default, correlationId));
         }
 
         public virtual System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Models.RecordLinkPropChange>> ProcessLinkChangesAsync(Models.LinkChange linkChange, System.Collections.Generic.IEnumerable<Models.CorrelatedLinkChange> correlatedChanges, Cache.EntitySetState setState)
@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Backup
             {
                 // A non-null new deletion date means the object was deleted; a cleared date means
                 // it was restored.
-                type = deletedPropChange.NewValues != default ? Schema.Contracts.Models.objectChangeType.Delete : Schema.Contracts.Models.objectChangeType.Undelete;
+                type = deletedPropChange.NewValues != default ? Schema.Contracts.Models.objectChangeType.deleted : Schema.Contracts.Models.objectChangeType.undeleted;
             }
 
             return type;

@@ -104,7 +104,7 @@ namespace Cyverex.ServiceManager.Backup
         {
             // The domain is resolved from the on-premises path, and only that domain's sync is
             // started.
-            await restoreContext.ActionContext.Messages.ReportAsync(Messages.Jobs_RunningAzureDelta, severity.Debug);
+            await restoreContext.ActionContext.Messages.ReportAsync(Messages.Jobs_RunningAzureDelta, severity.debug);
 
             var domainId = await managementSystems.GetSystemIdAsync(onPremPath);
 

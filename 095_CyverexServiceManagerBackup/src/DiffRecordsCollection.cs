@@ -135,7 +135,7 @@ namespace Cyverex.ServiceManager.Backup
 			{
 				record = new diffRecord
 				{
-					changeType = objectChangeType.updated,
+					changeType = objectChangeType.modified,
 					containerId = this.containerId,
 					lastStateId = entity.GetId(),
 					managedSystemId = entity.Get<string>(nameof(diffRecord.managedSystemId)),
@@ -177,7 +177,7 @@ namespace Cyverex.ServiceManager.Backup
 		{
 			var record = new diffRecord
 			{
-				changeType = mergedRecords.Get<objectChangeType>("changeType", objectChangeType.updated),
+				changeType = mergedRecords.Get<objectChangeType>("changeType", objectChangeType.modified),
 				containerId = this.containerId,
 				lastStateId = entity.GetId(),
 				managedSystemId = entity.Get<string>(nameof(diffRecord.managedSystemId)),

@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.Backup
             if (dynamic)
             {
                 var message = string.Format(Messages.Restore_IgnoreDynamicMembers, parentObject.GetObjectName());
-                await context.ReportSkippedPropsAsync(new RestoreReportItem(parentObject, false), new[] { linkPropInfo.Property }, message, severity.Warn);
+                await context.ReportSkippedPropsAsync(new RestoreReportItem(parentObject, false), new[] { linkPropInfo.Property }, message, severity.warning);
             }
 
             return !dynamic;
@@ -55,7 +55,7 @@ namespace Cyverex.ServiceManager.Backup
             if (IsDynamicMemberOf(linkPropInfo, childObject))
             {
                 var message = string.Format(Messages.Restore_IgnoreDynamicMembers, childObject.GetObjectName());
-                await context.ReportSkippedPropsAsync(new RestoreReportItem(childObject, false), new[] { "members" }, message, severity.Warn);
+                await context.ReportSkippedPropsAsync(new RestoreReportItem(childObject, false), new[] { "members" }, message, severity.warning);
                 // The pair is marked ignored so callers skip it after the skip has been reported.
                 return new LinkPair(childObject, parentObject, "memberOf", false, true);
             }

@@ -80,7 +80,7 @@ public class MailboxPropHandler : IRestoreHandler
                 target.LastState.GetObjectType(), string.Join("; ", ignoredProps));
 
             await context.ReportSkippedPropsAsync(new RestoreReportItem(target.LastState), ignoredProps, message,
-                Schema.Contracts.severity.Warning);
+                Schema.Contracts.severity.warning);
         }
     }
 

@@ -241,7 +241,7 @@ namespace Cyverex.ServiceManager.Backup
                     Messages.Backup_FirstBackupAlertTitle,
                     alertActionsBuilder.BuildGraphReference(GraphPath.CollectionJobs,
                     Messages.Backup_FirstBackupAlertLink, false),
-                    severity.Information,
+                    severity.informational,
                     true,
                     initialCollectionTag);
                 // The cache is reset so later reads load the alert that was just created.
@@ -269,7 +269,7 @@ namespace Cyverex.ServiceManager.Backup
         {
             var alert = await initialBackupAlert.GetValueAsync();
             // A null alert compares as not active.
-            return alert?.status == alertStatus.active;
+            return alert?.status == alertStatus.@new;
         }
 
         private void ResetCachedAlert()

@@ -33,7 +33,7 @@ namespace Cyverex.ServiceManager.Backup
             // completing.
             objectLocationService.GetLocationDependencies();
             // The step reports succeeded whenever the call above returns without throwing.
-            return Task.FromResult<actionResult>(context.AllocateResult<commonActionResult>(executionResult.succeeded, true, false, null));
+            return Task.FromResult<actionResult>(context.AllocateResult<commonActionResult>(executionResult.success, true, false, null));
         }
     }
 }

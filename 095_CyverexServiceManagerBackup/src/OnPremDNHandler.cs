@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.Backup
                 await context.ReportSkippedPropsAsync( new RestoreReportItem( target.LastState ),
                                                        new[] { Constants.OnPremisesDistinguishedNameProp },
                                                        message,
-                                                       Schema.Contracts.severity.info );
+                                                       Schema.Contracts.severity.informational );
             }
             else
             {

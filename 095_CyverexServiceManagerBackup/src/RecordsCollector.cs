@@ -74,7 +74,7 @@ public class RecordsCollector : IRecordsCollector
 
             foreach (var changesItem in changes)
             {
-                await this.AddHistoryRecordAsync(backupCounters, changesItem.Values, linkChange.Entity, objectChangeType.Modified, setState, changesItem.Entity.GetId(), changesItem.CorrelationId, changesItem.SourceId, changesItem.ChangeTime, kind);
+                await this.AddHistoryRecordAsync(backupCounters, changesItem.Values, linkChange.Entity, objectChangeType.modified, setState, changesItem.Entity.GetId(), changesItem.CorrelationId, changesItem.SourceId, changesItem.ChangeTime, kind);
             }
         }
     }
@@ -88,14 +88,14 @@ public class RecordsCollector : IRecordsCollector
         var propChanges = await this.changeProcessor.ProcessLinkChangesAsync(linkChange, correlatedChanges, setState);
         foreach (var propChange in propChanges)
         {
-            await this.AddHistoryRecordAsync(backupCounters, propChange.Values, linkChange.Entity, objectChangeType.Modified, setState, propChange.Entity.GetId(), propChange.CorrelationId, propChange.SourceId, propChange.ChangeTime);
+            await this.AddHistoryRecordAsync(backupCounters, propChange.Values, linkChange.Entity, objectChangeType.modified, setState, propChange.Entity.GetId(), propChange.CorrelationId, propChange.SourceId, propChange.ChangeTime);
             // Correlated changes are recorded after their primary change, each under its own set
             // state and tagged CorrelatedLinkChange.
             if (propChange.CorrelatedChanges?.Any() == true)
             {
                 foreach (var correlatedChangeItem in propChange.CorrelatedChanges)
                 {
-                    await this.AddHistoryRecordAsync(backupCounters, correlatedChangeItem.Values, correlatedChangeItem.Entity, objectChangeType.Modified, correlatedChangeItem.SetState, correlatedChangeItem.Entity.GetId(), correlatedChangeItem.CorrelationId, correlatedChangeItem.SourceId, correlatedChangeItem.ChangeTime, historyRecordKind.CorrelatedLinkChange);
+                    await this.AddHistoryRecordAsync(backupCounters, correlatedChangeItem.Values, correlatedChangeItem.Entity, objectChangeType.modified, correlatedChangeItem.SetState, correlatedChangeItem.Entity.GetId(), correlatedChangeItem.CorrelationId, correlatedChangeItem.SourceId, correlatedChangeItem.ChangeTime, historyRecordKind.CorrelatedLinkChange);
                 }
             }
         }
@@ -112,7 +112,7 @@ public class RecordsCollector : IRecordsCollector
         await this.AddHistoryRecordAsync(backupCounters, 
             new GraphChange[] { new GraphChange { Property = EntityProps.DeletedDateTime, NewValues = setState.SnapshotState.CreationTime } },
             writeResult.Entity, 
-            objectChangeType.Deleted, 
+            objectChangeType.deleted, 
             setState, 
             correlationId: writeResult.CorrelationId);
     }

@@ -98,7 +98,7 @@ public class RecordsReplay : IRecordsReplay
             // A deleted record only stamps deletedDateTime and ignores its modified props. The
             // stamp comes from createdDateTime and falls back to snapshotDateTime when that is
             // absent.
-            if (record.GetChangeType() == objectChangeType.Deleted)
+            if (record.GetChangeType() == objectChangeType.deleted)
             {
                 object deletionTime = storedObject.Get("createdDateTime") ?? storedObject.Get("snapshotDateTime");
                 storedObject.Set("deletedDateTime", deletionTime, false);

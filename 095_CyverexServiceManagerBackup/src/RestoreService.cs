@@ -197,7 +197,7 @@ namespace Cyverex.ServiceManager.Backup
                 }
                 else if (restoredStatuses.All(item => item == restoreStatus.nothingRestored))
                 {
-                    await actionContext.Messages.ReportAsync(Messages.Job_RestoreNoChanges, severity.notice);
+                    await actionContext.Messages.ReportAsync(Messages.Job_RestoreNoChanges, severity.informational);
 
                     actionResult.executionResult = executionResult.warning;
                 }
@@ -336,7 +336,7 @@ namespace Cyverex.ServiceManager.Backup
                 var snapshotLineEnd = snapshotLineStart - TimeSpan.FromHours(restoreCtx.Options.restoreDeletedChildrenLastHours);
 
                 //Query nested items
-                var filter = $"changeType eq '{objectChangeType.undelete}' and " +
+                var filter = $"changeType eq '{objectChangeType.undeleted}' and " +
                              $"snapshotDateTime le {snapshotLineStart.ToString("O")} and " +
                              $"snapshotDateTime ge {snapshotLineEnd.ToString("O")} ";
 
@@ -402,7 +402,7 @@ namespace Cyverex.ServiceManager.Backup
                 var liveObject = await liveAcessor.AccessAsync(record.GetNestedType(), lastStateId, restoreCtx, LiveAccessFlags.Default);
 
                 //This can happen for undelete events
-                if (changeType == objectChangeType.undelete && !isFullRollBack)
+                if (changeType == objectChangeType.undeleted && !isFullRollBack)
                 {
                     if (liveObject != null)
                     {

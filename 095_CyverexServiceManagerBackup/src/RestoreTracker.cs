@@ -241,7 +241,7 @@ public class RestoreTracker : IRestoreTracker
 
             // Deletes and undeletes overwrite any patch property list, recording only the
             // deleted-date property as changed.
-            if (changeType is objectChangeType.Delete or objectChangeType.Undelete)
+            if (changeType is objectChangeType.deleted or objectChangeType.undeleted)
             {
                 historyItem.modifiedProperties = new[] {GraphProps.DeletedDateTime};
             }

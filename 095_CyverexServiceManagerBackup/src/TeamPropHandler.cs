@@ -68,7 +68,7 @@ namespace Cyverex.ServiceManager.Backup
                     await context.ReportSkippedPropsAsync( new RestoreReportItem( target.LiveObject ),
                                                            new[] { Constants.ResourceProvisioningOptions },
                                                            message,
-                                                           Schema.Contracts.severity.info );
+                                                           Schema.Contracts.severity.informational );
                 }
             }
 
@@ -91,7 +91,7 @@ namespace Cyverex.ServiceManager.Backup
                     await context.ReportSkippedPropsAsync( new RestoreReportItem( target.LiveObject ),
                                                            new[] { Constants.DiscoverySettings },
                                                            message,
-                                                           Schema.Contracts.severity.info );
+                                                           Schema.Contracts.severity.informational );
                 }
             }
         }

@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.Alerting
                         SchemaShortTerms.Alert.Status, nameof(alert.dismissable) });
                     // Only new, dismissable alerts change; others are left alone and no handler is
                     // set, so the request continues normally.
-                    if (alert != null && alert.status == alertStatus.isNew && alert.dismissable)
+                    if (alert != null && alert.status == alertStatus.@new && alert.dismissable)
                     {
                         var newAlert = new alert
                         {
@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.Alerting
                     var hiddenOnly = request.GetParameter<bool>("hiddenOnly");
                     // Bulk dismiss uses the same rule as single dismiss: only new, dismissable
                     // alerts.
-                    var filter = $"{nameof(alert.status)} eq '{alertStatus.isNew}' and {nameof(alert.dismissable)} eq true";
+                    var filter = $"{nameof(alert.status)} eq '{alertStatus.@new}' and {nameof(alert.dismissable)} eq true";
 
                     if (excludedTypes != null && excludedTypes.Any())
                     {
@@ -126,7 +126,7 @@ namespace Cyverex.ServiceManager.Alerting
                     var alert = await requestService.TryGetAsync<alert>(GraphPath.Build(GraphPath.Alerts, id), new[] {
                         SchemaShortTerms.Alert.Status, nameof(alert.dismissable) });
                     // A missing alert is treated like a non-dismissable one.
-                    if (alert == null || alert.status != alertStatus.isNew || !alert.dismissable)
+                    if (alert == null || alert.status != alertStatus.@new || !alert.dismissable)
                     {
                         OverrideActionAnnotation(request);
                     }

@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Alerting
             // separately against the same variables.
             var alert = new T
             {
-                status = alertStatus.unread,
+                status = alertStatus.@new,
                 subject = await ExpandAsTextAsync(subject, variables),
                 severity = severity,
                 message = await ExpandAsTextAsync(message, variables),

@@ -414,7 +414,7 @@ namespace Cyverex.ServiceManager.Alerting
             // next one. Only alerts in the Active status are counted. For example, a rule with
             // three active and two dismissed alerts ends with openAlertCount = 3. If @ruleId
             // matches no rule, the UPDATE touches no rows.
-            return $"SET NOCOUNT ON; UPDATE [Rules] SET [{nameof(AlertRule.openAlertCount)}] = (SELECT COUNT(*) FROM {nameof(Alert)}s WHERE [{nameof(Alert.ruleId)}] = @ruleId AND [{nameof(Alert.status)}] = {(int) alertStatus.Active}) where [id] = @ruleId";
+            return $"SET NOCOUNT ON; UPDATE [Rules] SET [{nameof(AlertRule.openAlertCount)}] = (SELECT COUNT(*) FROM {nameof(Alert)}s WHERE [{nameof(Alert.ruleId)}] = @ruleId AND [{nameof(Alert.status)}] = {(int) alertStatus.@new}) where [id] = @ruleId";
         }
         #endregion
     }

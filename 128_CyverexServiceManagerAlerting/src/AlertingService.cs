@@ -494,7 +494,7 @@ namespace Cyverex.ServiceManager.Alerting
             {
                 // Only alerts still pending a response are dismissed; resolved or already
                 // dismissed alerts are left alone.
-                var filter = $"{nameof(alert.correlationId)} eq '{UriHelper.EscapeValue(correlationId)}' and {nameof(alert.status)} eq '{alertStatus.pendingResponse}'";
+                var filter = $"{nameof(alert.correlationId)} eq '{UriHelper.EscapeValue(correlationId)}' and {nameof(alert.status)} eq '{alertStatus.@new}'";
                 if (excludedAlertIds?.Any() is true)
                 {
                     // Each excluded id adds its own "ne" clause joined by "and", so two ids give
@@ -556,8 +556,8 @@ namespace Cyverex.ServiceManager.Alerting
         {
             if (IsSeverityAvailable(matchedItem.GetObjectType()))
             {
-                var alertSeverity = alert.Get("severity", severity.noSeverity);
-                var itemSeverity = matchedItem.Get("severity", severity.noSeverity);
+                var alertSeverity = alert.Get("severity", severity.none);
+                var itemSeverity = matchedItem.Get("severity", severity.none);
                 // Severity only ever increases here; an item already at or above the alert
                 // severity is left untouched.
                 if (itemSeverity < alertSeverity)
@@ -776,7 +776,7 @@ namespace Cyverex.ServiceManager.Alerting
 
                 // A pending alert with the same key suppresses a new one; when a resolved key is
                 // given, a resolved alert with that key also suppresses it.
-                sb.Append($"({nameof(alert.suppressionKey)} eq '{UriHelper.EscapeValue(suppressionKey)}' and {nameof(alert.status)} eq '{alertStatus.pendingResponse}')");
+                sb.Append($"({nameof(alert.suppressionKey)} eq '{UriHelper.EscapeValue(suppressionKey)}' and {nameof(alert.status)} eq '{alertStatus.@new}')");
                 if (!string.IsNullOrEmpty(suppressionResolvedKey))
                 {
                     sb.Append($" or ({nameof(alert.suppressionResolvedKey)} eq '{UriHelper.EscapeValue(suppressionResolvedKey)}' and {nameof(alert.status)} eq '{alertStatus.resolved}')");

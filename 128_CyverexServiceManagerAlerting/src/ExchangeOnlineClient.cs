@@ -116,10 +116,10 @@ namespace Cyverex.ServiceManager.Alerting
                 { 
                     foreach (var attachment in attachments) 
                     { 
-                        if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.embedded) 
+                        if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.embedInBody) 
                             await EmbedAttachmentAsync(attachment, requestMessage.body); 
 
-                        else if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.embeddedLink) 
+                        else if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.attachAsLink) 
                             EmbedAttachmentLink(attachment, requestMessage.body); 
                     } 
                 } 
@@ -269,7 +269,7 @@ namespace Cyverex.ServiceManager.Alerting
                 } 
                 else 
                 { 
-                    var media = await requestService.GetStreamAsync(attachment.contentLocation); 
+                    var media = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true); 
                     stream = media.Content; 
                 } 
             } 
@@ -310,7 +310,7 @@ namespace Cyverex.ServiceManager.Alerting
 
         async Task CheckSendLimitAsync(GraphObject sender, Schema.Contracts.Models.Alerting.attachment[] attachments) 
         { 
-            if (attachments == null || attachments.All(a => a.method == Schema.Contracts.Models.Alerting.attachmentMethod.embeddedLink)) 
+            if (attachments == null || attachments.All(a => a.method == Schema.Contracts.Models.Alerting.attachmentMethod.attachAsLink)) 
                 return; 
 
             GraphObject mbx = null; 
@@ -358,7 +358,7 @@ namespace Cyverex.ServiceManager.Alerting
 
         async Task<long> GetAttachmentSizeAsync(Schema.Contracts.Models.Alerting.attachment attachment) 
         { 
-            if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.embeddedLink) 
+            if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.attachAsLink) 
                 return 0; 
             else if (attachment.content != null) 
                 return attachment.content.Length; 
@@ -411,7 +411,7 @@ namespace Cyverex.ServiceManager.Alerting
 
             if (result.contentBytes == null && !Path.IsPathFullyQualified(attachment.contentLocation)) 
             { 
-                using var media = await requestService.GetStreamAsync(attachment.contentLocation); 
+                using var media = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true); 
                 using var ms = new MemoryStream(); 
 
                 await media.Content.CopyToAsync(ms); 

@@ -83,7 +83,7 @@ public class MailClient : IMailClient
             // The sender is looked up again on every send, from the senders of all enabled mail
             // connectors, not only the default one.
             var sender = await FindSenderAsync();
-            await mailMessageClient.SendAsync(sender, recipients, subject, body, attachments, severity.Info);
+            await mailMessageClient.SendAsync(sender, recipients, subject, body, attachments, severity.informational);
         }
         else
         {
@@ -104,7 +104,7 @@ public class MailClient : IMailClient
                 subject,
                 body,
                 attachments,
-                severity.Info);
+                severity.informational);
         }
     }
 

@@ -87,7 +87,7 @@ public class MailConnector : IExchangeOnlineConnector, IMailConnector, IAlerting
                         Messages.Alerting_TestDescription,
                         settings.GetName()),
                     Array.Empty<Schema.Contracts.Models.Alerting.attachment>(),
-                    severity.Info);
+                    severity.informational);
             }
             catch(Exception ex)
             {
@@ -180,7 +180,7 @@ public class MailConnector : IExchangeOnlineConnector, IMailConnector, IAlerting
             subject,
             body,
             attachments,
-            severity.Info);
+            severity.informational);
     }
 
     /// <inheritdoc/>

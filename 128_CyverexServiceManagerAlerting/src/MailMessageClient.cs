@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Alerting
                     content = body,
                     contentType = BodyType.html,
                 },
-                importance = severity == severity.High ? Importance.high : Importance.normal,
+                importance = severity == severity.high ? Importance.high : Importance.normal,
                 toRecipients = recipients.Select(r => new Recipient
                 {
                     emailAddress = new EmailAddress
@@ -100,7 +100,7 @@ namespace Cyverex.ServiceManager.Alerting
                 contentType = BodyType.html,
             };
 
-            message.importance = severity == severity.High ? Importance.high : Importance.normal;
+            message.importance = severity == severity.high ? Importance.high : Importance.normal;
 
             message.toRecipients = recipients?.Select(r => new Recipient
             {
@@ -121,7 +121,7 @@ namespace Cyverex.ServiceManager.Alerting
                         {
                             await EmbedAttachmentAsync(attachment, message.body);
                         }
-                        else if (attachment.method == attachmentMethod.link)
+                        else if (attachment.method == attachmentMethod.attachAsLink)
                         {
                             EmbedAttachmentLink(attachment, message.body);
                         }
@@ -271,7 +271,7 @@ namespace Cyverex.ServiceManager.Alerting
                 return new FileStream(attachment.contentLocation, FileMode.Open);
             }
 
-            var content = await requestService.GetStreamAsync(attachment.contentLocation);
+            var content = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true);
             return content.Content;
         }
 
@@ -306,7 +306,7 @@ namespace Cyverex.ServiceManager.Alerting
 
         private async Task CheckSendLimitAsync(GraphObject sender, attachment[] attachments)
         {
-            if (attachments == null || !attachments.Any(a => a.method != attachmentMethod.link))
+            if (attachments == null || !attachments.Any(a => a.method != attachmentMethod.attachAsLink))
             {
                 return;
             }
@@ -356,7 +356,7 @@ namespace Cyverex.ServiceManager.Alerting
 
         private async Task<long> GetAttachmentSizeAsync(attachment attachment)
         {
-            if (attachment.method == attachmentMethod.link)
+            if (attachment.method == attachmentMethod.attachAsLink)
             {
                 return 0;
             }
@@ -415,7 +415,7 @@ namespace Cyverex.ServiceManager.Alerting
 
             if (result.contentBytes == null && !Path.IsPathFullyQualified(attachment.contentLocation))
             {
-                using var media = await requestService.GetStreamAsync(attachment.contentLocation);
+                using var media = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true);
                 using var ms = new MemoryStream();
                 await media.Content.CopyToAsync(ms);
                 result.contentBytes = ms.ToArray();

@@ -110,7 +110,7 @@ namespace Cyverex.ServiceManager.Alerting
                     await context.Messages.ReportErrorAsync(Resources.Messages.Alerting_RollbackDisabled, who, name, type);
                     // The result is reported as Failed with idleRun set, so the job records that
                     // nothing was restored instead of throwing.
-                    return new commonActionResult { executionResult = executionResult.Failed, id = context.ActionId, name = context.Name, idleRun = true };
+                    return new commonActionResult { executionResult = executionResult.failure, id = context.ActionId, name = context.Name, idleRun = true };
                 }
 
                 await context.Messages.ReportAsync(Resources.Messages.Alerting_RollingBack, 

@@ -64,7 +64,7 @@ namespace Cyverex.ServiceManager.Alerting
                         Messages.Alerting_TestTitle, 
                         string.Format(Messages.Alerting_TestDescription, settings.GetName()),
                         Array.Empty<attachment>(),
-                        severity.information);
+                        severity.informational);
                 }
                 catch (Exception ex)
                 {
@@ -126,7 +126,7 @@ namespace Cyverex.ServiceManager.Alerting
                     subject,
                     body,
                     attachments,
-                    severity.information);
+                    severity.informational);
         }
 
         public Task ConfigureAsync()

@@ -79,7 +79,7 @@ namespace Cyverex.ServiceManager.Alerting
                 {
                     foreach (var attachment in attachments)
                     {
-                        if (attachment.method == attachmentMethod.inline)
+                        if (attachment.method == attachmentMethod.embedInBody)
                         {
                             var inlineContent = await GetAttachmentContentAsync(attachment);
 
@@ -97,7 +97,7 @@ namespace Cyverex.ServiceManager.Alerting
                             continue;
                         }
 
-                        if (attachment.method == attachmentMethod.link)
+                        if (attachment.method == attachmentMethod.attachAsLink)
                         {
                             if (string.IsNullOrEmpty(attachment.contentLocation))
                                 throw new BadRequestException(Errors.Alerts_AttachmentLocationEmpty);
@@ -164,7 +164,7 @@ namespace Cyverex.ServiceManager.Alerting
             if (Path.IsPathFullyQualified(attachment.contentLocation) || File.Exists(attachment.contentLocation))
                 return new System.IO.FileStream(attachment.contentLocation, FileMode.Open);
 
-            var response = await requestService.GetStreamAsync(attachment.contentLocation);
+            var response = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true);
 
             return response.Content;
         }

@@ -29,7 +29,7 @@ internal class CsvEnumConverter : DefaultTypeConverter
         // The none severity gets a localized label instead of its raw name.
         if (value is severity severity)
         {
-            if (severity == severity.NoneSeverity)
+            if (severity == severity.none)
             {
                 return Messages.Reporting_NoneSeverity;
             }

@@ -139,7 +139,7 @@ internal sealed class CsvReportWriter : IReportWriter
             var property = schema.GetProperty(structuredType, propName);
             if (property == null)
             {
-                var basePropTypeys = schema.GetTypeHierarchy(structuredType, ascending: true);
+                var basePropTypeys = schema.GetTypeHierarchy(structuredType, includeAbstracts: true);
                 if (basePropTypeys?.Any() == true)
                 {
                     property = basePropTypeys

@@ -13,7 +13,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 	public class HtmlReportConfig : ReportConfig
 	{
 		public HtmlReportConfig(QueryParameters query)
-			: base(query, reportFileFormat.htm)
+			: base(query, reportFileFormat.html)
 		{
 		}
 

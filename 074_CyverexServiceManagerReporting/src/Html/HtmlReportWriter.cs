@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 			entity = this.UpdateModifiedValues( entity );
 
 			string[] mainRow = new string[this.reportLayout.ColumnCount];
-			severity entitySeverity = entity.Get( "severity", severity.Debug );
+			severity entitySeverity = entity.Get( "severity", severity.debug );
 
 			foreach ( HtmlProperty column in reportLayout.Items.Where( c => c.Placement == ValuePlacement.Cell ) )
 			{

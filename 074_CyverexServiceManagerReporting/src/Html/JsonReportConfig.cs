@@ -5,7 +5,7 @@ namespace Cyverex.ServiceManager.Reporting.Html;
 
 public class JsonReportConfig : ReportConfig
 {
-    public JsonReportConfig(QueryParameters query) : base(query, reportFileFormat.Json)
+    public JsonReportConfig(QueryParameters query) : base(query, reportFileFormat.json)
     {
     }
 }

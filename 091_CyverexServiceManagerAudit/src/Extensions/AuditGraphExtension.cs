@@ -13,7 +13,7 @@ static class AuditGraphExtension
 {
     internal static objectChangeType GetChangeType(this GraphObject item)
     {
-        return item.Get("changeType", objectChangeType.None);
+        return item.Get("changeType", objectChangeType.none);
     }
 
     internal static string GetOriginatingSystemId(this GraphObject item)

@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
 
                 await UpdatePropValues(export, "userPrincipalName", "distinguishedName");
 
-                changeEventLog.WriteEvent(severity.information, 
+                changeEventLog.WriteEvent(severity.informational, 
                                           EventLogId.ChangeEvent, 
                                           jsonSerializer.Serialize(export, true));
 

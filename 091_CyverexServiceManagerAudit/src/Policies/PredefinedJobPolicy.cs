@@ -209,7 +209,7 @@ internal sealed class PredefinedJobPolicy : Policy.Contracts.Policy
                 // Only continuous jobs currently in the Running state are re-run, so they pick up
                 // the new credentials. Other jobs keep their schedule.
                 if (job != null && job.IsContinuousJob() &&
-                    job.Get("executionState", executionState.Allowed) == executionState.Running)
+                    job.Get("executionState", executionState.Allowed) == executionState.running)
                 {
                     try
                     {

@@ -432,7 +432,7 @@ public class EntitySetState
 		{
 			if (item.ChangeType == objectChangeType.normal)
 			{
-				item.ChangeType = objectChangeType.updated;
+				item.ChangeType = objectChangeType.modified;
 			}
 		}
 	}

@@ -525,7 +525,7 @@ internal sealed class DefaultJobs : IDefaultBackupJobs, IContractUpgrader
         }
         // Only an Error state denies consent. A missing state defaults to Disabled, which does not
         // deny.
-        if (validation.Get(nameof(EntityStatus.state), severity.Disabled) == severity.Error)
+        if (validation.Get(nameof(EntityStatus.state), severity.Disabled) == severity.error)
         {
             return false;
         }

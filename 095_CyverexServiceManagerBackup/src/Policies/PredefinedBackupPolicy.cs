@@ -183,7 +183,7 @@ internal sealed class PredefinedBackupPolicy : Policy.Contracts.Policy
                 foreach (var job in jobs)
                 {
                     if (job.IsContinuousJob()
-                        && job.Get("executionState", default(executionState)) == executionState.Idle)
+                        && job.Get("executionState", default(executionState)) == executionState.idle)
                     {
                         // A failed run is logged and the loop moves on, so one job cannot stop the
                         // others from being restarted or make the credential update fail.

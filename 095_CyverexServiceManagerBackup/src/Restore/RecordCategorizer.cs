@@ -80,7 +80,7 @@ internal sealed class RecordCategorizer : IRecordCategorizer
         // deletions and adds will carry all properties, so we just check the object annotations
         var changeType = record.GetChangeType();
         var shouldRestore = false;
-        if (changeType is objectChangeType.Delete or objectChangeType.ForceDelete)
+        if (changeType is objectChangeType.deleted or objectChangeType.ForceDelete)
         {
             // if deletion is disabled - check the deletion setting first
             shouldRestore = annotationLookup.IsRestoreDeletionDisabled(entityType);
@@ -93,7 +93,7 @@ internal sealed class RecordCategorizer : IRecordCategorizer
         }
 
         // modify check property by property
-        if (!shouldRestore && changeType == objectChangeType.Modify)
+        if (!shouldRestore && changeType == objectChangeType.modified)
         {
             var props = record.GetModifiedProps();
             // A modify is not restorable only when every changed property is disabled. An empty

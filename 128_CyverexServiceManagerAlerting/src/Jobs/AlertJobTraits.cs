@@ -87,7 +87,7 @@ public class AlertJobTraits : IJobTraits
             id = runParams?.InstanceId,
             name = runParams?.InstanceName ?? rule.name,
             sourceRuleObjectType = rule.GetObjectType(),
-            executionState = executionState.initializing,
+            executionState = executionState.running,
             executionResult = executionResult.none,
             startedDateTime = DateTime.UtcNow,
             originalId = nativeJobId,

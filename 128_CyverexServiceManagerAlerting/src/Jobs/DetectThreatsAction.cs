@@ -47,7 +47,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
             {
                 logger.Warn($"Skipping threat detection for {rule.GetId()} Type: {rule.ruleType} Script: {rule.dataSourceScript}");
 
-                return context.AllocateResult<commonActionResult>(executionResult.Warning, true);
+                return context.AllocateResult<commonActionResult>(executionResult.warning, true);
             }
 
             return await this.RunRuleSafeAsync(context, rule, detectActionconfig);
@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
         {
             if (rule.dataSourceScript?.objectPath.IsEmpty() == true)
             {
-                return context.AllocateResult<commonActionResult>(executionResult.Success, false, true);
+                return context.AllocateResult<commonActionResult>(executionResult.success, false, true);
             }
 
             logger.Info($"Running data script for {rule.GetId()}");
@@ -122,7 +122,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
 
             await this.requestService.UnlinkAsync(unlinkPath);
 
-            var result = context.AllocateResult<commonActionResult>(executionResult.Success);
+            var result = context.AllocateResult<commonActionResult>(executionResult.success);
 
             // Getting more items than the limit means the script hit the extra record, so the
             // warning is reported and the list is cut back to exactly maxRecords.
@@ -139,7 +139,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
             }
             else if (items?.Any() == true)
             {
-                await context.Messages.ReportAsync(Messages.Alerting_DetectedThreatsCount.SafeFormat(items.Count()), severity.Information);
+                await context.Messages.ReportAsync(Messages.Alerting_DetectedThreatsCount.SafeFormat(items.Count()), severity.informational);
             }
 
             // Reads the highest severity among all messages under this action, including those the
@@ -148,16 +148,16 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
 
             switch (highestSeverity)
             {
-                case severity.Error:
+                case severity.error:
                     {
-                        result.executionResult = executionResult.Error;
+                        result.executionResult = executionResult.failure;
 
                         break;
                     }
 
-                case severity.Critical:
+                case severity.critical:
                     {
-                        result.executionResult = executionResult.Fatal;
+                        result.executionResult = executionResult.failure;
 
                         break;
                     }

@@ -119,7 +119,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 {
                     id = context.ActionId,
                     name = raiseActionconfig.name,
-                    executionResult = executionResult.Success,
+                    executionResult = executionResult.success,
                     errors = null,
                 };
             }

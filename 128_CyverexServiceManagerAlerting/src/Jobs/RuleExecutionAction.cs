@@ -64,8 +64,8 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 if (rules == null || !rules.Any())
                 {
                     this.logger.Warn("No enabled rules found by the rule execution job");
-                    await context.Messages.ReportAsync(Messages.Alerting_DetectionNoRuleFound, severity.Information);
-                    return context.AllocateResult<commonActionResult>(executionResult.completedSuccessfully, delayed: true);
+                    await context.Messages.ReportAsync(Messages.Alerting_DetectionNoRuleFound, severity.informational);
+                    return context.AllocateResult<commonActionResult>(executionResult.success, delayed: true);
                 }
 
                 var riskSettings = await this.requestService.TryGetAsync<riskAssessmentSettings>(GraphPath.RiskSettings);
@@ -84,11 +84,11 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 // succeeded. For example, with results {success, tolerableFailure}, the
                 // consolidated tolerableFailure becomes completedWithWarnings. When every rule
                 // failed, tolerableFailure is kept.
-                if (result.executionResult == executionResult.tolerableFailure)
+                if (result.executionResult == executionResult.warning)
                 {
-                    if (results.Any(a => a.executionResult == executionResult.completedSuccessfully || a.executionResult == executionResult.completedWithWarnings))
+                    if (results.Any(a => a.executionResult == executionResult.success || a.executionResult == executionResult.warning))
                     {
-                        result.executionResult = executionResult.completedWithWarnings;
+                        result.executionResult = executionResult.warning;
                     }
                 }
 
@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
             if (rule == null)
             {
                 this.logger.Warn($"Alert rule {ruleLink.GetId()} cannot be found");
-                return context.AllocateResult<commonActionResult>(executionResult.completedSuccessfully, delayed: true);
+                return context.AllocateResult<commonActionResult>(executionResult.success, delayed: true);
             }
 
             try
@@ -142,7 +142,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 // Without a record there is nothing to wait for, so the rule is treated as done.
                 if (record == null)
                 {
-                    return context.AllocateResult<commonActionResult>(executionResult.completedSuccessfully, delayed: true);
+                    return context.AllocateResult<commonActionResult>(executionResult.success, delayed: true);
                 }
 
                 await context.Messages.ReportAsync(rule, Messages.Alerting_DetectionRuleStarted, rule.name);
@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 context.ThrowIfCancellationRequested();
                 this.logger.Error($"Failed executing rule {rule.name} with id {rule.id}.", ex);
                 await context.Messages.ReportErrorAsync(Errors.AlertRules_FailedExecuting, rule.name, ex.Message);
-                return context.AllocateResult<commonActionResult>(executionResult.tolerableFailure, exceptions: ex.ToExecutionErrors());
+                return context.AllocateResult<commonActionResult>(executionResult.warning, exceptions: ex.ToExecutionErrors());
             }
         }
     }

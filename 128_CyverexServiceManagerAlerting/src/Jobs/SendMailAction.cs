@@ -74,15 +74,15 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                     await context.Messages.ReportAsync(Messages.Alerting_MailMessageSent, sendMessageResult.sender, string.Join(", ", sendMessageResult.recipients));
                 }
 
-                return context.AllocateResult<commonActionResult>(executionResult.completedSuccessfully, delayed: false);
+                return context.AllocateResult<commonActionResult>(executionResult.success, delayed: false);
             }
             catch (Exception ex)
             {
                 this.logger.Error("Failed to perform mail send action.", ex);
 
                 severity msgSeverity = criticalAction
-                                        ? severity.Error
-                                        : severity.Warning;
+                                        ? severity.error
+                                        : severity.warning;
 
                 await context.Messages.ReportAsync(ex.Message, msgSeverity);
 
@@ -112,15 +112,15 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 // The senMessage flag is false, so the test does not deliver mail.
                 await connector.TestAsync(senMessage: false, extraSettings);
 
-                return context.AllocateResult<commonActionResult>(executionResult.completedSuccessfully, delayed: false);
+                return context.AllocateResult<commonActionResult>(executionResult.success, delayed: false);
             }
             catch (Exception ex)
             {
                 this.logger.Error($"Mail send action verification failed.", ex);
 
                 severity msgSeverity = criticalAction
-                                        ? severity.Error
-                                        : severity.Warning;
+                                        ? severity.error
+                                        : severity.warning;
 
                 await context.Messages.ReportVerificationtAsync(ex.Message, msgSeverity, context.JobContext.Rule);
 

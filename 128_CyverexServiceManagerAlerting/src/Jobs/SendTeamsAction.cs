@@ -68,14 +68,14 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                     await context.Messages.ReportAsync(Resources.Messages.Alerting_TeamsMessageSent, new object[] { connectorResult.team, connectorResult.channel });
                 }
 
-                return context.AllocateResult<commonActionResult>(executionResult.Successful);
+                return context.AllocateResult<commonActionResult>(executionResult.success);
             }
             catch (Exception ex)
             {
                 _logger.Error("Failed to perform teams send action.", ex);
                 // A critical action reports an Error and fails the result; a non-critical one
                 // reports a Warning instead.
-                var msgSeverity = criticalAction ? severity.Error : severity.Warning;
+                var msgSeverity = criticalAction ? severity.error : severity.warning;
                 await context.Messages.ReportAsync(ex.Message, msgSeverity);
                 return context.AllocateResult<commonActionResult>(msgSeverity.ToExecutionResult());
             }
@@ -94,12 +94,12 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 var extraSettings = CreateAuxConfig(team, channel);
                 await connector.TestAsync(false, extraSettings);
 
-                return context.AllocateResult<commonActionResult>(executionResult.Successful);
+                return context.AllocateResult<commonActionResult>(executionResult.success);
             }
             catch (Exception ex)
             {
                 _logger.Error("Teams send action verification failed.", ex);
-                var msgSeverity = criticalAction ? severity.Error : severity.Warning;
+                var msgSeverity = criticalAction ? severity.error : severity.warning;
                 // Verification failures are reported against the job rule so they appear with that
                 // rule's checks.
                 await context.Messages.ReportVerificationtAsync(ex.Message, msgSeverity, context.JobContext.Rule);

@@ -96,8 +96,8 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
         {
             if (request.IsMatch("addRecordNotificationRule", jobNotificationRuleType))
             {
-                var result = request.GetParameter("executionResult", executionResult.Unknown);
-                var severity = request.GetParameter("severity", Schema.Contracts.severity.Unknown);
+                var result = request.GetParameter("executionResult", executionResult.none);
+                var severity = request.GetParameter("severity", Schema.Contracts.severity.none);
                 string subject = request.GetParameter("subject", string.Empty);
                 string body = request.GetParameter("body", string.Empty);
                 bool createAlert = request.GetParameter("createAlert", false);
@@ -105,12 +105,12 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
 
                 // With no severity given it is derived from the execution result; if both stay
                 // Unknown the request is rejected.
-                if (severity == Schema.Contracts.severity.Unknown)
+                if (severity == Schema.Contracts.severity.none)
                 {
                     severity = result.ToSeverity();
                 }
 
-                if (severity == Schema.Contracts.severity.Unknown)
+                if (severity == Schema.Contracts.severity.none)
                 {
                     throw new BadRequestException();
                 }
@@ -124,7 +124,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
                 executionState? state = null;
                 // A rule for a concrete result is limited to the Failed state; with an Unknown
                 // result no state filter is set.
-                if (result != executionResult.Unknown)
+                if (result != executionResult.none)
                 {
                     // define run as always failed execution info rule by default
                     state = executionState.Failed;
@@ -209,8 +209,8 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
                 }
             }
 
-            AddOrRemoveExpression("executionResults", "executionResult", executionResult.Unknown);
-            AddOrRemoveExpression("executionStates", "executionState", executionState.Unknown);
+            AddOrRemoveExpression("executionResults", "executionResult", executionResult.none);
+            AddOrRemoveExpression("executionStates", "executionState", executionState.none);
             AddOrRemoveExpression("runModes", "runMode", ruleRunMode.Unknown);
 
             // The rebuilt conditions are written back to the incoming request so the provider

@@ -41,7 +41,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
         {
             // The rule dismisses related alerts only when the state condition is active; a null
             // state counts as not active.
-            var rule = this.ruleTemplates.AllocateRule(jobId, ToConditionArray(resultCondition, executionResult.none), ToConditionArray(stateCondition, executionState.none), ToConditionArray(modecondition, ruleRunMode.none), severity, subject, body, createAlert, stateCondition.GetValueOrDefault() == executionState.active);
+            var rule = this.ruleTemplates.AllocateRule(jobId, ToConditionArray(resultCondition, executionResult.none), ToConditionArray(stateCondition, executionState.none), ToConditionArray(modecondition, ruleRunMode.none), severity, subject, body, createAlert, stateCondition.GetValueOrDefault() == executionState.running);
 
             return await this.CreateRuleAsync(jobId, rule, connectorLinks);
         }

@@ -210,7 +210,7 @@ public class NotificationChannelService : INotificationChannelService
             if (alertMeta != null)
             {
                 // Clear any previously created alerts.
-                string options = $"{nameof(systemAlert.status)} eq '{alertStatus.open}' and {nameof(systemAlert.metadata)} eq '{UriHelper.EscapeValue(alertMeta)}' and {nameof(systemAlert.correlationId)} eq '{UriHelper.EscapeValue(targetId)}' and {nameof(systemAlert.id)} ne '{UriHelper.EscapeValue(alert.id)}'";
+                string options = $"{nameof(systemAlert.status)} eq '{alertStatus.@new}' and {nameof(systemAlert.metadata)} eq '{UriHelper.EscapeValue(alertMeta)}' and {nameof(systemAlert.correlationId)} eq '{UriHelper.EscapeValue(targetId)}' and {nameof(systemAlert.id)} ne '{UriHelper.EscapeValue(alert.id)}'";
 
                 List<GraphObject> alerts = await requestService.SearchAllAsync(GraphPath.Alerts, new string[] { nameof(entity.id) }, new FilterOption[] { new FilterOption(options) }, ExecutionFlow.Elevated);
 

@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                 return new FileStream(location, FileMode.Open);
             else
             {
-                var data = await requestService.GetStreamAsync(location);
+                var data = await requestService.GetStreamAsync(location, readOnly: true);
 
                 return data.Content;
             }

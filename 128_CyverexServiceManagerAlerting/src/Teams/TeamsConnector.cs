@@ -164,7 +164,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
 
                 logger.Info($"Processing teams attachment {attach.name}:{attach.contentType} Method: ");
 
-                if (attach.method == attachmentMethod.fileReference || (attach.method == attachmentMethod.inline && !isHtml))
+                if (attach.method == attachmentMethod.fileReference || (attach.method == attachmentMethod.embedInBody && !isHtml))
                 {
                     var driveFolder = GraphPath.Build(connectorConfig.Channel.GetObjectPath(), "filesFolder");
 
@@ -222,14 +222,14 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                         continue;
                     }
                 }
-                else if (attach.method == attachmentMethod.inline && attach.contentLocation != null && attach.content == null)
+                else if (attach.method == attachmentMethod.embedInBody && attach.contentLocation != null && attach.content == null)
                 {
                     Stream stream = null;
                     if (Path.IsPathFullyQualified(attach.contentLocation) || File.Exists(attach.contentLocation))
                         stream = new FileStream(attach.contentLocation, FileMode.Open);
                     else
                     {
-                        var data = await requestService.GetStreamAsync(attach.contentLocation);
+                        var data = await requestService.GetStreamAsync(attach.contentLocation, readOnly: true);
                         stream = data.Content;
                     }
 

@@ -205,7 +205,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                     continue;
                 }
 
-                if (attachment.method == attachmentMethod.inline)
+                if (attachment.method == attachmentMethod.embedInBody)
                 {
                     // Inline content is decoded with the platform default encoding and inserted as
                     // raw markup.

@@ -22,6 +22,7 @@ namespace Cyverex.ServiceManager.Audit.Converters.WindowsEventLog
         SecurityLocalGroupChanged = 4735,
         SecurityGlobalGroupChanged = 4737,
         UserAccountChanged = 4738,
+        GroupDeleted = 4730,
 
         PasswordReset = 4724,
         PasswordChange = 4723,
