@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Audit.Contracts.ActiveDirectory;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -5,11 +6,9 @@ using System.Threading.Tasks;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts.Extensions;
 using Cyverex.ServiceManager.Audit.Contracts;
-using Cyverex.ServiceManager.Audit.Contracts.ActiveDirectory;
 using Cyverex.ServiceManager.Audit.Contracts.Unified;
 using Cyverex.ServiceManager.Audit.Converters.WindowsEventLog;
 using Cyverex.ServiceManager.Audit.Extensions;
-using Cyverex.ServiceManager.Audit.Helpers;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Logging.Contracts;
@@ -19,7 +18,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Audit;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Contracts.Helpers;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using MoreLinq;
@@ -208,9 +206,9 @@ namespace Cyverex.ServiceManager.Audit {
         /// Create takes precedence over delete, and anything else counts as an update.
         /// </summary>
         private static objectChangeType GetChangeType(AdsRights accessMask) {
-            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_CREATE_CHILD)) return objectChangeType.create;
-            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DELETE) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_CHILD) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_TREE)) return objectChangeType.delete;
-            return objectChangeType.update;
+            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_CREATE_CHILD)) return objectChangeType.created;
+            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DELETE) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_CHILD) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_TREE)) return objectChangeType.deleted;
+            return objectChangeType.modified;
         }
 
         /// <summary>

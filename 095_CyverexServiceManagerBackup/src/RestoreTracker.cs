@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Filter;
+using static Cyverex.ServiceManager.Provider.Contracts.Filter;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
@@ -241,7 +241,7 @@ public class RestoreTracker : IRestoreTracker
 
             // Deletes and undeletes overwrite any patch property list, recording only the
             // deleted-date property as changed.
-            if (changeType is objectChangeType.Delete or objectChangeType.Undelete)
+            if (changeType is objectChangeType.deleted or objectChangeType.undeleted)
             {
                 historyItem.modifiedProperties = new[] {GraphProps.DeletedDateTime};
             }

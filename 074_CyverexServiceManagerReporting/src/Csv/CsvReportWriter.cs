@@ -10,7 +10,6 @@ using Microsoft.OData.Edm;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Property;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
@@ -140,7 +139,7 @@ internal sealed class CsvReportWriter : IReportWriter
             var property = schema.GetProperty(structuredType, propName);
             if (property == null)
             {
-                var basePropTypeys = schema.GetTypeHierarchy(structuredType, ascending: true);
+                var basePropTypeys = schema.GetTypeHierarchy(structuredType, includeAbstracts: true);
                 if (basePropTypeys?.Any() == true)
                 {
                     property = basePropTypeys

@@ -8,7 +8,6 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
-using Cyverex.ServiceManager.Policy.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -19,7 +18,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
 using Cyverex.ServiceManager.Service.Contracts;
-using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using Cyverex.ServiceManager.Storage.Contracts;
 
 using log4net;
@@ -212,7 +210,7 @@ public class NotificationChannelService : INotificationChannelService
             if (alertMeta != null)
             {
                 // Clear any previously created alerts.
-                string options = $"{nameof(systemAlert.status)} eq '{alertStatus.open}' and {nameof(systemAlert.metadata)} eq '{UriHelper.EscapeValue(alertMeta)}' and {nameof(systemAlert.correlationId)} eq '{UriHelper.EscapeValue(targetId)}' and {nameof(systemAlert.id)} ne '{UriHelper.EscapeValue(alert.id)}'";
+                string options = $"{nameof(systemAlert.status)} eq '{alertStatus.@new}' and {nameof(systemAlert.metadata)} eq '{UriHelper.EscapeValue(alertMeta)}' and {nameof(systemAlert.correlationId)} eq '{UriHelper.EscapeValue(targetId)}' and {nameof(systemAlert.id)} ne '{UriHelper.EscapeValue(alert.id)}'";
 
                 List<GraphObject> alerts = await requestService.SearchAllAsync(GraphPath.Alerts, new string[] { nameof(entity.id) }, new FilterOption[] { new FilterOption(options) }, ExecutionFlow.Elevated);
 

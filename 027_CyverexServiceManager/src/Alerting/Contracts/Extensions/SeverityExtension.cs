@@ -17,8 +17,8 @@ namespace Cyverex.ServiceManager.Alerting.Contracts.Extensions
             return severity switch
             {
                 SeverityKind.none or SeverityKind.debug or SeverityKind.informational => ImportanceKind.normal,
-                SeverityKind.warning or SeverityKind.error or SeverityKind.critical or SeverityKind.high => ImportanceKind.high,
-                SeverityKind.success => ImportanceKind.low,
+                SeverityKind.warning or SeverityKind.error or SeverityKind.high or SeverityKind.critical => ImportanceKind.high,
+                SeverityKind.success or SeverityKind.low => ImportanceKind.low,
                 _ => ImportanceKind.normal,
             };
         }
@@ -28,8 +28,8 @@ namespace Cyverex.ServiceManager.Alerting.Contracts.Extensions
             return severity switch
             {
                 SeverityKind.none or SeverityKind.debug or SeverityKind.informational => MailPriority.Normal,
-                SeverityKind.warning or SeverityKind.error or SeverityKind.critical or SeverityKind.high => MailPriority.High,
-                SeverityKind.success => MailPriority.Low,
+                SeverityKind.warning or SeverityKind.error or SeverityKind.high or SeverityKind.critical => MailPriority.High,
+                SeverityKind.success or SeverityKind.low => MailPriority.Low,
                 _ => MailPriority.Normal,
             };
         }
