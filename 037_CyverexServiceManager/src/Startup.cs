@@ -21,7 +21,7 @@ using Cyverex.ServiceManager.Common.Extensions;
 using Cyverex.ServiceManager.Configuration.Extensions;
 using Cyverex.ServiceManager.Configuration.Routing.Extensions;
 using Cyverex.ServiceManager.Extensions;
-using Cyverex.ServiceManager.Filter;
+using Cyverex.ServiceManager.Filters;
 using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
 using Cyverex.ServiceManager.Health.Extentions;
 using Cyverex.ServiceManager.Http;

@@ -16,7 +16,8 @@ using System.Linq;
 using System.Net;
 using System.Text;
 
-namespace Cyverex.ServiceManager.Filter
+// Filters, not Filter: built with the other parts, a Filter namespace would hide 124's Filter class from them.
+namespace Cyverex.ServiceManager.Filters
 {
     /// <summary>
     /// Turns exceptions from actions into JSON error replies, marks them handled and logs each one

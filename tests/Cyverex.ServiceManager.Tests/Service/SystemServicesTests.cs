@@ -1,6 +1,6 @@
 using System.Net;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Filter;
+using Cyverex.ServiceManager.Filters;
 using Cyverex.ServiceManager.Http;
 using Cyverex.ServiceManager.Service;
 using Cyverex.ServiceManager.Service.Contracts;
