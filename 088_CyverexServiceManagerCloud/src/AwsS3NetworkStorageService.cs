@@ -10,7 +10,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Storage.Management.Contracts;
-using Cyverex.ServiceManager.Utilities;
 using log4net;
 using System;
 using System.Collections.Generic;
@@ -82,7 +81,7 @@ namespace Cyverex.ServiceManager.Cloud
                 return (accessKey, secret);
 
             awsS3Storage storageEntity = await _requestService.GetAsync<awsS3Storage>(
-                GraphPath.Build(GraphPath.Storages, storageId, awsS3Storage.EntityTypeName),
+                GraphPath.Build(GraphPath.Storages, storageId, "cyverex.graph.awsS3Storage"),
                 new[] { "path", "subscriptionId", "tempAccessDurationMaximum", "useLongLivingCredentials" });
 
             // Long-lived keys are handed out as stored only when the storage entity allows it.
@@ -90,8 +89,8 @@ namespace Cyverex.ServiceManager.Cloud
                 return (accessKey, secret);
 
             awsSubscription subscription = await _requestService.GetAsync<awsSubscription>(
-                GraphPath.Build(GraphPath.ManagedSubscriptions, storageEntity.subscriptionId, awsSubscription.EntityTypeName),
-                expand: new[] { new ExpandOption("credentials") });
+                GraphPath.Build(GraphPath.ManagedSubscriptions, storageEntity.subscriptionId, "cyverex.graph.awsSubscription"),
+                options: new[] { new ExpandOption("credentials") });
 
             AmazonS3Uri s3uri = new(storageEntity.path);
             AwsConnection connection = await _awsResourceClientFactory.CreateSubscriptionClientAsync(subscription);

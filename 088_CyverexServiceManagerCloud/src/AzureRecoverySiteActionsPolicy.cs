@@ -178,7 +178,7 @@ namespace Cyverex.ServiceManager.Cloud
             string? hostEntity = request.Path.RemoveLastSegment().ToString(true);
             var host = await this._requestService.TryGetAsync<managedHost>(
                 hostEntity,
-                select: new[] { nameof(managedHost.id), nameof(managedHost.recoverySiteId) },
+                attributes: new[] { nameof(managedHost.id), nameof(managedHost.recoverySiteId) },
                 flow: ExecutionFlow.SafePolicyNoExec);
 
             // A warning is logged with the requested path so that the rejected action can be
@@ -217,7 +217,7 @@ namespace Cyverex.ServiceManager.Cloud
         {
             string? sitePath = request.Path.RemoveLastSegment().ToString(true);
             var recoverySite = await this._requestService.GetAsync<cloudRecoverySite>(sitePath,
-                expand: new[]
+                options: new[]
                 {new ExpandOption(nameof(cloudRecoverySite.subscription))});
             return recoverySite;
         }
@@ -356,7 +356,7 @@ namespace Cyverex.ServiceManager.Cloud
             var accessKey = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("accessKey", null));
             var secret = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("secret", null));
                 
-            var subscriptions = await this._awsResourceService.ListSubscriptionsAsync(accessKey, secret);
+            var subscriptions = await this._awsResourceService.ListSubscriptionsAsync(accessKey, secret, null);
                                 
             request.SetResult(subscriptions.First());
             request.SetHandlerId(this.Id);
@@ -371,7 +371,7 @@ namespace Cyverex.ServiceManager.Cloud
             string? sitePath = request.Path.RemoveLastSegment().ToString(true);
             // Only the fields needed for the soft link and the job name are selected.
             var recoverySite = await this._requestService.GetAsync<cloudRecoverySite>(sitePath, 
-                select: new[] { nameof(cloudRecoverySite.id), nameof(cloudRecoverySite.objectName), nameof(cloudRecoverySite.objectPath), nameof(cloudRecoverySite.name) },
+                attributes: new[] { nameof(cloudRecoverySite.id), nameof(cloudRecoverySite.objectName), nameof(cloudRecoverySite.objectPath), nameof(cloudRecoverySite.name) },
                 flow: ExecutionFlow.ConditionalPolicyExec);
 
             var args = new ruleParameters();
@@ -444,9 +444,9 @@ namespace Cyverex.ServiceManager.Cloud
             var vnetAddresses = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("vnetAddresses", null));
             var adminUserName = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("adminUserName", null));
             var adminPassword = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("adminPassword", null));
-            var siteAccessType = request.GetParameter<recoverySiteAccess>("siteAccessType", recoverySiteAccess.publicAccess);
+            var siteAccessType = request.GetParameter<recoverySiteAccess>("siteAccessType", recoverySiteAccess.publicIpAddresses);
             var actionOnFailure = request.GetParameter<failedSiteAction>("actionOnFailure", failedSiteAction.delete);
-            if (IpAddressHelper.SplitRange(vnetAddresses).suffix > 24)
+            if (IpAddressHelper.SplitRange(vnetAddresses).Prefix > 24)
             {
                 throw new BadRequestException(Errors.AzureSite_VnetAddressesShort);
             }
@@ -454,7 +454,7 @@ namespace Cyverex.ServiceManager.Cloud
             var expand = new ExpandOption[] { new(nameof(forestRecoveryJob.controllers), nameof(forestRecoveryJob.recoverySite)) };
             // controllers and recoverySite are expanded. The recoverySite link decides whether the
             // plan already has a site.
-            var plan = await this._requestService.GetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true), expand: expand);
+            var plan = await this._requestService.GetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true), options: expand);
             // A plan holds at most one site. A redeploy must go through redeployAzureSite instead.
             if (plan.recoverySite is not null)
             {
@@ -508,16 +508,16 @@ namespace Cyverex.ServiceManager.Cloud
             var vnetAddresses = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("vnetAddresses", null));
             var adminUserName = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("adminUserName", null));
             var adminPassword = EnsureArg.IsNotNullOrEmpty(request.GetParameter<string>("adminPassword", null));
-            var siteAccessType = request.GetParameter<recoverySiteAccess>("siteAccessType", recoverySiteAccess.publicAccess);
+            var siteAccessType = request.GetParameter<recoverySiteAccess>("siteAccessType", recoverySiteAccess.publicIpAddresses);
             var actionOnFailure = request.GetParameter<failedSiteAction>("actionOnFailure", failedSiteAction.delete);
-            if (IpAddressHelper.SplitRange(vnetAddresses).suffix > 24)
+            if (IpAddressHelper.SplitRange(vnetAddresses).Prefix > 24)
             {
                 throw new BadRequestException(Errors.AzureSite_VnetAddressesShort);
             }
 
             var expand = new ExpandOption[] { new(nameof(forestRecoveryJob.controllers), nameof(forestRecoveryJob.recoverySite)) };
             // The plan must not already have a recovery site.
-            var plan = await this._requestService.GetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true), expand: expand);
+            var plan = await this._requestService.GetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true), options: expand);
             if (plan.recoverySite is not null)
             {
                 throw new BadRequestException(Errors.AzureSite_AlreadyDeployed.SafeFormat(plan.name));
@@ -556,7 +556,7 @@ namespace Cyverex.ServiceManager.Cloud
         private async Task ReDeployRecoverySiteForPlanAsync(ActionRequest request)
         {
             var expand = new ExpandOption[] { new(nameof(forestRecoveryJob.controllers), nameof(forestRecoveryJob.recoverySite)) };
-            var plan = await this._requestService.GetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true), expand: expand);
+            var plan = await this._requestService.GetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true), options: expand);
             if (plan.recoverySite is null)
             {
                 throw new BadRequestException(Errors.AzureSite_NotDeployed);

@@ -96,7 +96,7 @@ namespace Cyverex.ServiceManager.Cloud
 
             _updateNetworkSettings = updateNetworkSettings;
 
-            var enumerable = schema.GetBoundOperations(_forestRecoveryJobType).SelectMany(x => x);
+            var enumerable = schema.GetBoundOperations(_forestRecoveryJobType, false).SelectMany(x => x);
             _deploySiteActions = enumerable.Where(x => x.Name == "deployAzureSite" || x.Name == "deployAwsSite").Select(x => x.GetAnnotationTarget()).ToArray();
             _redeploySiteActions = enumerable.Where(x => x.Name == "redeployAzureSite").Select(x => x.GetAnnotationTarget()).ToArray();
         }
@@ -472,12 +472,12 @@ namespace Cyverex.ServiceManager.Cloud
                     // validates and stores the refreshToken of Azure subscription credentials
                     if (subscriptionType.IsEqualOrDerivedFrom(_azureSubscriptionType))
                     {
-                        await CreateOrUpdateCredentials(request.Item, credentialType.azure, new[] {"refreshToken"});
+                        await CreateOrUpdateCredentials(request.Item, credentialType.azureResources, new[] {"refreshToken"});
                     }
                     // validates and stores the password of Aws subscription credentials
                     else if (subscriptionType.IsEqualOrDerivedFrom(_awsSubscriptionType))
                     {
-                        await CreateOrUpdateCredentials(request.Item, credentialType.amazon, new []{"password"});
+                        await CreateOrUpdateCredentials(request.Item, credentialType.awsResources, new []{"password"});
                     }
                 }
             }
@@ -528,7 +528,7 @@ namespace Cyverex.ServiceManager.Cloud
                 // AWS subscription deployment service.
                 await _cloudServiceLocator.GetCloudDeploymentService("cyverex.graph.awsSubscription").ValidateCredentials(credentials);
 
-                await CreateOrUpdateCredentials(credentials, credentialType.amazon, new []{"password"});
+                await CreateOrUpdateCredentials(credentials, credentialType.awsResources, new []{"password"});
             }
         }
 
@@ -539,7 +539,7 @@ namespace Cyverex.ServiceManager.Cloud
         /// </summary>
         private async Task CreateOrUpdateCredentials(connectionCredential credentials, credentialType credentialsType, IEnumerable<string> attributes)
         {
-            if (credentials.type == credentialType.none)
+            if (credentials.type == credentialType.undefined)
             {
                 credentials.type = credentialsType;
             }
@@ -670,6 +670,36 @@ namespace Cyverex.ServiceManager.Cloud
                 {
 
                     logger.Warn("Failed to handle pre-delete action for " + request.EntityType.Name, e);
+                }
+            }
+        }
+
+        private async Task DeleteSubscriptionReferenceCheckAsync(DeleteRequest request)
+        {
+            var managedSubscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(GraphPath.ManagedSubscriptions,
+                request.EntityId), attributes: new[] { "credentials", "resourceGroup" });
+
+            string resourceGroup = managedSubscription.Get<string>("resourceGroup");
+
+            // The reference check runs only when the subscription has a resource group; sites are
+            // matched on both subscription id and that group, so a subscription without a group is
+            // never blocked.
+            if (!string.IsNullOrEmpty(resourceGroup))
+            {
+                var sites = await _requestService.SearchAllAsync<cloudRecoverySite>(GraphPath.RecoverySites, new[] { "id" }, new[]
+                {
+                    new FilterOption($"subscription/id eq {managedSubscription.Get<int>("id")} and resourceGroup eq '{UriHelper.EscapeValue(resourceGroup)}'")
+                });
+
+                if (sites.Any())
+                {
+                    var error = $"Subscription '{request.EntityId}' is referenced by '{sites.Count}' sites";
+
+                    logger.Warn(error);
+
+                    // Throwing stops the delete here and tells the caller which subscription is
+                    // still in use and by how many sites.
+                    throw new Common.Contracts.Exceptions.BadRequestException(error);
                 }
             }
         }

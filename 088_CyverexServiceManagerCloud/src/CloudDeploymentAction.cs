@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.Cloud
                 var siteToRedeploy = await _requestService.TryGetAsync<cloudRecoverySite>(actionCfg.existingSite.objectPath, null, new[]
                 {
                     new ExpandOption("subscription")
-                }, ExecutionFlow.Default, ensure: true);
+                }, ExecutionFlow.Default, suppressAnyError: false);
 
                 if (siteToRedeploy != null)
                     site = await RedeployExistingSiteAsync(actionCfg, siteToRedeploy, context);
@@ -178,7 +178,7 @@ namespace Cyverex.ServiceManager.Cloud
             if (prefix > 24) // MinValue = 0, MaxValue = 32
                 throw new BadRequestException(Errors.AzureSite_VnetAddressesShort);
 
-            var subscription = await _requestService.TryGetAsync<cloudSubscription>(actionCfg.subscription.objectPath, ensure: true);
+            var subscription = await _requestService.TryGetAsync<cloudSubscription>(actionCfg.subscription.objectPath, suppressAnyError: false);
 
             if (subscription == null)
                 throw new NotFoundException(Errors.CloudSite_SubscriptionNotFound);
@@ -195,12 +195,12 @@ namespace Cyverex.ServiceManager.Cloud
             site.vnetAddresses = actionCfg.vnetAddresses;
             site.adminUserName = actionCfg.adminUserName;
             site.adminPassword = actionCfg.adminPassword;
-            site.deployBastion = actionCfg.siteAccessType == recoverySiteAccess.Bastion;
-            site.deployVmPublicIp = actionCfg.siteAccessType == recoverySiteAccess.PublicIp;
+            site.deployBastion = actionCfg.siteAccessType == recoverySiteAccess.bastionHost;
+            site.deployVmPublicIp = actionCfg.siteAccessType == recoverySiteAccess.publicIpAddresses;
             site.deployedMachines = GetVMConfigs(recoveryJob, Array.Empty<cloudVirtualMachine>(), actionCfg.vmSize);
             site.isStanbyForest = standby;
-            site.recoveryStatus = cloudSiteRecoveryStatus.undefined;
-            site.lastHealthCheckResult = executionResult.undefined;
+            site.recoveryStatus = cloudSiteRecoveryStatus.none;
+            site.lastHealthCheckResult = executionResult.none;
             site.recoveryPlanId = recoveryJob?.id;
 
             if (standby)
@@ -229,7 +229,7 @@ namespace Cyverex.ServiceManager.Cloud
         private async Task EnsureSiteNotDeploying(string recoveryJobId)
         {
             // Check if plan is already locked and being deployed
-            var lockCheck = await _requestService.SearchFirstAsync(GraphPath.RecoverySites, new[] { "id" }, new FilterOption($"recoveryPlanId eq '{recoveryJobId?.Replace("'", "''")}' and deploymentStatus eq 'inProgress'"));
+            var lockCheck = await _requestService.SearchFirstAsync<cloudRecoverySite>(GraphPath.RecoverySites, new[] { "id" }, new[] { new FilterOption($"recoveryPlanId eq '{recoveryJobId?.Replace("'", "''")}' and deploymentStatus eq 'inProgress'") });
 
             if (lockCheck != null)
                 throw new Exception(Errors.SiteDeployment_AlreadyStarted);
@@ -289,14 +289,14 @@ namespace Cyverex.ServiceManager.Cloud
             if (actionCfg.recoveryPlan?.objectPath != null)
                 recoveryJob = await _requestService.TryGetAsync<forestRecoveryJob>(
                     actionCfg.recoveryPlan.objectPath,
-                    expand: expand,
-                    ensure: true);
+                    options: expand,
+                    suppressAnyError: false);
 
             if (recoveryJob == null && site?.objectPath != null)
                 recoveryJob = await _requestService.TryGetAsync<forestRecoveryJob>(
                     GraphPath.Build(site.objectPath, "recoveryPlan"),
-                    expand: expand,
-                    ensure: true);
+                    options: expand,
+                    suppressAnyError: false);
 
             return recoveryJob;
         }
@@ -328,7 +328,7 @@ namespace Cyverex.ServiceManager.Cloud
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             return restoreControllers
-                .Where(a => a.recoveryMethod != controllerRecoveryMethod.ManualSkip)
+                .Where(a => a.recoveryMethod != controllerRecoveryMethod.none)
                 .Select(dc =>
                 {
                     if (!deployedVMs.TryGetValue(dc.name, out var newVM))

@@ -65,7 +65,7 @@ class CloudDeploymentService : ICloudDeploymentService
 		try
 		{
 			var siteSettigns = await _requestService.TryGetAsync<recoverySiteSettings>(
-				GraphPath.Build(plan.objectPath, nameof(ruleParameters.recoverySiteSettings)));
+				GraphPath.Build(plan.objectPath, nameof(standbyForestRecoveryJob.recoverySiteSettings)));
 
 			if (siteSettigns == null)
 			{
@@ -117,8 +117,8 @@ class CloudDeploymentService : ICloudDeploymentService
 		{
 			await context.ReportModeMessageAsync(severity.error, context.JobContext.Rule, ex.Message);
 			_logger.Error("Forest Asure site deployment preparation failed. Plan: " + context.JobContext.Name, ex);
-			return context.AllocateResult<commonActionResult>(executionResult.failed,
-				errors: new executionError[] { ex.ToExecutionError(includeData:false) });
+			return context.AllocateResult<commonActionResult>(executionResult.failure,
+				errors: new executionError[] { ex.ToExecutionError() });
 		}
 
 		return context.AllocateResult<commonActionResult>(executionResult.success);
@@ -160,15 +160,15 @@ class CloudDeploymentService : ICloudDeploymentService
 	{
 		if (storage.objectType == "cyverex.graph.awsS3Storage")
 		{
-			return storageClientType.awsS3;
+			return storageClientType.AwsS3;
 		}
 
 		if (storage.cloudStorage)
 		{
-			return storage.useWebApi ? storageClientType.cloudFiles : storageClientType.azureFiles;
+			return storage.useWebApi ? storageClientType.AzureRest : storageClientType.AzureSas;
 		}
 
-		return storageClientType.azureFiles;
+		return storageClientType.AzureSas;
 	}
 
 	/// <summary>
@@ -192,7 +192,7 @@ class CloudDeploymentService : ICloudDeploymentService
 			var connection = new AwsRegionalConnection(client, s3storage.region);
 
 			return _storageClientFactory.CreateInstance(
-				storageClientType.awsS3.ToString(),
+				storageClientType.AwsS3.ToString(),
 				new AwsShareParameters { Connection = connection, AccessKey = account, Secret = password });
 		}
 
@@ -200,7 +200,7 @@ class CloudDeploymentService : ICloudDeploymentService
 		// Every non-S3 storage gets the cloudFiles client here, whatever GetStorageClientType
 		// would return.
 		return _storageClientFactory.CreateInstance(
-				storageClientType.cloudFiles.ToString(), account, password
+				storageClientType.AzureRest.ToString(), account, password
 			);
 	}
 

@@ -131,7 +131,7 @@ namespace Cyverex.ServiceManager.Cloud
         /// </summary>
         public async Task<ICloudAgentManagementService> GetCloudAgentManagementServiceAsync(string siteId)
         {
-            var site = await _requestService.GetAsync<cloudRecoverySite>(GraphPath.Build(GraphPath.RecoverySites, siteId), expand: new[] { new ExpandOption("subscription") }).ConfigureAwait(false);
+            var site = await _requestService.GetAsync<cloudRecoverySite>(GraphPath.Build(GraphPath.RecoverySites, siteId), options: new[] { new ExpandOption("subscription") }).ConfigureAwait(false);
             // The subscription's type wins when the subscription was expanded; otherwise the
             // site's own type decides the cloud.
             var objectType = site.subscription?.objectType ?? site.objectType;

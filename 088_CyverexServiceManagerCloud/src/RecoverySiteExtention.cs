@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.Cloud
             return GetDeploymentOutput(output);
         }
 
-        public static DeploymentOutput GetDeploymentOutput(string output)
+        public static DeploymentOutput GetDeploymentOutput(this string output)
         {
             return GetDeploymentOutput<DeploymentOutput>(output);
         }
@@ -28,7 +28,7 @@ namespace Cyverex.ServiceManager.Cloud
         /// <summary>
         /// Any JSON error from deserialisation reaches the caller unchanged.
         /// </summary>
-        public static T GetDeploymentOutput<T>(string output)
+        public static T GetDeploymentOutput<T>(this string output)
             where T:DeploymentOutput
         {
             try

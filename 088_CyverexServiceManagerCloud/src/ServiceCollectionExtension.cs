@@ -21,9 +21,9 @@ namespace Cyverex.ServiceManager.Cloud
             // Storage clients are registered under keys taken from the storageClientType names, so
             // one is picked by the client type stored with a share.
             return services
-                .AddTransient<IStorageClient, AzureShareSasClient>(storageClientType.AZURE_SHARE_SAS.ToString())
-                .AddTransient<IStorageClient, AzureShareRestClient>(storageClientType.AZURE_SHARE_REST.ToString())
-                .AddTransient<IStorageClient, AwsShareClient>(storageClientType.AWS_S3.ToString())
+                .AddTransient<IStorageClient, AzureShareSasClient>(storageClientType.AzureSas.ToString())
+                .AddTransient<IStorageClient, AzureShareRestClient>(storageClientType.AzureRest.ToString())
+                .AddTransient<IStorageClient, AwsShareClient>(storageClientType.AwsS3.ToString())
 
                 .AddSingleton<ICloudDeploymentService, CloudDeploymentService>()
                 .AddSingleton<ICloudServiceLocator, CloudServiceLocator>()

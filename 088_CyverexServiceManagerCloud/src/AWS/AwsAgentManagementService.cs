@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
 
         public async Task<deployStatus> DeployAsync(string hostId, IActionMessages messages, CancellationToken token)
         {
-            var managedHost = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), expand: new[] { new ExpandOption("recoverySite") });
+            var managedHost = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), options: new[] { new ExpandOption("recoverySite") });
             var site = managedHost.recoverySite;
             if (site == null)
             {
@@ -198,7 +198,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             // Otherwise it is loaded again together with its credentials.
             if (subscription?.credentials == null)
             {
-                subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), expand: new[] { new ExpandOption("credentials") });
+                subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), options: new[] { new ExpandOption("credentials") });
             }
             var subscriptionConnection = await _cloudClientFactory.CreateSubscriptionClientAsync(subscription);
 
@@ -215,13 +215,13 @@ namespace Cyverex.ServiceManager.Cloud.AWS
                 using var timeoutToken = new CancellationTokenSource(TimeSpan.FromMinutes(AgentApprovalTimeoutMin));
                 while (!timeoutToken.IsCancellationRequested)
                 {
-                    var hosts = await _requestService.SearchAllAsync<managedHost>(GraphPath.ManagedHosts, filter: new[] { filter });
+                    var hosts = await _requestService.SearchAllAsync<managedHost>(GraphPath.ManagedHosts, options: new[] { filter });
                     // The method waits until at least one host record for this VM id has left the
                     // Unknown state. It then approves the first Pending one. If none is Pending,
                     // the first host found is kept as-is.
-                    if (hosts.Any(a => a.registrationStatus != agentRegistrationStatus.Unknown))
+                    if (hosts.Any(a => a.registrationStatus != agentRegistrationStatus.none))
                     {
-                        var approvingHost = hosts.FirstOrDefault(a => a.registrationStatus == agentRegistrationStatus.Pending);
+                        var approvingHost = hosts.FirstOrDefault(a => a.registrationStatus == agentRegistrationStatus.waitingApproval);
                         if (approvingHost != null)
                         {
                             _logger.Info($"Approving agent on VM {approvingHost}");
@@ -269,7 +269,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     var host = await _requestService.GetAsync<managedHost>(agentInfo.Host.objectPath, new[] { nameof(managedHost.agentStatus), nameof(managedHost.registrationStatus) });
-                    if (host.agentStatus == agentCompoundStatus.Healthy)
+                    if (host.agentStatus == agentCompoundStatus.online)
                     {
                         await messages.ReportAsync(agentInfo.Host, Messages.RecoverySite_AgentOnlineCheckCompleted, agentInfo.Name);
                         return;
@@ -427,7 +427,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
 
         public async Task<string> RetrieveLogsAsync(string hostId, string destinationPath, IActionMessages messages, CancellationToken cancellationToken)
         {
-            var managedHost = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), expand: new[] { new ExpandOption("recoverySite") });
+            var managedHost = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), options: new[] { new ExpandOption("recoverySite") });
             var site = managedHost.recoverySite;
             if (site == null)
             {
@@ -435,7 +435,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             }
             // Credentials are always fetched here, unlike GetConnectionAsync, which reuses them
             // when the site already carries them.
-            var subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), expand: new[] { new ExpandOption("credentials") });
+            var subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), options: new[] { new ExpandOption("credentials") });
             var subscriptionConnection = await _cloudClientFactory.CreateSubscriptionClientAsync(subscription);
             var connection = new AwsRegionalConnection(subscriptionConnection, site.region);            
 
@@ -483,7 +483,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
                 // about 5 minutes of waiting. The retry count reuses AgentApprovalTimeoutMin. The
                 // predicate reads PowerState as last loaded; nothing here refreshes it. An error
                 // while the VM is neither running nor starting is not retried.
-                var output = await Policy
+                var output = await Polly.Policy
                     .Handle<Exception>(ex =>
                     {
                         if (vm.PowerState != PowerState.Running &&
@@ -561,7 +561,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             var parameters = new AwsShareParameters { Connection = connection };
             // The storage client is chosen by the enum member's name, so the factory registration
             // must use the same string.
-            return _cloudShareClientFactory.CreateInstance(Enum.GetName(typeof(storageClientType), storageClientType.FileShare), parameters);
+            return _cloudShareClientFactory.CreateInstance(Enum.GetName(typeof(storageClientType), storageClientType.AwsS3), parameters);
         }
         #endregion
     }

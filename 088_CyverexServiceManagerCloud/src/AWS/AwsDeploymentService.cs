@@ -2,30 +2,20 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Cyverex.ServiceManager.Agents.Contracts.Services;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Logging.Contracts;
-using Cyverex.ServiceManager.ForestRecovery.Contracts.Services;
-using Cyverex.ServiceManager.Jobs.Contracts.Services;
-using Cyverex.ServiceManager.Policy.Contracts.Services;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
-using Cyverex.ServiceManager.Provider.Contracts.Requests.Extensions;
-using Cyverex.ServiceManager.Provider.Contracts.Requests.Results;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
-using Cyverex.ServiceManager.Schema.Contracts.Settings;
 using Cyverex.ServiceManager.Service.Contracts;
-using Cyverex.ServiceManager.Service.Contracts.Services;
-using Cyverex.ServiceManager.Storage.Management.Contracts.Services;
 using Amazon;
 using Amazon.CloudFormation;
 using Amazon.CloudFormation.Model;
@@ -39,8 +29,12 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using PowerState = Microsoft.Azure.Management.Compute.Fluent.PowerState;
 using Tag = Amazon.CloudFormation.Model.Tag;
+using IExecutionContextService = Cyverex.ServiceManager.Service.Contracts.IExecutionContextService;
+using Filter = Amazon.EC2.Model.Filter;
+using LocationType = Amazon.EC2.LocationType;
 
 namespace Cyverex.ServiceManager.Cloud.AWS;
+using Cyverex.ServiceManager.Common.Contracts.Extensions;
 
 internal class AwsDeploymentService : IAwsDeploymentService
 {
@@ -141,8 +135,8 @@ internal class AwsDeploymentService : IAwsDeploymentService
     private static (string vmsSubnet, string bastionSubnet) GetSubnetRanges(string vnetRange)
     {
         var parsed = IpAddressHelper.SplitRange(vnetRange);
-        var vnetAddress = parsed.ipAddress;
-        var vnetPrefix = parsed.prefix;
+        var vnetAddress = parsed.Address;
+        var vnetPrefix = parsed.Prefix;
         var network = IpAddressHelper.ToUInt32IpAddress(vnetAddress);
         var vmsOffset = 0u;
         var vmsPrefix = vnetPrefix + 1;
@@ -166,14 +160,14 @@ internal class AwsDeploymentService : IAwsDeploymentService
             // messages from this run.
             await _messageService.UnlinkMessagesAsync(msgPath);
             messages = _messageService.CreateLinkedMessages(messages ?? GetContextMessages(), msgPath);
-            await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.siteInProgress);
+            await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.inProgress);
             var result = await DeployAsync(site, cancellationToken, messages);
-            await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.siteOk);
+            await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.completed);
             return result;
         }
         catch (Exception e)
         {
-            await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.siteFailed);
+            await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.failed);
             _logger.Error($"Failed to deploy site {site}", e);
             throw;
         }
@@ -847,7 +841,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
             var update = new awsRecoverySite
             {
                 deploymentStatus = status,
-                lastHealthCheckResult = executionResult.noResult
+                lastHealthCheckResult = executionResult.none
             };
             await UpdateSiteAsync(existingSite, update);
         }
@@ -881,7 +875,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
                 name = vm.name,
                 size = vm.size,
                 ipAddress = ipAddress,
-                allocationMethod = ipAddress != null ? VMDescriptor.IPAllocationMethod.@static : VMDescriptor.IPAllocationMethod.dhcp,
+                allocationMethod = ipAddress != null ? VMDescriptor.IPAllocationMethod.Static : VMDescriptor.IPAllocationMethod.Dynamic,
                 image = await vmImageMap.GetImageAsync(vm.operatingSystem ?? "", !vm.forceLargeDisk)
             };
             descriptors.Add(vmDescriptor);
@@ -1022,7 +1016,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
 
     public async Task DeleteSiteResourcesAsync(string siteId, IActionMessages? messages)
     {
-        var site = await _requestService.GetAsync<cloudRecoverySite>(GraphPath.Build(GraphPath.RecoverySites, siteId), expand: new ExpandOption("subscription", "storage"));
+        var site = await _requestService.GetAsync<cloudRecoverySite>(GraphPath.Build(GraphPath.RecoverySites, siteId), options: new[] { new ExpandOption("subscription", "storage") });
         _logger.Info($"Deleting managed hosts linked to site {site.name}");
         var hosts = await _requestService.SearchAllAsync<managedHost>(GraphPath.Build(site.objectPath, "hosts"));
         await Task.WhenAll(hosts.Select(x => DeleteHostAsync(x, messages)));
@@ -1080,7 +1074,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
         if (subscription?.credentials == null)
         {
             subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"),
-                expand: new(nameof(cloudSubscription.credentials)));
+                options: new[] { new ExpandOption(nameof(cloudSubscription.credentials)) });
         }
         var connection = await _cloudClientFactory.CreateSubscriptionClientAsync(subscription);
         return new AwsRegionalConnection(connection, site.region);
@@ -1091,7 +1085,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
         var site = await _requestService.GetAsync<cloudRecoverySite>(GraphPath.Build(GraphPath.RecoverySites, siteId));
         var result = site;
         result.subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"),
-            expand: new ExpandOption(nameof(cloudSubscription.credentials)));
+            options: new[] { new ExpandOption(nameof(cloudSubscription.credentials)) });
         return result;
     }
 
@@ -1142,7 +1136,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
             name = Messages.Forest_DefaultSiteSettingsName,
             adminUserName = "guardian",
             adminPassword = _passwordGenerator.GenerateDefault(),
-            siteAccessType = recoverySiteAccess.toolkit,
+            siteAccessType = recoverySiteAccess.noAccess,
             vnetAddresses = vmSettings.defaultVNet,
             vmSize = vmSettings.defaultVMSize,
             region = vmSettings.defaultRegion,

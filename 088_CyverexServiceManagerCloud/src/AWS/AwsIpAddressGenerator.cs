@@ -2,11 +2,11 @@ using Amazon.EC2;
 using Amazon.EC2.Model;
 
 using Cyverex.ServiceManager.Common.Contracts;
-using Cyverex.ServiceManager.Common.Contracts.Extensions;
 
 using Errors = Cyverex.ServiceManager.Resources.Errors;
 
 namespace Cyverex.ServiceManager.Cloud.AWS;
+using Cyverex.ServiceManager.Common.Contracts.Extensions;
 
 internal class AwsIpAddressGenerator
 {
@@ -54,7 +54,7 @@ internal class AwsIpAddressGenerator
     {
         (string address, int size) = IpAddressHelper.SplitRange(_subnet);
 
-        uint startAddress = address.ToUInt32IpAddress();
+        uint startAddress = IpAddressHelper.ToUInt32IpAddress(address);
         // Host span from the prefix length: a /24 gives uint.MaxValue >> 24 = 255, so end is start
         // + 255, the last address in the block.
         uint endAddress = startAddress + (uint.MaxValue >> size);
@@ -82,7 +82,7 @@ internal class AwsIpAddressGenerator
     {
         for (uint i = start; i <= end; i++)
         {
-            var candidate = i.FromUInt32IpAddress();
+            var candidate = IpAddressHelper.FromUInt32IpAddress(i);
             if (!_addresses.Contains(candidate))
             {
                 // Marking the candidate taken means repeated calls never return the same address.

@@ -7,7 +7,6 @@ using static Amazon.RegionEndpoint;
 using Amazon.Runtime;
 using Amazon.S3.Model;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Resources;
@@ -24,6 +23,7 @@ using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Cloud.AWS
 {
+    using Cyverex.ServiceManager.Common.Contracts.Extensions;
     internal class AwsResourceService :
         IAwsResourceService
     {
@@ -145,7 +145,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
                 {
                     id = x.InstanceType,
                     name = x.InstanceType,
-                    cpu = x.VCpuInfo.DefaultVCpus,
+                    cpu = x.VCpuInfo.DefaultVCpus.GetValueOrDefault(),
                     ram = (int)(x.MemoryInfo.SizeInMiB / 1024L),
                     objectName = x.InstanceType
                 })

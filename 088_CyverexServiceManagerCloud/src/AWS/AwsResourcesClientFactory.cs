@@ -82,7 +82,7 @@ internal class AwsResourcesClientFactory : IAwsResourcesClientFactory
 
         // Credentials are expanded in the same request because the connection is built from them.
         var account = await requestService.GetAsync<cloudSubscription>(GraphPath.Build(GraphPath.ManagedSubscriptions, id),
-                                                                       queryOptions:
+                                                                       options:
                                                                        new QueryOption[]
                                                                        {
                                                                            new FilterOption(filter),

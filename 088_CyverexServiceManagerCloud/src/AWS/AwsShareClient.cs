@@ -4,7 +4,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using Amazon.S3.Util;
-using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Storage.Management.Contracts;
 using log4net;
 using Newtonsoft.Json;
@@ -15,6 +14,7 @@ using System.Text.RegularExpressions;
 
 namespace Cyverex.ServiceManager.Cloud.AWS
 {
+    using Cyverex.ServiceManager.Common.Contracts.Extensions;
     internal class AwsShareParameters
     {
         public AwsRegionalConnection Connection;

@@ -123,7 +123,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
 
         private async Task<cloudSubscription> GetSubscriptionAsync(string subscriptionPath)
         {
-            var subscription = await requestService.TryGetAsync<cloudSubscription>(subscriptionPath, null, new ExpandOption("credentials"));
+            var subscription = await requestService.TryGetAsync<cloudSubscription>(subscriptionPath, null, new[] { new ExpandOption("credentials") });
 
             if (subscription == null)
             {
@@ -140,8 +140,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
 
             // A temporary network storage already registered at this site's location is reused
             // instead of registering another.
-            var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.Network}' and {nameof(fileStorage.temporary)} eq true";
-            var tempShare = await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, null, new FilterOption(filter));
+            var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.network}' and {nameof(fileStorage.temporary)} eq true";
+            var tempShare = await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, null, new[] { new FilterOption(filter) });
 
             if (tempShare != null)
             {
@@ -199,8 +199,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             }
             catch (Cyverex.ServiceManager.Common.Contracts.Exceptions.ConflictException)
             {
-                var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.Network}' and {nameof(fileStorage.temporary)} eq true";
-                var tempShare = await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, null, new FilterOption(filter));
+                var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.network}' and {nameof(fileStorage.temporary)} eq true";
+                var tempShare = await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, null, new[] { new FilterOption(filter) });
 
                 if (tempShare != null)
                 {
@@ -241,7 +241,7 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             {
                 name = accessKey,
                 password = secret,
-                type = credentialType.AccessKey
+                type = credentialType.awsResources
             };
 
             var storage = new awsS3Storage()

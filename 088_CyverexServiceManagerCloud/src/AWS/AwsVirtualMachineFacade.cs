@@ -1,5 +1,4 @@
 using Amazon.Runtime;
-using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Resources;
 using log4net;
 using Microsoft.Azure.Management.Compute.Fluent;
@@ -9,6 +8,7 @@ using System.Text;
 
 namespace Cyverex.ServiceManager.Cloud.AWS
 {
+    using Cyverex.ServiceManager.Common.Contracts.Extensions;
     /// <summary>
     /// Presents an EC2 instance through the shared VM facade, mapping EC2 states onto the Azure
     /// PowerState values the rest of the service compares against.

@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
         public async Task<deployStatus> DeployAsync(string hostId, IActionMessages messages, CancellationToken token)
         {
-            var host = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), expand: new ExpandOption[] { new ExpandOption("recoverySite") });
+            var host = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), options: new ExpandOption[] { new ExpandOption("recoverySite") });
             var site = host.recoverySite;
 
             if (site == null)
@@ -268,14 +268,14 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                 // the catch records that as the approval result.
                 while (DateTime.UtcNow.Subtract(registerTimeout) < TimeSpan.FromMinutes(AgentApprovalTimeoutMin))
                 {
-                    var hosts = await _requestService.SearchAllAsync<managedHost>(GraphPath.ManagedHosts, filters: filters);
+                    var hosts = await _requestService.SearchAllAsync<managedHost>(GraphPath.ManagedHosts, options: filters);
 
                     // The loop waits until at least one matching host has a registration status at
                     // all. Only a host in Pending state is approved; a host already registered in
                     // any other state is accepted as it is.
                     if (hosts.Any(a => a.registrationStatus != null))
                     {
-                        var pendingApproval = hosts.FirstOrDefault(a => a.registrationStatus == agentRegistrationStatus.Pending);
+                        var pendingApproval = hosts.FirstOrDefault(a => a.registrationStatus == agentRegistrationStatus.waitingApproval);
 
                         if (pendingApproval != null)
                         {
@@ -327,7 +327,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                     var host = await _requestService
                         .GetAsync<managedHost>(agentInfo.Host.objectPath, new[] { "agentStatus", "registrationStatus" });
 
-                    if (host.agentStatus == agentCompoundStatus.Online)
+                    if (host.agentStatus == agentCompoundStatus.online)
                     {
                         await messages.ReportAsync(agentInfo.Host, Messages.RecoverySite_AgentOnlineCheckCompleted, agentInfo.Name);
                         return;
@@ -496,14 +496,14 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
         public async Task<string> RetrieveLogsAsync(string hostId, string destinationPath, IActionMessages messages, CancellationToken cancellationToken)
         {
-            var host = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), expand: new ExpandOption[] { new ExpandOption("recoverySite") });
+            var host = await _requestService.GetAsync<managedHost>(GraphPath.Build(GraphPath.ManagedHosts, hostId), options: new ExpandOption[] { new ExpandOption("recoverySite") });
 
             var site = host.recoverySite;
 
             if (site == null)
                 throw new NotFoundException(Errors.RecoverySite_SiteNotFound);
 
-            var subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), expand: new ExpandOption[] { new ExpandOption("credentials") });
+            var subscription = await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), options: new ExpandOption[] { new ExpandOption("credentials") });
 
             var azure = await _cloudClientFactory.CreateSubscriptionClientAsync(subscription);
 
@@ -573,7 +573,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                 // refreshed inside the loop, so the state checked is the one it had when fetched.
                 // There are up to 10 retries, 30 seconds apart, so about 5 minutes of waiting at
                 // most.
-                var retryPolicy = Policy
+                var retryPolicy = Polly.Policy
                                     .Handle<Exception>(ex =>
                                     {
                                         if (vm.PowerState != PowerState.Running && vm.PowerState != PowerState.Starting)
@@ -587,7 +587,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                                         retryCount: 10,
                                         sleepDurationProvider: (attempt) =>
                                             TimeSpan.FromSeconds(30),
-                                        onRetry: (ex, span) =>
+                                        onRetryAsync: (ex, span) =>
                                         {
                                             _logger.Info($"Retrying Copy logs in {span}");
 
@@ -633,14 +633,14 @@ namespace Cyverex.ServiceManager.Cloud.Azure
         {
             // A subscription already loaded on the site is reused. Otherwise it is fetched along
             // with its credentials.
-            var subscription = site.subscription ?? await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), expand: new ExpandOption[] { new ExpandOption("credentials") });
+            var subscription = site.subscription ?? await _requestService.GetAsync<cloudSubscription>(GraphPath.Build(site.objectPath, "subscription"), options: new ExpandOption[] { new ExpandOption("credentials") });
 
             return await _cloudClientFactory.CreateSubscriptionClientAsync(subscription);
         }
 
         private IStorageClient CreateShareClient()
         {
-            return _cloudShareClientFactory.CreateInstance(storageClientType.AzureFiles.ToString());
+            return _cloudShareClientFactory.CreateInstance(storageClientType.AzureSas.ToString());
         }
 
         private static string SasSigned(Uri resource, string signature)

@@ -1,27 +1,20 @@
 using Azure.Storage.Files.Shares;
 using Azure.Storage.Files.Shares.Models;
 using Cyverex.ServiceManager.Agents.Contracts;
-using Cyverex.ServiceManager.Agents.Contracts.Models;
-using Cyverex.ServiceManager.Agents.Contracts.Providers.Complex;
-using Cyverex.ServiceManager.Cloud.Azure.Models;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
-using Cyverex.ServiceManager.Common.Contracts.ServiceManagement;
 using Cyverex.ServiceManager.Logging.Contracts;
-using Cyverex.ServiceManager.Logging.Contracts.Models.Complex;
 using Cyverex.ServiceManager.Office365.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts.Models;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Advanced;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Hierarchical;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
@@ -47,7 +40,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Extension = Cyverex.ServiceManager.Common.Contracts.Extensions.Extension;
+using IExecutionContextService = Cyverex.ServiceManager.Service.Contracts.IExecutionContextService;
 using IAzure = Microsoft.Azure.Management.Fluent.IAzure;
 using Task = System.Threading.Tasks.Task;
 namespace Cyverex.ServiceManager.Cloud.Azure
@@ -130,9 +123,9 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                 await _messageService.UnlinkMessagesAsync(msgPath);
                 messages = _messageService.CreateLinkedMessages(messages ?? GetContextMessages(), msgPath);
 
-                await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.deploying);
+                await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.inProgress);
                 var result = await DeployAsync(site, cancellationToken, messages);
-                await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.deployed);
+                await UpdateSiteDeploymentStatusAsync(site, cloudSiteDeploymentStatus.completed);
                 return result;
             }
             catch (Exception ex)
@@ -705,12 +698,9 @@ namespace Cyverex.ServiceManager.Cloud.Azure
         {
             var includeStorage = GraphPath.Build(
                 GraphPath.RecoverySites,
-                siteId)
-                .AsQuery()
-                .Expand("subscription", "storage")
-                .Build();
+                siteId);
 
-            var site = await _requestService.GetAsync<cloudRecoverySite>(includeStorage);
+            var site = await _requestService.GetAsync<cloudRecoverySite>(includeStorage, options: new[] { new ExpandOption("subscription", "storage") });
 
             _logger.Info($"Deleting managed hosts linked to site {site.name}");
 
@@ -830,10 +820,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
             if (subscription?.credentials == null)
             {
                 subscription = await _requestService.GetAsync<cloudSubscription>(
-                        GraphPath.Build(site.objectPath, nameof(cloudRecoverySite.subscription))
-                            .AsQuery()
-                            .Expand("credentials")
-                            .Build(),
+                        GraphPath.Build(site.objectPath, nameof(cloudRecoverySite.subscription)), options: new[] { new ExpandOption("credentials") },
                         flow: ExecutionFlow.SelfSynchronous);
             }
 
@@ -851,10 +838,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
             // The subscription is always read again with its credentials, so a connection can be
             // built from this site.
             site.subscription = await _requestService.GetAsync<cloudSubscription>(
-                GraphPath.Build(site.objectPath, nameof(cloudRecoverySite.subscription))
-                    .AsQuery()
-                    .Expand("credentials")
-                    .Build(), flow: ExecutionFlow.SelfSynchronous);
+                GraphPath.Build(site.objectPath, nameof(cloudRecoverySite.subscription)), options: new[] { new ExpandOption("credentials") }, flow: ExecutionFlow.SelfSynchronous);
             
             return site;
         }
@@ -882,7 +866,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
             // resource group name gets the given suffix.
             siteSetting.adminUserName        = "guardian";
             siteSetting.adminPassword        = _passwordGenerator.GenerateDefault();
-            siteSetting.siteAccessType       = recoverySiteAccess.publicInternet;
+            siteSetting.siteAccessType       = recoverySiteAccess.publicIpAddresses;
             siteSetting.vnetAddresses        = defaultSiteSettings.defaultVNet;
             siteSetting.vmSize               = defaultSiteSettings.defaultVMSize;
             siteSetting.region               = defaultSiteSettings.defaultRegion;

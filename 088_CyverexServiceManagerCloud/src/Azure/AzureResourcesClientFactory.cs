@@ -11,6 +11,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
     using Cyverex.ServiceManager.Provider.Contracts.Query;
     using Cyverex.ServiceManager.Provider.Contracts.Requests;
     using Cyverex.ServiceManager.Resources;
+    using Cyverex.ServiceManager.JsonScheme.Strings;
     using Cyverex.ServiceManager.Schema.Contracts.Extensions;
     using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
     using Microsoft.Azure.Management.Fluent;

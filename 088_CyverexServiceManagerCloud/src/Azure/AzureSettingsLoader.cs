@@ -64,11 +64,11 @@ namespace Cyverex.ServiceManager.Cloud.Azure
     {
       return await _cache.GetOrAddAbsoluteAsync(
         key: "AzureSettingsLoader.GetDefaultSiteSetting",
-        dataRetriever: async () =>
+        factory: async () =>
         {
           return await LoadVMSettingsAsync();
         },
-        absoluteExpireTime: System.TimeSpan.FromDays(7)
+        timeout: System.TimeSpan.FromDays(7)
         );
     }
 
@@ -79,11 +79,11 @@ namespace Cyverex.ServiceManager.Cloud.Azure
     {
       return _cache.GetOrAddAbsoluteAsync(
         key: "AzureSettingsLoader.GetPartnerGuidAsync",
-        dataRetriever: () =>
+        factory: () =>
         {
           return LoadPartnerGuidAsync();
         },
-        absoluteExpireTime: System.TimeSpan.FromDays(1)
+        timeout: System.TimeSpan.FromDays(1)
         );
     }
 

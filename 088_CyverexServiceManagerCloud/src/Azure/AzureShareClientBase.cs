@@ -101,8 +101,8 @@ namespace Cyverex.ServiceManager.Cloud.Azure
         // Each range gets its own throughput counter, keyed by host and file URI. The service may
         // be absent, so the counter may be null.
         var perfCounter = _perfCounterService?.Create(
-          performanceCounterClassification.Throughput, counterTargetSystemType.Service, fileClient.Uri.Host, fileClient.Uri.ToString(),
-          requestType.copy, Schema.Contracts.severity.debug);
+          performanceCounterClassification.outbound, counterTargetSystemType.service, fileClient.Uri.Host, fileClient.Uri.ToString(),
+          requestType.stream, Schema.Contracts.severity.debug);
 
         try
         {
@@ -110,7 +110,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
           var data = await reader.GetRangeAsync(range.Offset, range.Length.Value, CancellationToken.None);
           using (var dataStream = new MemoryStream(data))
           {
-            await fileClient.UploadRangeAsync(range, dataStream, token: token);
+            await fileClient.UploadRangeAsync(range, dataStream, cancellationToken: token);
             copiedRanges.Add(range);
             perfCounter?.AddProcessedBytes(data.LongLength);
             // The count is read from a shared bag while other ranges finish, so the logged

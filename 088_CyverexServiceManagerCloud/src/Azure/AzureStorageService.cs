@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
             var subscription = await requestService.TryGetAsync<cloudSubscription>(
                 GraphPath.Build(GraphPath.ManagedSubscriptions, subscriptionId),
-                expand: new[] { new ExpandOption(new[] { nameof(cloudSubscription.credentials) }) });
+                options: new[] { new ExpandOption(new[] { nameof(cloudSubscription.credentials) }) });
             if (subscription == null)
                 throw new NotFoundException(Errors.StorageMgmt_SubscriptionNotFound);
 
@@ -149,11 +149,11 @@ namespace Cyverex.ServiceManager.Cloud.Azure
         {
             // Site storage always uses the "backups" share of the site's storage account.
             var storageLocation = $@"\\{site.storageAccountName}.file.core.windows.net\backups";
-            var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.NetworkLocation}' and {nameof(fileStorage.temporary)} eq true";
+            var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.network}' and {nameof(fileStorage.temporary)} eq true";
 
             // A temporary network storage already registered for this site's share is returned as
             // is, without linking it to the site again.
-            var item = await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, filter: filter);
+            var item = await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, options: new[] { new FilterOption(filter) });
             if (item != null)
                 return item;
 
@@ -199,8 +199,8 @@ namespace Cyverex.ServiceManager.Cloud.Azure
             }
             catch (Common.Contracts.Exceptions.ConflictException)
             {
-                var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.NetworkLocation}' and {nameof(fileStorage.temporary)} eq true";
-                return await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, filter: filter);
+                var filter = $"{nameof(fileStorage.location)} eq '{UriHelper.EscapeValue(storageLocation)}' and {nameof(fileStorage.type)} eq '{storageType.network}' and {nameof(fileStorage.temporary)} eq true";
+                return await requestService.SearchFirstAsync<fileStorage>(GraphPath.Storages, options: new[] { new FilterOption(filter) });
             }
             catch (Exception ex)
             {
