@@ -16,6 +16,9 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 
 namespace Cyverex.ServiceManager.Queries.Upgrade
 {
+    // 037's namespace Cyverex.ServiceManager.Filter would otherwise hide the filter builder.
+    using Filter = Cyverex.ServiceManager.Provider.Contracts.Filter;
+
     /// <summary>
     ///     Queries contracts upgrader.
     /// </summary>
