@@ -12,7 +12,7 @@ using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 using Xunit;
 
-namespace Cyverex.ServiceManager.Tests.Policy;
+namespace Cyverex.ServiceManager.Tests.Policies;
 
 public class AnrSearchPolicyTests
 {

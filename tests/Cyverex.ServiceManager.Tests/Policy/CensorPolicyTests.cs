@@ -6,7 +6,7 @@ using Cyverex.ServiceManager.Service.Contracts;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-namespace Cyverex.ServiceManager.Tests.Policy;
+namespace Cyverex.ServiceManager.Tests.Policies;
 
 public class CensorPolicyTests
 {

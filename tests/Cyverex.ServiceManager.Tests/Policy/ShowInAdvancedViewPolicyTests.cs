@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.UriParser;
 using Xunit;
 
-namespace Cyverex.ServiceManager.Tests.Policy;
+namespace Cyverex.ServiceManager.Tests.Policies;
 
 public class ShowInAdvancedViewPolicyTests
 {
