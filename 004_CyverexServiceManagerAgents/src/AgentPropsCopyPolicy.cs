@@ -69,7 +69,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
 
             var agent = await _requestService.TryGetAsync<managedHost>(GraphPath.Build(request.Path.ToString(true), "host"),
                     attributes: null,
-                    qOptions: null,
+                    options: null,
                     flow: ExecutionFlow.Authorized);
 
             policyData.Set("host", agent);
@@ -106,7 +106,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
 
             var agentData = host.Get(nameof(managedHost.agent)) as GraphObject;
             // A host with no agent counts as unregistered.
-            var agentStatus2 = agentData != null ? agentData.GetAgentCompoundStatus() : agentCompoundStatus.unregistered;
+            var agentStatus2 = agentData != null ? agentData.GetAgentCompoundStatus() : agentCompoundStatus.none;
             if (agentStatus != agentStatus2)
             {
                 try
@@ -206,7 +206,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
             var host = await _requestService.TryGetAsync<agent>(GraphPath.Build(GraphPath.Agents, agentId, "host"),
 
                 attributes: new[] { nameof(entity.id) },
-                qOptions: null,
+                options: null,
                 flow: ExecutionFlow.DataSourceOnly);
 
             if (host != null)

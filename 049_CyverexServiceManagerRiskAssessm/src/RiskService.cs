@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Configuration.Contracts.Providers;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Expand;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -168,7 +167,7 @@ public class RiskService : IRiskService
 
         // Only script actions flagged for remediation can be run by name.
         var remediations = checkResult.RiskRule.scriptActions
-            ?.Where(a => a.purpose.HasFlag(scriptActionPurpose.Remediation));
+            ?.Where(a => a.purpose.HasFlag(scriptActionPurpose.remediation));
 
         if (!(remediations?.Any() ?? false))
             return;
@@ -279,7 +278,7 @@ public class RiskService : IRiskService
 
         // Only active alerts of the rule are changed, so alerts already resolved or dismissed keep
         // their status.
-        var preCondition = $"{nameof(alert.status)} eq '{alertStatus.active}' and {nameof(alert.ruleId)} eq '{ruleId?.Replace("'", "''")}'";
+        var preCondition = $"{nameof(alert.status)} eq '{alertStatus.@new}' and {nameof(alert.ruleId)} eq '{ruleId?.Replace("'", "''")}'";
 
         return UpdateAlertsAsync(preCondition, status);
     }

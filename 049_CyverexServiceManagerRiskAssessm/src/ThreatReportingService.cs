@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Provider.Contracts.Attributes;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
@@ -120,7 +119,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
                 fileName = Messages.RiskAssessment_ReportingHtmlFileName,
                 reportName = Messages.RiskAssessment_SummaryReportName,
                 orderBy = orderProps,
-                orderDirection = orderByDirection.asc,
+                orderDirection = orderByDirection.ascending,
                 groupBy = groupProp,
                 groupHeaderProperties = groupHeaderProps,
                 detailsProperties = detailsProps,
@@ -145,7 +144,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
                         showSeverityIcon = true
                     }
                 },
-                filter = $"{nameof(threatEntity.status)} eq '{alertStatus.active}'"
+                filter = $"{nameof(threatEntity.status)} eq '{alertStatus.@new}'"
             };
         }
 

@@ -183,21 +183,21 @@ namespace Cyverex.ServiceManager.Backup
                 var actionResult = rc;
 
                 // The outcome is success only when every item succeeded, failure only when every
-                // item already existed, and a warning for any other mix. With no items at all the
+                // item failed, and a warning for any other mix. With no items at all the
                 // first test passes on an empty set and the result is success.
                 var restoredStatuses = restoreContexts.Select(item => item.Status).Distinct();
 
-                if (restoredStatuses.All(item => item == restoreStatus.success))
+                if (restoredStatuses.All(item => item == restoreStatus.restored))
                 {
                     actionResult.executionResult = executionResult.success;
                 }
-                else if (restoredStatuses.All(item => item == restoreStatus.failureAlreadyExists))
+                else if (restoredStatuses.All(item => item == restoreStatus.failed))
                 {
                     actionResult.executionResult = executionResult.failure;
                 }
-                else if (restoredStatuses.All(item => item == restoreStatus.notModifiedOrDeleted))
+                else if (restoredStatuses.All(item => item == restoreStatus.nothingRestored))
                 {
-                    await actionContext.Messages.ReportAsync(Messages.Job_RestoreNoChanges, severity.notice);
+                    await actionContext.Messages.ReportAsync(Messages.Job_RestoreNoChanges, severity.informational);
 
                     actionResult.executionResult = executionResult.warning;
                 }
@@ -336,7 +336,7 @@ namespace Cyverex.ServiceManager.Backup
                 var snapshotLineEnd = snapshotLineStart - TimeSpan.FromHours(restoreCtx.Options.restoreDeletedChildrenLastHours);
 
                 //Query nested items
-                var filter = $"changeType eq '{objectChangeType.undelete}' and " +
+                var filter = $"changeType eq '{objectChangeType.undeleted}' and " +
                              $"snapshotDateTime le {snapshotLineStart.ToString("O")} and " +
                              $"snapshotDateTime ge {snapshotLineEnd.ToString("O")} ";
 
@@ -402,7 +402,7 @@ namespace Cyverex.ServiceManager.Backup
                 var liveObject = await liveAcessor.AccessAsync(record.GetNestedType(), lastStateId, restoreCtx, LiveAccessFlags.Default);
 
                 //This can happen for undelete events
-                if (changeType == objectChangeType.undelete && !isFullRollBack)
+                if (changeType == objectChangeType.undeleted && !isFullRollBack)
                 {
                     if (liveObject != null)
                     {

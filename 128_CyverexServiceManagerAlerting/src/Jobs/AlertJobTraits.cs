@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Alerting.Contracts.Trigger;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Jobs.Contracts.Models;
@@ -88,7 +87,7 @@ public class AlertJobTraits : IJobTraits
             id = runParams?.InstanceId,
             name = runParams?.InstanceName ?? rule.name,
             sourceRuleObjectType = rule.GetObjectType(),
-            executionState = executionState.initializing,
+            executionState = executionState.running,
             executionResult = executionResult.none,
             startedDateTime = DateTime.UtcNow,
             originalId = nativeJobId,
