@@ -37,10 +37,10 @@ namespace Cyverex.ServiceManager.Licensing
         }
 
         public Task ActivateTrialAsync(LicenseContacts licenseContacts)
-            => ActivateAsync(licenseContacts, activationState.Trial);
+            => ActivateAsync(licenseContacts, activationState.trialStarted);
 
         public Task ActivateFreewareAsync(LicenseContacts licenseContacts)
-            => ActivateAsync(licenseContacts, activationState.Freeware);
+            => ActivateAsync(licenseContacts, activationState.freewareValid);
 
         /// <summary>
         /// Trial and freeware activations build the same request. Only the lead source label
@@ -57,7 +57,7 @@ namespace Cyverex.ServiceManager.Licensing
                 Action = LeadAction.Activate.ToString(),
                 Fqdn = await licenseMetaService.GetHostAsync().ConfigureAwait(false),
                 Install = "Install",
-                LeadSource = state == activationState.Freeware ? "FREE-GUARD" : "TRIAL-GUARD",
+                LeadSource = state == activationState.freewareValid ? "FREE-GUARD" : "TRIAL-GUARD",
                 Company = licenseContacts.Company ?? licenseContacts.Email,
                 Email = licenseContacts.Email,
                 Token = await licenseMetaService.GetTokenAsync().ConfigureAwait(false),

@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Licensing
             Task alertTask = null;
             // An activation alert only makes sense once systems have been collected. With none
             // collected, no alert is chosen and all are dismissed below.
-            if (productInfo.State == productState.notInitialized)
+            if (productInfo.State == productState.notLicensed)
             {
                 IEnumerable<string> collectedInstances = await historyService.GetCollectedSystemsAsync().ConfigureAwait(false);
                 if (collectedInstances.Any())
@@ -114,7 +114,7 @@ namespace Cyverex.ServiceManager.Licensing
             {
                 // A restricted state with any other status chooses no alert, so all licensing
                 // alerts are dismissed.
-                if (productInfo.LicenseStatus == subscriptionStatus.suspended)
+                if (productInfo.LicenseStatus == subscriptionStatus.deactivated)
                 {
                     alertTask = CreateErrorAlertAsync();
                 }
@@ -134,7 +134,7 @@ namespace Cyverex.ServiceManager.Licensing
                     alertTask = CreateSubscriptionOverusedAlertAsync();
                 }
             }
-            else if (productInfo.State == productState.monitoring)
+            else if (productInfo.State == productState.valid)
             {
                 if (productInfo.ExpirationDateTime != null && productInfo.ExpirationDateTime > DateTime.UtcNow)
                 {
@@ -143,7 +143,7 @@ namespace Cyverex.ServiceManager.Licensing
                     double daysRemaining = (productInfo.ExpirationDateTime.Value - DateTime.UtcNow).TotalDays;
                     if (daysRemaining < reminderdays)
                     {
-                        if (productInfo.LicenseType == subscriptionType.commercial)
+                        if (productInfo.LicenseType == subscriptionType.paid)
                         {
                             alertTask = CreateSubscriptionExpiringAlertAsync((int)daysRemaining);
                         }
@@ -157,7 +157,7 @@ namespace Cyverex.ServiceManager.Licensing
                 // For freeware with no expiry reminder, every alert except trial-expired is
                 // dismissed. A trial-expired alert therefore stays visible after the switch to
                 // freeware.
-                if (alertTask == null && productInfo.LicenseType == subscriptionType.freeware)
+                if (alertTask == null && productInfo.LicenseType == subscriptionType.free)
                 {
                     alertTask = DismissAsync(trialExpiredTag);
                 }
@@ -194,7 +194,7 @@ namespace Cyverex.ServiceManager.Licensing
             _ = await systemAlertsService.CreateAsync(Messages.License_AlertActivateSubscription,
                 alertActionsBuilder.BuildCustomAction(licenseUrls.ActivationForm,
                     Messages.License_AlertActionActivate),
-                severity.medium, tag: activateTag).ConfigureAwait(false);
+                severity.medium, dimissable: false, metadata: activateTag).ConfigureAwait(false);
         }
 
         private async Task CreateTrialExpiredAlertAsync()
@@ -209,7 +209,7 @@ namespace Cyverex.ServiceManager.Licensing
             _ = await systemAlertsService.CreateAsync(Messages.License_AlertTrialExpired,
                 alertActionsBuilder.BuildExternalLink(licenseUrls.SalesLink.url,
                 Messages.License_AlertActionBuySubcription),
-                severity.medium, notify: true, tag: trialExpiredTag).ConfigureAwait(false);
+                severity.medium, sendToChannels: true, dimissable: false, metadata: trialExpiredTag).ConfigureAwait(false);
         }
 
         private async Task CreateErrorAlertAsync()
@@ -225,7 +225,7 @@ namespace Cyverex.ServiceManager.Licensing
                     alertActionsBuilder.BuildGraphReference(GraphPath.Subscriptions,
                     Messages.License_AlertActionReviewLicense),
                     severity.high,
-                    tag: errorTag)
+                    dimissable: false, metadata: errorTag)
                 .ConfigureAwait(false);
         }
 
@@ -257,7 +257,7 @@ namespace Cyverex.ServiceManager.Licensing
                                 alertActionsBuilder.BuildExternalLink(licenseUrls.SalesLink.url,
                                 Messages.License_AlertActionBuySubcription),
                                 severity.medium,
-                                tag: trialAboutExpireTag)
+                                dimissable: false, metadata: trialAboutExpireTag)
                               .ConfigureAwait(false);
         }
 
@@ -287,8 +287,8 @@ namespace Cyverex.ServiceManager.Licensing
                                 alertActionsBuilder.BuildExternalLink(licenseUrls.SalesLink.url,
                                 Messages.License_AlertActionRenewSubcription),
                                 severity.medium,
-                                notify: false,
-                                tag: aboutExpireTag)
+                                sendToChannels: false,
+                                dimissable: false, metadata: aboutExpireTag)
                               .ConfigureAwait(false);
         }
 
@@ -308,7 +308,7 @@ namespace Cyverex.ServiceManager.Licensing
                     alertActionsBuilder.BuildExternalLink(licenseUrls.SalesLink.url,
                     Messages.License_AlertActionRenewSubcription),
                     severity.high,
-                    tag: subscriptionExpiredTag)
+                    dimissable: false, metadata: subscriptionExpiredTag)
                 .ConfigureAwait(false);
         }
 
@@ -326,7 +326,7 @@ namespace Cyverex.ServiceManager.Licensing
                     alertActionsBuilder.BuildGraphReference(GraphPath.Subscriptions,
                     Messages.License_AlertActionReviewLicense),
                     severity.high,
-                    tag: overusedTag)
+                    dimissable: false, metadata: overusedTag)
                 .ConfigureAwait(false);
         }
 

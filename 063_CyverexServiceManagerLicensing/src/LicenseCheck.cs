@@ -41,10 +41,10 @@ namespace Cyverex.ServiceManager.Licensing
         private ConcurrentDictionary<string, LicenseAnnotation> annotations;
         private readonly string[] licenseAnnotationTerms = new[]
         {
-            Constants.ShortTerms.LicensingTiers,
-            Constants.ShortTerms.LicensingBehaviour,
+            Schema.Contracts.Constants.ShortTerms.LicensingTiers,
+            Schema.Contracts.Constants.ShortTerms.LicensingBehaviour,
             Schema.Contracts.Constants.ShortTerms.ReadOnlyOperation,
-            Constants.ShortTerms.LicensingPromotionText
+            Schema.Contracts.Constants.ShortTerms.LicensingPromotionText
         };
 
         /// <summary>
@@ -132,13 +132,13 @@ namespace Cyverex.ServiceManager.Licensing
         /// Gets a value indicating the license is trial.
         /// </summary>
         /// <returns>A valid task</returns>
-        public Task<bool> IsTrialAsync() => CheckLicenseTypeAsync(subscriptionType.Trial);
+        public Task<bool> IsTrialAsync() => CheckLicenseTypeAsync(subscriptionType.trial);
 
         /// <summary>
         /// Gets a value indicating the license is freeware.
         /// </summary>
         /// <returns>A valid task</returns>
-        public Task<bool> IsFreewareAsync() => CheckLicenseTypeAsync(subscriptionType.Freeware);
+        public Task<bool> IsFreewareAsync() => CheckLicenseTypeAsync(subscriptionType.free);
 
         /// <summary>
         /// Gets a value indicating the license is expired.
@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Licensing
                 }
             }
             // Unactivated licenses get the same trial restrictions as trial licenses.
-            if (info.LicenseType == subscriptionType.Trial
+            if (info.LicenseType == subscriptionType.trial
                 || !info.IsActivated)
             {
                 if ((typeAnnotation?.TrialDisabled ?? false) || (opAnnotation?.TrialDisabled ?? false))
@@ -305,23 +305,23 @@ namespace Cyverex.ServiceManager.Licensing
             if (valid?.Valid != true)
             {
                 var typeAnnotation = annotations?.GetTargetAnnotation(type.FullTypeName());
-                typeAnnotation?.Remove(Constants.ShortTerms.NavigationObjectPosition);
+                typeAnnotation?.Remove(Schema.Contracts.Constants.ShortTerms.NavigationObjectPosition);
                 if (!valid.PromotionText.IsEmpty())
                 {
                     typeAnnotation ??= GetOrCreateTypeAnnotation(type.FullTypeName());
-                    typeAnnotation.Set(Constants.ShortTerms.ContentBody, valid.PromotionText);
+                    typeAnnotation.Set(Schema.Contracts.Constants.ShortTerms.ContentBody, valid.PromotionText);
                 }
             }
             else if (valid?.Readonly == true)
             {
-                GetOrCreateTypeAnnotation(type.FullTypeName()).Set(Constants.ShortTerms.ReadOnly, true);
+                GetOrCreateTypeAnnotation(type.FullTypeName()).Set(Schema.Contracts.Constants.ShortTerms.ReadOnly, true);
             }
             if (valid?.ReadonlyElements?.Any() == true)
             {
                 foreach (var property in valid.ReadonlyElements)
                 {
                     GetOrCreateTypeAnnotation(type.FullTypeName() + "/" + property)
-                        .Set(Constants.ShortTerms.ReadOnly, true);
+                        .Set(Schema.Contracts.Constants.ShortTerms.ReadOnly, true);
                 }
             }
             // Writable elements are applied after read-only elements, so a property listed in both
@@ -331,7 +331,7 @@ namespace Cyverex.ServiceManager.Licensing
                 foreach (var property in valid.WritableElements)
                 {
                     GetOrCreateTypeAnnotation(type.FullTypeName() + "/" + property)
-                        .Set(Constants.ShortTerms.ReadOnly, false);
+                        .Set(Schema.Contracts.Constants.ShortTerms.ReadOnly, false);
                 }
             }
             // Disabled properties lose their grid, form and navigation positions. Properties
@@ -343,9 +343,9 @@ namespace Cyverex.ServiceManager.Licensing
                     var disabledProperty = result.GetTargetAnnotation(type.FullTypeName() + "/" + property);
                     if (disabledProperty is not null)
                     {
-                        disabledProperty.Remove(Constants.ShortTerms.GridColumnPosition);
-                        disabledProperty.Remove(Constants.ShortTerms.PropertiesFormPosition);
-                        disabledProperty.Remove(Constants.ShortTerms.NavigationPropertyPosition);
+                        disabledProperty.Remove(Schema.Contracts.Constants.ShortTerms.GridColumnPosition);
+                        disabledProperty.Remove(Schema.Contracts.Constants.ShortTerms.PropertiesFormPosition);
+                        disabledProperty.Remove(Schema.Contracts.Constants.ShortTerms.NavigationPropertyPosition);
                     }
                 }
             }
@@ -391,7 +391,7 @@ namespace Cyverex.ServiceManager.Licensing
                 {
                     // Only operations placed on the action toolbar (position > 0) are checked.
                     // Others are kept whatever their license.
-                    if (opAnnotation.Get(Constants.ShortTerms.ActionToolbarPosition, 0) > 0)
+                    if (opAnnotation.Get(Schema.Contracts.Constants.ShortTerms.ActionToolbarPosition, 0) > 0)
                     {
                         var operationAnnotation = await GetOperationAnnotationAsync(opAnnotation.target, type);
                         var valid = operationAnnotation.Valid;
@@ -624,7 +624,7 @@ namespace Cyverex.ServiceManager.Licensing
         {
             var result = new LicenseAnnotation { Target = annotation?.target };
             var licenseInfo = await GetProductInfoAsync();
-            var tierAnnotation = annotation?.GetAsGraphCollection<licenseTierAnnotationValue>(Constants.ShortTerms.LicensingTiers);
+            var tierAnnotation = annotation?.GetAsGraphCollection<licenseTierAnnotationValue>(Schema.Contracts.Constants.ShortTerms.LicensingTiers);
             if (tierAnnotation?.Any() != true)
             {
                 // With no tier annotation, validity depends only on whether the product includes
@@ -663,7 +663,7 @@ namespace Cyverex.ServiceManager.Licensing
                     result.Limitations = licenseTier.limitations;
                 }
             }
-            var licenseBehaviour = annotation?.Get<IEnumerable<string>>(Constants.ShortTerms.LicensingBehaviour);
+            var licenseBehaviour = annotation?.Get<IEnumerable<string>>(Schema.Contracts.Constants.ShortTerms.LicensingBehaviour);
             if (licenseBehaviour is not null && licenseBehaviour.Any())
             {
                 // Behaviour values are matched without regard to case. "NoCheck" overrides any
@@ -677,7 +677,7 @@ namespace Cyverex.ServiceManager.Licensing
                     result.IsDefault = false;
                 }
             }
-            result.PromotionText = annotation?.Get<string>(Constants.ShortTerms.LicensingPromotionText);
+            result.PromotionText = annotation?.Get<string>(Schema.Contracts.Constants.ShortTerms.LicensingPromotionText);
             return result;
         }
     }

@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.Licensing
 
                 // Returns the first matching counter object or null. Any failure is logged and
                 // turned into null instead of being thrown.
-                return await requestService.SearchFirstAsync(GraphPath.Counters, filters: new[] { licenseCounterFilter });
+                return await requestService.SearchFirstAsync(GraphPath.Counters, options: new[] { licenseCounterFilter });
             }
             catch (Exception ex)
             {
@@ -218,7 +218,7 @@ namespace Cyverex.ServiceManager.Licensing
             try
             {
                 var licenseCounterFilter = new FilterOption(@"objectType eq 'cyverex.graph.protectedItemsCounter'");
-                var systemCounter = await requestService.SearchFirstAsync(GraphPath.Counters, filters: new[] { licenseCounterFilter });
+                var systemCounter = await requestService.SearchFirstAsync(GraphPath.Counters, options: new[] { licenseCounterFilter });
 
                 var objectsPerSystem = systemCounter?.GetAsGraphCollection("objectsPerSystem");
 

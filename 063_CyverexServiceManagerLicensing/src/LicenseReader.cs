@@ -246,11 +246,11 @@ namespace Cyverex.ServiceManager.Licensing
       }
       else if (license.LicType == LicenseType.Freeware || (license.Product.Is(ProductId.GuardianFreeware)))
       {
-        result.type = subscriptionType.freeware;
+        result.type = subscriptionType.free;
       }
       else
       {
-        result.type = subscriptionType.subscription;
+        result.type = subscriptionType.paid;
       }
 
       // Dates that cannot be read leave the fields at their defaults instead of failing the

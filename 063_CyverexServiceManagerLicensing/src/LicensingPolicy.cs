@@ -200,12 +200,12 @@ namespace Cyverex.ServiceManager.Licensing
             }
             var licenseInfo = await this.licensingService.GetProductStateAsync();
             
-            if (licenseInfo.State != activationState.Activated)
+            if (licenseInfo.State != productState.valid)
             {
                 SetActionToolbarPosition("cyverex.graph.getActivationLink");
                 var trialAnnotation = annotations.GetOperationAnnotation("cyverex.graph.promoteTrial");
                 var renewActionDisplayName = Messages.Licensing_RenewSubscription;
-                if (licenseInfo.LicenseType == subscriptionType.Freeware)
+                if (licenseInfo.LicenseType == subscriptionType.free)
                 {
                     if (!(await this.licensingService.GetProductStateAsync()).TrialAvailable)
                     {
@@ -222,7 +222,7 @@ namespace Cyverex.ServiceManager.Licensing
                 }
                 else
                 {
-                    if (licenseInfo.LicenseType == subscriptionType.Subscription)
+                    if (licenseInfo.LicenseType == subscriptionType.paid)
                     {
                         renewActionDisplayName = Messages.Licensing_PurchaseSubscription;
                     }
@@ -250,7 +250,7 @@ namespace Cyverex.ServiceManager.Licensing
             var licenseInfo = await UpdateAlertsAsync();
             if (licenseInfo.IsExpired)
             {
-                if (licenseInfo.LicenseType == subscriptionType.Subscription)
+                if (licenseInfo.LicenseType == subscriptionType.paid)
                 {
                     this.logger.Error("Switching to freeware mode");
                     await this.licensingService.SwitchToFreewareAsync();

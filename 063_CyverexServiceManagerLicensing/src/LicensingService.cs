@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.Licensing
             await leadService.ActivateTrialAsync(contacts);
             // Only records a pending trial. Allocation happens later in ActivateAsync, once the
             // e-mailed code is confirmed.
-            await productSettings.UpdateAsync(contacts, activationState.SalesForceTrial);
+            await productSettings.UpdateAsync(contacts, activationState.trialStarted);
         }
 
         /// <inheritdoc cref="ILicensingService.PromoteTrialAsync" />
@@ -84,7 +84,7 @@ namespace Cyverex.ServiceManager.Licensing
             var current = await GetMajorSubscriptionAsync();
             // Promotion is allowed only from a current freeware subscription; no subscription at
             // all also fails this check.
-            if (current?.type != subscriptionType.freeware)
+            if (current?.type != subscriptionType.free)
             {
                 throw new LicenseException(Errors.License_TrialConditionsNotMet);
             }
@@ -104,7 +104,7 @@ namespace Cyverex.ServiceManager.Licensing
             // The trial subscription is imported before settings are switched to Activated, so a
             // failed import leaves the state unchanged.
             await ImportAsync(licenseData);
-            await productSettings.UpdateAsync(contacts, activationState.Activated);
+            await productSettings.UpdateAsync(contacts, activationState.valid);
             productSettings.SaveKey();
             await UpdateLeadAsync("InstallKey", "TRIAL-GUARD", contacts);
         }
@@ -115,7 +115,7 @@ namespace Cyverex.ServiceManager.Licensing
             var l = await productSettings.GetAsync();
             // An already activated product only produces a warning; a freeware request still goes
             // ahead.
-            if (l.State == activationState.Activated)
+            if (l.State == activationState.valid)
             {
                 logger.Warn($"Product state: {l.State}");
             }
@@ -130,7 +130,7 @@ namespace Cyverex.ServiceManager.Licensing
             await leadService.ActivateFreewareAsync(contacts);
             // Only records a pending freeware request; ActivateAsync allocates it after the code
             // is confirmed.
-            await productSettings.UpdateAsync(contacts, activationState.SalesForceFreeware);
+            await productSettings.UpdateAsync(contacts, activationState.freewareStarted);
         }
 
         /// <inheritdoc cref="ILicensingService.CheckEmailAsync(string)" />
@@ -159,7 +159,7 @@ namespace Cyverex.ServiceManager.Licensing
             // A state other than SalesForceTrial or SalesForceFreeware leaves nothing allocated,
             // and the null check below throws.
             var completionState = activationSettings.State;
-            if (activationSettings.State == activationState.SalesForceTrial)
+            if (activationSettings.State == activationState.trialStarted)
             {
                 if (!activationSettings.TrialAvaiable)
                 {
@@ -170,15 +170,15 @@ namespace Cyverex.ServiceManager.Licensing
                 logger.Info("Activating trial");
                 allocated = licenseReader.AllocateTrial(activationSettings.Contacts);
                 leadSource = "TRIAL-GUARD";
-                completionState = activationState.Activated;
+                completionState = activationState.valid;
             }
 
-            if (activationSettings.State == activationState.SalesForceFreeware)
+            if (activationSettings.State == activationState.freewareStarted)
             {
                 logger.Info("Activating freeware");
                 allocated = licenseReader.AllocateFreeware(activationSettings.Contacts);
                 leadSource = "FREE-GUARD";
-                completionState = activationState.Freeware;
+                completionState = activationState.freewareValid;
             }
 
             if (allocated is null)
@@ -216,7 +216,7 @@ namespace Cyverex.ServiceManager.Licensing
                 }
 
                 await ImportAsync(allocated);
-                await productSettings.UpdateAsync(null, activationState.Freeware);
+                await productSettings.UpdateAsync(null, activationState.freewareValid);
                 await UpdateLeadAsync("InstallKey", "FREE-GUARD", activationSettings?.Contacts);
             }
             catch (Exception ex)
@@ -234,7 +234,7 @@ namespace Cyverex.ServiceManager.Licensing
             var allocated = licenseReader.Allocate(licenseData);
             var imported = await ImportAsync(allocated);
             var contacts = licenseReader.GetContacts(allocated);
-            await productSettings.UpdateAsync(contacts, activationState.Activated);
+            await productSettings.UpdateAsync(contacts, activationState.valid);
             await UpdateLeadAsync("InstallKey", "LICENSE-KEY", contacts);
             return imported;
         }
@@ -471,12 +471,12 @@ namespace Cyverex.ServiceManager.Licensing
             var subscription = await GetMajorSubscriptionAsync();
             if (subscription == null)
             {
-                result.State = productState.NotLicensed;
+                result.State = productState.notLicensed;
                 result.ProductId = subscriptionService.GetNonLicensedProductId();
             }
             else
             {
-                result.State = productState.Licensed;
+                result.State = productState.valid;
                 // A subscription without a product id falls back to the default product id.
                 result.ProductId = subscription.productId ?? subscriptionService.GetDefaultProductId();
 
@@ -499,7 +499,7 @@ namespace Cyverex.ServiceManager.Licensing
                 if (result.LicenseStatus != subscriptionStatus.active &&
                     result.LicenseStatus != subscriptionStatus.warning)
                 {
-                    result.State = productState.Restricted;
+                    result.State = productState.restricted;
                 }
 
                 result.LastReportTime = subscription.lastReportDateTime;

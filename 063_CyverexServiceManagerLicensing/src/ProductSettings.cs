@@ -49,7 +49,7 @@ namespace Cyverex.ServiceManager.Licensing
         {
             var isKeyPersisted = IsKeySaved();
             var serviceSettings = await GetProductSettingAsync();
-            var stateSettings = serviceSettings?.value?.ToDerivedType<stateSettingValue>() ?? new stateSettingValue { state = activationState.Activated };
+            var stateSettings = serviceSettings?.value?.ToDerivedType<stateSettingValue>() ?? new stateSettingValue { state = activationState.valid };
             var result = new LicenseActivation
             {
                 Contacts = new LicenseContacts
@@ -73,13 +73,13 @@ namespace Cyverex.ServiceManager.Licensing
             catch (Exception ex)
             {
                 this.logger.Warn("Failed to get product state", ex);
-                return activationState.Activated;
+                return activationState.valid;
             }
         }
         private Task<ModelsSettings.serviceSetting> GetProductSettingAsync()
         {
             var options = new FilterOption("name eq 'FA750FA8-0A39-478E-99A7-86DB26E3E485'");
-            return requestService.SearchFirstAsync<ModelsSettings.serviceSetting>(GraphPath.RootSettings, null, options);
+            return requestService.SearchFirstAsync<ModelsSettings.serviceSetting>(GraphPath.RootSettings, null, new[] { options });
         }
         public void SaveKey()
         {

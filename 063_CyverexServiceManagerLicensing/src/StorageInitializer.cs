@@ -27,7 +27,7 @@ namespace Cyverex.ServiceManager.Licensing
 
             // licenseData uses int.MaxValue as its length so a full license blob is never
             // truncated.
-            modeler.AddTable("Subscriptions", TableTemplate.Custom, true)
+            modeler.AddTable("Subscriptions", TableTemplate.DirectoryObject, true)
                 .AddText("licenseData", int.MaxValue, true)
                 .AddDate("lastReportDateTime", true);
         }

@@ -19,6 +19,14 @@ namespace Cyverex.ServiceManager.Licensing.Models
         /// In this case authentication was not communicated with the license
         /// service or their response was invalidated.
         /// </summary>
-        invalid = 2
+        invalid = 2,
+        /// <summary>
+        /// No subscription has been imported yet.
+        /// </summary>
+        notLicensed = 3,
+        /// <summary>
+        /// A subscription is imported but its status (expired, overused, ...) restricts the product.
+        /// </summary>
+        restricted = 4
     }
 }
