@@ -4,8 +4,9 @@ using Cyverex.ServiceManager.Provider.Contracts;
 namespace Cyverex.ServiceManager.Authorization.Contracts;
 
 /// <summary>
-/// The principal the service runs its own requests as. Its account id is the service root's
-/// well-known id, so <see cref="AccountExtension.GetAccountId"/> of <see cref="Instance"/> gives <see cref="Id"/>.
+/// The principal the service runs its own requests as. It holds the "GuardianService" role, so a
+/// request context built for it counts as a service request, and its account id is the service
+/// root's well-known id.
 /// </summary>
 public static class ServicePrincipal
 {
@@ -14,6 +15,7 @@ public static class ServicePrincipal
     public static readonly ClaimsPrincipal Instance = new ClaimsPrincipal(new ClaimsIdentity(new[]
     {
         new Claim(ClaimTypes.NameIdentifier, Id),
-        new Claim(ClaimTypes.Name, "Service")
+        new Claim(ClaimTypes.Name, "GuardianService"),
+        new Claim(ClaimTypes.Role, "GuardianService"),
     }, "Service"));
 }

@@ -105,9 +105,9 @@ namespace Cyverex.ServiceManager.Statistics.Contracts
             if (!string.IsNullOrEmpty(parentPath))
                 path = GraphPath.Build(parentPath, counterId);
 
-            // Zero per-operation counts stay at the default. Rates are per second from milliseconds: 50
-            // requests in 2000 ms give 25. Rates stay at the default when processing time is zero, which
-            // avoids division by zero.
+            // The counter holds plain numbers, so no count or rate is null. Rates are per second
+            // from milliseconds: 50 requests in 2000 ms give 25. Rates stay 0 when processing time
+            // is zero, which avoids division by zero.
             return new performanceCounter()
             {
                 id = counterId,
@@ -125,18 +125,18 @@ namespace Cyverex.ServiceManager.Statistics.Contracts
                 totalProcessingTime = counterData.totalProcessingTime,
                 totalRequestCount = counterData.totalRequestCount,
 
-                createRequestCount = counterData.createRequestCount > 0 ? counterData.createRequestCount : default,
-                deleteRequestCount = counterData.deleteRequestCount > 0 ? counterData.deleteRequestCount : default,
-                otherRequestCount = counterData.otherRequestCount > 0 ? counterData.otherRequestCount : default,
-                readRequestCount = counterData.readRequestCount > 0 ? counterData.readRequestCount : default,
-                updateRequestCount = counterData.updateRequestCount > 0 ? counterData.updateRequestCount : default,
+                createRequestCount = counterData.createRequestCount > 0 ? counterData.createRequestCount : 0,
+                deleteRequestCount = counterData.deleteRequestCount > 0 ? counterData.deleteRequestCount : 0,
+                otherRequestCount = counterData.otherRequestCount > 0 ? counterData.otherRequestCount : 0,
+                readRequestCount = counterData.readRequestCount > 0 ? counterData.readRequestCount : 0,
+                updateRequestCount = counterData.updateRequestCount > 0 ? counterData.updateRequestCount : 0,
 
                 requestsPerSecond = counterData.totalProcessingTime.TotalMilliseconds == 0
-                    ? default
+                    ? 0
                     : counterData.totalRequestCount * 1000 / counterData.totalProcessingTime.TotalMilliseconds,
 
                 itemsPerSecond = counterData.totalProcessingTime.TotalMilliseconds == 0
-                    ? default
+                    ? 0
                     : counterData.totalItemsProcessed * 1000 / counterData.totalProcessingTime.TotalMilliseconds,
 
                 aggregationLevel = counterData.aggregationLevel,

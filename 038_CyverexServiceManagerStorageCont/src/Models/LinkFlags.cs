@@ -15,12 +15,24 @@ public enum LinkFlags : long
     Path = 1 << 6,
     ParentPath = 1 << 7,
     DeepPath = 1 << 8,
-    /// <summary>
-    /// Named by the authority and agent link definitions (040, 004); the link service reads none of them yet.
-    /// </summary>
-    DeleteOnLeftdelete = 1 << 9,
-    RightKeyIndex = 1 << 10,
-    RequireEquals = 1 << 11,
-    ReplaceForward = 1 << 12,
-    AllowSelfLink = 1 << 13,
+    // Flags the link definitions of the schema, configuration and queries parts set.
+    Navigation = 1 << 9,
+    Inline = 1 << 10,
+    Supplementary = 1 << 11,
+    CascadeDelete = 1 << 12,
+    Unique = 1 << 13,
+    Predefined = 1 << 14,
+    InCanBeEmpty = 1 << 15,
+    OutCanBeEmpty = 1 << 16,
+    PatchDisabled = 1 << 17,
+    ManyToMany = 1 << 18,
+    NotPersisted = 1 << 19,
+    CreateUniqueIndexes = 1 << 20,
+    NavigationTarget = 1 << 21,
+    // Named by the authority and agent link definitions (040, 004); the link service reads none of them yet.
+    DeleteOnLeftdelete = 1 << 22,
+    RightKeyIndex = 1 << 23,
+    RequireEquals = 1 << 24,
+    ReplaceForward = 1 << 25,
+    AllowSelfLink = 1 << 26,
 }

@@ -6,14 +6,9 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Common;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Logging;
-using Cyverex.ServiceManager.Schema.Contracts.Modules.Providers;
-using Cyverex.ServiceManager.Service.Contracts.Configuration;
-using Cyverex.ServiceManager.Storage.Contracts.Services;
-using Cyverex.ServiceManager.Storage.Contracts.Stores;
 using Cyverex.ServiceManager.Storage.Extensions;
 using log4net;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -122,7 +117,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
 
                 await UpdatePropValues(export, "userPrincipalName", "distinguishedName");
 
-                changeEventLog.WriteEvent(severity.information, 
+                changeEventLog.WriteEvent(severity.informational, 
                                           EventLogId.ChangeEvent, 
                                           jsonSerializer.Serialize(export, true));
 

@@ -32,22 +32,27 @@ namespace Cyverex.ServiceManager.Logging.Extensions
             if (!Directory.Exists(realPath))
             {
                 Directory.CreateDirectory(realPath!);
-                FileSystemAccessRule writeAccess = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
-                    FileSystemRights.FullControl,
-                    InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
-                    PropagationFlags.None, AccessControlType.Allow);
+                // The access rules are Windows ACLs; elsewhere the new folder keeps the default
+                // permissions.
+                if (OperatingSystem.IsWindows())
+                {
+                    FileSystemAccessRule writeAccess = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
+                        FileSystemRights.FullControl,
+                        InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                        PropagationFlags.None, AccessControlType.Allow);
 
-                FileSystemAccessRule readAccess = new FileSystemAccessRule(
-                    new SecurityIdentifier(WellKnownSidType.WorldSid, null), /*Ids sid world*/
-                    FileSystemRights.Read,
-                    InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
-                    PropagationFlags.None, AccessControlType.Allow);
+                    FileSystemAccessRule readAccess = new FileSystemAccessRule(
+                        new SecurityIdentifier(WellKnownSidType.WorldSid, null), /*Ids sid world*/
+                        FileSystemRights.Read,
+                        InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                        PropagationFlags.None, AccessControlType.Allow);
 
-                DirectoryInfo dInfo = new DirectoryInfo(realPath);
-                DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                dSecurity.AddAccessRule(writeAccess);
-                dSecurity.AddAccessRule(readAccess);
-                dInfo.SetAccessControl(dSecurity);
+                    DirectoryInfo dInfo = new DirectoryInfo(realPath);
+                    DirectorySecurity dSecurity = dInfo.GetAccessControl();
+                    dSecurity.AddAccessRule(writeAccess);
+                    dSecurity.AddAccessRule(readAccess);
+                    dInfo.SetAccessControl(dSecurity);
+                }
             }
 
             // Unknown level names give All, so everything is logged.
@@ -123,6 +128,24 @@ namespace Cyverex.ServiceManager.Logging.Extensions
         {
             LoggerSettings loggerSettings = ConvertSettings(settings);
             log.ConfigureLog4Net(loggerSettings);
+        }
+
+        /// <summary>
+        /// Stored logging settings in log4net form; a value the record leaves empty keeps the
+        /// LoggerSettings default.
+        /// </summary>
+        public static LoggerSettings ConvertSettings(this loggingSettings settings)
+        {
+            var result = new LoggerSettings();
+            result.Path = settings.folderPath ?? result.Path;
+            result.Pattern = settings.logPattern ?? result.Pattern;
+            result.Level = settings.level.ToLog4NetLevel();
+            result.MaxFileSize = settings.maxFileSize ?? result.MaxFileSize;
+            result.MaxFileCount = settings.maxFileCount > 0 ? settings.maxFileCount : result.MaxFileCount;
+            result.ErrorsMaxFileSize = settings.errorsLogMaxFileSize ?? result.ErrorsMaxFileSize;
+            result.ErrorsMaxFileCount = settings.errorsLogsMaxFileCount > 0 ? settings.errorsLogsMaxFileCount : result.ErrorsMaxFileCount;
+            result.ErrorsEnabled = settings.errorsLogsEnabled;
+            return result;
         }
 
         /// <summary>

@@ -20,11 +20,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
 
         public override void SetPolicySettings(IEnumerable<gpoPolicySetting> removeItems, IEnumerable<gpoPolicySetting> updateItems, IEnumerable<gpoPolicySetting> createItems)
         {
-            // Group policy typed account policies are skipped here. ToDictionary throws on two
+            // Kerberos account policies are skipped here (they belong to [Kerberos Policy]). ToDictionary throws on two
             // items with the same policy name.
-            _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.GroupPolicy).ToDictionary(a => a.accountPolicyName, a => a);
-            _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.GroupPolicy).ToDictionary(a => a.accountPolicyName, a => a);
-            _created = createItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.GroupPolicy).ToDictionary(a => a.accountPolicyName, a => a);
+            _deleted = removeItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
+            _updated = updateItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
+            _created = createItems.OfType<gpoAccountPolicy>().Where(a => a.type != accountPolicyType.Kerberos).ToDictionary(a => a.accountPolicyName, a => a);
 
             // The filter parses case-sensitively but the key parses case-insensitively, so a key
             // matching only by case is dropped rather than stored.

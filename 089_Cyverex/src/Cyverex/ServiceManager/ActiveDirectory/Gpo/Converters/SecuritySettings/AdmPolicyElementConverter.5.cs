@@ -2,6 +2,7 @@ using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+using Microsoft.GroupPolicy.Reporting;
 using ensure = Ensure.That.Ensure;
 using StringBuilder = System.Text.StringBuilder;
 using System;
@@ -40,7 +41,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
                                                      ADMElement.GetUidFromValue(
                                                          a
                                                      )
-                                                 ), regType.REG_DWORD, scope
+                                                 ), regType.Number, scope
                         )
                 )
                 .Where(a => a != null);
@@ -64,7 +65,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
             var r = MakeRegistrySetting(
                 new DisabledSetting(),
                 b,
-                regType.REG_DWORD,
+                regType.Number,
                 scope,
                 "disable"
             );
@@ -123,7 +124,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
 
     internal static string[] xd(dynamic list)
     {
-        var e = xc(list);
+        dynamic[] e = xc(list);
         if (e == null)
         {
             return null;
