@@ -119,7 +119,7 @@ namespace Cyverex.ServiceManager.Authorization
                         // check here.
                         if (!System.Uri.TryCreate(trimVal, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
                         {
-                            throw new BadRequestException(Errors.Authority_InvalidProxyUrl);
+                            throw new BadRequestException(new[] { new ValidationResult(Errors.Authority_InvalidProxyUrl, new[] { "proxyUrl" }) });
                         }
                     }
                 }
@@ -137,7 +137,7 @@ namespace Cyverex.ServiceManager.Authorization
 
             if (merged.proxyEnabled && string.IsNullOrEmpty(merged.proxyUrl))
             {
-                throw new BadRequestException(Errors.Authority_EmptyProxyUrl);
+                throw new BadRequestException(new[] { new ValidationResult(Errors.Authority_EmptyProxyUrl, new[] { "proxyUrl" }) });
             }
         }
 
