@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Reporting
                 var filter = request.GetParameter<string>("filter", null);
                 var properties = request.GetParameter<IEnumerable<string>>("properties", null);
                 var orderBy = request.GetParameter<string>("orderBy", null);
-                var orderDirection = request.GetParameter("orderDirection", orderByDirection.asc);
+                var orderDirection = request.GetParameter("orderDirection", orderByDirection.ascending);
 
                 // The last segment is the action name, so removing it leaves the collection to
                 // export.

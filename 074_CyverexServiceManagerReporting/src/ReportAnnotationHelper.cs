@@ -1,3 +1,4 @@
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using System.Linq;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts;

@@ -22,7 +22,7 @@ public sealed class ReportingLinkDefintionBuilder : ILinkDefintionBuilder
         // the reports to the job.
         yield return new LinkDefinition
         {
-            Flags = LinkFlags.OneToMany | LinkFlags.Prerequisite,
+            Flags = LinkFlags.Collection | LinkFlags.Prerequisite,
             LeftType = "Jobs",
             Relation = "reports",
             RightType = "Reports",
@@ -32,7 +32,7 @@ public sealed class ReportingLinkDefintionBuilder : ILinkDefintionBuilder
         // Each job refers to at most one saved query, which lists its jobs as "reportingJobs".
         yield return new LinkDefinition
         {
-            Flags = LinkFlags.OneToOne,
+            Flags = LinkFlags.None,
             LeftType = "Jobs",
             Relation = "savedQuery",
             RightType = "Queries",

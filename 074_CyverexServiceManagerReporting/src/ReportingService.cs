@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Reporting
                 disabled = true,
                 subject = Messages.Reporting_DefaultSubject,
                 body = Messages.Reporting_DefaultMailBody,
-                attachmentOption = attachmentMethod.FileAttachment,
+                attachmentOption = attachmentMethod.attachCopy,
                 version = 0
             };
             return sendMail;
@@ -170,7 +170,7 @@ namespace Cyverex.ServiceManager.Reporting
                 disabled = true,
                 subject = Messages.Reporting_DefaultSubject,
                 body = Messages.Reporting_DefaultTeamsBody,
-                attachmentOption = attachmentMethod.Google,
+                attachmentOption = attachmentMethod.attachAsLink,
                 connector = connector?.ToSoftLink(),
                 version = 0
             };

@@ -56,7 +56,7 @@ namespace Cyverex.ServiceManager.Reporting
 
             try
             {
-                var query = await requestService.GetAsync<savedQuery>(queryActionConfig.savedQuery.objectPath, properties: new[] { "*" });
+                var query = await requestService.GetAsync<savedQuery>(queryActionConfig.savedQuery.objectPath, attributes: new[] { "*" });
 
                 // The action's own target wins; the query's default target is used only when the
                 // action sets none.

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Resources;
@@ -105,7 +106,7 @@ namespace Cyverex.ServiceManager.Reporting
             foreach (var reportLink in files)
             {
                 var report = await requestService.TryGetAsync<GraphObject>(reportLink.objectPath,
-                    properties: new[] { "path", "contentType" }, readFlow: ExecutionFlow.InternalCallResultCache);
+                    attributes: new[] { "path", "contentType" }, flow: ExecutionFlow.InternalCallResultCache);
                 if (report != null)
                 {
                     var path = report.Get<string>("path");

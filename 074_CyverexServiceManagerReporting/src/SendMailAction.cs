@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts;
@@ -62,22 +63,22 @@ namespace Cyverex.ServiceManager.Reporting
             {
                 // Only HTML can be embedded; a file whose content type is not "text/html" and
                 // whose name does not end in ".html" is sent as a copy instead.
-                if (attachment.method == attachmentMethod.EmbedHTML && !string.Equals(attachment.contentType, "text/html")
+                if (attachment.method == attachmentMethod.embedInBody && !string.Equals(attachment.contentType, "text/html")
                     && !attachment.name.EndsWith(".html", StringComparison.OrdinalIgnoreCase))
                 {
-                    attachment.method = attachmentMethod.AttachCopy;
+                    attachment.method = attachmentMethod.attachCopy;
                 }
 
-                if (attachment.method == attachmentMethod.AttachCopy)
+                if (attachment.method == attachmentMethod.attachCopy)
                 {
                     await context.Messages.ReportAsync(Messages.Reporting_AttachingReportAsCopy, attachment.name);
                 }
-                else if (attachment.method == attachmentMethod.AttachLink)
+                else if (attachment.method == attachmentMethod.attachAsLink)
                 {
                     await context.Messages.ReportAsync(Messages.Reporting_AttachingReportAsLink, attachment.name);
                 }
 
-                else if (attachment.method == attachmentMethod.EmbedHTML)
+                else if (attachment.method == attachmentMethod.embedInBody)
                 {
                     await context.Messages.ReportAsync(Messages.Reporting_EmbeddingReport, attachment.name);
                 }
@@ -113,7 +114,7 @@ namespace Cyverex.ServiceManager.Reporting
 
             if (!string.IsNullOrEmpty(connectorPath))
             {
-                connector = await requestService.TryGetAsync(connectorPath, readFlow: ExecutionFlow.InternalCallResultCache);
+                connector = await requestService.TryGetAsync(connectorPath, flow: ExecutionFlow.InternalCallResultCache);
             }
             else
             {

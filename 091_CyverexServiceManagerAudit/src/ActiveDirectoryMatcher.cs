@@ -514,7 +514,7 @@ public class ActiveDirectoryMatcher : DefaultLogMatcher
                 new OrderOption("activityDateTime", true)
             };
 
-            var entities = await this.requestService.SearchPageAsync(GraphPath.AuditLog, queryOptions: options);
+            var entities = await this.requestService.SearchPageAsync(GraphPath.AuditLog, options: options);
 
             selected.SelectedEvents = entities;
         }
@@ -543,7 +543,7 @@ public class ActiveDirectoryMatcher : DefaultLogMatcher
             new TopOption(1)
         };
 
-        var entities = await this.requestService.SearchPageAsync(GraphPath.AuditLog, queryOptions: options);
+        var entities = await this.requestService.SearchPageAsync(GraphPath.AuditLog, options: options);
 
         selected.SelectedEvents = entities;
 

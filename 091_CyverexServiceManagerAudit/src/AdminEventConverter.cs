@@ -92,7 +92,7 @@ public class AdminEventConverter : IWindowsLogConverter
 						// end the quoted literal early; a domain given as "o'x" is sent as 'o''x'.
 						// The filter matches either the short name or the DNS host.
 						var filter = new[] { new FilterOption($"{"name"} eq '{escapedName}' or {"dnsHost"} eq '{escapedName}'") };
-						var remoteObject = await this.requestService.SearchFirstAsync(GraphPath.Domains, select: new[] { "id" }, filter);
+						var remoteObject = await this.requestService.SearchFirstAsync(GraphPath.Domains, attributes: new[] { "id" }, filter);
 
 						return remoteObject?.GetId();
 

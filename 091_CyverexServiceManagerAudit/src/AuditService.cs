@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Contracts.Exceptions;
 using Cyverex.ServiceManager.Audit.Contracts.Services;

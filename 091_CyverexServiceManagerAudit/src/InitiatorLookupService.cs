@@ -148,7 +148,7 @@ namespace Cyverex.ServiceManager.Audit
                         {
                             return await this.requestService.TryGetAsync(
                                 GraphPath.Build(GraphPath.Domains, systemId, "controllers", initiatorId),
-                                executionFlow: ExecutionFlow.PrioritizeCompleteness);
+                                flow: ExecutionFlow.PrioritizeCompleteness);
                         }
                         // An initiator ID equal to the system's own ID means the managed system
                         // itself started the change.
@@ -264,10 +264,10 @@ namespace Cyverex.ServiceManager.Audit
         private async Task<GraphObject> TryGetAzureUserAsync(string tenantId, string id)
         {
             this.logger.Info($"Looking for a user. ID: {id} Tenant: {tenantId}");
-            var user = await this.requestService.TryGetAsync(new[] { GraphPath.MsGraphTenants, tenantId, "users", id }, executionFlow: ExecutionFlow.PrioritizeCompleteness);
+            var user = await this.requestService.TryGetAsync(new[] { GraphPath.MsGraphTenants, tenantId, "users", id }, flow: ExecutionFlow.PrioritizeCompleteness);
             if (user == null)
             {
-                user = await this.requestService.TryGetAsync(new[] { GraphPath.MsGraphTenants, tenantId, "recycleBin", "users", id }, executionFlow: ExecutionFlow.PrioritizeCompleteness);
+                user = await this.requestService.TryGetAsync(new[] { GraphPath.MsGraphTenants, tenantId, "recycleBin", "users", id }, flow: ExecutionFlow.PrioritizeCompleteness);
             }
 
             return user;
@@ -291,7 +291,7 @@ namespace Cyverex.ServiceManager.Audit
                     // Lookup failures are logged and swallowed, so the caller falls back to the
                     // managed system ID.
                     var domainObject = await this.requestService.SearchFirstAsync(GraphPath.Domains, null, options,
-                        executionFlow: ExecutionFlow.PrioritizeSpeed);
+                        flow: ExecutionFlow.PrioritizeSpeed);
                     return domainObject?.GetId();
                 }
                 catch (Exception e)
@@ -317,7 +317,7 @@ namespace Cyverex.ServiceManager.Audit
                 try
                 {
                     var adObject = await this.requestService.TryGetAsync(new[] { GraphPath.MsAdDomains, domainId },
-                        executionFlow: ExecutionFlow.PrioritizeSpeed);
+                        flow: ExecutionFlow.PrioritizeSpeed);
                     if (adObject != null)
                     {
                         // find in system dir
@@ -369,7 +369,7 @@ namespace Cyverex.ServiceManager.Audit
             if (shadowUser != null)
             {
                 var user = await this.requestService.TryGetAsync(new[] { shadowUser.GetObjectPath() }, null, options,
-                    executionFlow: ExecutionFlow.PrioritizeCompleteness, headers: headers);
+                    flow: ExecutionFlow.PrioritizeCompleteness, headers: headers);
                 return user;
             }
 

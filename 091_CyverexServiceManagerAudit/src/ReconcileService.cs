@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Audit;
 using System;
 using System.Collections.Generic;

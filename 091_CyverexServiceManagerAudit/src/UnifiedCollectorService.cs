@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

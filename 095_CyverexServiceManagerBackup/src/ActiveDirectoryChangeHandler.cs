@@ -1,5 +1,6 @@
 namespace Cyverex.ServiceManager.Backup
 {
+    using Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Backup.Models;
     using Cyverex.ServiceManager.Backup.Contracts;
     using Cyverex.ServiceManager.Schema.Contracts;

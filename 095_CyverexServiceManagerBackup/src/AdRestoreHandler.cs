@@ -154,7 +154,7 @@ public class AdRestoreHandler : IRestoreHandler
 
         // A direct request reads the parent's current state. This is why parents must be restored
         // before their children.
-        var newParent = await this.requestService.TryGetAsync(partitionPath, executionFlow: Provider.Contracts.Requests.ExecutionFlow.Direct);
+        var newParent = await this.requestService.TryGetAsync(partitionPath, flow: Provider.Contracts.Requests.ExecutionFlow.Direct);
 
         if (newParent != null)
         {

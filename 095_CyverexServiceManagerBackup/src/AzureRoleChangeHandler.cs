@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using System.Linq;
 using MoreLinq;
 using Cyverex.ServiceManager.Backup.Extensions;

@@ -46,7 +46,7 @@ namespace Cyverex.ServiceManager.Backup
               .SetPimaryKey("id")
               .AddIdentity("persistentId")
               .AddGuid("id", false, "newsequentialid()")
-              .AddBool("builtIn", defaultValue: true)
+              .AddBool("builtIn", defaults: true)
               .AddName(450) /* if index needed - consider the clustered composite index */
               .AddText("entityType", 450)
               .AddComputed("tableName", "N'HM' + CAST(persistentId as nvarchar(max))")
@@ -58,24 +58,24 @@ namespace Cyverex.ServiceManager.Backup
               .SetPimaryKey("id")
               .AddIdentity("persistentId")
               .AddGuid("id", false, "newsequentialid()")
-              .AddBool("builtIn", defaultValue: true)
+              .AddBool("builtIn", defaults: true)
               .AddText("managedSystemId", 450)
               .AddText("entityType", 450)
               .AddInt64("partitionId")
-              .AddGuid("lastSnapshotId", isNullable: true)
+              .AddGuid("lastSnapshotId", nullable: true)
               .AddDate("lastSnapshotDateTime", false, "GETUTCDATE()")
-              .AddDate("lastCompletionDateTime", isNullable: true)
-              .AddText("lastSnapshotState", 0x7fffffff, isNullable: true)
-              .AddDate("prevSnapshotDateTime", isNullable: true)
-              .AddGuid("prevSnapshotId", isNullable: true)
-              .AddInt64("collectionCount", defaultValue: 0)
-              .AddDate("lastFullSyncDateTime", isNullable: true)
-              .AddDate("prevFullSyncDateTime", isNullable: true)
-              .AddBool("auxiliary", defaultValue: false)
-              .AddGuid("jobId", isNullable: true)
-              .AddText("links", 0x7fffffff, isNullable: true)
-              .AddText("structProps", 0x7fffffff, isNullable: true)
-              .AddText("name", 256, isNullable: true)
+              .AddDate("lastCompletionDateTime", nullable: true)
+              .AddText("lastSnapshotState", 0x7fffffff, nullable: true)
+              .AddDate("prevSnapshotDateTime", nullable: true)
+              .AddGuid("prevSnapshotId", nullable: true)
+              .AddInt64("collectionCount", defaults: 0)
+              .AddDate("lastFullSyncDateTime", nullable: true)
+              .AddDate("prevFullSyncDateTime", nullable: true)
+              .AddBool("auxiliary", defaults: false)
+              .AddGuid("jobId", nullable: true)
+              .AddText("links", 0x7fffffff, nullable: true)
+              .AddText("structProps", 0x7fffffff, nullable: true)
+              .AddText("name", 256, nullable: true)
               .AddIndex("IX_CheckPoints_unique", true, "managedSystemId", "partitionId", "jobId", "name")
             ;
 
@@ -83,44 +83,44 @@ namespace Cyverex.ServiceManager.Backup
             // lack it.
             modeler.AddTable("HistoryRecords", TableTemplate.ModelledObject, true)
               .AddBool("builtIn")
-              .AddText("originalObjectPath", 0x7fffffff, isNullable: true)
-              .AddGuid("lastStateId", isNullable: false)
+              .AddText("originalObjectPath", 0x7fffffff, nullable: true)
+              .AddGuid("lastStateId", nullable: false)
               .AddCSText("originalId", 450, false)
               .AddJson()
               .AddInt("changeType")
-              .AddText("targetObjectName", 450, isNullable: true)
-              .AddText("originatingSystemId", 450, isNullable: true)
-              .AddText("modifiedProperties", 0x7fffffff, isNullable: true)
+              .AddText("targetObjectName", 450, nullable: true)
+              .AddText("originatingSystemId", 450, nullable: true)
+              .AddText("modifiedProperties", 0x7fffffff, nullable: true)
               .AddDate("snapshotDateTime", false, "GETUTCDATE()")
               .AddDate("createdDateTime", false, "GETUTCDATE()")
               .AddDate("lastModifiedDateTime", false, "GETUTCDATE()")
               .AddGuid("checkPointId")
               .AddGuid("managedSystemId")
-              .AddInt("severity", defaultValue: 0)
-              .AddGuid("objectId", isNullable: true)
-              .AddGuid("correlationId", isNullable: true)
-              .AddCSText("initiatorId", 450, isNullable: true)
-              .AddText("initiatorName", 450, isNullable: true)
-              .AddGuid("auditLogId", isNullable: true)
-              .AddInt("kind", defaultValue: 0)
-              .AddDate("auditDateTime", isNullable: true)
-              .AddDate("eventDateTime", isNullable: true)
-              .AddText("auditCategories", 0x7fffffff, isNullable: true)
+              .AddInt("severity", defaults: 0)
+              .AddGuid("objectId", nullable: true)
+              .AddGuid("correlationId", nullable: true)
+              .AddCSText("initiatorId", 450, nullable: true)
+              .AddText("initiatorName", 450, nullable: true)
+              .AddGuid("auditLogId", nullable: true)
+              .AddInt("kind", defaults: 0)
+              .AddDate("auditDateTime", nullable: true)
+              .AddDate("eventDateTime", nullable: true)
+              .AddText("auditCategories", 0x7fffffff, nullable: true)
 
-              .AddText("nestedType", 450, isNullable: true)
+              .AddText("nestedType", 450, nullable: true)
 
-              .AddText("targetObjectLocations", 850, isNullable: true)
-              .AddText("targetObjectLocationIds", 850, isNullable: true)
+              .AddText("targetObjectLocations", 850, nullable: true)
+              .AddText("targetObjectLocationIds", 850, nullable: true)
 
-              .AddText("parameters", 0x7fffffff, isNullable: true)
+              .AddText("parameters", 0x7fffffff, nullable: true)
 
 
-              .AddText("categories", 0x7fffffff, isNullable: true)
+              .AddText("categories", 0x7fffffff, nullable: true)
 
-              .AddInt("discoveryStatus", defaultValue: 0)
+              .AddInt("discoveryStatus", defaults: 0)
 
-              .AddBool("restored", defaultValue: false)
-              .AddInt("flags", defaultValue: 0)
+              .AddBool("restored", defaults: false)
+              .AddInt("flags", defaults: 0)
               .AddIndex("IX_HistoryRecords_initiatorName_sys", false, "initiatorName", "managedSystemId")
               .AddIndex("targetObjectName")
               .AddIndex("changeType")
@@ -143,18 +143,18 @@ namespace Cyverex.ServiceManager.Backup
               /*linkKey*/
               .AddGuid("managedSystemId")
               .AddCSText("originalId", 450, false)
-              .AddText("objectName", 450, isNullable: true)
+              .AddText("objectName", 450, nullable: true)
               .AddDate("createdDateTime", false, "GETUTCDATE()")
               .AddDate("lastModifiedDateTime", false, "GETUTCDATE()")
               .AddJson()
               /*snapshot*/
-              .AddGuid("lastStateId", isNullable: false)
+              .AddGuid("lastStateId", nullable: false)
               .AddInt("changeType")
-              .AddText("nestedType", 450, isNullable: true)
-              .AddText("modifiedProperties", 0x7fffffff, isNullable: true)
-              .AddGuid("jobId", isNullable: true)
-              .AddGuid("recordId", isNullable: true)
-              .AddInt("kind", defaultValue: 0)
+              .AddText("nestedType", 450, nullable: true)
+              .AddText("modifiedProperties", 0x7fffffff, nullable: true)
+              .AddGuid("jobId", nullable: true)
+              .AddGuid("recordId", nullable: true)
+              .AddInt("kind", defaults: 0)
               .AddIndex("changeType")
               .AddIndex("createdDateTime")
               .AddIndex("lastStateId")
@@ -165,11 +165,11 @@ namespace Cyverex.ServiceManager.Backup
               .SetPimaryKey("id")
               .AddIdentity("persistentId")
               .AddGuid("id", false, "newsequentialid()")
-              .AddBool("builtIn", defaultValue: true)
-              .AddText("managedSystemId", 450, isNullable: true)
+              .AddBool("builtIn", defaults: true)
+              .AddText("managedSystemId", 450, nullable: true)
               .AddDate("createdDateTime", false, "GETUTCDATE()")
               .AddText("entityType", 450)
-              .AddGuid("lastStateId", isNullable: false)
+              .AddGuid("lastStateId", nullable: false)
               .AddCSText("originalId", 450, false)
               .AddCSText("createdOriginalId", 450, false)
               .AddIndex("lastStateId")
@@ -220,19 +220,19 @@ namespace Cyverex.ServiceManager.Backup
 
         private void UpgradeVersion213(IDatabaseUpgrade upgrade)
         {
-            upgrade.GetTable("HistoryRecords").AddInt("flags", defaultValue: 0);
+            upgrade.GetTable("HistoryRecords").AddInt("flags", defaults: 0);
         }
 
         private void UpgradeVersion210(IDatabaseUpgrade upgrade)
         {
-            upgrade.GetTable("HistoryRecords").AddText("parameters", 0x7fffffff, isNullable: true);
+            upgrade.GetTable("HistoryRecords").AddText("parameters", 0x7fffffff, nullable: true);
         }
 
         private void UpgradeVersion256(IDatabaseUpgrade upgrade)
         {
             // Existing rows take their creation time as event time, so date filters still match
             // older records.
-            upgrade.GetTable("HistoryRecords").AddDate("eventDateTime", isNullable: true)
+            upgrade.GetTable("HistoryRecords").AddDate("eventDateTime", nullable: true)
               .AddIndex("eventDateTime")
               .RawUpdateCommand($"eventDateTime = createdDateTime");
         }
@@ -244,8 +244,8 @@ namespace Cyverex.ServiceManager.Backup
             upgrade.GetTable("HistoryRecords")
               .RemoveColumn("targetObjectLocation")
               .RemoveColumn("targetObjectLocationId")
-              .AddText("targetObjectLocations", 850, isNullable: true)
-              .AddText("targetObjectLocationIds", 850, isNullable: true)
+              .AddText("targetObjectLocations", 850, nullable: true)
+              .AddText("targetObjectLocationIds", 850, nullable: true)
               .AddIndex("targetObjectLocations");
 
             // Only partitions whose entity type is microsoft.ad.directoryObject carry
@@ -270,7 +270,7 @@ namespace Cyverex.ServiceManager.Backup
 
         private void UpgradeVersion324(IDatabaseUpgrade upgrade)
         {
-            upgrade.GetTable("CheckPoints").AddText("name", 256, isNullable: true);
+            upgrade.GetTable("CheckPoints").AddText("name", 256, nullable: true);
             // The old index has to be dropped before the new unique index that includes name is
             // added.
             upgrade.GetIndex("CheckPoints", "IX_CheckPoints_system_partition_job").Drop();

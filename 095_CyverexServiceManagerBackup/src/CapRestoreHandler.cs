@@ -125,7 +125,7 @@ public class CapRestoreHandler : IRestoreHandler
         var rawAppEntities = (await filteredApps.Batch(15).PartitionAsync(3, async chunk =>
         {
             var apiFilter = string.Join(" or ", chunk.Select(id => $"appId eq '{id}'"));
-            return await requestService.SearchAllAsync(path, props, new[] { new FilterOption(apiFilter) }, executionFlow: ExecutionFlow.Direct);
+            return await requestService.SearchAllAsync(path, props, new[] { new FilterOption(apiFilter) }, flow: ExecutionFlow.Direct);
         })).SelectMany(a => a).ToArray();
 
         var foundAppIds = rawAppEntities.Select(item => item.Get<string>("appId")).ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -1,5 +1,7 @@
 namespace Cyverex.ServiceManager.Backup;
 
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Backup.Cache;
 using Cyverex.ServiceManager.Backup.Contracts.Models;
 using Cyverex.ServiceManager.Backup.Contracts.Services;

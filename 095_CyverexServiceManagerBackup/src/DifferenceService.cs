@@ -288,7 +288,7 @@ namespace Cyverex.ServiceManager.Backup
             // The managed system id is taken from the first live item of the path; without one,
             // stored items cannot be scoped and no deletions are reported.
             var managedSystemId = (await requestService.SearchFirstAsync(path, new string[] { "managedSystemId" },
-                executionFlow: ExecutionFlow.NonPersistent))?.Get<string>("managedSystemId");
+                flow: ExecutionFlow.NonPersistent))?.Get<string>("managedSystemId");
             if(managedSystemId is null)
             {
                 logger.Info($"Unable to determine a managed system Id for path {path}");
@@ -432,7 +432,7 @@ namespace Cyverex.ServiceManager.Backup
                     new FilterOption(joinedFilter)
                 };
                 var snapshotItems = await requestService.SearchPageAsync(new string[] { "history", historyInfo.Partition.name },
-                    queryOptions: queryOptions, executionFlow: ExecutionFlow.NonPersistent);
+                    options: queryOptions, flow: ExecutionFlow.NonPersistent);
                 result.AddRange(snapshotItems);
 
                 skip += idsChunk.Count();

@@ -134,7 +134,7 @@ public class ExchangeHelper(
         // Records come newest first, so the loop below picks the latest license removal inside the
         // window.
         var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(filter) };
-        var changeRecords = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, queryOptions: queryOptions);
+        var changeRecords = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         if (!changeRecords.Any())
         {
@@ -497,7 +497,7 @@ public class ExchangeHelper(
             $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")} and " +
             $"({filter})";
         var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(find) };
-        var records = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, queryOptions: queryOptions);
+        var records = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         if (!records.Any())
         {
@@ -564,7 +564,7 @@ public class ExchangeHelper(
             $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")} and " +
             $"{filter}";
         var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(find) };
-        var records = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, queryOptions: queryOptions);
+        var records = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         // An empty array is returned, so the caller's AddRange still works.
         if (records == null || !records.Any())
@@ -624,7 +624,7 @@ public class ExchangeHelper(
             $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")}";
         var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(change) };
         // Only the newest deletion record in the window is taken, whatever properties it changed.
-        var record = await this.requestService.SearchFirstAsync(new[] { GraphPath.ChangeRecords }, flow: ExecutionFlow.LocalThenNetwork, queryOptions: queryOptions);
+        var record = await this.requestService.SearchFirstAsync(new[] { GraphPath.ChangeRecords }, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         if (record == null)
         {

@@ -160,7 +160,7 @@ public partial class LiveEntityReader : ILiveEntityReader
     foreach (var path in paths)
     {
       // Missing paths are skipped, so the result may be shorter than paths.
-      var entity = await requestService.TryGetAsync(path, queryOptions: options);
+      var entity = await requestService.TryGetAsync(path, options: options);
       if (entity != null)
       {
         result.Add(entityAdapter.AdaptEntity(entity));

@@ -1,3 +1,5 @@
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using System.Collections.Concurrent;
 
 using Cyverex.ServiceManager.Backup.Contracts;

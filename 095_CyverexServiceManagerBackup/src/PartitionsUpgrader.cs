@@ -1,3 +1,6 @@
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using System.Linq;
 using System.Threading.Tasks;
 

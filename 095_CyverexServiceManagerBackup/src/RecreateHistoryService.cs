@@ -51,7 +51,7 @@ public class RecreateHistoryService : IRecreateHistoryService
     {
         // Single quotes are doubled to escape them inside the OData string literals.
         var queryOptions = new QueryOption[] { new FilterOption($"{EntityProps.OriginalId} eq '{originalId?.Replace("'", "''")}' and {EntityProps.EntityType} eq '{objectType?.Replace("'", "''")}'") };
-        return await this.requestService.SearchFirstAsync<creationHistoryItem>(GraphPath.RecreateHistory, queryOptions: queryOptions);
+        return await this.requestService.SearchFirstAsync<creationHistoryItem>(GraphPath.RecreateHistory, options: queryOptions);
     }
 
     public async Task<creationHistoryItem> QueryLastCreatedAsync(string objectType, string lastStateId)
@@ -66,7 +66,7 @@ public class RecreateHistoryService : IRecreateHistoryService
             new FilterOption($"{EntityProps.LastStateId} eq {guid} and {EntityProps.EntityType} eq '{objectType?.Replace("'", "''")}'"),
             new OrderOption(EntityProps.CreatedDateTime, false)
         };
-        return await this.requestService.SearchFirstAsync<creationHistoryItem>(GraphPath.RecreateHistory, queryOptions: queryOptions);
+        return await this.requestService.SearchFirstAsync<creationHistoryItem>(GraphPath.RecreateHistory, options: queryOptions);
     }
 
 }

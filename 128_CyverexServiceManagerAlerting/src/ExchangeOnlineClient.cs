@@ -133,11 +133,11 @@ namespace Cyverex.ServiceManager.Alerting
                 { 
                     foreach (var attachment in attachments) 
                     { 
-                        if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.referenceLink) 
+                        if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.attachAsLink) 
                         { 
                             await requestService.CreateAsync($"{messageRef}/attachments", CreateReferenceAttachment(attachment)); 
                         } 
-                        else if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.attachment) 
+                        else if (attachment.method == Schema.Contracts.Models.Alerting.attachmentMethod.attachCopy) 
                         { 
                             var size = await GetAttachmentSizeAsync(attachment); 
 

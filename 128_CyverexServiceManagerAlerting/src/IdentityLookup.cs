@@ -184,7 +184,7 @@ public class IdentityLookup : IIdentityLookup
         // Only the id is selected, since the ids are all that is needed to build per-tenant paths.
         return (await requestService.SearchAllAsync(
             GraphPath.Tenants,
-            select: new[] { "id" },
+            attributes: new[] { "id" },
             filter: null,
             scalars: null))
             .Select(t => t.GetId()).ToArray();

@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.Alerting
                     await CheckSendLimitAsync(sender, attachments);
                     foreach (attachment attachment in attachments)
                     {
-                        if (attachment.method == attachmentMethod.embed)
+                        if (attachment.method == attachmentMethod.embedInBody)
                         {
                             await EmbedAttachmentAsync(attachment, message.body);
                         }
@@ -137,7 +137,7 @@ namespace Cyverex.ServiceManager.Alerting
                 {
                     foreach (attachment attachment in attachments)
                     {
-                        if (attachment.method == attachmentMethod.file)
+                        if (attachment.method == attachmentMethod.attachCopy)
                         {
                             long size = await GetAttachmentSizeAsync(attachment);
 

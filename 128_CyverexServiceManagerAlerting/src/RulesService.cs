@@ -302,7 +302,7 @@ namespace Cyverex.ServiceManager.Alerting
 
             var result = new List<EffectiveAlertRule>();
 
-            var rules = await this.requestService.SearchAllAsync<alertRule>(GraphPath.AlertRules, queryOptions: options);
+            var rules = await this.requestService.SearchAllAsync<alertRule>(GraphPath.AlertRules, options: options);
 
             foreach (var rule in rules)
             {

@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.Alerting
             Rule = rule;
             CreateAlert = rule.createAlert;
             // The whole hierarchy of the target type is stored, so derived types match too.
-            TargetTypes = schema.GetTypeHierarchy(schema.GetEntityType(rule.targetType)).OfType<IEdmEntityType>().ToHashSet();
+            TargetTypes = schema.GetTypeHierarchy(schema.GetEntityType(rule.targetType), true).OfType<IEdmEntityType>().ToHashSet();
             ConditionFilter = filter;
         }
         internal string RuleId { get; }

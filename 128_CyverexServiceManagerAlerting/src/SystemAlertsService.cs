@@ -1,5 +1,6 @@
 namespace Cyverex.ServiceManager.Alerting;
 
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Contracts;
 using log4net;
 using Provider.Contracts;

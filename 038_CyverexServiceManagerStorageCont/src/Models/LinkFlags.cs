@@ -35,4 +35,6 @@ public enum LinkFlags : long
     RequireEquals = 1 << 24,
     ReplaceForward = 1 << 25,
     AllowSelfLink = 1 << 26,
+    // Named by the reporting link definitions (074): the reports of a job depend on it.
+    Prerequisite = 1 << 27,
 }

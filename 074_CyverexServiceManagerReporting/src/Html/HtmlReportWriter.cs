@@ -330,7 +330,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 
 				foreach ( KeyValuePair<string, object> item in modProps )
 				{
-					string objPropName = item.Key.RemoveModifiedPostfix();
+					string objPropName = HistoryRecordProps.RemoveModifiedPostfix(item.Key);
 
 					// Names are matched case-insensitively, matching how the selected properties
 					// were picked from the entity.
@@ -348,7 +348,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 
 					// A key that is neither marked removed nor added is treated as the added
 					// value.
-					if ( item.Key.IsRemoved() )
+					if ( HistoryRecordProps.IsRemoved(item.Key) )
 					{
 						modProp.removed = item.Value;
 					}
@@ -534,7 +534,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 			IEdmProperty prop = this.schema.GetProperty( entityType, propName );
 			if ( prop == null )
 			{
-				if ( propName.IsRemoved() || propName.IsAdded() )
+				if ( HistoryRecordProps.IsRemoved(propName) || HistoryRecordProps.IsAdded(propName) )
 				{
 					// Details-placed added/removed properties get no column of their own; they are
 					// gathered later into modifiedValues.
@@ -735,14 +735,14 @@ namespace Cyverex.ServiceManager.Reporting.Html
 				}
 			}
 
-			string propName = DisplayNameHelper.Beautify( name.RemoveModifiedPostfix(), false );
+			string propName = DisplayNameHelper.Beautify( HistoryRecordProps.RemoveModifiedPostfix(name), false );
 
-			if ( name.IsAdded() )
+			if ( HistoryRecordProps.IsAdded(name) )
 			{
 				return propName + " " + MessageResources.Reporting_AddedValues;
 			}
 
-			if ( name.IsRemoved() )
+			if ( HistoryRecordProps.IsRemoved(name) )
 			{
 				return propName + " " + MessageResources.Reporting_RemovedValues;
 			}
@@ -899,7 +899,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					if ( headerEdmProp == null )
 					{
 						headerEdmProp = this.schema
-							.GetTypeHierarchy( groupPropertyEdmType )
+							.GetTypeHierarchy( groupPropertyEdmType, true )
 							.Select( d => this.schema.GetProperty( d, headerPropName ) )
 							.Where( a => a != null )
 							.FirstOrDefault();
@@ -983,7 +983,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					if ( headerEdmProp == null )
 					{
 						headerEdmProp = this.schema
-							.GetTypeHierarchy( entityType )
+							.GetTypeHierarchy( entityType, true )
 							.Select( d => this.schema.GetProperty( d, propName ) )
 							.Where( a => a != null )
 							.FirstOrDefault();

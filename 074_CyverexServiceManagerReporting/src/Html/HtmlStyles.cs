@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 namespace Cyverex.ServiceManager.Reporting.Html;
 
 /// <summary>

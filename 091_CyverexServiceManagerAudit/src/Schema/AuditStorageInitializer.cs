@@ -33,7 +33,7 @@ public sealed class AuditStorageInitializer : IStorageInitializer
             .AddBool(nameof(auditLogEvent.builtIn))
             .AddCSText(nameof(auditLogEvent.originalId), 256)
             .AddGuid(nameof(auditLogEvent.managedSystemId))
-            .AddDate(nameof(auditLogEvent.createdDateTime), defaultValue: "GETUTCDATE()")
+            .AddDate(nameof(auditLogEvent.createdDateTime), defaults: "GETUTCDATE()")
             .AddDate(nameof(auditLogEvent.activityDateTime), true)
             .AddText(nameof(auditLogEvent.activityDisplayName), int.MaxValue, true)
             .AddText(nameof(auditLogEvent.operation), 450, true)

@@ -1,3 +1,4 @@
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;

@@ -109,7 +109,7 @@ internal sealed class RaiseChangeAlertAction
             // An already-raised alert ends the step as completed with an empty result rather than
             // as a failure, and nothing new is created.
             return context.AllocateResult<commonActionResult>(
-                executionResult.completedWithEmptyResult,
+                executionResult.skipped,
                 true);
         }
 

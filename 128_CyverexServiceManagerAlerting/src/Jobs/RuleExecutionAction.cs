@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
         private async Task<IEnumerable<softLink>> QueryRules(string filter)
         {
             var queryOptions = new[] { new FilterOption(filter) };
-            List<GraphObject> queryResult = await this.requestService.SearchAllAsync(GraphPath.AlertRules, queryOptions: queryOptions);
+            List<GraphObject> queryResult = await this.requestService.SearchAllAsync(GraphPath.AlertRules, options: queryOptions);
 
             this.logger.Info($"Rule execution action filter found {queryResult.Count} matching rules");
 

@@ -227,7 +227,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
 
             var rules = await this.requestService.SearchAllAsync<notificationRule>(
                 GraphPath.NotificationRules,
-                queryOptions: this.ruleQueryOpts,
+                options: this.ruleQueryOpts,
                 flow: ExecutionFlow.Administration);
 
             foreach (var rule in rules)
@@ -413,7 +413,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
             try
             {
                 var filter = new FilterOption(rule.ConditionFilter);
-                return await this.requestService.SearchFirstAsync(entityPath, queryOptions: new[] { filter });
+                return await this.requestService.SearchFirstAsync(entityPath, options: new[] { filter });
             }
             catch (Exception ex)
             {

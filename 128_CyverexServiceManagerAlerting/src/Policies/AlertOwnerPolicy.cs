@@ -189,7 +189,7 @@ internal sealed partial class AlertOwnerPolicy : Policy.Contracts.Policy
             new[]
             {
                 "ownerId"
-            }, executionFlow: ExecutionFlow.RawDataStorage);
+            }, flow: ExecutionFlow.RawDataStorage);
         // Null when the alert does not exist or has no owner.
         return entity?.Get<string>("ownerId");
     }

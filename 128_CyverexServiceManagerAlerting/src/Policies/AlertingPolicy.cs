@@ -94,7 +94,7 @@ internal sealed class AlertingPolicy : Policy.Contracts.Policy
             // A rule id that resolves to nothing leaves rule null, and the rule parameters are
             // simply omitted.
             rule = await requestService.TryGetAsync<alertRule>(GraphPath.Build(GraphPath.AlertRules, alert.ruleId),
-                executionFlow: ExecutionFlow.RawData);
+                flow: ExecutionFlow.RawData);
         }
 
         // Parameter order is the order shown in the log entry: alert ID first, then rule ID and

@@ -111,7 +111,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                         if (update.Item.IsDisabled())
                         {
                             //default can not be disabled
-                            var defaultConnector = await requestService.TryGetAsync(request.Path.ToString(true), select: new[] { "default" });
+                            var defaultConnector = await requestService.TryGetAsync(request.Path.ToString(true), attributes: new[] { "default" });
                             if (defaultConnector?.Get<bool>("default") ?? false)
                                 throw new BadRequestException(Errors.Alerting_DefaultConnectorCannotDisable);
                         }
@@ -229,7 +229,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                     {
                         // The stored entity with all properties is preferred, and the connector's
                         // own settings are used when the lookup finds nothing.
-                        var entity = await this.requestService.TryGetAsync(connector.Settings.GetObjectPath(), select: new[] { "*" }) 
+                        var entity = await this.requestService.TryGetAsync(connector.Settings.GetObjectPath(), attributes: new[] { "*" }) 
                                      ?? connector?.Settings;
                         request.SetResult(entity);
                     }
@@ -252,7 +252,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                     if (!string.IsNullOrEmpty(connectorId))
                     {
                         var connector = await this.requestService.TryGetAsync(
-                            GraphPath.Build(GraphPath.AlertConnectors, connectorId), select: new[] { "default" }, executionFlow: ExecutionFlow.Default);
+                            GraphPath.Build(GraphPath.AlertConnectors, connectorId), attributes: new[] { "default" }, flow: ExecutionFlow.Default);
                         // For the default connector the setAsDefault action loses its toolbar
                         // position.
                         if (connector != null && connector.Get<bool>("default"))

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;

@@ -164,7 +164,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
 
                 logger.Info($"Processing teams attachment {attach.name}:{attach.contentType} Method: ");
 
-                if (attach.method == attachmentMethod.fileReference || (attach.method == attachmentMethod.embedInBody && !isHtml))
+                if (attach.method == attachmentMethod.attachAsLink || (attach.method == attachmentMethod.embedInBody && !isHtml))
                 {
                     var driveFolder = GraphPath.Build(connectorConfig.Channel.GetObjectPath(), "filesFolder");
 
@@ -216,7 +216,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                         {
                             contentLocation = webUrl,
                             name = newFile.name,
-                            method = attachmentMethod.fileReference,
+                            method = attachmentMethod.attachAsLink,
                             id = newFile.eTag.Split('{', '}').Skip(1).FirstOrDefault()
                         });
                         continue;

@@ -172,7 +172,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                 // A reference attachment needs both an entry in the attachments list and an
                 // <attachment> tag in the body that carries the same id. When none is given, a new
                 // GUID serves as that id.
-                if (attachment.method == attachmentMethod.reference)
+                if (attachment.method == attachmentMethod.attachAsLink)
                 {
                     var chatMessageAttachment = new ChatMessageAttachment
                     {
@@ -191,7 +191,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                     continue;
                 }
 
-                if (attachment.method == attachmentMethod.cid)
+                if (attachment.method == attachmentMethod.embedInBody)
                 {
                     // Only relative locations are turned into media references. A null or fully
                     // qualified path is skipped without any output.
