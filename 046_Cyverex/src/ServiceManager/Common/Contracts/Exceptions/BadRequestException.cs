@@ -26,6 +26,7 @@ public class BadRequestException : StatusCodeException
     public BadRequestException(IEnumerable<ValidationResult> results) : base(HttpStatusCode.BadRequest,
         string.Join(Environment.NewLine, results.Select(result => result.ErrorMessage)))
     {
+        ValidationResults = results.ToArray();
     }
 
     public BadRequestException(string message, ExceptionSource source) : base(HttpStatusCode.BadRequest, message, source)
@@ -36,15 +37,6 @@ public class BadRequestException : StatusCodeException
         message,
         innerException)
     {
-    }
-
-    /// <summary>
-    /// One error per invalid member; the message joins their texts.
-    /// </summary>
-    public BadRequestException(IEnumerable<ValidationResult> validationResults) : base(HttpStatusCode.BadRequest,
-        string.Join(" ", validationResults?.Select(r => r.ErrorMessage) ?? Array.Empty<string>()))
-    {
-        ValidationResults = validationResults?.ToArray() ?? Array.Empty<ValidationResult>();
     }
 
     /// <summary>
