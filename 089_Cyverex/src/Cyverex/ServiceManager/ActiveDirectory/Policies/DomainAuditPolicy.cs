@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Extensions;
+using Cyverex.ServiceManager.Audit.Contracts.ActiveDirectory;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -51,7 +52,7 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 		this.domainManager = domainManager;
 		managedPartitionType = schema.GetEntityType("cyverex.graph.managedPartition");
 		liveDomainType = schema.GetEntityType("microsoft.ad.msAdPartition");
-		var rights = AdsRights.AUDIT_WRITE | AdsRights.AUDIT_READ;
+		var rights = AdsRights.ADS_RIGHT_DS_WRITE_PROP | AdsRights.ADS_RIGHT_DS_READ_PROP;
 		var worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 		// The same ACE is matched to report the flag, added to enable it and removed to disable
 		// it, so changing its flags, rights or trustee makes domains audited under the old entry
