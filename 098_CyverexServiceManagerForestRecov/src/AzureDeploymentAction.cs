@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Cloud.Azure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -203,7 +204,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 recoveryPlanId = recoveryJob?.id,
                 isStanbyForest = isStanbyForest,
                 recoveryStatus = azureSiteRecoveryStatus.Pending,
-                lastHealthCheckResult = executionResult.None
+                lastHealthCheckResult = executionResult.none
             };
 
             if (isStanbyForest)

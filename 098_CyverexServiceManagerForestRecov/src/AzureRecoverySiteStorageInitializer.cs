@@ -4,7 +4,6 @@ using Cyverex.ServiceManager.Storage.Contracts.Extensions;
 using Cyverex.ServiceManager.Storage.Contracts.Models;
 using Cyverex.ServiceManager.Storage.Contracts.Schema;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
-using Cyverex.ServiceManager.Storage.Contracts.SQL.Command;
 using log4net;
 using System;
 using System.Collections.Generic;

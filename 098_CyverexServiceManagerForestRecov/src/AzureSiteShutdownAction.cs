@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Cloud.Azure;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Jobs;
 using Cyverex.ServiceManager.Jobs.Contracts;
@@ -25,12 +26,12 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // With no site to shut down the step succeeds, passing true to AllocateResult.
             if (string.IsNullOrEmpty(siteId))
             {
-                return context.AllocateResult<commonActionResult>(executionResult.Success, true);
+                return context.AllocateResult<commonActionResult>(executionResult.success, true);
             }
 
             await deploymentService.ShutdownAzureSiteAsync(siteId, true, context.CancellationToken, context.Messages);
 
-            return context.AllocateResult<commonActionResult>(executionResult.Success);
+            return context.AllocateResult<commonActionResult>(executionResult.success);
         }
     }
 }

@@ -1,4 +1,4 @@
-using Cyverex.ServiceManager.Services.Helpers;
+using Cyverex.ServiceManager.Cloud;
 
 namespace Cyverex.ServiceManager.ForestRecovery
 {

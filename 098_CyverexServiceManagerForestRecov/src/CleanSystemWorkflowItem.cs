@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             await propertyValidator.CheckStringValueAsync(settings,
                 nameof(settings.dSRMPassword),
                 settings.dSRMPassword ?? workflow.Plan?.dSRMPassword,
-                context, severity.Error);
+                context, severity.error);
 
             await VerifyDirectoryFoldersAsync(context,
                 nameof(settings.sYSVOLPath), nameof(settings.databasePath), nameof(settings.logPath));
@@ -124,7 +124,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         /// <summary>
         /// Connects with this item's own target-host credentials rather than the controller's.
         /// </summary>
-        public override Task<Agents.hostAddress> ConnectAsync(IJobActionContext context)
+        public override Task<Cyverex.ServiceManager.Schema.Contracts.Models.Agents.hostAddress> ConnectAsync(IJobActionContext context)
         {
             return ConnectAlternateHostAsync(context, nameof(settings.targetHostUserName),
                 nameof(settings.targetHostUserPassword));

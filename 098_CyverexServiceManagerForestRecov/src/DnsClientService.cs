@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using log4net;
 using System;

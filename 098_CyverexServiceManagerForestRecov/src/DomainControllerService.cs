@@ -173,7 +173,7 @@ public class DomainControllerService : IDomainControllerService
         string? targetUserName = null,
         string? targetUserPassword = null,
         string? dsrmPassword = null,
-        dnsServerInstallationSettings dnsServerInstallation = dnsServerInstallationSettings.NotSet,
+        dnsServerInstallationSettings dnsServerInstallation = dnsServerInstallationSettings.dontChange,
         string? preferredDnsServer = null)
     {
         var settings = await this.GetForestSettingsAsync(settingId);
@@ -225,7 +225,7 @@ public class DomainControllerService : IDomainControllerService
             Update(nameof(settings.dNSClientServerAddress), preferredDnsServer);
         }
 
-        if (dnsServerInstallation != dnsServerInstallationSettings.NotSet)
+        if (dnsServerInstallation != dnsServerInstallationSettings.dontChange)
         {
             Update(nameof(restoreFromBackupFRDCSettings.installDnsServer), dnsServerInstallation == dnsServerInstallationSettings.Install);
         }
@@ -788,7 +788,7 @@ public class DomainControllerService : IDomainControllerService
         settings.domainName = controller.DomainName;
         settings.forestName = controller.ForestName;
         settings.agentDeploymentSetting = agentDeploymenOption.NotSelected;
-        settings.lastVerificationStatus = executionResult.None;
+        settings.lastVerificationStatus = executionResult.none;
         settings.originalIpAddress = currentIp;
         settings.originalOsVersion = controller.OsVersion;
         return settings;

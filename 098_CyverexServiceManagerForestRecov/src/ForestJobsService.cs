@@ -347,7 +347,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
     }
 
     public async Task ChangeForestSettingsAsync(string settingsId, controllerRecoveryMethod newMethod, string targetUserName = null,
-        string targetUserPassword = null, string dsrmPassword = null, dnsServerInstallationSettings dnsServerInstallation = dnsServerInstallationSettings.none,
+        string targetUserPassword = null, string dsrmPassword = null, dnsServerInstallationSettings dnsServerInstallation = dnsServerInstallationSettings.dontChange,
         string preferredDnsServer = null)
     {
         var setting = await controllerService.ChangeRecoverySettingsAsync(settingsId, newMethod, targetUserName, targetUserPassword,
@@ -615,7 +615,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
             if (string.IsNullOrWhiteSpace(job.Get<string>("localBackupPath")))
             {
                 await PatchLocalBackupPathAsync(job, DEFAULT_LOCAL_BACKUP_PATH);
-                await CreateVerificationMessageAsync(job.lastVerificationRecordId, job, Messages.Forest_BackupPlanConfigureLocalStorage, severity.Warning);
+                await CreateVerificationMessageAsync(job.lastVerificationRecordId, job, Messages.Forest_BackupPlanConfigureLocalStorage, severity.warning);
             }
         }
     }
@@ -980,7 +980,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
     }
 
     private async Task CreateVerificationMessageAsync(string lastVerificationRecordId, job job, string message,
-        severity severity = severity.Normal)
+        severity severity = severity.informational)
     {
         // Without a verification record id there is nothing to attach the message to, so no
         // message is logged.

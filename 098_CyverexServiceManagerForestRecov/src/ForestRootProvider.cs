@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Credentials;
 using log4net;
 
 namespace Cyverex.ServiceManager.ForestRecovery

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Cloud;
 using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.ForestRecovery

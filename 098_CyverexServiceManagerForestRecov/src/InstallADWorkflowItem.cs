@@ -81,12 +81,12 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             // The same plan fallback as in InitAsync is used here, so the value that gets checked
             // is the value that will be used.
-            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.Error);
+            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.error);
             await VerifyDirectoryFoldersAsync(context, nameof(settings.sYSVOLPath), nameof(settings.databasePath), nameof(settings.logPath));
             // Turning off the global catalog is reported as a warning and does not stop
             // verification.
             if (!settings.setAsGlobalCatalogServer)
-                await context.ReportVerificationtAsync(Resources.Messages.Forest_GlobalCatalogDisabled, severity.Warning, settings);
+                await context.ReportVerificationtAsync(Resources.Messages.Forest_GlobalCatalogDisabled, severity.warning, settings);
 
             await base.VerifyAsync(context);
         }

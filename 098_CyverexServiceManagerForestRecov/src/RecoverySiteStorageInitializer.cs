@@ -165,7 +165,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 .RemoveColumnContraints(nameof(cloudRecoverySite.lastHealthCheckResult))
                 .RemoveColumn(nameof(cloudRecoverySite.lastHealthCheckResult))
                 .AddEnum(nameof(cloudRecoverySite.lastHealthCheckResult), false, executionResult.NotRun)
-                .RawUpdateCommand($"{nameof(cloudRecoverySite.lastHealthCheckResult)} = {(int)executionResult.Failed}")
+                .RawUpdateCommand($"{nameof(cloudRecoverySite.lastHealthCheckResult)} = {(int)executionResult.failure}")
                 .AddEnum(nameof(cloudRecoverySite.recoveryStatus), false, cloudSiteRecoveryStatus.Idle)
                 .RawUpdateCommand($"{nameof(cloudRecoverySite.recoveryStatus)} = {(int)cloudSiteRecoveryStatus.Failed}");
         }

@@ -7,12 +7,10 @@ using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
-using Cyverex.ServiceManager.ForestRecovery.Contracts.Exceptions;
 using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
 using Cyverex.ServiceManager.ForestRecovery.Models;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
-using Cyverex.ServiceManager.Jobs.Contracts.Models.Result;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -20,7 +18,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
-using Cyverex.ServiceManager.Schema.Contracts.Extensions.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
@@ -258,8 +255,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Partial outcomes also count as recovered.
             var status = cloudSiteRecoveryStatus.recovered;
             if (result == null
-                || result.Execution == executionResult.failed
-                || result.Execution == executionResult.canceled)
+                || result.Execution == executionResult.failure
+                || result.Execution == executionResult.cancelled)
             {
                 status = cloudSiteRecoveryStatus.recoveryFailed;
             }
@@ -405,7 +402,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             {
                 var state = await item.GetStateAsync();
 
-                if (state.ExecutionResult != executionResult.canceled && state.ExecutionResult != executionResult.failed)
+                if (state.ExecutionResult != executionResult.cancelled && state.ExecutionResult != executionResult.failure)
                 {
                     result.Add(state);
                 }
@@ -425,8 +422,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             var states = await GetItemStatesAsync();
 
-            var aliveItems = states.Where(s => s.ExecutionResult != executionResult.canceled
-                && s.ExecutionResult != executionResult.failed
+            var aliveItems = states.Where(s => s.ExecutionResult != executionResult.cancelled
+                && s.ExecutionResult != executionResult.failure
                 && s.Item.Method != controllerRecoveryMethod.remove).ToArray();
 
             var currentItem = await GetCurrentItemAsync(context);
@@ -767,7 +764,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             if (missingDomains.Any())
             {
-                var severity = missingDomains.Count() == Forest.Domains.Count() ? ServiceManager.Schema.Contracts.severity.Failed : ServiceManager.Schema.Contracts.severity.Warning;
+                var severity = missingDomains.Count() == Forest.Domains.Count() ? ServiceManager.Schema.Contracts.severity.Failed : ServiceManager.Schema.Contracts.severity.warning;
 
                 await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoDomains, string.Join(" ", missingDomains)), severity, context.JobContext.Rule);
             }
@@ -973,9 +970,9 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             var execution = targets.Select(t => t.ExecutionResult).ConsolidateResults();
 
-            if (majoreFailure != null && execution != executionResult.canceled)
+            if (majoreFailure != null && execution != executionResult.cancelled)
             {
-                execution = executionResult.failed;
+                execution = executionResult.failure;
                 errors = errors.Append(majoreFailure.ToExecutionError());
             }
 
@@ -996,13 +993,13 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             if (majoreFailure != null)
             {
-                result.PlanVerification = executionResult.failed;
+                result.PlanVerification = executionResult.failure;
             }
 
             // When the plan did not fail outright, its result also reflects the most severe
             // message stored under the plan path. Warnings reported during verification therefore
             // lower the plan result.
-            if (result.PlanVerification != executionResult.failed)
+            if (result.PlanVerification != executionResult.failure)
             {
                 var severity = await messagesHelper.GetHighestSeverityByPathAsync(this.Plan.objectPath);
                 result.PlanVerification = new[]

@@ -2,7 +2,6 @@ using log4net;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Models;
 using Cyverex.ServiceManager.Jobs.Contracts;
-using Cyverex.ServiceManager.Jobs.Contracts.Domains;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
@@ -311,8 +310,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
             if (site == null && !workflow.StandbyForestPlan)
             {
                 //account and password are required to authenticate against DCs and other resources in authenication-merge forest mode
-                await this.propertyValidator.CheckStringValueAsync(settings, accountPropName, account, context, severity.Warning);
-                await this.propertyValidator.CheckStringValueAsync(settings, passwordPropName, password, context, severity.Warning);
+                await this.propertyValidator.CheckStringValueAsync(settings, accountPropName, account, context, severity.warning);
+                await this.propertyValidator.CheckStringValueAsync(settings, passwordPropName, password, context, severity.warning);
             }
 
             // During verification a missing targetHostName is reported, and null is returned
@@ -320,14 +319,14 @@ namespace Cyverex.ServiceManager.ForestRecovery
             if (context.JobContext.Verification)
             {
                 //soft-port for targetHostName to check for possible value before credentials 
-                if (!await this.propertyValidator.CheckStringValueAsync(settings, "targetHostName", context, severity.Error))
+                if (!await this.propertyValidator.CheckStringValueAsync(settings, "targetHostName", context, severity.error))
                 {
                     return null;
                 }
             }
             else
             {
-                await this.propertyValidator.CheckStringValueAndThrowAsync(settings, "targetHostName", context, severity.Error);
+                await this.propertyValidator.CheckStringValueAndThrowAsync(settings, "targetHostName", context, severity.error);
             }
 
             try
@@ -356,7 +355,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 if (sysvolFolder.Equals(databaseFolder, StringComparison.OrdinalIgnoreCase))
                 {
                     var message = string.Format(Messages.Forest_SysvolDatabasePathConflict, databaseFolder);
-                    await context.ReportVerificationtAsync(message, severity.Error, settings);
+                    await context.ReportVerificationtAsync(message, severity.error, settings);
                 }
             }
         }
@@ -385,7 +384,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         var error =
                             string.Format(Errors.Forest_ConflictTargetAddresses,
                                 this.propertyValidator.GetPropertyName(settings, "targetHostName"), item.Settings.name);
-                        await context.ReportVerificationtAsync(error, severity.Error, settings);
+                        await context.ReportVerificationtAsync(error, severity.error, settings);
                     }
                 }
             }

@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // This checks the effective DSRM password, using the same fallback that InitAsync
             // applies. A password missing from both the controller and the plan is reported as an
             // error.
-            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.Error);
+            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.error);
 
             await VerifyDirectoryFoldersAsync(context, nameof(settings.sYSVOLPath), nameof(settings.databasePath), nameof(settings.logPath));
 
@@ -110,7 +110,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // blocking verification.
             if (!settings.setAsGlobalCatalogServer)
             {
-                await context.ReportVerificationtAsync(Messages.Forest_GlobalCatalogDisabled, severity.Warning, settings);
+                await context.ReportVerificationtAsync(Messages.Forest_GlobalCatalogDisabled, severity.warning, settings);
             }
 
             // These checks run before the base verification, so their findings are reported first.

@@ -16,7 +16,6 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
-using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using Cyverex.ServiceManager.ForestRecovery.Extensions;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Models;
@@ -107,7 +106,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     {
                         await context.Messages.ReportAsync(string.Format(
                             Messages.Forest_ConcurrentOperationWaiting, ownerName),
-                            severity.Information, target: target.JobSettings);
+                            severity.informational, target: target.JobSettings);
 
                         // Blocks until the current owner releases the lock. Cancelling the context
                         // here throws OperationCanceledException, which the first catch reports as
@@ -123,7 +122,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
                 // Success is assumed up front and overwritten by the polled record, by
                 // cancellation or by a catch.
-                target.ExecutionResult = executionResult.Success;
+                target.ExecutionResult = executionResult.success;
                 string historyItemValue = null;
                 if (!string.IsNullOrEmpty(historyItemName))
                 {
@@ -165,7 +164,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 };
                 await context.Messages.ReportAsync(string.Format(
                     Messages.Forest_StartingJobInstance, historyItemValue),
-                    severity.Information, target: target.JobSettings);
+                    severity.informational, target: target.JobSettings);
 
                 await requestService.ExecuteActionAsync(GraphPath.Build(
                     GraphPath.Jobs, executorJob.GetId(), "cyverex.graph.customRun"),
@@ -189,7 +188,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         // When cancellation arrives before the record exists, jobInstance is null
                         // and CancelJobAsync returns at once without stopping anything.
                         await CancelJobAsync(context, jobInstance);
-                        target.ExecutionResult = executionResult.Cancelled;
+                        target.ExecutionResult = executionResult.cancelled;
                         break;
                     }
 
@@ -204,7 +203,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
                 // Skipped after a cancel break, because jobInstance may be null or still executing
                 // at that point.
-                if (target.ExecutionResult != executionResult.Cancelled)
+                if (target.ExecutionResult != executionResult.cancelled)
                 {
                     target.ExecutionResult = jobInstance.executionResult;
                     target.ExecutionErrors = jobInstance.errors;
@@ -213,7 +212,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             catch (OperationCanceledException oce)
             {
                 logger.Error($"Host {operation} is cancelled {dcName} ", oce);
-                target.ExecutionResult = executionResult.Cancelled;
+                target.ExecutionResult = executionResult.cancelled;
                 target.ExecutionErrors = oce.ToExecutionErrors();
             }
             catch (Exception e)
@@ -221,7 +220,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 logger.Error("FR system job execution failed. Host: " + dcName +
                     " Job: " + executorJob.GetName(), e);
 
-                target.ExecutionResult = executionResult.Failed;
+                target.ExecutionResult = executionResult.failure;
                 target.ExecutionErrors = e.ToExecutionErrors();
             }
             finally
@@ -244,7 +243,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     type = e.type
                 }).ToArray();
             }
-            else if (target.ExecutionResult == executionResult.Failed)
+            else if (target.ExecutionResult == executionResult.failure)
             {
                 // Gives a failure without error details at least one message to report.
                 target.ExecutionErrors = new[] {
@@ -259,8 +258,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
             {
                 // Errors under a Cancelled or Success result are reported as warnings, and only
                 // under Failed as errors.
-                var msgSeverity = target.ExecutionResult == executionResult.Failed ?
-                        severity.Error : severity.Warning;
+                var msgSeverity = target.ExecutionResult == executionResult.failure ?
+                        severity.error : severity.warning;
 
                 foreach (var error in target.ExecutionErrors)
                 {
@@ -269,17 +268,17 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 }
             }
 
-            if (target.ExecutionResult == executionResult.Success)
+            if (target.ExecutionResult == executionResult.success)
             {
                 await context.Messages.ReportAsync(string.Format(
                     Messages.Job_ControllerSystemJobCompleted, operation),
-                     severity.Information, target: target.JobSettings);
+                     severity.informational, target: target.JobSettings);
             }
-            else if (target.ExecutionResult == executionResult.Cancelled)
+            else if (target.ExecutionResult == executionResult.cancelled)
             {
                 await context.Messages.ReportAsync(string.Format(
                     Messages.Job_ControllerSystemJobCancelled, operation),
-                        severity.Warning, target: target.JobSettings);
+                        severity.warning, target: target.JobSettings);
             }
         }
 
@@ -301,7 +300,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 await context.Messages.SaveMessageAsync(
                     string.Format(Messages.Forest_CancellingJobInstance,
                     systemJobInstance.GetObjectName()),
-                    severity.Information);
+                    severity.informational);
 
                 await requestService.ExecuteActionAsync(
                     GraphPath.Build(systemJobInstance.GetObjectPath(),

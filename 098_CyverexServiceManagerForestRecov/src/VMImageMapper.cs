@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Cloud;
 using Cyverex.ServiceManager.Resources;
 using log4net;
 using Microsoft.Azure.Management.Compute.Fluent;

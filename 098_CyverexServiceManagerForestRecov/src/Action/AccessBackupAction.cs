@@ -126,12 +126,12 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
       // An agent result that is not failed still counts as failed when it carries no storage
       // locations.
-      if (agentResult.executionResult != executionResult.Failed)
+      if (agentResult.executionResult != executionResult.failure)
       {
         if (!(agentResult.commandResult is accessStoragesCommandResult storageResult) ||
             storageResult.locations?.Any() != true)
         {
-          result.executionResult = executionResult.Failed;
+          result.executionResult = executionResult.failure;
         }
         else
         {
@@ -139,7 +139,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
           // result but still list their errors.
           if (storageResult.locations.All(a => a.failure != null))
           {
-            result.executionResult = executionResult.Failed;
+            result.executionResult = executionResult.failure;
           }
 
           result.errors = storageResult.locations
@@ -186,7 +186,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
         {
           foreach (var error in result.errors.DistinctBy(a => a.message))
           {
-            await this.ReportVerificationAsync(context, severity.Critical, error.message);
+            await this.ReportVerificationAsync(context, severity.critical, error.message);
           }
         }
 
@@ -194,7 +194,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
       }
       catch (Exception e)
       {
-        await this.ReportVerificationAsync(context, severity.Critical, e.Message);
+        await this.ReportVerificationAsync(context, severity.critical, e.Message);
 
         throw;
       }

@@ -88,13 +88,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 			// can overwrite the verdict, so the order matters: a later Failure is final, but a
 			// later Warning can lower an earlier Failure from the empty-result check only in the
 			// other branch.
-			if (commandResult.executionResult != executionResult.Failure)
+			if (commandResult.executionResult != executionResult.failure)
 			{
 				var accessResult = commandResult.commandResult as accessStoragesCommandResult;
 
 				if (accessResult is not { locations: { Length: > 0 } })
 				{
-					commandResult.executionResult = executionResult.Failure;
+					commandResult.executionResult = executionResult.failure;
 				}
 				else
 				{
@@ -103,7 +103,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 					if (accessResult.locations.Length < locations.Count ||
 						accessResult.locations.Any(a => a.resolvedPaths == null || !a.resolvedPaths.Any()))
 					{
-						commandResult.executionResult = executionResult.Warning;
+						commandResult.executionResult = executionResult.warning;
 					}
 
 					// Each result is matched back to its storage by id. If no storage matches,
@@ -116,11 +116,11 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 						// Failure, or replace it with Warning again.
 						if (networkLocations.All(u => u.failure != null))
 						{
-							commandResult.executionResult = executionResult.Failure;
+							commandResult.executionResult = executionResult.failure;
 						}
 						else if (networkLocations.Any(a => a.failure != null))
 						{
-							commandResult.executionResult = executionResult.Warning;
+							commandResult.executionResult = executionResult.warning;
 						}
 					}
 
@@ -131,7 +131,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 						if ((accessResult.locations.All(a => a.failure != null)) ||
 							(accessResult.locations.All(a => a.resolvedPaths == null || !a.resolvedPaths.Any())))
 						{
-							commandResult.executionResult = executionResult.Failure;
+							commandResult.executionResult = executionResult.failure;
 						}
 					}
 
@@ -139,20 +139,20 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 					// failure on it fails the step even when other targets succeeded.
 					if (checkRdsOnline && accessResult.locations.Any(a => a.failure != null && IsOnPremNetworkStorage(storages.FirstOrDefault(s => s.GetId() == a.storageId))))
 					{
-						commandResult.executionResult = executionResult.Failure;
+						commandResult.executionResult = executionResult.failure;
 					}
 
 					// When local storages are replicated to cloud, a failed cloud target fails the
 					// step.
 					if (replicateLocalToCloud && accessResult.locations.Any(a => a.failure != null && IsCloudStorage(storages.FirstOrDefault(s => s.GetId() == a.storageId))))
 					{
-						commandResult.executionResult = executionResult.Failure;
+						commandResult.executionResult = executionResult.failure;
 					}
 
 					// Errors are collected for both Warning and Failure. Duplicate failures are
 					// removed with Distinct, so equality of the failure objects decides what
 					// counts as a duplicate.
-					if (commandResult.executionResult != executionResult.Success)
+					if (commandResult.executionResult != executionResult.success)
 					{
 						commandResult.errors = accessResult.locations
 							.Where(a => a.failure != null)
@@ -178,7 +178,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 			// A Failure must always carry at least one error, so a generic "no locations" error is
 			// supplied when none was collected.
-			if (commandResult.executionResult == executionResult.Failure)
+			if (commandResult.executionResult == executionResult.failure)
 			{
 				if (commandResult.errors == null || !commandResult.errors.Any())
 				{

@@ -29,7 +29,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
     public virtual Task<actionResult> VerifyAsync(IJobActionContext context) => Task.FromResult((actionResult)new commonActionResult()
                                                                                 {
                                                                                   id = context.ActionId,
-                                                                                  executionResult = executionResult.completed,
+                                                                                  executionResult = executionResult.success,
                                                                                   idleRun = true,
                                                                                   name = context.Name
                                                                                 });

@@ -52,7 +52,7 @@ public sealed class AuthoritativeRestoreAction : AgentAction
             foreach (string subtree in agentCommand.authoritativeSubtreeDN)
             {
                 string message = string.Format(Messages.Forest_AuthRestoreSubtree, subtree);
-                await context.Messages.ReportAsync(message, severity.information);
+                await context.Messages.ReportAsync(message, severity.informational);
             }
         }
 

@@ -29,11 +29,11 @@ public sealed class AuthoritativeSysvolRestoreAction : AgentAction
 		// The job message states which kind of restore is running before the agent command starts.
 		if (actionConfig.makeAuthoritative)
 		{
-			await context.Messages.ReportAsync(Messages.Forest_PerformingAuthSysvolRestore, severity.information);
+			await context.Messages.ReportAsync(Messages.Forest_PerformingAuthSysvolRestore, severity.informational);
 		}
 		else
 		{
-			await context.Messages.ReportAsync(Messages.Forest_PerformingNonAuthSysvolRestore, severity.information);
+			await context.Messages.ReportAsync(Messages.Forest_PerformingNonAuthSysvolRestore, severity.informational);
 		}
 
 		authoritativeSysvolRestoreCommand agentCommand = new authoritativeSysvolRestoreCommand

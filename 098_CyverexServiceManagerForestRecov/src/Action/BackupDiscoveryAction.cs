@@ -203,7 +203,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 }
             }
 
-            executionResult executionResult = executionResult.Succeeded;
+            executionResult executionResult = executionResult.success;
 
             if (errors.Any())
             {
@@ -213,7 +213,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // 3 errors Failed.
                 executionResult = errors.Count ==
                     (localStorages.Count() + networkStorages.Count()) ?
-                    executionResult.Failed : executionResult.CompletedWithInfo;
+                    executionResult.failure : executionResult.CompletedWithInfo;
             }
 
             return new commonActionResult

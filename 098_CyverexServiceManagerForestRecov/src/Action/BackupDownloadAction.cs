@@ -7,7 +7,6 @@ using Cyverex.ServiceManager.Common;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Compression;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
-using Cyverex.ServiceManager.Common.Contracts.Logging;
 using Cyverex.ServiceManager.Cloud;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
@@ -339,7 +338,7 @@ public sealed class BackupDownloadAction : AgentAction
                 idleRun = false,
                 errors = ex.ToExecutionErrors(),
                 commandResult = null,
-                executionResult = executionResult.failed,
+                executionResult = executionResult.failure,
             };
         }
     }
@@ -395,7 +394,7 @@ public sealed class BackupDownloadAction : AgentAction
             id = context.ActionId,
             name = context.ActionRecord.name,
             idleRun = backupSet != null,
-            executionResult = executionResult.succeeded,
+            executionResult = executionResult.success,
             errors = null,
             backupSet = backupSet,
         };

@@ -65,7 +65,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 {
                     // Missing host info is only a warning; verification goes on and the version
                     // check below is skipped.
-                    await ReportVerificationAsync(context, severity.Warning, Errors.Forest_NoHostInfo);
+                    await ReportVerificationAsync(context, severity.warning, Errors.Forest_NoHostInfo);
                 }
                 Version hostOsVersion;
 
@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     Version.TryParse(backupSet.osVersion, out var backupOsVersion) &&
                     IsIncompatibleVersions(backupOsVersion, hostOsVersion))
                 {
-                    await ReportVerificationAsync(context, severity.Error, Errors.Forest_WrongBackupVersion, agentConfig.managedHost?.objectName, hostOsVersion, backupOsVersion);
+                    await ReportVerificationAsync(context, severity.error, Errors.Forest_WrongBackupVersion, agentConfig.managedHost?.objectName, hostOsVersion, backupOsVersion);
                 }                
                 // The first path is the primary one and any further paths are passed as
                 // alternates, e.g. three paths give one primary and two alternates.
@@ -92,7 +92,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             }
             catch (Exception ex)
             {
-                await ReportVerificationAsync(context, severity.Warning, ex.Message);
+                await ReportVerificationAsync(context, severity.warning, ex.Message);
                 throw;
             }
         }
@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             backupInfoActionResult actionResult = await ExecuteCommandAsync<backupInfoActionResult>(context, agentCommand);
             // On a non-successful run a result without a host name is treated as the backup info
             // not being readable.
-            if (actionResult.executionResult != executionResult.Succeeded)
+            if (actionResult.executionResult != executionResult.success)
             {
                 backupInfoCommandResult backupInfo = actionResult.commandResult as backupInfoCommandResult;
                 if (backupInfo is null || string.IsNullOrEmpty(backupInfo.hostName))

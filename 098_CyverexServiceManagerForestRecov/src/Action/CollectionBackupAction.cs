@@ -247,7 +247,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // cancellation makes it cancelled, else it fails only when every controller failed.
             // Example: results {failed, succeeded} give succeeded, and {failed, failed} give
             // failed.
-            executionResult executionResult = executionResult.succeeded;
+            executionResult executionResult = executionResult.success;
             var results = backupHosts.Select(t => t.ExecutionResult);
             if (results.Any(a => a == executionResult.warning))
             {
@@ -259,9 +259,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             }
             else if (results.Any())
             {
-                if (results.All(a => a == executionResult.failed))
+                if (results.All(a => a == executionResult.failure))
                 {
-                    executionResult = executionResult.failed;
+                    executionResult = executionResult.failure;
                 }
             }
 

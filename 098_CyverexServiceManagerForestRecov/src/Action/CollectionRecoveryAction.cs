@@ -7,7 +7,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ForestRecovery;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.ForestRecovery;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts;
@@ -19,10 +18,7 @@ using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
-using Cyverex.ServiceManager.Schema.Contracts.Support;
 using System.Collections.Generic;
-using Cyverex.ServiceManager.Common.Contracts.Partitioner;
-using Cyverex.ServiceManager.ForestRecovery.Contracts.Jobs;
 using Microsoft.Extensions.Primitives;
 using EnsureThat;
 
@@ -61,15 +57,15 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
             // reads.
             await targets.PartitionAsync(1, host => RestoreHostAsync(host, actionConfig, context));
 
-            var result = executionResult.successful;
+            var result = executionResult.success;
             var results = targets.Select(t => t.ExecutionResult);
             // The checks run in order of precedence. Every target failed gives failed. Any failure
             // or unsuccessful target gives unsuccessful. Only an all-skipped set gives skipped.
             // For example, {successful, failed} gives unsuccessful, and {skipped, successful}
             // stays successful.
-            if (results.All(a => a == executionResult.failed))
-                result = executionResult.failed;
-            else if (results.Any(a => a == executionResult.failed || a == executionResult.unsuccessful))
+            if (results.All(a => a == executionResult.failure))
+                result = executionResult.failure;
+            else if (results.Any(a => a == executionResult.failure || a == executionResult.unsuccessful))
                 result = executionResult.unsuccessful;
             else if (results.All(a => a == executionResult.skipped))
                 result = executionResult.skipped;

@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
-using Cyverex.ServiceManager.ForestRecovery.Contracts.Jobs;
 using Cyverex.ServiceManager.ForestRecovery.Models;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;

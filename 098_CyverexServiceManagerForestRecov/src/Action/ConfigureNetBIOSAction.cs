@@ -1,5 +1,4 @@
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
-using Cyverex.ServiceManager.ForestRecovery.Contracts.Jobs;
 using Cyverex.ServiceManager.ForestRecovery.Models;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
@@ -41,7 +40,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
                 // and doesn't contact the agent.
                 return new commonActionResult {
                     id = context.ActionId,
-                    executionResult = executionResult.successful,
+                    executionResult = executionResult.success,
                     idleRun = true,
                     name = config.name
                 };

@@ -68,7 +68,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
                 if (IsDcPromoFailed(dcPromoResult))
                 {
-                    result.executionResult = executionResult.Failed;
+                    result.executionResult = executionResult.failure;
 
                     // Errors the agent already reported are kept. The dcpromo message and code are
                     // added only when the error list is null or empty.

@@ -101,7 +101,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // Warns only when custom delegations were configured, because they are skipped on
                 // a controller that runs no name server. With none configured, nothing is
                 // reported.
-                var messageSeverity = config?.customDnsZoneDelegations?.Any() == true ? severity.warning : severity.info;
+                var messageSeverity = config?.customDnsZoneDelegations?.Any() == true ? severity.warning : severity.informational;
                 if (messageSeverity == severity.warning)
                 {
                     await context.ReportModeMessageAsync(messageSeverity, item.Settings,

@@ -87,7 +87,7 @@ public sealed class DnsForwardersAction : AgentAction
         // rest of the recovery job.
         if (result.executionResult == executionResult.failedAbort)
         {
-            result.executionResult = executionResult.failed;
+            result.executionResult = executionResult.failure;
         }
 
         return result;

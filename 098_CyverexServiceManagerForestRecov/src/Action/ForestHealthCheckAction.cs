@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             return Task.FromResult((actionResult)new commonActionResult()
             {
                 id = context.ActionId,
-                executionResult = executionResult.Succeeded,
+                executionResult = executionResult.success,
                 idleRun = true,
                 name = context.Name,
             });
@@ -83,7 +83,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // the site.
             if (!items.Any())
             {
-                context.AllocateResult<commonActionResult>(executionResult.Warning, true);
+                context.AllocateResult<commonActionResult>(executionResult.warning, true);
             }
 
             var messages = context.Messages;
@@ -145,7 +145,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 {
                     foreach (var test in commandResult?.testResults)
                     {
-                        if(test.executionResult == executionResult.Failed)
+                        if(test.executionResult == executionResult.failure)
                         {
                             // Repeated error texts are reported once each. When the test has no
                             // errors, its own message is reported instead.
@@ -181,7 +181,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // A host that throws yields a Failed result instead of an exception, so one host's
                 // failure does not stop the other checks, and the failure still counts in the
                 // consolidated result.
-                return context.AllocateResult<commonActionResult>(executionResult.Failed, false, false, ex.ToExecutionError());
+                return context.AllocateResult<commonActionResult>(executionResult.failure, false, false, ex.ToExecutionError());
             }
         }
     }

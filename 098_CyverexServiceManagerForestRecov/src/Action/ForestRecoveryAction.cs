@@ -12,8 +12,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Logging;
-using Cyverex.ServiceManager.Jobs.Contracts.JobModes;
 
 namespace Cyverex.ServiceManager.ForestRecovery.Action
 {
@@ -52,7 +50,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 var verifyResultType = verifyResult.SettingsVerification;
                 // A settings problem is reported as a message but does not affect the returned
                 // result, which comes only from execution and plan verification.
-                if (verifyResultType == executionResult.Failed || verifyResultType == executionResult.PartialyPerformed)
+                if (verifyResultType == executionResult.failure || verifyResultType == executionResult.PartialyPerformed)
                 {
                     await context.ReportVerificationtAsync(Resources.Messages.Forest_SettingsVerificationFailed, verifyResultType.ToSeverity(), context.JobContext.Rule);
                 }
@@ -69,8 +67,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // The error is reported and the job record is set to Failed before rethrowing, so
                 // the record never stays at Running after an exception.
-                await context.ReportVerificationtAsync(ex.Message, severity.Error, context.JobContext.Rule);
-                await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.Failed);
+                await context.ReportVerificationtAsync(ex.Message, severity.error, context.JobContext.Rule);
+                await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.failure);
                 logger.Error("Forest recovery plan verification failed. Plan: " + context.JobContext.Name, ex);
                 throw;
             }

@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 return context.AllocateResult<commonActionResult>(skipped: true);
             }
 
-            var actionExecResult = executionResult.Successful;
+            var actionExecResult = executionResult.success;
             await context.Messages.ReportAsync(Messages.Forest_PerformingHostDiscovery, item.Settings.targetHostName);
 
             try
@@ -67,14 +67,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 }
                 else
                 {
-                    await context.ReportModeMessageAsync(severity.Error, actionConfig.actionTarget, Messages.Forest_HostDiscoveryFailed, item.Settings.name);
-                    actionExecResult = executionResult.Failed;
+                    await context.ReportModeMessageAsync(severity.error, actionConfig.actionTarget, Messages.Forest_HostDiscoveryFailed, item.Settings.name);
+                    actionExecResult = executionResult.failure;
                 }
             }
             catch (System.Exception ex)
             {
-                await context.ReportModeMessageAsync(severity.Error, actionConfig.actionTarget, Messages.Forest_HostDiscoveryFailedReason, item.Settings.name, ex.Message);
-                actionExecResult = executionResult.Failed;
+                await context.ReportModeMessageAsync(severity.error, actionConfig.actionTarget, Messages.Forest_HostDiscoveryFailedReason, item.Settings.name, ex.Message);
+                actionExecResult = executionResult.failure;
             }
 
             return context.AllocateResult<commonActionResult>(
@@ -90,7 +90,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
             // Agent checks are skipped when discovery failed, since the host could not be reached
             // anyway.
-            if (result.executionResult != executionResult.Failed)
+            if (result.executionResult != executionResult.failure)
             {
                 await VerifyTargetHostAsync(context);
             }
@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 if (agent.Get<agentRegistrationStatus>(nameof(agent.registrationStatus)) != agentRegistrationStatus.approved)
                 {
                     await context.ReportVerificationtAsync(string.Format(Resources.Errors.Agent_NonApproved, managedHost?.name),
-                        severity.Error,
+                        severity.error,
                         item.Settings);
                 }
 
@@ -135,13 +135,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     if (agent.IsValueSet(nameof(agent.heartBeatDateTime)))
                     {
                         await context.ReportVerificationtAsync(string.Format(Resources.Errors.Agent_NotRespondingTimestamp, managedHost?.name, agent.heartBeatDateTime.FormatWithTimeZone()),
-                            severity.Warning,
+                            severity.warning,
                             item.Settings);
                     }
                     else
                     {
                         await context.ReportVerificationtAsync(string.Format(Resources.Errors.Agent_NotResponding, managedHost?.name),
-                            severity.Warning,
+                            severity.warning,
                             item.Settings);
                     }
                 }

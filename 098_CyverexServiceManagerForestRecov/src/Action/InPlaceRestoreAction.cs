@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
-using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Logging;
 using log4net;
 using System.Linq;
 using System.Threading.Tasks;

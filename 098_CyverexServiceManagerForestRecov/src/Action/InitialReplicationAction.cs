@@ -34,7 +34,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             var workflow = await recoveryWorkflowFactory.GetAsync(actionConfig?.workflowId);
             var currentItem = await workflow.GetCurrentItemAsync(context);
             Logger.Info("Waiting for replication partners availability stage");
-            await context.Messages.ReportAsync(Resources.Messages.Forest_WaitingForReplicationPartners, severity.Debug);
+            await context.Messages.ReportAsync(Resources.Messages.Forest_WaitingForReplicationPartners, severity.debug);
             var replicationPartners = new string[] { };
             while (true)
             {
@@ -69,12 +69,12 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             if (replicationPartners.Length == 0)
             {
                 Logger.Info("No replication partners found. Skipping action.");
-                await context.Messages.ReportAsync(Resources.Messages.Forest_ReplicationPartnersNotFound, severity.Debug);
+                await context.Messages.ReportAsync(Resources.Messages.Forest_ReplicationPartnersNotFound, severity.debug);
                 return new commonActionResult
                 {
                     id = context.ActionId,
                     name = actionConfig.name,
-                    executionResult = executionResult.Skipped,
+                    executionResult = executionResult.skipped,
                     idleRun = true
                 };
             }

@@ -95,7 +95,7 @@ public sealed class InstallActiveDirectoryAction : DCPromoBaseAction
             if (hostInfoCommandResult?.hostInfo is null)
             {
                 await ReportVerificationAsync(
-                    context, severity.Error, Errors.Forest_NoHostInfo, severity.Error);
+                    context, severity.error, Errors.Forest_NoHostInfo, severity.error);
             }
             else
             {
@@ -104,7 +104,7 @@ public sealed class InstallActiveDirectoryAction : DCPromoBaseAction
                 if (hostInfoCommandResult?.hostInfo?.dcInfo is not null)
                 {
                     await ReportVerificationAsync(
-                        context, severity.Error, Errors.Forest_TargetHostADAllreadyInstalled, actionConfig.managedHost?.objectName);
+                        context, severity.error, Errors.Forest_TargetHostADAllreadyInstalled, actionConfig.managedHost?.objectName);
                 }
             }
 
@@ -191,7 +191,7 @@ public sealed class InstallActiveDirectoryAction : DCPromoBaseAction
         }
         catch (Exception ex)
         {
-            await ReportVerificationAsync(context, severity.Error, ex.Message);
+            await ReportVerificationAsync(context, severity.error, ex.Message);
             throw;
         }
     }

@@ -219,7 +219,7 @@ public sealed class LocalStorageRetentionAction : AgentAction, ILocalStorageRete
         // success counts as success.
         if (deletedBackups.Any() && !localStoragesInfo.Any())
         {
-            actionResult.executionResult = executionResult.failed;
+            actionResult.executionResult = executionResult.failure;
         }
 
         return actionResult;

@@ -14,7 +14,6 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
     // Project usings.
     using Cyverex.ServiceManager.ForestRecovery.Contracts;
     using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
-    using Cyverex.ServiceManager.ForestRecovery.Modules;
     using Cyverex.ServiceManager.Jobs.Contracts;
     using Cyverex.ServiceManager.PowerShell.Contracts;
     using Cyverex.ServiceManager.Provider.Contracts;
@@ -23,7 +22,6 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
     using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
     using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
     using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
-    using Cyverex.ServiceManager.Schema.Contracts.Models.ManagedHosts;
     using Cyverex.ServiceManager.Schema.Contracts.Constants;
     using Cyverex.ServiceManager.Service.Contracts;
     
@@ -148,7 +146,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                         if (!string.IsNullOrEmpty (dnsServerAddress)) {
                             this.Logger.Info ($"Auto selected network adapter address: {dnsServerAddress} Target: {workflowItem.Target.ControllerNetbiosName}");
                         } else {
-                            await this.ReportVerificationAsync(context, severity.Warning,
+                            await this.ReportVerificationAsync(context, severity.warning,
                                     Messages.Forest_MissingClientDnsIp).ConfigureAwait(false);
                         }
                     }
@@ -161,7 +159,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // treats as expected to point at itself.
                 if (dnsServerAddress == "127.0.0.1") {
                     if (workflowItem.Method != controllerRecoveryMethod.RestoreAndPromote) {
-                        await this.ReportVerificationAsync (context, severity.Warning,
+                        await this.ReportVerificationAsync (context, severity.warning,
                             Messages.Forest_LoopbackClientDnsIp).ConfigureAwait (false);
                     }
 
@@ -193,7 +191,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 
                 return context.CreateCommonVerificationResult ();
             } catch (Exception e) {
-                await this.ReportVerificationAsync (context, severity.Warning, e.Message).ConfigureAwait (false);
+                await this.ReportVerificationAsync (context, severity.warning, e.Message).ConfigureAwait (false);
 
                 throw;
             }

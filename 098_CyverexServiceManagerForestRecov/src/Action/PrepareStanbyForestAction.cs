@@ -82,14 +82,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // backups, so the verification state is reset only when the run goes on.
                 if (!planResult.ruleExecutionAborted)
                 {
-                    await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.None);
+                    await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.none);
                 }
 
                 return ActionResultExtension.ConsolidateResults<commonActionResult>(context, siteResult, planResult);
             }
             catch (Exception e)
             {
-                await context.ReportModeMessageAsync(severity.Error, context.JobContext.Rule, e.Message);
+                await context.ReportModeMessageAsync(severity.error, context.JobContext.Rule, e.Message);
 
                 logger.Error($"Forest recovery preparation failed. Plan: {context.JobContext.Name}", e);
 
@@ -138,7 +138,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                         {
                             // One error is reported per controller, while the thrown exception
                             // below names each domain only once.
-                            await context.ReportModeMessageAsync(severity.Error, backup.Settings, Errors.Forest_DCAutoSelectionBackupMissing, plan.backupValidity, backup.Settings.name, backup.Settings.domainName);
+                            await context.ReportModeMessageAsync(severity.error, backup.Settings, Errors.Forest_DCAutoSelectionBackupMissing, plan.backupValidity, backup.Settings.name, backup.Settings.domainName);
                         }
                         var names = String.Join(", ", invalidBackups.Select(a => a.Settings.domainName).Distinct());
                         logger.Warn($"No backups for {names} were selected");
@@ -162,7 +162,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
                         if (lastSiteIds.Length == backupIds.Length && lastSiteIds.SequenceEqual(backupIds))
                         {
-                            await context.ReportModeMessageAsync(severity.Information, context.JobContext.Rule, Messages.Forest_LastSiteUpToDate, lastSite.name);
+                            await context.ReportModeMessageAsync(severity.informational, context.JobContext.Rule, Messages.Forest_LastSiteUpToDate, lastSite.name);
 
                             // Verification only reports that the site is up to date and never
                             // stops the run.
@@ -170,7 +170,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                             {
                                 // A success that aborts the rest of the job, because redeploying
                                 // would give the same site.
-                                return context.AllocateResult<commonActionResult>(executionResult.Success, false, true);
+                                return context.AllocateResult<commonActionResult>(executionResult.success, false, true);
                             }
                         }
                     }
@@ -179,11 +179,11 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 }
                 catch (Exception e)
                 {
-                    await context.ReportModeMessageAsync(severity.Error, context.JobContext.Rule, e.Message);
+                    await context.ReportModeMessageAsync(severity.error, context.JobContext.Rule, e.Message);
 
                     logger.Error($"Standby forest backup preparation failed. Plan: {context.JobContext.Name}", e);
 
-                    return context.AllocateResult<commonActionResult>(executionResult.Failed, errors: new[] { e.ToExecutionError() });
+                    return context.AllocateResult<commonActionResult>(executionResult.failure, errors: new[] { e.ToExecutionError() });
                 }
             }
         }

@@ -72,7 +72,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // Items that failed or partly succeeded are kept only if they still reached the
                 // replication-completed stage, since they can still act as a source.
                 states = states.Where(item =>
-                                          !(item.ExecutionResult == executionResult.failed || item.ExecutionResult == executionResult.partialSuccess)
+                                          !(item.ExecutionResult == executionResult.failure || item.ExecutionResult == executionResult.partialSuccess)
                                           || item.LastCompletedStage == recoveryStage.replicationCompleted)
                                .ToArray();
                 if (!states.Any())

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;

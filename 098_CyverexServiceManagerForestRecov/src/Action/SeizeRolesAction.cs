@@ -74,7 +74,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 {
                     id = context.ActionId,
                     name = actionConfig.name,
-                    executionResult = executionResult.succeeded
+                    executionResult = executionResult.success
                 };
             }
 

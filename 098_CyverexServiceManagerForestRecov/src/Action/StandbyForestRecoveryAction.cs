@@ -49,7 +49,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 var workflow = await recoveryWorkflowFactory.CreateAsync(context, context.JobContext.JobInstanceId);
                 var verificationResult = await workflow.VerifyAsync();
 
-                if (verificationResult.SettingsVerification == executionResult.Failed || verificationResult.SettingsVerification == executionResult.Warning)
+                if (verificationResult.SettingsVerification == executionResult.failure || verificationResult.SettingsVerification == executionResult.warning)
                 {
                     await context.ReportVerificationtAsync(Messages.Forest_SettingsVerificationFailed, verificationResult.SettingsVerification.ToSeverity(), context.JobContext.Rule);
                 }
@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // The message is reported before rethrowing, so the verification report shows the
                 // cause even though the job engine sees the exception.
-                await context.ReportVerificationtAsync(exception.Message, severity.Error, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(exception.Message, severity.error, context.JobContext.Rule);
 
                 logger.Error($"Forest recovery plan verification failed. Plan: {context.JobContext.Name}", exception);
 

@@ -79,7 +79,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 command);
 
             // The command result is read only when the run did not fail.
-            if (actionResult.executionResult != executionResult.failed)
+            if (actionResult.executionResult != executionResult.failure)
             {
                 _ = actionResult.commandResult;
             }

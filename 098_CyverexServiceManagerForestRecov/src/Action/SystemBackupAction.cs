@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             if (mainJob.encrypt)
             {
                 var encryptionResult = await EnsureBitLockerAsync(actionConfig, context);
-                if (encryptionResult.executionResult == executionResult.fail)
+                if (encryptionResult.executionResult == executionResult.failure)
                 {
                     return encryptionResult;
                 }
@@ -193,9 +193,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // locations) or when any attempt failed. Otherwise any warning downgrades it to
             // warning. Each entry reaching this point has a non-null ActionResult, because an
             // exception during ExecuteCommandAsync is rethrown above.
-            if (backupResults.Any() == false || backupResults.Any(r => r.ActionResult.executionResult == executionResult.fail))
+            if (backupResults.Any() == false || backupResults.Any(r => r.ActionResult.executionResult == executionResult.failure))
             {
-                actionResults.executionResult = executionResult.fail;
+                actionResults.executionResult = executionResult.failure;
             }
             else if (backupResults.Any(r => r.ActionResult.executionResult == executionResult.warning))
             {
@@ -327,7 +327,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 {
                     id = context.ActionId,
                     name = actionConfig.name,
-                    executionResult = executionResult.fail,
+                    executionResult = executionResult.failure,
                     errors = new[] { new executionError { message = Errors.Forest_BackupBitLockerFeatureRebootRequired } }
                 };
             }

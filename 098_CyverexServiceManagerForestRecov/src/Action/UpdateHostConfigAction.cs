@@ -45,7 +45,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             
             // The result is Success whether or not a refresh ran. Exceptions from the refresh call
             // are not caught here.
-            return context.AllocateResult<commonActionResult>(executionResult.Success);
+            return context.AllocateResult<commonActionResult>(executionResult.success);
         }
     }
 }

@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             return new commonActionResult
             {
                 id = context.ActionId,
-                executionResult = executionResult.Success,
+                executionResult = executionResult.success,
                 idleRun = true,
                 name = context.Name
             };

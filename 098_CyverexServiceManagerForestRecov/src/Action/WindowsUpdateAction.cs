@@ -35,7 +35,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 {
                     id = context.ActionId,
                     name = actionConfig.name,
-                    executionResult = executionResult.Skipped,
+                    executionResult = executionResult.skipped,
                     idleRun = true
                 };
             }
@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // Any failure is first recorded as an error verification, then rethrown so the
                 // caller still sees the step fail.
-                await this.ReportVerificationAsync(context, severity.Error, ex.Message);
+                await this.ReportVerificationAsync(context, severity.error, ex.Message);
                 throw;
             }
         }

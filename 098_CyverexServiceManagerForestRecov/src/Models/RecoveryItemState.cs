@@ -17,9 +17,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Models
 
         public executionResult ExecutionResult { get; set; }
 
-        public bool IsFailed => ExecutionResult == executionResult.Failed;
+        public bool IsFailed => ExecutionResult == executionResult.failure;
 
-        public bool IsCancelled => ExecutionResult == executionResult.Cancelled;
+        public bool IsCancelled => ExecutionResult == executionResult.cancelled;
 
         /// <summary>
         /// Completion needs both a successful result (with or without errors) and the Completed
@@ -29,7 +29,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Models
         {
             get
             {
-                return (ExecutionResult == executionResult.Succeeded || ExecutionResult == executionResult.SucceededWithErrors)
+                return (ExecutionResult == executionResult.success || ExecutionResult == executionResult.SucceededWithErrors)
                     && ExecutionState == executionState.Completed;
             }
         }

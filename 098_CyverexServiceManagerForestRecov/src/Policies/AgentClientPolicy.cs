@@ -1,6 +1,5 @@
 using Cyverex.ServiceManager.Agents.Contracts;
 using Cyverex.ServiceManager.Common.Contracts;
-using Cyverex.ServiceManager.Common.Contracts.Builders;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.Policy.Contracts;
@@ -132,7 +131,7 @@ public sealed class AgentClientPolicy : Policy.Contracts.Policy
         {
             var id = GetRequiredParameter<string>(request, "id");
             var message = GetRequiredParameter<string>(request, "message");
-            var severity = request.GetParameter("severity", ServiceManager.Schema.Contracts.severity.INFO);
+            var severity = request.GetParameter("severity", ServiceManager.Schema.Contracts.severity.informational);
 
             // The two required strings are already non-empty here, so this branch cannot be
             // reached.

@@ -1,6 +1,5 @@
 #nullable enable
 using Cyverex.ServiceManager.Alerting.Contracts;
-using Cyverex.ServiceManager.Alerting.Contracts.Models;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
@@ -20,7 +19,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Service.Contracts;
-using Cyverex.ServiceManager.Service.Contracts.Extensions;
 using log4net;
 using Microsoft.AspNet.OData;
 using Microsoft.OData.Edm;
@@ -35,7 +33,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 
 namespace Cyverex.ServiceManager.ForestRecovery.Policies;
 
-public sealed class SystemBackupPolicy : Policy
+public sealed class SystemBackupPolicy : Policy.Contracts.Policy
 {
     private readonly IEdmEntityType agentType;
     private readonly IEdmEntityType hostType;

@@ -1,4 +1,3 @@
-using Cyverex.ServiceManager.Schema.ForestRecovery;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.Models;
 using System;

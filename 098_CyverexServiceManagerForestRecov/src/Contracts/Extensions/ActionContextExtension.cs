@@ -20,12 +20,12 @@ namespace Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions
         /// </summary>
         public static executionResult GetVerifyExecutionResult(this IJobActionContext actionContext)
         {
-            var result = executionResult.Succeeded;
+            var result = executionResult.success;
             if (actionContext.VerificationMessages.Any())
             {
                 if (actionContext.VerificationMessages.Any(a => a.severity == messageSeverity.Fatal))
                 {
-                    result = executionResult.Failed;
+                    result = executionResult.failure;
                 }
                 else if (actionContext.VerificationMessages.Any(a => a.severity == messageSeverity.Warning))
                 {
@@ -41,7 +41,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions
         /// </summary>
         public static actionResult UpdateVerifyExecutionResult(this IJobActionContext actionContext, actionResult actionResult)
         {
-            if (actionResult.executionResult == executionResult.Failed || actionResult.executionResult == executionResult.Cancelled)
+            if (actionResult.executionResult == executionResult.failure || actionResult.executionResult == executionResult.cancelled)
             {
                 return actionResult;
             }

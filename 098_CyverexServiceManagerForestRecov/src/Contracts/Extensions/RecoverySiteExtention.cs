@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Cloud;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Newtonsoft.Json;
