@@ -38,6 +38,20 @@ public class BadRequestException : StatusCodeException
     {
     }
 
+    /// <summary>
+    /// One error per invalid member; the message joins their texts.
+    /// </summary>
+    public BadRequestException(IEnumerable<ValidationResult> validationResults) : base(HttpStatusCode.BadRequest,
+        string.Join(" ", validationResults?.Select(r => r.ErrorMessage) ?? Array.Empty<string>()))
+    {
+        ValidationResults = validationResults?.ToArray() ?? Array.Empty<ValidationResult>();
+    }
+
+    /// <summary>
+    /// The per-member errors, empty unless the exception was built from them.
+    /// </summary>
+    public IEnumerable<ValidationResult> ValidationResults { get; } = Array.Empty<ValidationResult>();
+
     public BadRequestException(string message, ExceptionSource source, Exception innerException) : base(
         HttpStatusCode.BadRequest,
         message,
