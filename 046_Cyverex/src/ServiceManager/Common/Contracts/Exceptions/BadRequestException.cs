@@ -20,14 +20,6 @@ public class BadRequestException : StatusCodeException
     {
     }
 
-    /// <summary>
-    /// The failed validations' messages, one a line.
-    /// </summary>
-    public BadRequestException(IEnumerable<ValidationResult> results) : base(HttpStatusCode.BadRequest,
-        string.Join(Environment.NewLine, results.Select(result => result.ErrorMessage)))
-    {
-    }
-
     public BadRequestException(string message, ExceptionSource source) : base(HttpStatusCode.BadRequest, message, source)
     {
     }
