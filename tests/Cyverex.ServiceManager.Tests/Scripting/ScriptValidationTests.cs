@@ -22,7 +22,7 @@ public class ScriptValidationTests
             .AddSingleton(FakeOf<ISchema>.Create((m, a) => m.Name == nameof(ISchema.GetEntityType) && Equals(a[0], "cyverex.graph.script") ? scriptType : null))
             .AddScriptingServices()
             .BuildServiceProvider();
-        var policy = services.GetServices<Policy.Contracts.Policy>().OfType<ScriptValidationPolicy>().Single();
+        var policy = services.GetServices<global::Cyverex.ServiceManager.Policy.Contracts.Policy>().OfType<ScriptValidationPolicy>().Single();
         var path = FakeOf<IRequestPath>.Create((m, _) => m.Name == "get_EntityType" ? scriptType : null);
 
         CreateRequest Create(string body) => new(path, new script { name = "rule", body = body });
