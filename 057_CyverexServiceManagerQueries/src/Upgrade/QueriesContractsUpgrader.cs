@@ -16,9 +16,6 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 
 namespace Cyverex.ServiceManager.Queries.Upgrade
 {
-    // 037's namespace Cyverex.ServiceManager.Filter would otherwise hide the filter builder.
-    using Filter = Cyverex.ServiceManager.Provider.Contracts.Filter;
-
     /// <summary>
     ///     Queries contracts upgrader.
     /// </summary>
@@ -260,7 +257,7 @@ namespace Cyverex.ServiceManager.Queries.Upgrade
             {
                 // Only history searches with no order or the old createdDateTime order are
                 // touched, so a sort the user chose is kept.
-                var filter = Provider.Contracts.Filter.And(Provider.Contracts.Filter.Or("orderBy eq null", "orderBy eq 'createdDateTime'"), "targetType eq 'cyverex.graph.historyRecord'");
+                var filter = Filter.And(Filter.Or("orderBy eq null", "orderBy eq 'createdDateTime'"), "targetType eq 'cyverex.graph.historyRecord'");
                 var queriesWithCondition = await this.requestService.SearchAllAsync<savedQuery>(GraphPath.Queries,
                     new[] { "id", "orderBy", "orderDirection" },
                     new[] { new FilterOption(filter) });
