@@ -41,11 +41,11 @@ namespace Cyverex.ServiceManager.Statistics
             if (context != null)
             {
                 if (context.IsExternal)
-                    Data.ProducerType = counterProducerType.Client;
+                    Data.ProducerType = counterProducerType.client;
                 else if (context.IsJob)
-                    Data.ProducerType = counterProducerType.Job;
+                    Data.ProducerType = counterProducerType.job;
                 else
-                    Data.ProducerType = counterProducerType.Request;
+                    Data.ProducerType = counterProducerType.service;
             }
 
             this.counterService = counterService;

@@ -140,23 +140,19 @@ namespace Cyverex.ServiceManager.Statistics
                     {
                         switch (counterData.OperationType)
                         {
-                            case requestType.GetChildren:
-                            case requestType.Get:
-                            case requestType.Search:
-                            case requestType.Export:
+                            case requestType.@get:
+                            case requestType.search:
                                 data.ReadRequestCount++;
                                 break;
-                            case requestType.Create:
+                            case requestType.create:
                                 data.CreateRequestCount++;
                                 break;
-                            case requestType.Update:
+                            case requestType.modify:
                                 data.UpdateRequestCount++;
                                 break;
-                            case requestType.Delete:
+                            case requestType.delete:
                                 data.DeleteRequestCount++;
                                 break;
-                            case requestType.Query:
-                            case requestType.Backup:
                             // Query and Backup, along with any kind not listed, are counted as
                             // other requests.
                             default:

@@ -73,7 +73,7 @@ public class PerfCounterService : IPerfCounterService
         // collected.
         if (!string.IsNullOrEmpty(loggingFilter) && IsFilterApplied(loggingFilter))
         {
-            log.LogStack($"Counter {counterName} Type: {operationType} Path: {path}", 1, true, logLevel.Debug);
+            log.LogStack($"Counter {counterName} Type: {operationType} Path: {path}", 1, true, logLevel.debug);
         }
         // A null context is passed on as is. Where the data is recorded is decided in Complete,
         // not here.
@@ -91,7 +91,7 @@ public class PerfCounterService : IPerfCounterService
     {
         // Policy counters are created at Debug severity, so they are collected only while that
         // level is enabled.
-        return Create(performanceCounterClassification.Request, counterTargetSystemType.Managed, policyName, path, operationType, severity.debug);
+        return Create(performanceCounterClassification.requestProcessing, counterTargetSystemType.service, policyName, path, operationType, severity.debug);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public class PerfCounterService : IPerfCounterService
     /// <param name="severity">Counter severity</param>
     public IPerfCounter CreateRequestProcessingCounter(string componentName, string path, requestType operationType, int processedItems = 0, severity severity = severity.debug)
     {
-        return Create(performanceCounterClassification.Request, counterTargetSystemType.Managed, componentName, path, operationType, severity, processedItems);
+        return Create(performanceCounterClassification.requestProcessing, counterTargetSystemType.service, componentName, path, operationType, severity, processedItems);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public class PerfCounterService : IPerfCounterService
     public IPerfCounter CreateClientCounter(string address, string path, requestType operationType)
     {
         // Client counters use the default Info severity.
-        return Create(performanceCounterClassification.Client, counterTargetSystemType.Managed, address, path, operationType);
+        return Create(performanceCounterClassification.inbound, counterTargetSystemType.service, address, path, operationType);
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ public class PerfCounterService : IPerfCounterService
     {
         // Storage counters have an empty path, so the collection and diagnostics filters can match
         // only the table name.
-        return Create(performanceCounterClassification.Database, counterTargetSystemType.Database, targetName, string.Empty, operationType);
+        return Create(performanceCounterClassification.outbound, counterTargetSystemType.database, targetName, string.Empty, operationType);
     }
  
     /// <summary>

@@ -86,11 +86,11 @@ public class StatisticsService(
         // Create or update the default stats job
         try
         {
-            // Reinitialize brings the stored job back in line with this template, including the
+            // Always brings the stored job back in line with this template, including the
             // three actions and the hourly schedule at minute 0.
             await jobsService.CreateOrUpdateSystemJobAsync(
                 AllocateJobTemplate(),
-                UpdateBehaviour.Reinitialize
+                UpdateBehaviour.Always, false, false
             );
         }
         catch (Exception ex)
@@ -272,7 +272,7 @@ public class StatisticsService(
                 log.Info("Running stats job for " + PropName.JoinValues(enabledActions.Select(c => c.Name)));
             }
 
-            await jobsService.StartSystemJobAsync(job.id, stage: null, systemRun: systemMode, args: args);
+            await jobsService.StartSystemJobAsync(job.id, taskName: null, forceSystemMode: systemMode, args: args);
         }
         catch (JobAlreadyRunningException)
         {

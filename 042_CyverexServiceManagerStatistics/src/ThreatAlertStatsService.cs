@@ -49,7 +49,7 @@ public sealed class ThreatAlertStatsService : ThreatSeverityStatsBaseService
     /// </summary>
     protected override async Task<IEnumerable<GraphObject>> ReadCurrentStatDataAsync()
     {
-        var filter           = $"{nameof(AlertObject.status)} eq '{alertStatus.active}'";
+        var filter           = $"{nameof(AlertObject.status)} eq '{alertStatus.@new}'";
         var filterApplyGroup = new ApplyOption(filter, new[] { nameof(AlertObject.severity) }, "count");
 
         // The timer starts after the query options are built, so the logged time covers only the

@@ -86,10 +86,10 @@ public sealed class ThreatTimelineStatsService : BaseTimelineStatsService<alertT
 
             foreach (var status in items.Where(graphObject => InsidePeriod(graphObject)))
             {
-                var key = status.Get("severity", severity.undefined);
+                var key = status.Get("severity", severity.none);
 
                 // Groups with no known severity are skipped, so they never add to any day's total.
-                if (key == severity.undefined)
+                if (key == severity.none)
                     continue;
 
                 // Counts for the same severity and day are added together, with zero as the
@@ -138,10 +138,10 @@ public sealed class ThreatTimelineStatsService : BaseTimelineStatsService<alertT
     private static LastDayItem<alertTimeLineItem> ToLastDayItem(GraphObject alert)
     {
         var item = new alertTimeLineItem { periodTime = alert.GetCreationDateTime() };
-        var key = alert.Get("severity", severity.undefined);
+        var key = alert.Get("severity", severity.none);
 
         // An alert with no known severity still appears, dated, but adds to no severity count.
-        if (key != severity.undefined)
+        if (key != severity.none)
             item.Set(key.ToString(), 1);
 
         return new LastDayItem<alertTimeLineItem>(alert.GetId(), item);

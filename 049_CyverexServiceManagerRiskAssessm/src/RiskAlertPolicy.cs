@@ -194,7 +194,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
 
                 switch (operation)
                 {
-                    case threatDismissOperation.dismiss:
+                    case threatDismissOperation.addExclusion:
 
                         // Each step is skipped if it is already done, so dismissing twice does not
                         // repeat either service call.
@@ -210,7 +210,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
 
                         break;
 
-                    case threatDismissOperation.dismissAll:
+                    case threatDismissOperation.disableThreatDefinition:
 
                         // All alerts of the rule are dismissed first, then the rule itself is
                         // disabled.

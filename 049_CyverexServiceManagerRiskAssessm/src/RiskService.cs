@@ -152,7 +152,7 @@ public class RiskService : IRiskService
 
         var requestObject = new GraphObject();
 
-        requestObject.Set(nameof(riskAssessmentAlertRule.exclusions).ToCamelCase(), data?.ToArray());
+        requestObject.Set(nameof(riskAssessmentAlertRule.exclusions).Camelize(), data?.ToArray());
 
         await requestService.UpdateAsync(GraphPath.Build(GraphPath.RiskAssessmentRules, checkResult.RuleId), requestObject);
     }
@@ -230,7 +230,7 @@ public class RiskService : IRiskService
             result.RemediationDescription = rule.Get<string>("remediation");
             // A rule without exclusions gives an empty array, so ExcludeTargetAsync can append
             // without a null check.
-            result.ExcludedItems = rule.GetAsGraphCollection<riskExclusionItem>(nameof(riskAssessmentAlertRule.exclusions).ToCamelCase())
+            result.ExcludedItems = rule.GetAsGraphCollection<riskExclusionItem>(nameof(riskAssessmentAlertRule.exclusions).Camelize())
                 ?? Array.Empty<riskExclusionItem>();
 
             if (result.Alert.targetObject is not null)
@@ -287,7 +287,7 @@ public class RiskService : IRiskService
     {
         var requestObject = new GraphObject();
 
-        requestObject.Set(nameof(riskAlert.status).ToCamelCase(), status);
+        requestObject.Set(nameof(riskAlert.status).Camelize(), status);
 
         var actionArguments = new Dictionary<string, object>()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Alerting.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
@@ -6,6 +7,7 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Exceptions;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
@@ -45,7 +47,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
                 // The template is rebuilt on every startup and handed to
                 // CreateOrUpdateSystemJobAsync, so edits to the template here replace the stored
                 // definition.
-                await this.jobsService.CreateOrUpdateSystemJobAsync(await this.AllocateJobTemplateAsync());
+                await this.jobsService.CreateOrUpdateSystemJobAsync(await this.AllocateJobTemplateAsync(), UpdateBehaviour.Always, false, false);
             }
             catch (Exception ex)
             {
@@ -75,7 +77,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
 
             try
             {
-                await this.jobsService.StartSystemJobAsync(job.id, parametersOverride: ruleParameters);
+                await this.jobsService.StartSystemJobAsync(job.id, null, false, ruleParameters);
             }
             catch (JobAlreadyRunningException)
             {
@@ -104,13 +106,13 @@ namespace Cyverex.ServiceManager.RiskAssessment
 
         private actionConfig AllocateHtmlAction()
         {
-            var properties = new string[] { nameof(threatEntity.severity), nameof(threatEntity.targetObject), "targetObjectLocations", nameof(threatEntity.createdDateTime), nameof(threatEntity.status) };
-            var groupHeaderProps = new string[] { nameof(threatEntity.name), nameof(alertingRule.severity), nameof(alertingRule.threatDescription), nameof(alertingRule.remediation), nameof(alertingRule.exclusions), nameof(alertingRule.openAlertCount) };
-            var detailsProps = new string[] { nameof(threatEntity.evidence) };
+            var properties = new string[] { nameof(riskAlert.severity), nameof(riskAlert.targetObject), "targetObjectLocations", nameof(riskAlert.createdDateTime), nameof(riskAlert.status) };
+            var groupHeaderProps = new string[] { nameof(riskAssessmentAlertRule.name), nameof(riskAssessmentAlertRule.severity), nameof(riskAssessmentAlertRule.threatDescription), nameof(riskAssessmentAlertRule.remediation), nameof(riskAssessmentAlertRule.exclusions), nameof(riskAssessmentAlertRule.openAlertCount) };
+            var detailsProps = new string[] { nameof(riskAlert.evidence) };
             // The report is sorted by rule severity (highest first), then rule name, then target
             // name, keeping each rule's alerts together for grouping by originatingAlertingRule.
             var orderProps = new string[] { "originatingAlertingRule/severity DESC", "originatingAlertingRule/name", "targetObjectName" };
-            var groupProp = nameof(threatEntity.originatingAlertingRule);
+            var groupProp = nameof(riskAlert.originatingAlertingRule);
             return new htmlExportActionConfig
             {
                 name = Messages.Jobs_ExportHtmlActionName,
@@ -131,20 +133,38 @@ namespace Cyverex.ServiceManager.RiskAssessment
                     {
                         name = "Threats by severity",
                         queryPath = GraphPath.RiskAssessmentRules,
-                        queryOptions = $"$apply=filter(openAlertCount gt 0)/groupby(({nameof(alertingRule.severity)}),aggregate($count as numberOfThreats))&$orderBy={nameof(alertingRule.severity)} DESC",
-                        properties = new [] { nameof(alertingRule.severity), "numberOfThreats" }
+                        queryOptions = $"$apply=filter(openAlertCount gt 0)/groupby(({nameof(riskAssessmentAlertRule.severity)}),aggregate($count as numberOfThreats))&$orderBy={nameof(riskAssessmentAlertRule.severity)} DESC",
+                        properties = new [] { nameof(riskAssessmentAlertRule.severity), "numberOfThreats" }
                     },
                     new htmlExportSummaryEntry
                     {
                         name = "Threats and alerts summary",
                         queryPath = GraphPath.RiskAssessmentRules,
-                        queryOptions = $"$filter={nameof(alertingRule.openAlertCount)} gt 0&$orderBy={nameof(alertingRule.severity)} DESC",
-                        properties = new[] { nameof(alertingRule.name), nameof(alertingRule.openAlertCount) },
+                        queryOptions = $"$filter={nameof(riskAssessmentAlertRule.openAlertCount)} gt 0&$orderBy={nameof(riskAssessmentAlertRule.severity)} DESC",
+                        properties = new[] { nameof(riskAssessmentAlertRule.name), nameof(riskAssessmentAlertRule.openAlertCount) },
                         generateLinks = true,
                         showSeverityIcon = true
                     }
                 },
-                filter = $"{nameof(threatEntity.status)} eq '{alertStatus.@new}'"
+                filter = $"{nameof(riskAlert.status)} eq '{alertStatus.@new}'"
+            };
+        }
+
+        private async Task<actionConfig> AllocateTeamsActionConfigAsync()
+        {
+            // Teams starts disabled like mail; the first Teams connector, if any, is linked.
+            var connectors = await requestService.SearchAllAsync<teamsConnector>(GraphPath.AlertConnectors, new[] { "*" }, new[] { new FilterOption("objectType eq 'cyverex.graph.teamsConnector'") });
+            return new sendTeamsActionConfig
+            {
+                name = Messages.Jobs_TeamsNotificationActionName,
+                dataProducer = false,
+                dataReceiver = false,
+                disabled = true,
+                subject = Messages.Reporting_DefaultSubject,
+                body = Messages.Reporting_DefaultTeamsBody,
+                attachmentOption = attachmentMethod.attachAsLink,
+                connector = connectors.FirstOrDefault()?.ToSoftLink(),
+                version = 0
             };
         }
 
@@ -160,7 +180,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
                 disabled = true,
                 subject = Messages.Reporting_DefaultSubject,
                 body = Messages.Reporting_DefaultMailBody,
-                attachmentOption = attachmentMethod.attachmentAndLinks,
+                attachmentOption = attachmentMethod.attachCopy,
                 version = 0
             };
 

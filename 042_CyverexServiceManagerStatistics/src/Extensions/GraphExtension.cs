@@ -6,7 +6,7 @@ namespace Cyverex.ServiceManager.Statistics.Extensions
     {
         internal static objectChangeType GetChangeType(this GraphObject item)
         {
-            return item.Get("changeType", objectChangeType.INVALID);
+            return item.Get("changeType", objectChangeType.none);
         }
     }
 }

@@ -64,6 +64,6 @@ internal sealed class AggregationRuleAction
 
         // Success is returned even when some rules failed, since those failures were only
         // reported.
-        return context.AllocateResult<commonActionResult>(executionResult.Success);
+        return context.AllocateResult<commonActionResult>(executionResult.success);
     }
 }

@@ -69,7 +69,7 @@ internal sealed class LicenseCounterAction : JobActionBase<licenseCounterActionC
             if (counterValues.UsersPerSystem == null || !counterValues.UsersPerSystem.Any())
             {
                 logger.Info("Empty total counters.");
-                return context.AllocateResult<commonActionResult>(executionResult.Success, true);
+                return context.AllocateResult<commonActionResult>(executionResult.success, true);
             }
 
             await CreateLicenseCounterAsync(counterValues);
@@ -103,7 +103,7 @@ internal sealed class LicenseCounterAction : JobActionBase<licenseCounterActionC
             await UpdateLeadAsync(context);
         }
 
-        return context.AllocateResult<commonActionResult>(executionResult.Success);
+        return context.AllocateResult<commonActionResult>(executionResult.success);
     }
 
     private async Task CreateLicenseCounterAsync(CounterValues counterValues)

@@ -64,10 +64,10 @@ namespace Cyverex.ServiceManager.Statistics.Jobs
                 if (typeCounters.Totals is null || !typeCounters.Totals.Any())
                 {
                     this.logger.Info("Empty total type counters.");
-                    return context.AllocateResult<commonActionResult>(executionResult.Succeeded, true);
+                    return context.AllocateResult<commonActionResult>(executionResult.success, true);
                 }
                 await this.CreateCounterAsync(typeCounters).ConfigureAwait(false);
-                await context.Messages.ReportAsync(Messages.Stats_ProtectedObjectCounterUpdated, severity.Info).ConfigureAwait(false);
+                await context.Messages.ReportAsync(Messages.Stats_ProtectedObjectCounterUpdated, severity.informational).ConfigureAwait(false);
             }
             else
             {
@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.Statistics.Jobs
                 if (poCounters is not null && typeCounters.PerSystem is not null && this.CompareCounters(poCounters, typeCounters.PerSystem))
                 {
                     this.logger.Info("PO counters have not changed");
-                    return context.AllocateResult<commonActionResult>(executionResult.Succeeded, true);
+                    return context.AllocateResult<commonActionResult>(executionResult.success, true);
                 }
 
                 // Totals and per-system counts are fully replaced on every write, not merged with
@@ -90,12 +90,12 @@ namespace Cyverex.ServiceManager.Statistics.Jobs
                 });
 
                 await this.requestService.UpdateAsync(GraphPath.Build(GraphPath.Counters, poCounter.GetId()), updatedCounter, true).ConfigureAwait(false);
-                await context.Messages.ReportAsync(Messages.Stats_ProtectedObjectCounterUpdated, severity.Info).ConfigureAwait(false);
+                await context.Messages.ReportAsync(Messages.Stats_ProtectedObjectCounterUpdated, severity.informational).ConfigureAwait(false);
             }
 
             // The boolean passed to AllocateResult is true on the two no-write paths and false
             // after a create or update.
-            return context.AllocateResult<commonActionResult>(executionResult.Succeeded, false);
+            return context.AllocateResult<commonActionResult>(executionResult.success, false);
         }
 
         private async Task CreateCounterAsync(CounterValues values)
