@@ -106,21 +106,21 @@ namespace Cyverex.ServiceManager.Office365.Exchange
 
                     if (timeout != null)
                     {
-                        options.AddTimeoutOption((TimeSpan)timeout);
+                        RequestExtension.AddTimeoutOption(options, (TimeSpan)timeout);
                     }
 
                     if (!anchor.IsEmpty())
                     {
                         // The anchor is sent as a header so the service can route the command by
                         // that value; an empty anchor sends no header.
-                        options.AddOption(ExoHeaders.Anchor, anchor);
+                        RequestExtension.AddOption(options, ExoHeaders.Anchor, anchor);
                     }
                 }
 
                 // The "as" cast turns any result that is not an IGraphEnumerator into null instead
                 // of throwing.
                 var res = await this.requestService
-                    .ExecuteActionAsync(path, action, options: options) as IGraphEnumerator;
+                    .ExecuteActionAsync(path, action, customOptions: options) as IGraphEnumerator;
 
                 return res;
             }

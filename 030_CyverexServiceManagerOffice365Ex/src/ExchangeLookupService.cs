@@ -411,6 +411,37 @@ namespace Cyverex.ServiceManager.Office365.Exchange
         }
 
 
+        private async Task<exchangeRecipient> SearchMailboxAsync(
+            string tenantId, string identity)
+        {
+            try
+            {
+                var idParts = identity.Split(@"\");
+                var encodedId = idParts.Length > 1 ?
+                    idParts.Last().EscapeValue() :
+                    identity.EscapeValue();
+
+                var filter = $"displayName eq '{encodedId}' or name eq '{encodedId}'";
+                if (encodedId.Contains("@"))
+                {
+                    filter = filter + $" or primarySmtpAddress eq '{encodedId}'";
+                }
+
+                QueryOption[] opts = [
+                    new FilterOption(filter)
+                ];
+
+                var found = await this.requestService.SearchAllAsync(PathHelper.BuildMailboxesPath(tenantId), options: opts);
+
+                return found?.FirstOrDefault()?.CreateRecipientFromMailbox(tenantId);
+            }
+            catch
+            {
+            }
+
+            return null;
+        }
+
         private async Task<exchangeRecipient> SearchUserAsync(
             string tenantId, string identity)
         {

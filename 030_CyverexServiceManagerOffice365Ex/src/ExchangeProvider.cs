@@ -106,7 +106,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
 
         public async Task CreateAsync(CreateRequest request)
         {
-            if (request.TargetType != TargetType.Multi && request.TargetType != TargetType.Single)
+            if (request.TargetType != TargetType.Entity && request.TargetType != TargetType.Singleton)
             {
                 throw new NotImplementedException();
             }
@@ -219,7 +219,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                 JObject result = null;
                 var path = pathTranslator.ToString(request.Path);
                 // A single target is replaced with PUT. All other targets are patched.
-                if (request.TargetType == TargetType.Single)
+                if (request.TargetType == TargetType.Singleton)
                 {
                     result = await client.PutAsync<JObject>(path, converter.FromGraphObject(updateEntityRequest.Item), headers, request.CancellationToken);
                 }

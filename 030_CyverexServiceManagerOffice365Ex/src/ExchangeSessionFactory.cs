@@ -173,7 +173,7 @@ public class ExchangeSessionFactory : IExchangeSessionFactory, IDisposable, Conf
 
 	private async Task<IShellSession> ConnectAsync( string tenantId )
 	{
-		var credentials = await credentialService.GetTenantCredentialAsync( tenantId, serviceType.Office365 );
+		var credentials = await credentialService.GetTenantCredentialAsync( tenantId, serviceType.exchangeOnline );
 
 		if (credentials == null || credentials.Credential == null)
 		{

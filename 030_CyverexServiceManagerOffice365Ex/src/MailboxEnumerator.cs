@@ -257,7 +257,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
 
             return await requestService.SearchAllAsync(
                 path: PathHelper.BuildCasMailboxesPath(tenantId),
-                properties: null,
+                attributes: null,
                 options: opts,
                 flow: ExecutionFlow.LazyLoading);
         }
@@ -276,7 +276,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                 {
                     return await requestService.SearchAllAsync(
                         path: PathHelper.BuildRecipientsPath(tenantId),
-                        properties: rcptProps,
+                        attributes: rcptProps,
                         options: opts.Concat(rcptQueryOpts),
                         flow: ExecutionFlow.LazyLoading);
                 });
@@ -298,7 +298,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                 var properties = rcptProps.Where(a => a.Equals("recipientPermission") == false).ToArray();
                 return await requestService.SearchAllAsync(
                     path: PathHelper.BuildRecipientsPath(tenantId),
-                    properties: properties,
+                    attributes: properties,
                     options: opts,
                     flow: ExecutionFlow.LazyLoading);
             }

@@ -68,7 +68,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Extensions
         /// Only strings starting with "S-1-5" are checked, and a string counts only if
         /// SecurityIdentifier accepts it; any parse exception is swallowed and yields false.
         /// </summary>
-        internal static bool IsSecurityIdentifier(string identity)
+        internal static bool IsSecurityIdentifier(this string identity)
         {
             try
             {
@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Extensions
         /// The name falls back from displayName to primarySmtpAddress to the object's name, so it
         /// is never left empty while any of these exist.
         /// </summary>
-        internal static exchangeRecipient CreateLiveRecipient(GraphObject found)
+        internal static exchangeRecipient CreateLiveRecipient(this GraphObject found)
         {
             var result = new exchangeRecipient()
             {
@@ -136,7 +136,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Extensions
             return result;
         }
 
-        internal static exchangeRecipient CreateRecipientFromMailbox(GraphObject mailbox, string tenantId)
+        internal static exchangeRecipient CreateRecipientFromMailbox(this GraphObject mailbox, string tenantId)
         {
             string id = mailbox.GetId();
 
@@ -156,7 +156,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Extensions
         /// Prefers the original id and path over the current ones, so a stored copy keeps pointing
         /// at its source object.
         /// </summary>
-        internal static exchangeRecipient CreateStoredRecipient(GraphObject found)
+        internal static exchangeRecipient CreateStoredRecipient(this GraphObject found)
         {
             var result = new exchangeRecipient
             {
