@@ -71,7 +71,7 @@ namespace Cyverex.ServiceManager.Office365
 
                 r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cachedToken.AccessToken);
             }, endpoint, requestCaller: requestCaller,
-            provider: CreateProvider());
+            httpProvider: CreateProvider());
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace Cyverex.ServiceManager.Office365
 
                 r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cachedToken.AccessToken);
             }, endpoint, requestCaller: requestCaller,
-            provider: CreateProvider());
+            httpProvider: CreateProvider());
         }
 
         public Task<IGraphClient> GetClientAsync(string tenantId)
@@ -130,7 +130,7 @@ namespace Cyverex.ServiceManager.Office365
                     var token = await tokenService.GetTokenAsync(tenantId, resource, clientId, serviceType);
                     r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.AccessToken);
                 }, endpoint, additionaBaseUrl, requestCaller: requestCaller,
-              provider: CreateProvider()));
+              httpProvider: CreateProvider()));
         }
 
         /// <summary>

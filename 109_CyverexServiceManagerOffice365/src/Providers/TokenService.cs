@@ -125,7 +125,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
                 update.Set("lastAcquiredDateTime", e.AcquiredAt);
                 // Writes the new refresh token and the time it was acquired to the credential,
                 // using a local execution flow.
-                await this.requestService.UpdateAsync(GraphPath.Build(GraphPath.Credentials, e.CredentialId), update, true, executionFlow: Provider.Contracts.Requests.ExecutionFlow.Local);
+                await this.requestService.UpdateAsync(GraphPath.Build(GraphPath.Credentials, e.CredentialId), update, true, flow: Provider.Contracts.Requests.ExecutionFlow.Local);
             }
             catch (Exception ex)
             {
