@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.Reporting
             }
 
             var ownerId = report.Get<string?>(
-                nameof(GraphObject.ownerId));
+                nameof(Schema.Contracts.Models.Reporting.report.ownerId));
 
             // The owner's earlier alerts for this report, the start alert among them, are
             // dismissed before the download alert is posted.
@@ -163,7 +163,7 @@ namespace Cyverex.ServiceManager.Reporting
                     reportId,
                     null,
                     autoHide,
-                    ownerId: report.Get<string?>(nameof(GraphObject.ownerId)));
+                    ownerId: report.Get<string?>(nameof(Schema.Contracts.Models.Reporting.report.ownerId)));
 
                 if (alertResponse is null)
                 {

@@ -77,7 +77,7 @@ namespace Cyverex.ServiceManager.Reporting
             {
                 // Report ids are collected before the job is deleted, since afterwards the job's
                 // reports collection can no longer be read by job path.
-                var reports = await requestService.SearchAllAsync(GraphPath.Build(jobPath.ToString(true), nameof(job.reports)), new[] { nameof(file.id) }, null, ExecutionFlow.System);
+                var reports = await requestService.SearchAllAsync(GraphPath.Build(jobPath.ToString(true), nameof(reportingJob.reports)), new[] { nameof(entity.id) }, null, ExecutionFlow.System);
                 fileIds = reports.Select(a => a.GetId()).ToArray();
             }
 
@@ -87,14 +87,14 @@ namespace Cyverex.ServiceManager.Reporting
                 // The saved query is read through the job's link before the job is deleted,
                 // because the link goes away with the job.
                 var query = await requestService.TryGetAsync(GraphPath.Build(jobPath.ToString(true), nameof(reportingJob.savedQuery)),
-                    new[] { nameof(GraphObject.objectPath), nameof(GraphObject.objectName) }, error: true);
+                    new[] { nameof(entity.objectPath), nameof(entity.objectName) }, suppressAnyError: false);
                 if (query != null)
                 {
                     // Removal of the saved query is refused while any alert rule still uses it;
                     // the check runs before anything is deleted, so a refusal leaves the job, its
                     // reports and the query untouched.
                     var alertRules = await requestService.SearchAllAsync(GraphPath.Build(query.GetObjectPath(), nameof(savedQuery.alertRules)),
-                        new[] { nameof(GraphObject.objectPath), nameof(GraphObject.objectName), nameof(GraphObject.displayType) });
+                        new[] { nameof(entity.objectPath), nameof(entity.objectName), nameof(entity.displayType) });
                     if ((alertRules != null) && alertRules.Any())
                     {
                         // Each blocking rule is listed as its display type and quoted name, joined

@@ -31,7 +31,7 @@ public sealed class StorageInitializer : IStorageInitializer
         // to the existing table.
         if (modeler.IsUpgradeInProgress) await UpgradeAsync(modeler);
 
-        modeler.AddTable("Reports", TableTemplate.GraphMediaObject)
+        modeler.AddTable("Reports", TableTemplate.DirectoryObject)
             .AddText("contentType", 450)
             .AddText("path", int.MaxValue, true)
             .AddInt64("size", true, default)

@@ -635,7 +635,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 				.BeginTable( "header" )
 					.BeginRow()
 						.AddData( MessageResources.Reporting_DefaultHeader, 1, 1 )
-						.AddData( this.formatter.FormatValue( this.reportLayout.Config.CreationDateTime ), 1, 1, "date" )
+						.AddData( this.formatter.FormatValue( this.reportLayout.Config.CreationDateTime, null ), 1, 1, "date" )
 					.CloseRow()
 				.CloseTable();
 

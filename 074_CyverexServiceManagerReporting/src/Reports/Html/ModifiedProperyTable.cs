@@ -4,6 +4,7 @@ using Cyverex.ServiceManager.Resources;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Reporting.Reports.Html;
 

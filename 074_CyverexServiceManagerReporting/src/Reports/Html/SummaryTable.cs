@@ -57,7 +57,7 @@ internal class SummaryTable
             foreach (var property in summaryLayout.Properties)
             {
                 var value = entity.Get(property.Name);
-                var htmlvalue = htmlFormatter.FormatValue(value, property, 0);
+                var htmlvalue = htmlFormatter.FormatValue(value, property, 0, property.Type);
 
                 string? link = null;
                 if (linkProperty == property)
