@@ -11,5 +11,8 @@ public enum TableTemplate
     DirectoryObject,
     PolyDirectoryObject,
     TemplateDirectoryObject,
-    TemplatePolyDirectoryObject
+    TemplatePolyDirectoryObject,
+    // Named by the audit and backup storage initializers (091, 095).
+    EntityRevision,
+    ModelledObject
 }

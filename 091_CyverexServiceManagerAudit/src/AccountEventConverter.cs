@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.ActiveDirectory.Contracts.Constants;
 using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Converters.WindowsEventLog;
 using Cyverex.ServiceManager.Audit.Extensions;
@@ -197,37 +198,38 @@ namespace Cyverex.ServiceManager.Audit
         /// </summary>
         private static Dictionary<string, string> propMap = new()
         {
-            { nameof(UserAccount.SamAccountName), nameof(User2.sAMAccountName) },
-            { nameof(UserAccount.DisplayName), nameof(User2.displayName) },
-            { nameof(UserAccount.UserPrincipalName), nameof(User2.userPrincipalName) },
-            { nameof(UserAccount.HomeDirectory), nameof(User2.homeDrive) },
-            { nameof(UserAccount.HomePath), nameof(User2.homePath) },
-            { nameof(UserAccount.ScriptPath), nameof(User2.scriptPath) },
-            { nameof(UserAccount.ProfilePath), nameof(User2.profilePath) },
-            { nameof(UserAccount.UserWorkstations), nameof(User2.userWorkstations) },
-            { nameof(UserAccount.PasswordLastSet), nameof(User2.pwdLastSet) },
-            { nameof(UserAccount.AccountExpires), nameof(User2.accountExpires) },
-            { nameof(UserAccount.PrimaryGroupId), nameof(User2.primaryGroupID) },
-            { nameof(UserAccount.AllowedToDelegateTo), nameof(User2.msDS_AllowedToDelegateTo) },
-            { nameof(UserAccount.OldUacValue), nameof(User2.userAccountControl) },
-            { nameof(UserAccount.NewUacValue), nameof(User2.userAccountControl) },
-            { nameof(UserAccount.UserAccountControl), nameof(User2.userAccountControl) },
-            { nameof(UserAccount.UserParameters), nameof(User2.userParameters) },
-            { nameof(UserAccount.SidHistory), nameof(User2.sIDHistory) },
-            { nameof(UserAccount.LogonHours), nameof(User2.logonHours) }
+            { nameof(UserAccount.SamAccountName), nameof(AdAttributeNames.sAMAccountName) },
+            { nameof(UserAccount.DisplayName), nameof(AdAttributeNames.displayName) },
+            { nameof(UserAccount.UserPrincipalName), nameof(AdAttributeNames.userPrincipalName) },
+            { nameof(UserAccount.HomeDirectory), nameof(AdAttributeNames.homeDrive) },
+            { nameof(UserAccount.HomePath), nameof(AdAttributeNames.homePath) },
+            { nameof(UserAccount.ScriptPath), nameof(AdAttributeNames.scriptPath) },
+            { nameof(UserAccount.ProfilePath), nameof(AdAttributeNames.profilePath) },
+            { nameof(UserAccount.UserWorkstations), nameof(AdAttributeNames.userWorkstations) },
+            { nameof(UserAccount.PasswordLastSet), nameof(AdAttributeNames.pwdLastSet) },
+            { nameof(UserAccount.AccountExpires), nameof(AdAttributeNames.accountExpires) },
+            { nameof(UserAccount.PrimaryGroupId), nameof(AdAttributeNames.primaryGroupID) },
+            { nameof(UserAccount.AllowedToDelegateTo), AdAttributeNames.msDSAllowedToDelegateToEscaped },
+            { nameof(UserAccount.OldUacValue), nameof(AdAttributeNames.userAccountControl) },
+            { nameof(UserAccount.NewUacValue), nameof(AdAttributeNames.userAccountControl) },
+            { nameof(UserAccount.UserAccountControl), nameof(AdAttributeNames.userAccountControl) },
+            { nameof(UserAccount.UserParameters), nameof(AdAttributeNames.userParameters) },
+            { nameof(UserAccount.SidHistory), nameof(AdAttributeNames.sIDHistory) },
+            { nameof(UserAccount.LogonHours), nameof(AdAttributeNames.logonHours) }
         };
 
         static Dictionary<long, Type> eventMap = new()
         {
-            [(long)EventOperation.AccountLockedOut] = typeof(UserLockedEvent),
+            [(long)EventOperation.Lock] = typeof(UserLockedEvent),
             [(long)EventOperation.Unlock] = typeof(UserAccountManagementEvent),
             [(long)EventOperation.LogonFailed] = typeof(AccountLockoutEvent),
             [(long)EventOperation.AdministrativeGroupChanged] = typeof(AdminGroupChangedEvent),
-            [(long)EventOperation.AccountChanged] = typeof(UserAccountManagementEvent),
+            [(long)EventOperation.UserAccountChanged] = typeof(UserAccountManagementEvent),
             [(long)EventOperation.GroupDeleted] = typeof(SecurityGroupManagement),
-            [(long)EventOperation.GroupChanged] = typeof(SecurityGroupManagement),
+            [(long)EventOperation.SecurityLocalGroupChanged] = typeof(SecurityGroupManagement),
+            [(long)EventOperation.SecurityGlobalGroupChanged] = typeof(SecurityGroupManagement),
             [(long)EventOperation.PasswordReset] = typeof(PasswordResetEvent),
-            [(long)EventOperation.PasswordChanged] = typeof(PasswordChangeEvent),
+            [(long)EventOperation.PasswordChange] = typeof(PasswordChangeEvent),
         };
 
         private readonly Cyverex.ServiceManager.Cache.Contracts.ICacheService cacheService;

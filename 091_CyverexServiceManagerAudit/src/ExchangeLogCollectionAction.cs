@@ -165,7 +165,7 @@ public sealed class ExchangeLogCollectionAction : IJobAction
         {
             // The collection start is recorded in the event log before collecting, so it is logged
             // even if collection fails.
-            await context.Messages.LogEventAsync(null, null, EventLogId.CollectAuditLogs, null, null, system.GetName());
+            await context.Messages.LogEventAsync(null, null, EventLogId.CollectingAuditLogs, null, null, system.GetName());
             return await _exchangeCollectorService.CollectAsync(system, context, counters);
         }
         catch (Exception ex)

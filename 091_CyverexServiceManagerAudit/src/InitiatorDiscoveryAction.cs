@@ -142,7 +142,7 @@ public sealed class InitiatorDiscoveryAction : IJobAction
     {
         try
         {
-            await context.Messages.LogEventAsync(null, null, EventLogId.InitiatorDiscovery, null, null, system.GetName());
+            await context.Messages.LogEventAsync(null, null, EventLogId.ProcessingAuditLogs, null, null, system.GetName());
             await _auditService.DiscoverInitiatorsAsync(system.GetId(), counters, expirationPeriod, context);
         }
         catch (Exception ex)

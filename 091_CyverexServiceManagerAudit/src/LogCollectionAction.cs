@@ -175,7 +175,7 @@ public sealed class LogCollectionAction : IJobAction
         {
             // The start event is logged before collection, so an attempt is recorded even when it
             // fails.
-            await context.Messages.LogEventAsync(null, null, EventLogId.CollectAuditLogs, null, null, system.GetName());
+            await context.Messages.LogEventAsync(null, null, EventLogId.CollectingAuditLogs, null, null, system.GetName());
             return await collectorService.CollectAsync(system, context, counters);
         }
         catch (Exception ex)

@@ -94,10 +94,10 @@ public class WindowsLogReader : IWindowsLogReader
             }
 
             logger.Info($"Reading AD logs from '{machine} Last time: {fromTime}");
-            await context.Messages.LogEventAsync(default, default, EventLogId.ReadingAuditLogs, default, default, result.SourceName);
+            await context.Messages.LogEventAsync(default, default, EventLogId.CollectingControllerLogs, default, default, result.SourceName);
 
             result.EventCount = await ReadLogsAsync(logName, eventIds, excluded, consumer, machine, remoteInvoke, fromTime, lastId, context);
-            await context.Messages.LogEventAsync(default, default, EventLogId.IdentifiedAuditCount, MessageParams.Build("Duration", timer.Elapsed.TrimMilliseconds()), default, result.EventCount, result.SourceName, timer.Elapsed.TrimMilliseconds());
+            await context.Messages.LogEventAsync(default, default, EventLogId.CollectedController, MessageParams.Build("Duration", timer.Elapsed.TrimMilliseconds()), default, result.EventCount, result.SourceName, timer.Elapsed.TrimMilliseconds());
             logger.Info($"Retrieved {result.EventCount} AD logs from '{machine}' Time: {timer.Elapsed}");
         }
         catch (Exception ex)

@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Backup
         /// <summary>
         /// Throwing variant, for callers that cannot continue without the object.
         /// </summary>
-        Task<GraphObject> WaitForObjectThrowAsync(string objectPath, TimeSpan timeout, TimeSpan? delay = null, CancellationToken token = default);
+        Task<GraphObject> WaitForObjectThrowAsync(string objectPath, TimeSpan timeout, TimeSpan? delay = null, CancellationToken cancellationToken = default);
 
         Task<GraphObject> EnsureAvailableAsync(string objectPath, TimeSpan timeout, TimeSpan? delay = null, CancellationToken token = default);
     }

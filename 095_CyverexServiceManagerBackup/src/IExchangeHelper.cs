@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Backup
         /// A null timeout leaves the wait length to the implementation; GetWaitTimeout supplies a
         /// default.
         /// </summary>
-        Task<GraphObject> WaitAsync(GraphObject entity, CancellationToken token, TimeSpan? timeout);
+        Task<GraphObject> WaitAsync(GraphObject entity, CancellationToken token, TimeSpan? timeout = null);
 
         bool IsMailGroup(GraphObject entity);
 

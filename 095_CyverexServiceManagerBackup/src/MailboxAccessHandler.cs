@@ -379,7 +379,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
 
                 // we found the deletedMailbox deleted thru user deletion...
                 // let's revert this:
-                var undeleted = await this.recycleBin.UndeleteAsync(mbxPath, cancel: restoreCtx.ActionContext.CancellationToken);
+                var undeleted = await this.recycleBin.UndeleteAsync(mbxPath, token: restoreCtx.ActionContext.CancellationToken);
                 if (undeleted is not null)
                 {
                     this.logger.Warn($"Undeleted mailbox {undeleted}");
@@ -523,7 +523,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
         {
             // We need cas mailbox because it has all the capabilities
             var casMbxPath = GraphPath.Build(GraphPath.MsGraphTenants, mbxPath.GetTenantId(), "exchange", "casMailbox", mbxPath.LastKey);
-            var casMailbox = this.entityAdapter.AdaptEntity(await this.awaiter.WaitForObjectAsync(casMbxPath, timeout, cancel: restoreCtx.ActionContext.CancellationToken));
+            var casMailbox = this.entityAdapter.AdaptEntity(await this.awaiter.WaitForObjectAsync(casMbxPath, timeout, token: restoreCtx.ActionContext.CancellationToken));
             this.logger.Warn($"CAS mailbox retrieved {casMailbox}");
 
             // Need "recipient" object in order to access, for example,
@@ -534,12 +534,12 @@ public class MailboxAccessHandler : DefaultAccessHandler
                 "exchange",
                 "recipient",
                 mbxPath.LastKey);
-            var recipient = this.entityAdapter.AdaptEntity(await this.awaiter.WaitForObjectAsync(recipientPath, timeout, cancel: restoreCtx.ActionContext.CancellationToken));
+            var recipient = this.entityAdapter.AdaptEntity(await this.awaiter.WaitForObjectAsync(recipientPath, timeout, token: restoreCtx.ActionContext.CancellationToken));
             this.logger.Warn($"Recipient retrieved {recipient}");
 
             // The ensures, object is actually available to caller:
             var mailbox = this.entityAdapter.AdaptEntity(
-                await this.awaiter.WaitForObjectThrowAsync(mbxPath.ToString(true), timeout, cancel: restoreCtx.ActionContext.CancellationToken));
+                await this.awaiter.WaitForObjectThrowAsync(mbxPath.ToString(true), timeout, token: restoreCtx.ActionContext.CancellationToken));
             this.logger.Warn($"Mailbox retrieved {mailbox}");
             return mailbox;
         }
@@ -651,7 +651,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
         // throws NotFoundException otherwise, so the awaiter keeps polling until
         // ExchangeResetTimeout. A null result here means the timeout ran out, and the mailbox is
         // then read once more and returned even though its defaults have not settled.
-        var mbx = await this.awaiter.WaitForObjectAsync(resetCheckFunc, this.restoreSettings.ExchangeResetTimeout, cancel: restoreCtx.ActionContext.CancellationToken);
+        var mbx = await this.awaiter.WaitForObjectAsync(resetCheckFunc, this.restoreSettings.ExchangeResetTimeout, token: restoreCtx.ActionContext.CancellationToken);
         if (mbx is not null)
         {
             this.logger.Warn($"Mailbox props are reset to default values. {mbx}");
@@ -686,7 +686,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
         }
 
         // wait for external ID
-        await this.awaiter.WaitForObjectAsync(func, this.restoreSettings.PostCreateWaitTimeout, cancel: restoreCtx.ActionContext.CancellationToken);
+        await this.awaiter.WaitForObjectAsync(func, this.restoreSettings.PostCreateWaitTimeout, token: restoreCtx.ActionContext.CancellationToken);
     }
 
     private DateTime GetRollbackTime(GraphObject storedEntity, RestoreContext restoreCtx)

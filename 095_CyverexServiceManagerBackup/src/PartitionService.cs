@@ -282,7 +282,7 @@ public class PartitionService : IPartitionService, IInitializationTask
             var linkInfo =
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.DeletionCleanup,
+                    Flags = LinkFlags.CascadeDelete,
                     LeftType = partition.tableName,
                     RightKey = "lastStateId",
                     Relation = "versionHistory",

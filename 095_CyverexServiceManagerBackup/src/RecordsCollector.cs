@@ -186,7 +186,7 @@ public class RecordsCollector : IRecordsCollector
         // throws at this point.
         if (setState.IsReconciliation)
         {
-            kind |= historyRecordKind.ReconcileChange;
+            kind |= historyRecordKind.reconciliation;
         }
         var checkpoint = setState?.CheckPoint;
         historyRecord record;

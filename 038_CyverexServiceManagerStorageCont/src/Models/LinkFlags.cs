@@ -37,4 +37,8 @@ public enum LinkFlags : long
     AllowSelfLink = 1 << 26,
     // Named by the reporting link definitions (074): the reports of a job depend on it.
     Prerequisite = 1 << 27,
+    // Named by the audit and backup link definitions (091, 095).
+    TemplateTableUnused = 1 << 28,
+    Backup = 1 << 29,
+    DayIsolated = 1 << 30,
 }

@@ -40,7 +40,7 @@ static class AuditGraphExtension
         var kind = record.GetRecordKind();
         // HasFlag tests one bit, so a kind that combines Generated with other flags still counts
         // as generated.
-        return kind.HasFlag(historyRecordKind.Generated);
+        return kind.HasFlag(historyRecordKind.generated);
     }
 
     internal static int GetRecordType(this GraphObject item)

@@ -29,7 +29,7 @@ public sealed class AuditStorageInitializer : IStorageInitializer
 
         // Create tables
         modeler
-            .AddTable("AuditLog", TableTemplate.Entity)
+            .AddTable("AuditLog", TableTemplate.PersistentEntity)
             .AddBool(nameof(auditLogEvent.builtIn))
             .AddCSText(nameof(auditLogEvent.originalId), 256)
             .AddGuid(nameof(auditLogEvent.managedSystemId))

@@ -21,7 +21,7 @@ public sealed class LinkDefintionBuilder : ILinkDefintionBuilder
         {
             new LinkDefinition
             {
-                Flags = LinkFlags.List | LinkFlags.TemplateTableUnused,
+                Flags = LinkFlags.Collection | LinkFlags.TemplateTableUnused,
                 LeftType = "AuditLog",
                 Relation = "changeRecords",
                 RightType = "HistoryRecords",

@@ -11,6 +11,6 @@ public interface IBackupService
     /// <summary>
     /// The additional filter narrows the objects selected for backup.
     /// </summary>
-    Task<BackupRequest> PrepareBackupAsync(IJobActionContext context, backupActionConfig config, string additionalFilter);
+    Task<BackupRequest> PrepareBackupAsync(IJobActionContext context, backupActionConfig config, string additionalFilter = null);
     Task<backupActionResult> CreateBackupAsync(IJobActionContext context, BackupRequest request);
 }
