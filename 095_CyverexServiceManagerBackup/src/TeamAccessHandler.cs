@@ -107,7 +107,7 @@ public class TeamAccessHandler : IAccessHandler
             await awaiter.WaitForObjectThrowAsync(
                 teamPath.ToString(true),
                 restoreSettings.PostCreateWaitTimeout,
-                token: restoreCtx.ActionContext.CancellationToken));
+                cancellationToken: restoreCtx.ActionContext.CancellationToken));
 
         await restoreCtx.ReportUndedeletedAsync(new RestoreReportItem(liveTeam));
         return new ProtectedObject(liveTeam, storedObject, ObjectAccessResult.Undeleted);
