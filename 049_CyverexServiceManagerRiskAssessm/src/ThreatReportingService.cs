@@ -154,18 +154,7 @@ namespace Cyverex.ServiceManager.RiskAssessment
         {
             // Teams starts disabled like mail; the first Teams connector, if any, is linked.
             var connectors = await requestService.SearchAllAsync<teamsConnector>(GraphPath.AlertConnectors, new[] { "*" }, new[] { new FilterOption("objectType eq 'cyverex.graph.teamsConnector'") });
-            return new sendTeamsActionConfig
-            {
-                name = Messages.Jobs_TeamsNotificationActionName,
-                dataProducer = false,
-                dataReceiver = false,
-                disabled = true,
-                subject = Messages.Reporting_DefaultSubject,
-                body = Messages.Reporting_DefaultTeamsBody,
-                attachmentOption = attachmentMethod.attachAsLink,
-                connector = connectors.FirstOrDefault()?.ToSoftLink(),
-                version = 0
-            };
+            return Reporting.ReportingService.AllocateTeamsActionConfig(connectors.FirstOrDefault());
         }
 
         private async Task<actionConfig> AllocateMailActionConfigAsync()

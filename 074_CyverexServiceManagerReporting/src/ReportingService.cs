@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.Reporting
             return sendMail;
         }
 
-        private actionConfig AllocateTeamsActionConfig(teamsConnector connector)
+        internal static actionConfig AllocateTeamsActionConfig(teamsConnector connector)
         {
             var sendTeams = new sendTeamsActionConfig
             {
