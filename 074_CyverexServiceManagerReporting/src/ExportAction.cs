@@ -336,11 +336,11 @@ namespace Cyverex.ServiceManager.Reporting
                                 pathOptions += "?" + summaryEntry.queryOptions;
                             }
 
-                            htmlSummaryEntry.QueryOptions = queryFactory.CreateOptions(pathOptions);
+                            htmlSummaryEntry.QueryOptions = queryFactory.CreateOptions(pathOptions, (IEnumerable<QueryOption>)null);
                             // The icon is shown only if the entity type of the summary query has a
                             // severity property.
                             htmlSummaryEntry.AddSeverityIcon = summaryEntry.showSeverityIcon &&
-                                schema.GetStructuredProperty(htmlSummaryEntry.QueryOptions?.EntityType, nameof(riskAlert.severity)) != null;
+                                schema.GetStructuredProperty(htmlSummaryEntry.QueryOptions?.EntityType, nameof(Schema.Contracts.Models.Alerting.riskAlert.severity)) != null;
 
                             summaryEntries.Add(htmlSummaryEntry);
                         }
@@ -416,7 +416,7 @@ namespace Cyverex.ServiceManager.Reporting
                         htmlReportConfig.GroupKey = nameof(directoryObject.id);
                         nested = htmlConfig.groupHeaderProperties?.ToHashSet() ?? new();
                         nested.Add(htmlReportConfig.GroupKey);
-                        queryParams.AddExpansion(new(groupNavigation.Name, nested));
+                        queryParams.AddExpansion(new ExpandOptionItem(groupNavigation.Name, nested));
                     }
                     else
                     {
@@ -478,7 +478,7 @@ namespace Cyverex.ServiceManager.Reporting
             }
 
             var queryOptions = reportConfig.Query.BuildOptions();
-            IGraphReader reader = readerFactory.CreateReader(exportConfig.sourcePath!, query: queryOptions.ToArray());
+            IGraphReader reader = readerFactory.CreateReader(exportConfig.sourcePath!, null, null, queryOptions.ToArray());
             while (!reader.Finished)
             {
                 context.ThrowIfCancellationRequested();

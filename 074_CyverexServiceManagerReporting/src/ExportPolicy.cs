@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Reporting
             // without a job.
             if (!request.IsMultiTarget && request.Action == "quickExport")
             {
-                var result = await this.exportService.ExportAsync(request.Path.RemoveLastSegment());
+                var result = await this.exportService.ExportAsync(request.Path.RemoveLastSegment(), timeZone: null);
 
                 request.SetResult(result);
 

@@ -87,7 +87,7 @@ namespace Cyverex.ServiceManager.Reporting
                 method = method
             };
 
-            await this.mailClient.SendAsync(recipients, subject, body, attachment);
+            await this.mailClient.SendAsync(recipients, subject, body, new[] { attachment });
         }
     }
 }

@@ -566,7 +566,7 @@ namespace Cyverex.ServiceManager.Reporting
                 try
                 {
                     // Validate the specified connector exists
-                    var link = action.Get<GraphObject>(nameof(disabledSettingsContainer.connector))?.ToDerivedType<softLink>();
+                    var link = action.Get<GraphObject>(nameof(sendFileActionConfig.connector))?.ToDerivedType<softLink>();
                     // Only mail actions may leave the connector unset and fall back to the default
                     // mail connector. Teams actions must name one.
                     if (link == null && type == "cyverex.graph.sendMailActionConfig")
@@ -593,7 +593,7 @@ namespace Cyverex.ServiceManager.Reporting
                         continue;
                     }
 
-                    var connector = await this.requestService.TryGetAsync(link.objectPath, new[] { nameof(disabledSettingsContainer.disabled), nameof(entity.objectName) });
+                    var connector = await this.requestService.TryGetAsync(link.objectPath, new[] { nameof(alertConnector.disabled), nameof(entity.objectName) });
                     // A connector that can't be read is not reported here. Its test call below
                     // fails and is caught as a general validation failure.
                     if (connector != null && connector.IsDisabled())
@@ -606,7 +606,7 @@ namespace Cyverex.ServiceManager.Reporting
                     var settings = settingsConverter(action);
 
                     // Test the connector settings.
-                    var parameters = new Dictionary<string, object> { { nameof(connectorSpecificSettings.settings), settings }, { nameof(connectorSpecificSettings.sendMessage), false } };
+                    var parameters = new Dictionary<string, object> { { Actions.Connector.Test.Parameters.Settings, settings }, { Actions.Connector.Test.Parameters.SendMessage, false } };
                     await this.requestService.ExecuteActionAsync(GraphPath.Build(link.objectPath, "cyverex.graph.test"), parameters);
                 }
                 catch (Exception e)
@@ -648,10 +648,10 @@ namespace Cyverex.ServiceManager.Reporting
                 if (deleteQueryParam != null)
                 {
                     // The parameter label names the query so the user sees what would be removed.
-                    deleteQueryParam.Set(nameof(annotationBase.displayName), string.Format(Messages.Reporting_DeleteQuery, query.GetObjectName()), false);
+                    deleteQueryParam.Set(PropName.DisplayName, string.Format(Messages.Reporting_DeleteQuery, query.GetObjectName()), false);
                     // Deleting the query is offered as the default only when no alert rule uses
                     // it. The value is written as the lowercase text "true" or "false".
-                    deleteQueryParam.Set(nameof(annotationBase.defaultValue), (links == null || !links.Any()).ToString().ToLower(), false);
+                    deleteQueryParam.Set(PropName.DefaultValue, (links == null || !links.Any()).ToString().ToLower(), false);
                 }
             }
         }

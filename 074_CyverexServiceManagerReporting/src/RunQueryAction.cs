@@ -106,8 +106,8 @@ namespace Cyverex.ServiceManager.Reporting
                         QueryParams = queryParams
                     };
 
-                    var reader = readerFactory.CreateReader(targetPath.ToString(true), properties: null,
-                        options: options);
+                    var reader = readerFactory.CreateReader(targetPath.ToString(true), null, null,
+                        options);
 
                     // Reads until the reader reports it is finished, or until the receiver refuses
                     // a page.

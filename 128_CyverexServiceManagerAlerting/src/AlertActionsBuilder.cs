@@ -32,7 +32,7 @@ namespace Cyverex.ServiceManager.Alerting
             {
                 new alertAction
                 {
-                    type = alertActionType.graphObject,
+                    type = alertActionType.properties,
                     path = path,
                     text = text,
                     primary = primary
@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Alerting
             {
                 new alertAction
                 {
-                    type = alertActionType.stream,
+                    type = alertActionType.media,
                     path = path,
                     text = text
                 }
@@ -87,7 +87,7 @@ namespace Cyverex.ServiceManager.Alerting
             {
                 new alertAction
                 {
-                    type = alertActionType.custom,
+                    type = alertActionType.customView,
                     path = name,
                     text = text
                 }
@@ -109,13 +109,13 @@ namespace Cyverex.ServiceManager.Alerting
                 case alertActionType.action:
                     return _uriFormatter.BuildActionReference(action.path, action.text);
 
-                case alertActionType.stream:
+                case alertActionType.media:
                     return _uriFormatter.BuildStreamReference(action.path, action.text);
 
-                case alertActionType.graphObject:
+                case alertActionType.properties:
                     return _uriFormatter.BuildTypedReference(action.path, null, action.text);
 
-                case alertActionType.process:
+                case alertActionType.entitySet:
                     return _uriFormatter.BuildTypedReference(action.path, null, action.text);
 
                 case alertActionType.externalLink:
@@ -129,7 +129,7 @@ namespace Cyverex.ServiceManager.Alerting
                     // brackets in either cannot break out of the attribute or element.
                     return $"<a target=\"_blank\" href=\"{WebUtility.HtmlEncode(action.path)}\">{WebUtility.HtmlEncode(action.text)}</a>";
 
-                case alertActionType.custom:
+                case alertActionType.customView:
                     return $"<a target=\"_blank\" href=\"{WebUtility.HtmlEncode(_uriFormatter.FormatWizardActionUrl(action.path))}\">{WebUtility.HtmlEncode(action.text)}</a>";
 
                 // Unknown action types render as nothing rather than failing the whole list.

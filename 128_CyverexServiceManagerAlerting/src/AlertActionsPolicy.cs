@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.Alerting
                 if (request.Action == "dismiss")
                 {
                     var alert = await requestService.TryGetAsync<alert>(GraphPath.Build(GraphPath.Alerts, request.Path.LastKey), new[] {
-                        SchemaShortTerms.Alert.Status, nameof(alert.dismissable) });
+                        Schema.Contracts.Constants.AlertProps.Status, Schema.Contracts.Constants.AlertProps.Dismissable });
                     // Only new, dismissable alerts change; others are left alone and no handler is
                     // set, so the request continues normally.
                     if (alert != null && alert.status == alertStatus.@new && alert.dismissable)
@@ -65,7 +65,7 @@ namespace Cyverex.ServiceManager.Alerting
 
                     if (excludedTypes != null && excludedTypes.Any())
                     {
-                        var excludeFilter = string.Join(" or ", excludedTypes.Select(a => $"{SchemaShortTerms.Alert.Categories}/any(i:i/name eq '{SchemaShortTerms.Alert.AlertType}' and i/value eq '{EscapeStringLiteral(a)}')"));
+                        var excludeFilter = string.Join(" or ", excludedTypes.Select(a => $"{Schema.Contracts.Constants.PropName.Categories}/any(i:i/name eq '{Schema.Contracts.Constants.Categories.AlertType.Name}' and i/value eq '{EscapeStringLiteral(a)}')"));
                         filter += " and not (" + excludeFilter + ")";
 
                         if (alertTypes != null && alertTypes.Any())
@@ -79,7 +79,7 @@ namespace Cyverex.ServiceManager.Alerting
                     // No alert types given means all types are included.
                     if (alertTypes != null && alertTypes.Any())
                     {
-                        var typeFilter = string.Join(" or ", alertTypes.Select(a => $"{SchemaShortTerms.Alert.Categories}/any(i:i/name eq '{SchemaShortTerms.Alert.AlertType}' and i/value eq '{EscapeStringLiteral(a)}')"));
+                        var typeFilter = string.Join(" or ", alertTypes.Select(a => $"{Schema.Contracts.Constants.PropName.Categories}/any(i:i/name eq '{Schema.Contracts.Constants.Categories.AlertType.Name}' and i/value eq '{EscapeStringLiteral(a)}')"));
                         filter += " and (" + typeFilter + ")";
                     }
 
@@ -94,7 +94,7 @@ namespace Cyverex.ServiceManager.Alerting
                     // to that object type.
                     if (path.EntityType != baseAlertType)
                     {
-                        filter = $"{filter} and {SchemaShortTerms.Alert.ObjectType} eq '{path.EntityType}'";
+                        filter = $"{filter} and {Schema.Contracts.Constants.PropName.ObjectType} eq '{path.EntityType}'";
                     }
 
                     // Only status is set, so the update touches nothing else on matching alerts.
@@ -124,7 +124,7 @@ namespace Cyverex.ServiceManager.Alerting
                 if (!string.IsNullOrEmpty(id))
                 {
                     var alert = await requestService.TryGetAsync<alert>(GraphPath.Build(GraphPath.Alerts, id), new[] {
-                        SchemaShortTerms.Alert.Status, nameof(alert.dismissable) });
+                        Schema.Contracts.Constants.AlertProps.Status, Schema.Contracts.Constants.AlertProps.Dismissable });
                     // A missing alert is treated like a non-dismissable one.
                     if (alert == null || alert.status != alertStatus.@new || !alert.dismissable)
                     {

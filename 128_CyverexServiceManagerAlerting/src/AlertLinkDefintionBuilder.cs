@@ -47,7 +47,7 @@ namespace Cyverex.ServiceManager.Alerting
             {
                 // Each history record points back to its rule through sourceRuleId. A rule owns
                 // many records, and each record has a single rule reachable as sourceRule.
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceMany | LinkFlags.SourceOwned,
+                Flags = LinkFlags.TargetOne | LinkFlags.Collection | LinkFlags.CascadeDelete,
                 LeftType = "Rules",
                 Relation = "executionHistory",
                 RightType = "RulesHistory",
@@ -57,7 +57,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned | LinkFlags.PathUnique,
+                Flags = LinkFlags.CascadeDelete | LinkFlags.PathUnique,
                 LeftType = "RulesHistory",
                 Relation = "actions",
                 RightType = "ActionHistory",
@@ -67,11 +67,11 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceMany,
+                Flags = LinkFlags.TargetOne | LinkFlags.Collection,
                 LeftType = "RulesHistory",
                 Relation = String.Empty,
                 RightType = "Rules",
-                RightKey = nameof(alertingRecord.lastInstanceId),
+                RightKey = nameof(alertRule.lastInstanceId),
                 BackLink = "lastInstance",
                 UniqueId = lastInstanceId
             },
@@ -86,7 +86,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceMany | LinkFlags.SourceOwned,
+                Flags = LinkFlags.TargetOne | LinkFlags.Collection | LinkFlags.CascadeDelete,
                 LeftType = "Rules",
                 Relation = "generatedAlerts",
                 RightType = "Alerts",
@@ -96,7 +96,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceMany | LinkFlags.SourceOwned,
+                Flags = LinkFlags.Collection | LinkFlags.CascadeDelete,
                 LeftType = "Rules",
                 Relation = "threatAlerts",
                 RightType = "Alerts",
@@ -105,7 +105,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned,
+                Flags = LinkFlags.CascadeDelete,
                 LeftType = "RulesHistory",
                 Relation = nameof(alertingRecord.generatedAlerts),
                 RightType = "Alerts",
@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned | LinkFlags.PathUnique,
+                Flags = LinkFlags.CascadeDelete | LinkFlags.PathUnique,
                 LeftType = "RulesHistory",
                 LeftKey = nameof(alertingRecord.executionPath),
                 Relation = "messages",
@@ -123,7 +123,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceOwned | LinkFlags.PathUnique,
+                Flags = LinkFlags.TargetOne | LinkFlags.CascadeDelete | LinkFlags.PathUnique,
                 LeftType = "RulesHistory",
                 Relation = "childItems",
                 BackLink = "parent",
@@ -134,7 +134,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceOwned | LinkFlags.PathUnique,
+                Flags = LinkFlags.TargetOne | LinkFlags.CascadeDelete | LinkFlags.PathUnique,
                 LeftType = "ActionHistory",
                 Relation = "childItems",
                 BackLink = "parent",
@@ -145,7 +145,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition 
             {
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceOwned,
+                Flags = LinkFlags.TargetOne | LinkFlags.CascadeDelete,
                 LeftType = "Alerts",
                 Relation = "targetItems",
                 RightType = "HistoryRecords",
@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.TargetOne | LinkFlags.SourceOwned,
+                Flags = LinkFlags.TargetOne | LinkFlags.CascadeDelete,
                 LeftType = "Alerts",
                 Relation = "targetItems",
                 RightType = "JobHistory",
@@ -172,7 +172,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags =  LinkFlags.SourceOwned | LinkFlags.TargetMultiple,
+                Flags =  LinkFlags.CascadeDelete | LinkFlags.TargetMultiple,
                 LeftType = "ActionHistory",
                 Relation = "transitiveChildItems",
                 RightType = "RulesHistory",
@@ -182,7 +182,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned | LinkFlags.TargetMultiple,
+                Flags = LinkFlags.CascadeDelete | LinkFlags.TargetMultiple,
                 LeftType = "RulesHistory",
                 Relation = "transitiveChildItems",
                 RightType = "ActionHistory",
@@ -192,7 +192,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned | LinkFlags.TargetMultiple,
+                Flags = LinkFlags.CascadeDelete | LinkFlags.TargetMultiple,
                 LeftType = "RulesHistory",
                 Relation = "transitiveChildItems",
                 RightType = "RulesHistory",
@@ -202,7 +202,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned | LinkFlags.TargetMultiple,
+                Flags = LinkFlags.CascadeDelete | LinkFlags.TargetMultiple,
                 LeftType = "RulesHistory",
                 Relation = "transitiveChildItems",
                 RightType = "JobHistory",
@@ -212,7 +212,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned | LinkFlags.TargetMultiple,
+                Flags = LinkFlags.CascadeDelete | LinkFlags.TargetMultiple,
                 LeftType = "JobHistory",
                 Relation = "transitiveChildItems",
                 RightType = "RulesHistory",
@@ -222,7 +222,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned,
+                Flags = LinkFlags.CascadeDelete,
                 LeftType = "NotificationRules",
                 Relation = "channels",
                 RightType = "NotificationChannels",
@@ -230,7 +230,7 @@ namespace Cyverex.ServiceManager.Alerting
             },
             new LinkDefinition
             {
-                Flags = LinkFlags.SourceOwned,
+                Flags = LinkFlags.CascadeDelete,
                 LeftType = "Rules",
                 Relation = "lastVerificationMessages",
                 RightType = "Messages",

@@ -39,7 +39,7 @@ public class AlertNotificationService : IAlertNotificationService
   public Task OnCreateAsync (GraphObject alert, string ownerId)
   {
     // An empty alert object produces no event at all rather than an empty notification.
-    return alert.IsEmpty () ? Task.CompletedTask : SendAsync (NotificationAction.Create, alert, ownerId);
+    return alert.IsEmpty () ? Task.CompletedTask : SendAsync (NotificationAction.Add, alert, ownerId);
   }
 
   /// <inheritdoc />
@@ -53,7 +53,7 @@ public class AlertNotificationService : IAlertNotificationService
     // The id is written onto the caller's object, so the update payload carries the id even when
     // the patch body lacked it.
     alert.SetId (alertId);
-    return SendAsync (NotificationAction.Update, alert, ownerId);
+    return SendAsync (NotificationAction.Modify, alert, ownerId);
   }
 
   /// <inheritdoc />
@@ -62,7 +62,7 @@ public class AlertNotificationService : IAlertNotificationService
     // A delete event carries only the id, since the alert body is no longer available.
     var obj = new GraphObject ();
     obj.SetId (alertId);
-    return SendAsync (NotificationAction.Delete, obj, ownerId);
+    return SendAsync (NotificationAction.Remove, obj, ownerId);
   }
 
   private async Task SendAsync (NotificationAction action, GraphObject body, string ownerId)

@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 
@@ -19,7 +20,7 @@ namespace Cyverex.ServiceManager.Alerting
             // dismissAll is bound to the whole alerts collection; dismiss below acts on a single
             // alert.
             var dismissAllAction = alertType.Collection
-                                            .Action(nameof(operation.dismissAll));
+                                            .Action(Actions.Alerting.DismissAll.Name);
 
             // All three filters are optional, so a call with no parameters passes none of them.
             dismissAllAction.CollectionParameter<string>("alertTypes").Optional();
@@ -28,11 +29,11 @@ namespace Cyverex.ServiceManager.Alerting
 
             dismissAllAction.Parameter<bool>("hiddenOnly").Optional();
 
-            alertType.Action(nameof(operation.dismiss));
+            alertType.Action(Actions.Alerting.Dismiss.Name);
 
             var connectorType = modelBuilder.AddEntitySet<alertConnector>("connectors");
 
-            var testAction = connectorType.Action(nameof(operation.test));
+            var testAction = connectorType.Action(Actions.Connector.Test.Name);
 
             // settings is optional. When it is passed, the test uses an alertConnector value given
             // in the call.
@@ -42,7 +43,7 @@ namespace Cyverex.ServiceManager.Alerting
             // caller leaves it out.
             testAction.Parameter<bool>("sendMessage").Optional().HasDefaultValue("true");
 
-            connectorType.Action(nameof(operation.setAsDefault));
+            connectorType.Action(Actions.Connector.SetAsDefault.Name);
 
             modelBuilder.AddComplexType<attachment>();
             modelBuilder.AddComplexType<mention>();
@@ -50,11 +51,11 @@ namespace Cyverex.ServiceManager.Alerting
             // Both complex types are registered before the send actions that take them as
             // collection parameters.
             var teamsSendAction = modelBuilder.AddEntity<teamsConnector>()
-                                              .Action(nameof(operation.send));
+                                              .Action(Actions.Connector.MailSend.Name);
 
-            teamsSendAction.Parameter<string>(nameof(teamsConnector.subject)).Optional();
+            teamsSendAction.Parameter<string>(Actions.Connector.TeamsSend.Parameters.Subject).Optional();
 
-            teamsSendAction.Parameter<string>(nameof(teamsConnector.body)).Optional();
+            teamsSendAction.Parameter<string>(Actions.Connector.TeamsSend.Parameters.Body).Optional();
 
             teamsSendAction.CollectionParameter<attachment>("attachments").Optional();
 
@@ -65,36 +66,36 @@ namespace Cyverex.ServiceManager.Alerting
             teamsSendAction.Parameter<string>("channel").Optional();
 
             var mailSendAction = modelBuilder.AddEntity<mailConnector>()
-                                             .Action(nameof(operation.send));
+                                             .Action(Actions.Connector.MailSend.Name);
 
-            mailSendAction.Parameter<string>(nameof(mailConnector.from))
+            mailSendAction.Parameter<string>(Actions.Connector.MailSend.Parameters.From)
                           .Optional();
             // recipients is not marked Optional, so it is the one required parameter of the mail
             // send action; the SMTP action below follows the same rule.
-            mailSendAction.CollectionParameter<string>(nameof(mailConnector.recipients));
+            mailSendAction.CollectionParameter<string>(Actions.Connector.MailSend.Parameters.Recipients);
 
-            mailSendAction.Parameter<string>(nameof(mailConnector.subject))
+            mailSendAction.Parameter<string>(Actions.Connector.MailSend.Parameters.Subject)
                           .Optional();
 
 
-            mailSendAction.Parameter<string>(nameof(mailConnector.body))
+            mailSendAction.Parameter<string>(Actions.Connector.MailSend.Parameters.Body)
                           .Optional();
 
             mailSendAction.CollectionParameter<attachment>("attachments").Optional();
 
 
             var smtpSendAction = modelBuilder.AddEntity<smtpConnector>()
-                                             .Action(nameof(operation.send));
+                                             .Action(Actions.Connector.MailSend.Name);
 
-            smtpSendAction.Parameter<string>(nameof(smtpConnector.from))
+            smtpSendAction.Parameter<string>(Actions.Connector.MailSend.Parameters.From)
                           .Optional();
-            smtpSendAction.CollectionParameter<string>(nameof(smtpConnector.recipients));
+            smtpSendAction.CollectionParameter<string>(Actions.Connector.MailSend.Parameters.Recipients);
 
-            smtpSendAction.Parameter<string>(nameof(smtpConnector.subject))
+            smtpSendAction.Parameter<string>(Actions.Connector.MailSend.Parameters.Subject)
                           .Optional();
 
 
-            smtpSendAction.Parameter<string>(nameof(smtpConnector.body))
+            smtpSendAction.Parameter<string>(Actions.Connector.MailSend.Parameters.Body)
                           .Optional();
 
             smtpSendAction.CollectionParameter<attachment>("attachments").Optional();
@@ -102,7 +103,7 @@ namespace Cyverex.ServiceManager.Alerting
             // The result comes from the "connectors" entity set, so the default mail connector is
             // returned as an ordinary connector entity.
             connectorType.Collection
-                         .Function(nameof(operation.getDefaultMailconnector))
+                         .Function(Functions.Connector.GetDefaultMailconnector.Name)
                          .ReturnsFromEntitySet<alertConnector>("connectors");
 
             var alertRuleType = modelBuilder.AddEntitySet<alertRule>("rules");
@@ -111,7 +112,7 @@ namespace Cyverex.ServiceManager.Alerting
             // their rule and not through a top-level set.
             alertRuleType.ContainsMany(j => j.executionHistory);
 
-            var testRuleAction = alertRuleType.Action(nameof(operation.testRule));
+            var testRuleAction = alertRuleType.Action(Actions.Alerting.TestRule.Name);
 
             testRuleAction.Parameter<bool>("realTimeCheck").Optional();
 
@@ -120,7 +121,7 @@ namespace Cyverex.ServiceManager.Alerting
 
             // This is a bound delete action, separate from a plain entity delete. It lets the
             // caller choose whether the rule's alerts and saved query are deleted with it.
-            var deleteAction = alertRuleType.Action(nameof(operation.delete));
+            var deleteAction = alertRuleType.Action(Actions.Alerting.Delete.Name);
 
             deleteAction.Parameter<bool>("deleteAlerts")
                         .Optional();
@@ -132,14 +133,14 @@ namespace Cyverex.ServiceManager.Alerting
 
             // createAlertRule and queryAlertRule are bound to the collection of the base entity
             // type, and both return rules from the "rules" set.
-            var createAlertRuleAction = entity.Collection.Action(nameof(operation.createAlertRule));
+            var createAlertRuleAction = entity.Collection.Action(Actions.Alerting.CreateRule.Name);
 
             createAlertRuleAction.Parameter<softLink>("savedQuery")
                                  .Optional();
 
             createAlertRuleAction.ReturnsFromEntitySet<alertRule>("rules");
 
-            var queryAlertRuleAction = entity.Collection.Action(nameof(operation.queryAlertRule));
+            var queryAlertRuleAction = entity.Collection.Action(Actions.Alerting.QueryAlertRule.Name);
 
             // Here savedQuery is a string, while createAlertRule takes it as a softLink.
             queryAlertRuleAction.Parameter<string>("savedQuery")

@@ -28,7 +28,7 @@ namespace Cyverex.ServiceManager.Alerting
                 await UpgradeAsync(modeler);
             }
 
-            modeler.AddTable("Alerts", template: TableTemplate.Full, full: true)
+            modeler.AddTable("Alerts", TableTemplate.DirectoryObject)
                 .AddGuid("managedSystemId")
                 .AddInheritance()
                 .AddText("subject", int.MaxValue)
@@ -50,33 +50,33 @@ namespace Cyverex.ServiceManager.Alerting
                 .AddComputed("targetObjectType", "CONVERT([nvarchar](850),json_value([targetObject],'$.linkType'))")
                 .AddText("targetObjectLocations", 850)                
                 .AddText("historyRecord", int.MaxValue)
-                .AddIndex(nameof(Alert.metadata))
-                .AddIndex(nameof(Alert.correlationId))
-                .AddIndex(nameof(Alert.ruleId))
-                .AddIndex(nameof(Alert.targetObjectLocations))
+                .AddIndex(nameof(alert.metadata))
+                .AddIndex(nameof(alert.correlationId))
+                .AddIndex(nameof(alert.ruleId))
+                .AddIndex(nameof(riskAlert.targetObjectLocations))
                 .AddIndex("targetObjectName")
                 .AddIndex("targetObjectType")
-                .AddIndex(nameof(Alert.ruleId), nameof(Alert.suppressionKey))
-                .AddIndex(nameof(Alert.ruleId), nameof(Alert.suppressionResolvedKey))
+                .AddIndex(nameof(alert.ruleId), nameof(alert.suppressionKey))
+                .AddIndex(nameof(alert.ruleId), nameof(alert.suppressionResolvedKey))
                 .AddTrigger("OnAlertsDelete", TriggerOperation.Delete, GetAlertDeletionTrigger())
                 .AddTrigger("OnAlertsUpdate", TriggerOperation.Update, GetAlertUpdateTrigger());
 
             // Adds a separate non-unique index on createdDateTime that includes categories, id and
             // severity, so queries filtered by date can read those columns without looking up the
             // table row.
-            modeler.AddIndex("Alerts", isUnique: false, nameof(Alert.createdDateTime))
-                .Include(nameof(Alert.categories), nameof(Alert.id), nameof(Alert.severity));
+            modeler.AddIndex("Alerts", unique: false, nameof(alert.createdDateTime))
+                .Include(nameof(alert.categories), nameof(alert.id), nameof(alert.severity));
 
-            modeler.AddTable("Rules", template: TableTemplate.NameTimeStamped, full: true)
+            modeler.AddTable("Rules", TableTemplate.DirectoryObject)
                 .AddText("path", int.MaxValue)
-                .AddEnum<alertRuleType>(nameof(AlertRule.ruleType), false, alertRuleType.BuiltIn)
-                .AddEnum<alertRuleRuntimeFiltering>(nameof(AlertRule.runtimeFiltering), false, alertRuleRuntimeFiltering.None)
+                .AddEnum<alertRuleType>(nameof(alertRule.ruleType), false, alertRuleType.undefined)
+                .AddEnum<alertRuleRuntimeFiltering>(nameof(alertRule.runtimeFiltering), false, alertRuleRuntimeFiltering.undefined)
                 .AddText("schedule", int.MaxValue)
                 .AddText("actions", int.MaxValue)                
-                .AddBool(nameof(AlertRule.concurrentRunsAllowed), false, true)
-                .AddBool(nameof(AlertRule.trackIdleRunHistory), false, false)
-                .AddInt("executionState", false, (int) JobState.Idle)
-                .AddInt("lastExecutionResult", false, (int)JobResult.None)
+                .AddBool(nameof(alertRule.concurrentRunsAllowed), false, true)
+                .AddBool(nameof(alertRule.trackIdleRunHistory), false, false)
+                .AddInt("executionState", false, (int) Schema.Contracts.Models.Jobs.executionState.idle)
+                .AddInt("lastExecutionResult", false, (int)Schema.Contracts.Models.Jobs.executionResult.none)
                 .AddDate("lastRunDateTime", nullable: true)
                 .AddDate("lastCompletionDateTime", nullable: true)
                 .AddGuid("lastInstanceId", nullable: true)
@@ -92,7 +92,7 @@ namespace Cyverex.ServiceManager.Alerting
             modeler.AddProcedure("UpdateAlertCounter", GetAlertProcedureBody())                    
                     .AddGuid("@ruleId", false);
 
-            modeler.AddTable("RulesHistory", template: TableTemplate.StartStopTimeStamped, full: true)
+            modeler.AddTable("RulesHistory", TableTemplate.DirectoryObject)
                 .AddDate("startedDateTime", nullable: true)
                 .AddDate("stoppedDateTime", nullable: true)
                 .AddInt("executionState")
@@ -113,12 +113,12 @@ namespace Cyverex.ServiceManager.Alerting
                 .AddIndex("parentId")
                 .AddIndex("fullExecutionPath");
 
-            modeler.AddTable("Connectors", template: TableTemplate.TimeStamped, full: true)
+            modeler.AddTable("Connectors", TableTemplate.DirectoryObject)
                 .AddVersioning()
                 .AddBool("default", false, false)                
                 .AddUniqueIndex("name");
 
-            modeler.AddTable("NotificationRules", template: TableTemplate.TimeStamped, full: true)
+            modeler.AddTable("NotificationRules", TableTemplate.DirectoryObject)
                 .AddVersioning()
                 .AddText("targetType", 450)
                 .AddText("advancedFilter", int.MaxValue)
@@ -132,7 +132,7 @@ namespace Cyverex.ServiceManager.Alerting
                 .AddBool("createAlert", false, false)
                 .AddBool("dismissAlertWithRelatedRules", false, false);
 
-            modeler.AddTable("NotificationChannels", template: TableTemplate.TimeStamped, full: true)
+            modeler.AddTable("NotificationChannels", TableTemplate.DirectoryObject)
                 .AddText("connector", int.MaxValue);
         }
 
@@ -192,10 +192,10 @@ namespace Cyverex.ServiceManager.Alerting
             // Builds one CASE branch for each legacy-to-current severity pair. Values with no
             // mapping fall through to ELSE and stay unchanged.
             var caseStatementString = string.Join(" ", EnumExtension.MapValues<legacySeverity2, severity>()
-                .Select(item => $"WHEN {nameof(Alert.severity)} = {item.Key} THEN {item.Value}"));
+                .Select(item => $"WHEN {nameof(alert.severity)} = {item.Key} THEN {item.Value}"));
 
             upgrade.GetTable("Alerts")
-                .RawUpdateCommand($"{nameof(Alert.severity)} = CASE {caseStatementString} ELSE {nameof(Alert.severity)} END");
+                .RawUpdateCommand($"{nameof(alert.severity)} = CASE {caseStatementString} ELSE {nameof(alert.severity)} END");
         }
 
         private void UpgradeVersion201(IDatabaseUpgrade upgrade)
@@ -217,8 +217,8 @@ namespace Cyverex.ServiceManager.Alerting
         private void UpgradeVersion300(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Alerts")
-                .AddText(nameof(Alert.suppressionKey), 50)
-                .AddIndex(nameof(Alert.ruleId), nameof(Alert.suppressionKey));
+                .AddText(nameof(alert.suppressionKey), 50)
+                .AddIndex(nameof(alert.ruleId), nameof(alert.suppressionKey));
         }
 
         private void UpgradeVersion301(IDatabaseUpgrade upgrade)
@@ -229,8 +229,8 @@ namespace Cyverex.ServiceManager.Alerting
             upgrade.GetTable("Rules")
                     .RemoveColumnContraints("ruleType")
                     .RemoveColumn("ruleType")
-                    .AddEnum<alertRuleType>(nameof(AlertRule.ruleType), false, alertRuleType.BuiltIn)
-                    .AddEnum<alertRuleRuntimeFiltering>(nameof(AlertRule.runtimeFiltering), false, alertRuleRuntimeFiltering.None);
+                    .AddEnum<alertRuleType>(nameof(alertRule.ruleType), false, alertRuleType.undefined)
+                    .AddEnum<alertRuleRuntimeFiltering>(nameof(alertRule.runtimeFiltering), false, alertRuleRuntimeFiltering.undefined);
         }
 
         private void UpgradeVersion302(IDatabaseUpgrade upgrade)
@@ -255,19 +255,19 @@ namespace Cyverex.ServiceManager.Alerting
         private void UpgradeVersion304(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Alerts")
-                .AddGuid(nameof(Alert.managedSystemId))
-                .AddText(nameof(Alert.evidence), int.MaxValue)
+                .AddGuid(nameof(alert.managedSystemId))
+                .AddText(nameof(riskAlert.evidence), int.MaxValue)
                 .AddText("targetObject", int.MaxValue)
                 .AddComputed("targetObjectName", "CONVERT([nvarchar](850),json_value([targetObject],'$.objectName'))")
                 .AddText("targetObjectLocations", 850)
-                .AddIndex(nameof(Alert.targetObjectLocations))
+                .AddIndex(nameof(riskAlert.targetObjectLocations))
                 .AddIndex("targetObjectName");
         }
 
         private void UpgradeVersion305(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Rules")
-                .AddInt(nameof(AlertRule.openAlertCount), false, 0);
+                .AddInt(nameof(alertRule.openAlertCount), false, 0);
 
             // The triggers call UpdateAlertCounter by name, so the procedure must exist before any
             // alert is deleted or updated. The column they write, openAlertCount, is added first
@@ -308,11 +308,11 @@ namespace Cyverex.ServiceManager.Alerting
             // Alerts, but deleting a rule fires no counter update.
             upgrade.GetTable("Rules")
                 .RawCommand("DELETE FROM [Rules] WHERE objectType = 'cyverex.graph.riskAssessmentAlertRule'")
-                .AddText(nameof(AlertRule.threatDescription), int.MaxValue)
-                .AddText(nameof(AlertRule.remediation), int.MaxValue)
-                .AddInt(nameof(AlertRule.severity))
-                .AddText(nameof(AlertRule.evidence), int.MaxValue)
-                .AddText(nameof(AlertRule.subject), int.MaxValue);
+                .AddText(nameof(riskAssessmentAlertRule.threatDescription), int.MaxValue)
+                .AddText(nameof(riskAssessmentAlertRule.remediation), int.MaxValue)
+                .AddInt(nameof(riskAssessmentAlertRule.severity))
+                .AddText(nameof(riskAssessmentAlertRule.evidence), int.MaxValue)
+                .AddText(nameof(riskAssessmentAlertRule.subject), int.MaxValue);
         }
 
         private void UpgradeVersion310(IDatabaseUpgrade upgrade)
@@ -324,8 +324,8 @@ namespace Cyverex.ServiceManager.Alerting
         private void UpgradeVersion318(IDatabaseUpgrade upgrade)
         {
             upgrade.GetTable("Alerts")
-                .AddText(nameof(Alert.suppressionResolvedKey), 50)
-                .AddIndex(nameof(Alert.ruleId), nameof(Alert.suppressionResolvedKey));
+                .AddText(nameof(alert.suppressionResolvedKey), 50)
+                .AddIndex(nameof(alert.ruleId), nameof(alert.suppressionResolvedKey));
         }
 
         private void UpgradeVersion319(IDatabaseUpgrade upgrade)
@@ -414,7 +414,7 @@ namespace Cyverex.ServiceManager.Alerting
             // next one. Only alerts in the Active status are counted. For example, a rule with
             // three active and two dismissed alerts ends with openAlertCount = 3. If @ruleId
             // matches no rule, the UPDATE touches no rows.
-            return $"SET NOCOUNT ON; UPDATE [Rules] SET [{nameof(AlertRule.openAlertCount)}] = (SELECT COUNT(*) FROM {nameof(Alert)}s WHERE [{nameof(Alert.ruleId)}] = @ruleId AND [{nameof(Alert.status)}] = {(int) alertStatus.@new}) where [id] = @ruleId";
+            return $"SET NOCOUNT ON; UPDATE [Rules] SET [{nameof(alertRule.openAlertCount)}] = (SELECT COUNT(*) FROM Alerts WHERE [{nameof(alert.ruleId)}] = @ruleId AND [{nameof(alert.status)}] = {(int) alertStatus.@new}) where [id] = @ruleId";
         }
         #endregion
     }

@@ -656,9 +656,9 @@ namespace Cyverex.ServiceManager.Alerting
         {
             return alert.GetObjectType() switch
             {
-                "cyverex.graph.changeAlert" => EventLogId.AlertRaised,
-                "cyverex.graph.riskAlert" => EventLogId.ThreatIdentified,
-                _ => EventLogId.None
+                "cyverex.graph.changeAlert" => EventLogId.NewChangeAlert,
+                "cyverex.graph.riskAlert" => EventLogId.NewRiskAlert,
+                _ => EventLogId.NewSystemAlert
             };
         }
 
@@ -810,9 +810,9 @@ namespace Cyverex.ServiceManager.Alerting
 
             // Both modes may be requested at once; each is checked against the rule's own type and
             // rejected with a bad request if the rule does not support it.
-            if (execMode.HasFlag(alertRuleType.realtime))
+            if (execMode.HasFlag(alertRuleType.realTime))
             {
-                if (!rule.ruleType.HasFlag(alertRuleType.realtime))
+                if (!rule.ruleType.HasFlag(alertRuleType.realTime))
                 {
                     throw new BadRequestException(Errors.TestRule_DoesntNotSupportRealtime);
                 }
@@ -956,7 +956,7 @@ namespace Cyverex.ServiceManager.Alerting
 
                 // When the rule does not check the server side filter, unmatched targets are never
                 // queried and drop out.
-                var checkFilter = rule.FilterKind.HasFlag(alertRuleRuntimeFiltering.serverSide) && rule.Filter is not null;
+                var checkFilter = rule.FilterKind.HasFlag(alertRuleRuntimeFiltering.query) && rule.Filter is not null;
                 var checkScript = rule.FilterKind.HasFlag(alertRuleRuntimeFiltering.script) && rule.Script is not null;
 
                 if (checkFilter && unmatched.Any())
@@ -1170,7 +1170,7 @@ namespace Cyverex.ServiceManager.Alerting
 
                 switch (value.Operator)
                 {
-                    case FilterOperator.EqualTo:
+                    case FilterOperator.Equals:
                         return nestedType.Equals(value.Value, StringComparison.OrdinalIgnoreCase);
                     case FilterOperator.Contains:
                         return nestedType.Contains(value.Value, StringComparison.OrdinalIgnoreCase);

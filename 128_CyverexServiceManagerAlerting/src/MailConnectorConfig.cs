@@ -146,7 +146,7 @@ namespace Cyverex.ServiceManager.Alerting
                 try
                 {
                     var path = GraphPath.Build(GraphPath.MsGraphTenants, sender.GetManagedSystemId(), "exchange", "mailbox", sender.GetId());
-                    var mailbox = await requestService.GetAsync(path, new[] { SchemaShortTerms.Alert.ObjectName });
+                    var mailbox = await requestService.GetAsync(path, new[] { Schema.Contracts.Constants.PropName.ObjectName });
                     logger.Info($"Mailbox '{mailbox}' was found");
                 }
                 catch (Exception ex)
@@ -173,7 +173,7 @@ namespace Cyverex.ServiceManager.Alerting
             // The folder probe runs whether or not the Exchange probe ran.
             try
             {
-                var folder = await requestService.SearchFirstAsync(GraphPath.Build(sender.GetObjectPath(), SchemaShortTerms.User.MailFolders));
+                var folder = await requestService.SearchFirstAsync(GraphPath.Build(sender.GetObjectPath(), Schema.Contracts.Constants.PropName.MailFolders));
                 if(folder == null)
                 {
                     // Should not happed. Weird

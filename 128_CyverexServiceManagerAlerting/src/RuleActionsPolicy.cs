@@ -176,7 +176,7 @@ namespace Cyverex.ServiceManager.Alerting
                 bool realTimeCheck = request.GetParameter<bool>("realTimeCheck", true);
                 var changeRecord = request.GetParameter<softLink>("changeRecord");
                 
-                var execMode = realTimeCheck ? alertRuleType.realTime : alertRuleType.changeBased;
+                var execMode = realTimeCheck ? alertRuleType.realTime : alertRuleType.scheduled;
                 GraphObject? changeObject = null;
                 if (execMode == alertRuleType.realTime)
                 {

@@ -195,7 +195,7 @@ namespace Cyverex.ServiceManager.Alerting
                 concurrentRunsAllowed = true,
                 actions = actions.ToArray(),
                 ruleType = alertRuleType.actionRule,
-                runtimeFiltering = alertRuleRuntimeFiltering.auto,
+                runtimeFiltering = alertRuleRuntimeFiltering.query,
                 objectType = ruleObjectType,
                 savedQuery = new savedQuery { id = query.id }
             };
@@ -348,9 +348,9 @@ namespace Cyverex.ServiceManager.Alerting
 
                 var ruleFilter = await GetRuleFilterAsync(rule);
 
-                // A rule whose filtering includes the runtime flag cannot run without a filter, so
+                // A rule whose filtering includes the query flag cannot run without a filter, so
                 // it is skipped instead of matching every object.
-                if (string.IsNullOrEmpty(ruleFilter) && rule.runtimeFiltering.HasFlag(alertRuleRuntimeFiltering.runtime))
+                if (string.IsNullOrEmpty(ruleFilter) && rule.runtimeFiltering.HasFlag(alertRuleRuntimeFiltering.query))
                 {
                     this.logger.Warn($"Skipping rule {rule.name}: missing saved query");
                     return null;
@@ -592,7 +592,7 @@ namespace Cyverex.ServiceManager.Alerting
                     // Every nestedType condition must be a positive comparison with a value and no
                     // unary operator. A single negated or valueless condition makes the list
                     // unusable, so NestedTypes stays unset.
-                    if (nestedTypeValues.All(a => a.Operator is not (FilterOperator.NotEquals or FilterOperator.NotImplicit) &&
+                    if (nestedTypeValues.All(a => a.Operator is not (FilterOperator.Undefined or FilterOperator.Unsupported) &&
                         a.Value != null && !a.UnaryOperatorApplied))
                     {
                         effectiveRule.NestedTypes = nestedTypeValues.ToList();

@@ -30,13 +30,13 @@ namespace Cyverex.ServiceManager.Alerting
                 var sourceRuleIdLiteral = sourceRuleId.Replace("'", "''");
                 if (string.IsNullOrEmpty(ConditionFilter))
                 {
-                    ConditionFilter = $"{SchemaShortTerms.JobRecord.SourceRuleId} eq '{sourceRuleIdLiteral}'";
+                    ConditionFilter = $"{nameof(Schema.Contracts.Models.Jobs.executionRecord.sourceRuleId)} eq '{sourceRuleIdLiteral}'";
                 }
                 else
                 {
                     // The existing filter is kept first and the job condition is ANDed in
                     // parentheses, so any user condition also still applies.
-                    ConditionFilter = $"{ConditionFilter} and ({SchemaShortTerms.JobRecord.SourceRuleId} eq '{sourceRuleIdLiteral}')";
+                    ConditionFilter = $"{ConditionFilter} and ({nameof(Schema.Contracts.Models.Jobs.executionRecord.sourceRuleId)} eq '{sourceRuleIdLiteral}')";
                 }
             }
         }
@@ -54,7 +54,7 @@ namespace Cyverex.ServiceManager.Alerting
             {
                 // The entity's own source rule id wins; the last job key in the request path is
                 // the fallback when the entity lacks it.
-                var ruleId = entity?.Get<string>(SchemaShortTerms.JobRecord.SourceRuleId);
+                var ruleId = entity?.Get<string>(nameof(Schema.Contracts.Models.Jobs.executionRecord.sourceRuleId));
                 if (ruleId == null)
                     ruleId = path.LastKeyByType(jobType);
                 // An id that cannot be determined does not exclude the record; only a known,

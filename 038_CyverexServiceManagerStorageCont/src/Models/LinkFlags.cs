@@ -41,4 +41,9 @@ public enum LinkFlags : long
     TemplateTableUnused = 1 << 28,
     Backup = 1 << 29,
     DayIsolated = 1 << 30,
+    // Named by the alerting link definitions (128): each target has one source, a target may sit
+    // under several sources, the link is unique per execution path.
+    TargetOne = 1L << 31,
+    TargetMultiple = 1L << 32,
+    PathUnique = 1L << 33,
 }

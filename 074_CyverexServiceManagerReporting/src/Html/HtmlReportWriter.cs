@@ -576,6 +576,71 @@ namespace Cyverex.ServiceManager.Reporting.Html
 		}
 
 		/// <summary>
+		/// Builds one column of the given type. A cell takes the next index; an expanded structured
+		/// column gives each of its children an index instead; details columns take none. A
+		/// structured column gets its visible structural properties as children.
+		/// </summary>
+		private HtmlProperty BuildProperty( string name, IEdmType type, ValuePlacement placement, string objectType, ref int index )
+		{
+			IEdmType elementType = type?.AsElementType();
+			IEdmStructuredType structured = elementType as IEdmStructuredType;
+
+			// Only a structured value can be spread over child cells.
+			if ( ( placement == ValuePlacement.Expanded ) && ( structured == null ) )
+			{
+				placement = ValuePlacement.Cell;
+			}
+
+			HtmlProperty result = new HtmlProperty
+			{
+				Name = name,
+				DisplayName = this.GetPropertyName( objectType, name ),
+				ObjectType = objectType,
+				Index = placement == ValuePlacement.Cell ? index++ : -1,
+				Placement = placement,
+				Complex = structured != null,
+				IsSeverity = ( elementType != null ) && ( elementType == this.severityType ),
+				IsCategories = ( elementType != null ) && ( elementType == this.categoryType ),
+				ModPropsCollection = ( structured != null ) && ( structured == this.modPropType ),
+				IsHtmlFormatter = this.annotationLookup.GetPropertyFormatter( objectType, name ) == HtmlFormatterName,
+				VisibleOnUI = this.IsVisible( objectType, name ),
+				ShowAsParent = this.GetShowAsParent( objectType, name ),
+				NullValueDecorator = this.annotationLookup.GetNullDecorator( objectType, name ),
+			};
+
+			if ( type != null )
+			{
+				result.Type = type;
+			}
+
+			if ( elementType?.TypeKind == EdmTypeKind.Enum )
+			{
+				result.PossibleValues = this.annotationLookup.GetPossibleValues( objectType, name );
+			}
+
+			if ( ( structured != null ) && ( placement != ValuePlacement.Cell ) )
+			{
+				string childType = structured.FullTypeName();
+				int detailsIndex = -1;
+
+				result.Children = new List<HtmlProperty>();
+				foreach ( IEdmProperty child in this.schema.GetProperties( structured )
+					.Where( p => p.PropertyKind == EdmPropertyKind.Structural && !this.annotationLookup.IsHidden( structured, p.Name ) ) )
+				{
+					// Children of an expanded column are cells of the row; children of a details
+					// column only label the nested table.
+					HtmlProperty childProperty = placement == ValuePlacement.Expanded
+						? this.BuildProperty( child.Name, child.Type.Definition, ValuePlacement.Cell, childType, ref index )
+						: this.BuildProperty( child.Name, child.Type.Definition, ValuePlacement.Cell, childType, ref detailsIndex );
+
+					result.Children.Add( childProperty );
+				}
+			}
+
+			return result;
+		}
+
+		/// <summary>
 		/// Moves the severity column right after the counter by shifting the columns between them
 		/// one place right. Severity then has no header cell of its own: the next column's header
 		/// spans two cells and becomes the main column. If no column follows, severity is shown as

@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
@@ -38,7 +39,7 @@ public class AlertRuleMessages : IJobMessages
         await messageLogger.LogMessageAsync(executionPath.Path,
                                             jobContext.JobInstance,
                                             targetObject: jobContext.TargetObject,
-                                            eventId: EventLogId.JOB_START,
+                                            eventId: EventLogId.AlertingRuleStarted,
                                             messageParams: MessageParams.Build("Alerting Rule",
                                                                                jobContext.Name,
                                                                                "Alerting Rule ID", jobContext.JobId,
@@ -48,7 +49,7 @@ public class AlertRuleMessages : IJobMessages
 
     /// <summary>
     /// Writes one stop event per run, picked by the result: the error entry when the result is
-    /// error or fatalError is set, another entry for success, and a third for any other result. A
+    /// failure or fatalError is set, another entry for success, and a third for any other result. A
     /// null context writes nothing.
     /// </summary>
     public async Task LogJobStopAsync(IJobContext jobContext, IJobExecutionResult jobResult, Exception? fatalError = null)
@@ -63,14 +64,14 @@ public class AlertRuleMessages : IJobMessages
 
         // A fatal error takes this branch even when the result says success, so an exception
         // thrown after the actions finished is still logged as an error.
-        if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.error || fatalError != null)
+        if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.failure || fatalError != null)
         {
             // Errors come from the fatal exception when there is one; otherwise the errors stored
             // on the run record are used.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
                                                 targetObject: jobContext.TargetObject,
-                                                eventId: EventLogId.JOB_STOP_ERROR,
+                                                eventId: EventLogId.AlertingRuleCompletedWithErrors,
                                                 messageParams: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
@@ -86,7 +87,7 @@ public class AlertRuleMessages : IJobMessages
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
                                                 targetObject: jobContext.TargetObject,
-                                                eventId: EventLogId.JOB_STOP_SUCCESS_ERROR,
+                                                eventId: EventLogId.AlertingRuleCompletedSuccessfully,
                                                 messageParams: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
@@ -102,7 +103,7 @@ public class AlertRuleMessages : IJobMessages
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
                                                 targetObject: jobContext.TargetObject,
-                                                eventId: EventLogId.JOB_STOP_SUCCESS,
+                                                eventId: EventLogId.AlertingRuleCompletedWithWarnings,
                                                 messageParams: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,

@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
 
             // Skips with a warning unless the rule carries the RiskIdentifier flag and names a
             // non-empty script path; a null script also counts as empty.
-            if (!rule.ruleType.HasFlag(alertRuleType.RiskIdentifier) || rule.dataSourceScript?.objectPath.IsEmpty() != false)
+            if (!rule.ruleType.HasFlag(alertRuleType.riskIdentifier) || rule.dataSourceScript?.objectPath.IsEmpty() != false)
             {
                 logger.Warn($"Skipping threat detection for {rule.GetId()} Type: {rule.ruleType} Script: {rule.dataSourceScript}");
 

@@ -145,16 +145,16 @@ internal sealed class AlertingPolicy : Policy.Contracts.Policy
 
         // An alert with no object type is logged as a system alert.
         var objectType = alert.GetObjectType() ?? "cyverex.graph.systemAlert";
-        EventLogId eventId = EventLogId.SystemAlert;
+        EventLogId eventId = EventLogId.NewSystemAlert;
         // Risk alerts are checked before change alerts; any other type, including the base alert,
         // keeps the system alert event id.
         if (objectType.Is("cyverex.graph.riskAlert"))
         {
-            eventId = EventLogId.RiskAlert;
+            eventId = EventLogId.NewRiskAlert;
         }
         else if (objectType.Is("cyverex.graph.changeAlert"))
         {
-            eventId = EventLogId.ChangeAlert;
+            eventId = EventLogId.NewChangeAlert;
         }
 
         await logMethod(eventId);

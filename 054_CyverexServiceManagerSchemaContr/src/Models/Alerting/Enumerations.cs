@@ -13,7 +13,13 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Alerting
 
         realTime = 0x1,
 
-        scheduled = 0x2
+        scheduled = 0x2,
+
+        // Named by the alerting rules service (128): rules run by job actions, and risk rules
+        // that identify threats by script.
+        actionRule = 0x4,
+
+        riskIdentifier = 0x8
     }
 
     /// <ignore/>
