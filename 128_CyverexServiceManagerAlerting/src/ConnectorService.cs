@@ -229,8 +229,7 @@ public class ConnectorService : IConnectorService
       // A missing credential is tolerated (optional) and stored as null, leaving the connector to
       // handle absent credentials.
       var credential = await requestService.TryGetAsync<passwordCredential?> (
-        GraphPath.Build (props.GetObjectPath (), "credentials"),
-        optional: true);
+        GraphPath.Build (props.GetObjectPath (), "credentials"));
 
       props.Set ("credentials", credential);
     }

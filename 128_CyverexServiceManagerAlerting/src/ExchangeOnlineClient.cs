@@ -64,7 +64,7 @@ namespace Cyverex.ServiceManager.Alerting
                     content = PrepareHtmlBody(body), 
                     contentType = BodyType.html, 
                 }, 
-                importance = severity.ToImportance(), 
+                importance = (GraphImportance)severity.ToImportance(), 
                 toRecipients = recipients.Select(r => new Recipient { emailAddress = new EmailAddress { address = r } }).ToArray() 
             }; 
             var parameters = new Dictionary<string, object> { { "message", message }, { "saveToSentItems", false } }; 
@@ -103,7 +103,7 @@ namespace Cyverex.ServiceManager.Alerting
                     content = PrepareHtmlBody(body), 
                     contentType = BodyType.html, 
                 }, 
-                importance = severity.ToImportance(), 
+                importance = (GraphImportance)severity.ToImportance(), 
                 toRecipients = recipients?.Select(r => new Recipient { emailAddress = new EmailAddress { address = r } }).ToArray() 
             }; 
 

@@ -81,8 +81,7 @@ public class IdentityLookup : IIdentityLookup
                     id,
                     "teams"
                 },
-                filter: new FilterOption[] { new(filter) },
-                scalars: null);
+                options: new FilterOption[] { new(filter) });
 
             if (team is not null)
             {
@@ -116,8 +115,7 @@ public class IdentityLookup : IIdentityLookup
                         "teams",
                         teamId,
                         "channels"),
-                        filter: new FilterOption[] { new(filter) },
-                scalars: null);
+                        options: new FilterOption[] { new(filter) });
 
             // Get the collection and one page.
             var result = await collection.GetOnePageReader().FirstOrDefaultAsync();
@@ -160,8 +158,7 @@ public class IdentityLookup : IIdentityLookup
                         tenantId,
                         "users"
                     },
-                filter: new FilterOption[] { new(nameQuery) },
-                scalars: null);
+                options: new FilterOption[] { new(nameQuery) });
 
             if (result is not null)
                 logger.Info($"User was found: {result} Tenant: {tenantId}");
@@ -185,8 +182,7 @@ public class IdentityLookup : IIdentityLookup
         return (await requestService.SearchAllAsync(
             GraphPath.Tenants,
             attributes: new[] { "id" },
-            filter: null,
-            scalars: null))
+            options: null))
             .Select(t => t.GetId()).ToArray();
     }
     #endregion

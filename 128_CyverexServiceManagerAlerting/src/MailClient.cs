@@ -172,7 +172,7 @@ public class MailClient : IMailClient
             var connectorFilter = "objectType eq 'cyverex.graph.mailConnector' and disabled eq false";
             foreach(var connector in await requestService.SearchAllAsync<mailConnector>(
                 GraphPath.AlertConnectors,
-                filter: new FilterOption[] { new(connectorFilter) }))
+                options: new FilterOption[] { new(connectorFilter) }))
             {
                 // Connectors without a sender are skipped, since they cannot provide a mailbox to
                 // send from.

@@ -106,7 +106,7 @@ namespace Cyverex.ServiceManager.Alerting
             if (Sender == null)
                 return null;
             var tenantId = Sender.GetManagedSystemId();
-            return await GetServiceAccountAsync(tenantId, serviceType.MicrosoftGraph);
+            return await GetServiceAccountAsync(tenantId, serviceType.azureAD);
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace Cyverex.ServiceManager.Alerting
             }
             // The Exchange probe only runs when the tenant has an Exchange credential; null means
             // none is configured or the lookup failed.
-            string exoAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.MicrosoftExchange);
+            string exoAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.exchangeOnline);
 
             if (exoAccount != null)
             {
@@ -187,7 +187,7 @@ namespace Cyverex.ServiceManager.Alerting
             catch (Exception ex)
             {
                 logger.Warn("Unable to access mailbox '" + address + "' folders", ex);
-                var serviceAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.MicrosoftGraph);
+                var serviceAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.azureAD);
                 // Without a Graph credential for the tenant there is no account to name, so the
                 // original exception is rethrown unchanged.
                 if (serviceAccount == null)

@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Alerting
                     content = body,
                     contentType = BodyType.html,
                 },
-                importance = severity == severity.high ? Importance.high : Importance.normal,
+                importance = severity == severity.high ? GraphImportance.high : GraphImportance.normal,
                 toRecipients = recipients.Select(r => new Recipient
                 {
                     emailAddress = new EmailAddress
@@ -100,7 +100,7 @@ namespace Cyverex.ServiceManager.Alerting
                 contentType = BodyType.html,
             };
 
-            message.importance = severity == severity.high ? Importance.high : Importance.normal;
+            message.importance = severity == severity.high ? GraphImportance.high : GraphImportance.normal;
 
             message.toRecipients = recipients?.Select(r => new Recipient
             {
@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Alerting
                     }
                 }
 
-                await this.requestService.ExecuteActionAsync(new[] { msgPath, "microsoft.graph.send" });
+                await this.requestService.ExecuteActionAsync(GraphPath.Build(msgPath, "microsoft.graph.send"));
                 logger.Info("Email was sent: " + message.subject);
             }
 #pragma warning disable CA1031 // Do not catch general exception types
@@ -293,7 +293,7 @@ namespace Cyverex.ServiceManager.Alerting
                 if (details?.error?.message != null)
                 {
                     logger.Warn("Failed to upload attachment: " + details.error.message);
-                    throw new StatusCodeException(e.Call?.HttpStatus ?? HttpStatusCode.BadRequest, details.error.message);
+                    throw new StatusCodeException(e.Call?.HttpResponseMessage?.StatusCode ?? HttpStatusCode.BadRequest, details.error.message);
                 }
 
                 logger.Warn("Failed to upload attachment", e);

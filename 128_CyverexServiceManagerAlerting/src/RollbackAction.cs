@@ -87,10 +87,10 @@ namespace Cyverex.ServiceManager.Alerting
             }
             else
             {
-                // A missing status defaults to 0, which has no flags set, so it is rejected. The
-                // item must be flagged either inResource or Partial.
+                // A missing status defaults to 0 (pending), so it is rejected. The item must have
+                // been discovered in its resource.
                 discoveryStatus status = (discoveryStatus)itemToRollback.Get<int>("discoveryStatus", 0);
-                if (!status.HasFlag(discoveryStatus.inResource) && !status.HasFlag(discoveryStatus.Partial))
+                if (status != discoveryStatus.discovered)
                 {
                     throw new BadRequestException(string.Format(Resources.Errors.Alerting_IncorrectDiscoveryStatus, itemToRollback.GetObjectName()));
                 }

@@ -203,7 +203,7 @@ namespace Cyverex.ServiceManager.Alerting
             this.logger.Info($"Creating an alerting rule: {rule.name}");
 
             // Save the new rule
-            rule = await this.requestService.CreateAsync(GraphPath.AlertRules, rule);
+            rule = await this.requestService.CreateAsync<alertRule>(GraphPath.AlertRules, rule);
 
             return rule;
         }

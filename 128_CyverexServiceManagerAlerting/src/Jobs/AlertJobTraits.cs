@@ -41,9 +41,9 @@ public class AlertJobTraits : IJobTraits
     }
 
     public string Name => JobType;
-    public string JobType => alertRule.ODataTypeName;
-    public string InstanceType => alertingRecord.ODataTypeName;
-    public string ActionType => actionRecord.ODataTypeName;
+    public string JobType => Schema.Contracts.Constants.TypeNames.AlertRule;
+    public string InstanceType => Schema.Contracts.Constants.TypeNames.AlertingRecord;
+    public string ActionType => Schema.Contracts.Constants.TypeNames.ActionRecord;
     public IJobMessages Messages { get; }
     public string RuleRootPath => traitsImpl.RuleRootPath;
     public string ExecutionRecordRootPath => traitsImpl.ExecutionRecordRootPath;
@@ -101,7 +101,7 @@ public class AlertJobTraits : IJobTraits
 
         // A verification run keeps the same fields but gets the verify message format applied to
         // its name, so it can be told apart from a normal run in listings.
-        if (mode == ruleRunMode.verify)
+        if (mode == ruleRunMode.verification)
             instance.name = string.Format(Resources.Messages.Job_Verify, instance.name);
 
         var jobInstance = await traitsImpl.CreateInstanceAsync(jobId, instance);

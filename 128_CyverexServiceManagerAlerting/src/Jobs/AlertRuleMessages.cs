@@ -38,13 +38,15 @@ public class AlertRuleMessages : IJobMessages
 
         await messageLogger.LogMessageAsync(executionPath.Path,
                                             jobContext.JobInstance,
-                                            targetObject: jobContext.TargetObject,
+                                            host: null,
+                                            target: jobContext.TargetObject,
                                             eventId: EventLogId.AlertingRuleStarted,
-                                            messageParams: MessageParams.Build("Alerting Rule",
+                                            parameters: MessageParams.Build("Alerting Rule",
                                                                                jobContext.Name,
                                                                                "Alerting Rule ID", jobContext.JobId,
                                                                                "Execution ID", jobContext.JobInstanceId),
-                                            args: new object[] { jobContext.Name });
+                                            errors: null,
+                                            messageArgs: new object[] { jobContext.Name });
     }
 
     /// <summary>
@@ -70,15 +72,16 @@ public class AlertRuleMessages : IJobMessages
             // on the run record are used.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
-                                                targetObject: jobContext.TargetObject,
+                                                host: null,
+                                            target: jobContext.TargetObject,
                                                 eventId: EventLogId.AlertingRuleCompletedWithErrors,
-                                                messageParams: MessageParams.Build("Alerting Rule",
+                                                parameters: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
                                                 errors: fatalError?.ToExecutionErrors() ?? jobContext.JobInstance?.GetJobInstanceErrors(),
-                                                args: new object[] { jobContext.Name });
+                                                messageArgs: new object[] { jobContext.Name });
         }
         else if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.success)
         {
@@ -86,15 +89,16 @@ public class AlertRuleMessages : IJobMessages
             // successful run can carry per-action errors in its entry.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
-                                                targetObject: jobContext.TargetObject,
+                                                host: null,
+                                            target: jobContext.TargetObject,
                                                 eventId: EventLogId.AlertingRuleCompletedSuccessfully,
-                                                messageParams: MessageParams.Build("Alerting Rule",
+                                                parameters: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
                                                 errors: fatalError?.ToExecutionErrors() ?? jobContext.JobInstance?.GetJobInstanceErrors(),
-                                                args: new object[] { jobContext.Name });
+                                                messageArgs: new object[] { jobContext.Name });
         }
         else
         {
@@ -102,14 +106,16 @@ public class AlertRuleMessages : IJobMessages
             // list.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
-                                                targetObject: jobContext.TargetObject,
+                                                host: null,
+                                            target: jobContext.TargetObject,
                                                 eventId: EventLogId.AlertingRuleCompletedWithWarnings,
-                                                messageParams: MessageParams.Build("Alerting Rule",
+                                                parameters: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
-                                                args: new object[] { jobContext.Name });
+                                                errors: null,
+                                            messageArgs: new object[] { jobContext.Name });
         }
     }
 }

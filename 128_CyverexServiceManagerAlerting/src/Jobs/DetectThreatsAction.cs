@@ -118,9 +118,9 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
 
             // Earlier verification messages are unlinked on every run, so only the limit warning
             // from this run stays linked to the rule.
-            var unlinkPath = GraphPath.Build(rule.objectPath, nameof(rule.lastVerificationMessages));
+            var unlinkPath = GraphPath.Build(rule.objectPath, nameof(riskAssessmentAlertRule.lastVerificationMessages));
 
-            await this.requestService.UnlinkAsync(unlinkPath);
+            await this.requestService.UnlinkAsync(unlinkPath, null);
 
             var result = context.AllocateResult<commonActionResult>(executionResult.success);
 

@@ -65,7 +65,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 {
                     this.logger.Warn("No enabled rules found by the rule execution job");
                     await context.Messages.ReportAsync(Messages.Alerting_DetectionNoRuleFound, severity.informational);
-                    return context.AllocateResult<commonActionResult>(executionResult.success, delayed: true);
+                    return context.AllocateResult<commonActionResult>(executionResult.success, idleRun: true);
                 }
 
                 var riskSettings = await this.requestService.TryGetAsync<riskAssessmentSettings>(GraphPath.RiskSettings);
@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
             if (rule == null)
             {
                 this.logger.Warn($"Alert rule {ruleLink.GetId()} cannot be found");
-                return context.AllocateResult<commonActionResult>(executionResult.success, delayed: true);
+                return context.AllocateResult<commonActionResult>(executionResult.success, idleRun: true);
             }
 
             try
@@ -138,11 +138,11 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 parameters.SetFullActionValue<raiseThreatAlertActionConfig>(a => a.testMode, actionConfig.testMode);
 
                 this.logger.Info($"Running alerting rule {rule}");
-                ruleExecutionRecord record = await this.jobServices.StartRuleAsync(GraphPath.Build(GraphPath.RiskAssessmentRules, rule.id), parameters: parameters, root: context.FullExecutionPath, isRunInserted: true);
+                ruleExecutionRecord record = await this.jobServices.StartRuleAsync(GraphPath.Build(GraphPath.RiskAssessmentRules, rule.id), null, false, parameters, context.FullExecutionPath);
                 // Without a record there is nothing to wait for, so the rule is treated as done.
                 if (record == null)
                 {
-                    return context.AllocateResult<commonActionResult>(executionResult.success, delayed: true);
+                    return context.AllocateResult<commonActionResult>(executionResult.success, idleRun: true);
                 }
 
                 await context.Messages.ReportAsync(rule, Messages.Alerting_DetectionRuleStarted, rule.name);
@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 context.ThrowIfCancellationRequested();
                 this.logger.Error($"Failed executing rule {rule.name} with id {rule.id}.", ex);
                 await context.Messages.ReportErrorAsync(Errors.AlertRules_FailedExecuting, rule.name, ex.Message);
-                return context.AllocateResult<commonActionResult>(executionResult.warning, exceptions: ex.ToExecutionErrors());
+                return context.AllocateResult<commonActionResult>(executionResult.warning, errors: ex.ToExecutionErrors());
             }
         }
     }

@@ -74,7 +74,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                     await context.Messages.ReportAsync(Messages.Alerting_MailMessageSent, sendMessageResult.sender, string.Join(", ", sendMessageResult.recipients));
                 }
 
-                return context.AllocateResult<commonActionResult>(executionResult.success, delayed: false);
+                return context.AllocateResult<commonActionResult>(executionResult.success, idleRun: false);
             }
             catch (Exception ex)
             {
@@ -86,7 +86,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
 
                 await context.Messages.ReportAsync(ex.Message, msgSeverity);
 
-                return context.AllocateResult<commonActionResult>(msgSeverity.ToExecutionResult(), delayed: false);
+                return context.AllocateResult<commonActionResult>(msgSeverity.ToExecutionResult(), idleRun: false);
             }
         }
 
@@ -110,9 +110,9 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
                 recipientConnector extraSettings = this.CreateAuxConfig(fromAddress, recipients);
 
                 // The senMessage flag is false, so the test does not deliver mail.
-                await connector.TestAsync(senMessage: false, extraSettings);
+                await connector.TestAsync(sendMessage: false, extraSettings);
 
-                return context.AllocateResult<commonActionResult>(executionResult.success, delayed: false);
+                return context.AllocateResult<commonActionResult>(executionResult.success, idleRun: false);
             }
             catch (Exception ex)
             {
@@ -124,7 +124,7 @@ namespace Cyverex.ServiceManager.Alerting.Jobs
 
                 await context.Messages.ReportVerificationtAsync(ex.Message, msgSeverity, context.JobContext.Rule);
 
-                return context.AllocateResult<commonActionResult>(msgSeverity.ToExecutionResult(), delayed: false);
+                return context.AllocateResult<commonActionResult>(msgSeverity.ToExecutionResult(), idleRun: false);
             }
         }
 

@@ -122,12 +122,12 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
                 }
 
                 executionState? state = null;
-                // A rule for a concrete result is limited to the Failed state; with an Unknown
+                // A rule for a concrete result is limited to finished (idle) runs; with an Unknown
                 // result no state filter is set.
                 if (result != executionResult.none)
                 {
                     // define run as always failed execution info rule by default
-                    state = executionState.Failed;
+                    state = executionState.idle;
                 }
 
                 jobNotificationRule createdRule = await notificationRuleService.CreateRuleAsync(jobKey, result, state, default, severity, subject, body, createAlert, channels);
@@ -211,7 +211,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
 
             AddOrRemoveExpression("executionResults", "executionResult", executionResult.none);
             AddOrRemoveExpression("executionStates", "executionState", executionState.none);
-            AddOrRemoveExpression("runModes", "runMode", ruleRunMode.Unknown);
+            AddOrRemoveExpression("runModes", "runMode", ruleRunMode.none);
 
             // The rebuilt conditions are written back to the incoming request so the provider
             // saves them with the rest of the change.

@@ -131,7 +131,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
                 var mailConnector = await this.requestService.ExecuteActionAsync(GraphPath.Build(GraphPath.AlertConnectors, "cyverex.graph.getDefaultMailconnector"), null, ExecutionFlow.Awaitable) as Schema.Contracts.Models.GraphObject;
 
                 // fetch first teams connector
-                var filter = $"{nameof(Schema.Contracts.Models.GraphObject.objectType)} eq 'cyverex.graph.teamsConnector'";
+                var filter = $"{Schema.Contracts.Constants.PropName.ObjectType} eq 'cyverex.graph.teamsConnector'";
                 // Sorting on IsDisabled puts enabled Teams connectors ahead of disabled ones; a
                 // disabled one is picked only when no enabled one exists.
                 var teamsConnector = (await RequestServiceExtension.SearchAllAsync(this.requestService, GraphPath.AlertConnectors, new[] { "*" }, new FilterOption[] { new FilterOption(filter) }, ExecutionFlow.Awaitable)).OrderBy(a => a.IsDisabled())?.FirstOrDefault();

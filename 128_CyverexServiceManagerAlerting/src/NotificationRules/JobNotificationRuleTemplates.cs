@@ -188,7 +188,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
 
             // Start rules fire while the job is still active and set dismissWithRelatedAlerts, so
             // their alert can be cleared when a related rule runs.
-            var rule = AllocateRuleImpl("EB019B03-546B-4FB2-ACF2-8B1F40A6D23E", Messages.Alerting_JobStartedRuleName, null, new[] { executionState.running }, new[] { ruleRunMode.successful }, severity.informational, subject, body, createAlert, true);
+            var rule = AllocateRuleImpl("EB019B03-546B-4FB2-ACF2-8B1F40A6D23E", Messages.Alerting_JobStartedRuleName, null, new[] { executionState.running }, new[] { ruleRunMode.scheduled }, severity.informational, subject, body, createAlert, true);
             return new NotificationRuleTemplate
             {
                 AssignConnectors = assignConnectors,
@@ -208,7 +208,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
             subject ??= Messages.Alerting_JobSuccessSubject;
             body ??= Messages.Alerting_JobSuccessBody;
 
-            var rule = AllocateRuleImpl("85EF6357-9F74-4796-829C-9AF2EBDE44B7", Messages.Alerting_JobSuccessRuleName, new[] { executionResult.success }, new[] { executionState.idle }, new[] { ruleRunMode.successful }, severity.informational, subject, body, createAlert, false);
+            var rule = AllocateRuleImpl("85EF6357-9F74-4796-829C-9AF2EBDE44B7", Messages.Alerting_JobSuccessRuleName, new[] { executionResult.success }, new[] { executionState.idle }, new[] { ruleRunMode.scheduled }, severity.informational, subject, body, createAlert, false);
             return new NotificationRuleTemplate
             {
                 AssignConnectors = assignConnectors,
@@ -250,7 +250,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
             subject ??= Messages.Alerting_JobWarningSubject;
             body ??= Messages.Alerting_JobWarningBody;
             
-            var rule = AllocateRuleImpl("53B5E862-C58C-4982-852E-0301BE8D0FF8", Messages.Alerting_JobWarningRuleName, new[] { executionResult.warning }, new[] { executionState.idle }, new[] { ruleRunMode.successful }, severity.medium, subject, body, createAlert, false);
+            var rule = AllocateRuleImpl("53B5E862-C58C-4982-852E-0301BE8D0FF8", Messages.Alerting_JobWarningRuleName, new[] { executionResult.warning }, new[] { executionState.idle }, new[] { ruleRunMode.scheduled }, severity.medium, subject, body, createAlert, false);
             return new NotificationRuleTemplate
             {
                 AssignConnectors = assignConnectors,

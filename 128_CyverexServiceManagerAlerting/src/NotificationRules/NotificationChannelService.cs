@@ -172,7 +172,7 @@ public class NotificationChannelService : INotificationChannelService
 
             // The test uses the channel's sender, recipient, or team overrides, as a real send
             // would.
-            await connector.TestAsync(overrideDisable: false, CreateAuxConfig(channel));
+            await connector.TestAsync(sendMessage: false, CreateAuxConfig(channel));
         }
     }
 
@@ -195,12 +195,10 @@ public class NotificationChannelService : INotificationChannelService
                 subject,
                 actions,
                 rule.severity,
-                dismissible: true,
+                dimissable: true,
                 metadata: rule.dismissAlertWithRelatedRules ? alertMeta : null,
-                body: body,
-                onlyForAdmin: true,
-                onlyForCurrentUser: false,
-                userName: null,
+                message: body,
+                ownerId: null,
                 correlationId: targetId);
 
             // This runs whenever the target has an id, even when dismissAlertWithRelatedRules is
@@ -236,7 +234,7 @@ public class NotificationChannelService : INotificationChannelService
 
         // The channel is created first so that its stored objectPath is known before it is linked
         // into the collection.
-        channel = await requestService.CreateAsync(collectionPath, channel);
+        channel = await requestService.CreateAsync<notificationChannel>(collectionPath, channel);
 
         await requestService.LinkAsync(collectionPath, channel.objectPath);
     }
@@ -263,9 +261,9 @@ public class NotificationChannelService : INotificationChannelService
 
             await messageLogger.LogMessageAsync(
                 fullExecutionPath,
+                target,
                 channel?.connector,
-                targetItem: null,
-                sourceItem: target,
+                null,
                 severity.success,
                 null,
                 null,
@@ -277,9 +275,9 @@ public class NotificationChannelService : INotificationChannelService
             // Send failures are recorded in the message log instead of being rethrown.
             await messageLogger.LogMessageAsync(
                 fullExecutionPath,
+                target,
                 channel?.connector,
-                targetItem: null,
-                sourceItem: target,
+                null,
                 severity.error,
                 null,
                 null,

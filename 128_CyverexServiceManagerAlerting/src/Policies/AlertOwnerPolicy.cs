@@ -162,6 +162,26 @@ internal sealed partial class AlertOwnerPolicy : Policy.Contracts.Policy
         }
     }
 
+    // Limits the read to alerts without an owner and alerts the calling account owns, as
+    // CheckOwnerShipAsync allows; a caller without an account id is not limited.
+    private void UpdateFilter(ReadRequest request)
+    {
+        var accountId = request.Context.AccountId;
+        if (string.IsNullOrEmpty(accountId))
+        {
+            return;
+        }
+
+        var filter = $"ownerId eq null or ownerId eq '{UriHelper.EscapeValue(accountId)}'";
+        if (request.QueryOptions.Filter is not null)
+        {
+            filter = $"({filter}) and ({request.QueryOptions.Filter})";
+        }
+
+        var options = queryFactory.CreateOptions(request.Path.ToString(true), new[] { new FilterOption(filter) });
+        request.QueryOptions.Filter = options.Filter;
+    }
+
     // Reads the owner of the alert and throws a forbidden exception if the calling account is not the owner
     private async Task<string?> CheckOwnerShipAsync(Request request)
     {

@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                     try
                     {
                         var connector = await this.connectorService.GetAsync<IAlertingConnector>(request.Path.LastKey);
-                        await connector.TestAsync();
+                        await connector.TestAsync(false);
                         entity.Set("configured", true);
                     }
                     catch 
@@ -91,8 +91,8 @@ namespace Cyverex.ServiceManager.Alerting.Policies
                         // credential, both as object type and as the "type" value.
                         if (string.IsNullOrEmpty(credentials.GetObjectType()))
                             credentials.SetObjectType("cyverex.graph.passwordCredential");
-                        if (credentials.Get<credentialType>("type", credentialType.Unknown) == credentialType.Unknown)
-                            credentials.Set("type", credentialType.Password);
+                        if (credentials.Get<credentialType>("type", credentialType.undefined) == credentialType.undefined)
+                            credentials.Set("type", credentialType.generic);
                     }
                 }
             }

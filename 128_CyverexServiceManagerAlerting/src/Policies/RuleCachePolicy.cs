@@ -19,6 +19,23 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 		private readonly IAlertRulesService rulesService;
 		private readonly HashSet<string> ruleExecutionProps;
 		private readonly HashSet<IEdmEntityType> affectingTypes;
+
+		public RuleCachePolicy(log4net.ILog logger, ISchema schema, IAlertRulesService rulesService)
+			: base(logger, PolicyType.Default, BuiltinPolicyId.RuleCache)
+		{
+			this.rulesService = rulesService;
+			ruleType = schema.GetEntityType("cyverex.graph.alertRule");
+			// The run state a rule's executions write back; changing only these keeps the cache.
+			ruleExecutionProps = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+			{
+				"executionState", "lastExecutionResult", "lastRunDateTime", "lastCompletionDateTime",
+				"lastInstanceId", "lastInstance", "openAlertCount", "executionStats", "lastModifiedDateTime"
+			};
+			// The cached rules carry their saved query's filter.
+			affectingTypes = new HashSet<IEdmEntityType>();
+			AddAffectingTypes(schema.GetEntityType("cyverex.graph.savedQuery"), schema);
+		}
+
 		public override async Task PostCreateAsync(CreateRequest request)
 		{
 			if (IsCacheAffected(request, request.Item?.GetPropertyNames()))

@@ -6,6 +6,7 @@ using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Microsoft.OData.Edm;
 
@@ -42,7 +43,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 
 		public override async Task PreCreateAsync(CreateRequest request)
 		{
-			if (request.EntityType!.IsOrInheritsFrom(ruleType) && request.Item.GetAsGraphCollection(Alerting.alertRule._actions) is { } actions)
+			if (request.EntityType!.IsOrInheritsFrom(ruleType) && request.Item.GetAsGraphCollection(nameof(Alerting.alertRule.actions)) is { } actions)
 			{
 				await ProcessActionsAsync(actions.ToList());
 			}
@@ -52,7 +53,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 		{
 			if (request.EntityType!.IsOrInheritsFrom(ruleType)
 				&& request is UpdateEntityRequest update
-				&& update.Item.GetAsGraphCollection(Alerting.alertRule._actions) is { } actions)
+				&& update.Item.GetAsGraphCollection(nameof(Alerting.alertRule.actions)) is { } actions)
 			{
 				await ProcessActionsAsync(actions.ToList());
 			}
@@ -76,7 +77,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 				// Only rules holding at least one rollback action can change when managed systems
 				// change.
 				var qo = new FilterOption("actions/any(x:x/objectType eq 'cyverex.graph.rollbackActionConfig')");
-				var rules = await requestService.SearchAllAsync<Alerting.alertRule>(GraphPath.AlertRules, new[] { Alerting.alertRule._actions, Jobs.rule._objectPath }, new[] { qo });
+				var rules = await requestService.SearchAllAsync<Alerting.alertRule>(GraphPath.AlertRules, new[] { nameof(Alerting.alertRule.actions), nameof(Jobs.rule.objectPath) }, new[] { qo });
 				foreach (var rule in rules.Where(r => r.actions != null))
 				{
 					var updated = false;
@@ -104,7 +105,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 							// The patch carries the whole actions collection, including unchanged
 							// and disabled actions.
 							var patch = new Schema.Contracts.Models.GraphObject();
-							patch.Set(Alerting.alertRule._actions, rule.actions);
+							patch.Set(nameof(Alerting.alertRule.actions), rule.actions);
 							await requestService.UpdateAsync(rule.objectPath, patch);
 						}
 						catch (Exception ex)
@@ -141,7 +142,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 		{
 			// Compute the new effective filter
 			List<string> filters = new();
-			var additionalFilter = action.Get<string>(Jobs.nonRollbackActionConfig._additionalFilter);
+			var additionalFilter = action.Get<string>(nameof(Alerting.alertRuleActionConfig.additionalFilter));
 			if (!string.IsNullOrEmpty(additionalFilter))
 			{
 				filters.Add(additionalFilter);
@@ -152,11 +153,11 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 			{
 
 				var accounts = new List<Configuration.Contracts.PrincipalLookupResult>();
-				if (action.Get(Jobs.rollbackActionConfig._ignoreServiceAccounts, false))
+				if (action.Get(nameof(Alerting.rollbackActionConfig.ignoreServiceAccounts), false))
 				{
 					accounts.AddRange(await systemAccounts.GetAccountsAsync());
 				}
-				var ignoredAccounts = action.Get<IEnumerable<string>>(Jobs.rollbackActionConfig._ignoredAccounts, null);
+				var ignoredAccounts = action.Get<IEnumerable<string>>(nameof(Alerting.rollbackActionConfig.ignoredAccounts), null);
 				if (ignoredAccounts != null && ignoredAccounts.Any())
 				{
 					// Names already covered by service accounts are not looked up again.
@@ -169,14 +170,14 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 				{
 					// Requiring a non-null initiator name means executions with no known initiator
 					// never match once exclusions apply.
-					filters.Add($"{Jobs.rollbackActionExecutionArgs._initiatorName} ne null");
+					filters.Add($"{HistoryRecordProps.InitiatorName} ne null");
 					// Each account adds an "id ne ... and name ne ..." clause; duplicate names are
 					// dropped so each account appears once.
 					accounts.DistinctBy(a => a.Name).ForEach(a =>
-						filters.Add($"{Jobs.rollbackActionExecutionArgs._initiatorId} ne '{EscapeLiteral(a.Id)}' and {Jobs.rollbackActionExecutionArgs._initiatorName} ne '{EscapeLiteral(a.Name)}'"));
+						filters.Add($"{HistoryRecordProps.InitiatorId} ne '{EscapeLiteral(a.Id)}' and {HistoryRecordProps.InitiatorName} ne '{EscapeLiteral(a.Name)}'"));
 				}
 			}
-			var oldEffectiveFilter = action.Get<string>(Jobs.nonRollbackActionConfig._effectiveFilter, null);
+			var oldEffectiveFilter = action.Get<string>(nameof(Alerting.alertRuleActionConfig.effectiveFilter), null);
 			string? effectiveFilter = null;
 			if (filters.Any())
 			{
@@ -185,7 +186,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 				effectiveFilter = filters.Count() > 1 ? string.Join(" and ", filters.Select(item => item ?? "")) : filters.FirstOrDefault();
 			}
 			// With no parts the effective filter is set to null.
-			action.Set(Jobs.nonRollbackActionConfig._effectiveFilter, effectiveFilter, true);
+			action.Set(nameof(Alerting.alertRuleActionConfig.effectiveFilter), effectiveFilter, true);
 			// Ordinal string comparison; a null-to-null result counts as unchanged.
 			var updated = oldEffectiveFilter != effectiveFilter;
 			if (updated)

@@ -119,7 +119,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                 return null;
             }
 
-            return await GetServiceAccountAsync(Sender.GetManagedSystemId(), serviceType.ADO);
+            return await GetServiceAccountAsync(Sender.GetManagedSystemId(), serviceType.azureAD);
         }
 
         private async Task<GraphObject> TryGetSenderAsync(string address)
@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
             // 1. Not sure how to do that. 2. Even so I prefer using SendMail than using Owin impersonation.
             // https://docs.microsoft.com/en-us/previous-versions/office/exchange-server-2010/dd335209(v=exchg.80)?redirectedfrom=MSDN
 
-            var exoAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.EXO);
+            var exoAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.exchangeOnline);
 
             // The mailbox is probed through the Exchange path only when EXO credentials exist.
             // Without them this step is skipped and only the folder check below runs.
@@ -220,7 +220,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
             {
                 this.logger.Warn($"Unable to access mailbox '{address}' folders", ex);
 
-                var serviceAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.ADO);
+                var serviceAccount = await GetServiceAccountAsync(sender.GetManagedSystemId(), serviceType.azureAD);
 
                 // Without an ADO service account there is nothing to add to the message, so the
                 // original exception is rethrown unchanged.
@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
         {
             try
             {
-                var credential = await this.credentialService.GetTenantCredential(tenantId, serviceType);
+                var credential = await this.credentialService.GetTenantCredentialAsync(tenantId, serviceType);
 
                 return credential?.Credential?.GetName();
             }

@@ -335,14 +335,18 @@ public class TeamsConnectorConfig : ITeamsConnectorConfig
 
         try
         {
-            var cred = await credentialService.GetTenantCredentialAsync(tenantId, serviceType.TEAMS).ConfigureAwait(false);
+            var cred = await credentialService.GetTenantCredentialAsync(tenantId, serviceType.azureAD).ConfigureAwait(false);
 
             if (cred?.Credential == null) return null;
 
             // When the credential name has no matching user, a bare object carrying only that name
             // is returned so the caller can still show it.
-            return await identityLookup.LookupUserAsync(cred.Credential.name, tenantId).ConfigureAwait(false) ??
-                new GraphObject().SetObjectName(cred.Credential.name);
+            var user = await identityLookup.LookupUserAsync(cred.Credential.name, tenantId).ConfigureAwait(false);
+            if (user != null) return user;
+
+            user = new GraphObject();
+            user.SetObjectName(cred.Credential.name);
+            return user;
         }
         catch (Exception ex)
         {
@@ -394,7 +398,7 @@ public class TeamsConnectorConfig : ITeamsConnectorConfig
         var query = new QueryOption[] { new FilterOption($"(displayName eq '{UriHelper.EscapeValue(teamName)}') and (groupTypes/any(c:c eq 'Unified'))") };
         var unifiedGroup = await requestService
             .SearchFirstAsync(
-                new[] { GraphPath.MsGraphTenants, tenantId, "groups" }, query: query
+                new[] { GraphPath.MsGraphTenants, tenantId, "groups" }, options: query
             )
             .ConfigureAwait(false);
 

@@ -71,7 +71,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                     content = string.Empty,
                     contentType = BodyType.html
                 },
-                importance = importance
+                importance = (GraphImportance)importance
             };
 
             // Defaults from config apply only when the caller passes no mentions. A non-empty list
