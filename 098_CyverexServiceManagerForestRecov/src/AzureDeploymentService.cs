@@ -421,7 +421,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 var desiredSiteChanges = new azureRecoverySite
                 {
                     deploymentStatus = status,
-                    lastHealthCheckResult = executionResult.unknown
+                    lastHealthCheckResult = executionResult.none
                 };
 
                 await UpdateSiteAsync(existingSite, desiredSiteChanges);

@@ -93,7 +93,7 @@ public class BackupMetadata : IBackupMetadata
                 // straight through to the latest controller backup.
                 if (backup.backupDateTime != null)
                 {
-                    prevBackup = await backupLookup.GetLatestBackupBeforePointAsync(dc.Name, backupDateTime: backup.backupDateTime.Value);
+                    prevBackup = await backupLookup.GetLatestBackupBeforePointAsync(dc.Name, storageType: null, pointInTime: backup.backupDateTime.Value);
                 }
 
                 if (prevBackup == null)

@@ -277,7 +277,7 @@ public class BackupStorageService : IBackupStorageService
     private async Task<passwordCredential> CreateStorageAdminAsync()
     {
         string fullAccountName = Environment.MachineName + "\\GuardianStorageAdmin";
-        string filter = $"{nameof(directoryObject.name)} eq '{fullAccountName}' and {nameof(passwordCredential.type)} eq '{credentialType.DomainAccount}'";
+        string filter = $"{nameof(directoryObject.name)} eq '{fullAccountName}' and {nameof(passwordCredential.type)} eq '{credentialType.activeDirectory}'";
         passwordCredential credential = await requestService.SearchFirstAsync<passwordCredential>(GraphPath.Credentials, null, new FilterOption[]{ new FilterOption(filter) });
 
         // An existing credential is reused with its stored password, and no local account is
@@ -323,7 +323,7 @@ public class BackupStorageService : IBackupStorageService
                 name = fullAccountName,
                 description = AdminDescription,
                 password = password,
-                type = credentialType.DomainAccount
+                type = credentialType.activeDirectory
             };
 
             // The credential is saved only after CommitChanges has succeeded, so a saved

@@ -41,7 +41,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
         public async Task<bool> ValidateBackupPassword(string backupId, string passphrase)
         {
-            var backup = await requestService.TryGetAsync<backupSet>(GraphPath.Build(GraphPath.BackupSets, backupId), executionFlow: ExecutionFlow.Serial);
+            var backup = await requestService.TryGetAsync<backupSet>(GraphPath.Build(GraphPath.BackupSets, backupId), flow: ExecutionFlow.Serial);
             return ValidateBackupPassword(backup, passphrase);
         }
 

@@ -47,7 +47,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             var modelName = bpaResult.ModelId.Split("/").Last();
             var linkId = !string.IsNullOrEmpty(bpaResult.Help) ? bpaResult.Help.Substring(bpaResult.Help.LastIndexOf("=") + 1) : "";
 
-            bpaSeverity severity = bpaResult.Severity != bpaSeverity.Informational && (
+            bpaSeverity severity = bpaResult.Severity != bpaSeverity.Information && (
                 severityMap.TryGetValue($"{modelName}/{bpaResult.RuleId}", out var mappedSeverity) ||
                 severityMap.TryGetValue($"{modelName}/{linkId}", out mappedSeverity))
                 ? mappedSeverity : bpaResult.Severity;
@@ -61,9 +61,9 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // event ids for event viewer entries
             var eventIdMap = new Dictionary<bpaSeverity, EventLogId>
             {
-                [bpaSeverity.Informational] = EventLogId.ForestHealthCheck_Information,
-                [bpaSeverity.Warning] = EventLogId.ForestHealthCheck_Warning,
-                [bpaSeverity.Critical] = EventLogId.ForestHealthCheck_Critical,
+                [bpaSeverity.Information] = EventLogId.HealthCheckBpaRuleInfo,
+                [bpaSeverity.Warning] = EventLogId.HealthCheckBpaRuleWarn,
+                [bpaSeverity.Error] = EventLogId.HealthCheckBpaRuleError,
             };
             return eventIdMap;
         });

@@ -78,12 +78,12 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 jobParams.SetFullActionValue<configureNetBIOSActionConfig>(
                     a => a.stateNetBIOSProtocol,
                     planParams.disableNetBIOSProtocol ?
-                    Agents.protocolState.Disable : Agents.protocolState.NotDefined);
+                    ServiceManager.Schema.Contracts.Models.Agents.protocolState.disable : ServiceManager.Schema.Contracts.Models.Agents.protocolState.unspecified);
 
                 jobParams.SetFullActionValue<configureNetBIOSActionConfig>(
                     a => a.stateLLMNRProtocol,
                     planParams.disableLLMNRProtocol ?
-                    Agents.protocolState.Disable : Agents.protocolState.NotDefined);
+                    ServiceManager.Schema.Contracts.Models.Agents.protocolState.disable : ServiceManager.Schema.Contracts.Models.Agents.protocolState.unspecified);
             }
             else
             {

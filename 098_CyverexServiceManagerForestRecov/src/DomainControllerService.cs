@@ -79,7 +79,7 @@ public class DomainControllerService : IDomainControllerService
 
         // Get the updated DC info in the event the backup assignment changes.
         var filter = $"{nameof(persistentDomainController.name)} eq '{EscapeFilterValue(settings.name)}' and {nameof(persistentDomainController.lastSnapshot)} eq true";
-        var backupInfo = await this.requestService.SearchFirstAsync<persistentDomainController>(GraphPath.BackupControllers, filters: new[] { new FilterOption(filter) });
+        var backupInfo = await this.requestService.SearchFirstAsync<persistentDomainController>(GraphPath.BackupControllers, options: new[] { new FilterOption(filter) });
         // A backup controller record flagged as the last snapshot is preferred, so the new
         // defaults reflect the latest backup. When none exists, the stored settings supply the
         // controller data.
@@ -105,7 +105,7 @@ public class DomainControllerService : IDomainControllerService
             // Properties the new type lacks are dropped, and a null copied value clears the field.
             if (props.FirstOrDefault(p => p.CanWrite && p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) is not null)
             {
-                newSettings.Set(name, patchItem.Value, clearIfNull: true);
+                newSettings.Set(name, patchItem.Value, preserveNulls: true);
             }
         }
 
@@ -116,7 +116,7 @@ public class DomainControllerService : IDomainControllerService
         // The condition tests the pre-update settings object. It matches only when the stored
         // settings were a backup-restore type and the new method removes the controller. A failed
         // unlink is logged, not thrown, because the method change is already saved.
-        if (method == controllerRecoveryMethod.DisasterADRecovery && settings is restoreFromBackupFRDCSettings)
+        if (method == controllerRecoveryMethod.removeDC && settings is restoreFromBackupFRDCSettings)
         {
             try
             {
@@ -133,11 +133,11 @@ public class DomainControllerService : IDomainControllerService
         var updatedSettings = await this.GetForestSettingsAsync(settingId);
 
         // If the previous method was remove then link the latest backup
-        if (previousMethod == controllerRecoveryMethod.DisasterADRecovery)
+        if (previousMethod == controllerRecoveryMethod.removeDC)
         {
             if (updatedSettings is restoreFromBackupFRDCSettings newRestoreSettings)
             {
-                await this.LinkLastBackupAsync(settings.name, newRestoreSettings.GetObjectPath(), method == controllerRecoveryMethod.RestoreOnSameServer);
+                await this.LinkLastBackupAsync(settings.name, newRestoreSettings.GetObjectPath(), method == controllerRecoveryMethod.restoreFromBackup);
             }
         }
 
@@ -180,7 +180,7 @@ public class DomainControllerService : IDomainControllerService
         var previousMethod = settings.recoveryMethod;
 
         // Default means "keep the current method", so only the other arguments are applied.
-        if (newMethod is controllerRecoveryMethod.Default)
+        if (newMethod is controllerRecoveryMethod.none)
         {
             newMethod = previousMethod;
         }
@@ -207,27 +207,27 @@ public class DomainControllerService : IDomainControllerService
 
         if (!string.IsNullOrEmpty(targetUserName))
         {
-            Update(nameof(settings.targetHostUserName), targetUserName);
+            Update(nameof(installADFRDCSettings.targetHostUserName), targetUserName);
         }
 
         if (!string.IsNullOrEmpty(targetUserPassword))
         {
-            Update(nameof(settings.targetHostUserPassword), targetUserPassword);
+            Update(nameof(installADFRDCSettings.targetHostUserPassword), targetUserPassword);
         }
 
         if (!string.IsNullOrEmpty(dsrmPassword))
         {
-            Update(nameof(settings.dSRMPassword), dsrmPassword);
+            Update(nameof(installADFRDCSettings.dSRMPassword), dsrmPassword);
         }
 
         if (!string.IsNullOrEmpty(preferredDnsServer))
         {
-            Update(nameof(settings.dNSClientServerAddress), preferredDnsServer);
+            Update(nameof(restoreFromBackupFRDCSettings.dNSClientServerAddress), preferredDnsServer);
         }
 
         if (dnsServerInstallation != dnsServerInstallationSettings.dontChange)
         {
-            Update(nameof(restoreFromBackupFRDCSettings.installDnsServer), dnsServerInstallation == dnsServerInstallationSettings.Install);
+            Update(nameof(installADFRDCSettings.installDnsServer), dnsServerInstallation == dnsServerInstallationSettings.install);
         }
 
         // With nothing to patch, the settings are returned without another request.
@@ -256,7 +256,7 @@ public class DomainControllerService : IDomainControllerService
 
         // Settings are unique per controller name within a job. A second add for the same pair
         // throws a conflict.
-        if (await this.requestService.SearchFirstAsync(GraphPath.JobSettings, filters: new[] { filter }) is not null)
+        if (await this.requestService.SearchFirstAsync(GraphPath.JobSettings, options: new[] { filter }) is not null)
         {
             throw new ConflictException(string.Format(Resources.Errors.Forest_ControllerAlreadyAdded, name));
         }
@@ -275,13 +275,13 @@ public class DomainControllerService : IDomainControllerService
             }
             else if (!job.IsObjectType("cyverex.graph.standbyForestRecoveryJob")) // An auto link blows up on standby
             {
-                await this.LinkLastBackupAsync(name, created.GetObjectPath(), method == controllerRecoveryMethod.RestoreOnSameServer);
+                await this.LinkLastBackupAsync(name, created.GetObjectPath(), method == controllerRecoveryMethod.restoreFromBackup);
             }
         }
 
         // The merge keeps the locally built collections and takes server-assigned values such as
         // the id and object path.
-        settings.Merge(created, clearCollections: false);
+        settings.Merge(created);
         return settings;
     }
 
@@ -305,7 +305,7 @@ public class DomainControllerService : IDomainControllerService
     public async Task CreateBackupSettingsAsync(domainController controller, string jobId)
     {
         var filter = new FilterOption($"{nameof(forestRecoveryDCSettings.name)} eq '{EscapeFilterValue(controller.name)}' and {nameof(forestRecoveryDCSettings.jobId)} eq '{EscapeFilterValue(jobId)}'");
-        var settings = await this.requestService.SearchFirstAsync<backupDCSettings>(GraphPath.JobSettings, filters: new[] { filter });
+        var settings = await this.requestService.SearchFirstAsync<backupDCSettings>(GraphPath.JobSettings, options: new[] { filter });
 
         if (settings is not null)
         {
@@ -319,11 +319,11 @@ public class DomainControllerService : IDomainControllerService
             siteName = controller.siteName,
             domainName = controller.domainName,
             forestName = controller.forestName,
-            agentDeploymentSetting = agentDeploymenOption.NotSelected,
+            agentDeploymentSetting = agentDeploymenOption.noInstallation,
             performBackupRetention = null,
         };
 
-        settings = await this.requestService.CreateAsync(GraphPath.JobSettings, settings);
+        settings = await this.requestService.CreateAsync<backupDCSettings>(GraphPath.JobSettings, settings);
         // The job path is cast to the domain controllers backup job type, so jobId must name a job
         // of that type.
         await this.requestService.LinkAsync(GraphPath.Build(GraphPath.Jobs, jobId, "cyverex.graph.domainControllersBackupJob", "controllers"), settings.GetObjectPath());
@@ -353,14 +353,14 @@ public class DomainControllerService : IDomainControllerService
             filter = $"{nameof(persistentDomainController.name)} ne '{EscapeFilterValue(controllerName)}' and {nameof(persistentDomainController.domainName)} eq '{EscapeFilterValue(domainName)}'";
         }
 
-        var items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, filters: new[] { new FilterOption(filter) });
+        var items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, options: new[] { new FilterOption(filter) });
 
         // When the backup set holds no other controller of the domain, the lookup widens to all
         // backups of the domain.
         if (!items.Any() && !string.IsNullOrEmpty(backupId))
         {
             filter = $"{nameof(persistentDomainController.name)} ne '{EscapeFilterValue(controllerName)}' and {nameof(persistentDomainController.domainName)} eq '{EscapeFilterValue(domainName)}'";
-            items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, filters: new[] { new FilterOption(filter) });
+            items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, options: new[] { new FilterOption(filter) });
         }
 
         // OrderByDescending on a bool puts controllers in the same site first. Among those, the
@@ -391,14 +391,14 @@ public class DomainControllerService : IDomainControllerService
             filter = $"{nameof(persistentDomainController.name)} ne '{EscapeFilterValue(controllerName)}' and {nameof(persistentDomainController.domainName)} eq '{EscapeFilterValue(domainName)}'";
         }
 
-        var items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, filters: new[] { new FilterOption(filter) });
+        var items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, options: new[] { new FilterOption(filter) });
 
         // When the backup set holds no other controller of the domain, the lookup widens to all
         // backups of the domain.
         if (!items.Any() && !string.IsNullOrEmpty(backupId))
         {
             filter = $"{nameof(persistentDomainController.name)} ne '{EscapeFilterValue(controllerName)}' and {nameof(persistentDomainController.domainName)} eq '{EscapeFilterValue(domainName)}'";
-            items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, filters: new[] { new FilterOption(filter) });
+            items = await this.requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, options: new[] { new FilterOption(filter) });
         }
 
         // Same-site controllers come first. With no candidates the result is null.
@@ -525,14 +525,14 @@ public class DomainControllerService : IDomainControllerService
         {
             // After a remap, the stored target credentials are cleared for these types so they are
             // entered again for the new host.
-            patch.Set(nameof(settings.targetHostUserName), null, clearIfNull: true);
-            patch.Set(nameof(settings.targetHostUserPassword), null, clearIfNull: true);
+            patch.Set(nameof(installADFRDCSettings.targetHostUserName), null, preserveNulls: true);
+            patch.Set(nameof(installADFRDCSettings.targetHostUserPassword), null, preserveNulls: true);
         }
 
         if (settings is installADFromMediaFRDCSettings)
         {
-            patch.Set(nameof(settings.targetHostUserName), null, clearIfNull: true);
-            patch.Set(nameof(settings.targetHostUserPassword), null, clearIfNull: true);
+            patch.Set(nameof(installADFRDCSettings.targetHostUserName), null, preserveNulls: true);
+            patch.Set(nameof(installADFRDCSettings.targetHostUserPassword), null, preserveNulls: true);
         }
 
         // Without a target host name, the original IP passed through the map becomes the target.
@@ -576,7 +576,7 @@ public class DomainControllerService : IDomainControllerService
         // A null backup, or one without an object path, unlinks the current backup.
         if (string.IsNullOrEmpty(backup?.objectPath))
         {
-            await this.requestService.UnlinkAsync(path);
+            await this.requestService.UnlinkAsync(path, null);
         }
         else
         {
@@ -609,12 +609,12 @@ public class DomainControllerService : IDomainControllerService
 
         // Not every settings type has a backup navigation property. The schema is checked first so
         // types without one return null instead of failing the request.
-        if (this.schema.GetNavigationProperty(requestPath.EntityType, nameof(restoreDCSettings.backup)) is not { })
+        if (this.schema.GetNavigationProperty(requestPath.EntityType, nameof(restoreFromBackupFRDCSettings.backup)) is not { })
         {
             return null;
         }
 
-        var backupPath = GraphPath.Build(settingsPath, nameof(restoreDCSettings.backup));
+        var backupPath = GraphPath.Build(settingsPath, nameof(restoreFromBackupFRDCSettings.backup));
         return await this.requestService.TryGetAsync<backupSet>(backupPath);
     }
 
@@ -632,39 +632,39 @@ public class DomainControllerService : IDomainControllerService
     private forestRecoveryDCSettings CastSettings(GraphObject settings)
     {
         // A missing recovery method reads as Default and falls through to the base settings type.
-        var recoveryMethod = settings.Get(nameof(forestRecoveryDCSettings.recoveryMethod), controllerRecoveryMethod.Default);
+        var recoveryMethod = settings.Get(nameof(forestRecoveryDCSettings.recoveryMethod), controllerRecoveryMethod.none);
 
-        if (recoveryMethod == controllerRecoveryMethod.RestoreOnSameServer)
+        if (recoveryMethod == controllerRecoveryMethod.restoreFromBackup)
         {
             return settings.ToDerivedType<inplaceRestoreFRDCSettings>(this.schema);
         }
 
-        if (recoveryMethod == controllerRecoveryMethod.RestoreOnNewServer)
+        if (recoveryMethod == controllerRecoveryMethod.restoreToCleanOS)
         {
             return settings.ToDerivedType<alternateRestoreFRDCSettings>(this.schema);
         }
 
-        if (recoveryMethod == controllerRecoveryMethod.InstallFromMedia)
+        if (recoveryMethod == controllerRecoveryMethod.promoteADFromBackup)
         {
             return settings.ToDerivedType<installADFromMediaFRDCSettings>(this.schema);
         }
 
-        if (recoveryMethod == controllerRecoveryMethod.InstallADDSOnline)
+        if (recoveryMethod == controllerRecoveryMethod.promoteAD)
         {
             return settings.ToDerivedType<installADFRDCSettings>(this.schema);
         }
 
-        if (recoveryMethod == controllerRecoveryMethod.RemoveADDS)
+        if (recoveryMethod == controllerRecoveryMethod.depromoteAD)
         {
             return settings.ToDerivedType<uninstallADFRDCSettings>(this.schema);
         }
 
-        if (recoveryMethod == controllerRecoveryMethod.InstallADReinstall)
+        if (recoveryMethod == controllerRecoveryMethod.repromoteAD)
         {
             return settings.ToDerivedType<reinstallADFRDCSettings>(this.schema);
         }
 
-        if (recoveryMethod == controllerRecoveryMethod.DisasterADRecovery)
+        if (recoveryMethod == controllerRecoveryMethod.removeDC)
         {
             return settings.ToDerivedType<removeADFRDCSettings>(this.schema);
         }
@@ -690,11 +690,11 @@ public class DomainControllerService : IDomainControllerService
 
         forestRecoveryDCSettings? settings = null;
 
-        if (method == controllerRecoveryMethod.RestoreOnSameServer)
+        if (method == controllerRecoveryMethod.restoreFromBackup)
         {
             settings = new inplaceRestoreFRDCSettings() { targetHostName = name };
         }
-        else if (method == controllerRecoveryMethod.RestoreOnNewServer)
+        else if (method == controllerRecoveryMethod.restoreToCleanOS)
         {
             settings = new alternateRestoreFRDCSettings
             {
@@ -705,7 +705,7 @@ public class DomainControllerService : IDomainControllerService
                 targetHostName = useOriginalHostName ? null : currentIp, // Use the current ip for lookup
             };
         }
-        else if (method == controllerRecoveryMethod.InstallFromMedia)
+        else if (method == controllerRecoveryMethod.promoteADFromBackup)
         {
             // Credentials come from the managed domain first, then from any managed partition of
             // the forest. They may be null, leaving the user fields empty.
@@ -725,7 +725,7 @@ public class DomainControllerService : IDomainControllerService
                 targetHostName = useOriginalHostName ? null : currentIp, // Use the current ip for lookup
             };
         }
-        else if (method == controllerRecoveryMethod.InstallADDSOnline)
+        else if (method == controllerRecoveryMethod.promoteAD)
         {
             var credentials = await this.GetCredentialsAsync(domainName, forestName);
 
@@ -742,7 +742,7 @@ public class DomainControllerService : IDomainControllerService
                 targetHostName = useOriginalHostName ? null : currentIp, // Use the current ip for lookup,
             };
         }
-        else if (method == controllerRecoveryMethod.RemoveADDS)
+        else if (method == controllerRecoveryMethod.depromoteAD)
         {
             var credentials = await this.GetCredentialsAsync(domainName, forestName);
 
@@ -753,7 +753,7 @@ public class DomainControllerService : IDomainControllerService
                 domainUserPassword = credentials?.password,
             };
         }
-        else if (method == controllerRecoveryMethod.InstallADReinstall)
+        else if (method == controllerRecoveryMethod.repromoteAD)
         {
             var credentials = await this.GetCredentialsAsync(domainName, forestName);
 
@@ -770,7 +770,7 @@ public class DomainControllerService : IDomainControllerService
                 domainUserPassword = credentials?.password,
             };
         }
-        else if (method == controllerRecoveryMethod.DisasterADRecovery)
+        else if (method == controllerRecoveryMethod.removeDC)
         {
             settings = new removeADFRDCSettings();
         }
@@ -787,7 +787,7 @@ public class DomainControllerService : IDomainControllerService
         settings.siteName = controller.SiteName;
         settings.domainName = controller.DomainName;
         settings.forestName = controller.ForestName;
-        settings.agentDeploymentSetting = agentDeploymenOption.NotSelected;
+        settings.agentDeploymentSetting = agentDeploymenOption.noInstallation;
         settings.lastVerificationStatus = executionResult.none;
         settings.originalIpAddress = currentIp;
         settings.originalOsVersion = controller.OsVersion;
@@ -818,14 +818,14 @@ public class DomainControllerService : IDomainControllerService
     {
         var filter = new FilterOption($"{nameof(forestRecoveryDCSettings.name)} eq '{EscapeFilterValue(name)}' and {nameof(forestRecoveryDCSettings.jobId)} eq '{EscapeFilterValue(jobId)}'");
 
-        if (await this.requestService.SearchFirstAsync(GraphPath.JobSettings, filters: new[] { filter }) is not null)
+        if (await this.requestService.SearchFirstAsync(GraphPath.JobSettings, options: new[] { filter }) is not null)
         {
             throw new ConflictException(string.Format(Resources.Errors.Forest_ControllerAlreadyAdded, name));
         }
 
         // Standalone restore always uses the restore-on-same-server system job and allows a local
         // disk backup.
-        var systemJob = await this.GetRestoreSystemJobAsync(controllerRecoveryMethod.RestoreOnSameServer);
+        var systemJob = await this.GetRestoreSystemJobAsync(controllerRecoveryMethod.restoreFromBackup);
 
         var settings = new inplaceRestoreSingleDCSettings
         {
@@ -834,7 +834,7 @@ public class DomainControllerService : IDomainControllerService
             siteName = siteName,
             domainName = domainName,
             forestName = forestName,
-            agentDeploymentSetting = agentDeploymenOption.NotSelected,
+            agentDeploymentSetting = agentDeploymenOption.noInstallation,
             dCRecoverySystemJob = systemJob,
             authoritativeRestore = null,
         };
@@ -845,7 +845,7 @@ public class DomainControllerService : IDomainControllerService
         await this.requestService.LinkAsync(GraphPath.Build(GraphPath.Jobs, jobId, "cyverex.graph.domainControllersRecoveryJob", "controllers"), created.GetObjectPath());
         await this.LinkLastBackupAsync(name, created.GetObjectPath(), true);
 
-        settings.Merge(created, clearCollections: false);
+        settings.Merge(created);
         return settings;
     }
 
@@ -881,7 +881,7 @@ public class DomainControllerService : IDomainControllerService
         var credentialsExpand = new ExpandOption(nameof(managedPartition.credential));
         // The credential is expanded in the same query. A partition without a credential yields
         // null.
-        return (await this.requestService.SearchFirstAsync<managedPartition>(GraphPath.Domains, filters: new QueryOption[] { credentialFilter, credentialsExpand }))?.credential;
+        return (await this.requestService.SearchFirstAsync<managedPartition>(GraphPath.Domains, options: new QueryOption[] { credentialFilter, credentialsExpand }))?.credential;
     }
 
     private async Task LinkLastBackupAsync(string dcName, string settingsPath, bool localAllowed)
@@ -890,8 +890,8 @@ public class DomainControllerService : IDomainControllerService
         {
             // Network storage is tried first. Local storage is used only when allowed and no
             // network backup exists.
-            var snapshot = await this.backupLookup.GetLatestBackupAsync(dcName, storageType.Net); // Off site is preferred
-            snapshot ??= localAllowed ? await this.backupLookup.GetLatestBackupAsync(dcName, storageType.Local) : null; // Otherwise use local disk if allowed
+            var snapshot = await this.backupLookup.GetLatestBackupAsync(dcName, storageType.network); // Off site is preferred
+            snapshot ??= localAllowed ? await this.backupLookup.GetLatestBackupAsync(dcName, storageType.local) : null; // Otherwise use local disk if allowed
 
             if (snapshot is not null)
             {

@@ -103,7 +103,7 @@ public class ForestBackupLookup : IForestBackupLookup
         {
             // Any forest matches here, so the result is the newest forest backup overall,
             // whichever forest it belongs to.
-            filter += $" and {nameof(backupSet.storageType)} eq '{storageType.Network}'";
+            filter += $" and {nameof(backupSet.storageType)} eq '{storageType.network}'";
         }
 
         return await SearchBackupAsync(filter);
@@ -150,7 +150,7 @@ public class ForestBackupLookup : IForestBackupLookup
     {
         // Forest backups are only looked for on network storage; a forest backup held only locally
         // is never returned.
-        var filter = $"{nameof(backupSet.forestName)} eq '{EscapeLiteral(forestName)}' and {nameof(backupSet.storageType)} eq '{storageType.Network}'" +
+        var filter = $"{nameof(backupSet.forestName)} eq '{EscapeLiteral(forestName)}' and {nameof(backupSet.storageType)} eq '{storageType.network}'" +
                      $" and {nameof(backupSet.isTemporary)} eq false";
         if (pointInTime.HasValue)
         {
@@ -182,7 +182,7 @@ public class ForestBackupLookup : IForestBackupLookup
             new OrderOption(nameof(backupSet.backupDateTime), false)
         };
 
-        return await this.requestService.SearchFirstAsync<backupSet>(GraphPath.BackupSets, queryOptions: queryOptions);
+        return await this.requestService.SearchFirstAsync<backupSet>(GraphPath.BackupSets, options: queryOptions);
     }
 
     private static string EscapeLiteral(string? value)

@@ -104,6 +104,6 @@ public class ForestEntityUpgrader : IContractUpgrader
             new FilterOption("objectType eq '" + jobTypeName + "'")
         };
 
-        return requestService.SearchAllAsync<job>(GraphPath.Jobs, queryOptions: queryOptions);
+        return requestService.SearchAllAsync<job>(GraphPath.Jobs, options: queryOptions);
     }
 }

@@ -142,8 +142,8 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                 forest.Name, forestRecoveryJob.id);
 
             await requestService.LinkAsync(
-                GraphPath.Build(Extensions.GetObjectPath(forestRecoveryJob), "cyverex.graph.standbyForestRecoveryJob", "recoverySiteSettings"),
-                Extensions.GetObjectPath(settings));
+                GraphPath.Build(GraphExtension.GetObjectPath(forestRecoveryJob), "cyverex.graph.standbyForestRecoveryJob", "recoverySiteSettings"),
+                GraphExtension.GetObjectPath(settings));
 
             // Standby plans take backups newer than the job's backupValidity window in days. For
             // example, a validity of 7 means the 7 days before now.
@@ -284,22 +284,22 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                 // backup in that domain reinstalls its DC under a new computer name.
                 var cleanOsBackup = SelectCleanOSBackup(domainBackups, null);
                 allSettings.Add(await CreateForestSettingAsync(cleanOsBackup, backupMetadata.GetControllerInfo(cleanOsBackup),
-                    controllerRecoveryMethod.ReinstallADGenerateNewIP, forestRecoveryJob));
+                    controllerRecoveryMethod.restoreToCleanOS, forestRecoveryJob));
 
                 foreach (var bd in domainBackups.Where(a => a != cleanOsBackup))
                 {
                     allSettings.Add(await CreateForestSettingAsync(bd, backupMetadata.GetControllerInfo(bd),
-                        controllerRecoveryMethod.ReinstallAdGenerateNewComputerName, forestRecoveryJob));
+                        controllerRecoveryMethod.promoteADFromBackup, forestRecoveryJob));
                 }
             }
 
-            if (discoveryKind != planPopulationMethod.none)
+            if (discoveryKind != planPopulationMethod.selectedBackups)
             {
                 var targetDomains = forestInfo.Domains;
                 // backupMathedDomains limits discovery to domains that appear in the chosen
                 // backups, compared without regard to case. Any other value other than none walks
                 // every domain in the forest.
-                if (discoveryKind == planPopulationMethod.backupMathedDomains)
+                if (discoveryKind == planPopulationMethod.domainsFromBackups)
                 {
                     var backupDomains = foundBackups.Select(a => a.domainName).Where(a => a != null).Distinct().ToArray();
                     targetDomains = targetDomains.Where(d => backupDomains.Contains(d.Name, StringComparer.OrdinalIgnoreCase))
@@ -319,9 +319,9 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                             // does not contain in settings
                             controllerRecoveryMethod method = allSettings.Any(a =>
                                 a.domainName.Equals(domain.Name, StringComparison.OrdinalIgnoreCase) &&
-                                a.recoveryMethod == controllerRecoveryMethod.ReinstallADGenerateNewIP)
-                                ? controllerRecoveryMethod.ReinstallAdGenerateNewComputerName
-                                : controllerRecoveryMethod.ReinstallADGenerateNewIP;
+                                a.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS)
+                                ? controllerRecoveryMethod.promoteADFromBackup
+                                : controllerRecoveryMethod.restoreToCleanOS;
 
                             // A discovered DC has no backup of its own. It is given the newest
                             // backup from its domain, or null when the domain had no selected
@@ -356,7 +356,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
         // DNS addresses are recomputed for the plan only when the caller gave no explicit server.
         // Switching a DC to metadataCleanup also skips the recompute, since such settings get no
         // client DNS.
-        if (string.IsNullOrEmpty(preferredDnsServer) && newMethod != controllerRecoveryMethod.metadataCleanup)
+        if (string.IsNullOrEmpty(preferredDnsServer) && newMethod != controllerRecoveryMethod.removeDC)
         {
             var settings = await controllerService.GetPlanControllerSettingsAsync(setting.jobId);
             await UpdateDnsClientAddressesAsync(settings);
@@ -456,22 +456,22 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                             SelectCleanOSBackup(domainBackups, null); //cleanOS for the same domain.
                         cleanOsSettings = await CreateForestSettingAsync(controllerCleanOsBackup,
                             backupMetadata.GetControllerInfo(controllerCleanOsBackup),
-                            controllerRecoveryMethod.ReinstallADGenerateNewIP, job);
+                            controllerRecoveryMethod.restoreToCleanOS, job);
 
                         created.Add(cleanOsSettings);
                     }
                     else
                     {
                         created.Add(await CreateForestSettingAsync(backup, backupMetadata.GetControllerInfo(backup),
-                            controllerRecoveryMethod.ReinstallAdGenerateNewComputerName, job));
+                            controllerRecoveryMethod.promoteADFromBackup, job));
                     }
                 }
             }
 
-            if (discoveryKind != planPopulationMethod.none)
+            if (discoveryKind != planPopulationMethod.selectedBackups)
             {
                 var targetDomains = forestInfo.Domains;
-                if (discoveryKind == planPopulationMethod.backupMathedDomains)
+                if (discoveryKind == planPopulationMethod.domainsFromBackups)
                 {
                     var backupDomains = foundBackups.Select(a => a.domainName).Where(a => a != null).Distinct().ToArray();
                     targetDomains = targetDomains.Where(d => backupDomains.Any(bd => bd.Equals(d.Name, StringComparison.OrdinalIgnoreCase)))
@@ -486,13 +486,13 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                         if (created.Any(a => a.name == dc.Name) == false && existingSettings.Any(a => a.name == dc.Name) == false)
                         {
                             // does not contain in settings
-                            controllerRecoveryMethod method = controllerRecoveryMethod.ReinstallAdGenerateNewComputerName;
+                            controllerRecoveryMethod method = controllerRecoveryMethod.promoteADFromBackup;
                             // Here the clean-OS role is given only when both the newly created
                             // settings and the existing settings already hold a clean-OS DC for
                             // the domain.
                             if (FindCleanOsSettings(created, domain.Name) != null && FindCleanOsSettings(existingSettings, domain.Name) != null) //check for clean os
                             {
-                                method = controllerRecoveryMethod.ReinstallADGenerateNewIP;
+                                method = controllerRecoveryMethod.restoreToCleanOS;
                             }
 
                             var bd = foundBackups
@@ -558,10 +558,10 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
             var dcSettings = await controllerService.GetPlanControllerSettingsAsync(forestJob.id);
             foreach (var dcSetting in dcSettings)
             {
-                if (dcSetting.recoveryMethod == controllerRecoveryMethod.ReinstallADGenerateNewIP ||
-                    dcSetting.recoveryMethod == controllerRecoveryMethod.ReinstallAdGenerateNewComputerName ||
-                    dcSetting.recoveryMethod == controllerRecoveryMethod.restoreFromBackupOnly ||
-                    dcSetting.recoveryMethod == controllerRecoveryMethod.keepSysVol)
+                if (dcSetting.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS ||
+                    dcSetting.recoveryMethod == controllerRecoveryMethod.promoteADFromBackup ||
+                    dcSetting.recoveryMethod == controllerRecoveryMethod.restoreFromBackup ||
+                    dcSetting.recoveryMethod == controllerRecoveryMethod.promoteAD)
                 {
                     machines.TryGetValue(dcSetting.name, out var vm);
                     if (vm == null)
@@ -640,7 +640,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
             // One lookup runs per DC in the domain, all in parallel. A null result means that DC
             // has no network-storage backup after pointInTime.
             var domainBackups = await Task.WhenAll(domainGroup
-                .Select(a => forestBackupLookup.GetLatestBackupAfterPointAsync(a.name, storageType.networkStorage, pointInTime)));
+                .Select(a => forestBackupLookup.GetLatestBackupAfterPointAsync(a.name, storageType.network, pointInTime)));
 
             // Backups are keyed by hostName, and each DC setting is matched to its own backup by
             // its name. ToDictionary throws if two lookups return backups with the same hostName.
@@ -668,7 +668,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                     // version. Other settings fall through to the compatible-backup search and
                     // then to any backup of the domain, so a setting stays unassigned only when
                     // the whole domain has no backup after the point in time.
-                    if (dcSettings.recoveryMethod == controllerRecoveryMethod.ReinstallADGenerateNewIP)  //When DC has own clean os  CleanOS(reinstall new ip)
+                    if (dcSettings.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS)  //When DC has own clean os  CleanOS(reinstall new ip)
                     {
                         selectedBackup.Selected = SelectCleanOSBackup(domainBackupsLookup.Values, dcSettings.originalOsVersion);
                     }
@@ -752,12 +752,12 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                     // A point-in-time plan looks backward to the latest backup before it.
                     if (standbyPlan == true)
                     {
-                        backup = await forestBackupLookup.GetLatestBackupAfterPointAsync(dc.Name, storageType.networkStorage,
+                        backup = await forestBackupLookup.GetLatestBackupAfterPointAsync(dc.Name, storageType.network,
                             pointInTime);
                     }
                     else
                     {
-                        backup = await forestBackupLookup.GetLatestBackupBeforePointAsync(dc.Name, storageType.networkStorage,
+                        backup = await forestBackupLookup.GetLatestBackupBeforePointAsync(dc.Name, storageType.network,
                             pointInTime);
                     }
 
@@ -825,12 +825,12 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                 {
                     //Clean os for DC
                     allSettings.Add(await CreateForestSettingAsync(cleanOsBackup, dc,
-                        controllerRecoveryMethod.ReinstallADGenerateNewIP, job));
+                        controllerRecoveryMethod.restoreToCleanOS, job));
                 }
                 else if (oneDcPerDomain)
                 {
                     allSettings.Add(await CreateForestSettingAsync(null, dc,
-                        controllerRecoveryMethod.metadataCleanup, job));
+                        controllerRecoveryMethod.removeDC, job));
                 }
                 else
                 {
@@ -854,12 +854,12 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                     if (dcBackup != null || standbyPlan)
                     {
                         allSettings.Add(await CreateForestSettingAsync(dcBackup, dc,
-                            controllerRecoveryMethod.ReinstallAdGenerateNewComputerName, job));
+                            controllerRecoveryMethod.promoteADFromBackup, job));
                     }
                     else
                     {
                         allSettings.Add(await CreateForestSettingAsync(null, dc,
-                            controllerRecoveryMethod.metadataCleanup, job));
+                            controllerRecoveryMethod.removeDC, job));
                     }
                 }
             }
@@ -880,13 +880,13 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
         // Settings with a target IP are preferred; settings with only an original IP are used only
         // when none has a target IP.
         var rootDcs = planSettings.Where(a =>
-            a.recoveryMethod == controllerRecoveryMethod.ReinstallADGenerateNewIP &&
+            a.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS &&
             !String.IsNullOrEmpty(a.GetTargetHostIP()));
 
         if (!rootDcs.Any())
         {
             rootDcs = planSettings.Where(a =>
-                a.recoveryMethod == controllerRecoveryMethod.ReinstallADGenerateNewIP &&
+                a.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS &&
                 !String.IsNullOrEmpty(a.originalIpAddress));
         }
 
@@ -913,7 +913,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
 
         foreach (forestRecoveryDCSettings dcSettings in planSettings.Where(a =>
                      a.recoveryMethod !=
-                     controllerRecoveryMethod.metadataCleanup))
+                     controllerRecoveryMethod.removeDC))
         {
             // Only settings with no client DNS address are filled, so addresses set by the user
             // are kept. metadataCleanup settings are never given one.
@@ -950,7 +950,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
             var localStore = await backupStorageService.CreateLocalStorageAsync(null, host.id, host.name, false);
             // The filter selects enabled, non-temporary network storages. The host's new local
             // storage is then added to them.
-            string defaultFilter = $"{nameof(networkStorage.disabled)} eq false and {nameof(networkStorage.type)} eq '{(storageType.networkStorage)}' and {nameof(networkStorage.temporary)} eq false";
+            string defaultFilter = $"{nameof(networkStorage.disabled)} eq false and {nameof(networkStorage.type)} eq '{(storageType.network)}' and {nameof(networkStorage.temporary)} eq false";
             var storages = await requestService.SearchAllAsync(GraphPath.Storages, null, new QueryOption[] { new FilterOption(defaultFilter) });
 
             storages.Add(localStore);
@@ -991,7 +991,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                 new objectCategory { name = "Verification", value = "true" }
             };
 
-            await messageLogger.LogMessageAsync(lastVerificationRecordId, null, null, job, severity, objectCategories, message: message);
+            await messageLogger.LogMessageAsync(lastVerificationRecordId, null, null, job, severity, objectCategories, null, null, message: message);
         }
     }
 
@@ -1004,7 +1004,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
         logger.Warn("Deleting forest job " + job?.name + ". Reason: " + reason?.Message);
         try
         {
-            await requestService.DeleteAsync(Extensions.GetObjectPath(job));
+            await requestService.DeleteAsync(GraphExtension.GetObjectPath(job));
         }
         catch (Exception ex)
         {
@@ -1016,7 +1016,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
     {
         return collection.FirstOrDefault(a =>
             a.domainName == domainName &&
-            a.recoveryMethod == controllerRecoveryMethod.ReinstallADGenerateNewIP);
+            a.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS);
     }
 
     private Task<forestRecoveryDCSettings> CreateForestSettingAsync(backupSet backup, DomainController dc,

@@ -74,7 +74,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                             parallelismDegree = 5,
                             executionHistoryItemName = Messages.Forest_ControllerBackupInstanceName,
                             singleControllerBackupJob = backupTemplate?.ToSoftLink(),
-                            agentDeploymentSetting = agentDeploymenOption.forceInstallation,
+                            agentDeploymentSetting = agentDeploymenOption.reinstallation,
                             performBackupRetention = true,
                             disabled = false,
                             critical = true,
@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         {
                             name = Messages.Forest_CollectionRecoveryActionName,
                             executionHistoryItemName = Messages.Forest_ControllerRestoreInstanceName,
-                            agentDeploymentSetting = agentDeploymenOption.forceInstallation,
+                            agentDeploymentSetting = agentDeploymenOption.reinstallation,
                             disabled = false,
                             critical = true,
                             version = 0,
@@ -147,17 +147,17 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             switch (method)
             {
-                case controllerRecoveryMethod.inPlaceRestore:
+                case controllerRecoveryMethod.restoreFromBackup:
                     return CreateRestoreExecutorJobAsync();
-                case controllerRecoveryMethod.alternateRestore:
+                case controllerRecoveryMethod.restoreToCleanOS:
                     return CreateAlternateRestoreExecutorJobAsync();
-                case controllerRecoveryMethod.adMediaInstallation:
+                case controllerRecoveryMethod.promoteADFromBackup:
                     return CreateMediaInstallADExecutorJobAsync();
-                case controllerRecoveryMethod.adInstallation:
+                case controllerRecoveryMethod.promoteAD:
                     return CreateInstallADExecutorJobAsync();
-                case controllerRecoveryMethod.adSoftUninstallation:
+                case controllerRecoveryMethod.depromoteAD:
                     return CreateUninstallADExecutorJobAsync();
-                case controllerRecoveryMethod.adReinstallation:
+                case controllerRecoveryMethod.repromoteAD:
                     return CreateReinstallADExecutorJobAsync();
                 default:
                     return Task.FromResult((job)null);
@@ -186,7 +186,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     {
                         name = string.Format(Messages.Forest_PlanRecoveryActionName, forestName),
                         executionHistoryItemName = Messages.Forest_ControllerRestoreInstanceName,
-                        agentDeploymentSetting = agentDeploymenOption.forceInstallation,
+                        agentDeploymentSetting = agentDeploymenOption.reinstallation,
                         disabled = false,
                         critical = true,
                         version = 0,
@@ -224,7 +224,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 name = jobName,
                 backupValidity = 5,
                 maxSiteCount = 2,
-                failedSiteAction = failedSiteAction.notify,
+                failedSiteAction = failedSiteAction.keepRunning,
                 backupIntegrityCheck = true,
                 version = 4,
                 actions = new actionConfig[]
@@ -247,7 +247,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     {
                         name = string.Format(Messages.Forest_PlanRecoveryActionName, forestName),
                         executionHistoryItemName = Messages.Forest_ControllerRestoreInstanceName,
-                        agentDeploymentSetting = agentDeploymenOption.forceInstallation,
+                        agentDeploymentSetting = agentDeploymenOption.reinstallation,
                         critical = true,
                         mandatory = true,
                         disableNetBIOSProtocol = false,
@@ -367,7 +367,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit,
+                        recoveryStage = recoveryStage.restorePreparation,
                         windowsUpdateState = windowsUpdateState.disable
                     },
                     new accessBackupActionConfig
@@ -383,7 +383,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new ensureBitLockerActionConfig
                     {
@@ -490,8 +490,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit,
-                        windowsUpdateState = windowsUpdateState.restore
+                        recoveryStage = recoveryStage.restorePreparation,
+                        windowsUpdateState = windowsUpdateState.enable
                     },
                     new postRestoreActionConfig
                     {
@@ -525,7 +525,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new agentDeploymentActionConfig()
                     {
@@ -534,7 +534,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new backupReplicationActionConfig()
                     {
@@ -544,7 +544,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 1,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                    new accessBackupActionConfig
                     {
@@ -552,7 +552,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new backupDownloadActionConfig
                     {
@@ -560,7 +560,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                    new ensureBitLockerActionConfig
                     {
@@ -577,7 +577,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 1,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                      new configureWindowsUpdateActionConfig()
                     {
@@ -585,7 +585,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit,
+                        recoveryStage = recoveryStage.restorePreparation,
                         windowsUpdateState = windowsUpdateState.disable
                     },
                     new renameComputerActionConfig()
@@ -594,7 +594,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new installADDSFeatureActionConfig()
                     {
@@ -602,7 +602,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new rebootActionConfig()
                     {
@@ -612,13 +612,13 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         version = 0,
                         disabled = false,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new waitRecoveryStageActionConfig()
                     {
                         name = Messages.Forest_WaitForReplicaControllers,
-                        awaitedStage = recoveryStage.final,
-                        recoveryStage = recoveryStage.postInit,
+                        awaitedStage = recoveryStage.availability,
+                        recoveryStage = recoveryStage.installation,
                         critical = true,
                         version = 0,
                         mandatory = true
@@ -630,7 +630,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new accessBackupActionConfig
                     {
@@ -639,7 +639,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new promoteControllerActionConfig()
                     {
@@ -647,7 +647,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new dnsForwardersActionConfig()
                     {
@@ -655,7 +655,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new rebootActionConfig()
                     {
@@ -665,7 +665,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         version = 0,
                         disabled = false,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new dnsDelegationActionConfig()
                     {
@@ -673,7 +673,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new updateHostActionConfig()
                     {
@@ -681,7 +681,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new postRestoreActionConfig
                     {
@@ -689,7 +689,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.postRestore
+                        recoveryStage = recoveryStage.finalization
                     },
                      new configureWindowsUpdateActionConfig()
                     {
@@ -697,8 +697,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postRestore,
-                        windowsUpdateState = windowsUpdateState.restore
+                        recoveryStage = recoveryStage.finalization,
+                        windowsUpdateState = windowsUpdateState.enable
                     }
                 }
             };
@@ -725,7 +725,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new agentDeploymentActionConfig()
                     {
@@ -755,7 +755,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit,
+                        recoveryStage = recoveryStage.restorePreparation,
                         windowsUpdateState = windowsUpdateState.disable
                     },
                     new installADDSFeatureActionConfig()
@@ -764,7 +764,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new rebootActionConfig()
                     {
@@ -774,7 +774,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         version = 0,
                         disabled = false,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postInit
+                        recoveryStage = recoveryStage.installation
                     },
                     new promoteControllerActionConfig()
                     {
@@ -805,8 +805,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postRestore,
-                        windowsUpdateState = windowsUpdateState.restore
+                        recoveryStage = recoveryStage.finalization,
+                        windowsUpdateState = windowsUpdateState.enable
                     }
                 }
             };
@@ -833,7 +833,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new agentDeploymentActionConfig()
                     {
@@ -937,7 +937,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new agentDeploymentActionConfig()
                     {
@@ -996,7 +996,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new agentDeploymentActionConfig()
                     {
@@ -1006,7 +1006,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new backupReplicationActionConfig()
                     {
@@ -1016,7 +1016,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 1,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new accessBackupActionConfig
                     {
@@ -1024,7 +1024,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new backupDownloadActionConfig
                     {
@@ -1032,7 +1032,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new ensureBitLockerActionConfig
                     {
@@ -1049,7 +1049,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 1,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new configureWindowsUpdateActionConfig()
                     {
@@ -1057,7 +1057,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit,
+                        recoveryStage = recoveryStage.restorePreparation,
                         windowsUpdateState = windowsUpdateState.disable
                     },
                      new installADDSFeatureActionConfig()
@@ -1066,7 +1066,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.preInit
+                        recoveryStage = recoveryStage.restorePreparation
                     },
                     new renameComputerActionConfig()
                     {
@@ -1074,7 +1074,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory=true,
                         critical=true,
                         version=0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new configureNetBIOSActionConfig()
                     {
@@ -1084,7 +1084,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         version = 0,
                         stateNetBIOSProtocol = protocolState.disable,
                         stateLLMNRProtocol = protocolState.disable,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new rebootActionConfig()
                     {
@@ -1094,7 +1094,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         disabled = false,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                      new installActiveDirectoryActionConfig()
                     {
@@ -1104,7 +1104,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         disabled = false,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new accessBackupActionConfig
                     {
@@ -1112,7 +1112,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new alternateRestoreActionConfig
                     {
@@ -1121,7 +1121,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         disabled = false,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                      new enableIsolationActionConfig
                     {
@@ -1129,7 +1129,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new networkAdapterActionConfig()
                     {
@@ -1137,7 +1137,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new rebootActionConfig()
                     {
@@ -1147,7 +1147,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         disabled = false,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new waitActiveDirectoryActionConfig()
                     {
@@ -1155,7 +1155,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new updateHostActionConfig()
                     {
@@ -1163,7 +1163,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new resetComputerPasswordActionConfig()
                     {
@@ -1173,7 +1173,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new resetKrbtgtPasswordActionConfig()
                     {
@@ -1181,7 +1181,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit
+                        recoveryStage = recoveryStage.configuring
                     },
                     new restartADServicesActionConfig()
                     {
@@ -1189,7 +1189,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit
+                        recoveryStage = recoveryStage.configuring
                     },
                     new waitActiveDirectoryActionConfig()
                     {
@@ -1197,7 +1197,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.init
+                        recoveryStage = recoveryStage.restore
                     },
                     new disableGlobalCatalogActionConfig()
                     {
@@ -1205,7 +1205,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new raiseRidPoolActionConfig
                     {
@@ -1214,7 +1214,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new metadataCleanupActionConfig()
                     {
@@ -1222,7 +1222,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new dnsForwardersActionConfig()
                     {
@@ -1230,7 +1230,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new dnsDelegationActionConfig()
                     {
@@ -1238,7 +1238,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new dnsCleanupActionConfig()
                     {
@@ -1246,7 +1246,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new seizeRolesActionConfig()
                     {
@@ -1254,7 +1254,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new resetDomainTrustActionConfig()
                     {
@@ -1262,7 +1262,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new resetAdminAccountPasswordActionConfig()
                     {
@@ -1270,7 +1270,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = false,
                         critical = false,
                         version = 0,
-                        recoveryStage = recoveryStage.afterInit,
+                        recoveryStage = recoveryStage.configuring,
                     },
                     new disableIsolationActionConfig
                     {
@@ -1278,7 +1278,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.final,
+                        recoveryStage = recoveryStage.availability,
                     },
                     new enableGlobalCatalogActionConfig()
                     {
@@ -1286,7 +1286,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.final,
+                        recoveryStage = recoveryStage.availability,
                     },
                     new postRestoreActionConfig()
                     {
@@ -1294,7 +1294,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.postRestore,
+                        recoveryStage = recoveryStage.finalization,
                     },
                      new configureWindowsUpdateActionConfig()
                     {
@@ -1302,8 +1302,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         critical = true,
                         version = 0,
                         mandatory = true,
-                        recoveryStage = recoveryStage.postRestore,
-                        windowsUpdateState = windowsUpdateState.restore
+                        recoveryStage = recoveryStage.finalization,
+                        windowsUpdateState = windowsUpdateState.enable
                     },
                     new initialReplicationActionConfig()
                     {
@@ -1311,7 +1311,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 1,
-                        recoveryStage = recoveryStage.postRestore,
+                        recoveryStage = recoveryStage.finalization,
                     }
                 }
             };
@@ -1349,8 +1349,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // are in use are passed over, so a template edit can reach stored jobs only through
             // these flags, and a raised template version is what lets updateIfNewer see it as
             // newer.
-            return jobServices.CreateOrUpdateSystemJobAsync(jobTemplate, update ? UpdateBehaviour.forceUpdate : UpdateBehaviour.updateIfNewer,
-                skipIfExist: true, skipIfInUse: true, assignRules: assignRules);
+            return jobServices.CreateOrUpdateSystemJobAsync(jobTemplate, update ? UpdateBehaviour.Always : UpdateBehaviour.VersionCheck,
+                concurrentRunsAllowed: true, disableJobActions: true, assignDefaultRules: assignRules);
         }
 
         public async Task<job> CreateHostBackupJobAsync(managedHost host, softLink[] storages)
@@ -1370,7 +1370,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                              $" {nameof(job.objectType)} eq 'cyverex.graph.singleDomainControllerBackupJob'";
 
                 var existingJob = await requestService
-                    .SearchFirstAsync<job>(GraphPath.Jobs, filters: new[] { new FilterOption(filter) });
+                    .SearchFirstAsync<job>(GraphPath.Jobs, options: new[] { new FilterOption(filter) });
 
                 // If a backup job for this host already exists it is returned unchanged, so
                 // calling this again never creates a duplicate. It also means new storages passed
@@ -1439,7 +1439,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 logger.Info($"Creating a DC backup job: {jobTemplate.GetName()}");
                 // The true argument is the same one the master job creators pass. The exception is
                 // logged and then rethrown below, so callers still see the failure.
-                jobTemplate = await jobServices.CreateJobAsync<job>(jobTemplate, true);
+                jobTemplate = await jobServices.CreateJobAsync(jobTemplate, true);
 
                 return jobTemplate;
             }

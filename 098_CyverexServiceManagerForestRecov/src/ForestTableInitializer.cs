@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             // Column list must match the columns added by the upgrades below. Upgrades run first,
             // so both fresh and upgraded databases end up with the same columns.
-            modeler.AddTable("Controllers", TableTemplate.NoUnique)
+            modeler.AddTable("Controllers", TableTemplate.DirectoryObject)
                 .AddDate(nameof(persistentDomainController.collectionDateTime))
                 .AddGuid(nameof(persistentDomainController.backupSetId))
                 .AddText(nameof(persistentDomainController.osVersion), 450)
@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             // Forest names are unique, so there is at most one row per forest whatever its
             // collection date.
-            modeler.AddTable("BackupForests", TableTemplate.NoUnique)
+            modeler.AddTable("BackupForests", TableTemplate.DirectoryObject)
                 .AddDate(nameof(persistentForest.collectionDateTime))
                 .AddUniqueIndex(nameof(persistentForest.name));
         }

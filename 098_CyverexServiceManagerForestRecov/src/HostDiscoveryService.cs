@@ -116,7 +116,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 createdNew = true;
             }
 
-            if (result.agentStatus != agentCompoundStatus.upToDate)
+            if (result.agentStatus != agentCompoundStatus.online)
             {
                 // If we cannot retrieve the credentials just ignore
                 if (result.credentials is null)
@@ -213,10 +213,10 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 {
                     // An unspecified type is stored as generic so the name lookup above can find
                     // it next time.
-                    if (credential.type == credentialType.unspecified)
+                    if (credential.type == credentialType.undefined)
                         credential.type = credentialType.generic;
 
-                    credential = await requestService.CreateAsync(GraphPath.Credentials, credential);
+                    credential = await requestService.CreateAsync<passwordCredential>(GraphPath.Credentials, credential);
                 }
             }
 
@@ -247,7 +247,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             if (vm?.vmId is null)
                 return null;
 
-            var filter = $"{nameof(managedHost.vmInfo)}/{nameof(managedHostAzureInfo.vmId)} eq '{vm.vmId}'";
+            var filter = $"{nameof(managedHost.vmInfo)}/{nameof(cloudVirtualMachine.vmId)} eq '{vm.vmId}'";
 
             var host = await requestService.SearchFirstAsync<managedHost>(
                 GraphPath.Build(site.objectPath, "hosts"),

@@ -116,7 +116,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Storage is expanded because GetStorageToReplicateAsync reads backup.storage to check
             // its type and region.
             var options = new[] { new ExpandOption("storage") };
-            var backup = await requestService.TryGetAsync<backupSet>(GraphPath.Build(((ServiceManager.Schema.Contracts.Models.entity)dcSettings)?.objectPath, "backup"), expandOptions: options);
+            var backup = await requestService.TryGetAsync<backupSet>(GraphPath.Build(((ServiceManager.Schema.Contracts.Models.entity)dcSettings)?.objectPath, "backup"), options: options);
             if (backup == null)
                 throw new Common.Contracts.Exceptions.NotFoundException(Resources.Errors.Forest_BackupIsNotConfigured, ((ServiceManager.Schema.Contracts.Models.directoryObject)dcSettings).name);
 

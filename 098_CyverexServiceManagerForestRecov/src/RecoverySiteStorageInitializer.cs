@@ -42,7 +42,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             // The template leaves out the name column, so it is added here with an explicit length
             // of 450.
-            modeler.AddTable("RecoverySites", TableTemplate.NoName)
+            modeler.AddTable("RecoverySites", TableTemplate.PersistentEntity)
                 .AddName(450)
                 .AddText(nameof(cloudRecoverySite.resourceGroup), 450)
                 .AddText(nameof(cloudRecoverySite.region), 50)
@@ -62,15 +62,15 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 .AddText(nameof(cloudRecoverySite.uniqueResourcePrefix), 20)
                 .AddBool(nameof(cloudRecoverySite.isStanbyForest), false, false)
                 .AddGuid(nameof(cloudRecoverySite.recoveryPlanId))
-                .AddInt(nameof(cloudRecoverySite.deploymentStatus), false, (int)cloudSiteDeploymentStatus.NotDeployed)
-                .AddInt(nameof(cloudRecoverySite.lastHealthCheckResult), false, (int)executionResult.NotRun)
-                .AddInt(nameof(cloudRecoverySite.recoveryStatus), false, (int)cloudSiteRecoveryStatus.Idle)
+                .AddInt(nameof(cloudRecoverySite.deploymentStatus), false, (int)cloudSiteDeploymentStatus.none)
+                .AddInt(nameof(cloudRecoverySite.lastHealthCheckResult), false, (int)executionResult.none)
+                .AddInt(nameof(cloudRecoverySite.recoveryStatus), false, (int)cloudSiteRecoveryStatus.none)
                 .AddText(nameof(cloudRecoverySite.objectType), 450)
                 .AddIndex("IX_RecoverySites_name_time", true, new[] { nameof(cloudRecoverySite.name), nameof(cloudRecoverySite.createdDateTime) });
 
             // subscriptionId is not nullable and carries the only unique index, so each
             // subscription is stored once.
-            modeler.AddTable("ManagedSubscriptions", TableTemplate.NoUnique)
+            modeler.AddTable("ManagedSubscriptions", TableTemplate.DirectoryObject)
                 .AddText(nameof(cloudSubscription.subscriptionId), 100, false)
                 .AddText(nameof(cloudSubscription.objectType), 450)
                 .AddUniqueIndex(nameof(cloudSubscription.subscriptionId));
@@ -149,8 +149,8 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // New rows default to NotDeployed, but the update has no WHERE clause, so every row
             // already present at this step is marked Failed.
             upgrade.GetTable("RecoverySites")
-                .AddEnum(nameof(cloudRecoverySite.deploymentStatus), false, cloudSiteDeploymentStatus.NotDeployed)
-                .RawUpdateCommand($"{nameof(cloudRecoverySite.deploymentStatus)} = {(int)cloudSiteDeploymentStatus.Failed}");
+                .AddEnum<cloudSiteDeploymentStatus>(nameof(cloudRecoverySite.deploymentStatus), false, cloudSiteDeploymentStatus.none)
+                .RawUpdateCommand($"{nameof(cloudRecoverySite.deploymentStatus)} = {(int)cloudSiteDeploymentStatus.failed}");
         }
 
         private void UpgradeVersion263(IDatabaseUpgrade upgrade)
@@ -164,10 +164,10 @@ namespace Cyverex.ServiceManager.ForestRecovery
             upgrade.GetTable("RecoverySites")
                 .RemoveColumnContraints(nameof(cloudRecoverySite.lastHealthCheckResult))
                 .RemoveColumn(nameof(cloudRecoverySite.lastHealthCheckResult))
-                .AddEnum(nameof(cloudRecoverySite.lastHealthCheckResult), false, executionResult.NotRun)
+                .AddEnum<executionResult>(nameof(cloudRecoverySite.lastHealthCheckResult), false, executionResult.none)
                 .RawUpdateCommand($"{nameof(cloudRecoverySite.lastHealthCheckResult)} = {(int)executionResult.failure}")
-                .AddEnum(nameof(cloudRecoverySite.recoveryStatus), false, cloudSiteRecoveryStatus.Idle)
-                .RawUpdateCommand($"{nameof(cloudRecoverySite.recoveryStatus)} = {(int)cloudSiteRecoveryStatus.Failed}");
+                .AddEnum<cloudSiteRecoveryStatus>(nameof(cloudRecoverySite.recoveryStatus), false, cloudSiteRecoveryStatus.none)
+                .RawUpdateCommand($"{nameof(cloudRecoverySite.recoveryStatus)} = {(int)cloudSiteRecoveryStatus.failed}");
         }
 
         private void UpgradeVersion266(IDatabaseUpgrade upgrade)

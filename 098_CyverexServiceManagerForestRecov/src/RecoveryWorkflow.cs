@@ -146,7 +146,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     {
                         logger.Warn($"Failed to create FR item: {dc}", ex);
 
-                        await context.ReportVerificationtAsync(ex.Message, ServiceManager.Schema.Contracts.severity.Failed, dc);
+                        await context.ReportVerificationtAsync(ex.Message, ServiceManager.Schema.Contracts.severity.error, dc);
                     }
                 }
 
@@ -173,7 +173,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
                 // Controllers marked for removal have no recovery job to verify, so only the other
                 // methods go through target verification.
-                var validItems = Items.Where(a => a.Method != controllerRecoveryMethod.remove).ToArray().ToArray();
+                var validItems = Items.Where(a => a.Method != controllerRecoveryMethod.removeDC).ToArray().ToArray();
                 if (validItems.Any())
                 {
                     await validItems.PartitionAsync(validItems.Length,
@@ -186,7 +186,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             {
                 logger.Warn("Failed to verify FR plan", ex);
 
-                await context.ReportVerificationtAsync(ex.Message, ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(ex.Message, ServiceManager.Schema.Contracts.severity.error, context.JobContext.Rule);
 
                 // An unexpected failure still produces a result. The plan verification is forced
                 // to failed, and the per-item states gathered so far are kept.
@@ -208,7 +208,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
                 // The site is set to "recovery" before the config check, so even a run that fails
                 // right away moves the site to recoveryFailed below.
-                await UpdateSiteRecoveryStatusAsync(cloudSiteRecoveryStatus.recovery);
+                await UpdateSiteRecoveryStatusAsync(cloudSiteRecoveryStatus.inProgress);
 
                 EnsureArg.IsNotNull(actionConfig, nameof(actionConfig));
 
@@ -238,7 +238,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 // starts, because the jobs ask this workflow for their krbtgt and trust passwords.
                 GeneratePasswords();
 
-                var validItems = Items.Where(a => a.Method != controllerRecoveryMethod.remove).ToArray().ToArray();
+                var validItems = Items.Where(a => a.Method != controllerRecoveryMethod.removeDC).ToArray().ToArray();
                 // The partition size equals the item count, which lets every controller's recovery
                 // job run in one batch.
                 await validItems.PartitionAsync(validItems.Count(),
@@ -253,12 +253,12 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             // The site counts as recovered unless the consolidated result is failed or canceled.
             // Partial outcomes also count as recovered.
-            var status = cloudSiteRecoveryStatus.recovered;
+            var status = cloudSiteRecoveryStatus.completed;
             if (result == null
                 || result.Execution == executionResult.failure
                 || result.Execution == executionResult.cancelled)
             {
-                status = cloudSiteRecoveryStatus.recoveryFailed;
+                status = cloudSiteRecoveryStatus.failed;
             }
 
             await UpdateSiteRecoveryStatusAsync(status);
@@ -324,7 +324,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
         public Task<cloudRecoverySite> GetRecoverySiteAsync()
         {
-            return requestService.TryGetAsync<cloudRecoverySite>(GraphPath.Build(Plan.objectPath, "recoverySite"), queryOptions: new ExpandOption(nameof(cloudRecoverySite.subscription), nameof(cloudRecoverySite.storage)));
+            return requestService.TryGetAsync<cloudRecoverySite>(GraphPath.Build(Plan.objectPath, "recoverySite"), options: new[] { new ExpandOption(nameof(cloudRecoverySite.subscription), nameof(cloudRecoverySite.storage)) });
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             }
 
             // Only alternate (clean OS) items are considered as DNS sources.
-            var ip = (await GetSucceededItemsAsync(Forest?.Name, controllerRecoveryMethod.alternate))
+            var ip = (await GetSucceededItemsAsync(Forest?.Name, controllerRecoveryMethod.restoreToCleanOS))
                 .Select(a => a.Item?.GetTargetHostAddress()?.ipAddress)
                 .Where(a => a != null)
                 .FirstOrDefault();
@@ -350,7 +350,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             if (string.IsNullOrEmpty(ip))
             {
                 // select from the same domain
-                ip = (await GetSucceededItemsAsync(currentItem.Domain, controllerRecoveryMethod.alternate))
+                ip = (await GetSucceededItemsAsync(currentItem.Domain, controllerRecoveryMethod.restoreToCleanOS))
                     .Select(a => a.Item?.GetTargetHostAddress()?.ipAddress)
                     .Where(a => a != null)
                     .FirstOrDefault();
@@ -424,7 +424,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             var aliveItems = states.Where(s => s.ExecutionResult != executionResult.cancelled
                 && s.ExecutionResult != executionResult.failure
-                && s.Item.Method != controllerRecoveryMethod.remove).ToArray();
+                && s.Item.Method != controllerRecoveryMethod.removeDC).ToArray();
 
             var currentItem = await GetCurrentItemAsync(context);
 
@@ -440,7 +440,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Only controllers rebuilt from backup or clean OS can take over roles. IFM, new
             // installs and reinstalls are never picked.
             var ready = aliveItems
-                .Where(a => a.Item.Method == controllerRecoveryMethod.alternate || a.Item.Method == controllerRecoveryMethod.restoreBackup);
+                .Where(a => a.Item.Method == controllerRecoveryMethod.restoreToCleanOS || a.Item.Method == controllerRecoveryMethod.restoreFromBackup);
 
             var domainReady = ready
                 .Where(a => ((dCJobSettings)a.Item.Settings).domainName == ((dCJobSettings)currentItem.Settings).domainName);
@@ -488,7 +488,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         /// </summary>
         public Task<IEnumerable<string>> GetRemovedControllersAsync()
         {
-            var result = Items.Where(a => a.Method == controllerRecoveryMethod.remove)
+            var result = Items.Where(a => a.Method == controllerRecoveryMethod.removeDC)
                 .Select(a => a.Settings.name)
                 .ToHashSet();
 
@@ -538,7 +538,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 new OrderOption(nameof(persistentDomainController.collectionDateTime), false)
             };
 
-            var saved = await requestService.SearchFirstAsync<persistentDomainController>(GraphPath.BackupControllers, queryOptions: queryOptions);
+            var saved = await requestService.SearchFirstAsync<persistentDomainController>(GraphPath.BackupControllers, options: queryOptions);
             // Every controller, even one only being removed, needs a saved record. Without one the
             // item cannot be built.
             if (saved == null)
@@ -547,7 +547,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             }
 
             var method = dc.Get<controllerRecoveryMethod>(nameof(restoreDCSettings.recoveryMethod));
-            if (method == controllerRecoveryMethod.restoreBackup)
+            if (method == controllerRecoveryMethod.restoreFromBackup)
             {
                 item = new RestoreBackupWorkflowItem(
                     dc.ToDerivedType<inplaceRestoreFRDCSettings>(schema),
@@ -555,14 +555,14 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     saved, backupStorageService, hostService,
                     propertyValidator, messagesHelper, jobContextService);
             }
-            else if (method == controllerRecoveryMethod.alternate)
+            else if (method == controllerRecoveryMethod.restoreToCleanOS)
             {
                 item = new CleanSystemWorkflowItem(
                     dc.ToDerivedType<alternateRestoreFRDCSettings>(schema),
                     logger, schema, this, requestService,
                     saved, hostService, backupStorageService, propertyValidator, messagesHelper, jobContextService);
             }
-            else if (method == controllerRecoveryMethod.restoreIFM)
+            else if (method == controllerRecoveryMethod.promoteADFromBackup)
             {
                 item = new RestoreIfmWorkflowItem(
                     dc.ToDerivedType<installADFromMediaFRDCSettings>(schema),
@@ -570,7 +570,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     saved, backupStorageService, hostService,
                     propertyValidator, messagesHelper, jobContextService);
             }
-            else if (method == controllerRecoveryMethod.createNew)
+            else if (method == controllerRecoveryMethod.promoteAD)
             {
                 item = new InstallADWorkflowItem(
                     dc.ToDerivedType<installADFRDCSettings>(schema),
@@ -578,7 +578,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     saved, hostService,
                     propertyValidator, messagesHelper, jobContextService);
             }
-            else if (method == controllerRecoveryMethod.uninstallAD)
+            else if (method == controllerRecoveryMethod.depromoteAD)
             {
                 item = new UninstallADWorkflowItem(
                     dc.ToDerivedType<uninstallADFRDCSettings>(schema),
@@ -586,7 +586,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     saved, hostService,
                     propertyValidator, messagesHelper, jobContextService);
             }
-            else if (method == controllerRecoveryMethod.reinstallAD)
+            else if (method == controllerRecoveryMethod.repromoteAD)
             {
                 item = new ReinstallADWorkflowItem(
                     dc.ToDerivedType<reinstallADFRDCSettings>(schema),
@@ -594,7 +594,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     saved, hostService,
                     propertyValidator, messagesHelper, jobContextService);
             }
-            else if (method == controllerRecoveryMethod.remove)
+            else if (method == controllerRecoveryMethod.removeDC)
             {
                 item = new RemoveDCWorkflowItem(
                     dc.ToDerivedType<removeADFRDCSettings>(schema),
@@ -618,13 +618,13 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Clean stored results for later verification
             var target = item.Target;
 
-            await item.ResetVerificationStateAsync();
+            await item.ResetVerificationStateAsync(null);
 
             // Removed controllers are allowed to have no recovery job. Any other method without a
             // job fails the whole recovery.
             if (target.RestoreSettings?.dCRecoverySystemJob == null)
             {
-                if (target.Method != controllerRecoveryMethod.remove)
+                if (target.Method != controllerRecoveryMethod.removeDC)
                 {
                     throw new NotFoundException("DC recovery job not found: " + target.RestoreSettings?.name);
                 }
@@ -686,7 +686,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     throw new BadRequestException(Errors.Forest_NoRecoveryDomainControllers);
                 }
 
-                if (Items.All(a => a.Method == controllerRecoveryMethod.remove))
+                if (Items.All(a => a.Method == controllerRecoveryMethod.removeDC))
                 {
                     throw new BadRequestException(string.Format(Errors.Forest_PlanHasNoBackupRecovery, Plan?.name));
                 }
@@ -698,13 +698,13 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     var d = Items.Where(t => domain.Name.Is(t.Settings.domainName));
                     // A domain whose controllers are all being removed counts the same as a domain
                     // that is absent from the plan.
-                    if (!d.Any() || d.All(a => a.Method == controllerRecoveryMethod.remove))
+                    if (!d.Any() || d.All(a => a.Method == controllerRecoveryMethod.removeDC))
                     {
                         missingDomains.Add(domain.Name);
                         continue;
                     }
 
-                    if (!d.Any(t => t.Settings.recoveryMethod == controllerRecoveryMethod.alternate))
+                    if (!d.Any(t => t.Settings.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS))
                     {
                         throw new BadRequestException(string.Format(Errors.Forest_PlanHasNoCleanOS, domain.Name));
                     }
@@ -733,14 +733,14 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             if (Items.Where(a => a.Settings?.forestName != null).Select(a => a.Settings?.forestName).Distinct().ToArray().Count() > 1)
             {
-                await context.ReportVerificationtAsync(Errors.Forest_PlanHasSeveralForests, ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(Errors.Forest_PlanHasSeveralForests, ServiceManager.Schema.Contracts.severity.error, context.JobContext.Rule);
 
                 return;
             }
 
-            if (Items.All(a => a.Method == controllerRecoveryMethod.remove))
+            if (Items.All(a => a.Method == controllerRecoveryMethod.removeDC))
             {
-                await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoBackupRecovery, Plan?.name), ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoBackupRecovery, Plan?.name), ServiceManager.Schema.Contracts.severity.error, context.JobContext.Rule);
 
                 return;
             }
@@ -750,21 +750,21 @@ namespace Cyverex.ServiceManager.ForestRecovery
             foreach (var domain in Forest.Domains)
             {
                 var d = Items.Where(t => domain.Name.Is(t.Settings.domainName));
-                if (!d.Any() || d.All(a => a.Method == controllerRecoveryMethod.remove))
+                if (!d.Any() || d.All(a => a.Method == controllerRecoveryMethod.removeDC))
                 {
                     missingDomains.Add(domain.Name);
                     continue;
                 }
 
-                if (!d.Any(t => t.Settings.recoveryMethod == controllerRecoveryMethod.alternate))
+                if (!d.Any(t => t.Settings.recoveryMethod == controllerRecoveryMethod.restoreToCleanOS))
                 {
-                    await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoCleanOS, domain.Name), ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule);
+                    await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoCleanOS, domain.Name), ServiceManager.Schema.Contracts.severity.error, context.JobContext.Rule);
                 }
             }
 
             if (missingDomains.Any())
             {
-                var severity = missingDomains.Count() == Forest.Domains.Count() ? ServiceManager.Schema.Contracts.severity.Failed : ServiceManager.Schema.Contracts.severity.warning;
+                var severity = missingDomains.Count() == Forest.Domains.Count() ? ServiceManager.Schema.Contracts.severity.error : ServiceManager.Schema.Contracts.severity.warning;
 
                 await context.ReportVerificationtAsync(string.Format(Errors.Forest_PlanHasNoDomains, string.Join(" ", missingDomains)), severity, context.JobContext.Rule);
             }
@@ -786,7 +786,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 {
                     logger.Warn($"Item {item.Settings.name} processing failed", e);
 
-                    await context.ReportVerificationtAsync(e.Message, ServiceManager.Schema.Contracts.severity.Failed, item.Settings);
+                    await context.ReportVerificationtAsync(e.Message, ServiceManager.Schema.Contracts.severity.error, item.Settings);
                 }
             }
         }
@@ -795,7 +795,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             var path = GraphPath.Build(GraphPath.Jobs, context.JobContext.JobId, "cyverex.graph.forestRecoveryJob");
             var expandOption = new ExpandOption(nameof(forestRecoveryJob.controllers));
-            var job = await requestService.GetAsync<forestRecoveryJob>(path, queryOptions: expandOption);
+            var job = await requestService.GetAsync<forestRecoveryJob>(path, options: new[] { expandOption });
 
             // By default every controller in the job is used. If the action config names
             // controllers, only those are loaded, and ones that no longer exist are dropped
@@ -819,7 +819,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 // only for real runs to avoid a duplicate.
                 if (!context.JobContext.Verification)
                 {
-                    await context.ReportModeMessageAsync(ServiceManager.Schema.Contracts.severity.Failed, context.JobContext.Rule, error);
+                    await context.ReportModeMessageAsync(ServiceManager.Schema.Contracts.severity.error, context.JobContext.Rule, error);
                 }
 
                 throw new BadRequestException(error);
@@ -879,7 +879,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 if (!string.IsNullOrEmpty(itemWithForest?.Settings?.forestName))
                 {
                     var filter = $"{nameof(persistentDomainController.forestName)} eq '{itemWithForest?.Settings?.forestName?.Replace("'", "''")}' and {nameof(persistentDomainController.lastSnapshot)} eq true";
-                    var grouped = await requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, queryOptions: new FilterOption(filter));
+                    var grouped = await requestService.SearchAllAsync<persistentDomainController>(GraphPath.BackupControllers, options: new[] { new FilterOption(filter) });
 
                     // Duplicate snapshots of the same controller are reduced to one before
                     // grouping them into domains.

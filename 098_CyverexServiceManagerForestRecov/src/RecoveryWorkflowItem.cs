@@ -141,7 +141,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             parameters.SetFullActionValue<workflowActionConfig>(a => a.workflowId, workflow.Id);
             var deploy = Settings.agentDeploymentSetting;
             // Profile defers to the plan-wide setting in the workflow's root config.
-            if (deploy == agentDeploymenOption.Profile)
+            if (deploy == agentDeploymenOption.@default)
             {
                 deploy = workflowConfig.agentDeploymentSetting;
             }
@@ -150,11 +150,11 @@ namespace Cyverex.ServiceManager.ForestRecovery
             {
                 // Validate keeps deployment enabled and forces installation. Disabled turns it
                 // off. Every other option enables it without forcing.
-                case agentDeploymenOption.Validate:
+                case agentDeploymenOption.reinstallation:
                     parameters.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, false);
                     parameters.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, true);
                     break;
-                case agentDeploymenOption.Disabled:
+                case agentDeploymenOption.noInstallation:
                     parameters.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, true);
                     parameters.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, false);
                     break;
@@ -185,7 +185,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             var result = new RecoveryItemState()
             {
-                ExecutionState = executionState.NotStarted,
+                ExecutionState = executionState.none,
                 Item = this
             };
             // A missing execution record leaves the state as NotStarted with no result or stage.
@@ -213,7 +213,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         {
                             // Prepare is the stage used when no stage can be read from the
                             // action's config.
-                            var stage = recoveryStage.Prepare;
+                            var stage = recoveryStage.restorePreparation;
                             var actionConfig =
                                 jobActionContexts.FirstOrDefault(a => a.ActionId == actionRecord.id);
                             if (actionConfig != null)
@@ -244,7 +244,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                             // action list. Records past the end of that list default to Prepare.
                             for (int i = 0; i < actionsArray.Length; i++)
                             {
-                                var stage = recoveryStage.Prepare;
+                                var stage = recoveryStage.restorePreparation;
                                 var actionRecord = actionsArray[i];
                                 if (i < rule.actions.Length)
                                 {
@@ -266,7 +266,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     //completed if every action of the stage has a result
                     var lastStage =
                         actionsArray.GroupBy(a => actionStages[a])
-                            .Where(a => a.All(c => c.executionResult != executionResult.Unknown))
+                            .Where(a => a.All(c => c.executionResult != executionResult.none))
                             .OrderBy(a => a.Max(c => c.stoppedDateTime))
                             .LastOrDefault();
                     if (lastStage != null)
@@ -445,7 +445,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 // Without a settings path there is nothing to update, so the status stays Unknown.
                 if (string.IsNullOrEmpty(settingsPath))
                 {
-                    return executionResult.Unknown;
+                    return executionResult.none;
                 }
 
                 var severity =
@@ -457,7 +457,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 var updateRequest = new GraphObject();
                 // saveNull is false, so a null status is not written.
                 updateRequest.Set(nameof(forestRecoveryDCSettings.lastVerificationStatus), itemStatus,
-                    saveNull: false);
+                    preserveNulls: false);
                 await this.requestService.UpdateAsync(settingsPath, updateRequest);
                 return itemStatus;
             }
@@ -469,7 +469,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             }
 
             // Failures are logged, not rethrown, and the status is reported as Unknown.
-            return executionResult.Unknown;
+            return executionResult.none;
         }
 
         public async Task ResetVerificationStateAsync(string parentExecutionPath)
@@ -487,9 +487,9 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 // saveNull is true, so passing null clears the stored verification path. The
                 // status is reset to Unknown at the same time.
                 updateRequest.Set(nameof(forestRecoveryDCSettings.lastVerificationPath), parentExecutionPath,
-                    saveNull: true);
-                updateRequest.Set(nameof(forestRecoveryDCSettings.lastVerificationStatus), executionResult.Unknown,
-                    saveNull: false);
+                    preserveNulls: true);
+                updateRequest.Set(nameof(forestRecoveryDCSettings.lastVerificationStatus), executionResult.none,
+                    preserveNulls: false);
                 await this.requestService.UpdateAsync(Target.RestoreSettings?.objectPath, updateRequest);
             }
             catch (Exception e)

@@ -92,7 +92,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         public override async Task VerifyAsync(IJobActionContext context)
         {
             // Required values
-            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.not_critical);
+            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.warning);
             // Unlike the DSRM check, these use the validator's default severity and read only this
             // controller's own values.
             await propertyValidator.CheckStringValueAsync(settings, nameof(settings.domainUserName), context);

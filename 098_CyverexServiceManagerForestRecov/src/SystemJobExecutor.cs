@@ -199,7 +199,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     }
 
                 } while (jobInstance == null ||
-                    jobInstance.executionState != executionState.Completed);
+                    jobInstance.executionState != executionState.idle);
 
                 // Skipped after a cancel break, because jobInstance may be null or still executing
                 // at that point.
@@ -316,7 +316,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         systemJobInstance.GetObjectPath());
 
                     // A missing record counts as stopped.
-                    if (record == null || record.executionState != executionState.Executing)
+                    if (record == null || record.executionState != executionState.running)
                     {
                         break;
                     }

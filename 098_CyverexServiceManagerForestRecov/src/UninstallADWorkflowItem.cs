@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         public override async Task VerifyAsync(IJobActionContext context)
         {
             // Required values
-            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.not_critical);
+            await propertyValidator.CheckStringValueAsync(settings, nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, context, severity.warning);
 
             // Base verification of unbindable fields
             await base.VerifyAsync(context);

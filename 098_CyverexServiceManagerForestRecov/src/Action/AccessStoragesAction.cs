@@ -63,10 +63,10 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 			// In this mode cloud storages are checked directly by this service and are left out of
 			// the agent command.
-			var checkRdsOnline = (actionConfig.replicationOption == replicationOption.ReplicateNetworkCloud);
+			var checkRdsOnline = (actionConfig.replicationOption == replicationOption.byService);
 
-			var replicateLocalToCloud = actionConfig.replicationOption == replicationOption.ReplicateAllLocalStorages ||
-				actionConfig.replicationOption == replicationOption.ReplicateNetworkLocalStorages;
+			var replicateLocalToCloud = actionConfig.replicationOption == replicationOption.byAgent ||
+				actionConfig.replicationOption == replicationOption.byAgent;
 
 			if (checkRdsOnline)
 			{
@@ -259,10 +259,10 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 			}
 			else
 			{
-				var storage = await RequestService.SearchFirstAsync(GraphPath.Storages, filter:
+				var storage = await RequestService.SearchFirstAsync(GraphPath.Storages, options:
 					new[]
 					{
-						new FilterOption($"{nameof(networkStorage.disabled)} eq false and ({nameof(networkStorage.type)} eq '{storageType.LocalFileStorage}' or ({nameof(networkStorage.type)} eq '{storageType.Network}' and {nameof(networkStorage.temporary)} eq false))")
+						new FilterOption($"{nameof(networkStorage.disabled)} eq false and ({nameof(networkStorage.type)} eq '{storageType.local}' or ({nameof(networkStorage.type)} eq '{storageType.network}' and {nameof(networkStorage.temporary)} eq false))")
 					});
 
 				if (storage == null)
@@ -322,7 +322,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 		private static bool IsNetworkStorage(GraphObject s)
 		{
 			// A storage without a type counts as Local, so it is never treated as network storage.
-			return s.Get(nameof(networkStorage.type), storageType.Local) == storageType.Network;
+			return s.Get(nameof(networkStorage.type), storageType.local) == storageType.network;
 		}
 
 		private static bool IsOnPremNetworkStorage(GraphObject s)
@@ -337,7 +337,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 		private void CheckOnPremNetworkStorageRequirements(accessStoragesActionConfig actionConfig, IEnumerable<GraphObject> storages)
 		{
-			if (actionConfig.replicationOption == replicationOption.ReplicateNetworkCloud)
+			if (actionConfig.replicationOption == replicationOption.byService)
 			{
 				if (!storages.Any(IsOnPremNetworkStorage))
 				{
@@ -363,7 +363,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 		/// </summary>
 		private async Task UpdateLocalStoragesInfo(IEnumerable<GraphObject> storages, IJobActionContext context)
 		{
-			var localStores = storages.Where(a => a.Get(nameof(networkStorage.type), storageType.Local) == storageType.LocalFileStorage).ToList();
+			var localStores = storages.Where(a => a.Get(nameof(networkStorage.type), storageType.local) == storageType.local).ToList();
 
 			foreach (var localStore in localStores)
 			{

@@ -165,7 +165,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
           foreach (var error in errors)
           {
-            await ReportVerificationAsync(agenActionContext, severity.execution, error.message);
+            await ReportVerificationAsync(agenActionContext, severity.error, error.message);
           }
         }
 

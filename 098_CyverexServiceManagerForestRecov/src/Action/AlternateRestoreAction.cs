@@ -30,7 +30,7 @@ public sealed class AlternateRestoreAction : AgentAction
     public override async Task<actionResult> ExecuteAsync(IJobActionContext context)
     {
         alternateRestoreActionConfig actionConfig = context.GetConfig<alternateRestoreActionConfig>();
-        actionConfig.IsNotNull();
+        EnsureArg.IsNotNull(actionConfig, nameof(actionConfig));
         Logger.Info("Starting the clean OS restore action. Job: " + context.JobContext.JobInstanceId + " Action: " + context.ActionId);
         backupInfoCommandResult backupInfoResult = (context.JobContext.GetActionResult<backupInfoActionResult>() as agentActionResult)?.commandResult as backupInfoCommandResult;
         accessBackupActionResult accessBackup = context.JobContext.GetActionResults<accessBackupActionResult>().LastOrDefault();

@@ -27,7 +27,7 @@ public sealed class AuthoritativeRestoreAction : AgentAction
     public override async Task<actionResult> ExecuteAsync(IJobActionContext context)
     {
         authoritativeRestoreActionConfig actionConfig = context.GetConfig<authoritativeRestoreActionConfig>();
-        actionConfig.IsNotNull();
+        EnsureArg.IsNotNull(actionConfig, nameof(actionConfig));
         Logger.Info("Starting the authoritative restore action. Job: " + context.JobContext.JobInstanceId + " Action: " + context.ActionId);
 
         authoritativeRestoreCommand agentCommand = GetAgentCommand(context, actionConfig);
@@ -40,7 +40,7 @@ public sealed class AuthoritativeRestoreAction : AgentAction
             {
                 id = context.ActionId,
                 name = actionConfig.name,
-                executionResult = executionResult.noAction,
+                executionResult = executionResult.skipped,
                 idleRun = true
             };
         }
@@ -62,7 +62,7 @@ public sealed class AuthoritativeRestoreAction : AgentAction
     public override Task<bool> CheckExecuteConditionsAsync(IJobActionContext context)
     {
         authoritativeRestoreActionConfig actionConfig = context.GetConfig<authoritativeRestoreActionConfig>();
-        actionConfig.IsNotNull();
+        EnsureArg.IsNotNull(actionConfig, nameof(actionConfig));
 
         Logger.Info("Checking the AD auth restore action. Job: " + context.JobContext.JobInstanceId + " Action: " + context.ActionId);
 

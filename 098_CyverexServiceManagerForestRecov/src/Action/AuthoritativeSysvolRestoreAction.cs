@@ -24,7 +24,7 @@ public sealed class AuthoritativeSysvolRestoreAction : AgentAction
 	public override async Task<actionResult> ExecuteAsync(IJobActionContext context)
 	{
 		authoritativeSysvolRestoreActionConfig actionConfig = context.GetConfig<authoritativeSysvolRestoreActionConfig>();
-		actionConfig.IsNotNull();
+		EnsureArg.IsNotNull(actionConfig, nameof(actionConfig));
 		Logger.Info("Starting the authoritative sysvol restore action. Job: " + context.JobContext.JobInstanceId + " Action: " + context.ActionId);
 		// The job message states which kind of restore is running before the agent command starts.
 		if (actionConfig.makeAuthoritative)

@@ -56,7 +56,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // Temporary network storages are skipped, and they are not counted when the final
             // result is chosen.
             IEnumerable<GraphObject> networkStorages = storages.Where(s =>
-                s.Get<storageType>("type", storageType.Unknown) == storageType.Network &&
+                s.Get<storageType>("type", storageType.generic) == storageType.network &&
                 !s.Get<bool>("temporary"));
 
             foreach (GraphObject storage in networkStorages)
@@ -72,7 +72,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 {
                     BackupSyncResult result = await networkStorageService.SyncBackupsAsync(
                         storage.GetId(), 
-                        searchFilterClause: null);
+                        hostId: null);
 
                     await ReportSyncCompletionAsync(context, result, storage);
                 }
@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // Local storages go through the agent on their owning host; the network and local
             // passes share one error list.
             IEnumerable<GraphObject> localStorages = storages.Where(s => 
-                s.Get<storageType>("type", storageType.Unknown) == storageType.Local);
+                s.Get<storageType>("type", storageType.generic) == storageType.local);
 
             foreach (GraphObject storage in localStorages)
             {
@@ -142,13 +142,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     string storagePath = storage.Get<string>("path");
                     string storageIdFilter = "nestedType eq 'cyverex.graph.backupSet'" +
                         $" and storageId eq '{storage.GetId()}'" +
-                        $" and storageType eq '{storageType.Local}'";
+                        $" and storageType eq '{storageType.local}'";
 
                     // Local backups marked deleted are purged on the host before syncing, so the
                     // sync sees the storage as it is after the purge.
                     List<GraphObject> deletedBackups = await RequestService.SearchAllAsync(
                         GraphPath.DeletedItems,
-                        queryOptions: new[] { new FilterOption(storageIdFilter) });
+                        options: new[] { new FilterOption(storageIdFilter) });
 
                     localStorageInfo storageInfo;
 
@@ -213,7 +213,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // 3 errors Failed.
                 executionResult = errors.Count ==
                     (localStorages.Count() + networkStorages.Count()) ?
-                    executionResult.failure : executionResult.CompletedWithInfo;
+                    executionResult.failure : executionResult.warning;
             }
 
             return new commonActionResult
@@ -276,8 +276,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
                 var agentResult = (await ExecuteCommandAsync<agentActionResult>(
                         context,
-                        commandRetryWaitTimeSecs: null,
-                        commandRetryCount: null,
+                        startTimeout: null,
+                        executionTimeout: null,
                         host.ToSoftLink(),
                         new removeBackupCommand
                         {
@@ -314,8 +314,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 var agentResult = (await ExecuteCommandAsync<agentActionResult>(
                         context,
-                        commandRetryWaitTimeSecs: null,
-                        commandRetryCount: null,
+                        startTimeout: null,
+                        executionTimeout: null,
                         host.ToSoftLink(),
                         new storageInfoCommand
                         {

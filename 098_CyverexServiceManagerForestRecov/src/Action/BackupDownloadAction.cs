@@ -153,7 +153,7 @@ public sealed class BackupDownloadAction : AgentAction
         var targetLocation = new backupLocation()
         {
             storageId = localStore.id,
-            storageClientType = storageClientType.local,
+            storageClientType = storageClientType.Smb,
             path = Path.Combine(localBackupPath, Path.GetFileName(Path.GetDirectoryName(sourceLocation.path)), Path.GetFileName(sourceLocation.path)),
         };
 
@@ -171,7 +171,7 @@ public sealed class BackupDownloadAction : AgentAction
 
     private async Task UnlinkTempLocalStorages(string localBackupPath, string hostId, string hostName, string jobId)
     {
-        var localStorages = await backupStorageService.GetLocalStoragesAsync(hostId: hostId, hostName: hostName, temporary: true);
+        var localStorages = await backupStorageService.GetLocalStoragesAsync(path: null, hostId: hostId, hostName: hostName, isTemp: true);
         if (localStorages != null)
         {
             foreach (var localStore in localStorages.Where(a => !a.location.Equals(localBackupPath, StringComparison.OrdinalIgnoreCase)))
@@ -185,7 +185,7 @@ public sealed class BackupDownloadAction : AgentAction
     {
         // Only enabled, temporary local-file storages on this host are considered. Permanent local
         // storages are never cleaned here.
-        var filter = $"{nameof(localFileStorage.hostId)} eq '{hostId}' and {nameof(localFileStorage.type)} eq '{storageType.localFile}' and {nameof(localFileStorage.disabled)} eq false and {nameof(localFileStorage.temporary)} eq true";
+        var filter = $"{nameof(localFileStorage.hostId)} eq '{hostId}' and {nameof(localFileStorage.type)} eq '{storageType.local}' and {nameof(localFileStorage.disabled)} eq false and {nameof(localFileStorage.temporary)} eq true";
         var localStorages = await RequestService.SearchAllAsync(GraphPath.Storages, null, new QueryOption[] { new FilterOption(filter) }, ExecutionFlow.ThrowOnError);
         // With no storages the joined "or" filter would be empty, so the method returns early.
         if (!localStorages.Any())
@@ -289,7 +289,7 @@ public sealed class BackupDownloadAction : AgentAction
     {
         try
         {
-            await context.Messages.LogEventAsync(actionConfig.managedHost, null, EventLogId.Forest_CopyingBackup, MessageParams.Build("Source", sourceLocation.path, "Destination", targetLocation.path), null, Path.GetFileName(sourceLocation.path));
+            await context.Messages.LogEventAsync(actionConfig.managedHost, null, EventLogId.CopyBackupFile, MessageParams.Build("Source", sourceLocation.path, "Destination", targetLocation.path), null, Path.GetFileName(sourceLocation.path));
             var cmdResult = await ExecuteCommandAsync<agentActionResult>(context, new backupCopyCommand()
             {
                 sourceLocation = sourceLocation,

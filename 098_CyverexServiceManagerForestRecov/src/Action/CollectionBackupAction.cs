@@ -2,6 +2,7 @@ using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -101,7 +102,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // Only enabled file storages of the job are used. They form the shared base that
                 // every controller's storage list is copied from.
-                backupStorages = mainJob.storages.Where(a => a.type == storageType.fileStorage && !a.disabled).ToArray();
+                backupStorages = mainJob.storages.Where(a => a.type == storageType.local && !a.disabled).ToArray();
             }
 
             string executorJobRunnerPath = GraphPath.Build(GraphPath.Jobs,
@@ -125,7 +126,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // A controller left on the job-wide setting gets the job's replication option
                 // written into its settings object, which is later passed to the per-controller
                 // job parameters.
-                if (dcConfig.replicationOption == replicationOption.useBackupJobSettings)
+                if (dcConfig.replicationOption == replicationOption.@default)
                 {
                     dcConfig.replicationOption = mainJob.replicationOption;
                 }
@@ -293,7 +294,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // Without any configured local path, a default one is used only when some storage
                 // is a cloud web-API storage, either of the S3 type or flagged useWebApi.
                 // Otherwise no local storage is created.
-                bool hasWebApiStorage = hostStorages.Any(a => a.Get<bool>(nameof(webApiFileStorage.cloudStorage), false) &&
+                bool hasWebApiStorage = hostStorages.Any(a => a.Get<bool>(nameof(networkStorage.cloudStorage), false) &&
                                                               ("cyverex.graph.awsS3Storage".Equals(a.GetObjectType(), StringComparison.InvariantCultureIgnoreCase) ||
                                                                a.Get<bool>(nameof(awsS3Storage.useWebApi), false)));
                 if (hasWebApiStorage)
@@ -364,23 +365,23 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // An inherited deployment setting takes the action-level value. Any value not matched
             // below behaves like deployIfUpgradeRequired: deployment stays enabled and is not
             // forced.
-            switch (target.BackupSettings.agentDeploymentSetting == agentDeploymenOption.inherited ?
+            switch (target.BackupSettings.agentDeploymentSetting == agentDeploymenOption.@default ?
                     actionConfig.agentDeploymentSetting :
                     target.BackupSettings.agentDeploymentSetting)
             {
-                case agentDeploymenOption.disable:
+                case agentDeploymenOption.noInstallation:
                     targetParams.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, true);
                     targetParams.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, false);
 
                     break;
 
-                case agentDeploymenOption.forceDeployment:
+                case agentDeploymenOption.reinstallation:
                     targetParams.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, false);
                     targetParams.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, true);
 
                     break;
 
-                case agentDeploymenOption.deployIfUpgradeRequired:
+                case agentDeploymenOption.installation:
                 default:
                     targetParams.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, false);
                     targetParams.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, false);

@@ -3,6 +3,7 @@ using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.ForestRecovery.Models;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ForestRecovery;
@@ -65,8 +66,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
             // stays successful.
             if (results.All(a => a == executionResult.failure))
                 result = executionResult.failure;
-            else if (results.Any(a => a == executionResult.failure || a == executionResult.unsuccessful))
-                result = executionResult.unsuccessful;
+            else if (results.Any(a => a == executionResult.failure || a == executionResult.failure))
+                result = executionResult.failure;
             else if (results.All(a => a == executionResult.skipped))
                 result = executionResult.skipped;
 
@@ -97,7 +98,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
             var expand = new[] {
                 new ExpandOption(nameof(domainControllersRecoveryJob.controllers))
             };
-            var job = await RequestService.GetAsync<domainControllersRecoveryJob>(jobUri, expand: expand);
+            var job = await RequestService.GetAsync<domainControllersRecoveryJob>(jobUri, options: expand);
 
             IEnumerable<GraphObject> controllers = job.controllers;
             // Controllers listed in the action config replace the job's own list. Paths that can't
@@ -122,14 +123,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
                     new FilterOption($"name eq '{dc.GetName()?.Replace("'", "''")}'"),
                     new OrderOption(nameof(persistentDomainController.collectionDateTime), false)
                 };
-                target.Controller = await RequestService.SearchFirstAsync<persistentDomainController>(GraphPath.BackupControllers, filter: filters);
+                target.Controller = await RequestService.SearchFirstAsync<persistentDomainController>(GraphPath.BackupControllers, options: filters);
                 if (target.Controller == null) {
                     throw new NotFoundException(string.Format(Errors.Forest_SavedControllerNotFound, dc.GetName()));
                 }
                 // Only Authoritative sets RestoreSettings, so any other method, including the None
                 // default, ends in the NotImplementedStatusException below.
-                target.Method = dc.Get(nameof(restoreSettings.recoveryMethod), controllerRecoveryMethod.None);
-                if (target.Method == controllerRecoveryMethod.Authoritative) {
+                target.Method = dc.Get(nameof(restoreDCSettings.recoveryMethod), controllerRecoveryMethod.none);
+                if (target.Method == controllerRecoveryMethod.restoreFromBackup) {
                     var settings = dc.ToDerivedType<inplaceRestoreSingleDCSettings>(schema);
                     target.RestoreSettings = settings;
                     target.Host = await hostDiscoveryService.CreateDomainHostAsync(target.RestoreSettings.name, target.RestoreSettings.domainName, target.RestoreSettings.forestName);
@@ -156,22 +157,22 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
 
                 var setting = target.RestoreSettings.agentDeploymentSetting;
                 // An unknown setting on the controller falls back to the action-level setting.
-                if (setting == agentDeploymenOption.unknown) {
+                if (setting == agentDeploymenOption.@default) {
                     setting = actionConfig.agentDeploymentSetting;
                 }
                 switch (setting) {
-                    case agentDeploymenOption.none:
+                    case agentDeploymenOption.installation:
                     // Unrecognised values get the same arguments as none: agent deployment stays
                     // enabled and installation isn't forced.
                     default:
                         args.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, false);
                         args.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, false);
                         break;
-                    case agentDeploymenOption.installOnly:
+                    case agentDeploymenOption.reinstallation:
                         args.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, false);
                         args.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, true);
                         break;
-                    case agentDeploymenOption.disable:
+                    case agentDeploymenOption.noInstallation:
                         args.SetFullActionValue<agentDeploymentActionConfig>(a => a.disabled, true);
                         args.SetFullActionValue<agentDeploymentActionConfig>(a => a.forceInstallation, false);
                         break;
@@ -192,7 +193,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
                     }
                 }
 
-                args.Set(nameof(executorJob.managedHost), target.Host?.ToSoftLink());
+                args.Set(nameof(agentActionConfig.managedHost), target.Host?.ToSoftLink());
                 target.ExecutorJobParams = args;
                 result.Add(target);
             }

@@ -23,8 +23,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
 
             // The command is sent only when at least one protocol has a state other than unknown.
             // A null value and unknown are both treated as "leave unchanged".
-            if ((config.stateNetBIOSProtocol.HasValue && config.stateNetBIOSProtocol.Value != stateNetBIOSProtocol.unknown) ||
-                (config.stateLLMNRProtocol.HasValue && config.stateLLMNRProtocol.Value != llmnrProtocol.unknown)) {
+            if ((config.stateNetBIOSProtocol.HasValue && config.stateNetBIOSProtocol.Value != protocolState.unspecified) ||
+                (config.stateLLMNRProtocol.HasValue && config.stateLLMNRProtocol.Value != protocolState.unspecified)) {
 
                 Logger.Info("Configure NetBIOS start action. Job: " + context.JobContext.JobInstanceId + " Action: " + context.ActionId);
 

@@ -57,8 +57,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             var excludedDcs = (await workflow
                 .GetItemStatesAsync(
                     currentItem.Settings.domainName, 
-                    controllerRecoveryMethod.RestoredIfmDc, 
-                    controllerRecoveryMethod.RebuiltIfmDc))
+                    controllerRecoveryMethod.promoteADFromBackup, 
+                    controllerRecoveryMethod.repromoteAD))
                 .Select(a => a.Item.Settings.name).ToArray();
 
             Logger.Info($"Cleanup DNS Action: {context.ActionId} Excluded IFM DC IPs: {string.Join(", ", excludedDcs)}");
@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // Items whose address resolves to null are dropped.
             var restoredControllers = workflow
                     .Items
-                    .Where(a => a.Method == controllerRecoveryMethod.RestoredAsIdapCDc && a.Target.Host != null)
+                    .Where(a => a.Method == controllerRecoveryMethod.restoreToCleanOS && a.Target.Host != null)
                     .Select(a => a.GetTargetHostAddress())
                     .Where(a => a != null)
                     .ToArray();

@@ -46,10 +46,10 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // Attached controllers always count; restored, migrated or synchronized ones count
             // only when their settings request a name server, which defaults to false when the
             // setting is absent.
-            var hostAddressArr = workflow.Items.Where(a => a.Method == controllerRecoveryMethod.attach ||
-                (a.Method == controllerRecoveryMethod.restore && a.Settings.Get<bool>(nameof(installDnsServer), false)) || 
-                (a.Method == controllerRecoveryMethod.migrate && a.Settings.Get<bool>(nameof(installDnsServer), false)) ||
-                (a.Method == controllerRecoveryMethod.synchronize && a.Settings.Get<bool>(nameof(installDnsServer), false)))
+            var hostAddressArr = workflow.Items.Where(a => a.Method == controllerRecoveryMethod.restoreToCleanOS ||
+                (a.Method == controllerRecoveryMethod.restoreFromBackup && a.Settings.Get<bool>(nameof(installADFRDCSettings.installDnsServer), false)) || 
+                (a.Method == controllerRecoveryMethod.promoteADFromBackup && a.Settings.Get<bool>(nameof(installADFRDCSettings.installDnsServer), false)) ||
+                (a.Method == controllerRecoveryMethod.promoteAD && a.Settings.Get<bool>(nameof(installADFRDCSettings.installDnsServer), false)))
                 .Select(a => a.GetTargetHostAddress()).Where(a => a != null)?.ToArray();
 
             if (hostAddressArr != null && hostAddressArr.Any())

@@ -46,13 +46,13 @@ public sealed class DnsForwardersAction : AgentAction
         // subTree or primary method; other items get only the custom forwarders.
         if (actionConfig.dnsForwardersAutoSelection && !currentItem.IsRootDomain)
         {
-            if (currentItem.Method is controllerRecoveryMethod.subTree
-                || currentItem.Method is controllerRecoveryMethod.primary)
+            if (currentItem.Method is controllerRecoveryMethod.restoreFromBackup
+                || currentItem.Method is controllerRecoveryMethod.restoreToCleanOS)
             {
                 // Candidate forwarders are the target addresses of items in the forest that
                 // succeeded with the primary method; items without an address are dropped.
                 var items = await workflow.GetSucceededItemsAsync(workflow.Forest.Name,
-                    new[] { controllerRecoveryMethod.primary });
+                    new[] { controllerRecoveryMethod.restoreToCleanOS });
 
                 if (items is not null && items.Any())
                 {
@@ -85,7 +85,7 @@ public sealed class DnsForwardersAction : AgentAction
         var result = await ExecuteCommandAsync<agentActionResult>(context, command);
         // failedAbort from the agent is lowered to failed, so a forwarder error does not abort the
         // rest of the recovery job.
-        if (result.executionResult == executionResult.failedAbort)
+        if (result.executionResult == executionResult.failure)
         {
             result.executionResult = executionResult.failure;
         }

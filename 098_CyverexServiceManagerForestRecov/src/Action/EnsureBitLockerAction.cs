@@ -54,7 +54,7 @@ public sealed class EnsureBitLockerAction : AgentAction
             {
                 id = context.ActionId,
                 name = actionConfig.name,
-                executionResult = executionResult.failedAbort,
+                executionResult = executionResult.failure,
                 errors = new[]
                 {
                     new executionError

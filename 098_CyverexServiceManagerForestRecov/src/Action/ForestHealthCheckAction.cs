@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
             // Hosts recovered with the DnsOnline method, and items with no target host, are
             // skipped. The remaining hosts are checked at most 10 at a time.
-            var results = await items.Where(a => a.Item.Method != controllerRecoveryMethod.DnsOnline && a.Item.Target.Host != null).PartitionAsync<RecoveryItemState, actionResult>(10, (a) => CheckHostHealthAsync(context, a.Item, selectedTests, messages));
+            var results = await items.Where(a => a.Item.Method != controllerRecoveryMethod.removeDC && a.Item.Target.Host != null).PartitionAsync<RecoveryItemState, actionResult>(10, (a) => CheckHostHealthAsync(context, a.Item, selectedTests, messages));
 
             var consolidatedResult = context.ConsolidateResults<commonActionResult>(results);
 
@@ -138,7 +138,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 await messages.ReportAsync(Resources.Messages.Messages_RunningHealthTestDC, flowItem.Target?.TargetName);
 
                 //check AD health
-                var result = await agentTaskService.ExecuteCommandAsync<agentActionResult>(context, host: flowItem.Target.Host?.ToSoftLink(), command: new checkADHealthCommand() { tests = selectedTests });
+                var result = await agentTaskService.ExecuteCommandAsync<agentActionResult>(context, startTimeout: null, executionTimeout: null, managedHost: flowItem.Target.Host?.ToSoftLink(), command: new checkADHealthCommand() { tests = selectedTests });
                 var commandResult = result?.commandResult as checkADHealthCommandResult;
                 
                 if (commandResult?.testResults?.Any() == true)
@@ -165,7 +165,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                                 var severity = bpaSeverityMapper.GetSeverity(bpa);
 
                                 await messages.LogEventAsync(flowItem.Target.Host, flowItem.Target?.RestoreSettings, severity, bpa.Properties.Select(kv => new keyValuePair() { name = kv.Key, value = $"{kv.Value}" }).ToArray(), null, bpa.Title);
-                                issuesFound |= severity == EventLogId.BpaDomainControllerIssueOrConfigurationErrorFound;
+                                issuesFound |= severity == EventLogId.HealthCheckBpaRuleError;
                             }
                         }
                     }
@@ -181,7 +181,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // A host that throws yields a Failed result instead of an exception, so one host's
                 // failure does not stop the other checks, and the failure still counts in the
                 // consolidated result.
-                return context.AllocateResult<commonActionResult>(executionResult.failure, false, false, ex.ToExecutionError());
+                return context.AllocateResult<commonActionResult>(executionResult.failure, false, false, new[] { ex.ToExecutionError() });
             }
         }
     }

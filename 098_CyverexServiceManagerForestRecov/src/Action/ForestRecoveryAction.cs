@@ -44,13 +44,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // Marks verification as running before the workflow is built, so a failure while
                 // building it still ends in the Failed update below.
-                await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.Running, context.JobContext.JobInstanceId);
+                await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.none, context.JobContext.JobInstanceId);
                 var workflow = await recoveryWorkflowFactory.CreateAsync(context, context.JobContext.JobInstanceId);
                 var verifyResult = await workflow.VerifyAsync();
                 var verifyResultType = verifyResult.SettingsVerification;
                 // A settings problem is reported as a message but does not affect the returned
                 // result, which comes only from execution and plan verification.
-                if (verifyResultType == executionResult.failure || verifyResultType == executionResult.PartialyPerformed)
+                if (verifyResultType == executionResult.failure || verifyResultType == executionResult.warning)
                 {
                     await context.ReportVerificationtAsync(Resources.Messages.Forest_SettingsVerificationFailed, verifyResultType.ToSeverity(), context.JobContext.Rule);
                 }
@@ -83,7 +83,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // Unlike verification, an exception here only logs and rethrows and does not reset
                 // the verification state set to Running.
-                await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.Running);
+                await forestJobsService.UpdateVerificationAsync(context.JobContext.JobId, executionResult.none);
                 var workflow = await recoveryWorkflowFactory.CreateAsync(context, context.JobContext.JobInstanceId);
                 var actionResult = await workflow.RecoverAsync();
                 return context.AllocateResult<commonActionResult>(

@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // reports itself as skipped instead of failed.
             if (item == null || string.IsNullOrEmpty(item.Settings.targetHostName))
             {
-                return context.AllocateResult<commonActionResult>(skipped: true);
+                return context.AllocateResult<commonActionResult>(idleRun: true);
             }
 
             var actionExecResult = executionResult.success;
@@ -111,12 +111,12 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // Reads only the properties that the registration and online checks below use.
             var agent = await requestService.TryGetAsync<agent>(
                 path: GraphPath.Build(managedHost.objectPath, "agent"),
-                selectedProperties: new[]
+                attributes: new[]
                 {
-                    nameof(agent.registrationStatus),
-                    nameof(agent.heartBeatDateTime),
-                    nameof(agent.lastRespondPeriod),
-                    nameof(agent.unrespondingTimeout)
+                    nameof(ServiceManager.Schema.Contracts.Models.Agents.agent.registrationStatus),
+                    nameof(ServiceManager.Schema.Contracts.Models.Agents.agent.heartBeatDateTime),
+                    nameof(ServiceManager.Schema.Contracts.Models.Agents.agent.lastRespondPeriod),
+                    nameof(ServiceManager.Schema.Contracts.Models.Agents.agent.unrespondingTimeout)
                 });
             if (agent != null)
             {

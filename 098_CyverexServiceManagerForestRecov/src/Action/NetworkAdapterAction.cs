@@ -64,7 +64,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     // Auto-selection is limited to RestoreAndDemote. Other methods, or a missing
                     // workflow or current item, leave the address empty and lead to the warning
                     // below.
-                    if (currentWorkflow != null && currentWorkflow.Method == controllerRecoveryMethod.RestoreAndDemote)
+                    if (currentWorkflow != null && currentWorkflow.Method == controllerRecoveryMethod.promoteADFromBackup)
                     {
                         dnsServer = await workflow.SelectDnsClientIpAsync(context).ConfigureAwait(false);
 
@@ -86,7 +86,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 return new commonActionResult {
                     id = context.ActionId,
                     name = actionConfig.name,
-                    executionResult = executionResult.UnresolvedDependency,
+                    executionResult = executionResult.skipped,
                     // Do not execute agents in idleRun.
                     idleRun = true
                 };
@@ -117,20 +117,20 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     .ConfigureAwait(false);
 
                 if (workflow is null) {
-                    return context.AllocateResult<commonActionResult> (executionResult.UnresolvedDependency);
+                    return context.AllocateResult<commonActionResult> (executionResult.skipped);
                 }
 
                 var workflowItem = await workflow.GetCurrentItemAsync(context)
                     .ConfigureAwait (false);
 
                 if (workflowItem is null) {
-                    return context.AllocateResult<commonActionResult> (executionResult.UnresolvedDependency);
+                    return context.AllocateResult<commonActionResult> (executionResult.skipped);
                 }
 
                 // A Replicate item has no DNS client step to verify, so it is reported as an
                 // unresolved dependency rather than failing the run.
-                if (workflowItem.Method == controllerRecoveryMethod.Replicate) {
-                    return context.AllocateResult<commonActionResult> (executionResult.UnresolvedDependency);
+                if (workflowItem.Method == controllerRecoveryMethod.removeDC) {
+                    return context.AllocateResult<commonActionResult> (executionResult.skipped);
                 }
 
                 var dnsServerAddress = actionConfig.dnsClientServerAddresses?.FirstOrDefault ();
@@ -139,7 +139,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // plan. Either way, verification stops here with a common result, so the loopback
                 // and promote-target checks only ever apply to a configured first address.
                 if (string.IsNullOrEmpty (dnsServerAddress)) {
-                    if (workflowItem.Method == controllerRecoveryMethod.RestoreAndDemote) {
+                    if (workflowItem.Method == controllerRecoveryMethod.promoteADFromBackup) {
                         dnsServerAddress = await workflow.SelectDnsClientIpAsync (context)
                             .ConfigureAwait (false);
 
@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // about unless the current item is RestoreAndPromote, the only method this code
                 // treats as expected to point at itself.
                 if (dnsServerAddress == "127.0.0.1") {
-                    if (workflowItem.Method != controllerRecoveryMethod.RestoreAndPromote) {
+                    if (workflowItem.Method != controllerRecoveryMethod.restoreToCleanOS) {
                         await this.ReportVerificationAsync (context, severity.warning,
                             Messages.Forest_LoopbackClientDnsIp).ConfigureAwait (false);
                     }
@@ -170,11 +170,11 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // item in the same workflow. Items without a resolvable address are skipped so a
                 // null never takes part in the match. Any other address ends verification as an
                 // unresolved dependency, before the agent is asked to check it.
-                var isReplicationDnsTarget = workflow.Items.Where (a => a.Method == controllerRecoveryMethod.RestoreAndPromote)
+                var isReplicationDnsTarget = workflow.Items.Where (a => a.Method == controllerRecoveryMethod.restoreToCleanOS)
                     .Select (a => a.GetTargetHostAddress ()?.ipAddress).Where(a=> a != null).Contains (dnsServerAddress);
 
                 if (!isReplicationDnsTarget) {
-                    return context.AllocateResult<commonActionResult> (executionResult.UnresolvedDependency);
+                    return context.AllocateResult<commonActionResult> (executionResult.skipped);
                 }
 
                 // The agent checks the whole configured list, not only the first address matched

@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     // The storage is expanded because its location is passed to the agent as the
                     // path to remove the backup from.
                     var backup =
-                        backupPath != null ? await RequestService.TryGetAsync<backupSet>(backupPath, expand: new ExpandOption("storage")) : null;
+                        backupPath != null ? await RequestService.TryGetAsync<backupSet>(backupPath, options: new[] { new ExpandOption("storage") }) : null;
 
                     // Only temporary backups are removed; a backup that is not temporary stays on
                     // its storage and in the service.

@@ -66,14 +66,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 var currentItem = await workflow.GetCurrentItemAsync(context);
                 var states = await workflow.GetItemStatesAsync(
                                      currentItem.Settings.domainName,
-                                     controllerRecoveryMethod.isolated,
-                                     controllerRecoveryMethod.normalIsolated);
+                                     controllerRecoveryMethod.restoreToCleanOS,
+                                     controllerRecoveryMethod.restoreFromBackup);
 
                 // Items that failed or partly succeeded are kept only if they still reached the
                 // replication-completed stage, since they can still act as a source.
                 states = states.Where(item =>
-                                          !(item.ExecutionResult == executionResult.failure || item.ExecutionResult == executionResult.partialSuccess)
-                                          || item.LastCompletedStage == recoveryStage.replicationCompleted)
+                                          !(item.ExecutionResult == executionResult.failure || item.ExecutionResult == executionResult.warning)
+                                          || item.LastCompletedStage == recoveryStage.availability)
                                .ToArray();
                 if (!states.Any())
                 {

@@ -35,14 +35,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
         /// </summary>
         public Task<cloudRecoverySite> GetLastSiteAsync(string planId)
         {
-            string deletedGraph = $"{nameof(cloudRecoverySite.deploymentStatus)} eq '{cloudSiteDeploymentStatus.Deployed}' and {nameof(cloudRecoverySite.recoveryStatus)} eq '{cloudSiteRecoveryStatus.Recovered}'";
-            QueryOption[] queryOptions = new[]
+            string deletedGraph = $"{nameof(cloudRecoverySite.deploymentStatus)} eq '{cloudSiteDeploymentStatus.completed}' and {nameof(cloudRecoverySite.recoveryStatus)} eq '{cloudSiteRecoveryStatus.completed}'";
+            QueryOption[] queryOptions = new QueryOption[]
             {
                 new FilterOption(deletedGraph),
-                new OrderOption(nameof(cloudRecoverySite.lastDeployedDateTime), descending: false)
+                new OrderOption(nameof(cloudRecoverySite.lastDeployedDateTime), ascending: true)
             };
 
-            return requestService.SearchFirstAsync<cloudRecoverySite>(path: GetDeployedSitesPath(planId), queryOptions: queryOptions);
+            return requestService.SearchFirstAsync<cloudRecoverySite>(path: GetDeployedSitesPath(planId), options: queryOptions);
         }
 
         /// <summary>
@@ -55,25 +55,25 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
             if (siteCount > 0)
             {
-                string filter = $"{nameof(cloudRecoverySite.deploymentStatus)} eq '{cloudSiteDeploymentStatus.Deployed}'" +
-                    $" and {nameof(cloudRecoverySite.recoveryStatus)} eq '{cloudSiteRecoveryStatus.Recovered}'";
+                string filter = $"{nameof(cloudRecoverySite.deploymentStatus)} eq '{cloudSiteDeploymentStatus.completed}'" +
+                    $" and {nameof(cloudRecoverySite.recoveryStatus)} eq '{cloudSiteRecoveryStatus.completed}'";
 
-                QueryOption[] queryOptions = new[]
+                QueryOption[] queryOptions = new QueryOption[]
                 {
                     new FilterOption(filter),
                     new OrderOption(
                         nameof(cloudRecoverySite.createdDateTime),
-                        descending: false)
+                        ascending: true)
                 };
 
                 IEnumerable<cloudRecoverySite> sitesToRemove = (await requestService.SearchAllAsync<cloudRecoverySite>(
                     path: sitePath,
-                    selectedProperties: new[]
+                    attributes: new[]
                     {
                         nameof(cloudRecoverySite.objectPath),
                         nameof(cloudRecoverySite.name)
                     },
-                    queryOptions: queryOptions))
+                    options: queryOptions))
                     .Skip(siteCount);
 
                 if (sitesToRemove.Any())
@@ -94,7 +94,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
            IActionMessages messages,
            CancellationToken cancellationToken)
         {
-            if (siteOperation == failedSiteAction.None)
+            if (siteOperation == failedSiteAction.keepRunning)
             {
                 return;
             }
@@ -103,23 +103,23 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 // Failed means either status differs, the exact complement of the healthy filter
                 // used for retention, so no site is both kept and processed as failed.
-                string filter = $"{nameof(cloudRecoverySite.deploymentStatus)} ne '{cloudSiteDeploymentStatus.Deployed}'" +
-                    $" or {nameof(cloudRecoverySite.recoveryStatus)} ne '{cloudSiteRecoveryStatus.Recovered}'";
+                string filter = $"{nameof(cloudRecoverySite.deploymentStatus)} ne '{cloudSiteDeploymentStatus.completed}'" +
+                    $" or {nameof(cloudRecoverySite.recoveryStatus)} ne '{cloudSiteRecoveryStatus.completed}'";
 
-                QueryOption[] queryOptions = new[]
+                QueryOption[] queryOptions = new QueryOption[]
                 {
                     new FilterOption(filter),
-                    new OrderOption(nameof(cloudRecoverySite.createdDateTime), descending: false)
+                    new OrderOption(nameof(cloudRecoverySite.createdDateTime), ascending: true)
                 };
 
                 List<cloudRecoverySite> failedSites = await requestService.SearchAllAsync<cloudRecoverySite>(
                     path: GetDeployedSitesPath(planId),
-                    selectedProperties: new[]
+                    attributes: new[]
                     {
                         nameof(cloudRecoverySite.objectPath),
                         nameof(cloudRecoverySite.name)
                     },
-                    queryOptions: queryOptions);
+                    options: queryOptions);
 
                 foreach (cloudRecoverySite site in failedSites)
                 {
@@ -142,20 +142,20 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             IActionMessages messages,
             CancellationToken token = default)
         {
-            if (siteOperation == failedSiteAction.None)
+            if (siteOperation == failedSiteAction.keepRunning)
             {
                 return;
             }
 
             try
             {
-                if (siteOperation == failedSiteAction.Delete)
+                if (siteOperation == failedSiteAction.delete)
                 {
                     await TryDeleteSiteAsync(site, messages);
                     return;
                 }
 
-                if (siteOperation == failedSiteAction.Shutdown)
+                if (siteOperation == failedSiteAction.shutdown)
                 {
                     await TryShutDownSiteAsync(site, messages, token);
                 }

@@ -2,6 +2,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 {
     using Cyverex.ServiceManager.Extensions;
     using Cyverex.ServiceManager.ForestRecovery.Contracts;
+    using Cyverex.ServiceManager.ForestRecovery.Extensions;
     using Cyverex.ServiceManager.Jobs.Contracts;
     using Cyverex.ServiceManager.Provider.Contracts;
     using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
@@ -62,7 +63,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 var workflow = await recoveryWorkflowFactory.GetAsync(actionConfig?.workflowId);
 
                 // The workflow may also return no roles, which is handled by the check below.
-                roles = await workflow.GetRolesAsync(context);
+                roles = (await workflow.GetRolesAsync(context))?.ToArray();
             }
 
             // skipping the execution

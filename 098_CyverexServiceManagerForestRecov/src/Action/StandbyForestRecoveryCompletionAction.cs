@@ -49,7 +49,7 @@ public sealed class StandbyForestRecoveryCompletionAction(
                 // Machines are updated and old sites pruned only when the site is both deployed
                 // and recovery-configured. Any other state, including still-in-progress ones, goes
                 // to the failed-site handling instead.
-                if (site.deploymentStatus == cloudSiteDeploymentStatus.deployed && site.recoveryStatus == cloudSiteRecoveryStatus.recoveryConfigured)
+                if (site.deploymentStatus == cloudSiteDeploymentStatus.completed && site.recoveryStatus == cloudSiteRecoveryStatus.none)
                 {
                     results.Add(await UpdateDeployedMachinesAsync(context, site));
 
@@ -68,7 +68,7 @@ public sealed class StandbyForestRecoveryCompletionAction(
             // Verification fails on a missing site or an explicit failure status. A site in
             // neither failed state still counts as success, even if it went through the
             // failed-site path above.
-            if (site == null || site.deploymentStatus == cloudSiteDeploymentStatus.failed || site.recoveryStatus == cloudSiteRecoveryStatus.recoveryFailed)
+            if (site == null || site.deploymentStatus == cloudSiteDeploymentStatus.failed || site.recoveryStatus == cloudSiteRecoveryStatus.failed)
             {
                 verificationResult = executionResult.failure;
             }

@@ -136,7 +136,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
                         if(res.Backup != null)
                         {
-                            await context.Messages.LogEventAsync(actionConfig.managedHost, null, EventLogId.Event11001BackupSucceeded, MessageParams.Build(
+                            await context.Messages.LogEventAsync(actionConfig.managedHost, null, EventLogId.BackupCompletedFile, MessageParams.Build(
                                 "Size", res.Backup.size.GetValueOrDefault().FormatSize()), null, res.Backup.name);
                         }
 
@@ -254,7 +254,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 var expandOption = new ExpandOption("credentials");
                 // A host that cannot be fetched makes the accesses below throw. The catch then
                 // turns that into a warning and a null credential.
-                var host = await RequestService.TryGetAsync<managedHost>(id, null, expandOption);
+                var host = await RequestService.TryGetAsync<managedHost>(id, null, new[] { expandOption });
 
                 if (!string.IsNullOrEmpty(host.forest))
                 {
@@ -304,7 +304,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             var expandOption = new ExpandOption("credential");
             // Only the first matching partition is used. When there is no match, or it has no
             // credential, null is returned so the caller moves on to the next source.
-            var domain = await RequestService.SearchFirstAsync<managedPartition>(GraphPath.Domains, null, filterOption, expandOption);
+            var domain = await RequestService.SearchFirstAsync<managedPartition>(GraphPath.Domains, null, new QueryOption[] { filterOption, expandOption });
             return domain?.credential;
         }
 

@@ -107,7 +107,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     Logger.Debug($"Copy by Agent {sourceLocation.path} to {target.path} ");
                     // On-site copies always run through the agent, whatever replication option is
                     // configured.
-                    var result = await CopyBackupAsync(sourceLocation, target, backupId, config.managedHost, replicationOption.agent, context);
+                    var result = await CopyBackupAsync(sourceLocation, target, backupId, config.managedHost, replicationOption.byAgent, context);
                     if (result != null)
                     {
                         backupResults.Add(result);
@@ -161,9 +161,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // results at all. Because this check comes first, a missing result outranks warnings
             // and errors. An error result alone leaves the outcome as success, with the errors
             // still copied below.
-            if (!backupResults.Any() || backupResults.Any(r => r.ActionResult == null || r.ActionResult.executionResult == executionResult.not_executed))
+            if (!backupResults.Any() || backupResults.Any(r => r.ActionResult == null || r.ActionResult.executionResult == executionResult.none))
             {
-                actionResult.executionResult = executionResult.not_executed;
+                actionResult.executionResult = executionResult.none;
             }
             else if (backupResults.Any(r => r.ActionResult.executionResult == executionResult.warning))
             {
@@ -203,16 +203,18 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             {
                 await context.Messages.LogEventAsync(
                     managedHost,
-                    logId: LogEvents.BackupArchiveCopyToTarget,
-                    messageParams: MessageParams.Build("Source", sourceLocation.path, "Destination", targetLocation.path),
-                    parameters: Path.GetFileName(sourceLocation.path)
+                    null,
+                    EventLogId.CopyBackupFile,
+                    MessageParams.Build("Source", sourceLocation.path, "Destination", targetLocation.path),
+                    null,
+                    Path.GetFileName(sourceLocation.path)
                 );
 
                 // Both the service and agent options use the agent copy command, and only
                 // backupSet uses server-side replication. Any other value does nothing and returns
                 // a result with a null ActionResult, which makes the whole step not executed.
-                if (replicationOption.Equals(replicationOption.service) ||
-                    replicationOption.Equals(replicationOption.agent))
+                if (replicationOption.Equals(replicationOption.@default) ||
+                    replicationOption.Equals(replicationOption.byAgent))
                 {
                     await CopyBackupByAgentAsync(
                         sourceBackupId: backupId,
@@ -223,7 +225,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                         backupResult: backupResult
                     );
                 }
-                else if (replicationOption.Equals(replicationOption.backupSet))
+                else if (replicationOption.Equals(replicationOption.byService))
                 {
                     await CopyBackupByServiceAsync(
                             sourceBackupId: backupId,
@@ -251,17 +253,17 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // Single quotes are doubled so an id cannot end the OData string literal. With two ids
             // the filter reads "id eq 'a' or id eq 'b'".
             var filter = string.Join(" or ", storageIds.Select(id => $"id eq '{id?.Replace("'", "''")}'"));
-            return RequestService.SearchAllAsync<fileStorage>(GraphPath.Storages, filterOptions: new FilterOption(filter));
+            return RequestService.SearchAllAsync<fileStorage>(GraphPath.Storages, options: new[] { new FilterOption(filter) });
         }
 
         private static bool IsLocalStorage(GraphObject s)
         {
-            return s.Get("type", storageType.unknown) == storageType.localFolder;
+            return s.Get("type", storageType.generic) == storageType.local;
         }
 
         private static bool IsNetworkStorage(GraphObject s)
         {
-            return s.Get("type", storageType.unknown) == storageType.networkShare;
+            return s.Get("type", storageType.generic) == storageType.network;
         }
 
         private static bool IsOnPremNetworkStorage(GraphObject s)
@@ -296,7 +298,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     idleRun = false,
                     errors = e.ToExecutionErrors(),
                     commandResult = null,
-                    executionResult = executionResult.error
+                    executionResult = executionResult.failure
                 };
             }
         }
@@ -313,7 +315,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                 // The source backup set is fetched with its passphrase expanded, so each copy is
                 // registered with the same passphrase. If the fetch throws, the copy is never
                 // started.
-                var sourceBackupSet = await RequestService.GetAsync<backupSet>(GraphPath.Build(GraphPath.BackupSets, sourceBackupId), expands: new[] { "passphrase" });
+                var sourceBackupSet = await RequestService.GetAsync<backupSet>(GraphPath.Build(GraphPath.BackupSets, sourceBackupId), options: new[] { new ExpandOption("passphrase") });
 
                 backupResult.ActionResult = await ExecuteCommandAsync<agentActionResult>(context,
                      new backupCopyCommand
@@ -355,7 +357,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     idleRun = false,
                     errors = e.ToExecutionErrors(),
                     commandResult = null,
-                    executionResult = executionResult.error
+                    executionResult = executionResult.failure
                 };
             }
         }

@@ -37,13 +37,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // The item is read once before the loop and never re-read, so this condition stays
             // fixed. The loop ends only by break, by throw or by cancellation. Any other method
             // skips the loop and returns success at once.
-            while (item.Method == controllerRecoveryMethod.InitiateSynchronization || item.Method == controllerRecoveryMethod.ResetStateAndSynchronize)
+            while (item.Method == controllerRecoveryMethod.promoteADFromBackup || item.Method == controllerRecoveryMethod.promoteAD)
             {
-                if (actionConfig.awaitedStage == recoveryStage.Reverted)
+                if (actionConfig.awaitedStage == recoveryStage.restore)
                 {
                     // Replication sources of the same domain are those items whose method is
                     // Replication or CompleteReplication.
-                    var states = await workflow.GetItemStatesAsync(item.Settings.domainName, controllerRecoveryMethod.Replication, controllerRecoveryMethod.CompleteReplication);
+                    var states = await workflow.GetItemStatesAsync(item.Settings.domainName, controllerRecoveryMethod.restoreToCleanOS, controllerRecoveryMethod.restoreFromBackup);
 
                     var errors = new List<RecoveryItemState>();
                     var successful = new List<RecoveryItemState>();
@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     {
                         // Error or Timeout puts a source among the failures even if it had reached
                         // the stage.
-                        if (state.ExecutionResult == executionResult.Error || state.ExecutionResult == executionResult.Timeout)
+                        if (state.ExecutionResult == executionResult.failure || state.ExecutionResult == executionResult.failure)
                         {
                             errors.Add(state);
                         }

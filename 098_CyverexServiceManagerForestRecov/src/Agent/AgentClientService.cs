@@ -48,7 +48,7 @@ public class AgentClientService : IAgentClientService
         var command = await requestService.SearchFirstAsync<agentTask>(
             GraphPath.Build(GraphPath.Agents, agentId, "tasks"),
             new[] { "command", "id" },
-            new FilterOption[] { new($"{nameof(agentTask.executionState)} eq '{taskExecutionState.active}'") });
+            new FilterOption[] { new($"{nameof(agentTask.executionState)} eq '{taskExecutionState.starting}'") });
 
         // Both a missing task and a task without a command mean there is nothing for the agent to
         // run.
@@ -80,7 +80,7 @@ public class AgentClientService : IAgentClientService
         {
             // A task that cannot be loaded is reported as timeout rather than failing, so callers
             // treat a deleted or unknown task like an expired one.
-            return taskExecutionState.timeout;
+            return taskExecutionState.cancelled;
         }
 
         if (updateHeartBeat)
@@ -101,7 +101,7 @@ public class AgentClientService : IAgentClientService
         var taskState = await GetCommandStateAsync(agentId, taskId, ipAddress, false);
         // Only an active task may start; any other state is returned unchanged so the agent can
         // see why the start was refused.
-        if (taskState != taskExecutionState.active)
+        if (taskState != taskExecutionState.starting)
         {
             logger.Warn($"Failed to start task {taskId} State: {taskState} IP: {ipAddress}");
             return taskState;
@@ -109,7 +109,7 @@ public class AgentClientService : IAgentClientService
 
         var patch = new agentTask
         {
-            executionState = taskExecutionState.executing, heartBeatDateTime = DateTime.UtcNow,
+            executionState = taskExecutionState.started, heartBeatDateTime = DateTime.UtcNow,
             startedDateTime = DateTime.UtcNow
         };
 
@@ -137,7 +137,7 @@ public class AgentClientService : IAgentClientService
         // A task can be completed only from executing, timeout or aborted; any other state,
         // including a task already completed, is left untouched so a repeated completion does not
         // overwrite the stored result.
-        if (taskState is not taskExecutionState.executing and not taskExecutionState.timeout and not taskExecutionState.aborted)
+        if (taskState is not taskExecutionState.started and not taskExecutionState.cancelled and not taskExecutionState.cancelled)
         {
             logger.Warn($"Failed to complete task {taskId} State: {taskState} IP: {ipAddress}");
             return;
@@ -148,7 +148,7 @@ public class AgentClientService : IAgentClientService
 
         var patch = new agentTask
         {
-            executionState = taskExecutionState.completed,
+            executionState = taskExecutionState.idle,
             executionResult = result!.executionResult,
             completionDatetime = completionTime,
             heartBeatDateTime = completionTime,
@@ -180,7 +180,7 @@ public class AgentClientService : IAgentClientService
 
             // A timed-out task no longer accepts messages; the agent gets a bad request instead of
             // having the message logged against an expired command.
-            if (task == null || task.executionState == taskExecutionState.timeout)
+            if (task == null || task.executionState == taskExecutionState.cancelled)
             {
                 logger.Warn($"Failed to report task {taskId} message. State: {task?.executionState} Action: {task?.action}  IP: {ipAddress}");
                 throw new BadRequestException();
@@ -255,7 +255,7 @@ public class AgentClientService : IAgentClientService
         }
 
         result.id = taskId;
-        result.executionResult = executionResult.completedWithErrors;
+        result.executionResult = executionResult.warning;
         result.errors = new[] { new executionError { message = reason } };
 
         logger.Info($"Stop command {taskId}. Reason: {reason}. AgentId: {agentId}. IP: {ipAddress}");

@@ -61,7 +61,7 @@ public class AgentTaskService : IAgentTaskService
     {
         // An unspecified log level is replaced by the level from the message log service before
         // the task is sent, so the caller's command object is changed.
-        if (command.messageLogLevel == severity.unspecified)
+        if (command.messageLogLevel == severity.none)
         {
             command.messageLogLevel = await this.messageLogService.GetLevelAsync();
         }
@@ -72,7 +72,7 @@ public class AgentTaskService : IAgentTaskService
         {
             agentId = agentId,
             actionId = activityId,
-            executionState = taskExecutionState.waiting,
+            executionState = taskExecutionState.starting,
             command = command,
         };
 
@@ -95,7 +95,7 @@ public class AgentTaskService : IAgentTaskService
             // touching the other task fields.
             agentTask task = new()
             {
-                executionState = taskExecutionState.cancellationRequested,
+                executionState = taskExecutionState.cancelling,
             };
             await this.requestService.UpdateAsync(
                 GraphPath.Build(GraphPath.Agents, agentId, "tasks", taskId),
@@ -105,7 +105,7 @@ public class AgentTaskService : IAgentTaskService
             return await this.WaitWhileStateChangesAsync(
                 agentId,
                 taskId,
-                taskExecutionState.cancellationRequested,
+                taskExecutionState.cancelling,
                 waitTimeOut,
                 CancellationToken.None);
         }
@@ -233,15 +233,15 @@ public class AgentTaskService : IAgentTaskService
 
         // Success is the default event; system errors map to the error event, and business errors
         // and cancellations to the failed event.
-        EventLogId eventLogId = EventLogId.ForestRecoveryNixTaskSucceeded;
-        if (result.executionResult == executionResult.systemError)
+        EventLogId eventLogId = EventLogId.AgentActionCompletedSuccessfully;
+        if (result.executionResult == executionResult.failure)
         {
-            eventLogId = EventLogId.ForestRecoveryNixTaskError;
+            eventLogId = EventLogId.AgentActionCompletedWithErrors;
         }
-        else if (result.executionResult == executionResult.businessError
+        else if (result.executionResult == executionResult.failure
             || result.executionResult == executionResult.cancelled)
         {
-            eventLogId = EventLogId.ForestRecoveryNixTaskFailed;
+            eventLogId = EventLogId.ActionCancelled;
         }
 
         await context.Messages.LogEventAsync(
@@ -277,11 +277,11 @@ public class AgentTaskService : IAgentTaskService
             result.commandResult = task.commandResult;
             // A known execution result from the agent wins; a task still pending with no result is
             // treated as cancelled, and any other state leaves the result's default.
-            if (task.executionResult != executionResult.unknown)
+            if (task.executionResult != executionResult.none)
             {
                 result.executionResult = task.executionResult;
             }
-            else if (task.executionState == taskExecutionState.pending)
+            else if (task.executionState == taskExecutionState.starting)
             {
                 result.executionResult = executionResult.cancelled;
             }
@@ -341,7 +341,7 @@ public class AgentTaskService : IAgentTaskService
             // checks.
             agent = await this.GetAgentHealthAsync(agent!.id);
             // A non-approved agent stops the command before any task is created.
-            if (!agent.Get<agentRegistrationStatus>(nameof(agent.registrationStatus)).IsApproved())
+            if (agent.Get<agentRegistrationStatus>(nameof(agent.registrationStatus)) != agentRegistrationStatus.approved)
             {
                 throw new UnavailableException(
                     string.Format(Errors.Agent_NonApproved, agent?.host?.name));
@@ -378,7 +378,7 @@ public class AgentTaskService : IAgentTaskService
             await context.Messages.LogEventAsync(
                 managedHost,
                 item?.TargetObject,
-                EventLogId.ForestRecoveryNixTaskStarted,
+                EventLogId.AgentActionStarted,
                 MessageParams.Build(
                     "Task", taskName,
                     "Task ID", task.id,
@@ -390,12 +390,12 @@ public class AgentTaskService : IAgentTaskService
             taskExecutionState executionState = await this.WaitStateChangesAsync(
                 context,
                 task,
-                taskExecutionState.waiting,
+                taskExecutionState.starting,
                 GetTimeoutOrDefault(startTimeout, DefaultStartTimeout));
 
             // Only a task that moved to processing gets the longer execution window; any other
             // state after waiting skips straight to reading the final task.
-            if (executionState == taskExecutionState.processing)
+            if (executionState == taskExecutionState.started)
             {
                 executionState = await this.WaitStateChangesAsync(
                     context,
@@ -407,7 +407,7 @@ public class AgentTaskService : IAgentTaskService
             // Reached either straight from waiting or after processing; waits for the agent to
             // acknowledge cancellation, using the execution timeout if set, else the start
             // default.
-            if (executionState == taskExecutionState.cancellationRequested)
+            if (executionState == taskExecutionState.cancelling)
             {
                 executionState = await this.WaitStateChangesAsync(
                     context,

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Cyverex.ServiceManager.ForestRecovery.Extensions
 {
@@ -23,6 +24,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Extensions
             }
             return list.ToArray();
         }
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> array) => array is null || !array.Any();
 
         #endregion
     }

@@ -29,8 +29,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Models
         {
             get
             {
-                return (ExecutionResult == executionResult.success || ExecutionResult == executionResult.SucceededWithErrors)
-                    && ExecutionState == executionState.Completed;
+                return (ExecutionResult == executionResult.success || ExecutionResult == executionResult.warning)
+                    && ExecutionState == executionState.idle;
             }
         }
     }

@@ -104,7 +104,7 @@ public sealed class AgentClientPolicy : Policy.Contracts.Policy
                 async () =>
                 {
                     await UpdateAgentHeartBeatTimeAsync(request);
-                    return await agentClientService.GetCommandStateAsync(request.Path.LastKey, id, request.Context?.Connection?.RemoteAddress);
+                    return await agentClientService.GetCommandStateAsync(request.Path.LastKey, id, request.Context?.Connection?.RemoteAddress, false);
                 },
                 response => Task.FromResult(exceptString == null || response != except),
                 request.CancellationToken

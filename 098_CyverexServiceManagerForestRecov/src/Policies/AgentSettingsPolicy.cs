@@ -70,9 +70,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                     await _agentTaskService.CreateAsync(update.EntityId, Guid.NewGuid().ToString(), command);
 
                     //The agent settings schema doesn't include the 'secrets' property and that's why preventing from ciammand removing the password
-                    if (update.Item.IsNotNullValue(nameof(agentSettings.secrets)) && !update.Item.Get<object[]>(nameof(agentSettings.secrets)).Any())
+                    if (update.Item.IsNotNullValue(nameof(agent.secrets)) && !update.Item.Get<object[]>(nameof(agent.secrets)).Any())
                     {
-                        update.Item.Remove(nameof(agentSettings.secrets));
+                        update.Item.Remove(nameof(agent.secrets));
                     }
                 }
             }

@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                 {
                     // Only external updates are checked; internal writes, such as the passphrase
                     // copied from the backup on link, skip validation.
-                    if (update.Item.IsValueSet(nameof(restoreFromBackupDCSettings.passphrase)) && update.IsExternal)
+                    if (update.Item.IsValueSet(nameof(restoreFromBackupFRDCSettings.passphrase)) && update.IsExternal)
                     {
                         await ValidateBackupPassword(update);
                     }
@@ -140,14 +140,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
         {
             // backupAge is computed on read from backupDateTime; the value read here is requested
             // by PrepareRequest.
-            if (IsBackupBasedSettings(request.EntityType) && request.Attributes.IsSelectedOrDefault(nameof(restoreDCSettings.backupAge)))
+            if (IsBackupBasedSettings(request.EntityType) && request.Attributes.IsSelectedOrDefault(nameof(forestRecoveryDCSettings.backupAge)))
             {
                 GraphObject item = request.GetResponse().Item;
-                if (item.Get<object>(nameof(restoreDCSettings.backupDateTime)) is DateTimeOffset backupDateTime)
+                if (item.Get<object>(nameof(forestRecoveryDCSettings.backupDateTime)) is DateTimeOffset backupDateTime)
                 {
                     // Age is measured against the current UTC time, so the same backup reports a
                     // larger age on each read.
-                    item.Set(nameof(restoreDCSettings.backupAge), DateTimeOffset.UtcNow - backupDateTime);
+                    item.Set(nameof(forestRecoveryDCSettings.backupAge), DateTimeOffset.UtcNow - backupDateTime);
                 }
             }
             return Task.CompletedTask;
@@ -178,9 +178,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
         {
             // Adds backupDateTime to the selection when backupAge is explicitly selected, so
             // PostGetAsync has a value to work from.
-            if (IsBackupBasedSettings(request.EntityType) && request.Attributes.IsSelected(nameof(restoreDCSettings.backupAge)))
+            if (IsBackupBasedSettings(request.EntityType) && request.Attributes.IsSelected(nameof(forestRecoveryDCSettings.backupAge)))
             {
-                request.Attributes.AddSelected(nameof(restoreDCSettings.backupDateTime));
+                request.Attributes.AddSelected(nameof(forestRecoveryDCSettings.backupDateTime));
             }
         }
 
@@ -196,7 +196,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             backupSet backup = await requestService.GetAsync<backupSet>(request.LinkPath.ToString(true), new[] { "objectName", nameof(backupSet.hostId), nameof(backupSet.hostName), nameof(backupSet.backupDateTime), nameof(backupSet.osVersion), nameof(backupSet.isEncrypted), nameof(backupSet.passphrase) });
             // In-place restore must use a backup of the same controller; other methods only
             // require the same domain.
-            if (settings.recoveryMethod == controllerRecoveryMethod.InplaceRestore)
+            if (settings.recoveryMethod == controllerRecoveryMethod.restoreFromBackup)
             {
                 if (!string.IsNullOrEmpty(backup?.hostName))
                 {
@@ -229,12 +229,12 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                 try
                 {
                     GraphObject values = new GraphObject();
-                    values.Set(nameof(restoreDCSettings.backupDateTime), backup.backupDateTime);
-                    values.Set(nameof(restoreDCSettings.backupOsVersion), backup.osVersion);
-                    values.Set(nameof(restoreDCSettings.backupSize), backup.size);
+                    values.Set(nameof(forestRecoveryDCSettings.backupDateTime), backup.backupDateTime);
+                    values.Set(nameof(forestRecoveryDCSettings.backupOsVersion), backup.osVersion);
+                    values.Set(nameof(forestRecoveryDCSettings.backupSize), backup.size);
                     // The passphrase is copied only for encrypted backups and is cleared
                     // otherwise.
-                    values.Set(nameof(restoreDCSettings.passphrase), backup.isEncrypted ? backup.passphrase : null, true);
+                    values.Set(nameof(restoreFromBackupFRDCSettings.passphrase), backup.isEncrypted ? backup.passphrase : null, true);
 
                     // Failures here are logged and ignored, so the link itself still goes through
                     // even if the cached backup info is not written.
@@ -258,9 +258,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             {
                 forestRecoveryDCSettings settings = await requestService.GetAsync<forestRecoveryDCSettings>(settingsPath.ToString(true));
                 GraphObject values = new GraphObject();
-                values.Set(nameof(restoreDCSettings.backupDateTime), null, true);
-                values.Set(nameof(restoreDCSettings.backupOsVersion), null, true);
-                values.Set(nameof(restoreDCSettings.backupSize), null, true);
+                values.Set(nameof(forestRecoveryDCSettings.backupDateTime), null, true);
+                values.Set(nameof(forestRecoveryDCSettings.backupOsVersion), null, true);
+                values.Set(nameof(forestRecoveryDCSettings.backupSize), null, true);
 
                 await requestService.UpdateAsync(settings.objectPath, values, true);
             }
@@ -351,14 +351,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                 GraphObject updateValues = new GraphObject();
                 // The plan is reset before its controllers, so an error partway through leaves the
                 // plan already marked Unknown.
-                updateValues.Set(nameof(activeDirectoryRecoveryJob.lastVerificationStatus), executionResult.Unknown);
+                updateValues.Set(nameof(activeDirectoryRecoveryJob.lastVerificationStatus), executionResult.none);
                 await requestService.UpdateAsync(plan.objectPath, updateValues, true);
 
                 List<forestRecoveryDCSettings> controllers = await requestService.SearchAllAsync<forestRecoveryDCSettings>(GraphPath.Build(plan.objectPath, "controllers"), new[] { nameof(forestRecoveryDCSettings.objectPath) });
                 foreach (forestRecoveryDCSettings controller in controllers)
                 {
                     GraphObject updateControllerValues = new GraphObject();
-                    updateControllerValues.Set(nameof(activeDirectoryRecoveryJob.lastVerificationStatus), executionResult.Unknown);
+                    updateControllerValues.Set(nameof(activeDirectoryRecoveryJob.lastVerificationStatus), executionResult.none);
                     await requestService.UpdateAsync(controller.objectPath, updateControllerValues, true);
                 }
             }
@@ -388,7 +388,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                 throw new BadRequestException(string.Format(Errors.Forest_BackupPasswordMustBeEmptyForUnencryptedBackup));
             }
 
-            string passphrase = updateRequest.Item.Get<string>(nameof(restoreFromBackupDCSettings.passphrase));
+            string passphrase = updateRequest.Item.Get<string>(nameof(restoreFromBackupFRDCSettings.passphrase));
             if (!backupValidator.ValidateBackupPassword(backup, passphrase))
             {
                 throw new BadRequestException(Errors.Forest_WrongBackupPassword);

@@ -98,13 +98,13 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
         this.systemAlertsService = systemAlertsService;
         this.passwordGenerator = passwordGenerator;
 
-        agentType = schema.GetEntityType(ModelType.Agent);
-        hostType = schema.GetEntityType(ModelType.ManagedHost);
-        jobType = schema.GetEntityType(ModelType.Job);
+        agentType = schema.GetEntityType(TypeNames.Agent);
+        hostType = schema.GetEntityType(TypeNames.ManagedHost);
+        jobType = schema.GetEntityType(TypeNames.Job);
         controllerSettingsType = schema.GetEntityType("cyverex.graph.backupDCSettings");
-        jobSettingsType = schema.GetEntityType(ModelType.JobSettings);
+        jobSettingsType = schema.GetEntityType(TypeNames.JobSettings);
         controllersJobType = schema.GetEntityType("cyverex.graph.domainControllersBackupJob");
-        fileStorageType = schema.GetEntityType(ModelType.FileStorage);
+        fileStorageType = schema.GetEntityType(TypeNames.FileStorage);
 
         storagesNavProperty = schema.GetNavigationProperty(controllersJobType, nameof(domainControllersBackupJob.storages))!;
         sourceHostNavProperty = schema.GetNavigationProperty(controllerSettingsType, nameof(backupDCSettings.sourceHost))!;
@@ -238,7 +238,7 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
             && request.Path.LastKeyByType(controllersJobType) != null)
         {
             var storage = request.GetResponse().Item;
-            if (storage != null && storage.IsObjectType(ModelType.LocalFileStorage))
+            if (storage != null && storage.IsObjectType(TypeNames.LocalFileStorage))
             {
                 storage.SetCategory(localStorageCategory);
             }
@@ -379,8 +379,8 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
 
         var domainFilter = new FilterOption($"{nameof(managedPartition.disabled)} eq false and startswith({nameof(managedPartition.distinguishedName)}, 'DC=') and {nameof(managedPartition.domainSid)} ne null");
         var domains = await requestService.SearchAllAsync<managedPartition>(GraphPath.Domains, new[] { nameof(managedPartition.id), nameof(managedPartition.objectName) }, new[] { domainFilter });
-        var storageFilter = new FilterOption($"{nameof(managedStorage.type)} eq '{storageType.Network}' and {nameof(fileStorage.temporary)} eq false and {nameof(managedStorage.disabled)} eq false");
-        var storages = await requestService.SearchAllAsync<fileStorage>(GraphPath.Storages, filter: new[] { storageFilter });
+        var storageFilter = new FilterOption($"{nameof(managedStorage.type)} eq '{storageType.network}' and {nameof(fileStorage.temporary)} eq false and {nameof(managedStorage.disabled)} eq false");
+        var storages = await requestService.SearchAllAsync<fileStorage>(GraphPath.Storages, options: new[] { storageFilter });
         // The storage search filters on network type, non-temporary and not disabled. When it
         // finds nothing, one default network storage is tried so the create dialog can offer a
         // storage.
@@ -409,20 +409,20 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
         if (!domains.Any() && !storages.Any())
         {
             var noItemsMessage = Messages.Forest_BackupPlanNoDomainsNoStorages;
-            var storagesLink = Messages.Forest_BackupPlanGoToStorages + uriFormatter.BuildTypedReference(GraphPath.Storages, ModelType.FileStorage, Messages.Forest_BackupPlanStorages, requestContext);
-            var domainsLink = Messages.Forest_BackupPlanGoToDomains + uriFormatter.BuildTypedReference(GraphPath.Domains, ModelType.ManagedPartition, Messages.Forest_BackupPlanDomains, requestContext);
+            var storagesLink = Messages.Forest_BackupPlanGoToStorages + uriFormatter.BuildTypedReference(GraphPath.Storages, TypeNames.FileStorage, Messages.Forest_BackupPlanStorages, requestContext);
+            var domainsLink = Messages.Forest_BackupPlanGoToDomains + uriFormatter.BuildTypedReference(GraphPath.Domains, TypeNames.ManagedPartition, Messages.Forest_BackupPlanDomains, requestContext);
             actionAnnotation.Set(ShortTerms.ConfirmationText, $"{noItemsMessage}<br>{domainsLink}<br>{storagesLink}");
         }
         else if (!domains.Any())
         {
             var noItemsMessage = Messages.Forest_BackupPlanNoDomains;
-            var goToMessage = Messages.Forest_BackupPlanGoToDomains + uriFormatter.BuildTypedReference(GraphPath.Domains, ModelType.ManagedPartition, Messages.Forest_BackupPlanDomains, requestContext);
+            var goToMessage = Messages.Forest_BackupPlanGoToDomains + uriFormatter.BuildTypedReference(GraphPath.Domains, TypeNames.ManagedPartition, Messages.Forest_BackupPlanDomains, requestContext);
             actionAnnotation.Set(ShortTerms.ConfirmationText, $"{noItemsMessage}<br>{goToMessage}");
         }
         else if (!storages.Any())
         {
             var noItemsMessage = Messages.Forest_BackupPlanNoStorages;
-            var goToMessage = Messages.Forest_BackupPlanGoToStorages + uriFormatter.BuildTypedReference(GraphPath.Storages, ModelType.FileStorage, Messages.Forest_BackupPlanStorages, requestContext);
+            var goToMessage = Messages.Forest_BackupPlanGoToStorages + uriFormatter.BuildTypedReference(GraphPath.Storages, TypeNames.FileStorage, Messages.Forest_BackupPlanStorages, requestContext);
             actionAnnotation.Set(ShortTerms.ConfirmationText, $"{noItemsMessage}<br>{goToMessage}");
         }
 
@@ -464,7 +464,7 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
         // controller.
         var item = await requestService.GetAsync<backupDCSettings>(request.Path.RemoveLastSegment().ToString(true));
         var parameters = new ruleParameters();
-        parameters.Set(nameof(backupDCSettings.controllers), new softLink[] { item.ToSoftLink() });
+        parameters.Set(nameof(domainControllersBackupJob.controllers), new softLink[] { item.ToSoftLink() });
         var requestParameters = new Dictionary<string, object>
         {
             { nameof(parameters), parameters }
@@ -501,7 +501,7 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
 
     private async Task CreateControllerSettingsAsync(ActionRequest request)
     {
-        var controllers = request.GetCollectionParameter<softLink>(nameof(backupDCSettings.controllers));
+        var controllers = request.GetCollectionParameter<softLink>(nameof(domainControllersBackupJob.controllers));
         if (controllers == null || !controllers.Any())
         {
             throw new BadRequestException(Errors.Forest_BackupControllerMissing);
@@ -570,7 +570,7 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
                 // Each domain normally contributes at most two controllers: the PDC emulator, then
                 // preferably a different DNS controller, otherwise any other controller. Without a
                 // PDC, every controller of the domain is added.
-                var pdc = controllers.FirstOrDefault(c => c.fsmoRole.HasFlag(fsmoRoleOwner.pdcEmulator));
+                var pdc = controllers.FirstOrDefault(c => c.fsmoRole.HasFlag(fsmoRole.pDCEmulator));
                 if (pdc != null)
                 {
                     dcs.Add(pdc);
@@ -672,7 +672,7 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
         // request.Path.LastKey is used as the job id to reach the plan's linked storages. Only
         // local file storages are considered.
         var storagesPath = GraphPath.Build(GraphPath.Jobs, request.Path.LastKey, "cyverex.graph.domainControllersBackupJob", nameof(domainControllersBackupJob.storages));
-        var localStorages = await requestService.SearchAllAsync<localFileStorage>(storagesPath, filter: new[] { new FilterOption($"{nameof(fileStorage.objectType)} eq '{ModelType.LocalFileStorage}'") });
+        var localStorages = await requestService.SearchAllAsync<localFileStorage>(storagesPath, options: new[] { new FilterOption($"{nameof(fileStorage.objectType)} eq '{TypeNames.LocalFileStorage}'") });
         // An empty localBackupPath means the plan uses remote storages only, so every linked local
         // storage is unlinked. Each unlink failure is logged and does not block the update.
         if (string.IsNullOrEmpty(localPath))
@@ -786,7 +786,7 @@ public sealed class SystemBackupPolicy : Policy.Contracts.Policy
             // Only unlinks are checked. A local storage cannot be unlinked directly and has to be
             // removed by changing localBackupPath, which the error message names.
             var link = await requestService.TryGetAsync<fileStorage>(deleteLinkRequest.LinkPath.ToString(true), new[] { nameof(fileStorage.objectName), nameof(fileStorage.objectType) });
-            if (link != null && link.IsObjectType(ModelType.LocalFileStorage))
+            if (link != null && link.IsObjectType(TypeNames.LocalFileStorage))
             {
                 throw new BadRequestException(string.Format(Errors.Forest_CannotUnlinkLocalStorage, link.objectName, annotationHelper.GetDisplayName("cyverex.graph.controllersBackupActionConfig", nameof(domainControllersBackupJob.localBackupPath))));
             }

@@ -81,14 +81,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             {
                 // New forest plans start with no verification run. RunForestRestoreAsync refuses
                 // to start a plan in this state unless verification is skipped.
-                request.Item.Set("lastVerificationStatus", executionResult.notStarted);
+                request.Item.Set("lastVerificationStatus", executionResult.none);
             }
 
             if (request.EntityType == forestRecoverySettingsType)
             {
                 // Per-controller forest settings also start unverified, so each new set must be
                 // verified before it counts as verified.
-                request.Item.Set("lastVerificationStatus", executionResult.notStarted);
+                request.Item.Set("lastVerificationStatus", executionResult.none);
             }
             return Task.CompletedTask;
         }
@@ -433,7 +433,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             var createdSettings = new List<restoreDCSettings>();
             foreach (var controller in dcs.Where(a => a != null))
             {
-                createdSettings.Add(await controllerService.CreateForestRecoverySettingsAsync(controller.ConvertControllerInfo(), method, job));
+                createdSettings.Add(await controllerService.CreateForestRecoverySettingsAsync(controller.ConvertControllerInfo(), method, job, null));
             }
 
             // The created settings are returned only when exactly one was created. For zero or
@@ -452,7 +452,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
         {
             var backups = request.GetCollectionParameter<softLink>("backups");
             // Without a populationMethod, the existing plan is updated rather than rebuilt.
-            var createMethod = request.GetParameter<planPopulationMethod>("populationMethod", planPopulationMethod.Update);
+            var createMethod = request.GetParameter<planPopulationMethod>("populationMethod", planPopulationMethod.selectedBackups);
             var jobId = request.Path.LastKeyByType(jobType);
             if (string.IsNullOrEmpty(jobId))
             {
@@ -550,7 +550,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             var memberPassword = request.GetParameter<string>("targetHostUserPassword", null);
             var dSRMPassword = request.GetParameter<string>("dSRMPassword", null);
             // Without a DNS setting, the current DNS server installation is reused.
-            var dnsServerInstallation = request.GetParameter<dnsServerInstallationSettings>("dnsServerInstallation", dnsServerInstallationSettings.ReuseCurrent);
+            var dnsServerInstallation = request.GetParameter<dnsServerInstallationSettings>("dnsServerInstallation", dnsServerInstallationSettings.dontChange);
             var dnsServerAddress = request.GetParameter<string>("dNSClientServerAddress", null);
             var settingsId = request.Path.LastKey;
             if (string.IsNullOrEmpty(settingsId))
@@ -615,8 +615,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                 // Only a failed or never-run verification blocks the start. Any other status,
                 // including one still in progress, lets the restore go ahead unless the caller
                 // passed skipVerification.
-                if (job.lastVerificationStatus == executionResult.lastRunFailed ||
-                    job.lastVerificationStatus == executionResult.notStarted)
+                if (job.lastVerificationStatus == executionResult.failure ||
+                    job.lastVerificationStatus == executionResult.none)
                 {
                     throw new BadRequestException(string.Format(Resources.Errors.Forest_PlanNotVerified, job.objectName));
                 }
@@ -645,7 +645,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             var pars = new Dictionary<string, object>
             {
                 { "controllers", controllers },
-                { "method", controllerRecoveryMethod.RestoreFromBackup },
+                { "method", controllerRecoveryMethod.restoreFromBackup },
             };
             var emptyRequest = await requestService.ExecuteActionAsync(GraphPath.Build(job.objectPath, "cyverex.graph.domainControllersRecoveryJob", "controllers", "createFromBackup"), pars);
             // A backup is assigned only when the nested action returned one single-controller
@@ -668,7 +668,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             var backups = request.GetCollectionParameter<softLink>("backups");
             // Without a populationMethod, the default is Update, as when adding backups to an
             // existing plan.
-            var populationMethod = request.GetParameter<planPopulationMethod>("populationMethod", planPopulationMethod.Update);
+            var populationMethod = request.GetParameter<planPopulationMethod>("populationMethod", planPopulationMethod.selectedBackups);
             // A custom plan needs at least one backup, while a standard forest plan is built from
             // the forest name and point in time alone.
             if (backups?.Any() != true)

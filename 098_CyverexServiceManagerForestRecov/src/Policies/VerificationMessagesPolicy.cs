@@ -70,8 +70,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                         // is "true".
                         var filter = $"startswith({nameof(executionMessage.executionPath)}, '{lastVerification}') " +
                                      $"and {nameof(executionMessage.targetId)} eq '{EscapeLiteral(job.id)}' " +
-                                     $"and {nameof(executionMessage.categories)}/any(i:i/{nameof(keyValue.name)} eq '{nameof(MessageSeverity.Verification)}' " +
-                                     $"and i/{nameof(keyValue.value)} eq '{bool.TrueString.ToLower()}')";
+                                     $"and {nameof(executionMessage.categories)}/any(i:i/{nameof(objectCategory.name)} eq '{ServiceManager.Schema.Contracts.Constants.Categories.Verification.Name}' " +
+                                     $"and i/{nameof(objectCategory.value)} eq '{bool.TrueString.ToLower()}')";
                         await SearchMessagesAsync(request, filter);
                     }
                 }
@@ -88,8 +88,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                     {
                         var filter = $"startswith({nameof(executionMessage.executionPath)}, '{lastVerification}') " +
                                      $"and {nameof(executionMessage.targetId)} eq '{EscapeLiteral(job.id)}' " +
-                                     $"and {nameof(executionMessage.categories)}/any(i:i/{nameof(keyValue.name)} eq '{nameof(MessageSeverity.Verification)}' " +
-                                     $"and i/{nameof(keyValue.value)} eq '{bool.TrueString.ToLower()}')";
+                                     $"and {nameof(executionMessage.categories)}/any(i:i/{nameof(objectCategory.name)} eq '{ServiceManager.Schema.Contracts.Constants.Categories.Verification.Name}' " +
+                                     $"and i/{nameof(objectCategory.value)} eq '{bool.TrueString.ToLower()}')";
                         await SearchMessagesAsync(request, filter);
                     }
                 }
@@ -131,8 +131,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                         // the surrounding and-clauses.
                         var filter = $"{nameof(executionMessage.targetId)} eq '{EscapeLiteral(settings.id)}' " +
                                                $"and ({pathFilter}) " +
-                                               $"and {nameof(executionMessage.categories)}/any(i:i/{nameof(keyValue.name)} eq '{nameof(MessageSeverity.Verification)}' " +
-                                               $"and i/{nameof(keyValue.value)} eq '{bool.TrueString.ToLower()}')";
+                                               $"and {nameof(executionMessage.categories)}/any(i:i/{nameof(objectCategory.name)} eq '{ServiceManager.Schema.Contracts.Constants.Categories.Verification.Name}' " +
+                                               $"and i/{nameof(objectCategory.value)} eq '{bool.TrueString.ToLower()}')";
                         await SearchMessagesAsync(request, filter);
                     }
                 }
@@ -157,7 +157,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             // Removing the existing FilterOption prevents two $filter options from being sent.
             var queryOptions = request.QueryOptions.Build().Where(a => !(a is FilterOption)).ToList();
             queryOptions.Add(new FilterOption(filter));
-            var messagesResponse = await requestService.SearchAsync(GraphPath.Messages, queryOptions: queryOptions);
+            var messagesResponse = await requestService.SearchAsync(GraphPath.Messages, options: queryOptions);
             request.SetResult(messagesResponse.Items);
         }
 

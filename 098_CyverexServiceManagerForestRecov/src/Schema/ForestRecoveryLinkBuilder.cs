@@ -49,7 +49,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
                 {
                     // Jobs "controllers" points at JobSettings, the same right type used by
                     // recoverySiteSettings below.
-                    Flags = LinkFlags.OneToOne,
+                    Flags = LinkFlags.Unique,
 
                     LeftType = "Jobs",
 
@@ -62,7 +62,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.OneToOne,
+                    Flags = LinkFlags.Unique,
 
                     LeftType = "Jobs",
 
@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.OneToOne,
+                    Flags = LinkFlags.Unique,
 
                     Relation = "executionHistory",
 
@@ -101,7 +101,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.LeftKey | LinkFlags.RightKeyCollection | LinkFlags.Backlinked,
+                    Flags = LinkFlags.KeyLink | LinkFlags.Collection | LinkFlags.HasBacklink,
 
                     LeftType = "BackupSets",
 
@@ -127,8 +127,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.NonNavigable | LinkFlags.RightKeyCollection |
-                        LinkFlags.Backlinked | LinkFlags.LeftKey,
+                    Flags = LinkFlags.None | LinkFlags.Collection |
+                        LinkFlags.HasBacklink | LinkFlags.KeyLink,
 
                     LeftType = "Jobs",
 
@@ -178,7 +178,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.OneToOne,
+                    Flags = LinkFlags.Unique,
 
                     LeftType = "RecoverySites",
 
@@ -191,7 +191,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                 new LinkDefinition
                 {
-                    Flags = LinkFlags.OneToOne,
+                    Flags = LinkFlags.Unique,
 
                     LeftType = "RecoverySites",
 

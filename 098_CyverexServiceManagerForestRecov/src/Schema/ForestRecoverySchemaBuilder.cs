@@ -204,7 +204,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
             changeRecoveryAction
                 .Parameter<controllerRecoveryMethod>("method")
                 .HasDefaultValue(controllerRecoveryMethod.
-                    onlyConfigureSettings.ToString())
+                    none.ToString())
                 .Required();
 
             var changeRecoverySettings = recoveryDcType
@@ -213,7 +213,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
             changeRecoverySettings
                 .Parameter<controllerRecoveryMethod>("method")
                 .HasDefaultValue(controllerRecoveryMethod.
-                    onlyConfigureSettings.ToString())
+                    none.ToString())
                 .Required();
 
             changeRecoverySettings

@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Schema
 
                     UniqueId = this.siteSubscriptionId,
 
-                    Flags = LinkFlags.NonNavigable,
+                    Flags = LinkFlags.None,
 
                     BackLink = "references",
                 },

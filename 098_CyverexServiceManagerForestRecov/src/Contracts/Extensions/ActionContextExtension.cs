@@ -23,13 +23,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions
             var result = executionResult.success;
             if (actionContext.VerificationMessages.Any())
             {
-                if (actionContext.VerificationMessages.Any(a => a.severity == messageSeverity.Fatal))
+                if (actionContext.VerificationMessages.Any(a => a.severity == ServiceManager.Schema.Contracts.severity.error))
                 {
                     result = executionResult.failure;
                 }
-                else if (actionContext.VerificationMessages.Any(a => a.severity == messageSeverity.Warning))
+                else if (actionContext.VerificationMessages.Any(a => a.severity == ServiceManager.Schema.Contracts.severity.warning))
                 {
-                    result = executionResult.SucceededWithErrors;
+                    result = executionResult.warning;
                 }
             }
             return result;
@@ -59,7 +59,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions
             {
                 return false;
             }
-            return context.JobContext.CompletedActions.Where(a => a.ExecutionResult != executionResult.NotStarted && a.GetConfig<T>() != null).Any();
+            return context.JobContext.CompletedActions.Where(a => a.ExecutionResult != executionResult.none && a.GetConfig<T>() != null).Any();
         }
         #endregion
     }
