@@ -61,13 +61,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action {
             var result = executionResult.success;
             var results = targets.Select(t => t.ExecutionResult);
             // The checks run in order of precedence. Every target failed gives failed. Any failure
-            // or unsuccessful target gives unsuccessful. Only an all-skipped set gives skipped.
-            // For example, {successful, failed} gives unsuccessful, and {skipped, successful}
+            // or partly failed (warning) target gives warning. Only an all-skipped set gives skipped.
+            // For example, {successful, failed} gives warning, and {skipped, successful}
             // stays successful.
             if (results.All(a => a == executionResult.failure))
                 result = executionResult.failure;
-            else if (results.Any(a => a == executionResult.failure || a == executionResult.failure))
-                result = executionResult.failure;
+            else if (results.Any(a => a == executionResult.failure || a == executionResult.warning))
+                result = executionResult.warning;
             else if (results.All(a => a == executionResult.skipped))
                 result = executionResult.skipped;
 

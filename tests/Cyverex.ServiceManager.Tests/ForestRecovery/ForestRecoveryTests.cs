@@ -1,0 +1,115 @@
+using Cyverex.ServiceManager.Common.Contracts.Dependency;
+using Cyverex.ServiceManager.Common.Extensions;
+using Cyverex.ServiceManager.Common.Jobs;
+using Cyverex.ServiceManager.ForestRecovery.Agent;
+using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
+using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Logging.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Tests.Storage;
+using log4net;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Cyverex.ServiceManager.Tests.ForestRecovery;
+
+/// <summary>
+/// The forest recovery module: its registration names each recovery step by the action config it runs,
+/// and a step's command for a domain controller's agent is queued as a task that the agent picks up,
+/// starts and completes.
+/// </summary>
+public class ForestRecoveryTests
+{
+    [Fact]
+    public void AddForestRecovery_RegistersEachStepUnderTheNameOfTheConfigItRuns()
+    {
+        var services = new ServiceCollection()
+            .AddInjectionServices()
+            .AddForestRecovery(new ConfigurationBuilder().Build());
+        var named = services.OfType<NamedDescriptor>().Where(d => d.ServiceType == typeof(IJobAction)).ToList();
+
+        Assert.Equal(55, named.Count);
+        Assert.Contains(named, d => d.Name == "cyverex.graph.inPlaceRestoreActionConfig" && d.ImplementationType!.Name == "InPlaceRestoreAction");
+        Assert.Contains(named, d => d.Name == "cyverex.graph.systemBackupActionConfig" && d.ImplementationType!.Name == "SystemBackupAction");
+
+        // A step reads its config by the type its base class names, so the registered name must be that type's.
+        var schemaTypes = typeof(actionConfig).Assembly.GetTypes().Select(t => t.Name).ToHashSet();
+        foreach (var descriptor in named)
+        {
+            var configName = descriptor.Name.Substring("cyverex.graph.".Length);
+            Assert.True(schemaTypes.Contains(configName), $"{descriptor.Name} names no schema class");
+            var baseType = descriptor.ImplementationType!.BaseType;
+            while (baseType != null && !(baseType.IsGenericType && baseType.GetGenericTypeDefinition() == typeof(JobActionBase<>)))
+            {
+                baseType = baseType.BaseType;
+            }
+            if (baseType != null)
+            {
+                Assert.Equal(configName, baseType.GetGenericArguments()[0].Name);
+            }
+        }
+    }
+
+    /// <summary>One agent's task list, kept by path as the request service would.</summary>
+    private static IRequestService TaskStore(Dictionary<string, agentTask> tasks) => FakeOf<IRequestService>.Create((method, args) =>
+    {
+        var path = (string)args[0]!;
+        switch (method.Name)
+        {
+            case nameof(IRequestService.CreateAsync):
+                var created = (agentTask)args[1]!;
+                created.id = $"task-{tasks.Count + 1}";
+                tasks[path + "/" + created.id] = created;
+                return Task.FromResult(created);
+            case nameof(IRequestService.TryGetAsync):
+                return Task.FromResult(tasks.GetValueOrDefault(path));
+            case nameof(IRequestService.SearchFirstAsync):
+                var filter = ((IEnumerable<QueryOption>)args[2]!).Single().ToString();
+                return Task.FromResult(tasks.Values.FirstOrDefault(t => filter.Contains($"'{t.executionState}'")));
+            case nameof(IRequestService.UpdateAsync):
+                tasks[path].Merge((GraphObject)args[1]!);
+                break;
+        }
+        return null;
+    });
+
+    [Fact]
+    public async Task ACommandQueuedForAnAgent_IsPickedUpStartedOnceAndCompleted()
+    {
+        var tasks = new Dictionary<string, agentTask>();
+        var requests = TaskStore(tasks);
+        var log = LogManager.GetLogger(typeof(ForestRecoveryTests));
+        var levels = FakeOf<IMessageLogService>.Create((m, a) => m.Name == nameof(IMessageLogService.GetLevelAsync) ? Task.FromResult(severity.warning) : null);
+        var taskService = new AgentTaskService(log, requests, levels, null!, null!);
+        var client = new AgentClientService(log, requests, null!, null!);
+
+        var queued = await taskService.CreateAsync("agent-1", "action-1", new renameComputerCommand { computerName = "dc01-new" });
+
+        Assert.Equal(GraphPath.Build(GraphPath.Agents, "agent-1", "tasks", queued.id), tasks.Keys.Single());
+        Assert.Equal(severity.warning, queued.command.messageLogLevel);
+
+        var command = await client.GetCommandAsync("agent-1", "127.0.0.1");
+        Assert.Equal(queued.id, command!.id);
+        Assert.Equal("dc01-new", command.Get<string>(nameof(renameComputerCommand.computerName)));
+
+        Assert.Equal(taskExecutionState.started, await client.StartCommandAsync("agent-1", queued.id, "127.0.0.1"));
+        // A started task is no longer handed out, and a second start is refused with the state it is in.
+        Assert.Null(await client.GetCommandAsync("agent-1", "127.0.0.1"));
+        Assert.Equal(taskExecutionState.started, await client.StartCommandAsync("agent-1", queued.id, "127.0.0.1"));
+
+        await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.success }, "127.0.0.1");
+        var done = tasks.Values.Single();
+        Assert.Equal(executionResult.success, done.executionResult);
+        Assert.NotEqual(taskExecutionState.started, done.executionState);
+
+        // A completed task cannot be completed again with another result.
+        await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.failure }, "127.0.0.1");
+        Assert.Equal(executionResult.success, tasks.Values.Single().executionResult);
+    }
+}
