@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.Cloud
         public string size { get; set; }
         public VMImageDescriptor image { get; set; }
 
-        [System.Text.Json.Serialization.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public enum IPAllocationMethod
         {
             Static,

@@ -113,3 +113,51 @@ public class ForestRecoveryTests
         Assert.Equal(executionResult.success, tasks.Values.Single().executionResult);
     }
 }
+
+/// <summary>
+/// An Azure recovery site is deployed from a template whose parameters come from the site's settings; the
+/// parameters and the deployment's outputs use the template form { "name": { "value": ... } }.
+/// </summary>
+public class AzureRecoverySiteTemplateTests
+{
+    [Fact]
+    public void DeploymentParameters_AreWrittenInTemplateForm_AndOutputsAreReadBack()
+    {
+        var parameters = new ServiceManager.Cloud.DeploymentParams
+        {
+            region = "westeurope",
+            uniqueResourcePrefix = "cvx01",
+            vnetIpRange = "10.10.0.0/16",
+            deployBastion = true,
+            adminUserName = "siteadmin",
+            virtualMachines = new[]
+            {
+                new ServiceManager.Cloud.VMDescriptor
+                {
+                    name = "dc01", size = "Standard_B2ms", ipAddress = "10.10.1.4",
+                    allocationMethod = ServiceManager.Cloud.VMDescriptor.IPAllocationMethod.Static,
+                    image = new ServiceManager.Cloud.VMImageDescriptor { publisher = "MicrosoftWindowsServer", offer = "WindowsServer", sku = "2019-Datacenter", version = "latest" }
+                }
+            }
+        };
+
+        var json = Newtonsoft.Json.Linq.JObject.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(parameters));
+
+        Assert.Equal("westeurope", (string?)json["region"]!["value"]);
+        Assert.True((bool)json["deployBastion"]!["value"]!);
+        var vm = json["virtualMachines"]!["value"]![0]!;
+        Assert.Equal("dc01", (string?)vm["name"]);
+        // The template passes the method on as the NIC's private IP allocation, which takes the name.
+        Assert.Equal("Static", (string?)vm["allocationMethod"]);
+        Assert.Equal("2019-Datacenter", (string?)vm["image"]!["sku"]);
+
+        var site = new ServiceManager.Schema.Contracts.Models.Configuration.cloudRecoverySite
+        {
+            deploymentResult = "{ \"relayConnectionString\": { \"type\": \"String\", \"value\": \"Endpoint=sb://127.0.0.1/\" }, \"virtualMachines\": { \"type\": \"Array\", \"value\": [\"dc01\"] } }"
+        };
+        var output = ServiceManager.Cloud.RecoverySiteExtention.GetDeploymentOutput(site);
+        Assert.Equal("Endpoint=sb://127.0.0.1/", output.relayConnectionString);
+        Assert.Equal(new[] { "dc01" }, output.virtualMachines);
+        Assert.Null(ServiceManager.Cloud.RecoverySiteExtention.GetDeploymentOutput(new ServiceManager.Schema.Contracts.Models.Configuration.cloudRecoverySite()));
+    }
+}
