@@ -48,7 +48,7 @@ public class AgentClientService : IAgentClientService
         var command = await requestService.SearchFirstAsync<agentTask>(
             GraphPath.Build(GraphPath.Agents, agentId, "tasks"),
             new[] { "command", "id" },
-            new FilterOption[] { new($"{nameof(agentTask.executionState)} eq '{taskExecutionState.starting}'") });
+            new FilterOption[] { new($"{nameof(agentTask.executionState)} eq '{taskExecutionState.idle}'") });
 
         // Both a missing task and a task without a command mean there is nothing for the agent to
         // run.
@@ -101,7 +101,7 @@ public class AgentClientService : IAgentClientService
         var taskState = await GetCommandStateAsync(agentId, taskId, ipAddress, false);
         // Only an active task may start; any other state is returned unchanged so the agent can
         // see why the start was refused.
-        if (taskState != taskExecutionState.starting)
+        if (taskState != taskExecutionState.idle)
         {
             logger.Warn($"Failed to start task {taskId} State: {taskState} IP: {ipAddress}");
             return taskState;
@@ -148,7 +148,7 @@ public class AgentClientService : IAgentClientService
 
         var patch = new agentTask
         {
-            executionState = taskExecutionState.idle,
+            executionState = taskExecutionState.finished,
             executionResult = result!.executionResult,
             completionDatetime = completionTime,
             heartBeatDateTime = completionTime,

@@ -72,7 +72,7 @@ public class AgentTaskService : IAgentTaskService
         {
             agentId = agentId,
             actionId = activityId,
-            executionState = taskExecutionState.starting,
+            executionState = taskExecutionState.idle,
             command = command,
         };
 
@@ -281,7 +281,7 @@ public class AgentTaskService : IAgentTaskService
             {
                 result.executionResult = task.executionResult;
             }
-            else if (task.executionState == taskExecutionState.starting)
+            else if (task.executionState == taskExecutionState.idle)
             {
                 result.executionResult = executionResult.cancelled;
             }
@@ -390,7 +390,7 @@ public class AgentTaskService : IAgentTaskService
             taskExecutionState executionState = await this.WaitStateChangesAsync(
                 context,
                 task,
-                taskExecutionState.starting,
+                taskExecutionState.idle,
                 GetTimeoutOrDefault(startTimeout, DefaultStartTimeout));
 
             // Only a task that moved to processing gets the longer execution window; any other

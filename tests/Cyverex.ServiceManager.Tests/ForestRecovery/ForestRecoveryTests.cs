@@ -106,7 +106,7 @@ public class ForestRecoveryTests
         await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.success }, "127.0.0.1");
         var done = tasks.Values.Single();
         Assert.Equal(executionResult.success, done.executionResult);
-        Assert.NotEqual(taskExecutionState.started, done.executionState);
+        Assert.Equal(taskExecutionState.finished, done.executionState);
 
         // A completed task cannot be completed again with another result.
         await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.failure }, "127.0.0.1");

@@ -111,7 +111,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Agents
         starting = 2,
         started = 3,
         cancelling = 4,
-        cancelled = 5
+        cancelled = 5,
+        // a task the agent has run to its end (the agent's OperationState.Finished)
+        finished = 6
     }
 
     public enum windowsUpdateState
