@@ -49,7 +49,7 @@ public sealed class StandbyForestRecoveryCompletionAction(
                 // Machines are updated and old sites pruned only when the site is both deployed
                 // and recovery-configured. Any other state, including still-in-progress ones, goes
                 // to the failed-site handling instead.
-                if (site.deploymentStatus == cloudSiteDeploymentStatus.completed && site.recoveryStatus == cloudSiteRecoveryStatus.none)
+                if (site.deploymentStatus == cloudSiteDeploymentStatus.completed && site.recoveryStatus == cloudSiteRecoveryStatus.completed)
                 {
                     results.Add(await UpdateDeployedMachinesAsync(context, site));
 
