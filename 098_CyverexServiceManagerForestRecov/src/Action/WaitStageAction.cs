@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             // skips the loop and returns success at once.
             while (item.Method == controllerRecoveryMethod.promoteADFromBackup || item.Method == controllerRecoveryMethod.promoteAD)
             {
-                if (actionConfig.awaitedStage == recoveryStage.restore)
+                if (actionConfig.awaitedStage == recoveryStage.availability)
                 {
                     // Replication sources of the same domain are those items whose method is
                     // Replication or CompleteReplication.

@@ -1,7 +1,10 @@
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Extensions;
 using Cyverex.ServiceManager.Common.Jobs;
+using Cyverex.ServiceManager.ForestRecovery.Action;
 using Cyverex.ServiceManager.ForestRecovery.Agent;
+using Cyverex.ServiceManager.ForestRecovery.Contracts;
+using Cyverex.ServiceManager.ForestRecovery.Models;
 using Cyverex.ServiceManager.ForestRecovery.Contracts.Extensions;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Logging.Contracts;
@@ -11,6 +14,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
 using Microsoft.Extensions.Configuration;
@@ -111,6 +115,55 @@ public class ForestRecoveryTests
         // A completed task cannot be completed again with another result.
         await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.failure }, "127.0.0.1");
         Assert.Equal(executionResult.success, tasks.Values.Single().executionResult);
+    }
+}
+
+/// <summary>
+/// A domain controller installed from a backup's media waits, in its recovery step, until the restored
+/// controllers of its domain have reached the stage that step awaits (the media-install plan awaits the
+/// stage where the restored controllers are available again).
+/// </summary>
+public class RecoveryStageWaitTests
+{
+    private static async Task<actionResult> WaitAsync(RecoveryItemState[] sources, CancellationToken cancellationToken)
+    {
+        var settings = new forestRecoveryDCSettings { name = "dc02", domainName = "corp.example" };
+        var item = FakeOf<IRecoveryWorkflowItem>.Create((m, a) => m.Name switch
+        {
+            "get_Method" => controllerRecoveryMethod.promoteADFromBackup,
+            "get_Settings" => settings,
+            _ => null
+        });
+        var workflow = FakeOf<IRecoveryWorkflow>.Create((m, a) => m.Name switch
+        {
+            nameof(IRecoveryWorkflow.GetCurrentItemAsync) => Task.FromResult(item),
+            nameof(IRecoveryWorkflow.GetItemStatesAsync) when (string?)a[0] == "corp.example" => Task.FromResult<IEnumerable<RecoveryItemState>>(sources),
+            _ => null
+        });
+        var factory = FakeOf<IRecoveryWorkflowFactory>.Create((m, a) => m.Name == nameof(IRecoveryWorkflowFactory.GetAsync) ? Task.FromResult(workflow) : null);
+        var config = new waitRecoveryStageActionConfig { workflowId = "plan-1", awaitedStage = recoveryStage.availability };
+        var jobContext = FakeOf<IJobContext>.Create((m, a) => null);
+        var context = FakeOf<IJobActionContext>.Create((m, a) => m.Name switch
+        {
+            nameof(IJobActionContext.GetConfig) => config,
+            "get_JobContext" => jobContext,
+            "get_CancellationToken" => cancellationToken,
+            _ => null
+        });
+        return await new WaitStageAction(LogManager.GetLogger(typeof(RecoveryStageWaitTests)), factory, null!, null!).ExecuteAsync(context);
+    }
+
+    [Fact]
+    public async Task AMediaInstalledController_GoesOnOnceEveryRestoredSourceIsAvailableOrFailed_AndWaitsWhileOneIsBehind()
+    {
+        var available = new RecoveryItemState { LastCompletedStage = recoveryStage.finalization, ExecutionResult = executionResult.success };
+        var failed = new RecoveryItemState { LastCompletedStage = recoveryStage.restore, ExecutionResult = executionResult.failure };
+        var result = await WaitAsync(new[] { available, failed }, CancellationToken.None);
+        Assert.Equal(executionResult.success, result.executionResult);
+
+        var stillConfiguring = new RecoveryItemState { LastCompletedStage = recoveryStage.configuring, ExecutionResult = executionResult.none };
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => WaitAsync(new[] { available, stillConfiguring }, cancel.Token));
     }
 }
 
