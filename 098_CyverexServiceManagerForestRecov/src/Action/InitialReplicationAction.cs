@@ -39,13 +39,13 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             while (true)
             {
                 // The current item is excluded so that it does not wait on itself.
-                var restoreItems = (await workflow.GetItemStatesAsync(null, controllerRecoveryMethod.restoreFromBackup))
+                var restoreItems = (await workflow.GetItemStatesAsync(null, controllerRecoveryMethod.restoreToCleanOS))
                     .Where(item => item.Item.Id != currentItem.Id)
                     .ToList();
                 var failedItems = restoreItems.Where(item => item.IsCancelled || item.IsFailed).ToList();
                 // A partner counts as ready only once its last completed stage has reached
-                // Finalization without being cancelled or failing.
-                var succeded = restoreItems.Where(item => !item.IsCancelled && !item.IsFailed && item.LastCompletedStage >= recoveryStage.finalization).ToList();
+                // availability without being cancelled or failing.
+                var succeded = restoreItems.Where(item => !item.IsCancelled && !item.IsFailed && item.LastCompletedStage >= recoveryStage.availability).ToList();
                 // The loop ends only when every other restore item is settled. Items still in
                 // progress keep it polling every second until the context token cancels.
                 if (succeded.Count + failedItems.Count == restoreItems.Count())
