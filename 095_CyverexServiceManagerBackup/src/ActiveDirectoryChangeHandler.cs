@@ -476,6 +476,7 @@ namespace Cyverex.ServiceManager.Backup
                     entity, 
                     setState, 
                     null,
+                    null,
                     correlationId: correlationId);
             }
 

@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.ActiveDirectory.Contracts.Constants;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.Backup.Cache;
 using Cyverex.ServiceManager.Backup.Contracts.Models;
@@ -44,17 +45,17 @@ namespace Cyverex.ServiceManager.Backup
         return Task.FromResult((historyRecord)null);
       }
 
-      var dnUpdate = changes.FirstOrDefault(a => a.Property.Equals(PropName.distinguishedName, StringComparison.OrdinalIgnoreCase));
+      var dnUpdate = changes.FirstOrDefault(a => a.Property.Equals(AdAttributeNames.distinguishedName, StringComparison.OrdinalIgnoreCase));
 
       // An explicit parentGUID change is a real move and keeps the full record, even with
       // distinguishedName changes.
-      if (changes.FirstOrDefault(a => a.Property.Equals(PropName.parentGUID, StringComparison.OrdinalIgnoreCase)) != null)
+      if (changes.FirstOrDefault(a => a.Property.Equals(AdAttributeNames.parentGUID, StringComparison.OrdinalIgnoreCase)) != null)
       {
         // Parent move detected.
         return Task.FromResult(record);
       }
 
-      var lastParentUpdate = changes.FirstOrDefault(a => a.Property.Equals(PropName.lastKnownParent, StringComparison.OrdinalIgnoreCase));
+      var lastParentUpdate = changes.FirstOrDefault(a => a.Property.Equals(AdAttributeNames.lastKnownParent, StringComparison.OrdinalIgnoreCase));
 
       if (lastParentUpdate == null && dnUpdate == null)
       {
@@ -67,18 +68,18 @@ namespace Cyverex.ServiceManager.Backup
       {
         // When the name changed, the DN change is left in since it reflects the rename; otherwise
         // container-path noise is stripped from properties and added/removed values.
-        if (!changes.Any(a => a.Property.Equals(PropName.name, StringComparison.OrdinalIgnoreCase)))
+        if (!changes.Any(a => a.Property.Equals(AdAttributeNames.name, StringComparison.OrdinalIgnoreCase)))
         {
           // Remove containers, allow changing name.
           record.modifiedProperties = record.modifiedProperties
-            .Where(a => !a.Equals(PropName.distinguishedName, StringComparison.OrdinalIgnoreCase)
-            && !a.Equals(PropName.lastKnownParent, StringComparison.OrdinalIgnoreCase))
+            .Where(a => !a.Equals(AdAttributeNames.distinguishedName, StringComparison.OrdinalIgnoreCase)
+            && !a.Equals(AdAttributeNames.lastKnownParent, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
-          record.Remove(HistoryRecordProps.MakeAdded(PropName.distinguishedName));
-          record.Remove(HistoryRecordProps.MakeRemoved(PropName.distinguishedName));
-          record.Remove(HistoryRecordProps.MakeAdded(PropName.lastKnownParent));
-          record.Remove(HistoryRecordProps.MakeRemoved(PropName.lastKnownParent));
+          record.Remove(HistoryRecordProps.MakeAdded(AdAttributeNames.distinguishedName));
+          record.Remove(HistoryRecordProps.MakeRemoved(AdAttributeNames.distinguishedName));
+          record.Remove(HistoryRecordProps.MakeAdded(AdAttributeNames.lastKnownParent));
+          record.Remove(HistoryRecordProps.MakeRemoved(AdAttributeNames.lastKnownParent));
         }
 
         return Task.FromResult(record);

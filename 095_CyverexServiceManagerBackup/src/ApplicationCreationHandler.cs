@@ -128,7 +128,7 @@ namespace Cyverex.ServiceManager.Backup
                     storedApp = await this.BindAsync(storedApp, instantiated!.Application);
                     if (createdPrincipal != null)
                     {
-                        await context.ReportCreatedAsync(new RestoreReportItem(this.entityAdapter.AdaptEntity(createdPrincipal, lockNodes: false)));
+                        await context.ReportCreatedAsync(new RestoreReportItem(this.entityAdapter.AdaptEntity(createdPrincipal)));
                         // The principal is looked up by the old appId, because the template
                         // creates a new application with a new appId.
                         var storedPrincipal = await this.GetStoredPrincipalAsync(previousAppId, target, context);
@@ -152,10 +152,10 @@ namespace Cyverex.ServiceManager.Backup
                 {
                     // The principal restore runs while both locks are still held, so nothing else
                     // writes either store in between.
-                    await this.restorer.RestoreAsync(principalRestoreRequest, entityAdapter.AdaptEntity(createdPrincipal, lockNodes: false), context);
+                    await this.restorer.RestoreAsync(principalRestoreRequest, entityAdapter.AdaptEntity(createdPrincipal), context);
                 }
 
-                return new ProtectedObject(this.entityAdapter.AdaptEntity(createdApp, lockNodes: false), storedApp, ObjectAccessResult.Recreated);
+                return new ProtectedObject(this.entityAdapter.AdaptEntity(createdApp), storedApp, ObjectAccessResult.Recreated);
             }
         }
 
@@ -251,7 +251,7 @@ namespace Cyverex.ServiceManager.Backup
             // restore, not one found by appId.
             if (context.PrimaryRecord?.GetNestedType().Is("microsoft.graph.servicePrincipal") == true)
             {
-                return await this.lastStateReader.TryReadAsync("microsoft.graph.servicePrincipal", context.PrimaryRecord.lastStateId);
+                return await this.lastStateReader.TryReadAsync("microsoft.graph.servicePrincipal", context.PrimaryRecord.lastStateId, null);
             }
 
             // Among principals with the old appId, the one with the latest snapshotDateTime is

@@ -142,7 +142,7 @@ public class ApplicationPropHandler : IRestoreHandler
                 {
                     propValue_defaultRedirectUri = RedirectUriSettingsValue.Select(a => a.Get<string>("uri")).FirstOrDefault();
                     logger.Debug($"Add ChangedProps DefaultRedirectUri: {propValue_defaultRedirectUri}");
-                    entityUpdate.ChangedProps.Set("defaultRedirectUri", propValue_defaultRedirectUri, forceIfExists: true);
+                    entityUpdate.ChangedProps.Set("defaultRedirectUri", propValue_defaultRedirectUri, preserveNulls: true);
                 }
             }
         }

@@ -32,7 +32,7 @@ namespace Cyverex.ServiceManager.Backup
       }
 
       var defUpdate = changes
-        .FirstOrDefault(a => PropName.IsNameEqual(a.Property, nameof(domain.isDefault)));
+        .FirstOrDefault(a => PropName.IsNameEqual(a.Property, "isDefault"));
 
       // Pattern match is true only for a boxed true, so switching away from default, or a missing
       // change, keeps the record unchanged.
@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.Backup
 
       // Null or only isDefault in modifiedProperties both lead to disabling restore; any other
       // modified property keeps it allowed.
-      if (record.modifiedProperties?.Where(a => !a.Is(nameof(domain.isDefault))).Any() != true)
+      if (record.modifiedProperties?.Where(a => !a.Is("isDefault")).Any() != true)
       {
         record.SetCategory("restore", "Disabled");
       }

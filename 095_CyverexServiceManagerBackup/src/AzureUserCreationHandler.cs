@@ -214,7 +214,7 @@ namespace Cyverex.ServiceManager.Backup
                 attached = await awaiter.WaitForObjectThrowAsync(mbxPath, settings.PostCreateWaitTimeout, cancellationToken: context.ActionContext.CancellationToken);
 
                 storedMbx = await this.BindAsync(storedMbx, attached);
-                attached = this.entityAdapter.AdaptEntity(attached, lockNodes: false);
+                attached = this.entityAdapter.AdaptEntity(attached);
 
                 await context.ReportUndedeletedAsync(new RestoreReportItem(attached));
 

@@ -76,36 +76,36 @@ namespace Cyverex.ServiceManager.Backup
             // new object, history save for undertermined property -> treat as computed and do not save
             if (change.OldValues == null && annotationLookup.IsComputed(objectType, change.Property))
             {
-                return ChangeFilterResult.AsComputed;
+                return ChangeFilterResult.IgnoredSilent;
             }
 
             // new object, history save for undertermined property -> treat as info-only and save without history
             if (change.OldValues == null &&
                 annotationLookup.IsChangeFromNullHistoryDisabled(objectType, change.Property))
             {
-                return ChangeFilterResult.SaveWithoutHistory;
+                return ChangeFilterResult.Ignored;
             }
 
             //setting undelete option = save whole documents, including deleted items, mark them as undelete and only save new ones
             if (this.useUndeleteAnnotations && annotationLookup.IsUndeleteEnabled(objectType, change.Property))
             {
-                return ChangeFilterResult.NormalProccess;
+                return ChangeFilterResult.Accepted;
             }
 
             //check if history saving is disabled
             if (annotationLookup.IsHistoryDisabled(objectType, change.Property))
             {
-                return ChangeFilterResult.SaveWithoutHistory;
+                return ChangeFilterResult.Ignored;
             }
 
             // Properties not in the schema are stored but kept out of history unless the type opts
             // into dynamic tracking.
             if (this.schema.GetProperty(objectType, change.Property) == null && !annotationLookup.IsDynamicTrackingEnabled(objectType))
             {
-                return ChangeFilterResult.SaveWithoutHistory;
+                return ChangeFilterResult.Ignored;
             }
 
-            return ChangeFilterResult.NormalProccess;
+            return ChangeFilterResult.Accepted;
         }
 
         /// <summary>

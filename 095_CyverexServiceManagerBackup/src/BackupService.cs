@@ -275,20 +275,20 @@ public class BackupService : IBackupService
 
         if (entitySet.FirstRun)
         {
-            await context.Messages.LogEventAsync(logId: EventLogId.BackupStart,
-                entityArgs: new object[] { request.TypeDisplayName, request.SystemName });
+            await context.Messages.LogEventAsync(null, null, EventLogId.BackupInitialCollection, null, null,
+                request.TypeDisplayName, request.SystemName);
         }
         else
         {
-            var logId = EventLogId.BackupContinue;
+            var logId = EventLogId.BackingUp;
 
             if (request.ChangeTracking)
             {
-                logId = entitySet.IsReconciliation ? EventLogId.BackupReconciliation : EventLogId.BackupDelta;
+                logId = entitySet.IsReconciliation ? EventLogId.BackupReconciliation : EventLogId.BackingUpDelta;
             }
 
-            await context.Messages.LogEventAsync(logId: logId,
-                entityArgs: new object[] { request.TypeDisplayName });
+            await context.Messages.LogEventAsync(null, null, logId, null, null,
+                request.TypeDisplayName);
         }
 
         // selection
@@ -415,8 +415,8 @@ public class BackupService : IBackupService
         // would show filtered-out objects as deleted.
         if (!request.Config.auxiliaryCollection && request.Filter.IsEmpty() && !entitySetState.FirstRun)
         {
-            await context.Messages.LogEventAsync(logId: EventLogId.BackupDetectDeleted,
-                entityArgs: new object[] { request.TypeDisplayName });
+            await context.Messages.LogEventAsync(null, null, EventLogId.DetectDeletions, null, null,
+                request.TypeDisplayName);
 
             await DetectDeletedItemsAsync(context, entitySetState, counters);
         }
@@ -560,7 +560,7 @@ public class BackupService : IBackupService
 
         if (deletedPath != null)
         {
-            await context.Messages.ReportAsync(Messages.Backup_CollectingDeletedItems.SafeFormat(request.TypeDisplayName), kind: severity.informational);
+            await context.Messages.ReportAsync(Messages.Backup_CollectingDeletedItems.SafeFormat(request.TypeDisplayName), severity: severity.informational);
             await this.ReadEntitySetAsync(context, deletedPath.ToString(true), request.Filter, selected, request.Config.parallelismDegree, options, progress, entitySetState, counters, null);
         }
 
@@ -921,13 +921,13 @@ public class BackupService : IBackupService
 
         // The search-id and backup headers are added to every reader, including a caller-supplied
         // header dictionary.
-        headers.AddSearchIdOption();
-        headers.AddBackupOption();
+        RequestExtension.AddSearchIdOption(headers);
+        RequestExtension.AddBackupOption(headers);
 
         // Both a null and a non-positive degree skip the parallelism header.
         if (parallelDegree > 0)
         {
-            headers.AddParallelismOption(parallelDegree.Value);
+            RequestExtension.AddParallelismOption(headers, parallelDegree.Value);
         }
 
         return readerFactory.CreateReader(path, filter, props, options?.ToArray(), headers);

@@ -98,7 +98,7 @@ public class CapRestoreHandler : IRestoreHandler
                 {
                     // An empty exclude list is cleared to null; forceIfExists overwrites the
                     // current value.
-                    entityUpdate.ChangedProps.Set("va_excludedCloudApps", null, forceIfExists: true);
+                    entityUpdate.ChangedProps.Set("va_excludedCloudApps", null, preserveNulls: true);
                 }
             }
         }

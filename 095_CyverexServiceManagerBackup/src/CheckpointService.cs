@@ -179,7 +179,7 @@ public class CheckpointService : ICheckpointService
         }
     }
 
-    public Task<IEnumerable<checkpoint>> QueryAsync() => this.requestService.SearchAllAsync<checkpoint>(GraphPath.Checkpoints);
+    public async Task<IEnumerable<checkpoint>> QueryAsync() => await this.requestService.SearchAllAsync<checkpoint>(GraphPath.Checkpoints);
 
     /// <summary>
     /// Returns null when the checkpoint does not exist; a stored checkpoint is read once and then

@@ -129,12 +129,12 @@ public class CorrelationService : ICorrelationService
     {
         // If no IDs remain, the joined filter becomes "()", so callers should pass at least one
         // checkpoint ID.
-        var checkpointFilter = string.Join(" or ", checkPointIds.Select(item => $"{nameof(checkpoint.checkPointId)} eq '{item}'"));
+        var checkpointFilter = string.Join(" or ", checkPointIds.Select(item => $"{nameof(historyRecord.checkPointId)} eq '{item}'"));
         // Single quotes in the system ID are doubled so the value cannot end the quoted literal
         // early.
-        checkpointFilter = $"({checkpointFilter}) and {nameof(changeLogEntry.managedSystemId)} eq '{systemId?.Replace("'", "''")}'";
+        checkpointFilter = $"({checkpointFilter}) and {nameof(historyRecord.managedSystemId)} eq '{systemId?.Replace("'", "''")}'";
         var correlations = new List<RecordCorrelation>();
-        var reader = readerFactory.CreateReader(GraphPath.ChangeRecords, checkpointFilter);
+        var reader = readerFactory.CreateReader(GraphPath.ChangeRecords, checkpointFilter, null);
 
         while (!reader.Finished)
         {
@@ -208,7 +208,7 @@ public class CorrelationService : ICorrelationService
         foreach (var correlation in correlations.Where(item => item.Updated))
         {
             var patch = new GraphObject();
-            patch.Set(nameof(changeLogEntry.correlationId), correlation.CorellationId);
+            patch.Set(nameof(historyRecord.correlationId), correlation.CorellationId);
             await requestService.UpdateAsync(
                 new[] { GraphPath.ChangeRecords, correlation.RecordId },
                 patch
@@ -351,7 +351,7 @@ public class CorrelationService : ICorrelationService
     private async Task SetCorrelatationAsync(IEnumerable<GraphObject> records, string corellationId)
     {
         var patch = new GraphObject();
-        patch.Set(nameof(changeLogEntry.correlationId), corellationId);
+        patch.Set(nameof(historyRecord.correlationId), corellationId);
 
         foreach (var record in records)
         {
@@ -375,12 +375,12 @@ public class CorrelationService : ICorrelationService
     {
         // Only unchanged records of the same original object in the previous snapshot are
         // candidates. Quotes in the original ID are doubled for the filter literal.
-        var filter = $"{nameof(CorrelatedCheckpoint.checkPointId)} eq '{checkPoint.prevSnapshotId}'"
-                            + $" and {nameof(CorrelatedCheckpoint.originalId)} eq '{entity.GetOriginalId()?.Replace("'", "''")}'"
-                            + $" and {nameof(CorrelatedCheckpoint.changeType)} eq '{objectChangeType.none}'";
+        var filter = $"{nameof(historyRecord.checkPointId)} eq '{checkPoint.prevSnapshotId}'"
+                            + $" and {nameof(historyRecord.originalId)} eq '{entity.GetOriginalId()?.Replace("'", "''")}'"
+                            + $" and {nameof(historyRecord.changeType)} eq '{objectChangeType.none}'";
         var records = requestService.SearchAllAsync(
             GraphPath.ChangeRecords,
-            filter: new FilterOption[]
+            options: new FilterOption[]
             {
                 new(filter),
             });

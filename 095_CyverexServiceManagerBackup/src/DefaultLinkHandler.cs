@@ -242,7 +242,7 @@ namespace Cyverex.ServiceManager.Backup
                 }
                 else
                 {
-                    linkPair = new LinkPair(childLiveObject, parentLiveObject, linkInfo.ReversedProperty);
+                    linkPair = new LinkPair(childLiveObject, parentLiveObject, linkInfo.ReversedProperty, false);
                 }
             }
             else
@@ -258,7 +258,7 @@ namespace Cyverex.ServiceManager.Backup
                 }
                 else
                 {
-                    linkPair = new LinkPair(parentLiveObject, childLiveObject, linkInfo.Property);
+                    linkPair = new LinkPair(parentLiveObject, childLiveObject, linkInfo.Property, false);
                 }
             }
 

@@ -126,7 +126,7 @@ public class DeltaPropsHandler : ILastStateHandler
         }
 
         // The full collection overwrites any stored value for the property.
-        result.Entity.Set(propName, values?.ToArray(), overwrite: true);
+        result.Entity.Set(propName, values?.ToArray());
     }
 
     private void ProcessGenericValues(
@@ -189,7 +189,7 @@ public class DeltaPropsHandler : ILastStateHandler
             result.AddChange(graphItemChange);
         }
 
-        result.Entity.Set(propName, values?.ToArray(), overwrite: true);
+        result.Entity.Set(propName, values?.ToArray());
     }
 
     private List<object?>? ProcessAddedGenericValues(
@@ -286,7 +286,7 @@ public class DeltaPropsHandler : ILastStateHandler
         {
             // Graph objects match only when the comparator collects no changes between them; any
             // difference makes them distinct items.
-            var comparison = this.graphComparator.Compare(graphObj, storedGraphObj, isComparingArrayItem: false, objectType: objectType);
+            var comparison = this.graphComparator.Compare(graphObj, storedGraphObj, false, objectType: objectType);
             return !comparison.CollectedChanges.Any();
         }
 

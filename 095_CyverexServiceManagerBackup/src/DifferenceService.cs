@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Backup
 
             // The reader pages the live set in pages of entityPageSize; each page is compared, its
             // link changes collected and its diff records written before the next page is read.
-            var reader = readerFactory.CreateReader(config.path, config.filter, queryOptions: new TopOption[] { new TopOption(entityPageSize) });
+            var reader = readerFactory.CreateReader(config.path, config.filter, null, new TopOption[] { new TopOption(entityPageSize) });
             while (!reader.Finished)
             {
                 var liveItems = entityAdapter.AdaptEntities(await reader.ReadNextAsync(), true);
@@ -193,11 +193,11 @@ namespace Cyverex.ServiceManager.Backup
                             var currentHistoryItems = await ReadHistoryRecordsAsync(storedItem.GetId(), config.fromTime.Value, null);
                             // The records are kept newest first under the snapshot id so link
                             // comparison can later replay them for the same item.
-                            historyRecords[storedItem.GetId()] = currentHistoryItems.OrderByDescending(item => item.Get<DateTimeOffset>(nameof(changeRecord.snapshotDateTime))).ToList();
-                            recordsReplay.ApplyStructuredPropsChanges(storedItem, currentHistoryItems);
+                            historyRecords[storedItem.GetId()] = currentHistoryItems.OrderByDescending(item => item.Get<DateTimeOffset>(nameof(historyRecord.snapshotDateTime))).ToList();
+                            recordsReplay.ApplyStructuredPropsChanges(storedItem, currentHistoryItems, Array.Empty<string>());
                         }
 
-                        var changedItems = comparator.Compare(storedItem, liveItem).CollectedChanges;
+                        var changedItems = comparator.Compare(storedItem, liveItem, false).CollectedChanges;
                         if (changedItems.Any())
                         {
                             diffRecords.AddChanges(storedItem, changedItems);
@@ -239,7 +239,7 @@ namespace Cyverex.ServiceManager.Backup
             // Property names of the history record type are passed as exclusions so bookkeeping
             // fields of the change records are not merged as object changes.
             var excludedProps = schema.GetProperties(historyRecordType).Select(item => item.Name).ToArray();
-            var reader = readerFactory.CreateReader(config.path, config.filter, queryOptions: new TopOption[] { new TopOption(entityPageSize) });
+            var reader = readerFactory.CreateReader(config.path, config.filter, null, new TopOption[] { new TopOption(entityPageSize) });
             while (!reader.Finished)
             {
                 var entities = await reader.ReadNextAsync();
@@ -254,7 +254,7 @@ namespace Cyverex.ServiceManager.Backup
                     {
                         // Records are put in chronological order before merging so later changes
                         // override earlier ones.
-                        collectedHistoryRecords = collectedHistoryRecords.OrderBy(item => item.Get<DateTimeOffset>(nameof(changeRecord.snapshotDateTime))).ToList();
+                        collectedHistoryRecords = collectedHistoryRecords.OrderBy(item => item.Get<DateTimeOffset>(nameof(historyRecord.snapshotDateTime))).ToList();
                         var mergedRecords = recordsReplay.MergeRecords(collectedHistoryRecords, excludedProps, historyInfo.Links);
                         diffRecords.AddMergedRecords(entity, mergedRecords);
                     }
@@ -269,15 +269,15 @@ namespace Cyverex.ServiceManager.Backup
 
         private async Task<IList<GraphObject>> ReadHistoryRecordsAsync(string snaphotId, DateTime? fromTime, DateTime? toTime)
         {
-            string filter = $"{nameof(changeRecord.lastStateId)} eq '{snaphotId?.Replace("'", "''")}'";
+            string filter = $"{nameof(historyRecord.lastStateId)} eq '{snaphotId?.Replace("'", "''")}'";
             // Zero-tick bounds are ignored; toTime is an inclusive upper bound and fromTime an
             // inclusive lower bound on snapshotDateTime.
             if (toTime.HasValue && toTime.Value.Ticks != 0)
-                filter += $" and {nameof(changeRecord.snapshotDateTime)} le {toTime.Value.ToString("O")}";
+                filter += $" and {nameof(historyRecord.snapshotDateTime)} le {toTime.Value.ToString("O")}";
             if (fromTime.HasValue && fromTime.Value.Ticks != 0)
-                filter += $" and {nameof(changeRecord.snapshotDateTime)} ge {fromTime.Value.ToString("O")}";
+                filter += $" and {nameof(historyRecord.snapshotDateTime)} ge {fromTime.Value.ToString("O")}";
 
-            var reader = readerFactory.CreateReader(GraphPath.ChangeRecords, filter: filter);
+            var reader = readerFactory.CreateReader(GraphPath.ChangeRecords, filter, null);
             return await reader.ReadAllAsync();
         }
 
@@ -369,10 +369,10 @@ namespace Cyverex.ServiceManager.Backup
                 var originalPaths = batch.Select(item => $"{item.GetOriginalPath()}/{linkProperty}").ToArray();
                 var storedPaths = batch.Select(item => $"{item.GetObjectPath()}/{linkProperty}").ToArray();
 
-                var rightReader = readerFactory.CreateBatchReader(originalPaths, pageSize: linksPageSize);
+                var rightReader = readerFactory.CreateBatchReader(originalPaths, null, pageSize: linksPageSize);
                 await rightReader.InitAsync();
 
-                var leftReader = readerFactory.CreateBatchReader(storedPaths, pageSize: linksPageSize);
+                var leftReader = readerFactory.CreateBatchReader(storedPaths, null, pageSize: linksPageSize);
                 await leftReader.InitAsync();
 
                 var idxEntity = 0;

@@ -120,7 +120,7 @@ namespace Cyverex.ServiceManager.Backup
                 // structural property across the type hierarchy, with duplicates removed.
                 if (properties == null || !properties.Any() || (properties.Length == 1 && properties[0] == "*"))
                 {
-                    properties = this.schema.GetTypeHierarchy(this.schema.GetEntityType(entitySet.Type))
+                    properties = this.schema.GetTypeHierarchy(this.schema.GetEntityType(entitySet.Type), true)
                                             ?.SelectMany(t => schema.GetStructuralProps(t)).Distinct().ToArray();
                 }
 

@@ -49,7 +49,7 @@ namespace Cyverex.ServiceManager.Backup
 			// with the type segment trimmed.
 			if (string.IsNullOrEmpty(targetPath))
 			{
-				targetPath = this.queryFactory.CreatePath(storedObject.GetOriginalPath()).GetParentPath().ToString(trimType: true);
+				targetPath = this.queryFactory.CreatePath(storedObject.GetOriginalPath()).GetParentPath().ToString(true);
 			}
 
 			this.logger.Info($"Recreating object {storedObject} Target path: {targetPath}.");
@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.Backup
 				storedObject.GetObjectName(),
 				storedObject.GetObjectType());
 
-			var target = new CreationTarget(this.schema, targetPath, storedObject);
+			var target = new CreationTarget(this.schema, targetPath, storedObject, null);
 
 			// Handlers change a clone, so the stored object itself stays unchanged.
 			var update = new EntityUpdate(storedObject.Clone());

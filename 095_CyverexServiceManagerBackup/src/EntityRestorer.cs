@@ -82,7 +82,7 @@ namespace Cyverex.ServiceManager.Backup
         {
             // Only properties that differ between the stored and live state are written back, each
             // set to its stored value.
-            var changes = comparator.Compare(entity.LastState, entity.Live, undelete: undelete).CollectedChanges;
+            var changes = comparator.Compare(entity.LastState, entity.Live, false, useUndeleteAnnotations: undelete).CollectedChanges;
 
             if (logger.IsDebugEnabled)
             {
@@ -130,7 +130,7 @@ namespace Cyverex.ServiceManager.Backup
             // runs.
             var filterCriteria = $"lastStateId eq '{entity.LastState.GetId()}' and snapshotDateTime ge {dateTime:O}";
 
-            var reader = readerFactory.CreateReader(Provider.Contracts.GraphPath.ChangeRecords, filter: filterCriteria);
+            var reader = readerFactory.CreateReader(Provider.Contracts.GraphPath.ChangeRecords, filterCriteria, null);
 
             var changeRecords = await reader.ReadAllAsync();
 
@@ -138,7 +138,7 @@ namespace Cyverex.ServiceManager.Backup
                 .OrderByDescending(item => item.Get<DateTimeOffset>("snapshotDateTime"))
                 .ToList();
 
-            recordsReplay.ApplyStructuredPropsChanges(entity.LastState, changeRecords);
+            recordsReplay.ApplyStructuredPropsChanges(entity.LastState, changeRecords, Array.Empty<string>());
 
             await RestorePropsAsync(entity, restoreCtx);
         }
@@ -261,7 +261,7 @@ namespace Cyverex.ServiceManager.Backup
 
                         if (ex == null)
                         {
-                            var violationMessage = propMsgs.Where(item => item.Severity == MessageSeverity.Error && item.Message != null).LastOrDefault()?.Message;
+                            var violationMessage = propMsgs.Where(item => item.Severity == severity.error && item.Message != null).LastOrDefault()?.Message;
 
                             if (violationMessage != null)
                             {

@@ -48,7 +48,7 @@ public class ExchangeHelper(
     public async Task<bool> IsMailGroupAsync(string path)
     {
         // Only the fields that IsMailGroup reads are requested.
-        var entity = await this.requestService.TryGetAsync(path, new string[] { "id", "groupTypes", "mailEnabled" }, flow: default, logOnNotFound: true);
+        var entity = await this.requestService.TryGetAsync(path, new string[] { "id", "groupTypes", "mailEnabled" }, flow: default);
 
         // A path that is not found gives a null entity, which IsMailGroup treats as false.
         return this.IsMailGroup(entity);
@@ -126,14 +126,14 @@ public class ExchangeHelper(
         var to = pointInTime + this.settings.ExchangeLicenseFrame;
         var from = pointInTime - this.settings.ExchangeLicenseFrame;
         var licensePropName = HistoryRecordProps.MakeRemoved("assignedLicenses");
-        var filter = $"{ChangeRecord.ChangeTypeName} eq '{objectChangeType.deleted}' and " +
-            $"{ChangeRecord.LastStateIdName} eq '{user.LastState.GetId()}' and " +
-            $"{ChangeRecord.SnapshotDateTimeName} le {to.ToString("O")} and " +
-            $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")} and " +
+        var filter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.deleted}' and " +
+            $"{nameof(historyRecord.lastStateId)} eq '{user.LastState.GetId()}' and " +
+            $"{nameof(historyRecord.snapshotDateTime)} le {to.ToString("O")} and " +
+            $"{nameof(historyRecord.snapshotDateTime)} ge {from.ToString("O")} and " +
             $"{licensePropName}/any()";
         // Records come newest first, so the loop below picks the latest license removal inside the
         // window.
-        var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(filter) };
+        var queryOptions = new QueryOption[] { new OrderOption(nameof(historyRecord.snapshotDateTime), ascending: false), new FilterOption(filter) };
         var changeRecords = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         if (!changeRecords.Any())
@@ -170,7 +170,7 @@ public class ExchangeHelper(
     {
         await this.awaiter.WaitForObjectAsync(async () =>
         {
-            var liveAccount = await this.requestService.TryGetAsync(liveMailbox.GetOriginalPath(), flow: ExecutionFlow.LocalThenNetwork, logOnNotFound: true);
+            var liveAccount = await this.requestService.TryGetAsync(liveMailbox.GetOriginalPath(), flow: ExecutionFlow.LocalThenNetwork);
 
             if (liveAccount != null && liveAccount.Get<bool>("SKUAssigned", false))
             {
@@ -425,7 +425,7 @@ public class ExchangeHelper(
         var path = GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "users", userId);
         // Only the license and plan fields are requested, and the local store is tried before the
         // network.
-        var user = await this.requestService.TryGetAsync(path, new string[] { "assignedLicenses", "servicePlans", "assignedPlans" }, flow: ExecutionFlow.LocalThenNetwork, logOnNotFound: true);
+        var user = await this.requestService.TryGetAsync(path, new string[] { "assignedLicenses", "servicePlans", "assignedPlans" }, flow: ExecutionFlow.LocalThenNetwork);
 
         if (user == null)
         {
@@ -491,12 +491,12 @@ public class ExchangeHelper(
         var from = pointInTime - this.settings.ExchangeMetadataFrame;
         // A record qualifies if any one of the permission properties has removed values.
         var filter = String.Join(" or ", this.permProps.Select(p => $"{HistoryRecordProps.MakeRemoved(p)}/any()"));
-        var find = $"{ChangeRecord.ChangeTypeName} eq '{objectChangeType.deleted}' and " +
-            $"{ChangeRecord.LastStateIdName} eq '{storedMailbox.GetId()}' and " +
-            $"{ChangeRecord.SnapshotDateTimeName} le {to.ToString("O")} and " +
-            $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")} and " +
+        var find = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.deleted}' and " +
+            $"{nameof(historyRecord.lastStateId)} eq '{storedMailbox.GetId()}' and " +
+            $"{nameof(historyRecord.snapshotDateTime)} le {to.ToString("O")} and " +
+            $"{nameof(historyRecord.snapshotDateTime)} ge {from.ToString("O")} and " +
             $"({filter})";
-        var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(find) };
+        var queryOptions = new QueryOption[] { new OrderOption(nameof(historyRecord.snapshotDateTime), ascending: false), new FilterOption(find) };
         var records = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         if (!records.Any())
@@ -536,7 +536,7 @@ public class ExchangeHelper(
                 {
                     // The narrowed list is written back onto the record, so later handling of this
                     // record sees only the permission properties.
-                    record.Set(Constants.ChangeRecord.ModifiedPropertiesName, changedProps.ToArray());
+                    record.Set(nameof(historyRecord.modifiedProperties), changedProps.ToArray());
                     // Every qualifying record in the window is kept, newest first, not only the
                     // latest one.
                     removedMetaRecords.Add(record);
@@ -558,12 +558,12 @@ public class ExchangeHelper(
         var to = pointInTime;
         var from = pointInTime - this.settings.ExchangeMetadataFrame;
         var filter = HistoryRecordProps.MakeRemoved("emailAddresses") + " ne null";
-        var find = $"{ChangeRecord.ChangeTypeName} eq '{objectChangeType.deleted}' and " +
-            $"{ChangeRecord.LastStateIdName} eq '{storedMailbox.GetId()}' and " +
-            $"{ChangeRecord.SnapshotDateTimeName} le {to.ToString("O")} and " +
-            $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")} and " +
+        var find = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.deleted}' and " +
+            $"{nameof(historyRecord.lastStateId)} eq '{storedMailbox.GetId()}' and " +
+            $"{nameof(historyRecord.snapshotDateTime)} le {to.ToString("O")} and " +
+            $"{nameof(historyRecord.snapshotDateTime)} ge {from.ToString("O")} and " +
             $"{filter}";
-        var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(find) };
+        var queryOptions = new QueryOption[] { new OrderOption(nameof(historyRecord.snapshotDateTime), ascending: false), new FilterOption(find) };
         var records = await this.requestService.SearchAllAsync(GraphPath.ChangeRecords, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 
         // An empty array is returned, so the caller's AddRange still works.
@@ -575,7 +575,7 @@ public class ExchangeHelper(
 
         // Records are sorted again locally by snapshot time, newest first, so the first usable
         // record is the latest.
-        records = records.OrderByDescending(item => item.Get<DateTimeOffset>(ChangeRecord.SnapshotDateTimeName)).ToList();
+        records = records.OrderByDescending(item => item.Get<DateTimeOffset>(nameof(historyRecord.snapshotDateTime))).ToList();
 
         foreach (var record in records)
         {
@@ -598,7 +598,7 @@ public class ExchangeHelper(
             {
                 // Only emailAddresses is marked as modified on the returned record, and just this
                 // one record is returned.
-                record.Set(Constants.ChangeRecord.ModifiedPropertiesName, new string[] { "emailAddresses" });
+                record.Set(nameof(historyRecord.modifiedProperties), new string[] { "emailAddresses" });
                 return new[] { record };
             }
         }
@@ -618,11 +618,11 @@ public class ExchangeHelper(
     {
         var to = pointInTime;
         var from = pointInTime - this.settings.ExchangeMetadataFrame;
-        var change = $"{ChangeRecord.ChangeTypeName} eq '{objectChangeType.deleted}' and " +
-            $"{ChangeRecord.LastStateIdName} eq '{storedMailbox.GetId()}' and " +
-            $"{ChangeRecord.SnapshotDateTimeName} le {to.ToString("O")} and " +
-            $"{ChangeRecord.SnapshotDateTimeName} ge {from.ToString("O")}";
-        var queryOptions = new[] { new OrderOption(ChangeRecord.SnapshotDateTimeName, asc: false), new FilterOption(change) };
+        var change = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.deleted}' and " +
+            $"{nameof(historyRecord.lastStateId)} eq '{storedMailbox.GetId()}' and " +
+            $"{nameof(historyRecord.snapshotDateTime)} le {to.ToString("O")} and " +
+            $"{nameof(historyRecord.snapshotDateTime)} ge {from.ToString("O")}";
+        var queryOptions = new QueryOption[] { new OrderOption(nameof(historyRecord.snapshotDateTime), ascending: false), new FilterOption(change) };
         // Only the newest deletion record in the window is taken, whatever properties it changed.
         var record = await this.requestService.SearchFirstAsync(new[] { GraphPath.ChangeRecords }, flow: ExecutionFlow.LocalThenNetwork, options: queryOptions);
 

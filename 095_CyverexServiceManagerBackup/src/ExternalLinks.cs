@@ -14,6 +14,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Backup
 {
@@ -52,14 +53,14 @@ namespace Cyverex.ServiceManager.Backup
 
                 // Each group is resolved separately; a failure in one group returns an empty list
                 // for it and does not stop the other groups.
-                var azureLinks = linkedItems.Where(l => this.schema.IsDerivedOrSameType(SchemaConst.GraphDirectoryObject, l.ObjectType)).ToArray();
+                var azureLinks = linkedItems.Where(l => this.schema.IsDerivedOrSameType(Constants.TypeNames.MsGraphDirectoryObject, l.ObjectType)).ToArray();
 
                 if (azureLinks.Any())
                 {
                     result.AddRange(await this.LookupAzureItemsAsync(parent, linkPropInfo, azureLinks));
                 }
 
-                var adLinks = linkedItems.Where(l => this.schema.IsDerivedOrSameType(SchemaConst.AdDirectoryObject, l.ObjectType)).ToArray();
+                var adLinks = linkedItems.Where(l => this.schema.IsDerivedOrSameType(Constants.TypeNames.MsAdDirectoryObject, l.ObjectType)).ToArray();
 
                 if (adLinks.Any())
                 {
@@ -89,7 +90,7 @@ namespace Cyverex.ServiceManager.Backup
         public async Task<IEnumerable<CachedLinkItem>> GetDeletedAsync(ILazyEntity parent, LinkPropInfo linkPropInfo, IEnumerable<CachedLinkItem> linkedItems)
         {
             //This method is supposed to handle filtering the missing object, based on which ones are actually missing
-            var adLinks = linkedItems.Where(l => this.schema.IsDerivedOrSameType(SchemaConst.AdDirectoryObject, l.ObjectType)).ToArray();
+            var adLinks = linkedItems.Where(l => this.schema.IsDerivedOrSameType(Constants.TypeNames.MsAdDirectoryObject, l.ObjectType)).ToArray();
 
             if (adLinks.Any())
             {
@@ -112,7 +113,7 @@ namespace Cyverex.ServiceManager.Backup
                 return adLinks.Where(item =>
                 {
                     var match = found.FirstOrDefault(f => f.GetOriginalId().IsIdEqual(item.OriginalId));
-                    return match == null || match.Get<bool>(BackupProps.IsDeleted, false) || match.Get<bool>(BackupProps.IsRecycled, false);
+                    return match == null || match.Get<bool>(Schema.Contracts.Constants.PropName.IsDeleted, false) || match.Get<bool>(Schema.Contracts.Constants.PropName.IsRecycled, false);
                 }).ToArray();
             }
 
@@ -133,7 +134,7 @@ namespace Cyverex.ServiceManager.Backup
                 // rather than replaced by a placeholder.
                 var obj = await this.requestService.TryGetAsync(
                     entityPath,
-                    showDeleted: true);
+                    customOptions: new Dictionary<string, Microsoft.Extensions.Primitives.StringValues> { { "showDeletedObjects", bool.TrueString } });
 
                 // When the object cannot be read, a placeholder keyed by the parent's managed
                 // system stands in for it.
@@ -179,8 +180,8 @@ namespace Cyverex.ServiceManager.Backup
             var actionPath = GraphPath.Build(
                 GraphPath.MsGraphTenants,
                 systemId,
-                GraphPath.MsGraphDirectoryObjects,
-                GraphPath.MsGraphGetByIds);
+                Constants.GraphNames.MsGraphDirectoryObjects,
+                Constants.Actions.AzureGetByIds.Name);
 
             var liveItems = new List<GraphObject>();
             var skip = 0;
@@ -257,7 +258,7 @@ namespace Cyverex.ServiceManager.Backup
 
                     // Only ids still absent after the partition lookup are retried, so the forest
                     // results add to the partition results instead of duplicating them.
-                    var forestIds = systemGroup.Select(a => a.OriginalId).Where(a => found.FindById(a, ServiceConstants.Id) == null);
+                    var forestIds = systemGroup.Select(a => a.OriginalId).Where(a => found.FindById(a, Constants.PropName.Id) == null);
                     found.AddRange(await this.LookupAdIdsAsync(null, forestId, forestIds, showDeleted, props));
                 }
 
@@ -270,27 +271,27 @@ namespace Cyverex.ServiceManager.Backup
         private async Task<List<GraphObject>> LookupAdIdsAsync(string partitionId, string forestId, IEnumerable<string> ids, bool showDeleted = false, params string[] props)
         {
             var actionPath = GraphPath.Build(
-                ServiceConstants.Msad,
+                Constants.GraphNames.MsAdSingletonName,
                 "cyverex.graph.getByIds");
 
-            var body = new Dictionary<string, object> { { ServiceConstants.Ids, ids }, { ServiceConstants.ShowDeleted, showDeleted } };
+            var body = new Dictionary<string, object> { { Constants.Actions.ActiveDirectoryGetByIds.Parameters.Ids, ids }, { Constants.Actions.ActiveDirectoryGetByIds.Parameters.ShowDeleted, showDeleted } };
 
             // Properties are sent only when some are asked for; otherwise the service chooses what
             // it returns.
             if (props?.Any() == true)
             {
-                body.TryAdd(ServiceConstants.Properties, props);
+                body.TryAdd(Constants.Actions.ActiveDirectoryGetByIds.Parameters.Properties, props);
             }
 
             // A forest id takes priority over a partition id; only one scope is ever added to the
             // request.
             if (!string.IsNullOrEmpty(forestId))
             {
-                body.TryAdd(ServiceConstants.ForestId, forestId);
+                body.TryAdd(Constants.Actions.ActiveDirectoryGetByIds.Parameters.ForestId, forestId);
             }
             else if (!string.IsNullOrEmpty(partitionId))
             {
-                body.TryAdd(ServiceConstants.PartitionIds, new[] { partitionId });
+                body.TryAdd(Constants.Actions.ActiveDirectoryGetByIds.Parameters.PartitionIds, new[] { partitionId });
             }
 
             // A null or non-list result is treated as nothing found.
@@ -350,7 +351,7 @@ namespace Cyverex.ServiceManager.Backup
             if (parentEntity.IsDirectoryObject())
             {
                 var parent = this.queryFactory.CreatePath(parentOriginalPath);
-                return GraphPath.BuildAdEntity(parent.GetForestId(), parent.GetPartitionId(), GraphPath.AdDirectoryObjects, cachedLinkItem.OriginalId, cachedLinkItem.ObjectType == SchemaConst.AdDirectoryObject ? null : cachedLinkItem.ObjectType);
+                return GraphPath.BuildAdEntity(parent.GetForestId(), parent.GetPartitionId(), Constants.GraphNames.MsAdDirectoryObjects, cachedLinkItem.OriginalId, cachedLinkItem.ObjectType == Constants.TypeNames.MsAdDirectoryObject ? null : cachedLinkItem.ObjectType);
             }
 
             // A single-valued link is addressed by the property alone; a multi-valued link also

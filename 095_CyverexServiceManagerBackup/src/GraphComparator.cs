@@ -490,20 +490,20 @@ namespace Cyverex.ServiceManager.Backup
         return false;
       }
 
-      var result = ChangeFilterResult.Report;
+      var result = ChangeFilterResult.Accepted;
       if (filter != null)
       {
-        result = filter.CheckChange(objectType, change, path);
+        result = filter.CheckChange(objectType, change, path, change.CollectionItem);
       }
 
-      // StopAll suppresses this change without recording it, and comparison goes on with the next
+      // IgnoredSilent suppresses this change without recording it, and comparison goes on with the next
       // property.
-      if (result == ChangeFilterResult.StopAll)
+      if (result == ChangeFilterResult.IgnoredSilent)
       {
         return true;
       }
 
-      if (result == ChangeFilterResult.Ignore)
+      if (result == ChangeFilterResult.Ignored)
       {
         report.AddIgnored(BuildPath(path, change.Property));
         return true;
@@ -511,7 +511,7 @@ namespace Cyverex.ServiceManager.Backup
 
       // Only top-level properties go into the report directly. For nested paths this returns
       // false, so CompareGraphProperties ends and the enclosing property is reported as changed.
-      // StopAll and Ignore still return true at any depth.
+      // IgnoredSilent and Ignored still return true at any depth.
       if (path == null)
       {
         report.AddChange(change);

@@ -1,6 +1,7 @@
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Backup.Contracts.Models;
 using Cyverex.ServiceManager.Backup.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using log4net;
 using System.Threading.Tasks;
 

@@ -101,7 +101,7 @@ namespace Cyverex.ServiceManager.Backup
 					{
 						// Groups are matched on the SID string, because synced groups carry it as
 						// onPremisesSecurityIdentifier.
-						return await lastStateReader.FindFirstAsync("microsoft.graph.group", $"{nameof(GroupBackupExtension.onPremisesSecurityIdentifier)} eq '{sidIdentifier}'");
+						return await lastStateReader.FindFirstAsync("microsoft.graph.group", $"{Schema.Contracts.Constants.PropName.OnPremisesSecurityIdentifier} eq '{sidIdentifier}'");
 					}
 				}
 			}
@@ -391,7 +391,7 @@ namespace Cyverex.ServiceManager.Backup
 				// Builds one OR filter across all key values, scoped to the managed system. For
 				// example, keys "a" and "b" for deviceId give "managedSystemId eq 'S' and
 				// (deviceId eq 'a' or deviceId eq 'b')". A large input makes the filter long.
-				var filterValue = $"{nameof(CommonBackupExtension.managedSystemId)} eq '{systemId}' and ({string.Join(" or ", keyValues.Select(item => keyProperty + " eq '" + Uri.EscapeDataString(item) + "'"))})";
+				var filterValue = $"{Schema.Contracts.Constants.PropName.ManagedSystemId} eq '{systemId}' and ({string.Join(" or ", keyValues.Select(item => keyProperty + " eq '" + Uri.EscapeDataString(item) + "'"))})";
 				var queryOptions = new QueryOption[] { new FilterOption(filterValue) };
 				var foundStoredEntities = await requestService.SearchAllAsync(new string[] { "history", partition.name }, null, queryOptions);
 				if (!foundStoredEntities.Any())
@@ -456,7 +456,7 @@ namespace Cyverex.ServiceManager.Backup
 			try
 			{
 				var id = new Guid(Convert.FromBase64String(immutableId));
-				var queryOptions = new QueryOption[] { new FilterOption($"{nameof(DirectoryObjectExtension.originalId)} eq '{id}'") };
+				var queryOptions = new QueryOption[] { new FilterOption($"{Schema.Contracts.Constants.PropName.OriginalId} eq '{id}'") };
 				var entity = await requestService.SearchFirstAsync(new string[] { "history", "microsoft.ad.directoryObject" }, null, queryOptions);
 
 				if (entity == null)

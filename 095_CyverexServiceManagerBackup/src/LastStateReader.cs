@@ -120,7 +120,7 @@ namespace Cyverex.ServiceManager.Backup
         {
             if (liveItems?.Any() != true)
                 return Enumerable.Empty<EntityPair>();
-            var result = liveItems.Select(a => new EntityPair(a)).ToList();
+            var result = liveItems.Select(a => new EntityPair(a, null)).ToList();
 
             // Resolves each distinct object type to its partition type once, blocking on the async
             // call. A null type becomes the empty-string key, so items with no type land in the

@@ -272,19 +272,17 @@ public class LastStateWriter : ILastStateWriter
             var deletionPatch = new GraphObject();
             deletionPatch.Set(
                 "deletedDateTime",
-                new DateTimeOffset(setState.SnapshotState.CreationTime),
-                asDelta: false);
+                new DateTimeOffset(setState.SnapshotState.CreationTime));
 
             deletionPatch.Set(
                 "snapshotDateTime",
-                new DateTimeOffset(setState.SnapshotState.CreationTime),
-                asDelta: false);
+                new DateTimeOffset(setState.SnapshotState.CreationTime));
 
             await this.requestService.UpdateAsync(deletedItemPath, deletionPatch, true, ExecutionFlow.Direct);
             // The stored copy is cloned before the deletion patch is merged, so Previous keeps the
             // state as it was before deletion.
             writeResult.Entity = lastState.Clone();
-            writeResult.Entity.Merge(deletionPatch, incremental: false);
+            writeResult.Entity.Merge(deletionPatch);
 
             // The cached hash is dropped, so a later hash check cannot report the deleted object
             // as unchanged.
@@ -310,8 +308,8 @@ public class LastStateWriter : ILastStateWriter
             await UpdateCreationHistoryAsync(lastState, originalId);
 
             var patch = new GraphObject();
-            patch.Set("originalId", originalId, asDelta: false);
-            patch.Set("originalObjectPath", originalPath, asDelta: false);
+            patch.Set("originalId", originalId);
+            patch.Set("originalObjectPath", originalPath);
 
             await this.requestService.UpdateAsync(lastState.GetObjectPath(), patch);
             var boundEntity = await this.requestService.GetAsync(lastState.GetObjectPath());
@@ -332,8 +330,8 @@ public class LastStateWriter : ILastStateWriter
 
         // Returns explicitly added original properties
         var clone = lastState.Clone();
-        clone.Set("originalId", originalId, asDelta: false);
-        clone.Set("originalObjectPath", originalPath, asDelta: false);
+        clone.Set("originalId", originalId);
+        clone.Set("originalObjectPath", originalPath);
 
         return clone;
     }
@@ -513,7 +511,7 @@ public class LastStateWriter : ILastStateWriter
     {
         bool debugEnabled = this.logger.IsDebugEnabled;
 
-        DynamicInsertResult[] createResults = await this.repository.CreateAsync(
+        IEnumerable<DynamicInsertResult> createResults = await this.repository.CreateAsync(
             entitySetState.Partition.tableName,
             RemoveLksExcludedProps(createdItems.Select(item => item.Entity), entitySetState));
 
@@ -574,7 +572,7 @@ public class LastStateWriter : ILastStateWriter
                 void AddBatchValue(string name)
                 {
                     var propValue = updatedItem.Entity.Get(name);
-                    item.Values.Set(name, propValue, asDelta: true);
+                    item.Values.Set(name, propValue, preserveNulls: true);
                 }
 
                 if (updatedItem.Changes?.Any() == true)
@@ -704,9 +702,9 @@ public class LastStateWriter : ILastStateWriter
         IEnumerable<GraphObject> snapshotItems = await this.chunkReader.ReadAsync(
             entitySetState.StoragePath,
             originalIds,
-            indexedPropName: "originalId",
-            orderByPropName: null,
-            selection: selection,
+            "originalId",
+            null,
+            selection,
             ExecutionFlow.Direct);
 
         foreach (LastStateWriteResult entityResult in saveResults)
@@ -919,12 +917,12 @@ public class LastStateWriter : ILastStateWriter
             // can clear those flags on a stored state that was deleted.
             if (!match.Live.IsValueSet("deletedDateTime"))
             {
-                match.Live.Set("deletedDateTime", value: null, asDelta: true);
+                match.Live.Set("deletedDateTime", value: null, preserveNulls: true);
             }
 
             if (!match.Live.IsValueSet("hardDeleted"))
             {
-                match.Live.Set("hardDeleted", false, asDelta: false);
+                match.Live.Set("hardDeleted", false);
             }
 
             // Our entity may be duplicate to one of matched entity

@@ -132,7 +132,7 @@ public partial class LinkBackupService : ILinkBackupService
             }
         }
 
-        var reader = readerFactory.CreateReader(string.Join("/", "history", state.Partition.name), stateFilter);
+        var reader = readerFactory.CreateReader(string.Join("/", "history", state.Partition.name), stateFilter, null);
 
         while (!reader.Finished)
         {

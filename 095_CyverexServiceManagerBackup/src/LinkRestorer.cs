@@ -114,7 +114,7 @@ namespace Cyverex.ServiceManager.Backup
 
             var path = string.Join("/", storedObject.GetObjectPath(), linkProperty);
 
-            var reader = readerFactory.CreateReader(path, selectedProperties: new[] { "id", "originalId", "originalObjectPath", "objectName", "objectType" });
+            var reader = readerFactory.CreateReader(path, null, new[] { "id", "originalId", "originalObjectPath", "objectName", "objectType" });
             var storedLinks = await reader.ReadAllAsync();
 
             // History records are replayed onto the stored links before they are returned, so the

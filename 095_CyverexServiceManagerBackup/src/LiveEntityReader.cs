@@ -64,7 +64,7 @@ public partial class LiveEntityReader : ILiveEntityReader
 
     var queryOptions = await GetOptionsAsync(path, useDelta);
     var entity =
-      await requestService.TryGetAsync(path.ToString(true), queryOptions: queryOptions, suppressAnyError: suppressAnyError);
+      await requestService.TryGetAsync(path.ToString(true), options: queryOptions, suppressAnyError: suppressAnyError);
     if (entity == null)
     {
       logger.Info($"Live entity {path} is not available");
@@ -96,7 +96,7 @@ public partial class LiveEntityReader : ILiveEntityReader
     try
     {
       var queryOptions = await GetOptionsAsync(path, useDelta);
-      return await requestService.GetAsync(path.ToString(true), queryOptions: queryOptions);
+      return await requestService.GetAsync(path.ToString(true), options: queryOptions);
     }
     catch (Exception ex)
     {
@@ -169,6 +169,26 @@ public partial class LiveEntityReader : ILiveEntityReader
     }
 
     return result;
+  }
+
+  /// <summary>
+  /// The backup selection of the path's type, and the delta option when a delta read is asked for.
+  /// </summary>
+  private async Task<IEnumerable<QueryOption>> GetOptionsAsync(IRequestPath path, bool useDelta)
+  {
+    var options = new List<QueryOption>();
+    var selection = await GetSelectionAsync(path);
+    if (selection != null)
+    {
+      options.Add(selection);
+    }
+
+    if (useDelta)
+    {
+      options.Add(new DeltaOption());
+    }
+
+    return options;
   }
 
   private async Task<SelectOption> GetSelectionAsync(IRequestPath path)

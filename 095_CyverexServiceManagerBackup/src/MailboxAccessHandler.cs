@@ -246,7 +246,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
 
         // If the current mailbox exchange guid doesn't match the original one,
         // the mailbox was recreated rather than restored.
-        return new ProtectedObject(mailbox, storedObject, exchangeGuid == originalExchangeGuid ? ObjectAccessResult.Restored : ObjectAccessResult.Recreated);
+        return new ProtectedObject(mailbox, storedObject, exchangeGuid == originalExchangeGuid ? ObjectAccessResult.Undeleted : ObjectAccessResult.Recreated);
     }
 
     private async Task<bool> IsHardDeletedUserAsync(GraphObject storedUser)
@@ -379,7 +379,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
 
                 // we found the deletedMailbox deleted thru user deletion...
                 // let's revert this:
-                var undeleted = await this.recycleBin.UndeleteAsync(mbxPath, token: restoreCtx.ActionContext.CancellationToken);
+                var undeleted = await this.recycleBin.UndeleteAsync(mbxPath, null, restoreCtx.ActionContext.CancellationToken);
                 if (undeleted is not null)
                 {
                     this.logger.Warn($"Undeleted mailbox {undeleted}");
@@ -539,7 +539,7 @@ public class MailboxAccessHandler : DefaultAccessHandler
 
             // The ensures, object is actually available to caller:
             var mailbox = this.entityAdapter.AdaptEntity(
-                await this.awaiter.WaitForObjectThrowAsync(mbxPath.ToString(true), timeout, token: restoreCtx.ActionContext.CancellationToken));
+                await this.awaiter.WaitForObjectThrowAsync(mbxPath.ToString(true), timeout, cancellationToken: restoreCtx.ActionContext.CancellationToken));
             this.logger.Warn($"Mailbox retrieved {mailbox}");
             return mailbox;
         }

@@ -29,6 +29,7 @@ namespace Cyverex.ServiceManager.Backup
 		private readonly RestoreSettings settings;
 
 		public MailboxCreationHandler(
+			ILiveEntityReader liveEntityReader,
 			IEntityAdapter entityAdapter,
 			IRequestService requestService,
 			ILastStateWriter lastStateWriter,
@@ -37,7 +38,7 @@ namespace Cyverex.ServiceManager.Backup
 			IAwaiter awaiter,
 			IOptions<RestoreSettings> settings,
 			ILog logger) :
-			base(entityAdapter, requestService, lastStateWriter, lastStateReader, restoreTracker, logger)
+			base(liveEntityReader, entityAdapter, requestService, lastStateWriter, lastStateReader, restoreTracker, logger)
 		{
 			this.awaiter = awaiter;
 			this.settings = settings?.Value ?? new RestoreSettings();

@@ -27,9 +27,9 @@ public class MailboxPropHandler : IRestoreHandler
         mailboxType = schema.GetEntityType("microsoft.exo.mailbox");
 
         umGroup = new PropertyPack("UM",
-            "uMEnabled", "extensions", "uMMailboxPolicy", "uMRecipientDialPlanId", "emailAddresses");
+            new[] { "uMEnabled", "extensions", "uMMailboxPolicy", "uMRecipientDialPlanId", "emailAddresses" });
 
-        lhGroup = new PropertyPack("LitigationHold", "litigationHoldDuration", "litigationHoldEnabled");
+        lhGroup = new PropertyPack("LitigationHold", new[] { "litigationHoldDuration", "litigationHoldEnabled" });
     }
 
     public Task OnPreCreateAsync(CreationTarget target, EntityUpdate entityUpdate, RestoreContext context)

@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.Backup
         /// </summary>
         public async Task<historyRecord?> PreCreateAsync(EntitySetState setState, historyRecord record, IEnumerable<GraphChange> changes, GraphObject entity)
         {
-            var locationChange = changes.FirstOrDefault(a => a.Property.IsNameEqual(PropName.objectLocations));
+            var locationChange = changes.FirstOrDefault(a => a.Property.IsNameEqual(PropName.ObjectLocations));
             var newChangeLocations = locationChange?.NewValues as IEnumerable<GraphObject>;
             if (locationChange is not null &&
                 (newChangeLocations is null || !newChangeLocations.Any()))
@@ -79,10 +79,10 @@ namespace Cyverex.ServiceManager.Backup
                 }
 
                 record.modifiedProperties = record.modifiedProperties
-                    .Where(a => !a.IsNameEqual(PropName.objectLocations))
+                    .Where(a => !a.IsNameEqual(PropName.ObjectLocations))
                     .ToArray();
-                record.Remove(HistoryRecordProps.MakeAdded(PropName.objectLocations));
-                record.Remove(HistoryRecordProps.MakeRemoved(PropName.objectLocations));
+                record.Remove(HistoryRecordProps.MakeAdded(PropName.ObjectLocations));
+                record.Remove(HistoryRecordProps.MakeRemoved(PropName.ObjectLocations));
             }
 
             // Old and new location values are both collected, so a move tags the record with the
@@ -156,7 +156,7 @@ namespace Cyverex.ServiceManager.Backup
         /// </summary>
         private async Task<objectLocation[]?> GetEntityLocationsAsync(GraphObject entity, historyRecord record, bool returnNonEmpty)
         {
-            objectLocation[]? result = entity.GetAsGraphCollection<objectLocation>(PropName.objectLocations)?.ToArray();
+            objectLocation[]? result = entity.GetAsGraphCollection<objectLocation>(PropName.ObjectLocations)?.ToArray();
             if (entity.IsDirectoryObject())
             {
                 return result;

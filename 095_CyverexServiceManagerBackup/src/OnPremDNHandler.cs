@@ -50,21 +50,21 @@ namespace Cyverex.ServiceManager.Backup
         {
             // Only synced objects with a changed on-prem DN are handled; everything else passes
             // through untouched.
-            if( !target.IsSynced || !entityUpdate.ChangedProps.IsValueSet( Constants.OnPremisesDistinguishedNameProp ) )
+            if( !target.IsSynced || !entityUpdate.ChangedProps.IsValueSet( Schema.Contracts.Constants.PropName.OnPremisesDistinguishedName ) )
             {
                 return;
             }
 
-            var onPremDN = entityUpdate.GetValue<string>( Constants.OnPremisesDistinguishedNameProp );
+            var onPremDN = entityUpdate.GetValue<string>( Schema.Contracts.Constants.PropName.OnPremisesDistinguishedName );
             // The DN is always removed from the regular patch here; it is only re-added to the
             // on-prem patch when the parent container is found.
-            entityUpdate.RemoveValue( Constants.OnPremisesDistinguishedNameProp );
+            entityUpdate.RemoveValue( Schema.Contracts.Constants.PropName.OnPremisesDistinguishedName );
 
             // Without an on-prem source the DN cannot be written anywhere, so it is recorded as a
             // failed synced property rather than skipped silently.
             if( target.OnPremSource == null )
             {
-                entityUpdate.FailedSyncedProps.Add( Constants.OnPremisesDistinguishedNameProp );
+                entityUpdate.FailedSyncedProps.Add( Schema.Contracts.Constants.PropName.OnPremisesDistinguishedName );
                 return;
             }
 
@@ -92,21 +92,21 @@ namespace Cyverex.ServiceManager.Backup
 
             // The search runs in the forest and partition of the object's original path, so the
             // parent is looked up in the same directory the object came from.
-            var searchPath = queryFactory.CreatePath( path: path );
+            var searchPath = queryFactory.CreatePath( path );
             // Single quotes are doubled so a DN containing an apostrophe stays one string literal
             // in the filter; "O'Brien" becomes "O''Brien".
             var filters = new[] { new FilterOption( $"distinguishedName eq '{parentDN.Replace( "'", "''" )}'" ) };
             var first = await requestService.SearchFirstAsync( GraphPath.BuildAdEntity( searchPath.GetForestId(),
                                                                                         searchPath.GetPartitionId(),
-                                                                                        Constants.DirectoryObjectsRoot ),
-                                                               filters: filters );
+                                                                                        Schema.Contracts.Constants.GraphNames.MsAdDirectoryObjects ),
+                                                               options: filters );
             // A missing parent is reported as skipped at info severity rather than as an error;
             // the rest of the restore continues.
             if( first is null )
             {
-                var message = string.Format( Messages.Restore_OnPremDNIgnored, Constants.OnPremisesDistinguishedNameProp, parentDN );
+                var message = string.Format( Messages.Restore_OnPremDNIgnored, Schema.Contracts.Constants.PropName.OnPremisesDistinguishedName, parentDN );
                 await context.ReportSkippedPropsAsync( new RestoreReportItem( target.LastState ),
-                                                       new[] { Constants.OnPremisesDistinguishedNameProp },
+                                                       new[] { Schema.Contracts.Constants.PropName.OnPremisesDistinguishedName },
                                                        message,
                                                        Schema.Contracts.severity.informational );
             }

@@ -117,9 +117,9 @@ namespace Cyverex.ServiceManager.Backup
                 .AddCSText(Constants.PropName.OriginalId, 450, false)
                 .AddCSText(Constants.PropName.ManagedSystemId, 450, false)
                 .AddText(Constants.PropName.ObjectName)
-                .AddDate(Constants.PropName.SnapshotDateTime, @default: "GETUTCDATE()")
-                .AddDate(Constants.PropName.DeletedDateTime, required: true)
-                .AddBool(Constants.PropName.HardDeleted, @default: false)
+                .AddDate(Constants.PropName.SnapshotDateTime, defaults: "GETUTCDATE()")
+                .AddDate(Constants.PropName.DeletedDateTime)
+                .AddBool(Constants.PropName.HardDeleted)
                 .AddJson()
                 .AddText(Constants.PropName.ObjectLocations);
 
@@ -298,11 +298,11 @@ namespace Cyverex.ServiceManager.Backup
             // Remove Azure SID per entityType props from User Entity if they exist
             foreach (var part in await GetPartionTablesAsync("microsoft.graph.user").ConfigureAwait(false))
             {
-                _ = upgrade
+                upgrade
                     .GetIndexByColumns(part.TableName, "onPremisesImmutableId")
                     .Drop();
 
-                _ = upgrade
+                upgrade
                     .GetIndexByColumns(part.TableName, "onPremisesSecurityIdentifier")
                     .Drop();
 
@@ -319,7 +319,7 @@ namespace Cyverex.ServiceManager.Backup
             // Remove Azure SID per entityType props from Group Entity if they exist
             foreach (var part in await GetPartionTablesAsync("microsoft.graph.group").ConfigureAwait(false))
             {
-                _ = upgrade
+                upgrade
                     .GetIndexByColumns(part.TableName, "onPremisesSecurityIdentifier")
                     .Drop();
 
@@ -587,7 +587,7 @@ namespace Cyverex.ServiceManager.Backup
                     {
                         var dict = item as IDictionary<string, object>;
 
-                        var structPropsString = dict.GetValue<string>(Constants.PropName.StructProps);
+                        var structPropsString = dict.GetValue<string>(nameof(Schema.Contracts.Models.History.checkpoint.structProps));
 
                         // Rows without struct props or an entity type carry nothing usable for the
                         // column comparison and are skipped.

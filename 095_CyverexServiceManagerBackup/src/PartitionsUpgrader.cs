@@ -219,7 +219,7 @@ internal sealed class PartitionsUpgrader : IContractUpgrader
             foreach (var partition in await requestService.SearchAllAsync<partition>(GraphPath.Partitions, options: options))
             {
                 // now get all checkpoints of the partition and modify it accordingly
-                options = new[] { new FilterOption($"{Constants.PropName.PartitionId} eq {partition.persistentId}") };
+                options = new[] { new FilterOption($"{nameof(checkpoint.partitionId)} eq {partition.persistentId}") };
                 IList<checkpoint> checkPoints = await requestService.SearchAllAsync<checkpoint>(GraphPath.Checkpoints, options: options);
                 foreach (var checkPoint in checkPoints)
                 {

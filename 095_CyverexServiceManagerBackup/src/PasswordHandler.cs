@@ -1,5 +1,6 @@
 using log4net;
 using Cyverex.ServiceManager.Backup.Models;
+using Cyverex.ServiceManager.Backup.Extensions;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts;
@@ -31,30 +32,30 @@ namespace Cyverex.ServiceManager.Backup
             {
                 // A password is generated only when the account is being enabled, the type has a
                 // password property, and the live pwdLastSet is exactly 0.
-                if( entityUpdate.ChangedProps.Get( Constants.AccountEnabled, false ) )
+                if( entityUpdate.ChangedProps.Get( Schema.Contracts.Constants.PropName.AccountEnabled, false ) )
                 {
                     if( target.ObjectType is not null &&
-                        schema.GetStructuredProperty( target.ObjectType, Constants.Password ) is not null )
+                        schema.GetStructuredProperty( target.ObjectType, Schema.Contracts.Constants.PropName.Password ) is not null )
                     {
-                        var pwdLastSet = target.LiveObject.Get( Constants.PwdLastSet );
+                        var pwdLastSet = target.LiveObject.Get( Schema.Contracts.Constants.PropName.PwdLastSet );
                         // The pattern match also requires the stored value to be a long, so a
                         // missing or differently typed pwdLastSet never triggers generation.
                         if( pwdLastSet is long pwdLastSetLast &&
                             pwdLastSetLast == 0 )
                         {
-                            entityUpdate.PlatformPatch.Set( Constants.Password,
-                                                            generator.Generate(), false );
+                            entityUpdate.PlatformPatch.Set( Schema.Contracts.Constants.PropName.Password,
+                                                            generator.GenerateDefault(), false );
                             logger.Info( $"Password generated for the entity {target.LiveObject} PwdLastSet: {pwdLastSet}" );
                         }
                     }
                 }
-                else if( entityUpdate.ChangedProps.IsValueSet( Constants.PwdLastSet ) &&
-                         entityUpdate.ChangedProps.Get<long>( Constants.PwdLastSet ) != 0 )
+                else if( entityUpdate.ChangedProps.IsValueSet( Schema.Contracts.Constants.PropName.PwdLastSet ) &&
+                         entityUpdate.ChangedProps.Get<long>( Schema.Contracts.Constants.PropName.PwdLastSet ) != 0 )
                 {
                     // if user does not have to change password for next login, then set pwdLastSet = -1 will make user blocked
                     // so it equates to the user having to change password on next login and makes them cannot login
                     // this returns the pwdLastSet to its original value
-                    entityUpdate.ChangedProps.Set( Constants.PwdLastSet, -1L, false );
+                    entityUpdate.ChangedProps.Set( Schema.Contracts.Constants.PropName.PwdLastSet, -1L, false );
                 }
             }
 
@@ -71,7 +72,7 @@ namespace Cyverex.ServiceManager.Backup
 
                 var passwordProfile = new PasswordProfile
                 {
-                    password = generator.Generate()
+                    password = generator.GenerateDefault()
                 };
 
                 entityUpdate.PlatformPatch.Set( "passwordProfile", passwordProfile, false );

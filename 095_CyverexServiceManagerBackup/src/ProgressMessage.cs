@@ -81,7 +81,7 @@ namespace Cyverex.ServiceManager.Backup
       }
     }
 
-    public async Task ProgressAsync(bool final)
+    public async Task ProgressAsync(bool final = false)
     {
       if (!inited) return;
 
@@ -137,7 +137,7 @@ namespace Cyverex.ServiceManager.Backup
         {
           try
           {
-            var c = await requestService.CountAsync(path.ToString(includeService: true), mode: ExecutionFlow.Local)
+            var c = await requestService.CountAsync(path.ToString(true), flow: ExecutionFlow.Local)
                 .ConfigureAwait(false);
 
             result = c;

@@ -48,7 +48,7 @@ public class RecordsCollector : IRecordsCollector
         // Every structural property of the base entity type is ignored in history records except
         // DeletedDateTime and ObjectLocations, so deletions and location changes still produce
         // records.
-        ignoredProps = schema.GetStructuralProps(entityType).Where(item => item != EntityProps.DeletedDateTime && item != EntityProps.ObjectLocations).ToHashSet();
+        ignoredProps = schema.GetStructuralProps(entityType).Where(item => item != constants.PropName.DeletedDateTime && item != constants.PropName.ObjectLocations).ToHashSet();
     }
 
     public async Task AddLinkChangeAsync(LinkChange linkChange, EntitySetState setState, historyRecordKind kind, IBackupCounters backupCounters)
@@ -60,7 +60,7 @@ public class RecordsCollector : IRecordsCollector
         IEnumerable<RecordLinkPropChange> changes = Enumerable.Empty<RecordLinkPropChange>();
         // Generated link changes go through their own processor path; all others are processed
         // with no correlated changes.
-        if (kind.HasFlag(historyRecordKind.GeneratedLinkChange))
+        if (kind.HasFlag(historyRecordKind.generated))
         {
             changes = await this.changeProcessor.ProcessGeneratedLinkChangesAsync(linkChange, setState);
         }
@@ -95,7 +95,7 @@ public class RecordsCollector : IRecordsCollector
             {
                 foreach (var correlatedChangeItem in propChange.CorrelatedChanges)
                 {
-                    await this.AddHistoryRecordAsync(backupCounters, correlatedChangeItem.Values, correlatedChangeItem.Entity, objectChangeType.modified, correlatedChangeItem.SetState, correlatedChangeItem.Entity.GetId(), correlatedChangeItem.CorrelationId, correlatedChangeItem.SourceId, correlatedChangeItem.ChangeTime, historyRecordKind.CorrelatedLinkChange);
+                    await this.AddHistoryRecordAsync(backupCounters, correlatedChangeItem.Values, correlatedChangeItem.Entity, objectChangeType.modified, correlatedChangeItem.SetState, correlatedChangeItem.Entity.GetId(), correlatedChangeItem.CorrelationId, correlatedChangeItem.SourceId, correlatedChangeItem.ChangeTime, historyRecordKind.correlated);
                 }
             }
         }
@@ -110,7 +110,7 @@ public class RecordsCollector : IRecordsCollector
         // A deletion is stored as a single DeletedDateTime change whose new value is the snapshot
         // creation time; the record id falls back to the entity id.
         await this.AddHistoryRecordAsync(backupCounters, 
-            new GraphChange[] { new GraphChange { Property = EntityProps.DeletedDateTime, NewValues = setState.SnapshotState.CreationTime } },
+            new GraphChange[] { new GraphChange { Property = constants.PropName.DeletedDateTime, NewValues = setState.SnapshotState.CreationTime } },
             writeResult.Entity, 
             objectChangeType.deleted, 
             setState, 
@@ -200,7 +200,7 @@ public class RecordsCollector : IRecordsCollector
             nestedType = entity.GetObjectType(),
             targetObjectName = GetObjectName(changes, entity, changeType),
             checkPointId = checkpoint.lastSnapshotId.ToString(),
-            severity = severity.Normal,
+            severity = severity.none,
             managedSystemId = checkpoint.managedSystemId,
             objectId = entity.GetOriginalId(),
             auditDateTime = auditTime ?? setState.GetLastSeenTime(),
@@ -244,9 +244,9 @@ public class RecordsCollector : IRecordsCollector
         // change the entity's current name is used.
         if (changeType == objectChangeType.ConflictResolved)
         {
-            return changes.FirstOrDefault(item => item.Property == EntityProps.ObjectName)?.NewValues as string ?? entity.GetObjectName();
+            return changes.FirstOrDefault(item => item.Property == constants.PropName.ObjectName)?.NewValues as string ?? entity.GetObjectName();
         }
-        return changes.FirstOrDefault(item => item.Property == EntityProps.ObjectName)?.OldValues as string ?? entity.GetObjectName();
+        return changes.FirstOrDefault(item => item.Property == constants.PropName.ObjectName)?.OldValues as string ?? entity.GetObjectName();
     }
 
     private async Task<historyRecord> SaveAsync(historyRecord record, IBackupCounters backupCounters, EntitySetState setState)
@@ -279,7 +279,7 @@ public class RecordsCollector : IRecordsCollector
         {
             // Generated link changes bypass the collected-property filter; other changes keep only
             // properties the set state collects.
-            if (!kind.HasFlag(historyRecordKind.GeneratedLinkChange) && setState != null && !setState.IsCollectedProperty(item.Property))
+            if (!kind.HasFlag(historyRecordKind.generated) && setState != null && !setState.IsCollectedProperty(item.Property))
             {
                 this.logger.Info($"Ignoring prop {item.Property}. Obj: {record.GetTargetObjectName()} ");
                 continue;

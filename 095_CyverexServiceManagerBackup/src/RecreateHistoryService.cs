@@ -50,7 +50,7 @@ public class RecreateHistoryService : IRecreateHistoryService
     public async Task<creationHistoryItem> QueryAsync(string objectType, string originalId)
     {
         // Single quotes are doubled to escape them inside the OData string literals.
-        var queryOptions = new QueryOption[] { new FilterOption($"{EntityProps.OriginalId} eq '{originalId?.Replace("'", "''")}' and {EntityProps.EntityType} eq '{objectType?.Replace("'", "''")}'") };
+        var queryOptions = new QueryOption[] { new FilterOption($"{Schema.Contracts.Constants.PropName.OriginalId} eq '{originalId?.Replace("'", "''")}' and {Schema.Contracts.Constants.PropName.EntityType} eq '{objectType?.Replace("'", "''")}'") };
         return await this.requestService.SearchFirstAsync<creationHistoryItem>(GraphPath.RecreateHistory, options: queryOptions);
     }
 
@@ -63,8 +63,8 @@ public class RecreateHistoryService : IRecreateHistoryService
         }
         var queryOptions = new QueryOption[]
         {
-            new FilterOption($"{EntityProps.LastStateId} eq {guid} and {EntityProps.EntityType} eq '{objectType?.Replace("'", "''")}'"),
-            new OrderOption(EntityProps.CreatedDateTime, false)
+            new FilterOption($"{Schema.Contracts.Constants.HistoryRecordProps.LastStateId} eq {guid} and {Schema.Contracts.Constants.PropName.EntityType} eq '{objectType?.Replace("'", "''")}'"),
+            new OrderOption(Schema.Contracts.Constants.PropName.CreatedDateTime, false)
         };
         return await this.requestService.SearchFirstAsync<creationHistoryItem>(GraphPath.RecreateHistory, options: queryOptions);
     }

@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.Backup {
         /// <summary>
         /// The time the objects are rolled back to; null restores the last state.
         /// </summary>
-        internal DateTime? PointInTime { get; }
+        internal DateTime? PointInTime { get; set; }
 
         internal DateTime StartTime { get; }
 
@@ -138,6 +138,14 @@ namespace Cyverex.ServiceManager.Backup {
 
         internal Task ReportWarningAsync(string messageTemplate, params object[] args) {
             return this.ActionContext.Messages.ReportWarningAsync(messageTemplate, args);
+        }
+
+        /// <summary>
+        /// A warning about one object; the names of the properties it concerns may follow.
+        /// </summary>
+        internal Task ReportWarningAsync(RestoreReportItem reportItem, string message, params string[] props) {
+            this.GetItem(reportItem);
+            return this.ActionContext.Messages.ReportWarningAsync(message);
         }
 
         internal Task ReportCreatedAsync(RestoreReportItem reportItem) {

@@ -497,7 +497,7 @@ namespace Cyverex.ServiceManager.Backup
                                 { "showDeletedObjects", bool.TrueString },
                             };
 
-                            var entity = await this.requestService.TryGetAsync(restoredItem.Path, flow: ExecutionFlow.LiveOnly, cacheOptions: retrieveOptions);
+                            var entity = await this.requestService.TryGetAsync(restoredItem.Path, flow: ExecutionFlow.LiveOnly, customOptions: retrieveOptions);
 
                             if (entity == null)
                                 continue;
@@ -540,7 +540,7 @@ namespace Cyverex.ServiceManager.Backup
             await this.deletionService.DeleteAsync(
                 record.GetNestedType(),
                 lastStateId,
-                isHardDelete: false,
+                false,
                 restoreCtx);
         }
     }

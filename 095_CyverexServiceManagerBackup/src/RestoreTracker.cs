@@ -205,10 +205,10 @@ public class RestoreTracker : IRestoreTracker
             {
                 lastState = await lastStateReader.TryReadByOriginalPathAsync(
                     path,
-                    GraphProps.Id,
-                    GraphProps.OriginalId,
-                    GraphProps.ObjectType,
-                    GraphProps.ManagedSystemId);
+                    Schema.Contracts.Constants.PropName.Id,
+                    Schema.Contracts.Constants.PropName.OriginalId,
+                    Schema.Contracts.Constants.PropName.ObjectType,
+                    Schema.Contracts.Constants.PropName.ManagedSystemId);
             }
 
             restoreHistoryItem historyItem = new()
@@ -243,7 +243,7 @@ public class RestoreTracker : IRestoreTracker
             // deleted-date property as changed.
             if (changeType is objectChangeType.deleted or objectChangeType.undeleted)
             {
-                historyItem.modifiedProperties = new[] {GraphProps.DeletedDateTime};
+                historyItem.modifiedProperties = new[] {Schema.Contracts.Constants.PropName.DeletedDateTime};
             }
 
             return await requestService.CreateAsync<restoreHistoryItem>(GraphPath.RestoreHistory, historyItem);

@@ -59,7 +59,7 @@ namespace Cyverex.ServiceManager.Backup {
             // The window runs from the chosen time up to when this restore started, both ends
             // inclusive.
             string filter = $"lastStateId eq '{entity.LastState.GetId()}' and snapshotDateTime ge {fromDate} and snapshotDateTime le {toDate}";
-            IList<GraphObject> recordObjects = await this.readerFactory.CreateReader(GraphPath.ChangeRecords, filter).ReadAllAsync();
+            IList<GraphObject> recordObjects = await this.readerFactory.CreateReader(GraphPath.ChangeRecords, filter, null).ReadAllAsync();
 
             // Records are replayed newest first, so that stepping back through each change reaches
             // the state at the chosen time.
@@ -69,7 +69,7 @@ namespace Cyverex.ServiceManager.Backup {
 
             // Replay mutates LastState in place, and that state is then used for both properties
             // and links.
-            this.recordsReplay.ApplyStructuredPropsChanges(entity.LastState, records);
+            this.recordsReplay.ApplyStructuredPropsChanges(entity.LastState, records, Array.Empty<string>());
 
             await this.entityRestorer.RestorePropsAsync(entity, restoreCtx);
             IEnumerable<string> linkProperties = await this.GetTypeLinksAsync(entity.LastState.GetObjectType());
@@ -162,7 +162,7 @@ namespace Cyverex.ServiceManager.Backup {
 
             // There is no upper bound, so every record from the chosen time onward is applied.
             string filter = $"lastStateId eq '{storedObject.GetId()}' and snapshotDateTime ge {dateTime.ToString("O")}";
-            result.AppliedRecords.AddRange(await this.readerFactory.CreateReader(GraphPath.ChangeRecords, filter).ReadAllAsync());
+            result.AppliedRecords.AddRange(await this.readerFactory.CreateReader(GraphPath.ChangeRecords, filter, null).ReadAllAsync());
 
             if (extraRecords != null) {
                 foreach (GraphObject record in extraRecords) {
@@ -196,7 +196,7 @@ namespace Cyverex.ServiceManager.Backup {
             result.AppliedRecords = result.AppliedRecords
                 .OrderByDescending(item => item.Get<DateTimeOffset>("snapshotDateTime")).ToList();
 
-            this.recordsReplay.ApplyStructuredPropsChanges(result.LastState, result.AppliedRecords);
+            this.recordsReplay.ApplyStructuredPropsChanges(result.LastState, result.AppliedRecords, Array.Empty<string>());
 
             IEnumerable<string> linkProperties = await this.GetTypeLinksAsync(storedObject.GetObjectType());
 

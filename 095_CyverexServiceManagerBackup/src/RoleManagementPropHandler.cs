@@ -40,7 +40,7 @@ namespace Cyverex.ServiceManager.Backup
             _graphComparator = graphComparator;
             _pathTranslator = pathTranslator;
             _logger = logger;
-            _unifiedRoleDefinitionType = schema.GetEntityType( Constants.UnifiedRoleDefinitionType );
+            _unifiedRoleDefinitionType = schema.GetEntityType( Schema.Contracts.Constants.TypeNames.MsGraphUnifiedRoleDefinition );
         }
 
         public Task OnPreCreateAsync( CreationTarget target,
@@ -162,30 +162,30 @@ namespace Cyverex.ServiceManager.Backup
                 {
                     GraphObject deleteRequest = new GraphObject();
 
-                    deleteRequest.Set( Constants.ActionProp, "AdminRemove" );
+                    deleteRequest.Set( Office365.RoleManagementPropNames.Action, "AdminRemove" );
 
                     deleteRequest.Merge( patch,
                                          new[]
                                          {
-                                             Constants.PrincipalId,
-                                             Constants.RoleDefinitionId,
-                                             Constants.DirectoryScopeId,
-                                             Constants.AppScopeId,
-                                             Constants.ScheduleInfoPorp
+                                             Office365.RoleManagementPropNames.PrincipalId,
+                                             Office365.RoleManagementPropNames.RoleDefinitionId,
+                                             Office365.RoleManagementPropNames.DirectoryScopeId,
+                                             Office365.RoleManagementPropNames.AppScopeId,
+                                             Office365.RoleManagementPropNames.ScheduleInfo
                                          },
                                          false );
 
                     if( context.RoleId != null )
                     {
-                        deleteRequest.Set( Constants.RoleDefinitionId, context.RoleId );
+                        deleteRequest.Set( Office365.RoleManagementPropNames.RoleDefinitionId, context.RoleId );
                     }
 
                     // When the backup has no schedule, one is built from the flat start and end
                     // times.
-                    if( !deleteRequest.IsNotNullValue( Constants.ScheduleInfoPorp ) )
+                    if( !deleteRequest.IsNotNullValue( Office365.RoleManagementPropNames.ScheduleInfo ) )
                     {
-                        deleteRequest.Set( Constants.ScheduleInfoPorp, CreateSchedule( patch.Get<DateTimeOffset?>( Constants.StartDateTime ),
-                                                                                   patch.Get<DateTimeOffset?>( Constants.EndDateTime ) ) );
+                        deleteRequest.Set( Office365.RoleManagementPropNames.ScheduleInfo, CreateSchedule( patch.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.StartDateTime ),
+                                                                                   patch.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.EndDateTime ) ) );
                     }
 
                     await _requestService.CreateAsync( entitySet, deleteRequest );
@@ -243,45 +243,45 @@ namespace Cyverex.ServiceManager.Backup
         private GraphObject CreateRoleRequest( RestoreRoleContext context, string action, GraphObject original )
         {
             GraphObject req = new GraphObject();
-            req.Set( Constants.ActionProp, action );
+            req.Set( Office365.RoleManagementPropNames.Action, action );
 
             req.Merge( original,
                        new[]
                        {
-                           Constants.PrincipalId,
-                           Constants.RoleDefinitionId,
-                           Constants.DirectoryScopeId,
-                           Constants.AppScopeId,
-                           Constants.Justification,
-                           Constants.ScheduleInfoPorp
+                           Office365.RoleManagementPropNames.PrincipalId,
+                           Office365.RoleManagementPropNames.RoleDefinitionId,
+                           Office365.RoleManagementPropNames.DirectoryScopeId,
+                           Office365.RoleManagementPropNames.AppScopeId,
+                           Office365.RoleManagementPropNames.Justification,
+                           Office365.RoleManagementPropNames.ScheduleInfo
                        },
                        false );
             if( context.RoleId != null )
             {
-                req.Set( Constants.RoleDefinitionId, context.RoleId );
+                req.Set( Office365.RoleManagementPropNames.RoleDefinitionId, context.RoleId );
             }
 
-            if( !req.IsNotNullValue( Constants.ScheduleInfoPorp ) )
+            if( !req.IsNotNullValue( Office365.RoleManagementPropNames.ScheduleInfo ) )
             {
-                req.Set( Constants.ScheduleInfoPorp, CreateSchedule( original.Get<DateTimeOffset?>( Constants.StartDateTime ),
-                                                                     original.Get<DateTimeOffset?>( Constants.EndDateTime ) ) );
+                req.Set( Office365.RoleManagementPropNames.ScheduleInfo, CreateSchedule( original.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.StartDateTime ),
+                                                                     original.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.EndDateTime ) ) );
             }
 
             // A fixed rollback justification and ticket info fill in whatever the backup lacks.
-            if( !req.IsNotNullValue( Constants.Justification ) )
+            if( !req.IsNotNullValue( Office365.RoleManagementPropNames.Justification ) )
             {
-                req.Set( Constants.Justification, Messages.PIMRollback_Justification );
+                req.Set( Office365.RoleManagementPropNames.Justification, Messages.PIMRollback_Justification );
             }
 
             GraphObject ticketInfo = new GraphObject();
-            ticketInfo.Set( Constants.TicketNumberInfo, original.Get<string>( Constants.TicketNumberInfo ) ?? Messages.PIMRollback_TicketNumber );
-            ticketInfo.Set( Constants.TicketSystemInfo, original.Get<string>( Constants.TicketSystemInfo ) ?? Messages.PIMRollback_TicketSystem );
+            ticketInfo.Set( Office365.RoleManagementPropNames.TicketNumber, original.Get<string>( Office365.RoleManagementPropNames.TicketNumber ) ?? Messages.PIMRollback_TicketNumber );
+            ticketInfo.Set( Office365.RoleManagementPropNames.TicketSystem, original.Get<string>( Office365.RoleManagementPropNames.TicketSystem ) ?? Messages.PIMRollback_TicketSystem );
 
-            req.Set( Constants.TicketInfoProp, ticketInfo );
+            req.Set( Office365.RoleManagementPropNames.TicketInfo, ticketInfo );
 
             // TimeSpan values anywhere in the schedule are rewritten as ISO 8601 durations, e.g. 8
             // hours becomes "PT8H".
-            AdjustDurationFormat( req.Get<GraphObject>( Constants.ScheduleInfoPorp ) );
+            AdjustDurationFormat( req.Get<GraphObject>( Office365.RoleManagementPropNames.ScheduleInfo ) );
 
             return req;
         }
@@ -291,12 +291,12 @@ namespace Cyverex.ServiceManager.Backup
         {
             GraphObject schedule = new GraphObject();
             GraphObject expiration = new GraphObject();
-            expiration.Set( Constants.EndDateTime, endDateTime );
+            expiration.Set( Office365.RoleManagementPropNames.EndDateTime, endDateTime );
             // Without an end date the expiration is noExpiration; with one it is afterDateTime.
-            expiration.Set( Constants.TypeProperty, (endDateTime is not null ? expirationPatternType.afterDateTime : expirationPatternType.noExpiration).ToString() );
+            expiration.Set( Office365.RoleManagementPropNames.Type, (endDateTime is not null ? expirationPatternType.afterDateTime : expirationPatternType.noExpiration).ToString() );
 
-            schedule.Set( Constants.StartDateTime, startDateTime );
-            schedule.Set( Constants.ExpirationPorp, expiration );
+            schedule.Set( Office365.RoleManagementPropNames.StartDateTime, startDateTime );
+            schedule.Set( Office365.RoleManagementPropNames.Expiration, expiration );
 
             return schedule;
         }
@@ -332,8 +332,8 @@ namespace Cyverex.ServiceManager.Backup
         public async Task ReportError ( string errorMessage, GraphObject patch, Exception e )
         {
             // Falls back to the principal id when the expanded principal object is absent.
-            string principal = patch.Get<GraphObject>( Constants.Principal )?.GetObjectName()
-                               ?? patch.Get<string>( Constants.PrincipalId );
+            string principal = patch.Get<GraphObject>( Office365.RoleManagementPropNames.Principal )?.GetObjectName()
+                               ?? patch.Get<string>( Office365.RoleManagementPropNames.PrincipalId );
             string roleName = Role?.GetObjectName() ?? RoleId;
             string param = $"Role: {roleName} | Principal: {principal}";
             await RestoreContext.ReportErrorAsync( new RestoreReportItem( Role ), string.Format( errorMessage, param, e.Message ), e );

@@ -23,8 +23,8 @@ namespace Cyverex.ServiceManager.Backup
         {
             this.logger = logger;
             this.requestService = requestService;
-            teamType = schema.GetEntityType( $"{Constants.MicrosoftGraphNamespace}.team" );
-            groupType = schema.GetEntityType( $"{Constants.MicrosoftGraphNamespace}.group" );
+            teamType = schema.GetEntityType( $"{Schema.Contracts.Constants.GraphNames.MsGraphNamespace}.team" );
+            groupType = schema.GetEntityType( $"{Schema.Contracts.Constants.GraphNames.MsGraphNamespace}.group" );
         }
 
         public Task OnPreCreateAsync( CreationTarget target, EntityUpdate entityUpdate, RestoreContext context )
@@ -35,12 +35,12 @@ namespace Cyverex.ServiceManager.Backup
             {
                 // if change resourceProvisioningOptions = 'Team', it will make a team with default value.
                 // this will return 400 BadRequest error if try to create a team.
-                var resourceProvisioningOptions = entityUpdate.ChangedProps.Get<IEnumerable<string>>( Constants.ResourceProvisioningOptions );
+                var resourceProvisioningOptions = entityUpdate.ChangedProps.Get<IEnumerable<string>>( Schema.Contracts.Constants.PropName.ResourceProvisioningOptions );
                 if( resourceProvisioningOptions is not null &&
                     resourceProvisioningOptions.Any( item => item.Equals( "Team" ) ) )
                 {
-                    logger.Info( $"Ignoring {Constants.ResourceProvisioningOptions} for group {target.LastState}" );
-                    entityUpdate.IgnoreValue( Constants.ResourceProvisioningOptions );
+                    logger.Info( $"Ignoring {Schema.Contracts.Constants.PropName.ResourceProvisioningOptions} for group {target.LastState}" );
+                    entityUpdate.IgnoreValue( Schema.Contracts.Constants.PropName.ResourceProvisioningOptions );
                 }
             }
 
@@ -50,23 +50,23 @@ namespace Cyverex.ServiceManager.Backup
         public async Task OnPreUpdateAsync( UpdateTarget target, EntityUpdate entityUpdate, RestoreContext context )
         {
             if( target.ObjectType == groupType &&
-                entityUpdate.ChangedProps.IsValueSet( Constants.ResourceProvisioningOptions ) )
+                entityUpdate.ChangedProps.IsValueSet( Schema.Contracts.Constants.PropName.ResourceProvisioningOptions ) )
             {
                 // if change resourceProvisioningOptions = null and resourceProvisioningOptions = 'Team', it will remove the team.
                 // this will return 400 BadRequestConcurrentUpdate error.
-                var newValue = entityUpdate.ChangedProps.Get<IEnumerable<string>>( Constants.ResourceProvisioningOptions );
-                var oldValue = target.LiveObject.Get<IEnumerable<string>>( Constants.ResourceProvisioningOptions );
+                var newValue = entityUpdate.ChangedProps.Get<IEnumerable<string>>( Schema.Contracts.Constants.PropName.ResourceProvisioningOptions );
+                var oldValue = target.LiveObject.Get<IEnumerable<string>>( Schema.Contracts.Constants.PropName.ResourceProvisioningOptions );
                 // Only dropping Team from a group that currently has it is skipped; adding Team or
                 // other changes pass through.
                 if( oldValue is not null &&
                     oldValue.Any( item => item.Equals( "Team" ) ) &&
                     ( newValue is null || !newValue.Any( item => item.Equals( "Team" ) ) ) )
                 {
-                    logger.Info( $"Ignoring {Constants.ResourceProvisioningOptions} for group {target.LiveObject}" );
-                    entityUpdate.RemoveValue( Constants.ResourceProvisioningOptions );
-                    var message = string.Format( Messages.Restore_ResourseProvisioningOptionsIgnored, Constants.ResourceProvisioningOptions );
+                    logger.Info( $"Ignoring {Schema.Contracts.Constants.PropName.ResourceProvisioningOptions} for group {target.LiveObject}" );
+                    entityUpdate.RemoveValue( Schema.Contracts.Constants.PropName.ResourceProvisioningOptions );
+                    var message = string.Format( Messages.Restore_ResourseProvisioningOptionsIgnored, Schema.Contracts.Constants.PropName.ResourceProvisioningOptions );
                     await context.ReportSkippedPropsAsync( new RestoreReportItem( target.LiveObject ),
-                                                           new[] { Constants.ResourceProvisioningOptions },
+                                                           new[] { Schema.Contracts.Constants.PropName.ResourceProvisioningOptions },
                                                            message,
                                                            Schema.Contracts.severity.informational );
                 }
@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.Backup
             // Discovery settings are skipped for teams whose group is public, since the service
             // rejects that operation.
             if( target.ObjectType == teamType &&
-                entityUpdate.ChangedProps.Get<GraphObject>( Constants.DiscoverySettings ) is not null )
+                entityUpdate.ChangedProps.Get<GraphObject>( Schema.Contracts.Constants.PropName.DiscoverySettings ) is not null )
             {
                 // Method do not support the 'teams' (id) 'team' (property) relationship.
                 // this will return 400 BadRequest error if do any operation with team.
@@ -83,13 +83,13 @@ namespace Cyverex.ServiceManager.Backup
                 var groupData = await requestService.TryGetAsync( GraphPath.Build( originalPath, "group" ) );
                 // Visibility is compared case-insensitively; any other value, including none,
                 // keeps the discovery settings.
-                var visibility = groupData.Get<string>( Constants.Visibility );
+                var visibility = groupData.Get<string>( Schema.Contracts.Constants.PropName.Visibility );
                 if( StringComparer.OrdinalIgnoreCase.Equals( visibility, "Public" ) )
                 {
-                    entityUpdate.RemoveValue( Constants.DiscoverySettings );
-                    var message = string.Format( Messages.Restore_TeamDiscoverySettingsIgnored, Constants.DiscoverySettings );
+                    entityUpdate.RemoveValue( Schema.Contracts.Constants.PropName.DiscoverySettings );
+                    var message = string.Format( Messages.Restore_TeamDiscoverySettingsIgnored, Schema.Contracts.Constants.PropName.DiscoverySettings );
                     await context.ReportSkippedPropsAsync( new RestoreReportItem( target.LiveObject ),
-                                                           new[] { Constants.DiscoverySettings },
+                                                           new[] { Schema.Contracts.Constants.PropName.DiscoverySettings },
                                                            message,
                                                            Schema.Contracts.severity.informational );
                 }

@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Backup
 
             // The recycle bin is searched by the stored object's original path. When nothing comes
             // back, the on-prem lookup gets null and the object is handled as cloud-only.
-            GraphObject officeEntity = entityAdapter.AdaptEntity(await recycleBin.GetSoftDeletedAsync(storedObject.GetOriginalPath()), isCompact: true);
+            GraphObject officeEntity = entityAdapter.AdaptEntity(await recycleBin.GetSoftDeletedAsync(storedObject.GetOriginalPath()), removeLinks: true);
             // A non-null result means the cloud object was synced from an on-prem directory. The
             // cloud copy then cannot be undeleted directly, so the on-prem original is brought
             // back first and sync recreates the cloud side.
@@ -123,7 +123,7 @@ namespace Cyverex.ServiceManager.Backup
 
             // If the on-prem object is already live, for example after an earlier attempt got this
             // far, the undelete is skipped and the existing object is used.
-            GraphObject undeleted = await liveEntityReader.TryGetAsync(onPremLastState.GetOriginalPath(), refresh: false, includeDeleted: false);
+            GraphObject undeleted = await liveEntityReader.TryGetAsync(onPremLastState.GetOriginalPath());
             if (undeleted is null)
             {
                 await restoreContext.ReportMessageAsync(Messages.Jobs_UndeleteRelated, onPremLastState.GetObjectName(), onPremLastState.GetObjectType());
@@ -147,7 +147,7 @@ namespace Cyverex.ServiceManager.Backup
             // is started.
             restoreContext.ActionContext.ThrowIfCancellationRequested();
 
-            return entityAdapter.AdaptEntity(undeleted, isCompact: true);
+            return entityAdapter.AdaptEntity(undeleted, removeLinks: true);
         }
 
         async Task<GraphObject> TryGetStoredOnPremObjectAsync(GraphObject officeEntity)
@@ -202,7 +202,7 @@ namespace Cyverex.ServiceManager.Backup
                 // When the action result is not a sequence of replicationResult, the cast gives
                 // null. No per-controller message is reported in that case, and that is not
                 // treated as an error.
-                IEnumerable<replicationResult> replicationResults = await requestService.ExecuteActionAsync(new[] { undeleted.GetOriginalPath(), "cyverex.graph.replicate" }) as IEnumerable<replicationResult>;
+                IEnumerable<replicationResult> replicationResults = await requestService.ExecuteActionAsync(new[] { undeleted.GetOriginalPath(), "cyverex.graph.replicate" }, null) as IEnumerable<replicationResult>;
                 if (replicationResults is not null)
                 {
                     foreach (replicationResult replicationResult in replicationResults)
@@ -248,7 +248,7 @@ namespace Cyverex.ServiceManager.Backup
 
             // GetAsync is used here rather than TryGetAsync, so a missing object at this point
             // surfaces as a failure instead of a null result.
-            undeleted = entityAdapter.AdaptEntity(await liveEntityReader.GetAsync(undeleted.GetOriginalPath(), includeDeleted: false), isCompact: true);
+            undeleted = entityAdapter.AdaptEntity(await liveEntityReader.GetAsync(undeleted.GetOriginalPath()), removeLinks: true);
 
             return new ProtectedObject(undeleted, request.LastState, ObjectAccessResult.Undeleted);
         }
@@ -296,9 +296,7 @@ namespace Cyverex.ServiceManager.Backup
             // compute changes between the last state and the tomb-stone
             IEnumerable<GraphChange> itemChanges = comparator.Compare(request.LastState,
                                                                       tombStone,
-                                                                      isOnPrem: false,
-                                                                      changeContext: null,
-                                                                      throwOnUnknown: true)
+                                                                      false)
                                                              .CollectedChanges;
             // No differences from the tombstone means an undelete patch that at most holds the
             // parent.
@@ -324,18 +322,15 @@ namespace Cyverex.ServiceManager.Backup
                 // After the undelete, the object may have a different DN and parent. These are
                 // written back to the in-memory last state and to the stored copy as local values,
                 // so later restores address the object where it now lives.
-                request.LastState.Set("distinguishedName", undeleted.Get("distinguishedName"), isLocal: true);
-                request.LastState.Set("lastKnownParent", undeleted.Get("lastKnownParent"), isLocal: true);
+                request.LastState.Set("distinguishedName", undeleted.Get("distinguishedName"));
+                request.LastState.Set("lastKnownParent", undeleted.Get("lastKnownParent"));
 
                 GraphObject patch = new();
-                patch.Set("distinguishedName", undeleted.Get("distinguishedName"), isLocal: true);
-                patch.Set("lastKnownParent", undeleted.Get("lastKnownParent"), isLocal: true);
+                patch.Set("distinguishedName", undeleted.Get("distinguishedName"));
+                patch.Set("lastKnownParent", undeleted.Get("lastKnownParent"));
 
-                // Change tracking is disabled so this bookkeeping update is not recorded as a user
-                // change to the backup.
                 await requestService.UpdateAsync(request.LastState.GetObjectPath(),
-                                                 patch,
-                                                 disableChangeTracking: true);
+                                                 patch);
             }
             catch (Exception ex)
             {
@@ -355,7 +350,7 @@ namespace Cyverex.ServiceManager.Backup
                                                                    update,
                                                                    restoreContext.ActionContext.CancellationToken);
             // ... wait for undeleted object to replicate (to AD only in normal cases)
-            undeleted = entityAdapter.AdaptEntity(await liveEntityReader.TryGetAsync(undeleted.GetObjectPath(), refresh: true, includeDeleted: false) ?? undeleted, isCompact: true);
+            undeleted = entityAdapter.AdaptEntity(await liveEntityReader.TryGetAsync(undeleted.GetObjectPath()) ?? undeleted, removeLinks: true);
 
             var reportItem = new RestoreReportItem(undeleted, onPremSource);
             await restoreContext.ReportUndedeletedAsync(reportItem);
@@ -391,7 +386,7 @@ namespace Cyverex.ServiceManager.Backup
             GraphObject live = await liveEntityReader.TryGetAsync(protect.Live.GetOriginalPath(), true, false);
             if (live is not null)
             {
-                protect.Live = entityAdapter.AdaptEntity(live, isCompact: true);
+                protect.Live = entityAdapter.AdaptEntity(live, removeLinks: true);
             }
 
             return protect;
@@ -478,14 +473,14 @@ namespace Cyverex.ServiceManager.Backup
             // rather than by its old path. The wait is bounded by the sync timeout.
             GraphObject liveObject = await awaiter.WaitForObjectAsync(() => hybridService.MatchOfficeObjectAsync(storedObject),
                                                                       azureSync.SyncTimeout,
-                                                                      cancellationToken: restoreContext.ActionContext.CancellationToken);
+                                                                      token: restoreContext.ActionContext.CancellationToken);
 
             if (liveObject is null)
             {
                 return null;
             }
 
-            liveObject = entityAdapter.AdaptEntity(liveObject, isCompact: true);
+            liveObject = entityAdapter.AdaptEntity(liveObject, removeLinks: true);
 
             // Created only when synchronized at this point and is undeleted through the following procedure.
             await restoreContext.ReportCreatedAsync(new RestoreReportItem(liveObject));
@@ -501,11 +496,9 @@ namespace Cyverex.ServiceManager.Backup
             // Restore the remaining items:
             await lastStateRestorer.RestoreAsync(request, liveObject, restoreContext, true);
             // If the refreshed read finds nothing, the already matched object is returned.
-            liveObject = entityAdapter.AdaptEntity(await liveEntityReader.TryGetAsync(liveObject.GetOriginalPath(),
-                                                                                      refresh: true,
-                                                                                      includeDeleted: false) ??
+            liveObject = entityAdapter.AdaptEntity(await liveEntityReader.TryGetAsync(liveObject.GetOriginalPath()) ??
                                                        liveObject,
-                                                   isCompact: false);
+                                                   removeLinks: false);
 
             return new ProtectedObject(liveObject, request.LastState, ObjectAccessResult.Recreated);
         }
@@ -523,16 +516,16 @@ namespace Cyverex.ServiceManager.Backup
 
             // An undeleted synced object keeps its original path, so it is awaited by path, unlike
             // the recreate flow which has to match.
-            GraphObject liveObject = await awaiter.WaitForObjectAsync(() => liveEntityReader.GetAsync(storedObject.GetOriginalPath(), includeDeleted: false),
+            GraphObject liveObject = await awaiter.WaitForObjectAsync(() => liveEntityReader.GetAsync(storedObject.GetOriginalPath()),
                                                                       azureSync.SyncTimeout,
-                                                                      cancellationToken: restoreContext.ActionContext.CancellationToken);
+                                                                      token: restoreContext.ActionContext.CancellationToken);
 
             if (liveObject is null)
             {
                 return null;
             }
 
-            liveObject = entityAdapter.AdaptEntity(liveObject, isCompact: true);
+            liveObject = entityAdapter.AdaptEntity(liveObject, removeLinks: true);
 
             // Undeleted only when found at this point and will be undeleted through the following procedure.
             await restoreContext.ReportUndedeletedAsync(new RestoreReportItem(liveObject));
@@ -544,11 +537,9 @@ namespace Cyverex.ServiceManager.Backup
 
             // Restore the remaining items:
             await lastStateRestorer.RestoreAsync(request, liveObject, restoreContext, true);
-            liveObject = entityAdapter.AdaptEntity(await liveEntityReader.TryGetAsync(liveObject.GetOriginalPath(),
-                                                                                      refresh: true,
-                                                                                      includeDeleted: false) ??
+            liveObject = entityAdapter.AdaptEntity(await liveEntityReader.TryGetAsync(liveObject.GetOriginalPath()) ??
                                                        liveObject,
-                                                   isCompact: true);
+                                                   removeLinks: true);
 
             return new ProtectedObject(liveObject, request.LastState, ObjectAccessResult.Undeleted);
         }

@@ -108,6 +108,10 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
 
         [System]
         [HideColumn]
+        public bool systemEntity { get => GetMember<bool>(); set => SetMember(value); }
+
+        [System]
+        [HideColumn]
         public objectLocation[]? objectLocations
         { get => GetMember<objectLocation[]>(); set => SetMember(value); }
 

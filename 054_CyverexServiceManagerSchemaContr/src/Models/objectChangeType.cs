@@ -28,5 +28,13 @@ public enum objectChangeType
     /// <summary>
     /// Deleted object has been undeleted (="recovered").
     /// </summary>
-    undeleted
+    undeleted,
+
+    // The values below are the backup module's (095) change types.
+    copied,
+    links,
+    ForceDelete,
+    reTired,
+    disappeared,
+    ConflictResolved
 }

@@ -415,7 +415,7 @@ public class EntitySetState
 		{
 			// Only a normal entry is promoted. An entry already marked created or updated keeps
 			// its first classification.
-			if (item.ChangeType == objectChangeType.normal)
+			if (item.ChangeType == objectChangeType.none)
 			{
 				item.ChangeType = objectChangeType.created;
 			}
@@ -430,7 +430,7 @@ public class EntitySetState
 		var item = AllocateEntity(entity);
 		if (item is not null)
 		{
-			if (item.ChangeType == objectChangeType.normal)
+			if (item.ChangeType == objectChangeType.none)
 			{
 				item.ChangeType = objectChangeType.modified;
 			}
@@ -631,7 +631,7 @@ public class EntitySetState
 
 	private bool IsRemovedLink(GraphObject linkedItem)
 	{
-		if (linkedItem.IsDeltaRemoved())
+		if (Backup.Extensions.GraphExtension.IsDeltaRemoved(linkedItem))
 		{
 			return true;
 		}

@@ -50,7 +50,7 @@ namespace Cyverex.ServiceManager.Backup.Extensions
                 .AddSingleton<ILastStateWriter, LastStateWriter>()
                 .AddSingleton<IHybridService, HybridService>()
                 .AddSingleton<ICheckpointService, CheckpointService>()
-                .AddSingleton<Backup.Contracts.IPasswordGenerator, PasswordGenerator>()
+                .AddSingleton<Common.Contracts.IPasswordGenerator, Common.PasswordGenerator>()
                 .AddSingleton<IEntityRestorer, EntityRestorer>()
                 .AddSingleton<IRestoreHandler, AdRestoreHandler>()
                 .AddSingleton<IRestoreHandler, CompoundLinkRestoreHandler>()

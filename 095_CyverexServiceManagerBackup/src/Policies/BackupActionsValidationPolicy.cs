@@ -34,7 +34,7 @@ internal sealed class BackupActionsValidationPolicy : Policy.Contracts.Policy
             var item = request.Item;
             if (string.Equals(item.GetObjectType(), "cyverex.graph.dataCollectionJob", StringComparison.OrdinalIgnoreCase))
             {
-                var actions = item.GetAsGraphCollection(Constants.JobProps.Actions);
+                var actions = item.GetAsGraphCollection(Constants.JobRecordProps.Actions);
                 this.ValidateActions(actions);
             }
         }
@@ -48,7 +48,7 @@ internal sealed class BackupActionsValidationPolicy : Policy.Contracts.Policy
         // carries actions.
         if (request is UpdateEntityRequest updateRequest)
         {
-            var actions = (request as UpdateEntityRequest).Item.GetAsGraphCollection(Constants.JobProps.Actions);
+            var actions = (request as UpdateEntityRequest).Item.GetAsGraphCollection(Constants.JobRecordProps.Actions);
             if (actions != null)
             {
                 this.ValidateActions(actions);

@@ -65,7 +65,7 @@ internal sealed class CheckpointPolicy : Policy.Contracts.Policy
         // fetch 'managedSystemId', if 'managedSystemName' is requested implicitly
         if (IsSystemRequested(request) && request.Attributes.IsAnySelected)
         {
-            request.Attributes.AddSelected(Constants.CheckpointProps.ManagedSystemId);
+            request.Attributes.AddSelected(Schema.Contracts.Constants.PropName.ManagedSystemId);
         }
 
         return Task.CompletedTask;
@@ -76,7 +76,7 @@ internal sealed class CheckpointPolicy : Policy.Contracts.Policy
         // fetch 'managedSystemId', if 'managedSystemName' is requested implicitly
         if (IsSystemRequested(request) && request.Attributes.IsAnySelected)
         {
-            request.Attributes.AddSelected(Constants.CheckpointProps.ManagedSystemId);
+            request.Attributes.AddSelected(Schema.Contracts.Constants.PropName.ManagedSystemId);
         }
 
         return Task.CompletedTask;
@@ -94,13 +94,13 @@ internal sealed class CheckpointPolicy : Policy.Contracts.Policy
             if (!string.IsNullOrEmpty(systemId))
             {
                 var system = await this.managedSystems.TryGetSystemAsync(systemId);
-                point.Set(Constants.CheckpointProps.ManagedSystemName, system?.GetObjectName());
+                point.Set(Schema.Contracts.Constants.PropName.ManagedSystemName, system?.GetObjectName());
             }
         }
     }
 
     private bool IsSystemRequested(ReadRequest request)
     {
-        return request.Attributes.IsSelectedOrDefault(Constants.CheckpointProps.ManagedSystemName) && request.EntityType == this.pointType;
+        return request.Attributes.IsSelectedOrDefault(Schema.Contracts.Constants.PropName.ManagedSystemName) && request.EntityType == this.pointType;
     }
 }

@@ -56,7 +56,7 @@ namespace Cyverex.ServiceManager.Backup.Policies
 
             // On a navigation link the "versionHistory" entry is removed and no history-specific
             // navigations are built.
-            if (request.Path.TargetType == TargetType.NavigationLink)
+            if (request.Path.TargetType == TargetType.Navigator)
             {
                 request.SetResult(result.Where(item => !item.name.Equals("versionHistory")).ToArray());
 

@@ -58,7 +58,7 @@ namespace Cyverex.ServiceManager.Backup.Policies
         private async Task SetPathAsync(GraphObject entity, IRequestPath path)
         {
             // An existing objectPath is never overwritten, and navigation link reads get none.
-            if (entity == null || entity.IsValueSet("objectPath") || path.TargetType == TargetType.NavigationLink)
+            if (entity == null || entity.IsValueSet("objectPath") || path.TargetType == TargetType.Navigator)
             {
                 return;
             }

@@ -88,15 +88,15 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
             {
                 request.SetHandlerId(Id);
                 var recordPath = request.Path.RemoveLastSegment();
-                var correlationId = await requestService.GetPropertyAsync<string>(recordPath.ToString(true), HistoryRecord.correlationId);
+                var correlationId = await requestService.GetPropertyAsync<string>(recordPath.ToString(true), nameof(historyRecord.correlationId));
                 // With no correlation id there is no result set here, but the handler id is
                 // already assigned above.
-                if (!correlationId.IsNullOrEmpty())
+                if (!string.IsNullOrEmpty(correlationId))
                 {
                     // Filters the records that share this record's correlation id and leaves out
                     // the record itself (its last key). Single quotes in the id are doubled so the
                     // value stays inside the OData string literal.
-                    var filter = $"{HistoryRecord.correlationId} eq '{correlationId.Replace("'", "''")}' and {EntityModel.id} ne '{recordPath.LastKey}'";
+                    var filter = $"{nameof(historyRecord.correlationId)} eq '{correlationId.Replace("'", "''")}' and {nameof(historyRecord.id)} ne '{recordPath.LastKey}'";
                     if (request.QueryOptions.Filter != null)
                     {
                         // A caller filter is combined with AND, and both sides are wrapped in
@@ -147,23 +147,23 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
         if (request is GetEntityRequest entityRequest)
         {
             // Uses the original selection because PreRead may have cleared it or widened it.
-            if (request.Attributes.IsOriginallySelected(HistoryRecord.modifiedValues))
+            if (request.Attributes.IsOriginallySelected(nameof(historyRecord.modifiedValues)))
             {
                 GetModifiedValues(entityRequest);
             }
 
             var record = entityRequest.GetResponse().Item;
-            if (request.Attributes.IsOriginallyExpanded(HistoryRecord.targetObject))
+            if (request.Attributes.IsOriginallyExpanded(nameof(historyRecord.targetObject)))
             {
                 GetExpandedTarget(record);
             }
 
-            if (request.Attributes.IsOriginallyExpanded(HistoryRecord.originatingSource))
+            if (request.Attributes.IsOriginallyExpanded(nameof(historyRecord.originatingSource)))
             {
                 await GetExpandedSourceAsync(record);
             }
 
-            if (request.Attributes.IsOriginallySelectedOrDefault(HistoryRecord.objectName))
+            if (request.Attributes.IsOriginallySelectedOrDefault(nameof(historyRecord.objectName)))
             {
                 SetName(record);
             }
@@ -180,44 +180,44 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
         // Any explicit selection is cleared when modifiedValues is requested, so all the stored
         // added and removed properties are read. PostGetAsync builds modifiedValues from them and
         // strips the ones the caller did not select.
-        if (request.Attributes.IsSelected(HistoryRecord.modifiedValues))
+        if (request.Attributes.IsSelected(nameof(historyRecord.modifiedValues)))
         {
             request.Attributes.ClearSelection();
         }
 
         // These checks apply only when the selection is narrowed. Expanding targetObject then
         // needs the stored name, type, path and id to build the link in GetExpandedTarget.
-        if (request.Attributes.IsExpanded(HistoryRecord.targetObject) && request.Attributes.IsAnySelected)
+        if (request.Attributes.IsExpanded(nameof(historyRecord.targetObject)) && request.Attributes.IsAnySelected)
         {
-            request.Attributes.AddSelected(HistoryRecord.targetObjectName);
-            request.Attributes.AddSelected(HistoryRecord.nestedType);
-            request.Attributes.AddSelected(HistoryRecord.originalObjectPath);
-            request.Attributes.AddSelected(HistoryRecord.originalId);
+            request.Attributes.AddSelected(nameof(historyRecord.targetObjectName));
+            request.Attributes.AddSelected(nameof(historyRecord.nestedType));
+            request.Attributes.AddSelected(nameof(historyRecord.originalObjectPath));
+            request.Attributes.AddSelected(nameof(historyRecord.originalId));
         }
 
         // The source lookup needs both the managed system id and the originating system id, so
         // they are kept in the selection.
-        if (request.Attributes.IsExpanded(HistoryRecord.originatingSource) && request.Attributes.IsAnySelected)
+        if (request.Attributes.IsExpanded(nameof(historyRecord.originatingSource)) && request.Attributes.IsAnySelected)
         {
-            request.Attributes.AddSelected(HistoryRecord.managedSystemId);
-            request.Attributes.AddSelected(HistoryRecord.originatingSystemId);
+            request.Attributes.AddSelected(nameof(historyRecord.managedSystemId));
+            request.Attributes.AddSelected(nameof(historyRecord.originatingSystemId));
         }
 
         // Adds the fields that SetName combines into the display name.
-        if (request.Attributes.IsSelectedOrDefault(HistoryRecord.objectName) && request.Attributes.Selected.Any())
+        if (request.Attributes.IsSelectedOrDefault(nameof(historyRecord.objectName)) && request.Attributes.Selected.Any())
         {
-            request.Attributes.AddSelected(HistoryRecord.targetObjectName);
-            request.Attributes.AddSelected(HistoryRecord.nestedDisplayType);
-            request.Attributes.AddSelected(HistoryRecord.changeType);
-            request.Attributes.AddSelected(HistoryRecord.createdDateTime);
+            request.Attributes.AddSelected(nameof(historyRecord.targetObjectName));
+            request.Attributes.AddSelected(nameof(historyRecord.nestedDisplayType));
+            request.Attributes.AddSelected(nameof(historyRecord.changeType));
+            request.Attributes.AddSelected(nameof(historyRecord.createdDateTime));
         }
 
         // Adds the fields that SetPropertyNames uses to resolve display names and to filter out
         // hidden properties.
         if (request.Attributes.IsSelectedOrDefault("modifiedPropertyNames") && request.Attributes.Selected.Any())
         {
-            request.Attributes.AddSelected(HistoryRecord.modifiedProperties);
-            request.Attributes.AddSelected(HistoryRecord.nestedType);
+            request.Attributes.AddSelected(nameof(historyRecord.modifiedProperties));
+            request.Attributes.AddSelected(nameof(historyRecord.nestedType));
         }
     }
 
@@ -306,7 +306,7 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
 
         // The array is written even when it is empty, so a selected modifiedValues is always
         // present.
-        record.Set(HistoryRecord.modifiedValues, list.ToArray(), false);
+        record.Set(nameof(historyRecord.modifiedValues), list.ToArray(), false);
     }
 
     private void GetExpandedTarget(GraphObject record)
@@ -317,7 +317,7 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
         var nestedType = record.GetNestedType();
         // The link is set only when all four stored values exist. Otherwise the expanded
         // targetObject is left as returned.
-        if (!targetName.IsNullOrEmpty() && !originalPath.IsNullOrEmpty() && !nestedType.IsNullOrEmpty() && !originalId.IsNullOrEmpty())
+        if (!string.IsNullOrEmpty(targetName) && !string.IsNullOrEmpty(originalPath) && !string.IsNullOrEmpty(nestedType) && !string.IsNullOrEmpty(originalId))
         {
             var link = new GraphObject();
             link.SetObjectName(targetName);
@@ -325,25 +325,25 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
             link.SetObjectPath(originalPath);
             link.SetId(originalId);
 
-            record.Set(HistoryRecord.targetObject, link, false);
+            record.Set(nameof(historyRecord.targetObject), link, false);
         }
     }
 
     private async Task GetExpandedSourceAsync(GraphObject record)
     {
         var systemId = record.GetManagedSystemId();
-        var originatingSystemId = record.Get<string>(HistoryRecord.originatingSystemId);
-        if (!systemId.IsNullOrEmpty())
+        var originatingSystemId = record.Get<string>(nameof(historyRecord.originatingSystemId));
+        if (!string.IsNullOrEmpty(systemId))
         {
             var system = await TryGetSourceSystemAsync(systemId, originatingSystemId);
-            record.Set(HistoryRecord.originatingSource, system, false);
+            record.Set(nameof(historyRecord.originatingSource), system, false);
         }
     }
 
     private GraphObject CreateEmptyObjectLink(string name)
     {
         var link = new GraphObject();
-        link.Set(EntityModel.objectName, name, false);
+        link.Set(nameof(historyRecord.objectName), name, false);
         // The empty path marks this as a name-only link to an object that could not be resolved.
         link.SetObjectPath(string.Empty);
 
@@ -359,10 +359,9 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
     {
         var record = await requestService.TryGetAsync(recordPath.ToString(true),
                                                         new[] {
-                                                            HistoryRecord.originalObjectPath,
-                                                            HistoryRecord.targetObjectName,
-                                                        },
-                                                        forceDelegation: true);
+                                                            nameof(historyRecord.originalObjectPath),
+                                                            nameof(historyRecord.targetObjectName),
+                                                        });
         if (record == null)
         {
             throw new NotFoundException();
@@ -372,9 +371,9 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
         {
             GraphObject target = null;
             var targetPath = record.GetOriginalPath();
-            if (!targetPath.IsNullOrEmpty())
+            if (!string.IsNullOrEmpty(targetPath))
             {
-                target = await requestService.TryGetAsync(targetPath, forceDelegation: true);
+                target = await requestService.TryGetAsync(targetPath);
             }
 
             if (target != null)
@@ -382,7 +381,7 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
                 return target;
             }
 
-            target = await requestService.TryGetAsync(GraphPath.Build(recordPath.ToString(true), "lastState"), forceDelegation: true);
+            target = await requestService.TryGetAsync(GraphPath.Build(recordPath.ToString(true), "lastState"));
             if (target != null)
             {
                 return target;
@@ -393,8 +392,8 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
             logger.Warn($"Failed to get a target object. Record: {recordPath}", e);
         }
 
-        var name = record.Get(HistoryRecord.targetObjectName, string.Empty);
-        if (name.IsNullOrEmpty())
+        var name = record.Get(nameof(historyRecord.targetObjectName), string.Empty);
+        if (string.IsNullOrEmpty(name))
         {
             throw new NotFoundException();
         }
@@ -412,9 +411,9 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
 
         try
         {
-            var record = await requestService.GetAsync(recordPath.ToString(true), new[] { HistoryRecord.managedSystemId, HistoryRecord.originatingSystemId });
+            var record = await requestService.GetAsync(recordPath.ToString(true), new[] { nameof(historyRecord.managedSystemId), nameof(historyRecord.originatingSystemId) });
 
-            source = await TryGetSourceSystemAsync(record.GetManagedSystemId(), record.Get<string>(HistoryRecord.originatingSystemId));
+            source = await TryGetSourceSystemAsync(record.GetManagedSystemId(), record.Get<string>(nameof(historyRecord.originatingSystemId)));
         }
         catch (Exception e)
         {
@@ -454,7 +453,7 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
                                                                     var collection = await requestService.SearchAllAsync(GraphPath.Build(GraphPath.Domains, systemId, "controllers"));
                                                                     // The originating system id is matched against each
                                                                     // domain controller's invocationId.
-                                                                    return collection.FindById(originatingSystemId, PropertyName.invocationId);
+                                                                    return collection.FindById(originatingSystemId, ActiveDirectory.Contracts.Constants.AdAttributeNames.invocationId);
                                                                 }
                                                                 catch (Exception e)
                                                                 {
@@ -479,34 +478,34 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
         {
             return;
         }
-        var name = entity.Get<string>(HistoryRecord.targetObjectName);
-        if (name.IsNullOrEmpty())
+        var name = entity.Get<string>(nameof(historyRecord.targetObjectName));
+        if (string.IsNullOrEmpty(name))
         {
             // With no target name, the record id is used, for example "History Record (42)".
             name = $"History Record ({entity.GetId()})";
         }
         else
         {
-            var type = entity.Get<string>(HistoryRecord.nestedDisplayType);
-            if (!type.IsNullOrEmpty())
+            var type = entity.Get<string>(nameof(historyRecord.nestedDisplayType));
+            if (!string.IsNullOrEmpty(type))
             {
                 name = $"{name} ({type})";
             }
 
-            var change = entity.Get<objectChangeType>(HistoryRecord.changeType);
-            if (change != objectChangeType.Standard)
+            var change = entity.Get<objectChangeType>(nameof(historyRecord.changeType));
+            if (change != objectChangeType.modified)
             {
                 name = $"{name} {change.ToString().Pascalize()}";
             }
 
-            var date = entity.Get(HistoryRecord.createdDateTime);
+            var date = entity.Get(nameof(historyRecord.createdDateTime));
             if (date is DateTimeOffset offset)
             {
                 name = $"{name} | {offset.FormatWithTimeZone()}";
             }
         }
 
-        entity.Set(EntityModel.objectName, name, false);
+        entity.Set(nameof(historyRecord.objectName), name, false);
     }
 
     private void SetPropertyNames(GraphObject entity)

@@ -210,8 +210,8 @@ internal sealed class PredefinedBackupPolicy : Policy.Contracts.Policy
         var tenant = await this.requestService.GetAsync(
             GraphPath.Build(GraphPath.Tenants, tenantId), flow: ExecutionFlow.Internal);
 
-        // Only jobs of the External service type count as the tenant's default jobs here.
-        return await this.defaultJobs.FindExistingJobsAsync(tenant, serviceType.External);
+        // Only jobs of the tenant's own (azureAD) templates count as its default jobs here.
+        return await this.defaultJobs.FindExistingJobsAsync(tenant, serviceType.azureAD);
     }
 
     private async Task<IEnumerable<job>> FindDefaultDomainJobsAsync(string domainId)
@@ -219,7 +219,7 @@ internal sealed class PredefinedBackupPolicy : Policy.Contracts.Policy
         var domain = await this.requestService.GetAsync(
             GraphPath.Build(GraphPath.Domains, domainId), flow: ExecutionFlow.Internal);
 
-        return await this.defaultJobs.FindExistingJobsAsync(domain, serviceType.External);
+        return await this.defaultJobs.FindExistingJobsAsync(domain, serviceType.activeDirectory);
     }
 
     private async Task UpdateDefaultTenantJobsAsync(string tenantId, bool enable)

@@ -125,7 +125,7 @@ internal sealed class RecordCategorizer : IRecordCategorizer
     public Task<IEnumerable<string>> GetControllerSidsAsync()
     {
         // The cache key is shared, so every caller gets the same SID set for up to 30 minutes.
-        return cacheService.GetOrAddSlideAsync(
+        return cacheService.GetOrAddSlideAsync<IEnumerable<string>>(
             "cat_dcids",
             async () =>
             {
@@ -139,7 +139,7 @@ internal sealed class RecordCategorizer : IRecordCategorizer
                             Constants.PropName.Name,
                             Constants.PropName.ComputerSid
                         };
-                        var controllers = await requestService.SearchPageAsync(GraphPath.Build(GraphPath.Domains, domain.GetId(), GraphPath.Controllers), attributes);
+                        var controllers = await requestService.SearchPageAsync(GraphPath.Build(GraphPath.Domains, domain.GetId(), "controllers"), attributes);
                         result.UnionWith(controllers.Select(static a => a.Get<string?>(Constants.PropName.ComputerSid)).Where(static a => a != null)!);
                     }
                     catch (Exception exception)
@@ -193,7 +193,7 @@ internal sealed class RecordCategorizer : IRecordCategorizer
         // a false from a failed lookup also stays cached.
         if (!recycleBinEnabled.TryGetValue(id, out var ena))
         {
-            ena = (await requestService.TryGetAsync(new[] { GraphPath.Domains, id }, new[] { Constants.PropName.RecycleBinEnabled }))?.Get(Constants.PropName.RecycleBinEnabled, false) ?? false;
+            ena = (await requestService.TryGetAsync(new[] { GraphPath.Domains, id }, new[] { "recycleBinEnabled" }))?.Get("recycleBinEnabled", false) ?? false;
 
             // TryAdd keeps whichever value was stored first when two lookups race.
             recycleBinEnabled.TryAdd(id, ena);
