@@ -487,7 +487,7 @@ internal sealed class DefaultJobs : IDefaultBackupJobs, IContractUpgrader
             return existing;
         }
         // A job is created only when no job with this template targets the system.
-        return await jobServices.CreateJobAsync(jobTemplate);
+        return await jobServices.CreateJobAsync(jobTemplate, false);
     }
 
     private async Task<bool> AreTargetsUnavailableAsync(string tenantId, job job)
@@ -523,9 +523,9 @@ internal sealed class DefaultJobs : IDefaultBackupJobs, IContractUpgrader
             // A tenant record that cannot be read is treated as granted, not as a failure.
             return true;
         }
-        // Only an Error state denies consent. A missing state defaults to Disabled, which does not
+        // Only an Error state denies consent. A missing state defaults to none, which does not
         // deny.
-        if (validation.Get(nameof(EntityStatus.state), severity.Disabled) == severity.error)
+        if (validation.Get("state", severity.none) == severity.error)
         {
             return false;
         }
@@ -1685,7 +1685,7 @@ internal sealed class DefaultJobs : IDefaultBackupJobs, IContractUpgrader
                             // enabled state, instead of using its own availability check.
                             longJobTemplate.masterJobId = masterJob.GetId();
                             longJobTemplate.disabled = masterJob.IsDisabled();
-                            await jobServices.CreateJobAsync(longJobTemplate);
+                            await jobServices.CreateJobAsync(longJobTemplate, false);
                         }
                     }
                 }
