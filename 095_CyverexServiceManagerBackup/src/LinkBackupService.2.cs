@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Backup
 
                     EntitySetState linkedState = await GetLinkedEntitySetAsync(setState, groupedByType.Key, true);
                     LinkIds[] linksBulk = AllocateLinkIds(parentLastStateId, missingLinkIds.ToArray(), setState, linkedState, linkProperty);
-                    await CreateLinksNoResultsAsync(linksBulk);
+                    await CreateLinksNoResultsAsync(linksBulk, false);
                 }
             }
 
@@ -217,7 +217,7 @@ namespace Cyverex.ServiceManager.Backup
             // property has one entry, which counts only if its id is among rightIds.
             if (linkPropInfo.MultiValued)
             {
-                return await chunkReader.ReadAsync(path, rightIds, "id", flow: ExecutionFlow.AccessCache);
+                return await chunkReader.ReadAsync(path, rightIds, "id", null, flow: ExecutionFlow.AccessCache);
             }
 
             var singleLink = await requestService.TryGetAsync(path, flow: ExecutionFlow.AccessCache);
@@ -231,7 +231,7 @@ namespace Cyverex.ServiceManager.Backup
 
         private Task<IEnumerable<GraphObject>> ReadLastStatesAsync(string partitionName, IEnumerable<string> ids)
         {
-            return chunkReader.ReadAsync(new[] { "history", partitionName }, ids, "id", flow: ExecutionFlow.AccessCache);
+            return chunkReader.ReadAsync(new[] { "history", partitionName }, ids, "id", null, flow: ExecutionFlow.AccessCache);
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace Cyverex.ServiceManager.Backup
                 linkedState,
                 linkOriginalIds,
                 objectType,
-                missingIds => chunkReader.ReadAsync(new[] { "history", linkedState.Partition.name }, missingIds.Select(id => UriHelper.EscapeValue(id)).ToArray(), "originalId", orderBy: null, selectedFields: new[] { "id", "originalId", "deletedDateTime" }, flow: ExecutionFlow.AccessCache)
+                missingIds => chunkReader.ReadAsync(new[] { "history", linkedState.Partition.name }, missingIds.Select(id => UriHelper.EscapeValue(id)).ToArray(), "originalId", null, new[] { "id", "originalId", "deletedDateTime" }, flow: ExecutionFlow.AccessCache)
             );
         }
 
@@ -352,7 +352,7 @@ namespace Cyverex.ServiceManager.Backup
 
         private async Task<IEnumerable<GraphObject>> ReadLastStatesByOriginalIdAsync(string partitionName, IEnumerable<string> ids, string objectType)
         {
-            return await chunkReader.ReadAsync(new[] { "history", partitionName }, ids, "originalId", flow: ExecutionFlow.AccessCache);
+            return await chunkReader.ReadAsync(new[] { "history", partitionName }, ids, "originalId", null, flow: ExecutionFlow.AccessCache);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace Cyverex.ServiceManager.Backup
                     + $"Parent: {leftId} Child ids: {String.Join(", ", rightIds)}");
             }
             
-            var linkRequest = new LinkRequest
+            var linkRequest = new Storage.Contracts.Models.LinkRequest
             {
                 LeftId = leftId,
                 LeftType = leftSetState.Partition.tableName,
@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.Backup
             LinkDefinition def = new LinkDefinition
             {
                 Flags = linkPropInfo == null || linkPropInfo.MultiValued == true
-                    ? LinkFlags.MultiValue : LinkFlags.Singleton,
+                    ? LinkFlags.Collection : LinkFlags.None,
                 LeftType = leftSetState.Partition.tableName,
                 Relation = linkProperty,
                 RightType = rightSetState.Partition.tableName,
@@ -206,7 +206,7 @@ namespace Cyverex.ServiceManager.Backup
                 return Array.Empty<string>();
             }
 
-            var request = new LinkRequest
+            var request = new Storage.Contracts.Models.LinkRequest
             {
                 LeftId = leftId,
                 LeftType = leftType,
@@ -310,7 +310,7 @@ namespace Cyverex.ServiceManager.Backup
             LinkDefinition def = new LinkDefinition
             {
                 Flags = linkPropInfo == null || linkPropInfo.MultiValued == true
-                    ? LinkFlags.MultiValue : LinkFlags.Singleton,
+                    ? LinkFlags.Collection : LinkFlags.None,
                 LeftType = leftSide.tableName,
                 Relation = linkProperty,
                 RightType = rightSide.tableName,
@@ -347,7 +347,7 @@ namespace Cyverex.ServiceManager.Backup
                 try
                 {
                     var read = await requestService.ExecuteActionAsync(
-                        actionPath, arguments, originalFlow: ExecutionFlow.FromBackup, null) as IEnumerable<GraphObject>;
+                        actionPath, arguments, flow: ExecutionFlow.FromBackup, null) as IEnumerable<GraphObject>;
 
                     var result = entityAdapter.AdaptEntities(read, false);
                     logger.Info($"Undeleted object link {linkProperty} Count: {result.Count}");
@@ -366,11 +366,9 @@ namespace Cyverex.ServiceManager.Backup
 
             var reader = readerFactory.CreateReader(
                 Provider.Contracts.GraphPath.Build(entity.GetOriginalPath(), linkProperty),
-                readType: null,
-                select: null,
-                queryOptions: null,
-                workflowOptions: null,
-                originalFlow: ExecutionFlow.FromBackup);
+                null,
+                null,
+                flow: ExecutionFlow.FromBackup);
 
             try
             {

@@ -53,7 +53,8 @@ public partial class LinkBackupService : ILinkBackupService
                 {
                     var linkedSetState = await GetLinkedEntitySetAsync(
                         setState,
-                        typeGroup.Key);
+                        typeGroup.Key,
+                        false);
                     if (linkedSetState == null)
                         continue;
 
@@ -214,7 +215,7 @@ public partial class LinkBackupService : ILinkBackupService
                                 setState,
                                 linkPropInfo.ReversedProperty);
 
-                            await CreateLinksNoResultsAsync(reversedLinks);
+                            await CreateLinksNoResultsAsync(reversedLinks, false);
 
                             foreach (var entity in existingStates)
                             {
