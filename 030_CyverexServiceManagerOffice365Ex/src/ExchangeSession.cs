@@ -48,7 +48,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange {
 
         /// <inheritdoc />
         public async Task<IEnumerable<IShellObject>> InvokePipelineAsync(IEnumerable<PipelineCommand> commands, IEnumerable input) {
-            PSDataCollection<PSObject> psData = null;
+            IEnumerable<IShellObject> psData = null;
             // Throttling, session and service failures are retried up to three more times with a
             // fixed five second wait; other exceptions propagate at once.
             var retryPolicy = Polly.Policy
@@ -72,7 +72,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange {
                     if (shellSession == null || !shellSession.IsValid) {
                         shellSession = await reconnect();
                     }
-                    psData = await shellSession.InvokeCommandAsync(commands, input);
+                    psData = shellSession.InvokePipeCommand(commands, input);
                 });
             } catch (ParseException parseException) {
                 logger.Warn("Exchange internal Powershell exception", parseException);
@@ -84,7 +84,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange {
             }
 
             // Returns null when no command output was collected.
-            return psData?.Select(p => p.ToShellObject<ShellObject>()).ToArray();
+            return psData?.ToArray();
         }
 
         /// <summary>

@@ -179,7 +179,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                     // enumerator holds the same set that is returned. A mailbox that is missing
                     // from both lookups appears in both lists, and the HashSet removes that
                     // duplicate.
-                    UpdatePage(page = page.Where(mbx => !missingIds.Contains(mbx.GetId())).ToArray());
+                    UpdatePage((GraphObject[])(page = page.Where(mbx => !missingIds.Contains(mbx.GetId())).ToArray()));
                 }
 
                 return page;
@@ -236,7 +236,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                     {
                         // Every listed property is overwritten, including properties for which the
                         // extended object has no value.
-                        mbx.Set(property, extMailbox.Get(property), lazy: false);
+                        mbx.Set(property, extMailbox.Get(property), preserveNulls: false);
                     }
                 }
                 else
@@ -399,7 +399,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
             if (!(mailbox.Get("mailboxPermission") is List<GraphObject> mailboxPermissions))
             {
                 mailboxPermissions = new List<GraphObject>();
-                mailbox.Set("mailboxPermission", mailboxPermissions, lazy: false);
+                mailbox.Set("mailboxPermission", mailboxPermissions, preserveNulls: false);
             }
 
             foreach (var permission in permissionsList)

@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Policies
 
             GraphObject mbx = request.GetResponse().Item;
             GraphObject rcpt = await this.requestService.TryGetAsync(
-                PathHelper.BuildRecipientPath(request.Path.GetTenantId(), mbx.GetId()), resolveRelative: true);
+                PathHelper.BuildRecipientPath(request.Path.GetTenantId(), mbx.GetId()));
 
             // A missing recipient leaves the mailbox response as it is.
             if (rcpt != null)
@@ -99,7 +99,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange.Policies
             if (!userPatch.IsEmpty())
             {
                 this.logger.Info("Updating EXO user props " + string.Join("; ", userPatch.Properties.Select(p => p.Key)));
-                await this.requestService.UpdateNoResponseAsync(PathHelper.BuildExoUserPath(request.Path.GetTenantId(), request.Path.LastKey), userPatch, resolveRelative: true);
+                await this.requestService.UpdateNoResponseAsync(PathHelper.BuildExoUserPath(request.Path.GetTenantId(), request.Path.LastKey), userPatch);
                 // All is used only to loop over the entries, and its lambda always returns true.
                 // Forwarded properties are removed so the mailbox update does not write them
                 // again.

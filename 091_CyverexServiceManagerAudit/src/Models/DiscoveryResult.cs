@@ -177,7 +177,7 @@ namespace Cyverex.ServiceManager.Audit.Models
         /// </summary>
         internal async Task<bool> IsExcludedEventAsync(GraphObject logEvent, string matcher)
         {
-            if (Operation != DiscoveryOperation.Audit)
+            if (Operation != DiscoveryOperation.Correlation)
             {
                 return false;
             }
@@ -197,7 +197,7 @@ namespace Cyverex.ServiceManager.Audit.Models
         /// </summary>
         internal async Task<bool> SetTimedExculsionAsync(GraphObject logEvent, TimeSpan timeout, string matcher)
         {
-            if (Operation != DiscoveryOperation.Audit)
+            if (Operation != DiscoveryOperation.Correlation)
             {
                 return false;
             }
@@ -206,7 +206,7 @@ namespace Cyverex.ServiceManager.Audit.Models
 
         internal async Task<bool> SetCountedExculsionAsync(GraphObject logEvent, int maxAttempts, string matcher)
         {
-            if (Operation != DiscoveryOperation.Audit)
+            if (Operation != DiscoveryOperation.Correlation)
             {
                 return false;
             }
