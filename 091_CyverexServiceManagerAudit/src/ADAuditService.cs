@@ -11,6 +11,7 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.PowerShell.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 
@@ -50,12 +51,12 @@ namespace Cyverex.ServiceManager.Audit
         public async Task<IEnumerable<EventSearchResult>> GetRelatedEventsAsync(GraphObject record, DiscoveryResult discoveryResult)
         {
             IEnumerable<GraphObject> records;
-            var correlationId = record.Get<string>(Schema.Audit.ChangeRecordAttributes.correlationId);
+            var correlationId = record.Get<string>(HistoryRecordProps.CorrelationId);
             // Records that share a correlation id are all matched against the logs; a record
             // without one is matched on its own.
             if (!string.IsNullOrEmpty(correlationId))
             {
-                var searchOptions = new FilterOption($"{Schema.Audit.ActionAttributes.correlationId} eq '{correlationId.Replace("'", "''")}'");
+                var searchOptions = new FilterOption($"{AuditLogProps.CorrelationId} eq '{correlationId.Replace("'", "''")}'");
                 records = await requestService.SearchAllAsync(GraphPath.ChangeRecords, options: new QueryOption[] { searchOptions });
             }
             else
@@ -105,7 +106,7 @@ namespace Cyverex.ServiceManager.Audit
 
         private async Task CorrelateAsync(GraphObject record)
         {
-            var correlationId = record.Get<string>(Schema.Audit.ActionAttributes.correlationId);
+            var correlationId = record.Get<string>(AuditLogProps.CorrelationId);
             // Without a correlation id there is nothing to match against, so the record is left
             // unchanged.
             if (correlationId is null)
@@ -113,22 +114,22 @@ namespace Cyverex.ServiceManager.Audit
 
             // Single quotes in the managed system id and correlation id are doubled so the values
             // stay inside the quoted OData literals.
-            var correlationExp = $"{Schema.Audit.ChangeRecordAttributes.managedSystemId} eq '{record.GetManagedSystemId()?.Replace("'", "''")}' " +
-                                $"and {Schema.Audit.ChangeRecordAttributes.correlationId} eq '{correlationId.Replace("'", "''")}' " +
-                                $"and {Schema.Audit.ChangeRecordAttributes.originatingSystemId} ne null";
+            var correlationExp = $"{PropName.ManagedSystemId} eq '{record.GetManagedSystemId()?.Replace("'", "''")}' " +
+                                $"and {HistoryRecordProps.CorrelationId} eq '{correlationId.Replace("'", "''")}' " +
+                                $"and {HistoryRecordProps.OriginatingSystemId} ne null";
             var correlationOptions = new FilterOption(correlationExp);
 
             // Only the first matching sibling is used, and only its audit time and originating
             // system id are requested.
             var metaInfo = await requestService.SearchFirstAsync(GraphPath.ChangeRecords, 
-                select: new[] { Schema.Audit.ChangeRecordAttributes.auditDateTime, Schema.Audit.ChangeRecordAttributes.originatingSystemId },
+                attributes: new[] { HistoryRecordProps.AuditDateTime, HistoryRecordProps.OriginatingSystemId },
                 options: new QueryOption[] { correlationOptions });
 
             // When no sibling matches, the record keeps its empty originating system id.
             if (metaInfo is not null)
             {
                 if (logger.IsDebugEnabled)
-                    logger.Debug($"AD meta correlated. Time: {metaInfo.Get<DateTime>(Schema.Audit.ChangeRecordAttributes.auditDateTime)}" +
+                    logger.Debug($"AD meta correlated. Time: {metaInfo.Get<DateTime>(HistoryRecordProps.AuditDateTime)}" +
                         $" DC: {metaInfo.GetOriginatingSystemId()}" +
                         $" Object: {record.GetObjectName()} ID: {record.GetOriginalId()}" +
                         $" Props: {string.Join(", ", record.GetModifiedProps())}" +
@@ -136,8 +137,8 @@ namespace Cyverex.ServiceManager.Audit
 
                 // Both the audit time and the originating system id are overwritten together from
                 // the same sibling record, so the two values stay consistent.
-                record.Set(Schema.Audit.ChangeRecordAttributes.auditDateTime, metaInfo.Get<DateTime>(Schema.Audit.ChangeRecordAttributes.auditDateTime), useFormat: false);
-                record.Set(Schema.Audit.ChangeRecordAttributes.originatingSystemId, metaInfo.GetOriginatingSystemId(), useFormat: false);
+                record.Set(HistoryRecordProps.AuditDateTime, metaInfo.Get<DateTime>(HistoryRecordProps.AuditDateTime));
+                record.Set(HistoryRecordProps.OriginatingSystemId, metaInfo.GetOriginatingSystemId());
             }
 
         }

@@ -400,16 +400,12 @@ public class ActiveDirectoryMatcher : DefaultLogMatcher
         {
             case objectChangeType.modified:
             case objectChangeType.created:
-                // Created records are searched with the modified filter, while added uses the
-                // created filter.
+                // Created records are searched with the modified filter.
                 filter += $" and {ModifiedFilter}";
                 break;
 
             case objectChangeType.deleted:
                 filter += $" and {DeletedFilter}";
-                break;
-            case objectChangeType.created:
-                filter += $" and {CreatedFilter}";
                 break;
         }
 

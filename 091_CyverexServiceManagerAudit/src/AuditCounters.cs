@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Audit
                     // two counters that share one label.
                     switch(ec.Key)
                     {
-                        case AuditLogRecordType.ADDomainServicesAccountManagement:
+                        case AuditLogRecordType.ActiveDirectory:
                             name = "AD";
                             break;
                         case AuditLogRecordType.AzureActiveDirectoryAccountLogon:

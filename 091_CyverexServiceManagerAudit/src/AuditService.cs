@@ -256,7 +256,7 @@ namespace Cyverex.ServiceManager.Audit
             // Counts only this system's records with no initiator name; the total sizes the
             // DiscoveryResult.
             var countFilter = $"{PropName.ManagedSystemId} eq '{system.GetId()}'" +
-                              $" and {PropName.InitiatorName} eq null";
+                              $" and {HistoryRecordProps.InitiatorName} eq null";
 
             var totalRecordCount = await this.requestService.CountAsync(
                 GraphPath.ChangeRecords,
@@ -307,7 +307,7 @@ namespace Cyverex.ServiceManager.Audit
                 // one already seen, so records updated during the loop cannot shift the page
                 // window.
                 var filter = $"{PropName.ManagedSystemId} eq '{system.GetId()}'" +
-                             $" and {PropName.InitiatorName} eq null" +
+                             $" and {HistoryRecordProps.InitiatorName} eq null" +
                              $" and {PropName.PersistentId} gt {lastId}";
 
                 var timer = TimeWatcher.Create().Start();
@@ -421,21 +421,21 @@ namespace Cyverex.ServiceManager.Audit
             {
                 var values = new GraphObject();
 
-                values.Set(PropName.InitiatorName, item.Initiator?.Name);
-                values.Set(PropName.InitiatorId, item.Initiator?.Id);
-                values.Set(PropName.AuditLogId, item.EventId);
+                values.Set(HistoryRecordProps.InitiatorName, item.Initiator?.Name);
+                values.Set(HistoryRecordProps.InitiatorId, item.Initiator?.Id);
+                values.Set(HistoryRecordProps.AuditLogId, item.EventId);
 
                 if (item.AdditionalDetails?.Any() == true)
                 {
-                    values.Set(PropName.Parameters, item.AdditionalDetails);
+                    values.Set(HistoryRecordProps.Parameters, item.AdditionalDetails);
                 }
 
                 if (item.EventDateTime.HasValue)
                 {
-                    values.Set(PropName.EventDateTime, item.EventDateTime.Value);
+                    values.Set(HistoryRecordProps.EventDateTime, item.EventDateTime.Value);
                 }
 
-                var status = discoveryStatus.None;
+                var status = discoveryStatus.pending;
 
                 // An empty initiator id counts as Discovered only if a name is present, and as
                 // NotFound otherwise; a null id with no name leaves the status at None.
@@ -443,19 +443,19 @@ namespace Cyverex.ServiceManager.Audit
                 {
                     if (string.IsNullOrEmpty(item.Initiator?.Name))
                     {
-                        status = discoveryStatus.NotFound;
+                        status = discoveryStatus.expired;
                     }
                     else
                     {
-                        status = discoveryStatus.Discovered;
+                        status = discoveryStatus.discovered;
                     }
                 }
                 else if (item.Initiator?.Id != null || !string.IsNullOrEmpty(item.Initiator?.Name))
                 {
-                    status = discoveryStatus.Discovered;
+                    status = discoveryStatus.discovered;
                 }
 
-                values.Set(PropName.DiscoveryStatus, (int)status);
+                values.Set(HistoryRecordProps.DiscoveryStatus, (int)status);
 
                 return new InitiatorUpdateItem
                 {
@@ -490,20 +490,20 @@ namespace Cyverex.ServiceManager.Audit
 
                 // Updates that set Parameters go out as patches, so parameters already stored on
                 // the record are read first and merged in; otherwise the patch would replace them.
-                var auxParamRecordUpdates = updates.Where(u => u.Values.IsNotNullValue(PropName.Parameters));
+                var auxParamRecordUpdates = updates.Where(u => u.Values.IsNotNullValue(HistoryRecordProps.Parameters));
 
                 if (auxParamRecordUpdates.Any())
                 {
                     // These are PATCH requests, need to add values that are not included in the PATCH request
 
-                    var auxFilter = string.Join(" or ", auxParamRecordUpdates.Select(a => $"{PropName.Id} eq '{a.Id}'")) + $" and {PropName.Parameters}/any()";
+                    var auxFilter = string.Join(" or ", auxParamRecordUpdates.Select(a => $"{PropName.Id} eq '{a.Id}'")) + $" and {HistoryRecordProps.Parameters}/any()";
 
                     var auxParamRecords = await this.requestService.SearchAllAsync<historyRecord>(
                         GraphPath.ChangeRecords,
-                        select: new[]
+                        attributes: new[]
                         {
                             PropName.Id,
-                            PropName.Parameters
+                            HistoryRecordProps.Parameters
                         },
                         options: new[]
                         {
@@ -520,7 +520,7 @@ namespace Cyverex.ServiceManager.Audit
                             {
                                 // Adds the stored parameter entries to the update's values so that
                                 // the patch carries both the existing and the newly found details.
-                                paramUpdate.Values.AddKeyValues(PropName.Parameters, paramRecord?.parameters);
+                                paramUpdate.Values.AddKeyValues(HistoryRecordProps.Parameters, paramRecord?.parameters);
                             }
                         }
                     }
@@ -562,7 +562,7 @@ namespace Cyverex.ServiceManager.Audit
                     }
 
                     var update = updates[idx];
-                    var eventId = update?.Values?.Get<string>(PropName.AuditLogId);
+                    var eventId = update?.Values?.Get<string>(HistoryRecordProps.AuditLogId);
 
                     if (!string.IsNullOrEmpty(eventId))
                     {
@@ -622,8 +622,8 @@ namespace Cyverex.ServiceManager.Audit
                 else
                 {
                     var filter = $"{PropName.ManagedSystemId} eq '{discoveryResult.SystemId}'" +
-                                 $" and {PropName.CorrelationId} eq '{correlationId}'" +
-                                 $" and {PropName.InitiatorName} ne null";
+                                 $" and {HistoryRecordProps.CorrelationId} eq '{correlationId}'" +
+                                 $" and {HistoryRecordProps.InitiatorName} ne null";
 
                     var opts = new List<QueryOption>
                     {
@@ -634,10 +634,10 @@ namespace Cyverex.ServiceManager.Audit
                         GraphPath.ChangeRecords,
                         new[]
                         {
-                            PropName.InitiatorName,
-                            PropName.InitiatorId,
-                            PropName.AuditLogId,
-                            PropName.EventDateTime
+                            HistoryRecordProps.InitiatorName,
+                            HistoryRecordProps.InitiatorId,
+                            HistoryRecordProps.AuditLogId,
+                            HistoryRecordProps.EventDateTime
                         },
                         opts);
 
@@ -646,13 +646,13 @@ namespace Cyverex.ServiceManager.Audit
                         continue;
                     }
 
-                    patch.initiatorId = record.Get<string>(PropName.InitiatorId);
-                    patch.initiatorName = record.Get<string>(PropName.InitiatorName);
-                    patch.auditLogId = record.Get<string>(PropName.AuditLogId);
+                    patch.initiatorId = record.Get<string>(HistoryRecordProps.InitiatorId);
+                    patch.initiatorName = record.Get<string>(HistoryRecordProps.InitiatorName);
+                    patch.auditLogId = record.Get<string>(HistoryRecordProps.AuditLogId);
 
                     // The stored event time is read as a DateTimeOffset and only its DateTime part
                     // is kept.
-                    if (record.Get(PropName.EventDateTime) is DateTimeOffset eventDateTime)
+                    if (record.Get(HistoryRecordProps.EventDateTime) is DateTimeOffset eventDateTime)
                     {
                         patch.eventDateTime = eventDateTime.DateTime;
                     }
@@ -669,7 +669,7 @@ namespace Cyverex.ServiceManager.Audit
                 // the lambda is the same on each pass.
                 var updates = groupped.Select(item =>
                 {
-                    patch.Set(PropName.DiscoveryStatus, (int)discoveryStatus.Discovered);
+                    patch.Set(HistoryRecordProps.DiscoveryStatus, (int)discoveryStatus.discovered);
 
                     return new InitiatorUpdateItem
                     {

@@ -612,10 +612,10 @@ namespace Cyverex.ServiceManager.Audit
                 {
                     if (addedLinks.All(l => l.Get<syncStatus>(
                         "syncStatus",
-                        syncStatus.source) == syncStatus.synced) &&
+                        syncStatus.undefined) == syncStatus.synced) &&
                         removedLinks.All(l => l.Get<syncStatus>(
                             "syncStatus",
-                            syncStatus.source) == syncStatus.synced))
+                            syncStatus.undefined) == syncStatus.synced))
                     {
                         propMatchRequired = false;
                         filters.Add("modifiedProperties/any(x:x eq 'LastDirSyncTime')");
@@ -1108,7 +1108,7 @@ namespace Cyverex.ServiceManager.Audit
 
                 if (propMatchRequired)
                 {
-                    if (matches.propMatchCount == 0)
+                    if (matches.maxCount == 0)
                     {
                         this.logger.Debug(
                             $"AzAD audit: No props match for record {record}");
@@ -1116,7 +1116,7 @@ namespace Cyverex.ServiceManager.Audit
                     }
                 }
 
-                events = matches.maxMatches;
+                events = matches.Item2;
             }
             else if (events.Count() > 1)
             {
@@ -1540,6 +1540,23 @@ namespace Cyverex.ServiceManager.Audit
             return this.schema.IsDerivedOrSameType(
                 "microsoft.graph.namedLocation",
                 objectType);
+        }
+
+        /// <summary>
+        /// App role assignments and scoped role memberships live under their parent object, so
+        /// the parent is the key before the record's own in its original path; other types and
+        /// records without a path have none.
+        /// </summary>
+        private string GetContainedLinkParent(GraphObject record)
+        {
+            var objectType = record.GetNestedType();
+            var path = record.GetOriginalPath();
+            if (string.IsNullOrEmpty(path) ||
+                (objectType != "microsoft.graph.appRoleAssignment" &&
+                 objectType != "microsoft.graph.scopedRoleMembership"))
+                return null;
+
+            return Provider.Contracts.Extensions.PathExtension.GetParentPath(this.queryFactory.CreatePath(path))?.LastKey;
         }
 
         private bool IsAzureContainedTarget(GraphObject record)

@@ -15,6 +15,7 @@ using log4net;
 using Microsoft.Extensions.Options;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Cyverex.ServiceManager.Audit;
@@ -57,7 +58,7 @@ public class AzureLogReader : IAzureLogReader
     {
         // Results are ordered by activity time so the stop check below can end the scan at the
         // last stored event.
-        var options = new IQueryOptions[]
+        var options = new QueryOption[]
         {
             new OrderOption("activityDateTime")
         };
@@ -65,21 +66,22 @@ public class AzureLogReader : IAzureLogReader
         // A single buffer is shared across sources; it is emptied at the end of each source, so no
         // events carry over.
         var targets = new List<auditLogEvent>();
-        var reader = await readerFactory.CreateReaderAsync(tenant, GraphPath.AuditLog, options: options, selectProperties: null);
+        var count = 0;
 
         foreach (var source in sources)
         {
             // The source name is concatenated into the filter as given, so a name containing a
             // quote changes the filter text.
-            IQueryOptions[] filter = { new FilterOption("LoggedByService eq '" + source + "'") };
-            await reader.ReadAsync(null, filter, ExecutionFlow.Synchronous | ExecutionFlow.AllowChanges);
+            var reader = readerFactory.CreateReader(GraphPath.Build(tenant.GetObjectPath(), "auditLogs", "directoryAudits"),
+                "LoggedByService eq '" + source + "'", null, options, flow: ExecutionFlow.Synchronous | ExecutionFlow.AllowChanges);
 
             // The start time is computed per source, yet it is overwritten by each object's
             // activity time and is not passed to the reader.
             var timestamp = fromTime ?? await GetLastEventTimeAsync(tenant);
+            IEnumerable<GraphObject> rest = Array.Empty<GraphObject>();
             while (true)
             {
-                var objects = await reader.GetObjectsAsync();
+                var objects = await reader.ReadNextAsync() ?? new List<GraphObject>();
                 var end = false;
                 if (objects.Count == 0)
                 {
@@ -91,23 +93,23 @@ public class AzureLogReader : IAzureLogReader
                     timestamp = graphObject.Get<DateTime>("activityDateTime");
                     if (fromTime == null)
                     {
-                        // Check if end event is reached
-                        if (graphObject?.Except(consumer.GetLastEvent()) == null)
+                        // Check if end event is reached: the consumer already holds it
+                        if (consumer.IsExcluded(tenant.GetId(), (int)AuditLogRecordType.AzureActiveDirectoryNative, graphObject.GetId()))
                         {
                             end = true;
+                            rest = objects.Skip(objects.IndexOf(graphObject) + 1);
                             break;
                         }
                     }
 
-                    var log = logConverter.ConvertFromGraphObject(tenant.GetId(), graphObject);
-                    targets.Add(log);
+                    targets.AddRange(await logConverter.ConvertEventAsync(graphObject, tenant, consumer));
                 }
 
                 // Events are flushed once at least 1000 are buffered; a large page can push the
                 // batch well past 1000.
                 if (targets.Count >= 1000)
                 {
-                    await consumer.ConsumeEventsAsync(targets);
+                    count += await consumer.AcceptAsync(targets);
                     targets.Clear();
                 }
 
@@ -115,28 +117,23 @@ public class AzureLogReader : IAzureLogReader
                 { 
                     break; 
                 }
-
-                await reader.ReadAsync(null, filter, ExecutionFlow.Synchronous | ExecutionFlow.AllowChanges);
             }
 
-            // Objects still held by the reader after the loop, including those after the stop
-            // event, are converted and buffered.
-            foreach (var graphObject in await reader.GetObjectsAsync())
+            // Objects of the last page after the stop event are converted and buffered.
+            foreach (var graphObject in rest)
             {
-                var log = logConverter.ConvertFromGraphObject(tenant.GetId(), graphObject);
-                targets.Add(log);
+                targets.AddRange(await logConverter.ConvertEventAsync(graphObject, tenant, consumer));
             }
 
             if (targets.Count > 0)
             {
-                await consumer.ConsumeEventsAsync(targets);
+                count += await consumer.AcceptAsync(targets);
                 targets.Clear();
             }
         }
 
-        // The returned number is the consumer's running total across all sources, not the count of
-        // this call alone.
-        return consumer.Count;
+        // The returned number is the total accepted across all sources.
+        return count;
     }
 
     /// <summary>
@@ -167,8 +164,8 @@ public class AzureLogReader : IAzureLogReader
 
     private async Task<DateTime> GetLastEventTimeAsync(GraphObject tenant)
     {
-        var filter = $"{nameof(azureNativeAuditLogRecord.sourceId)} eq '{tenant.GetId()}' " +
-            $"and {nameof(azureNativeAuditLogRecord.recordType)} eq {AuditLogRecordType.AzureActiveDirectoryAccountLogon:D}";
+        var filter = $"{AuditLogProps.SourceId} eq '{tenant.GetId()}' " +
+            $"and {AuditLogProps.RecordType} eq {AuditLogRecordType.AzureActiveDirectoryAccountLogon:D}";
         QueryOption[] options = { new OrderOption("activityDateTime", false), new FilterOption(filter) };
         var obj = await requestService.SearchFirstAsync(GraphPath.AuditLog,
             new[] { "activityDateTime" }, options);

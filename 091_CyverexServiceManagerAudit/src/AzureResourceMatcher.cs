@@ -31,8 +31,8 @@ namespace Cyverex.ServiceManager.Audit
         {
             var recordType = record.GetNestedType();
             var changeType = record.GetChangeType();
-            if (changeType == Schema.Contracts.Models.objectChangeType.created ||
-                changeType == Schema.Contracts.Models.objectChangeType.modified)
+            if (changeType == Cyverex.ServiceManager.Schema.Contracts.Models.objectChangeType.created ||
+                changeType == Cyverex.ServiceManager.Schema.Contracts.Models.objectChangeType.modified)
             {
                 //Special consideration for Azure resources
                 if (recordType.Equals("cyverex.azureRM.azureRoleAssignment"))
@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.Audit
 
             // This is a separate check rather than an else branch, yet an Updated role-assignment
             // record still never matches it, because it needs the tenant type.
-            if (changeType == Schema.Contracts.Models.objectChangeType.modified)
+            if (changeType == Cyverex.ServiceManager.Schema.Contracts.Models.objectChangeType.modified)
             {
                 //Special consideration for Admin Role Assignment
                 if (recordType.Equals("microsoft.graph.msGraphTenant") &&
@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.Audit
                     // Only the first added administrator link is used. If several were added in
                     // one change, the rest get no initiator of their own.
                     var roleLink = record.GetAsGraphCollection(
-                        Schema.Contracts.Constants.HistoryRecordProps.MakeAdded("azureResourcesAdministrators"))?.FirstOrDefault();
+                        Cyverex.ServiceManager.Schema.Contracts.Constants.HistoryRecordProps.MakeAdded("azureResourcesAdministrators"))?.FirstOrDefault();
                     if (roleLink is null)
                         return;
 

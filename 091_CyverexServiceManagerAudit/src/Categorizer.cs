@@ -139,7 +139,7 @@ internal sealed class Categorizer: ICategorizer
                 // property is explained by them; a modified property that no matched category
                 // mentions keeps the defaults in the result.
                 if (!changeRecord.GetPropertyNames()
-                    .Where(p => p.IsModified() && filteredModifiedProps.Contains(p.RemoveModifiedPostfix()))
+                    .Where(p => HistoryRecordProps.IsModified(p) && filteredModifiedProps.Contains(HistoryRecordProps.RemoveModifiedPostfix(p)))
                     .Except(matchingProps).Any())
                 {
                     // Filtering out defaults when all matches are defaults would leave nothing, so

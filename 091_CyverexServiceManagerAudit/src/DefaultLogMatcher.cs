@@ -28,10 +28,10 @@ namespace Cyverex.ServiceManager.Audit
         protected readonly Provider.Contracts.Query.IQueryFactory queryFactory;
         protected readonly IAnnotationLookup annotationLookup;
         private readonly ILinkLookupService linkLookupService;
-        protected string ModifiedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.@Modified}'";
-        protected string DeletedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.@Deleted}'";
-        protected string CreatedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.@Created}'";
-        protected string UndeletedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.@Undeleted}'";
+        protected string ModifiedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.modified}'";
+        protected string DeletedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.deleted}'";
+        protected string CreatedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.created}'";
+        protected string UndeletedFilter = $"{nameof(historyRecord.changeType)} eq '{objectChangeType.undeleted}'";
 
         protected string NullLinkFilter = $"linkedTargetId eq null";
 
@@ -412,7 +412,7 @@ namespace Cyverex.ServiceManager.Audit
             timeFilter += $" and activityDateTime le {upperTime.ToString("O")}";
             // The search is always limited to one source system. A null systemId is still rendered
             // inside the quotes.
-            timeFilter += $" and {nameof(auditLogRecord.sourceId)} eq '{EscapeValue(systemId)}'";
+            timeFilter += $" and {AuditLogProps.SourceId} eq '{EscapeValue(systemId)}'";
 
             if (!string.IsNullOrEmpty(extraFilter))
             {
@@ -444,7 +444,7 @@ namespace Cyverex.ServiceManager.Audit
             var options = new List<QueryOption>()
             {
                 new FilterOption(filter),
-                new OrderOption(nameof(auditLogRecord.activityDateTime), true)
+                new OrderOption(AuditLogProps.ActivityDateTime, true)
             };
 
             if (top.HasValue)

@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.Audit
 		internal static (int maxCount, IEnumerable<GraphObject>) SelectMaxPropMatches(
 			IEnumerable<GraphObject> logs,
 			IEnumerable<string> modifiedProps,
-			bool strongMatch)
+			bool strongMatch = false)
 		{
 			// matches is re-enumerated by Max and by Where, so scores are computed twice.
 			var matches = logs.Select(log => (CountPropMatches(log, modifiedProps, strongMatch), log));

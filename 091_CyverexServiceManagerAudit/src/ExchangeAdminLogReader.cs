@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters;
 using Cyverex.ServiceManager.Audit.Contracts;
 using Cyverex.ServiceManager.Audit.Contracts.Exceptions;
 using Cyverex.ServiceManager.Audit.Contracts.Services;
@@ -148,7 +149,7 @@ namespace Cyverex.ServiceManager.Audit
                     ["EndDate"] = now
                     
                 };
-                var nativeEvents = await commandInvoker.InvokeAsync(tenantId, "Search-AdminAuditLog", parameters, clientTimeout: clientTimeout);
+                var nativeEvents = await commandInvoker.InvokeAsync(tenantId, "Search-AdminAuditLog", parameters, timeout: clientTimeout);
                 token.ThrowIfCancellationRequested();
                 if (nativeEvents?.Any() ?? false)
                 {
@@ -273,7 +274,7 @@ namespace Cyverex.ServiceManager.Audit
                 RecordType = AuditLogRecordType.ExchangeAdmin,
                 UserType = userId == "********" ? UserType.System : UserType.Regular,
                 Workload = "Exchange",
-            }.Also(it =>
+            }.With(it =>
             {
                 var parameters = adminEvent.GetAsGraphCollection("CmdletParameters");
                 if (parameters?.Any() ?? false)

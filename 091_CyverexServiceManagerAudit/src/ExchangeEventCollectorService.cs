@@ -105,7 +105,7 @@ namespace Cyverex.ServiceManager.Audit
                 await context.Messages.ReportWarningAsync(Messages.Audit_ExoEventPowershellCollectionFailed, ex.Message);
                 // The fallback uses the same fromTime. Events the first attempt already stored are
                 // expected to be filtered out by the consumer's exclusion check.
-                result.EventCount = await CollectExchangeLogsAsync(exchangeOnlineLogSource.RestUnifiedAuditLog, context, counters, system, actionConfig, fromTime);
+                result.EventCount = await CollectExchangeLogsAsync(exchangeOnlineLogSource.managementActivityLog, context, counters, system, actionConfig, fromTime);
                 // The original failure is kept as a warning on a successful fallback, so the run
                 // does not report as failed.
                 result.Warnings.Add(ex);
@@ -132,11 +132,11 @@ namespace Cyverex.ServiceManager.Audit
                 // An unrecognised logSource leaves logReader null. The resulting exception is
                 // wrapped below like any other failure.
                 ICloudLogReader logReader = null;
-                if (actionConfig.logSource == exchangeOnlineLogSource.AdminAuditLog)
+                if (actionConfig.logSource == exchangeOnlineLogSource.adminAuditLog)
                     logReader = adminLogReader;
-                else if (actionConfig.logSource == exchangeOnlineLogSource.PowershellUnifiedAuditLog)
+                else if (actionConfig.logSource == exchangeOnlineLogSource.exchangeOnlineUnifiedLog)
                     logReader = exoUnifiedLogReader;
-                else if (actionConfig.logSource == exchangeOnlineLogSource.RestUnifiedAuditLog)
+                else if (actionConfig.logSource == exchangeOnlineLogSource.managementActivityLog)
                     logReader = unifiedLogRestReader;
                 await logReader.CheckAvailabilityAsync(system);
             }
@@ -160,7 +160,7 @@ namespace Cyverex.ServiceManager.Audit
             // or state with the failed one.
             var consumer = new EventConsumer(requestService, context, counters, reconcileService, databaseHealth, logger);
             int totalCollected = 0;
-            if (logSource == exchangeOnlineLogSource.AdminAuditLog)
+            if (logSource == exchangeOnlineLogSource.adminAuditLog)
             {
                 logger.Info($"Reading EXO admin logs from '{tenant}");
                 await context.Messages.ReportAsync(Messages.Audit_CollectingExoAdminLogs);
@@ -172,7 +172,7 @@ namespace Cyverex.ServiceManager.Audit
                     actionconfig.clientTimeout,
                     context.CancellationToken);
             }
-            else if (logSource == exchangeOnlineLogSource.PowershellUnifiedAuditLog)
+            else if (logSource == exchangeOnlineLogSource.exchangeOnlineUnifiedLog)
             {
                 logger.Info($"Reading EXO PS unified logs from '{tenant}");
                 await context.Messages.ReportAsync(Messages.Audit_CollectingExoUnifiedLogs);

@@ -365,11 +365,11 @@ namespace Cyverex.ServiceManager.Audit
             };
             // Only the object path is requested first. The full object is then read by that path
             // with completeness prioritised.
-            GraphObject shadowUser = await this.requestService.SearchFirstAsync(path, new[] { "objectPath" }, options, headers: headers);
+            GraphObject shadowUser = await this.requestService.SearchFirstAsync(path, new[] { "objectPath" }, options, customOptions: headers);
             if (shadowUser != null)
             {
                 var user = await this.requestService.TryGetAsync(new[] { shadowUser.GetObjectPath() }, null, options,
-                    flow: ExecutionFlow.PrioritizeCompleteness, headers: headers);
+                    flow: ExecutionFlow.PrioritizeCompleteness, customOptions: headers);
                 return user;
             }
 

@@ -29,7 +29,7 @@ namespace Cyverex.ServiceManager.Audit
 		/// Adds one filter per non-empty side, so Filters has zero, one or two entries; callers can
 		/// test it for emptiness.
 		/// </summary>
-		internal static EntityLinks GetEntityLinks(GraphObject record, params string[] linkProps)
+		internal static EntityLinks GetEntityLinks(this GraphObject record, params string[] linkProps)
 		{
 			var links = new EntityLinks();
 			var filters = new List<string?>();
@@ -69,7 +69,7 @@ namespace Cyverex.ServiceManager.Audit
 			};
 		}
 
-		internal static IEnumerable<GraphObject> GetAddedLinks(GraphObject record, string linkProp)
+		internal static IEnumerable<GraphObject> GetAddedLinks(this GraphObject record, string linkProp)
 		{
 			// A missing added property gives an empty sequence, never null, so callers can
 			// enumerate without checks.
@@ -94,7 +94,7 @@ namespace Cyverex.ServiceManager.Audit
 				.ToArray();
 		}
 
-		internal static IEnumerable<GraphObject> GetRemovedLinks(GraphObject record, string linkProp)
+		internal static IEnumerable<GraphObject> GetRemovedLinks(this GraphObject record, string linkProp)
 		{
 			return record.GetAsGraphCollection(HistoryRecordProps.MakeRemoved(linkProp)) ?? Array.Empty<GraphObject>();
 		}

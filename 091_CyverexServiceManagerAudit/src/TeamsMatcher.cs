@@ -27,10 +27,10 @@ namespace Cyverex.ServiceManager.Audit
     public class TeamsMatcher : DefaultLogMatcher
     {
         private readonly ILastStateReader lastStateReader;
-        private readonly AuditLogRecordType[] defaultRecordType = [AuditLogRecordType.ChangeManagement];
-        private readonly AuditLogRecordType[] azureRecordTypes = [AuditLogRecordType.OfficeGroup];
-        private readonly AuditLogRecordType[] azureAndTeamsRecordTypes = [AuditLogRecordType.ChangeManagement, AuditLogRecordType.OfficeGroup];
-        private readonly AuditLogRecordType[] azureTeamsExoRecordTypes = [AuditLogRecordType.ChangeManagement, AuditLogRecordType.OfficeGroup, AuditLogRecordType.ExchangeAdmin];
+        private readonly AuditLogRecordType[] defaultRecordType = [AuditLogRecordType.MicrosoftTeams];
+        private readonly AuditLogRecordType[] azureRecordTypes = [AuditLogRecordType.AzureActiveDirectory];
+        private readonly AuditLogRecordType[] azureAndTeamsRecordTypes = [AuditLogRecordType.MicrosoftTeams, AuditLogRecordType.AzureActiveDirectory];
+        private readonly AuditLogRecordType[] azureTeamsExoRecordTypes = [AuditLogRecordType.MicrosoftTeams, AuditLogRecordType.AzureActiveDirectory, AuditLogRecordType.ExchangeAdmin];
         private readonly string[] teamGroupTypes = [BundleSchema.team.TypeName, BundleSchema.group.TypeName];
         private readonly string[] channelType = [BundleSchema.channel.TypeName];
         private readonly string[] teamType = [BundleSchema.team.TypeName];
@@ -510,7 +510,7 @@ namespace Cyverex.ServiceManager.Audit
             {
                 // If no record types are given, the search defaults to change management records,
                 // so the filter always restricts the record type.
-                filterItems.Add($"{nameof(DataSchema.auditLogEvent.recordType)} eq {(int)AuditLogRecordType.ChangeManagement}");
+                filterItems.Add($"{nameof(DataSchema.auditLogEvent.recordType)} eq {(int)AuditLogRecordType.MicrosoftTeams}");
             }
 
             if (objectTypes?.Any() ?? false)
@@ -621,12 +621,12 @@ namespace Cyverex.ServiceManager.Audit
             if (record.GetChangeType() == objectChangeType.modified)
             {
                 var selection = EventHelper.SelectMaxPropMatches(events, modifiedProps, false);
-                if (selection.MatchCount == 0)
+                if (selection.maxCount == 0)
                 {
                     logger.Debug($"Teams audit: No props match for record {record}");
                 }
 
-                events = selection.Events;
+                events = selection.Item2;
             }
 
             // Events are ordered by their distance from the creation time, not from the lookup

@@ -122,7 +122,7 @@ namespace Cyverex.ServiceManager.Audit
                 // The fallback gets the same start time, so a due reconciliation still covers the
                 // same range.
                 result.EventCount = await CollectUnifiedLogsAsync(
-                    unifiedLogSource.rest, context, counters, system, actionConfig, fromTime);
+                    unifiedLogSource.managementActivityLog, context, counters, system, actionConfig, fromTime);
                 result.Warnings.Add(ex);
             }
 
@@ -156,7 +156,7 @@ namespace Cyverex.ServiceManager.Audit
 
             try
             {
-                if (config.logSource == unifiedLogSource.powerShell)
+                if (config.logSource == unifiedLogSource.exchangeOnlineUnifiedLog)
                 {
                     await exoLogReader.CheckAvailabilityAsync(system);
                 }
@@ -196,11 +196,11 @@ namespace Cyverex.ServiceManager.Audit
                     // valid entries yields no types.
                     if (!Enum.TryParse(item, true, out AuditLogRecordType result))
                     {
-                        return int.TryParse(item, out var intValue) ? (AuditLogRecordType)intValue : AuditLogRecordType.Unknown;
+                        return int.TryParse(item, out var intValue) ? (AuditLogRecordType)intValue : AuditLogRecordType.None;
                     }
 
                     return result;
-                }).Where(item => item != AuditLogRecordType.Unknown).ToArray();
+                }).Where(item => item != AuditLogRecordType.None).ToArray();
             }
 
             counters.SetRecordTypes(types);
@@ -213,7 +213,7 @@ namespace Cyverex.ServiceManager.Audit
                 databaseHealth,
                 logger);
             int count = 0;
-            if (logSource == unifiedLogSource.powerShell)
+            if (logSource == unifiedLogSource.exchangeOnlineUnifiedLog)
             {
                 logger.Info($"Reading PS unified logs from '{tenant}");
                 await context.Messages

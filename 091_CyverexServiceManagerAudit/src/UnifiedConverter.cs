@@ -69,7 +69,7 @@ public class UnifiedConverter : JsonConverter
                 target = new AzureDirectoryAccountLogonEvent();
                 break;
 
-            case AuditLogRecordType.CrsStsLogonIssued:
+            case AuditLogRecordType.AzureActiveDirectoryStsLogon:
                 target = new AzureStsLogonEvent();
                 break;
 

@@ -228,8 +228,8 @@ namespace Cyverex.ServiceManager.Audit
 		{
 			return recordType switch
 			{
-				AuditLogRecordType.ExchangeAdmin or AuditLogRecordType.ExchangeAdminDelegate or AuditLogRecordType.ExchangeItemAdministration => "Audit.Exchange",
-				AuditLogRecordType.SharePointFileOperation or AuditLogRecordType.SharePointStorageQuota => "Audit.SharePoint",
+				AuditLogRecordType.ExchangeAdmin or AuditLogRecordType.ExchangeItemGroup or AuditLogRecordType.ExchangeItem => "Audit.Exchange",
+				AuditLogRecordType.SharePointFileOperation or AuditLogRecordType.SharePoint => "Audit.SharePoint",
 				AuditLogRecordType.AzureActiveDirectory or AuditLogRecordType.AzureActiveDirectoryAccountLogon => "Audit.AzureActiveDirectory",
 				_ => "Audit.General"
 			};
@@ -243,24 +243,24 @@ namespace Cyverex.ServiceManager.Audit
 			string tenantId,
 			IEnumerable<AuditLogRecordType> types)
 		{
-			var recordTypeCond = $"({string.Join(" or ", types.Select(item => $"{auditLogEvent.RecordType_Prop} eq {(int)item}"))})";
-			var filter = $"{auditLogEvent.SourceId_Prop} eq '{tenantId}' and {(recordTypeCond)}";
+			var recordTypeCond = $"({string.Join(" or ", types.Select(item => $"{AuditLogProps.RecordType} eq {(int)item}"))})";
+			var filter = $"{AuditLogProps.SourceId} eq '{tenantId}' and {(recordTypeCond)}";
 
 			var options = new QueryOption[]
 			{
-				new OrderOption(auditLogEvent.ActivityDateTime_Prop, ascending: false),
+				new OrderOption(AuditLogProps.ActivityDateTime, ascending: false),
 				new FilterOption(filter),
 			};
 
 			var lastLog = await requestService.SearchFirstAsync(
 				GraphPath.AuditLog,
-				new[] { auditLogEvent.ActivityDateTime_Prop },
+				new[] { AuditLogProps.ActivityDateTime },
 				options);
 
 			var from = DateTimeOffset.UtcNow - settings.AuditRetentionPeriod;
 
 			if (lastLog != null)
-				from = lastLog.Get(auditLogEvent.ActivityDateTime_Prop, from);
+				from = lastLog.Get(AuditLogProps.ActivityDateTime, from);
 
 			return from.UtcDateTime;
 		}
@@ -275,7 +275,7 @@ namespace Cyverex.ServiceManager.Audit
 				{
 					try
 					{
-						using var perf = perfCounterService.Create(performanceCounterClassification.Process, counterTargetSystemType.Office365, rootUri, endpoint, requestType.Get);
+						using var perf = perfCounterService.Create(performanceCounterClassification.outbound, counterTargetSystemType.unifiedLog, rootUri, endpoint, requestType.@get);
 
 						var request = await CreateRequestAsync(tenantId, endpoint);
 						response = await request.GetJsonAsync<SubscriptionResponse[]>();
@@ -311,7 +311,7 @@ namespace Cyverex.ServiceManager.Audit
 				{
 					try
 					{
-						using var perf = perfCounterService.Create(performanceCounterClassification.Process, counterTargetSystemType.Office365, rootUri, endpoint, requestType.Post);
+						using var perf = perfCounterService.Create(performanceCounterClassification.outbound, counterTargetSystemType.unifiedLog, rootUri, endpoint, requestType.operation);
 						var request = await CreateRequestAsync(tenantId, endpoint);
 						var subscription = await request.PostJsonAsync(null).ReceiveJson<SubscriptionResponse>();
 
@@ -358,7 +358,7 @@ namespace Cyverex.ServiceManager.Audit
 				{
 					try
 					{
-						using var perf = perfCounterService.Create(performanceCounterClassification.Process, counterTargetSystemType.Office365, rootUri, endpoint, requestType.Get);
+						using var perf = perfCounterService.Create(performanceCounterClassification.outbound, counterTargetSystemType.unifiedLog, rootUri, endpoint, requestType.@get);
 
 						var request = await CreateRequestAsync(tenantId, endpoint);
 						var response = await request.GetAsync();
@@ -393,7 +393,7 @@ namespace Cyverex.ServiceManager.Audit
 			await retryPolicy.ExecuteAsync(
 				async () =>
 				{
-					using var perf = perfCounterService.Create(performanceCounterClassification.Process, counterTargetSystemType.Office365, rootUri, uri, requestType.Post);
+					using var perf = perfCounterService.Create(performanceCounterClassification.outbound, counterTargetSystemType.unifiedLog, rootUri, uri, requestType.operation);
 					try
 					{
 						var request = await CreateRequestAsync(tenantId, uri);
@@ -442,7 +442,7 @@ namespace Cyverex.ServiceManager.Audit
 		{
 			// The token audience is the feed root, the same value as rootUri.
 			const string aud = "https://manage.office.com";
-			var authToken = await tokenService.GetTokenAsync(tenantId, aud, clientId, serviceType.Audit);
+			var authToken = await tokenService.GetTokenAsync(tenantId, aud, clientId, serviceType.azureAD);
 
 			return uri.WithOAuthBearerToken(authToken.AccessToken);
 		}

@@ -66,7 +66,7 @@ namespace Cyverex.ServiceManager.Audit
                 throw new UnavailableException(Errors.Common_UnableDetermineSystemId, system.GetId());
 
             context.ThrowIfCancellationRequested();
-            counters.SetRecordTypes(AuditLogRecordType.activeDirectory);
+            counters.SetRecordTypes(AuditLogRecordType.ActiveDirectory);
 
             var consumer = new EventConsumer(requestService, context, counters, reconcileService, databaseHealth, logger);
             // The shared consumer receives events from all controllers running in parallel.
@@ -229,7 +229,7 @@ namespace Cyverex.ServiceManager.Audit
                 // Resumes per controller: the filter keys on the controller's invocation id, so
                 // each controller continues after its own newest stored event. A quote in the id
                 // is doubled so it cannot end the filter string.
-                var lastEventParameters = await GetLastEventAsync($"({nameof(GraphEntity.sourceId)} eq '{machine.GetInvocationId()?.Replace("'", "''")}')");
+                var lastEventParameters = await GetLastEventAsync($"({"sourceId"} eq '{machine.GetInvocationId()?.Replace("'", "''")}')");
 
                 // An empty or missing event id list falls back to event 4662 only, so every
                 // controller is still read rather than skipped.
@@ -257,8 +257,8 @@ namespace Cyverex.ServiceManager.Audit
         {
             // Sorted newest first, so the single result of SearchFirstAsync is the latest stored
             // event.
-            var options = new QueryOption[] { new OrderOption(nameof(GraphEntity.activityDateTime), false), new FilterOption(filter) };
-            var lastEvent = await requestService.SearchFirstAsync(GraphPath.AuditLog, new[] { nameof(GraphEntity.activityDateTime), nameof(GraphEntity.originalId) }, options, ExecutionFlow.Consistent);
+            var options = new QueryOption[] { new OrderOption("activityDateTime", false), new FilterOption(filter) };
+            var lastEvent = await requestService.SearchFirstAsync(GraphPath.AuditLog, new[] { "activityDateTime", "originalId" }, options, ExecutionFlow.Consistent);
 
             ulong id = 0;
             // Default start point when nothing is stored yet or the stored time is missing: now
@@ -268,10 +268,10 @@ namespace Cyverex.ServiceManager.Audit
 
             if (lastEvent != null)
             {
-                timeCreated = lastEvent.Get<DateTimeOffset>(nameof(GraphEntity.activityDateTime), timeCreated);
+                timeCreated = lastEvent.Get<DateTimeOffset>("activityDateTime", timeCreated);
                 // A missing or non-numeric originalId leaves id at 0, so reading resumes from the
                 // timestamp alone.
-                ulong.TryParse(lastEvent.Get<string>(nameof(GraphEntity.originalId), string.Empty), out id);
+                ulong.TryParse(lastEvent.Get<string>("originalId", string.Empty), out id);
             }
 
             return (timeCreated.UtcDateTime, id);
@@ -285,8 +285,8 @@ namespace Cyverex.ServiceManager.Audit
 
         private async Task<IList<GraphObject>> GetDomainControllersAsync(string domainId, activeDirectoryLogCollectionAction action, IJobActionContext context)
         {
-            string[] selectProperties = { nameof(GraphEntity.id), nameof(GraphEntity.name), nameof(AdDomainController.objectName), nameof(AdDomainController.invocationId),
-                                          nameof(AdDomainController.objectPath), nameof(AdDomainController.computerSid)};
+            string[] selectProperties = { "id", "name", "objectName", "invocationId",
+                                          "objectPath", "computerSid"};
 
             var dcs = await requestService
                 .SearchAllAsync(GraphPath.Build(GraphPath.Domains, domainId, "controllers"), selectProperties, null, ExecutionFlow.High);

@@ -12,5 +12,8 @@ public enum historyRecordKind
     /// </summary>
     correlated = 0x1,
     generated = 0x2,
-    reconciliation = 0x4
+    reconciliation = 0x4,
+    // Kinds the audit matchers test (091): a link change record, a record cut short at creation.
+    Link = 0x8,
+    truncatedOnCreation = 0x10
 }

@@ -190,7 +190,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
                         var excluded = actionImpl.excludedControllers.Distinct();
                         // The domain's controllers are fetched only when something is excluded.
                         // Both checks below compare against this one snapshot.
-                        List<Schema.Contracts.Models.GraphObject> dcs =
+                        List<Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject> dcs =
                             await this.requestService.SearchAllAsync(
                                 GraphPath.Build(
                                     GraphPath.Domains,

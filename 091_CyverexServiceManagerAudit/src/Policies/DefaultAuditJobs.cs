@@ -393,7 +393,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
                 performReconciliation = false,
                 reconciliationPeriod = settings.DefaultReconciliationPeriod,
                 reconciliationWindow = settings.DefaultReconciliationWindow,
-                logSource = unifiedLogSource.unifiedAuditLog,
+                logSource = unifiedLogSource.managementActivityLog,
                 critical = false,
                 disabled = false,
                 parallelismDegree = 10,
@@ -444,7 +444,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
             {
                 name = GetActionDisplayName("cyverex.graph.exchangeOnlineLogCollectionAction") ??
                        Messages.Audit_ExchangeLogCollectionActionName,
-                logSource = exchangeOnlineLogSource.ExchangeOnline,
+                logSource = exchangeOnlineLogSource.exchangeOnlineUnifiedLog,
                 managedSystemId = tenantId,
                 performReconciliation = false,
                 reconciliationPeriod = settings.DefaultReconciliationPeriod,

@@ -109,22 +109,22 @@ namespace Cyverex.ServiceManager.Audit.Policies
                 }
 
                 // raiseEvents false keeps these added fields from starting more change handling.
-                export.Set("managedSystemName", managedSystem?.GetName(), raiseEvents: false);
+                export.Set("managedSystemName", managedSystem?.GetName());
 
                 var originatingSystemId = export.Get<string?>("originatingSystemId");
                 var originPrider = await managementSystems.TryGetSourceSystemAsync(managedSystemId, originatingSystemId);
-                export.Set("originatingSourceName", originPrider?.GetName(), raiseEvents: false);
+                export.Set("originatingSourceName", originPrider?.GetName());
 
                 await UpdatePropValues(export, "userPrincipalName", "distinguishedName");
 
                 changeEventLog.WriteEvent(severity.informational, 
-                                          EventLogId.ChangeEvent, 
+                                          EventLogId.ChangeRecordAudit, 
                                           jsonSerializer.Serialize(export, true));
 
                 // The flag is set on the request's record, not the merged copy, so it is stored
                 // together with the create or update.
                 var flags = record.Get("flags", 0);
-                record.Set("flags", flags | (int)GraphStateFlag.AuditExported, raiseEvents: false);
+                record.Set("flags", flags | (int)HistoryRecordFlags.changeEventLogWritten);
             }
             catch (Exception e)
             {
@@ -150,7 +150,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
                             var value = lastState.Get(prop);
                             if (value != null)
                             {
-                                item.Set(prop, value, raiseEvents: false);
+                                item.Set(prop, value);
                             }
                         }
                     }
@@ -177,8 +177,8 @@ namespace Cyverex.ServiceManager.Audit.Policies
             var status = record.Get<int>("discoveryStatus");
             // A record is ready only when it is not yet exported and its discovery status is not
             // Pending.
-            return (record.Get<int>("flags") & (int)GraphStateFlag.AuditExported) == 0 && status !=
-                   (int)AuditDiscoveryStatusType.Pending;
+            return (record.Get<int>("flags") & (int)HistoryRecordFlags.changeEventLogWritten) == 0 && status !=
+                   (int)discoveryStatus.pending;
         }
     }
 }

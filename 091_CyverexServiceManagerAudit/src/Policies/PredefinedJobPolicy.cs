@@ -189,7 +189,7 @@ internal sealed class PredefinedJobPolicy : Policy.Contracts.Policy
                    .ToServiceType();
         // Only Active Directory and Exchange credentials feed audit jobs. Other credential types
         // are ignored.
-        if (type != serviceType.ActiveDirectory && type != serviceType.Exchange)
+        if (type != serviceType.activeDirectory && type != serviceType.exchangeOnline)
         {
             return;
         }
@@ -209,12 +209,12 @@ internal sealed class PredefinedJobPolicy : Policy.Contracts.Policy
                 // Only continuous jobs currently in the Running state are re-run, so they pick up
                 // the new credentials. Other jobs keep their schedule.
                 if (job != null && job.IsContinuousJob() &&
-                    job.Get("executionState", executionState.Allowed) == executionState.running)
+                    job.Get("executionState", executionState.none) == executionState.running)
                 {
                     try
                     {
-                        await requestService.ExecuteActionAsync(new[] { GraphPath.Jobs, job.GetId(),
-                                                                "cyverex.graph.run" });
+                        await requestService.ExecuteActionAsync(GraphPath.Build(GraphPath.Jobs, job.GetId(),
+                                                                "cyverex.graph.run"));
                         logger.Warn($"Idle backup job was started: {job}");
                     }
                     catch (Exception e)

@@ -71,7 +71,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
                 var categories = await categorizer.SetCategoriesAsync(record);
                 // Categories are stored before the record is saved; a failure only logs a warning
                 // and the record is saved without them.
-                record.Set("auditCategories", categories.ToArray(), raiseEvents: false);
+                record.Set("auditCategories", categories.ToArray());
             }
             catch (Exception e)
             {
