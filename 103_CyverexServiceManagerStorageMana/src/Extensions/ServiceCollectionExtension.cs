@@ -31,17 +31,16 @@ namespace Cyverex.ServiceManager.Storage.Management.Extensions
                .AddSingleton<IDeletedEntitiesService, DeletedEntitiesService>()
                .AddSingleton<IBackupSetService, BackupSetService>()
                .AddSingleton<IReplicationService, ReplicationService>()
-               .AddTransient<IStorageClient, SmbShareClient>()
+               .AddTransient<IStorageClient, SmbShareClient>(storageClientType.Smb.ToString())
                .AddTransient<ISchemaBuilder, StorageMgmtSchemaBuilder>()
                .AddTransient<ILinkDefintionBuilder, StorageMgmtLinkBuilder>()
                .AddTransient<StorageMgmtTableInitializer>()
                .AddTransient<IStorageInitializer>(sp => sp.GetService<StorageMgmtTableInitializer>())
                .AddTransient<ITableSchemaBuilder>(sp => sp.GetService<StorageMgmtTableInitializer>())               
-               .AddTransient<IJobAction, BackupReplicationAction>()
+               .AddTransient<IJobAction, BackupReplicationAction>("cyverex.graph.backupReplicationActionConfig")
                .AddPolicy<ManagedStoragePolicy>()
                .AddPolicy<LocalStoragePolicy>()
-               .AddPolicy<BackupSetManagementPolicy>()
-               .AddConfiguration<BackupReplicationActionConfig>("cyverex.graph.backupReplicationActionConfig", ConfigurationType.Storage.ToString());         
+               .AddPolicy<BackupSetManagementPolicy>();
         }
     }
 }
