@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.Audit
             {
                 // The parentheses keep an "or" inside the caller's filter from escaping the system
                 // restriction.
-                filter = $"({filter}) and {"managedSystemId"} eq '{msId:N}'";
+                filter = $"({filter}) and managedSystemId eq '{msId:N}'";
             }
 
             return await lastStateReader.FindFirstAsync(objectType, filter);
@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Audit
         /// </summary>
         public async Task<GraphObject?> ReadUserByUpnAsync(string upn, string systemId)
         {
-            string upnFilter = $"{"userPrincipalName"} eq '{UriHelper.EscapeValue(upn)}'";
+            string upnFilter = $"userPrincipalName eq '{UriHelper.EscapeValue(upn)}'";
 
             var identity = await ReadLastStateAsync("microsoft.graph.user", upnFilter, systemId);
             if (identity == null)
@@ -127,7 +127,7 @@ namespace Cyverex.ServiceManager.Audit
 
             // The backed-up state keeps the directory id in originalId, so each id is matched
             // against appId or originalId.
-            string filter = Filter.Or(spids.Select(a => $"{"appId"} eq '{UriHelper.EscapeValue(a)}' or {"originalId"} eq '{UriHelper.EscapeValue(a)}'"));
+            string filter = Filter.Or(spids.Select(a => $"appId eq '{UriHelper.EscapeValue(a)}' or originalId eq '{UriHelper.EscapeValue(a)}'"));
             var entity = await ReadLastStateAsync("microsoft.graph.servicePrincipal", filter);
 
             if (entity != null)
@@ -140,7 +140,7 @@ namespace Cyverex.ServiceManager.Audit
             {
                 // The live directory knows only its own id, so this filter matches appId or id
                 // instead of originalId.
-                filter = Filter.Or(spids.Select(a => $"{"appId"} eq '{UriHelper.EscapeValue(a)}' or {"id"} eq '{UriHelper.EscapeValue(a)}'"));
+                filter = Filter.Or(spids.Select(a => $"appId eq '{UriHelper.EscapeValue(a)}' or id eq '{UriHelper.EscapeValue(a)}'"));
                 entity = await ReadLivePrincipalAsync(tenantId, filter);
             }
 
@@ -169,7 +169,7 @@ namespace Cyverex.ServiceManager.Audit
 
             try
             {
-                string filter = $"{"roleTemplateId"} eq '{UriHelper.EscapeValue(id)}'";
+                string filter = $"roleTemplateId eq '{UriHelper.EscapeValue(id)}'";
                 var role = await this.requestService.SearchFirstAsync(GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "directoryRoles"), props, new[] { new FilterOption(filter) });
 
                 if (role == null)

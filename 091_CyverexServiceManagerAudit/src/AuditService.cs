@@ -437,8 +437,8 @@ namespace Cyverex.ServiceManager.Audit
 
                 var status = discoveryStatus.pending;
 
-                // An empty initiator id counts as Discovered only if a name is present, and as
-                // NotFound otherwise; a null id with no name leaves the status at None.
+                // An empty initiator id counts as discovered only if a name is present, and as
+                // expired otherwise; a null id with no name leaves the status at pending.
                 if (string.Empty.Equals(item.Initiator?.Id))
                 {
                     if (string.IsNullOrEmpty(item.Initiator?.Name))

@@ -154,7 +154,7 @@ namespace Cyverex.ServiceManager.Audit
                         ? identity.Name : $"{identity.Name}@{orgName}", systemId);
             if (result == null)
             {
-                var filter = $"{"mailNickname"} eq '{identity.Name}' or {"mailNickname"} eq '{identity.Name}'";
+                var filter = $"mailNickname eq '{identity.Name}' or mailNickname eq '{identity.Name}'";
 
                 result = await azureIdentityLookup.ReadLastStateAsync("microsoft.graph.user", filter, systemId);
                 // When deleted is true, the live query is skipped, so only stored state can match.
@@ -167,7 +167,7 @@ namespace Cyverex.ServiceManager.Audit
                 // gives givenName Ann, surname Lee.
                 if (names.Length == 2)
                 {
-                    var filter = $"{"givenName"} eq '{names[0]}' and {"surname"} eq '{names[1]}'";
+                    var filter = $"givenName eq '{names[0]}' and surname eq '{names[1]}'";
                     result = await azureIdentityLookup.ReadLastStateAsync("microsoft.graph.user", filter, systemId);
                     // This live fallback runs even when deleted is true.
                     result ??= await azureIdentityLookup.ReadLiveUserAsync(systemId, filter);
@@ -189,11 +189,11 @@ namespace Cyverex.ServiceManager.Audit
             // quoted strings.
             if (identity.IdentityGuid != null)
             {
-                filter = $"({"exchangeGuid"} eq {identity.IdentityGuid} or {"originalId"} eq '{identity.IdentityGuid}' or {"exchangeObjectId"} eq '{identity.IdentityGuid}')";
+                filter = $"(exchangeGuid eq {identity.IdentityGuid} or originalId eq '{identity.IdentityGuid}' or exchangeObjectId eq '{identity.IdentityGuid}')";
             } else if (identity.Name.Contains("@"))
             {
-                filter = $"({"windowsLiveId"} eq '{identity.Name}' " +
-                    $"or {"primarySmtpAddress"} eq '{identity.Name}' or {"userPrincipalName"} eq '{identity.Name}')";
+                filter = $"(windowsLiveId eq '{identity.Name}' " +
+                    $"or primarySmtpAddress eq '{identity.Name}' or userPrincipalName eq '{identity.Name}')";
             }
             else if (filter == null)
             {
@@ -208,7 +208,7 @@ namespace Cyverex.ServiceManager.Audit
             // whichever filter was built.
             if (ulong.TryParse(identity.Name, out _))
             {
-                filter += $" or {"netID"} eq '{identity.Name}'";
+                filter += $" or netID eq '{identity.Name}'";
             }
 
             result = await azureIdentityLookup.ReadLastStateAsync("microsoft.exo.mailbox", filter, systemId);
@@ -236,9 +236,9 @@ namespace Cyverex.ServiceManager.Audit
         private async Task<GraphObject> LookupUserByMailAsync(string mailEscaped, string systemId)
         {
             if (string.IsNullOrEmpty(mailEscaped)) return null;
-            var filter = $"({"userPrincipalName"} eq '{mailEscaped}'" +
-                $" or {"mail"} eq '{mailEscaped}'" +
-                $" or {"proxyAddresses"}/any(x:x eq 'SMTP:{mailEscaped}'))";
+            var filter = $"(userPrincipalName eq '{mailEscaped}'" +
+                $" or mail eq '{mailEscaped}'" +
+                $" or proxyAddresses/any(x:x eq 'SMTP:{mailEscaped}'))";
 
             var result = await azureIdentityLookup.ReadLastStateAsync("microsoft.graph.user", filter, systemId);
             result ??= await azureIdentityLookup.ReadLiveUserAsync(systemId, filter);
@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Audit
                                   : $"{identity.Name}@{orgName}", systemId);
             if (result == null)
             {
-                var filter = $"{"displayName"} eq '{identity.Name}' or {"mailNickname"} eq '{identity.Name}'";
+                var filter = $"displayName eq '{identity.Name}' or mailNickname eq '{identity.Name}'";
 
                 result = await azureIdentityLookup.ReadLastStateAsync("microsoft.graph.group", filter, systemId);
                 result ??= await azureIdentityLookup.ReadLiveGroupAsync(systemId, filter);
@@ -273,8 +273,8 @@ namespace Cyverex.ServiceManager.Audit
         private async Task<GraphObject> LookupGroupByMailAsync(string mail, string systemId)
         {
             if (string.IsNullOrEmpty(mail)) return null;
-            var filter = $"({"mail"} eq '{mail}'" +
-                $" or {"proxyAddresses"}/any(x:x eq 'SMTP:{mail}'))";
+            var filter = $"(mail eq '{mail}'" +
+                $" or proxyAddresses/any(x:x eq 'SMTP:{mail}'))";
 
             var result = await azureIdentityLookup.ReadLastStateAsync("microsoft.graph.group", filter, systemId);
             result ??= await azureIdentityLookup.ReadLiveGroupAsync(systemId, filter);
@@ -334,7 +334,7 @@ namespace Cyverex.ServiceManager.Audit
         /// </summary>
         internal static string qs(string nameValue)
         {
-            return $"({"name"} eq '{nameValue}' or {"alias"} eq '{nameValue}' or {"displayName"} eq '{nameValue}' or {"samAccountName"} eq '{nameValue}')";
+            return $"(name eq '{nameValue}' or alias eq '{nameValue}' or displayName eq '{nameValue}' or samAccountName eq '{nameValue}')";
         }
 
         internal class ExoIdentity

@@ -229,7 +229,7 @@ namespace Cyverex.ServiceManager.Audit
                 // Resumes per controller: the filter keys on the controller's invocation id, so
                 // each controller continues after its own newest stored event. A quote in the id
                 // is doubled so it cannot end the filter string.
-                var lastEventParameters = await GetLastEventAsync($"({"sourceId"} eq '{machine.GetInvocationId()?.Replace("'", "''")}')");
+                var lastEventParameters = await GetLastEventAsync($"(sourceId eq '{machine.GetInvocationId()?.Replace("'", "''")}')");
 
                 // An empty or missing event id list falls back to event 4662 only, so every
                 // controller is still read rather than skipped.

@@ -108,7 +108,6 @@ namespace Cyverex.ServiceManager.Audit.Policies
                     managedSystem = await managementSystems.GetSystemByIdAsync(managedSystemId);
                 }
 
-                // raiseEvents false keeps these added fields from starting more change handling.
                 export.Set("managedSystemName", managedSystem?.GetName());
 
                 var originatingSystemId = export.Get<string?>("originatingSystemId");
