@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.AzureSync
             var liveServer = await azureSync.GetInstanceAsync(serverName, credential.GetNetworkCredential());
 
             // The account name is escaped because it is placed inside a quoted filter literal.
-            string filter = $"{nameof(directoryObject.name)} eq '{UriHelper.EscapeValue(credential.name)}' and ({nameof(azureSyncServer.type)} eq 'activeDirectory' or {nameof(azureSyncServer.type)} eq 'undefined')";
+            string filter = $"{nameof(directoryObject.name)} eq '{UriHelper.EscapeValue(credential.name)}' and ({nameof(passwordCredential.type)} eq 'activeDirectory' or {nameof(passwordCredential.type)} eq 'undefined')";
 
             // Among credentials with the same account name, only one whose stored password equals
             // the given one is reused; otherwise the new credential is posted without an id.
@@ -187,21 +187,19 @@ namespace Cyverex.ServiceManager.AzureSync
                 graphPayload[nameof(azureSyncServer.credential)] = credential;
             }
 
+            // The server is created first; the tenant and domain links are then set on it, as for a
+            // server that already exists.
+            var graph = await requestService.CreateAsync<azureSyncServer>(GraphPath.SyncServers, graphPayload);
+
             if (!string.IsNullOrEmpty(tenantId))
             {
-                graphPayload.AddLink(nameof(azureSyncServer.tenant), GraphPath.Build(GraphPath.Tenants, tenantId));
+                await LinkTenantAsync(graph.GetId(), tenantId);
             }
 
             if (domainIds != null && domainIds.Any())
             {
-                graphPayload.AddLinks(nameof(azureSyncServer.domains), domainIds.Select(domainId => GraphPath.Build(GraphPath.Domains, domainId)).ToArray());
+                await LinkDomainsAsync(graph.GetId(), domainIds);
             }
-
-            // The check is on null, while the id is set only when non-empty, so an empty id still
-            // goes through CreateExisting without an id.
-            var graph = (serverId == null) ? azureSyncServer.CreateNew(graphPayload) : azureSyncServer.CreateExisting(graphPayload);
-
-            await requestService.PostAsync(GraphPath.SyncServers, graph);
         }
 
         private async Task<IEnumerable<SyncDiscoveryResult>> DiscoverAsync(string discoveryDomainId, IEnumerable<GraphObject> domains, IEnumerable<GraphObject> tenants)
@@ -215,7 +213,7 @@ namespace Cyverex.ServiceManager.AzureSync
 
             try
             {
-                var filter = $"{nameof(directoryObject.objectCategory)} eq 'user' and startswith({"name"}, '{"MSOL_"}')";
+                var filter = $"{"objectCategory"} eq 'user' and startswith({"name"}, '{"MSOL_"}')";
 
                 // Accounts are read page by page, one request at a time.
                 var msolAccounts = await requestService.SearchPageAsync(
@@ -358,7 +356,7 @@ namespace Cyverex.ServiceManager.AzureSync
                 var computer = await SearchDomainComputerAsync(domain.GetId(), machineName);
                 // A computer without an accountEnabled value counts as enabled; only an explicit
                 // false excludes it.
-                if (computer != null && computer.Get(nameof(directoryObject.accountEnabled), true))
+                if (computer != null && computer.Get("accountEnabled", true))
                 {
                     // Prefers the DNS host name, then the directory name, then the raw name from
                     // the description, so HostName is never null.
@@ -383,7 +381,7 @@ namespace Cyverex.ServiceManager.AzureSync
             {
                 // The name is compared to both the common name and the DNS host name, since the
                 // description may hold either form.
-                var filter = $"{nameof(directoryObject.objectCategory)} eq 'computer' and (cn eq '{UriHelper.EscapeValue(machineName)}' or dNSHostName eq '{UriHelper.EscapeValue(machineName)}')";
+                var filter = $"{"objectCategory"} eq 'computer' and (cn eq '{UriHelper.EscapeValue(machineName)}' or dNSHostName eq '{UriHelper.EscapeValue(machineName)}')";
 
                 var computer = await requestService.SearchFirstAsync(GraphPath.Build(GraphPath.MsAdDomains, domainId, "directoryObjects"), null,
                                             new QueryOption[] { new FilterOption(filter) });
@@ -413,7 +411,7 @@ namespace Cyverex.ServiceManager.AzureSync
 
             try
             {
-                var filter = $"{nameof(directoryObject.objectCategory)} eq 'user' and startswith({"name"}, '{"AAD_"}')";
+                var filter = $"{"objectCategory"} eq 'user' and startswith({"name"}, '{"AAD_"}')";
 
                 var aadAccounts = await requestService.SearchPageAsync(
                             new[] { GraphPath.MsAdDomains, domainId, "directoryObjects" }, null,

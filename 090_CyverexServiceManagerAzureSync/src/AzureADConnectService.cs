@@ -110,7 +110,7 @@ namespace Cyverex.ServiceManager.AzureSync
             {
                 var cacheKey = cacheItemPrefx + item.GetId();
                 ServerEntry server = null;
-                if (cacheService.TryGetValue(cacheKey, ref server))
+                if (cacheService.TryGetValue(cacheKey, out server))
                 {
                     servers[item.GetId()] = server;
                     return false;
@@ -183,7 +183,7 @@ namespace Cyverex.ServiceManager.AzureSync
             {
                 // Reads the sync server linked to the domain. A missing link returns null so that
                 // the caller can try discovery instead.
-                var server = await requestService.GetAsync(GraphPath.Build(GraphPath.Domains, domain.GetId(), Scope.LinkedProperty, domain.Schema), token: domain);
+                var server = await requestService.GetAsync(GraphPath.Build(GraphPath.Domains, domain.GetId(), nameof(managedPartition.syncServer)));
                 var id = server.GetId();
                 return await GetConnectionParamsAsync(id);
             }

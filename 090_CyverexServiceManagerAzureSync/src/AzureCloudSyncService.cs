@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.AzureSync.Contracts.Services;
+using Cyverex.ServiceManager.AzureSync.Extensions;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Configuration.Contracts.Providers;
@@ -180,7 +181,7 @@ namespace Cyverex.ServiceManager.AzureSync
             // Agents belong to the group when their display name starts with the group name plus
             // an underscore; for example, group "G1" matches "G1_agent" but not "G10".
             String groupNamePrefix = azureCloudSyncConfiguration.provisioningAgentGroup + "_";
-            List<GraphObject> agents = await this.requestService.SearchAllAsync(GraphPath.Build(azureCloudSyncConfiguration.tenant.GetObjectPath(), GraphPath.EntraId.ProvisioningAgents));
+            List<GraphObject> agents = await this.requestService.SearchAllAsync(GraphPath.Build(azureCloudSyncConfiguration.tenant.GetObjectPath(), "onPremisesPublishingProfiles/provisioning/agents"));
             return agents.Where(p => p.Get<String>("displayName")?.StartsWith(groupNamePrefix) ?? false);
         }
 
@@ -286,10 +287,10 @@ namespace Cyverex.ServiceManager.AzureSync
             {
                 // Sync servers without a syncServer link are skipped through the null-conditional
                 // chain.
-                managedPartition syncDomain = config.Get<GraphObject>(nameof(managedPartition.syncServer), null)?.AscribeTo<managedPartition>();
+                managedPartition syncDomain = config.Get<GraphObject>(nameof(managedPartition.syncServer), null)?.Clone<managedPartition>();
                 if (syncDomain?.GetObjectPathId().Is(configId) == true)
                 {
-                    azureADCloudSyncConfiguration cast = config.AscribeTo<azureADCloudSyncConfiguration>();
+                    azureADCloudSyncConfiguration cast = config.Clone<azureADCloudSyncConfiguration>();
                     return cast;
                 }
             }
@@ -350,14 +351,15 @@ namespace Cyverex.ServiceManager.AzureSync
 
             if (!config.TenantId.IsEmpty())
             {
-                var groups = await this.requestService.SearchAllAsync(GraphPath.Build(GraphPath.Groups), null, withScope: new[] { GraphUtility.CreateScope(config.TenantId) });
+                var groups = await this.requestService.SearchAllAsync(GraphPath.Build(GraphPath.MsGraphTenants, config.TenantId, "groups"));
                 // Each matching group overwrites Principal, so with several ADDirectorySync_
                 // groups the principal of the last group that has matches wins.
                 foreach (GraphObject group in groups.Where(p => p.Get<String>(GraphProperty.DisplayName)?.StartsWith(desiredStateGroupNamePrefix) ?? false))
                 {
                     // The search matches app display names that contain the group's display name
                     // followed by the argument separator, within the domain's tenant scope only.
-                    var servicePrincipals = await this.requestService.SearchAllAsync(GraphPath.Build(GraphPath.ServicePrincipals), null, withScope: new[] { GraphUtility.CreateScope(config.TenantId) }, filter: GraphUtility.CreateFilter(GraphProperty.AppDisplayName, FilterOperator.Contains, group.Get<String>(GraphProperty.DisplayName) + FilterUtility.ArgumentConcat));
+                    var servicePrincipals = await this.requestService.SearchAllAsync(GraphPath.Build(GraphPath.MsGraphTenants, config.TenantId, "servicePrincipals"), null,
+                        new QueryOption[] { new FilterOption($"contains({GraphProperty.AppDisplayName}, '{UriHelper.EscapeValue(group.Get<String>(GraphProperty.DisplayName) + GraphProperty.ArgumentConcat)}')") });
                     if (servicePrincipals.Count > 0)
                     {
                         config.Principal = servicePrincipals.First();
@@ -365,11 +367,11 @@ namespace Cyverex.ServiceManager.AzureSync
                 }
 
                 // Discover tenant config
-                var tenantCongigId = GraphUtility.CreateObjectId(GraphPath.SyncServers, config.TenantId, config.TenantId);
+                var tenantCongigId = GraphPath.Build(GraphPath.SyncServers, config.TenantId);
                 try
                 {
                     GraphObject tenantConfig = await this.requestService.GetAsync(GraphPath.Build(tenantCongigId));
-                    config.ExistingId = tenantConfig.Id;
+                    config.ExistingId = tenantConfig.GetId();
                 }
                 catch (Exception)
                 {

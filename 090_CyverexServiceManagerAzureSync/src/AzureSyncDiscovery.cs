@@ -81,14 +81,14 @@ namespace Cyverex.ServiceManager.AzureSync
             {
                 // The server is looked up by host name so that repeated runs reuse the stored
                 // entry instead of creating duplicates.
-                GraphObject syncServer = await requestService.SearchFirstAsync(GraphPath.SyncServers, filter: new QueryOption[]
+                GraphObject syncServer = await requestService.SearchFirstAsync(GraphPath.SyncServers, options: new QueryOption[]
                 {
                     new FilterOption($"name eq '{syncDiscoveryResult.Server.Host.EscapeValue()}'")
                 });
                 if (syncServer == null)
                 {
                     // we create a new server
-                    syncServer = await requestService.CreateAsync(GraphPath.SyncServers, syncDiscoveryResult.Server.Convert());
+                    syncServer = await requestService.CreateAsync(GraphPath.SyncServers, syncDiscoveryResult.Convert());
                 }
 
                 GraphObject credential = await requestService.TryGetAsync(new string[]
@@ -545,13 +545,13 @@ namespace Cyverex.ServiceManager.AzureSync
 
         private async Task<NetworkCredential> GetDomainCredenialAsync(string domainId)
         {
-            managedPartition partition = await credentialService.GetDomainCredentialAsync(domainId);
+            DomainCredentials partition = await credentialService.GetDomainCredentialAsync(domainId);
             // Returns null when the domain has no partition or no credential.
-            if (partition == null || partition.credential == null)
+            if (partition == null || partition.Credential == null)
             {
                 return null;
             }
-            return partition.credential.GetNetworkCredential();
+            return partition.Credential.GetNetworkCredential();
         }
         #endregion
     }

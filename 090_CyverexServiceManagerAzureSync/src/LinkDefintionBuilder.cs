@@ -24,7 +24,7 @@ public sealed class LinkDefintionBuilder : ILinkDefintionBuilder
 		// to linked objects.
 		yield return new LinkDefinition
 		{
-			Flags = LinkFlags.DependentOneToOne | LinkFlags.InheritWithoutCascadeDelete,
+			Flags = LinkFlags.Unique,
 			LeftType = "SyncServers",
 			Relation = "domains",
 			RightType = "Domains",
@@ -34,7 +34,7 @@ public sealed class LinkDefintionBuilder : ILinkDefintionBuilder
 
 		yield return new LinkDefinition
 		{
-			Flags = LinkFlags.InheritWithoutCascadeDelete,
+			Flags = LinkFlags.None,
 			LeftType = "SyncServers",
 			Relation = "tenant",
 			RightType = "Tenants",
@@ -46,7 +46,7 @@ public sealed class LinkDefintionBuilder : ILinkDefintionBuilder
 		// same credential.
 		yield return new LinkDefinition
 		{
-			Flags = LinkFlags.InheritWithoutCascadeDelete,
+			Flags = LinkFlags.None,
 			LeftType = "SyncServers",
 			Relation = "credential",
 			RightType = "Credentials",

@@ -28,7 +28,7 @@ public sealed class StorageInitializer : IStorageInitializer
 			await UpgradeAsync(modeler);
 		}
 
-		var table = modeler.AddTable("SyncServers", TableTemplate.Domain, true);
+		var table = modeler.AddTable("SyncServers", TableTemplate.DirectoryObject, true);
 		table.AddUniqueIndex("name");
 	}
 

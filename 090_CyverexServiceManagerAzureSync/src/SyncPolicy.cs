@@ -129,7 +129,7 @@ internal sealed class SyncPolicy : Policy.Contracts.Policy
 			else if (request.EntityType.IsOrInheritsFrom(azureConnectSeverType))
 			{
 				request.SetHandlerId(Id);
-				await azureADConnectService.StartDeltaPolicyAsync(request.Path.LastKey);
+				await azureADConnectService.StartDeltaPolicyAsync(request.Path.LastKey, false);
 			}
 			else if (request.EntityType.IsOrInheritsFrom(cloudSyncType))
 			{

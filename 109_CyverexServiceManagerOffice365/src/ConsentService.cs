@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.Office365
 
         public async Task<ConsentCheckResult> CheckConsentAsync(AuthToken authToken)
         {
-            var result = new ConsentCheckResult { State = consentState.None };
+            var result = new ConsentCheckResult { State = consentState.notChecked };
 
             logger.Info($"Consent check. Tenant: {authToken.TenantId()} Account: {authToken.Upn()}");
 
@@ -145,7 +145,7 @@ namespace Cyverex.ServiceManager.Office365
             {
                 logger.Warn("Unable to retrieve user ID.", ex);
 
-                result.State = consentState.Exception;
+                result.State = consentState.invalidCredentials;
                 // The missing list still holds the required set, so callers should rely on State
                 // rather than on the missing list.
                 return result;
@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.Office365
         {
             logger.Info($"Getting missing permissions check. Tenant: {tenantId}");
 
-            var result = new ConsentCheckResult { State = consentState.None };
+            var result = new ConsentCheckResult { State = consentState.notChecked };
 
             try
             {
@@ -217,7 +217,7 @@ namespace Cyverex.ServiceManager.Office365
         {
             try
             {
-                result.State = consentState.Checking;
+                result.State = consentState.notGranted;
 
                 // Getting mgmt application principal (MS Graph id, not client id).
                 var mgmtAppPrincipal = await GetGuardianPrincipalAsync(client, false);
@@ -225,7 +225,7 @@ namespace Cyverex.ServiceManager.Office365
                 if (string.IsNullOrEmpty(mgmtAppPrincipal?.Id))
                 {
                     logger.Warn($"Principal was not found for the app {application!.AppId}");
-                    // The state is left at Checking, which tells callers the check did not
+                    // The state is left at notGranted, which tells callers the check did not
                     // complete.
                     return result;
                 }
@@ -243,11 +243,11 @@ namespace Cyverex.ServiceManager.Office365
                 // something is missing.
                 if (!notGranted.Any(c => c.Key != null))
                 {
-                    result.State = consentState.Granted;
+                    result.State = consentState.granted;
                 }
                 else if (result.MissingPermissions.Length < result.RequiredPermissions.Length)
                 {
-                    result.State = consentState.Partial;
+                    result.State = consentState.partiallyGranted;
                 }
 
                 logger.Info($"Consent state: {result.State} Missing: {string.Join(", ", result.MissingPermissions.Select(item => item.name))} Required: {string.Join(", ", result.RequiredPermissions.Select(item => item.name))}");
@@ -762,7 +762,7 @@ namespace Cyverex.ServiceManager.Office365
                 foreach (var nextItem in permissions)
                 {
                     await messageLogger.LogMessageAsync(resource: tenant,
-                                                        severity: severity.DEBUG,
+                                                        severity: severity.debug,
                                                         message: Messages.Creds_OfficePermissionsGranted,
                                                         messageParameters: [nextItem.userConsentDisplayName ?? nextItem.name, nextItem.applicationDisplayName ?? nextItem.appId, nextItem.name]);
                 }
@@ -782,7 +782,7 @@ namespace Cyverex.ServiceManager.Office365
                 foreach (var nextItem in permissions)
                 {
                     await messageLogger.LogMessageAsync(resource: tenant,
-                                                        severity: severity.ERROR,
+                                                        severity: severity.error,
                                                         message: Messages.Creds_OfficePermissionsGrantFailed,
                                                         messageParameters: [nextItem.userConsentDisplayName ?? nextItem.name, nextItem.applicationDisplayName ?? nextItem.appId, nextItem.name, error.Message]);
                 }

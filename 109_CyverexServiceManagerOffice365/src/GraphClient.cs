@@ -65,7 +65,7 @@ namespace Cyverex.ServiceManager.Office365
         {
             // The counter is disposed when the using block exits, including when the request
             // throws. Items are added only after a successful response.
-            using (var counter = CreateCounter(relativePath, requestType.Query))
+            using (var counter = CreateCounter(relativePath, requestType.search))
             {
                 var result =
                     await this.SendGetAsync<GraphSearchResponse<T>>(relativePath, options, headers, token);
@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<T> GetEntityAsync<T>(string relativePath, IEnumerable<QueryOption> options,
             IDictionary<string, StringValues>? headers = default, CancellationToken token = default)
         {
-            using (var counter = CreateCounter(relativePath, requestType.Get))
+            using (var counter = CreateCounter(relativePath, requestType.@get))
             {
                 var result = await this.SendGetAsync<T>(relativePath, options, headers, token);
                 if (result != null) counter.AddProcessedItems(1);
@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Office365
             Func<object, GraphObject?>? resultConverter, IEnumerable<QueryOption> options,
             IDictionary<string, StringValues>? headers = default, CancellationToken token = default)
         {
-            using (var counter = CreateCounter(relativePath, requestType.Action))
+            using (var counter = CreateCounter(relativePath, requestType.operation))
             {
                 object? result = default;
                 // Structured single results are fetched as JObject so resultConverter can build a
@@ -147,7 +147,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<GraphSearchResponse<T>> GetEntitiesAbsoluteAsync<T>(string absolutePath,
             IDictionary<string, StringValues> headers = null, CancellationToken token = default)
         {
-            using (var counter = CreateCounter(absolutePath, requestType.Query))
+            using (var counter = CreateCounter(absolutePath, requestType.search))
             {
                 // The absolute path is used as given, without BaseUrl or endpoint query options.
                 // This suits following server-supplied next or delta links.
@@ -164,7 +164,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task PostAsync(string path, object data, IDictionary<string, StringValues> headers = null,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Post))
+            using (var counter = CreateCounter(path, requestType.create))
             {
                 await this.SendPostAsync(path, data, headers, token);
                 counter.AddProcessedItems(1);
@@ -174,7 +174,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task LinkAsync(string leftPath, string rightPath, bool multiValuedTarget,
             IDictionary<string, StringValues>? headers = default, CancellationToken token = default)
         {
-            using (var counter = CreateCounter(leftPath, requestType.Update))
+            using (var counter = CreateCounter(leftPath, requestType.modify))
             {
                 // The link body references the target by absolute URL under BaseUrl. A
                 // collection-valued navigation is added to with POST, and a single-valued one is
@@ -189,7 +189,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<T> CreateAsync<T>(string path, object data, bool multiValuedTarget,
             IDictionary<string, StringValues> headers = default, CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Post))
+            using (var counter = CreateCounter(path, requestType.create))
             {
                 var result = default(T);
                 // For multi-valued targets the method returns before AddProcessedItems, so
@@ -206,7 +206,7 @@ namespace Cyverex.ServiceManager.Office365
             CancellationToken token = default)
         {
             object result = null;
-            using (var counter = CreateCounter(path, requestType.Action))
+            using (var counter = CreateCounter(path, requestType.operation))
             {
                 if (returnType?.Definition.AsElementType() is IEdmStructuredType &&
                     !returnType.IsCollection())
@@ -246,7 +246,7 @@ namespace Cyverex.ServiceManager.Office365
             IDictionary<string, StringValues>? headers = default,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Action))
+            using (var counter = CreateCounter(path, requestType.operation))
             {
                 return await this.SendPostAsync<T>(path, data, headers, token);
             }
@@ -256,7 +256,7 @@ namespace Cyverex.ServiceManager.Office365
             IDictionary<string, StringValues>? headers = default,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Action))
+            using (var counter = CreateCounter(path, requestType.operation))
             {
                 return await this.SendPostAsync<T>(path, data, headers, token, false);
             }
@@ -268,7 +268,7 @@ namespace Cyverex.ServiceManager.Office365
             // Batch requests go to the "$batch" segment under BaseUrl, and each sub-response
             // counts as one processed item.
             const string path = "$batch";
-            using (var counter = CreateCounter(path, requestType.Batch))
+            using (var counter = CreateCounter(path, requestType.batch))
             {
                 var request = BuildRequest(path, ConvertHeaders(headers), "application/json", HttpMethods.POST);
                 var baseResponse = await requestCaller.ExecuteAsync(
@@ -285,7 +285,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<T> PatchAsync<T>(string path, object data, IDictionary<string, StringValues>? headers = null,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Update))
+            using (var counter = CreateCounter(path, requestType.modify))
             {
                 var request = BuildRequest(path, ConvertHeaders(headers), "application/json", HttpMethods.PATCH);
                 var result = await requestCaller.ExecuteAsync(
@@ -299,7 +299,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<T> PutAsync<T>(string path, object data, IDictionary<string, StringValues>? headers = null,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Update))
+            using (var counter = CreateCounter(path, requestType.modify))
             {
                 var result = await this.SendPutAsync<T>(path, data, headers, token);
                 counter.AddProcessedItems(1);
@@ -310,7 +310,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task DeleteAsync(string path, IDictionary<string, StringValues>? headers = null,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Delete))
+            using (var counter = CreateCounter(path, requestType.delete))
             {
                 await this.SendDeleteAsync(path, headers, token);
                 counter.AddProcessedItems(1);
@@ -320,7 +320,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task UnLinkAsync(string path, IDictionary<string, StringValues>? headers = null,
             CancellationToken token = default)
         {
-            using (var counter = CreateCounter(path, requestType.Update))
+            using (var counter = CreateCounter(path, requestType.modify))
             {
                 await this.SendDeleteAsync(path, headers, token);
                 counter.AddProcessedItems(1);
@@ -330,7 +330,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<Stream?> GetStreamAsync(string path, IDictionary<string, StringValues> headers,
             CancellationToken token)
         {
-            using (var counter = CreateCounter(path, requestType.GetStream))
+            using (var counter = CreateCounter(path, requestType.stream))
             {
                 var request = BuildRequest(path, ConvertHeaders(headers), null, HttpMethods.GET);
                 var response = await requestCaller.ExecuteAsync(
@@ -541,7 +541,7 @@ namespace Cyverex.ServiceManager.Office365
             // ApiUrl, then by path and operation type.
             var targetType = Endpoint.ServiceType.ToPerfCounterType();
             return perfCounterService.Create(
-                performanceCounterClassification.ToModify,
+                performanceCounterClassification.outbound,
                 targetType,
                 Endpoint?.Resource ?? Endpoint.ApiUrl,
                 path,

@@ -70,7 +70,7 @@ namespace Cyverex.ServiceManager.Office365
                 }
 
                 r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cachedToken.AccessToken);
-            }, endpoint, requestCaller: requestCaller,
+            }, endpoint, null, requestCaller: requestCaller,
             httpProvider: CreateProvider());
         }
 
@@ -98,7 +98,7 @@ namespace Cyverex.ServiceManager.Office365
                 }
 
                 r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cachedToken.AccessToken);
-            }, endpoint, requestCaller: requestCaller,
+            }, endpoint, null, requestCaller: requestCaller,
             httpProvider: CreateProvider());
         }
 

@@ -49,6 +49,12 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
         [JsonExtensionData]
         public SortedDictionary<string, object> Properties { get; set; }
 
+        public object this[string name]
+        {
+            get => Get(name);
+            set => Set(name, value);
+        }
+
         public object Get(string name)
         {
             if (name == null || this == null)

@@ -16,6 +16,37 @@ public class SyncServer
 	}
 
 	/// <summary>
+	/// Computer name, port, version and server type as stored with the server entity
+	/// </summary>
+	public string ComputerName
+	{
+		get; set;
+	}
+
+	public int? Port
+	{
+		get; set;
+	}
+
+	public string Version
+	{
+		get; set;
+	}
+
+	public string ServerType
+	{
+		get; set;
+	}
+
+	/// <summary>
+	/// Partitions of the connectors' domains; empty when none is known
+	/// </summary>
+	public IEnumerable<SyncPartition> ConnectorDomains
+	{
+		get; set;
+	} = Array.Empty<SyncPartition>();
+
+	/// <summary>
 	/// Connectors
 	/// </summary>
 	public SyncConnector[] Connectors

@@ -1,5 +1,6 @@
 using System.Linq;
 using Cyverex.ServiceManager.AzureSync.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.AzureSync;
 using entity = Cyverex.ServiceManager.Schema.Contracts.Models.entity;
 
@@ -22,6 +23,14 @@ namespace Cyverex.ServiceManager.AzureSync.Extensions
             server.connectors = discoveryResult.Server.Connectors.Select(c => c.Convert()).ToArray();
 
             return server;
+        }
+
+        /// <summary>
+        /// Id part (the last segment) of the object's path
+        /// </summary>
+        public static string GetObjectPathId(this Schema.Contracts.Models.GraphObject graph)
+        {
+            return graph.GetObjectPath()?.Split('/').LastOrDefault();
         }
     }
 }

@@ -233,7 +233,7 @@ internal sealed class DiscoveryPolicy : Policy.Contracts.Policy
 				var message = Resources.Messages.AzureSync_NoTenant.SafeFormat(
 						this.uriFormatter.BuildTypedReference(GraphPath.Tenants, "cyverex.graph.managedTenant",
 							Resources.Messages.AzureSync_AddTenant, request.Context, "_blank"));
-				actionAnnotation.Set(Constants.ShortTerms.ConfirmationText, message);
+				actionAnnotation.Set(Schema.Contracts.Constants.ShortTerms.ConfirmationText, message);
 			}
 		}
 	}

@@ -30,6 +30,9 @@ namespace Cyverex.ServiceManager.Office365.Contracts.Models
         [JsonProperty("scope")]
         public string Scope { get; set; }
 
+        [JsonProperty("startTime", NullValueHandling = NullValueHandling.Ignore)]
+        public DateTimeOffset? StartTime { get; set; }
+
         [JsonProperty("expiryTime", NullValueHandling = NullValueHandling.Ignore)]
         public DateTimeOffset? ExpiryTime { get; set; }
     }

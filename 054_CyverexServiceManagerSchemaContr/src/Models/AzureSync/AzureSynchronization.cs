@@ -285,6 +285,17 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.AzureSync
 
 
         /// <summary>
+        /// Name of the provisioning agent group; the group's agents are named with it as prefix.
+        /// </summary>
+        [System]
+        public string provisioningAgentGroup
+        {
+            get { return GetMember<string>(); }
+            set { SetMember(value); }
+        }
+
+
+        /// <summary>
         /// Computed and marked heavy, so it is derived rather than stored and the job state comes
         /// from the job itself.
         /// </summary>

@@ -21,6 +21,18 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.AzureSync
             set => SetMember(value);
         }
 
+        public azureSyncPartition[] connectorDomains
+        {
+            get => GetMember<azureSyncPartition[]>();
+            set => SetMember(value);
+        }
+
+        public managedPartition[] partitions
+        {
+            get => GetMember<managedPartition[]>();
+            set => SetMember(value);
+        }
+
         /// <summary>
         /// Computed from the server rather than set by callers.
         /// </summary>
