@@ -31,7 +31,7 @@ namespace Cyverex.ServiceManager.Office365
             foreach (var chunk in items.Batch(20))
             {
                 var urls = chunk.Select(PrepareUrl).ToArray();
-                var reader = readerFactory.CreateBatchReader(urls, maxPageSize: 500, properties: props, flow: flow);
+                var reader = readerFactory.CreateBatchReader(urls, null, pageSize: 500, props: props, flow: flow);
 
                 await reader.InitAsync();
 

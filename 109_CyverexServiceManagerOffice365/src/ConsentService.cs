@@ -761,10 +761,10 @@ namespace Cyverex.ServiceManager.Office365
 
                 foreach (var nextItem in permissions)
                 {
-                    await messageLogger.LogMessageAsync(resource: tenant,
-                                                        severity: severity.debug,
+                    await messageLogger.LogMessageAsync(null, null, null, target: tenant,
+                                                        severity: severity.debug, parameters: null, errors: null,
                                                         message: Messages.Creds_OfficePermissionsGranted,
-                                                        messageParameters: [nextItem.userConsentDisplayName ?? nextItem.name, nextItem.applicationDisplayName ?? nextItem.appId, nextItem.name]);
+                                                        messageArgs: [nextItem.userConsentDisplayName ?? nextItem.name, nextItem.applicationDisplayName ?? nextItem.appId, nextItem.name]);
                 }
             }
             catch
@@ -781,10 +781,10 @@ namespace Cyverex.ServiceManager.Office365
 
                 foreach (var nextItem in permissions)
                 {
-                    await messageLogger.LogMessageAsync(resource: tenant,
-                                                        severity: severity.error,
+                    await messageLogger.LogMessageAsync(null, null, null, target: tenant,
+                                                        severity: severity.error, parameters: null, errors: null,
                                                         message: Messages.Creds_OfficePermissionsGrantFailed,
-                                                        messageParameters: [nextItem.userConsentDisplayName ?? nextItem.name, nextItem.applicationDisplayName ?? nextItem.appId, nextItem.name, error.Message]);
+                                                        messageArgs: [nextItem.userConsentDisplayName ?? nextItem.name, nextItem.applicationDisplayName ?? nextItem.appId, nextItem.name, error.Message]);
                 }
             }
             catch

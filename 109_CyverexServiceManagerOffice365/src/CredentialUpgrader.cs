@@ -56,8 +56,8 @@ namespace Cyverex.ServiceManager.Office365
                     var credentials = tenant.credentials;
                     // Tenants with no credentials, or missing either kind, are skipped and keep
                     // whatever they have.
-                    var azureCreds = credentials?.FirstOrDefault(c => c.type == credentialType.azure);
-                    var exoCreds = credentials?.FirstOrDefault(c => c.type == credentialType.exchange);
+                    var azureCreds = credentials?.FirstOrDefault(c => c.type == credentialType.azureAD);
+                    var exoCreds = credentials?.FirstOrDefault(c => c.type == credentialType.exchangeOnline);
                     if (azureCreds != null && exoCreds != null)
                     {
                         try

@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Office365
                     var granted = await this.consentService.GrantMissingPermissionsAsync(tenant.id);
                     await this.consentService.GrantSigninPermissionsAsync(tenant.id);
 
-                    var clientSecretCredential = tenant.credentials?.FirstOrDefault(c => c.type == credentialType.client_secret);
+                    var clientSecretCredential = tenant.credentials?.FirstOrDefault(c => c.type == credentialType.appPassword);
                     // Permissions are re-verified only when the tenant has a client secret and at
                     // least one permission was newly granted; a null or empty result skips the
                     // check.
@@ -126,7 +126,7 @@ namespace Cyverex.ServiceManager.Office365
         {
             // Only client secret and certificate thumbprint credentials are checked; connected
             // systems are expanded with them.
-            var typeFilter = new FilterOption($"type eq '{credentialType.client_secret}' or type eq '{credentialType.certificate_thumbprint}'");
+            var typeFilter = new FilterOption($"type eq '{credentialType.appPassword}' or type eq '{credentialType.appToken}'");
             return this.requestService.SearchAllAsync(GraphPath.Credentials, null, new QueryOption[] { typeFilter, new ExpandOption("connectedSystems") });
         }
 
@@ -140,7 +140,7 @@ namespace Cyverex.ServiceManager.Office365
 
             // Messages with no severity count as ok, so an empty list consolidates from ok values
             // only.
-            var consolidatedSeverity = messageItems.Select(c => c.Get("severity", severity.ok)).ConsolidateSeverity();
+            var consolidatedSeverity = messageItems.Select(c => c.Get("severity", severity.success)).ConsolidateSeverity();
 
             logger.InfoFormat("Consolidated severity: {0}", consolidatedSeverity);
             return this.credentialsAlerts.UpdateAlertAsync(credentials, consolidatedSeverity);

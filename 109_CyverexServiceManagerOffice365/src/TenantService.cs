@@ -18,7 +18,6 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Ensure.That;
 using Flurl.Http;
 using Microsoft.Extensions.Primitives;
-using MoreLinq.Extensions;
 
 namespace Cyverex.ServiceManager.Office365;
 
@@ -176,7 +175,7 @@ internal sealed class TenantService : ITenantService
                     // pending licences do not enable features.
                     var serviceNames = (await requestService.SearchAllAsync(
                         GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "subscribedSkus"),
-                        selectFields: new[] { "servicePlans" }))
+                        attributes: new[] { "servicePlans" }))
                         .SelectMany(x => x.GetAsGraphCollection("servicePlans") ?? Array.Empty<GraphObject>())
                         .Where(x => x.Get<string>("provisioningStatus") == "Success")
                         .Select(x => x.Get<string>("servicePlanName"))

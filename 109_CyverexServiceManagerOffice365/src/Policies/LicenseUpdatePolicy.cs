@@ -79,6 +79,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
             }
         }
 
+        /// <summary>
+        /// Licenses are held and applied for users and groups only.
+        /// </summary>
+        private bool IsApplied(Request request)
+        {
+            return request.EntityType == userType || request.EntityType == groupType;
+        }
+
         private async Task<IEnumerable<string>> UpdateLicenseAsync(string entityPath, GraphObject entity, bool isUser)
         {
             var updatedProps = new List<string>();

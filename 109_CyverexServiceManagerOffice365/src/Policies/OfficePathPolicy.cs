@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -136,7 +137,7 @@ internal sealed partial class OfficePathPolicy : Policy.Contracts.Policy, ISchem
     {
         // Paths already present are kept, and function results get none because they lack an
         // addressable path.
-        if (path.RequestPath.EntityType is null || entity.IsValueSet("objectPath") || path.RequestPath.TargetType == TargetType.Function)
+        if (path.RequestPath.EntityType is null || entity.IsValueSet("objectPath") || path.RequestPath.TargetType == TargetType.Action)
         {
             return;
         }
@@ -226,7 +227,7 @@ internal sealed partial class OfficePathPolicy : Policy.Contracts.Policy, ISchem
         var id = entity.GetId();
         // A team read by key may come back without an id; the key from the request path is then
         // used.
-        if (id is null && path.RequestPath.TargetType == TargetType.SingleTarget)
+        if (id is null && path.RequestPath.IsInstance)
         {
             id = path.RequestPath.LastKey;
         }
@@ -237,6 +238,11 @@ internal sealed partial class OfficePathPolicy : Policy.Contracts.Policy, ISchem
         }
 
         return GraphPath.Build(path.TenantPath!, "teams", id);
+    }
+
+    private bool IsPropertyRequested(ReadRequest request)
+    {
+        return request.Attributes.IsSelectedOrDefault("objectPath");
     }
 
     private void PrepareRequest(ReadRequest request)
@@ -276,6 +282,8 @@ internal sealed partial class OfficePathPolicy : Policy.Contracts.Policy, ISchem
         public OfficePath(IRequestPath path)
         {
             RequestPath = path;
+            TenantPath = path.GetTenantPath();
+            HasTenantPath = TenantPath is not null;
         }
 
         internal IRequestPath RequestPath { get; }
@@ -291,5 +299,7 @@ internal sealed partial class OfficePathPolicy : Policy.Contracts.Policy, ISchem
         internal bool HasTenantPath { get; }
 
         private bool? isRecyclebin;
+
+        internal bool IsRecyclebin => isRecyclebin ??= RequestPath.IsOfficeRecycleBinPath();
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
@@ -91,5 +92,13 @@ internal sealed partial class RoleManagementAnnotationsPolicy(ITenantService ten
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// PIM state of the tenant the request path addresses; a failed lookup counts as off.
+    /// </summary>
+    private Task<bool> IsPIMEnabledAsync(ActionRequest request)
+    {
+        return _tenantService.IsPIMEnabledAsync(request.Path.GetTenantId(), false);
     }
 }

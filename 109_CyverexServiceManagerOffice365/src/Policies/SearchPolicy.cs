@@ -126,8 +126,8 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 // skipped, so "top" and "ORDER" give Top | Order = 3.
                 var supOpts = QueryOptType.None;
                 var anno = annotationService
-                    .GetTypeAnnotation(type, Constants.ShortTerms.UnsupportedQueryOptions);
-                var supOptStr = anno?.Get<IEnumerable<string>>(Constants.ShortTerms.UnsupportedQueryOptions);
+                    .GetTypeAnnotation(type, Schema.Contracts.Constants.ShortTerms.UnsupportedQueryOptions);
+                var supOptStr = anno?.Get<IEnumerable<string>>(Schema.Contracts.Constants.ShortTerms.UnsupportedQueryOptions);
 
                 if (supOptStr != null && supOptStr.Any())
                 {

@@ -63,8 +63,17 @@ internal sealed partial class SyncStatusPolicy : Cyverex.ServiceManager.Policy.C
       if (entity.IsValueSet("onPremisesSyncEnabled") || !delta)
       {
         var value = entity.Get<bool>("onPremisesSyncEnabled", false);
-        entity.Set("syncStatus", value ? syncStatus.Synchronized : syncStatus.NotSynchronized);
+        entity.Set("syncStatus", value ? syncStatus.synced : syncStatus.inCloud);
       }
+    }
+  }
+
+  private void PrepareRequest(ReadRequest request)
+  {
+    // The status is derived from onPremisesSyncEnabled, so it is selected along with syncStatus.
+    if (IsPropertyRequested(request) && !request.Attributes.IsSelectedOrDefault("onPremisesSyncEnabled"))
+    {
+      request.Attributes.AddSelected("onPremisesSyncEnabled");
     }
   }
 

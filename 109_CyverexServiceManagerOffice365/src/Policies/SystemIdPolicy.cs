@@ -1,3 +1,4 @@
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using log4net;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
@@ -15,7 +16,7 @@ internal sealed partial class SystemIdPolicy(ILog logger)
 {
   public override Task PostCreateAsync(CreateRequest request)
   {
-    SetTenantId(GetTenantId(request.Path), request.CreatedEntity);
+    SetTenantId(request.Path.GetTenantId(), request.CreatedEntity);
     return Task.CompletedTask;
   }
 
@@ -27,7 +28,7 @@ internal sealed partial class SystemIdPolicy(ILog logger)
   {
     if (request.Attributes.IsSelectedOrDefault("managedSystemId"))
     {
-      var tenantId = GetTenantId(request.Path);
+      var tenantId = request.Path.GetTenantId();
       // Without a tenant id in the path nothing is stamped.
       if (tenantId == null)
       {
@@ -72,7 +73,7 @@ internal sealed partial class SystemIdPolicy(ILog logger)
       return Task.CompletedTask;
     }
 
-    var tenantId = GetTenantId(request.Path);
+    var tenantId = request.Path.GetTenantId();
     if (tenantId == null)
     {
       return Task.CompletedTask;

@@ -109,7 +109,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     var credentials = await requestService.GetAsync(request.Path.ToString(true));
                     var credType = credentials.Get<credentialType>("type", default);
 
-                    if (credType != credentialType.AppPassword)
+                    if (credType != credentialType.appPassword)
                     {
                         return;
                     }
@@ -262,7 +262,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     var credentialsId = credentials.GetId();
 
                     var credType = credentials.Get<credentialType>("type", default);
-                    if (credType == credentialType.AppPassword || credType == credentialType.AppToken)
+                    if (credType == credentialType.appPassword || credType == credentialType.appToken)
                     {
                         // Setting the handler id marks this policy as the one that handles the
                         // action. It is set only for password and token credentials, so any other
@@ -306,7 +306,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     var credentialsId = credentials.GetId();
                     var credType = credentials.Get<credentialType>("type", default);
 
-                    if (credType != credentialType.AppPassword)
+                    if (credType != credentialType.appPassword)
                     {
                         logger.WarnFormat("Grant is not supported for serviceType. {0}", credType);
 
@@ -359,7 +359,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     var credentialsId = credentials.GetId();
                     var credType = credentials.Get<credentialType>("type", default);
 
-                    if (credType != credentialType.AppPassword && credType != credentialType.AppToken)
+                    if (credType != credentialType.appPassword && credType != credentialType.appToken)
                     {
                         logger.WarnFormat("RequestDeviceCode is not supported for serviceType. {0}", credType);
 
@@ -393,7 +393,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     var credentialsId = credentials.GetId();
                     var credType = credentials.Get<credentialType>("type", default);
 
-                    if (credType != credentialType.AppPassword && credType != credentialType.AppToken)
+                    if (credType != credentialType.appPassword && credType != credentialType.appToken)
                     {
                         logger.WarnFormat("PollDeviceCode is not supported for serviceType. {0}", credType);
 
@@ -437,7 +437,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     var credentialsId = credentials.GetId();
                     var credType = credentials.Get<credentialType>("type", default);
 
-                    if (credType != credentialType.AppPassword)
+                    if (credType != credentialType.appPassword)
                     {
                         logger.WarnFormat("PollDeviceCode is not supported for serviceType. {0}", credType);
 
@@ -634,7 +634,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             if (entityType.IsEqualOrDerivedFrom(credType))
             {
                 var credType = credentials?.Get<credentialType>("type", default) ?? default;
-                return credType == credentialType.AppPassword || credType == credentialType.AppToken;
+                return credType == credentialType.appPassword || credType == credentialType.appToken;
             }
             else
             {

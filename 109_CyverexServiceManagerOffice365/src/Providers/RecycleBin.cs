@@ -104,7 +104,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
                 logger.Info($"Executing action {request.Action} Id: {id}");
                 // Restore posts the bound action on the deleted item at deletedItems/{id}.
-                var result = await requestService.ExecuteActionAsync(new[] { deletedItems, id, RestoreAction });
+                var result = await requestService.ExecuteActionAsync(GraphPath.Build(deletedItems, id, RestoreAction));
                 request.SetResult(result);
             }
             else

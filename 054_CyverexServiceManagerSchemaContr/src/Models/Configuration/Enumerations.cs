@@ -66,7 +66,10 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Configuration
         managedHost = 6,
         generic = 7,
         azureResources = 8,
-        awsResources = 9
+        awsResources = 9,
+        // An application's own credentials: a client secret and a certificate (thumbprint).
+        appPassword = 10,
+        appToken = 11
     }
 
     /// <ignore/>
