@@ -69,9 +69,9 @@ namespace Cyverex.ServiceManager.Office365
             bool checkConsent = true)
         {
             var result = new CredentialsValidationResult { Messages = Array.Empty<messageItem>() };
-            // Only the plain credentials type is validated. Any other type, or a null credential,
+            // Only the Azure AD account credential is validated. Any other type, or a null credential,
             // returns an empty message list with no users set.
-            if (azureCredential?.type != credentialType.credentials)
+            if (azureCredential?.type != credentialType.azureAD)
             {
                 return result;
             }
@@ -82,7 +82,7 @@ namespace Cyverex.ServiceManager.Office365
             {
                 Tenant = tenant,
                 Items = new List<messageItem>(),
-                ServiceType = serviceType.graph
+                ServiceType = serviceType.azureAD
             };
             // Must run before the token check, because it fills UserRealm, and the token check
             // compares the token tenant with UserRealm.TenantId.
@@ -106,7 +106,7 @@ namespace Cyverex.ServiceManager.Office365
             {
                 Tenant = tenant,
                 Items = new List<messageItem>(),
-                ServiceType = serviceType.exo,
+                ServiceType = serviceType.exchangeOnline,
                 UserRealm = basicContext.UserRealm
             };
             token = await ValidateCredentialAsync(context);
@@ -147,7 +147,7 @@ namespace Cyverex.ServiceManager.Office365
             var credentials = credential.ToCredential();
             // Token acquisition goes through the consent retry policy, and its exceptions are not
             // caught here.
-            var token = await AcquireTokenAsync(credentials, null, serviceType.graph, true);
+            var token = await AcquireTokenAsync(credentials, null, serviceType.azureAD, true);
             var upn = token.Upn();
             // The UPN is needed both as a sanity check on the token and as input for the realm
             // lookup below.
@@ -175,7 +175,7 @@ namespace Cyverex.ServiceManager.Office365
         public async Task<AuthenticatedExoUser> CheckExoAsync(GraphObject credential)
         {
             var credentials = credential.ToCredential();
-            var token = await AcquireTokenAsync(credentials, null, serviceType.exo, true);
+            var token = await AcquireTokenAsync(credentials, null, serviceType.exchangeOnline, true);
             var upn = token.Upn();
             EnsureArg.IsNotNullOrEmpty(upn);
             var context = new ValidationContext
@@ -381,7 +381,7 @@ namespace Cyverex.ServiceManager.Office365
             var message = new messageItem
             {
                 dateTime = DateTime.UtcNow,
-                severity = severity.info
+                severity = severity.informational
             };
             context.Items.Add(message);
 
@@ -397,7 +397,7 @@ namespace Cyverex.ServiceManager.Office365
                     message.message = Messages.Creds_AccTypeValidationFailed;
                     return;
                 }
-                message.severity = severity.info;
+                message.severity = severity.informational;
                 message.message = Messages.Creds_AccTypeValidationSuccess;
             }
             catch (Exception e)
@@ -416,7 +416,7 @@ namespace Cyverex.ServiceManager.Office365
             var message = new messageItem
             {
                 dateTime = DateTime.UtcNow,
-                severity = severity.info
+                severity = severity.informational
             };
             context.Items.Add(message);
 
@@ -426,7 +426,7 @@ namespace Cyverex.ServiceManager.Office365
                 // error.
                 var token = await AcquireTokenAsync(passwordCredential, context.Tenant, context.ServiceType, false);
                 message.message = Messages.Creds_PwdCredValidationSuccess;
-                message.severity = severity.info;
+                message.severity = severity.informational;
                 return token;
             }
             catch (Exception e)
@@ -453,7 +453,7 @@ namespace Cyverex.ServiceManager.Office365
             var message = new messageItem
             {
                 dateTime = DateTime.UtcNow,
-                severity = severity.info
+                severity = severity.informational
             };
             context.Items.Add(message);
             try
@@ -462,7 +462,7 @@ namespace Cyverex.ServiceManager.Office365
                 switch (result.State)
                 {
                     case consentState.granted:
-                        message.severity = severity.info;
+                        message.severity = severity.informational;
                         message.message = string.Format(Messages.Creds_ConsentValidationGranted, credential.type.ToDisplayName());
                         break;
                     case consentState.partiallyGranted:
@@ -506,21 +506,21 @@ namespace Cyverex.ServiceManager.Office365
 
                 if (result.MailboxAccessFailure == null)
                 {
-                    context.AddMessageItem(string.Format(Messages.Creds_ExoValidationSuccess, credentialType.exchange.ToDisplayName()), severity.info);
+                    context.AddMessageItem(string.Format(Messages.Creds_ExoValidationSuccess, credentialType.exchangeOnline.ToDisplayName()), severity.informational);
                 }
                 else
                 {
                     context.AddMessageItem(
                         string.Format(
                             Messages.Creds_ExoValidationFailed,
-                            credentialType.exchange.ToDisplayName(),
+                            credentialType.exchangeOnline.ToDisplayName(),
                             result.MailboxAccessFailure.Message),
                         severity.error);
                 }
 
                 if (result.RecipientAccessFailure == null && result.RecipientPermissionsAccessFailure == null)
                 {
-                    context.AddMessageItem(Messages.Creds_ExoRecipientValidationSuccess, severity.info);
+                    context.AddMessageItem(Messages.Creds_ExoRecipientValidationSuccess, severity.informational);
                 }
                 else
                 {
@@ -529,20 +529,20 @@ namespace Cyverex.ServiceManager.Office365
                     // failure is expected and is only info.
                     var severity = result.IsGlobalAdmin() || !result.IsGlobalReader()
                         ? Schema.Contracts.severity.error
-                        : Schema.Contracts.severity.info;
+                        : Schema.Contracts.severity.informational;
                     var message = result.RecipientAccessFailure?.Message ?? result.RecipientPermissionsAccessFailure?.Message;
                     context.AddMessageItem(Messages.Creds_ExoRecipientValidationFailed, severity);
                 }
 
                 if (result.AuditLogAccessFailure == null)
                 {
-                    context.AddMessageItem(Messages.Creds_ExoAuditValidationSuccess, severity.info);
+                    context.AddMessageItem(Messages.Creds_ExoAuditValidationSuccess, severity.informational);
                 }
                 else
                 {
                     // Missing audit log access is only a warning, so CheckContextError does not
                     // reject the credential for it.
-                    context.AddMessageItem(Messages.Creds_ExoAuditValidationFailed, severity.warn);
+                    context.AddMessageItem(Messages.Creds_ExoAuditValidationFailed, severity.warning);
                 }
 
                 return result;
@@ -563,7 +563,7 @@ namespace Cyverex.ServiceManager.Office365
             var message = new messageItem
             {
                 dateTime = DateTime.UtcNow,
-                severity = severity.info
+                severity = severity.informational
             };
             context.Items.Add(message);
 
@@ -587,7 +587,7 @@ namespace Cyverex.ServiceManager.Office365
                 else
                 {
                     message.message = string.Format(Messages.Creds_TokenCredValidationSuccess, tokenCredential.name);
-                    message.severity = Schema.Contracts.severity.info;
+                    message.severity = Schema.Contracts.severity.informational;
                 }
                 // The token is returned even when the identity or tenant check failed, so the
                 // later checks still run on it.
@@ -620,14 +620,14 @@ namespace Cyverex.ServiceManager.Office365
                 var result = await authService.GetAuthenticatedUserAsync(context.Token);
                 if (result.IsGlobalAdmin())
                 {
-                    context.AddMessageItem(Messages.Creds_GlobalAdminValidationSuccess, severity.info);
+                    context.AddMessageItem(Messages.Creds_GlobalAdminValidationSuccess, severity.informational);
                 }
                 else if (result.IsGlobalReader())
                 {
-                    context.AddMessageItem(Messages.Creds_ReaderMemberValidated, severity.info);
+                    context.AddMessageItem(Messages.Creds_ReaderMemberValidated, severity.informational);
                     if (!result.IsTeamsAdmin())
                     {
-                        context.AddMessageItem(Messages.Creds_TeamAdminsMemberFailed, severity.info);
+                        context.AddMessageItem(Messages.Creds_TeamAdminsMemberFailed, severity.informational);
                     }
                 }
                 else

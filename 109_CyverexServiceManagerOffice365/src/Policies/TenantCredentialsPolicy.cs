@@ -536,7 +536,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
             // An unlinked credential has no tenant to check against, so its state is reset to Ok
             // with no messages, and any alert is updated to match.
-            var checkState = new CheckResult(severity.Ok);
+            var checkState = new CheckResult(severity.success);
 
             await UpdateCredentialsStateAsync(credentials.GetId(), checkState, tenant.GetId());
             await UpdateCredentialsAlertsAsync(credentials, checkState.Severity);
@@ -565,7 +565,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 {
                     dateTime = DateTime.UtcNow,
                     message = Messages.Creds_NoManagedTenantAssigned,
-                    severity = severity.CriticalConfig
+                    severity = severity.critical
                 });
             }
             else
@@ -576,7 +576,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     {
                         dateTime = DateTime.UtcNow,
                         message = string.Format(Messages.Creds_ManagedsystemDisabled, tenant.GetName()),
-                        severity = severity.WarningConfig
+                        severity = severity.warning
                     });
                 }
                 else
@@ -596,7 +596,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             if (tenantId == null)
             {
                 logger.Warn("Tenant id is null.");
-                return severity.Ok;
+                return severity.success;
             }
 
             var credentials = await requestService.SearchAllAsync(GraphPath.Build(GraphPath.Tenants, tenantId, "credentials"), null, null, ExecutionFlow.Internal);
@@ -609,7 +609,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // credential, so each credential's state must already be written before this runs. A
             // null search result counts as Ok. An empty list goes to ConsolidateSeverity, and its
             // result for no items is whatever that extension returns.
-            var tenantSeverity = credentials == null ? severity.Ok : credentials.Select(c => c.Get<severity>("state", default)).ConsolidateSeverity();
+            var tenantSeverity = credentials == null ? severity.success : credentials.Select(c => c.Get<severity>("state", default)).ConsolidateSeverity();
             logger.InfoFormat("Consolidated severity: {0} tenant: {1}", tenantSeverity, tenantId);
 
             var mergeTenant = new GraphObject();
@@ -741,13 +741,13 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
                 if (ex is Contracts.Exceptions.ConsentNotGrantedException)
                 {
-                    return consentState.NotGranted;
+                    return consentState.notGranted;
                 }
             }
 
             if (token == null)
             {
-                return consentState.NoAccount;
+                return consentState.invalidCredentials;
             }
 
             var result = await consentService.CheckConsentAsync(token);
@@ -791,7 +791,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 // time. Otherwise the message's time and severity are used.
                 LastChecked = message == null ? DateTime.UtcNow : message.dateTime;
                 Messages = message == null ? Array.Empty<messageItem>() : new messageItem[] { message };
-                Severity = message == null ? severity.Ok : message.severity;
+                Severity = message == null ? severity.success : message.severity;
             }
 
             internal CheckResult(severity severity)
