@@ -73,7 +73,7 @@ internal class ChangeStatsMonitor : IChangeStatesMonitor, IHostedService
             return;
         }
 
-        var sources = notificationSources.GetAll( WellknownNotificationSources.ChangeStatistics.ToString() );
+        var sources = notificationSources.GetAll( WellknownNotificationSources.ChangeStats.ToString() );
 
         foreach( var source in sources )
         {
@@ -120,7 +120,7 @@ internal class ChangeStatsMonitor : IChangeStatesMonitor, IHostedService
 
             if ( items != null && items.Any() )
             {
-                await notificationService.OnEventAsync( NotificationAction.Changed, source, items.Select( item => item.Properties ) );
+                await notificationService.OnEventAsync( NotificationAction.Modify, source, items.Select( item => item.Properties ) );
             }
         }
     }

@@ -50,8 +50,8 @@ namespace Cyverex.ServiceManager.Statistics
                 if (counters?.Any() == true)
                     return counters; // record has saved statistics, i.e. it is a historical record
 
-                return perfCounterService.GetContextCounters(execRecord.GetId(), performanceCounterType.DataProviderCounters,
-                    performanceCounterType.ProcessCounters);
+                return perfCounterService.GetContextCounters(execRecord.GetId(), performanceCounterType.databaseRequestsByJob,
+                    performanceCounterType.remoteRequestsByJob);
             }
 
             // Only the children's own counters are merged here; the parent record contributes
@@ -66,12 +66,12 @@ namespace Cyverex.ServiceManager.Statistics
                     // the result.
                     if (jobManagerFactory.IsActionType(schema.GetEntityType(actionRecord.objectType)))
                     {
-                        var actionCounters = actionRecord.preservedPerformanceCounters;
+                        IEnumerable<performanceCounterData> actionCounters = actionRecord.preservedPerformanceCounters;
                         // Same rule as for a single record: preserved counters win, and live
                         // counters are used only when none were saved.
                         if (actionCounters?.Any() != true)
                             actionCounters = perfCounterService.GetContextCounters(actionRecord.id,
-                                performanceCounterType.DataProviderCounters, performanceCounterType.ProcessCounters);
+                                performanceCounterType.databaseRequestsByJob, performanceCounterType.remoteRequestsByJob);
 
                         counters = counters.MergeCounters(actionCounters);
                     }

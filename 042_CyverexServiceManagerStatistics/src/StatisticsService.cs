@@ -18,7 +18,7 @@ using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Ensure.That;
 using log4net;
-using MoreLinq.Extensions;
+using static MoreLinq.Extensions.ForEachExtension;
 
 namespace Cyverex.ServiceManager.Statistics;
 
@@ -107,7 +107,7 @@ public class StatisticsService(
     public async Task BuildCounterAsync(string id, bool silentJobRun)
     {
         var statsRun = new StatsRun();
-        var counter = await requestService.GetAsync(GraphPath.Build(GraphPath.Counters, id), select: new[] { nameof(entity.objectType) });
+        var counter = await requestService.GetAsync(GraphPath.Build(GraphPath.Counters, id), attributes: new[] { nameof(entity.objectType) });
         if (counter.IsObjectType("cyverex.graph.licenseCounter"))
         {
             statsRun.License = true;
@@ -173,7 +173,7 @@ public class StatisticsService(
     {
         var counter = await requestService.SearchFirstAsync(
             GraphPath.Counters,
-            filters: new[] { new FilterOption("objectType eq 'cyverex.graph.protectedItemsCounter'") }
+            options: new[] { new FilterOption("objectType eq 'cyverex.graph.protectedItemsCounter'") }
         );
         if (counter != null)
         {

@@ -61,8 +61,8 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
             var lookup = this.schema.GetPropertiesLookup(entityType);
 
             knownAggregators = new(StringComparer.OrdinalIgnoreCase);
-            AddKnown(nameof(GraphEntity.objectType), AggregationPropertyKind.ObjectType);
-            AddKnown(nameof(GraphEntity.managedSystemId), AggregationPropertyKind.SystemId, null, "SystemName");
+            AddKnown(nameof(entity.objectType), AggregationPropertyKind.ObjectType);
+            AddKnown(nameof(entity.managedSystemId), AggregationPropertyKind.SystemId, null, "SystemName");
 
             var historyRecordEntity = this.schema.GetEntityType("cyverex.graph.historyRecord");
             // The same local AddKnown reads this captured lookup, so it has to be replaced before
@@ -86,7 +86,7 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
     public async Task<IEnumerable<EffectiveCounterRule>> GetRulesAsync()
     {
         FilterOption filter = new("disabled eq false");
-        var rulesEnum = await this.requestService.SearchAllAsync<aggregationRule>(GraphPath.AggregationRules, filter: [filter]);
+        var rulesEnum = await this.requestService.SearchAllAsync<aggregationRule>(GraphPath.AggregationRules, options: [filter]);
         var rules = (await Task.WhenAll(rulesEnum.Select(c => this.AllocateEffectiveRuleAsync(c))))
                .Where(c => c != null);
 
@@ -100,7 +100,7 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
         var apply = new ApplyOption(rule.Filter, rule.Aggregation?.Select(c => c.Name), "count");
         var order = new OrderOption("count", ascending: false);
 
-        var aggregationData = await this.requestService.SearchAllAsync(rule.Path, filter: new QueryOption[] { apply, order });
+        var aggregationData = await this.requestService.SearchAllAsync(rule.Path, options: new QueryOption[] { apply, order });
         token.ThrowIfCancellationRequested();
 
         bool totalsApplicable = true;
@@ -195,7 +195,7 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
         // The counter is found by name and rule id; the name is escaped because it is placed
         // inside a quoted filter literal.
         var filter = new FilterOption($"{nameof(simpleCounter.name)} eq '{UriHelper.EscapeValue(rule.CounterName)}' and {nameof(simpleCounter.aggregationRuleId)} eq '{rule.Id}'");
-        var counter = await this.requestService.SearchFirstAsync<simpleCounter>(GraphPath.Counters, filter: [filter]);
+        var counter = await this.requestService.SearchFirstAsync<simpleCounter>(GraphPath.Counters, options: [filter]);
 
         if (counter == null)
         {
@@ -252,7 +252,7 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
         // The seed value carries the group count returned by the "count" aggregation; the loop
         // below multiplies it out into one value per combination of property values, each cloned
         // so no two results share an instance.
-        result.Add(new simpleCounterValue { count = entity.Get(nameof(GraphEntity.count), 0) });
+        result.Add(new simpleCounterValue { count = entity.Get(nameof(simpleCounterValue.count), 0) });
 
         foreach (var aggrProp in aggregations)
         {
@@ -465,13 +465,13 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
         };
     }
 
-    public ChangeFilterResult CheckChange(Microsoft.OData.Edm.IEdmStructuredType objectType, GraphChange change, string path, bool collectionItem) => ChangeFilterResult.Keep;
+    public ChangeFilterResult CheckChange(Microsoft.OData.Edm.IEdmStructuredType objectType, GraphChange change, string path, bool collectionItem) => ChangeFilterResult.Accepted;
 
     /// <summary>
     /// The count is left out of comparison so that values differing only in count are treated as
     /// the same group.
     /// </summary>
-    public bool IsIgnoredProperty(Microsoft.OData.Edm.IEdmStructuredType objectType, string propertyName) => propertyName == nameof(GraphEntity.count);
+    public bool IsIgnoredProperty(Microsoft.OData.Edm.IEdmStructuredType objectType, string propertyName) => propertyName == nameof(simpleCounterValue.count);
 
     /// <summary>
     /// A counter value matches a mandatory element if any of its property values equals it, using

@@ -46,7 +46,7 @@ public sealed class StatsStorageInitializer : IStorageInitializer
                .AddText("dailyStats");
 
         //Create the security statistics collection table
-        modeler.AddTable("AggregationRules", TableTemplate.AddStatic)
+        modeler.AddTable("AggregationRules", TableTemplate.DirectoryObject)
                .AddVersioning()
                .AddText("targetType", 450)
                .AddText("advancedFilter")

@@ -49,8 +49,8 @@ public sealed class ThreatAlertStatsService : ThreatSeverityStatsBaseService
     /// </summary>
     protected override async Task<IEnumerable<GraphObject>> ReadCurrentStatDataAsync()
     {
-        var filter           = $"{nameof(AlertObject.status)} eq '{alertStatus.@new}'";
-        var filterApplyGroup = new ApplyOption(filter, new[] { nameof(AlertObject.severity) }, "count");
+        var filter           = $"{nameof(alert.status)} eq '{alertStatus.@new}'";
+        var filterApplyGroup = new ApplyOption(filter, new[] { nameof(alert.severity) }, "count");
 
         // The timer starts after the query options are built, so the logged time covers only the
         // search.
@@ -60,7 +60,7 @@ public sealed class ThreatAlertStatsService : ThreatSeverityStatsBaseService
             await requestService.SearchAllAsync
                                 (
                                     GraphPath.RiskAssessmentAlerts,
-                                    new[] { nameof(AlertObject.severity) },
+                                    new[] { nameof(alert.severity) },
                                     new[] { filterApplyGroup },
                                     ExecutionFlow.Multithreaded
                                 );

@@ -355,7 +355,7 @@ public abstract class ThreatSeverityStatsBaseService : IThreatStatsService, IIni
         foreach (var cs in dailyCache.Values)
         {
             var low = (lowRangeTime + cs.OffsetSpan).Date;
-            _ = cs.Clear(low);
+            cs.Clear(low);
         }
     }
 
@@ -454,14 +454,14 @@ public abstract class ThreatSeverityStatsBaseService : IThreatStatsService, IIni
         return this.requestService.UpdateNoResponseAsync(
             GraphPath.Build(GraphPath.Counters, ThreatsCounterId),
             c,
-            operation: ExecutionFlow.Write);
+            flow: ExecutionFlow.Write);
     }
 
     public async Task PostInitializeAsync()
     {
         var sc = await this.requestService.TryGetAsync<timeLineCounter>(
             path: GraphPath.Build(GraphPath.Counters, ThreatsCounterId),
-            send: true);
+            suppressAnyError: true);
 
         if (sc == null)
         {
@@ -474,10 +474,10 @@ public abstract class ThreatSeverityStatsBaseService : IThreatStatsService, IIni
                 dailyStats = Array.Empty<timeZoneStats>()
             };
 
-            sc = await this.requestService.CreateAsync(
+            sc = await this.requestService.CreateAsync<timeLineCounter>(
                 path: GraphPath.Counters,
-                value: sc,
-                operation: ExecutionFlow.Write);
+                values: sc,
+                flow: ExecutionFlow.Write);
         }
         else
         {

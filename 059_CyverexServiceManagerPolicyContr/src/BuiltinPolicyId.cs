@@ -358,6 +358,11 @@ namespace Cyverex.ServiceManager.Policy.Contracts
         public static readonly Guid ChangeStatsAction = new Guid("425086A7-F0A6-4AD0-9D4E-B83CACEB214A");
 
         /// <summary>
+        /// The change stats notification.
+        /// </summary>
+        public static readonly Guid ChangeStatsNotification = new Guid("37B7AA45-187C-473D-AEBA-4AE3E3224A45");
+
+        /// <summary>
         /// The management system invalidate cache.
         /// </summary>
         public static readonly Guid ManagementSystemInvalidateCache = new Guid("B8053183-AF11-4CEC-86C3-E1E41F49C9B4");

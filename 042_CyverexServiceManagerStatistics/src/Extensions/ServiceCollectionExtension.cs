@@ -66,6 +66,7 @@ namespace Cyverex.ServiceManager.Statistics.Extensions
 
             // Add policy services
             .AddPolicy<TimelineStatsPolicy>()
+            .AddPolicy<ChangeStatsNotificationPolicy>()
             .AddPolicy<StatsCounterPolicy>()
             .AddPolicy<PerfCountersPolicy>()
 

@@ -257,7 +257,7 @@ internal sealed class LicenseCounterAction : JobActionBase<licenseCounterActionC
             TenantId = managedTenant.GetId()
         };
         // Single quotes in the system id are doubled to keep the OData string literal intact.
-        var exceptChanges = $"{nameof(user.accountEnabled).CamelCase()} eq true and {nameof(user.assignedLicenses).CamelCase()}/any() and {nameof(user.deletedDateTime).CamelCase()} eq null and {nameof(user.managedSystemId).CamelCase()} eq '{managedTenant.GetId()?.Replace("'", "''")}'";
+        var exceptChanges = $"accountEnabled eq true and assignedLicenses/any() and deletedDateTime eq null and managedSystemId eq '{managedTenant.GetId()?.Replace("'", "''")}'";
         var queryOptions = new QueryOption[]
         {
             new TopOption(int.MaxValue),
@@ -314,7 +314,7 @@ internal sealed class LicenseCounterAction : JobActionBase<licenseCounterActionC
             DomainName = managedPartition.GetName(),
             DomainId = managedPartition.GetId()
         };
-        var exceptChanges = $"{nameof(adUser.accountEnabled).CamelCase()} eq true and {nameof(adUser.objectClass).CamelCase()}/any(x:x eq 'User') and {nameof(adUser.sAMAccountName).CamelCase()} ne null and {nameof(adUser.deletedDateTime).CamelCase()} eq null and {nameof(adUser.sAMAccountType).CamelCase()} eq {805306368} and {nameof(adUser.managedSystemId).CamelCase()} eq '{managedPartition.GetId()?.Replace("'", "''")}'";
+        var exceptChanges = $"accountEnabled eq true and objectClass/any(x:x eq 'User') and sAMAccountName ne null and deletedDateTime eq null and sAMAccountType eq {805306368} and managedSystemId eq '{managedPartition.GetId()?.Replace("'", "''")}'";
         var queryOptions = new QueryOption[]
         {
             new TopOption(int.MaxValue),
@@ -323,7 +323,7 @@ internal sealed class LicenseCounterAction : JobActionBase<licenseCounterActionC
         var users = await requestService.SearchAllAsync(
             GraphPath.Build("history",
                 "microsoft.ad.directoryObject"),
-            new[] { nameof(adUser.originalId).CamelCase() },
+            new[] { "originalId" },
             queryOptions,
             ExecutionFlow.Queued);
         cancellationToken.ThrowIfCancellationRequested();

@@ -9,6 +9,7 @@ using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Constants = Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;

@@ -1,4 +1,5 @@
 namespace Cyverex.ServiceManager.Statistics.Policies {
+    using Cyverex.ServiceManager.Common.Contracts;
     using Cyverex.ServiceManager.Policy.Contracts;
     using Cyverex.ServiceManager.Provider.Contracts.Extensions;
     using Cyverex.ServiceManager.Provider.Contracts.Requests;
