@@ -53,7 +53,7 @@ public class TokenServerTests
         }
     }
 
-    private static TestServer StartTokenServer()
+    private static TestServer StartTokenServer(IAuthorizationService? authorization = null, IRequestService? requests = null)
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
@@ -68,8 +68,8 @@ public class TokenServerTests
             .ConfigureServices(services => services
                 .AddSingleton(LogManager.GetLogger(typeof(TokenServerTests)))
                 .AddSingleton(uris)
-                .AddSingleton(Fake<IRequestService>.Create())
-                .AddSingleton(Fake<IAuthorizationService>.Create())
+                .AddSingleton(requests ?? Fake<IRequestService>.Create())
+                .AddSingleton(authorization ?? Fake<IAuthorizationService>.Create())
                 .AddSingleton(Fake<IApplication>.Create())
                 .AddIdentityServices(configuration))
             .Configure(app => app.UseIdentityServer());
@@ -106,5 +106,42 @@ public class TokenServerTests
         var refused = await RequestTokenAsync(client, "other.client", "right-password");
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains("invalid_client", await refused.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task TokenEndpoint_IssuesABearerTokenForAcceptedCredentials_AndRefusesAWrongPassword()
+    {
+        var subject = Guid.NewGuid().ToString();
+        // the sign-in the authorization module does against AD: only alice's right password is accepted
+        var authorization = Fake<IAuthorizationService>.Create(("SigninPasswordAsync", args =>
+            (string)args[1] == "alice" && (string)args[2] == "right-password"
+                ? new Cyverex.ServiceManager.Authentication.Contracts.Models.Identity { SubjectId = subject, Username = "alice" }
+                : null));
+        // the account the profile service finds for the subject
+        var requests = Fake<IRequestService>.Create(("TryGetAsync", args =>
+            ((string)args[0]).EndsWith(subject) ? new Cyverex.ServiceManager.Schema.Contracts.Models.GraphObject(new Dictionary<string, object> { ["id"] = subject, ["name"] = "alice" }) : null));
+        using var server = StartTokenServer(authorization, requests);
+        var client = server.CreateClient();
+
+        var issued = await RequestTokenAsync(client, "csm.client", "right-password");
+        var body = await issued.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, issued.StatusCode);
+        using (var document = JsonDocument.Parse(body))
+        {
+            Assert.Equal("Bearer", document.RootElement.GetProperty("token_type").GetString());
+            var token = document.RootElement.GetProperty("access_token").GetString()!;
+            var payload = JsonDocument.Parse(Base64UrlDecode(token.Split('.')[1]));
+            Assert.Equal(subject, payload.RootElement.GetProperty("sub").GetString());
+        }
+
+        var wrong = await RequestTokenAsync(client, "csm.client", "wrong-password");
+        Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+        Assert.Contains("invalid_grant", await wrong.Content.ReadAsStringAsync());
+    }
+
+    private static string Base64UrlDecode(string part)
+    {
+        part = part.Replace('-', '+').Replace('_', '/');
+        return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '=')));
     }
 }
