@@ -43,6 +43,8 @@ public class LicenseCheckPolicyTests
         public ISubscriptionService Subscriptions = null!;
         public List<subscription> Stored = new();
         public List<string> Alerts = new();
+        public List<string> Written = new();
+        public IRequestService Requests = null!;
         public effectiveAnnotation TypeAnnotation = new();
 
         public void Dispose() => Provider.Dispose();
@@ -57,6 +59,14 @@ public class LicenseCheckPolicyTests
             if (method.Name == nameof(IRequestService.SearchAllAsync) && method.ReturnType == typeof(Task<List<subscription>>))
             {
                 return Task.FromResult(setup.Stored.ToList());
+            }
+            if (method.Name is nameof(IRequestService.CreateAsync) or nameof(IRequestService.UpdateAsync))
+            {
+                setup.Written.Add((string)args[0]!);
+            }
+            if (method.Name == nameof(IRequestService.GetAsync) && (string)args[0]! == "root")
+            {
+                return Task.FromResult(new GraphObject(new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["systemId"] = "5e1f0a7c-2b1d-4c3e-9f00-000000000001" }));
             }
             if (method.Name == nameof(IRequestService.SearchAsync))
             {
@@ -89,6 +99,7 @@ public class LicenseCheckPolicyTests
             .AddSingleton(FakeOf<IPortalUriFormatter>.Create((m, a) => null))
             .AddLicensingServices(configuration);
         services.AddSingleton<ILicensingService>(sp => setup.Licensing);
+        setup.Requests = requests;
         setup.Provider = QueryPipelineTests.BuildServices(services, s => s.AddSingleton(requests));
         setup.Subscriptions = setup.Provider.GetRequiredService<ISubscriptionService>();
         setup.Licensing = new LicensingService(log, null!, null!, setup.Provider.GetRequiredService<IProductSettings>(), null!,
@@ -167,5 +178,26 @@ public class LicenseCheckPolicyTests
         await setup.Licensing.InitializeAsync();
         var warning = Assert.Single(setup.Alerts);
         Assert.Contains("10", warning);
+    }
+
+    [Fact]
+    public async Task StartTrial_IsRefusedAndRecordsNothing_WhenTheVendorEndpointDoesNotAnswer()
+    {
+        using var setup = Create();
+        var log = LogManager.GetLogger(typeof(LicenseCheckPolicyTests));
+        // the trial start reports the lead to the subscription endpoint, which points at this machine
+        // where nothing answers; its metadata service is built without the licence reader, which
+        // only reads keys of stored subscriptions (there are none)
+        var meta = new LicenseMetaService(log, setup.Requests, FakeOf<Cyverex.ServiceManager.Storage.Contracts.IDatabaseMetadata>.Create((m, a) => null), null!,
+            FakeOf<Cyverex.ServiceManager.Provider.Contracts.Serialization.IJsonSerializer>.Create((m, a) => null), FakeOf<IOfficeLicenseService>.Create((m, a) => null));
+        var lead = ActivatorUtilities.CreateInstance<LeadService>(setup.Provider, meta);
+        var licensing = new LicensingService(log, null!, lead, setup.Provider.GetRequiredService<IProductSettings>(), meta,
+            setup.Provider.GetRequiredService<ILicenseAlerting>(), setup.Requests, setup.Subscriptions);
+
+        var refused = await Assert.ThrowsAsync<LicenseActivateLeadFailedException>(() => licensing.StartTrialAsync("admin@example.test", null));
+
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.DoesNotContain(setup.Written, path => path.StartsWith(GraphPath.RootSettings));
+        Assert.Equal(productState.notLicensed, (await licensing.GetProductStateAsync()).State);
     }
 }
