@@ -107,7 +107,7 @@ public class StatisticsTests
         try
         {
             alertTimeLineItem? last = null;
-            for (var i = 0; i < 100 && last?.Get("high", 0) != 3; i++)
+            for (var i = 0; i < 100 && (last?.Get("high", 0) != 3 || written.Count == 0); i++)
             {
                 await Task.Delay(100);
                 last = (await threats.GetLastHourStatsAsync()).Last();
