@@ -65,7 +65,7 @@ public abstract class InstallDCBase : AgentAction
     {
         if (LanmanNT == GetProductOptions())
         {
-            return new DCPromoActionResult(ExecutionResult.Failure)
+            return new DCPromoActionResult(ExecutionResult.failure)
             {
                 DCPromoResult = new DCPromoResult
                 {
@@ -76,7 +76,7 @@ public abstract class InstallDCBase : AgentAction
             };
         }
 
-        return new DCPromoActionResult(ExecutionResult.Success);
+        return new DCPromoActionResult(ExecutionResult.success);
     }
 
     /// <summary>
@@ -101,13 +101,13 @@ public abstract class InstallDCBase : AgentAction
         var status = result?.Properties["Status"]?.Value?.ToString();
         // Any recorded error fails the action even when the script's Status is not "Error".
         var exec = status?.Equals("Error", StringComparison.OrdinalIgnoreCase) == true || lastError != null
-            ? ExecutionResult.Failure
-            : ExecutionResult.Success;
+            ? ExecutionResult.failure
+            : ExecutionResult.success;
         // Reboot codes override Failure, so for example code 53 with Status "Error" still yields
         // Pending.
         if (NeedToRebootErrorCodes.Contains(errorCode))
         {
-            exec = ExecutionResult.Pending;
+            exec = ExecutionResult.warning;
         }
 
         var res = new DCPromoActionResult(exec);

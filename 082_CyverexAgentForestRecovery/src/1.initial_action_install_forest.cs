@@ -24,9 +24,9 @@ public class InstallForest : InstallDCBase
     {
     }
 
-    public override AgentOp AgentOp => AgentOp.AgentInstallForestAction;
+    public override AgentOp AgentOp => AgentOp.InstallForest;
 
-    public override string Name => Actions.ActionName_InstallForest;
+    public override string Name => Resources.Actions.ActionName_InstallForest;
 
     public override IEnumerable<string> ArgumentNames => new[]
     {
@@ -68,7 +68,7 @@ public class InstallForest : InstallDCBase
         // Stops before any DNS or promotion change when the machine is already a domain
         // controller.
         var canInstallResult = VerifyCanInstall();
-        if (canInstallResult != null && canInstallResult.ExecutionResult == ExecutionResult.Failure)
+        if (canInstallResult != null && canInstallResult.ExecutionResult == ExecutionResult.failure)
         {
             context.Report(canInstallResult.DCPromoResult?.message, Severity.Error);
             return canInstallResult;
@@ -76,7 +76,7 @@ public class InstallForest : InstallDCBase
 
         // Points every adapter's DNS at the loopback addresses so the new domain controller
         // resolves through its own DNS server.
-        context.Report(string.Format(Messages.Action_ResetDNSLoopback, fqdn), Severity.Information);
+        context.Report(string.Format(Messages.Action_ResetDNSLoopback, fqdn), Severity.Informational);
         await _powerShell.InvokePSScriptAsync<PSObject>(@"
                  $ProgressPreference='SilentlyContinue'
                  Get-NetAdapter | Set-DnsClientServerAddress -ServerAddresses '127.0.0.1','::1'

@@ -22,7 +22,7 @@ public class AccessBackupsStorages : AgentAction
         _storageService = storageService;
     }
 
-    public override AgentOp AgentOp => AgentOp.AccessSourceStorage;
+    public override AgentOp AgentOp => AgentOp.AcessBackupStorages;
 
     public override IEnumerable<string> ArgumentNames => new[] { nameof(WorkflowContext.BackupLocations) };
 

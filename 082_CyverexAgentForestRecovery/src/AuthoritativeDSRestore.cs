@@ -67,7 +67,7 @@ public class AuthoritativeDSRestore : AgentAction
                     {
                         output.Append(_ntdsUtilService.PartialAuthoritativeRestore(subTree, inc));
 
-                        context?.Report(string.Format(Resources.Messages.ActionAuthRestoreSubtree, subTree, inc), Severity.Information);
+                        context?.Report(string.Format(Resources.Messages.ActionAuthRestoreSubtree, subTree, inc), Severity.Informational);
                     }
                     catch (Exception e)
                     {

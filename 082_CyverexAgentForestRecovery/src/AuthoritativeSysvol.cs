@@ -17,7 +17,7 @@ namespace Cyverex.Agent.ForestRecovery
             this.fileReplicationService = fileReplicationService;
         }
 
-        public override AgentOp AgentOp => AgentOp.AuthoritativeSysVol;
+        public override AgentOp AgentOp => AgentOp.AuthoritativeSysvol;
 
         public override IEnumerable<string> ArgumentNames => new[] { nameof(WorkflowContext.IsSysvolAuthoritative) };
 

@@ -106,7 +106,7 @@ namespace Cyverex.Agent.ForestRecovery
 
             if (wuStatus.IsUpdateInProgress == true)
             {
-                return new ActionResult(ExecutionResult.Failure)
+                return new ActionResult(ExecutionResult.failure)
                 {
                     Errors = new[] { new ExecutionError() { message = Resources.Errors.Backup_WUIsInProgress } }
                 };
@@ -134,7 +134,7 @@ namespace Cyverex.Agent.ForestRecovery
             // producing incomplete metadata.
             if (serverBackup == null || serverBackup.ForestControllers == null || serverBackup.MachineInfo == null)
             {
-                return new ActionResult(ExecutionResult.Failure)
+                return new ActionResult(ExecutionResult.failure)
                 {
                     Errors = new[] { new ExecutionError() { message = Resources.Errors.BackupMetadataEmpty } }
                 };

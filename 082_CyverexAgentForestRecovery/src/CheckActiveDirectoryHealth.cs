@@ -79,7 +79,7 @@ public class CheckActiveDirectoryHealth : AgentAction
                 // after it.
                 _log.Error($"Failed to execute test {test.name}", ex);
                 result = new() { test = test.name };
-                result.executionResult = ExecutionResult.Failed;
+                result.executionResult = ExecutionResult.failure;
                 result.errors = new[]
                 {
                     ex.ToExecutionError()
@@ -127,13 +127,13 @@ public class CheckActiveDirectoryHealth : AgentAction
                     return Task.FromResult(new HealthCheckTestResult
                     {
                         test = testName,
-                        executionResult = ExecutionResult.Failed,
+                        executionResult = ExecutionResult.failure,
                         message = result,
                         errors = new[] { error }
                     });
                 }
             }
-            return Task.FromResult(new HealthCheckTestResult { test = testName, executionResult = ExecutionResult.Complete, message = result });
+            return Task.FromResult(new HealthCheckTestResult { test = testName, executionResult = ExecutionResult.success, message = result });
 
         }
         catch(Exception ex)
@@ -141,7 +141,7 @@ public class CheckActiveDirectoryHealth : AgentAction
             return Task.FromResult(new HealthCheckTestResult
             {
                 test = testName,
-                executionResult = ExecutionResult.Failed,
+                executionResult = ExecutionResult.failure,
                 errors = new[] { ex.ToExecutionError() }
             });
         }
@@ -209,7 +209,7 @@ public class CheckActiveDirectoryHealth : AgentAction
             return new HealthCheckTestResult
             {
                 test = "bpa",
-                executionResult = ExecutionResult.Complete,
+                executionResult = ExecutionResult.success,
                 bpaResults = results
             };
         }
@@ -218,7 +218,7 @@ public class CheckActiveDirectoryHealth : AgentAction
             return new HealthCheckTestResult
             {
                 test = "bpa",
-                executionResult = ExecutionResult.Failed,
+                executionResult = ExecutionResult.failure,
                 errors = new[] { ex.ToExecutionError() }
             };
         }

@@ -75,14 +75,14 @@ namespace Cyverex.Agent.ForestRecovery
                     var success = outputResult?.ToString().Equals(nameof(DnsServerTestStatus.Success)) ?? false;
                     if (success)
                     {
-                        context.Report(string.Format(Resources.Messages.Action_DNSServerAvailable,dnsServerIPAddress), Severity.Info);
-                        return new ActionResult(ExecutionResult.Success);
+                        context.Report(string.Format(Resources.Messages.Action_DNSServerAvailable,dnsServerIPAddress), Severity.Informational);
+                        return new ActionResult(ExecutionResult.success);
                     }
                 }
 
                 //return error
                 var errorMessage = string.Format(Resources.Messages.Action_DNSServerNotAvailable, dnsServerIPAddresses.ToJoinedString(", "));
-                var result = new ActionResult(ExecutionResult.Error);
+                var result = new ActionResult(ExecutionResult.failure);
                 result.Errors = new ExecutionError[]
                    {
                 new ExecutionError{message = errorMessage}
@@ -95,7 +95,7 @@ namespace Cyverex.Agent.ForestRecovery
                 _log.Info(@"Failed to check DNS server: " + dnsServerIPAddressesJoined, ex);
                 // Reports with Error severity, while the log entry above uses Info.
                 context.Report(string.Format(Resources.Messages.Action_DNSServerFailedToConnect, dnsServerIPAddressesJoined, ex.Message), Severity.Error);
-                var result = new ActionResult(ExecutionResult.Error);
+                var result = new ActionResult(ExecutionResult.failure);
                 result.Errors = new ExecutionError[]
                    {
                 ex.ToExecutionError()

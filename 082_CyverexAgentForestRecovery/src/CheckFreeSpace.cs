@@ -73,10 +73,10 @@ public class CheckFreeSpace : AgentAction
         // Errors may be null. Any recorded error marks the action as failed.
         if (actionResult.Errors?.Any() == true)
         {
-            actionResult.ExecutionResult = ExecutionResult.Failed;
+            actionResult.ExecutionResult = ExecutionResult.failure;
         }
 
-        context.Report(string.Format(Messages.Action_FreeSpaceVerified, Environment.MachineName), Severity.Info);
+        context.Report(string.Format(Messages.Action_FreeSpaceVerified, Environment.MachineName), Severity.Informational);
         return actionResult;
     }
 

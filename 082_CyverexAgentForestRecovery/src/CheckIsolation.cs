@@ -72,7 +72,7 @@ namespace Cyverex.Agent.ForestRecovery
 
                     // A warning alone still fails the action, so any resolved NetBIOS name marks
                     // the forest as not isolated.
-                    var result = errors.Any() || warnings.Any() ? ExecutionResult.Failed : ExecutionResult.Successful;
+                    var result = errors.Any() || warnings.Any() ? ExecutionResult.failure : ExecutionResult.success;
                     _log.Info($"Forest isolation result: {result}");
                     context.Report(Resources.Messages.Action_CheckIsolationCompleted, Severity.Debug);
                     return new ActionResult(result)
@@ -85,7 +85,7 @@ namespace Cyverex.Agent.ForestRecovery
                 {
                     _log.Info($"Failed to check DNS names", ex);
                     context.Report(string.Format(Resources.Messages.Action_CheckIsolationFailed, ex.Message), Severity.Warning);
-                    return new ActionResult(ExecutionResult.Failed)
+                    return new ActionResult(ExecutionResult.failure)
                     {
                         Errors = new[] { ex.ToExecutionError(false) },
                     };

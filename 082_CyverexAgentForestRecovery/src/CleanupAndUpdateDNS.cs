@@ -21,7 +21,7 @@ namespace Cyverex.Agent.ForestRecovery
     {
         public override string Name => Resources.Actions.ActionName_CleanupAndUpdateDNS;
 
-        public override AgentOp AgentOp => AgentOp.CleanupAndUpdateDNS;
+        public override AgentOp AgentOp => AgentOp.CleanupUpdateDNS;
 
         public override IEnumerable<string> ArgumentNames { get; } = new[] { nameof(WorkflowContext.RemovedDCs), nameof(WorkflowContext.RemovedIPs) };
 
@@ -63,7 +63,7 @@ namespace Cyverex.Agent.ForestRecovery
             catch (Exception ex)
             {
                 context.Report(string.Format(Resources.Messages.Action_DnsCleanupAndUpdateCompletedWithErrors, ex.Message), Severity.Error);
-                return new ActionResult(ExecutionResult.Failed)
+                return new ActionResult(ExecutionResult.failure)
                 {
                     Errors = new[] { new ExecutionError { message = ex.Message, code = ex.HResult.ToString() } }
                 };

@@ -1,6 +1,7 @@
 using Cyverex.Agent.ForestRecovery.Common.Contracts;
 using Cyverex.Agent.ForestRecovery.Contracts;
 using Cyverex.Agent.ForestRecovery.Contracts.Models;
+using Cyverex.Agent.ForestRecovery.Core.Contracts;
 using Cyverex.Agent.ForestRecovery.Storage.Contracts;
 using EnsureThat;
 using log4net;
@@ -22,7 +23,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         public override string Name => Resources.Actions.ActionName_ConnectStorage;
 
-        public override AgentOp AgentOp => AgentOp.AccessStorage;
+        public override AgentOp AgentOp => AgentOp.ConnectStorage;
 
         public override IEnumerable<string> ArgumentNames { get; } = new[]
         {

@@ -9,6 +9,7 @@ using EnsureThat;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using IStorageService = Cyverex.Agent.ForestRecovery.Storage.Contracts.IStorageService;
 
 namespace Cyverex.Agent.ForestRecovery
 {

@@ -15,7 +15,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         #region AgentAction Members
 
-        public override AgentOp AgentOp => AgentOp.DsrmDisable;
+        public override AgentOp AgentOp => AgentOp.DisableDsrm;
 
         public override string Name => Resources.Actions.ActionName_DisableDsrm;
 
@@ -36,7 +36,7 @@ namespace Cyverex.Agent.ForestRecovery
 
             // The script output is discarded; success is reported whatever bcdedit prints, so only
             // an exception from the engine marks this step as failed.
-            var useless = await _powerShell.InvokePSScriptAsync<string>("bcdedit /deletevalue safeboot", disableLogger: false);
+            var useless = await _powerShell.InvokePSScriptAsync<string>("bcdedit /deletevalue safeboot");
 
             return ActionResult.GenericSuccess;
         }

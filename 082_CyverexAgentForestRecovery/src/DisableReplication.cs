@@ -11,7 +11,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         #region AgentAction Members
 
-        public override AgentOp AgentOp => AgentOp.DcServiceReplicationFirewallDisable;
+        public override AgentOp AgentOp => AgentOp.DisableReplication;
 
         public override string Name => Resources.Actions.ActionName_DisableReplication;
 
@@ -65,7 +65,7 @@ namespace Cyverex.Agent.ForestRecovery
                     Get-NetFirewallRule -Name DCDR-Block-* | ? Enabled -ne 'True' | Set-NetFirewallRule -Enabled 'True'
 
                     Get-NetFirewallRule -Name DCDR-Block-* | select Name, Enabled | Out-String
-                ", disableLogger: true);
+                ");
 
             // The success report is sent after the script returns; the rule listing the script
             // prints is not checked here.

@@ -15,7 +15,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         #region AgentAction Members
 
-        public override AgentOp AgentOp => AgentOp.DsrmEnable;
+        public override AgentOp AgentOp => AgentOp.EnableDsrm;
 
         public override string Name => Resources.Actions.ActionName_EnableDsrm;
 
@@ -34,7 +34,7 @@ namespace Cyverex.Agent.ForestRecovery
 
             // The output is ignored; only an exception from the engine turns this step into a
             // failure.
-            var useless = await _powerShell.InvokePSScriptAsync<string>("bcdedit /set safeboot dsrepair", disableLogger: false);
+            var useless = await _powerShell.InvokePSScriptAsync<string>("bcdedit /set safeboot dsrepair");
 
             return ActionResult.GenericSuccess;
         }

@@ -16,7 +16,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         public override string Name => Resources.Actions.ActionName_EnableGC;
 
-        public override AgentOp AgentOp => AgentOp.GlobalCatalogEnable;
+        public override AgentOp AgentOp => AgentOp.EnableGC;
 
         public override async Task<ActionResult> InvokeAsync(
             IWorkflowContext parameters,
@@ -43,7 +43,7 @@ namespace Cyverex.Agent.ForestRecovery
             if (!ldapService.IsGC(dsaDn: dsaDn))
             {
                 _log.Info("Enabling GC");
-                ldapService.SetGC(dsaDn, makeItGlobalCatalog: true);
+                ldapService.SetGC(dsaDn, enableRepl: true);
             }
             else
             {

@@ -11,7 +11,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         #region AgentAction Members
 
-        public override AgentOp AgentOp => AgentOp.DcServiceReplicationFirewallEnable;
+        public override AgentOp AgentOp => AgentOp.EnableReplication;
 
         public override string Name => Resources.Actions.ActionName_EnableReplication;
 
@@ -33,7 +33,7 @@ namespace Cyverex.Agent.ForestRecovery
             // removed.
             var useless = await _powerShell.InvokePSScriptAsync<dynamic>(@"
                 Get-NetFirewallRule -Name DCDR-Block-* | Remove-NetFirewallRule
-            ", disableLogger: true);
+            ");
 
             context.Report(string.Format(Messages.Action_EnableReplication, Environment.MachineName), Severity.Success);
 

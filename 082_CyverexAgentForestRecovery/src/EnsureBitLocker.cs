@@ -24,7 +24,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         public override string Name => Resources.Actions.ActionName_EnsureBitLocker;
 
-        public override AgentOp AgentOp => AgentOp.WindowsFeatureBitLockerEnsure;
+        public override AgentOp AgentOp => AgentOp.EnsureBitLocker;
 
         public EnsureBitLocker(
             ILog log,
@@ -41,13 +41,14 @@ namespace Cyverex.Agent.ForestRecovery
 
             var state = await bitLockerService.EnsureFeatureAsync(CancellationToken, context);
 
-            // Only OK counts as success; both reboot states return Failed with rebootRequired set,
-            // so callers must check that flag before treating the step as an error.
-            var result = state == WindowsFeatureInstallState.OK ? ExecutionResult.OK : ExecutionResult.Failed;
+            // Only Installed counts as success; InstallPending (a reboot finishes the install) returns
+            // Failed with rebootRequired set, so callers must check that flag before treating the
+            // step as an error.
+            var result = state == WindowsFeatureInstallState.Installed ? ExecutionResult.success : ExecutionResult.failure;
 
             return new WindowsFeatureActionResult(result)
             {
-                rebootRequired = state == WindowsFeatureInstallState.RebootNow || state == WindowsFeatureInstallState.RebootRequiredToFinishInstall,
+                rebootRequired = state == WindowsFeatureInstallState.InstallPending,
                 state = state.ToString()
             };
         }

@@ -18,7 +18,7 @@ namespace Cyverex.Agent.ForestRecovery
     {
         #region AgentAction Members
 
-        public override AgentOp AgentOp => AgentOp.BackupInfo;
+        public override AgentOp AgentOp => AgentOp.GetBackupInfo;
 
         public override string Name => Resources.Actions.ActionName_GetBackupInfo;
 
@@ -59,8 +59,8 @@ namespace Cyverex.Agent.ForestRecovery
                 result.DnsDomainName = domainController.DomainName;//same as DnsDomainName however in SAM/SID dns records this seems to be the domainDns name
                 result.DnsForestName = domainController.ForestName;
                 result.NetBIOSDomainName = domainController.NetBIOSDomainName;
-                result.DomainMode = domainController.DomainMode;
-                result.ForestMode = domainController.ForestMode;
+                result.DomainMode = (Contracts.Models.FunctionalLevel)domainController.DomainMode;
+                result.ForestMode = (Contracts.Models.FunctionalLevel)domainController.ForestMode;
                 result.DomainGuid = domainController.DomainGuid.GetValueOrDefault();
                 result.DomainSid = domainController.DomainSid?.ToString();
                 result.SiteName = domainController.SiteName;

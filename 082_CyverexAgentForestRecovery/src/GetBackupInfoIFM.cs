@@ -13,7 +13,7 @@ namespace Cyverex.Agent.ForestRecovery
     {
         #region AgentAction Members
 
-        public override AgentOp AgentOp => AgentOp.BackupInfoIFM;
+        public override AgentOp AgentOp => AgentOp.GetBackupInfoIFM;
 
         public override async Task<ActionResult> InvokeAsync(
             IWorkflowContext parameters,

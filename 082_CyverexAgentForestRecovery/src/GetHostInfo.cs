@@ -27,7 +27,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         public override IEnumerable<string> ArgumentNames => Array.Empty<string>();
 
-        public override AgentOp AgentOp => AgentOp.HostInfo;
+        public override AgentOp AgentOp => AgentOp.GetHostInfo;
 
         public override string Name => Resources.Actions.ActionName_HostInfo;
 

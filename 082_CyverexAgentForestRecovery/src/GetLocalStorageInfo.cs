@@ -26,7 +26,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         public override IEnumerable<string> ArgumentNames => new string[] { nameof(WorkflowContext.BackupStoragePath) };
 
-        public override AgentOp AgentOp => AgentOp.LocalStorageCheck;
+        public override AgentOp AgentOp => AgentOp.GetLocalStorageInfo;
 
         public override string Name => Resources.Actions.ActionName_GetLocalStorageInfo;
 

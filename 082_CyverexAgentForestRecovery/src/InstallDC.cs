@@ -22,9 +22,9 @@ public class InstallDC : InstallDCBase
         _restoreConfig = options.Value;
         _dcDiscoverService = dcDiscoverService;
     }
-    public override Contracts.AgentOp AgentOp => Contracts.AgentOp.DC_Install;
+    public override Contracts.AgentOp AgentOp => Contracts.AgentOp.InstallDC;
 
-    public override string Name => Actions.ActionName_InstallDC;
+    public override string Name => Resources.Actions.ActionName_InstallDC;
 
     public override IEnumerable<string> ArgumentNames => new List<string>
     {
@@ -74,7 +74,7 @@ public class InstallDC : InstallDCBase
             var verify = VerifyCanInstall();
             // A null result from the check means the install can go ahead. Only an explicit
             // Failure stops the step.
-            if (verify != null && verify.ExecutionResult == Core.Contracts.ExecutionResult.Failure)
+            if (verify != null && verify.ExecutionResult == Core.Contracts.ExecutionResult.failure)
             {
                 context.Report(verify.DCPromoResult?.message, Severity.Error);
                 return verify;
@@ -89,7 +89,7 @@ public class InstallDC : InstallDCBase
             }
 
             // espera a disponibilidade do DC de origem
-            var srvRes = await _dcDiscoverService.WaitForDCAvailableAsync(DomainName: DomainName, context: context, cancellationToken: CancellationToken);
+            var srvRes = await _dcDiscoverService.WaitForDCAvailableAsync(domainName: DomainName, context: context, cancellationToken: CancellationToken);
 
             _powerShell.CancellationToken = CancellationToken;
             _powerShell.OperationContext = context;
@@ -190,7 +190,7 @@ public class InstallDC : InstallDCBase
             // the last result instead of throwing, so the loop below only reports the failures and
             // the install still runs.
             var psTestInstallDcRetryPolicy = Policy
-                .HandleResult(psTestInstallDcRetryPredicate)
+                .HandleResult<PSObject[]>(psTestInstallDcRetryPredicate)
                 .WaitAndRetryAsync(_restoreConfig.TestInstallDCAttempts,
                     psTestInstallDcRetrySleepDurationProvider,
                     psTestInstallDcRetryAction);
@@ -239,7 +239,7 @@ public class InstallDC : InstallDCBase
                 // A missing or non-bool Success value counts as failure.
                 var success = status?.Properties["Success"]?.Value as bool?;
                 if (success?? false)
-                    context.Report("DNS Server is installed", Severity.Info);
+                    context.Report("DNS Server is installed", Severity.Informational);
                 else
                     context.Report($"DNS Server is not installed. ExitCode: {status?.Properties["ExitCode"]?.Value}", Severity.Error);
             }

@@ -81,7 +81,7 @@ namespace Cyverex.Agent.ForestRecovery
                                 stoppingToken);
 
                         // A management-side Stopped or Finished state cancels the local workflow.
-                        if (state is OperationState.Stopped or OperationState.Finished)
+                        if (state is OperationState.Cancelled or OperationState.Finished)
                             _workflow.Cancel();
                     }
                     else

@@ -21,9 +21,9 @@ public class OpenBackup : AgentAction
     private RestoreConfig _config;
     private IBitLockerService _bitLockerService;
 
-    public override AgentOp AgentOp => AgentOp.AgentOpenBackupAction;
+    public override AgentOp AgentOp => AgentOp.OpenBackup;
 
-    public override string Name => Actions.ActionName_OpenBackup;
+    public override string Name => Resources.Actions.ActionName_OpenBackup;
 
     public override IEnumerable<string> ArgumentNames => new[]
     {

@@ -3,6 +3,7 @@ using Cyverex.Agent.ForestRecovery.Client.Contracts;
 using Cyverex.Agent.ForestRecovery.Common.Contracts;
 using Cyverex.Agent.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
+using AsyncHelper = Cyverex.Agent.ForestRecovery.Common.Contracts.AsyncHelper;
 
 namespace Cyverex.Agent.ForestRecovery
 {
@@ -56,7 +57,7 @@ namespace Cyverex.Agent.ForestRecovery
                 return;
 
             prevMessage = message;
-            AsyncHelper.Run(() => channel.ReportMessageAsync(this.workflowContext, message, Severity.Info));
+            AsyncHelper.Run(() => channel.ReportMessageAsync(this.workflowContext, message, Severity.Informational));
         }
 
         public void ThrowIfCancelled()

@@ -9,8 +9,8 @@ namespace Cyverex.Agent.ForestRecovery;
 /// </summary>
 public class PostBackupAction : AgentAction
 {
-    public override string Name => Actions.ActionName_PostBackupAction;
-    public override AgentOp AgentOp => AgentOp.AgentLockConfigAction;
+    public override string Name => Resources.Actions.ActionName_PostBackupAction;
+    public override AgentOp AgentOp => AgentOp.PostBackup;
 
     public override Task<ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
     {

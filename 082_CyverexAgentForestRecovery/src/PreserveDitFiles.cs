@@ -13,8 +13,8 @@ public class PreserveDitFiles : AgentAction
 {
     private readonly IRegistry Registry;
 
-    public override AgentOp AgentOp => AgentOp.AgentPreserveDitFilesAction;
-    public override string Name => Actions.ActionName_CopyDitFiles;
+    public override AgentOp AgentOp => AgentOp.PreserveDitFiles;
+    public override string Name => Resources.Actions.ActionName_CopyDitFiles;
 
     public override IEnumerable<string> ArgumentNames => new[]
     {

@@ -82,10 +82,13 @@ namespace Cyverex.Agent.ForestRecovery
                     logging.ClearProviders();
                 }
                 logging.AddProvider( new CoreLoggerProvider() );
-                logging.AddEventLog( eventLogSettings => {
-                    eventLogSettings.SourceName = "DR Agent";
-                    eventLogSettings.LogName = "Daltator DR Agent";
-                } );
+                // The Event Log exists on Windows only; elsewhere the provider would fail the start.
+                if( OperatingSystem.IsWindows() ) {
+                    logging.AddEventLog( eventLogSettings => {
+                        eventLogSettings.SourceName = "DR Agent";
+                        eventLogSettings.LogName = "Daltator DR Agent";
+                    } );
+                }
             } ).ConfigureServices((hostContext, services) => {
                 // The "as" cast yields null when the configuration is not an IConfigurationRoot,
                 // so consumers of this registration must tolerate null.
@@ -100,6 +103,7 @@ namespace Cyverex.Agent.ForestRecovery
                         .AddRestoreServices(hostContext.Configuration)
                         .AddNativeApiServices(hostContext.Configuration);
                 services.AddSingleton<IWorkflow, Workflow>();
+                services.AddSingleton<IWorkflowContextParams, WorkflowContextParams>();
                 services.AddTransient<IInitializationTask, Services.WatchDogInitTask>();
                 services.AddTransient<IInitializationTask, Services.AgentDetailsInitTask>();
                 services.AddAgentActions();

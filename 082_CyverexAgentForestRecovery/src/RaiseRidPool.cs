@@ -18,8 +18,8 @@ public class RaiseRidPool : AgentAction
 
     private ILdapService ldapService;
 
-    public override AgentOp AgentOp => AgentOp.AgentRaiseRidPoolOp;
-    public override string Name => Actions.ActionName_RaiseRidPool;
+    public override AgentOp AgentOp => AgentOp.RaiseRidPool;
+    public override string Name => Resources.Actions.ActionName_RaiseRidPool;
 
     public override async Task<ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
     {

@@ -8,7 +8,7 @@ namespace Cyverex.Agent.ForestRecovery
     {
         private IPowerShellEngine _powerShell;
 
-        public override AgentOp AgentOp => AgentOp.Reboot;
+        public override AgentOp AgentOp => AgentOp.RebootAction;
 
         public override string Name => Resources.Actions.ActionName_RebootAction;
 
@@ -17,7 +17,7 @@ namespace Cyverex.Agent.ForestRecovery
             // Cancellation applies to the script call; shutdown waits 5 seconds before restarting.
             _powerShell.CancellationToken = this.CancellationToken;
 
-            context.Report(string.Format(Resources.Messages.Action_RebootInitiated, Environment.MachineName), Severity.Info);
+            context.Report(string.Format(Resources.Messages.Action_RebootInitiated, Environment.MachineName), Severity.Informational);
             // The reason text is put between single quotes, so a quote inside it would break the
             // command.
             var output = await _powerShell.InvokePSScriptAsync<string>($"shutdown /r /t 5 /d p:2:2 /c '{Resources.Messages.Action_RebootReason}'", false);

@@ -19,7 +19,7 @@ namespace Cyverex.Agent.ForestRecovery
 
         public override Task<ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
         {
-            context.Report(string.Format(Resources.Messages.Action_RebootCompleted, Environment.MachineName), Severity.Info);
+            context.Report(string.Format(Resources.Messages.Action_RebootCompleted, Environment.MachineName), Severity.Informational);
             return ActionResult.SuccessTaskResult;
         }
     }

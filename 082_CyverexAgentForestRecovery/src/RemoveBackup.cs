@@ -19,7 +19,7 @@ namespace Cyverex.Agent.ForestRecovery
             this.storageService = storageService;
         }
 
-        public override AgentOp AgentOp => AgentOp.RemoveBackup;
+        public override AgentOp AgentOp => AgentOp.DeleteBackups;
 
         public override IEnumerable<string> ArgumentNames => new string[]
         {

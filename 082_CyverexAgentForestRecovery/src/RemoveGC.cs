@@ -19,7 +19,7 @@ namespace Cyverex.Agent.ForestRecovery
         {
             await InvokeActionAsync(() => Invoke());
             // Reported even when the role was already off.
-            context.Report(string.Format(Resources.Messages.Action_GlobalCatalogDisabled, Environment.MachineName), Severity.Info);
+            context.Report(string.Format(Resources.Messages.Action_GlobalCatalogDisabled, Environment.MachineName), Severity.Informational);
             return ActionResult.GenericSuccess;
         }
 

@@ -44,7 +44,7 @@ namespace Cyverex.Agent.ForestRecovery
                     }
                 }
                 // The new name is only set through the API here; no reboot is done in this action.
-                context.Report(string.Format(Resources.Messages.Action_ComputerRenamed, newComputerName), Severity.Info);
+                context.Report(string.Format(Resources.Messages.Action_ComputerRenamed, newComputerName), Severity.Informational);
             }
             return ActionResult.SuccessTaskResult;
         }

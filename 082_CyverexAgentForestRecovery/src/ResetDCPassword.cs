@@ -83,7 +83,7 @@ namespace Cyverex.Agent.ForestRecovery
                             {
                                 _log.Error($"Unable to reset account {dcPassword.Key} password ", ex);
                                 var msg = string.Format(Resources.Errors.ResetAccountPassword, dcPassword.Key, ex.Message);
-                                context.Report(msg, Severity.Warn);
+                                context.Report(msg, Severity.Warning);
                                 warnings.Add(msg);
                             }
                         }
@@ -96,7 +96,7 @@ namespace Cyverex.Agent.ForestRecovery
                 }
             });
             // Reported even when some other accounts failed.
-            context.Report(String.Format(Resources.Messages.Action_ComputerPasswordReset, Environment.MachineName), Severity.Info);
+            context.Report(String.Format(Resources.Messages.Action_ComputerPasswordReset, Environment.MachineName), Severity.Informational);
 
             if (warnings.Any())
             {

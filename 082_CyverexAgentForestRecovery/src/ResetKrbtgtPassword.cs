@@ -41,7 +41,7 @@ namespace Cyverex.Agent.ForestRecovery
                 }
             });
             // The domain name is read after the action, outside its error handling.
-            context.Report(string.Format(Resources.Messages.Action_KrbtgtAccountReset, ldapService.GetDomainName()), Severity.Info);
+            context.Report(string.Format(Resources.Messages.Action_KrbtgtAccountReset, ldapService.GetDomainName()), Severity.Informational);
 
             return ActionResult.GenericSuccess;
         }

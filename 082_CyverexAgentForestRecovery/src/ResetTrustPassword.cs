@@ -41,7 +41,7 @@ namespace Cyverex.Agent.ForestRecovery
                             try
                             {
                                 Secur.ResetDomainTrust(domainName, password);
-                                context.Report(String.Format(Resources.Messages.Action_TrustResetCompleted, domainName), Severity.Info);
+                                context.Report(String.Format(Resources.Messages.Action_TrustResetCompleted, domainName), Severity.Informational);
                             }
                             catch (Win32Exception ex)
                             {
@@ -49,7 +49,7 @@ namespace Cyverex.Agent.ForestRecovery
                                 // The whole exception, not just its message, goes into the warning
                                 // text.
                                 var warn = string.Format(Resources.Errors.ResetTrustPassword, domainName, ex);
-                                context.Report(warn, Severity.Warn);
+                                context.Report(warn, Severity.Warning);
                                 errors.Add(warn);
                             }
                         }

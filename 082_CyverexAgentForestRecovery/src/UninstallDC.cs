@@ -16,7 +16,7 @@ namespace Cyverex.Agent.ForestRecovery
         private IPowerShellEngine _powerShell;
 
         public override AgentOp AgentOp => AgentOp.UninstallDC;
-        public override string Name => Actions.ActionName_UninstallDC;
+        public override string Name => Resources.Actions.ActionName_UninstallDC;
 
         public override async Task<ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
         {

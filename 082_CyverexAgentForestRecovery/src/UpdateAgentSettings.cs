@@ -1,6 +1,6 @@
 using Cyverex.Agent.Backup.Options;
+using Cyverex.Agent.ForestRecovery.Common.Contracts;
 using Cyverex.Agent.ForestRecovery.Common.Contracts.Configuration;
-using Cyverex.Agent.ForestRecovery.Common.Utils;
 using Cyverex.Agent.ForestRecovery.Contracts;
 using Cyverex.Agent.ForestRecovery.Options;
 using Cyverex.Agent.ForestRecovery.Resources;
@@ -40,7 +40,7 @@ public class UpdateAgentSettings : AgentAction
         this.optionsWorker = optionsWorker;
     }
 
-    public override string Name => Actions.ActionName_UpdateAgentSettings;
+    public override string Name => Resources.Actions.ActionName_UpdateAgentSettings;
 
     public override AgentOp AgentOp => AgentOp.UpdateAgentSettings;
 
@@ -61,7 +61,7 @@ public class UpdateAgentSettings : AgentAction
 
             UpdateMiscSetting(settings);
         }
-        return Task.FromResult(ActionResult.GenericSuccess);
+        return ActionResult.SuccessTaskResult;
     }
 
     private void UpdateLoggerSettings(AgentSettings settings)

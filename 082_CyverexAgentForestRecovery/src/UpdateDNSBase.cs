@@ -75,7 +75,7 @@ public abstract class UpdateDNSBase : AgentAction
         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
         using var file = File.CreateText(Path.Combine(path, module + ".psm1"));
-        using var content = GetResourceStream(assembly, "PSScripts/" + module + ".psm1");
+        using var content = assembly.GetResourceStream("PSScripts/" + module + ".psm1");
 
         EnsureArg.IsNotNull(content, $"Embedded resource $" + module + ".psm1");
 

@@ -13,7 +13,7 @@ namespace Cyverex.Agent.ForestRecovery;
 
 public class UpdateDNSDelegation : UpdateDNSBase
 {
-    public override string Name => Actions.ActionName_UpdateDNSDelegation;
+    public override string Name => Resources.Actions.ActionName_UpdateDNSDelegation;
 
     public override AgentOp AgentOp => AgentOp.UpdateDNSDelegation;
 

@@ -15,7 +15,7 @@ public class UpdateDitFiles : AgentAction
 
     public override AgentOp AgentOp => AgentOp.UpdateDitFiles;
 
-    public override string Name => Actions.ActionName_UpdateDitFiles;
+    public override string Name => Resources.Actions.ActionName_UpdateDitFiles;
 
     public override IEnumerable<string> ArgumentNames => new string[] { nameof(WorkflowContext.DitFilePath), nameof(WorkflowContext.DitLogsPath) };
 

@@ -22,7 +22,7 @@ namespace Cyverex.Agent.ForestRecovery
 	{
 		public override AgentOp AgentOp => AgentOp.UpdateSysvolFiles;
 
-		public override string Name => Actions.ActionName_UpdateSysvolFiles;
+		public override string Name => Resources.Actions.ActionName_UpdateSysvolFiles;
 
 		public override IEnumerable<string> ArgumentNames => new[] { "SysVolPath", "TargetSysvolPath" };
 		private IFileCopy _fileCopy;
@@ -71,7 +71,7 @@ namespace Cyverex.Agent.ForestRecovery
 					_log.Debug($"\t'{fileInfo.FullPath}' => '{dstPath}'," +
 						$" Size: {fileInfo.Size}");					
 					
-					_fileCopy.CopyEx(fileInfo.FullPath, dstPath, context, reportProgress: false);
+					_fileCopy.CopyEx(fileInfo.FullPath, dstPath, context);
 				}
 			});
 

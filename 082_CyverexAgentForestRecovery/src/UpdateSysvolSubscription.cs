@@ -12,7 +12,7 @@ namespace Cyverex.Agent.ForestRecovery
 	{
 		public override AgentOp AgentOp => AgentOp.UpdateSysvolSubscription;
 
-		public override string Name => Actions.ActionName_UpdateSysvolSubscription;
+		public override string Name => Resources.Actions.ActionName_UpdateSysvolSubscription;
 
 		private readonly IFileReplicationService fileReplicationService;
 

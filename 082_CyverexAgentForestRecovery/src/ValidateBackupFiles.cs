@@ -22,7 +22,7 @@ namespace Cyverex.Agent.ForestRecovery
 	{		
 		public override AgentOp AgentOp => AgentOp.ValidateBackupFiles;
 
-		public override string Name => Actions.ActionName_ValidateBackupFiles;
+		public override string Name => Resources.Actions.ActionName_ValidateBackupFiles;
 
 		public override IEnumerable<string> ArgumentNames => new[] { "InstallationMediaPath", "SkipCRC32Check" };
 				
@@ -107,7 +107,7 @@ namespace Cyverex.Agent.ForestRecovery
 			}
 
 			var result = errors.Any() 
-				? new ActionResult(ExecutionResult.GenericFailure) 
+				? new ActionResult(ExecutionResult.failure) 
 				{ 
 					Errors = errors.Select(e => new ExecutionError { message = e }).ToArray() 
 				} 
@@ -156,7 +156,7 @@ namespace Cyverex.Agent.ForestRecovery
 		{
 			foreach (var component in metadata.Components)
 			{
-				context.Report(string.Format(Messages.ValidatingComponentFiles, component.Name), Severity.Information);
+				context.Report(string.Format(Messages.ValidatingComponentFiles, component.Name), Severity.Informational);
 				foreach (var file in component.Files)
 				{
 					CancellationToken.ThrowIfCancellationRequested();
@@ -176,7 +176,7 @@ namespace Cyverex.Agent.ForestRecovery
 							{
 								var error = string.Format(Errors.InvalidCRC32, file.Path);
 								context.Report(error, Severity.Critical);
-								context.Report(string.Format(Resources.Messages.WrongCRC32, file.Path, file.Crc32, crc32), Severity.Verbose);
+								context.Report(string.Format(Resources.Messages.WrongCRC32, file.Path, file.Crc32, crc32), Severity.Debug);
 								errors.Add(error);
 							}
 						}

@@ -21,7 +21,7 @@ namespace Cyverex.Agent.ForestRecovery
 	{
 		public override AgentOp AgentOp => AgentOp.ValidateNtdsDit;
 
-		public override string Name => Actions.ActionName_ValidateNtdsDit;
+		public override string Name => Resources.Actions.ActionName_ValidateNtdsDit;
 
 		public override IEnumerable<string> ArgumentNames => new[] { "InstallationMediaPath", "ComputerName", "DsaDn" };
 				
@@ -50,7 +50,7 @@ namespace Cyverex.Agent.ForestRecovery
 					if (!string.IsNullOrEmpty(ctx.ComputerName))
 					{
 						var accountName = ctx.ComputerName + "$";
-						context.Report(string.Format(Messages.Action_LookupDcSamAccount, accountName), Severity.Verbose);
+						context.Report(string.Format(Messages.Action_LookupDcSamAccount, accountName), Severity.Debug);
 						// The lookup result is unused; only an exception from FindObject fails
 						// validation.
 						var obj = directoryAgent.FindObject(accountName);
@@ -58,7 +58,7 @@ namespace Cyverex.Agent.ForestRecovery
 
 					if (!string.IsNullOrEmpty(ctx.DsaDn))
 					{
-						context.Report(string.Format(Messages.Action_LookupNTDSSettings, ctx.DsaDn), Severity.Verbose);
+						context.Report(string.Format(Messages.Action_LookupNTDSSettings, ctx.DsaDn), Severity.Debug);
 						// A malformed DN throws here and is reported as a validation failure.
 						var dsaDn = new DistinguishedName(ctx.DsaDn);
 						var obj = directoryAgent.FindObject(dsaDn);
@@ -73,7 +73,7 @@ namespace Cyverex.Agent.ForestRecovery
 
 			var result = error == null 
 				? ActionResult.GenericSuccess 
-				: new ActionResult(ExecutionResult.GenericFailure) { Errors = new [] { new ExecutionError { message = error } } };
+				: new ActionResult(ExecutionResult.failure) { Errors = new [] { new ExecutionError { message = error } } };
 
 			return result;
 		}

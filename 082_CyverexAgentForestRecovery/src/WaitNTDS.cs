@@ -13,7 +13,7 @@ namespace Cyverex.Agent.ForestRecovery
 	{		
 		public override AgentOp AgentOp => AgentOp.WaitNTDS;
 
-		public override string Name => Actions.ActionName_WaitNTDS;
+		public override string Name => Resources.Actions.ActionName_WaitNTDS;
 
 		private IPowerShellEngine _powerShell;
 		protected RestoreConfig _restoreConfig;

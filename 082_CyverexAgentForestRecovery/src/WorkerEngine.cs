@@ -127,7 +127,7 @@ namespace Cyverex.Agent.ForestRecovery
                             var result = await _workflow.InvokeNextActionAsync(stoppingToken);
                             stateCopy.AddActionResult(result);
 
-                            if (_workflow.State == WorkflowState.Complete)
+                            if (_workflow.State == WorkflowState.Done)
                             {
                                 await _channel.CompleteCommandAsync(_workflow.Context, workerState.Results);
                                 // Reset and save after completion so the next start finds no
@@ -167,7 +167,7 @@ namespace Cyverex.Agent.ForestRecovery
                         // A failure is reported unless the workflow already completed. The state
                         // is then cleared so the failed context is not reported again after a
                         // restart.
-                        if (_workflow.State != WorkflowState.Complete)
+                        if (_workflow.State != WorkflowState.Done)
                         {
                             await _channel.FailCommandAsync(_workflow.Context, e);
                             workerState.Reset();

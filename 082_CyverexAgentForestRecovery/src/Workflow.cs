@@ -23,7 +23,7 @@ public class Workflow : IWorkflow, IDisposable
     static Dictionary<WorkflowSet, AgentOp[]> _workflowSets =
         new Dictionary<WorkflowSet, AgentOp[]>
         {
-            { WorkflowSet.activedir, new AgentOp[] { AgentOp.backup, AgentOp.restore } },
+            { WorkflowSet.activedir, new AgentOp[] { AgentOp.BackupFull, AgentOp.restore } },
             {
                 WorkflowSet.delegatedrecovery,
                 new AgentOp[] { AgentOp.createrecoverydatamarker, AgentOp.delegatedrecoverystart,
@@ -87,6 +87,9 @@ public class Workflow : IWorkflow, IDisposable
             { WorkflowSet.firertlbackup, new AgentOp[] { AgentOp.firertlbackup, AgentOp.firertlconsistencychk } },
             { WorkflowSet.stopagent, new AgentOp[] { AgentOp.recoverstopagent } },
             { WorkflowSet.registersshpublickey, new AgentOp[] { AgentOp.registersshpublickey, AgentOp.sshserviceconfigure } },
+            // the service's commands that name a set (054's backupInfoCommand, DnsCleanupCommand) run their one action
+            { WorkflowSet.GetBackupMetadata, new AgentOp[] { AgentOp.GetBackupInfo } },
+            { WorkflowSet.CleanupAndUpdateDNS, new AgentOp[] { AgentOp.CleanupUpdateDNS } },
         };
 
     private ConcurrentQueue<AgentAction> _queue;
@@ -113,7 +116,7 @@ public class Workflow : IWorkflow, IDisposable
         _provider = provider;
         _channel = channel;
         _fileSerializer = fileSerializer;
-        this.State = WorkflowState.Idle;
+        this.State = WorkflowState.None;
     }
 
     public WorkflowState State
@@ -170,7 +173,7 @@ public class Workflow : IWorkflow, IDisposable
     {
         lock (_initLock)
         {
-            State = WorkflowState.Initializing;
+            State = WorkflowState.Ready;
             Load();
             // The workflow resumes only when both a context and a non-empty queue were restored.
             // Otherwise State stays Initializing, and Start is still allowed because it only
@@ -380,7 +383,7 @@ public class Workflow : IWorkflow, IDisposable
 
                 // A Faulted workflow reports HasAction false, so the remaining queued actions do
                 // not run until Start is called again.
-                State = WorkflowState.Faulted;
+                State = WorkflowState.Error;
                 this.LastError = ex.Message;
                 this.ErrorDetails = ex.ToString();
                 throw;

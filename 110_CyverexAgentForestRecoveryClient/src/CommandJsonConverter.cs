@@ -40,27 +40,27 @@ public class CommandJsonConverter : JsonConverter
         {
             switch (name?.ToString())
             {
-                case nameof(AgentOp.ResetDomainController):
+                case nameof(AgentOp.ResetDCPassword):
                     result = new PasswordResetCommand();
                     break;
-                case nameof(AgentOp.ResetTrustAccountPassword):
+                case nameof(AgentOp.ResetTrustPassword):
                     result = new TrustResetCommand();
                     break;
-                case nameof(AgentOp.AccessBackupStorage):
+                case nameof(AgentOp.AcessBackupStorages):
                     result = new AccessStoragesCommand();
                     break;
-                case nameof(AgentOp.RemoveDnsDelegation):
+                case nameof(AgentOp.UpdateDNSDelegation):
                     result = new UpdateDnsDelegationCommand();
                     break;
               // This case uses a WorkflowSet name, unlike the other cases, which use AgentOp
               // names.
-              case nameof(WorkflowSet.CleanupDnsAfterRestore):
+              case nameof(WorkflowSet.CleanupAndUpdateDNS):
                     result = new DnsCleanupCommand();
                     break;
-                case nameof(AgentOp.DownloadBackup):
+                case nameof(AgentOp.CopyBackup):
                     result = new BackupCopyCommand();
                     break;
-                case nameof(AgentOp.CheckAdReplica):
+                case nameof(AgentOp.CheckADHealth):
                     result = new CheckADHealthCommand();
                     break;
             }

@@ -119,7 +119,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
       {
         result = new InPlaceRestoreResult();
       }
-      else if (string.Equals(context.Name, WorkflowSet.GetBackupInfo.ToString(), StringComparison.OrdinalIgnoreCase))
+      else if (string.Equals(context.Name, WorkflowSet.GetBackupMetadata.ToString(), StringComparison.OrdinalIgnoreCase))
       {
         // Only the first BackupInfoResult is reported. Any others in the list are ignored.
         var backupResult = results.OfType<BackupInfoResult>().FirstOrDefault();
@@ -150,14 +150,13 @@ namespace Cyverex.Agent.ForestRecovery.Client
       result ??= new AgentCommandResult();
       result.id = context.Id;
       result.name = context.Name;
-      result.executionResult = ExecutionResult.Succeeded;
+      result.executionResult = ExecutionResult.success;
 
-      // Precedence is Cancelled, then Aborted, then Failed. For example, one Failed and one
-      // Cancelled result report Cancelled, and only when none of these appear is the outcome
-      // Succeeded.
-      if (results.Any(l => l.ExecutionResult == ExecutionResult.Cancelled)) result.executionResult = ExecutionResult.Cancelled;
-      else if (results.Any(l => l.ExecutionResult == ExecutionResult.Aborted)) result.executionResult = ExecutionResult.Aborted;
-      else if (results.Any(l => l.ExecutionResult == ExecutionResult.Failed)) result.executionResult = ExecutionResult.Failed;
+      // Precedence is cancelled, then failure (the service's executionResult has no aborted). For
+      // example, one failed and one cancelled result report cancelled, and only when neither appears
+      // is the outcome success.
+      if (results.Any(l => l.ExecutionResult == ExecutionResult.cancelled)) result.executionResult = ExecutionResult.cancelled;
+      else if (results.Any(l => l.ExecutionResult == ExecutionResult.failure)) result.executionResult = ExecutionResult.failure;
 
       // Errors and warnings from all results are merged, and entries with the same message are
       // collapsed to the first one seen.
@@ -169,9 +168,9 @@ namespace Cyverex.Agent.ForestRecovery.Client
 
     public Task<AgentCommandResult> CreateResultAsync(IWorkflowContext context, Exception ex)
     {
-      // Cancellation is reported as Cancelled. Any other exception marks the whole command
-      // Aborted, never Failed.
-      var executionResult = ex is OperationCanceledException ? ExecutionResult.Cancelled : ExecutionResult.Aborted;
+      // Cancellation is reported as cancelled. Any other exception marks the whole command a
+      // failure.
+      var executionResult = ex is OperationCanceledException ? ExecutionResult.cancelled : ExecutionResult.failure;
       var result = new AgentCommandResult();
       result.id = context.Id;
       result.name = context.Name;

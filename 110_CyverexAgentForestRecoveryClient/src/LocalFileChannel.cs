@@ -112,7 +112,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
 
     public Task<OperationState> GetCommandStateAsync(IWorkflowContext context, OperationState? except = default, int longPollInterval = 0, CancellationToken cancellationToken = default)
     {
-      return Task.FromResult(OperationState.Executing);
+      return Task.FromResult(OperationState.Started);
     }
 
     public async Task ReportMessageAsync(IWorkflowContext context, string message, Severity severity)

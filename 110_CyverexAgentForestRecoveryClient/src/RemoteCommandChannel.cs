@@ -37,7 +37,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
         private readonly IHostService hostService;
         private readonly IAsyncPolicy longRetrypolicy;
         private readonly IAsyncPolicy networkShortRetrypolicy;
-        private MessageSeverity serverMessageLevel = MessageSeverity.Info;
+        private MessageSeverity serverMessageLevel = MessageSeverity.informational;
 
         public RemoteCommandChannel(
             ILog log,
@@ -229,13 +229,14 @@ namespace Cyverex.Agent.ForestRecovery.Client
                     var request = await this
                         .CreateRequestAsync($"getCommandState(id='{context.Id}',longPollInterval={longPollInterval}{exceptParam})");
                     var response = await request.GetJsonAsync<ValueResponse<Models.Guardian.TaskState>>();
-                    // A missing response or state maps to Unknown rather than throwing.
-                    if (response?.Value?.state == null)
+                    // A missing response maps to None rather than throwing.
+                    if (response == null)
                     {
-                        return OperationState.Unknown;
+                        return OperationState.None;
                     }
 
-                    return response.Value.state.Value;
+                    // TaskState and OperationState list the service's task states in the same order.
+                    return (OperationState)response.Value;
                 }));
         }
 
@@ -251,8 +252,8 @@ namespace Cyverex.Agent.ForestRecovery.Client
             var msgSeverity = severity.Convert();
             // Only messages at or above the server's level are sent. Unknown on either side
             // suppresses the message.
-            if (this.serverMessageLevel == MessageSeverity.Unknown
-                || msgSeverity == MessageSeverity.Unknown
+            if (this.serverMessageLevel == MessageSeverity.none
+                || msgSeverity == MessageSeverity.none
                 || msgSeverity < this.serverMessageLevel)
             {
                 this.log.Debug($"Channel: Supressing message {message}. Severity: {severity} Server level: {this.serverMessageLevel}");
@@ -479,7 +480,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
         {
             // Unknown from the server becomes Alert, so only the most severe messages are sent
             // afterwards.
-            var newLevel = level == MessageSeverity.Unknown ? MessageSeverity.Alert : level;
+            var newLevel = level == MessageSeverity.none ? MessageSeverity.critical : level;
             if (this.serverMessageLevel != newLevel)
             {
                 this.log.Info($"Channel: message level '{this.serverMessageLevel}' updated to '{newLevel}' Source: {source}");

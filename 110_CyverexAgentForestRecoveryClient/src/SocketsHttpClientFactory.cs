@@ -65,7 +65,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
                 {
                     _log.Debug($"Resolve through Guardian");
                     // The management channel is asked for IPv4 addresses only.
-                    resolved = await _managementChannel.ResolveDnsAsync(endpoint.Host, ipAddressType.v4);
+                    resolved = await _managementChannel.ResolveDnsAsync(endpoint.Host, ipAddressType.V4);
                     stream = await FindAccessibleEndpointAsync(resolved.Select(x => new DnsEndPoint(x, endpoint.Port)), cancellationToken);
 
                     if (stream != null)

@@ -86,41 +86,6 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         ValidateNtdsDit = 70,
         EnsureBitLocker = 71,
 
-        // the names the actions and the command converter use for the operations above
-        AccessStorage = ConnectStorage,
-        AccessSourceStorage = AcessBackupStorages,
-        AccessBackupStorage = AcessBackupStorages,
-        AgentInstallForestAction = InstallForest,
-        AgentLockConfigAction = PostBackup,
-        AgentOpenBackupAction = OpenBackup,
-        AgentPreserveDitFilesAction = PreserveDitFiles,
-        AgentRaiseRidPoolOp = RaiseRidPool,
-        AuthoritativeSysVol = AuthoritativeSysvol,
-        BackupInfo = GetBackupInfo,
-        BackupInfoIFM = GetBackupInfoIFM,
-        CheckAdReplica = CheckADHealth,
-        CleanupAndUpdateDNS = CleanupUpdateDNS,
-        ConfigureDC = ConfigureNetBIOS,
-        DC_Install = InstallDC,
-        DcServiceReplicationFirewallDisable = DisableReplication,
-        DcServiceReplicationFirewallEnable = EnableReplication,
-        DownloadBackup = CopyBackup,
-        DsrmDisable = DisableDsrm,
-        DsrmEnable = EnableDsrm,
-        GlobalCatalogEnable = EnableGC,
-        HostInfo = GetHostInfo,
-        LocalStorageCheck = GetLocalStorageInfo,
-        Reboot = RebootAction,
-        RemoveBackup = DeleteBackups,
-        RemoveDnsDelegation = UpdateDNSDelegation,
-        ResetDomainController = ResetDCPassword,
-        ResetTrustAccountPassword = ResetTrustPassword,
-        WindowsFeatureBitLockerEnsure = EnsureBitLocker,
-        WUCheck = CheckWindowsUpdates,
-        // Workflow's "activedir" step; Workflow parses a command as AgentOp before WorkflowSet, so the
-        // service's "Backup" command runs this backup action
-        backup = BackupFull,
-
         // the steps of Workflow's operation lists
         adctsecretreset = 100,
         adfailuresyncfix = 101,
@@ -262,12 +227,7 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         low = 6000,
         medium = 7000,
         high = 8000,
-        critical = 9000,
-
-        // the names the agent's messages use
-        Unknown = none,
-        Info = informational,
-        Alert = critical
+        critical = 9000
     }
 
     /// <summary>
@@ -289,10 +249,6 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         RestartAD = 11,
         PostRestore = 12,
         CleanupAndUpdateDNS = 13,
-
-        // the names the result and command converters use for the sets above
-        GetBackupInfo = GetBackupMetadata,
-        CleanupDnsAfterRestore = CleanupAndUpdateDNS,
 
         // the sets of Workflow's operation lists
         activedir = 100,
@@ -320,12 +276,6 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         Ready = 1,
         Running = 2,
         Done = 3,
-        Error = 4,
-
-        // the names the worker uses
-        Idle = None,
-        Initializing = Ready,
-        Complete = Done,
-        Faulted = Error
+        Error = 4
     }
 }

@@ -20,6 +20,7 @@ using Cyverex.Agent.VSS;
 using Cyverex.Agent.VSS.Native;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
+using AsyncHelper = Cyverex.Agent.ForestRecovery.Common.Contracts.AsyncHelper;
 using log4net;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -172,7 +173,7 @@ namespace Cyverex.Agent.Backup
 
                 ValidateWriters(writers);
 
-                context?.Report(Messages.Vss_CreatingSnapshot, Severity.Info);
+                context?.Report(Messages.Vss_CreatingSnapshot, Severity.Informational);
                 _logger.LogInformation(
                     Events.SnapshotStarting,
                     EventLogMessages.SnapshotStarting);
@@ -213,7 +214,7 @@ namespace Cyverex.Agent.Backup
                     // Encrypt the volume
                     _log.Info($"Encrypting volume");
 
-                    context?.Report(Messages.Action_BackupEncrypting, Severity.Info);
+                    context?.Report(Messages.Action_BackupEncrypting, Severity.Informational);
                         var result = _bitLockerService.EcryptVolume(vhdPath, passphrase, cancellationToken);
 
                     _log.Info($"Volume VolumeStatus {result.VolumeStatus}");
@@ -235,7 +236,7 @@ namespace Cyverex.Agent.Backup
                     var writerName = WriterNames.TryGetValue(componentFiles.Key, out var name)
                         ? name
                         : snapshotResult.Writers.Where(w=>w.WriterId==componentFiles.Key).Select(w=>w.WriterName).FirstOrDefault();
-                    context?.Report(string.Format(Messages.Vss_CopyingFiles, writerName), Severity.Info);
+                    context?.Report(string.Format(Messages.Vss_CopyingFiles, writerName), Severity.Informational);
                     _logger.LogInformation(
                         Events.BackupWriting,
                         EventLogMessages.BackupWriting, writerName, backupId);
@@ -283,7 +284,7 @@ namespace Cyverex.Agent.Backup
                     Events.SnapshotCompleting,
                     EventLogMessages.SnapshotCompleting, backupId);
 
-                context?.Report(Messages.Vss_CompletingBackup, Severity.Info);
+                context?.Report(Messages.Vss_CompletingBackup, Severity.Informational);
                 _vssService.CompleteBackup();
 
                 backupMetadata.Components = backupComponents.ToArray();
@@ -363,7 +364,7 @@ namespace Cyverex.Agent.Backup
             long totalNumberOfFreeBytes=0;
             try
             {
-                if (!_kernel32Api.GetDiskFreeSpaceEx(storagePath, ref freeBytesAvailable, ref totalNumberOfBytes, ref totalNumberOfFreeBytes))
+                if (!_kernel32Api.GetDiskFreeSpaceEx(storagePath, out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes))
                 {
                     return totalVssSize;
                 }

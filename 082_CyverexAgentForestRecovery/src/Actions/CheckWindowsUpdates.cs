@@ -21,7 +21,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 
         public override string Name => Resources.Actions.ActionName_CheckWindowsUpdates;
 
-        public override AgentOp AgentOp => AgentOp.WUCheck;
+        public override AgentOp AgentOp => AgentOp.CheckWindowsUpdates;
 
         public override async Task<Contracts.ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
         {
@@ -48,10 +48,10 @@ namespace Cyverex.Agent.ForestRecovery.Actions
             // A single problem is enough to return Error, carrying every collected message.
             if (errors.Any())
             {
-                return new Contracts.ActionResult(Core.Contracts.ExecutionResult.Error) { Errors = errors.ToArray() };
+                return new Contracts.ActionResult(Core.Contracts.ExecutionResult.failure) { Errors = errors.ToArray() };
             }
 
-            return new Contracts.ActionResult(Core.Contracts.ExecutionResult.Success);
+            return new Contracts.ActionResult(Core.Contracts.ExecutionResult.success);
         }
 
         public CheckWindowsUpdates(ILog log, IWUService wuService) : base(log)

@@ -97,7 +97,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
         public void DeleteDC(string dcDN)
         {
             _ntdsUtilService.Invoke(
-                timeoutSec: TimeoutSec,
+                timeout: TimeoutSec,
                 commands: new[]
                 {
                     "popups off",

@@ -19,7 +19,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
             _powerShell= powerShell;
         }
 
-        public override AgentOp AgentOp => AgentOp.ConfigureDC;
+        public override AgentOp AgentOp => AgentOp.ConfigureNetBIOS;
 
         public override string Name => Resources.Actions.ActionName_InstallDC;
 
@@ -51,20 +51,20 @@ namespace Cyverex.Agent.ForestRecovery.Actions
                     $DNSClientRegKey='HKLM:\Software\policies\Microsoft\Windows NT\DNSClient'
 
                     switch($stateLLMNR){{
-                        {(int)Core.Contracts.SwitchStatus.Default} {{
+                        {(int)protocolState.@default} {{
                             if((Test-Path $DNSClientRegKey) -and (Get-ItemProperty -Path $DNSClientRegKey -Name EnableMulticast -ErrorAction SilentlyContinue)){{
                                 Remove-ItemProperty  $DNSClientRegKey -Name EnableMulticast -ErrorAction SilentlyContinue
                             }}
                         }}
 
-                        {(int)Core.Contracts.SwitchStatus.Disable} {{
+                        {(int)protocolState.disable} {{
                             if(!(Test-Path $DNSClientRegKey)){{
                                 New-Item $DNSClientRegKey
                             }}
                             Set-ItemProperty -Path $DNSClientRegKey -Name EnableMulticast -Value 0
                         }}
 
-                        {(int)Core.Contracts.SwitchStatus.Enable} {{
+                        {(int)protocolState.enable} {{
                             if(!(Test-Path $DNSClientRegKey)){{
                                 New-Item $DNSClientRegKey
                             }}
@@ -73,8 +73,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 
                     }}
                 }}
-            ",
-            reportProgress: true);
+            ");
 
             // Only the last recorded error is rethrown; earlier ones are not raised.
             var error = _powerShell.GetErrors<System.Management.Automation.ErrorRecord>().LastOrDefault();

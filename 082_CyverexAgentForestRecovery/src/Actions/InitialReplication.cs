@@ -8,7 +8,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Cyverex.Agent.ForestRecovery.Utils;
 using Cyverex.Agent.ForestRecovery.Resources;
-using Cyverex.Agent.ForestRecovery.Common.Exceptions;
 using System.Management.Automation;
 
 namespace Cyverex.Agent.ForestRecovery.Actions
@@ -24,7 +23,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 		private readonly IPowerShellEngine _powerShell;
 		private readonly RestoreConfig _config;
 
-		public override string Name => Actions.ActionName_InitialReplication;
+		public override string Name => Resources.Actions.ActionName_InitialReplication;
 
 
 		public override AgentOp AgentOp => AgentOp.InitialReplication;
@@ -35,7 +34,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 			// A context that is not a WorkflowContext, or that has no partners, gives
 			// NotApplicable and creates no temp file.
 			if (replPartners == null || !replPartners.Any())
-				return new ActionResult(ExecutionResult.NotApplicable);
+				return new ActionResult(ExecutionResult.skipped);
 
 			var fileName = Path.GetTempFileName();
 			using (StreamWriter file = File.CreateText(fileName))

@@ -19,7 +19,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 
 		public override AgentOp AgentOp => AgentOp.InstallADDSFeature;
 
-		public override string Name => Actions.ActionName_InstallADDSFeature;
+		public override string Name => Resources.Actions.ActionName_InstallADDSFeature;
 
 		public override async Task<ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
 		{
@@ -27,7 +27,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 			_powerShell.OperationContext = context;
 
 			if (await IsInstalledFeatureAsync())
-				return new WindowsFeatureActionResult(ExecutionResult.Success); 
+				return new WindowsFeatureActionResult(ExecutionResult.success); 
 
 			// Any exception gets exactly one more try.
 			var retry = Policy.Handle<Exception>().RetryAsync(1);
@@ -50,7 +50,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 
 			// A missing or non-bool Success value counts as failure.
 			var success = psObj?.Properties["Success"]?.Value as bool? ?? false;
-			return new WindowsFeatureActionResult(success ? ExecutionResult.Success : ExecutionResult.Failed)
+			return new WindowsFeatureActionResult(success ? ExecutionResult.success : ExecutionResult.failure)
 			{ rebootRequired = (psObj?.Properties["RestartNeeded"]?.Value as int? ?? 0) == 2 };
 		}
 

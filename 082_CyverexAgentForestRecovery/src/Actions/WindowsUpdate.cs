@@ -1,5 +1,4 @@
 using Cyverex.Agent.ForestRecovery.Common.Contracts;
-using Cyverex.Agent.ForestRecovery.Common.Exceptions;
 using Cyverex.Agent.ForestRecovery.Contracts;
 using Cyverex.Agent.ForestRecovery.Core.Contracts;
 using Cyverex.Agent.ForestRecovery.Options;
@@ -17,7 +16,7 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 		private readonly RestoreConfig _config;
 		private readonly IWUService _wuService;
 
-		public override string Name => Actions.ActionName_WindowsUpdate;
+		public override string Name => Resources.Actions.ActionName_WindowsUpdate;
 
 		public override AgentOp AgentOp => AgentOp.WindowsUpdate;
 
@@ -28,16 +27,16 @@ namespace Cyverex.Agent.ForestRecovery.Actions
 			var state = (parameters as WorkflowContext)?.WindowsUpdateState;
 			await InvokeActionAsync(() =>
 			{
-				if (state == windowsUpdateState.Disable)
+				if (state == windowsUpdateState.disable)
 				{
 					// The report goes out before the change, so it appears even if Disable throws.
-					context.Report(string.Format(Messages.Action_DisableWindowsUpdate), Severity.Information);
+					context.Report(string.Format(Messages.Action_DisableWindowsUpdate), Severity.Informational);
 					//disable windows updates
 					_wuService.Disable();
 				}
-				else if (state == windowsUpdateState.Enable)
+				else if (state == windowsUpdateState.enable)
 				{
-					context.Report(string.Format(Messages.Action_EnableWindowsUpdate), Severity.Information);
+					context.Report(string.Format(Messages.Action_EnableWindowsUpdate), Severity.Informational);
 					//enable windows updates
 					_wuService.Enable();
 				}

@@ -122,7 +122,7 @@ namespace Cyverex.Agent.ForestRecovery.Logging
 				return (logLevel)index;
 			}
 
-			return logLevel.OFF;
+			return logLevel.none;
 		}
 
 		/// <summary>
@@ -146,7 +146,7 @@ namespace Cyverex.Agent.ForestRecovery.Logging
 				return (logLevel)index;
 			}
 
-			return logLevel.OFF;
+			return logLevel.none;
 		}
 
 		internal static string ToCoreLevel(this logLevel level)

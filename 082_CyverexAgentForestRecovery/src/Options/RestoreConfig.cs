@@ -15,7 +15,7 @@ namespace Cyverex.Agent.ForestRecovery.Options
 		/// <summary>
 		/// DSRM Logon
 		/// </summary>
-		public DsrmAdminLogon DsrmAdminLogon { get; set; } = DsrmAdminLogon.DsrmOfflinePath;
+		public DsrmAdminLogon DsrmAdminLogon { get; set; } = DsrmAdminLogon.ADDSStopped;
 
 		/// <summary>
 		/// Number of second to wait for DNS. (applies to each attempt)

@@ -53,9 +53,7 @@ public static class ServiceCollectionExtension
         // When no agent configuration is registered, the global HTTP settings stay untouched.
         if (container.GetService<IAgentConfiguration>() is { } config)
         {
-            // The returned value is discarded, so this call does not wait for the update to
-            // finish.
-            _ = config.UpdateConfig();
+            config.UpdateConfig();
 
             var log = container.GetService<ILog>();
 

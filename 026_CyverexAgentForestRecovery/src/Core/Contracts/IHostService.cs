@@ -15,21 +15,7 @@ public enum ExecutionResult
     warning = 2,
     failure = 3,
     cancelled = 4,
-
-    // the names the actions and the result converter use
-    NotApplicable = 5,
-    Pending = 6,
-    Success = success,
-    Succeeded = success,
-    Successful = success,
-    OK = success,
-    Complete = success,
-    Failed = failure,
-    Failure = failure,
-    Error = failure,
-    GenericFailure = failure,
-    Cancelled = cancelled,
-    Aborted = cancelled
+    skipped = 5
 }
 
 public interface IHostService

@@ -54,6 +54,20 @@ namespace Cyverex.Agent.ForestRecovery.Common
                 , this.CancellationToken);
         }
 
+        public Task<IEnumerable<PSObject>> ExecuteScriptAsync(string script)
+        {
+            return Task.Run(() => (IEnumerable<PSObject>)this.InvokePSScript<PSObject>(script).ToArray(), this.CancellationToken);
+        }
+
+        public IEnumerable<object> GetArray(IEnumerable<PSObject> output, params string[] propertyNames)
+        {
+            return output
+                .Where(item => item != null)
+                .Select(item => propertyNames.Select(name => item.Properties[name]?.Value).FirstOrDefault(value => value != null))
+                .Where(value => value != null)
+                .ToArray();
+        }
+
         public object? InvokePSScript(string script)
         {
             using var shell = CreateShell();
@@ -102,7 +116,7 @@ namespace Cyverex.Agent.ForestRecovery.Common
 
                 case WarningRecord warningRecord:
                     this._log.Warn(warningRecord.Message);
-                    this.OperationContext?.Report(warningRecord.Message, Severity.Warn);
+                    this.OperationContext?.Report(warningRecord.Message, Severity.Warning);
                     break;
 
                 case ProgressRecord prog:
@@ -112,7 +126,7 @@ namespace Cyverex.Agent.ForestRecovery.Common
 
                 case InformationRecord inforecord:
                     this._log.Info(inforecord.ToString());
-                    this.OperationContext?.Report(inforecord.ToString(), Severity.Info);
+                    this.OperationContext?.Report(inforecord.ToString(), Severity.Informational);
                     break;
 
                 // Null items are dropped so they are neither logged nor reported.

@@ -78,7 +78,7 @@ namespace Cyverex.Agent.ForestRecovery.Storage
             _powerShell.ThrowOnLastError();
             _log.Debug($"Bitlocker state: {result}");
             // result is not null-checked here, so a script producing no output fails at ToString.
-            return Enum.TryParse(result.ToString(), out WindowsFeatureInstallState resultValue) ? resultValue : WindowsFeatureInstallState.Invalid;
+            return Enum.TryParse(result.ToString(), out WindowsFeatureInstallState resultValue) ? resultValue : WindowsFeatureInstallState.Unknown;
         }
 
         public Task<BitLockerVolume> DecryptVolumeAsync(string mountPoint, string passphrase, CancellationToken cancellationToken)
@@ -135,15 +135,15 @@ namespace Cyverex.Agent.ForestRecovery.Storage
                 if(policy.FDVRecovery == PolicyValue.Enabled)
                 {
                     //add key protector
-                    if ((policy.FDVRecoveryPassword == PolicyOption.Required && policy.FDVRequireActiveDirectoryBackup) ||
-                        policy.FDVRecoveryPassword == PolicyOption.Allowed)
+                    if ((policy.FDVRecoveryPassword == PolicyOption.Require && policy.FDVRequireActiveDirectoryBackup) ||
+                        policy.FDVRecoveryPassword == PolicyOption.Allow)
                     {
                         script += @"
                         $vol = Add-BitLockerKeyProtector -MountPoint $env:MountPoint -RecoveryPasswordProtector";
                     }
 
-                    if ((policy.FDVRecoveryKey == PolicyOption.Required && policy.FDVRequireActiveDirectoryBackup) ||
-                        policy.FDVRecoveryKey == PolicyOption.Allowed)
+                    if ((policy.FDVRecoveryKey == PolicyOption.Require && policy.FDVRequireActiveDirectoryBackup) ||
+                        policy.FDVRecoveryKey == PolicyOption.Allow)
                     {
                          // The key path is created first, and single quotes are doubled so the
                          // path stays inside a single-quoted PowerShell literal.

@@ -1,5 +1,7 @@
 using Cyverex.Agent.ForestRecovery.Storage.Contracts;
 using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using System.IO;
 
 namespace Cyverex.Agent.ForestRecovery.Storage
@@ -11,6 +13,35 @@ namespace Cyverex.Agent.ForestRecovery.Storage
         public FileSerializer(ILog log)
         {
             _log = log;
+        }
+
+        /// <summary>
+        /// Reads the JSON file into target; a missing file leaves target as it is. With handleTypes
+        /// the $type names written by Save pick the concrete types of the members.
+        /// </summary>
+        public void Load<T>(string fileName, ref T target, bool handleTypes = false)
+        {
+            var path = Path.Combine(Directory.GetCurrentDirectory(), fileName);
+            if (!File.Exists(path))
+                return;
+            _log.Info($"Loading {fileName}");
+            target = JsonConvert.DeserializeObject<T>(File.ReadAllText(path), GetSettings(handleTypes));
+        }
+
+        public void Save<T>(T obj, string fileName, bool handleTypes = false)
+        {
+            _log.Info($"Saving {fileName}");
+            var path = Path.Combine(Directory.GetCurrentDirectory(), fileName);
+            File.WriteAllText(path, JsonConvert.SerializeObject(obj, Formatting.Indented, GetSettings(handleTypes)));
+        }
+
+        private static JsonSerializerSettings GetSettings(bool handleTypes)
+        {
+            return new JsonSerializerSettings
+            {
+                TypeNameHandling = handleTypes ? TypeNameHandling.Auto : TypeNameHandling.None,
+                Converters = { new StringEnumConverter() }
+            };
         }
 
         /// <summary>

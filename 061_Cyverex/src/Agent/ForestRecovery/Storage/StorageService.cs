@@ -30,6 +30,8 @@ using Cyverex.ServiceManager.Storage.Management.Contracts;
 using log4net;
 using MoreLinq;
 using Polly;
+using IStorageService = Cyverex.Agent.ForestRecovery.Storage.Contracts.IStorageService;
+using BackupComponent = Cyverex.Agent.ForestRecovery.Contracts.Models.BackupComponent;
 
 namespace Cyverex.Agent.ForestRecovery.Storage
 {
@@ -873,7 +875,7 @@ namespace Cyverex.Agent.ForestRecovery.Storage
 		{
 			// S3 credentials are used only when both account and key are set. Otherwise the SDK
 			// default credential chain applies.
-			if (location.storageClientType == storageClientType.awsS3)
+			if (location.storageClientType == storageClientType.AwsS3)
 			{
 				var connection = !string.IsNullOrEmpty(location.account) && !string.IsNullOrEmpty(location.key)
 					? new AwsConnection(location.account, location.key)
@@ -882,7 +884,7 @@ namespace Cyverex.Agent.ForestRecovery.Storage
 				var region = await GetStorageRegionAsync(connection, location.path);
 				var regionConnection = new AwsRegionalConnection(connection, region);
 
-				return storageClientFactory.CreateInstance(storageClientType.awsS3.ToString(), new AwsShareParameters
+				return storageClientFactory.CreateInstance(storageClientType.AwsS3.ToString(), new AwsShareParameters
 				{
 					Connection = regionConnection,
 					AccessKey = location.account,
@@ -892,17 +894,17 @@ namespace Cyverex.Agent.ForestRecovery.Storage
 			
 			// useRestApi sends any location to the Azure client. The final SMB client is used only
 			// for non-cloud types.
-			if (location.storageClientType == storageClientType.azureDatalake2 || location.useRestApi)
+			if (location.storageClientType == storageClientType.AzureRest || location.useRestApi)
 			{
-				return storageClientFactory.CreateInstance(storageClientType.azure.ToString(), location.account, location.key);
+				return storageClientFactory.CreateInstance(storageClientType.AzureRest.ToString(), location.account, location.key);
 			}
 
-			if (location.storageClientType == storageClientType.azure || location.useRestApi)
+			if (location.storageClientType == storageClientType.AzureSas || location.useRestApi)
 			{
-				return storageClientFactory.CreateInstance(storageClientType.azure.ToString(), location.account, location.key);
+				return storageClientFactory.CreateInstance(storageClientType.AzureSas.ToString(), location.account, location.key);
 			}
 
-			return storageClientFactory.CreateInstance(storageClientType.smb.ToString(), location.account, location.key);
+			return storageClientFactory.CreateInstance(storageClientType.Smb.ToString(), location.account, location.key);
 		}
 
 		private async Task<string> GetStorageRegionAsync(AwsConnection connection, string path)
@@ -947,9 +949,9 @@ namespace Cyverex.Agent.ForestRecovery.Storage
 
 		public bool IsCloudStorage(BackupLocation location)
 		{
-			return location.storageClientType == storageClientType.awsS3 ||
-			       location.storageClientType == storageClientType.azureDatalake2 ||
-			       location.storageClientType == storageClientType.azure ||
+			return location.storageClientType == storageClientType.AwsS3 ||
+			       location.storageClientType == storageClientType.AzureRest ||
+			       location.storageClientType == storageClientType.AzureSas ||
 			       location.useRestApi;
 		}
 	}

@@ -88,7 +88,7 @@ namespace Cyverex.Agent.ForestRecovery.Storage
                     ResourceType.RESOURCETYPE_DISK,
                     ResourceUsage.None,
                     IntPtr.Zero,
-                    ref handle);
+                    out handle);
 
                 if (error != Win32Error.ERROR_SUCCESS)
                 {

@@ -56,7 +56,7 @@ public interface ICommunicationChannel
     /// <param name="message"></param>
     /// <param name="severity"></param>
     /// <returns></returns>
-    Task ReportMessageAsync(IWorkflowContext context, string message, Common.Contracts.Severity severity);
+    Task ReportMessageAsync(IWorkflowContext context, string message, Common.Contracts.Severity severity = Common.Contracts.Severity.Informational);
 
     /// <summary>
     /// Resolve internal system names.

@@ -16,7 +16,7 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts
         {
             // The named descriptor is also a plain registration of TService, so resolving TService
             // without a name can return this implementation too.
-            services.Add(new NamedDescriptor(name, typeof(TService), typeof(TImplementation), ServiceLifetime.Transient));
+            services.Add(new NamedDescriptor(name, typeof(TService), typeof(TImplementation), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Transient));
             // Without this line, the concrete type would have no registration of its own to
             // resolve against.
             services.AddTransient<TImplementation>();
@@ -31,7 +31,7 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts
             where TService : class
             where TImplementation : class, TService
         {
-            services.Add(new NamedDescriptor(name, typeof(TService), typeof(TImplementation), ServiceLifetime.Scoped));
+            services.Add(new NamedDescriptor(name, typeof(TService), typeof(TImplementation), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Scoped));
             services.AddScoped<TImplementation>();
 
             return services;
@@ -45,7 +45,7 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts
             where TService : class
             where TImplementation : class, TService
         {
-            services.Add(new NamedDescriptor(name, typeof(TService), typeof(TImplementation), ServiceLifetime.Singleton));
+            services.Add(new NamedDescriptor(name, typeof(TService), typeof(TImplementation), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Singleton));
             services.AddSingleton<TImplementation>();
 
             return services;

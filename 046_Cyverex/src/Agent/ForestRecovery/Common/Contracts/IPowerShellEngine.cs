@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Management.Automation;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -26,6 +27,17 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts
         /// The output result if any.
         /// </returns>
         Task<T> InvokePSScriptAsync<T>(string script, bool useOutOfProc = false);
+
+        /// <summary>
+        /// Invokes a PowerShell script in the runspace and returns all its output objects.
+        /// </summary>
+        Task<IEnumerable<PSObject>> ExecuteScriptAsync(string script);
+
+        /// <summary>
+        /// Reads, from each output object, the value of the first of the named properties that it
+        /// holds with a value; objects with none of them are skipped.
+        /// </summary>
+        IEnumerable<object> GetArray(IEnumerable<PSObject> output, params string[] propertyNames);
 
         /// <summary>
         /// Invokes a PowerShell script out-of-proc and deserializes any JSON output as objects.

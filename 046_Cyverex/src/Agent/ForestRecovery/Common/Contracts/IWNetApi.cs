@@ -134,6 +134,11 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts
     public enum ResourceUsage : int
     {
         /// <summary>
+        /// No usage filter: with RESOURCE_CONNECTED, WNetOpenEnum ignores the usage.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
         /// The resource is a connectable resource.
         /// </summary>
         RESOURCEUSAGE_CONNECTABLE = 0x00000001,

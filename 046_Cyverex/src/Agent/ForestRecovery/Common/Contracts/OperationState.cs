@@ -39,10 +39,5 @@ public enum OperationState
     /// <summary>
     /// Operation has run to its end.
     /// </summary>
-    Finished,
-
-    // the names the command channels use
-    Unknown = None,
-    Executing = Started,
-    Stopped = Cancelled
+    Finished
 }

@@ -48,11 +48,5 @@ public enum Severity
     /// <summary>
     /// Critical.
     /// </summary>
-    Critical,
-
-    // the names the actions use
-    Info = Informational,
-    Information = Informational,
-    Warn = Warning,
-    Verbose = Debug
+    Critical
 }

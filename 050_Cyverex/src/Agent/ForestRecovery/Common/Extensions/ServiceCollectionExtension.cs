@@ -9,7 +9,6 @@ namespace Cyverex.Agent.ForestRecovery.Common.Extensions
     using Cyverex.ServiceManager.Common.Contracts.Compression;
     using Cyverex.ServiceManager.Common.Contracts.Dependency;
     using Cyverex.ServiceManager.Common.Contracts.Encryption;
-    using Cyverex.ServiceManager.Common.Contracts.Execution;
     using Cyverex.ServiceManager.Common.Dependency;
     using Cyverex.ServiceManager.Common.Encryption;
     using log4net;

@@ -6,11 +6,14 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Cyverex.Agent.ForestRecovery.Storage.Contracts;
-using Cyverex.Agent.ForestRecovery.Common.Contracts;
+using IInitializationTask = Cyverex.Agent.ForestRecovery.Common.Contracts.IInitializationTask;
+using IWNetService = Cyverex.Agent.ForestRecovery.Common.Contracts.IWNetService;
 using Cyverex.Agent.ForestRecovery.Services;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common;
+using Cyverex.ServiceManager.Statistics;
+using IStorageService = Cyverex.Agent.ForestRecovery.Storage.Contracts.IStorageService;
 
 namespace Cyverex.Agent.ForestRecovery.Storage.Extensions;
 
@@ -24,9 +27,9 @@ public static class ServiceCollectionExtension
     public static IServiceCollection AddStorageServices(this IServiceCollection services, IConfiguration configuration)
     {
         return services
-        .AddTransient<IStorageClient, AzureShareSasClient>(storageClientType.azureFile.ToString())
-        .AddTransient<IStorageClient, AzureShareRestClient>(storageClientType.azureRM.ToString())
-        .AddTransient<IStorageClient, AwsShareClient>(storageClientType.awsS3.ToString())
+        .AddTransient<IStorageClient, AzureShareSasClient>(storageClientType.AzureSas.ToString())
+        .AddTransient<IStorageClient, AzureShareRestClient>(storageClientType.AzureRest.ToString())
+        .AddTransient<IStorageClient, AwsShareClient>(storageClientType.AwsS3.ToString())
         .AddTransient<IInitializationTask, StorageInitTask>()
         .AddSingleton<IPerfCounterService, PerfCounterService>()
         .AddTransient<IStreamRangeReader, StreamRangeReader>()

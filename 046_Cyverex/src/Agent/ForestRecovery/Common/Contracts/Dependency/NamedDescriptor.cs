@@ -9,7 +9,7 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts.Dependency
     /// </summary>
     public sealed class NamedDescriptor : ServiceDescriptor
     {
-        public NamedDescriptor(string name, Type serviceType, Type implementationType, ServiceLifetime lifetime)
+        public NamedDescriptor(string name, Type serviceType, Type implementationType, Microsoft.Extensions.DependencyInjection.ServiceLifetime lifetime)
             : base(serviceType, implementationType, lifetime)
         {
             Name = name;
@@ -27,7 +27,7 @@ namespace Cyverex.Agent.ForestRecovery.Common.Contracts.Dependency
         /// <summary>
         /// The factory runs according to the given lifetime.
         /// </summary>
-        public NamedDescriptor(string name, Type serviceType, Func<IServiceProvider, object> factory, ServiceLifetime lifetime)
+        public NamedDescriptor(string name, Type serviceType, Func<IServiceProvider, object> factory, Microsoft.Extensions.DependencyInjection.ServiceLifetime lifetime)
             : base(serviceType, factory, lifetime)
         {
             Name = name;
