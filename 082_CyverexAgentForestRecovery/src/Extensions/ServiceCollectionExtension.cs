@@ -34,6 +34,9 @@ namespace Cyverex.Agent.ForestRecovery.Extensions
                 .AddTransient<INtdsUtilService, NtdsUtilService>()
                 .AddTransient<IScmUtilService, ScmUtilService>()
                 .AddSingleton<IRegistry, HumbleRegistry>()
+                .AddTransient<IRegistryService, RegistryService>()
+                .AddTransient<ILdapService, LdapService>()
+                .AddTransient<IWUService, WUService>()
                 .AddTransient<IFileReplicationService, FileReplicationService>()
                 .AddTransient<IDcDiscoverService, DcDiscoverService>();
         }

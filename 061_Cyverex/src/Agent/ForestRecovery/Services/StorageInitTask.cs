@@ -48,9 +48,10 @@ namespace Cyverex.Agent.ForestRecovery.Services
         private void InitializeAzureStorageSettings()
         {
             var options = _options.Value;
-            // 1576800000 seconds is 50 years of 365 days, which in practice means no timeout.
-            var shareTimeout = options.NetworkTimeout ?? 1576800000;
-            var networkTimeout = options.NetworkTimeout ?? 1576800000;
+            // 2147483 seconds (about 24.8 days, the longest timeout the Azure SDK's retry options and
+            // HttpClient accept) in practice means no timeout.
+            var shareTimeout = options.NetworkTimeout ?? 2147483;
+            var networkTimeout = options.NetworkTimeout ?? 2147483;
             var maxRetries = options.MaxRetries ?? 3;
             // Zero from configuration leaves the SDK's own NetworkTimeout in place rather than
             // setting a zero timeout.

@@ -5,6 +5,7 @@ namespace Cyverex.Agent.ForestRecovery.Common.Extensions
     using System.Security.Cryptography.X509Certificates;
     using Cyverex.Agent.ForestRecovery.Common.Contracts;
     using Cyverex.Agent.ForestRecovery.Common.Contracts.Configuration;
+    using Cyverex.Agent.ForestRecovery.Common.Contracts.Native;
     using Cyverex.ServiceManager.Common.Compression;
     using Cyverex.ServiceManager.Common.Contracts.Compression;
     using Cyverex.ServiceManager.Common.Contracts.Dependency;
@@ -31,6 +32,8 @@ namespace Cyverex.Agent.ForestRecovery.Common.Extensions
             services.AddSingleton<IConfigurationFile, ConfigurationFile>();
 
             services.AddSingleton<ISystemEnvironment, SystemEnvironment>();
+            services.AddSingleton<IKernel32Api, Native.Kernel32Api>();
+            services.AddTransient<Cyverex.Agent.Contracts.IFileCopy, FileCopy>();
 
             services.AddSingleton<ICompressionService, CompressionService>();
 

@@ -8,6 +8,8 @@ using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Cyverex.Agent.ForestRecovery.Storage.Contracts;
 using IInitializationTask = Cyverex.Agent.ForestRecovery.Common.Contracts.IInitializationTask;
 using IWNetService = Cyverex.Agent.ForestRecovery.Common.Contracts.IWNetService;
+using IWNetApi = Cyverex.Agent.ForestRecovery.Common.Contracts.IWNetApi;
+using IDnsClientService = Cyverex.Agent.ForestRecovery.Common.Contracts.IDnsClientService;
 using Cyverex.Agent.ForestRecovery.Services;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
@@ -35,7 +37,9 @@ public static class ServiceCollectionExtension
         .AddTransient<IStreamRangeReader, StreamRangeReader>()
         .AddSingleton<IBitLockerService, BitLockerService>()
         .AddSingleton<IFileSerializer, FileSerializer>()
+        .AddSingleton<IWNetApi, WNetApi>()
         .AddSingleton<IWNetService, WNetService>()
+        .AddTransient<IDnsClientService, DnsClientService>()
         .AddSingleton<ICredentialManagerApi, CredentialManagerApi>()
         .AddSingleton<ICredentialService, CredentialService>()
         .AddSingleton<IDiskVolumeService, DiskVolumeService>()
