@@ -379,7 +379,7 @@ public class Workflow : IWorkflow, IDisposable
                     _logger.LogError(Events.WorkflowFailed, EventLogMessages.WorkflowFailed, this.CurrentAction, this._context.Name, this._context.Id);
                 }
                 await _channel.ReportMessageAsync(_context, string.Format(Messages.Workflow_FailOperation, agentAction.Name, ex.Message), Severity.Error);
-                await _channel.ReportMessageAsync(_context, string.Format(Messages.Workflow_ErrorDetails, ex.ToString()));
+                await _channel.ReportMessageAsync(_context, string.Format(Messages.Workflow_ErrorDetails, agentAction.Name, ex.ToString(), ex.Message));
 
                 // A Faulted workflow reports HasAction false, so the remaining queued actions do
                 // not run until Start is called again.

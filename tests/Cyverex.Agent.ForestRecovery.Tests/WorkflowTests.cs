@@ -1,0 +1,68 @@
+using Cyverex.Agent.ForestRecovery.Contracts;
+using Cyverex.Agent.ForestRecovery.Core.Contracts;
+
+namespace Cyverex.Agent.ForestRecovery.Tests;
+
+/// <summary>
+/// The workflow engine: a command name picks one action (AgentOp) or a set of them (WorkflowSet), the
+/// actions run one by one, and the state moves Running → Done, or Error when an action fails.
+/// </summary>
+public class WorkflowTests
+{
+    [Fact]
+    public async Task A_command_runs_its_action_and_the_workflow_is_done()
+    {
+        using var host = new AgentHost();
+        var workflow = host.Workflow;
+
+        workflow.Start(AgentHost.Command("c1", "Echo2", ("DitFilePath", @"C:\Restore\ntds.dit")));
+        Assert.True(workflow.IsRunning);
+        // the command's parameters fill the workflow context by name
+        Assert.Equal(@"C:\Restore\ntds.dit", ((WorkflowContext)workflow.Context).DitFilePath);
+
+        var results = new List<ActionResult>();
+        while (workflow.HasAction())
+        {
+            results.Add(await workflow.InvokeNextActionAsync(CancellationToken.None));
+        }
+
+        Assert.Equal(WorkflowState.Done, workflow.State);
+        var result = Assert.IsType<ActionResult<string>>(Assert.Single(results));
+        Assert.Equal(nameof(WorkflowContext.EchoString2), result.Output);
+        Assert.Equal(ExecutionResult.success, result.ExecutionResult);
+    }
+
+    [Theory]
+    // the names 054's agent commands send: an operation, and sets that name one action
+    [InlineData("BackupFull")]
+    [InlineData("GetBackupMetadata")]
+    [InlineData("CleanupAndUpdateDNS")]
+    [InlineData("ResetDCPassword")]
+    public void The_names_the_service_sends_queue_an_action(string name)
+    {
+        using var host = new AgentHost();
+        var workflow = host.Workflow;
+
+        workflow.Start(AgentHost.Command("c2", name));
+
+        Assert.True(workflow.HasAction());
+    }
+
+    [Fact]
+    public async Task Wrong_commands_are_refused_and_a_failing_action_faults_the_workflow()
+    {
+        using var host = new AgentHost();
+        var workflow = host.Workflow;
+
+        Assert.Throws<ArgumentException>(() => workflow.Start(AgentHost.Command("c3", "NoSuchCommand")));
+
+        // the backup's database does not exist: the action fails, the workflow ends in Error
+        workflow.Start(AgentHost.Command("c4", "GetBackupInfo", ("DitFilePath", Path.Combine(host.WorkDir, "missing.dit"))));
+        Assert.Throws<InvalidOperationException>(() => workflow.Start(AgentHost.Command("c5", "Echo1")));
+
+        await Assert.ThrowsAnyAsync<Exception>(() => workflow.InvokeNextActionAsync(CancellationToken.None));
+        Assert.Equal(WorkflowState.Error, workflow.State);
+        Assert.False(workflow.HasAction());
+        Assert.False(string.IsNullOrEmpty(workflow.LastError));
+    }
+}
