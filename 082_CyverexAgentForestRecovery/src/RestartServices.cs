@@ -29,10 +29,10 @@ namespace Cyverex.Agent.ForestRecovery
                 // left alone.
                 foreach (var serviceName in this.Services)
                 {
-                    context.Report(string.Format(Resources.Messages.Action_StopService, serviceName), Severity.Progress);
+                    context.Report(string.Format(Resources.Messages.Action_StopService, serviceName), Severity.Informational);
                     _scmUtil.StopService(serviceName);
 
-                    context.Report(string.Format(Resources.Messages.Action_StartService, serviceName), Severity.Progress);
+                    context.Report(string.Format(Resources.Messages.Action_StartService, serviceName), Severity.Informational);
                     _scmUtil.StartService(serviceName);
                 }
             });

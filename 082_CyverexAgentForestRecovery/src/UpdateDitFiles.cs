@@ -89,7 +89,7 @@ public class UpdateDitFiles : AgentAction
 
         });
 
-        context.Report(string.Format(Messages.Action_DatabaseUpdated, Environment.MachineName), Common.Contracts.Severity.Important);
+        context.Report(string.Format(Messages.Action_DatabaseUpdated, Environment.MachineName), Common.Contracts.Severity.Informational);
 
         return ActionResult.GenericSuccess;
     }

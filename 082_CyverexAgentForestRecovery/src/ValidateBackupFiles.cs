@@ -48,14 +48,14 @@ namespace Cyverex.Agent.ForestRecovery
 						if (!Directory.Exists(path))
 						{
 							var error = string.Format(Errors.DirectoryNotFoundInBackup, file);
-							context.Report(error, Severity.Critical);
+							context.Report(error, Severity.Error);
 							errors.Add(error);
 						}
 					}
 					else if (!File.Exists(path) || IsFileEmpty(path))
 					{
 						var error = string.Format(Errors.FileNotFoundInBackup, file);
-						context.Report(error, Severity.Critical);
+						context.Report(error, Severity.Error);
 						errors.Add(error); 
 					}
 				}								
@@ -79,7 +79,7 @@ namespace Cyverex.Agent.ForestRecovery
 					}
 
 					var error = string.Format(Errors.ComponentsNotFound, ex?.Message);
-					context.Report(error, Severity.Critical);
+					context.Report(error, Severity.Error);
 					errors.Add(error);
 				}
 
@@ -102,7 +102,7 @@ namespace Cyverex.Agent.ForestRecovery
 				}
 				else
 				{
-					context.Report(string.Format(Resources.Messages.Action_BackupValidationFailed, ctx?.BackupPath ?? backupFolder), Severity.Critical);
+					context.Report(string.Format(Resources.Messages.Action_BackupValidationFailed, ctx?.BackupPath ?? backupFolder), Severity.Error);
 				}
 			}
 
@@ -175,7 +175,7 @@ namespace Cyverex.Agent.ForestRecovery
 							if (file.Crc32 != crc32)
 							{
 								var error = string.Format(Errors.InvalidCRC32, file.Path);
-								context.Report(error, Severity.Critical);
+								context.Report(error, Severity.Error);
 								context.Report(string.Format(Resources.Messages.WrongCRC32, file.Path, file.Crc32, crc32), Severity.Debug);
 								errors.Add(error);
 							}

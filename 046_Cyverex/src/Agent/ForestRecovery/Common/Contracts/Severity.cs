@@ -33,20 +33,5 @@ public enum Severity
     /// <summary>
     /// Success.
     /// </summary>
-    Success,
-
-    /// <summary>
-    /// Progress of a step.
-    /// </summary>
-    Progress,
-
-    /// <summary>
-    /// A message the user should note.
-    /// </summary>
-    Important,
-
-    /// <summary>
-    /// Critical.
-    /// </summary>
-    Critical
+    Success
 }
