@@ -164,10 +164,10 @@ namespace Cyverex.Agent.ForestRecovery
                         if (!(e is TaskCanceledException || e is OperationCanceledException))
                             _logger.LogError(Logging.Events.WorkerFailed, e, EventLogMessages.WorkerFailed);
 
-                        // A failure is reported unless the workflow already completed. The state
-                        // is then cleared so the failed context is not reported again after a
-                        // restart.
-                        if (_workflow.State != WorkflowState.Done)
+                        // A failure is reported unless the workflow already completed or none was
+                        // started (a stop while idle). The state is then cleared so the failed
+                        // context is not reported again after a restart.
+                        if (_workflow.State != WorkflowState.Done && _workflow.Context != null)
                         {
                             await _channel.FailCommandAsync(_workflow.Context, e);
                             workerState.Reset();

@@ -39,4 +39,21 @@ public class CommandLoopTests
         Assert.Empty(Directory.GetFiles(channel.DropDirPath, "*.json"));
         Assert.True(File.Exists(Path.Combine(channel.DropDirPath, "Echo2.report")));
     }
+
+    [Fact]
+    public async Task Stopping_an_idle_agent_ends_its_loops_without_a_fault()
+    {
+        using var host = new AgentHost();
+        var management = host.Services.GetRequiredService<ManagementWorker>();
+        var engine = host.Services.GetRequiredService<WorkerEngine>();
+        await engine.StartAsync(CancellationToken.None);
+        await management.StartAsync(CancellationToken.None);
+        await Task.Delay(200);
+
+        await management.StopAsync(CancellationToken.None);
+        await engine.StopAsync(CancellationToken.None);
+
+        Assert.False(engine.ExecuteTask!.IsFaulted, engine.ExecuteTask.Exception?.ToString());
+        Assert.False(management.ExecuteTask!.IsFaulted, management.ExecuteTask.Exception?.ToString());
+    }
 }
