@@ -80,7 +80,7 @@ namespace Cyverex.Agent.ForestRecovery
                                 PollingTimeout,
                                 stoppingToken);
 
-                        // A management-side Stopped or Finished state cancels the local workflow.
+                        // A management-side cancelled (stopped) or finished state cancels the local workflow.
                         if (state is OperationState.Cancelled or OperationState.Finished)
                             _workflow.Cancel();
                     }
