@@ -22,7 +22,7 @@ namespace Cyverex.Agent.ForestRecovery
 	{		
 		public override AgentOp AgentOp => AgentOp.ValidateBackupFiles;
 
-		public override string Name => Actions.ActionName_ValidateBackupFiles;
+		public override string Name => Resources.Actions.ActionName_ValidateBackupFiles;
 
 		public override IEnumerable<string> ArgumentNames => new[] { "InstallationMediaPath", "SkipCRC32Check" };
 				
@@ -48,14 +48,14 @@ namespace Cyverex.Agent.ForestRecovery
 						if (!Directory.Exists(path))
 						{
 							var error = string.Format(Errors.DirectoryNotFoundInBackup, file);
-							context.Report(error, Severity.Critical);
+							context.Report(error, Severity.Error);
 							errors.Add(error);
 						}
 					}
 					else if (!File.Exists(path) || IsFileEmpty(path))
 					{
 						var error = string.Format(Errors.FileNotFoundInBackup, file);
-						context.Report(error, Severity.Critical);
+						context.Report(error, Severity.Error);
 						errors.Add(error); 
 					}
 				}								
@@ -79,7 +79,7 @@ namespace Cyverex.Agent.ForestRecovery
 					}
 
 					var error = string.Format(Errors.ComponentsNotFound, ex?.Message);
-					context.Report(error, Severity.Critical);
+					context.Report(error, Severity.Error);
 					errors.Add(error);
 				}
 
@@ -102,12 +102,12 @@ namespace Cyverex.Agent.ForestRecovery
 				}
 				else
 				{
-					context.Report(string.Format(Resources.Messages.Action_BackupValidationFailed, ctx?.BackupPath ?? backupFolder), Severity.Critical);
+					context.Report(string.Format(Resources.Messages.Action_BackupValidationFailed, ctx?.BackupPath ?? backupFolder), Severity.Error);
 				}
 			}
 
 			var result = errors.Any() 
-				? new ActionResult(ExecutionResult.GenericFailure) 
+				? new ActionResult(ExecutionResult.failure) 
 				{ 
 					Errors = errors.Select(e => new ExecutionError { message = e }).ToArray() 
 				} 
@@ -156,7 +156,7 @@ namespace Cyverex.Agent.ForestRecovery
 		{
 			foreach (var component in metadata.Components)
 			{
-				context.Report(string.Format(Messages.ValidatingComponentFiles, component.Name), Severity.Information);
+				context.Report(string.Format(Messages.ValidatingComponentFiles, component.Name), Severity.Informational);
 				foreach (var file in component.Files)
 				{
 					CancellationToken.ThrowIfCancellationRequested();
@@ -175,8 +175,8 @@ namespace Cyverex.Agent.ForestRecovery
 							if (file.Crc32 != crc32)
 							{
 								var error = string.Format(Errors.InvalidCRC32, file.Path);
-								context.Report(error, Severity.Critical);
-								context.Report(string.Format(Resources.Messages.WrongCRC32, file.Path, file.Crc32, crc32), Severity.Verbose);
+								context.Report(error, Severity.Error);
+								context.Report(string.Format(Resources.Messages.WrongCRC32, file.Path, file.Crc32, crc32), Severity.Debug);
 								errors.Add(error);
 							}
 						}

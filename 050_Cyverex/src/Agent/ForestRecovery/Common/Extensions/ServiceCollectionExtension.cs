@@ -5,11 +5,11 @@ namespace Cyverex.Agent.ForestRecovery.Common.Extensions
     using System.Security.Cryptography.X509Certificates;
     using Cyverex.Agent.ForestRecovery.Common.Contracts;
     using Cyverex.Agent.ForestRecovery.Common.Contracts.Configuration;
+    using Cyverex.Agent.ForestRecovery.Common.Contracts.Native;
     using Cyverex.ServiceManager.Common.Compression;
     using Cyverex.ServiceManager.Common.Contracts.Compression;
     using Cyverex.ServiceManager.Common.Contracts.Dependency;
     using Cyverex.ServiceManager.Common.Contracts.Encryption;
-    using Cyverex.ServiceManager.Common.Contracts.Execution;
     using Cyverex.ServiceManager.Common.Dependency;
     using Cyverex.ServiceManager.Common.Encryption;
     using log4net;
@@ -32,6 +32,8 @@ namespace Cyverex.Agent.ForestRecovery.Common.Extensions
             services.AddSingleton<IConfigurationFile, ConfigurationFile>();
 
             services.AddSingleton<ISystemEnvironment, SystemEnvironment>();
+            services.AddSingleton<IKernel32Api, Native.Kernel32Api>();
+            services.AddTransient<Cyverex.Agent.Contracts.IFileCopy, FileCopy>();
 
             services.AddSingleton<ICompressionService, CompressionService>();
 
