@@ -73,7 +73,7 @@ namespace Cyverex.Graph.Common
         /// Parses query string portion of a given uri.
         /// </summary>
         /// <param name="uri">Uri to parse query string.</param>
-        public static NameValueCollection ParseQueryString(Uri uri)
+        public static NameValueCollection ParseQueryString(this Uri uri)
         {
             return HttpUtility.ParseQueryString(uri.Query);
         }

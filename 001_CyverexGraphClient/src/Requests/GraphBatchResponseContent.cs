@@ -174,8 +174,7 @@ namespace Cyverex.Graph.Client.Requests
                 var response = new GraphResponse
                 {
                     HttpStatusCode = (HttpStatusCode)item.Status.Value,
-                    Result = item.BodyObject,
-                    Content = item.Body,
+                    RawBody = item.BodyObject?.ToString(Formatting.None),
                 };
                 if (item.Headers != null)
                     response.Headers.FromDictionary(item.Headers);

@@ -111,7 +111,7 @@ namespace Cyverex.Graph.Client.Requests
         /// <summary>
         /// Well-known tokens
         /// </summary>
-        protected virtual string[] WellKnownTokens => Utils.EmptyArray<string>.Instance;
+        protected virtual string[] WellKnownTokens => Cyverex.Graph.Common.Utils.EmptyArray<string>.Instance;
 
         /// <summary>
         /// Builds the entity from JObject

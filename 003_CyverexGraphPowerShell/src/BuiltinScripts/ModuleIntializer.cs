@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using Microsoft.Win32;
-using Cyverex.Graph.PowerShell.Properties;
 using System.Management.Automation;
 
 namespace Cyverex.Graph.PowerShell.BuiltinScripts

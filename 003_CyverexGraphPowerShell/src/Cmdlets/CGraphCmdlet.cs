@@ -48,7 +48,7 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
             Host.UI.WriteLine(foregroundColor, backgroundColor, message);
         }
 
-        protected void WriteUnrolledException(Exception exception, ErrorCategory errorCategory, object targetObject)
+        protected void WriteUnrolledException(Exception exception, ErrorCategory errorCategory, object targetObject = null)
         {
             var cmdLet = GetCmdletName();
 

@@ -3,7 +3,6 @@ using Cyverex.Graph.Client.OAuth;
 using Cyverex.Graph.Client.Utils;
 using Cyverex.Graph.Common;
 using Cyverex.Graph.Common.Environment;
-using Cyverex.Graph.Common.Resources;
 using Cyverex.Graph.Common.Utils;
 using Cyverex.Graph.PowerShell.Configuration;
 using Cyverex.Graph.PowerShell.Connections;
@@ -222,7 +221,7 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 
 				// Every other failure is written out and then rethrown, so the caller sees it as a
 				// terminating error.
-				WriteUnrolledException(ex, category: ErrorCategory.AuthenticationError);
+				WriteUnrolledException(ex, ErrorCategory.AuthenticationError);
 				throw;
 			}
 		}
@@ -262,7 +261,7 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 				// A supplied access token skips scopes, application ID and retry settings, and it
 				// is used only as the token provider returns it.
 				ITokenProvider accessTokenProvider = TokenProviderFactory.GetTokenProvider(AccessToken);
-				string token = accessTokenProvider.AcquireAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+				IAccessToken token = accessTokenProvider.AcquireAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
 				return new OAuthGraphConnection(token, GlobalConfiguration.CreateHttpClientBuilder(TimeoutSec));
 			}
@@ -334,7 +333,7 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 			// This code cannot use await blocks!
 			// Resolve task synchronously!
 
-			string accessToken = tokenProvider.AcquireAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+			IAccessToken accessToken = tokenProvider.AcquireAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
 			// Each connection gets its own HTTP client builder, made with the same TimeoutSec that
 			// was used for the token request.
@@ -363,7 +362,7 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 			ITokenProvider tokenProvider = TokenProviderFactory.GetTokenProvider(connectionParameters);
 
 			// The call is resolved synchronously because cmdlet methods cannot await.
-			string accessToken = tokenProvider.AcquireAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+			IAccessToken accessToken = tokenProvider.AcquireAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
 			return new OAuthGraphConnection(accessToken, GlobalConfiguration.CreateHttpClientBuilder(TimeoutSec));
 		}

@@ -415,7 +415,8 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
                 var cgraphSchema = CGraphSchemaLoader.Instance.LoadCGraphSchema(
                     environment,
                     connection,
-                    ForceSchemaReload.IsPresent && ForceSchemaReload.ToBool());
+                    ForceSchemaReload.IsPresent && ForceSchemaReload.ToBool(),
+                    null);
 
                 // A null schema is treated as a load failure, so callers never receive null.
                 if (cgraphSchema == null)

@@ -1,7 +1,3 @@
-using Cyverex.Graph.Common.Json;
-using Cyverex.Graph.Common.OData.Query;
-using Cyverex.Graph.PowerShell.Completers;
-using Cyverex.Graph.PowerShell.Completers.DependantAttributes;
 using Cyverex.Graph.PowerShell.Schema;
 using Microsoft.OData.Edm;
 using System.Diagnostics.CodeAnalysis;
@@ -9,17 +5,9 @@ using System.Dynamic;
 using System.Linq;
 using System.Management.Automation;
 using Cyverex.Graph.PowerShell.Exceptions;
-using Cyverex.Graph.PowerShell.Extensions.OData;
-using Cyverex.Graph.PowerShell.Dynamic;
-using Cyverex.Graph.PowerShell.Generator;
-using Cyverex.Graph.PowerShell.Json;
-using Cyverex.Graph.Common.Json.Response;
 using Cyverex.Graph.Common;
 using Cyverex.Graph.Client.Utils;
 using Cyverex.Graph.Client.Extensions;
-using Cyverex.Graph.Client.Request;
-using Cyverex.Graph.PowerShell.Utils;
-using Cyverex.Graph.PowerShell.Metadata;
 
 namespace Cyverex.Graph.PowerShell.Cmdlets
 {

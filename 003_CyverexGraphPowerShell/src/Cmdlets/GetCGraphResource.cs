@@ -84,9 +84,9 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 				{
 					var getEnumerable = new GetGraphResourceEnumerable(
 						requestParameters.MaxResults,
-						firstPageAction: () => ResourceRequestProcessor.GetResourceAsync(client, context, requestParameters),
-						nextPageAction: (r) => ResourceRequestProcessor.GetNextResourceAsync(client, context, requestParameters, r.NextLink),
-						postProcessAction: ResourceProcessingHelper.PostProcess);
+						firstQuery: () => ResourceRequestProcessor.GetResourceAsync(client, context, requestParameters),
+						nextQuery: (r) => ResourceRequestProcessor.GetNextResourceAsync(client, context, requestParameters, r.NextLink),
+						postProcessor: ResourceProcessingHelper.PostProcess);
 
 					foreach (var item in getEnumerable)
 					{
@@ -133,7 +133,7 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 				{
 					if (!string.IsNullOrWhiteSpace(parent))
 					{
-						throw new CGraphCmdletException(string.Format(Strings.ParameterValueNotSupportedError, "DeletedItems"), (int)HttpErrorCode.InternalServerError);
+						throw new CGraphCmdletException(string.Format(Strings.ParameterValueNotSupportedError, "DeletedItems"), (int)System.Net.HttpStatusCode.InternalServerError);
 					}
 
 					parent = GlobalConfiguration.MsGraphDeletedItemsEndpoint;

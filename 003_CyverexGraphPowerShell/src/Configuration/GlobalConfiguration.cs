@@ -82,7 +82,7 @@ namespace Cyverex.Graph.PowerShell.Configuration
                 string value = _appConfig.AppSettings.Settings[MsGraphDefaultAppExtensionsPathName].Value;
                 if (String.IsNullOrWhiteSpace(value))
                 {
-                    return Utils.EmptyArray<string>.Instance;
+                    return Common.Utils.EmptyArray<string>.Instance;
                 }
 
                 return value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -100,7 +100,7 @@ namespace Cyverex.Graph.PowerShell.Configuration
                 string value = _appConfig.AppSettings.Settings[MsGraphAppExtensionsMultiValuedAttributesName]?.Value;
                 if (String.IsNullOrWhiteSpace(value))
                 {
-                    return Utils.EmptyArray<string>.Instance;
+                    return Common.Utils.EmptyArray<string>.Instance;
                 }
 
                 return value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -213,7 +213,7 @@ namespace Cyverex.Graph.PowerShell.Configuration
         public static string[] GetBuiltinScope()
         {
             var scopeString = _appConfig.AppSettings.Settings[DefaultScopeSettingName].Value;
-            return scopeString != null ? scopeString.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) : Utils.EmptyArray<string>.Instance;
+            return scopeString != null ? scopeString.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) : Common.Utils.EmptyArray<string>.Instance;
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace Cyverex.Graph.PowerShell.Configuration
             }
 
             var propertiesString = _appConfig.AppSettings.Settings[DefaultRequestedPropertiesSettingName].Value;
-            return propertiesString != null ? propertiesString.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries) : Utils.EmptyArray<string>.Instance;
+            return propertiesString != null ? propertiesString.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries) : Common.Utils.EmptyArray<string>.Instance;
         }
 
         private static bool GetBoolValue(string name, bool defaultValue)

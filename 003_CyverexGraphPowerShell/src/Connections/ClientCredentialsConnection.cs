@@ -83,7 +83,7 @@ namespace Cyverex.Graph.PowerShell.Connections
             get
             {
                 // Network credentials carry no OAuth scope, so an empty array is returned.
-                return Utils.EmptyArray<string>.Instance;
+                return Common.Utils.EmptyArray<string>.Instance;
             }
         }
 

@@ -68,7 +68,7 @@ namespace Cyverex.Graph.PowerShell.Converters
                 {
                     if (i > 0)
                     {
-                        sb.Append(joinExpression.Operator == PsLogicalOperator.And ? " and " : " or ");
+                        sb.Append(joinExpression.Operator == JoinOperator.And ? " and " : " or ");
                     }
 
                     ConvertExpression(joinExpression.Expressions[i], schema, sb);
@@ -354,7 +354,7 @@ namespace Cyverex.Graph.PowerShell.Converters
                     : GetBinaryExpression("x", pathExpression, propertyExpression.Operator, propertyExpression.Value, propertyExpression.DoNotQuote));
             }
 
-            string combineOperator = joinExpression.Operator == PsLogicalOperator.And ? " and " : " or ";
+            string combineOperator = joinExpression.Operator == JoinOperator.And ? " and " : " or ";
             sb.AppendFormat(
                         "{0}/any(x:{1})",
                         multiValuePropertyName,

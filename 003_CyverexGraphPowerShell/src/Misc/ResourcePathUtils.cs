@@ -1,7 +1,6 @@
 using Cyverex.Graph.Client.OData.Schema;
 using Cyverex.Graph.Common;
 using Cyverex.Graph.PowerShell.Model;
-using Cyverex.Graph.PowerShell.Properties;
 using System;
 
 namespace Cyverex.Graph.PowerShell.Misc

@@ -6,8 +6,6 @@ using Cyverex.Graph.Common;
 
 using System;
 using Cyverex.Graph.PowerShell.Model.Schema;
-using Cyverex.Graph.Client.Client;
-using Cyverex.Graph.PowerShell.Http;
 using System.Collections;
 using System.Collections.Generic;
 using Cyverex.Graph.Client.OData.Schema;

@@ -1,6 +1,5 @@
 using Cyverex.Graph.Client.OData;
 using Cyverex.Graph.Client.OData.Schema;
-using Cyverex.Graph.PowerShell.Helpers;
 using Cyverex.Graph.PowerShell.Requests;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -6,7 +6,6 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
     using Cyverex.Graph.Client.OData.Schema;
     using Cyverex.Graph.Client.Requests;
     using Cyverex.Graph.Common;
-    using Cyverex.Graph.Common.Extensions;
     using System;
     using System.Collections;
     using System.Collections.Generic;

@@ -88,7 +88,7 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
                 
                 // With no Value, the whole response is a single entity carried in AdditionalData,
                 // so exactly one object is built from it.
-                if (((GraphContent)graphContent).Value == null)
+                if (graphContent.Value == null)
                 {
                     resources.Add(this.BuildObject(
                         context,
@@ -161,12 +161,12 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
             // empty instead of producing a null entry.
             if (operationType.ReturnType is ODataClrTypeRef)
             {
-                if (((GraphContent)content).Value != null)
+                if (content.Value != null)
                 {
-                    this.BuildClrProperty(operationType.ReturnType as ODataClrTypeRef, resources, ((GraphContent)content).Value);
+                    this.BuildClrProperty(operationType.ReturnType as ODataClrTypeRef, resources, content.Value);
                 }
             }
-            else if (((GraphContent)content).Value == null)
+            else if (content.Value == null)
             {
                 resources.Add(this.BuildObject(
                     context,
@@ -175,7 +175,7 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
             }
             else
             {
-                foreach (var res in ((GraphContent)content).Value.Select(ResourceObjectBuilder.ToObject))
+                foreach (var res in content.Value.Select(ResourceObjectBuilder.ToObject))
                 {
                     if (res is Dictionary<string, object>)
                     {
@@ -191,6 +191,14 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
             // Method results are never paged, so no next link is passed on.
             return new GetResourceResult(resources.AsObjectArray, null);
         }
+        /// <summary>
+        /// This builder reads responses only; request bodies are built by the JSON builders.
+        /// </summary>
+        public Dictionary<string, object?> BuildDataToSend(ObjectBuilderContext context, ODataUrl oDataUrl, IDictionary<string, object?> objectAttributes)
+        {
+            throw new NotSupportedException();
+        }
+
         #endregion IResultBuilder Members
 
         /// <summary>
@@ -417,6 +425,24 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
             // unwrapped into plain objects first. Two keys that differ only in case make
             // ToDictionary throw.
             return obj.ToDictionary(kvp => kvp.Key, kvp => kvp.Value is JObject || kvp.Value is JToken ? ResourceObjectBuilder.ToObject(kvp.Value) : kvp.Value, StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// JSON objects become case-insensitive dictionaries, arrays lists and values their CLR value.
+        /// </summary>
+        private static object ToObject(object value)
+        {
+            switch (value)
+            {
+                case JObject jObject:
+                    return ToDictionary(jObject.Properties().ToDictionary(p => p.Name, p => (object)p.Value));
+                case JArray jArray:
+                    return jArray.Select(ToObject).ToList();
+                case JValue jValue:
+                    return jValue.Value;
+                default:
+                    return value;
+            }
         }
         #endregion Static methods
     }

@@ -1,8 +1,6 @@
 using Cyverex.Graph.Client.OData.Schema;
-using Cyverex.Graph.PowerShell.Behaviours;
 using Cyverex.Graph.PowerShell.Configuration;
 using Cyverex.Graph.PowerShell.Misc;
-using Cyverex.Graph.PowerShell.ObjectCache;
 using Cyverex.Graph.PowerShell.Requests;
 using Cyverex.Graph.PowerShell.Schema;
 using System;

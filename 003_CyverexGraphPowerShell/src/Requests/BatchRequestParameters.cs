@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Cyverex.Graph.PowerShell.Common;
 using Cyverex.Graph.Client.Requests;
 using Cyverex.Graph.PowerShell.Model;
 using Cyverex.Graph.PowerShell.Model.Batch;

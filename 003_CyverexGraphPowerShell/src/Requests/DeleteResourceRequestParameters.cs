@@ -1,5 +1,4 @@
 using System.Management.Automation;
-using Cyverex.Graph.PowerShell.Common;
 
 namespace Cyverex.Graph.PowerShell.Requests
 {

@@ -1,4 +1,3 @@
-using Cyverex.Graph.PowerShell.Common;
 using System.Management.Automation;
 
 namespace Cyverex.Graph.PowerShell.Requests

@@ -4,8 +4,8 @@ using System.Linq;
 using Cyverex.Graph.Client.OData;
 using Cyverex.Graph.Client.OData.Url;
 using Cyverex.Graph.PowerShell.Configuration;
-using Cyverex.Graph.Client.OData.Filter;
 using Cyverex.Graph.Client.OData.Schema;
+using Cyverex.Graph.Client.OData.Schema.Annotations.Capabilities;
 using Cyverex.Graph.Client.Requests;
 using Cyverex.Graph.PowerShell.ObjectBuilders;
 using Newtonsoft.Json;
@@ -98,7 +98,7 @@ namespace Cyverex.Graph.PowerShell.Requests
 
         /// <summary>
         /// Functions take their arguments in the URL and actions take them in the body.
-        /// ActionOrFunction segments get aliases, and everything else gets a JSON payload.
+        /// Function segments get aliases, and everything else gets a JSON payload.
         /// </summary>
         private static void BuildRequest(GraphRequest request, InvokeMethodRequestParameters parameters, ObjectBuilderContext context)
         {
@@ -114,7 +114,7 @@ namespace Cyverex.Graph.PowerShell.Requests
                 IResultBuilder jsonParametersBuilder = ResultBuilderFactory.GetObjectBuilder("jsonParameters");
                 Dictionary<string, object> data = jsonParametersBuilder.BuildDataToSend(context, request.Url, parameters.Parameters);
                 ODataUrlSegment lastSegment = request.Url.LastSegment;
-                if (lastSegment != null && lastSegment.OperationType == ODataOperationType.ActionOrFunction)
+                if (lastSegment != null && lastSegment.OperationType == ODataOperationType.Function)
                 {
                     // Each argument becomes an alias bound in the segment. For example, with
                     // arguments a and b the segment becomes (a=@p1,b=@p2) and the query gets @p1
@@ -315,9 +315,9 @@ namespace Cyverex.Graph.PowerShell.Requests
             if (parameters.Top != null)
             {
                 var apiResultType = request.Url?.ODataResultType;
-                // $top is sent only when the result type declares Crud capability, so other types
+                // $top is sent only when the result type declares the Top capability, so other types
                 // ignore Top.
-                if (apiResultType != null && apiResultType.CapabilityFlags.HasFlag(ODataSchemaElementCapabilityFlags.Crud))
+                if (apiResultType != null && apiResultType.CapabilityFlags.HasFlag(CapabilityFlags.Top))
                 {
                     request.Query.Add("$top", parameters.Top.ToString());
                 }

@@ -161,9 +161,9 @@ namespace Cyverex.Graph.PowerShell.Requests
                 case RequestType.Batch:
                     return "POST";
                 case RequestType.Call:
-                    // ActionOrFunction segments are called with GET and arguments in the URL.
+                    // Function segments are called with GET and arguments in the URL.
                     // Everything else is POSTed.
-                    if (url.OperationType == ODataOperationType.ActionOrFunction)
+                    if (url.OperationType == ODataOperationType.Function)
                     {
                         return "GET";
                     }

@@ -1,3 +1,5 @@
+using Cyverex.Graph.Client.OData;
+using Cyverex.Graph.Client.OData.Schema.Annotations.Capabilities;
 using Cyverex.Graph.Client.OData.Url;
 using Cyverex.Graph.Client.Requests;
 using Cyverex.Graph.PowerShell.Configuration;
@@ -164,7 +166,7 @@ namespace Cyverex.Graph.PowerShell.Requests
                 // as POST.
                 var requestContext = new RequestContext
                 {
-                    Method = request.Url.OperationType == ODataOperationType.FunctionGet ? "GET" : "POST",
+                    Method = request.Url.OperationType == ODataOperationType.Function ? "GET" : "POST",
                     Type = RequestType.Call,
                     Client = client,
                     ObjectBuilderContext = context,
@@ -315,9 +317,9 @@ namespace Cyverex.Graph.PowerShell.Requests
 
             var resultType = request.Url.ODataResultType;
 
-            // If the result type lacks the ReturnsContent capability, the body is built directly
+            // If the result type lacks the get-after-set capability, the body is built directly
             // and no re-read is issued.
-            if (!(resultType is null) && (resultType.CapabilityFlags & ODataTypeCapability.ReturnsContent) != ODataTypeCapability.ReturnsContent)
+            if (!(resultType is null) && (resultType.CapabilityFlags & CapabilityFlags.CGraphGetOnPostSetSupported) != CapabilityFlags.CGraphGetOnPostSetSupported)
             {
                 var objectBuilder = ResultBuilderFactory.GetObjectBuilder(GlobalConfiguration.ResourceObjectType);
                 return objectBuilder.BuildResourceResult(context.ObjectBuilderContext, request.Url, response.GetResourceContent());
@@ -334,7 +336,7 @@ namespace Cyverex.Graph.PowerShell.Requests
             var pars = new GetResourceRequestParameters
             {
                 ODataPath = request.Path,
-                IsValueRequest = request.Url.Suffix == ODataUrlSuffix.CValue,
+                IsValueRequest = request.Url.Suffix == ODataUrlSuffix.Value,
             };
 
             // Other success codes re-read the same path. A "$value" suffix is kept, so a raw value
@@ -482,7 +484,7 @@ namespace Cyverex.Graph.PowerShell.Requests
                     if (innerRequest is null)
                         throw new InvalidOperationException(string.Format(Strings.SourceRequestNotFoundError, innerResponse.Id));
 
-                    var requestContext = RequestContext.Create(innerRequest.Type, client, builderContext, innerRequest.Parameters, innerRequest.Request);
+                    var requestContext = RequestContext.Create(innerRequest.Type, client, builderContext, innerRequest.Parameters, innerRequest.Request, null);
                     var r = await PostProcessAsync(innerRequest.Type, innerRequest.Request, innerResponse.GraphResponse, requestContext);
 
                     if (r is GetResourceResult result)

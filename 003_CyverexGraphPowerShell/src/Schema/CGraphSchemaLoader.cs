@@ -12,7 +12,6 @@ using Cyverex.Graph.PowerShell.Configuration;
 using Cyverex.Graph.PowerShell.Connections;
 using Cyverex.Graph.PowerShell.Model;
 using Cyverex.Graph.PowerShell.ObjectBuilders;
-using Cyverex.Graph.PowerShell.Properties;
 using Cyverex.Graph.PowerShell.Requests;
 using Cyverex.Graph.PowerShell.Schema.Default;
 using System;

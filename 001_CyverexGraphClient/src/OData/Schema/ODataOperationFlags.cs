@@ -8,6 +8,9 @@ namespace Cyverex.Graph.Client.OData.Schema
         None = 0,
         Instance = 1,
         Collection = 2,
-        All = 3
+        All = 3,
+        Function = 4,
+        Action = 8,
+        Bound = 16
     }
 }

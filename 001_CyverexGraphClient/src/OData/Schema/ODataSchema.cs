@@ -6,6 +6,7 @@ namespace Cyverex.Graph.Client.OData.Schema
     using Cyverex.Graph.Common;
     using Cyverex.Graph.Common.Diagnostics;
 
+    using Microsoft.OData.Client;
     using Microsoft.OData.Edm;
     using Microsoft.OData.Edm.Csdl;
     using Microsoft.OData.Edm.Validation;
@@ -281,9 +282,7 @@ namespace Cyverex.Graph.Client.OData.Schema
             {
                 if (_operationsByType.TryGetValue(typeName, out var ops))
                 {
-                    result.AddRange(ops.Where(a => ((flags & (ODataOperationFlags.All)) == ODataOperationFlags.All) ||
-                        ((a.BoundToType.IsCollection && (flags & ODataOperationFlags.Collection) == ODataOperationFlags.Collection) ||
-                        (!a.BoundToType.IsCollection && (flags & ODataOperationFlags.Instance) == ODataOperationFlags.Instance))));
+                    result.AddRange(ops.Where(a => MatchesFlags(a, flags)));
                 }
 
                 if (dontIncludeParents)
@@ -303,13 +302,24 @@ namespace Cyverex.Graph.Client.OData.Schema
                         continue;
                     }
 
-                    result.AddRange(ops2.Where(a => ((flags & (ODataOperationFlags.All)) == ODataOperationFlags.All) ||
-                        ((a.BoundToType.IsCollection && (flags & ODataOperationFlags.Collection) == ODataOperationFlags.Collection) ||
-                        (!a.BoundToType.IsCollection && (flags & ODataOperationFlags.Instance) == ODataOperationFlags.Instance))));
+                    result.AddRange(ops2.Where(a => MatchesFlags(a, flags)));
                 }
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Function and Action select by kind, Instance and Collection by the binding type; a group
+        /// left unset (or All, or Bound: every operation here is bound) selects every operation.
+        /// </summary>
+        private static bool MatchesFlags(ODataOperationDescriptor a, ODataOperationFlags flags)
+        {
+            var kind = flags & (ODataOperationFlags.Function | ODataOperationFlags.Action);
+            var binding = flags & ODataOperationFlags.All;
+            return (kind == ODataOperationFlags.None || (flags & (a.IsFunction ? ODataOperationFlags.Function : ODataOperationFlags.Action)) != ODataOperationFlags.None) &&
+                (binding == ODataOperationFlags.None || binding == ODataOperationFlags.All ||
+                (flags & (a.BoundToType.IsCollection ? ODataOperationFlags.Collection : ODataOperationFlags.Instance)) != ODataOperationFlags.None);
         }
 
         public IEnumerable<ODataOperationDescriptor> GetOperationsByName(string operationName)
@@ -868,6 +878,33 @@ namespace Cyverex.Graph.Client.OData.Schema
             }
         }
 
+        private void BuildPropertiesByType(bool ignoreUnsupported)
+        {
+            _propertiesByType.Clear();
+
+            // Only the properties a type declares itself; inherited ones are merged by
+            // BuildPropertiesByTypeHierarchy.
+            foreach (var type in _model.SchemaElements.OfType<IEdmStructuredType>())
+            {
+                var typeName = EdmExtensions.GetTypeFullName((IEdmSchemaType)type);
+                var properties = new Dictionary<string, ODataPropertyDescriptor>(StringComparer.OrdinalIgnoreCase);
+                _propertiesByType[typeName] = properties;
+
+                foreach (var property in type.DeclaredProperties)
+                {
+                    var descriptor = BuildPropertyDescriptor(property, _types, ignoreUnsupported);
+
+                    if (descriptor == null)
+                    {
+                        Log.TraceWarning("Unsupported property. Type: {0} Property: {1}", typeName, property.Name);
+                        continue;
+                    }
+
+                    properties[property.Name] = descriptor;
+                }
+            }
+        }
+
         private void BuildOperations(bool ignoreUnsupported)
         {
             _operationsByType.Clear();
@@ -1122,7 +1159,7 @@ namespace Cyverex.Graph.Client.OData.Schema
             {
                 flags |= ODataPropertyFlags.Navigation;
                 IEdmNavigationProperty naviProp = (IEdmNavigationProperty)property;
-                flags |= naviProp.ContainsTarget ? ODataPropertyFlags.Containment : ODataPropertyFlags.None;
+                flags |= naviProp.ContainsTarget ? ODataPropertyFlags.ContainsTarget : ODataPropertyFlags.None;
             }
 
             var typeRef = BuildTypeReference(property.Type, types, ignoreUnsupported);

@@ -321,7 +321,7 @@ namespace Cyverex.Graph.Client.OData.Url
 
         private ODataUrlSegment BuildTypedSegment(string name, IEdmType edmType, bool isCollection, ODataUrlSegmentType type)
         {
-            var oDataTypeRef = _schema.BuildTypeReference(edmType, isCollection);
+            var oDataTypeRef = _schema.BuildTypeReference(edmType, isCollection, false);
             var build = new ODataUrlSegment() { Name = name, SegmentType = type, ResultType = oDataTypeRef };
             return build;
         }

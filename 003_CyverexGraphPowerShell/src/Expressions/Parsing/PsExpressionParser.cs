@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Cyverex.Graph.Common;
-using Cyverex.Graph.PowerShell.ParsingResources;
-using Cyverex.Graph.PowerShell.Properties;
 
 // ReSharper disable RedundantStringFormatCall
 
@@ -121,8 +119,7 @@ namespace Cyverex.Graph.PowerShell.Expressions.Parsing
 
 			return token.Kind == System.Management.Automation.Language.TokenKind.Identifier
 			       || token.Kind == System.Management.Automation.Language.TokenKind.Variable
-			       || token.Kind == System.Management.Automation.Language.TokenKind.Generic
-			       || token.Kind == System.Management.Automation.Language.TokenKind.CommandArgument;
+			       || token.Kind == System.Management.Automation.Language.TokenKind.Generic;
 		}
 
 		private static PsExpression ParseFilterComponent(TokenReader tokenReader, ParsingContex context)
@@ -163,8 +160,7 @@ namespace Cyverex.Graph.PowerShell.Expressions.Parsing
 				++resetIncrement;
 
 				if (token.Kind == System.Management.Automation.Language.TokenKind.Identifier
-				    || token.Kind == System.Management.Automation.Language.TokenKind.Generic
-				    || token.Kind == System.Management.Automation.Language.TokenKind.CommandArgument)
+				    || token.Kind == System.Management.Automation.Language.TokenKind.Generic)
 				{
 					return token.Text;
 				}

@@ -5,7 +5,6 @@ using System.Linq;
 using Cyverex.Graph.Client.Requests;
 using Cyverex.Graph.PowerShell.ObjectBuilders;
 using Cyverex.Graph.PowerShell.Requests;
-using Cyverex.Graph.PowerShell.Properties;
 
 namespace Cyverex.Graph.PowerShell.Model.Batch
 {

@@ -1,0 +1,50 @@
+using Cyverex.Graph.Common;
+using Microsoft.Identity.Client;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Cyverex.Graph.Client.OAuth.Providers
+{
+    /// <summary>
+    /// Signs the user in through the system browser, then renews the token silently from MSAL's
+    /// cache for the account that signed in.
+    /// </summary>
+    internal sealed class InteractiveTokenProvider : ITokenProvider
+    {
+        internal InteractiveTokenProvider(InteractiveConnectionParameters parameters)
+        {
+            ExceptionHelper.CheckArgumentNotNull(parameters, nameof(parameters));
+            this.Parameters = parameters;
+        }
+
+        private InteractiveConnectionParameters Parameters { get; set; }
+
+        public async Task<IAccessToken> AcquireAccessTokenAsync()
+        {
+            var application = PublicClientApplicationBuilder.Create(this.Parameters.ClientId)
+                .WithAuthority(this.Parameters.Authority.ToString(), !this.Parameters.DontValidateAuthority)
+                .WithRedirectUri("http://localhost")
+                .Build();
+
+            AuthenticationResult result;
+            try
+            {
+                result = await application.AcquireTokenInteractive(this.Parameters.Scope).ExecuteAsync().ConfigureAwait(false);
+            }
+            catch (MsalException exception)
+            {
+                throw new InvalidOperationException(Helpers.FormatMsalError(exception), exception);
+            }
+
+            return new MsalAccessToken(result, async () =>
+            {
+                var accounts = await application.GetAccountsAsync().ConfigureAwait(false);
+                return await application.AcquireTokenSilent(this.Parameters.Scope, accounts.FirstOrDefault()).ExecuteAsync().ConfigureAwait(false);
+            })
+            {
+                ExpirationThreshold = this.Parameters.ExpirationThreshold
+            };
+        }
+    }
+}
