@@ -56,9 +56,12 @@ namespace Cyverex.Graph.Client.Requests
                 return null;
             }
             var response = new GraphResourceContent();
-            // Build fills only AdditionalData; the typed members are set only when the content is
-            // deserialized through Newtonsoft.
+            // Build fills AdditionalData; the typed members are read here: a collection's items
+            // stay JSON objects, and a primitive value becomes a one-item array.
             response.Build(jObject);
+            response.ODataContext = (string)jObject[ContextName];
+            response.ODataNextLink = (string)jObject[NextLinkName];
+            response.Value = jObject[ValueName] is JArray items ? items.Cast<object>().ToArray() : jObject[ValueName] is JValue value ? new[] { value.Value } : null;
             return response;
         }
 

@@ -295,11 +295,10 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
 
             if (value != null)
             {
-                // A scalar conversion result is used only if it is itself enumerable; otherwise
-                // the cast yields null before AddRange.
+                // A scalar is converted into a one-element collection, so AddRange takes it whole.
                 IEnumerable convertedValue = typeRef.IsCollection ?
                     this._propertyConverter.ConvertCollection(typeRef, value) :
-                    this._propertyConverter.Convert(typeRef, value) as IEnumerable;
+                    this._propertyConverter.Convert(typeRef, value, true) as IEnumerable;
 
                 targetProperties.AddRange(convertedValue);
             }
