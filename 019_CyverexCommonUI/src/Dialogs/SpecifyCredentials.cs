@@ -16,5 +16,14 @@ namespace Cyverex.CommonUI.Dialogs
             // The view model is set up by the caller of this window.
             this.InitializeComponent();
         }
+
+        // A password box does not bind, so what is typed is handed to the view model here.
+        private void PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is SpecifyCredentialsViewModel viewModel)
+            {
+                viewModel.UserPassword = ((PasswordBox)sender).Password;
+            }
+        }
     }
 }
