@@ -48,4 +48,15 @@ public class LicenseValidatorTests
         Assert.False(result.IsValid);
         Assert.True(result.IsFreeWareMode);
     }
+
+    [Fact]
+    public void Trial_WithoutItsHash_IsCheckedAsASignedLicenceAndRefused()
+    {
+        // Only a trial that carries a TrialHash takes the hash check; without one it needs the DSA signature.
+        var result = new LicenseValidator().VerifyLicense(Licence(Product, LicenseType.Trial), 7, Product);
+
+        Assert.False(result.IsValid);
+        Assert.True(result.IsFreeWareMode);
+        Assert.False(result.Expired);
+    }
 }

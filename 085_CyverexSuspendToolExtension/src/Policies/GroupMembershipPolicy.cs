@@ -84,7 +84,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				try
 				{
 					var cachedPrimaryGroupDetails = new PrimaryGroupDetails();
-					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, desposeOnClosed: true))
+					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, pathIsFull: true))
 					{
 						// Refresh only these two attributes so the SID and primary group ID are
 						// read fresh from the directory rather than taken from a stale property
@@ -170,7 +170,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				try
 				{
 					string disabledUserDn = string.Empty;
-					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, desposeOnClosed: true))
+					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, pathIsFull: true))
 					{
 						disabledUserDn = entry.Properties["distinguishedName"].Value as string;
 					}
@@ -192,7 +192,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 							SecurityIdentifier objectSid = null;
 							try
 							{
-								using (var entry = context.ConnectionManager.CreateDirectoryEntry(groupDn, desposeOnClosed: false))
+								using (var entry = context.ConnectionManager.CreateDirectoryEntry(groupDn, pathIsFull: false))
 								{
 									guid = entry.Guid;
 									objectSid = Utility.GetSidAttribute(entry.Properties, "objectSid");
@@ -312,7 +312,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				{
 					// Disabled Object DN
 					string disabledUserDn = string.Empty;
-					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, desposeOnClosed: true))
+					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, pathIsFull: true))
 					{
 						disabledUserDn = entry.Properties["distinguishedName"].Value as string;
 					}
@@ -335,7 +335,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 							{
 								using (
 									var entry = context.ConnectionManager.CreateDirectoryEntry(
-										ADOperationsMgr.GetDNBySid(item.GroupSid, context.ConnectionManager.ServerName), desposeOnClosed: true
+										ADOperationsMgr.GetDNBySid(item.GroupSid, context.ConnectionManager.ServerName), pathIsFull: true
 									)
 								)
 								{
@@ -405,7 +405,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				{
 					// Read Current Primary Group ID
 					var secondaryPGDetails = new PrimaryGroupDetails();
-					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, desposeOnClosed: true))
+					using (var entry = context.ConnectionManager.CreateDirectoryEntry(context.ObjectAdsPath, pathIsFull: true))
 					{
 						entry.RefreshCache(new string[2] { "primaryGroupID", "objectSid" });
 						string secondaryPGSid = Utility.GetPrimaryGroupSid(Utility.GetSidAttribute(entry.Properties, "objectSid").ToString(), entry.Properties["primaryGroupID"].Value.ToString());
