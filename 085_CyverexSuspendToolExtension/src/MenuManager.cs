@@ -87,7 +87,7 @@ namespace Cyverex.SuspendTool.Extension
                 var bRes = sm.SetDelayedSuspendUndoSuspendFlag(context.GetObjectPath(), (vmViewModel.UndoSuspendOptions == UndoSuspendOptionsEnum.UndoSuspendAtDate ? vmViewModel.UndoSuspendAtDate : DateTime.Now.AddDays(vmViewModel.UndoSuspendAfterXDays)).AdjustLocalDateTimeFix(), false);
                 // The undo-only message appears only for an immediate suspend. For a dated
                 // suspend, the combined message below covers both.
-                if (bRes == true && vmViewModel.SuspendOptions == SuspendOptionsEnum.Suspend)
+                if (bRes == true && vmViewModel.SuspendOptions == SuspendOptionsEnum.Immediately)
                 {
                     MessageBox.Show(Cyverex.SuspendTool.Extension.Resources.UndoSuspendOperationWasScheduled, Cyverex.SuspendTool.Extension.Resources.SuspendToolMessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -202,7 +202,7 @@ namespace Cyverex.SuspendTool.Extension
                 // The undo time is the chosen date or now plus N days. The false argument selects
                 // the undo flag.
                 var bRes = sm.SetDelayedSuspendUndoSuspendFlag(context.GetObjectPath(), (vmViewModel.UndoSuspendOptions == UndoSuspendOptionsEnum.UndoSuspendAtDate ? vmViewModel.UndoSuspendAtDate : DateTime.Now.AddDays(vmViewModel.UndoSuspendAfterXDays)).AdjustLocalDateTimeFix(), false);
-                if (bRes == true && vmViewModel.SuspendOptions == SuspendOptionsEnum.Suspend)
+                if (bRes == true && vmViewModel.SuspendOptions == SuspendOptionsEnum.Immediately)
                 {
                     MessageBox.Show(Cyverex.SuspendTool.Extension.Resources.UndoSuspendOperationWasScheduled, Cyverex.SuspendTool.Extension.Resources.SuspendToolMessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -273,7 +273,7 @@ namespace Cyverex.SuspendTool.Extension
             context.Configuration.UndoReportsDataFolder = vmViewModel.UndoReportsDataFolder;
 
             // Undo suspend operation is scheduled. No need to undo anything now.
-            if (vmViewModel.UndoSuspendOptions != UndoSuspendOptionsEnum.Undo)
+            if (vmViewModel.UndoSuspendOptions != UndoSuspendOptionsEnum.Immediately)
             {
                 SuspendStatusManger sm = new SuspendStatusManger(context.GetConnectionManager(), false);
                 // Any option other than an immediate undo is a scheduled undo. The time is either
@@ -333,7 +333,7 @@ namespace Cyverex.SuspendTool.Extension
             context.Configuration.UndoReportsDataFolder = vmViewModel.UndoReportsDataFolder;
 
             // Undo suspend operation is scheduled. No need to undo anything now.
-            if (vmViewModel.UndoSuspendOptions != UndoSuspendOptionsEnum.Undo)
+            if (vmViewModel.UndoSuspendOptions != UndoSuspendOptionsEnum.Immediately)
             {
                 SuspendStatusManger sm = new SuspendStatusManger(context.GetConnectionManager(), false);
                 // Schedules the undo at the chosen date or now plus N days.

@@ -256,11 +256,11 @@ namespace Cyverex.SuspendTool.Extension.Policies
                             undoMembershipAction.Details = outGrpMemberDetails;                                                        
                         }
 
-                        // All members succeed gives Success, some fail gives Warning, none succeed
-                        // gives Failed. For example, 3 ok and 1 failed gives Warning.
-                        ExecutionResult opResult = hasAnySuccess ? (hasError ? ExecutionResult.Warning : ExecutionResult.Success) : ExecutionResult.Failed;
+                        // All members succeed gives Success, some fail gives Partialy, none succeed
+                        // gives Failed. For example, 3 ok and 1 failed gives Partialy.
+                        ExecutionResult opResult = hasAnySuccess ? (hasError ? ExecutionResult.Partialy : ExecutionResult.Success) : ExecutionResult.Failed;
                         policyInfo.Key.Status = StatusHelper.CalcSecondAndLaterStatus(policyInfo.Key.Status, opResult != ExecutionResult.Failed);
-                        // A Warning result still marks the action as Failed, so that a partial
+                        // A Partialy result still marks the action as Failed, so that a partial
                         // restore shows in the report.
                         undoMembershipAction.Result = opResult == ExecutionResult.Success ? ActionResult.Success : ActionResult.Failed;
                         undoMembershipAction.OldVal = string.Empty;

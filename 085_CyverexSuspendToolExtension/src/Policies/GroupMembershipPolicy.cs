@@ -216,7 +216,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 						// Some groups removed and some failed gives Partial. The action itself,
 						// though, is Success only when every removal worked, and Undo restores
 						// groups only when this action is Success.
-						var executeResult = hasSucceed ? (hasError ? ExecutionResult.Partial : ExecutionResult.Success) : ExecutionResult.Failed;
+						var executeResult = hasSucceed ? (hasError ? ExecutionResult.Partialy : ExecutionResult.Success) : ExecutionResult.Failed;
 						output.Key.Status = StatusHelper.CalcSecondAndLaterStatus(output.Key.Status, executeResult != ExecutionResult.Failed);
 						rmGroupOpAction.Result = (executeResult == ExecutionResult.Success) ? ActionResult.Success : ActionResult.Failed;
 						rmGroupOpAction.NewVal = (executeResult == ExecutionResult.Success) ? Resources.PolicyStep_GroupMembershipPolicy_RemoveFromAll : Resources.PolicyStep_GroupMembershipPolicy_RemoveWithErrors;
@@ -359,7 +359,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 							}
 						}
 
-						var executeResult = hasSucceed ? (hasError ? ExecutionResult.Partial : ExecutionResult.Success) : ExecutionResult.Failed;
+						var executeResult = hasSucceed ? (hasError ? ExecutionResult.Partialy : ExecutionResult.Success) : ExecutionResult.Failed;
 						output.Key.Status = StatusHelper.CalcSecondAndLaterStatus(output.Key.Status, executeResult != ExecutionResult.Failed);
 						undoRmGroupOpAction.Result = (executeResult == ExecutionResult.Success) ? ActionResult.Success : ActionResult.Failed;
 						undoRmGroupOpAction.NewVal = (executeResult == ExecutionResult.Success) ? Resources.PolicyStep_GroupMembershipPolicy_RestoreFromAll : Resources.PolicyStep_GroupMembershipPolicyRestoreWithErrors;

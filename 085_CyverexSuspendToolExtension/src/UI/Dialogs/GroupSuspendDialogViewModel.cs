@@ -309,7 +309,7 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
                         context.AttrAction =
                             string.IsNullOrWhiteSpace(this.selectedAttrItem.Rule)
                                 ? AttributeAction.Clear
-                                : AttributeAction.ApplyRule;
+                                : AttributeAction.Set;
                         context.Rule = this.selectedAttrItem.Rule;
                         context.LdapAttrName = this.selectedAttrItem.LdapAttrName;
                         context.Hwnd = dlg;

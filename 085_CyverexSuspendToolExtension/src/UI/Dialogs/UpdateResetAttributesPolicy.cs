@@ -415,7 +415,7 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
                     SpecifyAttrValueDlgViewModel vm = new SpecifyAttrValueDlgViewModel() 
                     { 
                         AttrAction = (String.IsNullOrWhiteSpace(selectedAttrItem.Rule) ? 
-                            AttributeAction.Clear : AttributeAction.SetExpression), 
+                            AttributeAction.Clear : AttributeAction.Set), 
 
                         Rule = selectedAttrItem.Rule,
                         LdapAttrName = selectedAttrItem.LdapAttrName,
