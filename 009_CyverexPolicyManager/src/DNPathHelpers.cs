@@ -60,6 +60,28 @@ namespace Cyverex.PolicyManager
         private string ServerName { get; set; }
 
         /// <summary>
+        /// Escapes a value for an LDAP search filter (RFC 4515): backslash, asterisk, parentheses and NUL.
+        /// </summary>
+        public static string QuoteSForLDAPQuery(string value)
+        {
+            var sb = new System.Text.StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                switch (c)
+                {
+                    case '\\': sb.Append("\\5c"); break;
+                    case '*': sb.Append("\\2a"); break;
+                    case '(': sb.Append("\\28"); break;
+                    case ')': sb.Append("\\29"); break;
+                    case '\0': sb.Append("\\00"); break;
+                    default: sb.Append(c); break;
+                }
+            }
+
+            return sb.ToString();
+        }
+
+        /// <summary>
         /// This method takes a string and replaces every forward slash i.e. "/" in it with "\/".
         /// </summary>
         /// <param name="strSrc">Input string to be processed</param>

@@ -1,5 +1,6 @@
 #region
 
+using Cyverex.CommonUI.CommonDialogs;
 using Cyverex.SuspendTool.Extension.AD;
 using Cyverex.SuspendTool.Extension.Misc;
 using Cyverex.SuspendTool.Extension.UI;

@@ -128,7 +128,7 @@ namespace Cyverex.SuspendTool.Extension
             try
             {
                 string productName = "Cyverex Suspend";
-                string siteUrl = "http://www.updates.example/update.xml";
+                string siteUrl = "http://127.0.0.1/update.xml";
 
                 // A false return skips the download entirely.
                 if ( NewVersionChecker.InitVersionChecking(productName) == false )

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Cyverex.CommonUI.CommonDialogs
 {
-	static class WinError
+	public static class WinError
 	{
 		public const int S_OK = 0;
 		public const int S_FALSE = 1;

@@ -234,11 +234,11 @@ namespace Cyverex.SuspendTool.Extension.AD
                     // The security bit is tested on a long widened from the int, since that flag
                     // is the sign bit of the 32-bit value.
                     var needsChanges =
-                        ((makeDistrib) && (((long)oldGroupType & (long)ADGroupType.GROUP_TYPE_SECURITY_ENABLED) ==
-                                           (long)ADGroupType.GROUP_TYPE_SECURITY_ENABLED))
+                        ((makeDistrib) && (((long)oldGroupType & (long)GroupTypes.ADS_GROUP_TYPE_SECURITY_ENABLED) ==
+                                           (long)GroupTypes.ADS_GROUP_TYPE_SECURITY_ENABLED))
                         ||
-                        ((!makeDistrib) && (!(((long)oldGroupType & (long)ADGroupType.GROUP_TYPE_SECURITY_ENABLED) ==
-                                              (long)ADGroupType.GROUP_TYPE_SECURITY_ENABLED)));
+                        ((!makeDistrib) && (!(((long)oldGroupType & (long)GroupTypes.ADS_GROUP_TYPE_SECURITY_ENABLED) ==
+                                              (long)GroupTypes.ADS_GROUP_TYPE_SECURITY_ENABLED)));
 
                     ADUCMenuExtension.GetLogger().Trace("Old group type :{0}", oldGroupType.ToString("X"));
 
@@ -255,10 +255,10 @@ namespace Cyverex.SuspendTool.Extension.AD
                     newGroupType = (int) (makeDistrib
                                               ?
                                               ((long) oldGroupType &
-                                               ~((long) ADGroupType.GROUP_TYPE_SECURITY_ENABLED))
+                                               ~((long) GroupTypes.ADS_GROUP_TYPE_SECURITY_ENABLED))
                                               :
                                               ((long) oldGroupType |
-                                               (long) ADGroupType.GROUP_TYPE_SECURITY_ENABLED));
+                                               (long) GroupTypes.ADS_GROUP_TYPE_SECURITY_ENABLED));
 
 
                     dirEntry.Properties["groupType"].Value = newGroupType;
@@ -346,10 +346,10 @@ namespace Cyverex.SuspendTool.Extension.AD
 
                     // Both the change test and the bWasDisabled output use the ACCOUNTDISABLE bit
                     // alone; every other userAccountControl bit is kept as it is.
-                    var wasDisabled = ((userAccountControl & (int)UAC_FLAGS.ADS_UF_ACCOUNTDISABLE) == (int)UAC_FLAGS.ADS_UF_ACCOUNTDISABLE);
+                    var wasDisabled = ((userAccountControl & (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE) == (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE);
                     var needChange = (disable && !wasDisabled) || ((!disable) && wasDisabled);
 
-                    bWasDisabled = ((userAccountControl & (int)UAC_FLAGS.ADS_UF_ACCOUNTDISABLE) == (int)UAC_FLAGS.ADS_UF_ACCOUNTDISABLE);
+                    bWasDisabled = ((userAccountControl & (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE) == (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE);
 
                     if (! needChange)
                     {
@@ -361,9 +361,9 @@ namespace Cyverex.SuspendTool.Extension.AD
 
                     int newUserAccountControl = disable
                                                     ?
-                                                        (userAccountControl | (int)UAC_FLAGS.ADS_UF_ACCOUNTDISABLE)
+                                                        (userAccountControl | (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE)
                                                     :
-                                                        (userAccountControl & ~(int)UAC_FLAGS.ADS_UF_ACCOUNTDISABLE)
+                                                        (userAccountControl & ~(int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE)
                         ;
                     dirEntry.Properties["userAccountControl"].Value = newUserAccountControl;
 

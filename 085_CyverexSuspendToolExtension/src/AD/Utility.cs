@@ -16,7 +16,6 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.DirectoryServices.ActiveDirectory;
 using Cyverex.SuspendTool.Extension.Core;
-using Cyverex.SuspendTool.Extension.DomainModel;
 
 namespace Cyverex.SuspendTool.Extension.AD
 {

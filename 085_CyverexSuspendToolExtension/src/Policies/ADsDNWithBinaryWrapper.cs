@@ -26,7 +26,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
             var netValue = (IADsDNWithBinary)dnValue;
 
             DN = netValue.DNString;
-            BinaryPart = netValue.BinaryValue;
+            BinaryPart = (byte[])netValue.BinaryValue;
         }
 
         [XmlAttribute("Binary")]

@@ -1,4 +1,3 @@
-using Cyverex.Embedded.Products;
 using Microsoft.Win32;
 
 namespace Cyverex.SuspendTool.Extension.UI.Dialogs

@@ -24,8 +24,8 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
 
             if (dlg.SuspendOptions == SuspendOptionsEnum.SuspendAtDate && dlg.SuspendAtDate <= DateTime.Now)
             {
-                System.Windows.Forms.MessageBox.Show(Properties.Resources.Suspenddatecanntbeinstalledinthepast,
-                    Properties.Resources.SuspendToolMessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK);
+                System.Windows.Forms.MessageBox.Show(Cyverex.SuspendTool.Extension.Resources.Suspenddatecanntbeinstalledinthepast,
+                    Cyverex.SuspendTool.Extension.Resources.SuspendToolMessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK);
                 return;
             }
 
@@ -39,8 +39,8 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
 
                 if (undoDate <= DateTime.Now)
                 {
-                    System.Windows.Forms.MessageBox.Show(Properties.Resources.UndoSuspenddatecanntbeinstalledinthepast,
-                        Properties.Resources.SuspendToolMessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK);
+                    System.Windows.Forms.MessageBox.Show(Cyverex.SuspendTool.Extension.Resources.UndoSuspenddatecanntbeinstalledinthepast,
+                        Cyverex.SuspendTool.Extension.Resources.SuspendToolMessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK);
                     return;
                 }
 
@@ -48,8 +48,8 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
                 // earlier than the suspend is rejected.
                 if (dlg.SuspendOptions == SuspendOptionsEnum.SuspendAtDate && dlg.SuspendAtDate > undoDate)
                 {
-                    System.Windows.Forms.MessageBox.Show(Properties.Resources.Undosuspenddateshouldbelaterthensuspenddate,
-                        Properties.Resources.SuspendToolMessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK);
+                    System.Windows.Forms.MessageBox.Show(Cyverex.SuspendTool.Extension.Resources.Undosuspenddateshouldbelaterthensuspenddate,
+                        Cyverex.SuspendTool.Extension.Resources.SuspendToolMessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK);
                     return;
                 }
             }

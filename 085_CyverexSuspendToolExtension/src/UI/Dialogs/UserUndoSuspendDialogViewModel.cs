@@ -1,5 +1,4 @@
 using Cyverex.CommonUI;
-using Cyverex.Embedded.Products;
 using Microsoft.Win32;
 using System.Windows.Input;
 
