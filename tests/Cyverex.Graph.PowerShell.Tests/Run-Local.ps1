@@ -24,6 +24,12 @@ try {
     Remove-CGraphResource -ResourceType users -Identifier u3
     Get-CGraphResource -ResourceType users | Format-Table Id, DisplayName, Department
 
+    'Values -ResourceType offers, from the schema:'
+    (Get-Command Get-CGraphResource -ArgumentList @()).Parameters['ResourceType'].Attributes.ValidValues -join ', '
+
+    'A filter that does not parse (Get-CGraphResource users -Filter "department -eq"):'
+    try { Get-CGraphResource -ResourceType users -Filter 'department -eq' -ErrorAction Continue } catch { '  ' + $_.Exception.Message + ' (' + $_.Exception.InnerException.Message + ')' }
+
     'Requests the local service received:'
     $service.Requests
 }
