@@ -61,9 +61,7 @@ public class ReportExportTests
         Assert.Equal(new[] { "Name,Description", "Admins,\"members of \"\"Domain Admins\"\"\"", "Stale <users>," }, lines);
     }
 
-    // The HTML header reads Messages.Reporting_DefaultHeader, and 017's Messages.resx is absent from
-    // the first commit, so the resource lookup throws until the resources are restored.
-    [Fact(Skip = "017 Messages.resources absent: the HTML header's resource lookup throws")]
+    [Fact]
     public async Task Rows_ExportedToHtml()
     {
         var template = Path.Combine(Path.GetTempPath(), $"report-{Guid.NewGuid():n}.css");
@@ -83,11 +81,11 @@ public class ReportExportTests
             var html = Encoding.UTF8.GetString(stream.ToArray());
             Assert.StartsWith("<html><head><style>td { color: navy; }</style></head><body>", html.TrimStart('\uFEFF'));
             Assert.EndsWith("</body></html>", html.TrimEnd());
-            // the report name and the values are HTML-encoded; the columns are the counter, Name and Description
+            // the report name is HTML-encoded, the values go through the HTML sanitizer (which drops the unknown tag);
+            // the columns are the counter, Name and Description
             Assert.Contains("Saved &lt;queries&gt;", html);
-            Assert.Contains("Stale &lt;users&gt;", html);
-            Assert.DoesNotContain("Stale <users>", html);
-            Assert.Contains("members of &quot;Domain Admins&quot;", html);
+            Assert.Contains("<td class=\"main\">Stale </td>", html);
+            Assert.Contains("members of \"Domain Admins\"", html);
             Assert.Contains(">Name<", html);
             Assert.Contains(">Description<", html);
         }
