@@ -15,7 +15,7 @@ public class UpdateDitFiles : AgentAction
 
     public override AgentOp AgentOp => AgentOp.UpdateDitFiles;
 
-    public override string Name => Actions.ActionName_UpdateDitFiles;
+    public override string Name => Resources.Actions.ActionName_UpdateDitFiles;
 
     public override IEnumerable<string> ArgumentNames => new string[] { nameof(WorkflowContext.DitFilePath), nameof(WorkflowContext.DitLogsPath) };
 
@@ -89,7 +89,7 @@ public class UpdateDitFiles : AgentAction
 
         });
 
-        context.Report(string.Format(Messages.Action_DatabaseUpdated, Environment.MachineName), Common.Contracts.Severity.Important);
+        context.Report(string.Format(Messages.Action_DatabaseUpdated, Environment.MachineName), Common.Contracts.Severity.Informational);
 
         return ActionResult.GenericSuccess;
     }
