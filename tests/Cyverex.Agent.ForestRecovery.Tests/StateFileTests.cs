@@ -45,15 +45,21 @@ public class StateFileTests
     }
 
     [Theory]
-    [InlineData(false, true)]
-    [InlineData(true, false)]
-    public async Task An_unexpected_restart_is_reported_from_WorkerState_json(bool suspended, bool reported)
+    [InlineData(false, true, false)]
+    [InlineData(true, false, false)]
+    // a save cut short when the process ended leaves an empty file
+    [InlineData(false, false, true)]
+    public async Task An_unexpected_restart_is_reported_from_WorkerState_json(bool suspended, bool reported, bool emptyFile)
     {
         var channel = new RecordingChannel();
         using var host = new AgentHost(services => services.AddSingleton<ICommunicationChannel>(channel));
         // the state the worker saved while running command c7 before the process went away
         var serializer = host.Services.GetRequiredService<IFileSerializer>();
         serializer.Save(new WorkerState { LastcontextId = "c7", Suspended = suspended }, WorkerState.PersistFileName, true);
+        if (emptyFile)
+        {
+            File.WriteAllText(Path.Combine(host.WorkDir, WorkerState.PersistFileName), "");
+        }
 
         var engine = host.Services.GetRequiredService<WorkerEngine>();
         await engine.StartAsync(CancellationToken.None);
@@ -61,6 +67,7 @@ public class StateFileTests
         await engine.StopAsync(CancellationToken.None);
 
         Assert.Equal(reported, channel.StoppedTaskId == "c7");
+        Assert.False(engine.ExecuteTask!.IsFaulted, engine.ExecuteTask.Exception?.ToString());
     }
 
     /// <summary>A management channel with no command that records the agent's stop report.</summary>

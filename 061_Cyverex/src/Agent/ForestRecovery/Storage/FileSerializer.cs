@@ -16,7 +16,7 @@ namespace Cyverex.Agent.ForestRecovery.Storage
         }
 
         /// <summary>
-        /// Reads the JSON file into target; a missing file leaves target as it is. With handleTypes
+        /// Reads the JSON file into target; a missing or empty file leaves target as it is. With handleTypes
         /// the $type names written by Save pick the concrete types of the members.
         /// </summary>
         public void Load<T>(string fileName, ref T target, bool handleTypes = false)
@@ -25,7 +25,10 @@ namespace Cyverex.Agent.ForestRecovery.Storage
             if (!File.Exists(path))
                 return;
             _log.Info($"Loading {fileName}");
-            target = JsonConvert.DeserializeObject<T>(File.ReadAllText(path), GetSettings(handleTypes));
+            // an empty file (a save cut short when the process ended) leaves target as it is
+            var loaded = JsonConvert.DeserializeObject<T>(File.ReadAllText(path), GetSettings(handleTypes));
+            if (loaded != null)
+                target = loaded;
         }
 
         public void Save<T>(T obj, string fileName, bool handleTypes = false)
