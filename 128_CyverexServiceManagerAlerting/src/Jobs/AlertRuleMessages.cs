@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
@@ -37,18 +38,20 @@ public class AlertRuleMessages : IJobMessages
 
         await messageLogger.LogMessageAsync(executionPath.Path,
                                             jobContext.JobInstance,
-                                            targetObject: jobContext.TargetObject,
-                                            eventId: EventLogId.JOB_START,
-                                            messageParams: MessageParams.Build("Alerting Rule",
+                                            host: null,
+                                            target: jobContext.TargetObject,
+                                            eventId: EventLogId.AlertingRuleStarted,
+                                            parameters: MessageParams.Build("Alerting Rule",
                                                                                jobContext.Name,
                                                                                "Alerting Rule ID", jobContext.JobId,
                                                                                "Execution ID", jobContext.JobInstanceId),
-                                            args: new object[] { jobContext.Name });
+                                            errors: null,
+                                            messageArgs: new object[] { jobContext.Name });
     }
 
     /// <summary>
     /// Writes one stop event per run, picked by the result: the error entry when the result is
-    /// error or fatalError is set, another entry for success, and a third for any other result. A
+    /// failure or fatalError is set, another entry for success, and a third for any other result. A
     /// null context writes nothing.
     /// </summary>
     public async Task LogJobStopAsync(IJobContext jobContext, IJobExecutionResult jobResult, Exception? fatalError = null)
@@ -63,21 +66,22 @@ public class AlertRuleMessages : IJobMessages
 
         // A fatal error takes this branch even when the result says success, so an exception
         // thrown after the actions finished is still logged as an error.
-        if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.error || fatalError != null)
+        if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.failure || fatalError != null)
         {
             // Errors come from the fatal exception when there is one; otherwise the errors stored
             // on the run record are used.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
-                                                targetObject: jobContext.TargetObject,
-                                                eventId: EventLogId.JOB_STOP_ERROR,
-                                                messageParams: MessageParams.Build("Alerting Rule",
+                                                host: null,
+                                            target: jobContext.TargetObject,
+                                                eventId: EventLogId.AlertingRuleCompletedWithErrors,
+                                                parameters: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
                                                 errors: fatalError?.ToExecutionErrors() ?? jobContext.JobInstance?.GetJobInstanceErrors(),
-                                                args: new object[] { jobContext.Name });
+                                                messageArgs: new object[] { jobContext.Name });
         }
         else if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.success)
         {
@@ -85,15 +89,16 @@ public class AlertRuleMessages : IJobMessages
             // successful run can carry per-action errors in its entry.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
-                                                targetObject: jobContext.TargetObject,
-                                                eventId: EventLogId.JOB_STOP_SUCCESS_ERROR,
-                                                messageParams: MessageParams.Build("Alerting Rule",
+                                                host: null,
+                                            target: jobContext.TargetObject,
+                                                eventId: EventLogId.AlertingRuleCompletedSuccessfully,
+                                                parameters: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
                                                 errors: fatalError?.ToExecutionErrors() ?? jobContext.JobInstance?.GetJobInstanceErrors(),
-                                                args: new object[] { jobContext.Name });
+                                                messageArgs: new object[] { jobContext.Name });
         }
         else
         {
@@ -101,14 +106,16 @@ public class AlertRuleMessages : IJobMessages
             // list.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
-                                                targetObject: jobContext.TargetObject,
-                                                eventId: EventLogId.JOB_STOP_SUCCESS,
-                                                messageParams: MessageParams.Build("Alerting Rule",
+                                                host: null,
+                                            target: jobContext.TargetObject,
+                                                eventId: EventLogId.AlertingRuleCompletedWithWarnings,
+                                                parameters: MessageParams.Build("Alerting Rule",
                                                                                    jobContext.Name,
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
-                                                args: new object[] { jobContext.Name });
+                                                errors: null,
+                                            messageArgs: new object[] { jobContext.Name });
         }
     }
 }
