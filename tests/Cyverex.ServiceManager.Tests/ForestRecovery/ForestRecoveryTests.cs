@@ -13,6 +13,7 @@ using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
 using Cyverex.ServiceManager.Tests.Storage;
@@ -115,6 +116,100 @@ public class ForestRecoveryTests
         // A completed task cannot be completed again with another result.
         await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.failure }, "127.0.0.1");
         Assert.Equal(executionResult.success, tasks.Values.Single().executionResult);
+    }
+}
+
+/// <summary>
+/// The plans the forest recovery module creates: a forest's recovery plan and its standby form, the
+/// per-controller recovery executors with their ordered steps, and the backup plan with its schedule.
+/// </summary>
+public class ForestPlanTemplateTests
+{
+    private static (ServiceManager.ForestRecovery.ForestJobsTemplates templates, List<job> systemJobs) Create()
+    {
+        var systemJobs = new List<job>();
+        var jobs = FakeOf<IJobServices>.Create((m, a) =>
+        {
+            if (m.Name == nameof(IJobServices.CreateOrUpdateSystemJobAsync))
+            {
+                systemJobs.Add((job)a[0]!);
+                return Task.FromResult((job)a[0]!);
+            }
+            if (m.Name == nameof(IJobServices.CreateJobAsync))
+            {
+                // The created job is the template given, as the job service stores it.
+                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(m.ReturnType.GetGenericArguments()[0]).Invoke(null, new[] { a[0] });
+            }
+            return null;
+        });
+        var passwords = FakeOf<ServiceManager.Common.Contracts.IPasswordGenerator>.Create((m, a) => m.Name == "GenerateDefault" ? "generated-secret" : null);
+        var requests = FakeOf<IRequestService>.Create((m, a) => null);
+        return (new ServiceManager.ForestRecovery.ForestJobsTemplates(LogManager.GetLogger(typeof(ForestPlanTemplateTests)), requests, passwords, jobs), systemJobs);
+    }
+
+    [Fact]
+    public async Task AForestsRecoveryPlans_RecoverThenCheckHealth_AndTheStandbyPlanDeploysRecoversAndShutsTheSiteDown()
+    {
+        var (templates, _) = Create();
+
+        var plan = await templates.CreateForestJobAsync("corp.example");
+        Assert.Equal("corp.example", plan.forestName);
+        Assert.Equal("generated-secret", plan.dSRMPassword);
+        Assert.Equal(new[] { typeof(forestRecoveryActionConfig), typeof(forestHealthCheckActionConfig) }, plan.actions.Select(a => a.GetType()));
+
+        var standby = await templates.CreateStandbyForestJobAsync("corp.example");
+        Assert.Equal(new[]
+        {
+            typeof(prepareStandbyForestActionConfig), typeof(azureDeploymentActionConfig), typeof(standbyForestRecoveryActionConfig),
+            typeof(forestHealthCheckActionConfig), typeof(recoverySiteShutdownActionConfig), typeof(standbyForestRecoveryCompletionActionConfig)
+        }, standby.actions.Select(a => a.GetType()));
+
+        await Assert.ThrowsAsync<ServiceManager.Common.Contracts.Exceptions.NotFoundException>(() => templates.CreateForestJobAsync(""));
+    }
+
+    [Fact]
+    public async Task EachRecoveryMethod_GetsItsExecutor_WhoseStepsRunInOrder()
+    {
+        var (templates, _) = Create();
+
+        var inPlace = (await templates.CreateRestoreSystemJobAsync(controllerRecoveryMethod.restoreFromBackup)).actions.Select(a => a.GetType()).ToList();
+        // The controller is isolated after the restore, and the isolation is lifted only after AD is up and the RID pool raised.
+        Assert.True(inPlace.IndexOf(typeof(inPlaceRestoreActionConfig)) < inPlace.IndexOf(typeof(enableIsolationActionConfig)));
+        Assert.True(inPlace.IndexOf(typeof(enableIsolationActionConfig)) < inPlace.IndexOf(typeof(waitActiveDirectoryActionConfig)));
+        Assert.True(inPlace.IndexOf(typeof(raiseRidPoolActionConfig)) < inPlace.IndexOf(typeof(disableIsolationActionConfig)));
+        Assert.Equal(typeof(postRestoreActionConfig), inPlace.Last());
+
+        // The clean-OS executor's steps carry the stages other controllers wait for: it starts preparing the
+        // restore, is isolated while restoring and becomes available (isolation lifted) before its last stage.
+        var cleanOs = (await templates.CreateRestoreSystemJobAsync(controllerRecoveryMethod.restoreToCleanOS)).actions.OfType<workflowActionConfig>().ToList();
+        Assert.Equal(recoveryStage.restorePreparation, cleanOs.First(a => a.recoveryStage != recoveryStage.none).recoveryStage);
+        Assert.Equal(recoveryStage.restore, cleanOs.OfType<enableIsolationActionConfig>().Single().recoveryStage);
+        Assert.Equal(recoveryStage.availability, cleanOs.OfType<disableIsolationActionConfig>().Single().recoveryStage);
+        Assert.Equal(recoveryStage.finalization, cleanOs.OfType<initialReplicationActionConfig>().Single().recoveryStage);
+
+        Assert.Null(await templates.CreateRestoreSystemJobAsync(controllerRecoveryMethod.none));
+    }
+
+    [Fact]
+    public async Task TheBackupPlan_RunsDailyAt3_Encrypted_AndItsHostJobsBackUpToTheGivenStorages()
+    {
+        var (templates, systemJobs) = Create();
+
+        var plan = await templates.CreateMasterBackupJobAsync("Nightly DC backup");
+        var schedule = Assert.IsType<dailySchedule>(plan.schedule);
+        Assert.Equal(1, schedule.period);
+        Assert.Equal(new Microsoft.OData.Edm.TimeOfDay(3, 0, 0, 0), schedule.startTime);
+        Assert.True(plan.encrypt);
+        Assert.Equal("generated-secret", plan.passphrase);
+        Assert.Equal(new[] { typeof(agentDeploymentActionConfig), typeof(accessStoragesActionConfig), typeof(systemBackupActionConfig), typeof(uploadBackupActionConfig), typeof(localStorageRetentionActionConfig) },
+            systemJobs.Single().actions.Select(a => a.GetType()));
+
+        var host = new managedHost { id = "host-1", objectName = "dc01" };
+        var storages = new[] { new softLink { id = "storage-1" } };
+        var hostJob = await templates.CreateHostBackupJobAsync(host, storages);
+        Assert.Same(storages, hostJob.actions.OfType<accessStoragesActionConfig>().Single().storages);
+        Assert.Same(storages, hostJob.actions.OfType<localStorageRetentionActionConfig>().Single().storages);
+        Assert.All(hostJob.actions.OfType<agentActionConfig>(), a => Assert.Equal("host-1", a.managedHost.id));
     }
 }
 
