@@ -66,18 +66,18 @@ namespace Cyverex.Api.OData.Admin
                  .ReturnsCollection<resultItem>();
             // A second EntityType call returns the same type configuration, so this adds an action
             // next to getProperties rather than replacing it.
-            builder.EntityType<webAction>()
-                .Action("execute")
-                .Parameter<resultItem>("queryResult")
-                .Returns<webActionResult>();
+            var webActionExecute = builder.EntityType<webAction>()
+                .Action("execute");
+            webActionExecute.Parameter<resultItem>("queryResult");
+            webActionExecute.Returns<webActionResult>();
 
             builder.EntityType<postRule>();
             builder.EntityType<runbook>().Action("execute");
             builder.EntityType<dynamicGroup>().Action("execute");
             builder.EntityType<restrictedGroup>().Action("execute");
-            builder.EntityType<database>().Action("runSQLSelect")
-                .Parameter<string>("query")
-                .ReturnsCollection<sqlSelectResult>();
+            var runSqlSelect = builder.EntityType<database>().Action("runSQLSelect");
+            runSqlSelect.Parameter<string>("query");
+            runSqlSelect.ReturnsCollection<sqlSelectResult>();
 
             builder.EntityType<serviceDetails>();
             builder.EntityType<costSavings>();

@@ -1,4 +1,4 @@
-using Cyverex.Api.Graph.Filters;
+using Cyverex.Api.Graph.Contracts.Filters;
 using Cyverex.Api.Graph.Model;
 using Cyverex.Api.Graph.Routing;
 using Microsoft.AspNet.OData.Builder;

@@ -1,6 +1,6 @@
 using Microsoft.Owin.Hosting;
 using System;
-using Cyverex.Api.Core;
+using Cyverex.Api.Core.Contracts;
 using Microsoft.Owin.Host.HttpListener;
 using Cyverex.Graph.Common;
 using Cyverex.Graph.Common.Diagnostics;

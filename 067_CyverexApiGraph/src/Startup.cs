@@ -1,4 +1,4 @@
-using Cyverex.Api.Core.Security;
+using Cyverex.Api.Core.Contracts.Security;
 using Microsoft.Owin.Security.DataHandler;
 using Microsoft.Owin.Security.OAuth;
 using Owin;

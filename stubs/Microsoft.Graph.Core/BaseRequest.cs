@@ -61,7 +61,7 @@ namespace Microsoft.Graph
             {
                 if (response.Content == null)
                     return default;
-                using (var stream = await response.Content.ReadAsStreamAsync(cancellationToken))
+                using (var stream = await response.Content.ReadAsStreamAsync())
                 {
                     return Client.HttpProvider.Serializer.DeserializeObject<T>(stream);
                 }
@@ -72,7 +72,7 @@ namespace Microsoft.Graph
             HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead)
         {
             var response = await SendRequestAsync(serializableObject, cancellationToken, completionOption);
-            return await response.Content.ReadAsStreamAsync(cancellationToken);
+            return await response.Content.ReadAsStreamAsync();
         }
 
         public async Task<HttpResponseMessage> SendRequestAsync(object serializableObject,

@@ -6,6 +6,7 @@ using System.Web;
 using Cyverex.Graph.Common.Diagnostics;
 using Cyverex.Graph.Client.Http;
 using Cyverex.Graph.Client.Utils;
+using HttpResponse = Cyverex.Graph.Client.Http.HttpResponse;
 
 namespace Cyverex.Graph.Client.OAuth
 {

@@ -13,7 +13,8 @@ namespace Cyverex.Graph.Common.Utils
         /// </summary>
         public static Byte[] ComputeHashInt(Byte[] data)
         {
-            return MD5.HashData(data);
+            using (var md5 = MD5.Create())
+                return md5.ComputeHash(data);
         }
     }
 }

@@ -19,9 +19,9 @@ namespace Cyverex.Api.OData.Admin.Controllers
         where TEntity : baseRuleType
         where TEntityProvider : IAdminObjectProvider<TEntity>
     {
-        protected readonly IAdminObjectProvider<TEntity> provider;
+        protected readonly TEntityProvider provider;
 
-        public BaseRuleController(IAdminObjectProvider<TEntity> provider)
+        public BaseRuleController(TEntityProvider provider)
         {
             this.provider = provider;
         }

@@ -53,12 +53,12 @@ namespace Cyverex.Api.Core.Contracts.Extensions
 
         private static IdentityType GetAuthType(ClaimsPrincipal principal)
         {
-            // Only an identity-type claim of exactly "o365" maps to AzureAD; anything else,
-            // including a missing claim, maps to Account.
+            // Only an identity-type claim of exactly "o365" maps to O365; anything else,
+            // including a missing claim, maps to Windows.
             if (principal.FindFirst("urn:claimType-cyverex-com:PolicyManager:api:oauth:identityType")?.Value == "o365")
-                return IdentityType.AzureAD;
+                return IdentityType.O365;
 
-            return IdentityType.Account;
+            return IdentityType.Windows;
         }
     }
 }

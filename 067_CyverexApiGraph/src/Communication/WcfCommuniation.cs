@@ -5,7 +5,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Web;
 using Cyverex.Api.Core;
-using Cyverex.Api.Core.Security;
+using Cyverex.Api.Core.Contracts.Security;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Proxies;
 

@@ -13,8 +13,9 @@ using Cyverex.PolicyManager.Common.Proxies;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Routing;
 using Cyverex.Api.Graph.Communication;
-using Cyverex.Api.Graph.Exceptions;
-using Cyverex.Api.Graph.Filters;
+using Cyverex.Api.Graph.Contracts.Exceptions;
+using Cyverex.Api.Graph.Contracts.Filters;
+using Cyverex.Api.Graph.Contracts.Controllers;
 using Cyverex.Api.Graph.Model;
 using ODataQueryOptions = Microsoft.AspNet.OData.Query.ODataQueryOptions;
 

@@ -7,6 +7,7 @@ using System.Web.Http.Controllers;
 using System.Linq;
 using System;
 using Microsoft.OData.UriParser;
+using ODataPath = Microsoft.AspNet.OData.Routing.ODataPath;
 
 namespace Cyverex.Api.Graph.Routing
 {

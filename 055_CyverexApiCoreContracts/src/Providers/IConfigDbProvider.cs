@@ -1,0 +1,9 @@
+namespace Cyverex.Api.Core.Contracts.Providers
+{
+    /// <summary>
+    /// SQL selects against the service's configuration database.
+    /// </summary>
+    public interface IConfigDbProvider : IDbProvider
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Cyverex.Api.OData.Admin.Contracts.Model;
+
+namespace Cyverex.Api.Core.Contracts.Providers
+{
+    /// <summary>
+    /// Managed Active Directory forests, read and changed through the shared admin object contract.
+    /// </summary>
+    public interface IManagedForestProvider : IAdminObjectProvider<managedForest>
+    {
+    }
+}
