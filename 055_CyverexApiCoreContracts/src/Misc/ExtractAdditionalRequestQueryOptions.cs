@@ -15,7 +15,7 @@ namespace Cyverex.Api.Core.Contracts.Misc
         /// <param name="request">The request to extract  additional request query options.</param>
         /// <returns>Instance of a request additional query options. <see cref="AdditionalRequestQueryOptions"/></returns>
         public static IAdditionalRequestQueryOptions Get(
-            HttpRequestMessage request)
+            this HttpRequestMessage request)
         {
             var queryOptions = request.GetQueryNameValuePairs();
             bool isAnonymizeData = false;
