@@ -29,4 +29,18 @@ public class assignedMS365App : GraphObject
 	/// skuId
 	/// </summary>
 	public string skuId { get => GetMember<string>(); set => SetMember(value); }
+
+	/// <summary>
+	/// Service of the plan, and the name of the running app it is matched with
+	/// </summary>
+	public string service { get => GetMember<string>(); set => SetMember(value); }
+
+	public string appName { get => GetMember<string>(); set => SetMember(value); }
+
+	/// <summary>
+	/// Name of the plan, and the package id a matched app takes from it
+	/// </summary>
+	public string planName { get => GetMember<string>(); set => SetMember(value); }
+
+	public string appPackageId { get => GetMember<string>(); set => SetMember(value); }
 }

@@ -17,4 +17,11 @@ public class assignedMS365License : GraphObject
 	/// displayName
 	/// </summary>
 	public string displayName { get => GetMember<string>(); set => SetMember(value); }
+
+	/// <summary>
+	/// Plans turned off in the sku, and the plans assigned
+	/// </summary>
+	public HashSet<Guid> disabledPlans { get => GetMember<HashSet<Guid>>(); set => SetMember(value); }
+
+	public List<assignedMS365App> assignedPlans { get => GetMember<List<assignedMS365App>>(); set => SetMember(value); }
 }

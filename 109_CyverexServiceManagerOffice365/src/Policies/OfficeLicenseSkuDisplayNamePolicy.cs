@@ -61,14 +61,14 @@ internal class OfficeLicenseSkuDisplayNamePolicy : Policy.Contracts.Policy
         var entity = response.Item;
         // Only users and groups are enriched; every other type and a missing item pass through
         // unchanged.
-        if (entity is null || _userType != entity.GetObjectType() && _groupType != entity.GetObjectType())
+        if (entity is null || _userType.FullTypeName() != entity.GetObjectType() && _groupType.FullTypeName() != entity.GetObjectType())
         {
             return;
         }
 
         var list = new List<assignedMS365License>();
 
-        switch (entity.GetObjectType().FullName())
+        switch (entity.GetObjectType())
         {
             case "microsoft.graph.user":
                 {
@@ -76,7 +76,7 @@ internal class OfficeLicenseSkuDisplayNamePolicy : Policy.Contracts.Policy
                     // "assignedLicenses" value.
                     var assignedLicenses = entity.Get("assignedLicenses", default(IEnumerable<GraphObject>));
                     var runningApps = entity.Get("assignedMS365Apps", default(IEnumerable<assignedMS365App>));
-                    var tenantId = entity.GetTenantId();
+                    var tenantId = entity.GetManagedSystemId();
                     var apps = new List<assignedMS365App>();
 
                     GraphObject? skuPackage = null;
@@ -151,7 +151,7 @@ internal class OfficeLicenseSkuDisplayNamePolicy : Policy.Contracts.Policy
             case "microsoft.graph.group":
                 {
                     var assignedLicenses = entity.Get("assignedLicenses", default(IEnumerable<GraphObject>));
-                    var tenantId = entity.GetTenantId();
+                    var tenantId = entity.GetManagedSystemId();
 
                     // As with users, a missing "assignedLicenses" throws here.
                     foreach (var license in assignedLicenses!)
@@ -163,7 +163,7 @@ internal class OfficeLicenseSkuDisplayNamePolicy : Policy.Contracts.Policy
                         assignedMS365License sku = new()
                         {
                             skuId = license.Get<Guid>("skuId", default),
-                            skuDisplayName = displayName,
+                            displayName = displayName,
                             disabledPlans = disabledPlans,
                             assignedPlans = assignedPlans.ToList(),
                         };
@@ -226,6 +226,11 @@ internal class OfficeLicenseSkuDisplayNamePolicy : Policy.Contracts.Policy
 
         var result = (availablePlans.Where(x => disabledPlans is null || !disabledPlans.Contains(x.planId))).ToArray();
         return result;
+    }
+
+    private bool IsApplied(ReadRequest request)
+    {
+        return request.EntityType == _userType || request.EntityType == _groupType;
     }
 
     private void PreRead(ReadRequest request)
