@@ -92,12 +92,25 @@ namespace Cyverex.ServiceManager.Logging
 
         public void WriteEvent(severity severity, string message, params object[] args)
         {
+            // The Windows event log exists only on Windows; elsewhere the entry goes to the service's log.
+            if (!OperatingSystem.IsWindows())
+            {
+                this.log.Info($"{this.SourceName}: {message.SafeFormat(args)}");
+                return;
+            }
+
             using System.Diagnostics.EventLog eventLog = this.Open();
             eventLog.WriteEntry(message.SafeFormat(args), ConvertSeverity(severity));
         }
 
         public void WriteEvent(severity severity, EventLogId eventId, string message, params object[] args)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                this.WriteEvent(severity, $"{eventId}: {message}", args);
+                return;
+            }
+
             using System.Diagnostics.EventLog eventLog = this.Open();
             eventLog.WriteEntry(message.SafeFormat(args), ConvertSeverity(severity), (int)eventId);
         }
