@@ -438,7 +438,7 @@ namespace Cyverex.PolicyManager
                 AllowedRulesRestrcitions = execOpCtx.AccessList.AllowedRulesRestrcitions
             };
 
-            foreach (string item in Extensions.GenericExtensions)
+            foreach (string item in ExtensionHelpers.GenericExtensions)
             {
                 if (!result.AllowedExtensions.Contains(item))
                 {

@@ -15,7 +15,7 @@ namespace Cyverex.PolicyManager.Common
         public static EndpointAddress GetEndpointAddress(EndpointType type, string server, int port)
         {
             if (type == EndpointType.NetPipe)
-                return new EndpointAddress(new Uri($"net.pipe://localhost/PolicyManager/service}}"));
+                return new EndpointAddress(new Uri($"net.pipe://localhost/PolicyManager/service"));
             else if (type == EndpointType.NetPipeSession)
                 return new EndpointAddress(new Uri($"net.pipe://localhost/PolicyManager/pssession/{server}/service"));
             else if (type == EndpointType.NetTcp)

@@ -262,11 +262,10 @@ namespace Cyverex.PolicyManager.Common {
     }
     
     /// <summary>
-    /// ProtectionLevel.None asks WCF for no signing or encryption on the messages of this contract,
-    /// so any protection has to come from the binding or transport. Binding settings that demand a
-    /// higher level will not match this contract.
+    /// No message-level protection is asked for on this contract (the .NET client's contract attribute has no
+    /// ProtectionLevel); any protection comes from the binding or transport.
     /// </summary>
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager", ProtectionLevel=System.Net.Security.ProtectionLevel.None)]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://Cyverex.PolicyManager")]
     public interface ISessionControl {
         
         [System.ServiceModel.OperationContractAttribute()]

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 
 namespace Cyverex.PolicyManager.Common
 {
-    public static class Extensions
+    public static class ExtensionHelpers
     {
         /// <summary>
         /// The array is public and writable, so callers can change the set of generic extensions at

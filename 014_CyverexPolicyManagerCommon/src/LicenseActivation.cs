@@ -36,7 +36,7 @@ namespace Cyverex.PolicyManager.Common {
     /// </summary>
     [DataContract]
     [Serializable]
-    public class LeadRegInfo {
+    public partial class LeadRegInfo {
         #region DataMembers
 
         [DataMember]
@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManager.Common {
     /// </summary>
     [DataContract]
     [Serializable]
-    public class UpdateInstallDetailsInfo {
+    public partial class UpdateInstallDetailsInfo {
         #region DataMembers
 
         [DataMember]

@@ -206,7 +206,7 @@ namespace Cyverex.PolicyManager.Common
 
                         if (Monthly.Days.Type == PmMonthDayType.Number)
                         {
-                            if (Monthly.Days.DayNumber == 0 || Monthly.MonthNumbers == PmMonthEnum.Invalid)
+                            if (Monthly.Days.DayNumber == 0 || Monthly.MonthNumbers == PmMonthEnum.Undefined)
                             {
                                 Trace.TraceWarning("[PmSchedule.NextRunTime]: Error in values: DayNumber = {0}, MonthNumbers = {1}", Monthly.Days.DayNumber, Monthly.MonthNumbers);
                                 return null;
@@ -262,7 +262,7 @@ namespace Cyverex.PolicyManager.Common
                         }
                         else if (Monthly.Days.Type == PmMonthDayType.WeekDay)
                         {
-                            if (Monthly.MonthNumbers == PmMonthEnum.Invalid)
+                            if (Monthly.MonthNumbers == PmMonthEnum.Undefined)
                             {
                                 Trace.TraceWarning("[PmSchedule.NextRunTime]: Error in value: MonthNumbers = {0}", Monthly.MonthNumbers);
                                 return null;
@@ -376,7 +376,7 @@ namespace Cyverex.PolicyManager.Common
 
         internal static bool IsCurrentMonth(DateTime date, PmMonthEnum monthNumbers)
         {
-            if (monthNumbers == PmMonthEnum.Invalid)
+            if (monthNumbers == PmMonthEnum.Undefined)
             {
                 return false;
             }
@@ -389,7 +389,7 @@ namespace Cyverex.PolicyManager.Common
         internal static int GetNextMonth(int currentMonth, PmMonthEnum monthNumbers, out bool nextYear)
         {
             nextYear = false;
-            if (monthNumbers == PmMonthEnum.Invalid)
+            if (monthNumbers == PmMonthEnum.Undefined)
             {
                 return 0;
             }
@@ -424,7 +424,7 @@ namespace Cyverex.PolicyManager.Common
         internal static int GetPreviousMonth(int currentMonth, PmMonthEnum monthNumbers, out bool previousYear)
         {
             previousYear = false;
-            if (monthNumbers == PmMonthEnum.Invalid)
+            if (monthNumbers == PmMonthEnum.Undefined)
             {
                 return 0;
             }

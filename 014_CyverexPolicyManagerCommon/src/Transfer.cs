@@ -161,9 +161,7 @@ namespace Cyverex.PolicyManager.Common
     }
     #endregion
     #region [-  UpdateTelemetrySettingsData  -]
-    [Serializable]
-    [DataContract]
-    public class UpdateTelemetrySettingsData
+    public partial class UpdateTelemetrySettingsData
     {
         [DataMember]
         public bool AllowSendingTelemetry { get; set; }
@@ -182,9 +180,7 @@ namespace Cyverex.PolicyManager.Common
         public string OrganizationName { get; set; }
     }
 
-    [Serializable]
-    [DataContract]
-    public class UpdateInstallDetailsInfo
+    public partial class UpdateInstallDetailsInfo
     {
         /// <summary>
         /// Nullable, so "not specified" stays distinct from false.
@@ -193,9 +189,7 @@ namespace Cyverex.PolicyManager.Common
         public bool? IsProdInstallation { get; set; }
     }
 
-    [Serializable]
-    [DataContract]
-    public class LeadRegInfo
+    public partial class LeadRegInfo
     {
         [DataMember]
         public string Email { get; set; }

@@ -7,7 +7,7 @@ namespace Cyverex.PolicyManager.Common {
     /// </summary>
     [DataContract]
     [Serializable]
-    public class UpdateTelemetrySettingsData {
+    public partial class UpdateTelemetrySettingsData {
         #region DataMembers
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
         /// list depends on that converter.
         /// </summary>
         [JsonProperty("attributes")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<ChangeAttributeJson>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<ChangeAttributeJson>))]
         public List<ChangeAttributeJson> Attributes { get; set; }
     }
 }

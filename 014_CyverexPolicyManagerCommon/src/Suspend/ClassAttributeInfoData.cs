@@ -11,7 +11,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
         /// Order and duplicates are kept as added; nothing here de-duplicates.
         /// </summary>
         [JsonProperty("attributes")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<string>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<string>))]
         public List<string> Attributes { get; set; }
 
         [JsonProperty("displaySpecifiers")]

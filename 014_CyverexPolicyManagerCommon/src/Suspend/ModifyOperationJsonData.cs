@@ -8,7 +8,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
     public class ModifyOperationJsonData : ValueJsonData<ModifyOperationJsonData>
     {
         [JsonProperty("attrChanges")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<ModifyOperationAttributeJsonData>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<ModifyOperationAttributeJsonData>))]
         public List<ModifyOperationAttributeJsonData> AttrChanges { get; set; }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
         public string Expression { get; set; }
 
         [JsonProperty("objects")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<ObjectStoreDataJson>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<ObjectStoreDataJson>))]
         public List<Common.Suspend.ObjectStoreDataJson> Objects { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
     public class OfficeGroupsJsonData : ValueJsonData<OfficeGroupsJsonData>
     {
         [JsonProperty("groups")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<OfficeGroupJsonData>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<OfficeGroupJsonData>))]
         public List<OfficeGroupJsonData> Groups { get; set; }
 
         /// <summary>

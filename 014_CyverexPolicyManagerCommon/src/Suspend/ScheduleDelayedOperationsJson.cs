@@ -7,7 +7,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
     public class ScheduleDelayedOperationsCollectionJson : Common.Suspend.JsonBaseMarker<Suspend.ScheduleDelayedOperationsCollectionJson>
     {
         [JsonProperty("operations")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<Common.Suspend.ScheduleDelayedOperationsJson>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<Common.Suspend.ScheduleDelayedOperationsJson>))]
         public List<Common.Suspend.ScheduleDelayedOperationsJson> Operations { get; set; }
     }
 

@@ -17,7 +17,7 @@ namespace Cyverex.PolicyManager.Common.Suspend
     public class SuspendConfigItemsJson
     {
         [JsonProperty("configItems")]
-        [JsonConverter(typeof(Common.Suspend.SingleOrArrayWriteConverter<SuspendConfigItemJson>))]
+        [JsonConverter(typeof(SingleOrArrayWriteConverter<SuspendConfigItemJson>))]
         public List<SuspendConfigItemJson> ConfigItems { get; set; }
     }
 }

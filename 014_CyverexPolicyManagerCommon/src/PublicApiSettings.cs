@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Cyverex.PolicyManager.Common
+{
+    /// <summary>
+    /// Settings of the public API servers: on or off, the admin server name and ports, the front-end URLs and the token key.
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    public class PublicApiSettings
+    {
+        [DataMember]
+        public bool Enabled { get; set; }
+
+        [DataMember]
+        public string AdminServerFqdn { get; set; }
+
+        [DataMember]
+        public int OAuthPort { get; set; }
+
+        [DataMember]
+        public int GraphPort { get; set; }
+
+        [DataMember]
+        public List<string> FrontUrls { get; set; }
+
+        [DataMember]
+        public string AuthEncryptionKey { get; set; }
+
+        static System.Xml.Serialization.XmlSerializer _serializer = new System.Xml.Serialization.XmlSerializer(typeof(PublicApiSettings));
+
+        public string ToXml(bool withIdent = true)
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
+            var xmlr = new System.Xml.XmlWriterSettings() { Indent = withIdent, Encoding = System.Text.Encoding.UTF8, OmitXmlDeclaration = true };
+            using (var xw = System.Xml.XmlWriter.Create(sb, xmlr))
+            {
+                _serializer.Serialize(xw, this);
+            }
+            return sb.ToString();
+        }
+    }
+}
