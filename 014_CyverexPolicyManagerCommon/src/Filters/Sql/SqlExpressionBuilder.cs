@@ -331,7 +331,8 @@ namespace Cyverex.PolicyManager.Common.Filters.Sql
                 }
                 else
                 {
-                    BuildNotNullValue(context, value);
+                    // The tokenizer already wrote the literal as SQL text (quoted string, number, date).
+                    AddWithSpaces(context, value, SqlFilterTokenKind.Literal);
                 }
             }
             else if (token.Kind == SqlFilterTokenKind.PsExpr)
