@@ -5519,6 +5519,16 @@ namespace Cyverex.ServiceManager.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string for a network storage whose path is already used by another storage.
+        /// </summary>
+        public static string StorageMgmt_NetworkStoragePathExists {
+            get {
+                // Takes {0}, {1} and {2}: the storage name, the path, then the existing storage.
+                return ResourceManager.GetString("StorageMgmt_NetworkStoragePathExists", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Specified region &apos;{0}&apos; cannot be found..
         /// </summary>
         public static string StorageMgmt_RegionNotFound {

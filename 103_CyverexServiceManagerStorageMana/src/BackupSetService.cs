@@ -96,7 +96,7 @@ namespace Cyverex.ServiceManager.Storage.Management
         {
             // Only records whose cloud flag matches the copy value are returned, with their
             // storage expanded.
-            var filter = $"{nameof(backupSet.backupId)} eq '{backup.backupId?.Replace("'", "''")}' and {nameof(backupSet.isCloudBackup)} eq {storageSpecialType.copy.GetName().ToLower()}";
+            var filter = $"{nameof(backupSet.backupId)} eq '{backup.backupId?.Replace("'", "''")}' and {nameof(backupSet.isCloudBackup)} eq false";
 
             var expand = new List<string>() {"storage"};
 
@@ -283,7 +283,7 @@ namespace Cyverex.ServiceManager.Storage.Management
             copy.storageId = storage.id;
             copy.storageType = storage.type;
             copy.isTemporary = storage.temporary;
-            copy.isCloudBackup = storage.Get<bool>(nameof(fileStorage.cloudStorage));
+            copy.isCloudBackup = storage.Get<bool>("cloudStorage");
             // When targetMeta is null, the copy is registered with no location.
             copy.location = targetMeta?.location;
 
@@ -445,7 +445,7 @@ namespace Cyverex.ServiceManager.Storage.Management
                                                              bool replication)
         {
             // Remove others Oks
-            var filter = $"{nameof(persistentDomainController.name)} eq '{backupMeta.backupId?.Replace("'", "''")}' and {nameof(persistentDomainController.collectionDateTime)} lt {backupMeta.backupDateTime.Value:yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz}";
+            var filter = $"{nameof(persistentDomainController.name)} eq '{backupMeta.id?.Replace("'", "''")}' and {nameof(persistentDomainController.collectionDateTime)} lt {backupMeta.backupDateTime.Value:yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz}";
 
             var options = new QueryOption[]
             {
@@ -482,67 +482,34 @@ namespace Cyverex.ServiceManager.Storage.Management
             }
 
             // One persistent record is created per controller. All of them share this backup's
-            // time, set ID and encryption flag.
+            // time and set ID.
             foreach (var controller in backupMeta.controllers)
             {
-                var controllerBackup = new domainControllerMetadata
-                {
-                    hostId = controller.guid.ToString(),
-                    domainControllerName = controller.hostName,
-
-                    // From controlller itself
-                    hostName = controller.hostName,
-                    domainName = controller.domainName,
-                    forestName = controller.forestName,
-                    siteName = controller.site,
-
-                    strippedDCPromoLog = backupMeta.strippedDCPromoLog,
-                    isDNS= backupMeta.isDNS,
-                    isEncrypted = backupMeta.isEncrypted,
-                    backupSetId = backupSetId,
-
-                    name = backupMeta.backupId,
-                    collectionDateTime = backupMeta.backupDateTime.Value,
-                    isCatalog = controller.isCatalog,
-                    isGlobalCatalog = controller.isGlobalCatalog,
-                    isOperationsMasterRoleOwner = controller.isOperationsMasterRoleOwner,
-                };
-
-                var hostInfo = new hostInfo
-                {
-                    guid = controllerBackup.hostId ?? controllerBackup.agentId,
-                    hostName = controllerBackup.hostName ?? controllerBackup.domainControllerName,
-                    domainName = controllerBackup.domainName,
-                    forestName = controllerBackup.forestName,
-                    site = controllerBackup.siteName,
-                    isCatalog = controllerBackup.isCatalog,
-                    isGlobalCatalog = controllerBackup.isGlobalCatalog,
-                    isOperationsMasterRoleOwner = controllerBackup.isOperationsMasterRoleOwner
-                };
-
-                var ctrlInfo = hostInfo.ConvertToJson();
-                // Trims the JSON to its outermost braces, dropping anything before the first '{'
-                // or after the last '}'. For example, x{"a":1}y becomes {"a":1}. The JSON must
-                // contain both braces, or Substring throws.
-                ctrlInfo = ctrlInfo.Substring(ctrlInfo.IndexOf('{'), ctrlInfo.LastIndexOf('}') - ctrlInfo.IndexOf('{') + 1);
+                // From controlller itself
+                var controllerBackup = controller.dcInfo ?? new domainControllerMetadata();
 
                 var dcBackupMeta = new persistentDomainController()
                 {
                     name = forestName,
-                    size = controllerBackup?.size,
-                    collectionDateTime = controllerBackup.collectionDateTime,
+                    collectionDateTime = backupMeta.backupDateTime.Value,
                     lastSnapshot = true,
 
-                    type = controllerBackup.type,
+                    backupSetId = backupSetId,
+                    osVersion = controllerBackup.osVersion ?? controller.osVersion,
+                    osName = controllerBackup.osName,
+                    ipAddress = controllerBackup.ipAddress,
+                    invocationId = controllerBackup.invocationId,
+                    siteName = controllerBackup.siteName,
+                    computerDistinguishedName = controllerBackup.computerDistinguishedName,
+                    domainName = controller.domainName,
+                    forestName = controller.forestName,
+                    isGC = controllerBackup.isGC,
+                    isRODC = controllerBackup.isRODC,
+                    isDNS = controllerBackup.partitions?.Any(b => b.StartsWith("DC=DomainDNSZones", StringComparison.OrdinalIgnoreCase)
+                                                    || b.StartsWith("DC=ForestDNSZones", StringComparison.OrdinalIgnoreCase)) ?? false,
+                    fsmoRoles = Cyverex.ServiceManager.Schema.Contracts.Models.Configuration.FsmoRoleNames.ToNames(controllerBackup.fsmoRoles),
 
-                    backupSetId = controllerBackup.backupSetId,
-                    domainControllerName = controllerBackup.hostName,
-                    hostId = controllerBackup.hostId,
-                    strippedDCPromoLog = controllerBackup.strippedDCPromoLog,
-                    isEncrypted = controllerBackup.isEncrypted,
-
-                    dataStore = controllerBackup.dataStore,
-                    controllerInfo = ctrlInfo
+                    hostInfo = controller
                 };
 
                 await requestService.CreateAsync(GraphPath.BackupControllers,
@@ -554,25 +521,21 @@ namespace Cyverex.ServiceManager.Storage.Management
         {
             var forestMeta = new persistentForest
             {
-                forestName = backupMeta.hostInfo?.dcInfo?.forestName ?? backupMeta.controllers.FirstOrDefault()?.forestName,
-                forestLevel = backupMeta?.forestLevel,
-                forestFunctionalLevel = backupMeta?.forestFunctionalLevel,
-                globalCatalogs = backupMeta?.controllers?.Where(i => i.isGlobalCatalog)?.Count(),
-                rootDomainName = backupMeta?.hostInfo?.dcInfo?.forestName,
-                activeDirectoryEnabled = true,
+                name = backupMeta.hostInfo?.dcInfo?.forestName ?? backupMeta.controllers.FirstOrDefault()?.forestName,
+                collectionDateTime = backupMeta.backupDateTime ?? default,
             };
 
             // Forest
             try
             {
-                return await requestService.CreateAsync(GraphPath.BackupForests,
+                return await requestService.CreateAsync<persistentForest>(GraphPath.BackupForests,
                                                         forestMeta);
             }
-            catch (Exception ex) when (ex.IsFailureResponseCode(HttpStatusCode.Conflict))
+            catch (Exception ex) when (ex.GetStatusCode() == HttpStatusCode.Conflict)
             {
                 var options = new QueryOption[]
                 {
-                    new FilterOption($"{nameof(persistentForest.forestName)} eq '{forestMeta.forestName?.Replace("'", "''")}'")
+                    new FilterOption($"{nameof(persistentForest.name)} eq '{forestMeta.name?.Replace("'", "''")}'")
                 };
 
                 var forests = await requestService.SearchAllAsync<persistentForest>(GraphPath.BackupForests,
@@ -586,10 +549,8 @@ namespace Cyverex.ServiceManager.Storage.Management
                     throw;
                 }
 
-                existing.Set(forestMeta);
-                // sizeBytes is removed so the update does not overwrite the stored size. id is
-                // removed so the body does not carry the key, which is already in the path.
-                existing.Remove(nameof(persistentForest.sizeBytes));
+                existing.Merge(forestMeta);
+                // id is removed so the body does not carry the key, which is already in the path.
                 existing.Remove(nameof(persistentForest.id));
 
                 await requestService.UpdateAsync(GraphPath.Build(GraphPath.BackupForests, existing.id),
@@ -616,7 +577,7 @@ namespace Cyverex.ServiceManager.Storage.Management
                                            backup.location);
             }
 
-            var createdBackup = await requestService.CreateAsync(GraphPath.BackupSets,
+            var createdBackup = await requestService.CreateAsync<backupSet>(GraphPath.BackupSets,
                                                                  backup);
 
             logger.Info($"Registered backup {createdBackup.backupId}. Location: {createdBackup.location}. Host: {createdBackup.hostName} Time: {createdBackup.backupDateTime}");
@@ -659,7 +620,7 @@ namespace Cyverex.ServiceManager.Storage.Management
 
                 storageType = storage.Get<storageType>(nameof(managedStorage.type)),
                 isTemporary = storage.Get<bool>(nameof(fileStorage.temporary)),
-                isCloudBackup = storage.Get<bool>(nameof(fileStorage.cloudStorage)),
+                isCloudBackup = storage.Get<bool>("cloudStorage"),
 
                 domainName = backupMeta.hostInfo?.dcInfo?.domainName ?? host?.domain,
                 forestName = backupMeta.hostInfo?.dcInfo?.forestName ?? host?.forest,

@@ -11,7 +11,7 @@ namespace Cyverex.ServiceManager.Storage.Management
 		/// <summary>
 		/// Gets or sets the backup
 		/// </summary>
-		internal backupSetMetadata Backup { get; set; }
+		internal backupSet Backup { get; set; }
 
 		/// <summary>
 		/// Gets or sets the catalog

@@ -313,12 +313,12 @@ public class NetworkStorageService : INetworkStorageService
         var entity = request.GetResponse().Item;
         // Used space is computed as the sum of the registered backup sizes, not measured on the
         // share. A failure leaves the attribute unset instead of failing the read.
-        if (request.Attributes.IsAllOrSelectedAnyOf(nameof(storage.usedSpace)))
+        if (request.Attributes.IsAllOrSelectedAnyOf(nameof(managedStorage.usedSpace)))
         {
             try
             {
                 var usedSize = await GetUsedSizeAsync(request.Path.LastKey);
-                entity.Set(nameof(storage.usedSpace), usedSize);
+                entity.Set(nameof(managedStorage.usedSpace), usedSize);
             }
             catch (Exception e)
             {
@@ -590,7 +590,7 @@ public class NetworkStorageService : INetworkStorageService
 
         // Only absolute UNC paths or non-file URIs are accepted. Local drive paths and loopback
         // hosts are refused because the service reaches the share from elsewhere.
-        if(!Uri.TryCreate(path, UriKind.Absolute, out var uri) || (uri.IsFile && !uri.IsUnc) || uri.IsLoopBack())
+        if(!Uri.TryCreate(path, UriKind.Absolute, out var uri) || (uri.IsFile && !uri.IsUnc) || uri.IsLoopback)
             throw new BadRequestException(Errors.StorageMgmt_StoragePathInvalid);
         
         // URI locations are returned in the canonical AbsoluteUri form, so duplicate checks
@@ -832,9 +832,9 @@ public class NetworkStorageService : INetworkStorageService
         var client = await GetStorageClientAsync(persisted.Storage, persisted.Credential);
         var allImported = new List<ImportedBackup>();
         
-        // Catalog folders match the "[Backup.mac.*]" pattern. Backups directly under the "Backup"
-        // folder are scanned afterwards as one more catalog.
-        var catalogPaths = await client.ListFoldersAsync(storagePath, "[Backup.mac.*]");
+        // Every folder is tried as a catalog; one without catalog metadata yields no backups.
+        // Backups directly under the "Backup" folder are scanned afterwards as one more catalog.
+        var catalogPaths = await client.ListFoldersAsync(storagePath);
         foreach (var catalogPath in catalogPaths)
         {
             // The host filter is a substring match on the catalog folder path. Folder names carry
@@ -871,13 +871,12 @@ public class NetworkStorageService : INetworkStorageService
             new FilterOption($"{nameof(backupSet.storageId)} eq '{UriHelper.EscapeValue(storageId)}'"), 
         };
 
-        var backupsTask = requestService.GetGraphResponseAsync(
-            new SearchRequest(GraphPath.BackupSets, 
-                options: searchOptions.Cast<QueryOption>().ToArray()));
+        var backupsTask = requestService.SearchAllAsync<backupSet>(GraphPath.BackupSets,
+                options: searchOptions.Cast<QueryOption>().ToArray());
         
         // Existing registrations are matched by location, ignoring case. This must agree with the
         // case-insensitive location match used for backupsToUpdate.
-        var existing = new HashSet<string>((await backupsTask).Items.OfType<backupSet>().Select(b => b.location), 
+        var existing = new HashSet<string>((await backupsTask).Select(b => b.location), 
             StringComparer.OrdinalIgnoreCase);
         
         var imports = allImported.ToArray();
@@ -894,29 +893,27 @@ public class NetworkStorageService : INetworkStorageService
             // Host lookups are cached per key, but a lookup that found nothing is also stored as
             // null. A null entry therefore triggers another lookup and then a create, which
             // overwrites the entry through the indexer.
-            var host = hosts.GetValueOrDefaultValue(hostId);
+            var host = hosts.GetValueOrDefault(hostId);
             if (host == null)
             {
                 host = await requestService.TryGetAsync<managedHost>(
-                    GraphPath.Build(GraphPath.Hosts, hostId, GraphPath.Virtualization));
+                    GraphPath.Build(GraphPath.ManagedHosts, hostId));
                 hosts.Add(hostId, host);
             }
             
             if (host == null) 
             {
-                // A new host takes its name, fingerprint and type from the first backup in the
-                // group. It is created with validation skipped and flagged as unknown and
-                // auto-discovered.
+                // A new host takes its name and OS version from the first backup in the group. It
+                // is created with validation skipped and with no agent registration.
                 var firstBackup = catalog.First();
                 var backupMeta = firstBackup.Backup;
-                host = new managedHost { id = hostId, isKnown = false, isAutoDiscovered = true, 
-                    hostname = backupMeta.hostName, fingerprint = backupMeta.fingerprint, 
-                    hostType = backupMeta.hostType };
+                host = new managedHost { id = hostId, registrationStatus = agentRegistrationStatus.none, 
+                    name = backupMeta.hostName, osVersion = backupMeta.osVersion };
 
-                host = await requestService.CreateAsync<managedHost>(GraphPath.Hosts, host, 
+                host = await requestService.CreateAsync<managedHost>(GraphPath.ManagedHosts, host, 
                     ExecutionFlow.Default, RequestExtension.CreateSkipValidationOptions());
                 
-                logger.Info($"Registered new host. Host: {host.id} Name: {host.hostname}");
+                logger.Info($"Registered new host. Host: {host.id} Name: {host.name}");
                 
                 hosts[hostId] = host;
             }
@@ -928,7 +925,7 @@ public class NetworkStorageService : INetworkStorageService
             var imported = importedCatalog.ToArray();
             var toImport = imported.Where(b => !existing.Contains(b.Backup.location)).ToArray();
 
-            var existingNames = (await backupsTask).Items.OfType<backupSet>()
+            var existingNames = (await backupsTask)
                 .Where(b => b.hostId.IsIdEqual(importedCatalog.Key)).Select(b => b.name).ToHashSet();
             
             // A null name is never returned as-is. It becomes "." plus the index, e.g.
@@ -988,11 +985,8 @@ public class NetworkStorageService : INetworkStorageService
                 // several catalogs.
                 if (batch.Count == 100)
                 {
-                    await requestService.BatchCreateAsync(GraphPath.Backups, batch,
-                        responses => {
-                            backups.AddRange(responses.Select(b => (BackupRegistrationResult)b));
-                            return Task.CompletedTask;
-                        }, true);
+                    await requestService.BatchCreateAsync(GraphPath.BackupSets, batch);
+                    backups.AddRange(batch.Select(b => new BackupRegistrationResult { Backup = b, AlreadyExists = existing.Contains(b.location) }));
 
                     batch.Clear();
                 }
@@ -1007,11 +1001,8 @@ public class NetworkStorageService : INetworkStorageService
 
                 if (batch.Count == 100)
                 {
-                    await requestService.BatchCreateAsync(GraphPath.Backups, batch,
-                        responses => {
-                            backups.AddRange(responses.Select(b => (BackupRegistrationResult)b));
-                            return Task.CompletedTask;
-                        }, true);
+                    await requestService.BatchCreateAsync(GraphPath.BackupSets, batch);
+                    backups.AddRange(batch.Select(b => new BackupRegistrationResult { Backup = b, AlreadyExists = existing.Contains(b.location) }));
 
                     batch.Clear();
                 }
@@ -1022,12 +1013,8 @@ public class NetworkStorageService : INetworkStorageService
         // run would never be registered.
         if (batch.Count > 0)
         {
-            await requestService.BatchCreateAsync(GraphPath.Backups, batch,
-                responses =>
-                {
-                    backups.AddRange(responses.Select(b => (BackupRegistrationResult)b));
-                    return Task.CompletedTask;
-                }, true);
+            await requestService.BatchCreateAsync(GraphPath.BackupSets, batch);
+            backups.AddRange(batch.Select(b => new BackupRegistrationResult { Backup = b, AlreadyExists = existing.Contains(b.location) }));
             
             batch.Clear();
         }
@@ -1081,9 +1068,11 @@ public class NetworkStorageService : INetworkStorageService
                             jsonSerializer.Serialize(backupMeta));
                     }
 
+                    var backup = jsonSerializer.Deserialize<backupSet>(jsonSerializer.Serialize(backupMeta));
+                    backup.backupId = backupMeta.id;
                     backups.Add(new ImportedBackup
                     {
-                        Backup = backupMeta,
+                        Backup = backup,
                         Catalog = catalogMeta,
                     });
                 }

@@ -46,59 +46,53 @@ public sealed class BackupReplicationAction : JobActionBase<backupReplicationAct
     {
         // Backup sets whose storage is one of these configured storages are skipped below, so only
         // sets held elsewhere get replicated.
-        var sourceStorageIds = actionConfig.storages.Select(x => x.objectPath).ToArray();
+        var sourceStorageIds = actionConfig.sourceStorages.Select(x => x.objectPath).ToArray();
         // Backups that cannot be fetched come back null and are dropped, so a missing backup set
         // is skipped without any error.
-        var backupSets = (await Task.WhenAll(actionConfig.backups.Select(x =>
+        var backupSets = (await Task.WhenAll(actionConfig.sourceBackups.Select(x =>
                 requestService.TryGetAsync<backupSet>(x.objectPath))))
             .Where(x => x != null);
 
         var destinationStorages = await
-            requestService.TryGetAsync<fileStorage>(actionConfig.destinationStorage.objectPath);
+            requestService.TryGetAsync<fileStorage>(actionConfig.targetStorages.First().objectPath);
 
         // A null storage or any type other than filesystem ends the step with an error result
         // before anything is copied.
         if (destinationStorages is not { type: storageType.local })
-           return CreateResult(context, null, new executionResult
+           return CreateResult(context, null, new executionError
            {
-               message = "Destination storage was not found or has unsupported type",
-               severity = logLevel.error
+               message = "Destination storage was not found or has unsupported type"
            });
 
         var copiedBackupLocations = new List<replicatedBackupLocation>();
         var exceptions = new List<executionError>();
         foreach (var backupSet in backupSets.Where(az => !sourceStorageIds.Any(ss => ss.IsIdEqual(az.storageId))))
         {
-            await foreach (executionMessage msg in replicationService.ReplicateBackupSetDataAsync(actionConfig.actionTarget,
-                               actionConfig.destinationStorage.objectPath, actionConfig.actionTarget, backupSet.id,
-                               actionConfig.notification.fieldList))
+            // A failed copy is kept as an error and the next backup set is still replicated.
+            try
             {
-                // Any state at or above failed counts as an error, but only exactly failed is
-                // logged as an error; higher states are kept at debug level.
-                if (msg is { executionState: >= executionState.failed })
+                var copy = await replicationService.ReplicateBackupAsync(backupSet.id, destinationStorages.id, default);
+                copiedBackupLocations.Add(new replicatedBackupLocation
                 {
-                    exceptions.Add(new executionError
-                    {
-                        severity = msg.executionState == executionState.failed ? logLevel.error : logLevel.debug,
-                        message = msg.content
-                    });
-                }
+                    storageId = copy.storageId,
+                    path = copy.location,
+                    sourceBackupId = backupSet.id,
+                    targetBackupId = copy.id
+                });
             }
-
-            // Metadata is replicated even when the data messages reported failures, so locations
-            // can still be returned alongside the errors.
-            copiedBackupLocations.AddRange(
-                (await replicationService.ReplicateBackupSetMetadataAsync(actionConfig.actionTarget, backupSet.id, actionConfig.destinationStorage.objectPath, actionConfig.actionTarget, null)));
+            catch (Exception ex)
+            {
+                exceptions.Add(new executionError { message = ex.Message });
+            }
         }
 
         // Errors are folded into one message with duplicate texts removed, each ending in a
         // newline.
         return exceptions.Count > 0
-            ? CreateResult(context, copiedBackupLocations, new executionResult
+            ? CreateResult(context, copiedBackupLocations, new executionError
             {
                 message = exceptions.DistinctBy(b => b.message)
-                    .Aggregate(string.Empty, (current, msg) => current + msg.message + Environment.NewLine),
-                severity = logLevel.error
+                    .Aggregate(string.Empty, (current, msg) => current + msg.message + Environment.NewLine)
             })
             : CreateResult(context, copiedBackupLocations, null);
     }
@@ -114,14 +108,14 @@ public sealed class BackupReplicationAction : JobActionBase<backupReplicationAct
             if (result.errors != null && result.errors.Any())
             {
 	            foreach (var error in result.errors.DistinctBy(b => b.message))
-		            await context.ReportVerificationtAsync(error.message, actionTarget: config?.actionTarget);
+		            await context.ReportVerificationtAsync(error.message, Cyverex.ServiceManager.Schema.Contracts.severity.error, config?.actionTarget);
             }
 
             return result;
         }
         catch (Exception ex)
         {
-            await context.ReportVerificationtAsync(ex.Message, actionTarget: config?.actionTarget);
+            await context.ReportVerificationtAsync(ex.Message, Cyverex.ServiceManager.Schema.Contracts.severity.error, config?.actionTarget);
             throw;
         }
     }
@@ -129,14 +123,14 @@ public sealed class BackupReplicationAction : JobActionBase<backupReplicationAct
     /// <summary>
     /// A null or empty location list marks the run as idle.
     /// </summary>
-    actionResult CreateResult(IJobActionContext context, IEnumerable<replicatedBackupLocation> locations, executionResult execResult) =>
+    actionResult CreateResult(IJobActionContext context, IEnumerable<replicatedBackupLocation> locations, executionError execError) =>
         new backupReplicationActionResult
         {
             id = context.ActionId,
             name = context.ActionRecord.name,
             idleRun = !locations?.Any() ?? true,
-            executionResult = execResult,
-            errors = null,
+            executionResult = execError == null ? executionResult.success : executionResult.failure,
+            errors = execError == null ? null : new[] { execError },
             locations = locations?.ToArray()
         };
 }
