@@ -65,7 +65,7 @@ namespace Cyverex.ServiceManager.Backup
             {
                 // Linked objects are saved before their links are allocated, so each link has an
                 // object to point at.
-                await SaveLinkedObjectsAsync(context, setState, groupedByType.Key, linkInfo, groupedByType, counters);
+                await ReadNewestLinksAsync(setState, groupedByType.Key, linkInfo, groupedByType, counters, context);
 
                 List<string> missingLinkIds = new List<string>();
                 foreach (GraphObject linkedEntity in groupedByType)
@@ -198,7 +198,7 @@ namespace Cyverex.ServiceManager.Backup
                 var fetchedMissingObjects = await externalLinkService.LookupAsync(parentEntity, linkPropInfo, linkedItems);
                 foreach (IGrouping<string, GraphObject> groupedByType in fetchedMissingObjects.GroupBy(item => item.GetObjectType()))
                 {
-                    var objects = await SaveLinkedObjectsAsync(context, setState, groupedByType.Key, linkPropInfo, groupedByType, counters);
+                    var objects = await ReadNewestLinksAsync(setState, groupedByType.Key, linkPropInfo, groupedByType, counters, context);
                     results.AddRange(objects);
                 }
             }

@@ -389,6 +389,61 @@ namespace Cyverex.ServiceManager.Backup
         }
 
         /// <summary>
+        /// Linked entity set of a link property, allocated when missing; a property with no
+        /// element type keeps the parent's set.
+        /// </summary>
+        private async Task<EntitySetState> GetOrCreateLinkEntitySetAsync(EntitySetState setState, string linkProperty)
+        {
+            var elementType = linkLookupService.GetLinkInfo(setState.Type, linkProperty)?.ElementType?.FullTypeName();
+
+            return elementType == null ? setState : await GetLinkedEntitySetAsync(setState, elementType, true);
+        }
+
+        /// <summary>
+        /// Stores one linked object in its set's last state, reporting changes after a first run.
+        /// </summary>
+        private Task AddOrUpdateEntityAsync(IJobActionContext context, EntitySetState setState, GraphObject entity, IBackupCounters counters)
+        {
+            return lastStateWriter.SaveEntitiesAsync(new[] { entity }, setState, true, !setState.FirstRun, counters, context.CancellationToken);
+        }
+
+        /// <summary>
+        /// Rebuilds one forward link property of an undeleted object from its live links.
+        /// </summary>
+        private async Task RebuildLinkAsync(IJobActionContext context, EntitySetState setState, string linkProperty,
+            LastStateWriteResult undeletion, IBackupCounters counters)
+        {
+            var liveItems = await GetLiveLinksAsync(undeletion.Entity, linkProperty);
+
+            // A failed live read (null) leaves the stored links as they are.
+            if (liveItems != null)
+            {
+                await SaveLinksAsync(context, undeletion.Entity, setState, liveItems, linkProperty, counters,
+                    undeletion.CorrelationId, historyRecordKind.LinkUndeleted, undeletion.SourceId, undeletion.ChangeTime);
+            }
+        }
+
+        /// <summary>
+        /// Links parent (left, in setState) to the given objects by linkProperty and returns the
+        /// ids of the links actually created.
+        /// </summary>
+        private async Task<IEnumerable<string>> SaveBackwardLinksAsync(IJobActionContext context, GraphObject parent,
+            EntitySetState setState, IEnumerable<GraphObject> linkedItems, string linkProperty, IBackupCounters counters)
+        {
+            var created = new List<string>();
+
+            foreach (var groupedByType in linkedItems.GroupBy(item => item.GetObjectType()))
+            {
+                var linkedState = await GetLinkedEntitySetAsync(setState, groupedByType.Key, true);
+
+                created.AddRange(await CreateLinksAsync(setState, parent.GetId(), linkedState,
+                    groupedByType.Select(item => item.GetId()).ToArray(), linkProperty));
+            }
+
+            return created;
+        }
+
+        /// <summary>
         /// Allocates states for linked sets to be used with multiple linked set collections
         /// linked to different sides (polymorphism).
         /// For example memberOf entity is linked to both users and groups.

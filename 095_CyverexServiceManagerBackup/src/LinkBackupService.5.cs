@@ -120,14 +120,14 @@ namespace Cyverex.ServiceManager.Backup
                                         linkChange.SourceId = undeletion.SourceId;
                                         linkChange.ChangeTime = undeletion.ChangeTime;
                                         LinkChange change = linkChange;
-                                        await this.recordsCollector.AddLinkChangeAsync(change, entitySetState, historyRecordKind.Update, counters);
+                                        await this.recordsCollector.AddLinkChangeAsync(change, entitySetState, historyRecordKind.regular, counters);
                                     }
                                 }
                             }
                         }
                     }
                     // Runs once per property, even when linkedEntities is empty.
-                    await this.SaveLinksAsync(context, undeletion.Entity, setState, linkedEntities, linkProp, counters, undeletion.CorrelationId, historyRecordKind.Update, undeletion.SourceId, undeletion.ChangeTime);
+                    await this.SaveLinksAsync(context, undeletion.Entity, setState, linkedEntities, linkProp, counters, undeletion.CorrelationId, historyRecordKind.regular, undeletion.SourceId, undeletion.ChangeTime);
                 }
             }
         }
@@ -152,13 +152,13 @@ namespace Cyverex.ServiceManager.Backup
             {
                 bool auxiliary;
                 auxiliary = !parentSetState.FirstRun;
-                result = await this.lastStateWriter.SaveEntitiesAsync(linkedObjects, entitySetState, force: false, updateAux: auxiliary, counters: counters, cancellationToken: ((IActionContext)context).CancellationToken);
+                result = await this.lastStateWriter.SaveEntitiesAsync(linkedObjects, entitySetState, incremental: false, reportChanges: auxiliary, counters: counters, token: ((IActionContext)context).CancellationToken);
             } else
             {
                 bool updateAux;
                 if (!parentSetState.FirstRun)
                 {
-                    CheckPoint? lastCheckPoint;
+                    Cyverex.ServiceManager.Schema.Contracts.Models.History.checkpoint? lastCheckPoint;
                     bool? auxiliary1;
                     if (entitySetState == null)
                     {
@@ -185,7 +185,7 @@ namespace Cyverex.ServiceManager.Backup
                 {
                     updateAux = false;
                 }
-                result = await this.lastStateWriter.EnsureCreatedAsync(linkedObjects, entitySetState, updateAux: updateAux, counters: counters, cancellationToken: ((IActionContext)context).CancellationToken);
+                result = await this.lastStateWriter.EnsureCreatedAsync(linkedObjects, entitySetState, reportChanges: updateAux, counters: counters, token: ((IActionContext)context).CancellationToken);
             }
             // Failed writes are filtered out, so callers see only the entities that were stored.
             return result.Where(item => item.Kind != LastStateUpdateKind.Failed).Select(item => item.Entity);

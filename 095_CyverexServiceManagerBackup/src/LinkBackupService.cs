@@ -277,7 +277,7 @@ public partial class LinkBackupService : ILinkBackupService
             foreach (var reference in references)
             {
                 var linked = await this.linkService.QueryRightLinksAsync(new[] { reference },
-                    new[] { undeletion.LastStateId }, true);
+                    new[] { undeletion.LastStateId });
 
                 // entities may be of different type
                 var partition = await this.partitionService.GetPartitionByTableAsync(reference.LeftType);
@@ -289,7 +289,7 @@ public partial class LinkBackupService : ILinkBackupService
                 
                     foreach (var item in linkedTypeGroup)
                     {
-                        if (item.IsValueSet(GraphObject.SystemPropNames.DeletedDateTime))
+                        if (item.IsValueSet(Schema.Contracts.Constants.PropName.DeletedDateTime))
                         {
                             continue;
                         }
@@ -326,9 +326,8 @@ public partial class LinkBackupService : ILinkBackupService
     private async Task BatchLinksAsync(IJobActionContext context, GraphObject[] batch, EntitySetState setState,
         string linkProperty, IBackupCounters counters)
     {
-        // The link entity set handle is disposed at the end of the batch, after every item is
-        // saved.
-        using (await this.GetOrCreateLinkEntitySetAsync(setState, linkProperty))
+        // The link entity set is allocated before the items of the batch are saved.
+        await this.GetOrCreateLinkEntitySetAsync(setState, linkProperty);
         {
             foreach (var item in batch)
             {
@@ -336,7 +335,13 @@ public partial class LinkBackupService : ILinkBackupService
                 // than at its end.
                 context.ThrowIfCancellationRequested();
             
-                await SaveLinksAsync(context, item, setState, linkProperty, counters);
+                // A failed live read (null) leaves the stored links of the item as they are.
+                var liveItems = await GetLiveLinksAsync(item, linkProperty);
+
+                if (liveItems != null)
+                {
+                    await SaveLinksAsync(context, item, setState, liveItems, linkProperty, counters);
+                }
             }
         }
     }
@@ -351,7 +356,7 @@ public partial class LinkBackupService : ILinkBackupService
         // A first run needs a checkpoint state; without one the run stops here.
         var lastState = setState.CacheState.LastState ?? throw new InvalidOperationException("Empty checkpoint");
         var queries = new List<Reference> { new() { LeftType = lastState.Type, Relation = linkPropInfo.Property, RightType = setState.Type } };
-        using var linkSetState = await this.GetOrCreateLinkEntitySetAsync(setState, linkPropInfo.Property);
+        var linkSetState = await this.GetOrCreateLinkEntitySetAsync(setState, linkPropInfo.Property);
 
         foreach (var entityState in lastState.EntityStates)
         {
@@ -371,7 +376,7 @@ public partial class LinkBackupService : ILinkBackupService
 
                 var itemEntity = await lazyEntity.GetValueAsync();
 
-                if (itemEntity != null && !itemEntity.IsValueSet(GraphObject.SystemPropNames.DeletedDateTime))
+                if (itemEntity != null && !itemEntity.IsValueSet(Schema.Contracts.Constants.PropName.DeletedDateTime))
                 {
                     await AddOrUpdateEntityAsync(context, linkSetState, itemEntity, counters);
                 }
@@ -449,7 +454,7 @@ public partial class LinkBackupService : ILinkBackupService
 
         var lastState = setState.CacheState.LastState ?? throw new InvalidOperationException("Empty checkpoint");
         var queries = new List<Reference> { new() { LeftType = setState.Type, Relation = linkPropInfo.Property, RightType = lastState.Type } };
-        using var linkSetState = await this.GetOrCreateLinkEntitySetAsync(setState, linkPropInfo.Property);
+        var linkSetState = await this.GetOrCreateLinkEntitySetAsync(setState, linkPropInfo.Property);
 
         foreach (var entityState in lastState.EntityStates)
         {
@@ -473,7 +478,7 @@ public partial class LinkBackupService : ILinkBackupService
                 var link = await this.lastStateWriter.ReadObjectAsync(setState.Partition.entityType, linkQuery.ObjectId);
 
                 // by default all links are returned including deleted objects
-                if (link != null && !link.IsValueSet(GraphObject.SystemPropNames.DeletedDateTime))
+                if (link != null && !link.IsValueSet(Schema.Contracts.Constants.PropName.DeletedDateTime))
                 {
                     await AddOrUpdateEntityAsync(context, linkSetState, link, counters);
 
@@ -547,11 +552,11 @@ public partial class LinkBackupService : ILinkBackupService
         IBackupCounters counters)
     {
         var propQuery = new Reference { LeftType = setState.Type, Relation = linkPropInfo.Property };
-        using var linkSetState = await GetOrCreateLinkEntitySetAsync(setState, linkPropInfo.Property);
+        var linkSetState = await GetOrCreateLinkEntitySetAsync(setState, linkPropInfo.Property);
 
         // query deltas reference links w/o a link type
         await foreach (var linkQuery in linkService.QueryLinksAsync(new[] { propQuery },
-                           new[] { entityState.ObjectId }))
+                           new[] { entityState.LastStateId }))
         {
             if (setState.AuxCache.TryGetLinkId(linkQuery, out _))
             {
@@ -615,8 +620,8 @@ public partial class LinkBackupService : ILinkBackupService
                 // replaced the list; every other item is a back link, so left and right are
                 // swapped and the item becomes the left side.
                 var isForward = forwardLinkItems.Contains(item);
-                var left = isForward ? parent.Entity!.GetId() : item.OriginalId;
-                var right = isForward ? new[] { item.OriginalId } : new[] { parent.Entity!.GetId() };
+                var left = isForward ? (await parent.GetAsync()).GetId() : item.OriginalId;
+                var right = isForward ? new[] { item.OriginalId } : new[] { (await parent.GetAsync()).GetId() };
                 var leftType = isForward ? setState.Type : this.linkLookupService.GetReversedType(item.ObjectType);
                 var leftSetState = isForward ? setState : await GetLinkedEntitySetAsync(setState, item.ObjectType, false);
                 var rightType = isForward ? this.linkLookupService.GetReversedType(item.ObjectType) : setState.Type;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.OData.Edm;
 
 namespace Cyverex.ServiceManager.Storage.Contracts.Models
@@ -61,6 +62,16 @@ namespace Cyverex.ServiceManager.Storage.Contracts.Models
         /// </summary>
         /// <value>The flags.</value>
         public LinkFlags Flags { get; set; }
+
+        /// <summary>
+        /// Gets or sets the table the right partition shares with others (colocated typed tables).
+        /// </summary>
+        public string Colocated { get; set; }
+
+        /// <summary>
+        /// Gets or sets the partition key values of the colocated table, by key column.
+        /// </summary>
+        public IDictionary<string, PartitionKeyValue> PartitionKeys { get; set; }
 
         /// <summary>
         /// Not included in ToString, so two references differing only here print the same.

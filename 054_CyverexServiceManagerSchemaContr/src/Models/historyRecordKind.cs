@@ -15,5 +15,9 @@ public enum historyRecordKind
     reconciliation = 0x4,
     // Kinds the audit matchers test (091): a link change record, a record cut short at creation.
     Link = 0x8,
-    truncatedOnCreation = 0x10
+    truncatedOnCreation = 0x10,
+    // Link change kinds the link backup (095) records and compares; each carries the Link flag.
+    LinkAdded = Link | 0x20,
+    LinkDeleted = Link | 0x40,
+    LinkUndeleted = Link | 0x80
 }
