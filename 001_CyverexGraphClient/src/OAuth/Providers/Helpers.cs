@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Net;
@@ -139,6 +141,34 @@ namespace Cyverex.Graph.Client.OAuth.Providers
             }
 
             return ex.Message;
+        }
+
+        /// <summary>
+        /// Runs an interactive sign-in and wraps its result in a token that renews itself silently
+        /// from MSAL's cache for the account that signed in; an MSAL failure becomes an
+        /// <see cref="InvalidOperationException"/> with the error description.
+        /// </summary>
+        internal static async Task<IAccessToken> AcquireInteractiveAsync(IPublicClientApplication application,
+            AcquireTokenInteractiveParameterBuilder request, string[] scope, TimeSpan expirationThreshold)
+        {
+            AuthenticationResult result;
+            try
+            {
+                result = await request.ExecuteAsync().ConfigureAwait(false);
+            }
+            catch (MsalException exception)
+            {
+                throw new InvalidOperationException(FormatMsalError(exception), exception);
+            }
+
+            return new MsalAccessToken(result, async () =>
+            {
+                var accounts = await application.GetAccountsAsync().ConfigureAwait(false);
+                return await application.AcquireTokenSilent(scope, accounts.FirstOrDefault()).ExecuteAsync().ConfigureAwait(false);
+            })
+            {
+                ExpirationThreshold = expirationThreshold
+            };
         }
     }
 }

@@ -27,24 +27,8 @@ namespace Cyverex.Graph.Client.OAuth.Providers
                 .WithRedirectUri("http://localhost")
                 .Build();
 
-            AuthenticationResult result;
-            try
-            {
-                result = await application.AcquireTokenInteractive(this.Parameters.Scope).ExecuteAsync().ConfigureAwait(false);
-            }
-            catch (MsalException exception)
-            {
-                throw new InvalidOperationException(Helpers.FormatMsalError(exception), exception);
-            }
-
-            return new MsalAccessToken(result, async () =>
-            {
-                var accounts = await application.GetAccountsAsync().ConfigureAwait(false);
-                return await application.AcquireTokenSilent(this.Parameters.Scope, accounts.FirstOrDefault()).ExecuteAsync().ConfigureAwait(false);
-            })
-            {
-                ExpirationThreshold = this.Parameters.ExpirationThreshold
-            };
+            return await Helpers.AcquireInteractiveAsync(application, application.AcquireTokenInteractive(this.Parameters.Scope),
+                this.Parameters.Scope, this.Parameters.ExpirationThreshold).ConfigureAwait(false);
         }
     }
 }

@@ -84,24 +84,7 @@ namespace Cyverex.Graph.Client.OAuth.Providers.Oidc
                 request = request.WithExtraQueryParameters(OAuthParams.AcrValues + "=" + Uri.EscapeDataString(this.Parameters.AcrValues));
             }
 
-            AuthenticationResult result;
-            try
-            {
-                result = await request.ExecuteAsync().ConfigureAwait(false);
-            }
-            catch (MsalException exception)
-            {
-                throw new InvalidOperationException(Helpers.FormatMsalError(exception), exception);
-            }
-
-            return new MsalAccessToken(result, async () =>
-            {
-                var accounts = await application.GetAccountsAsync().ConfigureAwait(false);
-                return await application.AcquireTokenSilent(this.Parameters.Scope, accounts.FirstOrDefault()).ExecuteAsync().ConfigureAwait(false);
-            })
-            {
-                ExpirationThreshold = this.Parameters.ExpirationThreshold
-            };
+            return await Helpers.AcquireInteractiveAsync(application, request, this.Parameters.Scope, this.Parameters.ExpirationThreshold).ConfigureAwait(false);
         }
     }
 }
