@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts.Models;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -58,7 +59,7 @@ namespace Cyverex.ServiceManager.Office365
             {
                 request.CancellationToken.ThrowIfCancellationRequested();
                 var nativeRequest = BuildRequest(requestsToExecute);
-                var nativeResponse = await client.BatchRequestAsync(nativeRequest, cancellationToken: request.CancellationToken);
+                var nativeResponse = await client.BatchRequestAsync(nativeRequest, token: request.CancellationToken);
                 // On the last attempt retry parameters are not collected, but failing items are
                 // still returned as pending and the loop ends.
                 var result = await BuildResponseAsync(client, request, nativeResponse, idxAttempt != maxAttempts);
@@ -133,7 +134,7 @@ namespace Cyverex.ServiceManager.Office365
                 // order.
                 var nested = request.NestedRequests.FirstOrDefault(item => Guid.TryParse(responseItem.Id, out var id) && id == item.Id);
 
-                var response = new BatchResponse();
+                Exception error = null;
                 try
                 {
                     if (responseItem.Status >= 200 && responseItem.Status <= 299)
@@ -147,12 +148,10 @@ namespace Cyverex.ServiceManager.Office365
                             case RequestType.Read:
                             case RequestType.Execute:
                                 var read = nested as ReadRequest;
-                                var path = new RequestPath(read.Path.Tail);
-                                // The batch body is handed to the regular read pipeline through
-                                // the content callback, so the parsing matches that of a single
-                                // call.
-                                var readResponse = await caller.ReadAsync(client, read, path, null, (string t) => responseItem.Body, request.CancellationToken);
-                                response.Results.Add(path, readResponse);
+                                // The batch body is read into the nested request's own result as
+                                // the answer of a single call is, through the request caller.
+                                await caller.ExecuteAsync(() => SetReadResultAsync(read, responseItem.Body), client.Endpoint,
+                                    request.CancellationToken, read.Path.ToString(true));
                                 break;
                             default:
                                 throw new NotSupportedException();
@@ -167,7 +166,10 @@ namespace Cyverex.ServiceManager.Office365
                             retry = false; //Only allow a single retry so this doesn't loop foreavar
                             var retryDelay = responseItem.Headers.Keys.FirstOrDefault(item => item.ToLowerInvariant() == "retry-after");
                             if (retryDelay != null)
-                                _ = int.TryParse(responseItem.Headers[retryDelay], out result.RetryParams.RetryPower);
+                            {
+                                _ = int.TryParse(responseItem.Headers[retryDelay], out var retryPower);
+                                result.RetryParams = new ErrorRetryParameters { RetryPower = retryPower };
+                            }
                         }
                         result.RequestsToRetry.Add(nested);
                     }
@@ -183,7 +185,7 @@ namespace Cyverex.ServiceManager.Office365
                         logger.Warn("The batch contained one or more errors", err);
                     else
                     {
-                        response.Error = err;
+                        error = err;
                         if (!request.Flow.HasFlag(ExecutionFlow.CompleteBatch))
                         {
                             result.MajorError = err; //Major error that requires the batch to abort immediately
@@ -192,7 +194,7 @@ namespace Cyverex.ServiceManager.Office365
                     }
                 }
 
-                request.Responses.Add(response);
+                request.GetResponse().SetNestedStatus(nested.Id, error);
             }
 
             //Requests that weren't executed due to a major error should also be retried
@@ -200,11 +202,27 @@ namespace Cyverex.ServiceManager.Office365
             {
                 // Items with no recorded response, including those skipped after a major error,
                 // are retried.
-                if (request.Responses.All(item => item.Id != nested.Id) && !result.RequestsToRetry.Contains(nested))
+                if (!request.GetResponse().NestedIds.Contains(nested.Id) && !result.RequestsToRetry.Contains(nested))
                     result.RequestsToRetry.Add(nested);
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// A get takes the body as its entity, translated as a single read's answer is.
+        /// </summary>
+        private Task SetReadResultAsync(ReadRequest read, JObject body)
+        {
+            switch (read)
+            {
+                case GetObjectRequest get:
+                    get.SetResult(entityTranslator.FromNativeEntity(read.Path.GetTenantId(), body,
+                        read.QueryOptions.EntityType.FullTypeName()));
+                    return Task.CompletedTask;
+                default:
+                    throw new NotSupportedException();
+            }
         }
 
         internal class BatchResult

@@ -90,7 +90,7 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
         /// <inheritdoc/>
         public async Task<objectLocation[]> GetTenantLocationAsync(GraphObject entity)
         {
-            string tenantId = entity.GetObjectTenantId()!;
+            string tenantId = entity.GetManagedSystemId()!;
             objectLocation? tenantLocation = await GetTenantLocationAsync(tenantId, null);
             if (tenantLocation is null) return Array.Empty<objectLocation>();
             return new objectLocation[] { tenantLocation };
@@ -173,28 +173,28 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
         public async Task<objectLocation[]> GetLocationsAsync(IRequestPath path, GraphObject entity)
         {
             string? type = entity.GetObjectType();
-            string tenantId = entity.GetObjectTenantId()!;
+            string tenantId = entity.GetManagedSystemId()!;
             objectLocation? tenantLocation = await GetTenantLocationAsync(tenantId, null);
             // Runs before the tenant check, so a null type reaches GetEntityType even when no
             // location is returned.
             IEdmEntityType entityType = schema.GetEntityType(type!);
             if (tenantLocation is null) return Array.Empty<objectLocation>();
-            if (path.Type.Equals("microsoft.graph.administrativeUnit", StringComparison.OrdinalIgnoreCase))
+            if (path.EntityType.FullTypeName().Equals("microsoft.graph.administrativeUnit", StringComparison.OrdinalIgnoreCase))
             {
                 // The last path segment is taken as the object id. Non-GUID ids return no
                 // locations in GetUnitLocationsAsync.
-                string id = path.Path[^1];
+                string id = path.LastKey;
                 objectLocation[] units = await GetUnitLocationsAsync(tenantId, id, tenantLocation);
                 return units;
             }
-            else if (path.Type.Equals("microsoft.graph.channel", StringComparison.OrdinalIgnoreCase))
+            else if (path.EntityType.FullTypeName().Equals("microsoft.graph.channel", StringComparison.OrdinalIgnoreCase))
             {
                 objectLocation[] channels = await GetChannelLocationAsync(path, tenantLocation, entity);
                 return channels;
             }
             else
             {
-                logger.DebugFormat("Object '{0}': {1} not supported", type!, path.Type);
+                logger.DebugFormat("Object '{0}': {1} not supported", type!, path.EntityType.FullTypeName());
                 return Array.Empty<objectLocation>();
             }
         }
@@ -263,7 +263,7 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
             if (string.IsNullOrEmpty(tenantName))
             {
                 // Find tenant name
-                tenant = await requestService.TryGetAsync(GraphPath.Build(GraphPath.Tenants, tenantId), select: new[] { "id", "name" });
+                tenant = await requestService.TryGetAsync<GraphObject>(GraphPath.Build(GraphPath.Tenants, tenantId), attributes: new[] { "id", "name" });
                 tenantName = tenant?.GetName() ?? tenant?.GetObjectName();
                 if (string.IsNullOrEmpty(tenantName)) return null;
             }
@@ -301,10 +301,11 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
             string? teamId = id[..idx];
             string? teamName = null;
             if (string.IsNullOrEmpty(teamId) || "19:" == teamId) return Array.Empty<objectLocation>();
-            GraphObject? expandedTeam = await requestService.TryGetAsync(GraphPath.Build(GraphPath.MsGraphTenants, tenant.id, "teams", teamId), select: new[] { "displayName" });
+            GraphObject? expandedTeam = await requestService.TryGetAsync<GraphObject>(GraphPath.Build(GraphPath.MsGraphTenants, tenant.id, "teams", teamId), attributes: new[] { "displayName" });
             // The team counts only when it is found and has a non-empty displayName, and it is
             // then named under the tenant as "tenant/team".
-            if (!string.IsNullOrEmpty(expandedTeam?.TryGet("displayName", out string? depName)) && !string.IsNullOrEmpty(depName)) teamName = depName;
+            string? depName = expandedTeam?.Get<string>("displayName");
+            if (!string.IsNullOrEmpty(depName)) teamName = depName;
             if (string.IsNullOrEmpty(teamName)) return Array.Empty<objectLocation>();
             return new[] { AllocationLocation(teamId, "microsoft.graph.team", $"{tenant.objectName}/{teamName}", GraphPath.Build(GraphPath.MsGraphTenants, tenant.id, "teams", teamId)) };
         }
@@ -324,7 +325,7 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
         async Task<IEnumerable<AdminUnit>> LoadTenantUnitsAsync(string tenantId, objectLocation tenant)
         {
             string unitBasePath = GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "administrativeUnits");
-            List<GraphObject>? units = await requestService.SearchAllAsync(unitBasePath, select: new[] { "id", "displayName" });
+            List<GraphObject>? units = await requestService.SearchAllAsync<GraphObject>(unitBasePath, attributes: new[] { "id", "displayName" });
 
             // Units whose id is not a GUID are dropped before members are loaded.
             AdminUnit[] cacheUnits = units.Select(u => AllocateUnit(u, tenant)).Where(c => c is not null).ToArray();
@@ -346,7 +347,7 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
             logger.Debug($"Batching {batch.Length} AUs");
             string[] paths = batch.Select(c => GraphPath.Build(unitBasePath, c.IdString, "members")).ToArray();
             string[] select = new[] { "objectType", "id", "displayName" };
-            IBatchReader batchReader = readerFactory.CreateBatchReader(paths, select: select);
+            IBatchReader batchReader = readerFactory.CreateBatchReader(paths, null, props: select);
             await batchReader.InitAsync();
 
             // read batched results
@@ -376,14 +377,14 @@ namespace Cyverex.ServiceManager.Office365.ObjectLocation
         {
             logger.Debug($"Getting AU {unitId} Tenant: {tenant}");
             string unitPath = GraphPath.Build(GraphPath.MsGraphTenants, tenant.id, "administrativeUnits", unitId);
-            GraphObject unitEntity = await requestService.TryGetAsync(unitPath, select: new[] { "id", "displayName" });
+            GraphObject unitEntity = await requestService.TryGetAsync<GraphObject>(unitPath, attributes: new[] { "id", "displayName" });
             AdminUnit unit = AllocateUnit(unitEntity, tenant);
             // A missing unit or a non-GUID id gives null. A failure while reading members also
             // gives null, so the caller leaves the cache unchanged.
             if (unit is null) return null;
             try
             {
-                List<GraphObject> members = await requestService.SearchAllAsync(GraphPath.Build(unitPath, "members"), select: new[] { "objectType", "id" });
+                List<GraphObject> members = await requestService.SearchAllAsync<GraphObject>(GraphPath.Build(unitPath, "members"), attributes: new[] { "objectType", "id" });
                 unit.Members = AllocateMembers(members);
                 return unit;
             }

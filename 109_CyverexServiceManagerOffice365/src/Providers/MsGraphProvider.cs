@@ -40,6 +40,8 @@ namespace Cyverex.ServiceManager.Office365.Providers
         private readonly ITenantService tenantService;
         private readonly IEdmEntityType rootType;
         private readonly IEdmEntityType tenantType;
+        // The request option that names the target tenant of an action on a path without one.
+        private const string TargetTenantOption = "targetTenant";
         private readonly ConcurrentDictionary<IEdmEntityType, HashSet<string>> nativePropNames = new ConcurrentDictionary<IEdmEntityType, HashSet<string>>();
 
         public MsGraphProvider(ILog logger, IMsGraphSchema graphSchema, IGraphClientFactory graphClientFactory, IBatchExecutor batchExecutor,
@@ -80,7 +82,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
         {
             // Determine the tenant
             var elementType = request.EntityType?.FullTypeName();
-            var tenantId = request.Path.TenantId;
+            var tenantId = request.Path.GetTenantId();
 
             if (tenantId == null)
             {
@@ -93,8 +95,8 @@ namespace Cyverex.ServiceManager.Office365.Providers
             var path = pathTranslator.Translate(request.Path);
 
             // Convert payload to native object
-            var native = entityTranslator.ToNativeEntity(tenantId, request.Payload, elementType);
-            var headers = request.Contains(ExtendedOptions.All) ? request.GetHttpRequestHeaders(null) : null;
+            var native = entityTranslator.ToNativeEntity(tenantId, request.Item, elementType);
+            var headers = request.Context?.CustomOptions;
 
             // The native object goes through a JSON round trip so its annotation keys can be
             // edited as plain JSON before posting.
@@ -119,7 +121,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
                 await client.PostAsync(path.ToString(true), native, headers, request.CancellationToken).ConfigureAwait(false);
             else
             {
-                var result = await client.PostAsync(path.ToString(true), dict, headers, request.CancellationToken).ConfigureAwait(false);
+                var result = await client.CreateAsync<JObject>(path.ToString(true), dict, true, headers, request.CancellationToken).ConfigureAwait(false);
 
                 if (result != null)
                 {
@@ -129,13 +131,15 @@ namespace Cyverex.ServiceManager.Office365.Providers
                     if (graphObject != null)
                     {
                         // To create a payload response
-                        foreach (var p in graphObject.EnumerateProperties())
+                        foreach (var p in graphObject.Properties)
                         {
                             // The third argument is false for every property copied from the
                             // server response into the caller's payload, so the payload doubles as
                             // the create response.
-                            request.Payload.Set(p.Key, p.Value, false);
+                            request.Item.Set(p.Key, p.Value, false);
                         }
+
+                        request.SetResult(request.Item);
                     }
                 }
             }
@@ -156,21 +160,17 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
         public async Task ExecuteAsync(ActionRequest request)
         {
-            var tenantId = request.Path.TenantId;
+            var tenantId = request.Path.GetTenantId();
 
             if (tenantId == null)
             {
-                if (request.Path.LastEntryIs(typeof(msGraphTenant)))
+                if (IsTenantRoot(request))
                 {
-                    tenantId = request.Path.GetEntry(typeof(msGraphTenant)).KeyAsString;
+                    tenantId = request.Path.LastKeyByType(tenantType);
                 }
-                else if (((ReadRequest) request).QueryOptions != null &&
-                         ((ReadRequest) request).QueryOptions.IsAnyOf<TargetTenantQueryOption>() &&
-                         !string.IsNullOrEmpty(((ReadRequest) request).QueryOptions
-                             .IfExists<TargetTenantQueryOption, string>(null, t => t.TargetTenant)))
+                else if (!string.IsNullOrEmpty(request.GetOptionValue(TargetTenantOption)))
                 {
-                    tenantId = ((ReadRequest) request).QueryOptions.IfExists<TargetTenantQueryOption, string>(null,
-                        t => t.TargetTenant);
+                    tenantId = request.GetOptionValue(TargetTenantOption);
                 }
 
                 if (tenantId == null)
@@ -185,16 +185,15 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
             if (operation == null)
             {
-                throw new OperationNotFoundException(request.Action, request.EntityType?.FullTypeName());
+                throw new ActionNotFoundException(request.Action);
             }
 
             var requestProperties =
-                operation.Parameters?.Where(p => p.Type != null && !p.Type.IsNavigationEntity()).ToList();
+                operation.Parameters?.Where(p => p.Type != null && !IsNavigationEntity(p.Type)).ToList();
 
-            var lastSegment = request.Path.LastSegment;
-            var lastGraphType = typeof(IGraphType).IsAssignableFrom(lastSegment.Type)
-                ? lastSegment.Type.Name
-                : lastSegment.Type.Name.Remove("Collection");
+            // The element type of the last path segment before the action, a collection giving
+            // its entity type.
+            var lastGraphType = request.EntityType?.FullTypeName();
             var lastEntityType = schema.GetEntityType(lastGraphType);
             object ret = null;
 
@@ -207,21 +206,19 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
                 // Convenience parameter. These do not get added to the outgoing native object.
                 actionPayload.Set("lastGraphType", lastGraphType);
-                // The key is taken two segments from the end, or three when the last segment is
-                // complex, so it reads the owning entity's key rather than the action segment.
-                // Example: with five segments and a complex last segment, index 2 is used.
-                actionPayload.Set("lastObjectId",
-                    request.Path.Segments[request.Path.Segments.Count - (lastSegment.IsComplex ? 3 : 2)].KeyAsString);
+                // The last key of the path, so it reads the owning entity's key rather than the
+                // action segment.
+                actionPayload.Set("lastObjectId", request.Path.LastKey);
 
-                if (request.Payload != null)
+                if (request.Parameters != null)
                 {
                     // Create a copy of the request payload as we could be modifying it
-                    foreach (var p in request.Payload)
+                    foreach (var p in request.Parameters)
                     {
                         // Names are matched without regard to case and stored under the
                         // operation's own parameter name. Unmatched nested GraphObject values are
                         // dropped.
-                        var nativeProperty = nativeProperties.Find(o => o.Name.IsIc(p.Key));
+                        var nativeProperty = nativeProperties.Find(o => o.Name.Is(p.Key));
 
                         if (nativeProperty != null)
                         {
@@ -238,8 +235,15 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
                 // Only operations bound to a known entity type are executed. For other targets ret
                 // stays null and no result is set.
-                ret = await client.ExecuteAsync(lastEntityType.FullTypeName(), true, operation.FullName(), actionPayload,
-                    request.GetHttpRequestHeaders(), request.CancellationToken).ConfigureAwait(false);
+                // The action is posted to the translated path, so the convenience parameters stay
+                // out of the posted parameters.
+                var nativePayload = actionPayload.Properties
+                    .Where(p => p.Key != "lastGraphType" && p.Key != "lastObjectId")
+                    .ToDictionary(p => p.Key, p => p.Value);
+                var returnType = operation.ReturnType?.Definition.AsElementType().FullTypeName();
+                ret = await client.CallActionAsync(pathTranslator.Translate(request.Path).ToString(true), nativePayload,
+                    operation.ReturnType, native => entityTranslator.FromNativeEntity(tenantId, native, returnType),
+                    request.Context?.CustomOptions, request.CancellationToken).ConfigureAwait(false);
             }
 
             if (ret != null)
@@ -260,6 +264,38 @@ namespace Cyverex.ServiceManager.Office365.Providers
         private bool IsTenantRoot(Request request)
         {
             return ReferenceEquals(request.EntityType, tenantType);
+        }
+
+        /// <summary>
+        /// The client of the tenant the request's path names, with the request's timeout.
+        /// </summary>
+        private Task<IGraphClient> GetClientAsync(Request request)
+        {
+            return GetTenantClientAsync(request.Path.GetTenantId(), request.GetRequestTimeout());
+        }
+
+        /// <summary>
+        /// The root is built here, as the singleton provider builds it, without calling Graph.
+        /// </summary>
+        private Task GetRootAsync(GetObjectRequest request)
+        {
+            var result = new msGraphRoot
+            {
+                id = WellKnownId.MsGraphRoot.ToString(),
+                builtIn = true,
+                objectName = "msGraph"
+            };
+
+            request.SetResult(result);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// An entity, or a collection of entities.
+        /// </summary>
+        private static bool IsNavigationEntity(IEdmTypeReference type)
+        {
+            return type.IsEntity() || (type.IsCollection() && type.AsCollection().ElementType().IsEntity());
         }
 
         private async Task<IGraphClient> GetTenantClientAsync(string tenantId, TimeSpan? timeout)
@@ -304,20 +340,18 @@ namespace Cyverex.ServiceManager.Office365.Providers
                     var elementType = request.EntityType.FullTypeName();
                     // The tenant id is not checked here; a null id goes straight to the client
                     // factory.
-                    var tenantId = request.Path.TenantId;
+                    var tenantId = request.Path.GetTenantId();
 
                     // requestTimeout in extended options
                     var client = await GetTenantClientAsync(tenantId, request.GetRequestTimeout())
                         .ConfigureAwait(false);
                     var path = pathTranslator.Translate(request.Path);
                     var queryOptions = BuildOptions(request.QueryOptions);
-                    var graphQueryOptions = queryOptions as IGraphQueryOptions[] ?? queryOptions.ToArray();
-                    var headers = request.Contains(ExtendedOptions.All)
-                        ? request.GetHttpRequestHeaders(graphQueryOptions)
-                        : null;
+                    var graphQueryOptions = queryOptions as QueryOption[] ?? queryOptions.ToArray();
+                    var headers = request.Context?.CustomOptions;
 
-                    var native = await client.GetAsync(path.ToString(true), headers, request.CancellationToken)
-                        .ConfigureAwait(false);
+                    var native = await client.GetEntityAsync<JObject>(path.ToString(true), graphQueryOptions, headers,
+                        request.CancellationToken).ConfigureAwait(false);
 
                     // Convert native object to object used by command framework
                     if (native != null)
@@ -337,22 +371,9 @@ namespace Cyverex.ServiceManager.Office365.Providers
             }
 
             // If we are recycling it would come in as an update.
-            if (request.Changeset.ChangesetType ==
-                (ChangesetType.ChangedProperties | ChangesetType.ReplacedProperties))
+            if (!request.PartialUpdate && request is UpdateEntityRequest replaceRequest)
             {
-                request.Changeset.Changes.Add(new PropertyChange
-                    {PropertyName = "@microsoft.graph.conflictBehavior", Value = "replace"});
-            }
-
-            // Returns with no call when the root change set is not new, this change set is not
-            // new, it has changed properties, and at most one change holds nested changes. Such a
-            // change set is not sent as a patch from here.
-            if (!request.Changeset.GetRoot().Changeset.IsAnyOf(ChangesetType.New) &&
-                request.Changeset.ChangesetType != ChangesetType.New &&
-                (request.Changeset.ChangesetType.HasFlag(ChangesetType.ChangedProperties) &&
-                 request.Changeset.Changes.Count(c => c.Changes.Any()) <= 1))
-            {
-                return;
+                replaceRequest.Item.Set("@microsoft.graph.conflictBehavior", "replace");
             }
 
             // requestTimeout in extended options
@@ -361,33 +382,32 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
             // Convert payload to native object
             var updateRequest = (UpdateEntityRequest) request;
-            var native = entityTranslator.ToNativeEntity(request.Path.TenantId, updateRequest.PayloadChanges,
+            var native = entityTranslator.ToNativeEntity(request.Path.GetTenantId(), updateRequest.Item,
                 request.EntityType.FullTypeName());
-            var headers = request.Contains(ExtendedOptions.All) ? request.GetHttpRequestHeaders(null) : null;
+            var headers = request.Context?.CustomOptions;
 
             JObject jObject = JObject.Parse(JsonConvert.SerializeObject(native));
             var result = await client
-                .PatchAsync(path.ToString(true), jObject.ToObject<Dictionary<string, object>>(), headers, request.CancellationToken)
+                .PatchAsync<JObject>(path.ToString(true), jObject.ToObject<Dictionary<string, object>>(), headers, request.CancellationToken)
                 .ConfigureAwait(false);
 
             // If we are setting the payload with updated fields
-            if (result != null && request.Contains(ExtendedOptions.ReturnUpdated))
+            if (result != null && !updateRequest.NoResponse)
             {
                 // Copy returned properties to returned object
-                var graphObject = entityTranslator.FromNativeEntity(request.Path.TenantId, result,
+                var graphObject = entityTranslator.FromNativeEntity(request.Path.GetTenantId(), result,
                     request.EntityType.FullTypeName());
                 if (graphObject != null)
                 {
                     // To create a payload response
-                    foreach (var p in graphObject.EnumerateProperties())
+                    foreach (var p in graphObject.Properties)
                     {
-                        request.Payload.Set(p.Key, p.Value, false);
+                        updateRequest.Item.Set(p.Key, p.Value, false);
                     }
+
+                    updateRequest.SetResult(updateRequest.Item);
                 }
             }
-
-            // Allow the change to be persisted while in the context of the batch operation.
-            await request.Parent.DoTaskAsync().ConfigureAwait(false);
         }
 
         public async Task SearchAsync(SearchRequest request)
@@ -401,7 +421,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
             else
             {
                 var elementType = request.EntityType?.FullTypeName();
-                var tenantId = request.Path.TenantId;
+                var tenantId = request.Path.GetTenantId();
 
                 if (tenantId == null)
                 {
@@ -413,16 +433,14 @@ namespace Cyverex.ServiceManager.Office365.Providers
                 var client = await GetTenantClientAsync(tenantId, request.GetRequestTimeout()).ConfigureAwait(false);
                 var path = pathTranslator.Translate(request.Path);
                 var queryOptions = BuildOptions(request.QueryOptions);
-                var graphQueryOptions = queryOptions as IGraphQueryOptions[] ?? queryOptions.ToArray();
-                var headers = request.Contains(ExtendedOptions.All)
-                    ? request.GetHttpRequestHeaders(graphQueryOptions)
-                    : null;
-                var native = await client.GetAsync<JObject>(path.ToString(true), graphQueryOptions, headers,
+                var graphQueryOptions = queryOptions as QueryOption[] ?? queryOptions.ToArray();
+                var headers = request.Context?.CustomOptions;
+                var native = await client.GetEntitiesAsync<JObject>(path.ToString(true), graphQueryOptions, headers,
                     request.CancellationToken).ConfigureAwait(false);
 
                 // Convert native object to object used by command framework
-                request.SetResult(new CollectionSearchResultsEnumerator(() =>
-                    (IGraphObject) entityTranslator.FromNativeEntity(tenantId, native, elementType)));
+                request.SetResult(new CollectionSearchResultsEnumerator(native.Values
+                    .Select(n => entityTranslator.FromNativeEntity(tenantId, n, elementType)).ToArray()));
             }
         }
 
@@ -430,7 +448,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
         {
             // Distinct keeps null as its own entry, so a mix of one tenant and a missing tenant
             // counts as two and is rejected as multi-tenant.
-            var tenantIds = request.NestedRequests.Select(r => r.Path.TenantId).Distinct().ToArray();
+            var tenantIds = request.NestedRequests.Select(r => r.Path.GetTenantId()).Distinct().ToArray();
 
             if (tenantIds.Count() > 1)
             {
@@ -456,8 +474,8 @@ namespace Cyverex.ServiceManager.Office365.Providers
         private async Task GetTenantAsync(GetObjectRequest request)
         {
             // Read the managed tenant
-            var managedTenant = await requestService.GetAsync(request.Path, request.GetExecutionFlow(), null, null)
-                .ConfigureAwait(false);
+            var managedTenant = await requestService.GetAsync<GraphObject>(GraphPath.Build(GraphPath.Tenants, request.Path.GetTenantId()),
+                flow: request.Flow).ConfigureAwait(false);
 
             // Convert it to a tenant instance
             request.SetResult(await ConvertTenant(managedTenant, request.QueryOptions.Attributes).ConfigureAwait(false));
