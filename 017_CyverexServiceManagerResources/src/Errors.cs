@@ -5768,5 +5768,15 @@ namespace Cyverex.ServiceManager.Resources {
                 return ResourceManager.GetString("VMImage_NotFoundApplicable", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Office_GettingAuthMethodsFailed {0} {1}.
+        /// </summary>
+        public static string Office_GettingAuthMethodsFailed {
+            get {
+                // Takes {0} and {1}: the user id, then the error message.
+                return ResourceManager.GetString("Office_GettingAuthMethodsFailed", resourceCulture);
+            }
+        }
     }
 }

@@ -87,16 +87,16 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
             if (change.Property.Is("@odata.type") ||
                 change.Property.Is("objectType"))
             {
-                return ChangeFilterResult.Skip;
+                return ChangeFilterResult.IgnoredSilent;
             }
 
             if (!IsWritableProperty(objectType, change.Property))
             {
                 logger.Debug($"Ignoring change on {objectType.FullTypeName()} {change.Property}");
-                return ChangeFilterResult.Skip;
+                return ChangeFilterResult.IgnoredSilent;
             }
 
-            return ChangeFilterResult.None;
+            return ChangeFilterResult.Accepted;
         }
 
         public bool IsIgnoredProperty(IEdmStructuredType objectType, string propertyName) => false;
@@ -212,7 +212,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
             return;
         }
 
-        await GetMfaPropsAsync(request.ConnectorId, request.Item, request);
+        await GetMfaPropsAsync(request.Path.GetTenantId(), request.GetResponse().Item, request);
     }
 
     public override Task PreCreateAsync(CreateRequest request)
@@ -242,13 +242,13 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
 
         // The second IsMfaUpdateRequest check repeats the one above. What matters here is whether
         // PreCreateAsync stored va_authenticationMethods as policy data.
-        if (!request.TryGetPolicyData<GraphObject>(Id, out var reqEntity) ||
+        if (request.GetPolicyData(Id) is not GraphObject reqEntity ||
             !IsMfaUpdateRequest(request))
         {
             return; //Not updating
         }
 
-        var tenantId = request.ConnectorId;
+        var tenantId = request.Path.GetTenantId();
         var userId = reqEntity.GetId();
 
         await UpdateMfaAsync(tenantId, userId, reqEntity, request);
@@ -271,7 +271,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         SearchRequest request)
     {
         // Methods are read for the whole page even when no MFA attribute is requested.
-        var userMethods = await BatchReadMethodsAsync(incomingPage!, GraphPath.MsGraph);
+        var userMethods = await BatchReadMethodsAsync(incomingPage!, request.Path.GetTenantPath());
 
         GraphObject[] newPage;
 
@@ -291,7 +291,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
                 var mfaStatus = GetMfaStatus(methods);
 
                 // A None status (no methods found) is written as null rather than as None.
-                user.Set("va_strongAuthenticationStatus", mfaStatus == strongAuthenticationStatus.None ? null : mfaStatus, false);
+                user.Set("va_strongAuthenticationStatus", mfaStatus == strongAuthenticationStatus.undefined ? null : mfaStatus, false);
                 user.Set("va_authenticationMethods", ConvertMethods(methods), false);
 
                 return true;
@@ -320,7 +320,6 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
             }).ToArray();
         }
 
-        await request.SetPageAsync(newPage);
     }
 
     /// <summary>
@@ -339,7 +338,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         await page.Batch(20).PartitionAsync(2, async chunk =>
         {
             var paths = chunk.Select(user => user.GetId()).Select(userId => GraphPath.Build(tenantPath, "users", userId, "authentication/methods")).ToArray();
-            var batchReader = await readerFactory.StartBatchReadAsync(paths, logPrefix: null, batchSize: 500, selectedAttributes: null, flow: ExecutionFlow.Sequential, expand: null);
+            var batchReader = await readerFactory.StartBatchReadAsync(paths, filter: null, pageSize: 500, props: null, flow: ExecutionFlow.Sequential, expand: null);
             for (int idxEntity = 0; idxEntity < paths.Count(); ++idxEntity)
             {
                 var user = chunk.ElementAt(idxEntity);
@@ -379,7 +378,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         {
             var mfaStatus = GetMfaStatus(methods);
 
-            if (mfaStatus != strongAuthenticationStatus.None)
+            if (mfaStatus != strongAuthenticationStatus.undefined)
             {
                 user!.Set("va_strongAuthenticationStatus", mfaStatus, false);
             }
@@ -454,7 +453,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
             // well.
             var values = (await ids.Batch(15).PartitionAsync(10, async chunk =>
             {
-                var filter = chunk.Select(item => "objectId eq '" + item?.Replace("'", "''") + "'").Or();
+                var filter = Filter.Or(chunk.Select(item => "objectId eq '" + item?.Replace("'", "''") + "'"));
                 var entities = await azureClient.GetEntitiesAsync<GraphObject>(
                     "users",
                     new QueryOption[] { new FilterOption(filter), new SelectOption(new[] { "objectId", "strongAuthenticationDetail", "userPrincipalName" }) })!;
@@ -660,10 +659,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         if (!info!.Method!.Creatable)
         {
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Messages.Office_AuthMethodCannotBeCreated.SafeFormat(info.Method.DisplayName),
                 severity.warning,
-                attributeName: "va_authenticationMethods");
+                property: "va_authenticationMethods");
             return result;
         }
 
@@ -675,10 +674,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
                 GetMethodInfo(c) == info.Method))
         {
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Messages.Office_AuthMethodAlreadyExists.SafeFormat(info.Method.DisplayName),
                 severity.warning,
-                attributeName: "va_authenticationMethods");
+                property: "va_authenticationMethods");
             return result;
         }
 
@@ -700,10 +699,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         {
             logger.Info("Failed to create auth method " + info.Path, exc);
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Errors.Office_AuthMethodCreationFailed.SafeFormat(info.Method.DisplayName, exc.Message),
                 severity.critical,
-                attributeName: "va_authenticationMethods",
+                property: "va_authenticationMethods",
                 exc);
             result.Failure = exc;
         }
@@ -734,10 +733,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         if (!info!.Method!.Updateable)
         {
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Messages.Office_AuthMethodCannotBeUpdated.SafeFormat(info.Method.DisplayName),
                 severity.warning,
-                attributeName: "va_authenticationMethods");
+                property: "va_authenticationMethods");
             return result;
         }
 
@@ -776,10 +775,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         catch (Exception exc)
         {
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Errors.Office_AuthMethodUpdateFailed.SafeFormat(info.Method.DisplayName, exc.Message),
                 severity.critical,
-                attributeName: "va_authenticationMethods",
+                property: "va_authenticationMethods",
                 exc);
             result.Failure = exc;
         }
@@ -804,10 +803,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         if (!info!.Method!.Deletable)
         {
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Messages.Office_AuthMethodCannotBeDeleted.SafeFormat(info.Method.DisplayName),
                 severity.warning,
-                attributeName: "va_authenticationMethods");
+                property: "va_authenticationMethods");
             return result;
         }
 
@@ -822,10 +821,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         catch (Exception exc)
         {
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Errors.Office_AuthMethodDeletionFailed.SafeFormat(info.Method.DisplayName, exc.Message),
                 severity.critical,
-                attributeName: "va_authenticationMethods",
+                property: "va_authenticationMethods",
                 exc);
             result.Failure = exc;
         }
@@ -903,10 +902,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
 
             var message = Messages.Office_AuthMethodPropertyCannotBeUpdated.SafeFormat(displayTypes.GetPropertyDisplayName(info.Method.ConvertedType!, "smsSignInState"), info.Method.DisplayName, currentState, newState);
             await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 message,
                 severity.warning,
-                attributeName: "va_authenticationMethods",
+                property: "va_authenticationMethods",
                 null);
 
             return false;
@@ -945,9 +944,9 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
             if (!pass.IsEmpty())
             {
                 await request.ReportMessageAsync(
-                logOnly: true,
+                persist: false,
                 Messages.Office_AuthMethodTempPassCode.SafeFormat(pass),
-                severity.info);
+                severity.informational);
             }
         }
     }
@@ -1035,7 +1034,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         try
         {
             var reqStatus = reqEntity.Get<strongAuthenticationStatus>("va_strongAuthenticationStatus");
-            if (reqStatus == strongAuthenticationStatus.None)
+            if (reqStatus == strongAuthenticationStatus.undefined)
             {
                 logger.Warn($"MFA status update is ignored {reqStatus} User ID: {userId}");
             }
@@ -1074,7 +1073,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         GraphObject? currentAzureUser,
         Request request)
     {
-        if (reqStatus == strongAuthenticationStatus.None)
+        if (reqStatus == strongAuthenticationStatus.undefined)
         {
             logger.Warn($"MFA status update is ignored {reqStatus} User ID: {userId}");
             return;
@@ -1103,19 +1102,19 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
             return reqs!.FirstOrDefault(c => c.Get<string>("relyingParty") == "*") ?? reqs.FirstOrDefault();
         }
 
-        if (reqStatus == strongAuthenticationStatus.Enabled)
+        if (reqStatus == strongAuthenticationStatus.enabled)
         {
             // state is written as the strings "0" for Enabled and "1" for Enforced. Disabled
             // clears the requirements list completely.
             ResolveAuthReqParty()!.Set("state", "0");
         }
         else
-        if (reqStatus == strongAuthenticationStatus.Enforced)
+        if (reqStatus == strongAuthenticationStatus.enforced)
         {
             ResolveAuthReqParty()!.Set("state", "1");
         }
         else
-        if (reqStatus == strongAuthenticationStatus.Disabled)
+        if (reqStatus == strongAuthenticationStatus.disabled)
         {
             azureAuthDetails.Set("requirements", Array.Empty<GraphObject>(), true);
         }
@@ -1226,15 +1225,15 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         if (methods == null ||
             !methods.Any())
         {
-            return strongAuthenticationStatus.None;
+            return strongAuthenticationStatus.undefined;
         }
 
         if (methods?.Any(c => mfaMethods.Contains(c!.GetObjectType()!)) == true)
         {
-            return strongAuthenticationStatus.Enforced;
+            return strongAuthenticationStatus.enforced;
         }
 
-        return strongAuthenticationStatus.Disabled;
+        return strongAuthenticationStatus.disabled;
     }
 
     private strongAuthenticationStatus GetMfaStatusInternalApi(
@@ -1243,10 +1242,10 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
     {
         if (azureUser == null)
         {
-            return strongAuthenticationStatus.None;
+            return strongAuthenticationStatus.undefined;
         }
 
-        strongAuthenticationStatus status = strongAuthenticationStatus.Disabled;
+        strongAuthenticationStatus status = strongAuthenticationStatus.disabled;
 
         // When strongAuthenticationDetail exists it alone decides the status and the methods are
         // not checked. The methods are used only when the details are missing.
@@ -1273,7 +1272,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
 
         if (methods?.Any(c => mfaMethods.Contains(c!.GetObjectType()!)) == true)
         {
-            status = strongAuthenticationStatus.Enforced;
+            status = strongAuthenticationStatus.enforced;
         }
 
         logger.Debug($"Azure user {azureUser?.GetId()} { azureUser?.Get("userPrincipalName")} Method based MFA status: {status}");
@@ -1351,6 +1350,37 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
                 }
 
             }
+        }
+    }
+
+    private bool IsMfaReadRequest(ReadRequest request)
+    {
+        // A read of users (or of a set that holds them) that asks for an MFA prop.
+        return userType.IsEqualOrDerivedFrom(request.EntityType) &&
+            IsAttrRequested(request, mfaProps.ToArray());
+    }
+
+    private bool IsMfaUpdateRequest(Request request)
+    {
+        // The submitted item is read, so the check gives the same answer in PreCreateAsync and
+        // PostCreateAsync, after the props were removed from the working item.
+        var item = request switch
+        {
+            CreateRequest create => create.OriginalItem,
+            UpdateEntityRequest update => update.OriginalItem,
+            _ => null,
+        };
+
+        return item != null &&
+            userType.IsEqualOrDerivedFrom(request.EntityType) &&
+            item.IsAnySet(mfaProps.ToArray());
+    }
+
+    private static class AttrName
+    {
+        internal static class Mfa
+        {
+            internal const string JsonStrongAuthenticationMethods = "jsonStrongAuthenticationMethods";
         }
     }
 }

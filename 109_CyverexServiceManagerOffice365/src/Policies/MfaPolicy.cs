@@ -48,7 +48,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         public MfaPolicy(log4net.ILog logger, ISchema schema, IDisplayTypes displayTypes, IAnnotationLookup annotationLookup,
             IAzureDirectoryClientFactory clientFactory, IReaderFactory readerFactory, IGraphComparator graphComparator, IRequestService requestService)
-            : base(logger, PolicyType.Step, Cyverex.ServiceManager.Policy.Contracts.BuiltinPolicyId.Mfa)
+            : base(logger, PolicyType.Step, Cyverex.ServiceManager.Policy.Contracts.BuiltinPolicyId.MfaMethods)
         {
             this.userType = schema.GetEntityType("microsoft.graph.user");
             this.requestService = requestService;
@@ -109,9 +109,9 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         public override async Task PostGetAsync(GetObjectRequest request)
         {
-            if (IsMfaReadRequest(request) && request.Entity != null)
+            if (IsMfaReadRequest(request) && request.GetResponse().Item != null)
             {
-                await GetMfaPropsAsync(request.DirectoryId, request.Entity, request);
+                await GetMfaPropsAsync(request.Path.GetTenantId(), request.GetResponse().Item, request);
             }
         }
 
@@ -158,7 +158,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             // Users removed in a delta, or carrying deletedDateTime, are skipped.
             static bool isNotRemoved(GraphObject user) => !user.IsDeltaRemoved() && !user.IsNotNullValue("deletedDateTime");
-            var tenantId = request.DirectoryId;
+            var tenantId = request.Path.GetTenantId();
             var tenantPath = GraphPath.Build(GraphPath.MsGraphTenants, tenantId);
             var userMethods = new Dictionary<string, IEnumerable<GraphObject>>();
             string getPath(string userId) => GraphPath.Build(tenantPath, "users", userId, "authentication/methods");
@@ -227,7 +227,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         var mfaStatus = GetMfaStatus(methods, azureUser);
                         // Undefined means the Azure user could not be read, so the property is
                         // left untouched instead of being set to a wrong value.
-                        if (mfaStatus != strongAuthenticationStatus.Undefined)
+                        if (mfaStatus != strongAuthenticationStatus.undefined)
                         {
                             user.Set("strongAuthenticationStatus", mfaStatus, false);
                         }
@@ -242,7 +242,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     logger.Warn("Failed to get MFA props. User: " + userId, ex);
                     // A failure on one user is reported as an error and the loop continues with
                     // the rest of the page.
-                    await request.ReportMessageAsync(true, StringExtension.SafeFormat(Err.Office_GettingAuthMethodsFailed, userId, ex.Message), severity.Error, "authenticationMethods", ex);
+                    await request.ReportMessageAsync(true, StringExtension.SafeFormat(Err.Office_GettingAuthMethodsFailed, userId, ex.Message), severity.error, "authenticationMethods", ex);
                 }
             }
         }
@@ -267,7 +267,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 // nativeMethods is always null here; the status comes only from the Azure user,
                 // and it is Undefined when that read failed.
                 var mfaStatus = GetMfaStatus(nativeMethods, azureUser);
-                if (mfaStatus != strongAuthenticationStatus.Undefined)
+                if (mfaStatus != strongAuthenticationStatus.undefined)
                 {
                     user.Set("strongAuthenticationStatus", mfaStatus, false);
                 }
@@ -415,15 +415,15 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 // type was written differently.
                 if (change.Property.Is("@odata.type") || change.Property.Is("objectType"))
                 {
-                    return ChangeFilterResult.Ignore;
+                    return ChangeFilterResult.Ignored;
                 }
 
                 if (!IsWritableProperty(objectType, change.Property))
                 {
                     this.logger.Debug("Ignoring change on " + objectType.FullTypeName() + " " + change.Property);
-                    return ChangeFilterResult.Ignore;
+                    return ChangeFilterResult.Ignored;
                 }
-                return ChangeFilterResult.Apply;
+                return ChangeFilterResult.Accepted;
             }
 
             public bool IsIgnoredProperty(IEdmStructuredType objectType, string propertyName)
@@ -567,14 +567,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
             }
             if (!info.Method.Creatable)
             {
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodCannotBeCreated, info.Method.DisplayName), severity.Warning, "authenticationMethods", null);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodCannotBeCreated, info.Method.DisplayName), severity.warning, "authenticationMethods", null);
                 return result;
             }
             // A single-instance type is refused when another current method already resolves to
             // the same AuthMethodInfo; the reference check skips the request object itself.
             if (info.Method.SingleInstance && currentMethods.Any(c => c != method && GetMethodInfo(c) == info.Method))
             {
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodAlreadyExists, info.Method.DisplayName), severity.Warning, "authenticationMethods", null);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodAlreadyExists, info.Method.DisplayName), severity.warning, "authenticationMethods", null);
                 return result;
             }
 
@@ -596,7 +596,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             catch (Exception ex)
             {
                 logger.Info("Failed to create auth method " + info.Path, ex);
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Err.Office_AuthMethodCreationFailed, info.Method.DisplayName, ex.Message), severity.Error, "authenticationMethods", null);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Err.Office_AuthMethodCreationFailed, info.Method.DisplayName, ex.Message), severity.error, "authenticationMethods", null);
                 result.Failure = ex;
             }
             return result;
@@ -619,7 +619,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             }
             if (!info.Method.Updateable)
             {
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodCannotBeUpdated, info.Method.DisplayName), severity.Warning, "authenticationMethods", null);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodCannotBeUpdated, info.Method.DisplayName), severity.warning, "authenticationMethods", null);
                 return result;
             }
             try
@@ -646,7 +646,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             {
                 // The failure message is formatted twice with the display name; the second pass
                 // fills any placeholder the first left.
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(StringExtension.SafeFormat(Err.Office_AuthMethodUpdateFailed, info.Method.DisplayName, ex.Message), info.Method.DisplayName), severity.Error, "authenticationMethods", ex);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(StringExtension.SafeFormat(Err.Office_AuthMethodUpdateFailed, info.Method.DisplayName, ex.Message), info.Method.DisplayName), severity.error, "authenticationMethods", ex);
                 result.Failure = ex;
             }
             return result;
@@ -665,7 +665,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             }
             if (!info.Method.Deletable)
             {
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodCannotBeDeleted, info.Method.DisplayName), severity.Warning, "authenticationMethods", null);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodCannotBeDeleted, info.Method.DisplayName), severity.warning, "authenticationMethods", null);
                 return result;
             }
             try
@@ -676,7 +676,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             }
             catch (Exception ex)
             {
-                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Err.Office_AuthMethodDeletionFailed, info.Method.DisplayName, ex.Message), severity.Error, "authenticationMethods", null);
+                await request.ReportMessageAsync(true, StringExtension.SafeFormat(Err.Office_AuthMethodDeletionFailed, info.Method.DisplayName, ex.Message), severity.error, "authenticationMethods", null);
                 result.Failure = ex;
             }
             return result;
@@ -771,7 +771,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 {
                     // The generated pass code is shown only once, as an informational message
                     // right after creation, and only when the response holds one.
-                    await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodTempPassCode, code), severity.Info, null, null);
+                    await request.ReportMessageAsync(true, StringExtension.SafeFormat(Msg.Office_AuthMethodTempPassCode, code), severity.informational, null, null);
                 }
             }
         }
@@ -780,8 +780,8 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             try
             {
-                var reqStatus = reqEntity.Get<strongAuthenticationStatus>("strongAuthenticationStatus", strongAuthenticationStatus.Undefined);
-                if (reqStatus == strongAuthenticationStatus.Undefined)
+                var reqStatus = reqEntity.Get<strongAuthenticationStatus>("strongAuthenticationStatus", strongAuthenticationStatus.undefined);
+                if (reqStatus == strongAuthenticationStatus.undefined)
                 {
                     logger.Warn(string.Format("MFA status update is ignored {0} User ID: {1}", reqStatus, userId));
                 }
@@ -816,7 +816,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         private async Task UpdateMfaStatusAsync(strongAuthenticationStatus reqStatus, string tenantId, string userId, GraphObject? currentAzureUser, Request request)
         {
-            if (reqStatus == strongAuthenticationStatus.Undefined)
+            if (reqStatus == strongAuthenticationStatus.undefined)
             {
                 logger.Warn(string.Format("MFA status update is ignored {0} User ID: {1}", reqStatus, userId));
                 return;
@@ -848,19 +848,19 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     return relParty.FirstOrDefault(c => c.Get<string>("relyingParty") == "*") ?? relParty.FirstOrDefault();
                 }
             }
-            if (reqStatus == strongAuthenticationStatus.Disabled)
+            if (reqStatus == strongAuthenticationStatus.disabled)
             {
                 var relParty = ensureRelyingParty();
                 // The state is written as a string, "0" for disabled and "1" for enabled, which
                 // GetMfaStatus later parses back into the enum.
                 relParty.Set("state", "0", false);
             }
-            else if (reqStatus == strongAuthenticationStatus.Enabled)
+            else if (reqStatus == strongAuthenticationStatus.enabled)
             {
                 var relParty = ensureRelyingParty();
                 relParty.Set("state", "1", false);
             }
-            else if (reqStatus == strongAuthenticationStatus.Uninitialized)
+            else if (reqStatus == strongAuthenticationStatus.undefined)
             {
                 // Uninitialized clears all requirements, which GetMfaStatus then reads as
                 // Uninitialized.
@@ -987,10 +987,10 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // unset.
             if (azureUser == null)
             {
-                return strongAuthenticationStatus.Undefined;
+                return strongAuthenticationStatus.undefined;
             }
 
-            var status = strongAuthenticationStatus.Uninitialized;
+            var status = strongAuthenticationStatus.undefined;
             var authDetails = azureUser?.Get<GraphObject>("strongAuthenticationDetail");
             // When strongAuthenticationDetail exists it decides the status. The state of the "*"
             // requirement, or else of the first one, is parsed ignoring case; a value that fails
@@ -1017,7 +1017,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // when any method is of a type in mfaMethods, and Uninitialized otherwise.
             if (methods?.Any(c => mfaMethods.Contains(c.GetObjectType())) == true)
             {
-                status = strongAuthenticationStatus.Enabled;
+                status = strongAuthenticationStatus.enabled;
             }
             logger.Debug($"Azure user {azureUser?.GetId()} {azureUser?.Get("userPrincipalName")} Method based MFA status: {status}");
             return status;
@@ -1132,6 +1132,25 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 }
             }
             return text;
+        }
+
+        private bool IsMfaReadRequest(ReadRequest request)
+        {
+            // A read of users (or of a set that holds them) that asks for an MFA prop.
+            return userType.IsEqualOrDerivedFrom(request.EntityType) && IsAttrRequested(request, mfaProps.ToArray());
+        }
+
+        private bool IsMfaUpdateRequest(Request request)
+        {
+            // The submitted item is read, so the check holds before and after the props are
+            // removed from the working item.
+            var item = request switch
+            {
+                CreateRequest create => create.OriginalItem,
+                UpdateEntityRequest update => update.OriginalItem,
+                _ => null,
+            };
+            return item != null && userType.IsEqualOrDerivedFrom(request.EntityType) && item.IsAnySet(mfaProps.ToArray());
         }
     }
 }

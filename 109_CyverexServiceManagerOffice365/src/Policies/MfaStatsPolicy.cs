@@ -1,6 +1,7 @@
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
@@ -76,8 +77,8 @@ namespace Cyverex.ServiceManager.Office365.Policies
 			if (await IsMfaStatsRequestAsync(request))
 			{
 				// A missing tenant gives a null id, which still goes into the report path.
-				var tenantId = (await tenantService.GetCurrentTenantAsync(request.Flow))?.Id;
-				await GetMfaStatsAsync(tenantId, request.Result, request);
+				var tenantId = request.Path.GetTenantId();
+				await GetMfaStatsAsync(tenantId, request.GetResponse().Item, request);
 			}
 		}
 
@@ -98,7 +99,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 			// is matched.
 			var page = incomingPage.Where(c => !c.IsDeltaRemoved() && !c.IsNotNullValue("deletedDateTime")).ToArray();
 			var queriedAttrs = GetQueriedAttrs(request.QueryOptions.Attributes);
-			var tenantId = (await tenantService.GetCurrentTenantAsync(request.Flow))?.Id;
+			var tenantId = request.Path.GetTenantId();
 			var sessionId = request.GetSearchSessionId();
 			// A whole-tenant report is only used when browsing a session without a filter;
 			// filtered or sessionless searches query per page by UPN, which is why PreSearchAsync
@@ -210,8 +211,8 @@ namespace Cyverex.ServiceManager.Office365.Policies
 		}
 		private async Task<bool> IsMfaStatsRequestAsync(ReadRequest request)
 		{
-			return await policyService.IsPolicyEnabledAsync(BuiltinPolicyId.MfaStats, request.Flow) &&
-				   request.ContainerType?.IsAssignableFrom(userType) == true && IsAttrRequested(request, mfaProps.ToArray());
+			return !request.IsPolicyDisabled(BuiltinPolicyId.MfaStats) &&
+				   userType.IsEqualOrDerivedFrom(request.EntityType) && IsAttrRequested(request, mfaProps.ToArray());
 		}
 		private QueriedAttrs GetQueriedAttrs(IQueryAttributes attrs)
 		{
