@@ -1148,4 +1148,8 @@ public static class PropName
         }
         return string.Join(" ", arr.Select(p => p.Pascalize()));
     }
+
+    public const string ModifiedDateTime = "modifiedDateTime";
+
+    public const string LastModifiedBy = "lastModifiedBy";
 }

@@ -153,5 +153,13 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Extensions
             }
             return new EdmStructuralProperty(structuredType, name, new EdmPrimitiveTypeReference(primitiveType, true));
         }
+
+        /// <summary>
+        /// The name of the member at position <paramref name="index"/> of the property's enum type.
+        /// </summary>
+        public static string GetEnumTypeMember(this IEdmProperty property, int index)
+        {
+            return ((IEdmEnumType)property.Type.Definition).Members.ElementAt(index).Name;
+        }
     }
 }

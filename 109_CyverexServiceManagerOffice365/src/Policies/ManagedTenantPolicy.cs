@@ -23,6 +23,7 @@ using Microsoft.AspNetCore.WebUtilities;
 using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Resources;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 
 namespace Cyverex.ServiceManager.Office365.Policies;
 
@@ -76,8 +77,8 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
         this.credentialsAlerts = credentialsAlerts;
         this.serviceEndpoints = serviceEndpoints;
         this.schema = schema;
-        this.tenantType = schema.GetEntityType(ReservedSchemaContractIdentifiers.ManagedTenantEntity);
-        this.systemType = schema.GetEntityType(ReservedSchemaContractIdentifiers.ManagedSystemEntity);
+        this.tenantType = schema.GetEntityType(TypeNames.ManagedTenant);
+        this.systemType = schema.GetEntityType(TypeNames.ManagedSystem);
     }
 
     public async override Task PreCreateAsync(CreateRequest request)
@@ -89,7 +90,7 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
         // prepare credentials
         var credentials = PrepareCredentials(tenant);
         // find azure credentials
-        var azureCreds = credentials.FirstOrDefault(c => c.type == credentialType.azure);
+        var azureCreds = credentials.FirstOrDefault(c => c.type == credentialType.azureAD);
         if (azureCreds == null) { throw new BadRequestException(); }
         // query tenant data (deal with annonymous access token)
         await GetTenantInfoAsync(azureCreds, tenant);
@@ -106,7 +107,7 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
             // Name and type together identify a shared credential. The name is escaped so a quote
             // inside it cannot end the filter literal.
             var filter = $"{"name"} eq '{UriHelper.EscapeValue(username)}' and {"type"} eq '{credential.type}'";
-            var existingCreds = (await requestService.SearchAllAsync(GraphPath.Credentials, queryOptions: new[] { new FilterOption(filter) }))
+            var existingCreds = (await requestService.SearchAllAsync(GraphPath.Credentials, options: new[] { new FilterOption(filter) }))
                 .FirstOrDefault(item => item.IsObjectType(credential.objectType));
             if (existingCreds != null)
             {
@@ -173,13 +174,13 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
         {
             switch (request.Action)
             {
-                case ManagedTenantActions.Grant:
+                case Actions.ManagedTenants.Grant.Name:
                     {
                         request.SetHandlerId(Id);
                         EnsureThat.EnsureArg.IsNotNull(request.Parameters);
-                        var accountName = request.GetParameter<string>(Parameters.AccountName);
-                        var appUrl = request.GetParameter<string>(Parameters.AppUrl);
-                        var password = request.GetParameter<string>(Parameters.Password);
+                        var accountName = request.GetParameter<string>(Actions.ManagedTenants.Grant.Parameters.AccountName);
+                        var appUrl = request.GetParameter<string>(Actions.ManagedTenants.Grant.Parameters.AppUrl);
+                        var password = request.GetParameter<string>(Actions.ManagedTenants.Grant.Parameters.Password);
                         // validate input parameters
                         EnsureThat.EnsureArg.IsNotNull(accountName);
 
@@ -235,13 +236,13 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
                         request.SetResult(result);
                     }
                     break;
-                case ManagedTenantActions.ExchangeAuthCode:
+                case Actions.ManagedTenants.ExchangeAuthCode.Name:
                     {
                         request.SetHandlerId(Id);
                         EnsureThat.EnsureArg.IsNotNull(request.Parameters);
-                        var serviceType = request.GetParameter<credentialType>(Parameters.ServiceType);
-                        var username = request.GetParameter<string>(Parameters.AccountName);
-                        var authCode = request.GetParameter<string>(Parameters.AuthorizationCode);
+                        var serviceType = request.GetParameter<credentialType>(Actions.ManagedTenants.ExchangeAuthCode.Parameters.ServiceType);
+                        var username = request.GetParameter<string>(Actions.ManagedTenants.ExchangeAuthCode.Parameters.AccountName);
+                        var authCode = request.GetParameter<string>(Actions.ManagedTenants.ExchangeAuthCode.Parameters.AuthorizationCode);
                         EnsureThat.EnsureArg.IsNotNull(username);
                         var serviceEndpoint = GetServiceEndpoint(serviceType);
                         var token = await this.GetApplicationTokenByAuthCodeAsync(serviceEndpoint, username, authCode, null);
@@ -251,14 +252,14 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
                         request.SetResult(token.Refresh_token);
                     }
                     break;
-                case ManagedTenantActions.Check:
+                case Actions.ManagedTenants.Check.Name:
                     {
                         request.SetHandlerId(Id);
                         EnsureThat.EnsureArg.IsNotNull(request.Parameters);
-                        var serviceType = request.GetParameter<credentialType>(Parameters.ServiceType);
-                        var username = request.GetParameter<string>(Parameters.AccountName);
-                        var password = request.GetParameter<string>(Parameters.Password);
-                        var refreshToken = request.GetParameter<string>(Parameters.RefreshToken);
+                        var serviceType = request.GetParameter<credentialType>(Actions.ManagedTenants.Check.Parameters.ServiceType);
+                        var username = request.GetParameter<string>(Actions.ManagedTenants.Check.Parameters.AccountName);
+                        var password = request.GetParameter<string>(Actions.ManagedTenants.Check.Parameters.Password);
+                        var refreshToken = request.GetParameter<string>(Actions.ManagedTenants.Check.Parameters.RefreshToken);
                         EnsureThat.EnsureArg.IsNotNull(username);
                         connectionCredential creds;
                         AuthToken token;
@@ -288,10 +289,10 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
                             logger.Warn("Unable to connect:", ex);
                             // A connection failure is reported as a failed consent state rather
                             // than thrown. The break leaves the switch.
-                            request.SetResult(consentState.failed);
+                            request.SetResult(consentState.invalidCredentials);
                             break;
                         }
-                        if (serviceType == credentialType.azure)
+                        if (serviceType == credentialType.azureAD)
                         {
                             var checkResult = await consentService.CheckConsentAsync(token);
                             logger.Info($"Consent check for {username}: {checkResult.State}");
@@ -313,7 +314,7 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
                                         // Permissions that were granted but are not visible yet
                                         // are reported as missing, so the caller can check again
                                         // later.
-                                        checkResult.State = consentState.missing;
+                                        checkResult.State = consentState.partiallyGranted;
                                     }
                                 }
                                 catch (Exception ex)
@@ -333,26 +334,26 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
                         }
                     }
                     break;
-                case ManagedTenantActions.RequestDeviceCode:
+                case Actions.ManagedTenants.RequestDeviceCode.Name:
                     {
                         request.SetHandlerId(Id);
                         EnsureThat.EnsureArg.IsNotNull(request.Parameters);
-                        var serviceType = request.GetParameter<credentialType>(Parameters.ServiceType);
-                        var accountName = request.GetParameter<string>(Parameters.AccountName);
-                        var tenantId = request.GetParameter<string>(Parameters.TenantId);
+                        var serviceType = request.GetParameter<credentialType>(Actions.ManagedTenants.RequestDeviceCode.Parameters.ServiceType);
+                        var accountName = request.GetParameter<string>(Actions.ManagedTenants.RequestDeviceCode.Parameters.AccountName);
+                        var tenantId = request.GetParameter<string>(Actions.ManagedTenants.RequestDeviceCode.Parameters.TenantId);
                         EnsureThat.EnsureArg.IsNotNull(accountName);
                         request.SetResult(await this.deviceCodeService.BeginRequest(GetServiceEndpoint(serviceType), accountName, tenantId));
                     }
                     break;
-                case ManagedTenantActions.PollDeviceCode:
+                case Actions.ManagedTenants.PollDeviceCode.Name:
                     {
                         request.SetHandlerId(Id);
                         EnsureThat.EnsureArg.IsNotNull(request.Parameters);
-                        var accountName = request.GetParameter<string>(Parameters.AccountName);
-                        var tenantId = request.GetParameter<string>(Parameters.TenantId);
-                        var clientId = request.GetParameter<string>(Parameters.ClientId);
-                        var deviceCode = request.GetParameter<string>(Parameters.DeviceCode);
-                        var scope = request.GetParameter<string>(Parameters.Scope);
+                        var accountName = request.GetParameter<string>(Actions.ManagedTenants.PollDeviceCode.Parameters.AccountName);
+                        var tenantId = request.GetParameter<string>(Actions.ManagedTenants.PollDeviceCode.Parameters.TenantId);
+                        var clientId = request.GetParameter<string>(Actions.ManagedTenants.PollDeviceCode.Parameters.ClientId);
+                        var deviceCode = request.GetParameter<string>(Actions.ManagedTenants.PollDeviceCode.Parameters.DeviceCode);
+                        var scope = request.GetParameter<string>(Actions.ManagedTenants.PollDeviceCode.Parameters.Scope);
                         EnsureThat.EnsureArg.IsNotNull(accountName);
                         request.SetResult(await this.deviceCodeService.Poll(accountName, tenantId, deviceCode, clientId, scope));
                     }
@@ -402,7 +403,7 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
                 // are dropped and duplicate texts appear once. Entries without a severity count as
                 // unknown and are excluded.
                 var errors = credentials.Select(c => c?.GetAsGraphCollection("messages")).Where(c => c != null).SelectMany(c => c).Where(c => c != null)
-                    .Where(item => item.Get<severity>("severity", severity.unknown) == severity.error)
+                    .Where(item => item.Get<severity>("severity", severity.none) == severity.error)
                     .Select(item => item.Get<string>("message"))
                     .Where(c => !String.IsNullOrEmpty(c))
                     .Distinct()
@@ -423,7 +424,7 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
         // dismiss credential
         if (credential.IsPasswordCredential())
         {
-            serviceEndpoint = serviceEndpoints.GetServiceEndpoint(ExternalService.MsGraph);
+            serviceEndpoint = serviceEndpoints.GetServiceEndpoint("MsGraph");
         }
         else
         {
@@ -527,8 +528,6 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
         {
             throw new BadRequestException();
         }
-        // tasks credentials pass the duplicate check but are neither stored nor bound.
-        credentials = credentials.Where(c => c.type != credentialType.tasks).ToArray();
         tenant.Set("credentials", credentials, false);
         return credentials;
     }
@@ -536,9 +535,9 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
     private connectionCredential CastCredentials(GraphObject graphCredential)
     {
         // set credentials type
-        if (graphCredential.GetCredentialType() == credentialType.exo)
+        if (graphCredential.GetCredentialType() == credentialType.exchangeOnline)
         {
-            graphCredential.Set("type", credentialType.azure, false);
+            graphCredential.Set("type", credentialType.azureAD, false);
         }
         var isTokenCreds = graphCredential.IsTokenCredential();
         var isPasswordCreds = graphCredential.IsPasswordCredential();
@@ -552,8 +551,8 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
         if (string.IsNullOrEmpty(graphCredential.GetObjectType()))
         {
             graphCredential.SetObjectType(isPasswordCreds == true
-                ? ReservedSchemaContractIdentifiers.PasswordCredentialEntity
-                : ReservedSchemaContractIdentifiers.TokenCredentialEntity);
+                ? TypeNames.PasswordCredential
+                : TypeNames.TokenCredential);
         }
         // A stored refresh token is stamped with the current UTC time as its acquisition time.
         if (graphCredential.IsTokenCredential())
@@ -598,7 +597,7 @@ public sealed class ManagedTenantPolicy : Policy.Contracts.Policy
             throw new BadRequestException(Errors.Office_UnableDetermineTenantName);
         }
         var queryTenant = await this.requestService.SearchFirstAsync(GraphPath.Tenants, new string[] { "id" },
-                  queryOptions: new QueryOption[] { new FilterOption($"name eq '{UriHelper.EscapeValue(tenantName)}'") });
+                  options: new QueryOption[] { new FilterOption($"name eq '{UriHelper.EscapeValue(tenantName)}'") });
         if (queryTenant != null)
         {
             throw new ConflictException(string.Format(Errors.Tenant_AlreadyExists, tenantName));

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using log4net;
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Cache.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -65,11 +67,11 @@ namespace Cyverex.ServiceManager.Office365.Policies
             HandleSelection(request);
 
             // A read or create that produced no entity has nothing to resolve.
-            if (request.Entity != null)
+            if (request.GetResponse()?.Item != null)
             {
                 await SetNameAsync(
-                    request.Entity!,
-                    request.TenantId);
+                    request.GetResponse()!.Item!,
+                    request.Path.GetTenantId());
             }
         }
 
@@ -80,13 +82,11 @@ namespace Cyverex.ServiceManager.Office365.Policies
         public override async Task PostCreateAsync(
             CreateRequest request)
         {
-            HandleSelection(request);
-
-            if (request.Entity != null)
+            if (request.GetResponse()?.Item != null)
             {
                 await SetNameAsync(
-                    request.Entity!,
-                    request.TenantId);
+                    request.GetResponse()!.Item!,
+                    request.Path.GetTenantId());
             }
         }
 
@@ -99,26 +99,26 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             // Only the listGranted action returns permission grants. Every other action passes
             // through unchanged.
-            if (request.ActionName != "microsoft.graph.listGranted")
+            if (request.Action != "microsoft.graph.listGranted")
             {
                 return;
             }
 
-            if ((request.Entities ?? Array.Empty<GraphObject>()).Count() == 1)
+            if (((request.GetResponse()?.Result as IEnumerable<GraphObject>) ?? Array.Empty<GraphObject>()).Count() == 1)
             {
-                var object0 = request.Entities!.First();
+                var object0 = (request.GetResponse()!.Result as IEnumerable<GraphObject>)!.First();
 
                 await SetNameAsync(
                     object0,
-                    request.TenantId);
+                    request.Path.GetTenantId());
             }
             else
             {
-                foreach (var object0 in request.Entities!)
+                foreach (var object0 in (request.GetResponse()!.Result as IEnumerable<GraphObject>)!)
                 {
                     await SetNameAsync(
                         object0,
-                        request.TenantId);
+                        request.Path.GetTenantId());
                 }
             }
         }

@@ -2,11 +2,14 @@ using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Backup.Contracts.Services;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Reader;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Office365;
@@ -99,10 +102,10 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 {
                     // The first key segment that carries an id supplies the value passed on as the
                     // tenant id.
-                    KeySegment keys = request.Keys.First(c => c.Keys.Any(k => k.Key == BuiltinObjectType.Id));
-                    string tenantId = keys.GetKeyValueOrThrow(BuiltinObjectType.Id);
+                    KeySegment keys = request.Path.GetSegments().OfType<KeySegment>().First(c => c.Keys.Any(k => k.Key == PropName.Id));
+                    string tenantId = keys.GetKeyValueOrThrow(PropName.Id);
 
-                    await this.PopulatePermissionGrantsBulkAsync(request.Enumerator.GetCurrentPage(), tenantId, request);
+                    request.SetPageReadHandler((page, _) => this.PopulatePermissionGrantsBulkAsync(page, tenantId, request));
                 }
             }
         }
@@ -134,12 +137,12 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
                 // Over range
                 IEnumerable<permissionGrant> newItems = changes.Get("va_permissionGrants", Array.Empty<GraphObject>()).Select(x => x.ToDerivedType<permissionGrant>());
-                // Single throws unless exactly one dependency carries an original id.
-                string dependsOnValue = modifyRequest.DependsOn.Single(c => c.Properties.ContainsKey(BuiltinObjectType.OriginalId)).GetOriginalIdValue();
+                // The service principal's key in the request path is its original (live) id.
+                string dependsOnValue = request.Path.LastKeyByType(this.servicePrincipalType);
                 // The query reads all stored grant entries of that service principal, and the rest
                 // of the method compares against them.
                 string query = $"{servicePrincipalType}/id eq 'id:{dependsOnValue}'";
-                IEnumerable<permissionGrantEntity> rangeResult = await runtimeQuery.ReadAllAsync<permissionGrantEntity>(query);
+                IEnumerable<permissionGrantEntity> rangeResult = (await lastStateReader.FindAsync(permissionGrantEntityType.FullTypeName(), query)).Select(g => g.ToDerivedType<permissionGrantEntity>()).ToArray();
 
                 this.logger.Info($"Setting values on target");
 
@@ -171,7 +174,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 #pragma warning disable IDE0008 // Use 'var' keyword instead of explicit type (because there is  non var usage too in this case)
                             permissionGrant grant = item.ToDerivedType<permissionGrant>();
 #pragma warning restore IDE0008
-                            grant.scope = newItems.Where(x => x.id.StartsWith($"{grant.id}:")).Select(x => x.scope).FirstOrDefault() ?? ScopeToString(currentItems.Where(x => x.id.StartsWith($"{grant.id}:")));
+                            grant.Set("scope", newItems.Where(x => x.id.StartsWith($"{grant.id}:")).Select(x => x.Get<string>("scope")).FirstOrDefault() ?? ScopeToString(currentItems.Where(x => x.id.StartsWith($"{grant.id}:"))));
                             item.Set("va_effectiveToUpdate", grant.Properties);
                         }
 
@@ -194,10 +197,10 @@ namespace Cyverex.ServiceManager.Office365.Policies
                             if (count > 1)
                             {
                                 string scopeVal = $"{grantId}:{g.scopeValue}";
-                                string targetFilter = $"{scopeTypeString} eq '{g.scopeType}' and principal/type ne '{BuiltinPrincipalType.User}' and clientId eq '{g.client.objectId}' and targetObject/id eq '{g.resource.objectId}' and scopeValue eq '{g.scopeValue}'";
+                                string targetFilter = $"{scopeTypeString} eq '{g.scopeType}' and principal/type ne 'User' and clientId eq '{g.client.id}' and targetObject/id eq '{g.resource.id}' and scopeValue eq '{g.scopeValue}'";
                                 // Looks for another non-user entry with the same client, resource,
                                 // scope type and scope value under a different id.
-                                bool existsWithOtherClientId = await runtimeQuery.ReadAllAsync<permissionGrantEntity>(query + $" and {targetFilter} and id ne '{scopeVal}'")
+                                bool existsWithOtherClientId = await lastStateReader.FindAsync(permissionGrantEntityType.FullTypeName(), query + $" and {targetFilter} and id ne '{scopeVal}'")
                                     .ContinueWith(t => t.Result.Any(), TaskScheduler.Current);
 
                                 // should always delete # grant, because if user grants are deleted the
@@ -209,13 +212,13 @@ namespace Cyverex.ServiceManager.Office365.Policies
                                     // this grant survives the deletion.
                                     if (item is not null && !entries.Any(x => x.id.StartsWith($"{grantId}:") && !deletedGrants.Any(v => v.id == x.id) && x.id != scopeVal))
                                     {
-                                        permissionGrantEntity def = TypeFormatter.ToDerivedType<permissionGrantEntity>(item, grantType.Model);
+                                        permissionGrantEntity def = item.ToDerivedType<permissionGrantEntity>();
                                         // The entry is not re-added when an equivalent entry
                                         // already exists under another id.
                                         if (!existsWithOtherClientId)
                                         {
                                             this.logger.Debug($"Adding to add list '{def.id}'");
-                                            changes.Add("va_effectiveToAdd", def.Properties);
+                                            changes.Set("va_effectiveToAdd", def.Properties);
                                         }
                                     }
                                 }
@@ -242,7 +245,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     {
                         this.logger.Debug($"Adding to delete list '{g.id}'");
                         // First throws if the stored entries do not hold this exact id.
-                        toDelete.Add(rangeResult.First(x => x.id == g.id).Properties);
+                        toDelete.Add(rangeResult.First(x => x.id == g.id));
                     }
                 }
 
@@ -253,13 +256,13 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     {
                         // The scope comes from the first new entry of this grant, or stays null
                         // when there is none.
-                        string scope = newItems.Where(x => x.id.StartsWith($"{g.id}:")).Select(x => x.scope).FirstOrDefault();
+                        string scope = newItems.Where(x => x.id.StartsWith($"{g.id}:")).Select(x => x.Get<string>("scope")).FirstOrDefault();
                         foreach (GraphObject item in entries)
                         {
                             // Every stored entry with this id is resent with the new scope.
-                            permissionGrantEntity entryValue = TypeFormatter.ToDerivedType<permissionGrantEntity>(item, grantType.Model);
-                            entryValue.scope = scope;
-                            changes.Add("va_effectiveToUpdate", entryValue.Properties);
+                            permissionGrantEntity entryValue = item.ToDerivedType<permissionGrantEntity>();
+                            entryValue.Set("scope", scope);
+                            changes.Set("va_effectiveToUpdate", entryValue.Properties);
                         }
                     }
                     else
@@ -268,7 +271,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         // from the new data.
                         permissionGrantEntity entry = created2Entry(g);
                         this.logger.Debug($"Adding to update list '{entry.id}'");
-                        changes.Add("va_effectiveToUpdate", entry.Properties);
+                        changes.Set("va_effectiveToUpdate", entry.Properties);
                     }
                 }
 
@@ -276,14 +279,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 {
                     permissionGrantEntity entry = created2Entry(g);
                     this.logger.Debug($"Adding to add list '{entry.id}'");
-                    changes.Add("va_effectiveToAdd", entry.Properties);
+                    changes.Set("va_effectiveToAdd", entry.Properties);
                 }
 
                 // The delete list is added only when it is not empty.
                 if (toDelete.Count != 0)
                 {
                     this.logger.Debug($"Adding to delete list {toDelete.Count} items");
-                    changes.Add("va_effectiveToDelete", toDelete.ToArray());
+                    changes.Set("va_effectiveToDelete", toDelete.ToArray());
                 }
             }
         }
@@ -300,7 +303,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             // Entry ids have the form "<grantId>:<scope>", so this key groups every scope entry of
             // one grant. Example: "abc:User.Read" gives "abc".
-            Func<permissionGrant, object> getGrantId = g => g.Get<string>(BuiltinObjectType.Id).Split(IdDelimiter).First();
+            Func<permissionGrant, object> getGrantId = g => g.Get<string>(PropName.Id).Split(IdDelimiter).First();
             KeyComparer<permissionGrant> removedComparer = new(getGrantId);
             KeyComparer<permissionGrant> createdComparer = new(new[] { nameof(permissionGrant.id) });
 
@@ -319,12 +322,12 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         private async Task PopulatePermissionGrantsBulkAsync(IEnumerable<GraphObject> items, string tenantId, SearchRequest request)
         {
-            string[] servicePrincipalIds = items.Select(c => c.Get<string>(BuiltinObjectType.Id)).ToArray();
+            string[] servicePrincipalIds = items.Select(c => c.Get<string>(PropName.Id)).ToArray();
             Dictionary<string, List<permissionGrant>> results = await GetLivePermissionGrantsAsync(servicePrincipalIds, tenantId);
 
             foreach (GraphObject item in items)
             {
-                string id = item.Get<string>(BuiltinObjectType.Id);
+                string id = item.Get<string>(PropName.Id);
                 // A service principal whose grant read failed gets no va_permissionGrants value at
                 // all.
                 if (results.TryGetValue(id, out List<permissionGrant> result))
@@ -343,14 +346,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 IEdmEntityType permissionGrantMainEntityTypeBaseType = (IEdmEntityType)permissionGrantMainEntityType.BaseType;
                 if (permissionGrantMainEntityTypeBaseType == this.servicePrincipalType || permissionGrantMainEntityType == this.servicePrincipalType)
                 {
-                    IEnumerable<KeySegment> keys = request.Keys.Where(c => c.Keys.Any(k => k.Key == BuiltinObjectType.Id));
-                    KeySegment servicePrincipalKeySegment = keys.First(c => c.Keys.Any(k => k.Key == BuiltinObjectType.Id && k.Value.ToString() == request.ObjectId));
-                    string tenantId = servicePrincipalKeySegment.GetKeyValueOrThrow(BuiltinObjectType.Id);
+                    IEnumerable<KeySegment> keys = request.Path.GetSegments().OfType<KeySegment>().Where(c => c.Keys.Any(k => k.Key == PropName.Id));
+                    KeySegment servicePrincipalKeySegment = keys.First(c => c.Keys.Any(k => k.Key == PropName.Id && k.Value.ToString() == request.Path.LastKey));
+                    string tenantId = servicePrincipalKeySegment.GetKeyValueOrThrow(PropName.Id);
 
                     // Grants are always read live, not from stored state.
                     await this.PopulatePermissionGrantsAsync(request);
 
-                    GraphObject item = request.Item;
+                    GraphObject item = request.GetResponse().Item;
                     permissionGrant[] permissionGrants = item.Get<permissionGrant[]>("va_permissionGrants");
                     if (permissionGrants is not null && permissionGrants.Length != 0)
                     {
@@ -362,11 +365,11 @@ namespace Cyverex.ServiceManager.Office365.Policies
                             permissionGrant referencePermissionGrant = permissionGrants.FirstOrDefault(x => x.id.StartsWith(changeReferencePermissionGrant.id.Substring(0, changeReferencePermissionGrant.id.Length - 3)));
                             if (referencePermissionGrant is not null)
                             {
-                                item.Set(BuiltinObjectType.ModifiedDateTime, referencePermissionGrant.modifiedDateTime);
+                                item.Set(PropName.ModifiedDateTime, referencePermissionGrant.Get(PropName.ModifiedDateTime));
 #pragma warning disable CS0618
                                 // The change reference's own modifier is preferred, with the
                                 // matched grant's modifier as fallback.
-                                item.Set(BuiltinObjectType.LastModifiedBy, changeReferencePermissionGrant.lastModifiedBy ?? referencePermissionGrant.lastModifiedBy);
+                                item.Set(PropName.LastModifiedBy, changeReferencePermissionGrant.Get(PropName.LastModifiedBy) ?? referencePermissionGrant.Get(PropName.LastModifiedBy));
 #pragma warning restore CS0618
                             }
                         }
@@ -386,10 +389,10 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         private async Task PopulatePermissionGrantsAsync(GetObjectRequest request)
         {
-            GraphObject item = request.Item;
-            string id = item.Get<string>(BuiltinObjectType.Id);
+            GraphObject item = request.GetResponse().Item;
+            string id = item.Get<string>(PropName.Id);
 
-            Dictionary<string, List<permissionGrant>> results = await this.GetLivePermissionGrantsAsync(new List<string> { id }, request.GetTenantIdUnsafe());
+            Dictionary<string, List<permissionGrant>> results = await this.GetLivePermissionGrantsAsync(new List<string> { id }, request.Path.GetTenantId());
 
             // A failed grant read leaves no key for this id, and the indexer then throws
             // KeyNotFoundException.
@@ -436,7 +439,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     Dictionary<string, GraphObject> resourcePermissionScopesMap = new();
                     foreach (GraphObject scopeItem in resourcePermissionScopes)
                     {
-                        string value = scopeItem.Get<string>(BuiltinObjectType.Value);
+                        string value = scopeItem.Get<string>(PropName.Value);
                         if (!string.IsNullOrWhiteSpace(value))
                         {
                             resourcePermissionScopesMap[value] = scopeItem;
@@ -450,7 +453,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     {
                         permissionGrant permissionGrant = new permissionGrant
                         {
-                            id = string.Join(IdDelimiter, grant.Get<string>(BuiltinObjectType.Id), id),
+                            id = string.Join(IdDelimiter, grant.Get<string>(PropName.Id), id),
                             consentType = consentType,
                             isAdminConsent = consentType == consentType.AllPrincipals,
                             client = client,
@@ -471,7 +474,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                             permissionGrant.scopeType = Enum.Parse<scopeType>(resourcePermissionScope.Get<string>("type"));
                             permissionGrant.displayName = resourcePermissionScope.Get<string>(consentDisplayName);
                             permissionGrant.description = resourcePermissionScope.Get<string>(consentDescription);
-                            permissionGrant.scopeValue = resourcePermissionScope.Get<string>(BuiltinObjectType.Value);
+                            permissionGrant.scopeValue = resourcePermissionScope.Get<string>(PropName.Value);
                         }
                         else
                         {
@@ -495,7 +498,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 servicePrincipalIdList,
                 id =>
                 {
-                    return $"{GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "oauth2PermissionGrants")}?$filter={BuiltinPropertyType.ClientId} eq '{id}'";
+                    return $"{GraphPath.Build(GraphPath.MsGraphTenants, tenantId, "oauth2PermissionGrants")}?$filter={PropName.ClientId} eq '{id}'";
                 },
                 null,
                 (servicePrincipalId, page) =>
@@ -505,7 +508,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 },
                 (id, ex) =>
                 {
-                    this.logger.Warn($"Failed to retrieve PermissionGrants for {BuiltinPropertyType.ClientId}: '{id}'", ex);
+                    this.logger.Warn($"Failed to retrieve PermissionGrants for {PropName.ClientId}: '{id}'", ex);
                 },
                 ExecutionFlow.LiveRead);
             return result;
@@ -519,7 +522,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 {
                     return GraphPath.Build(GraphPath.MsGraphTenants, tenantId, graphName, id);
                 },
-                new string[] { BuiltinObjectType.Id, BuiltinObjectType.ObjectName, BuiltinObjectType.ObjectPath, BuiltinObjectType.ObjectType },
+                new string[] { PropName.Id, PropName.ObjectName, PropName.ObjectPath, PropName.ObjectType },
                 (id, page) =>
                 {
                     if (page is not null && page.Any())
@@ -543,17 +546,17 @@ namespace Cyverex.ServiceManager.Office365.Policies
         private async Task ReadBatchPermissionScopesOfResources(IEnumerable<string> resourceIds, string tenantId)
         {
             await this.bulkReader.ReadBatchAsync(
-                resourceIds.Where(c => this.cacheService.TryGetValue<object>($"{BuiltinObjectType.PublishedPermissionScopes}_{c}_{tenantId}", out _) == false),
-                resourceId => GraphPath.Build(GraphPath.MsGraphTenants, tenantId, BuiltinDatasourceProperty.ServicePrincipals, resourceId),
-                new string[] { BuiltinObjectType.Id, BuiltinObjectType.PublishedPermissionScopes },
+                resourceIds.Where(c => this.cacheService.TryGetValue<object>($"{PropName.PublishedPermissionScopes}_{c}_{tenantId}", out _) == false),
+                resourceId => GraphPath.Build(GraphPath.MsGraphTenants, tenantId, GraphNames.MsGraphServicePrincipals, resourceId),
+                new string[] { PropName.Id, PropName.PublishedPermissionScopes },
                 (id, page) =>
                 {
                     if (page is not null && page.Any())
                     {
                         // Scope arrays of every returned object are flattened into one cached
                         // array.
-                        GraphObject[] publishedPermissionScopes = page.SelectMany(item => item.Get<GraphObject[]>(BuiltinObjectType.PublishedPermissionScopes)).ToArray();
-                        this.cacheService.SetAbsolute($"{BuiltinObjectType.PublishedPermissionScopes}_{id}_{tenantId}", publishedPermissionScopes, this.cacheTimeout);
+                        GraphObject[] publishedPermissionScopes = page.SelectMany(item => item.Get<GraphObject[]>(PropName.PublishedPermissionScopes)).ToArray();
+                        this.cacheService.SetAbsolute($"{PropName.PublishedPermissionScopes}_{id}_{tenantId}", publishedPermissionScopes, this.cacheTimeout);
                     }
                     else
                     {
@@ -570,15 +573,15 @@ namespace Cyverex.ServiceManager.Office365.Policies
         private async Task<GraphObject[]> GetLivePermissionScopesOfResource(string resourceId, string tenantId)
         {
             return await this.cacheService.GetOrAddAbsoluteAsync(
-                $"{BuiltinObjectType.PublishedPermissionScopes}_{resourceId}_{tenantId}",
+                $"{PropName.PublishedPermissionScopes}_{resourceId}_{tenantId}",
                 async () =>
                 {
                     GraphObject serviceprincipalItem = await this.requestService.TryGetAsync(
-                        GraphPath.Build(GraphPath.MsGraphTenants, tenantId, BuiltinDatasourceProperty.ServicePrincipals, resourceId),
-                        new[] { BuiltinObjectType.Id, BuiltinObjectType.PublishedPermissionScopes }
+                        GraphPath.Build(GraphPath.MsGraphTenants, tenantId, GraphNames.MsGraphServicePrincipals, resourceId),
+                        new[] { PropName.Id, PropName.PublishedPermissionScopes }
                     );
 
-                    return serviceprincipalItem.Get<GraphObject[]>(BuiltinObjectType.PublishedPermissionScopes);
+                    return serviceprincipalItem.Get<GraphObject[]>(PropName.PublishedPermissionScopes);
                 },
                 this.cacheTimeout);
         }
@@ -603,7 +606,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         private async Task<softLink> TryStoredIdentityAsync(string identityId, string typeName)
         {
-            GraphObject identity = await this.lastStateReader.TryReadByOriginalIdAsync(typeName, identityId, new[] { BuiltinObjectType.ObjectName, BuiltinObjectType.ObjectPath, BuiltinObjectType.ObjectType });
+            GraphObject identity = await this.lastStateReader.TryReadByOriginalIdAsync(typeName, identityId, new[] { PropName.ObjectName, PropName.ObjectPath, PropName.ObjectType });
             return identity?.ToSoftLink();
         }
 
@@ -611,7 +614,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             GraphObject identity = await this.requestService.TryGetAsync(
                 new[] { GraphPath.MsGraphTenants, tenantId, graphName, identityId },
-                new[] { BuiltinObjectType.ObjectName, BuiltinObjectType.ObjectPath, BuiltinObjectType.ObjectType });
+                new[] { PropName.ObjectName, PropName.ObjectPath, PropName.ObjectType });
             return identity?.ToSoftLink();
         }
     }

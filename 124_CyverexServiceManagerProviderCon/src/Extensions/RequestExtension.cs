@@ -352,5 +352,17 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
 
             return result;
         }
+
+        /// <summary>
+        /// The entity type the request's last navigation starts from, e.g. servicePrincipal for
+        /// .../servicePrincipals/{id}/va_permissionGrantsNavigation; the request's own entity type
+        /// when the path has no navigation after an entity.
+        /// </summary>
+        public static IEdmEntityType GetMainEntityType(this Request request)
+        {
+            var segments = request.Path.GetSegments();
+            var navigationIdx = Array.FindLastIndex(segments, item => item is Microsoft.OData.UriParser.NavigationPropertySegment);
+            return (navigationIdx > 0 ? segments[navigationIdx - 1].EdmType as IEdmEntityType : null) ?? request.EntityType;
+        }
     }
 }
