@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyverex.ServiceManager.Cache.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
@@ -35,22 +36,19 @@ internal sealed class RoleDefinitionIdPolicy(IRolePathTranslatorHandler pathTran
 
     private async Task AdjustIdAsync(GraphObject item, IRequestPath requestPath)
     {
-        // Only static objects, or dynamic ones backed by a reference type, are rewritten; a null
-        // item would throw here, which matters when roleDefinition was not returned in an expanded
-        // result.
-        if (!item.IsDynamic || item.TryGetReferenceTypeObject() != null)
+        // Every object the provider returns is typed by the schema (the current GraphObject has
+        // no dynamic form), so each one is rewritten; a null item would throw here, which matters
+        // when roleDefinition was not returned in an expanded result.
+        var id = item.GetId();
+        // The tenant id is taken from the request path.
+        var tenantId = requestPath.GetTenantId();
+        var newId = await GetRoleTemplateIdFromRoleInstanceId(id, tenantId).ConfigureAwait(false);
+        if (id != newId)
         {
-            var id = item.GetId();
-            // The tenant id is taken from the brace-delimited value in the request path.
-            var tenantId = requestPath.GetPathValue('{', '}');
-            var newId = await GetRoleTemplateIdFromRoleInstanceId(id, tenantId).ConfigureAwait(false);
-            if (id != newId)
-            {
-                item.Set("id", newId);
-                // The OData id is patched by text replacement, so every occurrence of the old id
-                // in it changes.
-                item.SetOdataId(item.GetOdataId().Replace(id, newId));
-            }
+            item.Set("id", newId);
+            // The object path is patched by text replacement, so every occurrence of the old id
+            // in it changes.
+            item.SetObjectPath(item.GetObjectPath().Replace(id, newId));
         }
     }
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -126,14 +127,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
             if (request.EntityType == _unifiedRoleEligibilityScheduleInstanceType ||
                 request.EntityType == _unifiedRoleAssignmentScheduleInstanceType)
             {
-                ExpandForLink(request, SchemaExtension.VaRoleDefinition, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinition, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinitionId);
-                ExpandForLink(request, SchemaExtension.VaPrincipal, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.Principal, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.PrincipalId);
-                ExpandForLink(request, SchemaExtension.VaDirectoryScope, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.DirectoryScope, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.DirectoryScopeId);
+                ExpandForLink(request, RoleManagementPropNames.RoleDefinitionLink, RoleManagementPropNames.RoleDefinition, RoleManagementPropNames.RoleDefinitionId);
+                ExpandForLink(request, RoleManagementPropNames.PrincipalLink, RoleManagementPropNames.Principal, RoleManagementPropNames.PrincipalId);
+                ExpandForLink(request, RoleManagementPropNames.DirectoryScopeLink, RoleManagementPropNames.DirectoryScope, RoleManagementPropNames.DirectoryScopeId);
             }
 
             if (request.EntityType == _unifiedRoleAssignmentType)
             {
-                ExpandForLink(request, SchemaExtension.VaPrincipal, UnifiedRoleAssignmentSchemaExtension.Principal, UnifiedRoleAssignmentSchemaExtension.PrincipalId);
+                ExpandForLink(request, RoleManagementPropNames.PrincipalLink, RoleManagementPropNames.Principal, RoleManagementPropNames.PrincipalId);
             }
         }
 
@@ -142,7 +143,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // When the link, the object name or everything is selected, the target is expanded
             // instead of linked, and its id attribute is kept because the virtual link is computed
             // from it.
-            if (request.Attributes.IsAllSelected || request.Attributes.IsSelected(attrLink) || request.Attributes.IsSelected(CommonAttributes.ObjectName))
+            if (request.Attributes.IsAllSelected || request.Attributes.IsSelected(attrLink) || request.Attributes.IsSelected(PropName.ObjectName))
             {
                 request.Attributes.AddExpanded(attrExpand);
                 // The link attribute is removed from the selection so it is not resolved one by
@@ -162,69 +163,69 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // virtual navigation properties
             if (request.Property.DeclaringEntityType() == _unifiedRoleEligibilityScheduleInstanceType)
             {
-                if (request.PropertyName == SchemaExtension.VaParentSchedule &&
+                if (request.PropertyName == RoleManagementPropNames.ParentSchedule &&
                     request.EntityType == _unifiedRoleEligibilityScheduleType)
                 {
                     return await GetReferencedEntityAsync(request.Path.GetEntityPath(),
-                        UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleEligibilityScheduleId,
-                        GetEntitySetPath(request, SchemaExtension.RoleEligibilitySchedulesPath),
+                        RoleManagementPropNames.RoleEligibilityScheduleId,
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilitySchedules),
                         request.QueryOptions);
                 }
 
-                if (request.PropertyName == SchemaExtension.VaParentRequest &&
+                if (request.PropertyName == RoleManagementPropNames.ParentRequest &&
                     request.EntityType == _unifiedRoleEligibilityScheduleRequestType)
                 {
                     // The request is two hops away: instance to schedule id, then schedule to its
                     // createdUsing request id.
                     return await GetGrandReferencedEntityAsync(request.Path.GetEntityPath(),
-                        UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleEligibilityScheduleId,
-                        GetEntitySetPath(request, SchemaExtension.RoleEligibilitySchedulesPath),
-                        UnifiedRoleEligibilityScheduleSchemaExtension.CreatedUsing,
-                        GetEntitySetPath(request, SchemaExtension.RoleEligibilityScheduleRequestsPath),
+                        RoleManagementPropNames.RoleEligibilityScheduleId,
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilitySchedules),
+                        RoleManagementPropNames.CreatedUsing,
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilityScheduleRequests),
                         request.QueryOptions);
                 }
             }
 
             if (request.Property.DeclaringEntityType() == _unifiedRoleAssignmentScheduleInstanceType)
             {
-                if (request.PropertyName == SchemaExtension.VaParentSchedule &&
+                if (request.PropertyName == RoleManagementPropNames.ParentSchedule &&
                     request.EntityType == _unifiedRoleAssignmentScheduleType)
                 {
                     return await GetReferencedEntityAsync(request.Path.GetEntityPath(),
-                        UnifiedRoleAssignmentScheduleInstanceSchemaExtension.RoleAssignmentScheduleId,
-                        GetEntitySetPath(request, SchemaExtension.RoleAssignmentSchedulesPath),
+                        RoleManagementPropNames.RoleAssignmentScheduleId,
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentSchedules),
                         request.QueryOptions);
                 }
 
-                if (request.PropertyName == SchemaExtension.VaParentRequest &&
+                if (request.PropertyName == RoleManagementPropNames.ParentRequest &&
                     request.EntityType == _unifiedRoleAssignmentScheduleRequestType)
                 {
                     return await GetGrandReferencedEntityAsync(request.Path.GetEntityPath(),
-                        UnifiedRoleAssignmentScheduleInstanceSchemaExtension.RoleAssignmentScheduleId,
-                        GetEntitySetPath(request, SchemaExtension.RoleAssignmentSchedulesPath),
-                        UnifiedRoleEligibilityScheduleSchemaExtension.CreatedUsing,
-                        GetEntitySetPath(request, SchemaExtension.RoleAssignmentScheduleRequestsPath),
+                        RoleManagementPropNames.RoleAssignmentScheduleId,
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentSchedules),
+                        RoleManagementPropNames.CreatedUsing,
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentScheduleRequests),
                         request.QueryOptions);
                 }
             }
 
             if (request.Property.DeclaringEntityType() == _unifiedRoleEligibilityScheduleType &&
-                    request.PropertyName == SchemaExtension.VaParentRequest &&
+                    request.PropertyName == RoleManagementPropNames.ParentRequest &&
                     request.EntityType == _unifiedRoleEligibilityScheduleRequestType)
             {
                 return await GetReferencedEntityAsync(request.Path.GetEntityPath(),
-                    UnifiedRoleEligibilityScheduleSchemaExtension.CreatedUsing,
-                    GetEntitySetPath(request, SchemaExtension.RoleEligibilityScheduleRequestsPath),
+                    RoleManagementPropNames.CreatedUsing,
+                    GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilityScheduleRequests),
                     request.QueryOptions);
             }
 
             if (request.Property.DeclaringEntityType() == _unifiedRoleAssignmentScheduleType &&
-                    request.PropertyName == SchemaExtension.VaParentRequest &&
+                    request.PropertyName == RoleManagementPropNames.ParentRequest &&
                     request.EntityType == _unifiedRoleAssignmentScheduleRequestType)
             {
                 return await GetReferencedEntityAsync(request.Path.GetEntityPath(),
-                    UnifiedRoleEligibilityScheduleSchemaExtension.CreatedUsing,
-                    GetEntitySetPath(request, SchemaExtension.RoleAssignmentScheduleRequestsPath),
+                    RoleManagementPropNames.CreatedUsing,
+                    GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentScheduleRequests),
                     request.QueryOptions);
             }
 
@@ -236,25 +237,25 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // virtual navigation properties
             if (request.Property.DeclaringEntityType() == _unifiedRoleDefinitionType)
             {
-                if (request.PropertyName == SchemaExtension.VaEligibleAssignments &&
+                if (request.PropertyName == RoleManagementPropNames.EligibleAssignments &&
                     request.EntityType == _unifiedRoleEligibilityScheduleInstanceType)
                 {
                     return await SearchFilteredAssignmentsAsync(
                         request.Path.GetEntityPath(),
-                        GetEntitySetPath(request, SchemaExtension.RoleEligibilityScheduleInstancesPath),
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilityScheduleInstances),
                         request.QueryOptions);
                 }
 
-                if (request.PropertyName == SchemaExtension.VaActiveAssignments &&
+                if (request.PropertyName == RoleManagementPropNames.ActiveAssignments &&
                     request.EntityType == _unifiedRoleAssignmentScheduleInstanceType)
                 {
                     return await SearchFilteredAssignmentsAsync(
                         request.Path.GetEntityPath(),
-                        GetEntitySetPath(request, SchemaExtension.RoleAssignmentScheduleInstancesPath),
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentScheduleInstances),
                         request.QueryOptions);
                 }
 
-                if (request.PropertyName == SchemaExtension.VaLegacyAssignments &&
+                if (request.PropertyName == RoleManagementPropNames.LegacyAssignments &&
                     request.EntityType == _directoryObjectType)
                 {
                     return await SearchLegacyAssignmentsAsync(
@@ -262,12 +263,12 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         request.QueryOptions);
                 }
 
-                if (request.PropertyName == SchemaExtension.VaAssignments &&
+                if (request.PropertyName == RoleManagementPropNames.Assignments &&
                     request.EntityType == _unifiedRoleAssignmentType)
                 {
                     return await SearchFilteredAssignmentsAsync(
                         request.Path.GetEntityPath(),
-                        GetEntitySetPath(request, SchemaExtension.RoleAssignmentsPath),
+                        GetEntitySetPath(request, GraphNames.MsGraphRoleAssignments),
                         request.QueryOptions,
                         searchByTemplate: false);
                 }
@@ -284,8 +285,8 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // the original id and escaped before being placed in quotes.
             var roleId = UriHelper.EscapeValue(_pathTranslator.GetOriginalRoleId(path.LastKey)); // built-in role can be referenced by template; actual roleDefinitionId can also pass @see RoleManagementPathTranslatorHandler
             var roleFilter = searchByTemplate
-                ? $"{UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinitionId} eq '{roleId}' or {UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinition}/{UnifiedRoleDefinitionSchemaExtension.TemplateId} eq '{roleId}'"
-                : $"{UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinitionId} eq '{roleId}'";
+                ? $"{RoleManagementPropNames.RoleDefinitionId} eq '{roleId}' or {RoleManagementPropNames.RoleDefinition}/{RoleManagementPropNames.TemplateId} eq '{roleId}'"
+                : $"{RoleManagementPropNames.RoleDefinitionId} eq '{roleId}'";
 
             var opts = options.Build().ToList();
             // Any caller filter is kept but ANDed with the role condition, so results never leave
@@ -299,11 +300,11 @@ namespace Cyverex.ServiceManager.Office365.Policies
             if (searchByTemplate == true)
             {
                 opts.ReplaceOption<ExpandOption>(f => f is not null
-                    ? new ExpandOption($"{f.Value},{UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinition}") // +role for eligibilitySchedules lookup by template
-                    : new ExpandOption(UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinition));
+                    ? new ExpandOption($"{f.Value},{RoleManagementPropNames.RoleDefinition}") // +role for eligibilitySchedules lookup by template
+                    : new ExpandOption(RoleManagementPropNames.RoleDefinition));
             }
 
-            var response = await _requestService.SearchAsync(entitySet, propertiesToSelect: null, navigationPropertiesToExpand: opts);
+            var response = await _requestService.SearchAsync(entitySet, attributes: null, options: opts);
             return response.Items;
         }
 
@@ -312,7 +313,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             logger.Info($"Searching legacy role assignments for {path}");
 
             var roleId = UriHelper.EscapeValue(_pathTranslator.GetOriginalRoleId(path.LastKey)); // built-in role can be referenced by template; actual roleDefinitionId can also pass @see RoleManagementPathTranslatorHandler
-            var roleFilter = $"{UnifiedRoleAssignmentSchemaExtension.RoleDefinitionId} eq '{roleId}'";
+            var roleFilter = $"{RoleManagementPropNames.RoleDefinitionId} eq '{roleId}'";
 
             var opts = options.Build().ToList();
             opts.ReplaceOption<FilterOption>(f => f is not null
@@ -321,7 +322,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
             // Legacy assignments always come from the directory role assignment set, whatever the
             // request path.
-            var response = await _requestService.SearchAsync(OfficeConstants.MsGraphRoleManagementDirectoryRoleAssignments, propertiesToSelect: null, navigationPropertiesToExpand: opts);
+            var response = await _requestService.SearchAsync(GraphPath.Build(path.GetTenantPath(), GraphNames.MsGraphRoleAssignments), attributes: null, options: opts);
             return response.Items;
         }
 
@@ -338,7 +339,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 link = (await _requestService.GetAsync(GraphPath.Build(refSetPath, link), new[] { refProp2 }))?.Get<string>(refProp2);
                 if (!string.IsNullOrEmpty(link))
                 {
-                    var result = await _requestService.GetAsync(GraphPath.Build(refSetPath2, link), navigationPropertiesToExpand: options.Build());
+                    var result = await _requestService.GetAsync(GraphPath.Build(refSetPath2, link), options: options.Build());
 
                     return result!;
                 }
@@ -356,7 +357,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             var link = request?.Get<string>(refProp);
             if (!string.IsNullOrEmpty(link))
             {
-                var result = await _requestService.GetAsync(GraphPath.Build(refSetPath, link), navigationPropertiesToExpand: options.Build());
+                var result = await _requestService.GetAsync(GraphPath.Build(refSetPath, link), options: options.Build());
 
                 return result!;
             }
@@ -370,30 +371,33 @@ namespace Cyverex.ServiceManager.Office365.Policies
             {
                 // The tenant id is assumed set for role definition searches; it is used to build
                 // tenant-scoped batch urls.
-                await PopulateAssignmentListsInBulkAsync(request.Response.Items, tenantId: request.TenantId!, request);
+                var reader = request.GetResponse().GetOnePageReader();
+                var items = await reader.ToListAsync();
+                await PopulateAssignmentListsInBulkAsync(items, tenantId: request.Path.GetTenantId()!, request);
+                request.SetResult(new CollectionSearchResultsEnumerator(items, reader.GetNextLink(), reader.GetDeltaLink()));
             }
         }
 
         private async Task PopulateAssignmentListsInBulkAsync(IEnumerable<GraphObject> roleDefinitions, string tenantId, ReadRequest request)
         {
             if (request.Attributes.IsDefaultOrSelectedAnyOf(
-                SchemaExtension.VaActiveAssignmentsList))
+                RoleManagementPropNames.ActiveAssignmentsList))
             {
                 await PopulateAssignmentListsInBulkAsync(roleDefinitions, tenantId,
-                    vaProperty: SchemaExtension.VaActiveAssignmentsList,
-                    entitySet: SchemaExtension.RoleAssignmentScheduleInstancesPath,
-                    scheduleRefProp: UnifiedRoleAssignmentScheduleInstanceSchemaExtension.RoleAssignmentScheduleId,
-                    requestsEntitySet: GetEntitySetPath(request, SchemaExtension.RoleAssignmentScheduleRequestsPath));
+                    vaProperty: RoleManagementPropNames.ActiveAssignmentsList,
+                    entitySet: GraphNames.MsGraphRoleAssignmentScheduleInstances,
+                    scheduleRefProp: RoleManagementPropNames.RoleAssignmentScheduleId,
+                    requestsEntitySet: GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentScheduleRequests));
             }
 
             if (request.Attributes.IsDefaultOrSelectedAnyOf(
-                SchemaExtension.VaEligibleAssignmentsList))
+                RoleManagementPropNames.EligibleAssignmentsList))
             {
                 await PopulateAssignmentListsInBulkAsync(roleDefinitions, tenantId,
-                    vaProperty: SchemaExtension.VaEligibleAssignmentsList,
-                    entitySet: SchemaExtension.RoleEligibilityScheduleInstancesPath,
-                    scheduleRefProp: UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleEligibilityScheduleId,
-                    requestsEntitySet: GetEntitySetPath(request, SchemaExtension.RoleEligibilityScheduleRequestsPath));
+                    vaProperty: RoleManagementPropNames.EligibleAssignmentsList,
+                    entitySet: GraphNames.MsGraphRoleEligibilityScheduleInstances,
+                    scheduleRefProp: RoleManagementPropNames.RoleEligibilityScheduleId,
+                    requestsEntitySet: GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilityScheduleRequests));
             }
         }
 
@@ -412,22 +416,22 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         // Built-in roles may be addressed by template id or by definition id, so
                         // the filter matches either, and both addresses share one assignment list.
                         var roleId = UriHelper.EscapeValue(_pathTranslator.GetOriginalRoleId(x.GetId())); // active assignment list must be shared by related role template and definition
-                        var roleFilter = $"{UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinitionId} eq '{roleId}' or {UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleDefinition}/{UnifiedRoleDefinitionSchemaExtension.TemplateId} eq '{roleId}'";
+                        var roleFilter = $"{RoleManagementPropNames.RoleDefinitionId} eq '{roleId}' or {RoleManagementPropNames.RoleDefinition}/{RoleManagementPropNames.TemplateId} eq '{roleId}'";
                         return GraphPath.Build(GraphPath.MsGraphTenants, tenantId, entitySet) + "?$filter=" + roleFilter;
                     });
 
                     // Each batch request pages with 100 items and expands principal and directory
                     // scope, which TransformAssignment needs for its links.
-                    var batchReader = _readerFactory.CreateBatchReader(odataUrls.ToArray(), top: 100, expandedProperties: new[] { UnifiedRoleEligibilityScheduleInstanceSchemaExtension.Principal, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.DirectoryScope });
+                    var batchReader = _readerFactory.CreateBatchReader(odataUrls.ToArray(), null, pageSize: 100, expand: new[] { RoleManagementPropNames.Principal, RoleManagementPropNames.DirectoryScope });
                     await batchReader.InitAsync();
 
                     // nest all assignments into role objects
-                    var processor = new PagedItemsProcessing<GraphObject, GraphObject>(chunkSize: 20, // when updating assignments execute requests in chunks of 20
-                        appendTask: async (chunk) =>
+                    var processor = new PagedItemsProcessing<GraphObject, GraphObject>(pageSize: 20, // when updating assignments execute requests in chunks of 20
+                        process: async (chunk) =>
                         {
                             await AppendAssignmentRequestData(chunk, scheduleRefProp, requestsEntitySet);
                         },
-                        flushTask: (role, assignments) =>
+                        output: (role, assignments) =>
                         {
                             role.Set(vaProperty, assignments.Select(TransformAssignment).ToArray());
                             return Task.CompletedTask;
@@ -445,7 +449,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                             var assignments = await batchReader.ReadAllAsync(i);
                             // The role link is set before the chunked processing because the
                             // transform and cache key depend on it.
-                            assignments.ForEach(x => x.Set(SchemaExtension.VaRoleDefinition, roleLink)); // required for transformation/cache key
+                            assignments.ForEach(x => x.Set(RoleManagementPropNames.RoleDefinitionLink, roleLink)); // required for transformation/cache key
                             await processor.AddAsync(role, assignments);
                         }
                         catch (Exception ex)
@@ -485,41 +489,41 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
             // active assignment lists
             if (request.Attributes.IsDefaultOrSelectedAnyOf(
-                SchemaExtension.VaActiveAssignmentsList))
+                RoleManagementPropNames.ActiveAssignmentsList))
             {
-                tasks[SchemaExtension.VaActiveAssignmentsList] = GetRoleAssignmentsAsync(request,
-                    navProp: UnifiedRoleDefinitionSchemaExtension.VaActiveAssignments,
-                    scheduleRefProp: UnifiedRoleAssignmentScheduleInstanceSchemaExtension.RoleAssignmentScheduleId,
-                    requestsEntitySet: GetEntitySetPath(request, SchemaExtension.RoleAssignmentScheduleRequestsPath));
+                tasks[RoleManagementPropNames.ActiveAssignmentsList] = GetRoleAssignmentsAsync(request,
+                    navProp: RoleManagementPropNames.ActiveAssignments,
+                    scheduleRefProp: RoleManagementPropNames.RoleAssignmentScheduleId,
+                    requestsEntitySet: GetEntitySetPath(request, GraphNames.MsGraphRoleAssignmentScheduleRequests));
             }
 
             // eligible assignment lists
             if (request.Attributes.IsDefaultOrSelectedAnyOf(
-                SchemaExtension.VaEligibleAssignmentsList))
+                RoleManagementPropNames.EligibleAssignmentsList))
             {
-                tasks[SchemaExtension.VaEligibleAssignmentsList] = GetRoleAssignmentsAsync(request,
-                    navProp: UnifiedRoleDefinitionSchemaExtension.VaEligibleAssignments,
-                    scheduleRefProp: UnifiedRoleEligibilityScheduleInstanceSchemaExtension.RoleEligibilityScheduleId,
-                    requestsEntitySet: GetEntitySetPath(request, SchemaExtension.RoleEligibilityScheduleRequestsPath));
+                tasks[RoleManagementPropNames.EligibleAssignmentsList] = GetRoleAssignmentsAsync(request,
+                    navProp: RoleManagementPropNames.EligibleAssignments,
+                    scheduleRefProp: RoleManagementPropNames.RoleEligibilityScheduleId,
+                    requestsEntitySet: GetEntitySetPath(request, GraphNames.MsGraphRoleEligibilityScheduleRequests));
             }
 
             // await all
-            var defaultAttrs = await _requestService.GetAttributesAsync(request.EntityType);
+            var defaultAttrs = request.EntityType.StructuralProperties().Select(p => p.Name).ToArray();
             // With no item the tasks are not awaited and their results are dropped.
-            if (request.Response.Item != null)
+            if (request.GetResponse().Item != null)
             {
                 foreach (var task in tasks)
                 {
                     var value = await task.Value;
                     // A default attribute that was not selected and holds the default value is
                     // cleared rather than returned.
-                    if (request.Attributes.IsDefaultValueAndNoSelect(task.Key, defaultAttrs, value)) // default attribute and not selected
+                    if (IsDefaultValueAndNoSelect(request.Attributes, task.Key, defaultAttrs, value)) // default attribute and not selected
                     {
-                        request.Response.Item.Set(task.Key, null, false);
+                        request.GetResponse().Item.Set(task.Key, null, false);
                     }
                     else if (value is not null)
                     {
-                        request.Response.Item.Set(task.Key, value, false);
+                        request.GetResponse().Item.Set(task.Key, value, false);
                     }
                 }
             }
@@ -529,14 +533,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             try
             {
-                var expandOptions = new[] { new ExpandOption(UnifiedRoleEligibilityScheduleInstanceSchemaExtension.Principal, UnifiedRoleEligibilityScheduleInstanceSchemaExtension.DirectoryScope) };
+                var expandOptions = new[] { new ExpandOption(RoleManagementPropNames.Principal, RoleManagementPropNames.DirectoryScope) };
                 var path = GraphPath.Build(request.Path.GetEntityPath().ToString(true), navProp);
 
-                var assignments = await _requestService.SearchAllAsync(path, propertiesToSelect: null, navigationPropertiesToExpand: expandOptions);
+                var assignments = await _requestService.SearchAllAsync(path, attributes: null, options: expandOptions);
 
                 // add role definition link for cache key generation
                 var roleLink = request.GetResponse().Item.ToSoftLink();
-                assignments.ForEach(x => x.Set(SchemaExtension.VaRoleDefinition, roleLink));
+                assignments.ForEach(x => x.Set(RoleManagementPropNames.RoleDefinitionLink, roleLink));
 
                 // process ticket info in bulk
                 foreach (var batch in assignments.Batch(20)) // partition assignments to chunks of 20 for ticketInfo fetching
@@ -567,12 +571,12 @@ namespace Cyverex.ServiceManager.Office365.Policies
             }
 
             // ideally we should do single request.id call but this does not seem to be available within graphAPI by default/yet
-            var filter = string.Join(" or ", ids.Select(id => $"{UnifiedRoleAssignmentScheduleRequestSchemaExtension.TargetScheduleId} eq '{UriHelper.EscapeValue(id.Key)}'"));
+            var filter = string.Join(" or ", ids.Select(id => $"{RoleManagementPropNames.TargetScheduleId} eq '{UriHelper.EscapeValue(id.Key)}'"));
             var filterOpts = new[] { new FilterOption(filter) };
 
             try
             {
-                var requests = await _requestService.SearchAllAsync(requestsEntitySet, propertiesToSelect: null, navigationPropertiesToExpand: filterOpts);
+                var requests = await _requestService.SearchAllAsync(requestsEntitySet, attributes: null, options: filterOpts);
                 foreach (var request in requests)
                 {
                     // A request whose id is not one of the schedule ids is ignored; matching
@@ -581,7 +585,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     {
                         foreach (var assignment in ids[request.GetId()])
                         {
-                            assignment.Set(SchemaExtension.VaRequest, request);
+                            assignment.Set(RoleManagementPropNames.Request, request);
                         }
                     }
                 }
@@ -594,39 +598,39 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
         private roleAssignmentDetails TransformAssignment(GraphObject assignment)
         {
-            var pr = assignment.Get<GraphObject>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.Principal)?.ToSoftLink();
-            var rd = assignment.Get<softLink>(SchemaExtension.VaRoleDefinition);
-            var ds = assignment.Get<string>(UnifiedRoleEligibilityScheduleInstanceSchemaExtension.DirectoryScopeId);
-            var ds2 = AdjustDirectoryScope(assignment.Get<GraphObject>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.DirectoryScope))?.ToSoftLink();
-            var re = assignment.Get<GraphObject>(SchemaExtension.VaRequest);
-            var ti = re?.Get<GraphObject>(UnifiedRoleAssignmentScheduleRequestSchemaExtension.TicketInfo);
+            var pr = assignment.Get<GraphObject>(RoleManagementPropNames.Principal)?.ToSoftLink();
+            var rd = assignment.Get<softLink>(RoleManagementPropNames.RoleDefinitionLink);
+            var ds = assignment.Get<string>(RoleManagementPropNames.DirectoryScopeId);
+            var ds2 = AdjustDirectoryScope(assignment.Get<GraphObject>(RoleManagementPropNames.DirectoryScope))?.ToSoftLink();
+            var re = assignment.Get<GraphObject>(RoleManagementPropNames.Request);
+            var ti = re?.Get<GraphObject>(RoleManagementPropNames.TicketInfo);
 
             var result = new roleAssignmentDetails()
             {
-                id = assignment.Get<string>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.Id),
+                id = assignment.Get<string>(PropName.Id),
 
                 // data
-                startDateTime = assignment.Get<DateTime?>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.StartDateTime),
-                endDateTime = assignment.Get<DateTime?>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.EndDateTime),
-                memberType = assignment.Get<string>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.MemberType),
-                assignmentType = assignment.Get<string>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.AssignmentType),
-                appScopeId = assignment.Get<string>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.AppScopeId),
+                startDateTime = assignment.Get<DateTime?>(RoleManagementPropNames.StartDateTime),
+                endDateTime = assignment.Get<DateTime?>(RoleManagementPropNames.EndDateTime),
+                memberType = assignment.Get<string>(RoleManagementPropNames.MemberType),
+                assignmentType = assignment.Get<string>(RoleManagementPropNames.AssignmentType),
+                appScopeId = assignment.Get<string>(RoleManagementPropNames.AppScopeId),
                 directoryScopeId = ds,
-                principalId = assignment.Get<string>(UnifiedRoleEligibilityScheduleInstanceSchemaExtension.PrincipalId),
-                roleDefinitionId = assignment.Get<string>(UnifiedRoleAssignmentScheduleInstanceSchemaExtension.RoleDefinitionId),
+                principalId = assignment.Get<string>(RoleManagementPropNames.PrincipalId),
+                roleDefinitionId = assignment.Get<string>(RoleManagementPropNames.RoleDefinitionId),
                 principal = pr,
                 directoryScope = ds2,
                 roleDefinition = rd,
 
                 // ticket info
-                justification = re?.Get<string>(UnifiedRoleAssignmentScheduleRequestSchemaExtension.Justification),
-                ticketSystem = ti?.Get<string>(TicketInfoSchemaExtension.TicketSystem),
-                ticketNumber = ti?.Get<string>(TicketInfoSchemaExtension.TicketNumber)
+                justification = re?.Get<string>(RoleManagementPropNames.Justification),
+                ticketSystem = ti?.Get<string>(RoleManagementPropNames.TicketSystem),
+                ticketNumber = ti?.Get<string>(RoleManagementPropNames.TicketNumber)
             };
 
             // Schedule info comes from the linked request and stays null when no request was
             // found.
-            result.Set(UnifiedRoleAssignmentScheduleRequestSchemaExtension.ScheduleInfo, re?.Get<GraphObject>(UnifiedRoleAssignmentScheduleRequestSchemaExtension.ScheduleInfo), false);
+            result.Set(RoleManagementPropNames.ScheduleInfo, re?.Get<GraphObject>(RoleManagementPropNames.ScheduleInfo), false);
 
             return result;
         }
@@ -641,7 +645,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
             // A missing scope, an empty id or the tenant root scope all yield null, so root-scoped
             // assignments carry no directory scope link.
-            if (entity is null || id == SchemaExtension.OfficeDirectoryScopeRootValue || string.IsNullOrEmpty(id))
+            if (entity is null || id == OfficeDirectoryScopeRootValue || string.IsNullOrEmpty(id))
             {
                 return null; // root
             }
@@ -675,8 +679,21 @@ namespace Cyverex.ServiceManager.Office365.Policies
         {
             // The request counts as role management only when some navigation segment is named
             // roleManagement, ignoring case, and also has the roleManagement type.
-            var rmpath = request.Path.GetSegments().Any(s => s is NavigationPropertySegment && s.Identifier.Equals(OfficeConstants.RoleManagement, StringComparison.InvariantCultureIgnoreCase) && s.EdmType == _roleManagementType);
+            var rmpath = request.Path.GetSegments().Any(s => s is NavigationPropertySegment && s.Identifier.Equals(RoleManagementPropNames.RoleManagement, StringComparison.InvariantCultureIgnoreCase) && s.EdmType == _roleManagementType);
             return rmpath;
         }
+
+        private const string OfficeDirectoryScopeRootValue = "/";
+
+        private static string GetEntitySetPath(Request request, string setPath) =>
+            GraphPath.Build(request.Path.GetTenantPath(), setPath);
+
+        /// <summary>
+        /// A default attribute that was not explicitly selected and holds no value (null or an
+        /// empty list).
+        /// </summary>
+        private static bool IsDefaultValueAndNoSelect(IQueryAttributes attributes, string key, IEnumerable<string> defaults, object? value) =>
+            !attributes.IsSelected(key) && defaults.Contains(key) &&
+            (value is null || (value is System.Collections.IEnumerable list && !list.Cast<object>().Any()));
     }
 }

@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Cache.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -11,6 +12,7 @@ using log4net;
 using Microsoft.OData.Edm;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -45,27 +47,27 @@ namespace Cyverex.ServiceManager.Office365.Policies
         }
         public override async Task PostGetAsync(GetObjectRequest request)
         {
-            if (request.EntityType.IsType(roleType))
+            if (request.EntityType.IsEqualOrDerivedFrom(roleType))
             {
-                await SetNameAsync(request.Result, request.TenantId);
+                await SetNameAsync(request.GetResponse().Item, request.Path.GetTenantId());
             }
         }
 
 
         public override async Task PostCreateAsync(CreateRequest request)
         {
-            if (request.EntityType.IsType(roleType))
+            if (request.EntityType.IsEqualOrDerivedFrom(roleType))
             {
-                await SetNameAsync(request.Result, request.TenantId);
+                await SetNameAsync(request.CreatedEntity, request.Path.GetTenantId());
             }
         }
         public override async Task PostExecuteAsync(ActionRequest request)
         {
-            if (request.EntityType.IsType(this.roleType))
+            if (request.EntityType.IsEqualOrDerivedFrom(this.roleType))
             {
-                foreach (var item in request.Results)
+                foreach (var item in request.GetResponse().Result as IEnumerable<GraphObject> ?? Enumerable.Empty<GraphObject>())
                 {
-                    await SetNameAsync(item, request.TenantId);
+                    await SetNameAsync(item, request.Path.GetTenantId());
                 }
             }
         }
@@ -195,37 +197,37 @@ namespace Cyverex.ServiceManager.Office365.Policies
         private async Task<string> TryStoredUnitAsync(string unitId)
         {
             var unitAtBackup = await this.lastStateReader.TryReadByOriginalIdAsync(
-                "microsoft.graph.administrativeUnit", unitId, select: new[] { "objectName" });
+                "microsoft.graph.administrativeUnit", unitId, props: new[] { "objectName" });
             return unitAtBackup?.GetObjectName();
         }
         private async Task<string> TryLiveUnitAsync(string tenantId, string unitId)
         {
             var unit = await this.requestService.TryGetAsync(
-                new[] { GraphPath.MsGraphTenants, tenantId, "administrativeUnits", unitId }, select: new[] { "objectName" });
+                new[] { GraphPath.MsGraphTenants, tenantId, "administrativeUnits", unitId }, attributes: new[] { "objectName" });
             return unit?.GetObjectName();
         }
         private async Task<string> TryStoredUserAsync(string identityId)
         {
             var userAtBackup = await this.lastStateReader.TryReadByOriginalIdAsync(
-                "microsoft.graph.user", identityId, select: new[] { "objectName" });
+                "microsoft.graph.user", identityId, props: new[] { "objectName" });
             return userAtBackup?.GetObjectName();
         }
         private async Task<string> TryStoredGroupAsync(string identityId)
         {
             var groupAtBackup = await this.lastStateReader.TryReadByOriginalIdAsync(
-                "microsoft.graph.group", identityId, select: new[] { "objectName" });
+                "microsoft.graph.group", identityId, props: new[] { "objectName" });
             return groupAtBackup?.GetObjectName();
         }
         private async Task<string> TryLiveUserAsync(string tenantId, string identityId)
         {
             var user = await this.requestService.TryGetAsync(
-                new[] { GraphPath.MsGraphTenants, tenantId, "users", identityId }, select: new[] { "objectName" });
+                new[] { GraphPath.MsGraphTenants, tenantId, "users", identityId }, attributes: new[] { "objectName" });
             return user?.GetObjectName();
         }
         private async Task<string> TryLiveGroupAsync(string tenantId, string identityId)
         {
             var group = await this.requestService.TryGetAsync(
-                new[] { GraphPath.MsGraphTenants, tenantId, "groups", identityId }, select: new[] { "objectName" });
+                new[] { GraphPath.MsGraphTenants, tenantId, "groups", identityId }, attributes: new[] { "objectName" });
             return group?.GetObjectName();
         }
     }
