@@ -371,6 +371,8 @@ namespace Cyverex.ServiceManager.Office365.Policies
             {
                 // The tenant id is assumed set for role definition searches; it is used to build
                 // tenant-scoped batch urls.
+                // The page is read and set back, as RoleDefinitionIdPolicy does, so the items the
+                // caller reads carry the lists.
                 var reader = request.GetResponse().GetOnePageReader();
                 var items = await reader.ToListAsync();
                 await PopulateAssignmentListsInBulkAsync(items, tenantId: request.Path.GetTenantId()!, request);
