@@ -16,6 +16,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using Cyverex.ServiceManager.Schema.Contracts.Office365;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts.Exceptions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Resources;
@@ -159,7 +160,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
     if (this.IsVaAppRoleRequested(request))
     {
       // compute virtual app roles for the requested entity
-      var entity = request.GetResponse()?.Result as GraphObject;
+      var entity = request.GetResponse()?.Item as GraphObject;
       if (entity != null)
       {
         var roles = await this.GetVirtualAppRolesAsync(request.Path);
@@ -169,10 +170,10 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
     else if (request.EntityType == this.appRoleAssignmentType && request.Attributes.IsAllOrSelectedAnyOf(this.appRoleProps))
     {
       // convert native app role to virtual one as requested
-      var entity = request.GetResponse()?.Result as GraphObject;
+      var entity = request.GetResponse()?.Item as GraphObject;
       if (entity != null)
       {
-        await this.GetNativeRoleVaPropsAsync(entity, request.Path.TenantId, this.GetQueriedAttrs(request.Attributes));
+        await this.GetNativeRoleVaPropsAsync(entity, request.Path.GetTenantId(), this.GetQueriedAttrs(request.Attributes));
       }
     }
   }
@@ -215,7 +216,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
     // read native app role assignments of the entity
     var nativeAppRoles = (await this.requestService.SearchAllAsync(GraphPath.Build(entityPath.ToString(true), "appRoleAssignments")))?.ToArray();
 
-    var assignment = await this.ConvertNativeRolesAsync(nativeAppRoles, entityPath.TenantId);
+    var assignment = await this.ConvertNativeRolesAsync(nativeAppRoles, entityPath.GetTenantId());
 
     return assignment;
   }
@@ -351,7 +352,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
       if (this.IsIndirectAssignment(assignment, entityPath))
       {
         result.Ignored = true;
-        await request.ReportMessageAsync(true, StringExtension.SafeFormat(Errors.Office_GroupAppAssignmentDeletionIgnored, name, assignment.principal.objectName), Schema.Contracts.severity.warn, "va_appRoleAssignments");
+        await request.ReportMessageAsync(true, StringExtension.SafeFormat(Errors.Office_GroupAppAssignmentDeletionIgnored, name, assignment.principal.objectName), Schema.Contracts.severity.warning, "va_appRoleAssignments");
       }
       else
       {
@@ -380,7 +381,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
       if (this.IsIndirectAssignment(assignment, entityPath))
       {
         result.Ignored = true;
-        await request.ReportMessageAsync(true, StringExtension.SafeFormat(Errors.Office_GroupAppAssignmentUpdateIgnored, name, assignment.principal?.objectName), Schema.Contracts.severity.warn, "va_appRoleAssignments");
+        await request.ReportMessageAsync(true, StringExtension.SafeFormat(Errors.Office_GroupAppAssignmentUpdateIgnored, name, assignment.principal?.objectName), Schema.Contracts.severity.warning, "va_appRoleAssignments");
       }
       else
       {
@@ -421,7 +422,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
       if (this.IsIndirectAssignment(assignment, entityPath))
       {
         result.Ignored = true;
-        await request.ReportMessageAsync(true, StringExtension.SafeFormat(Errors.Office_GroupAppAssignmentCreateIgnored, name, assignment.principal?.objectName), Schema.Contracts.severity.warn, "va_appRoleAssignments");
+        await request.ReportMessageAsync(true, StringExtension.SafeFormat(Errors.Office_GroupAppAssignmentCreateIgnored, name, assignment.principal?.objectName), Schema.Contracts.severity.warning, "va_appRoleAssignments");
       }
       else
       {
@@ -606,6 +607,14 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
     return false;
   }
 
+  private bool IsVirtualAppRoleUpdateRequest(Request request)
+  {
+    // creating or updating a user, group or service principal with the virtual app roles property.
+    // the submitted item is read, as PreCreateAsync removes the property from the request item
+    var submitted = request is CreateRequest create ? create.OriginalItem : (request as UpdateEntityRequest)?.Item;
+    return this.IsAppTargetEntity(request) && submitted?.IsValueSet("va_appRoleAssignments") == true;
+  }
+
   private async Task ProcessAppRolesAsync(IEnumerable<GraphObject> page, SearchRequest request)
   {
     // queried attributes
@@ -619,7 +628,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
         GraphObject approle = enumerator.Current;
 
         // for tenant scoped requests, use principal ID as tenant ID
-        await this.GetNativeRoleVaPropsAsync(approle, request.Path.Root is MsGraphPath ? request.Path.GetReverseSegment(1).TenantId : request.Path.Root.Key, attrs);
+        await this.GetNativeRoleVaPropsAsync(approle, request.Path.IsOfficePath() ? request.Path.GetTenantId() : request.Path.GetSegments().OfType<Microsoft.OData.UriParser.KeySegment>().First().Keys.First().Value.ToString(), attrs);
       }
     }
   }
@@ -878,7 +887,7 @@ internal sealed partial class AppAssignmentPolicy : Policy.Contracts.Policy
     var page = incomingPage.ToArray();
 
     // tenant of the requested entities
-    string tenantId = request.Path.TenantId;
+    string tenantId = request.Path.GetTenantId();
 
     // retrieve children based on parent's IDs
     var results = await this.BatchReadAssignmentsAsync(page.Where(c => !c.IsDeltaRemoved() && !c.IsNotNullValue("deletedDateTime")).Select(c => c.GetId()), request, "appRoleAssignedTo");

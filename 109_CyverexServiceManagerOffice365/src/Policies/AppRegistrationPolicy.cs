@@ -1,9 +1,12 @@
 using Cyverex.ServiceManager.Extensions;
 using Cyverex.ServiceManager.Office365.Contracts;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
 using Microsoft.OData.Edm;
 
@@ -24,18 +27,18 @@ internal sealed class AppRegistrationPolicy : Policy.Contracts.Policy
     public override async Task PreModifyAsync(ModifyRequest request)
     {
         // Requests for any type not derived from the application type pass through untouched.
-        if (request.Object.Key.Type.IsDerivedFrom(applicationType) == false)
+        if (request.EntityType.IsEqualOrDerivedFrom(applicationType) == false)
             return;
 
         // Generate new requiredResourceAccess.
-        if (request.Object.TryGet("va_requiredResourceAccess",
-                out var requiredResourceAccessObject) == false)
+        if (request is not UpdateEntityRequest update ||
+            update.Item.IsValueSet("va_requiredResourceAccess") == false)
             return;
 
-        // Builds the permission entries described by the virtual attribute before the change is
-        // applied. Only one object is passed, wrapped as a single-item batch for the bulk call.
-        await appVaService.CreateRequiredResourceAccessBulkAsync(new[] { requiredResourceAccessObject },
-            request.Tenant.Id);
+        // Builds the native attributes described by the virtual ones of the submitted item before
+        // the change is applied.
+        await appVaService.PrepareNativeFromVirtualAttributesAsync(update.Item, update.EntityId,
+            request.Path.GetTenantId());
     }
 
     /// <summary>
@@ -58,9 +61,9 @@ internal sealed class AppRegistrationPolicy : Policy.Contracts.Policy
     public override async Task PostGetAsync(GetObjectRequest request)
     {
         // Populate va_requiredResourceAccess.
-        var page = request.Object.AsEnumerable();
+        var page = request.GetResponse()?.Item is GraphObject item ? new[] { item } : Array.Empty<GraphObject>();
 
-        var tenantId = request.Tenant.Id;
+        var tenantId = request.Path.GetTenantId();
         await appVaService.PopulateVirtualAttributesBulkAsync(page, tenantId);
     }
 }

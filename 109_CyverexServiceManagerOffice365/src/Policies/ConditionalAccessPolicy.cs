@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Cyverex.ServiceManager.Common.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Extensions;
+using Cyverex.ServiceManager.Office365.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Extensions;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
@@ -145,21 +146,21 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             var conditions = policy.Get<GraphObject>("conditions");
             if (conditions is null)
             {
-                conditions = [];
+                conditions = new GraphObject();
                 policy.Set("conditions", conditions);
             }
 
             var grantControls = policy.Get<GraphObject>("grantControls");
             if (grantControls is null)
             {
-                grantControls = [];
+                grantControls = new GraphObject();
                 policy.Set("grantControls", grantControls);
             }
 
             var sessionControls = policy.Get<GraphObject>("sessionControls");
             if (sessionControls is null)
             {
-                sessionControls = [];
+                sessionControls = new GraphObject();
                 policy.Set("sessionControls", sessionControls);
             }
 
@@ -208,17 +209,17 @@ internal sealed partial class ConditionalAccessPolicy : Policy
 
             if (conditions is null)
             {
-                conditions = storedPolicy.Get<GraphObject>("conditions") ?? [];
+                conditions = storedPolicy.Get<GraphObject>("conditions") ?? new GraphObject();
             }
 
             if (grantControls is null)
             {
-                grantControls = storedPolicy.Get<GraphObject>("grantControls") ?? [];
+                grantControls = storedPolicy.Get<GraphObject>("grantControls") ?? new GraphObject();
             }
 
             if (sessionControls is null)
             {
-                sessionControls = storedPolicy.Get<GraphObject>("sessionControls") ?? [];
+                sessionControls = storedPolicy.Get<GraphObject>("sessionControls") ?? new GraphObject();
             }
 
             policy.Set("conditions", conditions);
@@ -259,14 +260,14 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             var users = conditions.Get<GraphObject>("users");
             if (users is null)
             {
-                users = [];
+                users = new GraphObject();
                 conditions.Set("users", users);
             }
 
             var guests = users.Get<GraphObject>(guestsContainerName);
             if (guests is null)
             {
-                guests = [];
+                guests = new GraphObject();
                 users.Set(guestsContainerName, guests);
             }
 
@@ -579,17 +580,17 @@ internal sealed partial class ConditionalAccessPolicy : Policy
                           "va_grantBuiltInControls",
                           "builtInControls");
 
-        // Only AND and OR map to native values. grantControlsRelationship.Null, or any other
+        // Only AND and OR map to native values. grantControlsRelationship.undefined, or any other
         // value, writes a null operator.
         if (policy.IsValueSet("va_grantControlsRelationship"))
         {
             string? nativeValue = null;
-            switch (policy.Get("va_grantControlsRelationship", grantControlsRelationship.Null))
+            switch (policy.Get("va_grantControlsRelationship", grantControlsRelationship.undefined))
             {
-                case grantControlsRelationship.And:
+                case grantControlsRelationship.requireAllControls:
                     nativeValue = "AND";
                     break;
-                case grantControlsRelationship.Or:
+                case grantControlsRelationship.requireOneOfControls:
                     nativeValue = "OR";
                     break;
             }
@@ -620,7 +621,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
         if (policy.IsValueSet("va_authenticationStrength"))
         {
             var authStrength = policy.Get<conditionalAccessAuthStrength>("va_authenticationStrength");
-            var systemStrength = await ResolveAuthStrengthAsync(authStrength, request.Context.TrusteeId);
+            var systemStrength = await ResolveAuthStrengthAsync(authStrength, request.Path.GetTenantId());
             RemoveStrengthProperty();
             if (systemStrength is not null)
             {
@@ -638,7 +639,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             }
             else
             {
-                systemStrength = await CreateAuthStrengthByNameAsync(authStrength, request.Context.TrusteeId, request);
+                systemStrength = await CreateAuthStrengthByNameAsync(authStrength, request.Path.GetTenantId(), request);
                 if (systemStrength is not null)
                 {
                     EnforceAndOperator(controls);
@@ -712,7 +713,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
 
     private async Task GetCapPropsAsync(GetObjectRequest request)
     {
-        var policy = request.Output;
+        var policy = request.GetResponse()?.Item;
         if (policy is null)
         {
             return;
@@ -723,19 +724,19 @@ internal sealed partial class ConditionalAccessPolicy : Policy
         {
             await GetApplicationPropsAsync(policy,
                 conditions,
-                request.Context.TrusteeId!,
+                request.Path.GetTenantId(),
                 request.Attributes);
             await GetUserPropsAsync(policy,
                 conditions,
-                request.Context.TrusteeId!,
+                request.Path.GetTenantId(),
                 request.Attributes);
             await GetClientApplicationPropsAsync(policy,
                 conditions,
-                request.Context.TrusteeId!,
+                request.Path.GetTenantId(),
                 request.Attributes);
             await GetLocationPropsAsync(policy,
                 conditions,
-                request.Context.TrusteeId!,
+                request.Path.GetTenantId(),
                 request.Attributes);
             GetDeviceProps(policy, conditions, request.Attributes);
             GetDevicePlatformProps(policy, conditions, request.Attributes);
@@ -744,7 +745,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
         var grantControls = policy.Get<GraphObject>("grantControls");
         await GetGrantControlPropsAsync(policy,
                                         grantControls,
-                                        request.Context.TrusteeId!,
+                                        request.Path.GetTenantId(),
                                         request.Attributes);
 
         var sessionControls = policy.Get<GraphObject>("sessionControls");
@@ -873,18 +874,18 @@ internal sealed partial class ConditionalAccessPolicy : Policy
                                       null);
             if (operatorNative is not null)
             {
-                var capOperator = grantControlsRelationship.Null;
+                var capOperator = grantControlsRelationship.undefined;
                 if (String.Compare(operatorNative,
                                    "AND",
                                    StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    capOperator = grantControlsRelationship.And;
+                    capOperator = grantControlsRelationship.requireAllControls;
                 }
                 else if (String.Compare(operatorNative,
                                    "OR",
                                    StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    capOperator = grantControlsRelationship.Or;
+                    capOperator = grantControlsRelationship.requireOneOfControls;
                 }
                 
                 policy.Set("va_grantControlsRelationship", capOperator);
@@ -1586,7 +1587,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             {
                 await request.ReportMessageAsync(true,
                                                  Messages.Office_CapAuthStrengthCreationSucceeded.SafeFormat(name),
-                                                 severity.Verbose5,
+                                                 severity.informational,
                                                  "va_authenticationStrength");
             }
             return newPolicy;
@@ -1596,7 +1597,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             logger.Warn("CAP: failed to create auth strength " + name + ": " + e.Message);
             await request.ReportMessageAsync(true,
                                              Errors.Office_CapAuthStrengthCreationFailed.SafeFormat(name, e.Message),
-                                             severity.Error7,
+                                             severity.error,
                                              "va_authenticationStrength");
             return null;
         }
@@ -1799,7 +1800,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
         {
             if (ctr is null)
             {
-                ctr = [];
+                ctr = new GraphObject();
                 parent.Set(containterProperty, ctr);
             }
 
@@ -1922,7 +1923,7 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             var ctr = parent.Get<GraphObject>(containterProperty)!;
             if (ctr is null)
             {
-                ctr = [];
+                ctr = new GraphObject();
                 parent.Set(containterProperty, ctr);
             }
 
@@ -2334,5 +2335,18 @@ internal sealed partial class ConditionalAccessPolicy : Policy
         }
 
         return complexValue;
+    }
+
+    private bool IsCapRequest(Request request)
+    {
+        return request.EntityType == policyType;
+    }
+
+    /// <summary>
+    /// Native grant controls property that carries the id of the required auth strength policy.
+    /// </summary>
+    private static class CAPNativeGrantControls
+    {
+        public const string Id = "authenticationStrength@odata.bind";
     }
 }
