@@ -861,6 +861,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Subscriber = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        HighAvailabilityPublisher = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        HighAvailabilitySubscriber = 4,
     }
     
     [System.SerializableAttribute()]
@@ -985,6 +991,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         GroupPolicy = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Assignment = 2,
     }
     
     [System.SerializableAttribute()]

@@ -3,4 +3,3 @@
 namespace Cyverex.PolicyManager.Telemetry { }
 namespace Cyverex.PolicyManager.Common.Model.Replication { }
 namespace Cyverex.PolicyManager.Common.Data { }
-namespace Cyverex.PolicyManager.Common.Certificates { }

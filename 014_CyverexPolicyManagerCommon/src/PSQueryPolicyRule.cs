@@ -79,5 +79,17 @@ namespace Cyverex.PolicyManager.Common
         [DataMember]
         public ReplicationParameters ReplicationParameters { get; set; }
         #endregion
+
+        /// <summary>
+        /// The template revision the rule was made from; a rule is upgraded when its template's revision differs.
+        /// </summary>
+        [DataMember]
+        public string Revision { get; set; }
+
+        /// <summary>
+        /// A form that replaces WebFormDefinition.Form when the form's fields are listed.
+        /// </summary>
+        [DataMember]
+        public string UIFormOverride { get; set; }
     }
 }

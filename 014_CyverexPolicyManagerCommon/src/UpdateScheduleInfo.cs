@@ -9,7 +9,7 @@ namespace Cyverex.PolicyManager.Common {
 #endif
     class UpdateScheduleInfo {
         public static class ProductIds {
-            public const string Administrator = DaltatorAdministratorProductPropertyIds.ProductId;
+            public const string Administrator = Cyverex.PolicyManager.Common.ProductIds.CyverexAdmin;
         }
 
         [DataMember]

@@ -34,9 +34,9 @@ namespace Cyverex.PolicyManager.Common.FileApi
             // The first read is made before the loop because TotalLength is known only from a
             // response.
             var result = readFileFunc(path, downloadChunkSize, offset);
-            var totalLength = result.TotalLength;
-            buffers.Add(result.Buffer);
-            currentLen += result.Buffer.Length;
+            var totalLength = result.TotalBytesRead;
+            buffers.Add(Convert.FromBase64String(result.Content));
+            currentLen += Convert.FromBase64String(result.Content).Length;
 
             // Loops until the bytes received reach the reported total; a chunk with an empty
             // buffer leaves currentLen unchanged and the loop repeats.
@@ -44,10 +44,10 @@ namespace Cyverex.PolicyManager.Common.FileApi
             {
                 // The next offset is the sum of the buffer lengths so far. For example, chunks of
                 // 1048576 and 500 bytes give offsets 0, 1048576, 1049076.
-                offset += result.Buffer.Length;
+                offset += Convert.FromBase64String(result.Content).Length;
                 result = readFileFunc(path, downloadChunkSize, offset);
-                buffers.Add(result.Buffer);
-                currentLen += result.Buffer.Length;
+                buffers.Add(Convert.FromBase64String(result.Content));
+                currentLen += Convert.FromBase64String(result.Content).Length;
             }
 
             return CombineBuffers(buffers);

@@ -21,7 +21,7 @@ namespace Cyverex.PolicyManager.Common.FileApi
         {
             var fileInfo = new FileApiFileContentInfo()
             {
-                Content = content,
+                Content = Convert.ToBase64String(content),
                 Path = path
             };
 

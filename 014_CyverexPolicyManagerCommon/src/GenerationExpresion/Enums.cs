@@ -58,6 +58,7 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     public enum GeneretionExpressionOutputType
     {
         JavaScript,
-        Powershell
+        Powershell,
+        GpoIni
     }
 }

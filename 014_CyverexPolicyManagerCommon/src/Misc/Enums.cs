@@ -9,7 +9,8 @@ namespace Cyverex.PolicyManager.Common.Misc
         /// Path and Parameter are 0 and 1; reordering swaps how a stored source is read.
         /// </summary>
         Path,//path to file
-        Parameter//name of parameter
+        Parameter,//name of parameter
+        AppResource//name of a resource of the program
     }
     /// <summary>
     /// Indicates what is the type of the file

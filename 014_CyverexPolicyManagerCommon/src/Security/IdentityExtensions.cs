@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
@@ -135,6 +136,25 @@ namespace Cyverex.PolicyManager.Common.Security
         /// Every claim built here gets the XML Schema string value type and the issuer "Win".
         /// </summary>
         private static Claim CreateWinStringClaim(string name, string value) => new Claim(name, value, "http://www.w3.org/2001/XMLSchema#string", "Win");
+
+        /// <summary>
+        /// The end of a Ping sign-in's validity in UTC, from its Exp claim: seconds since 1970 (as "exp" in a token)
+        /// or a date; null when the claim is missing or unreadable.
+        /// </summary>
+        public static DateTime? GetValidTo(this PingIdentity pingIdentity)
+        {
+            var exp = pingIdentity.Exp;
+            if (string.IsNullOrWhiteSpace(exp))
+                return null;
+
+            if (long.TryParse(exp, NumberStyles.Integer, CultureInfo.InvariantCulture, out var seconds))
+                return DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
+
+            if (DateTime.TryParse(exp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var date))
+                return date;
+
+            return null;
+        }
 
     }
 }

@@ -8,6 +8,7 @@ namespace Cyverex.PolicyManager.Common.Security
         None,
         Windows,
         O365,
-        Okta
+        Okta,
+        Ping
     }
 }
