@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Dialogs;
 using Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.Utils;
 using System;
 using System.Collections.Generic;

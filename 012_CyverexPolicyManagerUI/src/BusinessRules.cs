@@ -13,6 +13,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.TreeItems;
 using Cyverex.PolicyManagerUI.View;
 using Ionic.Zip;

@@ -17,6 +17,7 @@ using Cyverex.PolicyManagerUI.Dialogs.ScheduleNow;
 using Cyverex.PolicyManagerUI.Dialogs.Validation;
 using Cyverex.PolicyManagerUI.MVVM.ViewModels;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.RestrictedGroups;
 using Cyverex.PolicyManagerUI.ToolsView.EdisovoverySettings;
 using Cyverex.PolicyManagerUI.View;

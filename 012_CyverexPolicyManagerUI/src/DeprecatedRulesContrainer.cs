@@ -12,6 +12,7 @@ using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Dialogs.NewAdminUnitWizard;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 using MigrateRulesWizardView = Cyverex.PolicyManagerUI.View.MigrateRulesWizardView;
 

@@ -9,6 +9,7 @@ using Cyverex.PolicyManagerUI.CmdLetsUI;
 using Cyverex.PolicyManagerUI.Controls;
 using Cyverex.PolicyManagerUI.Managers;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.RuleExt;
 using ICSharpCode.AvalonEdit.Highlighting;
 using System;

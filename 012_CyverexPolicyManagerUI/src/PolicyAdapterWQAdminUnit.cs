@@ -18,6 +18,7 @@ namespace Cyverex.PolicyManagerUI
     using Cyverex.PolicyManagerUI.Dialogs;
     using Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker;
     using Cyverex.PolicyManagerUI.Properties;
+    using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
     using Cyverex.PolicyManagerUI.TreeItems;
     using Cyverex.PolicyManagerUI.Utils;
 

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows;

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using Cyverex.CommonUI;
 using Cyverex.PolicyManagerUI.PolicyManagerReference;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 
 namespace Cyverex.PolicyManagerUI {
   public class SettingsItem : LeftTreeItem {

@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.LicModels;
 using Cyverex.PolicyManagerUI.CmdLetsUI;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using System.Text;
 using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 
 namespace Cyverex.PolicyManagerUI
 {

@@ -6,6 +6,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System.Windows;
 using System.ComponentModel.DataAnnotations;
 using System.Management.Automation;

@@ -6,6 +6,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 using System.Windows.Data;
 using System.Windows.Threading;

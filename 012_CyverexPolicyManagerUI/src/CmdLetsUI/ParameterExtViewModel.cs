@@ -13,6 +13,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.Model;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI

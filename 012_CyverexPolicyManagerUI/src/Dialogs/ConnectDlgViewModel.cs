@@ -23,6 +23,7 @@ using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.Proxies;
 using Cyverex.PolicyManager.Common.Security;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
 

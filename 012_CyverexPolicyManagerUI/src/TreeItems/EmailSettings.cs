@@ -4,6 +4,7 @@ using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Dialogs.O365Credentials;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.Utils;
 using Cyverex.PolicyManagerUI.ViewModel.CannedModels;
 using PolicyManager.Common;

@@ -13,6 +13,7 @@ using System.Windows;
 using Cyverex.PolicyManagerUI.Dialogs.ManageAzureAdminUnits;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 
 namespace Cyverex.PolicyManagerUI.TreeItems
 {

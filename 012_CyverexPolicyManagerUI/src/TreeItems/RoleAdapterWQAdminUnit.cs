@@ -10,6 +10,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Dialogs;
 using Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.TreeItems.Roles;
 using Cyverex.PolicyManagerUI.Utils;
 

@@ -8,6 +8,7 @@ using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Input;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;

@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Domains;
 using Cyverex.PolicyManager.Common.XmlTemplate;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.Utils;
 using Newtonsoft.Json;
 using System;

@@ -18,6 +18,7 @@ using Cyverex.PolicyManagerUI.Dialogs.Activation;
 using Cyverex.PolicyManagerUI.Dialogs.O365Credentials;
 using Cyverex.PolicyManagerUI.Extensions;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.TreeItems;
 
 namespace Cyverex.PolicyManagerUI.View

@@ -11,6 +11,7 @@ using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.CmdLetsUI;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 
 // ReSharper disable RedundantOverridenMember
 // ReSharper disable RedundantNameQualifier

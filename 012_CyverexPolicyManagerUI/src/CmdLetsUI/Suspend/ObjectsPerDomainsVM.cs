@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Domains;
 using Cyverex.PolicyManager.Common.Suspend;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 using Cyverex.PolicyManagerUI.ViewModel;
 using Newtonsoft.Json;

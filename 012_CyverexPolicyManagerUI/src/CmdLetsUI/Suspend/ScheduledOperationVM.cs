@@ -6,6 +6,7 @@ using Cyverex.PolicyManager.Common.Suspend;
 using System.Windows.Data;
 using Cyverex.CommonUI.OpenAD;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -15,6 +15,7 @@ using Cyverex.PolicyManager.Common.Domains;
 using Cyverex.PolicyManager.Common.Interfaces;
 using Cyverex.PolicyManagerUI.Dialogs.SelectDCDialog;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.Utils;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels

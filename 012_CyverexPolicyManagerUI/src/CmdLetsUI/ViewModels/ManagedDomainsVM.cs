@@ -3,6 +3,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Domains;
 using Cyverex.PolicyManagerUI.Dialogs.ForestSettings;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 using System;
 using System.Collections.Generic;

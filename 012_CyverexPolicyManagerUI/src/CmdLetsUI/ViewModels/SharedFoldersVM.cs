@@ -16,6 +16,7 @@ using Cyverex.PolicyManager.Common.SharedFolders;
 using Cyverex.PolicyManagerUI.CmdLetsUI;
 using Cyverex.PolicyManagerUI.Dialogs;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels

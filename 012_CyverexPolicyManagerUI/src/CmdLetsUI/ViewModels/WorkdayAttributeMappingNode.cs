@@ -6,6 +6,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common.Workday;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 {

@@ -10,6 +10,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common.Workday;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels

@@ -12,6 +12,7 @@ using Cyverex.CommonUI.Dialogs;
 using Cyverex.License;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Microsoft.Win32;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.CsvEditor

@@ -9,6 +9,7 @@ using Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels;
 using Cyverex.PolicyManagerUI.Dialogs.GenericPicker.ViewModel;
 using Cyverex.PolicyManagerUI.Dialogs.GenericPicker.ViewModel.Policy;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.Screens.Services;
 using System;
 using System.Collections.Generic;

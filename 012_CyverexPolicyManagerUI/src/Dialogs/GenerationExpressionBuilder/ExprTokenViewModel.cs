@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common.GenerationExpresion;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.CommonUI.Dialogs;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder

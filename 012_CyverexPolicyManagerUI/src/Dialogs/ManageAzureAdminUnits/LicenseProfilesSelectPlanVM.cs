@@ -11,6 +11,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManagerUI.CmdLetsUI;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.ManageAzureAdminUnits

@@ -11,6 +11,7 @@ using System.Resources;
 using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System.ComponentModel;
 using Cyverex.PolicyManager.Common.Domains;
 

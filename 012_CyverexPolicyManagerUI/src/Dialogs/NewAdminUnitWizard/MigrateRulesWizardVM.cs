@@ -4,6 +4,7 @@ using Cyverex.CommonUI.Tools;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Migrate;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.Services;
 using System;
 using System.Collections.Generic;

@@ -10,6 +10,7 @@ using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.CommonUI;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.PublishRuleToWebDialog
 {

@@ -12,6 +12,7 @@ using Cyverex.CommonUI;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Xceed.Wpf.Toolkit;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.PublishRuleToWebDialog

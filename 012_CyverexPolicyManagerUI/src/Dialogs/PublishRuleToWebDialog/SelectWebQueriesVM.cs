@@ -1,6 +1,7 @@
 using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Replication;
 using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
 using Microsoft.Win32;
 using System;

@@ -1,6 +1,7 @@
 using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.TreeItems;
 using System;
 using System.Collections.Generic;

@@ -12,6 +12,7 @@ using Cyverex.PolicyManagerUI.Dialogs;
 using System.Windows.Input;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManagerUI.Properties;
+using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using System.Windows.Controls;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.WorkItems
