@@ -71,7 +71,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                             MultiSelect = false,
                             TargetComputer = null,
                         };
-                        dlg.AddScope(Cyverex.CommonUI.CommonDialogs.DirectoryScope.GlobalCatalog, false, false, false, true, false, false, Cyverex.CommonUI.CommonDialogs.DirectoryObjectDialog.SelGroupType.SecurityGroup);
+                        dlg.AddScope(Cyverex.CommonUI.CommonDialogs.DirectoryScope.GlobalCatalog, false, false, false, true, false, false, Cyverex.CommonUI.CommonDialogs.DirectoryObjectDialog.SelGroupType.Security);
                         if (dlg.ShowDialog(new Cyverex.CommonUI.Wpf32Window(this.RootVM.Hwnd)) == System.Windows.Forms.DialogResult.OK)
                         {
                             var org = dlg.Selections[0];

@@ -7,7 +7,8 @@ namespace Cyverex.CommonUI.Dialogs
     {
         Information,
         Question,
-        Error
+        Error,
+        Warning
     }
 
     /// <summary>
