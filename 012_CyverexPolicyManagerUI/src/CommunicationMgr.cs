@@ -11,6 +11,7 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Migrate;
 using Cyverex.PolicyManager.Common.Proxies;
 using Cyverex.PolicyManager.Common.Security;
+using LicenseProfiles = Cyverex.PolicyManager.Common.LicenseProfiles;
 using Cyverex.PolicyManagerUI.Properties;
 
 namespace Cyverex.PolicyManagerUI
