@@ -1,0 +1,124 @@
+using System.Net;
+using System.Text;
+using Cyverex.ServiceManager.Office365.Contracts.Models;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
+using Cyverex.ServiceManager.Provider.Contracts.Requests;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Tests.Storage;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ITokenService = Cyverex.ServiceManager.Office365.Contracts.ITokenService;
+
+namespace Cyverex.ServiceManager.Tests.Office365;
+
+/// <summary>
+/// Entra requests through the dispatcher to MsGraphProvider as AddMsGraphServices registers it, out to
+/// Microsoft Graph at the address the GraphSettings give: a listener on 127.0.0.1 that also serves the
+/// Graph $metadata the module reads its native model from.
+/// </summary>
+public sealed class MsGraphProviderTests : IDisposable
+{
+    private const string Metadata =
+        "<edmx:Edmx Version=\"4.0\" xmlns:edmx=\"http://docs.oasis-open.org/odata/ns/edmx\"><edmx:DataServices>" +
+        "<Schema Namespace=\"microsoft.graph\" xmlns=\"http://docs.oasis-open.org/odata/ns/edm\">" +
+        "<EntityType Name=\"directoryObject\"><Key><PropertyRef Name=\"id\"/></Key><Property Name=\"id\" Type=\"Edm.String\" Nullable=\"false\"/></EntityType>" +
+        "<EntityType Name=\"user\" BaseType=\"microsoft.graph.directoryObject\"><Property Name=\"displayName\" Type=\"Edm.String\"/></EntityType>" +
+        "<EntityType Name=\"directory\"><Key><PropertyRef Name=\"id\"/></Key><Property Name=\"id\" Type=\"Edm.String\" Nullable=\"false\"/>" +
+        "<NavigationProperty Name=\"deletedItems\" Type=\"Collection(microsoft.graph.directoryObject)\" ContainsTarget=\"true\"/></EntityType>" +
+        "<EntityContainer Name=\"GraphService\"><EntitySet Name=\"users\" EntityType=\"microsoft.graph.user\"/>" +
+        "<Singleton Name=\"directory\" Type=\"microsoft.graph.directory\"/></EntityContainer></Schema></edmx:DataServices></edmx:Edmx>";
+
+    private readonly HttpListener listener = new();
+    private readonly List<(string Method, string PathAndQuery, string Authorization, string Body)> received = new();
+    private readonly ServiceProvider services;
+
+    public MsGraphProviderTests()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var baseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        listener.Prefixes.Add(baseUrl);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch { return; }
+                var request = context.Request;
+                var pathAndQuery = Uri.UnescapeDataString(request.Url!.PathAndQuery);
+                var body = await new StreamReader(request.InputStream).ReadToEndAsync();
+                var (status, answer) = (request.HttpMethod, request.Url.AbsolutePath) switch
+                {
+                    ("GET", "/v1.0/$metadata") => (200, Metadata),
+                    ("GET", "/v1.0/users") => (200, "{\"value\":[{\"id\":\"u-1\",\"displayName\":\"Ada\"},{\"id\":\"u-2\",\"displayName\":\"Alan\"}]}"),
+                    ("POST", "/v1.0/users") => (201, "{\"id\":\"u-3\",\"displayName\":\"Ann Lee\"}"),
+                    _ => (404, "{\"error\":{\"code\":\"Request_ResourceNotFound\",\"message\":\"not here\"}}"),
+                };
+                lock (received) received.Add((request.HttpMethod, pathAndQuery, request.Headers["Authorization"], body));
+                var bytes = Encoding.UTF8.GetBytes(answer);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = status == 200 && answer == Metadata ? "application/xml" : "application/json";
+                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+        });
+
+        services = MsGraphServices.Build(s => s
+                .AddSingleton<Cyverex.ServiceManager.Statistics.Contracts.Services.IPerfCounterService, Cyverex.ServiceManager.Statistics.PerfCounterService>()
+                .AddSingleton(FakeOf<ITokenService>.Create((m, a) => Task.FromResult(new AuthToken { AccessToken = "token-for-" + a[0] }))),
+            new Dictionary<string, string>
+            {
+                ["GraphSettings:Endpoints:MsGraph:ApiUrl"] = baseUrl + "v1.0",
+                ["GraphSettings:Endpoints:MsGraph:ClientId"] = "app-1",
+                ["GraphSettings:Endpoints:MsGraph:Resource"] = baseUrl,
+                ["ManagementApplication:AppId"] = "app-1",
+            });
+        services.AddEntraModel(("users", "user", new[] { "displayName", "va_note" }),
+            ("roleDefinitions", "unifiedRoleDefinition", Array.Empty<string>()),
+            ("domains", "domain", Array.Empty<string>()),
+            ("domainDnsRecords", "domainDnsRecord", Array.Empty<string>()));
+    }
+
+    public void Dispose()
+    {
+        services.Dispose();
+        listener.Close();
+    }
+
+    [Fact]
+    public async Task UserList_AndUserCreate_GoToGraphAtTheConfiguredAddress_AndComeBackAsEntities()
+    {
+        var dispatcher = services.GetRequiredService<IRequestDispatcher>();
+        var factory = services.GetRequiredService<IQueryFactory>();
+
+        var search = new SearchRequest(factory.CreateOptions("msGraph/tenants('t1')/users", new QueryOption[]
+        {
+            new FilterOption("startswith(displayName,'A')"), new SelectOption("id", "displayName", "va_note"),
+        }));
+        await dispatcher.SearchAsync(search);
+        var users = new List<GraphObject>();
+        for (var items = search.GetResponse()!.Items; await items.MoveNextAsync();)
+            users.Add(items.Current);
+
+        var item = new GraphObject();
+        item.Set("displayName", "Ann Lee");
+        var create = new CreateRequest(factory.CreatePath("msGraph/tenants('t1')/users"), item);
+        await dispatcher.CreateAsync(create);
+
+        Assert.Equal(new[] { ("u-1", "Ada"), ("u-2", "Alan") }, users.Select(u => (u.Get<string>("id"), u.Get<string>("displayName"))));
+        Assert.Equal(("u-3", "Ann Lee"), (create.GetResponse().Item.Get<string>("id"), create.GetResponse().Item.Get<string>("displayName")));
+        var calls = received.Where(r => !r.PathAndQuery.EndsWith("$metadata")).ToArray();
+        Assert.Equal(2, calls.Length);
+        // the select keeps only what Graph's own user type has; the service's va_ property stays home
+        var query = calls[0].PathAndQuery.Split('?', '&');
+        Assert.Equal(("GET", "/v1.0/users", "Bearer token-for-t1"), (calls[0].Method, query[0], calls[0].Authorization));
+        Assert.Equal(new[] { "$filter=startswith(displayName,'A')", "$select=id,displayName" }, query.Skip(1).Order());
+        Assert.Equal(("POST", "/v1.0/users", "Bearer token-for-t1"), (calls[1].Method, calls[1].PathAndQuery, calls[1].Authorization));
+        Assert.Equal("Ann Lee", (string)JObject.Parse(calls[1].Body)["displayName"]);
+    }
+}
