@@ -78,10 +78,11 @@ public sealed class MsGraphProviderTests : IDisposable
                 ["GraphSettings:Endpoints:MsGraph:Resource"] = baseUrl,
                 ["ManagementApplication:AppId"] = "app-1",
             });
-        services.AddEntraModel(("users", "user", new[] { "displayName", "va_note" }),
-            ("roleDefinitions", "unifiedRoleDefinition", Array.Empty<string>()),
-            ("domains", "domain", Array.Empty<string>()),
-            ("domainDnsRecords", "domainDnsRecord", Array.Empty<string>()));
+        var entra = new EntraModel(services);
+        entra.Contain(entra.Tenant, "users", entra.Type("user", "displayName", "va_note"));
+        // the types the module's entity translators handle
+        foreach (var type in new[] { "unifiedRoleDefinition", "domain", "domainDnsRecord" })
+            entra.Type(type);
     }
 
     public void Dispose()

@@ -1,6 +1,7 @@
 using Cyverex.ServiceManager.Cache.Extensions;
 using Cyverex.ServiceManager.Common.Extensions;
 using Cyverex.ServiceManager.Office365.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Tests.Provider;
 using Cyverex.ServiceManager.Tests.Storage;
 using Microsoft.Extensions.Configuration;
@@ -20,10 +21,15 @@ internal static class MsGraphServices
     internal static ServiceProvider Build(Action<IServiceCollection> replace = null, IDictionary<string, string> settings = null, string policy = null)
     {
         var services = new ServiceCollection()
-            .AddMsGraphServices(new ConfigurationBuilder().AddInMemoryCollection(settings ?? new Dictionary<string, string>()).Build())
+            .AddMsGraphServices(new ConfigurationBuilder().AddInMemoryCollection(settings ?? new Dictionary<string, string>
+            {
+                ["GraphSettings:Endpoints:MsGraph:ApiUrl"] = "http://127.0.0.1:9/v1.0",
+                ["GraphSettings:Endpoints:MsGraph:ClientId"] = "client",
+                ["GraphSettings:Endpoints:MsGraph:Resource"] = "http://127.0.0.1:9/",
+            }).Build())
             .AddCacheServices(new ConfigurationBuilder().Build())
             .AddInjectionServices()
-            .AddSingleton<Cyverex.ServiceManager.Schema.Contracts.ISchemaFactory, Cyverex.ServiceManager.Schema.SchemaFactory>();
+            .AddSingleton<ISchemaFactory, Cyverex.ServiceManager.Schema.SchemaFactory>();
         foreach (var other in services.Where(d => d.ServiceType == typeof(PolicyBase) && d.ImplementationType?.Name != policy).ToArray())
             services.Remove(other);
         return QueryPipelineTests.BuildServices(services, s =>
@@ -39,33 +45,44 @@ internal static class MsGraphServices
             }
         });
     }
+}
 
-    /// <summary>
-    /// The Entra part of the model: msGraph/tenants('…') and, under the tenant, the sets named, as
-    /// OfficeSchemaBuilder hangs the Graph sets off the tenant. Returns the types by name.
-    /// </summary>
-    internal static Dictionary<string, EdmEntityType> AddEntraModel(this ServiceProvider provider, params (string set, string type, string[] props)[] sets)
+/// <summary>
+/// The Entra part of the model, msGraph/tenants('…')/…, as OfficeSchemaBuilder hangs Graph's types off the
+/// tenant; the schema is initialized again after each addition.
+/// </summary>
+internal sealed class EntraModel
+{
+    private readonly Cyverex.ServiceManager.Schema.Schema schema;
+    private readonly EdmModel model;
+
+    public EntraModel(ServiceProvider services)
     {
-        var schema = (Cyverex.ServiceManager.Schema.Schema)provider.GetRequiredService<Cyverex.ServiceManager.Schema.Contracts.ISchema>();
-        var model = (EdmModel)schema.Model;
-        var types = new Dictionary<string, EdmEntityType>();
-        EdmEntityType Type(string name, params string[] props)
-        {
-            var type = new EdmEntityType("microsoft.graph", name);
-            type.AddKeys(type.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
-            foreach (var prop in props)
-                type.AddStructuralProperty(prop, EdmPrimitiveTypeKind.String);
-            model.AddElement(type);
-            return types[name] = type;
-        }
-        void Contain(EdmEntityType from, string name, EdmEntityType to) =>
-            from.AddUnidirectionalNavigation(new EdmNavigationPropertyInfo { Name = name, Target = to, TargetMultiplicity = EdmMultiplicity.Many, ContainsTarget = true });
-        var (root, tenant) = (Type("msGraphRoot"), Type("msGraphTenant"));
-        Contain(root, "tenants", tenant);
-        foreach (var (set, type, props) in sets)
-            Contain(tenant, set, types.GetValueOrDefault(type) ?? Type(type, props));
+        schema = (Cyverex.ServiceManager.Schema.Schema)services.GetRequiredService<ISchema>();
+        model = (EdmModel)schema.Model;
+        var root = Type("msGraphRoot");
         ((EdmEntityContainer)model.EntityContainer).AddSingleton("msGraph", root);
+        Tenant = Contain(root, "tenants", Type("msGraphTenant"));
+    }
+
+    public EdmEntityType Tenant { get; }
+
+    public EdmEntityType Type(string name, params string[] props)
+    {
+        var type = new EdmEntityType("microsoft.graph", name);
+        type.AddKeys(type.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
+        foreach (var prop in props)
+            type.AddStructuralProperty(prop, EdmPrimitiveTypeKind.String);
+        model.AddElement(type);
         schema.Initialize(model);
-        return types;
+        return type;
+    }
+
+    public EdmEntityType Contain(EdmEntityType from, string name, EdmEntityType to, bool many = true)
+    {
+        from.AddUnidirectionalNavigation(new EdmNavigationPropertyInfo
+            { Name = name, Target = to, TargetMultiplicity = many ? EdmMultiplicity.Many : EdmMultiplicity.ZeroOrOne, ContainsTarget = true });
+        schema.Initialize(model);
+        return to;
     }
 }
