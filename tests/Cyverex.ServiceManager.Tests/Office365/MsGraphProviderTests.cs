@@ -68,6 +68,7 @@ public sealed class MsGraphProviderTests : IDisposable
             }
         });
 
+        // the real call counter (an empty fake gives none), and a token per tenant in place of the sign-in
         services = MsGraphServices.Build(s => s
                 .AddSingleton<Cyverex.ServiceManager.Statistics.Contracts.Services.IPerfCounterService, Cyverex.ServiceManager.Statistics.PerfCounterService>()
                 .AddSingleton(FakeOf<ITokenService>.Create((m, a) => Task.FromResult(new AuthToken { AccessToken = "token-for-" + a[0] }))),
