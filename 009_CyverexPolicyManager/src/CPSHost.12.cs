@@ -20,7 +20,6 @@ using Cyverex.PolicyManager.DB;
 using Cyverex.PolicyManager.DB.ServiceAdoption;
 using Cyverex.PolicyManager.Events.Handlers.Internal;
 using Cyverex.PolicyManager.Exceptions;
-using Cyverex.PolicyManager.Graph;
 using Cyverex.PolicyManager.HealthCheckModel;
 using Cyverex.PolicyManager.Licenses;
 using Cyverex.PolicyManager.Licenses.Optimization;

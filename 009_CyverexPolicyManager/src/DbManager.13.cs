@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.PluginInterface;
-using Cyverex.PolicyManager.PowerShell;
 using Newtonsoft.Json;
 using Cyverex.PolicyManager.Helpers;
 using Cyverex.PolicyManager.Common.External;

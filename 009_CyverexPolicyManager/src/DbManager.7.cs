@@ -26,7 +26,6 @@ namespace Cyverex.PolicyManager
     using System.Security.AccessControl;
     using System.Security.Principal;
     using System.ServiceModel.Channels;
-    using Cyverex.PSHost.Helpers.Psh.PsTestRunner;
     using Cyverex.PolicyManager.Common.DAL;
     using Cyverex.PolicyManager.SPM;
     using System.ServiceProcess;

@@ -304,7 +304,7 @@ namespace Cyverex.PolicyManager
                     }
                     catch (Exception ex)
                     {
-                        PolicyManagerWindowsService.GetLog().ErrorException("LogonUser Failed:", ex);
+                        PolicyManagerWindowsService.GetLog().Error(ex, "LogonUser Failed:");
                     }
 
                 }
@@ -326,7 +326,7 @@ namespace Cyverex.PolicyManager
             }
             catch (Exception ex)
             {
-                PolicyManagerWindowsService.GetLog().ErrorException("IsLocalHost", ex);
+                PolicyManagerWindowsService.GetLog().Error(ex, "IsLocalHost");
             }
 
             foreach (IPAddress serverIP in serverIPs)

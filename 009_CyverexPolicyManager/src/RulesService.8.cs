@@ -22,7 +22,6 @@ using Cyverex.PolicyManager.AppRequest;
 using Cyverex.PolicyManager.Common.Utils;
 using Cyverex.Plugins.Common;
 using Cyverex.Plugins.Loader;
-using Cyverex.PolicyManager.PowerShell;
 using Newtonsoft.Json;
 
 namespace Cyverex.PolicyManager

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 
 namespace PipeRpc
 {
@@ -47,10 +48,14 @@ namespace PipeRpc
                 WorkingDirectory = info.WorkingDirectory,
                 UseShellExecute = false
             };
+#if NETFRAMEWORK
+            psi.Arguments = string.Join(" ", info.Args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+#else
             foreach (var arg in info.Args)
             {
                 psi.ArgumentList.Add(arg);
             }
+#endif
             if (info.Environment != null)
             {
                 foreach (var pair in info.Environment)
@@ -70,7 +75,11 @@ namespace PipeRpc
             // the child leaves once the host closed its pipe; one that does not is ended
             if (!_process.WaitForExit(ExitWaitMs))
             {
+#if NETFRAMEWORK
+                _process.Kill();
+#else
                 _process.Kill(true);
+#endif
             }
             _process.Dispose();
             _process = null;
