@@ -18,7 +18,6 @@ namespace Cyverex.Common { }
 namespace Cyverex.Common.ApiContracts { }
 namespace Cyverex.Common.ApiContracts.Configuration { }
 namespace Cyverex.Common.Common { }
-namespace Cyverex.Core { }
 namespace Cyverex.Generics { }
 namespace Cyverex.Graph.Client.Api.Groups { }
 namespace Cyverex.Graph.Client.Authentication { }

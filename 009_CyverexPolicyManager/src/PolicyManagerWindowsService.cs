@@ -18,6 +18,11 @@ namespace Cyverex.PolicyManager
     /// </summary>
     public partial class PolicyManagerWindowsService : ServiceBase
     {
+        // the session worker, the services and their host: PolicyManagerWindowsService.Start.cs
+        static partial void RunSession(string[] args, ref bool handled);
+        partial void StartServices(string[] args);
+        partial void StopServices();
+
         public static string _eventSource = "Daltator Administration Service";
         public static string DebugLogName = "DebugLog.log";
 
@@ -35,11 +40,10 @@ namespace Cyverex.PolicyManager
 
         public static int Main(string[] args)
         {
-            if (args.Length > 0 && args[0] == "PSSession")
-            {
-                new PSSessionModule().Exec(args);
+            var handled = false;
+            RunSession(args, ref handled);
+            if (handled)
                 return 0;
-            }
 
             using (var service = new PolicyManagerWindowsService())
             {
@@ -57,6 +61,19 @@ namespace Cyverex.PolicyManager
                 }
             }
             return 0;
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            _log.Info("{0} starting", _eventSource);
+            StartServices(args);
+            _log.Info("{0} started", _eventSource);
+        }
+
+        protected override void OnStop()
+        {
+            StopServices();
+            _log.Info("{0} stopped", _eventSource);
         }
 
         public static Logger GetLog()

@@ -1,0 +1,56 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using System.ServiceModel;
+using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Telemetry;
+
+namespace Cyverex.PolicyManager
+{
+    public partial class PolicyManagerWindowsService
+    {
+        private RuleManager _ruleManager;
+        private ServiceHost _serviceHost;
+
+        /// <summary>"PSSession &lt;id&gt; &lt;log&gt;": a rule execution session worker, started by SessionsManager.</summary>
+        static partial void RunSession(string[] args, ref bool handled)
+        {
+            if (args.Length > 0 && args[0] == "PSSession")
+            {
+                new PSSessionModule().Exec(args);
+                handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Opens the configuration database, builds the rule manager and serves RulesService's contracts on the
+        /// named pipe and on TCP (ServiceTcpPort, 7800 by default), the addresses BindingFactory gives the clients.
+        /// </summary>
+        partial void StartServices(string[] args)
+        {
+            var dbManager = DbManager.GetDbManager();
+            _ruleManager = new RuleManager(dbManager, PolicyPlanner.Instance, new PublicApiManager(), new TelemetryManager(false));
+
+            var port = 7800;
+            if (int.TryParse(ConfigurationManager.AppSettings.Get("ServiceTcpPort"), out var configured) && configured > 0)
+                port = configured;
+
+            _serviceHost = new ServiceHost(new RulesService(_ruleManager));
+            var contracts = typeof(RulesService).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false));
+            foreach (var contract in contracts)
+            {
+                _serviceHost.AddServiceEndpoint(contract, BindingFactory.GetBinding(EndpointType.NetPipe), BindingFactory.GetEndpointAddress(EndpointType.NetPipe, "localhost", port).Uri);
+                _serviceHost.AddServiceEndpoint(contract, BindingFactory.GetBinding(EndpointType.NetTcp), BindingFactory.GetEndpointAddress(EndpointType.NetTcp, "localhost", port).Uri);
+            }
+            _serviceHost.Open();
+            GetLog().Info("RulesService serves on port {0} and the named pipe", port);
+        }
+
+        partial void StopServices()
+        {
+            RulesService.NotifyServiceStop();
+            _serviceHost?.Close();
+            _ruleManager?.Dispose();
+        }
+    }
+}
