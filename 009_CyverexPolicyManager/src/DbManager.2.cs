@@ -18,14 +18,6 @@ namespace Cyverex.PolicyManager
         /// </summary>
         readonly DbType[] _db = { DbType.ConfigDb, DbType.ManagmentHistroyDb, DbType.ReportRuleStatisticsDb, DbType.RunHistoryDb, DbType.WorkItemsDb, DbType.VaDb, DbType.SaDb, DbType.ReportsDb };
         #region VARS
-        private string _databaseName = String.Empty;
-        private string _databaseMHName = String.Empty;
-        private string _databaseRHName = String.Empty;
-        private string _databaseTimeSavingsReportsName = String.Empty;
-        private string _databaseWorkItemsName = String.Empty;
-        private string _databaseReportsName = String.Empty;
-        private string _databaseVaName = String.Empty;
-        private string _databaseServiceAdoptionName = String.Empty;
 
         /// <summary>
         /// Threshold in bytes: 1024 * 1024 * 1024 = 1,073,741,824.

@@ -10,7 +10,6 @@ namespace Cyverex.PolicyManager
 {
 	public partial class DbManager
     {
-        private static System.Threading.Mutex _dbLockerMutexWi = null;
 
         /// <summary>
         /// Metodo para obtener la lista de workitems desde la base de datos local.

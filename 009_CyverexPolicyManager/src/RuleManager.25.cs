@@ -14,7 +14,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
-using PolicyTask = Cyverex.PolicyManager.Common.PolicyTask;
+using PolicyTask = Cyverex.PolicyManager.PolicyTask;
 using Newtonsoft.Json;
 using Cyverex.PolicyManager.Common.Misc;
 using Newtonsoft.Json.Linq;

@@ -17,7 +17,7 @@ using System.Security.Principal;
 using System.Text;
 
 using PolicyManagerWindowsService = Cyverex.PolicyManager.PolicyManagerWindowsService;
-using PolicyTask = Cyverex.PolicyManager.Model.PolicyTask;
+using PolicyTask = Cyverex.PolicyManager.PolicyTask;
 using System.Management.Automation;
 using System.Management.Automation.Language;
 using System.Management.Automation.Runspaces;

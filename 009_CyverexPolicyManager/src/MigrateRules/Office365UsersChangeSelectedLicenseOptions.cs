@@ -6,7 +6,7 @@ using Cyverex.PolicyManager.Common.Model;
 using Cyverex.PolicyManager.Licenses;
 using static Cyverex.PolicyManager.MigrateRules.RuleMigratorBase;
 using static Cyverex.PolicyManager.PolicyManagerWindowsService;
-using LicenseCache = Cyverex.PolicyManager.Common.License.LicenseCache;
+using LicenseCache = Cyverex.PolicyManager.Licenses.LicenseCache;
 
 namespace Cyverex.PolicyManager.MigrateRules
 {
