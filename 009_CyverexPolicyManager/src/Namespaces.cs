@@ -155,7 +155,6 @@ namespace Cyverex.PolicyManager.Implementations.Adapters.Service { }
 namespace Cyverex.PolicyManager.LicenseProfile { }
 namespace Cyverex.PolicyManager.ManagementClient.Interface { }
 namespace Cyverex.PolicyManager.Midtier.PSQ.Tools.Comparer { }
-namespace Cyverex.PolicyManager.Misc { }
 namespace Cyverex.PolicyManager.Model.Event { }
 namespace Cyverex.PolicyManager.Models.DirectoryWriteback { }
 namespace Cyverex.PolicyManager.NacAD { }

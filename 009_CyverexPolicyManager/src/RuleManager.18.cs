@@ -5,7 +5,7 @@ using Cyverex.PolicyManager.DB.ServiceAdoption;
 using Cyverex.PolicyManager.Helpers;
 using Cyverex.PolicyManager.Licenses;
 using Cyverex.PolicyManager.Model;
-using Cyverex.PolicyManager.ReportGenerator;
+using static Cyverex.PolicyManager.ReportGenerator;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

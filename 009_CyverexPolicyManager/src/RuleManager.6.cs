@@ -11,7 +11,6 @@ using System.DirectoryServices.Protocols;
 using Page = Cyverex.PolicyManager.Common.Misc.Routes.Page;
 using PageParameterQuery = Cyverex.PolicyManager.Common.Misc.Routes.PageParameterQuery;
 using Cyverex.PolicyManager.Common.AzureAD;
-using Cyverex.PolicyManager.Misc;
 using Cyverex.PolicyManager.Common.QueryPolicyExtension;
 using System.IO;
 using System.Xml.Serialization;

@@ -3,6 +3,7 @@ using Cyverex.Graph.PowerShell.Model;
 using Cyverex.PolicyManager.Common.Domains;
 using Cyverex.PolicyManager.DB.ServiceAdoption;
 using Cyverex.PolicyManager.Model;
+using AssignedLicense = Cyverex.PolicyManager.Model.AssignedLicense;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
