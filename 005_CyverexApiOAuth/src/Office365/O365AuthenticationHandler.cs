@@ -64,7 +64,7 @@ namespace Cyverex.Api.OAuth.Office365
 
 				// A ticket with a null identity keeps the properties, so the return path can still
 				// redirect with an error hint.
-				if (!ValidateCorrelationId(Options.CookieManager, authProperties, _logger))
+				if (!ValidateCorrelationId(authProperties, _logger))
 				{
 					return new AuthenticationTicket(null, authProperties);
 				}
@@ -120,7 +120,7 @@ namespace Cyverex.Api.OAuth.Office365
 				}
 
 				// OAuth2 10.12 CSRF
-				GenerateCorrelationId(Options.CookieManager, properties);
+				GenerateCorrelationId(properties);
 
 				string scope = string.Join(" ", GetScope());
 				// This runs after GenerateCorrelationId so the correlation id travels inside the
