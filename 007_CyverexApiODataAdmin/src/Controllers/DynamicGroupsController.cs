@@ -157,7 +157,7 @@ namespace Cyverex.Api.OData.Admin.Controllers
                             var val = p.Value ?? "";
                             // The anonymizer may rewrite val in place or ask for the row to be
                             // dropped; dropped parameters produce no row at all.
-                            if (isAnonymizeData && Core.Contracts.Misc.AnonymizeData.AnonymizeHelper.AnonymizeDGOutput(p.Name, ref val) == Core.Contracts.Misc.AnonymizeData.AnonymizeAction.Delete) continue;
+                            if (isAnonymizeData && Core.Contracts.Misc.AnonymizeData.AnonymizeHelper.AnonymizeDGOutput(p.Name, ref val) == Core.Contracts.Misc.AnonymizeData.AnonymizeAction.Skip) continue;
 
                             result.Add(new flatCommandParameter()
                             {
@@ -175,7 +175,7 @@ namespace Cyverex.Api.OData.Admin.Controllers
                             var val = p.Value ?? "";
                             // Here the anonymizer is keyed by the parameter's value, whereas the
                             // loop above passes the parameter's name.
-                            if (isAnonymizeData && Core.Contracts.Misc.AnonymizeData.AnonymizeHelper.AnonymizeDGOutput(p.Value, ref val) == Core.Contracts.Misc.AnonymizeData.AnonymizeAction.Delete) continue;
+                            if (isAnonymizeData && Core.Contracts.Misc.AnonymizeData.AnonymizeHelper.AnonymizeDGOutput(p.Value, ref val) == Core.Contracts.Misc.AnonymizeData.AnonymizeAction.Skip) continue;
 
                             result.Add(new flatCommandParameter()
                             {
