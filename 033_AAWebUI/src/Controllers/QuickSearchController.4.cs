@@ -61,7 +61,7 @@ namespace AAWebUI.Controllers
                 
             // Ad is the fallback when the method cannot be read, so a failed lookup reaches the
             // default branch's view values and not single sign-on.
-            AuthMethod MainAuthentication = AuthMethod.Ad;
+            AuthMethod MainAuthentication = AuthMethod.AdForms;
             if (!fatalError)
                 try
                 {
@@ -90,7 +90,7 @@ namespace AAWebUI.Controllers
                 {
                     // Single sign-on returns a redirect on success. Any failure, including missing
                     // tenant fields, falls through to the local view with the error shown.
-                    case AuthMethod.Ms365:
+                    case AuthMethod.O365:
                         {
                             ViewBag.SSEnabled = false;
                             try

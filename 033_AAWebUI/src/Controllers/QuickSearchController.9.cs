@@ -72,7 +72,7 @@ namespace AAWebUI.Controllers
 
             // Self-service is only offered for local authentication; with Ms365 or Okta the
             // external provider owns the account, so the page shows a signed-out notice instead.
-            if (at != AuthMethod.Ms365 && at != AuthMethod.Okta)
+            if (at != AuthMethod.O365 && at != AuthMethod.Okta)
             {
                 try
                 {
@@ -126,7 +126,7 @@ namespace AAWebUI.Controllers
                         imp.End();
                     }
                 }
-                else if (at == AuthMethod.Ms365)
+                else if (at == AuthMethod.O365)
                 {
                     try
                     {

@@ -42,10 +42,10 @@ namespace AAWebUI.Infrastructure
 				{
 					// office365Ext.Value.Value throws if the back end returned a CustomNullable
 					// whose value is unset.
-					if ((webSettings.AuthMethod != AuthMethod.Office365 || office365Ext.Value.Value)) return webSettings.AuthMethod;
+					if ((webSettings.AuthMethod != AuthMethod.O365 || office365Ext.Value.Value)) return webSettings.AuthMethod;
 				}
 			}
-			return AuthMethod.Forms;
+			return AuthMethod.AdForms;
 		}
 
 		internal static bool AllowOffice365ExternalAuth()

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Proxies;
+using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 
 namespace AAWebUI.Models
 {
@@ -55,7 +56,7 @@ namespace AAWebUI.Models
             // including those through the shared instance.
             ServerName = "localhost";
             TcpPort = port;
-            ConnectionType = EndpointType.Tcp;
+            ConnectionType = EndpointType.NetTcp;
         }
         #region Proxy Creators  
         #region private ClientCreators

@@ -1,0 +1,147 @@
+using System;
+using System.Security;
+using System.Security.Claims;
+using System.Security.Principal;
+using Cyverex.PolicyManager.Common.Security;
+
+namespace AAWebUI.Models
+{
+  // The portal's models that its controllers and security helpers use (their files are not in the sources); written
+  // from their callers: the members they read and set.
+
+  /// <summary>How a portal user signed in (stored as a number in the last-login cookie).</summary>
+  public enum AuthenticationFlow
+  {
+    ExplicitCredentials,
+    WindowsIntegrated,
+    Office365,
+    Okta
+  }
+
+  /// <summary>The signed-in user, kept as JSON in the forms ticket's user data.</summary>
+  public class UserInfo
+  {
+    public string Id { get; set; }
+    public string UserName { get; set; }
+    public string Domain { get; set; }
+    public string LoginId { get; set; }
+    public string DisplayName { get; set; }
+    public AuthenticationFlow AuthType { get; set; }
+  }
+
+  /// <summary>The request's principal with the portal user it was made from.</summary>
+  public class CustomPrincipal : ClaimsPrincipal
+  {
+    public CustomPrincipal(IIdentity identity) : base(identity)
+    {
+    }
+
+    public UserInfo User { get; set; }
+  }
+
+  /// <summary>A signed-in user's cached password and principal, keyed by the user's id.</summary>
+  public class PwdInfo
+  {
+    public DateTime Issued { get; set; }
+    public SecureString Pwd { get; set; }
+    public UserInfo UserInfoData { get; set; }
+    public AdminPrincipal AdminPrincipal { get; set; }
+  }
+
+  /// <summary>The sign-in form.</summary>
+  public class LoginModel
+  {
+    public string UserName { get; set; }
+    public string Password { get; set; }
+    public int RememberMe { get; set; }
+    public string Redirect { get; set; }
+    public bool ChangePasswordNextLogon { get; set; }
+    public string OldPassword { get; set; }
+    public string NewPassword { get; set; }
+  }
+
+  /// <summary>A self-service action posted with the sign-in form.</summary>
+  public class SelfServiceData
+  {
+    public string CommandId { get; set; }
+    public string SelectedIds { get; set; }
+    public bool ValidateData { get; set; }
+    public bool GetAdditionalProperties { get; set; }
+    public string SpecifiedParameters { get; set; }
+  }
+
+  /// <summary>A web query's search.</summary>
+  public class SearchParams
+  {
+    public string ExtId { get; set; }
+    public string CommandId { get; set; }
+    public string SearchText { get; set; }
+    public string MaxResult { get; set; }
+    public string ViewID { get; set; }
+    public string GCManagedViewID { get; set; }
+    public string SelectedIds { get; set; }
+    public string Tag { get; set; }
+    public string SelectedSearchScope { get; set; }
+    public string AdditionalReadProperties { get; set; }
+    public string TargetFormPropertyId { get; set; }
+    public string TargetFormActionCommandId { get; set; }
+    public string ProhibitedSearchScopes { get; set; }
+    public string AdditionalColumns { get; set; }
+    public string SearchByDn { get; set; }
+    public string SpecifiedParameters { get; set; }
+  }
+
+  /// <summary>A web action's run.</summary>
+  public class ExecuteParams
+  {
+    public string CommandId { get; set; }
+    public string SelectedIds { get; set; }
+    public bool ValidateData { get; set; }
+    public bool GetAdditionalProperties { get; set; }
+    public string Operation { get; set; }
+    public string SpecifiedParameters { get; set; }
+    public string Tag { get; set; }
+    public string ViewID { get; set; }
+    public string GCManagedViewID { get; set; }
+  }
+
+  /// <summary>The asynchronous operations to check, by id.</summary>
+  public class CheckAsyncParams
+  {
+    public string AsyncIds { get; set; }
+  }
+
+  /// <summary>An object's change history.</summary>
+  public class ChangeHistroyParams
+  {
+    public string SelectedIds { get; set; }
+    public bool UserActivity { get; set; }
+  }
+
+  /// <summary>A report to download or open.</summary>
+  public class DownloadReportParams
+  {
+    public string SelectedIds { get; set; }
+    public bool IsRHReport { get; set; }
+    public bool AsFile { get; set; }
+  }
+
+  /// <summary>A results grid column from the configuration.</summary>
+  public class WebColumnInfo
+  {
+    public string Id { get; set; }
+    public string DisplayName { get; set; }
+    public bool Visible { get; set; }
+    public string Width { get; set; }
+  }
+
+  /// <summary>A results grid column as the page's grid reads it.</summary>
+  public class ActionColumnDef
+  {
+    public string name { get; set; }
+    public string field { get; set; }
+    public string displayName { get; set; }
+    public string width { get; set; }
+    public bool visible { get; set; }
+  }
+}
