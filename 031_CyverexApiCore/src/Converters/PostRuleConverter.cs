@@ -9,18 +9,18 @@ namespace Cyverex.Api.Core.Converters
     /// Converts post-processing rules. The admin side is a PSQueryPolicyRule whose Type is set to
     /// Post, so it shares its admin class with runbooks, web actions and web queries.
     /// </summary>
-    internal sealed class PostRuleConverter : RuleConverter<PSQueryPolicyRule, Model.postRule>
+    internal sealed class PostRuleConverter : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.postRule>
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override Model.postRule CreateGraphInstance()
+        protected override OData.Admin.Contracts.Model.postRule CreateGraphInstance()
         {
-            return new Model.postRule();
+            return new OData.Admin.Contracts.Model.postRule();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.postRule graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.postRule graphObject)
         {
             // The base call runs first because it sets the shared fields; the Type set after it
             // must not be overwritten.
@@ -36,7 +36,7 @@ namespace Cyverex.Api.Core.Converters
             adminObject.FormId = graphObject.FormIDs.ConvertFormId();
         }
 
-        protected override void ConvertToGraphObject(Model.postRule graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.postRule graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

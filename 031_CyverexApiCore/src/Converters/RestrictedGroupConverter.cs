@@ -9,18 +9,18 @@ namespace Cyverex.Api.Core.Converters
     /// Converts restricted group rules to PSGroupPolicyRule. Membership rules, thresholds,
     /// approval, restriction and notification settings are carried in both directions.
     /// </summary>
-    internal sealed class RestrictedGroupConverter : RuleConverter<PSGroupPolicyRule, Model.restrictedGroup>
+    internal sealed class RestrictedGroupConverter : RuleConverter<PSGroupPolicyRule, OData.Admin.Contracts.Model.restrictedGroup>
     {
         protected override PSGroupPolicyRule CreateAdminInstance()
         {
             return new PSGroupPolicyRule();
         }
-        protected override Model.restrictedGroup CreateGraphInstance()
+        protected override OData.Admin.Contracts.Model.restrictedGroup CreateGraphInstance()
         {
-            return new Model.restrictedGroup();
+            return new OData.Admin.Contracts.Model.restrictedGroup();
         }
 
-        protected override void ConvertToAdminObject(PSGroupPolicyRule adminObject, Model.restrictedGroup graphObject)
+        protected override void ConvertToAdminObject(PSGroupPolicyRule adminObject, OData.Admin.Contracts.Model.restrictedGroup graphObject)
         {
             // The base call sets RuleType to Validation and SourceExtId from ExtensionId. Both are
             // overwritten below, so these assignments must stay after it.
@@ -51,7 +51,7 @@ namespace Cyverex.Api.Core.Converters
             adminObject.FormId = graphObject.FormIDs.ConvertFormId();
         }
 
-        protected override void ConvertToGraphObject(Model.restrictedGroup graphObject, PSGroupPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.restrictedGroup graphObject, PSGroupPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

@@ -14,7 +14,7 @@ namespace Cyverex.Api.Core.Converters
     /// </summary>
     internal abstract class RuleConverter<T, V> : IAdminObjectConverter<T, V>
         where T : PolicyRule
-        where V : Model.baseRuleType
+        where V : OData.Admin.Contracts.Model.baseRuleType
     {
         protected abstract T CreateAdminInstance();
         protected abstract V CreateGraphInstance();

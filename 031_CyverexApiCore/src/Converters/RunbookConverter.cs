@@ -7,18 +7,18 @@ namespace Cyverex.Api.Core.Converters
     /// <summary>
     /// Converts runbooks to PSQueryPolicyRule with Type set to Runbook.
     /// </summary>
-    internal sealed class RunbookConverter : RuleConverter<PSQueryPolicyRule, Model.runbook>
+    internal sealed class RunbookConverter : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.runbook>
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override Model.runbook CreateGraphInstance()
+        protected override OData.Admin.Contracts.Model.runbook CreateGraphInstance()
         {
-            return new Model.runbook();
+            return new OData.Admin.Contracts.Model.runbook();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.runbook graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.runbook graphObject)
         {
             // The base call goes first because it sets the shared fields that the Type below must
             // follow.
@@ -33,7 +33,7 @@ namespace Cyverex.Api.Core.Converters
 
         }
 
-        protected override void ConvertToGraphObject(Model.runbook graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.runbook graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

@@ -9,18 +9,18 @@ namespace Cyverex.Api.Core.Converters
     /// Converts web actions to PSQueryPolicyRule with Type set to WebAction. It carries query, pre,
     /// action and post commands, related rules, three settings groups and form data.
     /// </summary>
-    internal sealed class WebActionConverter : RuleConverter<PSQueryPolicyRule, Model.webAction>
+    internal sealed class WebActionConverter : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.webAction>
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override Model.webAction CreateGraphInstance()
+        protected override OData.Admin.Contracts.Model.webAction CreateGraphInstance()
         {
-            return new Model.webAction();
+            return new OData.Admin.Contracts.Model.webAction();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.webAction graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.webAction graphObject)
         {
             base.ConvertToAdminObject(adminObject, graphObject);
 
@@ -42,7 +42,7 @@ namespace Cyverex.Api.Core.Converters
 
         }
 
-        protected override void ConvertToGraphObject(Model.webAction graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.webAction graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

@@ -9,20 +9,20 @@ namespace Cyverex.Api.Core.Converters
     /// Converts web queries to PSQueryPolicyRule with Type set to WebQuery. The base types are
     /// fixed to PSQueryPolicyRule and webQuery whatever type arguments are given.
     /// </summary>
-    internal class WebQueryConverter<TAdminObject, TGraphObject> : RuleConverter<PSQueryPolicyRule, Model.webQuery>
+    internal class WebQueryConverter<TAdminObject, TGraphObject> : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.webQuery>
         where TAdminObject : PSQueryPolicyRule
-        where TGraphObject : Model.webQuery
+        where TGraphObject : OData.Admin.Contracts.Model.webQuery
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override Model.webQuery CreateGraphInstance()
+        protected override OData.Admin.Contracts.Model.webQuery CreateGraphInstance()
         {
-            return new Model.webQuery();
+            return new OData.Admin.Contracts.Model.webQuery();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.webQuery graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.webQuery graphObject)
         {
             // The base call goes first because it sets the shared fields that the Type below must
             // follow.
@@ -40,7 +40,7 @@ namespace Cyverex.Api.Core.Converters
             adminObject.WebFormDefinition = graphObject.WebFormDefinition.ConvertWebFormDefinition();
         }
 
-        protected override void ConvertToGraphObject(Model.webQuery graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.webQuery graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

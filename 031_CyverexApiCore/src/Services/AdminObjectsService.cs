@@ -7,6 +7,7 @@ namespace Cyverex.Api.Core.Services
     using Cyverex.Api.Core.Contracts.Security;
     using Cyverex.Api.Core.Extensions;
     using Cyverex.PolicyManager.Common;
+    using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 
     /// <summary>
     /// Reads admin objects through the cache. Each getter passes a loader that the cache runs on a

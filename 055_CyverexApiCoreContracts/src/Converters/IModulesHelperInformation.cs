@@ -11,6 +11,6 @@ namespace Cyverex.Api.Core.Contracts.Converters
         /// <summary>
         /// Source of the extension settings read by EnsureBuildListToExclude.
         /// </summary>
-        List<PmExtension> GetExtensions();
+        IEnumerable<PmExtension> GetExtensions();
     }
 }

@@ -8,6 +8,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http.Controllers;
+using ODataPath = Microsoft.AspNet.OData.Routing.ODataPath;
 
 namespace Cyverex.Api.Graph.Routing {
 	/// <summary>

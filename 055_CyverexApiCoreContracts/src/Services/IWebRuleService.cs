@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using Cyverex.Api.Core.Contracts.Contexts;
+using Cyverex.Api.Core.Contracts.Security;
+using Cyverex.Api.Core.Contracts.Services;
+using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.Misc;
+
+namespace Cyverex.Api.Core.Contracts.Services
+{
+    public interface IWebRuleService
+    {
+        IEnumerable<PSQueryPolicyRule> GetWebQueries(AuthenticationInfo authInfo);
+        IEnumerable<PSQueryPolicyRule> GetWebActions(AuthenticationInfo authInfo);
+        PSQueryPolicyRule GetWebActionWithContext(AuthenticationInfo authInfo, WebRuleContext context);
+        PSQueryPolicyRule GetWebActionWithContext(AuthenticationInfo authInfo, WebRuleContext context, out PSQueryPolicyRule webQuery);
+        PSQueryPolicyRule GetWebQuery(AuthenticationInfo authInfo, WebRuleContext context);
+        PSQueryPolicyRule GetWebAction(AuthenticationInfo authInfo, WebRuleContext context);
+        IEnumerable<PSQueryPolicyRule> GetWebQueryActions(AuthenticationInfo authInfo, Guid webQueryId);
+        IEnumerable<PSQueryPolicyRule> GetAdminUnitQueries(AuthenticationInfo authInfo, Guid adminUnitId);
+    }
+}
