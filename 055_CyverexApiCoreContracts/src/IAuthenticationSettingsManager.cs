@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Security.Cryptography;
-using Cyverex.Api.Core.Contracts;
 using Cyverex.Api.Core.Contracts.Security;
 using Cyverex.Api.OData.Admin.Contracts.Model;
 using Cyverex.Api.OData.Admin.Contracts.Model.AuthServers;
@@ -12,6 +11,9 @@ using Cyverex.PolicyManager.Common.Proxies;
 
 namespace Cyverex.Api.Core.Contracts
 {
+    /// <summary>
+    /// The authentication server's settings, sign-in flows and account checks.
+    /// </summary>
     public interface IAuthenticationSettingsManager
     {
         authServerDetails GetAuthServerDetails(AuthenticationInfo authInfo);

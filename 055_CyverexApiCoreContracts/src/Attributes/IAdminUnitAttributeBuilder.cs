@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cyverex.Api.Core.Contracts.Attributes.AdminUnits;
 using Cyverex.Api.Core.Contracts.Contexts;
 using Cyverex.Api.Core.Contracts.Services;
 using Cyverex.Api.OData.Admin.Contracts.Model;
@@ -8,6 +7,9 @@ using Cyverex.PolicyManager.Common;
 
 namespace Cyverex.Api.Core.Contracts.Attributes.AdminUnits
 {
+    /// <summary>
+    /// Builds attributes of an admin unit's OData entity.
+    /// </summary>
     public interface IAdminUnitAttributeBuilder
     {
         void Build(adminUnit resultEntity, AdminUnitAttributeContext context);

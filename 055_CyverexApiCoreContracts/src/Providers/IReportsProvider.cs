@@ -4,11 +4,13 @@ using Cyverex.Api.Core.Contracts;
 using Cyverex.Api.Core.Contracts.Model;
 using Cyverex.Api.Core.Contracts.Security;
 using Cyverex.Api.Core.Contracts.Misc;
-using Cyverex.Api.Core.Contracts.Providers;
 using Cyverex.PolicyManager.Common.Misc;
 
 namespace Cyverex.Api.Core.Contracts.Providers
 {
+    /// <summary>
+    /// Change history, user activity, run history and generated reports.
+    /// </summary>
     public interface IReportsProvider
     {
         string GetChangeHistory(AuthenticationInfo authInfo, string id, IAdditionalRequestQueryOptions requestOptions);

@@ -1,6 +1,5 @@
 using Cyverex.Api.Core.Contracts.Annotations;
 using Cyverex.Api.Core.Contracts.Model;
-using Cyverex.Api.Core.Contracts.Providers;
 using Cyverex.Api.Core.Contracts.RuleExecutors;
 using Cyverex.Api.Core.Contracts.Security;
 using Cyverex.Api.Core.Contracts.Services;
@@ -17,6 +16,9 @@ using System.Threading.Tasks;
 
 namespace Cyverex.Api.Core.Contracts.Providers
 {
+    /// <summary>
+    /// A web action's effective annotations under the attribute policies of its admin unit and web query.
+    /// </summary>
     public interface IWebActionEffectiveAnnotationsProvider
     {
         EffectiveAnnotationsContext BuildContext(AuthenticationInfo authInfo, PSQueryPolicyRule webQuery, PSQueryPolicyRule webAction);

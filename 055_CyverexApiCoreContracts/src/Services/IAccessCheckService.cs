@@ -5,6 +5,9 @@ using Cyverex.PolicyManager.Common;
 
 namespace Cyverex.Api.Core.Contracts.Services
 {
+    /// <summary>
+    /// What a caller may see and run: admin units, web queries and actions, rules of each kind, self-service.
+    /// </summary>
     public interface IAccessCheckService
     {
         bool IsGlobalAdmin(AuthenticationInfo authInfo);

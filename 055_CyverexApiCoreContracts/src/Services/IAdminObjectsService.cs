@@ -8,6 +8,9 @@ using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 
 namespace Cyverex.Api.Core.Contracts.Services
 {
+    /// <summary>
+    /// The admin objects the service holds (admin units, rules, groups, extensions and their settings), all of them or those a caller may see.
+    /// </summary>
     public interface IAdminObjectsService
     {
         IReadOnlyDictionary<Guid, AdminUnitWebQuery> GetAllAdminUnits();

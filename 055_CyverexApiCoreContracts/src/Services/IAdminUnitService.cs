@@ -7,6 +7,9 @@ using Cyverex.PolicyManager.Common;
 
 namespace Cyverex.Api.Core.Contracts.Services
 {
+    /// <summary>
+    /// The admin units a caller may see: all of them, or one looked up by id or name.
+    /// </summary>
     public interface IAdminUnitService
     {
         IEnumerable<AdminUnitWebQuery> GetAll(AuthenticationInfo authInfo);

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using Cyverex.Api.Core.Contracts.Contexts;
 using Cyverex.Api.Core.Contracts.Security;
-using Cyverex.Api.Core.Contracts.Services;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Misc;
 
 namespace Cyverex.Api.Core.Contracts.Services
 {
+    /// <summary>
+    /// The web queries and web actions a caller may see, and their lookups by id or name.
+    /// </summary>
     public interface IWebRuleService
     {
         IEnumerable<PSQueryPolicyRule> GetWebQueries(AuthenticationInfo authInfo);
