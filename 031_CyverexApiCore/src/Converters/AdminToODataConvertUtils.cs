@@ -59,8 +59,8 @@ namespace Cyverex.Api.Core.Converters
                 string anonData = item.Val;
                 // With anonymization off the raw value is kept. With it on, AnonymizeRuleSettings
                 // may rewrite anonData through the ref parameter, or it may return
-                // excludeFromResult, which drops the setting entirely.
-                if (!anonimizeData || AnonymizeHelper.AnonymizeRuleSettings(ruileId, item.Id, ref anonData) != AnonymizeAction.excludeFromResult)
+                // Skip, which drops the setting entirely.
+                if (!anonimizeData || AnonymizeHelper.AnonymizeRuleSettings(ruileId, item.Id, ref anonData) != AnonymizeAction.Skip)
                 {
                     result.Add(new OData.Admin.Contracts.Model.settingValue
                     {
@@ -223,7 +223,7 @@ namespace Cyverex.Api.Core.Converters
                         string anonData = es.Val;
 
                         // if anonymization flag specified and the setting must be anonimized
-                        if (!anonimizeData || AnonymizeHelper.AnonymizeExtensionSettings(es.Id, ref anonData) != AnonymizeAction.excludeFromResult)
+                        if (!anonimizeData || AnonymizeHelper.AnonymizeExtensionSettings(es.Id, ref anonData) != AnonymizeAction.Skip)
                         {
                             // use antonymized value of the setting
                             settings.Add(new OData.Admin.Contracts.Model.settingValue
@@ -1014,24 +1014,24 @@ namespace Cyverex.Api.Core.Converters
 
             switch (membershipRule.Type)
             {
-                case MembershipTypenum.QueryEntryRequired:
-                case MembershipTypenum.QueryEntryNotRequired:
+                case MembershipTypenum.IncludeQuery:
+                case MembershipTypenum.ExcludeQuery:
                     return new queryMembershipRule
                     {
                         Id = membershipRule.Id.ToString(),
                         Name = membershipRule.Name,
                         Order = membershipRule.Order,
-                        RuleType = membershipRule.Type == MembershipTypenum.QueryEntryRequired ? membershipRuleType.Membership : membershipRuleType.Exclusion,
+                        RuleType = membershipRule.Type == MembershipTypenum.IncludeQuery ? membershipRuleType.include : membershipRuleType.exclude,
                         QueryCommands = ConvertCommands(membershipRule.RuleQueryCommands)
                     };
-                case MembershipTypenum.ObjEntryRequired:
-                case MembershipTypenum.ObjEntryNotRequired:
+                case MembershipTypenum.IncludeObjects:
+                case MembershipTypenum.ExcludeObjects:
                     return new objectMembershipRule
                     {
                         Id = membershipRule.Id.ToString(),
                         Name = membershipRule.Name,
                         Order = membershipRule.Order,
-                        RuleType = membershipRule.Type == MembershipTypenum.ObjEntryRequired ? membershipRuleType.Membership : membershipRuleType.Exclusion,
+                        RuleType = membershipRule.Type == MembershipTypenum.IncludeObjects ? membershipRuleType.include : membershipRuleType.exclude,
                         Objects = ConvertObjectIdenities(membershipRule.Objects)
                     };
                 default: return null;
