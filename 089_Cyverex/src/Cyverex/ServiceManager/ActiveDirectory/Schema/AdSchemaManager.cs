@@ -172,10 +172,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Schema
         /// </summary>
         public void LoadDefaultSchema()
         {
-            var warmAttrs = templateLoader.Load<AdSchemaAttributeInfo[]>(@"Schema\DefaultDirectoryAttrs.json", false, false);
-            var warmClasses = templateLoader.Load<AdSchemaClassInfo[]>(@"Schema\DefaultDirectoryClasses.json", false, false);
-            var warmSpecifiers = templateLoader.Load<AdDisplaySpecifierInfo[]>(@"Schema\DefaultDirectorySpecifiers.json", false, false);
-            var warmPropertySets = templateLoader.Load<AdSchemaPropertySet[]>(@"Schema\DefaultDirectoryRights.json", false, false);
+            var warmAttrs = templateLoader.Load<AdSchemaAttributeInfo[]>(Path.Combine("Schema", "DefaultDirectoryAttrs.json"), false, false);
+            var warmClasses = templateLoader.Load<AdSchemaClassInfo[]>(Path.Combine("Schema", "DefaultDirectoryClasses.json"), false, false);
+            var warmSpecifiers = templateLoader.Load<AdDisplaySpecifierInfo[]>(Path.Combine("Schema", "DefaultDirectorySpecifiers.json"), false, false);
+            var warmPropertySets = templateLoader.Load<AdSchemaPropertySet[]>(Path.Combine("Schema", "DefaultDirectoryRights.json"), false, false);
 
             if (warmAttrs != null)
                 Array.ForEach(warmAttrs, item => schemaMerger.AddAttributeInfo(item));
