@@ -304,7 +304,7 @@ public class AnnotationCollector : IAnnotationCollector
 
     private void LoadDefaultAnnotations()
     {
-        LoadExternalAnnotations(fileSystemService.GetFullPath(@"SchemaTemplates\Annotations.json"));
+        LoadExternalAnnotations(fileSystemService.GetFullPath("SchemaTemplates/Annotations.json"));
     }
 
 

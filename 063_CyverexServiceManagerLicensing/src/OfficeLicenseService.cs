@@ -41,7 +41,7 @@ namespace Cyverex.ServiceManager.Licensing
         {
             _logger = logger;
             _cacheService = cacheService;
-            _licensesFile = packedFileFactory.CreateInstance(FILEPATH_LICENSES);
+            _licensesFile = packedFileFactory.CreateInstance(new object[] { FILEPATH_LICENSES });
             _requestService = requestService;
             _telemetryService = telemetryService;
 

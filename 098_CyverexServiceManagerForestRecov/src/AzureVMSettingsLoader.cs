@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             _logger = logger;
             // The packed file handle is created once, and its content is read again on every load.
-            _azureVMSettingsData = packedFileFactory.CreateInstance("plugins/azurerecoverysite/AzureVMSettings.expkg");
+            _azureVMSettingsData = packedFileFactory.CreateInstance(new object[] { "plugins/azurerecoverysite/AzureVMSettings.expkg" });
         }
 
         /// <summary>

@@ -244,7 +244,7 @@ namespace Cyverex.ServiceManager.Plugins
             try
             {
                 Directory.CreateDirectory(tempFolderPath);
-                _packedFileFactory.CreateInstance(file).Extract(tempFolderPath);
+                _packedFileFactory.CreateInstance(new object[] { file }).Extract(tempFolderPath);
                 await _templateLoader.LoadAllAsync(tempFolderPath, "*.json");
             }
             finally

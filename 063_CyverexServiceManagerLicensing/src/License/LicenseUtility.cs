@@ -32,9 +32,14 @@ namespace Cyverex.ServiceManager.Licensing.License
             version = FileVersionInfo.GetVersionInfo(executingAssembly.Location);
 
             string dsaPublicKey = ResourceUtils.GetResourceAsString(executingAssembly, "DSApublicKey.key");
-            var serializer = new XmlSerializer(typeof(DSAParameters));
-            using var xTxtReader = new XmlTextReader(new StringReader(dsaPublicKey));
-            dsaParameters = (DSAParameters)serializer.Deserialize(xTxtReader);
+            // Without the public key resource the parameters stay empty, so CheckHash cannot import
+            // them and no signed license verifies.
+            if (dsaPublicKey != null)
+            {
+                var serializer = new XmlSerializer(typeof(DSAParameters));
+                using var xTxtReader = new XmlTextReader(new StringReader(dsaPublicKey));
+                dsaParameters = (DSAParameters)serializer.Deserialize(xTxtReader);
+            }
         }
 
         public LicenseData CreateTrial(string productName, string email, string company)

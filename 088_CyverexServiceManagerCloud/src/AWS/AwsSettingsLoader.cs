@@ -21,8 +21,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
         {
             _logger = logger;
             _cache = cache;
-            _vmSettingsData = packedFileFactory.CreateInstance("plugins/azurerecoverysite/AwsVMSettings.expkg");
-            _recoverySiteDeploymentTemplate = packedFileFactory.CreateInstance("plugins/azurerecoverysite/AwsRecoverySiteCFTemplate.expkg");
+            _vmSettingsData = packedFileFactory.CreateInstance(new object[] { "plugins/azurerecoverysite/AwsVMSettings.expkg" });
+            _recoverySiteDeploymentTemplate = packedFileFactory.CreateInstance(new object[] { "plugins/azurerecoverysite/AwsRecoverySiteCFTemplate.expkg" });
         }
 
         public async Task<VMSettings> LoadVMSettingsAsync() => await LoadAwsVMSettingsAsync();

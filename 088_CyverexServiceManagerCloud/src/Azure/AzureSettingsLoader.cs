@@ -28,11 +28,11 @@ namespace Cyverex.ServiceManager.Cloud.Azure
       _logger = logger;
 
       // The packed files are only bound here and are read on each load call.
-      _vmSettingsData = packedFileFactory.CreateInstance(
-        "plugins/azurerecoverysite/AzureVMSettings.expkg");
+      _vmSettingsData = packedFileFactory.CreateInstance(new object[] {
+        "plugins/azurerecoverysite/AzureVMSettings.expkg" });
 
-      _recoverySiteDeploymentTemplate = packedFileFactory.CreateInstance(
-        "plugins/azurerecoverysite/RecoverySiteARMTemplate.expkg");
+      _recoverySiteDeploymentTemplate = packedFileFactory.CreateInstance(new object[] {
+        "plugins/azurerecoverysite/RecoverySiteARMTemplate.expkg" });
 
       _cache = cache;
     }
