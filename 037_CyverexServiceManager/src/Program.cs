@@ -29,22 +29,7 @@ public class Program
         // Runs before the host is built so patched settings are visible to configuration loading.
         ConfigurationFile.Patch();
 
-        var host = WebHost.CreateDefaultBuilder<Startup>(args)
-            .ConfigureServices(svc =>
-            {
-                svc.AddCommandLine(args);
-            })
-            .ConfigureCoreLogging()
-            .ConfigureInjectionServices()
-            .ConfigureHttpEngine()
-            .UseContentRoot(AppContext.BaseDirectory)
-            .UseDefaultServiceProvider(o =>
-            {
-                // Scope validation is off, so scoped services may be taken from the root provider.
-                o.ValidateScopes = false;
-            })
-            .AddServer(builder => builder.UseCloudRelay())
-            .Build();
+        var host = CreateWebHostBuilder(args).Build();
 
         var globalLogger = host.Services.GetService<IEventLog>();
         var messageLogger = host.Services.GetService<IMessageLogger>();
@@ -116,6 +101,23 @@ public class Program
             ));
         }
     }
+
+    public static IWebHostBuilder CreateWebHostBuilder(string[] args) =>
+        WebHost.CreateDefaultBuilder<Startup>(args)
+            .ConfigureServices(svc =>
+            {
+                svc.AddCommandLine(args);
+            })
+            .ConfigureCoreLogging()
+            .ConfigureInjectionServices()
+            .ConfigureHttpEngine()
+            .UseContentRoot(AppContext.BaseDirectory)
+            .UseDefaultServiceProvider(o =>
+            {
+                // Scope validation is off, so scoped services may be taken from the root provider.
+                o.ValidateScopes = false;
+            })
+            .AddServer(builder => builder.UseCloudRelay());
 
     public static void CreateDump()
     {
