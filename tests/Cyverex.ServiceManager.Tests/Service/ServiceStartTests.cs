@@ -24,6 +24,14 @@ public class ServiceStartTests(ServiceStartTests.Service service) : IClassFixtur
 {
     public class Service : WebApplicationFactory<Program>
     {
+        public Service()
+        {
+            // The service finds the local time zone among the listed ones, as on Windows; here the local zone
+            // is the alias Etc/UTC, which is not listed, so the test runs in UTC (dotnet run: launchSettings.json).
+            Environment.SetEnvironmentVariable("TZ", "UTC");
+            TimeZoneInfo.ClearCachedData();
+        }
+
         protected override void ConfigureWebHost(IWebHostBuilder builder) =>
             builder.UseContentRoot(AppContext.BaseDirectory).UseEnvironment(Environments.Production)
                 // The bearer scheme reads the token server's keys from the service's own authority

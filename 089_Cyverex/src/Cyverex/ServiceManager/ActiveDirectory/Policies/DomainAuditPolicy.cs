@@ -31,7 +31,7 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 	private readonly IEdmEntityType managedPartitionType;
 	private readonly IEdmEntityType liveDomainType;
 	private readonly IRequestService requestService;
-	private readonly CommonAce defaultAce;
+	private readonly Lazy<CommonAce> defaultAce;
 	private readonly IAdDomainManager domainManager;
 
 	/// <summary>
@@ -53,13 +53,12 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 		managedPartitionType = schema.GetEntityType("cyverex.graph.managedPartition");
 		liveDomainType = schema.GetEntityType("microsoft.ad.msAdPartition");
 		var rights = AdsRights.ADS_RIGHT_DS_WRITE_PROP | AdsRights.ADS_RIGHT_DS_READ_PROP;
-		var worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 		// The same ACE is matched to report the flag, added to enable it and removed to disable
 		// it, so changing its flags, rights or trustee makes domains audited under the old entry
-		// read as disabled.
-		defaultAce = new CommonAce(
-			AceFlags.ContainerInherit | AceFlags.SuccessfulAccess, AceQualifier.SystemAudit, (int)rights, worldSid,
-			false, null);
+		// read as disabled. It is built on first use: security identifiers exist on Windows only.
+		defaultAce = new Lazy<CommonAce>(() => new CommonAce(
+			AceFlags.ContainerInherit | AceFlags.SuccessfulAccess, AceQualifier.SystemAudit, (int)rights,
+			new SecurityIdentifier(WellKnownSidType.WorldSid, null), false, null));
 	}
 
 	/// <inheritdoc />
@@ -126,11 +125,11 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 
 			if (shouldEnable)
 			{
-				sd.AddAuditAce(defaultAce);
+				sd.AddAuditAce(defaultAce.Value);
 			}
 			else
 			{
-				sd.RemoveAuditAce(defaultAce);
+				sd.RemoveAuditAce(defaultAce.Value);
 			}
 
 			var graphObject = new GraphObject();
@@ -190,7 +189,7 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 		}
 
 		// A missing descriptor reports false rather than failing the read.
-		return descriptor != null && descriptor.IsAuditAceSet(defaultAce);
+		return descriptor != null && descriptor.IsAuditAceSet(defaultAce.Value);
 	}
 
 	private bool IsDomainRequest(Request request)

@@ -36,10 +36,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
         {
             this.schema = schema;
             this.userType = schema.GetEntityType("microsoft.ad.user");
-            // The well-known self and everyone SIDs are built once here and compared as strings
-            // against each entry's principal.
-            this.selfSid = new SecurityIdentifier(WellKnownSidType.SelfSid, null).ToString();
-            this.worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null).ToString();
+            // The well-known self and everyone SIDs, in the string form SecurityIdentifier (Windows
+            // only) gives them, compared against each entry's principal.
+            this.selfSid = "S-1-5-10";
+            this.worldSid = "S-1-1-0";
         }
 
         public override Task PreGetAsync(GetObjectRequest request)
