@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Licensing.Contracts;
 using Cyverex.ServiceManager.Licensing.Extensions;
+using Cyverex.ServiceManager.Licensing.License;
 using Cyverex.ServiceManager.Licensing.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Licensing;
 using log4net;
@@ -12,16 +13,18 @@ namespace Cyverex.ServiceManager.Tests.Licensing;
 public class LicensingTests
 {
     [Fact]
-    public void LicenceVerifier_CannotBeBuiltWithoutTheSigningKeyTheProductShips()
+    public void LicenceVerifier_WithoutTheSigningKeyTheProductShips_VerifiesNoSignedLicence()
     {
-        // the DSA public key resource is not in the repository, so the licence utility that checks
-        // signatures and trial hashes refuses to start and no licence file can be verified
+        // the DSA public key resource is not in the repository, so the licence utility has no key to
+        // check signatures against and every signed licence is refused
         using var provider = new ServiceCollection()
             .AddSingleton(LogManager.GetLogger(typeof(LicensingTests)))
             .AddLicensingServices(new ConfigurationBuilder().Build())
             .BuildServiceProvider();
 
-        Assert.ThrowsAny<Exception>(() => provider.GetRequiredService<ILicenseUtility>());
+        var check = provider.GetRequiredService<ILicenseUtility>().CheckIntegrity(
+            new LicenseData { Product = "Guardian", LicType = LicenseType.Perpetual, Key = new byte[40] });
+        Assert.False(check.IsValid);
     }
 
     [Fact]
