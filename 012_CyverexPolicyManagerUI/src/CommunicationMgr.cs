@@ -56,9 +56,9 @@ namespace Cyverex.PolicyManagerUI
                 UpdateStatusEvent(status);
             }
 
-            // Only the Terminated status marks the service as stopped. The next
+            // Only the Stoped status marks the service as stopped. The next
             // GetRulesManagerClient call then replaces the event client and subscribes again.
-            if (status.Status == ServiceExecutionStatusEnum.Terminated)
+            if (status.Status == ServiceExecutionStatusEnum.Stoped)
             {
                 _wasStoped = true;
             }
@@ -71,7 +71,7 @@ namespace Cyverex.PolicyManagerUI
         {
             // The event channel's state is checked on every rules call. A channel that is Faulted,
             // Closed or Closing can no longer deliver callbacks, so it is treated the same as a
-            // Terminated status event.
+            // Stoped status event.
             if (_client != null)
             {
                 var state = _client.State;
@@ -217,7 +217,7 @@ namespace Cyverex.PolicyManagerUI
             // ConnectionType before asking for channels.
             ServerName = "localhost";
             TcpPort = tcpPort;
-            ConnectionType = EndpointType.Tcp;
+            ConnectionType = EndpointType.NetTcp;
         }
 
         public ModulesManagerClient GetModulesManagerClient()

@@ -493,6 +493,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         ExcludeObjects = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Any = 4,
     }
     
     [System.SerializableAttribute()]
@@ -796,6 +799,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         CmdLetExt = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Get = 3,
     }
     
     [System.SerializableAttribute()]
@@ -994,6 +1000,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Assignment = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Group = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Query = 4,
     }
     
     [System.SerializableAttribute()]
@@ -1014,6 +1026,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         WebQueryCommand = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        System = 5,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SystemSingle = 6,
     }
     
     [System.SerializableAttribute()]

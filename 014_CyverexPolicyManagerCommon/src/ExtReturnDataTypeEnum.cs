@@ -17,6 +17,9 @@ namespace Cyverex.PolicyManager.Common
         Error,
 
         [EnumMember]
-        Confirm
+        Confirm,
+
+        [EnumMember]
+        String
     }
 }
