@@ -321,19 +321,19 @@ namespace Cyverex.PolicyManagerUI.TreeItems
             }
         }
 
-        private CmdLetsUI.ConfigFileRootNode _licenseinfo;
+        private ConfigFileRootNode _licenseinfo;
 
         /// <summary>
         /// Reads the license definitions from a stored parameter. When it is blank, the result from
         /// the previous call is returned, or null if none was loaded.
         /// </summary>
-        public CmdLetsUI.ConfigFileRootNode GetAllLicenseInfo()
+        public ConfigFileRootNode GetAllLicenseInfo()
         {
             string licenseDef =
                 CmdLetsUI.ParameterExtViewModel.GetHeavyParameter("Office365_LicenseDef", true);
             if (!string.IsNullOrWhiteSpace(licenseDef))
             {
-                _licenseinfo = CmdLetsUI.ConfigFileRootNode.FromXml(licenseDef.Trim('\r', '\n', ' '));
+                _licenseinfo = ConfigFileRootNode.FromXml(licenseDef.Trim('\r', '\n', ' '));
             }
             return _licenseinfo;
         }
@@ -347,7 +347,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
             DisabledPlans.Clear();
             if (_gSettings != null && _gSettings.DisabledSkuIds != null && _gSettings.DisabledSkuIds.Count > 0)
             {
-                CmdLetsUI.ConfigFileRootNode licenseDef = GetAllLicenseInfo();
+                ConfigFileRootNode licenseDef = GetAllLicenseInfo();
                 foreach (var skuId in _gSettings.DisabledSkuIds)
                 {
                     // Shows the raw SKU id when the definitions are missing or have no entry for
