@@ -107,5 +107,15 @@ namespace Cyverex.PolicyManagerUI
         {
             get { return null; }
         }
+
+        public virtual Visibility ShowRGReplWarningControls
+        {
+            get { return Visibility.Collapsed; }
+        }
+
+        public virtual Visibility ShowFGReplWarningControls
+        {
+            get { return Visibility.Collapsed; }
+        }
     }
 }
