@@ -135,13 +135,13 @@ namespace Cyverex.PolicyManagerUI
                                                 $" ● Minimum length: {policy.LengthAlphaNumericSettings.MinLength} | Maximum length: {policy.LengthAlphaNumericSettings.MaxLength}." :
                                                 $" ● Minimum length: {policy.LengthAlphaNumericSettings.MinLength}.");
                                             AlphabeticalOptionsEnum alpha = policy.LengthAlphaNumericSettings.AlphabeticalOptions;
-                                            if (alpha == AlphabeticalOptionsEnum.DoNotAllowAlphabetic)
+                                            if (alpha == AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter)
                                                 passwordDefinition.AppendLine(" ● Do not allow Alphabetic characters.");
-                                            else if (alpha == AlphabeticalOptionsEnum.MustUpperLower)
+                                            else if (alpha == AlphabeticalOptionsEnum.ForceMixedCase)
                                                 passwordDefinition.AppendLine(" ● Alphabetic characters must include lowercase and uppercase.");
-                                            else if (alpha == AlphabeticalOptionsEnum.NoLowercase)
+                                            else if (alpha == AlphabeticalOptionsEnum.LowerNotAllowed)
                                                 passwordDefinition.AppendLine(" ● Do not allow Lowercase.");
-                                            else if (alpha == AlphabeticalOptionsEnum.NoUppercase)
+                                            else if (alpha == AlphabeticalOptionsEnum.UpperNotAllowed)
                                                 passwordDefinition.AppendLine(" ● Do not allow Uppercase.");
 
                                             var alphaMustCharacters = policy.LengthAlphaNumericSettings.MustCharacters;
@@ -149,7 +149,7 @@ namespace Cyverex.PolicyManagerUI
                                             // alphabetic option already forbids that kind of
                                             // character, so the summary never asks for characters
                                             // it also disallows.
-                                            if (alphaMustCharacters != null && alphaMustCharacters.Enable && alpha != AlphabeticalOptionsEnum.DoNotAllowAlphabetic)
+                                            if (alphaMustCharacters != null && alphaMustCharacters.Enable && alpha != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter)
                                             {
                                                 passwordDefinition.AppendLine(alphaMustCharacters.Maximum >= 1 ?
                                                 $" ● Require alphabetic characters Minimum: {alphaMustCharacters.Minimum} | Maximum : {alphaMustCharacters.Maximum}." :
@@ -157,7 +157,7 @@ namespace Cyverex.PolicyManagerUI
                                             }
 
                                             var alphaUpperCharacters = policy.LengthAlphaNumericSettings.MustUppercaseCharacters;
-                                            if (alphaUpperCharacters != null && alphaUpperCharacters.Enable && alpha != AlphabeticalOptionsEnum.NoUppercase && alpha != AlphabeticalOptionsEnum.DoNotAllowAlphabetic)
+                                            if (alphaUpperCharacters != null && alphaUpperCharacters.Enable && alpha != AlphabeticalOptionsEnum.UpperNotAllowed && alpha != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter)
                                             {
                                                 passwordDefinition.AppendLine(alphaUpperCharacters.Maximum >= 1 ?
                                                $" ● Require Uppercase alphabetic characters Minimum: {alphaUpperCharacters.Minimum} | Maximum : {alphaUpperCharacters.Maximum}." :
@@ -165,7 +165,7 @@ namespace Cyverex.PolicyManagerUI
                                             }
 
                                             var alphaLowerCharacters = policy.LengthAlphaNumericSettings.MustLowercaseCharacters;
-                                            if (alphaLowerCharacters != null && alphaLowerCharacters.Enable && alpha != AlphabeticalOptionsEnum.NoLowercase && alpha != AlphabeticalOptionsEnum.DoNotAllowAlphabetic)
+                                            if (alphaLowerCharacters != null && alphaLowerCharacters.Enable && alpha != AlphabeticalOptionsEnum.LowerNotAllowed && alpha != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter)
                                             {
                                                 passwordDefinition.AppendLine(alphaLowerCharacters.Maximum >= 1 ?
                                                $" ● Require Lowercase alphabetic characters Minimum: {alphaLowerCharacters.Minimum} | Maximum : {alphaLowerCharacters.Maximum}." :
@@ -411,19 +411,19 @@ namespace Cyverex.PolicyManagerUI
 
                                     // Each mode appends its own label. A mode not listed here
                                     // leaves just "Conflict: " before any further parts.
-                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.Stop)
+                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.StopAndNotify)
                                     {
                                         altDefinition.Append("Stop");
                                     }
-                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.AddCounter)
+                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.ContinueAndSuffixWithCounter)
                                     {
                                         altDefinition.Append("Add counter");
                                     }
-                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.TryAlternate)
+                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.TryAlternativeStopAndNotify)
                                     {
                                         altDefinition.Append("Try alternate");
                                     }
-                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.AlternateWithCounter)
+                                    if (altPolicy.ConflictResolution == ConflictResolutionMode.TryAlternativeAndSuffixWithCounter)
                                     {
                                         altDefinition.Append("Alternate with counter");
                                     }

@@ -3,6 +3,8 @@ using System.Windows;
 using System.Windows.Input;
 
 using Cyverex.CommonUI;
+using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManagerUI.Utils;
 using Cyverex.PolicyManagerUI.PolicyManagerReference;
 using Cyverex.PolicyManagerUI.Properties;
 using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
@@ -42,8 +44,8 @@ namespace Cyverex.PolicyManagerUI {
       Notify("AccountPassword");
     }
 
-    Settings _initialSettings;
-    Settings _settings;
+    PolicyManagerSettings _initialSettings;
+    PolicyManagerSettings _settings;
 
     public String SmtpServerName {
       get { return _settings.SmtpServerName; }
@@ -146,7 +148,7 @@ namespace Cyverex.PolicyManagerUI {
       }
     }
 
-    private Boolean SettingsEqual(Settings settings1, Settings settings2) {
+    private Boolean SettingsEqual(PolicyManagerSettings settings1, PolicyManagerSettings settings2) {
       if(settings1.SmtpServerName != settings2.SmtpServerName
         || settings1.SmtpPort != settings2.SmtpPort
         || settings1.SmtpEnableSSL != settings2.SmtpEnableSSL
@@ -168,7 +170,7 @@ namespace Cyverex.PolicyManagerUI {
     public ICommand CancelCommand {
       get {
         return new RCommand(delegate() {
-          Settings settings = CommunicationManager.GetSettings();
+          PolicyManagerSettings settings = CommunicationManager.GetSettings();
           if(settings != null) {
             _initialSettings = settings;
             _settings = ObjectCopier.Clone(settings);
