@@ -4,7 +4,6 @@ using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.Misc.HybridReports;
 using Cyverex.PolicyManager.Common.Misc.RestrictedGroupReports;
-using DEL = Cyverex.PolicyManager.Common.Misc.DirtyExtraLogging;
 
 namespace Cyverex.PolicyManager
 {

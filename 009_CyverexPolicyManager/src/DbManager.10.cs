@@ -27,7 +27,7 @@ namespace Cyverex.PolicyManager
 				// new=False opens the existing database file instead of replacing it. CREATE TABLE
 				// IF NOT EXISTS leaves an existing table and its rows untouched, so this method
 				// can run on every start.
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					SQLiteCommand command = new SQLiteCommand("CREATE TABLE IF NOT EXISTS adminUnitsDb " +
 							"(auId BLOB PRIMARY KEY, parentAuId BLOB, " +
@@ -67,7 +67,7 @@ namespace Cyverex.PolicyManager
 
 				// The license profile table lives in the admin unit database file, next to
 				// adminUnitsDb. Every profile method opens that same file.
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					SQLiteCommand command = new SQLiteCommand("CREATE TABLE IF NOT EXISTS licenseProfilesDb " +
 							"(profileId BLOB PRIMARY KEY, " +
@@ -105,7 +105,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 					using (SQLiteCommand command = new SQLiteCommand("DELETE FROM 'licenseProfilesDb' WHERE profileId = @parameter0;", connection))
@@ -178,7 +178,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 				
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 
@@ -295,7 +295,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 
@@ -368,7 +368,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 
@@ -413,7 +413,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 					using (SQLiteCommand command = new SQLiteCommand("DELETE FROM 'adminUnitsDb' WHERE auId = @parameter0;", connection))
@@ -484,7 +484,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 				
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 
@@ -576,7 +576,7 @@ namespace Cyverex.PolicyManager
 			{
 				_dbLockerMutex.WaitOne();
 
-				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AdminUnitDbFile))))
+				using (SQLiteConnection connection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
 				{
 					connection.Open();
 

@@ -25,8 +25,8 @@ namespace Cyverex.PolicyManager
             {
                 // Every method here that touches the report database file takes this same named
                 // mutex, so that schema changes, reads and writes are serialized.
-                GetMutex(DbType.Report).WaitOne();
-                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     SQLiteCommand sqlite_cmd = new SQLiteCommand($"CREATE TABLE IF NOT EXISTS seriesDb (id INTEGER PRIMARY KEY, seriesId INTEGER, dataR1 REAL, dataI1 INTEGER, dataR2 REAL, dataI2 INTEGER, dataR3 REAL, dataI3 INTEGER, dataR4 REAL, dataI4 INTEGER, dataR5 REAL, dataI5 INTEGER, dataR6 REAL, dataI6 INTEGER, dataR7 REAL, dataI7 INTEGER, dataR8 REAL, dataI8 INTEGER, CollectedAt datetime);", sqlite_conn);
                     sqlite_conn.Open();
@@ -42,12 +42,12 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             // This runs after the report mutex is released. UpgradeDbVersion takes the mutex
             // itself around its own delete-and-insert.
-            UpgradeDbVersion(DbType.Report, ReportDatabaseVersion);
+            UpgradeDbVersion(DbType.TimeSavingDb, ReportDatabaseVersion);
             PolicyManagerWindowsService.GetLog().Trace($"InitNewReportDatabase<<");
         }
         /// <summary>
@@ -60,8 +60,8 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(DbType.Report).WaitOne();
-                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     SQLiteCommand sqlite_cmd = new SQLiteCommand($"CREATE TABLE IF NOT EXISTS webQuerySharedQuotaDb (id INTEGER PRIMARY KEY, ruleID TEXT, calculatedData TEXT, CollectedAt datetime);", sqlite_conn);
                     sqlite_conn.Open();
@@ -77,10 +77,10 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
-            UpgradeDbVersion(DbType.Report, ReportDatabaseVersion);
+            UpgradeDbVersion(DbType.TimeSavingDb, ReportDatabaseVersion);
             PolicyManagerWindowsService.GetLog().Trace($"InitWebQuerySharedQuotaDb<<");
         }
         /// <summary>
@@ -89,15 +89,15 @@ namespace Cyverex.PolicyManager
         /// </summary>
         private void InitSACacheTable()
         {
-            if (IsTableExists("cacheDb", DbType.Report))
+            if (IsTableExists("cacheDb", DbType.TimeSavingDb))
                 return;
 
             PolicyManagerWindowsService.GetLog().Trace($"InitSACacheTable>>");
 
             try
             {
-                GetMutex(DbType.Report).WaitOne();
-                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     SQLiteCommand sqlite_cmd = new SQLiteCommand($"CREATE TABLE IF NOT EXISTS cacheDb (id INTEGER PRIMARY KEY, seriesId INTEGER, ruleID TEXT, data1 TEXT, data2 TEXT, data3 TEXT, data4 TEXT, data5 TEXT, data6 TEXT, data7 TEXT, data8 TEXT, CollectedAt datetime);", sqlite_conn);
                     sqlite_conn.Open();
@@ -113,7 +113,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"InitSACacheTable<<");
@@ -163,8 +163,8 @@ namespace Cyverex.PolicyManager
             try
             {
                 PolicyManagerWindowsService.GetLog().Trace($"GetSACacheTable>>{seriesId}:{ruleId}");
-                GetMutex(DbType.Report).WaitOne();
-                using (SQLiteConnection sqlite_conn1 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection sqlite_conn1 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     sqlite_conn1.Open();
                     // The ORDER BY with LIMIT 1 picks the newest row even if duplicate (seriesId,
@@ -213,7 +213,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             return kvp;
@@ -234,7 +234,7 @@ namespace Cyverex.PolicyManager
                 // The mutex is held across the nested GetSACacheTable call, which waits on the
                 // same mutex again. This works because a Mutex can be re-acquired by the thread
                 // that owns it, as long as each WaitOne is paired with a ReleaseMutex.
-                GetMutex(DbType.Report).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
 
                 var schemaAttrCache = new SchemaAttrCache();
 
@@ -260,7 +260,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"GetADSchemaAttributeCache<<");
@@ -279,7 +279,7 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(DbType.Report).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
 
                 var schemaAttrCache = new SchemaAttrCache();
 
@@ -307,7 +307,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"SetADSchemaAttributeCache<<");
@@ -324,9 +324,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(DbType.Report).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 PolicyManagerWindowsService.GetLog().Trace($"ResetSACacheTable>>");
-                using (SQLiteConnection sqlite_conn1 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                using (SQLiteConnection sqlite_conn1 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     sqlite_conn1.Open();
                     using (SQLiteCommand command1 = new SQLiteCommand($"DELETE from 'cacheDb' WHERE ruleID=@parameter1 AND seriesId=@parameter0;", sqlite_conn1))
@@ -345,7 +345,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"ResetSACacheTable<<");
@@ -361,10 +361,10 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                GetMutex(DbType.Report).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 PolicyManagerWindowsService.GetLog().Trace($"UpdateSACacheTable>>");
                
-                using (SQLiteConnection sqlite_conn2 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                using (SQLiteConnection sqlite_conn2 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     sqlite_conn2.Open();
                     long recordCount = 0;
@@ -430,7 +430,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"UpdateSACacheTable<<");
@@ -497,8 +497,8 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(DbType.Report).WaitOne();
-                using (SQLiteConnection sqlite_conn1 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection sqlite_conn1 = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     sqlite_conn1.Open();
                     // The inner catch handles query errors, such as a missing timeSavingsDb table,
@@ -534,7 +534,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             return bRetVal;
@@ -546,9 +546,9 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                GetMutex(DbType.Report).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 PolicyManagerWindowsService.GetLog().Trace($"AddTimeSavingRecord>>");
-                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     sqlite_conn.Open();
                     using (SQLiteCommand command1 = new SQLiteCommand($"INSERT INTO 'timeSavingsDb' ('TimeSaving','RulesRuns','CategoryTag','CollectedAt') VALUES (@parameter0, @parameter1, @parameter2, @parameter3);", sqlite_conn))
@@ -568,7 +568,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"AddTimeSavingRecord<<");
@@ -585,12 +585,12 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                GetMutex(DbType.Report).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 // recToUpdate is dereferenced inside the try, so a null list returns false. The
                 // mutex is already held at that point and is released in the finally block.
                 PolicyManagerWindowsService.GetLog().Trace($"AddTimeSavingRecord Bulk>> Count: {recToUpdate.Count}");
 
-                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.Report)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                using (SQLiteConnection sqlite_conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.TimeSavingDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     sqlite_conn.Open();
 
@@ -621,7 +621,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Report).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace($"AddTimeSavingRecord Bulk<<");

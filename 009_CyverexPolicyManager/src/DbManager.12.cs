@@ -15,11 +15,11 @@ namespace Cyverex.PolicyManager
             TimeSavingsData[] rtval = new TimeSavingsData[0];
             try
             {
-                GetMutex(DbType.StatisticsDb).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 // new=False means the database file must already exist. With
                 // datetimeformat=CurrentCulture, the (DateTime) casts on CollectedAt depend on the
                 // stored text matching the format this connection expects.
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
                     try
@@ -76,7 +76,7 @@ namespace Cyverex.PolicyManager
             {
                 // Released in finally so that an exception from the connection or query cannot
                 // leave other statistics callers blocked.
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             return rtval;
         }
@@ -151,8 +151,8 @@ namespace Cyverex.PolicyManager
                 // The mutex is taken only after the SQL text is picked. An unmatched report type
                 // leaves sql empty, so the command fails inside the inner catch and an empty list
                 // is returned.
-                GetMutex(DbType.StatisticsDb).WaitOne();
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
                     try
@@ -191,7 +191,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetTimeSaveRecordsRange<<");
             return rtval;
@@ -204,9 +204,9 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                GetMutex(DbType.StatisticsDb).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 PolicyManagerWindowsService.GetLog().Trace("AddSerriesRecord>>");
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
                     using (var cmd = new SQLiteCommand("INSERT INTO 'seriesDb' ('seriesId','CollectedAt','dataR1','dataI1','dataR2','dataI2','dataR3','dataI3','dataR4','dataI4','dataR5','dataI5','dataR6','dataI6','dataR7','dataI7','dataR8','dataI8') " +
@@ -246,7 +246,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("AddSerriesRecord<<");
             return true;
@@ -285,9 +285,9 @@ namespace Cyverex.PolicyManager
             }
             try
             {
-                GetMutex(DbType.StatisticsDb).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 PolicyManagerWindowsService.GetLog().Trace("UpdateSerriesRecord>>");
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
 
@@ -365,7 +365,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("UpdateSerriesRecord<<");
             return true;
@@ -404,8 +404,8 @@ namespace Cyverex.PolicyManager
             {
                 PolicyManagerWindowsService.GetLog().Trace("GetLastSeriesRecord>>");
                 List<String> roles = new List<String>();
-                GetMutex(DbType.StatisticsDb).WaitOne();
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
                     // Only the newest row counts. With several rows for one series, the latest
@@ -457,7 +457,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             return retval;
         }
@@ -465,9 +465,9 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                GetMutex(DbType.StatisticsDb).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
                 PolicyManagerWindowsService.GetLog().Trace("UpdateLicenseQuota>>");
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
 
@@ -515,7 +515,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("UpdateLicenseQuota<<");
             return true;
@@ -529,8 +529,8 @@ namespace Cyverex.PolicyManager
             try
             {
                 PolicyManagerWindowsService.GetLog().Trace("GetLicenseQuotaData>>");
-                GetMutex(DbType.StatisticsDb).WaitOne();
-                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.StatisticsDb))))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (var con = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     con.Open();
                     using (var cmd = new SQLiteCommand(@"select * from webQuerySharedQuotaDb where ruleID=@parameter0 order by CollectedAt DESC LIMIT 1", con))
@@ -576,7 +576,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.StatisticsDb).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             return retval;
         }

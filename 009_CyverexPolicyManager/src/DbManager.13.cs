@@ -33,12 +33,12 @@ namespace Cyverex.PolicyManager
 
                 // Takes the shared-quota mutex so reads do not overlap other users of the same
                 // store. The finally block releases it.
-                GetMutex(DbType.SharedQuota).WaitOne();
+                GetMutex(DbType.TimeSavingDb).WaitOne();
 
                 using (
                     var connection =
                         new SQLiteConnection(String.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                            GetDbFileName(DbType.SharedQuota))))
+                            GetDbFileName(DbType.TimeSavingDb))))
                 {
                     connection.Open();
                     using (SQLiteCommand command = new SQLiteCommand("select * from webQuerySharedQuotaDb", connection))
@@ -93,7 +93,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.SharedQuota).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
             return ret;
         }
@@ -111,7 +111,7 @@ namespace Cyverex.PolicyManager
                 using (
                     var connection =
                         new SQLiteConnection(String.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                            GetDbFileName(DbType.RunHistory))))
+                            GetDbFileName(DbType.RunHistoryDb))))
                 {
                     
 
@@ -214,7 +214,7 @@ namespace Cyverex.PolicyManager
                 using (
                     var connection =
                         new SQLiteConnection(String.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                            GetDbFileName(DbType.RunHistory))))
+                            GetDbFileName(DbType.RunHistoryDb))))
                 {
 
                     connection.Open();

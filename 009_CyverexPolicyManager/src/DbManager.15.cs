@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManager
                         try
                         {
                             _dbLockerMutexMh.WaitOne();
-                            using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ChangeHistory))))
+                            using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ManagementHistroyDb))))
                             {
                                 conn.Open();
                                 using (var cmd = new SQLiteCommand("SELECT * FROM 'changesDb'", conn))
@@ -173,7 +173,7 @@ namespace Cyverex.PolicyManager
                                                 // writing a chunk. Reading the source file happens
                                                 // outside it.
                                                 _dbLockerMutexMh.WaitOne();
-                                                using (SQLiteConnection connMh = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ChangeHistory))))
+                                                using (SQLiteConnection connMh = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ManagementHistroyDb))))
                                                 {
                                                     connMh.Open();
                                                     using (var transaction = connMh.BeginTransaction())
@@ -238,7 +238,7 @@ namespace Cyverex.PolicyManager
                                     try
                                     {
                                         _dbLockerMutexMh.WaitOne();
-                                        using (SQLiteConnection connMh = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ChangeHistory))))
+                                        using (SQLiteConnection connMh = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ManagementHistroyDb))))
                                         {
                                             connMh.Open();
                                             using (var transaction = connMh.BeginTransaction())
@@ -357,9 +357,9 @@ namespace Cyverex.PolicyManager
             Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace($"GetTotalRunsInfo>>");
             try
             {
-                GetMutex(DbType.Info).WaitOne();
+                GetMutex(DbType.RunHistoryDb).WaitOne();
 
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Info))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb))))
                 {
                     conn.Open();
                     using (var cmd = new SQLiteCommand("SELECT recordData FROM 'totalRuleRuns' where id=@parameter0", conn))
@@ -392,7 +392,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Info).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
             Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace($"GetTotalRunsInfo<<");
             return res;
@@ -407,9 +407,9 @@ namespace Cyverex.PolicyManager
             Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace($"GetTotalErrorsInfo>>");
             try
             {
-                GetMutex(DbType.Info).WaitOne();
+                GetMutex(DbType.RunHistoryDb).WaitOne();
 
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Info))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb))))
                 {
                     conn.Open();
                     using (var cmd = new SQLiteCommand("SELECT recordData FROM 'totalRuleRuns' where id=@parameter0", conn))
@@ -438,7 +438,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Info).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
             Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace($"GetTotalErrorsInfo<<");
             return res;
@@ -458,9 +458,9 @@ namespace Cyverex.PolicyManager
             string jsonDataValue = JsonConvert.SerializeObject(totalRuns);
             try
             {
-                GetMutex(DbType.Info).WaitOne();
+                GetMutex(DbType.RunHistoryDb).WaitOne();
 
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Info))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb))))
                 {
                     conn.Open();
 
@@ -505,7 +505,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Info).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
             Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace($"UpdateTotalRunsInfo<<");
             return res;
@@ -521,9 +521,9 @@ namespace Cyverex.PolicyManager
             string jsonDataValue = JsonConvert.SerializeObject(totalErrors);
             try
             {
-                GetMutex(DbType.Info).WaitOne();
+                GetMutex(DbType.RunHistoryDb).WaitOne();
 
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Info))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format(@"Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb))))
                 {
                     conn.Open();
 
@@ -568,7 +568,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Info).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
             Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace($"UpdateTotalErrorsInfo<<");
             return res;

@@ -277,8 +277,8 @@ namespace Cyverex.PolicyManager
             PolicyManagerWindowsService.GetLog().Trace("AddRunHistoryRecord>>");
             try
             {
-                GetMutex(DbType.REPORT).WaitOne();
-                using (var cn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.REPORT))))
+                GetMutex(DbType.RunHistoryDb).WaitOne();
+                using (var cn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb))))
                 {
                     cn.Open();
 
@@ -307,7 +307,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.REPORT).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("AddRunHistoryRecord<<");
@@ -331,9 +331,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(DbType.REPORT_FILES).WaitOne();
+                GetMutex(DbType.ReportsDb).WaitOne();
 
-                using (var cn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.REPORT_FILES))))
+                using (var cn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ReportsDb))))
                 {
                     cn.Open();
 
@@ -393,7 +393,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.REPORT_FILES).ReleaseMutex();
+                GetMutex(DbType.ReportsDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("DeleteReportRecords<<");
@@ -521,7 +521,7 @@ namespace Cyverex.PolicyManager
             }
             // The vacuum runs after _dbLockerMutexMh is released, so the change-history lock is
             // not held during it.
-            _Vacuum(DbType.CHANGES_HISTORY);
+            _Vacuum(DbType.ManagementHistroyDb);
 
             PolicyManagerWindowsService.GetLog().Trace("DeleteChangeHistoryRecordsRange<<");
             return retValue;

@@ -30,7 +30,7 @@ namespace Cyverex.PolicyManager
                 // The backup name carries the config version read before this migration bumps it.
                 // File.Copy does not overwrite, so if that backup already exists it throws; the
                 // error is only logged and the migration carries on.
-                System.IO.File.Copy(_databaseName, _databaseName + string.Format(".{0}_backup", GetVersion(DbType.Config)));
+                System.IO.File.Copy(_databaseName, _databaseName + string.Format(".{0}_backup", GetVersion(DbType.ConfigurationDb)));
             }
             catch (Exception ex)
             {
@@ -175,7 +175,7 @@ namespace Cyverex.PolicyManager
 
             // The config version is raised only after every section above has finished without
             // throwing.
-            this.UpgradeDbVersion(DbType.Config, ConfigDatabaseVersion);
+            this.UpgradeDbVersion(DbType.ConfigurationDb, ConfigDatabaseVersion);
 
             PolicyManagerWindowsService.GetLog().Trace("MigratePasswordDB<<");
         }
@@ -247,7 +247,7 @@ namespace Cyverex.PolicyManager
                 // the config database one.
                 _dbLockerMutexMh.WaitOne();
 
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", this.GetDbFileName(DbType.ChangeHistory))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", this.GetDbFileName(DbType.ManagementHistroyDb))))
                 {
                     conn.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(UPGRADE_COMMANDS, conn))
@@ -547,7 +547,7 @@ namespace Cyverex.PolicyManager
 
             // As in the password migration, this sets the config version to ConfigDatabaseVersion,
             // not to an intermediate step.
-            this.UpgradeDbVersion(DbType.Config, ConfigDatabaseVersion);
+            this.UpgradeDbVersion(DbType.ConfigurationDb, ConfigDatabaseVersion);
         }
 
         public void DoUpdateSsRoleName()
@@ -593,7 +593,7 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutex.ReleaseMutex();
             }
 
-            this.UpgradeDbVersion(DbType.Config, ConfigDatabaseVersion);
+            this.UpgradeDbVersion(DbType.ConfigurationDb, ConfigDatabaseVersion);
         }
 
         public void DoUpgradeADCollectionTable()

@@ -16,7 +16,7 @@ namespace Cyverex.PolicyManager
         /// <summary>
         /// Order of the database kinds handled by this class; the config database is listed first.
         /// </summary>
-        readonly DbType[] _db = { DbType.ConfigDb, DbType.ManagmentHistroyDb, DbType.ReportRuleStatisticsDb, DbType.RunHistoryDb, DbType.WorkItemsDb, DbType.VaDb, DbType.SaDb, DbType.ReportsDb };
+        readonly DbType[] _db = { DbType.ConfigurationDb, DbType.ManagementHistroyDb, DbType.TimeSavingDb, DbType.RunHistoryDb, DbType.WorkItemsDb, DbType.VaDb, DbType.ServiceAdoptionDb, DbType.ReportsDb };
         #region VARS
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Cyverex.PolicyManager
                 // The stored version is read once. Every "dbVersion <" check below compares
                 // against this value, so later writes to the version do not change which flags are
                 // set.
-                var dbVersion = GetVersion(DbType.ConfigDb);
+                var dbVersion = GetVersion(DbType.ConfigurationDb);
 
                 if (dbVersion < ConfigDatabaseVersion)
                 {
@@ -157,14 +157,14 @@ namespace Cyverex.PolicyManager
 
                 // If either table is missing, the file came from an older schema. It then gets the
                 // 28 and/or 30 upgrade, and IsNewInstallation stays true.
-                if (!IsTableExists("groupsDb", DbType.ConfigDb) || !IsTableExists("rolesDb", DbType.ConfigDb))
+                if (!IsTableExists("groupsDb", DbType.ConfigurationDb) || !IsTableExists("rolesDb", DbType.ConfigurationDb))
                 {
-                    if (!IsTableExists("groupsDb", DbType.ConfigDb))
+                    if (!IsTableExists("groupsDb", DbType.ConfigurationDb))
                     {
                         UpgradeTo28();
                     }
 
-                    if (!IsTableExists("rolesDb", DbType.ConfigDb))
+                    if (!IsTableExists("rolesDb", DbType.ConfigurationDb))
                     {
                         UpgradeTo30();
                     }
@@ -302,12 +302,12 @@ namespace Cyverex.PolicyManager
                     UpgradeUpgradeO365RecycleBinWebQuery731 = true;
                 }
 
-                if (!IsTableExists("adminUnitsDb", DbType.ConfigDb))
+                if (!IsTableExists("adminUnitsDb", DbType.ConfigurationDb))
                 {
                     CreateAUDatabase();
                 }
 
-                if (!IsTableExists("licenseProfilesDb", DbType.ConfigDb))
+                if (!IsTableExists("licenseProfilesDb", DbType.ConfigurationDb))
                 {
                     CreateLicenseProfileDatabase();
                 }
@@ -431,23 +431,23 @@ namespace Cyverex.PolicyManager
             {
                 // Older history files may lack the version table, and GetVersion needs it for this
                 // database.
-                if (!IsTableExists("versionDb", DbType.ManagmentHistroyDb))
+                if (!IsTableExists("versionDb", DbType.ManagementHistroyDb))
                 {
-                    InitVersionTableIfNotExistDatabase(DbType.ManagmentHistroyDb);
+                    InitVersionTableIfNotExistDatabase(DbType.ManagementHistroyDb);
                 }
             }
 
-            if (!File.Exists(GetDbFileName(DbType.ReportRuleStatisticsDb)))
+            if (!File.Exists(GetDbFileName(DbType.TimeSavingDb)))
             {
-                PolicyManagerWindowsService.GetLog().Trace("Create Report DB file:{0}", GetDbFileName(DbType.ReportRuleStatisticsDb));
-                SQLiteConnection.CreateFile(GetDbFileName(DbType.ReportRuleStatisticsDb));
+                PolicyManagerWindowsService.GetLog().Trace("Create Report DB file:{0}", GetDbFileName(DbType.TimeSavingDb));
+                SQLiteConnection.CreateFile(GetDbFileName(DbType.TimeSavingDb));
                 PolicyManagerWindowsService.GetLog().Trace("Create Report DB file - SUCCESS");
                 InitNewReportDatabase();
             }
             else
             {
                 // Version 413 of this file is the threshold for the series report tables.
-                if (GetVersion(DbType.ReportRuleStatisticsDb) < 413)
+                if (GetVersion(DbType.TimeSavingDb) < 413)
                 {
                     InitSeriesReportDatabase(); //report refactoring - 4.13
                 }
@@ -455,14 +455,14 @@ namespace Cyverex.PolicyManager
 
             // These table checks run whether or not the file was just created, so missing tables
             // are added either way.
-            if (!IsTableExists("userPreferencesDb", DbType.ReportRuleStatisticsDb))
+            if (!IsTableExists("userPreferencesDb", DbType.TimeSavingDb))
             {
                 InitUserPreferencesDatabase();
             }
 
             InitSACacheTable();
 
-            if (!IsTableExists("webQuerySharedQuotaDb", DbType.ReportRuleStatisticsDb))
+            if (!IsTableExists("webQuerySharedQuotaDb", DbType.TimeSavingDb))
             {
                 InitWebQuerySharedQuotaDb();
             }
@@ -476,7 +476,7 @@ namespace Cyverex.PolicyManager
                 // The config version is read again here, not taken from dbVersion. The run-history
                 // migration from the config database is only due when the config version is below
                 // 400.
-                if (GetVersion(DbType.ConfigDb) < 400)
+                if (GetVersion(DbType.ConfigurationDb) < 400)
                 {
                     MigrateRHDB = true;
                 }
@@ -497,7 +497,7 @@ namespace Cyverex.PolicyManager
 
             // Config files below 402 hold passwords in the old format. A marker row is inserted so
             // the later password migration can tell that this upgrade started.
-            if (GetVersion(DbType.ConfigDb) < 402)
+            if (GetVersion(DbType.ConfigurationDb) < 402)
             {
                 MigratePasswords = true;
 
@@ -540,7 +540,7 @@ namespace Cyverex.PolicyManager
 
             // Any config version below the current one turns on the license check rule. A fresh
             // file also gets this flag if InitNewDatabase leaves its version below current.
-            if (GetVersion(DbType.ConfigDb) < ConfigDatabaseVersion)
+            if (GetVersion(DbType.ConfigurationDb) < ConfigDatabaseVersion)
             {
                 EnableLicenseCheckRule = true;
             }
@@ -549,7 +549,7 @@ namespace Cyverex.PolicyManager
 
             // Checked after the flags because the serverinfo table belongs to the 400 schema,
             // which a very old file may not have yet.
-            if (!IsTableExists("serverinfoDb", DbType.ConfigDb))
+            if (!IsTableExists("serverinfoDb", DbType.ConfigurationDb))
             {
                 Upgrade400Tables();
             }
@@ -590,7 +590,7 @@ namespace Cyverex.PolicyManager
                 InitVaDatabase();
             }
 
-            var reportDatabaseName = GetDbFileName(DbType.SaDb);
+            var reportDatabaseName = GetDbFileName(DbType.ServiceAdoptionDb);
             if (!File.Exists(reportDatabaseName))
             {
                 PolicyManagerWindowsService.GetLog().Trace("Create Report DB file:{0}", reportDatabaseName);
@@ -637,7 +637,7 @@ namespace Cyverex.PolicyManager
                     var conn =
                         new SQLiteConnection(
                             String.Format(
-                                "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigDb))))
+                                "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
                 {
                     conn.Open();
                     using (
@@ -686,7 +686,7 @@ namespace Cyverex.PolicyManager
                     var conn =
                     new SQLiteConnection(
                         String.Format(
-                            "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigDb))))
+                            "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
                 {
                     conn.Open();
 
@@ -923,9 +923,9 @@ namespace Cyverex.PolicyManager
         /// </summary>
         public void UpdateConfigDBVesionIfItOld()
         {
-            if (GetVersion(DbType.ConfigDb) < ConfigDatabaseVersion)
+            if (GetVersion(DbType.ConfigurationDb) < ConfigDatabaseVersion)
             {
-                UpgradeDbVersion(DbType.ConfigDb, ConfigDatabaseVersion);
+                UpgradeDbVersion(DbType.ConfigurationDb, ConfigDatabaseVersion);
             }
 
             if (GetVersion(DbType.RunHistoryDb) < RunHistoryDatabaseVersion)
@@ -933,14 +933,14 @@ namespace Cyverex.PolicyManager
                 UpgradeDbVersion(DbType.RunHistoryDb, RunHistoryDatabaseVersion);
             }
 
-            if (GetVersion(DbType.ReportRuleStatisticsDb) < ReportDatabaseVersion)
+            if (GetVersion(DbType.TimeSavingDb) < ReportDatabaseVersion)
             {
-                UpgradeDbVersion(DbType.ReportRuleStatisticsDb, ReportDatabaseVersion);
+                UpgradeDbVersion(DbType.TimeSavingDb, ReportDatabaseVersion);
             }
 
-            if (GetVersion(DbType.ManagmentHistroyDb) < ManagmentHistroyDatabaseVersion)
+            if (GetVersion(DbType.ManagementHistroyDb) < ManagmentHistroyDatabaseVersion)
             {
-                UpgradeDbVersion(DbType.ManagmentHistroyDb, ManagmentHistroyDatabaseVersion);
+                UpgradeDbVersion(DbType.ManagementHistroyDb, ManagmentHistroyDatabaseVersion);
             }
 
             if (GetVersion(DbType.WorkItemsDb) < WorkItemsDatabaseVersion)
@@ -955,9 +955,9 @@ namespace Cyverex.PolicyManager
 
             // The Sa file uses ReportDatabaseVersion as its target, the same as the report
             // statistics file.
-            if (GetVersion(DbType.SaDb) < ReportDatabaseVersion)
+            if (GetVersion(DbType.ServiceAdoptionDb) < ReportDatabaseVersion)
             {
-                UpgradeDbVersion(DbType.SaDb, ReportDatabaseVersion);
+                UpgradeDbVersion(DbType.ServiceAdoptionDb, ReportDatabaseVersion);
             }
 
             if (GetVersion(DbType.ReportsDb) < RuleReportsDatabaseVersion)

@@ -191,13 +191,13 @@ namespace Cyverex.PolicyManager
         {
             string retVal = null;
 
-            Mutex mutex = GetMutex(DbType.Config);
+            Mutex mutex = GetMutex(DbType.ConfigurationDb);
 
             try
             {
                 mutex.WaitOne();
 
-                var filePath = GetDbFileName(DbType.Config);
+                var filePath = GetDbFileName(DbType.ConfigurationDb);
 
                 using (SQLiteConnection connection = new SQLiteConnection(String.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", filePath)))
                 {
@@ -235,13 +235,13 @@ namespace Cyverex.PolicyManager
         /// </summary>
         internal void UpdateManagedTenant(string tenantName)
         {
-            Mutex mutex = GetMutex(DbType.Config);
+            Mutex mutex = GetMutex(DbType.ConfigurationDb);
 
             try
             {
                 mutex.WaitOne();
 
-                var filePath = GetDbFileName(DbType.Config);
+                var filePath = GetDbFileName(DbType.ConfigurationDb);
 
                 using (SQLiteConnection connection = new SQLiteConnection(String.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", filePath)))
                 {

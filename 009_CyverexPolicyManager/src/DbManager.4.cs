@@ -324,7 +324,7 @@ namespace Cyverex.PolicyManager
 
             // The database version is raised after the try block, so it is recorded even when
             // enabling the rule failed.
-            UpgradeDbVersion(DbType.Config, ConfigDatabaseVersion);
+            UpgradeDbVersion(DbType.ConfigurationDb, ConfigDatabaseVersion);
         }
 
 
@@ -338,7 +338,7 @@ namespace Cyverex.PolicyManager
             // The version is read before the mutex is taken, and it is embedded in the file name.
             // For example a version-12 database gives
             // "Modify-Rules-Backup-20240101-120000-0000000-12.zip".
-            long configDbVer = GetVersion(DbType.Config);
+            long configDbVer = GetVersion(DbType.ConfigurationDb);
             try
             {
                 // The mutex keeps other database access from writing to the file while it is being
@@ -454,7 +454,7 @@ namespace Cyverex.PolicyManager
             {
                 using (SQLiteConnection analyticsDatabaseConnection = new SQLiteConnection(
                         string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                            this.GetDbFileName(DbType.Analytics))))
+                            this.GetDbFileName(DbType.WorkItemsDb))))
                 {
                     analyticsDatabaseConnection.Open();
                     using (SQLiteCommand analyticsDatabaseCommand =

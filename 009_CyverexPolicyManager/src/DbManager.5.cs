@@ -55,7 +55,7 @@ namespace Cyverex.PolicyManager
             RuleReportItem resultItem = null;
             try 
             {
-                using (var conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.ReportHistory)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                using (var conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.ReportsDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     conn.Open();
                     string where = string.Empty;
@@ -358,8 +358,8 @@ namespace Cyverex.PolicyManager
             {
                 // WaitOne sits inside the try, so ReleaseMutex in finally also runs when opening
                 // the connection fails after the wait.
-                GetMutex(DbType.ReportHistory).WaitOne();
-                using (var conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.ReportHistory)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.ReportsDb).WaitOne();
+                using (var conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.ReportsDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     conn.Open();
 
@@ -386,7 +386,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.ReportHistory).ReleaseMutex();
+                GetMutex(DbType.ReportsDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("DeleteRuleReportItemById<<");
             return isSucceeded;
@@ -429,8 +429,8 @@ namespace Cyverex.PolicyManager
             RuleReportItem ripFullInfo = null;
             try
             {
-                GetMutex(DbType.ReportHistory).WaitOne();
-                using (var conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.ReportHistory)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                GetMutex(DbType.ReportsDb).WaitOne();
+                using (var conn = new SQLiteConnection($"Data Source={GetDbFileName(DbType.ReportsDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     conn.Open();
 
@@ -483,7 +483,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.ReportHistory).ReleaseMutex();
+                GetMutex(DbType.ReportsDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetRuleReportItemById<<");
             return ripFullInfo;

@@ -235,7 +235,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 using (var conn = new SQLiteConnection(
-                    $@"Data Source={this.GetDbFileName(DbType.RuleReportItemDB)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                    $@"Data Source={this.GetDbFileName(DbType.ReportsDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     conn.Open();
                     var filter = string.Empty;
@@ -448,7 +448,7 @@ namespace Cyverex.PolicyManager
             {
                 _dbLockerMutexWi.WaitOne();
                 using (var conn = new SQLiteConnection(
-                    $@"Data Source={this.GetDbFileName(DbType.WorkItemDB)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                    $@"Data Source={this.GetDbFileName(DbType.WorkItemsDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     conn.Open();
                     using (var cmd = new SQLiteCommand(

@@ -76,7 +76,7 @@ namespace Cyverex.PolicyManager
                     // Serializes writes to the work-item database with the other methods that use
                     // this mutex; it is released in finally, even on failure.
                     DbManager._dbLockerMutexWi.WaitOne();
-                    using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItem))))
+                    using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItemsDb))))
                     {
                         conn.Open();
                         var queryText = "DELETE FROM 'T_WI' WHERE Id = @parameter0;";
@@ -134,7 +134,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 DbManager._dbLockerMutexWi.WaitOne();
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItem))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItemsDb))))
                 {
                     conn.Open();
                     using (SQLiteCommand command = new SQLiteCommand(
@@ -185,7 +185,7 @@ namespace Cyverex.PolicyManager
                 // Reads the work-item database without taking the work-item mutex, unlike the
                 // delete and insert methods, and is never forwarded to the central server on a
                 // replica.
-                using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItem))))
+                using (SQLiteConnection conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItemsDb))))
                 {
                     conn.Open();
                     using (SQLiteCommand command = new SQLiteCommand(

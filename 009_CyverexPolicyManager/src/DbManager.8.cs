@@ -395,9 +395,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 if (!db.LoTableExists(modelId))
                 {
@@ -421,7 +421,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
             if (searchResult != null) ctx.SetObjects(searchResult);
@@ -440,9 +440,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 db.LoPopulateWithRecreate(context.Objects.Values, context.ModelId);
             }
@@ -453,7 +453,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("LoSaveContext<<");
@@ -501,9 +501,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 var modelId = EscapeModelName(qinfo?.OptimizationModel);
 
@@ -524,7 +524,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("GetLicenseOptimizationUsersTable<<");
@@ -559,9 +559,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 var obj = db.LoSearch(qi, modelId).FirstOrDefault();
                 if (obj != null)
@@ -582,7 +582,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("LoSetExcluded<<");
@@ -623,9 +623,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 var obj = db.LoSearch(qi, modelId).FirstOrDefault();
                 if (obj != null)
@@ -691,7 +691,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("LoSetData<<");
@@ -705,9 +705,9 @@ namespace Cyverex.PolicyManager
             IEnumerable<string>? records = null;
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 records = db.GetModelIds();
 
@@ -719,7 +719,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
 
@@ -761,9 +761,9 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).WaitOne();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).WaitOne();
 
-                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoption), ReleaseCounter);
+                var db = new DB.ServiceAdoption.SaDb(GetDbFileName(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb), ReleaseCounter);
 
                 db.Create(version);
             }
@@ -773,7 +773,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoption).ReleaseMutex();
+                GetMutex(Cyverex.PolicyManager.Common.DbType.ServiceAdoptionDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("SaCreateDb<<");

@@ -63,9 +63,9 @@ namespace Cyverex.PolicyManager
             {
                 // The service adoption mutex serialises every SaDb access in this class. Each
                 // method takes it here and releases it in its finally block.
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);              
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);              
                 aobject = dbs.SaSearchAll<SaAdObjectInfo>(UsageType.All);
                 acollection = dbs.GetAllCollectionInfo();
             }
@@ -76,7 +76,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             // Both reads may leave their variable null. In that case the context keeps whatever
@@ -110,10 +110,10 @@ namespace Cyverex.PolicyManager
             PolicyManagerWindowsService.GetLog().Trace("SaDeleteCollectionInfo>>");
             try
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
 
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);
                 dbs.DelteCollectionInfo(name);
             }
             catch (Exception ex)
@@ -123,7 +123,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("SaDeleteCollectionInfo<<");
@@ -139,9 +139,9 @@ namespace Cyverex.PolicyManager
             PolicyManagerWindowsService.GetLog().Trace("SaSaveAnalyticsContext>>");
             try
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);
                 dbs.InsertWithRecreate(context.Users.Values, context.ExcludedUsage);
                 dbs.InsertWithRecreate(context.CollectionInfo.Values, context.ExcludedUsage);
             }
@@ -152,7 +152,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("SaSaveAnalyticsContext<<");
@@ -208,9 +208,9 @@ namespace Cyverex.PolicyManager
             List<SaUsageObjectInfo> list2 = null;
             try
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);
                 // By default only Service and ProPlus usage is searched.
                 UsageType usageType = UsageType.Service | UsageType.ProPlus;
                 // This is **reserved** value to get all users, no filter
@@ -239,7 +239,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetServiceAdoptionTable<<");
@@ -293,9 +293,9 @@ namespace Cyverex.PolicyManager
             var targetDate = DateTime.Now.AddDays(-1*days);
             try
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);
                 response = dbs.GetServiceAdoptionInformation(targetDate, guids);
             }
             catch (Exception ex)
@@ -305,7 +305,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetServiceAdoptionInformation>>");
@@ -321,9 +321,9 @@ namespace Cyverex.PolicyManager
             IEnumerable<Guid> response = null;
             try
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);
                 response = dbs.GetUserAdminUnits(userGuid);
             }
             catch (Exception ex)
@@ -332,7 +332,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("SaGetUserAdminUnits<<");
@@ -348,9 +348,9 @@ namespace Cyverex.PolicyManager
             IEnumerable<Guid> response = null;
             try
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.WaitOne();
-                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoption), ReleaseCounter);
+                var dbs = new SaDb(GetDbFileName(DbType.ServiceAdoptionDb), ReleaseCounter);
                 response = dbs.GetOfficeUserAdminUnits(userGuid);
             }
             catch (Exception ex)
@@ -359,7 +359,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                var mutex = GetMutex(DbType.ServiceAdoption);
+                var mutex = GetMutex(DbType.ServiceAdoptionDb);
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("SaGetOfficeUserAdminUnits<<");
@@ -823,7 +823,7 @@ namespace Cyverex.PolicyManager
 
                 // The user preferences file is guarded by the config database mutex, not by a
                 // mutex of its own.
-                using (var conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.UserPreferences))))
+                using (var conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     // All four statements run in one ExecuteNonQuery call. Every statement uses IF
                     // NOT EXISTS, so rerunning the method leaves existing data and indexes

@@ -27,7 +27,7 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutex.WaitOne();
 
                 // new=False opens an existing database file rather than creating a fresh one.
-                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Config))))
+                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ConfigurationDb))))
                 {
                     dbConnection.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM 'adminUnitsDb' WHERE auId = @parameter0;", dbConnection))
@@ -116,8 +116,8 @@ namespace Cyverex.PolicyManager
             {
                 // The Reports mutex is looked up again in the finally block, so the same DbType
                 // must be used in both places for the release to match the wait.
-                GetMutex(DbType.Reports).WaitOne();
-                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Reports))))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     dbConnection.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM 'userPreferencesDb' where userId = @parameter0 AND type = @parameter1;", dbConnection))
@@ -154,7 +154,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Reports).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("GetUserPreferences<<: {0}", prefs.Count);
@@ -192,8 +192,8 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                GetMutex(DbType.Reports).WaitOne();
-                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Reports))))
+                GetMutex(DbType.TimeSavingDb).WaitOne();
+                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     dbConnection.Open();
 
@@ -270,7 +270,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.Reports).ReleaseMutex();
+                GetMutex(DbType.TimeSavingDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("UpdateUserPreferences<<");
@@ -577,15 +577,15 @@ namespace Cyverex.PolicyManager
             long currentVersion = 0;
 
             // Any type not listed here leaves the version at 0.
-            if (type == DbType.Config)
+            if (type == DbType.ConfigurationDb)
                 currentVersion = DbManager.ConfigDatabaseVersion;
-            if (type == DbType.ManagementHistory)
+            if (type == DbType.ManagementHistroyDb)
                 currentVersion = DbManager.ManagmentHistroyDatabaseVersion;
-            if (type == DbType.RunHistory)
+            if (type == DbType.RunHistoryDb)
                 currentVersion = DbManager.RunHistoryDatabaseVersion;
-            if (type == DbType.Reports)
+            if (type == DbType.TimeSavingDb)
                 currentVersion = DbManager.ReportDatabaseVersion;
-            if (type == DbType.RuleReports)
+            if (type == DbType.ReportsDb)
                 currentVersion = DbManager.RuleReportsDatabaseVersion;
 
             PolicyManagerWindowsService.GetLog().Trace("InitVersionTableIfNotExistDatabase>>");
@@ -630,11 +630,11 @@ namespace Cyverex.PolicyManager
         private void InitNewReportDatabase()
         {
             PolicyManagerWindowsService.GetLog().Trace("InitNewReportDatabase>>");
-            Mutex dbMutex = GetMutex(DbType.Reports);
+            Mutex dbMutex = GetMutex(DbType.TimeSavingDb);
             try
             {
                 dbMutex.WaitOne();
-                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Reports))))
+                using (SQLiteConnection dbConnection = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.TimeSavingDb))))
                 {
                     SQLiteCommand createCommand = new SQLiteCommand("CREATE TABLE IF NOT EXISTS timeSavingsDb (id INTEGER PRIMARY KEY, TimeSaving REAL, RulesRuns INTEGER, CategoryTag TEXT, CollectedAt datetime);"
                         , dbConnection);

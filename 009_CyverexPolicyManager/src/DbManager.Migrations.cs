@@ -436,7 +436,7 @@ namespace Cyverex.PolicyManager
             // raised. This happens even when no definition survived.
             wRole.RoleDefinition = roleDefinitions;
             UpdateRole(wRole);
-            UpgradeDbVersion(DbType.PolicyManager, ConfigDatabaseVersion);
+            UpgradeDbVersion(DbType.ConfigurationDb, ConfigDatabaseVersion);
         }
 
         public void DoUpgradeSuspendDefaultOptions()

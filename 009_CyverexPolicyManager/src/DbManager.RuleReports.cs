@@ -59,9 +59,9 @@ namespace Cyverex.PolicyManager
             {
                 // Inserts into the report database are serialized by this mutex, which the finally
                 // releases.
-                GetMutex(DbType.RuleReport).WaitOne();
+                GetMutex(DbType.ReportsDb).WaitOne();
 
-                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RuleReport))))
+                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ReportsDb))))
                 {
                     connection.Open();
 
@@ -149,7 +149,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.RuleReport).ReleaseMutex();
+                GetMutex(DbType.ReportsDb).ReleaseMutex();
             }
 
             PolicyManagerWindowsService.GetLog().Trace("AddRuleReportItem<<");
@@ -236,7 +236,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 var rules = GetRulesObj();
-                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RuleReport))))
+                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.ReportsDb))))
                 {
                     connection.Open();
                     // If no filter was built, the criteria are empty and the query reads the whole
@@ -367,7 +367,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 var rules = GetRulesObj();
-                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.AccessHistory))))
+                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb))))
                 {
                     connection.Open();
                     string query1 = "select recordData from runHistoryDb " + criteria + " ORDER BY Id DESC;";

@@ -43,7 +43,7 @@ namespace Cyverex.PolicyManager
                 // The wait is inside the try, so the finally always releases the mutex, including
                 // on the early failure return.
                 _dbLockerMutexVa.WaitOne();
-                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.VirtualAttribute))))
+                using (var connection = new SQLiteConnection(string.Format(CultureInfo.InvariantCulture, "Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.VaDb))))
                 {
                     connection.Open();
                     using (var command = new SQLiteCommand("DELETE from vaAttributesDb where vaId IN (@parameter0);", connection))
@@ -142,7 +142,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 _dbLockerMutexVa.WaitOne();
-                VaDb VaDb = new VaDb(GetDbFileName(DbType.VirtualAttribute), ReleaseCounter);
+                VaDb VaDb = new VaDb(GetDbFileName(DbType.VaDb), ReleaseCounter);
                 object searchValue = null;
                 // The search value is taken from the VaData field that matches the stored type.
                 // Int and DateTime both use ValueInt, because dates are kept as ticks.
@@ -243,7 +243,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 _dbLockerMutexVa.WaitOne();
-                VaDb VaDb = new VaDb(GetDbFileName(DbType.VirtualAttribute), ReleaseCounter);
+                VaDb VaDb = new VaDb(GetDbFileName(DbType.VaDb), ReleaseCounter);
                 result = VaDb.SearchVaPresent(_rawAttributeIds, attrIds, targetSystem);
             }
             catch (Exception exc)

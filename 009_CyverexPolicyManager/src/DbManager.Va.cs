@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManager
                     {
                         _dbLockerMutexVa.WaitOne();
                         using (var connection = new SQLiteConnection(
-                            $"Data Source={GetDbFileName(DbType.Va)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                            $"Data Source={GetDbFileName(DbType.VaDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                         {
                             connection.Open();
                             using (var command = new SQLiteCommand(
@@ -91,7 +91,7 @@ namespace Cyverex.PolicyManager
 
                 var vaNotFoundObjects = new Dictionary<string, DateTime>();
                 using (var connection = new SQLiteConnection(
-                           $"Data Source={GetDbFileName(DbType.Va)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                           $"Data Source={GetDbFileName(DbType.VaDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     connection.Open();
                     using (var command = new SQLiteCommand("select * from 'vaNotFoundObjectsDb' where vaObjectId IN (@parameter0);",
@@ -152,7 +152,7 @@ namespace Cyverex.PolicyManager
                     if (vaRemoveObjects.Count > 0 || vaInsertNotFoundObjects.Count > 0)
                     {
                         using (var connection = new SQLiteConnection(
-                                   $"Data Source={GetDbFileName(DbType.Va)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                                   $"Data Source={GetDbFileName(DbType.VaDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                         {
                             connection.Open();
                             // Both deletes and all inserts share one transaction, so the object
@@ -293,7 +293,7 @@ namespace Cyverex.PolicyManager
                     // Clearing runs under the same mutex as the purge, so the two never write at
                     // the same time.
                     _dbLockerMutexVa.WaitOne();
-                    var db = new VaDb(GetDbFileName(DbType.Va), ReleaseCounter);
+                    var db = new VaDb(GetDbFileName(DbType.VaDb), ReleaseCounter);
                     db.ClearAttributeForObjects(objectIds, attributes);
                 }
                 catch (Exception exc)
@@ -341,7 +341,7 @@ namespace Cyverex.PolicyManager
                 var objIds = new Dictionary<string, List<string>>();
 
                 using (var connection = new SQLiteConnection(
-                           $"Data Source={GetDbFileName(DbType.Va)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                           $"Data Source={GetDbFileName(DbType.VaDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     connection.Open();
                     using (var command = new SQLiteCommand(
@@ -408,7 +408,7 @@ namespace Cyverex.PolicyManager
                 var objIds = new HashSet<string>();
 
                 using (var connection = new SQLiteConnection(
-                           $"Data Source={GetDbFileName(DbType.Va)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                           $"Data Source={GetDbFileName(DbType.VaDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     connection.Open();
                     using (var command = new SQLiteCommand(
@@ -476,7 +476,7 @@ namespace Cyverex.PolicyManager
                 var idLst = String.Join(",", objectsIds.ToList().Select(b => $"'{b}'").ToList());
 
                 using (var connection = new SQLiteConnection(
-                           $"Data Source={GetDbFileName(DbType.Va)};version=3;new=False;datetimeformat=CurrentCulture;"))
+                           $"Data Source={GetDbFileName(DbType.VaDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     connection.Open();
                     using (var command = new SQLiteCommand(

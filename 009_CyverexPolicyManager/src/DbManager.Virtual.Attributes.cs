@@ -78,7 +78,7 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutexVa.WaitOne();
 
                 using (var conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                    GetDbFileName(DbType.PolicyDb))))
+                    GetDbFileName(DbType.VaDb))))
                 {
 
                     conn.Open();
@@ -280,7 +280,7 @@ namespace Cyverex.PolicyManager
             {
 
                 using (var conn = new SQLiteConnection(
-                    string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.PolicyDb))))
+                    string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.VaDb))))
                 {
 
                     conn.Open();
@@ -337,7 +337,7 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutexVa.WaitOne();
 
                 using (var conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                    GetDbFileName(DbType.PolicyDb))))
+                    GetDbFileName(DbType.VaDb))))
                 {
 
                     conn.Open();
@@ -390,7 +390,7 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutexVa.WaitOne();
 
                 using (var conn = new SQLiteConnection(
-                    string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.PolicyDb))))
+                    string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.VaDb))))
                 {
 
                     conn.Open();
@@ -569,7 +569,7 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutexVa.WaitOne();
 
                 using (var conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;",
-                    GetDbFileName(DbType.PolicyDb))))
+                    GetDbFileName(DbType.VaDb))))
                 {
 
                     conn.Open();

@@ -37,7 +37,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 String connectionString = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;"
-                    , GetDbFileName(DbType.Workitem));
+                    , GetDbFileName(DbType.WorkItemsDb));
 
                 using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                 {
@@ -385,7 +385,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 _dbLockerMutexWi.WaitOne();
-                var connectionString = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Workitem));
+                var connectionString = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItemsDb));
                
                 using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                 {
@@ -445,7 +445,7 @@ namespace Cyverex.PolicyManager
                 try
                 {
                     _dbLockerMutexWi.WaitOne();
-                    var connectionString = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.Workitem));
+                    var connectionString = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.WorkItemsDb));
 
                     using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                     {
@@ -501,7 +501,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 String connectionString = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;"
-                    , GetDbFileName(DbType.Workitem));
+                    , GetDbFileName(DbType.WorkItemsDb));
 
                 using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                 {

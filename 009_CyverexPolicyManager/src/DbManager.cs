@@ -29,8 +29,6 @@ using Microsoft.Exchange.ManagementShell;
 using System.Runtime.InteropServices;
 using Cyverex.Graph.Client.Authentication;
 using Cyverex.Plugins.Graph;
-using static Cyverex.Api.OAuth.ClientCredentialsFlow;
-using sContext = Cyverex.PolicyManager.Common.Office365Health.Context;
 
 namespace Cyverex.PolicyManager
 {
@@ -462,19 +460,19 @@ namespace Cyverex.PolicyManager
             // the main file.
             switch (type)
             {
-                case DbType.RunHistory:
+                case DbType.RunHistoryDb:
                     return this._databaseRHName;
-                case DbType.TimeSavingsReport:
+                case DbType.TimeSavingDb:
                     return this._databaseTimeSavingsReportsName;
-                case DbType.ManagementHistory:
+                case DbType.ManagementHistroyDb:
                     return this._databaseMHName;
-                case DbType.WorkItems:
+                case DbType.WorkItemsDb:
                     return this._databaseWorkItemsName;
-                case DbType.Reports:
+                case DbType.ReportsDb:
                     return this._databaseReportsName;
-                case DbType.VirtualAttributes:
+                case DbType.VaDb:
                     return this._databaseVaName;
-                case DbType.ActivityMetrics:
+                case DbType.ServiceAdoptionDb:
                     return this._databaseServiceAdoptionName;
                 default:
                     return this._databaseName;
@@ -604,19 +602,19 @@ namespace Cyverex.PolicyManager
         {
             switch (type)
             {
-                case DbType.RunHistory:
+                case DbType.RunHistoryDb:
                     return _dbLockerMutexRh;
-                case DbType.VirtualAttributes:
+                case DbType.VaDb:
                     return _dbLockerMutexVa;
-                case DbType.WorkItems:
+                case DbType.WorkItemsDb:
                     return _dbLockerMutexWi;
-                case DbType.TimeSavingsReport:
+                case DbType.TimeSavingDb:
                     return _dbLockerMutexTs;
-                case DbType.ManagementHistory:
+                case DbType.ManagementHistroyDb:
                     return _dbLockerMutexMh;
-                case DbType.Reports:
+                case DbType.ReportsDb:
                     return _dbLockerMutexReports;
-                case DbType.ActivityMetrics:
+                case DbType.ServiceAdoptionDb:
                     return _dbLockerMutexSa;
                 default:
                     return _dbLockerMutex;

@@ -342,9 +342,9 @@ namespace Cyverex.PolicyManager
             Dictionary<Guid, long> retList = new Dictionary<Guid, long>();
             try
             {
-                GetMutex(DbType.History).WaitOne();
+                GetMutex(DbType.RunHistoryDb).WaitOne();
 
-                string cs = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.History));
+                string cs = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb));
                 using (SQLiteConnection conn = new SQLiteConnection(cs))
                 {
                     conn.Open();
@@ -388,7 +388,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.History).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetLastRuleUsagePeriodInfo<<");
             return retList;
@@ -402,9 +402,9 @@ namespace Cyverex.PolicyManager
             Dictionary<Guid, long> retList = new Dictionary<Guid, long>();
             try
             {
-                GetMutex(DbType.History).WaitOne();
+                GetMutex(DbType.RunHistoryDb).WaitOne();
 
-                string cs = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.History));
+                string cs = string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", GetDbFileName(DbType.RunHistoryDb));
                 using (SQLiteConnection conn = new SQLiteConnection(cs))
                 {
                     conn.Open();
@@ -442,7 +442,7 @@ namespace Cyverex.PolicyManager
             }
             finally
             {
-                GetMutex(DbType.History).ReleaseMutex();
+                GetMutex(DbType.RunHistoryDb).ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetLastRuleErrorsPeriodInfo<<");
             return retList;

@@ -5,6 +5,7 @@ namespace CmDevicePolicyManager { }
 namespace CmDevicePolicyManager.Common { }
 namespace CmDevicePolicyManager.Common.Jobs { }
 namespace Common.Data { }
+namespace Cyverex.PolicyManager.Common.Data { }
 namespace Cyverex.Api.Core.Contracts.Base { }
 namespace Cyverex.Api.Core.Contracts.DirectoryServices { }
 namespace Cyverex.Api.Core.Contracts.ProviderRequest { }
@@ -200,3 +201,4 @@ namespace CyverexSync.Utils { }
 namespace Data { }
 namespace Interfaces { }
 namespace SecurityResources { }
+namespace Microsoft.Exchange.ManagementShell { }

@@ -425,7 +425,7 @@ namespace Cyverex.PolicyManager
                                                     br.RuleId.CompareTo(Guid.Parse("00000000-0000-0000-0000-000000000004")) == 0 || // Manage AD computer
                                                     (br.RuleId.CompareTo(Guid.Parse("c0bb82a2-c44e-4a71-b4f6-b564f8a45c02")) == 0 || // Manage OU
                                                      br.RuleId.CompareTo(Guid.Parse("da7cea67-c0ed-4c0f-9746-b53eaca10e14")) == 0) && // Manage OU legacy
-                                                    DbManager.GetVersion(DbType.Meta) < 431)
+                                                    DbManager.GetVersion(DbType.ConfigurationDb) < 431)
                                                 {
                                                     oldVal = b.Val;
                                                 }
@@ -440,7 +440,7 @@ namespace Cyverex.PolicyManager
                                                 {
                                                     // These OU picker rules take the template filter
                                                     // while the meta database version is below 710.
-                                                    if (DbManager.GetVersion(DbType.Meta) < 710)
+                                                    if (DbManager.GetVersion(DbType.ConfigurationDb) < 710)
                                                     {
                                                         oldVal = b.Val;
                                                     }

@@ -8,7 +8,6 @@ using System.DirectoryServices;
 using System.ComponentModel;
 using System.Security.Principal;
 using System.DirectoryServices.Protocols;
-using DirectoryAttribute = System.DirectoryServices.DirectoryAttribute;
 using DirectoryEntry = System.DirectoryServices.DirectoryEntry;
 using DirectorySearcher = System.DirectoryServices.DirectorySearcher;
 using System.Threading;

@@ -23,7 +23,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.Web.Configuration;
-using Utils = Cyverex.PolicyManager.Extra.Utils;
 
 namespace Cyverex.PolicyManager
 {

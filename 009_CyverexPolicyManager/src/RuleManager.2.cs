@@ -224,7 +224,7 @@ namespace Cyverex.PolicyManager
                 PolicyRule ruleChangeHistoryArchiveSchedule = DbManager.GetRulesObj().Find(z => z.RuleId == SharedGuids.ChangeHistoryArchiveRuleId);
                 if (ruleChangeHistoryArchiveSchedule != null && !ruleChangeHistoryArchiveSchedule.Enabled)
                 {
-                    long currentDbFileSize = DbManager._GetCurrentDbSize(DbType.History);
+                    long currentDbFileSize = DbManager._GetCurrentDbSize(DbType.RunHistoryDb);
                     if (currentDbFileSize >= (long)2 * 1024 * 1024 * 1024)
                     {
                         result.ActionRequiredFlags |= ServiceActionRequiredEnum.DATABASE_WORDSSIZE_BIGER_MAX;

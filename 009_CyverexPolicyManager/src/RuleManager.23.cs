@@ -27,7 +27,6 @@ using Cyverex.PolicyManager.Common.OnPremExchange;
 using Cyverex.PolicyManager.Common.Utilities.FSHandlers;
 using Cyverex.PolicyManager.Common.Utilities.Globals;
 using Cyverex.PolicyManager.Common.Utilities.SQLite;
-using SqlTransaction = Cyverex.PolicyManager.Common.Utilities.SQLite.SqlTransaction;
 
 namespace Cyverex.PolicyManager
 {

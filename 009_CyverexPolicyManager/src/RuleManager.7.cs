@@ -24,8 +24,7 @@ using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Exchange;
 using Cyverex.PolicyManager.Telemetry;
 using log4net.Filter;
-using PowerShellSessionPool = Cyverex.PolicyManager.Common.PowerShellSessionPool;
-using Resource = Cyverex.PolicyManager.Common.Resource;
+using Resource = Cyverex.PolicyManager.Resource;
 
 namespace Cyverex.PolicyManager
 {

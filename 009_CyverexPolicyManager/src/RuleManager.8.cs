@@ -133,10 +133,10 @@ namespace Cyverex.PolicyManager
                     if (((src.RuleId.CompareTo(Guid.Parse("8ad4e508-8adc-4ef2-8c0d-754fa2cad602")) == 0 ||
                           src.RuleId.CompareTo(Guid.Parse("5f25aada-8db1-4ca4-a60a-b80ef2409dd4")) == 0 ||
                           src.RuleId.CompareTo(Guid.Parse("d7107290-0bbc-4700-ab7e-c2af05769422")) == 0) &&
-                         DbManager.GetVersion(Common.DbType.Central) < 413) ||
+                         DbManager.GetVersion(Common.DbType.ConfigurationDb) < 413) ||
                         ((src.RuleId.CompareTo(Guid.Parse("c0bb82a2-c44e-4a71-b4f6-b564f8a45c02")) == 0 ||
                           src.RuleId.CompareTo(Guid.Parse("da7cea67-c0ed-4c0f-9746-b53eaca10e14")) == 0) &&
-                         DbManager.GetVersion(Common.DbType.Central) < 431))
+                         DbManager.GetVersion(Common.DbType.ConfigurationDb) < 431))
                     {
                         ExtSetVal s = src.QueryVarVals.Find(o => o.Id.CompareTo("070fe277-a74e-45b1-bfc3-516adbb01e3b") == 0);
                         if (s != null)

@@ -38,7 +38,6 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
-using Directory = System.DirectoryServices.Protocols.Directory;
 using SearchScope = System.DirectoryServices.Protocols.SearchScope;
 
 namespace Cyverex.PolicyManager
