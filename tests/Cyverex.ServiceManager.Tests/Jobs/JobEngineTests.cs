@@ -13,6 +13,8 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Jobs;
 
+// Hangfire keeps its storage in one global (JobStorage.Current), which the service's start replaces too.
+[Collection("Hangfire's global storage")]
 public class JobEngineTests
 {
     private static readonly TaskCompletionSource<string> ran = new(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -20,6 +20,7 @@ namespace Cyverex.ServiceManager.Tests.Service;
 /// appsettings.json). SQL Server is not here: the database initialisation fails, the state becomes Failed and
 /// the service goes on serving.
 /// </summary>
+[Collection("Hangfire's global storage")]
 public class ServiceStartTests(ServiceStartTests.Service service) : IClassFixture<ServiceStartTests.Service>
 {
     public class Service : WebApplicationFactory<Program>
