@@ -102,7 +102,7 @@ namespace Cyverex.PolicyManager
         /// <summary>The folder under the machine's common application data, created when missing.</summary>
         public static string GetDataStoreDirectory(params string[] parts)
         {
-            var dir = Path.Combine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Cyverex" }.Concat(parts).ToArray());
+            var dir = Path.Combine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Cyverex Software" }.Concat(parts).ToArray());
             Directory.CreateDirectory(dir);
             return dir;
         }

@@ -27,7 +27,7 @@ public class ServiceStartTests
         Assert.Equal(0, process.ExitCode);
 
         // the log folder sits under the machine's common application data (/usr/share on Linux, for Mono and .NET alike); lines carry the process id
-        var log = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Cyverex", "AdminAssistant", "Logs", "DebugLog.log")).Where(l => l.Contains($" {process.Id} ")).ToList();
+        var log = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Cyverex Software", "AdminAssistant", "Logs", "DebugLog.log")).Where(l => l.Contains($" {process.Id} ")).ToList();
         Assert.Contains(log, l => l.EndsWith("INFO Daltator Administration Service started "));
         Assert.Contains(log, l => l.EndsWith("INFO Daltator Administration Service stopped "));
     }
