@@ -1,7 +1,7 @@
 using System;
-using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
+using Cyverex.Api.Core.Communication;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Telemetry;
 
@@ -31,16 +31,18 @@ namespace Cyverex.PolicyManager
             var dbManager = DbManager.GetDbManager();
             _ruleManager = new RuleManager(dbManager, PolicyPlanner.Instance, new PublicApiManager(), new TelemetryManager(false));
 
-            var port = 7800;
-            if (int.TryParse(ConfigurationManager.AppSettings.Get("ServiceTcpPort"), out var configured) && configured > 0)
-                port = configured;
+            var port = CommunicationHelper.GetServiceTcpPort();
+            var pipeBinding = BindingFactory.GetBinding(EndpointType.NetPipe);
+            var pipeAddress = BindingFactory.GetEndpointAddress(EndpointType.NetPipe, "localhost", port).Uri;
+            var tcpBinding = BindingFactory.GetBinding(EndpointType.NetTcp);
+            var tcpAddress = BindingFactory.GetEndpointAddress(EndpointType.NetTcp, "localhost", port).Uri;
 
             _serviceHost = new ServiceHost(new RulesService(_ruleManager));
             var contracts = typeof(RulesService).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false));
             foreach (var contract in contracts)
             {
-                _serviceHost.AddServiceEndpoint(contract, BindingFactory.GetBinding(EndpointType.NetPipe), BindingFactory.GetEndpointAddress(EndpointType.NetPipe, "localhost", port).Uri);
-                _serviceHost.AddServiceEndpoint(contract, BindingFactory.GetBinding(EndpointType.NetTcp), BindingFactory.GetEndpointAddress(EndpointType.NetTcp, "localhost", port).Uri);
+                _serviceHost.AddServiceEndpoint(contract, pipeBinding, pipeAddress);
+                _serviceHost.AddServiceEndpoint(contract, tcpBinding, tcpAddress);
             }
             _serviceHost.Open();
             GetLog().Info("RulesService serves on port {0} and the named pipe", port);
