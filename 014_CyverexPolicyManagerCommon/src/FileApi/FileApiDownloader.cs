@@ -35,8 +35,9 @@ namespace Cyverex.PolicyManager.Common.FileApi
             // response.
             var result = readFileFunc(path, downloadChunkSize, offset);
             var totalLength = result.TotalBytesRead;
-            buffers.Add(Convert.FromBase64String(result.Content));
-            currentLen += Convert.FromBase64String(result.Content).Length;
+            var buffer = Convert.FromBase64String(result.Content);
+            buffers.Add(buffer);
+            currentLen += buffer.Length;
 
             // Loops until the bytes received reach the reported total; a chunk with an empty
             // buffer leaves currentLen unchanged and the loop repeats.
@@ -44,10 +45,11 @@ namespace Cyverex.PolicyManager.Common.FileApi
             {
                 // The next offset is the sum of the buffer lengths so far. For example, chunks of
                 // 1048576 and 500 bytes give offsets 0, 1048576, 1049076.
-                offset += Convert.FromBase64String(result.Content).Length;
+                offset += buffer.Length;
                 result = readFileFunc(path, downloadChunkSize, offset);
-                buffers.Add(Convert.FromBase64String(result.Content));
-                currentLen += Convert.FromBase64String(result.Content).Length;
+                buffer = Convert.FromBase64String(result.Content);
+                buffers.Add(buffer);
+                currentLen += buffer.Length;
             }
 
             return CombineBuffers(buffers);
