@@ -30,14 +30,7 @@ namespace Cyverex.PolicyManager
 
         public static ConfigFileLicenseQuotaRootNodeSer FromXml(string strXml)
         {
-            using (System.IO.StringReader sr = new System.IO.StringReader(strXml))
-            {
-                using (System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(sr))
-                {
-                    reader.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
-                    return _serializer.Deserialize(reader) as ConfigFileLicenseQuotaRootNodeSer;
-                }
-            }
+            return XmlRecord.FromXml<ConfigFileLicenseQuotaRootNodeSer>(strXml);
         }
 
         public string ToXml()
