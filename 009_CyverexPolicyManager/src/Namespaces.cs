@@ -66,7 +66,6 @@ namespace Cyverex.PolicyManager.Common.Config { }
 namespace Cyverex.PolicyManager.Common.CorsHelper { }
 namespace Cyverex.PolicyManager.Common.CrossServiceSearch { }
 namespace Cyverex.PolicyManager.Common.DAL { }
-namespace Cyverex.PolicyManager.Common.Domains { }
 namespace Cyverex.PolicyManager.Common.Encryption { }
 namespace Cyverex.PolicyManager.Common.Exceptions { }
 namespace Cyverex.PolicyManager.Common.Exchange { }

@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace Cyverex.PolicyManager.Common.Utils
 {
     public static class MiscUtils
@@ -10,16 +12,7 @@ namespace Cyverex.PolicyManager.Common.Utils
             if (x == null || y == null)
                 return x == y;
 
-            if (x.Length != y.Length)
-                return false;
-
-            for (int i = 0; i < x.Length; ++i)
-            {
-                if (x[i] != y[i])
-                    return false;
-            }
-
-            return true;
+            return x.SequenceEqual(y);
         }
     }
 }
