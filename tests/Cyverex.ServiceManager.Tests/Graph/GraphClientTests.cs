@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using Cyverex.ServiceManager.Common.Extensions;
 using Cyverex.ServiceManager.Office365;
 using Cyverex.ServiceManager.Office365.Contracts;
@@ -26,46 +24,9 @@ namespace Cyverex.ServiceManager.Tests.Graph;
 /// </summary>
 public sealed class GraphClientTests : IDisposable
 {
-    private readonly HttpListener listener = new();
-    private readonly string baseUrl;
-    private readonly List<(string PathAndQuery, string Authorization)> requests = new();
-    private Func<string, (int Status, string Body)> answer = _ => (200, "{}");
+    private readonly LocalGraphHost host = new();
 
-    public GraphClientTests()
-    {
-        var port = FreePort();
-        baseUrl = $"http://127.0.0.1:{port}/";
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch { return; }
-                var pathAndQuery = Uri.UnescapeDataString(context.Request.Url!.PathAndQuery);
-                lock (requests) requests.Add((pathAndQuery, context.Request.Headers["Authorization"]!));
-                var (status, body) = answer(pathAndQuery);
-                var bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        });
-    }
-
-    public void Dispose() => listener.Close();
-
-    private static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
+    public void Dispose() => host.Dispose();
 
     private IGraphClient Client()
     {
@@ -75,7 +36,7 @@ public sealed class GraphClientTests : IDisposable
             {
                 ["MsGraph"] = new GraphEndpoint
                 {
-                    ApiUrl = baseUrl + "v1.0", ClientId = "app-1", Resource = baseUrl, ServiceType = serviceType.azureAD
+                    ApiUrl = host.BaseUrl + "v1.0", ClientId = "app-1", Resource = host.BaseUrl, ServiceType = serviceType.azureAD
                 }
             }
         };
@@ -107,7 +68,7 @@ public sealed class GraphClientTests : IDisposable
     [Fact]
     public async Task UserList_WithFilterAndSelect_IsReadIntoEntities()
     {
-        answer = _ => (200, "{\"@odata.context\":\"users\",\"value\":[" +
+        host.Answer = (_, _) => (200, "{\"@odata.context\":\"users\",\"value\":[" +
                             "{\"id\":\"u-1\",\"displayName\":\"Ada\",\"accountEnabled\":true}," +
                             "{\"id\":\"u-2\",\"displayName\":\"Alan\",\"accountEnabled\":false}]}");
 
@@ -117,7 +78,7 @@ public sealed class GraphClientTests : IDisposable
         Assert.Equal(new[] { "u-1", "u-2" }, page.Values.Select(u => u.Get<string>("id")));
         Assert.Equal("Alan", page.Values[1].Get<string>("displayName"));
         Assert.False(page.Values[1].Get<bool>("accountEnabled"));
-        var (pathAndQuery, authorization) = Assert.Single(requests);
+        var (_, pathAndQuery, authorization, _) = Assert.Single(host.Received);
         Assert.StartsWith("/v1.0/users?", pathAndQuery);
         Assert.Contains("$filter=startswith(displayName,'A')", pathAndQuery);
         Assert.Contains("$select=id,displayName,accountEnabled", pathAndQuery);
@@ -127,7 +88,7 @@ public sealed class GraphClientTests : IDisposable
     [Fact]
     public async Task GroupMembers_AreReadWithTheirTypes_AndAFailedAnswerIsTranslated()
     {
-        answer = path => path.StartsWith("/v1.0/groups/g-1/members")
+        host.Answer = (_, path) => path.StartsWith("/v1.0/groups/g-1/members")
             ? (200, "{\"value\":[{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"u-1\"}," +
                     "{\"@odata.type\":\"#microsoft.graph.group\",\"id\":\"g-2\"}]}")
             : (404, "{\"error\":{\"code\":\"Request_ResourceNotFound\",\"message\":\"Resource 'g-9' does not exist\"}}");

@@ -1,10 +1,9 @@
-using System.Net;
-using System.Text;
 using Cyverex.ServiceManager.Office365.Contracts.Models;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Tests.Graph;
 using Cyverex.ServiceManager.Tests.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -30,43 +29,19 @@ public sealed class MsGraphProviderTests : IDisposable
         "<EntityContainer Name=\"GraphService\"><EntitySet Name=\"users\" EntityType=\"microsoft.graph.user\"/>" +
         "<Singleton Name=\"directory\" Type=\"microsoft.graph.directory\"/></EntityContainer></Schema></edmx:DataServices></edmx:Edmx>";
 
-    private readonly HttpListener listener = new();
-    private readonly List<(string Method, string PathAndQuery, string Authorization, string Body)> received = new();
+    private readonly LocalGraphHost host = new();
     private readonly ServiceProvider services;
 
     public MsGraphProviderTests()
     {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var baseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
-        _ = Task.Run(async () =>
+        host.Answer = (method, pathAndQuery) => (method, pathAndQuery.Split('?')[0]) switch
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch { return; }
-                var request = context.Request;
-                var pathAndQuery = Uri.UnescapeDataString(request.Url!.PathAndQuery);
-                var body = await new StreamReader(request.InputStream).ReadToEndAsync();
-                var (status, answer) = (request.HttpMethod, request.Url.AbsolutePath) switch
-                {
-                    ("GET", "/v1.0/$metadata") => (200, Metadata),
-                    ("GET", "/v1.0/users") => (200, "{\"value\":[{\"id\":\"u-1\",\"displayName\":\"Ada\"},{\"id\":\"u-2\",\"displayName\":\"Alan\"}]}"),
-                    ("POST", "/v1.0/users") => (201, "{\"id\":\"u-3\",\"displayName\":\"Ann Lee\"}"),
-                    _ => (404, "{\"error\":{\"code\":\"Request_ResourceNotFound\",\"message\":\"not here\"}}"),
-                };
-                lock (received) received.Add((request.HttpMethod, pathAndQuery, request.Headers["Authorization"], body));
-                var bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = status == 200 && answer == Metadata ? "application/xml" : "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        });
+            ("GET", "/v1.0/$metadata") => (200, Metadata),
+            ("GET", "/v1.0/users") => (200, "{\"value\":[{\"id\":\"u-1\",\"displayName\":\"Ada\"},{\"id\":\"u-2\",\"displayName\":\"Alan\"}]}"),
+            ("POST", "/v1.0/users") => (201, "{\"id\":\"u-3\",\"displayName\":\"Ann Lee\"}"),
+            _ => (404, "{\"error\":{\"code\":\"Request_ResourceNotFound\",\"message\":\"not here\"}}"),
+        };
+        var baseUrl = host.BaseUrl;
 
         // the real call counter (an empty fake gives none), and a token per tenant in place of the sign-in
         services = MsGraphServices.Build(s => s
@@ -89,7 +64,7 @@ public sealed class MsGraphProviderTests : IDisposable
     public void Dispose()
     {
         services.Dispose();
-        listener.Close();
+        host.Dispose();
     }
 
     [Fact]
@@ -114,7 +89,7 @@ public sealed class MsGraphProviderTests : IDisposable
 
         Assert.Equal(new[] { ("u-1", "Ada"), ("u-2", "Alan") }, users.Select(u => (u.Get<string>("id"), u.Get<string>("displayName"))));
         Assert.Equal(("u-3", "Ann Lee"), (create.GetResponse().Item.Get<string>("id"), create.GetResponse().Item.Get<string>("displayName")));
-        var calls = received.Where(r => !r.PathAndQuery.EndsWith("$metadata")).ToArray();
+        var calls = host.Received.Where(r => !r.PathAndQuery.EndsWith("$metadata")).ToArray();
         Assert.Equal(2, calls.Length);
         // the select keeps only what Graph's own user type has; the service's va_ property stays home
         var query = calls[0].PathAndQuery.Split('?', '&');
