@@ -1,26 +1,27 @@
 using Cyverex.Api.Graph;
 using Cyverex.PolicyManager.Common;
 using Cyverex.Api.Core.Contracts.Converters;
-using Model = Cyverex.Api.OData.Admin.Contracts.Model;
 
 namespace Cyverex.Api.Core.Converters
 {
+    using Model = Cyverex.Api.OData.Admin.Contracts.Model;
+
     /// <summary>
     /// Converts post-processing rules. The admin side is a PSQueryPolicyRule whose Type is set to
     /// Post, so it shares its admin class with runbooks, web actions and web queries.
     /// </summary>
-    internal sealed class PostRuleConverter : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.postRule>
+    internal sealed class PostRuleConverter : RuleConverter<PSQueryPolicyRule, Model.postRule>
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override OData.Admin.Contracts.Model.postRule CreateGraphInstance()
+        protected override Model.postRule CreateGraphInstance()
         {
-            return new OData.Admin.Contracts.Model.postRule();
+            return new Model.postRule();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.postRule graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.postRule graphObject)
         {
             // The base call runs first because it sets the shared fields; the Type set after it
             // must not be overwritten.
@@ -36,7 +37,7 @@ namespace Cyverex.Api.Core.Converters
             adminObject.FormId = graphObject.FormIDs.ConvertFormId();
         }
 
-        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.postRule graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(Model.postRule graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

@@ -1,26 +1,27 @@
 using Cyverex.Api.Graph;
 using Cyverex.PolicyManager.Common;
 using Cyverex.Api.Core.Contracts.Converters;
-using Model = Cyverex.Api.OData.Admin.Contracts.Model;
 
 namespace Cyverex.Api.Core.Converters
 {
+    using Model = Cyverex.Api.OData.Admin.Contracts.Model;
+
     /// <summary>
     /// Converts restricted group rules to PSGroupPolicyRule. Membership rules, thresholds,
     /// approval, restriction and notification settings are carried in both directions.
     /// </summary>
-    internal sealed class RestrictedGroupConverter : RuleConverter<PSGroupPolicyRule, OData.Admin.Contracts.Model.restrictedGroup>
+    internal sealed class RestrictedGroupConverter : RuleConverter<PSGroupPolicyRule, Model.restrictedGroup>
     {
         protected override PSGroupPolicyRule CreateAdminInstance()
         {
             return new PSGroupPolicyRule();
         }
-        protected override OData.Admin.Contracts.Model.restrictedGroup CreateGraphInstance()
+        protected override Model.restrictedGroup CreateGraphInstance()
         {
-            return new OData.Admin.Contracts.Model.restrictedGroup();
+            return new Model.restrictedGroup();
         }
 
-        protected override void ConvertToAdminObject(PSGroupPolicyRule adminObject, OData.Admin.Contracts.Model.restrictedGroup graphObject)
+        protected override void ConvertToAdminObject(PSGroupPolicyRule adminObject, Model.restrictedGroup graphObject)
         {
             // The base call sets RuleType to Validation and SourceExtId from ExtensionId. Both are
             // overwritten below, so these assignments must stay after it.
@@ -51,7 +52,7 @@ namespace Cyverex.Api.Core.Converters
             adminObject.FormId = graphObject.FormIDs.ConvertFormId();
         }
 
-        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.restrictedGroup graphObject, PSGroupPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(Model.restrictedGroup graphObject, PSGroupPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

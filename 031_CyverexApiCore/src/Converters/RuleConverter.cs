@@ -3,10 +3,11 @@ using Cyverex.Api.Core.Contracts.Converters;
 using Cyverex.Api.Core.Extensions;
 using Cyverex.Api.Graph;
 using Cyverex.PolicyManager.Common;
-using Model = Cyverex.Api.OData.Admin.Contracts.Model;
 
 namespace Cyverex.Api.Core.Converters
 {
+    using Model = Cyverex.Api.OData.Admin.Contracts.Model;
+
     /// <summary>
     /// Base for rule converters. It copies identity, state, schedule, labels, template link and
     /// audit data. Subclasses supply the new instances and must call the base conversion before
@@ -14,7 +15,7 @@ namespace Cyverex.Api.Core.Converters
     /// </summary>
     internal abstract class RuleConverter<T, V> : IAdminObjectConverter<T, V>
         where T : PolicyRule
-        where V : OData.Admin.Contracts.Model.baseRuleType
+        where V : Model.baseRuleType
     {
         protected abstract T CreateAdminInstance();
         protected abstract V CreateGraphInstance();

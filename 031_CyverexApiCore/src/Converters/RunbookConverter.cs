@@ -1,24 +1,25 @@
 using Cyverex.Api.Graph;
 using Cyverex.PolicyManager.Common;
 using Cyverex.Api.Core.Contracts.Converters;
-using Model = Cyverex.Api.OData.Admin.Contracts.Model;
 namespace Cyverex.Api.Core.Converters
 {
+    using Model = Cyverex.Api.OData.Admin.Contracts.Model;
+
     /// <summary>
     /// Converts runbooks to PSQueryPolicyRule with Type set to Runbook.
     /// </summary>
-    internal sealed class RunbookConverter : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.runbook>
+    internal sealed class RunbookConverter : RuleConverter<PSQueryPolicyRule, Model.runbook>
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override OData.Admin.Contracts.Model.runbook CreateGraphInstance()
+        protected override Model.runbook CreateGraphInstance()
         {
-            return new OData.Admin.Contracts.Model.runbook();
+            return new Model.runbook();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.runbook graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.runbook graphObject)
         {
             // The base call goes first because it sets the shared fields that the Type below must
             // follow.
@@ -33,7 +34,7 @@ namespace Cyverex.Api.Core.Converters
 
         }
 
-        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.runbook graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(Model.runbook graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

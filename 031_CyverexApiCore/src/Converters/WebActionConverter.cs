@@ -1,26 +1,27 @@
 using Cyverex.PolicyManager.Common;
 using Cyverex.Api.Core.Contracts.Converters;
-using Model = Cyverex.Api.OData.Admin.Contracts.Model;
 using System;
 
 namespace Cyverex.Api.Core.Converters
 {
+    using Model = Cyverex.Api.OData.Admin.Contracts.Model;
+
     /// <summary>
     /// Converts web actions to PSQueryPolicyRule with Type set to WebAction. It carries query, pre,
     /// action and post commands, related rules, three settings groups and form data.
     /// </summary>
-    internal sealed class WebActionConverter : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.webAction>
+    internal sealed class WebActionConverter : RuleConverter<PSQueryPolicyRule, Model.webAction>
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override OData.Admin.Contracts.Model.webAction CreateGraphInstance()
+        protected override Model.webAction CreateGraphInstance()
         {
-            return new OData.Admin.Contracts.Model.webAction();
+            return new Model.webAction();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.webAction graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.webAction graphObject)
         {
             base.ConvertToAdminObject(adminObject, graphObject);
 
@@ -42,7 +43,7 @@ namespace Cyverex.Api.Core.Converters
 
         }
 
-        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.webAction graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(Model.webAction graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 

@@ -1,28 +1,29 @@
 using Cyverex.PolicyManager.Common;
 using Cyverex.Api.Core.Contracts.Converters;
-using Model = Cyverex.Api.OData.Admin.Contracts.Model;
 using System;
 
 namespace Cyverex.Api.Core.Converters
 {
+    using Model = Cyverex.Api.OData.Admin.Contracts.Model;
+
     /// <summary>
     /// Converts web queries to PSQueryPolicyRule with Type set to WebQuery. The base types are
     /// fixed to PSQueryPolicyRule and webQuery whatever type arguments are given.
     /// </summary>
-    internal class WebQueryConverter<TAdminObject, TGraphObject> : RuleConverter<PSQueryPolicyRule, OData.Admin.Contracts.Model.webQuery>
+    internal class WebQueryConverter<TAdminObject, TGraphObject> : RuleConverter<PSQueryPolicyRule, Model.webQuery>
         where TAdminObject : PSQueryPolicyRule
-        where TGraphObject : OData.Admin.Contracts.Model.webQuery
+        where TGraphObject : Model.webQuery
     {
         protected override PSQueryPolicyRule CreateAdminInstance()
         {
             return new PSQueryPolicyRule();
         }
-        protected override OData.Admin.Contracts.Model.webQuery CreateGraphInstance()
+        protected override Model.webQuery CreateGraphInstance()
         {
-            return new OData.Admin.Contracts.Model.webQuery();
+            return new Model.webQuery();
         }
 
-        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, OData.Admin.Contracts.Model.webQuery graphObject)
+        protected override void ConvertToAdminObject(PSQueryPolicyRule adminObject, Model.webQuery graphObject)
         {
             // The base call goes first because it sets the shared fields that the Type below must
             // follow.
@@ -40,7 +41,7 @@ namespace Cyverex.Api.Core.Converters
             adminObject.WebFormDefinition = graphObject.WebFormDefinition.ConvertWebFormDefinition();
         }
 
-        protected override void ConvertToGraphObject(OData.Admin.Contracts.Model.webQuery graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
+        protected override void ConvertToGraphObject(Model.webQuery graphObject, PSQueryPolicyRule adminObject, IConverterContext convertContext)
         {
             base.ConvertToGraphObject(graphObject, adminObject, convertContext);
 
