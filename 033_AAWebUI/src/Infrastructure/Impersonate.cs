@@ -6,6 +6,7 @@ using System.Security.Principal;
 using System.Web;
 using AAWebUI.Controllers;
 using AAWebUI.Models;
+using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.Security;
 
 namespace AAWebUI
@@ -93,28 +94,11 @@ namespace AAWebUI
     NewCredentials = 9
   }
 
-  /// <summary>Secure string helpers.</summary>
+  /// <summary>Secure string helpers; SExt does the work.</summary>
   internal static class U
   {
-    public static SecureString MakeSecure(string value)
-    {
-      var secure = new SecureString();
-      foreach (char c in value) secure.AppendChar(c);
-      secure.MakeReadOnly();
-      return secure;
-    }
+    public static SecureString MakeSecure(string value) => value.ToSecureStr();
 
-    public static string SecureStringToString(SecureString value)
-    {
-      IntPtr ptr = Marshal.SecureStringToGlobalAllocUnicode(value);
-      try
-      {
-        return Marshal.PtrToStringUni(ptr);
-      }
-      finally
-      {
-        Marshal.ZeroFreeGlobalAllocUnicode(ptr);
-      }
-    }
+    public static string SecureStringToString(SecureString value) => value.ToInsecureStr();
   }
 }
