@@ -66,15 +66,7 @@ namespace Cyverex.Api.OAuth.WindowsIntegrated
 				return false;
 			}
 			Context.Authentication.SignIn(ticket.Properties, ticket.Identity);
-			var url = CurrentPath();
-			foreach (var pair in Request.Query.Where(p => !string.Equals(p.Key, "code", StringComparison.OrdinalIgnoreCase)))
-			{
-				foreach (var value in pair.Value)
-				{
-					url = WebUtilities.AddQueryString(url, pair.Key, value);
-				}
-			}
-			Response.Redirect(url);
+			Response.Redirect(AddQueryExcept(CurrentPath(), "code"));
 			return true;
 		}
 
@@ -85,13 +77,7 @@ namespace Cyverex.Api.OAuth.WindowsIntegrated
 				return Task.FromResult(0);
 			}
 			var url = WebUtilities.AddQueryString(Options.AuthenticationEndpoint, "redirect_uri", CurrentPath());
-			foreach (var pair in Request.Query.Where(p => !string.Equals(p.Key, "auth_provider", StringComparison.OrdinalIgnoreCase)))
-			{
-				foreach (var value in pair.Value)
-				{
-					url = WebUtilities.AddQueryString(url, pair.Key, value);
-				}
-			}
+			url = AddQueryExcept(url, "auth_provider");
 			url = WebUtilities.AddQueryString(url, "auth_provider", OAuthConstants.AuthProviderTypes.Windows);
 			Response.Redirect(url);
 			return Task.FromResult(0);
@@ -100,6 +86,19 @@ namespace Cyverex.Api.OAuth.WindowsIntegrated
 		private string CurrentPath()
 		{
 			return Request.Scheme + Uri.SchemeDelimiter + Request.Host + Request.PathBase + Request.Path;
+		}
+
+		/// <summary>url with every parameter of the request's query but skippedKey appended.</summary>
+		private string AddQueryExcept(string url, string skippedKey)
+		{
+			foreach (var pair in Request.Query.Where(p => !string.Equals(p.Key, skippedKey, StringComparison.OrdinalIgnoreCase)))
+			{
+				foreach (var value in pair.Value)
+				{
+					url = WebUtilities.AddQueryString(url, pair.Key, value);
+				}
+			}
+			return url;
 		}
 
 		private static bool IsWindowsProvider(string authProvider)
