@@ -34,20 +34,10 @@ namespace Cyverex.Api.OAuth.Wrappers
         /// </summary>
         public TokenValidationParametersWrapper(Assembly assembly, object instance)
         {
-            if (null == assembly)
-            {
-                throw new ArgumentNullException(nameof(assembly));
-            }
             // The type is matched by simple name, ignoring case, across all types in the assembly.
             // The first match wins, so another type with the same name in another namespace could
             // be picked instead.
-            var type = assembly
-                .GetTypes()
-                .FirstOrDefault(@as => StringComparer.OrdinalIgnoreCase.Equals("TokenValidationParameters", @as.Name));
-            if (null == type)
-            {
-                throw new TypeLoadException("TokenValidationParameters");
-            }
+            var type = WrapperTypes.Find(assembly, "TokenValidationParameters");
             // Each lookup uses the wrapper's own property name through nameof. Renaming a wrapper
             // property also changes the name searched for on the library type.
             requireExpirationTimePropertyInfo = type.GetProperty(nameof(RequireExpirationTime));
