@@ -19,7 +19,6 @@ namespace Cyverex.PolicyManager.Common.AD { }
 namespace Cyverex.PolicyManager.Common.Communication.MacAndSerialLicensing { }
 namespace Cyverex.PolicyManager.Common.Contracts { }
 namespace Cyverex.PolicyManager.Common.CrossServiceSearch { }
-namespace Cyverex.PolicyManager.Common.Domains { }
 namespace Cyverex.PolicyManager.Common.Entities { }
 namespace Cyverex.PolicyManager.Common.Helpers { }
 namespace Cyverex.PolicyManager.Common.LicModels { }
@@ -76,7 +75,6 @@ namespace Cyverex.PolicyManagerUI.Pages { }
 namespace Cyverex.PolicyManagerUI.PickerControls { }
 namespace Cyverex.PolicyManagerUI.PolicyManagerReference { }
 namespace Cyverex.PolicyManagerUI.PolicyMgmt { }
-namespace Cyverex.PolicyManagerUI.Properties { }
 namespace Cyverex.PolicyManagerUI.RestrictedGroups { }
 namespace Cyverex.PolicyManagerUI.RuleExt { }
 namespace Cyverex.PolicyManagerUI.Screens.Services { }
