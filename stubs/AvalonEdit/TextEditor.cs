@@ -4,39 +4,35 @@ using System;
 using System.Windows.Controls;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Highlighting;
 
 namespace ICSharpCode.AvalonEdit
 {
     public class TextEditor : Control
     {
-        private TextDocument _document = new TextDocument();
-
         public TextEditor()
         {
-            TextArea = new TextArea { Document = _document };
+            TextArea = new TextArea { Document = new TextDocument() };
         }
 
         public event EventHandler TextChanged;
 
         public TextDocument Document
         {
-            get { return _document; }
+            get { return TextArea.Document; }
             set
             {
-                _document = value ?? new TextDocument();
-                TextArea.Document = _document;
+                TextArea.Document = value ?? new TextDocument();
                 OnTextChanged(EventArgs.Empty);
             }
         }
 
         public string Text
         {
-            get { return _document.Text; }
+            get { return TextArea.Document.Text; }
             set
             {
-                _document.Text = value ?? string.Empty;
+                TextArea.Document.Text = value ?? string.Empty;
                 OnTextChanged(EventArgs.Empty);
             }
         }
