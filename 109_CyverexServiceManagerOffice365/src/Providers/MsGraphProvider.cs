@@ -164,13 +164,15 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
             if (tenantId == null)
             {
+                var targetTenant = request.GetOptionValue(TargetTenantOption);
+
                 if (IsTenantRoot(request))
                 {
                     tenantId = request.Path.LastKeyByType(tenantType);
                 }
-                else if (!string.IsNullOrEmpty(request.GetOptionValue(TargetTenantOption)))
+                else if (!string.IsNullOrEmpty(targetTenant))
                 {
-                    tenantId = request.GetOptionValue(TargetTenantOption);
+                    tenantId = targetTenant;
                 }
 
                 if (tenantId == null)
@@ -180,7 +182,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
             }
 
             // requestTimeout in extended options
-            var client = await GetClientAsync(request).ConfigureAwait(false);
+            var client = await GetTenantClientAsync(tenantId, request.GetRequestTimeout()).ConfigureAwait(false);
             var operation = FindOperation(request);
 
             if (operation == null)
