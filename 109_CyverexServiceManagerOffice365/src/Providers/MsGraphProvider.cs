@@ -277,18 +277,11 @@ namespace Cyverex.ServiceManager.Office365.Providers
         }
 
         /// <summary>
-        /// The root is built here, as the singleton provider builds it, without calling Graph.
+        /// The root, as the singleton provider builds it, without calling Graph.
         /// </summary>
         private Task GetRootAsync(GetObjectRequest request)
         {
-            var result = new msGraphRoot
-            {
-                id = WellKnownId.MsGraphRoot.ToString(),
-                builtIn = true,
-                objectName = "msGraph"
-            };
-
-            request.SetResult(result);
+            request.SetResult(MsGraphSingletonProvider.CreateInstance());
             return Task.CompletedTask;
         }
 

@@ -15,7 +15,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
         {
         }
 
-        private static singletonEntity CreateInstance()
+        internal static singletonEntity CreateInstance()
         {
             // The id comes from a well-known value so the root can be found without a lookup, and
             // builtIn marks it as system-provided.
