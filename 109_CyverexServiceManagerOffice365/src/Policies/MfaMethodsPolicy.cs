@@ -273,17 +273,15 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         // Methods are read for the whole page even when no MFA attribute is requested.
         var userMethods = await BatchReadMethodsAsync(incomingPage!, request.Path.GetTenantPath());
 
-        GraphObject[] newPage;
-
         if (IsAttrRequested(request, "va_strongAuthenticationStatus", "va_authenticationMethods"))
         {
-            newPage = incomingPage!.Where(user =>
+            foreach (var user in incomingPage!)
             {
                 // Removed or deleted users are kept on the page but get no MFA props.
                 if (user.IsDeltaRemoved() ||
                     user.IsNotNullValue("deletedDateTime"))
                 {
-                    return true;
+                    continue;
                 }
 
                 var userId = user.GetId()!;
@@ -293,33 +291,24 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
                 // A None status (no methods found) is written as null rather than as None.
                 user.Set("va_strongAuthenticationStatus", mfaStatus == strongAuthenticationStatus.undefined ? null : mfaStatus, false);
                 user.Set("va_authenticationMethods", ConvertMethods(methods), false);
-
-                return true;
-            }).ToArray();
-        }
-        else
-        {
-            newPage = incomingPage!.ToArray();
+            }
         }
 
         if (IsAttrRequested(request, AttrName.Mfa.JsonStrongAuthenticationMethods))
         {
-            newPage = newPage.Where(user =>
+            foreach (var user in incomingPage!)
             {
                 if (user.IsDeltaRemoved() ||
                     user.IsNotNullValue("deletedDateTime"))
                 {
-                    return true;
+                    continue;
                 }
 
                 var userId = user.GetId()!;
                 userMethods!.TryGetValue(userId, out var methods);
                 user.Set(AttrName.Mfa.JsonStrongAuthenticationMethods, JsonConvert.SerializeObject(methods), false);
-
-                return true;
-            }).ToArray();
+            }
         }
-
     }
 
     /// <summary>
