@@ -25,16 +25,14 @@ namespace Cyverex.ServiceManager.Office365.Policies
 		private readonly IEdmEntityType userType;
 		private readonly IRequestService requestService;
 		private readonly ICacheService cacheService;
-		private readonly ITenantService tenantService;
 		private readonly HashSet<string> mfaProps;
 
-		public MfaStatsPolicy(ILog logger, ISchema schema, ITenantService tenantService, ICacheService cacheService, IRequestService requestService)
+		public MfaStatsPolicy(ILog logger, ISchema schema, ICacheService cacheService, IRequestService requestService)
 			: base(logger, PolicyType.PostProcess, BuiltinPolicyId.MfaStats)
 		{
 			userType = schema.GetEntityType("microsoft.graph.user");
 			this.requestService = requestService;
 			this.cacheService = cacheService;
-			this.tenantService = tenantService;
 			// Case-insensitive so attribute selection matches regardless of casing.
 			mfaProps = new HashSet<string>(new[] { "va_isSsprRegistered", "va_isSsprEnabled", "va_isSsprCapable", "va_isMfaRegistered", "va_isMfaCapable", "va_isPasswordlessCapable", "va_registeredAuthMethods", "va_defaultMfaMethod" },
 				StringComparer.OrdinalIgnoreCase);
