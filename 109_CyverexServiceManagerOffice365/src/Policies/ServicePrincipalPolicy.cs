@@ -100,10 +100,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 IEdmEntityType permissionGrantMainEntityTypeBaseType = (IEdmEntityType)permissionGrantMainEntityType.BaseType;
                 if (permissionGrantMainEntityTypeBaseType == this.servicePrincipalType || permissionGrantMainEntityType == this.servicePrincipalType)
                 {
-                    // The first key segment that carries an id supplies the value passed on as the
-                    // tenant id.
-                    KeySegment keys = request.Path.GetSegments().OfType<KeySegment>().First(c => c.Keys.Any(k => k.Key == PropName.Id));
-                    string tenantId = keys.GetKeyValueOrThrow(PropName.Id);
+                    string tenantId = request.Path.GetTenantId();
 
                     request.SetPageReadHandler((page, _) => this.PopulatePermissionGrantsBulkAsync(page, tenantId, request));
                 }
@@ -346,10 +343,6 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 IEdmEntityType permissionGrantMainEntityTypeBaseType = (IEdmEntityType)permissionGrantMainEntityType.BaseType;
                 if (permissionGrantMainEntityTypeBaseType == this.servicePrincipalType || permissionGrantMainEntityType == this.servicePrincipalType)
                 {
-                    IEnumerable<KeySegment> keys = request.Path.GetSegments().OfType<KeySegment>().Where(c => c.Keys.Any(k => k.Key == PropName.Id));
-                    KeySegment servicePrincipalKeySegment = keys.First(c => c.Keys.Any(k => k.Key == PropName.Id && k.Value.ToString() == request.Path.LastKey));
-                    string tenantId = servicePrincipalKeySegment.GetKeyValueOrThrow(PropName.Id);
-
                     // Grants are always read live, not from stored state.
                     await this.PopulatePermissionGrantsAsync(request);
 

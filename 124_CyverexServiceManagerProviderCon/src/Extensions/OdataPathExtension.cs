@@ -1,4 +1,3 @@
-using System.Linq;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 
@@ -12,14 +11,5 @@ public static class OdataPathExtension
         where T : class, IEdmType
     {
         return path?.LastSegment?.EdmType as T;
-    }
-
-    /// <summary>
-    /// The value of the key named <paramref name="name"/> as a string; throws when the segment has
-    /// no such key.
-    /// </summary>
-    public static string GetKeyValueOrThrow(this KeySegment segment, string name)
-    {
-        return segment.Keys.First(k => k.Key == name).Value.ToString();
     }
 }
