@@ -21,12 +21,16 @@ public static class DateExtension
     }
     public static string FormatWithTimeZone(this DateTimeOffset dateTimeOffset)
         => FormatWithTimeZone(dateTimeOffset.DateTime);
-    public static string FormatWithTimeZone(this DateTime dateTime, bool includeMilliseconds = false)
+    public static string FormatWithTimeZone(this DateTime dateTime, bool includeMilliseconds = false, bool includeDate = true)
     {
         // Unspecified values are treated as UTC before converting to local time; local values are
         // not shifted.
         if (dateTime.Kind == DateTimeKind.Unspecified)
             dateTime = new DateTime(dateTime.Ticks, DateTimeKind.Utc);
+        // Without the date only the time of day and the zone are given, for example
+        // "10:00:00 GMT+02:00".
+        if (!includeDate)
+            return includeMilliseconds ? dateTime.ToLocalTime().ToString("HH:mm:ss.fff \"GMT\"zzz") : dateTime.ToLocalTime().ToString("HH:mm:ss \"GMT\"zzz");
         return includeMilliseconds ? dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff \"GMT\"zzz") : dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss \"GMT\"zzz");
     }
 
@@ -47,17 +51,4 @@ public static class DateExtension
     /// </summary>
     public static Microsoft.OData.Edm.TimeOfDay ToLocal(this Microsoft.OData.Edm.TimeOfDay timeOfDay)
         => new Microsoft.OData.Edm.TimeOfDay(DateTime.SpecifyKind(DateTime.UtcNow.Date.AddTicks(timeOfDay.Ticks), DateTimeKind.Utc).ToLocalTime().TimeOfDay.Ticks);
-
-    /// <summary>
-    /// Without the date only the time of day and the zone are given, for example
-    /// "10:00:00 GMT+02:00".
-    /// </summary>
-    public static string FormatWithTimeZone(this DateTime dateTime, bool includeDate, bool includeMilliseconds = false)
-    {
-        if (includeDate)
-            return dateTime.FormatWithTimeZone(includeMilliseconds);
-        if (dateTime.Kind == DateTimeKind.Unspecified)
-            dateTime = new DateTime(dateTime.Ticks, DateTimeKind.Utc);
-        return includeMilliseconds ? dateTime.ToLocalTime().ToString("HH:mm:ss.fff \"GMT\"zzz") : dateTime.ToLocalTime().ToString("HH:mm:ss \"GMT\"zzz");
-    }
 }
