@@ -8,13 +8,12 @@ namespace Cyverex.CommonUI
     /// </summary>
     public class RCommand : ICommand
     {
-        private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
+        private readonly Action<object> _execute;
+        private readonly Func<object, bool> _canExecute;
 
         public RCommand(Action execute, Func<bool> canExecute = null)
+            : this(execute, canExecute == null ? null : new Func<object, bool>(_ => canExecute()))
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute;
         }
 
         public event EventHandler CanExecuteChanged
@@ -23,38 +22,25 @@ namespace Cyverex.CommonUI
             remove { CommandManager.RequerySuggested -= value; }
         }
 
-        public bool CanExecute(object parameter) => _canExecuteWithParameter != null ? _canExecuteWithParameter(parameter) : _canExecute == null || _canExecute();
+        public bool CanExecute(object parameter) => _canExecute == null || _canExecute(parameter);
 
-        public void Execute(object parameter)
-        {
-            if (_executeWithParameter != null)
-            {
-                _executeWithParameter(parameter);
-                return;
-            }
-            _execute();
-        }
-
-        private readonly Func<object, bool> _canExecuteWithParameter;
+        public void Execute(object parameter) => _execute(parameter);
 
         /// <summary>
         /// A command whose condition reads the command parameter.
         /// </summary>
         public RCommand(Action execute, Func<object, bool> canExecute)
+            : this(execute == null ? null : new Action<object>(_ => execute()), canExecute)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecuteWithParameter = canExecute;
         }
-
-        private readonly Action<object> _executeWithParameter;
 
         /// <summary>
         /// A command whose action (and condition, if any) reads the command parameter.
         /// </summary>
         public RCommand(Action<object> execute, Func<object, bool> canExecute = null)
         {
-            _executeWithParameter = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecuteWithParameter = canExecute;
+            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _canExecute = canExecute;
         }
     }
 }
