@@ -164,13 +164,15 @@ namespace Cyverex.ServiceManager.Office365.Providers
 
             if (tenantId == null)
             {
+                var targetTenant = request.GetOptionValue(TargetTenantOption);
+
                 if (IsTenantRoot(request))
                 {
                     tenantId = request.Path.LastKeyByType(tenantType);
                 }
-                else if (!string.IsNullOrEmpty(request.GetOptionValue(TargetTenantOption)))
+                else if (!string.IsNullOrEmpty(targetTenant))
                 {
-                    tenantId = request.GetOptionValue(TargetTenantOption);
+                    tenantId = targetTenant;
                 }
 
                 if (tenantId == null)
@@ -180,7 +182,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
             }
 
             // requestTimeout in extended options
-            var client = await GetClientAsync(request).ConfigureAwait(false);
+            var client = await GetTenantClientAsync(tenantId, request.GetRequestTimeout()).ConfigureAwait(false);
             var operation = FindOperation(request);
 
             if (operation == null)
@@ -275,18 +277,11 @@ namespace Cyverex.ServiceManager.Office365.Providers
         }
 
         /// <summary>
-        /// The root is built here, as the singleton provider builds it, without calling Graph.
+        /// The root, as the singleton provider builds it, without calling Graph.
         /// </summary>
         private Task GetRootAsync(GetObjectRequest request)
         {
-            var result = new msGraphRoot
-            {
-                id = WellKnownId.MsGraphRoot.ToString(),
-                builtIn = true,
-                objectName = "msGraph"
-            };
-
-            request.SetResult(result);
+            request.SetResult(MsGraphSingletonProvider.CreateInstance());
             return Task.CompletedTask;
         }
 
