@@ -395,7 +395,7 @@ namespace Cyverex.PolicyManager
                                     // anything else selects PowerShell; the Tag is assumed to be
                                     // non-null.
                                     var exRule = GenerationExpresionRule.FromXml(currentVariableName);                                    
-                                    currentVariableName = exRule.GetGenerationExpression(exRule.Tag.Contains("Javascript") ? GeneretionExpressionOutputType.Javascript : GeneretionExpressionOutputType.PowerShell);
+                                    currentVariableName = exRule.GetGenerationExpression(exRule.Tag.Contains("Javascript") ? GeneretionExpressionOutputType.JavaScript : GeneretionExpressionOutputType.Powershell);
                                 }
                                 catch (Exception ex)
                                 {
@@ -572,7 +572,7 @@ namespace Cyverex.PolicyManager
             // Adds the parameters as typed values, with no string building. Every parameter must
             // resolve through GetParamInfo, otherwise .SwitchParameter throws on null. Other
             // command types leave ps unchanged.
-            if (cmd.CommandType == PsCommandTypeEnum.Cmdlet || cmd.CommandType == PsCommandTypeEnum.PSModule)
+            if (cmd.CommandType == PsCommandTypeEnum.CmdLet || cmd.CommandType == PsCommandTypeEnum.PSModule)
             {
                 ps.AddCommand(cmd.Command);
 
@@ -676,7 +676,7 @@ namespace Cyverex.PolicyManager
                 try
                 {
                     var exRule = GenerationExpresionRule.FromXml(v);
-                    mScriptBlock = exRule.GetGenerationExpression(exRule.Tag.Contains("Javascript") ? GeneretionExpressionOutputType.Javascript : GeneretionExpressionOutputType.PowerShell);
+                    mScriptBlock = exRule.GetGenerationExpression(exRule.Tag.Contains("Javascript") ? GeneretionExpressionOutputType.JavaScript : GeneretionExpressionOutputType.Powershell);
                 }
                 catch (Exception ex)
                 {

@@ -152,8 +152,8 @@ namespace Cyverex.PolicyManager
             if (settings != null)
             {
                 PolicyManagerWindowsService.GetLog().Trace("InitVariables>> General vairiables");
-                psHost.Runspace.SessionStateProxy.SetVariable("MailSettings_UseSMTP", settings.EmailSettingsType == EmailSettingsTypeEnum.SMTP);
-                PolicyManagerWindowsService.GetLog().Trace("MailSettings_UseSMTP: '{0}'", settings.EmailSettingsType == EmailSettingsTypeEnum.SMTP);
+                psHost.Runspace.SessionStateProxy.SetVariable("MailSettings_UseSMTP", settings.EmailSettingsType == EmailSettingsTypeEnum.Smtp);
+                PolicyManagerWindowsService.GetLog().Trace("MailSettings_UseSMTP: '{0}'", settings.EmailSettingsType == EmailSettingsTypeEnum.Smtp);
 
                 psHost.Runspace.SessionStateProxy.SetVariable("MailSettings_EXOSender", settings.ExoSenderMailbox);
                 PolicyManagerWindowsService.GetLog().Trace("MailSettings_EXOSender: '{0}'", settings.ExoSenderMailbox);
@@ -185,7 +185,7 @@ namespace Cyverex.PolicyManager
 
                 if (!string.IsNullOrWhiteSpace(settings.SmtpNotify))
                 {
-                    psHost.Runspace.SessionStateProxy.SetVariable("SMTP_Notify", settings.EmailSettingsType == EmailSettingsTypeEnum.SMTP ? settings.SmtpNotify : settings.ExoDefaultMailbox);
+                    psHost.Runspace.SessionStateProxy.SetVariable("SMTP_Notify", settings.EmailSettingsType == EmailSettingsTypeEnum.Smtp ? settings.SmtpNotify : settings.ExoDefaultMailbox);
                 }
 
                 if (!string.IsNullOrWhiteSpace(settings.ContainerForExportFiles))
@@ -400,7 +400,7 @@ namespace Cyverex.PolicyManager
                             try
                             {
                                 var g = GenerationExpresionRule.FromXml(extSet.Val.Trim().Replace("\r", "").Replace("\n", ""));
-                                val = g.GetGenerationExpression(g.Tag.Contains("Javascript") ? GeneretionExpressionOutputType.Javascript : GeneretionExpressionOutputType.PowerShell);
+                                val = g.GetGenerationExpression(g.Tag.Contains("Javascript") ? GeneretionExpressionOutputType.JavaScript : GeneretionExpressionOutputType.Powershell);
                                 try
                                 {
                                     if (g.Tag.Contains("Javascript"))

@@ -249,8 +249,8 @@ namespace Cyverex.PolicyManager
 
                             valObj =
                                 generator.GetGenerationExpression(generator.Tag.Contains("Javascript")
-                                                                        ? GeneretionExpressionOutputType.Javascript
-                                                                        : GeneretionExpressionOutputType.PowerShell);
+                                                                        ? GeneretionExpressionOutputType.JavaScript
+                                                                        : GeneretionExpressionOutputType.Powershell);
 
                             try
                             {

@@ -271,7 +271,7 @@ namespace Cyverex.PolicyManager
                                 // The value goes through a generated Set-Variable script line, so
                                 // PowerShell evaluates it. The (string) cast requires vals to be a
                                 // string at this point.
-                                var setCmd = new CmdLetCommand() { Command = "Set-Variable", CommandType = PsCommandTypeEnum.Cmdlet, Parameters = new List<CmdLetParamsInfo>() 
+                                var setCmd = new CmdLetCommand() { Command = "Set-Variable", CommandType = PsCommandTypeEnum.CmdLet, Parameters = new List<CmdLetParamsInfo>() 
                           { 
                              new CmdLetParamsInfo() {ParamName="Name", Value=varName},
                              new CmdLetParamsInfo() {ParamName="Value", Value=(string)vals}
@@ -495,7 +495,7 @@ namespace Cyverex.PolicyManager
                                     var setCmd = new CmdLetCommand()
                                     {
                                         Command = "Set-Variable",
-                                        CommandType = PsCommandTypeEnum.Cmdlet,
+                                        CommandType = PsCommandTypeEnum.CmdLet,
                                         Parameters = new List<CmdLetParamsInfo>() 
                           { 
                              new CmdLetParamsInfo() {ParamName="Name", Value=varName},
@@ -702,7 +702,7 @@ namespace Cyverex.PolicyManager
                                 var setCmd = new CmdLetCommand()
                                 {
                                     Command = "Set-Variable",
-                                    CommandType = PsCommandTypeEnum.Cmdlet,
+                                    CommandType = PsCommandTypeEnum.CmdLet,
                                     Parameters = new List<CmdLetParamsInfo>() 
                           { 
                              new CmdLetParamsInfo() {ParamName="Name", Value=varName},

@@ -131,7 +131,7 @@ namespace Cyverex.PolicyManager
                                     // and the later checks see script text. Any other tag marks
                                     // the output as a PowerShell expression that must be
                                     // evaluated.
-                                    outVal = gobj.GetGenerationExpression(gobj.Tag.Contains("Javascript") ? Common.GenerationExpresion.GeneretionExpressionOutputType.Javascript : Common.GenerationExpresion.GeneretionExpressionOutputType.Powershell);
+                                    outVal = gobj.GetGenerationExpression(gobj.Tag.Contains("Javascript") ? Common.GenerationExpresion.GeneretionExpressionOutputType.JavaScript : Common.GenerationExpresion.GeneretionExpressionOutputType.Powershell);
                                     if (gobj.Tag.Contains("Javascript"))
                                         val.Val = (string)outVal;
                                     else
@@ -190,7 +190,7 @@ namespace Cyverex.PolicyManager
                             Common.CmdLetCommand cmd = new Common.CmdLetCommand()
                             {
                                 Command = "Set-Variable",
-                                CommandType = PsCommandTypeEnum.Cmdlet,
+                                CommandType = PsCommandTypeEnum.CmdLet,
                                 Parameters = new List<Common.CmdLetParamsInfo>() { new Common.CmdLetParamsInfo() { ParamName = "Name", Value = id }, new Common.CmdLetParamsInfo() { ParamName = "Value", Value = (String)outVal } }
                             };
 
@@ -378,7 +378,7 @@ namespace Cyverex.PolicyManager
                             using (XmlReader xmlReader = XmlReader.Create(new StringReader(v.Val.Trim().Replace("\r", "").Replace("\n", ""))))
                             {
                                 var gobj = Common.GenerationExpresion.GenerationExpresionRule.FromXml(v.Val.Trim().Replace("\r", "").Replace("\n", ""));
-                                outVal = gobj.GetGenerationExpression(gobj.Tag.Contains("Javascript") ? Common.GenerationExpresion.GeneretionExpressionOutputType.Javascript : Common.GenerationExpresion.GeneretionExpressionOutputType.Powershell);
+                                outVal = gobj.GetGenerationExpression(gobj.Tag.Contains("Javascript") ? Common.GenerationExpresion.GeneretionExpressionOutputType.JavaScript : Common.GenerationExpresion.GeneretionExpressionOutputType.Powershell);
                                 if (gobj.Tag.Contains("Javascript"))
                                     v.Val = (string)outVal;
                                 else
@@ -414,7 +414,7 @@ namespace Cyverex.PolicyManager
                         Common.CmdLetCommand cmd = new Common.CmdLetCommand()
                         {
                             Command = "Set-Variable",
-                            CommandType = PsCommandTypeEnum.Cmdlet,
+                            CommandType = PsCommandTypeEnum.CmdLet,
                             Parameters = new List<Common.CmdLetParamsInfo>() { new Common.CmdLetParamsInfo() { ParamName = "Name", Value = id }, new Common.CmdLetParamsInfo() { ParamName = "Value", Value = (String)outVal } }
                         };
 

@@ -511,7 +511,7 @@ namespace Cyverex.PolicyManager
                             Reason = reason,
                             RuleId = ruleId,
                             ChangedProperties = new List<PropChanged>(),
-                            OperationType = OperationTypeEnum.Edit,
+                            OperationType = OperationTypeEnum.Update,
                             ObjectClass = objectClass as string,
                             WorkItemId = workItemId
                             
@@ -568,7 +568,7 @@ namespace Cyverex.PolicyManager
                             string prop = string.Empty;
                             List<string> oldValues = new List<string>();
                             List<string> newValues = new List<string>();
-                            PropChangeTypeEnum opType = PropChangeTypeEnum.Change;
+                            PropChangeTypeEnum opType = PropChangeTypeEnum.Replace;
                             string tag = string.Empty;
 
                             if (ht.ContainsKey("name"))

@@ -279,7 +279,7 @@ namespace Cyverex.PolicyManager
             {
                 return "Report and enforce quota";
             }
-            else if (enVal == LicenseEnforcementQuotaModeEnum.ReportQuotaOveruse)
+            else if (enVal == LicenseEnforcementQuotaModeEnum.ReportOveruse)
             {
                 return "Report overuse quota";
             }
@@ -557,7 +557,7 @@ namespace Cyverex.PolicyManager
                 initiatorId = execContext.InitiatorObjectId.ToString();
             }
 
-            bool isGA = execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.GlobalAdministrator);
+            bool isGA = execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.GlobalAdmin);
 
             // The web query ids from all scope records are merged without duplicates, and this
             // list is passed to the query as AllowedWebQueries.

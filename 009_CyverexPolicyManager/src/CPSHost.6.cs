@@ -695,7 +695,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 var objectsIdsToClear = new List<string>();
-                var dbClrGuIds = _dbManager.GetVAObjectsIds(VaSystemEnum.AzureActiveDirectory);
+                var dbClrGuIds = _dbManager.GetVAObjectsIds(VaSystemEnum.Office);
                 // Only ids grouped under the empty-string key are checked. ArrayList.Contains uses
                 // Equals, so allItems must hold the ids as strings in the same form as the stored
                 // ids.

@@ -41,7 +41,7 @@ namespace Cyverex.PolicyManager
                     {
                         VaData vaData = new VaData { AttrId = metaInfo.AttributeId, Type = metaInfo.Type };
 
-                        if (metaInfo.Type == VaTypeEnum.Bool)
+                        if (metaInfo.Type == VaTypeEnum.Boolean)
                         {
                             // Only "true" or "1", ignoring case, give 1; anything else, including
                             // null or "yes", gives 0. A value that is not a string throws on the
@@ -57,13 +57,13 @@ namespace Cyverex.PolicyManager
                             }
                         }
 
-                        if (metaInfo.Type == VaTypeEnum.Str)
+                        if (metaInfo.Type == VaTypeEnum.String)
                         {
                             // Text values are trimmed; a null value stays null.
                             vaData.ValueStr = ((string)metaEntry.Value)?.Trim();
                         }
 
-                        if (metaInfo.Type == VaTypeEnum.Int)
+                        if (metaInfo.Type == VaTypeEnum.Integer)
                         {
                             long intValue = 0;
                             // A blank value stores null, as opposed to 0. A value that cannot be
@@ -564,7 +564,7 @@ namespace Cyverex.PolicyManager
                     {
                         if (licenseProfileData.Scope != null)
                         {
-                            if (licenseProfileData.Scope.ScopeType == LicenseProfileScopeEnum.All || (licenseProfileData.Scope.ScopeType == LicenseProfileScopeEnum.Selected && licenseProfileData.Scope.AssignedAdminUnits != null && licenseProfileData.Scope.AssignedAdminUnits.Contains(rule.AdminUnitId.Value)))
+                            if (licenseProfileData.Scope.ScopeType == LicenseProfileScopeEnum.AllAdminUnits || (licenseProfileData.Scope.ScopeType == LicenseProfileScopeEnum.SpecifiedAdminUnits && licenseProfileData.Scope.AssignedAdminUnits != null && licenseProfileData.Scope.AssignedAdminUnits.Contains(rule.AdminUnitId.Value)))
                             {
                                 if (!result.Contains(licenseProfileData.Id.ToString()))
                                 {

@@ -268,7 +268,7 @@ namespace Cyverex.PolicyManager
                     try
                     {
                         GenerationExpresionRule genRuleXML = GenerationExpresionRule.FromXml(genRule.Trim().Replace("\r", "").Replace("\n", ""));
-                        genRule = genRuleXML.GetGenerationExpression(GeneretionExpressionOutputType.Ps);
+                        genRule = genRuleXML.GetGenerationExpression(GeneretionExpressionOutputType.Powershell);
                     }
                     catch { }
                 }
@@ -298,7 +298,7 @@ namespace Cyverex.PolicyManager
                         if (altNamePolicy.AlternateGenerationRule.IndexOf("<GenerationExpresionRule ", StringComparison.Ordinal) != -1 || altNamePolicy.AlternateGenerationRule.IndexOf("<GenerationExpresionRule/>", StringComparison.Ordinal) != -1)
                         {
                             GenerationExpresionRule genRuleXML = GenerationExpresionRule.FromXml(altNamePolicy.AlternateGenerationRule.Trim().Replace("\r", "").Replace("\n", ""));
-                            retAltGenerationPolicyGenExp = genRuleXML.GetGenerationExpression(GeneretionExpressionOutputType.Ps);
+                            retAltGenerationPolicyGenExp = genRuleXML.GetGenerationExpression(GeneretionExpressionOutputType.Powershell);
                         }
                     }
                     // The stored form is Base64 of the original XML, then the "|~~~|" separator,

@@ -358,7 +358,7 @@ namespace Cyverex.PolicyManager
                                     continue;
                             }
 
-                            if (requirement.RequirementType == RequirementTypeEnum.MsiInstalled)
+                            if (requirement.RequirementType == RequirementTypeEnum.Msi)
                             {
                                 string version;
                                 string displayName;
@@ -375,12 +375,12 @@ namespace Cyverex.PolicyManager
                                 }
                             }
 
-                            if (requirement.RequirementType == RequirementTypeEnum.ModuleInstalled)
+                            if (requirement.RequirementType == RequirementTypeEnum.PoSh)
                             {
                                 modulesToCheck[requirement.ModuleName] = requirement;
                             }
 
-                            if (requirement.RequirementType == RequirementTypeEnum.PackageInstalled)
+                            if (requirement.RequirementType == RequirementTypeEnum.PoShPkg)
                             {
                                 packagesToCheck[requirement.ModuleName] = requirement;
                             }

@@ -64,7 +64,7 @@ namespace Cyverex.PolicyManager
             TcpPort = port;
             // Named pipe is the default transport. Callers that need TCP or a remote ServerName
             // change these properties after creation.
-            ConnectionType = EndpointType.NamedPipe;
+            ConnectionType = EndpointType.NetPipe;
         }
         private static CommunicationMgr _current = null;
         /// <summary>
@@ -213,7 +213,7 @@ namespace Cyverex.PolicyManager
         /// </summary>
         public SessionCallbackClient GetSessionCallbackClient()
         {
-            var client = new SessionCallbackClient(EndpointType.Tcp, ServerName, TcpPort);
+            var client = new SessionCallbackClient(EndpointType.NetTcp, ServerName, TcpPort);
             return client;
         }
 

@@ -106,7 +106,7 @@ namespace Cyverex.PolicyManager
                           "WHERE CategoryTag = @parameter0 group by CorrectedDate order by CorrectedDate DESC LIMIT 14;";
                     }
                 }
-                else if (type == DashboardReportTypeEnum.Days)
+                else if (type == DashboardReportTypeEnum.DayilyTimeSavings)
                 {
                     if (string.IsNullOrWhiteSpace(tag))
                     {
@@ -119,7 +119,7 @@ namespace Cyverex.PolicyManager
                           "WHERE CategoryTag = @parameter0 group by CorrectedDate order by CorrectedDate DESC LIMIT 7;";
                     }
                 }
-                else if (type == DashboardReportTypeEnum.Months)
+                else if (type == DashboardReportTypeEnum.MonthlyTimeSavings)
                 {
                     if (string.IsNullOrWhiteSpace(tag))
                     {
@@ -135,7 +135,7 @@ namespace Cyverex.PolicyManager
                           "WHERE CategoryTag = @parameter0 group by CorrectedDate order by CorrectedDate DESC LIMIT 12;";
                     }
                 }
-                else if (type == DashboardReportTypeEnum.AllTime)
+                else if (type == DashboardReportTypeEnum.TotalTimeSavings)
                 {
                     if (string.IsNullOrWhiteSpace(tag))
                     {

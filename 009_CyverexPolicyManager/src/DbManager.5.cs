@@ -29,7 +29,7 @@ namespace Cyverex.PolicyManager
             // A replica holds no authoritative report history and forwards the whole query to the
             // publisher. An empty or missing reply throws instead of returning null, unlike the
             // local path.
-            if (replSettings != null && replSettings.ReplicationRole == ReplicationRoleEnum.replica)
+            if (replSettings != null && replSettings.ReplicationRole == ReplicationRoleEnum.Replica)
             {
                 var advValList = CPSHost.ExecuteOnPublisher(this, "GetFileReportRecord", new List<AdvPv>
                 {
@@ -311,7 +311,7 @@ namespace Cyverex.PolicyManager
         public bool DeleteRuleReportItemById(long workItemId)
         {
             var replSettings = GetReplicationSettings(false);
-            if (replSettings != null && replSettings.ReplicationRole == ReplicationRoleEnum.replica)
+            if (replSettings != null && replSettings.ReplicationRole == ReplicationRoleEnum.Replica)
             {
                 var advValList = CPSHost.ExecuteOnPublisher(this, "DeleteRuleReportItemById", new List<AdvPv>
                 {
@@ -400,7 +400,7 @@ namespace Cyverex.PolicyManager
         public RuleReportItem GetRuleReportItemById(long workItemId)
         {
             var replSettings = GetReplicationSettings(false);
-            if (replSettings != null && replSettings.ReplicationRole == ReplicationRoleEnum.replica)
+            if (replSettings != null && replSettings.ReplicationRole == ReplicationRoleEnum.Replica)
             {
                 var advValList = CPSHost.ExecuteOnPublisher(this, "GetRuleReportItemById", new List<AdvPv>
                 {

@@ -688,7 +688,7 @@ namespace Cyverex.PolicyManager
                     }
                     var wn = new ReplicationSettings
                     {
-                        ReplicationRole = ReplicationRoleEnum.Off,
+                        ReplicationRole = ReplicationRoleEnum.Standalone,
                         ServerName = string.Empty,
                         ConnectUser = string.Empty,
                         ConnectPassword = string.Empty,

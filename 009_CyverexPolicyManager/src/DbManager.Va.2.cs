@@ -153,7 +153,7 @@ namespace Cyverex.PolicyManager
                             searchValue = vaData.ValueStr; //as string
                         }
                         break;
-                    case VaTypeEnum.Int:
+                    case VaTypeEnum.Integer:
                     case VaTypeEnum.DateTime://datetime in int ticks
                         {
                             searchValue = vaData.ValueInt; //as int64

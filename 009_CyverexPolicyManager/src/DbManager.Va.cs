@@ -513,13 +513,13 @@ namespace Cyverex.PolicyManager
                                 // MultiSelect read valInt, BinaryFile reads valBlob, and every
                                 // other type reads valStr. The other columns of that row are
                                 // ignored.
-                                if (vaType == VaTypeEnum.BooleanValue || vaType == VaTypeEnum.MultiSelect)
+                                if (vaType == VaTypeEnum.Boolean || vaType == VaTypeEnum.MultiSelect)
                                 {
                                     // A null column becomes a null value rather than zero or an
                                     // empty array.
                                     data.ValueInt = row["valInt"] == DBNull.Value ? (long?)null : (long)row["valInt"];
                                 }
-                                else if (vaType == VaTypeEnum.BinaryFile)
+                                else if (vaType == VaTypeEnum.Blob)
                                 {
                                     data.ValueBlob = row["valBlob"] == DBNull.Value ? null : (byte[])row["valBlob"];
                                 }

@@ -134,13 +134,13 @@ namespace Cyverex.PolicyManager
                                 // Existing object. Update
 
                                 string col = "valStr";
-                                if (type == VaTypeEnum.Int || type == VaTypeEnum.Bool)
+                                if (type == VaTypeEnum.Integer || type == VaTypeEnum.Boolean)
                                     col = "valInt";
                                 else if (type == VaTypeEnum.Blob)
                                     col = "valBlob";
 
                                 string mNo = "1";
-                                if (type == VaTypeEnum.Int || type == VaTypeEnum.Bool)
+                                if (type == VaTypeEnum.Integer || type == VaTypeEnum.Boolean)
                                     mNo = "2";
                                 else if (type == VaTypeEnum.Blob)
                                     mNo = "3";
@@ -177,7 +177,7 @@ namespace Cyverex.PolicyManager
                                 // New object. Insert
 
                                 string col = "valStr";
-                                if (type == VaTypeEnum.Int || type == VaTypeEnum.Bool)
+                                if (type == VaTypeEnum.Integer || type == VaTypeEnum.Boolean)
                                     col = "valInt";
                                 else if (type == VaTypeEnum.Blob)
                                     col = "valBlob";
@@ -186,7 +186,7 @@ namespace Cyverex.PolicyManager
                                 // 5, clear of @parameter0 (vaId) and @parameter1 (vaObjectId). An
                                 // Int or Bool value goes to valInt through @parameter4.
                                 string mNo = "3";
-                                if (type == VaTypeEnum.Int || type == VaTypeEnum.Bool)
+                                if (type == VaTypeEnum.Integer || type == VaTypeEnum.Boolean)
                                     mNo = "4";
                                 else if (type == VaTypeEnum.Blob)
                                     mNo = "5";
@@ -404,8 +404,8 @@ namespace Cyverex.PolicyManager
                         cmd.Parameters.Add(new SQLiteParameter("@parameter0", VirtualAttributesDefs.csvaIsSuspendedId.ToString()));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter1", "csvaIsSuspended"));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter2", DateTimeSQLite(DateTime.Now.ToUniversalTime())));
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter3", (long)VaTypeEnum.Bool));
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.O365));
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter3", (long)VaTypeEnum.Boolean));
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.Office));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", "Built-in virtual attribute. Set to True when an Office 365 user is suspended with Daltator Administrator."));
                         cmd.ExecuteNonQuery();
                     }
@@ -422,8 +422,8 @@ namespace Cyverex.PolicyManager
                         // @parameter3 is replaced by the type number in the SQL text instead of
                         // being bound. The text is changed before execution, so the statement has
                         // no @parameter3 left to bind. VA0 binds it as a parameter instead.
-                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Text).ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.O365));
+                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.String).ToString());
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.Office));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", "Built-in virtual attribute. Stores information to undo suspend operation for a suspended Office 365 user."));
                         cmd.ExecuteNonQuery();
                     }
@@ -437,8 +437,8 @@ namespace Cyverex.PolicyManager
                         cmd.Parameters.Add(new SQLiteParameter("@parameter0", VirtualAttributesDefs.csvaLastFileAccessTimestampId.ToString()));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter1", "csvaLastFileAccessTimestamp"));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter2", DateTimeSQLite(DateTime.Now.ToUniversalTime())));
-                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Text).ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.O365));
+                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.String).ToString());
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.Office));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", "Built-in virtual attribute. Stores information about last file access time for a Microsoft Team."));
                         cmd.ExecuteNonQuery();
                     }
@@ -452,8 +452,8 @@ namespace Cyverex.PolicyManager
                         cmd.Parameters.Add(new SQLiteParameter("@parameter0", VirtualAttributesDefs.csvaLastPostId.ToString()));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter1", "csvaLastPost"));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter2", DateTimeSQLite(DateTime.Now.ToUniversalTime())));
-                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Text).ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.O365));
+                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.String).ToString());
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.Office));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", "Built-in virtual attribute. Stores information about last post time for a Microsoft Team."));
                         cmd.ExecuteNonQuery();
                     }
@@ -471,7 +471,7 @@ namespace Cyverex.PolicyManager
                         // The type is written as the literal 1 here rather than through
                         // VaTypeEnum.
                         cmd.CommandText = cmd.CommandText.Replace("@parameter3", 1.ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.ActiveDirectory));
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.AD));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", Resource.VaPublishedGroupDescription));
                         cmd.ExecuteNonQuery();
                     }
@@ -486,7 +486,7 @@ namespace Cyverex.PolicyManager
                         // The type is written as the literal 3 here rather than through
                         // VaTypeEnum.
                         cmd.CommandText = cmd.CommandText.Replace("@parameter3", 3.ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.ActiveDirectory));
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.AD));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", Resource.VaRestrictedGroupRuleIdDescription));
                         cmd.ExecuteNonQuery();
                     }
@@ -499,8 +499,8 @@ namespace Cyverex.PolicyManager
                         cmd.Parameters.Add(new SQLiteParameter("@parameter0", VirtualAttributesDefs.csvaTreatAsContainerId.ToString()));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter1", "csvaTreatAsContainer"));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter2", DateTimeSQLite(DateTime.Now.ToUniversalTime())));
-                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Bool).ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.O365));
+                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Boolean).ToString());
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.Office));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", "Built-in virtual attribute. Set to True for Azure AD Administrative Units marked as containers for their members."));
                         cmd.ExecuteNonQuery();
                     }
@@ -514,8 +514,8 @@ namespace Cyverex.PolicyManager
                         cmd.Parameters.Add(new SQLiteParameter("@parameter0", VirtualAttributesDefs.csvaLicenseProfileId.ToString()));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter1", "csvaLicenseProfile"));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter2", DateTimeSQLite(DateTime.Now.ToUniversalTime())));
-                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Text).ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.O365));
+                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.String).ToString());
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.Office));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", "Built-in virtual attribute. Stores the ID of the currently assigned license profile."));
                         cmd.ExecuteNonQuery();
                     }
@@ -529,8 +529,8 @@ namespace Cyverex.PolicyManager
                         // The stored name for this definition ends with a trailing space.
                         cmd.Parameters.Add(new SQLiteParameter("@parameter1", "csvaFamilyGroup "));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter2", DateTimeSQLite(DateTime.Now.ToUniversalTime())));
-                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.Text).ToString());
-                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.ActiveDirectory));
+                        cmd.CommandText = cmd.CommandText.Replace("@parameter3", ((long)VaTypeEnum.String).ToString());
+                        cmd.Parameters.Add(new SQLiteParameter("@parameter4", (long)VaSystemEnum.AD));
                         cmd.Parameters.Add(new SQLiteParameter("@parameter5", Resource.VaFamilyGroupRuleIdDescription));
                         cmd.ExecuteNonQuery();
                     }

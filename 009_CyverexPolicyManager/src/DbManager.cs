@@ -735,7 +735,7 @@ namespace Cyverex.PolicyManager
             new RoleData()
             {
                 RoleId = Guid.Parse("00000000-0000-0000-0000-000000000001"),
-                RoleType = RoleTypeEnum.GlobalAdministrator,
+                RoleType = RoleTypeEnum.GlobalAdmin,
                 RoleName = "Global Administrators",
                 RoleDescription = "Has access to all Daltator configuration options and administrative features for all platforms. Global Administrators are the only admins who can assign other admin roles or see the Configuration Node. You can have more than one Global Administrator in your organization. The person who installs the product automatically becomes a global admin.",
                 RoleDefinition = new List<RoleDefinition>()
@@ -744,7 +744,7 @@ namespace Cyverex.PolicyManager
             new RoleData()
             {
                 RoleId = Guid.Parse("00000000-0000-0000-0000-000000000002"),
-                RoleType = RoleTypeEnum.Administrators,
+                RoleType = RoleTypeEnum.Administrator,
                 RoleName = "Administrators",
                 RoleDescription = "Has access to all administrative features for all platforms in the desktop Daltator Administrator console. You can have more than one Administrator in your organization. Note: access to the Web Portal and corresponding actions has to be delegated separately in the \"Web Administrators\" role.",
                 RoleDefinition = new List<RoleDefinition>()
@@ -753,7 +753,7 @@ namespace Cyverex.PolicyManager
             new RoleData()
             {
                 RoleId = Guid.Parse("00000000-0000-0000-0000-000000000003"),
-                RoleType = RoleTypeEnum.PlatformAdministrators,
+                RoleType = RoleTypeEnum.PlatformAdministrator,
                 RoleName = "Platform Administrators",
                 RoleDescription = "Has access to all administrative features for a one specific platform either Office 365 or Active Directory. You can have more than one Platform Administrator in your organization.",
                 RoleDefinition = new List<RoleDefinition>()
@@ -762,7 +762,7 @@ namespace Cyverex.PolicyManager
             new RoleData()
             {
                 RoleId = Guid.Parse("00000000-0000-0000-0000-000000000007"),
-                RoleType = RoleTypeEnum.DynamicGroupsAdministrators,
+                RoleType = RoleTypeEnum.DGAdministrator,
                 RoleName = "Dynamic Group Administrators",
                 RoleDescription = "Manages Dynamic Groups in the Daltator Administrator Console interface.",
                 RoleDefinition = new List<RoleDefinition>()
@@ -772,7 +772,7 @@ namespace Cyverex.PolicyManager
             new RoleData()
             {
                 RoleId = Guid.Parse("00000000-0000-0000-0000-000000000004"),
-                RoleType = RoleTypeEnum.WebAdministrators,
+                RoleType = RoleTypeEnum.WebAdministrator,
                 RoleName = "Web Administrators",
                 RoleDescription = "Resets passwords, and manages user accounts, user groups and other objects in the Daltator Web Admin Interface. You can have more than one Web Administrator in your organization.",
                 RoleDefinition = new List<RoleDefinition>()

@@ -156,7 +156,7 @@ namespace Cyverex.PolicyManager
                 RecordId = Guid.NewGuid(),
                 StartDateUtc = DateTime.UtcNow,
                 Initiator = input.Initiator,
-                ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Manual, // We consider runbook executions manual too.
+                ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual, // We consider runbook executions manual too.
                 RuleId = retPolicy.RuleId,
                 RuleName = retPolicy.Name,
                 ObjectsFound = 0,
@@ -224,7 +224,7 @@ namespace Cyverex.PolicyManager
                         var cmdLets = new List<CmdLetCommand>();
                         foreach (var group in retPolicy2.MembershipRules)
                         {
-                            if (group.Type == MembershipTypenum.Query || group.Type == MembershipTypenum.QueryExcluded)
+                            if (group.Type == MembershipTypenum.IncludeQuery || group.Type == MembershipTypenum.ExcludeQuery)
                                 cmdLets.AddRange(group.RuleQueryCommands);
                         }
 
@@ -577,7 +577,7 @@ namespace Cyverex.PolicyManager
                                                     Type = membershipRule.Type,
                                                 };
 
-                                                if (membershipRule.Type == MembershipTypenum.Object || membershipRule.Type == MembershipTypenum.ObjectExcluded)
+                                                if (membershipRule.Type == MembershipTypenum.IncludeObjects || membershipRule.Type == MembershipTypenum.ExcludeObjects)
                                                 {
                                                     ruleInfo.ObjectIdentities = new List<ExtSetVal>();
 
@@ -868,7 +868,7 @@ namespace Cyverex.PolicyManager
             catch (Exception e)
             {
                 rhr.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e);
-                rhr.Result = RunHistoryResultEnum.Failure;
+                rhr.Result = RunHistoryResultEnum.Error;
                 rhr.ObjectsErrors++;
             }
 
@@ -1029,7 +1029,7 @@ namespace Cyverex.PolicyManager
                 RecordId = Guid.NewGuid(),
                 StartDateUtc = DateTime.UtcNow,
                 Initiator = input.Initiator,
-                ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Manual, // We consider runbook executions manual too.
+                ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual, // We consider runbook executions manual too.
                 RuleId = group.RuleId,
                 RuleName = group.Name,
                 ObjectsFound = 0,
@@ -1088,12 +1088,12 @@ namespace Cyverex.PolicyManager
                     // extensions used in params
                     foreach (var rule in group.MembershipRules)
                     {
-                        if (rule.Type == MembershipTypenum.Query || rule.Type == MembershipTypenum.QueryExcluded)
+                        if (rule.Type == MembershipTypenum.IncludeQuery || rule.Type == MembershipTypenum.ExcludeQuery)
                             cmdLets.AddRange(rule.RuleQueryCommands);
                     }
                     foreach (var rule in group.GroupScopeMembershipRules)
                     {
-                        if (rule.Type == MembershipTypenum.Query || rule.Type == MembershipTypenum.QueryExcluded)
+                        if (rule.Type == MembershipTypenum.IncludeQuery || rule.Type == MembershipTypenum.ExcludeQuery)
                             cmdLets.AddRange(rule.RuleQueryCommands);
                     }
 
@@ -1583,12 +1583,12 @@ namespace Cyverex.PolicyManager
                 if (rhr.ObjectsErrors == 0)
                     rhr.Result = RunHistoryResultEnum.Success;
                 else
-                    rhr.Result = RunHistoryResultEnum.Failure;
+                    rhr.Result = RunHistoryResultEnum.Error;
             }
             catch (Exception e)
             {
                 rhr.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e);
-                rhr.Result = RunHistoryResultEnum.Failure;
+                rhr.Result = RunHistoryResultEnum.Error;
                 rhr.ObjectsErrors++;
             }
 
@@ -1869,7 +1869,7 @@ namespace Cyverex.PolicyManager
                 {
                     currentName = group.Name;
 
-                    if (group.Type == MembershipTypenum.Query && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
+                    if (group.Type == MembershipTypenum.IncludeQuery && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
                     {
                         ValidateExcludedScopes(group.RuleQueryCommands, currentName, excludedDomains);
 
@@ -1924,7 +1924,7 @@ namespace Cyverex.PolicyManager
                         }
                     }
 
-                    if (group.Type == MembershipTypenum.Object && group.Objects != null && group.Objects.Any())
+                    if (group.Type == MembershipTypenum.IncludeObjects && group.Objects != null && group.Objects.Any())
                     {
                         //Lookup-MemberObject Function
                         var executionCfgFunction = fixedNames[groupRule.TargetExtension].LookupMemberObject;
@@ -2036,7 +2036,7 @@ namespace Cyverex.PolicyManager
                 {
                     currentName = group.Name;
 
-                    if (group.Type == MembershipTypenum.QueryExcluded && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
+                    if (group.Type == MembershipTypenum.ExcludeQuery && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
                     {
                         ValidateExcludedScopes(group.RuleQueryCommands, currentName, excludedDomains);
 
@@ -2086,7 +2086,7 @@ namespace Cyverex.PolicyManager
                             }
                         }
                     }
-                    if (group.Type == MembershipTypenum.ObjectExcluded && group.Objects != null && group.Objects.Any())
+                    if (group.Type == MembershipTypenum.ExcludeObjects && group.Objects != null && group.Objects.Any())
                     {
                         //Lookup-MemberObject Function
                         var executionCfgFunction = fixedNames[groupRule.TargetExtension].LookupMemberObject;
@@ -2448,7 +2448,7 @@ namespace Cyverex.PolicyManager
                             throw new Exception(Resource.Error_MembershipCmdletwasntspecified);
                         foreach (var group in groupRule.GroupScopeMembershipRules)
                         {
-                            if (group.Type == MembershipTypenum.Query || group.Type == MembershipTypenum.QueryExcluded)
+                            if (group.Type == MembershipTypenum.IncludeQuery || group.Type == MembershipTypenum.ExcludeQuery)
                                 commands.AddRange(group.RuleQueryCommands);
                         }
                     }
@@ -2466,7 +2466,7 @@ namespace Cyverex.PolicyManager
                         {
                             foreach (var group in groupRule.MembershipRules)
                             {
-                                if (group.Type == MembershipTypenum.Query || group.Type == MembershipTypenum.QueryExcluded)
+                                if (group.Type == MembershipTypenum.IncludeQuery || group.Type == MembershipTypenum.ExcludeQuery)
                                     commands.AddRange(group.RuleQueryCommands);
                             }
                         }
@@ -3099,7 +3099,7 @@ namespace Cyverex.PolicyManager
                 {
                     currentName = group.Name;
 
-                    if (group.Type == MembershipTypenum.Query && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
+                    if (group.Type == MembershipTypenum.IncludeQuery && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
                     {
                         var idField = GetIdFieldForCommand(pmExtModules, group.RuleQueryCommands.ToArray());
                         PolicyManagerWindowsService.GetLog().Trace("[RgValidateMembershipList] Begin, Count:{0}>>", group.RuleQueryCommands.ToArray().Count());
@@ -3143,7 +3143,7 @@ namespace Cyverex.PolicyManager
                         }
                     }
 
-                    if (group.Type == MembershipTypenum.Object && group.Objects != null && group.Objects.Any())
+                    if (group.Type == MembershipTypenum.IncludeObjects && group.Objects != null && group.Objects.Any())
                     {
                         //Lookup-MemberObject Function
                         var executionCfgFunction = fixedNames[groupRule.TargetExtension].LookupMemberObject;
@@ -3207,7 +3207,7 @@ namespace Cyverex.PolicyManager
                 {
                     currentName = group.Name;
 
-                    if (group.Type == MembershipTypenum.QueryExcluded && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
+                    if (group.Type == MembershipTypenum.ExcludeQuery && group.RuleQueryCommands != null && group.RuleQueryCommands.Any())
                     {
                         var idField = GetIdFieldForCommand(pmExtModules, group.RuleQueryCommands.ToArray());
                         PolicyManagerWindowsService.GetLog().Trace("[BuildMembershipList - Exclude] Begin, Count:{0}>>", group.RuleQueryCommands.ToArray().Count());
@@ -3251,7 +3251,7 @@ namespace Cyverex.PolicyManager
                             }
                         }
                     }
-                    if (group.Type == MembershipTypenum.ObjectExcluded && group.Objects != null && group.Objects.Any())
+                    if (group.Type == MembershipTypenum.ExcludeObjects && group.Objects != null && group.Objects.Any())
                     {
                         //Lookup-MemberObject Function
                         var executionCfgFunction = fixedNames[groupRule.TargetExtension].LookupMemberObject;
@@ -3342,7 +3342,7 @@ namespace Cyverex.PolicyManager
                     Type = membershipRule.Type,
                 };
 
-                if (membershipRule.Type == MembershipTypenum.Object || membershipRule.Type == MembershipTypenum.ObjectExcluded)
+                if (membershipRule.Type == MembershipTypenum.IncludeObjects || membershipRule.Type == MembershipTypenum.ExcludeObjects)
                 {
                     ruleInfo.ObjectIdentities = new List<ExtSetVal>();
 

@@ -597,7 +597,7 @@ namespace Cyverex.PolicyManager
 
                 // Set to false first and overwritten to true for service sessions.
                 _runspace.SessionStateProxy.SetVariable("Office365DoNoConnect", false);
-                _runspace.SessionStateProxy.SetVariable("MainSession", InitInfo.SessionFlags.HasFlag(SessionFlagsEnum.Main));
+                _runspace.SessionStateProxy.SetVariable("MainSession", InitInfo.SessionFlags.HasFlag(SessionFlagsEnum.MainSession));
                 PSSessionModule.RemoteIdleTimeOut = SessionsManager.GetConfigSettings("RemoteIdleTimeOut", PSSessionModule.RemoteIdleTimeOut);
                 PSSessionModule.Office365LicenseServicesAddIns = SessionsManager.GetConfigSettings("Office365LicenseServicesAddIns", "EXCHANGEARCHIVE*,MCOMEETADV,MCOMEETADV_GOV");
                 PSSessionModule.MSOnlineReconnectAttempts = SessionsManager.GetConfigSettings("MSOnlineReconnectAttempts", "2");
@@ -618,7 +618,7 @@ namespace Cyverex.PolicyManager
                     _runspace.SessionStateProxy.SetVariable("CyverexIdleTimeOut", PSSessionModule.RemoteIdleTimeOut);
                 }
 
-                _runspace.SessionStateProxy.SetVariable("SessionRunCacheCommands", InitInfo.SessionFlags.HasFlag(SessionFlagsEnum.SessionRunCacheCommands));
+                _runspace.SessionStateProxy.SetVariable("SessionRunCacheCommands", InitInfo.SessionFlags.HasFlag(SessionFlagsEnum.RunCacheCommands));
                 _runspace.SessionStateProxy.SetVariable("Office365LicenseServicesAddIns", PSSessionModule.Office365LicenseServicesAddIns);
                 _runspace.SessionStateProxy.SetVariable("MSOnlineReconnectAttempts", PSSessionModule.MSOnlineReconnectAttempts);
                 _runspace.SessionStateProxy.SetVariable("MSOnlineReconnectAttemptDelay", PSSessionModule.MSOnlineReconnectAttemptDelay);

@@ -153,7 +153,7 @@ namespace Cyverex.PolicyManager
                 _serviceHost = new ServiceHost(_sessionService, netPipeBaseAddress);
 
                 var bindings = new[] {
-                        BindingFactory.GetBinding(EndpointType.SessionControl)
+                        BindingFactory.GetBinding(EndpointType.NetPipeSession)
                 };
 
                 foreach (var binding in bindings)

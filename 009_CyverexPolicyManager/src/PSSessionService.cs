@@ -59,7 +59,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 PolicyManagerWindowsService.GetLog().Trace("RunReplicationProcess>>");
-                return Module.ParentService.Notify(_module.InstanceId, SessionStatusNotificationEnum.RunReplicationProcess, string.Empty);
+                return Module.ParentService.Notify(_module.InstanceId, SessionStatusNotificationEnum.RunReplication, string.Empty);
             }
             catch (Exception ex)
             {
@@ -479,7 +479,7 @@ namespace Cyverex.PolicyManager
                 {
                     Message = string.Empty,
                     JsonResultData = "[]",
-                    OperationStatus = OperationStatusEnum.OK
+                    OperationStatus = OperationStatusEnum.Success
                 };
 
                 var ruleName                    = actionInfo.Rule.ToString();

@@ -503,7 +503,7 @@ namespace Cyverex.PolicyManager
             }
 
             // In case of target system = ActiveDirectory remove all dynamic and synced groups
-            if (context.TargetSystem == VaSystemEnum.ActiveDirectory)
+            if (context.TargetSystem == VaSystemEnum.AD)
             {
                 // Must run before the loop below so excluded groups are not marked or published.
                 ExcludeGroupsFromScope(context);

@@ -296,7 +296,7 @@ namespace Cyverex.PolicyManager
                     extDisabled = ext.Id;
                 }
 
-                retVal = new ExtReturnData { ReturnType = ExtReturnDataTypeEnum.Ok, Details = "", ExtId = extDisabled };
+                retVal = new ExtReturnData { ReturnType = ExtReturnDataTypeEnum.Success, Details = "", ExtId = extDisabled };
 
                 bool containCheckReqs = false;
                 if (ext.Scripts != null && ext.Scripts.Count > 0)
@@ -330,12 +330,12 @@ namespace Cyverex.PolicyManager
                         ExtResult res = CheckPreRequirements(runContext, ext.Id);
                         if (!res.Result)
                         {
-                            retVal = new ExtReturnData { ReturnType = ExtReturnDataTypeEnum.Ok, Details = res.Details ?? "", ExtId = extDisabled };
+                            retVal = new ExtReturnData { ReturnType = ExtReturnDataTypeEnum.Success, Details = res.Details ?? "", ExtId = extDisabled };
                         }
                     }
                     catch (Exception ex)
                     {
-                        retVal = new ExtReturnData { ReturnType = ExtReturnDataTypeEnum.Ok, Details = ex.Message, ExtId = extDisabled };
+                        retVal = new ExtReturnData { ReturnType = ExtReturnDataTypeEnum.Success, Details = ex.Message, ExtId = extDisabled };
                     }
                 }
 

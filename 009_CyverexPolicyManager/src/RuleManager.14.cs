@@ -86,7 +86,7 @@ namespace Cyverex.PolicyManager
                                     {
                                         AsyncId = asyncIdObj.Val,
                                         Message = "",
-                                        OperationStatus = OperationStatusEnum.Completed,
+                                        OperationStatus = OperationStatusEnum.Success,
                                         JsonResultData = "[{\"Operation\":\"Rule execution\",\"Name\":\"" + ruleName + "\",\"Details\":\"" + resultMessage + "\",\"ReportUrl\":\"" + reportUrl + "\",\"Status\":\"Success\",\"StartDate\":\"" + startTime + "\",\"EndDate\":\"" + endTime + "\"}]"
                                     };
                                 }

@@ -466,7 +466,7 @@ namespace Cyverex.PolicyManager
                             CPSHost.InitFormVariables(cmdInfo, pmModules, wr, allComandLetsInfo, CPSHost.VariableInitType.Output, false, initProcessedProperties: true, false);
                             cmdInfo.Commands.Clear();
                         }
-                        if (info.SourceType == PropertyPickerInfoType.SQLTable || info.SourceType == PropertyPickerInfoType.SQLData)
+                        if (info.SourceType == PropertyPickerInfoType.SqlTable || info.SourceType == PropertyPickerInfoType.SQLData)
                         {
                             cmdInfo.Commands.Clear();
                             cmdInfo.AddScript(string.Format("Utils-GetSQLEnumerateTablesCacheKey -InstanceName {0} -DatabaseName {1} -Credential {2}", ToPowerShellVariable(info.SQLInstance), ToPowerShellVariable(info.SQLDatabase), ToPowerShellVariable(info.SQLCredential)));
@@ -598,7 +598,7 @@ namespace Cyverex.PolicyManager
                     {
                         var allComandLetsInfo = AllComandLetsInfos;
                         cmdInfo.Commands.Clear();
-                        if (info.SourceType == PropertyPickerInfoType.SQLTable || info.SourceType == PropertyPickerInfoType.SQLData)
+                        if (info.SourceType == PropertyPickerInfoType.SqlTable || info.SourceType == PropertyPickerInfoType.SQLData)
                         {
                             cmdInfo.Commands.Clear();
                             cmdInfo.AddScript(string.Format("Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_SQLInstance -DatabaseName $Utils_SQLDatabase -Credential $Utils_SQLCredentials"));

@@ -61,7 +61,7 @@ namespace Cyverex.PolicyManager
             var si = new Common.InitSessionInfo()
             {
                 ListOfExtension = new List<string>() { "Office365Ext" },
-                SessionFlags = Common.SessionFlagsEnum.ImportAll
+                SessionFlags = Common.SessionFlagsEnum.ImportAllPossibleModules
             };
             using (var shell = new PSGenericSession()
             {

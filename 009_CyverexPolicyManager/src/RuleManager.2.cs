@@ -40,7 +40,7 @@ namespace Cyverex.PolicyManager
                     // Only the selected mail type is validated. Both the SMTP and the EXO paths
                     // raise the same CONFIGURE_SMTP flag, so a consumer cannot tell from the flag
                     // which mail type is incomplete.
-                    if (settings.EmailSettingsType == EmailSettingsTypeEnum.SMTP)
+                    if (settings.EmailSettingsType == EmailSettingsTypeEnum.Smtp)
                     {
                         if (string.IsNullOrWhiteSpace(settings.SmtpServerName) ||
                             settings.SmtpPort <= 0 ||
@@ -49,15 +49,15 @@ namespace Cyverex.PolicyManager
                             string.IsNullOrWhiteSpace(settings.SmtpLimit)
                             )
                         {
-                            result.ActionRequiredFlags |= ServiceActionRequiredEnum.CONFIGURE_SMTP;
+                            result.ActionRequiredFlags |= ServiceActionRequiredEnum.EmailNotificationNotConfigured;
                         }
                     }
-                    else if (settings.EmailSettingsType == EmailSettingsTypeEnum.EXO)
+                    else if (settings.EmailSettingsType == EmailSettingsTypeEnum.Exo)
                     {
                         if (string.IsNullOrWhiteSpace(settings.ExoSenderMailbox) ||
                             string.IsNullOrWhiteSpace(settings.ExoDefaultMailbox)
                             )
-                            result.ActionRequiredFlags |= ServiceActionRequiredEnum.CONFIGURE_SMTP;
+                            result.ActionRequiredFlags |= ServiceActionRequiredEnum.EmailNotificationNotConfigured;
                     }
                 }
 
@@ -67,13 +67,13 @@ namespace Cyverex.PolicyManager
                     result.ActionRequiredFlags |= ServiceActionRequiredEnum.WEB_API_COMPONENT_SHOULD_UPDATED;
 
                 if (!IsSLLEnabledOnCyverexWebSite())
-                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.SSL_NOT_CONFIGURED;
+                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.SslNotEnabled;
 
                 // The two licence flags are exclusive. An expired or otherwise problematic licence
                 // suppresses the going to expire check, so ExpiresInDays stays 0 in that case.
                 if (ProblemWithLicense())
                 {
-                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.LICENSE_EXPIRED;
+                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.LicenseProblem;
                 }
                 else
                 {
@@ -83,7 +83,7 @@ namespace Cyverex.PolicyManager
                     // only set when this flag is raised.
                     if (LicenseGoingToExpire(expirationThresholdInDays, out expiresInDays))
                     {
-                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.LICENSE_WILL_EXPIRE;
+                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.LicenseIsGoingToExpire;
                         result.ExpiresInDays = expiresInDays;
                     }
                         
@@ -95,12 +95,12 @@ namespace Cyverex.PolicyManager
                 int? psMinor = CPSHost.GetPSMajorVersion();
                 if (psMinor < 5 && psMinor != null)
                 {
-                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.POWERSHELL_VERSION_LESS_THAN_50;
+                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.Ps51Required;
                 }
 
                 if (!IsWebApplicationHasIntegratedPipelineMode())
                 {
-                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.POOL_NOT_INTEGRATED;
+                    result.ActionRequiredFlags |= ServiceActionRequiredEnum.AppPoolIsNotInIntegratedMode;
                 }
 
                 if (!IsWindowsAuthEnabled())
@@ -173,7 +173,7 @@ namespace Cyverex.PolicyManager
                             const long maxFolderSize = 4294967296;
                             if (size >= maxFolderSize)
                             {
-                                result.ActionRequiredFlags |= ServiceActionRequiredEnum.REPORTS_FOLDER_SIZE_BIG;
+                                result.ActionRequiredFlags |= ServiceActionRequiredEnum.Reports4Gb;
                             }
 
                             PolicyManagerWindowsService.GetLog().Trace("Get Reports Output Folder Szie:{0}", size);
@@ -198,7 +198,7 @@ namespace Cyverex.PolicyManager
                 {
                     if (!HasValidLicense("PM.Ext.LyncOnPerm"))
                     {
-                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.LYNCONPREM_PROBLEM_WITH_LICENSE;
+                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.LyncOnPremLicenseAbsentBanner;
                     }
                 }
                 
@@ -214,7 +214,7 @@ namespace Cyverex.PolicyManager
                     {
                         if (!ruleOnd.Enabled)
                         {
-                            result.ActionRequiredFlags |= ServiceActionRequiredEnum.OFF_365_CHANGES_CHECK_PERMISSION_DISABLED;
+                            result.ActionRequiredFlags |= ServiceActionRequiredEnum.LicenseChangeDetectionNotEnabled;
                         }
                     }
                 }
@@ -227,7 +227,7 @@ namespace Cyverex.PolicyManager
                     long currentDbFileSize = DbManager._GetCurrentDbSize(DbType.RunHistoryDb);
                     if (currentDbFileSize >= (long)2 * 1024 * 1024 * 1024)
                     {
-                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.DATABASE_WORDSSIZE_BIGER_MAX;
+                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.RunHistory4Gb;
                     }
                 }
 
@@ -252,7 +252,7 @@ namespace Cyverex.PolicyManager
                             PmExtension uts = allModules.Find(z => z.Id == "PM.Ext.Utils");
                             if (uts != null && uts.SystemRequirements != null)
                             {
-                                SystemRequirement psConsoleRequirement = uts.SystemRequirements.Find(o => o.RequirementType == RequirementTypeEnum.PSCONSOLE);
+                                SystemRequirement psConsoleRequirement = uts.SystemRequirements.Find(o => o.RequirementType == RequirementTypeEnum.Ps);
                                 if(psConsoleRequirement != null)
                                 {
                                     // Version comparison is numeric per field, so for example 5.10
@@ -283,7 +283,7 @@ namespace Cyverex.PolicyManager
                                     {
                                         // The PowerShell console requirement was already handled
                                         // above, so it is skipped here.
-                                        if (req.RequirementType == RequirementTypeEnum.PSCONSOLE)
+                                        if (req.RequirementType == RequirementTypeEnum.Ps)
                                             continue;
 
                                         // A rule requirement that has a condition only applies
@@ -301,7 +301,7 @@ namespace Cyverex.PolicyManager
                                         // MSI packages are checked one at a time right here.
                                         // PowerShell modules and packages are only collected at
                                         // this point and then queried in one batch below.
-                                        if (req.RequirementType == RequirementTypeEnum.MSIPACKAGE)
+                                        if (req.RequirementType == RequirementTypeEnum.Msi)
                                         {
                                             string moudulleVersion;
                                             string darkPath;
@@ -319,14 +319,14 @@ namespace Cyverex.PolicyManager
                                                 result.NotInstalled.Add($"Required component is not installed: {req.DisplayName}.~{req.InstallUrl}");
                                             }
                                         }
-                                        if (req.RequirementType == RequirementTypeEnum.PSMODULE)
+                                        if (req.RequirementType == RequirementTypeEnum.PoSh)
                                         {
                                             // Keyed by module name, so when several extensions
                                             // require the same module the last requirement seen
                                             // wins, and each module is reported only once.
                                             systemRequiredModules[req.ModuleName] = req;
                                         }
-                                        if (req.RequirementType == RequirementTypeEnum.PSPACKAGE)
+                                        if (req.RequirementType == RequirementTypeEnum.PoShPkg)
                                         {
                                             systemRequiredPackages[req.ModuleName] = req;
                                         }
@@ -448,12 +448,12 @@ namespace Cyverex.PolicyManager
                     // left behind by an exception above.
                     if (result.NotInstalled.Count > 0)
                     {
-                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.ADDITIONAL_PACKAGES_NOT_INSTALLED;
+                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.ComponentsNotInstalled;
                     }
 
                     if (result.VersionIncompatible.Count > 0)
                     {
-                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.INCOMPATIBLE_PACKAGE_VERSIONS_DETECTED;
+                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.IncorrectComponentsVersion;
                     }
                 }
 
@@ -522,7 +522,7 @@ namespace Cyverex.PolicyManager
                     // The flag is raised exactly when isResultValid is true, exactly as written.
                     if (isResultValid)
                     {
-                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.O365_ADMIN_CONSENT_NOT_GRANTED;
+                        result.ActionRequiredFlags |= ServiceActionRequiredEnum.AdminConsentNotConfigured;
                     }
 
                     // The consent check runs in a PowerShell session with full role access and "*"
@@ -540,7 +540,7 @@ namespace Cyverex.PolicyManager
                         OnSchedule = false,
                         Initiator = "*",
                         Parameters = new List<ExtSetVal>(),
-                        ExecutionOpContext = new ExecutionOperationContextInfo { AccessList = new RolesAccessList { RoleType = RoleTypeEnum.Full }, InitiatorName = "*", InitiatorIpAddress = string.Empty },
+                        ExecutionOpContext = new ExecutionOperationContextInfo { AccessList = new RolesAccessList { RoleType = RoleTypeEnum.Super_Administrator }, InitiatorName = "*", InitiatorIpAddress = string.Empty },
                         ExecutionContext = new RuleExecutionContext { Flags = ExecutionFlagsEnum.TERMINATED_ON_EXO_CONFIG_PROB, Tag = string.Empty },
                         ExecutionRunId = Guid.Empty,
                         MapRuleToScope = new Dictionary<Guid, string>()
@@ -601,7 +601,7 @@ namespace Cyverex.PolicyManager
                 {
                     foreach (RunHistoryRecord record in runHistoryRecords)
                     {
-                        if (record.ObjectsErrors > 0 || record.Result == RunHistoryResultEnum.Failed)
+                        if (record.ObjectsErrors > 0 || record.Result == RunHistoryResultEnum.Error)
                         {
                             // Check objects errors first, because if any objects in rule got error then rule will indicate as Failed as well
                             // and we will get duplications in results

@@ -173,7 +173,7 @@ namespace Cyverex.PolicyManager
                 }
 
                 //for CheckSetings only support only parent current extension
-                InitSessionInfo initSessionInfo = new InitSessionInfo { ListOfExtension = new List<string> { strExt }, SessionFlags = SessionFlagsEnum.NoFlags };
+                InitSessionInfo initSessionInfo = new InitSessionInfo { ListOfExtension = new List<string> { strExt }, SessionFlags = SessionFlagsEnum.None };
 
                 if (isEmailSettingsTest)
                 {

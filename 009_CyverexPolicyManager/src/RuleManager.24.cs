@@ -50,7 +50,7 @@ namespace Cyverex.PolicyManager
         {
             runbookRecored.ObjectsFound = runbookRecored.DetailsRecords.Count;
             runbookRecored.ObjectsErrors = 0;
-            runbookRecored.Result = RunHistoryResultEnum.OK;
+            runbookRecored.Result = RunHistoryResultEnum.Success;
             foreach (OpDetails op in runbookRecored.DetailsRecords)
             {
                 if (op.Result == RunHistoryResultEnum.Error)

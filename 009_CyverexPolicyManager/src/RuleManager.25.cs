@@ -244,14 +244,14 @@ namespace Cyverex.PolicyManager
                         input.Initiator = input.Initiator + " *";
                     }
                     recFailed.Initiator = input.Initiator;
-                    recFailed.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Manual;
+                    recFailed.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual;
                     recFailed.RuleId = input.Rule;
                     recFailed.RuleName = ruleExecute.Name;
                     recFailed.ObjectsFound = 0;
                     recFailed.ObjectsErrors = 1;
                     recFailed.DetailsRecords = new List<OpDetails>();
                     recFailed.ErrorDetails = "Recursion detected in rule execution sequence.";
-                    recFailed.Result = RunHistoryResultEnum.Failed;
+                    recFailed.Result = RunHistoryResultEnum.Error;
                     recFailed.SignInMethod = input.ExecutionOpContext?.SignInMethod;
                     session.DbManager.AddRunHistoryRecord(recFailed);
                     return;
@@ -262,7 +262,7 @@ namespace Cyverex.PolicyManager
                 // rule is replicated. That covers rules in the Replication category and every rule
                 // reachable as a follow-up of a ModifyResultsFromQuery rule. Manual runs are not
                 // affected.
-                if (replicationSettings !=null && replicationSettings.ReplicationRole == ReplicationRoleEnum.Slave &&  input.OnSchedule && ruleExecute.Enabled)
+                if (replicationSettings !=null && replicationSettings.ReplicationRole == ReplicationRoleEnum.Subscriber &&  input.OnSchedule && ruleExecute.Enabled)
                 {
                     List<Guid> replicatedRules = pmRules.Where(q=>q.Categories!=null && 
                                                                   q.Categories.Find(x=>x.Name=="Replication")!=null).Select(z=>z.RuleId).ToList();
@@ -317,14 +317,14 @@ namespace Cyverex.PolicyManager
                             input.Initiator = input.Initiator + " *";
                         }
                         recFailed.Initiator = input.Initiator;
-                        recFailed.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Manual;
+                        recFailed.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual;
                         recFailed.RuleId = input.Rule;
                         recFailed.RuleName = ruleExecute.Name;
                         recFailed.ObjectsFound = 0;
                         recFailed.ObjectsErrors = 1;
                         recFailed.DetailsRecords = new List<OpDetails>();
                         recFailed.ErrorDetails = string.Format("Replicated rules are not available for execution on schedule. Create a copy this rule '{0}' and enable scheduling on the copy.", name);
-                        recFailed.Result = RunHistoryResultEnum.Failed;
+                        recFailed.Result = RunHistoryResultEnum.Error;
                         recFailed.SignInMethod = input.ExecutionOpContext?.SignInMethod;
                         session.DbManager.AddRunHistoryRecord(recFailed);
                         return;
@@ -378,11 +378,11 @@ namespace Cyverex.PolicyManager
                                 {
                                     rhRecord.DetailsRecords.Add(new OpDetails
                                     {
-                                        Result = groupRecord.Result == RunHistoryResultEnum.Failed ||
+                                        Result = groupRecord.Result == RunHistoryResultEnum.Error ||
                                                  groupRecord.ObjectsErrors > 0 ||
                                                  !string.IsNullOrWhiteSpace(groupRecord.ErrorDetails)
-                                            ? RunHistoryResultEnum.Failed
-                                            : RunHistoryResultEnum.Passed,
+                                            ? RunHistoryResultEnum.Error
+                                            : RunHistoryResultEnum.Success,
                                         ActionName = $"Execute Dynamic Group {groupRecord.RuleName}",
                                         RecType = RuleTypeEnum.Query,
                                         ErrorDetails = groupRecord.ErrorDetails,
@@ -433,7 +433,7 @@ namespace Cyverex.PolicyManager
                         input.Initiator = input.Initiator + " *";
                     }
                     recRH.Initiator = input.Initiator;
-                    recRH.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Manual;
+                    recRH.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual;
                     recRH.RuleId = ruleExecute.RuleId;
                     recRH.RuleName = ruleExecute.Name;
                     recRH.ObjectsFound = 0;
@@ -907,7 +907,7 @@ namespace Cyverex.PolicyManager
                                                 ObjectName = objProps.Name,
                                                 ObjectClass = objProps.ObjectClass,
                                                 ParentContainer = container,
-                                                Result = RunHistoryResultEnum.Passed
+                                                Result = RunHistoryResultEnum.Success
                                             };
 
 
@@ -1084,7 +1084,7 @@ namespace Cyverex.PolicyManager
                                                 PolicyManagerWindowsService.GetLog().Trace(ee1, "[MainExecutionProcess]Execute Actions steps>>");
                                                 recRH.ObjectsErrors = recRH.ObjectsErrors + 1;
                                                 opDet.ErrorDetails = ee1.Message;
-                                                opDet.Result = RunHistoryResultEnum.Failed;
+                                                opDet.Result = RunHistoryResultEnum.Error;
 
                                                 PolicyManagerWindowsService.GetLog().Error("Error: {0}", opDet.ErrorDetails);
                                                 StringBuilder sbFailedReachObj = new StringBuilder();
@@ -1309,7 +1309,7 @@ namespace Cyverex.PolicyManager
                             }
                         }
 
-                        recRH.Result = RunHistoryResultEnum.Passed;
+                        recRH.Result = RunHistoryResultEnum.Success;
                     }
                     catch (Exception e1)
                     {
@@ -1317,14 +1317,14 @@ namespace Cyverex.PolicyManager
                         // counts as Passed with no error added, but ErrorDetails still holds the
                         // message.
                         recRH.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e1);
-                        recRH.Result = RunHistoryResultEnum.Failed;
+                        recRH.Result = RunHistoryResultEnum.Error;
                         if (String.Compare(Resource.Error_NoObjectWereFound, recRH.ErrorDetails, StringComparison.OrdinalIgnoreCase) != 0)
                         {
                             recRH.ObjectsErrors = recRH.ObjectsErrors + 1;
                         }
                         else
                         {
-                            recRH.Result = RunHistoryResultEnum.Passed;
+                            recRH.Result = RunHistoryResultEnum.Success;
                         }
                     }
                     EventLog.WriteEntry(PolicyManagerWindowsService._eventSource, string.Format("Business Rule execution started.\nRule name: {0}\nRule ID: {1}", ruleExecute.Name, ruleExecute.RuleId.ToString()), EventLogEntryType.Information, 6216);
@@ -1376,7 +1376,7 @@ namespace Cyverex.PolicyManager
                             }
                             recRH.MailRecipients = recipients.Any() ? string.Join(",", recipients) : string.Empty;
 
-                            recRH.MailSendResult = result ? MailSendResultEnum.Sent : MailSendResultEnum.SentFailed;
+                            recRH.MailSendResult = result ? MailSendResultEnum.Completed : MailSendResultEnum.Failed;
                         }
                     }
                     else
@@ -1433,14 +1433,14 @@ namespace Cyverex.PolicyManager
 
                             rhRecord.DetailsRecords.Add(new OpDetails
                             {
-                                Result = recRH.Result == RunHistoryResultEnum.Failed ||
+                                Result = recRH.Result == RunHistoryResultEnum.Error ||
                                          recRH.ObjectsErrors > 0 ||
                                          (!string.IsNullOrWhiteSpace(recRH.ErrorDetails) && !isErrorNoObjFound)
-                                    ? RunHistoryResultEnum.Failed
-                                    : RunHistoryResultEnum.Passed,
+                                    ? RunHistoryResultEnum.Error
+                                    : RunHistoryResultEnum.Success,
                                 ActionName = $"Execute Rule {recRH.RuleName}",
                                 RecType = RuleTypeEnum.Query,
-                                ErrorDetails = recRH.ErrorDetails ?? string.Join("\n",recRH.DetailsRecords.Where(a=>a.Result==RunHistoryResultEnum.Failed).Select(a=>a.ErrorDetails)),
+                                ErrorDetails = recRH.ErrorDetails ?? string.Join("\n",recRH.DetailsRecords.Where(a=>a.Result==RunHistoryResultEnum.Error).Select(a=>a.ErrorDetails)),
                                 ActionDetails = string.Empty
                             });
                         }

@@ -66,7 +66,7 @@ namespace Cyverex.PolicyManager
 			var result = new WebCommandResults() {
 				Message = string.Empty,
 				JsonResultData = "[]",
-				OperationStatus = OperationStatusEnum.Ok
+				OperationStatus = OperationStatusEnum.Success
 			};
 			ExecutionFlagsEnum execFlags = input.ExecutionContext.Flags;
 			string? executionUrlRefId = input.AsyncId;
@@ -124,7 +124,7 @@ namespace Cyverex.PolicyManager
 						input.Initiator += " *";
 					}
 					rhr.Initiator = input.Initiator;
-					rhr.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Schedule : ExecutionTypeEnum.Manual;
+					rhr.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual;
 					rhr.RuleId = input.Rule;
 					rhr.RuleName = rule.Name;
 					rhr.ObjectsFound = 0;
@@ -139,7 +139,7 @@ namespace Cyverex.PolicyManager
 					{
 						Message = errorMsg,
 						JsonResultData = "[]",
-						OperationStatus = OperationStatusEnum.WithError
+						OperationStatus = OperationStatusEnum.Error
 					};
 				}
 
@@ -197,7 +197,7 @@ namespace Cyverex.PolicyManager
 						}
 
 						rhr.Initiator = input.Initiator;
-						rhr.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Schedule : ExecutionTypeEnum.Manual;
+						rhr.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual;
 						rhr.RuleId = input.Rule;
 						rhr.RuleName = rule.Name;
 						rhr.ObjectsFound = 0;
@@ -212,7 +212,7 @@ namespace Cyverex.PolicyManager
 						{
 							Message = errorMsg,
 							JsonResultData = "[]",
-							OperationStatus = OperationStatusEnum.WithError
+							OperationStatus = OperationStatusEnum.Error
 						};
 					}
 				}
@@ -291,7 +291,7 @@ namespace Cyverex.PolicyManager
 				}
 
 				rhr.Initiator = input.Initiator;
-				rhr.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Schedule : ExecutionTypeEnum.Manual;
+				rhr.ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual;
 				rhr.RuleId = rule.RuleId;
 				rhr.RuleName = rule.Name;
 				rhr.ObjectsFound = 0;
@@ -1437,7 +1437,7 @@ namespace Cyverex.PolicyManager
 						{
 							rhr.ObjectsErrors++;
 							result.Message = rhr.ErrorDetails;
-							result.OperationStatus = OperationStatusEnum.WithError;
+							result.OperationStatus = OperationStatusEnum.Error;
 						}
 						else
 						{
@@ -1459,7 +1459,7 @@ namespace Cyverex.PolicyManager
 				rhr.EndDateUtc = DateTime.UtcNow;
 
 				PolicyRule rule1 = rule;
-				rhr.MailSendResult = MailSendResultEnum.None;
+				rhr.MailSendResult = MailSendResultEnum.Unknown;
 				string errMessage = string.Empty;
 
 				//logging result and send notification
@@ -1514,12 +1514,12 @@ namespace Cyverex.PolicyManager
 
 						rhr.MailRecipients = recipientsList.Any() ? string.Join(",", recipientsList) : string.Empty;
 
-						rhr.MailSendResult = ok ? MailSendResultEnum.Success : MailSendResultEnum.Error;
+						rhr.MailSendResult = ok ? MailSendResultEnum.Completed : MailSendResultEnum.Failed;
 					}
 				}
 				else
 				{
-					rhr.MailSendResult = MailSendResultEnum.NotConf;
+					rhr.MailSendResult = MailSendResultEnum.NotConfigured;
 					PolicyManagerWindowsService.GetLog().Trace("Notification is Not Configured");
 				}
 

@@ -198,15 +198,15 @@ namespace Cyverex.PolicyManager
 
 			switch (step)
 			{
-				case M365ConfigureStep.CheckAADConnectionAccountExists:
+				case M365ConfigureStep.CheckAccountExists:
 					return $"CheckAADConnectionAccountExists -AccessToken '{accessToken}' -Upn '{upn}'";
-				case M365ConfigureStep.CreateAADConnectionAccount:
+				case M365ConfigureStep.CreateAccount:
 					return $"CreateAADConnectionAccount -AccessToken '{accessToken}' -Upn '{upn}' -Pwd '{password}'";
-				case M365ConfigureStep.AddAADConnectionAccountToRoles:
+				case M365ConfigureStep.AddAccountToRoles:
 					return $"AddAADConnectionAccountToRoles -AccessToken '{accessToken}' -Upn '{upn}' -Pwd '{password}'";
-				case M365ConfigureStep.CheckAADApplicationExists:
+				case M365ConfigureStep.CheckApplication:
 					return $"CheckAADApplicationExists -AccessToken '{accessToken}'";
-				case M365ConfigureStep.CreateAADApplication:
+				case M365ConfigureStep.CreateApplication:
 					return $"CreateAADApplication -AccessToken '{accessToken}'";
 				default:
 					throw new NotSupportedException(step.ToString());

@@ -92,8 +92,8 @@ namespace Cyverex.PolicyManager
 
                                 var requireFullSessionToRun = prContext.RuleManager.PsSessionManager
                                     .IsRequireFullSession(
-                                        prContext != null && prContext.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.Group :
-                                        ActionCommandEnum.Manual,
+                                        prContext != null && prContext.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.RunGroup :
+                                        ActionCommandEnum.RunRule,
                                         FromPolicyRunContext(prContext, false));
 
                                 // Runs with an assigned session are counted as limited and runs
@@ -125,8 +125,8 @@ namespace Cyverex.PolicyManager
                                         if (!prContext.RuleManager.PsSessionManager
                                     .IsRequireFullSession(
                                         next != null && next.Task.Rule.RuleType == RuleTypeEnum.Group ?
-                                        ActionCommandEnum.Group :
-                                        ActionCommandEnum.Manual,
+                                        ActionCommandEnum.RunGroup :
+                                        ActionCommandEnum.RunRule,
                                         FromPolicyRunContext(next, false)))
                                         {
                                             alternatIdx = i;
@@ -206,8 +206,8 @@ namespace Cyverex.PolicyManager
                                             {
                                                 var requireFullSession = prContext.RuleManager.PsSessionManager
                                     .IsRequireFullSession(
-                                        scheduledCtx != null && scheduledCtx.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.Group :
-                                        ActionCommandEnum.Manual,
+                                        scheduledCtx != null && scheduledCtx.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.RunGroup :
+                                        ActionCommandEnum.RunRule,
                                         FromPolicyRunContext(scheduledCtx, false));
 
                                                 if (requireFullSession)

@@ -72,7 +72,7 @@ namespace Cyverex.PolicyManager
                 _dbManager.DoUpgradeChHistIndexes();
                 // Only the replication master records the change-history upgrade flag. Other roles
                 // rebuild the indexes but leave the flag unset.
-                if (_dbManager.GetReplicationRole() == ReplicationRoleEnum.Master)
+                if (_dbManager.GetReplicationRole() == ReplicationRoleEnum.Publisher)
                     _dbManager.DoAddChangeHistoryUpgradeFlag();
             }
 

@@ -214,7 +214,7 @@ namespace Cyverex.PolicyManager
                 // domain lists but not the lightweight directory list.
                 if (string.IsNullOrWhiteSpace(searchPath))
                 {
-                    if (flags.HasFlag(OUBroserModeEnum.All) || flags.HasFlag(OUBroserModeEnum.MyDomain))
+                    if (flags.HasFlag(OUBroserModeEnum.AllDomains) || flags.HasFlag(OUBroserModeEnum.MyDomain))
                     {
                         foreach (var item in localDomains)
                         {
@@ -226,7 +226,7 @@ namespace Cyverex.PolicyManager
                             });
                         }
                     }
-                    if (flags.HasFlag(OUBroserModeEnum.All) || flags.HasFlag(OUBroserModeEnum.MyForest))
+                    if (flags.HasFlag(OUBroserModeEnum.AllDomains) || flags.HasFlag(OUBroserModeEnum.LocalForestDomains))
                     {
                         foreach (var item in trustedDomains)
                         {

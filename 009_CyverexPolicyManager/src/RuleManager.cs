@@ -353,7 +353,7 @@ namespace Cyverex.PolicyManager
                         addionalCategoriesNeeded = true;
                     }
 
-                    migManager.ReplaceInPostRules(migratedRule.RuleId, newRule.RuleId, out List<PSQueryPolicyRule> updatedRules, settings.Mode == MigrateModeEnum.ReportOnly || migrationErrors.Count != 0);
+                    migManager.ReplaceInPostRules(migratedRule.RuleId, newRule.RuleId, out List<PSQueryPolicyRule> updatedRules, settings.Mode == MigrateModeEnum.Testing || migrationErrors.Count != 0);
                     if (updatedRules != null && updatedRules.Count > 0)
                     {
                         List<string> rl = new List<string>();
@@ -374,7 +374,7 @@ namespace Cyverex.PolicyManager
 
                     migRep.NewRuleSchedule = newRule.Enabled ? "Enabled" : String.Empty;
 
-                    if (settings.Mode == MigrateModeEnum.CreateNewRules)
+                    if (settings.Mode == MigrateModeEnum.Migration)
                     {
                         if (migratedRule.Enabled)
                         {

@@ -191,7 +191,7 @@ namespace Cyverex.PolicyManager
         public ExtReturnData ImportRules(string xmlData, bool confirm)
         {
             var context = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!context.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators) &&
+            if (!context.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator) &&
                 !context.AccessList.RoleType.HasFlag(RoleTypeEnum.RulesManagers))
             {
                 if (context.AccessList.RoleType.HasFlag(RoleTypeEnum.ExtensionApiAccess))
@@ -310,7 +310,7 @@ namespace Cyverex.PolicyManager
                 {
                     var context = ExecutionOperationContext.GetExecutionOperationContext();
                     var roleQueryendableAdminUnits = new List<Guid>();
-                    if (!context.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators) &&
+                    if (!context.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator) &&
                         context.AccessList != null && context.AccessList.ScopeRecordsInfo != null)
                     {
                         foreach (var sInfo in context.AccessList.ScopeRecordsInfo)
@@ -339,7 +339,7 @@ namespace Cyverex.PolicyManager
                             {
                                 foreach (var guid in item.WebFormDefinition.PublishInfo.PublishedGuids)
                                 {
-                                    if (context.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators) ||
+                                    if (context.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator) ||
                                         roleQueryendableAdminUnits.Contains(guid))
                                         potentialRules.Add(guid);
                                 }
@@ -413,7 +413,7 @@ namespace Cyverex.PolicyManager
         
         public bool SaveSettings(PolicyManagerSettings settings)
         {
-            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
                 throw new FaultException(Resource.Error_AccessDenied);
 
             PolicyManagerWindowsService.GetLog().Trace("SaveSettings>>");
@@ -468,7 +468,7 @@ namespace Cyverex.PolicyManager
         
         public bool SaveReplicationSettings(ReplicationSettings settings)
         {
-            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
                 throw new FaultException(Resource.Error_AccessDenied);
 
             PolicyManagerWindowsService.GetLog().Trace("SaveReplicationSettings>>");
@@ -487,7 +487,7 @@ namespace Cyverex.PolicyManager
 
         public bool SaveWebSettings(PolicyWebUiSettings settings)
         {
-            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
                 throw new FaultException(Resource.Error_AccessDenied);
 
             PolicyManagerWindowsService.GetLog().Trace("SaveWebSettings>>");
@@ -521,7 +521,7 @@ namespace Cyverex.PolicyManager
 
         bool ISettingsManager.Vacuum()
         {
-            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
                 throw new FaultException(Resource.Error_AccessDenied);
 
             return _ruleManager.DbManager.Vacuum(true);
@@ -529,7 +529,7 @@ namespace Cyverex.PolicyManager
         
         long ISettingsManager.GetCurrentDbSize()
         {
-            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
                 throw new FaultException(Resource.Error_AccessDenied);
 
             return _ruleManager.DbManager.GetCurrentDbSize();

@@ -505,7 +505,7 @@ namespace Cyverex.PolicyManager
 						{
 							AsyncId = null,
 							Message = "Command completed successfully.",
-							OperationStatus = OperationStatusEnum.Successfully,
+							OperationStatus = OperationStatusEnum.Success,
 							JsonResultData = "[{\"Operation\":\"Validate\",\"Error\":\"Access Denied.\",\"Status\":\"Failed\"}]"
 						};
 					}
@@ -538,7 +538,7 @@ namespace Cyverex.PolicyManager
 							{
 								AsyncId = null,
 								Message = "Command completed successfully.",
-								OperationStatus = OperationStatusEnum.Successfully,
+								OperationStatus = OperationStatusEnum.Success,
 								JsonResultData = "[{\"Operation\":\"Validate\",\"Error\":\"Access Denied.\",\"Status\":\"Failed\"}]"
 							};
 						}
@@ -561,7 +561,7 @@ namespace Cyverex.PolicyManager
 							{
 								AsyncId = null,
 								Message = "Command completed successfully.",
-								OperationStatus = OperationStatusEnum.Successfully,
+								OperationStatus = OperationStatusEnum.Success,
 								JsonResultData = "[{\"Operation\":\"Validate\",\"Error\":\"Access Denied.\",\"Status\":\"Failed\"}]"
 							};
 						}
@@ -745,7 +745,7 @@ namespace Cyverex.PolicyManager
 						{
 							Message = string.Empty,
 							JsonResultData = "[]",
-							OperationStatus = OperationStatusEnum.SentForApproval,
+							OperationStatus = OperationStatusEnum.Approval,
 							AsyncId = null
 						};
 					}
@@ -840,7 +840,7 @@ namespace Cyverex.PolicyManager
 					{
 						Message = "Approval operation flag not found.",
 						JsonResultData = "[]",
-						OperationStatus = OperationStatusEnum.Failed,
+						OperationStatus = OperationStatusEnum.Error,
 						AsyncId = null
 					};
 				}
@@ -853,7 +853,7 @@ namespace Cyverex.PolicyManager
 					{
 						Message = "Workitem not found.",
 						JsonResultData = "[]",
-						OperationStatus = OperationStatusEnum.Failed,
+						OperationStatus = OperationStatusEnum.Error,
 						AsyncId = null
 					};
 				}
@@ -868,7 +868,7 @@ namespace Cyverex.PolicyManager
 						{
 							Message = "Only single select mode supported.",
 							JsonResultData = "[]",
-							OperationStatus = OperationStatusEnum.Failed,
+							OperationStatus = OperationStatusEnum.Error,
 							AsyncId = null
 						};
 					}
@@ -885,7 +885,7 @@ namespace Cyverex.PolicyManager
 							{
 								Message = "Workitem data not found.",
 								JsonResultData = "[]",
-								OperationStatus = OperationStatusEnum.Failed,
+								OperationStatus = OperationStatusEnum.Error,
 								AsyncId = null
 							};
 						}
@@ -898,7 +898,7 @@ namespace Cyverex.PolicyManager
 							{
 								Message = "Workitem data not found.",
 								JsonResultData = "[]",
-								OperationStatus = OperationStatusEnum.Failed,
+								OperationStatus = OperationStatusEnum.Error,
 								AsyncId = null
 							};
 						}
@@ -911,7 +911,7 @@ namespace Cyverex.PolicyManager
 							{
 								Message = "Workitem data not found.",
 								JsonResultData = "[]",
-								OperationStatus = OperationStatusEnum.Failed,
+								OperationStatus = OperationStatusEnum.Error,
 								AsyncId = null
 							};
 						}
@@ -922,7 +922,7 @@ namespace Cyverex.PolicyManager
 							{
 								Message = "Workitem data not found.",
 								JsonResultData = "[]",
-								OperationStatus = OperationStatusEnum.Failed,
+								OperationStatus = OperationStatusEnum.Error,
 								AsyncId = null
 							};
 						}
@@ -944,7 +944,7 @@ namespace Cyverex.PolicyManager
 							{
 								Message = "Wrong work item state.",
 								JsonResultData = "[]",
-								OperationStatus = OperationStatusEnum.Failed,
+								OperationStatus = OperationStatusEnum.Error,
 								AsyncId = null
 							};
 						}
@@ -1102,7 +1102,7 @@ namespace Cyverex.PolicyManager
 						{
 							Message = "Approval operation flag not found.",
 							JsonResultData = "[]",
-							OperationStatus = OperationStatusEnum.Failed,
+							OperationStatus = OperationStatusEnum.Error,
 							AsyncId = null
 						};
 					}

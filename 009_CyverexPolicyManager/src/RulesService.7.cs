@@ -270,7 +270,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -286,7 +286,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -329,7 +329,7 @@ namespace Cyverex.PolicyManager
 
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             // Access is required to proceed
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -349,7 +349,7 @@ namespace Cyverex.PolicyManager
         {
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             // Access is required to proceed
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -365,7 +365,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_ConfigureReplicationAccessDenied);
             }
@@ -385,7 +385,7 @@ namespace Cyverex.PolicyManager
         {
             string iden = string.Empty;
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -405,7 +405,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -459,7 +459,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -486,7 +486,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -505,7 +505,7 @@ namespace Cyverex.PolicyManager
         {
             this.CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -528,7 +528,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }

@@ -82,7 +82,7 @@ namespace Cyverex.PolicyManager
                             {
                                 if (systemRequirement.RequirementType == RequirementTypeEnum.Dotnet) continue;
 
-                                if (systemRequirement.RequirementType == RequirementTypeEnum.MsiFile)
+                                if (systemRequirement.RequirementType == RequirementTypeEnum.Msi)
                                 {
                                     string productVersion;
                                     string productName;
@@ -106,12 +106,12 @@ namespace Cyverex.PolicyManager
 
                                 }
 
-                                if (systemRequirement.RequirementType == RequirementTypeEnum.PowerShellModule)
+                                if (systemRequirement.RequirementType == RequirementTypeEnum.PoSh)
                                 {
                                     psCheckedModules[systemRequirement.ModuleName] = systemRequirement;
                                 }
 
-                                if (systemRequirement.RequirementType == RequirementTypeEnum.Nuget)
+                                if (systemRequirement.RequirementType == RequirementTypeEnum.PoShPkg)
                                 {
                                     psCheckedPackages[systemRequirement.ModuleName] = systemRequirement;
                                 }
@@ -329,7 +329,7 @@ namespace Cyverex.PolicyManager
         {
             SendStatus(new ServiceExecutionStatusInfo()
             {
-                Status = ServiceExecutionStatusEnum.Stopped,
+                Status = ServiceExecutionStatusEnum.Stoped,
                 ExecutingRule = Guid.Empty,
                 QueueToExecute = null
             });
@@ -378,7 +378,7 @@ namespace Cyverex.PolicyManager
             PolicyManagerWindowsService.GetLog()
                 .Trace("Notify>>:{0}-{1}", sessionId, status);
 
-            if (status == SessionStatusNotificationEnum.SessionStarted)
+            if (status == SessionStatusNotificationEnum.Started)
             {
                 _ruleManager.PsSessionManager.SessionStarted(sessionId);
             }
@@ -573,22 +573,22 @@ namespace Cyverex.PolicyManager
             {
                 outPrincipal = identityResolver.ResolveIdentity(inPrincipal);
 
-                if (inPrincipal.AuthenticationType == IdentityType.Microsoft365.ToString())
+                if (inPrincipal.AuthenticationType == IdentityType.O365.ToString())
                 {
                     ReportMs365HybridSign(inPrincipal, outPrincipal);
                 }
-                else if (inPrincipal.AuthenticationType == IdentityType.OktaOAuth.ToString())
+                else if (inPrincipal.AuthenticationType == IdentityType.Okta.ToString())
                 {
                     ReportOktaHybridSignin(inPrincipal, outPrincipal);
                 }
             }
             catch (Exception ex)
             {
-                if (inPrincipal.AuthenticationType == IdentityType.Microsoft365.ToString())
+                if (inPrincipal.AuthenticationType == IdentityType.O365.ToString())
                 {
                     ReportMs365HybridSigninFailed(inPrincipal, ex);
                 }
-                else if (inPrincipal.AuthenticationType == IdentityType.OktaOAuth.ToString())
+                else if (inPrincipal.AuthenticationType == IdentityType.Okta.ToString())
                 {
                     ReportOktaHybridSigninFailed(inPrincipal, ex);
                 }
@@ -724,14 +724,14 @@ namespace Cyverex.PolicyManager
             {
                 outPrincipal = identityResolver.ResolveIdentity(inPrincipal);
 
-                if (inPrincipal.AuthenticationType == IdentityType.Microsoft365.ToString())
+                if (inPrincipal.AuthenticationType == IdentityType.O365.ToString())
                 {
                     ReportMs365HybridSign(inPrincipal, outPrincipal);
                 }
             }
             catch (Exception ex)
             {
-                if (inPrincipal?.AuthenticationType == IdentityType.Microsoft365.ToString())
+                if (inPrincipal?.AuthenticationType == IdentityType.O365.ToString())
                 {
                     ReportMs365HybridSigninFailed(inPrincipal, ex);
                 }

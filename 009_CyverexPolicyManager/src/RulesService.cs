@@ -363,7 +363,7 @@ namespace Cyverex.PolicyManager
             }
             rule.CreatorInfo = new CreatorInfo
             {
-                Type = CreatorIdentityTypeEnum.CyverexSoft,
+                Type = CreatorIdentityTypeEnum.CyverexService,
                 DisplayName = Resource.Cyverex_Service_CreateBy,
                 Tag = initiatorSid
             };

@@ -21,7 +21,7 @@ namespace Cyverex.PolicyManager
         {
             // The session's instance id names the pipe endpoint, so each manager reaches only the
             // worker bound to that id.
-            return new SessionClient(EndpointType.NamedPipe,_instanceId.ToString(),0);
+            return new SessionClient(EndpointType.NetPipe,_instanceId.ToString(),0);
         }
 
         /// <summary>

@@ -1026,7 +1026,7 @@ namespace Cyverex.PolicyManager
                         SetSessionTask(session, null);
                         // A worker the answer flags as broken becomes Fault. The Ready call that
                         // follows leaves it Fault, so cleanup removes it.
-                        if(answer!=null && (answer.Flags & SessionReturnFlagsEnum.MarkSessionBroken) == SessionReturnFlagsEnum.MarkSessionBroken)
+                        if(answer!=null && (answer.Flags & SessionReturnFlagsEnum.SessionCorrupted) == SessionReturnFlagsEnum.SessionCorrupted)
                             SetSessionState(session, SessionState.Fault);
                         SetSessionState(session, SessionState.Ready);
                         // Wakes one caller waiting in GetSession so it can retry.

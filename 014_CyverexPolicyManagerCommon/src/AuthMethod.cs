@@ -21,6 +21,9 @@ namespace Cyverex.PolicyManager.Common
         WindowsIntegrated,
 
         [EnumMember]
-        Okta
+        Okta,
+
+        [EnumMember]
+        CredentialsOnly
     }
 }

@@ -18,5 +18,14 @@ namespace Cyverex.PolicyManager.Common
 
         [EnumMember]
         WindowsIdentity = 1,
+
+        [EnumMember]
+        Individual = 256,
+
+        [EnumMember]
+        Tag = 257,
+
+        [EnumMember]
+        User = 258,
     }
 }

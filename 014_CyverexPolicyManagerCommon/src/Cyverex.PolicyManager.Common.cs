@@ -439,6 +439,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         ReportOveruse = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        None = 3,
     }
     
     [System.SerializableAttribute()]
@@ -476,6 +479,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         NotConfigured = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotApplicable = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        NotSent = 5,
     }
     
     [System.SerializableAttribute()]
@@ -496,6 +505,39 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Any = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Add = 5,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CMDLets = 6,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CMDLets_and_Ext = 7,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Delegate = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LadpQuery = 9,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Members = 10,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        OnlyTheseMembers = 11,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        QueryCommands = 12,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Remove = 13,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ScriptCmdlet = 14,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UserSID = 15,
     }
     
     [System.SerializableAttribute()]
@@ -518,6 +560,15 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         UseList = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Additional = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GroupManagedBy = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PolicyEmail = 32,
     }
     
     [System.SerializableAttribute()]
@@ -544,6 +595,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         ADLDS = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AllObjectWithDomains = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MyDomain = 16,
     }
     
     [System.SerializableAttribute()]
@@ -573,6 +630,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         PartialApproval = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Running = 32,
     }
     
     [System.SerializableAttribute()]
@@ -802,6 +862,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Get = 3,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PSModule = 4,
     }
     
     [System.SerializableAttribute()]
@@ -873,6 +936,36 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         HighAvailabilitySubscriber = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Client = 5,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Endpoint = 6,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PublisherCenter = 7,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PurePublisher = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Receiver = 9,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Replica = 10,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Replication = 11,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Secondary = 12,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Shared = 13,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Source = 14,
     }
     
     [System.SerializableAttribute()]
@@ -900,6 +993,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Conditional = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RULE = 4,
     }
     
     [System.SerializableAttribute()]
@@ -923,6 +1019,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         PoShPkg = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Dotnet = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        O365SdkVersion = 16,
     }
     
     [System.SerializableAttribute()]
@@ -956,12 +1058,39 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         WebQueryAdminUnits = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AU = 256,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AssignedUsers = 512,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ClearADCheckCache = 1024,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ClearGlobalParams = 2048,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExtSettings = 4096,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LicenseInfo = 8192,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Licensing = 16384,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LogParams = 32768,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RuleActionPreRunCompleted = 65536,
     }
     
     [System.SerializableAttribute()]
     [System.Runtime.Serialization.DataContractAttribute()]
     [System.FlagsAttribute()]
-    public enum RoleTypeEnum {
+    public enum RoleTypeEnum : long {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         NoRoles = 0,
@@ -986,6 +1115,132 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         DGAdministrator = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Active_Server = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AdministratorRight = 256,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Auditor = 512,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DelegatedAttributeSecurity = 1024,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DelegatedGroups = 2048,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DesktopUser = 4096,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DiIncOper = 8192,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DiOper = 16384,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DomainAdmins = 32768,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExecuteRule = 65536,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Executor = 131072,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExtensionApiAccess = 262144,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GPARGOwner = 524288,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GPODelegationManager = 1048576,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        HelpDesk = 2097152,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LocalAdmins = 4194304,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MailClientsAdministrator = 8388608,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Operator = 16777216,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PMWeb = 33554432,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PSAgent = 67108864,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PolicyServer_Public_Api_Settings = 134217728,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RFAdministrator = 268435456,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RFPowerUser = 536870912,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReadOnlyAdministrator = 1073741824,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Readonly = 0x80000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReportWatcherRight = 0x100000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RulesManagers = 0x200000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SelfServiceRight = 0x400000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SelfServiceScopedUsers = 0x800000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SelfServiceUsers = 0x1000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Self_Service_User = 0x2000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ServiceDeskOperator = 0x4000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SysBuiltIn = 0x8000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UIAccess = 0x10000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        User = 0x20000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UserManager = 0x40000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UsersScope = 0x80000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        LicenseAdmin = 0x100000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        adminManager = 0x200000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        generalAdmin = 0x400000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        lockoutManager = 0x800000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Super_Administrator = GlobalAdmin | Administrator | AdministratorRight | Auditor | DelegatedAttributeSecurity | DelegatedGroups | DesktopUser | DiIncOper | DiOper | DomainAdmins | ExecuteRule | ExtensionApiAccess | GPARGOwner | GPODelegationManager | HelpDesk | LocalAdmins | MailClientsAdministrator | Operator | RFAdministrator | RFPowerUser | ReadOnlyAdministrator | Readonly | ReportWatcherRight | RulesManagers | SelfServiceRight | SelfServiceScopedUsers | SelfServiceUsers | UIAccess | User | UserManager | LicenseAdmin | adminManager | generalAdmin | lockoutManager,
     }
     
     [System.SerializableAttribute()]
@@ -1006,6 +1261,9 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Query = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PowerShell = 5,
     }
     
     [System.SerializableAttribute()]
@@ -1032,6 +1290,123 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         SystemSingle = 6,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ADTriggers = 7,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Action = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Business = 9,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CSVBasedRule = 10,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CallAction = 11,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CallTemplate = 12,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Change = 13,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Command = 14,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Compound = 15,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ControlQuery = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Custom = 17,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DialogOnly = 18,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Exclusion = 19,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExportActionToCsv = 20,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExportFromView = 21,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExtensionRegister = 22,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        FindAD = 23,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ModifyObjectProperties = 24,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ModifyResultsFromQuery = 25,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MultyView = 26,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        P = 27,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PSQuery = 28,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PmWebForm = 29,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Popup = 30,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PostAction = 31,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PowerShellQuery = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PowerShellRule = 33,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PreAction = 34,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PsQuery = 35,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Query = 36,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReadWrite = 37,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RuleQuery = 38,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RunRule = 39,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SecondaryDyn = 40,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Web = 41,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebAction = 42,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebForm = 43,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebPowerShellTask = 44,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebQuery = 45,
     }
     
     [System.SerializableAttribute()]
@@ -1047,6 +1422,24 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         ManualEdited = 2,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExtendedFilter = 4,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        HasCustomForm = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Hidden = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PickerMode = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ShowResultGrid = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UseCustomPoShCtrlType = 128,
     }
     
     [System.SerializableAttribute()]
@@ -1146,5 +1539,20 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Reports4Gb = 131072,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ANGULAR_NO_WINA_AUTH = 262144,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        FOLDER_ARCH_SIZE_BIG = 524288,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        INVALID_EXO_OR_0365_CREDENTIALS = 1048576,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        O365_API_PERMISSIONS_NOT_GRANTED = 2097152,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WEB_API_COMPONENT_SHOULD_UPDATED = 4194304,
     }
 }

@@ -16,6 +16,8 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         TotalTimeSavings,
         [EnumMember]
-        Dayily14TimeSavings
+        Dayily14TimeSavings,
+        [EnumMember]
+        Weeks
     }
 }

@@ -14,6 +14,15 @@ namespace Cyverex.PolicyManager.Common
         Smtp,
 
         [EnumMember]
-        Exo
+        Exo,
+
+        [EnumMember]
+        Contacts,
+
+        [EnumMember]
+        Exchange,
+
+        [EnumMember]
+        SMTP_EMAIL_BACKEND
     }
 }

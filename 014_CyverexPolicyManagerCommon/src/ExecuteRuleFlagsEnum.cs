@@ -12,6 +12,8 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         None = 0,
         [EnumMember]
-        Office365Only = 0x1
+        Office365Only = 0x1,
+        [EnumMember]
+        AllowOffice365Limited = 0x2
     }
 }

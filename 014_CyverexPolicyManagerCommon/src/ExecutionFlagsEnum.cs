@@ -27,7 +27,47 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         FGGroupsPreview = 0x80,
         [EnumMember]
-        FGMembershipPreview = 0x100
+        FGMembershipPreview = 0x100,
+        [EnumMember]
+        Archive = 0x200,
+        [EnumMember]
+        EncryptedRun = 0x400,
+        [EnumMember]
+        FromGUI = 0x800,
+        [EnumMember]
+        GetObjectProperties = 0x1000,
+        [EnumMember]
+        IncludeExtensionRestriction = 0x2000,
+        [EnumMember]
+        IntegratedScript = 0x4000,
+        [EnumMember]
+        ManualTest = 0x8000,
+        [EnumMember]
+        RPReverseCheck = 0x10000,
+        [EnumMember]
+        RestrictFamilyGroupOperation = 0x20000,
+        [EnumMember]
+        RestrictPreview = 0x40000,
+        [EnumMember]
+        RestrictPreviewFamilyFiltered = 0x80000,
+        [EnumMember]
+        RestrictPreviewWithUnscoped = 0x100000,
+        [EnumMember]
+        ReturnResults = 0x200000,
+        [EnumMember]
+        RuntimeInternalCall = 0x400000,
+        [EnumMember]
+        SelfService = 0x800000,
+        [EnumMember]
+        TERMINATED_ON_EXO_CONFIG_PROB = 0x1000000,
+        [EnumMember]
+        WebImportCommand = 0x2000000,
+        [EnumMember]
+        WebQuery = 0x4000000,
+        [EnumMember]
+        WebRuleGetData = 0x8000000,
+        [EnumMember]
+        WebRulePrepareData = 0x10000000
 
     }
 

@@ -22,5 +22,21 @@ namespace Cyverex.PolicyManager.Common
         PublisherChangeHistMigrate = 0x10,
         [EnumMember]
         PublisherChangeHistMigrateClear = 0x20,
+        [EnumMember]
+        ChangeHistoryWarn = 33,
+        [EnumMember]
+        Office365First = 34,
+        [EnumMember]
+        PolicyManager = 35,
+        [EnumMember]
+        PublisherChangeHistoryWarn = 36,
+        [EnumMember]
+        SecurityUpdateWarn = 37,
+        [EnumMember]
+        TimeSavingShowWarn = 38,
+        [EnumMember]
+        Trial = 39,
+        [EnumMember]
+        WEBAPI_109_IS_CREATED = 40,
     }
 }

@@ -36,6 +36,8 @@ namespace Cyverex.PolicyManager.Common
         ErrorOnInitialiation = 4,
         [EnumMember]
         RunReplication = 8,
+        [EnumMember]
+        RequestReplicationData = 16,
     }
 
     /// <summary>
@@ -50,6 +52,8 @@ namespace Cyverex.PolicyManager.Common
         None = 0,
         [EnumMember]
         SessionCorrupted = 1,
+        [EnumMember]
+        NeedToRemove = 2,
     }
 
     /// <summary>
@@ -59,7 +63,7 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     [Flags]
     [Serializable]
-    public enum SessionFlagsEnum
+    public enum SessionFlagsEnum : long
     {
         [EnumMember]
         None = 0,
@@ -83,6 +87,54 @@ namespace Cyverex.PolicyManager.Common
         InitAzureModule = 64,
         [EnumMember]
         MainSession = 128,
+        [EnumMember]
+        AllowUsingLimited = 256,
+        [EnumMember]
+        AvoidCommandAutomaticVariables = 512,
+        [EnumMember]
+        CAN_REINIT = 1024,
+        [EnumMember]
+        CallFromProxy = 2048,
+        [EnumMember]
+        CheckUpdatesAndImportModule = 4096,
+        [EnumMember]
+        ClearVariables = 8192,
+        [EnumMember]
+        CmptSuport = 16384,
+        [EnumMember]
+        DoNotUseLimited = 32768,
+        [EnumMember]
+        DontCheckLicensePolicy = 65536,
+        [EnumMember]
+        DontFixAutoSharingChannel = 131072,
+        [EnumMember]
+        ImportModules = 262144,
+        [EnumMember]
+        Init = 524288,
+        [EnumMember]
+        LoadExtModules = 1048576,
+        [EnumMember]
+        LoadImportScripts = 2097152,
+        [EnumMember]
+        Mailbox = 4194304,
+        [EnumMember]
+        NotReadParameters = 8388608,
+        [EnumMember]
+        NotSupportO365SP = 16777216,
+        [EnumMember]
+        Office365 = 33554432,
+        [EnumMember]
+        OfflineMode = 67108864,
+        [EnumMember]
+        RunInitLogicPart = 134217728,
+        [EnumMember]
+        RunInitVariablesCode = 268435456,
+        [EnumMember]
+        Service = 536870912,
+        [EnumMember]
+        SessionAsSimpleCredManager = 1073741824,
+        [EnumMember]
+        WorkWithRemote = 0x80000000,
     }
 
     /// <summary>
@@ -127,7 +179,15 @@ namespace Cyverex.PolicyManager.Common
         Integer,
         //base64, not displayed
         [EnumMember]
-        Blob
+        Blob,
+        [EnumMember]
+        DateTime,
+        [EnumMember]
+        Guid,
+        [EnumMember]
+        MultiSelect,
+        [EnumMember]
+        User
     }
     /// <summary>
     /// ADAndOffice is a separate member, not a combination of AD and Office, since this enum has no
@@ -142,7 +202,15 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         Office,
         [EnumMember]
-        ADAndOffice
+        ADAndOffice,
+        [EnumMember]
+        Actual = 4,
+        [EnumMember]
+        ExternalSystem = 8,
+        [EnumMember]
+        FamilyGroup = 16,
+        [EnumMember]
+        ThirdParty = 32
     }
 
     /// <summary>
@@ -160,6 +228,12 @@ namespace Cyverex.PolicyManager.Common
         DefaultNewlyAssigned,
         //===setting is required in policy but reason is not collected
         NotCollected = 5,
+        AssignedNewlyAndUnused = 6,
+        AssignedNewlyAndUsedPartially = 7,
+        Included = 8,
+        MissingUsage = 9,
+        Skipped = 10,
+        SkippedMissing = 11,
     }
 
     /// <summary>
@@ -202,7 +276,25 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         ScheduledOpCompleted = 80,
         [EnumMember]
-        ScheduledOpCancelled = 90
+        ScheduledOpCancelled = 90,
+        [EnumMember]
+        ApprovalApprovedReady = 91,
+        [EnumMember]
+        ApprovalApprovedScheduled = 92,
+        [EnumMember]
+        ApprovalPending = 93,
+        [EnumMember]
+        Awaiting = 94,
+        [EnumMember]
+        ExecutionFailure = 95,
+        [EnumMember]
+        ExecutionSuccess = 96,
+        [EnumMember]
+        ObjectScheduled = 97,
+        [EnumMember]
+        Scheduled = 98,
+        [EnumMember]
+        Succeeded = 99
     }
 
     /// <summary>
@@ -223,6 +315,10 @@ namespace Cyverex.PolicyManager.Common
         RequestfortrainingparticipationTeams = 4,
         [EnumMember]
         ScheduledOperation = 5,
+        [EnumMember]
+        TimeBoundGroupMembershipAddition = 6,
+        [EnumMember]
+        TimeBoundGroupMembershipRemoval = 7,
     }
     /// <summary>
     ///  Common name values for WebParameters

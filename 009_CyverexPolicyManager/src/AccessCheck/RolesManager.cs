@@ -244,7 +244,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                 O365Identity = !oid.HasValue ? Guid.Empty : oid.Value,
                 AllowedExtensions = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase),
                 AllowedRules = new HashSet<Guid>(),
-                RoleType = RoleTypeEnum.Unknown,
+                RoleType = RoleTypeEnum.NoRoles,
                 AllowedRulesRestrcitions = new Dictionary<Guid, RulesRestrcitions>(),
                 ScopedAllowedRulesList = new List<ScopedAllowedRules>(),
                 AttributePolicies = new  AttributePolicyHolder() {AttributePolies = new List<AttributePolicySectionData>()}
@@ -688,7 +688,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                 Identity = TranslateGroup(userSid.ToString()),
                 AllowedExtensions = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase),
                 AllowedRules = new HashSet<Guid>(), //<-- will be filled
-                RoleType = RoleTypeEnum.Unknown,
+                RoleType = RoleTypeEnum.NoRoles,
                 AllowedRulesRestrcitions = new Dictionary<Guid, RulesRestrcitions>(),
                 ScopedAllowedRulesList = new List<ScopedAllowedRules>(), //<-- will be filled
                 AttributePolicies = new AttributePolicyHolder()
@@ -917,7 +917,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             // that role.
             foreach (var kp in _mapPlanarAccessList)
             {
-                if(kp.Value.RoleType == RoleTypeEnum.Self_Service)
+                if(kp.Value.RoleType == RoleTypeEnum.SelfService)
                 {
                     if(kp.Value.ScopedAllowedRulesList != null
                         && kp.Value.ScopedAllowedRulesList.Count > 0)
@@ -1346,7 +1346,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                                         _mapPlanarAccessList[t.Id] = new RolesAccessList()
                                                         {
                                                             Identity = ix,
-                                                            RoleType = RoleTypeEnum.Unknown,
+                                                            RoleType = RoleTypeEnum.NoRoles,
                                                             AllowedRules = new HashSet<Guid>(),
                                                             AllowedExtensions = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase),
                                                             ScopedAllowedRulesList = new List<ScopedAllowedRules>()
@@ -1404,7 +1404,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                                         {
                                                             Identity = null,
                                                             O365Identity = Guid.Parse(t.Id),
-                                                            RoleType = RoleTypeEnum.Unknown,
+                                                            RoleType = RoleTypeEnum.NoRoles,
                                                             AllowedRules = new HashSet<Guid>(),
                                                             AllowedExtensions = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase),
                                                             ScopedAllowedRulesList = new List<ScopedAllowedRules>()

@@ -50,8 +50,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                     var makeGroupName = retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName;
 
-                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == YesOrNoEnum.YES;
-                    bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.YES;
+                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == YesOrNoEnum.Yes;
+                    bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.Yes;
                     bool isManager = StringComparer.OrdinalIgnoreCase.Equals(retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName, "manager");
 
                     PolicyManagerWindowsService.GetLog().Trace($"[GroupMainExecutionProcessOperationFamily] processHierarchy: {processHierarchy}, isManager: {isManager}");
@@ -61,7 +61,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         RecordId = Guid.NewGuid(),
                         StartDateUtc = DateTime.UtcNow,
                         Initiator = input.Initiator,
-                        ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Plain,
+                        ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual,
                         RuleId = groupRule.RuleId,
                         RuleName = groupRule.Name,
                         ObjectsFound = 0,
@@ -562,7 +562,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     // is marked failed with one object error and still goes on to post commands,
                     // history and event log.
                     history.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e);
-                    history.Result = RunHistoryResultEnum.Failed;
+                    history.Result = RunHistoryResultEnum.Error;
                     history.ObjectsErrors++;
                 }
 
@@ -579,7 +579,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 {
                     history.CreatedReportFile = (string)reportFilePathPs;
                 }
-                history.MailSendResult = MailSendResultEnum.Success;
+                history.MailSendResult = MailSendResultEnum.Completed;
 
                 #region Notification
 
@@ -649,12 +649,12 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 gType = AllGroupTypeCodes.MS365DLs;
             }
             if(familyGroupRule.FamilySettings.TypeOfGroup == AllGroupTypes.MS365GroupsTeams &&
-                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.YES)
+                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.Yes)
             {
                 gType = AllGroupTypeCodes.MS365GroupsTeams;
             }
             if (familyGroupRule.FamilySettings.TypeOfGroup == AllGroupTypes.MS365GroupsTeams &&
-                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.NO)
+                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.No)
             {
                 gType = AllGroupTypeCodes.MS365Groups;
             }

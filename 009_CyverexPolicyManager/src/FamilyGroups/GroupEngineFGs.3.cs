@@ -69,7 +69,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
             IDictionary<string, IDictionary<string, object>> groupsToUpdateProps = execContext.GroupsToUpdateProps;
 
             bool createGroupForNullValue = familyGroupRule.FamilySettings.CreateGroupForNullValue == YesOrNoEnum.Yes;
-            bool updateGroups = familyGroupRule.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.Yes;
+            bool updateGroups = familyGroupRule.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.UpdateAll;
             bool CleanupEmptyGroups = GetCleanupEmptyGroups(familyGroupRule);
             string groupNameKeyField = (familyGroupRule.TargetExtension == AllExts.ActiveDirectory) ? "Name" : "DisplayName";
             // Collect groups to remove

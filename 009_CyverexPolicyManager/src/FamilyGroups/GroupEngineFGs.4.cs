@@ -561,7 +561,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 try
                 {
                     GenerationExpresionRule rule = GenerationExpresionRule.FromXml(expression.Trim().Replace("\r", "").Replace("\n", ""));
-                    var res = rule.GetGenerationExpression(GeneretionExpressionOutputType.PowerShell);
+                    var res = rule.GetGenerationExpression(GeneretionExpressionOutputType.Powershell);
 
                     return res;
                 }

@@ -225,7 +225,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                             #region Check the join of existing Groups to the family
 
-                            bool ignoreExistingGroups = fgrule?.FamilySettings?.ExistingGroupsProcessing == Common.Interfaces.ExistingGroupsProcessing.Ignore;
+                            bool ignoreExistingGroups = fgrule?.FamilySettings?.ExistingGroupsProcessing == Common.Interfaces.ExistingGroupsProcessing.IgnoreExistingAndReport;
                             // AD objects are identified by ObjectGUID and cloud objects by Id. The
                             // same key is used later to match member ids, which makes user and
                             // group ids comparable by one property.

@@ -146,8 +146,8 @@ namespace Cyverex.PolicyManager.Groups {
             notEligibleMembers[targetId] = member;
 
             NonEligibleMemberAction action = Rule.RestrictionSettings?.NonEligibleMemberAction ??
-                                             NonEligibleMemberAction.LogOnly;
-            if (action == NonEligibleMemberAction.LogOnly) {
+                                             NonEligibleMemberAction.ReportOnly;
+            if (action == NonEligibleMemberAction.ReportOnly) {
                 PSObject group = GetTargetObject(groupId);
                 AuditLog.AddAuditItem(type: RgAuditItemType.NotEligibleMemberFound,
                 status: RgAuditItemStatus.Violation, target: group?.Name(), memberName: member.Name(),

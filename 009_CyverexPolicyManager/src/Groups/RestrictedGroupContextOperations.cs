@@ -34,7 +34,7 @@ namespace Cyverex.PolicyManager.Groups
             PolicyManagerWindowsService.GetLog().Trace("CreateContext<<");
             // Any extension value other than the exact "PM.Ext.AD" string, including null, is
             // treated as the cloud directory.
-            VaSystemEnum target = groupRule.TargetExtension == "PM.Ext.AD" ? VaSystemEnum.ActiveDirectory : VaSystemEnum.AzureActiveDirectory;
+            VaSystemEnum target = groupRule.TargetExtension == "PM.Ext.AD" ? VaSystemEnum.AD : VaSystemEnum.Office;
             var result = new RestrictedGroupContext()
             {
                 Rule = groupRule,
@@ -72,7 +72,7 @@ namespace Cyverex.PolicyManager.Groups
                 allGroups[kvp.Key] = id;
 
                 // for cloud objects primary key is also not the objectId
-                if (context.TargetSystem == VaSystemEnum.ActiveDirectory)
+                if (context.TargetSystem == VaSystemEnum.AD)
                 {
                     // For on-premises targets the reverse map goes from object id back to the
                     // caller's key.
@@ -80,7 +80,7 @@ namespace Cyverex.PolicyManager.Groups
                 }
             }
 
-            if (context.TargetSystem == VaSystemEnum.AzureActiveDirectory)
+            if (context.TargetSystem == VaSystemEnum.Office)
             {
                 // For cloud targets the reverse map is the same instance as the forward map, keyed
                 // by the caller's key, not by object id.
@@ -293,7 +293,7 @@ namespace Cyverex.PolicyManager.Groups
             foreach (var item in allWis)
             {
                 string targetObjectId = null;
-                if (context.TargetSystem == VaSystemEnum.ActiveDirectory)
+                if (context.TargetSystem == VaSystemEnum.AD)
                 {
                     var wiTargetAd = item.GetAdTargetObjectInformation();
                     if (wiTargetAd == null || string.IsNullOrWhiteSpace(wiTargetAd.objectGuid))

@@ -11,7 +11,7 @@ namespace Cyverex.PolicyManager.Groups {
         /// Uses ObjectGuid on AD and ObjectId on other systems.
         /// </summary>
         internal static string GetObjectId(PSObject pSObject, VaSystemEnum targetSystem) {
-            return ADInfoHeleper.GetPropValueAsString(pSObject, targetSystem == VaSystemEnum.OnPremAD ? "ObjectGuid" : "ObjectId");
+            return ADInfoHeleper.GetPropValueAsString(pSObject, targetSystem == VaSystemEnum.AD ? "ObjectGuid" : "ObjectId");
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Cyverex.PolicyManager.Groups {
         /// were given.
         /// </summary>
         internal static string RemapMemberId(VaSystemEnum targetSystem, string memberId, PSObject member) {
-            if (targetSystem != VaSystemEnum.OnPremAD) {
+            if (targetSystem != VaSystemEnum.AD) {
                 return memberId;
             }
 

@@ -32,7 +32,7 @@ namespace Cyverex.PolicyManager.Groups {
 
             // AD targets store the id as objectGuid; other systems store it as id.
             // GetAdTargetObjectInformation reads both shapes into the AD type.
-            object target = targetSystem == VaSystemEnum.OnPremAD ?
+            object target = targetSystem == VaSystemEnum.AD ?
                  (AdTargetInfoBase) new WorkItemADTargetObjectInfo {
                     objectGuid = groupId,
                     mail = groupObject.GetPropValueAsString("mail"),
@@ -62,7 +62,7 @@ namespace Cyverex.PolicyManager.Groups {
             ScheduleOperationInfo scheduledOpInfo = new ScheduleOperationInfo {
                 Type = ScheduledOperationType.RemoveMember,
                 Date = expiration,
-                Member = targetSystem == VaSystemEnum.OnPremAD ? memberObject.ToScheduledOperationADMemberData(memberId) :
+                Member = targetSystem == VaSystemEnum.AD ? memberObject.ToScheduledOperationADMemberData(memberId) :
                 memberObject.ToScheduledOperationO365MemberData(memberId)
             };
 

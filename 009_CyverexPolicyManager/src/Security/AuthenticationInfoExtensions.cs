@@ -32,15 +32,15 @@ namespace Cyverex.PolicyManager.Security
             AdminIdentity adminIdentity = null;
             switch (authenticationInfo.AuthType)
             {
-                case IdentityType.MS365:
+                case IdentityType.O365:
                     // Null claims stay null here; only the Windows branch substitutes an empty
                     // list.
                     adminIdentity = new Ms365Identity(authenticationInfo.Claims?.Select(a => a.ToClaim()));
                     break;
-                case IdentityType.WINDOWS:
+                case IdentityType.Windows:
                     adminIdentity = new WinIdentity(GetWindowsClaims(authenticationInfo.Claims));
                     break;
-                case IdentityType.OKTA:
+                case IdentityType.Okta:
                     adminIdentity = new OktaIdentity(authenticationInfo.Claims?.Select(a => a.ToClaim()));
                     break;   
                 default:

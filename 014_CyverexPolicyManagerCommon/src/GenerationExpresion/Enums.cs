@@ -59,6 +59,10 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     {
         JavaScript,
         Powershell,
-        GpoIni
+        GpoIni,
+        ExpreReplace,
+        Expression,
+        StringCode,
+        Text
     }
 }

@@ -12,7 +12,11 @@ namespace Cyverex.PolicyManager.Common.Interfaces
         [EnumMember]
         UpdateAll,
         [EnumMember]
-        UpdateOnlyMembership
+        UpdateOnlyMembership,
+        [EnumMember]
+        None,
+        [EnumMember]
+        UpdateNow
     }
 
     [System.Serializable]
@@ -29,6 +33,8 @@ namespace Cyverex.PolicyManager.Common.Interfaces
         [EnumMember]
         DirectAttributesUpdate,//=2
         [EnumMember]
-        ExchangeExtension//=3
+        ExchangeExtension,//=3
+        [EnumMember]
+        Generic//=4
     }
 }

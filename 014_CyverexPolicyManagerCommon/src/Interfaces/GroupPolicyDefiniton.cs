@@ -32,7 +32,15 @@ namespace Cyverex.PolicyManager.Common.Interfaces
         [EnumMember]
         ReportAndRemove,
         [EnumMember]
-        Ignore
+        Ignore,
+        [EnumMember]
+        AutomaticRemediation,
+        [EnumMember]
+        Block,
+        [EnumMember]
+        Cancel,
+        [EnumMember]
+        Keep
     }
 
     [Serializable]
@@ -57,7 +65,13 @@ namespace Cyverex.PolicyManager.Common.Interfaces
         [EnumMember]
         NewMembers,
         [EnumMember]
-        All
+        All,
+        [EnumMember]
+        Limited,
+        [EnumMember]
+        TimeLimited,
+        [EnumMember]
+        Unlimited
     }
 
     /// <summary>
@@ -102,7 +116,9 @@ namespace Cyverex.PolicyManager.Common.Interfaces
         [EnumMember]
         IgnoreExistingAndReport,
         [EnumMember]
-        TakeOverAndUpdateExisting
+        TakeOverAndUpdateExisting,
+        [EnumMember]
+        TakeOverOnly
     }
     #endregion
 

@@ -27,7 +27,12 @@ namespace Cyverex.PolicyManager.Common.Misc
         DataTypeList,
         RuleList,
         MSGraphReportList,
-        MSGraphReportColumns
+        MSGraphReportColumns,
+        GetEnumerateColumnEllipsis_SQL_Table,
+        GetEnumerateColumns_SQL_Table,
+        GetEnumerateMSGraphReports_Office365,
+        MSGraphReportColumnNames,
+        SQLData
     }
 
     /// <summary>

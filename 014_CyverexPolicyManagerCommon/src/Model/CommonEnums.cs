@@ -7,7 +7,8 @@ namespace Cyverex.PolicyManager.Common.Model
     {
         None,
         Direct,
-        Gbl
+        Gbl,
+        Disabled
     }
 
     /// <summary>

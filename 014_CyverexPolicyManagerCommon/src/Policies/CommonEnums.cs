@@ -34,6 +34,8 @@ namespace Cyverex.PolicyManager.Common.Misc
         /// Indicates that search query is executed directly and search scope of query should be used when find object in target system
         /// </summary>
         [EnumMember]
-        ScopeFromWebQuery
+        ScopeFromWebQuery,
+        [EnumMember]
+        Everyone
     }
 }

@@ -9,6 +9,7 @@ namespace Cyverex.PolicyManager.Common.Security
         Windows,
         O365,
         Okta,
-        Ping
+        Ping,
+        AccessToken_PowerShell
     }
 }
