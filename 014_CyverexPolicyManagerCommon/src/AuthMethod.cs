@@ -24,6 +24,39 @@ namespace Cyverex.PolicyManager.Common
         Okta,
 
         [EnumMember]
-        CredentialsOnly
+        CredentialsOnly,
+
+        [EnumMember]
+        AppProxy,
+
+        [EnumMember]
+        AzureWin,
+
+        [EnumMember]
+        ByExternalDatbaseWithTempPassword,
+
+        [EnumMember]
+        ByExternalDatbaseWithUsedPassword,
+
+        [EnumMember]
+        CertAuthentication,
+
+        [EnumMember]
+        MFA,
+
+        [EnumMember]
+        Native,
+
+        [EnumMember]
+        OAuth,
+
+        [EnumMember]
+        PassThrough,
+
+        [EnumMember]
+        PingResponse,
+
+        [EnumMember]
+        SamlResponse
     }
 }

@@ -633,6 +633,15 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Running = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        OPERATION_PENDING = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WEBUI_CONFIRMATION_REQUIRED = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WEBUI_REVIEW_REQUIRED = 256,
     }
     
     [System.SerializableAttribute()]
@@ -1264,6 +1273,15 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         PowerShell = 5,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Process = 6,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Validation = 7,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ptPSRule = 8,
     }
     
     [System.SerializableAttribute()]
@@ -1407,6 +1425,45 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         WebQuery = 45,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AD = 46,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        BatchHandler = 47,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Form = 48,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MonitoredQueryParams = 49,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        POLICYRULE = 50,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PSReportQuery = 51,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Post = 52,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PostWorkFlow = 53,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PsQueryRAOT = 54,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RetentionRule = 55,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Runbook = 56,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SimpleBatchHandler = 57,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebQueryService = 58,
     }
     
     [System.SerializableAttribute()]
@@ -1440,6 +1497,21 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         UseCustomPoShCtrlType = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DefaultForm = 256,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        IdFieldOnly = 512,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        StateForm = 1024,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        isQueryable = 2048,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        isService = 4096,
     }
     
     [System.SerializableAttribute()]

@@ -18,6 +18,8 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         Dayily14TimeSavings,
         [EnumMember]
-        Weeks
+        Weeks,
+        [EnumMember]
+        AccumulativeData
     }
 }

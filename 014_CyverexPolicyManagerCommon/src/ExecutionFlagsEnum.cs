@@ -6,7 +6,7 @@ namespace Cyverex.PolicyManager.Common
     /// Bit flags; values may be combined, so each new member needs an unused bit.
     /// </summary>
     [DataContract, System.Flags, System.Serializable]
-    public enum ExecutionFlagsEnum
+    public enum ExecutionFlagsEnum : long
     {
         [EnumMember]
         NotSet = 0,                  
@@ -67,7 +67,51 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         WebRuleGetData = 0x8000000,
         [EnumMember]
-        WebRulePrepareData = 0x10000000
+        WebRulePrepareData = 0x10000000,
+        [EnumMember]
+        ALLOW_SYNC_EXEC = 0x20000000,
+        [EnumMember]
+        Asynchronous = 0x40000000,
+        [EnumMember]
+        ByPassPrivileges = 0x80000000,
+        [EnumMember]
+        BypassPermission = 0x100000000,
+        [EnumMember]
+        Commit = 0x200000000,
+        [EnumMember]
+        DataQuery = 0x400000000,
+        [EnumMember]
+        Dryrun = 0x800000000,
+        [EnumMember]
+        EXEC_RULE = 0x1000000000,
+        [EnumMember]
+        ExecuteOutbound = 0x2000000000,
+        [EnumMember]
+        ForcedExecutionFlag = 0x4000000000,
+        [EnumMember]
+        GetAutoCompleteItems = 0x8000000000,
+        [EnumMember]
+        IncludeSchemaElements = 0x10000000000,
+        [EnumMember]
+        InvokeActionRule = 0x20000000000,
+        [EnumMember]
+        Now = 0x40000000000,
+        [EnumMember]
+        POLICY_REVIEW = 0x80000000000,
+        [EnumMember]
+        PREVIEWCALL = 0x100000000000,
+        [EnumMember]
+        RequestRuleFlag = 0x200000000000,
+        [EnumMember]
+        SYNC_MODE = 0x400000000000,
+        [EnumMember]
+        SelfServiceCta = 0x800000000000,
+        [EnumMember]
+        SimulationExecutionFlag = 0x1000000000000,
+        [EnumMember]
+        ValidateAndGetAdditionalProperties = 0x2000000000000,
+        [EnumMember]
+        Verbose = 0x4000000000000
 
     }
 

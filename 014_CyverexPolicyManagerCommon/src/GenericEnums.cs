@@ -15,6 +15,10 @@ namespace Cyverex.PolicyManager.Common
         None = 0,
         [EnumMember]
         HideFromModifyRules = 1,
+        [EnumMember]
+        AadUser = 2,
+        [EnumMember]
+        SettingBinaryValue = 4,
     }
 
     /// <summary>

@@ -29,7 +29,8 @@ namespace Cyverex.PolicyManager.Common {
         /// <summary>
         /// Service encountered an error during request execution.
         /// </summary>
-        [EnumMember]Error
+        [EnumMember]Error,
+        [EnumMember]PartialComplete
     }
 
     /// <summary>
@@ -73,6 +74,8 @@ namespace Cyverex.PolicyManager.Common {
         /// <summary>
         /// The request is already run.
         /// </summary>
-        [EnumMember]AlreadyRun
+        [EnumMember]AlreadyRun,
+        [EnumMember]Failed = 6,
+        [EnumMember]NoRulesApplied = 7
     }
 }

@@ -7,6 +7,11 @@ namespace Cyverex.Api.OData.Admin.Contracts.Model
         unknown = 0,
         template = 1,
         user = 2,
+        sysAutomation = 3,
+        adminAutomation = 4,
+        permissionsAddOn = 5,
+        advanced = 6,
+        extended = 7,
     }
 
     /// <summary>

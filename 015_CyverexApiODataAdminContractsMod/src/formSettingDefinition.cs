@@ -24,6 +24,8 @@ namespace Cyverex.Api.OData.Admin.Contracts.Model
 
         Mandatory = 0b_0000_0000_0000_0001_0000_0000_0000_0000,
         GCPicker = 0b_0000_0000_0000_0010_0000_0000_0000_0000,
+        SettingBinaryValue = 0b_0000_0000_0000_0100_0000_0000_0000_0000,
+        AadUser = 0b_0000_0000_0000_1000_0000_0000_0000_0000,
         /// <summary>
         /// Uses the sign bit, so unchecked is needed for the value to fit in an int and the enum
         /// value is negative.

@@ -103,7 +103,8 @@ namespace Cyverex.Api.OData.Admin.Contracts.Model
         hourly,
         daily,
         weekly,
-        monthly
+        monthly,
+        onetime
     }
 
     /// <summary>

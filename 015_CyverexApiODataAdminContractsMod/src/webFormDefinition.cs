@@ -21,6 +21,14 @@ namespace Cyverex.Api.OData.Admin.Contracts.Model
         /// Manually edited(do not use templates or commands in this version)
         /// </summary>
         manualEdited = 0b_0000_0010,
+
+        isQueryable = 0b_0000_0100,
+
+        isService = 0b_0000_1000,
+
+        StateForm = 0b_0001_0000,
+
+        DefaultForm = 0b_0010_0000,
     }
     public class webFormDefinition
     {

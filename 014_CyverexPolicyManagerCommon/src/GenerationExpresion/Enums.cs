@@ -63,6 +63,7 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
         ExpreReplace,
         Expression,
         StringCode,
-        Text
+        Text,
+        DotNet
     }
 }

@@ -34,7 +34,7 @@ namespace Cyverex.Api.Core.Communication
         {
             _serverName = "localhost";
             _tcpPort = CommunicationHelper.GetServiceTcpPort();
-            _connectionType = EndpointType.LocalTcp;
+            _connectionType = EndpointType.NetTcp;
         }
 
         /// <summary>

@@ -651,18 +651,18 @@ namespace Cyverex.Api.Core.Converters
         internal static OData.Admin.Contracts.Model.scheduleType MapScheduleType(string type)
         {
             if (StringComparer.OrdinalIgnoreCase.Equals("OneTime", type))
-                return OData.Admin.Contracts.Model.scheduleType.OneTime;
+                return OData.Admin.Contracts.Model.scheduleType.onetime;
             if (StringComparer.OrdinalIgnoreCase.Equals("Daily", type))
-                return OData.Admin.Contracts.Model.scheduleType.Daily;
+                return OData.Admin.Contracts.Model.scheduleType.daily;
             if (StringComparer.OrdinalIgnoreCase.Equals("Hourly", type))
-                return OData.Admin.Contracts.Model.scheduleType.Hourly;
+                return OData.Admin.Contracts.Model.scheduleType.hourly;
             if (StringComparer.OrdinalIgnoreCase.Equals("Weekly", type))
-                return OData.Admin.Contracts.Model.scheduleType.Weekly;
+                return OData.Admin.Contracts.Model.scheduleType.weekly;
             if (StringComparer.OrdinalIgnoreCase.Equals("Monthly", type))
-                return OData.Admin.Contracts.Model.scheduleType.Monthly;
+                return OData.Admin.Contracts.Model.scheduleType.monthly;
             // Unknown or null type strings map to None rather than throwing; matching ignores
             // case.
-            return OData.Admin.Contracts.Model.scheduleType.None;
+            return OData.Admin.Contracts.Model.scheduleType.disabled;
         }
 
         internal static OData.Admin.Contracts.Model.hourlySchedule ConvertScheduleHourly(PmLib.PmHourlySchedule hourlySchedule)
@@ -705,26 +705,26 @@ namespace Cyverex.Api.Core.Converters
 
         internal static scheduleWeekDayType MapWeekDay(PmLib.PmWeekDayEnum weekDay)
         {
-            var result = scheduleWeekDayType.None;
+            var result = scheduleWeekDayType.undefined;
             // All takes precedence, so the individual day flags are not copied when All is set.
             if (weekDay.HasFlag(PmLib.PmWeekDayEnum.All))
-                result |= scheduleWeekDayType.All;
+                result |= scheduleWeekDayType.all;
             else
             {
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Monday))
-                    result |= scheduleWeekDayType.Monday;
+                    result |= scheduleWeekDayType.monday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Tuesday))
-                    result |= scheduleWeekDayType.Tuesday;
+                    result |= scheduleWeekDayType.tuesday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Wednesday))
-                    result |= scheduleWeekDayType.Wednesday;
+                    result |= scheduleWeekDayType.wednesday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Thursday))
-                    result |= scheduleWeekDayType.Thursday;
+                    result |= scheduleWeekDayType.thursday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Friday))
-                    result |= scheduleWeekDayType.Friday;
+                    result |= scheduleWeekDayType.friday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Saturday))
-                    result |= scheduleWeekDayType.Saturday;
+                    result |= scheduleWeekDayType.saturday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Sunday))
-                    result |= scheduleWeekDayType.Sunday;
+                    result |= scheduleWeekDayType.sunday;
             }
             return result;
         }
@@ -744,36 +744,36 @@ namespace Cyverex.Api.Core.Converters
 
         internal static scheduleMonthType MapMonthNumber(PmLib.PmMonthEnum month)
         {
-            var result = scheduleMonthType.None;
+            var result = scheduleMonthType.undefined;
             // All takes precedence over the individual month flags, as with the week days.
             if (month.HasFlag(PmLib.PmMonthEnum.All))
-                result |= scheduleMonthType.All;
+                result |= scheduleMonthType.all;
             else
             {
                 if (month.HasFlag(PmLib.PmMonthEnum.January))
-                    result |= scheduleMonthType.January;
+                    result |= scheduleMonthType.january;
                 if (month.HasFlag(PmLib.PmMonthEnum.February))
-                    result |= scheduleMonthType.February;
+                    result |= scheduleMonthType.february;
                 if (month.HasFlag(PmLib.PmMonthEnum.March))
-                    result |= scheduleMonthType.March;
+                    result |= scheduleMonthType.march;
                 if (month.HasFlag(PmLib.PmMonthEnum.April))
-                    result |= scheduleMonthType.April;
+                    result |= scheduleMonthType.april;
                 if (month.HasFlag(PmLib.PmMonthEnum.May))
-                    result |= scheduleMonthType.May;
+                    result |= scheduleMonthType.may;
                 if (month.HasFlag(PmLib.PmMonthEnum.June))
-                    result |= scheduleMonthType.June;
+                    result |= scheduleMonthType.june;
                 if (month.HasFlag(PmLib.PmMonthEnum.July))
-                    result |= scheduleMonthType.July;
+                    result |= scheduleMonthType.july;
                 if (month.HasFlag(PmLib.PmMonthEnum.August))
-                    result |= scheduleMonthType.August;
+                    result |= scheduleMonthType.august;
                 if (month.HasFlag(PmLib.PmMonthEnum.September))
-                    result |= scheduleMonthType.September;
+                    result |= scheduleMonthType.september;
                 if (month.HasFlag(PmLib.PmMonthEnum.October))
-                    result |= scheduleMonthType.October;
+                    result |= scheduleMonthType.october;
                 if (month.HasFlag(PmLib.PmMonthEnum.November))
-                    result |= scheduleMonthType.November;
+                    result |= scheduleMonthType.november;
                 if (month.HasFlag(PmLib.PmMonthEnum.December))
-                    result |= scheduleMonthType.December;
+                    result |= scheduleMonthType.december;
             }
             return result;
         }
@@ -797,13 +797,13 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (day)
             {
-                case DayOfWeek.Monday: return scheduleWeekDayType.Monday;
-                case DayOfWeek.Tuesday: return scheduleWeekDayType.Tuesday;
-                case DayOfWeek.Wednesday: return scheduleWeekDayType.Wednesday;
-                case DayOfWeek.Thursday: return scheduleWeekDayType.Thursday;
-                case DayOfWeek.Friday: return scheduleWeekDayType.Friday;
-                case DayOfWeek.Saturday: return scheduleWeekDayType.Saturday;
-                case DayOfWeek.Sunday: return scheduleWeekDayType.Sunday;
+                case DayOfWeek.Monday: return scheduleWeekDayType.monday;
+                case DayOfWeek.Tuesday: return scheduleWeekDayType.tuesday;
+                case DayOfWeek.Wednesday: return scheduleWeekDayType.wednesday;
+                case DayOfWeek.Thursday: return scheduleWeekDayType.thursday;
+                case DayOfWeek.Friday: return scheduleWeekDayType.friday;
+                case DayOfWeek.Saturday: return scheduleWeekDayType.saturday;
+                case DayOfWeek.Sunday: return scheduleWeekDayType.sunday;
                 // Throws only for values outside the seven DayOfWeek members, such as a cast
                 // integer.
                 default: throw new NotSupportedException();
@@ -814,21 +814,21 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (dayType)
             {
-                case PmLib.PmMonthDayType.DayOfMonth: return scheduleMonthDayType.DayOfMonth;
-                case PmLib.PmMonthDayType.WeekDayAndNumber: return scheduleMonthDayType.WeekDayAndNumber;
-                default: return scheduleMonthDayType.None;
+                case PmLib.PmMonthDayType.Number: return scheduleMonthDayType.number;
+                case PmLib.PmMonthDayType.WeekDay: return scheduleMonthDayType.weekDay;
+                default: return scheduleMonthDayType.undefined;
             }
         }
 
         internal static scheduleMonthWeekNumberType MapWeekDayNumber(PmLib.PmMonthWeekNumberEnum weekNumber)
         {
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Last) return scheduleMonthWeekNumberType.Last;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.First) return scheduleMonthWeekNumberType.First;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Second) return scheduleMonthWeekNumberType.Second;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Third) return scheduleMonthWeekNumberType.Third;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Fourth) return scheduleMonthWeekNumberType.Fourth;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Last) return scheduleMonthWeekNumberType.last;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.First) return scheduleMonthWeekNumberType.first;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Second) return scheduleMonthWeekNumberType.second;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Third) return scheduleMonthWeekNumberType.third;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Fourth) return scheduleMonthWeekNumberType.fourth;
             // Unrecognized week numbers map to None instead of throwing.
-            return scheduleMonthWeekNumberType.None;
+            return scheduleMonthWeekNumberType.undefined;
         }
 
         internal static OData.Admin.Contracts.Model.actorInfo ConvertCreatorInfo(PmLib.CreatorInfo creatorInfo)
@@ -847,11 +847,11 @@ namespace Cyverex.Api.Core.Converters
 
         internal static OData.Admin.Contracts.Model.actorType MapActorType(PmLib.CreatorIdentityTypeEnum type)
         {
-            if (type == PmLib.CreatorIdentityTypeEnum.PmLib)
-                return OData.Admin.Contracts.Model.actorType.PmLib;
-            if (type == PmLib.CreatorIdentityTypeEnum.sAMAccountName)
-                return OData.Admin.Contracts.Model.actorType.sAMAccountName;
-            return OData.Admin.Contracts.Model.actorType.None;
+            if (type == PmLib.CreatorIdentityTypeEnum.CyverexService)
+                return OData.Admin.Contracts.Model.actorType.cyverexService;
+            if (type == PmLib.CreatorIdentityTypeEnum.WindowsIdentity)
+                return OData.Admin.Contracts.Model.actorType.windowsIdentity;
+            return OData.Admin.Contracts.Model.actorType.undefined;
         }
 
         internal static Cyverex.Api.OData.Admin.Contracts.Model.command ConvertCommand(PmLib.CmdLetCommand command)
@@ -882,9 +882,9 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (type)
             {
-                case PmLib.PsCommandTypeEnum.POSH: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.Posh;
-                case PmLib.PsCommandTypeEnum.PowerShellCommand: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.PowerShellCommand;
-                case PmLib.PsCommandTypeEnum.PowerShellScript: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.PowerShellScript;
+                case PmLib.PsCommandTypeEnum.Unknown: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.unknown;
+                case PmLib.PsCommandTypeEnum.CmdLet: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.cmdLet;
+                case PmLib.PsCommandTypeEnum.CmdLetExt: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.cmdLetExt;
                 // Any new PsCommandTypeEnum member must be added here, otherwise converting a
                 // command that uses it throws.
                 default: throw new NotSupportedException();
@@ -926,7 +926,7 @@ namespace Cyverex.Api.Core.Converters
 
         internal static ruleFlagsType MapRuleFalgs(PmLib.RulesFlagsEnum flags)
         {
-            ruleFlagsType result = ruleFlagsType.None;
+            ruleFlagsType result = ruleFlagsType.none;
             if (flags.HasFlag(PmLib.RulesFlagsEnum.isQueryable))
                 result |= ruleFlagsType.isQueryable;
             if (flags.HasFlag(PmLib.RulesFlagsEnum.isService))
@@ -1074,9 +1074,9 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (expiration)
             {
-                case MembershipExpiration.Recursive: return membershipExpiration.Recursive;
-                case MembershipExpiration.Constant: return membershipExpiration.Constant;
-                case MembershipExpiration.Eligibility: return membershipExpiration.Eligibility;
+                case MembershipExpiration.NotEnforced: return membershipExpiration.notEnforced;
+                case MembershipExpiration.NewMembers: return membershipExpiration.enforcedOnNewMembers;
+                case MembershipExpiration.All: return membershipExpiration.enforcedOnAllMembers;
                 default: throw new NotSupportedException();
             }
         }
@@ -1085,9 +1085,9 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (action)
             {
-                case NonEligibleMemberAction.ProtectionGroup: return notEligibleMemberAction.ProtectionGroup;
-                case NonEligibleMemberAction.UserInterface: return notEligibleMemberAction.UserInterface;
-                case NonEligibleMemberAction.LogEvent: return notEligibleMemberAction.LogEvent;
+                case NonEligibleMemberAction.ReportOnly: return notEligibleMemberAction.reportOnly;
+                case NonEligibleMemberAction.ReportAndRemove: return notEligibleMemberAction.reportAndRemove;
+                case NonEligibleMemberAction.Ignore: return notEligibleMemberAction.ignore;
                 default: throw new NotSupportedException();
             }
         }
@@ -1121,20 +1121,20 @@ namespace Cyverex.Api.Core.Converters
                 throw new NotSupportedException();
             switch ((WorkItemStateEnum)state)
             {
-                case WorkItemStateEnum.Waiting: return notificationEventType.WaitingApproval;
-                case WorkItemStateEnum.Expired: return notificationEventType.Expired;
-                case WorkItemStateEnum.Cancelled: return notificationEventType.Cancelled;
-                case WorkItemStateEnum.Rejected: return notificationEventType.Rejected;
-                case WorkItemStateEnum.Superseded: return notificationEventType.Superseded;
-                case WorkItemStateEnum.ExecutionFailed: return notificationEventType.ExecutionFailed;
-                case WorkItemStateEnum.Approved: return notificationEventType.Approved;
-                case WorkItemStateEnum.ExecutionWaiting: return notificationEventType.ExecutionWaiting;
-                case WorkItemStateEnum.Executed: return notificationEventType.Executed;
-                case WorkItemStateEnum.ExecutionExpired: return notificationEventType.ExecutionExpired;
-                case WorkItemStateEnum.ExecutionCancelled: return notificationEventType.ExecutionCancelled;
-                case WorkItemStateEnum.MembershipChecking: return notificationEventType.MembershipChecking;
-                case WorkItemStateEnum.MembershipCorrect: return notificationEventType.MembershipCorrect;
-                case WorkItemStateEnum.MembershipIncorrect: return notificationEventType.MembershipIncorrect;
+                case WorkItemStateEnum.ApprovalPendingNew: return notificationEventType.approvalPendingNew;
+                case WorkItemStateEnum.ApprovalExpired: return notificationEventType.approvalExpired;
+                case WorkItemStateEnum.ApprovalCancelled: return notificationEventType.approvalCancelled;
+                case WorkItemStateEnum.ApprovalCompletedRejected: return notificationEventType.approvalCompletedRejected;
+                case WorkItemStateEnum.ApprovalPendingEscalated: return notificationEventType.approvalPendingEscalated;
+                case WorkItemStateEnum.CertificationPendingEscalated: return notificationEventType.certificationPendingEscalated;
+                case WorkItemStateEnum.ApprovalCompletedApproved: return notificationEventType.approvalCompletedApproved;
+                case WorkItemStateEnum.ScheduledOpNew: return notificationEventType.scheduledOperationNew;
+                case WorkItemStateEnum.ScheduledOpCompleted: return notificationEventType.scheduledOperationCompleted;
+                case WorkItemStateEnum.CertificationExpired: return notificationEventType.certificationExpired;
+                case WorkItemStateEnum.ScheduledOpCancelled: return notificationEventType.scheduledOperationCancelled;
+                case WorkItemStateEnum.CertificationPendingNew: return notificationEventType.certificationPendingNew;
+                case WorkItemStateEnum.CertificationCompletedCertified: return notificationEventType.certificationCompletedCertified;
+                case WorkItemStateEnum.CertificationCancelled: return notificationEventType.certificationCancelled;
                 default: throw new NotSupportedException();
             }
         }

@@ -182,43 +182,43 @@ namespace Cyverex.Api.Core.Converters
 
         internal static PmWeekDayEnum MapWeekDay(scheduleWeekDayType weekDay)
         {
-            PmWeekDayEnum weekDays = PmWeekDayEnum.None;
+            PmWeekDayEnum weekDays = PmWeekDayEnum.Undefined;
             // The All flag takes priority. When it is set, the individual day bits are not checked
             // and the result is PmWeekDayEnum.All. Otherwise each day bit is copied one by one, so
             // None in gives None out.
-            if (weekDay.HasFlag(scheduleWeekDayType.All))
+            if (weekDay.HasFlag(scheduleWeekDayType.all))
             {
                 weekDays |= PmWeekDayEnum.All;
             }
             else
             {
-                if (weekDay.HasFlag(scheduleWeekDayType.Monday))
+                if (weekDay.HasFlag(scheduleWeekDayType.monday))
                 {
                     weekDays |= PmWeekDayEnum.Monday;
                 }
-                if (weekDay.HasFlag(scheduleWeekDayType.Tuesday))
+                if (weekDay.HasFlag(scheduleWeekDayType.tuesday))
                 {
                     weekDays |= PmWeekDayEnum.Tuesday;
                 }
-                if (weekDay.HasFlag(scheduleWeekDayType.Wednesday))
+                if (weekDay.HasFlag(scheduleWeekDayType.wednesday))
                 {
                     weekDays |= PmWeekDayEnum.Wednesday;
                 }
-                if (weekDay.HasFlag(scheduleWeekDayType.Thursday))
+                if (weekDay.HasFlag(scheduleWeekDayType.thursday))
                 {
                     weekDays |= PmWeekDayEnum.Thursday;
                 }
-                if (weekDay.HasFlag(scheduleWeekDayType.Friday))
+                if (weekDay.HasFlag(scheduleWeekDayType.friday))
                 {
                     weekDays |= PmWeekDayEnum.Friday;
                 }
-                if (weekDay.HasFlag(scheduleWeekDayType.Saturday))
+                if (weekDay.HasFlag(scheduleWeekDayType.saturday))
                 {
                     // The target member is spelled Saturay in the internal enum, and the name has
                     // to match as written.
-                    weekDays |= PmWeekDayEnum.Saturay;
+                    weekDays |= PmWeekDayEnum.Saturday;
                 }
-                if (weekDay.HasFlag(scheduleWeekDayType.Sunday))
+                if (weekDay.HasFlag(scheduleWeekDayType.sunday))
                 {
                     weekDays |= PmWeekDayEnum.Sunday;
                 }
@@ -238,60 +238,60 @@ namespace Cyverex.Api.Core.Converters
 
         internal static PmMonthEnum MapMonthNumber(scheduleMonthType month)
         {
-            PmMonthEnum months = PmMonthEnum.None;
+            PmMonthEnum months = PmMonthEnum.Undefined;
             // As with week days, All short-circuits the per-month checks. A value with no bits set
             // maps to PmMonthEnum.None.
-            if (month.HasFlag(scheduleMonthType.All))
+            if (month.HasFlag(scheduleMonthType.all))
             {
                 months |= PmMonthEnum.All;
             }
             else
             {
-                if (month.HasFlag(scheduleMonthType.January))
+                if (month.HasFlag(scheduleMonthType.january))
                 {
                     months |= PmMonthEnum.January;
                 }
-                if (month.HasFlag(scheduleMonthType.February))
+                if (month.HasFlag(scheduleMonthType.february))
                 {
                     months |= PmMonthEnum.February;
                 }
-                if (month.HasFlag(scheduleMonthType.March))
+                if (month.HasFlag(scheduleMonthType.march))
                 {
                     months |= PmMonthEnum.March;
                 }
-                if (month.HasFlag(scheduleMonthType.April))
+                if (month.HasFlag(scheduleMonthType.april))
                 {
                     months |= PmMonthEnum.April;
                 }
-                if (month.HasFlag(scheduleMonthType.May))
+                if (month.HasFlag(scheduleMonthType.may))
                 {
                     months |= PmMonthEnum.May;
                 }
-                if (month.HasFlag(scheduleMonthType.June))
+                if (month.HasFlag(scheduleMonthType.june))
                 {
                     months |= PmMonthEnum.June;
                 }
-                if (month.HasFlag(scheduleMonthType.July))
+                if (month.HasFlag(scheduleMonthType.july))
                 {
                     months |= PmMonthEnum.July;
                 }
-                if (month.HasFlag(scheduleMonthType.August))
+                if (month.HasFlag(scheduleMonthType.august))
                 {
                     months |= PmMonthEnum.August;
                 }
-                if (month.HasFlag(scheduleMonthType.September))
+                if (month.HasFlag(scheduleMonthType.september))
                 {
                     months |= PmMonthEnum.September;
                 }
-                if (month.HasFlag(scheduleMonthType.October))
+                if (month.HasFlag(scheduleMonthType.october))
                 {
                     months |= PmMonthEnum.October;
                 }
-                if (month.HasFlag(scheduleMonthType.November))
+                if (month.HasFlag(scheduleMonthType.november))
                 {
                     months |= PmMonthEnum.November;
                 }
-                if (month.HasFlag(scheduleMonthType.December))
+                if (month.HasFlag(scheduleMonthType.december))
                 {
                     months |= PmMonthEnum.December;
                 }
@@ -318,25 +318,25 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (day)
             {
-                case scheduleWeekDayType.Monday:
+                case scheduleWeekDayType.monday:
                     return DayOfWeek.Monday;
 
-                case scheduleWeekDayType.Tuesday:
+                case scheduleWeekDayType.tuesday:
                     return DayOfWeek.Tuesday;
 
-                case scheduleWeekDayType.Wednesday:
+                case scheduleWeekDayType.wednesday:
                     return DayOfWeek.Wednesday;
 
-                case scheduleWeekDayType.Thursday:
+                case scheduleWeekDayType.thursday:
                     return DayOfWeek.Thursday;
 
-                case scheduleWeekDayType.Friday:
+                case scheduleWeekDayType.friday:
                     return DayOfWeek.Friday;
 
-                case scheduleWeekDayType.Saturday:
+                case scheduleWeekDayType.saturday:
                     return DayOfWeek.Saturday;
 
-                case scheduleWeekDayType.Sunday:
+                case scheduleWeekDayType.sunday:
                     return DayOfWeek.Sunday;
 
                 default: throw new NotSupportedException();
@@ -345,17 +345,17 @@ namespace Cyverex.Api.Core.Converters
 
         internal static PmMonthDayType MapMonthDayType(scheduleMonthDayType dayType)
         {
-            // Each maps to WeekDay and Every maps to Weekend. Any other value becomes Day, so
+            // weekDay maps to WeekDay and number to Number. Any other value becomes Number, so
             // unknown input does not throw here.
             switch (dayType)
             {
-                case scheduleMonthDayType.Each:
+                case scheduleMonthDayType.weekDay:
                     return PmMonthDayType.WeekDay;
 
-                case scheduleMonthDayType.Every:
-                    return PmMonthDayType.Weekend;
+                case scheduleMonthDayType.number:
+                    return PmMonthDayType.Number;
 
-                default: return PmMonthDayType.Day;
+                default: return PmMonthDayType.Number;
             }
         }
 
@@ -363,24 +363,24 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (weekNumber)
             {
-                case scheduleMonthWeekNumberType.Last:
+                case scheduleMonthWeekNumberType.last:
                     return PmMonthWeekNumberEnum.Last;
 
-                case scheduleMonthWeekNumberType.First:
+                case scheduleMonthWeekNumberType.first:
                     return PmMonthWeekNumberEnum.First;
 
-                case scheduleMonthWeekNumberType.Second:
+                case scheduleMonthWeekNumberType.second:
                     return PmMonthWeekNumberEnum.Second;
 
-                case scheduleMonthWeekNumberType.Third:
+                case scheduleMonthWeekNumberType.third:
                     return PmMonthWeekNumberEnum.Third;
 
-                case scheduleMonthWeekNumberType.Fourth:
+                case scheduleMonthWeekNumberType.fourth:
                     return PmMonthWeekNumberEnum.Fourth;
 
-                // Unrecognized week numbers fall back to Any instead of throwing, unlike the
+                // Unrecognized week numbers fall back to Undefined instead of throwing, unlike the
                 // day-of-week mapping.
-                default: return PmMonthWeekNumberEnum.Any;
+                default: return PmMonthWeekNumberEnum.Undefined;
             }
         }
 
@@ -398,14 +398,14 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (type)
             {
-                case actorType.user:
-                    return CreatorIdentityTypeEnum.User;
+                case actorType.windowsIdentity:
+                    return CreatorIdentityTypeEnum.WindowsIdentity;
 
-                case actorType.machine:
-                    return CreatorIdentityTypeEnum.Machine;
+                case actorType.cyverexService:
+                    return CreatorIdentityTypeEnum.CyverexService;
 
-                // Unknown actor types map to Undefined rather than throwing.
-                default: return CreatorIdentityTypeEnum.Undefined;
+                // Unknown actor types map to NotSet rather than throwing.
+                default: return CreatorIdentityTypeEnum.NotSet;
             }
         }
 
@@ -432,18 +432,16 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (type)
             {
-                case commandType.standard:
-                    return PsCommandTypeEnum.Standard;
+                case commandType.unknown:
+                    return PsCommandTypeEnum.Unknown;
 
-                case commandType.exchange:
-                    return PsCommandTypeEnum.Exchange;
+                case commandType.cmdLet:
+                    return PsCommandTypeEnum.CmdLet;
 
-                case commandType.remote:
-                    // The internal member is spelled RemostPs, and the name has to match as
-                    // written.
-                    return PsCommandTypeEnum.RemostPs;
+                case commandType.cmdLetExt:
+                    return PsCommandTypeEnum.CmdLetExt;
 
-                // Only the standard, exchange and remote command types are accepted. Anything else
+                // Only the unknown, cmdLet and cmdLetExt command types are accepted. Anything else
                 // throws NotSupportedException and fails the whole command list.
                 default: throw new NotSupportedException();
             }
@@ -540,21 +538,21 @@ namespace Cyverex.Api.Core.Converters
         internal static GroupMembershipRule ConvertMembershipRule(membershipRule membershipRule)
         {
             if (membershipRule == null) return null;
-            // Rules that are neither query nor object rules keep QueryMembership, and below they
+            // Rules that are neither query nor object rules keep IncludeQuery, and below they
             // get null for both RuleQueryCommands and Objects.
-            MembershipTypenum type = MembershipTypenum.QueryMembership;
+            MembershipTypenum type = MembershipTypenum.IncludeQuery;
 
             if (membershipRule is queryMembershipRule)
             {
-                // A query rule becomes QueryMembership only when RuleType is membership; any other
-                // RuleType value, not just an explicit exclusion, yields QueryExclusion.
-                type = membershipRule.RuleType == membershipRuleType.membership ? MembershipTypenum.QueryMembership : MembershipTypenum.QueryExclusion;
+                // A query rule becomes IncludeQuery only when RuleType is include; any other
+                // RuleType value, not just an explicit exclusion, yields ExcludeQuery.
+                type = membershipRule.RuleType == membershipRuleType.include ? MembershipTypenum.IncludeQuery : MembershipTypenum.ExcludeQuery;
             }
             else if (membershipRule is objectMembershipRule)
             {
-                // As with query rules, only membershipRuleType.membership gives ObjectMembership
-                // and every other value gives ObjectExclusion.
-                type = membershipRule.RuleType == membershipRuleType.membership ? MembershipTypenum.ObjectMembership : MembershipTypenum.ObjectExclusion;
+                // As with query rules, only membershipRuleType.include gives IncludeObjects
+                // and every other value gives ExcludeObjects.
+                type = membershipRule.RuleType == membershipRuleType.include ? MembershipTypenum.IncludeObjects : MembershipTypenum.ExcludeObjects;
             }
 
             return new GroupMembershipRule
@@ -606,14 +604,14 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (membershipExpiration)
             {
-                case membershipExpiration.permanent:
-                    return MembershipExpiration.Permanent;
+                case membershipExpiration.notEnforced:
+                    return MembershipExpiration.NotEnforced;
 
-                case membershipExpiration.temporary:
-                    return MembershipExpiration.Temporary;
+                case membershipExpiration.enforcedOnNewMembers:
+                    return MembershipExpiration.NewMembers;
 
-                case membershipExpiration.userDefined:
-                    return MembershipExpiration.UserDefined;
+                case membershipExpiration.enforcedOnAllMembers:
+                    return MembershipExpiration.All;
 
                 // Any value other than permanent, temporary or userDefined throws, so the
                 // restriction settings cannot be converted.
@@ -625,14 +623,14 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (notEligibleMemberAction)
             {
-                case notEligibleMemberAction.cancel:
-                    return NonEligibleMemberAction.Cancel;
+                case notEligibleMemberAction.reportOnly:
+                    return NonEligibleMemberAction.ReportOnly;
 
-                case notEligibleMemberAction.purge:
-                    return NonEligibleMemberAction.Purge;
+                case notEligibleMemberAction.reportAndRemove:
+                    return NonEligibleMemberAction.ReportAndRemove;
 
-                case notEligibleMemberAction.none:
-                    return NonEligibleMemberAction.None;
+                case notEligibleMemberAction.ignore:
+                    return NonEligibleMemberAction.Ignore;
 
                 // An unmapped action throws NotSupportedException instead of defaulting to None.
                 default: throw new NotSupportedException();
@@ -660,52 +658,47 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (notificationEventType)
             {
-                case notificationEventType.approved:
-                    return WorkItemStateEnum.Approved;
+                case notificationEventType.approvalCompletedApproved:
+                    return WorkItemStateEnum.ApprovalCompletedApproved;
 
-                case notificationEventType.cancelled:
-                    return WorkItemStateEnum.Cancelled;
+                case notificationEventType.approvalCancelled:
+                    return WorkItemStateEnum.ApprovalCancelled;
 
-                case notificationEventType.expired:
-                    return WorkItemStateEnum.Expired;
+                case notificationEventType.approvalExpired:
+                    return WorkItemStateEnum.ApprovalExpired;
 
-                case notificationEventType.failed:
-                    return WorkItemStateEnum.Failed;
+                case notificationEventType.certificationPendingEscalated:
+                    return WorkItemStateEnum.CertificationPendingEscalated;
 
-                case notificationEventType.rejected:
-                    return WorkItemStateEnum.Rejected;
+                case notificationEventType.approvalCompletedRejected:
+                    return WorkItemStateEnum.ApprovalCompletedRejected;
 
-                case notificationEventType.revoked:
-                    return WorkItemStateEnum.Revoked;
+                case notificationEventType.certificationCancelled:
+                    return WorkItemStateEnum.CertificationCancelled;
 
-                // startedCancelling maps to Preparing, not to a cancelling state, so the names on
-                // the two sides do not line up one to one here.
-                case notificationEventType.startedCancelling:
-                    return WorkItemStateEnum.Preparing;
+                case notificationEventType.scheduledOperationCancelled:
+                    return WorkItemStateEnum.ScheduledOpCancelled;
 
-                case notificationEventType.startedProcessing:
-                    return WorkItemStateEnum.InProgress;
+                case notificationEventType.scheduledOperationNew:
+                    return WorkItemStateEnum.ScheduledOpNew;
 
-                // A submitted event is stored as the Pending state.
-                case notificationEventType.submitted:
-                    return WorkItemStateEnum.Pending;
+                case notificationEventType.approvalPendingNew:
+                    return WorkItemStateEnum.ApprovalPendingNew;
 
-                case notificationEventType.completed:
-                    return WorkItemStateEnum.Completed;
+                case notificationEventType.scheduledOperationCompleted:
+                    return WorkItemStateEnum.ScheduledOpCompleted;
 
-                case notificationEventType.failedApproval:
-                    return WorkItemStateEnum.FailedApproval;
+                case notificationEventType.approvalPendingEscalated:
+                    return WorkItemStateEnum.ApprovalPendingEscalated;
 
-                case notificationEventType.approvalFailureNotice:
-                    return WorkItemStateEnum.FailureNotice;
+                case notificationEventType.certificationPendingNew:
+                    return WorkItemStateEnum.CertificationPendingNew;
 
-                case notificationEventType.approvalRejectionNotice:
-                    // The internal member is spelled RejecturionNotice, and the name has to match
-                    // as written.
-                    return WorkItemStateEnum.RejecturionNotice;
+                case notificationEventType.certificationCompletedCertified:
+                    return WorkItemStateEnum.CertificationCompletedCertified;
 
-                case notificationEventType.approvalReviewNotice:
-                    return WorkItemStateEnum.ReviewNotice;
+                case notificationEventType.certificationExpired:
+                    return WorkItemStateEnum.CertificationExpired;
 
                 default: throw new NotSupportedException();
             }

@@ -52,13 +52,13 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (reason)
             {
-                case RequestCancelReasonEnum.Canceled:
+                case RequestCancelReasonEnum.Manual:
                     return requestCancelReasonType.canceled;
-                case RequestCancelReasonEnum.Expired:
+                case RequestCancelReasonEnum.TimeOut:
                     return requestCancelReasonType.expired;
                 case RequestCancelReasonEnum.Failed:
                     return requestCancelReasonType.failed;
-                case RequestCancelReasonEnum.Terminated:
+                case RequestCancelReasonEnum.ClientAborted:
                     return requestCancelReasonType.terminated;
                 case RequestCancelReasonEnum.NoRulesApplied:
                     return requestCancelReasonType.noRulesApplied;
@@ -74,15 +74,15 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (reason)
             {
-                case RequestStatusEnum.Queued:
+                case RequestStatusEnum.Pending:
                     return requestStatusType.queued;
                 case RequestStatusEnum.Running:
                     return requestStatusType.running;
                 case RequestStatusEnum.PartialComplete:
                     return requestStatusType.partialComplete;
-                case RequestStatusEnum.Complete:
+                case RequestStatusEnum.Completed:
                     return requestStatusType.complete;
-                case RequestStatusEnum.Canceled:
+                case RequestStatusEnum.Cancelled:
                     return requestStatusType.canceled;
                 default: return requestStatusType.queued;
             }

@@ -232,7 +232,7 @@ namespace Cyverex.Api.Core.Executors
 
             // Failed is checked before parsing the JSON, because a failed reply is reported
             // through Message.
-            if (result.OperationStatus.HasFlag(OperationStatusEnum.Failed))
+            if (result.OperationStatus.HasFlag(OperationStatusEnum.Error))
             {
                 Log.TraceWarning("[WebActionExecutor.ProcessResult]: Error: {0}", result.Message);
                 return new webActionResult
@@ -329,7 +329,7 @@ namespace Cyverex.Api.Core.Executors
         /// </summary>
         private static string GetWebActionResultStatus(OperationStatusEnum opStatus)
         {
-            if (opStatus.HasFlag(OperationStatusEnum.Failed))
+            if (opStatus.HasFlag(OperationStatusEnum.Error))
             {
                 return WebActionResultStatus.Failed;
             }

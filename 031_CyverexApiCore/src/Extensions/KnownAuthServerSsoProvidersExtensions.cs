@@ -15,7 +15,7 @@ namespace Cyverex.Api.Core.Extensions
         private static readonly IDictionary<string, AuthMethod[]> _providerAuthMethodMap = new Dictionary<string, AuthMethod[]>(StringComparer.OrdinalIgnoreCase)
         {
             { KnownAuthServerSsoProviders.Password, new[] { AuthMethod.PassThrough } },
-            { KnownAuthServerSsoProviders.Windows, new[] { AuthMethod.FormsAuthentication, AuthMethod.CertAuthentication } },
+            { KnownAuthServerSsoProviders.Windows, new[] { AuthMethod.AdForms, AuthMethod.CertAuthentication } },
             { KnownAuthServerSsoProviders.EntraId, new[] { AuthMethod.AppProxy } },
             { KnownAuthServerSsoProviders.Okta, new[] { AuthMethod.SamlResponse } },
             { KnownAuthServerSsoProviders.PingFederate, new[] { AuthMethod.PingResponse } }

@@ -23,7 +23,7 @@ namespace Cyverex.Api.Core.Providers
 		public override IQueryable<sqlSelectResult> QuerySql(AuthenticationInfo authInfo, string sql)
 		{
 
-			var sqlResult = AdminToODataConvertUtils.ConvertSqlSelectResult(communicationManager.QuerySql(authInfo, DbType.ConfigDB, sql));
+			var sqlResult = AdminToODataConvertUtils.ConvertSqlSelectResult(communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, sql));
 			// Stays null when the converter returns null, so callers must handle a null queryable.
 			return sqlResult?.AsQueryable();
 		}

@@ -54,7 +54,7 @@ namespace Cyverex.Api.Core.Providers
         {
             // Takes the paramVal column of the first returned row only; any further rows are
             // ignored.
-            var managedDomainString = this.communicationManager.QuerySql(authInfo, DbType.Undefined, QuerySql)?
+            var managedDomainString = this.communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, QuerySql)?
                 .FirstOrDefault()?
                 .Where(d => d.Pn == "paramVal")
                 .Select(d => d.Pv)
@@ -69,7 +69,7 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         public managedDomain GetById(AuthenticationInfo authInfo, string id, IAdditionalRequestQueryOptions requestOptions)
         {
-            var managedDomainString = this.communicationManager.QuerySql(authInfo, DbType.Undefined, QuerySql)?
+            var managedDomainString = this.communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, QuerySql)?
                 .FirstOrDefault()?
                 .Where(d => d.Pn == "paramVal")
                 .Select(d => d.Pv)
@@ -86,7 +86,7 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         public IQueryable<managedDomain> GetByName(AuthenticationInfo authInfo, string name, IAdditionalRequestQueryOptions requestOptions)
         {
-            var managedDomainString = this.communicationManager.QuerySql(authInfo, DbType.Undefined, QuerySql)?
+            var managedDomainString = this.communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, QuerySql)?
                 .FirstOrDefault()?
                 .Where(d => d.Pn == "paramVal")
                 .Select(d => d.Pv)

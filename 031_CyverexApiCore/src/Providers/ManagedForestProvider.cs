@@ -54,7 +54,7 @@ namespace Cyverex.Api.Core.Providers
         {
             // Takes the paramVal column of the first returned row only; any further rows are
             // ignored.
-            var managedForestsString = this.communicationManager.QuerySql(authInfo, DbType.Undefined, QuerySql)?
+            var managedForestsString = this.communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, QuerySql)?
                 .FirstOrDefault()?
                 .Where(d => d.Pn == "paramVal")
                 .Select(d => d.Pv)
@@ -69,7 +69,7 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         public managedForest GetById(AuthenticationInfo authInfo, string id, IAdditionalRequestQueryOptions requestOptions)
         {
-            var managedForestsString = this.communicationManager.QuerySql(authInfo, DbType.Undefined, QuerySql)?
+            var managedForestsString = this.communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, QuerySql)?
                 .FirstOrDefault()?
                 .Where(d => d.Pn == "paramVal")
                 .Select(d => d.Pv)
@@ -85,7 +85,7 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         public IQueryable<managedForest> GetByName(AuthenticationInfo authInfo, string name, IAdditionalRequestQueryOptions requestOptions)
         {
-            var managedForestsString = this.communicationManager.QuerySql(authInfo, DbType.Undefined, QuerySql)?
+            var managedForestsString = this.communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, QuerySql)?
                 .FirstOrDefault()?
                 .Where(d => d.Pn == "paramVal")
                 .Select(d => d.Pv)

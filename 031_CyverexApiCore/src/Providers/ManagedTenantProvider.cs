@@ -135,7 +135,7 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         private static string GetDbValue(ICommunicationManager communicationManager, AuthenticationInfo authInfo, string sql)
         {
-            var list = communicationManager.QuerySql(authInfo, DbType.Undefined, sql);
+            var list = communicationManager.QuerySql(authInfo, DbType.ConfigurationDb, sql);
 
             if (list == null)
             {

@@ -119,7 +119,7 @@ namespace Cyverex.Api.Core.Providers
             return rule != null
                    && rule.Type == RuleTypeHandleEnum.Form
                    && rule.WebFormDefinition != null
-                   && rule.WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.AllowObjectPicker);
+                   && rule.WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.Picker);
         }
         
         private static objectPicker PostProcessRule(AuthenticationInfo authInfo, objectPicker objectPicker,

@@ -43,7 +43,7 @@ namespace Cyverex.Api.Core.Providers
         public override IQueryable<sqlSelectResult> QuerySql(AuthenticationInfo authInfo, string sql)
         {
             var retVal = AdminToODataConvertUtils.ConvertSqlSelectResult(communicationManager.QuerySql(authInfo,
-                                                                                                    DbType.SqlServer,
+                                                                                                    DbType.TimeSavingDb,
                                                                                                     sql));
             // A null conversion is passed on as null instead of an empty query.
             if (retVal == null) return null;
@@ -57,7 +57,7 @@ namespace Cyverex.Api.Core.Providers
         {
             // Read value from cache
             var dbResults = communicationManager.QuerySql(authInfo,
-                                                          DbType.SqlServer,
+                                                          DbType.TimeSavingDb,
                                                           QuerySqlString)?.FirstOrDefault();
             if (dbResults == null)
             {

@@ -39,7 +39,7 @@ namespace Cyverex.Api.Core.Services
             }
 
             if (resList.RoleType.HasFlag(RoleTypeEnum.GlobalAdmin) ||
-                resList.RoleType.HasFlag(RoleTypeEnum.Helpdesk) ||
+                resList.RoleType.HasFlag(RoleTypeEnum.HelpDesk) ||
                 resList.RoleType.HasFlag(RoleTypeEnum.LicenseAdmin))
             {
                 return true;

@@ -112,7 +112,7 @@ namespace AAWebUI.Controllers
                 Response.AppendToLog("[CyverexInfo]useOffice365Auth-Begin: " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ffffffZ"));
                 // Azure sign-ins use the principal's id as the preference key. Windows sign-ins
                 // use the SID string. Both can be null, which skips the preference lookup below.
-                if (authMethod == AuthMethod.Azure || authMethod == AuthMethod.AzureWin)
+                if (authMethod == AuthMethod.O365 || authMethod == AuthMethod.AzureWin)
                 {
                     currentLogin = imp.Principal?.Id();
                     ViewBag.UserName = imp.Principal?.DisplayName();
@@ -436,7 +436,7 @@ namespace AAWebUI.Controllers
                     if (isGeneralAdmin)
                     {
                         //total saving
-                        var resultsAll = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSavingTotal);
+                        var resultsAll = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TotalTimeSavings);
                         if (resultsAll != null && resultsAll.Count > 0)
                         {
                             var totalMinutes = resultsAll[0].TimeSaving;
@@ -455,7 +455,7 @@ namespace AAWebUI.Controllers
                         }
 
                         //daily saving
-                        var resultsD = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSaving);
+                        var resultsD = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.DayilyTimeSavings);
 
                         // Local server time is used, so the day and month tokens below have to
                         // match how CollectedAtStr was written on the server.
@@ -488,9 +488,9 @@ namespace AAWebUI.Controllers
                         }
 
                         //montly saving
-                        var resultsMA = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSaving, string.Empty);
-                        var resultsMI = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSaving, "SA");
-                        var resultsMS = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSaving, "SS");
+                        var resultsMA = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.DayilyTimeSavings, string.Empty);
+                        var resultsMI = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.DayilyTimeSavings, "SA");
+                        var resultsMS = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.DayilyTimeSavings, "SS");
                         // Fourteen days, oldest first. Only the last seven (i < 7, which includes
                         // today) are added to the running totals.
                         for (int i = 13; i >= 0; i--)
@@ -557,7 +557,7 @@ namespace AAWebUI.Controllers
 
                         //monthly saving graph
                         //for all time
-                        var resultsMonthly = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSavingPerMonth);
+                        var resultsMonthly = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.MonthlyTimeSavings);
                         int nullCount = 0;
                         bool firstValueSaw = false;
                         // Twelve months, oldest first, ending with the current month. Zero months
@@ -607,7 +607,7 @@ namespace AAWebUI.Controllers
 
                         // Same trimming and padding as the series above, with short "Jun-24" style
                         // labels.
-                        var resultsMonthlyAuto = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSavingPerMonth, string.Empty);
+                        var resultsMonthlyAuto = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.MonthlyTimeSavings, string.Empty);
                         nullCount = 0;
                         firstValueSaw = false;
                         for (int i = 11; i >= 0; i--)
@@ -648,7 +648,7 @@ namespace AAWebUI.Controllers
                             }
                         }
 
-                        var resultsMonthlySimp = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSavingPerMonth, "SA");
+                        var resultsMonthlySimp = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.MonthlyTimeSavings, "SA");
                         nullCount = 0;
                         firstValueSaw = false;
                         for (int i = 11; i >= 0; i--)
@@ -689,7 +689,7 @@ namespace AAWebUI.Controllers
                             }
                         }
 
-                        var resultsMonthlySS = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.TimeSavingPerMonth, "SS");
+                        var resultsMonthlySS = communicationMgr.GetTimeSaveRecordsRange(DashboardReportTypeEnum.MonthlyTimeSavings, "SS");
                         nullCount = 0;
                         firstValueSaw = false;
                         for (int i = 11; i >= 0; i--)

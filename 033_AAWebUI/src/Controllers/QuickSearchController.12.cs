@@ -300,7 +300,7 @@ namespace AAWebUI.Controllers
                         var specifiedParameters = userInput.SpecifiedParameters;
                         AuthMethod authMethod = AppSettings.GetAuthMethod(out var adImpersonateAccount);
                         string currentUserSid = string.Empty;
-                        if (authMethod == AuthMethod.Forms || authMethod == AuthMethod.OAuth)
+                        if (authMethod == AuthMethod.AdForms || authMethod == AuthMethod.OAuth)
                         {
                             currentUserSid = imp.Principal?.Id();
                         }
@@ -403,23 +403,23 @@ namespace AAWebUI.Controllers
 
                     ExecutionFlagsEnum flags = ExecutionFlagsEnum.BypassPermission;
                     if (validateData)
-                        flags |= ExecutionFlagsEnum.Validate;
+                        flags |= ExecutionFlagsEnum.ValidateData;
                     else if (justGetAdditionalProperties)
-                        flags |= ExecutionFlagsEnum.GetAdditionalProps;
+                        flags |= ExecutionFlagsEnum.GetAdditionalData;
 
                     AddClientIpParam(paramsList);
 
                     CommunicationMgr cm = CommunicationMgr.GetCommunicationManager(true);
                     WebCommandResults rs = cm.RunReusableActionRule(new Guid(commandId), paramsList, new RuleExecutionContext() { Flags = flags });   // bypass the permission check.
-                    var hasApproval = rs.OperationStatus.HasFlag(OperationStatusEnum.FullApproval) || rs.OperationStatus.HasFlag(OperationStatusEnum.PartialApproval);
+                    var hasApproval = rs.OperationStatus.HasFlag(OperationStatusEnum.Approval) || rs.OperationStatus.HasFlag(OperationStatusEnum.PartialApproval);
                     if (hasApproval)
                     {
-                        oper.Approval = rs.OperationStatus.HasFlag(OperationStatusEnum.FullApproval) ? "Full" : "Partial";
+                        oper.Approval = rs.OperationStatus.HasFlag(OperationStatusEnum.Approval) ? "Full" : "Partial";
                     }
 
                     if (rs != null)
                     {
-                        if (rs.OperationStatus.HasFlag(OperationStatusEnum.Failed) && !string.IsNullOrWhiteSpace(rs.Message))
+                        if (rs.OperationStatus.HasFlag(OperationStatusEnum.Error) && !string.IsNullOrWhiteSpace(rs.Message))
                         {
                             oper.ErrorString = rs.Message;
                         }
@@ -496,7 +496,7 @@ namespace AAWebUI.Controllers
                         foreach (var rs in asyncResults)
                         {
                             StandardOperationResult oper = new StandardOperationResult() { ErrorString = string.Empty, MessageString = string.Empty, AsyncId = string.Empty };
-                            if (rs.OperationStatus.HasFlag(OperationStatusEnum.Failed) && !string.IsNullOrWhiteSpace(rs.Message))
+                            if (rs.OperationStatus.HasFlag(OperationStatusEnum.Error) && !string.IsNullOrWhiteSpace(rs.Message))
                             {
                                 oper.ErrorString = rs.Message;
                                 oper.AsyncId = rs.AsyncId;

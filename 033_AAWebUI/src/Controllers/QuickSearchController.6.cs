@@ -256,7 +256,7 @@ namespace AAWebUI.Controllers
                                 // The service message is used only when the status carries the
                                 // Failed flag and the message is not blank. Otherwise the JSON
                                 // result list is searched for a failed entry.
-                                if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Failed)
+                                if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Error)
                                     && !string.IsNullOrWhiteSpace(webCmdResult.Message))
                                 {
                                         returnedResult.ErrorString = webCmdResult.Message;
@@ -357,7 +357,7 @@ namespace AAWebUI.Controllers
                                                         .RunReusableActionRuleSS(extSetVals, new RuleExecutionContext { Flags = ExecutionFlagsEnum.Verbose });
                                 if (webCmdResult != null)
                                 {
-                                    if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Failed)
+                                    if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Error)
                                         && !string.IsNullOrWhiteSpace(webCmdResult.Message))
                                     {
                                             returnedResult.ErrorString = webCmdResult.Message;

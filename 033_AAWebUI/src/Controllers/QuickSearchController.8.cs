@@ -276,7 +276,7 @@ namespace AAWebUI.Controllers
                 {
                     // A failure counts as an error only when it carries a message; a failure with
                     // no message is reported as a success with its result data.
-                    if (commandResult.OperationStatus.HasFlag(OperationStatusEnum.Failure) && !string.IsNullOrWhiteSpace(commandResult.Message))
+                    if (commandResult.OperationStatus.HasFlag(OperationStatusEnum.Error) && !string.IsNullOrWhiteSpace(commandResult.Message))
                     {
                         operationResult.ErrorString = commandResult.Message;
                     }

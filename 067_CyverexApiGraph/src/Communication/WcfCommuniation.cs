@@ -135,7 +135,7 @@ namespace Cyverex.Api.Graph.Communication
             // The host is always localhost over TCP, so only the port can be configured.
             ServerName = "localhost";
             TcpPort = port;
-            ConnectionType = EndpointType.Tcp;
+            ConnectionType = EndpointType.NetTcp;
         }
 
         #endregion

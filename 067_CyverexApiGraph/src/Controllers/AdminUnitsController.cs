@@ -910,7 +910,7 @@ namespace Cyverex.Api.Graph.Controllers
                 };
             }
 
-            if (result.OperationStatus.HasFlag(OperationStatusEnum.OPERATION_FAILED))
+            if (result.OperationStatus.HasFlag(OperationStatusEnum.Error))
             {
                 return new WebActionResult
                 {
@@ -970,7 +970,7 @@ namespace Cyverex.Api.Graph.Controllers
         /// </summary>
         static string GetWebActionResultStatus(OperationStatusEnum opStatus)
         {
-            if(opStatus.HasFlag(OperationStatusEnum.OPERATION_FAILED))
+            if(opStatus.HasFlag(OperationStatusEnum.Error))
             {
                 return WebActionResultStatus.Failed;
             }

@@ -108,7 +108,7 @@ namespace Cyverex.Api.Graph.Controllers
 
         private IEnumerable<PolicyRule> EnumUserRules(IEnumerable<PolicyRule> allRules)
         {
-            return allRules.Where(t => t.Type == RuleTypeHandleEnum.UserRule);
+            return allRules.Where(t => t.Type == RuleTypeHandleEnum.User);
         }
 
         #endregion
