@@ -195,7 +195,7 @@ namespace Cyverex.PolicyManagerUI
                     // question, and the call is repeated with true only after the user answers
                     // Yes.
                     ExtReturnData eerd = CommunicationManager.ImportRules(readData, false);
-                    if (eerd.ReturnType == ExtReturnDataTypeEnum.RuleExists)
+                    if (eerd.ReturnType == ExtReturnDataTypeEnum.Confirm)
                     {
                         if (FlatMessageBoxViewModel.ShowQuestion(Hwnd, Resources.MessageBoxCaption, eerd.Details) != MessageBoxResult.Yes)
                             return;

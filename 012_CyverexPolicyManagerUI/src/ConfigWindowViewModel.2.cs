@@ -274,7 +274,7 @@ namespace Cyverex.PolicyManagerUI
                 ValuesToExclude = @"",
                 ValuesTransformation = @"",
                 InitializationScript = "",
-                UpdateGroupsSettings = UpdateGroupsSettings.UpdateGroup
+                UpdateGroupsSettings = UpdateGroupsSettings.UpdateAll
             };
 
             // Nesting of hierarchical properties defaults to No and is switched on only for a

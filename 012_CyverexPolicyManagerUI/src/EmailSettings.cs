@@ -45,8 +45,8 @@ namespace Cyverex.PolicyManagerUI
 
 			_emailSettingsTypes = new List<Tuple<EmailSettingsTypeEnum, string>>()
 			                      {
-				                      new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.SMTP, Resources.MailSettingsSmtpType),
-				                      new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.OFFICE365, Resources.MailSettingsExoType),
+				                      new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.Smtp, Resources.MailSettingsSmtpType),
+				                      new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.Exo, Resources.MailSettingsExoType),
 			                      };
 
 			InitGeneralVariablesNames();
@@ -148,8 +148,8 @@ namespace Cyverex.PolicyManagerUI
 		}
 
 		public IEnumerable<Tuple<EmailSettingsTypeEnum, string>> EmailSettingsTypes => _emailSettingsTypes;
-		public Visibility SmtpSettingsVisibility => EmailSettingsType == EmailSettingsTypeEnum.SMTP ? Visibility.Visible : Visibility.Collapsed;
-		public Visibility ExoSettingsVisibility => EmailSettingsType == EmailSettingsTypeEnum.OFFICE365 ? Visibility.Visible : Visibility.Collapsed;
+		public Visibility SmtpSettingsVisibility => EmailSettingsType == EmailSettingsTypeEnum.Smtp ? Visibility.Visible : Visibility.Collapsed;
+		public Visibility ExoSettingsVisibility => EmailSettingsType == EmailSettingsTypeEnum.Exo ? Visibility.Visible : Visibility.Collapsed;
 
 		public MTObservableCollection<SettingVariable> SettingsVariables => _settingsVariables;
 		public string SmtpServerName
@@ -389,7 +389,7 @@ namespace Cyverex.PolicyManagerUI
 		/// </summary>
 		private bool SettingsEqual(PolicyManagerSettings settings1, PolicyManagerSettings settings2)
 		{
-			if ((settings2.EmailSettingsType == EmailSettingsTypeEnum.SMTP && (settings1.SmtpServerName != settings2.SmtpServerName ||
+			if ((settings2.EmailSettingsType == EmailSettingsTypeEnum.Smtp && (settings1.SmtpServerName != settings2.SmtpServerName ||
 			                                                                   settings1.SmtpPort != settings2.SmtpPort ||
 			                                                                   settings1.SmtpEnableSSL != settings2.SmtpEnableSSL ||
 			                                                                   settings1.SmtpAccountName != settings2.SmtpAccountName ||
@@ -397,7 +397,7 @@ namespace Cyverex.PolicyManagerUI
 			                                                                   settings1.SmtpFrom != settings2.SmtpFrom ||
 			                                                                   settings1.SmtpLimit != settings2.SmtpLimit ||
 			                                                                   settings1.SmtpNotify != settings2.SmtpNotify)) ||
-                (settings2.EmailSettingsType == EmailSettingsTypeEnum.OFFICE365 && (settings1.ExoSenderMailbox != settings2.ExoSenderMailbox ||
+                (settings2.EmailSettingsType == EmailSettingsTypeEnum.Exo && (settings1.ExoSenderMailbox != settings2.ExoSenderMailbox ||
 			                                                                        settings1.ExoDefaultMailbox != settings2.ExoDefaultMailbox)) ||
                 (settings1.EmailSettingsType != settings2.EmailSettingsType))
 			{

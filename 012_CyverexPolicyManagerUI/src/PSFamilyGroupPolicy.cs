@@ -67,14 +67,14 @@ namespace Cyverex.PolicyManagerUI
         };
         private static ObservableCollection<KeyValuePair<string, ExistingGroupsProcessing>> ExistingGroupsProcessingDef = new ObservableCollection<KeyValuePair<string, ExistingGroupsProcessing>>()
         {
-            new KeyValuePair<string, ExistingGroupsProcessing>("Ignore existing and report", ExistingGroupsProcessing.Ignore),
-            new KeyValuePair<string, ExistingGroupsProcessing>("Take over and update existing", ExistingGroupsProcessing.TakeOverAndUpdate),
+            new KeyValuePair<string, ExistingGroupsProcessing>("Ignore existing and report", ExistingGroupsProcessing.IgnoreExistingAndReport),
+            new KeyValuePair<string, ExistingGroupsProcessing>("Take over and update existing", ExistingGroupsProcessing.TakeOverAndUpdateExisting),
         };
 
         private static ObservableCollection<KeyValuePair<string, UpdateGroupsSettings>> UpdateGroupsSettingsDef = new ObservableCollection<KeyValuePair<string, UpdateGroupsSettings>>()
         {
-            new KeyValuePair<string, UpdateGroupsSettings>("Update all settings of groups inside family", UpdateGroupsSettings.All),
-            new KeyValuePair<string, UpdateGroupsSettings>("Update only membership of groups inside family", UpdateGroupsSettings.MembershipOnly),
+            new KeyValuePair<string, UpdateGroupsSettings>("Update all settings of groups inside family", UpdateGroupsSettings.UpdateAll),
+            new KeyValuePair<string, UpdateGroupsSettings>("Update only membership of groups inside family", UpdateGroupsSettings.UpdateOnlyMembership),
         };
 
         private static ObservableCollection<KeyValuePair<string, PrivacyTeamSettings>> PrivacyTeamSettingsDef = new ObservableCollection<KeyValuePair<string, PrivacyTeamSettings>>()
@@ -86,7 +86,7 @@ namespace Cyverex.PolicyManagerUI
         private static ObservableCollection<KeyValuePair<string, SAAccountAsOwnerSettings>> SAAccountAsOwnerSettingsDef = new ObservableCollection<KeyValuePair<string, SAAccountAsOwnerSettings>>()
         {
             new KeyValuePair<string, SAAccountAsOwnerSettings>("Always add connection account as additional owner", SAAccountAsOwnerSettings.Always),
-            new KeyValuePair<string, SAAccountAsOwnerSettings>("Only add when explicitly selected", SAAccountAsOwnerSettings.OnlyWhenSelected),
+            new KeyValuePair<string, SAAccountAsOwnerSettings>("Only add when explicitly selected", SAAccountAsOwnerSettings.IfSelected),
         };
 
         private static ObservableCollection<KeyValuePair<string, GroupScopes>> GroupScopesDef = new ObservableCollection<KeyValuePair<string, GroupScopes>>()
@@ -720,7 +720,7 @@ namespace Cyverex.PolicyManagerUI
                 var r = GroupPolicyRule as PSFamilyGroupPolicyRule;
                 if (r != null && r.FamilySettings != null)
                     return r.FamilySettings.UpdateGroupsSettings;
-                return UpdateGroupsSettings.All;
+                return UpdateGroupsSettings.UpdateAll;
             }
             set
             {
@@ -1121,7 +1121,7 @@ namespace Cyverex.PolicyManagerUI
                 var r = GroupPolicyRule as PSFamilyGroupPolicyRule;
                 if (r != null && r.FamilySettings != null)
                     return r.FamilySettings.ExistingGroupsProcessing;
-                return ExistingGroupsProcessing.Ignore;
+                return ExistingGroupsProcessing.IgnoreExistingAndReport;
             }
             set
             {
@@ -1938,7 +1938,7 @@ namespace Cyverex.PolicyManagerUI
                     IsBusy = true;
                     RuleExecutionContext ruleExecutionContext = new RuleExecutionContext()
                     {
-                        Flags = ExecutionFlagsEnum.Preview | ExecutionFlagsEnum.PreviewGroups
+                        Flags = ExecutionFlagsEnum.Preview | ExecutionFlagsEnum.FGGroupsPreview
                     };
                     // The flags choose group-level preview rows. The membership command below
                     // passes PreviewGroupsMembers.
@@ -2007,7 +2007,7 @@ namespace Cyverex.PolicyManagerUI
                     IsBusy = true;
                     RuleExecutionContext ruleExecutionContext = new RuleExecutionContext()
                     {
-                        Flags = ExecutionFlagsEnum.Preview | ExecutionFlagsEnum.PreviewGroupsMembers
+                        Flags = ExecutionFlagsEnum.Preview | ExecutionFlagsEnum.FGMembershipPreview
                     };
                     data = CommunicationManager.PreviewGroup(_rule.RuleId, ruleExecutionContext, out error);
                 }).ContinueWith(x =>

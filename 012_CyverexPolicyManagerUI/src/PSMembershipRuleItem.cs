@@ -55,10 +55,10 @@ namespace Cyverex.PolicyManagerUI
         public ConfigWindowViewModel ParentVM { get; set; }
         public static readonly IEnumerable<GroupMembershipTypeItem> _membershipTypeItems = new MTObservableCollection<GroupMembershipTypeItem>()
         {
-            new GroupMembershipTypeItem("Include Query",  MembershipTypenum.QUERY_INCLUDE),
-            new GroupMembershipTypeItem("Exclude Query",  MembershipTypenum.QUERY_EXCLUDE),
-            new GroupMembershipTypeItem("Include Objects",  MembershipTypenum.LIST_OBJECTS_INCLUDE),
-            new GroupMembershipTypeItem("Exclude Objects",  MembershipTypenum.LIST_OBJECTS_EXCLUDE)
+            new GroupMembershipTypeItem("Include Query",  MembershipTypenum.IncludeQuery),
+            new GroupMembershipTypeItem("Exclude Query",  MembershipTypenum.ExcludeQuery),
+            new GroupMembershipTypeItem("Include Objects",  MembershipTypenum.IncludeObjects),
+            new GroupMembershipTypeItem("Exclude Objects",  MembershipTypenum.ExcludeObjects)
         };
 
         public Cyverex.PolicyManager.Common.MembershipTypenum SelectedMembershipType
@@ -78,7 +78,7 @@ namespace Cyverex.PolicyManagerUI
         }
         public static readonly IEnumerable<GroupMembershipTypeItem> _membershipTypeItemsTrustee = new MTObservableCollection<GroupMembershipTypeItem>()
         {
-            new GroupMembershipTypeItem("Include Objects", MembershipTypenum.LIST_OBJECTS_INCLUDE),
+            new GroupMembershipTypeItem("Include Objects", MembershipTypenum.IncludeObjects),
         };
 
         public IEnumerable<GroupMembershipTypeItem> MembershipTypeItems
@@ -258,11 +258,11 @@ namespace Cyverex.PolicyManagerUI
                 bool isRuleComplete = false;
                 // A query rule is complete once it has at least one command; an object rule once
                 // it has at least one object. Any other type stays incomplete.
-                if(_mebershipRule.Type == MembershipTypenum.QUERY_INCLUDE || _mebershipRule.Type == MembershipTypenum.QUERY_EXCLUDE)
+                if(_mebershipRule.Type == MembershipTypenum.IncludeQuery || _mebershipRule.Type == MembershipTypenum.ExcludeQuery)
                 {
                     isRuleComplete = _mebershipRule.RuleQueryCommands != null && _mebershipRule.RuleQueryCommands.Any();
                 }
-                else if(_mebershipRule.Type == MembershipTypenum.LIST_OBJECTS_INCLUDE || _mebershipRule.Type == MembershipTypenum.LIST_OBJECTS_EXCLUDE)
+                else if(_mebershipRule.Type == MembershipTypenum.IncludeObjects || _mebershipRule.Type == MembershipTypenum.ExcludeObjects)
                 {
                     isRuleComplete = _mebershipRule.Objects != null && _mebershipRule.Objects.Any();
                 }
@@ -282,7 +282,7 @@ namespace Cyverex.PolicyManagerUI
         {
             get
             {
-                if (_mebershipRule.Type == MembershipTypenum.QUERY_INCLUDE || _mebershipRule.Type == MembershipTypenum.QUERY_EXCLUDE)
+                if (_mebershipRule.Type == MembershipTypenum.IncludeQuery || _mebershipRule.Type == MembershipTypenum.ExcludeQuery)
                 {
                     return Visibility.Visible;
                 }
@@ -309,7 +309,7 @@ namespace Cyverex.PolicyManagerUI
                 // The command list model is created once and then reused; it is returned as null
                 // while the rule is of an object type, or the value from an earlier query type
                 // remains.
-                if (_mebershipRule.Type == MembershipTypenum.QUERY_EXCLUDE || _mebershipRule.Type == MembershipTypenum.QUERY_INCLUDE)
+                if (_mebershipRule.Type == MembershipTypenum.ExcludeQuery || _mebershipRule.Type == MembershipTypenum.IncludeQuery)
                 {
                     if (_mebershipRule.RuleQueryCommands == null)
                     {
@@ -351,7 +351,7 @@ namespace Cyverex.PolicyManagerUI
             {
                 // Same lazy pattern as the query list: the object list is created on first access
                 // for object types, and the rule gets an empty list if it had none.
-                if (_mebershipRule.Type == MembershipTypenum.LIST_OBJECTS_EXCLUDE || _mebershipRule.Type == MembershipTypenum.LIST_OBJECTS_INCLUDE)
+                if (_mebershipRule.Type == MembershipTypenum.ExcludeObjects || _mebershipRule.Type == MembershipTypenum.IncludeObjects)
                 {
                     if (_mebershipRule.Objects == null)
                     {

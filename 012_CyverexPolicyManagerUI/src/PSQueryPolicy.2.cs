@@ -152,7 +152,7 @@ namespace Cyverex.PolicyManagerUI
                     // Rules whose web form is flagged Manual get a stronger confirmation text;
                     // each text keeps its own "do not show again" state.
                     if (BaseRule is PSQueryPolicyRule && ((PSQueryPolicyRule)BaseRule).WebFormDefinition != null &&
-						((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.Manual))
+						((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.ManualEdited))
 					{
 						// A stored Yes skips the prompt. Only a checked box together with Yes is
 						// stored, so a No is asked again next time.
@@ -305,9 +305,9 @@ namespace Cyverex.PolicyManagerUI
 						// The Manual flag is cleared before merging, so the saved rule no longer
 						// prompts with the manual-upgrade warning.
 						if (BaseRule != null && BaseRule is PSQueryPolicyRule && ((PSQueryPolicyRule)BaseRule).WebFormDefinition != null &&
-							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.Manual))
+							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.ManualEdited))
 						{
-							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags &= ~RulesFlagsEnum.Manual;
+							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags &= ~RulesFlagsEnum.ManualEdited;
 						}
 
 						var allRulesCache = this.RootNode.GetAllRulesCache(this.ParentVM.CommunicationManager);
@@ -528,7 +528,7 @@ namespace Cyverex.PolicyManagerUI
 				{
 					var mustUpgradeRule = false;
 					if (BaseRule is PSQueryPolicyRule && ((PSQueryPolicyRule)BaseRule).WebFormDefinition != null &&
-						((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.Manual))
+						((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.ManualEdited))
 					{
 						if (DoNotShowStatus.Get(Resources.ConfirmUpgradeManual).MbResult != MessageBoxResult.Yes)
 						{
@@ -576,9 +576,9 @@ namespace Cyverex.PolicyManagerUI
 					if (mustUpgradeRule)
 					{
 						if (BaseRule != null && BaseRule is PSQueryPolicyRule && ((PSQueryPolicyRule)BaseRule).WebFormDefinition != null &&
-							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.Manual))
+							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.ManualEdited))
 						{
-							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags &= ~RulesFlagsEnum.Manual;
+							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags &= ~RulesFlagsEnum.ManualEdited;
 						}
 
 						var allRulesCache = this.RootNode.GetAllRulesCache(this.ParentVM.CommunicationManager);

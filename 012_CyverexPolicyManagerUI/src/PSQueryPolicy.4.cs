@@ -479,9 +479,9 @@ namespace Cyverex.PolicyManagerUI
             this.AllowedActionWebRules = new MTObservableCollection<AvaliableWebActionRule>();
             RuleTypeItems = new List< RuleTypeItems>()
             {
-                new RuleTypeItems("User Rule", RuleTypeHandleEnum.Dynamic),
-                new RuleTypeItems("Query Template", RuleTypeHandleEnum.Template),
-                new RuleTypeItems("Post Processing Template", RuleTypeHandleEnum.PPTemplate),
+                new RuleTypeItems("User Rule", RuleTypeHandleEnum.User),
+                new RuleTypeItems("Query Template", RuleTypeHandleEnum.QueryTemplate),
+                new RuleTypeItems("Post Processing Template", RuleTypeHandleEnum.PostProcessing),
                 new RuleTypeItems("Web Query",  RuleTypeHandleEnum.WebQuery),
                 new RuleTypeItems("Web Command", RuleTypeHandleEnum.WebAction)
        

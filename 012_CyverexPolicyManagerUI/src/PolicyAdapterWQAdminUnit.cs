@@ -746,7 +746,7 @@ namespace Cyverex.PolicyManagerUI
 
                         GroupMembershipRule trustRule = new GroupMembershipRule
                         {
-                            Type = MembershipTypenum.Query,
+                            Type = MembershipTypenum.IncludeQuery,
 
                             Id = Guid.NewGuid(),
                             Order = this.MembershipsRules.Count,

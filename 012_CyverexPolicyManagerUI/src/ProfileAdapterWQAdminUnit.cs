@@ -242,12 +242,12 @@ namespace Cyverex.PolicyManagerUI
             if (psitem.Data.Scope != null)
             {
                 // Company-wide profiles are never shown in an admin-unit view.
-                if (psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.CompanyWide)
+                if (psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.AllAdminUnits)
                 {
                     //show only to owners
                     return false;
                 }
-                else if(psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.SelectedAdministrativeUnits)
+                else if(psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.SpecifiedAdminUnits)
                 {
                     //checkon admin units
                     if(psitem.Data.Scope.AssignedAdminUnits==null || !psitem.Data.Scope.AssignedAdminUnits.Contains(adminUnitId))
@@ -295,7 +295,7 @@ namespace Cyverex.PolicyManagerUI
                         Name = "New License Profile",
                         CreatorInfo = null,
                         Definitons = new List<LicenseProfileDefiniton>(),
-                        Scope = new LicenseProfileDataScopes() {ScopeType = LicenseProfileScopeEnum.SelectedAdministrativeUnits,
+                        Scope = new LicenseProfileDataScopes() {ScopeType = LicenseProfileScopeEnum.SpecifiedAdminUnits,
                         AssignedAdminUnits = new List<Guid>() {this._parent.AdminUnitId}},
                         Description = string.Empty
                     };

@@ -28,7 +28,7 @@ namespace Cyverex.PolicyManagerUI
 					{
 					// The record shows red on a failed result or on any error count above zero,
 					// even if the result is not a failure.
-					if (_rec.Result != RunHistoryResultEnum.Failure && _rec.ObjectsErrors <= 0)
+					if (_rec.Result != RunHistoryResultEnum.Error && _rec.ObjectsErrors <= 0)
 						{
 						return GreenBrush;
 						}

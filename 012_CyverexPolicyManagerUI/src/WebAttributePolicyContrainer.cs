@@ -300,12 +300,12 @@ namespace Cyverex.PolicyManagerUI
                     // A policy without a trustee rule is given an empty "All" rule, so that the
                     // item and the filter can dereference TrusteesRule without a null check.
                     if (pol.TrusteesRule is null)
-                        pol.TrusteesRule = new GroupMembershipRule { Type = MembershipTypenum.All, Id = Guid.NewGuid(), Order = MembershipsRules.Count, Objects = new List<ObjectIdentity>(), RuleQueryCommands = new List<CmdLetCommand>() };
+                        pol.TrusteesRule = new GroupMembershipRule { Type = MembershipTypenum.Any, Id = Guid.NewGuid(), Order = MembershipsRules.Count, Objects = new List<ObjectIdentity>(), RuleQueryCommands = new List<CmdLetCommand>() };
                     // The type is forced to All here. Loading can therefore change a rule of
                     // another type, and the holder will then differ from the _initPolicies clone
                     // taken before the fill.
-                    if (pol.TrusteesRule.Type != MembershipTypenum.All)
-                        pol.TrusteesRule.Type = MembershipTypenum.All;
+                    if (pol.TrusteesRule.Type != MembershipTypenum.Any)
+                        pol.TrusteesRule.Type = MembershipTypenum.Any;
                     MembershipsRules.Add(new PSAttrPolicyItem(pol, this)
                     {
                         Hwnd = Hwnd,
@@ -392,7 +392,7 @@ namespace Cyverex.PolicyManagerUI
                     var id = Guid.NewGuid();
                     var newMemberShipRule = new GroupMembershipRule
                     {
-                        Type = MembershipTypenum.All,
+                        Type = MembershipTypenum.Any,
                         Id = id,
                         Order = MembershipsRules.Count,
                         Objects = new List<ObjectIdentity>(),

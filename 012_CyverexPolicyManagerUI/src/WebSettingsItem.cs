@@ -276,11 +276,11 @@ namespace Cyverex.PolicyManagerUI
             {
                 var o = new ObservableCollection<KeyValuePair<string, AuthMethod>>();
                 o.Add(new KeyValuePair<string, AuthMethod>(
-                    "Sign-in form for Active Directory accounts", AuthMethod.ActiveDirectory));
+                    "Sign-in form for Active Directory accounts", AuthMethod.AdForms));
                 o.Add(new KeyValuePair<string, AuthMethod>(
-                    "Automatic sign-in (SSO) for Azure Active Directory / Office 365 accounts", AuthMethod.Azure));
+                    "Automatic sign-in (SSO) for Azure Active Directory / Office 365 accounts", AuthMethod.O365));
                 o.Add(new KeyValuePair<string, AuthMethod>(
-                    "Automatic sign-in (SSO) + Sign-in form for Active Directory accounts", AuthMethod.SsoAd));
+                    "Automatic sign-in (SSO) + Sign-in form for Active Directory accounts", AuthMethod.WindowsIntegrated));
                 o.Add(new KeyValuePair<string, AuthMethod>(
                     "Automatic sign-in (SSO) for Okta accounts", AuthMethod.Okta));
                 return o;

@@ -24,5 +24,6 @@ namespace Cyverex.PolicyManager.Common {
         /// Operation was not found, client may query error details
         /// </summary>
         [EnumMember]NotFound,
+        [EnumMember]Pending,
     }
 }

@@ -538,6 +538,15 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         UserSID = 15,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AdGroupMembership = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AllUsers = 17,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        IsTrustee = 18,
     }
     
     [System.SerializableAttribute()]
@@ -601,6 +610,18 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         MyDomain = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ContainersOnly = 32,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        OU = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Tree = 128,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UsedExcludedDomains = 256,
     }
     
     [System.SerializableAttribute()]
@@ -975,6 +996,18 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Source = 14,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ACTIVE = 15,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PublisherDetached = 16,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReplicaOfReplica = 17,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SubcriberDetached = 18,
     }
     
     [System.SerializableAttribute()]
@@ -1250,6 +1283,33 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Super_Administrator = GlobalAdmin | Administrator | AdministratorRight | Auditor | DelegatedAttributeSecurity | DelegatedGroups | DesktopUser | DiIncOper | DiOper | DomainAdmins | ExecuteRule | ExtensionApiAccess | GPARGOwner | GPODelegationManager | HelpDesk | LocalAdmins | MailClientsAdministrator | Operator | RFAdministrator | RFPowerUser | ReadOnlyAdministrator | Readonly | ReportWatcherRight | RulesManagers | SelfServiceRight | SelfServiceScopedUsers | SelfServiceUsers | UIAccess | User | UserManager | LicenseAdmin | adminManager | generalAdmin | lockoutManager,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        AuMemberships = 0x1000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Extension = 0x2000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        FullAdminRole = 0x4000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        GDG = 0x8000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Other = 0x10000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Restriction = 0x20000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Unassigned = 0x40000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebQuery = 0x80000000000000,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebRole = 0x100000000000000,
     }
     
     [System.SerializableAttribute()]
@@ -1282,6 +1342,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         ptPSRule = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Global = 9,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebAction = 10,
     }
     
     [System.SerializableAttribute()]
@@ -1464,6 +1530,99 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         WebQueryService = 58,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CIMProvider = 59,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ClassicUpload = 60,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        CmdLet = 61,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Condition = 62,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Cyverex = 63,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ElementToValue = 64,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Invisible = 65,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Normal = 66,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Output = 67,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        OutputTask = 68,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PSReport = 69,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PSScript = 70,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PowerShell = 71,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Reusable = 72,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Rule = 73,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RuleCustom = 74,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RuleSkype = 75,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RuleSmb = 76,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        RunAsAccount = 77,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        SecurityRole = 78,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Source = 79,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Structural = 80,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UPDATE_PS_QUERY_WEB_FORM = 81,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Upload = 82,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        UserTask = 83,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebActionInternal = 84,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebActionPublished = 85,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebActionTemplate = 86,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebFormInternal = 87,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebFormPublished = 88,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        WebPage = 89,
     }
     
     [System.SerializableAttribute()]
@@ -1512,6 +1671,27 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         isService = 4096,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DisableOnceUpgraded = 8192,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        HideAce = 16384,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        IsVirtual = 32768,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MetaRule = 65536,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PrivilegedQuery = 131072,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ReadOnly = 262144,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Reusable = 524288,
     }
     
     [System.SerializableAttribute()]
@@ -1626,5 +1806,8 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         WEB_API_COMPONENT_SHOULD_UPDATED = 4194304,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ActionTrialTimeRemainder = 8388608,
     }
 }

@@ -33,6 +33,13 @@ namespace Cyverex.PolicyManager.Common {
         [EnumMember]DbMhVersionMismatchGreater = 0x8000,
         [EnumMember]IsNonActiveMember = 0x10000, // Publisher or subscriber database is not in active state.
         [EnumMember]OptionalDataAlreadyMigrated = 0x20000, // AA data has been migrated to Administrator database (optional when HADataAccess is null)
+        [EnumMember]IsCentralizedPublisherDetached = 0x40000,
+        [EnumMember]IsClassicPublisherDetached = 0x80000,
+        [EnumMember]IsClassicSubscriber = 0x100000,
+        [EnumMember]KeyCanBeImported = 0x200000,
+        [EnumMember]EnrySubscriberAliveDetachDbExistsWithRecords = 0x400000,
+        [EnumMember]HasPublisherRecord = 0x800000,
+        [EnumMember]HasSubscriptionRecord = 0x1000000
     }
 
     /// <summary>
@@ -59,6 +66,8 @@ namespace Cyverex.PolicyManager.Common {
         /// <summary>
         /// Migration operation to configuration db after restore from backup via backup/restore UI.
         /// </summary>
-        [EnumMember]ServerMigration = 0x20
+        [EnumMember]ServerMigration = 0x20,
+        [EnumMember]CheckBeforeOpEx = 0x40,
+        [EnumMember]CheckAfterOpEx = 0x80
     }
 }

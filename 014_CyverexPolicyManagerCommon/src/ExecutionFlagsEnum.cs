@@ -111,7 +111,19 @@ namespace Cyverex.PolicyManager.Common
         [EnumMember]
         ValidateAndGetAdditionalProperties = 0x2000000000000,
         [EnumMember]
-        Verbose = 0x4000000000000
+        Verbose = 0x4000000000000,
+        [EnumMember]
+        AdminExecute = 0x8000000000000,
+        [EnumMember]
+        Cleanup = 0x10000000000000,
+        [EnumMember]
+        LimitResultsCount = 0x20000000000000,
+        [EnumMember]
+        Preview = 0x40000000000000,
+        [EnumMember]
+        PreviewMode = 0x80000000000000,
+        [EnumMember]
+        UserRun = 0x100000000000000
 
     }
 

@@ -13,6 +13,9 @@ namespace Cyverex.PolicyManager.Common
         Manual,
 
         [EnumMember]
-        OnSchedule
+        OnSchedule,
+
+        [EnumMember]
+        ScheduledEnforcement
     }
 }

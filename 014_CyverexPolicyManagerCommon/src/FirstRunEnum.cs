@@ -38,5 +38,7 @@ namespace Cyverex.PolicyManager.Common
         Trial = 39,
         [EnumMember]
         WEBAPI_109_IS_CREATED = 40,
+        [EnumMember]
+        Advanced = 41,
     }
 }

@@ -19,6 +19,8 @@ namespace Cyverex.PolicyManager.Common
         AadUser = 2,
         [EnumMember]
         SettingBinaryValue = 4,
+        [EnumMember]
+        NotUsedInGenericWQ = 8,
     }
 
     /// <summary>

@@ -131,7 +131,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
             // Forcing the connection account in as owner guarantees at least one owner even when
             // the rule names none, and it is appended only if not already listed, so it never
             // appears twice.
-            if (familyGroupRule.FamilySettings.SAAccountAsOwnerSettings == SAAccountAsOwnerSettings.Yes)
+            if (familyGroupRule.FamilySettings.SAAccountAsOwnerSettings == SAAccountAsOwnerSettings.Always)
             {
                 //special case - for SecurityGroups when SAAccountAsOwnerSettings == 'Yes'
                 if (arrOwners == null) // must be to have at least one member in security groups

@@ -366,7 +366,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
 
             res.Module = this.ModuleName;
             res.ExtCommandID = this.ExtCommandId;
-            res.CommandType = PsCommandTypeEnum.ModuleCmd;
+            res.CommandType = PsCommandTypeEnum.PSModule;
             res.ExtModuleVersion = this.ExtensionVersion;
             res.ExtModuleID = this.ExtensionId;
 

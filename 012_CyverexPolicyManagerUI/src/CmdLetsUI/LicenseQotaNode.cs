@@ -115,8 +115,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         return new ObservableCollection<KeyValuePair<string, LicenseEnforcementQuotaModeEnum>>
           {
             new KeyValuePair<string, LicenseEnforcementQuotaModeEnum>("Report assigned license only", LicenseEnforcementQuotaModeEnum.ReportAssigned),
-            new KeyValuePair<string, LicenseEnforcementQuotaModeEnum>("Report overuse quota", LicenseEnforcementQuotaModeEnum.Report),
-            new KeyValuePair<string, LicenseEnforcementQuotaModeEnum>("Report and enforce quota", LicenseEnforcementQuotaModeEnum.Enforce)
+            new KeyValuePair<string, LicenseEnforcementQuotaModeEnum>("Report overuse quota", LicenseEnforcementQuotaModeEnum.ReportOveruse),
+            new KeyValuePair<string, LicenseEnforcementQuotaModeEnum>("Report and enforce quota", LicenseEnforcementQuotaModeEnum.ReportAndEnforce)
           };
       }
     }

@@ -76,17 +76,17 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         // An option value not listed here adds no line.
                         switch (alphaOption)
                         {
-                            case AlphabeticalOptionsEnum.None:
+                            case AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter:
                                 lst.Add("● Do not allow Alphabetic characters.");
                                 break;
-                            case AlphabeticalOptionsEnum.Mixed:
+                            case AlphabeticalOptionsEnum.ForceMixedCase:
                                 lst.Add("● Alphabetic characters must include lowercase and uppercase.");
                                 break;
 
-                            case AlphabeticalOptionsEnum.JustLowerCase:
+                            case AlphabeticalOptionsEnum.LowerNotAllowed:
                                 lst.Add("● Do not allow Lowercase.");
                                 break;
-                            case AlphabeticalOptionsEnum.JustUpperCase:
+                            case AlphabeticalOptionsEnum.UpperNotAllowed:
                                 lst.Add("● Do not allow Uppercase.");
                                 break;
                         }
@@ -95,7 +95,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         var temp = policy.LengthAlphaNumericSettings.MustCharacters;
                         // Skipped when alphabetic characters are not allowed at all, so the list
                         // never asks for letters it has just ruled out.
-                        if (temp != null && (temp.Enable && alphaOption != AlphabeticalOptionsEnum.None))
+                        if (temp != null && (temp.Enable && alphaOption != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter))
                         {
                             if (temp.Maximum >= 1)
                                 lst.Add(string.Format("● Require alphabetic characters Minimum: {0} | Maximum : {1}.",
@@ -108,8 +108,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         temp = policy.LengthAlphaNumericSettings.MustUppercaseCharacters;
                         // Skipped for JustUpperCase, which is shown above as "Do not allow
                         // Uppercase", and for None.
-                        if (temp != null && (temp.Enable && alphaOption != AlphabeticalOptionsEnum.JustUpperCase &&
-                                             alphaOption != AlphabeticalOptionsEnum.None))
+                        if (temp != null && (temp.Enable && alphaOption != AlphabeticalOptionsEnum.UpperNotAllowed &&
+                                             alphaOption != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter))
                         {
                             if (temp.Maximum >= 1)
                                 lst.Add(string.Format(
@@ -123,8 +123,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         temp = policy.LengthAlphaNumericSettings.MustLowercaseCharacters;
                         // Skipped for JustLowerCase, which is shown above as "Do not allow
                         // Lowercase", and for None.
-                        if (temp != null && (temp.Enable && alphaOption != AlphabeticalOptionsEnum.JustLowerCase &&
-                                             alphaOption != AlphabeticalOptionsEnum.None))
+                        if (temp != null && (temp.Enable && alphaOption != AlphabeticalOptionsEnum.LowerNotAllowed &&
+                                             alphaOption != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter))
                         {
                             if (temp.Maximum >= 1)
                                 lst.Add(string.Format(

@@ -488,7 +488,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs
                             // The role is read but not used here. The call still goes to the
                             // partner service, so an unreachable server or one that refuses the
                             // credentials fails at this point, before the ID check.
-                            ReplicationRoleEnum ret = ReplicationRoleEnum.ReplNone;
+                            ReplicationRoleEnum ret = ReplicationRoleEnum.Standalone;
                             testConn.GetReplicationClient().Using(channel => ret = channel.GetReplicationRole(true));
 
                             string publServId = string.Empty;

@@ -47,8 +47,8 @@ namespace Cyverex.PolicyManagerUI.TreeItems
 
             this._emailSettingsTypes = new List<Tuple<EmailSettingsTypeEnum, string>>()
             {
-                new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.SMTP, Resources.MailSettingsSmtpType),
-                new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.Office365, Resources.MailSettingsExoType),
+                new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.Smtp, Resources.MailSettingsSmtpType),
+                new Tuple<EmailSettingsTypeEnum, string>(EmailSettingsTypeEnum.Exo, Resources.MailSettingsExoType),
             };
 
             InitGeneralVariablesNames();
@@ -202,7 +202,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         {
             get
             {
-                if (this.EmailSettingsType != EmailSettingsTypeEnum.SMTP) return Visibility.Collapsed;
+                if (this.EmailSettingsType != EmailSettingsTypeEnum.Smtp) return Visibility.Collapsed;
                 return Visibility.Visible;
             }
         }
@@ -211,7 +211,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         {
             get
             {
-                if (this.EmailSettingsType != EmailSettingsTypeEnum.Office365) return Visibility.Collapsed;
+                if (this.EmailSettingsType != EmailSettingsTypeEnum.Exo) return Visibility.Collapsed;
                 return Visibility.Visible;
             }
         }
@@ -537,7 +537,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         {
             // Only the fields of the currently selected type are compared, plus the type itself.
             // Edits to the hidden type's fields do not enable Save or Cancel.
-            if (settings2.EmailSettingsType == EmailSettingsTypeEnum.SMTP &&
+            if (settings2.EmailSettingsType == EmailSettingsTypeEnum.Smtp &&
                 (settings1.SmtpServerName != settings2.SmtpServerName ||
                 settings1.SmtpPort != settings2.SmtpPort ||
                 settings1.SmtpEnableSSL != settings2.SmtpEnableSSL ||
@@ -546,7 +546,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 settings1.SmtpFrom != settings2.SmtpFrom ||
                 settings1.SmtpLimit != settings2.SmtpLimit ||
                 settings1.SmtpNotify != settings2.SmtpNotify) ||
-                settings2.EmailSettingsType == EmailSettingsTypeEnum.Office365 && (
+                settings2.EmailSettingsType == EmailSettingsTypeEnum.Exo && (
                 settings1.ExoSenderMailbox != settings2.ExoSenderMailbox ||
                 settings1.ExoDefaultMailbox != settings2.ExoDefaultMailbox) ||
                 settings1.EmailSettingsType != settings2.EmailSettingsType

@@ -108,7 +108,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 {
                     if (_parentTreeItem != null)
                     {
-                        if (_parentTreeItem.Enforcment == EnforcementEnum.AutoAssign || _parentTreeItem.Enforcment == EnforcementEnum.AutoRevoke)
+                        if (_parentTreeItem.Enforcment == EnforcementEnum.Assign || _parentTreeItem.Enforcment == EnforcementEnum.Revoke)
                         {
                             if (Enforcment == EnforcementEnum.Default)
                             {
@@ -118,8 +118,8 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                     }
                 }
 
-                if (Enforcment == EnforcementEnum.AutoAssign
-                     || Enforcment == EnforcementEnum.AutoRevoke)
+                if (Enforcment == EnforcementEnum.Assign
+                     || Enforcment == EnforcementEnum.Revoke)
                 {
                     return false;
                 }
@@ -159,7 +159,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         {
             if (IsRootItem)
             {
-                if (_enforcment == EnforcementEnum.AutoAssign || _enforcment == EnforcementEnum.AutoRevoke)
+                if (_enforcment == EnforcementEnum.Assign || _enforcment == EnforcementEnum.Revoke)
                 {
                     if (Items != null && Items.Count > 0)
                     {
@@ -206,14 +206,14 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                     _enforcment = value;
                     // Assign forces "Show always" and Revoke forces "Show already assigned".
                     // Inheriting children are then reset to Default because they follow this item.
-                    if (_enforcment == EnforcementEnum.AutoAssign)
+                    if (_enforcment == EnforcementEnum.Assign)
                     {
-                        _servPlanVisiblity = VisibilityEnum.AlwaysShow;
+                        _servPlanVisiblity = VisibilityEnum.Always;
                         EnsureChildsAreValidState();
                     }
-                    if (_enforcment == EnforcementEnum.AutoRevoke)
+                    if (_enforcment == EnforcementEnum.Revoke)
                     {
-                        _servPlanVisiblity = VisibilityEnum.ShowAlreadyAssigned;
+                        _servPlanVisiblity = VisibilityEnum.OnlyAssigned;
                         EnsureChildsAreValidState();
                     }
                     // A service that goes back to Default under an enforced plan also drops its
@@ -224,8 +224,8 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                         {
                             if (_parentTreeItem != null)
                             {
-                                if (_parentTreeItem.Enforcment == EnforcementEnum.AutoAssign 
-                                    || _parentTreeItem.Enforcment == EnforcementEnum.AutoRevoke)
+                                if (_parentTreeItem.Enforcment == EnforcementEnum.Assign 
+                                    || _parentTreeItem.Enforcment == EnforcementEnum.Revoke)
                                 {
                                     _servPlanVisiblity = VisibilityEnum.Default;
                                 }
@@ -278,42 +278,42 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         /// Plan-level lists have no Default entry because a root has nothing to inherit from.
         /// </summary>
         public static object[] RootPlanEnforcementOptions = new object[] {
-                    new KeyValuePair<string,EnforcementEnum>("Assign (enforced)",    EnforcementEnum.AutoAssign),
-                    new KeyValuePair<string,EnforcementEnum>("Revoke (enforced)",    EnforcementEnum.AutoRevoke),
-                    new KeyValuePair<string,EnforcementEnum>("Free selection (selected)", EnforcementEnum.FreeSelectChange),
-                    new KeyValuePair<string,EnforcementEnum>("Free selection (unselected)", EnforcementEnum.KeepUnselect),
-                    new KeyValuePair<string,EnforcementEnum>("Read-only (do not change)", EnforcementEnum.KeepAsIs)
+                    new KeyValuePair<string,EnforcementEnum>("Assign (enforced)",    EnforcementEnum.Assign),
+                    new KeyValuePair<string,EnforcementEnum>("Revoke (enforced)",    EnforcementEnum.Revoke),
+                    new KeyValuePair<string,EnforcementEnum>("Free selection (selected)", EnforcementEnum.FreeSelected),
+                    new KeyValuePair<string,EnforcementEnum>("Free selection (unselected)", EnforcementEnum.FreeUnselected),
+                    new KeyValuePair<string,EnforcementEnum>("Read-only (do not change)", EnforcementEnum.Readonly)
                     };
 
         /// <summary>
         /// Used for the root whose Id is "[***]". It offers no Assign option.
         /// </summary>
         public static object[] AllOtherEnforcementOptions = new object[] {
-                    new KeyValuePair<string,EnforcementEnum>("Revoke (enforced)",    EnforcementEnum.AutoRevoke),
-                    new KeyValuePair<string,EnforcementEnum>("Free selection (selected)", EnforcementEnum.FreeSelectChange),
-                    new KeyValuePair<string,EnforcementEnum>("Free selection (unselected)", EnforcementEnum.KeepUnselect),
-                    new KeyValuePair<string,EnforcementEnum>("Read-only (do not change)", EnforcementEnum.KeepAsIs)
+                    new KeyValuePair<string,EnforcementEnum>("Revoke (enforced)",    EnforcementEnum.Revoke),
+                    new KeyValuePair<string,EnforcementEnum>("Free selection (selected)", EnforcementEnum.FreeSelected),
+                    new KeyValuePair<string,EnforcementEnum>("Free selection (unselected)", EnforcementEnum.FreeUnselected),
+                    new KeyValuePair<string,EnforcementEnum>("Read-only (do not change)", EnforcementEnum.Readonly)
                     };
 
         public static object[] ServiceEnforcementOptions = new object[] {
                     new KeyValuePair<string,EnforcementEnum>("<Default (use parent value)>",    EnforcementEnum.Default),
-                    new KeyValuePair<string,EnforcementEnum>("Assign (enforced)",    EnforcementEnum.AutoAssign),
-                    new KeyValuePair<string,EnforcementEnum>("Revoke (enforced)",    EnforcementEnum.AutoRevoke),
-                    new KeyValuePair<string,EnforcementEnum>("Free selection (selected)", EnforcementEnum.FreeSelectChange),
-                    new KeyValuePair<string,EnforcementEnum>("Free selection (unselected)", EnforcementEnum.KeepUnselect),
-                    new KeyValuePair<string,EnforcementEnum>("Read-only (do not change)", EnforcementEnum.KeepAsIs)
+                    new KeyValuePair<string,EnforcementEnum>("Assign (enforced)",    EnforcementEnum.Assign),
+                    new KeyValuePair<string,EnforcementEnum>("Revoke (enforced)",    EnforcementEnum.Revoke),
+                    new KeyValuePair<string,EnforcementEnum>("Free selection (selected)", EnforcementEnum.FreeSelected),
+                    new KeyValuePair<string,EnforcementEnum>("Free selection (unselected)", EnforcementEnum.FreeUnselected),
+                    new KeyValuePair<string,EnforcementEnum>("Read-only (do not change)", EnforcementEnum.Readonly)
                     };
 
         public static object[] RootBehaviorOptions = new object[] {
-                    new KeyValuePair<string,VisibilityEnum>("Show always",    VisibilityEnum.AlwaysShow),
-                    new KeyValuePair<string,VisibilityEnum>("Show already assigned",    VisibilityEnum.ShowAlreadyAssigned)
+                    new KeyValuePair<string,VisibilityEnum>("Show always",    VisibilityEnum.Always),
+                    new KeyValuePair<string,VisibilityEnum>("Show already assigned",    VisibilityEnum.OnlyAssigned)
                     };
 
 
         public static object[] ServiceBehaviorOptions = new object[] {
                     new KeyValuePair<string,VisibilityEnum>("<Default (use parent value)>",    VisibilityEnum.Default),
-                    new KeyValuePair<string,VisibilityEnum>("Show always",   VisibilityEnum.AlwaysShow),
-                    new KeyValuePair<string,VisibilityEnum>("Show already assigned",    VisibilityEnum.ShowAlreadyAssigned)
+                    new KeyValuePair<string,VisibilityEnum>("Show always",   VisibilityEnum.Always),
+                    new KeyValuePair<string,VisibilityEnum>("Show already assigned",    VisibilityEnum.OnlyAssigned)
                     };
 
 

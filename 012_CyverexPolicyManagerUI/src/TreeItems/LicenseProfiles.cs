@@ -246,7 +246,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 Name = "New License Profile",
                 CreatorInfo = null,
                 Definitons = new List<LicenseProfileDefiniton>(),
-                Scope = new LicenseProfileDataScopes { ScopeType = LicenseProfileScopeEnum.None, AssignedAdminUnits = new List<Guid>() },
+                Scope = new LicenseProfileDataScopes { ScopeType = LicenseProfileScopeEnum.NotAssigned, AssignedAdminUnits = new List<Guid>() },
                 Description = string.Empty
             };
 
@@ -555,8 +555,8 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         /// </summary>
         public static object[] DisabledEnforcementOptions = new object[]
         {
-            new { DisplayName = "Revoke (enforced)", Value = EnforcementEnum.Enforced },
-            new { DisplayName = "Read-only (do not change)", Value = EnforcementEnum.ReadOnly }
+            new { DisplayName = "Revoke (enforced)", Value = EnforcementEnum.Revoke },
+            new { DisplayName = "Read-only (do not change)", Value = EnforcementEnum.Readonly }
         };
     }
 

@@ -50,7 +50,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
 
             // In DoNothing mode the limit, overage and cost columns have no meaning, so they show
             // dashes in place of a value.
-            if (EnfMode == LicenseEnforcementQuotaModeEnum.DoNothing)
+            if (EnfMode == LicenseEnforcementQuotaModeEnum.None)
             {
                 if (ColumnName.EndsWith("_____QuotaLimit") ||
                     ColumnName.EndsWith("_____Unassigned") ||

@@ -177,7 +177,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                                         IsRootItem = true,
                                         Name = newname,
                                         Enforcment = EnforcementEnum.Mandatory,
-                                        ServPlanVisiblity = VisibilityEnum.Show
+                                        ServPlanVisiblity = VisibilityEnum.Always
                                     };
 
                                     if (mch != null && mch.Children != null && mch.Children.Count > 0)
@@ -525,12 +525,12 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 // the cache shows its Guid instead. An empty selection falls back to the "No"
                 // text.
                 string display = "No Virtual Admin Units";
-                if (this._data.Scope != null && this._data.Scope.ScopeType == LicenseProfileScopeEnum.AllAUs)
+                if (this._data.Scope != null && this._data.Scope.ScopeType == LicenseProfileScopeEnum.AllAdminUnits)
                 {
                     display = "All Virtual Admin Units";
                 }
 
-                if (this._data.Scope != null && this._data.Scope.ScopeType == LicenseProfileScopeEnum.SelectedAUs && this._data.Scope.AssignedAdminUnits != null && this._data.Scope.AssignedAdminUnits.Count > 0)
+                if (this._data.Scope != null && this._data.Scope.ScopeType == LicenseProfileScopeEnum.SpecifiedAdminUnits && this._data.Scope.AssignedAdminUnits != null && this._data.Scope.AssignedAdminUnits.Count > 0)
                 {
                     var existing = RootNode.GetAllAdminUnitsCache(_parent.ParentVM.CommunicationManager);
                     StringBuilder sb = new StringBuilder();

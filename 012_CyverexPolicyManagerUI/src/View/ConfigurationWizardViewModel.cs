@@ -127,7 +127,7 @@ namespace Cyverex.PolicyManagerUI.View
             {
               // A global-admin page is kept only when exactly one such role exists. With zero or
               // several, no role page is used.
-              var roles = item.Children.Reverse().Where(e => e is RoleItem && ((RoleItem)e).RoleData.RoleType == RoleTypeEnum.GlobalAdmins).ToList();
+              var roles = item.Children.Reverse().Where(e => e is RoleItem && ((RoleItem)e).RoleData.RoleType == RoleTypeEnum.GlobalAdmin).ToList();
               if (roles.Count == 1)
                 _globalAdminPage = roles[0];
             }
@@ -244,7 +244,7 @@ namespace Cyverex.PolicyManagerUI.View
             PolicyWebUiSettings webUiSettings = this._rootNode.ParentVM.CommunicationManager.GetWebSettings();
             if (webUiSettings != null)
             {
-              webUiSettings.AuthMethod = adExt != null ? AuthMethod.AD : AuthMethod.Claims;
+              webUiSettings.AuthMethod = adExt != null ? AuthMethod.AdForms : AuthMethod.O365;
               this._rootNode.ParentVM.CommunicationManager.SaveWebSettings(webUiSettings);
             }
           }
@@ -742,7 +742,7 @@ namespace Cyverex.PolicyManagerUI.View
 
                         EmailSettings em = ((EmailSettings)_smtpConfig);
 
-                        em.EmailSettingsType = EmailSettingsTypeEnum.SmtpRelay;
+                        em.EmailSettingsType = EmailSettingsTypeEnum.Smtp;
                         em.SmtpServerName = Office365SmtpServer;
                         em.SmtpEnableSSL = true;
                         em.SmtpPort = 587;

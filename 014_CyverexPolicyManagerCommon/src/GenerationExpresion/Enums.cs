@@ -14,7 +14,8 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     {
         None,
         Left,
-        Right
+        Right,
+        First
     }
 
     public enum TokenJoinMethods
@@ -52,7 +53,10 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     {
         None,
         SamAccountNameUpn,
-        Custom
+        Custom,
+        EccentricChars,
+        ExistingCharacters,
+        RandomCharacter
     }
 
     public enum GeneretionExpressionOutputType
@@ -64,6 +68,7 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
         Expression,
         StringCode,
         Text,
-        DotNet
+        DotNet,
+        Customization
     }
 }

@@ -118,7 +118,9 @@ namespace Cyverex.PolicyManager.Common.Interfaces
         [EnumMember]
         TakeOverAndUpdateExisting,
         [EnumMember]
-        TakeOverOnly
+        TakeOverOnly,
+        [EnumMember]
+        Delete
     }
     #endregion
 

@@ -34,7 +34,11 @@ namespace Cyverex.PolicyManager.Common.LicenseProfiles
         /// Specified set of licnese profiles to be used for licensing
         /// </summary>
         [EnumMember]
-        SpecifiedAdminUnits
+        SpecifiedAdminUnits,
+        [EnumMember]
+        Custom = 3,
+        [EnumMember]
+        Inclusive = 4
     }
 
     /// <summary>
@@ -74,6 +78,18 @@ namespace Cyverex.PolicyManager.Common.LicenseProfiles
         /// </summary>
         [EnumMember]
         Readonly = 2 * 2 * 2 * 2 * 2,//32
+        [EnumMember]
+        Mandatory = 33,
+        [EnumMember]
+        Optional = 34,
+        [EnumMember]
+        OptionalProhibited = 35,
+        [EnumMember]
+        Report = 36,
+        [EnumMember]
+        ReportAssigned = 37,
+        [EnumMember]
+        ReportOverage = 38
     }
 
     /// <summary>
@@ -97,6 +113,10 @@ namespace Cyverex.PolicyManager.Common.LicenseProfiles
         /// Visible to requester and approvers, only assigned profiles will be allowed to save
         /// </summary>
         [EnumMember]
-        OnlyAssigned
+        OnlyAssigned,
+        [EnumMember]
+        Hide = 3,
+        [EnumMember]
+        Invisible = 4
     }
 }

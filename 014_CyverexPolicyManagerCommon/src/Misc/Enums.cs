@@ -32,7 +32,16 @@ namespace Cyverex.PolicyManager.Common.Misc
         GetEnumerateColumns_SQL_Table,
         GetEnumerateMSGraphReports_Office365,
         MSGraphReportColumnNames,
-        SQLData
+        SQLData,
+        DLLClass_Method_Return_Prop,
+        DLLClass_Method_Return_StrOut_Advp_IfDefined,
+        GraphUsersTeams,
+        MsGraphReportsWithContext,
+        PowerShellCmdLet,
+        PowerShellCmdLetExGetPickerProps,
+        PowerShellCustomCmdLet,
+        PowerShellCustomCmdLetDistributionGroups,
+        PowerShellCustomCmdLetGroups
     }
 
     /// <summary>

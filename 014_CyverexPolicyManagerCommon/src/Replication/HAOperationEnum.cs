@@ -20,6 +20,10 @@ namespace Cyverex.PolicyManager.Common.Replication
         /// </summary>
         [EnumMember]
         //Special operation for replication migration RunAfterMigration
-        RunMigrationRule = 100
+        RunMigrationRule = 100,
+
+        SwitchToPublisher = 101,
+
+        SwitchToSubscriber = 102
     }
 }

@@ -23,6 +23,8 @@ namespace Cyverex.PolicyManager.Common.Replication
         [EnumMember]
         DownloadSharedData = 0x8,
         [EnumMember]
-        RemovePublisher = 0x10
+        RemovePublisher = 0x10,
+        [EnumMember]
+        FloorPublisherAfterSubsciberPromotion = 0x20
     }
 }

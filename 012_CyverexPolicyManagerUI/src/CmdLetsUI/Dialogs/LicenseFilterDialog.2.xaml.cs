@@ -126,9 +126,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Dialogs
             get
             {
                 return new[]{
-                    Tuple.Create(AssignmentPath.DirectOrInherited,   "Filter by direct or inherited (GBL) assignments (default)"),
-                    Tuple.Create(AssignmentPath.DirectOnly,          "Filter by direct assignments only"),
-                    Tuple.Create(AssignmentPath.InheritedOnly,       "Filter by inherited assignments (GBL)")
+                    Tuple.Create(AssignmentPath.None,   "Filter by direct or inherited (GBL) assignments (default)"),
+                    Tuple.Create(AssignmentPath.Direct,          "Filter by direct assignments only"),
+                    Tuple.Create(AssignmentPath.Gbl,       "Filter by inherited assignments (GBL)")
                 };
             }
         }

@@ -211,7 +211,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
                     // within the list.
                     Items.Add(new ScheduleDelayedOperationsNode(this, new ScheduleDelayedOperationsJson
                     {
-                        ScheduleMode = ScheduleDelayedOperationsBehaviourEnum.AfterSuspend,
+                        ScheduleMode = ScheduleDelayedOperationsBehaviourEnum.RunImmediately,
                         DelayInDays = 1,
                         Operation = vm.Operation,
                         Id = Guid.NewGuid().ToString(),

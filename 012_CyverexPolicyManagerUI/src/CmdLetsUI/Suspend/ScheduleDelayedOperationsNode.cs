@@ -28,14 +28,14 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         /// Operation.
         /// </summary>
         public static Dictionary<ScheduleDelayedOperationsEnum, string> DicOperationToName = new Dictionary<ScheduleDelayedOperationsEnum, string>() {
-            { ScheduleDelayedOperationsEnum.RelocateToOUOperation, "Relocate Object to OU" },
-            { ScheduleDelayedOperationsEnum.DeleteADObjectScheduledOperation, "Delete AD object" },
-            { ScheduleDelayedOperationsEnum.CustomScriptScheduledOperation, "Custom Script" },
-            { ScheduleDelayedOperationsEnum.RelocateToAUOperation, "Relocate to AU" },
-            { ScheduleDelayedOperationsEnum.RemoveLicenseScheduledOperation, "Remove or replace license" },
-            { ScheduleDelayedOperationsEnum.MakeMailboxSharedScheduledOperation, "Convert to Shared Mailbox" },
-            {ScheduleDelayedOperationsEnum.PutOnLitigationHoldScheduledOperation, "Put on litigation hold" },
-            {ScheduleDelayedOperationsEnum.DeleteAzureObjectScheduledOperation, "Delete Azure object" },
+            { ScheduleDelayedOperationsEnum.MoveADObject, "Relocate Object to OU" },
+            { ScheduleDelayedOperationsEnum.DeleteADObject, "Delete AD object" },
+            { ScheduleDelayedOperationsEnum.CustomScript, "Custom Script" },
+            { ScheduleDelayedOperationsEnum.MoveAzureObject, "Relocate to AU" },
+            { ScheduleDelayedOperationsEnum.RemoveLicense, "Remove or replace license" },
+            { ScheduleDelayedOperationsEnum.ConvertToSharedMailbox, "Convert to Shared Mailbox" },
+            {ScheduleDelayedOperationsEnum.PutOnLitigationHold, "Put on litigation hold" },
+            {ScheduleDelayedOperationsEnum.DeleteAzureObject, "Delete Azure object" },
         };
 
         /// <summary>
@@ -44,19 +44,19 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         /// </summary>
         private static List<KeyValuePair<String, ScheduleDelayedOperationsBehaviourEnum>> _changeModeListScript = new List<KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>>()
         {
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately before suspend", ScheduleDelayedOperationsBehaviourEnum.BeforeSuspend),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately after suspend", ScheduleDelayedOperationsBehaviourEnum.AfterSuspend),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend", ScheduleDelayedOperationsBehaviourEnum.Delayed),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.AfterSuspendSkipOnError),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.DelayedSkipOnError),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately before suspend", ScheduleDelayedOperationsBehaviourEnum.RunImmediatelyBefore),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately after suspend", ScheduleDelayedOperationsBehaviourEnum.RunImmediately),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend", ScheduleDelayedOperationsBehaviourEnum.DelayedExecutionAfterSuspend),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.RunImmediatelyIfNoErrors),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.DelayedExecutionAfterSuspendIfNoErrors),
         };
 
         private static List<KeyValuePair<String, ScheduleDelayedOperationsBehaviourEnum>> _changeModeList = new List<KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>>()
         {
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately after suspend", ScheduleDelayedOperationsBehaviourEnum.AfterSuspend),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend", ScheduleDelayedOperationsBehaviourEnum.Delayed),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.AfterSuspendSkipOnError),
-            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.DelayedSkipOnError),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately after suspend", ScheduleDelayedOperationsBehaviourEnum.RunImmediately),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend", ScheduleDelayedOperationsBehaviourEnum.DelayedExecutionAfterSuspend),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Run immediately (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.RunImmediatelyIfNoErrors),
+            new KeyValuePair<string, ScheduleDelayedOperationsBehaviourEnum>("Delayed execution after suspend (Skip on suspend error)", ScheduleDelayedOperationsBehaviourEnum.DelayedExecutionAfterSuspendIfNoErrors),
         };
 
         private ScheduleDelayedOperationsJson _data;
@@ -89,7 +89,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         {
             get
             {
-                if (Data.Operation == ScheduleDelayedOperationsEnum.CustomScriptScheduledOperation)
+                if (Data.Operation == ScheduleDelayedOperationsEnum.CustomScript)
                     return _changeModeListScript;
 
                 return _changeModeList;
@@ -128,30 +128,30 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         {
             get
             {
-                if (_data.Operation == ScheduleDelayedOperationsEnum.DeleteADObjectScheduledOperation)
+                if (_data.Operation == ScheduleDelayedOperationsEnum.DeleteADObject)
                 {
                     if (_data.OperationDetails!.DeleteADObjectScheduledOperation!.DeleteRelated365Object == DeleteRelatedMS365AccountEnum.Delete)
                     {
                         return "Related synced object: Delete";
                     }
-                    else if( _data.OperationDetails!.DeleteADObjectScheduledOperation!.DeleteRelated365Object == DeleteRelatedMS365AccountEnum.DeletePermanently)
+                    else if( _data.OperationDetails!.DeleteADObjectScheduledOperation!.DeleteRelated365Object == DeleteRelatedMS365AccountEnum.DeletePermenantly)
                     {
                         return "Related synced object: Delete Permanently";
                     }
 
                     return string.Empty;
-                } else if (_data.Operation == ScheduleDelayedOperationsEnum.RemoveLicenseScheduledOperation)
+                } else if (_data.Operation == ScheduleDelayedOperationsEnum.RemoveLicense)
                 {
                     if (string.IsNullOrWhiteSpace(_data.OperationDetails!.RemoveLicenseScheduledOperation!.ReplaceSkuIds))
                         return string.Empty;
 
                     return $"Replacement license SKU: { _data.OperationDetails!.RemoveLicenseScheduledOperation!.ReplaceSkuIds}";
                 }
-                else if (_data.Operation == ScheduleDelayedOperationsEnum.MakeMailboxSharedScheduledOperation)
+                else if (_data.Operation == ScheduleDelayedOperationsEnum.ConvertToSharedMailbox)
                 {
                     return string.Empty;
                 }
-                else if (_data.Operation == ScheduleDelayedOperationsEnum.PutOnLitigationHoldScheduledOperation)
+                else if (_data.Operation == ScheduleDelayedOperationsEnum.PutOnLitigationHold)
                 {
                     // A duration of 0 days means the hold has no end.
                     if (_data.OperationDetails!.PutOnLitigationHoldScheduledOperation!.LitigationHoldDurationDays == 0)
@@ -162,7 +162,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
 
                     return $"Litigation hold duration: {_data.OperationDetails!.PutOnLitigationHoldScheduledOperation!.LitigationHoldDurationDays}";
                 }
-                else if (_data.Operation == ScheduleDelayedOperationsEnum.RelocateToAUOperation)
+                else if (_data.Operation == ScheduleDelayedOperationsEnum.MoveAzureObject)
                 {
                     // An AU chosen by expression has no Object, so it shows as configured rather
                     // than by name.
@@ -174,14 +174,14 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
 
                     return _data.OperationDetails!.MoveAzureObjectScheduledOperation!.Object?.DisplayName;
                 }
-                else if (_data.Operation == ScheduleDelayedOperationsEnum.DeleteAzureObjectScheduledOperation)
+                else if (_data.Operation == ScheduleDelayedOperationsEnum.DeleteAzureObject)
                 {
                     if (!_data.OperationDetails!.DeleteAzureObjectScheduledOperation!.DeleteFromRecycleBin)
                         return string.Empty;
 
                     return "Delete Permanently (Skips Microsoft 365 Recycle Bin)";
                 }
-                else if (_data.Operation == ScheduleDelayedOperationsEnum.CustomScriptScheduledOperation)
+                else if (_data.Operation == ScheduleDelayedOperationsEnum.CustomScript)
                 {
                     if (string.IsNullOrWhiteSpace(_data.OperationDetails!.CustomScriptScheduledOperation!.SuspendScript) &&
                         string.IsNullOrWhiteSpace(_data.OperationDetails!.CustomScriptScheduledOperation!.UndoSuspendScript))
@@ -189,7 +189,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
 
                     return "<Configured>";
                 }
-                else if (_data.Operation == ScheduleDelayedOperationsEnum.RelocateToOUOperation)
+                else if (_data.Operation == ScheduleDelayedOperationsEnum.MoveADObject)
                 {
                     bool isConfigured = false;
                     // A single OU target is shown by its canonical name. Several targets, or a
@@ -264,9 +264,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         {
             get
             {
-                if (_data.ScheduleMode == ScheduleDelayedOperationsBehaviourEnum.AfterSuspend ||
-                    _data.ScheduleMode == ScheduleDelayedOperationsBehaviourEnum.AfterSuspendSkipOnError ||
-                    _data.ScheduleMode == ScheduleDelayedOperationsBehaviourEnum.BeforeSuspend)
+                if (_data.ScheduleMode == ScheduleDelayedOperationsBehaviourEnum.RunImmediately ||
+                    _data.ScheduleMode == ScheduleDelayedOperationsBehaviourEnum.RunImmediatelyIfNoErrors ||
+                    _data.ScheduleMode == ScheduleDelayedOperationsBehaviourEnum.RunImmediatelyBefore)
                     return Visibility.Collapsed;
 
                 return Visibility.Visible;

@@ -26,7 +26,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
       Items = new List<MoveObjectsPerDomainsNode>();
       _editMode = onEditItem != null;
       _onEditItem = onEditItem;
-      DeleteRelatedMicrosoft365Account = DeleteRelatedMS365AccountEnum.NoAction;
+      DeleteRelatedMicrosoft365Account = DeleteRelatedMS365AccountEnum.None;
       RemoveOnPremRemoteMailbox = RemoveOnPremRemoteMailboxEnum.Default;
       if (!_editMode)
       {
@@ -99,14 +99,14 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         case ScheduleDelayedOperationsEnum.DeleteAzureObject:
           DeleteAzureObjectFromRecycleBin = _onEditItem.OperationDetails.DeleteAzureObjectScheduledOperation.DeleteFromRecycleBin;
           return;
-        case ScheduleDelayedOperationsEnum.PutLitigationHold:
+        case ScheduleDelayedOperationsEnum.PutOnLitigationHold:
           LitigationHoldDurationDays = _onEditItem.OperationDetails.PutOnLitigationHoldScheduledOperation.LitigationHoldDurationDays;
           return;
         case ScheduleDelayedOperationsEnum.CustomScript:
           SuspendScript = _onEditItem.OperationDetails.CustomScriptScheduledOperation.SuspendScript;
           UndoSuspendScript = _onEditItem.OperationDetails.CustomScriptScheduledOperation.UndoSuspendScript;
           return;
-        case ScheduleDelayedOperationsEnum.MoveMS365Object:
+        case ScheduleDelayedOperationsEnum.MoveAzureObject:
           AzureAUExpression = _onEditItem.OperationDetails.MoveAzureObjectScheduledOperation.Expression;
           AzureAUObject = _onEditItem.OperationDetails.MoveAzureObjectScheduledOperation.Object;
           return;
@@ -114,8 +114,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
           ReplaceSkuIds = _onEditItem.OperationDetails.RemoveLicenseScheduledOperation.ReplaceSkuIds;
           RemoveOnPremRemoteMailbox = _onEditItem.OperationDetails.RemoveLicenseScheduledOperation.RemoveOnPremRemoteMailbox;
           return;
-        case ScheduleDelayedOperationsEnum.None:
-        case ScheduleDelayedOperationsEnum.ConvertSharedMailbox:
+        case ScheduleDelayedOperationsEnum.NotSet:
+        case ScheduleDelayedOperationsEnum.ConvertToSharedMailbox:
           return;
         // An operation value outside the cases above stops the dialog from opening.
         default:
@@ -135,10 +135,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
     private List<KeyValuePair<string, DeleteRelatedMS365AccountEnum>> _deleteRelatedMicrosoft365AccountOptions =
       new List<KeyValuePair<string, DeleteRelatedMS365AccountEnum>>()
       {
-        new KeyValuePair<string, DeleteRelatedMS365AccountEnum>("No action", DeleteRelatedMS365AccountEnum.NoAction),
+        new KeyValuePair<string, DeleteRelatedMS365AccountEnum>("No action", DeleteRelatedMS365AccountEnum.None),
         new KeyValuePair<string, DeleteRelatedMS365AccountEnum>("Delete", DeleteRelatedMS365AccountEnum.Delete),
         new KeyValuePair<string, DeleteRelatedMS365AccountEnum>(
-          "Delete Permanently (Skips Microsoft 365 Recycle Bin)", DeleteRelatedMS365AccountEnum.SkipMS365RecycleBin)
+          "Delete Permanently (Skips Microsoft 365 Recycle Bin)", DeleteRelatedMS365AccountEnum.DeletePermenantly)
       };
     private List<KeyValuePair<string, RemoveOnPremRemoteMailboxEnum>> _removeOnPremRemoteMailboxOptions =
       new List<KeyValuePair<string, RemoveOnPremRemoteMailboxEnum>>()
@@ -179,7 +179,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
 
     public Visibility MoveMS365ObjectsVisibility
     {
-      get { return _operation == ScheduleDelayedOperationsEnum.MoveMS365Object ? Visibility.Visible : Visibility.Collapsed; }
+      get { return _operation == ScheduleDelayedOperationsEnum.MoveAzureObject ? Visibility.Visible : Visibility.Collapsed; }
     }
 
     public Visibility DeleteAzureObjectOperationVisibility
@@ -194,7 +194,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
     {
       get
       {
-        return _operation == ScheduleDelayedOperationsEnum.PutLitigationHold ? Visibility.Visible : Visibility.Collapsed;
+        return _operation == ScheduleDelayedOperationsEnum.PutOnLitigationHold ? Visibility.Visible : Visibility.Collapsed;
       }
     }
 
@@ -210,7 +210,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
     {
       get
       {
-        return _operation == ScheduleDelayedOperationsEnum.ConvertSharedMailbox ? Visibility.Visible : Visibility.Collapsed;
+        return _operation == ScheduleDelayedOperationsEnum.ConvertToSharedMailbox ? Visibility.Visible : Visibility.Collapsed;
       }
     }
     /// <summary>
@@ -456,10 +456,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
       {ScheduleDelayedOperationsEnum.DeleteAzureObject, Resources.ScheduledOperationDescription_Azure_Delete},
       {ScheduleDelayedOperationsEnum.CustomScript, Resources.ScheduledOperationDescription_CustomScript},
       {ScheduleDelayedOperationsEnum.MoveADObject, Resources.ScheduledOperationDescription_AD_Move},
-      {ScheduleDelayedOperationsEnum.MoveMS365Object, Resources.ScheduledOperationDescription_Azure_Move},
+      {ScheduleDelayedOperationsEnum.MoveAzureObject, Resources.ScheduledOperationDescription_Azure_Move},
       {ScheduleDelayedOperationsEnum.RemoveLicense, Resources.ScheduledOperationDescription_Azure_RemoveLicense},
-      {ScheduleDelayedOperationsEnum.PutLitigationHold, Resources.ScheduledOperationDescription_Azure_PutLitigationHold},
-      {ScheduleDelayedOperationsEnum.ConvertSharedMailbox, Resources.ScheduledOperationDescription_Azure_ConvertToShared},
+      {ScheduleDelayedOperationsEnum.PutOnLitigationHold, Resources.ScheduledOperationDescription_Azure_PutLitigationHold},
+      {ScheduleDelayedOperationsEnum.ConvertToSharedMailbox, Resources.ScheduledOperationDescription_Azure_ConvertToShared},
     };
 
     /// <summary>
@@ -469,7 +469,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
     /// </summary>
     public ScheduledOperationDetails GetOperationDetails()
     {
-      if (_operation == ScheduleDelayedOperationsEnum.PutLitigationHold)
+      if (_operation == ScheduleDelayedOperationsEnum.PutOnLitigationHold)
       {
         return new ScheduledOperationDetails
         {
@@ -490,7 +490,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
           }
         };
       }
-      else if (_operation == ScheduleDelayedOperationsEnum.ConvertSharedMailbox)
+      else if (_operation == ScheduleDelayedOperationsEnum.ConvertToSharedMailbox)
       {
         return new ScheduledOperationDetails
         {
@@ -545,7 +545,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
           MoveADObjectScheduledOperation = mado,
         };
       }
-      else if (_operation == ScheduleDelayedOperationsEnum.MoveMS365Object)
+      else if (_operation == ScheduleDelayedOperationsEnum.MoveAzureObject)
       {
         return new ScheduledOperationDetails
         {

@@ -434,7 +434,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         {
             new KeyValuePair<string, ChangeAttributeActionEnum>("Clear", ChangeAttributeActionEnum.Clear),
             new KeyValuePair<string, ChangeAttributeActionEnum>("Set", ChangeAttributeActionEnum.Set),
-            new KeyValuePair<string, ChangeAttributeActionEnum>("Clear (Do not restore on UndoSuspend)", ChangeAttributeActionEnum.Clear_Hard),
+            new KeyValuePair<string, ChangeAttributeActionEnum>("Clear (Do not restore on UndoSuspend)", ChangeAttributeActionEnum.ClearWithoutUndo),
         };
 
         [XmlIgnore]

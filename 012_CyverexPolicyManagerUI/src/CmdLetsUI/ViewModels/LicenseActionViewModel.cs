@@ -92,10 +92,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                         // dialog never adds the same license twice.
                         var newItems = viewModel.Items?.Where(a => a.Checked)?.Where(_ => Model.Licenses == null || !Model.Licenses.Any(__ => __.Id == _.Id))?.Select(a =>
                         {
-                            var newItem = new LicenseItemActionModel { Id = a.Id, StringId = a.StringId, DisplayName = a.DisplayName, Action = LicenseItemAction.None, OtherServicesAction = ServiceItemAction.None };
+                            var newItem = new LicenseItemActionModel { Id = a.Id, StringId = a.StringId, DisplayName = a.DisplayName, Action = LicenseItemAction.Ignore, OtherServicesAction = ServiceItemAction.Ignore };
                             // Services come from the resolver, all starting at action None, so a
                             // new license shows its full service list.
-                            newItem.Apps = licenseNameResolver.GetServisesByLicenseId(a.Id)?.Select(s => new AppItemActionModel { Id = s.Item1, StringId = s.Item2, DisplayName = s.Item3, Action = ServiceItemAction.None })?.ToList();
+                            newItem.Apps = licenseNameResolver.GetServisesByLicenseId(a.Id)?.Select(s => new AppItemActionModel { Id = s.Item1, StringId = s.Item2, DisplayName = s.Item3, Action = ServiceItemAction.Ignore })?.ToList();
                             return newItem;
                         })?.ToList();
                         if (newItems != null || Model != null)

@@ -114,11 +114,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 // An AssignmentPath value not listed here yields null, and so does a null model.
                 switch (model.AssignmentPath)
                 {
-                    case PolicyManager.Common.Model.AssignmentPath.DirectOnly:
+                    case PolicyManager.Common.Model.AssignmentPath.Direct:
                         return "Filter by direct assignments only";
-                    case PolicyManager.Common.Model.AssignmentPath.GroupBasedLicensing:
+                    case PolicyManager.Common.Model.AssignmentPath.Gbl:
                         return "Filter by inherited assignments (GBL)";
-                    case PolicyManager.Common.Model.AssignmentPath.Default:
+                    case PolicyManager.Common.Model.AssignmentPath.None:
                         return "Filter by direct or inherited assignments (default)";
                     default:
                         return null;

@@ -156,11 +156,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 {
                     return "Enabled (Exchange Server API)";
                 }
-                else if (ForestManagedItem.ExchangeMgmt == Cyverex.PolicyManager.Common.Interfaces.ManagedForestsOptions.ExchangeDisable)
+                else if (ForestManagedItem.ExchangeMgmt == Cyverex.PolicyManager.Common.Interfaces.ManagedForestsOptions.Disabled)
                 {
                     return "Disabled";
                 }
-                else if (ForestManagedItem.ExchangeMgmt == Cyverex.PolicyManager.Common.Interfaces.ManagedForestsOptions.ExchangeApi)
+                else if (ForestManagedItem.ExchangeMgmt == Cyverex.PolicyManager.Common.Interfaces.ManagedForestsOptions.ExchangeExtension)
                 {
                     return "Enabled (direct attributes update in AD)";
                 }

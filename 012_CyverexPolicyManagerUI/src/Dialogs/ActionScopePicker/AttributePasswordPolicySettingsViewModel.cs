@@ -70,10 +70,10 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
                 // A maximum of zero means no upper limit, so only a positive maximum below the
                 // minimum is rejected, e.g. min 8 with max 6 fails, min 8 with max 0 passes.
                 if ((MaxPwdLength > 0 && MaxPwdLength < MinPwdLength)
-                    || ((AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllowAnyChars)
+                    || ((AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter)
                     && ((MustCharacters != null && MustCharacters.Enable && MustCharacters.Maximum < MustCharacters.Minimum && MustCharacters.Maximum != 0) ||
-                        (AlphabeticalOptions != AlphabeticalOptionsEnum.MustContainLowercase && MustUpper != null && MustUpper.Enable && MustUpper.Maximum < MustUpper.Minimum && MustUpper.Maximum != 0) ||
-                        (AlphabeticalOptions != AlphabeticalOptionsEnum.MustContainUppercase && MustLower != null && MustLower.Enable && MustLower.Maximum < MustLower.Minimum && MustLower.Maximum != 0))
+                        (AlphabeticalOptions != AlphabeticalOptionsEnum.UpperNotAllowed && MustUpper != null && MustUpper.Enable && MustUpper.Maximum < MustUpper.Minimum && MustUpper.Maximum != 0) ||
+                        (AlphabeticalOptions != AlphabeticalOptionsEnum.LowerNotAllowed && MustLower != null && MustLower.Enable && MustLower.Maximum < MustLower.Minimum && MustLower.Maximum != 0))
                     )
                     || (!DoNotAllowNumbers && MustNumbers != null && MustNumbers.Enable && MustNumbers.Maximum < MustNumbers.Minimum && MustNumbers.Maximum != 0)
                     || (!DoNotAllowSpecialChars && MustSymbols != null && MustSymbols.Enable && MustSymbols.Maximum < MustSymbols.Minimum && MustSymbols.Maximum != 0)
@@ -194,11 +194,11 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
             {
                 return new List<KeyValuePair<string, AlphabeticalOptionsEnum>>
                 {
-                new KeyValuePair<string, AlphabeticalOptionsEnum>("Allow any Alphabetic characters", AlphabeticalOptionsEnum.AllowAnyChars),
-                new KeyValuePair<string, AlphabeticalOptionsEnum>("Do not allow Alphabetic characters", AlphabeticalOptionsEnum.DoNotAllowAnyChars),
-                new KeyValuePair<string, AlphabeticalOptionsEnum>("Force Mixed-case", AlphabeticalOptionsEnum.MustContainMixCase),
-                new KeyValuePair<string, AlphabeticalOptionsEnum>("Do not allow Lowercase", AlphabeticalOptionsEnum.MustContainUppercase),
-                new KeyValuePair<string, AlphabeticalOptionsEnum>("Do not allow Uppercase", AlphabeticalOptionsEnum.MustContainLowercase)
+                new KeyValuePair<string, AlphabeticalOptionsEnum>("Allow any Alphabetic characters", AlphabeticalOptionsEnum.AllowAnyAlphaCharacter),
+                new KeyValuePair<string, AlphabeticalOptionsEnum>("Do not allow Alphabetic characters", AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter),
+                new KeyValuePair<string, AlphabeticalOptionsEnum>("Force Mixed-case", AlphabeticalOptionsEnum.ForceMixedCase),
+                new KeyValuePair<string, AlphabeticalOptionsEnum>("Do not allow Lowercase", AlphabeticalOptionsEnum.LowerNotAllowed),
+                new KeyValuePair<string, AlphabeticalOptionsEnum>("Do not allow Uppercase", AlphabeticalOptionsEnum.UpperNotAllowed)
                 }; ;
             }
         }
@@ -239,7 +239,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
 
         public bool IsAlphaControlsEnabled
         {
-            get { return AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllowAnyChars; }
+            get { return AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter; }
         }
         public bool IsNumersControlsEnabled
         {
@@ -301,7 +301,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
         {
             get
             {
-                if (AlphabeticalOptions != AlphabeticalOptionsEnum.MustContainLowercase)
+                if (AlphabeticalOptions != AlphabeticalOptionsEnum.UpperNotAllowed)
                 {
                     return Visibility.Visible;
                 }
@@ -317,7 +317,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
         {
             get
             {
-                if (AlphabeticalOptions != AlphabeticalOptionsEnum.MustContainUppercase)
+                if (AlphabeticalOptions != AlphabeticalOptionsEnum.LowerNotAllowed)
                 {
                     return Visibility.Visible;
                 }

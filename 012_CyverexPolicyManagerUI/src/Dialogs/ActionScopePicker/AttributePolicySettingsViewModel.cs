@@ -186,10 +186,10 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
             {
                 return new ObservableCollection<ConflictResolutionItem>()
                 {
-                    new ConflictResolutionItem(){Name = "Continue and Suffix the Name Attribute with a numeric counter", Value = ConflictResolutionMode.ContinueAppendCounter},
-                    new ConflictResolutionItem(){Name = "Stop and Notify User", Value = ConflictResolutionMode.StopNotify},
-                    new ConflictResolutionItem(){Name = "Try Alternative Generation Rule On Fail Stop and Notify User", Value = ConflictResolutionMode.TryAltRuleStopNotify},
-                    new ConflictResolutionItem(){Name = "Try Alternative Generation Rule On Fail Continue and Suffix the Name Attribute with a numeric counter", Value = ConflictResolutionMode.TryAltRuleContinueAppendCounter},
+                    new ConflictResolutionItem(){Name = "Continue and Suffix the Name Attribute with a numeric counter", Value = ConflictResolutionMode.ContinueAndSuffixWithCounter},
+                    new ConflictResolutionItem(){Name = "Stop and Notify User", Value = ConflictResolutionMode.StopAndNotify},
+                    new ConflictResolutionItem(){Name = "Try Alternative Generation Rule On Fail Stop and Notify User", Value = ConflictResolutionMode.TryAlternativeStopAndNotify},
+                    new ConflictResolutionItem(){Name = "Try Alternative Generation Rule On Fail Continue and Suffix the Name Attribute with a numeric counter", Value = ConflictResolutionMode.TryAlternativeAndSuffixWithCounter},
                 };
             }
         }
@@ -1191,7 +1191,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
             {
                 // Only the two modes that try the alternative rule need a non-blank alternative
                 // rule. The other modes accept an empty one.
-                if (ConflictResolution == ConflictResolutionMode.TryAltRuleContinueAppendCounter || ConflictResolution == ConflictResolutionMode.TryAltRuleStopNotify)
+                if (ConflictResolution == ConflictResolutionMode.TryAlternativeAndSuffixWithCounter || ConflictResolution == ConflictResolutionMode.TryAlternativeStopAndNotify)
                 {
                     if (string.IsNullOrWhiteSpace(AltGeneration))
                     {

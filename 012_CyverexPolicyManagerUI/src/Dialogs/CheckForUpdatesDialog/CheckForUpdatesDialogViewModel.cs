@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CheckForUpdatesDialog
 
 							if (asyncOperation != null)
 							{
-								while (asyncOperation.Status == AsyncOperationStatusEnum.Started
+								while (asyncOperation.Status == AsyncOperationStatusEnum.InProgress
 									|| asyncOperation.Status == AsyncOperationStatusEnum.Pending) // Until finished or failed
 								{
 									// Polls once a second with no upper limit. The dialog stays
@@ -88,7 +88,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CheckForUpdatesDialog
 							FlatMessageBoxViewModel.Show(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, string.Format(Properties.Resources.Error_CheckForUpdatesError, asyncOperation?.Error));
 							Hwnd.DialogResult = false;
 						}
-						else if (asyncOperation?.Status == AsyncOperationStatusEnum.None)
+						else if (asyncOperation?.Status == AsyncOperationStatusEnum.NotFound)
 						{
 							FlatMessageBoxViewModel.Show(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, string.Format(Properties.Resources.Error_CheckForUpdatesError, "Not found"));
 							Hwnd.DialogResult = false;

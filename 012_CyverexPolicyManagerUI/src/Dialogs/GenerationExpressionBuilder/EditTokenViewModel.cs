@@ -210,7 +210,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
         {
             get
             {
-                return Condition == TokenCondition.ValueEquals || Condition == TokenCondition.ValueNotEquals;
+                return Condition == TokenCondition.PropertyEqualsValue || Condition == TokenCondition.PropertyNotEqualsValue;
             }
         }
 
@@ -226,7 +226,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
         {
             get
             {
-                return (AppendTextCondition == TokenCondition.ValueEquals || AppendTextCondition == TokenCondition.ValueNotEquals) && AppendText;
+                return (AppendTextCondition == TokenCondition.PropertyEqualsValue || AppendTextCondition == TokenCondition.PropertyNotEqualsValue) && AppendText;
             }
         }
 

@@ -58,17 +58,17 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                     // "(Name + _x[Condition])".
                     propDisplayName = string.Format("({0} + {1}{2})", Token.Property, Token.TailText, Token.AppendTextCondition != TokenCondition.None & detalied ? "[Condition]" : string.Empty);
                 }
-                if (Token.Operation == TokenOperation.FullAccount)
+                if (Token.Operation == TokenOperation.None)
                 {
                     sb.Append(propDisplayName);
                 }
-                else if (Token.Operation == TokenOperation.FirstLetters)
+                else if (Token.Operation == TokenOperation.Left)
                 {
                     // Gives, for example, "First 3 letters Name"; a count of 1 uses the singular
                     // "letter".
                     sb.Append(string.Format("First {0} {1} {2}", Token.CharsNumber, Token.CharsNumber == 1 ? "letter" : "letters", propDisplayName));
                 }
-                else if(Token.Operation == TokenOperation.LastLetters)
+                else if(Token.Operation == TokenOperation.Right)
                 {
                     sb.Append(string.Format("Last {0} {1} {2}", Token.CharsNumber, Token.CharsNumber == 1 ? "letter" : "letters", propDisplayName));
                 }
@@ -89,7 +89,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
             if (detalied && Token.CaseOperation != CaseConversion.None)
             {
                 sb.Append(" ");
-                sb.Append(Token.CaseOperation ==  CaseConversion.ToUpperCase ? "[Uppercase]" : "[Lowercase]");
+                sb.Append(Token.CaseOperation ==  CaseConversion.MakeUpper ? "[Uppercase]" : "[Lowercase]");
             }
 
             if (detalied && Token.ExcludeCharAction != ExcludeChars.None)

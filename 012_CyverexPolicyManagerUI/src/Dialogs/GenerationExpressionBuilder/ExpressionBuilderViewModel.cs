@@ -34,7 +34,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
             var res = new GenerationExpresionRule
                       {
                           Tokens             = new List<GenerationToken>(),
-                          TokenJoinMethod    = TokenJoinMethods.Default,
+                          TokenJoinMethod    = TokenJoinMethods.Explicit,
                           JoinChar           = string.Empty,
                           DisplayName        = string.Empty,
                           CaseOperation      = CaseConversion.None,
@@ -62,13 +62,13 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
             {
                 ResultExpression.LimitLength      = true;
                 ResultExpression.ExcludeCharAction = ExcludeChars.EccentricChars;
-                ResultExpression.CaseOperation     = CaseConversion.Uppercase;
+                ResultExpression.CaseOperation     = CaseConversion.MakeUpper;
             }
 
             if ((ConstuctedPropertyName != null) && (ConstuctedPropertyName.IndexOf("userprincipalname", StringComparison.OrdinalIgnoreCase) != -1))
             {
                 ResultExpression.ExcludeCharAction = ExcludeChars.EccentricChars;
-                ResultExpression.CaseOperation     = CaseConversion.Lowercase;
+                ResultExpression.CaseOperation     = CaseConversion.MakeLower;
             }
         }
 
@@ -492,8 +492,8 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                                                                           Type            = TokenType.Property,
                                                                           Property        = _possibleProperties.Count > 0 ? _possibleProperties[0] : string.Empty,
                                                                           Operation       = TokenOperation.First,
-                                                                          Condition       = TokenCondition.Default,
-                                                                          AppendTextCondition = TokenCondition.Default,
+                                                                          Condition       = TokenCondition.None,
+                                                                          AppendTextCondition = TokenCondition.None,
                                                                           TailText        = string.Empty,
                                                                           CaseOperation   = CaseConversion.None,
                                                                           ExcludeCharAction = ExcludeChars.None,
@@ -552,11 +552,11 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
 
                                                       switch (ResultExpression.TokenJoinMethod)
                                                       {
-                                                          case TokenJoinMethods.Space:
+                                                          case TokenJoinMethods.WithSpace:
                                                               joinCh = " + ' ' + ";
                                                               break;
 
-                                                          case TokenJoinMethods.Char:
+                                                          case TokenJoinMethods.CustomChar:
                                                               joinCh = $" + '{ResultExpression.JoinChar}' + ";
                                                               break;
                                                       }
@@ -566,7 +566,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                                                       if (ResultExpression.CaseOperation != CaseConversion.None)
                                                       {
                                                           ResultExpression.DisplayName += " ";
-                                                          ResultExpression.DisplayName += (ResultExpression.CaseOperation == CaseConversion.Uppercase) ? "[Uppercase]" : "[Lowercase]";
+                                                          ResultExpression.DisplayName += (ResultExpression.CaseOperation == CaseConversion.MakeUpper) ? "[Uppercase]" : "[Lowercase]";
                                                       }
 
                                                       // The tail parameter appears in the summary only
@@ -598,7 +598,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                 return false;
             }
 
-            if ((ResultExpression.TokenJoinMethod == TokenJoinMethods.Char) && (string.IsNullOrWhiteSpace(ResultExpression.JoinChar)))
+            if ((ResultExpression.TokenJoinMethod == TokenJoinMethods.CustomChar) && (string.IsNullOrWhiteSpace(ResultExpression.JoinChar)))
             {
                 return false;
             }

@@ -96,7 +96,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                 try
                 {
                     // Check if account already exists:
-                    ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CHECK_ACCOUNT_EXISTS, AccessToken, UserName, Password);
+                    ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CheckAccountExists, AccessToken, UserName, Password);
                 }
                 catch (System.Exception checkAccountExistsException)
                 {
@@ -132,7 +132,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                     try
                     {
                         // Create account:
-                        userId = ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CREATE_ACCOUNT, AccessToken, UserName, Password);
+                        userId = ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CreateAccount, AccessToken, UserName, Password);
                     }
                     catch (System.Exception createAccountException)
                     {
@@ -168,7 +168,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                         try
                         {
                             // Configure roles for the account:
-                            ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.ADD_ACCOUNT_ROLES, AccessToken, UserName, Password);
+                            ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.AddAccountToRoles, AccessToken, UserName, Password);
                         }
                         catch (System.Exception addAccountRolesException)
                         {
@@ -201,7 +201,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                             try
                             {
                                 // Check if app already exists:
-                                appId = ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CHECK_APP_EXISTS, AccessToken, UserName, Password);
+                                appId = ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CheckApplication, AccessToken, UserName, Password);
                             }
                             catch (System.Exception checkAppExistsException)
                             {
@@ -237,7 +237,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                                 {
                                     try
                                     {
-                                        appId = ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CREATE_APP, AccessToken, UserName, Password);
+                                        appId = ParentVM.CommunicationManager.ConfigureM365(PolicyManager.Common.M365ConfigureStep.CreateApplication, AccessToken, UserName, Password);
                                     }
                                     catch (System.Exception createAppException)
                                     {

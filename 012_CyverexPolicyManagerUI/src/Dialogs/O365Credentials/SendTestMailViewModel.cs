@@ -105,7 +105,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
 
                // Only ExchangeOnline takes the three-step path; every other settings type goes
                // straight to sending over SMTP.
-               if(settins.EmailSettingsType == EmailSettingsTypeEnum.ExchangeOnline)
+               if(settins.EmailSettingsType == EmailSettingsTypeEnum.Exo)
                {
                    ExoTestEmail();
                }

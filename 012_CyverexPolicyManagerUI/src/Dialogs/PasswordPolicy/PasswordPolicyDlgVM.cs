@@ -66,15 +66,15 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
                 var alphabeticOptions = new List<KeyValuePair<string, AlphabeticalOptionsEnum>>
                 {
                     new KeyValuePair<string, AlphabeticalOptionsEnum>(
-                        "Allow any Alphabetic characters", AlphabeticalOptionsEnum.Any),
+                        "Allow any Alphabetic characters", AlphabeticalOptionsEnum.AllowAnyAlphaCharacter),
                     new KeyValuePair<string, AlphabeticalOptionsEnum>(
-                        "Do not allow Alphabetic characters", AlphabeticalOptionsEnum.DoNotAllow),
+                        "Do not allow Alphabetic characters", AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter),
                     new KeyValuePair<string, AlphabeticalOptionsEnum>(
                         "Force Mixed Case", AlphabeticalOptionsEnum.ForceMixedCase),
                     new KeyValuePair<string, AlphabeticalOptionsEnum>(
-                        "Do not allow Lowercase", AlphabeticalOptionsEnum.NotAllowLowerCase),
+                        "Do not allow Lowercase", AlphabeticalOptionsEnum.LowerNotAllowed),
                     new KeyValuePair<string, AlphabeticalOptionsEnum>
-                        ("Do not allow Uppercase", AlphabeticalOptionsEnum.NotAllowUpperCase)
+                        ("Do not allow Uppercase", AlphabeticalOptionsEnum.UpperNotAllowed)
                 };
                 return alphabeticOptions;
             }
@@ -105,7 +105,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
         /// Only DoNotAllow turns the letter controls off. Mixed case and single-case options keep
         /// them on.
         /// </summary>
-        public bool IsAlphaControlsEnabled => AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllow;
+        public bool IsAlphaControlsEnabled => AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter;
 
         public bool IsNumersControlsEnabled => !DoNotAllowNumbers;
         public bool IsSpecialControlsEnabled => !DoNotAllowSpecialChars;
@@ -156,10 +156,10 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
         /// The "must contain uppercase" rule is hidden when uppercase is forbidden, since a minimum
         /// count could not be met.
         /// </summary>
-        public Visibility MustUpperVisibility => AlphabeticalOptions == AlphabeticalOptionsEnum.NotAllowUpperCase ?
+        public Visibility MustUpperVisibility => AlphabeticalOptions == AlphabeticalOptionsEnum.UpperNotAllowed ?
                     Visibility.Collapsed : Visibility.Visible;
         
-        public Visibility MustLowerVisibility => AlphabeticalOptions == AlphabeticalOptionsEnum.NotAllowLowerCase ?
+        public Visibility MustLowerVisibility => AlphabeticalOptions == AlphabeticalOptionsEnum.LowerNotAllowed ?
             Visibility.Collapsed : Visibility.Visible;
 
         /// <summary>
@@ -412,7 +412,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
             }
             // Count rules for a character kind are checked only while that kind is allowed, so a
             // stale rule on a forbidden kind never blocks OK.
-            if (AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllow)
+            if (AlphabeticalOptions != AlphabeticalOptionsEnum.DoNotAllowAnyAlphaCharacter)
             {
 
                 // A disabled or null rule is ignored. For example min 3 with max 2 blocks OK,
@@ -425,7 +425,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
                         
                 // Uppercase counts are skipped when uppercase is forbidden, which matches the
                 // hidden control.
-                if (AlphabeticalOptions != AlphabeticalOptionsEnum.NotAllowUpperCase && MustUpper != null &&
+                if (AlphabeticalOptions != AlphabeticalOptionsEnum.UpperNotAllowed && MustUpper != null &&
                           MustUpper.Enable && MustUpper.Maximum < MustUpper.Minimum && MustUpper.Maximum != 0)
                 {
                     return false;
@@ -433,7 +433,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
             
                 // Lowercase counts are skipped when lowercase is forbidden, which matches the
                 // hidden control.
-                if (AlphabeticalOptions != AlphabeticalOptionsEnum.NotAllowLowerCase && MustLower != null &&
+                if (AlphabeticalOptions != AlphabeticalOptionsEnum.LowerNotAllowed && MustLower != null &&
                           MustLower.Enable && MustLower.Maximum < MustLower.Minimum && MustLower.Maximum != 0)
                 {
                     return false;

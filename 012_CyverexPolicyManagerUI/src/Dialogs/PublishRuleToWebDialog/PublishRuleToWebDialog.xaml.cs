@@ -59,7 +59,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PublishRuleToWebDialog
                 StoreItem = new RuleWebPublish
                 {
                     IsPublished = false,
-                    PublishRuleScope = RuleWebPublishScope.FromWebQuery,
+                    PublishRuleScope = RuleWebPublishScope.ScopeFromWebQuery,
                     PublishedGuids = new List<Guid>(),
                     PublishedPropeties = new List<string>()
                 };
@@ -106,8 +106,8 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PublishRuleToWebDialog
             {
                 return new ObservableCollection<KeyValuePair<string, RuleWebPublishScope>>()
                 {
-                    new KeyValuePair<string, RuleWebPublishScope>("Use scope from the rule configuration (when available)", RuleWebPublishScope.FromRuleConfig),
-                    new KeyValuePair<string, RuleWebPublishScope>("Use scope from the Web Query selected by user", RuleWebPublishScope.FromWebQuery)
+                    new KeyValuePair<string, RuleWebPublishScope>("Use scope from the rule configuration (when available)", RuleWebPublishScope.ScopeFromRule),
+                    new KeyValuePair<string, RuleWebPublishScope>("Use scope from the Web Query selected by user", RuleWebPublishScope.ScopeFromWebQuery)
                 };
             }
 

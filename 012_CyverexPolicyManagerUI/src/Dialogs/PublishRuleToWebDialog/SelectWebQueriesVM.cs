@@ -134,7 +134,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PublishRuleToWebDialog
             }
             // This is a deferred query. Count, the loop and each Any below evaluate it against the
             // cache again.
-            var items = RootNode.GetRootNode().CommunicationManager.GetAllRulesCache().Where(z => z.Type == RuleTypeHandleEnum.QUERY && z.WebFormDefinition != null && !z.WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.MetaRule));
+            var items = RootNode.GetRootNode().CommunicationManager.GetAllRulesCache().Where(z => z.Type == RuleTypeHandleEnum.Query && z.WebFormDefinition != null && !z.WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.MetaRule));
 
             // Cleared first so a repeated refresh replaces the rows instead of appending to them.
             WebRuleItems.Clear();

@@ -148,7 +148,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                 // The database path field is shown only for on-premises servers and only while the
                 // high-availability mode is being changed. In the other flows the connection
                 // settings are read-only (see IsDbEditingDisabled).
-                if (ServerType != DatabaseConnectionType.OnPrem || _wizardWorkingMode != WizardWorkingMode.ChangeHighAvailabilityMode)
+                if (ServerType != DatabaseConnectionType.SqlServer || _wizardWorkingMode != WizardWorkingMode.ChangeHighAvailabilityMode)
                 {
                     return Visibility.Collapsed;
                 }
@@ -163,7 +163,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             {
                 // Every authentication type other than SqlLogin shows the Username label. Only
                 // SqlLogin shows the Login label.
-                if (Authentication != DatabaseAuthType.SqlLogin)
+                if (Authentication != DatabaseAuthType.SqlServer)
                 {
                     return Resources.ReplicationChangeModeWizard_CentralizedDBLogin_Username_Label;
                 }
@@ -178,7 +178,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             {
                 // A password is asked for only with Azure Active Directory or SQL login
                 // authentication. This matches the check in CanNextCommand on the Connection page.
-                if (Authentication != DatabaseAuthType.AzureActiveDirectory && Authentication != DatabaseAuthType.SqlLogin)
+                if (Authentication != DatabaseAuthType.MicrosoftEntraPassword && Authentication != DatabaseAuthType.SqlServer)
                 {
                     return Visibility.Collapsed;
                 }
@@ -342,7 +342,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                 // DatabasePathVisibility tests for other types.
                 return new List<KeyValuePair<DatabaseConnectionType, string>>
                 {
-                    new KeyValuePair<DatabaseConnectionType, string>(DatabaseConnectionType.OnPrem, Resources.ServerType_OnPrem)
+                    new KeyValuePair<DatabaseConnectionType, string>(DatabaseConnectionType.SqlServer, Resources.ServerType_OnPrem)
                 };
             }
         }
@@ -356,7 +356,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                 return new List<KeyValuePair<DatabaseAuthType, string>>
                 {
                     new KeyValuePair<DatabaseAuthType, string>(DatabaseAuthType.Windows, Resources.Authentication_Windows),
-                    new KeyValuePair<DatabaseAuthType, string>(DatabaseAuthType.SqlLogin, Resources.Authentication_SQL)
+                    new KeyValuePair<DatabaseAuthType, string>(DatabaseAuthType.SqlServer, Resources.Authentication_SQL)
                 };
             }
         }
@@ -1072,7 +1072,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                 if (string.IsNullOrWhiteSpace(this.ServerName)
                     || string.IsNullOrWhiteSpace(this.DatabaseName)
                     || string.IsNullOrWhiteSpace(this.MHDatabaseName)
-                    || ((Authentication == DatabaseAuthType.AzureActiveDirectory || Authentication == DatabaseAuthType.SqlLogin)
+                    || ((Authentication == DatabaseAuthType.MicrosoftEntraPassword || Authentication == DatabaseAuthType.SqlServer)
                         && (String.IsNullOrWhiteSpace(Login) || Password == null || Password.Length == 0)))
                 {
                     return false;
@@ -1157,7 +1157,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             return _currentMode == ReplicationWorkingModeEnum.CentrilizedDb
                 && (_newAssignedHARole == ReplicationRoleEnum.Publisher
                     || _newAssignedHARole == ReplicationRoleEnum.Subscriber
-                    || _newAssignedHARole == ReplicationRoleEnum.None);
+                    || _newAssignedHARole == ReplicationRoleEnum.Standalone);
         }
 
         private void PrepareStatePage()
@@ -1166,10 +1166,10 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             // with no role, into a Publisher, and turns every other role into a Subscriber.
             if (NewReplicationMode == ReplicationWorkingModeEnum.Standalone || NewReplicationMode == ReplicationWorkingModeEnum.SQLite)
             {
-                ReplicationRoleEnum toRole = ReplicationRoleEnum.None;
+                ReplicationRoleEnum toRole = ReplicationRoleEnum.Standalone;
                 if (NewReplicationMode == ReplicationWorkingModeEnum.SQLite)
                 {
-                    toRole = (_currentRole == ReplicationRoleEnum.PublisherDetached || _currentRole == ReplicationRoleEnum.None) ? ReplicationRoleEnum.Publisher : ReplicationRoleEnum.Subscriber;
+                    toRole = (_currentRole == ReplicationRoleEnum.PublisherDetached || _currentRole == ReplicationRoleEnum.Standalone) ? ReplicationRoleEnum.Publisher : ReplicationRoleEnum.Subscriber;
                 }
                 ChangeRolesStateText = string.Format(Resources.ReplicationChangeModeWizard_Confirm_StateText_Format, ReplicationItem.GetReplicatioModeName(_currentRole), ReplicationItem.GetRoleName(_currentRole), ReplicationItem.GetReplicatioModeName(toRole), ReplicationItem.GetRoleName(toRole));
             }
@@ -1263,7 +1263,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                 // The closed-work-items figure is the sum of the History and SysLog database
                 // sizes. A size of zero, a negative size or a failed query shows a dash
                 // placeholder instead of failing the page.
-                var closedWorkItemsSize = _parentVM.CommunicationManager.GetDbSize(DbType.History) + _parentVM.CommunicationManager.GetDbSize(DbType.SysLog);
+                var closedWorkItemsSize = _parentVM.CommunicationManager.GetDbSize(DbType.WorkItemsDb) + _parentVM.CommunicationManager.GetDbSize(DbType.ManagementHistroyDb);
                 ClosedWorkItemsSize = closedWorkItemsSize > 0 ? FormatFileSize(closedWorkItemsSize) : "— Gb";
             }
             catch
@@ -1272,7 +1272,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             }
             try
             {
-                var executionHistorySize = _parentVM.CommunicationManager.GetDbSize(DbType.ExecHistory);
+                var executionHistorySize = _parentVM.CommunicationManager.GetDbSize(DbType.RunHistoryDb);
                 ExecutionHistorySize = executionHistorySize > 0 ? FormatFileSize(executionHistorySize) : "— Gb";
             }
             catch
@@ -1471,7 +1471,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             {
                 try
                 {
-                    var operationFlags = HAOperationFlagsEnum.None;
+                    var operationFlags = HAOperationFlagsEnum.NotSet;
                     var operation = default(HAOperationEnum);
 
                     if (this._wizardWorkingMode == WizardWorkingMode.ChangeHighAvailabilityMode)
@@ -1483,7 +1483,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                     }
                     else if (this._wizardWorkingMode == WizardWorkingMode.PromoteSubscriberToPublisherRole)
                     {
-                        operation = HAOperationEnum.PromoteSubscriberToPublisher;
+                        operation = HAOperationEnum.PromoteSubscriber;
                         if (this.RemovePublisherOnPromoteSubscriber)
                         {
                             operationFlags |= HAOperationFlagsEnum.FloorPublisherAfterSubsciberPromotion;
@@ -2172,7 +2172,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
             {
                 get
                 {
-                    if (Status == HATaskStatusEnum.InProgress)
+                    if (Status == HATaskStatusEnum.Inprogress)
                     {
                         if (this.TotalObjects > 0)
                         {
@@ -2224,7 +2224,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                 get
                 {
                     // Show progress bar when task has trackable objects (InProgress or just completed)
-                    if (Status == HATaskStatusEnum.InProgress && TotalObjects > 0)
+                    if (Status == HATaskStatusEnum.Inprogress && TotalObjects > 0)
                         return Visibility.Visible;
                     if (Status == HATaskStatusEnum.Completed && TotalObjects > 0)
                         return Visibility.Visible;

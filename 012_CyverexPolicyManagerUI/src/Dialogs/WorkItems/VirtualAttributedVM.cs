@@ -42,20 +42,20 @@ namespace Cyverex.PolicyManagerUI.Dialogs.WorkItems
                     AttributeId = Guid.NewGuid(),
                     Name = string.Empty,
                     Description = string.Empty,
-                    VaType = VaTypeEnum.VaTypeString,
-                    VaSystem = VaSystemEnum.VaSystemAd,
+                    VaType = VaTypeEnum.String,
+                    VaSystem = VaSystemEnum.AD,
                     JustAdded = true
                 };
             }
 
             // Display order of the combo box; the enum value is what gets bound.
-            VaTypesList.Add(new KeyValuePair<string, VaTypeEnum>("String", VaTypeEnum.VaTypeString));
-            VaTypesList.Add(new KeyValuePair<string, VaTypeEnum>("Integer", VaTypeEnum.VaTypeInteger));
-            VaTypesList.Add(new KeyValuePair<string, VaTypeEnum>("Boolean", VaTypeEnum.VaTypeBoolean));
+            VaTypesList.Add(new KeyValuePair<string, VaTypeEnum>("String", VaTypeEnum.String));
+            VaTypesList.Add(new KeyValuePair<string, VaTypeEnum>("Integer", VaTypeEnum.Integer));
+            VaTypesList.Add(new KeyValuePair<string, VaTypeEnum>("Boolean", VaTypeEnum.Boolean));
 
-            VaSystemList.Add(new KeyValuePair<string, VaSystemEnum>("Active Directory", VaSystemEnum.VaSystemAd));
-            VaSystemList.Add(new KeyValuePair<string, VaSystemEnum>("Microsoft 365", VaSystemEnum.VaSystemG));
-            VaSystemList.Add(new KeyValuePair<string, VaSystemEnum>("Active Directory, Microsoft 365", VaSystemEnum.VaSystemAdAndG));
+            VaSystemList.Add(new KeyValuePair<string, VaSystemEnum>("Active Directory", VaSystemEnum.AD));
+            VaSystemList.Add(new KeyValuePair<string, VaSystemEnum>("Microsoft 365", VaSystemEnum.Office));
+            VaSystemList.Add(new KeyValuePair<string, VaSystemEnum>("Active Directory, Microsoft 365", VaSystemEnum.ADAndOffice));
         }
 
         /// <summary>
