@@ -38,6 +38,21 @@ namespace Cyverex.CheckPreRequisites
             return version != null;
         }
 
+        /// <summary>
+        /// The same lookup with the product's name in place of its folder and code (the service's requirement checks).
+        /// </summary>
+        public static bool GetProductInfo(string upgradeCode, out string version, out string productName)
+        {
+            productName = null;
+            if (!GetProductInfo(upgradeCode, out version, out _, out string productId))
+            {
+                return false;
+            }
+
+            productName = GetProperty(productId, "ProductName");
+            return true;
+        }
+
         private static string GetProperty(string productCode, string property)
         {
             int length = 512;

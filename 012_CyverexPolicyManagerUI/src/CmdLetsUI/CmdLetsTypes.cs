@@ -22,13 +22,6 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         List<AdvPv> GetValuesForSelectedProperty(string property);
     }
 
-    [Serializable]
-    public enum LinkType
-    {
-        And = 0,
-        Or = 1,
-    }
-
     public enum MultiLineAUEnum
     {
         UseAUSettings = 0,

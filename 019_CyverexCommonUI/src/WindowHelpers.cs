@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 
-namespace Cyverex.SuspendTool.Extension.UI
+namespace Cyverex.CommonUI
 {
     /// <summary>
     /// A WPF window as the owner of a Windows Forms dialog.
@@ -26,7 +26,7 @@ namespace Cyverex.SuspendTool.Extension.UI
         private readonly Cursor _previous;
         private readonly bool _formsCursor;
 
-        public WaitCursor(bool formsCursor)
+        public WaitCursor(bool formsCursor = false)
         {
             _formsCursor = formsCursor;
             _previous = Mouse.OverrideCursor;
