@@ -14,6 +14,7 @@ using System.Text;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.Xml.XPath;
+using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 
 namespace Cyverex.PolicyManager
 {

@@ -7,6 +7,7 @@ using System.Net;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Proxies;
 using Cyverex.Api.WinAuth;
+using LicenseProfiles = Cyverex.PolicyManager.Common.LicenseProfiles;
 namespace Cyverex.PolicyManager
 {
     /// <summary>

@@ -20,6 +20,7 @@ using Cyverex.Api.Core.Contracts;
 using Cyverex.PolicyManager.Common.LicenseProfiles;
 using System.Net.Sockets;
 using Cyverex.Api.WinAuth;
+using LicenseProfiles = Cyverex.PolicyManager.Common.LicenseProfiles;
 
 namespace Cyverex.PolicyManager
 {

@@ -20,6 +20,7 @@ using Cyverex.License;
 using Cyverex.Graph.PowerShell;
 using System.DirectoryServices.Protocols;
 using DbType = Cyverex.PolicyManager.Common.DbType;
+using Misc = Cyverex.PolicyManager.Common.Misc;
 
 namespace Cyverex.PolicyManager
 {

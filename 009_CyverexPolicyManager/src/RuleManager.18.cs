@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Misc = Cyverex.PolicyManager.Common.Misc;
 
 namespace Cyverex.PolicyManager
 {

@@ -1,3 +1,4 @@
+using Misc = Cyverex.PolicyManager.Common.Misc;
 namespace Cyverex.PolicyManager
 {
     using Cyverex.PolicyManager.AccessCheck;

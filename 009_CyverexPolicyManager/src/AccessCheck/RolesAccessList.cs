@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Common;
 using Newtonsoft.Json;
 using System.Security.Principal;
 using Cyverex.PolicyManager.Common.Security;
+using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 
 namespace Cyverex.PolicyManager.AccessCheck
 {

@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Misc = Cyverex.PolicyManager.Common.Misc;
 
 namespace Cyverex.PolicyManager.Replication
 {
