@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Microsoft.Owin.Security.DataProtection;
 
@@ -16,7 +17,7 @@ namespace Cyverex.Api.Core.Contracts.Security
         {
             // Purpose strings separate the three token kinds: data protected for one purpose
             // cannot be unprotected by another.
-            var dpapi = new DpapiDataProtector("Cyverex.Api", "Access_Token", "v1");
+            var dpapi = CreateDpapi("Cyverex.Api", "Access_Token", "v1");
             var protector = new SessionDataProtector(dpapi);
             return protector;
         }
@@ -29,7 +30,7 @@ namespace Cyverex.Api.Core.Contracts.Security
         {
             // Same application name and version as the access token protector; only the purpose
             // differs.
-            var dpapi = new DpapiDataProtector("Cyverex.Api", "Refresh_Token", "v1");
+            var dpapi = CreateDpapi("Cyverex.Api", "Refresh_Token", "v1");
             var protector = new SessionDataProtector(dpapi);
             return protector;
         }
@@ -40,9 +41,29 @@ namespace Cyverex.Api.Core.Contracts.Security
         /// <returns>protector</returns>
         public static IDataProtector GetWinAuthCodeProtector()
         {
-            var dpapi = new DpapiDataProtector("Cyverex.Api", "Win_Auth_Code", "v1");
+            var dpapi = CreateDpapi("Cyverex.Api", "Win_Auth_Code", "v1");
             var protector = new SessionDataProtector(dpapi);
             return protector;
+        }
+
+        /// <summary>
+        /// The DPAPI protector for the purposes; where System.Security has no DpapiDataProtector (Mono), a
+        /// ProtectedData protector that takes the purposes as entropy.
+        /// </summary>
+        private static DataProtector CreateDpapi(string applicationName, string primaryPurpose, params string[] specificPurpose)
+        {
+            if (typeof(ProtectedData).Assembly.GetType("System.Security.Cryptography.DpapiDataProtector") == null)
+            {
+                return new ProtectedDataProtector(applicationName, primaryPurpose, specificPurpose);
+            }
+            return NewDpapiDataProtector(applicationName, primaryPurpose, specificPurpose);
+        }
+
+        // Kept out of CreateDpapi so that the runtime resolves DpapiDataProtector only where it exists.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static DataProtector NewDpapiDataProtector(string applicationName, string primaryPurpose, string[] specificPurpose)
+        {
+            return new DpapiDataProtector(applicationName, primaryPurpose, specificPurpose);
         }
     }
 
