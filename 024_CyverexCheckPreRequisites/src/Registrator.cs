@@ -1,4 +1,9 @@
+using System;
+using System.IO;
+using System.Linq;
 using NLog;
+using NLog.Targets;
+using NLog.Targets.Wrappers;
 
 namespace Cyverex.ResourceUsage
 {
@@ -12,6 +17,27 @@ namespace Cyverex.ResourceUsage
         public static Logger GetLog()
         {
             return Log;
+        }
+
+        /// <summary>
+        /// The file NLog's configuration writes this log to now (its first file target, also behind a wrapper such as
+        /// an async one), as a full path; null when the log goes to no file.
+        /// </summary>
+        public static string GetLogPath()
+        {
+            var targets = LogManager.Configuration?.AllTargets;
+            var file = targets?.Select(Unwrap).OfType<FileTarget>().FirstOrDefault();
+            if (file?.FileName == null)
+                return null;
+            var path = file.FileName.Render(new LogEventInfo(LogLevel.Trace, Log.Name, string.Empty) { TimeStamp = DateTime.Now });
+            return string.IsNullOrEmpty(path) ? null : Path.GetFullPath(path);
+        }
+
+        private static Target Unwrap(Target target)
+        {
+            while (target is WrapperTargetBase wrapper)
+                target = wrapper.WrappedTarget;
+            return target;
         }
     }
 }

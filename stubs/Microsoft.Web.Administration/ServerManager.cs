@@ -52,6 +52,46 @@ namespace Microsoft.Web.Administration
             _attributes.TryGetValue(attributeName, out var value) ? value : null;
 
         public void SetAttributeValue(string attributeName, object value) => _attributes[attributeName] = value;
+
+        // The stand-in knows no schema: every attribute name is one of the element's.
+        public ConfigurationAttributeCollection Attributes => new ConfigurationAttributeCollection(this);
+
+        private readonly Dictionary<string, ConfigurationElementCollection> _collections = new Dictionary<string, ConfigurationElementCollection>(StringComparer.Ordinal);
+
+        public ConfigurationElementCollection GetCollection(string collectionName)
+        {
+            if (!_collections.TryGetValue(collectionName, out var collection))
+                _collections[collectionName] = collection = new ConfigurationElementCollection();
+            return collection;
+        }
+    }
+
+    public sealed class ConfigurationAttribute
+    {
+        private readonly ConfigurationElement _element;
+
+        internal ConfigurationAttribute(ConfigurationElement element, string name)
+        {
+            _element = element;
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public object Value
+        {
+            get => _element.GetAttributeValue(Name);
+            set => _element.SetAttributeValue(Name, value);
+        }
+    }
+
+    public sealed class ConfigurationAttributeCollection
+    {
+        private readonly ConfigurationElement _element;
+
+        internal ConfigurationAttributeCollection(ConfigurationElement element) => _element = element;
+
+        public ConfigurationAttribute this[string name] => new ConfigurationAttribute(_element, name);
     }
 
     public class ConfigurationElementCollectionBase<T> : ConfigurationElement, IEnumerable<T> where T : ConfigurationElement
@@ -67,6 +107,8 @@ namespace Microsoft.Web.Administration
             Items.Add(element);
             return element;
         }
+
+        public void Remove(T element) => Items.Remove(element);
 
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
 
