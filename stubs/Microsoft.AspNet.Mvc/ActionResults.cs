@@ -43,6 +43,12 @@ namespace System.Web.Mvc
         public string ContentType { get; set; }
     }
 
+    /// <summary>Script the client runs (MVC writes it with the application/x-javascript content type).</summary>
+    public class JavaScriptResult : ActionResult
+    {
+        public string Script { get; set; }
+    }
+
     public class FileContentResult : ActionResult
     {
         public FileContentResult(byte[] fileContents, string contentType)

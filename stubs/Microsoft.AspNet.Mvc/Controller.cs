@@ -77,6 +77,11 @@ namespace System.Web.Mvc
             return new ContentResult { Content = content, ContentType = contentType };
         }
 
+        protected internal virtual JavaScriptResult JavaScript(string script)
+        {
+            return new JavaScriptResult { Script = script };
+        }
+
         protected internal FileContentResult File(byte[] fileContents, string contentType, string fileDownloadName)
         {
             return new FileContentResult(fileContents, contentType) { FileDownloadName = fileDownloadName };

@@ -18,6 +18,7 @@ using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using System.Xml;
+using Formatting = Newtonsoft.Json.Formatting;
 using Cyverex.PolicyManager.Common.Security.AzureStuff;
 using Microsoft.IdentityModel.Tokens;
 using System.IdentityModel.Tokens.Jwt;
@@ -177,7 +178,7 @@ namespace AAWebUI.Controllers
                 {
                     try
                     {
-                        var userColumnPref = new List<UserColumnsPerference>();
+                        var userColumnPref = new List<WebUserPerference>();
                         var wsettings = communicationMgr.GetUserPreferences(currentLogin, "WebQueryColumns");
                         if (wsettings != null && wsettings.Count > 0)
                         {
@@ -194,7 +195,7 @@ namespace AAWebUI.Controllers
                                     strSettings = strSettings.Replace("\"", "\\\"");
                                 }
 
-                                userColumnPref.Add(new UserColumnsPerference()
+                                userColumnPref.Add(new WebUserPerference()
                                 {
                                     id = item.id, targetId = item.targetId,
                                     settings = strSettings,

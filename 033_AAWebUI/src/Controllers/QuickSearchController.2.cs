@@ -12,10 +12,11 @@ using AAWebUI.Infrastructure;
 using Cyverex.PolicyManager.Common;
 using System.Security.Cryptography;
 using Cyverex.PolicyManager.Common.Security;
-using Misc = Cyverex.PolicyManager.Common.Misc;
 
 namespace AAWebUI.Controllers
 {
+    using Misc = Cyverex.PolicyManager.Common.Misc;
+
     public partial class QuickSearchController : Controller
     {
         /// <summary>

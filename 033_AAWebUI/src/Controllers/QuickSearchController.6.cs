@@ -56,7 +56,7 @@ namespace AAWebUI.Controllers
 
             try
             {
-                ViewBag.BackgroundImage = this.DefaultImage;
+                ViewBag.BackgroundImage = DefaultImage;
                 PolicyWebUiSettings webSettings = null;
                 // A failure to load the web settings is logged but is not fatal. webSettings then
                 // stays null, which turns off the change-next-logon handling below.
@@ -78,7 +78,7 @@ namespace AAWebUI.Controllers
                     Trace.WriteLine(webSettingsEx.Message);
                     // The default image is restored because FillBackgroundImage may have thrown
                     // part way through.
-                    ViewBag.BackgroundImage = this.DefaultImage;
+                    ViewBag.BackgroundImage = DefaultImage;
                     Response.AppendToLog($"[CyverexError]Login-GetWebSettings: {webSettingsEx.Message}");
                 }
                 if (writeLogForAccessError)
@@ -539,7 +539,7 @@ namespace AAWebUI.Controllers
                     // the redirect is issued.
                     if (!string.IsNullOrWhiteSpace(model.Redirect))
                         retUrl = model.Redirect;
-                    return Redirect(RedirectManager.UrlFromReturnUrl(Url, retUrl, this.ProhibitedUrls));
+                    return Redirect(RedirectManager.UrlFromReturnUrl(Url, retUrl, ProhibitedUrls));
                 }
 
                 // Every failed sign-in, apart from the paths above, shows the same generic

@@ -71,7 +71,7 @@ namespace AAWebUI.Controllers
 
                             var bRootAppProxy = appSettings.UseAppProxy && Request.IsAzureAdProxy();
                             string relativeUrlMs = "/DaltatorWebAdmin/MicrosoftSignin";
-                            string absoluteUrlMs = Utils.BuildAbsoluteUrl(relativeUrlMs, settings.IisServerName);
+                            string absoluteUrlMs = Utils.BuildAbsoluteUrl(relativeUrlMs, settings.IisServerName, null);
                             string rootUrObject =
                                 "/DaltatorWebAdmin/QuickSearch/Office365Login";
                             string objRootUrl = Utils.BuildAbsoluteUrl(rootUrObject,
@@ -79,7 +79,7 @@ namespace AAWebUI.Controllers
                                     ? appSettings.IisServerName
                                     : string.Format("{0}://{1}:{2}/", Request.Url.Scheme, Request.Url.Host, Request.Url.Port), 
                                 externalParams.ReturnUrl ?? "/");
-                            return Redirect(Ms365Utils.Login(webSettings, absoluteUrlMs, objRootUrl));
+                            return Redirect(Ms365Utils.Login(webSettings, absoluteUrlMs, objRootUrl, null, false));
                         }
                     }
 
@@ -99,7 +99,7 @@ namespace AAWebUI.Controllers
 
                             var bRootAppProxy = appSettings.UseAppProxy && Request.IsAzureAdProxy();
                             string relativeUrlMs = "/DaltatorWebAdmin/MicrosoftSignin";
-                            string absoluteUrlMs = Utils.BuildAbsoluteUrl(relativeUrlMs, settings.IisServerName);
+                            string absoluteUrlMs = Utils.BuildAbsoluteUrl(relativeUrlMs, settings.IisServerName, null);
                             jwt = Ms365Utils.ExchangeCodeToAuthToken(webSettings, absoluteUrlMs,
                                 externalParams.Code);
                         }

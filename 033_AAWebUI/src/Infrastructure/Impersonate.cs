@@ -97,7 +97,7 @@ namespace AAWebUI
   /// <summary>Secure string helpers; SExt does the work.</summary>
   internal static class U
   {
-    public static SecureString MakeSecure(string value) => value.ToSecureStr();
+    public static SecureString MakeSecure(this string value) => value.ToSecureStr();
 
     public static string SecureStringToString(SecureString value) => value.ToInsecureStr();
   }
