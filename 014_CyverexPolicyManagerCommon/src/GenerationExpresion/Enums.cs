@@ -59,6 +59,11 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     {
         JavaScript,
         Powershell,
-        GpoIni
+        GpoIni,
+        ExpreReplace,
+        Expression,
+        StringCode,
+        Text,
+        DotNet
     }
 }
