@@ -50,5 +50,18 @@ namespace Cyverex.Graph.Common
                 throw new ArgumentException(name);
             }
         }
+
+        /// <summary>
+        /// The directory server's extended message when it gave one, else the exception's message.
+        /// </summary>
+        public static string GetLDAPErrorOrDefault(Exception exception)
+        {
+            if (exception is System.DirectoryServices.DirectoryServicesCOMException directoryError && !string.IsNullOrWhiteSpace(directoryError.ExtendedErrorMessage))
+            {
+                return directoryError.ExtendedErrorMessage;
+            }
+
+            return exception?.Message;
+        }
     }
 }

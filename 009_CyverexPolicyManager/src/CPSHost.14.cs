@@ -3,6 +3,7 @@ using Microsoft.CSharp;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.ComponentModel;
 using Cyverex.PolicyManager.Common.Config;
+using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.Services;
 using Cyverex.PolicyManager.Common.Utils;
 using Cyverex.PolicyManager.Common.Utils.Logging;
@@ -139,14 +140,14 @@ namespace Cyverex.PolicyManager
                     // the user's own change rules.
                     if (oldPassword == null)
                     {
-                        // ToInsecureString turns the SecureString into plain text, which lives on
+                        // ToInsecureStr turns the SecureString into plain text, which lives on
                         // the managed heap until it is collected.
-                        entry.Invoke("SetPassword", new object[]{ newPassword.ToInsecureString()});
+                        entry.Invoke("SetPassword", new object[]{ newPassword.ToInsecureStr()});
                         PolicyManagerWindowsService.GetLog().Trace("SetPassword");
                     }
                     else
                     {
-                        entry.Invoke("ChangePassword", new object[] { oldPassword.ToInsecureString(), newPassword.ToInsecureString() });
+                        entry.Invoke("ChangePassword", new object[] { oldPassword.ToInsecureStr(), newPassword.ToInsecureStr() });
                         PolicyManagerWindowsService.GetLog().Trace("ChangePassword");
                     }
                     entry.CommitChanges();

@@ -64,7 +64,6 @@ namespace Cyverex.PolicyManager.Common.Communication { }
 namespace Cyverex.PolicyManager.Common.ComponentModel { }
 namespace Cyverex.PolicyManager.Common.Config { }
 namespace Cyverex.PolicyManager.Common.CorsHelper { }
-namespace Cyverex.PolicyManager.Common.CrossServiceSearch { }
 namespace Cyverex.PolicyManager.Common.DAL { }
 namespace Cyverex.PolicyManager.Common.Encryption { }
 namespace Cyverex.PolicyManager.Common.Exceptions { }
@@ -80,7 +79,6 @@ namespace Cyverex.PolicyManager.Common.HealthMonitoring { }
 namespace Cyverex.PolicyManager.Common.Helpers { }
 namespace Cyverex.PolicyManager.Common.LM { }
 namespace Cyverex.PolicyManager.Common.LicenceAttachement { }
-namespace Cyverex.PolicyManager.Common.License { }
 namespace Cyverex.PolicyManager.Common.Licensing { }
 namespace Cyverex.PolicyManager.Common.Logging { }
 namespace Cyverex.PolicyManager.Common.ManagedReo { }

@@ -14,6 +14,7 @@ namespace Cyverex.PolicyManager
     using Cyverex.Api.OAuth;
     using Cyverex.Api.WinAuth;
     using Cyverex.PolicyManager.Common;
+    using Cyverex.PolicyManager.Common.Certificates;
     using Cyverex.Graph.Common;
     using System.Collections;
     using Cyverex.PolicyManager.Utils;

@@ -157,7 +157,7 @@ namespace Cyverex.PolicyManager
                     {
                         entry.Username = dnd.Value.UserName;
                         PolicyManagerWindowsService.GetLog().Trace("IsSelfServiceUserEnrolledBind UserName: {0}", entry.Username);
-                        entry.Password = SExt.ToInsecureString(dnd.Value.Password);
+                        entry.Password = Misc.SExt.ToInsecureStr(dnd.Value.Password);
                     }
 
                     PolicyManagerWindowsService.GetLog().Trace("IsSelfServiceUserEnrolled curValue >RefreshCache");

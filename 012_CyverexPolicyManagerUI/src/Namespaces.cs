@@ -18,11 +18,9 @@ namespace Cyverex.PolicyManager.Business.AdminUnitBussines { }
 namespace Cyverex.PolicyManager.Common.AD { }
 namespace Cyverex.PolicyManager.Common.Communication.MacAndSerialLicensing { }
 namespace Cyverex.PolicyManager.Common.Contracts { }
-namespace Cyverex.PolicyManager.Common.CrossServiceSearch { }
 namespace Cyverex.PolicyManager.Common.Entities { }
 namespace Cyverex.PolicyManager.Common.Helpers { }
 namespace Cyverex.PolicyManager.Common.LicModels { }
-namespace Cyverex.PolicyManager.Common.License { }
 namespace Cyverex.PolicyManager.Common.Office365AdminUnits { }
 namespace Cyverex.PolicyManager.Common.RemoteSession { }
 namespace Cyverex.PolicyManager.Common.Tasks { }

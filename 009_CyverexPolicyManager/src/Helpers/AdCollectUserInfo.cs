@@ -1,6 +1,7 @@
 using Cyverex.Graph.PowerShell;
 using Cyverex.Graph.PowerShell.Model;
 using Cyverex.PolicyManager.Common.Domains;
+using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.DB.ServiceAdoption;
 using Cyverex.PolicyManager.Model;
 using AssignedLicense = Cyverex.PolicyManager.Model.AssignedLicense;
@@ -236,7 +237,7 @@ namespace Cyverex.PolicyManager.Helpers
                 if (!string.IsNullOrWhiteSpace(userName))
                 {
                     dirEntry.Username = userName;
-                    dirEntry.Password = pwd.ToInsecureString();
+                    dirEntry.Password = pwd.ToInsecureStr();
                 }
 
                 searcher = new DirectorySearcher(dirEntry);

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Domains;
 using Cyverex.PolicyManager.Common.Security;
+using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Utils;
 
 namespace Cyverex.PolicyManager.Security
@@ -765,7 +766,7 @@ namespace Cyverex.PolicyManager.Security
 					de.Username = cred.UserName;
 					// Only user name and password are copied; with no user name the bind uses the
 					// service's own identity.
-					de.Password = cred.Password.ToInsecureString();
+					de.Password = cred.Password.ToInsecureStr();
 				}
 
 				ds = new DirectorySearcher(de)
