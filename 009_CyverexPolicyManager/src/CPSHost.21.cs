@@ -484,16 +484,16 @@ namespace Cyverex.PolicyManager
 
             foreach (var u in srcUsers)
             {
-                Resource obj = null;
+                Graph.PowerShell.Model.Resource obj = null;
                 // Items coming from the scripting pipeline arrive wrapped in PSObject. The wrapped
                 // Resource is unpacked, and any other item type is skipped.
                 if (u is PSObject po)
                 {
-                    obj = po.BaseObject as Resource;
+                    obj = po.BaseObject as Graph.PowerShell.Model.Resource;
                 }
-                else if (u is Resource)
+                else if (u is Graph.PowerShell.Model.Resource)
                 {
-                    obj = u as Resource;
+                    obj = u as Graph.PowerShell.Model.Resource;
                 }
 
                 if (obj != null)

@@ -32,6 +32,7 @@ using System.Web.Security;
 using System.Diagnostics;
 using PasswordPolicy = Cyverex.PolicyManager.Common.PasswordPolicy.PasswordPolicy;
 using Cyverex.PolicyManager.Policies;
+using DataProtector = Cyverex.PolicyManager.Common.Misc.DataProtector;
 
 namespace Cyverex.PolicyManager
 {

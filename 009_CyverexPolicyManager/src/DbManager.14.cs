@@ -7,6 +7,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using Cyverex.PolicyManager.Common;
 using Newtonsoft.Json;
+using DbType = Cyverex.PolicyManager.Common.DbType;
 
 namespace Cyverex.PolicyManager
 {

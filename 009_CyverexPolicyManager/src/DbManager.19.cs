@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
+using DbType = Cyverex.PolicyManager.Common.DbType;
 
 namespace Cyverex.PolicyManager
 {

@@ -12,6 +12,7 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
+using DbType = Cyverex.PolicyManager.Common.DbType;
 
 namespace Cyverex.PolicyManager
 {

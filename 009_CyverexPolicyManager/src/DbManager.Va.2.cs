@@ -15,6 +15,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
+using DbType = Cyverex.PolicyManager.Common.DbType;
 
 namespace Cyverex.PolicyManager
 {

@@ -53,9 +53,9 @@ namespace Cyverex.PolicyManager
                         // used only when that is missing.
                         if (StringComparer.OrdinalIgnoreCase.Equals(idField, "OriginalId"))
                         {
-                            if (o.BaseObject is Resource)
+                            if (o.BaseObject is Graph.PowerShell.Model.Resource)
                             {
-                                guardianId = (o.BaseObject as Resource).CGraphProperties?.GetStringValue("Id") ?? o.Properties["Id"]?.Value?.ToString();
+                                guardianId = (o.BaseObject as Graph.PowerShell.Model.Resource).CGraphProperties?.GetStringValue("Id") ?? o.Properties["Id"]?.Value?.ToString();
                             }
                             else
                             {

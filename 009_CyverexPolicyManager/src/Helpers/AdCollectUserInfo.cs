@@ -17,6 +17,7 @@ using System.Xml;
 
 namespace Cyverex.PolicyManager.Helpers
 {
+    using Resource = Cyverex.Graph.PowerShell.Model.Resource;
     class AdCollectUserInfo
     {
         private static readonly string[] DefaultAttributes = new string[]

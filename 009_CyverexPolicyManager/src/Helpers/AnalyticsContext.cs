@@ -8,6 +8,7 @@ using Cyverex.PolicyManager.Model;
 
 namespace Cyverex.PolicyManager.Helpers
 {
+    using Resource = Cyverex.Graph.PowerShell.Model.Resource;
     /// <summary>
     /// Holds directory objects keyed by ObjectGuid plus lookup maps derived from them; every
     /// mutation of the object set rebuilds the UPN maps.

@@ -4,6 +4,7 @@ using System.Linq;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.License;
 using Cyverex.PolicyManager.Licenses;
+using LicenseCache = Cyverex.PolicyManager.Common.License.LicenseCache;
 
 namespace Cyverex.PolicyManager.MigrateRules
 {

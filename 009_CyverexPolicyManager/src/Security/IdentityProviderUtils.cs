@@ -8,14 +8,14 @@ namespace Cyverex.PolicyManager.Security
     {
         internal static OktaSettings GetOktaSettings(DbManager dbManager)
         {
-            string oktaSettings = dbManager.GetExtSettings("OktaExt");
+            var oktaSettings = dbManager.GetExtSettings("OktaExt");
             OktaSettings ret = OktaSettingsBuilder.BuildFromSettings(oktaSettings);
             return ret;
         }
 
         internal static Ms365ExtSettings GetMs365Settings(DbManager dbManager)
         {
-            string ms365Settings = dbManager.GetExtSettings("Office365Ext");
+            var ms365Settings = dbManager.GetExtSettings("Office365Ext");
             Ms365ExtSettings ret = Ms365ExtSettingsBuilder.BuildFromSettings(ms365Settings);
             return ret;
         }

@@ -8,10 +8,10 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Security;
-using Resource = Cyverex.Graph.PowerShell.Model.Resource;
 
 namespace Cyverex.PolicyManager.Security
 {
+    using Resource = Cyverex.Graph.PowerShell.Model.Resource;
     /// <summary>
     /// Looks up a Microsoft 365 user through PowerShell sessions and turns the directory record and
     /// transitive group memberships into Ms365Identity claims.
