@@ -37,5 +37,10 @@ namespace Cyverex.Api.OData.Admin.Contracts.Model
         /// Web queries belonging to this unit, exposed as a queryable set.
         /// </summary>
         public IQueryable<webQuery> WebQueries { get; set; }
+
+        /// <summary>
+        /// The unit's place in the menu.
+        /// </summary>
+        public int Order { get; set; }
     }
 }

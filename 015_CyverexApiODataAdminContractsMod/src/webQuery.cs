@@ -14,6 +14,12 @@ namespace Cyverex.Api.OData.Admin.Contracts.Model
         public IQueryable<webAction> WebActions { get; set; }
 
         /// <summary>
+        /// The columns of the result grid and the web actions of the query's menu.
+        /// </summary>
+        public IEnumerable<gridColumn> GridColumns { get; set; }
+        public IEnumerable<menuCommand> MenuCommands { get; set; }
+
+        /// <summary>
         /// Get-only and contained, so results are reached through the query and not assigned by
         /// clients.
         /// </summary>

@@ -7,3 +7,4 @@ namespace Cyverex.Api.Core.Contracts.WebActionSchemes { }
 namespace Cyverex.Graph.Common.FunctionResult { }
 namespace Cyverex.PolicyManager.Common.ManagementPackEntities { }
 namespace Cyverex.PolicyManager.Common.Rule { }
+namespace Cyverex.Api.OData.Admin.Contracts.Misc { }

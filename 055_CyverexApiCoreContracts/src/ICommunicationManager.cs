@@ -62,6 +62,10 @@ namespace Cyverex.Api.Core.Contracts
 
         AdminUnitWebQuery GetAdminUnit(AuthenticationInfo authInfo, Guid auId);
 
+        bool AddAdminUnit(AuthenticationInfo authInfo, AdminUnitWebQuery auWq);
+
+        bool DeleteAdminUnit(AuthenticationInfo authInfo, Guid auId);
+
         /// <summary>
         /// Extra parameters travel as ExtSetVal lists, as in RunReusableActionRule.
         /// </summary>
@@ -122,6 +126,16 @@ namespace Cyverex.Api.Core.Contracts
         List<ExtSetVal> GetExtSetting(AuthenticationInfo authInfo, string extID);
 
         PolicyManagerSettings GetPolicyManagerSettings(AuthenticationInfo authInfo);
+
+        UserResourcesAccessList GetResourcesAccessList(AuthenticationInfo authInfo);
+
+        List<PolicyManager.Common.AttrPolicyHelper.ScopeActionInfo> GetScopesLimitInfo(AuthenticationInfo authInfo);
+
+        AttributePolicyHolder GetAttributePolicyInfo(AuthenticationInfo authInfo, bool raw);
+
+        string GetObjectHistoryHTML(AuthenticationInfo authInfo, string objectId, bool userActivity);
+
+        PolicyManager.Common.Misc.DownloadReportAnswer DownloadReport(AuthenticationInfo authInfo, PolicyManager.Common.Misc.DownloadReportQuery query);
 
         #endregion Admin
     }

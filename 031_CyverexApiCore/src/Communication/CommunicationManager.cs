@@ -899,5 +899,90 @@ namespace Cyverex.Api.Core.Communication
             return ret;
         }
         #endregion
+
+        #region Reports
+        /// <summary>
+        /// An object's change history, or with userActivity the user's activity, as the service renders it in HTML.
+        /// </summary>
+        public string GetObjectHistoryHTML(AuthenticationInfo authInfo, string objectId, bool userActivity)
+        {
+            string ret = null;
+            try
+            {
+                var client = GetRunHistoryManagerClient();
+                client.Using(authInfo, channel => ret = channel.GetObjectHistoryHTML(objectId, userActivity));
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+
+        public Cyverex.PolicyManager.Common.Misc.DownloadReportAnswer DownloadReport(AuthenticationInfo authInfo, Cyverex.PolicyManager.Common.Misc.DownloadReportQuery query)
+        {
+            Cyverex.PolicyManager.Common.Misc.DownloadReportAnswer ret = null;
+            try
+            {
+                var client = GetRunHistoryManagerClient();
+                client.Using(authInfo, channel => ret = channel.DownloadReport(query));
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+        #endregion
+
+        #region Access
+        /// <summary>
+        /// The resources the caller may reach, as the service works them out for the caller's identity.
+        /// </summary>
+        public UserResourcesAccessList GetResourcesAccessList(AuthenticationInfo authInfo)
+        {
+            UserResourcesAccessList ret = null;
+            try
+            {
+                var client = GetServiceInfoClient();
+                client.Using(authInfo, channel => ret = channel.GetResourcesAccessList());
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+
+        public List<Cyverex.PolicyManager.Common.AttrPolicyHelper.ScopeActionInfo> GetScopesLimitInfo(AuthenticationInfo authInfo)
+        {
+            List<Cyverex.PolicyManager.Common.AttrPolicyHelper.ScopeActionInfo> ret = null;
+            try
+            {
+                var client = GetSettingsManagerClient();
+                client.Using(authInfo, channel => ret = channel.GetScopesLimitInfo());
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+
+        public AttributePolicyHolder GetAttributePolicyInfo(AuthenticationInfo authInfo, bool raw)
+        {
+            AttributePolicyHolder ret = null;
+            try
+            {
+                var client = GetSettingsManagerClient();
+                client.Using(authInfo, channel => ret = channel.GetAttributePolicyInfo(raw));
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+        #endregion
     }
 }

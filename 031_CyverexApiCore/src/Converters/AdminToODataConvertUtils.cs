@@ -20,14 +20,14 @@ namespace Cyverex.Api.Core.Converters
 {
     internal static class AdminToODataConvertUtils
     {
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.command> ConvertCommands(IEnumerable<Cyverex.PolicyManager.Common.CmdLetCommand> commands)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.command> ConvertCommands(this IEnumerable<Cyverex.PolicyManager.Common.CmdLetCommand> commands)
         {
             if (commands == null)
                 return null;
             return GraphObjectEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.command>.Create(() => commands.Select(ConvertCommand));
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.idValuePair> ConvertExtSetVals(IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.idValuePair> ConvertExtSetVals(this IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars)
         {
             if (vars == null)
                 return null;
@@ -35,7 +35,7 @@ namespace Cyverex.Api.Core.Converters
                 () => vars.Select(ConvertExtSetVal));
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.settingValue> ConvertExtSetValsSettings(IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars, IConverterContext convertContext, Guid ruileId)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.settingValue> ConvertExtSetValsSettings(this IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars, IConverterContext convertContext, Guid ruileId)
         {
             if (vars == null)
                 return null;
@@ -73,7 +73,7 @@ namespace Cyverex.Api.Core.Converters
             return result;
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.nameValuePair> ConvertCategories(IEnumerable<Cyverex.PolicyManager.Common.Category> categories)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.nameValuePair> ConvertCategories(this IEnumerable<Cyverex.PolicyManager.Common.Category> categories)
         {
             if (categories == null)
                 return null;
@@ -81,7 +81,7 @@ namespace Cyverex.Api.Core.Converters
                 () => categories.Select(ConvertCategory));
         }
 
-        internal static List<string> ConvertFormId(string formId)
+        internal static List<string> ConvertFormId(this string formId)
         {
             if (!String.IsNullOrWhiteSpace(formId))
             {
@@ -99,7 +99,7 @@ namespace Cyverex.Api.Core.Converters
             return reusableActions.Select(d => d.ToString()).ToList();
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.formSettingOverride> ConvertFormOverrides(List<Cyverex.PolicyManager.Common.PoShSettingOverride> formOverrides)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.formSettingOverride> ConvertFormOverrides(this List<Cyverex.PolicyManager.Common.PoShSettingOverride> formOverrides)
         {
             if (formOverrides == null)
                 return null;
@@ -115,7 +115,7 @@ namespace Cyverex.Api.Core.Converters
                 () => objects.Select(ConvertObjectIdenitty));
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.membershipRule> ConvertGroupMembershipRules(IEnumerable<Cyverex.PolicyManager.Common.GroupMembershipRule> membershipRules)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.membershipRule> ConvertGroupMembershipRules(this IEnumerable<Cyverex.PolicyManager.Common.GroupMembershipRule> membershipRules)
         {
             if (membershipRules == null)
                 return null;
@@ -123,7 +123,7 @@ namespace Cyverex.Api.Core.Converters
                 () => membershipRules.Select(ConvertMembershipRule));
         }
 
-        internal static List<string> ConvertStringCollection(IEnumerable<string> strings)
+        internal static List<string> ConvertStringCollection(this IEnumerable<string> strings)
         {
             if (strings == null)
                 return null;
@@ -485,7 +485,7 @@ namespace Cyverex.Api.Core.Converters
         /// Web queries flagged isService are excluded here. A missing WebFormDefinition counts as
         /// not a service.
         /// </summary>
-        internal static bool IsWebQuery(PmLib.PolicyRule rule)
+        internal static bool IsWebQuery(this PmLib.PolicyRule rule)
         {
             return rule != null &&
                 rule is PmLib.PSQueryPolicyRule &&
@@ -499,6 +499,17 @@ namespace Cyverex.Api.Core.Converters
             return rule != null &&
                 rule is PmLib.PSQueryPolicyRule &&
                 rule.Type == PmLib.RuleTypeHandleEnum.WebQueryService;
+        }
+
+        /// <summary>
+        /// A form rule whose form definition allows it as an object picker.
+        /// </summary>
+        internal static bool IsObjectPicker(PmLib.PolicyRule rule)
+        {
+            return rule is PmLib.PSQueryPolicyRule queryRule
+                   && queryRule.Type == PmLib.RuleTypeHandleEnum.Form
+                   && queryRule.WebFormDefinition != null
+                   && queryRule.WebFormDefinition.Flags.HasFlag(PmLib.RulesFlagsEnum.AllowObjectPicker);
         }
 
         /// <summary>
@@ -630,7 +641,7 @@ namespace Cyverex.Api.Core.Converters
             };
         }
 
-        internal static OData.Admin.Contracts.Model.schedule ConvertPmSchedule(PmLib.PmSchedule schedule)
+        internal static OData.Admin.Contracts.Model.schedule ConvertPmSchedule(this PmLib.PmSchedule schedule)
         {
             if (schedule != null)
             {
@@ -831,7 +842,7 @@ namespace Cyverex.Api.Core.Converters
             return scheduleMonthWeekNumberType.None;
         }
 
-        internal static OData.Admin.Contracts.Model.actorInfo ConvertCreatorInfo(PmLib.CreatorInfo creatorInfo)
+        internal static OData.Admin.Contracts.Model.actorInfo ConvertCreatorInfo(this PmLib.CreatorInfo creatorInfo)
         {
             if (creatorInfo != null)
             {
@@ -904,7 +915,7 @@ namespace Cyverex.Api.Core.Converters
             return null;
         }
 
-        internal static Cyverex.Api.OData.Admin.Contracts.Model.webFormDefinition ConvertWebFormDefinition(PmLib.WebFormDefinition webFormDefinition)
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.webFormDefinition ConvertWebFormDefinition(this PmLib.WebFormDefinition webFormDefinition)
         {
             if (webFormDefinition != null)
             {
@@ -1038,7 +1049,7 @@ namespace Cyverex.Api.Core.Converters
             }
         }
 
-        internal static Cyverex.Api.OData.Admin.Contracts.Model.approvalSettings ConvertApprovalSettings(ApprovalSettings approvalSettings)
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.approvalSettings ConvertApprovalSettings(this ApprovalSettings approvalSettings)
         {
             if (approvalSettings != null)
             {
@@ -1053,7 +1064,7 @@ namespace Cyverex.Api.Core.Converters
             return null;
         }
 
-        internal static Cyverex.Api.OData.Admin.Contracts.Model.restrictionSettings ConvertApprovalSettings(RestrictionSettings restrictionSettings)
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.restrictionSettings ConvertApprovalSettings(this RestrictionSettings restrictionSettings)
         {
             if (restrictionSettings != null)
             {
@@ -1139,7 +1150,7 @@ namespace Cyverex.Api.Core.Converters
             }
         }
 
-        internal static ICollection<Cyverex.Api.OData.Admin.Contracts.Model.notificationRule> ConvertWorkItemNotificationConfig(WorkItemNotificationConfig notificationItems)
+        internal static ICollection<Cyverex.Api.OData.Admin.Contracts.Model.notificationRule> ConvertWorkItemNotificationConfig(this WorkItemNotificationConfig notificationItems)
         {
             if (notificationItems == null)
                 return null;

@@ -19,22 +19,22 @@ namespace Cyverex.Api.Core.Converters
         /// </summary>
         internal const string BlankForm = "PM.Ext.Utils.blankform";
 
-        internal static List<CmdLetCommand> ConvertCommands(IEnumerable<command> commands)
+        internal static List<CmdLetCommand> ConvertCommands(this IEnumerable<command> commands)
         {
             return commands?.Select(ConvertCommand).ToList();
         }
 
-        internal static List<ExtSetVal> ConvertExtSetVals(IEnumerable<idValuePair> vars)
+        internal static List<ExtSetVal> ConvertExtSetVals(this IEnumerable<idValuePair> vars)
         {
             return vars?.Select(ConvertExtSetVal).ToList();
         }
 
-        internal static List<Category> ConvertCategories(IEnumerable<nameValuePair> categories)
+        internal static List<Category> ConvertCategories(this IEnumerable<nameValuePair> categories)
         {
             return categories?.Select(ConnvertCategory).ToList();
         }
 
-        internal static string ConvertFormId(List<string> formIds)
+        internal static string ConvertFormId(this List<string> formIds)
         {
             // Ids are joined with commas and no escaping, so an id that itself contains a comma
             // cannot be told apart after joining. Example: ["a","b"] becomes "a,b". An empty list
@@ -50,7 +50,7 @@ namespace Cyverex.Api.Core.Converters
             return guids?.ToList();
         }
 
-        internal static List<PoShSettingOverride> ConvertFormOverrides(IEnumerable<formSettingOverride> formOverrides)
+        internal static List<PoShSettingOverride> ConvertFormOverrides(this IEnumerable<formSettingOverride> formOverrides)
         {
             return formOverrides != null ? formOverrides.Select(ConvertPoShSettingOverride).ToList() : null;
         }
@@ -60,7 +60,7 @@ namespace Cyverex.Api.Core.Converters
             return objects != null ? objects.Select(ConvertObjectIdenitty).ToList() : null;
         }
 
-        internal static List<GroupMembershipRule> ConvertGroupMembershipRules(IEnumerable<membershipRule> membershipRules)
+        internal static List<GroupMembershipRule> ConvertGroupMembershipRules(this IEnumerable<membershipRule> membershipRules)
         {
             return membershipRules != null ? membershipRules.Select(ConvertMembershipRule).ToList() : null;
         }
@@ -113,7 +113,7 @@ namespace Cyverex.Api.Core.Converters
             } : null;
         }
 
-        internal static PmSchedule ConvertSchedule(schedule schedule)
+        internal static PmSchedule ConvertSchedule(this schedule schedule)
         {
             // All four sub-schedules are converted whatever ScheduleType says. Whichever ones the
             // request supplies are carried over, and the rest stay null.
@@ -384,7 +384,7 @@ namespace Cyverex.Api.Core.Converters
             }
         }
 
-        internal static CreatorInfo ConvertCreatorInfo(actorInfo actorInfo)
+        internal static CreatorInfo ConvertCreatorInfo(this actorInfo actorInfo)
         {
             return actorInfo != null ? new CreatorInfo()
             {
@@ -495,7 +495,7 @@ namespace Cyverex.Api.Core.Converters
             } : null;
         }
 
-        internal static WebFormDefinition ConvertWebFormDefinition(webFormDefinition webFormDefinition)
+        internal static WebFormDefinition ConvertWebFormDefinition(this webFormDefinition webFormDefinition)
         {
             return webFormDefinition != null ? new WebFormDefinition()
             {
@@ -572,7 +572,7 @@ namespace Cyverex.Api.Core.Converters
         /// The fully qualified type names tell the internal ApprovalSettings and
         /// RestrictionSettings apart from the contract types of the same name in lower case.
         /// </summary>
-        internal static Cyverex.PolicyManager.Common.Interfaces.ApprovalSettings ConvertApprovalSettings(approvalSettings approvalSettings)
+        internal static Cyverex.PolicyManager.Common.Interfaces.ApprovalSettings ConvertApprovalSettings(this approvalSettings approvalSettings)
         {
             return approvalSettings != null ?
                 new Cyverex.PolicyManager.Common.Interfaces.ApprovalSettings
@@ -588,7 +588,7 @@ namespace Cyverex.Api.Core.Converters
         /// This overload takes restrictionSettings and returns RestrictionSettings even though it
         /// is named ConvertApprovalSettings. Overload resolution picks it by the argument type.
         /// </summary>
-        internal static Cyverex.PolicyManager.Common.Interfaces.RestrictionSettings ConvertApprovalSettings(restrictionSettings restrictionSettings)
+        internal static Cyverex.PolicyManager.Common.Interfaces.RestrictionSettings ConvertApprovalSettings(this restrictionSettings restrictionSettings)
         {
             return restrictionSettings != null ?
                 new Cyverex.PolicyManager.Common.Interfaces.RestrictionSettings
@@ -711,7 +711,7 @@ namespace Cyverex.Api.Core.Converters
             }
         }
 
-        internal static WorkItemNotificationConfig ConvertWorkItemNotificationConfig(IEnumerable<notificationRule> notificationItems)
+        internal static WorkItemNotificationConfig ConvertWorkItemNotificationConfig(this IEnumerable<notificationRule> notificationItems)
         {
             var list = ConvertWorkItemNotificationItems(notificationItems);
             // A null rule list gives a null config. An empty list gives a config with no children,

@@ -116,10 +116,7 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         private static bool IsObjectPickerRule(PSQueryPolicyRule rule)
         {
-            return rule != null
-                   && rule.Type == RuleTypeHandleEnum.Form
-                   && rule.WebFormDefinition != null
-                   && rule.WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.AllowObjectPicker);
+            return AdminToODataConvertUtils.IsObjectPicker(rule);
         }
         
         private static objectPicker PostProcessRule(AuthenticationInfo authInfo, objectPicker objectPicker,

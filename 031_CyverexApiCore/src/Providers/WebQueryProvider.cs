@@ -140,6 +140,16 @@ namespace Cyverex.Api.Core.Providers
 							.Select(d => PostProcessRule(authInfo, d, runHistoryProvider, allRules))
 						.AsQueryable();
 		}
+
+		public webQuery Add(AuthenticationInfo authInfo, webQuery rule)
+		{
+			throw new NotImplementedException();
+		}
+
+		public bool Delete(AuthenticationInfo authInfo, string id)
+		{
+			throw new NotImplementedException();
+		}
 		#endregion
 
 		#region Misc

@@ -5,6 +5,8 @@ namespace Cyverex.Api.Core.Services
     using System.Linq;
     using Cyverex.Api.Core.Contracts.Security;
     using Cyverex.PolicyManager.Common;
+    using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
+    using Misc = Cyverex.PolicyManager.Common.Misc;
 
     /// <summary>
     /// Answers permission questions for a signed-in session. Holders of the GlobalAdmin, Helpdesk

@@ -8,6 +8,7 @@ namespace Cyverex.Api.Core.Services
     using Cyverex.Api.Core.Contracts.Security;
     using Cyverex.Api.Graph.Contracts.Exceptions;
     using Cyverex.PolicyManager.Common;
+    using Misc = Cyverex.PolicyManager.Common.Misc;
 
     internal sealed class AdminUnitService : Contracts.Services.IAdminUnitService
     {

@@ -82,7 +82,7 @@ namespace Cyverex.Api.Graph.Model
         /// Returns the default when the dictionary is missing, the key is absent, or the stored
         /// value is not a T. A stored null also gives the default.
         /// </summary>
-        internal T GetValue<T>(String name, T defaultValue)
+        internal T GetValue<T>(String name, T defaultValue = default(T))
         {
             Object value;
             if (this.DynamicProperties == null ||
