@@ -15,6 +15,7 @@ namespace Cyverex.Api.OAuth
     {
         public void Configuration(IAppBuilder app)
         {
+            DataProtectors.UseProtectedDataWhereNoDpapi(app);
             app.SetDefaultSignInAsAuthenticationType("External");
 
             app.Use(typeof(ErrorHandler));

@@ -22,6 +22,7 @@ namespace Cyverex.Api.OAuth
     {
         public void Configuration(IAppBuilder app)
         {
+            DataProtectors.UseProtectedDataWhereNoDpapi(app);
             app.SetDefaultSignInAsAuthenticationType("External");
             app.Use(typeof(ErrorHandler));
             app.Use(typeof(MsalOpenIdHandler));

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Microsoft.Owin.Security.DataProtection;
+using Owin;
 
 namespace Cyverex.Api.Core.Contracts.Security
 {
@@ -47,12 +48,30 @@ namespace Cyverex.Api.Core.Contracts.Security
         }
 
         /// <summary>
+        /// Where System.Security has no DpapiDataProtector (Mono), the application's own protectors (those Katana's
+        /// middleware makes for what it protects by default) are ProtectedData protectors too; elsewhere Katana's
+        /// DPAPI provider stays.
+        /// </summary>
+        public static void UseProtectedDataWhereNoDpapi(IAppBuilder app)
+        {
+            if (!HasDpapi())
+            {
+                app.SetDataProtectionProvider(new ProtectedDataProtectionProvider());
+            }
+        }
+
+        private static bool HasDpapi()
+        {
+            return typeof(ProtectedData).Assembly.GetType("System.Security.Cryptography.DpapiDataProtector") != null;
+        }
+
+        /// <summary>
         /// The DPAPI protector for the purposes; where System.Security has no DpapiDataProtector (Mono), a
         /// ProtectedData protector that takes the purposes as entropy.
         /// </summary>
         private static DataProtector CreateDpapi(string applicationName, string primaryPurpose, params string[] specificPurpose)
         {
-            if (typeof(ProtectedData).Assembly.GetType("System.Security.Cryptography.DpapiDataProtector") == null)
+            if (!HasDpapi())
             {
                 return new ProtectedDataProtector(applicationName, primaryPurpose, specificPurpose);
             }

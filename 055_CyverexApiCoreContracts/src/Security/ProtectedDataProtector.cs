@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Microsoft.Owin.Security.DataProtection;
 
 namespace Cyverex.Api.Core.Contracts.Security
 {
@@ -27,6 +28,17 @@ namespace Cyverex.Api.Core.Contracts.Security
         protected override byte[] ProviderUnprotect(byte[] encryptedData)
         {
             return ProtectedData.Unprotect(encryptedData, GetHashedPurpose(), DataProtectionScope.CurrentUser);
+        }
+    }
+
+    /// <summary>
+    /// Katana's data protection provider in the form of its DPAPI one, over <see cref="ProtectedDataProtector"/>.
+    /// </summary>
+    internal sealed class ProtectedDataProtectionProvider : IDataProtectionProvider
+    {
+        public IDataProtector Create(params string[] purposes)
+        {
+            return new SessionDataProtector(new ProtectedDataProtector("Cyverex.Api", "Microsoft.Owin.Security.IDataProtector", purposes));
         }
     }
 }
