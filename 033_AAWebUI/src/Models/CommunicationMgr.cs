@@ -389,7 +389,7 @@ namespace AAWebUI.Models
             return res;
         }
 
-        public List<TimeSavingRecord> GetTimeSaveRecordsRange(DashboardReportTypeEnum type, string tag)
+        public List<TimeSavingRecord> GetTimeSaveRecordsRange(DashboardReportTypeEnum type, string tag = null)
         {
             var res = new List<TimeSavingRecord>();
             try
