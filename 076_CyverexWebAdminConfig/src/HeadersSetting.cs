@@ -17,18 +17,19 @@ namespace Cyverex.WebAdminConfig
         /// <summary>Writes the settings that differ; returns whether anything was changed (the caller commits then).</summary>
         public bool Update(ServerManager serverManager, string siteName, string applicationName)
         {
-            return Apply(serverManager, siteName + applicationName, true);
+            return Apply(serverManager, siteName, applicationName, true);
         }
 
         /// <summary>Whether any of the settings differs from what <see cref="Update"/> writes.</summary>
         public bool IsUpdateRequired(ServerManager serverManager, string siteName, string applicationName)
         {
-            return Apply(serverManager, siteName + applicationName, false);
+            return Apply(serverManager, siteName, applicationName, false);
         }
 
-        private static bool Apply(ServerManager serverManager, string locationPath, bool write)
+        private static bool Apply(ServerManager serverManager, string siteName, string applicationName, bool write)
         {
             var changed = false;
+            var locationPath = siteName + applicationName;
             var hostConfig = serverManager.GetApplicationHostConfiguration();
 
             // X-Powered-By comes from the custom headers IIS adds; HSTS goes in the same list.
@@ -67,7 +68,7 @@ namespace Cyverex.WebAdminConfig
             }
 
             // X-AspNet-Version: ASP.NET's own header, switched off in the application's web.config.
-            var httpRuntime = serverManager.GetWebConfiguration(locationPath).GetSection("system.web/httpRuntime");
+            var httpRuntime = serverManager.GetWebConfiguration(siteName, applicationName).GetSection("system.web/httpRuntime");
             if (!Equals(httpRuntime["enableVersionHeader"], false))
             {
                 changed = true;

@@ -29,6 +29,8 @@ namespace Microsoft.Web.Administration
 
         public Configuration GetWebConfiguration(string siteName) => new Configuration();
 
+        public Configuration GetWebConfiguration(string siteName, string virtualPath) => new Configuration();
+
         public void CommitChanges()
         {
         }
