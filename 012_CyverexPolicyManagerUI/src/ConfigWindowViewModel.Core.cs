@@ -11,7 +11,8 @@ namespace Cyverex.PolicyManagerUI
     public partial class ConfigWindowViewModel : VMBase
     {
         private bool _isBusy;
-        private LeftTreeItem _selItem;
+        // VMBase: the busy check (IsBusyEx) also tests the selection as a ConfigWindowViewModel
+        private VMBase _selItem;
         private MTObservableCollection<LeftTreeItem> _leftTreeItems = new MTObservableCollection<LeftTreeItem>();
         private ReplicationRoleEnum _replicationRole;
         private string _upnName;
@@ -35,7 +36,7 @@ namespace Cyverex.PolicyManagerUI
 
         public LeftTreeItem SelItem
         {
-            get { return _selItem; }
+            get { return _selItem as LeftTreeItem; }
             set
             {
                 _selItem = value;

@@ -32,6 +32,11 @@ namespace Cyverex.PolicyManagerUI
 
         public bool IsRunbook { get; set; }
 
+        /// <summary>
+        /// A view model that shows this node outside the tree (a wizard page) and is refreshed when the node changes.
+        /// </summary>
+        public VMBase InjectedParent { get; set; }
+
         public bool IsBusy
         {
             get { return _isBusy; }

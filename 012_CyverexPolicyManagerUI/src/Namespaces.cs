@@ -28,7 +28,6 @@ namespace Cyverex.PolicyManager.Common.RemoteSession { }
 namespace Cyverex.PolicyManager.Common.Tasks { }
 namespace Cyverex.PolicyManager.Common.UserGroup { }
 namespace Cyverex.PolicyManager.Common.Utilities { }
-namespace Cyverex.PolicyManager.Common.Workday { }
 namespace Cyverex.PolicyManager.Common.XmlTemplate { }
 namespace Cyverex.PolicyManager.CommonUI { }
 namespace Cyverex.PolicyManager.Framework.O365Ext { }
@@ -95,3 +94,5 @@ namespace Cyverex.PolicyManagerUI.ViewModels { }
 namespace Cyverex.PowerShellLib.View { }
 namespace Cyverex.PowerShellLib.View.Jeapp { }
 namespace Cyverex.WPFBaseDialog { }
+namespace PolicyManagerUI.SPRunbook { }
+namespace CodeEditor { }

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Linq;
 using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common;
+using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 using Cyverex.PolicyManagerUI.Dialogs;
 using Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker;
 using Cyverex.PolicyManagerUI.Utils;

@@ -637,7 +637,7 @@ namespace Cyverex.PolicyManagerUI
             if (rolesMainItem != null)
             {   
                 // Find it
-                foreach (var item in rolesMainItem.Children)
+                foreach (var item in rolesMainItem.Children.OfType<RoleItem>())
                 {
                     // Attempt to find a match with the parent container
                     if (item.RoleData.RoleType == RoleTypeEnum.AuMemberships)
@@ -805,7 +805,7 @@ namespace Cyverex.PolicyManagerUI
                     if (rolesMainItem != null)
                     {   
                         // Find it
-                        foreach (var item in rolesMainItem.Children)
+                        foreach (var item in rolesMainItem.Children.OfType<RoleItem>())
                         {
                             // Attempt to find a match with the parent container
                             if (item.RoleData.RoleType == RoleTypeEnum.AuMemberships)

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Data;
 using System.Windows.Input;
 using Cyverex.CommonUI;
+using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.LicenseProfiles;
 using Cyverex.PolicyManagerUI.CmdLetsUI;
 using Cyverex.PolicyManagerUI.TreeItems;

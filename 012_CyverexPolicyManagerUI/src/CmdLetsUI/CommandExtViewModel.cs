@@ -344,7 +344,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         /// <summary>
         /// Initializes a new instance of the CommandExtViewModel class.
         /// </summary>
-        private CommandExtViewModel()
+        protected CommandExtViewModel()
         {
         }
 
@@ -524,7 +524,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             PoShCommand psCommand,
             Window parentHWND,
             bool showBehaviorSection,
-            CmdLetCommand cmd)
+            CmdLetCommand cmd,
+            CommandExtViewModel viewModel = null)
         {
             // psCommand is dereferenced below without a check, so it must not be null either.
             if (commandInfo == null)
@@ -532,7 +533,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 throw new ArgumentNullException(nameof(commandInfo));
             }
 
-            CommandExtViewModel viewModel = new CommandExtViewModel();
+            viewModel = viewModel ?? new CommandExtViewModel();
             viewModel.Label = psCommand.Label;
             viewModel.EnabledInFreeWareMode = psCommand.EnabledInFreeWareMode;
             // A blank or whitespace label falls back to the command name.

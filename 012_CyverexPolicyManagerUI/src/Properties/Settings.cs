@@ -90,5 +90,12 @@ namespace Cyverex.PolicyManagerUI.Properties
             get { return (bool)this[nameof(ClearLogs)]; }
             set { this[nameof(ClearLogs)] = value; }
         }
+
+        [UserScopedSetting]
+        public string LastExecutionHistoryVisit
+        {
+            get { return (string)this[nameof(LastExecutionHistoryVisit)]; }
+            set { this[nameof(LastExecutionHistoryVisit)] = value; }
+        }
     }
 }

@@ -9,6 +9,7 @@ using System.Windows.Input;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
 {
+    using PasswordPolicy = Cyverex.PolicyManager.Common.PasswordPolicy.PasswordPolicy;
     /// <summary>
     /// View model for the password rule dialog; every property reads and writes straight through to
     /// PasswordPolicyObject, so that object must be set before any binding reads it.

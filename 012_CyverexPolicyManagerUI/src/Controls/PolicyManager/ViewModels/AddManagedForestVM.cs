@@ -5,6 +5,7 @@ using Cyverex.PolicyManager.Common.Interfaces;
 using Cyverex.PolicyManagerUI.Properties;
 using Resources = Cyverex.PolicyManagerUI.Properties.Resources;
 using Cyverex.PolicyManagerUI.View;
+using Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
