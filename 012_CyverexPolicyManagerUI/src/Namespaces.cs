@@ -86,7 +86,6 @@ namespace Cyverex.PolicyManagerUI.ToolsView.EdisovoverySettings { }
 namespace Cyverex.PolicyManagerUI.Tree { }
 namespace Cyverex.PolicyManagerUI.TreeItems.Roles { }
 namespace Cyverex.PolicyManagerUI.VAU { }
-namespace Cyverex.PolicyManagerUI.View.MigrateRulesWizardView { }
 namespace Cyverex.PolicyManagerUI.View.MultiValueControls { }
 namespace Cyverex.PolicyManagerUI.View.Preview { }
 namespace Cyverex.PolicyManagerUI.ViewModel { }

@@ -1,5 +1,5 @@
 // Stand-in for AvalonEdit (not served here): a plain text editor control holding its text in a TextDocument; no
-// syntax colouring, folding or search panel is drawn.
+// syntax colouring, folding markers or search panel is drawn (the foldings are computed: Folding.cs).
 using System;
 using System.Windows.Controls;
 using ICSharpCode.AvalonEdit.Document;
@@ -23,6 +23,7 @@ namespace ICSharpCode.AvalonEdit
             set
             {
                 TextArea.Document = value ?? new TextDocument();
+                Select(0, 0);
                 OnTextChanged(EventArgs.Empty);
             }
         }
@@ -33,6 +34,7 @@ namespace ICSharpCode.AvalonEdit
             set
             {
                 TextArea.Document.Text = value ?? string.Empty;
+                Select(0, 0);
                 OnTextChanged(EventArgs.Empty);
             }
         }
@@ -40,6 +42,26 @@ namespace ICSharpCode.AvalonEdit
         public TextArea TextArea { get; }
 
         public IHighlightingDefinition SyntaxHighlighting { get; set; }
+
+        public int SelectionStart { get; private set; }
+
+        public int SelectionLength { get; private set; }
+
+        public string SelectedText
+        {
+            get { return Text.Substring(SelectionStart, SelectionLength); }
+        }
+
+        /// <summary>
+        /// Selects the text from start on, length characters long (AvalonEdit throws for a range outside the text).
+        /// </summary>
+        public void Select(int start, int length)
+        {
+            if (start < 0 || length < 0 || start + length > Document.TextLength)
+                throw new ArgumentOutOfRangeException(nameof(start), "the selection lies outside the document");
+            SelectionStart = start;
+            SelectionLength = length;
+        }
 
         protected virtual void OnTextChanged(EventArgs e)
         {
@@ -64,6 +86,13 @@ namespace ICSharpCode.AvalonEdit.Document
         public string Text { get; set; } = string.Empty;
 
         public int TextLength => Text.Length;
+
+        public void Replace(int offset, int length, string text)
+        {
+            if (offset < 0 || length < 0 || offset + length > TextLength)
+                throw new ArgumentOutOfRangeException(nameof(offset), "the range lies outside the document");
+            Text = Text.Substring(0, offset) + (text ?? string.Empty) + Text.Substring(offset + length);
+        }
     }
 }
 
@@ -112,32 +141,6 @@ namespace ICSharpCode.AvalonEdit.Highlighting
         public IHighlightingDefinition GetDefinition(string name)
         {
             return null;
-        }
-    }
-}
-
-namespace ICSharpCode.AvalonEdit.Folding
-{
-    public sealed class FoldingManager
-    {
-        private FoldingManager()
-        {
-        }
-
-        public static FoldingManager Install(TextArea textArea)
-        {
-            return new FoldingManager();
-        }
-
-        public static void Uninstall(FoldingManager manager)
-        {
-        }
-    }
-
-    public class XmlFoldingStrategy
-    {
-        public void UpdateFoldings(FoldingManager manager, TextDocument document)
-        {
         }
     }
 }

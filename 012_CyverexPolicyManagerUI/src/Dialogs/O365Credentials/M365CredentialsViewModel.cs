@@ -74,7 +74,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                         return;
                     }
 
-                    var wizard = new M365CreateAccountWizard
+                    var wizard = new O365AccountConfigureWizard
                     {
                         Owner = Hwnd
                     };

@@ -1,0 +1,22 @@
+using System.Windows;
+
+namespace Cyverex.PolicyManagerUI
+{
+    /// <summary>
+    /// Interaction logic for ConfigWindow.xaml: the console's main window. Its ConfigWindowViewModel is the
+    /// DataContext; the left tree shows LeftTreeItems and the node selected there becomes SelItem, shown beside it.
+    /// </summary>
+    public partial class ConfigWindow : Window
+    {
+        public ConfigWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (DataContext is ConfigWindowViewModel vm)
+                vm.SelItem = e.NewValue as LeftTreeItem;
+        }
+    }
+}
