@@ -61,9 +61,10 @@ namespace Cyverex.PolicyManagerUI.View
     /// match) open the find dialog over OwnerWindow, or search again for the last text. The search starts after the
     /// selection (before it when SearchUp) and wraps around the text; a match found is selected.
     /// </summary>
-    public class FindReplaceMgr
+    public class FindReplaceMgr : Cyverex.CommonUI.VMBase
     {
         private FindReplaceDialog _dialog;
+        private string _textToFind = string.Empty;
 
         public IEditor CurrentEditor { get; set; }
 
@@ -75,7 +76,15 @@ namespace Cyverex.PolicyManagerUI.View
 
         public Window OwnerWindow { get; set; }
 
-        public string TextToFind { get; set; } = string.Empty;
+        public string TextToFind
+        {
+            get { return _textToFind; }
+            set
+            {
+                _textToFind = value;
+                Notify(nameof(TextToFind));
+            }
+        }
 
         public string ReplacementText { get; set; } = string.Empty;
 
