@@ -2114,6 +2114,13 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         private static readonly System.Windows.Thickness _checkBoxControlMargin = new System.Windows.Thickness(6, 2, 2, 2);
         private static readonly System.Windows.Thickness _constBtnMargin = new System.Windows.Thickness(5, 6, 6, 6);
         private static readonly System.Windows.Thickness _constMargin = new System.Windows.Thickness(2, 2, 2, 2);
+        /// <summary>
+        /// The margin of a parameter's control, for the controls that other classes place in the grid; a list of
+        /// rows places its label and button with the same margin, and with none where it has no rows.
+        /// </summary>
+        public static System.Windows.Thickness GeneralMargin => _constMargin;
+        public static System.Windows.Thickness ObjectsWithExpressionMargin => _constMargin;
+        public static System.Windows.Thickness GeneralMarginZero => new System.Windows.Thickness(0);
         private static readonly System.Windows.Thickness _checkBoxBoldMargin = new System.Windows.Thickness(8, 7, 0, 5);
         private static readonly System.Windows.Thickness _checkBoxMargin = new System.Windows.Thickness(8, 5, 0, 5);
         private static readonly System.Windows.Thickness _topInfoMargin = new System.Windows.Thickness(2, 10, 0, 0);
