@@ -1,3 +1,4 @@
+using Misc = Cyverex.PolicyManager.Common.Misc;
 namespace Cyverex.PolicyManager
 {
     using Cyverex.PolicyManager.AccessCheck;
@@ -157,7 +158,7 @@ namespace Cyverex.PolicyManager
                     {
                         entry.Username = dnd.Value.UserName;
                         PolicyManagerWindowsService.GetLog().Trace("IsSelfServiceUserEnrolledBind UserName: {0}", entry.Username);
-                        entry.Password = SExt.ToInsecureString(dnd.Value.Password);
+                        entry.Password = Misc.SExt.ToInsecureStr(dnd.Value.Password);
                     }
 
                     PolicyManagerWindowsService.GetLog().Trace("IsSelfServiceUserEnrolled curValue >RefreshCache");
