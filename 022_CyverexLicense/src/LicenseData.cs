@@ -35,7 +35,23 @@ namespace Cyverex.License {
         /// </summary>
         TimeLimited,
 
-        Free = Freeware
+        Free = Freeware,
+
+        /// <summary>
+        /// A purchased key with an expiry date, as the policy manager service's licences name it
+        /// </summary>
+        FullKeyTimeLimited = 5,
+
+        /// <summary>
+        /// A purchased key with no expiry, as the policy manager service's licences name it
+        /// </summary>
+        FullKeyUnlimited = 6,
+
+        /// <summary>
+        /// A licence issued for a service rather than for the product's users; the policy manager service does not
+        /// count it as a licensed Office 365 extension
+        /// </summary>
+        LicenseForService = 7
     }
 
     /// <summary>
