@@ -117,7 +117,7 @@ namespace Cyverex.PolicyManagerUI
                         e.Comment = String.Format(Environment.MachineName);
                         zip.Save(fileName);
                     }
-                    FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
+                    FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
                 }
             }
             catch (Exception e)
@@ -206,11 +206,11 @@ namespace Cyverex.PolicyManagerUI
                     {
                         if (!String.IsNullOrWhiteSpace(eerd.Details))
                         {
-                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, eerd.Details);
+                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, eerd.Details);
                         }
                         else
                         {
-                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
+                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
                         }
                         // The extensions are reloaded before the modules cache is cleared, so the
                         // SettingsContrainer refill below reads the imported modules and not a

@@ -775,7 +775,7 @@ namespace Cyverex.PolicyManagerUI
                         FlatMessageBoxViewModel mbVM = new FlatMessageBoxViewModel()
                         {
                             Hwnd = mbView,
-                            WindowType = MessageBoxType.Confirm,
+                            WindowType = MessageBoxType.Question,
                             ParentHwnd = this.Hwnd,
                             Title = Resources.MessageBoxCaption,
                             Message = Resources.SendanonymousrulestatisticstoDaltator,
@@ -788,7 +788,7 @@ namespace Cyverex.PolicyManagerUI
                         // detached right after it closes.
                         mbVM.RunCustomMessageBoxCommand += ShowStatisitcs;
 
-                        mbVM.WindowType = MessageBoxType.Confirm;
+                        mbVM.WindowType = MessageBoxType.Question;
                         mbView.DataContext = mbVM;
                         mbView.ShowDialog();
                         MessageBoxResult? ret = mbVM.Result;
@@ -839,7 +839,7 @@ namespace Cyverex.PolicyManagerUI
                             {
                                 if (rslt.Result == true)
                                 {
-                                    FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Successful, Resources.MessageBoxCaption, Resources.ShareStatistics_SuccessNotify);
+                                    FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Success, Resources.MessageBoxCaption, Resources.ShareStatistics_SuccessNotify);
                                 }
                                 else
                                 {

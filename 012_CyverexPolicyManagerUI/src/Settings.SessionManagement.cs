@@ -227,7 +227,7 @@ namespace Cyverex.PolicyManagerUI
             // again.
             _settings = this.ParentVM.CommunicationManager.GetSettings();
             _initialSettings = ObjectCopier.Clone(_settings);
-            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Info, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfullyRestartRequired);
+            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfullyRestartRequired);
           }
         }
 

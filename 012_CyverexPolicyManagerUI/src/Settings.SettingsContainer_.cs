@@ -526,7 +526,7 @@ public class SupportServiceLogging : LeftTreeItem
             this.ParentVM.IsBusy = false;
             if (true == rslt)
             {
-              FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Info, Properties.Resources.MessageBoxCaption, Properties.Resources.LogSendSuccess);
+              FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, Properties.Resources.LogSendSuccess);
             }
           }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
           }

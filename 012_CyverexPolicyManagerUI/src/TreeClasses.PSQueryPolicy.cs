@@ -539,7 +539,7 @@ namespace Cyverex.PolicyManagerUI
                     catch (Exception ex)
                     {
                         FlatMessageBoxViewModel.Show(Hwnd, 
-                                                     MessageBoxType.JustOk,
+                                                     MessageBoxType.Information,
                                                      Properties.Resources.MessageBoxCaption, ex.Message);
                     }
                 }, () => RelatedRulesToRunActionsList != null && RelatedRulesToRunActionsList.SelectedItem != null);
@@ -652,7 +652,7 @@ namespace Cyverex.PolicyManagerUI
                     }
                     catch (Exception ex)
                     {
-                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.JustOk,
+                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information,
                                              Properties.Resources.MessageBoxCaption, ex.Message);
                     }
                 }, () => DataGridSelectedItems.Count > 0);

@@ -625,7 +625,7 @@ namespace Cyverex.PolicyManagerUI
                 if (!silent && DoNotShowStatus.Get(Resources.AUSuccessfullyUpdated).MbResult != MessageBoxResult.OK)
                 {
                     var oIsChecked = false;
-                    var resultMb = FlatMessageBoxViewModel.ShowChecked(ParentVM.Hwnd, MessageBoxType.YesNo, Resources.MessageBoxCaption, Resources.AUSuccessfullyUpdated, out oIsChecked);
+                    var resultMb = FlatMessageBoxViewModel.ShowChecked(ParentVM.Hwnd, MessageBoxType.Question, Resources.MessageBoxCaption, Resources.AUSuccessfullyUpdated, out oIsChecked);
                     if (oIsChecked)
                         DoNotShowStatus.Set(Resources.AUSuccessfullyUpdated, new Status { IsChecked = oIsChecked, MbResult = resultMb });
                 }
@@ -668,7 +668,7 @@ namespace Cyverex.PolicyManagerUI
                 var mdv = new FlatMessageBoxViewModel
                 {
                     Hwnd = md,
-                    WindowType = MessageBoxType.YesNoCancel,
+                    WindowType = MessageBoxType.Question,
                     ParentHwnd = Hwnd,
                     Title = Resources.MessageBoxCaption,
                     Message = "You have unsaved changes. Click No to return to the screen or Yes to save your chages.",
@@ -676,7 +676,7 @@ namespace Cyverex.PolicyManagerUI
                     MbButton = MessageBoxButton.YesNo
                 };
 
-                mdv.WindowType = MessageBoxType.YesNoCancel;
+                mdv.WindowType = MessageBoxType.Question;
                 md.DataContext = mdv;
                 md.ShowDialog();
                 if (mdv.Result != MessageBoxResult.Yes)

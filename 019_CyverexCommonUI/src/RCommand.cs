@@ -11,6 +11,11 @@ namespace Cyverex.CommonUI
         private readonly Action<object> _execute;
         private readonly Func<object, bool> _canExecute;
 
+        /// <summary>
+        /// An anonymous method with no parameter list (delegate { return true; }) fits this form and the forms below
+        /// alike; the priority makes the compiler take this one then.
+        /// </summary>
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         public RCommand(Action execute, Func<bool> canExecute = null)
             : this(execute, canExecute == null ? null : new Func<object, bool>(_ => canExecute()))
         {

@@ -401,7 +401,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
                                     // stored per message key.
                                     if (DoNotShowStatus.Get(Resources.Error_loadCommands).MbResult != System.Windows.MessageBoxResult.OK) {
                                         bool dont = false;
-                                        MessageBoxResult res = FlatMessageBoxViewModel.ShowChecked(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Ok, Resources.MessageBoxCaption, CommunicationMgr.LimitText(msg2), out dont);
+                                        MessageBoxResult res = FlatMessageBoxViewModel.ShowChecked(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Information, Resources.MessageBoxCaption, CommunicationMgr.LimitText(msg2), out dont);
                                         if (dont) {
                                             DoNotShowStatus.Set(Resources.Error_loadCommands, 
                                                 new Status() { IsChecked = dont, MbResult = res});
@@ -512,7 +512,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
                             }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                     catch (Exception e) {
-                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Ok, Resources.MessageBoxCaption, e.Message);
+                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, e.Message);
                     }
                 }, IsAddButtonEnabled);
             }
@@ -660,7 +660,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
 
                                 if (DoNotShowStatus.Get(Resources.Error_loadCommands).MbResult != System.Windows.MessageBoxResult.OK) {
                                     bool dont = false;
-                                    MessageBoxResult res = FlatMessageBoxViewModel.ShowChecked(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Ok, Resources.MessageBoxCaption, CommunicationMgr.LimitText(msg2), out dont);
+                                    MessageBoxResult res = FlatMessageBoxViewModel.ShowChecked(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Information, Resources.MessageBoxCaption, CommunicationMgr.LimitText(msg2), out dont);
                                     if (dont) {
                                         DoNotShowStatus.Set(Resources.Error_loadCommands, 
                                             new Status() { IsChecked = dont, MbResult = res});
@@ -728,7 +728,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
                         }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                     catch (Exception e) {
-                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Ok, Resources.MessageBoxCaption, e.Message);
+                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, e.Message);
                     }
                 }, IsEditButtonEnabled);
             }
@@ -787,7 +787,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
                 _parentVm.Notify("");
             }
             catch (Exception e) {
-                FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Ok, Resources.MessageBoxCaption, e.Message);
+                FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, e.Message);
             }
             return ruleID;
         }

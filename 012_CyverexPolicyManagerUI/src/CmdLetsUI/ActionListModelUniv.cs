@@ -103,7 +103,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 ParentVM.IsBusy = false;
                 if (!string.IsNullOrWhiteSpace(error))
                 {
-                    FlatMessageBoxViewModel.Show(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Ok, Resources.MessageBoxCaption,
+                    FlatMessageBoxViewModel.Show(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Information, Resources.MessageBoxCaption,
                         CommunicationMgr.LimitText(string.Format(Resources.Error_loadCommands, error)));
                 }
                 var wnd = new AddEditExtCommand();

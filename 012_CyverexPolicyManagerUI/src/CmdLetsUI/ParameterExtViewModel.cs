@@ -418,7 +418,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     // present.
                     if (Name == "FormOptimizationParametersXml" && cfg != null && cfg.HasNotOnlyTrialModules("") == false)
                     {
-                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Informational, Resources.MessageBoxCaption, @"This functionality requires product subscription license. Please, contact Daltator Sales team.");
+                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, @"This functionality requires product subscription license. Please, contact Daltator Sales team.");
                         return;
                     }
 

@@ -119,7 +119,7 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 						{
 							//just show the message
 							bool isChecked;
-							var messageBoxResult = Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.ShowChecked(this.Hwnd ?? Application.Current.MainWindow, Cyverex.CommonUI.Dialogs.MessageBoxType.Yes_No, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, CommunicationMgr.LimitText(message), out isChecked);
+							var messageBoxResult = Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.ShowChecked(this.Hwnd ?? Application.Current.MainWindow, Cyverex.CommonUI.Dialogs.MessageBoxType.Question, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, CommunicationMgr.LimitText(message), out isChecked);
 
 							if (isChecked) DoNotShowStatus.Set(Cyverex.PolicyManagerUI.Properties.Resources.Error_loadCommands, new Status() { IsChecked = isChecked, MbResult = messageBoxResult });
 						}
@@ -164,7 +164,7 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 			}
 			catch (Exception ex)
 			{
-				Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.Hwnd, Cyverex.CommonUI.Dialogs.MessageBoxType.Yes_No, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
+				Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.Hwnd, Cyverex.CommonUI.Dialogs.MessageBoxType.Question, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
 			}
 		}, IsAddButtonEnabled);
 
@@ -289,7 +289,7 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 							{
 								//just show the  message
 								bool isChecked;
-								var messageBoxResult = Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.ShowChecked(this.Hwnd ?? Application.Current.MainWindow, Cyverex.CommonUI.Dialogs.MessageBoxType.Yes_No, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, CommunicationMgr.LimitText(message), out isChecked);
+								var messageBoxResult = Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.ShowChecked(this.Hwnd ?? Application.Current.MainWindow, Cyverex.CommonUI.Dialogs.MessageBoxType.Question, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, CommunicationMgr.LimitText(message), out isChecked);
 
 								if (isChecked) DoNotShowStatus.Set(Cyverex.PolicyManagerUI.Properties.Resources.Error_loadCommands, new Status() { IsChecked = isChecked, MbResult = messageBoxResult });
 							}
@@ -358,7 +358,7 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 				}
 				catch (Exception ex)
 				{
-					Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.Hwnd, Cyverex.CommonUI.Dialogs.MessageBoxType.Yes_No, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
+					Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.Hwnd, Cyverex.CommonUI.Dialogs.MessageBoxType.Question, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
 				}
 			}
 		}, () => { return this.SelectedItem != null; });
@@ -398,7 +398,7 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 				}
 				catch (Exception ex)
 				{
-					Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.Hwnd, Cyverex.CommonUI.Dialogs.MessageBoxType.Yes_No, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
+					Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.Hwnd, Cyverex.CommonUI.Dialogs.MessageBoxType.Question, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
 				}
 			}
 		}, () => { return this.SelectedItem != null; });

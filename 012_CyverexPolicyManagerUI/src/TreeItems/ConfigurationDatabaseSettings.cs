@@ -181,7 +181,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                             {
                                 ParentVM.IsBusy = false;
                                 if (string.IsNullOrWhiteSpace(error))
-                                    FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption,
+                                    FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption,
                                       Resources.OperationCompleteSuccessfully);
                                 else
                                     FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.Error, Resources.MessageBoxCaption,
@@ -248,7 +248,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                                 {
                                     ParentVM.IsBusy = false;
                                     if (string.IsNullOrWhiteSpace(error))
-                                        FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption,
+                                        FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption,
                                               Resources.OperationCompleteSuccessfully);
                                     else
                                         FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.Error, Resources.MessageBoxCaption,

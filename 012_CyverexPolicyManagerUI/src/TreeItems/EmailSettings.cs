@@ -524,7 +524,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                             this._settings = this.CommunicationManager.GetSettings();
                             this._initialSettings = ObjectCopier.Clone(this._settings);
                             if (!IsSilentMode)
-                                FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
+                                FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
                         }
 
                     },

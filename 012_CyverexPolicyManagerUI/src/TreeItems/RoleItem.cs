@@ -609,7 +609,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 if (_initExcludeLA != ExcludeLocalAdmins && ExcludeLocalAdmins)
                 {
                     FlatMessageBoxViewModel.Show(ParentVM.Hwnd,
-                        MessageBoxType.Warn, Resources.MessageBoxCaption,
+                        MessageBoxType.Warning, Resources.MessageBoxCaption,
                         Resources.ExcludeLA_Warning);
                 }
             }
@@ -647,7 +647,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 {
                     bool isChecked;
                     MessageBoxResult mbResult = FlatMessageBoxViewModel.ShowChecked(ParentVM.Hwnd,
-                        MessageBoxType.Info,
+                        MessageBoxType.Information,
                         Resources.MessageBoxCaption,
                         Resources.RoleSuccessfullyUpdated,
                         out isChecked);

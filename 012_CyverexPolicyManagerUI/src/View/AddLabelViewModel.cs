@@ -185,7 +185,7 @@ namespace Cyverex.PolicyManagerUI.View
                         if (saveIndex != -1)
                         {
                             string msg = String.Format(Properties.Resources.LabelIsAlreadyExists, newLabel);
-                            CommonUI.Dialogs.FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Alert, Properties.Resources.MessageBoxCaption, msg);
+                            CommonUI.Dialogs.FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Warning, Properties.Resources.MessageBoxCaption, msg);
                             // The dialog stays open so the user can enter a different name.
                             return;
                         }

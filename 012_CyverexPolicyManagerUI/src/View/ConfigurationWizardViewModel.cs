@@ -494,7 +494,7 @@ namespace Cyverex.PolicyManagerUI.View
               {
                 if (_firstPage.NotifyEmail.IndexOf("@" + disabled, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                  FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Ok, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption,
+                  FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption,
                     Cyverex.PolicyManagerUI.Properties.Resources.Activaction_ProhibitedEmail);
                   return;
                 }
@@ -798,7 +798,7 @@ namespace Cyverex.PolicyManagerUI.View
                        O365AccountConfigureWizardViewModel.ShowMfaError(exSetItem.ParentVM.Hwnd, exSetItem.ParentVM.Hwnd, rslt.Details);
                      }
                      else
-                       FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Ok, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, textr);
+                       FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, textr);
                    }
                    else
                    {
@@ -884,7 +884,7 @@ namespace Cyverex.PolicyManagerUI.View
                 }
                 catch (Exception e)
                 {
-                  FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Ok, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, e.Message);
+                  FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, e.Message);
                   return;
                 }
                 // The extension page moves forward inside the continuation, so the synchronous

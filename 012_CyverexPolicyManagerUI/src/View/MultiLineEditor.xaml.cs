@@ -44,7 +44,7 @@ namespace Cyverex.PolicyManagerUI.View
 				return;
 			}
 
-			Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(Hwnd, CommonUI.Dialogs.MessageBoxType.Info, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
+			Cyverex.CommonUI.Dialogs.FlatMessageBoxViewModel.Show(Hwnd, CommonUI.Dialogs.MessageBoxType.Information, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
 		}
 		/// <summary>
 		/// Each read of the property builds a new command object.

@@ -8,7 +8,8 @@ namespace Cyverex.CommonUI.Dialogs
         Information,
         Question,
         Error,
-        Warning
+        Warning,
+        Success
     }
 
     /// <summary>

@@ -324,7 +324,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
                 {
                   bool isChecked;
                   var result = FlatMessageBoxViewModel.ShowChecked(Hwnd ?? Application.Current.MainWindow,
-                    MessageBoxType.OkOnly, Resources.MessageBoxCaption, CommunicationMgr.LimitText(errorMessage), out isChecked);
+                    MessageBoxType.Information, Resources.MessageBoxCaption, CommunicationMgr.LimitText(errorMessage), out isChecked);
                   if (isChecked)
                   {
                     DoNotShowStatus.Set(Resources.Error_loadCommands, new Status { IsChecked = isChecked, MbResult = result });
@@ -365,7 +365,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
           }
           catch (Exception ex)
           {
-            FlatMessageBoxViewModel.Show(Hwnd , MessageBoxType.OkOnly, Resources.MessageBoxCaption, ex.Message);
+            FlatMessageBoxViewModel.Show(Hwnd , MessageBoxType.Information, Resources.MessageBoxCaption, ex.Message);
           }
         }, () => true);
       }

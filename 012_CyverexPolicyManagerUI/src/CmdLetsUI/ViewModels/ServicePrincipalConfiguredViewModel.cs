@@ -116,7 +116,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                         EnableDisableWizard(false);
                         if (ex != null)
                         {
-                            FlatMessageBoxViewModel.Show(rootVm.Hwnd, MessageBoxType.OKOnly, Properties.Resources.MessageBoxCaption, ex.Message);
+                            FlatMessageBoxViewModel.Show(rootVm.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, ex.Message);
                             return;
                         }
                         // A null token without an exception ends silently. Nothing is stored, and
@@ -142,7 +142,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             {
                                 rootVm.IsBusy = false;
                                 EnableDisableWizard(false);
-                                FlatMessageBoxViewModel.Show(rootVm.Hwnd, MessageBoxType.OKOnly, Properties.Resources.MessageBoxCaption, ex1.Message);
+                                FlatMessageBoxViewModel.Show(rootVm.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, ex1.Message);
                                 return;
                             }
                             // Settings are reloaded only after a successful save; a failed save

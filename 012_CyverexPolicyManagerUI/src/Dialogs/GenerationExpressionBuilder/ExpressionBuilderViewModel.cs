@@ -330,7 +330,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                                                             try
                                                             {
                                                                 Clipboard.SetText(ResultExpression.ToXml());
-                                                                FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.ConfirmationOk, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
+                                                                FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Success, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
                                                             }
                                                             catch (Exception ex)
                                                             {
@@ -402,7 +402,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                                                                }
                                                                catch (Exception ex)
                                                                {
-                                                                   FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.ConfirmationError, Properties.Resources.MessageBoxCaption, "Wrong data format.");
+                                                                   FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, "Wrong data format.");
                                                                    PM.GetLog().Trace(ex, "CopyToClipboard");
                                                                }
                                                            },

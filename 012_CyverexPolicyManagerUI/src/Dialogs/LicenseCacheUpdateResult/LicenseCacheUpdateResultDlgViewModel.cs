@@ -102,7 +102,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.LicenseCacheUpdateResult
                 // message keeps the default.
                 if (WindowType == MessageBoxType.Error && !string.IsNullOrWhiteSpace(Message) && Message.Length > 300)
                     return 500;
-                if (WindowType == MessageBoxType.Info)
+                if (WindowType == MessageBoxType.Information)
                     return 650;
                 return 420;
             }
@@ -117,7 +117,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.LicenseCacheUpdateResult
         {
             get
             {
-                if (WindowType == MessageBoxType.Info)
+                if (WindowType == MessageBoxType.Information)
                     return 180;
                 if (WindowType == MessageBoxType.Error && !string.IsNullOrWhiteSpace(Message) && Message.Length > 300)
                     return 300;
@@ -131,7 +131,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.LicenseCacheUpdateResult
         {
             get
             {
-                if (WindowType == MessageBoxType.Info)
+                if (WindowType == MessageBoxType.Information)
                     return 300;
                 if (WindowType == MessageBoxType.Error && !string.IsNullOrWhiteSpace(Message) && Message.Length > 300)
                     return 350;
@@ -152,9 +152,9 @@ namespace Cyverex.PolicyManagerUI.Dialogs.LicenseCacheUpdateResult
             {
                 if (WindowType == MessageBoxType.Warning)
                     return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xff, 0xff, 0x00));
-                if (WindowType == MessageBoxType.Info)
+                if (WindowType == MessageBoxType.Information)
                     return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0x00, 0xB0, 0xF0));
-                if (WindowType == MessageBoxType.SimpleInfo)
+                if (WindowType == MessageBoxType.Information)
                     return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0x00, 0xB0, 0x50));
                 return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xFF, 0x00, 0x00));
             }
@@ -207,7 +207,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.LicenseCacheUpdateResult
                 vm.ParentHwnd = parent;
                 // WindowType is set after ParentHwnd because its setter works out the position
                 // from the parent.
-                vm.WindowType = MessageBoxType.SimpleInfo;
+                vm.WindowType = MessageBoxType.Information;
                 vm.Title = title;
                 vm.ReportFile = reportFile;
                 dlg.DataContext = vm;

@@ -84,7 +84,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
             {
                 MessageBoxType.Warning => 480,
                 MessageBoxType.Error when !string.IsNullOrWhiteSpace(Message) && Message.Length > 300 => 500,
-                MessageBoxType.Ok      => 650,
+                MessageBoxType.Information      => 650,
                 _                      => 450
             };
             set { }
@@ -93,7 +93,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
         {
             get => WindowType switch
             {
-                MessageBoxType.Ok      => 180,
+                MessageBoxType.Information      => 180,
                 MessageBoxType.Error when !string.IsNullOrWhiteSpace(Message) && Message.Length > 300 => 400,
                 _                      => 250
             };
@@ -103,7 +103,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
         {
             get => WindowType switch
             {
-                MessageBoxType.Ok      => 300,
+                MessageBoxType.Information      => 300,
                 MessageBoxType.Error when !string.IsNullOrWhiteSpace(Message) && Message.Length > 300 => 400,
                 _                      => 250
             };
@@ -112,8 +112,8 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
         public Brush MbBrush => WindowType switch
         {
             MessageBoxType.Warning   => new SolidColorBrush(Color.FromArgb(255, 255, 255, 0)),
-            MessageBoxType.Ok        => new SolidColorBrush(Color.FromArgb(255, 0, 176, 240)),
-            MessageBoxType.Confirmed => new SolidColorBrush(Color.FromArgb(255, 0, 176, 80)),
+            MessageBoxType.Information        => new SolidColorBrush(Color.FromArgb(255, 0, 176, 240)),
+            MessageBoxType.Success => new SolidColorBrush(Color.FromArgb(255, 0, 176, 80)),
             _                        => new SolidColorBrush(Color.FromArgb(255, 255, 0, 0)),
         };
 

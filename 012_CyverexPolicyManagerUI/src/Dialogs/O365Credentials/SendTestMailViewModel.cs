@@ -94,7 +94,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                // check unless GetSettings itself returned null.
                if (!string.IsNullOrWhiteSpace(errorDetails))
                {
-                   FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.ERROR,
+                   FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error,
                                                       Properties.Resources.MessageBoxCaption,
                                                       errorDetails);
                    ParentVM.IsBusy = false;
@@ -134,7 +134,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                 // A null result is not treated as failure; the code moves on to the next step.
                 if (rslt?.Result == false)
                 {
-                    FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.ERROR,
+                    FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error,
                                                        Properties.Resources.MessageBoxCaption,
                                                        rslt?.Details);
                     ParentVM.IsBusy = false;
@@ -163,7 +163,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                     {
                         if (rslt?.Result == false)
                         {
-                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.ERROR,
+                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error,
                                                                Properties.Resources.MessageBoxCaption,
                                                                rslt?.Details);
                             ParentVM.IsBusy = false;
@@ -190,13 +190,13 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                             {
                                 if (rslt?.Result == false)
                                 {
-                                    FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.ERROR,
+                                    FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error,
                                                                        Properties.Resources.MessageBoxCaption,
                                                                        rslt?.Details);
                                 }
                                 else
                                 {
-                                    FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.SUCCESS,
+                                    FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Success,
                                                                               Properties.Resources.MessageBoxCaption,
                                                                               Properties.Resources.MailSuccess);
                                 }
@@ -226,13 +226,13 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
            {
                if (rslt?.Result == false)
                {
-                   FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.ERROR,
+                   FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error,
                                                       Properties.Resources.MessageBoxCaption,
                                                       rslt?.Details);
                }
                else
                {
-                   FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.SUCCESS,
+                   FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Success,
                                                               Properties.Resources.MessageBoxCaption,
                                                               Properties.Resources.MailSuccess);
                }

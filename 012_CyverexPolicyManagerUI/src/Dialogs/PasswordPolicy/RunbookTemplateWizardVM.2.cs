@@ -1317,7 +1317,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
                                 var msg = string.Format(Properties.Resources.LabelIsAlreadyExists, newLabel);
                                 FlatMessageBoxViewModel.Show(
                                     Hwnd,
-                                    MessageBoxType.MbError,
+                                    MessageBoxType.Error,
                                     Properties.Resources.MessageBoxCaption,
                                     msg
                                 );

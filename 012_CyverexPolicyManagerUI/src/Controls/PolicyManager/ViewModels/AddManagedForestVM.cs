@@ -193,14 +193,14 @@ namespace Cyverex.PolicyManagerUI.Controls.PolicyManager.ViewModels
                         }
                         else
                         {
-                            FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Ok, Properties.Resources.MessageBoxCaption, rslt.Details);
+                            FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, rslt.Details);
                         }
                     }
                 }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             catch (Exception ex)
             {
-                FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Ok, Properties.Resources.MessageBoxCaption, ex.Message);
+                FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, ex.Message);
             }
         }
     }
