@@ -46,7 +46,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             var licenseAction = new LicenseActionModel
             {
                 Licenses = new List<LicenseItemActionModel>(),
-                OtherLicensesAction = LicenseItemAction.None // Default is none
+                OtherLicensesAction = LicenseItemAction.Ignore // Default is none
             };
 
             if (oldLicenseAction.Children is not null)
@@ -66,9 +66,9 @@ namespace Cyverex.PolicyManager.MigrateRules
                     {
                         Id = newLicense.Id,
                         StringId = newLicense.StringId,
-                        Action = LicenseItemAction.Enable, // Default action is Enable
+                        Action = LicenseItemAction.Assign, // Default action is Enable
                         DisplayName = newLicense.DisplayName,
-                        OtherServicesAction = ServiceItemAction.None, // Default is none
+                        OtherServicesAction = ServiceItemAction.Ignore, // Default is none
                         Apps = new List<AppItemActionModel>()
                     };
                     var newItems = items;
@@ -103,7 +103,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
                         // Only runs when the old license listed children. A license with no
                         // children keeps an empty Apps list, so its services are not marked.
-                        ProcessDisabledServices(oldLicense, newLicense, newItems, ServiceItemAction.None);
+                        ProcessDisabledServices(oldLicense, newLicense, newItems, ServiceItemAction.Ignore);
                     }
 
                     licenseAction.Licenses.Add(newItems);

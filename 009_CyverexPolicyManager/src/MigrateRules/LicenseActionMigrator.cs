@@ -45,7 +45,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             LicenseActionModel newLicensesAction = new LicenseActionModel()
             {
                 Licenses = new List<LicenseItemActionModel>(),
-                OtherLicensesAction = LicenseItemAction.Revoke
+                OtherLicensesAction = LicenseItemAction.Unassign
             };
             // A blank input gives an empty root whose Children may be null. Every cached license
             // then goes through the revoke pass alone.
@@ -68,11 +68,11 @@ namespace Cyverex.PolicyManager.MigrateRules
 
                     // A legacy Skip flag keeps Skip. Any other license listed in the action is
                     // applied.
-                    LicenseItemAction licenseAction = oldLicense.Skip ? LicenseItemAction.Skip : 
-                        LicenseItemAction.Apply;
+                    LicenseItemAction licenseAction = oldLicense.Skip ? LicenseItemAction.Ignore : 
+                        LicenseItemAction.Assign;
                     // Services not listed for an applied license are revoked. Both the explicit
                     // entries and OtherServicesAction carry this.
-                    ServiceItemAction disabledServicesAction = ServiceItemAction.Revoke;
+                    ServiceItemAction disabledServicesAction = ServiceItemAction.Disable;
                     var newLicenseActionModel = new LicenseItemActionModel()
                     {
                         Id = newLicense.Id,
@@ -90,8 +90,8 @@ namespace Cyverex.PolicyManager.MigrateRules
                     {
                         // Listed services follow their license: Apply when the license applies,
                         // Skip when it is skipped.
-                        ServiceItemAction serveceItemActionEligible = licenseAction == LicenseItemAction.Apply ?
-                            ServiceItemAction.Apply : ServiceItemAction.Skip;
+                        ServiceItemAction serveceItemActionEligible = licenseAction == LicenseItemAction.Assign ?
+                            ServiceItemAction.Enable : ServiceItemAction.Ignore;
                         foreach (var oldService in oldLicense.Children)
                         {
                             ServiceCacheItem newService = newLicense.Services?
@@ -186,9 +186,9 @@ namespace Cyverex.PolicyManager.MigrateRules
                 {
                     Id = newLicenseCached.Id,
                     StringId = newLicenseCached.StringId,
-                    Action = LicenseItemAction.Revoke,
+                    Action = LicenseItemAction.Unassign,
                     DisplayName = newLicenseCached.DisplayName,
-                    OtherServicesAction = ServiceItemAction.Revoke,
+                    OtherServicesAction = ServiceItemAction.Disable,
                     Apps = new List<AppItemActionModel>()
                 };
 
@@ -199,7 +199,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                     foreach (var newServiceCached in newLicenseCached.Services)
                     {
                         // Revoke all services
-                        ServiceItemAction serveceItemActionEligible = ServiceItemAction.Revoke;
+                        ServiceItemAction serveceItemActionEligible = ServiceItemAction.Disable;
 
                         var svc = new AppItemActionModel()
                         {

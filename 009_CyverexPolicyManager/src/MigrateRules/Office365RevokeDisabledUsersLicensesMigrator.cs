@@ -137,7 +137,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             formLicenseOptions.Val = new LicenseActionModel
             {
                 Licenses = new List<LicenseItemActionModel>(),
-                OtherLicensesAction = LicenseItemAction.Remove
+                OtherLicensesAction = LicenseItemAction.Unassign
             }.ToXml();
         }
         private void MigrateFormUserState(List<ExtSetVal> newVariables)

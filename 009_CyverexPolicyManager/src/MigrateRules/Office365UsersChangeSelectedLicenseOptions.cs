@@ -142,8 +142,8 @@ namespace Cyverex.PolicyManager.MigrateRules
             // NotMigratedParamException, so this variable is not migrated.
             var action = licenseActionMethod?.Val switch
             {
-                "0" => ServiceItemAction.Add,
-                "1" => ServiceItemAction.Remove,
+                "0" => ServiceItemAction.Enable,
+                "1" => ServiceItemAction.Disable,
                 _ => throw ErrorHelper(new NotMigratedParamException(string.Empty), nameof(MigrateServiceAction))
             };
 

@@ -182,8 +182,8 @@ namespace Cyverex.PolicyManager.MigrateRules
       // any other text stops the migration of this setting.
       var opType = oldRule?.ActionVarVals?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, LicenseActionMethod));
       Common.Model.ServiceItemAction action;
-      if (opType?.Val == "0") action = Common.Model.ServiceItemAction.Add;
-      else if (opType?.Val == "1") action = Common.Model.ServiceItemAction.Remove;
+      if (opType?.Val == "0") action = Common.Model.ServiceItemAction.Enable;
+      else if (opType?.Val == "1") action = Common.Model.ServiceItemAction.Disable;
       else
       {
         PolicyManagerWindowsService.GetLog().Trace($"[{nameof(MigrateServiceAction)}] {nameof(LicenseActionMethod)}");
