@@ -18,17 +18,14 @@ namespace Cyverex.PolicyManager.Business.AdminUnitBussines { }
 namespace Cyverex.PolicyManager.Common.AD { }
 namespace Cyverex.PolicyManager.Common.Communication.MacAndSerialLicensing { }
 namespace Cyverex.PolicyManager.Common.Contracts { }
-namespace Cyverex.PolicyManager.Common.CrossServiceSearch { }
 namespace Cyverex.PolicyManager.Common.Entities { }
 namespace Cyverex.PolicyManager.Common.Helpers { }
 namespace Cyverex.PolicyManager.Common.LicModels { }
-namespace Cyverex.PolicyManager.Common.License { }
 namespace Cyverex.PolicyManager.Common.Office365AdminUnits { }
 namespace Cyverex.PolicyManager.Common.RemoteSession { }
 namespace Cyverex.PolicyManager.Common.Tasks { }
 namespace Cyverex.PolicyManager.Common.UserGroup { }
 namespace Cyverex.PolicyManager.Common.Utilities { }
-namespace Cyverex.PolicyManager.Common.Workday { }
 namespace Cyverex.PolicyManager.Common.XmlTemplate { }
 namespace Cyverex.PolicyManager.CommonUI { }
 namespace Cyverex.PolicyManager.Framework.O365Ext { }
@@ -86,7 +83,6 @@ namespace Cyverex.PolicyManagerUI.ToolsView.EdisovoverySettings { }
 namespace Cyverex.PolicyManagerUI.Tree { }
 namespace Cyverex.PolicyManagerUI.TreeItems.Roles { }
 namespace Cyverex.PolicyManagerUI.VAU { }
-namespace Cyverex.PolicyManagerUI.View.MigrateRulesWizardView { }
 namespace Cyverex.PolicyManagerUI.View.MultiValueControls { }
 namespace Cyverex.PolicyManagerUI.View.Preview { }
 namespace Cyverex.PolicyManagerUI.ViewModel { }
@@ -95,3 +91,5 @@ namespace Cyverex.PolicyManagerUI.ViewModels { }
 namespace Cyverex.PowerShellLib.View { }
 namespace Cyverex.PowerShellLib.View.Jeapp { }
 namespace Cyverex.WPFBaseDialog { }
+namespace PolicyManagerUI.SPRunbook { }
+namespace CodeEditor { }

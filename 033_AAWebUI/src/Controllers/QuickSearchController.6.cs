@@ -56,7 +56,7 @@ namespace AAWebUI.Controllers
 
             try
             {
-                ViewBag.BackgroundImage = this.DefaultImage;
+                ViewBag.BackgroundImage = DefaultImage;
                 PolicyWebUiSettings webSettings = null;
                 // A failure to load the web settings is logged but is not fatal. webSettings then
                 // stays null, which turns off the change-next-logon handling below.
@@ -78,7 +78,7 @@ namespace AAWebUI.Controllers
                     Trace.WriteLine(webSettingsEx.Message);
                     // The default image is restored because FillBackgroundImage may have thrown
                     // part way through.
-                    ViewBag.BackgroundImage = this.DefaultImage;
+                    ViewBag.BackgroundImage = DefaultImage;
                     Response.AppendToLog($"[CyverexError]Login-GetWebSettings: {webSettingsEx.Message}");
                 }
                 if (writeLogForAccessError)
@@ -256,7 +256,7 @@ namespace AAWebUI.Controllers
                                 // The service message is used only when the status carries the
                                 // Failed flag and the message is not blank. Otherwise the JSON
                                 // result list is searched for a failed entry.
-                                if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Failed)
+                                if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Error)
                                     && !string.IsNullOrWhiteSpace(webCmdResult.Message))
                                 {
                                         returnedResult.ErrorString = webCmdResult.Message;
@@ -357,7 +357,7 @@ namespace AAWebUI.Controllers
                                                         .RunReusableActionRuleSS(extSetVals, new RuleExecutionContext { Flags = ExecutionFlagsEnum.Verbose });
                                 if (webCmdResult != null)
                                 {
-                                    if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Failed)
+                                    if (webCmdResult.OperationStatus.HasFlag(OperationStatusEnum.Error)
                                         && !string.IsNullOrWhiteSpace(webCmdResult.Message))
                                     {
                                             returnedResult.ErrorString = webCmdResult.Message;
@@ -539,7 +539,7 @@ namespace AAWebUI.Controllers
                     // the redirect is issued.
                     if (!string.IsNullOrWhiteSpace(model.Redirect))
                         retUrl = model.Redirect;
-                    return Redirect(RedirectManager.UrlFromReturnUrl(Url, retUrl, this.ProhibitedUrls));
+                    return Redirect(RedirectManager.UrlFromReturnUrl(Url, retUrl, ProhibitedUrls));
                 }
 
                 // Every failed sign-in, apart from the paths above, shows the same generic
