@@ -218,13 +218,13 @@ namespace Cyverex.PolicyManager
                                     // variables with a non-blank Default are added.
                                     if (br.QueryVarVals == null || br.QueryVarVals.Count == 0)
                                     {
-                                        foreach (FormDefinition item in formDefinitions)
+                                        foreach (FormDefinition formDef in formDefinitions)
                                         {
-                                            if (item.QueryVariables != null && item.QueryVariables.Count > 0)
+                                            if (formDef.QueryVariables != null && formDef.QueryVariables.Count > 0)
                                             {
                                                 if (br.QueryVarVals == null)
                                                     br.QueryVarVals = new List<ExtSetVal>();
-                                                foreach (PoShSetting dCustomValue in item.QueryVariables)
+                                                foreach (PoShSetting dCustomValue in formDef.QueryVariables)
                                                 {
                                                     if (!string.IsNullOrWhiteSpace(dCustomValue.Default))
                                                     {
@@ -241,13 +241,13 @@ namespace Cyverex.PolicyManager
 
                                     if (br.ActionVarVals == null || br.ActionVarVals.Count == 0)
                                     {
-                                        foreach (FormDefinition item in formDefinitions)
+                                        foreach (FormDefinition formDef in formDefinitions)
                                         {
-                                            if (item.ActionVariables != null && item.ActionVariables.Count > 0)
+                                            if (formDef.ActionVariables != null && formDef.ActionVariables.Count > 0)
                                             {
                                                 if (br.ActionVarVals == null)
                                                     br.ActionVarVals = new List<ExtSetVal>();
-                                                foreach (PoShSetting dCustomValue in item.ActionVariables)
+                                                foreach (PoShSetting dCustomValue in formDef.ActionVariables)
                                                 {
                                                     if (!string.IsNullOrWhiteSpace(dCustomValue.Default))
                                                     {
@@ -264,13 +264,13 @@ namespace Cyverex.PolicyManager
 
                                     if (br.OutputVarVals == null || br.OutputVarVals.Count == 0)
                                     {
-                                        foreach (FormDefinition item in formDefinitions)
+                                        foreach (FormDefinition formDef in formDefinitions)
                                         {
-                                            if (item.OutputVariables != null && item.OutputVariables.Count > 0)
+                                            if (formDef.OutputVariables != null && formDef.OutputVariables.Count > 0)
                                             {
                                                 if (br.OutputVarVals == null)
                                                     br.OutputVarVals = new List<ExtSetVal>();
-                                                foreach (PoShSetting dCustomValue in item.OutputVariables)
+                                                foreach (PoShSetting dCustomValue in formDef.OutputVariables)
                                                 {
                                                     if (!string.IsNullOrWhiteSpace(dCustomValue.Default))
                                                     {

@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManager
                     // lookup below searches every module, so the command definition can come from
                     // a module whose scripts are not loaded here.
                     CPSHost.InitScripts(powerShell, manadatoryExtensions, out fixedFuncNames);
-                    CPSHost.InitVariables(powerShell, manadatoryExtensions, DbManager, null);
+                    CPSHost.InitVariables(powerShell, manadatoryExtensions, DbManager, null, null);
                     PoShCommand matchedCommandDef = null;
                     foreach (var e in extensions)
                     {
@@ -403,7 +403,7 @@ namespace Cyverex.PolicyManager
                     var manadatoryExtensions = extensions.Where(m => m.Id == "Office365Ext").ToList();
                     Dictionary<string, CPSHost.FixedFuncNames> fixedFuncNames;
                     CPSHost.InitScripts(powerShell, manadatoryExtensions, out fixedFuncNames);
-                    CPSHost.InitVariables(powerShell, manadatoryExtensions, DbManager, null);
+                    CPSHost.InitVariables(powerShell, manadatoryExtensions, DbManager, null, null);
                     // For any other source type no script runs, and the empty result is returned
                     // without being cached.
                     if (info.SourceType == PropertyPickerInfoType.GetEnumerateMSGraphReports_Office365)

@@ -83,7 +83,7 @@ namespace Cyverex.PolicyManager
 			Guid? viewId = null;
 			if (!isRemoteScriptExecution && input.Parameters != null)
 			{
-				var viewIdParam = input.Parameters.Find(_ => _.Key.Equals("_CyverexSelectedRuleID", StringComparison.OrdinalIgnoreCase));
+				var viewIdParam = input.Parameters.Find(_ => _.Id.Equals("_CyverexSelectedRuleID", StringComparison.OrdinalIgnoreCase));
 				if (viewIdParam != null && !string.IsNullOrWhiteSpace(viewIdParam.Val))
 				{
 					viewId = Guid.Parse(viewIdParam.Val);
@@ -320,7 +320,7 @@ namespace Cyverex.PolicyManager
 							}
 							else if (input.Parameters != null && input.Parameters.Count > 0)
 							{
-								var forVar = input.Parameters.Find(_ => _.Key.Equals("_CyverexSelectedRuleID", StringComparison.OrdinalIgnoreCase));
+								var forVar = input.Parameters.Find(_ => _.Id.Equals("_CyverexSelectedRuleID", StringComparison.OrdinalIgnoreCase));
 								if (forVar != null && !string.IsNullOrWhiteSpace(forVar.Val))
 								{
 									Guid selectedViewId = Guid.Parse(forVar.Val);
@@ -370,7 +370,7 @@ namespace Cyverex.PolicyManager
 						try
 						{
 							UsedInRules(prr, extensionsList, true, out HashSet<string> extensionsNamesToLoad);
-							session.CheckLicenseInt(session.ExtStatuses, extensionsList, prr, extensionsNamesToLoad, out additionalBannerNeeded);
+							session.CheckLicenseInt(session.ExtStatuses, extensionsList, prr, extensionsNamesToLoad, out additionalBannerNeeded, isHybridWorkingMode: false);
 
 							CPSHost.InitExtEnabledVariable(ps, session.ExtStatuses);
 
@@ -386,7 +386,7 @@ namespace Cyverex.PolicyManager
 							PSQueryPolicyRule? viewRule = null;
 							if (input.Parameters != null && input.Parameters.Count > 0)
 							{
-								var forVar = input.Parameters.Find(_ => _.Key.Equals("_CyverexSelectedRuleID", StringComparison.OrdinalIgnoreCase));
+								var forVar = input.Parameters.Find(_ => _.Id.Equals("_CyverexSelectedRuleID", StringComparison.OrdinalIgnoreCase));
 								if (forVar != null && !string.IsNullOrWhiteSpace(forVar.Val))
 								{
 									Guid selectedRuleId = Guid.Parse(forVar.Val);
@@ -496,7 +496,7 @@ namespace Cyverex.PolicyManager
 												{
 													if (((PSQueryPolicyRule)viewRulePicker).QueryVarVals != null)
 													{
-														var forVarP = ((PSQueryPolicyRule)viewRulePicker).QueryVarVals.Find(_ => _.Key.Equals("RuleAdditionalManagedScopes", StringComparison.OrdinalIgnoreCase));
+														var forVarP = ((PSQueryPolicyRule)viewRulePicker).QueryVarVals.Find(_ => _.Id.Equals("RuleAdditionalManagedScopes", StringComparison.OrdinalIgnoreCase));
 														if (forVarP != null && !string.IsNullOrWhiteSpace(forVarP.Val))
 														{
 															// A "\;" sequence is swapped for a placeholder
@@ -1183,7 +1183,7 @@ namespace Cyverex.PolicyManager
 													// holding the flattened output of every action for
 													// every object processed so far.
 													psResult = new Collection<PSObject>();
-													foreach (Collection<PSObject> actRes in actionsResult)
+													foreach (Collection<PSObject> actRes in actionsResult.SelectMany(objectResults => objectResults))
 													{
 														foreach (PSObject r in actRes)
 														{
@@ -1361,7 +1361,7 @@ namespace Cyverex.PolicyManager
 									rulesInRoll1.Add(prr.RuleId);
 									PolicyManagerWindowsService.GetLog().Trace($"Build post run rules list for: >>");
 									bool recursionDetected = false;
-									AddPostRules(prr, rules, ref rulesInRoll1, ref recusionPostRules, false, isRecursionDetected: ref recursionDetected);
+									AddPostRules(prr, rules, ref rulesInRoll1, ref recusionPostRules, false, cyclingFound: ref recursionDetected);
 									PolicyManagerWindowsService.GetLog().Trace($"Build post run rules list. Count:{recusionPostRules.Count} <<");
 
 									if (recusionPostRules.Count > 0)

@@ -138,7 +138,7 @@ namespace Cyverex.PolicyManager
             if (_dbManager == null)
                 return null;
             var dictAllSettings = DbManager.GetAllExtSettings();
-            var modules = RuleManager.GetModules();
+            var modules = GetModules();
             var rules = _dbManager.GetRulesObj();
             var r = rules.Find(z => z.RuleId == ruleId);
             if (r == null)
@@ -512,7 +512,7 @@ namespace Cyverex.PolicyManager
             string foundFile = string.Empty;
             try
             {
-                var modules = RuleManager.GetModules();
+                var modules = GetModules();
                 if (modules != null)
                 {
                     foreach (PmExtension match in modules)

@@ -161,7 +161,7 @@ namespace Cyverex.PolicyManager
                                         // definition is looked up again so the run uses the latest
                                         // group settings. If the group has since been deleted, its
                                         // run entry is removed and nothing starts.
-                                        var rule = prContext.RuleManager.GetGroupsList().Find((r) => r.Id == prContext.Task.Rule.Id);
+                                        var rule = prContext.RuleManager.GetGroupsList().Find((r) => r.RuleId == prContext.Task.Rule.RuleId);
                                         if (rule == null)
                                         {
                                             PolicyManagerWindowsService.GetLog().Error(" PlannerManagerThread >> Group added to execution was'n found");
@@ -176,7 +176,7 @@ namespace Cyverex.PolicyManager
                                     }
                                     else
                                     {
-                                        var rule = prContext.RuleManager.GetRulesList(true).Find((r) => r.Id == prContext.Task.Rule.Id);
+                                        var rule = prContext.RuleManager.GetRulesList(true).Find((r) => r.RuleId == prContext.Task.Rule.RuleId);
                                         if (rule == null)
                                         {
                                             PolicyManagerWindowsService.GetLog().Error(" PlannerManagerThread >> Rule added to execution was'n found");

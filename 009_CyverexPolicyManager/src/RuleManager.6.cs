@@ -232,7 +232,7 @@ namespace Cyverex.PolicyManager
                     // This stays empty when the archive rule is missing or when either action
                     // value is absent. In that case the header reads "Last Rule Runs Days: >>".
                     string lastRulePeriodDays = "";
-                    PolicyRule policyRuleArchive = rules.Find(z => z.RuleId == SharedGuids.ArchiveRule);
+                    PSQueryPolicyRule policyRuleArchive = rules.Find(z => z.RuleId == SharedGuids.ArchiveRule) as PSQueryPolicyRule;
                     if (null != policyRuleArchive && policyRuleArchive.ActionVarVals != null)
                     {
                         PolicyManagerWindowsService.GetLog().Trace("ArchiveRule>>");

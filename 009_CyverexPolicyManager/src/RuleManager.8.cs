@@ -29,7 +29,7 @@ namespace Cyverex.PolicyManager
         {
             // Every rule linked to this template by WebFormRuleId is overwritten from it and saved
             // to the database.
-            foreach (PSQueryPolicyRule tr in lst.FindAll(o => o.WebFormRuleId == src.RuleId))
+            foreach (PSQueryPolicyRule tr in lst.FindAll(o => o.SourceTemplateRuleId == src.RuleId))
             {
                 // Command lists are cloned so that later edits to one linked rule don't reach the
                 // template or the other rules. The scalar fields below are assigned directly.

@@ -70,8 +70,8 @@ namespace Cyverex.PolicyManager
         private PublicApiManager _apiManager;
         private TelemetryManager _telemetryManager;
 
-        private const string ApplicationName = "/DaltatorWebAdmin";
-        private const string DefaultWebSiteName = "Default Web Site";
+        internal const string ApplicationName = "/DaltatorWebAdmin";
+        internal const string DefaultWebSiteName = "Default Web Site";
         private const int WarnExpirationDays = 15;
 
         private static Cyverex.Graph.Client.OData.Schema.ODataSchema _msGraphSchema;

@@ -329,7 +329,7 @@ namespace Cyverex.PolicyManager
                     var potentialRules = new HashSet<Guid>();
                     try
                     {
-                        foreach (var item in _ruleManager.DbManager.GetRulesObj())
+                        foreach (var item in _ruleManager.DbManager.GetRulesObj().OfType<PSQueryPolicyRule>())
                         {
                             if (item.WebFormDefinition != null && item.Type == RuleTypeHandleEnum.PowerShellQuery &&
                                 item.WebFormDefinition.PublishInfo != null &&

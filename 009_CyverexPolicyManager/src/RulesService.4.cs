@@ -485,7 +485,7 @@ namespace Cyverex.PolicyManager
             {
                 foreach (var record in inData)
                 {
-                    if ((int)record.OperationType == (int)(ChangeOperationTypeEnum.PolicyRuleProcessor | ChangeOperationTypeEnum.InfoUpdate))
+                    if ((int)record.OperationType == (int)(OperationTypeEnum.PolicyRuleProcessor | OperationTypeEnum.InfoUpdate))
                     {
                         if (record.ChangedProperties != null && record.ChangedProperties.Count > 0)
                         {
@@ -498,7 +498,7 @@ namespace Cyverex.PolicyManager
                                         try
                                         {
                                             var raw = Compress.GetUnZipContent(prop.NewValues[0]);
-                                            var trans = TransformXML(raw, xsltCH);
+                                            var trans = RuleManager.Reportgenerator.TransformXML(raw, xsltCH);
                                             var bytes = Encoding.UTF8.GetBytes(trans);
                                             prop.NewValues[0] = Convert.ToBase64String(bytes);
                                         }

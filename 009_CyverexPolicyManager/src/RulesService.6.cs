@@ -124,7 +124,7 @@ namespace Cyverex.PolicyManager
 					// survive. Anything else the client sent is dropped before the report runs.
 					parameters.RemoveAll(x => paramsList.Contains(x.Id) == false && paramShouldBeIncluded.Contains(x.Id) == false);
 
-					var strWebViewId = Guid.Parse(xdoc.ObjectId);
+					var strWebViewId = Guid.Parse((string)xdoc.Properties["ObjectId"].Value);
 					// With no new name given, the run history shows the report's rule id.
 					if (string.IsNullOrWhiteSpace(cyverexReportNewViewName))
 					{
@@ -938,7 +938,7 @@ namespace Cyverex.PolicyManager
 						zipPayload = workItem.Payload;
 						// Only work items already in the Approved state run. The decision itself
 						// is recorded elsewhere.
-						if (workItem.State != (long)(WorkItemState.Approved))
+						if (workItem.State != (long)(WorkItemStateEnum.ApprovalCompletedApproved))
 						{
 							return new WebCommandResults()
 							{

@@ -29,7 +29,7 @@ namespace Cyverex.PolicyManager
         /// <returns></returns>
         public bool IsSelfServiceEnable()
         {
-            this.CheckInitialization();
+            CheckInitialization();
             return true;
         }
 
@@ -207,7 +207,7 @@ namespace Cyverex.PolicyManager
                 parameters = new List<ExtSetVal>();
             }
 
-            this.SetIdentityParameters(parameters, execOpCtx, false, true);
+            SetIdentityParameters(parameters, execOpCtx, false, true);
 
             if (parameters != null)
             {
@@ -504,7 +504,7 @@ namespace Cyverex.PolicyManager
 
         public ServiceActionRequiredInfo GetServiceActionRequiredInfo(bool includeHeavy, string tag)
         {
-            this.CheckInitialization();
+            CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
             {
@@ -516,7 +516,7 @@ namespace Cyverex.PolicyManager
 
         public string CheckWarrnings()
         {
-            this.CheckInitialization();
+            CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             return _ruleManager.CheckWarrnings();
         }

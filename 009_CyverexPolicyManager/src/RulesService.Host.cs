@@ -16,14 +16,18 @@ namespace Cyverex.PolicyManager
         private static event System.Action<ServiceExecutionStatusInfo> _updateServiceStatus;
         private static readonly object _syncStateChanged = new object();
 
+        // set once the host has built the service on its rule manager; AuthorizationPolicy checks it before each call
+        private static volatile bool _initialized;
+
         internal RulesService(RuleManager ruleManager)
         {
             _ruleManager = ruleManager;
+            _initialized = ruleManager != null;
         }
 
-        private void CheckInitialization()
+        internal static void CheckInitialization()
         {
-            if (_ruleManager == null)
+            if (!_initialized)
                 throw new FaultException("The service is not initialized.");
         }
     }

@@ -82,6 +82,9 @@ namespace Cyverex.PolicyManager.Common.Domains
         [XmlAttribute("CredChanged")]
         public bool CredChanged { get; set; }
 
+        [XmlAttribute("DomainSID")]
+        public string DomainSID { get; set; }
+
         [XmlIgnore]
         public PSCredential Credentials { get; set; }
     }

@@ -674,7 +674,7 @@ namespace Cyverex.PolicyManager.Common
     [XmlInclude(typeof(PSGroupPolicyRule))]
     [KnownType(typeof(PSFamilyGroupPolicyRule))]
     [XmlInclude(typeof(PSFamilyGroupPolicyRule))]
-    public class PolicyRule
+    public partial class PolicyRule
     {
         /// <summary>
         /// One serializer typed to the base class covers every subtype listed with XmlInclude

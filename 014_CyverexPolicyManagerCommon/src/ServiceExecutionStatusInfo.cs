@@ -15,5 +15,9 @@ namespace Cyverex.PolicyManager.Common
 
         [DataMember]
         public Guid ExecutingRule { get; set; }
+
+        /// <summary>The rules waiting to run; null when the service stops.</summary>
+        [DataMember]
+        public List<QueueInfo> QueueToExecute { get; set; }
     }
 }

@@ -152,11 +152,30 @@ namespace Microsoft.Web.Administration
         public string Path { get; set; }
 
         public string ApplicationPoolName { get; set; }
+
+        public VirtualDirectoryCollection VirtualDirectories { get; } = new VirtualDirectoryCollection();
     }
 
     public sealed class ApplicationCollection : ConfigurationElementCollectionBase<Application>
     {
-        public Application Add(string path, string physicalPath) => Add(new Application { Path = path });
+        public Application Add(string path, string physicalPath)
+        {
+            var application = Add(new Application { Path = path });
+            application.VirtualDirectories.Add(new VirtualDirectory { Path = "/", PhysicalPath = physicalPath });
+            return application;
+        }
+    }
+
+    public sealed class VirtualDirectory : ConfigurationElement
+    {
+        public string Path { get; set; }
+
+        public string PhysicalPath { get; set; }
+    }
+
+    public sealed class VirtualDirectoryCollection : ConfigurationElementCollectionBase<VirtualDirectory>
+    {
+        public VirtualDirectory this[string path] => Items.FirstOrDefault(d => string.Equals(d.Path, path, StringComparison.OrdinalIgnoreCase));
     }
 
     public sealed class Site : ConfigurationElement

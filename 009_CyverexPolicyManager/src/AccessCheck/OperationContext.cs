@@ -66,7 +66,7 @@ namespace Cyverex.PolicyManager.AccessCheck {
         }
     }
 
-    public class ExecutionOperationContext {
+    public partial class ExecutionOperationContext {
         public string Ver { get; set; }
 
         public string InitiatorName { get; set; }

@@ -8,7 +8,7 @@ using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
 
 namespace Cyverex.PolicyManager.AccessCheck
 {
-    public class RolesAccessList
+    public partial class RolesAccessList
     {
         [JsonIgnore]
         public IdentityReference Identity { get; set; }

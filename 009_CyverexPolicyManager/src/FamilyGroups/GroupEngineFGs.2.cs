@@ -50,8 +50,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                     var makeGroupName = retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName;
 
-                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == YesOrNoEnum.YES;
-                    bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.YES;
+                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.Yes;
+                    bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.Yes;
                     bool isManager = StringComparer.OrdinalIgnoreCase.Equals(retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName, "manager");
 
                     PolicyManagerWindowsService.GetLog().Trace($"[GroupMainExecutionProcessOperationFamily] processHierarchy: {processHierarchy}, isManager: {isManager}");
@@ -649,12 +649,12 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 gType = AllGroupTypeCodes.MS365DLs;
             }
             if(familyGroupRule.FamilySettings.TypeOfGroup == AllGroupTypes.MS365GroupsTeams &&
-                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.YES)
+                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.Yes)
             {
                 gType = AllGroupTypeCodes.MS365GroupsTeams;
             }
             if (familyGroupRule.FamilySettings.TypeOfGroup == AllGroupTypes.MS365GroupsTeams &&
-                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.NO)
+                familyGroupRule.FamilySettings.CreateTeamPerGroup == YesOrNoEnum.No)
             {
                 gType = AllGroupTypeCodes.MS365Groups;
             }

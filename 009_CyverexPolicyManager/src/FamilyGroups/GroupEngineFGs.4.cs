@@ -10,6 +10,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
     using System.Linq;
 
     using Common;
+    using Common.Interfaces;
     using Common.Data;
     using Cyverex.PolicyManager.Common.GenerationExpresion;
     using Data;

@@ -120,7 +120,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         if (groupName == null)
                             groupName = GetGroupAttributeValue(keyId, FGPropertyNames.Name, createdGroups, existingGroups);
                         string groupDn = GetGroupAttributeValue(keyId, propertyNameGroup, createdGroups, existingGroups);
-                        string groupStatus = groupInfo?.MembershipStatus;
+                        var groupStatus = groupInfo?.MembershipStatus;
                         foreach (var add in added)
                         {
                             string idValue = GetValueFromObject(add, idPropName);
@@ -156,7 +156,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         if (groupName == null)
                             groupName = GetGroupAttributeValue(keyId, FGPropertyNames.Name, removedGroups, existingGroups);
                         string groupDn = GetGroupAttributeValue(keyId, propertyNameGroup, createdGroups, existingGroups);
-                        string groupStatus = groupInfo?.MembershipStatus;
+                        var groupStatus = groupInfo?.MembershipStatus;
                         foreach (var remove in removed)
                         {
                             string idValue = GetValueFromObject(remove, idPropName);

@@ -1,4 +1,5 @@
 using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.Interfaces;
 using Cyverex.PolicyManager.Common.Misc;
 using Cyverex.PolicyManager.Common.Tasks;
 using Cyverex.PolicyManager.Common.WInterfaces.Log;
@@ -131,7 +132,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
             // Forcing the connection account in as owner guarantees at least one owner even when
             // the rule names none, and it is appended only if not already listed, so it never
             // appears twice.
-            if (familyGroupRule.FamilySettings.SAAccountAsOwnerSettings == SAAccountAsOwnerSettings.Yes)
+            if (familyGroupRule.FamilySettings.SAAccountAsOwnerSettings == SAAccountAsOwnerSettings.Always)
             {
                 //special case - for SecurityGroups when SAAccountAsOwnerSettings == 'Yes'
                 if (arrOwners == null) // must be to have at least one member in security groups
@@ -220,7 +221,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 string mailPrefix;
                 // With the group-name macro the address prefix is the group name itself; otherwise
                 // it comes from the prefix template.
-                if (tptype == FGTemplateMacroses.SetToGroupName) mailPrefix = name;
+                if (tptype == FGDefaultValues.SetToGroupName) mailPrefix = name;
                 else mailPrefix = GetGroupName(session, familyGroupRule, keyVal, tptype);
                 // Invalid symbols are stripped and the prefix is held to 256 characters before the
                 // domain is joined on.
@@ -241,7 +242,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 param = O365GrouDefCols.Alias;
                 // When the prefix used the group-name macro the alias also takes the group name;
                 // otherwise the alias comes from its own template, not the prefix template.
-                if (tptype == FGTemplateMacroses.SetToGroupName) email = name;
+                if (tptype == FGDefaultValues.SetToGroupName) email = name;
                 else
                 {
                     tptype = familyGroupRule?.FamilySettings?.GroupAliasTemplate;

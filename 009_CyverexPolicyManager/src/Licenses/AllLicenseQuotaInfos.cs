@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using Cyverex.PolicyManager.Common;
 
 namespace Cyverex.PolicyManager
@@ -8,6 +10,16 @@ namespace Cyverex.PolicyManager
     public class AllLicenseQuotaInfos
     {
         public List<LicenseQuotaRecordInfo> QuotaRecords { get; set; }
+
+        /// <summary>The figures as XML (XmlSerializer), the form the host's parameter content hands to the scripts.</summary>
+        public string ToXml()
+        {
+            using (var writer = new StringWriter())
+            {
+                new XmlSerializer(typeof(AllLicenseQuotaInfos)).Serialize(writer, this);
+                return writer.ToString();
+            }
+        }
     }
 
     /// <summary>One licence quota rule: its admin unit, label, contacts, counted users and per-licence figures.</summary>

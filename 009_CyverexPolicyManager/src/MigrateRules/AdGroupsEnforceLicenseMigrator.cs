@@ -107,7 +107,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                         {
                             // Only the displayed properties get AdditionalProperties appended. The
                             // sort list below is migrated without them.
-                            this.MigrateSelectAndSortProperties(mc, mvc, ov, nv, this.AdditionalProperties);
+                            this.MigrateSelectAndSortProperties(mc, mvc, ov, nv, AdditionalProperties);
                         }
                     }
                 },

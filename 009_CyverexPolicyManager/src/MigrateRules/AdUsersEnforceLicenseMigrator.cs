@@ -63,7 +63,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                         {
                             // Only the displayed properties get AdditionalProperties appended. The
                             // sort list does not.
-                            this.MigrateSelectAndSortProperties(mc, mvc, ov, nv, this.AdditionalProperties);
+                            this.MigrateSelectAndSortProperties(mc, mvc, ov, nv, AdditionalProperties);
                         }
                     }
                 },

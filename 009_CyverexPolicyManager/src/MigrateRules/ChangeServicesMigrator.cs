@@ -4,6 +4,7 @@ using Cyverex.PolicyManager.Licenses;
 using Cyverex.PolicyManager.Common.Model;
 using System;
 using Cyverex.PolicyManager.Common.License;
+using LicenseCache = Cyverex.PolicyManager.Common.License.LicenseCache;
 
 namespace Cyverex.PolicyManager.MigrateRules
 {

@@ -6,6 +6,7 @@ namespace Cyverex.PolicyManager.MigrateRules
     using System.Collections.Generic;
     using System.Linq;
     using Licenses;
+    using LicenseCache = Common.License.LicenseCache;
 
     /// <summary>
     /// Converts legacy license file to the new one.

@@ -3,6 +3,7 @@ using Cyverex.PolicyManager.Common.Model;
 using System.Collections.Generic;
 using System.Linq;
 using Cyverex.PolicyManager.Licenses;
+using LicenseCache = Cyverex.PolicyManager.Common.License.LicenseCache;
 
 namespace Cyverex.PolicyManager.MigrateRules
 {

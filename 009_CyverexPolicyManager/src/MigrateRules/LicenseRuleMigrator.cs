@@ -4,6 +4,7 @@ using System.Linq;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.License;
 using Cyverex.PolicyManager.Licenses;
+using LicenseCache = Cyverex.PolicyManager.Common.License.LicenseCache;
 
 namespace Cyverex.PolicyManager.MigrateRules
 {
@@ -243,7 +244,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             newVal.Val = "($null)";
         }
-        protected void MigrateSelectAndSortProperties(MigrateContext migrateContext, RuleMigratorBase.MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables, string additionalProperties, string propertiesToRemove = null)
+        protected void MigrateSelectAndSortProperties(MigrateContext migrateContext, RuleMigratorBase.MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables, string additionalProperties = null, string propertiesToRemove = null)
         {
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)

@@ -12,6 +12,28 @@ namespace Cyverex.PolicyManager.MigrateRules
     /// </summary>
     internal abstract class RuleMigratorBase
     {
+        // the rule forms' parameters (query variables) the migrators carry over by name
+        protected const string FormCMDFilter = nameof(FormCMDFilter);
+        protected const string FormFilter = nameof(FormFilter);
+        protected const string FormPostFilter = nameof(FormPostFilter);
+        protected const string FormEnabledFilter = nameof(FormEnabledFilter);
+        protected const string FormTitleFilter = nameof(FormTitleFilter);
+        protected const string FormDepartmentFilter = nameof(FormDepartmentFilter);
+        protected const string FormCityFilter = nameof(FormCityFilter);
+        protected const string FormStateFilter = nameof(FormStateFilter);
+        protected const string FormCountryFilter = nameof(FormCountryFilter);
+        protected const string FormUsageLocationFilter = nameof(FormUsageLocationFilter);
+        protected const string FormSelectProperties = nameof(FormSelectProperties);
+        protected const string FormSort = nameof(FormSort);
+        protected const string FormMaxResults = nameof(FormMaxResults);
+
+        /// <summary>Logs why a parameter is not migrated (the migrator step that refused it) and gives the exception back to be thrown.</summary>
+        protected static Exception ErrorHelper(Exception exception, string step)
+        {
+            PolicyManagerWindowsService.GetLog().Trace(exception, "{0}: not migrated", step);
+            return exception;
+        }
+
         protected abstract void InitMigrators(MigrateContext migrateContext, PSQueryPolicyRule oldRule, PSQueryPolicyRule newRule);
 
         /// <summary>

@@ -278,7 +278,7 @@ namespace Cyverex.PolicyManager.Licenses.Optimization
                     };
                 }
             }
-            foreach (LicensePrice item in optParams.Prices)
+            foreach (Common.LicensePrice item in optParams.Prices)
                 modelPrices[item.License] = item.Price;
             if (extLicensPrices != null)
             {
