@@ -1,7 +1,10 @@
 using System;
+using System.Collections.ObjectModel;
+using System.IdentityModel.Policy;
 using System.Linq;
 using System.ServiceModel;
 using Cyverex.Api.Core.Communication;
+using Cyverex.PolicyManager.AccessCheck;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Telemetry;
 
@@ -25,6 +28,9 @@ namespace Cyverex.PolicyManager
         /// <summary>
         /// Opens the configuration database, builds the rule manager and serves RulesService's contracts on the
         /// named pipe and on TCP (ServiceTcpPort, 7800 by default), the addresses BindingFactory gives the clients.
+        /// Each call is checked by AccessCheck: AuthorizationPolicy turns the caller (its Windows identity, or the
+        /// portal's and the API's delegation header) into its roles' access list, AuthorizationManager admits the
+        /// operations that list allows, and the operations read the list from the call's security context.
         /// </summary>
         partial void StartServices(string[] args)
         {
@@ -38,6 +44,8 @@ namespace Cyverex.PolicyManager
             var tcpAddress = BindingFactory.GetEndpointAddress(EndpointType.NetTcp, "localhost", port).Uri;
 
             _serviceHost = new ServiceHost(new RulesService(_ruleManager));
+            _serviceHost.Authorization.ServiceAuthorizationManager = new AuthorizationManager(_ruleManager);
+            _serviceHost.Authorization.ExternalAuthorizationPolicies = new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[] { new AuthorizationPolicy(_ruleManager) });
             var contracts = typeof(RulesService).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false));
             foreach (var contract in contracts)
             {
