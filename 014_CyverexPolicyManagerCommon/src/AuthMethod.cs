@@ -21,6 +21,42 @@ namespace Cyverex.PolicyManager.Common
         WindowsIntegrated,
 
         [EnumMember]
-        Okta
+        Okta,
+
+        [EnumMember]
+        CredentialsOnly,
+
+        [EnumMember]
+        AppProxy,
+
+        [EnumMember]
+        AzureWin,
+
+        [EnumMember]
+        ByExternalDatbaseWithTempPassword,
+
+        [EnumMember]
+        ByExternalDatbaseWithUsedPassword,
+
+        [EnumMember]
+        CertAuthentication,
+
+        [EnumMember]
+        MFA,
+
+        [EnumMember]
+        Native,
+
+        [EnumMember]
+        OAuth,
+
+        [EnumMember]
+        PassThrough,
+
+        [EnumMember]
+        PingResponse,
+
+        [EnumMember]
+        SamlResponse
     }
 }

@@ -50,7 +50,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                     var makeGroupName = retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName;
 
-                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.Yes;
+                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.UpdateNow;
                     bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.Yes;
                     bool isManager = StringComparer.OrdinalIgnoreCase.Equals(retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName, "manager");
 
@@ -61,7 +61,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         RecordId = Guid.NewGuid(),
                         StartDateUtc = DateTime.UtcNow,
                         Initiator = input.Initiator,
-                        ExecutionType = input.OnSchedule ? ExecutionTypeEnum.Scheduled : ExecutionTypeEnum.Plain,
+                        ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual,
                         RuleId = groupRule.RuleId,
                         RuleName = groupRule.Name,
                         ObjectsFound = 0,
@@ -562,7 +562,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     // is marked failed with one object error and still goes on to post commands,
                     // history and event log.
                     history.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e);
-                    history.Result = RunHistoryResultEnum.Failed;
+                    history.Result = RunHistoryResultEnum.Error;
                     history.ObjectsErrors++;
                 }
 
@@ -579,7 +579,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 {
                     history.CreatedReportFile = (string)reportFilePathPs;
                 }
-                history.MailSendResult = MailSendResultEnum.Success;
+                history.MailSendResult = MailSendResultEnum.Completed;
 
                 #region Notification
 

@@ -20,14 +20,14 @@ namespace Cyverex.Api.Core.Converters
 {
     internal static class AdminToODataConvertUtils
     {
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.command> ConvertCommands(IEnumerable<Cyverex.PolicyManager.Common.CmdLetCommand> commands)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.command> ConvertCommands(this IEnumerable<Cyverex.PolicyManager.Common.CmdLetCommand> commands)
         {
             if (commands == null)
                 return null;
             return GraphObjectEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.command>.Create(() => commands.Select(ConvertCommand));
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.idValuePair> ConvertExtSetVals(IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.idValuePair> ConvertExtSetVals(this IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars)
         {
             if (vars == null)
                 return null;
@@ -35,7 +35,7 @@ namespace Cyverex.Api.Core.Converters
                 () => vars.Select(ConvertExtSetVal));
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.settingValue> ConvertExtSetValsSettings(IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars, IConverterContext convertContext, Guid ruileId)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.settingValue> ConvertExtSetValsSettings(this IEnumerable<Cyverex.PolicyManager.Common.ExtSetVal> vars, IConverterContext convertContext, Guid ruileId)
         {
             if (vars == null)
                 return null;
@@ -73,7 +73,7 @@ namespace Cyverex.Api.Core.Converters
             return result;
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.nameValuePair> ConvertCategories(IEnumerable<Cyverex.PolicyManager.Common.Category> categories)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.nameValuePair> ConvertCategories(this IEnumerable<Cyverex.PolicyManager.Common.Category> categories)
         {
             if (categories == null)
                 return null;
@@ -81,7 +81,7 @@ namespace Cyverex.Api.Core.Converters
                 () => categories.Select(ConvertCategory));
         }
 
-        internal static List<string> ConvertFormId(string formId)
+        internal static List<string> ConvertFormId(this string formId)
         {
             if (!String.IsNullOrWhiteSpace(formId))
             {
@@ -99,7 +99,7 @@ namespace Cyverex.Api.Core.Converters
             return reusableActions.Select(d => d.ToString()).ToList();
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.formSettingOverride> ConvertFormOverrides(List<Cyverex.PolicyManager.Common.PoShSettingOverride> formOverrides)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.formSettingOverride> ConvertFormOverrides(this List<Cyverex.PolicyManager.Common.PoShSettingOverride> formOverrides)
         {
             if (formOverrides == null)
                 return null;
@@ -115,7 +115,7 @@ namespace Cyverex.Api.Core.Converters
                 () => objects.Select(ConvertObjectIdenitty));
         }
 
-        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.membershipRule> ConvertGroupMembershipRules(IEnumerable<Cyverex.PolicyManager.Common.GroupMembershipRule> membershipRules)
+        internal static IEnumerable<Cyverex.Api.OData.Admin.Contracts.Model.membershipRule> ConvertGroupMembershipRules(this IEnumerable<Cyverex.PolicyManager.Common.GroupMembershipRule> membershipRules)
         {
             if (membershipRules == null)
                 return null;
@@ -123,7 +123,7 @@ namespace Cyverex.Api.Core.Converters
                 () => membershipRules.Select(ConvertMembershipRule));
         }
 
-        internal static List<string> ConvertStringCollection(IEnumerable<string> strings)
+        internal static List<string> ConvertStringCollection(this IEnumerable<string> strings)
         {
             if (strings == null)
                 return null;
@@ -485,7 +485,7 @@ namespace Cyverex.Api.Core.Converters
         /// Web queries flagged isService are excluded here. A missing WebFormDefinition counts as
         /// not a service.
         /// </summary>
-        internal static bool IsWebQuery(PmLib.PolicyRule rule)
+        internal static bool IsWebQuery(this PmLib.PolicyRule rule)
         {
             return rule != null &&
                 rule is PmLib.PSQueryPolicyRule &&
@@ -499,6 +499,17 @@ namespace Cyverex.Api.Core.Converters
             return rule != null &&
                 rule is PmLib.PSQueryPolicyRule &&
                 rule.Type == PmLib.RuleTypeHandleEnum.WebQueryService;
+        }
+
+        /// <summary>
+        /// A form rule whose form definition allows it as an object picker.
+        /// </summary>
+        internal static bool IsObjectPicker(PmLib.PolicyRule rule)
+        {
+            return rule is PmLib.PSQueryPolicyRule queryRule
+                   && queryRule.Type == PmLib.RuleTypeHandleEnum.Form
+                   && queryRule.WebFormDefinition != null
+                   && queryRule.WebFormDefinition.Flags.HasFlag(PmLib.RulesFlagsEnum.Picker);
         }
 
         /// <summary>
@@ -630,7 +641,7 @@ namespace Cyverex.Api.Core.Converters
             };
         }
 
-        internal static OData.Admin.Contracts.Model.schedule ConvertPmSchedule(PmLib.PmSchedule schedule)
+        internal static OData.Admin.Contracts.Model.schedule ConvertPmSchedule(this PmLib.PmSchedule schedule)
         {
             if (schedule != null)
             {
@@ -651,18 +662,18 @@ namespace Cyverex.Api.Core.Converters
         internal static OData.Admin.Contracts.Model.scheduleType MapScheduleType(string type)
         {
             if (StringComparer.OrdinalIgnoreCase.Equals("OneTime", type))
-                return OData.Admin.Contracts.Model.scheduleType.OneTime;
+                return OData.Admin.Contracts.Model.scheduleType.onetime;
             if (StringComparer.OrdinalIgnoreCase.Equals("Daily", type))
-                return OData.Admin.Contracts.Model.scheduleType.Daily;
+                return OData.Admin.Contracts.Model.scheduleType.daily;
             if (StringComparer.OrdinalIgnoreCase.Equals("Hourly", type))
-                return OData.Admin.Contracts.Model.scheduleType.Hourly;
+                return OData.Admin.Contracts.Model.scheduleType.hourly;
             if (StringComparer.OrdinalIgnoreCase.Equals("Weekly", type))
-                return OData.Admin.Contracts.Model.scheduleType.Weekly;
+                return OData.Admin.Contracts.Model.scheduleType.weekly;
             if (StringComparer.OrdinalIgnoreCase.Equals("Monthly", type))
-                return OData.Admin.Contracts.Model.scheduleType.Monthly;
+                return OData.Admin.Contracts.Model.scheduleType.monthly;
             // Unknown or null type strings map to None rather than throwing; matching ignores
             // case.
-            return OData.Admin.Contracts.Model.scheduleType.None;
+            return OData.Admin.Contracts.Model.scheduleType.disabled;
         }
 
         internal static OData.Admin.Contracts.Model.hourlySchedule ConvertScheduleHourly(PmLib.PmHourlySchedule hourlySchedule)
@@ -705,26 +716,26 @@ namespace Cyverex.Api.Core.Converters
 
         internal static scheduleWeekDayType MapWeekDay(PmLib.PmWeekDayEnum weekDay)
         {
-            var result = scheduleWeekDayType.None;
+            var result = scheduleWeekDayType.undefined;
             // All takes precedence, so the individual day flags are not copied when All is set.
             if (weekDay.HasFlag(PmLib.PmWeekDayEnum.All))
-                result |= scheduleWeekDayType.All;
+                result |= scheduleWeekDayType.all;
             else
             {
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Monday))
-                    result |= scheduleWeekDayType.Monday;
+                    result |= scheduleWeekDayType.monday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Tuesday))
-                    result |= scheduleWeekDayType.Tuesday;
+                    result |= scheduleWeekDayType.tuesday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Wednesday))
-                    result |= scheduleWeekDayType.Wednesday;
+                    result |= scheduleWeekDayType.wednesday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Thursday))
-                    result |= scheduleWeekDayType.Thursday;
+                    result |= scheduleWeekDayType.thursday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Friday))
-                    result |= scheduleWeekDayType.Friday;
+                    result |= scheduleWeekDayType.friday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Saturday))
-                    result |= scheduleWeekDayType.Saturday;
+                    result |= scheduleWeekDayType.saturday;
                 if (weekDay.HasFlag(PmLib.PmWeekDayEnum.Sunday))
-                    result |= scheduleWeekDayType.Sunday;
+                    result |= scheduleWeekDayType.sunday;
             }
             return result;
         }
@@ -744,36 +755,36 @@ namespace Cyverex.Api.Core.Converters
 
         internal static scheduleMonthType MapMonthNumber(PmLib.PmMonthEnum month)
         {
-            var result = scheduleMonthType.None;
+            var result = scheduleMonthType.undefined;
             // All takes precedence over the individual month flags, as with the week days.
             if (month.HasFlag(PmLib.PmMonthEnum.All))
-                result |= scheduleMonthType.All;
+                result |= scheduleMonthType.all;
             else
             {
                 if (month.HasFlag(PmLib.PmMonthEnum.January))
-                    result |= scheduleMonthType.January;
+                    result |= scheduleMonthType.january;
                 if (month.HasFlag(PmLib.PmMonthEnum.February))
-                    result |= scheduleMonthType.February;
+                    result |= scheduleMonthType.february;
                 if (month.HasFlag(PmLib.PmMonthEnum.March))
-                    result |= scheduleMonthType.March;
+                    result |= scheduleMonthType.march;
                 if (month.HasFlag(PmLib.PmMonthEnum.April))
-                    result |= scheduleMonthType.April;
+                    result |= scheduleMonthType.april;
                 if (month.HasFlag(PmLib.PmMonthEnum.May))
-                    result |= scheduleMonthType.May;
+                    result |= scheduleMonthType.may;
                 if (month.HasFlag(PmLib.PmMonthEnum.June))
-                    result |= scheduleMonthType.June;
+                    result |= scheduleMonthType.june;
                 if (month.HasFlag(PmLib.PmMonthEnum.July))
-                    result |= scheduleMonthType.July;
+                    result |= scheduleMonthType.july;
                 if (month.HasFlag(PmLib.PmMonthEnum.August))
-                    result |= scheduleMonthType.August;
+                    result |= scheduleMonthType.august;
                 if (month.HasFlag(PmLib.PmMonthEnum.September))
-                    result |= scheduleMonthType.September;
+                    result |= scheduleMonthType.september;
                 if (month.HasFlag(PmLib.PmMonthEnum.October))
-                    result |= scheduleMonthType.October;
+                    result |= scheduleMonthType.october;
                 if (month.HasFlag(PmLib.PmMonthEnum.November))
-                    result |= scheduleMonthType.November;
+                    result |= scheduleMonthType.november;
                 if (month.HasFlag(PmLib.PmMonthEnum.December))
-                    result |= scheduleMonthType.December;
+                    result |= scheduleMonthType.december;
             }
             return result;
         }
@@ -797,13 +808,13 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (day)
             {
-                case DayOfWeek.Monday: return scheduleWeekDayType.Monday;
-                case DayOfWeek.Tuesday: return scheduleWeekDayType.Tuesday;
-                case DayOfWeek.Wednesday: return scheduleWeekDayType.Wednesday;
-                case DayOfWeek.Thursday: return scheduleWeekDayType.Thursday;
-                case DayOfWeek.Friday: return scheduleWeekDayType.Friday;
-                case DayOfWeek.Saturday: return scheduleWeekDayType.Saturday;
-                case DayOfWeek.Sunday: return scheduleWeekDayType.Sunday;
+                case DayOfWeek.Monday: return scheduleWeekDayType.monday;
+                case DayOfWeek.Tuesday: return scheduleWeekDayType.tuesday;
+                case DayOfWeek.Wednesday: return scheduleWeekDayType.wednesday;
+                case DayOfWeek.Thursday: return scheduleWeekDayType.thursday;
+                case DayOfWeek.Friday: return scheduleWeekDayType.friday;
+                case DayOfWeek.Saturday: return scheduleWeekDayType.saturday;
+                case DayOfWeek.Sunday: return scheduleWeekDayType.sunday;
                 // Throws only for values outside the seven DayOfWeek members, such as a cast
                 // integer.
                 default: throw new NotSupportedException();
@@ -814,24 +825,24 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (dayType)
             {
-                case PmLib.PmMonthDayType.DayOfMonth: return scheduleMonthDayType.DayOfMonth;
-                case PmLib.PmMonthDayType.WeekDayAndNumber: return scheduleMonthDayType.WeekDayAndNumber;
-                default: return scheduleMonthDayType.None;
+                case PmLib.PmMonthDayType.Number: return scheduleMonthDayType.number;
+                case PmLib.PmMonthDayType.WeekDay: return scheduleMonthDayType.weekDay;
+                default: return scheduleMonthDayType.undefined;
             }
         }
 
         internal static scheduleMonthWeekNumberType MapWeekDayNumber(PmLib.PmMonthWeekNumberEnum weekNumber)
         {
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Last) return scheduleMonthWeekNumberType.Last;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.First) return scheduleMonthWeekNumberType.First;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Second) return scheduleMonthWeekNumberType.Second;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Third) return scheduleMonthWeekNumberType.Third;
-            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Fourth) return scheduleMonthWeekNumberType.Fourth;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Last) return scheduleMonthWeekNumberType.last;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.First) return scheduleMonthWeekNumberType.first;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Second) return scheduleMonthWeekNumberType.second;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Third) return scheduleMonthWeekNumberType.third;
+            if (weekNumber == PmLib.PmMonthWeekNumberEnum.Fourth) return scheduleMonthWeekNumberType.fourth;
             // Unrecognized week numbers map to None instead of throwing.
-            return scheduleMonthWeekNumberType.None;
+            return scheduleMonthWeekNumberType.undefined;
         }
 
-        internal static OData.Admin.Contracts.Model.actorInfo ConvertCreatorInfo(PmLib.CreatorInfo creatorInfo)
+        internal static OData.Admin.Contracts.Model.actorInfo ConvertCreatorInfo(this PmLib.CreatorInfo creatorInfo)
         {
             if (creatorInfo != null)
             {
@@ -847,11 +858,11 @@ namespace Cyverex.Api.Core.Converters
 
         internal static OData.Admin.Contracts.Model.actorType MapActorType(PmLib.CreatorIdentityTypeEnum type)
         {
-            if (type == PmLib.CreatorIdentityTypeEnum.PmLib)
-                return OData.Admin.Contracts.Model.actorType.PmLib;
-            if (type == PmLib.CreatorIdentityTypeEnum.sAMAccountName)
-                return OData.Admin.Contracts.Model.actorType.sAMAccountName;
-            return OData.Admin.Contracts.Model.actorType.None;
+            if (type == PmLib.CreatorIdentityTypeEnum.CyverexService)
+                return OData.Admin.Contracts.Model.actorType.cyverexService;
+            if (type == PmLib.CreatorIdentityTypeEnum.WindowsIdentity)
+                return OData.Admin.Contracts.Model.actorType.windowsIdentity;
+            return OData.Admin.Contracts.Model.actorType.undefined;
         }
 
         internal static Cyverex.Api.OData.Admin.Contracts.Model.command ConvertCommand(PmLib.CmdLetCommand command)
@@ -882,9 +893,9 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (type)
             {
-                case PmLib.PsCommandTypeEnum.POSH: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.Posh;
-                case PmLib.PsCommandTypeEnum.PowerShellCommand: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.PowerShellCommand;
-                case PmLib.PsCommandTypeEnum.PowerShellScript: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.PowerShellScript;
+                case PmLib.PsCommandTypeEnum.Unknown: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.unknown;
+                case PmLib.PsCommandTypeEnum.CmdLet: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.cmdLet;
+                case PmLib.PsCommandTypeEnum.CmdLetExt: return Cyverex.Api.OData.Admin.Contracts.Model.commandType.cmdLetExt;
                 // Any new PsCommandTypeEnum member must be added here, otherwise converting a
                 // command that uses it throws.
                 default: throw new NotSupportedException();
@@ -904,7 +915,7 @@ namespace Cyverex.Api.Core.Converters
             return null;
         }
 
-        internal static Cyverex.Api.OData.Admin.Contracts.Model.webFormDefinition ConvertWebFormDefinition(PmLib.WebFormDefinition webFormDefinition)
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.webFormDefinition ConvertWebFormDefinition(this PmLib.WebFormDefinition webFormDefinition)
         {
             if (webFormDefinition != null)
             {
@@ -926,7 +937,7 @@ namespace Cyverex.Api.Core.Converters
 
         internal static ruleFlagsType MapRuleFalgs(PmLib.RulesFlagsEnum flags)
         {
-            ruleFlagsType result = ruleFlagsType.None;
+            ruleFlagsType result = ruleFlagsType.none;
             if (flags.HasFlag(PmLib.RulesFlagsEnum.isQueryable))
                 result |= ruleFlagsType.isQueryable;
             if (flags.HasFlag(PmLib.RulesFlagsEnum.isService))
@@ -1038,7 +1049,7 @@ namespace Cyverex.Api.Core.Converters
             }
         }
 
-        internal static Cyverex.Api.OData.Admin.Contracts.Model.approvalSettings ConvertApprovalSettings(ApprovalSettings approvalSettings)
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.approvalSettings ConvertApprovalSettings(this ApprovalSettings approvalSettings)
         {
             if (approvalSettings != null)
             {
@@ -1053,7 +1064,7 @@ namespace Cyverex.Api.Core.Converters
             return null;
         }
 
-        internal static Cyverex.Api.OData.Admin.Contracts.Model.restrictionSettings ConvertApprovalSettings(RestrictionSettings restrictionSettings)
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.restrictionSettings ConvertApprovalSettings(this RestrictionSettings restrictionSettings)
         {
             if (restrictionSettings != null)
             {
@@ -1074,9 +1085,9 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (expiration)
             {
-                case MembershipExpiration.Recursive: return membershipExpiration.Recursive;
-                case MembershipExpiration.Constant: return membershipExpiration.Constant;
-                case MembershipExpiration.Eligibility: return membershipExpiration.Eligibility;
+                case MembershipExpiration.NotEnforced: return membershipExpiration.notEnforced;
+                case MembershipExpiration.NewMembers: return membershipExpiration.enforcedOnNewMembers;
+                case MembershipExpiration.All: return membershipExpiration.enforcedOnAllMembers;
                 default: throw new NotSupportedException();
             }
         }
@@ -1085,9 +1096,9 @@ namespace Cyverex.Api.Core.Converters
         {
             switch (action)
             {
-                case NonEligibleMemberAction.ProtectionGroup: return notEligibleMemberAction.ProtectionGroup;
-                case NonEligibleMemberAction.UserInterface: return notEligibleMemberAction.UserInterface;
-                case NonEligibleMemberAction.LogEvent: return notEligibleMemberAction.LogEvent;
+                case NonEligibleMemberAction.ReportOnly: return notEligibleMemberAction.reportOnly;
+                case NonEligibleMemberAction.ReportAndRemove: return notEligibleMemberAction.reportAndRemove;
+                case NonEligibleMemberAction.Ignore: return notEligibleMemberAction.ignore;
                 default: throw new NotSupportedException();
             }
         }
@@ -1121,25 +1132,25 @@ namespace Cyverex.Api.Core.Converters
                 throw new NotSupportedException();
             switch ((WorkItemStateEnum)state)
             {
-                case WorkItemStateEnum.Waiting: return notificationEventType.WaitingApproval;
-                case WorkItemStateEnum.Expired: return notificationEventType.Expired;
-                case WorkItemStateEnum.Cancelled: return notificationEventType.Cancelled;
-                case WorkItemStateEnum.Rejected: return notificationEventType.Rejected;
-                case WorkItemStateEnum.Superseded: return notificationEventType.Superseded;
-                case WorkItemStateEnum.ExecutionFailed: return notificationEventType.ExecutionFailed;
-                case WorkItemStateEnum.Approved: return notificationEventType.Approved;
-                case WorkItemStateEnum.ExecutionWaiting: return notificationEventType.ExecutionWaiting;
-                case WorkItemStateEnum.Executed: return notificationEventType.Executed;
-                case WorkItemStateEnum.ExecutionExpired: return notificationEventType.ExecutionExpired;
-                case WorkItemStateEnum.ExecutionCancelled: return notificationEventType.ExecutionCancelled;
-                case WorkItemStateEnum.MembershipChecking: return notificationEventType.MembershipChecking;
-                case WorkItemStateEnum.MembershipCorrect: return notificationEventType.MembershipCorrect;
-                case WorkItemStateEnum.MembershipIncorrect: return notificationEventType.MembershipIncorrect;
+                case WorkItemStateEnum.ApprovalPendingNew: return notificationEventType.approvalPendingNew;
+                case WorkItemStateEnum.ApprovalExpired: return notificationEventType.approvalExpired;
+                case WorkItemStateEnum.ApprovalCancelled: return notificationEventType.approvalCancelled;
+                case WorkItemStateEnum.ApprovalCompletedRejected: return notificationEventType.approvalCompletedRejected;
+                case WorkItemStateEnum.ApprovalPendingEscalated: return notificationEventType.approvalPendingEscalated;
+                case WorkItemStateEnum.CertificationPendingEscalated: return notificationEventType.certificationPendingEscalated;
+                case WorkItemStateEnum.ApprovalCompletedApproved: return notificationEventType.approvalCompletedApproved;
+                case WorkItemStateEnum.ScheduledOpNew: return notificationEventType.scheduledOperationNew;
+                case WorkItemStateEnum.ScheduledOpCompleted: return notificationEventType.scheduledOperationCompleted;
+                case WorkItemStateEnum.CertificationExpired: return notificationEventType.certificationExpired;
+                case WorkItemStateEnum.ScheduledOpCancelled: return notificationEventType.scheduledOperationCancelled;
+                case WorkItemStateEnum.CertificationPendingNew: return notificationEventType.certificationPendingNew;
+                case WorkItemStateEnum.CertificationCompletedCertified: return notificationEventType.certificationCompletedCertified;
+                case WorkItemStateEnum.CertificationCancelled: return notificationEventType.certificationCancelled;
                 default: throw new NotSupportedException();
             }
         }
 
-        internal static ICollection<Cyverex.Api.OData.Admin.Contracts.Model.notificationRule> ConvertWorkItemNotificationConfig(WorkItemNotificationConfig notificationItems)
+        internal static ICollection<Cyverex.Api.OData.Admin.Contracts.Model.notificationRule> ConvertWorkItemNotificationConfig(this WorkItemNotificationConfig notificationItems)
         {
             if (notificationItems == null)
                 return null;
