@@ -50,7 +50,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                     var makeGroupName = retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName;
 
-                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == YesOrNoEnum.Yes;
+                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.UpdateNow;
                     bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.Yes;
                     bool isManager = StringComparer.OrdinalIgnoreCase.Equals(retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName, "manager");
 
