@@ -91,7 +91,7 @@ namespace Cyverex.Api.Core.Annotations
             // back to front
             IEnumerable<string> termsToSearch = terms.IsAll ? TermGetters.Keys : terms.Values;
             // Reverse() here is LINQ on the sequence and does not reorder the holder's own list.
-            foreach (AttributePolicySectionData section in policyHolder.AttributePolies.Reverse())
+            foreach (AttributePolicySectionData section in policyHolder.AttributePolies.AsEnumerable().Reverse())
             {
                 // no work, continue
                 if (section.IsDisabled || section.AttributePolicyDefinition == null || section.AttributePolicyDefinition.Count == 0)

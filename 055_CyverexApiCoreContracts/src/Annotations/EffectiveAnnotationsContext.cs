@@ -15,5 +15,9 @@ namespace Cyverex.Api.Core.Contracts.Annotations
         public Guid WebActionId { get; set; }
         public PSQueryPolicyRule WebAction { get; set; }
         public AttributePolicyHolder AttributePolicies { get; set; }
+        /// <summary>
+        /// The objects the web action is to run on; a single one gives the defaults from its current values.
+        /// </summary>
+        public System.Collections.Generic.List<string> SelectedObjectIds { get; set; }
     }
 }
