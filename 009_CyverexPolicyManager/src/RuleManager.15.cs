@@ -53,9 +53,9 @@ namespace Cyverex.PolicyManager
                         // used only when that is missing.
                         if (StringComparer.OrdinalIgnoreCase.Equals(idField, "OriginalId"))
                         {
-                            if (o.BaseObject is Resource)
+                            if (o.BaseObject is Graph.PowerShell.Model.Resource)
                             {
-                                guardianId = (o.BaseObject as Resource).CGraphProperties?.GetStringValue("Id") ?? o.Properties["Id"]?.Value?.ToString();
+                                guardianId = (o.BaseObject as Graph.PowerShell.Model.Resource).CGraphProperties?.GetStringValue("Id") ?? o.Properties["Id"]?.Value?.ToString();
                             }
                             else
                             {
@@ -466,7 +466,7 @@ namespace Cyverex.PolicyManager
                             CPSHost.InitFormVariables(cmdInfo, pmModules, wr, allComandLetsInfo, CPSHost.VariableInitType.Output, false, initProcessedProperties: true, false);
                             cmdInfo.Commands.Clear();
                         }
-                        if (info.SourceType == PropertyPickerInfoType.SQLTable || info.SourceType == PropertyPickerInfoType.SQLData)
+                        if (info.SourceType == PropertyPickerInfoType.SqlTable || info.SourceType == PropertyPickerInfoType.SQLData)
                         {
                             cmdInfo.Commands.Clear();
                             cmdInfo.AddScript(string.Format("Utils-GetSQLEnumerateTablesCacheKey -InstanceName {0} -DatabaseName {1} -Credential {2}", ToPowerShellVariable(info.SQLInstance), ToPowerShellVariable(info.SQLDatabase), ToPowerShellVariable(info.SQLCredential)));
@@ -598,7 +598,7 @@ namespace Cyverex.PolicyManager
                     {
                         var allComandLetsInfo = AllComandLetsInfos;
                         cmdInfo.Commands.Clear();
-                        if (info.SourceType == PropertyPickerInfoType.SQLTable || info.SourceType == PropertyPickerInfoType.SQLData)
+                        if (info.SourceType == PropertyPickerInfoType.SqlTable || info.SourceType == PropertyPickerInfoType.SQLData)
                         {
                             cmdInfo.Commands.Clear();
                             cmdInfo.AddScript(string.Format("Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_SQLInstance -DatabaseName $Utils_SQLDatabase -Credential $Utils_SQLCredentials"));

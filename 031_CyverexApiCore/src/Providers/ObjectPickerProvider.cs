@@ -116,7 +116,10 @@ namespace Cyverex.Api.Core.Providers
         /// </summary>
         private static bool IsObjectPickerRule(PSQueryPolicyRule rule)
         {
-            return AdminToODataConvertUtils.IsObjectPicker(rule);
+            return rule != null
+                   && rule.Type == RuleTypeHandleEnum.Form
+                   && rule.WebFormDefinition != null
+                   && rule.WebFormDefinition.Flags.HasFlag(RulesFlagsEnum.Picker);
         }
         
         private static objectPicker PostProcessRule(AuthenticationInfo authInfo, objectPicker objectPicker,
