@@ -5,6 +5,11 @@ namespace Cyverex.PolicyManager.Common
 {
     public static class SharedWebStrings
     {
+        /// <summary>
+        /// The name of the self-service admin unit among the default web strings.
+        /// </summary>
+        public static readonly Guid SSAdminUnitNameId = Guid.Parse("ED00CF6B-671A-4E89-A18E-1433252C1CB0");
+
         public static Dictionary<Guid, string> GetDefaultWebStrings()
         {
             var webModuleStringsValues = new Dictionary<Guid, string>();

@@ -100,13 +100,15 @@ namespace Cyverex.Api.Core
         }
 
         /// <summary>
-        /// Errors are caught first, bearer tokens are read before Web API, and the admin routes and controllers are
-        /// registered into the services that resolve the controllers.
+        /// Errors are caught first, bearer tokens are read before Web API, and the admin routes and controllers, with
+        /// the providers and services they take, are registered into the services that resolve the controllers.
         /// </summary>
         internal static void Configure(IAppBuilder app, IServiceCollection services, Func<IServiceProvider, ISecureDataFormat<AuthenticationTicket>> accessTokenFormat)
         {
             var config = new HttpConfiguration();
+            services.AddCoreServices();
             services.AddODataAdminServices(config);
+            config.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerTypeResolver), new RegisteredControllerTypeResolver(services));
             var provider = services.BuildServiceProvider();
             config.DependencyResolver = new CoreDependencyResolver(provider);
 

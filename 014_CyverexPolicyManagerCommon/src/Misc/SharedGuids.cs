@@ -16,6 +16,24 @@ namespace Cyverex.PolicyManager.Common.Misc
         public static readonly Guid FakeSelfServiceQuery;
 
         /// <summary>
+        /// The built-in self-service admin unit ("My Profile &amp; Password"), which the API and the portal add for
+        /// callers with self-service access; no unit of that id is stored.
+        /// </summary>
+        public static readonly Guid PredefinedAdminUnitMyProfileAndPassword;
+
+        /// <summary>
+        /// Built-in web queries whose result grids hide some columns (service adoption, licence optimisation,
+        /// Office 365 active and deleted users, security, distribution and Office 365 groups).
+        /// </summary>
+        public static readonly Guid ServiceAdoptionRuleId;
+        public static readonly Guid LicenseOptimizationRuleId;
+        public static readonly Guid WebQueryOffice365ActiveUsersRuleId;
+        public static readonly Guid WebQueryOffice365RecycleBinUsersRuleId;
+        public static readonly Guid WebQueryGroupsSecurityRuleId;
+        public static readonly Guid WebQueryGroupsDistributionRuleId;
+        public static readonly Guid WebQueryGroupsOfficeRuleId;
+
+        /// <summary>
         /// The entry that separates groups in a web query's list of actions.
         /// </summary>
         public static readonly Guid DelimiterId;

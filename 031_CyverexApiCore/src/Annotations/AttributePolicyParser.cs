@@ -38,7 +38,7 @@ namespace Cyverex.Api.Core.Annotations
                 try
                 {
                     GenerationExpresionRule generationExpresion = GenerationExpresionRule.FromXml(details.Generation.Trim().Replace("\r", "").Replace("\n", ""));
-                    return generationExpresion.GetGenerationExpression(GeneretionExpressionOutputType.Customization);
+                    return generationExpresion.GetGenerationExpression(GeneretionExpressionOutputType.DotNet);
                 }
                 catch
                 {

@@ -502,6 +502,14 @@ namespace Cyverex.Api.Core.Converters
         }
 
         /// <summary>
+        /// A request's reply as the API's web action result, converted as the web action executor converts a reply.
+        /// </summary>
+        internal static Cyverex.Api.OData.Admin.Contracts.Model.webActionResult ConvertWebCommandResults(PmLib.WebCommandResults results)
+        {
+            return Executors.WebActionExecutor.ConvertResult(results);
+        }
+
+        /// <summary>
         /// A form rule whose form definition allows it as an object picker.
         /// </summary>
         internal static bool IsObjectPicker(PmLib.PolicyRule rule)

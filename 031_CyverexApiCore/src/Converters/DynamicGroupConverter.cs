@@ -106,7 +106,7 @@ namespace Cyverex.Api.Core.Converters
                             ref extSetValVal);
 
                     //if anonymization strategy is to ignore field, then don't add to final list
-                    if (anonymizationAction != AnonymizeAction.Ignore)
+                    if (anonymizationAction != AnonymizeAction.Skip)
                     {
                         // New instances are built so the stored admin settings keep their original
                         // values.

@@ -219,6 +219,14 @@ namespace Cyverex.Api.Core.Executors
                 result = WaitForAsync(communicationManager, authinfo, result);
             }
 
+            return ConvertResult(result);
+        }
+
+        /// <summary>
+        /// An engine reply as the API's result: the reply after any wait, or a finished request's stored one.
+        /// </summary>
+        internal static webActionResult ConvertResult(WebCommandResults result)
+        {
             if (result == null)
             {
                 Log.TraceWarning("[WebActionExecutor.ProcessResult]: WebCommandResults == null");
