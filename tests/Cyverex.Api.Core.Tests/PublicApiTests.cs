@@ -121,7 +121,9 @@ namespace Cyverex.Api.Core.Tests
         }
 
         // A token from the OAuth server opens the API: $metadata is the admin model, and adminUnits goes through the
-        // registered provider and the admin unit service to the policy manager service's client.
+        // registered provider and the admin unit service to the policy manager service's client (014's
+        // RulesManagerClient in WcfExtensions.Using). There it fails: the caller's claims header is encrypted with a
+        // key that is not in the sources, and no RulesService listens here; the exception filter answers 500.
         [Fact]
         public void TokenFromOAuthServer_AdminUnitsGoThroughProviderToPolicyManagerService()
         {
@@ -143,6 +145,8 @@ namespace Cyverex.Api.Core.Tests
                 string log = api.Errors.Text;
                 Assert.Contains("AdminUnitProvider.Get", log);
                 Assert.Contains("CommunicationManager.GetAdminUnits", log);
+                Assert.Contains("WcfExtensions.Using", log);
+                Assert.Contains("Request_Unspecified", body);
             }
         }
 
