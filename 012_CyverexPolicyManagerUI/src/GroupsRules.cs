@@ -270,7 +270,7 @@ namespace Cyverex.PolicyManagerUI
             {
                 // Captures resultGroups and selGroup. The update runs after FillItems has
                 // returned.
-                App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                 {
                     Children = resultGroups;
                     if (selGroup != Guid.Empty)

@@ -310,7 +310,7 @@ namespace Cyverex.PolicyManagerUI
 							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags &= ~RulesFlagsEnum.Manual;
 						}
 
-						var allRulesCache = this.RootNode.GetAllRulesCache(this.ParentVM.CommunicationManager);
+						var allRulesCache = RootNode.GetAllRulesCache(this.ParentVM.CommunicationManager);
 
 						//Source commands for finded rules to update
 						var commandExecuted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -581,7 +581,7 @@ namespace Cyverex.PolicyManagerUI
 							((PSQueryPolicyRule)BaseRule).WebFormDefinition.Flags &= ~RulesFlagsEnum.Manual;
 						}
 
-						var allRulesCache = this.RootNode.GetAllRulesCache(this.ParentVM.CommunicationManager);
+						var allRulesCache = RootNode.GetAllRulesCache(this.ParentVM.CommunicationManager);
 
 						//Source commands for finded rules to update
 						var commandExecuted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

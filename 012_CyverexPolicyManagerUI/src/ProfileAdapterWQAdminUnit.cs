@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManagerUI
             _mapPrfoliles = new Dictionary<Guid, LicenseProfileData>();
             _mapinitPrfoliles = new Dictionary<Guid, LicenseProfileData>();
 
-            List<LicenseProfileData> pfs = this.RootNode.GetLicenseProfiles(this.ParentVM.CommunicationManager);
+            List<LicenseProfileData> pfs = RootNode.GetLicenseProfiles(this.ParentVM.CommunicationManager);
             if(pfs!=null && pfs.Count>0)
             {
                 foreach (LicenseProfileData data in pfs)
@@ -480,7 +480,7 @@ namespace Cyverex.PolicyManagerUI
 
             // The cache is cleared before FillItems so that GetLicenseProfiles returns the saved
             // state. The baseline then matches the service again and IsChanged turns false.
-            this.RootNode.ClearProfileCache();
+            RootNode.ClearProfileCache();
             this.FillItems();
             this.FillDisabledPlans();
 

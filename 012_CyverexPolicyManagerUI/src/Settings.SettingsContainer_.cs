@@ -124,7 +124,7 @@ namespace Cyverex.PolicyManagerUI
     {
       var lstExtensionsForConfiguration = new Dictionary<string, string>();
       MTObservableCollection<LeftTreeItem> lst = new MTObservableCollection<LeftTreeItem>();
-      var modules = this.RootNode.GetModulesInformation(this.ParentVM.CommunicationManager);
+      var modules = RootNode.GetModulesInformation(this.ParentVM.CommunicationManager);
       if (modules != null && modules.Count > 0)
       {
         foreach (var module in modules)

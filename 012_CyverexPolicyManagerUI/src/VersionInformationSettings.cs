@@ -52,7 +52,7 @@ namespace Cyverex.PolicyManagerUI
             ModulesInstalledList = CommunicationManager.GetModulesInfo() ?? new List<PpObjVals>();
             ExtensionsInstalledList = new List<VersionObj>();
             // RootNode must be set before the constructor calls this, or this line throws.
-            var modules = this.RootNode.GetModulesInformation(null);
+            var modules = RootNode.GetModulesInformation(null);
             if (modules != null)
             {
                 foreach (var m in modules)

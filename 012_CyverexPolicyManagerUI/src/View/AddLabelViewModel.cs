@@ -157,7 +157,7 @@ namespace Cyverex.PolicyManagerUI.View
                 return new RCommand(() =>
                 {
                     this.ResultLabel = String.Empty;
-                    if ((this.Mode == LabelCreatingMode.ExistingLabel))
+                    if ((this.Mode == LabelCreatingMode.SelectExisting))
                     {
                         if ((this.Selectedlabel == null))
                         {

@@ -683,7 +683,7 @@ namespace Cyverex.PolicyManagerUI.View
                 ResultLabel = string.Empty;
 
                 // In existing-label mode a null selection keeps the dialog open without a message.
-                if (Mode == LabelCreatingMode.ExisitingLabel)
+                if (Mode == LabelCreatingMode.SelectExisting)
                 {
                     if (Selectedlabel == null)
                         return;

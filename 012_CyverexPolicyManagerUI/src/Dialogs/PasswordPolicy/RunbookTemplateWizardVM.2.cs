@@ -1293,7 +1293,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
                         SpecifiedParams = variables;
                         ResultLabel = string.Empty;
 
-                        if (Mode == LabelCreatingMode.Select)
+                        if (Mode == LabelCreatingMode.SelectExisting)
                         {
                             if (Selectedlabel == null)
                             {

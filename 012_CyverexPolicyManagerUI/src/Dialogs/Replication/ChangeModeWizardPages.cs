@@ -5,7 +5,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
     /// </summary>
     public enum WizardWorkingMode
     {
-        ChangeReplicationRole,
+        ChangeHighAvailabilityMode,
         ConfigureDbConnection,
         PromoteSubscriberToPublisherRole
     }
@@ -18,13 +18,13 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
 
     public enum ChangeModeWizardPages
     {
-        ReplicatiomModeChangePage,
-        SpecifyDBConnectionParametersPage,
-        PromoteToPublisher,
-        DataMigrationPage,
-        ChangeRoleConfirmationPage,
-        ChangeProcessPage,
-        ImportEncryptionKeyPage,
-        RoleChangeFinishPage
+        Mode,
+        Connection,
+        State,
+        DataMigration,
+        Confirm,
+        Progress,
+        KeyImport,
+        Finish
     }
 }
