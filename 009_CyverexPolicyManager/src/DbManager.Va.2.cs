@@ -15,6 +15,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
+using DbType = Cyverex.PolicyManager.Common.DbType;
 
 namespace Cyverex.PolicyManager
 {
@@ -153,7 +154,7 @@ namespace Cyverex.PolicyManager
                             searchValue = vaData.ValueStr; //as string
                         }
                         break;
-                    case VaTypeEnum.Int:
+                    case VaTypeEnum.Integer:
                     case VaTypeEnum.DateTime://datetime in int ticks
                         {
                             searchValue = vaData.ValueInt; //as int64

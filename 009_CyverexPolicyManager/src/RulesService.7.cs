@@ -158,7 +158,7 @@ namespace Cyverex.PolicyManager
                     {
                         entry.Username = dnd.Value.UserName;
                         PolicyManagerWindowsService.GetLog().Trace("IsSelfServiceUserEnrolledBind UserName: {0}", entry.Username);
-                        entry.Password = SExt.ToInsecureString(dnd.Value.Password);
+                        entry.Password = Misc.SExt.ToInsecureStr(dnd.Value.Password);
                     }
 
                     PolicyManagerWindowsService.GetLog().Trace("IsSelfServiceUserEnrolled curValue >RefreshCache");
@@ -271,7 +271,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -287,7 +287,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -330,7 +330,7 @@ namespace Cyverex.PolicyManager
 
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             // Access is required to proceed
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -350,7 +350,7 @@ namespace Cyverex.PolicyManager
         {
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             // Access is required to proceed
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -366,7 +366,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_ConfigureReplicationAccessDenied);
             }
@@ -386,7 +386,7 @@ namespace Cyverex.PolicyManager
         {
             string iden = string.Empty;
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -406,7 +406,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -460,7 +460,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -487,7 +487,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -506,7 +506,7 @@ namespace Cyverex.PolicyManager
         {
             this.CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -529,7 +529,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
