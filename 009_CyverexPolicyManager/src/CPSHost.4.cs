@@ -32,6 +32,7 @@ using System.Web.Security;
 using System.Diagnostics;
 using PasswordPolicy = Cyverex.PolicyManager.Common.PasswordPolicy.PasswordPolicy;
 using Cyverex.PolicyManager.Policies;
+using DataProtector = Cyverex.PolicyManager.Common.Misc.DataProtector;
 
 namespace Cyverex.PolicyManager
 {
@@ -511,7 +512,7 @@ namespace Cyverex.PolicyManager
                             Reason = reason,
                             RuleId = ruleId,
                             ChangedProperties = new List<PropChanged>(),
-                            OperationType = OperationTypeEnum.Edit,
+                            OperationType = OperationTypeEnum.Update,
                             ObjectClass = objectClass as string,
                             WorkItemId = workItemId
                             
@@ -568,7 +569,7 @@ namespace Cyverex.PolicyManager
                             string prop = string.Empty;
                             List<string> oldValues = new List<string>();
                             List<string> newValues = new List<string>();
-                            PropChangeTypeEnum opType = PropChangeTypeEnum.Change;
+                            PropChangeTypeEnum opType = PropChangeTypeEnum.Replace;
                             string tag = string.Empty;
 
                             if (ht.ContainsKey("name"))
