@@ -58,7 +58,7 @@ namespace Cyverex.PolicyManagerUI
             _mapPrfoliles = new Dictionary<Guid, LicenseProfileData>();
             _mapinitPrfoliles = new Dictionary<Guid, LicenseProfileData>();
 
-            List<LicenseProfileData> pfs = this.RootNode.GetLicenseProfiles(this.ParentVM.CommunicationManager);
+            List<LicenseProfileData> pfs = RootNode.GetLicenseProfiles(this.ParentVM.CommunicationManager);
             if(pfs!=null && pfs.Count>0)
             {
                 foreach (LicenseProfileData data in pfs)
@@ -243,12 +243,12 @@ namespace Cyverex.PolicyManagerUI
             if (psitem.Data.Scope != null)
             {
                 // Company-wide profiles are never shown in an admin-unit view.
-                if (psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.CompanyWide)
+                if (psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.AllAdminUnits)
                 {
                     //show only to owners
                     return false;
                 }
-                else if(psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.SelectedAdministrativeUnits)
+                else if(psitem.Data.Scope.ScopeType == LicenseProfileScopeEnum.SpecifiedAdminUnits)
                 {
                     //checkon admin units
                     if(psitem.Data.Scope.AssignedAdminUnits==null || !psitem.Data.Scope.AssignedAdminUnits.Contains(adminUnitId))
@@ -296,7 +296,7 @@ namespace Cyverex.PolicyManagerUI
                         Name = "New License Profile",
                         CreatorInfo = null,
                         Definitons = new List<LicenseProfileDefiniton>(),
-                        Scope = new LicenseProfileDataScopes() {ScopeType = LicenseProfileScopeEnum.SelectedAdministrativeUnits,
+                        Scope = new LicenseProfileDataScopes() {ScopeType = LicenseProfileScopeEnum.SpecifiedAdminUnits,
                         AssignedAdminUnits = new List<Guid>() {this._parent.AdminUnitId}},
                         Description = string.Empty
                     };
@@ -480,7 +480,7 @@ namespace Cyverex.PolicyManagerUI
 
             // The cache is cleared before FillItems so that GetLicenseProfiles returns the saved
             // state. The baseline then matches the service again and IsChanged turns false.
-            this.RootNode.ClearProfileCache();
+            RootNode.ClearProfileCache();
             this.FillItems();
             this.FillDisabledPlans();
 

@@ -244,7 +244,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             newVal.Val = "($null)";
         }
-        protected void MigrateSelectAndSortProperties(MigrateContext migrateContext, RuleMigratorBase.MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables, string additionalProperties, string propertiesToRemove = null)
+        protected void MigrateSelectAndSortProperties(MigrateContext migrateContext, RuleMigratorBase.MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables, string additionalProperties = null, string propertiesToRemove = null)
         {
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
