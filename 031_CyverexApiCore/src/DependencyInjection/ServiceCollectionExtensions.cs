@@ -1,6 +1,8 @@
+using Cyverex.Api.Core.Attributes.AdminUnits;
 using Cyverex.Api.Core.Caching;
 using Cyverex.Api.Core.Communication;
 using Cyverex.Api.Core.Contracts;
+using Cyverex.Api.Core.Contracts.Attributes.AdminUnits;
 using Cyverex.Api.Core.Contracts.Converters;
 using Cyverex.Api.Core.Contracts.Providers;
 using Cyverex.Api.Core.Contracts.RuleExecutors;
@@ -42,6 +44,7 @@ namespace Cyverex.Api.Core.DependencyInjection
             services.AddSingleton<IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>, DynamicGroupConverter>();
             services.AddSingleton<IAdminObjectConverter<PSGroupPolicyRule, restrictedGroup>, RestrictedGroupConverter>();
 
+            services.AddScoped<IAdminUnitAttributeBuilder, MenuOrder>();
             services.AddScoped<IAdminUnitProvider, AdminUnitProvider>();
             services.AddScoped<IWebQueryProvider, WebQueryProvider>();
             services.AddScoped<IWebActionProvider, WebActionProvider>();
