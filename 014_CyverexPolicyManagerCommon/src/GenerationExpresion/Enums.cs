@@ -68,7 +68,6 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
         Expression,
         StringCode,
         Text,
-        DotNet,
-        Customization
+        DotNet
     }
 }

@@ -23,16 +23,10 @@ namespace Cyverex.PolicyManager.Common.Misc
         public static readonly Guid PredefinedAdminUnitMyProfileAndPassword;
 
         /// <summary>
-        /// Built-in web queries whose result grids hide some columns (service adoption, licence optimisation,
-        /// Office 365 active and deleted users, security, distribution and Office 365 groups).
+        /// Built-in web queries whose result grids hide some columns (service adoption here; licence optimisation,
+        /// Office 365 active and deleted users, security, distribution and Office 365 groups stand with the keys below).
         /// </summary>
         public static readonly Guid ServiceAdoptionRuleId;
-        public static readonly Guid LicenseOptimizationRuleId;
-        public static readonly Guid WebQueryOffice365ActiveUsersRuleId;
-        public static readonly Guid WebQueryOffice365RecycleBinUsersRuleId;
-        public static readonly Guid WebQueryGroupsSecurityRuleId;
-        public static readonly Guid WebQueryGroupsDistributionRuleId;
-        public static readonly Guid WebQueryGroupsOfficeRuleId;
 
         /// <summary>
         /// The entry that separates groups in a web query's list of actions.
@@ -122,7 +116,6 @@ namespace Cyverex.PolicyManager.Common.Misc
         public static readonly Guid OrganizationalUnitsWebPickerRuleId;
         public static readonly Guid PasswordFineGrainedPolicyRuleId;
         public static readonly Guid PasswordPolicyRuleId;
-        public static readonly Guid PredefinedAdminUnitMyProfileAndPassword;
         public static readonly Guid PredefinedNewUserCreateRemoteMailbox;
         public static readonly Guid PredefinedNewUserEnforceLicense;
         public static readonly Guid PredefinedNewUserEnforceLicenseTemplate;
@@ -134,7 +127,6 @@ namespace Cyverex.PolicyManager.Common.Misc
         public static readonly Guid ResetPasswordRuleId;
         public static readonly Guid RunReportAction;
         public static readonly Guid SelfServicePasswordSelfServiceEnrollmentDetailsRuleId;
-        public static readonly Guid ServiceAdoptionRuleId;
         public static readonly Guid SSChangeMyPassword;
         public static readonly Guid SSUserPropertiesRule;
         public static readonly Guid SuspendGroupRule;
