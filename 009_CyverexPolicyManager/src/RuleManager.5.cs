@@ -92,8 +92,8 @@ namespace Cyverex.PolicyManager
 
                                 var requireFullSessionToRun = prContext.RuleManager.PsSessionManager
                                     .IsRequireFullSession(
-                                        prContext != null && prContext.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.Group :
-                                        ActionCommandEnum.Manual,
+                                        prContext != null && prContext.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.RunGroup :
+                                        ActionCommandEnum.RunRule,
                                         FromPolicyRunContext(prContext, false));
 
                                 // Runs with an assigned session are counted as limited and runs
@@ -125,8 +125,8 @@ namespace Cyverex.PolicyManager
                                         if (!prContext.RuleManager.PsSessionManager
                                     .IsRequireFullSession(
                                         next != null && next.Task.Rule.RuleType == RuleTypeEnum.Group ?
-                                        ActionCommandEnum.Group :
-                                        ActionCommandEnum.Manual,
+                                        ActionCommandEnum.RunGroup :
+                                        ActionCommandEnum.RunRule,
                                         FromPolicyRunContext(next, false)))
                                         {
                                             alternatIdx = i;
@@ -161,7 +161,7 @@ namespace Cyverex.PolicyManager
                                         // definition is looked up again so the run uses the latest
                                         // group settings. If the group has since been deleted, its
                                         // run entry is removed and nothing starts.
-                                        var rule = prContext.RuleManager.GetGroupsList().Find((r) => r.Id == prContext.Task.Rule.Id);
+                                        var rule = prContext.RuleManager.GetGroupsList().Find((r) => r.RuleId == prContext.Task.Rule.RuleId);
                                         if (rule == null)
                                         {
                                             PolicyManagerWindowsService.GetLog().Error(" PlannerManagerThread >> Group added to execution was'n found");
@@ -176,7 +176,7 @@ namespace Cyverex.PolicyManager
                                     }
                                     else
                                     {
-                                        var rule = prContext.RuleManager.GetRulesList(true).Find((r) => r.Id == prContext.Task.Rule.Id);
+                                        var rule = prContext.RuleManager.GetRulesList(true).Find((r) => r.RuleId == prContext.Task.Rule.RuleId);
                                         if (rule == null)
                                         {
                                             PolicyManagerWindowsService.GetLog().Error(" PlannerManagerThread >> Rule added to execution was'n found");
@@ -206,8 +206,8 @@ namespace Cyverex.PolicyManager
                                             {
                                                 var requireFullSession = prContext.RuleManager.PsSessionManager
                                     .IsRequireFullSession(
-                                        scheduledCtx != null && scheduledCtx.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.Group :
-                                        ActionCommandEnum.Manual,
+                                        scheduledCtx != null && scheduledCtx.Task.Rule.RuleType == RuleTypeEnum.Group ? ActionCommandEnum.RunGroup :
+                                        ActionCommandEnum.RunRule,
                                         FromPolicyRunContext(scheduledCtx, false));
 
                                                 if (requireFullSession)

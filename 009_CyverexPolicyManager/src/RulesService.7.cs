@@ -29,7 +29,7 @@ namespace Cyverex.PolicyManager
         /// <returns></returns>
         public bool IsSelfServiceEnable()
         {
-            this.CheckInitialization();
+            CheckInitialization();
             return true;
         }
 
@@ -207,7 +207,7 @@ namespace Cyverex.PolicyManager
                 parameters = new List<ExtSetVal>();
             }
 
-            this.SetIdentityParameters(parameters, execOpCtx, false, true);
+            SetIdentityParameters(parameters, execOpCtx, false, true);
 
             if (parameters != null)
             {
@@ -271,7 +271,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -287,7 +287,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -330,7 +330,7 @@ namespace Cyverex.PolicyManager
 
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             // Access is required to proceed
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -350,7 +350,7 @@ namespace Cyverex.PolicyManager
         {
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             // Access is required to proceed
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -366,7 +366,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_ConfigureReplicationAccessDenied);
             }
@@ -386,7 +386,7 @@ namespace Cyverex.PolicyManager
         {
             string iden = string.Empty;
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -406,7 +406,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -460,7 +460,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -487,7 +487,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -504,9 +504,9 @@ namespace Cyverex.PolicyManager
 
         public ServiceActionRequiredInfo GetServiceActionRequiredInfo(bool includeHeavy, string tag)
         {
-            this.CheckInitialization();
+            CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }
@@ -516,7 +516,7 @@ namespace Cyverex.PolicyManager
 
         public string CheckWarrnings()
         {
-            this.CheckInitialization();
+            CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
             return _ruleManager.CheckWarrnings();
         }
@@ -529,7 +529,7 @@ namespace Cyverex.PolicyManager
         {
             CheckInitialization();
             var execOpCtx = ExecutionOperationContext.GetExecutionOperationContext();
-            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!execOpCtx.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 throw new FaultException(Resource.Error_AccessDenied);
             }

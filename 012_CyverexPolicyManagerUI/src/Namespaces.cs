@@ -26,7 +26,6 @@ namespace Cyverex.PolicyManager.Common.RemoteSession { }
 namespace Cyverex.PolicyManager.Common.Tasks { }
 namespace Cyverex.PolicyManager.Common.UserGroup { }
 namespace Cyverex.PolicyManager.Common.Utilities { }
-namespace Cyverex.PolicyManager.Common.Workday { }
 namespace Cyverex.PolicyManager.Common.XmlTemplate { }
 namespace Cyverex.PolicyManager.CommonUI { }
 namespace Cyverex.PolicyManager.Framework.O365Ext { }
@@ -84,7 +83,6 @@ namespace Cyverex.PolicyManagerUI.ToolsView.EdisovoverySettings { }
 namespace Cyverex.PolicyManagerUI.Tree { }
 namespace Cyverex.PolicyManagerUI.TreeItems.Roles { }
 namespace Cyverex.PolicyManagerUI.VAU { }
-namespace Cyverex.PolicyManagerUI.View.MigrateRulesWizardView { }
 namespace Cyverex.PolicyManagerUI.View.MultiValueControls { }
 namespace Cyverex.PolicyManagerUI.View.Preview { }
 namespace Cyverex.PolicyManagerUI.ViewModel { }
@@ -93,3 +91,5 @@ namespace Cyverex.PolicyManagerUI.ViewModels { }
 namespace Cyverex.PowerShellLib.View { }
 namespace Cyverex.PowerShellLib.View.Jeapp { }
 namespace Cyverex.WPFBaseDialog { }
+namespace PolicyManagerUI.SPRunbook { }
+namespace CodeEditor { }

@@ -10,6 +10,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
     using System.Linq;
 
     using Common;
+    using Common.Interfaces;
     using Common.Data;
     using Cyverex.PolicyManager.Common.GenerationExpresion;
     using Data;
@@ -561,7 +562,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 try
                 {
                     GenerationExpresionRule rule = GenerationExpresionRule.FromXml(expression.Trim().Replace("\r", "").Replace("\n", ""));
-                    var res = rule.GetGenerationExpression(GeneretionExpressionOutputType.PowerShell);
+                    var res = rule.GetGenerationExpression(GeneretionExpressionOutputType.Powershell);
 
                     return res;
                 }

@@ -14,7 +14,8 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     {
         None,
         Left,
-        Right
+        Right,
+        First
     }
 
     public enum TokenJoinMethods
@@ -52,13 +53,22 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
     {
         None,
         SamAccountNameUpn,
-        Custom
+        Custom,
+        EccentricChars,
+        ExistingCharacters,
+        RandomCharacter
     }
 
     public enum GeneretionExpressionOutputType
     {
         JavaScript,
         Powershell,
-        GpoIni
+        GpoIni,
+        ExpreReplace,
+        Expression,
+        StringCode,
+        Text,
+        DotNet,
+        Customization
     }
 }

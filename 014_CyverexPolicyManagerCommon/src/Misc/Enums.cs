@@ -27,7 +27,21 @@ namespace Cyverex.PolicyManager.Common.Misc
         DataTypeList,
         RuleList,
         MSGraphReportList,
-        MSGraphReportColumns
+        MSGraphReportColumns,
+        GetEnumerateColumnEllipsis_SQL_Table,
+        GetEnumerateColumns_SQL_Table,
+        GetEnumerateMSGraphReports_Office365,
+        MSGraphReportColumnNames,
+        SQLData,
+        DLLClass_Method_Return_Prop,
+        DLLClass_Method_Return_StrOut_Advp_IfDefined,
+        GraphUsersTeams,
+        MsGraphReportsWithContext,
+        PowerShellCmdLet,
+        PowerShellCmdLetExGetPickerProps,
+        PowerShellCustomCmdLet,
+        PowerShellCustomCmdLetDistributionGroups,
+        PowerShellCustomCmdLetGroups
     }
 
     /// <summary>

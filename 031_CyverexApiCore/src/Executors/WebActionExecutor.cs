@@ -219,6 +219,14 @@ namespace Cyverex.Api.Core.Executors
                 result = WaitForAsync(communicationManager, authinfo, result);
             }
 
+            return ConvertResult(result);
+        }
+
+        /// <summary>
+        /// An engine reply as the API's result: the reply after any wait, or a finished request's stored one.
+        /// </summary>
+        internal static webActionResult ConvertResult(WebCommandResults result)
+        {
             if (result == null)
             {
                 Log.TraceWarning("[WebActionExecutor.ProcessResult]: WebCommandResults == null");
@@ -232,7 +240,7 @@ namespace Cyverex.Api.Core.Executors
 
             // Failed is checked before parsing the JSON, because a failed reply is reported
             // through Message.
-            if (result.OperationStatus.HasFlag(OperationStatusEnum.Failed))
+            if (result.OperationStatus.HasFlag(OperationStatusEnum.Error))
             {
                 Log.TraceWarning("[WebActionExecutor.ProcessResult]: Error: {0}", result.Message);
                 return new webActionResult
@@ -329,7 +337,7 @@ namespace Cyverex.Api.Core.Executors
         /// </summary>
         private static string GetWebActionResultStatus(OperationStatusEnum opStatus)
         {
-            if (opStatus.HasFlag(OperationStatusEnum.Failed))
+            if (opStatus.HasFlag(OperationStatusEnum.Error))
             {
                 return WebActionResultStatus.Failed;
             }
