@@ -722,5 +722,31 @@ namespace Cyverex.PolicyManager
         {
             return DefaultProviderPrefix;
         }
+
+        /// <summary>
+        /// The DN of the object with this canonical name (domain.com/OU/Name), as the directory translates it: the names
+        /// alone cannot tell an OU from a container. ADSI's NameTranslate asks a global catalog; null when it cannot.
+        /// </summary>
+        public static string GetDNFromCanonicalName(string canonicalName)
+        {
+            const int InitTypeGc = 3, TypeCanonical = 2, Type1779 = 1;
+            try
+            {
+                Type nameTranslate = Type.GetTypeFromProgID("NameTranslate");
+                if (string.IsNullOrWhiteSpace(canonicalName) || nameTranslate == null)
+                {
+                    return null;
+                }
+
+                object translator = Activator.CreateInstance(nameTranslate);
+                nameTranslate.InvokeMember("Init", System.Reflection.BindingFlags.InvokeMethod, null, translator, new object[] { InitTypeGc, string.Empty });
+                nameTranslate.InvokeMember("Set", System.Reflection.BindingFlags.InvokeMethod, null, translator, new object[] { TypeCanonical, canonicalName });
+                return nameTranslate.InvokeMember("Get", System.Reflection.BindingFlags.InvokeMethod, null, translator, new object[] { Type1779 }) as string;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
     }
 }

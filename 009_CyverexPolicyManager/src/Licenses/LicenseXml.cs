@@ -128,6 +128,32 @@ namespace Cyverex.PolicyManager.Licenses
             return stringBuilder.ToString();
         }
 
+        /// <summary>
+        /// The licence cache in this older form: a node per plan and, under it, a node per service, each with the
+        /// cache's StringId as Id (the name this form gives them) and its display name as Name; null for no cache.
+        /// </summary>
+        public static ConfigFileRootNode FromLicenseCache(Cyverex.PolicyManager.Common.License.LicenseCache cache)
+        {
+            if (cache == null)
+            {
+                return null;
+            }
+
+            return new ConfigFileRootNode
+            {
+                Children = (cache.Licenses ?? new List<Cyverex.PolicyManager.Common.License.LicenseCacheItem>()).ConvertAll(license => new ConfigFileNode
+                {
+                    Id = license.StringId,
+                    Name = license.DisplayName,
+                    Children = (license.Services ?? new List<Cyverex.PolicyManager.Common.License.ServiceCacheItem>()).ConvertAll(service => new ConfigFileNode
+                    {
+                        Id = service.StringId,
+                        Name = service.DisplayName
+                    })
+                })
+            };
+        }
+
         #endregion Methods
     }
 }
