@@ -134,8 +134,8 @@ namespace Cyverex.PolicyManager
                 _dbLockerMutex.WaitOne();
                 string reportsContainer;
                 string listContainer;
-                    reportsContainer = this.GetReportsContainer();
-                    listContainer = this.GetListContainer();
+                    reportsContainer = GetReportsContainer();
+                    listContainer = GetListContainer();
                 
                 using (var conn = new SQLiteConnection(string.Format("Data Source={0};version=3;new=False;datetimeformat=CurrentCulture;", _databaseName)))
                 {

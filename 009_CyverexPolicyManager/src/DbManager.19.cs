@@ -43,8 +43,8 @@ namespace Cyverex.PolicyManager
             // The stored account and SMTP passwords are re-encrypted with AES under the key from
             // GetEk() and saved back in one pass.
             PolicyManagerSettings settings = GetSettings(true);
-            settings.AccountPassword = DataProtector.EncryptStringAes(settings.AccountPassword, this.GetEk());
-            settings.SmtpPassword = DataProtector.EncryptStringAes(settings.SmtpPassword, this.GetEk());
+            settings.AccountPassword = DataProtector.EncryptStringAes(settings.AccountPassword, GetEk());
+            settings.SmtpPassword = DataProtector.EncryptStringAes(settings.SmtpPassword, GetEk());
             SaveSettings(settings, true);
             PolicyManagerWindowsService.GetLog().Trace("MigratePasswordDB<<Settings");
 
@@ -77,7 +77,7 @@ namespace Cyverex.PolicyManager
             //Replication Settings
             PolicyManagerWindowsService.GetLog().Trace("MigratePasswordDB>>Replication");
             ReplicationSettings repSettings = GetReplicationSettings(true);
-            repSettings.ConnectPassword = DataProtector.EncryptStringAes(repSettings.ConnectPassword, this.GetEk());
+            repSettings.ConnectPassword = DataProtector.EncryptStringAes(repSettings.ConnectPassword, GetEk());
             SaveReplicationSettings(repSettings, true);
             PolicyManagerWindowsService.GetLog().Trace("MigratePasswordDB<<Replication");
 

@@ -9,6 +9,7 @@ using Cyverex.PolicyManager.DB.ServiceAdoption;
 using System.IO;
 using log4net;
 using System.Linq;
+using Cyverex.PolicyManager.Common.Utils;
 
 #nullable enable
 

@@ -5,7 +5,8 @@ namespace Cyverex.PolicyManager
 
   /// <summary>
   /// A wait handle that is signalled at an absolute time (a waitable timer): SetTimer arms it for that time,
-  /// CancelTimer disarms it. A time already past signals it at once.
+  /// CancelTimer disarms it. A time already past signals it at once. With a period, it is signalled again every
+  /// period after that.
   /// </summary>
   public sealed class WaitableTimerMgr : EventWaitHandle
   {
@@ -13,6 +14,7 @@ namespace Cyverex.PolicyManager
     private readonly object _sync = new object();
     private Timer _timer;
     private DateTime _dueUtc;
+    private int _periodMs;
 
     public WaitableTimerMgr(EventResetMode mode)
       : base(false, mode)
@@ -21,8 +23,14 @@ namespace Cyverex.PolicyManager
 
     public void SetTimer(DateTime dueTime)
     {
+      SetTimer(dueTime, 0);
+    }
+
+    public void SetTimer(DateTime dueTime, int periodMs)
+    {
       lock (_sync)
       {
+        _periodMs = periodMs;
         _dueUtc = dueTime.Kind == DateTimeKind.Local ? dueTime.ToUniversalTime() : dueTime;
         Arm();
       }
@@ -60,6 +68,11 @@ namespace Cyverex.PolicyManager
         }
         _timer.Dispose();
         _timer = null;
+        if (_periodMs > 0)
+        {
+          _dueUtc = DateTime.UtcNow.AddMilliseconds(_periodMs);
+          Arm();
+        }
       }
       Set();
     }

@@ -19,6 +19,7 @@ using System.Xml;
 namespace Cyverex.PolicyManager.Helpers
 {
     using Resource = Cyverex.Graph.PowerShell.Model.Resource;
+    using AssignedPlan = Cyverex.PolicyManager.Model.AssignedPlan;
     class AdCollectUserInfo
     {
         private static readonly string[] DefaultAttributes = new string[]
