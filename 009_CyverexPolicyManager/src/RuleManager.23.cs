@@ -93,7 +93,7 @@ namespace Cyverex.PolicyManager
 
             try
             {
-                if (rule.RuleType != RuleTypeEnum.PSQueryPolicyRule || !(rule is PSQueryPolicyRule))
+                if (rule.RuleType != RuleTypeEnum.Query || !(rule is PSQueryPolicyRule))
                 {
                     return previewResDataEmpty;
                 }

@@ -43,7 +43,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     }
 
                     retPolicy = groupRule as PSFamilyGroupPolicyRule;
-                    if (groupRule.RuleType != RuleTypeEnum.GetFamilyGroupPolicy || retPolicy == null)
+                    if (groupRule.RuleType != RuleTypeEnum.Group || retPolicy == null)
                     {
                         throw new Exception("Group family rule required.");
                     }

@@ -40,7 +40,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 var fgrule = parentPolcy as PSFamilyGroupPolicyRule;
                 // A plain group rule passes the first cast but fails this one. Only family rules
                 // carry FamilySettings, which everything below reads.
-                if ((parentPolcy.RuleType != RuleTypeEnum.Groups) || (fgrule == null))
+                if ((parentPolcy.RuleType != RuleTypeEnum.Group) || (fgrule == null))
                     throw new Exception("Group family rule required.");
 
 
