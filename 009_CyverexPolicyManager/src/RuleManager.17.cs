@@ -122,7 +122,7 @@ namespace Cyverex.PolicyManager
                                         OutputVarVals = context.OutputVarVals,
                                     };
 
-                                    powerShell.InitFormVariables(realModule
+                                    CPSHost.InitFormVariables(powerShell, realModule
                                         , form, globalColumnQuerySource, CPSHost.VariableInitType.Output, false, true, false);
 
                                     // Clearing the pipeline after each variable setup keeps those
@@ -132,7 +132,7 @@ namespace Cyverex.PolicyManager
 
                                 if (queryCommand != null)
                                 {
-                                    powerShell.InitCommandVariables( realModule, queryCommand, context.CommandVarVals, globalColumnQuerySource);
+                                    CPSHost.InitCommandVariables(powerShell, realModule, queryCommand, context.CommandVarVals, globalColumnQuerySource);
                                     powerShell.Commands.Clear();
                                 }
                             }
