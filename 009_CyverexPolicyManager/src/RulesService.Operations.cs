@@ -170,11 +170,13 @@ namespace Cyverex.PolicyManager
             return UpdateAdminUnit(auWq);
         }
 
-        /// <summary>Adds the admin unit or updates the one with its id.</summary>
+        /// <summary>Adds the admin unit or updates the one with its id; administrators only, as DeleteAdminUnit.</summary>
         public bool UpdateAdminUnit(AdminUnitWebQuery auWq)
         {
-            CheckAdministrator();
             PolicyManagerWindowsService.GetLog().Trace("UpdateAdminUnit>> {0}", auWq?.AdminUnitId);
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
+                throw new FaultException(Resource.Error_AccessDenied);
+
             return _ruleManager.DbManager.UpdateAdminUnit(auWq);
         }
 
