@@ -114,7 +114,7 @@ namespace Cyverex.PolicyManagerUI
             get
             {
                 // Only a reports-files node in Reports mode offers a new report.
-                if (!(this._selItem is ReportsFiles containerInfo) || containerInfo.ContainerMode != ReportFilesContainerModeEnum.Reports)
+                if (!(this._selItem is ReportsFiles containerInfo) || containerInfo.ContainerMode != ContainerType.Reports)
                 {
                     return Visibility.Collapsed;
                 }

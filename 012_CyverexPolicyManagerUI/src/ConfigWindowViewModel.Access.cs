@@ -187,6 +187,18 @@ namespace Cyverex.PolicyManagerUI
             }
         }
 
+        /// <summary>The rules of an admin unit (or of all admin units under the rules node) may be changed together.</summary>
+        private bool CaShowCopyFolderCommand()
+        {
+            return (SelItem is WQAdminUnit || SelItem is BusinessRules) && !IsBusyEx();
+        }
+
+        /// <summary>A new rule may be added from the top menu while the window is idle.</summary>
+        private bool CanNewReportFilesCommanddTopMenu()
+        {
+            return !IsBusyEx();
+        }
+
         /// <summary>Has the service load its extensions again, then rebuilds the tree's caches and rule nodes.</summary>
         public ICommand ReloadExtensionsCommand
         {

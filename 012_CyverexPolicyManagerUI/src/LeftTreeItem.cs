@@ -85,6 +85,12 @@ namespace Cyverex.PolicyManagerUI
             return null;
         }
 
+        /// <summary>The node's icon (GetIconName), for the tree to bind.</summary>
+        public string Icon
+        {
+            get { return GetIconName(); }
+        }
+
         public virtual string GetBigIconName()
         {
             return GetIconName();

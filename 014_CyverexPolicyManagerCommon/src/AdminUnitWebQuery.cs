@@ -10,6 +10,12 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     public class AdminUnitWebQuery
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public AdminUnitWebQuery Copy()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         public Guid AdminUnitId { get; set; }
 

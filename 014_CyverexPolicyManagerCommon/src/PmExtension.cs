@@ -237,6 +237,12 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     public class PoShSetting
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public PoShSetting Copy()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         [XmlAttribute("ID")]
         public string Id { get; set; }

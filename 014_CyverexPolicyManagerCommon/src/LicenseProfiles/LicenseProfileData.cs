@@ -137,6 +137,12 @@ namespace Cyverex.PolicyManager.Common.LicenseProfiles
     [DataContract]
     public class LicenseProfileData
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public LicenseProfileData Copy()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         public Guid Id { get; set; }
 
