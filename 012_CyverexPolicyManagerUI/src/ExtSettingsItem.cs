@@ -204,11 +204,11 @@ namespace Cyverex.PolicyManagerUI
             if (!silent && DoNotShowStatus.Get(Properties.Resources.RebuildSessionMessage).MbResult != MessageBoxResult.OK)
             {
                 bool IsChecked;
-                MessageBoxResult mbResult = Dialogs.FlatMessageBoxViewModel.ShowChecked(this.ParentVM.Hwnd,
+                MessageBoxResult mbResult = CommonUI.Dialogs.FlatMessageBoxViewModel.ShowChecked(this.ParentVM.Hwnd,
                     MessageBoxType.OKCancel, Properties.Resources.MessageBoxCaption, Properties.Resources.RebuildSessionMessage, out IsChecked);
                 if (IsChecked)
                 {
-                    DoNotShowStatus.Set(Properties.Resources.RebuildSessionMessage, new Cyverex.PolicyManagerUI.CmdLetsUI.Status() { IsChecked = IsChecked, MbResult = mbResult });
+                    DoNotShowStatus.Set(Properties.Resources.RebuildSessionMessage, new Status() { IsChecked = IsChecked, MbResult = mbResult });
                 }
             }
             var needtoRestart = false;
@@ -225,7 +225,7 @@ namespace Cyverex.PolicyManagerUI
             if (paramsToSave.Count == 0) /// If no parameters - mark as 'Saved'
             {
                 if (!silent && !needtoRestart)
-                    Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
+                    CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
                 FillSettings();
             }
             else
@@ -245,7 +245,7 @@ namespace Cyverex.PolicyManagerUI
                     if (_parentSettingContrainer.ParentVM.CommunicationManager.SaveExtSettings(_extensionID, lstValues))
                     {
                         if (!silent && !needtoRestart)
-                            Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
+                            CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
                         FillSettings();
                         // The cached AD and Office load states are cleared so they are loaded
                         // again after the new settings.
@@ -333,7 +333,7 @@ namespace Cyverex.PolicyManagerUI
                             {
                                 if (rslt.Result)
                                 {
-                                    Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption,
+                                    CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption,
                                         Properties.Resources.CheckSettings_Success);
                                 }
                                 else
@@ -347,7 +347,7 @@ namespace Cyverex.PolicyManagerUI
                                         O365AccountConfigureWizardViewModel.ShowMfaError(this.ParentVM.Hwnd, this.ParentVM.Hwnd, rslt.Details);
                                     }
                                     else
-                                        Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, msg);
+                                        CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, msg);
 
                                 }
                             }
@@ -355,7 +355,7 @@ namespace Cyverex.PolicyManagerUI
                 }
                 catch (Exception ex)
                 {
-                    Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, ex.Message);
+                    CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, ex.Message);
                 }
             }), (() => { return TestCommandEnabled(); })); }
         }
@@ -365,13 +365,13 @@ namespace Cyverex.PolicyManagerUI
             try
             {
                 _parentSettingContrainer.ParentVM.CommunicationManager.CheckSettings(_extensionID, "PurgeADCache");
-                Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption,
+                CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption,
                         Properties.Resources.Command_DNCachecleared);
             }
             catch (Exception ex)
             {
                 var msg = ex.Message;
-                Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, (msg));
+                CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, (msg));
             }
 
 
@@ -394,7 +394,7 @@ namespace Cyverex.PolicyManagerUI
                 // against the stored values, not the ones on screen.
                 if(CanShowCancelCommand())
                 {
-                    if(Dialogs.FlatMessageBoxViewModel.ShowQuestion(ParentVM.Hwnd, Properties.Resources.MessageBoxCaption, Properties.Resources.SaveChangesBeforeRunRule) == MessageBoxResult.Yes)
+                    if(CommonUI.Dialogs.FlatMessageBoxViewModel.ShowQuestion(ParentVM.Hwnd, Properties.Resources.MessageBoxCaption, Properties.Resources.SaveChangesBeforeRunRule) == MessageBoxResult.Yes)
                     {
                         Save(true);
                     }
@@ -403,13 +403,13 @@ namespace Cyverex.PolicyManagerUI
                 // Answering anything but Yes aborts before any work starts.
                 if (!string.IsNullOrWhiteSpace(options) && options == "NotifyDaltatorCommand")
                 {
-                    var resnotify = Dialogs.FlatMessageBoxViewModel.ShowQuestion(ParentVM.Hwnd, Properties.Resources.MessageBoxCaption, (Properties.Resources.CheckSettings_NotifySendSettings));
+                    var resnotify = CommonUI.Dialogs.FlatMessageBoxViewModel.ShowQuestion(ParentVM.Hwnd, Properties.Resources.MessageBoxCaption, (Properties.Resources.CheckSettings_NotifySendSettings));
                     if (resnotify != MessageBoxResult.Yes)
                         return;
                 }
                 else if (String.Equals(options, "UpdateLicense", StringComparison.OrdinalIgnoreCase))
                 {
-                    var resnotify = Dialogs.FlatMessageBoxViewModel.ShowQuestion(ParentVM.Hwnd, Properties.Resources.MessageBoxCaption, (Properties.Resources.Command_UpdateLicense_Question));
+                    var resnotify = CommonUI.Dialogs.FlatMessageBoxViewModel.ShowQuestion(ParentVM.Hwnd, Properties.Resources.MessageBoxCaption, (Properties.Resources.Command_UpdateLicense_Question));
                     if (resnotify != MessageBoxResult.Yes)
                         return;
                 }
@@ -461,7 +461,7 @@ namespace Cyverex.PolicyManagerUI
                                     msg = Properties.Resources.CheckSettings_SuccessNotify;
                                 if (!string.IsNullOrWhiteSpace(options) && options == "EnableAuditLogOperation")
                                     msg = "The admin audit log configuration change you specified could take up to 60 minutes to take effect.";
-                                Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, msg);
+                                CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, msg);
                             }
                         }
                         else
@@ -484,7 +484,7 @@ namespace Cyverex.PolicyManagerUI
                                     msg = msg.Replace("WARNING: ", "");
                                 }
 
-                                Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, ( msg));
+                                CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, ( msg));
                             }
                         }
                         // The settings are reloaded after every completed check, since the check
@@ -500,7 +500,7 @@ namespace Cyverex.PolicyManagerUI
                 {
                     msg = msg.Replace("WARNING: ", "");
                 }
-                Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, (msg));
+                CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, (msg));
             }
         }
 
@@ -804,7 +804,7 @@ namespace Cyverex.PolicyManagerUI
                         if (O365CredentialHelper.IsMfaError(error))
                             O365AccountConfigureWizardViewModel.ShowMfaError(this.ParentVM.Hwnd, this.ParentVM.Hwnd, error);
                         else
-                            Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, error);
+                            CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Exclamation, Properties.Resources.MessageBoxCaption, error);
                     }
                     FillSettings();
                     IsBusy = false;

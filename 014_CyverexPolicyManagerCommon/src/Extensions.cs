@@ -69,6 +69,12 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     public class RoleData
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public RoleData Copy()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         public Guid RoleId { get; set; }
 
@@ -122,6 +128,12 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     public class AttributePolicyHolder
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public AttributePolicyHolder Copy()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         public List<AttributePolicySectionData> AttributePolies { get; set; }
 

@@ -11,6 +11,12 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     public class PublicApiSettings
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public PublicApiSettings Clone()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         public bool Enabled { get; set; }
 

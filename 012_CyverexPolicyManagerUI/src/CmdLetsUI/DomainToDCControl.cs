@@ -113,7 +113,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     {
                         DcControlDisabled = false;
                         OnNotifyPropertyChanged("DcControlDisabled");
-                        PolicyManager.PM.GetLog().Trace(ex, "[SelectDomain failed]");
+                        PM.GetLog().Trace(ex, "[SelectDomain failed]");
                         CommonUI.Dialogs.FlatMessageBoxViewModel.Show(this.RootVM.Hwnd, CommonUI.Dialogs.MessageBoxType.Error, PolicyManagerUI.Properties.Resources.MessageBoxCaption, ex.Message);
                     }
                 },
@@ -164,7 +164,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                             {
                                 // A parse failure is only logged. The dialog then opens with
                                 // whatever fields were read before it.
-                                PolicyManager.PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+                                PM.GetLog().Trace(ex, "[AlternativeValue failed]");
                             }
                         }                                   
                         string resultUserName = string.Empty;
@@ -255,7 +255,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     catch (Exception ex4)
                     {
                         // Any failure in the command is only logged, with no message to the user.
-                        PolicyManager.PM.GetLog().Trace(ex4, "ValuePickerCommand()>>");
+                        PM.GetLog().Trace(ex4, "ValuePickerCommand()>>");
                     }
                 },
                     
@@ -361,7 +361,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     }
                     catch(Exception ex)
                     {
-                        PolicyManager.PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+                        PM.GetLog().Trace(ex, "[AlternativeValue failed]");
                     }
                 }
                 // Returned when Credential is null, empty, not in the recognised form, or

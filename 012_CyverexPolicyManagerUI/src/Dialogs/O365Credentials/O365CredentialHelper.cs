@@ -1,0 +1,24 @@
+using System;
+using System.Linq;
+
+namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
+{
+    /// <summary>
+    /// What the console makes of a Microsoft 365 sign-in's outcome.
+    /// </summary>
+    public static class O365CredentialHelper
+    {
+        // Azure AD's answers when the account must pass multi-factor authentication (or enrol in it, or answer an
+        // external challenge) to sign in.
+        private static readonly string[] MfaErrorCodes = { "AADSTS50076", "AADSTS50079", "AADSTS50074", "AADSTS50158" };
+
+        /// <summary>The error says the account needs multi-factor authentication to sign in.</summary>
+        public static bool IsMfaError(string error)
+        {
+            if (string.IsNullOrWhiteSpace(error))
+                return false;
+            return MfaErrorCodes.Any(code => error.IndexOf(code, StringComparison.OrdinalIgnoreCase) >= 0)
+                || error.IndexOf("multi-factor", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+    }
+}
