@@ -36,7 +36,7 @@ namespace Cyverex.PolicyManagerUI.View
                     {
                         foreach (var subItem in item.Children)
                         {
-                            var subChildRule = new RulesCheckViewModel2(subItem.ItemName, subItem.ItemDescription, subItem is BusinessRulesLabelContrainer ? TreeItemType.Container : TreeItemType.BRule);
+                            var subChildRule = new RulesCheckViewModel2(subItem.ItemName, subItem.ItemDescription, subItem is BusinessRulesLabelContrainer ? TreeItemType.Category : TreeItemType.Rule);
                             //if user is not admin and current extentionid not match chosen extensionid, don't display node
                             if (string.IsNullOrWhiteSpace(webFilterExtension)
                                 || subItem is BusinessRulesLabelContrainer
@@ -78,7 +78,7 @@ namespace Cyverex.PolicyManagerUI.View
                     }
 
 
-                    var childRule = new RulesCheckViewModel2(item.ItemName, item.ItemDescription, item is BusinessRulesLabelContrainer ? TreeItemType.Container : TreeItemType.BRule);
+                    var childRule = new RulesCheckViewModel2(item.ItemName, item.ItemDescription, item is BusinessRulesLabelContrainer ? TreeItemType.Category : TreeItemType.Rule);
                     // A category left with no visible children is dropped, so the tree never shows
                     // empty categories. RuleId is set only on the categories that are kept.
                     if (subChildRules.Count > 0)
@@ -122,14 +122,14 @@ namespace Cyverex.PolicyManagerUI.View
                     {
                         foreach (var subItem in item.Children)
                         {
-                            var subChildRule = new RulesCheckViewModel2(subItem.ItemName, subItem.ItemDescription, subItem is GroupsLabelContrainer ? TreeItemType.Container : TreeItemType.BRule);
+                            var subChildRule = new RulesCheckViewModel2(subItem.ItemName, subItem.ItemDescription, subItem is GroupsLabelContrainer ? TreeItemType.Category : TreeItemType.Rule);
                             subChildRule.RuleId = subItem is PSGroupPolicy ? ((PSGroupPolicy)subItem).BaseRule.RuleId : Guid.Empty;
                             subChildRules.Add(subChildRule);
 
                         }
                     }
 
-                    var childRule = new RulesCheckViewModel2(item.ItemName, item.ItemDescription, item is GroupsLabelContrainer ? TreeItemType.Container : TreeItemType.BRule);
+                    var childRule = new RulesCheckViewModel2(item.ItemName, item.ItemDescription, item is GroupsLabelContrainer ? TreeItemType.Category : TreeItemType.Rule);
                     if (subChildRules.Count > 0)
                     {
                         childRule.Children = subChildRules;

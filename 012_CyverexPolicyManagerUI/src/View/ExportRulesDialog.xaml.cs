@@ -58,14 +58,14 @@ namespace Cyverex.PolicyManagerUI.View
                     {
                         foreach (var subItem in item.Children)
                         {
-                            var subChildRule = new RulesCheckViewModel(subItem.ItemName, subItem is BusinessRulesLabelContrainer ? TreeItemType.Container : TreeItemType.BRule);
+                            var subChildRule = new RulesCheckViewModel(subItem.ItemName, subItem is BusinessRulesLabelContrainer ? TreeItemType.Category : TreeItemType.Rule);
                             subChildRule.RuleId = subItem is RetentionPolicy ? ((RetentionPolicy)subItem).BaseRule.RuleId : Guid.Empty;
                             subChildRules.Add(subChildRule);
 
                         }
                     }
 
-                    var childRule = new RulesCheckViewModel(item.ItemName, item is BusinessRulesLabelContrainer ? TreeItemType.Container : TreeItemType.BRule);
+                    var childRule = new RulesCheckViewModel(item.ItemName, item is BusinessRulesLabelContrainer ? TreeItemType.Category : TreeItemType.Rule);
                     // Unlike the package tree, an empty category is still added here.
                     childRule.Children = subChildRules;
                     childRule.RuleId = item is RetentionPolicy ? ((RetentionPolicy)item).BaseRule.RuleId : Guid.Empty;

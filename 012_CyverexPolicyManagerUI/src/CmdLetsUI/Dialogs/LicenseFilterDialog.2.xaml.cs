@@ -144,7 +144,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Dialogs
                 return new RCommand(
                     () => {
                         var wnd = new SelectLicenseDialog();
-                        var vm = new SelectLicenseDialogViewModel( InitLicenseFilterModel.AndLicenses, _licenseNameResolver, singleSelectMode: false, allowMissing: false) { Hwnd = wnd };
+                        var vm = new SelectLicenseDialogViewModel( InitLicenseFilterModel.AndLicenses, _licenseNameResolver, servicesMode: false, incTenantWide: false) { Hwnd = wnd };
                         wnd.DataContext = vm;
                         var res = wnd.ShowDialog();
                         if (res == true)
@@ -170,7 +170,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Dialogs
                 return new RCommand(
                     () => {
                         var wnd = new SelectLicenseDialog();
-                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.OrLicenses, _licenseNameResolver, singleSelectMode: false, allowMissing: false) { Hwnd = wnd };
+                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.OrLicenses, _licenseNameResolver, servicesMode: false, incTenantWide: false) { Hwnd = wnd };
                         wnd.DataContext = vm;
                         var res = wnd.ShowDialog();
                         if (res == true)
@@ -192,7 +192,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Dialogs
                 return new RCommand(
                     () => {
                         var wnd = new SelectLicenseDialog();
-                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.NotLicenses, _licenseNameResolver, singleSelectMode: false, allowMissing: false) { Hwnd = wnd };
+                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.NotLicenses, _licenseNameResolver, servicesMode: false, incTenantWide: false) { Hwnd = wnd };
                         wnd.DataContext = vm;
                         var res = wnd.ShowDialog();
                         if (res == true)
@@ -218,7 +218,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Dialogs
                 return new RCommand(
                     () => {
                         var wnd = new SelectLicenseDialog();
-                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.EnabledServices, _licenseNameResolver, singleSelectMode: true, allowMissing: false) { Hwnd = wnd };
+                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.EnabledServices, _licenseNameResolver, servicesMode: true, incTenantWide: false) { Hwnd = wnd };
                         wnd.DataContext = vm;
                         var res = wnd.ShowDialog();
                         if (res == true)
@@ -243,7 +243,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Dialogs
                 return new RCommand(
                     () => {
                         var wnd = new SelectLicenseDialog();
-                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.DisabledServices, _licenseNameResolver, singleSelectMode: true, allowMissing: false) { Hwnd = wnd };
+                        var vm = new SelectLicenseDialogViewModel(InitLicenseFilterModel.DisabledServices, _licenseNameResolver, servicesMode: true, incTenantWide: false) { Hwnd = wnd };
                         wnd.DataContext = vm;
                         var res = wnd.ShowDialog();
                         if (res == true)
