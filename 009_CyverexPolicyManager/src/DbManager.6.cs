@@ -20,7 +20,7 @@ namespace Cyverex.PolicyManager
             try
             {
                 using (var conn = new SQLiteConnection(
-                    $@"Data Source={this.GetDbFileName()};version=3;new=False;datetimeformat=CurrentCulture;"))
+                    $@"Data Source={this.GetDbFileName(DbType.RunHistoryDb)};version=3;new=False;datetimeformat=CurrentCulture;"))
                 {
                     conn.Open();
                     var filter = string.Empty;
@@ -214,7 +214,7 @@ namespace Cyverex.PolicyManager
                         Value = Newtonsoft.Json.JsonConvert.SerializeObject(searchData)
                     }
                 };
-                var res = this.CPSHost.ExecuteOnPublisher(this, "GetRuleReportItems", valPowList);
+                var res = CPSHost.ExecuteOnPublisher(this, "GetRuleReportItems", valPowList);
                 if (res != null && res.Count > 0)
                 {
                     var pub = res.Find(x => x.Name == "RuleReportItem");
@@ -429,7 +429,7 @@ namespace Cyverex.PolicyManager
                         Value = Newtonsoft.Json.JsonConvert.SerializeObject(wi)
                     }
                 };
-                var res = this.CPSHost.ExecuteOnPublisher(this, "AddWorkItem", valPowList);
+                var res = CPSHost.ExecuteOnPublisher(this, "AddWorkItem", valPowList);
                 if (res != null && res.Count > 0)
                 {
                     var pub = res.Find(x => x.Name == "id");

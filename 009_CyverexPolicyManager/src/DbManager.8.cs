@@ -672,7 +672,7 @@ namespace Cyverex.PolicyManager
 
                             for (var i = 0; i < servicePlans.Length; i++)
                             {
-                                sp[i] = Model.AssignedPlan.GetSerializedValue(servicePlans[i]);
+                                sp[i] = Model.AssignedPlan.GetSerializedValue(servicePlans[i], (DateTime?)null);
                             }
 
                             userInfo.Data["1"] = sp;

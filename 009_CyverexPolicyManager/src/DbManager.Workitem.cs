@@ -22,7 +22,7 @@ namespace Cyverex.PolicyManager
             {
                 var pvList = new List<AdvPv>();
                 pvList.Add(new AdvPv() { Name = "WorkItemSearchQuery", Value = JsonConvert.SerializeObject(searchData) });
-                var r = this.CPSHost.ExecuteOnPublisher(this, "GetWorkItems", pvList);
+                var r = CPSHost.ExecuteOnPublisher(this, "GetWorkItems", pvList);
                 if (r != null && r.Count > 0)
                 {
                     var rpv = r.Find(x => x.Name == "WorkItem");
@@ -370,7 +370,7 @@ namespace Cyverex.PolicyManager
                     workItemId = workItemId, newState = newState, lastUpdatedByPerson = lastUpdatedByPerson, lastUpdatedByRule = lastUpdatedByRule, lastUpdateComment = lastUpdateComment 
                 };
                 pvList.Add(new AdvPv() { Name = "UpdateWorkItem", Value = JsonConvert.SerializeObject(obj) });
-                var r = this.CPSHost.ExecuteOnPublisher(this, "UpdateWorkItem", pvList);
+                var r = CPSHost.ExecuteOnPublisher(this, "UpdateWorkItem", pvList);
                 if (r != null && r.Count > 0)
                 {
                     var rpv = r.Find(x => x.Name == "Result");
@@ -437,7 +437,7 @@ namespace Cyverex.PolicyManager
                     payload = payload
                 };
                 pvList.Add(new AdvPv() { Name = "UpdateWorkItemPayload", Value = JsonConvert.SerializeObject(obj) });
-                this.CPSHost.ExecuteOnPublisher(this, "UpdateWorkItemPayload", pvList);
+                CPSHost.ExecuteOnPublisher(this, "UpdateWorkItemPayload", pvList);
             }
             else
             {
@@ -486,7 +486,7 @@ namespace Cyverex.PolicyManager
             {
                 var pvList = new List<AdvPv>();
                 pvList.Add(new AdvPv() { Name = "id", Value = JsonConvert.SerializeObject(workItemId) });
-                var r = this.CPSHost.ExecuteOnPublisher(this, "GetWorkItemById", pvList);
+                var r = CPSHost.ExecuteOnPublisher(this, "GetWorkItemById", pvList);
                 if (r != null && r.Count > 0)
                 {
                     var rpv = r.Find(x => x.Name == "WorkItem");

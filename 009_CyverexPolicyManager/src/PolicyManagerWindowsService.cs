@@ -94,6 +94,19 @@ namespace Cyverex.PolicyManager
             }
         }
 
+        /// <summary>An event with data attached in its raw data field (UTF-8), for texts too long for the message.</summary>
+        public static void WriteEventLog(string message, int eventId, string rawData, EventLogEntryType type)
+        {
+            try
+            {
+                EventLog.WriteEntry(_eventSource, message, type, eventId, 0, System.Text.Encoding.UTF8.GetBytes(rawData ?? string.Empty));
+            }
+            catch (Exception ex)
+            {
+                _log.Warn(ex, "WriteEventLog | ");
+            }
+        }
+
         public static string GetLogPathDir()
         {
             return GetDataStoreDirectory("AdminAssistant", "Logs");

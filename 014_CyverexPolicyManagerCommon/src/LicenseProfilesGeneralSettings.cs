@@ -44,5 +44,19 @@ namespace Cyverex.PolicyManager.Common
             }
             return sb.ToString();
         }
+
+        /// <summary>
+        /// Reads what <see cref="ToXml"/> wrote; null for an empty value.
+        /// </summary>
+        public static LicenseProfilesGeneralSettings FromXml(string xml)
+        {
+            if (string.IsNullOrWhiteSpace(xml))
+                return null;
+
+            using (var reader = new System.IO.StringReader(xml))
+            {
+                return (LicenseProfilesGeneralSettings)_serializer.Deserialize(reader);
+            }
+        }
     }
 }

@@ -42,5 +42,19 @@ namespace Cyverex.PolicyManager.Common
             }
             return sb.ToString();
         }
+
+        /// <summary>
+        /// Reads what <see cref="ToXml"/> wrote; null for an empty value.
+        /// </summary>
+        public static PublicApiSettings FromXml(string xml)
+        {
+            if (string.IsNullOrWhiteSpace(xml))
+                return null;
+
+            using (var reader = new System.IO.StringReader(xml))
+            {
+                return (PublicApiSettings)_serializer.Deserialize(reader);
+            }
+        }
     }
 }

@@ -64,16 +64,16 @@ namespace Cyverex.PolicyManager.Groups
         /// Every entry goes through here. No argument is checked, so null target, member or message
         /// are stored as given and show up as empty columns.
         /// </summary>
-        internal void AddAuditItem(RgAuditItemType type, RgAuditItemStatus status, string target, string member, long? wiId, string message)
+        internal void AddAuditItem(RgAuditItemType type, RgAuditItemStatus status, string target, string memberName = null, long? workItemId = null, string errorMessage = null)
         {
             var item = new AuditItem()
             {
                 Type = type,
                 Status = status,
                 Target = target,
-                Member = member,
-                WorkitemId = wiId,
-                Message = message,
+                Member = memberName,
+                WorkitemId = workItemId,
+                Message = errorMessage,
             };
 
             List<AuditItem> list;
@@ -88,45 +88,45 @@ namespace Cyverex.PolicyManager.Groups
         /// <summary>
         /// A cancelled approval request is about the whole group, so no member is recorded.
         /// </summary>
-        internal void ApprovalCancelled(RgAuditItemStatus status, string target, long wiId, string message)
+        internal void ApprovalCancelled(RgAuditItemStatus status, string target, long workItemId, string message)
         {
-            this.AddAuditItem(RgAuditItemType.ApprovalRequestCancelled, status, target, null, wiId, message);
+            this.AddAuditItem(RgAuditItemType.ApprovalRequestCancelled, status, target, null, workItemId, message);
         }
 
-        internal void TgmCancelled(RgAuditItemStatus status, string target, string member, long wiId, string message)
+        internal void TgmCancelled(RgAuditItemStatus status, string target, string memberName, long workItemId, string message)
         {
-            this.AddAuditItem(RgAuditItemType.TgmCancelled, status, target, member, wiId, message);
+            this.AddAuditItem(RgAuditItemType.TgmCancelled, status, target, memberName, workItemId, message);
         }
 
-        internal void MemberRemoveScheduled(RgAuditItemStatus status, string target, string member, long wiId, string message)
+        internal void MemberRemoveScheduled(RgAuditItemStatus status, string target, string memberName, long workItemId, string message)
         {
-            this.AddAuditItem(RgAuditItemType.RemoveMemberScheduled, status, target, member, wiId, message);
+            this.AddAuditItem(RgAuditItemType.RemoveMemberScheduled, status, target, memberName, workItemId, message);
         }
 
         /// <summary>
         /// Covers an immediate removal, so unlike the scheduled variant there is no work item id.
         /// </summary>
-        internal void MemberRemoved(RgAuditItemStatus status, string target, string member, string message)
+        internal void MemberRemoved(RgAuditItemStatus status, string target, string memberName, string error = null)
         {
-            this.AddAuditItem(RgAuditItemType.NotEligibleMemberRemoved, status, target, member, null, message);
+            this.AddAuditItem(RgAuditItemType.NotEligibleMemberRemoved, status, target, memberName, null, error);
         }
 
-        internal void NewGroup(RgAuditItemStatus status, string target, string message)
+        internal void NewGroup(RgAuditItemStatus status, string target, string message = null)
         {
             this.AddAuditItem(RgAuditItemType.NewGroup, status, target, null, null, message);
         }
 
-        internal void PublishGroup(RgAuditItemStatus status, string target, string message)
+        internal void PublishGroup(RgAuditItemStatus status, string target, string message = null)
         {
             this.AddAuditItem(RgAuditItemType.Published, status, target, null, null, message);
         }
 
-        internal void UnpublishGroup(RgAuditItemStatus status, string target, string message)
+        internal void UnpublishGroup(RgAuditItemStatus status, string target, string message = null)
         {
             this.AddAuditItem(RgAuditItemType.Unpublished, status, target, null, null, message);
         }
 
-        internal void GroupCleanup(RgAuditItemStatus status, string target, string message)
+        internal void GroupCleanup(RgAuditItemStatus status, string target, string message = null)
         {
             this.AddAuditItem(RgAuditItemType.GroupCleanup, status, target, null, null, message);
         }

@@ -175,7 +175,7 @@ namespace Cyverex.PolicyManager.Groups {
         /// Only approval and membership-modification work items are audited; other types produce no
         /// entry.
         /// </summary>
-        internal void LogSuccessCancellation(WorkItem wi, string message) {
+        internal void LogSuccessCancellation(WorkItem wi, string message = null) {
             if (wi.Type == (long)WorkItemType.ApprovalRequest) {
                 AuditLog.ApprovalCancelled(status: RgAuditItemStatus.Success,
                 target: wi.GetAdTargetObjectInformation()?.text,
@@ -205,7 +205,7 @@ namespace Cyverex.PolicyManager.Groups {
             }
         }
 
-        internal void LogSuccessRemoveScheduled(WorkItem wi, string message) {
+        internal void LogSuccessRemoveScheduled(WorkItem wi, string message = null) {
             AuditLog.MemberRemoveScheduled(status: RgAuditItemStatus.Success,
                 target: wi.GetAdTargetObjectInformation()?.text,
                 memberName: wi.GetScheduledOperation()?.Member?.text,

@@ -454,7 +454,7 @@ WHERE name = @p0";
         public IEnumerable<LoObjectInfo> LoSearch(
             SAQueryInfo query,
             String modelId,
-            UsageType usage)
+            UsageType usage = UsageType.All)
         {
             if (query == null)
             {
