@@ -117,7 +117,7 @@ namespace Cyverex.PolicyManagerUI
                         e.Comment = String.Format(Environment.MachineName);
                         zip.Save(fileName);
                     }
-                    FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
+                    FlatMessageBoxViewModel.Show(ParentVM?.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
                 }
             }
             catch (Exception e)
@@ -195,7 +195,7 @@ namespace Cyverex.PolicyManagerUI
                     // question, and the call is repeated with true only after the user answers
                     // Yes.
                     ExtReturnData eerd = CommunicationManager.ImportRules(readData, false);
-                    if (eerd.ReturnType == ExtReturnDataTypeEnum.RuleExists)
+                    if (eerd.ReturnType == ExtReturnDataTypeEnum.Confirm)
                     {
                         if (FlatMessageBoxViewModel.ShowQuestion(Hwnd, Resources.MessageBoxCaption, eerd.Details) != MessageBoxResult.Yes)
                             return;
@@ -206,11 +206,11 @@ namespace Cyverex.PolicyManagerUI
                     {
                         if (!String.IsNullOrWhiteSpace(eerd.Details))
                         {
-                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, eerd.Details);
+                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, eerd.Details);
                         }
                         else
                         {
-                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.OK, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
+                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
                         }
                         // The extensions are reloaded before the modules cache is cleared, so the
                         // SettingsContrainer refill below reads the imported modules and not a

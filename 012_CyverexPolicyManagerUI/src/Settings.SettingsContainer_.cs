@@ -124,7 +124,7 @@ namespace Cyverex.PolicyManagerUI
     {
       var lstExtensionsForConfiguration = new Dictionary<string, string>();
       MTObservableCollection<LeftTreeItem> lst = new MTObservableCollection<LeftTreeItem>();
-      var modules = this.RootNode.GetModulesInformation(this.ParentVM.CommunicationManager);
+      var modules = RootNode.GetModulesInformation(this.ParentVM.CommunicationManager);
       if (modules != null && modules.Count > 0)
       {
         foreach (var module in modules)
@@ -526,7 +526,7 @@ public class SupportServiceLogging : LeftTreeItem
             this.ParentVM.IsBusy = false;
             if (true == rslt)
             {
-              FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Info, Properties.Resources.MessageBoxCaption, Properties.Resources.LogSendSuccess);
+              FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, Properties.Resources.LogSendSuccess);
             }
           }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
           }

@@ -43,14 +43,14 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     }
 
                     retPolicy = groupRule as PSFamilyGroupPolicyRule;
-                    if (groupRule.RuleType != RuleTypeEnum.GetFamilyGroupPolicy || retPolicy == null)
+                    if (groupRule.RuleType != RuleTypeEnum.Group || retPolicy == null)
                     {
                         throw new Exception("Group family rule required.");
                     }
 
                     var makeGroupName = retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName;
 
-                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == YesOrNoEnum.Yes;
+                    bool updGrProperties = retPolicy.FamilySettings.UpdateGroupsSettings == UpdateGroupsSettings.UpdateNow;
                     bool processHierarchy = retPolicy.FamilySettings.NestHierarchicalProperties == YesOrNoEnum.Yes;
                     bool isManager = StringComparer.OrdinalIgnoreCase.Equals(retPolicy.FamilySettings.FamilyGroupTemplate.AttributeName, "manager");
 

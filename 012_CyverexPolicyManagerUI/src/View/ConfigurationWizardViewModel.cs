@@ -127,7 +127,7 @@ namespace Cyverex.PolicyManagerUI.View
             {
               // A global-admin page is kept only when exactly one such role exists. With zero or
               // several, no role page is used.
-              var roles = item.Children.Reverse().Where(e => e is RoleItem && ((RoleItem)e).RoleData.RoleType == RoleTypeEnum.GlobalAdmins).ToList();
+              var roles = item.Children.Reverse().Where(e => e is RoleItem && ((RoleItem)e).RoleData.RoleType == RoleTypeEnum.GlobalAdmin).ToList();
               if (roles.Count == 1)
                 _globalAdminPage = roles[0];
             }
@@ -244,7 +244,7 @@ namespace Cyverex.PolicyManagerUI.View
             PolicyWebUiSettings webUiSettings = this._rootNode.ParentVM.CommunicationManager.GetWebSettings();
             if (webUiSettings != null)
             {
-              webUiSettings.AuthMethod = adExt != null ? AuthMethod.AD : AuthMethod.Claims;
+              webUiSettings.AuthMethod = adExt != null ? AuthMethod.AdForms : AuthMethod.O365;
               this._rootNode.ParentVM.CommunicationManager.SaveWebSettings(webUiSettings);
             }
           }
@@ -494,7 +494,7 @@ namespace Cyverex.PolicyManagerUI.View
               {
                 if (_firstPage.NotifyEmail.IndexOf("@" + disabled, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                  FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Ok, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption,
+                  FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption,
                     Cyverex.PolicyManagerUI.Properties.Resources.Activaction_ProhibitedEmail);
                   return;
                 }
@@ -742,7 +742,7 @@ namespace Cyverex.PolicyManagerUI.View
 
                         EmailSettings em = ((EmailSettings)_smtpConfig);
 
-                        em.EmailSettingsType = EmailSettingsTypeEnum.SmtpRelay;
+                        em.EmailSettingsType = EmailSettingsTypeEnum.Smtp;
                         em.SmtpServerName = Office365SmtpServer;
                         em.SmtpEnableSSL = true;
                         em.SmtpPort = 587;
@@ -798,7 +798,7 @@ namespace Cyverex.PolicyManagerUI.View
                        O365AccountConfigureWizardViewModel.ShowMfaError(exSetItem.ParentVM.Hwnd, exSetItem.ParentVM.Hwnd, rslt.Details);
                      }
                      else
-                       FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Ok, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, textr);
+                       FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, textr);
                    }
                    else
                    {
@@ -884,7 +884,7 @@ namespace Cyverex.PolicyManagerUI.View
                 }
                 catch (Exception e)
                 {
-                  FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Ok, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, e.Message);
+                  FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, e.Message);
                   return;
                 }
                 // The extension page moves forward inside the continuation, so the synchronous
