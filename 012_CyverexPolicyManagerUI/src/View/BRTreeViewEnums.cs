@@ -22,8 +22,8 @@ namespace Cyverex.PolicyManagerUI.View
     public enum TreeItemType
     {
         Root,
-        Rule,
-        Category
+        BRule,
+        Container
     }
 
     /// <summary>

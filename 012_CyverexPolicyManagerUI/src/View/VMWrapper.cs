@@ -24,7 +24,7 @@ namespace Cyverex.PolicyManagerUI.View
         {
             foreach (var item in items ?? Enumerable.Empty<RulesCheckViewModel>())
             {
-                if (item.ItemType == TreeItemType.Rule && item.IsChecked == true)
+                if (item.ItemType == TreeItemType.BRule && item.IsChecked == true)
                     yield return item;
                 foreach (var child in Ticked(item.Children))
                     yield return child;
@@ -67,7 +67,7 @@ namespace Cyverex.PolicyManagerUI.View
         {
             foreach (var item in items ?? Enumerable.Empty<RulesCheckViewModel2>())
             {
-                if (item.ItemType == TreeItemType.Rule && item.IsChecked == true)
+                if (item.ItemType == TreeItemType.BRule && item.IsChecked == true)
                     yield return item;
                 foreach (var child in Ticked(item.Children))
                     yield return child;
