@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Xml.Serialization;
+using Cyverex.PolicyManager.Common.Utils;
 
 namespace Cyverex.PolicyManager.Common.Workday
 {
@@ -21,27 +21,12 @@ namespace Cyverex.PolicyManager.Common.Workday
 
         public static WorkdayAttributeMappingsRootNode FromXml(string strXml)
         {
-            using (System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(new System.IO.StringReader(strXml)))
-            {
-                reader.XmlResolver = null;
-                return _serializer.Deserialize(reader) as WorkdayAttributeMappingsRootNode;
-            }
+            return XmlText.FromXml<WorkdayAttributeMappingsRootNode>(_serializer, strXml);
         }
 
         public string ToXml()
         {
-            StringBuilder sb = new StringBuilder();
-            System.Xml.XmlWriterSettings settings = new System.Xml.XmlWriterSettings
-            {
-                Indent = true,
-                Encoding = Encoding.Unicode,
-                OmitXmlDeclaration = true
-            };
-            using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(sb, settings))
-            {
-                _serializer.Serialize(writer, this);
-            }
-            return sb.ToString();
+            return XmlText.ToXml(_serializer, this);
         }
     }
 
