@@ -185,7 +185,7 @@ namespace Cyverex.Api.Core.Converters
             PmWeekDayEnum weekDays = PmWeekDayEnum.Undefined;
             // The All flag takes priority. When it is set, the individual day bits are not checked
             // and the result is PmWeekDayEnum.All. Otherwise each day bit is copied one by one, so
-            // None in gives None out.
+            // no day bits in gives Undefined out.
             if (weekDay.HasFlag(scheduleWeekDayType.all))
             {
                 weekDays |= PmWeekDayEnum.All;
@@ -214,8 +214,6 @@ namespace Cyverex.Api.Core.Converters
                 }
                 if (weekDay.HasFlag(scheduleWeekDayType.saturday))
                 {
-                    // The target member is spelled Saturay in the internal enum, and the name has
-                    // to match as written.
                     weekDays |= PmWeekDayEnum.Saturday;
                 }
                 if (weekDay.HasFlag(scheduleWeekDayType.sunday))
@@ -240,7 +238,7 @@ namespace Cyverex.Api.Core.Converters
         {
             PmMonthEnum months = PmMonthEnum.Undefined;
             // As with week days, All short-circuits the per-month checks. A value with no bits set
-            // maps to PmMonthEnum.None.
+            // maps to PmMonthEnum.Undefined.
             if (month.HasFlag(scheduleMonthType.all))
             {
                 months |= PmMonthEnum.All;
