@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using Cyverex.Api.Core.Contracts;
 using Cyverex.Api.Core.Contracts.Clients;
 using Cyverex.Api.OAuth;
@@ -30,12 +29,12 @@ namespace Cyverex.Api.Core.Tests
         public PublicApiFixture()
         {
             Log.AddListener(Errors);
-            Entra = new LocalEntraService(FreePort());
-            string oauthAuthority = "http://127.0.0.1:" + FreePort();
-            GraphAuthority = "http://127.0.0.1:" + FreePort();
+            Entra = new LocalEntraService(ServerTests.FreePort());
+            string oauthAuthority = "http://127.0.0.1:" + ServerTests.FreePort();
+            GraphAuthority = "http://127.0.0.1:" + ServerTests.FreePort();
 
             OAuthConfig = new OAuthServerConfig(oauthAuthority, "v2.0", true);
-            OAuthConfig.InitializeWinAuth("http://127.0.0.1:" + FreePort() + "/win");
+            OAuthConfig.InitializeWinAuth("http://127.0.0.1:" + ServerTests.FreePort() + "/win");
             OAuthConfig.InitializeO365Auth(LocalEntraService.TenantId, Entra.BaseUrl, Entra.MeEndpoint,
                 new[] { "openid", "profile", "email", "offline_access" }, TimeSpan.FromSeconds(30));
             var graphConfig = new GraphServerConfig { Authority = GraphAuthority, Endpoint = GraphAuthority + "/v1.0" };
@@ -76,15 +75,6 @@ namespace Cyverex.Api.Core.Tests
             Cyverex.Api.OAuth.Server.Uninitialize();
             Cyverex.Api.Core.Server.Uninitialize();
             Entra.Dispose();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Cyverex.Api.Core.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
