@@ -346,9 +346,9 @@ namespace Cyverex.CommonUI.Dialogs
                     return new SolidColorBrush(Color.FromArgb(255, 0, 176, 240));
                 }
 
-                // Any type other than Question, Information or Success is drawn in red. Success is
-                // drawn in green.
-                if (WindowType != MessageBoxType.Success)
+                // Any type other than Question, Information or the enum default is drawn in red.
+                // The default value is drawn in green.
+                if (WindowType != default(MessageBoxType))
                 {
                     return new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
                 }

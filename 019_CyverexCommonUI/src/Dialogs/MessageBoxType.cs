@@ -5,11 +5,12 @@ namespace Cyverex.CommonUI.Dialogs
     /// </summary>
     public enum MessageBoxType
     {
+        // the default: the one kind FlatMessageBoxViewModel draws in green
+        Success,
         Information,
         Question,
         Error,
-        Warning,
-        Success
+        Warning
     }
 
     /// <summary>
