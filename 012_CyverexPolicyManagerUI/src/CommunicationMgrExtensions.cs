@@ -1,10 +1,13 @@
+using System.Collections.Generic;
+using System.Linq;
+using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.Security;
 
 namespace Cyverex.PolicyManagerUI
 {
     /// <summary>
-    /// What the connection knows of the signed-in administrator without asking the service: the Microsoft 365
-    /// identity the console signed in with, if any.
+    /// Reads that hand on to what the connection already has: the Microsoft 365 identity the console signed in
+    /// with, the console's rules cache, one role of the service's roles.
     /// </summary>
     public static class CommunicationMgrExtensions
     {
@@ -14,9 +17,21 @@ namespace Cyverex.PolicyManagerUI
         }
 
         /// <summary>The console signed in with a Microsoft 365 account.</summary>
-        public static bool IsMs365Principal(CommunicationMgr cm)
+        public static bool IsMs365Principal(this CommunicationMgr cm)
         {
             return cm.GetMs365Identity() != null;
+        }
+
+        /// <summary>The console's cache of the service's query rules (RootNode's).</summary>
+        public static List<PSQueryPolicyRule> GetAllRulesCache(this CommunicationMgr cm)
+        {
+            return RootNode.GetAllRulesCache(cm);
+        }
+
+        /// <summary>The service's role of that type (the first), or null.</summary>
+        public static RoleData GetRole(this CommunicationMgr cm, RoleTypeEnum roleType)
+        {
+            return cm.GetRoles()?.FirstOrDefault(r => r.RoleType == roleType);
         }
     }
 }
