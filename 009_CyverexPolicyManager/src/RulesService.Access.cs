@@ -17,7 +17,7 @@ namespace Cyverex.PolicyManager
         private bool CanExecuteRule(Guid ruleId)
         {
             var accessList = ExecutionOperationContext.GetExecutionOperationContext().AccessList;
-            return accessList != null && (accessList.RoleType.HasFlag(RoleTypeEnum.Administrators) || accessList.AllowExecute(ruleId));
+            return accessList != null && (accessList.RoleType.HasFlag(RoleTypeEnum.Administrator) || accessList.AllowExecute(ruleId));
         }
 
         /// <summary>Groups are rules of their own kind: the same check.</summary>
@@ -60,7 +60,7 @@ namespace Cyverex.PolicyManager
             if (identity == null)
                 return;
 
-            var role = _ruleManager.DbManager.GetRoles().Find(r => r.RoleType == RoleTypeEnum.GlobalAdministrator);
+            var role = _ruleManager.DbManager.GetRoles().Find(r => r.RoleType == RoleTypeEnum.GlobalAdmin);
             if (role == null)
                 return;
 

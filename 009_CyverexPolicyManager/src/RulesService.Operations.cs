@@ -266,7 +266,7 @@ namespace Cyverex.PolicyManager
             }
 
             var allowedScopes = context.AccessList?.ScopeRecordsInfo?.Where(s => s.WebQueries != null).SelectMany(s => s.WebQueries).Distinct().ToList() ?? new List<Guid>();
-            var isGA = context.AccessList != null && context.AccessList.RoleType.HasFlag(RoleTypeEnum.GlobalAdministrator);
+            var isGA = context.AccessList != null && context.AccessList.RoleType.HasFlag(RoleTypeEnum.GlobalAdmin);
             return _ruleManager.DbManager.GetFileReport(query.Id, isGA, GetInitiatorId(context), allowedScopes);
         }
 
@@ -303,7 +303,7 @@ namespace Cyverex.PolicyManager
         private static void CheckAdministrator()
         {
             CheckInitialization();
-            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrators))
+            if (!ExecutionOperationContext.GetExecutionOperationContext().AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
                 throw new FaultException(Resource.Error_AccessDenied);
         }
     }
