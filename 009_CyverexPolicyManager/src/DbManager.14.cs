@@ -218,7 +218,7 @@ namespace Cyverex.PolicyManager
                     // Here the parameter's value is the DbType enum member itself, not a number
                     // chosen for the id, so the stored id depends on how the provider binds that
                     // enum.
-                    command6.Parameters.Add(new SQLiteParameter("@parameter0", DbType.AnsiString));
+                    command6.Parameters.Add(new SQLiteParameter("@parameter0", System.Data.DbType.AnsiString));
                     command6.Parameters.Add(new SQLiteParameter("@parameter1", ConfigDatabaseVersion));
                     result = command6.ExecuteNonQuery();
                     PolicyManagerWindowsService.GetLog().Trace("command6 result: {0}", result);

@@ -51,13 +51,13 @@ namespace Cyverex.PolicyManager
         internal void DoUpgradeGetFormatDataWorkaround()
         {
             PolicyManagerWindowsService.GetLog().Trace("DoUpgradeGetFormatDataWorkaround>>");
-            var set = GetExtSettings(nameof(ExtensionIdEnum.Office365Ext)).FirstOrDefault(a => a.Id == "Office365_GetFormatDataWorkaround");
+            var set = GetExtSettings("Office365Ext").FirstOrDefault(a => a.Id == "Office365_GetFormatDataWorkaround");
             if (set != null)
             {
                 // The literal string "$null" is stored, not a null reference. The existing entry
                 // is saved back alone.
                 set.Val = "$null";
-                SaveExtSettings(nameof(ExtensionIdEnum.Office365Ext), new[] {set});
+                SaveExtSettings("Office365Ext", new[] {set});
             }
             PolicyManagerWindowsService.GetLog().Trace("DoUpgradeGetFormatDataWorkaround<<");
         }
@@ -403,13 +403,13 @@ namespace Cyverex.PolicyManager
                     var hasModifications = false;
                     // The prefix match ignores case and removes only the first matching entry. A
                     // second GroupCategory column would remain.
-                    var itemToRemove = defWebColumnsGroupsValues.FirstOrDefault(a => a.StartsWith(nameof(Group.GroupCategory), StringComparison.OrdinalIgnoreCase));
+                    var itemToRemove = defWebColumnsGroupsValues.FirstOrDefault(a => a.StartsWith("GroupCategory", StringComparison.OrdinalIgnoreCase));
                     if (itemToRemove != null)
                     {
                         defWebColumnsGroupsValues.Remove(itemToRemove);
                         hasModifications = true;
                     }
-                    itemToRemove = defWebColumnsGroupsValues.FirstOrDefault(a => a.StartsWith(nameof(Group.GroupScope), StringComparison.OrdinalIgnoreCase));
+                    itemToRemove = defWebColumnsGroupsValues.FirstOrDefault(a => a.StartsWith("GroupScope", StringComparison.OrdinalIgnoreCase));
                     if (itemToRemove != null)
                     {
                         defWebColumnsGroupsValues.Remove(itemToRemove);

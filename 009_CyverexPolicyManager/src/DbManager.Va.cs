@@ -447,7 +447,7 @@ namespace Cyverex.PolicyManager
                 {
                     // The publisher returns this result under the key
                     // nameof(DictionaryListVaData), not "Result".
-                    var mm = res.Find(x => x.Name == nameof(DictionaryListVaData));
+                    var mm = res.Find(x => x.Name == Common.Misc.SharedParametersName.DictionaryListVaData);
                     if (mm != null && !String.IsNullOrWhiteSpace(mm.Value))
                     {
                         return JsonConvert.DeserializeObject<Dictionary<string, List<VaData>>>(mm.Value);

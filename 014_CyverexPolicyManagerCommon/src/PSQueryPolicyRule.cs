@@ -31,6 +31,16 @@ namespace Cyverex.PolicyManager.Common
         public string FormId { get; set; }
 
         /// <summary>
+        /// For a business rule of an extension: the predefined admin units it belongs to, and the comma-separated
+        /// ids of the wizard forms those units get from it.
+        /// </summary>
+        [DataMember]
+        public List<Guid> RulePolicyAdminUnits { get; set; }
+
+        [DataMember]
+        public string RulePolicyAdminUnitsWizardIds { get; set; }
+
+        /// <summary>
         /// In XML each override is written as a "Setting" element inside "FormOverrides"; renaming
         /// either breaks reading previously saved rules.
         /// </summary>

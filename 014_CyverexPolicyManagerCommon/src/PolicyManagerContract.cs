@@ -685,6 +685,10 @@ namespace Cyverex.PolicyManager.Common
         [DataMember]
         public Guid RuleId { get; set; }
 
+        /// <summary>The admin unit (its id as text) the rule was created for.</summary>
+        [DataMember]
+        public string AdminUnits { get; set; }
+
         //
         // Summary:
         //     Facilitates instantiatin of an object

@@ -30,6 +30,25 @@ namespace Cyverex.PolicyManager.Common
             return null;
         }
 
+        /// <summary>
+        /// A restricted group upgraded from a legacy alert gets the output variables, post commands and form a new
+        /// one starts with.
+        /// </summary>
+        public static List<ExtSetVal> GetUpgradeOutputVariables()
+        {
+            return GetDefaultOutputVariables();
+        }
+
+        public static List<CmdLetCommand> GetUpgradePostCommands()
+        {
+            return GetDefaultPostCommands();
+        }
+
+        public static string GetUpgradeFormId()
+        {
+            return GetDefaultFormId();
+        }
+
         public static RestrictionSettings GetDefaultRestrictionSettings()
         {
             return new RestrictionSettings();
