@@ -1199,7 +1199,7 @@ namespace Cyverex.PolicyManager
 
                             // ObjectsFound is overwritten with the groups the engine decided to
                             // process, replacing the scope count set earlier.
-                            var groupToProcessById = RestrictedGroupContextOperations.GetGroupsToProcess(context);
+                            var groupToProcessById = context.GetGroupsToProcess();
                             rhr.ObjectsFound = groupToProcessById.Count;
 
                             foreach (var item in groupToProcessById)
@@ -1658,7 +1658,7 @@ namespace Cyverex.PolicyManager
                         PolicyManagerWindowsService.GetLog().Trace("Get-GroupOwners >>Command:{0}", executionCfgFunction);
                         // Active rules query owners of every group in scope. Deactivated rules
                         // query only the groups that were marked.
-                        var targetsGroupIds = (!context.Rule.Deactivated) ? context.AllGroups.Keys : context.MarkedGroups.Keys;
+                        IEnumerable<string> targetsGroupIds = (!context.Rule.Deactivated) ? context.AllGroups.Keys : context.MarkedGroups.Keys;
                         foreach (var targetsGroupId in targetsGroupIds)
                         {
                             ps.Commands.Clear();

@@ -396,7 +396,7 @@ namespace Cyverex.PolicyManager
                 string graphLocalHostAuthority = string.Format("http://localhost:{0}", this._telemetryGraphPort);
                 // Configure OAuth2 server for WebApi authentication.
 
-                OAuthServerConfig oAuthServerConfig = new OAuthServerConfig(oauthLocalHostAuthority, "v2.0", isDevelopment: true);
+                OAuthServerConfig oAuthServerConfig = new OAuthServerConfig(oauthLocalHostAuthority, "v2.0", allowInsecureHttp: true);
                 GraphServerConfig graphConfig = new GraphServerConfig();
 
                 graphConfig.Authority = graphLocalHostAuthority;

@@ -176,11 +176,11 @@ namespace Cyverex.PolicyManager.Groups {
         /// entry.
         /// </summary>
         internal void LogSuccessCancellation(WorkItem wi, string message = null) {
-            if (wi.Type == (long)WorkItemType.ApprovalRequest) {
+            if (wi.Type == (long)WorkItemTypeEnum.TimeBoundGroupMembershipAddition) {
                 AuditLog.ApprovalCancelled(status: RgAuditItemStatus.Success,
                 target: wi.GetAdTargetObjectInformation()?.text,
                 workItemId: wi.Id, message: message);
-            } else if (wi.Type == (long)WorkItemType.MembershipModification) {
+            } else if (wi.Type == (long)WorkItemTypeEnum.TimeBoundGroupMembershipRemoval) {
                 AuditLog.TgmCancelled(status: RgAuditItemStatus.Success,
                 target: wi.GetAdTargetObjectInformation()?.text,
                 memberName: wi.GetScheduledOperation()?.Member?.text,
@@ -193,11 +193,11 @@ namespace Cyverex.PolicyManager.Groups {
         /// logged.
         /// </summary>
         internal void LogFailedCancellation(WorkItem wi, string message) {
-            if (wi.Type == (long)WorkItemType.ApprovalRequest) {
+            if (wi.Type == (long)WorkItemTypeEnum.TimeBoundGroupMembershipAddition) {
                 AuditLog.ApprovalCancelled(status: RgAuditItemStatus.Failure,
                 target: wi.GetAdTargetObjectInformation()?.text,
                 workItemId: wi.Id, message: message);
-            } else if (wi.Type == (long)WorkItemType.MembershipModification) {
+            } else if (wi.Type == (long)WorkItemTypeEnum.TimeBoundGroupMembershipRemoval) {
                 AuditLog.TgmCancelled(status: RgAuditItemStatus.Failure,
                 target: wi.GetAdTargetObjectInformation()?.text,
                 memberName: wi.GetScheduledOperation()?.Member?.text,

@@ -33,7 +33,7 @@ namespace Cyverex.PolicyManager.Groups {
             // AD targets store the id as objectGuid; other systems store it as id.
             // GetAdTargetObjectInformation reads both shapes into the AD type.
             object target = targetSystem == VaSystemEnum.AD ?
-                 (AdTargetInfoBase) new WorkItemADTargetObjectInfo {
+                 (object) new WorkItemADTargetObjectInfo {
                     objectGuid = groupId,
                     mail = groupObject.GetPropValueAsString("mail"),
                     text = dispayName,
@@ -68,8 +68,8 @@ namespace Cyverex.PolicyManager.Groups {
 
 
             WorkItem workitem = new WorkItem {
-                Type = (long)WorkItemType.MembershipModification,
-                State = (long)MembershipModificationState.Scheduled,
+                Type = (long)WorkItemTypeEnum.TimeBoundGroupMembershipRemoval,
+                State = (long)WorkItemStateEnum.Scheduled,
                 Payload = null,
                 Title = string.Format(Resource.ScheduleWorkItemTitle, groupName),
                 CreationTimestamp = DateTime.Now,
@@ -107,7 +107,7 @@ namespace Cyverex.PolicyManager.Groups {
             }
             foreach (WorkItem workitem in workitems) {
                 PolicyManagerWindowsService.GetLog().Info("CancelTgmWorkitems Scheduled WorkItem to cancel: '{0}' Current state: '{1}'", workitem.Id, workitem.State);
-                workitem.State = (long)MembershipModificationState.CancelledDueOtherReason;
+                workitem.State = (long)WorkItemStateEnum.ScheduledOpCancelled;
                 workitem.LastUpdatedByRule = ruleId;
                 workitem.LastUpdatedByPerson = initiator;
                 workitem.LastUpdateComment = string.Format(Resource.TgmWorkitemCancellationReasonMemberRemoved, workitem.GetAdTargetObjectInformation()?.text);
@@ -127,7 +127,7 @@ namespace Cyverex.PolicyManager.Groups {
             }
             foreach (WorkItem workitem in workitems) {
                 PolicyManagerWindowsService.GetLog().Info("CancelApprovalWorkitems Approval WorkItem to cancel: '{0}' Current state: '{1}'", workitem.Id, workitem.State);
-                workitem.State = (long)WorkItemState.CancelledDueOtherReason;
+                workitem.State = (long)WorkItemStateEnum.ApprovalCancelled;
                 workitem.LastUpdatedByRule = ruleId;
                 workitem.LastUpdatedByPerson = initiator;
                 workitem.LastUpdateComment = reason;

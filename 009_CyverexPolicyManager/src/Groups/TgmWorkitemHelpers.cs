@@ -23,7 +23,7 @@ namespace Cyverex.PolicyManager.Groups {
                 return false;
             }
             foreach (WorkItem wi in workitems.Where(a => a.State ==
-                                                         (long)MembershipModificationState.Scheduled)) {
+                                                         (long)WorkItemStateEnum.Scheduled)) {
                 ScheduleOperationInfo soi = wi.GetScheduledOperation();
                 if (soi != null &&
                     soi.Type == ScheduledOperationType.RemoveMember) {

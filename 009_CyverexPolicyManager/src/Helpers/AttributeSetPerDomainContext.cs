@@ -6,5 +6,6 @@ namespace Cyverex.PolicyManager
         public bool ExchAttributesPresent { get; set; }
         public bool MsDSConsistencyGuidPresent { get; set; }
         public bool MsDSExternalDirectoryObjectIdPresent { get; set; }
+        public bool ADAlternativeUPNMatch { get; set; }
     }
 }
