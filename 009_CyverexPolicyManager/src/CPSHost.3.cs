@@ -254,7 +254,7 @@ namespace Cyverex.PolicyManager
 						string passw = currSettings.ConnectPassword ?? string.Empty;
 						// A null stored password becomes an empty secure string, so a user name
 						// alone still sends credentials.
-						commMgr.UserCredentials = new NetworkCredential(currSettings.ConnectUser, passw.ToSecureString());
+						commMgr.UserCredentials = new NetworkCredential(currSettings.ConnectUser, passw.ToSecureStr());
 					}
 
 					//Validate that the actual ReplicationRole on the publishing server has Publisher Role-------------------------------
@@ -336,7 +336,7 @@ namespace Cyverex.PolicyManager
 				if (!string.IsNullOrWhiteSpace(currSettings.ConnectUser))
 				{
 					string passw = currSettings.ConnectPassword ?? string.Empty;
-					commMgr.UserCredentials = new NetworkCredential(currSettings.ConnectUser, passw.ToSecureString());
+					commMgr.UserCredentials = new NetworkCredential(currSettings.ConnectUser, passw.ToSecureStr());
 				}
 				//Validate that the actual ReplicationRole on the publishing server has Publisher Role-------------------------------
 				if (commMgr.GetReplicationSettings().ReplicationRole != ReplicationRoleEnum.Publisher)
@@ -601,7 +601,7 @@ namespace Cyverex.PolicyManager
 				if (!string.IsNullOrWhiteSpace(currSettings.ConnectUser))
 				{
 					string passw = currSettings.ConnectPassword ?? string.Empty;
-					commMgr.UserCredentials = new NetworkCredential(currSettings.ConnectUser, passw.ToSecureString());
+					commMgr.UserCredentials = new NetworkCredential(currSettings.ConnectUser, passw.ToSecureStr());
 				}
 
 				//Validate that the actual ReplicationRole on the publishing server has Publisher Role-------------------------------
