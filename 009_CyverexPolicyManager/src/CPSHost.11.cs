@@ -129,7 +129,7 @@ namespace Cyverex.PolicyManager
             PolicyManagerWindowsService.GetLog().Trace("UpdateSACacheTable>>");
             _dbManager.UpdateSACacheTable(seriesId: seriesId,
                 ruleId: ruleId,
-                data: new CaheDataRecord() {Data1 = strData},
+                cacheData: new CaheDataRecord() {Data1 = strData},
                 DateTime.Now);
             PolicyManagerWindowsService.GetLog().Trace("UpdateSACacheTable<<");
         }
@@ -409,7 +409,7 @@ namespace Cyverex.PolicyManager
             {
                 var auc = new AdCollectUserInfo();
                 var collectedObjects = auc.CollectOfficeUsersEx(context);
-                context.MergeCollectedObjects(collectedObjects.Values, dataSource: "1");
+                context.MergeCollectedObjects(collectedObjects.Values, tag: "1");
             }
             catch (Exception ex)
             {
@@ -442,7 +442,7 @@ namespace Cyverex.PolicyManager
                 var collectedObjects = auc.CollectAdUsersEx(context, domains,m , name, pwd, mapAttrsPresent);
                 // Directory objects are merged with a null data source. The cloud collection above
                 // uses "1" instead.
-                context.MergeCollectedObjects(collectedObjects.Values, dataSource: null);
+                context.MergeCollectedObjects(collectedObjects.Values, tag: null);
             }
             catch (Exception ex)
             {

@@ -207,9 +207,9 @@ namespace Cyverex.PolicyManager
                                         // sends "", and a simple "$" expression is evaluated so
                                         // the parameter can be skipped when the expression comes
                                         // out empty.
-                                        if (propValue1 is ScriptBlock && ((ScriptBlock)propValue1).StartPosition != null && !string.IsNullOrWhiteSpace(((ScriptBlock)propValue1).StartPosition.Content))
+                                        if (propValue1 is ScriptBlock && ((ScriptBlock)propValue1).Ast != null && !string.IsNullOrWhiteSpace(((ScriptBlock)propValue1).Ast.Extent.Text))
                                         {
-                                            var scriptB = ((ScriptBlock)propValue1).StartPosition.Content;
+                                            var scriptB = ((ScriptBlock)propValue1).Ast.Extent.Text;
                                             if (string.Compare(scriptB, "{$PutRawNull}") == 0)
                                             {
                                                 currentVariableName = "$Null";

@@ -276,7 +276,7 @@ namespace Cyverex.PolicyManager
                              new CmdLetParamsInfo() {ParamName="Name", Value=varName},
                              new CmdLetParamsInfo() {ParamName="Value", Value=(string)vals}
                           } };
-                                var str = GetCommandScript(psHost, setCmd, allCmd, pmExt, out added);
+                                var str = GetCommandScript(psHost, setCmd, allCmd, pmExt, out added, BehaviorManager.GetBehavior(setCmd));
                                 PolicyManagerWindowsService.GetLog().Trace("Generated script line:{0}", str);
                                 psHost.AddScript(str);
                                 psHost.Invoke();
@@ -502,7 +502,7 @@ namespace Cyverex.PolicyManager
                              new CmdLetParamsInfo() {ParamName="Value", Value=(string)vals}
                           }
                                     };
-                                    var str = GetCommandScript(psHost, setCmd, allCmd, pmExt, out added);
+                                    var str = GetCommandScript(psHost, setCmd, allCmd, pmExt, out added, BehaviorManager.GetBehavior(setCmd));
                                     PolicyManagerWindowsService.GetLog().Trace("Generated script line:{0}", str);
                                     psHost.AddScript(str);
                                     psHost.Invoke();
@@ -709,7 +709,7 @@ namespace Cyverex.PolicyManager
                              new CmdLetParamsInfo() {ParamName="Value", Value=(string)vals}
                           }
                                 };
-                                var str = GetCommandScript(psHost, setCmd, allCmd, pmExt, out added);
+                                var str = GetCommandScript(psHost, setCmd, allCmd, pmExt, out added, BehaviorManager.GetBehavior(setCmd));
                                 PolicyManagerWindowsService.GetLog().Trace("Generated script line:{0}", str);
                                 psHost.AddScript(str);
                                 psHost.Invoke();

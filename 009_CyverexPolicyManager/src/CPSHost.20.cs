@@ -194,7 +194,7 @@ namespace Cyverex.PolicyManager
                                 Parameters = new List<Common.CmdLetParamsInfo>() { new Common.CmdLetParamsInfo() { ParamName = "Name", Value = id }, new Common.CmdLetParamsInfo() { ParamName = "Value", Value = (String)outVal } }
                             };
 
-                            string commandText = GetCommandScript(psHost, cmd, allCmd, pmExt, out needOtgRunspace);
+                            string commandText = GetCommandScript(psHost, cmd, allCmd, pmExt, out needOtgRunspace, BehaviorManager.GetBehavior(cmd));
 
                             PolicyManagerWindowsService.GetLog().Trace("Generated script line:{0}", commandText);
 
@@ -418,7 +418,7 @@ namespace Cyverex.PolicyManager
                             Parameters = new List<Common.CmdLetParamsInfo>() { new Common.CmdLetParamsInfo() { ParamName = "Name", Value = id }, new Common.CmdLetParamsInfo() { ParamName = "Value", Value = (String)outVal } }
                         };
 
-                        string commandText = GetCommandScript(psHost, cmd, allCmd, pmExt, out needOtgRunspace);
+                        string commandText = GetCommandScript(psHost, cmd, allCmd, pmExt, out needOtgRunspace, BehaviorManager.GetBehavior(cmd));
 
                         PolicyManagerWindowsService.GetLog().Trace("Generated script line:{0}", commandText);
 

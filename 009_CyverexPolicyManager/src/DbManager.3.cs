@@ -46,7 +46,7 @@ namespace Cyverex.PolicyManager
                                 // Only domains of the local forest that are not excluded count as
                                 // licensed. They are stored as a comma-separated list of canonical
                                 // names, for example two domains become "a.example,b.example".
-                                var licensedDomainsList = ctx.Domains.Where(z => z.Forest == localForest.Forest && z.Exclude == false).Select(v => v.Domain.GetCanonicalNameForDnS()).ToList();
+                                var licensedDomainsList = ctx.Domains.Where(z => z.Forest == localForest.Forest && z.Exclude == false).Select(v => DNPathHelpers.GetCanonicalNameForDnS(v.Domain)).ToList();
 
                                 // The licensed domain setting is written only when at least one
                                 // domain qualifies, so an existing value stays when the list is

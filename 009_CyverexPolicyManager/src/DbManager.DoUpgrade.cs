@@ -151,7 +151,7 @@ namespace Cyverex.PolicyManager
 
             PolicyManagerWindowsService.GetLog().Trace("DoUpgradeAdminUnits>>");
             var allRules = GetRulesObj();
-            var rules = allRules.Where(x => x.RuleType == RuleTypeEnum.Action && x.Type == RuleTypeHandleEnum.PSQuery).OfType<PSQueryPolicyRule>();
+            var rules = allRules.Where(x => x.RuleType == RuleTypeEnum.WebAction && x.Type == RuleTypeHandleEnum.PSQuery).OfType<PSQueryPolicyRule>();
             foreach (var rule in rules)
             {
                 // Only visible rules without an admin unit are migrated. A null or Guid.Empty
@@ -177,7 +177,7 @@ namespace Cyverex.PolicyManager
                             // carries this label, plus the PSQuery business rules from all
                             // extensions. Their forms decide which settings the new unit starts
                             // with.
-                            var webQueryRules = allRules.Where(x => x.RuleType == RuleTypeEnum.Action && x.Type == RuleTypeHandleEnum.PSQuery && x.Labels != null && x.Labels.Count > 0 && x.Labels[0] == labelName).OfType<PSQueryPolicyRule>().ToList();
+                            var webQueryRules = allRules.Where(x => x.RuleType == RuleTypeEnum.WebAction && x.Type == RuleTypeHandleEnum.PSQuery && x.Labels != null && x.Labels.Count > 0 && x.Labels[0] == labelName).OfType<PSQueryPolicyRule>().ToList();
                             var refForms = new Dictionary<string,List<ExtSetVal>>();
 
                             foreach (var pmExtension in modules)

@@ -463,7 +463,7 @@ namespace Cyverex.PolicyManager
                         var allComandLetsInfo = AllComandLetsInfos;
                         if (wr != null)
                         {
-                            CPSHost.InitFormVariables(cmdInfo, pmModules, wr, allComandLetsInfo, CPSHost.VariableInitType.Output, false, initProcessedProperties: true, false);
+                            CPSHost.InitFormVariables(cmdInfo, pmModules, wr, allComandLetsInfo, CPSHost.VariableInitType.Output, false);
                             cmdInfo.Commands.Clear();
                         }
                         if (info.SourceType == PropertyPickerInfoType.SqlTable || info.SourceType == PropertyPickerInfoType.SQLData)

@@ -672,7 +672,7 @@ namespace Cyverex.PolicyManager
                 DbStorage = _dbManager,
                 Task = task,
                 RuleManager = this,
-                Settings = DbManager.GetSettings(skicNoknowFields: false)
+                Settings = DbManager.GetSettings()
             };
             // The locks are always taken in this order: CurrentRunningRulesInfo, then
             // ExecutionRuleList. IsRuleExecutingOrScheduled uses the same order. Keep it that way
@@ -728,7 +728,7 @@ namespace Cyverex.PolicyManager
                 DbStorage = _dbManager,
                 Task = task,
                 RuleManager = this,
-                Settings = DbManager.GetSettings(skicNoknowFields: false)
+                Settings = DbManager.GetSettings()
             };
 
             try

@@ -1039,7 +1039,7 @@ namespace Cyverex.PolicyManager
                                                         ps.Runspace.SessionStateProxy.SetVariable("LastResult", actionResult);
                                                         if (!string.IsNullOrWhiteSpace(behavior.ToResult))
                                                         {
-                                                            CPSHost.HandleResultCollection(ps, behavior.ToResult);
+                                                            CPSHost.HandleResultCollection(ps, behavior.ToResult, false);
                                                         }
 
                                                         //success, clear error info var

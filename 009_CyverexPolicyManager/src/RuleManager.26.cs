@@ -143,7 +143,7 @@ namespace Cyverex.PolicyManager
 					};
 				}
 
-				ReplicationSettings? replPair = session.DbManager.GetReplicationSettings(logException: false);
+				ReplicationSettings? replPair = session.DbManager.GetReplicationSettings();
 				// This applies only on a replication source, only for a scheduled run, and only
 				// when the rule is enabled. Every replicated rule, and every rule reached as a
 				// follow-up of a RunRule query, is refused so that it does not run on schedule.
@@ -419,14 +419,14 @@ namespace Cyverex.PolicyManager
 								}
 
 								PolicyManagerWindowsService.GetLog().Trace($"InitFormVariables (viewRule != null)>> RuleId: {viewRule.RuleId} | {viewRule.Name}");
-								CPSHost.InitFormVariables(ps, extensionsList, viewRule, allCommandLetsInfos, CPSHost.VariableInitType.Output, runnedOnView: true);
+								CPSHost.InitFormVariables(ps, extensionsList, viewRule, allCommandLetsInfos, CPSHost.VariableInitType.Output);
 								// Form variables are initialised twice. The script between the two
 								// calls copies $FormScope into $FormActionScope1 and logs it, so
 								// the second call runs with that value already set.
 								ps.AddScript("$FormActionScope1 = $FormScope;(LogFormActionScope);").Invoke();
 								ps.Commands.Clear();
 								PolicyManagerWindowsService.GetLog().Trace($"InitFormVariables>> RuleId: {viewRule.RuleId} | {viewRule.Name}");
-								CPSHost.InitFormVariables(ps, extensionsList, viewRule, allCommandLetsInfos, CPSHost.VariableInitType.Output, runnedOnView: true);
+								CPSHost.InitFormVariables(ps, extensionsList, viewRule, allCommandLetsInfos, CPSHost.VariableInitType.Output);
 							}
 
 							ps.Runspace.SessionStateProxy.SetVariable("CHExecutionOperationContext", input.ExecutionOpContext);
@@ -607,11 +607,11 @@ namespace Cyverex.PolicyManager
 											}
 											PolicyManagerWindowsService.GetLog().Trace($"viewRulePickerGuid: {viewRulePickerGuid}");
 											PolicyManagerWindowsService.GetLog().Trace($"InitFormVariables>> (viewRulePickerGuid != null) RuleId: {viewRulePicker.RuleId} | {viewRulePicker.Name}");
-											CPSHost.InitFormVariables(ps, extensionsList, viewRulePicker, allCommandLetsInfos, CPSHost.VariableInitType.Output, runnedOnView: true);
+											CPSHost.InitFormVariables(ps, extensionsList, viewRulePicker, allCommandLetsInfos, CPSHost.VariableInitType.Output);
 											ps.AddScript("$FormActionScope1 = $FormScope;(LogFormActionScope);").Invoke();
 											ps.Commands.Clear();
 											PolicyManagerWindowsService.GetLog().Trace($"InitFormVariables>> RuleId: {viewRulePicker.RuleId} | {viewRulePicker.Name}");
-											CPSHost.InitFormVariables(ps, extensionsList, viewRulePicker, allCommandLetsInfos, CPSHost.VariableInitType.Output, runnedOnView: true);
+											CPSHost.InitFormVariables(ps, extensionsList, viewRulePicker, allCommandLetsInfos, CPSHost.VariableInitType.Output);
 										}
 									}
 								}
@@ -672,7 +672,7 @@ namespace Cyverex.PolicyManager
 								if (isRemoteScriptExecution)
 								{
 									PolicyManagerWindowsService.GetLog().Trace($"InitFormVariables>> RuleId: {prr.RuleId} | {prr.Name}");
-									CPSHost.InitFormVariables(ps, extensionsList, prr, allCommandLetsInfos, CPSHost.VariableInitType.Output, clearNotificationInfo: !isRemoteScriptExecution);
+									CPSHost.InitFormVariables(ps, extensionsList, prr, allCommandLetsInfos, CPSHost.VariableInitType.Output);
 									CPSHost.InitVariables(ps, session.DbManager, prr, input.Parameters);
 
 									ExecutionOperationContextInfo? execOpCtxInfo = input.ExecutionOpContext;
@@ -931,7 +931,7 @@ namespace Cyverex.PolicyManager
 
 																	if (!string.IsNullOrWhiteSpace(behavior.ToResult))
 																	{
-																		CPSHost.HandleResultCollection(ps, behavior.ToResult);
+																		CPSHost.HandleResultCollection(ps, behavior.ToResult, false);
 																	}
 
 																	//RESET ERROR

@@ -1354,6 +1354,28 @@ namespace Cyverex.PolicyManager
             PolicyManagerWindowsService.GetLog().Trace("StopServices<<");
         }
         /// <summary>
+        /// Stops the worker whose instance id is given, as StopServices stops each one, and marks it
+        /// for destruction so the next CleanUpProcesses removes it. An unknown id does nothing.
+        /// </summary>
+        public void ManualStopSession(Guid sessionId)
+        {
+            PolicyManagerWindowsService.GetLog().Trace("ManualStopSession:{0}>>", sessionId);
+            PSSessionInfoItem session;
+            lock (_sessionsInfo)
+            {
+                session = _sessionsInfo.Find(x => x.InstanceId == sessionId);
+                if (session == null)
+                    return;
+                session.MarkedToDestroy = true;
+            }
+            if (session.ComMgr != null)
+            {
+                session.ComMgr.FreeSession();
+                session.ComMgr.Exit();
+            }
+            PolicyManagerWindowsService.GetLog().Trace("ManualStopSession<<");
+        }
+        /// <summary>
         /// Folder of the running executable, where worker processes are started from. CodeBase is a
         /// URI, so its path is unescaped before it is used as a file path.
         /// </summary>

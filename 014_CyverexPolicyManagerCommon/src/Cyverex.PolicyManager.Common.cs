@@ -724,6 +724,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Undelete = 32768,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PolicyRuleProcessor = 65536,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        InfoUpdate = 131072,
     }
     
     [System.SerializableAttribute()]
@@ -1348,6 +1354,15 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         WebAction = 10,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DataGathering = 11,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Normal = 12,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        ExecutionSeq = 13,
     }
     
     [System.SerializableAttribute()]

@@ -6,6 +6,8 @@ namespace Cyverex.PolicyManager.Common
         public const string SkypeOnPremLicenseName = "PM.Ext.LyncOnPerm";
         public const string ADLDSPremLicenseName = "PM.Ext.ADLDS";
         public static string[] ExtensionsNotIncludedIntoEnterpriseLicensePlan = { SkypeOnPremLicenseName, ADLDSPremLicenseName, "GSuiteExt" };
+        //the licence names of the Office 365 extension
+        public static string[] Office365ExtensionNamesHelper = { "Office365Ext" };
 
         public const string EssentialsLicenseName = "Daltator Administrator | On-Prem Essentials";
         public const string EnterpriseLicenseName = "Cyverex Software | Administrator | Enterprise";

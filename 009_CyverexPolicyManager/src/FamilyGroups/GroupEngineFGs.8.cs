@@ -444,10 +444,10 @@ namespace Cyverex.PolicyManager.FamilyGroups
             guids.Add(Guid.Parse(groupId));
             List<Guid> deletedObs = new List<Guid>();
             //we must remove objInfo records as well because Reader will see familyGroupId ValAttr in not yet updated group.
-            var removed = session.DbManager.RemoveRecordsForDeletedVaObjects(guids, delObjInfos: 0, deletedObs);
+            var removed = session.DbManager.RemoveRecordsForDeletedVaObjects(guids, period: 0, deletedObs);
             PolicyManagerWindowsService.GetLog().Trace("[RemoveGroupObjectsFromVA] [1] groupId: {0}, res: {1}", groupId, removed);
             //we must remove objInfo records as well because Reader will see familyGroupId ValAttr in not yet updated group.
-            removed = session.DbManager.RemoveRecordsForDeletedVaObjects(guids, delObjInfos: 0, deletedObs);
+            removed = session.DbManager.RemoveRecordsForDeletedVaObjects(guids, period: 0, deletedObs);
             PolicyManagerWindowsService.GetLog().Trace("[RemoveGroupObjectsFromVA] [2] groupId: {0}, res: {1}", groupId, removed);
 
             // Only the count from the second removal call is returned.

@@ -29,7 +29,7 @@ namespace Cyverex.PolicyManager.MigrateRules
         /// Appends items as one AND-linked block and regenerates PsSetValue. Items only share a
         /// fresh group id when there are two or more, so a single item stays ungrouped.
         /// </summary>
-        internal static void AddAndGroup(this ConditionObjectHolder condition, IEnumerable<ConditionItem> items)
+        internal static void AddAndGroup(this ConditionObjectHolder condition, params ConditionItem[] items)
         {
             var groupId = items.Count() > 1 ? Guid.NewGuid() : Guid.Empty;
 

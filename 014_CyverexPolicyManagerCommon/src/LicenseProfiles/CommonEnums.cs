@@ -89,7 +89,9 @@ namespace Cyverex.PolicyManager.Common.LicenseProfiles
         [EnumMember]
         ReportAssigned = 37,
         [EnumMember]
-        ReportOverage = 38
+        ReportOverage = 38,
+        [EnumMember]
+        Monitor_Enforce = 39
     }
 
     /// <summary>
