@@ -9,6 +9,7 @@ using Cyverex.PolicyManager.DB.ServiceAdoption;
 using System.IO;
 using log4net;
 using System.Linq;
+using Cyverex.PolicyManager.Common.Utils;
 
 #nullable enable
 
@@ -671,7 +672,7 @@ namespace Cyverex.PolicyManager
 
                             for (var i = 0; i < servicePlans.Length; i++)
                             {
-                                sp[i] = Model.AssignedPlan.GetSerializedValue(servicePlans[i]);
+                                sp[i] = Model.AssignedPlan.GetSerializedValue(servicePlans[i], (DateTime?)null);
                             }
 
                             userInfo.Data["1"] = sp;

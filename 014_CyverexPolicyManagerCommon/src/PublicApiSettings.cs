@@ -11,6 +11,12 @@ namespace Cyverex.PolicyManager.Common
     [DataContract]
     public class PublicApiSettings
     {
+        /// <summary>A deep copy (through the data contract).</summary>
+        public PublicApiSettings Clone()
+        {
+            return Utils.DataContractCopy.Of(this);
+        }
+
         [DataMember]
         public bool Enabled { get; set; }
 
@@ -41,6 +47,20 @@ namespace Cyverex.PolicyManager.Common
                 _serializer.Serialize(xw, this);
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Reads what <see cref="ToXml"/> wrote; null for an empty value.
+        /// </summary>
+        public static PublicApiSettings FromXml(string xml)
+        {
+            if (string.IsNullOrWhiteSpace(xml))
+                return null;
+
+            using (var reader = new System.IO.StringReader(xml))
+            {
+                return (PublicApiSettings)_serializer.Deserialize(reader);
+            }
         }
     }
 }
