@@ -326,27 +326,24 @@ namespace Cyverex.PolicyManager
                                 var propName = withoutMainCap ? prop.Name : prop.CapitalizedName;
                                 // Only the exact, case-sensitive values "Filterable" and
                                 // "MsGraphSelectable" narrow the list. Any other second segment
-                                // lists all non-hidden properties.
+                                // lists all properties (the schema's ODataPropertyFlags mark none hidden).
                                 if (defaultType == "Filterable")
                                 {
-                                    if (((prop.Flags & Cyverex.Graph.Client.OData.Schema.Annotations.ODataElementFlags.Hidden) == Cyverex.Graph.Client.OData.Schema.Annotations.ODataElementFlags.None) && prop.CapabilityFlags.HasFlag(Cyverex.Graph.Client.OData.Schema.Annotations.Capabilities.CapabilityFlags.Filterable))
+                                    if (prop.CapabilityFlags.HasFlag(Cyverex.Graph.Client.OData.Schema.Annotations.Capabilities.CapabilityFlags.Filterable))
                                     {
                                         list.Add(propName);
                                     }
                                 }
                                 else if (defaultType == "MsGraphSelectable")
                                 {
-                                    if (((prop.Flags & Cyverex.Graph.Client.OData.Schema.Annotations.ODataElementFlags.Hidden) == Cyverex.Graph.Client.OData.Schema.Annotations.ODataElementFlags.None) && prop.CapabilityFlags.HasFlag(Cyverex.Graph.Client.OData.Schema.Annotations.Capabilities.CapabilityFlags.MsGraphSelectable))
+                                    if (prop.CapabilityFlags.HasFlag(Cyverex.Graph.Client.OData.Schema.Annotations.Capabilities.CapabilityFlags.MsGraphSelectable))
                                     {
                                         list.Add(propName);
                                     }
                                 }
                                 else
                                 {
-                                    if ((prop.Flags & Cyverex.Graph.Client.OData.Schema.Annotations.ODataElementFlags.Hidden) == Cyverex.Graph.Client.OData.Schema.Annotations.ODataElementFlags.None)
-                                    {
-                                        list.Add(propName);
-                                    }
+                                    list.Add(propName);
                                 }
                             }
                             result = list.ToList();
