@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
-using Cyverex.PolicyManagerUI.View;
 
 namespace Cyverex.PolicyManagerUI
 {
@@ -10,7 +9,7 @@ namespace Cyverex.PolicyManagerUI
     /// A rule's node in the left tree; BaseRule is the rule it shows and edits (_rule names the same rule in
     /// the editors). The rule counts as changed while its XML differs from what was last loaded or saved.
     /// </summary>
-    public abstract class RetentionPolicy : LeftTreeItem
+    public abstract partial class RetentionPolicy : LeftTreeItem
     {
         private string _savedXml;
 
@@ -93,7 +92,7 @@ namespace Cyverex.PolicyManagerUI
             Notify("");
             if (!silent)
             {
-                FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Basic, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
+                FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
             }
             return true;
         }
@@ -101,20 +100,6 @@ namespace Cyverex.PolicyManagerUI
         public void RunRuleNow()
         {
             RunOnService(new RuleExecutionContext());
-        }
-
-        /// <summary>Asks for a new name and description; an accepted change is saved at once.</summary>
-        public void RenameRule()
-        {
-            var dlg = new RenameRuleDlg { Owner = ParentVM.Hwnd };
-            var vm = new RenameRuleViewModel(this) { Hwnd = dlg };
-            dlg.DataContext = vm;
-            if (dlg.ShowDialog() == true)
-            {
-                RuleName = vm.RuleName;
-                RuleDescription = vm.RuleDescription;
-                Save(true);
-            }
         }
     }
 }
