@@ -103,7 +103,7 @@ namespace Cyverex.PolicyManager
             var dllName = Assembly.GetExecutingAssembly().GetName().CodeBase;
             if (dllName.StartsWith("file:///"))
             {
-                dllName = dllName.Remove(0, 8);
+                dllName = new Uri(dllName).LocalPath;
             }
 
             // Every database sits next to the assembly. ChangeExtension adds the suffix after the

@@ -17,6 +17,9 @@ namespace Cyverex.PolicyManager
 
         public Job()
         {
+            // job objects are Windows only: elsewhere (Mono) the workers are not tied to the service's lifetime
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             _handle = CreateJobObject(IntPtr.Zero, null);
             if (_handle == IntPtr.Zero)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -39,7 +42,7 @@ namespace Cyverex.PolicyManager
 
         public bool AddProcess(IntPtr processHandle)
         {
-            return AssignProcessToJobObject(_handle, processHandle);
+            return _handle != IntPtr.Zero && AssignProcessToJobObject(_handle, processHandle);
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -441,7 +441,7 @@ namespace Cyverex.PolicyManager
             ShouldanagerThreadStop = true;
             ManagerThreadInformer.Set();
             // Allow the planner two seconds to exit cleanly before aborting it.
-            if (!_executionPlanningManagerThread.Join(new TimeSpan(0, 0, 2)))
+            if (_executionPlanningManagerThread.ThreadState != System.Threading.ThreadState.Unstarted && !_executionPlanningManagerThread.Join(new TimeSpan(0, 0, 2)))
             {
                 _executionPlanningManagerThread.Abort();
             }

@@ -13,8 +13,9 @@ namespace Cyverex.PolicyManager.Tests
     /// </summary>
     public class RulesServiceEndpointTests
     {
-        // RulesService's host (PolicyManagerWindowsService.Start.cs) waits with the rest of the engine (Waiting.props)
-        private const string Waits = "RulesService is hosted once the engine compiles (see build/Cyverex.PolicyManager/Waiting.props)";
+        // the calls' assertions pass; the service then ends with exit code 1: RuleManager.PrepareWorkingData and
+        // AllComandLetsInfos call each other until the stack overflows (seen under Mono, /console)
+        private const string Waits = "the service overflows its stack in RuleManager.PrepareWorkingData <-> AllComandLetsInfos before it stops";
 
         [Fact(Skip = Waits)]
         public void Start_creates_the_configuration_database_and_an_operation_keeps_what_it_wrote_for_the_next_call()
