@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 using Cyverex.CommonUI;
+using Cyverex.PolicyManager.Common;
 
 namespace Cyverex.PolicyManagerUI.View
 {
@@ -11,15 +12,15 @@ namespace Cyverex.PolicyManagerUI.View
     /// </summary>
     public class SelectPlatformVM : VMBase
     {
-        private string _selectedExtension = "PM.Ext.AD";
+        private string _selectedExtension = AllExts.ActiveDirectory;
 
         public Window HWnd { get; set; }
 
         /// <summary>The platforms offered: extension id and the name shown.</summary>
         public List<KeyValuePair<string, string>> Platforms { get; } = new List<KeyValuePair<string, string>>
         {
-            new KeyValuePair<string, string>("PM.Ext.AD", "Active Directory"),
-            new KeyValuePair<string, string>("Office365Ext", "Microsoft 365")
+            new KeyValuePair<string, string>(AllExts.ActiveDirectory, "Active Directory"),
+            new KeyValuePair<string, string>(AllExts.Microsoft365, "Microsoft 365")
         };
 
         public string SelectedExtension
