@@ -312,9 +312,9 @@ namespace Cyverex.PolicyManager
                 // threads would block forever.
                 Monitor.Exit(AllComandLetsInfosRaw);
             }
-            // Reading through the getter takes the list lock again. If the list is empty, it
-            // starts another preparation.
-            var cnt = AllComandLetsInfos.Count;
+            // The count is read from the list itself: through the getter, an empty list (a session
+            // that loaded no command) would start another preparation, and that one another.
+            var cnt = AllComandLetsInfosRaw.Count;
             PolicyManagerWindowsService.GetLog().Trace("AllCommandLetsInfos:Count - {0}", cnt);
         }
 

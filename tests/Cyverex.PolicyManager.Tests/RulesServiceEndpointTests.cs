@@ -11,13 +11,11 @@ namespace Cyverex.PolicyManager.Tests
     /// the portal call). Under Mono the binding opens and serves, but Mono's WCF runs no ServiceAuthorizationManager and
     /// no external authorization policy and gives the operation no security context: a call carries no access list.
     /// </summary>
+    // one service at a time: they share the machine's log file and data folder
+    [Collection("policy manager service")]
     public class RulesServiceEndpointTests
     {
-        // the calls' assertions pass; the service then ends with exit code 1: RuleManager.PrepareWorkingData and
-        // AllComandLetsInfos call each other until the stack overflows (seen under Mono, /console)
-        private const string Waits = "the service overflows its stack in RuleManager.PrepareWorkingData <-> AllComandLetsInfos before it stops";
-
-        [Fact(Skip = Waits)]
+        [Fact]
         public void Start_creates_the_configuration_database_and_an_operation_keeps_what_it_wrote_for_the_next_call()
         {
             using (var service = new PolicyManagerProcess())
@@ -32,7 +30,7 @@ namespace Cyverex.PolicyManager.Tests
             }
         }
 
-        [Fact(Skip = Waits)]
+        [Fact]
         public void A_call_that_carries_no_access_list_is_refused()
         {
             using (var service = new PolicyManagerProcess())

@@ -5,6 +5,8 @@ using Xunit;
 
 namespace Cyverex.PolicyManager.Tests
 {
+    // one service at a time: they share the machine's log file and data folder
+    [Collection("policy manager service")]
     public class ServiceStartTests
     {
         [Fact]
