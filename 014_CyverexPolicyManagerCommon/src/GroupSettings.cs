@@ -13,5 +13,13 @@ namespace Cyverex.PolicyManager.Common
     {
         [DataMember]
         public bool SupportsIncrementalGroupUpdate { get; set; }
+
+        /// <summary>The field an object picker of the extension takes as an object's id, where its command names none.</summary>
+        [DataMember]
+        public string DefaultIdDefaultField { get; set; }
+
+        /// <summary>The field an object picker of the extension shows as an object's name, where its command names none.</summary>
+        [DataMember]
+        public string DefaultDisplayNameField { get; set; }
     }
 }

@@ -5,7 +5,12 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.License;
+using Cyverex.PolicyManager.Common.LicenseProfiles;
+using Cyverex.PolicyManager.Common.Model;
 using Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels;
+using Cyverex.PolicyManagerUI.Controls.PolicyManager.ViewModels;
+using Cyverex.PolicyManagerUI.Utils;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI
 {
@@ -248,18 +253,35 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
 
         public ServicePrincipalAppStatusViewModel ServicePrincipalAppStatusViewModel { get; private set; }
 
+        public LicenseFilterViewModel LicenseFilterViewModel { get; private set; }
+
+        public LicenseFilterSimpleViewModel LicenseFilterSimpleViewModel { get; private set; }
+
+        public VAUFilterViewModel VAUFilterViewModel { get; private set; }
+
+        public LicenseActionViewModel LicenseActionViewModel { get; private set; }
+
+        public ForestMappingViewModel ForestMappingViewModel { get; private set; }
+
         /// <summary>The control's items: the heavy parameter the picker options name.</summary>
         private string ControlConfiguration()
         {
             return string.IsNullOrWhiteSpace(ValuePickerOption) ? string.Empty : GetHeavyParameter(ValuePickerOption, true);
         }
 
-        /// <summary>Takes the control's result as the value, without handing it back to the control.</summary>
-        private void Follow(INotifyPropertyChanged viewModel, Func<string> result)
+        /// <summary>The licence names of the tenant (the licence definitions the service keeps), for the licence controls.</summary>
+        private static LicenseNameResolver LicenseNames()
+        {
+            string definitions = GetHeavyParameter("Office365_LicenseDef", true);
+            return new LicenseNameResolver(string.IsNullOrWhiteSpace(definitions) ? null : LicenseCache.FromXml(definitions.Trim()));
+        }
+
+        /// <summary>Takes the control's result (its property resultProperty) as the value, without handing it back to the control.</summary>
+        private void Follow(INotifyPropertyChanged viewModel, Func<string> result, string resultProperty = "SelectedItemsXml")
         {
             viewModel.PropertyChanged += (sender, e) =>
             {
-                if (e.PropertyName == "SelectedItemsXml" && !_pushingValue)
+                if (e.PropertyName == resultProperty && !_pushingValue)
                 {
                     _pushingValue = true;
                     try
@@ -317,6 +339,22 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 if (PasswordPolicyControl != null)
                 {
                     PasswordPolicyControl.InitValue = value;
+                }
+                if (LicenseFilterViewModel != null)
+                {
+                    LicenseFilterViewModel.Model = LicenseFilterModel.FromXml(value) ?? new LicenseFilterModel();
+                }
+                if (LicenseFilterSimpleViewModel != null)
+                {
+                    LicenseFilterSimpleViewModel.Model = LicenseFilterModel.FromXml(value) ?? new LicenseFilterModel();
+                }
+                if (VAUFilterViewModel != null)
+                {
+                    VAUFilterViewModel.Model = LicenseProfileDataScopes.FromXml(value) ?? new LicenseProfileDataScopes();
+                }
+                if (ForestMappingViewModel != null)
+                {
+                    ForestMappingViewModel.ItemsXml = value;
                 }
             }
             finally
@@ -406,6 +444,59 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             {
                 AdminConsentControlViewModel.ConfigurationXml = string.IsNullOrWhiteSpace(ValuePickerOption) ? string.Empty : GetHeavyParameter(ValuePickerOption, false);
             }
+        }
+
+        public void InitLicenseFilterXMLConfigVM()
+        {
+            LicenseFilterViewModel = new LicenseFilterViewModel(LicenseNames())
+            {
+                Hwnd = Hwnd,
+                Model = LicenseFilterModel.FromXml(InitValue) ?? new LicenseFilterModel()
+            };
+            Follow(LicenseFilterViewModel, () => LicenseFilterViewModel.Model?.ToXml(), nameof(LicenseFilterViewModel.Model));
+        }
+
+        public void InitLicenseFilterSimpleXMLConfigVM()
+        {
+            LicenseFilterSimpleViewModel = new LicenseFilterSimpleViewModel(LicenseNames())
+            {
+                Hwnd = Hwnd,
+                Model = LicenseFilterModel.FromXml(InitValue) ?? new LicenseFilterModel()
+            };
+            Follow(LicenseFilterSimpleViewModel, () => LicenseFilterSimpleViewModel.Model?.ToXml(), nameof(LicenseFilterSimpleViewModel.Model));
+        }
+
+        public void InitVAUFilterXMLConfigVM()
+        {
+            VAUFilterViewModel = new VAUFilterViewModel
+            {
+                Hwnd = Hwnd,
+                communicationMgr = CommunicationManager,
+                Model = LicenseProfileDataScopes.FromXml(InitValue) ?? new LicenseProfileDataScopes()
+            };
+            Follow(VAUFilterViewModel, () => VAUFilterViewModel.Model?.ToXml(), nameof(VAUFilterViewModel.Model));
+        }
+
+        /// <summary>The licence actions; the list is built from the stored value once (the control edits it from then on).</summary>
+        public void InitLicenseActionXMLConfigVM()
+        {
+            LicenseActionViewModel = new LicenseActionViewModel(LicenseActionModel.FromXml(InitValue) ?? new LicenseActionModel(), LicenseNames()) { Hwnd = Hwnd };
+            Follow(LicenseActionViewModel, () => LicenseActionViewModel.Model?.ToXml(), nameof(LicenseActionViewModel.Model));
+        }
+
+        public void InitForestMappingViewModel()
+        {
+            ForestMappingViewModel = new ForestMappingViewModel { Hwnd = Hwnd, ParentVM = this, ItemsXml = InitValue };
+            Follow(ForestMappingViewModel, () => ForestMappingViewModel.ResultItemsXml, nameof(ForestMappingViewModel.ResultItemsXml));
+        }
+
+        /// <summary>
+        /// Registers the Azure application of the Microsoft 365 settings the parameter belongs to: the settings take the
+        /// "RegisterApp" picker value as the order to save, register through the service and read themselves again.
+        /// </summary>
+        public void RegisterAzureApplication()
+        {
+            NotifyPickerListeners("RegisterApp");
         }
 
         public void InitServicePrincipalViewModel()
