@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Xml;
+using Cyverex.CommonUI;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.License;
 using Cyverex.PolicyManager.Common.LicenseProfiles;
@@ -171,8 +175,112 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 PushValue(value as string);
                 OnNotifyPropertyChanged(nameof(Value));
                 OnNotifyPropertyChanged(nameof(HasValue));
+                OnNotifyPropertyChanged(nameof(AlternativeValue));
+                OnNotifyPropertyChanged(nameof(ShowMainControl));
+                OnNotifyPropertyChanged(nameof(ShowAlternativeControl));
+                OnNotifyPropertyChanged(nameof(ShowClearControl));
             }
         }
+
+        #region what the value's controls bind
+
+        /// <summary>The label before the value's control.</summary>
+        public string NameTextLabel
+        {
+            get { return Label; }
+        }
+
+        /// <summary>The text of a switch parameter's check box.</summary>
+        public string NameCheckLabel
+        {
+            get { return Label; }
+        }
+
+        /// <summary>
+        /// What the text box's place shows when the value is a stored object rather than text: a credential's user
+        /// name ("&lt;Credentials U=… P=…/&gt;"), a picked object's or rule's display name (a GroupObjectHolder); else null.
+        /// </summary>
+        public string AlternativeValue
+        {
+            get
+            {
+                string value = Value as string;
+                if (string.IsNullOrWhiteSpace(value) || !value.TrimStart().StartsWith("<", StringComparison.Ordinal))
+                    return null;
+                try
+                {
+                    if (value.StartsWith("<?xml version=\"1.0\" encoding=\"utf-16\"?><Credentials", StringComparison.Ordinal) && value.EndsWith("/>", StringComparison.Ordinal))
+                    {
+                        using (XmlReader reader = XmlReader.Create(new StringReader(value)))
+                        {
+                            reader.ReadToFollowing("Credentials");
+                            reader.MoveToAttribute("U");
+                            return reader.ReadContentAsString();
+                        }
+                    }
+                    if (GroupObjectHolder.TryDeserializeFromXml(value, out GroupObjectHolder holder) && holder != null)
+                        return string.IsNullOrWhiteSpace(holder.DisplayName) ? holder.Id : holder.DisplayName;
+                }
+                catch (Exception ex)
+                {
+                    PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+                }
+                return null;
+            }
+        }
+
+        /// <summary>The text box shows while the value is plain text.</summary>
+        public Visibility ShowMainControl
+        {
+            get { return AlternativeValue == null ? Visibility.Visible : Visibility.Collapsed; }
+        }
+
+        /// <summary>The text of AlternativeValue shows in the text box's place while the value is a stored object.</summary>
+        public Visibility ShowAlternativeControl
+        {
+            get { return AlternativeValue == null ? Visibility.Collapsed : Visibility.Visible; }
+        }
+
+        /// <summary>The clear button shows while there is a value to clear.</summary>
+        public Visibility ShowClearControl
+        {
+            get { return HasValue ? Visibility.Visible : Visibility.Collapsed; }
+        }
+
+        public ICommand ValuePickerClearCommand
+        {
+            get
+            {
+                return new RCommand(() =>
+                {
+                    ComboManualValue = null;
+                    Value = null;
+                }, () => true);
+            }
+        }
+
+        /// <summary>Opens the parameter's second picker (AltValuePicker with its options) for its value.</summary>
+        public ICommand ValueAltPickerCommand
+        {
+            get
+            {
+                return new RCommand(() => PickerCommand(AltValuePicker, AltValuePickerOptions), () => true);
+            }
+        }
+
+        /// <summary>
+        /// A button parameter's click: the button's action (its picker options, also its caption) goes to the settings or
+        /// command the parameter belongs to, as a picker's value does (e.g. "RegisterApp").
+        /// </summary>
+        public ICommand CustomButtonCommand
+        {
+            get
+            {
+                return new RCommand(() => NotifyPickerListeners(ValuePickerOption), () => true);
+            }
+        }
+
+        #endregion
 
         public bool HasValue
         {
@@ -217,6 +325,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 _comboManualValue = value;
                 OnNotifyPropertyChanged(nameof(ComboManualValue));
                 OnNotifyPropertyChanged(nameof(HasValue));
+                OnNotifyPropertyChanged(nameof(ShowClearControl));
             }
         }
 
