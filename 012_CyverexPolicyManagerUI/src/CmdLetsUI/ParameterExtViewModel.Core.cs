@@ -8,13 +8,16 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml;
 using Cyverex.CommonUI;
+using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.License;
 using Cyverex.PolicyManager.Common.LicenseProfiles;
 using Cyverex.PolicyManager.Common.Model;
 using Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels;
 using Cyverex.PolicyManagerUI.Controls.PolicyManager.ViewModels;
+using Cyverex.PolicyManagerUI.Dialogs.CsvEditor;
 using Cyverex.PolicyManagerUI.Utils;
+using Cyverex.PolicyManagerUI.View;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI
 {
@@ -179,6 +182,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 OnNotifyPropertyChanged(nameof(ShowMainControl));
                 OnNotifyPropertyChanged(nameof(ShowAlternativeControl));
                 OnNotifyPropertyChanged(nameof(ShowClearControl));
+                OnNotifyPropertyChanged(nameof(ValuePickerEditCommandName));
             }
         }
 
@@ -209,15 +213,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     return null;
                 try
                 {
-                    if (value.StartsWith("<?xml version=\"1.0\" encoding=\"utf-16\"?><Credentials", StringComparison.Ordinal) && value.EndsWith("/>", StringComparison.Ordinal))
-                    {
-                        using (XmlReader reader = XmlReader.Create(new StringReader(value)))
-                        {
-                            reader.ReadToFollowing("Credentials");
-                            reader.MoveToAttribute("U");
-                            return reader.ReadContentAsString();
-                        }
-                    }
+                    if (TryReadCredentials(value, out string userName, out _))
+                        return userName;
                     if (GroupObjectHolder.TryDeserializeFromXml(value, out GroupObjectHolder holder) && holder != null)
                         return string.IsNullOrWhiteSpace(holder.DisplayName) ? holder.Id : holder.DisplayName;
                 }
@@ -226,6 +223,105 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     PM.GetLog().Trace(ex, "[AlternativeValue failed]");
                 }
                 return null;
+            }
+        }
+
+        /// <summary>The user name and the stored (encrypted) password of a value in the stored credential form.</summary>
+        private static bool TryReadCredentials(string value, out string userName, out string storedPassword)
+        {
+            userName = null;
+            storedPassword = null;
+            if (value == null || !value.StartsWith(CredentialsXmlDeclaration + "<Credentials", StringComparison.Ordinal) || !value.EndsWith("/>", StringComparison.Ordinal))
+                return false;
+            using (XmlReader reader = XmlReader.Create(new StringReader(value)))
+            {
+                reader.ReadToFollowing("Credentials");
+                userName = reader.GetAttribute("U");
+                storedPassword = reader.GetAttribute("P");
+            }
+            return true;
+        }
+
+        private const string CredentialsXmlDeclaration = "<?xml version=\"1.0\" encoding=\"utf-16\"?>";
+
+        /// <summary>The password box shows this in place of a stored password; getting it back keeps the stored one.</summary>
+        private const string PasswordPlaceholder = "********";
+
+        /// <summary>
+        /// Asks for a user name and password (a PSCredential parameter's picker). The value becomes the stored credential
+        /// form: the user name and the password encrypted for the service (marked "toencode"), or the stored password
+        /// when its placeholder comes back unchanged. A blank user name clears the value.
+        /// </summary>
+        private void SpecifyCredentialsPicker()
+        {
+            string storedPassword = null;
+            string userName = null;
+            try
+            {
+                TryReadCredentials(Value as string, out userName, out storedPassword);
+            }
+            catch (Exception ex)
+            {
+                PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+            }
+            var dlg = new SpecifyCredentials { Owner = Hwnd };
+            var vm = new SpecifyCredentialsViewModel
+            {
+                Hwnd = dlg,
+                UserName = userName,
+                UserPassword = storedPassword != null ? PasswordPlaceholder : string.Empty
+            };
+            dlg.DataContext = vm;
+            if (dlg.ShowDialog() != true)
+                return;
+            if (string.IsNullOrWhiteSpace(vm.UserName))
+            {
+                Value = string.Empty;
+                return;
+            }
+            var xml = new XmlDocument();
+            var credentials = (XmlElement)xml.AppendChild(xml.CreateElement("Credentials"));
+            credentials.SetAttribute("U", vm.UserName);
+            string password = vm.UserPassword ?? string.Empty;
+            if (password == PasswordPlaceholder && storedPassword != null)
+            {
+                credentials.SetAttribute("P", storedPassword);
+            }
+            else
+            {
+                credentials.SetAttribute("toencode", "{C809066D-636A-4CA4-ABA6-6E92BF388B51}");
+                credentials.SetAttribute("P", DiffieHellman.EcDiffieHellman(password));
+            }
+            Value = CredentialsXmlDeclaration + xml.OuterXml;
+        }
+
+        /// <summary>The caption of the button beside a CSV file picker: the file is edited, or a new one is made.</summary>
+        public string ValuePickerEditCommandName
+        {
+            get { return HasValue ? "Edit" : "New"; }
+        }
+
+        /// <summary>
+        /// Opens the CSV file the value names in the console's CSV editor; with no value, a new CSV file, which becomes the
+        /// value once the editor has saved it.
+        /// </summary>
+        public ICommand ValuePickerEditCommand
+        {
+            get
+            {
+                return new RCommand(() =>
+                {
+                    string file = RemoveQuotes(Value as string ?? ComboManualValue, DisableQuote);
+                    bool newFile = string.IsNullOrWhiteSpace(file);
+                    var model = new ViewCsvModel(RootNode.GetRootNode().ParentVM, newFile ? ViewCsvWorkingMode.CreateNewFile : ViewCsvWorkingMode.EditExistingFile, file, null);
+                    var dlg = new ViewCsvDlg { DataContext = model, Owner = Hwnd };
+                    model.Hwnd = dlg;
+                    dlg.ShowDialog();
+                    if (newFile && File.Exists(model.File))
+                    {
+                        Value = AddQuotes(model.File, DisableQuote);
+                    }
+                }, () => true);
             }
         }
 
@@ -722,6 +818,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             else if (valuePicker == "SelectMsGraphReport")
             {
                 MsGraphReportPickerValue(valuePickerOption);
+            }
+            else if (valuePicker == "SpecifyCredentials")
+            {
+                SpecifyCredentialsPicker();
             }
             else if (!string.IsNullOrWhiteSpace(valuePicker) && valuePicker.EndsWith("MF", StringComparison.Ordinal))
             {
