@@ -1,7 +1,7 @@
 // Stand-in for the Microsoft Graph v4 SDK (the Microsoft.Graph package, whose 4.x builds need Microsoft.Graph.Core 2.x,
 // which is not served here): the client of graph.microsoft.com/v1.0, the signed-in user's request (/me) and a request
 // for any entity URL, as the older line's web portal (033) calls them; with the Json.NET serializer the SDK's client
-// reads answers with when it is given none.
+// reads answers with when it is given none; and the on-premises members of the user that the admin console (012) reads.
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -65,9 +65,13 @@ namespace Microsoft.Graph
     public class Entity
     {
         public string Id { get; set; }
+
+        /// <summary>The answer's properties that no member of the type holds (Json.NET fills it).</summary>
+        [JsonExtensionData]
+        public IDictionary<string, object> AdditionalData { get; set; } = new Dictionary<string, object>();
     }
 
-    /// <summary>The members of a Graph user that the portal reads.</summary>
+    /// <summary>The members of a Graph user that the portal (033) and the admin console's sign-in (012) read.</summary>
     public class User : Entity
     {
         public string UserPrincipalName { get; set; }
@@ -77,6 +81,12 @@ namespace Microsoft.Graph
         public string GivenName { get; set; }
 
         public string Surname { get; set; }
+
+        public bool? OnPremisesSyncEnabled { get; set; }
+
+        public string OnPremisesImmutableId { get; set; }
+
+        public string OnPremisesSecurityIdentifier { get; set; }
     }
 
     /// <summary>Reads and writes Graph JSON with Json.NET (names match without regard to case).</summary>

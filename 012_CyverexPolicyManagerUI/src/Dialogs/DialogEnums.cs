@@ -16,6 +16,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs
         SilentConnectPassword = 0,
         UserMode = 1,
         Replication = 2,
+        ServiceSetup = 3,
     }
 }
 

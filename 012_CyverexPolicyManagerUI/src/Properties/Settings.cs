@@ -97,5 +97,22 @@ namespace Cyverex.PolicyManagerUI.Properties
             get { return (string)this[nameof(LastExecutionHistoryVisit)]; }
             set { this[nameof(LastExecutionHistoryVisit)] = value; }
         }
+
+        /// <summary>The connect dialog's last choices (created empty on first use, as its callers set members on it).</summary>
+        [UserScopedSetting]
+        public Cyverex.PolicyManagerUI.Dialogs.ConnectionInformation ConnectionInformation
+        {
+            get
+            {
+                var value = (Cyverex.PolicyManagerUI.Dialogs.ConnectionInformation)this[nameof(ConnectionInformation)];
+                if (value == null)
+                {
+                    value = new Cyverex.PolicyManagerUI.Dialogs.ConnectionInformation();
+                    this[nameof(ConnectionInformation)] = value;
+                }
+                return value;
+            }
+            set { this[nameof(ConnectionInformation)] = value; }
+        }
     }
 }

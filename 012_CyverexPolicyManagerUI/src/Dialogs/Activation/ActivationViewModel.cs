@@ -29,13 +29,12 @@ using Directory = System.IO.Directory;
 
 namespace Cyverex.PolicyManagerUI.Dialogs.Activation
 {
-	class ActivationViewModel : VMBase
+	partial class ActivationViewModel : VMBase
 	{
 		private ConfigWindowViewModel _parentVM;
 		private const string RelativePathFormat = "Cyverex Software\\{0}\\{1}";
 
 		public Window Hwnd { get; set; }
-		public static string Office365Additional = string.Empty;
 
 		public ActivationViewModel(ConfigWindowViewModel parentVM, bool send = false)
 		{
