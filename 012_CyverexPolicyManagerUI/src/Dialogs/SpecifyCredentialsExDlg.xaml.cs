@@ -53,6 +53,11 @@ namespace Cyverex.PolicyManagerUI.Dialogs
             }
         }
 
+        /// <summary>
+        /// The user name the dialog opened with.
+        /// </summary>
+        public string InitUserName { get; set; }
+
         public string ExampleText
         {
             // Returned as written; the entity is not decoded here.

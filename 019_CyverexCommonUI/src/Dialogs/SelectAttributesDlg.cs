@@ -174,5 +174,10 @@ namespace Cyverex.CommonUI.Dialogs
         /// Gets or sets CurrentSelObject.
         /// </summary>
         public AttrInfo CurrentSelObject { get; set; } = null;
+
+        /// <summary>
+        /// Gets or sets the header of the LDAP name column; null keeps the default header.
+        /// </summary>
+        public string CustomAttributeColumnName { get; set; }
     }
 }

@@ -17,12 +17,17 @@ namespace Cyverex.CommonUI.Dialogs
             this.InitializeComponent();
         }
 
-        // A password box does not bind, so what is typed is handed to the view model here.
+        // A password box does not bind, so what is typed is handed to the view model here (this
+        // one, or another caller's view model with a UserPassword, e.g. the console's shared folders).
         private void PasswordChanged(object sender, RoutedEventArgs e)
         {
             if (this.DataContext is SpecifyCredentialsViewModel viewModel)
             {
                 viewModel.UserPassword = ((PasswordBox)sender).Password;
+            }
+            else
+            {
+                this.DataContext?.GetType().GetProperty("UserPassword")?.SetValue(this.DataContext, ((PasswordBox)sender).Password);
             }
         }
     }

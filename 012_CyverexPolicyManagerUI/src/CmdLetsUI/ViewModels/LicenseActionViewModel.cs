@@ -83,7 +83,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 return new RCommand(() =>
                 {
                     var dialog = new SelectLicenseDialog();
-                    var viewModel = new SelectLicenseDialogViewModel(Model?.Licenses?.Select(a => new LicenseFilterItem { Id = a.Id, StringId = a.StringId, DisplayName = a.DisplayName }).ToList(), licenseNameResolver, hasAll: false, showApps: false) { Hwnd = dialog };
+                    var viewModel = new SelectLicenseDialogViewModel(Model?.Licenses?.Select(a => new LicenseFilterItem { Id = a.Id, StringId = a.StringId, DisplayName = a.DisplayName }).ToList(), licenseNameResolver, servicesMode: false, incTenantWide: false) { Hwnd = dialog };
                     dialog.DataContext = viewModel;
                     var dlgResult = dialog.ShowDialog();
                     if (dlgResult == true)

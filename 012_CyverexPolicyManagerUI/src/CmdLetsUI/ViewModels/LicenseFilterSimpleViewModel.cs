@@ -54,7 +54,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                     var dialog = new SelectLicenseDialog();
                     // Current selection is passed so the dialog opens with it; "all" is not
                     // offered, since an empty selection already means all.
-                    var viewModel = new SelectLicenseDialogViewModel(Model.AndLicenses, licenseNameResolver, hasAll: false, showApps: false) { Hwnd = dialog };
+                    var viewModel = new SelectLicenseDialogViewModel(Model.AndLicenses, licenseNameResolver, servicesMode: false, incTenantWide: false) { Hwnd = dialog };
                     dialog.DataContext = viewModel;
                     var dlgResult = dialog.ShowDialog();
                     if (dlgResult == true)

@@ -148,7 +148,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OUBrowserDialog
         public string ObjectClass { get; set; }
     }
 
-    public class OUBrowserDialogViewModel: VMBase
+    public partial class OUBrowserDialogViewModel: VMBase
     {
         public Window Hwnd { get; set; }
 

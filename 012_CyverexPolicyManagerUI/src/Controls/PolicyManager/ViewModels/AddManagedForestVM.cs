@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 
-namespace Cyverex.PolicyManagerUI.Controls.PolicyManager.ViewModels
+namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 {
     internal class AddManagedForestVM : VMBase
     {
