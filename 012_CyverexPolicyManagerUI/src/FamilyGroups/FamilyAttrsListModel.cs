@@ -447,7 +447,7 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 
 			string joinedCreateGp = string.Join(";", createGroupForNull);
 			if(fs != null)
-				fs.CreateGroupForNullValue = joinedCreateGp;
+				fs.CreateGroupForNullValue = createGroupForNull.Contains(YesOrNoEnum.Yes.ToString()) ? YesOrNoEnum.Yes : YesOrNoEnum.No;
 
 			// Values to exclude are joined with "~" and transformations with "~~", so an entry
 			// whose own text holds those characters would shift the positions of later entries.

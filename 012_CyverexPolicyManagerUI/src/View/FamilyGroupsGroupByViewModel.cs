@@ -8,7 +8,7 @@ using System.Windows.Input;
 
 namespace Cyverex.PolicyManagerUI.View
 {
-    public class FamilyGroupsGroupByViewModel : VMBase
+    public partial class FamilyGroupsGroupByViewModel : VMBase
     {        
         private string _selAttribute;
 

@@ -265,7 +265,7 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
         ///     Return the generation expression in the requested output language
         /// </summary>
         /// <returns>string</returns>
-        public string GetGenerationExpression(GeneretionExpressionOutputType type)
+        public string GetGenerationExpression(GeneretionExpressionOutputType type = GeneretionExpressionOutputType.Powershell)
         {
             var result = string.Empty;
             // Returns the expression in double braces, then ~@~, then a comma list of every

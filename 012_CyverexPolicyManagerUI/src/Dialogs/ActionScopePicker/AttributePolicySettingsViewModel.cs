@@ -767,7 +767,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
                         {
                             Flags = ExecutionFlagsEnum.AdminExecute | ExecutionFlagsEnum.UserRun,
                             Tag = "Execute"
-                        }, noSubmission: false);
+                        });
                     // The message box is shown only when an error status comes with a non-blank
                     // message. An error without a message falls through to parsing the result
                     // data.

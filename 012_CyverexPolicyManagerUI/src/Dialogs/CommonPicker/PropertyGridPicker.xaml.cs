@@ -2,6 +2,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CommonPicker
 {
     using Cyverex.CommonUI;
     using Cyverex.PolicyManager.Common;
+    using AttrPolicyHelper = Cyverex.PolicyManager.Common.AttrPolicyHelper;
     using Cyverex.PolicyManager.Common.Utils;
     using System;
     using System.Collections.Generic;

@@ -12,8 +12,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CsvEditor
     }
 
     /// <summary>
-    /// PossibleValues starts as an empty ObservableCollection but is typed as IEnumerable. Adding
-    /// values needs a cast or a replacement collection.
+    /// The distinct values of one CSV column, offered as its possible values; starts empty.
     /// </summary>
     public class PossibleValuesHolder
     {
@@ -26,6 +25,6 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CsvEditor
             PossibleValues = new ObservableCollection<string>();
         }
 
-        public System.Collections.IEnumerable PossibleValues { get; set; }
+        public ObservableCollection<string> PossibleValues { get; set; }
     }
 }

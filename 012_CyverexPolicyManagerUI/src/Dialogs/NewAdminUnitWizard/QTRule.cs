@@ -19,6 +19,8 @@ namespace Cyverex.PolicyManagerUI.Dialogs.NewAdminUnitWizard
         public string TargetSystem { get; set; }
         public string TargetSystemName { get; set; }
         public string FormId { get; set; }
+        public Guid SourceRuleID { get; set; }
+        public string AdminUnitName { get; set; }
 
         private bool _isSelected;
         public bool IsSelected
