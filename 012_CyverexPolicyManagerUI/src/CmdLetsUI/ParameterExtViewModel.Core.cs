@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -16,6 +17,8 @@ using Cyverex.PolicyManager.Common.Model;
 using Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels;
 using Cyverex.PolicyManagerUI.Controls.PolicyManager.ViewModels;
 using Cyverex.PolicyManagerUI.Dialogs.CsvEditor;
+using Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder;
+using Cyverex.PolicyManagerUI.Dialogs.PropertyPicker;
 using Cyverex.PolicyManagerUI.Utils;
 using Cyverex.PolicyManagerUI.View;
 
@@ -293,6 +296,51 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 credentials.SetAttribute("P", DiffieHellman.EcDiffieHellman(password));
             }
             Value = CredentialsXmlDeclaration + xml.OuterXml;
+        }
+
+        /// <summary>Edits the value (a script) in the multi-line editor, highlighted as the picker options name it ("PowerShell").</summary>
+        private void EditorPicker(string syntax)
+        {
+            var editor = new MultiLineEditor(syntax ?? string.Empty) { Owner = Hwnd };
+            var vm = new VMMultiLine { Hwnd = editor, TextDoc = Value as string ?? string.Empty, InitialDoc = Value as string ?? string.Empty };
+            editor.DataContext = vm;
+            if (editor.ShowDialog() == true)
+            {
+                Value = vm.TextDoc;
+            }
+        }
+
+        /// <summary>
+        /// Builds a generation expression over the properties the picker options list. The picker names
+        /// "GenerationRuleExpressionBuilder,tag,property name[,PowerShell parameter to append]"; the value becomes the
+        /// expression's XML with the tag (empty when the expression is dropped).
+        /// </summary>
+        private void GenerationExpressionPicker(string valuePicker, string valuePickerOption)
+        {
+            string[] parts = valuePicker.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            string tag = parts.Length >= 2 ? parts[1].Trim() : string.Empty;
+            string propertyName = parts.Length >= 3 ? parts[2].Trim() : string.Empty;
+            string appendParameter = parts.Length >= 4 ? parts[3].Trim() : string.Empty;
+            string currentValue = Value as string ?? string.Empty;
+            string possibleValues = string.Empty;
+            Guid ruleId = RefRule?.ID ?? Guid.Empty;
+            Task.Factory.StartNew(() =>
+            {
+                if (PropertyPickerHelper.IsAdvancedPropListString(valuePickerOption))
+                {
+                    possibleValues = string.Join(",", CommunicationManager.GetPropertiesList(ruleId, valuePickerOption, string.Empty)
+                        .Where(p => !string.IsNullOrWhiteSpace(p)).OrderBy(p => p));
+                }
+            }).ContinueWith(x =>
+            {
+                var dlg = new ExpressionBuilderDlg { Owner = Hwnd };
+                var vm = new ExpressionBuilderViewModel(dlg, currentValue, possibleValues, propertyName, appendParameter);
+                dlg.DataContext = vm;
+                if (dlg.ShowDialog() == true)
+                {
+                    Value = vm.GetExpressionHolder(tag);
+                }
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         /// <summary>The caption of the button beside a CSV file picker: the file is edited, or a new one is made.</summary>
@@ -822,6 +870,14 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             else if (valuePicker == "SpecifyCredentials")
             {
                 SpecifyCredentialsPicker();
+            }
+            else if (valuePicker == "EditorPS")
+            {
+                EditorPicker(valuePickerOption);
+            }
+            else if (!string.IsNullOrWhiteSpace(valuePicker) && valuePicker.Contains("GenerationRuleExpressionBuilder"))
+            {
+                GenerationExpressionPicker(valuePicker, valuePickerOption);
             }
             else if (!string.IsNullOrWhiteSpace(valuePicker) && valuePicker.EndsWith("MF", StringComparison.Ordinal))
             {
