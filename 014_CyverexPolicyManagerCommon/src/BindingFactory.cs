@@ -6,7 +6,7 @@ using System.Xml;
 
 namespace Cyverex.PolicyManager.Common
 {
-    public static class BindingFactory
+    public static partial class BindingFactory
     {
         /// <summary>
         /// Maps an endpoint type to its address. Both pipe forms are always bound to localhost, and

@@ -408,6 +408,12 @@ namespace Cyverex.PolicyManager.Common {
         
         [System.ServiceModel.OperationContractAttribute()]
         bool SaveLicenseProfilesGeneralSettings(LicenseProfilesGeneralSettings settings);
+        
+        /// <summary>
+        /// The file size of one of the service's databases, in bytes.
+        /// </summary>
+        [System.ServiceModel.OperationContractAttribute()]
+        long GetDbSize(DbType dbType);
     }
     
     /// <summary>

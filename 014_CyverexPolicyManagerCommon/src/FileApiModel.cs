@@ -13,6 +13,12 @@ namespace Cyverex.PolicyManager.Common {
         /// </summary>
         [DataMember]
         public string Name { get; set; }
+
+        /// <summary>
+        /// Path in Daltator relative directive notation ({root}/path-to-item).
+        /// </summary>
+        [DataMember]
+        public string Path { get; set; }
     }
 
     /// <summary>
@@ -31,6 +37,10 @@ namespace Cyverex.PolicyManager.Common {
         /// DateTime.MinValue instead of being omitted.
         /// </summary>
         [DataMember] public DateTime LastModified { get; set; }
+        /// <summary>
+        /// A root of the file API ({root}), listed where no path is given.
+        /// </summary>
+        [DataMember] public bool IsDrive { get; set; }
     }
 
     /// <summary>

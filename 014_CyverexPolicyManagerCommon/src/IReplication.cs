@@ -1,7 +1,9 @@
 namespace Cyverex.PolicyManager.Common
 {
+    using System;
     using System.Collections.Generic;
     using System.ServiceModel;
+    using Cyverex.PolicyManager.Common.Replication;
 
     /// <summary>
     /// A subscriber pulls changes from the publisher.
@@ -39,5 +41,20 @@ namespace Cyverex.PolicyManager.Common
         /// </summary>
         [OperationContract]
         List<AdvPv> ExecuteOnPublisher(string subscriberId, string subscriberName, string operation, List<AdvPv> parameters);
+
+        /// <summary>
+        /// Tests the high-availability database server the settings name, for the wizard's scenario.
+        /// </summary>
+        [OperationContract]
+        TestDbConnectionResult TestDbConnection(HighAvailabilitySettings settings, DbTestScenariousFlagsEnum scenario);
+
+        /// <summary>
+        /// Starts a high-availability operation; its progress is read with GetHAOperationStatus.
+        /// </summary>
+        [OperationContract]
+        HAOperationresult InitHAOperation(HAOperationContext context);
+
+        [OperationContract]
+        HAOperation GetHAOperationStatus(Guid operationId);
     }
 }

@@ -239,6 +239,21 @@ namespace Cyverex.PolicyManager.Common.Proxies
             // reported only by the service.
             return base.Channel.ExecuteOnPublisher(subscriberId, subscriberName, operation, parameters);
         }
+
+        public TestDbConnectionResult TestDbConnection(HighAvailabilitySettings settings, DbTestScenariousFlagsEnum scenario)
+        {
+            return base.Channel.TestDbConnection(settings, scenario);
+        }
+
+        public Replication.HAOperationresult InitHAOperation(Replication.HAOperationContext context)
+        {
+            return base.Channel.InitHAOperation(context);
+        }
+
+        public Replication.HAOperation GetHAOperationStatus(System.Guid operationId)
+        {
+            return base.Channel.GetHAOperationStatus(operationId);
+        }
     }
     
     public class ActivationManagerClient : ClientBase<IActivationManager>, IActivationManager, IAdminPrincipalClient

@@ -263,6 +263,11 @@ namespace Cyverex.PolicyManager.Common.Proxies
         {
             return Channel.SaveLicenseProfilesGeneralSettings(settings);
         }
+
+        public long GetDbSize(DbType dbType)
+        {
+            return Channel.GetDbSize(dbType);
+        }
     }
     /// <summary>
     /// WCF proxy for IGroupsManager; groups travel as PolicyRule objects, the same contract the

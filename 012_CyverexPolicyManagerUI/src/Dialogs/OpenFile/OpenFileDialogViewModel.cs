@@ -304,7 +304,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OpenFile
 				{
 					Name = item.Name,
 					Path = item.Path,
-					Modified = item.Modified.ToString("yyyy-MM-dd HH:mm:ss"),
+					Modified = item.LastModified.ToString("yyyy-MM-dd HH:mm:ss"),
 					Type = GetFileTypeDescription(Path.GetExtension(item.Path))
 				});
 			}
