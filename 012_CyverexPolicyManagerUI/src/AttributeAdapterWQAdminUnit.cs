@@ -762,8 +762,8 @@ namespace Cyverex.PolicyManagerUI
 
             if (webPolicyContrainer != null)
             {
-                _polices = webPolicyContrainer.AttributePolicy.Copy<AttributePolicyHolder>();
-                _initPolices = webPolicyContrainer.AttributePolicy.Copy<AttributePolicyHolder>();
+                _polices = webPolicyContrainer.AttributePolicy.Copy();
+                _initPolices = webPolicyContrainer.AttributePolicy.Copy();
 
 
                 if (_polices != null && _polices.AttributePolies != null)

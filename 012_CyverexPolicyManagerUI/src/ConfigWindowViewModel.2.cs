@@ -170,7 +170,7 @@ namespace Cyverex.PolicyManagerUI
             Guid groupRuleId;
             // After the rule is added, only the restricted-groups node is refilled, with the new
             // rule's id. If that node is absent, the rule exists but the tree is not refilled.
-            if (CommunicationManager.AddNewGroup(oi, targetExt, controlExt, out groupRuleId, restrictedGroup: true))
+            if (CommunicationManager.AddNewGroup(oi, targetExt, controlExt, out groupRuleId, isRestrictedRule: true))
             {
                 GroupsRules grcg = LeftTreeItems[0].Children.OfType<GroupsRules>().FirstOrDefault(x => x.IsRestrictedGroup);
                 if (grcg != null)

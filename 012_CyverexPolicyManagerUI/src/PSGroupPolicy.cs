@@ -22,6 +22,12 @@ namespace Cyverex.PolicyManagerUI
 
         public GroupsRules GroupRootObject { get; set; }
 
+        /// <summary>The rule's labels (its folders in the tree), in the rule's order.</summary>
+        public RuleLabelsList LabelsList
+        {
+            get { return new RuleLabelsList(BaseRule.Labels); }
+        }
+
         public PSGroupPolicyRule GroupPolicyRule
         {
             get { return BaseRule as PSGroupPolicyRule; }

@@ -678,7 +678,7 @@ namespace Cyverex.PolicyManagerUI
                         if (rolesMainItem != null)
                         {
                             RoleItem roleItem = null;
-                            foreach (var item in (rolesMainItem as RolesContainerItem).Children)
+                            foreach (var item in (rolesMainItem as RolesContainerItem).Children.OfType<RoleItem>())
                             {
                                 // Attempt to find a match with the parent container
                                 if (item.RoleData.RoleType == RoleTypeEnum.AuMemberships)

@@ -908,7 +908,7 @@ namespace Cyverex.PolicyManagerUI
         {
             get
             {
-                return new RCommand<object>(
+                return new RCommand(
                     obj =>
                     {
                         try

@@ -40,6 +40,14 @@ namespace Cyverex.CommonUI
         }
 
         /// <summary>
+        /// A command whose action reads the command parameter and whose condition does not.
+        /// </summary>
+        public RCommand(Action<object> execute, Func<bool> canExecute)
+            : this(execute, canExecute == null ? null : new Func<object, bool>(_ => canExecute()))
+        {
+        }
+
+        /// <summary>
         /// A command whose action (and condition, if any) reads the command parameter.
         /// </summary>
         public RCommand(Action<object> execute, Func<object, bool> canExecute = null)

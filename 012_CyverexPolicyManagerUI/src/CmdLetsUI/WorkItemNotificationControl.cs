@@ -483,7 +483,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         {
             get
             {
-                return new RCommandParam((obj) =>
+                return new RCommand((obj) =>
                 {
                     var component = obj as System.Windows.Controls.DataGrid;
                     if (component != null)

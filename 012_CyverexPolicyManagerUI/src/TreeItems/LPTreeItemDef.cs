@@ -20,7 +20,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
         EnforcementEnum _enforcment = EnforcementEnum.Default;
         VisibilityEnum _servPlanVisiblity = VisibilityEnum.Default;
         
-        public LPTreeItemDef(PSProfileItem parentElement, LPTreeItemDef parentTreeItem)
+        public LPTreeItemDef(PSProfileItem parentElement, LPTreeItemDef parentTreeItem = null)
         {
             _parentTreeItem = parentTreeItem;
             _parentElement = parentElement;

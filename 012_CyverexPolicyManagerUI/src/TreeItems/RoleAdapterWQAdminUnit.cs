@@ -75,7 +75,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
             if (_roleData == null || _initroleData == null)
                 return false;
 
-            return !RoleUtils.RolesEqual(_roleData, _initroleData);
+            return !RoleItem.RolesEqual(_roleData, _initroleData);
         }
 
         #region IMembershipTusteeParent implementation

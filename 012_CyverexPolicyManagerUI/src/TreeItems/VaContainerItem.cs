@@ -183,7 +183,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                                     var psrule = r as PSQueryPolicy;
                                     if (psrule != null)
                                     {
-                                        if (psrule.RuleId == ruleId)
+                                        if (psrule.RuleId.ToString() == ruleId)
                                         {
                                             // No break here: if the id occurs more than once, the
                                             // last match decides.

@@ -9,7 +9,7 @@ namespace Cyverex.PolicyManagerUI.View
 {
   public partial class PreviewResults : Window
   {
-    public PreviewResults(List<PpObj> objects, CommunicationMgr mgr, string previewColumns, int? totalCount)
+    public PreviewResults(List<PpObj> objects, CommunicationMgr mgr, string previewColumns, int? totalCount = null)
     {
       InitializeComponent();
       PreviewResultsViewModel viewModel = new PreviewResultsViewModel(objects, this, mgr, previewColumns, totalCount);

@@ -36,7 +36,10 @@ namespace Cyverex.CommonUI.CommonDialogs
 		{
 			Security,
 			Distribution,
-			All
+			All,
+			Universal,
+			User,
+			Contact
 		}
 
 		public DirectoryObjectDialog()
@@ -81,6 +84,10 @@ namespace Cyverex.CommonUI.CommonDialogs
 						DSOP_SCOPE_TYPE.DSOP_SCOPE_TYPE_UPLEVEL_JOINED_DOMAIN
 						| DSOP_SCOPE_TYPE.DSOP_SCOPE_TYPE_DOWNLEVEL_JOINED_DOMAIN;
 					break;
+				case DirectoryScope.GlobalCatalog:
+					scopeinfo.flType = DSOP_SCOPE_TYPE.DSOP_SCOPE_TYPE_GLOBAL_CATALOG;
+					break;
+				case DirectoryScope.Forest:
 				case DirectoryScope.Enterprise:
 					scopeinfo.flType =
 						DSOP_SCOPE_TYPE.DSOP_SCOPE_TYPE_ENTERPRISE_DOMAIN
@@ -97,6 +104,9 @@ namespace Cyverex.CommonUI.CommonDialogs
 				scopeinfo.FilterFlags.flDownlevel |= DSOP_DOWNLEVEL_FILTER.DSOP_DOWNLEVEL_FILTER_USERS;
 				scopeinfo.FilterFlags.Uplevel.flBothModes |= DSOP_FILTER.DSOP_FILTER_USERS;
 			}
+
+			if (groupType == SelGroupType.Contact)
+				scopeinfo.FilterFlags.Uplevel.flBothModes |= DSOP_FILTER.DSOP_FILTER_CONTACTS;
 
 			if (groups)
 			{
@@ -124,6 +134,10 @@ namespace Cyverex.CommonUI.CommonDialogs
 						DSOP_FILTER.DSOP_FILTER_UNIVERSAL_GROUPS_DL
 						| DSOP_FILTER.DSOP_FILTER_GLOBAL_GROUPS_DL
 						| DSOP_FILTER.DSOP_FILTER_DOMAIN_LOCAL_GROUPS_DL;
+				else if (groupType == SelGroupType.Universal)
+					scopeinfo.FilterFlags.Uplevel.flBothModes |=
+						DSOP_FILTER.DSOP_FILTER_UNIVERSAL_GROUPS_DL
+						| DSOP_FILTER.DSOP_FILTER_UNIVERSAL_GROUPS_SE;
 
 				// Downlevel scopes exclude builtin groups with their own flag, while uplevel
 				// scopes include them only when the builtin flag is set.

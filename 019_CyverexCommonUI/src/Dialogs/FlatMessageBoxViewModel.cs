@@ -663,8 +663,10 @@ namespace Cyverex.CommonUI.Dialogs
         /// <param name="windowType">MB Type.</param>
         /// <param name="title">title.</param>
         /// <param name="message">Message.</param>
-        public static void Show(Window parent, MessageBoxType windowType, string title, string message)
+        /// <returns>Result of messagebox.</returns>
+        public static MessageBoxResult Show(Window parent, MessageBoxType windowType, string title, string message)
         {
+            MessageBoxResult ret = MessageBoxResult.Cancel;
             using (var p = new ParentBlurer(parent))
             {
                 try
@@ -690,6 +692,7 @@ namespace Cyverex.CommonUI.Dialogs
                     dlg.DataContext = model;
 
                     dlg.ShowDialog();
+                    ret = model.Result;
                     if (parent != null)
                     {
                         parent.Show();
@@ -703,6 +706,8 @@ namespace Cyverex.CommonUI.Dialogs
                 {
                 }
             }
+
+            return ret;
         }
     }
 }
