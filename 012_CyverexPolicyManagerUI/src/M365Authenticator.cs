@@ -13,7 +13,7 @@ using Microsoft.Graph;
 using Microsoft.Identity.Client;
 
 namespace Cyverex.PolicyManagerUI {
-    internal static class M365Authenticator {
+    internal static partial class M365Authenticator {
         private const string AppId = "<client-id>";
         private const string TenantId = "common";
         private static readonly string[] ScopeForSignin = new string[] { "openid" };

@@ -23,7 +23,7 @@ using Cyverex.PolicyManagerUI.TreeItems;
 
 namespace Cyverex.PolicyManagerUI.View
 {
-  public class ConfigurationWizardViewModel : VMBase
+  public partial class ConfigurationWizardViewModel : VMBase
   {
     #region Fields
 

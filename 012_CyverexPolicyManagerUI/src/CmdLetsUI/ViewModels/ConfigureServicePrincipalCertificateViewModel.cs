@@ -480,7 +480,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 
             ExecuteUtils.ExecuteBackgroundTask(() =>
             {
-                newIsSSCertSetting = IsSSCertificate.ToSetting();
+                newIsSSCertSetting = ExtSetIsSSCertExtensions.ToSetting(IsSSCertificate);
                 if (IsSSCertificate)
                 {
                     // Only the certificate of the current mode is used, and the other mode's

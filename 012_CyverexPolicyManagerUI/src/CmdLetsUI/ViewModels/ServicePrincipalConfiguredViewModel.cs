@@ -109,7 +109,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                     ExecuteUtils.ExecuteBackgroundTask(delegate
                     {
                         ParameterExtViewModel azEnvironment = rootNode.FindExtParameter(AllExts.Microsoft365, "Office365_AzureEnvironment");
-                        accessToken = M365Authenticator.SignInForServicePrincipalConfiguration((azEnvironment?.Value?.ToString()).IsGCCHigh().GetValueOrDefault());
+                        accessToken = M365Authenticator.SignInForServicePrincipalConfiguration(ExtSetAzEnvExtensions.IsGCCHigh(azEnvironment?.Value?.ToString()).GetValueOrDefault());
                     }, delegate(Task t, Exception ex)
                     {
                         rootVm.IsBusy = false;

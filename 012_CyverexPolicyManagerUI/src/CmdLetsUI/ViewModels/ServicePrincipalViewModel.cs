@@ -56,7 +56,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                     // Blank or whitespace text leaves CertificateData unchanged, so the previous
                     // certificate stays displayed.
                     if (!string.IsNullOrWhiteSpace(_configData))
-                        CertificateData = _configData.Deserialize();
+                        CertificateData = ExtSetCertificateDtoExtensions.Deserialize(_configData);
                 }
                 catch (Exception e)
                 {

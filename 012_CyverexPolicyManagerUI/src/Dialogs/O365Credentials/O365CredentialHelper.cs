@@ -20,5 +20,27 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
             return MfaErrorCodes.Any(code => error.IndexOf(code, StringComparison.OrdinalIgnoreCase) >= 0)
                 || error.IndexOf("multi-factor", StringComparison.OrdinalIgnoreCase) >= 0;
         }
+
+        /// <summary>
+        /// Signs the Microsoft 365 account in with its password, as the service will. An account that must pass
+        /// multi-factor authentication comes back with mfaEnabled set (the caller offers to configure it), any
+        /// other failure with Azure AD's error text; both stay unset when the sign-in succeeds.
+        /// </summary>
+        public static void TryConnect(string userName, string password, out bool mfaEnabled, out string error)
+        {
+            mfaEnabled = false;
+            error = null;
+            try
+            {
+                M365Authenticator.SigninWithPassword(userName, password);
+            }
+            catch (Microsoft.Identity.Client.MsalException ex)
+            {
+                if (IsMfaError(ex.Message))
+                    mfaEnabled = true;
+                else
+                    error = ex.Message;
+            }
+        }
     }
 }
