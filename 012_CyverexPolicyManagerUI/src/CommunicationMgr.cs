@@ -24,7 +24,7 @@ namespace Cyverex.PolicyManagerUI
     /// the error in a message box, only trace it, or swallow it. They then return a default value,
     /// so callers must treat null, false or an empty list as a possible failure.
     /// </summary>
-    public class CommunicationMgr : IEventSystemCallback, IAdminPrincipalClient
+    public partial class CommunicationMgr : IEventSystemCallback, IAdminPrincipalClient
     {
         private EventSystemClient _client;
         private bool _wasSubscribed;
