@@ -84,6 +84,17 @@ namespace Cyverex.Api.Core.Contracts
 
         #endregion
 
+        #region Requests
+
+        /// <summary>
+        /// The background requests the caller posted, and one of them by id.
+        /// </summary>
+        List<RequestData> GetMyRequests(AuthenticationInfo authInfo);
+
+        RequestData GetRequest(AuthenticationInfo authInfo, Guid requestId);
+
+        #endregion
+
         #region Database
 
         /// <summary>

@@ -134,6 +134,10 @@ namespace Cyverex.Api.Core.Communication
         {
             return new ReplicationClient(ConnectionType, ServerName, TcpPort);
         }
+        private OperationsProviderClient GetOperationsProviderClient()
+        {
+            return new OperationsProviderClient(ConnectionType, ServerName, TcpPort);
+        }
         #endregion
         #region Sync Services
         /// <summary>
@@ -926,6 +930,41 @@ namespace Cyverex.Api.Core.Communication
             {
                 var client = GetRunHistoryManagerClient();
                 client.Using(authInfo, channel => ret = channel.DownloadReport(query));
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+        #endregion
+
+        #region Requests
+        /// <summary>
+        /// The background requests the caller posted, as the service keeps them for the caller's identity.
+        /// </summary>
+        public List<RequestData> GetMyRequests(AuthenticationInfo authInfo)
+        {
+            List<RequestData> ret = null;
+            try
+            {
+                var client = GetOperationsProviderClient();
+                client.Using(authInfo, channel => ret = channel.GetMyRequests());
+            }
+            catch
+            {
+                throw;
+            }
+            return ret;
+        }
+
+        public RequestData GetRequest(AuthenticationInfo authInfo, Guid requestId)
+        {
+            RequestData ret = null;
+            try
+            {
+                var client = GetOperationsProviderClient();
+                client.Using(authInfo, channel => ret = channel.GetRequest(requestId));
             }
             catch
             {

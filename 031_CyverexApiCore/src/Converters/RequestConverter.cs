@@ -6,8 +6,8 @@ using Cyverex.PolicyManager.Common;
 namespace Cyverex.Api.Core.Converters
 {
     /// <summary>
-    /// Converts background request records one way only, from RequestData to requestInfo; the other
-    /// directions throw NotSupportedException.
+    /// Converts background request records one way only, from RequestData to requestInfo (the
+    /// conversion needs no context); the other direction throws NotSupportedException.
     /// </summary>
     internal sealed class RequestConverter : IAdminObjectConverter<RequestData, requestInfo>
     {
@@ -18,7 +18,7 @@ namespace Cyverex.Api.Core.Converters
 
         public requestInfo ConvertToGraphObject(RequestData adminObject, IConverterContext convertContext)
         {
-            throw new NotSupportedException();
+            return ConvertToGraphObject(adminObject);
         }
 
         /// <summary>

@@ -43,6 +43,7 @@ namespace Cyverex.Api.Core.DependencyInjection
             services.AddSingleton<IAdminObjectConverter<PSQueryPolicyRule, objectPicker>, ObjectPickerConverter>();
             services.AddSingleton<IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>, DynamicGroupConverter>();
             services.AddSingleton<IAdminObjectConverter<PSGroupPolicyRule, restrictedGroup>, RestrictedGroupConverter>();
+            services.AddSingleton<IAdminObjectConverter<RequestData, requestInfo>, RequestConverter>();
 
             services.AddScoped<IAdminUnitAttributeBuilder, MenuOrder>();
             services.AddScoped<IAdminUnitProvider, AdminUnitProvider>();
@@ -64,6 +65,7 @@ namespace Cyverex.Api.Core.DependencyInjection
             services.AddScoped<IManagedTenantProvider, ManagedTenantProvider>();
             services.AddScoped<IServiceSettingsProvider, ServiceSettingsProvider>();
             services.AddScoped<IServiceDetailsProvider, ServiceDetailsProvider>();
+            services.AddScoped<Providers.IRequestsProvider, RequestsProvider>();
 
             services.AddScoped<IWebQueryExecutor, WebQueryExecutor>();
             services.AddScoped<IWebActionExecutor, WebActionExecutor>();

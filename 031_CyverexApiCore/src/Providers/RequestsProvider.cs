@@ -33,7 +33,7 @@ namespace Cyverex.Api.Core.Providers
 
             // Select over a non-null source never returns null, so the following check never
             // fires; conversion is deferred until the result is enumerated.
-            var netRequests = requestsData.Select( d => converter.ConvertToGraphObject(d));
+            var netRequests = requestsData.Select( d => converter.ConvertToGraphObject(d, null));
             if ( netRequests == null)
                 return null;
 
@@ -52,7 +52,7 @@ namespace Cyverex.Api.Core.Providers
             if (request == null)
                 return null;
 
-            return converter.ConvertToGraphObject(request);
+            return converter.ConvertToGraphObject(request, null);
         }
     }
 }
