@@ -1,16 +1,26 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Xml;
+using Cyverex.CommonUI;
+using Cyverex.CommonUI.Dialogs;
 using Cyverex.PolicyManager.Common;
 using Cyverex.PolicyManager.Common.License;
 using Cyverex.PolicyManager.Common.LicenseProfiles;
 using Cyverex.PolicyManager.Common.Model;
 using Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels;
 using Cyverex.PolicyManagerUI.Controls.PolicyManager.ViewModels;
+using Cyverex.PolicyManagerUI.Dialogs.CsvEditor;
+using Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder;
+using Cyverex.PolicyManagerUI.Dialogs.PropertyPicker;
 using Cyverex.PolicyManagerUI.Utils;
+using Cyverex.PolicyManagerUI.View;
 
 namespace Cyverex.PolicyManagerUI.CmdLetsUI
 {
@@ -171,8 +181,250 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 PushValue(value as string);
                 OnNotifyPropertyChanged(nameof(Value));
                 OnNotifyPropertyChanged(nameof(HasValue));
+                OnNotifyPropertyChanged(nameof(AlternativeValue));
+                OnNotifyPropertyChanged(nameof(ShowMainControl));
+                OnNotifyPropertyChanged(nameof(ShowAlternativeControl));
+                OnNotifyPropertyChanged(nameof(ShowClearControl));
+                OnNotifyPropertyChanged(nameof(ValuePickerEditCommandName));
             }
         }
+
+        #region what the value's controls bind
+
+        /// <summary>The label before the value's control.</summary>
+        public string NameTextLabel
+        {
+            get { return Label; }
+        }
+
+        /// <summary>The text of a switch parameter's check box.</summary>
+        public string NameCheckLabel
+        {
+            get { return Label; }
+        }
+
+        /// <summary>
+        /// What the text box's place shows when the value is a stored object rather than text: a credential's user
+        /// name ("&lt;Credentials U=… P=…/&gt;"), a picked object's or rule's display name (a GroupObjectHolder); else null.
+        /// </summary>
+        public string AlternativeValue
+        {
+            get
+            {
+                string value = Value as string;
+                if (string.IsNullOrWhiteSpace(value) || !value.TrimStart().StartsWith("<", StringComparison.Ordinal))
+                    return null;
+                try
+                {
+                    if (TryReadCredentials(value, out string userName, out _))
+                        return userName;
+                    if (GroupObjectHolder.TryDeserializeFromXml(value, out GroupObjectHolder holder) && holder != null)
+                        return string.IsNullOrWhiteSpace(holder.DisplayName) ? holder.Id : holder.DisplayName;
+                }
+                catch (Exception ex)
+                {
+                    PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+                }
+                return null;
+            }
+        }
+
+        /// <summary>The user name and the stored (encrypted) password of a value in the stored credential form.</summary>
+        private static bool TryReadCredentials(string value, out string userName, out string storedPassword)
+        {
+            userName = null;
+            storedPassword = null;
+            if (value == null || !value.StartsWith(CredentialsXmlDeclaration + "<Credentials", StringComparison.Ordinal) || !value.EndsWith("/>", StringComparison.Ordinal))
+                return false;
+            using (XmlReader reader = XmlReader.Create(new StringReader(value)))
+            {
+                reader.ReadToFollowing("Credentials");
+                userName = reader.GetAttribute("U");
+                storedPassword = reader.GetAttribute("P");
+            }
+            return true;
+        }
+
+        private const string CredentialsXmlDeclaration = "<?xml version=\"1.0\" encoding=\"utf-16\"?>";
+
+        /// <summary>The password box shows this in place of a stored password; getting it back keeps the stored one.</summary>
+        private const string PasswordPlaceholder = "********";
+
+        /// <summary>
+        /// Asks for a user name and password (a PSCredential parameter's picker). The value becomes the stored credential
+        /// form: the user name and the password encrypted for the service (marked "toencode"), or the stored password
+        /// when its placeholder comes back unchanged. A blank user name clears the value.
+        /// </summary>
+        private void SpecifyCredentialsPicker()
+        {
+            string storedPassword = null;
+            string userName = null;
+            try
+            {
+                TryReadCredentials(Value as string, out userName, out storedPassword);
+            }
+            catch (Exception ex)
+            {
+                PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+            }
+            var dlg = new SpecifyCredentials { Owner = Hwnd };
+            var vm = new SpecifyCredentialsViewModel
+            {
+                Hwnd = dlg,
+                UserName = userName,
+                UserPassword = storedPassword != null ? PasswordPlaceholder : string.Empty
+            };
+            dlg.DataContext = vm;
+            if (dlg.ShowDialog() != true)
+                return;
+            if (string.IsNullOrWhiteSpace(vm.UserName))
+            {
+                Value = string.Empty;
+                return;
+            }
+            var xml = new XmlDocument();
+            var credentials = (XmlElement)xml.AppendChild(xml.CreateElement("Credentials"));
+            credentials.SetAttribute("U", vm.UserName);
+            string password = vm.UserPassword ?? string.Empty;
+            if (password == PasswordPlaceholder && storedPassword != null)
+            {
+                credentials.SetAttribute("P", storedPassword);
+            }
+            else
+            {
+                credentials.SetAttribute("toencode", "{C809066D-636A-4CA4-ABA6-6E92BF388B51}");
+                credentials.SetAttribute("P", DiffieHellman.EcDiffieHellman(password));
+            }
+            Value = CredentialsXmlDeclaration + xml.OuterXml;
+        }
+
+        /// <summary>Edits the value (a script) in the multi-line editor, highlighted as the picker options name it ("PowerShell").</summary>
+        private void EditorPicker(string syntax)
+        {
+            var editor = new MultiLineEditor(syntax ?? string.Empty) { Owner = Hwnd };
+            var vm = new VMMultiLine { Hwnd = editor, TextDoc = Value as string ?? string.Empty, InitialDoc = Value as string ?? string.Empty };
+            editor.DataContext = vm;
+            if (editor.ShowDialog() == true)
+            {
+                Value = vm.TextDoc;
+            }
+        }
+
+        /// <summary>
+        /// Builds a generation expression over the properties the picker options list. The picker names
+        /// "GenerationRuleExpressionBuilder,tag,property name[,PowerShell parameter to append]"; the value becomes the
+        /// expression's XML with the tag (empty when the expression is dropped).
+        /// </summary>
+        private void GenerationExpressionPicker(string valuePicker, string valuePickerOption)
+        {
+            string[] parts = valuePicker.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            string tag = parts.Length >= 2 ? parts[1].Trim() : string.Empty;
+            string propertyName = parts.Length >= 3 ? parts[2].Trim() : string.Empty;
+            string appendParameter = parts.Length >= 4 ? parts[3].Trim() : string.Empty;
+            string currentValue = Value as string ?? string.Empty;
+            string possibleValues = string.Empty;
+            Guid ruleId = RefRule?.ID ?? Guid.Empty;
+            Task.Factory.StartNew(() =>
+            {
+                if (PropertyPickerHelper.IsAdvancedPropListString(valuePickerOption))
+                {
+                    possibleValues = string.Join(",", CommunicationManager.GetPropertiesList(ruleId, valuePickerOption, string.Empty)
+                        .Where(p => !string.IsNullOrWhiteSpace(p)).OrderBy(p => p));
+                }
+            }).ContinueWith(x =>
+            {
+                var dlg = new ExpressionBuilderDlg { Owner = Hwnd };
+                var vm = new ExpressionBuilderViewModel(dlg, currentValue, possibleValues, propertyName, appendParameter);
+                dlg.DataContext = vm;
+                if (dlg.ShowDialog() == true)
+                {
+                    Value = vm.GetExpressionHolder(tag);
+                }
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+
+        /// <summary>The caption of the button beside a CSV file picker: the file is edited, or a new one is made.</summary>
+        public string ValuePickerEditCommandName
+        {
+            get { return HasValue ? "Edit" : "New"; }
+        }
+
+        /// <summary>
+        /// Opens the CSV file the value names in the console's CSV editor; with no value, a new CSV file, which becomes the
+        /// value once the editor has saved it.
+        /// </summary>
+        public ICommand ValuePickerEditCommand
+        {
+            get
+            {
+                return new RCommand(() =>
+                {
+                    string file = RemoveQuotes(Value as string ?? ComboManualValue, DisableQuote);
+                    bool newFile = string.IsNullOrWhiteSpace(file);
+                    var model = new ViewCsvModel(RootNode.GetRootNode().ParentVM, newFile ? ViewCsvWorkingMode.CreateNewFile : ViewCsvWorkingMode.EditExistingFile, file, null);
+                    var dlg = new ViewCsvDlg { DataContext = model, Owner = Hwnd };
+                    model.Hwnd = dlg;
+                    dlg.ShowDialog();
+                    if (newFile && File.Exists(model.File))
+                    {
+                        Value = AddQuotes(model.File, DisableQuote);
+                    }
+                }, () => true);
+            }
+        }
+
+        /// <summary>The text box shows while the value is plain text.</summary>
+        public Visibility ShowMainControl
+        {
+            get { return AlternativeValue == null ? Visibility.Visible : Visibility.Collapsed; }
+        }
+
+        /// <summary>The text of AlternativeValue shows in the text box's place while the value is a stored object.</summary>
+        public Visibility ShowAlternativeControl
+        {
+            get { return AlternativeValue == null ? Visibility.Collapsed : Visibility.Visible; }
+        }
+
+        /// <summary>The clear button shows while there is a value to clear.</summary>
+        public Visibility ShowClearControl
+        {
+            get { return HasValue ? Visibility.Visible : Visibility.Collapsed; }
+        }
+
+        public ICommand ValuePickerClearCommand
+        {
+            get
+            {
+                return new RCommand(() =>
+                {
+                    ComboManualValue = null;
+                    Value = null;
+                }, () => true);
+            }
+        }
+
+        /// <summary>Opens the parameter's second picker (AltValuePicker with its options) for its value.</summary>
+        public ICommand ValueAltPickerCommand
+        {
+            get
+            {
+                return new RCommand(() => PickerCommand(AltValuePicker, AltValuePickerOptions), () => true);
+            }
+        }
+
+        /// <summary>
+        /// A button parameter's click: the button's action (its picker options, also its caption) goes to the settings or
+        /// command the parameter belongs to, as a picker's value does (e.g. "RegisterApp").
+        /// </summary>
+        public ICommand CustomButtonCommand
+        {
+            get
+            {
+                return new RCommand(() => NotifyPickerListeners(ValuePickerOption), () => true);
+            }
+        }
+
+        #endregion
 
         public bool HasValue
         {
@@ -217,6 +469,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 _comboManualValue = value;
                 OnNotifyPropertyChanged(nameof(ComboManualValue));
                 OnNotifyPropertyChanged(nameof(HasValue));
+                OnNotifyPropertyChanged(nameof(ShowClearControl));
             }
         }
 
@@ -613,6 +866,18 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             else if (valuePicker == "SelectMsGraphReport")
             {
                 MsGraphReportPickerValue(valuePickerOption);
+            }
+            else if (valuePicker == "SpecifyCredentials")
+            {
+                SpecifyCredentialsPicker();
+            }
+            else if (valuePicker == "EditorPS")
+            {
+                EditorPicker(valuePickerOption);
+            }
+            else if (!string.IsNullOrWhiteSpace(valuePicker) && valuePicker.Contains("GenerationRuleExpressionBuilder"))
+            {
+                GenerationExpressionPicker(valuePicker, valuePickerOption);
             }
             else if (!string.IsNullOrWhiteSpace(valuePicker) && valuePicker.EndsWith("MF", StringComparison.Ordinal))
             {
