@@ -325,26 +325,8 @@ namespace Cyverex.PolicyManagerUI.View
       }
     }
 
-    private bool _isModuleBusy;
-
-    /// <summary>
-    /// Set by a module page that works on its own (the service principal setup); the wizard's
-    /// buttons wait while it is true.
-    /// </summary>
-    public bool IsModuleBusy
-    {
-      get { return _isModuleBusy; }
-      set
-      {
-        _isModuleBusy = value;
-        Notify("");
-      }
-    }
-
     private bool IsBusy()
     {
-      if (IsModuleBusy)
-        return true;
       if (SelectedItem is ExtSettingsItem extSetItem)
       {
         return ((ExtSettingsItem)SelectedItem).IsBusy;
