@@ -265,7 +265,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             }
             catch (Exception ex)
             {
-                PM.GetLog().Trace(ex, "[AlternativeValue failed]");
+                PM.GetLog().Trace(ex, "[SpecifyCredentialsPicker failed]");
             }
             var dlg = new SpecifyCredentials { Owner = Hwnd };
             var vm = new SpecifyCredentialsViewModel
