@@ -199,6 +199,15 @@ namespace Cyverex.PolicyManagerUI
             return !IsBusyEx();
         }
 
+        /// <summary>
+        /// The top menu's new alert. Nothing in the sources says what an alert rule holds (no rule type, template,
+        /// resource or dialog names one) and no window binds the command, so it adds nothing; the log says so.
+        /// </summary>
+        private void NewAlertAction()
+        {
+            PM.GetLog().Trace("NewAlertAction>> no alert rule kind is defined; nothing added");
+        }
+
         /// <summary>Has the service load its extensions again, then rebuilds the tree's caches and rule nodes.</summary>
         public ICommand ReloadExtensionsCommand
         {
