@@ -4,7 +4,8 @@ namespace Cyverex.PolicyManagerUI
 {
     /// <summary>
     /// Interaction logic for ConfigWindow.xaml: the console's main window. Its ConfigWindowViewModel is the
-    /// DataContext; the left tree shows LeftTreeItems and the node selected there becomes SelItem, shown beside it.
+    /// DataContext; the top menu carries its commands, the left tree shows LeftTreeItems and the node selected there
+    /// becomes SelItem, shown beside it in the node's view (the window's data templates).
     /// </summary>
     public partial class ConfigWindow : Window
     {
