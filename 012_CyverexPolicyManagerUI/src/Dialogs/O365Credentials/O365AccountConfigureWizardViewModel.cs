@@ -59,7 +59,8 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
 
         public Window Hwnd { get; set; }
 
-        public string UserName { get; }
+        // settable: the wizard's window edits the user name of the account wizard's view model it also shows
+        public string UserName { get; set; }
 
         public O365AccountConfigWizardStage Stage
         {
