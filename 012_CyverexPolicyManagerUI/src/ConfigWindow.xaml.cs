@@ -17,7 +17,11 @@ namespace Cyverex.PolicyManagerUI
         private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             if (DataContext is ConfigWindowViewModel vm)
+            {
                 vm.SelItem = e.NewValue as LeftTreeItem;
+                // the node reads its values from the service when it is shown (licences, execution history)
+                vm.SelItem?.Update();
+            }
         }
     }
 }
