@@ -44,11 +44,7 @@ namespace Cyverex.PolicyManager.Replication
         /// <summary>Connects to the server; a failure comes back as the result's error, not as an exception.</summary>
         internal static TestDbConnectionResult Test(HighAvailabilitySettings settings)
         {
-            var result = new TestDbConnectionResult
-            {
-                CurrentVersion = ReplicationHelper.GetCurrentVersion().ToString(),
-                ServerVersion = ReplicationHelper.GetCurrentVersion().ToString()
-            };
+            var result = new TestDbConnectionResult();
             try
             {
                 using (var connection = new SqlConnection(GetConnectionString(settings, "master")))
@@ -58,7 +54,6 @@ namespace Cyverex.PolicyManager.Replication
                     {
                         result.SqlVersion = cmd.ExecuteScalar() as string;
                     }
-                    result.Flags |= DbTestFlagsEnum.CanReadRights;
                     if (DatabaseExists(connection, settings.GetDbName(HADatabaseType.ConfigurationDb)))
                         result.Flags |= DbTestFlagsEnum.DbCreated;
                     if (DatabaseExists(connection, settings.GetDbName(HADatabaseType.MHDb)))
