@@ -101,6 +101,9 @@ namespace Cyverex.Api.Core.Tests
         }
     }
 
+    // one server starts at a time: under Mono, two starting at once (each scanning the controller types) can fail to
+    // load an assembly that either loads alone
+    [Collection("api servers")]
     public class PublicApiTests : IClassFixture<PublicApiFixture>
     {
         private readonly PublicApiFixture api;

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Cyverex.Api.Core.Tests
 {
+    [Collection("api servers")]
     public class ServerTests
     {
         // The localhost Graph server, started as 009's PublicApiManager.StartLocalhost starts it (the localhost OAuth
