@@ -72,7 +72,7 @@ namespace Cyverex.Graph.Client.Converters
             // The array element type comes from the first converted item, not from the schema. A
             // nullable int element boxes to int, so the array is int[]. An empty input falls back
             // to ClrType and gives a zero-length array.
-            Array collection = ConverterUtils.CreateArrayOfType(list.Count > 0 ? list[0].GetType() : clrTypeRef.ClrType, list.Count);
+            Array collection = ConverterUtils.CreateArrayOfType(list.Count > 0 && list[0] != null ? list[0].GetType() : clrTypeRef.ClrType, list.Count);
             list.CopyTo(collection, 0);
 
             return collection;

@@ -96,7 +96,7 @@ namespace Cyverex.Graph.PowerShell.Converters
             // The element type is taken from the first item, so mixed item types can fail in
             // CopyTo; an empty input falls back to the schema CLR type to give a zero-length
             // array.
-            Array result = ConverterUtils.CreateArrayOfType(resultList.Count > 0 ? resultList[0].GetType() : clrTypeRef.ClrType, resultList.Count);
+            Array result = ConverterUtils.CreateArrayOfType(resultList.Count > 0 && resultList[0] != null ? resultList[0].GetType() : clrTypeRef.ClrType, resultList.Count);
             resultList.CopyTo(result, 0);
 
             return result;
