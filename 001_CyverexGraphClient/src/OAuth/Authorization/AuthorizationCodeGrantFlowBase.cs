@@ -37,7 +37,7 @@ namespace Cyverex.Graph.Client.OAuth.Authorization
 
             // The code is fetched synchronously here because BuildTokenRequest is not async; this
             // blocks the calling thread until the code arrives.
-            string authorizationCode = GetAuthorizationCodeAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            string authorizationCode = Task.Run(() => GetAuthorizationCodeAsync()).ConfigureAwait(false).GetAwaiter().GetResult();
             tokenRequest.Body.Add("code", authorizationCode);
         }
     }
