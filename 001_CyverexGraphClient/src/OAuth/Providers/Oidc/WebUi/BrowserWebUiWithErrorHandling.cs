@@ -43,8 +43,8 @@ namespace Cyverex.Graph.Client.OAuth.Providers.Oidc.WebUi
         /// <returns>The full redirect URI including authorization code query string.</returns>
         public async Task<Uri> AcquireAuthorizationCodeAsync(Uri authorizationUri, Uri redirectUri, CancellationToken cancellationToken)
         {
-            // The listener always binds to localhost on the redirect URI's scheme and port,
-            // whatever host the redirect URI names, so the browser must land back on this machine.
+            // The listener binds to the redirect URI's loopback host (localhost otherwise) on its
+            // scheme and port, so the browser must land back on this machine.
             string prefix = BuildListenerPrefix(redirectUri);
 
             using var listener = new HttpListener();
@@ -314,7 +314,8 @@ namespace Cyverex.Graph.Client.OAuth.Providers.Oidc.WebUi
                 ? (redirectUri.Scheme == "https" ? 443 : 80)
                 : redirectUri.Port;
 
-            return $"{redirectUri.Scheme}://localhost:{port}/";
+            string host = redirectUri.IsLoopback ? redirectUri.Host : "localhost";
+            return $"{redirectUri.Scheme}://{host}:{port}/";
         }
 
         private static bool ShouldIgnoreRequest(HttpListenerRequest request)
