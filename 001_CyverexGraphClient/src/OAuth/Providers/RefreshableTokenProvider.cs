@@ -47,7 +47,7 @@ namespace Cyverex.Graph.Client.OAuth.Providers
         private async Task RefreshTokenAsync(AccessToken token)
         {
             // Every refresh uses the current refresh token, and the response replaces it. A null
-            // refresh token in the response is stored as null as well.
+            // refresh token in the response keeps the current one.
             var parameters = ConnectionParametersHelper
                 .GetRefreshTokenGrantFlowParameters(this.Parameters, token.RefreshToken);
             var grantFlow = new RefreshTokenGrantFlow(parameters);
@@ -57,7 +57,7 @@ namespace Cyverex.Graph.Client.OAuth.Providers
             // The instance is updated in place so holders of this token see the new value. Scope
             // and IdToken are kept from the first acquisition.
             token.TokenValue = tokenResponse.AccessToken;
-            token.RefreshToken = tokenResponse.RefreshToken;
+            token.RefreshToken = tokenResponse.RefreshToken ?? token.RefreshToken;
             token.ExpirationThreshold = this.Parameters.ExpirationThreshold;
             token.ExpiresOn = now.AddSeconds(tokenResponse.ExpiresIn);
         }
