@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace Cyverex.Graph.Client.OData
@@ -36,11 +37,11 @@ namespace Cyverex.Graph.Client.OData
                 if (typeof(string) == type)
                     return "'" + value.ToString().Replace("'", "''").Replace("%", "%25").Replace("#", "%23").Replace("?", "%3F").Replace("/", "%252F").Replace("(", "%2528").Replace(")", "%2529").Replace("\\", "%255C") + "'";
                 else if (typeof(decimal) == type)
-                    return value.ToString();
+                    return ((decimal)value).ToString(CultureInfo.InvariantCulture);
                 else if (typeof(short) == type)
                     return value.ToString();
                 else if (typeof(float) == type)
-                    return value.ToString();
+                    return ((float)value).ToString(CultureInfo.InvariantCulture);
                 else if (typeof(bool) == type)
                     return value.ToString().ToLower();
                 else if (typeof(double) == type)
@@ -50,13 +51,13 @@ namespace Cyverex.Graph.Client.OData
                     // Infinities become the literal tokens INF and -INF; other values are
                     // lowercased, so an exponent such as "1E+20" becomes "1e+20".
                     if (double.IsNaN(a))
-                        return a.ToString();
+                        return a.ToString(CultureInfo.InvariantCulture);
                     else if (a == double.PositiveInfinity)
                         return "INF";
                     else if (a == double.NegativeInfinity)
                         return "-INF";
                     else
-                        return a.ToString().ToLower();
+                        return a.ToString(CultureInfo.InvariantCulture).ToLower();
                 }
                 else if (typeof(Guid) == type)
                     return value.ToString();

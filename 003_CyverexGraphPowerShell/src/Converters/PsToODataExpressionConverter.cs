@@ -249,9 +249,9 @@ namespace Cyverex.Graph.PowerShell.Converters
             }
             else
             {
-                // Other values use the current culture's formatting, so a decimal may come out
-                // with a comma separator on some cultures.
-                return string.Format("{0}", value);
+                // Other values use the invariant culture's formatting, so a decimal always comes
+                // out with a dot separator.
+                return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
             }
         }
 
