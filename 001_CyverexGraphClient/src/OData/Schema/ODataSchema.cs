@@ -341,7 +341,7 @@ namespace Cyverex.Graph.Client.OData.Schema
             ExceptionHelper.CheckArgumentNotNull(typeName, nameof(typeName));
             ExceptionHelper.CheckArgumentNotNull(operationName, nameof(operationName));
 
-            return GetOperationsByType(typeName, flags).FirstOrDefault(a => string.Equals(operationName, a.Name, StringComparison.OrdinalIgnoreCase) || string.Equals(operationName, a.FullName, StringComparison.OrdinalIgnoreCase));
+            return GetOperationsByType(typeName, flags, dontIncludeParents).FirstOrDefault(a => string.Equals(operationName, a.Name, StringComparison.OrdinalIgnoreCase) || string.Equals(operationName, a.FullName, StringComparison.OrdinalIgnoreCase));
         }
 
         public ODataOperationDescriptor FindOperationByType(string typeName, string operationName, bool dontIncludeParents = false)
@@ -413,7 +413,7 @@ namespace Cyverex.Graph.Client.OData.Schema
         {
             ExceptionHelper.CheckArgumentNotNull(graphUri, nameof(graphUri));
 
-            PreProcessRelativeContextUri(graphUri);
+            graphUri = PreProcessRelativeContextUri(graphUri);
             List<ODataUriSegment> segments;
 
             // Repeats parsing until ParseUrlSegments returns null, which is the only pass that
@@ -1528,7 +1528,7 @@ namespace Cyverex.Graph.Client.OData.Schema
                     // that again.
                     if (pathSegments[i] is DynamicPathSegment && lastValidType != null && this.FindPropertyByType(lastValidType, pathSegments[i].Identifier) != null)
                     {
-                        string rest = string.Join("/", pathSegments.Skip(i + 1));
+                        string rest = string.Join("/", pathSegments.Skip(i + 1).Select(a => a.Identifier));
                         rest = rest.Length > 0 ? "/" + rest : rest;
 
                         return "/" + string.Join("/", result.Select(a => a.Identifier)) + rest;
