@@ -147,8 +147,14 @@ namespace Cyverex.Graph.Client.OData.Url
 
         public override ODataUrlSegment Translate(OperationSegment segment)
         {
-            // Resolution is by name only, taking the first match.
-            var f = _schema.GetOperationsByName(segment.Identifier).FirstOrDefault();
+            // A bound operation is resolved by its binding type; otherwise by name, taking the first match.
+            var op = segment.Operations.FirstOrDefault();
+            var bindingType = (op != null && op.IsBound) ? op.Parameters.First().Type : null;
+            var bindingIsCollection = bindingType != null && bindingType.IsCollection();
+            var bindingTypeName = bindingType == null ? null : (bindingIsCollection ? bindingType.AsCollection().ElementType() : bindingType).FullName();
+
+            var f = (bindingTypeName != null ? _schema.FindOperationByType(bindingTypeName, segment.Identifier, bindingIsCollection ? ODataOperationFlags.Collection : ODataOperationFlags.Instance) : null)
+                ?? _schema.GetOperationsByName(segment.Identifier).FirstOrDefault();
 
             if (f == null)
             {
