@@ -137,10 +137,10 @@ namespace Cyverex.Graph.Client.Requests
                 if (jObjectHeaders != null)
                 {
                     var heads = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    // Each key is the property's JSON path, and a later key that differs only in
+                    // Each key is the property's name, and a later key that differs only in
                     // case overwrites an earlier one.
-                    foreach (var item in jObjectHeaders.OfType<JValue>())
-                        heads[item.Path] = item.Value?.ToString();
+                    foreach (var item in jObjectHeaders.Properties().Where(p => p.Value is JValue))
+                        heads[item.Name] = ((JValue)item.Value).Value?.ToString();
                     Headers = heads;
                 }
 
