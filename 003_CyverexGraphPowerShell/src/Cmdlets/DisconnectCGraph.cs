@@ -24,6 +24,11 @@ namespace Cyverex.Graph.PowerShell.Cmdlets
 		/// <inheritdoc />
 		protected override void ProcessRecord()
 		{
+			if (!ShouldProcess("CGraph", "Disconnect"))
+			{
+				return;
+			}
+
 			//
 			// Clear StringPool to prevent string duplication
 
