@@ -22,7 +22,7 @@ namespace Cyverex.Graph.PowerShell.Expressions.Parsing
 		public TokenReader(System.Management.Automation.Language.Token[] tokens, int index, int length)
 		{
 			ExceptionHelper.CheckArgumentNotNull(tokens, "tokens");
-			ExceptionHelper.CheckArgumentIsTrue(() => tokens.Length <= (index + length), "tokens");
+			ExceptionHelper.CheckArgumentIsTrue(() => tokens.Length >= (index + length), "tokens");
 
 			_tokens = tokens;
 			CurrentPosition = index;
