@@ -48,7 +48,28 @@ namespace Cyverex.Graph.PowerShell.Model
         /// </summary>
         public T Get<T>(string name) => (T)this[name].SingleValue;
 
-        public T GetCollection<T>(string name) where T : IEnumerable => (T)this[name].MultiValue;
+        public T GetCollection<T>(string name) where T : IEnumerable
+        {
+            var values = this[name];
+            if (values.Count == 0)
+            {
+                values.TargetObjectType = GetItemType(typeof(T));
+            }
+            return (T)values.MultiValue;
+        }
+
+        private static Type GetItemType(Type collectionType)
+        {
+            if (collectionType.IsArray)
+            {
+                return collectionType.GetElementType();
+            }
+            if (collectionType.IsGenericType && collectionType.GetGenericArguments().Length == 1)
+            {
+                return collectionType.GetGenericArguments()[0];
+            }
+            return typeof(object);
+        }
 
         /// <summary>
         /// Passing null throws from SingleValue's check, so a property cannot be cleared by setting
