@@ -137,8 +137,8 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
                     }
                     else if (dst.Type.IsEnum)
                     {
-                        // Enum parameters are handled only here; the hashtable path has no enum
-                        // branch and treats them as nested objects.
+                        // Enum parameters are converted with the enum converter, as in the
+                        // hashtable path.
                         target[name] = dst.Type.IsCollection
                             ? _propertyConverter.ConvertEnumCollection(dst.Type as ODataEntityRef, src.Value)
                             : _propertyConverter.ConvertEnum(dst.Type as ODataEntityRef, src.Value);
@@ -202,6 +202,12 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
                         target[name] = dst.Type.IsCollection && srcIsEnumerable
                             ? _propertyConverter.ConvertCollection(dst.Type, property.Value)
                             : _propertyConverter.Convert(dst.Type, property.Value, dst.Type.IsCollection);
+                    }
+                    else if (dst.Type.IsEnum)
+                    {
+                        target[name] = dst.Type.IsCollection
+                            ? _propertyConverter.ConvertEnumCollection(dst.Type as ODataEntityRef, property.Value)
+                            : _propertyConverter.ConvertEnum(dst.Type as ODataEntityRef, property.Value);
                     }
                     else if (dst.Type.IsCollection)
                     {
