@@ -29,7 +29,7 @@ namespace Cyverex.Graph.PowerShell.Parameters
             ExceptionHelper.CheckArgumentNotNull(psObject, nameof(psObject));
             // A PSObject that wraps a Hashtable is stored in a different form from other
             // PSObjects.
-            _target = psObject.ImmediateBaseObject is Hashtable ? (PSObject)(Hashtable)psObject.ImmediateBaseObject : psObject;
+            _target = psObject.ImmediateBaseObject is Hashtable ? (object)(Hashtable)psObject.ImmediateBaseObject : psObject;
         }
 
         public abstract IDictionary<string, object> ToDictionary();
