@@ -102,6 +102,8 @@ namespace Cyverex.Graph.PowerShell.Requests
             }
             else
             {
+                this._cachedResult.Clear();
+
                 // Blocks on the asynchronous query because IEnumerable is synchronous;
                 // ConfigureAwait(false) avoids waiting on the caller's synchronization context.
                 var result = this._firstQuery().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -154,8 +156,8 @@ namespace Cyverex.Graph.PowerShell.Requests
                 }
 
                 // The cache counts as complete only once the iterator runs to the end; an
-                // enumeration abandoned partway leaves partial items in the cache, and the next
-                // pass queries again and appends duplicates.
+                // enumeration abandoned partway leaves partial items in the cache, which the next
+                // pass clears before it queries again.
                 this._cacheReady = true;
             }
         }
