@@ -33,7 +33,7 @@ namespace Cyverex.Graph.PowerShell.Requests {
 
             // Only a JSON object under "error" is searched; the first property named "message" in
             // any letter case wins.
-            JToken messageToken = errorToken.Value<JObject>()?.Properties().FirstOrDefault(o => string.Equals(o.Name, "message", StringComparison.OrdinalIgnoreCase))?.Value;
+            JToken messageToken = (errorToken as JObject)?.Properties().FirstOrDefault(o => string.Equals(o.Name, "message", StringComparison.OrdinalIgnoreCase))?.Value;
 
             // A non-string message such as a number or nested object yields null rather than its
             // text.
