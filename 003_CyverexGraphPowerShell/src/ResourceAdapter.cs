@@ -154,8 +154,9 @@ namespace Cyverex.Graph.PowerShell
                 throw new NotSupportedException();
             }
 
-            // Appends to the existing value collection instead of replacing it; the name must
+            // Replaces the contents of the existing value collection; the name must
             // already be a key or the indexer throws.
+            resource.CGraphProperties[adaptedProperty.Name].Clear();
             resource.CGraphProperties[adaptedProperty.Name].Add(value);
         }
 
