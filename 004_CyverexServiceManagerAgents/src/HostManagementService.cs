@@ -395,7 +395,7 @@ namespace Cyverex.ServiceManager.Agents
             {
                 if (!string.IsNullOrEmpty(host.vmInfo?.vmId))
                 {
-                    filterHosts = $" and {nameof(host.vmInfo)}/{nameof(host.vmInfo.vmId)} eq '{host.vmInfo?.vmId}'";
+                    filterHosts = $" and {nameof(host.vmInfo)}/{nameof(host.vmInfo.vmId)} eq '{UriHelper.EscapeValue(host.vmInfo!.vmId!)}'";
                 }
                 else
                 {
