@@ -185,7 +185,7 @@ namespace Cyverex.Api.OAuth
         public override async Task TokenEndpointResponse(OAuthTokenEndpointResponseContext context)
         {
             var oid = context.Identity.Claims.GetClaimValue("ObjectId");
-            var tid = context.Identity.Claims.GetClaimValue("Tenantd");
+            var tid = context.Identity.Claims.GetClaimValue("TenantId");
             context.AdditionalResponseParameters.Add(
                 "client_info", MsClientInfo.GetClientInfo(oid, tid));
             context.AdditionalResponseParameters.Add(
