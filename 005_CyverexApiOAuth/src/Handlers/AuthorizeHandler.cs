@@ -31,7 +31,8 @@ namespace Cyverex.Api.OAuth.Handlers
 			if (errorState != null)
 			{
 				context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
-				context.Response.WriteAsync(JsonConvert.SerializeObject(new { error = "unauthorized_client", error_description = errorState }));
+				context.Response.ContentType = "application/json";
+				context.Response.WriteAsync(JsonConvert.SerializeObject(new { error = "unauthorized_client", error_description = errorState }, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }));
 				return Task.FromResult(0);
 			}
 			var code = context.Request.Query["code"];
