@@ -111,7 +111,7 @@ namespace Cyverex.Api.OAuth.Office365
                 {
                     new Claim("urn:claimType-cyverex-com:PolicyManager:api:oauth:identityType", "o365", ClaimValueTypes.String, "Daltator"),
                     new Claim("urn:ms365:access_token", accessToken, ClaimValueTypes.String, "MS365"),
-                    new Claim("urn:ms365:refresh_token", refreshToken, ClaimValueTypes.String, "MS365")
+                    new Claim("urn:ms365:refresh_token", refreshToken ?? string.Empty, ClaimValueTypes.String, "MS365")
                 }, "Microsoft",
                 "urn:ms365:userPrincipalName",
                 ClaimTypes.Role
