@@ -97,6 +97,7 @@ namespace Cyverex.ServiceManager.Policy
                 // Must run before the accessor is built, because it may replace the response
                 // result with a list that includes the builtIn terms.
                 LoadMissingAnnotations(request);
+                annotations = request.GetResponse().Result as IEnumerable<effectiveAnnotation>;
                 var accessor = new AnnotationsAccessor(annotations!, path.EntityType);
                 // Later annotations are added to the response only for built-in objects; any other
                 // object returns its response unchanged.
