@@ -193,7 +193,7 @@ internal sealed class ObjectNamePolicy : Contracts.Policy, ISchemaCache
             // For this namespace a trailing "\nDEL:" followed by a GUID is cut off; the suffix is
             // kept if the part after it does not parse as a GUID or the marker occurs more than
             // once.
-            if (entityType.Namespace == "microsoft.ad")
+            if (entityType?.Namespace == "microsoft.ad")
             {
                 var objectNameSplit = objectName.Split("\nDEL:");
                 if (objectNameSplit.Length == 2
