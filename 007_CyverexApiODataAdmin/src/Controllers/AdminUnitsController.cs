@@ -176,7 +176,7 @@ namespace Cyverex.Api.OData.Admin.Controllers
                 }
             }
 
-            IQueryable<webAction> r = webQuery.WebActions;
+            IQueryable<webAction> r = webQuery.WebActions ?? Enumerable.Empty<webAction>().AsQueryable();
             return r;
         }
 
