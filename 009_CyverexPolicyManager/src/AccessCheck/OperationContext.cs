@@ -18,6 +18,8 @@ namespace Cyverex.PolicyManager.AccessCheck {
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
             var jObject = Newtonsoft.Json.Linq.JToken.Load(reader);
+            if (jObject.Type == JTokenType.Null)
+                return null;
 
             var target = Create(objectType, jObject);
             var c1 = target.GetType();
