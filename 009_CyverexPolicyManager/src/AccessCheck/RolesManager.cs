@@ -63,12 +63,11 @@ namespace Cyverex.PolicyManager.AccessCheck
         }
 
         /// <summary>
-        /// Writes every merged role to the trace log. It reads _mapPlanarAccessList without taking
-        /// Sync.
+        /// Writes every merged role of the given copy of the role map to the trace log.
         /// </summary>
-        private void Dump()
+        private void Dump(Dictionary<string, RolesAccessList> accessMap)
         {
-            foreach (var role in _mapPlanarAccessList)
+            foreach (var role in accessMap)
             {
                 RolesAccessList ral = role.Value;
                 PolicyManagerWindowsService.GetLog().Trace("GetRolesDefinition - key:{0}, Type:{1}", role.Key, ral.RoleType);
@@ -158,12 +157,18 @@ namespace Cyverex.PolicyManager.AccessCheck
         /// </summary>
         public RolesAccessList GetAccessList(AdminPrincipal adminPrincipal)
         {
-            GetRolesDefinition();
+            Dictionary<string, List<AttributePolicyTrusteeInfo>> policyMap;
+            Dictionary<string, RolesAccessList> accessMap;
+            lock (Sync)
+            {
+                accessMap = new Dictionary<string, RolesAccessList>(GetRolesDefinition());
+                policyMap = new Dictionary<string, List<AttributePolicyTrusteeInfo>>(_mapPlanarPolicyList);
+            }
 
             if (PolicyManagerWindowsService.GetLog().IsTraceEnabled
                 && PolicyManagerWindowsService.IsExtenedDebugLevel())
             {
-                Dump();
+                Dump(accessMap);
             }
 
             var ms365Identity = adminPrincipal.GetMs365Identity();
@@ -273,7 +278,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             //1. Find all direct policies - attributes
             if (ms365Identity != null)
             {
-                foreach (var kp in _mapPlanarPolicyList)
+                foreach (var kp in policyMap)
                 {
                     foreach (var attributePolicyTrusteeInfo in kp.Value)
                     {
@@ -310,7 +315,7 @@ namespace Cyverex.PolicyManager.AccessCheck
 
             if (winIdentity != null && onPremgroupSids != null)
             {
-                foreach (var kp in _mapPlanarPolicyList)
+                foreach (var kp in policyMap)
                 {
                     foreach (AttributePolicyTrusteeInfo attributePolicyTrusteeInfo
                         in kp.Value)
@@ -345,7 +350,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             //2. Find O365 roles
             if (ms365Identity != null)
             {
-                foreach (var kp in _mapPlanarAccessList)
+                foreach (var kp in accessMap)
                 {
                     var x3 = kp.Value;
 
@@ -388,7 +393,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             //2. Find on-prem roles
             if (winIdentity != null)
             {
-                foreach (var kp in _mapPlanarAccessList)
+                foreach (var kp in accessMap)
                 {
                     var x3 = kp.Value;
                     // A null Identity marks a cloud-only entry. Skipping it stops such an entry
@@ -617,12 +622,18 @@ namespace Cyverex.PolicyManager.AccessCheck
         public RolesAccessList GetAccessList
             (SecurityIdentifier userSid, IEnumerable<IdentityReference> groups)
         {
-            GetRolesDefinition();
+            Dictionary<string, List<AttributePolicyTrusteeInfo>> policyMap;
+            Dictionary<string, RolesAccessList> accessMap;
+            lock (Sync)
+            {
+                accessMap = new Dictionary<string, RolesAccessList>(GetRolesDefinition());
+                policyMap = new Dictionary<string, List<AttributePolicyTrusteeInfo>>(_mapPlanarPolicyList);
+            }
 
             if (PolicyManagerWindowsService.GetLog().IsTraceEnabled
                 && PolicyManagerWindowsService.IsExtenedDebugLevel())
             {
-                Dump();
+                Dump(accessMap);
             }
 
             PolicyManagerWindowsService.GetLog().Trace("GetAccessList-UserSid - {0}", userSid != null ? 
@@ -713,7 +724,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             }
 
             //Find direct policies
-            foreach (var kp in _mapPlanarPolicyList)
+            foreach (var kp in policyMap)
             {
                 foreach (var attributePolicyTrusteeInfo
                     in kp.Value)
@@ -746,7 +757,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             }
 
             //Build this user roles
-            foreach (var kp in _mapPlanarAccessList)
+            foreach (var kp in accessMap)
             {
                 var x3 = kp.Value;
                 if (x3.Identity != null)
@@ -915,7 +926,7 @@ namespace Cyverex.PolicyManager.AccessCheck
             // internal self-service unit, the self-service query, and all actions or at least one
             // self-service action. This check does not look at whether the caller is a trustee of
             // that role.
-            foreach (var kp in _mapPlanarAccessList)
+            foreach (var kp in accessMap)
             {
                 if(kp.Value.RoleType == RoleTypeEnum.SelfService)
                 {
@@ -1037,7 +1048,7 @@ namespace Cyverex.PolicyManager.AccessCheck
         /// <summary>
         /// Builds the per-trustee policy map and role map once under Sync and reuses them until
         /// ClearCache sets them back to null. The policy map is built before the role map, and
-        /// GetAccessList reads both maps after the lock is released.
+        /// GetAccessList copies both maps under the lock and reads the copies after it is released.
         /// </summary>
         public Dictionary<string, RolesAccessList> GetRolesDefinition()
         {
@@ -1225,11 +1236,11 @@ namespace Cyverex.PolicyManager.AccessCheck
                                 // gives parts 4, 5 and 6 as A, B and C. Those three parts name the
                                 // domain. From them the well-known RID 500 account of the same
                                 // domain, "S-1-5-21-A-B-C-500", is also made a super
-                                // administrator. Fewer than seven parts throws
-                                // IndexOutOfRangeException, and nothing here catches it.
+                                // administrator. Any other trustee form is skipped.
                                 var p3 = sid1.Split(new char[] { '-' });
-                                var sid2 = string.Format("S-1-5-21-{0}-{1}-{2}-500", p3[4], p3[5], p3[6]);
-                                if (!_mapPlanarAccessList.ContainsKey(sid2))
+                                var sid2 = p3.Length >= 7 && sid1.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase)
+                                    ? string.Format("S-1-5-21-{0}-{1}-{2}-500", p3[4], p3[5], p3[6]) : null;
+                                if (sid2 != null && !_mapPlanarAccessList.ContainsKey(sid2))
                                 {
                                     _mapPlanarAccessList[sid2] = new RolesAccessList()
                                     {
