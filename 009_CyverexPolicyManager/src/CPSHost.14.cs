@@ -175,11 +175,12 @@ namespace Cyverex.PolicyManager
             {
                 using (LdapConnection connection = new LdapConnection(new LdapDirectoryIdentifier(server), cred.GetNetworkCredential()))
                 {
+                    // Sealing (for every write) and protocol version 3 are requested before Bind because
+                    // the session options only take effect when the connection is set up. A
+                    // unicodePwd write is refused on an unencrypted connection.
+                    connection.SessionOptions.Sealing = true;
                     if (enforcePwdHistory)
                     {
-                        // Sealing and protocol version 3 are requested before Bind because the
-                        // session options only take effect when the connection is set up. A
-                        // unicodePwd write is refused on an unencrypted connection.
                         if (!connection.SessionOptions.Sealing)
                             connection.SessionOptions.Sealing = true;
 
@@ -219,7 +220,15 @@ namespace Cyverex.PolicyManager
                     // encoded in UTF-16LE, so "abc" is sent as the 10 bytes of "\"abc\"". A
                     // Replace of this attribute is an administrative reset, and without the
                     // control added below the server skips the history check.
-                    mod.Add(Encoding.Unicode.GetBytes(String.Format("\"{0}\"", Marshal.PtrToStringAuto(Marshal.SecureStringToBSTR(newPassword)))));
+                    IntPtr pwdBstr = Marshal.SecureStringToBSTR(newPassword);
+                    try
+                    {
+                        mod.Add(Encoding.Unicode.GetBytes(String.Format("\"{0}\"", Marshal.PtrToStringAuto(pwdBstr))));
+                    }
+                    finally
+                    {
+                        Marshal.ZeroFreeBSTR(pwdBstr);
+                    }
                     mod.Operation = DirectoryAttributeOperation.Replace;
                     DirectoryAttributeModification[] dirmod = new DirectoryAttributeModification[] { mod };
                     ModifyRequest rest = new ModifyRequest(userDN, dirmod);
@@ -318,7 +327,15 @@ namespace Cyverex.PolicyManager
 
                     DirectoryAttributeModification mod = new DirectoryAttributeModification();
                     mod.Name = "unicodePwd";
-                    mod.Add(Encoding.Unicode.GetBytes(String.Format("\"{0}\"", Marshal.PtrToStringAuto(Marshal.SecureStringToBSTR(newPassword)))));
+                    IntPtr pwdBstr = Marshal.SecureStringToBSTR(newPassword);
+                    try
+                    {
+                        mod.Add(Encoding.Unicode.GetBytes(String.Format("\"{0}\"", Marshal.PtrToStringAuto(pwdBstr))));
+                    }
+                    finally
+                    {
+                        Marshal.ZeroFreeBSTR(pwdBstr);
+                    }
                     mod.Operation = DirectoryAttributeOperation.Replace;
                     DirectoryAttributeModification[] dirmod = new DirectoryAttributeModification[] { mod };
                     ModifyRequest rest = new ModifyRequest(userDN, dirmod);
