@@ -335,7 +335,7 @@ namespace Cyverex.PolicyManager
           PSQueryPolicyRule rule,
           List<ExtSetVal> additionalParameterss)
         {
-            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + ">> RuleId:{0}", (object)rule.RuleId));
+            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + ">> RuleId:{0}", (object)rule?.RuleId));
             List<ExtSetVal> additionalParameters = (List<ExtSetVal>)null;
             if (additionalParameterss != null)
                 additionalParameters = ObjectCopier.Clone<List<ExtSetVal>>(additionalParameterss);
@@ -447,7 +447,7 @@ namespace Cyverex.PolicyManager
                 psHost.Runspace.SessionStateProxy.SetVariable("AdminUnitName", rule.Labels[0].Trim());
             if (rule != null && !string.IsNullOrWhiteSpace(rule.Description))
                 psHost.Runspace.SessionStateProxy.SetVariable("RuleDescription", rule.Description);
-            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + "<< RuleId:{0}", (object)rule.RuleId));
+            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + "<< RuleId:{0}", (object)rule?.RuleId));
         }
 
         public static void ClearParamsVariables(
