@@ -178,10 +178,11 @@ namespace Cyverex.PolicyManager
                     int keyYear = int.Parse(keyParts[0]);
                     int keyMonth = int.Parse(keyParts[1]);
                     int keyDay = int.Parse(keyParts[2]);
-                    // The date comes from the key, but the time of day comes from localNow. For a
+                    // The date comes from the key, and the time of day comes from localNow. For a
                     // run on the 7th processed at 14:05:09, the figure is stored as the 7th at
-                    // 14:05:09.
+                    // 14:05:09. A day earlier than localNow's day is stored at its last second.
                     var keyDate = new DateTime(keyYear, keyMonth, keyDay, localNow.Hour, localNow.Minute, localNow.Second, localNow.Millisecond);
+                    if (keyDate.Date < localNow.Date) keyDate = keyDate.Date.AddDays(1).AddSeconds(-1);
                     // The totals are reset for each day, so each stored figure covers only that
                     // day's records.
                     sumOfTimeSavings = 0;
@@ -308,6 +309,7 @@ namespace Cyverex.PolicyManager
                     int keyMonth = int.Parse(keyParts[1]);
                     int keyDay = int.Parse(keyParts[2]);
                     var keyDate = new DateTime(keyYear, keyMonth, keyDay, localNow.Hour, localNow.Minute, localNow.Second, localNow.Millisecond);
+                    if (keyDate.Date < localNow.Date) keyDate = keyDate.Date.AddDays(1).AddSeconds(-1);
                     sumOfTimeSavings = 0;
                     rulesRun = 0;
                     if (kv.Value != null && kv.Value.Count > 0)
@@ -412,6 +414,7 @@ namespace Cyverex.PolicyManager
                     int keyMonth = int.Parse(keyParts[1]);
                     int keyDay = int.Parse(keyParts[2]);
                     var keyDate = new DateTime(keyYear, keyMonth, keyDay, localNow.Hour, localNow.Minute, localNow.Second, localNow.Millisecond);
+                    if (keyDate.Date < localNow.Date) keyDate = keyDate.Date.AddDays(1).AddSeconds(-1);
                     sumOfTimeSavings = 0;
                     rulesRun = 0;
                     if (kv.Value != null && kv.Value.Count > 0)
