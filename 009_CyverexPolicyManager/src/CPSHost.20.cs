@@ -32,9 +32,8 @@ namespace Cyverex.PolicyManager
             if (au == null || au.AdminUnitId == Guid.Empty)
                 return;
 
-            // If SettingsVals is empty, CustomSettingsVals are ignored as well, even when they
-            // hold values.
-            if (au.SettingsVals == null || au.SettingsVals.Count == 0)
+            // Nothing is applied when both SettingsVals and CustomSettingsVals are empty.
+            if ((au.SettingsVals == null || au.SettingsVals.Count == 0) && (au.CustomSettingsVals == null || au.CustomSettingsVals.Count == 0))
                 return;
 
             PolicyManagerWindowsService.GetLog().Trace(String.Format("InitAdminUnitFormVariables>> AdminUnitId: {0}  | {1}", au.AdminUnitId, au.Name));
@@ -356,10 +355,11 @@ namespace Cyverex.PolicyManager
                             {
                                 xmlReader.ReadToFollowing("GroupObjectHolder");
                                 xmlReader.MoveToAttribute(GuardianIdAttribute);
-                                // Unlike the admin unit path, this replaces v.Val itself with the
-                                // attribute value. outVal is not changed here, and later steps
-                                // still run.
-                                v.Val = xmlReader.ReadContentAsString();
+                                // As in the admin unit path, the variable is bound straight to
+                                // the attribute value and later steps are skipped.
+                                outVal = xmlReader.ReadContentAsString();
+                                psHost.Runspace.SessionStateProxy.SetVariable(id, outVal);
+                                continue;
                             }
                         }
                         catch (Exception ex)
