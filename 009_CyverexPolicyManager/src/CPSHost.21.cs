@@ -360,7 +360,7 @@ namespace Cyverex.PolicyManager
                 memberIds.Add(memberId);
             }
 
-            Dictionary<string, Guid> mbrRgMap = new Dictionary<string, Guid>();
+            Dictionary<string, Guid> mbrRgMap = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
             HashSet<Guid> rgIdList = new HashSet<Guid>();
 
             foreach (var data in _dbManager.GetObjectVirtualAttributes(memberIds))
@@ -381,8 +381,8 @@ namespace Cyverex.PolicyManager
                 }
 
                 // The map is keyed by the attribute source's own key. The lookup below finds an
-                // entry only when an input id matches that key exactly, since this dictionary uses
-                // default ordinal comparison.
+                // entry when an input id matches that key without regard to case, since this
+                // dictionary uses case-insensitive ordinal comparison.
                 mbrRgMap[data.Key] = rstGId;
             }
 
