@@ -44,10 +44,10 @@ namespace Cyverex.PolicyManager
 			bool ret = false;
 			try
 			{
-				// Runs before the export check, so a null path throws here and falls to the outer
-				// catch even when export is false. A trailing backslash is removed because the
+				// Runs before the export check, and a null path is left as it is. A trailing
+				// backslash is removed because the
 				// filename format below adds its own separator.
-				path = path.TrimEnd(new char[] { '\\' });
+				if (path != null) path = path.TrimEnd(new char[] { '\\' });
 				if (export)
 				{
 					if (!string.IsNullOrWhiteSpace(path))
@@ -187,6 +187,7 @@ namespace Cyverex.PolicyManager
 								catch (Exception exc)
 								{
 									PolicyManagerWindowsService.GetLog().Trace(exc, "DeleteRunHistoryRecords host>>");
+									if (export) throw;
 								}
 							}
 						}
@@ -508,10 +509,10 @@ namespace Cyverex.PolicyManager
 														}
 														else
 														{
-															// This appends into the module's own list of
-															// possible values, and the list keeps growing on
-															// every call.
-															pvals.AddRange(ovd.ExtendedPossibleValues);
+															// This appends into a copy of the module's list of
+															// possible values, so the module's list stays as
+															// it is.
+															pvals = pvals == null ? ovd.ExtendedPossibleValues.ToList() : pvals.Concat(ovd.ExtendedPossibleValues).ToList();
 														}
 													}
 												}
