@@ -127,12 +127,11 @@ namespace Cyverex.PolicyManager
             List<PolicyRule> excludedScopeItemRules = new List<PolicyRule>();
             foreach (var policyRule in rules)
             {
-                // This cast has to succeed for every rule in the list, including those that are
-                // not AD users views.
-                PSQueryPolicyRule ruleObj = (PSQueryPolicyRule)policyRule;
+                // Rules that are not PSQueryPolicyRule give null here and are kept in the list.
+                PSQueryPolicyRule ruleObj = policyRule as PSQueryPolicyRule;
                 if (policyRule.RuleId == SharedGuids.WebQueryAdUsersRuleId || policyRule.SourceTemplateRuleId == SharedGuids.WebQueryAdUsersRuleId)
                 {
-                    if (ruleObj.QueryVarVals != null)
+                    if (ruleObj?.QueryVarVals != null)
                     {
                         ExtSetVal filterScope = ruleObj.QueryVarVals.Find(zx => zx.Id == "FormScope");
                         if (filterScope != null && (String.IsNullOrWhiteSpace(filterScope.Val) || filterScope.Val == "($Null)" || (filterScope.Val == "$Null")))
@@ -324,6 +323,8 @@ namespace Cyverex.PolicyManager
                 Guid viewIdGuid = Guid.Parse(viewid);
 
                 PSQueryPolicyRule rule = _dbManager.GetRulesObj().Find(r => r.RuleId == viewIdGuid) as PSQueryPolicyRule;
+                if (rule == null)
+                    return string.Empty;
 
                 // Returns the template id when the view was made from a template, otherwise the
                 // view's own id.
