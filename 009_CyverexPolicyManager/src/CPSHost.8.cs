@@ -517,7 +517,8 @@ namespace Cyverex.PolicyManager
                 return null;
             }
 
-            var sett = db.GetExtSettings("PM.Ext.AD").Find(s => s.Id == "AD_Credentials");
+            var settList = db.GetExtSettings("PM.Ext.AD");
+            var sett = settList != null ? settList.Find(s => s.Id == "AD_Credentials") : null;
             // The value must start with a UTF-16 XML declaration followed by a Credentials element
             // and end with "/>". Anything else returns null without logging.
             if (sett != null && !string.IsNullOrWhiteSpace(sett.Val) && sett.Val.StartsWith("<?xml version=\"1.0\" encoding=\"utf-16\"?><Credentials") && sett.Val.EndsWith("/>"))
