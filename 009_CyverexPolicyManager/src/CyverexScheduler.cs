@@ -239,9 +239,10 @@ namespace Cyverex.PolicyManager
         if (_entries.TryGetValue(job, out JobDetails jd))
         {
           jd.Schedule = job.GetScheduleInterface();
-          // Does not call SetTimer, so the armed timer stays at its old time until the next list
-          // change or callback.
+          // SetTimer re-arms the timer so the new run time takes effect at once.
           jd.NextRunTime = jd.Schedule.GetNextRunTime(DateTime.UtcNow);
+
+          SetTimer();
         }
       }
     }
