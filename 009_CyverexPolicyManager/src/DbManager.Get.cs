@@ -512,8 +512,7 @@ namespace Cyverex.PolicyManager
         private string DateTimeSQLite(DateTime datetime)
         {
             // Year 1 or earlier, as in DateTime.MinValue, is written as 1111. Month, day, hour,
-            // minute and second are padded to two digits, but milliseconds are not. For example, 5
-            // ms gives ".5" and 50 ms gives ".50".
+            // minute and second are padded to two digits, milliseconds to three.
             string dateTimeFormat = string.Format("{0}-{1}-{2} {3}:{4}:{5}.{6}",
                 datetime.Year <= 1 ? 1111 : datetime.Year,
                 datetime.Month.ToString("00"),
@@ -521,7 +520,7 @@ namespace Cyverex.PolicyManager
                 datetime.Hour.ToString("00"),
                 datetime.Minute.ToString("00"),
                 datetime.Second.ToString("00"),
-                datetime.Millisecond);
+                datetime.Millisecond.ToString("000"));
             return dateTimeFormat;
         }
 

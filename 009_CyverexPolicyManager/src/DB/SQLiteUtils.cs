@@ -14,7 +14,7 @@ namespace Cyverex.PolicyManager.DB
             datetime.Hour.ToString("00"),
             datetime.Minute.ToString("00"),
             datetime.Second.ToString("00"),
-            datetime.Millisecond);
+            datetime.Millisecond.ToString("000"));
 
             return dateTimeFormat;
         }
