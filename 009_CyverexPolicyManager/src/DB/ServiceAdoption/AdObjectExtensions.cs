@@ -296,7 +296,7 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
         /// </summary>
         internal static string GetString(this SaObjectInfo obj, string blobName, string property)
         {
-            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob))
+            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob) || blob == null)
             {
                 return null;
             }
@@ -316,7 +316,7 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
 
         internal static T[] GetArray<T>(this SaObjectInfo obj, string blobName, string property)
         {
-            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob))
+            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob) || blob == null)
             {
                 return null;
             }
@@ -355,7 +355,7 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
 
         internal static DateTime? GetNullDateTime(this SaObjectInfo obj, string blobName, string property)
         {
-            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob))
+            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob) || blob == null)
             {
                 return default(DateTime?);
             }
@@ -375,7 +375,7 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
 
         internal static long GetLong(this SaObjectInfo obj, string blobName, string property)
         {
-            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob))
+            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob) || blob == null)
             {
                 return 0;
             }
@@ -400,7 +400,7 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
 
         internal static long? GetNullLong(this SaObjectInfo obj, string blobName, string property)
         {
-            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob))
+            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob) || blob == null)
             {
                 return default(long?);
             }
@@ -425,7 +425,7 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
 
         internal static double GetDouble(this SaObjectInfo obj, string blobName, string property)
         {
-            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob))
+            if (!obj.Data.TryGetValue(blobName, out JsonBlobStore blob) || blob == null)
             {
                 return 0;
             }
