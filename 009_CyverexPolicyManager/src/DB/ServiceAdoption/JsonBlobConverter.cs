@@ -81,7 +81,9 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
                         break;
 
                     case JTokenType.Integer:
-                        result = jToken.ToObject<int[]>();
+                        result = jToken.All(t => t.Type == JTokenType.Integer && (double)t >= int.MinValue && (double)t <= int.MaxValue)
+                            ? (object)jToken.ToObject<int[]>()
+                            : jToken.ToObject<double[]>();
                         break;
 
                     case JTokenType.Float:
@@ -128,11 +130,20 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption
 
             // A JsonBlobStore is filled through its Data dictionary, so nested values pass through
             // this converter again.
-            if (reader.TokenType == JsonToken.StartObject && typeof(JsonBlobStore) == objectType)
+            if (reader.TokenType == JsonToken.StartObject && typeof(JsonBlobStore).IsAssignableFrom(objectType))
             {
-                JsonBlobStore item = new JsonBlobStore();
+                JsonBlobStore item = (JsonBlobStore)Activator.CreateInstance(objectType);
                 serializer.Populate(reader, item.Data);
                 return item;
+            }
+
+            if (reader.TokenType == JsonToken.StartObject && typeof(IDictionary<string, object>).IsAssignableFrom(objectType))
+            {
+                IDictionary<string, object> dictionary = objectType.IsAssignableFrom(typeof(Dictionary<string, object>))
+                    ? new Dictionary<string, object>()
+                    : (IDictionary<string, object>)Activator.CreateInstance(objectType);
+                serializer.Populate(reader, dictionary);
+                return dictionary;
             }
 
             return serializer.Deserialize(reader);
