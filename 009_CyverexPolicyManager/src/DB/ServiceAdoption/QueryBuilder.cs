@@ -177,7 +177,7 @@ FROM userInfo ui
                 if (query.ServiceFilterActivation == 1)
                 {
                     EnsureColumns(columns, "officeUsage", "windowsAct", "macAct", "windows10Mob", "ios", "Android");
-                    conditions.Add("((u.windowsAct + u.macAct + u.windows10Mob + u.ios + u.Android) = 0)");
+                    conditions.Add("((ifnull(u.windowsAct, 0) + ifnull(u.macAct, 0) + ifnull(u.windows10Mob, 0) + ifnull(u.ios, 0) + ifnull(u.Android, 0)) = 0)");
                     if (!joins.ContainsKey(UsageJoin))
                         joins.Add(UsageJoin, "LEFT JOIN officeUsage u ON u.'guid' = ui.'officeGuid'");
                 }
