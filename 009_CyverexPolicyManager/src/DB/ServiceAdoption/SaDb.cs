@@ -1654,9 +1654,8 @@ WHERE id = @p13
         }
 
         /// <summary>
-        /// The stored date text is parsed with the current culture, marked as Local, and then
-        /// converted with ToLocalTime. Because the kind is already Local, that conversion leaves
-        /// the value unchanged.
+        /// The stored date text is parsed with the current culture, marked as Utc, and then
+        /// converted with ToLocalTime.
         /// </summary>
         private static CollectionInfo BuildCollectionInfo(
             System.Data.Common.DbDataRecord record)
@@ -1668,8 +1667,8 @@ WHERE id = @p13
                 Status = (Int64)record[DbStatus],
                 LastError = record[DbLastError] == DBNull.Value ? null : record[DbLastError].ToString(),
                 CollectedBy = record[DbCollectedBy] == DBNull.Value ? null : record[DbCollectedBy].ToString(),
-                CollectedAt = DateTime.SpecifyKind(DateTime.Parse(record[DbCollectedAt].ToString()), DateTimeKind.Local).ToLocalTime(),
-                SuccessCollectedAt = record[DbSccessCollectedAt] == DBNull.Value ? null : (DateTime?)DateTime.SpecifyKind(DateTime.Parse(record[DbSccessCollectedAt].ToString()), DateTimeKind.Local).ToLocalTime(),
+                CollectedAt = DateTime.SpecifyKind(DateTime.Parse(record[DbCollectedAt].ToString()), DateTimeKind.Utc).ToLocalTime(),
+                SuccessCollectedAt = record[DbSccessCollectedAt] == DBNull.Value ? null : (DateTime?)DateTime.SpecifyKind(DateTime.Parse(record[DbSccessCollectedAt].ToString()), DateTimeKind.Utc).ToLocalTime(),
                 DataI1 = record[DbDataI1] == DBNull.Value ? null : (Int64?)record[DbDataI1],
                 DataR1 = record[DbDataR1] == DBNull.Value ? null : (Double?)record[DbDataR1],
                 DataI2 = record[DbDataI2] == DBNull.Value ? null : (Int64?)record[DbDataI2],
