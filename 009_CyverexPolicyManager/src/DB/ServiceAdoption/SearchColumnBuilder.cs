@@ -38,7 +38,9 @@ namespace Cyverex.PolicyManager.DB.ServiceAdoption {
                             throw new NotSupportedException();
                         }
                     } else if (StringComparer.OrdinalIgnoreCase.Equals(column.Syntax, TextFormat)) {
-                        if (typeof(IEnumerable<string>).IsAssignableFrom(value.GetType())) {
+                        if (value is string) {
+                            newValue = value;
+                        } else if (typeof(IEnumerable<string>).IsAssignableFrom(value.GetType())) {
                             newValue = string.Join(column.MvSeparator ?? Separator, (value as IEnumerable<string>));
                         } else if (typeof(IEnumerable).IsAssignableFrom(value.GetType())) {
                             newValue = string.Join(column.MvSeparator ?? Separator, (value as IEnumerable).OfType<object>().Select((a) => a.ToString()));
