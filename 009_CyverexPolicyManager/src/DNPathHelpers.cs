@@ -427,6 +427,7 @@ namespace Cyverex.PolicyManager
         public static void ParseRdnS(string rdn, ref string namingAttribute, ref string name)
         {
             int iCharPos = GetEqualsCharIdxForRdn(rdn);
+            rdn = rdn.TrimStart();
             namingAttribute = rdn.Substring(0, iCharPos).Trim();
             name = UnquoteStringS(rdn.Substring(iCharPos + 1));
         }
