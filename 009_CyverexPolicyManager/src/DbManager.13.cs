@@ -614,7 +614,7 @@ namespace Cyverex.PolicyManager
                             if (!string.IsNullOrWhiteSpace(address))
                             {
                                 var io = address.LastIndexOf(':');
-                                if (io != -1 && io > 2 && address.StartsWith("::"))
+                                if (io != -1 && io > 2 && address.StartsWith("::") && address.IndexOf('.', io) == -1)
                                 {
                                     address = address.Substring(0, io);
                                 }
@@ -753,7 +753,7 @@ namespace Cyverex.PolicyManager
                 if (!string.IsNullOrWhiteSpace(address))
                 {
                     var io = address.LastIndexOf(':');
-                    if (io != -1 && io > 2 && address.StartsWith("::"))
+                    if (io != -1 && io > 2 && address.StartsWith("::") && address.IndexOf('.', io) == -1)
                     {
                         address = address.Substring(0, io);
                     }
