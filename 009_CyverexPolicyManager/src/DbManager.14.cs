@@ -427,7 +427,7 @@ namespace Cyverex.PolicyManager
                                     // the rule.
                                     if (!adminUnitSettingVals.Any(v => v.Id == val.Id))
                                     {
-                                        adminUnitSettingVals.Add(val);
+                                        adminUnitSettingVals.Add(new ExtSetVal() { Id = val.Id, Val = val.Val });
                                     }
                                 }
                             }
