@@ -184,7 +184,7 @@ namespace Cyverex.PolicyManager
                                                             // The id column is left out, so the target assigns
                                                             // its own row IDs. The source id read into the
                                                             // record is not written.
-                                                            using (SQLiteCommand cmd2 = new SQLiteCommand("INSERT INTO 'changesDb' ('ruleID','objectID','Initiator','InitiatorID','InitiatorType','ModifiedAt','ChangesXml' ) VALUES (@parameter0, @parameter1, @parameter2, @parameter3, @parameter4, @parameter5, @parameter6);", connMh))
+                                                            using (SQLiteCommand cmd2 = new SQLiteCommand("INSERT INTO 'changesDb' ('ruleID','objectID','Initiator','InitiatorID','InitiatorType','ModifiedAt','ChangesXml','objectName' ) VALUES (@parameter0, @parameter1, @parameter2, @parameter3, @parameter4, @parameter5, @parameter6, @parameter7);", connMh))
                                                             {
                                                                 cmd2.Transaction = transaction;
                                                                 cmd2.Parameters.Add(new SQLiteParameter("@parameter0", rc.RuleId));
@@ -199,6 +199,7 @@ namespace Cyverex.PolicyManager
                                                                 // DateTimeSQLite, not as the DateTime itself.
                                                                 cmd2.Parameters.Add(new SQLiteParameter("@parameter5", DateTimeSQLite(rc.ModifiedAt)));
                                                                 cmd2.Parameters.Add(new SQLiteParameter("@parameter6", rc.WorkItemId));
+                                                                cmd2.Parameters.Add(new SQLiteParameter("@parameter7", rc.ObjectName));
                                                                 cmd2.ExecuteNonQuery();
                                                             };
                                                         }
@@ -246,7 +247,7 @@ namespace Cyverex.PolicyManager
                                                 foreach (var rc in records)
                                                 {
 
-                                                    using (SQLiteCommand cmd2 = new SQLiteCommand("INSERT INTO 'changesDb' ('ruleID','objectID','Initiator','InitiatorID','InitiatorType','ModifiedAt','ChangesXml' ) VALUES (@parameter0, @parameter1, @parameter2, @parameter3, @parameter4, @parameter5, @parameter6);", connMh))
+                                                    using (SQLiteCommand cmd2 = new SQLiteCommand("INSERT INTO 'changesDb' ('ruleID','objectID','Initiator','InitiatorID','InitiatorType','ModifiedAt','ChangesXml','objectName' ) VALUES (@parameter0, @parameter1, @parameter2, @parameter3, @parameter4, @parameter5, @parameter6, @parameter7);", connMh))
                                                     {
                                                         cmd2.Transaction = transaction;
                                                         cmd2.Parameters.Add(new SQLiteParameter("@parameter0", rc.RuleId));
@@ -256,6 +257,7 @@ namespace Cyverex.PolicyManager
                                                         cmd2.Parameters.Add(new SQLiteParameter("@parameter4", rc.InitiatorType));
                                                         cmd2.Parameters.Add(new SQLiteParameter("@parameter5", DateTimeSQLite(rc.ModifiedAt)));
                                                         cmd2.Parameters.Add(new SQLiteParameter("@parameter6", rc.WorkItemId));
+                                                        cmd2.Parameters.Add(new SQLiteParameter("@parameter7", rc.ObjectName));
                                                         cmd2.ExecuteNonQuery();
                                                     };
                                                 }
@@ -270,6 +272,7 @@ namespace Cyverex.PolicyManager
                                     }
                                     catch (Exception ex)
                                     {
+                                        info.MergedRecords -= records.Count;
                                         Cyverex.PolicyManager.PolicyManagerWindowsService.GetLog().Trace(ex, "Commit MHDatabase");
                                     }
                                     finally
