@@ -134,7 +134,7 @@ namespace Cyverex.PolicyManager
         /// <summary>
         /// The first result is cached and that same list instance is returned on every later call,
         /// so callers share it and must not modify it. The add, update and remove methods in this
-        /// file do not reset this cache.
+        /// file reset this cache.
         /// </summary>
         public List<RoleData> GetIuRoles()
         {
@@ -193,6 +193,7 @@ namespace Cyverex.PolicyManager
             {
                 _dbLockerMutex.ReleaseMutex();
             }
+            _cacheIuRoles = null;
             PolicyManagerWindowsService.GetLog().Trace("AddRole<<");
 
             return true;
@@ -229,6 +230,7 @@ namespace Cyverex.PolicyManager
             {
                 _dbLockerMutex.ReleaseMutex();
             }
+            _cacheIuRoles = null;
             PolicyManagerWindowsService.GetLog().Trace("RemoveRole<<");
 
             return true;
@@ -286,6 +288,7 @@ namespace Cyverex.PolicyManager
             {
                 _dbLockerMutex.ReleaseMutex();
             }
+            _cacheIuRoles = null;
             PolicyManagerWindowsService.GetLog().Trace("UpdateRole<<");
 
             return result;
