@@ -159,6 +159,7 @@ namespace Cyverex.PolicyManager
             catch (Exception e)
             {
                 PolicyManagerWindowsService.GetLog().Trace(e, "SaveAttributePolicyInfo");
+                return false;
             }
             finally
             {
@@ -166,8 +167,8 @@ namespace Cyverex.PolicyManager
             }
 
             PolicyManagerWindowsService.GetLog().Trace("SaveAttributePolicyInfo<<");
-            // This returns true even when saving threw, because the catch block only logs. Only a
-            // null argument gives false.
+            // This is reached only when saving did not throw. A null argument or a failed save
+            // gives false.
             return true;
         }
 
@@ -384,6 +385,8 @@ namespace Cyverex.PolicyManager
                         }
                     }
 
+                    retValue = true;
+
                     cn.Close();
                 }
             }
@@ -420,8 +423,7 @@ namespace Cyverex.PolicyManager
                 }
             }
 
-            // The value returned here is the initial value of retValue, which nothing above
-            // assigns.
+            // retValue is true when the database step completed without an exception.
             return retValue;
         }
 
