@@ -300,6 +300,10 @@ namespace Cyverex.PolicyManager
                     {
                         foreach (PSQueryPolicyRule rule in ruleList)
                         {
+                            if (rule.QueryVarVals == null)
+                            {
+                                rule.QueryVarVals = new List<ExtSetVal>();
+                            }
                             if (rule.QueryVarVals != null &&
                                 rule.QueryVarVals.Count > 0)
                             {
@@ -468,6 +472,7 @@ namespace Cyverex.PolicyManager
             // All rows are read into memory first, because the destination is cleared and the
             // source table is dropped afterwards.
             List<RunHistoryRecord> records = new List<RunHistoryRecord>();
+            bool readFailed = false;
 
             try
             {
@@ -497,11 +502,17 @@ namespace Cyverex.PolicyManager
             }
             catch (Exception ex)
             {
+                readFailed = true;
                 PolicyManagerWindowsService.GetLog().Trace(ex, "MigrateRHtoNewDB");
             }
             finally
             {
                 _dbLockerMutex.ReleaseMutex();
+            }
+
+            if (readFailed)
+            {
+                return;
             }
 
             // This trace is written before the copy. The copy below runs outside the mutex,
