@@ -154,7 +154,7 @@ namespace Cyverex.PolicyManager
 
 				// The variable name is matched without regard to case.
 				var item = rule.ActionVarVals.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, "EncryptPassword"));
-				if (String.IsNullOrWhiteSpace(item?.Val))
+				if (item != null && String.IsNullOrWhiteSpace(item.Val))
 				{
 					GetLog().Trace("Setting '{0}' with value '{1}' is ready for updating", "EncryptPassword", "<?xml version=\"1.0\" encoding=\"utf-16\"?><Credentials U=\"&lt;Not set&gt;\" P=\"\" />");
 					item.Val = "<?xml version=\"1.0\" encoding=\"utf-16\"?><Credentials U=\"&lt;Not set&gt;\" P=\"\" />";
