@@ -89,9 +89,8 @@ namespace Cyverex.PolicyManager
                 ruleQs.QueryCommands = sourceRule2.QueryCommands;
                 ruleQs.ActionCommands = sourceRule2.ActionCommands;
                 ruleQs.FormOverrides = sourceRule2.FormOverrides;
-                // These settings are merged from the usage-location template, not from the
-                // template whose commands were just copied.
-                foreach (var sourceSetVal in sourceRule1.QueryVarVals)
+                // These settings are merged from the template whose commands were just copied.
+                foreach (var sourceSetVal in sourceRule2.QueryVarVals)
                 {
                     if (ruleQs.QueryVarVals.Find(i => i.Id == sourceSetVal.Id) == null)
                     {
@@ -119,9 +118,8 @@ namespace Cyverex.PolicyManager
                 ruleQs.QueryCommands = sourceRule3.QueryCommands;
                 ruleQs.ActionCommands = sourceRule3.ActionCommands;
                 ruleQs.FormOverrides = sourceRule3.FormOverrides;
-                // These settings are merged from the usage-location template, not from the
-                // template whose commands were just copied.
-                foreach (var sourceSetVal in sourceRule1.QueryVarVals)
+                // These settings are merged from the template whose commands were just copied.
+                foreach (var sourceSetVal in sourceRule3.QueryVarVals)
                 {
                     if (ruleQs.QueryVarVals.Find(i => i.Id == sourceSetVal.Id) == null)
                     {
