@@ -63,8 +63,7 @@ namespace Cyverex.PolicyManager
 
                     List<string> wheres = new List<string>();
                     // General admins skip all filters and can read any record by Id. For others,
-                    // an empty initiator and no scopes add no filter either, so only the Id
-                    // condition remains.
+                    // an empty initiator and no scopes match no record.
                     if (!repQuery.IsGA)
                     {
                         if (!string.IsNullOrWhiteSpace(repQuery.InititatorId) || repQuery.AllowedScopes.Count > 0)
@@ -116,6 +115,10 @@ namespace Cyverex.PolicyManager
                                 wheres.Add($"(Id IN (select docid from T_REPFts where {initWhere}){scopeWhere})");
                             else
                                 wheres.Add($"{scopeWhere}");
+                        }
+                        else
+                        {
+                            wheres.Add("0=1");
                         }
                     }
 
