@@ -112,6 +112,10 @@ namespace Cyverex.PolicyManager
                     {
                         query = searchData.AdvancedWhere;
                     }
+                    if (!string.IsNullOrWhiteSpace(searchData.OrderBy) || !string.IsNullOrWhiteSpace(searchData.AdvancedWhere))
+                    {
+                        AllowOnlyReadsFrom(conn, "runHistoryDb", "T_runHistoryDbFts");
+                    }
 
                     PolicyManagerWindowsService.GetLog().Trace("QueryRHReportItems>> Query:{0}", query);
 
@@ -350,6 +354,10 @@ namespace Cyverex.PolicyManager
                     {
                         query = searchData.AdvancedWhere;
                     }
+                    if (!string.IsNullOrWhiteSpace(searchData.OrderBy) || !string.IsNullOrWhiteSpace(searchData.AdvancedWhere))
+                    {
+                        AllowOnlyReadsFrom(conn, "T_REP");
+                    }
                     PolicyManagerWindowsService.GetLog().Trace("GetRuleReportItems>> Query:{0}", query);
                     using (var cmd = new SQLiteCommand(query, conn))
                     {
@@ -516,6 +524,18 @@ namespace Cyverex.PolicyManager
             }
             PolicyManagerWindowsService.GetLog().Trace("AddWorkItem<<");
             return lastId;
+        }
+
+        private static void AllowOnlyReadsFrom(SQLiteConnection conn, params string[] tablePrefixes)
+        {
+            conn.Authorize += (sender, e) =>
+            {
+                var ok = e.ActionCode == SQLiteAuthorizerActionCode.Select
+                    || e.ActionCode == SQLiteAuthorizerActionCode.Function
+                    || (e.ActionCode == SQLiteAuthorizerActionCode.Read && e.Argument1 != null
+                        && tablePrefixes.Any(p => e.Argument1.StartsWith(p, StringComparison.OrdinalIgnoreCase)));
+                e.ReturnCode = ok ? SQLiteAuthorizerReturnCode.Ok : SQLiteAuthorizerReturnCode.Deny;
+            };
         }
     }
 }

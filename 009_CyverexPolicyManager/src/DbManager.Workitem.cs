@@ -289,6 +289,10 @@ namespace Cyverex.PolicyManager
                     {
                         sql = searchData.AdvancedWhere; //send the full SQL statement on AdvanceWhere property!
                     }
+                    if (!string.IsNullOrWhiteSpace(searchData.OrderBy) || !string.IsNullOrWhiteSpace(searchData.AdvancedWhere))
+                    {
+                        AllowOnlyReadsFrom(connection, "T_WI");
+                    }
 
                     PolicyManagerWindowsService.GetLog().Trace("GetWorkItems>> Query:{0}", sql);
 
