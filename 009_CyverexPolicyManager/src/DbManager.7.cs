@@ -267,8 +267,8 @@ namespace Cyverex.PolicyManager
             if (!string.IsNullOrWhiteSpace(qinfo.What))
             {
                 // Case-insensitive substring match on rule and group names. If nothing matches,
-                // ruleIdsString stays empty and no rule filter is added, so the query is not
-                // narrowed by What at all.
+                // ruleIdsString stays empty and an always-false filter is added, so no rows are
+                // returned.
                 var rulesFilterd = rules.Where(r => r.Name.IndexOf(qinfo.What, StringComparison.OrdinalIgnoreCase) != -1).ToList();
                 if (rulesFilterd != null && rulesFilterd.Count > 0)
                 {
@@ -326,6 +326,10 @@ namespace Cyverex.PolicyManager
                     if (!string.IsNullOrWhiteSpace(ruleIdsString))
                     {
                         whereClauses.Add(string.Format("ruleID IN ({0})", ruleIdsString));
+                    }
+                    else if (!string.IsNullOrWhiteSpace(qinfo.What))
+                    {
+                        whereClauses.Add("(0)");
                     }
 
                     if (qinfo.From != null)
@@ -904,7 +908,11 @@ namespace Cyverex.PolicyManager
                     foreach(var phanged in rec.ChangedProperties)
                     {
                         string propertyOldValue = null;
-                        if (phanged.OldValues != null)
+                        if (phanged.Tag == "reportdata")
+                        {
+                            propertyOldValue = "[Encrypted Data]";
+                        }
+                        else if (phanged.OldValues != null)
                         {
                             // Multiple values are joined with ';', the same separator the filters
                             // split on, for example old values "x" and "y" give "x;y".
@@ -912,8 +920,8 @@ namespace Cyverex.PolicyManager
                         }
 
                         string propertyNewValue = null;
-                        // Values of properties tagged "reportdata" are never shown; only old
-                        // values are listed as they are.
+                        // Values of properties tagged "reportdata" are never shown, neither old
+                        // nor new values.
                         if (phanged.Tag == "reportdata")
                         {
                             propertyNewValue = "[Encrypted Data]";

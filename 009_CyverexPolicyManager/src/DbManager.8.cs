@@ -316,7 +316,11 @@ namespace Cyverex.PolicyManager
                     foreach (var prop in auditRec.ChangedProperties)
                     {                       
                         string oldValues = null;
-                        if (prop.OldValues != null)
+                        if (prop.Tag != null && prop.Tag == "reportdata")
+                        {
+                            oldValues = "[Encrypted Data]";
+                        }
+                        else if (prop.OldValues != null)
                         {
                             oldValues = string.Join(";", prop.OldValues);
                         }
