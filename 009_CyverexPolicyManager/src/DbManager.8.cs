@@ -62,7 +62,7 @@ namespace Cyverex.PolicyManager
                             }
                         }
 
-                        var ruleFilter = "0";
+                        var ruleFilter = "1=0";
                         if (ruleFilters.Count > 0)
                         {
                             ruleFilter = string.Join(" or ", ruleFilters);
