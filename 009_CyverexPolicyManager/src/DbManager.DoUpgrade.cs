@@ -206,7 +206,7 @@ namespace Cyverex.PolicyManager
                                                 {
                                                     if (!String.IsNullOrWhiteSpace(refFormProperty.WizardInitValueOnUpgrade))
                                                     {
-                                                        refForms[adminUnitConfiguration.RefFormsId].Add(new ExtSetVal { Id = refFormProperty.Setting.Id, Val = refFormProperty.WizardInitValue });
+                                                        refForms[adminUnitConfiguration.RefFormsId].Add(new ExtSetVal { Id = refFormProperty.Setting.Id, Val = refFormProperty.WizardInitValueOnUpgrade });
                                                     }
                                                     else if (refFormProperty.Setting.Id == "AdminUnitFormActionScopeAdditional" || refFormProperty.Setting.Id == "AdminUnitFormActionScopeMove")
                                                     {
