@@ -95,8 +95,15 @@ namespace Cyverex.PolicyManager
             // with nothing to migrate is left unchanged.
             if ( attrPreblockRule.AttributePolicyDefinition.Count > 0)
             {
-                // sPol is used without a null check here, unlike in DoUpgradeToNewWebRolesFormat,
-                // so this step assumes a policy holder already exists.
+                // When no policy holder exists yet, a new one is created, as in
+                // DoUpgradeToNewWebRolesFormat.
+                if (sPol == null)
+                {
+                    sPol = new AttributePolicyHolder()
+                    {
+                        AttributePolies = new List<AttributePolicySectionData>()
+                    };
+                }
                 sPol.AttributePolies.Add(attrPreblockRule);
                 SaveAttributePolicyInfo(sPol);
             }
