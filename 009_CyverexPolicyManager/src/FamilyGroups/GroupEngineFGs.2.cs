@@ -464,8 +464,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                             int allRemoved2 = 0;
                             // Groups are deleted only when cleanup of empty groups is enabled; a
-                            // failed delete is only traced, and the group is still removed from
-                            // the VA and counted.
+                            // failed delete is traced, and the group is kept in the VA and not
+                            // counted.
                             if (cleanupEmptyGrous && groupsToRemove.Count > 0)
                             {
                                 foreach (string id in groupsToRemove.Keys)
@@ -478,6 +478,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                                         if (!string.IsNullOrWhiteSpace(delError))
                                         {
                                             PolicyManagerWindowsService.GetLog().Trace("Delete group failed, groupsId: {0}", id);
+                                            continue;
                                         }
                                     }
 
@@ -561,14 +562,47 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     // Any failure above, including a missing or wrong rule, ends up here: the run
                     // is marked failed with one object error and still goes on to post commands,
                     // history and event log.
+                    if (history == null)
+                    {
+                        history = new RunHistoryRecord
+                        {
+                            RecordId = Guid.NewGuid(),
+                            StartDateUtc = DateTime.UtcNow,
+                            Initiator = input.Initiator,
+                            ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual,
+                            IsGPR = false,
+                            IsFGRP = true,
+                            IsResG = false,
+                            MembersAddedErrors = new List<string>(),
+                            MembersRemovedErrors = new List<string>(),
+                            BuildMembershipErrors = new List<string>(),
+                            DetailsRecords = new List<OpDetails>(),
+                            MembersAddedList = new List<RhMemberRecord>(),
+                            MembersRemovedList = new List<RhMemberRecord>(),
+                            Comments = string.Empty,
+                            SignInMethod = input.ExecutionOpContext?.SignInMethod,
+                        };
+                        if (groupRule != null)
+                        {
+                            history.RuleId = groupRule.RuleId;
+                            history.RuleName = groupRule.Name;
+                        }
+                        if (input.RunGroupId != Guid.Empty)
+                        {
+                            history.RunGroupId = input.RunGroupId;
+                        }
+                    }
                     history.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e);
                     history.Result = RunHistoryResultEnum.Error;
                     history.ObjectsErrors++;
                 }
 
-                // Post commands run on success and on failure; execContext, modules and TransfMap
-                // can still be null if the failure came early.
-                GroupEngineFGs.ProcessPostCommands(ps, retPolicy, modules, session.AllCommandLetsInfos, execContext, history, TransfMap);
+                // Post commands run on success and on failure; modules and TransfMap can still be
+                // null if the failure came early, and without an execution context there is nothing to run.
+                if (execContext != null)
+                {
+                    GroupEngineFGs.ProcessPostCommands(ps, retPolicy, modules, session.AllCommandLetsInfos, execContext, history, TransfMap);
+                }
 
                 history.EndDateUtc = DateTime.UtcNow;
                 object reportFlagPs = ps.Runspace.SessionStateProxy.GetVariable("ReportGenerated");
@@ -600,8 +634,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 #region Event Log
                 StringBuilder ev = new StringBuilder();
                 ev.AppendLine("Family Groups membership calculation completed.");
-                ev.AppendLine("Family Groups name: " + groupRule.Name);
-                ev.AppendLine("Family Groups rule id: " + groupRule.RuleId.ToString());
+                ev.AppendLine("Family Groups name: " + groupRule?.Name);
+                ev.AppendLine("Family Groups rule id: " + groupRule?.RuleId.ToString());
                 ev.AppendLine("Initiator: " + history.Initiator);
                 ev.AppendLine(string.Format("Members added: {0}", history.MembersAdded));
                 ev.AppendLine(string.Format("Members removed: {0}", history.MembersRemoved));
