@@ -363,7 +363,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 // Only the outer braces are stripped, so a template such as "{ 'fg-' +
                 // $_.GroupByPropertyValue }" becomes the expression "'fg-' +
                 // $_.GroupByPropertyValue".
-                gneratedExpressionValue = gneratedExpressionValue?.Trim().TrimStart(new char[] { '{' }).TrimEnd(new char[] { '}' });
+                var trimmedExpression = gneratedExpressionValue.Trim();
+                gneratedExpressionValue = trimmedExpression.Substring(1, trimmedExpression.Length - (trimmedExpression.EndsWith("}") ? 2 : 1));
                 PolicyManagerWindowsService.GetLog().Trace("[GetGroupName] groupNameTemplateScript: {0}", gneratedExpressionValue);
 
                 string propName; string propVal;
