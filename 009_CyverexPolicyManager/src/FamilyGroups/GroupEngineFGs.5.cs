@@ -163,7 +163,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                             string itemRemoved = GetMembershipStatus(groupInfo, idValue);
 
                             PSObject ret = new PSObject();
-                            string changedMember = remove.Properties[propertyNameGroup].Value as string;
+                            string changedMember = remove.Properties[propertyNameChangedObject].Value as string;
                             ret.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, changedMember));
                             ret.Properties.Add(new PSNoteProperty(FGPropertyNames.KeyAttrValue, keyAttrValue));
                             ret.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
@@ -183,13 +183,10 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         // themselves, so the properties appended here stay on those objects.
                         PSObject grp = createdGroups[key];
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, "N/A"));
-                        string groupName = GetValueFromObject(grp, propertyNameToAssign);
+                        string groupName = GetValueFromObject(grp, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
-                        // propertyNameToAssign is reused as a scratch variable and is not reset.
-                        // After this assignment and the one below, it holds propertyNameGroup for
-                        // every later created group and for the removal, update and ignored-group
-                        // loops that follow. Those loops read their GroupName through whatever
-                        // value it holds at that point.
+                        // propertyNameToAssign is reused as a scratch variable and is not reset, so
+                        // the GroupName reads name their property themselves.
                         propertyNameToAssign = FGPropertyNames.KeyAttrValue;
                         groupName = grp.Properties[propertyNameToAssign].Value as string;
                         string groupStatus = FGStatuses.OK;
@@ -270,7 +267,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                         PSObject grp = groupsToRemove[key];
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, "N/A"));
-                        string groupName = GetValueFromObject(grp, propertyNameToAssign);
+                        string groupName = GetValueFromObject(grp, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         // A GroupInfo entry overrides both the status and the operation. Without
                         // one, the group is reported as an empty group removed with status OK.
@@ -343,7 +340,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.Action, "Added"));
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupId, keyId));
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, "N/A"));
-                        string groupName = GetValueFromObject(groupUpdated, propertyNameToAssign);
+                        string groupName = GetValueFromObject(groupUpdated, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         propertyNameToAssign = FGPropertyNames.KeyAttrValue; groupName = groupUpdated.Properties[propertyNameToAssign].Value as string;
                         string groupStatus = FGStatuses.OK;
@@ -401,7 +398,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         string op = FGOperations.ExistingThirdPartyGroupSkipped;
                         ret.Properties.Add(new PSNoteProperty(FGPropertyNames.Operation, op));
                         ret.Properties.Add(new PSNoteProperty(FGPropertyNames.Status, status));
-                        string groupName = GetValueFromObject(ret, propertyNameToAssign);
+                        string groupName = GetValueFromObject(ret, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
                         ret.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         propertyNameToAssign = propertyNameGroup;
                         groupName = GetValueFromObject(ret, propertyNameToAssign);
