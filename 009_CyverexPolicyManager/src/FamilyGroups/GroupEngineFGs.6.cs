@@ -182,10 +182,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
                             foreach (var member in membSetsRemove[keyVal])
                             {
                                 PSObject outObj = new PSObject();
-                                // This reads the person field without a null check. A member
-                                // lacking that property throws, and the outer catch turns the
-                                // whole preview into null.
-                                string memberName = member.Properties[personUniqueField].Value as string;
+                                // A member lacking the person field yields a null Member value.
+                                string memberName = member.Properties[personUniqueField]?.Value as string;
 
                                 outObj.Properties.Add(new PSNoteProperty(FGPropertyNames.Member, memberName));
                                 outObj.Properties.Add(new PSNoteProperty(FGPropertyNames.KeyAttrValue, keyAttrValue));
@@ -562,8 +560,9 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 // Case-insensitive keys let callers look up ids regardless of the casing the
                 // script returned.
                 Dictionary<string, PSObject> retGroupsD = new Dictionary<string, PSObject>(StringComparer.OrdinalIgnoreCase);
-                // If GroupsByIds is missing or not a Hashtable, retGroups is null and this loop
-                // throws.
+                // If GroupsByIds is missing or not a Hashtable, retGroups is null and no groups
+                // are returned.
+                if (retGroups != null)
                 foreach (string key in retGroups.Keys)
                 {
                     PSObject grObj = retGroups[key] as PSObject;
@@ -649,9 +648,10 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                 Hashtable retGroups = retHt != null ? retHt["GroupsByIds"] as Hashtable : null;
                 // The count adds only the groups the script returned. With no GroupsByIds the
-                // count is 0, but the loop below then throws.
+                // count is 0 and nothing is recorded.
                 groupsUpdated += (retGroups != null) ? retGroups.Count : 0;
 
+                if (retGroups != null)
                 foreach (string id in retGroups.Keys)
                 {
                     // Each returned id must be a key of groupsToUpdateProps. An id outside it
