@@ -29,12 +29,11 @@ namespace Cyverex.PolicyManager.FamilyGroups
 					var valStr = va.ValueStr;
 					valsString += valStr + "; ";
 					// The rule id is matched as an ordinal substring of any value, not as an exact
-					// match. A key whose values contain the id more than once would be added
-					// twice, and Dictionary.Add throws on the second attempt.
+					// match. A key whose values contain the id more than once keeps a single entry.
 					if (fgRuleId != null && valStr != null && valStr.IndexOf(fgRuleId) != -1)
 					{
 						PolicyManagerWindowsService.GetLog().Trace("[GetVAsForFG] FOUND!!! fgRuleId: {0}, key: {1}, val: {2}", fgRuleId, key, valStr);
-						vaAttrsOut.Add(key, vals);
+						vaAttrsOut[key] = vals;
 					}
 					PolicyManagerWindowsService.GetLog().Trace("[VA]fgGroupId: {0}, AttrId: {1}, AttrName: {2}, Type: {3}, ValueStr: {4}, ", key, va.AttrId, va.AttrName, va.Type, va.ValueStr);
 				}
@@ -154,12 +153,13 @@ namespace Cyverex.PolicyManager.FamilyGroups
 				// mapped value.
 				attrVal = DoTransformation(attrVal, transformationMap);
 				// Blank values survive only when CreateGroupForNullValue is Yes. They are then
-				// grouped under their own key, which throws if the value is null.
+				// grouped under their own key, with a null value grouped under the empty key.
 				if (string.IsNullOrWhiteSpace(attrVal) && !createGroupForNullValue)
 				{
 					PolicyManagerWindowsService.GetLog().Trace("[GetMembsets] Null or empty value skipped.");
 					continue;
 				}
+				attrVal = attrVal ?? string.Empty;
 				if (valuesToExclude != null && valuesToExclude.Contains(attrVal, StringComparer.OrdinalIgnoreCase))
 				{
 					PolicyManagerWindowsService.GetLog().Trace("[GetMembsets] Value {0} skipped. It found in 'Exclude these values' setting.", attrVal);
@@ -402,14 +402,13 @@ namespace Cyverex.PolicyManager.FamilyGroups
 				propName = "Alias";
 				var groupAliasTemplate = familyGroupRule?.FamilySettings?.GroupAliasTemplate;
 				string alias;
-				// The alias choice tests the email prefix template, not groupAliasTemplate. The
-				// alias therefore follows the name or the prefix whenever the prefix template says
-				// so, and groupAliasTemplate is used only otherwise.
-				if (groupEmailPrefixTemplate == FGDefaultValues.SetToGroupName)
+				// The alias follows the name or the prefix whenever the alias template says so,
+				// and groupAliasTemplate is used as a name template otherwise.
+				if (groupAliasTemplate == FGDefaultValues.SetToGroupName)
 				{
 					alias = name;
 				}
-				else if (groupEmailPrefixTemplate == FGDefaultValues.SetToGroupEmailPrefix)
+				else if (groupAliasTemplate == FGDefaultValues.SetToGroupEmailPrefix)
 				{
 					alias = prefix;
 				}
