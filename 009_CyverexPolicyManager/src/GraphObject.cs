@@ -418,6 +418,8 @@ public class GraphObject
     /// <returns></returns>
     private object ConvertType(object result, Type type)
     {
+        type = Nullable.GetUnderlyingType(type) ?? type;
+
         if (type.IsAssignableFrom(result.GetType()))
             return result;
 
@@ -426,8 +428,8 @@ public class GraphObject
         if (type == typeof(DateTime) && result.GetType() == typeof(DateTimeOffset))
             return ((DateTimeOffset)result).UtcDateTime;
 
-        if (result is string && type.IsEnum)
-            if (TryParseEnum(type, result as string, out result))
+        if ((result is string || result is long || result is int) && type.IsEnum)
+            if (TryParseEnum(type, result, out result))
                 return result;
 
         if (result is GraphObject && type.IsSubclassOf(typeof(GraphObject)))
