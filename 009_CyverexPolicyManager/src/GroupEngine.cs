@@ -2704,7 +2704,8 @@ namespace Cyverex.PolicyManager
                             // functions that are also found in the scheduled maps.
                             if (toAdd.TryGetValue(item, out o) && o != null)
                             {
-                                o.Properties.Add(new PSNoteProperty("Action", "Added"));
+                                if (o.Properties["Action"] == null)
+                                    o.Properties.Add(new PSNoteProperty("Action", "Added"));
                                 data.Add(o);
                             }
                         }
@@ -2716,7 +2717,8 @@ namespace Cyverex.PolicyManager
                             PSObject o;
                             if (toRemove.TryGetValue(item, out o) && o != null)
                             {
-                                o.Properties.Add(new PSNoteProperty("Action", "Removed"));
+                                if (o.Properties["Action"] == null)
+                                    o.Properties.Add(new PSNoteProperty("Action", "Removed"));
                                 data.Add(o);
                             }
                         }
