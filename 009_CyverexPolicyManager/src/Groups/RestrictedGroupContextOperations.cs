@@ -82,9 +82,12 @@ namespace Cyverex.PolicyManager.Groups
 
             if (context.TargetSystem == VaSystemEnum.Office)
             {
-                // For cloud targets the reverse map is the same instance as the forward map, keyed
-                // by the caller's key, not by object id.
-                revMap = allGroups;
+                // For cloud targets the reverse map is built from the forward map, going from
+                // object id back to the caller's key.
+                foreach (var pair in allGroups)
+                {
+                    revMap[pair.Value] = pair.Key;
+                }
             }
 
             context.GroupsIdRemap = allGroups;
