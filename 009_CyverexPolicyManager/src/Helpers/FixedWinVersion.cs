@@ -10,7 +10,7 @@ namespace Cyverex.PolicyManager.Helpers
     /// </summary>
     class FixedWinVersion
     {
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OSVERSIONINFOEX
         {
             // The OSVersionInfoSize field must be set to Marshal.SizeOf(typeof(OSVERSIONINFOEX))
