@@ -211,13 +211,14 @@ namespace Cyverex.PolicyManager.Licenses
             {
                 if (currentUsage.TryGetValue(item.ServiceOption, out var serviceOption))
                 {
-                    if (!sortedSeverityCounters.TryGetValue(serviceOption.Severity, out var v))
+                    var severity = serviceOption.Severity ?? string.Empty;
+                    if (!sortedSeverityCounters.TryGetValue(severity, out var v))
                     {
-                        sortedSeverityCounters.Add(serviceOption.Severity, 1);
+                        sortedSeverityCounters.Add(severity, 1);
                     }
                     else
                     {
-                        sortedSeverityCounters[serviceOption.Severity] = ++v;
+                        sortedSeverityCounters[severity] = ++v;
                     }
                 }
             }
