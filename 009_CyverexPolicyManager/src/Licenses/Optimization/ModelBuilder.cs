@@ -144,9 +144,8 @@ namespace Cyverex.PolicyManager.Licenses.Optimization
             DateTime? targetDate = null;
             if(assignedPlans != null && assignedPlans.Count > 0)
             {
-                // Max of an empty sequence of DateTime throws. That happens when no plan has a
-                // date and would propagate out of Build, since this runs before the try block.
-                targetDate = assignedPlans.Select(a => a.AssignedDate).Where(a => a.HasValue).Select(a => a.Value).Max();
+                // Max over nullable dates gives null when no plan has a date.
+                targetDate = assignedPlans.Select(a => a.AssignedDate).Where(a => a.HasValue).Max();
             }
 
             // Days are rounded. For example, 29.6 days ago becomes 30, which with a threshold of
