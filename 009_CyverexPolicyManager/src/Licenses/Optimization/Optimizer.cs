@@ -96,7 +96,7 @@ namespace Cyverex.PolicyManager.Licenses.Optimization
                 {
                     // An option in the bundle counts against it when the bundle's tier is lower
                     // than the tier in use.
-                    if (item.CurrentTier.Level > ext.Tier.Level || item.Status == ServiceOptionUsageStatus.AssignedNewlyAndUsedPartially || item.Status == ServiceOptionUsageStatus.AssignedNewlyAndUnused)
+                    if (item.CurrentTier.Level > ext.Tier.Level)
                     {
                         loBunldeItem.Consideration = true;
                         score += context.GetServiceOptionMultiplier(item.Id);
