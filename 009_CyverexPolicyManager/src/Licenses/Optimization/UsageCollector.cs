@@ -183,9 +183,9 @@ namespace Cyverex.PolicyManager.Licenses.Optimization
 				}
 			}
 
-			// A usage of exactly 0 is treated like no data and never gets a tier, so an empty
-			// mailbox or drive is reported as Skipped rather than placed in the lowest tier.
-			Tier currentTier = used == 0 ? null : FindLongTier(used, so.ServiceOption.Tiers);
+			// A usage of exactly 0 is matched against the tiers like any other value, so an empty
+			// mailbox or drive is placed in the lowest tier rather than reported as Skipped.
+			Tier currentTier = FindLongTier(used, so.ServiceOption.Tiers);
 			if (currentTier == null)
 			{
 				item.Status = so.NewlyAssigned ? ServiceOptionUsageStatus.SkippedMissing : ServiceOptionUsageStatus.Skipped;
