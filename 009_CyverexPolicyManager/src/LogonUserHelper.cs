@@ -147,7 +147,7 @@ namespace Cyverex.PolicyManager
             if (!success)
             {
                 error = Marshal.GetLastWin32Error();
-                copySid = FreeSid(securityIdentifier);
+                Marshal.FreeHGlobal(securityIdentifier);
                 if (copySid != IntPtr.Zero)
                 {
                     error = Marshal.GetLastWin32Error();
@@ -177,7 +177,7 @@ namespace Cyverex.PolicyManager
             if (hr != 0)
             {
                 error = (int)LsaNtStatusToWinError(hr);
-                copySid = FreeSid(securityIdentifier);
+                Marshal.FreeHGlobal(securityIdentifier);
                 if (copySid != IntPtr.Zero)
                 {
                     error = Marshal.GetLastWin32Error();
@@ -199,7 +199,7 @@ namespace Cyverex.PolicyManager
 
             uint lsaResult = LsaClose(policyHandle);
             PolicyManagerWindowsService.GetLog().Trace("LsaAddAccountRights - lsaResult2:{0}", lsaResult);
-            copySid = FreeSid(securityIdentifier);
+            Marshal.FreeHGlobal(securityIdentifier);
             if (copySid != IntPtr.Zero)
             {
                 error = Marshal.GetLastWin32Error();
