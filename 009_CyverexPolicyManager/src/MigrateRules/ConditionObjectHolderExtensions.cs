@@ -64,9 +64,8 @@ namespace Cyverex.PolicyManager.MigrateRules
 
                 var hasGroup = false;
                 var groupId = Guid.Empty;
-                // Items with no field or no operator are skipped. isLast still uses the raw index,
-                // though, so a skipped final item leaves a trailing "-and"/"-or" and an unclosed
-                // group parenthesis.
+                // Items with no field or no operator are skipped. isLast is true when no later item
+                // will be written, so skipped trailing items add no link or open parenthesis.
                 for (var i = 0; i < conditionItems.Count(); i++)
                 {
                     var item = conditionItems[i];
@@ -81,7 +80,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                         continue;
                     }
 
-                    var isLast = i == conditionItems.Count() - 1;
+                    var isLast = !conditionItems.Skip(i + 1).Any(a => (!string.IsNullOrWhiteSpace(a.Field) || !string.IsNullOrWhiteSpace(a.FieldManualValue)) && !string.IsNullOrWhiteSpace(a.Operator));
 
                     var hasItemGroup = item.GroupId != Guid.Empty;
 
@@ -195,7 +194,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                         continue;
                     }
 
-                    var isLast = i == conditionItems.Count() - 1;
+                    var isLast = !conditionItems.Skip(i + 1).Any(a => (!string.IsNullOrWhiteSpace(a.Field) || !string.IsNullOrWhiteSpace(a.FieldManualValue)) && !string.IsNullOrWhiteSpace(a.Operator));
 
                     var hasItemGroup = item.GroupId != Guid.Empty;
                     if (hasItemGroup && !hasGroup)
