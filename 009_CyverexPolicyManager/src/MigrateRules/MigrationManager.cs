@@ -100,6 +100,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             {
                 throw new Exception(string.Format("Rule not found: {0}", newRuleTemplateId));
             }
+            newRuleTemplate = (PSQueryPolicyRule)PolicyRule.FromXml(newRuleTemplate.ToXml(false));
 
             PSQueryPolicyRule newRule = new PSQueryPolicyRule();
 
@@ -114,9 +115,8 @@ namespace Cyverex.PolicyManager.MigrateRules
             newRule.Notification = oldRule.Notification;
             
             
-            // These are reference assignments, so the new rule shares the template's list objects.
-            // For example, appending to newRule.PostCommands also changes the template instance
-            // returned by GetRulesList.
+            // The template was copied above, so the lists the new rule takes from it are its own
+            // and the cached template returned by GetRulesList stays unchanged.
             newRule.ActionCommands = newRuleTemplate.ActionCommands;
             newRule.QueryCommands = newRuleTemplate.QueryCommands;
             newRule.PreCommands = newRuleTemplate.PreCommands;
@@ -325,8 +325,8 @@ namespace Cyverex.PolicyManager.MigrateRules
                     _genSession.GetPowerShell().Commands.Clear();
                     _genSession.GetPowerShell().AddScript(migConfig.CustomMigrationName).Invoke();
 
-                    paramsNotMigrated = proxies.GetVariable("NotMigratedParams") as List<string>;
-                    errors = proxies.GetVariable("MigrationErrors") as List<string>;
+                    paramsNotMigrated = ToStringList(proxies.GetVariable("NotMigratedParams"));
+                    errors = ToStringList(proxies.GetVariable("MigrationErrors"));
                 }
             }
             catch (Exception e)
@@ -337,6 +337,34 @@ namespace Cyverex.PolicyManager.MigrateRules
             }
 
             return result && errors.Count == 0;
+        }
+
+        private static List<string> ToStringList(object value)
+        {
+            PSObject psValue = value as PSObject;
+            if (psValue != null)
+            {
+                value = psValue.BaseObject;
+            }
+            List<string> list = value as List<string>;
+            if (list != null)
+            {
+                return list;
+            }
+            if (value == null)
+            {
+                return new List<string>();
+            }
+            if (value is string)
+            {
+                return new List<string>() { (string)value };
+            }
+            System.Collections.IEnumerable items = value as System.Collections.IEnumerable;
+            if (items != null)
+            {
+                return items.Cast<object>().Where(o => o != null).Select(o => o.ToString()).ToList();
+            }
+            return new List<string>() { value.ToString() };
         }
 
         /// <summary>
