@@ -44,9 +44,9 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             if (newVar == null)
             {
-                // A variable created here takes the old Id, not the new name, so a later lookup by
-                // the new name will not find it when the two names differ.
-                newVar = new ExtSetVal() { Id = oldVar.Id };
+                // A variable created here takes the new name, so a later lookup by the new name
+                // finds it.
+                newVar = new ExtSetVal() { Id = migrateVariableContext.NewName };
                 newVariables.Add(newVar);
             }
 
@@ -80,7 +80,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             if (newVar == null)
             {
-                newVar = new ExtSetVal() { Id = oldVar.Id, Val = "$null" };
+                newVar = new ExtSetVal() { Id = migrateVariableContext.NewName, Val = "$null" };
                 newVariables.Add(newVar);
             }
 
@@ -118,7 +118,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             if (newVar == null)
             {
-                newVar = new ExtSetVal() { Id = oldVar.Id, Val = "$null" };
+                newVar = new ExtSetVal() { Id = migrateVariableContext.NewName, Val = "$null" };
                 newVariables.Add(newVar);
             }
 
