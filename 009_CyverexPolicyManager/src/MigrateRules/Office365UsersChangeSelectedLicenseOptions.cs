@@ -129,9 +129,9 @@ namespace Cyverex.PolicyManager.MigrateRules
             // An existing entry is looked up by the new name, ignoring case, and is overwritten
             // below if found.
             var newVar = newVariables?.FirstOrDefault(a => System.StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
-            // A variable created here takes oldVar's id.
+            // A variable created here takes the new name as its id.
             if (newVar == null)
-                newVariables.Add(newVar = new ExtSetVal { Id = oldVar.Id });
+                newVariables.Add(newVar = new ExtSetVal { Id = migrateVariableContext.NewName });
 
 
             // The action comes from the old rule's action variables, not from oldVar. That is why
