@@ -167,14 +167,14 @@ namespace Cyverex.PolicyManager.MigrateRules
     /// </summary>
     private void MigrateServiceAction(PSQueryPolicyRule oldRule, MigrateContext migrateContext, MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables)
     {
-      // The lookup uses NewName, but a new entry takes the old id. A later call therefore will not
-      // find the entry it made here. If newVariables is null, the lookup is skipped and Add
+      // The lookup and a new entry both use NewName, so a later call finds the entry it made here.
+      // If newVariables is null, the lookup is skipped and Add
       // throws.
       var var = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
       if (var == null)
         newVariables.Add(var = new ExtSetVal
         {
-          Id = oldVar.Id
+          Id = migrateVariableContext.NewName
         });
 
 
