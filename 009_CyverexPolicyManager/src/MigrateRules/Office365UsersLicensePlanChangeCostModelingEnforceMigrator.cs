@@ -219,13 +219,13 @@ namespace Cyverex.PolicyManager.MigrateRules
     /// </summary>
     private void MigrateFormEnabledFilter(MigrateContext migrateContext, MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables)
     {
-      // The entry is found by NewName but created under the old id, so a later lookup by NewName
-      // misses it. A null newVariables makes Add throw.
+      // The entry is found and created under NewName.
+      // A null newVariables makes Add throw.
       var var = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
       if (var == null)
         newVariables.Add(var = new ExtSetVal
         {
-          Id = oldVar.Id
+          Id = migrateVariableContext.NewName
         });
 
       if (StringComparer.OrdinalIgnoreCase.Equals("All", oldVar.Val))
@@ -255,13 +255,13 @@ namespace Cyverex.PolicyManager.MigrateRules
     /// </summary>
     private void MigrateSelectedLicenseOptions(MigrateContext migrateContext, MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables)
     {
-      // The same find-or-create pattern as above: it looks up by NewName but adds under the old
-      // id.
+      // The same find-or-create pattern as above: it looks up and adds under
+      // NewName.
       var var = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
       if (var == null)
         newVariables.Add(var = new ExtSetVal
         {
-          Id = oldVar.Id
+          Id = migrateVariableContext.NewName
         });
 
       var migrator = new LicenseFilterMigrator(GetModernLicenseCache(migrateContext));
