@@ -93,9 +93,8 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                // The created variable takes the old Id, not NewName, so a later lookup by NewName
-                // will not find it unless the two are equal.
-                newVal = new ExtSetVal() { Id = oldVar.Id }; newVariables.Add(newVal);
+                // The created variable takes NewName, so a later lookup by NewName finds it.
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName }; newVariables.Add(newVal);
             }
 
             string oldVarValue = oldVar.Val;
@@ -130,7 +129,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                newVal = new ExtSetVal() { Id = oldVar.Id, Val = "$null" }; newVariables.Add(newVal);
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName, Val = "$null" }; newVariables.Add(newVal);
             }
 
             if (ConditionObjectHolder.IsCondition(oldValue))
@@ -148,7 +147,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                newVal = new ExtSetVal() { Id = oldVar.Id };  newVariables.Add(newVal);
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName };  newVariables.Add(newVal);
             }
 
             string oldVarValue = oldVar.Val;
@@ -193,7 +192,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                newVal = new ExtSetVal() { Id = oldVar.Id }; newVariables.Add(newVal);
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName }; newVariables.Add(newVal);
             }
 
             // Old license cache
@@ -214,7 +213,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                newVal = new ExtSetVal() { Id = oldVar.Id }; newVariables.Add(newVal);
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName }; newVariables.Add(newVal);
             }
 
             // False is kept as "$False". Every other value, including null, becomes "($null)".
@@ -231,7 +230,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                newVal = new ExtSetVal() { Id = oldVar.Id }; newVariables.Add(newVal);
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName }; newVariables.Add(newVal);
             }
 
             // The meaning flips here: true in the old rule gives "$False" in the new one, and
@@ -249,7 +248,7 @@ namespace Cyverex.PolicyManager.MigrateRules
             ExtSetVal newVal = newVariables?.FirstOrDefault(a => StringComparer.OrdinalIgnoreCase.Equals(a.Id, migrateVariableContext.NewName));
             if (newVal == null)
             {
-                newVal = new ExtSetVal() { Id = oldVar.Id }; newVariables.Add(newVal);
+                newVal = new ExtSetVal() { Id = migrateVariableContext.NewName }; newVariables.Add(newVal);
             }
 
             string oldVarValue = oldVar.Val;

@@ -152,9 +152,9 @@ namespace Cyverex.PolicyManager.MigrateRules
         }
 
         /// <summary>
-        /// Looks for an existing target under NewName, but a newly created one takes the old Id.
+        /// Looks for an existing target under NewName, and a newly created one takes NewName too.
         /// When the names differ, for example FormCMDFilter to FormADFilter, the added variable
-        /// keeps the old id.
+        /// gets the new id.
         /// </summary>
         protected void MigrateVariableAsIs(MigrateContext migrateContext, MigrateVariableContext migrateVariableContext, ExtSetVal oldVar, List<ExtSetVal> newVariables)
         {
@@ -162,7 +162,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             if (newVar == null)
             {
-                newVar = new ExtSetVal() { Id = oldVar.Id };
+                newVar = new ExtSetVal() { Id = migrateVariableContext.NewName ?? oldVar.Id };
                 newVariables.Add(newVar);
             }
 
@@ -179,7 +179,7 @@ namespace Cyverex.PolicyManager.MigrateRules
 
             if (newVar == null)
             {
-                newVar = new ExtSetVal() { Id = oldVar.Id };
+                newVar = new ExtSetVal() { Id = migrateVariableContext.NewName ?? oldVar.Id };
                 newVariables.Add(newVar);
             }
 
