@@ -528,10 +528,9 @@ namespace Cyverex.PolicyManager
         }
 
         /// <summary>
-        /// Masks the value of the first match of each key in CPSHost.ExcludeFromLog, matched
+        /// Masks the value of every match of each key in CPSHost.ExcludeFromLog, matched
         /// without regard to case as "key":". For example "pwd":"abc", becomes "pwd":"***",. A
-        /// value is found by the next `",` or, failing that, the next quote. Later matches of the
-        /// same key are left as they are.
+        /// value is found by the next `",` or, failing that, the next quote.
         /// </summary>
         public static string CutPwdFromJson(string strIn)
         {
@@ -544,7 +543,7 @@ namespace Cyverex.PolicyManager
                 {
                     var part1 = @"""" + s1 + @""":""";
                     var posPwd = str.IndexOf(part1, StringComparison.OrdinalIgnoreCase);
-                    if (posPwd != -1)
+                    while (posPwd != -1)
                     {
                         var secondquotes = posPwd + part1.Length;
                         var lastquotes = str.IndexOf(@""",", secondquotes, StringComparison.Ordinal);
@@ -579,6 +578,7 @@ namespace Cyverex.PolicyManager
                                 }
                             }
                         }
+                        posPwd = str.IndexOf(part1, secondquotes, StringComparison.OrdinalIgnoreCase);
                     }
                 }
 
