@@ -72,6 +72,7 @@ namespace Cyverex.PolicyManager
                     // A template with an empty RuleId cannot be matched to a stored rule, so it is
                     // skipped.
                     if (br.RuleId == Guid.Empty) continue;
+                    if (newRules.Contains(br.RuleId)) continue;
 
                     // An untouched copy of the template, taken before br is changed below. The
                     // reusable-actions upgrade reads its ReusableActions.
@@ -138,8 +139,8 @@ namespace Cyverex.PolicyManager
                                 // For rules listed in UpgradePostRunRulesList, a stored
                                 // UpgradeCode below the listed code clears the related rules to
                                 // run, and xclear passes that reset on to UpdateRelatedWebRules.
-                                // This reads r.WebFormDefinition.UpgradeCode with no null check.
-                                if (SharedGuids.UpgradePostRunRulesList.ContainsKey(br.RuleId) && r.WebFormDefinition.UpgradeCode < SharedGuids.UpgradePostRunRulesList[br.RuleId])
+                                // A stored rule with no WebFormDefinition is not cleared here.
+                                if (SharedGuids.UpgradePostRunRulesList.ContainsKey(br.RuleId) && r.WebFormDefinition != null && r.WebFormDefinition.UpgradeCode < SharedGuids.UpgradePostRunRulesList[br.RuleId])
                                 {
                                     r.RelatedRulesToRun = new List<CmdLetCommand>();
                                     xclear = true;
@@ -152,9 +153,9 @@ namespace Cyverex.PolicyManager
                                 .Trace($"CreateBrFromExtensions>> RuleID: {br.RuleId} already exists. Upgrade it.");
                             // The stored rule is copied into recRules before it is deleted,
                             // because every later restore of user settings reads from this copy. A
-                            // second template with the same RuleId would throw here, since Add
-                            // does not allow duplicate keys.
-                            recRules.Add(existsRule.RuleId, ObjectCopier.Clone(existsRule));
+                            // second template with the same RuleId sets the copy of the same
+                            // stored rule again.
+                            recRules[existsRule.RuleId] = ObjectCopier.Clone(existsRule);
                             // If the delete fails, the stored rule stays in place and the template
                             // is not added. The copy in recRules is kept, so the rule is still
                             // named in the event log.
@@ -451,9 +452,9 @@ namespace Cyverex.PolicyManager
                                             {
                                                 if (br.RuleId.CompareTo(SharedGuids.Office365UsersWebPickerRuleId) == 0 || br.RuleId.CompareTo(SharedGuids.Office365GroupsWebPickerRuleId) == 0)
                                                 {
-                                                    // This reads WebFormDefinition with no null check,
-                                                    // unlike the checks around it.
-                                                    if (recRules[br.RuleId].WebFormDefinition.UpgradeCode < 40)
+                                                    // A stored rule with no WebFormDefinition keeps its value,
+                                                    // like the checks around it.
+                                                    if (recRules[br.RuleId].WebFormDefinition != null && recRules[br.RuleId].WebFormDefinition.UpgradeCode < 40)
                                                     {
                                                         oldVal = b.Val;
                                                     }
