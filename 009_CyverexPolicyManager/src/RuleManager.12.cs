@@ -133,12 +133,10 @@ namespace Cyverex.PolicyManager
                                     PolicyRule exist = exRules.Find(r => r.RuleId == br.RuleId);
 
                                     // An existing Action rule is upgraded by deleting it and
-                                    // adding it again. enforceDelete is false, so DeleteRule
-                                    // throws if the rule id belongs to any loaded module. The
-                                    // outer catch logs that exception and ends all remaining
-                                    // imports. onUpgarde is also false, so references to the rule
-                                    // in other rules, attribute policies and the UsersScope role
-                                    // are removed as well.
+                                    // adding it again. enforceDelete is true, so DeleteRule does
+                                    // not refuse a rule id that belongs to a loaded module.
+                                    // onUpgarde is also true, so references to the rule in other
+                                    // rules, attribute policies and the UsersScope role are kept.
                                     if (exist != null && br.Type == RuleTypeHandleEnum.Action)
                                     {
                                         PolicyManagerWindowsService.GetLog().Trace(
@@ -146,7 +144,7 @@ namespace Cyverex.PolicyManager
 
                                         // If the delete returns false, the rule is skipped and the
                                         // old copy stays in place.
-                                        if (DeleteRule(br.RuleId, false, false) == false)
+                                        if (DeleteRule(br.RuleId, true, true) == false)
                                             continue;
 
                                         exist = null;
