@@ -563,7 +563,9 @@ namespace Cyverex.PolicyManager
                 try
                 {
                     var sar = rc.RuleManager.PsSessionManager.DoJob(ActionCommandEnum.WebCommand, FromPolicyRunContext(rc));
-                    awr.OpResult = sar.WebCommandResults;
+                    awr.OpResult = sar != null && sar.WebCommandResults != null
+                        ? sar.WebCommandResults
+                        : new WebCommandResults { AsyncId = rc.Task.AsyncId, Message = "Error", OperationStatus = OperationStatusEnum.Error, JsonResultData = "[]" };
                 }
                 catch (Exception ex)
                 {
