@@ -92,7 +92,7 @@ namespace Cyverex.PolicyManager
                                 }
                                 else
                                 {
-                                    var errosStr = item.ErrorDetails;
+                                    var errosStr = System.Web.HttpUtility.JavaScriptStringEncode(item.ErrorDetails);
                                     res.OpResult = new WebCommandResults()
                                     {
                                         AsyncId = asyncIdObj.Val,
