@@ -262,10 +262,10 @@ namespace Cyverex.PolicyManager
                         {
                             //cache
                             powerShell.Commands.Clear();
-                            // This is the new-rule path. The fixed Utils_SQL* variables are used,
-                            // so the cache key is always built from SQL variables, even when
-                            // info.IsOrcale is set.
-                            powerShell.Commands.AddScript(string.Format(@"Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_SQLInstance -DatabaseName $Utils_SQLDatabase -Credential $Utils_SQLCredentials"));
+                            // This is the new-rule path. The fixed Utils_SQL* or Utils_Oracle*
+                            // variables are used, matching info.IsOrcale, as the editing path
+                            // builds the key from the rule's own variables.
+                            powerShell.Commands.AddScript(info.IsOrcale ? string.Format(@"Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_OracleInstance -DatabaseName $Utils_OracleDatabase -Credential $Utils_OracleCredentials") : string.Format(@"Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_SQLInstance -DatabaseName $Utils_SQLDatabase -Credential $Utils_SQLCredentials"));
                             Collection<PSObject> psObjects2 = powerShell.Invoke();
                             powerShell.Commands.Clear();
                             string cacheKey = string.Empty;
@@ -379,8 +379,8 @@ namespace Cyverex.PolicyManager
                 // a hit costs no script run.
                 MSGraphReportsPickerCache.TryGetValue(swaggerUrl, out value);
             }
-            // Only a non-null list counts as a hit. A cached empty list is still returned and is
-            // never refreshed.
+            // Only a non-null list counts as a hit. An empty list is never cached, so it is
+            // fetched again on the next call.
             if (value != null)
             {
                 return value;
@@ -443,8 +443,8 @@ namespace Cyverex.PolicyManager
                         powerShell.Commands.Clear();
                         powerShell.Commands.AddScript(string.Format(@"GetMsGraphReportList ""{0}""", swaggerUrl));
                         var psObjects = powerShell.Invoke();
-                        // An empty run still reaches the code below, so an empty list is cached
-                        // for later calls.
+                        // An empty run still reaches the code below, but an empty list is not
+                        // cached for later calls.
                         if (psObjects == null)
                         {
                             return new List<MsGraphReportItem>();
@@ -477,7 +477,10 @@ namespace Cyverex.PolicyManager
                         {
                             // The cached list is the same instance returned to every caller. A
                             // caller that changes it changes the cached copy too.
-                            MSGraphReportsPickerCache[swaggerUrl] = result;
+                            if (result.Count > 0)
+                            {
+                                MSGraphReportsPickerCache[swaggerUrl] = result;
+                            }
                         }
                         // This return leaves before ClearInitialVaraibles runs, but the finally
                         // block still disposes the session.
