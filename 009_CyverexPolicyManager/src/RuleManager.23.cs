@@ -53,7 +53,7 @@ namespace Cyverex.PolicyManager
             if (rule == null)
                 return previewResDataEmpty;
 
-            var retPolicy = (PSQueryPolicyRule)rule;
+            var retPolicy = rule as PSQueryPolicyRule;
 
             if (IsLyncSessionCheckRequired(rule))
                 DoLyncSessionValidate(session);
