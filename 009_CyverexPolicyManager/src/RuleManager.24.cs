@@ -95,7 +95,7 @@ namespace Cyverex.PolicyManager
                                 foreach (string vs in p.SharedPossibleValues)
                                 {
 
-                                    var sh = e.SharedPossibleValues.Find(x => x.SharedId == vs);
+                                    var sh = e.SharedPossibleValues?.Find(x => x.SharedId == vs);
                                     if (sh != null && sh.ExtendedPossibleValues != null && sh.ExtendedPossibleValues.Count > 0)
                                     {
                                         if (!ret.ContainsKey(p.Id))
@@ -139,11 +139,13 @@ namespace Cyverex.PolicyManager
                             {
                                 if (pvO.ExtendedPossibleValues != null && pvO.ExtendedPossibleValues.Count > 0)
                                 {
+                                    if (!PvBook.ContainsKey(pvO.Id))
+                                        PvBook[pvO.Id] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                                     if (pvO.ReplacePossibleValues)
-                                        PvBook[kvp.Key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // delete old data
+                                        PvBook[pvO.Id] = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // delete old data
                                     foreach (AdvPv av in pvO.ExtendedPossibleValues)
                                     {
-                                        PvBook[kvp.Key].Add(av.Value);
+                                        PvBook[pvO.Id].Add(av.Value);
                                     }
                                 }
 
@@ -164,7 +166,7 @@ namespace Cyverex.PolicyManager
                                                     if (!PvBook.ContainsKey(pvO.Id))
                                                         PvBook[pvO.Id] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                                                     if (pvO.ReplacePossibleValues)
-                                                        PvBook[kvp.Key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // delete old data
+                                                        PvBook[pvO.Id] = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // delete old data
                                                     foreach (AdvPv av in sh.ExtendedPossibleValues)
                                                     {
                                                         PvBook[pvO.Id].Add(av.Value);
