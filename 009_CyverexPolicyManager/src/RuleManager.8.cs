@@ -166,8 +166,7 @@ namespace Cyverex.PolicyManager
                     if (src.RuleId.CompareTo(Guid.Parse("c0bb82a2-c44e-4a71-b4f6-b564f8a45c02")) == 0 ||
                         src.RuleId.CompareTo(Guid.Parse("da7cea67-c0ed-4c0f-9746-b53eaca10e14")) == 0)
                     {
-                        // The rule's WebFormDefinition is read here without a null check.
-                        if (tr.WebFormDefinition.UpgradeCode < 43)
+                        if (tr.WebFormDefinition != null && tr.WebFormDefinition.UpgradeCode < 43)
                         {
                             if (src.QueryVarVals.Find(o => o.Id.CompareTo("e97622e6-1011-4bf9-8af3-968df474cf87") == 0) != null)
                             {
