@@ -163,7 +163,7 @@ namespace Cyverex.PolicyManager
                                                 adsLargeInteger,
                                                 null);
 
-                return ((Int64)hp * 4294967296) + (Int64)lp;
+                return ((Int64)hp * 4294967296) + (Int64)(uint)lp;
             }
 
             return 0;
