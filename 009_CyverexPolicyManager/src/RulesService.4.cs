@@ -280,9 +280,14 @@ namespace Cyverex.PolicyManager
             var groupsGuid = groups.Select(rl => rl.RuleId).ToList();
 
             PolicyManagerWindowsService.GetLog().Trace("GetRecords>>");
-            var changeRecords = _ruleManager.DbManager.GetRunHistoryRecords(null, limit)
+            var changeRecords = _ruleManager.DbManager.GetRunHistoryRecords(null, -1)
                 .Where(r => rulesGuid.Contains(r.RuleId) || groupsGuid.Contains(r.RuleId))
                 .ToList();
+
+            if (limit > 0)
+            {
+                changeRecords = changeRecords.OrderByDescending(r => r.Id).Take(limit).ToList();
+            }
 
             foreach (var record in changeRecords)
             {
