@@ -427,6 +427,19 @@ namespace Cyverex.PolicyManager
         public List<PpObj> PreviewGroupRules(List<CmdLetCommand> commands, RuleExecutionContext context)
         {
             var execContext = ExecutionOperationContext.GetExecutionOperationContext();
+            if (!execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator)
+                && !execContext.AccessList.RoleType.HasFlag(Common.RoleTypeEnum.DiIncOper) && !execContext.AccessList.RoleType.HasFlag(Common.RoleTypeEnum.DiOper))
+            {
+                if (execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.DesktopUser) ||
+                    execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.ServiceDeskOperator))
+                {
+                    if (execContext.AccessList.AllowedExtensions.Count == 0)
+                        throw new FaultException(Resource.Error_AccessDenied);
+                }
+                else
+                    throw new FaultException(Resource.Error_AccessDenied);
+            }
+
             try
             {
                 var res = new List<PpObj>();
