@@ -708,7 +708,7 @@ namespace Cyverex.PolicyManager
 											{
 												// A null value removes the parameter from the
 												// immediate request. A key that is not present
-												// throws, and the catch below only logs it.
+												// throws, and the catch below fails the request.
 												if (k.Value == null)
 												{
 													//assume it to be removed
@@ -736,6 +736,13 @@ namespace Cyverex.PolicyManager
 					catch (Exception ae)
 					{
 						PolicyManagerWindowsService.GetLog().Trace(ae, "RunReusableActionRule>>");
+						return new WebCommandResults()
+						{
+							Message = "Approval data could not be processed.",
+							JsonResultData = "[]",
+							OperationStatus = OperationStatusEnum.Error,
+							AsyncId = null
+						};
 					}
 
 					//check if there are ony approval operations
@@ -1088,6 +1095,13 @@ namespace Cyverex.PolicyManager
 						catch (Exception ex)
 						{
 							PolicyManagerWindowsService.GetLog().Trace(ex, "WebActionApproveOrReject>");
+							return new WebCommandResults()
+							{
+								Message = "Approved action could not be executed.",
+								JsonResultData = "[]",
+								OperationStatus = OperationStatusEnum.Error,
+								AsyncId = null
+							};
 						}
 
 						PolicyManagerWindowsService.GetLog().Trace("RunReusableActionRule<<, RuleId:{0}", ruleId.ToString());
