@@ -296,9 +296,20 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                if (_messageReceived != null)
+                var messageReceived = _messageReceived;
+                if (messageReceived != null)
                 {
-                    _messageReceived(Message);
+                    foreach (var handler in messageReceived.GetInvocationList())
+                    {
+                        try
+                        {
+                            handler.DynamicInvoke(Message);
+                        }
+                        catch (Exception ex)
+                        {
+                            PolicyManagerWindowsService.GetLog().Trace(ex, "SendMessage>>");
+                        }
+                    }
                 }
             }
             catch (Exception ex)
@@ -315,7 +326,17 @@ namespace Cyverex.PolicyManager
                 {
                     if (_updateServiceStatus != null)
                     {
-                        _updateServiceStatus(status);
+                        foreach (var handler in _updateServiceStatus.GetInvocationList())
+                        {
+                            try
+                            {
+                                handler.DynamicInvoke(status);
+                            }
+                            catch (Exception ex)
+                            {
+                                PolicyManagerWindowsService.GetLog().Trace(ex, "SendMessage>>");
+                            }
+                        }
                     }
                 }
             }
