@@ -409,8 +409,7 @@ namespace Cyverex.PolicyManager
         {
             ExecutionOperationContext execContext = ExecutionOperationContext.GetExecutionOperationContext();
             
-            if (!execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator)
-                && !execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.ReadOnlyAdministrator))
+            if (!execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.Administrator))
             {
                 //check initiator
                 if (execContext.AccessList.RoleType.HasFlag(RoleTypeEnum.ExecuteRule))
