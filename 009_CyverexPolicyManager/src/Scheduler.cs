@@ -82,7 +82,13 @@ namespace Cyverex.PolicyManager
 		public static bool IsEqual(PmSchedule obj1, PmSchedule obj2)
 		{
 			return obj1.StartDateTime == obj2.StartDateTime
+				&& obj1.IsDisabled == obj2.IsDisabled
 				&& obj1.ScheduleType == obj2.ScheduleType
+				&& obj1.Hourly.EveryHours == obj2.Hourly.EveryHours
+				&& obj1.Hourly.EveryMinutes == obj2.Hourly.EveryMinutes
+				&& obj1.Daily.EveryDays == obj2.Daily.EveryDays
+				&& obj1.Weekly.EveryWeeks == obj2.Weekly.EveryWeeks
+				&& obj1.Weekly.WeekDays == obj2.Weekly.WeekDays
 				&& PmMonthlySchedule.IsEqual(obj1.Monthly, obj2.Monthly);
 		}
 
@@ -190,13 +196,16 @@ namespace Cyverex.PolicyManager
 
 						int dwMod = weeks % this.Weekly.EveryWeeks;
 						if (dwMod > 0)
+						{
 							weeks += this.Weekly.EveryWeeks - dwMod;
+							days = 0;
+						}
 
-						DateTime weekStart = this.StartDateTime.AddDays(7 * weeks + days);
+						DateTime weekStart = this.StartDateTime.AddDays(7 * weeks);
 
 						//.................................................
 
-						for (int i = 0; i < 7; i++)
+						for (int i = days; i < 7; i++)
 						{
 							DateTime next = weekStart.AddDays(i);
 							PmWeekDayEnum weekDay = PmWeeklySchedule.FromDayOfWeek(next.DayOfWeek);
@@ -207,14 +216,19 @@ namespace Cyverex.PolicyManager
 							}
 						}
 
-						//if failed, try first day in next week
+						//if failed, try days in next active week
 						if (result == null)
 						{
-							DateTime next = weekStart.AddDays(7 * this.Weekly.EveryWeeks);
-							PmWeekDayEnum nextWeekDay = PmWeeklySchedule.FromDayOfWeek(next.DayOfWeek);
-							if (now < next && (nextWeekDay & this.Weekly.WeekDays) == nextWeekDay)
+							DateTime nextWeekStart = weekStart.AddDays(7 * this.Weekly.EveryWeeks);
+							for (int i = 0; i < 7; i++)
 							{
-								result = next;
+								DateTime next = nextWeekStart.AddDays(i);
+								PmWeekDayEnum nextWeekDay = PmWeeklySchedule.FromDayOfWeek(next.DayOfWeek);
+								if (now < next && (nextWeekDay & this.Weekly.WeekDays) == nextWeekDay)
+								{
+									result = next;
+									break;
+								}
 							}
 						}
 					}
@@ -289,7 +303,9 @@ namespace Cyverex.PolicyManager
 								{
 									// use different month:
 									int oldMonth = month;
-									month = Get_NextMonth(month, Monthly.MonthNumbers, out nextYear);
+									bool wrapped;
+									month = Get_NextMonth(month, Monthly.MonthNumbers, out wrapped);
+									nextYear = nextYear || wrapped;
 									if (oldMonth == month)
 									{
 										// This means we cannot find any month that has a valid date with that day.

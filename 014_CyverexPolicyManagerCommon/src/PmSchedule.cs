@@ -52,7 +52,11 @@ namespace Cyverex.PolicyManager.Common
 
         public static bool IsEqual(PmSchedule obj1, PmSchedule obj2)
         {
-            return obj1.StartDateTime == obj2.StartDateTime && obj1.ScheduleType == obj2.ScheduleType && PmMonthlySchedule.IsEqual(obj1.Monthly, obj2.Monthly);
+            return obj1.StartDateTime == obj2.StartDateTime && obj1.IsDisabled == obj2.IsDisabled && obj1.ScheduleType == obj2.ScheduleType
+                && obj1.Hourly.EveryHours == obj2.Hourly.EveryHours && obj1.Hourly.EveryMinutes == obj2.Hourly.EveryMinutes
+                && obj1.Daily.EveryDays == obj2.Daily.EveryDays
+                && obj1.Weekly.EveryWeeks == obj2.Weekly.EveryWeeks && obj1.Weekly.WeekDays == obj2.Weekly.WeekDays
+                && PmMonthlySchedule.IsEqual(obj1.Monthly, obj2.Monthly);
         }
 
         [XmlIgnore]
@@ -159,13 +163,14 @@ namespace Cyverex.PolicyManager.Common
                         if (div > 0)
                         {
                             weekIntervalCount += Weekly.EveryWeeks - div;
+                            dayIntervalCount = 0;
                         }
 
                         // Calculate the start datetime of the iteration near to now date
-                        var iterationStartDatetime = startDatetime.AddDays(7 * weekIntervalCount + dayIntervalCount);
+                        var iterationStartDatetime = startDatetime.AddDays(7 * weekIntervalCount);
 
-                        // Lookup for the nearest date day by day (next 7 days)
-                        for (var dayInc = 0; dayInc < 7; dayInc++)
+                        // Lookup for the nearest date day by day (rest of this active week)
+                        for (var dayInc = dayIntervalCount; dayInc < 7; dayInc++)
                         {
                             var d = iterationStartDatetime.AddDays(dayInc);
                             var weekDay = PmWeeklySchedule.FromDayOfWeek(d.DayOfWeek);
@@ -176,14 +181,18 @@ namespace Cyverex.PolicyManager.Common
                             }
                         }
 
-                        // Calculate the nearest date day by day (this next week)
+                        // Calculate the nearest date day by day (next active week)
                         if (nextTime == null)
                         {
-                            var d = iterationStartDatetime.AddDays(7 * Weekly.EveryWeeks);
-                            var weekDay = PmWeeklySchedule.FromDayOfWeek(d.DayOfWeek);
-                            if (now < d && (weekDay & Weekly.WeekDays) == weekDay)
+                            for (var dayInc = 0; dayInc < 7; dayInc++)
                             {
-                                nextTime = d;
+                                var d = iterationStartDatetime.AddDays(7 * Weekly.EveryWeeks + dayInc);
+                                var weekDay = PmWeeklySchedule.FromDayOfWeek(d.DayOfWeek);
+                                if (now < d && (weekDay & Weekly.WeekDays) == weekDay)
+                                {
+                                    nextTime = d;
+                                    break;
+                                }
                             }
                         }
                     }
@@ -251,7 +260,8 @@ namespace Cyverex.PolicyManager.Common
                                     // The day range of the  month is probably wrong.
                                     // Move to the next normalized month.
                                     var monthBefore = normalMonth;
-                                    normalMonth = GetNextMonth(normalMonth, Monthly.MonthNumbers, out needChangeMonth);
+                                    normalMonth = GetNextMonth(normalMonth, Monthly.MonthNumbers, out var wrapped);
+                                    needChangeMonth = needChangeMonth || wrapped;
                                     if (monthBefore == normalMonth)
                                     {
                                         // Got the same month number => exit
