@@ -164,14 +164,14 @@ namespace Cyverex.PolicyManager.Security
 			{
 				// Each domain is searched on its own thread-pool task; all share one
 				// FindInDomainData, so the first domain to find a match cancels the token, and
-				// tasks that have not yet started are skipped or stop before FindAll.
-				var task = Task.Run(() => FindUserInDomainAsync(managedDomain, winAnchor, anchorValue, domainData), domainData.cts.Token);
+				// tasks that have not yet reached FindAll skip it.
+				var task = Task.Run(() => FindUserInDomainAsync(managedDomain, winAnchor, anchorValue, domainData));
 				tasks.Add(task);
 			}
 
 			// WhenAll does not throw for per-domain failures because FindUserInDomainAsync logs
-			// and swallows its own exceptions; a task cancelled before it starts would still
-			// surface here as a TaskCanceledException.
+			// and swallows its own exceptions; the tasks are not bound to the token, so
+			// cancellation does not surface here either.
 			await Task.WhenAll(tasks);
 			// The bag is unordered, so if two domains both match before cancellation lands, which
 			// one's claims are returned is not fixed.
@@ -621,7 +621,7 @@ namespace Cyverex.PolicyManager.Security
 			  .AddParameter("Identity", dn)
 			  .AddParameter("Properties", new[]
 			  {
-				  "objectSid", "tokenGroups", "tokenGroupsNoGCAcceptable"
+				  "objectSid", "tokenGroups", "tokenGroupsNoGCAcceptable", "userPrincipalName"
 			  });
 			if (!string.IsNullOrWhiteSpace(domain.Dc))
 			{
@@ -647,7 +647,7 @@ namespace Cyverex.PolicyManager.Security
 			  .AddParameter("LDAPFilter", $"(&(objectSid={EscapeLdapFilterValue(sid)}))")
 			  .AddParameter("Properties", new[]
 			  {
-				  "objectSid", "tokenGroups", "tokenGroupsNoGCAcceptable"
+				  "objectSid", "tokenGroups", "tokenGroupsNoGCAcceptable", "userPrincipalName"
 			  });
 			if (!string.IsNullOrWhiteSpace(domain.Dc))
 			{
