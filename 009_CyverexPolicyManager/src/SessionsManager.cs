@@ -764,6 +764,11 @@ namespace Cyverex.PolicyManager
                 // callers cannot both see room below the limit and both start a worker.
                 lock (_syncCreateNewSession)
                 {
+                    lock (_sessionsInfo)
+                    {
+                        allActiveFull = SessionsInfo.Count(w => w.State != SessionState.Fault && w.InitInfo.SessionFlags.HasFlag(SessionFlagsEnum.DoNotUseLimited));
+                        allActiveLimited = SessionsInfo.Count(w => w.State != SessionState.Fault && w.InitInfo.SessionFlags.HasFlag(SessionFlagsEnum.AllowUsingLimited));
+                    }
                     if (!limited)
                     {
                         if (allActiveFull < AllExtensionIncludedSession)
