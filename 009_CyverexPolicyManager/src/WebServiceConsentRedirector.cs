@@ -53,9 +53,18 @@ namespace Cyverex.PolicyManager
 
 		private void Listen()
 		{
-			_listener = new HttpListener();
-			_listener.Prefixes.Add("http://localhost:" + _port + "/");
-			_listener.Start();
+			try
+			{
+				_listener = new HttpListener();
+				_listener.Prefixes.Add("http://localhost:" + _port + "/");
+				_listener.Start();
+			}
+			catch (Exception ex)
+			{
+				PolicyManagerWindowsService.GetLog().Trace(ex, "WebServiceConsentRedirector|Listen>>");
+
+				return;
+			}
 
 			while (true)
 			{
