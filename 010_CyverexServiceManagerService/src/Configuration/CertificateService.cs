@@ -65,14 +65,14 @@ namespace Cyverex.ServiceManager.Service.Configuration
         {
             var items = new List<certificate>();
             var locations = new[] { StoreLocation.LocalMachine };
-            var uses = new[] { StoreName.My.ToString(), "Web Hosting" };
+            var uses = new[] { StoreName.My.ToString(), "WebHosting" };
             X509KeyUsageFlags flags = X509KeyUsageFlags.KeyEncipherment;
 
-            // Windows 11 and later look for the signature bits as well as KeyEncipherment.
+            // Windows 11 and later look for the digital signature bit as well as KeyEncipherment.
             // Certificates made by CreateCertificate carry all three, so they match either way.
             if (systemEnvironment.OsVersion.IsWindows11OrLater())
             {
-                flags |= X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature;
+                flags |= X509KeyUsageFlags.DigitalSignature;
             }
 
             foreach (var location in locations)
