@@ -78,8 +78,8 @@ namespace Cyverex.ServiceManager.Service.Configuration
                     // Later upgrades use the saved preserved copy as the baseline.
                     if (!File.Exists(preservedAppconfig))
                     {
-                        // The current file is moved to the preserved copy before the merged result
-                        // is written over it. Deleting the original last means the patch runs once
+                        // The delivered original is copied to the preserved copy before the merged
+                        // result is written. Deleting the original last means the patch runs once
                         // per delivered original.
                         result = PatchConfigFile(currentAppConfig, originalAppConfig, currentAppConfig);
                     }
@@ -89,7 +89,7 @@ namespace Cyverex.ServiceManager.Service.Configuration
                     }
 
                     // backup original
-                    File.Move(currentAppConfig, preservedAppconfig, true);
+                    File.Copy(originalAppConfig, preservedAppconfig, true);
 
                     // write
                     File.WriteAllText(currentAppConfig, JsonConvert.SerializeObject(result, jsonSettings));
