@@ -46,7 +46,9 @@ namespace Cyverex.ServiceManager.Service
             this.cancellationTokens.AddRange(cancellationTokens.Where(t => t != default));
             // With no tokens left, the linked source can still be cancelled only by disposal,
             // never by a caller.
-            linkedSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokens.ToArray());
+            linkedSource = this.cancellationTokens.Count == 0
+                ? new CancellationTokenSource()
+                : CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokens.ToArray());
         }
 
         /// <summary>
@@ -71,7 +73,9 @@ namespace Cyverex.ServiceManager.Service
             this.messages = messages;
 
             this.cancellationTokens.AddRange(cancellationTokens.Where(t => t != default));
-            linkedSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokens.ToArray());
+            linkedSource = this.cancellationTokens.Count == 0
+                ? new CancellationTokenSource()
+                : CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokens.ToArray());
         }
 
         /// <summary>
@@ -97,7 +101,9 @@ namespace Cyverex.ServiceManager.Service
             this.messages = messages;
             // The linked source is built from the parameter, not the filtered list, so default
             // tokens are included here while TokenCount excludes them.
-            linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokens.ToArray());
+            linkedSource = cancellationTokens.Length == 0
+                ? new CancellationTokenSource()
+                : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokens.ToArray());
         }
 
         /// <summary>
