@@ -43,7 +43,7 @@ namespace Cyverex.ServiceManager.Graph.Serialization.Extensions
             if (datetime <= TimeSpanThreshold)
                 return datetime.ToString();
 
-            var dateOffset = datetime + zoneOffset;
+            var dateOffset = datetime.ToUniversalTime() + zoneOffset;
             // Keeps the shifted clock time and drops the offset from the text.
             var timeZonedDate = dateOffset.DateTime;
             return timeZonedDate.ToString();

@@ -26,7 +26,7 @@ namespace Cyverex.ServiceManager.Reporting.Extensions
             return (datetime == DateTimeOffset.MaxValue || datetime == DateTimeOffset.MinValue)
             ? string.Empty
             : (datetime > TimeSpanThreshold
-                ? (datetime + zoneOffset).DateTime.ToString()
+                ? (datetime.ToUniversalTime() + zoneOffset).DateTime.ToString()
                 : datetime.ToString());
         }
     }
