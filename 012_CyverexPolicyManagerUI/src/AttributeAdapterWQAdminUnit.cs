@@ -516,6 +516,8 @@ namespace Cyverex.PolicyManagerUI
                                 }
                             }
                         }
+                        if (res)
+                            break;
                     }
                 }
             }
