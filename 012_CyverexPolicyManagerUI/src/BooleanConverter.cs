@@ -16,9 +16,11 @@ namespace Cyverex.PolicyManagerUI
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // This hands back the parameter whatever the value is, so a checked control sets the
-            // bound flag to its own parameter.
-            return bool.Parse((string)parameter);
+            // This hands back the parameter only when the value is true, so a checked control sets the
+            // bound flag to its own parameter and an unchecked one leaves it alone.
+            if ((bool?)value == true)
+                return bool.Parse((string)parameter);
+            return Binding.DoNothing;
         }
     }
 }
