@@ -376,7 +376,7 @@ namespace Cyverex.PolicyManagerUI
                     LeftTreeItem leftTreeItem = _policies[i];
                     // Only rules without labels are listed at this level; rules that have labels
                     // are not added here.
-                    if (((RetentionPolicy)leftTreeItem).BaseRule == null || ((RetentionPolicy)leftTreeItem).BaseRule.Labels.Count == 0)
+                    if (((RetentionPolicy)leftTreeItem).BaseRule == null || ((RetentionPolicy)leftTreeItem).BaseRule.Labels == null || ((RetentionPolicy)leftTreeItem).BaseRule.Labels.Count == 0)
                     {
                         tempList.Add(leftTreeItem);
                     }
@@ -575,7 +575,7 @@ namespace Cyverex.PolicyManagerUI
                 for (int i = 0; i < _policies.Count; i++)
                 {
                     LeftTreeItem leftTreeItem = _policies[i];
-                    if (((RetentionPolicy)leftTreeItem).BaseRule == null || ((RetentionPolicy)leftTreeItem).BaseRule.Labels.Count == 0)
+                    if (((RetentionPolicy)leftTreeItem).BaseRule == null || ((RetentionPolicy)leftTreeItem).BaseRule.Labels == null || ((RetentionPolicy)leftTreeItem).BaseRule.Labels.Count == 0)
                     {
                         tempList.Add(leftTreeItem);
                     }
