@@ -401,14 +401,20 @@ namespace Cyverex.PolicyManagerUI
                 .ContinueWith(x =>
                 {
                     IsBusy = false;
+                    if (x.Exception != null) PM.GetLog().Trace(x.Exception, nameof(SqlDatabasePicker));
+                    if (dbs == null)
+                    {
+                        FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, string.Format(Properties.Resources.CheckSettings_Error, "Connection failed"));
+                        return;
+                    }
                     // Show select item dlg
                     var dlg = new PropertyPickerDlg();
                     dlg.Owner = ParentVM.Hwnd;
                     var listItems = dbs;
                     var listSelectedItems = new List<string>();
                     if (!string.IsNullOrEmpty(this._sqlDatabase)) listSelectedItems.Add(this._sqlDatabase);
-                    // A null list from GetPropertiesList makes the HashSet constructor throw
-                    // inside the continuation.
+                    // A null list from GetPropertiesList was reported above, so the list is set
+                    // here.
                     var vm = new PropertyPickerViewModel(new HashSet<string>(listItems), listSelectedItems)
                     { SingleSelectMode = true, Caption = "caption" };
                     dlg.DataContext = vm;
@@ -495,6 +501,12 @@ namespace Cyverex.PolicyManagerUI
                 .ContinueWith(x =>
                 {
                     IsBusy = false;
+                    if (x.Exception != null) PM.GetLog().Trace(x.Exception, nameof(SqlTablePicker));
+                    if (tables == null)
+                    {
+                        FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, string.Format(Properties.Resources.CheckSettings_Error, "Connection failed"));
+                        return;
+                    }
                     // Show select item dlg
                     var dlg = new PropertyPickerDlg();
                     dlg.Owner = ParentVM.Hwnd;
