@@ -386,6 +386,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
                             // Extensions that have no commands are dropped before the list is
                             // offered for selection.
                             listExtension.RemoveAll(p => p.Commands == null || p.Commands.Count == 0);
+                            if (!ParentVM.IsAdminstratorsRole()) {
+                                // do not allow to add restricted extensions
+                                listExtension = listExtension.Where(ext => ParentVM.ResourcesAccessList.AllowedExtensions.Contains(ext.Id, StringComparer.InvariantCultureIgnoreCase)).ToList();
+                            }
                             // error is assigned inside the worker lambda and read in the
                             // continuation, through the shared closure variable.
                             listAllCmdLets = CmdLetCache.GetAllCmdLets(_parentVm.CommunicationManager, false, out error);
