@@ -458,9 +458,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
 
                             if (string.Compare(item.Name, c.Command, StringComparison.OrdinalIgnoreCase) == 0)
                             {
-                                // The first installed command with the same name wins; when the
-                                // extension command names no module, any module matches.
-                                if (string.Compare(_module, _extmodule, StringComparison.OrdinalIgnoreCase) == 0 || String.IsNullOrWhiteSpace(c.ModuleName))
+                                // The first installed command with the same name wins; a command that names
+                                // no module matches one without a module or from one of its extension's modules.
+                                if (string.Compare(_module, _extmodule, StringComparison.OrdinalIgnoreCase) == 0 || String.IsNullOrWhiteSpace(c.ModuleName) &&
+                                    (String.IsNullOrWhiteSpace(extMN) || _module.Length == 0 || ext.Modules.Exists(m => string.Compare(m.Name, _module, StringComparison.OrdinalIgnoreCase) == 0)))
                                 {
                                     var cmd = CommandExtViewModel.GetCommandExtViewModel(item, cmdLetInfo != null, c, parent, true, cmdLetInfo);
                                     cmd.EnforceHideBehaviourSection = WorkMode.HasFlag(WorkModeEnum.ShowGroupQuerySection);

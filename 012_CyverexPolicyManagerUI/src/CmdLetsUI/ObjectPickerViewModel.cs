@@ -697,10 +697,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                                 
                                 if (String.Compare(comInfo.Name, command.Command, StringComparison.OrdinalIgnoreCase)==0)
                                     {
-                                    // A command with no module of its own matches on name alone;
-                                    // the first matching ComInfo wins.
+                                    // A command with no module of its own matches one without a module or
+                                    // from one of its extension's modules; the first matching ComInfo wins.
                                     if (String.Compare(comInfoModuleName, mdlName2, StringComparison.OrdinalIgnoreCase) == 0 ||
-                                        String.IsNullOrWhiteSpace(command.ModuleName) )
+                                        String.IsNullOrWhiteSpace(command.ModuleName) && (String.IsNullOrWhiteSpace(mdlName) || comInfoModuleName.Length == 0 ||
+                                        ext.Modules.Exists(m => String.Compare(m.Name, comInfoModuleName, StringComparison.OrdinalIgnoreCase) == 0)))
                                     {
                                         CommandExtViewModel cmdModel = CommandExtViewModel.GetCommandExtViewModel(comInfo, false, command, parent, false, null);
 
