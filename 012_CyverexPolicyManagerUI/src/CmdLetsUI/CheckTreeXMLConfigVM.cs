@@ -42,8 +42,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             {
                 if (children == null)
                 {
-                    // Built on first read from the current Items and kept afterwards. Sorting by
-                    // Name is added only when the view supports it.
+                    // Built on first read from the current Items and kept until ConfigurationXml
+                    // is set again. Sorting by Name is added only when the view supports it.
                     this.children = CollectionViewSource.GetDefaultView(Items ?? new List<TreeItemDef>());
                     this.children.Filter = this.Filter;
                     if (this.children.CanSort)
@@ -343,6 +343,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                                             }
                                         }
 
+                                    if (item.Items == null || item.Items.Count == 0)
+                                        item.SetIsChecked(IsNodeChecked(lastSelectedItem, item) && !IsNodeDoNotEnforce(lastSelectedItem, item), false, false); // mark selected items
+
                                     // Roots always restore their do-not-enforce mark, while
                                     // sub-items restore it only when the options are shown.
                                     item.IsDoNotEnforse = IsNodeDoNotEnforce(lastSelectedItem, item);
@@ -369,6 +372,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 // Any failure above is swallowed. Items then holds the roots added before the
                 // failure, or none.
                 Items = items;
+                children = null;
                 
                 OnNotifyPropertyChanged("Children");
                 OnNotifyPropertyChanged("ConfigurationXml");
