@@ -1871,7 +1871,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         bool addEditButton = false;
                         // A FileBrowser picker whose options mention CSV gets an edit button next
                         // to it, in the same column.
-                        if (parameterViewModel.ValuePicker.StartsWith("FileBrowser", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(parameterViewModel.ValuePickerOption) && parameterViewModel.ValuePickerOption.IndexOf("CSV", StringComparison.OrdinalIgnoreCase) != -1)
+                        if (!string.IsNullOrWhiteSpace(parameterViewModel.ValuePicker) && parameterViewModel.ValuePicker.StartsWith("FileBrowser", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(parameterViewModel.ValuePickerOption) && parameterViewModel.ValuePickerOption.IndexOf("CSV", StringComparison.OrdinalIgnoreCase) != -1)
                             addEditButton = true;
 
                         CreateAndAddValuePicker(parentGrid, parameterViewModel, rowPos, addEditButton);
