@@ -164,6 +164,22 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                             }).ContinueWith(x =>
                                 {
                                     _parentVm.IsBusy = false;
+                                    if (x.IsFaulted)
+                                    {
+                                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, x.Exception.GetBaseException().Message);
+                                        return;
+                                    }
+                                    // A command load error is shown as elsewhere; the picker still
+                                    // opens with whatever was loaded.
+                                    if (!string.IsNullOrWhiteSpace(error) && DoNotShowStatus.Get(Properties.Resources.Error_loadCommands).MbResult != MessageBoxResult.OK)
+                                    {
+                                        bool dont;
+                                        var mbResult = FlatMessageBoxViewModel.ShowChecked(Hwnd ?? Application.Current.MainWindow, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, CommunicationMgr.LimitText(string.Format(Properties.Resources.Error_loadCommands, error)), out dont);
+                                        if (dont)
+                                        {
+                                            DoNotShowStatus.Set(Properties.Resources.Error_loadCommands, new Status { IsChecked = dont, MbResult = mbResult });
+                                        }
+                                    }
                                     var isTarget = _parentVm.IsTrusteeWorkingMode;
                                     // If AD is unavailable but Office 365 is, the picker starts on
                                     // Office 365 and the AD extension is hidden.
