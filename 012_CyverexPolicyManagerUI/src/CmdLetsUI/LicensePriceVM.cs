@@ -137,8 +137,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
 				}
 				// After any failure above, Items holds the nodes added before it, or none.
 				Items = lst;  
+				children = null;
 
 				OnNotifyPropertyChanged("Children");
+				OnNotifyPropertyChanged("MainGridVisibility");
+				OnNotifyPropertyChanged("MainGridNoDataVisibility");
 
 				OnNotifyPropertyChanged("ConfigurationXml");
 			}
