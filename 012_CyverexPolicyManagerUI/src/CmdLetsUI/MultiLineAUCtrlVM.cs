@@ -115,6 +115,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     _enteredtext = value;
                     OnNotifyPropertyChanged(nameof(this.EnteredText));
                     this.OnNotifyPropertyChanged(nameof(this.Mode));
+                    this.OnNotifyPropertyChanged(nameof(this.FixedText));
                 }
             }
         }
