@@ -29,6 +29,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         private CommandExtViewModel _selectedCommand;
         private ICollectionView _commandsView;
         private List<PmExtension> _listExtension;
+        private List<string> _columnFieldNames = new List<string>();
 
         public List<PpObj> Objects
         {
@@ -179,15 +180,15 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                            int idIndex = 0;
                            int displayNameIndex = 0;
 
-                           // ColumnNames holds the display headers after renaming, so a renamed id
-                           // or display-name column may not match here and falls back to index 0.
-                           for (int i=0; i< ColumnNames.Count; i++)
+                           // _columnFieldNames holds the raw field names before header renaming,
+                           // in the same order as ColumnNames.
+                           for (int i=0; i< _columnFieldNames.Count; i++)
                            {
-                               if (String.Compare(ColumnNames[i], column.Key, StringComparison.OrdinalIgnoreCase) == 0)
+                               if (String.Compare(_columnFieldNames[i], column.Key, StringComparison.OrdinalIgnoreCase) == 0)
                                {
                                    idIndex = i;
                                }
-                               if (String.Compare(ColumnNames[i], column.Value, StringComparison.OrdinalIgnoreCase) == 0)
+                               if (String.Compare(_columnFieldNames[i], column.Value, StringComparison.OrdinalIgnoreCase) == 0)
                                {
                                    displayNameIndex = i;
                                }
@@ -389,7 +390,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         PpObjVals v = entry.Vals.Find(f => string.Compare(f.Pn, colname, StringComparison.OrdinalIgnoreCase) == 0);
                         if (v!=null)
                         {
-                            val = v.Pv;
+                            val = v.Pv ?? string.Empty;
                         }
                     }
 
@@ -398,6 +399,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
 
                 Items.Add(new RowDataItem { Values = itemValues });
             }
+
+            _columnFieldNames = itemHeaders.Values.ToList();
 
             // Headers are renamed only after the rows are filled, because the rows look up values
             // by the raw property name.
