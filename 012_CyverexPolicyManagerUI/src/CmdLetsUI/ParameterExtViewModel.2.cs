@@ -395,7 +395,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                     Mouse.OverrideCursor = null;
                 }
 
-                // A null pp at this point throws on pp.TypeNames. Each enabled PowerShell module
+                // No source at this point means the picker is not shown.
+                if (pp == null) return;
+
+                // Each enabled PowerShell module
                 // adds only its first command's type name to the candidate sources.
                 if (RootNode.PowerShellModulesEnabledList.Count > 0)
                 {
