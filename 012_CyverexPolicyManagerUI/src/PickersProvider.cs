@@ -470,8 +470,8 @@ namespace Cyverex.PolicyManagerUI
 
         /// <summary>
         /// Blank input is returned unchanged. An escaped "\/" always becomes "/". When quoting is
-        /// enabled, double quotes and backticks are also doubled for a double-quoted PowerShell
-        /// string, for example a"b becomes a""b.
+        /// enabled, double quotes and backticks are also doubled and dollar signs escaped for a
+        /// double-quoted PowerShell string, for example a"b becomes a""b.
         /// </summary>
         public static string QuoteDNForPS(string inputStr, bool DisableQuote)
         {
@@ -487,7 +487,7 @@ namespace Cyverex.PolicyManagerUI
             else
             {
                 // Now  quote the output 
-                return inputStr.Replace("\"", "\"\"").Replace("`", "``").Replace("\\/", "/");
+                return inputStr.Replace("\"", "\"\"").Replace("`", "``").Replace("$", "`$").Replace("\\/", "/");
             }
         }
     }

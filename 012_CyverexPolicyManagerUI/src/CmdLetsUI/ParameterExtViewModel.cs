@@ -144,6 +144,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 ).ContinueWith(x =>
                 {
                     RootNode.GetRootNode().ParentVM.IsBusy = false;
+                    if (x.IsFaulted)
+                    {
+                        FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Warning, Resources.MessageBoxCaption, x.Exception.GetBaseException().Message);
+                        return;
+                    }
                     if (!string.IsNullOrWhiteSpace(error))
                     {
                         string msg = string.Format(Resources.Error_loadCommands, error);
@@ -389,10 +394,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 return inputStr;
             if (DisableQuote)
                 return inputStr.Replace(@"\/", "/");
-            // Doubling each quote and backtick keeps the text literal inside a PowerShell
-            // double-quoted string, and "\/" is reduced to "/". For example, CN=A"B becomes
-            // CN=A""B. With DisableQuote set, only the slash is changed.
-            return inputStr.Replace("\"", "\"\"").Replace("`", "``").Replace(@"\/", "/");
+            // Doubling each quote and backtick and escaping each dollar sign keeps the text
+            // literal inside a PowerShell double-quoted string, and "\/" is reduced to "/".
+            // For example, CN=A"B becomes CN=A""B. With DisableQuote set, only the slash is changed.
+            return inputStr.Replace("\"", "\"\"").Replace("`", "``").Replace("$", "`$").Replace(@"\/", "/");
         }
 
         private static string UnQuoteDNForPS(string inputStr, bool DisableQuote)
@@ -401,9 +406,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 return inputStr;
             if (DisableQuote)
                 return inputStr.Replace("/", @"\/");
-            // This reverses QuoteDNForPS: doubled quotes and backticks become single again, and
-            // every "/" is escaped back to "\/".
-            return inputStr.Replace("\"\"", "\"").Replace("``", "`").Replace("/", @"\/");
+            // This reverses QuoteDNForPS: escaped dollar signs, doubled quotes and backticks become
+            // single again, and every "/" is escaped back to "\/".
+            return inputStr.Replace("\"\"", "\"").Replace("`$", "$").Replace("``", "`").Replace("/", @"\/");
         }
 
         public ICommand ValuePickerCommand
