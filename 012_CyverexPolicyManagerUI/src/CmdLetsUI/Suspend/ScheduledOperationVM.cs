@@ -534,6 +534,12 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
         {
           ObjectsMap = new Dictionary<string, ObjectStoreDataJson>()
         };
+        // With no domain rows to edit, the saved move targets are kept as they were.
+        if (_editMode && Items.Count == 0 && _onEditItem.OperationDetails?.MoveADObjectScheduledOperation?.ObjectsMap != null)
+        {
+          foreach (var entry in _onEditItem.OperationDetails.MoveADObjectScheduledOperation.ObjectsMap)
+            mado.ObjectsMap[entry.Key] = entry.Value;
+        }
         foreach (var item in Items)
         {
           // Each domain row contributes one entry. If two rows share a DomainDn, the later row
