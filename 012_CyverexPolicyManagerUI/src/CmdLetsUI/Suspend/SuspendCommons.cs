@@ -250,6 +250,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
                     catch (Exception) { }
                 }
 
+                if (children != null)
+                {
+                    children.Refresh();
+                }
+
                 OnNotifyPropertyChanged("Children");
                 OnNotifyPropertyChanged("ConfigurationXml");
             }
@@ -339,7 +344,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.Suspend
                     }
 
                     // Null entries sort first; the rest are ordered by display name.
-                    attrsList.Sort((x, y) => x == null ? (y == null ? 0 : -1) : (y == null ? 1 : x.DisplayName.CompareTo(y.DisplayName)));
+                    attrsList.Sort((x, y) => x == null ? (y == null ? 0 : -1) : (y == null ? 1 : string.Compare(x.DisplayName, y.DisplayName)));
 
                     var selObjDlg = new SelectAttributesDlg();
                     selObjDlg.Owner = RootNode.GetRootNode().Hwnd;
