@@ -392,7 +392,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                         return true;
                     }
 
-                    return CustomExpires != null && CustomExpires > DateTime.Now;
+                    return IsCustomCertificate && CustomExpires != null && CustomExpires > DateTime.Now;
                 case WizardStageEnum.Page2:
                     return true;
             }
