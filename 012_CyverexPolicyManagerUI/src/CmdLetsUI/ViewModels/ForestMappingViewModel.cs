@@ -136,7 +136,14 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             this.Items.Add(itemVM);
                         }
                 }
-                catch {; }
+                catch (Exception ex)
+                {
+                    PM.GetLog().Trace(ex, "[ItemsXml parse failed]");
+                    FlatMessageBoxViewModel.Show(this.Hwnd,
+                        MessageBoxType.Error,
+                        Properties.Resources.MessageBoxCaption,
+                        ex.Message);
+                }
 
                 this.OnNotifyPropertyChanged(nameof(this.Items));
                 this.OnNotifyPropertyChanged(nameof(this.ItemsXml));
@@ -465,6 +472,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                                         {
                                             Forest = item.Forest, 
                                             GC = item.GC, 
+                                            Credentials = item.Credentials,
                                             WebPortalUrl = item.WebPortalUrl, 
                                             WebQueryId = item.WebQueryId,
                                             RootVM = this,
