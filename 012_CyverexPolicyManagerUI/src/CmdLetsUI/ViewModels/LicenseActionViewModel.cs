@@ -90,7 +90,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                     {
                         // Skips licenses already in the model, matched by Id, so confirming the
                         // dialog never adds the same license twice.
-                        var newItems = viewModel.Items?.Where(a => a.Checked)?.Where(_ => Model.Licenses == null || !Model.Licenses.Any(__ => __.Id == _.Id))?.Select(a =>
+                        var newItems = viewModel.Items?.Where(a => a.Checked)?.Where(_ => Model?.Licenses == null || !Model.Licenses.Any(__ => __.Id == _.Id))?.Select(a =>
                         {
                             var newItem = new LicenseItemActionModel { Id = a.Id, StringId = a.StringId, DisplayName = a.DisplayName, Action = LicenseItemAction.Ignore, OtherServicesAction = ServiceItemAction.Ignore };
                             // Services come from the resolver, all starting at action None, so a
@@ -98,7 +98,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             newItem.Apps = licenseNameResolver.GetServisesByLicenseId(a.Id)?.Select(s => new AppItemActionModel { Id = s.Item1, StringId = s.Item2, DisplayName = s.Item3, Action = ServiceItemAction.Ignore })?.ToList();
                             return newItem;
                         })?.ToList();
-                        if (newItems != null || Model != null)
+                        if (newItems != null && Model != null)
                         {
                             if (Model.Licenses == null)
                                 Model.Licenses = new List<LicenseItemActionModel>();
