@@ -100,9 +100,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 {
                 }
                 
-                // MainGridVisibility depends on Children but is not notified here, so bindings to
-                // it may not update.
+                // MainGridVisibility and MainGridNoDataVisibility depend on Children, so they are
+                // notified here as well.
                 Notify("ConfiguredItemsXml"); Notify("Children");
+                Notify("MainGridVisibility"); Notify("MainGridNoDataVisibility");
             }
         }
 
