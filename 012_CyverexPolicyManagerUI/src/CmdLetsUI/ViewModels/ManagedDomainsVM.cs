@@ -310,7 +310,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             if (setVals != null)
                             {
                                 var sv = setVals.Find(z => z.Id == "AD_ManagedDomains");
-                                if (sv != null && !string.IsNullOrWhiteSpace(sv.Val))
+                                if (sv != null)
                                     InitItems = sv.Val;
                             }
                         }
