@@ -186,12 +186,14 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 vm.IsBusy = true;
             // Only InitItems is written on the worker thread; all bound properties are changed in
             // the continuation, which runs on the UI context.
+            bool loadFailed = false;
             Task.Factory.StartNew(() =>
             {
                 try
                 {
                     // check if what's there
                     var setVals = RootNode.GetRootNode().CommunicationManager.GetExtSettings("PM.Ext.AD");
+                    loadFailed = setVals == null;
                     if (setVals != null)
                     {
                         var sv = setVals.Find(z => z.Id == "AD_ManagedDomains");
@@ -206,6 +208,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                     (modelSuspend.SelectedItem as LeftTreeItem).IsBusy = false;
                 if (itemSuspend != null && vm != null)
                     vm.IsBusy = false;
+                // A failed read (its error already shown) leaves the list and the stored settings as they are.
+                if (loadFailed)
+                    return;
                 // Assigning the property to itself re-runs the setter, which parses the refreshed
                 // InitItems into Children and ForestChildren.
                 ConfigurationXml = ConfigurationXml;
@@ -298,6 +303,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                     if (itemSuspend != null && vm != null)
                         vm.IsBusy = true;
 
+                    bool loadFailed = false;
                     Task.Factory.StartNew(() =>
                     {
                         try
@@ -307,6 +313,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             RootNode.GetRootNode().CommunicationManager.CheckSettings("PM.Ext.AD", "RebuildDomains");
                             // check if what's there
                             var setVals = RootNode.GetRootNode().CommunicationManager.GetExtSettings("PM.Ext.AD");
+                            loadFailed = setVals == null;
                             if (setVals != null)
                             {
                                 var sv = setVals.Find(z => z.Id == "AD_ManagedDomains");
@@ -321,6 +328,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             (modelSuspend.SelectedItem as LeftTreeItem).IsBusy = false;
                         if (itemSuspend != null && vm != null)
                             vm.IsBusy = false;
+                        // A failed read (its error already shown) leaves the list and the stored settings as they are.
+                        if (loadFailed)
+                            return;
                         ConfigurationXml = ConfigurationXml;
                         Notify("");
                         if (Hwnd is ConfigurationWizard)

@@ -184,15 +184,18 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 vm.IsBusy = true;
             }
 
+            bool loadFailed = false;
             Task.Factory.StartNew
                 (
                     () =>
                     {
                         try
                         {
-                            // Any failure is swallowed, so InitItems keeps its previous value and
-                            // the continuation still runs.
+                            // A failure is flagged (a failed call returns null after the
+                            // communication manager has shown its error), so the continuation
+                            // leaves the list and the stored settings as they are.
                             List<ExtSetVal> items = RootNode.GetRootNode().CommunicationManager.GetExtSettings("PM.Ext.AD");
+                            loadFailed = items == null;
 
                             if (items != null)
                             {
@@ -205,7 +208,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                                 }
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            PM.GetLog().Trace(ex, "RefreshControls>>");
+                            loadFailed = true;
+                        }
                     }
                 )
                 .ContinueWith
@@ -219,6 +226,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                             if (configNode != null && vm != null)
                             {
                                 vm.IsBusy = false;
+                            }
+
+                            if (loadFailed)
+                            {
+                                return;
                             }
 
                             // Assigning the property to itself reruns its setter, which rebuilds
