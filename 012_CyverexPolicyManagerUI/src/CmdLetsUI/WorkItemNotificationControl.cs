@@ -38,8 +38,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
         }
 
         /// <summary>
-        /// This is derived from Children and raises no change event itself, so Update raises it
-        /// together with MainGridNoDataVisibility whenever the list changes.
+        /// This is derived from Children and raises no change event itself, so Update and the
+        /// ConfigurationXml setter raise it together with MainGridNoDataVisibility whenever the
+        /// list changes.
         /// </summary>
         public Visibility MainGridVisibility
         {
@@ -276,6 +277,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                 catch { }
 
                 OnNotifyPropertyChanged("Children");
+                OnNotifyPropertyChanged("MainGridNoDataVisibility");
+                OnNotifyPropertyChanged("MainGridVisibility");
             }
         }
 
@@ -315,8 +318,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
 
         /// <summary>
         /// A new rule starts from the first offered state, that state's default subject and body,
-        /// the assignee as recipient, and enabled. Indexing [0] requires at least one state to have
-        /// passed the filter.
+        /// the assignee as recipient, and enabled. With no state passing the filter, Add does
+        /// nothing.
         /// </summary>
         public ICommand AddCommand
         {
@@ -324,6 +327,9 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
             {
                 return new RCommand(() =>
                 {
+                    if (_possibleNotification.Count == 0)
+                        return;
+
                     var newItem = new WorkItemNotificationItem()
                     {
                         Id = Guid.NewGuid(),
