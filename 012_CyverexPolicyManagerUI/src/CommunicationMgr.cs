@@ -1984,7 +1984,7 @@ namespace Cyverex.PolicyManagerUI
                     ActionCommands = template.ActionCommands ?? new List<CmdLetCommand>(),
                     QueryCommands = template.QueryCommands ?? new List<CmdLetCommand>(),
                     PreCommands = template.PreCommands ?? new List<CmdLetCommand>(),
-                    PostCommands = template.PostCommands ?? new List<CmdLetCommand>(),
+                    PostCommands = template.PostCommands != null ? template.PostCommands.ToList() : new List<CmdLetCommand>(),
                     RelatedRulesToRun = lrelatedRulesToRun,
                     Labels = labels == null || labels.Count == 0 ? new List<string>() { Resources.NewRuleDefaultLabel } : labels,
 
