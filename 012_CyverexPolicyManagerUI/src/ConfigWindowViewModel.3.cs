@@ -48,7 +48,7 @@ namespace Cyverex.PolicyManagerUI
                         // Double quotes in the name are swapped for single quotes before it goes
                         // into the rule template, so the inserted text does not end a quoted
                         // value. The rule's Name property below still keeps the original text.
-                        src = src.Replace("%WebRuleName%", vmDlg.WebActionName.Replace("\"", "\'"));
+                        src = src.Replace("%WebRuleName%", vmDlg.WebActionName.Replace("\"", "\'").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
 
                         // The cast yields null if the template does not describe a
                         // PSQueryPolicyRule, and the next line would then throw.
