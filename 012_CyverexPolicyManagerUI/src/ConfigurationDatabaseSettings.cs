@@ -135,21 +135,23 @@ namespace Cyverex.PolicyManagerUI
                         Task.Factory.StartNew(() =>
                         {
                             ParentVM.IsBusy = true;
-                            var res = ParentVM.CommunicationManager.ExportKey(pwd);
                             try
                             {
-                                // An empty reply writes no file yet still ends in the success
-                                // message.
+                                var res = ParentVM.CommunicationManager.ExportKey(pwd);
+                                // An empty reply writes no file and is reported as an error.
                                 if (!string.IsNullOrWhiteSpace(res))
                                 {
                                     File.WriteAllText(filename, res, Encoding.UTF8);
                                 }
+                                else
+                                {
+                                    error = "The exported key is empty.";
+                                }
                             }
                             catch (Exception ex)
                             {
-                                // Only file write errors are caught; an exception from ExportKey
-                                // faults the task, and the continuation still runs with an empty
-                                // error and reports success.
+                                // Export and file write errors are collected here and shown by
+                                // the continuation on the UI thread.
                                 error = ex.Message;
                             }
                         })
