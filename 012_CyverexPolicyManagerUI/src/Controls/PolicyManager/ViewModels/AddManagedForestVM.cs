@@ -180,8 +180,12 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
                 }).ContinueWith(x =>
                 {
                     IsBusy = false;
-                    // If the background task threw, rslt stays null and the dialog silently stays
-                    // open. The catch below only sees exceptions raised while starting the task.
+                    // If the background task threw, rslt stays null and the error is shown here.
+                    // The catch below only sees exceptions raised while starting the task.
+                    if (x.IsFaulted)
+                    {
+                        FlatMessageBoxViewModel.Show(this.Hwnd, MessageBoxType.Information, Properties.Resources.MessageBoxCaption, x.Exception.GetBaseException().Message);
+                    }
                     if (rslt != null)
                     {
                         if (rslt.Result)
