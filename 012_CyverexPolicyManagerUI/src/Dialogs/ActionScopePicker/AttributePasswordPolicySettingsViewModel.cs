@@ -55,6 +55,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ActionScopePicker
             }
 
             PasswordPolicyObject = passwordPolicy;
+            Hwnd = hwnd;
         }
 
         /// <summary>
