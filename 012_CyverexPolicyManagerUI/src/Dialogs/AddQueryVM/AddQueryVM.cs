@@ -251,7 +251,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.AddQueryVM
         {
             if (RulesItems != null)
             {
-                return RulesItems.Any(z => z.IsSelected);
+                return !IsBusy && RulesItems.Any(z => z.IsSelected);
             }
             else
             {
@@ -269,7 +269,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.AddQueryVM
                 {
                     // Guards again because the command can run even if CanExecute was not
                     // re-queried.
-                    if (!RulesItems.Any(z => z.IsSelected))
+                    if (IsBusy || !RulesItems.Any(z => z.IsSelected))
                     {
                         return;
                     }
@@ -289,6 +289,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.AddQueryVM
             /// </summary>
             void CopyRules()
         {
+            IsBusy = true;
             Task.Factory.StartNew(() =>{
 
                 IsBusy = true;
