@@ -285,9 +285,9 @@ namespace Cyverex.PolicyManagerUI.Dialogs
                     {
                         UserName = UserName.Trim();
 
-                        var savedUserPass = string.Empty;
+                        var savedUserPass = Settings.Default.ConnectionInformation.Password;
 
-                        if (SavePassword)
+                        if (SavePassword && UserPassword == "********")
                         {
                             var dataProtectorPass = DataProtector.GetProtectedData(savedUserPass).ToSecureString();
 
