@@ -153,13 +153,17 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CsvEditor
 
         private void _dataTable_RowChanged(object sender, DataRowChangeEventArgs e)
         {
+            if(!IsBusy)
+            {
+                IsDirty = true;
+            }
+
             Notify(() => RecordsCount);
         }
 
         private void _dataTable_RowDeleted(object sender, DataRowChangeEventArgs e)
         {
-            // Only deletions mark the data as changed here. Edits and new rows only refresh the
-            // count.
+            // Deletions mark the data as changed and refresh the count.
             IsDirty = true;
             Notify(() => RecordsCount);
         }
@@ -871,15 +875,14 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CsvEditor
                                            string.IsNullOrWhiteSpace(AddColumnName) ||
                                            RemoveColumnsList.
                                             Cast<string>().Contains(
-                                                AddColumnName,
+                                                AddColumnName.Trim(),
                                                 StringComparer.OrdinalIgnoreCase))
                                         {
                                             return;
                                         }
 
-                                        // The name is trimmed only when added. The duplicate check
-                                        // above uses the untrimmed text, so names that differ only
-                                        // by surrounding spaces pass the check.
+                                        // The name is trimmed for the duplicate check above and
+                                        // when added.
                                         this._dataTable.Columns.Add(AddColumnName.Trim(), typeof(string));                                        
                                     }
                                     else if(_columOpMode == AddRemoveColumnModeEnum.RemoveColumn)
@@ -1009,14 +1012,14 @@ namespace Cyverex.PolicyManagerUI.Dialogs.CsvEditor
 
                               // The delimiter falls back to the CSVExportDelimiter app setting,
                               // then to a comma.
-                              if(string.IsNullOrWhiteSpace(realSep))
+                              if(string.IsNullOrEmpty(realSep))
                               {
                                   realSep =
                                       System.Configuration.ConfigurationManager.AppSettings["CSVExportDelimiter"];
                               }
 
                               string usedSep = ",";
-                              if(!string.IsNullOrWhiteSpace(realSep))
+                              if(!string.IsNullOrEmpty(realSep))
                               {
                                   usedSep = realSep;
                               }
