@@ -329,7 +329,11 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                                                         {
                                                             try
                                                             {
-                                                                Clipboard.SetText(ResultExpression.ToXml());
+                                                                var tokens = ResultExpression.Tokens;
+                                                                ResultExpression.Tokens = TokensList.Select(t => t.Token).ToList();
+                                                                var xml = ResultExpression.ToXml();
+                                                                ResultExpression.Tokens = tokens;
+                                                                Clipboard.SetText(xml);
                                                                 FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Success, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
                                                             }
                                                             catch (Exception ex)
