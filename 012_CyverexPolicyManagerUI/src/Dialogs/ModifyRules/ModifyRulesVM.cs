@@ -783,7 +783,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ModifyRules
                             }
                             else
                             {
-                                var setting = SettingsSelectItems.ToList().Find(z => z.Id == v1.Name);
+                                var setting = SettingsSelectItems.ToList().Find(z => string.Equals(z.Id, v1.Name, StringComparison.OrdinalIgnoreCase));
                                 setting.RulesWhereApplied.Add(rule.BaseRule.SourceTemplateRuleId != Guid.Empty ? rule.BaseRule.SourceTemplateRuleId : rule.BaseRule.RuleId);
                             }
                         }
@@ -811,7 +811,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ModifyRules
                             }
                             else
                             {
-                                var setting = SettingsSelectItems.ToList().Find(z => z.Id == v1.Name);
+                                var setting = SettingsSelectItems.ToList().Find(z => string.Equals(z.Id, v1.Name, StringComparison.OrdinalIgnoreCase));
                                 setting.RulesWhereApplied.Add(rule.BaseRule.SourceTemplateRuleId != Guid.Empty ? rule.BaseRule.SourceTemplateRuleId : rule.BaseRule.RuleId);
                             }
                         }
@@ -895,7 +895,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ModifyRules
             foreach (var formId in allforms)
             {
                 var frm = listForms.Find(l => l.FormId == formId);
-                if (frm != null)
+                if (frm != null && frm.QueryVariables != null)
                 {
                     foreach (var prr in frm.QueryVariables)
                     {
@@ -1021,9 +1021,13 @@ namespace Cyverex.PolicyManagerUI.Dialogs.ModifyRules
                 }
 
                 // DefaultVariables is only replaced when at least one parameter exists. With none,
-                // page 2 keeps any earlier instance or stays null, and Next then stays disabled.
+                // it is cleared below, and Next then stays disabled.
                 DefaultVariables = new ParameterSetExtViewModel(string.Empty, pexts);
                 _initialDefaultVariables = null;
+            }
+            else
+            {
+                DefaultVariables = null;
             }
 
             Notify("");
