@@ -141,13 +141,12 @@ namespace Cyverex.PolicyManagerUI.Dialogs.NewAdminUnitWizard
                     var deprecatedRule = deprecetedRules.Find(r => r.RuleId == baseRule.SourceTemplateRuleId);
                     if (deprecatedRule != null)
                     {
-                        // Folder is the first label; an empty Labels list would throw here, and a
-                        // null Labels gives a null Folder.
+                        // Folder is the first label; an empty or null Labels gives a null Folder.
                         DeprecetedRuleItem rItem = new DeprecetedRuleItem(this)
                         {
                             RuleID = baseRule.RuleId,
                             RuleName = baseRule.Name,
-                            Folder = baseRule.Labels?[0],
+                            Folder = baseRule.Labels?.FirstOrDefault(),
                             RuleDescription = baseRule.Description,
                             IsSelected = InitSelectedItems.Contains(baseRule.RuleId),
                             Status = DeprecatedRulesContrainer.GetDeprecationStatus(queryPolicy),
