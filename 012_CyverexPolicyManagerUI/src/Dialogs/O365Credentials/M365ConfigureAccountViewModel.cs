@@ -245,7 +245,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                                         error = true;
                                         errorDetails = createAppException.Message;
                                     }
-                                }).ContinueWith((x4) => 
+                                }).ContinueWith(async (x4) => 
                                 {
                                     if (error)
                                     {
@@ -254,9 +254,9 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                                     else if (!string.IsNullOrWhiteSpace(appId))
                                     {
                                         accCreated = true;
-                                        // Blocks the UI thread for 15 seconds after a new app is
-                                        // made, before the window closes.
-                                        Thread.Sleep(15000);
+                                        // Waits 15 seconds without blocking the UI thread after a
+                                        // new app is made, before the window closes.
+                                        await Task.Delay(15000);
                                     }
 
                                     // On error AppId becomes null and AccountCreated stays false,
