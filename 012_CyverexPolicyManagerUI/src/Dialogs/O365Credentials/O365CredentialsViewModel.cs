@@ -276,8 +276,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
         }
 
         /// <summary>
-        /// This checks UserPasswordNew, not UserPassword, although the command validates
-        /// UserPassword.
+        /// This checks UserPassword, the password the command validates.
         /// </summary>
         public bool CanShowValidateCommand()
         {
@@ -287,7 +286,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
             }
 
             // user might be signed-on and just wants to validate...
-            return !string.IsNullOrWhiteSpace(UserName) && !string.IsNullOrWhiteSpace(UserPasswordNew);
+            return !string.IsNullOrWhiteSpace(UserName) && !string.IsNullOrWhiteSpace(UserPassword);
         }
 
         /// <summary>
