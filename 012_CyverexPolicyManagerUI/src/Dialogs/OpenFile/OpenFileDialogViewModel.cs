@@ -20,6 +20,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OpenFile
 		private string _folder;
 		private string _filter;
 		private bool _isBusy;
+		private int _filterVersion;
 		/// <summary>
 		/// Keyed case-insensitively, so ".CSV" and ".csv" share one entry; the value is the
 		/// description, or the extension itself when none was found.
@@ -94,6 +95,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OpenFile
 		{
 			List<OpenFileDialogItemViewModel> items = null;
 			Exception error = null;
+			var version = ++_filterVersion;
 
 			IsBusy = true;
 
@@ -111,6 +113,9 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OpenFile
 				}
 			}).ContinueWith(x =>
 			{
+				if (version != _filterVersion)
+					return;
+
 				IsBusy = false;
 
 				if (error != null)
@@ -325,11 +330,17 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OpenFile
 		private string GetFileTypeDescription(string ext)
 		{
 			// A null extension would throw here, because Dictionary keys cannot be null.
-			if (fileTypeDescriptionCache.TryGetValue(ext, out var cachedtype))
-				return cachedtype;
+			lock (fileTypeDescriptionCache)
+			{
+				if (fileTypeDescriptionCache.TryGetValue(ext, out var cachedtype))
+					return cachedtype;
+			}
 
 			var fileType = Utils.FileDescriptionUtils.GetFileTypeDescription(ext);
-			fileTypeDescriptionCache[ext] = fileType ?? ext;
+			lock (fileTypeDescriptionCache)
+			{
+				fileTypeDescriptionCache[ext] = fileType ?? ext;
+			}
 
 			return fileType ?? ext;			
 		}
