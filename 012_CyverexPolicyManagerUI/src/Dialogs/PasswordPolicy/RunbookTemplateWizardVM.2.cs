@@ -1098,6 +1098,8 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
             {
                 PlatformsItems.Add(new PlatformItem(this) { Name = platform, IsChecked = true });
             }
+            _platformsViews = null;
+            Notify("PlatformsViews");
         }
 
         public Window Hwnd { get; set; }
