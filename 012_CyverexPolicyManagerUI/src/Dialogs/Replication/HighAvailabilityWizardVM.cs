@@ -1492,7 +1492,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                     else
                     {
                         // The configure flow never starts an operation. Reaching here is caught
-                        // below, so it ends on the finish page with no tasks.
+                        // below, so it ends on the finish page.
                         throw new InvalidOperationException();
                     }
 
@@ -1646,8 +1646,17 @@ namespace Cyverex.PolicyManagerUI.Dialogs.Replication
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception exc)
                 {
+                    var failedItem = new ProgressOperationItem
+                    {
+                        Name = exc.Message,
+                        Status = HATaskStatusEnum.Completed,
+                        HasError = true,
+                        Error = exc.Message
+                    };
+                    Operations.Add(failedItem);
+                    OperationsErrors.Add(failedItem);
                 }
             }, TaskCreationOptions.LongRunning
             ).ContinueWith(
