@@ -326,6 +326,11 @@ namespace Cyverex.PolicyManagerUI.Dialogs.SelectDCDialog
                                 rslt = pmvm.CommunicationManager.CheckSettings("PM.Ext.AD", "CheckADWS~" + this.domainName + "#~#" + SelectedDC.Trim().Replace(" ", ""));
                             }).ContinueWith((x) => { 
                                 this.IsBusy = false;
+                                if (x.IsFaulted)
+                                {
+                                    FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Warning, Resources.MessageBoxCaption, x.Exception.GetBaseException().Message);
+                                    return;
+                                }
                                 // The dialog closes with true only on a positive check. A failed
                                 // check shows the returned details and keeps the dialog open. A
                                 // null result does nothing.
