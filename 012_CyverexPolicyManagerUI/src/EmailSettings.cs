@@ -351,9 +351,6 @@ namespace Cyverex.PolicyManagerUI
 		/// </summary>
 		public ICommand SaveCommand => new RCommand(() =>
 		                                            {
-			                                            if (string.Compare(_settings.SmtpPassword, _initialSettings.SmtpPassword, StringComparison.Ordinal) != 0)
-				                                            _settings.SmtpPassword = DiffieHellman.EcDiffieHellman(_settings.SmtpPassword);
-
 			                                            // Settings that belong to other pages are reloaded
 			                                            // from the server before saving, so this page never
 			                                            // overwrites them with the stale copies it loaded at
@@ -368,6 +365,9 @@ namespace Cyverex.PolicyManagerUI
 			                                            _settings.MaxParallelSession = settingsRead.MaxParallelSession;
 			                                            _settings.MaxRuleRunTime = settingsRead.MaxRuleRunTime;
 
+			                                            var plainPassword = _settings.SmtpPassword;
+			                                            if (string.Compare(_settings.SmtpPassword, _initialSettings.SmtpPassword, StringComparison.Ordinal) != 0)
+				                                            _settings.SmtpPassword = DiffieHellman.EcDiffieHellman(_settings.SmtpPassword);
 			                                            if (CommunicationManager.SaveSettings(_settings))
 			                                            {
 				                                            // After a successful save both copies are reloaded
@@ -380,6 +380,8 @@ namespace Cyverex.PolicyManagerUI
 				                                            if (!IsSilentMode)
 					                                            FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Information, Resources.MessageBoxCaption, Resources.OperationCompleteSuccessfully);
 			                                            }
+			                                            else
+				                                            _settings.SmtpPassword = plainPassword;
 		                                            }, CanShowSaveCommand);
 
 		/// <summary>
@@ -426,6 +428,11 @@ namespace Cyverex.PolicyManagerUI
 				                                              _initialSettings = settings;
 				                                              _settings = ObjectCopier.Clone(settings);
 				                                              UpdateField();
+				                                              Notify(nameof(EmailSettingsType));
+				                                              Notify(nameof(SmtpSettingsVisibility));
+				                                              Notify(nameof(ExoSettingsVisibility));
+				                                              Notify(nameof(ExoMailSettingsMailbox));
+				                                              Notify(nameof(ExoDefaultMailbox));
 			                                              }
 		                                              }, CanShowCancelCommand);
 	}
