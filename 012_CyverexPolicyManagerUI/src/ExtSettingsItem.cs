@@ -329,6 +329,10 @@ namespace Cyverex.PolicyManagerUI
                     }).ContinueWith(x =>
                     {
                             IsBusy = false;
+                            if (x.IsFaulted)
+                            {
+                                CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Warning, Properties.Resources.MessageBoxCaption, x.Exception.GetBaseException().Message);
+                            }
                             if (rslt != null)
                             {
                                 if (rslt.Result)
@@ -443,6 +447,15 @@ namespace Cyverex.PolicyManagerUI
                 }).ContinueWith(x =>
                 {
                     _parentSettingContrainer.ParentVM.IsBusy = false;
+                    if (x.IsFaulted)
+                    {
+                        var errMsg = x.Exception.GetBaseException().Message;
+                        if (errMsg.StartsWith("WARNING: "))
+                        {
+                            errMsg = errMsg.Replace("WARNING: ", "");
+                        }
+                        CommonUI.Dialogs.FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Warning, Properties.Resources.MessageBoxCaption, (errMsg));
+                    }
                     if (rslt != null)
                     {
                         if (rslt.Result)
