@@ -142,7 +142,9 @@ namespace Cyverex.PolicyManagerUI.FamilyGroups
 						var added = new FamilyAttr()
 						{
 							DisplayName = displayName,
-							CreateGroupForNullValue = createNullGroup
+							CreateGroupForNullValue = createNullGroup,
+							ValuesToExclude = parent.ValuesToExclude,
+							ValuesTransformation = parent.ValuesTransformation
 						};
 
 						// Both lists get the new entry so the displayed list and the list passed
