@@ -93,15 +93,15 @@ namespace Cyverex.PolicyManagerUI
                 else if (icon.Value is DualIconDefinition)
                 {
                     icon.Value.ImgSource = GetImageSrcDuo(((FontIconDefinition)icon.Value).Family, ((FontIconDefinition)icon.Value).IconId, ((DualIconDefinition)icon.Value).IconDuoId, ((FontIconDefinition)icon.Value).Color, ((DualIconDefinition)icon.Value).ColorDuo, ((FontIconDefinition)icon.Value).FontSize);
-                    icon.Value.ImgSource.Freeze();
+                    icon.Value.ImgSource?.Freeze();
                 }
                 else if (icon.Value is FontIconDefinition)
                 {
                     icon.Value.ImgSource = GetImageSrc(((FontIconDefinition)icon.Value).Family, ((FontIconDefinition)icon.Value).IconId, ((FontIconDefinition)(icon.Value)).Color, ((FontIconDefinition)icon.Value).FontSize);
-                    icon.Value.ImgSource.Freeze();
+                    icon.Value.ImgSource?.Freeze();
                 }
                 
-                icon.Value.ImgSource.Freeze();
+                icon.Value.ImgSource?.Freeze();
             }
         }
         
