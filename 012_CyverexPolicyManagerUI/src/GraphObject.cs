@@ -498,7 +498,7 @@ public class GraphObject
         }
 
         // hack to allow for Enum matches
-        if (result is String && type.IsEnum && TryParseEnum(type, result as string, out result))
+        if (type.IsEnum && (result is String || result is IConvertible) && TryParseEnum(type, result, out result))
             return result;
 
         // GraphObject types - we can assign to the Graph value to a custom object if it's a subclass off GraphObject
@@ -522,7 +522,7 @@ public class GraphObject
             {
                 // Conversion failures are logged and fall through to null, so Get<T> yields its
                 // default instead of throwing.
-                return Convert.ChangeType(result, type);
+                return Convert.ChangeType(result, Nullable.GetUnderlyingType(type) ?? type);
             }
             catch (Exception e)
             {
