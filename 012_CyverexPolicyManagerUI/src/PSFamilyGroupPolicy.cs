@@ -1547,8 +1547,8 @@ namespace Cyverex.PolicyManagerUI
             }
 
             var possibleValues = string.Empty;
-            // Reads GroupNameTemplate.
-            var currentValue = GroupNameTemplate;
+            // Reads GroupDisplayNameTemplate.
+            var currentValue = GroupDisplayNameTemplate;
 
             string[] parts = tagAndPropertyName.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
             string tag = string.Empty;
@@ -1620,8 +1620,8 @@ namespace Cyverex.PolicyManagerUI
             }
 
             var possibleValues = string.Empty;
-            // Reads GroupNameTemplate.
-            var currentValue = GroupNameTemplate;
+            // Reads GroupName2000Template.
+            var currentValue = GroupName2000Template;
 
             string[] parts = tagAndPropertyName.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
             string tag = string.Empty;
