@@ -239,7 +239,7 @@ namespace Cyverex.PolicyManagerUI
                         // A GDG role with an extension list in which nothing is checked counts as
                         // incomplete; an empty extension list also satisfies All and so also turns
                         // yellow.
-                        triggerflage = pSTrusteeMembershipItem.RoleData.RoleType == RoleTypeEnum.GDG &&
+                        triggerflage = pSTrusteeMembershipItem.RoleData != null && pSTrusteeMembershipItem.RoleData.RoleType == RoleTypeEnum.GDG &&
                             pSTrusteeMembershipItem.AllowedExtensions != null && pSTrusteeMembershipItem.AllowedExtensions.All(a => !a.IsChecked);
                     }
 
@@ -398,6 +398,11 @@ namespace Cyverex.PolicyManagerUI
                          ).ContinueWith(x =>
                          {
                              _membershipTusteeParent.IsBusy = false;
+                             if (x.IsFaulted)
+                             {
+                                 FlatMessageBoxViewModel.Show(ParentVM.Hwnd, MessageBoxType.Error, Properties.Resources.MessageBoxCaption, x.Exception.GetBaseException().Message);
+                                 return;
+                             }
                              // Any non-blank error text from the preview call stops here: no
                              // results window is opened and the busy flag is already cleared.
                              if (!string.IsNullOrWhiteSpace(prevError))
