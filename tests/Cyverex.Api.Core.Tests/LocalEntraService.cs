@@ -32,6 +32,9 @@ namespace Cyverex.Api.Core.Tests
 
         internal string MeEndpoint => BaseUrl + "/v1.0/me";
 
+        // whether the token answer carries a refresh token, as the identity platform's does when offline access is granted
+        internal bool IssueRefreshToken { get; set; } = true;
+
         private void Serve()
         {
             while (this.listener.IsListening)
@@ -52,7 +55,8 @@ namespace Cyverex.Api.Core.Tests
                     && body.Contains("username=" + Uri.EscapeDataString(UserName))
                     && body.Contains("password=" + Uri.EscapeDataString(Password)))
                 {
-                    Answer(context, 200, "{\"token_type\":\"Bearer\",\"expires_in\":3600,\"access_token\":\"entra-access\",\"refresh_token\":\"entra-refresh\"}");
+                    Answer(context, 200, "{\"token_type\":\"Bearer\",\"expires_in\":3600,\"access_token\":\"entra-access\""
+                        + (IssueRefreshToken ? ",\"refresh_token\":\"entra-refresh\"" : "") + "}");
                 }
                 else if (path.EndsWith("/oauth2/v2.0/token"))
                 {

@@ -61,6 +61,23 @@ public class ReportExportTests
         Assert.Equal(new[] { "Name,Description", "Admins,\"members of \"\"Domain Admins\"\"\"", "Stale <users>," }, lines);
     }
 
+    // a date with its own offset comes out as its time in the report's zone (UTC here), not shifted twice
+    [Fact]
+    public async Task DateWithOffset_ExportedToCsvAtUtc()
+    {
+        using var provider = BuildServices();
+        var row = new savedQuery { name = "Admins" };
+        row.Set("deletedDateTime", new DateTimeOffset(2026, 12, 13, 10, 0, 0, TimeSpan.FromHours(2)));
+        var stream = new MemoryStream();
+        var writer = await provider.GetRequiredService<IReportWriterFactory>().CreateCsvAsync(stream,
+            new CsvReportConfig(new QueryParameters(new[] { "name", "deletedDateTime" })) { ObjectType = "cyverex.graph.savedQuery", TimeZone = Utc });
+        await writer.AddRowsAsync(new[] { row });
+        await writer.CompleteAsync();
+
+        var lines = Encoding.UTF8.GetString(stream.ToArray()).TrimStart('\uFEFF').Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal("Admins," + new DateTime(2026, 12, 13, 8, 0, 0).ToString(), lines[1]);
+    }
+
     [Fact]
     public async Task Rows_ExportedToHtml()
     {
