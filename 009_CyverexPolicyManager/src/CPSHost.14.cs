@@ -175,15 +175,12 @@ namespace Cyverex.PolicyManager
             {
                 using (LdapConnection connection = new LdapConnection(new LdapDirectoryIdentifier(server), cred.GetNetworkCredential()))
                 {
-                    // Sealing (for every write) and protocol version 3 are requested before Bind because
+                    // Sealing (every write) and protocol version 3 (the history check) are requested before Bind because
                     // the session options only take effect when the connection is set up. A
                     // unicodePwd write is refused on an unencrypted connection.
                     connection.SessionOptions.Sealing = true;
                     if (enforcePwdHistory)
                     {
-                        if (!connection.SessionOptions.Sealing)
-                            connection.SessionOptions.Sealing = true;
-
                         if (connection.SessionOptions.ProtocolVersion < 3)
                             connection.SessionOptions.ProtocolVersion = 3;
                     }

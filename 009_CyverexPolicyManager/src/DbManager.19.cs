@@ -304,8 +304,7 @@ namespace Cyverex.PolicyManager
                             {
                                 rule.QueryVarVals = new List<ExtSetVal>();
                             }
-                            if (rule.QueryVarVals != null &&
-                                rule.QueryVarVals.Count > 0)
+                            if (rule.QueryVarVals.Count > 0)
                             {
                                 // Every listed form variable is dropped from the rule, whatever
                                 // value it held.

@@ -71,9 +71,6 @@ namespace Cyverex.PolicyManager
         [DllImport("advapi32.dll", SetLastError = true, PreserveSig = true)]
         static extern uint LsaOpenPolicy(ref LSA_UNICODE_STRING systemName, ref LSA_OBJECT_ATTRIBUTES objectAttributes, Int32 desiredAccess, out IntPtr policyHandle);
 
-        [DllImport("advapi32", SetLastError = true)]
-        static extern IntPtr FreeSid(IntPtr securityIdentifier);
-
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern bool LookupAccountName(
             string systemName,
@@ -115,7 +112,6 @@ namespace Cyverex.PolicyManager
             }
 
             IntPtr securityIdentifier = IntPtr.Zero;
-            IntPtr copySid = IntPtr.Zero;
             int sidLength = 0;
             StringBuilder domainName = new StringBuilder();
             int domainNameSize = 0;
@@ -148,10 +144,6 @@ namespace Cyverex.PolicyManager
             {
                 error = Marshal.GetLastWin32Error();
                 Marshal.FreeHGlobal(securityIdentifier);
-                if (copySid != IntPtr.Zero)
-                {
-                    error = Marshal.GetLastWin32Error();
-                }
 
                 PolicyManagerWindowsService.GetLog().Trace("LookupAccountName - GetLastWin32Error:{0}", error);
                 throw new Win32Exception(error);
@@ -178,10 +170,6 @@ namespace Cyverex.PolicyManager
             {
                 error = (int)LsaNtStatusToWinError(hr);
                 Marshal.FreeHGlobal(securityIdentifier);
-                if (copySid != IntPtr.Zero)
-                {
-                    error = Marshal.GetLastWin32Error();
-                }
 
                 PolicyManagerWindowsService.GetLog().Trace("LsaOpenPolicy - GetLastWin32Error:{0}", error);
                 throw new Win32Exception(error);
@@ -200,11 +188,6 @@ namespace Cyverex.PolicyManager
             uint lsaResult = LsaClose(policyHandle);
             PolicyManagerWindowsService.GetLog().Trace("LsaAddAccountRights - lsaResult2:{0}", lsaResult);
             Marshal.FreeHGlobal(securityIdentifier);
-            if (copySid != IntPtr.Zero)
-            {
-                error = Marshal.GetLastWin32Error();
-                throw new Win32Exception(error);
-            }
 
             if (lsaResult != 0)
             {

@@ -265,7 +265,7 @@ namespace Cyverex.PolicyManager
                             // This is the new-rule path. The fixed Utils_SQL* or Utils_Oracle*
                             // variables are used, matching info.IsOrcale, as the editing path
                             // builds the key from the rule's own variables.
-                            powerShell.Commands.AddScript(info.IsOrcale ? string.Format(@"Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_OracleInstance -DatabaseName $Utils_OracleDatabase -Credential $Utils_OracleCredentials") : string.Format(@"Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_SQLInstance -DatabaseName $Utils_SQLDatabase -Credential $Utils_SQLCredentials"));
+                            powerShell.Commands.AddScript(string.Format(@"Utils-GetSQLEnumerateTablesCacheKey -InstanceName $Utils_{0}Instance -DatabaseName $Utils_{0}Database -Credential $Utils_{0}Credentials", info.IsOrcale ? "Oracle" : "SQL"));
                             Collection<PSObject> psObjects2 = powerShell.Invoke();
                             powerShell.Commands.Clear();
                             string cacheKey = string.Empty;

@@ -299,17 +299,7 @@ namespace Cyverex.PolicyManager
                 var messageReceived = _messageReceived;
                 if (messageReceived != null)
                 {
-                    foreach (var handler in messageReceived.GetInvocationList())
-                    {
-                        try
-                        {
-                            handler.DynamicInvoke(Message);
-                        }
-                        catch (Exception ex)
-                        {
-                            PolicyManagerWindowsService.GetLog().Trace(ex, "SendMessage>>");
-                        }
-                    }
+                    InvokeEachSubscriber(messageReceived, Message);
                 }
             }
             catch (Exception ex)
@@ -326,23 +316,29 @@ namespace Cyverex.PolicyManager
                 {
                     if (_updateServiceStatus != null)
                     {
-                        foreach (var handler in _updateServiceStatus.GetInvocationList())
-                        {
-                            try
-                            {
-                                handler.DynamicInvoke(status);
-                            }
-                            catch (Exception ex)
-                            {
-                                PolicyManagerWindowsService.GetLog().Trace(ex, "SendMessage>>");
-                            }
-                        }
+                        InvokeEachSubscriber(_updateServiceStatus, status);
                     }
                 }
             }
             catch (Exception ex)
             {
                 PolicyManagerWindowsService.GetLog().Trace(ex, "SendMessage>>");
+            }
+        }
+
+        // Each subscriber is called on its own, so one closed or faulted channel does not keep the others from the call.
+        private static void InvokeEachSubscriber(Delegate subscribers, object arg)
+        {
+            foreach (var handler in subscribers.GetInvocationList())
+            {
+                try
+                {
+                    handler.DynamicInvoke(arg);
+                }
+                catch (Exception ex)
+                {
+                    PolicyManagerWindowsService.GetLog().Trace(ex, "SendMessage>>");
+                }
             }
         }
 

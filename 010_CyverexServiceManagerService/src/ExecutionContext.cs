@@ -46,9 +46,7 @@ namespace Cyverex.ServiceManager.Service
             this.cancellationTokens.AddRange(cancellationTokens.Where(t => t != default));
             // With no tokens left, the linked source can still be cancelled only by disposal,
             // never by a caller.
-            linkedSource = this.cancellationTokens.Count == 0
-                ? new CancellationTokenSource()
-                : CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokens.ToArray());
+            linkedSource = LinkTokens(this.cancellationTokens.ToArray());
         }
 
         /// <summary>
@@ -73,9 +71,7 @@ namespace Cyverex.ServiceManager.Service
             this.messages = messages;
 
             this.cancellationTokens.AddRange(cancellationTokens.Where(t => t != default));
-            linkedSource = this.cancellationTokens.Count == 0
-                ? new CancellationTokenSource()
-                : CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokens.ToArray());
+            linkedSource = LinkTokens(this.cancellationTokens.ToArray());
         }
 
         /// <summary>
@@ -101,9 +97,7 @@ namespace Cyverex.ServiceManager.Service
             this.messages = messages;
             // The linked source is built from the parameter, not the filtered list, so default
             // tokens are included here while TokenCount excludes them.
-            linkedSource = cancellationTokens.Length == 0
-                ? new CancellationTokenSource()
-                : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokens.ToArray());
+            linkedSource = LinkTokens(cancellationTokens);
         }
 
         /// <summary>
@@ -205,5 +199,9 @@ namespace Cyverex.ServiceManager.Service
             linkedSource?.Dispose();
             linkedSource = null;
         }
+
+        // A linked source needs at least one token; with none, a plain source stands in for it.
+        private static CancellationTokenSource LinkTokens(CancellationToken[] tokens) =>
+            tokens.Length == 0 ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(tokens);
     }
 }

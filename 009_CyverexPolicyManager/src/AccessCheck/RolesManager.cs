@@ -63,6 +63,19 @@ namespace Cyverex.PolicyManager.AccessCheck
         }
 
         /// <summary>
+        /// Copies the role map and the policy map under Sync, so an access check reads its own copies while
+        /// ClearCache may run.
+        /// </summary>
+        private void CopyMaps(out Dictionary<string, RolesAccessList> accessMap, out Dictionary<string, List<AttributePolicyTrusteeInfo>> policyMap)
+        {
+            lock (Sync)
+            {
+                accessMap = new Dictionary<string, RolesAccessList>(GetRolesDefinition());
+                policyMap = new Dictionary<string, List<AttributePolicyTrusteeInfo>>(_mapPlanarPolicyList);
+            }
+        }
+
+        /// <summary>
         /// Writes every merged role of the given copy of the role map to the trace log.
         /// </summary>
         private void Dump(Dictionary<string, RolesAccessList> accessMap)
@@ -157,13 +170,7 @@ namespace Cyverex.PolicyManager.AccessCheck
         /// </summary>
         public RolesAccessList GetAccessList(AdminPrincipal adminPrincipal)
         {
-            Dictionary<string, List<AttributePolicyTrusteeInfo>> policyMap;
-            Dictionary<string, RolesAccessList> accessMap;
-            lock (Sync)
-            {
-                accessMap = new Dictionary<string, RolesAccessList>(GetRolesDefinition());
-                policyMap = new Dictionary<string, List<AttributePolicyTrusteeInfo>>(_mapPlanarPolicyList);
-            }
+            CopyMaps(out var accessMap, out var policyMap);
 
             if (PolicyManagerWindowsService.GetLog().IsTraceEnabled
                 && PolicyManagerWindowsService.IsExtenedDebugLevel())
@@ -622,13 +629,7 @@ namespace Cyverex.PolicyManager.AccessCheck
         public RolesAccessList GetAccessList
             (SecurityIdentifier userSid, IEnumerable<IdentityReference> groups)
         {
-            Dictionary<string, List<AttributePolicyTrusteeInfo>> policyMap;
-            Dictionary<string, RolesAccessList> accessMap;
-            lock (Sync)
-            {
-                accessMap = new Dictionary<string, RolesAccessList>(GetRolesDefinition());
-                policyMap = new Dictionary<string, List<AttributePolicyTrusteeInfo>>(_mapPlanarPolicyList);
-            }
+            CopyMaps(out var accessMap, out var policyMap);
 
             if (PolicyManagerWindowsService.GetLog().IsTraceEnabled
                 && PolicyManagerWindowsService.IsExtenedDebugLevel())

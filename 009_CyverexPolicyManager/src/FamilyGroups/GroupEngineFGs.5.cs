@@ -63,7 +63,8 @@ namespace Cyverex.PolicyManager.FamilyGroups
             string propertyNameChangedObject = retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.DistinguishedName : FGPropertyNames.UserPrincipalName;
             string propertyNameGroup = retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.DistinguishedName : FGPropertyNames.DisplayName;
             string propertyNameGroupName = retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.GroupName : FGPropertyNames.DisplayName;
-            string propertyNameToAssign = retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName;
+            string groupNameProperty = retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName;
+            string propertyNameToAssign = groupNameProperty;
             // Members are matched against the group's membership status by this identifier:
             // ObjectGUID for Active Directory and Id otherwise.
             string idPropName = retPolicy.TargetExtension == AllExts.ActiveDirectory ? "ObjectGUID" : "Id";
@@ -183,10 +184,10 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         // themselves, so the properties appended here stay on those objects.
                         PSObject grp = createdGroups[key];
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, "N/A"));
-                        string groupName = GetValueFromObject(grp, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
+                        string groupName = GetValueFromObject(grp, groupNameProperty);
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         // propertyNameToAssign is reused as a scratch variable and is not reset, so
-                        // the GroupName reads name their property themselves.
+                        // the GroupName reads use groupNameProperty.
                         propertyNameToAssign = FGPropertyNames.KeyAttrValue;
                         groupName = grp.Properties[propertyNameToAssign].Value as string;
                         string groupStatus = FGStatuses.OK;
@@ -267,7 +268,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                         PSObject grp = groupsToRemove[key];
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, "N/A"));
-                        string groupName = GetValueFromObject(grp, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
+                        string groupName = GetValueFromObject(grp, groupNameProperty);
                         grp.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         // A GroupInfo entry overrides both the status and the operation. Without
                         // one, the group is reported as an empty group removed with status OK.
@@ -340,7 +341,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.Action, "Added"));
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupId, keyId));
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.ChangedMember, "N/A"));
-                        string groupName = GetValueFromObject(groupUpdated, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
+                        string groupName = GetValueFromObject(groupUpdated, groupNameProperty);
                         groupUpdated.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         propertyNameToAssign = FGPropertyNames.KeyAttrValue; groupName = groupUpdated.Properties[propertyNameToAssign].Value as string;
                         string groupStatus = FGStatuses.OK;
@@ -398,7 +399,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         string op = FGOperations.ExistingThirdPartyGroupSkipped;
                         ret.Properties.Add(new PSNoteProperty(FGPropertyNames.Operation, op));
                         ret.Properties.Add(new PSNoteProperty(FGPropertyNames.Status, status));
-                        string groupName = GetValueFromObject(ret, retPolicy.TargetExtension == AllExts.ActiveDirectory ? FGPropertyNames.Name : FGPropertyNames.DisplayName);
+                        string groupName = GetValueFromObject(ret, groupNameProperty);
                         ret.Properties.Add(new PSNoteProperty(FGPropertyNames.GroupName, groupName));
                         propertyNameToAssign = propertyNameGroup;
                         groupName = GetValueFromObject(ret, propertyNameToAssign);

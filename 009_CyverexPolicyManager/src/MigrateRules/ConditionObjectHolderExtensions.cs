@@ -49,6 +49,14 @@ namespace Cyverex.PolicyManager.MigrateRules
             condition.PsSetValue = condition.ToResultRuleString(ResultRuleStringFormat.FilterSyntaxBrace, false, false);
         }
 
+        /// <summary>
+        /// An item is written when it names a field (or a manual value) and an operator; the rule strings skip the others.
+        /// </summary>
+        private static bool IsWritten(ConditionItem item)
+        {
+            return (!string.IsNullOrWhiteSpace(item.Field) || !string.IsNullOrWhiteSpace(item.FieldManualValue)) && !string.IsNullOrWhiteSpace(item.Operator);
+        }
+
         // https://learn.microsoft.com/en-us/powershell/module/microsoft.powershell.core/where-object?view=powershell-7.4
         // https://learn.microsoft.com/en-us/powershell/module/microsoft.powershell.core/about/about_comparison_operators?view=powershell-7.4
 
@@ -80,7 +88,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                         continue;
                     }
 
-                    var isLast = !conditionItems.Skip(i + 1).Any(a => (!string.IsNullOrWhiteSpace(a.Field) || !string.IsNullOrWhiteSpace(a.FieldManualValue)) && !string.IsNullOrWhiteSpace(a.Operator));
+                    var isLast = !conditionItems.Skip(i + 1).Any(IsWritten);
 
                     var hasItemGroup = item.GroupId != Guid.Empty;
 
@@ -194,7 +202,7 @@ namespace Cyverex.PolicyManager.MigrateRules
                         continue;
                     }
 
-                    var isLast = !conditionItems.Skip(i + 1).Any(a => (!string.IsNullOrWhiteSpace(a.Field) || !string.IsNullOrWhiteSpace(a.FieldManualValue)) && !string.IsNullOrWhiteSpace(a.Operator));
+                    var isLast = !conditionItems.Skip(i + 1).Any(IsWritten);
 
                     var hasItemGroup = item.GroupId != Guid.Empty;
                     if (hasItemGroup && !hasGroup)

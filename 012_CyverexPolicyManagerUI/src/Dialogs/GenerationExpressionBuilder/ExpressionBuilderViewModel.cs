@@ -329,11 +329,10 @@ namespace Cyverex.PolicyManagerUI.Dialogs.GenerationExpressionBuilder
                                                         {
                                                             try
                                                             {
-                                                                var tokens = ResultExpression.Tokens;
-                                                                ResultExpression.Tokens = TokensList.Select(t => t.Token).ToList();
-                                                                var xml = ResultExpression.ToXml();
-                                                                ResultExpression.Tokens = tokens;
-                                                                Clipboard.SetText(xml);
+                                                                // a copy with the tokens on screen; ResultExpression takes them only on OK
+                                                                var copy = GenerationExpresionRule.FromXml(ResultExpression.ToXml());
+                                                                copy.Tokens = TokensList.Select(t => t.Token).ToList();
+                                                                Clipboard.SetText(copy.ToXml());
                                                                 FlatMessageBoxViewModel.Show(Hwnd, MessageBoxType.Success, Properties.Resources.MessageBoxCaption, Properties.Resources.OperationCompleteSuccessfully);
                                                             }
                                                             catch (Exception ex)
