@@ -102,10 +102,17 @@ namespace Cyverex.PolicyManagerUI
 				{
 					if (value == false)
 					{
-						BaseRule.Categories.RemoveAll(z => z.Name == "AsyncRule");
+						if (BaseRule.Categories != null)
+						{
+							BaseRule.Categories.RemoveAll(z => z.Name == "AsyncRule");
+						}
 					}
 					else
 					{
+						if (BaseRule.Categories == null)
+						{
+							BaseRule.Categories = new List<Category>();
+						}
 						// Existing entries are removed first so the category occurs at most once.
 						BaseRule.Categories.RemoveAll(z => z.Name == "AsyncRule");
 						BaseRule.Categories.Add(new Category()
@@ -345,9 +352,9 @@ namespace Cyverex.PolicyManagerUI
 
 							// Related rules start from the template's list and keep any existing
 							// entry whose post rule Id the template lacks, so user additions
-							// survive. This list object is the template's own when it is not null,
-							// so additions also land in the template instance.
-							var relRulesToRun = rBaseNew.RelatedRulesToRun;
+							// survive. The list is a copy of the template's, so additions do not
+							// land in the template instance.
+							var relRulesToRun = rBaseNew.RelatedRulesToRun != null ? new List<CmdLetCommand>(rBaseNew.RelatedRulesToRun) : null;
 							if (relRulesToRun == null)
 							{
 								relRulesToRun = new List<CmdLetCommand>();
@@ -378,9 +385,8 @@ namespace Cyverex.PolicyManagerUI
 							{
 								pstCmds.AddRange(rBaseNew.PostCommands);
 
-								// Assumes the rule's own PostCommands is not null whenever the
-								// template has post commands.
-								foreach (var item in rBase.PostCommands)
+								// A rule without post commands keeps only the template's.
+								foreach (var item in rBase.PostCommands ?? new List<CmdLetCommand>())
 								{
 									if (commandExecuted.Contains(item.ExtCommandID))
 									{
@@ -606,7 +612,7 @@ namespace Cyverex.PolicyManagerUI
 							rBase.ActionCommands = rBaseNew.ActionCommands;
 							rBase.ReplicationParameters = rBaseNew.ReplicationParameters;
 
-							var relRulesToRun = rBaseNew.RelatedRulesToRun;
+							var relRulesToRun = rBaseNew.RelatedRulesToRun != null ? new List<CmdLetCommand>(rBaseNew.RelatedRulesToRun) : null;
 							if (relRulesToRun == null)
 							{
 								relRulesToRun = new List<CmdLetCommand>();
@@ -633,7 +639,7 @@ namespace Cyverex.PolicyManagerUI
 							{
 								pstCmds.AddRange(rBaseNew.PostCommands);
 
-								foreach (var item in rBase.PostCommands)
+								foreach (var item in rBase.PostCommands ?? new List<CmdLetCommand>())
 								{
 									if (commandExecuted.Contains(item.ExtCommandID))
 									{
