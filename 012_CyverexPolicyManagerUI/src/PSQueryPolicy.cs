@@ -400,11 +400,13 @@ namespace Cyverex.PolicyManagerUI
                 return new RCommand(() =>
                 {
                     string uri = ((PSQueryPolicyRule)BaseRule).HelpURL;
-                    // The link opens only if it contains "http" somewhere. The raw stored value is
-                    // passed to the shell as is.
-                    if (string.IsNullOrWhiteSpace(uri) == false && uri.IndexOf("http") != -1)
+                    // The link opens only if it is an absolute http or https address. The parsed
+                    // address is passed to the shell.
+                    Uri parsed;
+                    if (string.IsNullOrWhiteSpace(uri) == false && Uri.TryCreate(uri.Trim(), UriKind.Absolute, out parsed)
+                        && (parsed.Scheme == Uri.UriSchemeHttp || parsed.Scheme == Uri.UriSchemeHttps))
                     {
-                        System.Diagnostics.Process.Start(((PSQueryPolicyRule)BaseRule).HelpURL);
+                        System.Diagnostics.Process.Start(parsed.AbsoluteUri);
                     }
                 }, () => true);
             }
