@@ -814,9 +814,9 @@ namespace Cyverex.PolicyManagerUI
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                FlatMessageBoxViewModel.Show(_parent.Hwnd, MessageBoxType.Error, Resources.MessageBoxCaption, ex.Message);
             }
         }
 

@@ -819,8 +819,9 @@ namespace Cyverex.PolicyManagerUI
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message, Resources.MessageBoxCaption, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
