@@ -122,7 +122,7 @@ namespace Cyverex.PolicyManagerUI
             //check disbalbed skus
 
             this._gSettings = ParentVM.CommunicationManager.GetLicenseProfilesGeneralSettings();
-            this._initGSettings = _gSettings.Copy();
+            this._initGSettings = _gSettings != null ? _gSettings.Copy() : null;
 
             this.DisabledPlans.Clear();
             if(
