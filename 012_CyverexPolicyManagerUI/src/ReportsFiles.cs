@@ -401,7 +401,7 @@ namespace Cyverex.PolicyManagerUI
 
 							try
 							{
-								if (ext == ".exe" || ext == ".com")
+								if (string.Equals(ext, ".exe", StringComparison.OrdinalIgnoreCase) || string.Equals(ext, ".com", StringComparison.OrdinalIgnoreCase))
 								{
 									continue;
 								}
@@ -414,7 +414,7 @@ namespace Cyverex.PolicyManagerUI
 									IntPtr handle = process.Handle;
 									if (process.Handle != IntPtr.Zero)
 									{
-										CloseHandle( process.Handle );
+										process.Dispose();
 									}
 								}
 							}
