@@ -132,6 +132,8 @@ namespace Cyverex.PolicyManagerUI {
     public ICommand SaveCommand {
       get {
         return new RCommand(delegate() {
+          String accountPassword = _settings.AccountPassword;
+          String smtpPassword = _settings.SmtpPassword;
           if(String.Compare(_settings.AccountPassword, _initialSettings.AccountPassword, StringComparison.Ordinal) != 0)
             _settings.AccountPassword = RijndaelImpl.Encrypt(_settings.AccountPassword, "<PASS_PHRASE>", "<SALT>", "SHA1", 2, "<INIT_VECTOR_16B>", 256);
           if(String.Compare(_settings.SmtpPassword, _initialSettings.SmtpPassword, StringComparison.Ordinal) != 0)
@@ -140,6 +142,10 @@ namespace Cyverex.PolicyManagerUI {
             _settings = CommunicationManager.GetSettings();
             _initialSettings = ObjectCopier.Clone(_settings);
             MessageBox.Show(Resources.OperationCompleteSuccessfully, Resources.MessageBoxCaption, MessageBoxButton.OK, MessageBoxImage.Information);
+          }
+          else {
+            _settings.AccountPassword = accountPassword;
+            _settings.SmtpPassword = smtpPassword;
           }
         },
         delegate() {
