@@ -21,9 +21,9 @@ namespace System
         {
 
             var d = BitmapDecoder.Create(new Uri(Source), BitmapCreateOptions.DelayCreation, BitmapCacheOption.Default);
-            // An exact width match wins, otherwise the smallest frame. Two frames of the same
-            // width make SingleOrDefault throw.
-            var frame = d.Frames.SingleOrDefault(f => f.Width == Size);
+            // An exact width match wins, otherwise the smallest frame. Of several frames of the
+            // same width, the first one is used.
+            var frame = d.Frames.FirstOrDefault(f => f.Width == Size);
             if (frame == null)
                 frame = d.Frames.OrderBy(f => f.Width).First();
             return frame;
