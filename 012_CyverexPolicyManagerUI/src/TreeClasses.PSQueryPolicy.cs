@@ -622,10 +622,9 @@ namespace Cyverex.PolicyManagerUI
                         }
 
                         // Indexes are removed from highest to lowest so earlier removals do not
-                        // shift the positions still to be removed. This relies on the selection
-                        // having been collected in ascending order; the reversal alone does not
-                        // sort it.
-                        listIndexes.Reverse();
+                        // shift the positions still to be removed. The indexes are sorted in
+                        // descending order first, whatever order the selection was collected in.
+                        listIndexes.Sort((a, b) => b.CompareTo(a));
                         foreach (int index in listIndexes)
                         {
                             if (index < AllowedActionWebRules.Count)
