@@ -343,7 +343,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
             // _initGSettings is taken right after the load, so any later change to _gSettings
             // shows up as a difference in CanShowCancelCommand and Save.
             _gSettings = ParentVM.CommunicationManager.GetLicenseProfilesGeneralSettings();
-            _initGSettings = _gSettings.Copy();
+            _initGSettings = _gSettings?.Copy();
             DisabledPlans.Clear();
             if (_gSettings != null && _gSettings.DisabledSkuIds != null && _gSettings.DisabledSkuIds.Count > 0)
             {
