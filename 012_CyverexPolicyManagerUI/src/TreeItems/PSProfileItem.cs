@@ -51,9 +51,9 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                     _data.Definitons.RemoveAll(p => p.PlanId == planId);
                 }
 
-                // Once a single entry is left, the tree and the stored definitions are both
+                // Once only the catch-all entry is left, the tree and the stored definitions are both
                 // emptied, so a profile never keeps only the catch-all entry on its own.
-                if (Children.Count == 1)
+                if (Children.Count == 1 && Children[0].Id == "[***]")
                 {
                     // Only remove extra (all other) plan if is the last...
                     Children.Clear();
