@@ -394,10 +394,10 @@ namespace Cyverex.PolicyManagerUI.TreeItems
 
         void FillMembershipRules()
         {
-            // The stored exclude setting is read only for Unassigned roles; a missing or failing
+            // The stored exclude setting is read only for full admin roles; a missing or failing
             // setting leaves ExcludeLocalAdmins unchanged, and errors are swallowed so the list
             // still fills.
-            if (_roleData.RoleType == RoleTypeEnum.Unassigned)
+            if (_roleData.RoleType == RoleTypeEnum.FullAdminRole)
             {
                 try
                 {
