@@ -73,8 +73,7 @@ namespace Cyverex.PolicyManagerUI.TreeItems
             }
             else
             {
-                // On failure the snapshot is reset to empty while VaRecords keeps whatever rows it
-                // already holds.
+                // On failure the snapshot and VaRecords are both reset to empty.
                 try
                 {
                     this._initVaList = this.ParentVM.CommunicationManager.GetVirtualAttributes();
@@ -113,6 +112,14 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                 {
                     PM.GetLog().Trace(ex, "FillItems");
                     this._initVaList = new List<VirtualAttribute>();
+                    if (this.VaRecords != null)
+                    {
+                        this.VaRecords.Clear();
+                    }
+                    if (this._vaCollectionView != null)
+                    {
+                        this._vaCollectionView.Refresh();
+                    }
                 }
             }
         }
@@ -574,6 +581,15 @@ namespace Cyverex.PolicyManagerUI.TreeItems
                         {
                             FillItems();
                             this.ParentVM.IsBusy = false;
+                            if (x.IsFaulted && x.Exception != null)
+                            {
+                                PM.GetLog().Trace(x.Exception, "SaveCommand");
+                                FlatMessageBoxViewModel.Show(
+                                    this.ParentVM.Hwnd,
+                                    MessageBoxType.Error,
+                                    Properties.Resources.MessageBoxCaption,
+                                    x.Exception.GetBaseException().Message);
+                            }
                         },
                                 System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
                     },
