@@ -330,7 +330,7 @@ namespace Cyverex.PolicyManagerUI.View
                                     _baseRule.FormId = tmp;
                                 }
                                 if (_baseRule.PostCommands == null) _baseRule.PostCommands = new List<CmdLetCommand>();
-                                _baseRule.PostCommands.AddRange(rule.PostCommands);
+                                if (rule.PostCommands != null) _baseRule.PostCommands.AddRange(rule.PostCommands);
                                 if (_baseRule.OutputVarVals == null) _baseRule.OutputVarVals = new List<ExtSetVal>();
                                 if (rule.OutputVarVals != null)
                                 {
