@@ -433,6 +433,7 @@ namespace Cyverex.PolicyManagerUI.View
               el.IsChecked = false;
           }
 
+          wiz.IsBusy = true;
           Task.Factory.StartNew(() =>
           {
             try
@@ -444,24 +445,20 @@ namespace Cyverex.PolicyManagerUI.View
 
               PM.GetLog().Error(e, "UpdateRule>>");
             }
-
-            // The removal runs off the UI thread, which relies on MTObservableCollection for the
-            // change notification.
-            WizardItems.RemoveAt(_wizardStep);
-
-            if (WizardItems[_wizardStep] is ExtSettingsItem)
-              ((ExtSettingsItem)WizardItems[_wizardStep]).IsBusy = true;
-            SelectedItem = WizardItems[_wizardStep];
-
-
           }).ContinueWith(x =>
           {
+            // The removal runs on the UI thread while the skipped page is still busy, so no
+            // other command can change the step or the collection in between.
+            wiz.IsBusy = false;
+            WizardItems.RemoveAt(_wizardStep);
+            SelectedItem = WizardItems[_wizardStep];
+
             if (WizardItems[_wizardStep] is ExtSettingsItem)
               ((ExtSettingsItem)WizardItems[_wizardStep]).IsBusy = false;
 
             Notify("");
             Notify("MarginHelp");
-          });
+          }, TaskScheduler.FromCurrentSynchronizationContext());
 
         },
           SkipCommandAvaliable);
@@ -787,6 +784,12 @@ namespace Cyverex.PolicyManagerUI.View
                  {
 
                    exSetItem.IsBusy = false;
+                   if (x.IsFaulted)
+                   {
+                     var err = x.Exception.GetBaseException();
+                     FlatMessageBoxViewModel.Show(exSetItem.ParentVM.Hwnd, MessageBoxType.Information, Cyverex.PolicyManagerUI.Properties.Resources.MessageBoxCaption, string.Format(Resources.CheckSettings_Error, err.Message));
+                     return;
+                   }
                    // A null result, meaning the check threw nothing and returned nothing, is
                    // treated as success and moves on.
                    if (rslt != null && !rslt.Result)
