@@ -475,6 +475,7 @@ namespace Cyverex.PolicyManagerUI.View
         /// </summary>
         private void CopyRulesEx()
         {
+            List<string> errors = new List<string>();
             Task.Factory.StartNew(() =>
             {
                 IsBusy = true;
@@ -491,23 +492,30 @@ namespace Cyverex.PolicyManagerUI.View
                             AdminUnitWebQuery targetAu = auCache.Find(z => z.Name == item.Name);
                             if (targetAu != null)
                             {
-                                PSQueryPolicyRule clone = ObjectCopier.Clone((PSQueryPolicyRule)_sourceRule.BaseRule);
-                                clone.AdminUnitId = targetAu.AdminUnitId;
-                                clone.Labels = new List<string> { item.Name };
+                                try
+                                {
+                                    PSQueryPolicyRule clone = ObjectCopier.Clone((PSQueryPolicyRule)_sourceRule.BaseRule);
+                                    clone.AdminUnitId = targetAu.AdminUnitId;
+                                    clone.Labels = new List<string> { item.Name };
 
-                                Guid targetGuid = Guid.Empty;
-                                bool ret = _parentVM.CommunicationManager.CopyPolicyRule(clone, out targetGuid, true);
-                                // Only copies that report success with a non-empty id are recorded
-                                // in CreatedRules.
-                                if (ret && targetGuid != Guid.Empty)
-                                    CreatedRules.Add(targetGuid);
+                                    Guid targetGuid = Guid.Empty;
+                                    bool ret = _parentVM.CommunicationManager.CopyPolicyRule(clone, out targetGuid, true);
+                                    // Only copies that report success with a non-empty id are recorded
+                                    // in CreatedRules.
+                                    if (ret && targetGuid != Guid.Empty)
+                                        CreatedRules.Add(targetGuid);
+                                }
+                                catch (Exception ex)
+                                {
+                                    errors.Add(item.Name + ": " + ex.Message);
+                                }
                             }
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    errors.Add(ex.Message);
                 }
             }).ContinueWith(x =>
             {
@@ -515,7 +523,9 @@ namespace Cyverex.PolicyManagerUI.View
                 // thread.
                 IsBusy = false;
                 Notify(String.Empty);
-                Hwnd.DialogResult = true;
+                if (errors.Count > 0)
+                    MessageBox.Show(Hwnd, string.Join(Environment.NewLine, errors), Properties.Resources.MessageBoxCaption, MessageBoxButton.OK, MessageBoxImage.Error);
+                Hwnd.DialogResult = errors.Count == 0;
                 Hwnd.Close();
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
