@@ -45,11 +45,11 @@ namespace Cyverex.PolicyManagerUI.View
                             {
                                 // A rule whose RuleId is in hideNodesIds is left out, whatever the
                                 // other filters allow.
-                                if (hideNodesIds == null || !hideNodesIds.Contains(((RetentionPolicy)subItem).BaseRule.RuleId))
+                                if (hideNodesIds == null || !(subItem is RetentionPolicy) || !hideNodesIds.Contains(((RetentionPolicy)subItem).BaseRule.RuleId))
                                 {
                                     // if selectNodesIds is not empty or is not null, setup default value
 
-                                    if (selectNodesIds != null && selectNodesIds.Contains(((RetentionPolicy)subItem).BaseRule.RuleId))
+                                    if (selectNodesIds != null && subItem is RetentionPolicy && selectNodesIds.Contains(((RetentionPolicy)subItem).BaseRule.RuleId))
                                     {
                                         // This tick is set before any parent link exists, so no
                                         // parent is updated here. Category and root states are
