@@ -24,7 +24,7 @@ namespace Cyverex.PolicyManagerUI.View
         {
             // Only a recorded sync older than WarnHours hours warns; with WarnHours 2, a sync
             // three hours ago warns and a missing date never does.
-            if (SyncAtDate.HasValue && SyncAtDate < DateTime.Now.AddHours(-1 * Dialogs.SelectService.ServiceInfoRecordWraper.WarnHours))
+            if (SyncAtDate.HasValue && SyncAtDate.Value.ToLocalTime() < DateTime.Now.AddHours(-1 * Dialogs.SelectService.ServiceInfoRecordWraper.WarnHours))
                 return true;
             else
                 return false;
