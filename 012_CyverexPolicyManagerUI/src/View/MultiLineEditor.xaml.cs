@@ -140,6 +140,7 @@ namespace Cyverex.PolicyManagerUI.View
 			foldingUpdateTimer.Interval = TimeSpan.FromSeconds(2);
 			foldingUpdateTimer.Tick += foldingUpdateTimer_Tick;
 			foldingUpdateTimer.Start();
+			Closed += (s, e) => foldingUpdateTimer.Stop();
 		}
 
 		void foldingUpdateTimer_Tick(object sender, EventArgs e)
