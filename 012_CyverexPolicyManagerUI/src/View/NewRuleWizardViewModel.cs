@@ -106,12 +106,15 @@ namespace Cyverex.PolicyManagerUI.View
         /// </summary>
         public void FullObjectsCollection()
         {
-            var oldObjectsSelection = ObjectsListItems.Where(e => e.IsChecked).Select(r => r.Name).ToList();
+            var oldObjectsSelection = new HashSet<string>(ObjectsListItems.Where(e => e.IsChecked).Select(r => r.Name),
+                StringComparer.InvariantCultureIgnoreCase);
 
             var hashSetObj = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
-            var selectedPlatforms = PlatformsListItems.Where(e => e.IsChecked).Select(r => r.Name).ToList();
-            var selectedCapabilities = CapabilitesListItems.Where(e => e.IsChecked).Select(r => r.Name).ToList();
+            var selectedPlatforms = new HashSet<string>(PlatformsListItems.Where(e => e.IsChecked).Select(r => r.Name),
+                StringComparer.InvariantCultureIgnoreCase);
+            var selectedCapabilities = new HashSet<string>(CapabilitesListItems.Where(e => e.IsChecked).Select(r => r.Name),
+                StringComparer.InvariantCultureIgnoreCase);
 
             foreach (var source in _sourceRules)
             {
@@ -791,9 +794,12 @@ namespace Cyverex.PolicyManagerUI.View
         /// </summary>
         private bool RuleFilter(object item)
         {
-            var selectedPlatforms = PlatformsListItems.Where(e => e.IsChecked).Select(r => r.Name).ToList();
-            var selectedObjects = ObjectsListItems.Where(e => e.IsChecked).Select(r => r.Name).ToList();
-            var selectedCapabilities = CapabilitesListItems.Where(e => e.IsChecked).Select(r => r.Name).ToList();
+            var selectedPlatforms = new HashSet<string>(PlatformsListItems.Where(e => e.IsChecked).Select(r => r.Name),
+                StringComparer.InvariantCultureIgnoreCase);
+            var selectedObjects = new HashSet<string>(ObjectsListItems.Where(e => e.IsChecked).Select(r => r.Name),
+                StringComparer.InvariantCultureIgnoreCase);
+            var selectedCapabilities = new HashSet<string>(CapabilitesListItems.Where(e => e.IsChecked).Select(r => r.Name),
+                StringComparer.InvariantCultureIgnoreCase);
 
             RuleItem ruleItem = (RuleItem) item;
             if (ruleItem == null)
