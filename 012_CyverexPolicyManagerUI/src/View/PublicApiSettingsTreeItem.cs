@@ -34,7 +34,7 @@ namespace Cyverex.PolicyManagerUI.View
             _settings                               = CommunicationManager.GetPublicApiSettings();
             // The clone is the baseline for change detection; comparing against the same instance
             // would make Save and Cancel never enable.
-            _initialsettings                        = _settings.Clone();
+            _initialsettings                        = _settings?.Clone();
         }
 
         /*************************************************************************************
