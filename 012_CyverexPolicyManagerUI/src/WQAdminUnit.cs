@@ -485,8 +485,8 @@ namespace Cyverex.PolicyManagerUI
             }
 
             CustomVariables = new ParameterSetExtViewModel(string.Empty, converted12);
-            // The custom snapshot is cleared alongside the new form. Only the default form's
-            // snapshot is consulted by CanShowCancelCommand.
+            // The custom snapshot is cleared alongside the new form. Both snapshots are consulted
+            // by CanShowCancelCommand.
             _initiCustomAUVariables = null;
             Notify("");
         }
@@ -537,11 +537,11 @@ namespace Cyverex.PolicyManagerUI
             {
                 newNameIsNotEquals = true;
                 // Duplicate names are checked against the server list ignoring case, and only when
-                // the name differs from the baseline.
+                // the name differs from the baseline ignoring case.
                 var items = RootNode.GetRootNode().CommunicationManager.GetAdminUnits().Select(x => x.Name).ToList();
                 if (items != null && items.Count > 0)
                 {
-                    if (items.Any(o => string.Compare(o, _auWQ.Name, true) == 0))
+                    if (string.Compare(_auWQInit.Name, _auWQ.Name, true) != 0 && items.Any(o => string.Compare(o, _auWQ.Name, true) == 0))
                     {
                         // Already exists
                         if (!silent)
@@ -778,7 +778,7 @@ namespace Cyverex.PolicyManagerUI
         /// <summary>
         /// Polled as the CanExecute of Save and Cancel, so it also refreshes the brushes and icon
         /// as a side effect. The order of checks is: unit fields, then each initialized adapter,
-        /// then the default form.
+        /// then the default and custom forms.
         /// </summary>
         public bool CanShowCancelCommand()
         {
@@ -805,11 +805,23 @@ namespace Cyverex.PolicyManagerUI
             {
                 // An uninitialized form reports no change. The first call after the forms are
                 // built stores the snapshot, so that call always compares equal.
-                if (DefaultVariables == null || !DefaultVariables.WasInitialized) return false;
-                var post = DefaultVariables.GetParams(true);
-                if (_initialDefaultVariables == null)
-                    _initialDefaultVariables = DefaultVariables.GetParams(true);
-                return !SettingsAreEqual(_initialDefaultVariables, post);
+                var changed = false;
+                if (DefaultVariables != null && DefaultVariables.WasInitialized)
+                {
+                    var post = DefaultVariables.GetParams(true);
+                    if (_initialDefaultVariables == null)
+                        _initialDefaultVariables = DefaultVariables.GetParams(true);
+                    changed = !SettingsAreEqual(_initialDefaultVariables, post);
+                }
+                if (CustomVariables != null && CustomVariables.WasInitialized)
+                {
+                    var postCustom = CustomVariables.GetParams(true);
+                    if (_initiCustomAUVariables == null)
+                        _initiCustomAUVariables = CustomVariables.GetParams(true);
+                    if (!SettingsAreEqual(_initiCustomAUVariables, postCustom))
+                        changed = true;
+                }
+                return changed;
             }
 
             return false;
@@ -839,6 +851,8 @@ namespace Cyverex.PolicyManagerUI
         protected virtual void Cancel()
         {
             _auWQ = _auWQInit.Copy();
+            if (_hasCustomParams || _hasRulesFormsParams)
+                FillForms();
             if (PolicyAdapter.WasInit)
             {
                 if (PolicyAdapter.IsChanged())
