@@ -996,7 +996,8 @@ namespace Cyverex.PolicyManagerUI
                         // upload happens before SaveWebSettings so the name saved in the settings
                         // already refers to an image on the server. A failed upload is reported,
                         // but the settings are still saved.
-                        if (!string.IsNullOrEmpty(backgroundFilePath))
+                        if (!string.IsNullOrEmpty(backgroundFilePath) &&
+                            _settings.BackgroundImageName == Path.GetFileName(backgroundFilePath))
                         {
                             try
                             {
@@ -1227,6 +1228,7 @@ namespace Cyverex.PolicyManagerUI
                 settings1.ShowComment != settings2.ShowComment ||
                 settings1.StoreChangeHistoryJsonAudit != settings2.StoreChangeHistoryJsonAudit ||
                 settings1.UseAppProxy != settings2.UseAppProxy ||
+                settings1.DisplayIE10_11Warn != settings2.DisplayIE10_11Warn ||
                 CompareWebStrings(settings1.WebStrings, settings2.WebStrings) ||
                 CompareCustomMessages(settings1.CustomMessages, settings2.CustomMessages)
                 )
