@@ -40,8 +40,8 @@ namespace Cyverex.PolicyManager.Common.FileApi
             currentLen += buffer.Length;
 
             // Loops until the bytes received reach the reported total; a chunk with an empty
-            // buffer leaves currentLen unchanged and the loop repeats.
-            while (currentLen < totalLength)
+            // buffer ends the loop with the bytes received so far.
+            while (currentLen < totalLength && buffer.Length > 0)
             {
                 // The next offset is the sum of the buffer lengths so far. For example, chunks of
                 // 1048576 and 500 bytes give offsets 0, 1048576, 1049076.
