@@ -140,10 +140,10 @@ namespace Cyverex.PolicyManager.Common.Filters.Oracle
                     return "N'" + value.ToString().Replace("'", "''") + "'";
                 case Guid g:
                     return "'" + g + "'";
-                case IFormattable f:
+                case IFormattable f when value.GetType().IsPrimitive || value is decimal:
                     return f.ToString(null, CultureInfo.InvariantCulture);
                 default:
-                    return value.ToString();
+                    return "N'" + Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
             }
         }
     }

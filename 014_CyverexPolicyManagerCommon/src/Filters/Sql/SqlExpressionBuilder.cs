@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -364,8 +365,8 @@ namespace Cyverex.PolicyManager.Common.Filters.Sql
             if (type == typeof(DateTime))
             {
                 var v = (DateTime)value;
-                // The round-trip "o" format keeps the fractional seconds and the time zone offset.
-                AddWithSpaces(context, $"'{v.ToString("o")}'", SqlFilterTokenKind.Literal);
+                // An ISO 8601 format with milliseconds and no offset, which a datetime column accepts.
+                AddWithSpaces(context, $"'{v.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)}'", SqlFilterTokenKind.Literal);
             }
             else if (type == typeof(Guid))
             {
@@ -381,9 +382,8 @@ namespace Cyverex.PolicyManager.Common.Filters.Sql
             }
             else if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
             {
-                // Uses the current culture's ToString, so a culture with a comma decimal separator
-                // would write "1,5".
-                AddWithSpaces(context, $"{value}", SqlFilterTokenKind.Literal);
+                // Uses the invariant culture, so the decimal separator is always ".".
+                AddWithSpaces(context, Convert.ToString(value, CultureInfo.InvariantCulture), SqlFilterTokenKind.Literal);
             }
             else if (type == typeof(string))
             {
@@ -402,11 +402,15 @@ namespace Cyverex.PolicyManager.Common.Filters.Sql
                 // Booleans become 1 or 0, which suits a bit column.
                 AddWithSpaces(context, $"{((Boolean)value ? 1 : 0)}", SqlFilterTokenKind.Literal);
             }
+            else if (type.IsPrimitive)
+            {
+                // Integer types are written through the invariant culture without quoting.
+                AddWithSpaces(context, Convert.ToString(value, CultureInfo.InvariantCulture), SqlFilterTokenKind.Literal);
+            }
             else
             {
-                // Any other type, such as an integer or an enum, is written through ToString
-                // without quoting.
-                AddWithSpaces(context, $"{value}", SqlFilterTokenKind.Literal);
+                // Any other type, such as an enum, is written as a quoted Unicode literal of its text.
+                AddWithSpaces(context, "N'" + EscapeSqlLiteral(Convert.ToString(value, CultureInfo.InvariantCulture)) + "'", SqlFilterTokenKind.Literal);
             }
             return true;
         }
