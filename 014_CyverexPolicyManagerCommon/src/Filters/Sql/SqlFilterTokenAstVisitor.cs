@@ -54,7 +54,7 @@ namespace Cyverex.PolicyManager.Common.Filters.Sql
             }
             else
             {
-                tokens.Add(new StringSqlFilterToken(String.Format("{0}", value)));
+                tokens.Add(new StringSqlFilterToken(String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value)));
             }
 
             return true;
