@@ -89,7 +89,7 @@ namespace Cyverex.PolicyManager.Common.GenerationExpresion
         /// </summary>
         public static GenerationExpresionRule FromXml(string xml)
         {
-            using (XmlReader reader = new XmlTextReader(new StringReader(xml)))
+            using (XmlReader reader = new XmlTextReader(new StringReader(xml)) { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })
             {
                 return (GenerationExpresionRule)_serializer.Deserialize(reader);
             }

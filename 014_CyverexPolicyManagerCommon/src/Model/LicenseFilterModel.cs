@@ -85,7 +85,7 @@ namespace Cyverex.PolicyManager.Common.Model
         {
             try
             {
-                using (var xtr = new XmlTextReader(new System.IO.StringReader(xml)))
+                using (var xtr = new XmlTextReader(new System.IO.StringReader(xml)) { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })
                 {
                     return (LicenseFilterModel)Serializer.Deserialize(xtr);
                 }
