@@ -160,7 +160,10 @@ namespace Cyverex.PolicyManager
                             using (var cryptoStream = new CryptoStream(cipherMemoryStream, decryptor, CryptoStreamMode.Read))
                             {
                                 byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-                                int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                int decryptedByteCount = 0;
+                                int bytesRead;
+                                while ((bytesRead = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                                    decryptedByteCount += bytesRead;
                                 cipherMemoryStream.Close();
                                 cryptoStream.Close();
                                 string plainText = System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);

@@ -58,7 +58,10 @@ namespace Cyverex.PolicyManager.Common
                                 // Since at this point we don't know the size of decrypted data, allocate a buffer that is large enough to hold the entire decrypted string.
                                 // Start decrypting.
                                 byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-                                int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                int decryptedByteCount = 0;
+                                int bytesRead;
+                                while ((bytesRead = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                                    decryptedByteCount += bytesRead;
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 // Convert decrypted data into a string.
