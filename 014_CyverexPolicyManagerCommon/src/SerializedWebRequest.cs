@@ -34,6 +34,7 @@ namespace Cyverex.PolicyManager.Common
                 // Setting XmlResolver to null stops the reader from resolving external entities or
                 // DTDs while parsing.
                 reader.XmlResolver = null;
+                reader.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
                 // The "as" cast gives null instead of throwing when the root element deserializes
                 // to another type.
                 SerializedWebRequest srq = _serializer.Deserialize(reader) as SerializedWebRequest;
