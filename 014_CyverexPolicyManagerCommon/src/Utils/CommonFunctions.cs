@@ -472,6 +472,12 @@ namespace Cyverex.PolicyManager.Common.Utils
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool PrivilegeCheck(IntPtr ClientToken, ref PRIVILEGE_SET RequiredPrivileges, out bool pfResult);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool DuplicateToken(IntPtr ExistingTokenHandle, int ImpersonationLevel, out IntPtr DuplicateTokenHandle);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         //
         // Summary:
         //     Determines, by calling the native Win32 PrivilegeCheck
@@ -490,10 +496,10 @@ namespace Cyverex.PolicyManager.Common.Utils
         //     This functionality requires Windows 6.0 (Vista) or greater.
         public static bool HasImpersonatePrivilege()
         {
-            // Query access is enough for PrivilegeCheck. GetCurrent returns the thread's
-            // impersonation token if there is one, else the process token. The handle is valid
-            // only inside this using block.
-            using (WindowsIdentity identity = WindowsIdentity.GetCurrent(TokenAccessLevels.Query))
+            // Duplicate access allows an impersonation copy of the token for PrivilegeCheck.
+            // GetCurrent returns the thread's impersonation token if there is one, else the
+            // process token. The handle is valid only inside this using block.
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent(TokenAccessLevels.Query | TokenAccessLevels.Duplicate))
             {
                 long lpLuid;
                 if (!LookupPrivilegeValue(null, SE_IMPERSONATE_NAME, out lpLuid))
@@ -511,9 +517,22 @@ namespace Cyverex.PolicyManager.Common.Utils
                 // marshals (SizeConst = 1).
                 var RequiredPrivileges = new PRIVILEGE_SET { PrivilegeCount = 1, Control = 0, Privilege = new[] { new LUID_AND_ATTRIBUTES { Luid = luid, Attributes = SE_PRIVILEGE_ENABLED } } };
                 bool fHasPriv;
-                if (!PrivilegeCheck(identity.Token, ref RequiredPrivileges, out fHasPriv))
+                IntPtr impToken;
+                // 2 is SecurityImpersonation.
+                if (!DuplicateToken(identity.Token, 2, out impToken))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+                try
+                {
+                    if (!PrivilegeCheck(impToken, ref RequiredPrivileges, out fHasPriv))
+                    {
+                        throw new Win32Exception(Marshal.GetLastWin32Error());
+                    }
+                }
+                finally
+                {
+                    CloseHandle(impToken);
                 }
                 // True only when the privilege is enabled in the token, not merely present.
                 return fHasPriv;
