@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace Cyverex.PolicyManager.Common.Utils
 {
@@ -21,7 +22,7 @@ namespace Cyverex.PolicyManager.Common.Utils
                 return 0;
             }
 
-            return obj.GetHashCode();
+            return RuntimeHelpers.GetHashCode(obj);
         }
     }
 }
