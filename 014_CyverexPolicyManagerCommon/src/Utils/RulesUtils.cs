@@ -334,7 +334,7 @@ namespace Cyverex.PolicyManager.Common.Utils
                 }
 
                 // RulesToRun settings
-                List<CmdLetCommand> newRelatedRulesToRun = inTmplRule.RelatedRulesToRun;
+                List<CmdLetCommand> newRelatedRulesToRun = inTmplRule.RelatedRulesToRun == null ? null : new List<CmdLetCommand>(inTmplRule.RelatedRulesToRun);
                 if (newRelatedRulesToRun == null)
                 {
                     newRelatedRulesToRun = new List<CmdLetCommand>();
@@ -370,7 +370,7 @@ namespace Cyverex.PolicyManager.Common.Utils
                 if (inTmplRule.PostCommands != null)
                 {
                     lst.AddRange(inTmplRule.PostCommands);
-                    foreach (var item in inRule.PostCommands)
+                    foreach (var item in inRule.PostCommands ?? new List<CmdLetCommand>())
                     {
                         // Same logic of upgrade for post commands, exstra commands are added by use if also exists in template post stages
 
