@@ -33,9 +33,9 @@ namespace Cyverex.ServiceManager.Office365.Teams
 
             try
             {
-                var policies = await requestUri
+                var policies = await this.retryPolicy.ExecuteAsync(async () => await requestUri
                     .WithOAuthBearerToken(await this.acquireToken())
-                    .GetJsonAsync<EffectivePolicy[]>();
+                    .GetJsonAsync<EffectivePolicy[]>());
 
                 return policies;
             }
@@ -52,10 +52,10 @@ namespace Cyverex.ServiceManager.Office365.Teams
 
             try
             {
-                var package = await requestUri
+                var package = await this.retryPolicy.ExecuteAsync(async () => await requestUri
                     .WithHeader("user", userId)
                     .WithOAuthBearerToken(await this.acquireToken())
-                    .GetJsonAsync<PackageSummary>();
+                    .GetJsonAsync<PackageSummary>());
 
                 return package;
             }
@@ -72,11 +72,11 @@ namespace Cyverex.ServiceManager.Office365.Teams
 
             try
             {
-                var policies = await requestUri
+                var policies = await this.retryPolicy.ExecuteAsync(async () => await requestUri
                     .WithOAuthBearerToken(await this.acquireToken())
                     .WithHeader("x-ms-target-uri", lyncServiceUrl)
                     .WithHeader("Accept", "application/json")
-                    .GetJsonAsync<GraphSearchResponse<BroadcastPolicy>>();
+                    .GetJsonAsync<GraphSearchResponse<BroadcastPolicy>>());
 
                 return policies.Values;
             }
