@@ -3,6 +3,7 @@ using Cyverex.Api.Core.Contracts.Security.Xml;
 using Microsoft.Owin;
 using Microsoft.Owin.Infrastructure;
 using Microsoft.Owin.Security.DataProtection;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Cyverex.Api.WinAuth.Middleware
@@ -33,8 +34,18 @@ namespace Cyverex.Api.WinAuth.Middleware
                 var redirectUri = context.Request.Query["redirect_uri"];
                 if (string.IsNullOrEmpty(redirectUri) == false)
                 {
+                    // Only allow redirects back to the OAuth server (its endpoint or an alternate), which sends users here.
+                    var oAuthConfig = Cyverex.Api.OAuth.Server.Configuration;
+                    System.Uri target;
+                    if (oAuthConfig == null || !System.Uri.TryCreate(context.Request.Uri, redirectUri, out target)
+                        || !new[] { oAuthConfig.Authority }.Concat(oAuthConfig.AlternateEndpoints).Any(e => System.Uri.Compare(target, new System.Uri(e), System.UriComponents.SchemeAndServer, System.UriFormat.Unescaped, System.StringComparison.OrdinalIgnoreCase) == 0))
+                    {
+                        context.Response.StatusCode = 400;
+                        return Task.FromResult(0);
+                    }
+
                     // Build the URI.
-                    redirectUri = GetRedirectUrl(context.Request.Query, redirectUri, "redirect_uri");
+                    redirectUri = GetRedirectUrl(context.Request.Query, target.AbsoluteUri, "redirect_uri");
                     redirectUri = WebUtilities.AddQueryString(redirectUri, "code", _dataFormat.Protect(XmlPrincipal.FromPrincipal(user)));
 
                     // Do redirect.
