@@ -67,6 +67,7 @@ namespace Cyverex.Api.WinAuth
             {
                 ServerInstance.Dispose();
                 ServerInstance = null;
+                IsInitialized = false;
             }
             catch (Exception ex)
             {

@@ -46,6 +46,7 @@ namespace Cyverex.Api.Core
             lock (Lock)
             {
                 ApiHost.Stop(ref ServerInstance);
+                IsInitialized = ServerInstance != null;
             }
         }
 

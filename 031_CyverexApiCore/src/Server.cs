@@ -54,6 +54,7 @@ namespace Cyverex.Api.Core
             lock (Lock)
             {
                 ApiHost.Stop(ref ServerInstance);
+                IsInitialized = ServerInstance != null;
             }
         }
 
