@@ -147,11 +147,10 @@ namespace Cyverex.CommonUI.Dialogs
                 // WindowType again afterwards.
                 if (ParentHwnd == null)
                 {
-                    // With no parent the box goes to the work area center, then moves up by one
-                    // height and right by one width. Example: a 1080-tall area and a 230-tall box
-                    // give (1080 - 230) / 2 - 230 = 195.
-                    WTop = ((SystemParameters.WorkArea.Height - WHeight) / 2) - WHeight;
-                    WLeft = ((SystemParameters.WorkArea.Width - WWidth) / 2) + WWidth;
+                    // With no parent the box goes to the work area center. Example: a 1080-tall
+                    // area and a 230-tall box give (1080 - 230) / 2 = 425.
+                    WTop = (SystemParameters.WorkArea.Height - WHeight) / 2;
+                    WLeft = (SystemParameters.WorkArea.Width - WWidth) / 2;
                 }
                 else
                 {
@@ -165,19 +164,18 @@ namespace Cyverex.CommonUI.Dialogs
                             return;
                         }
 
-                        // TransformFromDevice turns the parent's size and position into the same
-                        // units as WWidth and WHeight before the box is centered.
-                        System.Windows.Media.Matrix matrix = source.CompositionTarget.TransformFromDevice;
-                        var parentSize = matrix.Transform(new Point(ParentHwnd.Width, ParentHwnd.Height));
-                        var parentPosition = matrix.Transform(new Point(ParentHwnd.Left, ParentHwnd.Top));
+                        // The parent's size and position are already in the same units as
+                        // WWidth and WHeight, so the box is centered on them directly.
+                        var parentSize = new Point(ParentHwnd.Width, ParentHwnd.Height);
+                        var parentPosition = new Point(ParentHwnd.Left, ParentHwnd.Top);
 
                         WLeft = parentPosition.X + ((parentSize.X - WWidth) / 2);
                         WTop = parentPosition.Y + ((parentSize.Y - WHeight) / 2);
                     }
                     catch (Exception)
                     {
-                        WTop = ((SystemParameters.WorkArea.Height - WHeight) / 2) - WHeight;
-                        WLeft = ((SystemParameters.WorkArea.Width - WWidth) / 2) + WWidth;
+                        WTop = (SystemParameters.WorkArea.Height - WHeight) / 2;
+                        WLeft = (SystemParameters.WorkArea.Width - WWidth) / 2;
                     }
                 }
             }
