@@ -230,8 +230,8 @@ namespace Cyverex.CommonUI.Dialogs
 
                    // Each setter resets ShowWarning, which clears any warning before the dialog
                    // closes.
-                   this.UserPassword = this.UserPassword.Trim();
-                   this.ConfirmUserPassword = this.ConfirmUserPassword.Trim();
+                   this.UserPassword = (this.UserPassword ?? string.Empty).Trim();
+                   this.ConfirmUserPassword = (this.ConfirmUserPassword ?? string.Empty).Trim();
                    if (!string.IsNullOrWhiteSpace(this.UserPassword))
                    {
                        // UserName only shows whether a password is set. It never holds the
