@@ -307,7 +307,10 @@ namespace Cyverex.CommonUI
         {
             // Subscribes to the button found in the current template. The -= in PreOnApplyTemplate
             // keeps this from stacking duplicate handlers across repeated template applications.
-            title.ContextMenuOpening += Title_ContextMenuOpening;
+            if (title != null)
+            {
+                title.ContextMenuOpening += Title_ContextMenuOpening;
+            }
         }
 
         private void OnIsExpandedChangedImplementation(PropertyChangedEventArgs<bool> e)
