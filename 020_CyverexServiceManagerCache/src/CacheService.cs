@@ -79,7 +79,7 @@ namespace Cyverex.ServiceManager.Cache
         public void Add<T>(string key, T value, bool neverExpires = false)
         {
             // An existing entry under the same key is replaced, and the replaced value goes
-            // through the eviction callback, which disposes it if it is disposable.
+            // through the eviction callback, which disposes it if it is disposable and not still cached.
             cache.Set(key, value, neverExpires ? this.GetNeverExpiredOptions() : this.GetAbsoluteOptions(defaultAbsoluteTimeout));
         }
 
@@ -280,7 +280,8 @@ namespace Cyverex.ServiceManager.Cache
             {
                 // The cache owns disposable values: a caller still holding one after eviction
                 // holds a disposed object.
-                if (value is IDisposable disposable)
+                if (value is IDisposable disposable
+                    && !(reason == EvictionReason.Replaced && cache.TryGetValue(key, out object current) && ReferenceEquals(current, value)))
                 {
                     disposable.Dispose();
                     this.logger.Info($"Evicted item {key} is disposed");
