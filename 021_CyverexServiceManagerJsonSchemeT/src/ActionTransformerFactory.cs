@@ -28,7 +28,8 @@ internal class ActionTransformerFactory : IActionTransformerFactory
 
     public IActionTransformer Create(string? actionName)
     {
-        catalog.actionTransfomersMap.TryGetValue(actionName, out var actionTransformerType);
+        Type? actionTransformerType = null;
+        if (actionName != null) catalog.actionTransfomersMap.TryGetValue(actionName, out actionTransformerType);
         if (actionTransformerType == null) actionTransformerType = typeof(ActionTransformer);
 
         // The chosen type must be registered in the service provider; GetService returns null for
