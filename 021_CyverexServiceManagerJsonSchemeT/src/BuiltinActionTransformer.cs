@@ -57,7 +57,7 @@ internal class BuiltinActionTransformer : IBuiltinActionTransformer
             else
             {
                 // With several types, the first one supplies the Add button's label and icon, and
-                // the remaining types become its submenu.
+                // all types become its submenu.
                 IEnumerable<CommandBarItem>
                     subMenuProps = GetSubMenuProps(actions, schemePath);
 
@@ -96,9 +96,8 @@ internal class BuiltinActionTransformer : IBuiltinActionTransformer
             };
         }
 
-        // Skip(1) leaves out the first action. With three types, the submenu shows the second and
-        // third.
-        return actions.Skip(1).Select(MapCommandBarItem);
+        // Every action becomes a submenu entry. With three types, the submenu shows all three.
+        return actions.Select(MapCommandBarItem);
     }
 
     public IEnumerable<CommandBarItem> CreateClosingCommands(bool isDeleteSupported)
