@@ -49,10 +49,9 @@ internal class EnumPropertyTransformer : PropertyTransformer
         // The return value is discarded; only GetMembers below supplies the options.
         _enumTypeConverter.GetValues(edmEnumType, possibleValues);
         var enumValues = _enumTypeConverter.GetMembers(edmEnumType, possibleValues);
-        // If no member has a display value, the member name is used and turned into a display
-        // name; if any member has one, every member's DisplayValue is read, so each of them must
-        // be non-null.
-        var di = !enumValues.Any(a => a.DisplayValue != null)
+        // If any member lacks a display value, the member name is used and turned into a display
+        // name; only if every member has one is each member's DisplayValue read.
+        var di = !enumValues.All(a => a.DisplayValue != null)
             ? enumValues?.Select(m => new DropdownOption()
             {
                 Key = m.Name,
