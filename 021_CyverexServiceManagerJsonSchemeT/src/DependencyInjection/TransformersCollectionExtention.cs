@@ -35,7 +35,7 @@ public static class TransformersCollectionExtention
 
         // The catalog is built after the scan has filled the map and is frozen into an immutable
         // copy, so later registrations cannot change it.
-        services.AddSingleton(new ActionTransformersCatalog(actionTransformersMap.ToImmutableDictionary()))
+        services.AddSingleton(new ActionTransformersCatalog(actionTransformersMap.ToImmutableDictionary(StringComparer.OrdinalIgnoreCase)))
             .AddScoped<IActionTransformerFactory, ActionTransformerFactory>()
             .AddSingleton<IBuiltinActionTransformer, BuiltinActionTransformer>()
             .AddScoped<IActionsTransformer, ActionsTransformer>();
@@ -64,8 +64,8 @@ public static class TransformersCollectionExtention
             });
         return services.AddScoped<IPropertyTransformerFactory, PropertyTransformerFactory>()
             .AddSingleton(
-                new TransformersCatalog(typeTransformersMap.ToImmutableDictionary(),
-                    collectionTypeTransformersMap.ToImmutableDictionary()));
+                new TransformersCatalog(typeTransformersMap.ToImmutableDictionary(StringComparer.OrdinalIgnoreCase),
+                    collectionTypeTransformersMap.ToImmutableDictionary(StringComparer.OrdinalIgnoreCase)));
     }
 
     private static void ScanTransformers(Type t, Dictionary<string, Type> typeTransformersMap,
