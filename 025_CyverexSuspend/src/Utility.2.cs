@@ -111,6 +111,12 @@ namespace Cyverex.Suspend
                 return values[0];
             }
 
+            object[] objects = attributeValue as object[];
+            if (objects != null && objects.Length > 0 && objects[0] is string)
+            {
+                return (string)objects[0];
+            }
+
             // A missing, empty or non-string value gives an empty string, never null.
             return string.Empty;
         }
@@ -129,6 +135,12 @@ namespace Cyverex.Suspend
             if (strings != null)
             {
                 return strings;
+            }
+
+            object[] objects = attributeValue as object[];
+            if (objects != null && AreAllItemsOfType<string>(objects))
+            {
+                return Array.ConvertAll<object, string>(objects, delegate(object o) { return (string)o; });
             }
 
             string str = attributeValue as string;
@@ -679,7 +691,10 @@ namespace Cyverex.Suspend
             // case-sensitive.
             if (dn.StartsWith("DC="))
             {
-                return GetFolderFromDN(dn);
+                List<string> paths = new List<string>();
+                List<string> domains = new List<string>();
+                SplitDN(dn, domains, paths);
+                return string.Join(".", domains.ToArray());
             }
 
             // The canonical name is the folder followed by the unescaped leaf name, for example

@@ -100,11 +100,15 @@ namespace Cyverex.SuspendTool.Extension.AD
                 return result;
 
 
-            // Multi-valued attributes come back as string arrays, and only the first entry is
+            // Multi-valued attributes come back as arrays, and only the first entry is
             // returned. A missing or non-string value yields an empty string, never null.
             string[] results = value as string[];
             if (results != null && results.Length > 0)
                 return results[0];
+
+            object[] objects = value as object[];
+            if (objects != null && objects.Length > 0 && objects[0] is string)
+                return (string)objects[0];
 
             return string.Empty;
         }
@@ -115,6 +119,10 @@ namespace Cyverex.SuspendTool.Extension.AD
             string[] results = value as string[];
             if (results != null)
                 return results;
+
+            object[] objects = value as object[];
+            if (objects != null && AreAllItemsOfType<string>(objects))
+                return Array.ConvertAll<object, string>(objects, delegate(object o) { return (string)o; });
 
             // A single-valued attribute is wrapped in a one-element array, so callers always get
             // an array and never null.
@@ -517,11 +525,14 @@ namespace Cyverex.SuspendTool.Extension.AD
 
         public static string GetCanonicalNameFromDN(string dn)
         {
-            // The check is case-sensitive, and for a domain DN GetFolderFromDN throws because the
-            // path list is empty.
+            // The check is case-sensitive; a domain DN has no path part, so its name is the
+            // domain components joined by dots.
             if (dn.StartsWith("DC="))
             {
-                return GetFolderFromDN(dn);
+                List<string> paths = new List<string>();
+                List<string> domains = new List<string>();
+                SplitDN(dn, domains, paths);
+                return string.Join(".", domains.ToArray());
             }
             else
             {
