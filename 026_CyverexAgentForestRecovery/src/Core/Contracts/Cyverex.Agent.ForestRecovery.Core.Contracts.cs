@@ -157,7 +157,7 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
 
         public static readonly SimpleActionResult GenericSuccess = new SimpleActionResult(true);
 
-        public static readonly SimpleActionResult GenericFailure = new SimpleActionResult(false);
+        public static readonly SimpleActionResult GenericFailure = new SimpleActionResult(false, ExecutionResult.failure);
         /// <summary>
         /// A cached completed task for handlers that return the shared success result without
         /// allocating a new Task.
@@ -196,7 +196,7 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         {
             // Entries are de-duplicated by message on every read, keeping the first one, so
             // entries set in bulk through the setter with equal messages are sent only once.
-            get => errors?.DistinctBy(m => m.message).ToArray();
+            get => errors?.DistinctBy(m => m?.message).ToArray();
             // Assigning null clears the list; assigning an array copies it into a new list, so
             // later changes to the caller's array are not seen.
             set => errors = value?.ToList();
@@ -208,7 +208,7 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
         /// </summary>
         public ExecutionError[]? Warnings
         {
-            get => warnings?.DistinctBy(m => m.message).ToArray();
+            get => warnings?.DistinctBy(m => m?.message).ToArray();
             set => warnings = value?.ToList();
         }
         /// <summary>
@@ -232,7 +232,7 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
             }
             // Comparison is exact and case-sensitive on the message only; code and type are
             // ignored, so different exceptions with equal text count as duplicates.
-            if (!this.errors.Any(m => m.message == error?.message))
+            if (!this.errors.Any(m => m?.message == error?.message))
             {
                 this.errors.Add(error);
                 return true;
@@ -252,7 +252,7 @@ namespace Cyverex.Agent.ForestRecovery.Contracts
             {
                 this.warnings = new List<ExecutionError>();
             }
-            if (!this.warnings.Any(m => m.message == error?.message))
+            if (!this.warnings.Any(m => m?.message == error?.message))
             {
                 this.warnings.Add(error);
                 return true;
