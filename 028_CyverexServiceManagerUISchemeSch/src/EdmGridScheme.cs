@@ -55,10 +55,10 @@ public class EdmGridScheme : DynamicUIScheme
                 {
                     new UpdateModelHandler
                     {
-                        // The modal's IsOpen is written in the parent context, while the delete
+                        // The modal's IsOpen is written in the grid context, where the delete
                         // button below writes it without a ContextId; both must reach the same
                         // model for open and close to match.
-                        ContextId = Context.ParentContextId,
+                        ContextId = gridContextId,
                         ComponentId = Context.GetId("confirm-modal"),
                         Property = "IsOpen".ToCamelCase(),
                         Value = false
