@@ -136,6 +136,15 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                                                    // "message" fills the bar; 500 only fills the bar.
                                                    ContextId = context.ParentContextId,
                                                 },
+                                                new UpdateModelHandler
+                                                {
+                                                    Name = "UpdateMessageBar",
+                                                    ComponentId = context.GetId("error"),
+                                                    Value = new MessageBarProps
+                                                    {
+                                                        MessageBarType = MessageBarType.Error,
+                                                    },
+                                                },
                                                 new UpdateModelWithResponseHandler
                                                 {
                                                     Name = "UpdateMessageBar",
@@ -148,12 +157,27 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Forms
                                     },
                                     {
                                         500,
-                                        new UpdateModelWithResponseHandler
+                                        new BatchHandler
                                         {
-                                            Name = "UpdateMessageBar",
-                                            BodyProperty = "message",
-                                            ComponentId = context.GetId("error"),
-                                            Property = nameof(MessageBar.Text).ToLowerInvariant(),
+                                            Handlers = new Handler []
+                                            {
+                                                new UpdateModelHandler
+                                                {
+                                                    Name = "UpdateMessageBar",
+                                                    ComponentId = context.GetId("error"),
+                                                    Value = new MessageBarProps
+                                                    {
+                                                        MessageBarType = MessageBarType.Error,
+                                                    },
+                                                },
+                                                new UpdateModelWithResponseHandler
+                                                {
+                                                    Name = "UpdateMessageBar",
+                                                    BodyProperty = "message",
+                                                    ComponentId = context.GetId("error"),
+                                                    Property = nameof(MessageBar.Text).ToLowerInvariant(),
+                                                },
+                                            },
                                         }
                                     },
                                 },
