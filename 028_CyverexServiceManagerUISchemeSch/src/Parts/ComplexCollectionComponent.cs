@@ -297,7 +297,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                 new PageContent
                 {
                     Id = context.GetId(context.ComplexPropertyName, "new-modal-holder"),
-                    SchemePathRegex = "/new($|\\?" + "ReturnParameters".ToCamelCase() + "=\\d$)",
+                    SchemePathRegex = "/new($|\\?" + "ReturnParameters".ToCamelCase() + "=-?\\d+$)",
                     ParentContextId = context.ParentContextId,
                     ComplexPropertyName = "Items".ToCamelCase(),
                     ComplexComponentId = detailsListId,

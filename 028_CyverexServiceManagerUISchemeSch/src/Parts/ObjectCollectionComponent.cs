@@ -117,7 +117,7 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
                 new PageContent
                 {
                     Id = context.GetId(context.ComplexPropertyName, "new-modal-holder"),
-                    SchemePathRegex = $"{context.SchemePath}/new($|\\?{StringUtils.ToCamelCase(nameof(IUISchemeContext.ReturnParameters))}=\\d$)",
+                    SchemePathRegex = $"{context.SchemePath}/new($|\\?{StringUtils.ToCamelCase(nameof(IUISchemeContext.ReturnParameters))}=\\d+$)",
                     ParentComponentId = context.ParentComponentId,
                     ParentContextId = context.ParentContextId,
                     ComplexPropertyName = nameof(ObjectListEditor.Items).ToCamelCase(),
