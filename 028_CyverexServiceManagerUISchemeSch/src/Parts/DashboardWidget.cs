@@ -97,7 +97,8 @@ namespace Cyverex.ServiceManager.UIScheme.Schemes.Parts
 
             // A full-width spacer goes before the last button, so in the flex row the last button
             // is pushed to the right edge and the others stay on the left.
-            actionButtons.Insert(actionButtons.Count() - 1, new Div {Style = new CssStyle {Width = "100%"}});
+            if (actionButtons.Count > 0)
+                actionButtons.Insert(actionButtons.Count() - 1, new Div {Style = new CssStyle {Width = "100%"}});
 
             Components = new UIComponent[]
             {
