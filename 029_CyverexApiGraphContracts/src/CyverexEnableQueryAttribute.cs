@@ -77,7 +77,10 @@ namespace Cyverex.Api.Graph.Contracts
                 bool resultsLimited;
                 // resultsLimited stays false when the framework method cannot be found, so no link
                 // is written in that case.
-                ODataQueryOptionsProxy.LimitResults(queryable, num, out resultsLimited);
+                var limitSource = queryable;
+                if (queryOptionsProxy.IsAvailableODataQueryOption(queryOptions.Filter, AllowedQueryOptions.Filter))
+                    limitSource = queryOptions.Filter.ApplyTo(queryable, settings);
+                ODataQueryOptionsProxy.LimitResults(limitSource, num, out resultsLimited);
 
                 // NOTE! may end up with more entities than requested at the end, because we don't know how many
                 // possible continuation entities we have.
