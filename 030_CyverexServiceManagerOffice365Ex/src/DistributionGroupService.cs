@@ -109,6 +109,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange {
 
                     var args = new Dictionary<string, object>() {
                         { "Identity", groupId },
+                        { "Confirm", false },
                         { "BypassSecurityGroupManagerCheck", true }
                     };
 

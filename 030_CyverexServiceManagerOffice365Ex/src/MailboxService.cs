@@ -91,6 +91,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
           var args = new Dictionary<string, object>()
           {
             { "Identity", mailboxId},
+            { "Confirm", false },
           };
 
           // https://exchange.xml-help.com/cmdlet/Remove-Mailbox/
