@@ -63,7 +63,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange {
                     });
             // The context label lists each command with its parameter entries, comma separated;
             // Aggregate throws on an empty command list.
-            var contextData = new Context(commands.Select(cmd => cmd.Command + " " + string.Join(" ", cmd.Parameters.Cast<object>())).Aggregate((a, b) => $"{a}, {b}"));
+            var contextData = new Context(commands.Select(cmd => cmd.Command + " " + string.Join(" ", cmd.Parameters?.Cast<object>() ?? Enumerable.Empty<object>())).Aggregate((a, b) => $"{a}, {b}"));
 
             try {
                 await retryPolicy.ExecuteAsync(async () => {
