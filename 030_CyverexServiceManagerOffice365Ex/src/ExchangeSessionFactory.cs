@@ -23,7 +23,7 @@ public class ExchangeSessionFactory : IExchangeSessionFactory, IDisposable, Conf
 	/// Per-tenant limit on valid sessions before existing ones are shared.
 	/// </summary>
 	private const int maxSessionCount = 3;
-	private readonly SemaphoreSlim locker = new SemaphoreSlim( 1, 1 );
+	private static readonly SemaphoreSlim locker = new SemaphoreSlim( 1, 1 );
 
 	private readonly ILog logger;
 	private readonly IShellSessionFactory shellSessionFactory;
@@ -151,12 +151,14 @@ public class ExchangeSessionFactory : IExchangeSessionFactory, IDisposable, Conf
 			locker.Wait();
 			entry.UseCount--;
 
-			if (entry.CanDrop)
+			var listed = sessionCache.TryGetValue( entry.TenantId, out var sessions ) && sessions != null && sessions.Contains( entry );
+			// An entry cleared from the list by OnUpdate is disposed once its last holder releases it.
+			if (entry.CanDrop || (!listed && entry.UseCount == 0))
 			{
 				entry.ShellSession.Dispose();
 				// The tenant list may already have been cleared by OnUpdate, so the entry is
-				// removed only if the list is still present.
-				if (sessionCache.TryGetValue( entry.TenantId, out var sessions ) && sessions != null)
+				// removed only if the list still holds it.
+				if (listed)
 					sessions.Remove( entry );
 			}
 		}
@@ -240,10 +242,10 @@ public class ExchangeSessionFactory : IExchangeSessionFactory, IDisposable, Conf
 					if (sessionCache.TryGetValue( args.SystemId, out var sessions ))
 					{
 
-						// Only unallocated, outdated sessions are disposed; the rest are cleared
-						// from the list without being disposed, so callers holding them keep
-						// working until they release them.
-						foreach (var entry in sessions.Where( item => !item.IsAllocated && item.IsOutDated ).ToArray())
+						// Unallocated sessions are disposed; allocated ones are cleared from the
+						// list without being disposed, so callers holding them keep working until
+						// they release them.
+						foreach (var entry in sessions.Where( item => !item.IsAllocated ).ToArray())
 						{
 							entry.ShellSession.Dispose();
 							sessions.Remove( entry );
