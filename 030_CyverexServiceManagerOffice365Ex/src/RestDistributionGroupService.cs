@@ -109,6 +109,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                 await commandInvoker.InvokeAsync(tenantId, "Remove-DistributionGroup", new Dictionary<string, object>()
                 {
                     ["Identity"] = groupId,
+                    ["Confirm"] = false,
                     ["BypassSecurityGroupManagerCheck"] = true
                 });
             }

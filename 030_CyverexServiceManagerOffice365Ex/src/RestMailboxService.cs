@@ -28,7 +28,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
 			try 
 			{
 				logger.Info($"Deleting mailbox: {mailboxId}");
-				var p = new Dictionary<string, object> { { "Identity", mailboxId } };
+				var p = new Dictionary<string, object> { { "Identity", mailboxId }, { "Confirm", false } };
 				if (permanent) 
 				{
 					p.Add("PermanentlyDelete", true);
