@@ -335,7 +335,7 @@ namespace Cyverex.ServiceManager.Office365.Exchange
             var tgtPropertyType = structuredTypes[property.Type.Definition.AsElementType() as IEdmStructuredType];
             var propertyInfo = new EdmNavigationPropertyInfo
             {
-                Name = property.Name,
+                Name = property.Name.Camelize(),
                 ContainsTarget = property.ContainsTarget,
                 TargetMultiplicity = property.TargetMultiplicity(),
                 Target = (IEdmEntityType)tgtPropertyType,
@@ -596,9 +596,9 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                 var properties = graphObj.Get<IEnumerable<string>>("NonUpdatableProperties");
                 if (properties is null)
                 {
-                    // A restriction with no NonUpdatableProperties list ends the whole scan, not
-                    // just this annotation.
-                    return;
+                    // A restriction with no NonUpdatableProperties list is skipped; later
+                    // annotations are still examined.
+                    continue;
                 }
 
                 foreach (var prop in properties)
@@ -632,11 +632,11 @@ namespace Cyverex.ServiceManager.Office365.Exchange
                     continue;
                 }
 
-                // A value that is not a list of objects ends the whole scan, so later annotations
-                // are not examined.
+                // A value that is not a list of objects is skipped; later annotations are still
+                // examined.
                 if (annotation.GetSchemaAnnotationValue() is not IEnumerable<GraphObject> customQueriesGraph)
                 {
-                    return;
+                    continue;
                 }
 
                 foreach (var query in customQueriesGraph)
