@@ -251,6 +251,7 @@ namespace Cyverex.Api.Core.Annotations
                 // В Json Schema обязательность определяется на уровне родителя,
                 // однако мы всегда трактуем ее как свойство объект.
                 var valueNode = jToken["required"];
+                if (valueNode != null && valueNode.Type == JTokenType.Array) return null;
                 // Value<bool>() converts the node, so a value that cannot convert to bool throws
                 // here.
                 return valueNode?.Value<bool>();
