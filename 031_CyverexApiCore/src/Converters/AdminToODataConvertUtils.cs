@@ -167,9 +167,10 @@ namespace Cyverex.Api.Core.Converters
                 anonimizeData = convertContext.AdditionalRequestQueryOptions.IsAnonymizeData;
             }
 
-            // Unlike ConvertExtSetValsSettings, this call does not check convertContext for null,
-            // so a null context throws here even though anonimizeData was guarded above.
-            AnonymizeHelper.EnsureBuildListToExclude(convertContext.ModulesInformation);
+            // The exclude list is prepared only when a context is present; without one,
+            // anonimizeData stays false and no anonymization takes place.
+            if (convertContext != null)
+                AnonymizeHelper.EnsureBuildListToExclude(convertContext.ModulesInformation);
 
             foreach (var ext in exts)
             {
