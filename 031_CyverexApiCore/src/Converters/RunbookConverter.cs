@@ -27,8 +27,8 @@ namespace Cyverex.Api.Core.Converters
 
             adminObject.Type = RuleTypeHandleEnum.Runbook;
             adminObject.QueryCommands = graphObject.QueryCommands.ConvertCommands();
-            // The graph RelatedRulesToRun is stored in PostCommands on the admin side.
-            adminObject.PostCommands = graphObject.RelatedRulesToRun.ConvertCommands();
+            // The graph RelatedRulesToRun is stored in RelatedRulesToRun on the admin side.
+            adminObject.RelatedRulesToRun = graphObject.RelatedRulesToRun.ConvertCommands();
             adminObject.QueryVarVals = graphObject.QuerySettings.ConvertExtSetVals();
             adminObject.FormId = graphObject.FormIDs.ConvertFormId();
 
