@@ -5,15 +5,17 @@ using System.Collections.Generic;
 namespace Cyverex.Api.Core.Enumeration
 {
     /// <summary>
-    /// Wraps a single enumerator. Every GetEnumerator call returns that same instance instead of a
-    /// fresh one.
+    /// Wraps a single enumerator. When built from a factory, every GetEnumerator call returns a fresh
+    /// enumerator; when built from an enumerator, that same instance is returned.
     /// </summary>
     internal sealed class GraphObjectEnumerable<T> : IEnumerable<T>
     {
         private readonly IEnumerator<T> enumerator;
+        private readonly Func<IEnumerable<T>> getFunc;
 
         public GraphObjectEnumerable(Func<IEnumerable<T>> getFunc)
         {
+            this.getFunc = getFunc;
             enumerator = new GraphObjectEnumerator<T>(getFunc);
         }
 
@@ -29,9 +31,9 @@ namespace Cyverex.Api.Core.Enumeration
 
         public IEnumerator<T> GetEnumerator()
         {
-            // The same object is shared by all callers, so its position carries over between
-            // enumerations.
-            return enumerator;
+            // A factory-built instance yields a fresh enumerator per call; otherwise the same object
+            // is shared by all callers, so its position carries over between enumerations.
+            return getFunc != null ? new GraphObjectEnumerator<T>(getFunc) : enumerator;
         }
 
         IEnumerator IEnumerable.GetEnumerator()
