@@ -132,7 +132,7 @@ namespace Cyverex.Api.Core.Executors
             var scriptParameters = new List<ExtSetVal>
             {
                 new ExtSetVal() { Id = "CyverexWebViewId", Val = viewId.ToString() },
-                new ExtSetVal() { Id = "GCManagedViewID", Val = specifiedParameters.GCManagedViewID }
+                new ExtSetVal() { Id = "GCManagedViewID", Val = specifiedParameters?.GCManagedViewID }
             };
 
             // Selected ids are only sent when present. GetAdditionalProperties sends an empty
@@ -510,7 +510,7 @@ namespace Cyverex.Api.Core.Executors
 
             if (attrValue.TemporalMembers != null)
             {
-                converted["TgmMembers"] = ResolveRefs(authinfo, ruleIds, viewId, webActionId, referenceAttributeName, attrValue.RemovedMembers).ToArray();
+                converted["TgmMembers"] = ResolveRefs(authinfo, ruleIds, viewId, webActionId, referenceAttributeName, attrValue.TemporalMembers).ToArray();
             }
 
             return converted;
