@@ -23,6 +23,7 @@
      // Writing the page can fail too, for example once the response has started; that failure is
      // only logged.
      try {
+      context.Response.StatusCode = 500;
       new ErrorPage().Execute(context);
      } catch(Exception errorException) {
       Log.TraceWarning("Failed: {0}", errorException);
