@@ -73,14 +73,14 @@ namespace Cyverex.Api.Core.Providers
             var runHistoryProvider = serviceProvider.GetService(typeof(IRunHistoryProvider)) as IRunHistoryProvider;;
             var rules = cacheService.GetAllRules(authInfo, communicationManager);
             var converterContext =  BasicConverterContext.Get(cacheService.GetAllExtensions(authInfo, communicationManager), requestOptions);
-            // Names are matched case-insensitively, so several rules may be returned, and the map
-            // holds only those matches.
+            // Names are matched case-insensitively, so several rules may be returned; the map
+            // holds every automation rule.
             var allRulesMap = rules.OfType<AdminQueryPolicyRule>()
-                .Where(AdminToODataConvertUtils.IsAutomationRule).Where(r => StringComparer.OrdinalIgnoreCase.Equals(r.Name, name))
+                .Where(AdminToODataConvertUtils.IsAutomationRule)
                 .ToDictionary(d => d.RuleId, d => d);
             
-            // Template names resolve only against the name-matched rules, not the whole rule set.
-            return allRulesMap.Values.Select(d => automationRuleConverter.ConvertToGraphObject(d,converterContext )).Select(d => PostProcessRule(authInfo, d,runHistoryProvider, allRulesMap)).AsQueryable();
+            // Template names resolve against the whole automation rule set.
+            return allRulesMap.Values.Where(r => StringComparer.OrdinalIgnoreCase.Equals(r.Name, name)).Select(d => automationRuleConverter.ConvertToGraphObject(d,converterContext )).Select(d => PostProcessRule(authInfo, d,runHistoryProvider, allRulesMap)).AsQueryable();
         }
 
         public ODataAutomationRule Add(AuthenticationInfo authInfo, ODataAutomationRule rule)
