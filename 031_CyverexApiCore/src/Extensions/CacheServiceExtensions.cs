@@ -12,17 +12,18 @@ namespace Cyverex.Api.Core.Extensions
     internal static class CacheServiceExtensions
     {
         /// <summary>
-        /// The cache keys are fixed strings that do not include authInfo, so the first caller's
-        /// result is reused for all callers while the entry lives.
+        /// The rule and group lists are filtered by the caller's rights, so their keys carry the
+        /// caller's identity; the other keys are fixed strings, and the first caller's result is
+        /// reused for all callers while the entry lives.
         /// </summary>
         internal static List<PolicyRule> GetAllRules(this ICacheService cacheService, AuthenticationInfo authInfo, ICommunicationManager communicationManager)
         {
-            return cacheService.GetOrAdd("AllRules", () => communicationManager.ListRules(authInfo));
+            return cacheService.GetOrAdd(SessionKey("AllRules", authInfo), () => communicationManager.ListRules(authInfo));
         }
         
         internal static List<PolicyRule> GetAllGroups(this ICacheService cacheService, AuthenticationInfo authInfo, ICommunicationManager communicationManager)
         {
-            return cacheService.GetOrAdd("AllGroups", () => communicationManager.ListGroups(authInfo));
+            return cacheService.GetOrAdd(SessionKey("AllGroups", authInfo), () => communicationManager.ListGroups(authInfo));
         }
         
         /// <summary>

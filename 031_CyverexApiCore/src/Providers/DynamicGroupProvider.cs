@@ -125,9 +125,8 @@ namespace Cyverex.Api.Core.Providers
 
 		private List<PolicyRule> GetAllGroups(AuthenticationInfo authInfo)
 		{
-			// Cached under one fixed key for all callers, so the first caller's auth info
-			// determines the list that later callers read.
-			return cacheService.GetOrAdd("AllGroups", () => communicationManager.ListGroups(authInfo));
+			// Listed with each caller's own auth info, so every caller reads the groups visible to them.
+			return communicationManager.ListGroups(authInfo);
 		}
 	}
 }
