@@ -95,10 +95,10 @@ namespace Cyverex.Api.Core.Providers
 
             var allRules = cacheService.GetAllRules(authInfo, communicationManager)
                 .OfType<PSQueryPolicyRule>().Where(IsObjectPickerRule)
-                .Where(op => StringComparer.OrdinalIgnoreCase.Equals(op.Name, name))
                 .ToDictionary(d => d.RuleId, d => d);
 
-            var grs = allRules.Values.Select(d => objectPickerConverter.ConvertToGraphObject(d, converterContext))
+            var grs = allRules.Values.Where(op => StringComparer.OrdinalIgnoreCase.Equals(op.Name, name))
+                .Select(d => objectPickerConverter.ConvertToGraphObject(d, converterContext))
                 .Select(d => PostProcessRule(authInfo, d, runHistoryProvider, allRules));
 
             return grs.AsQueryable();

@@ -87,10 +87,10 @@ namespace Cyverex.Api.Core.Providers
 
             var allRules = cacheService.GetAllRules(authInfo, communicationManager)
                 .OfType<PSQueryPolicyRule>().Where(AdminToODataConvertUtils.IsPostRule)
-                .Where(op => StringComparer.OrdinalIgnoreCase.Equals(op.Name, name))
                 .ToDictionary(d => d.RuleId, d => d);
 
-            var grs = allRules.Values.Select(d => postRuleConverter.ConvertToGraphObject(d, converterContext))
+            var grs = allRules.Values.Where(op => StringComparer.OrdinalIgnoreCase.Equals(op.Name, name))
+                .Select(d => postRuleConverter.ConvertToGraphObject(d, converterContext))
                 .Select(d => PostProcessRule(authInfo, d, runHistoryProvider, allRules));
 
             return grs.AsQueryable();
