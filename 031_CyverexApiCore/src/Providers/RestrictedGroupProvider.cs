@@ -175,13 +175,12 @@ namespace Cyverex.Api.Core.Providers
         }
 
         /// <summary>
-        /// The list is cached under the fixed key "AllGroups", so later calls reuse it and
-        /// communicationManager.ListGroups runs only on a cache miss, with the caller's credentials
-        /// at that time.
+        /// The list is fetched through communicationManager.ListGroups on every call, with the
+        /// current caller's credentials.
         /// </summary>
         private List<PolicyRule> GetAllGroups(AuthenticationInfo authInfo)
         {
-            return cacheService.GetOrAdd("AllGroups", () => communicationManager.ListGroups(authInfo));
+            return communicationManager.ListGroups(authInfo);
         }
         #endregion
     }
