@@ -87,11 +87,11 @@ namespace Cyverex.Api.Core.Providers
             IConverterContext converterContext = BasicConverterContext.Get(this.cacheService.GetAllExtensions(authInfo, this.communicationManager),
                                                                            requestOptions);
 
-            // Name matching ignores case with ordinal rules, and the dictionary carries only the
-            // matching web actions, so template names are looked up among those matches alone.
-            var allRules = this.cacheService.GetAllRules(authInfo, this.communicationManager).OfType<PSQueryPolicyRule>().Where(AdminToODataConvertUtils.IsWebAction).Where(wa => StringComparer.OrdinalIgnoreCase.Equals(wa.Name, name)).ToDictionary(d => d.RuleId, d => d);
+            // Name matching ignores case with ordinal rules, and the dictionary carries all web
+            // actions, so template names are looked up among every web action.
+            var allRules = this.cacheService.GetAllRules(authInfo, this.communicationManager).OfType<PSQueryPolicyRule>().Where(AdminToODataConvertUtils.IsWebAction).ToDictionary(d => d.RuleId, d => d);
 
-            return allRules.Values.Select(d => this.webActionConverter.ConvertToGraphObject(d, converterContext)).Select(d => PostProcessRule(authInfo, d, runHistoryProvider, allRules)).AsQueryable();
+            return allRules.Values.Where(wa => StringComparer.OrdinalIgnoreCase.Equals(wa.Name, name)).Select(d => this.webActionConverter.ConvertToGraphObject(d, converterContext)).Select(d => PostProcessRule(authInfo, d, runHistoryProvider, allRules)).AsQueryable();
         }
 
         public bool Delete(AuthenticationInfo authInfo, string id)

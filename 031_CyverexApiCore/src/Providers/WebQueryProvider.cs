@@ -106,14 +106,13 @@ namespace Cyverex.Api.Core.Providers
 			var runHistoryProvider = this.serviceProvider.GetService(typeof(IRunHistoryProvider)) as IRunHistoryProvider;
 			var converterContext = BasicConverterContext.Get(cacheService.GetAllExtensions(authInfo, this.communicationManager), requestOptions);
 			// The name is matched ordinally and without regard to case, so this can return more
-			// than one rule. Template names are looked up only among the rules that matched the
-			// name.
+			// than one rule. Template names are looked up against every web query rule.
 			var allRules = this.cacheService.GetAllRules(authInfo, this.communicationManager)
 				.OfType<PSQueryPolicyRule>()
 				.Where(d => d.IsWebQuery())
-				.Where(wq => StringComparer.OrdinalIgnoreCase.Equals(wq.Name, name))
 					.ToDictionary(d => d.RuleId, d => d);
 			return allRules.Values
+				.Where(wq => StringComparer.OrdinalIgnoreCase.Equals(wq.Name, name))
 				.Select(d => this.webQueryConverter.ConvertToGraphObject(d, converterContext))
 					.Select(d => BuildNavigationProperties(authInfo, d, requestOptions))
 						.Select(d => PostProcessRule(authInfo, d, runHistoryProvider, allRules))
