@@ -23,7 +23,10 @@
    public ClaimsPrincipal ToPrincipal() {
     GenericIdentity identity = (Identity == null) ? null : new GenericIdentity(Identity.Name, Identity.Type);
     List<Claim> claims = (Claims == null) ? new List<Claim>() : new List<Claim>(Claims.Select(z => z.ToClaim()));
-    // With no stored Identity, identity is null here and AddClaims throws.
+    // With no stored Identity, the claims are kept on an unauthenticated identity.
+    if (identity == null) {
+     return new ClaimsPrincipal(new ClaimsIdentity(claims));
+    }
     identity.AddClaims(claims);
     return new ClaimsPrincipal(identity);
    }

@@ -31,11 +31,14 @@ namespace Cyverex.Api.Core.Contracts.Security.Xml
         /// <returns>A claims principal</returns>
         public ClaimsPrincipal ToPrincipal()
         {
-            // A null Identity leaves identity null and the AddClaims call below throws, so
-            // serialized principals must carry an identity.
             var identity = Identity == null ? null : new GenericIdentity(Identity.Name, Identity.Type);
             // Missing claims become an empty list rather than null.
             var claims = Claims == null ? new List<Claim>() : Claims.Select(z => z.ToClaim()).ToList();
+            // With no stored Identity, the claims are kept on an unauthenticated identity.
+            if (identity == null)
+            {
+                return new ClaimsPrincipal(new ClaimsIdentity(claims));
+            }
             identity.AddClaims(claims);
             return new ClaimsPrincipal(identity);
         }
