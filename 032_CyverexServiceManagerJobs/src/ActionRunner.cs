@@ -223,6 +223,7 @@ namespace Cyverex.ServiceManager.Jobs
             catch (Exception e)
             {
                 logger.Error("Action " + context.ActionId + " pre-check has failed.", e);
+                throw;
             }
             finally
             {
@@ -234,8 +235,6 @@ namespace Cyverex.ServiceManager.Jobs
                     executionContext?.Dispose();
                 }
             }
-
-            return true;
         }
 
         private async Task ExecuteAsync(ActionContext context)
@@ -492,7 +491,7 @@ namespace Cyverex.ServiceManager.Jobs
                 }
             }
 
-            if (string.Equals(retriable.code, execution.code, StringComparison.OrdinalIgnoreCase))
+            if (retriable.code != null && string.Equals(retriable.code, execution.code, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
