@@ -1,6 +1,7 @@
 using System;
 using Cyverex.ServiceManager.Jobs.Contracts;
 using Hangfire;
+using Hangfire.States;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -26,7 +27,7 @@ namespace Cyverex.ServiceManager.Jobs
 
             // These queue names must match the ones GetQueue returns. Otherwise jobs are queued
             // where no worker listens.
-            var hangfireOptions = new BackgroundJobServerOptions { WorkerCount = workerCount, Queues = new[] { "queue1", "queue2", "queue3", "queue4" } };
+            var hangfireOptions = new BackgroundJobServerOptions { WorkerCount = workerCount, Queues = new[] { "queue1", "queue2", "queue3", "queue4", EnqueuedState.DefaultQueue } };
 
             builder.UseHangfireServer(hangfireOptions).UseHangfireDashboard();
 
