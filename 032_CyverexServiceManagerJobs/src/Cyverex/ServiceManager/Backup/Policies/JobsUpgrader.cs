@@ -222,7 +222,18 @@ namespace Cyverex.ServiceManager.Backup.Policies
                             continue;
                         }
 
-                        var messages = jsonSerializer.Deserialize<actionMessage[]>(msgs);
+                        actionMessage[] messages;
+                        try
+                        {
+                            messages = jsonSerializer.Deserialize<actionMessage[]>(msgs);
+                        }
+                        catch (Exception e)
+                        {
+                            // An unreadable record is skipped, so the records after it are still copied.
+                            logger.Warn("Unable to read the messages of action " + action.GetId(), e);
+                            continue;
+                        }
+
                         var msgPath = new Schema.Contracts.Constants.ExecutionPath(action.Get<string>("executionPath"), action.GetId());
 
                         // Every message from one record links back to that record as its source.
@@ -260,12 +271,13 @@ namespace Cyverex.ServiceManager.Backup.Policies
                         }
 
                         // Only messages that were accepted are counted. A page whose whole batch
-                        // throws adds nothing to the count, and paging still moves on.
+                        // throws stops the upgrade before the legacy column is dropped.
                         upgraded += converted.Count - response.FailedCount;
                     }
                     catch (Exception e)
                     {
                         logger.Warn("Unable to save action messages", e);
+                        throw;
                     }
                 }
 
@@ -274,6 +286,7 @@ namespace Cyverex.ServiceManager.Backup.Policies
             catch (Exception e)
             {
                 logger.Warn("Failed to upgrade action messages: " + e.Message);
+                throw;
             }
         }
     }
