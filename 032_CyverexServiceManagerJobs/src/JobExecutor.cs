@@ -794,7 +794,7 @@ namespace Cyverex.ServiceManager.Jobs
                 // failure; only it is tested against the retry period.
                 if (exec.executionCount != 1)
                 {
-                    break; // the first record should contain execution count == 1, all retries have larger counters
+                    continue; // the first record should contain execution count == 1, all retries have larger counters
                 }
 
                 // Once the first failure stopped earlier than now minus ContinuousJobsRetryPeriod
@@ -805,6 +805,8 @@ namespace Cyverex.ServiceManager.Jobs
                     await jobContext.JobMgr.Traits.CancelInstanceAsync(jobContext.JobInstanceId, false);
                     return true;
                 }
+
+                break;
             }
 
             // A negative delay skips waiting; zero still reports the retry message.
