@@ -8,6 +8,7 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Hangfire;
+using Hangfire.States;
 using Hangfire.Storage.Monitoring;
 using log4net;
 
@@ -123,9 +124,16 @@ namespace Cyverex.ServiceManager.Jobs
 
         public bool IsNativeJobRunning(string nativeJobId)
         {
-            // Any job the monitoring API returns details for counts as running, whatever its
-            // state; null comes back only when the id is unknown or all three lookups failed.
-            return GetJobDetails(nativeJobId) != null;
+            // Any job the monitoring API returns details for counts as running unless its latest
+            // state is succeeded or failed; null comes back only when the id is unknown or all
+            // three lookups failed.
+            var details = GetJobDetails(nativeJobId);
+            if (details == null)
+            {
+                return false;
+            }
+            var state = details.History?.OrderByDescending(h => h.CreatedAt).FirstOrDefault()?.StateName;
+            return state != SucceededState.StateName && state != FailedState.StateName;
         }
 
         public IEnumerable<NativeJobRunInfo> GetNativeRunHistory(string nativeJobId)
