@@ -163,7 +163,7 @@ internal sealed class JobPathPolicy : Policy.Contracts.Policy
         if (path.EntityType == this.executionRecordType)
         {
             string objectType = entity.GetObjectType();
-            if (this.namedRoots.TryGetValue(objectType, out root))
+            if (!string.IsNullOrEmpty(objectType) && this.namedRoots.TryGetValue(objectType, out root))
             {
                 entity.SetObjectPath(root + "/" + entity.GetId());
             }
