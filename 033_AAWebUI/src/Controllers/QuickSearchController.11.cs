@@ -860,8 +860,12 @@ namespace AAWebUI.Controllers
 
                 Response.AppendToLog("[CyverexInfo]-End: " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ffffffZ"));
             }
-            catch
+            catch (Exception ex)
             {
+                Response.AppendToLog(string.Format("[CyverexError]IndexConfig-{0}", ex.Message));
+                ViewBag.ServerError = true;
+                ViewBag.ErrorMessage = (!string.IsNullOrWhiteSpace(ex.Message) && ex.Message.Contains("net.tcp:"))
+                    ? Strings.ConnectionError : ex.Message;
             }
             finally
             {
