@@ -85,15 +85,15 @@ namespace AAWebUI.Controllers
                     else
                     {
                         // A null repAnsw also reaches this branch, so this dereference throws. The
-                        // empty catch below swallows that, and result keeps its "No data to
+                        // catch below logs that, and result keeps its "No data to
                         // display." default.
                         if (!string.IsNullOrWhiteSpace(repAnsw.Error))
                         {
-                            // The service's error text is placed into the page unchanged. The
+                            // The service's error text is HTML-encoded before it is placed into the page. The
                             // braces-free format string with an empty argument array returns the
                             // text as is, unless Error itself contains braces, which makes
                             // string.Format throw into the catch.
-                            result = string.Format("<html><body><h2>" + repAnsw.Error + "</h2></body></html>", Array.Empty<object>());
+                            result = string.Format("<html><body><h2>" + HttpUtility.HtmlEncode(repAnsw.Error) + "</h2></body></html>", Array.Empty<object>());
                         }
                         else
                         {
@@ -101,8 +101,9 @@ namespace AAWebUI.Controllers
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    this.Response.AppendToLog(string.Format("[CyverexError]DownloadReport: {0}", ex.Message));
                 }
 
                 // Downloads are always UTF-8 encoded. An unknown non-HTML type is still served as
@@ -242,8 +243,8 @@ namespace AAWebUI.Controllers
         private string ApplyExecutionHistoryFriendlyGuid(string html)
         {
             // Singleline lets a script body span lines, and the lazy .*? stops at the first
-            // closing tag. Only the first match's body is stored, yet Replace turns every script
-            // block into the same eh.js reference.
+            // closing tag. All script bodies are stored together, the first script block becomes
+            // the eh.js reference and the others are removed.
             var re = @"<script[^>]*>(.*?)</script>";
             var regex = new Regex(re, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace);
             var match = regex.Match(html);
@@ -251,11 +252,12 @@ namespace AAWebUI.Controllers
             {
                 if (Session != null)
                 {
-                    Session[ExecutionHistoryScriptSessionKey] = match.Groups[1].Value;
+                    Session[ExecutionHistoryScriptSessionKey] = string.Join("\n", regex.Matches(html).Cast<Match>().Select(m => m.Groups[1].Value));
                 }
+                var index = 0;
                 // The inline script is served from the eh.js action in the same session instead,
                 // so the page carries only a src reference.
-                return regex.Replace(html, "<script src=\"" + Url.Action("eh.js") + "\"></script>");
+                return regex.Replace(html, m => index++ == 0 ? "<script src=\"" + Url.Action("eh.js") + "\"></script>" : string.Empty);
             }
 
             return html;
