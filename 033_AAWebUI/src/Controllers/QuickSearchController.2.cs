@@ -51,7 +51,7 @@ namespace AAWebUI.Controllers
                 if (freewareMode)
                 {
                     // In freeware mode, only freeware-enabled query and monitored-query rules are
-                    // kept, plus untemplated AD query rules that are not self-service views,
+                    // kept, plus AD action rules and untemplated AD query rules that are not self-service views,
                     // self-service actions, dashboard rules or recycle-bin queries. The
                     // change-my-password action is the one self-service action still allowed. This
                     // filter runs before avaliableRules is filled, so the out collections only
@@ -64,7 +64,7 @@ namespace AAWebUI.Controllers
                     !Misc.SharedGuids.DashboardRules.Contains(r.RuleId) &&
                     !AllRecycleBinWebQueries.Contains(r.RuleId) &&
                     (r.SourceTemplateRuleId == System.Guid.Empty || !AllRecycleBinWebQueries.Contains(r.SourceTemplateRuleId)) &&
-                    (r.SourceExtId == "PM.Ext.AD") && r.SourceTemplateRuleId == System.Guid.Empty && r.Type == RuleTypeHandleEnum.PSQuery)
+                    (r.SourceExtId == "PM.Ext.AD") && (r.SourceTemplateRuleId == System.Guid.Empty || r.Type != RuleTypeHandleEnum.PSQuery))
                     ).ToList();
                 }
 
