@@ -81,7 +81,7 @@ namespace AAWebUI.Controllers
             }
 
             // path/to/foo.cs
-            return request.Url.Scheme + "://" + request.Url.Authority + request.ApplicationPath + VirtualPathUtility.ToAbsolute(page);
+            return request.Url.Scheme + "://" + request.Url.Authority + VirtualPathUtility.AppendTrailingSlash(request.ApplicationPath) + page;
         }
     }
 }
