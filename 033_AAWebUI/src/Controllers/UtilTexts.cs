@@ -18,9 +18,10 @@ namespace AAWebUI.Controllers
         {
             // Every lookup first rebuilds the whole text table.
             SetWebTexts();
-            if (WebTexts != null)
-                if (WebTexts.ContainsKey(id))
-                    return WebTexts[id];
+            var texts = WebTexts;
+            if (texts != null)
+                if (texts.ContainsKey(id))
+                    return texts[id];
             return defText;
         }
 
@@ -33,7 +34,7 @@ namespace AAWebUI.Controllers
         {
             // The table is rebuilt on every GetText call; if anything below throws, the catch
             // leaves it empty or partly filled and GetText returns defText.
-            WebTexts = new Dictionary<string, string>();
+            var texts = new Dictionary<string, string>();
             try
             {
                 // Create new map, if not existing already
@@ -58,10 +59,11 @@ namespace AAWebUI.Controllers
 
                     // Keys are stored as the upper-cased Guid text, so callers of GetText must
                     // pass ids in that form; a blank custom text falls back to the default.
-                    WebTexts.Add(Entry.Key.ToString().ToUpper(), string.IsNullOrWhiteSpace(tmp) ? Entry.Value : tmp);
+                    texts.Add(Entry.Key.ToString().ToUpper(), string.IsNullOrWhiteSpace(tmp) ? Entry.Value : tmp);
                 }
             }
             catch { }
+            finally { WebTexts = texts; }
         }
 
     }
