@@ -210,7 +210,7 @@ namespace AAWebUI.Infrastructure.Security
       {
         // Decrypt the authentication ticket to get authenticated user details that were stored on the ticket at the time of login
         var authTicket = FormsAuthentication.Decrypt(authCookie.Value);
-        if (authTicket == null) return principal;
+        if (authTicket == null || authTicket.Expired) return principal;
         var userInfo = UserInfoHelper.CreateFromString(authTicket.UserData);
         if (userInfo == null) return principal;
         var identity = new GenericIdentity(authTicket.Name, "Forms");
