@@ -40,9 +40,9 @@ namespace AAWebUI.Misc
 				builder.Port = -1;
 			if (StringComparer.OrdinalIgnoreCase.Equals(builder.Scheme, "http") && builder.Port == 80)
 				builder.Port = -1;
-			// The whole result, returnUrl value included, is lower-cased; anything case-sensitive
-			// in it is altered.
-			return builder.ToString().ToLower();
+			builder.Host = builder.Host.ToLower();
+			builder.Path = builder.Path.ToLower();
+			return builder.ToString();
 		}
 		internal static string BuildAbsoluteUrlEx(string path, string baseUrl, IEnumerable<(string key, string value)> queryOptions)
 		{
@@ -74,7 +74,9 @@ namespace AAWebUI.Misc
 				builder.Port = -1;
 			if (StringComparer.OrdinalIgnoreCase.Equals(builder.Scheme, "http") && builder.Port == 80)
 				builder.Port = -1;
-			return builder.ToString().ToLower();
+			builder.Host = builder.Host.ToLower();
+			builder.Path = builder.Path.ToLower();
+			return builder.ToString();
 		}
 		internal static ExternalSigninQueryParams ExtractExternalSigninParams(System.Web.HttpRequestBase request)
 		{
