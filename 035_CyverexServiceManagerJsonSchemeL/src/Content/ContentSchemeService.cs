@@ -21,7 +21,7 @@ using Cyverex.ServiceManager.JsonScheme.Transformers.Helpers;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
 using Cyverex.ServiceManager.Service.Contracts.Settings;
-using Ensure.That;
+using EnsureThat;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Microsoft.OData.Edm;
@@ -191,7 +191,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Logic.Content
                         ShortName = a.DisplayName,
                         DataType = a.Type,
                         PredefinedRanges = predefinedRanges,
-                        PredefinedRange = predefinedRanges[0].Value,
+                        PredefinedRange = predefinedRanges?.FirstOrDefault()?.Value,
                     };
                     return dateTime;
                 }
