@@ -80,7 +80,7 @@ namespace Cyverex.ServiceManager.Filters
         {
             foreach (var res in validationResults)
             {
-                context.ModelState.TryAddModelError(res.MemberNames.FirstOrDefault(), res.ErrorMessage);
+                context.ModelState.TryAddModelError(res.MemberNames.FirstOrDefault() ?? string.Empty, res.ErrorMessage);
             }
 
             context.HttpContext.Response.Clear();
