@@ -35,7 +35,7 @@ public class MultiServer : IServer
     {
         Servers = servers.ToArray();
 
-        foreach (var feature in servers.SelectMany(s => s.Features))
+        foreach (var feature in Servers.SelectMany(s => s.Features))
         {
             Features[feature.Key] = feature.Value;
         }
