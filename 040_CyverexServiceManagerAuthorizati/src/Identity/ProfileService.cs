@@ -70,6 +70,7 @@ namespace Cyverex.ServiceManager.Authorization.Identity
 
             var requestedClaims = context.RequestedClaimTypes;
             var issuedClaims = claims.OfType<authorityClaim>()
+                .Where(item => requestedClaims.Contains(item.type))
                 .Where(item =>item.type != ClaimTypes.GroupSid)                
                 .Select(item => new Claim(item.type, item.value, item.valueType, item.issuer))
                 .ToList();
