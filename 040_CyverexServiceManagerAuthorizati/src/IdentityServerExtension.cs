@@ -141,7 +141,7 @@ namespace Cyverex.ServiceManager.Authorization
                         AllowOfflineAccess = true,
                         RequireClientSecret = false,
                         AllowedScopes = scopes,
-                        RequirePkce = false,
+                        RequirePkce = true,
                         RequireConsent = false,
                         RedirectUris = redirectUris,
                     });
