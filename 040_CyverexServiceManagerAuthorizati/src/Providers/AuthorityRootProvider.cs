@@ -27,7 +27,7 @@ namespace Cyverex.ServiceManager.Authorization.Providers
         /// <returns>Default instance instance</returns>
         private static authorityRoot CreateInstance() => new authorityRoot
         {
-            id = WellKnownId.BackupRoot.ToString(),
+            id = WellKnownId.AuthorityRoot.ToString(),
             objectName = "authority",
             builtIn = true,
             objectType = "cyverex.graph.authorityRoot",
