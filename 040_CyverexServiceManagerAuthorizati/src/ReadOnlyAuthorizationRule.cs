@@ -122,7 +122,8 @@ public class ReadOnlyAuthorizationRule : IAuthorizationRule
                         path.ToString(true),
                         new[] { "createdBy" });
                 // A missing query, a missing creator or a different account all deny access.
-                return query?.createdBy?.id == context.AccountId;
+                var creatorId = query?.createdBy?.id;
+                return !string.IsNullOrEmpty(creatorId) && !string.IsNullOrEmpty(context.AccountId) && context.AccountId.IsIdEqual(creatorId);
             }
         }
 
