@@ -90,7 +90,7 @@ namespace Cyverex.ServiceManager.Authorization
 
             if (valid.Contains("*"))
             {
-                string regEx = Regex.Escape(valid + "*").Replace("\\*", ".*?");
+                string regEx = "^" + Regex.Escape(valid + "*").Replace("\\*", ".*?");
                 return Regex.IsMatch(requestedUri, regEx);
             }
 
