@@ -48,8 +48,7 @@ internal class ChangeStatsMonitor : IChangeStatesMonitor, IHostedService
 
     public Task StartAsync( CancellationToken cancellationToken )
     {
-        // Fire-and-forget, so host startup isn't blocked. The loop ends only on cancellation or an
-        // exception.
+        // Fire-and-forget, so host startup isn't blocked. The loop ends on cancellation.
         Task.Run( TimerAsync );
 
         return Task.CompletedTask;
@@ -132,9 +131,16 @@ internal class ChangeStatsMonitor : IChangeStatesMonitor, IHostedService
             while( !cancelTimerTask.IsCancellationRequested )
             {
                 // Cancellation throws out of Delay and is logged by the catch like any other
-                // error. Any exception from UpdateAsync also ends the loop for good.
+                // error. An exception from UpdateAsync is logged and the loop continues.
                 await Task.Delay( statsSettings.Value.MonitorChangeStatsInterval, cancelTimerTask.Token );
-                await UpdateAsync();
+                try
+                {
+                    await UpdateAsync();
+                }
+                catch( Exception ex )
+                {
+                    logger.Error( "Stats update failed", ex );
+                }
             }
         }
         catch( Exception ex )
