@@ -85,8 +85,8 @@ namespace Cyverex.ServiceManager.Statistics
         /// Local day minus the zone offset gives the UTC instant; with an offset of +02:00, local
         /// midnight becomes 22:00 UTC on the previous day.
         /// </summary>
-        internal DateTime UtcLastDay => this.LastDay - this.OffsetSpan;
+        internal DateTime UtcLastDay => this.LastDay == DateTime.MinValue ? DateTime.MinValue : this.LastDay - this.OffsetSpan;
 
-        internal DateTime UtcFirstDay => this.FirstDay - this.OffsetSpan;
+        internal DateTime UtcFirstDay => this.FirstDay == DateTime.MinValue ? DateTime.MinValue : this.FirstDay - this.OffsetSpan;
     }
 }

@@ -88,7 +88,7 @@ namespace Cyverex.ServiceManager.Statistics.Models {
         /// Converts local day keys to UTC by subtracting the offset, for example a +02:00 midnight
         /// key becomes 22:00 UTC the day before.
         /// </summary>
-        internal DateTime UtcLastDay => this.LastDay - this.OffsetSpan;
-        internal DateTime UtcFirstDay => this.FirstDay - this.OffsetSpan;
+        internal DateTime UtcLastDay => this.LastDay == DateTime.MinValue ? DateTime.MinValue : this.LastDay - this.OffsetSpan;
+        internal DateTime UtcFirstDay => this.FirstDay == DateTime.MinValue ? DateTime.MinValue : this.FirstDay - this.OffsetSpan;
     }
 }
