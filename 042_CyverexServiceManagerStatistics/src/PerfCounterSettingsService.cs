@@ -67,7 +67,7 @@ namespace Cyverex.ServiceManager.Statistics
             if (!settings.disabled)
                 throw new ConflictException(Errors.PerfCounters_AlreadyEnabled);
 
-            var toUpdate = new messageLogSettings
+            var toUpdate = new perfCounterSettings
             {
                 disabled = false
             };
