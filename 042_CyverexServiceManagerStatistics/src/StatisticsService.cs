@@ -183,7 +183,7 @@ public class StatisticsService(
             {
                 var totals = counter
                     ?.GetAsGraphCollection("totals")
-                    .Select(item => item.ToDerivedType<longCounterValue>())
+                    ?.Select(item => item.ToDerivedType<longCounterValue>())
                     .ToArray();
                 if (totals != null)
                 {
@@ -194,7 +194,7 @@ public class StatisticsService(
             {
                 var systems = counter
                     ?.GetAsGraphCollection("objectsPerSystem")
-                    .Select(item => item.ToDerivedType<managedSystemObjects>());
+                    ?.Select(item => item.ToDerivedType<managedSystemObjects>());
 
                 if (systems != null)
                 {
