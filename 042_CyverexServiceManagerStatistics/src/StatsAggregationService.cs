@@ -108,9 +108,9 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
         foreach (var item in aggregationData)
         {
             var value = await this.CreateCounterValueAsync(rule, item);
-            // CreateCounterValueAsync returns null when the rule has no aggregation; this check
-            // then throws rather than skipping.
-            if (!value.Any())
+            // CreateCounterValueAsync returns null when the rule has no aggregation; such items
+            // are skipped.
+            if (value == null || !value.Any())
             {
                 continue;
             }
@@ -165,9 +165,9 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
 
                 if (!string.IsNullOrEmpty(rule.OtherValueName) || !string.IsNullOrEmpty(rule.OtherValueDisplayName))
                 {
-                    // This sum covers everything not taken in the fill step, which includes the
-                    // mandatory entries as well as the entries that missed the cut.
-                    var topList = dataset.Except(remainingPlaces);
+                    // This sum covers everything not kept in the filtered dataset, that is, only
+                    // the entries that missed the cut.
+                    var topList = dataset.Except(filteredDataset);
                     if (topList.Any())
                     {
                         var otherValue = new simpleCounterValue { count = topList.Sum(c => c.count) };
@@ -205,7 +205,7 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
                     name = rule.CounterName,
                     aggregationRuleId = rule.Id,
                     dataSet = filteredDataset?.ToArray(),
-                    aggregationKeys = [.. rule.Keys],
+                    aggregationKeys = [.. rule.Keys ?? []],
                     totalsApplicable = totalsApplicable
 
                 };
@@ -221,7 +221,7 @@ public class StatsAggregationService : IStatsAggregationService, IComparatorFilt
                 var update = new simpleCounter
                 {
                     dataSet = filteredDataset?.ToArray(),
-                    aggregationKeys = [.. rule.Keys],
+                    aggregationKeys = [.. rule.Keys ?? []],
                     totalsApplicable = totalsApplicable
                 };
 
