@@ -31,6 +31,8 @@ public abstract class ThreatSeverityStatsBaseService : IThreatStatsService, IIni
     private readonly List<alertTimeLineItem> minutelyItems = new();
     private readonly List<alertTimeLineItem> hourlyItems = new();
     private alertTimeLineItem? lastReadStats;
+    private readonly object readLock = new();
+    private int updateVersion;
     private alertTimeLineItem? lastSavedStats;
     private TimeSpan debugOffset = TimeSpan.Zero;
     private DateTime lastSaveDateTime = DateTime.MinValue;
@@ -119,7 +121,11 @@ public abstract class ThreatSeverityStatsBaseService : IThreatStatsService, IIni
     {
         // Clears the cached reading, so the next tick calls ReadCurrentStatDataAsync instead of
         // reusing the old snapshot.
-        this.lastReadStats = null;
+        lock (this.readLock)
+        {
+            this.lastReadStats = null;
+            this.updateVersion++;
+        }
         return Task.CompletedTask;
     }
 
@@ -363,8 +369,21 @@ public abstract class ThreatSeverityStatsBaseService : IThreatStatsService, IIni
     {
         // The last reading is reused on every tick until UpdateAsync clears it. The source is only
         // queried after a change is signalled.
-        var res = this.lastReadStats ?? await this.ReadCurrentSeverityStatDataAsync(time);
-        this.lastReadStats = res;
+        int version;
+        alertTimeLineItem? cached;
+        lock (this.readLock)
+        {
+            version = this.updateVersion;
+            cached = this.lastReadStats;
+        }
+        var res = cached ?? await this.ReadCurrentSeverityStatDataAsync(time);
+        lock (this.readLock)
+        {
+            if (version == this.updateVersion)
+            {
+                this.lastReadStats = res;
+            }
+        }
 
         return res;
     }
