@@ -31,7 +31,7 @@ public static class Advapi32
     public static extern bool GetFileSecurity(
       string FileName,
       uint RequestedInformation,
-      out IntPtr pSecurityDescriptor,
+      IntPtr pSecurityDescriptor,
       uint nLength,
       out uint nLengthNeeded);
 }
