@@ -288,7 +288,6 @@ namespace Cyverex.Agent.Backup
                 _vssService.CompleteBackup();
 
                 backupMetadata.Components = backupComponents.ToArray();
-                SaveBackupMetadata(backupMetadata, Path.Combine(vhdPath, "metadata.json"), cancellationToken);
                 if (adMetadata != null)
                 {
                     SaveMetadata(()=>adMetadata.JsonMetadata.DomainController, Path.Combine(vhdPath, "DCmetadata.json"), cancellationToken);
@@ -297,6 +296,7 @@ namespace Cyverex.Agent.Backup
                     backupMetadata.ForestControllers = adMetadata.ForestControllers;
                     backupMetadata.MachineInfo = adMetadata.DomainController;
                 }
+                SaveBackupMetadata(backupMetadata, Path.Combine(vhdPath, "metadata.json"), cancellationToken);
 
                 if (isEncrypted)
                 {
@@ -484,6 +484,7 @@ namespace Cyverex.Agent.Backup
             catch (System.Exception ex2)
             {
                 _log.Error("Failed to save metadata " + path, ex2);
+                throw;
             }
             return crc32;
         }
