@@ -109,7 +109,7 @@ public class MsftPartition : WmiStorage
     /// <summary>
     /// Gets the OperationalStatus property of the partition.
     /// </summary>
-    public OperationStatus OperationalStatus => (OperationStatus)Partition["OperationStatus"];
+    public OperationStatus OperationalStatus => (OperationStatus)Partition["OperationalStatus"];
 
     /// <summary>
     /// Gets the TransitionState property of the partition.
