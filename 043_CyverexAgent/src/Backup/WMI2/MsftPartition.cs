@@ -140,7 +140,7 @@ namespace Cyverex.Agent.Backup.WMI2
         /// <summary>
         /// Operational Status
         /// </summary>
-        public OperationStatus OperationalStatus => (OperationStatus)Partition.CimInstanceProperties["OperationStatus"].Value;
+        public OperationStatus OperationalStatus => (OperationStatus)Partition.CimInstanceProperties["OperationalStatus"].Value;
 
         /// <summary>
         /// Transition State
