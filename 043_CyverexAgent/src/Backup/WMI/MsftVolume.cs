@@ -88,7 +88,7 @@ public class MsftVolume : WmiStorage
     /// <summary>
     /// Gets the DriveType of the volume.
     /// </summary>
-    public DriveType DriveType => (DriveType)Volume["DriveType"];
+    public DriveType DriveType => (DriveType)(uint)Volume["DriveType"];
 
     /// <summary>
     /// Gets the data storage deduplication mode of the volume.

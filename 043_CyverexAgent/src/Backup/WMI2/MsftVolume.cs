@@ -117,7 +117,7 @@ namespace Cyverex.Agent.Backup.WMI2
         /// <summary>
         /// Drive Type
         /// </summary>
-        public DriveType DriveType => (DriveType)Volume.CimInstanceProperties["DriveType"].Value;
+        public DriveType DriveType => (DriveType)(uint)Volume.CimInstanceProperties["DriveType"].Value;
 
         /// <summary>
         /// Dedup Mode
