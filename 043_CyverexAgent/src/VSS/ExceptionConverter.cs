@@ -41,7 +41,7 @@ namespace Cyverex.Agent.VSS
                         IntPtr lpSource,
                         int dwMessageId,
                         uint dwLanguageId,
-                        out StringBuilder msgOut,
+                        StringBuilder msgOut,
                         int nSize,
                         IntPtr Arguments);
 
@@ -93,17 +93,17 @@ namespace Cyverex.Agent.VSS
                     FORMAT_MESSAGE.FROM_HMODULE :
                     FORMAT_MESSAGE.FROM_SYSTEM);
                 var sb = new StringBuilder(256);
-                FormatMessage(
-                    FORMAT_MESSAGE.ALLOCATE_BUFFER | FORMAT_MESSAGE.IGNORE_INSERTS | flag,
+                var length = FormatMessage(
+                    FORMAT_MESSAGE.IGNORE_INSERTS | flag,
                     hmodule,
                     error,
                     0,
-                    out sb,
+                    sb,
                     sb.Capacity,
                     IntPtr.Zero);
 
                 // Trim strips surrounding whitespace, such as a trailing line break.
-                return sb?.ToString()?.Trim();
+                return length > 0 ? sb.ToString().Trim() : null;
             }
             catch (Exception)
             {
