@@ -333,6 +333,10 @@ namespace Cyverex.Agent.VSS
                 foreach (var excludeFile in writerMetadata.ExcludeFiles)
                 {
                     var filePath = excludeFile.GetFilePath();
+                    if (!snapResult.Snapshots.ContainsKey(filePath.GetVolumePath()))
+                    {
+                        continue;
+                    }
                     var shadowCopyFilePath = GetVolumeShadowCopyOfFile(filePath).shadowCopyFilePath;
                     _log.Debug($"Excluding: {shadowCopyFilePath}\\{excludeFile.FileSpec} Recursive:{excludeFile.IsRecursive}");
 
