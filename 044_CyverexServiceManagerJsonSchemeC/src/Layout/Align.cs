@@ -22,7 +22,7 @@ public enum Align
 	[EnumMember(Value = "space-around")] 
 	SpaceAround,
 
-	[EnumMember(Value = "space-evently")] 
+	[EnumMember(Value = "space-evenly")] 
 	SpaceEvently,
 
 	[EnumMember(Value = "flex-end")] 
