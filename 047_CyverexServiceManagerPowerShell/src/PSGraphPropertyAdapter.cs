@@ -138,7 +138,7 @@ public class PSGraphPropertyAdapter : PSPropertyAdapter
         // Converted first so values assigned from a script are stored in the same shape as
         // converted graph values.
         value = ShellObject.ToGraphObjectCompatibleValue(value);
-        graph.Set(adaptedProperty.Name, value, false);
+        graph.Set(adaptedProperty.Name, value, true);
     }
 
     /// <summary>
@@ -291,9 +291,9 @@ public class PSGraphPropertyAdapter : PSPropertyAdapter
 
             foreach (var kvp in res)
             {
-                // Values already set locally are kept; only unset or null ones are overwritten by
-                // the fetched record.
-                if (!graph.IsNotNullValue(kvp.Key))
+                // Values already set locally, including explicit nulls, are kept; only unset ones
+                // are filled from the fetched record.
+                if (!graph.IsValueSet(kvp.Key))
                 {
                     graph.Set(kvp.Key, kvp.Value, false);
                 }
