@@ -347,15 +347,21 @@ namespace Cyverex.ServiceManager.PowerShell
 
                         var result = localSession.TryInvokePipeCommand("Get-Item", options);
 
-                        if (result?.Objects?.Any() == true)
+                        if (result?.Error is null && result?.Objects?.Any() == true)
                         {
                             currentTrustedHosts = result.Objects.FirstOrDefault()?.GetValue<string>("Value");
                             logger.Info("WSMan TrustedHosts value: " + currentTrustedHosts);
+                        }
+                        else
+                        {
+                            logger.Warn("Failed to get WSMan TrustedHosts", result?.Error);
+                            return false;
                         }
                     }
                     catch (Exception ex)
                     {
                         logger.Warn("Failed to get WSMan TrustedHosts", ex);
+                        return false;
                     }
 
                     var trustedHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -396,7 +402,9 @@ namespace Cyverex.ServiceManager.PowerShell
 
                     try
                     {
-                        localSession.TryInvokePipeCommand("Set-Item", args);
+                        var setResult = localSession.TryInvokePipeCommand("Set-Item", args);
+                        if (setResult?.Error is not null)
+                            throw setResult.Error;
                     }
                     catch (Exception ex)
                     {
@@ -407,7 +415,9 @@ namespace Cyverex.ServiceManager.PowerShell
                         // returns false.
                         CleanTrustedHostsPolicy();
 
-                        localSession.TryInvokePipeCommand("Set-Item", args);
+                        var retryResult = localSession.TryInvokePipeCommand("Set-Item", args);
+                        if (retryResult?.Error is not null)
+                            throw retryResult.Error;
                     }
 
                     return true;
