@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 
 using Cyverex.ServiceManager.PowerShell.Contracts;
@@ -51,11 +52,11 @@ namespace Cyverex.ServiceManager.PowerShell
                     if (!IsParameterName(param.Key))
                         throw new ArgumentException($"Invalid parameter name '{param.Key}'", nameof(parameters));
                     var type = param.Value?.GetType();
-                    // Null, numeric, bool and Guid values are written inline as text. Char is left
-                    // out because its text would not parse as a literal.
-                    if (type == null || (type.IsPrimitive && type != typeof(char)) || type == typeof(Guid))
+                    // Null, integer, bool and Guid values are written inline as literals. Char and
+                    // floating-point values are left out because their text would not parse as a literal.
+                    if (type == null || (type.IsPrimitive && type != typeof(char) && type != typeof(double) && type != typeof(float)) || type == typeof(Guid))
                     {
-                        parametersText.Add($"-{param.Key} {param.Value?.ToString()}");
+                        parametersText.Add($"-{param.Key} {FormatLiteral(param.Value)}");
                         continue;
                     }
                     // Every other value, including strings, goes in as a session variable and is
@@ -65,6 +66,15 @@ namespace Cyverex.ServiceManager.PowerShell
                 }
             }
             return session.InvokeFunction(name, function, parametersText);
+        }
+
+        private static string FormatLiteral(object value)
+        {
+            if (value == null)
+                return "$null";
+            if (value is bool b)
+                return b ? "$true" : "$false";
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static bool IsParameterName(string name)
