@@ -79,12 +79,15 @@ namespace Cyverex.ServiceManager.PowerShell
             {
                 // A wrapped list becomes a typed array whose element type comes from the first
                 // item. For example, [1, 2] gives int[]. Mixed items whose types do not fit the
-                // first one make SetValue throw. An empty list returns null.
+                // first one give object[]. An empty list returns null.
                 if (valPSObject.BaseObject is IList valList)
                 {
                     if (valList.Count > 0)
                     {
-                        var result = Array.CreateInstance(valList[0].GetType(), valList.Count);
+                        var elementType = valList[0].GetType();
+                        if (valList.Cast<object>().Any(x => x != null && !elementType.IsInstanceOfType(x)))
+                            elementType = typeof(object);
+                        var result = Array.CreateInstance(elementType, valList.Count);
                         for (int i = 0; i < result.Length; i++)
                         {
                             result.SetValue(valList[i], i);
@@ -105,9 +108,9 @@ namespace Cyverex.ServiceManager.PowerShell
 
         public IShellObject GetShellObject(string propName)
         {
-            // GetValue returns a wrapped PSObject as a ShellObject, never as a PSObject, so this
-            // as-cast yields null for such values.
-            return (GetValue(propName) as PSObject) is PSObject e ? new ShellObject(e) : null;
+            // GetValue returns a wrapped PSObject as a ShellObject, never as a PSObject, so the
+            // value is returned as it is when it is one.
+            return GetValue(propName) as IShellObject;
         }
 
         public IEnumerable<string> GetPropNames()
