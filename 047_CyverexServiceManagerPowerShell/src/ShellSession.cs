@@ -74,7 +74,7 @@ namespace Cyverex.ServiceManager.PowerShell
             : this.runspacePool?.RunspacePoolStateInfo.State == RunspacePoolState.Opened;
 
         /// <inheritdoc/>
-        public int Id => (int)this.runspace?.Id;
+        public int Id => this.runspace?.Id ?? default;
 
         /// <inheritdoc/>
         public string Name => this.runspace?.Name;
