@@ -80,8 +80,8 @@ namespace Cyverex.ServiceManager.Schema
                     {
                         foreach (var (filter, value) in GetActions(filters, propAnnotation))
                         {
-                            // The first failing filter removes the property; the converters and
-                            // recursion below still run for that key.
+                            // The first failing filter removes the property; the converters
+                            // below still run for that key.
                             if (!filter.Predicate(graphObj, value, prop.Key))
                             {
                                 graphObj.Remove(prop.Key);
@@ -92,17 +92,18 @@ namespace Cyverex.ServiceManager.Schema
                         {
                             graphObj = converter.Convert(graphObj, value, prop.Key);
                         }
-                        // Recursion uses the value from the snapshot, so a nested object replaced
-                        // by a converter above is not the one processed.
-                        if (prop.Value is GraphObject)
+                        // Recursion uses the current value, so a nested object replaced by a
+                        // converter above is the one processed, and a removed one is skipped.
+                        var current = graphObj.Get(prop.Key);
+                        if (current is GraphObject)
                         {
                             // A nested object rejected by its own type filter comes back
                             // unchanged, not removed.
-                            graphObj.Set(prop.Key, Apply(prop.Value as GraphObject), false);
+                            graphObj.Set(prop.Key, Apply(current as GraphObject), false);
                         }
-                        if (prop.Value is GraphObject[])
+                        if (current is GraphObject[])
                         {
-                            graphObj.Set(prop.Key, Apply(prop.Value as IEnumerable<GraphObject>).ToArray(), false);
+                            graphObj.Set(prop.Key, Apply(current as IEnumerable<GraphObject>).ToArray(), false);
                         }
                     }
                 }
