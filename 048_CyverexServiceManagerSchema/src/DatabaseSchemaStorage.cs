@@ -106,8 +106,8 @@ namespace Cyverex.ServiceManager.Schema
 		}
 
 		/// <summary>
-		/// Items are sent 10000 at a time. A failed chunk is only logged and the loop moves on, so
-		/// a save can partly succeed without the caller seeing an error.
+		/// Items are sent 10000 at a time. A failed chunk is logged and rethrown, so earlier
+		/// chunks may already be saved when the caller sees the error.
 		/// </summary>
 		private async Task SaveChunksAsync(IEnumerable<GraphObject> items, 
 			Func<IEnumerable<GraphObject>, Task> saver)
@@ -134,6 +134,7 @@ namespace Cyverex.ServiceManager.Schema
 					catch (Exception ex)
 					{
 						logger.Warn("Schema: failed to save chunk: " + ex.Message);
+						throw;
 					}
 
 					// The offset grows by the actual chunk size, so the final short chunk ends the
