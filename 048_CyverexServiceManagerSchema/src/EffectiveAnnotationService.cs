@@ -115,9 +115,9 @@ public class EffectiveAnnotationService(ILog logger, ISchema schema, ITermStore 
         if (typeProperty == null)
             return null;
 
-        // Term filtering is applied here without passing the terms, so every known term is kept. A
+        // Term filtering is applied here with the given terms. A
         // null result means there are no stored values.
-        return FilterTerms(ReadPropertyAnnotations(type, typeProperty));
+        return FilterTerms(ReadPropertyAnnotations(type, typeProperty), terms);
     }
 
     /// <summary>
