@@ -16,6 +16,7 @@ public static class ModelExtension
         {
             var res = CsdlWriter.TryWriteCsdl(model, xw, CsdlTarget.OData, out var errors);
 
+            xw.Flush();
             return s.ToString();
         }
     }
