@@ -32,9 +32,9 @@ namespace Cyverex.ServiceManager.Schema.Extensions
 
             action.ReturnType = operation.ReturnType?.Definition;
 
-            // Skip(1) drops the first parameter even for unbound operations, so only bound
-            // operations keep every declared argument except the binding one.
-            action.Parameters = operation.Parameters?.Skip(1).Select(
+            // Bound operations skip their binding parameter, so they keep every declared
+            // argument except the binding one; unbound operations keep all of them.
+            action.Parameters = operation.Parameters?.Skip(operation.IsBound ? 1 : 0).Select(
                     item => new OperationParam
                     {
                         Name = item.Name,
