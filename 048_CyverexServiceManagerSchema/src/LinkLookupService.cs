@@ -171,9 +171,9 @@ namespace Cyverex.ServiceManager.Schema
             var edmEntityType = schema.GetEntityType(objectType);
             if (edmEntityType == null) { return Array.Empty<LinkPropInfo>(); }
 
-            // Unlike GetForwardLinks, nulls are not filtered here before IsBackLink is read.
+            // As in GetForwardLinks, nulls are filtered here before IsBackLink is read.
             return schema.GetTypeHierarchy(edmEntityType, true).SelectMany(
-                d => d.DeclaredNavigationProperties().Select(n => GetLinkInfo(d as IEdmEntityType, n.Name)).Where(i => i.IsBackLink)).DistinctBy(i => i.Property).ToArray();
+                d => d.DeclaredNavigationProperties().Select(n => GetLinkInfo(d as IEdmEntityType, n.Name)).Where(i => i != null && i.IsBackLink)).DistinctBy(i => i.Property).ToArray();
         }
 
         #endregion
