@@ -77,7 +77,7 @@ public class Schema : ISchema
         operations = new ConcurrentDictionary<string, Operation?>();
     }
 
-    public IEdmModel? Model => model as EdmModel;
+    public IEdmModel? Model => model;
 
     public bool Initialized => model != null;
 
@@ -487,9 +487,9 @@ public class Schema : ISchema
         // Every cache is cleared before the type set is rebuilt. Otherwise lookups could keep
         // returning entries from a previously loaded model.
         structuredTypes = model!.SchemaElements.OfType<IEdmStructuredType>().ToHashSet();
-        // When the model has no entity container this leaves singletons null. GetSingletons and
-        // BuildEntityPaths then operate on null.
-        singletons = model.EntityContainer?.Singletons().OfType<EdmSingleton>().ToHashSet()!;
+        // When the model has no entity container this leaves singletons empty. GetSingletons and
+        // BuildEntityPaths then operate on an empty set.
+        singletons = model.EntityContainer?.Singletons().OfType<EdmSingleton>().ToHashSet() ?? new HashSet<EdmSingleton>();
         BuildEntityPaths();
     }
 
@@ -532,13 +532,13 @@ public class Schema : ISchema
             if (propName.Count() == 1)
                 return prop;
 
-            propName = propName.Skip(1);
+            var rest = propName.Skip(1);
 
             // Only structured element types are descended into. A path that continues past a
             // primitive property goes on to the next candidate property and, failing that, returns
             // null.
             if (prop.Type.Definition.AsElementType() is IEdmStructuredType)
-                return DeepPropertyCheck(propName, prop.Type.Definition.AsElementType() as IEdmStructuredType);
+                return DeepPropertyCheck(rest, prop.Type.Definition.AsElementType() as IEdmStructuredType);
         }
 
         return null;
