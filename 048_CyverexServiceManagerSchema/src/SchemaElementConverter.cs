@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.Schema
                 signature = signature,
                 returnType = operation.ReturnType?.IsPrimitive() == true ? operation.ReturnType?.ShortQualifiedName() : operation.ReturnType?.FullName(),
                 bindingType = operation.IsBound ? operation.Parameters.FirstOrDefault()?.Type?.FullName() : null,
-                parameters = operation.Parameters?.Skip(1).Select(item => new Contracts.Models.Schema.schemaOperationParameter
+                parameters = operation.Parameters?.Skip(operation.IsBound ? 1 : 0).Select(item => new Contracts.Models.Schema.schemaOperationParameter
                 {
                     name = item.Name,
                     type = item.Type?.FullName(),
