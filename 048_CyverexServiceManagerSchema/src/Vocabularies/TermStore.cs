@@ -297,7 +297,7 @@ internal sealed class TermStore : ITermStore
             }
         };
 
-        if (!map.TryGetValue(annotation!.Term.FullName(), out var tp))
+        if (annotation == null || !map.TryGetValue(annotation.Term.FullName(), out var tp))
         {
             return null;
         }
