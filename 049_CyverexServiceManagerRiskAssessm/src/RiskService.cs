@@ -126,7 +126,7 @@ public class RiskService : IRiskService
         if (checkResult is null)
             checkResult = await CheckAlertStateAsync(alertId);
 
-        if (!checkResult.Exists)
+        if (!checkResult.Exists || checkResult.RiskRule is null)
             return;
 
         // Excluding the same target twice is a conflict; the message names the target by object
@@ -166,7 +166,7 @@ public class RiskService : IRiskService
             return;
 
         // Only script actions flagged for remediation can be run by name.
-        var remediations = checkResult.RiskRule.scriptActions
+        var remediations = checkResult.RiskRule?.scriptActions
             ?.Where(a => a.purpose.HasFlag(scriptActionPurpose.remediation));
 
         if (!(remediations?.Any() ?? false))
