@@ -141,8 +141,8 @@ public class ConfigurationFile : IConfigurationFile
 
         var dataAsJson = File.ReadAllText(filePath);
         // Parse errors are swallowed by the Error handler, so a damaged file can yield a partial
-        // or null object.
-        return JsonConvert.DeserializeObject<ExpandoObject>(dataAsJson, jsonSettings);
+        // or empty object.
+        return JsonConvert.DeserializeObject<ExpandoObject>(dataAsJson, jsonSettings) ?? new ExpandoObject();
     }
 
     private static JsonSerializerSettings GetJsonSettings()
