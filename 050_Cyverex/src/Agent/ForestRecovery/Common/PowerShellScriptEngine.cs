@@ -291,7 +291,13 @@ namespace Cyverex.Agent.ForestRecovery.Common
                         // the CLIXML header, are only logged.
                         if (data.StartsWith("<Obj"))
                         {
-                            _queue.Add((streamuNum, data), this.CancellationToken); // wait helps ensure run in sequence
+                            try
+                            {
+                                _queue.Add((streamuNum, data), this.CancellationToken); // wait helps ensure run in sequence
+                            }
+                            catch (OperationCanceledException)
+                            {
+                            }
                         }
                         else
                         {
@@ -337,11 +343,14 @@ namespace Cyverex.Agent.ForestRecovery.Common
                 var errorOutput = new List<ErrorRecord>();
                 _allErrors = new List<ErrorRecord>();
 
+                using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(this.CancellationToken);
+                timeoutCts.CancelAfter(timeout * 1000);
+
                 try
                 {
-                    // Consumes until both streams have ended; this loop has no timeout, so the
-                    // WaitForExit timeout below only applies after output is closed.
-                    foreach (var item in _queue.GetConsumingEnumerable(this.CancellationToken))
+                    // Consumes until both streams have ended or the timeout elapses; the
+                    // WaitForExit timeout below applies after output is closed.
+                    foreach (var item in _queue.GetConsumingEnumerable(timeoutCts.Token))
                     {
                         var stream = item.STREAM;
                         var data = item.DATA;
@@ -411,6 +420,8 @@ namespace Cyverex.Agent.ForestRecovery.Common
                     // The child process is killed on cancellation so it does not keep running
                     // unobserved.
                     process.Kill();
+                    if (!this.CancellationToken.IsCancellationRequested)
+                        throw new TimeoutException();
                     throw;
                 }
 
