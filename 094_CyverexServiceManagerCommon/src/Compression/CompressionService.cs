@@ -22,7 +22,7 @@ namespace Cyverex.ServiceManager.Common.Compression
         public Stream Compress(Stream input)
         {
             var compressedStream = new System.IO.MemoryStream();
-            using var compressor = new System.IO.Compression.GZipStream(compressedStream, CompressionMode.Compress);
+            using var compressor = new System.IO.Compression.GZipStream(compressedStream, CompressionMode.Compress, true);
             input.CopyTo(compressor);
             return compressedStream;
         }
@@ -42,8 +42,7 @@ namespace Cyverex.ServiceManager.Common.Compression
         public byte[] Compress(byte[] input)
         {
             using var inputStream = new System.IO.MemoryStream(input);
-            // The compressor inside was disposed without leaveOpen, which closes this stream;
-            // ToArray still works on a closed MemoryStream.
+            // The compressor inside leaves this stream open when it is disposed.
             using var compressed = (System.IO.MemoryStream)Compress(inputStream);
             return compressed.ToArray();
         }

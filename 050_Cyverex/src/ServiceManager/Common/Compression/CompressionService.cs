@@ -21,7 +21,7 @@ namespace Cyverex.ServiceManager.Common.Compression
             // The returned stream is left open and positioned at its end, so a caller has to seek
             // back to the start before reading it.
             MemoryStream compressedStream = new();
-            using (GZipStream compressor = new(compressedStream, CompressionMode.Compress))
+            using (GZipStream compressor = new(compressedStream, CompressionMode.Compress, true))
             {
                 // Copying starts at the input's current position, so an input that has already
                 // been read only contributes its remaining bytes.
@@ -35,10 +35,10 @@ namespace Cyverex.ServiceManager.Common.Compression
         /// </summary>
         public async Task<Stream> CompressAsync(Stream input)
         {
-            // The compressor is left undisposed, so the memory stream it writes to stays open and
-            // is handed back to the caller.
+            // The compressor leaves the memory stream it writes to open when disposed, so that
+            // stream is handed back to the caller.
             var compressedStream = new MemoryStream();
-            var compressor = new GZipStream(compressedStream, CompressionMode.Compress);
+            using var compressor = new GZipStream(compressedStream, CompressionMode.Compress, true);
             await input.CopyToAsync(compressor);
             // Flushing pushes buffered compressed bytes into the memory stream before the caller
             // reads its length.
