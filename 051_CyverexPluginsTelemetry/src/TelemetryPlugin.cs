@@ -29,6 +29,8 @@ namespace Cyverex.Plugins.Telemetry
             WaitAndRetryAsync(10, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)));
 
         private Task _startTask;
+        private readonly object _lock = new object();
+        private int _generation;
 
         internal TelemetryPlugin(string configPath, ITelemetryPluginServices proxy)
         {
@@ -55,12 +57,26 @@ namespace Cyverex.Plugins.Telemetry
             var config = JsonConvert.DeserializeObject<TelemetryHostConfiguration>(configLines);
             // Host creation runs in the background because fetching settings can retry for a long
             // time.
+            int generation;
+            lock (_lock)
+            {
+                generation = ++_generation;
+            }
             _startTask = Task.Run(async () =>
             {
                 var host = await Create(config);
                 // _host is published only after the host has started, and ReportEvent waits for
                 // it.
-                return _host = host;
+                lock (_lock)
+                {
+                    if (generation == _generation)
+                    {
+                        return _host = host;
+                    }
+                }
+                host.Stop();
+                host.Dispose();
+                return null;
             });
         }
 
@@ -69,13 +85,20 @@ namespace Cyverex.Plugins.Telemetry
         /// </summary>
         public void Stop()
         {
-            // A start still in progress is not cancelled and can set _host after Stop returns.
-            _startTask = null;
-            if (_host != null)
+            // A start still in progress is not cancelled; its host is stopped and disposed when it
+            // completes.
+            TelemetryHost host;
+            lock (_lock)
             {
-                _host.Stop();
-                _host.Dispose();
+                _generation++;
+                _startTask = null;
+                host = _host;
                 _host = null;
+            }
+            if (host != null)
+            {
+                host.Stop();
+                host.Dispose();
             }
         }
 
@@ -137,13 +160,19 @@ namespace Cyverex.Plugins.Telemetry
         {
             Task.Run(async () =>
             {
-                // Events reported before the host starts are held by polling once a second until
-                // it is available.
-                while (_host == null)
+                // Events reported while a start is in progress are held until that start
+                // completes.
+                var startTask = _startTask;
+                if (startTask == null)
                 {
-                    await Task.Delay(1000);
+                    return;
                 }
-                await _host.ReportEventAsync(name, properties);
+                await Task.WhenAny(startTask);
+                var host = _host;
+                if (host != null)
+                {
+                    await host.ReportEventAsync(name, properties);
+                }
             });
         }
     }
