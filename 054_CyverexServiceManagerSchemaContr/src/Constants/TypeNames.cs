@@ -827,7 +827,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Constants
             "microsoft.graph.conditionalAccessGuestOrExternalUserTypes";
 
         public const string MsGraphFederatedIdentityCredential =
-            "microsoft.graph.microsoft.graph.federatedIdentityCredential";
+            "microsoft.graph.federatedIdentityCredential";
 
         public const string MsGraphAuthContextClassReference = "microsoft.graph.authenticationContextClassReference";
 
@@ -853,7 +853,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Constants
 
         public const string MsGraphFileAttachment = "microsoft.graph.fileAttachment";
 
-        public const string MsGraphReferenceAttachment = "microsoft.graph.referenceAttachment ";
+        public const string MsGraphReferenceAttachment = "microsoft.graph.referenceAttachment";
 
         public const string MsGraphScopedRoleMembership = "microsoft.graph.scopedRoleMembership";
 
