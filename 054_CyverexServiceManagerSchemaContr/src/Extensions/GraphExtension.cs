@@ -459,7 +459,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Extensions
 			if (entity == null)
 				return;
 
-			var keyValues = entity.GetAsGraphCollection<keyValuePair>(propertyName);
+			var keyValues = entity.GetAsGraphCollection<keyValuePair>(propertyName)?.ToArray();
 			if (keyValues != null)
 			{
 				var current = keyValues.FirstOrDefault(c => c.name.Equals(keyValue.name, StringComparison.OrdinalIgnoreCase));
