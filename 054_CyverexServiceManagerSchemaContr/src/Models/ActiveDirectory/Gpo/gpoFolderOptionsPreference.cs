@@ -56,25 +56,25 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
         /// </summary>
         public preferenceSwitchValue? browseInSameWindow
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? alwaysShowExtension
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? confirmOpenAfterDownload
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? configureClassSettings
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
