@@ -24,97 +24,97 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
         /// </summary>
         public preferenceSwitchValue? noNetCrawling
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? folderContentsInfoTip
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? friendlyTree
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? webViewBarricade
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? fullPathAddress
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? fullPath
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? disableThumbnailCache
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? hideFileExt
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? separateProcess
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? showSuperHidden
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? classicViewState
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? persistBrowsers
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? showControlPanel
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? showCompColor
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? showInfoTip
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? forceGuest
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
@@ -129,55 +129,55 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
 
         public preferenceSwitchValue? alwaysShowIcons
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? alwaysShowMenus
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? displayIconThumb
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? displayFileSize
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? displaySimpleFolders
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? showDriveLetter
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? showPreviewHandlers
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? useCheckBoxes
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? useSharingWizard
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
