@@ -53,37 +53,37 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo
 
         public preferenceSwitchValue? deleteWhenDone
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? startOnlyIfIdle
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? stopOnIdleEnd
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? noStartIfOnBatteries
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? stopIfGoingOnBatteries
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
         public preferenceSwitchValue? systemRequired
         {
-            get => this.GetMember<preferenceSwitchValue>();
+            get => this.GetMember<preferenceSwitchValue?>();
             set => this.SetMember(value);
         }
 
