@@ -270,6 +270,7 @@ public class validateRestoreCommand : forestAgentCommand
     /// </summary>
     public string[] alternateBackupPath { get { return GetMember<string[]>(); } set { SetMember(value); } }
 
+    [Encrypted]
     public string passphrase { get { return GetMember<string>(); } set { SetMember(value); } }
     [Required]
     public string targetDBDirPath { get { return GetMember<string>(); } set { SetMember(value); } }
