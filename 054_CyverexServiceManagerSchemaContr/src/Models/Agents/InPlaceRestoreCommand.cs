@@ -29,8 +29,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Agents
             set => SetMember(value);
         }
         /// <summary>
-        /// The passphrase is not marked Encrypted, unlike the password members on other commands.
+        /// The passphrase is marked Encrypted, like the password members on other commands.
         /// </summary>
+        [Encrypted]
         public string? passphrase
         {
             get => GetMember<string?>();
