@@ -33,8 +33,10 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Agents
         }
 
         /// <summary>
-        /// Unlike the backup passphrase, not marked Encrypted or Confidential here.
+        /// Like the backup passphrase, marked Encrypted and Confidential here.
         /// </summary>
+        [Encrypted]
+        [Confidential]
         public string passphrase
         {
             get { return GetMember<string>(); }
