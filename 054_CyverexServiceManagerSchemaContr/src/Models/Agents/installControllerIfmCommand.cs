@@ -33,8 +33,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Agents
             set => SetMember(value);
         }
         /// <summary>
-        /// The passphrase is not marked Encrypted.
+        /// The passphrase is marked Encrypted.
         /// </summary>
+        [Encrypted]
         public string? passphrase
         {
             get => GetMember<string?>();
