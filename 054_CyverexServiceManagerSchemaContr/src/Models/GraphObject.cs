@@ -391,11 +391,12 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
 
             if ((type == typeof(DateTimeOffset) || type == typeof(DateTimeOffset?)) && resultType == typeof(DateTime))
             {
-                // A zero offset throws ArgumentException if the DateTime Kind is Local.
-                return new DateTimeOffset((DateTime)result, TimeSpan.Zero);
+                // A Local DateTime is first converted to UTC so that the zero offset applies.
+                var dateTime = (DateTime)result;
+                return new DateTimeOffset(dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime, TimeSpan.Zero);
             }
 
-            if (result is string && type.IsEnum && Enum.TryParse(type, (string)result, out result))
+            if (result is string && (Nullable.GetUnderlyingType(type) ?? type).IsEnum && Enum.TryParse(Nullable.GetUnderlyingType(type) ?? type, (string)result, out result))
             {
                 return result;
             }
@@ -435,7 +436,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
             {
                 try
                 {
-                    return Convert.ChangeType(result, type);
+                    return Convert.ChangeType(result, Nullable.GetUnderlyingType(type) ?? type);
                 }
                 catch { }
             }
@@ -444,7 +445,11 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
             // for example GraphObject(GraphObject source).
             if (type.GetConstructors()?.Where(c => c.GetParameters().Where(g => g.ParameterType == typeof(GraphObject)).Count() == 1).Any() == true)
             {
-                return Activator.CreateInstance(type, result);
+                try
+                {
+                    return Activator.CreateInstance(type, result);
+                }
+                catch { }
             }
 
             return null;
