@@ -64,9 +64,8 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup
         
         /// <summary>Gets or sets the rollbackTime.</summary>
         public DateTime? rollbackTime { 
-            // Reads the member as a non-nullable DateTime and wraps it, so the getter never
-            // returns null; an unset value comes back as DateTime.MinValue, not null.
-            get { return new DateTime?(GetMember<DateTime>()); }
+            // Reads the member as a nullable DateTime, so an unset value comes back as null.
+            get { return GetMember<DateTime?>(); }
             set { SetMember(value); }
         }
     }
