@@ -52,11 +52,10 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
         [System]
         public DateTime? stoppedDateTime
         {
-            // Same non-nullable read as startedDateTime; a run still in progress cannot report a
-            // null stop time through this getter.
+            // Nullable read; a run still in progress reports a null stop time through this getter.
             get
             {
-                return GetMember<DateTime>("stoppedDateTime");
+                return GetMember<DateTime?>("stoppedDateTime");
             }
             set
             {
