@@ -104,7 +104,7 @@ public class installADFRDCSettings : forestRecoveryDCSettings
         set => SetMember(value);
     }
     /// <summary>
-    /// Required, confidential and encrypted, unlike the same member in
+    /// Required, confidential and encrypted, as is the same member in
     /// installADFromMediaFRDCSettings.
     /// </summary>
     [Required]

@@ -78,10 +78,11 @@ public class installADFromMediaFRDCSettings : restoreFromBackupFRDCSettings
         set => SetMember(value);
     }
     /// <summary>
-    /// Confidential but not Encrypted, unlike the same member in installADFRDCSettings.
+    /// Confidential and Encrypted, as is the same member in installADFRDCSettings.
     /// </summary>
     [Required]
     [Confidential]
+    [Encrypted]
     public string domainUserPassword
     {
         get => GetMember<string>();
