@@ -81,11 +81,11 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
         [System]
         public DateTime? lastRunDateTime
         {
-            // Read as non-nullable DateTime although the property is nullable, so a job that never
-            // ran cannot return null here. The same applies to the next two timestamps.
+            // Read as nullable DateTime, so a job that never ran returns null here. The same
+            // applies to the next two timestamps.
             get
             {
-                return GetMember<DateTime>("lastRunDateTime");
+                return GetMember<DateTime?>("lastRunDateTime");
             }
             set
             {
@@ -102,7 +102,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
             // Only successful completions update this, so it can be older than lastRunDateTime.
             get
             {
-                return GetMember<DateTime>("lastCompletionDateTime");
+                return GetMember<DateTime?>("lastCompletionDateTime");
             }
             set
             {
@@ -119,7 +119,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs
             // Computed from schedule; a job without a schedule has no next run.
             get
             {
-                return GetMember<DateTime>("nextRunDateTime");
+                return GetMember<DateTime?>("nextRunDateTime");
             }
             set
             {
