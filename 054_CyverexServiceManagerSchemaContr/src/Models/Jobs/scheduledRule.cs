@@ -45,7 +45,7 @@ public abstract class scheduledRule: rule
            // supplied by clients.
            get
            {
-               return this.GetMember<DateTime > ( );
+               return this.GetMember<DateTime? > ( );
            }
            set
            {
