@@ -111,7 +111,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.PowerShell
         {
             get
             {
-                return GetMember<int>();
+                return GetMember<int?>();
             }
 
             set
