@@ -112,10 +112,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Statistics
                 return false;
             }
 
-            // The undeleted count is not compared here, so items differing only in undeleted
-            // compare as equal.
+            // Every count and the period time are compared.
             return s1.created == s2.created && s1.deleted == s2.deleted && s1.modified == s2.modified &&
-                   s1.periodTime == s2.periodTime && s1.alerts == s2.alerts;
+                   s1.undeleted == s2.undeleted && s1.periodTime == s2.periodTime && s1.alerts == s2.alerts;
         }
 
         /// <summary>
