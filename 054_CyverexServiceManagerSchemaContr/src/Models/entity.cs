@@ -97,7 +97,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
 
         [System]
         [HideColumn]
-        public DateTime? deletedDateTime { get => GetMember<DateTime>(); set => SetMember(value); }
+        public DateTime? deletedDateTime { get => GetMember<DateTime?>(); set => SetMember(value); }
 
         /// <summary>
         /// A separate flag from deletedDateTime, which records when the deletion happened.
