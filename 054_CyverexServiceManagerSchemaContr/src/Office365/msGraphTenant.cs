@@ -21,9 +21,8 @@ public class msGraphTenant : managedLiveSystem
 	[HideColumn]
 	public azureCloudType? azureCloud
 	{
-		// The getter reads the member as a non-nullable value and lifts it to the nullable
-		// property type.
-		get => GetMember<azureCloudType>();
+		// The getter reads the member as a nullable value so that an unset cloud stays null.
+		get => GetMember<azureCloudType?>();
 		set => SetMember(value);
 	}
 
@@ -36,9 +35,8 @@ public class msGraphTenant : managedLiveSystem
 	[HideColumn]
 	public consentState? consentState
 	{
-		// Read as a non-nullable value and lifted to the nullable property type, the same way as
-		// azureCloud.
-		get => GetMember<consentState>();
+		// Read as a nullable value, the same way as azureCloud, so that a missing consent stays null.
+		get => GetMember<consentState?>();
 		set => SetMember(value);
 	}
 
