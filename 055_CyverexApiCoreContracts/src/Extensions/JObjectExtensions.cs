@@ -68,9 +68,9 @@ namespace Cyverex.Api.Core.Contracts.Extensions
             var first = array[0];
             if (first is JValue)
             {
-                // The element type is taken from the first item only; a null first value makes
-                // GetType throw.
-                var t = ((JValue)first).Value.GetType();
+                // The element type is taken from the first item only; a null first value gives
+                // no type.
+                var t = ((JValue)first).Value?.GetType();
                 if (typeof(DateTime) == t)
                 {
                     // If the first item is a date every item is cast to DateTime, and a non-date
