@@ -39,6 +39,7 @@ namespace Cyverex.Api.Core.Contracts.Handlers
                 {
                     // The error page is written to the same response; if headers were already sent
                     // this can fail, hence the inner catch.
+                    context.Response.StatusCode = 500;
                     new ErrorPage().Execute(context);
                 }
                 catch (System.Exception ex2)
