@@ -205,10 +205,12 @@ namespace Cyverex.PolicyManager.Common
                         var normalMonth = 0;
                         var normalYear = 0;
 
-                        var startHour = startDatetime.Hour;
-                        var startMinute = startDatetime.Minute;
+                        var localNow = now.ToLocalTime();
+                        var localStart = StartDateTime.ToLocalTime();
+                        var startHour = localStart.Hour;
+                        var startMinute = localStart.Minute;
 
-                        if (startHour < now.Hour || (startHour == now.Hour && startMinute <= now.Minute))
+                        if (startHour < localNow.Hour || (startHour == localNow.Hour && startMinute <= localNow.Minute))
                         {
                             isGreaterByTime = true;
                         }
@@ -224,19 +226,19 @@ namespace Cyverex.PolicyManager.Common
                             // Normalize the day of the month
                             normalDay = Monthly.Days.DayNumber;
 
-                            if (normalDay < now.Day || (normalDay == now.Day && isGreaterByTime))
+                            if (normalDay < localNow.Day || (normalDay == localNow.Day && isGreaterByTime))
                             {
                                 isGreaterByLiveDay = true;
                             }
 
                             // Normalize the month of the year
-                            if (Monthly != null && IsCurrentMonth(now, Monthly.MonthNumbers) && !isGreaterByLiveDay)
+                            if (Monthly != null && IsCurrentMonth(localNow, Monthly.MonthNumbers) && !isGreaterByLiveDay)
                             {
-                                normalMonth = now.Month;
+                                normalMonth = localNow.Month;
                             }
                             else
                             {
-                                normalMonth = GetNextMonth(now.Month, Monthly.MonthNumbers, out needChangeMonth);
+                                normalMonth = GetNextMonth(localNow.Month, Monthly.MonthNumbers, out needChangeMonth);
                             }
 
                             var isDateNormalized = false;
@@ -252,7 +254,7 @@ namespace Cyverex.PolicyManager.Common
 
                                 try
                                 {
-                                    new DateTime(needChangeMonth ? now.Year + 1 : now.Year, normalMonth, normalDay);
+                                    new DateTime(needChangeMonth ? localNow.Year + 1 : localNow.Year, normalMonth, normalDay);
                                     isDateNormalized = true;
                                 }
                                 catch (Exception)
@@ -278,24 +280,24 @@ namespace Cyverex.PolicyManager.Common
                                 return null;
                             }
 
-                            normalDay = GetDayInThisMonthByScheduleDay(now, Monthly.Days);
-                            if (Monthly != null && IsCurrentMonth(now, Monthly.MonthNumbers))
+                            normalDay = GetDayInThisMonthByScheduleDay(localNow, Monthly.Days);
+                            if (Monthly != null && IsCurrentMonth(localNow, Monthly.MonthNumbers))
                             {
                                 // Today is right date?
-                                if (normalDay > now.Day || (normalDay == now.Day && !isGreaterByTime))
+                                if (normalDay > localNow.Day || (normalDay == localNow.Day && !isGreaterByTime))
                                 {
-                                    normalMonth = now.Month;
+                                    normalMonth = localNow.Month;
                                 }
                                 else
                                 {
-                                    normalMonth = GetNextMonth(now.Month, Monthly.MonthNumbers, out needChangeMonth);
-                                    normalDay = GetDayInThisMonthByScheduleDay(new DateTime(needChangeMonth ? now.Year + 1 : now.Year, normalMonth, 1), Monthly.Days);
+                                    normalMonth = GetNextMonth(localNow.Month, Monthly.MonthNumbers, out needChangeMonth);
+                                    normalDay = GetDayInThisMonthByScheduleDay(new DateTime(needChangeMonth ? localNow.Year + 1 : localNow.Year, normalMonth, 1), Monthly.Days);
                                 }
                             }
                             else
                             {
-                                normalMonth = GetNextMonth(now.Month, Monthly.MonthNumbers, out needChangeMonth);
-                                normalDay = GetDayInThisMonthByScheduleDay(new DateTime(needChangeMonth ? now.Year + 1 : now.Year, normalMonth, 1), Monthly.Days);
+                                normalMonth = GetNextMonth(localNow.Month, Monthly.MonthNumbers, out needChangeMonth);
+                                normalDay = GetDayInThisMonthByScheduleDay(new DateTime(needChangeMonth ? localNow.Year + 1 : localNow.Year, normalMonth, 1), Monthly.Days);
                             }
                         }
                         else
@@ -306,11 +308,11 @@ namespace Cyverex.PolicyManager.Common
                         // Calculate the final year
                         if (needChangeMonth)
                         {
-                            normalYear = now.Year + 1;
+                            normalYear = localNow.Year + 1;
                         }
                         else
                         {
-                            normalYear = now.Year;
+                            normalYear = localNow.Year;
                         }
 
                         var normalizedTime = StartDateTime.ToLocalTime();
