@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using Cyverex.Api.Core.Contracts;
+using Cyverex.Api.Core.Contracts.Converters;
+using Cyverex.Api.Core.Contracts.Extensions;
+using Cyverex.Api.Core.Contracts.Handlers;
+using Cyverex.Api.Core.Contracts.Providers;
+using Cyverex.Api.Core.Contracts.Security;
+using Cyverex.Api.OData.Admin.Contracts.Model;
+using Cyverex.PolicyManager.Common;
+using Microsoft.Owin.Hosting;
+using Newtonsoft.Json.Linq;
+using Owin;
+using Xunit;
+
+namespace Cyverex.Api.Core.Tests
+{
+    [Collection("api servers")]
+    public class ApiCoreMendTests
+    {
+        // The servers' error handler (055) answers a failure of a later middleware with an error status, not the
+        // default success status.
+        [Fact]
+        public void ErrorHandler_LaterMiddlewareFails_AnswersServerError()
+        {
+            string url = "http://127.0.0.1:" + ServerTests.FreePort();
+            using (WebApp.Start(url, app =>
+            {
+                app.Use(typeof(ErrorHandler));
+                app.Run(context => { throw new InvalidOperationException("failed"); });
+            }))
+            using (var http = new HttpClient())
+            {
+                HttpResponseMessage response = http.GetAsync(url + "/").Result;
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            }
+        }
+
+        // A JSON array whose first element is null converts like any other array of values.
+        [Fact]
+        public void JObjectToDictionary_ArrayWithNullFirst_ConvertsToStrings()
+        {
+            Dictionary<string, object> result = JObject.Parse("{\"members\":[null,\"b\"]}").ToDictionary();
+            Assert.Equal(new[] { "", "b" }, (string[])result["members"]);
+        }
+
+        // A runbook's related rules survive the conversion to the admin rule (the policy manager service's form) and
+        // back.
+        [Fact]
+        public void RunbookConverter_RelatedRules_SurviveRoundTrip()
+        {
+            IAdminObjectConverter<PSQueryPolicyRule, runbook> converter = CreateRunbookConverter();
+            var graph = new runbook
+            {
+                Id = Guid.NewGuid().ToString(),
+                Name = "Runbook",
+                RelatedRulesToRun = new[] { new command { Command = "Run-Related", Order = 1 } }
+            };
+
+            runbook back = converter.ConvertToGraphObject(converter.ConvertToAdminObject(graph), null);
+
+            Assert.Equal(new[] { "Run-Related" }, back.RelatedRulesToRun.Select(c => c.Command).ToArray());
+        }
+
+        // The commands of a converted rule can be read more than once, e.g. counted and then listed.
+        [Fact]
+        public void ConvertedCommands_EnumeratedTwice_GiveTheSameItems()
+        {
+            IAdminObjectConverter<PSQueryPolicyRule, runbook> converter = CreateRunbookConverter();
+            var admin = new PSQueryPolicyRule
+            {
+                RuleId = Guid.NewGuid(),
+                Name = "Runbook",
+                QueryCommands = new List<CmdLetCommand> { new CmdLetCommand { Command = "Get-First" }, new CmdLetCommand { Command = "Get-Second" } }
+            };
+
+            IEnumerable<command> commands = converter.ConvertToGraphObject(admin, null).QueryCommands;
+
+            Assert.Equal(2, commands.Count());
+            Assert.Equal(new[] { "Get-First", "Get-Second" }, commands.Select(c => c.Command).ToArray());
+        }
+
+        // Two callers with different rights list dynamic groups one after the other: each gets the groups the policy
+        // manager service lists for them.
+        [Fact]
+        public void DynamicGroups_TwoCallersInTurn_EachGetsTheirOwnList()
+        {
+            var communication = (ICommunicationManager)new CommunicationManagerFake().GetTransparentProxy();
+            Type cacheType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Caching.CacheService", true);
+            var cache = (ICacheService)Activator.CreateInstance(cacheType, 10);
+            Type providerType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Providers.DynamicGroupProvider", true);
+            var provider = (IDynamicGroupProvider)Activator.CreateInstance(providerType, communication, new NameOnlyGroupConverter(), cache, new NoServices());
+
+            string[] first = provider.Get(new AuthenticationInfo { ObjectId = Guid.NewGuid() }, null).Select(g => g.Name).ToArray();
+            string[] second = provider.Get(new AuthenticationInfo { ObjectId = Guid.NewGuid() }, null).Select(g => g.Name).ToArray();
+
+            Assert.Equal(new[] { "Group 1" }, first);
+            Assert.Equal(new[] { "Group 2" }, second);
+        }
+
+        private static IAdminObjectConverter<PSQueryPolicyRule, runbook> CreateRunbookConverter()
+        {
+            Type type = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Converters.RunbookConverter", true);
+            return (IAdminObjectConverter<PSQueryPolicyRule, runbook>)Activator.CreateInstance(type, true);
+        }
+
+        /// <summary>
+        /// The policy manager service as the API reaches it: each caller is shown its own group, named by the order in
+        /// which callers first asked; no extensions.
+        /// </summary>
+        private sealed class CommunicationManagerFake : RealProxy
+        {
+            private readonly List<AuthenticationInfo> callers = new List<AuthenticationInfo>();
+
+            public CommunicationManagerFake() : base(typeof(ICommunicationManager))
+            {
+            }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                object result;
+                switch (call.MethodName)
+                {
+                    case "ListGroups":
+                        var caller = (AuthenticationInfo)call.Args[0];
+                        if (!callers.Contains(caller))
+                            callers.Add(caller);
+                        result = new List<PolicyRule> { new PSGroupPolicyRule { RuleId = Guid.NewGuid(), Name = "Group " + callers.Count } };
+                        break;
+                    case "GetModules":
+                        result = new List<PmExtension>();
+                        break;
+                    default:
+                        throw new NotSupportedException(call.MethodName);
+                }
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        private sealed class NameOnlyGroupConverter : IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>
+        {
+            public dynamicGroup ConvertToGraphObject(PSGroupPolicyRule adminObject, IConverterContext convertContext)
+            {
+                return new dynamicGroup { Name = adminObject.Name };
+            }
+
+            public PSGroupPolicyRule ConvertToAdminObject(dynamicGroup graphObject)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        private sealed class NoServices : IServiceProvider
+        {
+            public object GetService(Type serviceType)
+            {
+                return null;
+            }
+        }
+    }
+}
