@@ -1,0 +1,68 @@
+using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
+using Cyverex.ServiceManager.JsonScheme.Themes;
+using Cyverex.ServiceManager.JsonScheme.Transformers;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Schema;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Tests.Storage;
+using log4net;
+using Microsoft.OData.Edm;
+using Xunit;
+
+namespace Cyverex.ServiceManager.Tests.Schema;
+
+/// <summary>
+/// The schema and scheme builders on plain models: operation parameters, property paths and the
+/// grid's Add command.
+/// </summary>
+public class SchemaMendTests
+{
+    private static readonly ILog Logger = LogManager.GetLogger(typeof(SchemaMendTests));
+
+    [Fact]
+    public void UnboundOperation_KeepsItsFirstParameter_WhenStored()
+    {
+        var run = new EdmAction("cyverex.graph", "run", null, false, null);
+        run.AddParameter("name", EdmCoreModel.Instance.GetString(false));
+        run.AddParameter("count", EdmCoreModel.Instance.GetInt32(false));
+        var converter = new SchemaElementConverter(null!, new SchemaIdGenerator(), null!, null!, Logger);
+
+        var stored = converter.BuildOperationType(run);
+
+        Assert.Equal(new[] { "name", "count" }, stored.parameters.Select(p => p.name));
+    }
+
+    [Fact]
+    public void FindProperty_PathPastAPrimitiveProperty_FindsNothing()
+    {
+        var model = new EdmModel();
+        var item = new EdmEntityType("ns", "item");
+        item.AddKeys(item.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
+        item.AddStructuralProperty("name", EdmPrimitiveTypeKind.String);
+        item.AddStructuralProperty("size", EdmPrimitiveTypeKind.Int32);
+        model.AddElement(item);
+        var container = new EdmEntityContainer("ns", "container");
+        container.AddEntitySet("items", item);
+        model.AddElement(container);
+        var schema = new Cyverex.ServiceManager.Schema.Schema(Logger, FakeOf<IModelHelper>.Create((m, a) => null));
+        schema.Initialize(model);
+
+        Assert.Equal("size", schema.FindProperty("size")?.Name);
+        Assert.Null(schema.FindProperty("name/size"));
+    }
+
+    [Fact]
+    public void AddCommand_WithSeveralNewObjectTypes_OffersEveryType()
+    {
+        var transformer = new BuiltinActionTransformer(new ClientIcons());
+        var types = new[]
+        {
+            new NewObjectActionInfo("User", null, "cyverex.graph.user"),
+            new NewObjectActionInfo("Group", null, "cyverex.graph.group"),
+        };
+
+        var add = transformer.CreateLeadingCommands("users", types).Single(c => c.Key == "Add");
+
+        Assert.Equal(new[] { "cyverex.graph.user", "cyverex.graph.group" }, add.SubMenuProps!.Select(i => i.Key));
+    }
+}
