@@ -805,26 +805,21 @@ namespace Cyverex.PolicyManagerUI
             {
                 // An uninitialized form reports no change. The first call after the forms are
                 // built stores the snapshot, so that call always compares equal.
-                var changed = false;
-                if (DefaultVariables != null && DefaultVariables.WasInitialized)
-                {
-                    var post = DefaultVariables.GetParams(true);
-                    if (_initialDefaultVariables == null)
-                        _initialDefaultVariables = DefaultVariables.GetParams(true);
-                    changed = !SettingsAreEqual(_initialDefaultVariables, post);
-                }
-                if (CustomVariables != null && CustomVariables.WasInitialized)
-                {
-                    var postCustom = CustomVariables.GetParams(true);
-                    if (_initiCustomAUVariables == null)
-                        _initiCustomAUVariables = CustomVariables.GetParams(true);
-                    if (!SettingsAreEqual(_initiCustomAUVariables, postCustom))
-                        changed = true;
-                }
-                return changed;
+                var defaultChanged = VariablesChanged(DefaultVariables, ref _initialDefaultVariables);
+                var customChanged = VariablesChanged(CustomVariables, ref _initiCustomAUVariables);
+                return defaultChanged || customChanged;
             }
 
             return false;
+        }
+
+        private bool VariablesChanged(ParameterSetExtViewModel variables, ref List<CmdLetParamsInfo> initial)
+        {
+            if (variables == null || !variables.WasInitialized) return false;
+            var post = variables.GetParams(true);
+            if (initial == null)
+                initial = variables.GetParams(true);
+            return !SettingsAreEqual(initial, post);
         }
 
         protected bool SettingsAreEqual(List<CmdLetParamsInfo> rule1, List<CmdLetParamsInfo> rule2)

@@ -35,6 +35,37 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 FGExecutionContext execContext = null;
                 IDictionary<string, string> TransfMap = null;
 
+                // The run's history record; a failure before the run starts gets one too.
+                RunHistoryRecord NewHistory() => new RunHistoryRecord
+                {
+                    RecordId = Guid.NewGuid(),
+                    StartDateUtc = DateTime.UtcNow,
+                    Initiator = input.Initiator,
+                    ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual,
+                    RuleId = groupRule?.RuleId ?? Guid.Empty,
+                    RuleName = groupRule?.Name,
+                    ObjectsFound = 0,
+                    ObjectsErrors = 0,
+                    IsGPR = false,
+                    IsFGRP = true,
+                    IsResG = false,
+                    MembersAdded = 0,
+                    MembersRemoved = 0,
+                    MembersAddedErrors = new List<string>(),
+                    MembersRemovedErrors = new List<string>(),
+                    BuildMembershipErrors = new List<string>(),
+                    DetailsRecords = new List<OpDetails>(),
+                    MembersAddedList = new List<RhMemberRecord>(),
+                    MembersRemovedList = new List<RhMemberRecord>(),
+                    Comments = string.Empty,
+                    GroupsAdded = 0,
+                    GroupsRemoved = 0,
+                    GroupsUpdated = 0,
+                    SignInMethod = input.ExecutionOpContext?.SignInMethod,
+                    // Will be set only for the group engine runs by the group run job plan.
+                    RunGroupId = input.RunGroupId,
+                };
+
                 try
                 {
                     if (groupRule == null)
@@ -56,33 +87,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
 
                     PolicyManagerWindowsService.GetLog().Trace($"[GroupMainExecutionProcessOperationFamily] processHierarchy: {processHierarchy}, isManager: {isManager}");
 
-                    history = new RunHistoryRecord
-                    {
-                        RecordId = Guid.NewGuid(),
-                        StartDateUtc = DateTime.UtcNow,
-                        Initiator = input.Initiator,
-                        ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual,
-                        RuleId = groupRule.RuleId,
-                        RuleName = groupRule.Name,
-                        ObjectsFound = 0,
-                        ObjectsErrors = 0,
-                        IsGPR = false,
-                        IsFGRP = true,
-                        IsResG = false,
-                        MembersAdded = 0,
-                        MembersRemoved = 0,
-                        MembersAddedErrors = new List<string>(),
-                        MembersRemovedErrors = new List<string>(),
-                        BuildMembershipErrors = new List<string>(),
-                        DetailsRecords = new List<OpDetails>(),
-                        MembersAddedList = new List<RhMemberRecord>(),
-                        MembersRemovedList = new List<RhMemberRecord>(),
-                        Comments = string.Empty,
-                        GroupsAdded = 0,
-                        GroupsRemoved = 0,
-                        GroupsUpdated = 0,
-                        SignInMethod = input.ExecutionOpContext?.SignInMethod,
-                    };
+                    history = NewHistory();
 
                     EventLog.WriteEntry(PolicyManagerWindowsService._eventSource,
                         string.Format("Family Group membership calculation started." +
@@ -90,12 +95,6 @@ namespace Cyverex.PolicyManager.FamilyGroups
                         "\nFamily Group rule ID: {1}",
                         groupRule.Name, groupRule.RuleId.ToString()),
                         EventLogEntryType.Information, 6217);
-
-                    if (input.RunGroupId != Guid.Empty)
-                    {
-                        // Will be set only for the group engine runs by the group run job plan.
-                        history.RunGroupId = input.RunGroupId;
-                    }
 
                     execContext = new FGExecutionContext();
                     {
@@ -564,33 +563,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     // history and event log.
                     if (history == null)
                     {
-                        history = new RunHistoryRecord
-                        {
-                            RecordId = Guid.NewGuid(),
-                            StartDateUtc = DateTime.UtcNow,
-                            Initiator = input.Initiator,
-                            ExecutionType = input.OnSchedule ? ExecutionTypeEnum.OnSchedule : ExecutionTypeEnum.Manual,
-                            IsGPR = false,
-                            IsFGRP = true,
-                            IsResG = false,
-                            MembersAddedErrors = new List<string>(),
-                            MembersRemovedErrors = new List<string>(),
-                            BuildMembershipErrors = new List<string>(),
-                            DetailsRecords = new List<OpDetails>(),
-                            MembersAddedList = new List<RhMemberRecord>(),
-                            MembersRemovedList = new List<RhMemberRecord>(),
-                            Comments = string.Empty,
-                            SignInMethod = input.ExecutionOpContext?.SignInMethod,
-                        };
-                        if (groupRule != null)
-                        {
-                            history.RuleId = groupRule.RuleId;
-                            history.RuleName = groupRule.Name;
-                        }
-                        if (input.RunGroupId != Guid.Empty)
-                        {
-                            history.RunGroupId = input.RunGroupId;
-                        }
+                        history = NewHistory();
                     }
                     history.ErrorDetails = ExceptionHelper.GetLDAPErrorOrDefault(e);
                     history.Result = RunHistoryResultEnum.Error;

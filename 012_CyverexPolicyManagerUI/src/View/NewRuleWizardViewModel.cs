@@ -106,15 +106,12 @@ namespace Cyverex.PolicyManagerUI.View
         /// </summary>
         public void FullObjectsCollection()
         {
-            var oldObjectsSelection = new HashSet<string>(ObjectsListItems.Where(e => e.IsChecked).Select(r => r.Name),
-                StringComparer.InvariantCultureIgnoreCase);
+            var oldObjectsSelection = CheckedNames(ObjectsListItems);
 
             var hashSetObj = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
-            var selectedPlatforms = new HashSet<string>(PlatformsListItems.Where(e => e.IsChecked).Select(r => r.Name),
-                StringComparer.InvariantCultureIgnoreCase);
-            var selectedCapabilities = new HashSet<string>(CapabilitesListItems.Where(e => e.IsChecked).Select(r => r.Name),
-                StringComparer.InvariantCultureIgnoreCase);
+            var selectedPlatforms = CheckedNames(PlatformsListItems);
+            var selectedCapabilities = CheckedNames(CapabilitesListItems);
 
             foreach (var source in _sourceRules)
             {
@@ -789,17 +786,20 @@ namespace Cyverex.PolicyManagerUI.View
         }
 
         /// <summary>
+        /// The names of the checked items, compared without case.
+        /// </summary>
+        private static HashSet<string> CheckedNames(IEnumerable<CheckItems> items) =>
+            new HashSet<string>(items.Where(e => e.IsChecked).Select(r => r.Name), StringComparer.InvariantCultureIgnoreCase);
+
+        /// <summary>
         /// A template is shown when it matches the search text, at least one checked platform or
         /// category, and at least one checked object. With nothing checked, no template passes.
         /// </summary>
         private bool RuleFilter(object item)
         {
-            var selectedPlatforms = new HashSet<string>(PlatformsListItems.Where(e => e.IsChecked).Select(r => r.Name),
-                StringComparer.InvariantCultureIgnoreCase);
-            var selectedObjects = new HashSet<string>(ObjectsListItems.Where(e => e.IsChecked).Select(r => r.Name),
-                StringComparer.InvariantCultureIgnoreCase);
-            var selectedCapabilities = new HashSet<string>(CapabilitesListItems.Where(e => e.IsChecked).Select(r => r.Name),
-                StringComparer.InvariantCultureIgnoreCase);
+            var selectedPlatforms = CheckedNames(PlatformsListItems);
+            var selectedObjects = CheckedNames(ObjectsListItems);
+            var selectedCapabilities = CheckedNames(CapabilitesListItems);
 
             RuleItem ruleItem = (RuleItem) item;
             if (ruleItem == null)

@@ -125,8 +125,8 @@ namespace Cyverex.Api.Core.Providers
 
 		private List<PolicyRule> GetAllGroups(AuthenticationInfo authInfo)
 		{
-			// Listed with each caller's own auth info, so every caller reads the groups visible to them.
-			return communicationManager.ListGroups(authInfo);
+			// Cached per caller, so every caller reads the groups visible to them.
+			return cacheService.GetAllGroups(authInfo, communicationManager);
 		}
 	}
 }

@@ -175,12 +175,11 @@ namespace Cyverex.Api.Core.Providers
         }
 
         /// <summary>
-        /// The list is fetched through communicationManager.ListGroups on every call, with the
-        /// current caller's credentials.
+        /// The list is cached per caller, so every caller reads the groups visible to them.
         /// </summary>
         private List<PolicyRule> GetAllGroups(AuthenticationInfo authInfo)
         {
-            return communicationManager.ListGroups(authInfo);
+            return cacheService.GetAllGroups(authInfo, communicationManager);
         }
         #endregion
     }

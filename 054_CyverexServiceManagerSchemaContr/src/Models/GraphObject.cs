@@ -381,6 +381,9 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
             if (type.IsAssignableFrom(resultType))
                 return result;
 
+            // A nullable type is read as its underlying type.
+            var valueType = Nullable.GetUnderlyingType(type) ?? type;
+
             // A DateTimeOffset becomes its UTC DateTime. For example, 10:00+02:00 yields 08:00
             // UTC.
             if((type == typeof(DateTime) || type == typeof(DateTime?)) && resultType == typeof(DateTimeOffset))
@@ -396,7 +399,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
                 return new DateTimeOffset(dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime, TimeSpan.Zero);
             }
 
-            if (result is string && (Nullable.GetUnderlyingType(type) ?? type).IsEnum && Enum.TryParse(Nullable.GetUnderlyingType(type) ?? type, (string)result, out result))
+            if (result is string && valueType.IsEnum && Enum.TryParse(valueType, (string)result, out result))
             {
                 return result;
             }
@@ -436,7 +439,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models
             {
                 try
                 {
-                    return Convert.ChangeType(result, Nullable.GetUnderlyingType(type) ?? type);
+                    return Convert.ChangeType(result, valueType);
                 }
                 catch { }
             }
