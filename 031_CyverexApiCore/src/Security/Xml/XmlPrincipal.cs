@@ -21,7 +21,7 @@
    }
 
    public ClaimsPrincipal ToPrincipal() {
-    GenericIdentity identity = (Identity == null) ? null : new GenericIdentity(Identity.Name, Identity.Type);
+    GenericIdentity identity = (Identity == null) ? null : new GenericIdentity(Identity.Name ?? string.Empty, Identity.Type ?? string.Empty);
     List<Claim> claims = (Claims == null) ? new List<Claim>() : new List<Claim>(Claims.Select(z => z.ToClaim()));
     // With no stored Identity, the claims are kept on an unauthenticated identity.
     if (identity == null) {

@@ -31,7 +31,7 @@ namespace Cyverex.Api.Core.Contracts.Security.Xml
         /// <returns>A claims principal</returns>
         public ClaimsPrincipal ToPrincipal()
         {
-            var identity = Identity == null ? null : new GenericIdentity(Identity.Name, Identity.Type);
+            var identity = Identity == null ? null : new GenericIdentity(Identity.Name ?? string.Empty, Identity.Type ?? string.Empty);
             // Missing claims become an empty list rather than null.
             var claims = Claims == null ? new List<Claim>() : Claims.Select(z => z.ToClaim()).ToList();
             // With no stored Identity, the claims are kept on an unauthenticated identity.
