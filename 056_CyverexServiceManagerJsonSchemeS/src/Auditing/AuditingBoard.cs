@@ -79,7 +79,7 @@ public class AuditingBoard : WidgetBoard
 							new GridItemSizes { X = 0, Y = 0, W = 3, H = 2, MinH = 2, MinW = 3, MaxH = 4, MaxW = 10 },
 							new GridItemSizes { X = 0, Y = 2, W = 3, H = 2, MinH = 1, MinW = 3, MaxH = 5, MaxW = 5 },
 							new GridItemSizes { X = 3, Y = 2, W = 3, H = 2, MinH = 1, MinW = 3, MaxH = 5, MaxW = 5 },
-							new GridItemSizes { X = 0, Y = 3, W = 6, H = 2, MinH = 1, MinW = 3, MaxH = 5, MaxW = 10 }
+							new GridItemSizes { X = 0, Y = 4, W = 6, H = 2, MinH = 1, MinW = 3, MaxH = 5, MaxW = 10 }
 						}
 					},
 					{
