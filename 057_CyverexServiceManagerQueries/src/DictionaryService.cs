@@ -299,6 +299,7 @@ public class DictionaryService : IDictionaryService
         catch (Exception ex)
         {
             logger.Warn("Failed to get AD locations", ex);
+            throw;
         }
     }
 
