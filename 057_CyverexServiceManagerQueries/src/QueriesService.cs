@@ -452,7 +452,7 @@ public class QueriesService : IQueriesService
             var partsAndExpression = MergeFilters(filterPartsAnd, "and");
             if (!string.IsNullOrEmpty(filter2))
             {
-                filter2 = filter2 + " and " + partsAndExpression;
+                filter2 = "(" + filter2 + ") and (" + partsAndExpression + ")";
             }
             else
             {
