@@ -11,8 +11,9 @@ namespace Cyverex.ServiceManager.Service.Contracts
 			var httpsUri = endpointConfiguration.Endpoints
 				.FirstOrDefault(e => e.Url.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
 				?.Url.Split("/", StringSplitOptions.RemoveEmptyEntries);
-			if (httpsUri != null && httpsUri.Length > 1)
-				int.TryParse(httpsUri[1].Trim('+', ':'), out httpsPort);
+			if (httpsUri != null && httpsUri.Length > 1
+				&& int.TryParse(httpsUri[1].Substring(httpsUri[1].LastIndexOf(':') + 1), out var parsedPort))
+				httpsPort = parsedPort;
 			return httpsPort;
 		}
 
