@@ -68,7 +68,13 @@ namespace Cyverex.Agent.ForestRecovery.Services
 
             // The Azure transport uses an HttpClient on the shared sockets handler. Its timeout
             // comes from the same setting as NetworkTimeout.
-            ClientOptions.Default.Transport = new HttpClientTransport(new System.Net.Http.HttpClient(_clientFactory.Create(true)) { Timeout = TimeSpan.FromSeconds(shareTimeout) });
+            var httpClient = new System.Net.Http.HttpClient(_clientFactory.Create(true));
+            if (shareTimeout != 0)
+            {
+                var shareTimeSpan = TimeSpan.FromSeconds(shareTimeout);
+                httpClient.Timeout = shareTimeSpan > TimeSpan.FromMilliseconds(int.MaxValue) ? System.Threading.Timeout.InfiniteTimeSpan : shareTimeSpan;
+            }
+            ClientOptions.Default.Transport = new HttpClientTransport(httpClient);
         }
     }
 }
