@@ -302,7 +302,7 @@ namespace Cyverex.Agent.ForestRecovery.Storage
                 ProtectionStatus = GetValue<ProtectionStatus>(volume),
                 LockStatus = GetValue<LockStatus>(volume),
                 EncryptionMethod = GetValue<EncryptionMethod>(volume),
-                KeyProtector = volume.Properties[nameof(BitLockerVolume.KeyProtector)]?.Value as string[],
+                KeyProtector = GetStrings(volume, nameof(BitLockerVolume.KeyProtector)),
                 EncryptionPercentage = GetValue<int>(volume, nameof(BitLockerVolume.EncryptionPercentage))
 
             };
@@ -328,6 +328,20 @@ namespace Cyverex.Agent.ForestRecovery.Storage
             return default;
         }
 
+
+        private static string[] GetStrings(PSObject pso, string name)
+        {
+            var value = pso.Properties[name]?.Value;
+            if (value is PSObject wrapped)
+                value = wrapped.BaseObject;
+            if (value is null)
+                return null;
+            if (value is string text)
+                return new[] { text };
+            if (value is System.Collections.IEnumerable items)
+                return items.Cast<object>().Select(item => item?.ToString()).ToArray();
+            return new[] { value.ToString() };
+        }
 
         private static T GetValue<T>(PSObject pso) where T : struct
         {
