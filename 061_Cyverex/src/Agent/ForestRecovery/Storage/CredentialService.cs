@@ -70,6 +70,11 @@ namespace Cyverex.Agent.ForestRecovery.Storage
             // credential structures.
             if (!credentialManagerApi.Enumerate(null, 0, out count, out pCredentials))
             {
+                // ERROR_NOT_FOUND (1168) means the store holds no credentials.
+                if (Marshal.GetLastWin32Error() == 1168)
+                {
+                    return Task.FromResult<IEnumerable<Credential>>(result);
+                }
                 Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
             }
 
