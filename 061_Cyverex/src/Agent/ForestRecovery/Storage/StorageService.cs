@@ -303,14 +303,13 @@ namespace Cyverex.Agent.ForestRecovery.Storage
 					{
 						log.Info($"Retrying SMB limit {span}");
 					})
-				.ExecuteAndCapture(() =>
+				.Execute(() =>
 				{
 					// Cancellation is checked before every attempt, so a cancelled operation stops
-					// the retry loop. Polly's ExecuteAndCapture captures the resulting exception
-					// rather than throwing it.
+					// the retry loop. The resulting exception propagates to the caller.
 					context?.ThrowIfCancelled();
 					return CheckAccess(directoryPath);
-				}).Result;
+				});
 
 			// Access and I/O errors get one more connection attempt with fresh credentials. The
 			// result still reports the failed check, because the access check is not run again
