@@ -74,6 +74,8 @@ namespace Cyverex.ServiceManager.Storage.Management
 
         public async Task CopyStreamAsync(Stream sourceStream, Uri targetUri, string accessKey, CancellationToken token)
         {
+            // The URI names its own host, so no IP left by an earlier location applies.
+            _ipAddress = null;
             var fileClient = new ShareFileClient(targetUri, credential: new AzureSasCredential(accessKey), CreateOptions());
             await fileClient.CreateAsync(sourceStream.Length, cancellationToken: token);
             await CopyStreamAsync(sourceStream, fileClient, token);
@@ -347,10 +349,7 @@ namespace Cyverex.ServiceManager.Storage.Management
 
         private ResourcePath GetResourcePath(string location)
         {
-            if (IsIPAddress(location, out var ipAddress))
-            {
-                _ipAddress = ipAddress;
-            }
+            _ipAddress = IsIPAddress(location, out var ipAddress) ? ipAddress : null;
 
             return new ResourcePath
             {
@@ -361,10 +360,7 @@ namespace Cyverex.ServiceManager.Storage.Management
 
         private ShareFileClient CreateClient(Uri uri, string accountName, string accountKey)
         {
-            if (IsIPAddress(uri.Host, out var ipAddress))
-            {
-                _ipAddress = ipAddress;
-            }
+            _ipAddress = IsIPAddress(uri.Host, out var ipAddress) ? ipAddress : null;
             return new ShareFileClient(uri,
                 credential: new StorageSharedKeyCredential(accountName, accountKey), CreateOptions()
             );
@@ -380,7 +376,9 @@ namespace Cyverex.ServiceManager.Storage.Management
             if (SkipCertificateValidationCheck)
                 httpClientHandler.SslOptions.RemoteCertificateValidationCallback = (object certificatemessage, X509Certificate cert, X509Chain chain, SslPolicyErrors errors) => true;
 
-            httpClientHandler.ConnectCallback = ConnectCollbackAsync;
+            var ipAddress = _ipAddress;
+            _ipAddress = null;
+            httpClientHandler.ConnectCallback = (context, cancellationToken) => ConnectCollbackAsync(context, ipAddress, cancellationToken);
 
             var shareClientOptions = new ShareClientOptions(ShareClientOptions.ServiceVersion.V2020_10_02)
             {
@@ -408,7 +406,7 @@ namespace Cyverex.ServiceManager.Storage.Management
             return shareClientOptions;
         }
 
-        private async ValueTask<Stream> ConnectCollbackAsync(SocketsHttpConnectionContext context, CancellationToken cancellationToken)
+        private async ValueTask<Stream> ConnectCollbackAsync(SocketsHttpConnectionContext context, string? ipAddress, CancellationToken cancellationToken)
         {
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp)
             {
@@ -422,9 +420,9 @@ namespace Cyverex.ServiceManager.Storage.Management
                 {
                     endpoint = new DnsEndPoint(value, context.DnsEndPoint.Port);
                 }
-                else if (!string.IsNullOrEmpty(_ipAddress))
+                else if (!string.IsNullOrEmpty(ipAddress))
                 {
-                    endpoint = new DnsEndPoint(_ipAddress, context.DnsEndPoint.Port);
+                    endpoint = new DnsEndPoint(ipAddress, context.DnsEndPoint.Port);
                 }
                 await socket.ConnectAsync(endpoint, cancellationToken).ConfigureAwait(false);
                 return new NetworkStream(socket, ownsSocket: true);
