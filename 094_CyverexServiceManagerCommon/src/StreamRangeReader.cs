@@ -63,6 +63,11 @@ namespace Cyverex.ServiceManager.Common
                 // Copies up to the end of the request or the end of the cached block, whichever
                 // comes first; the rest comes from the next block.
                 long readSize = Math.Min(rangeLength + rangeOffset - readOffset, part.Size - subStreamOffset);
+                // Nothing left past the stream end, for a range that reaches beyond it.
+                if (readSize <= 0)
+                {
+                    break;
+                }
                 Array.Copy(part.Data, subStreamOffset, result, resultOffset, readSize);
                 readOffset += readSize;
             }
@@ -109,9 +114,14 @@ namespace Cyverex.ServiceManager.Common
                 }
 
                 logger.Info($"Reading source stream. Pos: {part.Offset} Length: {defaultStreamPartSize}");
-                // One ReadAsync may return fewer bytes than asked before the end; the block then
-                // holds only that many and later offsets load a new block.
-                int readBytes = await stream.ReadAsync(part.Data, 0, defaultStreamPartSize);
+                // One ReadAsync may return fewer bytes than asked before the end, so reads go on
+                // until the block is full or the stream ends.
+                int readBytes = 0;
+                int read;
+                while (readBytes < defaultStreamPartSize && (read = await stream.ReadAsync(part.Data, readBytes, defaultStreamPartSize - readBytes)) > 0)
+                {
+                    readBytes += read;
+                }
                 part.Size = readBytes;
 
                 // When the pool is full, the block with the lowest offset is evicted, which suits

@@ -82,6 +82,11 @@ namespace Cyverex.ServiceManager.Storage.Management
                 var partOffset = readOffset - part.Offset;
                 // A range crossing a block boundary is copied in several passes, one per block.
                 var size = Math.Min(rangeLength + rangeOffset - readOffset, part.Size - partOffset);
+                // Nothing left past the stream end, for a range that reaches beyond it.
+                if (size <= 0)
+                {
+                    break;
+                }
 
                 Array.Copy(part.Data, partOffset, result, resultOffset, size);
                 readOffset += size;
@@ -136,9 +141,14 @@ namespace Cyverex.ServiceManager.Storage.Management
                 //finaly read the stream bytes into buffer
                 logger.Info($"Reading source stream. Pos: {part.Offset} Length: {defaultStreamPartSize}");
 
-                // A single read call is assumed to fill the block; a short read leaves the
-                // remainder uncached and it is fetched on a later miss.
-                var length = await stream.ReadAsync(part.Data, 0, defaultStreamPartSize);
+                // One read call may return fewer bytes than asked, so reads go on until the block
+                // is full or the stream ends.
+                var length = 0;
+                int read;
+                while (length < defaultStreamPartSize && (read = await stream.ReadAsync(part.Data, length, defaultStreamPartSize - length)) > 0)
+                {
+                    length += read;
+                }
                 part.Size = length;
 
                 // The pool keeps at most RangePoolSize blocks; the lowest-offset blocks go first

@@ -61,6 +61,8 @@ namespace Cyverex.ServiceManager.Storage.Management
                 var bufferPosition = currentOffset - rangeOffset;
                 var partPosition = currentOffset - streamPart.Offset;
                 var intersectionSize = Math.Min(rangeLength + rangeOffset - currentOffset, streamPart.Size - partPosition);
+                if (intersectionSize <= 0)
+                    break;
                 Array.Copy(streamPart.Data!, partPosition, buffer, bufferPosition, intersectionSize);
                 currentOffset += intersectionSize;
             }
@@ -102,7 +104,12 @@ namespace Cyverex.ServiceManager.Storage.Management
                 }
 
                 logger.Info($"Reading source stream. Pos: {part.Offset} Length: {defaultStreamPartSize}");
-                var readCount = await stream.ReadAsync(part.Data, 0, defaultStreamPartSize);
+                var readCount = 0;
+                int read;
+                while (readCount < defaultStreamPartSize && (read = await stream.ReadAsync(part.Data, readCount, defaultStreamPartSize - readCount)) > 0)
+                {
+                    readCount += read;
+                }
                 part.Size = readCount;
 
                 if (streamParts.Count >= streamRangePoolSize)
