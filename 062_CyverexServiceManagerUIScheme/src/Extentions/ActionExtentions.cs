@@ -32,18 +32,13 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
             var cancelButtonName = annotations.GetTermValue<string>(operation.Signature, ShortTerms.CancelButtonTitle);
             var actionGroupName = annotations.GetTermValue<string>(operation.Signature, ShortTerms.ActionGroupName);
 
-            FormFooter footer = null;
-            // A footer is built when an OK title is set or when the Cancel title is blank, so it
-            // can exist with both texts null. It is null only when the OK title is blank and a
-            // Cancel title is set.
-            if (!string.IsNullOrWhiteSpace(okButtonName) || string.IsNullOrWhiteSpace(cancelButtonName))
+            // The footer is always built, so an annotated OK or Cancel title reaches the dialog;
+            // with neither title set both texts stay null.
+            var footer = new FormFooter
             {
-                footer = new FormFooter
-                {
-                    OkText = okButtonName,
-                    CancelText = cancelButtonName
-                };
-            }
+                OkText = okButtonName,
+                CancelText = cancelButtonName
+            };
 
             var dependsOn = annotations.GetTermValue<string[]>(operation.Signature, ShortTerms.DependsOn);
             string dependsFrom = dependsOn != null ? string.Join(";", dependsOn) : null;
@@ -274,11 +269,13 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
                             Value = m.Name
                         })
                         .ToArray();
-                    // An empty or whitespace default preselects the first option; options2[0]
-                    // throws when filtering leaves no member, for example when every matching
+                    // An empty or whitespace default preselects the first option; nothing is
+                    // preselected when filtering leaves no member, for example when every matching
                     // member is named "undefined".
                     if (string.IsNullOrWhiteSpace(prmAnnotations?.DefaultValue))
-                        options2[0].Selected = true;
+                    {
+                        if (options2.Length > 0) options2[0].Selected = true;
+                    }
                     else
                     {
                         // The default is matched against the member name, because Value holds
