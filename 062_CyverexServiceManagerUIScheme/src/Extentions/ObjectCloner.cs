@@ -19,9 +19,10 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
         {
             if (obj == null) return null;
             Type type = obj.GetType();
-            // Primitives, strings and types without a parameterless constructor are returned as
-            // the same instance, not copied.
-            if (type.IsPrimitive || type == typeof(string) ||
+            // Primitives, strings, collections and types without a parameterless constructor are
+            // returned as the same instance, not copied: a collection's items sit behind its
+            // indexer, which the property copy below skips.
+            if (type.IsPrimitive || type == typeof(string) || obj is System.Collections.IEnumerable ||
                 type.GetConstructors().FirstOrDefault(x => x.GetParameters().Length == 0) == null) return obj;
             List<PropertyInfo> properties = type.GetProperties().ToList();
             // Deep mode also copies non-public instance properties. Each value is cloned
@@ -30,9 +31,9 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
             object newObj = Activator.CreateInstance(type);
             foreach (PropertyInfo property in properties)
             {
-                // Properties with no public setter are skipped, so the copy keeps the constructor
-                // defaults for them.
-                if (property.GetSetMethod() == null) continue;
+                // Properties with no public setter, and indexers, are skipped, so the copy keeps the
+                // constructor defaults for them.
+                if (property.GetSetMethod() == null || property.GetIndexParameters().Length > 0) continue;
                 object propValue = Clone(property.GetValue(obj, null), deep);
                 property.SetValue(newObj, propValue, null);
             }
