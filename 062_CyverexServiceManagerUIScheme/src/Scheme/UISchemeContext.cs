@@ -144,7 +144,7 @@ namespace Cyverex.ServiceManager.UIScheme.Scheme
             var cmp = complexModelPath ?? ComplexModelPath;
             if (complexPropertyName != null)
             {
-                if (string.IsNullOrWhiteSpace(ComplexModelPath))
+                if (string.IsNullOrWhiteSpace(cmp))
                 {
                     cmp = complexPropertyName;
                 }
