@@ -459,7 +459,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                                 ShortName = a.DisplayName,
                                 Type = a.Type,
                                 PredefinedRanges = predefinedRanges,
-                                PredefinedRange = predefinedRanges[0].Value,
+                                PredefinedRange = predefinedRanges?.FirstOrDefault()?.Value,
                                 Order = a.Order
                             };
 
