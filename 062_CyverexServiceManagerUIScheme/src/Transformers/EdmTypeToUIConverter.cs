@@ -867,7 +867,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
             var component = FromCollectionType(complexContext, property.Name, collectionDisplayName, 
                 elementType, false, readOnly, tooltip, null, graphObject?.Get(property.Name), possibleValueOverriding);
 
-            yield return AddDefaultStyles(context, component);
+            yield return component is null ? null : AddDefaultStyles(context, component);
         }
     }
 
@@ -1366,7 +1366,7 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
                         {
                             PropertyName = displayName,
                             Id = property.Name,
-                            NewValue = ((object[])collectionTable.Items).Select(i => JObject.FromObject(i))
+                            NewValue = ((object[])collectionTable.Items ?? Array.Empty<object>()).Select(i => JObject.FromObject(i))
                         }
                     };
                     
