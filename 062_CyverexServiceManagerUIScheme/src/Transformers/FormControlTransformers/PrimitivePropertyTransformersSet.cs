@@ -9,12 +9,12 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers.FormControlTransformers;
 
 public class PrimitivePropertyTransformersSet
 {
-    private readonly IEnumerable<IPrimitivePropertyTransformer> _defaultTransformers;
-    private readonly IEnumerable<IPrimitivePropertyTransformer> _customTransformers;
+    private readonly IEnumerable<IPrimitivePropertyTransformer> _defaultTransformers = Array.Empty<IPrimitivePropertyTransformer>();
+    private readonly IEnumerable<IPrimitivePropertyTransformer> _customTransformers = Array.Empty<IPrimitivePropertyTransformer>();
         
     public PrimitivePropertyTransformersSet(IEnumerable<IPrimitivePropertyTransformer> transformers)
     {
-        // Splits transformers by their Default flag; if one group is missing its field stays null.
+        // Splits transformers by their Default flag; if one group is missing its field stays empty.
         foreach (var tset in transformers.GroupBy(t => t.Default))
         {
             if (tset.Key)
