@@ -75,7 +75,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers.FormControlTransformers
                 {
                     Id = context.GetId(name),
                     Required = isReadonly != true && isRequired,
-                    Type = "date",
+                    Type = "text",
                     Label = label,
                     Disabled = isReadonly,
                     Errors = new ValidationErrors { Required = Strings.FieldRequired },
