@@ -156,7 +156,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
 
             public override int GetHashCode()
             {
-                return Path.GetHashCode() ^ IdName.GetHashCode();
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(Path) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(IdName);
             }
 
             public override bool Equals(object obj)
