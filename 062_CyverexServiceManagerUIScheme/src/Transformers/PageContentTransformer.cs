@@ -2,7 +2,7 @@ using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.UIScheme.Core;
 using Cyverex.ServiceManager.UIScheme.Core.Containers;
 using Cyverex.ServiceManager.UIScheme.Extentions;
-using Ensure.That;
+using EnsureThat;
 using System;
 using System.Threading.Tasks;
 
