@@ -454,7 +454,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
 
                             var infoAnnotation = new DateTimeRangeAnnotation
                             {
-                                Label = a.DisplayName ?? info.Get<string>("displayName").ToDisplayName(),
+                                Label = a.DisplayName ?? info?.Get<string>("displayName")?.ToDisplayName(),
                                 Name = a.Name,
                                 ShortName = a.DisplayName,
                                 Type = a.Type,

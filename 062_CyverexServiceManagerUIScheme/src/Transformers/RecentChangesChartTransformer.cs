@@ -111,7 +111,7 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
 
                             return new DateTimeRangeAnnotation
                             {
-                                Label = filterParameters.Get<string>("displayName").ToDisplayName(),
+                                Label = filterParameters?.Get<string>("displayName")?.ToDisplayName(),
                                 Name = a.Name,
                                 Type = a.Type,
                                 PredefinedRanges = predefinedRanges,
