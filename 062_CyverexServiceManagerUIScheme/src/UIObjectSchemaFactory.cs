@@ -98,9 +98,9 @@ internal class UIObjectSchemaFactory : IUIObjectSchemaFactory
                 graphObject = await requestService.GetAsync(navigationPath.Split('/'), new[] { "*" });
             }
 
-            // When creating a new object, graphObject is still null here, so objectPath is null
-            // too. The lookups below then depend on how the path extensions handle a null string.
-            var objectPath = graphObject?.Get<string>("objectPath");
+            // When creating a new object, graphObject is still null here, so the lookups below
+            // fall back to the navigation path.
+            var objectPath = graphObject?.Get<string>("objectPath") ?? navigationPath;
             // instance annotations apply to nav prop, not to actual object
             instanceAnnotationNames = objectPath.GetInstanceAnnotationsPath();
             effectiveNavPropPaths = objectPath.GetEffectiveNavigationProperties();
