@@ -153,12 +153,12 @@ namespace Cyverex.ServiceManager.Licensing
             if (name.Equals(sku.skuId.Value.ToString(), StringComparison.InvariantCultureIgnoreCase))
             {
                 // A GUID-equal name means the metadata and tenant lookup found nothing, so fall
-                // back to the longest core key that starts with the part number. For part number
-                // "SPE_E", "SPE_E5" and "SPE_E1" both match; ordering by length then taking the
-                // first picks one of the equal-length keys. The match is case-sensitive, unlike
-                // the metadata lookup.
+                // back to the longest core key that the part number starts with. For part number
+                // "DEVELOPERPACK_E5", "DEVELOPERPACK" and "DEVELOPERPACK_E5" both match; ordering
+                // by length then taking the first picks the longer key. The match is case-sensitive,
+                // unlike the metadata lookup.
                 var key = _coreNames.Keys
-                    .Where(item => item.StartsWith(sku.skuPartNumber))
+                    .Where(item => sku.skuPartNumber.StartsWith(item))
                     .OrderByDescending(item => item.Length)
                     .FirstOrDefault();
 
@@ -371,6 +371,8 @@ namespace Cyverex.ServiceManager.Licensing
                         skuInfo = (await _requestService.SearchAllAsync<SubscribedSku>(url, new[] { "skuId", "servicePlans" }).ConfigureAwait(false)).FirstOrDefault(x => x.skuId == skuId);
                     }
                     var output = new List<assignedMS365App>();
+                    if (skuInfo == null)
+                        return output;
                     // Plans without an id are skipped because both the lookup and planId need a
                     // value.
                     foreach (var sp in skuInfo.servicePlans.Where(x => x.ServicePlanId.HasValue))
