@@ -384,8 +384,10 @@ namespace Cyverex.Api.Core.Executors
                     }
                     else if (parameter.Value is DateTime)
                     {
-                        // Dates become ISO-like text with milliseconds and a trailing Z.
-                        cyverexScriptParameters[parameter.Key] = ((DateTime)parameter.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        // Dates become ISO-like text with milliseconds and a trailing Z; a local time is
+                        // converted to UTC first.
+                        var dateValue = (DateTime)parameter.Value;
+                        cyverexScriptParameters[parameter.Key] = (dateValue.Kind == DateTimeKind.Local ? dateValue.ToUniversalTime() : dateValue).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                     }
                     else
                     {

@@ -161,7 +161,8 @@ namespace AAWebUI.Controllers
                                 string parm = null;
                                 if (kv.Value != null && kv.Value is DateTime)
                                 {
-                                    parm = ((DateTime)kv.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                    DateTime date = (DateTime)kv.Value;
+                                    parm = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                                 }
                                 else
                                 {
@@ -356,7 +357,8 @@ namespace AAWebUI.Controllers
                                 string parm = null;
                                 if (kv.Value != null && kv.Value is DateTime)
                                 {
-                                    parm = ((DateTime)kv.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                    DateTime date = (DateTime)kv.Value;
+                                    parm = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                                 }
                                 else
                                 {

@@ -242,8 +242,8 @@ namespace AAWebUI.Controllers
                         }
                         else
                         {
-                            if (keyValue.Value is DateTime)
-                                value = ((DateTime)keyValue.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                            if (keyValue.Value is DateTime date)
+                                value = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                             else
                                 value = keyValue.Value?.ToString();
                         }

@@ -193,9 +193,10 @@ namespace Cyverex.Api.Graph.Controllers
             }
 
             // The action list is not materialized, so it is evaluated while the response is
-            // written. An action id without a matching rule would throw at that point.
+            // written. An action id without a matching rule is skipped.
             var actions = match.ReusableActions
                 .Select(_ => allRules.FirstOrDefault(__ => __.RuleId == _))
+                .Where(t => t != null)
                 .Select(t =>
                         new WebAction
                         {
@@ -515,12 +516,13 @@ namespace Cyverex.Api.Graph.Controllers
 
         /// <summary>
         /// Maps the query's reusable action ids to rules. An id with no matching rule yields null,
-        /// and the name filter below would then throw NullReferenceException on that entry.
+        /// and such entries are dropped before the key filter below.
         /// </summary>
         IEnumerable<PolicyRule> EnumWebActions(PSQueryPolicyRule webQuery, IEnumerable<PolicyRule> allRules, string webActionKey)
         {
             var actionMatches = webQuery.ReusableActions
-                .Select(_ => allRules.FirstOrDefault(__ => __.RuleId == _));
+                .Select(_ => allRules.FirstOrDefault(__ => __.RuleId == _))
+                .Where(_ => _ != null);
 
             if(!Guid.TryParse(webActionKey, out var webActionId))
             {
@@ -1055,9 +1057,10 @@ namespace Cyverex.Api.Graph.Controllers
                     }
                     else if(attr.Value is DateTime)
                     {
-                        // The DateTime is formatted as is with a literal Z suffix. No conversion
-                        // to UTC happens here, so a local DateTime is labelled as UTC unchanged.
-                        result[attr.Key] = ((DateTime)attr.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        // A local DateTime is converted to UTC first; other kinds are formatted
+                        // as is with a literal Z suffix.
+                        var dateValue = (DateTime)attr.Value;
+                        result[attr.Key] = (dateValue.Kind == DateTimeKind.Local ? dateValue.ToUniversalTime() : dateValue).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                     }
                     else
                     {
