@@ -68,10 +68,10 @@ namespace Cyverex.Api.Graph.Extensions
             var first = array[0];
             // The first element decides the element type for the whole array: if it is a date,
             // every element is cast to DateTime, otherwise every element becomes a string. If the
-            // first value is null, GetType throws.
+            // first value is null, every element becomes a string.
             if (first is JValue)
             {
-                Type firstValueType = ((JValue)first).Value.GetType();
+                Type firstValueType = ((JValue)first).Value?.GetType();
                 if (typeof(DateTime) == firstValueType)
                 {
                     return array.Select(t => (DateTime)t).ToArray();
