@@ -32,6 +32,6 @@ namespace Cyverex.Api.Graph.Model
         [NotSortableAttribute]
         [NotCountableAttribute]
         [ContainedAttribute]
-        public ICollection<QueryResult> ResultSet { get; }
+        public ICollection<QueryResult> ResultSet { get; } = new List<QueryResult>();
     }
 }
