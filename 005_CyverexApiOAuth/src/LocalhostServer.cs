@@ -90,6 +90,7 @@ namespace Cyverex.Api.OAuth
             {
                 ServerInstance.Dispose();
                 ServerInstance = null;
+                IsInitialized = false;
             }
             catch (Exception e)
             {

@@ -94,6 +94,7 @@ namespace Cyverex.Api.OAuth
             {
                 ServerInstance.Dispose();
                 ServerInstance = null;
+                IsInitialized = false;
             }
             catch (Exception e)
             {

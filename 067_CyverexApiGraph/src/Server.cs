@@ -93,6 +93,7 @@ namespace Cyverex.Api.Graph
                 // a later Initialize will still be refused.
                 ServerInstance.Dispose();
                 ServerInstance = null;
+                IsInitialized = false;
             }
             catch (Exception ex)
             {
