@@ -48,10 +48,11 @@ namespace Cyverex.Plugins.Loader
                 _callbackPipe = TwoWayPipe.Create();
                 _callbackServer = new PipeRpcServer(_callbackPipe, _callbackService);
                 _cancel = new CancellationTokenSource();
+                var cancelToken = _cancel.Token;
 
                 // A background thread does not keep the host process alive if Stop is never
                 // called.
-                _thread = new Thread(() => ThreadProc(_cancel.Token)) {
+                _thread = new Thread(() => ThreadProc(cancelToken)) {
                     IsBackground = true
                 };
                 _thread.Start();
