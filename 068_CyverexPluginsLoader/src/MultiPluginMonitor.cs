@@ -57,7 +57,9 @@ namespace Cyverex.Plugins.Loader
         public IConfiguredPlugin ConfigurePlugin(string pluginName)
         {
             MultiConfiguredPlugin config = new MultiConfiguredPlugin();
-            _configuredPlugins.TryAdd(pluginName, config);
+            if (_configuredPlugins.TryAdd(pluginName, config))
+                foreach (var m in _monitors)
+                    config.AddOriginal(m.Key, m.Value.ConfigurePlugin(pluginName));
             return config;
         }
 
