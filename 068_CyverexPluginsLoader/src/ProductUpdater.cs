@@ -76,7 +76,7 @@ namespace Cyverex.Plugins.Loader
             File.WriteAllText(Path.Combine(settings.WorkingFolder, scriptName), settings.Script);
 
             // The relative script name resolves against the working folder given to the action.
-            var args = $"-NonInteractive -File {scriptName} -ExecutionPolicy RemoteSigned";
+            var args = $"-NonInteractive -ExecutionPolicy RemoteSigned -File {scriptName}";
             task.Actions.Add(new ExecAction("powershell.exe", args, settings.WorkingFolder));
             
             //The trigger controls the task execution schedule.
