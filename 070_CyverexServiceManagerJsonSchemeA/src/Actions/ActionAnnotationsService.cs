@@ -57,10 +57,9 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Actions
             // action itself, and then narrowed to this action below.
             var effectiveAnnotations = await _requestService.ExecuteActionAsync(AnnotationExtentions.GetEffectiveActionAnnotationsPath(dir), null, null) as IEnumerable<effectiveAnnotation>;
 
-            // The first annotation whose target starts with the action name wins, compared without
-            // regard to case, so an action whose name is a prefix of another can match the other's
-            // annotation.
-            var annotation = effectiveAnnotations.FirstOrDefault(a => a.target.StartsWith(actionName, StringComparison.OrdinalIgnoreCase));
+            // The first annotation whose target names exactly this action wins, compared without
+            // regard to case; any "(...)" argument list of the target is ignored.
+            var annotation = effectiveAnnotations.FirstOrDefault(a => a.target.Split("(").First().Equals(actionName, StringComparison.OrdinalIgnoreCase));
 
             // An action with no annotation of its own has no form information.
             if (annotation == null)
