@@ -204,7 +204,7 @@ internal sealed class CsvReportWriter : IReportWriter
         {
             object propValue = entity.Get(column.Name);
             var graphItems = propValue as IEnumerable<GraphObject>;
-            // An empty collection leaves no rows at all, so the entity writes nothing.
+            // An empty collection keeps the rows built so far, so the entity still writes its flat columns.
             if (graphItems != null)
             {
                 var nextExpanded = new List<ExpandoObject>();
@@ -212,7 +212,10 @@ internal sealed class CsvReportWriter : IReportWriter
                 {
                     AppendExpanded(graphItem, column, nextExpanded);
                 }
-                rows = nextExpanded;
+                if (nextExpanded.Count > 0)
+                {
+                    rows = nextExpanded;
+                }
                 continue;
             }
 
