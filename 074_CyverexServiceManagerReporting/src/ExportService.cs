@@ -172,7 +172,7 @@ namespace Cyverex.ServiceManager.Reporting
                                                                               {
                                                                                   new FilterOption($"{nameof(savedQuery.@default)} eq true and {nameof(savedQuery.targetType)} eq '{entityType.FullName()}'")
                                                                               },
-                                                                              ExecutionFlow.FailOnZeroResults);
+                                                                              ExecutionFlow.None);
                 if (query != null)
                 {
                     return query.properties;
