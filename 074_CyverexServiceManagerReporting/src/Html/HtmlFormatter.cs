@@ -136,7 +136,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					var value = graph.Get(theMostImportantPropInTheWorld.Name);
 					if (value != null)
 					{
-						return this.FormatRawValue(value, column, depth, theMostImportantPropInTheWorld.Type?.Definition);
+						return this.FormatValue(value, column, depth, theMostImportantPropInTheWorld.Type?.Definition);
 					}
 				}
 
@@ -247,7 +247,8 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					var prop = p.Key;
 					if (p.Count() > 1)
 					{
-						var newName = graph.Properties[this.GetInstanceAnnoattion(prop, "displayName")]?.ToString() ?? prop;
+						var displayNameKey = this.GetInstanceAnnoattion(prop, "displayName");
+						var newName = (graph.Properties.ContainsKey(displayNameKey) ? graph.Properties[displayNameKey] : null)?.ToString() ?? prop;
 						var value = graph.Properties.ContainsKey(prop) ? graph.Properties[prop] : null;
 
 						p.ForEach(pp => graph.Properties.Remove(pp.Key));
@@ -276,7 +277,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 			{
 				if (objPath == "undefined")
 				{
-					return objName;
+					return WebUtility.HtmlEncode(objName);
 				}
 				else
 				{
