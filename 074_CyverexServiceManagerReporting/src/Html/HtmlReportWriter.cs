@@ -658,8 +658,8 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					int tmpIdx = severityColumn.Index;
 					columns.ForEach( a =>
 					{
-						// Index 0 is the counter and is never shifted.
-						if ( ( a.Index > 0 ) && ( a.Index < tmpIdx ) )
+						// The counter, when present, is never shifted.
+						if ( ( a.Index >= firstValueIdx ) && ( a.Index < tmpIdx ) )
 						{
 							a.Index++;
 						}
