@@ -87,7 +87,7 @@ internal class GroupHeader
                 foreach (var categoryGroup in categories.GroupBy(a => a.name))
                 {
                     var categoryValues = string.Join(", ", categoryGroup.Select(a => a.value).Distinct());
-                    var content = categoryGroup.Key + ": " + categoryValues;
+                    var content = System.Net.WebUtility.HtmlEncode(categoryGroup.Key + ": " + categoryValues);
                     _ = html.BeginRow()
                 .AddData(content)
                 .CloseRow();
