@@ -202,7 +202,7 @@ namespace Cyverex.ServiceManager.Reporting
                 var jobs = await this.requestService.SearchAllAsync<reportingJob>(GraphPath.Build(source.GetObjectPath(), nameof(savedQuery.reportingJobs)));
                 // A job conflicts only when one of its run-query actions points at the same target
                 // path and has the same link type as the requested entity set.
-                var reusingJob = jobs.FirstOrDefault(x => x.actions.OfType<runQueryActionConfig>().Any(a => a.target.objectPath == entitySet.ToString(true) && a.target.linkType == entitySet.EntityType?.ToString()));
+                var reusingJob = jobs.FirstOrDefault(x => x.actions.OfType<runQueryActionConfig>().Any(a => a.target?.objectPath == entitySet.ToString(true) && a.target?.linkType == entitySet.EntityType?.ToString()));
                 if (reusingJob != null)
                 {
                     throw new ConflictException(string.Format(Errors.Reporting_QueryAlreadyAssigned, source.name, reusingJob.name));

@@ -60,7 +60,7 @@ namespace Cyverex.ServiceManager.Reporting
 
                 // The action's own target wins; the query's default target is used only when the
                 // action sets none.
-                var targetPath = queryFactory.CreatePath(queryActionConfig.target.objectPath ?? query.defaultTarget?.objectPath);
+                var targetPath = queryFactory.CreatePath(queryActionConfig.target?.objectPath ?? query.defaultTarget?.objectPath);
 
                 // The target must be the query's type, a derived type or a base type; a query with
                 // no target type accepts any target.
