@@ -119,9 +119,9 @@ namespace Cyverex.ServiceManager.Reporting
             else
             {
                 // With no connector configured, the default mail connector is asked for. A null
-                // result reaches the null check below only after the log line reads its name.
+                // result reaches the null check below.
                 connector = await requestService.ExecuteActionAsync(GraphPath.Build(GraphPath.AlertConnectors, "cyverex.graph.getDefaultMailconnector"), null, ExecutionFlow.InternalCallResultCache) as GraphObject;
-                logger.Warn($"Selected default mail connector: {connector.GetName()}");
+                logger.Warn($"Selected default mail connector: {connector?.GetName()}");
             }
 
             if (connector == null)
