@@ -482,10 +482,11 @@ namespace Cyverex.ServiceManager.Storage
 						// Ids are filtered in batches of 100 to keep the or-filter short.
 						foreach (var chunk in entitiesDict.Keys.Batch(100))
 						{
-							// The options list is not cleared between batches, so each batch adds
-							// another filter option.
-							castedOptions.Add(new FilterOption(String.Join(" or ", chunk.Select(a => $"id eq '{a}'"))));
-							foreach (var castedItem in await requestService.SearchAllAsync(castedPath, new[] { "id" }, castedOptions))
+							// Each batch works on its own copy of the options list, so it adds
+							// only its own filter option.
+							var chunkOptions = new List<QueryOption>(castedOptions);
+							chunkOptions.Add(new FilterOption(String.Join(" or ", chunk.Select(a => $"id eq '{a}'"))));
+							foreach (var castedItem in await requestService.SearchAllAsync(castedPath, new[] { "id" }, chunkOptions))
 							{
 								var entity = entities.FirstOrDefault(a => a.GetId() == castedItem.GetId());
 								if (entity != null)
