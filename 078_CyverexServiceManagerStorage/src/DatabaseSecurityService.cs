@@ -100,10 +100,10 @@ namespace Cyverex.ServiceManager.Storage
             logger.Info($"SQL: granting db_owner permissions to {login} ({dbUSer})");
             try
             {
-                // The role grant runs against the login name, not the mapped user in dbUSer, which
-                // is only used in the log lines.
+                // The role grant runs against the database user in dbUSer, which is the mapped
+                // user when an existing mapping was reused.
                 var sql = "exec sp_addrolemember @rolename = [db_owner], @membername = @login;";
-                await connection.ExecuteAsync(sql, new { login });
+                await connection.ExecuteAsync(sql, new { login = dbUSer });
                 logger.Info($"SQL: db_owner permissions granted to {login} ({dbUSer})");
             }
             catch (Exception ex)
@@ -168,6 +168,7 @@ namespace Cyverex.ServiceManager.Storage
             }
             else
             {
+                builder.IntegratedSecurity = false;
                 builder.UserID = user;
                 builder.Password = password;
             }
