@@ -171,6 +171,7 @@ public class DatabaseService : IDatabaseService
         // C:\d\App_log.ldf. Without one, the server default locations are used.
         if (!string.IsNullOrEmpty(dbFileName))
         {
+            dbFileName = ExpandFileName(dbFileName);
             var logFileName = this.DatabasePathToLogPath(dbFileName);
             return this.CreateAsync(databaseName, dbFileName, logFileName, null);
         }
@@ -347,9 +348,9 @@ public class DatabaseService : IDatabaseService
                 dataDir = AppDomain.CurrentDomain.BaseDirectory;
             }
 
-            // The text after the prefix usually starts with a separator. Path.Combine returns a
-            // rooted second part unchanged, so the data directory may be dropped.
-            fileName = Path.Combine(dataDir, fileName.Substring("|DataDirectory|".Length));
+            // The text after the prefix usually starts with a separator, which is removed so that
+            // Path.Combine keeps the data directory.
+            fileName = Path.Combine(dataDir, fileName.Substring("|DataDirectory|".Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         }
         else
         {
