@@ -24,6 +24,8 @@ public class DatabaseSettingsConfigurator(IFileSystemService directoryService, l
                 // Variables such as %APPDATA% are expanded first so the fully qualified check sees
                 // the real path.
                 var path = Environment.ExpandEnvironmentVariables(builder.AttachDBFilename);
+                if (path.StartsWith("|DataDirectory|", StringComparison.OrdinalIgnoreCase))
+                    return;
                 if (!Path.IsPathFullyQualified(path))
                     path = Path.Join(Environment.CurrentDirectory, path);
 
