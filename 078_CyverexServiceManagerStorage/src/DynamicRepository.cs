@@ -182,7 +182,7 @@ namespace Cyverex.ServiceManager.Storage
 
 					try
 					{
-						await request.ExecuteAsync(tableName, scope.Instance, schema.HasTriggers, ["id"]);
+						await request.ExecuteAsync(schema.TableName, scope.Instance, schema.HasTriggers, ["id"]);
 
 						result.Add(new DynamicInsertResult { Id = id.ToString(), Entity = graphItem, Failure = null });
 					}
@@ -460,7 +460,7 @@ namespace Cyverex.ServiceManager.Storage
 				{
 					// Text columns receive the value's string form when a converter or caller
 					// produced another type.
-					if (propDef.IsTextColumn && propValue is not string)
+					if (propDef.IsTextColumn && propValue is not null and not string)
 					{
 						propValue = propValue.ToString();
 					}
