@@ -187,7 +187,7 @@ public class ExternalLinkService : IExternalLinkService
             throw new NotSupportedException();
         }
 
-        if (live.GetOriginalId() is not null)
+        if (live.GetOriginalId() is null)
         {
             live.Set("originalId", oldId);
         }
