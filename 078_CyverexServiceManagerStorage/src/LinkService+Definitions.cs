@@ -20,6 +20,7 @@ public partial class LinkService
         await storageRetry.ExecuteAsync(async () =>
         {
             using var maintenanceLocker = await maintenanceLock.AccessStorageAsync();
+            definitions = await LoadDefinitionsAsync();
             using var scope = await commands.CreateTransactionScopeAsync();
 
             foreach (var item in registration)
