@@ -351,10 +351,12 @@ namespace Cyverex.ServiceManager.Storage
             var registration = linkDefBuiders.GetInstances().SelectMany(builder => builder.GetDefinitions());
 
             // The storage-wide access (null key) and the transaction cover every builder's
-            // definitions, so a failure rolls back the whole registration. A retry runs the loop
-            // again against the set as the failed attempt left it in memory.
+            // definitions, so a failure rolls back the whole registration. Each attempt reloads
+            // the stored set first, so a retry does not see items from a rolled-back attempt.
             await storageRetry.ExecuteAsync(async() =>
                 {
+                    definitions = await LoadDefinitionsAsync();
+
                     using (await maintenanceLock.AccessStorageAsync(null))
                     using (var scope = await commands.CreateTransactionScopeAsync())
                     {
@@ -925,12 +927,12 @@ namespace Cyverex.ServiceManager.Storage
         }
 
         /// <summary>
-        /// Upgrades run before the tables are created. On a fresh database with a higher new
-        /// version they run against tables that do not exist yet.
+        /// Upgrades run before the tables are created, and only when the definition table already
+        /// exists. A fresh database gets the current schema directly.
         /// </summary>
         public async Task InitAsync(int currentVersion, int newVersion, ITransactionScope scope)
         {
-            if (newVersion > currentVersion)
+            if (newVersion > currentVersion && commands.IsTablePresent("LinkDefinition"))
                 await UpgradeAsync(currentVersion, newVersion, scope);
 
             if (!commands.IsTablePresent("LinkDefinition"))
@@ -980,7 +982,7 @@ namespace Cyverex.ServiceManager.Storage
             if (currentVersion < 180)
             {
                 // 180 ignored duplicate entries
-                foreach (var linkTable in (await LoadDefinitionsAsync()).Select(c => c.LinkTable).Distinct().ToArray())
+                foreach (var linkTable in (await LoadDefinitionsAsync()).Select(c => c.LinkTable).Where(c => !string.IsNullOrEmpty(c)).Distinct().ToArray())
                 {
                     commands.Add($"ALTER INDEX IX_{linkTable}_LeftId_TypeId_RightId ON [{linkTable}] SET (IGNORE_DUP_KEY = ON)");
                 }
@@ -988,7 +990,7 @@ namespace Cyverex.ServiceManager.Storage
 
             if (currentVersion < 205)
             {
-                foreach (var linkTable in (await LoadDefinitionsAsync()).Select(c => c.LinkTable).Distinct().ToArray())
+                foreach (var linkTable in (await LoadDefinitionsAsync()).Select(c => c.LinkTable).Where(c => !string.IsNullOrEmpty(c)).Distinct().ToArray())
                 {
                     commands.Add($"ALTER TABLE {linkTable} DROP COLUMN [description]");
                 }
