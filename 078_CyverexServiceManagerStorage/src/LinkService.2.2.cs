@@ -45,9 +45,13 @@ namespace Cyverex.ServiceManager.Storage
             var targetTable = uniqueTable.First();
             // The filter has the shape "(TypeId=a OR TypeId=b) AND (LeftId=x OR LeftId=y)". Type
             // ids are numeric, so they go in as they are, while left ids are formatted by
-            // keyConverter. An empty leftIds produces "()", which the query is not built to
-            // handle.
+            // keyConverter. An empty leftIds returns no links without querying.
             var idFilter = "(" + string.Join(" OR ", references.Select(item => $"{Constants.LinkValueProps.TypeId}={item.Id}")) + ") AND ";
+
+            if (!leftIds.Any())
+            {
+                return Array.Empty<ReferenceValue>();
+            }
 
             idFilter += "(" + string.Join(" OR ", leftIds.Select(item => $"{Constants.LinkValueProps.LeftId}={keyConverter.ToFilterValue(item)}")) + ")";
 
@@ -98,6 +102,11 @@ namespace Cyverex.ServiceManager.Storage
             var targetTable = uniqueTable.First();
             var idFilter = "(" + string.Join(" OR ", references.Select(item => $"{Constants.LinkValueProps.TypeId}={item.Id}")) + ") AND ";
 
+            if (!rightIds.Any())
+            {
+                return Array.Empty<ReferenceValue>();
+            }
+
             // The filter matches RightId here in place of LeftId. Otherwise it is built the same
             // way as in QueryLinksAsync.
             idFilter += "(" + string.Join(" OR ", rightIds.Select(item => $"{Constants.LinkValueProps.RightId}={keyConverter.ToFilterValue(item)}")) + ")";
@@ -127,9 +136,9 @@ namespace Cyverex.ServiceManager.Storage
         {
             public bool Equals(LinkDefinition x, LinkDefinition y)
             {
-                return x.LeftType.Equals(y.LeftType, StringComparison.OrdinalIgnoreCase)
-                    && x.RightType.Equals(y.RightType, StringComparison.OrdinalIgnoreCase)
-                    && x.Relation.Equals(y.Relation, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(x.LeftType, y.LeftType, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(x.RightType, y.RightType, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(x.Relation, y.Relation, StringComparison.OrdinalIgnoreCase);
             }
 
             /// <summary>
@@ -138,9 +147,9 @@ namespace Cyverex.ServiceManager.Storage
             /// </summary>
             public int GetHashCode(LinkDefinition obj)
             {
-                return obj.LeftType.ToLower().GetHashCode()
-                    + obj.RightType.ToLower().GetHashCode()
-                    + obj.Relation.ToLower().GetHashCode();
+                return (obj.LeftType?.ToLower().GetHashCode() ?? 0)
+                    + (obj.RightType?.ToLower().GetHashCode() ?? 0)
+                    + (obj.Relation?.ToLower().GetHashCode() ?? 0);
             }
         }
 

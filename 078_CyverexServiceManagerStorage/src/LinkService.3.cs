@@ -25,9 +25,9 @@ namespace Cyverex.ServiceManager.Storage
         {
             public bool Equals(LinkDefinition x, LinkDefinition y)
             {
-                return x.LeftType.Equals(y.LeftType, StringComparison.OrdinalIgnoreCase) &&
-                       x.RightType.Equals(y.RightType, StringComparison.OrdinalIgnoreCase) &&
-                       x.Relation.Equals(y.Relation, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(x.LeftType, y.LeftType, StringComparison.OrdinalIgnoreCase) &&
+                       string.Equals(x.RightType, y.RightType, StringComparison.OrdinalIgnoreCase) &&
+                       string.Equals(x.Relation, y.Relation, StringComparison.OrdinalIgnoreCase);
             }
             public int GetHashCode(LinkDefinition obj)
             {
@@ -35,8 +35,8 @@ namespace Cyverex.ServiceManager.Storage
                 // Each name is lower-cased before hashing, so two definitions that differ only in
                 // letter case hash alike, as the case-insensitive Equals requires. A HashSet built
                 // on this comparer keeps one definition per left type, right type and relation.
-                return obj.LeftType.ToLower().GetHashCode() + obj.RightType.ToLower().GetHashCode() +
-                       obj.Relation.ToLower().GetHashCode();
+                return (obj.LeftType?.ToLower().GetHashCode() ?? 0) + (obj.RightType?.ToLower().GetHashCode() ?? 0) +
+                       (obj.Relation?.ToLower().GetHashCode() ?? 0);
             }
         }
 
