@@ -31,6 +31,9 @@ public partial class LinkService : ILinkService, IStorageInitializer {
         var registration = linkDefBuiders.GetInstances().SelectMany(builder => builder.GetDefinitions());
 
         await storageRetry.ExecuteAsync(async () => {
+            // Each attempt starts from the stored state, so definitions added by a rolled-back
+            // attempt are not kept.
+            definitions = await LoadDefinitionsAsync().ConfigureAwait(false);
             using (await maintenanceLock.AccessStorageAsync(null).ConfigureAwait(false)) {
                 using (var scope = await commands.CreateTransactionScopeAsync((string)null).ConfigureAwait(false)) {
                     foreach (var item in registration) {
@@ -50,7 +53,7 @@ public partial class LinkService : ILinkService, IStorageInitializer {
                         } else {
                             item.Id = dbItem.Id;
                             await UpdateDefinitionAsync(item, scope.Instance);
-                            definitions.Remove(item);
+                            definitions.Remove(dbItem);
                             definitions.Add(item);
                         }
                     }
