@@ -176,6 +176,8 @@ public class LinkService : ILinkService, IStorageInitializer
       throw new NotSupportedException ();
 
     var targetTable = targets.First ();
+    if (!leftIds.Any ())
+      return Array.Empty<ReferenceValue> ();
 
     // Every reference shares one link table (checked above), so a single query ORs their type ids
     // and ANDs that with the OR of the requested left ids. For two references with ids 3 and 7
