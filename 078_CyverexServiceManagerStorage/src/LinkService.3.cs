@@ -44,7 +44,7 @@ namespace Cyverex.ServiceManager.Storage
         {
             // An empty or null reference list returns no links without touching the database, even
             // when ids are given.
-            if(references == null || !references.Any())
+            if(references == null || !references.Any() || !leftIds.Any())
             {
                 return Array.Empty<ReferenceValue>();
             }
@@ -58,8 +58,8 @@ namespace Cyverex.ServiceManager.Storage
             }
             var targetTable = targetTables.First();
             // Builds "(TypeId=a OR TypeId=b) AND (LeftId=x OR LeftId=y)", so a row matches any of
-            // the given relations paired with any of the given left ids. An empty leftIds yields
-            // "()", which is not a valid condition.
+            // the given relations paired with any of the given left ids. An empty leftIds returns
+            // no links before the filter is built.
             var idFilter = "("+ string.Join(" OR ", references.Select(item => $"{LinkValueProps.TypeId}={item.Id}")) + ") AND ";
             idFilter += "("+ string.Join(" OR ", leftIds.Select(item => LinkValueProps.LeftId + "=" + keyConverter.ToFilterValue(item))) + ")";
             return await storageRetry.ExecuteAsync(async () =>
@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.Storage
 
         public async Task<ReferenceValue[]> QueryRightLinksAsync(IEnumerable<Reference> references, IEnumerable<string> rightIds)
         {
-            if (references == null || !references.Any())
+            if (references == null || !references.Any() || !rightIds.Any())
             {
                 return Array.Empty<ReferenceValue>();
             }
