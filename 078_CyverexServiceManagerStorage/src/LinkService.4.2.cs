@@ -41,7 +41,7 @@ public partial class LinkService : ILinkService, IStorageInitializer
 
                 await UpdateDefinitionAsync(item, scope.Instance);
 
-                definitions.Remove(item);
+                definitions.Remove(def);
                 definitions.Add(item);
             }
             else
@@ -104,7 +104,9 @@ public partial class LinkService
 
         var columns = $"{LinkValueProps.Id}, {LinkValueProps.LeftId}, {LinkValueProps.RightId}, {LinkValueProps.TypeId}";
 
-        var results = await commands.CreateQueryRequest().QueryAsync<LinkValue>(new($"SELECT {columns} FROM {targetTable} WHERE {idFilter}", targetTable));
+        var where = string.IsNullOrEmpty(idFilter) ? string.Empty : $" WHERE {idFilter}";
+
+        var results = await commands.CreateQueryRequest().QueryAsync<LinkValue>(new($"SELECT {columns} FROM {targetTable}{where}", targetTable));
 
         return results.Select(item => new ReferenceValue { Id = item.Id, LeftId = item.LeftId.ToString("N"), RightId = item.RightId.ToString("N"), TypeId = item.TypeId }).ToArray();
     }
