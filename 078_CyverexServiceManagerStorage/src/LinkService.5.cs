@@ -200,7 +200,7 @@ public partial class LinkService : ILinkService, IStorageInitializer
 
     /// <summary>
     /// Each right id is turned into the direct relation with the sides swapped. An id is reported
-    /// only when that lookup returns links.
+    /// only when that insert returns links.
     /// </summary>
     private async Task<IEnumerable<string>> CreateBackLinksAsync(LinkRequest backLinkRequest,
         LinkDefinition backLinkDef)
@@ -217,7 +217,7 @@ public partial class LinkService : ILinkService, IStorageInitializer
                 Relation = backLinkDef.Relation,
                 RightIds = new[] { backLinkRequest.LeftId }
             };
-            var linkIds = await storageRetry.ExecuteAsync(() => GetLinksAsync(directRequest));
+            var linkIds = await InsertLinksAsync(directRequest, backLinkDef);
 
             if (linkIds.Any()) addedLinks.Add(backLinkId);
         }
