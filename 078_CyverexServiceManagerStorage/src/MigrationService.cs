@@ -402,7 +402,7 @@ public class MigrationService : IMigrationService, IContractUpgrader
         this.connectionService.RegisterStorage("MigrationTarget", targetSettings);
 
         // Tables are copied one by one, in the order of the configuration list. Cleanup and
-        // excluded columns are not passed here, unlike in CopyTableAsync.
+        // excluded columns are passed as in CopyTableAsync.
         foreach (var migrationItem in GetConfigurationTables())
         {
             await this.copyService.CopyAsync(
@@ -411,8 +411,8 @@ public class MigrationService : IMigrationService, IContractUpgrader
                 "MigrationTarget", 
                 migrationItem.Name, 
                 migrationItem.Filter,
-                false,
-                null,
+                migrationItem.Cleanup,
+                migrationItem.ExcludedColumns,
                 token);
         }
     }
