@@ -75,7 +75,7 @@ public class PersistentSettings : IPersistentSettings
         // settings.Value sees the loaded values.
         settings.Value.CopyFrom(loadedSettings);
 
-        return null;
+        return loadedSettings;
     }
 
     /// <summary>
