@@ -199,14 +199,14 @@ public class ColumnSelector : IColumnSelector
 
     public IEnumerable<string> GetBaseTypeColumns(IQueryAttributes attrs, IEntitySchema entitySchema, IEdmEntityType type)
     {
-        // The null-conditional here does not protect the later check, which dereferences attrs
-        // directly.
+        // The null-conditional here pairs with the later check, which falls back to the defaults
+        // when attrs is null.
         IEnumerable<string> props = attrs?.Selected;
 
         var schemaProps = schema.GetProperties(type);
         var destProps = entitySchema.GetProps();
 
-        if (attrs.IsAllSelected || attrs.Selected == null || !attrs.Selected.Any())
+        if (attrs == null || attrs.IsAllSelected || attrs.Selected == null || !attrs.Selected.Any())
         {
             // The default is the destination properties that also exist on the EDM type, compared
             // by name ignoring case.
