@@ -218,9 +218,9 @@ public class DatabaseSchema : IDatabaseSchema
             INNER JOIN sys.partitions p ON i.object_id = p.object_id AND i.index_id = p.index_id
             INNER JOIN sys.allocation_units a ON p.partition_id = a.container_id
 
-            LEFT OUTER JOIN sys.extended_properties e ON t.object_id = e.major_id
+            LEFT OUTER JOIN sys.extended_properties e ON t.object_id = e.major_id AND e.name = '{DescriptionProperty}'
             LEFT OUTER JOIN sys.schemas s ON t.schema_id = s.schema_id
-            WHERE t.Name NOT LIKE 'dt%' AND t.is_ms_shipped = 0 AND i.object_id > 255 AND s.name = 'dbo' AND(e.name = '{DescriptionProperty}' or e.name IS NULL) {predicate}
+            WHERE t.Name NOT LIKE 'dt%' AND t.is_ms_shipped = 0 AND i.object_id > 255 AND s.name = 'dbo' {predicate}
             GROUP BY t.Name, t.object_id, p.Rows, e.value
             ORDER BY t.Name";
 
