@@ -28,6 +28,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
         private readonly IPerfCounterService perfCounterService;
         private readonly List<string> columns = new List<string>();
         private readonly DynamicParameters parameters = new DynamicParameters();
+        private readonly HashSet<string> compressedParameters = new HashSet<string>();
         /// <summary>
         /// Returned when no result columns were requested or no row came back; one instance is
         /// shared by every call on this request.
@@ -43,17 +44,22 @@ namespace Cyverex.ServiceManager.Storage.SQL
 
         public void AddParameter(PropDefinition propDef, object value)
         {
+            bool compress = false;
             if (propDef.IsCompressed())
             {
                 // Only string values are wrapped; other types are passed through unchanged.
-                if (value is string word_value)
+                if (value is string)
                 {
-                    // The wrapped text is bound as a parameter value, so the database receives it
-                    // as literal text, not as a compress call.
-                    value = $"compress(N'{word_value}')";
+                    // The text is bound as a parameter value and its placeholder is wrapped in a
+                    // compress call in the statement.
+                    compress = true;
                 }
             }
             AddParameter(propDef.FullColumn, value);
+            if (compress)
+            {
+                compressedParameters.Add($"p{columns.Count}");
+            }
         }
 
         public void AddParameter(string name, object value)
@@ -96,7 +102,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             {
                 // Every parameter added so far becomes a placeholder, in the order added, matching
                 // the column list.
-                var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => $"@{item} "));
+                var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => compressedParameters.Contains(item) ? $"compress(@{item}) " : $"@{item} "));
                 var command = $"INSERT INTO {tableName} ({string.Join(", ", columns)}) VALUES ({string.Join(",", new[] { sqlParameters })})";
                 using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.create);
                 var result = await connection.ExecuteAsync(command, parameters,
@@ -118,7 +124,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             {
                 // Null or empty resultProps means a plain insert with no OUTPUT clause.
                 bool returnValues = resultProps?.Any() == true;
-                var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => $"@{item} "));
+                var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => compressedParameters.Contains(item) ? $"compress(@{item}) " : $"@{item} "));
                 var outputPrefix = String.Empty;
                 var outputSuffix = String.Empty;
                 var outputProps = String.Empty;
