@@ -90,6 +90,11 @@ namespace Cyverex.ServiceManager.Storage.SQL
                 right = "(" + right + ")";
             }
 
+            if (node.OperatorKind == BinaryOperatorKind.Has)
+            {
+                return $"({left} & {right}) = {right}";
+            }
+
             return $"{left} {BinaryOperatorNodeToString(node.OperatorKind, right)} {right}";
         }
 
@@ -741,6 +746,16 @@ namespace Cyverex.ServiceManager.Storage.SQL
                     return "AND";
                 case BinaryOperatorKind.Or:
                     return "OR";
+                case BinaryOperatorKind.Add:
+                    return "+";
+                case BinaryOperatorKind.Subtract:
+                    return "-";
+                case BinaryOperatorKind.Multiply:
+                    return "*";
+                case BinaryOperatorKind.Divide:
+                    return "/";
+                case BinaryOperatorKind.Modulo:
+                    return "%";
                 default:
                     return null;
             }
