@@ -456,7 +456,17 @@ namespace Cyverex.ServiceManager.Storage.SQL
             // link is counted by its direct key only.
             if (linkDef.IsKeyLink())
             {
-                command.AddFilter($"{linkDef.RightKey} = {this.keyConverter.ToFilterValue(parentId)}");
+                if (!linkDef.IsBackLink)
+                {
+                    command.AddFilter($"{linkDef.RightKey} = {this.keyConverter.ToFilterValue(parentId)}");
+                }
+                else
+                {
+                    var entityKey = parentschema.GetEntityKeyProperty().Name;
+                    var subq = new SelectCommand().AddSource(parentschema.TableName).AddColumn(linkDef.LeftKey).AddFilter($"{entityKey} = {this.keyConverter.ToFilterValue(parentId)}").Build();
+
+                    command.AddFilter($"{schema.GetEntityKeyColumnAlias(schema.TableName)} = ({subq})");
+                }
             }
             else if (linkDef.IsPathLink())
             {
