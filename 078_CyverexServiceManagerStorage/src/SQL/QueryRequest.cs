@@ -113,7 +113,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             foreach (var row in rows)
             {
                 IDictionary<string, object> entityValue = null;
-                if (row.TryGetValue(query.EntityKey, out var key))
+                if (row.TryGetValue(query.EntityKey, out var key) && key != null)
                 {
                     externalClasses.TryGetValue(key, out entityValue);
                 }
