@@ -45,7 +45,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
                 {
                     var translated = this.errorTranslator.Translate(ex);
                     var retry = GetRetry(translated);
-                    if (retry == null || idxAttempt == retry.MaxRetries || retry.RetryDelay == 0)
+                    if (retry == null || idxAttempt >= retry.MaxRetries || retry.RetryDelay == 0)
                     {
                         this.logger.Warn($"Not retrying SQL error. Attempt: {idxAttempt} Max: {retry?.MaxRetries} Msg: {ex.Message} Type: {ex.GetType()} Native: {ex.GetNativeErrors()}");
                         throw;
@@ -68,7 +68,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
                 {
                     var translated = this.errorTranslator.Translate(ex);
                     var retry = GetRetry(translated);
-                    if (retry == null || idxAttempt == retry.MaxRetries || retry.RetryDelay == 0)
+                    if (retry == null || idxAttempt >= retry.MaxRetries || retry.RetryDelay == 0)
                     {
                         this.logger.Warn($"Not retrying SQL error. Attempt: {idxAttempt} Max: {retry?.MaxRetries} Msg: {ex.Message} Type: {ex.GetType()} Native: {ex.GetNativeErrors()}");
                         throw;
