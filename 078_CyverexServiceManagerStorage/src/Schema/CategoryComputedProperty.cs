@@ -104,9 +104,9 @@ public class CategoryComputedProperty : IComputedProperty, IValueConverter
             result.Converter = (this);
 
             if (server2017OrHigher)
-                result.Expression = $"'[\"' + (SELECT STRING_AGG({valueColumn}, '\", \"') WITHIN GROUP(ORDER BY {valueColumn} asc) {jsonOpenStatement}) + '\"]'";
+                result.Expression = $"'[\"' + (SELECT STRING_AGG(STRING_ESCAPE({valueColumn}, 'json'), '\", \"') WITHIN GROUP(ORDER BY {valueColumn} asc) {jsonOpenStatement}) + '\"]'";
             else
-                result.Expression = "'[\"' + (SELECT STUFF( (SELECT '\", \"' + value " + jsonOpenStatement + " for xml path ('')), 1, 4, '')) + '\"]'";
+                result.Expression = "'[\"' + (SELECT STUFF( (SELECT '\", \"' + STRING_ESCAPE(value, 'json') " + jsonOpenStatement + " for xml path ('')), 1, 4, '')) + '\"]'";
         }
 
         result.ClauseBuilder =
