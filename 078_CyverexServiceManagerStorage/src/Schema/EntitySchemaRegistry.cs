@@ -100,7 +100,7 @@ public class EntitySchemaRegistry : IEntitySchemaRegistry
     /// </summary>
     public IEntitySchemaRegistry Copy(bool defaultNameSpaceOnly)
     {
-        return new EntitySchemaRegistry(this, true);
+        return new EntitySchemaRegistry(this, defaultNameSpaceOnly);
     }
 
     public IEntitySchema GetSchema(string tableName)
@@ -156,14 +156,15 @@ public class EntitySchemaRegistry : IEntitySchemaRegistry
     /// </summary>
     public IEntitySchema GetSchema(IEdmEntityType type, string @namespace)
     {
+        IEntitySchema result;
         if (namespaces.TryGetValue(@namespace ?? string.Empty, out var ns) &&
-            ns.Types.TryGetValue(type, out var result))
+            (result = FindType(ns, type)) != null)
         {
             return result;
         }
 
         if (!string.IsNullOrEmpty(@namespace) && namespaces.TryGetValue(string.Empty, out ns) &&
-            ns.Types.TryGetValue(type, out result))
+            (result = FindType(ns, type)) != null)
         {
             return result;
         }
@@ -196,21 +197,29 @@ public class EntitySchemaRegistry : IEntitySchemaRegistry
     private IEntitySchema RegisterEntity(IEntitySchema entitySchema)
     {
         tables[entitySchema.TableName] = entitySchema;
-        if (!namespaces.TryGetValue(entitySchema.Namespace, out var ns))
-        {
-            ns = new EntityNamespace(entitySchema.Namespace);
-            namespaces[entitySchema.Namespace] = ns;
-        }
+        var ns = namespaces.GetOrAdd(entitySchema.Namespace, n => new EntityNamespace(n));
 
-        foreach (var t in entitySchema.HandledTypes)
+        lock (ns.Types)
         {
-            if (!ns.Types.TryAdd(t, entitySchema))
+            foreach (var t in entitySchema.HandledTypes)
             {
-                ns.Types[t] = entitySchema;
+                if (!ns.Types.TryAdd(t, entitySchema))
+                {
+                    ns.Types[t] = entitySchema;
+                }
             }
         }
 
         return entitySchema;
+    }
+
+    private static IEntitySchema FindType(EntityNamespace ns, IEdmEntityType type)
+    {
+        lock (ns.Types)
+        {
+            ns.Types.TryGetValue(type, out var result);
+            return result;
+        }
     }
 
     /// <summary>
