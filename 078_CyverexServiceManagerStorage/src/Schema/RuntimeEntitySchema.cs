@@ -350,8 +350,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                     string columnName = prop.Name;
                     if (prop.PropertyKind == EdmPropertyKind.Navigation)
                     {
-                        // Navigation properties are marked NoQuery but still go on to get a column
-                        // below.
+                        // Navigation properties are marked NoQuery and get no column.
                         def.Type |= PropertyType.NoQuery;
                         if (columnName == null)
                         {
@@ -362,6 +361,7 @@ namespace Cyverex.ServiceManager.Storage.Schema
                             }
                             continue;
                         }
+                        continue;
                     }
                     //Process attributes
                     ProcessPropertyAttributes(def, prop);
