@@ -61,7 +61,7 @@ namespace Cyverex.ServiceManager.Storage
             }
             else
             {
-                queryOptions = queryFactory.CreateOptions(request.Path.ToString(true), request.QueryOptions.Build());
+                queryOptions = queryFactory.CreateOptions(request.Path.ToString(true), request.QueryOptions?.Build());
             }
 
             // A Top of zero means no limit was asked for, so the default page size decides when a
