@@ -159,8 +159,9 @@ public class StorageAccessor : IStorageAccessor
     {
       var timeout = TimeSpan.FromSeconds(connectionService.GetSettings(null).MaintenanceLockTimeout);
       timeoutSource = new CancellationTokenSource(timeout);
-      cancellationToken = context?.CancellationToken;
     }
+
+    cancellationToken = context?.CancellationToken;
     
     try
     {
@@ -169,7 +170,7 @@ public class StorageAccessor : IStorageAccessor
       using var source = CreateLinkedSource(cancellationToken, timeoutSource?.Token);
       var disposable = await storageLock.ReadLockAsync(source.Token);
 
-      return new LockTraceDisposable("read " + context.Name, disposable);
+      return new LockTraceDisposable("read " + context?.Name, disposable);
     }
     catch (OperationCanceledException e)
     {
@@ -196,7 +197,7 @@ public class StorageAccessor : IStorageAccessor
     }
     catch (Exception e)
     {
-      logger.Warn($"Unable to access storage. {lockerName} {context.Name}: {e.Message}");
+      logger.Warn($"Unable to access storage. {lockerName} {context?.Name}: {e.Message}");
       throw;
     }
     finally
