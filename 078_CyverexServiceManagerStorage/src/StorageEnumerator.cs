@@ -52,7 +52,7 @@ namespace Cyverex.ServiceManager.Storage
             }
             else
             {
-                queryOptions = queryFactory.CreateOptions(request.Path.ToString(true), request.QueryOptions.Build());
+                queryOptions = queryFactory.CreateOptions(request.Path.ToString(true), request.QueryOptions?.Build());
             }
             // A Top of 0 means none was given, so the default page size applies.
             pageSize = queryOptions.Top == 0 ? defaultPageSize : queryOptions.Top;
