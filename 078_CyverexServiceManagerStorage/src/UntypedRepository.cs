@@ -1231,7 +1231,8 @@ namespace Cyverex.ServiceManager.Storage
             // Deep links are created only after the parent row exists, since each link needs the
             // generated parent id.
             var deepLinks = PrepareInsertRow(entity, schema, (p,v) => insertReq.AddParameter(p, v));
-            var inserted = await insertReq.ExecuteAsync(schema.TableName, scope, schema.HasTriggers, resultProps);
+            var inserted = await insertReq.ExecuteAsync(schema.TableName, scope, schema.HasTriggers,
+                deepLinks.Any() && resultProps.Length == 0 ? new[] { CommonProps.id } : resultProps);
 
             // An empty result, for example when no result properties were requested, skips linking
             // and returns the empty row.
