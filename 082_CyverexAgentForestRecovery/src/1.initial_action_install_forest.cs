@@ -84,13 +84,15 @@ public class InstallForest : InstallDCBase
             ");
 
         context.Report(string.Format(Messages.Action_PromoteDomainStarted, fqdn), Severity.Success);
-        // The DSRM password goes through an environment variable that the script reads as
-        // $env:DSRMPassword, so it is never written into the script text.
-        Environment.SetEnvironmentVariable("DSRMPassword", ctx.DSRMPassword);
+        try
+        {
+            // The DSRM password goes through an environment variable that the script reads as
+            // $env:DSRMPassword, so it is never written into the script text.
+            Environment.SetEnvironmentVariable("DSRMPassword", ctx.DSRMPassword);
 
-        // Values are quoted with EscapePS because they sit inside single-quoted PowerShell
-        // strings; NoRebootOnCompletion leaves the restart to the workflow.
-        var result = await _powerShell.InvokePSScriptAsync<PSObject>(@$"
+            // Values are quoted with EscapePS because they sit inside single-quoted PowerShell
+            // strings; NoRebootOnCompletion leaves the restart to the workflow.
+            var result = await _powerShell.InvokePSScriptAsync<PSObject>(@$"
             Import-Module ADDSDeployment
         
             Install-ADDSForest -DomainName '{EscapePS(fqdn)}' `
@@ -110,12 +112,17 @@ public class InstallForest : InstallDCBase
                                -SkipPreChecks:${ctx.SkipChecks}
             ");
 
-        var res = result;
-        // Runs even when the promotion failed; its own errors are only logged, so they never
-        // change the action result.
-        await CleanZoneFilesAsync(fqdn);
-        context.Report(string.Format(Messages.Action_PromoteDomainCompleted, fqdn), Severity.Debug);
-        return GetActionResult(res, _powerShell.GetErrors<ErrorRecord>().LastOrDefault());
+            var res = result;
+            // Runs even when the promotion failed; its own errors are only logged, so they never
+            // change the action result.
+            await CleanZoneFilesAsync(fqdn);
+            context.Report(string.Format(Messages.Action_PromoteDomainCompleted, fqdn), Severity.Debug);
+            return GetActionResult(res, _powerShell.GetErrors<ErrorRecord>().LastOrDefault());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DSRMPassword", null);
+        }
     }
 
     /// <summary>
@@ -128,7 +135,7 @@ public class InstallForest : InstallDCBase
     }
 
     /// <summary>
-    /// Removes DNS zones whose file name ends with the domain name plus .dns, then deletes the
+    /// Removes DNS zones named after the domain name or one of its subdomains, then deletes the
     /// file, logging failures instead of throwing.
     /// </summary>
     private async Task CleanZoneFilesAsync(string domainName)
@@ -142,6 +149,11 @@ public class InstallForest : InstallDCBase
             foreach (var zoneFile in files)
             {
                 var zoneName = Path.GetFileNameWithoutExtension(zoneFile);
+                if (!zoneName.Equals(domainName, StringComparison.OrdinalIgnoreCase) &&
+                    !zoneName.EndsWith("." + domainName, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
                 _log.Info($"Found zone file {zoneFile} Name: {zoneName}");
                 try
                 {
