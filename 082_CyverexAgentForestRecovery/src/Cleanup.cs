@@ -34,9 +34,8 @@ namespace Cyverex.Agent.ForestRecovery
                 if (!string.IsNullOrEmpty(InstallationMediaPath) && Directory.Exists(InstallationMediaPath))
                 {
                     _log.Debug($"Removing IFM directory {InstallationMediaPath}");
-                    // Directory.Delete without the recursive flag throws when the directory is not
-                    // empty.
-                    Directory.Delete(InstallationMediaPath);
+                    // Recursive, so the media files left in the directory go with it.
+                    Directory.Delete(InstallationMediaPath, true);
                 }
             });
 
