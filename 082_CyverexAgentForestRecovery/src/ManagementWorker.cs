@@ -105,9 +105,9 @@ namespace Cyverex.Agent.ForestRecovery
                     backoff.Reset();
                     await Task.Delay(PollingTimeout, stoppingToken);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                 {
-                    // Cancellation propagates out and ends the loop instead of being retried.
+                    // A stop request propagates out and ends the loop instead of being retried.
                     throw;
                 }
                 catch (Exception ex)
