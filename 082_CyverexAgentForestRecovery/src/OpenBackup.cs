@@ -75,8 +75,8 @@ public class OpenBackup : AgentAction
             {
                 ctx.VHD = await OpenVhdAsync(path, ctx.InstallationMediaPath);
                 context.Report(string.Format(Messages.Action_BackupOpen, path), Severity.Debug);
-                // A failed unlock lands in the catch and moves on to the next path, but ctx.VHD
-                // stays set to the disk already mounted.
+                // A failed unlock lands in the catch, which closes the disk already mounted and
+                // moves on to the next path.
                 if (!string.IsNullOrEmpty(ctx.PassPhrase))
                 {
                     var bitLockerVolume = await _bitLockerService.DecryptVolumeAsync(
@@ -90,6 +90,8 @@ public class OpenBackup : AgentAction
             catch (Exception ex)
             {
                 lastError = ex;
+                CloseVhd(ctx.VHD as IVhdService);
+                ctx.VHD = null;
             }
         }
 
