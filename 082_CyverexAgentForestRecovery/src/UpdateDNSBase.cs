@@ -43,6 +43,7 @@ public abstract class UpdateDNSBase : AgentAction
                         }} else {{
                             Write-Debug $error[0]
                             Get-Service DNS | where Status -eq 'Stopped' | Start-Service
+                            sleep -Milliseconds {wait}
                         }}
 
                         Clear-DnsServerCache -Force -ErrorAction SilentlyContinue
