@@ -710,9 +710,9 @@ namespace Cyverex.SuspendTool.Extension.AD
 
             using (var user = _connectionManager.CreateDirectoryEntry(objectPath, true))
             {
-                user.RefreshCache(new string[] {"manager"});
-                // distinguishedName is read from the cache that RefreshCache loaded only with
-                // "manager", so it comes through a separate implicit fetch.
+                user.RefreshCache(new string[] {"manager", "distinguishedName"});
+                // distinguishedName is read from the cache that RefreshCache loaded together
+                // with "manager".
                 string userDn = (string) user.Properties["distinguishedName"].Value;
                 ADUCMenuExtension.GetLogger().Trace("GetManagerAndGroups>>, DN:{0}",userDn);
 
