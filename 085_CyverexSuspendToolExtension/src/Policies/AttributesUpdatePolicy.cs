@@ -455,10 +455,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
                     return Convert.ToInt32(value);
 
                 case NetAttrTypes.Boolean:
-                    // "true" in any case gives true; any other text must parse as an integer,
-                    // where nonzero gives true, and text such as "false" makes Convert.ToInt32
-                    // throw.
-                    if ((string.Compare(value, "true", StringComparison.OrdinalIgnoreCase) == 0) || (Convert.ToInt32(value) != 0))
+                    // "true" in any case gives true and "false" in any case gives false; any other
+                    // text must parse as an integer, where nonzero gives true.
+                    if ((string.Compare(value, "true", StringComparison.OrdinalIgnoreCase) == 0) || ((string.Compare(value, "false", StringComparison.OrdinalIgnoreCase) != 0) && (Convert.ToInt32(value) != 0)))
                     {
                         return true;
                     }
@@ -614,9 +613,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
             }
             opData.ArrObjects.Add(undoReplaceManagerAction);
 
-            // There is no null check on the lookup, so a record without an updateAttributes action
-            // throws here, outside any try block.
-            AttrUpdateInfos attrUndoInfos = OpAction.GetActionByName(undoOpInfo.OpeartionData.ArrObjects, ActionAttributeUpdate).Details as AttrUpdateInfos;
+            // A record without an updateAttributes action leaves attrUndoInfos null, so the
+            // attribute step is reported as skipped.
+            AttrUpdateInfos attrUndoInfos = OpAction.GetActionByName(undoOpInfo.OpeartionData.ArrObjects, ActionAttributeUpdate)?.Details as AttrUpdateInfos;
 
             ADUCMenuExtension.GetLogger().Trace("attrUndoInfos: {0}", (attrUndoInfos != null && attrUndoInfos.AttrsRecords != null) ? attrUndoInfos.AttrsRecords.Count.ToString() : "null");
 

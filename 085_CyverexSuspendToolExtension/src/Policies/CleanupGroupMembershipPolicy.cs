@@ -183,10 +183,10 @@ namespace Cyverex.SuspendTool.Extension.Policies
             policyInfo.Key.Status = ExecutionResult.Success;
             ADOperationsMgr adMgr = new ADOperationsMgr(context.ConnectionManager);
 
-            // Requires that the earlier operation contains an action named ActionClearMembership;
-            // its Details must be a GroupMembersDetails for a restore to happen.
+            // A restore needs an action named ActionClearMembership in the earlier operation, with
+            // GroupMembersDetails; a run stopped before any change (no config) recorded none.
             OpAction prevMembershipAction = OpAction.GetActionByName(undoOpInfo.OpeartionData.ArrObjects, CleanupGroupMembershipPolicy.ActionClearMembership);
-            GroupMembersDetails grpMemberDetails = prevMembershipAction.Details as GroupMembersDetails;
+            GroupMembersDetails grpMemberDetails = prevMembershipAction?.Details as GroupMembersDetails;
 
             OpAction undoMembershipAction = new OpAction()
             {
@@ -197,7 +197,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
 
             // Only a clear that succeeded and has recorded details is undone; a Skiped or Failed
             // clear leads to Skiped here.
-            if (prevMembershipAction.Result == ActionResult.Success && grpMemberDetails != null)
+            if (prevMembershipAction?.Result == ActionResult.Success && grpMemberDetails != null)
             {
                 try
                 {

@@ -261,7 +261,8 @@ namespace Cyverex.SuspendTool.Extension.Policies
             pairOpinfoResult.Key.Status = ExecutionResult.Success;
             // The undo decision comes from the recorded action's Result, not from the current
             // config. Only a step that recorded Success is reverted, so a Skiped step (option off,
-            // or the group already in the target state) is left as is.
+            // or the group already in the target state) is left as is, as is a step that a run
+            // stopped before any change (no config) never recorded.
             var actionChangeGroupType = OpAction.GetActionByName(undoOpInfo.OpeartionData.ArrObjects,ActionChangeGroupType);
             
             var aDOperationsMgr = new ADOperationsMgr(context.ConnectionManager);
@@ -273,7 +274,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
                 ActionDisplay = Resources.PolicyStep_GeneralGroupPolicy_GroupType,
                 Result = ActionResult.Success
             };
-            if (actionChangeGroupType.Result == ActionResult.Success)
+            if (actionChangeGroupType?.Result == ActionResult.Success)
             {
                 try
                 {
@@ -331,7 +332,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
             };
             // Same rule as the group type step: only a recorded Success is reverted, so a group
             // that was already hidden before suspension stays hidden after undo.
-            if (actionHideFromGAL.Result == ActionResult.Success)
+            if (actionHideFromGAL?.Result == ActionResult.Success)
             {
                 try
                 {
