@@ -214,9 +214,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
                             {                                
                                 // Members are bound by SID or GUID rather than by DN, so a member
                                 // that was renamed or moved can still be found. SID wins over
-                                // GUID. A member that had neither recorded gets the empty GUID,
-                                // which fails when committed.
-                                string identity = (item.ObjSidSer != null) ? string.Format("<SID={0}>", item.ObjSidSer) : string.Format("<GUID={0}>", item.objectGuid.ToString().ToUpper());
+                                // GUID. A member that had neither recorded is added back by its
+                                // recorded DN.
+                                string identity = (item.ObjSidSer != null) ? string.Format("<SID={0}>", item.ObjSidSer) : (item.objectGuid != Guid.Empty || string.IsNullOrWhiteSpace(item.objectDn)) ? string.Format("<GUID={0}>", item.objectGuid.ToString().ToUpper()) : item.objectDn;
 
                                 try
                                 {
