@@ -37,7 +37,7 @@ namespace Cyverex.SuspendTool.Extension.UI
                 ADUCMenuExtension.GetLogger().Trace(string.Format("{0}\\{1}", Path.GetDirectoryName(codeBase), "Cyverex.CommonUI.dll"));
                 // Order matters: dictionaries merged later win on duplicate keys, so this add-in's
                 // General.xaml, added last, overrides the shared and Aero styles.
-                Application.Current.Resources.MergedDictionaries.Clear();
+                Application.Current.Resources = new ResourceDictionary();
                 Application.Current.Resources.MergedDictionaries.Add(
                     new ResourceDictionary()
                     {
