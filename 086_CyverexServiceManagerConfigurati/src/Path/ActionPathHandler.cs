@@ -138,9 +138,9 @@ namespace Cyverex.ServiceManager.Configuration.Routing.Path
                 return "ExecuteEntityActionAsync";
             }
 
-            // Looks at the last typed segment; a singleton there means the action is bound to the
-            // singleton itself.
-            if (path.Path.LastOrDefault(item => item.EdmType != null) is SingletonSegment)
+            // Looks at the last typed segment before the action; a singleton there means the action
+            // is bound to the singleton itself.
+            if (path.Path.LastOrDefault(item => item.EdmType != null && item is not OperationSegment) is SingletonSegment)
             {
                 return "ExecuteSingletonActionAsync";
             }
