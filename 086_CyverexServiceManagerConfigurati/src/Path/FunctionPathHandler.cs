@@ -168,7 +168,10 @@ namespace Cyverex.ServiceManager.Configuration.Routing.Path
 
             // The last key is used, so for ~/singleton/navigation/key/function the key of the
             // navigated entity is recorded rather than any earlier one.
-            var keySegment = path.Segments.OfType<KeySegment>().LastOrDefault();
+            var segments = path.Segments.ToList();
+            var keyIndex = segments.FindLastIndex(s => s is KeySegment);
+            var navigationIndex = segments.FindLastIndex(s => s is NavigationPropertySegment);
+            var keySegment = keyIndex > navigationIndex ? (KeySegment)segments[keyIndex] : null;
             if (keySegment is not null)
             {
                 routeContext.AddKeyRoute(keySegment);
