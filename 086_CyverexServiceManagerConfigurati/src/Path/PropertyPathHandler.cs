@@ -212,9 +212,9 @@ namespace Cyverex.ServiceManager.Configuration.Routing.Path
                 return false;
             }
 
-            // Assumes the segment before $count or $value is a property; any other segment makes
-            // the cast throw InvalidCastException.
-            property = ((PropertySegment)path.Segments[^2]).Property;
+            // The property sits before $count or $value, or before a cast segment that precedes it.
+            var segment = path.Segments[^2] is TypeSegment ? path.Segments[^3] : path.Segments[^2];
+            property = ((PropertySegment)segment).Property;
 
             return true;
         }
