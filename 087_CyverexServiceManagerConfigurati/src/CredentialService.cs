@@ -107,7 +107,7 @@ internal sealed partial class CredentialService(ILog logger, ICredentialCache cr
 				() => LoadTenantCredentialsAsync(id));
 
 		// Verify managed tenant has one or more credentials assigned.
-		var activeCreds = entry.credentials?
+		var activeCreds = entry?.credentials?
 			.Where(c => !c.disabled);
 
 		// Disabled or absent credentials give an empty array instead of NotFoundException, unlike
