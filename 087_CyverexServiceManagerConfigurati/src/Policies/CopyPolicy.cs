@@ -90,7 +90,7 @@ internal sealed class CopyPolicy : Policy.Contracts.Policy
         // within the same collection.
         if (string.IsNullOrEmpty(name))
         {
-            name = await this.requestService.GenerateUniqueNameAsync(entityPath.ToString(true), origObj.GetName());
+            name = await this.requestService.GenerateUniqueNameAsync(entityPath.RemoveLastSegment().ToString(true), origObj.GetName());
         }
 
         copy.SetName(name);
