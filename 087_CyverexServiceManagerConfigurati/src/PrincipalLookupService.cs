@@ -289,7 +289,7 @@ internal sealed class PrincipalLookupService : IPrincipalLookupService
 
         // Filter using the provided domain Id or NetBIOS name.
         foreach (msAdPartition partition in domains
-            .Where(d => !d.id.IsIdEqual(domainId))
+            .Where(d => string.IsNullOrEmpty(domainId) || d.id.IsIdEqual(domainId))
             .Where(partition =>
                 partition.IsNotNullValue("domainSid") &&
                 (accountDomain.IsEmpty() ||
