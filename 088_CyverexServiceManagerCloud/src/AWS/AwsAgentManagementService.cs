@@ -102,7 +102,12 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             var vm = await AwsVirtualMachineFacade.FindInCFStackAsync(managedHost.vmInfo.name, managedHost.vmInfo.resourceGroup, connection, _logger, token);
 
             await UploadAgentBinaryAsync(connection, site, deploymentOutput, messages, token);
-            await InstallAgentAsync(new CloudDeploymentInfo { VM = vm }, site, deploymentOutput, messages, token);
+            var agent = new CloudDeploymentInfo { VM = vm };
+            await InstallAgentAsync(agent, site, deploymentOutput, messages, token);
+            if (agent.InstallationResult != null)
+            {
+                throw new Exception(Errors.RecoverySite_AgentInstallationFailed.SafeFormat(agent.Name));
+            }
 
             return new deployStatus { errorCode = 0, pendingRebootReason = null };
         }
