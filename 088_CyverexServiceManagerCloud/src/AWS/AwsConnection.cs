@@ -71,7 +71,7 @@ public class AwsConnection
     private static AWSCredentials CreateAwsConnection(string accessKey, string secret)
     {
         var parts = secret.Split('\n');
-        return parts.Length > 1
+        return parts.Length > 1 && parts[1].Trim().Length > 0
             ? new SessionAWSCredentials(accessKey, parts[0].Trim(), parts[1].Trim())
             : (AWSCredentials)new BasicAWSCredentials(accessKey, parts[0].Trim());
     }
