@@ -447,7 +447,7 @@ internal class AwsDeploymentService : IAwsDeploymentService
 
     /// <summary>
     /// Polls the stack every 5 seconds for up to 30 minutes. Errors while reading the stack are
-    /// retried right away, with no delay.
+    /// retried after the same delay.
     /// </summary>
     private async Task<string> WaitDeployment(AmazonCloudFormationClient client, AwsRegionalConnection connection, string stackName, string deploymentId, cloudRecoverySite site, IActionMessages messages, CancellationToken cancellationToken)
     {
@@ -460,9 +460,10 @@ internal class AwsDeploymentService : IAwsDeploymentService
             {
                 stack = await FindCFStack(client, stackName, cancellationToken);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 _logger.Warn("Failed to retrieve CF stack state", ex);
+                await Task.Delay(5000, cancellationToken);
                 continue;
             }
 
