@@ -430,8 +430,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
                     }
 
                     // Whatever is left after end of stream goes up as a final part. An empty input
-                    // sends no parts at all.
-                    if (nextUploadBuffer.Position != 0)
+                    // sends one empty part, since completion needs at least one part.
+                    if (nextUploadBuffer.Position != 0 || partETags.Count == 0)
                     {
                         var partSize = nextUploadBuffer.Position;
                         nextUploadBuffer.Position = 0;
