@@ -111,9 +111,13 @@ namespace Cyverex.ServiceManager.Cloud.AWS
 
                 var credential = subscription.credentials.ToDerivedType<passwordCredential>();
 
-                // targetLocation is set here whenever the account had to be created; an existing
-                // account with no region given leaves it null.
-                return await AddNetworkStorageAsync(subscription, targetLocation.name, share.path, share.path, credential?.name, credential?.password, true, false);
+                // An existing account with no region given takes its region from the account's own location.
+                if (targetLocation == null)
+                {
+                    targetLocation = await cloudResourceService.GetLocationAsync(subscription.id, storageAccount.location);
+                }
+
+                return await AddNetworkStorageAsync(subscription, targetLocation?.name ?? storageAccount.location, share.path, share.path, credential?.name, credential?.password, true, false);
             }
             finally
             {
