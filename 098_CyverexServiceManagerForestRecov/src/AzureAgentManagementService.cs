@@ -96,14 +96,20 @@ namespace Cyverex.ServiceManager.ForestRecovery
          var virtualMachine = await azure.VirtualMachines.GetByResourceGroupAsync(host?.vmInfo.resourceGroup, host?.vmInfo.name);
 
          await UploadAgentBinaryAsync(azure, site, deploymentOutput, messages, token);
+         var agentInfo = new AgentDeploymentInfo() { VM = virtualMachine };
          await InstallAgentAsync(
-            new AgentDeploymentInfo() { VM = virtualMachine },
+            agentInfo,
             site,
             deploymentOutput,
             messages, token);
 
-         // Reaching this line means the installation did not throw. An installation failure is
-         // recorded in the deployment info and reported through messages instead.
+         // An installation failure is recorded in the deployment info, so it is thrown here
+         // rather than reported as success.
+         if (agentInfo.InstallationResult != null)
+         {
+            throw new Exception(Errors.AzureSite_AgentInstallationFailed.SafeFormat(agentInfo.Name), agentInfo.InstallationResult);
+         }
+
          return new deployStatus { errorCode = 0, pendingRebootReason = null };
       }
       

@@ -97,10 +97,16 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
             await UploadAgentBinaryAsync(azure, site, deploymentOutput, messages, token);
 
-            await this.InstallAgentAsync(new CloudDeploymentInfo() { VM = target }, site, deploymentOutput, messages, token);
+            var agentInfo = new CloudDeploymentInfo() { VM = target };
 
-            // Reaching this point means the install finished. A failure is only stored on the
-            // deployment info, so a zero status is returned either way.
+            await this.InstallAgentAsync(agentInfo, site, deploymentOutput, messages, token);
+
+            if (agentInfo.InstallationResult != null)
+            {
+                throw new Exception(Errors.RecoverySite_AgentInstallationFailed.SafeFormat(agentInfo.Name), agentInfo.InstallationResult);
+            }
+
+            // Reaching this point means the install succeeded, so a zero status is returned.
             var deployStatus = new deployStatus() { errorCode = 0, pendingRebootReason = null };
 
             return deployStatus;
