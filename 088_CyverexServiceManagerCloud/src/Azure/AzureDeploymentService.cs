@@ -724,7 +724,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
                 //Delete credentials
 
-                if (credential.name == site.storageAccountName)
+                if (credential != null && credential.name == site.storageAccountName)
                 {
                     await messages.ReportAsync(Messages.AzureSite_DeletingStorageAccountCredentials, credential.name);
                     _logger.Info($"Deleting storage creds {credential}");
