@@ -439,7 +439,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                                ExecutionFlow.ReadOnly);
 
                 resourceGroup = site.resourceGroup;
-                subscriptionId = site.subscription.subscriptionId;
+                subscriptionId = site.subscription?.subscriptionId;
                 recoverySiteSubscription = site.subscription;
             }
 

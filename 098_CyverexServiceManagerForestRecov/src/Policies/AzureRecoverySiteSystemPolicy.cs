@@ -475,16 +475,17 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                     flow: ExecutionFlow.PreferRemote);
 
                 rg = site.resourceGroup;
-                subid = site.subscription.subscriptionId.ToString();
+                subid = site.subscription?.subscriptionId.ToString();
 
                 subscription = site.subscription;
             }
 
             // The credential name comes from the subscription already held if it carries one;
-            // otherwise the subscription is read again with its credentials expanded.
+            // otherwise the subscription is read again with its credentials expanded. Without a
+            // subscription the link is built with an empty domain.
             var credentialName = subscription?.Get<connectionCredential>("credentials", null)?.GetName();
 
-            if (string.IsNullOrEmpty(credentialName))
+            if (string.IsNullOrEmpty(credentialName) && subscription != null)
             {
                 var tenantDomain = await _requestService.GetAsync<azureSubscription>(GraphPath.Build(GraphPath.ManagedSubscriptions, subscription.GetId()), expand: new[] { new ExpandOption("credentials") },
                     flow: ExecutionFlow.PreferRemote);
