@@ -95,7 +95,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Credentials are expanded because CreateSubscriptionClientAsync requires them to be
             // non-null.
             var query = new QueryOption[] { new FilterOption(filter), new ExpandOption(new[] { $"{nameof(azureSubscription.credentials)}" }) };
-            var subscription = await requestService.GetAsync<azureSubscription>(GraphPath.Build(GraphPath.ManagedSubscriptions, id), null, query);
+            var subscription = await requestService.SearchFirstAsync<azureSubscription>(GraphPath.ManagedSubscriptions, null, query);
             // Reports a missing subscription as NotFoundException carrying the requested id.
             if (subscription == null)
                 throw new NotFoundException(Errors.Azure_SubscriptionNotFound, id);

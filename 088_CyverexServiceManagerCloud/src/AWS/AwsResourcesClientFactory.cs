@@ -81,7 +81,7 @@ internal class AwsResourcesClientFactory : IAwsResourcesClientFactory
         var filter = $"{nameof(id)} eq '{escapedId}' or {nameof(cloudSubscription.subscriptionId)} eq '{escapedId}'";
 
         // Credentials are expanded in the same request because the connection is built from them.
-        var account = await requestService.GetAsync<cloudSubscription>(GraphPath.Build(GraphPath.ManagedSubscriptions, id),
+        var account = await requestService.SearchFirstAsync<cloudSubscription>(GraphPath.ManagedSubscriptions,
                                                                        options:
                                                                        new QueryOption[]
                                                                        {

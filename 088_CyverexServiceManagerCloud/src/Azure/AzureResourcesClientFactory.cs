@@ -99,8 +99,8 @@ namespace Cyverex.ServiceManager.Cloud.Azure
             var filter = $"{nameof(cloudSubscription.id).ToCamelCase()} eq '{escapedId}' or {nameof(cloudSubscription.subscriptionId).ToCamelCase()} eq '{escapedId}'";
             // Credentials are expanded in the same request because the subscription client is
             // built from them.
-            var subscription = await this.requestService.GetAsync<cloudSubscription>(
-                GraphPath.Build(GraphPath.ManagedSubscriptions, id),
+            var subscription = await this.requestService.SearchFirstAsync<cloudSubscription>(
+                GraphPath.ManagedSubscriptions,
                 null,
                 new List<QueryOption>()
                 {
