@@ -59,8 +59,10 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
         public async Task<VMImageDescriptor> GetImageAsync(string osVersion, bool smalldisk = true, bool core = false)
         {
-            // Only successful lookups are cached. Failures are searched again on the next call.
-            if (_descriptors.TryGetValue(osVersion, out var descriptor))
+            // Only successful lookups are cached, per osVersion together with the smalldisk and
+            // core flags. Failures are searched again on the next call.
+            var cacheKey = $"{smalldisk}|{core}|{osVersion}";
+            if (_descriptors.TryGetValue(cacheKey, out var descriptor))
             {
                 return descriptor;
             }
@@ -109,7 +111,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                             version = map.version
                         };
 
-                        _descriptors.Add(osVersion, descriptor);
+                        _descriptors.Add(cacheKey, descriptor);
                         return descriptor;
                     }
                 }

@@ -50,9 +50,10 @@ namespace Cyverex.ServiceManager.Cloud.Azure
         public async Task<VMImageDescriptor> GetImageAsync(string osVersion,
             bool smalldisk = true, bool core = false)
         {
-            // Results are cached per raw osVersion string only, so smalldisk and core are ignored
-            // on a cache hit.
-            if (_descriptors.TryGetValue(osVersion, out VMImageDescriptor descriptor))
+            // Results are cached per raw osVersion string together with the smalldisk and core
+            // flags.
+            string cacheKey = $"{smalldisk}|{core}|{osVersion}";
+            if (_descriptors.TryGetValue(cacheKey, out VMImageDescriptor descriptor))
                 return descriptor;
 
             // Settings load once, on first call, and are reused for the mapper's lifetime.
@@ -100,7 +101,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
                         // Add is reached only after a cache miss on this key; concurrent calls on
                         // one instance could both miss and the second Add would throw.
-                        _descriptors.Add(osVersion, descriptor);
+                        _descriptors.Add(cacheKey, descriptor);
 
                         return descriptor;
                     }
