@@ -127,6 +127,11 @@ namespace Cyverex.ServiceManager.Cloud
                         new[] {"id", "forestName"},
                         new[] {new ExpandOption(new[] {"recoverySite"})});
 
+                    if (job is null)
+                    {
+                        return;
+                    }
+
                     // A job without a site keeps only the deploy actions, and a job with a site
                     // keeps only the redeploy actions. The two arrays are filled once in the
                     // constructor from the job type's bound operations.

@@ -93,6 +93,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
 
                 var job = await _requestService.TryGetAsync<forestRecoveryJob>(request.Path.RemoveLastSegment().ToString(true),
                     select: new[] { "id", "forestName" }, expand: new[] { new ExpandOption("recoverySite") }, flow: ExecutionFlow.ForceRemote, ignoreIfFailed: true);
+                if (job == null) return;
 
                 var linkedsite = job.recoverySite;
 
