@@ -217,7 +217,7 @@ namespace Cyverex.ServiceManager.Cloud
 
             // Create site on the backend which generates a unique site name.
             // Site generation has limitations for name and it may not create the same site name as specified above.
-            site = await _nameGenerator.CreateUniqueSiteAsync(site, recoveryJob.forestName ?? recoveryJob.name);
+            site = await _nameGenerator.CreateUniqueSiteAsync(site, recoveryJob?.forestName ?? recoveryJob?.name);
             site.subscription = subscription;
 
             // Save the cloud site subscription assignment
@@ -314,8 +314,8 @@ namespace Cyverex.ServiceManager.Cloud
                 x => x.originalDcName,
                 x => x) ?? new Dictionary<string, cloudVirtualMachine>();
 
-            // A plan with no controllers yields an empty machine list rather than failing.
-            var restoreControllers = job.controllers ?? Array.Empty<forestRecoveryDCSettings>();
+            // A missing plan, or a plan with no controllers, yields an empty machine list rather than failing.
+            var restoreControllers = job?.controllers ?? Array.Empty<forestRecoveryDCSettings>();
 
             // Names and IPs already taken are gathered case-insensitively so new VMs never reuse
             // them, including ones generated earlier in this same pass.

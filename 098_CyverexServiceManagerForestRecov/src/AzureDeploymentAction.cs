@@ -215,7 +215,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
             // The generator may change the name to make it unique and returns the stored site; the
             // subscription link needs its objectPath, so linking must follow.
-            site = await _azureSiteNameGenerator.CreateUniqueSiteAsync(site, recoveryJob.forestName ?? recoveryJob.name!);
+            site = await _azureSiteNameGenerator.CreateUniqueSiteAsync(site, recoveryJob?.forestName ?? recoveryJob?.name!);
             
             await _requestService.LinkAsync(GraphPath.Build(site.objectPath!, "subscription"), subscription.objectPath, ExecutionFlow.Direct);
 
@@ -278,7 +278,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // Keyed by originalDcName; two deployed machines with the same DC name make
             // ToDictionary throw.
             var deployedVMs = (deployedMachines ?? Array.Empty<azureVirtualMachine>()).ToDictionary(x => x.originalDcName!, x => x);
-            var dcControllers = job.controllers ?? Array.Empty<forestRecoveryDCSettings>();
+            var dcControllers = job?.controllers ?? Array.Empty<forestRecoveryDCSettings>();
             
             var existingNames = new HashSet<string>(deployedVMs.Values.Select(x => x.name), StringComparer.OrdinalIgnoreCase);
             var existingIPs = new HashSet<string>(deployedVMs.Values.SelectMany(x => x.internalIpAddresses!), StringComparer.OrdinalIgnoreCase);
