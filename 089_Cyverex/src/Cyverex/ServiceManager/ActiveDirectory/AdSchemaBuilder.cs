@@ -254,9 +254,9 @@ namespace Cyverex.ServiceManager.ActiveDirectory
 
             var msAdRootType = model.GetEntityType<msAdRoot>();
             var partitionEntityTypeRef = new EdmEntityTypeReference(PartitionType, true);
-            // The action is declared with a single partition as its return type, not a collection.
+            // The action is declared with a collection of partitions as its return type.
             // Its binding parameter is the non-nullable msAdRoot type.
-            var enumeratePartitionsAction = new EdmAction("cyverex.graph", "enumeratePartitions", partitionEntityTypeRef, isBound: true, entitySetPathExpression: null);
+            var enumeratePartitionsAction = new EdmAction("cyverex.graph", "enumeratePartitions", new EdmCollectionTypeReference(new EdmCollectionType(partitionEntityTypeRef)), isBound: true, entitySetPathExpression: null);
             enumeratePartitionsAction.AddParameter("bindingParameter", new EdmEntityTypeReference(msAdRootType, false));
             enumeratePartitionsAction.AddParameter("domainName", stringType);
             enumeratePartitionsAction.AddParameter("user", stringType);
