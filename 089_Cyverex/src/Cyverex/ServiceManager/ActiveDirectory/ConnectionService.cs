@@ -600,7 +600,7 @@ internal sealed class ConnectionService : IConnectionService
         // "*" matches any controller that hosts at least one master naming context, which covers
         // the whole forest when no domain is given.
         var filterMasterNC = domainContext != null ? EscapeFilterValue(domainContext) : "*";
-        var filter = $"(&(objectCategory= nTDSDSA)(msDS-hasMasterNCs={filterMasterNC}){filterGc})";
+        var filter = $"(&(objectCategory=nTDSDSA)(msDS-hasMasterNCs={filterMasterNC}){filterGc})";
 
         var request = new SearchRequest($"CN=Sites,{connection.RootDse.ConfigurationNamingContext}",
             filter,
