@@ -450,22 +450,22 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Converters
         }
 
         /// <summary>
-        /// The format fixes a ".0" fraction and a literal "Z", so the offset is not converted;
-        /// 2024-03-05 14:07:09 gives "20240305140709.0Z".
+        /// The format fixes a ".0" fraction and a literal "Z", so the time is converted to UTC first;
+        /// 2024-03-05 14:07:09 UTC gives "20240305140709.0Z".
         /// </summary>
         private static string GeneralizedDateTimeOffsetToString(DateTimeOffset dt)
         {
-            return dt.ToString("yyyyMMddHHmmss.0Z");
+            return dt.UtcDateTime.ToString("yyyyMMddHHmmss.0Z");
         }
         private static string UtcDateTimeOffsetToString(DateTimeOffset dt)
         {
             var time = dt.ToString("yyMMddHHmmss");
             var tzp = dt.Offset;
-            // The sign written is the opposite of the offset's sign; a +02:00 offset is written as
-            // "-02:00".
+            // The sign written matches the offset's sign; a +02:00 offset is written as
+            // "+02:00".
             if (tzp != TimeSpan.Zero)
                 time = time + string.Format("{0}{1:D2}:{2:D2}",
-                                tzp < TimeSpan.Zero ? "+" : "-", tzp.Hours, tzp.Minutes);
+                                tzp < TimeSpan.Zero ? "-" : "+", Math.Abs(tzp.Hours), Math.Abs(tzp.Minutes));
             return time;
         }
         private static string? GetObjectDn(object value)
