@@ -208,8 +208,8 @@ namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
         /// <returns>The path.</returns>
         internal static string ToSidBindPath(this string objectSid)
         {
-            // The result has no closing ">".
-            return $"<SID={objectSid}";
+            // The result is closed with ">".
+            return $"<SID={objectSid}>";
         }
         /// <summary>
         /// Gets the first async.
