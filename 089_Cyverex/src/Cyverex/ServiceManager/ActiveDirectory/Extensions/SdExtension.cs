@@ -26,19 +26,26 @@ internal static class SdExtension
     {
         // An entry counts as set when it is the same instance or when an existing entry covers all
         // of its access bits.
-        return sd != null && sd.SystemAcl.OfType<CommonAce>().Any(a => a == ace || MatchAce(a, ace));
+        return sd?.SystemAcl != null && sd.SystemAcl.OfType<CommonAce>().Any(a => a == ace || MatchAce(a, ace));
     }
 
     internal static void AddAuditAce(this RawSecurityDescriptor sd, CommonAce ace)
     {
         // Appends at the end of the system ACL without checking for duplicates; check with
         // IsAuditAceSet first.
+        if (sd.SystemAcl == null)
+        {
+            sd.SystemAcl = new RawAcl(RawAcl.AclRevision, 1);
+            sd.SetFlags(sd.ControlFlags | ControlFlags.SystemAclPresent);
+        }
         sd.SystemAcl.InsertAce(sd.SystemAcl.Count, ace);
     }
 
     internal static void RemoveAuditAce(this RawSecurityDescriptor sd, CommonAce ace)
     {
-        // Removes the whole entry only when this exact instance is present.
+        // Removes the whole entry when this exact instance is present, or when no access bits remain.
+        if (sd.SystemAcl == null)
+            return;
         var index = Array.IndexOf(sd.SystemAcl.OfType<GenericAce>().ToArray(), ace);
         if (index != -1)
         {
@@ -48,7 +55,22 @@ internal static class SdExtension
         {
             var match = sd.SystemAcl.OfType<CommonAce>().FirstOrDefault(a => MatchAce(a, ace));
             if (match != null)
+            {
+                var matchIndex = 0;
+                while (!ReferenceEquals(sd.SystemAcl[matchIndex], match))
+                    matchIndex++;
+                if (match.AceFlags != ace.AceFlags)
+                {
+                    // Keep failure auditing for the bits whose success auditing is removed.
+                    var failed = (CommonAce)match.Copy();
+                    failed.AceFlags = match.AceFlags & ~AceFlags.SuccessfulAccess;
+                    failed.AccessMask = ace.AccessMask;
+                    sd.SystemAcl.InsertAce(matchIndex + 1, failed);
+                }
                 match.AccessMask &= ~ace.AccessMask;
+                if (match.AccessMask == 0)
+                    sd.SystemAcl.RemoveAce(matchIndex);
+            }
         }
     }
 
