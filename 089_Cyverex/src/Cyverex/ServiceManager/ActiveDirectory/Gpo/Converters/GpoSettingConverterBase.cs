@@ -78,9 +78,9 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
         {
             // Only the exact strings "1" and "0" are recognised; a value of another type (for
             // example the int 1) or any other text yields null.
-            return value.Equals("1")
+            return "1".Equals(value)
                 ? preferenceContext.User
-                : value.Equals("0")
+                : "0".Equals(value)
                     ? preferenceContext.System
                     : null;
         }
@@ -152,7 +152,7 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
         {
             // A missing key or any value other than the string "1" clears the flag; a
             // non-dictionary input leaves the incoming bits untouched.
-            if (dict.TryGetValue(name, out var value) && value.Equals("1"))
+            if (dict.TryGetValue(name, out var value) && "1".Equals(value))
                 intResult |= (int)(object)flag;
             else
                 intResult &= ~(int)(object)flag;
