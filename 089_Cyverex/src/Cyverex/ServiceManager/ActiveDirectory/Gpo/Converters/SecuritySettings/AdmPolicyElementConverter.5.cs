@@ -51,9 +51,8 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
         object[] templateItems, GPOScope scope
     )
     {
-        // Calls Any() directly, so a null templateItems throws once enumeration starts, not at the
-        // call.
-        if (!templateItems.Any())
+        // A null or empty templateItems yields nothing.
+        if (templateItems == null || !templateItems.Any())
         {
             yield break;
         }
