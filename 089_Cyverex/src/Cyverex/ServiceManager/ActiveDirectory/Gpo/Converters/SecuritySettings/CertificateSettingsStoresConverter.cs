@@ -44,11 +44,11 @@ internal class CertificateSettingsStoresConverter : GpoSettingConverterBase
 
         // Both options are stored as "disallow" bits, so a cleared bit maps to the allow state:
         // with flags 0x00000001 the new root option is off and peer trust is on.
-        bool disallowNewRoot = (flags!.Value & 0x00000001) == 0;
-        bool disallowPeerTrust = (flags!.Value & 0x00010000) == 0;
+        bool disallowNewRoot = (flags.GetValueOrDefault() & 0x00000001) == 0;
+        bool disallowPeerTrust = (flags.GetValueOrDefault() & 0x00010000) == 0;
         // Only bit 0x8 survives the mask, so the enum value is either 0 or 8.
-        var cas = (rootCAsCanTrust)(flags.Value & 0x00000008);
-        bool trustThirdPartyCAs = (flags.Value & 0x00000010) > 0;
+        var cas = (rootCAsCanTrust)(flags.GetValueOrDefault() & 0x00000008);
+        bool trustThirdPartyCAs = (flags.GetValueOrDefault() & 0x00000010) > 0;
 
         gpoCertificateSettingsStores rst = new gpoCertificateSettingsStores()
         {
