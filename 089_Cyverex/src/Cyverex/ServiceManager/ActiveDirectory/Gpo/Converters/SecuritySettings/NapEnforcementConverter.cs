@@ -68,30 +68,33 @@ internal class NapEnforcementConverter : GpoSettingConverterBase
                 (enabled == true ? policyState.Enabled :
                 policyState.Disabled) : policyState.NotConfigured;
 
-            // The index test makes position win over name in most cases: entry 0 always lands in
-            // DHCP, even if its name is "IPsec Relying Party". A name only decides when it matches
-            // a branch tested before the one its index selects.
-            if (fname.StartsWith("DHCP Quarantine") || i == 0)
+            // A recognised name decides the client; the index only decides when the name matches
+            // none of the known clients.
+            var named = fname.StartsWith("DHCP Quarantine") || fname.StartsWith("Remote access") ||
+                fname.StartsWith("IPsec Relying") || fname.StartsWith("Wireless EAPOL") ||
+                fname.StartsWith("RD Gateway") || fname.StartsWith("EAP Quarantine");
+
+            if (fname.StartsWith("DHCP Quarantine") || (!named && i == 0))
             {
                 result.DHCPQuarantineEnforcementClient = state;
             }
-            else if (fname.StartsWith("Remote access") || i == 1)
+            else if (fname.StartsWith("Remote access") || (!named && i == 1))
             {
                 result.remoteAccessEnforcementClientVista = state;
             }
-            else if (fname.StartsWith("IPsec Relying") || i == 2)
+            else if (fname.StartsWith("IPsec Relying") || (!named && i == 2))
             {
                 result.IPsecRelyingParty = state;
             }
-            else if (fname.StartsWith("Wireless EAPOL") || i == 3)
+            else if (fname.StartsWith("Wireless EAPOL") || (!named && i == 3))
             {
                 result.wirelessEAPOLEnforcementClientWindowsXP = state;
             }
-            else if (fname.StartsWith("RD Gateway") || i == 4)
+            else if (fname.StartsWith("RD Gateway") || (!named && i == 4))
             {
                 result.RDGatewayQuarantineEnforcementClient = state;
             }
-            else if (fname.StartsWith("EAP Quarantine") || i == 5)
+            else if (fname.StartsWith("EAP Quarantine") || (!named && i == 5))
             {
                 result.EAPQuarantineEnforcementClient = state;
             }
