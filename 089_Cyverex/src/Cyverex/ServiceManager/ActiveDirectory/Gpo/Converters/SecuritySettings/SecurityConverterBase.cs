@@ -87,9 +87,11 @@ internal abstract class SecurityConverterBase : GpoSettingConverterBase
             foreach (dynamic flags in auditing)
             {
                 var aceFlags = GetAceFlags(flags.Applicability, flags.Inherited);
-                // AceQualifier values 2 and 3 are SystemAudit and SystemAlarm, so any audit type
-                // other than "Success" becomes an alarm entry rather than a failure audit.
-                int aceType = flags.Type.Item == "Success" ? 2 : 3;
+                // AceQualifier value 2 is SystemAudit; "Success" sets the successful access flag,
+                // "All" sets both audit flags and any other audit type sets the failed access flag.
+                int aceType = 2;
+                aceFlags |= flags.Type.Item == "Success" ? AceFlags.SuccessfulAccess
+                    : flags.Type.Item == "All" ? AceFlags.AuditFlags : AceFlags.FailedAccess;
                 int accessMask = (int)flags.AccessMask;
                 var aceSid = new SecurityIdentifier(flags.Trustee.SID as string);
                 var commonAce = new CommonAce(aceFlags, (AceQualifier)aceType, accessMask, aceSid, false, null);
