@@ -130,7 +130,7 @@ internal class GpoSecurityRestoreService : IGpoSecurityRestoreService, IGpoSuppo
         using var fileStream = new StreamReader(localGptInfFilePath, Encoding.Unicode, true);
         using var writer = new StreamWriter(targetGptInfFilePath, false, Encoding.Unicode);
         ISectionHandler handler = DefaultHandler.Instance;
-        var handledSections = new HashSet<string>();
+        var handledSections = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string inputLine;
         while ((inputLine = await fileStream.ReadLineAsync()) != null)
         {
