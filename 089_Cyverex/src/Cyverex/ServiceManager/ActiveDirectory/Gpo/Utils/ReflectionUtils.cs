@@ -93,9 +93,9 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils
             var type = _asm.GetType(typeName);
             // Null arguments are typed as object, which can make the exact signature lookup miss;
             // the fallback then matches by name and parameter count.
-            var types = args!.Length > 0 ? args.Select(a => a?.GetType() ?? typeof(object)).ToArray() : null;
-            // With null types (no arguments), GetMethod matches by name only and throws
-            // AmbiguousMatchException if the method is overloaded.
+            var types = args!.Length > 0 ? args.Select(a => a?.GetType() ?? typeof(object)).ToArray() : Type.EmptyTypes;
+            // With no arguments, an empty types array makes GetMethod match the parameterless
+            // overload.
             var method = type.GetMethod(methodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
                                             null,
                                             types, null) ??
