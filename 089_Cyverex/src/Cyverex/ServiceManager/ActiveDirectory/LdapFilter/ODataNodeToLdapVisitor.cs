@@ -26,12 +26,12 @@ sealed class ODataNodeToLdapVisitor : QueryNodeVisitor<string>
         var right = nodeIn.Right.SkipConvertNodes();
 
         string leftStr = TranslateNode(nodeIn.Left);
-        if (left.Kind == QueryNodeKind.BinaryOperator &&
+        if (left.Kind == QueryNodeKind.BinaryOperator && !leftStr.StartsWith("(") &&
             GetOperatorPriority(((BinaryOperatorNode)left).OperatorKind) < GetOperatorPriority(nodeIn.OperatorKind))
             leftStr = "(" + leftStr + ")";
 
         string rightStr = TranslateNode(nodeIn.Right);
-        if (right.Kind == QueryNodeKind.BinaryOperator &&
+        if (right.Kind == QueryNodeKind.BinaryOperator && !rightStr.StartsWith("(") &&
             GetOperatorPriority(((BinaryOperatorNode)right).OperatorKind) < GetOperatorPriority(nodeIn.OperatorKind))
             rightStr = "(" + rightStr + ")";
 
@@ -47,6 +47,13 @@ sealed class ODataNodeToLdapVisitor : QueryNodeVisitor<string>
             right is ConstantNode equalConstantRight &&
             equalConstantRight.Value == null)
             return $"(!({leftStr}{BinaryOperatorNodeToString(nodeIn.OperatorKind, rightStr)}{rightStr}))";
+
+        if (nodeIn.OperatorKind == BinaryOperatorKind.GreaterThan ||
+            nodeIn.OperatorKind == BinaryOperatorKind.LessThan)
+        {
+            var inclusiveOp = nodeIn.OperatorKind == BinaryOperatorKind.GreaterThan ? ">=" : "<=";
+            return $"(&({leftStr}{inclusiveOp}{rightStr})(!({leftStr}={rightStr})))";
+        }
 
         return $"({leftStr}{BinaryOperatorNodeToString(nodeIn.OperatorKind, rightStr)}{rightStr})";
     }
