@@ -104,9 +104,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Lookup
                 }
             }
 
-            // DNs found nowhere still have a null entry here and would fail on dereference;
-            // callers should pass only DNs expected to exist.
-            return entries.ToDictionary(a => a.Key, a => a.Value.Attributes.GetGuidValue("objectGuid"));
+            // DNs found nowhere still have a null entry here, so they are left out of the result.
+            return entries.Where(a => a.Value != null).ToDictionary(a => a.Key, a => a.Value.Attributes.GetGuidValue("objectGuid"));
         }
 
         public async Task<Dictionary<Guid, SearchResultEntry>> LookupGuidsAsync(IEnumerable<Guid> guids, AdDomain domain, params string[] attributes)
