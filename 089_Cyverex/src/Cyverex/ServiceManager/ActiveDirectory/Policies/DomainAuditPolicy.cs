@@ -86,7 +86,7 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 			return;
 		}
 
-		// Failures are logged and swallowed, so the rest of the update still proceeds even if the
+		// Failures are logged and rethrown, so the rest of the update does not proceed if the
 		// audit entry could not be changed.
 		try
 		{
@@ -95,6 +95,7 @@ internal sealed class DomainAuditPolicy : Policy.Contracts.Policy
 		catch (Exception ex)
 		{
 			logger.Warn("Unable to process the auditEnabled property.", ex);
+			throw;
 		}
 	}
 
