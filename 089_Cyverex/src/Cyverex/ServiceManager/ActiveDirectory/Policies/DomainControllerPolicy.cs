@@ -112,11 +112,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
                     }
                     // With a filter, ApplyToGraph takes care of the query options, so Skip and Top
                     // are applied by hand only when there is no filter.
-                    if (request.QueryOptions.Filter != null)
+                    if (request.QueryOptions?.Filter != null)
                     {
                         items = request.QueryOptions.ApplyToGraph(items).OfType<domainController>();
                     }
-                    else
+                    else if (request.QueryOptions != null)
                     {
                         // Zero means "not set", so a Top of 0 returns every item and does not
                         // return an empty page.
