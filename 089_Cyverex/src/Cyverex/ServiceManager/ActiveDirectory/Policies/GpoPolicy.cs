@@ -295,7 +295,7 @@ internal sealed class GpoPolicy : Policy.Contracts.Policy
         try
         {
             // only apply with policy settings
-            if(!isUndelete)
+            if(!isUndelete && CanModify(request))
             {
                 await RestoreGpoPolicySettings(request);
                 // Restore handled; no need for engine.
