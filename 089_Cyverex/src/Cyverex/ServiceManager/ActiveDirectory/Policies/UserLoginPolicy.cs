@@ -47,8 +47,9 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
 
             var pwd = request.GetParameter<string?>("password", null);
 
-            // A missing password is rejected; an empty string is still passed on to the bind.
-            if (pwd is null)
+            // A missing, empty or blank password is rejected before the bind: the connection
+            // would carry no credential at all (see AdUtils.GetCredential).
+            if (string.IsNullOrWhiteSpace(pwd))
             {
                 logger.Warn("AD loging pwd is empty");
                 throw new BadRequestException();
