@@ -139,6 +139,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Providers
                     // An unsupported scoped query ends paging and is logged instead of being
                     // thrown.
                     LastPage = true;
+                    response = null;
                 }
                 pagedResults = response?.GetControl<PageResultResponseControl>();
                 if (pagedResults != null)
