@@ -613,9 +613,8 @@ internal sealed class AdRequestExecutor
         {
             // A null return makes the directory send its default attribute set. External callers
             // who selected everything explicitly fall through instead and get only the mapped
-            // attributes; attributes being null is not reached here, since that case returns
-            // above.
-            if (!request.IsExternal || !attributes.IsAllSelected)
+            // attributes; attributes being null also returns null here.
+            if (!request.IsExternal || attributes == null || !attributes.IsAllSelected)
             {
                 return null;
             }
