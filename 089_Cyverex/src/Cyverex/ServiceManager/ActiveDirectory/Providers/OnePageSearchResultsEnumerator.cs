@@ -177,7 +177,8 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Providers
                 catch (ScopedQueryException ex)
                 {
                     // A failing attribute-scoped query is logged and treated as the last page; the
-                    // response field keeps its earlier value, possibly null.
+                    // response field is cleared so no earlier entries are returned again.
+                    this.response = null;
                     var asqRequestCtl = this.request.Controls.Cast<DirectoryControl>().OfType<AsqRequestControl>().FirstOrDefault();
                     logger.Warn("Failed to get ASQ items " + asqRequestCtl?.AttributeName + " : " + ex.Message);
                     this.LastPage = true;
