@@ -91,6 +91,24 @@ internal sealed class ReplicationService : IReplicationService
             return results;
         }
 
+        // Without an LDAP-connected source there is nothing to pull from, so each target
+        // controller is reported with an error.
+        if (sdc == null)
+        {
+            logger.Warn($"Replication of object {domainId}:{objectId} won't be performed since no controller is LDAP connected.");
+
+            foreach (AdController dc in controllers)
+            {
+                results.Add(new replicationResult
+                {
+                    controller = dc.Name,
+                    error = new InvalidOperationException("No LDAP connected source controller is available.").ToExecutionError()
+                });
+            }
+
+            return results;
+        }
+
         // Init our modify request
 
         var request = new ModifyRequest(null);
