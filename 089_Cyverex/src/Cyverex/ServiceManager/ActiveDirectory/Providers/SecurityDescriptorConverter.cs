@@ -536,7 +536,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                     (ObjectAceFlags)baseace.ToDerivedType<objectAccessControlEntry>().objectAceFlags,
                     Guid.TryParse(baseace.ToDerivedType<objectAccessControlEntry>().objectAceType, out Guid objectAceGuid) ? objectAceGuid : Guid.Empty,
                     Guid.TryParse(baseace.ToDerivedType<objectAccessControlEntry>().inheritedObjectAceType, out Guid inheritedObjectAceGuid) ? inheritedObjectAceGuid : Guid.Empty,
-                    false,
+                    baseace.ToDerivedType<objectAccessControlEntry>().isCallback == true,
                     baseace.ToDerivedType<objectAccessControlEntry>().opaque),
             "microsoft.ad.commonAccessControlEntry" =>
                 // Common ACE
@@ -546,7 +546,7 @@ public class SecurityDescriptorConverter : ISecurityDescriptorConverter
                     (AceQualifier)baseace.ToDerivedType<commonAccessControlEntry>().aceQualifier,
                     (int)baseace.ToDerivedType<commonAccessControlEntry>().accessMask,
                     new SecurityIdentifier(baseace.ToDerivedType<commonAccessControlEntry>().principal.sid),
-                    false,
+                    baseace.ToDerivedType<commonAccessControlEntry>().isCallback == true,
                     baseace.ToDerivedType<commonAccessControlEntry>().opaque),
             "microsoft.ad.compoundAccessControlEntry" =>
                 // Compund ACE
