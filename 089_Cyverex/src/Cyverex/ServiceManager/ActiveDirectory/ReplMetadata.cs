@@ -39,9 +39,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory
                 ParseAttrMetadata(metadataXml, result);
                 result.value = GetValue(metadataXml, "pszObjectDn");
                 DateTime deleted = GetDateTimeValue(metadataXml, "ftimeDeleted");
-                // The flag is true when ftimeDeleted is missing or unparsable, because both yield
-                // DateTime.MinValue.
-                result.deleted = deleted == DateTime.MinValue;
+                // A value that is not deleted carries a zero time (1601-01-01, the FILETIME
+                // epoch); the flag is also false when ftimeDeleted is missing or unparsable,
+                // because both yield DateTime.MinValue.
+                result.deleted = deleted > DateTime.FromFileTimeUtc(0);
             }
             catch (Exception ex)
             {
