@@ -511,7 +511,7 @@ namespace MsGpo.Reporting.Security
             // The audit type comes from the ACE flags, not the ACE type, because audit success and
             // failure live in the flags.
             Type = new AuditType((uint)ace.AceFlags);
-            AccessMask = (uint)knownAce?.AccessMask;
+            AccessMask = (knownAce != null) ? (uint)knownAce.AccessMask : 0;
             AccessSpecifierCreator creator = GetCreator(objectType);
             uint mask = AccessMask;
             Object item;
