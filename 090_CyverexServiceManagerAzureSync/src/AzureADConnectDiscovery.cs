@@ -503,9 +503,8 @@ namespace Cyverex.ServiceManager.AzureSync
             catch (Exception exch)
             {
                 logger.Warn($"Unable to enum tenants.", exch);
+                throw;
             }
-
-            return Array.Empty<GraphObject>();
         }
 
         private async Task<NetworkCredential> GetDomainCredenialAsync(string domainId)

@@ -530,7 +530,7 @@ namespace Cyverex.ServiceManager.AzureSync
         {
             try
             {
-                // As with domains, a failure yields no tenants, and every server then gets its
+                // A failure is rethrown rather than yielding no tenants, so no server gets its
                 // tenant link removed.
                 List<GraphObject> tenants = await requestService.SearchAllAsync(GraphPath.MsGraphTenants, null, null, ExecutionFlow.Failover);
                 logger.Info($"Found {tenants.Count} tenants(s)");
@@ -539,8 +539,8 @@ namespace Cyverex.ServiceManager.AzureSync
             catch (Exception ex)
             {
                 logger.Warn("Unable to enum tenants.", ex);
+                throw;
             }
-            return Array.Empty<GraphObject>();
         }
 
         private async Task<NetworkCredential> GetDomainCredenialAsync(string domainId)
