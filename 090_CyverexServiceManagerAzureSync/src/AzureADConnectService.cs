@@ -126,6 +126,7 @@ namespace Cyverex.ServiceManager.AzureSync
                 // falls through to discovery.
                 if (server?.Name is not null)
                 {
+                    server.SyncedDomain = item;
                     servers[item.GetId()] = server;
                     // A sliding expiry of one hour means a server that keeps being used stays
                     // cached, and an idle entry drops out.
@@ -164,10 +165,9 @@ namespace Cyverex.ServiceManager.AzureSync
                 }
             }
 
-            // Several domains can share one sync server, so the list keeps one entry per server
-            // name and each server runs its sync only once.
-            return servers.Values //use a distinct server (matching operations will have duplicate servers)
-                .DistinctBy(item => item.Name)
+            // Several domains can share one sync server, so the list keeps one entry per domain
+            // and the caller runs each server's sync only once.
+            return servers.Values //one entry per domain (the caller picks distinct servers)
                 .ToArray();
         }
 
