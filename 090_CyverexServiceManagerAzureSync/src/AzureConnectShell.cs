@@ -73,8 +73,11 @@ internal class AzureConnectShellSession : IDisposable
     /// <inheritdoc/>
     public void Dispose()
     {
-        // Dispose releases only the shell session and leaves Invoke alone; callers that also own
-        // the remote invoke must dispose it themselves, as FreeSession does.
+        // Dispose releases the remote invoke and then the shell session it was created from.
+        if (ShellSession is not null)
+        {
+            Invoke?.Dispose();
+        }
         ShellSession?.Dispose();
         // Clearing the reference makes a second Dispose call a no-op.
         ShellSession = null;

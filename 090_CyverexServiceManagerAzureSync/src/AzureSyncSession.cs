@@ -75,8 +75,14 @@ namespace Cyverex.ServiceManager.AzureSync
         /// </summary>
         public void Dispose()
         {
-            // Nulling the reference after disposal makes a second Dispose call a no-op, because
-            // the null-conditional skips an already released shell.
+            // The remote invoke is released before the shell session it was created from. Nulling
+            // the reference after disposal makes a second Dispose call a no-op, because the
+            // null-conditional skips an already released shell.
+            if (this.ShellSession != null)
+            {
+                this.Invoke?.Dispose();
+            }
+
             this.ShellSession?.Dispose();
             this.ShellSession = null;
         }
