@@ -197,8 +197,8 @@ public class AzureConnectShell : IAzureConnectShell
                 syncConnector.Id +
                 " | select-object Partitions -ExpandProperty Partitions");
 
-            // Unlike the connector query, this result is not checked for null before enumeration.
-            foreach (IShellObject partition in partitions)
+            // Unlike a null connector list, a null result here just yields no partitions.
+            foreach (IShellObject partition in partitions ?? [])
             {
                 partition.ToGraph();
 
