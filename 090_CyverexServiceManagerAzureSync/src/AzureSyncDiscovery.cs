@@ -130,7 +130,7 @@ namespace Cyverex.ServiceManager.AzureSync
 
             // The stored credential of the server is used to connect, not the domain credential
             // used during discovery.
-            NetworkCredential credential = sync.Get<passwordCredential>("credential", null).GetNetworkCredential();
+            NetworkCredential credential = sync.Get<passwordCredential>("credential", null)?.GetNetworkCredential();
             SyncServer machine = await azureSync.GetInstanceAsync(sync.GetName(), credential);
 
             GraphObject toUpdate = new();
@@ -150,7 +150,7 @@ namespace Cyverex.ServiceManager.AzureSync
 
             // Tenant and domain links are recomputed from the fresh connector list, as during
             // discovery.
-            var matched = MatchSystems(server, domains, tenants);
+            var matched = server != null ? MatchSystems(server, domains, tenants) : (null, null);
 
             await LinkTenantAsync(sync.GetId(), matched.tenantId);
             await LinkDomainsAsync(sync.GetId(), matched.domainIds ?? Array.Empty<string>());
