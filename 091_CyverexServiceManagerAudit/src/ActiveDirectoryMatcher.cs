@@ -186,10 +186,10 @@ public class ActiveDirectoryMatcher : DefaultLogMatcher
     {
         var nestedType = record.GetNestedType();
 
-        // Handles records whose nested type is absent or does not start with microsoft.ad.
+        // Handles records whose nested type is present and starts with microsoft.ad.
         bool result =
-            nestedType == null
-            || !nestedType.StartsWith("microsoft.ad");
+            nestedType != null
+            && nestedType.StartsWith("microsoft.ad");
 
         return Task.FromResult(result);
     }
