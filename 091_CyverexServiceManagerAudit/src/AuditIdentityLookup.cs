@@ -128,7 +128,7 @@ namespace Cyverex.ServiceManager.Audit
             // The backed-up state keeps the directory id in originalId, so each id is matched
             // against appId or originalId.
             string filter = Filter.Or(spids.Select(a => $"appId eq '{UriHelper.EscapeValue(a)}' or originalId eq '{UriHelper.EscapeValue(a)}'"));
-            var entity = await ReadLastStateAsync("microsoft.graph.servicePrincipal", filter);
+            var entity = await ReadLastStateAsync("microsoft.graph.servicePrincipal", filter, tenantId);
 
             if (entity != null)
             {
