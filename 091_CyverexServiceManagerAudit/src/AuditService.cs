@@ -212,7 +212,7 @@ namespace Cyverex.ServiceManager.Audit
                 // Any filter the caller supplied is kept but is and-ed with the matched events, so
                 // the search cannot reach beyond them.
                 filterOpt = new FilterOption(
-                    $"({filterOpt.Value}) and {matchedFilter}");
+                    $"({filterOpt.Value}) and ({matchedFilter})");
             }
             else
             {
@@ -228,20 +228,20 @@ namespace Cyverex.ServiceManager.Audit
 
         public async Task InitialCheckAsync(IEnumerable<GraphObject> records, bool correlate)
         {
-            // Groups records by managed system, but the whole record list is passed for each
-            // group; systems that are missing or of another kind are skipped.
+            // Groups records by managed system and passes each group to its system's check;
+            // systems that are missing or of another kind are skipped.
             foreach (var group in records.GroupBy(item => item.GetManagedSystemId()))
             {
                 var system = await this.managementSystems.TryGetSystemAsync(group.Key);
 
                 if (system != null && system.IsAdDomain())
                 {
-                    // Receives every record, not only this group's.
-                    await this.adAuditService.InitialCheckAsync(system, records, correlate);
+                    // Receives only this group's records.
+                    await this.adAuditService.InitialCheckAsync(system, group, correlate);
                 }
                 else if (system != null && system.IsOfficeTenant())
                 {
-                    await this.officeAuditService.InitialCheckAsync(system, records, correlate);
+                    await this.officeAuditService.InitialCheckAsync(system, group, correlate);
                 }
             }
         }
