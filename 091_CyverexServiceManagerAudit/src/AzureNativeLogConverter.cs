@@ -342,9 +342,6 @@ namespace Cyverex.ServiceManager.Audit
                             // Important to know the property to merge appropriately
                             this.logger.Warn($"Unexpected AAD event sequence property: {item.Key} {item.Value}");
                         }
-
-                        // Aggregate processed item
-                        all.Add(resultItem);
                     }
                     catch (Exception ex)
                     {
