@@ -188,7 +188,7 @@ namespace Cyverex.ServiceManager.Audit {
                 props.Add("nTSecurityDescriptor");
             }
 
-            if (nativeEvent?.Properties.Any() == true) {
+            if (nativeEvent?.Properties?.Any() == true) {
                 var propCount = nativeEvent.Properties.Length;
                 // The object's own class GUID is dropped from the list, unless it is the only
                 // entry.
@@ -217,8 +217,8 @@ namespace Cyverex.ServiceManager.Audit {
         /// </summary>
         private static string ConstructActivityName(AdsRights accessMask, string objectType) {
             if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_CREATE_CHILD)) return "Add " + objectType;
-            // HasFlag with a combined value is true only when both flags are set.
-            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DELETE | AdsRights.ADS_RIGHT_DS_DELETE_CHILD)) return "Delete " + objectType;
+            // Either delete right on its own is enough to name the activity a delete.
+            if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DELETE) || accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_DELETE_CHILD)) return "Delete " + objectType;
             if (accessMask.HasFlag(AdsRights.ADS_RIGHT_DS_WRITE_PROP)) return "Update " + objectType;
             if (accessMask.HasFlag(AdsRights.ADS_RIGHT_WRITE_DAC)) return "Update " + objectType + " security";
             if (accessMask.HasFlag(AdsRights.ADS_RIGHT_WRITE_OWNER)) return "Update " + objectType + " owner";
