@@ -62,10 +62,9 @@ namespace Cyverex.ServiceManager.Audit
 
         public async Task<IEnumerable<CollectionResult>> CollectAsync(GraphObject system, IJobActionContext context, IAuditCounters counters)
         {
-            // This guard also runs when system is null, and then system.GetId() is evaluated on a
-            // null system.
+            // This guard also runs when system is null, and then no id is available for the error.
             if (system == null || !system.IsOfficeTenant())
-                throw new SystemNotFoundException(Errors.Common_UnableDetermineSystemId, new[] { system.GetId() });
+                throw new SystemNotFoundException(Errors.Common_UnableDetermineSystemId, new[] { system?.GetId() });
 
             context.ThrowIfCancellationRequested();
             var actionConfig = context.GetConfig<exchangeOnlineLogCollectionAction>();

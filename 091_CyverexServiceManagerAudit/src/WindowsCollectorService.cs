@@ -60,10 +60,9 @@ namespace Cyverex.ServiceManager.Audit
 
         public async Task<IEnumerable<CollectionResult>> CollectAsync(GraphObject system, IJobActionContext context, IAuditCounters counters)
         {
-            // The null check is only for the condition. With a null system the exception argument
-            // still calls GetId on it.
+            // This guard also runs when system is null, and then no id is available for the error.
             if (system == null || !system.IsAdDomain())
-                throw new UnavailableException(Errors.Common_UnableDetermineSystemId, system.GetId());
+                throw new UnavailableException(Errors.Common_UnableDetermineSystemId, system?.GetId());
 
             context.ThrowIfCancellationRequested();
             counters.SetRecordTypes(AuditLogRecordType.ActiveDirectory);
