@@ -479,7 +479,7 @@ public class ExchangeTransformer : UnifiedLogTransformer
 
     private static void AddModifiedProps(auditLogEvent logEvent, params string[] names)
     {
-        if (logEvent.modifiedProperties?.Any() == true)
+        if (logEvent.modifiedProperties?.Any() != true)
         {
             logEvent.modifiedProperties = names;
             return;
