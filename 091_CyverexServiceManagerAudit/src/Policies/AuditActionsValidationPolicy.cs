@@ -232,12 +232,13 @@ namespace Cyverex.ServiceManager.Audit.Policies
                                 new[] { nameof(activeDirectoryLogCollectionAction.excludedControllers) }));
                         }
 
-                        if (actionImpl.parallelismDegree < 1 || actionImpl.parallelismDegree > 32)
-                        {
-                            results.Add(new ValidationResult(
-                                string.Format(Errors.Audit_IncorrectParallelismDegree, 1, 32),
-                                new[] { nameof(actionImpl.parallelismDegree) }));
-                        }
+                    }
+
+                    if (actionImpl != null && (actionImpl.parallelismDegree < 1 || actionImpl.parallelismDegree > 32))
+                    {
+                        results.Add(new ValidationResult(
+                            string.Format(Errors.Audit_IncorrectParallelismDegree, 1, 32),
+                            new[] { nameof(actionImpl.parallelismDegree) }));
                     }
                 }
             }
