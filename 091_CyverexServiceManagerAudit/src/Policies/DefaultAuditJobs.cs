@@ -685,7 +685,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
                 correlationSettings.lowerTimeFrame = (int)matcherSettings.LowChangeOffset.TotalSeconds;
                 correlationSettings.upperTimeFrame = (int)matcherSettings.UpperChangeOffset.TotalSeconds;
                 correlationSettings.auditStartTimeFrame = (int)matcherSettings.AuditStartOffset.TotalSeconds;
-                correlationSettings.auditStopTimeFrame = (int)matcherSettings.AuditStartOffset.TotalSeconds;
+                correlationSettings.auditStopTimeFrame = (int)matcherSettings.AuditStopOffset.TotalSeconds;
             }
             else
             {
