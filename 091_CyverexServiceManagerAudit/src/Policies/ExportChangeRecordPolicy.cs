@@ -122,7 +122,7 @@ namespace Cyverex.ServiceManager.Audit.Policies
 
                 // The flag is set on the request's record, not the merged copy, so it is stored
                 // together with the create or update.
-                var flags = record.Get("flags", 0);
+                var flags = export.Get("flags", 0);
                 record.Set("flags", flags | (int)HistoryRecordFlags.changeEventLogWritten);
             }
             catch (Exception e)
