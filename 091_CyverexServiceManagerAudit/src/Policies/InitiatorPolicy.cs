@@ -82,6 +82,10 @@ internal sealed class InitiatorPolicy : Policy.Contracts.Policy
             // leaves the request unmarked.
             request.SetHandlerId(Id);
         }
+        else
+        {
+            PreRead(request);
+        }
     }
 
     private async Task<GraphObject?> CreateNameOnlyInitiatorObject(IRequestPath path)
