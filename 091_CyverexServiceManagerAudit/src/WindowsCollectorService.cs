@@ -134,7 +134,7 @@ namespace Cyverex.ServiceManager.Audit
 
             context.ThrowIfCancellationRequested();
 
-            var eventIds = actionConfig.eventIdentifiers.Select(a => (long)a);
+            var eventIds = actionConfig.eventIdentifiers?.Select(a => (long)a);
             var ignoredEvents = actionConfig.ignoredEvents ?? Array.Empty<string>();
 
             // Exclude specification
