@@ -318,8 +318,8 @@ namespace Cyverex.ServiceManager.Backup
                 // A change with no metadata of its own borrows the default entry but keeps its own
                 // property name, so it is grouped with the default source. If lastUpdate is also
                 // null, because every entry has an empty source id, defaultMeta can be null here
-                // and the property reads throw.
-                if (attrMeta == null)
+                // and the change stays unmatched and is recorded with the remaining changes.
+                if (attrMeta == null && defaultMeta != null)
                 {
                     attrMeta = new AttrMeta
                     {
@@ -343,8 +343,8 @@ namespace Cyverex.ServiceManager.Backup
                     changes, 
                     entity, 
                     setState, 
-                    lastUpdate.LastChangeTime,
-                    lastUpdate.SourceId.ToString(),
+                    lastUpdate?.LastChangeTime,
+                    lastUpdate?.SourceId.ToString(),
                     correlationId);
             }
             var changes1 = new List<RecordPropChange>();
