@@ -1,0 +1,111 @@
+using System.Text;
+using Cyverex.ServiceManager.ActiveDirectory;
+using Cyverex.ServiceManager.ActiveDirectory.Contracts;
+using Cyverex.ServiceManager.ActiveDirectory.Extensions;
+using Cyverex.ServiceManager.ActiveDirectory.Gpo;
+using Cyverex.ServiceManager.ActiveDirectory.Gpo.Contracts;
+using Cyverex.ServiceManager.ActiveDirectory.LdapFilter;
+using Cyverex.ServiceManager.Provider.Contracts.Serialization;
+using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+using log4net;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.OData.Edm;
+using Microsoft.OData.UriParser;
+using Xunit;
+
+namespace Cyverex.ServiceManager.Tests.ActiveDirectory;
+
+/// <summary>
+/// AD jobs that need no domain controller: LDAP filters built from $filter, link value metadata and the GptTmpl.inf rewrite.
+/// </summary>
+public class ActiveDirectoryMend44Tests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("ad44").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    private static ServiceProvider Services() =>
+        new ServiceCollection()
+            .AddSingleton(LogManager.GetLogger(typeof(ActiveDirectoryMend44Tests)))
+            .AddAdGraphServices(new ConfigurationBuilder().Build())
+            .AddSingleton<IAdDomainManager>(_ => null!)
+            .AddSingleton<ISecurityDescriptorConverter>(_ => null!)
+            .AddSingleton<IJsonSerializer>(_ => null!)
+            .BuildServiceProvider();
+
+    // The LDAP filter the AD request executor sends for a $filter on users.
+    private static string LdapFilter(string filter)
+    {
+        var model = new EdmModel();
+        var user = new EdmEntityType("microsoft.ad", "user");
+        user.AddKeys(user.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
+        user.AddStructuralProperty("sn", EdmPrimitiveTypeKind.String);
+        user.AddStructuralProperty("givenName", EdmPrimitiveTypeKind.String);
+        user.AddStructuralProperty("logonCount", EdmPrimitiveTypeKind.Int32);
+        model.AddElement(user);
+        var container = new EdmEntityContainer("microsoft.ad", "container");
+        var users = container.AddEntitySet("users", user);
+        model.AddElement(container);
+        var clause = new ODataQueryOptionParser(model, user, users, new Dictionary<string, string> { ["$filter"] = filter }).ParseFilter();
+        return new ODataNodeToLdapVisitor(LogManager.GetLogger(typeof(ActiveDirectoryMend44Tests))).TranslateNode(clause.Expression);
+    }
+
+    [Fact]
+    public void LdapFilter_GroupedOrInsideAndIsWellFormed()
+    {
+        Assert.Equal("(&(sn=Smith)(|(givenName=Ann)(givenName=Bob)))",
+            LdapFilter("sn eq 'Smith' and (givenName eq 'Ann' or givenName eq 'Bob')"));
+    }
+
+    [Fact]
+    public void LdapFilter_StrictComparisonUsesInclusiveOperatorWithoutTheValue()
+    {
+        Assert.Equal("(&(logonCount>=5)(!(logonCount=5)))", LdapFilter("logonCount gt 5"));
+    }
+
+    private static string ValueMetadata(string deleted) =>
+        "<DS_REPL_VALUE_META_DATA>\n<pszAttributeName>member</pszAttributeName>\n<pszObjectDn>CN=Ann,OU=Sales,DC=corp,DC=com</pszObjectDn>\n" +
+        $"<ftimeDeleted>{deleted}</ftimeDeleted>\n<ftimeCreated>2024-03-05T14:07:09Z</ftimeCreated>\n<dwVersion>1</dwVersion>\n" +
+        "<ftimeLastOriginatingChange>2024-03-05T14:07:09Z</ftimeLastOriginatingChange>\n<usnOriginatingChange>12345</usnOriginatingChange>\n" +
+        "<pszLastOriginatingDsaDN>CN=NTDS Settings,CN=DC1,CN=Servers,CN=Site,CN=Sites,CN=Configuration,DC=corp,DC=com</pszLastOriginatingDsaDN>\n</DS_REPL_VALUE_META_DATA>";
+
+    [Fact]
+    public void LinkValueMetadata_OnlyARemovedValueIsDeleted()
+    {
+        using var provider = Services();
+        var parser = provider.GetRequiredService<IReplMetadata>();
+
+        // A value still linked has a zero deletion time; a removed one has the time it was removed.
+        var live = parser.ParseValueMetadata(ValueMetadata("1601-01-01T00:00:00Z"));
+        var removed = parser.ParseValueMetadata(ValueMetadata("2024-04-01T10:00:00Z"));
+
+        Assert.Equal(("CN=Ann,OU=Sales,DC=corp,DC=com", false), (live.value, live.deleted));
+        Assert.True(removed.deleted);
+    }
+
+    [Fact]
+    public async Task GpoRestore_SectionHeaderInOtherCaseIsNotWrittenTwice()
+    {
+        var source = Path.Combine(folder, "GptTmpl.inf");
+        var target = Path.Combine(folder, "updated.inf");
+        await File.WriteAllLinesAsync(source, new[]
+        {
+            "[Unicode]", "Unicode=yes",
+            "[system access]", "MinimumPasswordLength = 7",
+            "[Version]", "signature=\"$CHICAGO$\"", "Revision=1",
+        }, Encoding.Unicode);
+
+        using var provider = Services();
+        await provider.GetRequiredService<IGpoSecurityRestoreService>().RestoreGpoSettingsAsync(source, target,
+            Array.Empty<gpoPolicySetting>(), Array.Empty<gpoPolicySetting>(),
+            new[] { new gpoAccountPolicy { accountPolicyName = accountPolicyName.LockoutBadCount, type = accountPolicyType.AccountLockout, number = 5 } });
+
+        Assert.Equal(new[]
+        {
+            "[Unicode]", "Unicode=yes",
+            "[system access]", "MinimumPasswordLength = 7", "LockoutBadCount = 5",
+            "[Version]", "signature=\"$CHICAGO$\"", "Revision=1",
+        }, await File.ReadAllLinesAsync(target, Encoding.Unicode));
+    }
+}
