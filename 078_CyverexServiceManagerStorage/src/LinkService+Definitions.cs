@@ -14,7 +14,6 @@ public partial class LinkService
     /// </summary>
     public async Task InitializeAsync()
     {
-        definitions = await storageRetry.ExecuteAsync(() => LoadDefinitionsAsync());
         var registration = linkDefBuiders.GetInstances().SelectMany(builder => builder.GetDefinitions());
 
         await storageRetry.ExecuteAsync(async () =>

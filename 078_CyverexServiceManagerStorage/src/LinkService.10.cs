@@ -344,15 +344,12 @@ namespace Cyverex.ServiceManager.Storage
 
         public async Task RegisterDefinitionsAsync()
         {
-            // The set is replaced, not merged, so any definition added in memory before this call
-            // is dropped. Loading runs outside the registration transaction below.
-            definitions = await storageRetry.ExecuteAsync(() => LoadDefinitionsAsync());
-
             var registration = linkDefBuiders.GetInstances().SelectMany(builder => builder.GetDefinitions());
 
             // The storage-wide access (null key) and the transaction cover every builder's
-            // definitions, so a failure rolls back the whole registration. Each attempt reloads
-            // the stored set first, so a retry does not see items from a rolled-back attempt.
+            // definitions, so a failure rolls back the whole registration. Each attempt replaces
+            // the set with the stored one first, outside the transaction, so a retry does not see
+            // items from a rolled-back attempt.
             await storageRetry.ExecuteAsync(async() =>
                 {
                     definitions = await LoadDefinitionsAsync();

@@ -25,14 +25,12 @@ public partial class LinkService : ILinkService, IStorageInitializer {
     /// Register links specified in link definition builders.
     /// </summary>
     public async Task RegisterDefinitionsAsync() {
-        // Cached definitions are loaded first so each builder definition can be matched against
-        // what is already stored.
-        definitions = await storageRetry.ExecuteAsync(() => LoadDefinitionsAsync());
         var registration = linkDefBuiders.GetInstances().SelectMany(builder => builder.GetDefinitions());
 
         await storageRetry.ExecuteAsync(async () => {
-            // Each attempt starts from the stored state, so definitions added by a rolled-back
-            // attempt are not kept.
+            // Each attempt loads the stored definitions first, so each builder definition is
+            // matched against what is stored and definitions added by a rolled-back attempt are
+            // not kept.
             definitions = await LoadDefinitionsAsync().ConfigureAwait(false);
             using (await maintenanceLock.AccessStorageAsync(null).ConfigureAwait(false)) {
                 using (var scope = await commands.CreateTransactionScopeAsync((string)null).ConfigureAwait(false)) {

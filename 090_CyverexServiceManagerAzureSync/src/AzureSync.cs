@@ -83,8 +83,7 @@ namespace Cyverex.ServiceManager.AzureSync
         // literal.
         var partitions = session.Invoke.Execute("Get-ADSyncConnector -Identifier '" + syncConnector.Id?.Replace("'", "''") + "' | select-object Partitions -ExpandProperty Partitions");
 
-        if (partitions != null)
-        foreach (var partitionObj in partitions)
+        foreach (var partitionObj in partitions ?? [])
         {
           partitionObj.ToGraph();
 

@@ -116,12 +116,7 @@ namespace Cyverex.ServiceManager.Common
                 logger.Info($"Reading source stream. Pos: {part.Offset} Length: {defaultStreamPartSize}");
                 // One ReadAsync may return fewer bytes than asked before the end, so reads go on
                 // until the block is full or the stream ends.
-                int readBytes = 0;
-                int read;
-                while (readBytes < defaultStreamPartSize && (read = await stream.ReadAsync(part.Data, readBytes, defaultStreamPartSize - readBytes)) > 0)
-                {
-                    readBytes += read;
-                }
+                int readBytes = await stream.ReadAtLeastAsync(part.Data, defaultStreamPartSize, throwOnEndOfStream: false);
                 part.Size = readBytes;
 
                 // When the pool is full, the block with the lowest offset is evicted, which suits

@@ -143,12 +143,7 @@ namespace Cyverex.ServiceManager.Storage.Management
 
                 // One read call may return fewer bytes than asked, so reads go on until the block
                 // is full or the stream ends.
-                var length = 0;
-                int read;
-                while (length < defaultStreamPartSize && (read = await stream.ReadAsync(part.Data, length, defaultStreamPartSize - length)) > 0)
-                {
-                    length += read;
-                }
+                var length = await stream.ReadAtLeastAsync(part.Data, defaultStreamPartSize, throwOnEndOfStream: false);
                 part.Size = length;
 
                 // The pool keeps at most RangePoolSize blocks; the lowest-offset blocks go first

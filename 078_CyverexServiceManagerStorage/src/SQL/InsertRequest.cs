@@ -44,19 +44,11 @@ namespace Cyverex.ServiceManager.Storage.SQL
 
         public void AddParameter(PropDefinition propDef, object value)
         {
-            bool compress = false;
-            if (propDef.IsCompressed())
-            {
-                // Only string values are wrapped; other types are passed through unchanged.
-                if (value is string)
-                {
-                    // The text is bound as a parameter value and its placeholder is wrapped in a
-                    // compress call in the statement.
-                    compress = true;
-                }
-            }
             AddParameter(propDef.FullColumn, value);
-            if (compress)
+            // Only string values are wrapped; other types are passed through unchanged. The text
+            // is bound as a parameter value and its placeholder is wrapped in a compress call in
+            // the statement.
+            if (propDef.IsCompressed() && value is string)
             {
                 compressedParameters.Add($"p{columns.Count}");
             }
@@ -95,14 +87,21 @@ namespace Cyverex.ServiceManager.Storage.SQL
             return ExecuteNoQueryAsync(tableName, scope.Connection, scope.Transaction);
         }
 
+        /// <summary>
+        /// Every parameter added so far becomes a placeholder, in the order added, matching the
+        /// column list; a compressed one is wrapped in a compress call.
+        /// </summary>
+        private string GetValuePlaceholders()
+        {
+            return string.Join(",", parameters.ParameterNames.Select(item => compressedParameters.Contains(item) ? $"compress(@{item}) " : $"@{item} "));
+        }
+
         private async Task<int> ExecuteNoQueryAsync(string tableName,
           IDbConnection connection, IDbTransaction transaction)
         {
             try
             {
-                // Every parameter added so far becomes a placeholder, in the order added, matching
-                // the column list.
-                var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => compressedParameters.Contains(item) ? $"compress(@{item}) " : $"@{item} "));
+                var sqlParameters = GetValuePlaceholders();
                 var command = $"INSERT INTO {tableName} ({string.Join(", ", columns)}) VALUES ({string.Join(",", new[] { sqlParameters })})";
                 using var counter = perfCounterService.CreateStorageCounter(tableName, requestType.create);
                 var result = await connection.ExecuteAsync(command, parameters,
@@ -124,7 +123,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             {
                 // Null or empty resultProps means a plain insert with no OUTPUT clause.
                 bool returnValues = resultProps?.Any() == true;
-                var sqlParameters = string.Join(",", parameters.ParameterNames.Select(item => compressedParameters.Contains(item) ? $"compress(@{item}) " : $"@{item} "));
+                var sqlParameters = GetValuePlaceholders();
                 var outputPrefix = String.Empty;
                 var outputSuffix = String.Empty;
                 var outputProps = String.Empty;

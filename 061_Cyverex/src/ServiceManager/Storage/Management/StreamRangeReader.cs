@@ -104,12 +104,7 @@ namespace Cyverex.ServiceManager.Storage.Management
                 }
 
                 logger.Info($"Reading source stream. Pos: {part.Offset} Length: {defaultStreamPartSize}");
-                var readCount = 0;
-                int read;
-                while (readCount < defaultStreamPartSize && (read = await stream.ReadAsync(part.Data, readCount, defaultStreamPartSize - readCount)) > 0)
-                {
-                    readCount += read;
-                }
+                var readCount = await stream.ReadAtLeastAsync(part.Data, defaultStreamPartSize, throwOnEndOfStream: false);
                 part.Size = readCount;
 
                 if (streamParts.Count >= streamRangePoolSize)
