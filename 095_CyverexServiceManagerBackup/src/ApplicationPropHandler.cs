@@ -93,7 +93,7 @@ public class ApplicationPropHandler : IRestoreHandler
                 {
                     // An exact old-appId match is replaced directly. Otherwise any GUID in the
                     // item is replaced. This covers values that held some other GUID.
-                    if (entityUpdatePropValue[i] != null && entityUpdatePropValue[i].Contains(last_state_appId))
+                    if (entityUpdatePropValue[i] != null && !string.IsNullOrEmpty(last_state_appId) && entityUpdatePropValue[i].Contains(last_state_appId))
                     {
                         var oldValue = entityUpdatePropValue[i];
                         entityUpdatePropValue[i] = oldValue.Replace(last_state_appId, live_object_appId);
@@ -191,5 +191,5 @@ public class ApplicationPropHandler : IRestoreHandler
     /// <summary>
     /// Find any GUIDs in uri string (api may be present at beginning, replace GUID with given value)
     /// </summary>
-    public static string ReplaceGuid(string value, string newGuid) => Regex.Replace(value, @"(api://)?([0-9A-F]{8}[-]?(?:[0-9A-F]{4}[-]?){3}[0-9A-F]{12})", "$1" + newGuid, RegexOptions.IgnoreCase);
+    public static string ReplaceGuid(string value, string newGuid) => Regex.Replace(value, @"(api://)?([0-9A-F]{8}[-]?(?:[0-9A-F]{4}[-]?){3}[0-9A-F]{12})", "${1}" + newGuid, RegexOptions.IgnoreCase);
 }
