@@ -717,8 +717,8 @@ public class BackupService : IBackupService
 
     /// <summary>
     /// Drains the shared bag in groups of up to batchSize and caches each response as link items of
-    /// the entity. A request error or cancellation ends only this reader, and whatever it took in
-    /// that batch is not put back.
+    /// the entity. A request error fails the read. A cancellation ends only this reader, and whatever
+    /// it took in that batch is not put back.
     /// </summary>
     async Task<int> ReadLinkAsync(string readerName, int batchSize, int readTopSize, EntitySetState setState, IProducerConsumerCollection<LinkBatch> linkBatches, CancellationToken token)
     {
@@ -773,7 +773,7 @@ public class BackupService : IBackupService
                 catch (Exception e)
                 {
                     this.logger.Error($"Link batch read {readerName} failed.", e);
-                    break;
+                    throw;
                 }
 
                 if (token.IsCancellationRequested)
