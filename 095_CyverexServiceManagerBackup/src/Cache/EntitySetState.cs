@@ -624,9 +624,12 @@ public class EntitySetState
 	{
 		if (objectType == null) { return Type; }
 		// Unlike link names, type names match case-sensitively here.
-		if (cachedTypes.TryGetValue(objectType, out var s)) { return s; }
-		cachedTypes.Add(objectType);
-		return objectType;
+		lock (cachedTypes)
+		{
+			if (cachedTypes.TryGetValue(objectType, out var s)) { return s; }
+			cachedTypes.Add(objectType);
+			return objectType;
+		}
 	}
 
 	private bool IsRemovedLink(GraphObject linkedItem)
