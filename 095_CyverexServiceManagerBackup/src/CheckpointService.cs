@@ -160,8 +160,15 @@ public class CheckpointService : ICheckpointService
             bool propsUpdated = this.CheckPropsUpdate(id, props);
             if (propsUpdated)
             {
-                checkPoint.structProps = PropName.JoinValues(props.Structured.Where(a => !a.IsEmpty()).Distinct());
-                checkPoint.links = PropName.JoinValues(props.Links.Where(a => !a.IsEmpty()).Distinct());
+                if (props.Structured is not null)
+                {
+                    checkPoint.structProps = PropName.JoinValues(props.Structured.Where(a => !a.IsEmpty()).Distinct());
+                }
+
+                if (props.Links is not null)
+                {
+                    checkPoint.links = PropName.JoinValues(props.Links.Where(a => !a.IsEmpty()).Distinct());
+                }
             }
 
             await this.UpdateAsync(id, checkPoint);
