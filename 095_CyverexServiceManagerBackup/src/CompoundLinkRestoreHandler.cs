@@ -112,7 +112,7 @@ public class CompoundLinkRestoreHandler : IRestoreHandler
                 }
 
                 // These are deferred queries, so linkedItems and linkedItemIds are evaluated again
-                // on each use, until the reassignment below.
+                // on each use.
                 var linkedItems = objectLinks
                     .Select(a => a.Get("object") as GraphObject).Where(a => a != null);
 
@@ -153,13 +153,12 @@ public class CompoundLinkRestoreHandler : IRestoreHandler
                                 missingLinkedItems.Select(m => m.GetObjectName()).Distinct())),
                                 new[] { compLinkName });
 
-                // ToArray materialises the filtered list before it replaces the changed value.
-                // Only the "object" entries survive, not the wrapping link objects.
-                linkedItems = linkedItems
-                    .Where(l => !missingIds.Any(m => IdExtension.IsIdEqual(m, l.GetId())))
-                    .ToArray();
-
-                entityUpdate.ChangedProps.Set(compLinkName, linkedItems);
+                // The changed value is replaced with the wrapping link objects whose linked object
+                // is not missing.
+                entityUpdate.ChangedProps.Set(compLinkName, objectLinks
+                    .Where(a => !(a.Get("object") is GraphObject o &&
+                                  missingIds.Any(m => IdExtension.IsIdEqual(m, o.GetId()))))
+                    .ToArray());
             }
         }
     }
@@ -184,7 +183,7 @@ public class CompoundLinkRestoreHandler : IRestoreHandler
 
         var args = new Dictionary<string, object>
         {
-            {"ids", compoundIds}, {"forestId", requestPath},
+            {"ids", compoundIds}, {"forestId", forestId},
             {"properties", new[] {"id"}}, {"showDeleted", true}
         };
 
