@@ -227,11 +227,11 @@ public class CorrelationService : ICorrelationService
 
         foreach (var linkProp in left.Links)
         {
-            // A missing reverse property on the right ends the whole check, not just this
-            // property, so later link properties of the left record are never compared.
+            // A missing reverse property on the right skips only this property, so later link
+            // properties of the left record are still compared.
             if (!right.Links.TryGetValue(linkProp.Value.ReverseLink, out var targetLinkProp))
             {
-                return;
+                continue;
             }
 
             // Both directions must agree: the right side's added IDs include the left object, and
