@@ -157,7 +157,7 @@ public class DeltaPropsHandler : ILastStateHandler
         var confirmedNewValues = new List<object?>();
         if (addedValues != null && addedValues.Any())
         {
-            values = ProcessAddedGenericValues(values, addedValues, confirmedNewValues, propType.FullTypeName());
+            values = ProcessAddedGenericValues(values, addedValues, confirmedNewValues, propType?.FullTypeName()!);
         }
 
         var removedValues = GetDeltaCollectionValue(Constants.PropName.MakeCollectionRemoved(propName));
@@ -166,7 +166,7 @@ public class DeltaPropsHandler : ILastStateHandler
         {
             // Removals run after additions, so an item both added and removed in one write is
             // matched against the list that already holds the addition.
-            values = ProcessRemovedGenericValues(values, removedValues, confirmedOldValues, propType.FullTypeName());
+            values = ProcessRemovedGenericValues(values, removedValues, confirmedOldValues, propType?.FullTypeName()!);
         }
 
         var graphItemChange = new GraphChange
