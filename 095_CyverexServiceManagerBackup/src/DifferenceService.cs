@@ -300,7 +300,7 @@ namespace Cyverex.ServiceManager.Backup
             // With fromTime, items already marked deleted at or after fromTime are also
             // candidates, so deletions within the range are reported; without it only snapshots
             // not yet marked deleted are checked.
-            if (fromTime.HasValue)
+            if (fromTime.HasValue && fromTime.Value.Ticks != 0)
             {
                 filter = $"(managedSystemId eq '{escapedSystemId}') and " +
                     $"(deletedDateTime eq null or deletedDateTime ge {fromTime.Value.ToString("O")})";
