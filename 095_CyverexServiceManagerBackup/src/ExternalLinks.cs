@@ -96,20 +96,41 @@ namespace Cyverex.ServiceManager.Backup
             {
                 // Deleted and recycled objects are requested so they come back flagged instead of
                 // missing; only the properties needed to match and flag them are fetched.
-                var found = await this.LookupAdItemsAsync(
-                    parent,
-                    linkPropInfo,
-                    adLinks,
-                    true,
-                    "id",
-                    "originalId",
-                    "objectGuid",
-                    "isRecycled",
-                    "isDeleted");
+                var props = new[] { "id", "originalId", "objectGuid", "isRecycled", "isDeleted" };
+                var found = new List<GraphObject>();
+
+                try
+                {
+                    foreach (var systemGroup in adLinks.GroupBy(l => l.SystemId))
+                    {
+                        var ids = systemGroup.Select(a => a.OriginalId).ToArray();
+                        var groupFound = await this.LookupAdIdsAsync(systemGroup.Key, null, ids, true, props);
+
+                        if (groupFound.Count != ids.Length)
+                        {
+                            var forestId = (await this.requestService.TryGetAsync(
+                                new[] { GraphPath.Domains, systemGroup.Key },
+                                new[] { "forestId" },
+                                null,
+                                ExecutionFlow.Remote,
+                                true))?.Get<string>("forestId");
+
+                            var forestIds = ids.Where(a => groupFound.FindById(a, Constants.PropName.Id) == null);
+                            groupFound.AddRange(await this.LookupAdIdsAsync(null, forestId, forestIds, true, props));
+                        }
+
+                        found.AddRange(groupFound.Select(f => this.entityAdapter.AdaptEntity(f)));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    this.logger.Warn($"Failed to get AD objs by ids: {ex.Message}");
+                    return Enumerable.Empty<CachedLinkItem>();
+                }
 
                 // A cached AD link counts as deleted when the lookup returned no match for it, or
-                // returned it flagged deleted or recycled. If the lookup itself fails it yields an
-                // empty list, so every AD link is then reported as deleted.
+                // returned it flagged deleted or recycled. If the lookup itself fails, no AD link
+                // is reported as deleted.
                 return adLinks.Where(item =>
                 {
                     var match = found.FirstOrDefault(f => f.GetOriginalId().IsIdEqual(item.OriginalId));
