@@ -365,7 +365,7 @@ namespace Cyverex.ServiceManager.Backup
 
       if (storedType == actualType)
       {
-        if (stored.Equals(incoming))
+        if (Equals(stored, incoming))
         {
           return null;
         }
