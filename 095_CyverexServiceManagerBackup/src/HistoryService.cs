@@ -197,7 +197,7 @@ namespace Cyverex.ServiceManager.Backup
                     return null;
                 }
 
-                throw new NotFoundException(Errors.Backup_NoTypeHistory, entityType.FullTypeName());
+                throw new NotFoundException(Errors.Backup_NoTypeHistory, entityType?.FullTypeName());
             }
 
             // Relations declared on the shared base entity type are left out, so only
@@ -246,6 +246,9 @@ namespace Cyverex.ServiceManager.Backup
 
         private async Task<partition> FindPartitionAsync(IEdmEntityType type)
         {
+            if (type is null)
+                return null;
+
             if (!partitions.TryGetValue(type, out var result))
             {
                 var history = FindHistoryEntityType(type);
