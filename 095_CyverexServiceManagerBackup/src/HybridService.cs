@@ -180,7 +180,7 @@ namespace Cyverex.ServiceManager.Backup
 			var immutableId = officeEntity.GetOnPremImmutableId();
 			if (immutableId != null)
 			{                
-				var queryOptions = new QueryOption[] { new FilterOption("onPremisesImmutableId eq '" + immutableId + "'") };
+				var queryOptions = new QueryOption[] { new FilterOption("onPremisesImmutableId eq '" + Uri.EscapeDataString(immutableId) + "'") };
 				var directoryObject = await requestService.SearchFirstAsync(path.ToString(true), null, queryOptions);
 				if (directoryObject != null)
 				{
