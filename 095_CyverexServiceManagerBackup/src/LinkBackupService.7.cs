@@ -205,10 +205,11 @@ public partial class LinkBackupService : ILinkBackupService
                         {
                             var lastLevelTwoEntity = await lastLevelTwoState.GetAsync();
 
-                            // Back links are built for all existing states, including ones whose
-                            // forward link already existed.
+                            // Back links are built only for states whose forward link was newly
+                            // created.
                             var reversedLinks = AllocateBackLinkIds(
-                                existingStates.Select(a => a.GetId())
+                                existingStates.Where(item => newlyCreatedIds.Contains(item.GetId()))
+                                    .Select(a => a.GetId())
                                     .ToArray(),
                                 levelTwoState.LastStateId,
                                 linkedEntitySetState,
@@ -217,7 +218,7 @@ public partial class LinkBackupService : ILinkBackupService
 
                             await CreateLinksNoResultsAsync(reversedLinks, false);
 
-                            foreach (var entity in existingStates)
+                            foreach (var entity in existingStates.Where(item => newlyCreatedIds.Contains(item.GetId())))
                             {
                                 var correlated = new CorrelatedLinkChange
                                 {
