@@ -98,9 +98,11 @@ public class PartitionService : IPartitionService, IInitializationTask
             logger.Info("Partition for type " + objectType + " is missing");
 
             // Create the partition
-            return await cacheService.GetOrAddPermanentAsync(
-                "partition" + objectType,
-                () => CreatePartitionAsync(objectType));
+            var created = await CreatePartitionAsync(objectType);
+
+            CachePartition(objectType, created);
+
+            return created;
         }
         finally
         {
@@ -128,6 +130,13 @@ public class PartitionService : IPartitionService, IInitializationTask
 
         // Check cache
         result = GetCachedPartition(objectType);
+
+        // A cached base-type mapping does not count when the type's own partition is required
+        if (result != null && !basedTypeAllowed &&
+            !string.Equals(result.entityType, objectType, StringComparison.OrdinalIgnoreCase))
+        {
+            result = null;
+        }
 
         // Check based-on types
         if (result == null & basedTypeAllowed)
