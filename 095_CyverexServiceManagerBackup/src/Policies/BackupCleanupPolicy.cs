@@ -77,10 +77,8 @@ namespace Cyverex.ServiceManager.Backup.Policies
                     {
                         break;
                     }
-                    // Skip advances even though the items are deleted. The item count stays the
-                    // same when deletes fail and shrinks when they succeed, so later pages may
-                    // pass over surviving items. The loop ends only when a page comes back empty.
-                    skip += items.Count();
+                    // Skip advances only past items whose delete failed, since deleted items
+                    // leave the result set. The loop ends only when a page comes back empty.
 
                     foreach (var item in items)
                     {
@@ -92,6 +90,7 @@ namespace Cyverex.ServiceManager.Backup.Policies
                         catch (Exception e)
                         {
                             logger.Warn("Failed to delete a child " + item.GetId() + ". Path: " + path, e);
+                            skip++;
                         }
                     }
                 }
