@@ -127,9 +127,9 @@ internal sealed class HistoryRecordPolicy : Policy.Contracts.Policy
                 request.QueryOptions.Order.ThenBy == null)
             {
                 var order = request.QueryOptions.Order;
-                // The cast assumes the order expression is a single-value property access. Any
-                // other expression shape gives null here.
-                if ((order.Expression as SingleValuePropertyAccessNode).Property == eventTimeProperty)
+                // Only an order expression that is a single-value property access is checked. Any
+                // other expression shape is left as it is.
+                if (order.Expression is SingleValuePropertyAccessNode accessNode && accessNode.Property == eventTimeProperty)
                 {
                     order.TryAdd(persistentIdProperty, order.Direction);
                 }
