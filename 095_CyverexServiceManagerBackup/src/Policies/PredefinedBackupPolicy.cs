@@ -95,7 +95,7 @@ internal sealed class PredefinedBackupPolicy : Policy.Contracts.Policy
     public override async Task PostDeleteAsync(DeleteRequest request)
     {
         if (request.EntityType == tenantType
-            || request.EntityType == partitionType)
+            || request.EntityType.IsOrInheritsFrom(this.partitionType))
         {
             // The data is only present when PreDeleteAsync stored ids under this policy's Id.
             if (request.GetPolicyData(Id) is IEnumerable<string> ids)
