@@ -253,7 +253,7 @@ public class PreservedRecords : IPreservedRecords
                         }
 
                         // ShapedModelReader gets a collection of record objects
-                        return (item.Value as IEnumerable<GraphObject>);
+                        return (item.Value as IEnumerable<GraphObject>) ?? Array.Empty<GraphObject>();
                     })
                 .Where(item => item != null)
                 .Select(item => item.GetId())
