@@ -137,7 +137,7 @@ public class RecordsCollector : IRecordsCollector
             {
                 commits = await this.AddModificationAsync(backupCounters, lastStateWrite.Changes, lastStateWrite.Entity, setState, lastStateWrite.CorrelationId);
             }
-            if (commits.Any())
+            if (commits?.Any() == true)
             {
                 commitList.AddRange(commits);
             }
@@ -157,7 +157,7 @@ public class RecordsCollector : IRecordsCollector
             }
         }
         // Returns the processor result even when nothing was recorded, which may be null; the
-        // caller's Any() call relies on it being non-null.
+        // caller checks for null before calling Any().
         return propChanges;
     }
 
