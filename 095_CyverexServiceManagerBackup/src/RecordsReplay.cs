@@ -100,7 +100,7 @@ public class RecordsReplay : IRecordsReplay
             // absent.
             if (record.GetChangeType() == objectChangeType.deleted)
             {
-                object deletionTime = storedObject.Get("createdDateTime") ?? storedObject.Get("snapshotDateTime");
+                object deletionTime = record.Get("createdDateTime") ?? record.Get("snapshotDateTime");
                 storedObject.Set("deletedDateTime", deletionTime, false);
             }
             else
