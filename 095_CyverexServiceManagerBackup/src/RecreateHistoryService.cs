@@ -39,7 +39,7 @@ public class RecreateHistoryService : IRecreateHistoryService
                 entityType = lastState.GetObjectType(),
                 originalId = lastState.GetOriginalId()
             };
-            await this.requestService.CreateAsync(GraphPath.RecreateHistory, createHistory, ExecutionFlow.UnitTest);
+            await this.requestService.CreateAsync(GraphPath.RecreateHistory, createHistory);
         }
         catch (ConflictException)
         {
