@@ -202,7 +202,7 @@ namespace Cyverex.ServiceManager.Backup
                                 var syncedProp = annotationLookup.GetSyncedProperty(planItem.ObjectType, linkInfo.Property);
                                 // A synced forward link is recorded between the on-premises
                                 // sources instead of the cloud objects.
-                                if (planItem.IsHybrid && syncedProp != null)
+                                if (planItem.IsHybrid && syncedProp != null && planItem.OnPremSource != null && linkPlanItem.OnPremSource != null)
                                     planItem.OnPremSource.AddLink(linkPlanItem.OnPremSource);
                                 else
                                     planItem.AddLink(linkPlanItem);
