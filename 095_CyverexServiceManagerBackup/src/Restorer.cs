@@ -261,13 +261,12 @@ namespace Cyverex.ServiceManager.Backup {
         private async Task<IEnumerable<string>> GetTypeLinksAsync(string objectType) {
             EntityHistoryInfo historyDescriptor = await this.historyService.GetEntityInfoAsync(objectType);
 
-            // Returns null when the type has no history info; callers then enumerate null and
-            // throw. Only contained links are kept, ordered by property name so processing order
-            // is stable.
+            // Returns an empty list when the type has no history info. Only contained links are
+            // kept, ordered by property name so processing order is stable.
             IEnumerable<string> linkProperties = historyDescriptor?.Links
                 .Select(item => this.linkLookupService.GetLinkInfo(objectType, item))
                 .Where(item => item != null && item.Contained).OrderBy(item => item.Property)
-                .Select(item => item.Property).ToArray();
+                .Select(item => item.Property).ToArray() ?? Array.Empty<string>();
 
             return linkProperties;
         }
