@@ -188,6 +188,8 @@ namespace Cyverex.ServiceManager.Backup
                                                                                    patch.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.EndDateTime ) ) );
                     }
 
+                    AdjustDurationFormat( deleteRequest.Get<GraphObject>( Office365.RoleManagementPropNames.ScheduleInfo ) );
+
                     await _requestService.CreateAsync( entitySet, deleteRequest );
                 }
                 catch( Exception ex )
