@@ -262,7 +262,7 @@ public class AccountController : Controller
         }
 
         // Show login app
-        return Redirect(returnUrl);
+        return Redirect(vm.ReturnUrl);
     }
 
     [HttpPost]
@@ -329,7 +329,7 @@ public class AccountController : Controller
         {
             List<System.Security.Claims.Claim> claims = new List<System.Security.Claims.Claim>();
             // External logins always get a persistent cookie, whatever the remember-me setting.
-            // This needs RememberMeDuration to be set, because GetAuthProperties reads its Value.
+            // Without RememberMeDuration, the expiration configured in cookie middleware applies.
             AuthenticationProperties props = GetAuthProperties();
             string idp = result.Properties.Items["scheme"];
 
@@ -408,8 +408,9 @@ public class AccountController : Controller
         };
 
         // Expiry is now plus RememberMeDuration. For example, a 14-day duration signed in at 10:00
-        // UTC expires 14 days later at 10:00 UTC. Callers must make sure the duration has a value.
-        props.ExpiresUtc = DateTimeOffset.UtcNow.Add(authenticationSettings.RememberMeDuration.Value);
+        // UTC expires 14 days later at 10:00 UTC. Without a duration, cookie middleware expiration applies.
+        if (authenticationSettings.RememberMeDuration.HasValue)
+            props.ExpiresUtc = DateTimeOffset.UtcNow.Add(authenticationSettings.RememberMeDuration.Value);
         props.AllowRefresh = true;
 
         return props;
