@@ -21,7 +21,7 @@ internal static class AuthenticateResultExtension
 
     /// <summary>
     /// Both claims may be absent, which leaves ExternalId and Username null. The externalId claim
-    /// is then added with a null value.
+    /// is then not added.
     /// </summary>
     internal static Identity AadIdentity(this AuthenticateResult authenticationResult)
     {
@@ -35,7 +35,10 @@ internal static class AuthenticateResultExtension
             IdentitySource = IdentitySource.Azure,
         };
 
-        identity.Claims.Add(new Claim("externalId", identity.ExternalId));
+        if (identity.ExternalId != null)
+        {
+            identity.Claims.Add(new Claim("externalId", identity.ExternalId));
+        }
 
         if (authenticationResult.Properties.Items.ContainsKey(AccessTokenItemName))
         {
