@@ -106,9 +106,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 						commandResult.executionResult = executionResult.warning;
 					}
 
-					// Each result is matched back to its storage by id. If no storage matches,
-					// FirstOrDefault yields null and IsNetworkStorage is called on null.
-					var networkLocations = accessResult.locations.Where(r => IsNetworkStorage(storages.FirstOrDefault(a => a.GetId() == r.storageId)));
+					// Each result is matched back to its storage by id. A result that matches no
+					// storage is not counted as network storage.
+					var networkLocations = accessResult.locations.Where(r => storages.FirstOrDefault(a => a.GetId().IsIdEqual(r.storageId)) is { } s && IsNetworkStorage(s));
 					if (networkLocations.Any())
 					{
 						// If every network target failed, the step fails. If only some failed, it
@@ -137,14 +137,14 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 					// In ReplicateNetworkCloud mode the on-prem network share is mandatory, so any
 					// failure on it fails the step even when other targets succeeded.
-					if (checkRdsOnline && accessResult.locations.Any(a => a.failure != null && IsOnPremNetworkStorage(storages.FirstOrDefault(s => s.GetId() == a.storageId))))
+					if (checkRdsOnline && accessResult.locations.Any(a => a.failure != null && IsOnPremNetworkStorage(storages.FirstOrDefault(s => s.GetId().IsIdEqual(a.storageId)))))
 					{
 						commandResult.executionResult = executionResult.failure;
 					}
 
 					// When local storages are replicated to cloud, a failed cloud target fails the
 					// step.
-					if (replicateLocalToCloud && accessResult.locations.Any(a => a.failure != null && IsCloudStorage(storages.FirstOrDefault(s => s.GetId() == a.storageId))))
+					if (replicateLocalToCloud && accessResult.locations.Any(a => a.failure != null && IsCloudStorage(storages.FirstOrDefault(s => s.GetId().IsIdEqual(a.storageId)))))
 					{
 						commandResult.executionResult = executionResult.failure;
 					}
