@@ -78,7 +78,7 @@ public sealed class AlternateRestoreAction : AgentAction
                     domainSid = backupInfoResult?.domainSid,
                     netBiosDomainName = backupInfoResult?.netBiosDomainName,
                     siteName = dcToRecover?.SiteName,
-                    dsaDn = $"CN=NTDS Settings,{dcToRecover.ServerDistinguishedName}",
+                    dsaDn = dcToRecover != null ? $"CN=NTDS Settings,{dcToRecover.ServerDistinguishedName}" : null,
                     skipCRC32Check = true,
                     passphrase = accessBackup.passphrase
                 });
