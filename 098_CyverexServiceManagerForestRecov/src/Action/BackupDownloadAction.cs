@@ -316,10 +316,13 @@ public sealed class BackupDownloadAction : AgentAction
                 // The latest access-backup result is rewritten to point at the local copy, so
                 // later steps read from local storage rather than the original location.
                 var lastResult = context.JobContext.GetActionResults<accessBackupActionResult>().LastOrDefault();
-                lastResult.backupFile = backupSet.location;
-                lastResult.backup = backupSet?.ToSoftLink();
-                lastResult.storageId = targetLocation.storageId;
-                lastResult.resolvedFilePaths = new[] { backupSet.location };
+                if (lastResult != null)
+                {
+                    lastResult.backupFile = backupSet.location;
+                    lastResult.backup = backupSet?.ToSoftLink();
+                    lastResult.storageId = targetLocation.storageId;
+                    lastResult.resolvedFilePaths = new[] { backupSet.location };
+                }
                 // Metadata is cleared from the returned set to keep the action result small. This
                 // happens after registration has already used it.
                 backupSet.metadata = null;
