@@ -130,31 +130,39 @@ public sealed class InstallActiveDirectoryAction : DCPromoBaseAction
                 var backupSet = await RequestService.TryGetAsync<ServiceManager.Schema.Contracts.Models.StorageManagement.backupSet>(GraphPath.Build(GraphPath.BackupSets, backupId));
 
                 // Finds the target among the controllers in the backup by a case-insensitive name
-                // match, and the result is used without a null check when building the DSA name.
+                // match, and a missing match is reported instead of building the DSA name.
                 var domainController = backupMetadata.GetForestFromBackup(backupSet).Domains
                     .SelectMany(d => d.Controllers)
                     .FirstOrDefault(dc => dc.Name.Equals(actionConfig.actionTarget.objectName, StringComparison.OrdinalIgnoreCase));
 
-                // Keeps only the first label of the target name, so "dc1.corp.example" gives
-                // "dc1".
-                var computerName = actionConfig.actionTarget.objectName.Split('.').FirstOrDefault();
-
-                var validateRestoreCommand = new validateRestoreCommand
+                if (domainController is null)
                 {
-                    backupPath = backupPaths?.FirstOrDefault(),
-                    alternateBackupPath = backupPaths?.Skip(1).ToArray(),
-                    targetDBDirPath = actionConfig.databasePath,
-                    targetLogDirPath = actionConfig.logPath,
-                    targetSysvolPath = actionConfig.sYSVOLPath,
-                    skipCRC32Check = true,
-                    dsaDn = $"CN=NTDS Settings,{domainController.ServerDistinguishedName}",
-                    computerName = computerName,
-                    passphrase = accessBackup.passphrase
-                };
+                    await ReportVerificationAsync(
+                        context, severity.error, Errors.Forest_ControllerNotFound, actionConfig.actionTarget.objectName);
+                }
+                else
+                {
+                    // Keeps only the first label of the target name, so "dc1.corp.example" gives
+                    // "dc1".
+                    var computerName = actionConfig.actionTarget.objectName.Split('.').FirstOrDefault();
 
-                var commandResult = await ExecuteCommandAsync<agentActionResult>(context, validateRestoreCommand);
+                    var validateRestoreCommand = new validateRestoreCommand
+                    {
+                        backupPath = backupPaths?.FirstOrDefault(),
+                        alternateBackupPath = backupPaths?.Skip(1).ToArray(),
+                        targetDBDirPath = actionConfig.databasePath,
+                        targetLogDirPath = actionConfig.logPath,
+                        targetSysvolPath = actionConfig.sYSVOLPath,
+                        skipCRC32Check = true,
+                        dsaDn = $"CN=NTDS Settings,{domainController.ServerDistinguishedName}",
+                        computerName = computerName,
+                        passphrase = accessBackup.passphrase
+                    };
 
-                await ReportVerificationCommandResultAsync(context, commandResult.commandResult);
+                    var commandResult = await ExecuteCommandAsync<agentActionResult>(context, validateRestoreCommand);
+
+                    await ReportVerificationCommandResultAsync(context, commandResult.commandResult);
+                }
             }
 
             // The isolation check runs only when a workflow is found for the configured ID.
