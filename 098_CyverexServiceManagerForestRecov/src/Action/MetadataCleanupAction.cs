@@ -39,7 +39,10 @@ public sealed class MetadataCleanupAction : AgentAction
 
         // Joins the configured names with those the workflow reports, dropping exact duplicates
         // only, so names that differ in case stay separate.
-        dcs = dcs.Concat(await workflow.GetRemovedControllersAsync()).Distinct().ToArray();
+        if (workflow != null)
+        {
+            dcs = dcs.Concat(await workflow.GetRemovedControllersAsync()).Distinct().ToArray();
+        }
 
         Logger.Info($"Starting the metadata cleanup action. Job: {context.JobContext.JobInstanceId} Action: {context.ActionId} DCs: {string.Join(", ", dcs ?? System.Array.Empty<string>())}");
 
