@@ -50,6 +50,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             
             this.Logger.Info($"Starting the network adapter config action. Job: {context.JobContext.JobInstanceId} Action: {context.ActionId}");
             
+            var dnsServerAddresses = actionConfig.dnsClientServerAddresses;
             var dnsServer = actionConfig.dnsClientServerAddresses?.FirstOrDefault();
             // Only the first configured address decides whether one is set. A list that is null,
             // empty, or starts with an empty entry counts as unconfigured and falls back to the
@@ -70,6 +71,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
                         if (!string.IsNullOrEmpty(dnsServer))
                         {
+                            dnsServerAddresses = new[] { dnsServer };
                             this.Logger.Info($"Auto selected network adapter address: {dnsServer} Target: {currentWorkflow.Target.ControllerNetbiosName}");
                         }
                     }
@@ -93,11 +95,11 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             }
 
             await context.Messages.ReportAsync(actionConfig.managedHost, Messages.Forest_UpdatingDNSClientAddresses,
-                actionConfig?.dnsClientServerAddresses.JoinValues()).ConfigureAwait(false);
+                dnsServerAddresses.JoinValues()).ConfigureAwait(false);
                 
 
             var command = new networkAdapterCommand {
-                dnsServerIpAddresses = actionConfig.dnsClientServerAddresses
+                dnsServerIpAddresses = dnsServerAddresses
             };
 
             var result = await this.ExecuteCommandAsync<agentActionResult>(context, command);
