@@ -32,7 +32,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
         {
             var command = await GetCommandAsync(context);
 
-            Logger.Debug(command.Dump() ?? "");
+            Logger.Debug($"Command: {command.name}");
 
             var result = await ExecuteCommandAsync<dcPromoActionResult>(context, command);
 

@@ -122,7 +122,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             installControllerCommand.installDns = actionConfig.installDnsServer;
             installControllerCommand.replicationSourceDC = replicationPartner;
             installControllerCommand.siteName = actionConfig.siteName;
-            Logger.Debug($"{installControllerCommand.Dump()}");
+            Logger.Debug($"Domain: {installControllerCommand.dnsDomainName} User: {installControllerCommand.adminUserName} Partner: {installControllerCommand.replicationSourceDC} Site: {installControllerCommand.siteName} GC: {installControllerCommand.globalCatalog} DNS: {installControllerCommand.installDns} DB: {installControllerCommand.targetDBDirPath} Log: {installControllerCommand.targetLogDirPath} SYSVOL: {installControllerCommand.targetSysvolPath}");
             return await ExecuteCommandAsync<agentActionResult>(context, installControllerCommand);
         }
 
