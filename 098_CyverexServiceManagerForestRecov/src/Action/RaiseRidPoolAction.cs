@@ -37,8 +37,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
             var command = new raiseRidPoolCommand() { ridIncrementValue = actionConfig.ridIncrementValue };
 
-            // The command result is read as an authoritative-restore action result.
-            return await ExecuteCommandAsync<authoritativeRestoreActionResult>(context, command);
+            // The command result is read as a plain agent action result.
+            return await ExecuteCommandAsync<agentActionResult>(context, command);
         }
     }
 }
