@@ -104,9 +104,9 @@ public sealed class StandbyForestRecoveryCompletionAction(
                 await standbySites.TryDeleteSiteAsync(site, context.Messages);
             }
 
-            context.JobContext.CompletedActions.Select(a => a.ExecutionResult).ConsolidateResults();
+            var consolidatedResult = context.JobContext.CompletedActions.Select(a => a.ExecutionResult).ConsolidateResults();
 
-            return context.AllocateResult<commonActionResult>(executionResult.success);
+            return context.AllocateResult<commonActionResult>(consolidatedResult);
         }
         catch (Exception err)
         {
