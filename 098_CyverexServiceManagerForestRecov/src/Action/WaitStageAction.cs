@@ -75,6 +75,10 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                         break;
                     }
                 }
+                else
+                {
+                    break;
+                }
 
                 // Polls once a second. Cancelling the job token ends the wait with an exception,
                 // not a result.
