@@ -436,7 +436,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
         {
             var vmImageMap = _vmImageMapperFactory.CreateInstance(azure, region, cancellationToken);
             var descriptors = new List<VMDescriptor>();
-            foreach (var vmConfig in vmConfigs)
+            foreach (var vmConfig in vmConfigs ?? Enumerable.Empty<azureVirtualMachine>())
             {
                 // A previous internal address is reused only if it still falls inside the new
                 // default subnet. Otherwise the VM gets a dynamic address and the descriptor's
