@@ -174,9 +174,8 @@ public class BackupMetadata : IBackupMetadata
         }
 
         // Plain metadata takes precedence; compressed metadata is read only when the plain text is
-        // null. An empty plain string with compressed data present falls through to deserializing
-        // the empty string.
-        if (backup.metadata == null &&
+        // null or empty.
+        if (string.IsNullOrEmpty(backup.metadata) &&
             backup.compressedMetadata != null)
         {
             //uncompress metadata
