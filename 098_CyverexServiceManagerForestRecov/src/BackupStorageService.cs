@@ -493,7 +493,10 @@ public class BackupStorageService : IBackupStorageService
             string basePath = "Z:\\zzz";
             if (!storagePath.StartsWith("\\") && !storagePath.StartsWith("/"))
                 basePath += "\\";
-            return Path.GetFullPath(storagePath, basePath)[basePath.Length..];
+            string fullPath = Path.GetFullPath(storagePath, basePath);
+            return basePath.EndsWith("\\")
+                ? fullPath[basePath.Length..]
+                : fullPath[Path.GetPathRoot(basePath).TrimEnd('\\').Length..];
         }
         catch (Exception)
         {
