@@ -335,9 +335,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
             {
                 var sites = await _requestService.SearchAllAsync(GraphPath.RecoverySites, filter: new[]
        {
-                    new FilterOption($"subscription/id eq {managedSubscription.Get<int>("id")} and resourceGroup eq '{UriHelper.EscapeValue(resourceGroup)}'"),
-                    new SelectOption(ShortTerms.ObjectFullname)
-                });
+                    new FilterOption($"subscription/id eq {managedSubscription.Get<int>("id")} and resourceGroup eq '{UriHelper.EscapeValue(resourceGroup)}'")
+                }, select: new[] { ShortTerms.ObjectFullname });
 
                 if (sites.Any())
                 {
