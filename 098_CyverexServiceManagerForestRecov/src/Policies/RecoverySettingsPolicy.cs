@@ -193,7 +193,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
         {
             IRequestPath settingsPath = request.Path.RemoveLastSegment();
             forestRecoveryDCSettings settings = await requestService.GetAsync<forestRecoveryDCSettings>(settingsPath.ToString(true));
-            backupSet backup = await requestService.GetAsync<backupSet>(request.LinkPath.ToString(true), new[] { "objectName", nameof(backupSet.hostId), nameof(backupSet.hostName), nameof(backupSet.backupDateTime), nameof(backupSet.osVersion), nameof(backupSet.isEncrypted), nameof(backupSet.passphrase) });
+            backupSet backup = await requestService.GetAsync<backupSet>(request.LinkPath.ToString(true), new[] { "objectName", nameof(backupSet.hostId), nameof(backupSet.hostName), nameof(backupSet.domainName), nameof(backupSet.backupDateTime), nameof(backupSet.osVersion), nameof(backupSet.size), nameof(backupSet.isEncrypted), nameof(backupSet.passphrase) });
             // In-place restore must use a backup of the same controller; other methods only
             // require the same domain.
             if (settings.recoveryMethod == controllerRecoveryMethod.restoreFromBackup)
