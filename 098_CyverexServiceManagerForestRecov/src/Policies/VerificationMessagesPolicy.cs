@@ -100,10 +100,11 @@ namespace Cyverex.ServiceManager.ForestRecovery.Policies
                     // id.
                     request.SetHandlerId(Id);
                     var parentPath = request.Path.RemoveLastSegment();
-                    // Only these three fields are requested, yet settings.id is used in the filter
+                    // Only these four fields are requested; settings.id is used in the filter
                     // below.
                     var settings = await requestService.GetAsync<dCJobSettings>(parentPath.ToString(true), new[]
                     {
+                        nameof(dCJobSettings.id),
                         nameof(dCJobSettings.lastVerificationPath),
                         nameof(dCJobSettings.jobId),
                         nameof(dCJobSettings.name)
