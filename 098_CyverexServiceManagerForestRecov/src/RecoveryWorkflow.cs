@@ -454,7 +454,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                 var domainWide = FsmoRoleNames.DomainWide;
                 foreach (var domainRole in domainWide)
                 {
-                    if (!domainReady.Any(a => a.Item.FsmoRoles.Contains(domainRole)))
+                    if (!domainReady.Any(a => a.Item.FsmoRoles?.Contains(domainRole) == true))
                     {
                         roles.Add(domainRole);
                     }
@@ -470,7 +470,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                     {
                         // Forest-wide roles are checked across all ready controllers in every
                         // domain, not only the root domain.
-                        if (!ready.Any(a => a.Item.FsmoRoles.Contains(forestRole)))
+                        if (!ready.Any(a => a.Item.FsmoRoles?.Contains(forestRole) == true))
                         {
                             roles.Add(forestRole);
                         }
