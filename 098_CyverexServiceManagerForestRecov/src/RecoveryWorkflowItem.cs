@@ -265,7 +265,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
 
                     //completed if every action of the stage has a result
                     var lastStage =
-                        actionsArray.GroupBy(a => actionStages[a])
+                        actionsArray.Where(a => actionStages.ContainsKey(a)).GroupBy(a => actionStages[a])
                             .Where(a => a.All(c => c.executionResult != executionResult.none))
                             .OrderBy(a => a.Max(c => c.stoppedDateTime))
                             .LastOrDefault();
