@@ -41,10 +41,10 @@ namespace Cyverex.ServiceManager.ForestRecovery
     public class VMDescriptor
     {
         /// <summary>
-        /// This is the System.Text.Json attribute given a Newtonsoft converter type; Newtonsoft
-        /// serialization does not read it.
+        /// Both Newtonsoft and System.Text.Json serialization write this enum by name.
         /// </summary>
-        [System.Text.Json.Serialization.JsonConverter(typeof(StringEnumConverter))]
+        [JsonConverter(typeof(StringEnumConverter))]
+        [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
         public enum IPAllocationMethod
         {
             Static,
