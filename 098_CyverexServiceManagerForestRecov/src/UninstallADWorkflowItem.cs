@@ -34,10 +34,9 @@ namespace Cyverex.ServiceManager.ForestRecovery
             // VerifyAsync, not here.
             rp.Set(nameof(settings.domainUserName), settings.domainUserName, false);
             rp.Set(nameof(settings.domainUserPassword), settings.domainUserPassword, false);
-            // Only the controller's own password is written here. Verification also accepts the
-            // plan password as a fallback, so a plan-only password passes the check but is never
-            // handed to the executor.
-            rp.Set(nameof(settings.dSRMPassword), settings.dSRMPassword, false);
+            // The controller's own password is written here, falling back to the plan password
+            // in the same way as verification does.
+            rp.Set(nameof(settings.dSRMPassword), settings.dSRMPassword ?? workflow.Plan?.dSRMPassword, false);
         }
 
         public override async Task VerifyAsync(IJobActionContext context)
