@@ -33,7 +33,7 @@ namespace Cyverex.ServiceManager.Statistics.Contracts
                 if (existing is not null)
                     existing.Add(counter);
                 else
-                    items.Add(counter);
+                    items.Add(counter.Clone<performanceCounterData>());
             }
 
             // Sorted by the counter type's text name, then by longest total processing time first.
