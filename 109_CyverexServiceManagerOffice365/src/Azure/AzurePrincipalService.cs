@@ -52,9 +52,12 @@ namespace Cyverex.ServiceManager.Office365.Azure
             }
 
             // A null type searches every known type; any other value is passed through as given.
-            var found = type == null ?
-                await this.LookupAsync(tenantId, id) :
-                await this.LookupByTypeAsync(tenantId, id, type);
+            if (type == null)
+            {
+                return await this.LookupAsync(tenantId, id);
+            }
+
+            var found = await this.LookupByTypeAsync(tenantId, id, type);
 
             // The caller's type is kept on the result even if nothing was found.
             return this.ConvertPrincipal(found, id, type);
@@ -82,9 +85,8 @@ namespace Cyverex.ServiceManager.Office365.Azure
 
         private async Task<GraphObject> LookupByTypeAsync(string tenantId, string id, string type)
         {
-            // The key holds tenant and id but not the type, so whichever type is cached first for
-            // an id is returned for every type asked for within the hour.
-            var key = string.Join("_", "AzP", tenantId, id);
+            // The key holds tenant, type and id, so each type is cached separately for an id.
+            var key = string.Join("_", "AzP", tenantId, type, id);
             var exp = TimeSpan.FromHours(1);
 
             // Absolute expiry: an entry is dropped one hour after it is added, however often it is
@@ -93,8 +95,8 @@ namespace Cyverex.ServiceManager.Office365.Azure
             {
                 GraphObject found = null;
 
-                // A type outside the three known ones yields null, which is then cached under the
-                // shared key.
+                // A type outside the three known ones yields null, which is then cached under its
+                // key.
                 if (type == AzurePrincipalType.User)
                 {
                     found = await this.LookupUserAsync(tenantId, id);
