@@ -184,11 +184,13 @@ namespace Cyverex.ServiceManager.Office365
             catch (Exception ex)
             {
                 logger.Warn("Unable to retrieve missing permissions.", ex);
+
+                result.MissingPermissions ??= defaultPermissions;
             }
 
             // If the check threw before finishing, this still returns the full required set stored
-            // earlier. An empty array comes back only when the authenticated user could not be
-            // obtained.
+            // earlier. When the client or authenticated user could not be obtained, the full
+            // default set is returned.
             return result?.MissingPermissions ?? Array.Empty<appPermission>();
         }
 
