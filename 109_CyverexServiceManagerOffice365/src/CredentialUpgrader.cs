@@ -71,10 +71,11 @@ namespace Cyverex.ServiceManager.Office365
                         catch (Exception e)
                         {
                             this.logger.Error($"Failed to grant permissions for tenant {tenant}", e);
+                            continue;
                         }
 
-                        // The delete runs even when granting permissions failed, since that error
-                        // is caught and only logged.
+                        // The delete runs only when granting and checking permissions succeeded;
+                        // otherwise the tenant keeps its Exchange credential.
                         try
                         {
                             await this.requestService.TryDeleteAsync(exoCreds.objectPath);
