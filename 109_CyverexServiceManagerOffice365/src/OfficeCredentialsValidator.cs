@@ -488,8 +488,8 @@ namespace Cyverex.ServiceManager.Office365
         }
 
         /// <summary>
-        /// With no token, nothing is recorded. Exceptions from the checker are only logged and do
-        /// not become messages.
+        /// With no token, nothing is recorded. Exceptions from the checker are logged and become
+        /// error messages.
         /// </summary>
         private async Task<AuthenticatedExoUser?> ValidateExoConnectionAsync(
             ValidationContext context)
@@ -550,6 +550,12 @@ namespace Cyverex.ServiceManager.Office365
             catch (Exception e)
             {
                 logger.Warn("Cred365: EXO validatation failed", e);
+                context.AddMessageItem(
+                    string.Format(
+                        Messages.Creds_ExoValidationFailed,
+                        credentialType.exchangeOnline.ToDisplayName(),
+                        e.Message),
+                    severity.error);
             }
             return null;
         }
