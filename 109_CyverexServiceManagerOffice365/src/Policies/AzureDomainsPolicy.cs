@@ -97,9 +97,9 @@ internal sealed class AzureDomainsPolicy : Policy.Contracts.Policy
     public async override Task PreDeleteAsync(DeleteRequest request)
     {
         string domainPath = request.Path.ToString(true);
-        // When the lookup fails, GetFederationConfigsAsync returns an empty array, so the delete
-        // goes ahead without removing any configuration.
-        GraphObject[] fedConfigs = await GetFederationConfigsAsync(domainPath);
+        // When the lookup fails, GetFederationConfigsAsync rethrows, so the delete does not go
+        // ahead with configurations left behind.
+        GraphObject[] fedConfigs = await GetFederationConfigsAsync(domainPath, true);
         foreach (GraphObject fedConfig in fedConfigs!)
         {
             await DeleteFederationConfigAsync(domainPath, fedConfig.GetId());
@@ -219,9 +219,9 @@ internal sealed class AzureDomainsPolicy : Policy.Contracts.Policy
     private async Task UpdateFederationAsync(Request request, IEnumerable<GraphObject> fedConfigs)
     {
         string domainPath = request.Path.ToString(true);
-        // This is a second read from the same path as domainPath. If the read fails, the result is
-        // empty and every requested configuration is treated as new.
-        GraphObject[] existingConfigs = await GetFederationConfigsAsync(request.Path.ToString(true));
+        // This is a second read from the same path as domainPath. If the read fails, the exception
+        // propagates and no configuration is changed.
+        GraphObject[] existingConfigs = await GetFederationConfigsAsync(request.Path.ToString(true), true);
 
         // Delete
         foreach (GraphObject existingConfig in existingConfigs!)
@@ -331,7 +331,7 @@ internal sealed class AzureDomainsPolicy : Policy.Contracts.Policy
         return created;
     }
 
-    private async Task<GraphObject[]> GetFederationConfigsAsync(string domainPath)
+    private async Task<GraphObject[]> GetFederationConfigsAsync(string domainPath, bool rethrow = false)
     {
         try
         {
@@ -345,10 +345,14 @@ internal sealed class AzureDomainsPolicy : Policy.Contracts.Policy
         catch (Exception ex)
         {
             logger.Warn($"Failed to retrieve federation configs {domainPath}", ex);
+            if (rethrow)
+            {
+                throw;
+            }
         }
 
-        // Any lookup failure is logged and turned into an empty array, so callers cannot tell "no
-        // configurations" apart from "lookup failed".
+        // A lookup failure is logged; the delete and modify paths rethrow it, while reads get an
+        // empty array.
         return Array.Empty<GraphObject>();
     }
 
