@@ -97,9 +97,9 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
             // Only role definitions whose id ends with the tenant's admin role id are added to the
             // assignments. adminRole can be null when no definition with that name exists, and
-            // EndsWith throws on a null argument, so this step then fails the whole search.
+            // then no definition is added.
             result = result.Concat(
-                azureDefs.Where(role => role.id.EndsWith(adminRole))
+                azureDefs.Where(role => adminRole is not null && role.id.EndsWith(adminRole))
                 .Select(role => (AzureEntity)role));
 
             await this.ProcessSearchResultAsync(request, result);
@@ -134,10 +134,9 @@ namespace Cyverex.ServiceManager.Office365.Policies
             await base.PreCreateAsync(request);
 
             var tenantId = (string)request.Entity.Get(SchemaConstants.TenantId);
-            // Creation runs for role assignment types and also for tenant types. The role
+            // Creation runs for role assignment types only, never for tenant types. The role
             // definition id and principal id are always read through the role assignment schema.
-            if (TypeExtensions.IsKindOf(request.EntityType, this.roleType) ||
-                TypeExtensions.IsKindOf(request.EntityType, this.tenantType))
+            if (TypeExtensions.IsKindOf(request.EntityType, this.roleType))
             {
                 // Create the role assignment
                 var client = await azureClientFactory.GetClientAsync(tenantId);
@@ -158,7 +157,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             var client = await azureClientFactory.GetClientAsync(request.Id);
 
             // Remove the role assignment
-            await Task.Run(() => client.DeleteRoleAssignment(request.Key));
+            await Task.Run(() => client.DeleteRoleAssignment(this.entityConverter.DecodeId(request.Key)));
         }
 
         /// <inheritdoc/>
