@@ -627,15 +627,15 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             {
                 //check if it's built-in
                 bool isBuiltIn = systemStrength.Get<string>("policyType", null).Is("builtin");
-                // Builtin strengths get no id here: the container keeps no authenticationStrength
-                // object and no id property is set for them.
+                // Builtin strengths keep the operator as is, but their id is still set.
                 if (!isBuiltIn)
                 {
                     // We need to have "And" operator for grantControl
                     EnforceAndOperator(controls);
-                    controls.Set(CAPNativeGrantControls.Id,
-                                 systemStrength.GetId());
                 }
+
+                controls.Set(CAPNativeGrantControls.Id,
+                             systemStrength.GetId());
             }
             else
             {
@@ -652,10 +652,13 @@ internal sealed partial class ConditionalAccessPolicy : Policy
         }
         else
         {
+            var existingStrengthId = controls.Get<GraphObject>("authenticationStrength")?.GetId();
             RemoveStrengthProperty();
-            // If the flattened property was never set, any native strength is cleared so the
-            // stored one does not linger.
-            controls.Set(CAPNativeGrantControls.Id, null, true);
+            // If the flattened property was never set, an existing native strength is kept by id.
+            if (existingStrengthId is not null)
+            {
+                controls.Set(CAPNativeGrantControls.Id, existingStrengthId);
+            }
         }
     }
 
@@ -2297,8 +2300,9 @@ internal sealed partial class ConditionalAccessPolicy : Policy
     }
 
     /// <summary>
-    /// Reading any flattened property needs the native "conditions" object, so it is added to an
-    /// explicit selection. An empty selection already returns defaults.
+    /// Reading any flattened property needs the native "conditions", "grantControls" and
+    /// "sessionControls" objects, so they are added to an explicit selection. An empty selection
+    /// already returns defaults.
     /// </summary>
     private void HandleSelection(ReadRequest request)
     {
@@ -2306,6 +2310,8 @@ internal sealed partial class ConditionalAccessPolicy : Policy
             request.Attributes.IsDefaultOrSelectedAnyOf(handledProps))
         {
             request.Attributes.AddSelected("conditions");
+            request.Attributes.AddSelected("grantControls");
+            request.Attributes.AddSelected("sessionControls");
         }
     }
 
