@@ -20,7 +20,7 @@ internal partial class DiffComparer<T> : IEqualityComparer<T>, IComparatorFilter
   public DiffComparer(IGraphComparator graphComparator, params string[] keyNames)
   {
     _graphComparator = graphComparator;
-    _keyNames = keyNames;
+    _keyNames = keyNames?.Length > 0 ? keyNames : null;
   }
 
   public DiffComparer(IGraphComparator graphComparator, Func<T, object> getKey)
