@@ -15,7 +15,8 @@ internal class KeyComparer<T> : IEqualityComparer<T> where T : GraphObject
 
   public KeyComparer(params string[] keyNames)
   {
-    _keyNames = keyNames;
+    if (keyNames.Length > 0)
+      _keyNames = keyNames;
   }
 
   public KeyComparer(Func<T, object> getKey)
