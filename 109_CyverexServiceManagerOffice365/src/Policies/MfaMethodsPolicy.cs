@@ -242,14 +242,16 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
 
         // The second IsMfaUpdateRequest check repeats the one above. What matters here is whether
         // PreCreateAsync stored va_authenticationMethods as policy data.
-        if (request.GetPolicyData(Id) is not GraphObject reqEntity ||
+        if (request.GetPolicyData(Id) is not object methods ||
             !IsMfaUpdateRequest(request))
         {
             return; //Not updating
         }
 
+        var reqEntity = new GraphObject();
+        reqEntity.Set("va_authenticationMethods", methods);
         var tenantId = request.Path.GetTenantId();
-        var userId = reqEntity.GetId();
+        var userId = request.Item.GetId();
 
         await UpdateMfaAsync(tenantId, userId, reqEntity, request);
     }
