@@ -264,8 +264,19 @@ namespace Cyverex.ServiceManager.Office365.Policies
                 {
                     logger.Warn("MFA: unable to read Azure user " + userId);
                 }
-                // nativeMethods is always null here; the status comes only from the Azure user,
-                // and it is Undefined when that read failed.
+                else if (azureUser.Get<GraphObject>("strongAuthenticationDetail") == null)
+                {
+                    try
+                    {
+                        nativeMethods = await GetMfaMethodsAsync(tenantId, userId);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Warn($"Failed to retrieve auth methods of '{userId}'", ex);
+                    }
+                }
+                // Methods are read only when the Azure user has no auth details; the status is
+                // Undefined when the Azure user read failed.
                 var mfaStatus = GetMfaStatus(nativeMethods, azureUser);
                 if (mfaStatus != strongAuthenticationStatus.undefined)
                 {
