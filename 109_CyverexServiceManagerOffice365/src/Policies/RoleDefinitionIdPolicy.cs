@@ -37,8 +37,8 @@ internal sealed class RoleDefinitionIdPolicy(IRolePathTranslatorHandler pathTran
     private async Task AdjustIdAsync(GraphObject item, IRequestPath requestPath)
     {
         // Every object the provider returns is typed by the schema (the current GraphObject has
-        // no dynamic form), so each one is rewritten; a null item would throw here, which matters
-        // when roleDefinition was not returned in an expanded result.
+        // no dynamic form), so each one is rewritten; a null item would throw here, so callers
+        // skip a roleDefinition that an expanded result did not return.
         var id = item.GetId();
         // The tenant id is taken from the request path.
         var tenantId = requestPath.GetTenantId();
@@ -103,7 +103,11 @@ internal sealed class RoleDefinitionIdPolicy(IRolePathTranslatorHandler pathTran
                 var items = await reader.ToListAsync().ConfigureAwait(false);
                 foreach (var item in items)
                 {
-                    await AdjustIdAsync(item.Get<GraphObject>("roleDefinition", default), request.Path).ConfigureAwait(false);
+                    var roleDefinition = item.Get<GraphObject>("roleDefinition", default);
+                    if (roleDefinition != null)
+                    {
+                        await AdjustIdAsync(roleDefinition, request.Path).ConfigureAwait(false);
+                    }
                 }
 
                 request.SetResult(new CollectionSearchResultsEnumerator(items, reader.GetNextLink(), reader.GetDeltaLink()));
@@ -126,7 +130,11 @@ internal sealed class RoleDefinitionIdPolicy(IRolePathTranslatorHandler pathTran
 
             if (request.Attributes.IsExpanded("roleDefinition"))
             {
-                await AdjustIdAsync(request.GetResponse().Item.Get<GraphObject>("roleDefinition", default), request.Path).ConfigureAwait(false);
+                var roleDefinition = request.GetResponse().Item.Get<GraphObject>("roleDefinition", default);
+                if (roleDefinition != null)
+                {
+                    await AdjustIdAsync(roleDefinition, request.Path).ConfigureAwait(false);
+                }
             }
         }
     }
