@@ -367,6 +367,13 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     }
 
                     var tenant = await GetCredentialsTenantAsync(credentialsId);
+                    if (tenant == null)
+                    {
+                        var path = request.Path.RemoveLastSegment();
+                        logger.WarnFormat("Tenant not found. Path: {0}", path);
+
+                        throw new ObjectNotFoundException(path);
+                    }
 
                     var endpoint = serviceEndpoints.GetEndpointByCredential(credType);
 
@@ -401,6 +408,13 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     }
 
                     var tenant = await GetCredentialsTenantAsync(credentialsId);
+                    if (tenant == null)
+                    {
+                        var path = request.Path.RemoveLastSegment();
+                        logger.WarnFormat("Tenant not found. Path: {0}", path);
+
+                        throw new ObjectNotFoundException(path);
+                    }
 
                     // Polling needs the parameters. The device code and scope may still be null if
                     // they are missing or are not strings.
@@ -445,6 +459,13 @@ namespace Cyverex.ServiceManager.Office365.Policies
                     }
 
                     var tenant = await GetCredentialsTenantAsync(credentialsId);
+                    if (tenant == null)
+                    {
+                        var path = request.Path.RemoveLastSegment();
+                        logger.WarnFormat("Tenant not found. Path: {0}", path);
+
+                        throw new ObjectNotFoundException(path);
+                    }
 
                     request.SetResult(await ExecuteCheckAsync(credentials, tenant.GetId()));
                 }
