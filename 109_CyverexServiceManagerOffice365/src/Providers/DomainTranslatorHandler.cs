@@ -65,10 +65,15 @@ namespace Cyverex.ServiceManager.Office365.Providers
             if (select?.Values != null)
             {
                 // The directory has no separate name field, so a selected name is swapped for id;
-                // it is left as is when id is already selected.
-                if (select.Values.Any(c => c.Is("name")) && !select.Values.Any(c => c.Is("id")))
+                // it is only dropped when id is already selected.
+                if (select.Values.Any(c => c.Is("name")))
                 {
-                    select.Values = select.Values.Where(c => !c.Is("name")).Append("id").ToArray();
+                    var hasId = select.Values.Any(c => c.Is("id"));
+                    select.Values = select.Values.Where(c => !c.Is("name")).ToArray();
+                    if (!hasId)
+                    {
+                        select.Values = select.Values.Append("id").ToArray();
+                    }
                 }
             }
             return opts;
