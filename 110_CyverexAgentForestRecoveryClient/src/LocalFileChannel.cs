@@ -37,9 +37,8 @@ namespace Cyverex.Agent.ForestRecovery.Client
       Directory.CreateDirectory(DropDirPath);
       Cyverex.Agent.ForestRecovery.Contracts.Command? result = null;
 
-      // Picks one json file per call, in whatever order the file system returns them.
-      var file = Directory.EnumerateFiles(DropDirPath, "*.json").FirstOrDefault();
-      if (file != null)
+      // Picks the first readable json file per call, in whatever order the file system returns them.
+      foreach (var file in Directory.EnumerateFiles(DropDirPath, "*.json"))
       {
         try
         {
@@ -61,6 +60,10 @@ namespace Cyverex.Agent.ForestRecovery.Client
           // An unreadable or invalid file is logged and left in place, so it may be picked up
           // again on the next poll.
           _log.Warn("Cannot read file " + file, ex);
+        }
+        if (result != null)
+        {
+          break;
         }
       }
 
