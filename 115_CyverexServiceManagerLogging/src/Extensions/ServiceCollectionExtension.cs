@@ -63,7 +63,8 @@ namespace Cyverex.ServiceManager.Logging.Extensions
             if (!LoggerManager.RepositorySelector.ExistsRepository(LoggerSettings.Repository))
                 LoggerManager.RepositorySelector.CreateRepository(LoggerSettings.Repository, null);
             var log = LogManager.GetLogger(LoggerSettings.Repository, LoggerSettings.DefaultName);
-            log.ConfigureLog4Net(settings);
+            if (settings != null)
+                log.ConfigureLog4Net(settings);
             return services.AddSingleton<ILog>(log);
         }
     }
