@@ -113,8 +113,8 @@ namespace Cyverex.ServiceManager.Retention
                 // rules.
                 try
                 {
-                    // Cancellation is checked between rules; the resulting exception is caught
-                    // below and reported as a rule failure, and the loop goes on to the next rule.
+                    // Cancellation is checked between rules; the resulting exception stops the
+                    // loop and propagates to the caller.
                     context.CancellationToken.ThrowIfCancellationRequested();
 
                     await context.Messages.LogEventAsync(null, null, EventLogId.ProcessingRetentionRule, null, null, rule.name);
@@ -133,6 +133,10 @@ namespace Cyverex.ServiceManager.Retention
                             logger.Info($"Deleted {displayName} count: {item.DeletedCount}");
                         }
                     }
+                }
+                catch (OperationCanceledException) when (context.CancellationToken.IsCancellationRequested)
+                {
+                    throw;
                 }
                 catch (Exception e)
                 {
