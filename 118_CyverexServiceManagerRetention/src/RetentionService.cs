@@ -182,9 +182,10 @@ namespace Cyverex.ServiceManager.Retention
                 foreach (var group in groups)
                 {
                     // Single quotes inside the group value are doubled to escape them as an OData
-                    // string literal. A null group value produces "eq ''", which matches empty
-                    // strings, not nulls.
-                    var fullfilter = $"{groupProperty} eq '{group.Get(groupProperty)?.ToString()?.Replace("'", "''")}'";
+                    // string literal. A null group value produces "eq null", which matches nulls.
+                    var fullfilter = group.Get(groupProperty) is null
+                        ? $"{groupProperty} eq null"
+                        : $"{groupProperty} eq '{group.Get(groupProperty)?.ToString()?.Replace("'", "''")}'";
                     if (!string.IsNullOrEmpty(filter))
                     {
                         fullfilter = $"({fullfilter}) and ({filter})";
