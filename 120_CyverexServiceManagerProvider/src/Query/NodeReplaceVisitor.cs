@@ -9,8 +9,9 @@ namespace Cyverex.ServiceManager.Provider.Query;
 
 /// <summary>
 /// Rebuilds a filter tree, renaming references to originalName on the given type (or a subtype) to
-/// desiredName. When desiredName is null, each such reference becomes a null constant. The input
-/// tree is never modified; each Visit returns a new or shared node.
+/// desiredName. When desiredName is null, each such reference becomes a null constant, or an empty
+/// collection constant where a collection is required. The input tree is never modified; each Visit
+/// returns a new or shared node.
 /// </summary>
 public class NodeReplaceVisitor(string originalName, string desiredName, IEdmStructuredType type) : QueryNodeVisitor<QueryNode>
 {
@@ -99,14 +100,14 @@ public class NodeReplaceVisitor(string originalName, string desiredName, IEdmStr
         var sourceType = node.Source?.TypeReference?.Definition as IEdmStructuredType;
         // The removal check must come before GetReplacedName. With a null desired name,
         // GetReplacedName returns null, and the node would otherwise be rebuilt unchanged instead
-        // of becoming a null constant.
+        // of becoming a constant.
         if (IsRemovedProp(node.Name, sourceType))
         {
             IsUpdated = true;
-            // A removed property becomes a null literal, and its source subtree is dropped
-            // unvisited. A comparison such as "Old eq 5" therefore still type-checks as "null eq
-            // 5".
-            return new ConstantNode(null);
+            // A removed collection property becomes an empty collection constant, and its source
+            // subtree is dropped unvisited. The parent node therefore still receives a collection.
+            return new CollectionConstantNode(System.Array.Empty<object>(), "[]",
+                EdmCoreModel.GetCollection(EdmCoreModel.Instance.GetUntyped()));
         }
 
         var replaced = GetReplacedName(node.Name, sourceType);
@@ -141,7 +142,8 @@ public class NodeReplaceVisitor(string originalName, string desiredName, IEdmStr
         if (IsRemovedProp(node.Property.Name, sourceType))
         {
             IsUpdated = true;
-            return new ConstantNode(null);
+            return new CollectionConstantNode(System.Array.Empty<object>(), "[]",
+                EdmCoreModel.GetCollection(node.ItemType));
         }
 
         var replaced = GetReplacedName(node.Property.Name, sourceType);
