@@ -106,6 +106,11 @@ namespace Cyverex.ServiceManager.Provider.Query
                thenByUpdated = ThenBy.ReplaceProperty(original, desired, type);
             }
 
+            if (thenByUpdated)
+            {
+                Translate();
+            }
+
             return visitor.IsUpdated || thenByUpdated;
         }
 
