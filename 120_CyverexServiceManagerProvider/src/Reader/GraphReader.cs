@@ -197,13 +197,12 @@ public class GraphReader : IGraphReader, IPageReader
     public async Task<IList<GraphObject>> ReadAllAsync()
     {
         List<GraphObject> result = new();
-        // This also stops on an empty page, so a page with no rows but a continuation link ends
-        // the read early.
+        // An empty page does not stop the read; paging goes on while a continuation link remains.
         while (!Finished)
         {
             var cur = await ReadNextAsync();
 
-            if (cur == null || !cur.Any()) break;
+            if (cur == null) break;
 
             result.AddRange(cur);
         }
