@@ -9,6 +9,7 @@ using Microsoft.OData.UriParser;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using log4net;
+using System.Globalization;
 
 namespace Cyverex.ServiceManager.Provider;
 
@@ -236,7 +237,13 @@ public class RequestFactory : IRequestFactory
                     // transformers see the final form.
                     var op = string.Join(",", parameters.Select(prm =>
                     {
-                        var v = prm.Value != null ? prm.Value.ToString() : "null";
+                        var v = prm.Value switch
+                        {
+                            null => "null",
+                            DateTime dt => dt.ToString("o", CultureInfo.InvariantCulture),
+                            DateTimeOffset dto => dto.ToString("o", CultureInfo.InvariantCulture),
+                            _ => Convert.ToString(prm.Value, CultureInfo.InvariantCulture)
+                        };
                         // Booleans are lowered because bool.ToString gives "True" or "False"; null
                         // values become the literal null without quotes.
                         if (prm.Value is bool)
