@@ -590,7 +590,7 @@ public class EntityConverter : BaseGraphConverter, IApiEntityConverter
 
                 // Numbers are accepted only if they match a defined member. Undefined flag
                 // combinations therefore give null.
-                if (Enum.IsDefined(clrEnumType, value))
+                if (Enum.IsDefined(clrEnumType, System.Convert.ChangeType(value, Enum.GetUnderlyingType(clrEnumType))))
                     return Enum.ToObject(clrEnumType, value);
 
                 return null;
