@@ -72,9 +72,8 @@ public sealed class GraphSerializer : IGraphSerializer
         {
             return null;
         }
-        // Uses the default Json.NET settings, so neither the encryption converters nor the
-        // contract resolver apply here.
-        return JsonConvert.DeserializeObject(value, type);
+        // Uses the same read settings as the generic overload, so encrypted fields are decrypted.
+        return JsonConvert.DeserializeObject(value, type, this.deserializeSettings);
     }
     #endregion
     #region Member(s)
