@@ -162,7 +162,17 @@ namespace Cyverex.ServiceManager.Provider.Serialization
                     return ParseEnumValue(jsonValue, GetEnumClrType(edmProperty));
                 }
 
-                var token = JToken.Parse(jsonValue);
+                JToken token;
+                try
+                {
+                    token = JToken.Parse(jsonValue);
+                }
+                catch (JsonReaderException ex)
+                {
+                    logger.Debug($"Cannot parse value of property {edmProperty.Name} : {ex.Message}");
+                    return null;
+                }
+
                 return ConvertProperty(token, edmProperty);
             }
 
@@ -417,13 +427,22 @@ namespace Cyverex.ServiceManager.Provider.Serialization
                         }
 
                         object value = null;
-                        // The array kind is chosen from the first element only. Later elements
-                        // must convert to the same type, otherwise ToObject throws and the whole
-                        // property is skipped by the catch.
+                        // The array kind is chosen from the first element; an integer array
+                        // becomes long or double when a later element needs it. Other later
+                        // elements must convert to the same type, otherwise ToObject throws and
+                        // the whole property is skipped by the catch.
                         switch (jarray.First.Type)
                         {
                             case JTokenType.Integer:
-                                value = jarray.ToObject<int[]>();
+                                if (jarray.Any(t => t.Type == JTokenType.Float))
+                                {
+                                    value = jarray.ToObject<double[]>();
+                                }
+                                else
+                                {
+                                    value = jarray.All(t => t.Type == JTokenType.Integer && (long)t >= int.MinValue && (long)t <= int.MaxValue) ? (object)jarray.ToObject<int[]>() : jarray.ToObject<long[]>();
+                                }
+
                                 break;
                             case JTokenType.Float:
                                 value = jarray.ToObject<double[]>();
