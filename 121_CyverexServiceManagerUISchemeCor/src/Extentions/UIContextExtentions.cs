@@ -14,7 +14,7 @@ public static class UIContextExtentions
     /// Each "ctx_" in an id counts as one nesting level.
     /// </summary>
     const string ContextPrefix = "ctx_";
-    static string[] allSchemeSuffixes = new string[] { "/edit", "/new", "/part", "/properties", "/general/edit" };
+    static string[] allSchemeSuffixes = new string[] { "/general/edit", "/edit", "/new", "/part", "/properties" };
 
     /// <summary>
     /// Removes the last context and its separator: "a_ctx_1_ctx_2" gives "a_ctx_1".
@@ -107,7 +107,7 @@ public static class UIContextExtentions
     /// </summary>
     public static string GetObjectId(this string id)
     {
-        // "/edit" appears before "/general/edit" in the list, so it matches first. Replace also
+        // "/general/edit" appears before "/edit" in the list, so it matches first. Replace also
         // removes every occurrence of the suffix, not only the one at the end.
         var suffix = Array.Find(allSchemeSuffixes, s => id.EndsWith(s, StringComparison.OrdinalIgnoreCase));
         if (!string.IsNullOrWhiteSpace(suffix))
@@ -196,8 +196,11 @@ public static class UIContextExtentions
         {
             var split = segment.Split("::");
 
-            // Every segment from the first "::" on must contain "::"; otherwise split[1] throws
-            // IndexOutOfRangeException.
+            // Segments after the first "::" that do not contain "::" are skipped.
+            if (split.Length < 2)
+            {
+                continue;
+            }
             complexPropertyPaths.Add(Tuple.Create(split[0], split[1]));
         }
         return true;
