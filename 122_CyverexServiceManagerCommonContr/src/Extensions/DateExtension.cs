@@ -20,7 +20,7 @@ public static class DateExtension
         return utc - dateTime > period;
     }
     public static string FormatWithTimeZone(this DateTimeOffset dateTimeOffset)
-        => FormatWithTimeZone(dateTimeOffset.DateTime);
+        => FormatWithTimeZone(dateTimeOffset.UtcDateTime);
     public static string FormatWithTimeZone(this DateTime dateTime, bool includeMilliseconds = false, bool includeDate = true)
     {
         // Unspecified values are treated as UTC before converting to local time; local values are
