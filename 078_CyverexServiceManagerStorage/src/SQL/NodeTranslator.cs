@@ -85,7 +85,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
 
             if (nodeRightRaw.Kind == QueryNodeKind.BinaryOperator
                 && GetOperatorPriority(((BinaryOperatorNode)nodeRightRaw).OperatorKind)
-                < GetOperatorPriority(node.OperatorKind))
+                <= GetOperatorPriority(node.OperatorKind))
             {
                 right = "(" + right + ")";
             }

@@ -55,8 +55,8 @@ public class TextNodeVisitor : QueryNodeVisitor<string> {
         SingleValueNode rightNode = node.Right.SkipConvertNodes();
 
         string left = TranslateNode(node.Left);
-        // A child with lower priority needs parentheses, e.g. (a or b) and c; equal priority is
-        // left bare, so a right-nested "a sub (b sub c)" comes out as "a sub b sub c".
+        // A child with lower priority needs parentheses, e.g. (a or b) and c; on the right, equal
+        // priority needs them too, so a right-nested "a sub (b sub c)" keeps its grouping.
         if (leftNode.Kind == QueryNodeKind.BinaryOperator &&
             GetBinaryOperatorPriority(((BinaryOperatorNode)leftNode).OperatorKind) <
             GetBinaryOperatorPriority(node.OperatorKind)) {
@@ -65,7 +65,7 @@ public class TextNodeVisitor : QueryNodeVisitor<string> {
 
         string right = TranslateNode(node.Right);
         if (rightNode.Kind == QueryNodeKind.BinaryOperator &&
-            GetBinaryOperatorPriority(((BinaryOperatorNode)rightNode).OperatorKind) <
+            GetBinaryOperatorPriority(((BinaryOperatorNode)rightNode).OperatorKind) <=
             GetBinaryOperatorPriority(node.OperatorKind)) {
             right = "(" + right + ")";
         }
