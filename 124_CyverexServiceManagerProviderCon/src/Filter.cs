@@ -118,11 +118,23 @@ namespace Cyverex.ServiceManager.Provider.Contracts
 
         internal static string Normalize(string value)
         {
-            // This only checks the first and last characters, so "(a) or (b)" is treated as
-            // already wrapped and left as is. The value must not be null.
-            if (value.StartsWith('(') && value.EndsWith(')')) return value;
+            // A value is left as is only when its first parenthesis closes at the last character,
+            // so "(a) or (b)" gets wrapped. The value must not be null.
+            if (value.StartsWith('(') && value.EndsWith(')') && ClosesAtEnd(value)) return value;
 
             return "(" + value + ")";
+        }
+
+        private static bool ClosesAtEnd(string value)
+        {
+            var depth = 0;
+            for (var i = 0; i < value.Length; i++)
+            {
+                if (value[i] == '(') depth++;
+                else if (value[i] == ')') depth--;
+                if (depth == 0) return i == value.Length - 1;
+            }
+            return false;
         }
     }
 
