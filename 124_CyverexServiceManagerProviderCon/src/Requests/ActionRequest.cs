@@ -118,7 +118,8 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Requests
         /// </summary>
         public T GetParameter<T>(string name, T defaultValue = default)
         {
-            if (Parameters.TryGetValue(name, out object value) && value != null && typeof(T).IsAssignableFrom(value.GetType()))
+            object value = null;
+            if (Parameters != null && Parameters.TryGetValue(name, out value) && value != null && typeof(T).IsAssignableFrom(value.GetType()))
             {
                 return (T)value;
             }
@@ -136,7 +137,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Requests
         /// </summary>
         public IEnumerable<T> GetCollectionParameter<T>(string name, IEnumerable<T> defaultValue = null)
         {
-            if (Parameters.TryGetValue(name, out object value) && value != null)
+            if (Parameters != null && Parameters.TryGetValue(name, out object value) && value != null)
             {
                 if (typeof(IEnumerable<T>).IsAssignableFrom(value.GetType()))
                 {
