@@ -30,8 +30,8 @@ public class GraphObjectConverter : JsonConverter
             // array.
             if (!arr.HasValues) return Array.Empty<string>();
             object result = null;
-            // The element type is taken from the first element only; mixed arrays may fail
-            // conversion.
+            // The element type is taken from the first element; an integer array becomes long or
+            // double when a later element needs it. Other mixed arrays may fail conversion.
             switch (arr.First.Type)
             {
                 case JTokenType.Object:
@@ -43,7 +43,12 @@ public class GraphObjectConverter : JsonConverter
                     }
                     break;
                 case JTokenType.Integer:
-                    result = arr.ToObject<int[]>();
+                    result = arr.Any(t => t.Type == JTokenType.Float)
+                        ? arr.ToObject<double[]>()
+                        : arr.All(t => t.Type != JTokenType.Integer ||
+                                       ((long)t >= int.MinValue && (long)t <= int.MaxValue))
+                            ? arr.ToObject<int[]>()
+                            : arr.ToObject<long[]>();
                     break;
                 case JTokenType.Float:
                     result = arr.ToObject<double[]>();
