@@ -138,13 +138,23 @@ namespace Cyverex.ServiceManager.Alerting
 
                         // Each merged rule and mode runs once with the union of its targets,
                         // deduplicated by id, at most maxParallelProcessingCount in parallel.
-                        await merged.PartitionAsync(maxParallelProcessingCount, execParams => peekTask(execParams));
+                        await merged.PartitionAsync(maxParallelProcessingCount, async execParams =>
+                        {
+                            try
+                            {
+                                await peekTask(execParams);
+                            }
+                            catch (Exception ex)
+                            {
+                                this.logger.Error("Alerting rule execution has failed.", ex);
+                            }
+                        });
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Any exception ends the loop for good; nothing restarts the worker.
+                // Any other exception ends the loop for good; nothing restarts the worker.
                 this.logger.Error("QueueTaskAsync has failed.", ex);
             }
         }
