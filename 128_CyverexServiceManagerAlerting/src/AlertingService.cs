@@ -356,14 +356,14 @@ namespace Cyverex.ServiceManager.Alerting
                     ruleParameters.SetFullActionValue<detectThreatsActionConfig>(action => action.disabled, true);
                 }
 
-                // The continuation runs whether the job start succeeded or faulted, so the trigger
-                // is cached and logged as started even after a failed start; the fault is not
-                // observed here.
+                // The continuation rethrows a failed job start, so the trigger is cached and
+                // logged as started only after a successful start.
                 await jobManager.ExecuteJobAsync(effectiveRule.Id!, new JobRunParams
                 {
                     Args = ruleParameters
                 }).ContinueWith(t =>
                 {
+                    t.GetAwaiter().GetResult();
                     logger.Info($"Alerts: rule {effectiveRule.Name} execution started. Id: {effectiveRule.Id} Entity: {item}");
 
                     if (triggerKey is not null)
