@@ -195,12 +195,12 @@ public class ConnectorService : IConnectorService
     // fallback: any connector
     if (candidate == null)
     {
-      // With no connectors at all this stays null; candidate.GetName() below is then called on
-      // null.
+      // With no connectors at all this stays null; the caller then reports the connector as not
+      // configured.
       candidate = connectorsList.FirstOrDefault ();
     }
 
-    logger.Info ("Selected default mail connector: " + candidate.GetName ());
+    logger.Info ("Selected default mail connector: " + candidate?.GetName ());
     return candidate;
   }
 
