@@ -396,7 +396,7 @@ namespace Cyverex.ServiceManager.Alerting
                 request.sourceUrl = urlFormatter.FormatMediaUrl(attachment.contentLocation); 
             } 
 
-            request.Set("@odata.type", "#microsoft.graph.referenceAttachment "); 
+            request.Set("@odata.type", "#microsoft.graph.referenceAttachment"); 
             return request; 
         } 
 
@@ -418,7 +418,7 @@ namespace Cyverex.ServiceManager.Alerting
 
                 result.contentBytes = ms.ToArray(); 
             } 
-            else 
+            else if (result.contentBytes == null) 
                 result.contentBytes = File.ReadAllBytes(attachment.contentLocation); 
 
             result.Set("@odata.type", "#microsoft.graph.fileAttachment"); 

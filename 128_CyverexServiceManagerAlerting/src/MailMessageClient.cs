@@ -400,7 +400,7 @@ namespace Cyverex.ServiceManager.Alerting
                 referenceAttachment.sourceUrl = urlFormatter.FormatMediaUrl(attachment.contentLocation);
             }
 
-            referenceAttachment.Set("@odata.type", "#microsoft.graph.referenceAttachment ", false);
+            referenceAttachment.Set("@odata.type", "#microsoft.graph.referenceAttachment", false);
             return referenceAttachment;
         }
 
