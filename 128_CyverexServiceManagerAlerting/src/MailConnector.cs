@@ -235,6 +235,7 @@ public class MailConnector : IExchangeOnlineConnector, IMailConnector, IAlerting
     internal static bool IsValidBasicEmail(string? email) =>
         email is not null
         && email.Length >= 3
+        && email.IndexOf('@') >= 0
         && email.IndexOf('@') < (email.Length - 1);
     #endregion
 }

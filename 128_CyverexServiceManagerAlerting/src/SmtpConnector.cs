@@ -155,7 +155,7 @@ namespace Cyverex.ServiceManager.Alerting
 
         internal static bool IsValidAddress(string email)
         {
-            return (email != null && email.Length >= 3 && email.IndexOf('@') < email.Length - 1);
+            return (email != null && email.Length >= 3 && email.IndexOf('@') >= 0 && email.IndexOf('@') < email.Length - 1);
         }
     }
 }
