@@ -244,7 +244,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
         {
             // Both the base type and direct subtypes match; types derived more than one level down
             // do not.
-            if (request.EntityType == this.connectorType || request.EntityType.BaseType == this.connectorType)
+            if (request.EntityType == this.connectorType || request.EntityType?.BaseType == this.connectorType)
             {
                 if (!request.IsMultiTarget && request.Action == "effectiveActionAnnotations")
                 {
