@@ -265,7 +265,7 @@ namespace Cyverex.ServiceManager.Alerting
 
                 if (Path.IsPathFullyQualified(attachment.contentLocation) || File.Exists(attachment.contentLocation)) 
                 { 
-                    stream = new FileStream(attachment.contentLocation, FileMode.Open); 
+                    stream = new FileStream(attachment.contentLocation, FileMode.Open, FileAccess.Read); 
                 } 
                 else 
                 { 

@@ -268,7 +268,7 @@ namespace Cyverex.ServiceManager.Alerting
 
             if (Path.IsPathFullyQualified(attachment.contentLocation) || File.Exists(attachment.contentLocation))
             {
-                return new FileStream(attachment.contentLocation, FileMode.Open);
+                return new FileStream(attachment.contentLocation, FileMode.Open, FileAccess.Read);
             }
 
             var content = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true);

@@ -162,7 +162,7 @@ namespace Cyverex.ServiceManager.Alerting
                 throw new BadRequestException(Errors.Alerts_AttachmentLocationEmpty);
 
             if (Path.IsPathFullyQualified(attachment.contentLocation) || File.Exists(attachment.contentLocation))
-                return new System.IO.FileStream(attachment.contentLocation, FileMode.Open);
+                return new System.IO.FileStream(attachment.contentLocation, FileMode.Open, FileAccess.Read);
 
             var response = await requestService.GetStreamAsync(attachment.contentLocation, readOnly: true);
 
