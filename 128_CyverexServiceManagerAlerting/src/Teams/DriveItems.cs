@@ -78,7 +78,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
         private async Task<Stream> OpenFileStreamAsync(string location)
         {
             if (Path.IsPathFullyQualified(location) || File.Exists(location))
-                return new FileStream(location, FileMode.Open);
+                return new FileStream(location, FileMode.Open, FileAccess.Read);
             else
             {
                 var data = await requestService.GetStreamAsync(location, readOnly: true);

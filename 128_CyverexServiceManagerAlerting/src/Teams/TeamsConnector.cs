@@ -226,7 +226,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
                 {
                     Stream stream = null;
                     if (Path.IsPathFullyQualified(attach.contentLocation) || File.Exists(attach.contentLocation))
-                        stream = new FileStream(attach.contentLocation, FileMode.Open);
+                        stream = new FileStream(attach.contentLocation, FileMode.Open, FileAccess.Read);
                     else
                     {
                         var data = await requestService.GetStreamAsync(attach.contentLocation, readOnly: true);
