@@ -115,10 +115,16 @@ public class TeamsConnectorConfig : ITeamsConnectorConfig
 
         var tenants = await GetTenantsAsync().ConfigureAwait(false);
 
-        // CheckAsync throws NotFoundException when the channel is missing, so the creation code
-        // below is reached only after the check succeeds; tenants is non-empty here because the
-        // check throws otherwise.
-        await CheckAsync(tenants).ConfigureAwait(false);
+        // A NotFoundException for a missing team or channel is absorbed so the creation code
+        // below can run; tenants is non-empty here because any other failure is rethrown.
+        try
+        {
+            await CheckAsync(tenants).ConfigureAwait(false);
+        }
+        catch (NotFoundException) when (Configured && tenants.Any() && (Team == null || Channel == null))
+        {
+            // the missing team or channel is created below
+        }
 
         // team not found, create one
         if (Team == null)
@@ -128,8 +134,11 @@ public class TeamsConnectorConfig : ITeamsConnectorConfig
             Team = await CreateTeamAsync(tenants.First(), settings.team).ConfigureAwait(false);
         }
 
-        // always create the channel
-        Channel = await CreateChannelAsync(tenants.First(), Team.GetId(), settings.channel).ConfigureAwait(false);
+        // channel not found, create one
+        if (Channel == null)
+        {
+            Channel = await CreateChannelAsync(tenants.First(), Team.GetId(), settings.channel).ConfigureAwait(false);
+        }
     }
 
     /// <summary>
