@@ -81,6 +81,10 @@ namespace Cyverex.ServiceManager.Alerting.Teams
             else
                 FormatDefaultMentions(message);
 
+            // Mentions placed by template variables come first, so their ids precede the others.
+            if (this.mentions.Any())
+                message.mentions = this.mentions.Concat(message.mentions ?? Enumerable.Empty<ChatMessageMention>()).ToArray();
+
             // Mention markup is written into the body first, so the alert text follows it after a
             // "<br>". For example, "a\r\nb" becomes "a<br>b", placed after the mention line.
             body = PrepareHtmlBody(body);
@@ -103,15 +107,15 @@ namespace Cyverex.ServiceManager.Alerting.Teams
 
                 foreach (var m in mentions)
                 {
-                    // An entry whose identity cannot be resolved is skipped. Ids are taken from
-                    // the count of accepted mentions, so they stay contiguous (0, 1, 2...) even
-                    // when some entries drop out.
+                    // An entry whose identity cannot be resolved is skipped. Ids follow the
+                    // template mentions and count the accepted mentions, so they stay contiguous
+                    // even when some entries drop out.
                     var identitySet = await this.teamsIdentities.GetIdentitySetAsync(m.identityType, m.name, m.objectPath);
                     if (identitySet != null)
                     {
                         var messageMention = new ChatMessageMention
                         {
-                            id = chatMessageMentions.Count,
+                            id = this.mentions.Count + chatMessageMentions.Count,
                             mentionText = System.Web.HttpUtility.HtmlEncode(m.text ?? identitySet.conversation?.displayName ?? identitySet.user?.displayName ?? identitySet.application?.displayName ?? identitySet.device?.displayName ?? ""),
                             mentioned = identitySet
                         };
@@ -136,7 +140,7 @@ namespace Cyverex.ServiceManager.Alerting.Teams
             {
                 var mention = new ChatMessageMention
                 {
-                    id = mentions.Count,
+                    id = this.mentions.Count + mentions.Count,
                     mentionText = System.Web.HttpUtility.HtmlEncode(m.conversation?.displayName ?? m.user?.displayName ?? m.application?.displayName ?? m.device?.displayName ?? ""),
                     mentioned = m
                 };
