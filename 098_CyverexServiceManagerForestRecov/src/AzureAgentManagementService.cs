@@ -270,9 +270,9 @@ namespace Cyverex.ServiceManager.ForestRecovery
          try
          {
             var vm = agentInfo.VM;
-            // The host is matched by the VM's Azure vmId. The graph may not list the host until
-            // the agent has registered, so the loop polls every 3 seconds for up to
-            // AgentApprovalTimeoutMin minutes.
+            // The host is matched by the VM's Azure vmId. The graph may not list the host, or
+            // lists it without a registration status, until the agent has registered, so the loop
+            // polls every 3 seconds for up to AgentApprovalTimeoutMin minutes.
             var filterValue = $"vmInfo/vmId eq '{vm.VMId}'";
             var options = new[] { new FilterOption(filterValue) };
             var startTime = DateTime.UtcNow;
@@ -280,7 +280,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
             while (DateTime.UtcNow.Subtract(startTime) < TimeSpan.FromMinutes(AgentApprovalTimeoutMin))
             {
                var hosts = await _requestService.SearchAllAsync<managedHost>(GraphPath.ManagedHosts, null, options);
-               if (hosts.Any())
+               if (hosts.Any(a => a.registrationStatus != agentRegistrationStatus.none))
                {
                   // Approval is sent only for a host whose status is Registered. If none is in
                   // that state, the first host found is still recorded so that the online check

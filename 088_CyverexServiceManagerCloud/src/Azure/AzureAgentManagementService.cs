@@ -279,7 +279,7 @@ namespace Cyverex.ServiceManager.Cloud.Azure
                     // The loop waits until at least one matching host has a registration status at
                     // all. Only a host in Pending state is approved; a host already registered in
                     // any other state is accepted as it is.
-                    if (hosts.Any(a => a.registrationStatus != null))
+                    if (hosts.Any(a => a.registrationStatus != agentRegistrationStatus.none))
                     {
                         var pendingApproval = hosts.FirstOrDefault(a => a.registrationStatus == agentRegistrationStatus.waitingApproval);
 
