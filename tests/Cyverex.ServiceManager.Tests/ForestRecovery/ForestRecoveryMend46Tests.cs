@@ -1,0 +1,154 @@
+using Cyverex.ServiceManager.Cloud;
+using Cyverex.ServiceManager.ForestRecovery.Action;
+using Cyverex.ServiceManager.ForestRecovery.Contracts;
+using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Extensions;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
+using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
+using Cyverex.ServiceManager.Service.Contracts;
+using Cyverex.ServiceManager.Storage.Management.Contracts;
+using Cyverex.ServiceManager.Tests.Storage;
+using log4net;
+using Xunit;
+
+namespace Cyverex.ServiceManager.Tests.ForestRecovery;
+
+/// <summary>
+/// Forest recovery steps run against a domain controller's agent: the agent answers each command, and the
+/// step grades the answer, waits for the other controllers or writes its log.
+/// </summary>
+public class ForestRecoveryMend46Tests
+{
+    /// <summary>An agent that answers every command with a successful result of the type the step asks for.</summary>
+    private static IAgentTaskService Agent(Func<agentCommand, agentActionResult?>? answer = null) => FakeOf<IAgentTaskService>.Create((m, a) =>
+    {
+        if (m.Name != nameof(IAgentTaskService.ExecuteCommandAsync))
+        {
+            return null;
+        }
+        var resultType = m.ReturnType.GetGenericArguments()[0];
+        var result = answer?.Invoke((agentCommand)a[^1]!) ?? (agentActionResult)Activator.CreateInstance(resultType)!;
+        result.executionResult = executionResult.success;
+        return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(resultType).Invoke(null, new object[] { result });
+    });
+
+    private static IJobActionContext Context(actionConfig config, CancellationToken cancellationToken = default)
+    {
+        var jobContext = FakeOf<IJobContext>.Create((m, a) => m.Name == nameof(IJobContext.GetActionResults)
+            ? Array.CreateInstance(m.GetGenericArguments()[0], 0)
+            : null);
+        return FakeOf<IJobActionContext>.Create((m, a) => m.Name switch
+        {
+            nameof(IJobActionContext.GetConfig) => config,
+            "get_JobContext" => jobContext,
+            "get_CancellationToken" => cancellationToken,
+            _ => null
+        });
+    }
+
+    [Fact]
+    public async Task StorageAccess_WhenTheAgentAnswersWithTheStorageIdInOtherCase_KeepsTheNetworkLocation()
+    {
+        var storage = new networkStorage();
+        storage.Set("id", "6F9619FF-8B86-D011-B42D-00C04FC964FF");
+        storage.Set("type", storageType.network);
+        storage.Set("objectPath", GraphPath.Build(GraphPath.Storages, storage.GetId()));
+        var requests = FakeOf<IRequestService>.Create((m, a) => m.Name switch
+        {
+            nameof(IRequestService.TryGetAsync) when (string?)a[0] == storage.GetObjectPath() => Task.FromResult<GraphObject>(storage),
+            nameof(IRequestService.ExecuteActionAsync) => Task.FromResult<object>(new storageLocation { path = @"\\backup01\dc" }),
+            _ => null
+        });
+        // the agent reports the share it reached under the storage id in lower case
+        var agent = Agent(command => new accessStoragesActionResult
+        {
+            commandResult = new accessStoragesCommandResult
+            {
+                locations = new[]
+                {
+                    new locationAccessResult
+                    {
+                        storageId = storage.GetId()!.ToLowerInvariant(),
+                        path = ((accessStoragesCommand)command).locations[0].path,
+                        resolvedPaths = new[] { @"\\10.0.0.5\dc\dc01.vhdx" }
+                    }
+                }
+            }
+        });
+        var config = new accessStoragesActionConfig
+        {
+            managedHost = new softLink { id = "host-1", objectName = "dc01" },
+            storages = new[] { new softLink { id = storage.GetId() } }
+        };
+        var action = new AccessStoragesAction(LogManager.GetLogger(typeof(ForestRecoveryMend46Tests)), requests, agent,
+            FakeOf<IDnsClientService>.Create((m, a) => null), FakeOf<ILocalStorageService>.Create((m, a) => null),
+            FakeOf<ICloudDeploymentService>.Create((m, a) => null));
+
+        var result = Assert.IsType<accessStoragesActionResult>(await action.ExecuteAsync(Context(config)));
+
+        Assert.Equal(executionResult.success, result.executionResult);
+        var location = Assert.Single(result.locations);
+        Assert.Equal(storage.GetId(), location.storageId);
+        Assert.Equal(@"\\10.0.0.5\dc\dc01.vhdx", location.path);
+    }
+
+    [Fact]
+    public async Task AMediaInstalledController_WaitingForAStageOtherThanAvailability_GoesOn()
+    {
+        var settings = new forestRecoveryDCSettings { name = "dc02", domainName = "corp.example" };
+        var item = FakeOf<IRecoveryWorkflowItem>.Create((m, a) => m.Name switch
+        {
+            "get_Method" => controllerRecoveryMethod.promoteADFromBackup,
+            "get_Settings" => settings,
+            _ => null
+        });
+        var workflow = FakeOf<IRecoveryWorkflow>.Create((m, a) => m.Name == nameof(IRecoveryWorkflow.GetCurrentItemAsync) ? Task.FromResult(item) : null);
+        var factory = FakeOf<IRecoveryWorkflowFactory>.Create((m, a) => m.Name == nameof(IRecoveryWorkflowFactory.GetAsync) ? Task.FromResult(workflow) : null);
+        var config = new waitRecoveryStageActionConfig { workflowId = "plan-1", awaitedStage = recoveryStage.restore };
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+
+        var result = await new WaitStageAction(LogManager.GetLogger(typeof(ForestRecoveryMend46Tests)), factory, null!, null!)
+            .ExecuteAsync(Context(config, cancel.Token));
+
+        Assert.Equal(executionResult.success, result.executionResult);
+    }
+
+    [Fact]
+    public async Task PromotingAndDemotingAController_LogNoPasswordOfTheCommand()
+    {
+        var lines = new List<string>();
+        var logger = FakeOf<ILog>.Create((m, a) =>
+        {
+            lines.AddRange(a.Where(v => v != null).Select(v => v!.ToString()!));
+            return null;
+        });
+
+        var promote = new promoteControllerActionConfig
+        {
+            managedHost = new softLink { id = "host-2", objectName = "dc02" },
+            dnsDomainName = "corp.example",
+            replicationPartner = "dc01",
+            domainUserName = "CORP\\admin",
+            domainUserPassword = "Adm1n-pass",
+            dSRMPassword = "Dsrm-pass"
+        };
+        await new PromoteControllerAction(logger, null!, Agent(), null!).ExecuteAsync(Context(promote));
+
+        var demote = new demoteControllerActionConfig
+        {
+            managedHost = new softLink { id = "host-3", objectName = "dc03" },
+            domainUserName = "CORP\\admin",
+            domainUserPassword = "Adm1n-pass",
+            dSRMPassword = "Dsrm-pass"
+        };
+        await new DemoteControllerAction(logger, null!, Agent()).ExecuteAsync(Context(demote));
+
+        Assert.Contains(lines, l => l.Contains("corp.example"));
+        Assert.DoesNotContain(lines, l => l.Contains("Adm1n-pass") || l.Contains("Dsrm-pass"));
+    }
+}
