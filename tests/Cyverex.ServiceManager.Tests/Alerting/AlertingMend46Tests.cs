@@ -146,6 +146,27 @@ public class AlertingMend46Tests
     }
 
     [Fact]
+    public async Task UnboundActionRequest_PassesTheConnectorPolicy()
+    {
+        var schema = FakeOf<ISchema>.Create((m, a) => m.Name switch
+        {
+            nameof(ISchema.GetEntityType) => new EdmEntityType("cyverex.graph", (a[0] as string ?? "").Split('.').Last()),
+            nameof(ISchema.GetProperties) => Array.Empty<IEdmProperty>(),
+            _ => null,
+        });
+        var services = Services(FakeOf<IRequestService>.Create((_, _) => null))
+            .AddSingleton(schema)
+            .AddSingleton(FakeOf<IConnectorService>.Create((_, _) => null));
+        var registered = services.Single(d => d.ServiceType == typeof(Cyverex.ServiceManager.Policy.Contracts.Policy) && d.ImplementationType?.Name == "ConnectorPolicy");
+        using var provider = services.BuildServiceProvider();
+        var policy = (Cyverex.ServiceManager.Policy.Contracts.Policy)ActivatorUtilities.CreateInstance(provider, registered.ImplementationType!);
+
+        // an action bound to no entity type, such as the dictionary update
+        var path = FakeOf<IRequestPath>.Create((m, _) => m.Name == "get_LastLiteral" ? "cyverex.graph.update" : null);
+        await policy.PostExecuteAsync(new ActionRequest(new Dictionary<string, object>(), path));
+    }
+
+    [Fact]
     public async Task TeamsAutoConfigure_CreatesOnlyTheChannelThatIsMissing()
     {
         var created = new List<string>();
