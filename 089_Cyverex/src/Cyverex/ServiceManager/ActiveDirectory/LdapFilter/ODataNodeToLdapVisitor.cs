@@ -22,18 +22,11 @@ sealed class ODataNodeToLdapVisitor : QueryNodeVisitor<string>
 
     public override string Visit(BinaryOperatorNode nodeIn)
     {
-        var left = nodeIn.Left.SkipConvertNodes();
         var right = nodeIn.Right.SkipConvertNodes();
 
+        // A translated sub-filter already carries its own parentheses, so it is used as it is.
         string leftStr = TranslateNode(nodeIn.Left);
-        if (left.Kind == QueryNodeKind.BinaryOperator && !leftStr.StartsWith("(") &&
-            GetOperatorPriority(((BinaryOperatorNode)left).OperatorKind) < GetOperatorPriority(nodeIn.OperatorKind))
-            leftStr = "(" + leftStr + ")";
-
         string rightStr = TranslateNode(nodeIn.Right);
-        if (right.Kind == QueryNodeKind.BinaryOperator && !rightStr.StartsWith("(") &&
-            GetOperatorPriority(((BinaryOperatorNode)right).OperatorKind) < GetOperatorPriority(nodeIn.OperatorKind))
-            rightStr = "(" + rightStr + ")";
 
         if (nodeIn.OperatorKind == BinaryOperatorKind.Or ||
             nodeIn.OperatorKind == BinaryOperatorKind.And)
@@ -130,41 +123,6 @@ sealed class ODataNodeToLdapVisitor : QueryNodeVisitor<string>
     }
 
     internal string TranslateNode(QueryNode node) => node.Accept(this);
-
-    private int GetOperatorPriority(BinaryOperatorKind operatorKind)
-    {
-        switch (operatorKind)
-        {
-        case BinaryOperatorKind.Or:
-            return 1;
-
-        case BinaryOperatorKind.And:
-            return 2;
-
-        case BinaryOperatorKind.Equal:
-        case BinaryOperatorKind.NotEqual:
-        case BinaryOperatorKind.GreaterThan:
-        case BinaryOperatorKind.GreaterThanOrEqual:
-        case BinaryOperatorKind.LessThan:
-        case BinaryOperatorKind.LessThanOrEqual:
-            return 3;
-
-        case BinaryOperatorKind.Add:
-        case BinaryOperatorKind.Subtract:
-            return 4;
-
-        case BinaryOperatorKind.Multiply:
-        case BinaryOperatorKind.Divide:
-        case BinaryOperatorKind.Modulo:
-            return 5;
-
-        case BinaryOperatorKind.Has:
-            return 6;
-
-        default:
-            return -1;
-        }
-    }
 
     private string BinaryOperatorNodeToString(BinaryOperatorKind operatorKind, string rightNode)
     {
