@@ -103,22 +103,7 @@ namespace Cyverex.ServiceManager.Backup
                 {
                     foreach (var systemGroup in adLinks.GroupBy(l => l.SystemId))
                     {
-                        var ids = systemGroup.Select(a => a.OriginalId).ToArray();
-                        var groupFound = await this.LookupAdIdsAsync(systemGroup.Key, null, ids, true, props);
-
-                        if (groupFound.Count != ids.Length)
-                        {
-                            var forestId = (await this.requestService.TryGetAsync(
-                                new[] { GraphPath.Domains, systemGroup.Key },
-                                new[] { "forestId" },
-                                null,
-                                ExecutionFlow.Remote,
-                                true))?.Get<string>("forestId");
-
-                            var forestIds = ids.Where(a => groupFound.FindById(a, Constants.PropName.Id) == null);
-                            groupFound.AddRange(await this.LookupAdIdsAsync(null, forestId, forestIds, true, props));
-                        }
-
+                        var groupFound = await this.LookupSystemAdIdsAsync(systemGroup, true, props);
                         found.AddRange(groupFound.Select(f => this.entityAdapter.AdaptEntity(f)));
                     }
                 }
@@ -260,33 +245,42 @@ namespace Cyverex.ServiceManager.Backup
             //Resolve ids in batches by forest
             foreach (var systemGroup in linkedItems.GroupBy(l => l.SystemId))
             {
-                var ids = systemGroup.Select(a => a.OriginalId).ToArray();
-
-                this.logger.Info($"External links: Lookup {ids.Length} links. System: {systemGroup.Key}");
-                var found = await this.LookupAdIdsAsync(systemGroup.Key, null, ids, showDeleted, props);
-
-                //Try a forest lookup if not all ids were found.
-                if (found.Count != ids.Length)
-                {
-                    this.logger.Error($"External links: Failed to lookup. Found: {found.Count} Total: {ids.Length}");
-
-                    var forestId = (await this.requestService.TryGetAsync(
-                        new[] { GraphPath.Domains, systemGroup.Key },
-                        new[] { "forestId" },
-                        null,
-                        ExecutionFlow.Remote,
-                        true))?.Get<string>("forestId");
-
-                    // Only ids still absent after the partition lookup are retried, so the forest
-                    // results add to the partition results instead of duplicating them.
-                    var forestIds = systemGroup.Select(a => a.OriginalId).Where(a => found.FindById(a, Constants.PropName.Id) == null);
-                    found.AddRange(await this.LookupAdIdsAsync(null, forestId, forestIds, showDeleted, props));
-                }
-
+                var found = await this.LookupSystemAdIdsAsync(systemGroup, showDeleted, props);
                 liveItems.AddRange(await this.AdaptEntitiesAsync(parent, found, systemGroup, linkPropInfo));
             }
 
             return liveItems;
+        }
+
+        /// <summary>
+        /// Looks one system's ids up in its partition, then the ids still missing in its forest.
+        /// </summary>
+        private async Task<List<GraphObject>> LookupSystemAdIdsAsync(IGrouping<string, CachedLinkItem> systemGroup, bool showDeleted, string[] props)
+        {
+            var ids = systemGroup.Select(a => a.OriginalId).ToArray();
+
+            this.logger.Info($"External links: Lookup {ids.Length} links. System: {systemGroup.Key}");
+            var found = await this.LookupAdIdsAsync(systemGroup.Key, null, ids, showDeleted, props);
+
+            //Try a forest lookup if not all ids were found.
+            if (found.Count != ids.Length)
+            {
+                this.logger.Error($"External links: Failed to lookup. Found: {found.Count} Total: {ids.Length}");
+
+                var forestId = (await this.requestService.TryGetAsync(
+                    new[] { GraphPath.Domains, systemGroup.Key },
+                    new[] { "forestId" },
+                    null,
+                    ExecutionFlow.Remote,
+                    true))?.Get<string>("forestId");
+
+                // Only ids still absent after the partition lookup are retried, so the forest
+                // results add to the partition results instead of duplicating them.
+                var forestIds = systemGroup.Select(a => a.OriginalId).Where(a => found.FindById(a, Constants.PropName.Id) == null);
+                found.AddRange(await this.LookupAdIdsAsync(null, forestId, forestIds, showDeleted, props));
+            }
+
+            return found;
         }
 
         private async Task<List<GraphObject>> LookupAdIdsAsync(string partitionId, string forestId, IEnumerable<string> ids, bool showDeleted = false, params string[] props)
