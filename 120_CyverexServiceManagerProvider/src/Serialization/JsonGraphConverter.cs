@@ -434,15 +434,7 @@ namespace Cyverex.ServiceManager.Provider.Serialization
                         switch (jarray.First.Type)
                         {
                             case JTokenType.Integer:
-                                if (jarray.Any(t => t.Type == JTokenType.Float))
-                                {
-                                    value = jarray.ToObject<double[]>();
-                                }
-                                else
-                                {
-                                    value = jarray.All(t => t.Type == JTokenType.Integer && (long)t >= int.MinValue && (long)t <= int.MaxValue) ? (object)jarray.ToObject<int[]>() : jarray.ToObject<long[]>();
-                                }
-
+                                value = GraphObjectConverter.ToIntegerArray(jarray);
                                 break;
                             case JTokenType.Float:
                                 value = jarray.ToObject<double[]>();

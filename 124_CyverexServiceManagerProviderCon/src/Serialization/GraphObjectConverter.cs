@@ -43,12 +43,7 @@ public class GraphObjectConverter : JsonConverter
                     }
                     break;
                 case JTokenType.Integer:
-                    result = arr.Any(t => t.Type == JTokenType.Float)
-                        ? arr.ToObject<double[]>()
-                        : arr.All(t => t.Type != JTokenType.Integer ||
-                                       ((long)t >= int.MinValue && (long)t <= int.MaxValue))
-                            ? arr.ToObject<int[]>()
-                            : arr.ToObject<long[]>();
+                    result = ToIntegerArray(arr);
                     break;
                 case JTokenType.Float:
                     result = arr.ToObject<double[]>();
@@ -111,6 +106,19 @@ public class GraphObjectConverter : JsonConverter
     }
 
     public override bool CanWrite => false;
+
+    /// <summary>
+    /// An array that starts with an integer becomes int[], long[] when a value is past the int
+    /// range, or double[] when a later element has a fraction.
+    /// </summary>
+    public static object ToIntegerArray(JArray arr) =>
+        arr.Any(t => t.Type == JTokenType.Float)
+            ? arr.ToObject<double[]>()
+            : arr.All(t => t.Type != JTokenType.Integer ||
+                           ((long)t >= int.MinValue && (long)t <= int.MaxValue))
+                ? arr.ToObject<int[]>()
+                : arr.ToObject<long[]>();
+
     private static JsonReader CopyReader(JToken jToken, JsonReader reader)
     {
         var subReader = jToken.CreateReader();
