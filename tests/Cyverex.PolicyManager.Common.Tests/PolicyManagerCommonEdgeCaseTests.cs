@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cyverex.PolicyManager.Common.Tests;
 
-public class PolicyManagerCommonMendTests
+public class PolicyManagerCommonEdgeCaseTests
 {
     [Fact]
     public void A_download_of_a_file_shorter_than_reported_ends_with_the_bytes_received()

@@ -21,7 +21,7 @@ using Xunit;
 namespace Cyverex.Api.Core.Tests
 {
     [Collection("api servers")]
-    public class ApiCoreMendTests
+    public class ApiCoreEdgeCaseTests
     {
         // The servers' error handler (055) answers a failure of a later middleware with an error status, not the
         // default success status.

@@ -13,7 +13,7 @@ namespace Cyverex.PolicyManager.Tests
     /// </summary>
     // one service at a time: they share the machine's log file and data folder
     [Collection("policy manager service")]
-    public class DatabaseMendTests
+    public class DatabaseEdgeCaseTests
     {
         [Fact]
         public void A_change_record_keeps_an_IPv4_mapped_initiator_address()
@@ -40,7 +40,7 @@ namespace Cyverex.PolicyManager.Tests
         {
             // the runner loads System.Data.SQLite from a shadow copy, where Mono looks for its native engine
             var loaded = Path.GetDirectoryName(typeof(SQLiteConnection).Assembly.Location);
-            var built = Path.GetDirectoryName(new Uri(typeof(DatabaseMendTests).Assembly.CodeBase).LocalPath);
+            var built = Path.GetDirectoryName(new Uri(typeof(DatabaseEdgeCaseTests).Assembly.CodeBase).LocalPath);
             if (loaded != built)
             {
                 File.Copy(Path.Combine(built, "SQLite.Interop.dll"), Path.Combine(loaded, "SQLite.Interop.dll"), true);

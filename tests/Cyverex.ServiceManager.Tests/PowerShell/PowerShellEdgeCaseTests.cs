@@ -13,9 +13,9 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.PowerShell;
 
-public class PowerShellMendTests
+public class PowerShellEdgeCaseTests
 {
-    private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(PowerShellMendTests));
+    private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(PowerShellEdgeCaseTests));
 
     /// <summary>
     /// A local session as ShellSessionFactory opens it (its initial scripts as functions, graph objects

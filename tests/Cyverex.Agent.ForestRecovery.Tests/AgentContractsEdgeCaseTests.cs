@@ -8,7 +8,7 @@ namespace Cyverex.Agent.ForestRecovery.Tests;
 /// <summary>
 /// The shared action results of 026's contracts, as the agent's actions return them to the server.
 /// </summary>
-public class AgentContractsMendTests
+public class AgentContractsEdgeCaseTests
 {
     [Fact]
     public async Task Waiting_for_a_directory_service_that_never_answers_reports_a_failure()

@@ -7,9 +7,9 @@ using Xunit;
 namespace Cyverex.Graph.PowerShell.Tests;
 
 /// <summary>
-/// Cases for the mended Graph module faults that a run shows.
+/// Edge cases of the Graph module: a disconnect under -WhatIf, and a collection property that was never set.
 /// </summary>
-public sealed class GraphMendTests : IDisposable
+public sealed class GraphEdgeCaseTests : IDisposable
 {
     private readonly ModuleRunspace _module = new ModuleRunspace();
 

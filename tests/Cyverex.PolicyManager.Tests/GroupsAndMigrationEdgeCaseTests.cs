@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Cyverex.PolicyManager.Tests
 {
-    public class GroupsAndMigrationMendTests
+    public class GroupsAndMigrationEdgeCaseTests
     {
         // a whole number read from Graph's JSON is stored as long; the typed getter gives it as the asked type
         [Fact]

@@ -28,9 +28,9 @@ namespace Cyverex.ServiceManager.Tests.Statistics;
 /// The statistics module's counters and monitor over a request service that hands back the records a test
 /// gives (the store itself is SQL Server, which is not here).
 /// </summary>
-public class StatisticsMendTests
+public class StatisticsEdgeCaseTests
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(StatisticsMendTests));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(StatisticsEdgeCaseTests));
 
     private static GraphObject Row(params (string Key, object Value)[] values) =>
         new(values.ToDictionary(v => v.Key, v => v.Value));

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Schema;
 
-public class SchemaContractsMendTests
+public class SchemaContractsEdgeCaseTests
 {
     [Fact]
     public void Get_ReadsAStoredNumberAsANullableNumber()

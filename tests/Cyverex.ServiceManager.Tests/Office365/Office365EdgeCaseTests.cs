@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Office365;
 
-public class Office365MendTests
+public class Office365EdgeCaseTests
 {
     [Fact]
     public async Task ExchangeCommand_WithoutParameters_Runs()
@@ -30,7 +30,7 @@ public class Office365MendTests
             }
             return null;
         });
-        var session = new ExchangeSession(LogManager.GetLogger(typeof(Office365MendTests)), shell, () => { }, () => Task.FromResult(shell));
+        var session = new ExchangeSession(LogManager.GetLogger(typeof(Office365EdgeCaseTests)), shell, () => { }, () => Task.FromResult(shell));
 
         var result = await session.InvokeAsync("Get-Mailbox");
 
@@ -46,7 +46,7 @@ public class Office365MendTests
             .RespondWith("[{\"policyName\":\"Global\",\"policyType\":\"TeamsMeetingPolicy\"}]");
         var retry = Polly.Policy.Handle<FlurlHttpException>().RetryAsync(1);
         var client = new TeamsClient("http://127.0.0.1:9/OcsPowershellOAuth", retry,
-            () => Task.FromResult("token-1"), LogManager.GetLogger(typeof(Office365MendTests)));
+            () => Task.FromResult("token-1"), LogManager.GetLogger(typeof(Office365EdgeCaseTests)));
 
         var policies = await client.GetUserPoliciesAsync("user-1");
 

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Cyverex.Agent.ForestRecovery.Tests;
 
-public class ConfigurationFileMendTests
+public class ConfigurationFileEdgeCaseTests
 {
     [Fact]
     public void A_setting_is_stored_into_an_empty_settings_file()

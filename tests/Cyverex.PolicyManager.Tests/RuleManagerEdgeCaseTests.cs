@@ -5,7 +5,7 @@ namespace Cyverex.PolicyManager.Tests
     /// <summary>
     /// Members of the program called as its own code calls them.
     /// </summary>
-    public class RuleManagerMendTests
+    public class RuleManagerEdgeCaseTests
     {
         [Fact]
         public void A_web_result_written_to_the_trace_log_has_every_records_password_masked()

@@ -15,9 +15,9 @@ namespace Cyverex.ServiceManager.Tests.Schema;
 /// The schema and scheme builders on plain models: operation parameters, property paths and the
 /// grid's Add command.
 /// </summary>
-public class SchemaMendTests
+public class SchemaEdgeCaseTests
 {
-    private static readonly ILog Logger = LogManager.GetLogger(typeof(SchemaMendTests));
+    private static readonly ILog Logger = LogManager.GetLogger(typeof(SchemaEdgeCaseTests));
 
     [Fact]
     public void UnboundOperation_KeepsItsFirstParameter_WhenStored()

@@ -4,11 +4,11 @@ using Xunit;
 namespace Cyverex.Api.Core.Tests
 {
     [Collection("api servers")]
-    public class OAuthMendTests : IClassFixture<PublicApiFixture>
+    public class OAuthEdgeCaseTests : IClassFixture<PublicApiFixture>
     {
         private readonly PublicApiFixture api;
 
-        public OAuthMendTests(PublicApiFixture api)
+        public OAuthEdgeCaseTests(PublicApiFixture api)
         {
             this.api = api;
         }

@@ -15,7 +15,7 @@ namespace Cyverex.PolicyManager.Tests
     /// namespace's parent, hence the qualified names).
     /// </summary>
     [Collection(nameof(LocalTimeZoneCollection))]
-    public class PolicyManagerCommonScheduleMendTests
+    public class PolicyManagerCommonScheduleEdgeCaseTests
     {
         [Fact]
         public void A_monthly_schedule_on_the_local_day_runs_at_its_local_time()

@@ -8,7 +8,7 @@ namespace Cyverex.PolicyManager.Tests
     /// The next run time the service's planner arms its timer with (PolicyPlanner's job reads the rule's
     /// PmSchedule.NextRunTime).
     /// </summary>
-    public class SchedulingAndAccessMendTests
+    public class SchedulingAndAccessEdgeCaseTests
     {
         [Fact]
         public void A_two_weekly_schedule_in_its_inactive_week_runs_on_the_first_day_of_the_next_active_week()

@@ -7,7 +7,7 @@ using Xunit;
 namespace Cyverex.ServiceManager.Tests.Alerting;
 
 /// <summary>An alert whose rule is gone (no rule id, or the rule no longer loads): the alert exists, its rule does not.</summary>
-public class RiskServiceMendTests
+public class RiskServiceEdgeCaseTests
 {
     private static (RiskService Service, List<string> Calls) Service()
     {
@@ -17,7 +17,7 @@ public class RiskServiceMendTests
             calls.Add(method.Name);
             return null;
         });
-        return (new RiskService(log4net.LogManager.GetLogger(typeof(RiskServiceMendTests)), null!, null!, null!, requests), calls);
+        return (new RiskService(log4net.LogManager.GetLogger(typeof(RiskServiceEdgeCaseTests)), null!, null!, null!, requests), calls);
     }
 
     [Fact]

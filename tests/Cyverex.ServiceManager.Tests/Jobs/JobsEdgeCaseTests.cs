@@ -24,7 +24,7 @@ namespace Cyverex.ServiceManager.Tests.Jobs;
 
 // Hangfire keeps its storage in one global (JobStorage.Current), which the service's start replaces too.
 [Collection("Hangfire's global storage")]
-public class JobsMendTests
+public class JobsEdgeCaseTests
 {
     private static readonly ConcurrentDictionary<string, TaskCompletionSource<bool>> ran = new();
 
@@ -47,7 +47,7 @@ public class JobsMendTests
             ["JobSettings:UseMemoryStorage"] = "true",
             ["JobSettings:MaxWorkers"] = "2",
         });
-        builder.Services.AddSingleton(log4net.LogManager.GetLogger(typeof(JobsMendTests)));
+        builder.Services.AddSingleton(log4net.LogManager.GetLogger(typeof(JobsEdgeCaseTests)));
         builder.Services.AddSingleton(FakeOf<IDatabaseConnectionService>.Create((_, _) => null));
         builder.Services.AddSingleton(FakeOf<IJsonSerializer>.Create((_, _) => null));
         builder.Services.AddJobServices(builder.Configuration);
@@ -123,7 +123,7 @@ public class JobsMendTests
         });
         return new JobsUpgrader(requests, commands, serializer, FakeOf<IEntitySchemaRegistry>.Create((_, _) => null),
             FakeOf<IScheduleConverter>.Create((_, _) => null), FakeOf<IJobNotificationRuleService>.Create((_, _) => null),
-            log4net.LogManager.GetLogger(typeof(JobsMendTests)));
+            log4net.LogManager.GetLogger(typeof(JobsEdgeCaseTests)));
     }
 
     private static GraphObject ActionRecord(string legacyMessages) =>

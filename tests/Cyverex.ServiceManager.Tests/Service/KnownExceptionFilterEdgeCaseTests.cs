@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Service;
 
-public class KnownExceptionFilterMendTests
+public class KnownExceptionFilterEdgeCaseTests
 {
     [Fact]
     public void BadRequest_WithAValidationErrorOfNoMember_IsAnsweredWith400AndTheMessage()
@@ -24,7 +24,7 @@ public class KnownExceptionFilterMendTests
             Exception = new BadRequestException(new[] { new ValidationResult("The start must come before the end.") }),
         };
 
-        new KnownExceptionFilterAttribute(log4net.LogManager.GetLogger(typeof(KnownExceptionFilterMendTests))).OnException(context);
+        new KnownExceptionFilterAttribute(log4net.LogManager.GetLogger(typeof(KnownExceptionFilterEdgeCaseTests))).OnException(context);
 
         Assert.True(context.ExceptionHandled);
         Assert.Equal(StatusCodes.Status400BadRequest, http.Response.StatusCode);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Common;
 
-public class CacheAndCompressionMendTests
+public class CacheAndCompressionEdgeCaseTests
 {
     private sealed class Resource : IDisposable
     {
@@ -22,7 +22,7 @@ public class CacheAndCompressionMendTests
     {
         using var memory = new MemoryCache(new MemoryCacheOptions());
         var cache = new CacheService(memory, new CacheSettings { AbsoluteExpiration = TimeSpan.FromMinutes(5) },
-            log4net.LogManager.GetLogger(typeof(CacheAndCompressionMendTests)));
+            log4net.LogManager.GetLogger(typeof(CacheAndCompressionEdgeCaseTests)));
         var resource = new Resource();
         cache.SetAbsolute("session", resource, TimeSpan.FromMinutes(5));
 
