@@ -68,25 +68,25 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 				{
 					StringBuilder stringBuilder = new StringBuilder();
 					string[] array = current.Domain.Split(',');
-					foreach (string text in array)
+					foreach (string part in array)
 					{
-						if (text.StartsWith("DC=", StringComparison.OrdinalIgnoreCase))
+						if (part.StartsWith("DC=", StringComparison.OrdinalIgnoreCase))
 						{
 							if (stringBuilder.Length > 0)
 							{
 								stringBuilder.Append(".");
 							}
-							stringBuilder.Append(text.Substring(3));
+							stringBuilder.Append(part.Substring(3));
 						}
 					}
-					string text2 = stringBuilder.ToString();
-					_domains.Add(text2);
+					string domain = stringBuilder.ToString();
+					_domains.Add(domain);
 					// The node marked default seeds both the current and initial values, so the
 					// caller can tell whether the selection changed.
 					if (current.IsDefault)
 					{
-						DefaultDomain = text2;
-						DefaultDomainInitial = text2;
+						DefaultDomain = domain;
+						DefaultDomainInitial = domain;
 					}
 				}
 			}
@@ -392,7 +392,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 		{
 			try
 			{
-				bool flag = false;
+				bool confirmPassword = false;
 				string userName = string.Empty;
 				string userPassword = string.Empty;
 				string encodedPassword = string.Empty;
@@ -419,10 +419,10 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 						PM.GetLog().Trace(ex, "[ChangeCred failed]");
 					}
 				}
-				string text = string.Empty;
+				string newUserName = string.Empty;
 				string newPassword = string.Empty;
 				bool? val;
-				if (!flag)
+				if (!confirmPassword)
 				{
 					SpecifyCredentials specifyCredentials = new SpecifyCredentials
 					{
@@ -436,7 +436,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 					};
 					specifyCredentials.DataContext = specifyCredentialsViewModel;
 					val = specifyCredentials.ShowDialog();
-					text = specifyCredentialsViewModel.UserName;
+					newUserName = specifyCredentialsViewModel.UserName;
 					newPassword = specifyCredentialsViewModel.UserPassword;
 				}
 				else
@@ -454,7 +454,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 					};
 					specifyCredentialsPassword.DataContext = specifyCredentialPasswordViewModel;
 					val = specifyCredentialsPassword.ShowDialog();
-					text = specifyCredentialPasswordViewModel.UserName;
+					newUserName = specifyCredentialPasswordViewModel.UserName;
 					newPassword = specifyCredentialPasswordViewModel.UserPassword;
 				}
 				if (val.HasValue && val == true)
@@ -462,7 +462,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 					// A blank user name clears the stored credential, which makes the display fall
 					// back to the default credential text; CredChanged is still set so the
 					// clearing counts as a change.
-					if (string.IsNullOrWhiteSpace(text))
+					if (string.IsNullOrWhiteSpace(newUserName))
 					{
 						ForestCredential = string.Empty;
 						CredChanged = true;
@@ -471,24 +471,24 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 					{
 						XmlDocument xmlDocument = new XmlDocument();
 						XmlElement xmlElement = (XmlElement)xmlDocument.AppendChild(xmlDocument.CreateElement("Credentials"));
-						xmlElement.SetAttribute("U", text ?? "");
-						string text2 = newPassword ?? "";
-						string text3 = string.Empty;
+						xmlElement.SetAttribute("U", newUserName ?? "");
+						string password = newPassword ?? "";
+						string passwordValue = string.Empty;
 						// The masked placeholder coming back unchanged means the password was not
 						// edited, so the encoded value read from the stored credential is reused
 						// as is instead of being encoded a second time.
-						if (text2 == "********")
+						if (password == "********")
 						{
-							text3 = encodedPassword;
+							passwordValue = encodedPassword;
 						}
 						else
 						{
 							// This marker attribute is written only when the password was newly
 							// encoded here, never when the earlier encoded value is reused.
 							xmlElement.SetAttribute("toencode", "{C809066D-636A-4CA4-ABA6-6E92BF388B51}");
-							text3 = DiffieHellman.EcDiffieHellman(text2);
+							passwordValue = DiffieHellman.EcDiffieHellman(password);
 						}
-						xmlElement.SetAttribute("P", text3);
+						xmlElement.SetAttribute("P", passwordValue);
 						// The stored form must start with this exact declaration and end with
 						// "/>", because CredentialDispl and ChangeCred only parse credentials
 						// matching that prefix and suffix.
@@ -563,7 +563,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 				List<string> list = new List<string>((from a in _managedForest.UPNSuffixes
 				where !string.IsNullOrWhiteSpace(a)
 				select a).ToList() ?? new List<string>());
-				string text = _managedForest.RootDomain;
+				string rootDomain = _managedForest.RootDomain;
 				foreach (string domain in Domains)
 				{
 					if (!list.Contains(domain, StringComparer.OrdinalIgnoreCase))
@@ -571,29 +571,29 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI.ViewModels
 						list.Add(domain);
 					}
 				}
-				if (!string.IsNullOrWhiteSpace(text))
+				if (!string.IsNullOrWhiteSpace(rootDomain))
 				{
-					string text2 = text;
+					string dottedRootDomain = rootDomain;
 					// This dotted form of the root domain removes the "DC=" text from each
 					// comma-separated part, so "DC=corp,DC=com" becomes "corp.com".
-					if (text2.IndexOf("DC=") != -1)
+					if (dottedRootDomain.IndexOf("DC=") != -1)
 					{
-						text2 = string.Join(".", (from z in text.Split(',')
+						dottedRootDomain = string.Join(".", (from z in rootDomain.Split(',')
 						select z.Replace("DC=", "")).ToList());
 					}
-					if (!list.Contains(text2, StringComparer.OrdinalIgnoreCase))
+					if (!list.Contains(dottedRootDomain, StringComparer.OrdinalIgnoreCase))
 					{
-						list.Add(text2);
+						list.Add(dottedRootDomain);
 					}
 				}
 				// The current default suffix is always kept in the list so the combo box can still
 				// show it when it is not among the known suffixes.
 				if (!string.IsNullOrWhiteSpace(_managedForest.DefaultSuffix))
 				{
-					string text3 = _managedForest.DefaultSuffix;
-					if (!list.Contains(text3, StringComparer.OrdinalIgnoreCase))
+					string defaultSuffix = _managedForest.DefaultSuffix;
+					if (!list.Contains(defaultSuffix, StringComparer.OrdinalIgnoreCase))
 					{
-						list.Add(text3);
+						list.Add(defaultSuffix);
 					}
 				}
 
