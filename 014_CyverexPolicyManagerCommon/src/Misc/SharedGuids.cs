@@ -186,7 +186,7 @@ namespace Cyverex.PolicyManager.Common.Misc
 
         // Keys of this program's own caches and dictionaries: the SA cache table (ADAttrbuteSchemaCacheData,
         // ADCheckSettingsLastData, ArchiveRule, LicenseOptimizationRuleId), Office365Usage, and the rules that key the
-        // dictionaries of DbManager, RuleManager.28 and the runbook template wizard. The product's ids are not in the
+        // dictionaries of DbManager, RuleManager.SharedState and the runbook template wizard. The product's ids are not in the
         // sources; these values are this program's own, distinct so that no two keys collide.
         public static readonly Guid ADAttrbuteSchemaCacheData = new Guid("0b839499-67b7-4a9c-b5fc-f4d33d59f727");
         public static readonly Guid ADCheckSettingsLastData = new Guid("672bbbf4-2095-4826-a25b-12dd70c0bb45");
