@@ -66,7 +66,7 @@ public class AdGraphServicesTests : IDisposable
         Assert.Equal(@"CN=Smith\, Ann,OU=HR,DC=corp,DC=com", parser.ChangeParent(dn, "OU=HR,DC=corp,DC=com"));
     }
 
-    // The parsed options of a read of msAd/users('u1') (the provider module's QueryOptions waits on issue 5).
+    // The parsed options of a read of msAd/users('u1'), set up by hand from the parsed URI rather than by the provider module's QueryOptions.
     private sealed class UserRead : Cyverex.ServiceManager.Provider.Contracts.Query.IQueryOptions
     {
         public UserRead()

@@ -22,7 +22,7 @@ namespace Cyverex.ServiceManager.Tests.ForestRecovery;
 /// Forest recovery steps run against a domain controller's agent: the agent answers each command, and the
 /// step grades the answer, waits for the other controllers or writes its log.
 /// </summary>
-public class ForestRecoveryMend46Tests
+public class ForestRecoveryStepTests
 {
     /// <summary>An agent that answers every command with a successful result of the type the step asks for.</summary>
     private static IAgentTaskService Agent(Func<agentCommand, agentActionResult?>? answer = null) => FakeOf<IAgentTaskService>.Create((m, a) =>
@@ -85,7 +85,7 @@ public class ForestRecoveryMend46Tests
             managedHost = new softLink { id = "host-1", objectName = "dc01" },
             storages = new[] { new softLink { id = storage.GetId() } }
         };
-        var action = new AccessStoragesAction(LogManager.GetLogger(typeof(ForestRecoveryMend46Tests)), requests, agent,
+        var action = new AccessStoragesAction(LogManager.GetLogger(typeof(ForestRecoveryStepTests)), requests, agent,
             FakeOf<IDnsClientService>.Create((m, a) => null), FakeOf<ILocalStorageService>.Create((m, a) => null),
             FakeOf<ICloudDeploymentService>.Create((m, a) => null));
 
@@ -112,7 +112,7 @@ public class ForestRecoveryMend46Tests
         var config = new waitRecoveryStageActionConfig { workflowId = "plan-1", awaitedStage = recoveryStage.restore };
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
 
-        var result = await new WaitStageAction(LogManager.GetLogger(typeof(ForestRecoveryMend46Tests)), factory, null!, null!)
+        var result = await new WaitStageAction(LogManager.GetLogger(typeof(ForestRecoveryStepTests)), factory, null!, null!)
             .ExecuteAsync(Context(config, cancel.Token));
 
         Assert.Equal(executionResult.success, result.executionResult);

@@ -6,7 +6,7 @@ namespace Cyverex.ServiceManager.Tests.UIScheme;
 /// <summary>
 /// Scheme paths as the UI scheme controllers and the object schema factory read them.
 /// </summary>
-public class UIContextMend46Tests
+public class SchemePathTests
 {
     [Fact]
     public void SchemePaths_EndingInGeneralEditOrWithAPlainSegmentAfterAComplexOne_AreRead()

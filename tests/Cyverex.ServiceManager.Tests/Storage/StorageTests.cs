@@ -25,9 +25,9 @@ namespace Cyverex.ServiceManager.Tests.Storage;
 /// Storage jobs on plain input: loading a LocalDB connection and counting with an arithmetic
 /// $filter.
 /// </summary>
-public class StorageMend44Tests
+public class StorageTests
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(StorageMend44Tests));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(StorageTests));
 
     [Fact]
     public void Load_LocalDbFileUnderTheDataDirectory_KeepsThePlaceholder()

@@ -19,12 +19,12 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Backup;
 
-public class BackupMend44Tests
+public class ActiveDirectoryChangeHandlerTests
 {
     [Fact]
     public async Task AdUpdate_OfAPropertyWithoutMetadata_WhenNoEntryNamesItsSource_IsRecorded()
     {
-        var logger = LogManager.GetLogger(typeof(BackupMend44Tests));
+        var logger = LogManager.GetLogger(typeof(ActiveDirectoryChangeHandlerTests));
         // the configuration and AD modules' types; the AD module's post-build step, which loads the
         // directory's classes, is left out
         var modelBuilder = new ModelBuilder(logger);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Common;
 
-public class DateExtensionMend46Tests
+public class DateExtensionTests
 {
     [Fact]
     public void AnOffsetTime_IsShownAsTheSameInstantAsItsUtcTime()

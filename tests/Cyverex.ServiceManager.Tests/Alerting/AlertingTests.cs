@@ -32,9 +32,9 @@ namespace Cyverex.ServiceManager.Tests.Alerting;
 /// The alerting services as AddAlertingServices registers them; the store, Microsoft Graph and the
 /// job engine are stand-ins.
 /// </summary>
-public class AlertingMend46Tests
+public class AlertingTests
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(AlertingMend46Tests));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(AlertingTests));
 
     /// <summary>A storage answer: the value as the task type the called method returns.</summary>
     private static object Answer(MethodInfo method, object? value) =>

@@ -23,7 +23,7 @@ namespace Cyverex.ServiceManager.Tests.Reporting;
 /// <summary>
 /// Reports written by the writers the reporting module registers.
 /// </summary>
-public class ReportingMend44Tests
+public class ReportWriterTests
 {
     private static readonly string Utc = TimeZoneInfo.GetSystemTimeZones().First(z => z.BaseUtcOffset == TimeSpan.Zero).Id;
 

@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Tests.ActiveDirectory;
 /// <summary>
 /// AD jobs that need no domain controller: LDAP filters built from $filter, link value metadata and the GptTmpl.inf rewrite.
 /// </summary>
-public class ActiveDirectoryMend44Tests : IDisposable
+public class ActiveDirectoryTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("ad44").FullName;
 
@@ -27,7 +27,7 @@ public class ActiveDirectoryMend44Tests : IDisposable
 
     private static ServiceProvider Services() =>
         new ServiceCollection()
-            .AddSingleton(LogManager.GetLogger(typeof(ActiveDirectoryMend44Tests)))
+            .AddSingleton(LogManager.GetLogger(typeof(ActiveDirectoryTests)))
             .AddAdGraphServices(new ConfigurationBuilder().Build())
             .AddSingleton<IAdDomainManager>(_ => null!)
             .AddSingleton<ISecurityDescriptorConverter>(_ => null!)
@@ -48,7 +48,7 @@ public class ActiveDirectoryMend44Tests : IDisposable
         var users = container.AddEntitySet("users", user);
         model.AddElement(container);
         var clause = new ODataQueryOptionParser(model, user, users, new Dictionary<string, string> { ["$filter"] = filter }).ParseFilter();
-        return new ODataNodeToLdapVisitor(LogManager.GetLogger(typeof(ActiveDirectoryMend44Tests))).TranslateNode(clause.Expression);
+        return new ODataNodeToLdapVisitor(LogManager.GetLogger(typeof(ActiveDirectoryTests))).TranslateNode(clause.Expression);
     }
 
     [Fact]

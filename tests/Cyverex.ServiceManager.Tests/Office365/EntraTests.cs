@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Tests.Office365;
 /// The Entra module as AddMsGraphServices registers it: the tenant credential upgrade, and conditional
 /// access and MFA method writes, each on the input that a tenant plainly gives.
 /// </summary>
-public class EntraMend46Tests
+public class EntraTests
 {
     [Fact]
     public async Task CredentialUpgrade_WhenThePermissionCheckFails_KeepsTheExchangeCredential()

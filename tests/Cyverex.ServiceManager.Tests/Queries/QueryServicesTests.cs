@@ -26,9 +26,9 @@ namespace Cyverex.ServiceManager.Tests.Queries;
 /// <summary>
 /// The query services as AddQueryServices registers them; the store and the directory are stand-ins.
 /// </summary>
-public class QueriesMend44Tests
+public class QueryServicesTests
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(QueriesMend44Tests));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(QueryServicesTests));
 
     [Fact]
     public async Task HistoryQuery_SelectedInitiatorsWithoutServiceAccounts_KeepsOnlyTheSelectedNonServiceRecords()

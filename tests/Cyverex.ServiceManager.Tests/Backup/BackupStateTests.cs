@@ -13,9 +13,9 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Backup;
 
-public class BackupStateMend46Tests
+public class BackupStateTests
 {
-    private static readonly ILog Logger = LogManager.GetLogger(typeof(BackupStateMend46Tests));
+    private static readonly ILog Logger = LogManager.GetLogger(typeof(BackupStateTests));
 
     [Fact]
     public void PlainLists_WithANullItemOnBothSides_CompareEqual()

@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.Tests.UIScheme;
 /// Action dialogs of the UI and JSON schemes over the service's own model (configuration module),
 /// with the effective annotations the annotations store would return.
 /// </summary>
-public class UISchemeMend44Tests
+public class ActionFormTests
 {
     private static effectiveAnnotation Annotation(string target, params (string Term, object Value)[] terms)
     {

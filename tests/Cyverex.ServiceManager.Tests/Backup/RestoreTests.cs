@@ -13,9 +13,9 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Backup;
 
-public class RestoreMend46Tests
+public class RestoreTests
 {
-    private static readonly ILog Logger = LogManager.GetLogger(typeof(RestoreMend46Tests));
+    private static readonly ILog Logger = LogManager.GetLogger(typeof(RestoreTests));
 
     [Fact]
     public void ReplayingADeletionRecord_StampsTheTimeOfThatRecord()

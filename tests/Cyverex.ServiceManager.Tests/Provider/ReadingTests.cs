@@ -19,7 +19,7 @@ namespace Cyverex.ServiceManager.Tests.Provider;
 /// Reading through the provider: paged reads, the graph serializer and the JSON graph converter as
 /// the provider module registers them, and the parameters of an action request.
 /// </summary>
-public class ReadingMend46Tests
+public class ReadingTests
 {
     private static ServiceProvider BuildServices() =>
         QueryPipelineTests.BuildServices(new ServiceCollection().AddCommonServices(new ConfigurationBuilder().Build()));
@@ -41,7 +41,7 @@ public class ReadingMend46Tests
             response.SetResult(pages.Dequeue());
             return Task.FromResult(response);
         });
-        var readers = new ReaderFactory(requestService, services.GetRequiredService<IQueryFactory>(), null, null, LogManager.GetLogger(typeof(ReadingMend46Tests)));
+        var readers = new ReaderFactory(requestService, services.GetRequiredService<IQueryFactory>(), null, null, LogManager.GetLogger(typeof(ReadingTests)));
 
         var reader = readers.CreateReader("savedQueries", null, null);
         var items = await reader.ReadAllAsync();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Logging;
 
-public class LoggingMend46Tests
+public class LoggingTests
 {
     [Fact]
     public void AddLog4Net_WithoutALoggerSettingsSection_StillGivesTheServiceItsLogger()

@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.Tests.Sync;
 /// The AD Connect services as AddAzureSyncServices registers them, against a remote shell that answers
 /// the cmdlets with the output given here and a store that links every domain to one sync server.
 /// </summary>
-public class AzureSyncMend44Tests
+public class AzureSyncEdgeCaseTests
 {
     private sealed class Shell
     {
@@ -68,7 +68,7 @@ public class AzureSyncMend44Tests
         });
 
         return new ServiceCollection()
-            .AddSingleton(LogManager.GetLogger(typeof(AzureSyncMend44Tests)))
+            .AddSingleton(LogManager.GetLogger(typeof(AzureSyncEdgeCaseTests)))
             .AddAzureSyncServices(new ConfigurationBuilder().Build())
             .AddSingleton(factory)
             .AddSingleton(requests)

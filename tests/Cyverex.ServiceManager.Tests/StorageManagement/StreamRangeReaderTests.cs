@@ -13,9 +13,9 @@ namespace Cyverex.ServiceManager.Tests.StorageManagement;
 /// The range readers the share copies go through: the common one, which the cloud share clients take from
 /// the factory, and the storage manager's own, which its Azure share client creates.
 /// </summary>
-public class StreamRangeReaderMend44Tests
+public class StreamRangeReaderTests
 {
-    private static readonly ILog Logger = LogManager.GetLogger(typeof(StreamRangeReaderMend44Tests));
+    private static readonly ILog Logger = LogManager.GetLogger(typeof(StreamRangeReaderTests));
 
     // A source such as a network stream, whose reads give what has arrived: here at most 7 bytes a read.
     private sealed class ArrivingStream : MemoryStream

@@ -23,9 +23,9 @@ namespace Cyverex.ServiceManager.Tests.Retention;
 /// <summary>
 /// The retention service and the retention job action; the store is a stand-in.
 /// </summary>
-public class RetentionMend46Tests
+public class RetentionTests
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(RetentionMend46Tests));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(RetentionTests));
 
     [Fact]
     public async Task PerGroupRule_LimitsTheItemsWithoutAGroupToo()

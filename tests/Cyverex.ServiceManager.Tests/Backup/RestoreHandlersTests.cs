@@ -22,9 +22,9 @@ using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Backup;
 
-public class RestoreHandlersMend46Tests
+public class RestoreHandlersTests
 {
-    private static readonly ILog Logger = LogManager.GetLogger(typeof(RestoreHandlersMend46Tests));
+    private static readonly ILog Logger = LogManager.GetLogger(typeof(RestoreHandlersTests));
 
     private static GraphObject Link(string id, string value) => new(new Dictionary<string, object>
     {

@@ -12,7 +12,7 @@ namespace Cyverex.ServiceManager.Tests.Provider;
 /// Query options of the provider over the service's own model (saved queries): rewriting a filter
 /// or an order, translating a tree back to text, joining filters and analysing a rule filter.
 /// </summary>
-public class QueryMend46Tests
+public class QueryOptionsTests
 {
     private static GraphObject[] Items() => new[] { "alpha", "beta", "charlie" }
         .Select((name, i) => new GraphObject(new Dictionary<string, object>

@@ -30,9 +30,9 @@ namespace Cyverex.ServiceManager.Tests.Audit;
 /// <summary>
 /// Audit events made from collected logs, and change records written to the change event log.
 /// </summary>
-public class AuditMend44Tests
+public class AuditTests
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(AuditMend44Tests));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(AuditTests));
 
     // a domain controller's 4662 record of an object deletion, which lists no properties
     [Fact]

@@ -17,7 +17,7 @@ namespace Cyverex.ServiceManager.Tests.Licensing;
 /// The Office licence service as AddLicensingServices registers it; Microsoft Graph is a stand-in and the
 /// cache runs each factory.
 /// </summary>
-public class OfficeLicenseMend44Tests
+public class OfficeLicenseTests
 {
     [Fact]
     public async Task ServicePlans_OfASkuTheTenantDoesNotSubscribe_AreEmpty()
@@ -29,7 +29,7 @@ public class OfficeLicenseMend44Tests
         var cache = FakeOf<ICacheService>.Create((method, args) =>
             method.Name == nameof(ICacheService.GetOrAddAbsoluteAsync) ? ((Delegate)args[1]!).DynamicInvoke() : null);
         using var provider = new ServiceCollection()
-            .AddSingleton(LogManager.GetLogger(typeof(OfficeLicenseMend44Tests)))
+            .AddSingleton(LogManager.GetLogger(typeof(OfficeLicenseTests)))
             .AddSingleton(requests)
             .AddSingleton(cache)
             .AddSingleton(FakeOf<ITelemetryReporterService>.Create((m, a) => null))

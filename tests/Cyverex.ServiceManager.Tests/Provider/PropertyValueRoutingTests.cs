@@ -9,7 +9,7 @@ using ODataPath = Microsoft.AspNet.OData.Routing.ODataPath;
 
 namespace Cyverex.ServiceManager.Tests.Provider;
 
-public class RoutingMend44Tests
+public class PropertyValueRoutingTests
 {
     [Fact]
     public void PropertyValueAfterACast_IsRoutedToThePropertyAction()
@@ -28,7 +28,7 @@ public class RoutingMend44Tests
 
         // GET me/home/test.usAddress/$value
         var path = new ODataPath(new SingletonSegment(me), new PropertySegment(home), new TypeSegment(usAddress, address, null), new ValueSegment(usAddress));
-        var handler = PathHandlers.GetDefault(LogManager.GetLogger(typeof(RoutingMend44Tests))).First(h => h.PathTemplates.Contains(path.PathTemplate));
+        var handler = PathHandlers.GetDefault(LogManager.GetLogger(typeof(PropertyValueRoutingTests))).First(h => h.PathTemplates.Contains(path.PathTemplate));
         var routeContext = new RouteContext(new DefaultHttpContext { Request = { Method = "GET" } });
 
         Assert.Equal("~/singleton/property/cast/$value", path.PathTemplate);

@@ -7,7 +7,7 @@ namespace Cyverex.Agent.ForestRecovery.Tests;
 /// <summary>
 /// The local channel takes its commands from the json files in DropDir.
 /// </summary>
-public class LocalFileChannelMend46Tests
+public class LocalFileChannelTests
 {
     [Fact]
     public async Task A_malformed_command_file_does_not_hold_back_the_next_one()

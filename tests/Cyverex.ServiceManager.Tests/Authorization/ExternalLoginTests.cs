@@ -9,7 +9,7 @@ namespace Cyverex.ServiceManager.Tests.Authorization;
 /// The external (Azure AD) sign-in as AccountController.Callback reads it: the identity built from the
 /// external cookie's authentication result.
 /// </summary>
-public class ExternalLoginMend46Tests
+public class ExternalLoginTests
 {
     [Fact]
     public void ExternalSignIn_WithoutAnObjectIdClaim_GivesTheIdentityWithoutAnExternalIdClaim()
