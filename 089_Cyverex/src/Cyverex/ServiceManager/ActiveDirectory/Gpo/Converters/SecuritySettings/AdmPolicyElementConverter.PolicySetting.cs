@@ -109,7 +109,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                                 rv.Set(valueName + "@odata.type", "#Int64");
                                 break;
                             case "PartListBox":
-                                rv.Set(valueName, xd(item.Value));
+                                rv.Set(valueName, ToNameValueStrings(item.Value));
                                 rv.Set(valueName + "@odata.type", "#Collection(String)");
                                 break;
                             case "PartDropDownList":

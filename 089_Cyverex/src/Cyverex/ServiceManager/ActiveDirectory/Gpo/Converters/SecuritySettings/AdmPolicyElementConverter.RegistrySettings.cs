@@ -99,7 +99,7 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
     internal static ConcurrentDictionary<string, dynamic> policyDefinitionsDict = new();
     internal static bool                                   pdDictInitialized    = false;
 
-    internal static dynamic[] xc(dynamic list)
+    internal static dynamic[] ToNameValuePairs(dynamic list)
     {
         var index = 1;
         // A list whose Elements is missing or not enumerable yields an empty array, never null.
@@ -121,9 +121,9 @@ internal partial class AdmPolicyElementConverter: GpoSettingConverterBase
                 .ToArray();
     }
 
-    internal static string[] xd(dynamic list)
+    internal static string[] ToNameValueStrings(dynamic list)
     {
-        dynamic[] e = xc(list);
+        dynamic[] e = ToNameValuePairs(list);
         if (e == null)
         {
             return null;
