@@ -197,10 +197,10 @@ namespace Cyverex.ServiceManager.Audit
             }
             else if (filter == null)
             {
-                filter = qs(identity.Name);
+                filter = NameMatchFilter(identity.Name);
                 if (!string.IsNullOrEmpty(identity.OrgUnit))
                 {
-                    var ouFilter = $"(organizationalUnit eq '{identity.OrgUnit}' and {qs(identity.Name)})";
+                    var ouFilter = $"(organizationalUnit eq '{identity.OrgUnit}' and {NameMatchFilter(identity.Name)})";
                     filter += " or (" + ouFilter + ")";
                 }
             }
@@ -332,7 +332,7 @@ namespace Cyverex.ServiceManager.Audit
         /// Builds a filter that matches a value against name, alias, displayName or samAccountName.
         /// The value must already be escaped.
         /// </summary>
-        internal static string qs(string nameValue)
+        internal static string NameMatchFilter(string nameValue)
         {
             return $"(name eq '{nameValue}' or alias eq '{nameValue}' or displayName eq '{nameValue}' or samAccountName eq '{nameValue}')";
         }

@@ -286,7 +286,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
 
       // xr searches xmlElem, not eapConfig, so every lookup depends on which element xmlElem
       // points to at that moment; the reassignments below are what scope each read.
-      if (xr("Type", out var value))
+      if (TryReadElement("Type", out var value))
       {
         if (!int.TryParse(value, out eapType))
         {
@@ -318,7 +318,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
             utils.GetResourceString(
           $"{NsWLanSvc}.OneX.EapConfig.eapTypeMschapv2"));
 
-          if (xr("UseWinLogonCredentials", out value))
+          if (TryReadElement("UseWinLogonCredentials", out value))
           {
             eapKvps.Add(
               utils.GetResourceString(
@@ -341,7 +341,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
       }
 
       string performServerValidation;
-      if (xr("PerformServerValidation", out performServerValidation))
+      if (TryReadElement("PerformServerValidation", out performServerValidation))
       {
         eapKvps.Add(
           utils.GetResourceString(
@@ -357,7 +357,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         if (performServerValidation.Equals("true"))
         {
           string serverNames;
-          if (xr("ServerNames", out serverNames))
+          if (TryReadElement("ServerNames", out serverNames))
           {
             eapKvps.Add(
               utils.GetResourceString(
@@ -366,7 +366,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
           }
 
           string disableUserPromptForServerValidation;
-          if (xr("DisableUserPromptForServerValidation",
+          if (TryReadElement("DisableUserPromptForServerValidation",
                  out disableUserPromptForServerValidation))
           {
             eapKvps.Add(
@@ -382,7 +382,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         string value1;
         // The presence of a SmartCard element selects smart card mode, whatever its content;
         // otherwise certificate use is always reported as enabled.
-        if (xr("SmartCard", out value1))
+        if (TryReadElement("SmartCard", out value1))
         {
           eapKvps.Add(
             utils.GetResourceString(
@@ -397,7 +397,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
             CreateEnabledItem("true"));
 
           string simpleCertSelection;
-          if (xr("SimpleCertSelection", out simpleCertSelection))
+          if (TryReadElement("SimpleCertSelection", out simpleCertSelection))
           {
             eapKvps.Add(
               utils.GetResourceString(
@@ -407,7 +407,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         }
 
         string differentUsername;
-        if (xr("DifferentUsername", out differentUsername))
+        if (TryReadElement("DifferentUsername", out differentUsername))
         {
           eapKvps.Add(
             utils.GetResourceString(
@@ -423,7 +423,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         xmlElem = eapConfig;
 
         var fastReconnect = string.Empty;
-        if (xr("FastReconnect", out fastReconnect))
+        if (TryReadElement("FastReconnect", out fastReconnect))
         {
           eapKvps.Add(
             utils.GetResourceString(
@@ -432,7 +432,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         }
 
         var requireCryptoBinding = string.Empty;
-        if (xr("RequireCryptoBinding", out requireCryptoBinding))
+        if (TryReadElement("RequireCryptoBinding", out requireCryptoBinding))
         {
           eapKvps.Add(
             utils.GetResourceString(
@@ -441,7 +441,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         }
 
         var EnableQuarantinChecks = string.Empty;
-        if (xr("EnableQuarantineChecks", out EnableQuarantinChecks))
+        if (TryReadElement("EnableQuarantineChecks", out EnableQuarantinChecks))
         {
           eapKvps.Add(
             utils.GetResourceString(
@@ -450,7 +450,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
         }
 
         string EnableIdentityPrivacy;
-        if (xr("EnableIdentityPrivacy", out EnableIdentityPrivacy))
+        if (TryReadElement("EnableIdentityPrivacy", out EnableIdentityPrivacy))
         {
           eapKvps.Add(
             utils.GetResourceString(
@@ -459,7 +459,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
 
           string anonymousUserName;
           if (EnableIdentityPrivacy.Equals("true") &&
-              xr("AnonymousUserName", out anonymousUserName))
+              TryReadElement("AnonymousUserName", out anonymousUserName))
           {
             eapKvps.Add(
               utils.GetResourceString(
@@ -472,7 +472,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
       // Only the presence of InnerEapOptional matters; its value is never read. The recursion is
       // then driven by a second Eap element in the subtree.
       string innerEapOptionl;
-      if (xr("InnerEapOptional", out innerEapOptionl))
+      if (TryReadElement("InnerEapOptional", out innerEapOptionl))
       {
         XmlNodeList xmlNodeList = xmlElem.GetElementsByTagName("Eap");
 
@@ -500,7 +500,7 @@ internal class LanPolicyConverter : GpoSettingConverterBase
     // Local helper that reads the first descendant with the given tag from the current xmlElem.
     // The match is by local tag name anywhere in the subtree, so an inner Eap block's element of
     // the same name can be picked up if it comes first in document order.
-    bool xr(string tag, out string value)
+    bool TryReadElement(string tag, out string value)
     {
       var nodeList = xmlElem.GetElementsByTagName(tag);
       value = nodeList.Count > 0 ? nodeList[0].InnerXml : null!;
