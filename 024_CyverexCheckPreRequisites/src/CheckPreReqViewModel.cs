@@ -311,10 +311,10 @@ IntPtr wParam, IntPtr lParam);
                     return;
                 }
 
-                string guStrPath = Environment.GetFolderPath(Environment.SpecialFolder.System); 
+                string systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System); 
                 // /x uninstalls the product and /qn runs it without UI. WaitForExit below blocks
                 // the worker thread until msiexec ends, and the exit code is not checked.
-                ProcessStartInfo startInfo = new ProcessStartInfo($"{guStrPath}/msiexec.exe", $"/x {prodId} /qn");
+                ProcessStartInfo startInfo = new ProcessStartInfo($"{systemFolder}/msiexec.exe", $"/x {prodId} /qn");
                 
                 var proc =  Process.Start(startInfo);
                 if (proc != null)
@@ -797,8 +797,8 @@ IntPtr wParam, IntPtr lParam);
                     if (IsLegacyMSOnlineInstalled && IsLegacyMSOnlineMsiInstalled && !string.IsNullOrWhiteSpace(MsiLegacyMSOnlineId) && Guid.TryParse(MsiLegacyMSOnlineId, out _))
                     {
                         Registrator.GetLog().Trace("Uninstall Legacy MSI MSOnlineModule>>");
-                        string guStrPath = Environment.GetFolderPath(Environment.SpecialFolder.System);
-                        ProcessStartInfo startInfo = new ProcessStartInfo($"{guStrPath}/msiexec.exe", $"/x {MsiLegacyMSOnlineId} /qn");
+                        string systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                        ProcessStartInfo startInfo = new ProcessStartInfo($"{systemFolder}/msiexec.exe", $"/x {MsiLegacyMSOnlineId} /qn");
                         var proc = Process.Start(startInfo);
                         if (proc != null)
                         {
@@ -860,8 +860,8 @@ IntPtr wParam, IntPtr lParam);
                     if (IsLegacySharepointOnlineInstalled && IsLegacySharepointOnlineMsiInstalled && !string.IsNullOrWhiteSpace(MsiLegacySharepointOnlineId) && Guid.TryParse(MsiLegacySharepointOnlineId, out _))
                     {
                         Registrator.GetLog().Trace("Uninstall Legacy MSI SharePointOnlineModule>>");
-                        string sguStrPath = Environment.GetFolderPath(Environment.SpecialFolder.System);
-                        ProcessStartInfo startInfo = new ProcessStartInfo($"{sguStrPath}/msiexec.exe", $"/x {MsiLegacySharepointOnlineId} /qn");
+                        string systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                        ProcessStartInfo startInfo = new ProcessStartInfo($"{systemFolder}/msiexec.exe", $"/x {MsiLegacySharepointOnlineId} /qn");
                         var proc = Process.Start(startInfo);
                         if (proc != null)
                         {
