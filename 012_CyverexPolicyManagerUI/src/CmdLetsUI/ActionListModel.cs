@@ -74,7 +74,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
 
                                     // The rule cache is read once per command. A rule id that is
                                     // not in the cache is treated as a DG link, not an error.
-                                    List<PSQueryPolicyRule> list1 = RootNode.GetAllRulesCache(parentVm.CommunicationManager);
+                                    List<PSQueryPolicyRule> allRules = RootNode.GetAllRulesCache(parentVm.CommunicationManager);
                               
                                     var match = cmd.Parameters.Find(f => string.Compare(f.ParamName, "CyverexRunRuleId", StringComparison.OrdinalIgnoreCase) == 0);
 
@@ -89,7 +89,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI {
                                             string ruleid = reader.ReadContentAsString();
                                             Guid ruleID = Guid.Parse(ruleid);
 
-                                            var rule = list1.Find(r => r.RuleId == ruleID);
+                                            var rule = allRules.Find(r => r.RuleId == ruleID);
                                             if (rule != null) {
                                                 name = rule.Name;
                                                 // The rule counts as a runbook if any of its
