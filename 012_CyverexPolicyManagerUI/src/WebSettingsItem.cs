@@ -160,9 +160,9 @@ namespace Cyverex.PolicyManagerUI
                     string customText = string.Empty;
                     if (_settings.WebStrings != null)
                     {
-                        var item1 = _settings.WebStrings.Find(x => x.Id == item.Key);
-                        if (item1 != null)
-                            customText = item1.Custom;
+                        var storedString = _settings.WebStrings.Find(x => x.Id == item.Key);
+                        if (storedString != null)
+                            customText = storedString.Custom;
                     }
                     WebStringsItems.Add(new CustomTextNode() {RootVM = this, Id = item.Key, Default = item.Value, CustomText = customText});
                 }
