@@ -548,16 +548,16 @@ namespace Cyverex.PolicyManagerUI
             AttrPropDef item_ = null;
             if (_enableMultiSeclect)
             {
-                int num = 0;
+                int selectedCount = 0;
                 if (AttrsDefs != null)
                 {
                     foreach (var item in AttrsDefs)
                     {
                         if (item.IsSelected)
-                        { item_ = item; num = num + 1; }
+                        { item_ = item; selectedCount = selectedCount + 1; }
                     }
                 }
-                if (num > 1)
+                if (selectedCount > 1)
                 {
                     ModifyMulti();
                     return;
