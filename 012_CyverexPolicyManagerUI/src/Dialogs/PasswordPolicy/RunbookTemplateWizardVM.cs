@@ -529,12 +529,12 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
             {
                 return false;
             }
-            var flag = true;
+            var matches = true;
             if (!string.IsNullOrWhiteSpace(FilterStringPlatforms))
             {
-                flag = rec.Name.IndexOf(FilterStringPlatforms, 0, StringComparison.CurrentCultureIgnoreCase) != -1;
+                matches = rec.Name.IndexOf(FilterStringPlatforms, 0, StringComparison.CurrentCultureIgnoreCase) != -1;
             }
-            return flag;
+            return matches;
         }
 
         private bool FilterRules(object item)
@@ -544,12 +544,12 @@ namespace Cyverex.PolicyManagerUI.Dialogs.PasswordPolicy
             {
                 return false;
             }
-            var flag = true;
+            var matches = true;
             if (!string.IsNullOrWhiteSpace(FilterStringRule))
             {
-                flag = rec.Name.IndexOf(FilterStringRule, 0, StringComparison.CurrentCultureIgnoreCase) != -1;
+                matches = rec.Name.IndexOf(FilterStringRule, 0, StringComparison.CurrentCultureIgnoreCase) != -1;
             }
-            return flag;
+            return matches;
         }
 
         public string FilterStringPlatforms
