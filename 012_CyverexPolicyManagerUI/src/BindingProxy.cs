@@ -22,7 +22,7 @@ namespace Cyverex.PolicyManagerUI
 
 		public object Data
 		{
-			get { return (object)GetValue(DataProperty); }
+			get { return GetValue(DataProperty); }
 			set { SetValue(DataProperty, value); }
 		}
 
