@@ -29,7 +29,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.OUBrowserDialog
         private static void SourcePropertyAdaptorChanged
             (DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
-            ((FrameworkElement)(object)obj).SetResourceReference(Image.SourceProperty, args.NewValue);
+            ((FrameworkElement)obj).SetResourceReference(Image.SourceProperty, args.NewValue);
         }
 
         public static void SetSourcePropertyAdaptor(Image element, object value)
