@@ -102,8 +102,8 @@ namespace Cyverex.PolicyManagerUI
             // InvalidCastException here.
             foreach (PSQueryPolicy policy in Children)
             {
-                if (string.IsNullOrWhiteSpace(((PSQueryPolicyRule)(object)policy.BaseRule).FormId)) continue;
-                foreach (var s in ((PSQueryPolicyRule)(object)policy.BaseRule).FormId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                if (string.IsNullOrWhiteSpace(((PSQueryPolicyRule)policy.BaseRule).FormId)) continue;
+                foreach (var s in ((PSQueryPolicyRule)policy.BaseRule).FormId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (string.IsNullOrWhiteSpace(s)) continue;
                     policies.Add(s);
