@@ -1516,8 +1516,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                                         reader.MoveToElement();
                                         // The text of the first PsSetValue element becomes the
                                         // display name.
-                                        string strKind2 = reader.ReadElementContentAsString();
-                                        parameterPvs.Add(new PV() { Name = string.Format("{0}", strKind2), Value = parameterViewModel.InitValue });
+                                        string displayName = reader.ReadElementContentAsString();
+                                        parameterPvs.Add(new PV() { Name = string.Format("{0}", displayName), Value = parameterViewModel.InitValue });
                                     }
                                 }
                                 catch (Exception err)
@@ -1535,8 +1535,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                                     {
                                         reader.ReadToFollowing("DisplayName");
                                         reader.MoveToElement();
-                                        string strKind2 = reader.ReadElementContentAsString();
-                                        parameterPvs.Add(new PV() { Name = string.Format("{0}", strKind2), Value = parameterViewModel.InitValue });
+                                        string displayName = reader.ReadElementContentAsString();
+                                        parameterPvs.Add(new PV() { Name = string.Format("{0}", displayName), Value = parameterViewModel.InitValue });
                                     }
 
                                 }
@@ -1643,8 +1643,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                                     {
                                         reader.ReadToFollowing("PsSetValue");
                                         reader.MoveToElement();
-                                        string strKind2 = reader.ReadElementContentAsString();
-                                        parameterPVs.Add(new PV() { Name = strKind2, Value = parameterViewModel.InitValue});
+                                        string displayName = reader.ReadElementContentAsString();
+                                        parameterPVs.Add(new PV() { Name = displayName, Value = parameterViewModel.InitValue});
                                     }
                                 }
                                 catch (Exception err)
@@ -1662,8 +1662,8 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                                     {
                                         reader.ReadToFollowing("DisplayName");
                                         reader.MoveToElement();
-                                        string strKind2 = reader.ReadElementContentAsString();
-                                        parameterPVs.Add(new PV() { Name = string.Format("{0}", strKind2), Value = parameterViewModel.InitValue});
+                                        string displayName = reader.ReadElementContentAsString();
+                                        parameterPVs.Add(new PV() { Name = string.Format("{0}", displayName), Value = parameterViewModel.InitValue});
                                     }
                                 }
                                 catch (Exception err)
