@@ -655,11 +655,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                             {
                                 try
                                 {
-                                    var res3 = RootNode.GetRootNode().ParentVM.CommunicationManager.GetPropertiesList(_evaluateExtensionVariable, initValue);
+                                    var variableValues = RootNode.GetRootNode().ParentVM.CommunicationManager.GetPropertiesList(_evaluateExtensionVariable, initValue);
 
-                                    if (res3 != null && res3.Count > 0)
+                                    if (variableValues != null && variableValues.Count > 0)
                                     {
-                                        initValue = String.Join(",", res3);
+                                        initValue = String.Join(",", variableValues);
                                     }
                                 }
                                 catch (Exception xc)
@@ -732,11 +732,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                             {
                                 try
                                 {
-                                    var res3 = RootNode.GetRootNode().ParentVM.CommunicationManager.GetPropertiesList(_evaluateExtensionVariable, initValue);
+                                    var variableValues = RootNode.GetRootNode().ParentVM.CommunicationManager.GetPropertiesList(_evaluateExtensionVariable, initValue);
 
-                                    if (res3 != null && res3.Count > 0)
+                                    if (variableValues != null && variableValues.Count > 0)
                                     {
-                                        initValue = String.Join(",", res3);
+                                        initValue = String.Join(",", variableValues);
                                     }
                                 }
                                 catch (Exception xc)
@@ -804,11 +804,11 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                             {
                                 try
                                 {
-                                    var res3 = RootNode.GetRootNode().ParentVM.CommunicationManager.GetPropertiesList(_evaluateExtensionVariable, initValue);
+                                    var variableValues = RootNode.GetRootNode().ParentVM.CommunicationManager.GetPropertiesList(_evaluateExtensionVariable, initValue);
 
-                                    if (res3 != null && res3.Count > 0)
+                                    if (variableValues != null && variableValues.Count > 0)
                                     {
-                                        initValue = String.Join(",", res3);
+                                        initValue = String.Join(",", variableValues);
                                     }
                                 }
                                 catch (Exception xc)
