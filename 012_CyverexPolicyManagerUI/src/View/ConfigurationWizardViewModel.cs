@@ -643,10 +643,10 @@ namespace Cyverex.PolicyManagerUI.View
                       }
                       if (eoAdvItem != null && eoAdvItem.SettingsValues != null && eoAdvItem.SettingsValues.Parameters != null)
                       {
-                        var value365 = eoAdvItem.SettingsValues.Parameters.Find(s => s.Name == "ExchangeOnPrem_Credentials");
+                        var valueExchangeOnPrem = eoAdvItem.SettingsValues.Parameters.Find(s => s.Name == "ExchangeOnPrem_Credentials");
                         // Only an empty or whitespace value is replaced, so credentials already
                         // set for the on-premises mail extension are never overwritten.
-                        if (value365 != null && string.IsNullOrWhiteSpace(value365.Value as string))
+                        if (valueExchangeOnPrem != null && string.IsNullOrWhiteSpace(valueExchangeOnPrem.Value as string))
                         {
                           var valueAD = exSetItem.SettingsValues.Parameters.ToList().Find(s => s.Name == "AD_Credentials");
                           if (valueAD != null)
