@@ -110,8 +110,7 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 			// defaults below.
 			if (originalEntity != null)
 			{
-				string[] array = criticalAttrs;
-				foreach (string attr in array)
+				foreach (string attr in criticalAttrs)
 				{
 					if (!adminEntity.IsValueSet(attr))
 					{
@@ -259,8 +258,7 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		}
 		case Authority.principalType.user:
 		{
-			PrincipalLookupResult result2 = ((source != Authority.sourceAuthority.azureAD) ? (await lookupService.LookupWindowsUserAsync(name)) : (await lookupService.LookupAzureUserAsync(name)));
-			return result2;
+			return (source != Authority.sourceAuthority.azureAD) ? (await lookupService.LookupWindowsUserAsync(name)) : (await lookupService.LookupAzureUserAsync(name));
 		}
 		default:
 			// Principal types other than Group and User are not supported.
