@@ -162,7 +162,7 @@ internal sealed class AdminRolePolicy : Policy.Contracts.Policy
 		{
 			GraphObject entity = request.GetResponse().Item;
 			List<Authority.authorityRole> roles = await requestService.SearchAllAsync<Authority.authorityRole>(GraphPath.Build(GraphPath.Principals, entity.GetId(), "roles"), new string[1] { "name" });
-			entity.Set("assignedRoles", roles.Select((Authority.authorityRole x) => ((directoryObject)x).name).ToArray());
+			entity.Set("assignedRoles", roles.Select((Authority.authorityRole x) => x.name).ToArray());
 		}
 	}
 
