@@ -189,7 +189,7 @@ namespace Cyverex.Api.Core.Executors
         {
             return new ExtSetVal[]
             {
-                new ExtSetVal() { Id = "CyverexClientTimeOffset", Val = ((double)DateTimeOffset.Now.Offset.TotalMinutes / 60).ToString() }
+                new ExtSetVal() { Id = "CyverexClientTimeOffset", Val = (DateTimeOffset.Now.Offset.TotalMinutes / 60).ToString() }
             };
         }
 
