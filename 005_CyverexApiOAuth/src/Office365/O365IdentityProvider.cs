@@ -54,14 +54,14 @@ namespace Cyverex.Api.OAuth.Office365
             base.BuildIdentityClaims(identity);
             // The same access token is used for the profile call and the group call.
             string token = ClaimsExtensions.GetClaimValue(identity.Claims, "urn:ms365:access_token");
-            var str = HttpClientHelper.GetStringAsync(MeEndpoint, token, ClientBuilder).ConfigureAwait(false).GetAwaiter().GetResult();
-            var user = JObject.Parse(str);
+            var userJson = HttpClientHelper.GetStringAsync(MeEndpoint, token, ClientBuilder).ConfigureAwait(false).GetAwaiter().GetResult();
+            var user = JObject.Parse(userJson);
             BuildUserIdenitityClaims(user, identity);
             var uri = MeEndpoint
                 .AppendPath("memberOf/microsoft.graph.group")
                 .AppendQuery("$select", "id");
-            var str2 = HttpClientHelper.GetStringAsync(uri, token, ClientBuilder).ConfigureAwait(false).GetAwaiter().GetResult();
-            var memberOf = JObject.Parse(str2);
+            var memberOfJson = HttpClientHelper.GetStringAsync(uri, token, ClientBuilder).ConfigureAwait(false).GetAwaiter().GetResult();
+            var memberOf = JObject.Parse(memberOfJson);
             if (null != memberOf)
             {
                 BuildMemberOfClaims(memberOf.Value<JArray>("value"), identity);
