@@ -70,9 +70,9 @@ namespace Cyverex.Api.Graph.Contracts
             {
                 // The limit counts from the start of the unskipped set, e.g. page size 10 with
                 // $skip=30 limits at 40.
-                var num = pageSize;
+                var limit = pageSize;
                 if (queryOptionsProxy.IsAvailableODataQueryOption(queryOptions.Skip, AllowedQueryOptions.Skip))
-                    num += queryOptions.Skip.Value;
+                    limit += queryOptions.Skip.Value;
 
                 bool resultsLimited;
                 // resultsLimited stays false when the framework method cannot be found, so no link
@@ -80,7 +80,7 @@ namespace Cyverex.Api.Graph.Contracts
                 var limitSource = queryable;
                 if (queryOptionsProxy.IsAvailableODataQueryOption(queryOptions.Filter, AllowedQueryOptions.Filter))
                     limitSource = queryOptions.Filter.ApplyTo(queryable, settings);
-                ODataQueryOptionsProxy.LimitResults(limitSource, num, out resultsLimited);
+                ODataQueryOptionsProxy.LimitResults(limitSource, limit, out resultsLimited);
 
                 // NOTE! may end up with more entities than requested at the end, because we don't know how many
                 // possible continuation entities we have.
