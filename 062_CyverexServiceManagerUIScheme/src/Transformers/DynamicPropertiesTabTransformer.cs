@@ -197,9 +197,9 @@ internal class DynamicPropertiesTabTransformer : IUIComponentTransformer<Dynamic
         }
             
 
-        if (value is GraphObject item1)
+        if (value is GraphObject graphObject)
         {
-            return TransformGraphValue(property, item1, annotations, level, forceGetAll);
+            return TransformGraphValue(property, graphObject, annotations, level, forceGetAll);
         }
 
         if (value is IEnumerable<GraphObject> items)
