@@ -106,8 +106,8 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
 
             var agentData = host.Get(nameof(managedHost.agent)) as GraphObject;
             // A host with no agent counts as unregistered.
-            var agentStatus2 = agentData != null ? agentData.GetAgentCompoundStatus() : agentCompoundStatus.none;
-            if (agentStatus != agentStatus2)
+            var derivedStatus = agentData != null ? agentData.GetAgentCompoundStatus() : agentCompoundStatus.none;
+            if (agentStatus != derivedStatus)
             {
                 try
                 {
@@ -115,7 +115,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
                     // Uses the request path when the item carries no id.
                     string updatePath = string.IsNullOrEmpty(hostId) ? request.Path.ToString(true) : GraphPath.Build(GraphPath.ManagedHosts, hostId);
                     var statusPatch = new GraphObject();
-                    statusPatch.Set(nameof(managedHost.agentStatus), agentStatus2);
+                    statusPatch.Set(nameof(managedHost.agentStatus), derivedStatus);
                     await _requestService.UpdateNoResponseAsync(updatePath, statusPatch, true, ExecutionFlow.Authorized);
                 }
                 catch (Exception exc) 
@@ -124,7 +124,7 @@ internal sealed class AgentPropsCopyPolicy : Policy.Contracts.Policy
                 }
                 // The response is corrected even when the stored update fails, so the caller sees
                 // the status derived from the agent.
-                host.Set(nameof(managedHost.agentStatus), agentStatus2);
+                host.Set(nameof(managedHost.agentStatus), derivedStatus);
             }
             
         }
