@@ -155,10 +155,10 @@ namespace Cyverex.ServiceManager.Jobs
             var counters = jobInstance.GetJobInstanceStats(true);
             if (counters != null)
             {
-                var counters2 = await GetLastCountersAsync(jobId, counters);
-                if (counters2 != null)
+                var lastCounters = await GetLastCountersAsync(jobId, counters);
+                if (lastCounters != null)
                 {
-                    body.Set("lastRunStats", counters2.ToText());
+                    body.Set("lastRunStats", lastCounters.ToText());
                 }
             }
             UpdateJobCategory(body);
