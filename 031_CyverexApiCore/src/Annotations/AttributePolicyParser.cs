@@ -159,11 +159,11 @@ namespace Cyverex.Api.Core.Annotations
             {
                 if (TermGetters.TryGetValue(term, out Func<AttributePolicyDetails, object> getter))
                 {
-                    object term2 = getter.Invoke(details);
-                    if (term2 != null)
+                    object termValue = getter.Invoke(details);
+                    if (termValue != null)
                     {
                         // Overwrites any value a policy read earlier set for the same term.
-                        data.Properties[term] = term2;
+                        data.Properties[term] = termValue;
                     }
                 }
             }
