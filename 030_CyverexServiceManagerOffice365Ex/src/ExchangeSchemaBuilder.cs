@@ -112,11 +112,11 @@ internal sealed class ExchangeSchemaBuilder : ISchemaBuilder
                     definingType = entry.Key.FullTypeName();
                 }
 
-                var vcab2 = new EdmVocabularyAnnotation(prop, readOnlyTerm, definingType,
+                var readOnlyAnnotation = new EdmVocabularyAnnotation(prop, readOnlyTerm, definingType,
                     new EdmBooleanConstant(true));
 
                 // Tagged "EXO" with value 1000 in the collector's ordering.
-                annotationCollector.AddAnnotation(vcab2, "EXO", 1000);
+                annotationCollector.AddAnnotation(readOnlyAnnotation, "EXO", 1000);
             }
         }
     }
