@@ -442,25 +442,25 @@ public class QueriesService : IQueriesService
             }
         }
 
-        string filter2 = string.Empty;
+        string mergedFilter = string.Empty;
         if (filterPartsOr.Any())
         {
-            filter2 = MergeFilters(filterPartsOr, "or");
+            mergedFilter = MergeFilters(filterPartsOr, "or");
         }
         if (filterPartsAnd.Any())
         {
             var partsAndExpression = MergeFilters(filterPartsAnd, "and");
-            if (!string.IsNullOrEmpty(filter2))
+            if (!string.IsNullOrEmpty(mergedFilter))
             {
-                filter2 = "(" + filter2 + ") and (" + partsAndExpression + ")";
+                mergedFilter = "(" + mergedFilter + ") and (" + partsAndExpression + ")";
             }
             else
             {
-                filter2 = partsAndExpression;
+                mergedFilter = partsAndExpression;
             }
         }
 
-        return string.IsNullOrEmpty(filter2) ? null : filter2;
+        return string.IsNullOrEmpty(mergedFilter) ? null : mergedFilter;
 
     }
 
