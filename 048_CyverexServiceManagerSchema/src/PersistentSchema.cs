@@ -296,14 +296,14 @@ namespace Cyverex.ServiceManager.Schema
 
                 // All annotations in a group share the key fields, so the first one supplies
                 // target, type ids and qualifier.
-                var a1 = annotationGroup.FirstOrDefault();
+                var firstAnnotation = annotationGroup.FirstOrDefault();
                 var effective = new schemaAnnotation
                 {
-                    objectType = a1.objectType,
-                    target = a1.target,
-                    targetId = a1.targetId,
-                    targetTypeId = a1.targetTypeId,
-                    qualifier = a1.qualifier,
+                    objectType = firstAnnotation.objectType,
+                    target = firstAnnotation.target,
+                    targetId = firstAnnotation.targetId,
+                    targetTypeId = firstAnnotation.targetTypeId,
+                    qualifier = firstAnnotation.qualifier,
                         effective = true,
                         source = "Effective",
                         priority = 0,
