@@ -234,8 +234,7 @@ namespace Cyverex.ServiceManager.Statistics.Policies
 					// link in the admin portal.
 					if (performanceCounter != null && performanceCounter?.aggregationLevel > 0)
 					{
-						IEnumerable<navigationDescriptor> source = properties;
-						properties = source.Where((navigationDescriptor item) => !item.name.Equals("aggregatedCounters", StringComparison.OrdinalIgnoreCase)).ToArray();
+						properties = properties.Where((navigationDescriptor item) => !item.name.Equals("aggregatedCounters", StringComparison.OrdinalIgnoreCase)).ToArray();
 						request.SetResult(properties);
 					}
 				}
@@ -246,8 +245,7 @@ namespace Cyverex.ServiceManager.Statistics.Policies
 					// execution records.
 					if (perfCounterSettings != null && perfCounterSettings.severity == severity.error)
 					{
-						IEnumerable<navigationDescriptor> source = properties;
-						properties = source.Where((navigationDescriptor item) => !item.name.Equals("PerformanceCounters", StringComparison.OrdinalIgnoreCase)).ToArray();
+						properties = properties.Where((navigationDescriptor item) => !item.name.Equals("PerformanceCounters", StringComparison.OrdinalIgnoreCase)).ToArray();
 						request.SetResult(properties);
 					}
 				}
