@@ -197,7 +197,7 @@ namespace Cyverex.ServiceManager.Statistics.Policies
 							if (counter != null)
 							{
 								CounterCollectionKey counterCollectionKey = PerfCounterKeys.Get().FirstOrDefault((CounterCollectionKey c) => c.CounterType == counter.counterType);
-								HashSet<string> hashSet = ((IEnumerable<performanceCounterType>)counterCollectionKey?.IncludedCounterTypes)?.Select((performanceCounterType c) => c.ToString())?.ToHashSet(StringComparer.OrdinalIgnoreCase);
+								HashSet<string> hashSet = counterCollectionKey?.IncludedCounterTypes?.Select((performanceCounterType c) => c.ToString())?.ToHashSet(StringComparer.OrdinalIgnoreCase);
 								// These memory types are dropped from the aggregated child choices
 								// even when the parent's key includes them.
 								if (hashSet != null)
