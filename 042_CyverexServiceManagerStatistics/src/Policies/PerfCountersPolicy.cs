@@ -173,8 +173,8 @@ namespace Cyverex.ServiceManager.Statistics.Policies
 			// appear under the navigation being browsed.
 			if (request.IsMultiTarget && request.IsAnnotationRequest(performanceCounterEntityType) && request.IsAdminPortalClient())
 			{
-				IEnumerable<effectiveAnnotation> array = request.GetResponse().Result as IEnumerable<effectiveAnnotation>;
-				if (array.GetTargetAnnotation("cyverex.graph.performanceCounter/counterType") is effectiveAnnotation effectiveAnnotation)
+				IEnumerable<effectiveAnnotation> annotations = request.GetResponse().Result as IEnumerable<effectiveAnnotation>;
+				if (annotations.GetTargetAnnotation("cyverex.graph.performanceCounter/counterType") is effectiveAnnotation effectiveAnnotation)
 				{
 					IEnumerable<GraphObject> collection = effectiveAnnotation.GetAsGraphCollection(Constants.ShortTerms.PossibleValues);
 					if (collection != null && collection.Any())
@@ -197,21 +197,21 @@ namespace Cyverex.ServiceManager.Statistics.Policies
 							if (counter != null)
 							{
 								CounterCollectionKey counterCollectionKey = PerfCounterKeys.Get().FirstOrDefault((CounterCollectionKey c) => c.CounterType == counter.counterType);
-								HashSet<string> hashSet = counterCollectionKey?.IncludedCounterTypes?.Select((performanceCounterType c) => c.ToString())?.ToHashSet(StringComparer.OrdinalIgnoreCase);
+								HashSet<string> childTypeNames = counterCollectionKey?.IncludedCounterTypes?.Select((performanceCounterType c) => c.ToString())?.ToHashSet(StringComparer.OrdinalIgnoreCase);
 								// These memory types are dropped from the aggregated child choices
 								// even when the parent's key includes them.
-								if (hashSet != null)
+								if (childTypeNames != null)
 								{
-									hashSet.Remove("memoryWorkingSetClass1");
-									hashSet.Remove("memoryPrivateClass1");
-									hashSet.Remove("memoryPagedTotal");
-									hashSet.Remove("memoryNonPagedTotal");
+									childTypeNames.Remove("memoryWorkingSetClass1");
+									childTypeNames.Remove("memoryPrivateClass1");
+									childTypeNames.Remove("memoryPagedTotal");
+									childTypeNames.Remove("memoryNonPagedTotal");
 								}
 								// With no matching key for the parent's type the value list is
 								// left untouched rather than emptied.
-								if (hashSet != null)
+								if (childTypeNames != null)
 								{
-									collection = collection.Where((GraphObject c) => hashSet.Contains(c.Get("value", string.Empty))).ToArray();
+									collection = collection.Where((GraphObject c) => childTypeNames.Contains(c.Get("value", string.Empty))).ToArray();
 									effectiveAnnotation.Set(Constants.ShortTerms.PossibleValues, collection);
 								}
 							}
