@@ -528,7 +528,7 @@ public class Variables : IVariables
             Raw = value
         };
 
-        VariableValues kv(string formatted)
+        VariableValues WithFormatted(string formatted)
         {
             result.Formatted = formatted;
 
@@ -553,7 +553,7 @@ public class Variables : IVariables
             }
             else
             {
-                return kv(longValue.ToString());
+                return WithFormatted(longValue.ToString());
             }
         }
 
@@ -566,7 +566,7 @@ public class Variables : IVariables
             {
                 try
                 {
-                    return kv(uriFormatter.GetInstance().FormatUrl(strValue));
+                    return WithFormatted(uriFormatter.GetInstance().FormatUrl(strValue));
                 }
                 catch (Exception x)
                 {
@@ -574,18 +574,18 @@ public class Variables : IVariables
                 }
             }
 
-            return kv(strValue);
+            return WithFormatted(strValue);
         }
 
         if (value is DateTimeOffset dts)
         {
             // Shown in the server's local time zone and current culture's general format.
-            return kv(dts.LocalDateTime.ToString("G"));
+            return WithFormatted(dts.LocalDateTime.ToString("G"));
         }
 
         if (value is TimeSpan ts)
         {
-            return kv(ts.TrimMilliseconds().ToString());
+            return WithFormatted(ts.TrimMilliseconds().ToString());
         }
 
         if (value is IList collection)
@@ -614,7 +614,7 @@ public class Variables : IVariables
                     }
                 }
 
-                return kv(string.Empty);
+                return WithFormatted(string.Empty);
             }
 
             // For example, 10 elements with MaxCollectionLength 3 show 3 joined values followed by
@@ -623,7 +623,7 @@ public class Variables : IVariables
 
             var properties = PropName.JoinValues(values.Select(a => FormatValue(name, a, objectType, options)?.Formatted));
 
-            var itemResult = kv(properties);
+            var itemResult = WithFormatted(properties);
 
             itemResult.CollectionItemCount = collection.Count;
 
@@ -660,11 +660,11 @@ public class Variables : IVariables
                     logger.Warn($"Failed to format path {path}", x);
                 }
 
-                return kv(formatted);
+                return WithFormatted(formatted);
             }
         }
 
-        return kv(value?.ToString() ?? string.Empty);
+        return WithFormatted(value?.ToString() ?? string.Empty);
     }
 
     private PropertyPath SplitName(string name)
