@@ -106,8 +106,7 @@ namespace Cyverex.ServiceManager.Service
             {
                 var assembly = Assembly.GetExecutingAssembly();
                 var version = assembly.GetName().Version;
-                var ver = version;
-                return ver;
+                return version;
             }
         }
 
