@@ -150,9 +150,8 @@ partial class EdmTypeToUIConverter : IEdmTypeToUIConverter
                 // the type is null.
                 var valueDecoratorType = !string.IsNullOrWhiteSpace(valueDecorator) ? Type.GetType(valueDecorator) ?? Type.GetType($"Cyverex.ServiceManager.UIScheme.Transformers.FormControlTransformers.{valueDecorator}") : null;
 
-                if (property.Type.Definition is IEdmPrimitiveType p)
+                if (property.Type.Definition is IEdmPrimitiveType primitiveType)
                 {
-                    IEdmPrimitiveType primitiveType = p;
                     var kind = primitiveType.PrimitiveKind;
 
                     // Only non-string defaults are parsed into typed values; string defaults are
