@@ -118,10 +118,9 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
 
             if (lastPathSegment != null)
             {
-                var annotations = effectiveAnnotation;
                 // The picker is looked up on the parent path's entity type, falling back to the
                 // type that declares the property when the parent path gives no type.
-                picker = lastPathSegment.GetTermValue<GraphObject>(path.GetParentPath().EntityType ?? lastPathSegment.DeclaringType, annotations, ShortTerms.PickerDefinition);
+                picker = lastPathSegment.GetTermValue<GraphObject>(path.GetParentPath().EntityType ?? lastPathSegment.DeclaringType, effectiveAnnotation, ShortTerms.PickerDefinition);
             }
 
             // Without a picker annotation the tab stays read-only in terms of links, and only the
