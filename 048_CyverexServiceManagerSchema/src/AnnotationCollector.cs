@@ -127,7 +127,7 @@ public class AnnotationCollector : IAnnotationCollector
         // within one source a repeat only replaces a higher one's priority when equal or above.
         foreach (var annotation in codeFirstAnnotations.GetCodeAnnotations(model))
         {
-            AddAnnotation(annotation, "CoreCode", 2000);
+            AddAnnotation(annotation, "CoreCode", Constants.SchemaPriority.CoreCode);
         }
         // Every cached annotation, including earlier template ones, is replayed onto the model,
         // not only the code ones.
@@ -425,13 +425,13 @@ public class AnnotationCollector : IAnnotationCollector
 
                 AddAnnotation(prop, ShortTerms.CreationFormPosition,
                     indexPosition.GetAnnotationExpression(), "Schema",
-                    null, 3000);
+                    null, Constants.SchemaPriority.Schema);
                 AddAnnotation(prop, ShortTerms.PropertiesFormPosition,
                     indexPosition.GetAnnotationExpression(), "Schema",
-                    null, 3000);
+                    null, Constants.SchemaPriority.Schema);
                 AddAnnotation(prop, ShortTerms.DisplayName,
                     displayName.GetAnnotationExpression(), "Schema",
-                    null, 3000);
+                    null, Constants.SchemaPriority.Schema);
 
                 if (term != null)
                 {
@@ -439,7 +439,7 @@ public class AnnotationCollector : IAnnotationCollector
                     {
                         AddAnnotation(prop, ShortTerms.Tooltip,
                             term.PersistentTerm.tooltip.GetAnnotationExpression(), "Schema",
-                            null, 3000);
+                            null, Constants.SchemaPriority.Schema);
                     }
                 }
 
@@ -458,7 +458,7 @@ public class AnnotationCollector : IAnnotationCollector
 
                 AddAnnotation(targetProp, ShortTerms.GridColumnPosition,
                     columnPosition.GetAnnotationExpression(), "Schema",
-                    annotatableType.FullTypeName(), 3000);
+                    annotatableType.FullTypeName(), Constants.SchemaPriority.Schema);
 
                 var displayNameProp = annotatableType.FindProperty(ShortTerms.DisplayName.Camelize());
 
@@ -466,7 +466,7 @@ public class AnnotationCollector : IAnnotationCollector
                 {
                     AddAnnotation(displayNameProp, ShortTerms.GridColumnPosition,
                         (columnPosition += 100).GetAnnotationExpression(), "Schema",
-                        annotatableType.FullTypeName(), 3000);
+                        annotatableType.FullTypeName(), Constants.SchemaPriority.Schema);
                 }
 
                 if (fullTypeName == "cyverex.graph.propertyEffectiveAnnotation")
@@ -475,7 +475,7 @@ public class AnnotationCollector : IAnnotationCollector
 
                     AddAnnotation(propertyPosition, ShortTerms.GridColumnPosition,
                         (columnPosition += 100).GetAnnotationExpression(), "Schema",
-                        annotatableType.FullTypeName(), 3000);
+                        annotatableType.FullTypeName(), Constants.SchemaPriority.Schema);
                 }
                 else if (fullTypeName == "cyverex.graph.navigationPropertyEffectiveAnnotation")
                 {
@@ -483,14 +483,14 @@ public class AnnotationCollector : IAnnotationCollector
                         annotatableType.FindProperty(ShortTerms.NavigationPropertyPosition.Camelize());
                     AddAnnotation(navigationPropertyPosition, ShortTerms.GridColumnPosition,
                         (columnPosition += 100).GetAnnotationExpression(), "Schema",
-                        annotatableType.FullTypeName(), 3000);
+                        annotatableType.FullTypeName(), Constants.SchemaPriority.Schema);
                 }
                 else if (fullTypeName == "cyverex.graph.operationEffectiveAnnotation")
                 {
                     var toolbarPosition = annotatableType.FindProperty(ShortTerms.ActionToolbarPosition.Camelize());
                     AddAnnotation(toolbarPosition, ShortTerms.GridColumnPosition,
                         (columnPosition += 100).GetAnnotationExpression(), "Schema",
-                        annotatableType.FullTypeName(), 3000);
+                        annotatableType.FullTypeName(), Constants.SchemaPriority.Schema);
                 }
             }
         }
@@ -506,16 +506,16 @@ public class AnnotationCollector : IAnnotationCollector
             {
                 AddAnnotation(prop, ShortTerms.CreationFormPosition,
                     position.GetAnnotationExpression(), "Schema",
-                    null, 3000);
+                    null, Constants.SchemaPriority.Schema);
                 AddAnnotation(prop, ShortTerms.PropertiesFormPosition,
                     position.GetAnnotationExpression(), "Schema",
-                    null, 3000);
+                    null, Constants.SchemaPriority.Schema);
 
                 if (isComplexCollection)
                 {
                     AddAnnotation(prop, ShortTerms.GridColumnPosition,
                         position.GetAnnotationExpression(), "Schema",
-                        null, 3000);
+                        null, Constants.SchemaPriority.Schema);
                 }
 
                 position += 100;
