@@ -31,7 +31,7 @@ namespace Cyverex.ServiceManager.Office365
             // Make teamsStatus property computed
             var computedEt = annotationCollector.GetTerm(ShortTerms.Computed);
             var computedVa = new EdmVocabularyAnnotation(teamsStatusProp, computedEt, new EdmBooleanConstant(true));
-            annotationCollector.AddAnnotation(computedVa, "Core", 4000);
+            annotationCollector.AddAnnotation(computedVa, "Core", SchemaPriority.Core);
 
             // Extend Channel with team entity in addition to microsoft.graph.teams relation
             var channelEt = model.FindType("microsoft.graph.channel") as EdmEntityType;
