@@ -306,7 +306,7 @@ namespace Cyverex.ServiceManager.Schema
                     qualifier = firstAnnotation.qualifier,
                         effective = true,
                         source = "Effective",
-                        priority = 0,
+                        priority = Contracts.Constants.SchemaPriority.Effective,
                         id = this.idGenerator.Create("cyverex.schema", annotationGroup.Key),
                         custom = false
                     };
