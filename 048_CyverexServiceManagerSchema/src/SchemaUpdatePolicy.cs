@@ -98,7 +98,7 @@ namespace Cyverex.ServiceManager.Schema
 					targetId = targetPath.LastKey,
 					custom = true,
 					source = source ?? "Custom",
-					priority = priority ?? 7000,
+					priority = priority ?? Contracts.Constants.SchemaPriority.CustomDefault,
 					effective = false,
 				};
 
