@@ -506,7 +506,7 @@ namespace Cyverex.PolicyManager
 
             // True only if the row existed and the update ran. A missing group or a failure
             // returns false.
-            bool flag = false;
+            bool updated = false;
             try
             {
                 _dbLockerMutex.WaitOne();
@@ -527,7 +527,7 @@ namespace Cyverex.PolicyManager
                             cmd2.Parameters.Add(new SQLiteParameter("@parameter1", groupXml));
                             int rows = cmd2.ExecuteNonQuery();
                             PolicyManagerWindowsService.GetLog().Trace("Update Group result:{0}", rows);
-                            flag = true;
+                            updated = true;
                         }
                     }
                     conn.Close();
@@ -548,7 +548,7 @@ namespace Cyverex.PolicyManager
             // database.
             ClearGroupCache();
             PolicyManagerWindowsService.GetLog().Trace("UpdateGroup<<");
-            return flag;
+            return updated;
         }
 
         /// <summary>Deletes the group.</summary>
