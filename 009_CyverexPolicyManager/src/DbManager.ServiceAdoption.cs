@@ -205,7 +205,7 @@ namespace Cyverex.PolicyManager
                 return new List<SaUsageObjectInfo>();
             }
 
-            List<SaUsageObjectInfo> list2 = null;
+            List<SaUsageObjectInfo> usageInfos = null;
             try
             {
                 var mutex = GetMutex(DbType.ServiceAdoptionDb);
@@ -219,13 +219,13 @@ namespace Cyverex.PolicyManager
                     usageType = UsageType.None;
                 }
                 PolicyManagerWindowsService.GetLog().Trace("SaSearch>>: {0} includeAdminUnits: {1}", usageType, includeAdminUnits);
-                list2 = dbs.SaSearch<SaUsageObjectInfo>(qinfo, usageType).ToList();
+                usageInfos = dbs.SaSearch<SaUsageObjectInfo>(qinfo, usageType).ToList();
                 // Add admin unit info.
                 if (includeAdminUnits)
                 {
                     // Admin units are fetched per user on the same open SaDb, so the cost grows
                     // with the result count.
-                    foreach (var item in list2)
+                    foreach (var item in usageInfos)
                     {
                         item.AdminUnits = dbs.GetUserAdminUnits(item.ObjectGuid)?.ToArray();
                     }
@@ -243,9 +243,9 @@ namespace Cyverex.PolicyManager
                 mutex.ReleaseMutex();
             }
             PolicyManagerWindowsService.GetLog().Trace("GetServiceAdoptionTable<<");
-            PolicyManagerWindowsService.GetLog().Trace("SaSearch<<: Count: {0}", list2 != null ? list2.Count : 0);
+            PolicyManagerWindowsService.GetLog().Trace("SaSearch<<: Count: {0}", usageInfos != null ? usageInfos.Count : 0);
             // Never returns null.
-            return list2 ?? new List<SaUsageObjectInfo>();
+            return usageInfos ?? new List<SaUsageObjectInfo>();
         }
 
         /// <summary>
