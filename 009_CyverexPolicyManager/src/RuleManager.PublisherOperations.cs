@@ -254,8 +254,8 @@ namespace Cyverex.PolicyManager
                     // The count Math.Min(pieceSize, saData.Count - i) keeps GetRange inside the
                     // list on the last, shorter piece. With 12,001 rows and i = 10,000 it asks for
                     // 2001 rows, not 5000, which would throw.
-                    List<SaUsageObjectInfo> list2 = saData.GetRange(i, Math.Min(pieceSize, saData.Count - i));
-                    result.Add(new AdvPv() { Name = "Result", Value = Misc.Compress.GetZipContent(JsonBlobSerializer.Serialize(list2)) });
+                    List<SaUsageObjectInfo> piece = saData.GetRange(i, Math.Min(pieceSize, saData.Count - i));
+                    result.Add(new AdvPv() { Name = "Result", Value = Misc.Compress.GetZipContent(JsonBlobSerializer.Serialize(piece)) });
                 }
 
                 return result;
@@ -285,8 +285,8 @@ namespace Cyverex.PolicyManager
 
                 for (int i = 0; i < saData.Count; i += pieceSize)
                 {
-                    List<LoObjectInfo> list2 = saData.GetRange(i, Math.Min(pieceSize, saData.Count - i));
-                    result.Add(new AdvPv() { Name = "Result", Value = Misc.Compress.GetZipContent(JsonBlobSerializer.Serialize(list2)) });
+                    List<LoObjectInfo> piece = saData.GetRange(i, Math.Min(pieceSize, saData.Count - i));
+                    result.Add(new AdvPv() { Name = "Result", Value = Misc.Compress.GetZipContent(JsonBlobSerializer.Serialize(piece)) });
                 }
 
                 return result;
