@@ -109,12 +109,12 @@ namespace Cyverex.PolicyManager
                             {
                                 try
                                 {
-                                    var val0 = p.Value;
+                                    var propertyValue = p.Value;
                                     // Unlike the other branches, null property values are left out
                                     // entirely rather than recorded as empty strings.
-                                    if (val0 != null)
+                                    if (propertyValue != null)
                                     {
-                                        ltemp.Add(new PpObjVals() { VType = val0.GetType().ToString(), Pv = GetPreviewStringAdvanced(val0), Pn = p.Name });
+                                        ltemp.Add(new PpObjVals() { VType = propertyValue.GetType().ToString(), Pv = GetPreviewStringAdvanced(propertyValue), Pn = p.Name });
                                     }
                                 }
                                 catch (Exception e)
