@@ -290,7 +290,7 @@ namespace Cyverex.PolicyManager.Helpers
                 {
                     PolicyManagerWindowsService.GetLog().Trace("CollectAdUsers>>Count:{0}", results.Count);
 
-                    foreach (SearchResult result1 in results)
+                    foreach (SearchResult searchResult in results)
                     {
                         Guid? objectGuid = null;
                         string distinguishedname = null;
@@ -305,16 +305,16 @@ namespace Cyverex.PolicyManager.Helpers
 
                             // Indexing [0] throws when objectGUID is absent, which skips the user.
                             // The raw bytes are in the order Guid(byte[]) expects.
-                            var guidBytes = (byte[])result1.Properties["objectGUID"][0];
+                            var guidBytes = (byte[])searchResult.Properties["objectGUID"][0];
                             objectGuid = new Guid(guidBytes);
 
                             if (attrsControlContext != null)
                             {
                                 if (attrsControlContext.MsDSConsistencyGuidPresent)
                                 {
-                                    if (result1.Properties["mS-DS-ConsistencyGuid"].Count > 0)
+                                    if (searchResult.Properties["mS-DS-ConsistencyGuid"].Count > 0)
                                     {
-                                        var resCount = (byte[])result1.Properties["mS-DS-ConsistencyGuid"][0];
+                                        var resCount = (byte[])searchResult.Properties["mS-DS-ConsistencyGuid"][0];
                                         // An empty consistency GUID is ignored, so the
                                         // immutable-ID lookup falls back to objectGUID.
                                         if (resCount != null && resCount.Count() >= 1)
@@ -326,9 +326,9 @@ namespace Cyverex.PolicyManager.Helpers
 
                                 if (attrsControlContext.MsDSExternalDirectoryObjectIdPresent)
                                 {
-                                    if (result1.Properties["msDS-ExternalDirectoryObjectId"].Count > 0)
+                                    if (searchResult.Properties["msDS-ExternalDirectoryObjectId"].Count > 0)
                                     {
-                                        extextensionAttributeN = (string)result1.Properties["msDS-ExternalDirectoryObjectId"][0];
+                                        extextensionAttributeN = (string)searchResult.Properties["msDS-ExternalDirectoryObjectId"][0];
                                     }
                                 }
                             }
@@ -336,7 +336,7 @@ namespace Cyverex.PolicyManager.Helpers
                             var userPrincipalName = string.Empty;
                             // distinguishedname is read without a Count check, so an entry lacking
                             // it throws and is skipped.
-                            distinguishedname = (string)result1.Properties["distinguishedname"][0];
+                            distinguishedname = (string)searchResult.Properties["distinguishedname"][0];
                             userInfoBlob.Data["10"] = distinguishedname;
                             if (!string.IsNullOrWhiteSpace(distinguishedname))
                             {
@@ -344,70 +344,70 @@ namespace Cyverex.PolicyManager.Helpers
                                     DNPathHelpers.GetCanonicalNameForDnS(DNPathHelpers.GetParentDnForDnS(distinguishedname));
                             }
 
-                            if (result1.Properties["userPrincipalName"].Count > 0)
+                            if (searchResult.Properties["userPrincipalName"].Count > 0)
                             {
-                                userPrincipalName = (string)result1.Properties["userPrincipalName"][0];
+                                userPrincipalName = (string)searchResult.Properties["userPrincipalName"][0];
                                 userInfoBlob.Data["36"] = userPrincipalName;
                             }
 
-                            if (result1.Properties["manager"].Count > 0)
+                            if (searchResult.Properties["manager"].Count > 0)
                             {
-                                userInfoBlob.Data["28"] = (string)result1.Properties["manager"][0];
+                                userInfoBlob.Data["28"] = (string)searchResult.Properties["manager"][0];
                             }
 
-                            if (result1.Properties["cn"].Count > 0)
+                            if (searchResult.Properties["cn"].Count > 0)
                             {
-                                userInfoBlob.Data["4"] = (string)result1.Properties["cn"][0];
+                                userInfoBlob.Data["4"] = (string)searchResult.Properties["cn"][0];
                             }
 
-                            if (result1.Properties["displayName"].Count > 0)
+                            if (searchResult.Properties["displayName"].Count > 0)
                             {
-                                userInfoBlob.Data["9"] = (string)result1.Properties["displayName"][0];
+                                userInfoBlob.Data["9"] = (string)searchResult.Properties["displayName"][0];
                             }
 
-                            if (result1.Properties["l"].Count > 0)
+                            if (searchResult.Properties["l"].Count > 0)
                             {
-                                userInfoBlob.Data["3"] = (string)result1.Properties["l"][0];
+                                userInfoBlob.Data["3"] = (string)searchResult.Properties["l"][0];
                             }
 
-                            if (result1.Properties["company"].Count > 0)
+                            if (searchResult.Properties["company"].Count > 0)
                             {
-                                userInfoBlob.Data["5"] = (string)result1.Properties["company"][0];
+                                userInfoBlob.Data["5"] = (string)searchResult.Properties["company"][0];
                             }
 
-                            if (result1.Properties["whenCreated"].Count > 0)
+                            if (searchResult.Properties["whenCreated"].Count > 0)
                             {
-                                userInfoBlob.Data["37"] = ((DateTime)result1.Properties["whenCreated"][0]).ToUniversalTime();
+                                userInfoBlob.Data["37"] = ((DateTime)searchResult.Properties["whenCreated"][0]).ToUniversalTime();
                             }
 
-                            if (result1.Properties["userAccountControl"].Count > 0)
+                            if (searchResult.Properties["userAccountControl"].Count > 0)
                             {
-                                userInfoBlob.Data["35"] = (int)result1.Properties["userAccountControl"][0];
+                                userInfoBlob.Data["35"] = (int)searchResult.Properties["userAccountControl"][0];
                             }
 
                             // Both c and countryCode must be present. For c "FR" and countryCode
                             // 250 the value is "FR_250", the same token GetCountryMap builds.
-                            if (result1.Properties["countryCode"].Count > 0 && result1.Properties["c"].Count > 0)
+                            if (searchResult.Properties["countryCode"].Count > 0 && searchResult.Properties["c"].Count > 0)
                             {
-                                userInfoBlob.Data["7"] = $"{(string)result1.Properties["c"][0]}_{(int)result1.Properties["countryCode"][0]}";
+                                userInfoBlob.Data["7"] = $"{(string)searchResult.Properties["c"][0]}_{(int)searchResult.Properties["countryCode"][0]}";
                             }
 
-                            if (result1.Properties["department"].Count > 0)
+                            if (searchResult.Properties["department"].Count > 0)
                             {
-                                userInfoBlob.Data["8"] = (string)result1.Properties["department"][0];
+                                userInfoBlob.Data["8"] = (string)searchResult.Properties["department"][0];
                             }
 
-                            if (result1.Properties["physicalDeliveryOfficeName"].Count > 0)
+                            if (searchResult.Properties["physicalDeliveryOfficeName"].Count > 0)
                             {
-                                userInfoBlob.Data["33"] = (string)result1.Properties["physicalDeliveryOfficeName"][0];
+                                userInfoBlob.Data["33"] = (string)searchResult.Properties["physicalDeliveryOfficeName"][0];
                             }
 
-                            if (result1.Properties["lastLogonTimestamp"].Count > 0)
+                            if (searchResult.Properties["lastLogonTimestamp"].Count > 0)
                             {
                                 // lastLogonTimestamp is a FILETIME count of 100-ns ticks since
                                 // 1601 UTC. Zero means never recorded, so nothing is written for
                                 // it.
-                                var lastLogonTimestampLong = (long)result1.Properties["lastLogonTimestamp"][0];
+                                var lastLogonTimestampLong = (long)searchResult.Properties["lastLogonTimestamp"][0];
                                 if (lastLogonTimestampLong > 0)
                                 {
                                     userInfoBlob.Data["26"] = DateTime.FromFileTimeUtc(lastLogonTimestampLong).ToUniversalTime();
@@ -420,9 +420,9 @@ namespace Cyverex.PolicyManager.Helpers
                             for (var i = 1; i <= 15; i++)
                             {
                                 var attName = $"extensionAttribute{i}";
-                                if (result1.Properties[attName].Count > 0)
+                                if (searchResult.Properties[attName].Count > 0)
                                 {
-                                    userInfoBlob.Data[ExtAttrMap[attName]] = GetStringValue(result1.Properties, attName);
+                                    userInfoBlob.Data[ExtAttrMap[attName]] = GetStringValue(searchResult.Properties, attName);
                                 }
                             }
 
@@ -713,9 +713,9 @@ namespace Cyverex.PolicyManager.Helpers
 
             var countryMaps = GetCountryMap();
 
-            foreach (Resource result1 in officeUsers.Values)
+            foreach (Resource officeUser in officeUsers.Values)
             {
-                var objectId = result1.CGraphProperties.GetStringValue("id");
+                var objectId = officeUser.CGraphProperties.GetStringValue("id");
                 if (!Guid.TryParse(objectId, out var objectGuid))
                 {
                     PolicyManagerWindowsService.GetLog().Trace("CollectOfficeUsersEx>>Unable to parse object id: {0}", objectId);
@@ -723,18 +723,18 @@ namespace Cyverex.PolicyManager.Helpers
                 }
 
                 var userInfoBlob = new JsonBlobStore { Id = "UserInfo" };
-                userInfoBlob.Data["36"] = result1.CGraphProperties.GetStringValue("UserPrincipalName");
-                userInfoBlob.Data["9"] = result1.CGraphProperties.GetStringValue("DisplayName");
+                userInfoBlob.Data["36"] = officeUser.CGraphProperties.GetStringValue("UserPrincipalName");
+                userInfoBlob.Data["9"] = officeUser.CGraphProperties.GetStringValue("DisplayName");
                 // Cloud users have no cn, so DisplayName fills both blob keys.
-                userInfoBlob.Data["4"] = result1.CGraphProperties.GetStringValue("DisplayName");
+                userInfoBlob.Data["4"] = officeUser.CGraphProperties.GetStringValue("DisplayName");
 
                 var createdDateTime =
-                    result1.CGraphProperties.GetDateTimeOffsetValue("CreatedDateTime")?.ToUniversalTime();
+                    officeUser.CGraphProperties.GetDateTimeOffsetValue("CreatedDateTime")?.ToUniversalTime();
                 // The same DateTimeOffset-then-DateTime fallback as BuildAssignedPlan, so either
                 // stored type yields a UTC value.
                 if (!createdDateTime.HasValue)
                 {
-                    var plainCreatedDateTime = result1.CGraphProperties.GetDateTimeValue("CreatedDateTime")?.ToUniversalTime();
+                    var plainCreatedDateTime = officeUser.CGraphProperties.GetDateTimeValue("CreatedDateTime")?.ToUniversalTime();
                     if (plainCreatedDateTime.HasValue)
                     {
                         createdDateTime = new DateTimeOffset(plainCreatedDateTime.Value);
@@ -744,7 +744,7 @@ namespace Cyverex.PolicyManager.Helpers
                 userInfoBlob.Data["37"] = createdDateTime;
 
                 string country = null;
-                var countryName = result1.CGraphProperties.GetStringValue("Country");
+                var countryName = officeUser.CGraphProperties.GetStringValue("Country");
                 // An unknown or blank country name is stored raw instead of as a token, so key 7
                 // can hold either form.
                 if (string.IsNullOrWhiteSpace(countryName) || countryMaps?.ByName == null || !countryMaps.ByName.TryGetValue(countryName, out country))
@@ -758,20 +758,20 @@ namespace Cyverex.PolicyManager.Helpers
                 // These match the directory's userAccountControl values: 512 for an enabled normal
                 // account, 514 with the disabled bit set. A missing accountEnabled counts as
                 // disabled.
-                long baseAccountControl = result1.CGraphProperties.GetBoolValue("accountEnabled") == true ? 512 : 514;
+                long baseAccountControl = officeUser.CGraphProperties.GetBoolValue("accountEnabled") == true ? 512 : 514;
                 userInfoBlob.Data["35"] = baseAccountControl;
 
-                userInfoBlob.Data["5"] = result1.CGraphProperties.GetStringValue("CompanyName");
-                userInfoBlob.Data["3"] = result1.CGraphProperties.GetStringValue("City");
-                userInfoBlob.Data["33"] = result1.CGraphProperties.GetStringValue("OfficeLocation");
-                userInfoBlob.Data["8"] = result1.CGraphProperties.GetStringValue("Department");
+                userInfoBlob.Data["5"] = officeUser.CGraphProperties.GetStringValue("CompanyName");
+                userInfoBlob.Data["3"] = officeUser.CGraphProperties.GetStringValue("City");
+                userInfoBlob.Data["33"] = officeUser.CGraphProperties.GetStringValue("OfficeLocation");
+                userInfoBlob.Data["8"] = officeUser.CGraphProperties.GetStringValue("Department");
 
                 userInfoBlob.Data["38"] =
                     context.GetUserLicensingGroups(objectGuid)?.ToArray();
                 //assignedLicenses
-                if (result1.CGraphProperties.ContainsKey("assignedLicenses"))
+                if (officeUser.CGraphProperties.ContainsKey("assignedLicenses"))
                 {
-                    var assignedLicenses = result1.CGraphProperties.GetCollection<IEnumerable<object>>("assignedLicenses");
+                    var assignedLicenses = officeUser.CGraphProperties.GetCollection<IEnumerable<object>>("assignedLicenses");
                     if (assignedLicenses != null)
                     {
                         // Unlike the directory path, this runs even with a null licenseMap;
@@ -795,9 +795,9 @@ namespace Cyverex.PolicyManager.Helpers
                 }
 
                 //assignedPlans
-                if (result1.CGraphProperties.ContainsKey("assignedPlans"))
+                if (officeUser.CGraphProperties.ContainsKey("assignedPlans"))
                 {
-                    var assignedPlans = result1.CGraphProperties.GetCollection<IEnumerable<object>>("assignedPlans");
+                    var assignedPlans = officeUser.CGraphProperties.GetCollection<IEnumerable<object>>("assignedPlans");
                     if (assignedPlans != null)
                     {
                         var filteredPlans = assignedPlans
@@ -814,7 +814,7 @@ namespace Cyverex.PolicyManager.Helpers
                     }
                 }
 
-                CollectSignInActivity(result1, userInfoBlob);
+                CollectSignInActivity(officeUser, userInfoBlob);
 
                 var obj = new SaAdObjectInfo
                 {
