@@ -764,7 +764,7 @@ namespace Cyverex.PolicyManager
 										if (rhr.ObjectsFound > 0 && prr.ActionCommands != null && prr.ActionCommands.Any())
 										{
 											List<List<Collection<PSObject>>> actionsResult = new();
-											List<Collection<PSObject>> result1 = new();
+											List<Collection<PSObject>> resultSet = new();
 
 											PolicyManagerWindowsService.GetLog().Trace($"Run actions on founded objects>>");
 											foreach (PSObject psObject in psInput)
@@ -1137,9 +1137,9 @@ namespace Cyverex.PolicyManager
 														}
 
 														actionsResult.Add(objResult);
-														result1.Add(foundObjects);
+														resultSet.Add(foundObjects);
 
-														ps.Runspace.SessionStateProxy.SetVariable("ResultSet", result1);
+														ps.Runspace.SessionStateProxy.SetVariable("ResultSet", resultSet);
 														ps.Runspace.SessionStateProxy.SetVariable("ActionsResultSet", actionsResult);
 
 														PolicyManagerWindowsService.GetLog().Trace($"Run Actions<<");
