@@ -98,10 +98,10 @@ namespace Cyverex.PolicyManager.Licenses.Optimization
                     if (!allowdPlans.Contains(item))
                         allowdPlans.Add(item);
                 }
-                foreach (AssignedPlan item2 in assignedPlans)
+                foreach (AssignedPlan plan in assignedPlans)
                 {
-                    if (allowdPlans.Contains(item2.Id))
-                        result.Add(item2);
+                    if (allowdPlans.Contains(plan.Id))
+                        result.Add(plan);
                 }
             }
             return result;
@@ -120,19 +120,19 @@ namespace Cyverex.PolicyManager.Licenses.Optimization
             Dictionary<string, bool> servicePlansAssignedNewly;
             if (assignedLicenses != null)
             {
-                foreach (AssignedLicense item2 in assignedLicenses)
+                foreach (AssignedLicense license in assignedLicenses)
                 {
-                    if (!assignedLicenseIds.Contains(item2.Id))
-                        assignedLicenseIds.Add(item2.Id);
+                    if (!assignedLicenseIds.Contains(license.Id))
+                        assignedLicenseIds.Add(license.Id);
                 }
             }
             servicePlansAssignedNewly = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-            foreach (AssignedPlan item3 in GetSourceLicensesServicePlans(user))
+            foreach (AssignedPlan plan in GetSourceLicensesServicePlans(user))
             {
                 // On duplicate plan ids the first occurrence wins. A plan with no assigned date
                 // never counts as newly assigned.
-                if (!servicePlansAssignedNewly.ContainsKey(item3.Id))
-                    servicePlansAssignedNewly.Add(item3.Id, item3.AssignedDate != null && item3.AssignedDate.Value.ToUniversalTime() > ServiceAssignedMinDate.ToUniversalTime());
+                if (!servicePlansAssignedNewly.ContainsKey(plan.Id))
+                    servicePlansAssignedNewly.Add(plan.Id, plan.AssignedDate != null && plan.AssignedDate.Value.ToUniversalTime() > ServiceAssignedMinDate.ToUniversalTime());
             }
             // Options appear in the order of the severity dictionary, so callers must not rely on
             // their order.
