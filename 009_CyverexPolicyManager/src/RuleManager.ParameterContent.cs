@@ -232,15 +232,15 @@ namespace Cyverex.PolicyManager
                 foreach (var allS in dictAllSettings)
                 {
                     string fix = rfp.Replace("$", "");
-                    var yyy = allS.Value.Find(p => p.Id == fix);
-                    if (yyy != null && !string.IsNullOrWhiteSpace(yyy.Val))
+                    var setting = allS.Value.Find(p => p.Id == fix);
+                    if (setting != null && !string.IsNullOrWhiteSpace(setting.Val))
                     {
-                        var split = yyy.Val.Split(new char[] { ',' });
-                        foreach (var xqr in split)
+                        var split = setting.Val.Split(new char[] { ',' });
+                        foreach (var entry in split)
                         {
-                            if (string.IsNullOrWhiteSpace(xqr))
+                            if (string.IsNullOrWhiteSpace(entry))
                                 continue;
-                            var split1 = xqr.Split(new char[] { '~' });
+                            var split1 = entry.Split(new char[] { '~' });
                             rfpNames.Add(split1[0]);
                         }
                         break;
