@@ -391,14 +391,14 @@ namespace Cyverex.PolicyManager
                 }
                 Double costSaving1 = JsonConvert.DeserializeObject<Double>(costSaving.Value);
 
-                var lll = parameters.Find(z => z.Name == "Licenses");
-                if (lll == null || string.IsNullOrWhiteSpace(lll.Value))
+                var licenses = parameters.Find(z => z.Name == "Licenses");
+                if (licenses == null || string.IsNullOrWhiteSpace(licenses.Value))
                 {
                     throw new Exception("Parameters not specified.");
                 }
                 // Licenses and ServicePlans must each be JSON string arrays. "[]" passes the blank
                 // check and is forwarded as empty.
-                string[] assignedProductsLt = JsonConvert.DeserializeObject<string[]>(lll.Value);
+                string[] assignedProductsLt = JsonConvert.DeserializeObject<string[]>(licenses.Value);
 
 
                 var sps = parameters.Find(z => z.Name == "ServicePlans");
@@ -473,12 +473,12 @@ namespace Cyverex.PolicyManager
             }
             if (operation == "AddChangeHistoryBulk")
             {
-                var x1 = parameters.Find(z => z.Name == "ChangesRecord");
-                if (x1 == null || string.IsNullOrWhiteSpace(x1.Value))
+                var changesRecords = parameters.Find(z => z.Name == "ChangesRecord");
+                if (changesRecords == null || string.IsNullOrWhiteSpace(changesRecords.Value))
                 {
                     throw new Exception("Parameters not specified.");
                 }
-                List<ChangesRecord> data1 = JsonConvert.DeserializeObject<List<ChangesRecord>>(x1.Value);
+                List<ChangesRecord> data1 = JsonConvert.DeserializeObject<List<ChangesRecord>>(changesRecords.Value);
 
                 var data2 = _dbManager.AddChangeHistoryBulk(data1);
                 // Success is reported without checking the returned value. Any failure shows up
