@@ -359,26 +359,26 @@ namespace Cyverex.PolicyManager.AccessCheck
             {
                 foreach (var kp in accessMap)
                 {
-                    var x3 = kp.Value;
+                    var accessList = kp.Value;
 
                     // Entries without a cloud id are on-premises roles and are handled in the next
                     // loop.
-                    if (x3.O365Identity != Guid.Empty)
+                    if (accessList.O365Identity != Guid.Empty)
                     {
                         // Again && binds before ||, so the user's own cloud id matches even
                         // without groups.
                         if (ms365groupSids != null
-                        && ms365groupSids.Contains(x3.O365Identity)
-                        || defaultHolder.O365Identity == x3.O365Identity)
+                        && ms365groupSids.Contains(accessList.O365Identity)
+                        || defaultHolder.O365Identity == accessList.O365Identity)
                         {
-                            defaultHolder.RoleType |= x3.RoleType;
-                            foreach (var rs in x3.AllowedRules)
+                            defaultHolder.RoleType |= accessList.RoleType;
+                            foreach (var rs in accessList.AllowedRules)
                             {
                                 defaultHolder.AllowedRules.Add(rs);
                             }
-                            if (x3.ScopedAllowedRulesList != null)
+                            if (accessList.ScopedAllowedRulesList != null)
                             {
-                                foreach (var c  in x3.ScopedAllowedRulesList)
+                                foreach (var c  in accessList.ScopedAllowedRulesList)
                                 {
                                     string txtFind = SerializeHelper.Serialize(c);
                                     if (defaultHolder.ScopedAllowedRulesList.Find(x => string.Compare(
@@ -388,7 +388,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                     }
                                 }
                             }
-                            foreach (var s in x3.AllowedExtensions)
+                            foreach (var s in accessList.AllowedExtensions)
                             {
                                 defaultHolder.AllowedExtensions.Add(s);
                             }
@@ -402,23 +402,23 @@ namespace Cyverex.PolicyManager.AccessCheck
             {
                 foreach (var kp in accessMap)
                 {
-                    var x3 = kp.Value;
+                    var accessList = kp.Value;
                     // A null Identity marks a cloud-only entry. Skipping it stops such an entry
                     // from matching a null user SID.
-                    if (x3.Identity != null)
+                    if (accessList.Identity != null)
                     {
                         if (onPremgroupSids != null
-                            && onPremgroupSids.Contains(x3.Identity)
-                            || defaultHolder.Identity == x3.Identity)
+                            && onPremgroupSids.Contains(accessList.Identity)
+                            || defaultHolder.Identity == accessList.Identity)
                         {
-                            defaultHolder.RoleType |= x3.RoleType;
-                            foreach (var rs in x3.AllowedRules)
+                            defaultHolder.RoleType |= accessList.RoleType;
+                            foreach (var rs in accessList.AllowedRules)
                             {
                                 defaultHolder.AllowedRules.Add(rs);
                             }
-                            if (x3.ScopedAllowedRulesList != null)
+                            if (accessList.ScopedAllowedRulesList != null)
                             {
-                                foreach (var c in x3.ScopedAllowedRulesList)
+                                foreach (var c in accessList.ScopedAllowedRulesList)
                                 {
                                     string txtFind = SerializeHelper.Serialize(c);
                                     if (defaultHolder.ScopedAllowedRulesList.Find(x => string.Compare(
@@ -428,7 +428,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                     }
                                 }
                             }
-                            foreach (var s in x3.AllowedExtensions)
+                            foreach (var s in accessList.AllowedExtensions)
                             {
                                 defaultHolder.AllowedExtensions.Add(s);
                             }
@@ -479,10 +479,10 @@ namespace Cyverex.PolicyManager.AccessCheck
                         foreach (var rules4 in lr.AttributeSecurityDefinition)
                         {
 
-                            var a9 = rules4.AttributesInfo;
-                            if (a9 != null)
+                            var attributesInfo = rules4.AttributesInfo;
+                            if (attributesInfo != null)
                             {
-                                foreach (var attr in a9)
+                                foreach (var attr in attributesInfo)
                                 {
                                     if (attr.AttributeSecurity != null)
                                     {
@@ -506,36 +506,36 @@ namespace Cyverex.PolicyManager.AccessCheck
                                 //Есть ли видимые  конкретно лейблы?
                                 if (rules4.AllAdminUnits || rules4.AdminUnit.Contains(kp.Key))
                                 {
-                                    foreach (var kp2 in kp.Value)
+                                    foreach (var webQueryId in kp.Value)
                                     {
                                         //Есть ли видимые конкретные фильтры?
-                                        if (rules4.AllWebQueries || rules4.WebQueries.Contains(kp2))
+                                        if (rules4.AllWebQueries || rules4.WebQueries.Contains(webQueryId))
                                         {
-                                            pass1.Add(kp2);
-                                            visibleWebRules.Add(kp2);
+                                            pass1.Add(webQueryId);
+                                            visibleWebRules.Add(webQueryId);
                                         }
                                     }
                                 }
                             }
 
                             //Actions
-                            foreach (var kp4 in pass1)
+                            foreach (var webQueryId in pass1)
                             {
-                                if (wfh.WebRulestoActions.ContainsKey(kp4))
+                                if (wfh.WebRulestoActions.ContainsKey(webQueryId))
                                 {
                                     //Есть ли видимые кнконкретные действия API (процедуры)?
-                                    foreach (var kp2 in wfh.WebRulestoActions[kp4])
+                                    foreach (var actionId in wfh.WebRulestoActions[webQueryId])
                                     {
-                                        if (rules4.AllActions || rules4.Actions.Contains(kp2))
+                                        if (rules4.AllActions || rules4.Actions.Contains(actionId))
                                         {
-                                            pass2.Add(kp2);
-                                            visibleWebRules.Add(kp2);
+                                            pass2.Add(actionId);
+                                            visibleWebRules.Add(actionId);
                                         }
                                     }
                                 }
                             }
 
-                            var i4 = new ScopeActionInfo()
+                            var scopeActionInfo = new ScopeActionInfo()
                             {
                                 WebQueries = pass1,
                                 Actions = pass2,
@@ -543,7 +543,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                 IsHidden = hsUserHidden,
                                 IsReadOnly = hsUserReadOnly
                             };
-                            lstAll.Add(i4);
+                            lstAll.Add(scopeActionInfo);
                         }
                     }
                 }
@@ -760,20 +760,20 @@ namespace Cyverex.PolicyManager.AccessCheck
             //Build this user roles
             foreach (var kp in accessMap)
             {
-                var x3 = kp.Value;
-                if (x3.Identity != null)
+                var accessList = kp.Value;
+                if (accessList.Identity != null)
                 {
-                    if ((groups != null && groups.Contains(x3.Identity))
-                        || defaultHolder.Identity == x3.Identity)
+                    if ((groups != null && groups.Contains(accessList.Identity))
+                        || defaultHolder.Identity == accessList.Identity)
                     {
-                        defaultHolder.RoleType |= x3.RoleType;
-                        foreach (var rs in x3.AllowedRules)
+                        defaultHolder.RoleType |= accessList.RoleType;
+                        foreach (var rs in accessList.AllowedRules)
                         {
                             defaultHolder.AllowedRules.Add(rs);
                         }
-                        if (x3.ScopedAllowedRulesList != null)
+                        if (accessList.ScopedAllowedRulesList != null)
                         {
-                            foreach (var c in x3.ScopedAllowedRulesList)
+                            foreach (var c in accessList.ScopedAllowedRulesList)
                             {
                                 string txtFind = SerializeHelper.Serialize(c);
                                 if (defaultHolder.ScopedAllowedRulesList.Find(x => string.Compare(
@@ -783,7 +783,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                 }
                             }
                         }
-                        foreach (var s in x3.AllowedExtensions)
+                        foreach (var s in accessList.AllowedExtensions)
                         {
                             defaultHolder.AllowedExtensions.Add(s);
                         }
@@ -831,10 +831,10 @@ namespace Cyverex.PolicyManager.AccessCheck
                         var hsUserHidden = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         foreach (var rules4 in lr.AttributeSecurityDefinition)
                         {
-                            var a9 = rules4.AttributesInfo;
-                            if (a9 != null)
+                            var attributesInfo = rules4.AttributesInfo;
+                            if (attributesInfo != null)
                             {
-                                foreach (var attr in a9)
+                                foreach (var attr in attributesInfo)
                                 {
                                     if (attr.AttributeSecurity != null)
                                     {
@@ -859,36 +859,36 @@ namespace Cyverex.PolicyManager.AccessCheck
                                 //Есть ли видимые  конкретно лейблы?
                                 if (rules4.AllAdminUnits || rules4.AdminUnit.Contains(kp.Key))
                                 {
-                                    foreach (var kp2 in kp.Value)
+                                    foreach (var webQueryId in kp.Value)
                                     {
                                         //Есть ли видимые конкретные фильтры?
-                                        if (rules4.AllWebQueries || rules4.WebQueries.Contains(kp2))
+                                        if (rules4.AllWebQueries || rules4.WebQueries.Contains(webQueryId))
                                         {
-                                            pass1.Add(kp2);
-                                            visibleWebRules.Add(kp2);
+                                            pass1.Add(webQueryId);
+                                            visibleWebRules.Add(webQueryId);
                                         }
                                     }
                                 }
                             }
 
                             //Actions
-                            foreach (var kp4 in pass1)
+                            foreach (var webQueryId in pass1)
                             {
-                                if(wfh.WebRulestoActions.ContainsKey(kp4))
+                                if(wfh.WebRulestoActions.ContainsKey(webQueryId))
                                 {
                                     //Есть ли видимые кнконкретные действия API (процедуры)?
-                                    foreach (var kp2 in wfh.WebRulestoActions[kp4])
+                                    foreach (var actionId in wfh.WebRulestoActions[webQueryId])
                                     {
-                                        if (rules4.AllActions || rules4.Actions.Contains(kp2))
+                                        if (rules4.AllActions || rules4.Actions.Contains(actionId))
                                         {
-                                            pass2.Add(kp2);
-                                            visibleWebRules.Add(kp2);
+                                            pass2.Add(actionId);
+                                            visibleWebRules.Add(actionId);
                                         }
                                     }
                                 }
                             }
 
-                            var i4 = new ScopeActionInfo()
+                            var scopeActionInfo = new ScopeActionInfo()
                             {
                                 WebQueries = pass1,
                                 Actions = pass2,
@@ -896,7 +896,7 @@ namespace Cyverex.PolicyManager.AccessCheck
                                 IsHidden = hsUserHidden,
                                 IsReadOnly = hsUserReadOnly
                             };
-                            lstAll.Add(i4);
+                            lstAll.Add(scopeActionInfo);
                         }
                     }
                 }
