@@ -39,25 +39,25 @@ namespace Cyverex.PolicyManager
                     // pair, rather than one record for the whole table.
                     if (o.BaseObject is Hashtable)
                     {
-                        foreach (DictionaryEntry o0 in ((Hashtable)o.BaseObject))
+                        foreach (DictionaryEntry entry in ((Hashtable)o.BaseObject))
                         {
-                            List<PpObjVals> l0 = new List<PpObjVals>()
+                            List<PpObjVals> entryVals = new List<PpObjVals>()
                             {
-                                new PpObjVals() {VType = o0.Key.GetType().ToString(), Pv = o0.Key.ToString(), Pn="Key"},
-                                new PpObjVals() {VType = o0.Value!= null?o0.Value.GetType().ToString():"string", Pv = o0.Value!= null? GetPreviewStringAdvanced(o0.Value): string.Empty, Pn = "Value"}
+                                new PpObjVals() {VType = entry.Key.GetType().ToString(), Pv = entry.Key.ToString(), Pn="Key"},
+                                new PpObjVals() {VType = entry.Value!= null?entry.Value.GetType().ToString():"string", Pv = entry.Value!= null? GetPreviewStringAdvanced(entry.Value): string.Empty, Pn = "Value"}
 
                             };
-                            retList.Add(new PpObj() { OType = o.BaseObject.GetType().ToString(), Vals = l0 });
+                            retList.Add(new PpObj() { OType = o.BaseObject.GetType().ToString(), Vals = entryVals });
                         }
                     }
                     else if (o.BaseObject is PSCustomObject)
                     {
                         // Only note properties are listed, which are the members a script defines
                         // on a custom object.
-                        foreach (PSPropertyInfo o1 in o.Properties)
-                            if (o1 is PSNoteProperty)
+                        foreach (PSPropertyInfo property in o.Properties)
+                            if (property is PSNoteProperty)
                             {
-                                var prp = (PSNoteProperty)o1;
+                                var prp = (PSNoteProperty)property;
                                 ltemp.Add(new PpObjVals() { VType = prp.Value != null ? prp.Value.GetType().ToString() : "string", Pv = prp.Value != null ? GetPreviewStringAdvanced(prp.Value) : string.Empty, Pn = prp.Name });
                             }
 
