@@ -381,14 +381,14 @@ namespace Cyverex.PolicyManager
                 foreach (var item in data.Cast<DictionaryEntry>())
                 {
                     var store = new JsonBlobStore() { Id = name };
-                    if (item.Value is Hashtable h1)
+                    if (item.Value is Hashtable fields)
                     {
-                        foreach (var d2 in h1.Cast<DictionaryEntry>())
+                        foreach (var field in fields.Cast<DictionaryEntry>())
                         {
                             // Make sure times are passed as UTC
-                            if (d2.Value is DateTime dt) { store.Data[d2.Key.ToString()] = dt.ToUniversalTime(); }
-                            else if (d2.Value is DateTimeOffset dto) { store.Data[d2.Key.ToString()] = dto.UtcDateTime; }
-                            else { store.Data[d2.Key.ToString()] = d2.Value; }
+                            if (field.Value is DateTime dt) { store.Data[field.Key.ToString()] = dt.ToUniversalTime(); }
+                            else if (field.Value is DateTimeOffset dto) { store.Data[field.Key.ToString()] = dto.UtcDateTime; }
+                            else { store.Data[field.Key.ToString()] = field.Value; }
                         }
                     }
                     items[item.Key.ToString()] = store;
