@@ -274,7 +274,7 @@ namespace Cyverex.PolicyManager
 
             PolicyManagerWindowsService.GetLog().Trace("GetVirtualAttributes>>");
 
-            var ret2 = new List<VirtualAttribute>();
+            var virtualAttributes = new List<VirtualAttribute>();
 
             try
             {
@@ -293,7 +293,7 @@ namespace Cyverex.PolicyManager
 
                             foreach (DbDataRecord record in reader)
                             {
-                                ret2.Add(new VirtualAttribute()
+                                virtualAttributes.Add(new VirtualAttribute()
                                 {
                                     AttributeId = Guid.Parse((string)record["vaId"]),
                                     Name = record["vaName"] == DBNull.Value ? null : (string)record["vaName"],
@@ -318,7 +318,7 @@ namespace Cyverex.PolicyManager
             }
 
             PolicyManagerWindowsService.GetLog().Trace("GetVirtualAttributes<<");
-            return ret2;
+            return virtualAttributes;
         }
 
         /// <summary>
