@@ -233,8 +233,8 @@ namespace Cyverex.PolicyManager
                             cmdLets.AddRange(retPolicy2.PostCommands);
                         }
 
-                        var c1 = new CmdLetCommand { ExtModuleID = retPolicy2.TargetExtension };
-                        cmdLets.Add(c1);
+                        var cmdLet = new CmdLetCommand { ExtModuleID = retPolicy2.TargetExtension };
+                        cmdLets.Add(cmdLet);
 
                         HashSet<string> extUsedInRule;
                         var query = new PSQueryPolicyRule
@@ -1097,8 +1097,8 @@ namespace Cyverex.PolicyManager
                             cmdLets.AddRange(rule.RuleQueryCommands);
                     }
 
-                    var c1 = new CmdLetCommand { ExtModuleID = group.TargetExtension };
-                    cmdLets.Add(c1);
+                    var cmdLet = new CmdLetCommand { ExtModuleID = group.TargetExtension };
+                    cmdLets.Add(cmdLet);
 
                     HashSet<string> extUsedInRule;
                     var query = new PSQueryPolicyRule
@@ -2473,8 +2473,8 @@ namespace Cyverex.PolicyManager
                     }
 
 
-                    var c1 = new CmdLetCommand { ExtModuleID = groupRule.TargetExtension };
-                    commands.Add(c1);
+                    var cmdLet = new CmdLetCommand { ExtModuleID = groupRule.TargetExtension };
+                    commands.Add(cmdLet);
 
                     var licenseModuleId = $"{groupRule.TargetExtension}-DG";
                     var forceExecuteWithEssentialsLicense = session.HasValidEssentialsLicense() && groupRule.TargetExtension == "PM.Ext.AD"; // essentials license is allowed to execute AD groups.
