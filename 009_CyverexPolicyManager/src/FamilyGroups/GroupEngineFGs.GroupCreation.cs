@@ -225,7 +225,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 else mailPrefix = GetGroupName(session, familyGroupRule, keyVal, tptype);
                 // Invalid symbols are stripped and the prefix is held to 256 characters before the
                 // domain is joined on.
-                mailPrefix = ExcludeInvalidSymbols(mailPrefix, true, 256, "", true);
+                mailPrefix = ExcludeInvalidSymbols(mailPrefix, true, MaxADobjectLengths.MaxGroupEmailPrefix_256, "", true);
                 string suffixType = familyGroupRule?.FamilySettings?.GroupEmailSuffix;
                 string mailSuffix;
                 // The default domain may be stored with a leading "@", which is trimmed so the
@@ -248,7 +248,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                     tptype = familyGroupRule?.FamilySettings?.GroupAliasTemplate;
                     email = GetGroupName(session, familyGroupRule, keyVal, tptype);
                 }
-                email = ExcludeInvalidSymbols(email, true, 256, "", true);
+                email = ExcludeInvalidSymbols(email, true, MaxADobjectLengths.MaxGroupEmailAliasLength_256, "", true);
                 if (!string.IsNullOrWhiteSpace(email))
                 {
                     groupProps.Add(param, email);
