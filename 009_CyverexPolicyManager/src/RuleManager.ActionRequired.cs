@@ -93,7 +93,7 @@ namespace Cyverex.PolicyManager
                 // C#, so the explicit null test only makes the intent visible; an unknown version
                 // never raises the flag.
                 int? psMinor = CPSHost.GetPSMajorVersion();
-                if (psMinor < 5 && psMinor != null)
+                if (psMinor < RequirePSVersion && psMinor != null)
                 {
                     result.ActionRequiredFlags |= ServiceActionRequiredEnum.Ps51Required;
                 }

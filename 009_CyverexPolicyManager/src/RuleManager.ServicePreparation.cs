@@ -300,7 +300,7 @@ namespace Cyverex.PolicyManager
             var psVersion = CPSHost.GetPSMajorVersion();
             // A missing or unreadable PowerShell major version is treated the same as a version
             // below 5.
-            if (psVersion == null || psVersion < 5)
+            if (psVersion == null || psVersion < RequirePSVersion)
                 PsWrongVersion = true;
 
             // The handler is attached before UpdatePlanner, so no scheduled event fired from it is
