@@ -885,14 +885,14 @@ namespace Cyverex.PolicyManager
         public bool IsRequireFullSession(ActionCommandEnum action, PolicyTaskInfo actionInfo)
         {
             ArrayList _rulesToRun;
-            bool isWebRuleToCheckLocal = true;
+            bool allowOffice365Limited = true;
             HashSet<string> usedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            bool gfff1;
+            bool isWebRuleToCheck;
             // The second out is allowOffice365Limited, so it becomes the starting value for the
             // limited decision below.
-            GetUsedExtensionsWithFlags(action, actionInfo, out usedExtensions, out isWebRuleToCheckLocal, out _rulesToRun, out gfff1);
+            GetUsedExtensionsWithFlags(action, actionInfo, out usedExtensions, out allowOffice365Limited, out _rulesToRun, out isWebRuleToCheck);
 
-            var useLimitedSession = isWebRuleToCheckLocal;
+            var useLimitedSession = allowOffice365Limited;
             foreach (var ex in usedExtensions)
             {
                 if (!(_lstForLimited.Contains(ex, StringComparer.OrdinalIgnoreCase)))
@@ -931,13 +931,13 @@ namespace Cyverex.PolicyManager
                 }
 
                 ArrayList _rulesToRun;
-                bool isWebRuleToCheckLocal = true;
-                bool isWebRuleToCheckLocal1;
-                GetUsedExtensionsWithFlags(action, actionInfo, out usedExtensions, out isWebRuleToCheckLocal, out _rulesToRun, out isWebRuleToCheckLocal1);
+                bool allowOffice365Limited = true;
+                bool isWebRuleToCheck;
+                GetUsedExtensionsWithFlags(action, actionInfo, out usedExtensions, out allowOffice365Limited, out _rulesToRun, out isWebRuleToCheck);
 
                 // A limited worker is used only if Office365 is allowed on it and every extension
                 // is in the limited list.
-                var useLimitedSession = isWebRuleToCheckLocal;
+                var useLimitedSession = allowOffice365Limited;
                 foreach (var ex in usedExtensions)
                 {
                     if (!(_lstForLimited.Contains(ex, StringComparer.OrdinalIgnoreCase)))
@@ -951,7 +951,7 @@ namespace Cyverex.PolicyManager
                 // Web rule checks fail immediately when no fitting worker is ready, instead of
                 // blocking in GetSession for minutes.
                 if ((actionInfo.Rule != Guid.Empty && (action == ActionCommandEnum.WebActionWithRule || action == ActionCommandEnum.ExploreWithPsQuery))
-                    && isWebRuleToCheckLocal1 && !IsSessionAvaliable(useLimitedSession))
+                    && isWebRuleToCheck && !IsSessionAvaliable(useLimitedSession))
                 {
                     throw new Exception(Resource.ServiceIsNotReadyForWeb);
                 }
