@@ -401,10 +401,10 @@ namespace Cyverex.PolicyManager
                 {
                     try
                     {
-                        var xx123 = DbManager.GetSACacheTable(int.MaxValue, SharedGuids.ADCheckSettingsLastData);
-                        if (xx123.Value != null && !string.IsNullOrWhiteSpace(xx123.Value.Data1))
+                        var adCheckLastData = DbManager.GetSACacheTable(int.MaxValue, SharedGuids.ADCheckSettingsLastData);
+                        if (adCheckLastData.Value != null && !string.IsNullOrWhiteSpace(adCheckLastData.Value.Data1))
                         {
-                            rc = xx123.Value.Data1;
+                            rc = adCheckLastData.Value.Data1;
                         }
                     }
                     catch (Exception ex)
