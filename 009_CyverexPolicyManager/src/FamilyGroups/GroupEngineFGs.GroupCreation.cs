@@ -467,8 +467,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
             vaFamID.ValueStr = keyInfo.ToXml();
             list.Add(vaFamID);
             string fuid = null;
-            bool bres = session.DbManager.UpdateVirtualAttributes(objectId, list, VaSystemEnum.Actual, fuid);
-            return bres;
+            return session.DbManager.UpdateVirtualAttributes(objectId, list, VaSystemEnum.Actual, fuid);
         }
         #endregion
     }

@@ -563,9 +563,7 @@ namespace Cyverex.PolicyManager.FamilyGroups
                 try
                 {
                     GenerationExpresionRule rule = GenerationExpresionRule.FromXml(expression.Trim().Replace("\r", "").Replace("\n", ""));
-                    var res = rule.GetGenerationExpression(GeneretionExpressionOutputType.Powershell);
-
-                    return res;
+                    return rule.GetGenerationExpression(GeneretionExpressionOutputType.Powershell);
                 }
                 catch
                 {
