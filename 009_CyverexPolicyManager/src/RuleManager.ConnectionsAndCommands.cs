@@ -542,8 +542,7 @@ namespace Cyverex.PolicyManager
                 error = ErrorOnLoadingMessage;
             }
 
-            var res = ConvertCommandList(model.RuleManager.AllComandLetsInfos);
-            return res;
+            return ConvertCommandList(model.RuleManager.AllComandLetsInfos);
         }
 
         public static PreviewDataResults MakePreview(object input)
