@@ -418,8 +418,7 @@ namespace Cyverex.PolicyManager
                     var res = advValList.Find(x => x.Name == "id");
                     if (res != null && !string.IsNullOrWhiteSpace(res.Value))
                     {
-                        var itm = JsonConvert.DeserializeObject<RuleReportItem>(res.Value);
-                        return itm;
+                        return JsonConvert.DeserializeObject<RuleReportItem>(res.Value);
                     }
                 }
 

@@ -443,8 +443,7 @@ namespace Cyverex.PolicyManager
                     var pub = res.Find(x => x.Name == "id");
                     if (pub != null && !string.IsNullOrWhiteSpace(pub.Value))
                     {
-                        var rsList = Newtonsoft.Json.JsonConvert.DeserializeObject<long>(pub.Value);
-                        return rsList;
+                        return Newtonsoft.Json.JsonConvert.DeserializeObject<long>(pub.Value);
                     }
                 }
                 throw new Exception("AddWorkItem");
