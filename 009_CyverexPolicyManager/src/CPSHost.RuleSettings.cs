@@ -408,9 +408,7 @@ namespace Cyverex.PolicyManager
             if (string.IsNullOrWhiteSpace(str))
                 return str;
 
-            string res = str.Replace("\"", "\"\"");
-
-            return res;
+            return str.Replace("\"", "\"\"");
         }
 
         public static string GetRuleUsageLogText(DbManager dbManager)
