@@ -16,8 +16,7 @@ namespace Cyverex.PolicyManager.Security
         internal static Ms365ExtSettings GetMs365Settings(DbManager dbManager)
         {
             var ms365Settings = dbManager.GetExtSettings("Office365Ext");
-            Ms365ExtSettings ret = Ms365ExtSettingsBuilder.BuildFromSettings(ms365Settings);
-            return ret;
+            return Ms365ExtSettingsBuilder.BuildFromSettings(ms365Settings);
         }
 
         internal static bool IsOktaSettingsValid(OktaSettings oktaSettings, bool validateMs365, bool validateAd)
