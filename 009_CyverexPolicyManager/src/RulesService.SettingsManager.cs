@@ -518,7 +518,7 @@ namespace Cyverex.PolicyManager
         {
             try
             {
-                settings.OAuthPort = 7801;
+                settings.OAuthPort = PublicApiManager.OAuthDefaultPort;
                 settings.AdminServerFqdn = DbManager.GetFQDN();
             }
             catch (Exception ex)
