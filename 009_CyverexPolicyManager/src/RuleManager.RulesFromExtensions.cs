@@ -124,8 +124,8 @@ namespace Cyverex.PolicyManager
                         rClone.WhenUpdated = null;
                         rClone.ModifyInfo = null;
 
-                        brClone = (PSQueryPolicyRule)FixOnCompare(brClone);
-                        rClone = (PSQueryPolicyRule)FixOnCompare(rClone);
+                        brClone = FixOnCompare(brClone);
+                        rClone = FixOnCompare(rClone);
 
                         // An ordinal compare of the two XML forms, so any difference in case or
                         // whitespace counts as a change.
@@ -337,9 +337,9 @@ namespace Cyverex.PolicyManager
                                     br.ReusableActions = pmBr.ReusableActions;
                                     br.ReusableActions = UpgradeRelatedWebActions(recRules[br.RuleId], br);
 
-                                    PolicyManagerWindowsService.GetLog().Trace("CreateBRFrom existRule | " + JsonConvert.SerializeObject((object)recRules[br.RuleId]));
-                                    PolicyManagerWindowsService.GetLog().Trace("CreateBRFrom br | " + JsonConvert.SerializeObject((object)br));
-                                    PolicyManagerWindowsService.GetLog().Trace("CreateBRFrom | br.ReusableActions | " + JsonConvert.SerializeObject((object)br.ReusableActions));
+                                    PolicyManagerWindowsService.GetLog().Trace("CreateBRFrom existRule | " + JsonConvert.SerializeObject(recRules[br.RuleId]));
+                                    PolicyManagerWindowsService.GetLog().Trace("CreateBRFrom br | " + JsonConvert.SerializeObject(br));
+                                    PolicyManagerWindowsService.GetLog().Trace("CreateBRFrom | br.ReusableActions | " + JsonConvert.SerializeObject(br.ReusableActions));
                                 }
 
                                 PolicyManagerWindowsService.GetLog()
