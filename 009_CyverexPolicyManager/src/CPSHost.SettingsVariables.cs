@@ -335,8 +335,8 @@ namespace Cyverex.PolicyManager
           PSQueryPolicyRule rule,
           List<ExtSetVal> additionalParameterss)
         {
-            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + ">> RuleId:{0}", (object)rule?.RuleId));
-            List<ExtSetVal> additionalParameters = (List<ExtSetVal>)null;
+            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + ">> RuleId:{0}", rule?.RuleId));
+            List<ExtSetVal> additionalParameters = null;
             if (additionalParameterss != null)
                 additionalParameters = ObjectCopier.Clone<List<ExtSetVal>>(additionalParameterss);
             if (additionalParameters != null && additionalParameters.Count > 0)
@@ -447,7 +447,7 @@ namespace Cyverex.PolicyManager
                 psHost.Runspace.SessionStateProxy.SetVariable("AdminUnitName", rule.Labels[0].Trim());
             if (rule != null && !string.IsNullOrWhiteSpace(rule.Description))
                 psHost.Runspace.SessionStateProxy.SetVariable("RuleDescription", rule.Description);
-            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + "<< RuleId:{0}", (object)rule?.RuleId));
+            PolicyManagerWindowsService.GetLog().Trace(string.Format(nameof(InitVariables) + "<< RuleId:{0}", rule?.RuleId));
         }
 
         public static void ClearParamsVariables(
@@ -463,7 +463,7 @@ namespace Cyverex.PolicyManager
                 {
                     if (!string.IsNullOrWhiteSpace(addParam.Id))
                     {
-                        psHost.Runspace.SessionStateProxy.SetVariable(addParam.Id, (object)null);
+                        psHost.Runspace.SessionStateProxy.SetVariable(addParam.Id, null);
                     }
                 }
             }
