@@ -557,7 +557,7 @@ namespace Cyverex.PolicyManager.Replication
                                     // hash the same content.
                                     psQueryPolicyRule.ReplicationParameters = null;
                                     PSQueryPolicyRule clonedRule =
-                                        ObjectCopier.Clone(psQueryPolicyRule) as PSQueryPolicyRule;
+                                        ObjectCopier.Clone(psQueryPolicyRule);
                                     psQueryPolicyRule = PreparePasswords(psQueryPolicyRule, PreparePasswordsMode.Hash);
                                     // A hash-only entry is added for every published rule, even
                                     // when the rule is unchanged. This entry carries no Value, and
