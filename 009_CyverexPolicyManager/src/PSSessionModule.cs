@@ -101,7 +101,7 @@ namespace Cyverex.PolicyManager
                                 p = Math.Min(100, p);
                                 // Dividing before multiplying loses up to 99 bytes of precision,
                                 // but it keeps the product well inside the long range.
-                                _restartSessionOnWorkingSet = (long)memory/100*p;
+                                _restartSessionOnWorkingSet = memory/100*p;
                             }
                         }
                         else

@@ -351,7 +351,7 @@ namespace Cyverex.PolicyManager
                         else
                         {
                             restartPercentLong = Math.Min(100, restartPercentLong);
-                            _restartOnWorkingSet = (long)physical / 100 * restartPercentLong;
+                            _restartOnWorkingSet = physical / 100 * restartPercentLong;
                         }
                     }
                     else
