@@ -92,8 +92,8 @@ namespace Cyverex.PolicyManager
                 // A null version means it could not be read. Comparing null with 5 yields false in
                 // C#, so the explicit null test only makes the intent visible; an unknown version
                 // never raises the flag.
-                int? psMinor = CPSHost.GetPSMajorVersion();
-                if (psMinor < RequirePSVersion && psMinor != null)
+                int? psMajor = CPSHost.GetPSMajorVersion();
+                if (psMajor < RequirePSVersion && psMajor != null)
                 {
                     result.ActionRequiredFlags |= ServiceActionRequiredEnum.Ps51Required;
                 }
