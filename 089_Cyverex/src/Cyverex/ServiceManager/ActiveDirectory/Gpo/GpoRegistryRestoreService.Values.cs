@@ -12,7 +12,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
         /// are the registry value kinds). A "**del" Command goes along instead of a value, and the
         /// script disables the value for it.
         /// </summary>
-        private static Hashtable wk(gpoRegistrySetting setting)
+        private static Hashtable ToRestoreHashtable(gpoRegistrySetting setting)
         {
             var hash = new Hashtable();
             hash["Key"] = setting.keyPath;

@@ -129,10 +129,10 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
             var addedCreatedSettings = createdItems.Where(a => a.IsNotNullValue(RegistrySettings))
                 .SelectMany(a => a.Get(RegistrySettings, (gpoRegistrySetting[]?)null));
 
-            // Updated and created settings are merged and deduped by key before wk turns them into
+            // Updated and created settings are merged and deduped by key before ToRestoreHashtable turns them into
             // splattable hashtables.
             var toSet = added.Union(addedRegistrySettings).Union(addedCreatedSettings)
-                .ToHashSet<gpoRegistrySetting>(new KeyComparer()).Select(wk).ToArray();
+                .ToHashSet<gpoRegistrySetting>(new KeyComparer()).Select(ToRestoreHashtable).ToArray();
 
             if (toSet.Any())
             {
