@@ -87,7 +87,7 @@ public class AdGraphServicesTests : IDisposable
             Attributes = new Cyverex.ServiceManager.Provider.Query.QueryAttributes(uri.SelectAndExpand, user);
         }
 
-        public IEdmEntityType EntityType => Path.EntityType as IEdmEntityType;
+        public IEdmEntityType EntityType => Path.EntityType;
         public int Skip { get; set; }
         public int Top { get; set; }
         public Cyverex.ServiceManager.Provider.Contracts.Query.IQueryOrder Order { get; set; } = null!;
