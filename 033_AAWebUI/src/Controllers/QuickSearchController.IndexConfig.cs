@@ -468,7 +468,7 @@ namespace AAWebUI.Controllers
                         // record shows 0.
                         for (int i = 0; i < 7; i++)
                         {
-                            int savedTimeMin = (int) 0;
+                            int savedTimeMin = 0;
                             DateTime time = date.AddDays(-i);
                             var dateToken = time.ToString("yyyy-MM-dd");
                             // Tokens are compared as exact strings, so a record whose date is not
@@ -496,9 +496,9 @@ namespace AAWebUI.Controllers
                         // today) are added to the running totals.
                         for (int i = 13; i >= 0; i--)
                         {
-                            int savedTimeTotalMin = (int) 0;
-                            int savedTimeAutoMin = (int) 0;
-                            int savedTimeSimpMin = (int) 0;
+                            int savedTimeTotalMin = 0;
+                            int savedTimeAutoMin = 0;
+                            int savedTimeSimpMin = 0;
                             DateTime time = date.AddDays(-i);
                             var dateToken = time.ToString("yyyy-MM-dd");
                             var timeSaveRecord = resultsMA.Find(p => p.CollectedAtStr == dateToken);
@@ -565,7 +565,7 @@ namespace AAWebUI.Controllers
                         // before the first non-zero month are counted in nullCount.
                         for (int i = 11; i >= 0; i--)
                         {
-                            int savedTimeMin = (int) 0;
+                            int savedTimeMin = 0;
                             DateTime time = date.AddMonths(-i);
                             var dateToken = time.ToString("yyyy-MM");
                             var timeSaveRecord = resultsMonthly.Find(p => p.CollectedAtStr == dateToken);
@@ -613,7 +613,7 @@ namespace AAWebUI.Controllers
                         firstValueSaw = false;
                         for (int i = 11; i >= 0; i--)
                         {
-                            int savedTimeMin = (int) 0;
+                            int savedTimeMin = 0;
                             DateTime time = date.AddMonths(-i);
                             var dateToken = time.ToString("yyyy-MM");
                             var timeSaveRecord = resultsMonthlyAuto.Find(p => p.CollectedAtStr == dateToken);
@@ -654,7 +654,7 @@ namespace AAWebUI.Controllers
                         firstValueSaw = false;
                         for (int i = 11; i >= 0; i--)
                         {
-                            int savedTimeMin = (int) 0;
+                            int savedTimeMin = 0;
                             DateTime time = date.AddMonths(-i);
                             var dateToken = time.ToString("yyyy-MM");
                             var timeSaveRecord = resultsMonthlySimp.Find(p => p.CollectedAtStr == dateToken);
@@ -695,7 +695,7 @@ namespace AAWebUI.Controllers
                         firstValueSaw = false;
                         for (int i = 11; i >= 0; i--)
                         {
-                            int savedTimeMin = (int) 0;
+                            int savedTimeMin = 0;
                             DateTime time = date.AddMonths(-i);
                             var dateToken = time.ToString("yyyy-MM");
                             var timeSaveRecord = resultsMonthlySS.Find(p => p.CollectedAtStr == dateToken);
