@@ -134,12 +134,12 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				catch (Exception ex)
 				{
 					ADUCMenuExtension.GetLogger().ErrorException("[Exception] SetPrimaryGroup |", ex);
-					var lDAPErrorOrDefault = ExceptionHelper.GetLDAPErrorOrDefault(ex);
-					ADUCMenuExtension.GetLogger().Error($"Details:{lDAPErrorOrDefault}");
+					var ldapError = ExceptionHelper.GetLDAPErrorOrDefault(ex);
+					ADUCMenuExtension.GetLogger().Error($"Details:{ldapError}");
 					setPGOpAction.Result = ActionResult.Failed;
 					setPGOpAction.NewVal = string.Empty;
 					setPGOpAction.OldVal = string.Empty;
-					setPGOpAction.OperationError = lDAPErrorOrDefault;
+					setPGOpAction.OperationError = ldapError;
 					output.Key.Status = StatusHelper.CalcSecondAndLaterStatus(output.Key.Status, success: false);
 				}
 			}
@@ -207,9 +207,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
 							}
 							catch (Exception ex2)
 							{
-								string lDAPErrorOrDefault2 = ExceptionHelper.GetLDAPErrorOrDefault(ex2);
-								ADUCMenuExtension.GetLogger().Error("Can't remove from :{0}, Error:{1}", groupDn, lDAPErrorOrDefault2);
-								rmGroupDetails.Records.Add(new GroupInfo() { Complete = false, GroupDn = groupDn, Error = lDAPErrorOrDefault2, GroupGuid = guid, GroupSid = objectSid });
+								string ldapError = ExceptionHelper.GetLDAPErrorOrDefault(ex2);
+								ADUCMenuExtension.GetLogger().Error("Can't remove from :{0}, Error:{1}", groupDn, ldapError);
+								rmGroupDetails.Records.Add(new GroupInfo() { Complete = false, GroupDn = groupDn, Error = ldapError, GroupGuid = guid, GroupSid = objectSid });
 								hasError = true;
 							}
 						}
@@ -233,9 +233,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				catch (Exception ex)
 				{
 					ADUCMenuExtension.GetLogger().ErrorException("[Exception] RemoveFromGroups |", ex);
-					var lDAPErrorOrDefault = ExceptionHelper.GetLDAPErrorOrDefault(ex);
-					ADUCMenuExtension.GetLogger().Error($"Details:{lDAPErrorOrDefault}");
-					rmGroupOpAction.OperationError = lDAPErrorOrDefault;
+					var ldapError = ExceptionHelper.GetLDAPErrorOrDefault(ex);
+					ADUCMenuExtension.GetLogger().Error($"Details:{ldapError}");
+					rmGroupOpAction.OperationError = ldapError;
 					rmGroupOpAction.Result = ActionResult.Failed;
 					output.Key.Status = StatusHelper.CalcSecondAndLaterStatus(output.Key.Status, success: false);
 				}
@@ -352,9 +352,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
 							}
 							catch (Exception ex2)
 							{
-								string lDAPErrorOrDefault2 = ExceptionHelper.GetLDAPErrorOrDefault(ex2);
-								ADUCMenuExtension.GetLogger().Error("Can't restore from :{0}, Error:{1}", groupDn, lDAPErrorOrDefault2);
-								undoRmGroupDetails.Records.Add(new GroupInfo() { Complete = false, GroupDn = groupDn, Error = lDAPErrorOrDefault2, GroupGuid = guid, GroupSid = objectSid });
+								string ldapError = ExceptionHelper.GetLDAPErrorOrDefault(ex2);
+								ADUCMenuExtension.GetLogger().Error("Can't restore from :{0}, Error:{1}", groupDn, ldapError);
+								undoRmGroupDetails.Records.Add(new GroupInfo() { Complete = false, GroupDn = groupDn, Error = ldapError, GroupGuid = guid, GroupSid = objectSid });
 								hasError = true;
 							}
 						}
@@ -374,9 +374,9 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				catch (Exception ex)
 				{
 					ADUCMenuExtension.GetLogger().ErrorException("[Exception] RestoreFromGroups |", ex);
-					var lDAPErrorOrDefault = ExceptionHelper.GetLDAPErrorOrDefault(ex);
-					ADUCMenuExtension.GetLogger().Error($"Details:{lDAPErrorOrDefault}");
-					undoRmGroupOpAction.OperationError = lDAPErrorOrDefault;
+					var ldapError = ExceptionHelper.GetLDAPErrorOrDefault(ex);
+					ADUCMenuExtension.GetLogger().Error($"Details:{ldapError}");
+					undoRmGroupOpAction.OperationError = ldapError;
 					undoRmGroupOpAction.Result = ActionResult.Failed;
 					output.Key.Status = StatusHelper.CalcSecondAndLaterStatus(output.Key.Status, success: false);
 				}
@@ -467,12 +467,12 @@ namespace Cyverex.SuspendTool.Extension.Policies
 				catch (Exception ex)
 				{
 					ADUCMenuExtension.GetLogger().ErrorException("[Exception] SetPrimaryGroup |", ex);
-					var lDAPErrorOrDefault = ExceptionHelper.GetLDAPErrorOrDefault(ex);
-					ADUCMenuExtension.GetLogger().Error($"Details:{lDAPErrorOrDefault}");
+					var ldapError = ExceptionHelper.GetLDAPErrorOrDefault(ex);
+					ADUCMenuExtension.GetLogger().Error($"Details:{ldapError}");
 					undoPGOpAction.Result = ActionResult.Failed;
 					undoPGOpAction.NewVal = string.Empty;
 					undoPGOpAction.OldVal = string.Empty;
-					undoPGOpAction.OperationError = lDAPErrorOrDefault;
+					undoPGOpAction.OperationError = ldapError;
 					output.Key.Status = StatusHelper.CalcSecondAndLaterStatus(output.Key.Status, success: false);
 				}
 			}
