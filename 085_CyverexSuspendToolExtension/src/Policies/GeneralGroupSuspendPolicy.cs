@@ -107,7 +107,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
                 return pairOpinfoResult;
             }
             // A single manager serves both steps and uses the connection from the context.
-            var aDOperationsMgr = new ADOperationsMgr(context.ConnectionManager);
+            var adOperationsMgr = new ADOperationsMgr(context.ConnectionManager);
 
             #region Change type
             
@@ -127,7 +127,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
                     // The true argument asks for the suspended state. A false return means no
                     // change was made, and the report then shows the current type with "no
                     // change".
-                    if (aDOperationsMgr.ChangeGroupType(context.ObjectAdsPath, true, out nOldGroupType, out nNewGroupType))
+                    if (adOperationsMgr.ChangeGroupType(context.ObjectAdsPath, true, out nOldGroupType, out nNewGroupType))
                     {
                         opActionChangeGroupType.OldVal = GetPrintableGroupType(nOldGroupType);
                         opActionChangeGroupType.NewVal = GetPrintableGroupType(nNewGroupType);
@@ -190,7 +190,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
                     bool bOldValue, bNewValue;
                     // The true argument asks for hidden. A false return means the value already
                     // matched, so the step is recorded as Skiped with its current visibility.
-                    if (aDOperationsMgr.HideFromGAL(context.ObjectAdsPath, true, out bOldValue, out bNewValue))
+                    if (adOperationsMgr.HideFromGAL(context.ObjectAdsPath, true, out bOldValue, out bNewValue))
                     {
                         opActionHideFromGAL.OldVal = bOldValue
                             ? Resources.PolicyStep_GeneralGroupPolicy_Hidden
@@ -265,7 +265,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
             // stopped before any change (no config) never recorded.
             var actionChangeGroupType = OpAction.GetActionByName(undoOpInfo.OpeartionData.ArrObjects,ActionChangeGroupType);
             
-            var aDOperationsMgr = new ADOperationsMgr(context.ConnectionManager);
+            var adOperationsMgr = new ADOperationsMgr(context.ConnectionManager);
             #region Change type
 
             var opActionChangeGroupType = new OpAction
@@ -281,7 +281,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
                     int nOldGroupType, nNewGroupType;
                     // The false argument asks to restore from the suspended state. A false return
                     // means the group was already restored and is reported as Skiped.
-                    if (aDOperationsMgr.ChangeGroupType(context.ObjectAdsPath, false, out nOldGroupType, out nNewGroupType))
+                    if (adOperationsMgr.ChangeGroupType(context.ObjectAdsPath, false, out nOldGroupType, out nNewGroupType))
                     {
                         opActionChangeGroupType.OldVal = GetPrintableGroupType(nOldGroupType);
                         opActionChangeGroupType.NewVal = GetPrintableGroupType(nNewGroupType);
@@ -339,7 +339,7 @@ namespace Cyverex.SuspendTool.Extension.Policies
                     bool bOldValue, bNewValue;
                     // The false argument asks to make the group visible again. As in Execute, a
                     // false return means no change was needed.
-                    if (aDOperationsMgr.HideFromGAL(context.ObjectAdsPath, false, out bOldValue, out bNewValue))
+                    if (adOperationsMgr.HideFromGAL(context.ObjectAdsPath, false, out bOldValue, out bNewValue))
                     {
                         opActionHideFromGAL.OldVal = bOldValue
                             ? Resources.PolicyStep_GeneralGroupPolicy_Hidden
