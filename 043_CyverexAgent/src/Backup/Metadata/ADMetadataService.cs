@@ -145,7 +145,7 @@ public class ADMetadataService : IADMetadataService
             Environment.SetEnvironmentVariable("AdMetaUserPassword", password);
             Environment.SetEnvironmentVariable("AdMetaUserName", account);
         }
-        string aDMetadataModulePath = ExtractModule();
+        string adMetadataModulePath = ExtractModule();
         PSObject[] psObjects = null;
         try
         {
@@ -156,7 +156,7 @@ public class ADMetadataService : IADMetadataService
                     $DebugPreference='Continue'
                     $ProgressPreference='SilentlyContinue'
 
-                    import-module '{aDMetadataModulePath}'
+                    import-module '{adMetadataModulePath}'
                     Get-ADMetadata -WaitADWSTimeout {_config.WaitADWSTimeout}
                 ", true);
         }
@@ -166,7 +166,7 @@ public class ADMetadataService : IADMetadataService
             // environment and the temporary module is deleted.
             Environment.SetEnvironmentVariable("AdMetaUserPassword", default);
             Environment.SetEnvironmentVariable("AdMetaUserName", default);
-            Cleanup(aDMetadataModulePath);
+            Cleanup(adMetadataModulePath);
         }
         // Only the first PSCustomObject counts; any other output objects such as strings are
         // ignored.
@@ -191,7 +191,7 @@ public class ADMetadataService : IADMetadataService
 
     public async Task<MachineInfo> GetMachineInfoAsync()
     {
-        string aDMetadataModulePath = ExtractModule();
+        string adMetadataModulePath = ExtractModule();
         try
         {
             var psObjects = await _powerShell.InvokePSScriptAsync<PSObject[]>(
@@ -199,14 +199,14 @@ public class ADMetadataService : IADMetadataService
                     $DebugPreference='Continue'
                     $ProgressPreference='SilentlyContinue'
 
-                    import-module '{aDMetadataModulePath}'
+                    import-module '{adMetadataModulePath}'
                     Get-MachineInfo -WaitADWSTimeout {_config.WaitADWSTimeout}
                 ", true);
             return ConvertToMachineInfo(psObjects);
         }
         finally
         {
-            Cleanup(aDMetadataModulePath);
+            Cleanup(adMetadataModulePath);
         }
     }
 
