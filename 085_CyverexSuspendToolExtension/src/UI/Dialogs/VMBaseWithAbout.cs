@@ -32,8 +32,7 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
                 {
                     return "";
                 }
-                var v = ((AssemblyProductAttribute)attributes[0]).Product;
-                return v;
+                return ((AssemblyProductAttribute)attributes[0]).Product;
             }
         }
 
