@@ -40,10 +40,10 @@ namespace Cyverex.SuspendTool.Extension.AD
             byte[] encryptedData = Encoding.UTF8.GetBytes(source);
             // ProtectedMemory needs a length that is a multiple of 16; for example, 20 bytes are
             // zero-padded to 32.
-            int num = encryptedData.Length % 0x10;
-            if (num != 0)
+            int remainder = encryptedData.Length % 0x10;
+            if (remainder != 0)
             {
-                var buffer = new byte[(encryptedData.Length + 0x10) - num];
+                var buffer = new byte[(encryptedData.Length + 0x10) - remainder];
                 Buffer.BlockCopy(encryptedData, 0, buffer, 0, encryptedData.Length);
                 encryptedData = buffer;
             }
