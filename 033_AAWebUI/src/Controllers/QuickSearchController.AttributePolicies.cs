@@ -50,24 +50,24 @@ namespace AAWebUI.Controllers
                     {
                         // A definition with no admin units contributes nothing, because the loop
                         // below runs zero times.
-                        List<string> au_1 = ga.AdminUnit ?? new List<string>();
+                        List<string> adminUnits = ga.AdminUnit ?? new List<string>();
 
                         // The all-units flag replaces any listed units with the single AllAUMarker
                         // key rather than adding to them.
                         if (ga.AllAdminUnits)
-                            au_1 = new List<string> { AllAUMarker };
+                            adminUnits = new List<string> { AllAUMarker };
 
-                        foreach (var au in au_1)
+                        foreach (var au in adminUnits)
                         {
                             if (!res.ContainsKey(au))
                                 res[au] = new Dictionary<Guid, Dictionary<Guid, Dictionary<string, AttributePolicyInfo>>>();
 
-                            List<Guid> wq_1 = ga.WebQueries ?? new List<Guid>();
+                            List<Guid> webQueries = ga.WebQueries ?? new List<Guid>();
 
                             if (ga.AllWebQueries)
-                                wq_1 = new List<Guid>() { AllMarker };
+                                webQueries = new List<Guid>() { AllMarker };
 
-                            foreach (var wq in wq_1)
+                            foreach (var wq in webQueries)
                             {
                                 // The self-service query skips the availability and admin-unit
                                 // checks below and is always added for every admin unit.
@@ -97,12 +97,12 @@ namespace AAWebUI.Controllers
                                 if (!res[au].ContainsKey(wq))
                                     res[au][wq] = new Dictionary<Guid, Dictionary<string, AttributePolicyInfo>>();
 
-                                List<Guid> act_1 = ga.Actions ?? new List<Guid>();
+                                List<Guid> actionIds = ga.Actions ?? new List<Guid>();
 
                                 if (ga.AllActions)
-                                    act_1 = new List<Guid> { AllMarker };
+                                    actionIds = new List<Guid> { AllMarker };
 
-                                foreach (var act in act_1)
+                                foreach (var act in actionIds)
                                 {
                                     if (act != AllMarker)
                                     {
