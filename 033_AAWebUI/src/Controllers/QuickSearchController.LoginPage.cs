@@ -104,13 +104,13 @@ namespace AAWebUI.Controllers
                                 if (tenantInfo != null && !string.IsNullOrWhiteSpace(tenantInfo.AzureAppId) &&
                                     !string.IsNullOrWhiteSpace(tenantInfo.TenantId))
                                 {
-                                    var settings3 = AppSettings.GetWebSettingsCached();
-                                    bool isFromAzureAdProxy = settings3.UseAppProxy && Request.IsAzureAdProxy();
+                                    var webSettings = AppSettings.GetWebSettingsCached();
+                                    bool isFromAzureAdProxy = webSettings.UseAppProxy && Request.IsAzureAdProxy();
 
                                     var signinResource = "/DaltatorWebAdmin/MicrosoftSignin";
                                     var redirectUrl = Misc.Utils.BuildAbsoluteUrl(signinResource, settings.IisServerName, null);
                                     var callbackResource = "/DaltatorWebAdmin/QuickSearch/Office365Login";
-                                    var callbackUrl = Misc.Utils.BuildAbsoluteUrl(callbackResource, isFromAzureAdProxy ? settings3.IisServerName : $"{Request.Url.Scheme}://{Request.Url.Host}:{Request.Url.Port}/", returnUrl);
+                                    var callbackUrl = Misc.Utils.BuildAbsoluteUrl(callbackResource, isFromAzureAdProxy ? webSettings.IisServerName : $"{Request.Url.Scheme}://{Request.Url.Host}:{Request.Url.Port}/", returnUrl);
                                     return Redirect(Ms365Utils.Login(tenantInfo, redirectUrl, callbackUrl, loginID, !string.IsNullOrWhiteSpace(loginID)));
                                 }
                                 else
