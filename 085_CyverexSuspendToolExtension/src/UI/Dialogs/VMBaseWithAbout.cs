@@ -131,8 +131,8 @@ namespace Cyverex.SuspendTool.Extension.UI.Dialogs
                         {
                             // The export dialog receives ExportConfig as a callback, so the
                             // overriding version runs.
-                            var dlg1 = new ExportConfig.ExportDlg(ExportConfig);
-                            var dlg = new ExportConfig(dlg1) { Owner = Hwnd };
+                            var exportCallback = new ExportConfig.ExportDlg(ExportConfig);
+                            var dlg = new ExportConfig(exportCallback) { Owner = Hwnd };
                             dlg.ShowDialog();
                         }
                         catch (Exception ex)
