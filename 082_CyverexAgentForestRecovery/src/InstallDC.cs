@@ -286,12 +286,12 @@ public class InstallDC : InstallDCBase
         if (Status is string Sstring)
             return Enum.TryParse(Sstring, true, out ResultStatus result) ? result : ResultStatus.Unknown;
 
-        var hasResult = Enum.TryParse(Status.ToString(), true, out ResultStatus result2);
+        var hasResult = Enum.TryParse(Status.ToString(), true, out ResultStatus parsedStatus);
 
         if (!hasResult)
             return ResultStatus.Unknown;
 
-        return result2;
+        return parsedStatus;
     }
 
     /// <summary>
