@@ -218,7 +218,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
             }
         }
 
-        public async Task<OperationState> GetCommandStateAsync(IWorkflowContext context, OperationState? except = null, int longPollInterval = 0, CancellationToken cancellationToken1 = default)
+        public async Task<OperationState> GetCommandStateAsync(IWorkflowContext context, OperationState? except = null, int longPollInterval = 0, CancellationToken cancellationToken = default)
         {
             return await this.networkShortRetrypolicy.ExecuteAsync(
                 () => this.HandleErrorAsync(async () =>
