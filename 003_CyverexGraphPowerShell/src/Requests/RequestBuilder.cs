@@ -120,17 +120,17 @@ namespace Cyverex.Graph.PowerShell.Requests
                     // arguments a and b the segment becomes (a=@p1,b=@p2) and the query gets @p1
                     // and @p2 holding their JSON values.
                     int modifier = 1;
-                    foreach (var data1 in data)
+                    foreach (var argument in data)
                     {
                         string key = $"@p{modifier}";
                         lastSegment.Keys.Add(new ODataUrlKeyValuePair()
                         {
-                            Key = data1.Key,
+                            Key = argument.Key,
                             Value = new ODataPrimitiveLiteral(key)
                         });
                         // A null argument is written as the literal null; any other value is
                         // JSON-serialized, so strings keep their quotes.
-                        request.Query[key] = data1.Value == null ? "null" : Newtonsoft.Json.JsonConvert.SerializeObject(data1.Value);
+                        request.Query[key] = argument.Value == null ? "null" : Newtonsoft.Json.JsonConvert.SerializeObject(argument.Value);
                         modifier++;
                     }
                 }
