@@ -297,12 +297,12 @@ namespace Cyverex.Graph.Client.OData.Schema
 
                 foreach (var parentName in parents)
                 {
-                    if (!_operationsByType.TryGetValue(parentName, out var ops2))
+                    if (!_operationsByType.TryGetValue(parentName, out var parentOps))
                     {
                         continue;
                     }
 
-                    result.AddRange(ops2.Where(a => MatchesFlags(a, flags)));
+                    result.AddRange(parentOps.Where(a => MatchesFlags(a, flags)));
                 }
             }
 
@@ -775,9 +775,9 @@ namespace Cyverex.Graph.Client.OData.Schema
             {
                 using (var xr = XmlReader.Create(sr))
                 {
-                    if (!CsdlReader.TryParse(xr, true, out IEdmModel model, out IEnumerable<EdmError> errors2))
+                    if (!CsdlReader.TryParse(xr, true, out IEdmModel model, out IEnumerable<EdmError> errors))
                     {
-                        throw new InvalidOperationException(string.Join("; ", errors2));
+                        throw new InvalidOperationException(string.Join("; ", errors));
                     }
                     return model;
                 }
@@ -946,19 +946,19 @@ namespace Cyverex.Graph.Client.OData.Schema
                 // Each operation is indexed twice: by the full name of the bound type and by the
                 // operation's full name. Overloads bound to different types therefore share one
                 // list under the name key.
-                if (!_operationsByType.TryGetValue(edmEntityBoundTo.ODataType.FullName, out List<ODataOperationDescriptor> operations2))
+                if (!_operationsByType.TryGetValue(edmEntityBoundTo.ODataType.FullName, out List<ODataOperationDescriptor> operationList))
                 {
-                    _operationsByType.Add(edmEntityBoundTo.ODataType.FullName, operations2 = new List<ODataOperationDescriptor>());
+                    _operationsByType.Add(edmEntityBoundTo.ODataType.FullName, operationList = new List<ODataOperationDescriptor>());
                 }
 
-                operations2.Add(opDescriptor);
+                operationList.Add(opDescriptor);
 
-                if (!_operationsByName.TryGetValue(opDescriptor.FullName, out operations2))
+                if (!_operationsByName.TryGetValue(opDescriptor.FullName, out operationList))
                 {
-                    _operationsByName.Add(opDescriptor.FullName, operations2 = new List<ODataOperationDescriptor>());
+                    _operationsByName.Add(opDescriptor.FullName, operationList = new List<ODataOperationDescriptor>());
                 }
 
-                operations2.Add(opDescriptor);
+                operationList.Add(opDescriptor);
             }
         }
 
