@@ -28,7 +28,7 @@ namespace AAWebUI.Controllers
         //===============================================================
         // Set web texts
         //===============================================================
-        static PolicyWebUiSettings _ws;
+        static PolicyWebUiSettings _webSettings;
         private static Dictionary<Guid, string> MapWebTextMap;
         private static void SetWebTexts()
         {
@@ -43,15 +43,15 @@ namespace AAWebUI.Controllers
 
                 // Settings are fetched again on each rebuild, so a changed custom text shows up on
                 // the next lookup.
-                _ws = CommunicationMgr.GetCommunicationManager(true).GetWebSettings();
+                _webSettings = CommunicationMgr.GetCommunicationManager(true).GetWebSettings();
 
                 foreach (var Entry in MapWebTextMap)
                 {
                     string tmp = Entry.Value;  // Default text
-                    if (_ws != null)
-                        if (_ws.WebStrings != null)
+                    if (_webSettings != null)
+                        if (_webSettings.WebStrings != null)
                         {
-                            PolicyWebString s = _ws.WebStrings.Find(x => x.Id == Entry.Key);
+                            PolicyWebString s = _webSettings.WebStrings.Find(x => x.Id == Entry.Key);
                             if (s != null)
                                 tmp = s.Custom;
                         }
