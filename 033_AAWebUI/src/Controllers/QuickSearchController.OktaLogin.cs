@@ -229,7 +229,7 @@ namespace AAWebUI.Controllers
 
                 if (selfservice.SpecifiedParameters != null && selfservice.SpecifiedParameters.Any())
                 {
-                    var obj = new Dictionary<string, string>();
+                    var parameterValues = new Dictionary<string, string>();
                     Dictionary<string, object> specifiedParam = JsonConvert.DeserializeObject<Dictionary<string, object>>(selfservice.SpecifiedParameters);
                     foreach (var keyValue in specifiedParam)
                     {
@@ -249,10 +249,10 @@ namespace AAWebUI.Controllers
                         }
                         // Dictionary.Add throws on a duplicate key; the catch below then returns
                         // that message as the error.
-                        obj.Add(keyValue.Key, value);
+                        parameterValues.Add(keyValue.Key, value);
                     }
 
-                    foreach (var keyval in obj)
+                    foreach (var keyval in parameterValues)
                     {
                         // Blank keys are skipped, so they never reach the command.
                         if (string.IsNullOrWhiteSpace(keyval.Key))
@@ -263,15 +263,15 @@ namespace AAWebUI.Controllers
 
                 // Commit is always set; the validate option takes precedence, and additional
                 // properties are requested only when validation is off.
-                ExecutionFlagsEnum flag = ExecutionFlagsEnum.Commit;
+                ExecutionFlagsEnum flags = ExecutionFlagsEnum.Commit;
                 if (validateData)
-                    flag |= ExecutionFlagsEnum.Dryrun;
+                    flags |= ExecutionFlagsEnum.Dryrun;
                 else if (getAdditionalProperties)
-                    flag |= ExecutionFlagsEnum.ValidateAndGetAdditionalProperties;
+                    flags |= ExecutionFlagsEnum.ValidateAndGetAdditionalProperties;
 
                 this.AddClientIpParam(externalData);
                 var webCommnd = CommunicationMgr.GetCommunicationManager(true);
-                var commandResult = webCommnd.RunReusableActionRuleSS(externalData, new RuleExecutionContext() { Flags = flag });
+                var commandResult = webCommnd.RunReusableActionRuleSS(externalData, new RuleExecutionContext() { Flags = flags });
                 if (commandResult != null)
                 {
                     // A failure counts as an error only when it carries a message; a failure with
