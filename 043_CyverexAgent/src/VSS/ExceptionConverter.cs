@@ -88,10 +88,10 @@ namespace Cyverex.Agent.VSS
             {
                 // With a module handle the text comes from that module's message table. With zero
                 // it comes from the system table.
-                var flag = (FORMAT_MESSAGE)(
+                var flag =
                     hmodule != IntPtr.Zero ?
                     FORMAT_MESSAGE.FROM_HMODULE :
-                    FORMAT_MESSAGE.FROM_SYSTEM);
+                    FORMAT_MESSAGE.FROM_SYSTEM;
                 var sb = new StringBuilder(256);
                 var length = FormatMessage(
                     FORMAT_MESSAGE.IGNORE_INSERTS | flag,
