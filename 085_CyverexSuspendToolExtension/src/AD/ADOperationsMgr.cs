@@ -346,10 +346,10 @@ namespace Cyverex.SuspendTool.Extension.AD
 
                     // Both the change test and the bWasDisabled output use the ACCOUNTDISABLE bit
                     // alone; every other userAccountControl bit is kept as it is.
-                    var wasDisabled = ((userAccountControl & (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE) == (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE);
+                    var wasDisabled = ((userAccountControl & UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE) == UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE);
                     var needChange = (disable && !wasDisabled) || ((!disable) && wasDisabled);
 
-                    bWasDisabled = ((userAccountControl & (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE) == (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE);
+                    bWasDisabled = ((userAccountControl & UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE) == UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE);
 
                     if (! needChange)
                     {
@@ -361,9 +361,9 @@ namespace Cyverex.SuspendTool.Extension.AD
 
                     int newUserAccountControl = disable
                                                     ?
-                                                        (userAccountControl | (int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE)
+                                                        (userAccountControl | UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE)
                                                     :
-                                                        (userAccountControl & ~(int)UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE)
+                                                        (userAccountControl & ~UserAccountControlFlags.ADS_UF_ACCOUNT_DISABLE)
                         ;
                     dirEntry.Properties["userAccountControl"].Value = newUserAccountControl;
 
