@@ -193,7 +193,7 @@ namespace Cyverex.Agent.Backup
                 // When MaxVhdxSizeMb is set, it is used as the VHD size instead.
                 var dataSizeWithoutFreeSpace = ((ulong)dataSize / 512) * 512;
                 var freeSpace = Math.Max(_config.MinVhdxFreeSpaceMb * 1024 * 1024, (dataSizeWithoutFreeSpace * _config.MinVhdxFreeSpaceRatio) / 100);
-                var freeSpaceWithoutMod = (ulong)(freeSpace/ 512) * 512;
+                var freeSpaceWithoutMod = (freeSpace/ 512) * 512;
 
                 _log.Debug($"   MaxVhdxSizeMb = {_config.MaxVhdxSizeMb}");
                 _log.Debug($"   MinVhdxFreeSpaceMb = {_config.MinVhdxFreeSpaceMb}");
