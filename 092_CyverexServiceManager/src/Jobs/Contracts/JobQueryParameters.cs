@@ -51,37 +51,37 @@ public class QueryParameters
 
 	public QueryOption[] BuildOptions()
 	{
-		List<QueryOption> list = new List<QueryOption>();
+		List<QueryOption> options = new List<QueryOption>();
 		if (selection.Any())
 		{
 			// Only non-empty parts become options, so an empty parameter set builds an empty
 			// array.
-			list.Add(new SelectOption(selection));
+			options.Add(new SelectOption(selection));
 		}
 		if (OrderProperties.Any())
 		{
 			OrderOption item = new OrderOption(OrderValues);
-			list.Add(item);
+			options.Add(item);
 		}
 		if (Expansion.Any())
 		{
-			list.Add(new ExpandSelectedOption(Expansion));
+			options.Add(new ExpandSelectedOption(Expansion));
 		}
 		// Filter joins every added filter with And, so each filter narrows the result.
-		string text = Filter;
-		if (!text.IsEmpty())
+		string filter = Filter;
+		if (!filter.IsEmpty())
 		{
-			list.Add(new FilterOption(text));
+			options.Add(new FilterOption(filter));
 		}
-		return list.ToArray();
+		return options.ToArray();
 	}
 
 	public void Merge(QueryParameters source)
 	{
 		AddSelection(source.selection);
-		foreach (ExpandOptionItem item3 in source.expansion)
+		foreach (ExpandOptionItem item in source.expansion)
 		{
-			AddExpansion(item3);
+			AddExpansion(item);
 		}
 		foreach (OrderValue orderProp in source.orderProps)
 		{
@@ -153,8 +153,8 @@ public class QueryParameters
 		// The named property is moved to, or inserted at, position 0, and any later order on the
 		// same property is dropped. For example, orders [a, b, c] with SetFirstOrder(c) become [c,
 		// a, b].
-		int num = orderProps.FindIndex((OrderValue c) => c.Property.Is(name));
-		switch (num)
+		int index = orderProps.FindIndex((OrderValue c) => c.Property.Is(name));
+		switch (index)
 		{
 			case 0:
 				orderProps[0].Direction = direction;
@@ -163,7 +163,7 @@ public class QueryParameters
 				orderProps.Insert(0, new OrderValue(name, direction));
 				break;
 			default:
-				orderProps.RemoveAt(num);
+				orderProps.RemoveAt(index);
 				orderProps.Insert(0, new OrderValue(name, direction));
 				break;
 		}
@@ -186,8 +186,8 @@ public class QueryParameters
 				// property, and one with a selection adds to it without duplicates.
 				if (selected != null && selected.Any())
 				{
-					IEnumerable<string> selected2 = item.Selected;
-					if (selected2 != null && selected2.Any())
+					IEnumerable<string> addedSelection = item.Selected;
+					if (addedSelection != null && addedSelection.Any())
 					{
 						expandOptionItem.Selected = expandOptionItem.Selected.Concat(item.Selected).ToHashSet();
 					}
@@ -214,8 +214,8 @@ public class QueryParameters
 			{
 				return;
 			}
-			IEnumerable<string> selected2 = item.Selected;
-			if (selected2 != null && selected2.Any())
+			IEnumerable<string> addedSelection = item.Selected;
+			if (addedSelection != null && addedSelection.Any())
 			{
 				expandOptionItem.Selected = expandOptionItem.Selected.Concat(item.Selected).ToHashSet();
 			}
