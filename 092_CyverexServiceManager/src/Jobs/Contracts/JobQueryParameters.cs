@@ -17,7 +17,7 @@ public class QueryParameters
 
 	List<string> filters = new List<string>();
 
-	public string Filter => Cyverex.ServiceManager.Provider.Contracts.Filter.And((IEnumerable<string?>)filters);
+	public string Filter => Cyverex.ServiceManager.Provider.Contracts.Filter.And(filters);
 
 	public IEnumerable<string> Selection => selection;
 
@@ -60,8 +60,7 @@ public class QueryParameters
 		}
 		if (OrderProperties.Any())
 		{
-			OrderOption item = new OrderOption(OrderValues);
-			options.Add(item);
+			options.Add(new OrderOption(OrderValues));
 		}
 		if (Expansion.Any())
 		{
