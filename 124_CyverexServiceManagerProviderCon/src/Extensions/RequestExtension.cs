@@ -89,9 +89,9 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
                 return result;
             }
 
-            if (request.Context?.CustomOptions != null && request.Context.CustomOptions.TryGetValue(name, out StringValues result2))
+            if (request.Context?.CustomOptions != null && request.Context.CustomOptions.TryGetValue(name, out StringValues customValues))
             {
-                return result2;
+                return customValues;
             }
 
             return StringValues.Empty;
@@ -129,10 +129,10 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
                 {
                     return null;
                 }
-                bool value2;
-                if (value.Count == 1 && bool.TryParse(value.First(), out value2))
+                bool parsed;
+                if (value.Count == 1 && bool.TryParse(value.First(), out parsed))
                 {
-                    return value2;
+                    return parsed;
                 }
             }
             return null;
@@ -166,10 +166,10 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
                 {
                     return null;
                 }
-                int value2;
-                if (value.Count == 1 && int.TryParse(value.First(), out value2))
+                int parsed;
+                if (value.Count == 1 && int.TryParse(value.First(), out parsed))
                 {
-                    return value2;
+                    return parsed;
                 }
             }
             return null;
