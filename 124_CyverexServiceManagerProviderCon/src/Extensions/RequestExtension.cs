@@ -122,8 +122,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
         public static bool? GetBooleanOption(this Request request, string name)
         {
             StringValues value = default(StringValues);
-            bool flag = request.Context?.CustomOptions?.TryGetValue(name, out value) == true;
-            if (flag)
+            if (request.Context?.CustomOptions?.TryGetValue(name, out value) == true)
             {
                 if (!value.Any())
                 {
@@ -144,8 +143,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
         public static string GetStringOption(this Request request, string name)
         {
             StringValues value = default(StringValues);
-            bool flag = request.Context?.CustomOptions?.TryGetValue(name, out value) == true;
-            if (flag)
+            if (request.Context?.CustomOptions?.TryGetValue(name, out value) == true)
             {
                 return value.FirstOrDefault();
             }
@@ -159,8 +157,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
         public static int? GetIntegerOption(this Request request, string name)
         {
             StringValues value = default(StringValues);
-            bool flag = request.Context?.CustomOptions?.TryGetValue(name, out value) == true;
-            if (flag)
+            if (request.Context?.CustomOptions?.TryGetValue(name, out value) == true)
             {
                 if (!value.Any())
                 {
@@ -183,8 +180,7 @@ namespace Cyverex.ServiceManager.Provider.Contracts.Extensions
         public static TimeSpan? GetRequestTimeout(this Request request)
         {
             StringValues value = default(StringValues);
-            bool flag = request.Context?.CustomOptions?.TryGetValue("requestTimeout", out value) == true;
-            if (flag && TimeSpan.TryParse(value, out TimeSpan result))
+            if (request.Context?.CustomOptions?.TryGetValue("requestTimeout", out value) == true && TimeSpan.TryParse(value, out TimeSpan result))
             {
                 return result;
             }
