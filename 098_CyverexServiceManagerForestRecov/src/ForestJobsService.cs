@@ -169,18 +169,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
     public async Task AddDefaultSiteForwarders(string jobId, string objectType)
     {
         IEnumerable<string> forwarders = _cloudDeploymentService.GetDefaultForwarders(objectType);
-        IEnumerable<string> forwarderCollection = forwarders;
-        int num;
-        if (forwarderCollection == null)
-        {
-            num = 0;
-        }
-        else
-        {
-            num = forwarderCollection.Any() ? 1 : 0;
-        }
-
-        if (num != 0)
+        if (forwarders != null && forwarders.Any())
         {
             IEnumerable<forestRecoveryDCSettings> settings = await controllerService.GetPlanControllerSettingsAsync(jobId);
             foreach (var restoreFromBackupFRDCSettings in settings.OfType<restoreFromBackupFRDCSettings>())
