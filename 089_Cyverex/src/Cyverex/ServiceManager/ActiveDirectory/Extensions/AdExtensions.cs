@@ -25,10 +25,10 @@ namespace  Cyverex.ServiceManager.ActiveDirectory.Extensions
         /// <returns>The token to cookie.</returns>
         internal static byte[] TokenToCookie(this string token)
         {
-            var num = token.Length / 2;
+            var byteCount = token.Length / 2;
             // Each pair of hex characters becomes one byte, so "0A1F" gives { 0x0A, 0x1F }; an odd
             // trailing character is dropped and a non-hex pair throws FormatException.
-            var cookie = new int[num].Select((_, idx) => token.Substring(idx * 2, 2)).Select(str => Convert.ToByte(str, 16)).ToArray();
+            var cookie = new int[byteCount].Select((_, idx) => token.Substring(idx * 2, 2)).Select(str => Convert.ToByte(str, 16)).ToArray();
             return cookie;
         }
 
