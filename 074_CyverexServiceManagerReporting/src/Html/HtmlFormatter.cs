@@ -141,24 +141,24 @@ namespace Cyverex.ServiceManager.Reporting.Html
 				}
 
 				var oneRow = true;
-				var value2 = valueType?.IsOpen() == true
+				var formattedValue = valueType?.IsOpen() == true
 					? this.FormatOpenTypeValue(graph, depth, valueType)
 					: this.FormatComplexValue(graph, depth, valueType, out oneRow);
 
 				if (!oneRow)
 				{
-					return this.NestedTable(value2);
+					return this.NestedTable(formattedValue);
 				}
 
-				return value2;
+				return formattedValue;
 			}
 
-			var value3 = propValue as IEnumerable<GraphObject>;
-			if (value3 != null)
+			var graphs = propValue as IEnumerable<GraphObject>;
+			if (graphs != null)
 			{
 				if (theMostImportantPropInTheWorld != null)
 				{
-					var parentProps = value3.Select(g => g.Get(theMostImportantPropInTheWorld.Name)).Where(a => a != null).ToArray();
+					var parentProps = graphs.Select(g => g.Get(theMostImportantPropInTheWorld.Name)).Where(a => a != null).ToArray();
 					try
 					{
 						var dominantType = parentProps.Select(a => a.GetType()).FirstOrDefault();
@@ -173,7 +173,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					catch { }
 				}
 
-				var collectionOfValues = value3.Select(a => this.FormatComplexValue(a, depth, valueType?.AsElementType(), out var oneRow));
+				var collectionOfValues = graphs.Select(a => this.FormatComplexValue(a, depth, valueType?.AsElementType(), out var oneRow));
 				if (collectionOfValues != null)
 				{
 					var collectionOfRows = collectionOfValues.FirstOrDefault()?.StartsWith("<tr>") == true;
@@ -227,9 +227,9 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					}
 				}
 
-				var value2 = propValue as KeyValuePair<string, object>?;
+				var pair = propValue as KeyValuePair<string, object>?;
 
-				var finalValue = value2?.Value;
+				var finalValue = pair?.Value;
 				if (finalValue != null)
 				{
 					return finalValue.ToString();
