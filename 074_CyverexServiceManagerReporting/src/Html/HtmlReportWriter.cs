@@ -285,7 +285,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					// empty cells and a detail cell spanning 2, with 3 columns it is 2 and 1.
 					int colSpan = Math.Min( this.reportLayout.ColumnCount - 1, 3 );
 
-					foreach ( string item1 in detailsData )
+					foreach ( string detail in detailsData )
 					{
 						dataRows
 							.BeginRow()
@@ -293,7 +293,7 @@ namespace Cyverex.ServiceManager.Reporting.Html
 								string.Empty,
 								Enumerable.Repeat( HtmlHelper.EmptyData(), colSpan )
 							)
-							.AddData( item1, this.reportLayout.ColumnCount - colSpan, 1, "nopad" )
+							.AddData( detail, this.reportLayout.ColumnCount - colSpan, 1, "nopad" )
 							.CloseRow();
 					}
 				}
