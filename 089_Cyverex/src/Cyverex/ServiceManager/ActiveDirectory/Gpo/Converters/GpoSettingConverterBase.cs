@@ -446,14 +446,14 @@ public abstract class GpoSettingConverterBase : IGpoSettingConverter
             keyPath = path,
             valueName = valueName,
             number = regType == regType.Number
-                ? value is uint val
-                    ? (int)val
-                    : value is int val2
-                        ? val2
+                ? value is uint uintValue
+                    ? (int)uintValue
+                    : value is int intValue
+                        ? intValue
                         : null
                 : null,
             longNumber = regType == regType.LongNumber
-                ? value is ulong val3 ? (long)val3 : null
+                ? value is ulong ulongValue ? (long)ulongValue : null
                 : null,
             stringValue = regType == regType.String || regType == regType.ExpString
                 ? value as string : null,
