@@ -78,11 +78,11 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
                                     foreach (dynamic action in actionItems)
                                     {
                                         var kp = ReflectionUtils.GetProp(action, "KeyPath") as string;
-                                        var item1 = ReflectionUtils.GetProp(action, "Item");
+                                        var actionValue = ReflectionUtils.GetProp(action, "Item");
                                         // Actions missing a key path or item are skipped rather
                                         // than emitting a partial record.
-                                        if (kp != null && item1 != null)
-                                            yield return MakeRegistrySetting(keyPath: kp, valueName: item1.Name, value: item1.Item, regType: (regType)(int)item1.Type, scope: scope);
+                                        if (kp != null && actionValue != null)
+                                            yield return MakeRegistrySetting(keyPath: kp, valueName: actionValue.Name, value: actionValue.Item, regType: (regType)(int)actionValue.Type, scope: scope);
                                     }
                                 }
                             }
