@@ -379,10 +379,10 @@ internal class LanPolicyConverter : GpoSettingConverterBase
 
       if (eapType.Equals(13))  // Eap MsSmartCard Or TLS certificates
       {
-        string value1;
+        string smartCard;
         // The presence of a SmartCard element selects smart card mode, whatever its content;
         // otherwise certificate use is always reported as enabled.
-        if (TryReadElement("SmartCard", out value1))
+        if (TryReadElement("SmartCard", out smartCard))
         {
           eapKvps.Add(
             utils.GetResourceString(
