@@ -59,11 +59,11 @@ namespace Cyverex.ServiceManager.Backup
         /// </summary>
         public async Task<string> GetLockKeyAsync(string system, string type)
         {
-            var type2 = await this.historyService.GetEntityInfoAsync(type);
+            var entityInfo = await this.historyService.GetEntityInfoAsync(type);
 
             // Prefers the schema's full type name, so an alias and its full name share a lock;
             // falls back to the raw name, then "unknown" when both are null.
-            var resType = type2?.EntityType?.FullTypeName() ?? type ?? "unknown";
+            var resType = entityInfo?.EntityType?.FullTypeName() ?? type ?? "unknown";
 
             // Reformats a GUID system id to its canonical lowercase dashed form, so "{ABC...}" and
             // "abc..." lock the same resource; non-GUID ids pass through unchanged.
