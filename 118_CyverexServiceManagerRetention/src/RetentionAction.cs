@@ -119,12 +119,12 @@ namespace Cyverex.ServiceManager.Retention
 
                     await context.Messages.LogEventAsync(null, null, EventLogId.ProcessingRetentionRule, null, null, rule.name);
 
-                    var result1 = await retentionService.PerformRetentionAsync(rule, context.CancellationToken);
+                    var ruleResult = await retentionService.PerformRetentionAsync(rule, context.CancellationToken);
 
                     // A null or empty item list adds no counters for this rule.
-                    if (result1.Items?.Any() == true)
+                    if (ruleResult.Items?.Any() == true)
                     {
-                        foreach (var item in result1.Items)
+                        foreach (var item in ruleResult.Items)
                         {
                             var displayName = displayTypes.GetDisplayType(item.ObjectType);
 
