@@ -397,14 +397,14 @@ namespace Cyverex.ServiceManager.Storage
 
 						var items = GetTraversalCollectedItems(types, rightSchema);
 
-						var type1 = new ContainedItemRef()
+						var itemRef = new ContainedItemRef()
 						{
 							Schema = rightSchema,
 							HandledTypes = new HashSet<string>(rightSchema.HandledTypes.Select(a => a.FullTypeName()), StringComparer.OrdinalIgnoreCase),
 							Path = paths.FirstPath,
 							Items = items
 						};
-						containedItem.Refs.Add(type1);
+						containedItem.Refs.Add(itemRef);
 					}
 				}
 
