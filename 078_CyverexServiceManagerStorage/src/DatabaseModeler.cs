@@ -140,8 +140,8 @@ namespace Cyverex.ServiceManager.Storage
             // version, then in registration order, so a version 3 upgrade always runs before a
             // version 5 one and ties keep the order they were declared in.
             var sorted = elements
-                            .OrderBy(modeler => tn(modeler))
-                            .ThenBy(modeler => to(modeler))
+                            .OrderBy(modeler => UpgradeRank(modeler))
+                            .ThenBy(modeler => TargetVersionOf(modeler))
                             .ThenBy(modeler => elements.IndexOf(modeler))
                             .ToArray();
 
@@ -172,8 +172,8 @@ namespace Cyverex.ServiceManager.Storage
 
             /******************/
 
-            static int tn(BaseModeler modeler) => modeler.IsUpgrade ? 0 : 1;
-            static int to(BaseModeler modeler) => modeler.TargetVersion;
+            static int UpgradeRank(BaseModeler modeler) => modeler.IsUpgrade ? 0 : 1;
+            static int TargetVersionOf(BaseModeler modeler) => modeler.TargetVersion;
         }
 
         /***************************************************************************/
