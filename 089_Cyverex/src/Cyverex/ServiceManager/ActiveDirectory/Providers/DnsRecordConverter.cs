@@ -337,9 +337,9 @@ public class DnsRecordConverter : IDnsRecordConverter
                 // Helper method to read a single item from containing type (primitive or struct).
                 object ReadElement()
                 {
-                    var readFunc = ReadTypeMap.TryGetValue(elemType, out Func<BinaryReader, object> f);
-                    return readFunc
-                        ? f(br)
+                    var hasReader = ReadTypeMap.TryGetValue(elemType, out Func<BinaryReader, object> read);
+                    return hasReader
+                        ? read(br)
                         : ConvertToStruct(br, elemType);
                 }
 
@@ -386,10 +386,10 @@ public class DnsRecordConverter : IDnsRecordConverter
             }
             else
             {
-                var readFunc = ReadTypeMap.TryGetValue(field.FieldType, out Func<BinaryReader, object> f);
-                if (readFunc)
+                var hasReader = ReadTypeMap.TryGetValue(field.FieldType, out Func<BinaryReader, object> read);
+                if (hasReader)
                 {
-                    field.SetValue(s, f(br));
+                    field.SetValue(s, read(br));
                 }
                 else
                 {
