@@ -18,12 +18,12 @@ namespace Cyverex.ServiceManager.Reporting.Extensions
         public static ExpandoObject Clone(this ExpandoObject expando)
         {
             // The copy is shallow: member values are shared with the source, not copied.
-            var res2 = new ExpandoObject();
+            var clone = new ExpandoObject();
             foreach (var curr in expando)
             {
-                SetValue(res2, curr.Key, curr.Value);
+                SetValue(clone, curr.Key, curr.Value);
             }
-            return res2;
+            return clone;
         }
     }
 }
