@@ -66,8 +66,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils
             var field = enumType.GetField(name);
             // Enum members are static fields, so the argument to GetValue is ignored.
             var result = field!.GetValue(enumType);
-            var res2 = Convert.ChangeType(result, enumType);
-            return res2;
+            return Convert.ChangeType(result, enumType);
         }
 
         public object? GetEnumValue(string enumTypeName, string enumName)
