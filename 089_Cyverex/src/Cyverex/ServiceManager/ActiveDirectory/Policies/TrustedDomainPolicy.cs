@@ -56,18 +56,18 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Policies
 
                 var ta = entity.Get("trustAttributes");
                 // The flag properties are only produced when trustAttributes is present as an int.
-                if (ta != null && ta is int ta1)
+                if (ta != null && ta is int attributeBits)
                 {
                     // WithinForest is always written, true or false, so callers can rely on it;
                     // every other flag property is only written when its bit is set and is absent
                     // otherwise.
-                    entity.Set(trustAttributes.va_withinForest.ToString(), (ta1 & (int)trustAttributes.va_withinForest) != 0, false);
+                    entity.Set(trustAttributes.va_withinForest.ToString(), (attributeBits & (int)trustAttributes.va_withinForest) != 0, false);
 
                     // Each enum member is tested as a bit mask, so a combined value such as 0x8 |
                     // 0x20 yields two true properties.
                     foreach (trustAttributes trustAttrib in Enum.GetValues<trustAttributes>())
                     {
-                        var isSet = (ta1 & (int)trustAttrib) != 0;
+                        var isSet = (attributeBits & (int)trustAttrib) != 0;
                         if (isSet)
                             entity.Set(trustAttrib.ToString(), isSet, false);
                     }
