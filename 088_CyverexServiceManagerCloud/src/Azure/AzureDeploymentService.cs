@@ -659,14 +659,14 @@ namespace Cyverex.ServiceManager.Cloud.Azure
 
             if (existing.Any())
             {
-                var r1 = (await Task.WhenAll(existing.Select(GetMachineByIdAsync))).Where(a => a != null);
-                result.AddRange(r1);
+                var foundById = (await Task.WhenAll(existing.Select(GetMachineByIdAsync))).Where(a => a != null);
+                result.AddRange(foundById);
             }
 
             if (available.Any())
             {
-                var r2 = (await Task.WhenAll(available.Select(GetMachineByNameAsync))).Where(a => a != null);
-                result.AddRange(r2);
+                var foundByName = (await Task.WhenAll(available.Select(GetMachineByNameAsync))).Where(a => a != null);
+                result.AddRange(foundByName);
             }
 
             // A machine that both lookups found appears only once.
