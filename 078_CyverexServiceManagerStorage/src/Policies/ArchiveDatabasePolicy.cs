@@ -80,10 +80,10 @@ public sealed class ArchiveDatabasePolicy(ILog logger, ISchema schema, IArchiveD
         // The archive is read before deletion because it no longer exists when PostDeleteAsync
         // runs.
         var go = await _requestService.GetAsync<archiveDatabase>(GraphPath.Build([GraphPath.ArchiveDatabases, request.EntityId]));
-        GraphObject go2 = new();
-        go2.Set("archive", go);
+        GraphObject policyData = new();
+        policyData.Set("archive", go);
         // Stored under this policy's id so PostDeleteAsync can read it back.
-        request.SetPolicyData(Id, go2);
+        request.SetPolicyData(Id, policyData);
     }
 
     public override async Task PostDeleteAsync(DeleteRequest request)
