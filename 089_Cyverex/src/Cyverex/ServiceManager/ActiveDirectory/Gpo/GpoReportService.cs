@@ -787,12 +787,12 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo
             var segments = NextInt();
             while (segments-- > 0)
             {
-                var l1 = NextInt();
-                var l2 = NextInt();
-                var l3 = NextInt();
-                var queryType = GetString(l1);
-                var ns = GetString(l2);
-                var query = GetString(l3);
+                var queryTypeLength = NextInt();
+                var namespaceLength = NextInt();
+                var queryLength = NextInt();
+                var queryType = GetString(queryTypeLength);
+                var ns = GetString(namespaceLength);
+                var query = GetString(queryLength);
                 yield return new gpoWmiQuery
                 {
                     queryType = queryType,
