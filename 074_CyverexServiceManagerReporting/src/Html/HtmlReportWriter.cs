@@ -417,10 +417,10 @@ namespace Cyverex.ServiceManager.Reporting.Html
 
 			foreach ( HtmlProperty column in props )
 			{
-				string col1 = this.formatter.FormatCell( column.Name, null, "nested" );
-				string col2 = this.formatter.FormatCell( entity.Get( column.Name ), column, "nested" );
+				string nameCell = this.formatter.FormatCell( column.Name, null, "nested" );
+				string valueCell = this.formatter.FormatCell( entity.Get( column.Name ), column, "nested" );
 
-				eventLogData.Add( "<tr>" + col1 + col2 + "</tr>" );
+				eventLogData.Add( "<tr>" + nameCell + valueCell + "</tr>" );
 			}
 
 			eventLogData.Add( "</table>" );
