@@ -1101,13 +1101,13 @@ namespace Cyverex.ServiceManager.Storage.SQL
             // The anchor member (level 0, the parent row itself) is unioned with the recursive
             // member, which adds one level per step, so Order sorts rows by distance from the
             // parent.
-            var cte1 = new CommonExpression
+            var cte = new CommonExpression
             {
                 Name = commonName,
                 Expression = level.UnionAll(levelTable),
                 Order = levelName
             };
-            return cte1;
+            return cte;
         }
 
         /// <summary>
