@@ -49,8 +49,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
             var connection = await this.awsClientFactory.CreateClientAsync(subscription.credentials);
             // Region listing goes through us-east-1 as a fixed entry point; with AllRegions false
             // only regions enabled for the account are returned.
-            var connection2 = new AwsRegionalConnection(connection, USEast1.SystemName);
-            var ec2Client = connection2.CreateEC2Client();
+            var regionalConnection = new AwsRegionalConnection(connection, USEast1.SystemName);
+            var ec2Client = regionalConnection.CreateEC2Client();
             var regions = await ec2Client.DescribeRegionsAsync(
                 new DescribeRegionsRequest
                 {
@@ -184,8 +184,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
         public async Task<azureStorageAccount[]> ListStorageAccountsAsync(string subscriptionId)
         {
             var connection = await awsClientFactory.CreateSubscriptionClientAsync(subscriptionId);
-            var connection2 = connection.CreateS3Client();
-            var buckets = await connection2.ListBucketsAsync();
+            var s3Client = connection.CreateS3Client();
+            var buckets = await s3Client.ListBucketsAsync();
             // Buckets are inspected in parallel; any bucket whose location or tags cannot be read
             // comes back null and is filtered out rather than failing the whole list.
             var accounts = await Task.WhenAll(
@@ -256,8 +256,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
         {
             var connection = await this.awsClientFactory.CreateSubscriptionClientAsync(subscriptionId);
             // The client is bound to the group's region so the bucket is created there.
-            var connection2 = new AwsRegionalConnection(connection, group.location);
-            var s3Client = connection2.CreateS3Client();
+            var regionalConnection = new AwsRegionalConnection(connection, group.location);
+            var s3Client = regionalConnection.CreateS3Client();
             // We use S3 for storage accounts as it's the closest analog available for AWS.
             await s3Client.PutBucketAsync(
                 new PutBucketRequest
@@ -412,8 +412,8 @@ namespace Cyverex.ServiceManager.Cloud.AWS
         {
             var subscriptionId = account.managedSystemId;
             var connection = await this.awsClientFactory.CreateSubscriptionClientAsync(subscriptionId);
-            var connection2 = new AwsRegionalConnection(connection, account.location);
-            var s3Client = connection2.CreateS3Client();
+            var regionalConnection = new AwsRegionalConnection(connection, account.location);
+            var s3Client = regionalConnection.CreateS3Client();
             // S3 has no folders; an empty object whose key ends in "/" makes the name appear as a
             // common prefix, which is how ListAccountFileShares finds shares.
             await s3Client.PutObjectAsync(
