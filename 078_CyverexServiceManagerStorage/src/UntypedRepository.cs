@@ -622,17 +622,17 @@ namespace Cyverex.ServiceManager.Storage
         {
             try
             {
-                if (request.TargetType == TargetType.Entity && request is UpdateEntityRequest req)
+                if (request.TargetType == TargetType.Entity && request is UpdateEntityRequest updateRequest)
                 {
-                    await UpdateAsync(req, scope); return;
+                    await UpdateAsync(updateRequest, scope); return;
                 }
-                if (request.TargetType == TargetType.Link && request is ModifyLinkRequest req2)
+                if (request.TargetType == TargetType.Link && request is ModifyLinkRequest modifyLinkRequest)
                 {
-                    await ModifyLinkAsync(req2); return;
+                    await ModifyLinkAsync(modifyLinkRequest); return;
                 }
-                if (request.TargetType == TargetType.Link && request is DeleteLinkRequest req3)
+                if (request.TargetType == TargetType.Link && request is DeleteLinkRequest deleteLinkRequest)
                 {
-                    await DeleteLinkAsync(req3); return;
+                    await DeleteLinkAsync(deleteLinkRequest); return;
                 }
                 throw new NotImplementedException();
             }
