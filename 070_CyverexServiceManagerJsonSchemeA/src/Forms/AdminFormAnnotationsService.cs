@@ -119,7 +119,7 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Forms
 				// inside a set follow form position, not the listed order.
 				var linq = properties.Join(allDisplayingProps, propName => propName, prop => prop.prop.Name, (propName, prop) => new { propName, prop }).OrderBy(a => a.prop.position).Select(a => a.prop.prop);
 
-				return (PropertySetView)new PropertySetView(displayName, order, linq.Select(o => CreatePropertyInfo(o, typeName, effectiveAnnotations)).ToArray());
+				return new PropertySetView(displayName, order, linq.Select(o => CreatePropertyInfo(o, typeName, effectiveAnnotations)).ToArray());
 			})?.Cast<PropertyView>().ToArray();
 
 			var navigationCollections = navigationProps.Select(p =>
