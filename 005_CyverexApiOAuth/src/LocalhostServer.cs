@@ -47,7 +47,9 @@ namespace Cyverex.Api.OAuth
 
         public static Exception InitializationError { get; private set; }
 
-        public static bool IsInitialized { get; private set; }
+        // True while the host is running; it follows ServerInstance, so it cannot stay set after
+        // the host is disposed.
+        public static bool IsInitialized => ServerInstance != null;
 
         public static OAuthServerConfig Configuration { get; set; }
 
@@ -68,13 +70,11 @@ namespace Cyverex.Api.OAuth
                     {
                         ServerFactory = "Microsoft.Owin.Host.HttpListener"
                     });
-                IsInitialized = true;
                 InitializationError = null;
             }
             catch (Exception e)
             {
                 InitializationError = e;
-                IsInitialized = false;
                 throw;
             }
         }
@@ -90,7 +90,6 @@ namespace Cyverex.Api.OAuth
             {
                 ServerInstance.Dispose();
                 ServerInstance = null;
-                IsInitialized = false;
             }
             catch (Exception e)
             {

@@ -47,7 +47,9 @@ namespace Cyverex.Api.OAuth
 
         public static Exception InitializationError { get; private set; }
 
-        public static bool IsInitialized { get; private set; }
+        // True while the host is running; it follows ServerInstance, so it cannot stay set after
+        // the host is disposed.
+        public static bool IsInitialized => ServerInstance != null;
 
         public static OAuthServerConfig Configuration { get; private set; }
 
@@ -72,13 +74,11 @@ namespace Cyverex.Api.OAuth
                 }
                 ServerInstance = WebApp.Start<Startup>(
                     startOptions);
-                IsInitialized = true;
                 InitializationError = null;
             }
             catch (Exception e)
             {
                 InitializationError = e;
-                IsInitialized = false;
                 throw;
             }
         }
@@ -94,7 +94,6 @@ namespace Cyverex.Api.OAuth
             {
                 ServerInstance.Dispose();
                 ServerInstance = null;
-                IsInitialized = false;
             }
             catch (Exception e)
             {
