@@ -6,6 +6,7 @@ using Cyverex.Api.Graph.Contracts.Exceptions;
 using Cyverex.Api.OData.Admin.Contracts.Model;
 using Cyverex.Graph.Common.Diagnostics;
 using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -386,8 +387,7 @@ namespace Cyverex.Api.Core.Executors
                     {
                         // Dates become ISO-like text with milliseconds and a trailing Z; a local time is
                         // converted to UTC first.
-                        var dateValue = (DateTime)parameter.Value;
-                        cyverexScriptParameters[parameter.Key] = (dateValue.Kind == DateTimeKind.Local ? dateValue.ToUniversalTime() : dateValue).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        cyverexScriptParameters[parameter.Key] = ((DateTime)parameter.Value).ToUtcParameterText();
                     }
                     else
                     {

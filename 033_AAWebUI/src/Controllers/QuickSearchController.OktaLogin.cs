@@ -4,6 +4,7 @@ using AAWebUI.Infrastructure.Security;
 using AAWebUI.Misc;
 using AAWebUI.Models;
 using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.Extensions;
 using Cyverex.PolicyManager.Common.Security;
 using Newtonsoft.Json;
 using System;
@@ -243,7 +244,7 @@ namespace AAWebUI.Controllers
                         else
                         {
                             if (keyValue.Value is DateTime date)
-                                value = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                value = date.ToUtcParameterText();
                             else
                                 value = keyValue.Value?.ToString();
                         }

@@ -1,4 +1,5 @@
 using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.Extensions;
 using Cyverex.PolicyManager.Common.Security;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
@@ -161,8 +162,7 @@ namespace AAWebUI.Controllers
                                 string parm = null;
                                 if (kv.Value != null && kv.Value is DateTime)
                                 {
-                                    DateTime date = (DateTime)kv.Value;
-                                    parm = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                    parm = ((DateTime)kv.Value).ToUtcParameterText();
                                 }
                                 else
                                 {
@@ -357,8 +357,7 @@ namespace AAWebUI.Controllers
                                 string parm = null;
                                 if (kv.Value != null && kv.Value is DateTime)
                                 {
-                                    DateTime date = (DateTime)kv.Value;
-                                    parm = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                                    parm = ((DateTime)kv.Value).ToUtcParameterText();
                                 }
                                 else
                                 {
