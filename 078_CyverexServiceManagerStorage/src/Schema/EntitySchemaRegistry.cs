@@ -156,15 +156,14 @@ public class EntitySchemaRegistry : IEntitySchemaRegistry
     /// </summary>
     public IEntitySchema GetSchema(IEdmEntityType type, string @namespace)
     {
-        IEntitySchema result;
         if (namespaces.TryGetValue(@namespace ?? string.Empty, out var ns) &&
-            (result = FindType(ns, type)) != null)
+            ns.Types.TryGetValue(type, out var result))
         {
             return result;
         }
 
         if (!string.IsNullOrEmpty(@namespace) && namespaces.TryGetValue(string.Empty, out ns) &&
-            (result = FindType(ns, type)) != null)
+            ns.Types.TryGetValue(type, out result))
         {
             return result;
         }
@@ -199,27 +198,15 @@ public class EntitySchemaRegistry : IEntitySchemaRegistry
         tables[entitySchema.TableName] = entitySchema;
         var ns = namespaces.GetOrAdd(entitySchema.Namespace, n => new EntityNamespace(n));
 
-        lock (ns.Types)
+        foreach (var t in entitySchema.HandledTypes)
         {
-            foreach (var t in entitySchema.HandledTypes)
+            if (!ns.Types.TryAdd(t, entitySchema))
             {
-                if (!ns.Types.TryAdd(t, entitySchema))
-                {
-                    ns.Types[t] = entitySchema;
-                }
+                ns.Types[t] = entitySchema;
             }
         }
 
         return entitySchema;
-    }
-
-    private static IEntitySchema FindType(EntityNamespace ns, IEdmEntityType type)
-    {
-        lock (ns.Types)
-        {
-            ns.Types.TryGetValue(type, out var result);
-            return result;
-        }
     }
 
     /// <summary>
@@ -231,12 +218,12 @@ public class EntitySchemaRegistry : IEntitySchemaRegistry
     {
         internal EntityNamespace(string name)
         {
-            Types = new Dictionary<IEdmEntityType, IEntitySchema>();
+            Types = new ConcurrentDictionary<IEdmEntityType, IEntitySchema>();
             RuntimeTypes = new ConcurrentDictionary<IEdmEntityType, IEntitySchema>();
             Name = name;
         }
 
-        internal Dictionary<IEdmEntityType, IEntitySchema> Types { get; }
+        internal ConcurrentDictionary<IEdmEntityType, IEntitySchema> Types { get; }
 
         internal ConcurrentDictionary<IEdmEntityType, IEntitySchema> RuntimeTypes { get; }
 
