@@ -323,19 +323,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             }
             else if (linkDef.IsKeyLink())
             {
-                if (!linkDef.IsBackLink)
-                {
-                    command.AddFilter($"{linkDef.RightKey} = {this.keyConverter.ToFilterValue(parentId)}");
-                }
-                else
-                {
-                    // For a back key link the target key is read from the parent row through a
-                    // subquery, since the parent holds the key that points at the target.
-                    var entityKey = parentschema.GetEntityKeyProperty().Name;
-                    var subq = new SelectCommand().AddSource(parentschema.TableName).AddColumn(linkDef.LeftKey).AddFilter($"{entityKey} = {this.keyConverter.ToFilterValue(parentId)}").Build();
-
-                    command.AddFilter($"{result.EntityKey} = ({subq})");
-                }
+                command.AddFilter(this.BuildKeyLinkFilter(parentschema, schema, linkDef, parentId));
             }
             else if (linkDef.IsPathLink())
             {
@@ -456,17 +444,7 @@ namespace Cyverex.ServiceManager.Storage.SQL
             // link is counted by its direct key only.
             if (linkDef.IsKeyLink())
             {
-                if (!linkDef.IsBackLink)
-                {
-                    command.AddFilter($"{linkDef.RightKey} = {this.keyConverter.ToFilterValue(parentId)}");
-                }
-                else
-                {
-                    var entityKey = parentschema.GetEntityKeyProperty().Name;
-                    var subq = new SelectCommand().AddSource(parentschema.TableName).AddColumn(linkDef.LeftKey).AddFilter($"{entityKey} = {this.keyConverter.ToFilterValue(parentId)}").Build();
-
-                    command.AddFilter($"{schema.GetEntityKeyColumnAlias(schema.TableName)} = ({subq})");
-                }
+                command.AddFilter(this.BuildKeyLinkFilter(parentschema, schema, linkDef, parentId));
             }
             else if (linkDef.IsPathLink())
             {
@@ -1341,6 +1319,21 @@ namespace Cyverex.ServiceManager.Storage.SQL
             // Joins are emitted in insertion order, which keeps the link table join ahead of the
             // record targets that reference it.
             return string.Join(" ", sources);
+        }
+
+        private string BuildKeyLinkFilter(IEntitySchema parentSchema, IEntitySchema schema, Reference linkDef, string parentId)
+        {
+            if (!linkDef.IsBackLink)
+            {
+                return $"{linkDef.RightKey} = {this.keyConverter.ToFilterValue(parentId)}";
+            }
+
+            // For a back key link the target key is read from the parent row through a
+            // subquery, since the parent holds the key that points at the target.
+            var entityKey = parentSchema.GetEntityKeyProperty().Name;
+            var subq = new SelectCommand().AddSource(parentSchema.TableName).AddColumn(linkDef.LeftKey).AddFilter($"{entityKey} = {this.keyConverter.ToFilterValue(parentId)}").Build();
+
+            return $"{schema.GetEntityKeyColumnAlias(schema.TableName)} = ({subq})";
         }
 
         private string BuildParentPathBackFilter(IEntitySchema parentSchema, Reference linkDef, string parentId)
