@@ -247,9 +247,8 @@ namespace Cyverex.ServiceManager.Reporting.Html
 					var prop = p.Key;
 					if (p.Count() > 1)
 					{
-						var displayNameKey = this.GetInstanceAnnoattion(prop, "displayName");
-						var newName = (graph.Properties.ContainsKey(displayNameKey) ? graph.Properties[displayNameKey] : null)?.ToString() ?? prop;
-						var value = graph.Properties.ContainsKey(prop) ? graph.Properties[prop] : null;
+						var newName = graph.Get(this.GetInstanceAnnoattion(prop, "displayName"))?.ToString() ?? prop;
+						var value = graph.Get(prop);
 
 						p.ForEach(pp => graph.Properties.Remove(pp.Key));
 
