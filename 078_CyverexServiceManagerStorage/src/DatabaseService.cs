@@ -330,7 +330,7 @@ public class DatabaseService : IDatabaseService
 
     private string DatabasePathToLogPath(string dbFileName)
     {
-        dbFileName = ExpandFileName(dbFileName);
+        // The caller passes the already expanded data file name.
         var logPath = Path.ChangeExtension(dbFileName, ".ldf");
         // For example, D:\x\Shop.mdf becomes D:\x\Shop.ldf and then D:\x\Shop_log.ldf.
         return logPath.Insert(logPath.Length - ".ldf".Length, "_log");
