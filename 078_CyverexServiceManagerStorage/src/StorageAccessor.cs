@@ -150,7 +150,6 @@ public class StorageAccessor : IStorageAccessor
 
     var context = executionContextService.Get();
     
-    CancellationToken? cancellationToken = null;  
     CancellationTokenSource? timeoutSource = null;
 
     // Only external contexts get the maintenance lock timeout. Internal callers wait using just
@@ -161,7 +160,7 @@ public class StorageAccessor : IStorageAccessor
       timeoutSource = new CancellationTokenSource(timeout);
     }
 
-    cancellationToken = context?.CancellationToken;
+    var cancellationToken = context?.CancellationToken;
     
     try
     {
