@@ -41,12 +41,10 @@ sealed class ODataNodeToLdapVisitor : QueryNodeVisitor<string>
             equalConstantRight.Value == null)
             return $"(!({leftStr}{BinaryOperatorNodeToString(nodeIn.OperatorKind, rightStr)}{rightStr}))";
 
+        // LDAP has only the inclusive comparisons, so a strict one also excludes the equal value.
         if (nodeIn.OperatorKind == BinaryOperatorKind.GreaterThan ||
             nodeIn.OperatorKind == BinaryOperatorKind.LessThan)
-        {
-            var inclusiveOp = nodeIn.OperatorKind == BinaryOperatorKind.GreaterThan ? ">=" : "<=";
-            return $"(&({leftStr}{inclusiveOp}{rightStr})(!({leftStr}={rightStr})))";
-        }
+            return $"(&({leftStr}{BinaryOperatorNodeToString(nodeIn.OperatorKind, rightStr)}{rightStr})(!({leftStr}={rightStr})))";
 
         return $"({leftStr}{BinaryOperatorNodeToString(nodeIn.OperatorKind, rightStr)}{rightStr})";
     }
@@ -133,14 +131,10 @@ sealed class ODataNodeToLdapVisitor : QueryNodeVisitor<string>
             return "=";
 
         case BinaryOperatorKind.GreaterThan:
-            return ">";
-
         case BinaryOperatorKind.GreaterThanOrEqual:
             return ">=";
 
         case BinaryOperatorKind.LessThan:
-            return "<";
-
         case BinaryOperatorKind.LessThanOrEqual:
             return "<=";
 
