@@ -22,6 +22,19 @@ internal class NapEnforcementConverter : GpoSettingConverterBase
         "EAP Quarantine Enforcement Client"
     };
 
+    /// <summary>
+    /// The name start that recognises each client, in the same order as friendlyNames.
+    /// </summary>
+    private readonly string[] friendlyNamePrefixes = new[]
+    {
+        "DHCP Quarantine",
+        "Remote access",
+        "IPsec Relying",
+        "Wireless EAPOL",
+        "RD Gateway",
+        "EAP Quarantine"
+    };
+
     /// <inheritdoc/>
     public override gpoPolicySetting ConvertPolicySetting(
         object input,
@@ -70,33 +83,32 @@ internal class NapEnforcementConverter : GpoSettingConverterBase
 
             // A recognised name decides the client; the index only decides when the name matches
             // none of the known clients.
-            var named = fname.StartsWith("DHCP Quarantine") || fname.StartsWith("Remote access") ||
-                fname.StartsWith("IPsec Relying") || fname.StartsWith("Wireless EAPOL") ||
-                fname.StartsWith("RD Gateway") || fname.StartsWith("EAP Quarantine");
+            var client = Array.FindIndex(friendlyNamePrefixes, prefix => fname.StartsWith(prefix));
+            if (client < 0)
+            {
+                client = i;
+            }
 
-            if (fname.StartsWith("DHCP Quarantine") || (!named && i == 0))
+            switch (client)
             {
-                result.DHCPQuarantineEnforcementClient = state;
-            }
-            else if (fname.StartsWith("Remote access") || (!named && i == 1))
-            {
-                result.remoteAccessEnforcementClientVista = state;
-            }
-            else if (fname.StartsWith("IPsec Relying") || (!named && i == 2))
-            {
-                result.IPsecRelyingParty = state;
-            }
-            else if (fname.StartsWith("Wireless EAPOL") || (!named && i == 3))
-            {
-                result.wirelessEAPOLEnforcementClientWindowsXP = state;
-            }
-            else if (fname.StartsWith("RD Gateway") || (!named && i == 4))
-            {
-                result.RDGatewayQuarantineEnforcementClient = state;
-            }
-            else if (fname.StartsWith("EAP Quarantine") || (!named && i == 5))
-            {
-                result.EAPQuarantineEnforcementClient = state;
+                case 0:
+                    result.DHCPQuarantineEnforcementClient = state;
+                    break;
+                case 1:
+                    result.remoteAccessEnforcementClientVista = state;
+                    break;
+                case 2:
+                    result.IPsecRelyingParty = state;
+                    break;
+                case 3:
+                    result.wirelessEAPOLEnforcementClientWindowsXP = state;
+                    break;
+                case 4:
+                    result.RDGatewayQuarantineEnforcementClient = state;
+                    break;
+                case 5:
+                    result.EAPQuarantineEnforcementClient = state;
+                    break;
             }
 
             i++;
