@@ -87,14 +87,13 @@ internal abstract class SecurityConverterBase : GpoSettingConverterBase
             foreach (dynamic flags in auditing)
             {
                 var aceFlags = GetAceFlags(flags.Applicability, flags.Inherited);
-                // AceQualifier value 2 is SystemAudit; "Success" sets the successful access flag,
+                // Every audit entry is SystemAudit; "Success" sets the successful access flag,
                 // "All" sets both audit flags and any other audit type sets the failed access flag.
-                int aceType = 2;
                 aceFlags |= flags.Type.Item == "Success" ? AceFlags.SuccessfulAccess
                     : flags.Type.Item == "All" ? AceFlags.AuditFlags : AceFlags.FailedAccess;
                 int accessMask = (int)flags.AccessMask;
                 var aceSid = new SecurityIdentifier(flags.Trustee.SID as string);
-                var commonAce = new CommonAce(aceFlags, (AceQualifier)aceType, accessMask, aceSid, false, null);
+                var commonAce = new CommonAce(aceFlags, AceQualifier.SystemAudit, accessMask, aceSid, false, null);
                 // Entries are appended at the current count, so the list keeps the source order.
                 sacl.InsertAce(sacl.Count, commonAce);
             }
