@@ -356,23 +356,21 @@ namespace Cyverex.ServiceManager.Alerting
                     ruleParameters.SetFullActionValue<detectThreatsActionConfig>(action => action.disabled, true);
                 }
 
-                // The continuation rethrows a failed job start, so the trigger is cached and
-                // logged as started only after a successful start.
+                // A failed job start throws here, so the trigger is cached and logged as started
+                // only after a successful start.
                 await jobManager.ExecuteJobAsync(effectiveRule.Id!, new JobRunParams
                 {
                     Args = ruleParameters
-                }).ContinueWith(t =>
-                {
-                    t.GetAwaiter().GetResult();
-                    logger.Info($"Alerts: rule {effectiveRule.Name} execution started. Id: {effectiveRule.Id} Entity: {item}");
+                });
 
-                    if (triggerKey is not null)
-                    {
-                        // The cache entry expires after AlertCacheTimeout (30 minutes), so the
-                        // same trigger can fire the same rule again only after that window.
-                        cacheService.SetAbsolute<DateTime?>(triggerKey, DateTime.UtcNow, AlertCacheTimeout);
-                    }
-                }, TaskScheduler.Current);
+                logger.Info($"Alerts: rule {effectiveRule.Name} execution started. Id: {effectiveRule.Id} Entity: {item}");
+
+                if (triggerKey is not null)
+                {
+                    // The cache entry expires after AlertCacheTimeout (30 minutes), so the same
+                    // trigger can fire the same rule again only after that window.
+                    cacheService.SetAbsolute<DateTime?>(triggerKey, DateTime.UtcNow, AlertCacheTimeout);
+                }
             }
             catch (Exception ex)
             {
