@@ -46,7 +46,7 @@ namespace Cyverex.ServiceManager.Alerting
         {
             var config = await GetConfigAsync(extraSettings, forceCheck: true);
 
-            if ((config.Recipients == null) || config.Recipients.Any(a => !IsValidAddress(a)))
+            if ((config.Recipients == null) || config.Recipients.Any(a => !MailConnector.IsValidBasicEmail(a)))
                 throw new BadRequestException(Errors.Alerting_MailChannelRecipientsInvalid);
 
             if (sendMessage)
@@ -151,11 +151,6 @@ namespace Cyverex.ServiceManager.Alerting
                 await config.CheckAsync();
 
             return config;
-        }
-
-        internal static bool IsValidAddress(string email)
-        {
-            return (email != null && email.Length >= 3 && email.IndexOf('@') >= 0 && email.IndexOf('@') < email.Length - 1);
         }
     }
 }
