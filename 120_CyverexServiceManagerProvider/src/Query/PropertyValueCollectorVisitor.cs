@@ -47,12 +47,6 @@ namespace Cyverex.ServiceManager.Provider.Query
             {
                 if (left.Property?.Name is not null)
                 {
-                    // The translated text is discarded and any record it adds is removed, so the
-                    // property is recorded only once by the translation below.
-                    var recordedBefore = collected.Count;
-                    _ = base.Visit(left);
-                    collected.RemoveRange(recordedBefore, collected.Count - recordedBefore);
-
                     if (value is Microsoft.OData.UriParser.ConstantNode right)
                     {
                         if (node.OperatorKind == Microsoft.OData.UriParser.BinaryOperatorKind.Equal)
