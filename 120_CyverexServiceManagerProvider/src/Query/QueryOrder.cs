@@ -97,7 +97,6 @@ namespace Cyverex.ServiceManager.Provider.Query
             if (visitor.IsUpdated)
             {
                 Expression = newExpression;
-                Translate();
             }
 
             bool thenByUpdated = false;
@@ -106,7 +105,9 @@ namespace Cyverex.ServiceManager.Provider.Query
                thenByUpdated = ThenBy.ReplaceProperty(original, desired, type);
             }
 
-            if (thenByUpdated)
+            // Value includes the tail's text, so this order is translated once, after the tail has
+            // been rewritten.
+            if (visitor.IsUpdated || thenByUpdated)
             {
                 Translate();
             }
