@@ -183,9 +183,10 @@ namespace Cyverex.ServiceManager.Retention
                 {
                     // Single quotes inside the group value are doubled to escape them as an OData
                     // string literal. A null group value produces "eq null", which matches nulls.
-                    var fullfilter = group.Get(groupProperty) is null
+                    var groupValue = group.Get(groupProperty);
+                    var fullfilter = groupValue is null
                         ? $"{groupProperty} eq null"
-                        : $"{groupProperty} eq '{group.Get(groupProperty)?.ToString()?.Replace("'", "''")}'";
+                        : $"{groupProperty} eq '{groupValue.ToString()?.Replace("'", "''")}'";
                     if (!string.IsNullOrEmpty(filter))
                     {
                         fullfilter = $"({fullfilter}) and ({filter})";
