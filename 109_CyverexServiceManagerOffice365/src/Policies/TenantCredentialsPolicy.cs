@@ -313,14 +313,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         throw new NotSupportedException();
                     }
 
-                    var tenant = await GetCredentialsTenantAsync(credentialsId);
-                    if (tenant == null)
-                    {
-                        var path = request.Path.RemoveLastSegment();
-                        logger.WarnFormat("Tenant not found. Path: {0}", path);
-
-                        throw new ObjectNotFoundException(path);
-                    }
+                    var tenant = await GetRequiredCredentialsTenantAsync(credentialsId, request);
 
                     string appUrl = null;
 
@@ -366,14 +359,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         throw new NotSupportedException();
                     }
 
-                    var tenant = await GetCredentialsTenantAsync(credentialsId);
-                    if (tenant == null)
-                    {
-                        var path = request.Path.RemoveLastSegment();
-                        logger.WarnFormat("Tenant not found. Path: {0}", path);
-
-                        throw new ObjectNotFoundException(path);
-                    }
+                    var tenant = await GetRequiredCredentialsTenantAsync(credentialsId, request);
 
                     var endpoint = serviceEndpoints.GetEndpointByCredential(credType);
 
@@ -407,14 +393,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         throw new NotSupportedException();
                     }
 
-                    var tenant = await GetCredentialsTenantAsync(credentialsId);
-                    if (tenant == null)
-                    {
-                        var path = request.Path.RemoveLastSegment();
-                        logger.WarnFormat("Tenant not found. Path: {0}", path);
-
-                        throw new ObjectNotFoundException(path);
-                    }
+                    var tenant = await GetRequiredCredentialsTenantAsync(credentialsId, request);
 
                     // Polling needs the parameters. The device code and scope may still be null if
                     // they are missing or are not strings.
@@ -458,14 +437,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         throw new NotSupportedException();
                     }
 
-                    var tenant = await GetCredentialsTenantAsync(credentialsId);
-                    if (tenant == null)
-                    {
-                        var path = request.Path.RemoveLastSegment();
-                        logger.WarnFormat("Tenant not found. Path: {0}", path);
-
-                        throw new ObjectNotFoundException(path);
-                    }
+                    var tenant = await GetRequiredCredentialsTenantAsync(credentialsId, request);
 
                     request.SetResult(await ExecuteCheckAsync(credentials, tenant.GetId()));
                 }
@@ -678,6 +650,24 @@ namespace Cyverex.ServiceManager.Office365.Policies
             // counts, compared without regard to case. Null is returned when there is none, and
             // callers treat null as "no tenant assigned".
             return tenants?.FirstOrDefault(c => StringComparer.OrdinalIgnoreCase.Equals("cyverex.graph.managedTenant", c.GetObjectType()));
+        }
+
+        /// <summary>
+        /// As GetCredentialsTenantAsync, but for actions that need the tenant: when none is
+        /// assigned, the action fails as not found on the credentials path.
+        /// </summary>
+        private async Task<GraphObject> GetRequiredCredentialsTenantAsync(string credentialsId, ActionRequest request)
+        {
+            var tenant = await GetCredentialsTenantAsync(credentialsId);
+            if (tenant == null)
+            {
+                var path = request.Path.RemoveLastSegment();
+                logger.WarnFormat("Tenant not found. Path: {0}", path);
+
+                throw new ObjectNotFoundException(path);
+            }
+
+            return tenant;
         }
 
         private async Task UpdateCredentialsStateAsync(string credentialsId, CheckResult state, string tenantId)
