@@ -34,9 +34,9 @@ public class ReportExportTests
     };
 
     // a zone the machine lists, at UTC, so dates are written unshifted
-    private static readonly string Utc = TimeZoneInfo.GetSystemTimeZones().First(z => z.BaseUtcOffset == TimeSpan.Zero).Id;
+    internal static readonly string Utc = TimeZoneInfo.GetSystemTimeZones().First(z => z.BaseUtcOffset == TimeSpan.Zero).Id;
 
-    private static ServiceProvider BuildServices() => QueryPipelineTests.BuildServices(new ServiceCollection()
+    internal static ServiceProvider BuildServices() => QueryPipelineTests.BuildServices(new ServiceCollection()
             .AddInjectionServices()
             .AddReportingServices()
             .AddSingleton<ITimeZones, TimeZones>()
