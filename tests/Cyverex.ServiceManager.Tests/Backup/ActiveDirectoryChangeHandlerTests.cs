@@ -4,15 +4,14 @@ using Cyverex.ServiceManager.Backup.Cache;
 using Cyverex.ServiceManager.Backup.Contracts;
 using Cyverex.ServiceManager.Backup.Contracts.Models;
 using Cyverex.ServiceManager.Configuration;
-using Cyverex.ServiceManager.Provider.Extensions;
 using Cyverex.ServiceManager.Schema;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory;
 using Cyverex.ServiceManager.Schema.Contracts.Models.History;
+using Cyverex.ServiceManager.Tests.Provider;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
-using Microsoft.AspNet.OData.Query;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.Edm;
 using Xunit;
@@ -33,14 +32,8 @@ public class ActiveDirectoryChangeHandlerTests
         new AdSchemaBuilder(logger, null!).RegisterTypes(modelBuilder);
         var model = (EdmModel)modelBuilder.Build();
         configuration.OnPostBuild(model, null);
-        using var services = new ServiceCollection()
-            .AddSingleton(logger)
-            .AddSingleton(new ODataQuerySettings())
-            .AddProviderServices()
-            .AddSingleton<ISchema, Cyverex.ServiceManager.Schema.Schema>()
-            .BuildServiceProvider();
+        using var services = QueryPipelineTests.BuildServices(model);
         var schema = services.GetRequiredService<ISchema>();
-        ((Cyverex.ServiceManager.Schema.Schema)schema).Initialize(model);
 
         // no native names are mapped, and the object carries its own metadata
         var handler = new ActiveDirectoryChangeHandler(logger, schema, null!,

@@ -6,7 +6,6 @@ using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Provider.Extensions;
 using Cyverex.ServiceManager.Schema;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
@@ -15,7 +14,6 @@ using Cyverex.ServiceManager.Tests.Office365;
 using Cyverex.ServiceManager.Tests.Provider;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
-using Microsoft.AspNet.OData.Query;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.Edm;
 using Xunit;
@@ -46,14 +44,8 @@ public class RestoreHandlersTests
         var compoundLink = (IEdmComplexType)model.FindDeclaredType("microsoft.ad.compoundLink");
         ((EdmEntityType)model.FindDeclaredType("microsoft.ad.directoryObject")).AddStructuralProperty("wellKnownObjects",
             new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(compoundLink, true))));
-        using var services = new ServiceCollection()
-            .AddSingleton(Logger)
-            .AddSingleton(new ODataQuerySettings())
-            .AddProviderServices()
-            .AddSingleton<ISchema, Cyverex.ServiceManager.Schema.Schema>()
-            .BuildServiceProvider();
+        using var services = QueryPipelineTests.BuildServices(model);
         var schema = services.GetRequiredService<ISchema>();
-        ((Cyverex.ServiceManager.Schema.Schema)schema).Initialize(model);
 
         // the forest finds "kept" and "other" but no longer "gone"
         IDictionary<string, object> lookup = null;

@@ -18,19 +18,26 @@ public class QueryPipelineTests
 {
     // The provider's registration over the schema the configuration and queries modules build,
     // the steps SchemaLoader.Load takes.
-    internal static ServiceProvider BuildServices(IServiceCollection services = null, Action<IServiceCollection> replace = null)
+    internal static ServiceProvider BuildServices(IServiceCollection services = null, Action<IServiceCollection> replace = null) =>
+        BuildServices(Model(new ConfigurationSchemaBuilder(), new QueriesSchemaBuilder()), services, replace);
+
+    // The schema the given modules build, as SchemaLoader.Load builds it.
+    internal static EdmModel Model(params ISchemaBuilder[] modules)
     {
-        var logger = LogManager.GetLogger(typeof(QueryPipelineTests));
-        var modelBuilder = new ModelBuilder(logger);
-        ISchemaBuilder[] modules = { new ConfigurationSchemaBuilder(), new QueriesSchemaBuilder() };
+        var modelBuilder = new ModelBuilder(LogManager.GetLogger(typeof(QueryPipelineTests)));
         foreach (var module in modules)
             module.RegisterTypes(modelBuilder);
         var model = (EdmModel)modelBuilder.Build();
         foreach (var module in modules)
             module.OnPostBuild(model, null);
+        return model;
+    }
 
+    // The provider's registration over the given schema.
+    internal static ServiceProvider BuildServices(EdmModel model, IServiceCollection services = null, Action<IServiceCollection> replace = null)
+    {
         services = (services ?? new ServiceCollection())
-            .AddSingleton(logger)
+            .AddSingleton(LogManager.GetLogger(typeof(QueryPipelineTests)))
             .AddSingleton(new ODataQuerySettings())
             .AddProviderServices()
             .AddSingleton<ISchema, Cyverex.ServiceManager.Schema.Schema>();

@@ -5,7 +5,6 @@ using Cyverex.ServiceManager.Configuration.Contracts;
 using Cyverex.ServiceManager.Jobs;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Provider.Extensions;
 using Cyverex.ServiceManager.Queries;
 using Cyverex.ServiceManager.Queries.Extensions;
 using Cyverex.ServiceManager.Schema;
@@ -14,11 +13,10 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Queries;
 using Cyverex.ServiceManager.Scripting.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
+using Cyverex.ServiceManager.Tests.Provider;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
-using Microsoft.AspNet.OData.Query;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.OData.Edm;
 using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Queries;
@@ -34,13 +32,7 @@ public class QueryServicesTests
     public async Task HistoryQuery_SelectedInitiatorsWithoutServiceAccounts_KeepsOnlyTheSelectedNonServiceRecords()
     {
         // the schema modules that define the history records, built as SchemaLoader.Load does
-        var modelBuilder = new ModelBuilder(Log);
-        ISchemaBuilder[] modules = { new ConfigurationSchemaBuilder(), new QueriesSchemaBuilder(), new JobsSchemaBuilder(), new HistorySchemaBuilder() };
-        foreach (var module in modules)
-            module.RegisterTypes(modelBuilder);
-        var model = (EdmModel)modelBuilder.Build();
-        foreach (var module in modules)
-            module.OnPostBuild(model, null);
+        var model = QueryPipelineTests.Model(new ConfigurationSchemaBuilder(), new QueriesSchemaBuilder(), new JobsSchemaBuilder(), new HistorySchemaBuilder());
 
         IEnumerable<QueryPropAnnotation> annotations = new[]
         {
@@ -48,19 +40,12 @@ public class QueryServicesTests
             new QueryPropAnnotation("cyverex.graph.historyRecord", new GraphObject(new Dictionary<string, object> { ["Name"] = "excludeServiceAccounts" })),
         };
         IEnumerable<PrincipalLookupResult> serviceAccounts = new[] { new PrincipalLookupResult { Id = "svc" } };
-        using var provider = new ServiceCollection()
-            .AddQueryServices()
-            .AddSingleton(Log)
-            .AddSingleton(new ODataQuerySettings())
-            .AddProviderServices()
-            .AddSingleton<ISchema, Cyverex.ServiceManager.Schema.Schema>()
+        using var provider = QueryPipelineTests.BuildServices(model, new ServiceCollection().AddQueryServices(), s => s
             .AddSingleton(FakeOf<IQueryAnnotations>.Create((m, a) => m.Name == nameof(IQueryAnnotations.GetTypeAnnotationsAsync) ? Task.FromResult(annotations) : null))
             .AddSingleton(FakeOf<ISystemAccounts>.Create((m, a) => Task.FromResult(serviceAccounts)))
             .AddSingleton(FakeOf<IAnnotationHelper>.Create((m, a) => null))
             .AddSingleton(FakeOf<IScriptingService>.Create((m, a) => null))
-            .AddSingleton(FakeOf<IRequestService>.Create((m, a) => null))
-            .BuildServiceProvider();
-        ((Cyverex.ServiceManager.Schema.Schema)provider.GetRequiredService<ISchema>()).Initialize(model);
+            .AddSingleton(FakeOf<IRequestService>.Create((m, a) => null)));
 
         var query = new GraphObject(new Dictionary<string, object>
         {
