@@ -1,14 +1,11 @@
 using System.Text;
 using Cyverex.ServiceManager.ActiveDirectory;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
-using Cyverex.ServiceManager.ActiveDirectory.Extensions;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.LdapFilter;
-using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 using log4net;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
@@ -24,15 +21,6 @@ public class ActiveDirectoryTests : IDisposable
     private readonly string folder = Directory.CreateTempSubdirectory("ad44").FullName;
 
     public void Dispose() => Directory.Delete(folder, true);
-
-    private static ServiceProvider Services() =>
-        new ServiceCollection()
-            .AddSingleton(LogManager.GetLogger(typeof(ActiveDirectoryTests)))
-            .AddAdGraphServices(new ConfigurationBuilder().Build())
-            .AddSingleton<IAdDomainManager>(_ => null!)
-            .AddSingleton<ISecurityDescriptorConverter>(_ => null!)
-            .AddSingleton<IJsonSerializer>(_ => null!)
-            .BuildServiceProvider();
 
     // The LDAP filter the AD request executor sends for a $filter on users.
     private static string LdapFilter(string filter)
@@ -73,7 +61,7 @@ public class ActiveDirectoryTests : IDisposable
     [Fact]
     public void LinkValueMetadata_OnlyARemovedValueIsDeleted()
     {
-        using var provider = Services();
+        using var provider = AdGraphServicesTests.Services();
         var parser = provider.GetRequiredService<IReplMetadata>();
 
         // A value still linked has a zero deletion time; a removed one has the time it was removed.
@@ -96,7 +84,7 @@ public class ActiveDirectoryTests : IDisposable
             "[Version]", "signature=\"$CHICAGO$\"", "Revision=1",
         }, Encoding.Unicode);
 
-        using var provider = Services();
+        using var provider = AdGraphServicesTests.Services();
         await provider.GetRequiredService<IGpoSecurityRestoreService>().RestoreGpoSettingsAsync(source, target,
             Array.Empty<gpoPolicySetting>(), Array.Empty<gpoPolicySetting>(),
             new[] { new gpoAccountPolicy { accountPolicyName = accountPolicyName.LockoutBadCount, type = accountPolicyType.AccountLockout, number = 5 } });

@@ -30,7 +30,7 @@ public class AdGraphServicesTests : IDisposable
 
     // The collaborators that reach a domain controller (domain manager, security descriptors) and the
     // provider module's serializer are left empty: the jobs below do not call them.
-    private static ServiceProvider Services() =>
+    internal static ServiceProvider Services() =>
         new ServiceCollection()
             .AddSingleton(LogManager.GetLogger(typeof(AdGraphServicesTests)))
             .AddAdGraphServices(new ConfigurationBuilder()
