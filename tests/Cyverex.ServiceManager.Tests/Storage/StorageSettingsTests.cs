@@ -22,7 +22,7 @@ public class StorageSettingsTests
 {
     private static readonly ILog Log = LogManager.GetLogger(typeof(StorageSettingsTests));
 
-    private static (PersistentSettings Settings, IOptions<DataBaseSettings> Options, List<object> Saved) Create(
+    internal static (PersistentSettings Settings, IOptions<DataBaseSettings> Options, List<object> Saved) Create(
         DataEncryption encryption, string connectionString)
     {
         var config = new ConfigurationBuilder()

@@ -1,10 +1,7 @@
-using Cyverex.ServiceManager.Common;
 using Cyverex.ServiceManager.Common.Encryption;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
-using Cyverex.ServiceManager.Service.Configuration.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Service.Contracts.Settings;
-using Cyverex.ServiceManager.Storage;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.Models;
 using Cyverex.ServiceManager.Storage.Contracts.Schema;
@@ -13,7 +10,6 @@ using Cyverex.ServiceManager.Storage.SQL;
 using log4net;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
@@ -32,16 +28,8 @@ public class StorageTests
     [Fact]
     public void Load_LocalDbFileUnderTheDataDirectory_KeepsThePlaceholder()
     {
-        var config = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["DataBaseSettings:ConnectionString"] = @"Data Source=(localdb)\MSSQLLocalDB;AttachDbFilename=|DataDirectory|\Cyverex.mdf;Integrated Security=true",
-            })
-            .Build();
-        var options = Options.Create(new DataBaseSettings());
-        var settings = new PersistentSettings(FakeOf<IConfigurationFile>.Create((m, a) => null),
-            new DatabaseSettingsConfigurator(new FileSystemService(Log), Log), config,
-            new DataEncryption(new EphemeralDataProtectionProvider()), options, Log);
+        var (settings, options, _) = StorageSettingsTests.Create(new DataEncryption(new EphemeralDataProtectionProvider()),
+            @"Data Source=(localdb)\MSSQLLocalDB;AttachDbFilename=|DataDirectory|\Cyverex.mdf;Integrated Security=true");
 
         settings.Load();
 
