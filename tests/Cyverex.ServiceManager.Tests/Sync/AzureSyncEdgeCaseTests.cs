@@ -3,7 +3,6 @@ using Cyverex.ServiceManager.AzureSync.Contracts.Services;
 using Cyverex.ServiceManager.AzureSync.Extensions;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Configuration.Contracts;
-using Cyverex.ServiceManager.PowerShell;
 using Cyverex.ServiceManager.PowerShell.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
@@ -77,23 +76,13 @@ public class AzureSyncEdgeCaseTests
             .BuildServiceProvider();
     }
 
-    private static IShellObject Output(params (string Name, object Value)[] props)
-    {
-        var graph = new GraphObject();
-        foreach (var (name, value) in props)
-        {
-            graph.Set(name, value);
-        }
-        return ShellObject.FromGraph(graph);
-    }
-
     [Fact]
     public async Task Instance_WhenAConnectorsPartitionQueryGivesNoResult_HasThatConnectorWithoutPartitions()
     {
         var shell = new Shell();
         // The partition query of the connector gives no result object rather than an empty list.
         var provider = Services(shell, script => script == "Get-ADSyncConnector"
-            ? new[] { Output(("Identifier", "c-1"), ("Name", "tenant - AAD"), ("Type", "Extensible2")) }
+            ? new[] { AzureSyncTests.Output(("Identifier", "c-1"), ("Name", "tenant - AAD"), ("Type", "Extensible2")) }
             : null);
 
         var server = await provider.GetRequiredService<IAzureConnectShell>().GetInstanceAsync("sync01", new NetworkCredential("svc", "pw"));

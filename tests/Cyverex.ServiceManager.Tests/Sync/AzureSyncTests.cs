@@ -20,7 +20,7 @@ namespace Cyverex.ServiceManager.Tests.Sync;
 /// </summary>
 public class AzureSyncTests
 {
-    private static IShellObject Output(params (string Name, object Value)[] props)
+    internal static IShellObject Output(params (string Name, object Value)[] props)
     {
         var graph = new GraphObject();
         foreach (var (name, value) in props)
