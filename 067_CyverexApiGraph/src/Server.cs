@@ -46,7 +46,9 @@ namespace Cyverex.Api.Graph
 
         public static Exception InitializationError { get; private set; }
 
-        public static bool IsInitialized { get; private set; }
+        // True while the host is running; it follows ServerInstance, so it cannot stay set after
+        // the host is disposed.
+        public static bool IsInitialized => ServerInstance != null;
 
         #endregion
 
@@ -70,13 +72,11 @@ namespace Cyverex.Api.Graph
                 // in InitializationError and then rethrown.
                 ServerInstance = WebApp.Start<Startup>(options);
 
-                IsInitialized = true;
                 InitializationError = null;
             }
             catch (Exception ex)
             {
                 InitializationError = ex;
-                IsInitialized = false;
 
                 throw;
             }
@@ -93,7 +93,6 @@ namespace Cyverex.Api.Graph
                 // a later Initialize will still be refused.
                 ServerInstance.Dispose();
                 ServerInstance = null;
-                IsInitialized = false;
             }
             catch (Exception ex)
             {

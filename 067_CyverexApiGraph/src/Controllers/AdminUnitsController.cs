@@ -10,6 +10,7 @@ using Cyverex.Api.Graph.Contracts.Filters;
 using Cyverex.Api.Graph.Contracts.Controllers;
 using Cyverex.Api.Graph.Communication;
 using Cyverex.PolicyManager.Common;
+using Cyverex.PolicyManager.Common.Extensions;
 using Microsoft.AspNet.OData.Routing;
 using Microsoft.AspNet.OData;
 using Cyverex.Api.Graph.Contracts.Exceptions;
@@ -1057,10 +1058,7 @@ namespace Cyverex.Api.Graph.Controllers
                     }
                     else if(attr.Value is DateTime)
                     {
-                        // A local DateTime is converted to UTC first; other kinds are formatted
-                        // as is with a literal Z suffix.
-                        var dateValue = (DateTime)attr.Value;
-                        result[attr.Key] = (dateValue.Kind == DateTimeKind.Local ? dateValue.ToUniversalTime() : dateValue).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                        result[attr.Key] = ((DateTime)attr.Value).ToUtcParameterText();
                     }
                     else
                     {
