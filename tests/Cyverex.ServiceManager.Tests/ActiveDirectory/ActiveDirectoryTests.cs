@@ -18,7 +18,7 @@ namespace Cyverex.ServiceManager.Tests.ActiveDirectory;
 /// </summary>
 public class ActiveDirectoryTests : IDisposable
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("ad44").FullName;
+    private readonly string folder = Directory.CreateTempSubdirectory("ad").FullName;
 
     public void Dispose() => Directory.Delete(folder, true);
 
