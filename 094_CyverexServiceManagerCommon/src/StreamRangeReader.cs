@@ -51,9 +51,10 @@ namespace Cyverex.ServiceManager.Common
             while (readOffset < rangeOffset + rangeLength)
             {
                 var part = await GetPartAsync(readOffset, token);
-                // An empty part means the offset is at or past the end, so the loop stops instead
+                // A part that does not hold the offset means the offset is at or past the end of
+                // the stream, including a range that reaches beyond it, so the loop stops instead
                 // of spinning.
-                if (part == null || part.Size == 0)
+                if (part == null || !part.IsInRange(readOffset))
                 {
                     break;
                 }
@@ -63,11 +64,6 @@ namespace Cyverex.ServiceManager.Common
                 // Copies up to the end of the request or the end of the cached block, whichever
                 // comes first; the rest comes from the next block.
                 long readSize = Math.Min(rangeLength + rangeOffset - readOffset, part.Size - subStreamOffset);
-                // Nothing left past the stream end, for a range that reaches beyond it.
-                if (readSize <= 0)
-                {
-                    break;
-                }
                 Array.Copy(part.Data, subStreamOffset, result, resultOffset, readSize);
                 readOffset += readSize;
             }

@@ -71,9 +71,10 @@ namespace Cyverex.ServiceManager.Storage.Management
             while (readOffset < rangeOffset + rangeLength)
             {
                 var part = await GetPartAsync(readOffset, token);
-                // An empty part means the offset is at or beyond the stream end, so the copy stops
-                // with what was read.
-                if (part == null || part.Size == 0)
+                // A part that does not hold the offset means the offset is at or beyond the stream
+                // end, including a range that reaches beyond it, so the copy stops with what was
+                // read.
+                if (part == null || !part.IsInRange(readOffset))
                 {
                     break;
                 }
@@ -82,11 +83,6 @@ namespace Cyverex.ServiceManager.Storage.Management
                 var partOffset = readOffset - part.Offset;
                 // A range crossing a block boundary is copied in several passes, one per block.
                 var size = Math.Min(rangeLength + rangeOffset - readOffset, part.Size - partOffset);
-                // Nothing left past the stream end, for a range that reaches beyond it.
-                if (size <= 0)
-                {
-                    break;
-                }
 
                 Array.Copy(part.Data, partOffset, result, resultOffset, size);
                 readOffset += size;
