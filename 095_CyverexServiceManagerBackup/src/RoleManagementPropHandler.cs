@@ -160,35 +160,16 @@ namespace Cyverex.ServiceManager.Backup
                 _logger.Info( $"Delete assigned role for {patch}" );
                 try
                 {
-                    GraphObject deleteRequest = new GraphObject();
-
-                    deleteRequest.Set( Office365.RoleManagementPropNames.Action, "AdminRemove" );
-
-                    deleteRequest.Merge( patch,
-                                         new[]
-                                         {
-                                             Office365.RoleManagementPropNames.PrincipalId,
-                                             Office365.RoleManagementPropNames.RoleDefinitionId,
-                                             Office365.RoleManagementPropNames.DirectoryScopeId,
-                                             Office365.RoleManagementPropNames.AppScopeId,
-                                             Office365.RoleManagementPropNames.ScheduleInfo
-                                         },
-                                         false );
-
-                    if( context.RoleId != null )
-                    {
-                        deleteRequest.Set( Office365.RoleManagementPropNames.RoleDefinitionId, context.RoleId );
-                    }
-
-                    // When the backup has no schedule, one is built from the flat start and end
-                    // times.
-                    if( !deleteRequest.IsNotNullValue( Office365.RoleManagementPropNames.ScheduleInfo ) )
-                    {
-                        deleteRequest.Set( Office365.RoleManagementPropNames.ScheduleInfo, CreateSchedule( patch.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.StartDateTime ),
-                                                                                   patch.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.EndDateTime ) ) );
-                    }
-
-                    AdjustDurationFormat( deleteRequest.Get<GraphObject>( Office365.RoleManagementPropNames.ScheduleInfo ) );
+                    // A removal carries no justification or ticket info.
+                    GraphObject deleteRequest = CreateScheduleRequest( context, "AdminRemove", patch,
+                                                                       new[]
+                                                                       {
+                                                                           Office365.RoleManagementPropNames.PrincipalId,
+                                                                           Office365.RoleManagementPropNames.RoleDefinitionId,
+                                                                           Office365.RoleManagementPropNames.DirectoryScopeId,
+                                                                           Office365.RoleManagementPropNames.AppScopeId,
+                                                                           Office365.RoleManagementPropNames.ScheduleInfo
+                                                                       } );
 
                     await _requestService.CreateAsync( entitySet, deleteRequest );
                 }
@@ -244,30 +225,16 @@ namespace Cyverex.ServiceManager.Backup
 
         private GraphObject CreateRoleRequest( RestoreRoleContext context, string action, GraphObject original )
         {
-            GraphObject req = new GraphObject();
-            req.Set( Office365.RoleManagementPropNames.Action, action );
-
-            req.Merge( original,
-                       new[]
-                       {
-                           Office365.RoleManagementPropNames.PrincipalId,
-                           Office365.RoleManagementPropNames.RoleDefinitionId,
-                           Office365.RoleManagementPropNames.DirectoryScopeId,
-                           Office365.RoleManagementPropNames.AppScopeId,
-                           Office365.RoleManagementPropNames.Justification,
-                           Office365.RoleManagementPropNames.ScheduleInfo
-                       },
-                       false );
-            if( context.RoleId != null )
-            {
-                req.Set( Office365.RoleManagementPropNames.RoleDefinitionId, context.RoleId );
-            }
-
-            if( !req.IsNotNullValue( Office365.RoleManagementPropNames.ScheduleInfo ) )
-            {
-                req.Set( Office365.RoleManagementPropNames.ScheduleInfo, CreateSchedule( original.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.StartDateTime ),
-                                                                     original.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.EndDateTime ) ) );
-            }
+            GraphObject req = CreateScheduleRequest( context, action, original,
+                                                     new[]
+                                                     {
+                                                         Office365.RoleManagementPropNames.PrincipalId,
+                                                         Office365.RoleManagementPropNames.RoleDefinitionId,
+                                                         Office365.RoleManagementPropNames.DirectoryScopeId,
+                                                         Office365.RoleManagementPropNames.AppScopeId,
+                                                         Office365.RoleManagementPropNames.Justification,
+                                                         Office365.RoleManagementPropNames.ScheduleInfo
+                                                     } );
 
             // A fixed rollback justification and ticket info fill in whatever the backup lacks.
             if( !req.IsNotNullValue( Office365.RoleManagementPropNames.Justification ) )
@@ -280,6 +247,31 @@ namespace Cyverex.ServiceManager.Backup
             ticketInfo.Set( Office365.RoleManagementPropNames.TicketSystem, original.Get<string>( Office365.RoleManagementPropNames.TicketSystem ) ?? Messages.PIMRollback_TicketSystem );
 
             req.Set( Office365.RoleManagementPropNames.TicketInfo, ticketInfo );
+
+            return req;
+        }
+
+        /// <summary>
+        /// Builds a schedule request with the given action from the listed properties of original,
+        /// for the restored role and with its schedule in the form the API takes.
+        /// </summary>
+        private GraphObject CreateScheduleRequest( RestoreRoleContext context, string action, GraphObject original, string[] mergedProps )
+        {
+            GraphObject req = new GraphObject();
+            req.Set( Office365.RoleManagementPropNames.Action, action );
+
+            req.Merge( original, mergedProps, false );
+            if( context.RoleId != null )
+            {
+                req.Set( Office365.RoleManagementPropNames.RoleDefinitionId, context.RoleId );
+            }
+
+            // When the backup has no schedule, one is built from the flat start and end times.
+            if( !req.IsNotNullValue( Office365.RoleManagementPropNames.ScheduleInfo ) )
+            {
+                req.Set( Office365.RoleManagementPropNames.ScheduleInfo, CreateSchedule( original.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.StartDateTime ),
+                                                                     original.Get<DateTimeOffset?>( Office365.RoleManagementPropNames.EndDateTime ) ) );
+            }
 
             // TimeSpan values anywhere in the schedule are rewritten as ISO 8601 durations, e.g. 8
             // hours becomes "PT8H".
