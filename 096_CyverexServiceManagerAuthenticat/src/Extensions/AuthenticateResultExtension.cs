@@ -26,11 +26,11 @@ internal static class AuthenticateResultExtension
     internal static Identity AadIdentity(this AuthenticateResult authenticationResult)
     {
         var username = authenticationResult.Principal.FindFirst(UsernameClaimName);
-        var username2 = authenticationResult.Principal.FindFirst(UserIdClaimName);
+        var userId = authenticationResult.Principal.FindFirst(UserIdClaimName);
 
         var identity = new Identity
         {
-            ExternalId = username2?.Value,
+            ExternalId = userId?.Value,
             Username = username?.Value,
             IdentitySource = IdentitySource.Azure,
         };
