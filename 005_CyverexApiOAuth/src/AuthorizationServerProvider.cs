@@ -87,7 +87,7 @@ namespace Cyverex.Api.OAuth
                 if (context.TryGetBasicCredentials(out var clientId, out var keyValue) || context.TryGetFormCredentials(out clientId, out keyValue))
                 {
                     var client = ClientCache.GetClient(context.ClientId);
-                    if (client != null)
+                    if (client != null && (client.Secret == null || client.Secret == keyValue))
                     {
                         context.Validated(client.Id);
                         return;

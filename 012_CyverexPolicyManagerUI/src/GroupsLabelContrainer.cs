@@ -85,13 +85,13 @@ namespace Cyverex.PolicyManagerUI
 
         /// <summary>
         /// The replication warning shows only for restricted groups, and only when this console's
-        /// replication role is ACTIVE.
+        /// replication role is Secondary.
         /// </summary>
         public override Visibility ShowRGReplWarningControls
         {
             get
             {
-                if (ParentVM.ReplicationRole != ReplicationRoleEnum.ACTIVE)
+                if (ParentVM.ReplicationRole != ReplicationRoleEnum.Secondary)
                 {
                     return Visibility.Collapsed;
                 }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 
 namespace Cyverex.RelayServer;
 
@@ -71,7 +72,7 @@ public class Authorizer
         }
 
         // Validate keys
-        return _keys.Any(key => EncryptString(key, tokenParts[1], tokenParts[0]) == tokenParts[2]);
+        return _keys.Any(key => CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(EncryptString(key, tokenParts[1], tokenParts[0])), Encoding.ASCII.GetBytes(tokenParts[2])));
     }
 
     private string EncryptString(string key, string initVector, string data)

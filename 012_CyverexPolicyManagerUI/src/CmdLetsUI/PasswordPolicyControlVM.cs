@@ -239,7 +239,7 @@ namespace Cyverex.PolicyManagerUI.CmdLetsUI
                         if (temp.EnableNumberRemembered)
                             lst.Add(string.Format("● Prevent use of previous passwords. Reject previous {0} passwords.",
                                                   temp.NumberRemembered));
-                        if (temp.EnableNumberRemembered)
+                        if (temp.EnablePasswordAge)
                             lst.Add(string.Format("● Minimum password age in days: {0}.",
                                                   temp.PasswordAgeDays));
 
