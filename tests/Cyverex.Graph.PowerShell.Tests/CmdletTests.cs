@@ -75,6 +75,20 @@ public sealed class CmdletTests : IDisposable
     }
 
     [Fact]
+    public void SetResource_WithAListItemThatIsNoPropertySet_SendsTheListUnchanged()
+    {
+        _module.Connect();
+
+        _module.Run(ps => ps.AddCommand("Set-CGraphResource")
+            .AddParameter("ResourceType", "users")
+            .AddParameter("Identifier", "u2")
+            .AddParameter("Properties", new System.Collections.Hashtable { ["assignedLicenses"] = new object[] { "plain" } }));
+
+        Assert.Contains("PATCH /graph/users(id='u2')", _module.Service.Requests);
+        Assert.Equal("[\"plain\"]", _module.Service.Users["u2"]["assignedLicenses"]);
+    }
+
+    [Fact]
     public void RemoveResource_DeletesTheUser()
     {
         _module.Connect();

@@ -31,7 +31,11 @@ public sealed class LocalGraphService : IDisposable
         <Property Name=""displayName"" Type=""Edm.String"" />
         <Property Name=""department"" Type=""Edm.String"" />
         <Property Name=""accountEnabled"" Type=""Edm.Boolean"" />
+        <Property Name=""assignedLicenses"" Type=""Collection(cyverex.test.assignedLicense)"" />
       </EntityType>
+      <ComplexType Name=""assignedLicense"">
+        <Property Name=""skuId"" Type=""Edm.String"" />
+      </ComplexType>
       <EntityType Name=""group"">
         <Key><PropertyRef Name=""id"" /></Key>
         <Property Name=""id"" Type=""Edm.String"" Nullable=""false"" />

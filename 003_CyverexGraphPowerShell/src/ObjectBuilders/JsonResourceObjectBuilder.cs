@@ -138,15 +138,14 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
                     {
                         target[name] = src.Value;
                     }
-                    else if (ConverterUtils.IsEnumerableNotDictionary(src.Value))
+                    else if (ConverterUtils.IsEnumerableNotDictionary(src.Value)
+                        && ((IEnumerable)src.Value).Cast<object>().All(item => AsDictionary(item) != null))
                     {
                         var list = new List<Dictionary<string, object>>();
 
                         foreach (var item in (IEnumerable)src.Value)
                         {
                             var element = new Dictionary<string, object>();
-                            // An item that is not a dictionary, PSObject or hashtable gives null
-                            // here.
                             var properties = AsDictionary(item);
                             // Each item may name its own derived type through @odata.type, so the
                             // type is chosen per item.
