@@ -12,6 +12,7 @@ using Cyverex.Api.Core.Contracts.Handlers;
 using Cyverex.Api.Core.Contracts.Providers;
 using Cyverex.Api.Core.Contracts.Security;
 using Cyverex.Api.OData.Admin.Contracts.Model;
+using Cyverex.Api.OData.Admin.Controllers;
 using Cyverex.PolicyManager.Common;
 using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
@@ -103,6 +104,28 @@ namespace Cyverex.Api.Core.Tests
             Assert.Equal(new[] { "Group 2" }, second);
         }
 
+        // A dynamic group's flattened query parameters, read with anonymizing on, leave out a common parameter named as
+        // a password, as they do a parameter of that name.
+        [Fact]
+        public void DynamicGroupFlatParameters_Anonymized_LeaveOutPasswordCommonParameter()
+        {
+            var communication = (ICommunicationManager)new CommunicationManagerFake().GetTransparentProxy();
+            Type cacheType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Caching.CacheService", true);
+            var cache = (ICacheService)Activator.CreateInstance(cacheType, 10);
+            var rule = new queryMembershipRule
+            {
+                Id = "rule",
+                QueryCommands = new[] { new command { Command = "Get-Users", CommonParameters = new List<nameValuePair> { new nameValuePair { Name = "Password", Value = "secret" } } } }
+            };
+            Type providerType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Providers.DynamicGroupProvider", true);
+            var provider = (IDynamicGroupProvider)Activator.CreateInstance(providerType, communication, new OneRuleGroupConverter(rule), cache, new NoServices());
+            var controller = new DynamicGroupsController(provider) { Request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1/?AnonymizeData=true") };
+
+            string[] ids = controller.GetFlatCommandParameters("Group 1", "rule").Select(p => p.Id).ToArray();
+
+            Assert.DoesNotContain("Password", ids);
+        }
+
         private static IAdminObjectConverter<PSQueryPolicyRule, runbook> CreateRunbookConverter()
         {
             Type type = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Converters.RunbookConverter", true);
@@ -148,6 +171,26 @@ namespace Cyverex.Api.Core.Tests
             public dynamicGroup ConvertToGraphObject(PSGroupPolicyRule adminObject, IConverterContext convertContext)
             {
                 return new dynamicGroup { Name = adminObject.Name };
+            }
+
+            public PSGroupPolicyRule ConvertToAdminObject(dynamicGroup graphObject)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        private sealed class OneRuleGroupConverter : IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>
+        {
+            private readonly membershipRule rule;
+
+            public OneRuleGroupConverter(membershipRule rule)
+            {
+                this.rule = rule;
+            }
+
+            public dynamicGroup ConvertToGraphObject(PSGroupPolicyRule adminObject, IConverterContext convertContext)
+            {
+                return new dynamicGroup { Name = adminObject.Name, MembershipRules = new[] { rule } };
             }
 
             public PSGroupPolicyRule ConvertToAdminObject(dynamicGroup graphObject)

@@ -173,9 +173,7 @@ namespace Cyverex.Api.OData.Admin.Controllers
                         foreach (var p in cmds.CommonParameters)
                         {
                             var val = p.Value ?? "";
-                            // Here the anonymizer is keyed by the parameter's value, whereas the
-                            // loop above passes the parameter's name.
-                            if (isAnonymizeData && Core.Contracts.Misc.AnonymizeData.AnonymizeHelper.AnonymizeDGOutput(p.Value, ref val) == Core.Contracts.Misc.AnonymizeData.AnonymizeAction.Skip) continue;
+                            if (isAnonymizeData && Core.Contracts.Misc.AnonymizeData.AnonymizeHelper.AnonymizeDGOutput(p.Name, ref val) == Core.Contracts.Misc.AnonymizeData.AnonymizeAction.Skip) continue;
 
                             result.Add(new flatCommandParameter()
                             {
