@@ -139,14 +139,14 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
                         target[name] = src.Value;
                     }
                     else if (ConverterUtils.IsEnumerableNotDictionary(src.Value)
-                        && ((IEnumerable)src.Value).Cast<object>().All(item => AsDictionary(item) != null))
+                        && ((IEnumerable)src.Value).Cast<object>().Select(item => AsDictionary(item)).ToList() is var items
+                        && items.All(properties => properties != null))
                     {
                         var list = new List<Dictionary<string, object>>();
 
-                        foreach (var item in (IEnumerable)src.Value)
+                        foreach (var properties in items)
                         {
                             var element = new Dictionary<string, object>();
-                            var properties = AsDictionary(item);
                             // Each item may name its own derived type through @odata.type, so the
                             // type is chosen per item.
                             var effectiveType = DetectEffectiveType(context, ((ODataEntityRef)dst.TargetType).ODataType, properties);
