@@ -91,11 +91,7 @@ namespace Cyverex.Api.Core.Tests
         [Fact]
         public void DynamicGroups_TwoCallersInTurn_EachGetsTheirOwnList()
         {
-            var communication = (ICommunicationManager)new CommunicationManagerFake().GetTransparentProxy();
-            Type cacheType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Caching.CacheService", true);
-            var cache = (ICacheService)Activator.CreateInstance(cacheType, 10);
-            Type providerType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Providers.DynamicGroupProvider", true);
-            var provider = (IDynamicGroupProvider)Activator.CreateInstance(providerType, communication, new NameOnlyGroupConverter(), cache, new NoServices());
+            IDynamicGroupProvider provider = CreateDynamicGroupProvider(new GroupConverter());
 
             string[] first = provider.Get(new AuthenticationInfo { ObjectId = Guid.NewGuid() }, null).Select(g => g.Name).ToArray();
             string[] second = provider.Get(new AuthenticationInfo { ObjectId = Guid.NewGuid() }, null).Select(g => g.Name).ToArray();
@@ -109,21 +105,28 @@ namespace Cyverex.Api.Core.Tests
         [Fact]
         public void DynamicGroupFlatParameters_Anonymized_LeaveOutPasswordCommonParameter()
         {
-            var communication = (ICommunicationManager)new CommunicationManagerFake().GetTransparentProxy();
-            Type cacheType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Caching.CacheService", true);
-            var cache = (ICacheService)Activator.CreateInstance(cacheType, 10);
             var rule = new queryMembershipRule
             {
                 Id = "rule",
                 QueryCommands = new[] { new command { Command = "Get-Users", CommonParameters = new List<nameValuePair> { new nameValuePair { Name = "Password", Value = "secret" } } } }
             };
-            Type providerType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Providers.DynamicGroupProvider", true);
-            var provider = (IDynamicGroupProvider)Activator.CreateInstance(providerType, communication, new OneRuleGroupConverter(rule), cache, new NoServices());
-            var controller = new DynamicGroupsController(provider) { Request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1/?AnonymizeData=true") };
+            var controller = new DynamicGroupsController(CreateDynamicGroupProvider(new GroupConverter(rule))) { Request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1/?AnonymizeData=true") };
 
             string[] ids = controller.GetFlatCommandParameters("Group 1", "rule").Select(p => p.Id).ToArray();
 
             Assert.DoesNotContain("Password", ids);
+        }
+
+        /// <summary>
+        /// The API's dynamic group provider over <see cref="CommunicationManagerFake"/>, with a cache of its own.
+        /// </summary>
+        private static IDynamicGroupProvider CreateDynamicGroupProvider(IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup> converter)
+        {
+            var communication = (ICommunicationManager)new CommunicationManagerFake().GetTransparentProxy();
+            Type cacheType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Caching.CacheService", true);
+            var cache = (ICacheService)Activator.CreateInstance(cacheType, 10);
+            Type providerType = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Providers.DynamicGroupProvider", true);
+            return (IDynamicGroupProvider)Activator.CreateInstance(providerType, communication, converter, cache, new NoServices());
         }
 
         private static IAdminObjectConverter<PSQueryPolicyRule, runbook> CreateRunbookConverter()
@@ -166,31 +169,21 @@ namespace Cyverex.Api.Core.Tests
             }
         }
 
-        private sealed class NameOnlyGroupConverter : IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>
+        /// <summary>
+        /// Each group keeps its name and gets the given membership rules.
+        /// </summary>
+        private sealed class GroupConverter : IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>
         {
-            public dynamicGroup ConvertToGraphObject(PSGroupPolicyRule adminObject, IConverterContext convertContext)
-            {
-                return new dynamicGroup { Name = adminObject.Name };
-            }
+            private readonly membershipRule[] rules;
 
-            public PSGroupPolicyRule ConvertToAdminObject(dynamicGroup graphObject)
+            public GroupConverter(params membershipRule[] rules)
             {
-                throw new NotSupportedException();
-            }
-        }
-
-        private sealed class OneRuleGroupConverter : IAdminObjectConverter<PSGroupPolicyRule, dynamicGroup>
-        {
-            private readonly membershipRule rule;
-
-            public OneRuleGroupConverter(membershipRule rule)
-            {
-                this.rule = rule;
+                this.rules = rules;
             }
 
             public dynamicGroup ConvertToGraphObject(PSGroupPolicyRule adminObject, IConverterContext convertContext)
             {
-                return new dynamicGroup { Name = adminObject.Name, MembershipRules = new[] { rule } };
+                return new dynamicGroup { Name = adminObject.Name, MembershipRules = rules };
             }
 
             public PSGroupPolicyRule ConvertToAdminObject(dynamicGroup graphObject)
