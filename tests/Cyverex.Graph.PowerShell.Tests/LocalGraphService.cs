@@ -1,7 +1,7 @@
 // A local stand-in for the admin service the module connects to (its sign-in discovery document, its token endpoint
 // and its Graph endpoint), listening on 127.0.0.1 only. The tests start it in-process; Run-Local.ps1 compiles this
-// file with Add-Type for a run by hand. It serves a small CSDL schema (users with an id, a name, a department and an
-// enabled flag) and keeps the users in memory, so reads, updates and deletes can be checked.
+// file with Add-Type for a run by hand. It serves a small CSDL schema (users with an id, a name, a department, an
+// enabled flag and a list of licences) and keeps the users in memory, so reads, updates and deletes can be checked.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
