@@ -284,8 +284,8 @@ internal class LanPolicyConverter : GpoSettingConverterBase
       xmlElem = eapConfig;
       var eapType = 0;
 
-      // xr searches xmlElem, not eapConfig, so every lookup depends on which element xmlElem
-      // points to at that moment; the reassignments below are what scope each read.
+      // TryReadElement searches xmlElem, not eapConfig, so every lookup depends on which element
+      // xmlElem points to at that moment; the reassignments below are what scope each read.
       if (TryReadElement("Type", out var value))
       {
         if (!int.TryParse(value, out eapType))
