@@ -185,8 +185,8 @@ public partial class LinkBackupService : ILinkBackupService
 
                         // CreateLinksAsync returns only ids whose link did not already exist.
                         // Targets that were already linked are left out of the added list.
-                        linkedEntitiesAdded.AddRange(
-                            existingStates.Where(item => newlyCreatedIds.Contains(item.GetId())));
+                        var newlyLinkedStates = existingStates.Where(item => newlyCreatedIds.Contains(item.GetId())).ToArray();
+                        linkedEntitiesAdded.AddRange(newlyLinkedStates);
 
                         // An empty result with known targets means every link in this delta was
                         // already stored, for example when the same delta is read twice.
@@ -208,8 +208,7 @@ public partial class LinkBackupService : ILinkBackupService
                             // Back links are built only for states whose forward link was newly
                             // created.
                             var reversedLinks = AllocateBackLinkIds(
-                                existingStates.Where(item => newlyCreatedIds.Contains(item.GetId()))
-                                    .Select(a => a.GetId())
+                                newlyLinkedStates.Select(a => a.GetId())
                                     .ToArray(),
                                 levelTwoState.LastStateId,
                                 linkedEntitySetState,
@@ -218,7 +217,7 @@ public partial class LinkBackupService : ILinkBackupService
 
                             await CreateLinksNoResultsAsync(reversedLinks, false);
 
-                            foreach (var entity in existingStates.Where(item => newlyCreatedIds.Contains(item.GetId())))
+                            foreach (var entity in newlyLinkedStates)
                             {
                                 var correlated = new CorrelatedLinkChange
                                 {
