@@ -108,7 +108,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 					// Each result is matched back to its storage by id. A result that matches no
 					// storage is not counted as network storage.
-					var networkLocations = accessResult.locations.Where(r => storages.FirstOrDefault(a => a.GetId().IsIdEqual(r.storageId)) is { } s && IsNetworkStorage(s));
+					var networkLocations = accessResult.locations.Where(r => IsNetworkStorage(storages.FirstOrDefault(a => a.GetId().IsIdEqual(r.storageId))));
 					if (networkLocations.Any())
 					{
 						// If every network target failed, the step fails. If only some failed, it
@@ -321,8 +321,9 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 		private static bool IsNetworkStorage(GraphObject s)
 		{
-			// A storage without a type counts as Local, so it is never treated as network storage.
-			return s.Get(nameof(networkStorage.type), storageType.local) == storageType.network;
+			// A storage without a type counts as Local, so it is never treated as network storage;
+			// no storage at all is neither network nor cloud storage.
+			return s?.Get(nameof(networkStorage.type), storageType.local) == storageType.network;
 		}
 
 		private static bool IsOnPremNetworkStorage(GraphObject s)
@@ -332,7 +333,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
 
 		private static bool IsCloudStorage(GraphObject s)
 		{
-			return s.Get(nameof(networkStorage.cloudStorage), false);
+			return s?.Get(nameof(networkStorage.cloudStorage), false) == true;
 		}
 
 		private void CheckOnPremNetworkStorageRequirements(accessStoragesActionConfig actionConfig, IEnumerable<GraphObject> storages)
