@@ -251,7 +251,7 @@ internal sealed partial class MfaMethodsPolicy : Policy.Contracts.Policy
         var reqEntity = new GraphObject();
         reqEntity.Set("va_authenticationMethods", methods);
         var tenantId = request.Path.GetTenantId();
-        var userId = request.Item.GetId();
+        var userId = request.CreatedEntity.GetId();
 
         await UpdateMfaAsync(tenantId, userId, reqEntity, request);
     }

@@ -111,8 +111,9 @@ public class EntraTests
         var request = new CreateRequest(services.GetRequiredService<IQueryFactory>().CreatePath("msGraph/tenants('t1')/users"), item);
 
         await policy.PreCreateAsync(request);
-        // the provider copies the created user's id into the item (MsGraphProvider.CreateAsync)
+        // the provider copies the created user's id into the item and returns it (MsGraphProvider.CreateAsync)
         request.Item.Set("id", "u-1", false);
+        request.SetResult(request.Item);
         await policy.PostCreateAsync(request);
 
         Assert.Equal("msGraph/tenants/t1/users/u-1/authentication/phoneMethods", Assert.Single(created));
