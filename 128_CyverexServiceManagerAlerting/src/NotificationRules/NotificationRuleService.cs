@@ -179,7 +179,7 @@ namespace Cyverex.ServiceManager.Alerting.NotificationRules
         {
             // The entity's own type is preferred so derived types match; the request path type is
             // the fallback.
-            var targetType = (entity != null ? this.schema.GetEntityType(entity.GetObjectType()) : null) ?? path.EntityType;
+            var targetType = this.schema.GetEntityType(entity?.GetObjectType()) ?? path.EntityType;
             if (targetType == null)
             {
                 return Enumerable.Empty<RuntimeNotificationRule>();

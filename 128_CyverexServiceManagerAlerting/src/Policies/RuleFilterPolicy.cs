@@ -183,7 +183,7 @@ namespace Cyverex.ServiceManager.Alerting.Policies
 			{
 				// Parts are joined with " and "; e.g. an additional filter plus one account gives
 				// three clauses.
-				effectiveFilter = filters.Count() > 1 ? string.Join(" and ", filters.Select(item => $"({item ?? ""})")) : filters.FirstOrDefault();
+				effectiveFilter = filters.Count() > 1 ? Filter.And(filters) : filters.FirstOrDefault();
 			}
 			// With no parts the effective filter is set to null.
 			action.Set(nameof(Alerting.alertRuleActionConfig.effectiveFilter), effectiveFilter, true);
