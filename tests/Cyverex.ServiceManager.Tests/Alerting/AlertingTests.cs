@@ -1,4 +1,3 @@
-using System.Reflection;
 using Cyverex.ServiceManager.Alerting;
 using Cyverex.ServiceManager.Alerting.Contracts;
 using Cyverex.ServiceManager.Cache.Contracts;
@@ -12,7 +11,6 @@ using Cyverex.ServiceManager.Office365.Contracts.Models.Mail;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
-using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
@@ -20,6 +18,8 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
 using Cyverex.ServiceManager.Scripting.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
+using Cyverex.ServiceManager.Tests.Scripting;
+using Cyverex.ServiceManager.Tests.Statistics;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
 using Microsoft.Extensions.DependencyInjection;
@@ -35,17 +35,6 @@ namespace Cyverex.ServiceManager.Tests.Alerting;
 public class AlertingTests
 {
     private static readonly ILog Log = LogManager.GetLogger(typeof(AlertingTests));
-
-    /// <summary>A storage answer: the value as the task type the called method returns.</summary>
-    private static object Answer(MethodInfo method, object? value) =>
-        typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, new[] { value })!;
-
-    private static Task<SearchResponse> Found(params GraphObject[] items)
-    {
-        var response = new SearchResponse();
-        response.SetResult(new CollectionSearchResultsEnumerator(items));
-        return Task.FromResult(response);
-    }
 
     private static GraphObject Item(string id, string path)
     {
@@ -73,7 +62,7 @@ public class AlertingTests
             if (m.Name != nameof(IRequestService.CreateAsync))
                 return null;
             created.Add(((string)a[0]!, (GraphObject)a[1]!));
-            return Answer(m, Item("draft-1", "draft-1"));
+            return RunRuleScriptTests.Answer(m, Item("draft-1", "draft-1"));
         });
         using var provider = Services(requests).BuildServiceProvider();
         var bytes = new byte[] { 1, 2, 3, 4 };
@@ -173,11 +162,11 @@ public class AlertingTests
         var requests = FakeOf<IRequestService>.Create((m, a) =>
         {
             if (m.Name == nameof(IRequestService.SearchAsync))
-                return Found(Item("t1", "tenants('t1')"));
+                return StatisticsEdgeCaseTests.Found(new[] { Item("t1", "tenants('t1')") });
             if (m.Name == nameof(IRequestService.CreateAsync))
             {
                 created.Add((string)a[0]!);
-                return Answer(m, Item("new-channel", (string)a[0]!));
+                return RunRuleScriptTests.Answer(m, Item("new-channel", (string)a[0]!));
             }
             return null;
         });
@@ -227,7 +216,7 @@ public class AlertingTests
             ? ++starts == 1 ? Task.FromException(new InvalidOperationException("job manager unavailable")) : Task.CompletedTask
             : null);
         var cache = new Dictionary<string, object?>();
-        using var provider = Services(FakeOf<IRequestService>.Create((m, a) => m.Name == nameof(IRequestService.SearchAsync) ? Found(user) : null))
+        using var provider = Services(FakeOf<IRequestService>.Create((m, a) => m.Name == nameof(IRequestService.SearchAsync) ? StatisticsEdgeCaseTests.Found(new[] { user }) : null))
             .AddSingleton(FakeOf<ISchema>.Create((_, _) => null))
             .AddSingleton(FakeOf<IAlertRulesService>.Create((m, _) => m.Name == nameof(IAlertRulesService.GetRulesAsync)
                 ? Task.FromResult<IEnumerable<EffectiveAlertRule>>(new[] { rule })

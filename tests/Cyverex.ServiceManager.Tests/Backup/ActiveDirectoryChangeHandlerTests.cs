@@ -20,19 +20,26 @@ namespace Cyverex.ServiceManager.Tests.Backup;
 
 public class ActiveDirectoryChangeHandlerTests
 {
-    [Fact]
-    public async Task AdUpdate_OfAPropertyWithoutMetadata_WhenNoEntryNamesItsSource_IsRecorded()
+    /// <summary>
+    /// The configuration and AD modules' types; the AD module's post-build step, which loads the
+    /// directory's classes, is left out.
+    /// </summary>
+    internal static EdmModel ConfigurationAndAdModel(ILog logger)
     {
-        var logger = LogManager.GetLogger(typeof(ActiveDirectoryChangeHandlerTests));
-        // the configuration and AD modules' types; the AD module's post-build step, which loads the
-        // directory's classes, is left out
         var modelBuilder = new ModelBuilder(logger);
         ISchemaBuilder configuration = new ConfigurationSchemaBuilder();
         configuration.RegisterTypes(modelBuilder);
         new AdSchemaBuilder(logger, null!).RegisterTypes(modelBuilder);
         var model = (EdmModel)modelBuilder.Build();
         configuration.OnPostBuild(model, null);
-        using var services = QueryPipelineTests.BuildServices(model);
+        return model;
+    }
+
+    [Fact]
+    public async Task AdUpdate_OfAPropertyWithoutMetadata_WhenNoEntryNamesItsSource_IsRecorded()
+    {
+        var logger = LogManager.GetLogger(typeof(ActiveDirectoryChangeHandlerTests));
+        using var services = QueryPipelineTests.BuildServices(ConfigurationAndAdModel(logger));
         var schema = services.GetRequiredService<ISchema>();
 
         // no native names are mapped, and the object carries its own metadata

@@ -35,12 +35,7 @@ public class RestoreHandlersTests
     {
         // the configuration and AD modules' types, and one multi-valued DN-with-binary attribute as the
         // directory schema load adds it to directoryObject
-        var modelBuilder = new ModelBuilder(Logger);
-        ISchemaBuilder configuration = new ConfigurationSchemaBuilder();
-        configuration.RegisterTypes(modelBuilder);
-        new AdSchemaBuilder(Logger, null!).RegisterTypes(modelBuilder);
-        var model = (EdmModel)modelBuilder.Build();
-        configuration.OnPostBuild(model, null);
+        var model = ActiveDirectoryChangeHandlerTests.ConfigurationAndAdModel(Logger);
         var compoundLink = (IEdmComplexType)model.FindDeclaredType("microsoft.ad.compoundLink");
         ((EdmEntityType)model.FindDeclaredType("microsoft.ad.directoryObject")).AddStructuralProperty("wellKnownObjects",
             new EdmCollectionTypeReference(new EdmCollectionType(new EdmComplexTypeReference(compoundLink, true))));

@@ -32,4 +32,17 @@ public class FileLoggingTests
         Assert.Contains("database unreachable", errors);
         Assert.DoesNotContain("service started", errors);
     }
+
+    [Fact]
+    public void AddLog4Net_WithoutALoggerSettingsSection_StillGivesTheServiceItsLogger()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Logging:LogLevel:Default"] = "Information",
+        }).Build();
+
+        using var provider = new ServiceCollection().AddLog4Net(configuration).BuildServiceProvider();
+
+        Assert.NotNull(provider.GetRequiredService<ILog>());
+    }
 }

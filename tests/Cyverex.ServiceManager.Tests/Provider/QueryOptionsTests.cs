@@ -14,15 +14,6 @@ namespace Cyverex.ServiceManager.Tests.Provider;
 /// </summary>
 public class QueryOptionsTests
 {
-    private static GraphObject[] Items() => new[] { "alpha", "beta", "charlie" }
-        .Select((name, i) => new GraphObject(new Dictionary<string, object>
-        {
-            ["name"] = name,
-            ["shared"] = i % 2 == 0,
-            ["properties"] = new[] { "owner", name },
-        }))
-        .ToArray();
-
     [Fact]
     public void RemovingACollectionPropertyUsedInAny_LeavesAFilterThatStillRuns()
     {
@@ -35,7 +26,7 @@ public class QueryOptionsTests
         options.Filter.ReplaceProperty("properties", null, options.EntityType);
 
         // The removed collection is empty, so only the other branch matches.
-        Assert.Equal(new[] { "beta" }, services.GetRequiredService<IQueryBinder>().ApplyToGraph(Items(), options).Select(n => n.Get<string>("name")));
+        Assert.Equal(new[] { "beta" }, services.GetRequiredService<IQueryBinder>().ApplyToGraph(QueryPipelineTests.Items(), options).Select(n => n.Get<string>("name")));
     }
 
     [Fact]
@@ -69,7 +60,7 @@ public class QueryOptionsTests
         var filter = Filter.And("(name eq 'alpha') or (name eq 'beta')", "shared eq false");
         var options = services.GetRequiredService<IQueryFactory>().CreateOptions("savedQueries", new QueryOption[] { new FilterOption(filter) });
 
-        Assert.Equal(new[] { "beta" }, services.GetRequiredService<IQueryBinder>().ApplyToGraph(Items(), options).Select(n => n.Get<string>("name")));
+        Assert.Equal(new[] { "beta" }, services.GetRequiredService<IQueryBinder>().ApplyToGraph(QueryPipelineTests.Items(), options).Select(n => n.Get<string>("name")));
     }
 
     [Fact]

@@ -47,8 +47,13 @@ public class QueryPipelineTests
         return provider;
     }
 
-    private static GraphObject[] Items() => new[] { "alpha", "beta", "Bravo", "charlie", "delta" }
-        .Select((name, i) => new GraphObject(new Dictionary<string, object> { ["name"] = name, ["shared"] = i % 2 == 0 }))
+    internal static GraphObject[] Items() => new[] { "alpha", "beta", "Bravo", "charlie", "delta" }
+        .Select((name, i) => new GraphObject(new Dictionary<string, object>
+        {
+            ["name"] = name,
+            ["shared"] = i % 2 == 0,
+            ["properties"] = new[] { "owner", name },
+        }))
         .ToArray();
 
     [Fact]

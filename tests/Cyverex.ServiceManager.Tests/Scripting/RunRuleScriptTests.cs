@@ -43,7 +43,7 @@ public class RunRuleScriptTests
     }
 
     /// <summary>A storage answer: the item as the task type the called method returns.</summary>
-    private static object Answer(MethodInfo method, GraphObject item) =>
+    internal static object Answer(MethodInfo method, GraphObject item) =>
         typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, new object[] { item })!;
 
     /// <summary>The running job as the job engine hands it to an action: job-1, this action's config.</summary>

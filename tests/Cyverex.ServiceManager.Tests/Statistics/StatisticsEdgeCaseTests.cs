@@ -35,7 +35,7 @@ public class StatisticsEdgeCaseTests
     private static GraphObject Row(params (string Key, object Value)[] values) =>
         new(values.ToDictionary(v => v.Key, v => v.Value));
 
-    private static Task<SearchResponse> Found(IEnumerable<GraphObject> items)
+    internal static Task<SearchResponse> Found(IEnumerable<GraphObject> items)
     {
         var response = new SearchResponse();
         response.SetResult(new CollectionSearchResultsEnumerator(items.ToArray()));
