@@ -37,7 +37,7 @@ public class ForestRecoveryStepTests
         return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(resultType).Invoke(null, new object[] { result });
     });
 
-    private static IJobActionContext Context(actionConfig config, CancellationToken cancellationToken = default)
+    private static IJobActionContext Context(actionConfig config)
     {
         var jobContext = FakeOf<IJobContext>.Create((m, a) => m.Name == nameof(IJobContext.GetActionResults)
             ? Array.CreateInstance(m.GetGenericArguments()[0], 0)
@@ -46,7 +46,7 @@ public class ForestRecoveryStepTests
         {
             nameof(IJobActionContext.GetConfig) => config,
             "get_JobContext" => jobContext,
-            "get_CancellationToken" => cancellationToken,
+            "get_CancellationToken" => CancellationToken.None,
             _ => null
         });
     }
@@ -95,27 +95,6 @@ public class ForestRecoveryStepTests
         var location = Assert.Single(result.locations);
         Assert.Equal(storage.GetId(), location.storageId);
         Assert.Equal(@"\\10.0.0.5\dc\dc01.vhdx", location.path);
-    }
-
-    [Fact]
-    public async Task AMediaInstalledController_WaitingForAStageOtherThanAvailability_GoesOn()
-    {
-        var settings = new forestRecoveryDCSettings { name = "dc02", domainName = "corp.example" };
-        var item = FakeOf<IRecoveryWorkflowItem>.Create((m, a) => m.Name switch
-        {
-            "get_Method" => controllerRecoveryMethod.promoteADFromBackup,
-            "get_Settings" => settings,
-            _ => null
-        });
-        var workflow = FakeOf<IRecoveryWorkflow>.Create((m, a) => m.Name == nameof(IRecoveryWorkflow.GetCurrentItemAsync) ? Task.FromResult(item) : null);
-        var factory = FakeOf<IRecoveryWorkflowFactory>.Create((m, a) => m.Name == nameof(IRecoveryWorkflowFactory.GetAsync) ? Task.FromResult(workflow) : null);
-        var config = new waitRecoveryStageActionConfig { workflowId = "plan-1", awaitedStage = recoveryStage.restore };
-        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-
-        var result = await new WaitStageAction(LogManager.GetLogger(typeof(ForestRecoveryStepTests)), factory, null!, null!)
-            .ExecuteAsync(Context(config, cancel.Token));
-
-        Assert.Equal(executionResult.success, result.executionResult);
     }
 
     [Fact]

@@ -220,7 +220,8 @@ public class ForestPlanTemplateTests
 /// </summary>
 public class RecoveryStageWaitTests
 {
-    private static async Task<actionResult> WaitAsync(RecoveryItemState[] sources, CancellationToken cancellationToken)
+    private static async Task<actionResult> WaitAsync(RecoveryItemState[] sources, CancellationToken cancellationToken,
+        recoveryStage awaitedStage = recoveryStage.availability)
     {
         var settings = new forestRecoveryDCSettings { name = "dc02", domainName = "corp.example" };
         var item = FakeOf<IRecoveryWorkflowItem>.Create((m, a) => m.Name switch
@@ -236,7 +237,7 @@ public class RecoveryStageWaitTests
             _ => null
         });
         var factory = FakeOf<IRecoveryWorkflowFactory>.Create((m, a) => m.Name == nameof(IRecoveryWorkflowFactory.GetAsync) ? Task.FromResult(workflow) : null);
-        var config = new waitRecoveryStageActionConfig { workflowId = "plan-1", awaitedStage = recoveryStage.availability };
+        var config = new waitRecoveryStageActionConfig { workflowId = "plan-1", awaitedStage = awaitedStage };
         var jobContext = FakeOf<IJobContext>.Create((m, a) => null);
         var context = FakeOf<IJobActionContext>.Create((m, a) => m.Name switch
         {
@@ -259,6 +260,16 @@ public class RecoveryStageWaitTests
         var stillConfiguring = new RecoveryItemState { LastCompletedStage = recoveryStage.configuring, ExecutionResult = executionResult.none };
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => WaitAsync(new[] { available, stillConfiguring }, cancel.Token));
+    }
+
+    [Fact]
+    public async Task AMediaInstalledController_WaitingForAStageOtherThanAvailability_GoesOn()
+    {
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+
+        var result = await WaitAsync(Array.Empty<RecoveryItemState>(), cancel.Token, recoveryStage.restore);
+
+        Assert.Equal(executionResult.success, result.executionResult);
     }
 }
 
