@@ -765,7 +765,6 @@ namespace Cyverex.PolicyManagerUI
             if (webPolicyContrainer != null)
             {
                 _polices = webPolicyContrainer.AttributePolicy.Copy();
-                _initPolices = webPolicyContrainer.AttributePolicy.Copy();
 
 
                 if (_polices != null && _polices.AttributePolies != null)
@@ -773,9 +772,8 @@ namespace Cyverex.PolicyManagerUI
                     foreach (var itm in _polices.AttributePolies)
                     {
                         // Sections without a trustee rule get an empty one, and any other rule
-                        // type is forced to IsTrustee. Because these repairs change only _polices,
-                        // a section loaded with such data can show as changed before any user
-                        // edit.
+                        // type is forced to IsTrustee. The baseline is copied after these repairs,
+                        // so a section loaded with such data does not show as changed.
                         if (itm.TrusteesRule == null)
                             itm.TrusteesRule = new GroupMembershipRule { Type = MembershipTypenum.IsTrustee, Id = Guid.NewGuid(), Order = MembershipsRules.Count, Objects = new List<ObjectIdentity>(), RuleQueryCommands = new List<CmdLetCommand>() };
 
@@ -786,6 +784,7 @@ namespace Cyverex.PolicyManagerUI
                         _listMembershipsRules.Add(new PSAttrPolicyItem(itm, this) { Hwnd = _parent.Hwnd, ParentVM = _parent.ParentVM, IsExpandedSection = _polices.AttributePolies.Count == 1 });
                     }
                 }
+                _initPolices = _polices.Copy();
 
                 // Setting SearchMode also refreshes the view.
                 SearchMode = AttributePolicySearchEnum.Name;

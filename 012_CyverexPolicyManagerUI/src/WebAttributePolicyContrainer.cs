@@ -293,6 +293,9 @@ namespace Cyverex.PolicyManagerUI
             // A new collection is created on every fill. Any cached _policiesView still points at
             // the old collection until PoliciesView is read again, which rebinds it.
             _listMembershipsRules = new MTObservableCollection<PSAttrPolicyItem>();
+            // A fill of a screen with no pending changes leaves it so: the repairs below are taken
+            // into the baseline as well.
+            var noChanges = _polices != null && !CanShowCancelCommand();
             if (_polices != null && _polices.AttributePolies != null)
             {
                 foreach (var pol in _polices.AttributePolies)
@@ -302,8 +305,8 @@ namespace Cyverex.PolicyManagerUI
                     if (pol.TrusteesRule is null)
                         pol.TrusteesRule = new GroupMembershipRule { Type = MembershipTypenum.Any, Id = Guid.NewGuid(), Order = MembershipsRules.Count, Objects = new List<ObjectIdentity>(), RuleQueryCommands = new List<CmdLetCommand>() };
                     // The type is forced to All here. Loading can therefore change a rule of
-                    // another type, and the holder will then differ from the _initPolicies clone
-                    // taken before the fill.
+                    // another type; on a screen with no pending changes the baseline is taken
+                    // again after the loop, so the repair does not count as a change.
                     if (pol.TrusteesRule.Type != MembershipTypenum.Any)
                         pol.TrusteesRule.Type = MembershipTypenum.Any;
                     MembershipsRules.Add(new PSAttrPolicyItem(pol, this)
@@ -314,6 +317,8 @@ namespace Cyverex.PolicyManagerUI
                     });
                 }
             }
+            if (noChanges)
+                _initPolicies = _polices.Clone();
             // Each fill resets the search mode to Name, while the filter text is kept.
             SearchMode = AttributePolicySearchEnum.Name;
             Update();
