@@ -8,10 +8,9 @@ namespace Cyverex.PolicyManager.Common
         public const string WsAddressString = "http://localhost:{0}/PolicyManager/service";
         public const string NetTcpAddressString = "net.tcp://{0}:{1}/PolicyManager/service";
         /// <summary>
-        /// Has no format placeholders, so string.Format leaves it unchanged, including the trailing
-        /// brace.
+        /// Has no format placeholders, so string.Format leaves it unchanged.
         /// </summary>
-        public const string NetPipeAddressString = "net.pipe://localhost/PolicyManager/service}";
+        public const string NetPipeAddressString = "net.pipe://localhost/PolicyManager/service";
 
         /// <summary>
         /// {0} is the session identifier giving each session its own pipe.

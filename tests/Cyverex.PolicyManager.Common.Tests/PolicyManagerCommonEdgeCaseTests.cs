@@ -57,4 +57,10 @@ public class PolicyManagerCommonEdgeCaseTests
 
         Assert.Equal("[Day] = N'Monday'", SqlExpressionBuilder.BuildSql(tokens));
     }
+
+    [Fact]
+    public void The_named_pipe_address_formats_to_the_service_endpoint()
+    {
+        Assert.Equal("net.pipe://localhost/PolicyManager/service", string.Format(Constants.NetPipeAddressString));
+    }
 }
