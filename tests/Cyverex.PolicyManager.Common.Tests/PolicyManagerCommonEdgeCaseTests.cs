@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Management.Automation;
+using Cyverex.PolicyManager.Common.Extensions;
 using Cyverex.PolicyManager.Common.FileApi;
 using Cyverex.PolicyManager.Common.Filters.Sql;
 using Xunit;
@@ -62,5 +63,13 @@ public class PolicyManagerCommonEdgeCaseTests
     public void The_named_pipe_address_formats_to_the_service_endpoint()
     {
         Assert.Equal("net.pipe://localhost/PolicyManager/service", string.Format(Constants.NetPipeAddressString));
+    }
+
+    [Fact]
+    public void Settings_without_an_azure_environment_use_the_commercial_graph_endpoint()
+    {
+        var settings = new ExtSettingsCollectionWrapper(new[] { new ExtSetVal { Id = "Office365_TenantId", Val = "contoso.com" } });
+
+        Assert.Equal("https://graph.microsoft.com", settings.GetMsGraphBaseUrl());
     }
 }

@@ -34,10 +34,10 @@ namespace Cyverex.PolicyManager.Common.Extensions
                     throw new ArgumentNullException(nameof(id));
                 }
 
-                // The indexer throws for a missing id, while GetValue returns null.
+                // A missing id gives null, as GetValue does.
                 if (!values.TryGetValue(id, out ExtSetVal result))
                 {
-                    throw new global::System.Collections.Generic.KeyNotFoundException(string.Format("The given id '{0}' was not found in the collection.", id));
+                    return null;
                 }
 
                 return result;

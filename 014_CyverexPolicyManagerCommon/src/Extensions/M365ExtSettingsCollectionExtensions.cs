@@ -37,8 +37,8 @@ namespace Cyverex.PolicyManager.Common.Extensions
 
         public static X509Certificate2 Certificate(this ExtSettingsCollectionWrapper wrapper)
         {
-            // The wrapper indexer throws KeyNotFoundException for a missing setting, so the
-            // null-returning branches run only when a stored value is null.
+            // The wrapper indexer gives null for a missing setting, so the certificate is then
+            // null.
             if (wrapper["Office365_CertBlob"] is ExtSetVal val)
             {
                 return val.FromExtSetValue();
