@@ -224,10 +224,11 @@ public class Workflow : IWorkflow, IDisposable
                 throw new ArgumentException("Command name argument is not defined");
             }
 
-            // AgentOp is tried before WorkflowSet, so a name that exists in both enums runs as the
-            // single op. For example, "registersshpublickey" queues only that action and not the
-            // two-step set. Parsing ignores case.
-            if (Enum.TryParse<AgentOp>(_context.Name, true, out var agentOp))
+            // AgentOp is tried before WorkflowSet, except for a name that also names a listed set,
+            // which runs as that set. For example, "registersshpublickey" queues the two-step set
+            // and not only that action. Parsing ignores case.
+            if (Enum.TryParse<AgentOp>(_context.Name, true, out var agentOp)
+                && !(Enum.TryParse<WorkflowSet>(_context.Name, true, out var listedSet) && _workflowSets.ContainsKey(listedSet)))
             {
                 _queue = new ConcurrentQueue<AgentAction>(
                     new AgentAction[] { GetAction(agentOp), });

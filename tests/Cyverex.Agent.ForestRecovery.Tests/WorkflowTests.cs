@@ -1,5 +1,7 @@
 using Cyverex.Agent.ForestRecovery.Contracts;
+using Cyverex.Agent.ForestRecovery.Common.Contracts;
 using Cyverex.Agent.ForestRecovery.Core.Contracts;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Cyverex.Agent.ForestRecovery.Tests;
 
@@ -46,6 +48,39 @@ public class WorkflowTests
         workflow.Start(AgentHost.Command("c2", name));
 
         Assert.True(workflow.HasAction());
+    }
+
+    [Fact]
+    public async Task A_set_name_that_is_also_an_op_runs_every_step_of_the_set()
+    {
+        var ran = new List<AgentOp>();
+        using var host = new AgentHost(services =>
+        {
+            services.AddSingleton<AgentAction>(new RecordingAction(AgentOp.registersshpublickey, ran));
+            services.AddSingleton<AgentAction>(new RecordingAction(AgentOp.sshserviceconfigure, ran));
+        });
+        var workflow = host.Workflow;
+
+        workflow.Start(AgentHost.Command("c6", "registersshpublickey"));
+        while (workflow.HasAction())
+        {
+            await workflow.InvokeNextActionAsync(CancellationToken.None);
+        }
+
+        Assert.Equal(new[] { AgentOp.registersshpublickey, AgentOp.sshserviceconfigure }, ran);
+        Assert.Equal(WorkflowState.Done, workflow.State);
+    }
+
+    private sealed class RecordingAction(AgentOp op, List<AgentOp> ran) : AgentAction
+    {
+        public override AgentOp AgentOp => op;
+        public override string Name => op.ToString();
+
+        public override Task<ActionResult> InvokeAsync(IWorkflowContext parameters, IOperationContext context)
+        {
+            ran.Add(op);
+            return ActionResult.SuccessTaskResult;
+        }
     }
 
     [Fact]
