@@ -3,8 +3,10 @@ using Cyverex.ServiceManager.ActiveDirectory;
 using Cyverex.ServiceManager.ActiveDirectory.Contracts;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Contracts;
+using Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings;
 using Cyverex.ServiceManager.ActiveDirectory.LdapFilter;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
+using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.Edm;
@@ -14,7 +16,7 @@ using Xunit;
 namespace Cyverex.ServiceManager.Tests.ActiveDirectory;
 
 /// <summary>
-/// AD jobs that need no domain controller: LDAP filters built from $filter, link value metadata and the GptTmpl.inf rewrite.
+/// AD jobs that need no domain controller: LDAP filters built from $filter, link value metadata, the GptTmpl.inf rewrite and a GPO setting conversion.
 /// </summary>
 public class ActiveDirectoryTests : IDisposable
 {
@@ -95,5 +97,18 @@ public class ActiveDirectoryTests : IDisposable
             "[system access]", "MinimumPasswordLength = 7", "LockoutBadCount = 5",
             "[Version]", "signature=\"$CHICAGO$\"", "Revision=1",
         }, await File.ReadAllLinesAsync(target, Encoding.Unicode));
+    }
+
+    [Fact]
+    public void CertificateRevocationSetting_WithoutValidityExtensionWritesOnlyTheSwitchCount()
+    {
+        var input = new Dictionary<string, object?> { ["PreferCRLsOverOCSP"] = true };
+
+        var setting = (gpoCertificateSettingsRevocation)new CertificateSettingsRevocationConverter()
+            .ConvertPolicySetting(input, FakeOf<IGpoSettingContext>.Create((m, a) => null));
+
+        var registry = Assert.Single(setting.registrySettings);
+        Assert.Equal((CertificateSettingsRevocationConverter.CryptnetCachedOcspSwitchToCrlCount, (int?)0), (registry.valueName, registry.number));
+        Assert.Null(setting.validityPeriodExtension);
     }
 }

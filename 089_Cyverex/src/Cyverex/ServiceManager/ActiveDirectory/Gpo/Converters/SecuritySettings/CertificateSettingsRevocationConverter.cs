@@ -22,28 +22,32 @@ internal class CertificateSettingsRevocationConverter : GpoSettingConverterBase
 
         #region Convert
 
-        // Both values are always written. OCSP-to-CRL count is 0 when CRLs are preferred,
-        // otherwise 1.
-        var registrySettings = new gpoRegistrySetting[]
+        // OCSP-to-CRL count is always written: 0 when CRLs are preferred, otherwise 1. The
+        // validity extension period is written only when its input was present.
+        var registrySettings = new List<gpoRegistrySetting>
         {
             MakeRegistrySetting(KeyPath,
             CryptnetCachedOcspSwitchToCrlCount,
             preferCRLsOverOCSP ? 0u : 1u,
             regType.Number,
-            context.GPOScope),
-            MakeRegistrySetting(KeyPath,
-            CRLValidityExtensionPeriod,
-            (uint)validityPeriodExtension!.Value,
-            regType.Number,
             context.GPOScope)
         };
+
+        if (validityPeriodExtension.HasValue)
+        {
+            registrySettings.Add(MakeRegistrySetting(KeyPath,
+            CRLValidityExtensionPeriod,
+            (uint)validityPeriodExtension.Value,
+            regType.Number,
+            context.GPOScope));
+        }
 
         gpoCertificateSettingsRevocation policy = new()
         {
             preferCRLsOverOCSP = ConvertToPolicyState(preferCRLsOverOCSP),
             allowLongerResponseLifetime = ConvertToPolicyState(allowLongerResponseLifetime),
             validityPeriodExtension = GetRegUInt32Setting(input, "ValidityPeriodExtension"),
-            registrySettings = registrySettings,
+            registrySettings = registrySettings.ToArray(),
             path = string.Join("/", context.Path, ResPath.CertificatePathValidationSettingsNetworkRevocation)
         };
 
