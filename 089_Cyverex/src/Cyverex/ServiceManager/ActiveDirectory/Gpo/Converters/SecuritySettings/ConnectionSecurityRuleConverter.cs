@@ -18,7 +18,7 @@ internal class ConnectionSecurityRuleConverter : GpoSettingConverterBase
         const string ConSecKeyPath = "Software\\Policies\\Microsoft\\WindowsFirewall\\ConSecRules";
         // Any item whose text does not parse as an interfaceType becomes Any rather than failing
         // the whole rule.
-        interfaceType ToIFType(object item) => Enum.TryParse($"{item}", out interfaceType result)
+        interfaceType ToIFType(object item) => Enum.TryParse($"{item}", true, out interfaceType result)
             ? result
             : interfaceType.All;
 

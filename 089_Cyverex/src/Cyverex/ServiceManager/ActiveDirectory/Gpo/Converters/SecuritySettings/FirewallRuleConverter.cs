@@ -42,10 +42,11 @@ internal class FirewallRuleConverter : GpoSettingConverterBase
         /// <returns>The corresponding interface type value.</returns>
         interfaceType ToIFType(object item)
         {
-            // Any value that does not parse as an interface type becomes wireless.
-            if (!Enum.TryParse<interfaceType>($"{item}", out var rst))
+            // Names are matched ignoring case; any value that does not parse as an interface type
+            // becomes All, as for connection security rules.
+            if (!Enum.TryParse<interfaceType>($"{item}", true, out var rst))
             {
-                return interfaceType.Wireless;
+                return interfaceType.All;
             }
 
             return rst;
