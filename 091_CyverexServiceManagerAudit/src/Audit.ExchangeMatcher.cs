@@ -416,7 +416,8 @@ namespace Cyverex.ServiceManager.Audit
             }
 
             // Ranks by absolute distance from the reference time, so the closest event comes first
-            // in either direction. This ordering supplies PrimaryEvent.
+            // in either direction. This ordering supplies PrimaryEvent: the closest event that the
+            // timing check below leaves selected.
             var ordered = events.OrderBy(item => Math.Abs((item.Get<DateTime>("activityDateTime") - lookupTime).Ticks));
 
             //if all the events by diverge are considered closer (or pointing to) the modification, discount the current one
@@ -456,7 +457,7 @@ namespace Cyverex.ServiceManager.Audit
             if (events.Count() > 1)
                 logger.Debug($"EXO audit: Several log matches. Total: {events.Count()}");
 
-            result.PrimaryEvent = ordered.FirstOrDefault();
+            result.PrimaryEvent = ordered.FirstOrDefault(events.Contains);
             result.SelectedEvents = events.ToArray();
             // The filter lists every kept event by id and joins them with "or".
             result.Filter = string.Join(" or ", events.Select(a => $"id eq '{a.GetId()}'"));

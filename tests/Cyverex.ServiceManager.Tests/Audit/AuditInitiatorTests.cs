@@ -14,6 +14,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
 using Microsoft.Extensions.Options;
+using System.Reflection;
 using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Audit;
@@ -22,6 +23,7 @@ namespace Cyverex.ServiceManager.Tests.Audit;
 /// The audit job for a domain controller: a Windows security log record (4662, a write to a
 /// user's attribute) becomes an audit event with its initiator, and rediscovery of the change
 /// record that the write produced finds that event and writes its initiator onto the record.
+/// Also the Exchange matcher's choice of primary event among the events it keeps.
 /// </summary>
 public class AuditInitiatorTests
 {
@@ -154,6 +156,54 @@ public class AuditInitiatorTests
         Assert.Equal("CORP\\admin1", update.Values.Get<string>("initiatorName"));
         Assert.Equal(AdminSid, update.Values.Get<string>("initiatorId"));
         Assert.Equal((int)discoveryStatus.discovered, update.Values.Get<int>("discoveryStatus"));
+    }
+
+    [Fact]
+    public async Task ExchangeMatch_OlderEventDroppedForTimingIsNotThePrimaryEvent()
+    {
+        GraphObject Event(string id, int secondsBefore)
+        {
+            var logEvent = new GraphObject();
+            logEvent.Set("id", id);
+            logEvent.Set("activityDateTime", WriteTime.AddSeconds(-secondsBefore));
+            logEvent.Set("modifiedProperties", new[] { "displayName" });
+            return logEvent;
+        }
+        var closest = Event("e-1", 1);
+        var earlier = Event("e-2", 10);
+
+        var record = new historyRecord();
+        record.Set("managedSystemId", DomainId);
+        record.Set("originalId", UserId);
+        record.Set("nestedType", "microsoft.graph.user");
+        record.Set("changeType", objectChangeType.modified);
+        record.Set("modifiedProperties", new[] { "displayName" });
+        record.Set("createdDateTime", WriteTime);
+        record.Set("auditDateTime", WriteTime);
+
+        var requests = FakeOf<IRequestService>.Create((method, args) =>
+        {
+            if (method.Name == nameof(IRequestService.SearchAsync) && (string)args[0]! == GraphPath.AuditLog)
+            {
+                var response = new SearchResponse();
+                response.SetResult(new ListEnumerator(new List<GraphObject> { closest, earlier }));
+                return Task.FromResult(response);
+            }
+            return null;
+        });
+        // Both events are older than the change and none is newer; only the closest one has used up its retries.
+        var cache = FakeOf<IAuditCorrelationCache>.Create((method, args) =>
+            method.Name == nameof(IAuditCorrelationCache.SetCountedExculsionAsync) ? Task.FromResult(args[0] == closest) : null);
+        var annotations = FakeOf<IAnnotationLookup>.Create((m, a) => null);
+        var discovery = (DiscoveryResult)Activator.CreateInstance(typeof(DiscoveryResult), BindingFlags.Instance | BindingFlags.NonPublic, null,
+            new object[] { new GraphObject(), cache, annotations, 1, TimeSpan.MaxValue, DiscoveryOperation.Correlation }, null)!;
+        var matcher = new ExchangeMatcher(Log, FakeOf<ILinkLookupService>.Create((m, a) => null), annotations, requests,
+            FakeOf<IManagementSystems>.Create((m, a) => null), Options.Create(new AuditSettings()), FakeOf<IQueryFactory>.Create((m, a) => null));
+
+        var match = await matcher.MatchAsync(record, discovery, false);
+
+        Assert.Same(earlier, Assert.Single(match.SelectedEvents));
+        Assert.Same(earlier, match.PrimaryEvent);
     }
 
     /// <summary>
