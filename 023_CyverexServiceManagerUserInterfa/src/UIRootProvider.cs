@@ -3,7 +3,7 @@ namespace Cyverex.ServiceManager.UserInterface;
 using log4net;
 using Provider.Contracts;
 using Schema.Contracts.Models;
-using Schema.Contracts.Models.Alerting;
+using Schema.Contracts.Models.UI;
 
 public class UIRootProvider : BaseSingletonProvider
 {
@@ -21,9 +21,9 @@ public class UIRootProvider : BaseSingletonProvider
     /// <summary>
     /// Builds a fixed root object with a well-known id, marked built-in.
     /// </summary>
-    private static alertingRoot CreateInstance()
+    private static userInterfaceRoot CreateInstance()
     {
-        var instance = new alertingRoot();
+        var instance = new userInterfaceRoot();
         instance.id = WellKnownId.UserInterfaceRoot.ToString();
         instance.objectName = "userInterface";
         instance.builtIn = true;

@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Common.Extensions;
+using Cyverex.ServiceManager.Configuration;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -7,7 +8,9 @@ using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Provider.Reader;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Schema.Contracts.Models.UI;
 using Cyverex.ServiceManager.Tests.Storage;
+using Cyverex.ServiceManager.UserInterface;
 using log4net;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -88,5 +91,16 @@ public class ReadingTests
 
         Assert.Equal(5, request.GetParameter("top", 5));
         Assert.Null(request.GetCollectionParameter<string>("ids"));
+    }
+
+    [Fact]
+    public async Task UserInterfaceSingleton_IsReadAsTheRootTypeTheModelDeclares()
+    {
+        using var services = QueryPipelineTests.BuildServices(QueryPipelineTests.Model(new ConfigurationSchemaBuilder(), new UISchemaBuilder()));
+        var request = new GetSingletonRequest(services.GetRequiredService<IQueryFactory>().CreateOptions("userInterface", (IEnumerable<QueryOption>)null));
+
+        await new UIRootProvider(LogManager.GetLogger(typeof(ReadingTests))).GetAsync(request);
+
+        Assert.IsType<userInterfaceRoot>(request.GetResponse().Item);
     }
 }
