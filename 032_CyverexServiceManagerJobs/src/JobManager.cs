@@ -149,7 +149,7 @@ namespace Cyverex.ServiceManager.Jobs
             this.CheckOperatingMode();
 
             // Update native job
-            var jobItem = await this.Traits.GetRuleAsync(jobId, new[] { nameof(scheduledRule.schedule).Camelize(), nameof(rule.disabled).Camelize() });
+            var jobItem = await this.Traits.GetRuleAsync(jobId, new[] { nameof(scheduledRule.schedule).Camelize(), nameof(rule.disabled).Camelize(), nameof(rule.priority).Camelize() });
 
             // A null schedule is passed for disabled jobs, so the recurring job is not scheduled
             // before it is removed below.

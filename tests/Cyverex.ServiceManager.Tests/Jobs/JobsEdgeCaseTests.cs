@@ -9,6 +9,7 @@ using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
 using Cyverex.ServiceManager.Provider.Contracts.Serialization;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
+using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.Schema;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
@@ -82,6 +83,37 @@ public class JobsEdgeCaseTests
 
         Assert.False(monitoring.IsNativeJobRunning(nativeId));
         await app.StopAsync();
+    }
+
+    [Fact]
+    public async Task UpdateJob_RegistersTheRecurringJobWithTheJobsPriority()
+    {
+        var stored = new job { name = "Backup", priority = rulePriority.low };
+        // the store loads only the properties asked for
+        var traits = FakeOf<IJobTraits>.Create((method, args) =>
+        {
+            if (method.Name != nameof(IJobTraits.GetRuleAsync))
+                return null;
+            var loaded = new job();
+            foreach (var name in ((string[])args[1]!).Where(stored.IsValueSet))
+                loaded.Set(name, stored.Get(name));
+            return Task.FromResult<rule>(loaded);
+        });
+        var priorities = new List<rulePriority>();
+        var recurringJobs = FakeOf<IRecurringJobs>.Create((method, args) =>
+        {
+            if (method.Name == nameof(IRecurringJobs.Update))
+                priorities.Add((rulePriority)args[3]!);
+            return null;
+        });
+        var manager = new JobManager(log4net.LogManager.GetLogger(typeof(JobsEdgeCaseTests)), traits, recurringJobs,
+            FakeOf<IJobDataService>.Create((_, _) => null), FakeOf<IBackgroundJobs>.Create((_, _) => null),
+            FakeOf<IJobMonitoring>.Create((_, _) => null), FakeOf<IJobArguments>.Create((_, _) => null), null,
+            FakeOf<IApplication>.Create((_, _) => null));
+
+        await manager.UpdateJobAsync("backup");
+
+        Assert.Equal(new[] { rulePriority.low }, priorities);
     }
 
     /// <summary>
