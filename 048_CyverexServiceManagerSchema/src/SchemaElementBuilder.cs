@@ -224,10 +224,11 @@ public class SchemaElementBuilder : ISchemaElementBuilder
 
         var edmType = new EdmComplexType(ns, complexType.name.Camelize(), baseType, complexType.isAbstract, complexType.isOpen);
 
-        PopulateTypeProperties(edmType, complexType.declaredStructuralProperties, loadedTypes);
-
-        // The type is cached only after its properties are populated.
+        // The type is cached before its properties are populated, so a property of this type, or of
+        // a template that refers back to it, finds it instead of building it again.
         AddSchemaType(edmType);
+
+        PopulateTypeProperties(edmType, complexType.declaredStructuralProperties, loadedTypes);
 
         return edmType;
     }

@@ -4,6 +4,7 @@ using Cyverex.ServiceManager.JsonScheme.Transformers;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
 using Microsoft.OData.Edm;
@@ -12,8 +13,8 @@ using Xunit;
 namespace Cyverex.ServiceManager.Tests.Schema;
 
 /// <summary>
-/// The schema and scheme builders on plain models: operation parameters, property paths and the
-/// grid's Add command.
+/// The schema and scheme builders on plain models: operation parameters, property paths, template
+/// types and the grid's Add command.
 /// </summary>
 public class SchemaEdgeCaseTests
 {
@@ -49,6 +50,23 @@ public class SchemaEdgeCaseTests
 
         Assert.Equal("size", schema.FindProperty("size")?.Name);
         Assert.Null(schema.FindProperty("name/size"));
+    }
+
+    // a template whose property is of its own type is built once, the property pointing back at it
+    [Fact]
+    public void TemplateType_WithAPropertyOfItsOwnType_IsBuilt()
+    {
+        var node = new structuredType
+        {
+            name = "treeNode",
+            declaredStructuralProperties = new[] { new structuralProperty { name = "parent", type = "cyverex.graph.treeNode" } },
+        };
+        var builder = new SchemaElementBuilder(Logger);
+
+        builder.BuildTemplateTypes(new[] { node });
+
+        var type = builder.GetTypeReference("cyverex.graph.treeNode")!.Definition;
+        Assert.Same(type, ((IEdmComplexType)type).FindProperty("parent")?.Type.Definition);
     }
 
     [Fact]
