@@ -422,12 +422,12 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
       var gridPath = SchemeParts.GetApiPath(schemePath);
       var selection = "*";
 
-      // With known columns, only the required structural properties are selected. With none, the
-      // select stays "*" so all fields are fetched.
+      // With known columns, the required structural properties and the column properties are
+      // selected. With none, the select stays "*" so all fields are fetched.
       if (columnsAnnotations.Any())
       {
         var selectProps = this.scheme.GetStructuralProps(edmEntityType).Where(p => WellknownProps.RequiredProperties.Contains(p));
-        selection = string.Join(",", selectProps);
+        selection = string.Join(",", selectProps.Concat(columnsAnnotations.Select(a => a.GetTargetPropName())));
       }
 
       gridPath += $"?$select={selection}";

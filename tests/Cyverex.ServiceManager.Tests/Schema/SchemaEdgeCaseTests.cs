@@ -1,12 +1,19 @@
+using Cyverex.ServiceManager.JsonScheme.Annotations.Content;
+using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts;
 using Cyverex.ServiceManager.JsonScheme.Annotations.Contracts.Actions;
 using Cyverex.ServiceManager.JsonScheme.Themes;
 using Cyverex.ServiceManager.JsonScheme.Transformers;
+using Cyverex.ServiceManager.Notifications.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Schema;
 using Cyverex.ServiceManager.Schema.Contracts;
+using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Schema;
+using Cyverex.ServiceManager.Tests.Provider;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.Edm;
 using Xunit;
 
@@ -14,7 +21,7 @@ namespace Cyverex.ServiceManager.Tests.Schema;
 
 /// <summary>
 /// The schema and scheme builders on plain models: operation parameters, property paths, template
-/// types and the grid's Add command.
+/// types, the grid's selected properties and its Add command.
 /// </summary>
 public class SchemaEdgeCaseTests
 {
@@ -67,6 +74,26 @@ public class SchemaEdgeCaseTests
 
         var type = builder.GetTypeReference("cyverex.graph.treeNode")!.Definition;
         Assert.Same(type, ((IEdmComplexType)type).FindProperty("parent")?.Type.Definition);
+    }
+
+    // the JSON scheme's grid asks for the data of the columns it shows
+    [Fact]
+    public async Task JsonGrid_SelectsTheColumnProperties()
+    {
+        var column = new effectiveAnnotation { target = "cyverex.graph.savedQuery/description" };
+        column.Set(ShortTerms.GridColumnPosition, 1);
+        var type = new effectiveAnnotation { target = "cyverex.graph.savedQuery" };
+        type.Set(ShortTerms.EnableQuickFilter, false);
+        var requests = FakeOf<IExternalRequestService>.Create((m, a) =>
+            m.Name == nameof(IExternalRequestService.ExecuteActionAsync) ? Task.FromResult<object>(new[] { column, type }) : null);
+        using var provider = QueryPipelineTests.BuildServices();
+        var service = new ContentAnnotationsService(requests, FakeOf<INavigationAnnotationsService>.Create((m, a) => Task.FromResult(false)),
+            provider.GetRequiredService<ISchema>(), provider.GetRequiredService<IQueryFactory>(), null!,
+            FakeOf<INotificationSources>.Create((m, a) => Array.Empty<NotificationSource>()));
+
+        var grid = (GridContentInfo)await service.GetAsync("savedQueries", false);
+
+        Assert.Contains("description", grid.DetailsListInfo.Url.Split("?$select=")[1].Split(','));
     }
 
     [Fact]
