@@ -198,8 +198,8 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
 
         private SearchCondition CreateFilterByNameCriteria(IEdmEntityType edmEntityType, IEnumerable<effectiveAnnotation> annotations)
         {
-            ConditionOperator conditionOperator = ConditionOperator.Contains;
-            // When the type declares contains-search support, Like is used instead of Contains.
+            ConditionOperator conditionOperator = ConditionOperator.StartsWith;
+            // When the type declares contains-search support, Contains is used instead of StartsWith.
             if (edmEntityType.GetPrimitiveTermValue<bool>(annotations, ShortTerms.SearchContainsSupported) == true)
             {
                 conditionOperator = ConditionOperator.Contains;

@@ -55,8 +55,8 @@ public class ClassSchemeTests
         return annotation;
     }
 
-    [Fact]
-    public async Task ClassGridScheme_IsServedAsJson()
+    // The managed tenant class's grid scheme, served over its effective annotations.
+    private static async Task<JToken> ClassGridSchemeAsync(effectiveAnnotation[] annotations)
     {
         var services = new ServiceCollection()
             .AddLogging()
@@ -69,13 +69,7 @@ public class ClassSchemeTests
             .AddSingleton(FakeOf<ICacheService>.Create(None))
             .AddSingleton(FakeOf<IExecutionContextService>.Create(None));
         // The class's effective annotations come through the external request service from the
-        // annotations store (SQL Server, not here): two columns of the managed tenant class.
-        var annotations = new[]
-        {
-            Column("cyverex.graph.managedTenant/name", 1),
-            Column("cyverex.graph.managedTenant/description", 2),
-            Column("cyverex.graph.managedTenant", null),
-        };
+        // annotations store (SQL Server, not here).
         var requests = FakeOf<IExternalRequestService>.Create((m, a) =>
             m.Name == nameof(IExternalRequestService.ExecuteActionAsync) ? Task.FromResult<object>(annotations)
             : m.Name == nameof(IExternalRequestService.GetAsync) ? Task.FromResult<GraphObject>(new serviceRoot { namespaces = new[] { new serviceNamespace { name = "configuration" } } })
@@ -88,7 +82,20 @@ public class ClassSchemeTests
 
         Assert.Equal(200, result.StatusCode);
         var json = JToken.Parse(JsonConvert.SerializeObject(result.Value, (JsonSerializerSettings)result.SerializerSettings));
-        var scheme = json["medium"]!;
+        return json["medium"]!;
+    }
+
+    [Fact]
+    public async Task ClassGridScheme_IsServedAsJson()
+    {
+        // two columns of the managed tenant class
+        var scheme = await ClassGridSchemeAsync(new[]
+        {
+            Column("cyverex.graph.managedTenant/name", 1),
+            Column("cyverex.graph.managedTenant/description", 2),
+            Column("cyverex.graph.managedTenant", null),
+        });
+
         Assert.Equal("ui-scheme#edm-grid", (string?)scheme["id"]);
         // the columns are the class's properties with a grid position, in that order
         var columns = scheme.SelectTokens("$..columns").Single();
@@ -97,5 +104,19 @@ public class ClassSchemeTests
         // and the grid reads the class's entity set through the service's route, selecting them
         Assert.Contains(scheme.SelectTokens("$..*").OfType<JValue>().Select(v => v.Value as string),
             v => v?.StartsWith("/v0/configuration/managedTenants?$select=") == true && v.Contains("name,description"));
+    }
+
+    // a class that does not declare contains-search support is searched by name prefix
+    [Fact]
+    public async Task ClassGridSearch_WithoutContainsSupport_MatchesTheStartOfTheName()
+    {
+        var name = Column("cyverex.graph.managedTenant/name", 1);
+        name.Set(ShortTerms.ANRSet, true);
+
+        var scheme = await ClassGridSchemeAsync(new[] { name, Column("cyverex.graph.managedTenant", null) });
+
+        var condition = scheme.SelectTokens("$..expressions[*]").Single();
+        Assert.Equal("name", (string?)condition["property"]);
+        Assert.Equal("startsWith", (string?)condition["operation"]);
     }
 }
