@@ -56,8 +56,8 @@ namespace Cyverex.ServiceManager.RiskAssessment
         {
             if (request.EntityType == riskAlertType)
             {
-                // The rule expansion added here is what lets PostGetAsync find threatDescription
-                // on the returned alert.
+                // The rule expansion added here is what lets PostSearchAsync find threatDescription
+                // on each returned alert.
                 PrepareReadRequest(request.Attributes);
             }
 
@@ -87,6 +87,26 @@ namespace Cyverex.ServiceManager.RiskAssessment
                     var description = obj.Get<GraphObject>("originatingAlertingRule")?.Get<string>("threatDescription");
                     obj.Set("threatDescription", description);
                 }
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public override Task PostSearchAsync(SearchRequest request)
+        {
+            if (request.EntityType == riskAlertType && request.Attributes.IsAllOrSelectedAnyOf("threatDescription"))
+            {
+                // Search results arrive in pages, so the description is copied on each page as it
+                // is read, as PostGetAsync does for a single alert.
+                request.SetPageReadHandler((page, _) =>
+                {
+                    foreach (var obj in page)
+                    {
+                        obj.Set("threatDescription", obj.Get<GraphObject>("originatingAlertingRule")?.Get<string>("threatDescription"));
+                    }
+
+                    return Task.CompletedTask;
+                });
             }
 
             return Task.CompletedTask;
