@@ -117,6 +117,16 @@ public class ForestRecoveryTests
         await client.CompleteCommandAsync("agent-1", new forestAgentCommandResult { id = queued.id, executionResult = executionResult.failure }, "127.0.0.1");
         Assert.Equal(executionResult.success, tasks.Values.Single().executionResult);
     }
+
+    [Fact]
+    public void AStepOfTheUninstallationStage_IsStoredApartFromOneOfTheInstallationStage()
+    {
+        using var services = Provider.QueryPipelineTests.BuildServices(new ServiceCollection().AddCommonServices(new ConfigurationBuilder().Build()));
+        var serializer = services.GetRequiredService<ServiceManager.Provider.Contracts.Serialization.IGraphSerializer>();
+
+        Assert.NotEqual(serializer.Serialize(new waitRecoveryStageActionConfig { recoveryStage = recoveryStage.installation }),
+            serializer.Serialize(new waitRecoveryStageActionConfig { recoveryStage = recoveryStage.uninstallation }));
+    }
 }
 
 /// <summary>

@@ -10,7 +10,7 @@ namespace Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup
         restorePreparation = 2,
         restore = 3,
         installation = 4,
-        uninstallation = 4,
+        uninstallation = 8,
         configuring = 5,
         availability = 6,
         finalization = 7,
