@@ -35,6 +35,17 @@ namespace Cyverex.ServiceManager.Storage
 
 		public async Task<LinkDefinition> CreateLinkDefinitionAsync(LinkDefinition definition, CommandScope? scope = null)
 		{
+			var insertRequest = commands.CreateInsertRequest();
+			insertRequest.AddParameter(LinkDefProps.Description, definition.Description);
+			insertRequest.AddParameter(LinkDefProps.Flags, definition.Flags);
+			insertRequest.AddParameter(LinkDefProps.LeftType, definition.LeftType);
+			insertRequest.AddParameter(LinkDefProps.Relation, definition.Relation);
+			insertRequest.AddParameter(LinkDefProps.RightType, definition.RightType);
+			insertRequest.AddParameter(LinkDefProps.UniqueId, definition.UniqueId);
+			insertRequest.AddParameter(LinkDefProps.BackLink, definition.BackLink);
+			insertRequest.AddParameter(LinkDefProps.RightKey, definition.RightKey);
+			insertRequest.AddParameter(LinkDefProps.LeftKey, definition.LeftKey);
+			insertRequest.AddParameter(LinkDefProps.LinkTable, definition.LinkTable);
 			var result = await insertRequest.ExecuteAsync("LinkDefinition", scope, false, LinkDefProps.Id);
 			// Copies the store-generated key back so the returned definition and the log line
 			// carry it.
@@ -45,6 +56,17 @@ namespace Cyverex.ServiceManager.Storage
 
 		public async Task UpdateLinkDefinitionAsync(LinkDefinition definition, CommandScope? scope = null)
 		{
+			var request = commands.CreateUpdateRequest();
+			request.AddParameter(LinkDefProps.Description, definition.Description);
+			request.AddParameter(LinkDefProps.Flags, definition.Flags);
+			request.AddParameter(LinkDefProps.LeftType, definition.LeftType);
+			request.AddParameter(LinkDefProps.Relation, definition.Relation);
+			request.AddParameter(LinkDefProps.RightType, definition.RightType);
+			request.AddParameter(LinkDefProps.UniqueId, definition.UniqueId);
+			request.AddParameter(LinkDefProps.BackLink, definition.BackLink);
+			request.AddParameter(LinkDefProps.RightKey, definition.RightKey);
+			request.AddParameter(LinkDefProps.LeftKey, definition.LeftKey);
+			request.AddParameter(LinkDefProps.LinkTable, definition.LinkTable);
 			var filter = new SimpleCommandCondition { Key = LinkDefProps.Id, KeyValue = definition.Id.ToString() };
 			await request.ExecuteAsync(new[] { filter }, "LinkDefinition", scope, null);
 			logger.Info($"Link definition updated {definition.Id}. {definition.LeftType} > {definition.Relation} > {definition.RightType} ({definition.Flags})");
