@@ -151,10 +151,10 @@ public partial class LinkBackupService : ILinkBackupService
                             setIds,
                             typeGroup.Key);
 
-                        // Ids are matched by GetId() against OriginalId values. Anything not found
+                        // Ids are matched by the stored states' original ids. Anything not found
                         // in the stored states is treated as missing and saved from the source
                         // object.
-                        var missingIds = setIds.Where(item => !existingStates.Any(a => a.GetId() == item))
+                        var missingIds = setIds.Where(item => !existingStates.Any(a => a.GetOriginalId().IsIdEqual(item)))
                             .ToArray();
 
                         if (missingIds.Any())

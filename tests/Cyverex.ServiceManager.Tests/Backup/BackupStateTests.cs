@@ -1,10 +1,15 @@
 using Cyverex.ServiceManager.Backup;
+using Cyverex.ServiceManager.Backup.Cache;
+using Cyverex.ServiceManager.Backup.Contracts;
+using Cyverex.ServiceManager.Common.Contracts.Dependency;
+using Cyverex.ServiceManager.Jobs.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Reader;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Constants;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.History;
+using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Tests.Provider;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
@@ -102,5 +107,38 @@ public class BackupStateTests
         Assert.Equal(2, written.Count);
         Assert.NotNull(written.Values.First());
         Assert.Single(written.Values.Distinct());
+    }
+
+    [Fact]
+    public async Task NewLinkToATargetAlreadyStored_LinksTheStoredStateWithoutSavingTheTargetAgain()
+    {
+        using var services = QueryPipelineTests.BuildServices(ActiveDirectoryChangeHandlerTests.ConfigurationAndAdModel(Logger));
+        var schema = services.GetRequiredService<ISchema>();
+        var jobContext = FakeOf<IJobContext>.Create((m, _) => m.Name is "get_JobInstanceId" or "get_JobId" ? Guid.NewGuid().ToString() : null);
+        var context = FakeOf<IJobActionContext>.Create((m, _) => m.Name == "get_JobContext" ? jobContext : null);
+        var checkpoints = FakeOf<ICheckpointService>.Create((m, _) => m.Name == nameof(ICheckpointService.GetPropsAsync) ? Task.FromResult(new CheckpointProps()) : null);
+        var setState = await new SnapshotState(Logger, schema, context, checkpoints)
+            .AddEntitySetAsync(new partition { name = "directory", entityType = "microsoft.ad.directoryObject" }, null, new checkpoint { managedSystemId = "s1" }, false);
+
+        // a stored group gains a member whose own state is stored already
+        setState.AllocateEntity("g1", Guid.NewGuid().ToString(), "microsoft.ad.directoryObject", false, "s1")
+            .AddNewLink("members", new CachedLinkItem("u1", "s1", "microsoft.ad.directoryObject"));
+        var stored = new GraphObject(new Dictionary<string, object> { ["id"] = Guid.NewGuid().ToString(), ["originalId"] = "u1" });
+        var lookedUp = new List<CachedLinkItem>();
+        var service = new LinkBackupService(null!,
+            FakeOf<ILinkService>.Create((m, _) => m.Name == nameof(ILinkService.CreateLinksAsync) ? Task.FromResult<IEnumerable<string>>(Array.Empty<string>()) : null),
+            null!, checkpoints, null!, null!, null!, null!, null!, null!,
+            FakeOf<IChunkReader>.Create((_, _) => Task.FromResult<IEnumerable<GraphObject>>(new[] { stored })),
+            FakeOf<IExternalLinks>.Create((_, a) =>
+            {
+                lookedUp.AddRange((IEnumerable<CachedLinkItem>)a[2]!);
+                return null;
+            }),
+            FakeOf<IFactory<ILazyEntity>>.Create((_, _) => FakeOf<ILazyEntity>.Create((_, _) => null)),
+            null!, null!, schema, Logger);
+
+        await service.ReadLinksAsync(context, setState, new LinkPropInfo { Property = "members" }, null!);
+
+        Assert.Empty(lookedUp);
     }
 }
