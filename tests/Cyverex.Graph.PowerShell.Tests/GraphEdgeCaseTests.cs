@@ -1,3 +1,5 @@
+using System.Net.Http.Headers;
+using Cyverex.Graph.Client.Http;
 using Cyverex.Graph.PowerShell.Model;
 using Xunit;
 
@@ -7,7 +9,8 @@ using Xunit;
 namespace Cyverex.Graph.PowerShell.Tests;
 
 /// <summary>
-/// Edge cases of the Graph module: a disconnect under -WhatIf, and a collection property that was never set.
+/// Edge cases of the Graph module: a disconnect under -WhatIf, a collection property that was never set, and a
+/// metadata read through a client the caller supplies.
 /// </summary>
 public sealed class GraphEdgeCaseTests : IDisposable
 {
@@ -32,5 +35,17 @@ public sealed class GraphEdgeCaseTests : IDisposable
     public void CollectionPropertyNeverSet_ReadsAsAnEmptyTypedArray()
     {
         Assert.Empty(new SchemaExtension().TargetTypes);
+    }
+
+    [Fact]
+    public async Task MetadataReadThroughASuppliedClient_KeepsTheClientsAcceptHeader()
+    {
+        using var client = new HttpClient();
+        client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+
+        var metadata = await HttpClientHelper.GetStringAsync(new Uri(_module.Service.BaseUrl + "graph/$metadata"), HttpClientBuilderFactory.GetWrapper(client));
+
+        Assert.Equal(LocalGraphService.Metadata, metadata);
+        Assert.Equal("application/json", Assert.Single(client.DefaultRequestHeaders.Accept).MediaType);
     }
 }

@@ -50,12 +50,13 @@ namespace Cyverex.Graph.Client.Http
                     requestMessage.RequestUri = request.FullUrl;
 
                     string lowerUrl = request.FullUrl.ToString();
-                    if (lowerUrl?.EndsWith("/$count", System.StringComparison.OrdinalIgnoreCase) == true ||
+                    if (httpClient.OwnsClient == false &&
+                        (lowerUrl?.EndsWith("/$count", System.StringComparison.OrdinalIgnoreCase) == true ||
                         lowerUrl?.IndexOf("/$value", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        lowerUrl?.EndsWith("/$metadata", System.StringComparison.OrdinalIgnoreCase) == true)
+                        lowerUrl?.EndsWith("/$metadata", System.StringComparison.OrdinalIgnoreCase) == true))
                     {
-                        // This clears the Accept header on a client that may be shared, so later
-                        // requests through it also lose the JSON Accept.
+                        // Only a client built for this request carries the builder's JSON Accept, and
+                        // only it is cleared; a client supplied by the caller is left as it is.
                         httpClient.NativeClient.DefaultRequestHeaders.Accept.Clear();
                     }
 
