@@ -365,12 +365,12 @@ namespace Cyverex.Graph.PowerShell.ObjectBuilders
             {
                 IEnumerable<object> coll = value as IEnumerable<object>;
 
-                // A null collection value reaches value.GetType() here, so callers must not pass
-                // null for a collection property.
-                if (!(value is IEnumerable<object>))
+                // A null collection value, which a policy allowing nulls passes on, leaves the
+                // property empty.
+                if (value != null && !(value is IEnumerable<object>))
                     throw new InvalidCastException(string.Format(Strings.ActualTypeIsNotEqualToExpectedError, value.GetType(), "IEnumerable<object>"));
 
-                foreach (var subValue in coll)
+                foreach (var subValue in coll ?? Enumerable.Empty<object>())
                 {
                     // Null elements are kept as null entries so positions in the collection are
                     // preserved.
