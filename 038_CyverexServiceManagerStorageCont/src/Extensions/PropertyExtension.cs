@@ -37,9 +37,10 @@ public static class PropertyExtension
             case EdmPrimitiveTypeKind.DateTimeOffset:
                 return "datetime2";
 
-            // No precision or scale is given, so SQL Server's default of decimal(18,0) applies.
+            // Precision and scale are given, so fractional digits are kept instead of SQL Server's
+            // default of decimal(18,0).
             case EdmPrimitiveTypeKind.Decimal:
-                return "decimal";
+                return "decimal(38,18)";
 
             case EdmPrimitiveTypeKind.Guid:
                 return "uniqueidentifier";

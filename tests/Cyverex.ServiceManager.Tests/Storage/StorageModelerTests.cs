@@ -3,6 +3,7 @@ using Cyverex.ServiceManager.Storage.Contracts;
 using Cyverex.ServiceManager.Storage.Contracts.SQL;
 using Cyverex.ServiceManager.Storage.Schema;
 using log4net;
+using Microsoft.OData.Edm;
 using Xunit;
 
 namespace Cyverex.ServiceManager.Tests.Storage;
@@ -103,5 +104,19 @@ public class StorageModelerTests
             "ALTER TABLE [ArchiveDatabases] ADD [disabled] bit NOT NULL DEFAULT (0)",
             "ALTER TABLE [ArchiveDatabases] ADD [description] nvarchar(max) NULL",
         }, executed);
+    }
+
+    [Fact]
+    public async Task DecimalProperty_NewTable_ColumnKeepsFractionalDigits()
+    {
+        var (factory, executed) = CreateFactory(400, 400, Array.Empty<string>(), Array.Empty<string>());
+        var modeler = factory.Create("Prices");
+        var amount = new EdmEntityType("cyverex.graph", "price").AddStructuralProperty("amount", EdmPrimitiveTypeKind.Decimal);
+
+        modeler.AddTable("Prices", TableTemplate.Raw, false).Add(amount);
+        await modeler.SaveAsync();
+
+        // A price such as 9.99 is stored with its cents, not rounded to 10.
+        Assert.Contains("[amount] decimal(38,18) NULL", executed[0]);
     }
 }
