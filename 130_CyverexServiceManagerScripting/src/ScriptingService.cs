@@ -222,9 +222,13 @@ namespace Cyverex.ServiceManager.Scripting
 
         private async Task<ScriptContext> GetContext(string contextId, GraphObject parameters)
         {
-            var context = await GetContext(contextId);
-            // The context is shared through the cache, so the parameters set here replace those of
-            // an earlier call with the same id, and null parameters clear them.
+            // The call gets its own copy of the context shared through the cache, so the parameters
+            // set here stay this call's while another call with the same id waits or runs.
+            var context = new ScriptContext();
+            foreach (var entry in await GetContext(contextId))
+            {
+                context[entry.Key] = entry.Value;
+            }
             context[ScriptConstants.Parameters] = parameters != null ? ShellObject.FromGraph(parameters).PSObject : null;
 
             return context;

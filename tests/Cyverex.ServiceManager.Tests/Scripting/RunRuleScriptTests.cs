@@ -34,7 +34,7 @@ public class RunRuleScriptTests
     };
 
     /// <summary>A local session as ShellSessionFactory opens it, less its execution policy setting, which fails off Windows.</summary>
-    private static IShellSession LocalSession(IServiceProvider services)
+    internal static IShellSession LocalSession(IServiceProvider services)
     {
         var host = new ShellHost(log4net.LogManager.GetLogger(typeof(RunRuleScriptTests)), new PSObject(new HostPrivateData { ServiceProvider = services }));
         var runspace = RunspaceFactory.CreateRunspace(host, InitialSessionState.CreateDefault());
