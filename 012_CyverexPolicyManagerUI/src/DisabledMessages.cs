@@ -325,10 +325,12 @@ namespace Cyverex.PolicyManagerUI
                                 try
                                 {
                                     var key = ParentVM.CommunicationManager.ExportKey(pwd);
-                                    // An empty or whitespace key writes no file, but the operation
-                                    // is still reported as successful.
+                                    // An empty or whitespace key writes no file and is reported as
+                                    // an error.
                                     if (!string.IsNullOrWhiteSpace(key))
                                         File.WriteAllText(filename, key, Encoding.UTF8);
+                                    else
+                                        error = "The exported key is empty.";
                                 }
                                 catch (Exception ex)
                                 {

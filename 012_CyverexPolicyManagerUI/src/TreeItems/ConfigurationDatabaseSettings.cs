@@ -162,19 +162,23 @@ namespace Cyverex.PolicyManagerUI.TreeItems
 
                                 try
                                 {
-                                    // No file is written when the server returns an empty key.
-                                    // That case still reports success, because error stays empty.
+                                    // No file is written when the server returns an empty key, as
+                                    // ExportKey does when the export fails; that is reported as an
+                                    // error.
                                     if (!string.IsNullOrWhiteSpace(result))
                                     {
                                         File.WriteAllText(filename, result, System.Text.Encoding.UTF8);
 
                                     }
+                                    else
+                                    {
+                                        error = "The exported key is empty.";
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
-                                    // Only write failures are caught. An exception from ExportKey
-                                    // itself faults the task; error then stays empty and the
-                                    // continuation still shows success.
+                                    // Only write failures are caught. ExportKey shows its own
+                                    // failures and returns an empty key.
                                     error = ex.Message;
                                 }
                             }).ContinueWith(x =>
