@@ -320,9 +320,7 @@ namespace Cyverex.ServiceManager.Retention
 
         public async Task<IEnumerable<retentionRule>> GetRulesAsync(string path)
         {
-            // The path argument is not used, so this returns the same rules as the parameterless
-            // overload.
-            return (await requestService.SearchAllAsync(GraphPath.RetentionRules)).Select(item => item.ToDerivedType<retentionRule>()).ToArray();
+            return (await requestService.QueryAllAsync(GraphPath.RetentionRules, $"{nameof(retentionRule.path)} eq '{UriHelper.EscapeValue(path)}'")).Select(item => item.ToDerivedType<retentionRule>()).ToArray();
         }
 
         public Task CompactStorageAsync()

@@ -67,6 +67,27 @@ public class RetentionTests
     }
 
     [Fact]
+    public async Task RulesOfOnePath_AreAskedOfTheStoreByThatPath()
+    {
+        var filters = new List<string?>();
+        var requests = FakeOf<IRequestService>.Create((m, a) =>
+        {
+            if (m.Name != nameof(IRequestService.SearchAsync))
+                return null;
+            filters.Add(((IEnumerable<QueryOption>?)a[2])?.OfType<FilterOption>().Single().Value);
+            var response = new SearchResponse();
+            response.SetResult(new CollectionSearchResultsEnumerator(Array.Empty<GraphObject>()));
+            return Task.FromResult(response);
+        });
+        var service = new RetentionService(Log, null!, FakeOf<IQueryFactory>.Create((_, _) => null), null!, null!, null!,
+            FakeOf<ILicenseCheck>.Create((_, _) => null), requests);
+
+        await service.GetRulesAsync(GraphPath.BackupSets);
+
+        Assert.Equal(new[] { "path eq 'recovery%2FbackupSets'" }, filters);
+    }
+
+    [Fact]
     public async Task CancelledRetentionJob_StopsInsteadOfReportingSuccess()
     {
         var retention = FakeOf<IRetentionService>.Create((m, a) => m.Name switch
