@@ -29,10 +29,10 @@ namespace Cyverex.ServiceManager.Alerting
         private readonly Guid actionRecordRuleChildrenId = new("FC215450-9680-4EEA-8813-366FFE8A6C61");
         private readonly Guid ruleRecordActionChildrenId = new("A4C6F567-354B-4C58-A9DF-68D98BBBCC0E");
         private readonly Guid ruleRecordRuleChildrenId = new("DADDC443-CE26-44B9-A9EC-13FF48108CC7");
-        private readonly Guid ruleRecordJobChildrenId = new("9A37358B-EB88-4939-8FBC-8D72B63BD29B");
+        private readonly Guid ruleRecordJobChildrenId = new("7FBE90F9-F623-43A7-97C0-45601290FE2F");
         /// <summary>
-        /// This holds the same value as ruleRecordJobChildrenId, so the JobHistory-to-RulesHistory
-        /// and RulesHistory-to-JobHistory transitive links share one UniqueId.
+        /// The JobHistory-to-RulesHistory link is the one stored under this value, so it keeps it and
+        /// the RulesHistory-to-JobHistory link has its own.
         /// </summary>
         private readonly Guid jobRecordRuleChildrenId = new("9A37358B-EB88-4939-8FBC-8D72B63BD29B");
         private readonly Guid notificationRuleChannelsId = new("E8DED1E3-7C09-4744-A7AE-6D1FFC685FBA");

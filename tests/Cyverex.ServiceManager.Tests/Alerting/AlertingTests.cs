@@ -244,4 +244,12 @@ public class AlertingTests
 
         Assert.Equal(2, starts);
     }
+
+    [Fact]
+    public void LinkDefinitions_EachRelationHasItsOwnUniqueId()
+    {
+        var definitions = new AlertLinkDefintionBuilder().GetDefinitions().ToList();
+
+        Assert.Equal(definitions.Count, definitions.Select(d => d.UniqueId).Distinct().Count());
+    }
 }
