@@ -85,8 +85,6 @@ public class AlertRuleMessages : IJobMessages
         }
         else if (jobResult.ExecutionResult == Schema.Contracts.Models.Jobs.executionResult.success)
         {
-            // This branch also attaches errors, taken the same way as in the error branch, so a
-            // successful run can carry per-action errors in its entry.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
                                                 host: null,
@@ -97,13 +95,13 @@ public class AlertRuleMessages : IJobMessages
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
-                                                errors: fatalError?.ToExecutionErrors() ?? jobContext.JobInstance?.GetJobInstanceErrors(),
+                                                errors: null,
                                                 messageArgs: new object[] { jobContext.Name });
         }
         else
         {
-            // Results other than error and success get an entry with the duration but no error
-            // list.
+            // Results other than error and success get an entry with the duration and the errors
+            // stored on the run record, as a run that finished with warnings.
             await messageLogger.LogMessageAsync(executionPath.Path,
                                                 jobContext.JobInstance,
                                                 host: null,
@@ -114,7 +112,7 @@ public class AlertRuleMessages : IJobMessages
                                                                                    "Alerting Rule ID", jobContext.JobId,
                                                                                    "Execution ID", jobContext.JobInstanceId,
                                                                                    "Duration", totalDuration),
-                                                errors: null,
+                                                errors: jobContext.JobInstance?.GetJobInstanceErrors(),
                                             messageArgs: new object[] { jobContext.Name });
         }
     }

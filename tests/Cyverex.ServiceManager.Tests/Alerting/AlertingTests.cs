@@ -1,5 +1,6 @@
 using Cyverex.ServiceManager.Alerting;
 using Cyverex.ServiceManager.Alerting.Contracts;
+using Cyverex.ServiceManager.Alerting.Jobs;
 using Cyverex.ServiceManager.Cache.Contracts;
 using Cyverex.ServiceManager.Common.Contracts.Dependency;
 using Cyverex.ServiceManager.Common.Contracts.Exceptions;
@@ -16,6 +17,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Alerting;
+using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Scripting.Contracts;
 using Cyverex.ServiceManager.Service.Contracts;
 using Cyverex.ServiceManager.Tests.Scripting;
@@ -251,5 +253,34 @@ public class AlertingTests
         var definitions = new AlertLinkDefintionBuilder().GetDefinitions().ToList();
 
         Assert.Equal(definitions.Count, definitions.Select(d => d.UniqueId).Distinct().Count());
+    }
+
+    [Fact]
+    public async Task RuleRunStop_SuccessIsLoggedCleanAndWarningsWithTheRunErrors()
+    {
+        var logged = new List<(EventLogId Id, executionError[]? Errors)>();
+        var messages = new AlertRuleMessages(Log, FakeOf<IMessageLogger>.Create((m, a) =>
+        {
+            if (m.Name == nameof(IMessageLogger.LogMessageAsync))
+                logged.Add(((EventLogId)a[4]!, (executionError[]?)a[6]));
+            return null;
+        }));
+        var error = new executionError { message = "mail connector unreachable" };
+        var run = new executionRecord();
+        run.Set("actionResults", new actionResult[] { new commonActionResult { errors = new[] { error } } });
+        var job = FakeOf<IJobContext>.Create((m, _) => m.Name switch
+        {
+            "get_JobInstance" => run,
+            "get_JobInstanceId" => Guid.NewGuid().ToString(),
+            _ => null,
+        });
+        IJobExecutionResult Result(executionResult result) => FakeOf<IJobExecutionResult>.Create((m, _) => m.Name == "get_ExecutionResult" ? result : null);
+
+        await messages.LogJobStopAsync(job, Result(executionResult.success));
+        await messages.LogJobStopAsync(job, Result(executionResult.warning));
+
+        Assert.Equal(new[] { EventLogId.AlertingRuleCompletedSuccessfully, EventLogId.AlertingRuleCompletedWithWarnings }, logged.Select(l => l.Id));
+        Assert.Null(logged[0].Errors);
+        Assert.Equal(new[] { error }, logged[1].Errors);
     }
 }
