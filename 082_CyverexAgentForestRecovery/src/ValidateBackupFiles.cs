@@ -162,7 +162,7 @@ namespace Cyverex.Agent.ForestRecovery
 					CancellationToken.ThrowIfCancellationRequested();
 
 					// Entries with a zero CRC or no path are not verified. A file whose CRC cannot
-					// be computed is logged but not added to errors.
+					// be computed, because it is missing or unreadable, is reported as not found.
 					if (file.Crc32 != 0 && file.Path != null)
 					{
 						_log.Debug(file.Path ?? "");
@@ -179,6 +179,12 @@ namespace Cyverex.Agent.ForestRecovery
 								context.Report(string.Format(Resources.Messages.WrongCRC32, file.Path, file.Crc32, crc32), Severity.Debug);
 								errors.Add(error);
 							}
+						}
+						else
+						{
+							var error = string.Format(Errors.FileNotFoundInBackup, file.Path);
+							context.Report(error, Severity.Error);
+							errors.Add(error);
 						}
 					}
 				}
