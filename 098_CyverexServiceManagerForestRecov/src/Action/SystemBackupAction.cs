@@ -190,10 +190,12 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             };
 
             // The result fails when no location was tried at all (the list held only REST API
-            // locations) or when any attempt failed. Otherwise any warning downgrades it to
-            // warning. Each entry reaching this point has a non-null ActionResult, because an
-            // exception during ExecuteCommandAsync is rethrown above.
-            if (backupResults.Any() == false || backupResults.Any(r => r.ActionResult.executionResult == executionResult.failure))
+            // locations), when the location whose backup was registered failed, or, with no backup
+            // registered, when any attempt failed. A failed location that a later one backed up
+            // for does not fail the step. Otherwise any warning downgrades it to warning. Each
+            // entry reaching this point has a non-null ActionResult, because an exception during
+            // ExecuteCommandAsync is rethrown above.
+            if (backupResults.Any() == false || backupResults.Any(r => r.ActionResult.executionResult == executionResult.failure && (succeededBackup == null || r == succeededBackup)))
             {
                 actionResults.executionResult = executionResult.failure;
             }

@@ -2,11 +2,13 @@ using Cyverex.ServiceManager.Cloud;
 using Cyverex.ServiceManager.ForestRecovery.Action;
 using Cyverex.ServiceManager.ForestRecovery.Contracts;
 using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Logging.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Extensions;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
+using Cyverex.ServiceManager.Schema.Contracts.Models.ForestRecovery;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
 using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
@@ -129,5 +131,57 @@ public class ForestRecoveryStepTests
 
         Assert.Contains(lines, l => l.Contains("corp.example"));
         Assert.DoesNotContain(lines, l => l.Contains("Adm1n-pass") || l.Contains("Dsrm-pass"));
+    }
+
+    [Fact]
+    public async Task SystemBackup_WhenTheFirstLocationFailsAndTheNextOneBacksUp_SucceedsAndUploadsFromTheNextOne()
+    {
+        var local = new backupLocation { storageId = "storage-1", path = @"D:\Backups" };
+        var share = new backupLocation { storageId = "storage-2", path = @"\\backup01\dc" };
+        var config = new systemBackupActionConfig
+        {
+            name = "Back up dc01",
+            managedHost = new softLink { id = "host-1", objectName = "dc01", objectPath = "hosts/host-1" },
+            locations = new[] { local, share }
+        };
+        var upload = new uploadBackupActionConfig();
+        var requests = FakeOf<IRequestService>.Create((m, a) => m.Name switch
+        {
+            nameof(IRequestService.TryGetAsync) when m.ReturnType == typeof(Task<agent>) => Task.FromResult(new agent { id = "agent-1" }),
+            nameof(IRequestService.GetAsync) when m.ReturnType == typeof(Task<domainControllersBackupJob>) => Task.FromResult(new domainControllersBackupJob()),
+            nameof(IRequestService.ExecuteActionAsync) => Task.FromResult<object>(new backupSet { id = "backup-1", name = "dc01 backup", size = 1024 }),
+            _ => null
+        });
+        // the agent cannot write to the local disk, and backs up to the share
+        var agentTasks = FakeOf<IAgentTaskService>.Create((m, a) => m.Name != nameof(IAgentTaskService.ExecuteCommandAsync) ? null
+            : Task.FromResult(((backupCommand)a[^1]!).backupPath == local.path
+                ? new agentActionResult { executionResult = executionResult.failure, errors = new[] { new executionError { message = "Access denied" } } }
+                : new agentActionResult { executionResult = executionResult.success, commandResult = new backupCommandResult { backupSet = new backupSetMetadata() } }));
+        var target = new GraphObject();
+        target.Set("jobId", "job-1");
+        var jobContext = FakeOf<IJobContext>.Create((m, a) => m.Name switch
+        {
+            "get_TargetObject" => target,
+            "get_ActionConfigs" => new actionConfig[] { config, upload },
+            _ => null
+        });
+        var messages = FakeOf<IActionMessages>.Create((m, a) => null);
+        var context = FakeOf<IJobActionContext>.Create((m, a) => m.Name switch
+        {
+            nameof(IJobActionContext.GetConfig) => config,
+            "get_JobContext" => jobContext,
+            "get_Messages" => messages,
+            "get_CancellationToken" => CancellationToken.None,
+            _ => null
+        });
+        var action = new SystemBackupAction(LogManager.GetLogger(typeof(ForestRecoveryStepTests)), requests, agentTasks,
+            FakeOf<ILocalStorageRetentionService>.Create((m, a) => null), null!, null!);
+
+        var result = await action.ExecuteAsync(context);
+
+        Assert.Equal(executionResult.success, result.executionResult);
+        Assert.Equal("backup-1", upload.backupId);
+        Assert.Same(share, upload.sourceLocation);
+        Assert.Equal(new[] { local }, upload.targetLocations);
     }
 }
