@@ -476,10 +476,9 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                         {
                             // does not contain in settings
                             controllerRecoveryMethod method = controllerRecoveryMethod.promoteADFromBackup;
-                            // Here the clean-OS role is given only when both the newly created
-                            // settings and the existing settings already hold a clean-OS DC for
-                            // the domain.
-                            if (FindCleanOsSettings(created, domain.Name) != null && FindCleanOsSettings(existingSettings, domain.Name) != null) //check for clean os
+                            // Here the clean-OS role is given only when neither the newly created
+                            // settings nor the existing settings hold a clean-OS DC for the domain.
+                            if (FindCleanOsSettings(created, domain.Name) == null && FindCleanOsSettings(existingSettings, domain.Name) == null) //check for clean os
                             {
                                 method = controllerRecoveryMethod.restoreToCleanOS;
                             }

@@ -16,6 +16,7 @@ using Cyverex.ServiceManager.Schema.Contracts.Models.Agents;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Configuration;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs.Backup;
+using Cyverex.ServiceManager.Schema.Contracts.Models.StorageManagement;
 using Cyverex.ServiceManager.Tests.Storage;
 using log4net;
 using Microsoft.Extensions.Configuration;
@@ -220,6 +221,73 @@ public class ForestPlanTemplateTests
         Assert.Same(storages, hostJob.actions.OfType<accessStoragesActionConfig>().Single().storages);
         Assert.Same(storages, hostJob.actions.OfType<localStorageRetentionActionConfig>().Single().storages);
         Assert.All(hostJob.actions.OfType<agentActionConfig>(), a => Assert.Equal("host-1", a.managedHost.id));
+    }
+}
+
+/// <summary>
+/// Backups added to a forest's recovery plan: each domain gets one controller restored to a clean OS, from its
+/// best backup, and every other controller of the domain, with a backup or discovered, is promoted next to it.
+/// </summary>
+public class RecoveryPlanSettingsTests
+{
+    private static backupSet Backup(string host, string domain, bool dns = false) =>
+        new backupSet { id = "backups/" + host, hostName = host, domainName = domain, forestName = "corp.example", isDNS = dns };
+
+    private static DomainController Controller(string name, string domain) => new DomainController { Name = name, DomainName = domain };
+
+    /// <summary>Adds the backups to a plan that holds the existing settings; returns the settings created, in order.</summary>
+    private static async Task<List<(string, controllerRecoveryMethod)>> AddAsync(forestRecoveryDCSettings[] existing, backupSet[] backups,
+        planPopulationMethod discovery, params Domain[] domains)
+    {
+        var created = new List<(string, controllerRecoveryMethod)>();
+        var requests = FakeOf<IRequestService>.Create((m, a) => m.Name switch
+        {
+            nameof(IRequestService.GetAsync) => Task.FromResult(new forestRecoveryJob { id = "plan-1" }),
+            nameof(IRequestService.TryGetAsync) => Task.FromResult(backups.Single(b => b.id == (string?)a[0])),
+            nameof(IRequestService.SearchAllAsync) => Task.FromResult(existing.ToList()),
+            _ => null
+        });
+        var metadata = FakeOf<IBackupMetadata>.Create((m, a) => m.Name switch
+        {
+            nameof(IBackupMetadata.GetForestInfoAsync) => Task.FromResult(new Forest { Name = "corp.example", Domains = domains }),
+            nameof(IBackupMetadata.GetControllerInfo) => Controller(((backupSet)a[0]!).hostName, ((backupSet)a[0]!).domainName),
+            _ => null
+        });
+        var controllers = FakeOf<IDomainControllerService>.Create((m, a) =>
+        {
+            if (m.Name == nameof(IDomainControllerService.GetPlanControllerSettingsAsync))
+            {
+                return Task.FromResult<IEnumerable<forestRecoveryDCSettings>>(Array.Empty<forestRecoveryDCSettings>());
+            }
+            if (m.Name != nameof(IDomainControllerService.CreateForestRecoverySettingsAsync))
+            {
+                return null;
+            }
+            var (dc, method) = ((DomainController)a[0]!, (controllerRecoveryMethod)a[1]!);
+            created.Add((dc.Name, method));
+            return Task.FromResult(new forestRecoveryDCSettings { name = dc.Name, domainName = dc.DomainName, recoveryMethod = method });
+        });
+        var service = new ServiceManager.ForestRecovery.ForestJobsService(LogManager.GetLogger(typeof(RecoveryPlanSettingsTests)), metadata, null!,
+            controllers, requests, null!, null!, null!, null!, null!);
+
+        await service.AddForestSettingsAsync("plan-1", backups.Select(b => new softLink { objectPath = b.id }), discovery);
+        return created;
+    }
+
+    [Fact]
+    public async Task DiscoveredControllers_OfADomainWithoutACleanOSController_GetOne_AndADomainWithOneGetsNoSecond()
+    {
+        var cleanOs = new forestRecoveryDCSettings { name = "dc01", domainName = "corp.example", recoveryMethod = controllerRecoveryMethod.restoreToCleanOS };
+
+        var created = await AddAsync(new[] { cleanOs }, new[] { Backup("dc02", "corp.example") }, planPopulationMethod.allControllers,
+            new Domain("corp.example", true) { Controllers = new[] { Controller("dc01", "corp.example"), Controller("dc02", "corp.example"), Controller("dc03", "corp.example") } },
+            new Domain("emea.corp.example", false) { Controllers = new[] { Controller("dc10", "emea.corp.example"), Controller("dc11", "emea.corp.example") } });
+
+        Assert.Equal(new[]
+        {
+            ("dc02", controllerRecoveryMethod.promoteADFromBackup), ("dc03", controllerRecoveryMethod.promoteADFromBackup),
+            ("dc10", controllerRecoveryMethod.restoreToCleanOS), ("dc11", controllerRecoveryMethod.promoteADFromBackup)
+        }, created);
     }
 }
 
