@@ -436,9 +436,9 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
                         continue;
                     }
 
-                    // In this branch the backup passed in is not the current one. The clean-OS
-                    // backup for the whole domain is created instead, and later backups in the
-                    // loop take the else branch.
+                    // The clean-OS DC is created from the domain's best backup, which need not be
+                    // the current one. The current backup is then promoted unless it is the
+                    // clean-OS one, and later backups in the loop are promoted.
                     if (cleanOsSettings == null) // When plan does not have cleanOS for the domain
                     {
                         var controllerCleanOsBackup =
@@ -449,7 +449,7 @@ public class ForestJobsService : IForestJobsService, IInitializationTask
 
                         created.Add(cleanOsSettings);
                     }
-                    else
+                    if (cleanOsSettings.name != backup.hostName)
                     {
                         created.Add(await CreateForestSettingAsync(backup, backupMetadata.GetControllerInfo(backup),
                             controllerRecoveryMethod.promoteADFromBackup, job));

@@ -275,6 +275,15 @@ public class RecoveryPlanSettingsTests
     }
 
     [Fact]
+    public async Task BackupsOfANewDomain_RestoreTheBestOneToACleanOS_AndPromoteEachOtherOnce()
+    {
+        var created = await AddAsync(Array.Empty<forestRecoveryDCSettings>(),
+            new[] { Backup("dc01", "corp.example"), Backup("dc02", "corp.example", dns: true) }, planPopulationMethod.selectedBackups);
+
+        Assert.Equal(new[] { ("dc02", controllerRecoveryMethod.restoreToCleanOS), ("dc01", controllerRecoveryMethod.promoteADFromBackup) }, created);
+    }
+
+    [Fact]
     public async Task DiscoveredControllers_OfADomainWithoutACleanOSController_GetOne_AndADomainWithOneGetsNoSecond()
     {
         var cleanOs = new forestRecoveryDCSettings { name = "dc01", domainName = "corp.example", recoveryMethod = controllerRecoveryMethod.restoreToCleanOS };
