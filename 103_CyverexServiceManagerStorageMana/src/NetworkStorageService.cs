@@ -283,7 +283,7 @@ public class NetworkStorageService : INetworkStorageService
 
             // persisted is read silently and may be null, in which case this line throws.
             var client = await GetStorageClientAsync(persisted.Storage, credential);
-            await ValidateMediaStorageAsync(client, location, false);
+            await ValidateMediaStorageAsync(client, location, false, update.Path.LastKey);
             storage.Set(nameof(networkStorage.location), location);
         }
     }
@@ -640,10 +640,11 @@ public class NetworkStorageService : INetworkStorageService
         return serverName;
     }
 
-    private async Task<storageMetadata> ValidateMediaStorageAsync(IStorageClient client, string storagePath, bool attach = false)
+    private async Task<storageMetadata> ValidateMediaStorageAsync(IStorageClient client, string storagePath, bool attach = false, string storageId = null)
     {
+        // A folder whose metadata names the storage being validated is its own, not busy.
         var meta = await ReadStorageMetadataAsync(client, storagePath);
-        if (meta != null && !attach)
+        if (meta != null && !attach && !meta.id.IsIdEqual(storageId))
         {
             throw new ConflictException(string.Format(Errors.StorageMgmt_StorageFolderBusy, meta.name));
         }
