@@ -1,6 +1,8 @@
 using Cyverex.ServiceManager.Office365.Exchange;
 using Cyverex.ServiceManager.Office365.Teams;
 using Cyverex.ServiceManager.PowerShell.Contracts;
+using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
+using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Tests.Storage;
 using Flurl.Http;
 using Flurl.Http.Testing;
@@ -36,6 +38,16 @@ public class Office365EdgeCaseTests
 
         Assert.Same(mailbox, Assert.Single(result));
         Assert.Equal("Get-Mailbox", Assert.Single(Assert.Single(runs)).Command);
+    }
+
+    [Fact]
+    public async Task AzureSearchResults_ReadPageByPage_GiveEachItemOnce()
+    {
+        var items = new[] { "a", "b", "c", "d", "e" }.Select(n => new GraphObject(new Dictionary<string, object> { ["name"] = n })).ToArray();
+
+        var read = await new SearchResultReader(new AzureSearchEnumerator(items, 0, 2)).ToListAsync(10);
+
+        Assert.Equal(new[] { "a", "b", "c", "d", "e" }, read.Select(n => n.Get<string>("name")));
     }
 
     [Fact]

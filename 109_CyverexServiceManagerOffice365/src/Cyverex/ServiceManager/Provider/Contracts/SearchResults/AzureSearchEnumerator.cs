@@ -73,7 +73,10 @@ namespace Cyverex.ServiceManager.Provider.Contracts.SearchResults
                 innerEnumerator = page.GetEnumerator();
             }
             else
+            {
                 InitPage(skipped);
+                innerEnumerator = page.GetEnumerator();
+            }
 
             return Task.FromResult(page);
         }
@@ -104,8 +107,8 @@ namespace Cyverex.ServiceManager.Provider.Contracts.SearchResults
             else
                 nextLink = null;
             
-            // A fresh page must be enumerated anew; ReadPageAsync reassigns the enumerator on the
-            // first read only.
+            // A fresh page must be enumerated anew; ReadPageAsync assigns the enumerator of each
+            // page it reads.
             innerEnumerator = null;
             page = list;
         }
