@@ -67,7 +67,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
             HandleSelection(request);
 
             // A read or create that produced no entity has nothing to resolve.
-            if (request.GetResponse()?.Item != null)
+            if (request.EntityType.IsEqualOrDerivedFrom(grantType) && request.GetResponse()?.Item != null)
             {
                 await SetNameAsync(
                     request.GetResponse()!.Item!,
@@ -82,7 +82,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
         public override async Task PostCreateAsync(
             CreateRequest request)
         {
-            if (request.GetResponse()?.Item != null)
+            if (request.EntityType.IsEqualOrDerivedFrom(grantType) && request.GetResponse()?.Item != null)
             {
                 await SetNameAsync(
                     request.GetResponse()!.Item!,
@@ -154,17 +154,19 @@ namespace Cyverex.ServiceManager.Office365.Policies
 
             // The client, principal and resource are resolved one after another. Each call fills
             // the cache for its ID, and a null ID is skipped inside the call.
-            await GetIdentityNameAsync(
+            var clientName = await GetIdentityNameAsync(
                 clientId,
                 tenantId);
 
-            await GetIdentityNameAsync(
+            var principalName = await GetIdentityNameAsync(
                 principalId,
                 tenantId);
 
-            await GetIdentityNameAsync(
+            var resourceName = await GetIdentityNameAsync(
                 resourceId,
                 tenantId);
+
+            entity.Set("objectName", string.Join(" | ", $"Client: {clientName}", $"Principal: {principalName}", $"Resource: {resourceName}"));
         }
 
         private void HandleSelection(ReadRequest request)
