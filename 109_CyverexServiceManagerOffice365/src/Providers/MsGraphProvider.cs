@@ -342,7 +342,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
                         .ConfigureAwait(false);
                     var path = pathTranslator.Translate(request.Path);
                     var queryOptions = BuildOptions(request.QueryOptions);
-                    var graphQueryOptions = queryOptions as QueryOption[] ?? queryOptions.ToArray();
+                    var graphQueryOptions = queryOptions as QueryOption[] ?? queryOptions?.ToArray();
                     var headers = request.Context?.CustomOptions;
 
                     var native = await client.GetEntityAsync<JObject>(path.ToString(true), graphQueryOptions, headers,
@@ -428,7 +428,7 @@ namespace Cyverex.ServiceManager.Office365.Providers
                 var client = await GetTenantClientAsync(tenantId, request.GetRequestTimeout()).ConfigureAwait(false);
                 var path = pathTranslator.Translate(request.Path);
                 var queryOptions = BuildOptions(request.QueryOptions);
-                var graphQueryOptions = queryOptions as QueryOption[] ?? queryOptions.ToArray();
+                var graphQueryOptions = queryOptions as QueryOption[] ?? queryOptions?.ToArray();
                 var headers = request.Context?.CustomOptions;
                 var native = await client.GetEntitiesAsync<JObject>(path.ToString(true), graphQueryOptions, headers,
                     request.CancellationToken).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using Cyverex.ServiceManager.Office365.Contracts.Models;
+using Cyverex.ServiceManager.Office365.Providers;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Query;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
@@ -97,5 +98,20 @@ public sealed class MsGraphProviderTests : IDisposable
         Assert.Equal(new[] { "$filter=startswith(displayName,'A')", "$select=id,displayName" }, query.Skip(1).Order());
         Assert.Equal(("POST", "/v1.0/users", "Bearer token-for-t1"), (calls[1].Method, calls[1].PathAndQuery, calls[1].Authorization));
         Assert.Equal("Ann Lee", (string)JObject.Parse(calls[1].Body)["displayName"]);
+    }
+
+    [Fact]
+    public async Task UserList_WhoseOptionsBuildToNothing_GoesToGraphWithoutOptions()
+    {
+        var options = services.GetRequiredService<IQueryFactory>().CreateOptions("msGraph/tenants('t1')/users", Array.Empty<QueryOption>());
+        var search = new SearchRequest(FakeOf<IQueryOptions>.Create((m, a) => m.Name == nameof(IQueryOptions.Build) ? null : m.Invoke(options, a)));
+
+        await services.GetServices<IGraphProvider>().OfType<MsGraphProvider>().Single().SearchAsync(search);
+
+        var users = new List<GraphObject>();
+        for (var items = search.GetResponse()!.Items; await items.MoveNextAsync();)
+            users.Add(items.Current);
+        Assert.Equal(new[] { "u-1", "u-2" }, users.Select(u => u.Get<string>("id")));
+        Assert.Equal("/v1.0/users", host.Received.Single(r => !r.PathAndQuery.EndsWith("$metadata")).PathAndQuery);
     }
 }
