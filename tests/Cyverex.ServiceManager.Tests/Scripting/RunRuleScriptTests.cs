@@ -14,6 +14,7 @@ using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Jobs;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Scripting;
+using Cyverex.ServiceManager.Scripting.Contracts;
 using Cyverex.ServiceManager.Scripting.Extensions;
 using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Cyverex.ServiceManager.Tests.Storage;
@@ -33,8 +34,27 @@ public class RunRuleScriptTests
         body = "function Run-Action($ActionContext) { Set-ActionResult Warning -Stop:($ActionContext.JobContext.JobId -eq 'job-1') }",
     };
 
+    /// <summary>The scripting services as the service adds them, each session a local one.</summary>
+    internal static IServiceProvider LocalScripting(IRequestService requests, Action<ScriptingOptions>? options = null)
+    {
+        var services = new ServiceCollection()
+            .AddSingleton(log4net.LogManager.GetLogger(typeof(RunRuleScriptTests)))
+            .AddSingleton(requests)
+            .AddSingleton(FakeOf<ISchema>.Create((_, _) => null))
+            .AddSingleton(FakeOf<IPerfCounterService>.Create((_, _) => null))
+            .AddInjectionServices()
+            .AddCacheServices(new ConfigurationBuilder().Build())
+            .AddPowerShellServices(new ConfigurationBuilder().Build())
+            .AddScriptingServices();
+        if (options != null)
+            services.Configure(options);
+        IServiceProvider? provider = null;
+        services.AddSingleton(FakeOf<IShellSessionFactory>.Create((m, a) => m.Name == nameof(IShellSessionFactory.CreateAsync) && a.Length == 1 ? Task.FromResult(LocalSession(provider!)) : null));
+        return provider = services.BuildServiceProvider();
+    }
+
     /// <summary>A local session as ShellSessionFactory opens it, less its execution policy setting, which fails off Windows.</summary>
-    internal static IShellSession LocalSession(IServiceProvider services)
+    private static IShellSession LocalSession(IServiceProvider services)
     {
         var host = new ShellHost(log4net.LogManager.GetLogger(typeof(RunRuleScriptTests)), new PSObject(new HostPrivateData { ServiceProvider = services }));
         var runspace = RunspaceFactory.CreateRunspace(host, InitialSessionState.CreateDefault());
@@ -76,18 +96,7 @@ public class RunRuleScriptTests
             (nameof(IRequestService.GetAsync), "scripts('rule')") => Answer(m, Rule),
             _ => null,
         });
-        var services = new ServiceCollection()
-            .AddSingleton(log4net.LogManager.GetLogger(typeof(RunRuleScriptTests)))
-            .AddSingleton(requests)
-            .AddSingleton(FakeOf<ISchema>.Create((_, _) => null))
-            .AddSingleton(FakeOf<IPerfCounterService>.Create((_, _) => null))
-            .AddInjectionServices()
-            .AddCacheServices(new ConfigurationBuilder().Build())
-            .AddPowerShellServices(new ConfigurationBuilder().Build())
-            .AddScriptingServices();
-        IServiceProvider? provider = null;
-        services.AddSingleton(FakeOf<IShellSessionFactory>.Create((m, a) => m.Name == nameof(IShellSessionFactory.CreateAsync) && a.Length == 1 ? Task.FromResult(LocalSession(provider!)) : null));
-        provider = services.BuildServiceProvider();
+        var provider = LocalScripting(requests);
 
         var action = provider.GetRequiredService<IFactory<IJobAction>>().GetInstance("cyverex.graph.runRuleScriptActionConfig");
         var config = new runRuleScriptActionConfig { name = "run script", script = new softLink { objectPath = "scripts('rule')" } };

@@ -1,16 +1,8 @@
-using Cyverex.ServiceManager.Cache.Extensions;
-using Cyverex.ServiceManager.Common.Extensions;
-using Cyverex.ServiceManager.PowerShell;
-using Cyverex.ServiceManager.PowerShell.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
-using Cyverex.ServiceManager.Schema.Contracts;
 using Cyverex.ServiceManager.Schema.Contracts.Models;
 using Cyverex.ServiceManager.Schema.Contracts.Models.Scripting;
 using Cyverex.ServiceManager.Scripting.Contracts;
-using Cyverex.ServiceManager.Scripting.Extensions;
-using Cyverex.ServiceManager.Statistics.Contracts.Services;
 using Cyverex.ServiceManager.Tests.Storage;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -31,19 +23,7 @@ public class ScriptContextTests
     [Fact]
     public async Task Data_source_calls_of_one_rule_waiting_for_the_session_run_with_their_own_parameters()
     {
-        var services = new ServiceCollection()
-            .AddSingleton(log4net.LogManager.GetLogger(typeof(ScriptContextTests)))
-            .AddSingleton(FakeOf<IRequestService>.Create((_, _) => null))
-            .AddSingleton(FakeOf<ISchema>.Create((_, _) => null))
-            .AddSingleton(FakeOf<IPerfCounterService>.Create((_, _) => null))
-            .AddInjectionServices()
-            .AddCacheServices(new ConfigurationBuilder().Build())
-            .AddPowerShellServices(new ConfigurationBuilder().Build())
-            .AddScriptingServices()
-            .Configure<ScriptingOptions>(o => o.MaxCapacity = 1);
-        IServiceProvider? provider = null;
-        services.AddSingleton(FakeOf<IShellSessionFactory>.Create((m, a) => m.Name == nameof(IShellSessionFactory.CreateAsync) && a.Length == 1 ? Task.FromResult(RunRuleScriptTests.LocalSession(provider!)) : null));
-        provider = services.BuildServiceProvider();
+        var provider = RunRuleScriptTests.LocalScripting(FakeOf<IRequestService>.Create((_, _) => null), o => o.MaxCapacity = 1);
         var scripting = provider.GetRequiredService<IScriptingService>();
 
         Task<IEnumerable<GraphObject>> first, second;
