@@ -49,13 +49,12 @@ namespace Cyverex.ServiceManager.Statistics
         }
 
         /// <summary>
-        /// True only when settings are loaded and enabled and the severity is strictly above the
-        /// configured level; the configured level itself is not enabled.
+        /// True only when settings are loaded and enabled and the severity is at or above the
+        /// configured level.
         /// </summary>
         public bool IsLevelEnabled(severity severity)
         {
-            return settings != null && !settings.disabled && settings.severity != severity
-                && severity >= settings.severity;
+            return settings != null && !settings.disabled && severity >= settings.severity;
         }
 
         /// <summary>

@@ -170,6 +170,19 @@ public class StatisticsEdgeCaseTests
     }
 
     [Fact]
+    public async Task PerformanceCounters_AtTheConfiguredLevel_AreCollected()
+    {
+        var requests = FakeOf<IRequestService>.Create((method, _) => method.Name == nameof(IRequestService.TryGetAsync)
+            ? Task.FromResult(Row(("disabled", false), ("severity", severity.informational)))
+            : null);
+        var settings = new PerfCounterSettingsService(requests, Log);
+        await settings.ReconfigureAsync();
+        var counters = new PerfCounterService(FakeOf<IExecutionContextService>.Create((_, _) => null), settings, requests, Log);
+
+        Assert.IsNotType<NullPerfCounter>(counters.CreateClientCounter("127.0.0.1", "v0/users", requestType.get));
+    }
+
+    [Fact]
     public async Task ChangeStatsMonitor_GoesOnPolling_AfterAFailedUpdate()
     {
         var calls = 0;
