@@ -619,7 +619,8 @@ internal class AwsDeploymentService : IAwsDeploymentService
         }
 
         // A site that was never deployed must not reuse a live stack. It may only take over one
-        // left failed or rolled back, by updating it.
+        // left failed or rolled back; such a stack can only be deleted, so it is deleted and,
+        // once gone, created again.
         if (site.lastDeployedDateTime == DateTime.MinValue)
         {
             if (stack != null)
@@ -632,19 +633,26 @@ internal class AwsDeploymentService : IAwsDeploymentService
                 }
 
                 await messages.ReportAsync(site, Messages.AwsSite_CFStackFound, site.resourceGroup);
-                await client.UpdateStackAsync(new UpdateStackRequest
+                await client.DeleteStackAsync(new DeleteStackRequest
                 {
-                    StackName = stackName,
-                    Parameters = parameters,
-                    TemplateBody = templateContent,
-                    Capabilities = new List<string>
-                    {
-                        Capability.CAPABILITY_IAM
-                    },
-                    ClientRequestToken = deploymentId
+                    StackName = stackName
                 }, cancellationToken);
+                // A stack that failed to delete is left for WaitDeployment to report.
+                while (stack != null && stack.StackStatus != StackStatus.DELETE_COMPLETE && stack.StackStatus != StackStatus.DELETE_FAILED)
+                {
+                    await Task.Delay(5000, cancellationToken);
+                    try
+                    {
+                        stack = await FindCFStack(client, stackName, cancellationToken);
+                    }
+                    catch (AmazonCloudFormationException e) when (e.ErrorCode == "ValidationError")
+                    {
+                        stack = null;
+                    }
+                }
             }
-            else
+
+            if (stack == null || stack.StackStatus == StackStatus.DELETE_COMPLETE)
             {
                 // The ResourceGroup tag holds the stack name and is added after the configured
                 // tags.
