@@ -111,4 +111,46 @@ public class ActiveDirectoryTests : IDisposable
         Assert.Equal((CertificateSettingsRevocationConverter.CryptnetCachedOcspSwitchToCrlCount, (int?)0), (registry.valueName, registry.number));
         Assert.Null(setting.validityPeriodExtension);
     }
+
+    // A wireless policy of the GPO report as the reporting library gives it (its resource lookup: GpoReportingResources.cs).
+    public class WLanReport
+    {
+        public WLanProfile[] Profiles { get; set; }
+        public WLanFilter NetworkFilter { get; set; } = new();
+    }
+
+    public class WLanFilter
+    {
+        public bool DenyAllESSSpecified, DenyAllIBSSSpecified;
+        public object AllowList, BlockList;
+    }
+
+    public class WLanProfile
+    {
+        public string Name = "Office", ConnectionType = "ESS";
+        public bool AdHocTypeSpecified, ConnectionModeSpecified, AutoSwitchSpecified;
+        public object[] SsidConfig = Array.Empty<object>();
+        public WLanMsm Msm = new();
+        public object Ihv;
+    }
+
+    public class WLanMsm
+    {
+        public WLanConnectivity Connectivity = new();
+        public object Security;
+    }
+
+    public class WLanConnectivity
+    {
+        public string[] PhyType = { "g", "n" };
+    }
+
+    [Fact]
+    public void WLanPolicySetting_ListsThePhyTypesOfAProfile()
+    {
+        var setting = (gpoWLanPolicy)new WLanPolicyConverter(LogManager.GetLogger(typeof(ActiveDirectoryTests)), null)
+            .ConvertPolicySetting(new WLanReport { Profiles = new[] { new WLanProfile() } }, FakeOf<IGpoSettingContext>.Create((m, a) => null));
+
+        Assert.Contains("\"Settings.Windows.Security.WLanSvc.MSM.phyTypes\": \"g, n\"", setting.profileList);
+    }
 }

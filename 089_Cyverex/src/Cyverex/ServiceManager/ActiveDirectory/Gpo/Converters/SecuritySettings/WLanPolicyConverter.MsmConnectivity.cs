@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils;
 using Cyverex.ServiceManager.Schema.Contracts.Models.ActiveDirectory.Gpo;
 
@@ -24,7 +25,7 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Converters.SecuritySettings
             var TmsmInfo = new ExpandoObject();
             IDictionary<string, object> msmInfoDictionary = TmsmInfo;
 
-            object[] args = { wlanProfileMsm.Connectivity.PhyType as IEnumerable };
+            object[] args = (wlanProfileMsm.Connectivity.PhyType as IEnumerable)?.Cast<object>().ToArray() ?? new object[0];
             // The key is the localized label, so the value lists under that label.
             msmInfoDictionary.Add(utils.GetResourceString("Settings.Windows.Security.WLanSvc.MSM.phyTypes"), string.Join(", ", args));
 
