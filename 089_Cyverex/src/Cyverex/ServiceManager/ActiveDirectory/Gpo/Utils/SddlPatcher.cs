@@ -6,16 +6,16 @@ namespace Cyverex.ServiceManager.ActiveDirectory.Gpo.Utils
     public static class SddlPatcher
     {
         // Regex to locate SDDL Control Access, SDDL and Control Access full name records >
-        // ...(?<SD>(?:O:\w+)?(?:G:\w+)?(?:D:.*)?(?:S:.*)?(?:\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;[A-Z]+;[a-fA-F0-9\-]*;[a-fA-F0-9\-]*;\w+\))+)...
-        private static readonly Regex SidRegex = new("(?<SD>(?:O:\\w+)?(?:G:\\w+)?(?:D:.*)?(?:S:.*)?(?:\\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;[A-Z]+;[a-fA-F0-9\\-]*;[a-fA-F0-9\\-]*;\\w+\\))+)");
+        // ...(?<SD>(?:O:\w+)?(?:G:\w+)?(?:D:.*)?(?:S:.*)?(?:\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;(?:[A-Z]+|0x[0-9a-fA-F]+);[a-fA-F0-9\-]*;[a-fA-F0-9\-]*;\w+\))+)...
+        private static readonly Regex SidRegex = new("(?<SD>(?:O:\\w+)?(?:G:\\w+)?(?:D:.*)?(?:S:.*)?(?:\\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;(?:[A-Z]+|0x[0-9a-fA-F]+);[a-fA-F0-9\\-]*;[a-fA-F0-9\\-]*;\\w+\\))+)");
 
         // Regex to locate SDDL Owner and Group records within the SDDL record >
         // ...(?<=[OG]:)(?'Sid'\w{2})...
         private static readonly Regex OwnerSidRegex = new("(?<=[OG]:)(?'Sid'\\w{2})");
 
         // Regex to locate SDDL DACL and SACL records within the SDDL record >
-        // ...(?<=\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;[A-Z]+;[a-fA-F0-9\-]*;[a-fA-F0-9\-]*;)(?'Sid'\w{2})(?=\))...
-        private static readonly Regex AceSidRegex = new("(?<=\\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;[A-Z]+;[a-fA-F0-9\\-]*;[a-fA-F0-9\\-]*;)(?'Sid'\\w{2})(?=\\))");
+        // ...(?<=\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;(?:[A-Z]+|0x[0-9a-fA-F]+);[a-fA-F0-9\-]*;[a-fA-F0-9\-]*;)(?'Sid'\w{2})(?=\))...
+        private static readonly Regex AceSidRegex = new("(?<=\\([ADOULMXRSPZTF]+;[CIONPDSAFTCR]*;(?:[A-Z]+|0x[0-9a-fA-F]+);[a-fA-F0-9\\-]*;[a-fA-F0-9\\-]*;)(?'Sid'\\w{2})(?=\\))");
 
         // Mapping Aliases to Well Known SIDs to enable search retrieving Domain Specific SIDs
         private static readonly Dictionary<string, WellKnownSidType> SidAliasToKnownSid = new()
