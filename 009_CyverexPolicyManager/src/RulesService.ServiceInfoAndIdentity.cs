@@ -795,7 +795,7 @@ namespace Cyverex.PolicyManager
             {
                 List<Claim> claims = new List<Claim>
                 {
-                    new Claim("urn:win:sid", context.InitiatorSid.ToString(), "http://www.w3.org/2001/XMLSchema#string", "Win"),
+                    new Claim("urn:ms365:id", context.InitiatorObjectId.ToString(), "http://www.w3.org/2001/XMLSchema#string", "MS365"),
                     new Claim("urn:ms365:displayName", context.InitiatorName, "http://www.w3.org/2001/XMLSchema#string", "MS365")
                 };
                 ms365Identity = new Ms365Identity(claims);

@@ -1,3 +1,8 @@
+using System;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Cyverex.PolicyManager.AccessCheck;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Cyverex.PolicyManager.Tests
@@ -16,6 +21,20 @@ namespace Cyverex.PolicyManager.Tests
             var logged = (string)cutPwdFromJson.Invoke(null, new object[] { "[{\"Name\":\"ann\",\"Password\":\"First1\",\"Id\":1},{\"Name\":\"bob\",\"Password\":\"Second2\",\"Id\":2}]" });
 
             Assert.Equal("[{\"Name\":\"ann\",\"Password\":\"******\",\"Id\":1},{\"Name\":\"bob\",\"Password\":\"*******\",\"Id\":2}]", logged);
+        }
+
+        [Fact]
+        public void An_approval_stored_by_an_earlier_version_for_a_cloud_initiator_runs_as_that_initiator()
+        {
+            // RunReusableActionRule reads a stored approval's context and fixes it up before the approved action runs
+            var objectId = Guid.NewGuid();
+            var context = JsonConvert.DeserializeObject<ExecutionOperationContext>("{\"InitiatorName\":\"Ann (ann@contoso.com)\",\"InitiatorObjectId\":\"" + objectId + "\"}");
+            var rulesService = FormatterServices.GetUninitializedObject(typeof(DbManager).Assembly.GetType("Cyverex.PolicyManager.RulesService"));
+            var fix = rulesService.GetType().GetMethod("FixApprovalExecOpContextOfPrevVersions", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            fix.Invoke(rulesService, new object[] { context });
+
+            Assert.Equal(objectId, context.AdminPrincipal.GetMs365Identity().ObjectId);
         }
     }
 }
