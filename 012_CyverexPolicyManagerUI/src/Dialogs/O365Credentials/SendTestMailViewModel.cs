@@ -143,10 +143,10 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                 }
                 else
                 {
-                    // Cancelling takes effect only between steps, and this path leaves
-                    // ParentVM.IsBusy set.
+                    // Cancelling takes effect only between steps.
                     if (IsCancelling)
                     {
+                        ParentVM.IsBusy = false;
                         Notify();
                         Hwnd?.Close();
                         return;
@@ -174,6 +174,7 @@ namespace Cyverex.PolicyManagerUI.Dialogs.O365Credentials
                         {
                             if (IsCancelling)
                             {
+                                ParentVM.IsBusy = false;
                                 Notify();
                                 Hwnd?.Close();
                                 return;
