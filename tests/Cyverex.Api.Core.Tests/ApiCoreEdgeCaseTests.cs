@@ -10,6 +10,7 @@ using Cyverex.Api.Core.Contracts.Converters;
 using Cyverex.Api.Core.Contracts.Extensions;
 using Cyverex.Api.Core.Contracts.Handlers;
 using Cyverex.Api.Core.Contracts.Providers;
+using Cyverex.Api.Core.Contracts.RuleExecutors;
 using Cyverex.Api.Core.Contracts.Security;
 using Cyverex.Api.OData.Admin.Contracts.Model;
 using Cyverex.Api.OData.Admin.Controllers;
@@ -117,6 +118,20 @@ namespace Cyverex.Api.Core.Tests
             Assert.DoesNotContain("Password", ids);
         }
 
+        // A web action whose asynchronous run has not finished when the executor stops polling (about 80 s) is
+        // reported as failed, not as completed.
+        [Fact]
+        public void WebAction_StillRunningAfterPolling_IsReportedFailed()
+        {
+            var communication = (ICommunicationManager)new CommunicationManagerFake().GetTransparentProxy();
+            Type type = typeof(Server).Assembly.GetType("Cyverex.Api.Core.Executors.WebActionExecutor", true);
+            var executor = (IWebActionExecutor)Activator.CreateInstance(type, communication, null);
+
+            webActionResult result = executor.ExecuteCommand(new AuthenticationInfo(), Guid.NewGuid(), Guid.NewGuid(), null, null);
+
+            Assert.Equal("Failed", result.Status);
+        }
+
         /// <summary>
         /// The API's dynamic group provider over <see cref="CommunicationManagerFake"/>, with a cache of its own.
         /// </summary>
@@ -137,7 +152,7 @@ namespace Cyverex.Api.Core.Tests
 
         /// <summary>
         /// The policy manager service as the API reaches it: each caller is shown its own group, named by the order in
-        /// which callers first asked; no extensions.
+        /// which callers first asked; no extensions; a web action keeps running.
         /// </summary>
         private sealed class CommunicationManagerFake : RealProxy
         {
@@ -161,6 +176,15 @@ namespace Cyverex.Api.Core.Tests
                         break;
                     case "GetModules":
                         result = new List<PmExtension>();
+                        break;
+                    case "GetRule":
+                        result = new PSQueryPolicyRule { RuleId = (Guid)call.Args[1], WebFormDefinition = new WebFormDefinition { Schema = "{}" } };
+                        break;
+                    case "RunReusableActionRule":
+                    case "CheckAsyncOps":
+                        // the action runs on: each answer is still the asynchronous one
+                        var running = new WebCommandResults { OperationStatus = OperationStatusEnum.SuccessAsync, AsyncId = "1", JsonResultData = "[]" };
+                        result = call.MethodName == "CheckAsyncOps" ? (object)new List<WebCommandResults> { running } : running;
                         break;
                     default:
                         throw new NotSupportedException(call.MethodName);

@@ -295,8 +295,8 @@ namespace Cyverex.Api.Core.Executors
 
         /// <summary>
         /// Polls up to 8 times, sleeping 10 s after each poll, including the last one, so about 80
-        /// s at most on the request thread. The result may still be SuccessAsync or null when
-        /// polling runs out.
+        /// s at most on the request thread. The result is null when polling runs out, which
+        /// ProcessResult reports as a failure.
         /// </summary>
         private static WebCommandResults WaitForAsync(ICommunicationManager communicationManager,
             AuthenticationInfo authinfo,
@@ -315,7 +315,7 @@ namespace Cyverex.Api.Core.Executors
                     // Any status other than still-running ends the wait early.
                     if (!innerResult.OperationStatus.HasFlag(OperationStatusEnum.SuccessAsync))
                     {
-                        break;
+                        return innerResult;
                     }
 
                     Log.TraceInformation("[WebActionExecutor.WaitForAsync]: SuccessAsync");
@@ -329,7 +329,7 @@ namespace Cyverex.Api.Core.Executors
                 retryCount++;
             }
 
-            return innerResult;
+            return null;
         }
 
         /// <summary>
