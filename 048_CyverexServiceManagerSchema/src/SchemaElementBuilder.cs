@@ -603,6 +603,8 @@ public class SchemaElementBuilder : ISchemaElementBuilder
         var baseType = BuildComplexType(complexType.BaseComplexType());
 
         var edmType = new EdmComplexType("cyverex.schema", complexType.Name.Camelize(), baseType, complexType.IsAbstract, true);
+        AddSchemaType(edmType);
+
         foreach (var prop in complexType.DeclaredProperties)
         {
             if (prop.PropertyKind == EdmPropertyKind.Structural)
@@ -614,8 +616,6 @@ public class SchemaElementBuilder : ISchemaElementBuilder
                 }
             }
         }
-
-        AddSchemaType(edmType);
 
         return edmType;
     }

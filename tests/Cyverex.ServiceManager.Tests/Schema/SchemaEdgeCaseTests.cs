@@ -76,6 +76,19 @@ public class SchemaEdgeCaseTests
         Assert.Same(type, ((IEdmComplexType)type).FindProperty("parent")?.Type.Definition);
     }
 
+    // a copied complex type whose property is of its own type is copied once, the property pointing back at it
+    [Fact]
+    public void CopyType_ComplexTypeWithAPropertyOfItsOwnType_IsCopied()
+    {
+        var node = new EdmComplexType("ns", "TreeNode");
+        node.AddStructuralProperty("parent", new EdmComplexTypeReference(node, true));
+        var builder = new SchemaElementBuilder(Logger);
+
+        var copy = builder.CopyType(new EdmComplexTypeReference(node, true)).Definition;
+
+        Assert.Same(copy, ((IEdmComplexType)copy).FindProperty("parent")?.Type.Definition);
+    }
+
     // the JSON scheme's grid asks for the data of the columns it shows
     [Fact]
     public async Task JsonGrid_SelectsTheColumnProperties()
