@@ -309,9 +309,9 @@ namespace Cyverex.ServiceManager.JsonScheme.Annotations.Content
       var data = await this.requestService.ExecuteActionAsync(actionAnnotationsPath);
       var actionAnnotations = data as IEnumerable<effectiveAnnotation>;
 
-      // Collection-bound operations are always included. Entity-bound ones are added only for
-      // grids, not for a single entity page.
-      IEnumerable<Operation> operations = this.scheme.GetOperations(type, collection: true);
+      // A single entity page gets the entity-bound operations. A grid gets the collection-bound
+      // ones, followed by the entity-bound ones.
+      IEnumerable<Operation> operations = this.scheme.GetOperations(type, collection: !isEntity);
       if (!isEntity)
       {
         operations = operations.Concat(this.scheme.GetOperations(type, collection: false));

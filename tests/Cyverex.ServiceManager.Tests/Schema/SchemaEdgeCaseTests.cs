@@ -109,6 +109,34 @@ public class SchemaEdgeCaseTests
         Assert.Contains("description", grid.DetailsListInfo.Url.Split("?$select=")[1].Split(','));
     }
 
+    // a single entity's page offers the operations bound to the entity, not those bound to its set
+    [Fact]
+    public async Task EntityActions_OfASingleEntity_AreTheEntityBoundOperations()
+    {
+        var model = new EdmModel();
+        var item = new EdmEntityType("ns", "item");
+        item.AddKeys(item.AddStructuralProperty("id", EdmPrimitiveTypeKind.String, false));
+        model.AddElement(item);
+        var reset = new EdmAction("ns", "reset", null, true, null);
+        reset.AddParameter("bindingParameter", new EdmEntityTypeReference(item, false));
+        model.AddElement(reset);
+        var import = new EdmAction("ns", "import", null, true, null);
+        import.AddParameter("bindingParameter", EdmCoreModel.GetCollection(new EdmEntityTypeReference(item, false)));
+        model.AddElement(import);
+        var container = new EdmEntityContainer("ns", "container");
+        container.AddEntitySet("items", item);
+        model.AddElement(container);
+        var requests = FakeOf<IExternalRequestService>.Create((m, a) =>
+            m.Name == nameof(IExternalRequestService.ExecuteActionAsync) ? Task.FromResult<object>(Array.Empty<effectiveAnnotation>()) : null);
+        using var provider = QueryPipelineTests.BuildServices(model);
+        var service = new ContentAnnotationsService(requests, null!, provider.GetRequiredService<ISchema>(),
+            provider.GetRequiredService<IQueryFactory>(), null!, null!);
+
+        var info = await service.GetEntityActionsAsync("items('1')", false);
+
+        Assert.Equal(new[] { "reset" }, info.Actions.Select(a => a.Name));
+    }
+
     [Fact]
     public void AddCommand_WithSeveralNewObjectTypes_OffersEveryType()
     {
