@@ -210,7 +210,7 @@ namespace Cyverex.ServiceManager.Policy.Contracts
         /// <summary>
         /// The alert owner.
         /// </summary>
-        public static readonly Guid AlertOwner = new Guid("C80B1669-40B7-40E6-9ECC-AD76C1D2B2CF");
+        public static readonly Guid AlertOwner = new Guid("85973B90-132B-4F26-B985-AB21DF77E11C");
 
         /// <summary>
         /// The alert notification.
@@ -350,7 +350,7 @@ namespace Cyverex.ServiceManager.Policy.Contracts
         /// <summary>
         /// The job notification.
         /// </summary>
-        public static readonly Guid JobNotification = new Guid("8D488392-89D3-44F3-9116-C29B2C43D778");
+        public static readonly Guid JobNotification = new Guid("5E70EBAF-F4A1-4E2E-82D8-65D8C001491B");
 
         /// <summary>
         /// The change stats action.
@@ -660,7 +660,7 @@ namespace Cyverex.ServiceManager.Policy.Contracts
         /// <summary>
         /// The azure roles.
         /// </summary>
-        public static readonly Guid AzureRoles = new Guid("6ED0EDA2-338F-4542-8AAA-8D903A13BA9E");
+        public static readonly Guid AzureRoles = new Guid("B72DC728-DDB6-4516-9295-1EF9F4B4FD47");
 
         /// <summary>
         /// The hard deleted.

@@ -3,6 +3,7 @@ using Cyverex.ServiceManager.Alerting.Contracts;
 using Cyverex.ServiceManager.Backup.Policies;
 using Cyverex.ServiceManager.Jobs;
 using Cyverex.ServiceManager.Jobs.Contracts;
+using Cyverex.ServiceManager.Policy.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts;
 using Cyverex.ServiceManager.Provider.Contracts.Requests;
 using Cyverex.ServiceManager.Provider.Contracts.SearchResults;
@@ -188,5 +189,15 @@ public class JobsEdgeCaseTests
         await upgrader.UpgradeAsync(140, 141);
 
         Assert.Equal("done", Assert.Single(saved));
+    }
+
+    // the job notification policy, like every built-in policy, has an id of its own, so disabling
+    // another policy by id leaves it running
+    [Fact]
+    public void BuiltinPolicies_EachHaveAnIdOfTheirOwn()
+    {
+        var ids = typeof(BuiltinPolicyId).GetFields().Select(f => (Guid)f.GetValue(null)!).ToList();
+
+        Assert.Equal(ids.Count, ids.Distinct().Count());
     }
 }
