@@ -88,18 +88,18 @@ namespace Cyverex.ServiceManager.UIScheme.Transformers
                                             ? annotationsForType.Where(a => a.IsNotNullValue(ShortTerms.GridColumnPosition) == true && a.GetTermIntValue(ShortTerms.GridColumnPosition) > 0).OrderBy(item => item.GetTermIntValue(ShortTerms.GridColumnPosition)).ToArray()
                                                                      : annotationsForType.Where(a => IsRawColumn(a)).ToArray();
 
-            // If the type yields no columns, fall back to raw columns from all annotations, not
-            // just this type and its base types.
-            if (!filteredAnnotations.Any())
-            {
-                filteredAnnotations = annotations.Where(a => IsRawColumn(a)).ToArray();
-            }
-
-            // Reached only when the previous fallback also found nothing; it re-applies the
-            // raw-column filter to this type's annotations.
+            // If the type yields no columns, fall back to raw columns of this type and its base
+            // types.
             if (!filteredAnnotations.Any())
             {
                 filteredAnnotations = annotationsForType.Where(a => IsRawColumn(a)).ToArray();
+            }
+
+            // Reached only when the previous fallback also found nothing; it applies the
+            // raw-column filter to all annotations.
+            if (!filteredAnnotations.Any())
+            {
+                filteredAnnotations = annotations.Where(a => IsRawColumn(a)).ToArray();
             }
 
             source.Columns = ConvertToColumns(filteredAnnotations, context.IsWorkflow);

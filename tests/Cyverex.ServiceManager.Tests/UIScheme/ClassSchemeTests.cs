@@ -106,6 +106,21 @@ public class ClassSchemeTests
             v => v?.StartsWith("/v0/configuration/managedTenants?$select=") == true && v.Contains("name,description"));
     }
 
+    // with no column at a positive grid position, the class's own columns are shown, not another class's
+    [Fact]
+    public async Task ClassGridScheme_WithoutPositionedColumns_ShowsTheClassesOwnColumns()
+    {
+        var scheme = await ClassGridSchemeAsync(new[]
+        {
+            Column("cyverex.graph.managedTenant/name", 0),
+            Column("cyverex.graph.savedQuery/shared", 0),
+            Column("cyverex.graph.managedTenant", null),
+        });
+
+        var columns = scheme.SelectTokens("$..columns").Single();
+        Assert.Equal(new[] { "name" }, columns.Select(c => (string?)c["fieldName"]));
+    }
+
     // a class that does not declare contains-search support is searched by name prefix
     [Fact]
     public async Task ClassGridSearch_WithoutContainsSupport_MatchesTheStartOfTheName()
