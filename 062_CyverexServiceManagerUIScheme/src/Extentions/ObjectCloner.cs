@@ -25,8 +25,9 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
             if (type.IsPrimitive || type == typeof(string) || obj is System.Collections.IEnumerable ||
                 type.GetConstructors().FirstOrDefault(x => x.GetParameters().Length == 0) == null) return obj;
             List<PropertyInfo> properties = type.GetProperties().ToList();
-            // Deep mode also copies non-public instance properties. Each value is cloned
-            // recursively, and with no cycle check a self-referencing graph recurses forever.
+            // Deep mode also copies non-public instance properties and clones each value
+            // recursively; with no cycle check a self-referencing graph recurses forever. Shallow
+            // mode copies the values as they are.
             if (deep) properties.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.NonPublic));
             object newObj = Activator.CreateInstance(type);
             foreach (PropertyInfo property in properties)
@@ -34,7 +35,7 @@ namespace Cyverex.ServiceManager.UIScheme.Extentions
                 // Properties with no public setter, and indexers, are skipped, so the copy keeps the
                 // constructor defaults for them.
                 if (property.GetSetMethod() == null || property.GetIndexParameters().Length > 0) continue;
-                object propValue = Clone(property.GetValue(obj, null), deep);
+                object propValue = deep ? Clone(property.GetValue(obj, null), deep) : property.GetValue(obj, null);
                 property.SetValue(newObj, propValue, null);
             }
             return newObj;

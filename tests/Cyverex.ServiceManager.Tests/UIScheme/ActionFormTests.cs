@@ -97,4 +97,15 @@ public class ActionFormTests
         var handler = Assert.IsType<UpdateModelHandler>(Assert.Single(Assert.IsType<BatchHandler>(copy.Handler).Handlers));
         Assert.Equal("items/new", handler.Value);
     }
+
+    [Fact]
+    public void DefaultClone_IsShallow()
+    {
+        var action = new ClickAction { Handler = new UpdateModelHandler { ComponentId = "grid", Property = "parameters", Value = "items/new" } };
+
+        var copy = ObjectCloner.Clone<ClickAction>(action);
+
+        Assert.NotSame(action, copy);
+        Assert.Same(action.Handler, copy.Handler);
+    }
 }
