@@ -574,7 +574,7 @@ namespace Cyverex.ServiceManager.Office365.Policies
                         new[] { PropName.Id, PropName.PublishedPermissionScopes }
                     );
 
-                    return serviceprincipalItem.Get<GraphObject[]>(PropName.PublishedPermissionScopes);
+                    return serviceprincipalItem?.Get<GraphObject[]>(PropName.PublishedPermissionScopes) ?? Array.Empty<GraphObject>();
                 },
                 this.cacheTimeout);
         }
