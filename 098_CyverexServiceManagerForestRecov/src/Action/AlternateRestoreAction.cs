@@ -49,14 +49,14 @@ public sealed class AlternateRestoreAction : AgentAction
             }
         }
 
-        // Uses the last access-backup result even when the paths came from config, so that step
-        // must have run and produced a backup id.
-        string backupSetId = accessBackup.backup.id;
-        backupSet backupSet = await RequestService.TryGetAsync<backupSet>(GraphPath.Build(GraphPath.BackupSets, backupSetId));
+        // The backup set comes from the last access-backup result; with paths from the config
+        // alone there is none, and the site and DSA name are left unset.
+        string backupSetId = accessBackup?.backup?.id;
+        backupSet backupSet = backupSetId == null ? null : await RequestService.TryGetAsync<backupSet>(GraphPath.Build(GraphPath.BackupSets, backupSetId));
         // The controller is matched by name, ignoring case, across all domains of the forest read
-        // from the backup set; no match leaves it null.
+        // from the backup set; no match, or no forest read, leaves it null.
         DomainController dcToRecover = backupMetadata.GetForestFromBackup(backupSet)
-            .Domains.SelectMany(d => d.Controllers).FirstOrDefault(dc => dc.Name.Equals(actionConfig.actionTarget.objectName, StringComparison.OrdinalIgnoreCase));
+            ?.Domains.SelectMany(d => d.Controllers).FirstOrDefault(dc => dc.Name.Equals(actionConfig.actionTarget.objectName, StringComparison.OrdinalIgnoreCase));
 
         // Checked after the fallbacks, so an error is thrown only when resolved paths, the backup
         // file and the config path are all empty.
@@ -80,7 +80,7 @@ public sealed class AlternateRestoreAction : AgentAction
                     siteName = dcToRecover?.SiteName,
                     dsaDn = dcToRecover != null ? $"CN=NTDS Settings,{dcToRecover.ServerDistinguishedName}" : null,
                     skipCRC32Check = true,
-                    passphrase = accessBackup.passphrase
+                    passphrase = accessBackup?.passphrase
                 });
     }
 }

@@ -114,18 +114,19 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     }
                 }
 
-                // When at least one on-site copy was made, the last one becomes the source for the
-                // cloud uploads, so cloud storage is fed from the share rather than from the local
-                // backup. Non-cloud, non-share targets are then dropped. When no on-site copy was
-                // made, every target, including the shares, is copied again from the local source
-                // below.
+                // When at least one on-site copy was attempted, the last registered one becomes the
+                // source for the cloud uploads, so cloud storage is fed from the share rather than
+                // from the local backup; with none registered the local backup stays the source.
+                // Non-cloud, non-share targets are then dropped. When no on-site copy was
+                // attempted, every target, including the shares, is copied again from the local
+                // source below.
                 if (backupResults.Any())
                 {
                     // The list holds only on-site results at this point, because nothing else has
                     // been added yet.
-                    var last = backupResults.LastOrDefault();
-                    sourceLocation = last?.Location;
-                    backupId = last?.Backup?.id;
+                    var last = backupResults.LastOrDefault(r => r.Backup != null);
+                    sourceLocation = last?.Location ?? sourceLocation;
+                    backupId = last?.Backup.id ?? backupId;
                     Logger.Debug($"Source location is changed {sourceLocation.path}, backupId {backupId} ");
 
                     // Every remaining target is copied from the new source with the configured

@@ -100,6 +100,26 @@ public class ForestRecoveryStepTests
     }
 
     [Fact]
+    public async Task CleanOSRestore_WithoutAnAccessBackupStep_RestoresFromTheConfiguredPath()
+    {
+        alternateRestoreCommand? sent = null;
+        var agent = Agent(command => { sent = command as alternateRestoreCommand; return null; });
+        var config = new alternateRestoreActionConfig
+        {
+            managedHost = new softLink { id = "host-1", objectName = "dc01" },
+            actionTarget = new softLink { objectName = "dc01" },
+            backupPath = @"D:\Backups\dc01.vhdx"
+        };
+        var log = LogManager.GetLogger(typeof(ForestRecoveryStepTests));
+        var action = new AlternateRestoreAction(log, null!, agent, new ServiceManager.ForestRecovery.BackupMetadata(log, null!, null!, null!, null!));
+
+        var result = await action.ExecuteAsync(Context(config));
+
+        Assert.Equal(executionResult.success, result.executionResult);
+        Assert.Equal(@"D:\Backups\dc01.vhdx", sent!.backupPath);
+    }
+
+    [Fact]
     public async Task PromotingAndDemotingAController_LogNoPasswordOfTheCommand()
     {
         var lines = new List<string>();
