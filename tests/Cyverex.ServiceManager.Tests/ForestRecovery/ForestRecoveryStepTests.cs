@@ -48,6 +48,7 @@ public class ForestRecoveryStepTests
         {
             nameof(IJobActionContext.GetConfig) => config,
             "get_JobContext" => jobContext,
+            "get_Messages" => FakeOf<IActionMessages>.Create((m, a) => null),
             "get_CancellationToken" => CancellationToken.None,
             _ => null
         });
@@ -117,6 +118,57 @@ public class ForestRecoveryStepTests
 
         Assert.Equal(executionResult.success, result.executionResult);
         Assert.Equal(@"D:\Backups\dc01.vhdx", sent!.backupPath);
+    }
+
+    [Fact]
+    public async Task BackupUpload_WhenTheCopyToTheShareFails_UploadsToTheCloudFromTheLocalBackup()
+    {
+        var local = new backupLocation { storageId = "storage-1", path = @"D:\Backups\dc01" };
+        var share = new backupLocation { storageId = "storage-2", path = @"\\backup01\dc" };
+        var cloud = new backupLocation { storageId = "storage-3", path = @"\\cloud01\dc" };
+        var shareStorage = new networkStorage();
+        shareStorage.Set("id", share.storageId);
+        shareStorage.Set("type", storageType.network);
+        var cloudStorage = new networkStorage();
+        cloudStorage.Set("id", cloud.storageId);
+        cloudStorage.Set("type", storageType.network);
+        cloudStorage.Set("cloudStorage", true);
+        var requests = FakeOf<IRequestService>.Create((m, a) => m.Name switch
+        {
+            nameof(IRequestService.TryGetAsync) when m.ReturnType == typeof(Task<agent>) => Task.FromResult(new agent { id = "agent-1" }),
+            nameof(IRequestService.TryGetAsync) when m.ReturnType == typeof(Task<fileStorage>) => Task.FromResult<fileStorage>(new localFileStorage()),
+            nameof(IRequestService.SearchAllAsync) => Task.FromResult(new List<fileStorage> { shareStorage, cloudStorage }),
+            nameof(IRequestService.GetAsync) when (string?)a[0] == GraphPath.Build(GraphPath.BackupSets, "backup-1") => Task.FromResult(new backupSet { id = "backup-1" }),
+            nameof(IRequestService.ExecuteActionAsync) => Task.FromResult<object>(new backupSet { id = "backup-2" }),
+            _ => null
+        });
+        // the agent cannot write to the share, and copies to the cloud storage
+        var copies = new List<backupCopyCommand>();
+        var agentTasks = FakeOf<IAgentTaskService>.Create((m, a) =>
+        {
+            if (m.Name != nameof(IAgentTaskService.ExecuteCommandAsync))
+            {
+                return null;
+            }
+            var copy = (backupCopyCommand)a[^1]!;
+            copies.Add(copy);
+            return Task.FromResult(copy.targetLocation.storageId == share.storageId
+                ? new agentActionResult { executionResult = executionResult.failure, errors = new[] { new executionError { message = "Access denied" } } }
+                : new agentActionResult { executionResult = executionResult.success, commandResult = new backupCopyCommandResult { backupSet = new backupSetMetadata() } });
+        });
+        var config = new uploadBackupActionConfig
+        {
+            managedHost = new softLink { id = "host-1", objectName = "dc01", objectPath = "hosts/host-1" },
+            backupId = "backup-1",
+            sourceLocation = local,
+            targetLocations = new[] { share, cloud }
+        };
+        var action = new UploadBackupAction(LogManager.GetLogger(typeof(ForestRecoveryStepTests)), requests, agentTasks, null!, null!, null!);
+
+        await action.ExecuteAsync(Context(config));
+
+        var toCloud = Assert.Single(copies, c => c.targetLocation.storageId == cloud.storageId);
+        Assert.Equal(local.path, toCloud.sourceLocation.path);
     }
 
     [Fact]
