@@ -30,8 +30,8 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
         }
 
         /// <summary>
-        /// Only deployed and recovered sites qualify; ordering is ascending by last deployment
-        /// time, so the first match is the earliest deployed.
+        /// Only deployed and recovered sites qualify; ordering is descending by last deployment
+        /// time, so the first match is the latest deployed.
         /// </summary>
         public Task<cloudRecoverySite> GetLastSiteAsync(string planId)
         {
@@ -39,7 +39,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
             QueryOption[] queryOptions = new QueryOption[]
             {
                 new FilterOption(deletedGraph),
-                new OrderOption(nameof(cloudRecoverySite.lastDeployedDateTime), ascending: true)
+                new OrderOption(nameof(cloudRecoverySite.lastDeployedDateTime), ascending: false)
             };
 
             return requestService.SearchFirstAsync<cloudRecoverySite>(path: GetDeployedSitesPath(planId), options: queryOptions);

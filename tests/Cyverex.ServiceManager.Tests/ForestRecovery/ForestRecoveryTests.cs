@@ -407,3 +407,37 @@ public class AzureRecoverySiteTemplateTests
         Assert.Null(ServiceManager.Cloud.RecoverySiteExtention.GetDeploymentOutput(new ServiceManager.Schema.Contracts.Models.Configuration.cloudRecoverySite()));
     }
 }
+
+/// <summary>
+/// A standby plan's deployed recovery sites, read through the request service, which orders them as the
+/// query asks.
+/// </summary>
+public class RecoverySiteServiceTests
+{
+    private static readonly cloudRecoverySite[] Sites = { Site("site-1", 1), Site("site-3", 3), Site("site-2", 2) };
+
+    private static cloudRecoverySite Site(string name, int day)
+    {
+        var site = new cloudRecoverySite { name = name, lastDeployedDateTime = new DateTime(2026, 12, day) };
+        site.Set("createdDateTime", new DateTime(2026, 12, day));
+        site.Set("objectPath", "sites/" + name);
+        return site;
+    }
+
+    private static List<cloudRecoverySite> Ordered(object? options)
+    {
+        var order = ((IEnumerable<QueryOption>)options!).OfType<OrderOption>().Single().Value!.Split(' ');
+        var ordered = Sites.OrderBy(s => s.Get<DateTime>(order[0]));
+        return (order[1] == "DESC" ? ordered.Reverse() : ordered).ToList();
+    }
+
+    [Fact]
+    public async Task ThePlansLastSite_IsTheOneDeployedLast()
+    {
+        var requests = FakeOf<IRequestService>.Create((m, a) => m.Name == nameof(IRequestService.SearchFirstAsync) ? Task.FromResult(Ordered(a[2]).First()) : null);
+
+        var last = await new RecoverySiteService(LogManager.GetLogger(typeof(RecoverySiteServiceTests)), requests).GetLastSiteAsync("plan-1");
+
+        Assert.Equal("site-3", last.name);
+    }
+}
