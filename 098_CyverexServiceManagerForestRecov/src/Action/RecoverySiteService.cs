@@ -46,7 +46,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
         }
 
         /// <summary>
-        /// Keeps the first siteCount healthy sites in ascending creation order and deletes the
+        /// Keeps the siteCount newest healthy sites by creation time and deletes the older
         /// rest. A siteCount of zero or less deletes nothing.
         /// </summary>
         public async Task RetainSitesAsync(string planId, int siteCount, IActionMessages messages)
@@ -63,7 +63,7 @@ namespace Cyverex.ServiceManager.ForestRecovery.Action
                     new FilterOption(filter),
                     new OrderOption(
                         nameof(cloudRecoverySite.createdDateTime),
-                        ascending: true)
+                        ascending: false)
                 };
 
                 IEnumerable<cloudRecoverySite> sitesToRemove = (await requestService.SearchAllAsync<cloudRecoverySite>(

@@ -440,4 +440,23 @@ public class RecoverySiteServiceTests
 
         Assert.Equal("site-3", last.name);
     }
+
+    [Fact]
+    public async Task KeepingTwoSites_KeepsTheNewestTwo_AndDeletesTheOldest()
+    {
+        var deleted = new List<string>();
+        var requests = FakeOf<IRequestService>.Create((m, a) =>
+        {
+            if (m.Name == nameof(IRequestService.ExecuteActionAsync))
+            {
+                deleted.Add((string)a[0]!);
+            }
+            return m.Name == nameof(IRequestService.SearchAllAsync) ? Task.FromResult(Ordered(a[2])) : null;
+        });
+
+        await new RecoverySiteService(LogManager.GetLogger(typeof(RecoverySiteServiceTests)), requests)
+            .RetainSitesAsync("plan-1", 2, FakeOf<IActionMessages>.Create((m, a) => null));
+
+        Assert.Equal(new[] { GraphPath.Build("sites/site-1", "cyverex.graph.delete") }, deleted);
+    }
 }
