@@ -1197,7 +1197,7 @@ namespace Cyverex.ServiceManager.ForestRecovery
                         mandatory = true,
                         critical = true,
                         version = 0,
-                        recoveryStage = recoveryStage.restore
+                        recoveryStage = recoveryStage.configuring
                     },
                     new disableGlobalCatalogActionConfig()
                     {

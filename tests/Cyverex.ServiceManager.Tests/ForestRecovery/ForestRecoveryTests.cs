@@ -197,6 +197,9 @@ public class ForestPlanTemplateTests
         Assert.Equal(recoveryStage.restore, cleanOs.OfType<enableIsolationActionConfig>().Single().recoveryStage);
         Assert.Equal(recoveryStage.availability, cleanOs.OfType<disableIsolationActionConfig>().Single().recoveryStage);
         Assert.Equal(recoveryStage.finalization, cleanOs.OfType<initialReplicationActionConfig>().Single().recoveryStage);
+        // Its stages follow one another: the wait for AD after the AD restart belongs to the restart's stage.
+        var stages = cleanOs.Select(a => a.recoveryStage).Where(s => s != recoveryStage.none).ToList();
+        Assert.Equal(stages.OrderBy(s => s), stages);
 
         Assert.Null(await templates.CreateRestoreSystemJobAsync(controllerRecoveryMethod.none));
     }
