@@ -228,7 +228,7 @@ namespace Cyverex.Agent.ForestRecovery.Client
                     var exceptParam = except.HasValue ? $",except='{except}'" : "";
                     var request = await this
                         .CreateRequestAsync($"getCommandState(id='{context.Id}',longPollInterval={longPollInterval}{exceptParam})");
-                    var response = await request.GetJsonAsync<ValueResponse<Models.Guardian.TaskState>>();
+                    var response = await request.GetJsonAsync<ValueResponse<Models.Guardian.TaskState>>(cancellationToken);
                     // A missing response maps to None rather than throwing.
                     if (response == null)
                     {

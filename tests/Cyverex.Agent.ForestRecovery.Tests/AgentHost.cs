@@ -19,15 +19,15 @@ using Microsoft.Extensions.Logging;
 namespace Cyverex.Agent.ForestRecovery.Tests;
 
 /// <summary>
-/// The agent's services registered as Program registers them (local mode: no service endpoint), with short
-/// polling intervals, in a fresh working folder of its own.
+/// The agent's services registered as Program registers them (local mode unless the settings name a service
+/// endpoint), with short polling intervals, in a fresh working folder of its own.
 /// </summary>
 public sealed class AgentHost : IDisposable
 {
     private readonly string previousDirectory = Directory.GetCurrentDirectory();
     private readonly bool ownsWorkDir;
 
-    public AgentHost(Action<IServiceCollection>? replace = null, string? workDir = null)
+    public AgentHost(Action<IServiceCollection>? replace = null, string? workDir = null, Dictionary<string, string?>? settings = null)
     {
         WorkDir = workDir ?? Directory.CreateTempSubdirectory("agent-test-").FullName;
         ownsWorkDir = workDir == null;
@@ -37,7 +37,7 @@ public sealed class AgentHost : IDisposable
         {
             ["WorkerConfig:WorkerPollingTimeout"] = "50",
             ["WorkerConfig:CommandPollingTimeout"] = "50",
-        }).Build();
+        }).AddInMemoryCollection(settings).Build();
 
         var services = new ServiceCollection();
         services.AddLogging();
